@@ -1,0 +1,20 @@
+using System;
+using System.Web;
+using System.Web.UI;
+using Microsoft.SharePoint.WebControls;
+
+namespace Prirador.SharePoint.ListFormDesigner
+{
+
+    /// <summary>
+    /// Admin edit page for form sections. Its load handler does no work.
+    /// </summary>
+    [CLSCompliant(false)]
+    public class FormSectionEditPage : LayoutsPageBase
+    {
+        protected void Page_Load(object sender, EventArgs e)
+        {
+            
+        }
+    }
+}

@@ -1,0 +1,173 @@
+using System;
+using System.Web;
+using System.Web.UI;
+using System.Web.UI.HtmlControls;
+using System.Web.UI.WebControls;
+using Microsoft.SharePoint.WebPartPages;
+
+namespace Prirador.ClockAndWeather.WebPart
+{
+    public class DocumentationToolPart : ToolPart
+    {
+        #region Private variables
+        private ClockAndWeatherWebPart clockWeatherPart;
+        private HtmlGenericControl newVersion;
+        private LinkButton userGuide;
+        #endregion
+
+        protected override void OnInit(EventArgs e)
+        {
+            try
+            {
+                // Throws InvalidCastException when the selected part is not a
+                // ClockAndWeatherWebPart. The exception is caught below and the field stays null.
+                this.clockWeatherPart = (ClockAndWeatherWebPart)ParentToolPane.SelectedWebPart;
+            }
+            catch (Exception ex)
+            {
+                this.SetErrorMessage(ex, "OnInit");
+            }
+        }
+        protected override void CreateChildControls()
+        {
+            try
+            {
+                CreateBaseControls();
+                RestoreToolPartData();
+            }
+            catch (Exception ex)
+            {
+                this.SetErrorMessage(ex, "CreateChildControls");
+            }
+        }
+
+        public override void ApplyChanges()
+        {
+            try
+            {
+                // Saves before base.ApplyChanges so the saved values are in place when the base
+                // applies changes.
+                this.SaveData();
+                base.ApplyChanges();
+            }
+            catch (Exception ex)
+            {
+                this.SetErrorMessage(ex, "ApplyChanges");
+            }
+        }
+
+        #region Private methods
+
+        private void CreateBaseControls()
+        {
+            HtmlTable docTabel = new HtmlTable();
+
+            #region User guide
+
+            HtmlTableRow rowLink = new HtmlTableRow();
+
+            HtmlTableCell cellLink = new HtmlTableCell();
+
+            this.userGuide = new LinkButton();
+            this.userGuide.ID = "userGuide";
+            this.userGuide.Text = "User Guide for Clock&Weather Web Part";
+            this.userGuide.Style.Add(HtmlTextWriterStyle.Color, "Red");
+            // PostBackUrl makes a click post the page to this address rather than simply
+            // navigating to it.
+            this.userGuide.PostBackUrl = "http://www.vendor.example/media/p/98.aspx";
+            cellLink.Controls.Add(this.userGuide);
+            rowLink.Cells.Add(cellLink);
+            docTabel.Rows.Add(rowLink);
+
+            #endregion
+
+            #region CheckVarsion
+
+            HtmlTableRow rowVarsion = new HtmlTableRow();
+
+            HtmlTableCell cellVersion = new HtmlTableCell();
+
+            newVersion = new HtmlGenericControl("div");
+
+            // A failed version lookup must not break the tool pane, so every error falls through
+            // to the catch message.
+            try
+            {
+                System.Xml.XmlDocument xmlDocument = new System.Xml.XmlDocument();
+
+                System.Xml.XmlReaderSettings readerSettings = new System.Xml.XmlReaderSettings();
+                // Prohibiting DTDs makes any document that contains one throw, which ends in the
+                // catch below.
+                readerSettings.DtdProcessing = System.Xml.DtdProcessing.Prohibit;
+                using (System.Xml.XmlReader reader = System.Xml.XmlReader.Create("http://www.vendor.example/ClockAndWeather.xml", readerSettings))
+                {
+                    xmlDocument.Load(reader);
+                }
+
+                System.Xml.XmlNode xmlNodeVersion = xmlDocument.DocumentElement.SelectSingleNode("Version");
+                System.Xml.XmlNode xmlNodeUrl = xmlDocument.DocumentElement.SelectSingleNode("NewVersionUrl");
+
+                // If either node is missing, the div is left empty with no message.
+                if (xmlNodeVersion != null && xmlNodeUrl != null)
+                // Compare the published version with the version of the web part on the page
+                {
+                    // Any difference counts as newer. The strings are compared for equality only,
+                    // not ordered.
+                    if (xmlNodeVersion.InnerText != ClockAndWeatherWebPart.CurrentVersion)
+                    {
+                        Uri newVersionUri;
+                        // Only an absolute http or https address is placed in href, and it is
+                        // attribute-encoded. Anything else gets the plain message.
+                        if (Uri.TryCreate(xmlNodeUrl.InnerText.Trim(), UriKind.Absolute, out newVersionUri)
+                            && (newVersionUri.Scheme == Uri.UriSchemeHttp || newVersionUri.Scheme == Uri.UriSchemeHttps))
+                        {
+                            newVersion.InnerHtml = string.Format("New version is available, you can download it from our <a href='{0}'>site.</a>", HttpUtility.HtmlAttributeEncode(newVersionUri.AbsoluteUri));
+                        }
+                        else
+                        {
+                            newVersion.InnerHtml = "New version is available.";
+                        }
+                    }
+                    else
+                    {
+                        newVersion.InnerHtml = "You have the latest version installed.";
+                    }
+                }
+            }
+
+            catch (System.Exception)
+            {
+                // A missing root element also lands here through the null DocumentElement.
+                newVersion.InnerHtml = "Can’t connect to <a href='http://vendor.example/'>http://vendor.example/</a> in order to check your version";
+            }
+
+            cellVersion.Controls.Add(newVersion);
+            rowVarsion.Cells.Add(cellVersion);
+
+            docTabel.Rows.Add(rowVarsion);
+            #endregion
+
+            this.Controls.Add(docTabel);
+        }
+
+        private void SaveData()
+        {
+            string errorMessage = string.Empty;   
+            string correctMessage = string.Empty;  
+
+            
+        }
+
+        private void RestoreToolPartData()
+        {
+            
+        }
+
+        private void SetErrorMessage(Exception ex, string methodName)
+        {
+          
+        }
+
+        #endregion
+    }
+}

@@ -1,0 +1,14 @@
+namespace Prirador.Licensing
+{
+    /// <summary>
+    /// Error is 0, so an uninitialised status reads as Error.
+    /// </summary>
+    public enum LicenseStatusType
+    {
+        Error = 0,
+        Trial = 1,
+        Locked = 2,
+        Unlocked = 3,
+        Activated = 4
+    }
+}

@@ -1,0 +1,10 @@
+namespace Prirador.Sharepoint.Activities
+{
+	public class PowerShellContext
+	{
+	    public string Result
+	    {
+	        get; set; 
+	    }
+	}
+}

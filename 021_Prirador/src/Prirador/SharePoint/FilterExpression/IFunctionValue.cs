@@ -1,0 +1,8 @@
+namespace Prirador.SharePoint.FilterExpression
+{
+	public interface IFunctionValue
+	{
+		MethodElementParams Value { get; set; }
+		void BindData(string expressionPlace, string expressionKey, FilterExpressionNode node);
+	}
+}

@@ -1,0 +1,14 @@
+namespace Prirador.Licensing
+{
+	/// <summary>
+	/// Stable is zero, the default for an unset channel.
+	/// </summary>
+	internal enum ProductChannel
+	{
+		Stable,
+		Beta,
+		Preview,
+		Internal,
+		Nightly
+	}
+}

@@ -1,0 +1,34 @@
+using System;
+using System.Runtime.Serialization;
+
+namespace Rhino.Licensing
+{
+    /// <summary>
+    /// Base exception for the Rhino Licensing library.
+    /// </summary>
+    [Serializable]
+    public class RhinoLicensingException : Exception
+    {
+        protected RhinoLicensingException()
+        {
+        }
+
+
+        protected RhinoLicensingException(string message)
+            : base(message)
+        {
+        }
+
+
+        protected RhinoLicensingException(string message, Exception innerException)
+            : base(message, innerException)
+        {
+        }
+
+
+        protected RhinoLicensingException(SerializationInfo info, StreamingContext context)
+            : base(info, context)
+        {
+        }
+    }
+}

@@ -1,0 +1,74 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Web;
+using System.Xml;
+using Microsoft.SharePoint;
+namespace Prirador.SharePoint.FileDownloader.Features.Prirador.Download.Reg
+{
+    /// <summary>
+    /// This class handles events raised during feature activation, deactivation, installation, uninstallation, and upgrade.
+    /// </summary>
+    /// <remarks>
+    /// The GUID attached to this class may be used during packaging and should not be modified.
+    /// </remarks>
+
+    [Guid("f58317a4-ec7c-4d95-863d-cff3f7c7eaa1")]
+    public class PriradorDownloadEventReceiver : SPFeatureReceiver
+    {
+        /// <summary>
+        /// Registers the product from Products.xml in the feature folder. Load throws if the file
+        /// is missing, and activation then fails.
+        /// </summary>
+        public override void FeatureActivated(SPFeatureReceiverProperties properties)
+        {
+            string p = System.IO.Path.Combine(properties.Definition.RootDirectory, @"Products\Products.xml");
+            XmlDocument xml = new XmlDocument();
+            xml.Load(p);
+            global::Prirador.Licensing.Registration.Registrator reg = new global::Prirador.Licensing.Registration.Registrator();
+            reg.Register(xml.OuterXml);
+            // Runs after registration, so a failed copy throws with the product already
+            // registered.
+            CopySPCoreLibraryIfNeed();
+        }
+        /// <summary>
+        /// Unregisters using the same Products.xml. The copied script is not removed.
+        /// </summary>
+        public override void FeatureDeactivating(SPFeatureReceiverProperties properties)
+        {
+            string p = System.IO.Path.Combine(properties.Definition.RootDirectory, @"Products\Products.xml");
+            XmlDocument xml = new XmlDocument();
+            xml.Load(p);
+            global::Prirador.Licensing.Registration.Registrator reg = new global::Prirador.Licensing.Registration.Registrator();
+            reg.UnRegister(xml.OuterXml);
+        }
+
+        private void CopySPCoreLibraryIfNeed()
+        {
+            var spServices = @"sp-core-library.js";
+            // Both paths sit in the version 16 hive. File.Copy throws if the source script is
+            // absent and otherwise overwrites the target.
+            var s1 = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonProgramFiles), @"microsoft shared\Web Server Extensions\16" + @"\TEMPLATE\LAYOUTS\Prirador.SharePoint.FileDownloader\scripts\spfx", spServices);
+            var s2 = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonProgramFiles), @"microsoft shared\Web Server Extensions\16" + @"\TEMPLATE\LAYOUTS\Next\odspnext\@microsoft");
+
+            if (!System.IO.Directory.Exists(s2))
+                System.IO.Directory.CreateDirectory(s2);
+
+
+            System.IO.File.Copy(s1, System.IO.Path.Combine(s2, spServices), true);
+
+        }
+
+        private void EnsureSiteFeatureActivated(SPFeatureReceiverProperties feature)
+        {
+            try
+            {
+                using (SPWeb rootWeb = ((SPSite)feature.Feature.Parent).OpenWeb())
+                {
+                }
+            }
+            catch
+            {
+            }
+        }
+    }
+}

@@ -1,0 +1,8 @@
+using System.Web.UI;
+
+namespace Prirador.SharePoint.FileDownloader.Layouts.Prirador.SharePoint.FileDownloader.Api
+{
+    public class Download
+    {
+    }
+}

@@ -1,0 +1,66 @@
+namespace Prirador.SharePoint.FilterExpression {
+	/// <summary>
+	/// Static access point to the configured filter expression providers.
+	/// </summary>
+	public static class FilterExpression {
+		private static Prirador.SharePoint.FilterExpression.FilterExpressionProvider provider;
+
+		private static Prirador.SharePoint.FilterExpression.FilterExpressionProviderCollection providers;
+
+		/// <summary>
+		/// Double-checked lock, so the configuration section is read once per AppDomain.
+		/// </summary>
+		private static void LoadProviders() {
+			// Avoid claiming lock if providers are already loaded
+			if (providers == null) {
+				lock (typeof (Prirador.SharePoint.FilterExpression.FilterExpression)) {
+					// The static constructor already assigns an empty collection, so this branch
+					// never runs. As a result, Providers returns that empty collection and
+					// Provider stays null unless it is set.
+					if (providers == null) {
+						// Get a reference to the filter expression configuration section
+						Prirador.SharePoint.FilterExpression.Configuration.FilterExpressionSection section = Prirador.SharePoint.FilterExpression.Configuration.FilterExpressionSection.GetSection();
+						// Load registered providers and point provider
+						// to the default provider
+						Prirador.SharePoint.FilterExpression.FilterExpressionProviderCollection providerCollection = new Prirador.SharePoint.FilterExpression.FilterExpressionProviderCollection();
+						if (section != null) {
+							foreach (Prirador.SharePoint.FilterExpression.FilterExpressionProvider registeredProvider in section.Providers) {
+								providerCollection.Add(registeredProvider);
+							}
+
+							// An unknown default name leaves provider as whatever the collection
+							// indexer returns for it.
+							if (!string.IsNullOrEmpty(section.DefaultProvider)) {
+								provider = providerCollection[section.DefaultProvider];
+							}
+						}
+
+						providers = providerCollection;
+					}
+				}
+			}
+		}
+
+		static FilterExpression() {
+			providers = new Prirador.SharePoint.FilterExpression.FilterExpressionProviderCollection();
+		}
+
+		public static Prirador.SharePoint.FilterExpression.FilterExpressionProvider Provider {
+			get {
+				if (provider == null) {
+					LoadProviders();
+				}
+
+				return provider;
+			}
+			set { provider = value; }
+		}
+
+		public static Prirador.SharePoint.FilterExpression.FilterExpressionProviderCollection Providers {
+			get {
+				LoadProviders();
+				return providers;
+			}
+		}
+	}
+}

@@ -1,0 +1,12 @@
+namespace FluxJpeg.Core
+{
+    /// <summary>
+    /// Unknown is the default value.
+    /// </summary>
+    internal enum HuffmanTableType
+    {
+        Unknown,
+        DC,
+        AC
+    }
+}

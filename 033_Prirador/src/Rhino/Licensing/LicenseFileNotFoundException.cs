@@ -1,0 +1,28 @@
+namespace Rhino.Licensing
+{
+	using System;
+	using System.Runtime.Serialization;
+
+	[Serializable]
+	public class LicenseFileNotFoundException : RhinoLicensingException
+	{
+		public LicenseFileNotFoundException()
+		{
+		}
+
+		public LicenseFileNotFoundException(string message)
+			:base(message)
+		{
+		}
+
+		public LicenseFileNotFoundException(string message, Exception inner)
+			:base(message, inner)
+		{
+		}
+
+		protected LicenseFileNotFoundException(SerializationInfo info, StreamingContext context)
+			:base(info, context)
+		{
+		}
+	}
+}

@@ -1,0 +1,25 @@
+using System;
+using Microsoft.SharePoint;
+using System.Web;
+using System.Security.Principal;
+using Microsoft.SharePoint.Utilities;
+using Microsoft.SharePoint.WebControls;
+using System.Web.UI.HtmlControls;
+using System.Web.UI.WebControls;
+using Prirador.SharePoint.IncomingEmail;
+using System.Web.UI;
+using Microsoft.SharePoint.Administration;
+
+namespace Prirador.SharePoint.IncomingEmail
+{
+    public class EmailRoutingSettings : LicensePageBase
+    {
+        protected PlaceHolder phInnerControl;
+        protected override void OnLoad(EventArgs e)
+        {
+            VLicense vl = new VLicense();
+            vl.CheckLicense(this, phInnerControl, true);
+            EmailBoxList.GetCurrentSiteBoxList();
+        }
+    }
+}

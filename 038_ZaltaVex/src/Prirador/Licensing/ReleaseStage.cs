@@ -1,0 +1,10 @@
+namespace Prirador.Licensing;
+
+internal enum ReleaseStage
+{
+	Opening,
+	Early,
+	Middle,
+	Late,
+	Closing
+}

@@ -1,0 +1,3 @@
+namespace ZaltaVex.Licensing.v3;
+
+internal delegate void ProgressChangedHandler(object sender, ProgressEventArgs e);

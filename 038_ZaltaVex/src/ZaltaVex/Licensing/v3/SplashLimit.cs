@@ -1,0 +1,160 @@
+namespace ZaltaVex.Licensing.v3
+{
+    using System;
+    using System.Xml;
+
+    [Serializable]
+    internal class SplashLimit : SuperFormLimit
+    {
+        private bool showOnce = true;
+        private bool showFirstTimeOnly;
+        private string splashResource;
+        private int continueDelay;
+
+        public SplashLimit()
+        {
+        }
+
+        public bool ShowOnce
+        {
+            get
+            {
+                return this.showOnce;
+            }
+            set
+            {
+                this.AssertNotReadOnly();
+                if (this.showOnce != value)
+                {
+                    this.showOnce = value;
+                    this.OnChanged("ShowOnce");
+                }
+            }
+        }
+
+        public bool ShowFirstTimeOnly
+        {
+            get
+            {
+                return this.showFirstTimeOnly;
+            }
+            set
+            {
+                this.AssertNotReadOnly();
+                if (this.showFirstTimeOnly != value)
+                {
+                    this.showFirstTimeOnly = value;
+                    this.OnChanged("ShowFirstTimeOnly");
+                }
+            }
+        }
+
+        public string SplashResource
+        {
+            get
+            {
+                return this.splashResource;
+            }
+            set
+            {
+                this.AssertNotReadOnly();
+                if (this.splashResource != value)
+                {
+                    ResourceChecker.ValidateResourceName(value, true);
+                    this.splashResource = value;
+                    this.OnChanged("SplashResource");
+                }
+            }
+        }
+
+        public int ContinueDelay
+        {
+            get
+            {
+                return this.continueDelay;
+            }
+            set
+            {
+                this.AssertNotReadOnly();
+                ArgumentChecker.AssertMinimum(value, 0, "ContinueDelay");
+                if (this.continueDelay != value)
+                {
+                    this.continueDelay = value;
+                    this.OnChanged("ContinueDelay");
+                }
+            }
+        }
+
+        public override string Description
+        {
+            get
+            {
+                return LocalizedStrings.GetString("M_SplashLimitDescription", new object[0]);
+            }
+        }
+
+        public override string Name
+        {
+            get
+            {
+                return "Splash";
+            }
+        }
+
+        public override bool IsGui
+        {
+            get
+            {
+                return true;
+            }
+        }
+
+        public override ValidationResult Validate(LicenseContext context)
+        {
+            return base.Validate(context);
+        }
+
+        public override Orientation EvaluateGrant(LicenseContext context)
+        {
+            return base.EvaluateGrant(context);
+        }
+
+        protected override bool ReadFromXml(System.Xml.XmlReader reader)
+        {
+            this.splashResource = ValueConverter.SafeConvertFrom(reader.GetAttribute("splashResource"));
+            string value = reader.GetAttribute("continueDelay");
+            if (value != null)
+            {
+                this.continueDelay = ValueConverter.ParseInt(value);
+            }
+            else
+            {
+                this.continueDelay = 0;
+            }
+            this.showOnce = reader.GetAttribute("showOnce") != "false";
+            this.showFirstTimeOnly = reader.GetAttribute("showFirstTimeOnly") == "true";
+            return(base.ReadFromXml(reader)) && base.ReadChildLimits(reader);
+        }
+
+        protected override bool WriteToXml(XmlWriter writer, ConnectionState context)
+        {
+            if (this.splashResource != null)
+            {
+                writer.WriteAttributeString("splashResource", ValueConverter.SafeConvertTo(this.splashResource));
+            }
+            if (this.continueDelay > 0)
+            {
+                writer.WriteAttributeString("continueDelay", this.continueDelay.ToString());
+            }
+            if (!this.showOnce)
+            {
+                writer.WriteAttributeString("showOnce", "false");
+            }
+            if (this.showFirstTimeOnly)
+            {
+                writer.WriteAttributeString("showFirstTimeOnly", "true");
+            }
+            return base.WriteToXml(writer, context);
+        }
+    }
+}

@@ -1,0 +1,3 @@
+namespace ZaltaVex.Licensing.v3;
+
+internal delegate void StatusChangedHandler(object sender, StatusEventArgs e);

@@ -1,0 +1,9 @@
+namespace ZaltaVex.Licensing.v3;
+
+internal enum TimeLimitType
+{
+	AtATime,
+	Cumulative,
+	FromFirstUse,
+	SpecificDate
+}

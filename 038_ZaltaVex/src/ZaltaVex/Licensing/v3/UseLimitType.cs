@@ -1,0 +1,7 @@
+namespace ZaltaVex.Licensing.v3;
+
+internal enum UseLimitType
+{
+	AtATime,
+	Cumulative
+}

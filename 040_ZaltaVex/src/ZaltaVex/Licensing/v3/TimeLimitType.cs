@@ -1,0 +1,11 @@
+namespace ZaltaVex.Licensing.v3 {
+	/// <summary>
+	/// How a time limit is counted.
+	/// </summary>
+	internal enum TimeLimitType{ 
+    AtATime, 
+    Cumulative, 
+    FromFirstUse, 
+    SpecificDate, 
+	}
+}

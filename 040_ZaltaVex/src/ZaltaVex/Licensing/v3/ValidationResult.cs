@@ -1,0 +1,11 @@
+namespace ZaltaVex.Licensing.v3 {
+  internal enum ValidationResult { 
+    Invalid, 
+    Canceled, 
+    Retry, 
+    /// <summary>
+    /// Valid is 4, so it is not adjacent to Retry.
+    /// </summary>
+    Valid = 4, 
+  }
+}

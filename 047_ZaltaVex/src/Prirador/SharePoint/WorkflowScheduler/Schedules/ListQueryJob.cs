@@ -1,0 +1,56 @@
+namespace Prirador.SharePoint.WorkflowScheduler.Schedules
+{
+    using System;
+    using Microsoft.SharePoint;
+    using Prirador.SharePoint.WorkflowScheduler.Helpers;
+    using Prirador.SharePoint.WorkflowScheduler.Schedules.Base;
+
+    /// <summary>
+    /// Job scanning for items matching with a custom query
+    /// </summary>
+    internal class ListQueryJob : WorkflowJobBase
+    {
+        private string camlQuery;
+
+        internal string CamlQuery
+        {
+            get
+            {
+                return this.camlQuery;
+            }
+            set
+            {
+                this.camlQuery = value;
+            }
+        }
+
+        /// <summary>
+        /// Unlike the other jobs, this checks IsDue itself, so even a direct Run does nothing when
+        /// the job is not due or is disabled.
+        /// </summary>
+        protected override void Execute(Guid siteID)
+        {
+            bool flag = base.IsDue();
+            if (!flag)
+            {
+                return;
+            }
+            ArgumentChecks.ThrowIfEmptyGuid(siteID, "SiteID");
+            base.Execute(siteID);
+            SPQuery query = new SPQuery();
+            query.Query = this.CamlQuery;
+            // uint.MaxValue removes the row limit, so every matching item comes back in one
+            // collection.
+            query.RowLimit = uint.MaxValue;
+            SPListItemCollection items = base.List.GetItems(query);
+            bool hasError = false;
+            // hasError is overwritten on each item, so only the last item's result reaches the
+            // schedule. An empty result counts as success.
+            foreach (SPListItem item in items)
+            {
+                hasError = !base.TryProcessItem(item);
+            }
+            base.RunElevated(base.List.ParentWeb.Site, hasError);
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace ZaltaVex.Licensing.v3
+{
+	internal enum ConfigMode
+	{
+		NotSet,
+		Enabled,
+		Disabled
+	}
+}

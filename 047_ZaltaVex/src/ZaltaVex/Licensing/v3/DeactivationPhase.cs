@@ -1,0 +1,8 @@
+namespace ZaltaVex.Licensing.v3
+{
+	public enum DeactivationPhase
+	{
+		CheckPermission,
+		Commit
+	}
+}

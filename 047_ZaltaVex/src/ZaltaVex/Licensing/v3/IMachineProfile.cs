@@ -1,0 +1,7 @@
+namespace ZaltaVex.Licensing.v3
+{
+	internal interface IMachineProfile
+	{
+		string[] GetProfileEntries(MachineProfileEntryType type);
+	}
+}

@@ -1,0 +1,8 @@
+namespace ZaltaVex.Licensing.v3
+{
+	internal enum ImportMode
+	{
+		NotSet,
+		Merge = 1
+	}
+}

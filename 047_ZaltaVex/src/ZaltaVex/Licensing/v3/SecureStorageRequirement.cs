@@ -1,0 +1,9 @@
+namespace ZaltaVex.Licensing.v3
+{
+	public enum SecureStorageRequirement
+	{
+		NotRequired,
+		RequiredExceptWeb,
+		Required
+	}
+}

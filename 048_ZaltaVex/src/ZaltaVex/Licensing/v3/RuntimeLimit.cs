@@ -1,0 +1,41 @@
+using System;
+using ZaltaVex.Licensing.v3;
+
+
+namespace ZaltaVex.Licensing.v3
+{
+	/// <summary>
+	/// Allowed only outside design-time hosts; the inverse of the design-time limit.
+	/// </summary>
+	[Serializable]
+	internal class RuntimeLimit : DesigntimeOrRuntimeLimit
+	{
+		#region Methods
+		
+		public override string Description
+		{
+			get { return ResourceStrings.GetString("M_RuntimeLimitDescription"); }
+		}
+		
+		public override string Name
+		{
+			get { return "Runtime"; }
+		}
+		
+		public override ValidationResult Validate(SecureLicenseContext context)
+		{
+			if (!IsRunningInHost(context))
+				return base.Validate(context);
+			return context.ReportError("E_RuntimeOnly", this, null, ErrorSeverity.Low);
+		}
+		
+		public override UpdateLevel Peek(SecureLicenseContext context)
+		{
+			if (IsRunningInHost(context))
+				return UpdateLevel.Invalid;
+			return base.Peek (context);
+		}
+
+		#endregion
+	}
+}

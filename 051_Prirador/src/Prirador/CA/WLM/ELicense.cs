@@ -1,0 +1,6 @@
+namespace Prirador.CA.WLM
+{
+    public class ELicense
+    {
+    }
+}

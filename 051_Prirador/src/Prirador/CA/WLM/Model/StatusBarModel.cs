@@ -1,0 +1,15 @@
+namespace Prirador.CA.WLM.Model
+{
+    /// <summary>
+    /// Transient Status Bar Object
+    /// </summary>
+    public class StatusBarModel
+    {
+        /// <summary>
+        /// Text that a status bar shows; this object is not persisted.
+        /// </summary>
+        internal string Message { get; set; }
+
+        internal StatusBarColor StatusBarColor { get; set; }
+    }
+}

@@ -1,0 +1,55 @@
+using System;
+
+using System.Web.UI;
+using Microsoft.SharePoint.WebControls;
+using Microsoft.SharePoint.Administration;
+using Microsoft.SharePoint;
+using System.Web.UI.HtmlControls;
+using Prirador.CA.WLM.Helpers;
+using Prirador.CA.WLM.Jobs;
+
+namespace Prirador.CA.WLM
+{
+    public class SubscriptionPage : LayoutsPageBase
+    {
+        protected override bool RequireSiteAdministrator { get { return false; } }
+
+        protected override void OnLoad(EventArgs e)
+        {
+            base.OnLoad(e);
+
+            SPSecurityHelper.RunElevated(SPContext.Current.Web, InitData);
+        }
+
+        protected override void OnPreRender(EventArgs e)
+        {
+            base.OnPreRender(e);
+            ClientScriptManager compScriptManager = this.Page.ClientScript;
+           
+            if (!compScriptManager.IsClientScriptIncludeRegistered(GetType(), "PriradorSubscriptionPageJS"))
+            {
+                compScriptManager.RegisterClientScriptInclude(this.Page.GetType(), "PriradorSubscriptionPageJS", "Scripts/subscription.js");
+            }
+        }
+
+       
+        private void InitData()
+        {
+            if (Request.QueryString["a"] == "clean")
+            {
+                using (var dataController = new CADataController(true))
+                {
+                    dataController.CleanLogs();
+                }
+            }
+         
+            if (!CentralAdminJob.CheckJobExist(JobDefinitionCollection.Notification))
+            {
+                CentralAdminJob.CreateNotificationJob(JobDefinitionCollection.Notification);
+            }
+        }
+
+
+      
+    }
+}

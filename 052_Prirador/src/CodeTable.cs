@@ -1,0 +1,5 @@
+internal sealed class CodeTable
+{
+    internal TreeNode Literals;
+    internal TreeNode Distances;
+}

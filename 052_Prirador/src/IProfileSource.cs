@@ -1,0 +1,6 @@
+using ZaltaVex.Licensing.v3;
+
+internal interface IProfileSource
+{
+    string[] GetProfileEntries(MachineProfileEntryType entryType);
+}

@@ -1,0 +1,7 @@
+internal sealed class TreeNode
+{
+    internal bool HasValue;
+    internal ushort Value;
+    internal TreeNode Left;
+    internal TreeNode Right;
+}

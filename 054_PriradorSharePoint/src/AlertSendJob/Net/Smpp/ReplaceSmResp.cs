@@ -1,0 +1,9 @@
+namespace Prirador.SharePoint.AlertSendJob.Net.Smpp
+{
+  public class ReplaceSmResp : PduRespItem
+  {
+    public ReplaceSmResp() : base(SmppCommandId.ReplaceSmResp)
+    {
+    }
+  }
+}
