@@ -33,6 +33,14 @@ namespace Prirador.SharePoint.Config {
         public override void FeatureUninstalling(SPFeatureReceiverProperties properties) {
         }
 
+        public override void FeatureActivated(SPFeatureReceiverProperties properties) {
+            Configure(properties, false);
+        }
+
+        public override void FeatureDeactivating(SPFeatureReceiverProperties properties) {
+            Configure(properties, true);
+        }
+
         private void Configure(SPFeatureReceiverProperties properties, bool isUninstalling) {
             // Checked before Feature.Parent is used, so a missing argument gets a clear exception
             // instead of a null dereference.
@@ -92,7 +100,7 @@ namespace Prirador.SharePoint.Config {
             if (isUninstalling) {
                 if (webApplication.WebConfigModifications.Contains(spWebConfigModification))
                     webApplication.WebConfigModifications.Remove(spWebConfigModification);
-            } 
+            } else webApplication.WebConfigModifications.Add(spWebConfigModification);
             // This element sits directly under configuration, next to configSections. Its name
             // must equal the declared section group name, prirador.license.
             spWebConfigModification = new SPWebConfigModification {
@@ -106,7 +114,7 @@ namespace Prirador.SharePoint.Config {
             if (isUninstalling) {
                 if (webApplication.WebConfigModifications.Contains(spWebConfigModification))
                     webApplication.WebConfigModifications.Remove(spWebConfigModification);
-            }
+            } else webApplication.WebConfigModifications.Add(spWebConfigModification);
         }
 
         private static void ProcessAjaxControlToolkitWebConfigModifications(SPWebApplication webApplication, bool isUninstalling) {
@@ -121,7 +129,7 @@ namespace Prirador.SharePoint.Config {
             if (isUninstalling) {
                 if (webApplication.WebConfigModifications.Contains(spWebConfigModification))
                     webApplication.WebConfigModifications.Remove(spWebConfigModification);
-            }
+            } else webApplication.WebConfigModifications.Add(spWebConfigModification);
         }
     }
 }

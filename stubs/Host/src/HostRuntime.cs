@@ -1,0 +1,162 @@
+// Stand-in for SharePoint's farm start: loads the seed content, finds the joined parts and installs
+// and activates their features (calling their receivers), as SharePoint's setup would. Not SharePoint.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Xml.Linq;
+using Microsoft.SharePoint;
+using Microsoft.SharePoint.Administration;
+using Microsoft.SharePoint.Utilities;
+
+namespace SharePointHost
+{
+    public static class HostRuntime
+    {
+        private static readonly object Gate = new object();
+
+        /// <summary>The joined parts: every assembly in the host's bin folder that is not the host's own.</summary>
+        public static List<Assembly> Parts { get; private set; } = new List<Assembly>();
+        public static List<SPFeatureDefinition> Features { get; } = new List<SPFeatureDefinition>();
+        public static List<string> Errors { get; } = new List<string>();
+        public static SPSite Site { get; private set; }
+        public static bool Started { get; private set; }
+
+        /// <summary>Starts the farm once: seed content from App_Data, then each part's features.</summary>
+        public static void EnsureStarted(string rootPath, string url)
+        {
+            lock (Gate)
+            {
+                if (Started) return;
+                Start(rootPath, url);
+            }
+        }
+
+        public static void Start(string rootPath, string url)
+        {
+            SPFarm.Reset();
+            Features.Clear();
+            Errors.Clear();
+            SPUtility.SetupRoot = Path.Combine(rootPath, "14");
+            var webApplication = new SPWebApplication("SharePoint - " + new Uri(url).Port, new Uri(url));
+            Site = webApplication.Sites.Add(url, "SHAREPOINT\\system", "");
+            Seed.Load(Path.Combine(rootPath, "App_Data", "seed.xml"), Site);
+            Parts = LoadParts(System.Web.HttpRuntime.AppDomainAppId != null ? System.Web.HttpRuntime.BinDirectory : AppDomain.CurrentDomain.BaseDirectory);
+            foreach (var definition in FindFeatures())
+            {
+                Features.Add(definition);
+                try
+                {
+                    var receiver = definition.ReceiverType == null ? null : (SPFeatureReceiver)Activator.CreateInstance(definition.ReceiverType);
+                    if (receiver != null) receiver.FeatureInstalled(new SPFeatureReceiverProperties(definition, null));
+                    FeaturesOf(definition.Scope).Add(definition);
+                }
+                catch (Exception ex)
+                {
+                    Errors.Add(definition.DisplayName + ": " + (ex.InnerException ?? ex).Message);
+                }
+            }
+            webApplication.WebService.ApplyWebConfigModifications();
+            Started = true;
+        }
+
+        private static SPFeatureCollection FeaturesOf(SPFeatureScope scope)
+        {
+            return scope == SPFeatureScope.Web ? Site.RootWeb.Features : Site.Features;
+        }
+
+        private static List<Assembly> LoadParts(string bin)
+        {
+            var own = new[] { "SharePointHost", "Microsoft.SharePoint" };
+            var found = new List<Assembly>();
+            foreach (var file in Directory.GetFiles(bin, "*.dll"))
+            {
+                var name = Path.GetFileNameWithoutExtension(file);
+                if (own.Contains(name) || name.StartsWith("System.") || name.StartsWith("xunit") || name.StartsWith("Microsoft.") || name.StartsWith("Newtonsoft")) continue;
+                try { found.Add(Assembly.LoadFrom(file)); }
+                catch (BadImageFormatException) { }
+            }
+            return found;
+        }
+
+        public static IEnumerable<Type> TypesOf<T>(Assembly assembly)
+        {
+            Type[] types;
+            try { types = assembly.GetTypes(); }
+            catch (ReflectionTypeLoadException ex) { types = ex.Types.Where(t => t != null).ToArray(); }
+            return types.Where(t => typeof(T).IsAssignableFrom(t) && !t.IsAbstract && t.IsPublic);
+        }
+
+        /// <summary>
+        /// Each feature receiver of a part is a feature. A Feature.xml under 14\TEMPLATE\FEATURES that names the
+        /// receiver gives its Id, Scope and folder, as in SharePoint; without one the feature is site-scoped.
+        /// </summary>
+        private static IEnumerable<SPFeatureDefinition> FindFeatures()
+        {
+            var manifests = new Dictionary<string, XElement>();
+            var featuresRoot = SPUtility.GetGenericSetupPath(@"TEMPLATE\FEATURES");
+            if (Directory.Exists(featuresRoot))
+                foreach (var file in Directory.GetFiles(featuresRoot, "Feature.xml", SearchOption.AllDirectories))
+                {
+                    var xml = XElement.Load(file);
+                    xml.SetAttributeValue("RootDirectory", Path.GetDirectoryName(file));
+                    var receiverClass = (string)xml.Attribute("ReceiverClass");
+                    if (receiverClass != null) manifests[receiverClass] = xml;
+                }
+            foreach (var part in Parts)
+                foreach (var type in TypesOf<SPFeatureReceiver>(part))
+                {
+                    XElement manifest;
+                    manifests.TryGetValue(type.FullName, out manifest);
+                    var guid = type.GetCustomAttribute<GuidAttribute>();
+                    var id = manifest != null ? new Guid((string)manifest.Attribute("Id")) : guid != null ? new Guid(guid.Value) : type.GUID;
+                    var scope = manifest != null ? (SPFeatureScope)Enum.Parse(typeof(SPFeatureScope), (string)manifest.Attribute("Scope")) : SPFeatureScope.Site;
+                    yield return new SPFeatureDefinition(id, manifest != null ? (string)manifest.Attribute("Title") ?? type.FullName : type.FullName, scope, type)
+                    {
+                        RootDirectory = manifest != null ? (string)manifest.Attribute("RootDirectory") : null
+                    };
+                }
+        }
+    }
+
+    /// <summary>Reads App_Data\seed.xml: the site's webs, users, groups, lists, fields and items.</summary>
+    public static class Seed
+    {
+        public static void Load(string path, SPSite site)
+        {
+            if (!File.Exists(path)) return;
+            var root = XElement.Load(path);
+            foreach (var user in root.Elements("user"))
+                site.RootWeb.SiteUsers.AddUser((string)user.Attribute("login"), (string)user.Attribute("email"), (string)user.Attribute("name"), "");
+            foreach (var group in root.Elements("group"))
+            {
+                site.RootWeb.SiteGroups.Add((string)group.Attribute("name"), site.RootWeb.CurrentUser, null, "");
+                foreach (var member in group.Elements("member"))
+                    site.RootWeb.SiteGroups[(string)group.Attribute("name")].AddUser(site.RootWeb.EnsureUser((string)member.Attribute("login")));
+            }
+            LoadWeb(root, site.RootWeb);
+        }
+
+        private static void LoadWeb(XElement xml, SPWeb web)
+        {
+            foreach (var listXml in xml.Elements("list"))
+            {
+                var template = (SPListTemplateType)Enum.Parse(typeof(SPListTemplateType), (string)listXml.Attribute("template") ?? "GenericList");
+                var list = web.Lists[web.Lists.Add((string)listXml.Attribute("title"), "", template)];
+                foreach (var field in listXml.Elements("Field"))
+                    list.Fields.AddFieldAsXml(field.ToString());
+                foreach (var itemXml in listXml.Elements("item"))
+                {
+                    var item = list.AddItem();
+                    foreach (var attribute in itemXml.Attributes())
+                        item[attribute.Name.LocalName] = attribute.Value;
+                    item.Update();
+                }
+            }
+            foreach (var webXml in xml.Elements("web"))
+                LoadWeb(webXml, web.Webs.Add((string)webXml.Attribute("name"), (string)webXml.Attribute("title"), "", 1033, "STS#0", false, false));
+        }
+    }
+}

@@ -1,0 +1,265 @@
+// The host's own pages: the home page that lists the joined parts and their jobs, the web part page,
+// the list pages (adding, editing and deleting items fires the receivers) and the timer job page.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Web;
+using System.Web.UI;
+using System.Web.UI.HtmlControls;
+using System.Web.UI.WebControls;
+using Microsoft.SharePoint;
+using Microsoft.SharePoint.Administration;
+using WebPart = System.Web.UI.WebControls.WebParts.WebPart;
+
+namespace SharePointHost
+{
+    public class HomePage : Page
+    {
+        protected override void Render(HtmlTextWriter writer)
+        {
+            writer.Write("<html><head><title>SharePoint host</title></head><body><h1>Joined parts</h1>");
+            foreach (var error in HostRuntime.Errors)
+                writer.Write("<p style='color:red'>{0}</p>", HttpUtility.HtmlEncode(error));
+            foreach (var part in HostRuntime.Parts.OrderBy(p => p.GetName().Name))
+            {
+                writer.Write("<h2>{0}</h2><ul>", HttpUtility.HtmlEncode(part.GetName().Name));
+                foreach (var feature in HostRuntime.Features.Where(f => f.ReceiverType.Assembly == part))
+                    writer.Write("<li>Feature {0}: {1}</li>", HttpUtility.HtmlEncode(feature.DisplayName),
+                        HostRuntime.Site.Features[feature.Id] != null || HostRuntime.Site.RootWeb.Features[feature.Id] != null ? "activated" : "not activated");
+                foreach (var type in HostRuntime.TypesOf<WebPart>(part))
+                    writer.Write("<li>Web part <a href='WebPartPage.aspx?type={0}'>{1}</a> (<a href='WebPartPage.aspx?type={0}&amp;edit=1'>edit</a>)</li>", HttpUtility.UrlEncode(type.AssemblyQualifiedName), HttpUtility.HtmlEncode(type.FullName));
+                foreach (var type in HostRuntime.TypesOf<SPItemEventReceiver>(part))
+                    writer.Write("<li>Item receiver {0} (runs when <a href='ListPage.aspx'>list items</a> change)</li>", HttpUtility.HtmlEncode(type.FullName));
+                foreach (var type in HostRuntime.TypesOf<SPJobDefinition>(part))
+                    writer.Write("<li>Timer job {0} (<a href='JobsPage.aspx'>timer jobs</a>)</li>", HttpUtility.HtmlEncode(type.FullName));
+                foreach (var link in PageLinks.Of(part))
+                    writer.Write("<li>{0} <a href='{1}'>{1}</a></li>", link.Key, HttpUtility.HtmlEncode(link.Value));
+                writer.Write("</ul>");
+            }
+            writer.Write("<p><a href='ListPage.aspx'>Lists</a> | <a href='JobsPage.aspx'>Timer jobs</a></p></body></html>");
+        }
+    }
+
+    /// <summary>The application pages, controls and services whose markup names a part's class.</summary>
+    public static class PageLinks
+    {
+        public static IEnumerable<KeyValuePair<string, string>> Of(Assembly part)
+        {
+            var root = System.IO.Path.Combine(HttpRuntime.AppDomainAppPath, "14");
+            if (!System.IO.Directory.Exists(root)) yield break;
+            var names = new HashSet<string>(HostRuntime.TypesOf<object>(part).Select(t => t.FullName));
+            foreach (var file in System.IO.Directory.GetFiles(root, "*.as?x", System.IO.SearchOption.AllDirectories))
+            {
+                var text = System.IO.File.ReadAllText(file);
+                var match = System.Text.RegularExpressions.Regex.Match(text, "(Inherits|Class)=\"([^\",]+)");
+                if (!match.Success || !names.Contains(match.Groups[2].Value.Trim())) continue;
+                var relative = file.Substring(root.Length + 1).Replace('\\', '/');
+                var url = relative.StartsWith("TEMPLATE/LAYOUTS/") ? "/_layouts/" + relative.Substring(17)
+                    : relative.StartsWith("TEMPLATE/CONTROLTEMPLATES/") ? "/_controltemplates/" + relative.Substring(26)
+                    : relative.StartsWith("ISAPI/") ? "/_vti_bin/" + relative.Substring(6) : "/14/" + relative;
+                yield return new KeyValuePair<string, string>(url.EndsWith(".asmx") ? "Web service" : url.EndsWith(".ascx") ? "Control" : "Page", url);
+            }
+        }
+    }
+
+    /// <summary>Renders one web part in the host's own chrome; with edit=1 its tool/editor parts and Apply.</summary>
+    public class WebPartPage : Page
+    {
+        /// <summary>Web part settings, kept per type as SharePoint keeps them per page.</summary>
+        private static readonly Dictionary<string, Dictionary<string, object>> Settings = new Dictionary<string, Dictionary<string, object>>();
+
+        private WebPart webPart;
+        private List<Control> editors = new List<Control>();
+
+        protected override void OnInit(EventArgs e)
+        {
+            base.OnInit(e);
+            var typeName = Request.QueryString["type"];
+            var form = new HtmlForm { ID = "aspnetForm" };
+            Controls.Add(new LiteralControl("<html><head><title>Web part</title></head><body><p><a href='Default.aspx'>Home</a></p>"));
+            Controls.Add(form);
+            Controls.Add(new LiteralControl("</body></html>"));
+            webPart = (WebPart)Activator.CreateInstance(Type.GetType(typeName, true));
+            webPart.ID = "WebPart1";
+            Restore(typeName);
+            form.Controls.Add(new LiteralControl("<div class='ms-WPBody' style='border:1px solid #ccc;padding:4px'>"));
+            form.Controls.Add(webPart);
+            form.Controls.Add(new LiteralControl("</div>"));
+            if (Request.QueryString["edit"] != "1") return;
+            form.Controls.Add(new LiteralControl("<h3>Edit</h3>"));
+            foreach (var editor in EditorsOf(webPart))
+            {
+                editors.Add(editor);
+                form.Controls.Add(editor);
+            }
+            var apply = new Button { ID = "Apply", Text = "Apply" };
+            apply.Click += (s, a) => Apply(typeName);
+            form.Controls.Add(apply);
+        }
+
+        protected override void OnPreRender(EventArgs e)
+        {
+            foreach (var editor in editors)
+                Invoke(editor, "SyncChanges");
+            base.OnPreRender(e);
+        }
+
+        private static IEnumerable<Control> EditorsOf(WebPart part)
+        {
+            var getToolParts = part.GetType().GetMethod("GetToolParts", BindingFlags.Public | BindingFlags.Instance);
+            var parts = getToolParts != null ? (System.Collections.IEnumerable)getToolParts.Invoke(part, null)
+                : part is System.Web.UI.WebControls.WebParts.IWebEditable ? ((System.Web.UI.WebControls.WebParts.IWebEditable)part).CreateEditorParts() : null;
+            if (parts == null) yield break;
+            var index = 0;
+            foreach (Control editor in parts)
+            {
+                editor.ID = editor.ID ?? "Editor" + index++;
+                var target = editor.GetType().GetProperty("WebPartToEdit") ?? editor.GetType().GetProperty("SelectedWebPart");
+                HostEditing.Bind(editor, part);
+                yield return editor;
+            }
+        }
+
+        private void Apply(string typeName)
+        {
+            foreach (var editor in editors)
+                Invoke(editor, "ApplyChanges");
+            var values = new Dictionary<string, object>();
+            foreach (var property in Personalizable(webPart.GetType()))
+                values[property.Name] = property.GetValue(webPart);
+            Settings[typeName] = values;
+        }
+
+        private void Restore(string typeName)
+        {
+            Dictionary<string, object> values;
+            if (!Settings.TryGetValue(typeName, out values)) return;
+            foreach (var property in Personalizable(webPart.GetType()))
+                if (values.ContainsKey(property.Name)) property.SetValue(webPart, values[property.Name]);
+        }
+
+        private static IEnumerable<PropertyInfo> Personalizable(Type type)
+        {
+            return type.GetProperties(BindingFlags.Public | BindingFlags.Instance)
+                .Where(p => p.CanRead && p.CanWrite && p.GetIndexParameters().Length == 0 && p.DeclaringType != typeof(WebPart) && p.DeclaringType.Assembly != typeof(Control).Assembly
+                            && (p.IsDefined(typeof(System.Web.UI.WebControls.WebParts.PersonalizableAttribute), true) || p.GetCustomAttributes(true).Any(a => a.GetType().Name == "WebPartStorageAttribute")));
+        }
+
+        private static object Invoke(object target, string method)
+        {
+            var info = target.GetType().GetMethod(method, BindingFlags.Public | BindingFlags.Instance, null, Type.EmptyTypes, null);
+            return info == null ? null : info.Invoke(target, null);
+        }
+    }
+
+    /// <summary>Hands the edited web part to a tool or editor part, as the web part manager would.</summary>
+    public static class HostEditing
+    {
+        public static void Bind(Control editor, WebPart part)
+        {
+            var field = editor.GetType().GetMethod("SetWebPartToEdit", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
+            if (field != null) field.Invoke(editor, new object[] { part });
+        }
+    }
+
+    /// <summary>Lists, their items, and forms that add, edit and delete an item (firing the receivers).</summary>
+    public class ListPage : Page
+    {
+        protected override void OnInit(EventArgs e)
+        {
+            base.OnInit(e);
+            var web = SPContext.Current.Web;
+            var form = new HtmlForm { ID = "aspnetForm" };
+            Controls.Add(new LiteralControl("<html><head><title>Lists</title></head><body><p><a href='Default.aspx'>Home</a></p>"));
+            Controls.Add(form);
+            Controls.Add(new LiteralControl("</body></html>"));
+            var title = Request.QueryString["list"];
+            if (title == null)
+            {
+                foreach (var l in web.Lists)
+                    form.Controls.Add(new LiteralControl(string.Format("<p><a href='ListPage.aspx?list={0}'>{1}</a> ({2} items)</p>", HttpUtility.UrlEncode(l.Title), HttpUtility.HtmlEncode(l.Title), l.ItemCount)));
+                return;
+            }
+            var list = web.Lists[title];
+            var fields = list.Fields.Where(f => !f.ReadOnlyField && !f.Hidden).ToList();
+            var error = new Label { ForeColor = System.Drawing.Color.Red };
+            form.Controls.Add(error);
+            var table = new Table { BorderWidth = 1 };
+            var header = new TableRow();
+            header.Cells.Add(new TableHeaderCell { Text = "ID" });
+            foreach (var f in fields) header.Cells.Add(new TableHeaderCell { Text = HttpUtility.HtmlEncode(f.Title) });
+            table.Rows.Add(header);
+            foreach (var item in list.Items)
+            {
+                var row = new TableRow();
+                row.Cells.Add(new TableCell { Text = item.ID.ToString() });
+                foreach (var f in fields) row.Cells.Add(new TableCell { Text = HttpUtility.HtmlEncode(Convert.ToString(item[f.InternalName])) });
+                var delete = new Button { ID = "Delete" + item.ID, Text = "Delete", CommandArgument = item.ID.ToString() };
+                delete.Click += (s, a) => Run(error, () => list.GetItemById(int.Parse(((Button)s).CommandArgument)).Delete());
+                var cell = new TableCell();
+                cell.Controls.Add(delete);
+                row.Cells.Add(cell);
+                table.Rows.Add(row);
+            }
+            form.Controls.Add(table);
+            form.Controls.Add(new LiteralControl("<h3>Add or edit (ID empty adds)</h3>ID "));
+            var id = new TextBox { ID = "ItemId" };
+            form.Controls.Add(id);
+            var boxes = new Dictionary<string, TextBox>();
+            foreach (var f in fields)
+            {
+                form.Controls.Add(new LiteralControl("<br/>" + HttpUtility.HtmlEncode(f.Title) + " "));
+                var box = new TextBox { ID = "F_" + f.InternalName };
+                boxes[f.InternalName] = box;
+                form.Controls.Add(box);
+            }
+            var save = new Button { ID = "Save", Text = "Save" };
+            save.Click += (s, a) => Run(error, () =>
+            {
+                var item = string.IsNullOrEmpty(id.Text) ? list.AddItem() : list.GetItemById(int.Parse(id.Text));
+                foreach (var pair in boxes)
+                    if (pair.Value.Text.Length > 0) item[pair.Key] = pair.Value.Text;
+                item.Update();
+            });
+            form.Controls.Add(new LiteralControl("<br/>"));
+            form.Controls.Add(save);
+        }
+
+        private void Run(Label error, Action action)
+        {
+            try { action(); Response.Redirect(Request.RawUrl, false); }
+            catch (Exception ex) { error.Text = HttpUtility.HtmlEncode((ex.InnerException ?? ex).Message); }
+        }
+    }
+
+    /// <summary>The registered timer jobs, each with a button that runs it now.</summary>
+    public class JobsPage : Page
+    {
+        protected override void OnInit(EventArgs e)
+        {
+            base.OnInit(e);
+            var form = new HtmlForm { ID = "aspnetForm" };
+            Controls.Add(new LiteralControl("<html><head><title>Timer jobs</title></head><body><p><a href='Default.aspx'>Home</a></p>"));
+            Controls.Add(form);
+            Controls.Add(new LiteralControl("</body></html>"));
+            var result = new Label();
+            form.Controls.Add(result);
+            var jobs = SPWebService.ContentService.WebApplications.SelectMany(a => a.JobDefinitions)
+                .Concat(SPFarm.Local.Services.SelectMany(s => s.JobDefinitions)).ToList();
+            foreach (var job in jobs)
+            {
+                form.Controls.Add(new LiteralControl(string.Format("<p>{0} ({1}) last run {2} ", HttpUtility.HtmlEncode(job.Title ?? job.Name), job.GetType().FullName, job.LastRunTime)));
+                var run = new Button { ID = "Run" + job.Id.ToString("N"), Text = "Run now" };
+                var target = job;
+                run.Click += (s, a) =>
+                {
+                    try { target.RunNow(); result.Text = HttpUtility.HtmlEncode(target.Name) + " ran."; }
+                    catch (Exception ex) { result.Text = HttpUtility.HtmlEncode((ex.InnerException ?? ex).ToString()); }
+                };
+                form.Controls.Add(run);
+                form.Controls.Add(new LiteralControl("</p>"));
+            }
+        }
+    }
+}
