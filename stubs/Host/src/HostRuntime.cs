@@ -62,14 +62,17 @@ namespace SharePointHost
             Started = true;
         }
 
+        public static bool IsActivated(SPFeatureDefinition definition) { return FeaturesOf(definition.Scope)[definition.Id] != null; }
+
         private static SPFeatureCollection FeaturesOf(SPFeatureScope scope)
         {
-            return scope == SPFeatureScope.Web ? Site.RootWeb.Features : Site.Features;
+            return scope == SPFeatureScope.Web ? Site.RootWeb.Features : scope == SPFeatureScope.Farm ? SPFarm.Local.Features
+                : scope == SPFeatureScope.WebApplication ? Site.WebApplication.Features : Site.Features;
         }
 
         private static List<Assembly> LoadParts(string bin)
         {
-            var own = new[] { "SharePointHost", "Microsoft.SharePoint" };
+            var own = new[] { "SharePointHost", "Microsoft.SharePoint", "LicenseServer" };
             var found = new List<Assembly>();
             foreach (var file in Directory.GetFiles(bin, "*.dll"))
             {
@@ -90,34 +93,30 @@ namespace SharePointHost
         }
 
         /// <summary>
-        /// Each feature receiver of a part is a feature. A Feature.xml under 14\TEMPLATE\FEATURES that names the
-        /// receiver gives its Id, Scope and folder, as in SharePoint; without one the feature is site-scoped.
+        /// Each Feature.xml under 14\TEMPLATE\FEATURES whose receiver is loaded is a feature, with its Id, Scope and
+        /// folder, as in SharePoint. A part's receiver that no Feature.xml names is a site-scoped feature of its own;
+        /// a shared library's receiver is installed only through the parts' Feature.xml files.
         /// </summary>
         private static IEnumerable<SPFeatureDefinition> FindFeatures()
         {
-            var manifests = new Dictionary<string, XElement>();
+            var receivers = Parts.SelectMany(p => TypesOf<SPFeatureReceiver>(p)).ToList();
+            var named = new HashSet<Type>();
             var featuresRoot = SPUtility.GetGenericSetupPath(@"TEMPLATE\FEATURES");
             if (Directory.Exists(featuresRoot))
-                foreach (var file in Directory.GetFiles(featuresRoot, "Feature.xml", SearchOption.AllDirectories))
+                foreach (var file in Directory.GetFiles(featuresRoot, "Feature.xml", SearchOption.AllDirectories).OrderBy(f => f))
                 {
                     var xml = XElement.Load(file);
-                    xml.SetAttributeValue("RootDirectory", Path.GetDirectoryName(file));
-                    var receiverClass = (string)xml.Attribute("ReceiverClass");
-                    if (receiverClass != null) manifests[receiverClass] = xml;
+                    var receiver = receivers.FirstOrDefault(t => t.FullName == (string)xml.Attribute("ReceiverClass"));
+                    if (receiver == null) continue;
+                    named.Add(receiver);
+                    yield return new SPFeatureDefinition(new Guid((string)xml.Attribute("Id")), (string)xml.Attribute("Title") ?? receiver.FullName,
+                        (SPFeatureScope)Enum.Parse(typeof(SPFeatureScope), (string)xml.Attribute("Scope") ?? "Site"), receiver) { RootDirectory = Path.GetDirectoryName(file) };
                 }
-            foreach (var part in Parts)
-                foreach (var type in TypesOf<SPFeatureReceiver>(part))
-                {
-                    XElement manifest;
-                    manifests.TryGetValue(type.FullName, out manifest);
-                    var guid = type.GetCustomAttribute<GuidAttribute>();
-                    var id = manifest != null ? new Guid((string)manifest.Attribute("Id")) : guid != null ? new Guid(guid.Value) : type.GUID;
-                    var scope = manifest != null ? (SPFeatureScope)Enum.Parse(typeof(SPFeatureScope), (string)manifest.Attribute("Scope")) : SPFeatureScope.Site;
-                    yield return new SPFeatureDefinition(id, manifest != null ? (string)manifest.Attribute("Title") ?? type.FullName : type.FullName, scope, type)
-                    {
-                        RootDirectory = manifest != null ? (string)manifest.Attribute("RootDirectory") : null
-                    };
-                }
+            foreach (var type in receivers.Where(t => !named.Contains(t) && char.IsDigit(t.Assembly.GetName().Name[0])))
+            {
+                var guid = type.GetCustomAttribute<GuidAttribute>();
+                yield return new SPFeatureDefinition(guid != null ? new Guid(guid.Value) : type.GUID, type.FullName, SPFeatureScope.Site, type);
+            }
         }
     }
 

@@ -18,6 +18,7 @@ namespace SharePointHost
         {
             var root = Path.GetFullPath(args.Length > 0 ? args[0] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ".."));
             var url = args.Length > 1 ? args[1] : HostModule.Url;
+            LicenseServer.RefusingLicenseServer.Start();
             var bridge = (Bridge)ApplicationHost.CreateApplicationHost(typeof(Bridge), "/", root);
             var listener = new HttpListener();
             listener.Prefixes.Add(url.TrimEnd('/') + "/");

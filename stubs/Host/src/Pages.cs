@@ -26,7 +26,7 @@ namespace SharePointHost
                 writer.Write("<h2>{0}</h2><ul>", HttpUtility.HtmlEncode(part.GetName().Name));
                 foreach (var feature in HostRuntime.Features.Where(f => f.ReceiverType.Assembly == part))
                     writer.Write("<li>Feature {0}: {1}</li>", HttpUtility.HtmlEncode(feature.DisplayName),
-                        HostRuntime.Site.Features[feature.Id] != null || HostRuntime.Site.RootWeb.Features[feature.Id] != null ? "activated" : "not activated");
+                        HostRuntime.IsActivated(feature) ? "activated" : "not activated");
                 foreach (var type in HostRuntime.TypesOf<WebPart>(part))
                     writer.Write("<li>Web part <a href='WebPartPage.aspx?type={0}'>{1}</a> (<a href='WebPartPage.aspx?type={0}&amp;edit=1'>edit</a>)</li>", HttpUtility.UrlEncode(type.AssemblyQualifiedName), HttpUtility.HtmlEncode(type.FullName));
                 foreach (var type in HostRuntime.TypesOf<SPItemEventReceiver>(part))

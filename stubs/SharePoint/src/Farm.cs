@@ -7,6 +7,7 @@ using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using System.Xml;
+using Microsoft.SharePoint;
 
 namespace Microsoft.SharePoint.Administration
 {
@@ -77,7 +78,9 @@ namespace Microsoft.SharePoint.Administration
     {
         private static SPFarm local;
 
-        private SPFarm() : base("Farm", null) { }
+        private SPFarm() : base("Farm", null) { Features = new SPFeatureCollection(this); }
+
+        public SPFeatureCollection Features { get; }
 
         /// <summary>The host's one farm; made on first use.</summary>
         public static SPFarm Local { get { return local ?? (local = new SPFarm()); } }
@@ -93,7 +96,7 @@ namespace Microsoft.SharePoint.Administration
 
     public partial class SPSolutionCollection : List<SPPersistedObject> { }
 
-    public sealed partial class SPServer : SPPersistedObject
+    public sealed partial class SPServer : SPPersistedUpgradableObject
     {
         private static readonly SPServer local = new SPServer();
         private SPServer() : base(Environment.MachineName, null) { }
@@ -169,11 +172,13 @@ namespace Microsoft.SharePoint.Administration
             WebService = SPWebService.ContentService;
             WebService.WebApplications.Add(this);
             Sites = new SPSiteCollection(this);
+            Features = new SPFeatureCollection(this);
             WebConfig = new XmlDocument();
             WebConfig.LoadXml("<configuration><configSections/><system.web><httpHandlers/><compilation><assemblies/></compilation></system.web></configuration>");
         }
 
         public Uri Url { get; }
+        public SPFeatureCollection Features { get; }
         public SPWebService WebService { get; }
         public Collection<SPWebConfigModification> WebConfigModifications { get; } = new Collection<SPWebConfigModification>();
         public SPJobDefinitionCollection JobDefinitions { get; } = new SPJobDefinitionCollection();

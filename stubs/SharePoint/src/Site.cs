@@ -197,7 +197,7 @@ namespace Microsoft.SharePoint
     public enum SPBasePermissions : ulong
     {
         EmptyMask = 0, ViewListItems = 1, AddListItems = 2, EditListItems = 4, DeleteListItems = 8, ApproveItems = 16,
-        OpenItems = 32, ViewVersions = 64, ManageLists = 2048, ViewPages = 131072, ManageWeb = 1073741824, FullMask = ulong.MaxValue
+        OpenItems = 32, ViewVersions = 64, ManageLists = 2048, Open = 65536, ViewPages = 131072, AddDelPrivateWebParts = 268435456, ManageWeb = 1073741824, FullMask = ulong.MaxValue
     }
 
     public partial class SPMember { }
