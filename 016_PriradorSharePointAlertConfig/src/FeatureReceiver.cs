@@ -118,6 +118,7 @@ namespace Prirador.SharePoint.Alert.Config
             var everyMinute = new SPMinuteSchedule { BeginSecond = 0, EndSecond = 59, Interval = 1 };
             jobDef.Schedule = everyMinute;
             jobDef.Update();
+            ConfigureWebApp(properties, false);
         }
 
         private void ConfigureWebApp(SPFeatureReceiverProperties properties, bool remove)

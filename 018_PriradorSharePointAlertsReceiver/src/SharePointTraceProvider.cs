@@ -72,7 +72,7 @@ namespace Prirador.SharePoint.AlertsReceivers
 			Trace = 20,
 			Minor = 50,
 			Major = 100,
-			Severe = 200
+			Severe = 200, Exception = Notice, Monitorable = Verbose
 		}
 
 		[StructLayout(LayoutKind.Sequential, Pack = 4, CharSet = CharSet.Unicode)]

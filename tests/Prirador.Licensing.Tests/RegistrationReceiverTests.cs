@@ -14,40 +14,34 @@ namespace Prirador.Licensing.Tests
     {
         private static readonly string HostRoot = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs", "Host");
 
-        /// <summary>Starts the host with 019's registration feature under 14\TEMPLATE, where SharePoint's setup puts it.</summary>
-        internal static void StartHost()
+        internal static void StartHost() { HostRuntime.Start(HostRoot, "http://127.0.0.1:8080"); }
+
+        private static SPFeatureDefinition BulkCheckInRegistration()
         {
-            var source = Path.GetFullPath(Path.Combine(HostRoot, "..", "..", "019_Prirador", "TEMPLATE"));
-            foreach (var file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
-            {
-                var target = Path.Combine(HostRoot, "14", "TEMPLATE", file.Substring(source.Length + 1));
-                Directory.CreateDirectory(Path.GetDirectoryName(target));
-                File.Copy(file, target, true);
-            }
-            HostRuntime.Start(HostRoot, "http://127.0.0.1:8080");
+            return HostRuntime.Features.Single(f => f.ReceiverType == typeof(PriradorRegReceiver) && f.RootDirectory.EndsWith("PriradorBulkCheckInReg"));
         }
 
         [Fact]
         public void FeatureInstallRegistersTheProductAndUninstallRemovesIt()
         {
             StartHost();
-            var feature = HostRuntime.Features.Single(f => f.ReceiverType == typeof(PriradorRegReceiver));
+            var feature = BulkCheckInRegistration();
             Assert.DoesNotContain(HostRuntime.Errors, e => e.StartsWith(feature.DisplayName));
             Assert.Contains("Prirador.SharePoint.BulkCheckIn.wsp", (string)SPFarm.Local.Properties["TORBEREL_LICENSED_PRODUCTS"]);
             var product = new ProductRegistration().GetProduct("Prirador.SharePoint.BulkCheckIn.wsp");
             Assert.Equal("Prirador Bulk Check In", product.Name);
 
             new PriradorRegReceiver().FeatureUninstalling(new SPFeatureReceiverProperties(feature, null));
-            Assert.Empty(new ProductRegistration().GetProductsFromFarm());
+            Assert.DoesNotContain("Prirador.SharePoint.BulkCheckIn.wsp", (string)SPFarm.Local.Properties["TORBEREL_LICENSED_PRODUCTS"]);
         }
 
         [Fact]
         public void InstallingTwiceKeepsOneEntry()
         {
             StartHost();
-            var feature = HostRuntime.Features.Single(f => f.ReceiverType == typeof(PriradorRegReceiver));
+            var feature = BulkCheckInRegistration();
             new PriradorFeatureRegReceiver().FeatureInstalled(new SPFeatureReceiverProperties(feature, null));
-            Assert.Single(new ProductRegistration().GetProductsFromFarm());
+            Assert.Single(new ProductRegistration().GetProductsFromFarm(), p => p.Name == "Prirador Bulk Check In");
         }
     }
 }

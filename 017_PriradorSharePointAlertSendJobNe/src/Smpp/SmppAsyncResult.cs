@@ -20,6 +20,7 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Smpp
 		private int _completedCnt;
 		private int _callbackCnt;
 		private PduItem _SmppResponseCommand;
+		internal bool hasCompletedEnd;
 		private DateTime _StartedAsyncTime = DateTime.MinValue;
 
 		/// <summary>

@@ -60,11 +60,11 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Smpp
 			{
 				// Assumes at least four entries, in header order; a shorter list fails at the
 				// index.
-				return new SmppParameterInfoCollection(
+				return new SmppParameterInfoCollection(new SmppParameterInfo[] {
 					this._ParamInfos[0],
 					this._ParamInfos[1],
 					this._ParamInfos[2],
-					this._ParamInfos[3]);
+					this._ParamInfos[3]});
 			}
 		}
 
@@ -83,7 +83,7 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Smpp
 					foreach(SmppParameterInfo paramInfo in this.ParameterInfos)
 					{
 						if(paramInfo.Type == SmppParameterType.Optional)
-							this._OptionalParamInfos.Add( paramInfo);
+							this._OptionalParamInfos.InnerAdd( paramInfo);
 					}
 				}
 				return this._OptionalParamInfos;
@@ -103,7 +103,7 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Smpp
 					foreach(SmppParameterInfo paramInfo in this.ParameterInfos)
 					{
 						if(paramInfo.Type == SmppParameterType.Mandatory)
-							this._MandatoryParamInfos.Add( paramInfo );
+							this._MandatoryParamInfos.InnerAdd( paramInfo );
 					}
 				}
 				return this._MandatoryParamInfos;

@@ -324,7 +324,7 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Smpp {
 
 			PduItem resultCommand = null;
 			try {
-				resultCommand = ( PduItem )smppResult.GetSmppResponseCommand();
+				resultCommand = ( PduItem )smppResult.End();
 			} finally {
 				smppResult.hasCompletedEnd = true;
 			}
@@ -440,8 +440,8 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Smpp {
 			try {
 				foreach( SmppAsyncResult result in this.waitingResponseHashtable.Values ) {
 					try {
-						result.exception = new SmppException( Msg, innerException );
-						result.CompleteWithAsync( false );
+						result.AsyncException = new SmppException( Msg, innerException );
+						result.MarkAsCompletedWithCallback( false );
 					} catch( Exception exc ) {
 						if( this.innerSwitch.TraceWarning ) {
 							Trace.WriteLine( exc, "Prirador.SharePoint.AlertSendJob.Net.Smpp.SmppConnection" );
@@ -451,8 +451,8 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Smpp {
 
 				foreach( SmppAsyncResult result in this.incomingQueue.ToArray() ) {
 					try {
-						result.exception = new SmppException( Msg, innerException );
-						result.CompleteWithAsync( false );
+						result.AsyncException = new SmppException( Msg, innerException );
+						result.MarkAsCompletedWithCallback( false );
 					} catch( Exception exc ) {
 						if( this.innerSwitch.TraceWarning ) {
 							Trace.WriteLine( exc, "Prirador.SharePoint.AlertSendJob.Net.Smpp.SmppConnection" );
@@ -485,15 +485,15 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Smpp {
 
 			switch( this.ConnectionState ) {
 				case SmppConnectionState.Open: 
-					this.ConnectionInfo.SetConnectionOpen();
+					this.ConnectionInfo.SetOpened();
 					break;
 				case SmppConnectionState.Receiver:
 				case SmppConnectionState.Transmitter:
 				case SmppConnectionState.Transceiver:
-					this.ConnectionInfo.SetConnectionBound();
+					this.ConnectionInfo.SetBound();
 					break;
 				case SmppConnectionState.Closed:
-					this.ConnectionInfo.SetConnectionClosed();
+					this.ConnectionInfo.SetClosed();
 					try {
 						this.Connection.Close();
 					} catch( Exception exc ) {
@@ -720,7 +720,7 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Smpp {
 					return;
 				}
 
-				this.connectionInfo.SetDataEndReceive();
+				this.connectionInfo.SetLastCommandReceived();
 
 				if( this.innerSwitch.TraceVerbose ) {
 					Trace.WriteLine( "Receive Smpp Command:", "Prirador.SharePoint.AlertSendJob.Net.Smpp.SmppConnection" );
@@ -757,12 +757,12 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Smpp {
 
 							if( this.ThrowExceptionOnErrorResponse 
 								&& result2.SmppResponseCommand.CommandStatus != SmppCommandStatus.ROK ) {
-								result2.exception = 
+								result2.AsyncException = 
 									new SmppErrorCommandStatusException( incomingCommand.CommandStatus );
 							}
 
 							try {
-								result2.CompleteWithAsync( false );
+								result2.MarkAsCompletedWithCallback( false );
 							} finally {
 								this.PushNotProcessedCommand();
 							}
@@ -793,12 +793,12 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Smpp {
 								result2.SmppResponseCommand = incomingCommand;
 
 								if( this.ThrowExceptionOnErrorResponse ) {
-									result2.exception = 
+									result2.AsyncException = 
 										new SmppErrorCommandStatusException( incomingCommand.CommandStatus );
 								}
 
 								try {
-									result2.CompleteWithAsync( false );
+									result2.MarkAsCompletedWithCallback( false );
 								} finally {
 									this.PushNotProcessedCommand();
 								}
@@ -963,18 +963,18 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Smpp {
 					throw new SmppException();
 				}
 
-				this.connectionInfo.SetDataEndSend();
+				this.connectionInfo.SetLastCommandSent();
 
 				lock( this ) {
 					SmppAsyncResult smppResult = ( SmppAsyncResult )this.incomingQueue.Peek();
 					this.incomingQueue.Dequeue();
 
 					if( smppResult.SmppRequestCommand.CommandInformation.HasResponse ) {
-						smppResult.responseTime = DateTime.Now;
+						smppResult.StartedAsyncTime = DateTime.Now;
 						this.waitingResponseHashtable.Add( 
 							smppResult.SmppRequestCommand.SequenceNumber, smppResult );
 					} else {
-						smppResult.CompleteWithAsync( false );
+						smppResult.MarkAsCompletedWithCallback( false );
 					}
 				}
 			} catch( SocketException exc ) {
@@ -1205,12 +1205,12 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Smpp {
 							}
 
 							foreach( SmppAsyncResult result in this.waitingResponseHashtable.Values ) {
-								if (result.responseTime == DateTime.MinValue) continue; 
+								if (result.StartedAsyncTime == DateTime.MinValue) continue; 
 								// if the result is not sent we should not check it
-								if( ( DateTime.Now - result.responseTime ).TotalSeconds > this.responseTimeout ) {
+								if( ( DateTime.Now - result.StartedAsyncTime ).TotalSeconds > this.responseTimeout ) {
 									this.waitingResponseHashtable.Remove( result.SmppRequestCommand.SequenceNumber );
-									result.exception = new ResponseTimeoutException();
-									result.CompleteWithAsync( false );
+									result.AsyncException = new ResponseTimeoutException();
+									result.MarkAsCompletedWithCallback( false );
 
 									this.PushNotProcessedCommand();
 									break;

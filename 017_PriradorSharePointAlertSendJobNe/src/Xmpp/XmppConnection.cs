@@ -411,9 +411,9 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Xmpp
                     // Send Open Stream
                     InternalSendOpenStream();
                 }
-                else if (newElement.StreamElement.XmppCommand is Failure)
+                else if (newElement.StreamElement.XmppCommand is Sasl.Failure)
                 {
-                    Failure failureElement = (Failure)newElement.StreamElement.XmppCommand;
+                    Sasl.Failure failureElement = (Sasl.Failure)newElement.StreamElement.XmppCommand;
                     throw new SaslFailureException(failureElement.Condition);
                 }
                 else if (newElement.StreamElement.XmppCommand is Stanza)

@@ -178,7 +178,7 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Xmpp
 		{
 			// Resolves the type name first; what happens when the name cannot be resolved depends
 			// on AssemblyUtil.LoadType.
-			RegisterElement(TagName, NameSpace, AssemblyUtil.LoadType(type));
+			RegisterElement(TagName, NameSpace, Type.GetType(type, true));
 		}
 
 		/// <summary>

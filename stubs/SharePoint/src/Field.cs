@@ -102,15 +102,13 @@ namespace Microsoft.SharePoint
             var name = (string)x.Attribute("Name") ?? (string)x.Attribute("StaticName") ?? (string)x.Attribute("DisplayName");
             SPFieldType type;
             if (!Enum.TryParse((string)x.Attribute("Type") ?? "Text", true, out type)) type = SPFieldType.Text;
-            var field = new SPField(this, type, name)
-            {
-                Title = (string)x.Attribute("DisplayName") ?? name,
-                Required = string.Equals((string)x.Attribute("Required"), "TRUE", StringComparison.OrdinalIgnoreCase),
-                Hidden = string.Equals((string)x.Attribute("Hidden"), "TRUE", StringComparison.OrdinalIgnoreCase),
-                LookupList = (string)x.Attribute("List"),
-                LookupField = (string)x.Attribute("ShowField"),
-                SchemaXml = schemaXml
-            };
+            var field = Create(type, name);
+            field.Title = (string)x.Attribute("DisplayName") ?? name;
+            field.Required = string.Equals((string)x.Attribute("Required"), "TRUE", StringComparison.OrdinalIgnoreCase);
+            field.Hidden = string.Equals((string)x.Attribute("Hidden"), "TRUE", StringComparison.OrdinalIgnoreCase);
+            field.LookupList = (string)x.Attribute("List");
+            field.LookupField = (string)x.Attribute("ShowField");
+            field.SchemaXml = schemaXml;
             if (x.Attribute("ID") != null) field.Id = new Guid((string)x.Attribute("ID"));
             var choices = x.Element("CHOICES");
             if (choices != null) field.Choices.AddRange(choices.Elements("CHOICE").Select(c => c.Value));
@@ -120,6 +118,14 @@ namespace Microsoft.SharePoint
         }
 
         public void Delete(string name) { Remove(GetFieldByInternalName(name)); }
+
+        /// <summary>Makes the typed field class of a field type (SPFieldText, SPFieldNumber ...) where this stand-in has one.</summary>
+        private SPField Create(SPFieldType type, string name)
+        {
+            var typed = typeof(SPField).Assembly.GetType("Microsoft.SharePoint.SPField" + (type == SPFieldType.Note ? "MultiLineText" : type == SPFieldType.URL ? "Url" : type.ToString()));
+            var constructor = typed == null ? null : typed.GetConstructor(new[] { typeof(SPFieldCollection), typeof(string) });
+            return constructor == null ? new SPField(this, type, name) : (SPField)constructor.Invoke(new object[] { this, name });
+        }
     }
 
     public partial class SPView

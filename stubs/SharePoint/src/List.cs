@@ -15,7 +15,7 @@ namespace Microsoft.SharePoint
         Announcements = 104, Contacts = 105, Events = 106, Tasks = 107, DiscussionBoard = 108, PictureLibrary = 109,
         DataSources = 110, WebTemplateCatalog = 111, UserInformation = 112, WebPartCatalog = 113, ListTemplateCatalog = 114,
         XMLForm = 115, MasterPageCatalog = 116, WorkflowProcess = 118, WebPageLibrary = 119, CustomGrid = 120,
-        GanttTasks = 150, IssueTracking = 1100, TasksWithTimelineAndHierarchy = 171, Settings = 10001, Users = 10002
+        GanttTasks = 150, IssueTracking = 1100, AdminTasks = 1200, TasksWithTimelineAndHierarchy = 171, Settings = 10001, Users = 10002
     }
 
     public enum SPBaseType { UnspecifiedBaseType = -1, GenericList = 0, DocumentLibrary = 1, DiscussionBoard = 3, Survey = 4, Issue = 5 }
@@ -113,7 +113,7 @@ namespace Microsoft.SharePoint
             foreach (var definition in EventReceivers.Where(d => d.Type == type).OrderBy(d => d.SequenceNumber).ToList())
             {
                 var receiver = (SPItemEventReceiver)Activator.CreateInstance(Type.GetType(definition.Class + ", " + definition.Assembly, true));
-                var properties = new SPItemEventProperties(this, item, type, after);
+                var properties = new SPItemEventProperties(this, item, type, after) { ReceiverData = definition.Data };
                 switch (type)
                 {
                     case SPEventReceiverType.ItemAdding: receiver.ItemAdding(properties); break;
@@ -177,7 +177,8 @@ namespace Microsoft.SharePoint
             {
                 var field = ParentList.Fields.TryGetFieldByStaticName(fieldName) ?? ParentList.Fields.FirstOrDefault(f => f.Title == fieldName);
                 if (field == null) throw new ArgumentException("Value does not fall within the expected range.");
-                values[field.InternalName] = value;
+                // SharePoint keeps numbers as double, whatever numeric type was set.
+                values[field.InternalName] = (field.Type == SPFieldType.Number || field.Type == SPFieldType.Currency) && value != null && !(value is string) ? Convert.ToDouble(value, CultureInfo.InvariantCulture) : value;
             }
         }
 

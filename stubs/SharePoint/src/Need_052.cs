@@ -640,3 +640,61 @@ namespace Microsoft.SharePoint.Administration
         public string LogLocation { get; set; } = System.IO.Path.GetTempPath();
     }
 }
+
+namespace Microsoft.SharePoint
+{
+    public partial class SPListCollection
+    {
+        public SPList GetList(Guid id, bool fetchMetadata, bool fetchSecurityData) { return this[id]; }
+    }
+
+    public partial class SPBusinessDataField
+    {
+        public string EntityNamespace { get; set; }
+        public string SystemInstanceName { get; set; }
+    }
+
+    public partial class SPFolder
+    {
+        public int ItemCount { get { return ParentList.ItemCount; } }
+    }
+
+    /// <summary>SPViewFieldCollection.Exists: the view shows the field.</summary>
+    public static partial class SPViewFieldsExtensions
+    {
+        public static bool Exists(this List<string> viewFields, string internalName) { return viewFields.Contains(internalName); }
+    }
+}
+
+namespace Microsoft.SharePoint.Administration
+{
+    public partial class SPWebApplication
+    {
+        /// <summary>The port of the outgoing mail server.</summary>
+        public int OutboundMailPort { get; set; } = 25;
+    }
+}
+
+namespace Microsoft.SharePoint.Utilities
+{
+    public static partial class SPUtility
+    {
+        /// <summary>Sends the mail through the web application's outgoing mail server; false when it has none or the send fails.</summary>
+        public static bool SendEmail(SPWeb web, bool appendHtmlTag, bool htmlEncode, string to, string subject, string htmlBody)
+        {
+            var app = web.Site.WebApplication;
+            if (app.OutboundMailServiceInstance == null || string.IsNullOrEmpty(to)) return false;
+            try
+            {
+                using (var client = new System.Net.Mail.SmtpClient(app.OutboundMailServiceInstance.Server.Address, app.OutboundMailPort))
+                using (var message = new System.Net.Mail.MailMessage(app.OutboundMailSenderAddress ?? "sharepoint@localhost", to.Replace(';', ','), subject, htmlEncode ? System.Web.HttpUtility.HtmlEncode(htmlBody) : htmlBody) { IsBodyHtml = true })
+                    client.Send(message);
+                return true;
+            }
+            catch (System.Net.Mail.SmtpException)
+            {
+                return false;
+            }
+        }
+    }
+}

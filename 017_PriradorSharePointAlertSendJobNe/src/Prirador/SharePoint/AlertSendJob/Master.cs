@@ -87,8 +87,8 @@ namespace Prirador.SharePoint.AlertSendJob
 
         private static SendPackage GetSendPackage(SPListItem spNotificationConfig, SPListItem spItem)
         {
-            string subject = GetSubject(PriradorAlertType.Alert, spNotificationConfig, string.Empty, spItem.Xml, spItem.ParentList);
-            string messageText = GetMessage(PriradorAlertType.Alert, spNotificationConfig, string.Empty, spItem.Xml, spItem.ParentList, subject);
+            string subject = GetSubject(PriradorAlertType.Reminding, spNotificationConfig, string.Empty, spItem.Xml, spItem.ParentList);
+            string messageText = GetMessage(PriradorAlertType.Reminding, spNotificationConfig, string.Empty, spItem.Xml, spItem.ParentList, subject);
             var extRecipients = GetExtRecipients(spNotificationConfig, spItem.Xml, spItem.ParentList);
 
             SendPackage returnValue = new SendPackage(subject, messageText, new List<int>() { spItem.ID }, extRecipients);
@@ -117,16 +117,16 @@ namespace Prirador.SharePoint.AlertSendJob
 		{
 			string value = string.Empty;
 
-			if (priradorAlertType == PriradorAlertType.Add)
+			if (priradorAlertType == PriradorAlertType.Added)
 				value = spConfigItem["Subject Create"].ToString();
-			if (priradorAlertType == PriradorAlertType.Delete)
+			if (priradorAlertType == PriradorAlertType.Deleting)
 				value = spConfigItem["Subject Delete"].ToString();
-			if (priradorAlertType == PriradorAlertType.Edit)
+			if (priradorAlertType == PriradorAlertType.Modified)
 				value = spConfigItem["Subject Modify"].ToString();
-			if (priradorAlertType == PriradorAlertType.Alert)
+			if (priradorAlertType == PriradorAlertType.Reminding)
 				value = spConfigItem["Subject Alert"].ToString();
 
-            CommunicationType commType = CommunicationType.Email;
+            CommunicationType commType = CommunicationType.SMTP;
             if (spConfigItem["CommunicationType"] != null)
             {
                 commType = (CommunicationType)Enum.Parse(typeof(CommunicationType), spConfigItem["CommunicationType"].ToString());
@@ -148,24 +148,24 @@ namespace Prirador.SharePoint.AlertSendJob
 		{
 			string value = string.Empty;
 
-            if (priradorAlertType == PriradorAlertType.Add)
+            if (priradorAlertType == PriradorAlertType.Added)
                 value = spConfigItem["Message Create"].ToString();
-            if (priradorAlertType == PriradorAlertType.Delete)
+            if (priradorAlertType == PriradorAlertType.Deleting)
                 value = spConfigItem["Message Delete"].ToString();
-            if (priradorAlertType == PriradorAlertType.Edit)
+            if (priradorAlertType == PriradorAlertType.Modified)
                 value = spConfigItem["Message Modify"].ToString();
-            if (priradorAlertType == PriradorAlertType.Alert)
+            if (priradorAlertType == PriradorAlertType.Reminding)
                 value = spConfigItem["Message Alert"].ToString();
 
-            CommunicationType commType = CommunicationType.Email;
+            CommunicationType commType = CommunicationType.SMTP;
             if (spConfigItem["CommunicationType"] != null)
             {
                 commType = (CommunicationType)Enum.Parse(typeof(CommunicationType), spConfigItem["CommunicationType"].ToString());
             }
 
-            if (commType == CommunicationType.Email)
+            if (commType == CommunicationType.SMTP)
                 value = value.Replace("\r\n", "<br />");
-            else if (commType != CommunicationType.Xmpp)
+            else if (commType != CommunicationType.XMPP)
                 value = value.Replace("\r\n", " ");
 
             value = Regex.Replace(value, @"{(?<item>[^}]+)}", delegate(Match match)
@@ -234,7 +234,7 @@ namespace Prirador.SharePoint.AlertSendJob
 					//Add additional special system field in list of field item news for alert like ItemLink, ItemUrl, ItemID
 					if (itemName.ToLower() == "itemlink")
 					{
-                        if (commType == CommunicationType.Email)
+                        if (commType == CommunicationType.SMTP)
                         {
                             string title = string.Empty;
                             if (sourcList.BaseType == SPBaseType.DocumentLibrary)
@@ -251,7 +251,7 @@ namespace Prirador.SharePoint.AlertSendJob
 					}
 					if (itemName.ToLower() == "itemurl")
 					{
-                        if (commType == CommunicationType.Email)
+                        if (commType == CommunicationType.SMTP)
                         {
                             return string.Format("<a href='{0}{1}?ID={2}'>{0}{1}?ID={2}</a>", siteUrl,
                                 sourcList.Forms[PAGETYPE.PAGE_DISPLAYFORM].ServerRelativeUrl, GetItemId(newValues));
@@ -265,7 +265,7 @@ namespace Prirador.SharePoint.AlertSendJob
 					}
 					if (itemName.ToLower() == "sitelink")
 					{
-                        if (commType == CommunicationType.Email)
+                        if (commType == CommunicationType.SMTP)
                         {
                             return string.Format("<a href='{0}'>{0}</a>", sourcList.ParentWeb.Url.Replace(sourcList.ParentWeb.Site.Url, siteUrl));
                         }
@@ -280,7 +280,7 @@ namespace Prirador.SharePoint.AlertSendJob
 
 					    itemID = ResolveItemId(sourcList, itemID);
 
-                        if (commType == CommunicationType.Email)
+                        if (commType == CommunicationType.SMTP)
                         {
                             string title = string.Empty;
                             if (sourcList.BaseType == SPBaseType.DocumentLibrary)
@@ -304,7 +304,7 @@ namespace Prirador.SharePoint.AlertSendJob
 						var itemID = GetItemId(newValues);
 					    itemID = ResolveItemId(sourcList, itemID);
 
-                        if (commType == CommunicationType.Email)
+                        if (commType == CommunicationType.SMTP)
                         {
                             return string.Format("<a href='{0}{1}?ID={2}'>{0}{1}?ID={2}</a>", siteUrl,
                                                  sourcList.Forms[PAGETYPE.PAGE_DISPLAYFORM].ServerRelativeUrl,
@@ -600,9 +600,9 @@ namespace Prirador.SharePoint.AlertSendJob
         /// </summary>
         /// <param name="spConfigItem"></param>
         /// <param name="messList"></param>
-		internal static SendMessageResult SendMessages(SPListItem spConfigItem, List<SendPackage> messList)
+		internal static AlertProcessingInfo SendMessages(SPListItem spConfigItem, List<SendPackage> messList)
 		{
-            SendMessageResult messageSendResult = new SendMessageResult();
+            AlertProcessingInfo messageSendResult = new AlertProcessingInfo();
 
             if (!spConfigItem.Fields.ContainsField("Communication"))
             {
@@ -618,7 +618,7 @@ namespace Prirador.SharePoint.AlertSendJob
 
                             if (Microsoft.SharePoint.Utilities.SPUtility.IsEmailServerSet(newWeb))
                             {
-                                CommunicationList.AddCommunicationSettings(newWeb.Url, "Default Smtp", true, CommunicationType.Email.ToString(), true, string.Empty, 25, false, string.Empty, string.Empty, false, string.Empty, string.Empty, string.Empty);
+                                CommunicationList.AddCommunicationSettings(newWeb.Url, "Default Smtp", true, CommunicationType.SMTP.ToString(), true, string.Empty, 25, false, string.Empty, string.Empty, false, string.Empty, string.Empty, string.Empty);
                             }
                         }
 
@@ -635,11 +635,11 @@ namespace Prirador.SharePoint.AlertSendJob
             }
             catch (Exception ex)
             {
-                messageSendResult.AddError(messList.Count, ex);
+                messageSendResult.AddErrors(messList.Count, ex);
                 return messageSendResult;
             }
 
-            if (spCommItem["ProviderType"].ToString() == CommunicationType.Email.ToString())
+            if (spCommItem["ProviderType"].ToString() == CommunicationType.SMTP.ToString())
 			{
                 var recipients = GetEmailRecipients(spConfigItem);
                 if (spCommItem["UseDefaultOutgoing"] != null && (bool)spCommItem["UseDefaultOutgoing"] == true)
@@ -676,7 +676,7 @@ namespace Prirador.SharePoint.AlertSendJob
                 }
             }
 			#region SMPP
-            else if (spCommItem["ProviderType"].ToString() == CommunicationType.Sms.ToString())
+            else if (spCommItem["ProviderType"].ToString() == CommunicationType.SMS.ToString())
 			{
                 var recipients = GetRecipients(spConfigItem);
                 if (spCommItem["FromContact"] != null && spCommItem["ServerHost"] != null && spCommItem["ServerPort"] != null &&
@@ -687,41 +687,41 @@ namespace Prirador.SharePoint.AlertSendJob
                     !string.IsNullOrEmpty(spCommItem["UserLogin"].ToString()) &&
                     !string.IsNullOrEmpty(spCommItem["UserPassword"].ToString()))
                 {
-                    SendSmppMessagePackage smppPackage = new SendSmppMessagePackage();
-                    smppPackage.ServerHost = spCommItem["ServerHost"].ToString();
-                    smppPackage.ServerPort = int.Parse(spCommItem["ServerPort"].ToString());
-                    smppPackage.AddressRange = spCommItem["AddressRange"].ToString();
-                    smppPackage.UserLogin = spCommItem["UserLogin"].ToString();
-                    smppPackage.UserPassword = spCommItem["UserPassword"].ToString();
-                    smppPackage.FromAddress = spCommItem["FromContact"].ToString();
-                    smppPackage.Recipients = recipients;
+                    SmsSendJobDefinition smppPackage = new SmsSendJobDefinition();
+                    smppPackage.ServerAddress = spCommItem["ServerHost"].ToString();
+                    smppPackage.Port = int.Parse(spCommItem["ServerPort"].ToString());
+                    smppPackage.SystemID = spCommItem["AddressRange"].ToString();
+                    smppPackage.SystemType = spCommItem["UserLogin"].ToString();
+                    smppPackage.Password = spCommItem["UserPassword"].ToString();
+                    smppPackage.AddressRange = spCommItem["FromContact"].ToString();
+                    smppPackage.DestinationAddresses = recipients;
 
                     foreach (var item in messList)
                     {
-                        smppPackage.Recipients = item.extRecipients.Count > 0 ? item.extRecipients : recipients;
-                        smppPackage.MessageText = item.mess;
+                        smppPackage.DestinationAddresses = item.extRecipients.Count > 0 ? item.extRecipients : recipients;
+                        smppPackage.ShortMessage = item.mess;
 
                         try
                         {
                             smppPackage.Send();
-                            messageSendResult.ResultCount++;
+                            messageSendResult.SuccessCount++;
                         }
                         catch (Exception ex)
                         {
-                            messageSendResult.AddError(1, ex);
+                            messageSendResult.AddErrors(1, ex);
                         }
 
-                        if (messageSendResult.ResultCount > 0 || (messageSendResult.ResultCount == 0 && messageSendResult.ErrorCount == 0))
+                        if (messageSendResult.SuccessCount > 0 || (messageSendResult.SuccessCount == 0 && messageSendResult.ErrorCount == 0))
                         {
                             // Message confirmation
-                            messageSendResult.AddConfirmed(item.ids);
+                            messageSendResult.AddSuccessItems(item.ids);
                         }
                     }
                 }
             }
 			#endregion
 			#region Clickatell
-            else if (spCommItem["ProviderType"].ToString() == CommunicationType.Hosted.ToString())
+            else if (spCommItem["ProviderType"].ToString() == CommunicationType.Clickatell.ToString())
 			{
                 var recipients = GetRecipients(spConfigItem);
                 if (spCommItem["ServerHost"] != null && spCommItem["UserLogin"] != null && spCommItem["UserPassword"] != null &&
@@ -746,26 +746,26 @@ namespace Prirador.SharePoint.AlertSendJob
                         {
                             try
                             {
-                                Net.Clickatell.ClickatellNotificationProvider.SendMessage(user, password, api_id, from, receiver, item.mess);
-                                messageSendResult.ResultCount++;
+                                Net.Clickatell.ClickatellApiRest.SendMessage(user, password, api_id, from, receiver, item.mess);
+                                messageSendResult.SuccessCount++;
                             }
                             catch (Exception ex)
                             {
-                                messageSendResult.AddError(1, ex);
+                                messageSendResult.AddErrors(1, ex);
                             }
                         }
                                             
-                        if (messageSendResult.ResultCount > 0 || (messageSendResult.ResultCount == 0 && messageSendResult.ErrorCount == 0))
+                        if (messageSendResult.SuccessCount > 0 || (messageSendResult.SuccessCount == 0 && messageSendResult.ErrorCount == 0))
                         {
                             // Message confirmation
-                            messageSendResult.AddConfirmed(item.ids);
+                            messageSendResult.AddSuccessItems(item.ids);
                         }
                     }
                 }
             }
 			#endregion
 			#region OMS.SMS
-            else if (spCommItem["ProviderType"].ToString() == CommunicationType.OmsSMS.ToString())
+            else if (spCommItem["ProviderType"].ToString() == CommunicationType.OMS.ToString())
 			{
 				var recipients = GetRecipients(spConfigItem);
                 if (spCommItem["ServerHost"] != null && spCommItem["UserLogin"] != null && spCommItem["UserPassword"] != null &&
@@ -788,23 +788,23 @@ namespace Prirador.SharePoint.AlertSendJob
                         bool result = Net.Oms.OmsNotificationProvider.SendMessage(user, password, extRecipients.ToArray(), item.mess, host);
                         if (result)
                         {
-                            messageSendResult.ResultCount++;
+                            messageSendResult.SuccessCount++;
                         }
                         else
                         {
-                            messageSendResult.AddError(1, null);
+                            messageSendResult.AddErrors(1, null);
                         }
                         
-                        if (messageSendResult.ResultCount > 0 || (messageSendResult.ResultCount == 0 && messageSendResult.ErrorCount == 0))
+                        if (messageSendResult.SuccessCount > 0 || (messageSendResult.SuccessCount == 0 && messageSendResult.ErrorCount == 0))
                         {
                             // Message confirmation
-                            messageSendResult.AddConfirmed(item.ids);
+                            messageSendResult.AddSuccessItems(item.ids);
                         }
                     }
                 }
             }
 			#endregion
-            else if (spCommItem["ProviderType"].ToString() == CommunicationType.Xmpp.ToString())
+            else if (spCommItem["ProviderType"].ToString() == CommunicationType.XMPP.ToString())
             {
                 var recipients = GetRecipients(spConfigItem);
                 if (spCommItem["ServerHost"] != null && spCommItem["UserLogin"] != null && spCommItem["UserPassword"] != null &&
@@ -816,15 +816,15 @@ namespace Prirador.SharePoint.AlertSendJob
                     string password = spCommItem["UserPassword"].ToString();
                     string host = spCommItem["ServerHost"].ToString();
                     string serverPort = spCommItem["ServerPort"].ToString();
-                    SendXmppMessagePackage xmppPackage = new SendXmppMessagePackage();
-                    xmppPackage.FromAddress = user;
-                    xmppPackage.ServerHost = host;
-                    xmppPackage.UserPassword = password;
+                    XmppAlertSender xmppPackage = new XmppAlertSender();
+                    xmppPackage.SenderJid = user;
+                    xmppPackage.Host = host;
+                    xmppPackage.Password = password;
 
                     int port = 5222;
                     if (int.TryParse(serverPort, out port))
                     {
-                        xmppPackage.ServerPort = port;
+                        xmppPackage.Port = port;
                     }
                     
                     foreach (var item in messList)
@@ -834,10 +834,10 @@ namespace Prirador.SharePoint.AlertSendJob
                             listReceivers.AddRange(item.extRecipients);
                         else
                             listReceivers.AddRange(recipients);
-                        xmppPackage.MessageText = item.mess;
+                        xmppPackage.Body = item.mess;
                         foreach (string receiver in listReceivers)
                         {
-                            xmppPackage.Recipient = receiver;
+                            xmppPackage.RecipientJid = receiver;
                             bool success = false;
                             try
                             {
@@ -847,18 +847,18 @@ namespace Prirador.SharePoint.AlertSendJob
                             catch { }
                             if (success)
                             {
-                                messageSendResult.ResultCount++;
+                                messageSendResult.SuccessCount++;
                             }
                             else
                             {
-                                messageSendResult.AddError(1, null);
+                                messageSendResult.AddErrors(1, null);
                             }
                         }
 
-                        if (messageSendResult.ResultCount > 0 || (messageSendResult.ResultCount == 0 && messageSendResult.ErrorCount == 0))
+                        if (messageSendResult.SuccessCount > 0 || (messageSendResult.SuccessCount == 0 && messageSendResult.ErrorCount == 0))
                         {
                             // Message confirmation
-                            messageSendResult.AddConfirmed(item.ids);
+                            messageSendResult.AddSuccessItems(item.ids);
                         }
                     }
                 }
@@ -867,7 +867,7 @@ namespace Prirador.SharePoint.AlertSendJob
             return messageSendResult;
 		}
 
-        private static SendMessageResult SendSmtpMessage(string hostSrv,
+        private static AlertProcessingInfo SendSmtpMessage(string hostSrv,
                                                          int port,
                                                          string fromAddr,
                                                          bool useSSL,
@@ -883,7 +883,7 @@ namespace Prirador.SharePoint.AlertSendJob
             }
 
             // Send Email
-            SendMessageResult messageSendResult = new SendMessageResult();
+            AlertProcessingInfo messageSendResult = new AlertProcessingInfo();
 
             SmtpClient smtpClient = new SmtpClient();
             smtpClient.Host = hostSrv;
@@ -942,19 +942,19 @@ namespace Prirador.SharePoint.AlertSendJob
                             message.To.Add(to);
 
                             smtpClient.Send(message);
-                            messageSendResult.ResultCount++;
+                            messageSendResult.SuccessCount++;
                         }
                         catch (Exception ex)
                         {
-                            messageSendResult.AddError(1, ex);
+                            messageSendResult.AddErrors(1, ex);
                             PriradorTraceProvider.WriteException(ex);
                         }
                     }
 
-                    if (messageSendResult.ResultCount > 0 || (messageSendResult.ResultCount == 0 && messageSendResult.ErrorCount == 0))
+                    if (messageSendResult.SuccessCount > 0 || (messageSendResult.SuccessCount == 0 && messageSendResult.ErrorCount == 0))
                     {
                         // Message confirmation
-                        messageSendResult.AddConfirmed(spmessage.ids);
+                        messageSendResult.AddSuccessItems(spmessage.ids);
                     }
                 }
             }
@@ -1035,7 +1035,7 @@ namespace Prirador.SharePoint.AlertSendJob
 
                         bool useSubjectForEmailSummary = false;
                         if (spNotificationConfig["CommunicationType"] == null
-                            || spNotificationConfig["CommunicationType"].ToString() == CommunicationType.Email.ToString())
+                            || spNotificationConfig["CommunicationType"].ToString() == CommunicationType.SMTP.ToString())
                         {
                             useSubjectForEmailSummary = true;
                         }
@@ -1089,7 +1089,7 @@ namespace Prirador.SharePoint.AlertSendJob
 
                                     if (messList.Count > 0)
                                     {
-                                        SendMessageResult sendResult = null;
+                                        AlertProcessingInfo sendResult = null;
 
                                         SendPackage beforeResult = new SendPackage();
                                         var listIds = new List<int>();
@@ -1155,7 +1155,7 @@ namespace Prirador.SharePoint.AlertSendJob
                                         beforeResult.ids = listIds;
 
                                         sendResult = SendMessages(spNotificationConfig, new List<SendPackage>() { beforeResult });
-                                        if (sendResult != null && sendResult.ConfirmedId.Count > 0)
+                                        if (sendResult != null && sendResult.SuccessItems.Count > 0)
                                         {
                                             // Add LOG RECORD
                                             ReminderLogList.AddLogRecord(spNotificationConfig.ParentList.ParentWeb.Url,
@@ -1167,22 +1167,22 @@ namespace Prirador.SharePoint.AlertSendJob
 
                                             DateTime executeTime = DateTime.UtcNow;
                                             spNotificationConfig["Last Run Date"] = executeTime;
-                                            if (sendResult.ResultCount > 0)
+                                            if (sendResult.SuccessCount > 0)
                                             {
                                                 spNotificationConfig["Alert Last Run"] = executeTime;
                                             }
 
-                                            if (sendResult.ResultCount == 0 && sendResult.ErrorCount > 0)
+                                            if (sendResult.SuccessCount == 0 && sendResult.ErrorCount > 0)
                                             {
                                                 spNotificationConfig["Last Run Status"] = "Failed";
                                             }
-                                            else if (sendResult.ResultCount > 0 && sendResult.ErrorCount == 0)
+                                            else if (sendResult.SuccessCount > 0 && sendResult.ErrorCount == 0)
                                             {
                                                 spNotificationConfig["Last Run Status"] = "Succeded";
                                             }
                                             else
                                             {
-                                                spNotificationConfig["Last Run Status"] = string.Format("Succeded: {0} items.\r\nFailed: {1} items.", sendResult.ResultCount, sendResult.ErrorCount);
+                                                spNotificationConfig["Last Run Status"] = string.Format("Succeded: {0} items.\r\nFailed: {1} items.", sendResult.SuccessCount, sendResult.ErrorCount);
                                             }
 
                                             spNotificationConfig.Update();
@@ -1281,11 +1281,11 @@ namespace Prirador.SharePoint.AlertSendJob
 
             					if (messList.Count > 0)
 		                    {
-		                        SendMessageResult sendResult = SendMessages(spNotificationConfig, messList);
+		                        AlertProcessingInfo sendResult = SendMessages(spNotificationConfig, messList);
                                 if (sendResult != null)
 		                        {
                                     // Add LOG RECORD
-                                    foreach(var confirmedId in sendResult.ConfirmedId)
+                                    foreach(var confirmedId in sendResult.SuccessItems)
                                     {
                                         ReminderLogList.AddLogRecord(spNotificationConfig.ParentList.ParentWeb.Url,
                                                                  spNotificationConfig.ID,
@@ -1299,22 +1299,22 @@ namespace Prirador.SharePoint.AlertSendJob
 
 		                            DateTime executeTime = DateTime.UtcNow;
 		                            spNotificationConfig["Last Run Date"] = executeTime;
-		                            if (sendResult.ResultCount > 0)
+		                            if (sendResult.SuccessCount > 0)
 		                            {
 		                                spNotificationConfig["Alert Last Run"] = executeTime;
 		                            }
 
-		                            if (sendResult.ResultCount == 0 && sendResult.ErrorCount > 0)
+		                            if (sendResult.SuccessCount == 0 && sendResult.ErrorCount > 0)
 		                            {
 		                                spNotificationConfig["Last Run Status"] = "Failed";
 		                            }
-		                            else if (sendResult.ResultCount > 0 && sendResult.ErrorCount == 0)
+		                            else if (sendResult.SuccessCount > 0 && sendResult.ErrorCount == 0)
 		                            {
 		                                spNotificationConfig["Last Run Status"] = "Succeded";
 		                            }
 		                            else
 		                            {
-		                                spNotificationConfig["Last Run Status"] = string.Format("Succeded: {0} items.\r\nFailed: {1} items.", sendResult.ResultCount, sendResult.ErrorCount);
+		                                spNotificationConfig["Last Run Status"] = string.Format("Succeded: {0} items.\r\nFailed: {1} items.", sendResult.SuccessCount, sendResult.ErrorCount);
 		                            }
 
 		                            spNotificationConfig.Update();

@@ -36,7 +36,7 @@ namespace Prirador.SharePoint.AlertSendJob {
                         // of whether anything is pending.
                         foreach (SPListItem item in configList.Items) {//Add unchanged status processor
                             if (item["Alert Event"].ToString() == "4")
-                                PriradorEmailHelper.ProcessUnchangedAlert(item, d);
+                                Master.SendMessages(item, d);
                         }
                         if (pendingList.Items.Count > 0) {
                             foreach (SPListItem item in pendingList.Items) {
@@ -130,7 +130,7 @@ namespace Prirador.SharePoint.AlertSendJob {
                                         default:
                                             continue;
                                     }
-                                    List<PriradorAlert> alerts = new List<PriradorAlert>();
+                                    List<SendPackage> alerts = new List<SendPackage>();
                                     foreach (var pendingItem in itemToSubscriptionList[key]) {
                                         // Despite the name this is the changed list item's ID, not
                                         // the subscription ID.
@@ -147,7 +147,7 @@ namespace Prirador.SharePoint.AlertSendJob {
                                                             PriradorTraceProvider.WriteTrace(string.Format("VAlert: site '{0}' does not contain list with name '{1}'.", alertWeb.Url, subscriptionListItem["Alert List"].ToString()));
                                                         SPList alertList = alertWeb.Lists[subscriptionListItem["Alert List"].ToString()];
                                                         PriradorAlertType alertType = (PriradorAlertType)Enum.Parse(typeof(PriradorAlertType), pendingItem["Alert Type"].ToString());
-                                                        var alert = PriradorEmailHelper.ProcessItem(subscriptionListItem, pendingItem, pendingItem.ID, alertList,
+                                                        var alert = Master.GetSendPackage(subscriptionListItem, pendingItem, pendingItem.ID, alertList,
                                                                             alertType, alertID);
                                                         if (alert != null) {
                                                             alerts.Add(alert);
@@ -172,20 +172,20 @@ namespace Prirador.SharePoint.AlertSendJob {
                                     bool sendShort = false;
                                     // Email is the default when no communication type is set; only
                                     // email gets subject, header and footer text.
-                                    if (subscriptionListItem["CommunicationType"] == null || subscriptionListItem["CommunicationType"].ToString() == CommunicationType.Email.ToString())
+                                    if (subscriptionListItem["CommunicationType"] == null || subscriptionListItem["CommunicationType"].ToString() == CommunicationType.SMTP.ToString())
                                         sendShort = true;
                                     // Summary mode folds all alerts into one message so only one
                                     // send happens per run.
                                     if (isSummary && alerts.Count > 0) {
                                         #region Concatenate summary alert
-                                        PriradorAlert summaryAlert = new PriradorAlert();
-                                        summaryAlert.AttachedFiles = new List<SPFile>();
+                                        SendPackage summaryAlert = new SendPackage();
+                                        summaryAlert.attaches = new List<SPFile>();
                                         List<int> successIndices = new List<int>();
                                         if (sendShort) {
-                                            summaryAlert.Subject = string.Format("{0} - {1}", subscriptionListItem[SPBuiltInFieldId.Title].ToString(), subscriptionListItem["Summary Text"].ToString());
+                                            summaryAlert.subject = string.Format("{0} - {1}", subscriptionListItem[SPBuiltInFieldId.Title].ToString(), subscriptionListItem["Summary Text"].ToString());
                                         }
                                         else {
-                                            summaryAlert.Subject = string.Empty;
+                                            summaryAlert.subject = string.Empty;
                                         }
                                         StringBuilder sb = new StringBuilder();
                                         try {
@@ -199,18 +199,18 @@ namespace Prirador.SharePoint.AlertSendJob {
                                             }
                                         }
                                         catch (Exception) { }
-                                        foreach (PriradorAlert individualAlert in alerts) {
-                                            sb.Append(individualAlert.Body);
+                                        foreach (SendPackage individualAlert in alerts) {
+                                            sb.Append(individualAlert.mess);
                                             if (!sendShort) {
                                                 // Non-email bodies are separated by line breaks
                                                 // since no markup divides them.
                                                 sb.Append("\r\n");
                                             }
-                                            if (individualAlert.AttachedFiles != null && individualAlert.AttachedFiles.Count > 0)
-                                                summaryAlert.AttachedFiles.AddRange(individualAlert.AttachedFiles);
+                                            if (individualAlert.attaches != null && individualAlert.attaches.Count > 0)
+                                                summaryAlert.attaches.AddRange(individualAlert.attaches);
                                             // The combined ID list lets the pending entries behind
                                             // every alert be cleared after one send.
-                                            successIndices.AddRange(individualAlert.ProcessedAlertIDS);
+                                            successIndices.AddRange(individualAlert.ids);
                                         }
                                         try {
                                             if (!string.IsNullOrEmpty((string)subscriptionListItem["Message Alert Footer"])) {
@@ -220,12 +220,12 @@ namespace Prirador.SharePoint.AlertSendJob {
                                             }
                                         }
                                         catch (Exception) { }
-                                        summaryAlert.Body = sb.ToString();
-                                        summaryAlert.ProcessedAlertIDS = successIndices;
+                                        summaryAlert.mess = sb.ToString();
+                                        summaryAlert.ids = successIndices;
                                         try {
                                             // If SendEmail throws, a fresh info with one error is
                                             // kept so the run status still records the failure.
-                                            alertProcessingInfo = PriradorEmailHelper.SendEmail(subscriptionListItem, new List<PriradorAlert>(new PriradorAlert[] { summaryAlert }));
+                                            alertProcessingInfo = Master.SendMessages(subscriptionListItem, new List<SendPackage>(new SendPackage[] { summaryAlert }));
                                         }
                                         catch (Exception ex) {
                                             alertProcessingInfo.AddErrors(1, ex);
@@ -235,7 +235,7 @@ namespace Prirador.SharePoint.AlertSendJob {
                                     else {
                                         if (alerts.Count > 0) {
                                             try {
-                                                alertProcessingInfo = PriradorEmailHelper.SendEmail(subscriptionListItem, alerts);
+                                                alertProcessingInfo = Master.SendMessages(subscriptionListItem, alerts);
                                             }
                                             catch (Exception ex) {
                                                 alertProcessingInfo.AddErrors(1, ex);

@@ -109,7 +109,7 @@ namespace Prirador.SharePoint.AlertSendJob
         public void Send()
         {
             _connection = new SmppConnection();
-            _connection.Mode = SmppConnectionMode.Synch;
+            _connection.Mode = SmppConnectionMode.Sync;
 
             IPHostEntry hostEntry = Dns.GetHostEntry(_serverAddress);
             // Only the first resolved address is tried.

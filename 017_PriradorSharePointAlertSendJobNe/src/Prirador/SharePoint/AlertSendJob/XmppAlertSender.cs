@@ -184,7 +184,7 @@ namespace Prirador.SharePoint.AlertSendJob
                 connection.Close();
                 return;
             }
-            if (e.State == XmppConnectionState.Closed)
+            if (e.State == XmppConnectionState.Disconnected)
             {
                 this.Completed.Set();
             }
