@@ -2,7 +2,7 @@ namespace ZaltaVex.Licensing.v3 {
     using System.Drawing;
     using System.IO;
 
-    internal sealed partial class EmbeddedImages {
+    public sealed partial class EmbeddedImages {
 
         /// <summary>
         /// Each field stays null until its getter first runs and is never reset afterwards.

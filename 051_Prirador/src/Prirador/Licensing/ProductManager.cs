@@ -68,12 +68,18 @@ namespace Prirador.Licensing
         private static SecureLicenseProvider GetLicenseProvider(string typeName)
         {
             // Access exist Licensing information
-            Type licenseType = Assembly.GetExecutingAssembly().GetTypes().SingleOrDefault(o => o.Name == (typeName));
+            Type licenseType = FindProductType(typeName);
             
             // Select Provider
 
             StackTrace previousMethods = new StackTrace(1, false);
             return new SecureLicenseProvider(null, licenseType, null, new LicenseProviderParameters(), previousMethods);
+        }
+
+        // ProductManager is built once for every product, so the product's licence type is looked up in the loaded assemblies.
+        private static Type FindProductType(string typeName)
+        {
+            return AppDomain.CurrentDomain.GetAssemblies().SelectMany(a => { try { return a.GetTypes(); } catch (ReflectionTypeLoadException ex) { return ex.Types; } }).FirstOrDefault(o => o != null && o.Name == typeName);
         }
 
         private static void DecodeLicenseKey(object license, SecureLicenseProvider provider)
@@ -266,7 +272,7 @@ namespace Prirador.Licensing
         {
             // The full exception is traced before a NoLicenseException is flattened into a plain
             // Exception carrying the combined messages, which drops the original type and stack.
-            PriradorTraceProvider.WriteTraceMessage(ex.ToString());
+            PriradorTraceProvider.WriteLicensingTrace(ex.ToString());
             NoLicenseException nlEx = ex as NoLicenseException;
             if (nlEx != null)
             {
@@ -312,20 +318,20 @@ namespace Prirador.Licensing
             }
             catch (Exception ex)
             {
-                PriradorTraceProvider.WriteTraceMessage(ex.Message);
+                PriradorTraceProvider.WriteLicensingTrace(ex.Message);
             }
 
             if (slic == null)
             {
-                return (int)LicenseStatus.Unlicensed;
+                return (int)LicenseStatusType.Error;
             }
             else if (slic.IsStillEncrypted)
             {
-                return (int)LicenseStatus.Expired;
+                return (int)LicenseStatusType.Locked;
             }
             else if (slic.IsTrial)
             {
-                return (int)LicenseStatus.Trial;
+                return (int)LicenseStatusType.Trial;
             }
             else
             {
@@ -333,16 +339,16 @@ namespace Prirador.Licensing
                 {
                     if (slic.IsActivated)
                     {
-                        return (int)LicenseStatus.Activated;
+                        return (int)LicenseStatusType.Activated;
                     }
                     else
                     {
-                        return (int)LicenseStatus.Registered;
+                        return (int)LicenseStatusType.Unlocked;
                     }
                 }
                 else
                 {
-                    return (int)LicenseStatus.Expired;
+                    return (int)LicenseStatusType.Locked;
                 }
             }
         }
@@ -382,7 +388,7 @@ namespace Prirador.Licensing
             }
             catch (Exception ex)
             {
-                PriradorTraceProvider.WriteTraceMessage(ex.Message);
+                PriradorTraceProvider.WriteLicensingTrace(ex.Message);
             }
 
             if (slic != null)
@@ -437,7 +443,7 @@ namespace Prirador.Licensing
                 }
                 catch (Exception ex)
                 {
-                    PriradorTraceProvider.WriteTraceMessage("VLM: Deactivate failed " + ex.ToString());
+                    PriradorTraceProvider.WriteLicensingTrace("VLM: Deactivate failed " + ex.ToString());
                 }
 
                 // Resetting clears the licence state for this server even when the activation call
@@ -659,7 +665,7 @@ namespace Prirador.Licensing
 
             // Same lookup as in GetLicenseProvider; a null result is turned into an explicit
             // exception.
-            Type keyType = Assembly.GetExecutingAssembly().GetTypes().SingleOrDefault(o => o.Name == (typeName));
+            Type keyType = FindProductType(typeName);
 
             if (keyType == null)
             {
@@ -768,7 +774,7 @@ namespace Prirador.Licensing
                 }
                 catch (Exception ex)
                 {
-                    PriradorTraceProvider.WriteTraceMessage("VLM: DeactivateOriginal failed " + ex.ToString());
+                    PriradorTraceProvider.WriteLicensingTrace("VLM: DeactivateOriginal failed " + ex.ToString());
                 }
 
                 slic.LicenseFile.Reset(false, true);

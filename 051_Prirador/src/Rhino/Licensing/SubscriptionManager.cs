@@ -16,7 +16,7 @@ namespace Rhino.Licensing
 {
     class SubscriptionManager
     {
-        private const string SERVICE_URL = "http://activation.vendor.example/CheckSubscription.asmx";
+        private static readonly string SERVICE_URL = System.Configuration.ConfigurationManager.AppSettings["Prirador.LicenseServer"] ?? "http://127.0.0.1:8090/CheckSubscription.asmx";
         private const string GET_SUBSCRIPTION_METHOD = "GetSubscription";
 
         private const string publicKey = "<RSAKeyValue><Modulus>pehnjE0xsRDwVQCXUOe8nFbfZrzwgfNcAtWKy4GcdHSdO+CLOjC11T1VVuspDCCOLJiNasTIano+5+6v7JaBvZEdV0MMlepmln0kJQDqb7BXHRXOGRjNTDuVXji+VqOu5c/yBOGesDRk40LUmRjPQ03dpBIgnqFp/94uBFRex1E=</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
@@ -163,7 +163,7 @@ namespace Rhino.Licensing
                 { "mn", _machineCode },
             };
 
-            var serviceAnswer = NET.SendRequest(SERVICE_URL, GET_SUBSCRIPTION_METHOD, requestParameters);
+            var serviceAnswer = ActivationClient.PostForm(SERVICE_URL, GET_SUBSCRIPTION_METHOD, requestParameters);
 
             return (XDocument.Parse(serviceAnswer).FirstNode as XElement).Value;
         }
@@ -184,7 +184,7 @@ namespace Rhino.Licensing
         {
             if (string.IsNullOrEmpty(serverId)) throw new ArgumentNullException("Server ID");
             SPServer spSever = null;
-            SPServerCollection servers = SPFarm.Local.Servers;
+            var servers = SPFarm.Local.Servers;
 
             Guid guidServer = new Guid(serverId);
             foreach (SPServer s in servers)

@@ -1,3 +1,6 @@
+using Bind = ZaltaVex.Licensing.v3.ChangeEventHandler;
+using BindArgs = ZaltaVex.Licensing.v3.ChangeEventArgs;
+using Signing = ZaltaVex.Licensing.v3.LicenseSaveType;
 using System;
 using System.ComponentModel;
 using System.Collections;
@@ -12,7 +15,7 @@ namespace ZaltaVex.Licensing.v3
 	/// and "base" are the same entry.
 	/// </summary>
 	[Serializable]
-    internal abstract class Bag : IChange
+    public abstract class Bag : IChange
 	{
 		#region Events
 		/// <summary>
@@ -117,7 +120,7 @@ namespace ZaltaVex.Licensing.v3
 			if (_isReadOnly)
 			{
 				string message = "E_ReadOnlyObject";
-				throw new InvalidOperationException(Errors.GetErrorMessage(message, this._name + " Bag"));
+				throw new InvalidOperationException(SR.GetString(message, this._name + " Bag"));
 			}
 		}
 
@@ -147,7 +150,7 @@ namespace ZaltaVex.Licensing.v3
 		{
 			int count = System.Threading.Interlocked.Decrement(ref _suspendUpdates);
 			if(count < 0)
-				throw new InvalidOperationException(Errors.GetErrorMessage("E_UnbalancedUpdate"));
+				throw new InvalidOperationException(SR.GetString("E_UnbalancedUpdate"));
 			if(count == 0)
 				OnChanged(new BindArgs(null, this, "[ALL]", CollectionChangeAction.Refresh));
 		}

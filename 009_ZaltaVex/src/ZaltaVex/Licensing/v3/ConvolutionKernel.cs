@@ -4,7 +4,7 @@ namespace ZaltaVex.Licensing.v3
 	/// Immutable 3×3 filter description; copies share the same Weights array, so mutating one
 	/// preset's elements changes every copy of it.
 	/// </summary>
-	internal struct ConvolutionKernel
+	public struct ConvolutionKernel
 	{
 		public static readonly ConvolutionKernel Identity;
 

@@ -13,7 +13,7 @@ namespace ZaltaVex.Licensing.v3
     /// Dispose reverts an active Windows impersonation; IsImpersonating is false when no context
     /// was set.
     /// </summary>
-    internal sealed class ImpersonationGuard : IDisposable
+    public sealed class ImpersonationGuard : IDisposable
     {
         public System.Security.Principal.WindowsImpersonationContext ImpersonationContext;
 

@@ -1,3 +1,5 @@
+using SyncState = ZaltaVex.Licensing.v3.LicenseSaveType;
+using LicenseContext2 = ZaltaVex.Licensing.v3.SecureLicenseContext;
 using System;
 using System.ComponentModel;
 using System.Drawing;
@@ -14,7 +16,7 @@ namespace ZaltaVex.Licensing.v3
     /// Cross-fades from one bitmap to another over a timed sequence of repaints and takes ownership
     /// of the bitmaps it is given.
     /// </summary>
-    internal sealed class ImageFadeControl : System.Windows.Forms.Control
+    public sealed class ImageFadeControl : System.Windows.Forms.Control
     {
         private bool _showFinalAtEnd = false;
         private System.IDisposable _priorityScope;
@@ -105,7 +107,7 @@ namespace ZaltaVex.Licensing.v3
         public bool IsFading { get { return this._timer.Enabled; } }
         public void StartFade(Bitmap from, Bitmap to, int duration, bool showFinalAtEnd)
         {
-            Guard.ThrowIfNull(from, "from");
+            Check.NotNull(from, "from");
 
             if (InvokeRequired)
             {
@@ -130,7 +132,7 @@ namespace ZaltaVex.Licensing.v3
             {
                 // The priority scope is held until Stop disposes it. Each fade with a to image
                 // opens a new scope.
-                _priorityScope = RuntimeInfo.BoostThreadPriority(System.Threading.ThreadPriority.Highest);
+                _priorityScope = Toolbox.BoostThreadPriority(System.Threading.ThreadPriority.Highest);
                 _bounds = new System.Drawing.Rectangle(0, 0, from.Width, from.Height);
 
                 // Fades run for about `duration` ms. With duration 1000, d is 20, so 50 ticks of
@@ -276,7 +278,7 @@ namespace ZaltaVex.Licensing.v3
     #region DropShadow (class)
 
             [Serializable, TypeConverter(typeof(ExpandableObjectConverter))]
-    internal sealed class DropShadow
+    public sealed class DropShadow
     {
 
 
@@ -381,7 +383,7 @@ namespace ZaltaVex.Licensing.v3
 
         public bool WriteXml(XmlWriter writer, SyncState o)
         {
-            Guard.ThrowIfNull(writer, "writer");
+            Check.NotNull(writer, "writer");
             // The element is written only when IsDefault returns true, which happens when at least
             // one setting differs from SetDefaults. Otherwise nothing is written and the method
             // still reports success.
@@ -410,7 +412,7 @@ namespace ZaltaVex.Licensing.v3
 
         public bool ReadXml(XmlReader reader)
         {
-            Guard.ThrowIfNull(reader, "reader");
+            Check.NotNull(reader, "reader");
             // The reader must already be positioned on the Shadow element. Any other element
             // leaves the settings untouched and returns false.
             if (reader.Name != "Shadow")
@@ -419,12 +421,12 @@ namespace ZaltaVex.Licensing.v3
             // range-checked here.
             string att = reader.GetAttribute("ox");
             if ((att != null))
-                _offsetX = RuntimeInfo.ToInt32(att);
+                _offsetX = Toolbox.FastParseInt32(att);
             else
                 _offsetX = 1;
             att = reader.GetAttribute("oy");
             if ((att != null))
-                _offsetY = RuntimeInfo.ToInt32(att);
+                _offsetY = Toolbox.FastParseInt32(att);
             else
                 _offsetY = 1;
             att = reader.GetAttribute("c");
@@ -434,12 +436,12 @@ namespace ZaltaVex.Licensing.v3
                 _color = Color.Black;
             att = reader.GetAttribute("o");
             if ((att != null))
-                _opacity = RuntimeInfo.ToInt32(att);
+                _opacity = Toolbox.FastParseInt32(att);
             else
                 _opacity = 64;
             att = reader.GetAttribute("s");
             if ((att != null))
-                _size = RuntimeInfo.ToInt32(att);
+                _size = Toolbox.FastParseInt32(att);
             else
                 _size = 3;
             // A missing attribute or any value other than "false" means visible.
@@ -471,18 +473,18 @@ namespace ZaltaVex.Licensing.v3
 
         #endregion
 
-    #region LicenseValidationEventArgs (class)
+    #region LicenseEventArgs (class)
 
-            internal class LicenseValidationEventArgs : System.EventArgs
+            public class LicenseEventArgs : System.EventArgs
     {
-        public LicenseValidationEventArgs(SecureLicense l, LicenseContext2 c, ValidationRecord r) : base()
+        public LicenseEventArgs(SecureLicense l, LicenseContext2 c, ValidationRecord r) : base()
         {
             _context = c;
             _license = l;
             _record = r;
         }
 
-        public LicenseValidationEventArgs(LicenseContext2 c) : base()
+        public LicenseEventArgs(LicenseContext2 c) : base()
         {
             _context = c;
         }
@@ -501,7 +503,7 @@ namespace ZaltaVex.Licensing.v3
 
     #region ContextLimitEventArgs (class)
 
-    internal class ContextLimitEventArgs : System.EventArgs
+    public class ContextLimitEventArgs : System.EventArgs
     {
         public ContextLimitEventArgs() : base() { }
 
@@ -517,7 +519,7 @@ namespace ZaltaVex.Licensing.v3
     #region ValidationRecord (class)
 
         [Serializable()]
-        internal sealed class ValidationRecord
+        public sealed class ValidationRecord
     {
         public ValidationRecord(string errorCode) : this(errorCode, null, null, ErrorSeverity.NotSet) { }
         public ValidationRecord(string errorCode, object relatedObject, Exception exception, ErrorSeverity severity, params object[] parameters) : this(errorCode, relatedObject, exception, severity, false, parameters) { }
@@ -552,7 +554,7 @@ namespace ZaltaVex.Licensing.v3
             try
             {
                 // If formatting fails, the raw code stands in as the message.
-                _message = LicenseLog.Format(eCode, args);
+                _message = SR.GetString(eCode, args);
             }
             catch
             {
@@ -569,27 +571,27 @@ namespace ZaltaVex.Licensing.v3
                         // A formatted text equal to its own key is taken to mean no "Detailed"
                         // entry exists. In that case the exception message is used as the nested
                         // record instead.
-                        string errorText = LicenseLog.Format(_errorCode + "Detailed");
+                        string errorText = SR.GetString(_errorCode + "Detailed");
                         if (errorText != _errorCode + "Detailed")
-                            SubRecords.AddRecord(new ValidationRecord(_errorCode + "Detailed", related, ex, ErrorSeverity.NotSet, true, args));
+                            SubRecords.Add(new ValidationRecord(_errorCode + "Detailed", related, ex, ErrorSeverity.NotSet, true, args));
                         else if ((ex != null))
                         {
                             errorText = GetExceptionMessage(ex);
                             if (errorText != eCode)
-                                SubRecords.AddRecord(new ValidationRecord(errorText, related, ex, ErrorSeverity.High, true, args));
+                                SubRecords.Add(new ValidationRecord(errorText, related, ex, ErrorSeverity.High, true, args));
                         }
                     }
                     else if ((ex != null))
                     {
                         string eText = GetExceptionMessage(ex);
                         if (eText != eCode)
-                            SubRecords.AddRecord(new ValidationRecord(eText, related, ex, ErrorSeverity.High, true, args));
+                            SubRecords.Add(new ValidationRecord(eText, related, ex, ErrorSeverity.High, true, args));
                     }
 
                     // This attaches to the last nested record added. If none was added, the
                     // indexer throws and the catch below leaves the record without detail.
                     if ((slEx != null && slEx.DetailedMessage != null))
-                        SubRecords[SubRecords.Count - 1].SubRecords.AddRecord(new ValidationRecord(slEx.DetailedMessage, related, ex, ErrorSeverity.Low, true, args));
+                        SubRecords[SubRecords.Count - 1].SubRecords.Add(new ValidationRecord(slEx.DetailedMessage, related, ex, ErrorSeverity.Low, true, args));
                 }
                 catch { }
             }
@@ -639,7 +641,7 @@ namespace ZaltaVex.Licensing.v3
                 // If there is no current validation context either, the property access below
                 // throws and the catch returns the plain message.
                 if ((context == null))
-                    context = LicenseValidator.CurrentValidationContext;
+                    context = SecureLicenseManager.CurrentContext;
 
                 if ((ex is System.Web.Services.Protocols.SoapException))
                 {
@@ -657,7 +659,7 @@ namespace ZaltaVex.Licensing.v3
                         soapMessage = soapMessage.Substring(soapMessage.LastIndexOf("-->") + 3);
                     return soapMessage.Trim();
                 }
-                else if (context.Options.DetailedErrors)
+                else if (context.RequestInfo.DeveloperMode)
                 {
                     return ex.ToString();
                 }
@@ -692,7 +694,7 @@ namespace ZaltaVex.Licensing.v3
         public string FormatDetails(LicenseContext2 context)
         {
             if (context == null)
-                context = LicenseValidator.CurrentValidationContext;
+                context = SecureLicenseManager.CurrentContext;
 
             StringBuilder sb = new StringBuilder(255);
             sb.Append(_message);
@@ -716,7 +718,7 @@ namespace ZaltaVex.Licensing.v3
 
             // Related object, file location and exception lines appear only when the context asks
             // for detailed errors.
-            if (((context != null) && (context.Options.DetailedErrors)))
+            if (((context != null) && (context.RequestInfo.DeveloperMode)))
             {
                 sb.Append(Environment.NewLine);
 
@@ -781,11 +783,11 @@ namespace ZaltaVex.Licensing.v3
     #region ValidationRecordCollection (class)
 
         [Serializable]
-        internal sealed class ValidationRecordCollection : WithEventsCollection
+        public sealed class ValidationRecordCollection : WithEventsCollection
     {
         public ValidationRecordCollection() : base() { }
 
-        public ValidationRecordCollection(params ValidationRecord[] srs) : base() { AddRecords(srs); }
+        public ValidationRecordCollection(params ValidationRecord[] srs) : base() { AddRange(srs); }
 
         public ValidationRecord this[int index]
         {
@@ -794,56 +796,56 @@ namespace ZaltaVex.Licensing.v3
             set { InnerList[index] = value; }
         }
 
-        public int AddRecord(ValidationRecord vr) { return this.InnerList.Add(vr); }
+        public int Add(ValidationRecord vr) { return this.InnerList.Add(vr); }
 
-        public ValidationRecord CreateRecord(string eCode, object relatedObject, Exception ex, ErrorSeverity severity, params object[] args)
+        public ValidationRecord Add(string eCode, object relatedObject, Exception ex, ErrorSeverity severity, params object[] args)
         {
             ValidationRecord vr = new ValidationRecord(eCode, relatedObject, ex, severity, args);
-            AddRecord(vr);
+            Add(vr);
             return vr;
         }
 
-        public ValidationRecord CreateRelatedRecord(string eCode, object relatedObject, params object[] args) { return CreateRecord(eCode, relatedObject, null, ErrorSeverity.NotSet, args); }
+        public ValidationRecord CreateRelatedRecord(string eCode, object relatedObject, params object[] args) { return Add(eCode, relatedObject, null, ErrorSeverity.NotSet, args); }
 
-        public ValidationRecord CreateSimpleRecord(string eCode, params object[] args) { return CreateRecord(eCode, null, null, ErrorSeverity.NotSet, args); }
+        public ValidationRecord CreateSimpleRecord(string eCode, params object[] args) { return Add(eCode, null, null, ErrorSeverity.NotSet, args); }
 
-        public ValidationRecord CreateExceptionRecord(string eCode, object relatedObject, Exception ex, params object[] args) { return CreateRecord(eCode, relatedObject, ex, ErrorSeverity.NotSet, args); }
+        public ValidationRecord CreateExceptionRecord(string eCode, object relatedObject, Exception ex, params object[] args) { return Add(eCode, relatedObject, ex, ErrorSeverity.NotSet, args); }
 
-        public void AddRecords(ValidationRecord[] items)
+        public void AddRange(ValidationRecord[] items)
         {
             // A null array adds nothing. Null entries inside the array are added as they are.
             if ((items == null))
                 return;
 
             foreach (ValidationRecord i in items)
-                AddRecord(i);
+                Add(i);
         }
 
-        public void AddRecordsFrom(ValidationRecordCollection items)
+        public void AddRange(ValidationRecordCollection items)
         {
             if ((items == null))
                 return;
 
             foreach (ValidationRecord i in items)
-                AddRecord(i);
+                Add(i);
         }
 
-        public void InsertRecord(int index, ValidationRecord vr) { InnerList.Insert(index, vr); }
+        public void Insert(int index, ValidationRecord vr) { InnerList.Insert(index, vr); }
 
-        public void RemoveRecord(ValidationRecord vr) { InnerList.Remove(vr); }
+        public void Remove(ValidationRecord vr) { InnerList.Remove(vr); }
 
-        public void CopyRecordsTo(ValidationRecord[] array, int arrayIndex) { InnerList.CopyTo(array, arrayIndex); }
+        public void CopyTo(ValidationRecord[] array, int arrayIndex) { InnerList.CopyTo(array, arrayIndex); }
 
-        public int IndexOfRecord(ValidationRecord vr) { return InnerList.IndexOf(vr); }
+        public int IndexOf(ValidationRecord vr) { return InnerList.IndexOf(vr); }
 
-        public bool ContainsRecord(ValidationRecord vr) { return InnerList.Contains(vr); }
+        public bool Contains(ValidationRecord vr) { return InnerList.Contains(vr); }
 
         public override string ToString() { return this.BuildText(null); }
 
         public string BuildText(LicenseContext2 context)
         {
             if ((context == null))
-                context = LicenseValidator.CurrentValidationContext;
+                context = SecureLicenseManager.CurrentContext;
             // The builder is sized at 128 characters per record. An empty collection yields an
             // empty string.
             StringBuilder sb = new StringBuilder(128 * Count);

@@ -1,3 +1,8 @@
+using FeatureEventHandler = ZaltaVex.Licensing.v3.CollectionEventHandler;
+using SyncState = ZaltaVex.Licensing.v3.LicenseSaveType;
+using ItemEventHandler = ZaltaVex.Licensing.v3.ChangeEventHandler;
+using CollectionChangeEventArgs = ZaltaVex.Licensing.v3.ChangeEventArgs;
+using CollectionChangeArgs = ZaltaVex.Licensing.v3.CollectionEventArgs;
 using System;
 using System.Collections.Specialized;
 using System.Xml;
@@ -7,7 +12,7 @@ namespace ZaltaVex.Licensing.v3
 {
 	/// <summary>Contains the serial number-specific values that are being protected.</summary>
 	[Serializable]
-	internal sealed class SerialNumberInfo : IChange
+	public sealed class SerialNumberInfo : IChange
 	{
 		/// <summary>
 		/// Upper bound for MaxSeed, enforced by the setter and by ReadXml; it is also the default
@@ -200,7 +205,7 @@ namespace ZaltaVex.Licensing.v3
                 ValidateEdit();
 
                 // Only the upper bound is checked here; MaxSeed is not compared against MinSeed.
-                Guard.ThrowIfGreaterThan(value, MaximumPossibleSeed, "MaxSeed");
+                Check.LessThanEqual(value, MaximumPossibleSeed, "MaxSeed");
 
                 if (_maxSeed != value)
                 {
@@ -288,7 +293,7 @@ namespace ZaltaVex.Licensing.v3
 		/// <summary>
 		/// Once used, edits are refused by ValidateEdit, but only when there is no owning license.
 		/// </summary>
-		void IChange.Use(){_isReadOnly = true;}
+		void IChange.MakeReadOnly(){_isReadOnly = true;}
 
 		#endregion // IChange implementation
 
@@ -297,7 +302,7 @@ namespace ZaltaVex.Licensing.v3
             // An owning license makes its own decision on edits, and this object's read-only flag
             // is ignored in that case.
             if (_license != null)
-                _license.ValidateEdit();
+                _license.EnsureWritable();
                 
             else if (_isReadOnly)
                     throw new SecureLicenseException("E_LicenseReadOnly");
@@ -305,17 +310,17 @@ namespace ZaltaVex.Licensing.v3
 
 		#region Serialization
 		
-		internal bool WriteXml(XmlWriter writer, SyncState options)
+		internal bool WriteToXml(XmlWriter writer, SyncState options)
 		{
 			writer.WriteStartElement("SerialNumber");
 
 			bool canSerial = _license == null ? true : _license.CanUnlockBySerial;
 			// The serial is written when the license cannot unlock by serial, or on a full write
 			// (SyncState.None); other sync modes drop an unlockable serial.
-			if ((!canSerial || options == SyncState.None) && _serialNumber != null && _serialNumber.Length > 0)
+			if ((!canSerial || options == LicenseSaveType.Normal) && _serialNumber != null && _serialNumber.Length > 0)
 				writer.WriteAttributeString("value", _serialNumber);
 
-			if (options == SyncState.None && _serialExternal)
+			if (options == LicenseSaveType.Normal && _serialExternal)
 				writer.WriteAttributeString("serialExternal", "true");
 
 			if (_prefix != null && _prefix.Length > 0)
@@ -342,11 +347,11 @@ namespace ZaltaVex.Licensing.v3
 			return true;
 		}
 
-		internal bool ReadXml(XmlReader reader)
+		internal bool ReadFromXml(XmlReader reader)
 		{
 			// Throws when editing is not allowed. Algorithm, character set and SerialExternal are
 			// not reset here, but the reads below overwrite them.
-			ResetToDefaults();
+			Clear();
 
 			this._serialNumber = reader.GetAttribute("value");
 		    this._serialExternal = reader.GetAttribute("serialExternal") == "true";
@@ -360,16 +365,16 @@ namespace ZaltaVex.Licensing.v3
                     break;
 
                 // AddInternal is used instead of Add, which avoids the edit path during loading.
-                this._flagNames.AddInternal(flagName);
+                this._flagNames.Add(flagName);
             }
             
             String temp = reader.GetAttribute("step");
             if (temp != null)
-                this._step = XmlValueConverter.ParseInt(temp);
+                this._step = Toolbox.FastParseInt32(temp);
 
 			temp = reader.GetAttribute("min");
             if (temp != null)
-                this._minSeed = XmlValueConverter.ParseInt(temp);
+                this._minSeed = Toolbox.FastParseInt32(temp);
 			
             // Returns false with the object partly loaded. The later attributes (max, algorithm)
             // stay at their defaults, and the reader is not skipped.
@@ -378,7 +383,7 @@ namespace ZaltaVex.Licensing.v3
 
 			temp = reader.GetAttribute("max");
             if (temp != null)
-                this._maxSeed = XmlValueConverter.ParseInt(temp);
+                this._maxSeed = Toolbox.FastParseInt32(temp);
 			
             // Same early exit as above: the algorithm stays at its prior value and the reader is
             // not skipped.
@@ -387,7 +392,7 @@ namespace ZaltaVex.Licensing.v3
 			
 			temp = reader.GetAttribute("algorithm");
             if (temp != null)
-                _algorithm = (CodeAlgorithm)Enum.ToObject(typeof(CodeAlgorithm), XmlValueConverter.ParseInt(temp));
+                _algorithm = (CodeAlgorithm)Enum.ToObject(typeof(CodeAlgorithm), Toolbox.FastParseInt32(temp));
             else
                 _algorithm = CodeAlgorithm.NotSet;
 			
@@ -397,7 +402,7 @@ namespace ZaltaVex.Licensing.v3
 		}
 		#endregion
 
-		internal void ResetToDefaults()
+		internal void Clear()
 		{
 			ValidateEdit();
 			this._serialNumber = null;

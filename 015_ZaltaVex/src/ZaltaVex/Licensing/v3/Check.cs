@@ -9,7 +9,7 @@ namespace ZaltaVex.Licensing.v3
 	/// <summary>
 	/// Argument guards, stack-based caller checks and strong-name verification.
 	/// </summary>
-	internal class Check
+	public class Check
 	{
 		
 		private Check()

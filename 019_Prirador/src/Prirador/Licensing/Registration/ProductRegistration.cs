@@ -12,13 +12,13 @@ namespace Prirador.Licensing.Registration
     /// <summary>
     /// Class to be used for product registration
     /// </summary>
-    internal class ProductRegistration
+    public class ProductRegistration
     {
         /// <summary>
         /// Only new products would be registered and return them
         /// </summary>
         /// <param name="productsXml"></param>
-        internal void AddProducts(string productsXml)
+        public void AddProducts(string productsXml)
         {
             if (string.IsNullOrEmpty(productsXml))
             {
@@ -61,7 +61,7 @@ namespace Prirador.Licensing.Registration
                 }
                 catch (Exception ex)
                 {
-                    PriradorTraceProvider.WriteTrace("VLM: RegisterTrialLicenses failed " + ex.Message);    
+                    PriradorTraceProvider.WriteLicensingTrace("VLM: RegisterTrialLicenses failed " + ex.Message);    
                 }
                 
             }
@@ -128,7 +128,7 @@ namespace Prirador.Licensing.Registration
         /// remove products from the list
         /// </summary>
         /// <param name="productsXml"></param>
-        internal void RemoveProducts(string productsXml)
+        public void RemoveProducts(string productsXml)
         {
             if (string.IsNullOrEmpty(productsXml))
             {
@@ -149,7 +149,7 @@ namespace Prirador.Licensing.Registration
             this.SetFarmProducts(farmProducts);
         }
 
-        internal Product GetProduct(string solutionName)
+        public Product GetProduct(string solutionName)
         {
             // Returns null when no product matches, and reads the farm property on every call.
             return GetProductsFromFarm().FirstOrDefault(p => p.SolutionName.Equals(solutionName));

@@ -1,3 +1,6 @@
+using NetworkLicenseMonitor = ZaltaVex.Licensing.v3.FloatingLicenseMonitor;
+using LicenseSerializationContext = ZaltaVex.Licensing.v3.LicenseSaveType;
+using LicenseValidationContext = ZaltaVex.Licensing.v3.SecureLicenseContext;
 using System;
 using System.Text;
 using System.ComponentModel;
@@ -10,7 +13,7 @@ using System.Threading;
 namespace ZaltaVex.Licensing.v3
 {
 	[Serializable]
-	internal class FloatingLimit : DelayedLimit
+	public class FloatingLimit : DelayedLimit
 	{
 		[NonSerialized]
 		private NetworkLicenseMonitor monitor;
@@ -36,7 +39,7 @@ namespace ZaltaVex.Licensing.v3
 					// Stop and WaitForStop each get the full CheckTimeout in milliseconds, so
 					// shutdown can take up to twice that value.
 					this.monitor.Stop(this.checkTimeout * 1000);
-					this.monitor.WaitForStop(this.checkTimeout * 1000);
+					this.monitor.Stop(this.checkTimeout * 1000);
 					this.monitor.Dispose();
 					this.monitor = null;
 				}
@@ -49,7 +52,7 @@ namespace ZaltaVex.Licensing.v3
 
 		public override string Description
 		{
-			get { return LicenseMessages.GetString("M_FloatingLimitDescription"); }
+			get { return SR.GetString("M_FloatingLimitDescription"); }
 		}
 
 		public override string Name
@@ -175,19 +178,19 @@ namespace ZaltaVex.Licensing.v3
 			}
 		}
 
-		protected override bool ReadXmlAttributes(XmlReader reader)
+		protected override bool ReadFromXml(XmlReader reader)
 		{
-			if (base.ReadXmlAttributes(reader))
+			if (base.ReadFromXml(reader))
 			{
 				string value;
 				if ((value = reader.GetAttribute("machines")) != null)
 				{
 					// Machines is required: without it the other attributes are not read and the
 					// element is rejected.
-					this.machines = NumberParser.ParseInt32(value);
+					this.machines = Toolbox.FastParseInt32(value);
 					if ((value = reader.GetAttribute("port")) != null)
 					{
-						this.port = NumberParser.ParseInt32(value);
+						this.port = Toolbox.FastParseInt32(value);
 					}
 					else
 					{
@@ -201,7 +204,7 @@ namespace ZaltaVex.Licensing.v3
 					this.isolateBySerialNumber = reader.GetAttribute("isolateBySerialNumber") != "false";
 					if ((value = reader.GetAttribute("checkTimeout")) != null)
 					{
-						this.checkTimeout = NumberParser.ParseInt32(value);
+						this.checkTimeout = Toolbox.FastParseInt32(value);
 					}
 					else
 					{
@@ -209,21 +212,21 @@ namespace ZaltaVex.Licensing.v3
 					}
 					if ((value = reader.GetAttribute("remoteUseTimeout")) != null)
 					{
-						this.remoteUseTimeout = NumberParser.ParseInt32(value);
+						this.remoteUseTimeout = Toolbox.FastParseInt32(value);
 					}
 					else
 					{
 						this.remoteUseTimeout = 300;
 					}
-					return this.ReadChildElements(reader);
+					return this.ReadChildLimits(reader);
 				}
 			}
 			return false;
 		}
 
-		protected override bool WriteXmlAttributes(XmlWriter writer, LicenseSerializationContext serializationContext)
+		protected override bool WriteToXml(XmlWriter writer, LicenseSerializationContext serializationContext)
 		{
-			if (base.WriteXmlAttributes(writer, serializationContext))
+			if (base.WriteToXml(writer, serializationContext))
 			{
 				writer.WriteAttributeString("machines", this.machines.ToString());
 				writer.WriteAttributeString("port", this.port.ToString());
@@ -258,7 +261,7 @@ namespace ZaltaVex.Licensing.v3
 			}
 			// Silent is only ever turned on here; a later non-silent request does not turn it back
 			// off.
-			if (context != null && context.Request.IsSilent)
+			if (context != null && context.RequestInfo.DontShowForms)
 			{
 				this.monitor.Silent = true;
 			}
@@ -274,52 +277,52 @@ namespace ZaltaVex.Licensing.v3
 			{
 				if (type.FullName == "ZaltaVex.Licensing.Management.v3.NetworkLicenseSponsor")
 				{
-					return context.ReportIssue("E_NetworkSponsorProtectedByFloating", this, null, ErrorSeverity.Low);
+					return context.ReportError("E_NetworkSponsorProtectedByFloating", this, null, ErrorSeverity.Low);
 				}
 				type = type.BaseType;
 			}
-			if (!ListenerState.HasListeners)
+			if (!SecureLicenseManager.IsListeningForDelayed)
 			{
 				return context.ReportError("E_DelayedWithoutListeners", this);
 			}
 			return base.Validate(context);
 		}
 
-		protected internal override ValidationResult ValidateDelayed(LicenseValidationContext context)
+		protected internal override ValidationResult DelayValidate(LicenseValidationContext context)
 		{
-			Deadline checkDeadline = new Deadline(this.checkTimeout * 1000);
+			TimeoutWrapper checkDeadline = new TimeoutWrapper(this.checkTimeout * 1000);
 			// The remote-use deadline is built here but never read, so RemoteUseTimeout has no
 			// effect on this wait.
-			new Deadline(this.remoteUseTimeout * 1000);
+			new TimeoutWrapper(this.remoteUseTimeout * 1000);
 			NetworkLicenseMonitor networkMonitor = this.GetMonitor(context);
-			if (!networkMonitor.Connect(checkDeadline.RemainingMilliseconds))
+			if (!networkMonitor.FindNetworkServer(checkDeadline.RemainingTime))
 			{
 				return context.ReportError("E_CouldNotFindNetworkLicenseMonitor", this, this.port);
 			}
 			bool limitReached = false;
 			// Every RequestLicense shares one CheckTimeout budget, so a 60-second timeout covers
 			// connecting, starting a server and all retries together.
-			while (!checkDeadline.IsExpired && !limitReached)
+			while (!checkDeadline.Expired && !limitReached)
 			{
 				Thread.Sleep(100);
-				switch (networkMonitor.RequestLicense(checkDeadline.RemainingMilliseconds))
+				switch (networkMonitor.CheckAllowed(checkDeadline.RemainingTime))
 				{
-					case MonitorStatus.Granted:
+					case NetworkMessageResult.Success:
 						// Setting this flag is what makes Dispose stop the monitor; a monitor that
 						// never got a seat is left running.
 						this.monitorActive = true;
-						this.monitor.BeginRenewal();
+						this.monitor.Start();
 						return ValidationResult.Valid;
 					// LimitReached ends the loop after the pause below, so the final error names
 					// the seat limit rather than a timeout.
-					case MonitorStatus.LimitReached:
+					case NetworkMessageResult.Failed:
 						limitReached = true;
 						break;
-					case MonitorStatus.Invalid:
+					case NetworkMessageResult.EncryptionError:
 						return context.ReportError("E_InvalidNetworkLicenseMonitor", this);
-					case MonitorStatus.ServerMissing:
-					case MonitorStatus.ServerStopped:
-						if (networkMonitor.StartServer() != MonitorStatus.Granted)
+					case NetworkMessageResult.NoServer:
+					case NetworkMessageResult.CommunicationError:
+						if (networkMonitor.ReconnectToServer() != NetworkMessageResult.Success)
 						{
 							return context.ReportError("E_CouldNotFindNetworkLicenseMonitor", this, this.port);
 						}

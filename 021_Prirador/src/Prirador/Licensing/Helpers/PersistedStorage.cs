@@ -106,7 +106,7 @@ namespace Prirador.Licensing.Helpers
             return value;
         }
 
-        internal static string EncryptString(string encr)
+        public static string EncryptString(string encr)
         {
             byte[] byIn = UTF8Encoding.UTF8.GetBytes(encr);
             // SymmetricAlgorithm.Create() uses the platform default algorithm; DecryptString must
@@ -123,7 +123,7 @@ namespace Prirador.Licensing.Helpers
             return Convert.ToBase64String(ms.ToArray());
         }
 
-        internal static string DecryptString(string data)
+        public static string DecryptString(string data)
         {
             byte[] byIn = Convert.FromBase64String(data);
             MemoryStream ms = new MemoryStream();

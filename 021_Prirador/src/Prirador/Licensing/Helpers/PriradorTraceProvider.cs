@@ -12,7 +12,7 @@ namespace Prirador.Licensing.Helpers
         /// Writes nothing when no local diagnostics service is available, for example outside a
         /// farm.
         /// </summary>
-        internal static void WriteLicensingTrace(string message)
+        public static void WriteLicensingTrace(string message)
         {
             var svc = SPDiagnosticsService.Local;
             if (svc != null)

@@ -4,7 +4,7 @@ namespace Prirador.Licensing.Helpers
 {
     public class StringHelper
     {
-        internal static string GetTextAfterComma(string key)
+        public static string GetTextAfterComma(string key)
         {
             // Without a comma IndexOf gives -1, so the whole key is returned; a key ending in a
             // comma throws.
@@ -20,7 +20,7 @@ namespace Prirador.Licensing.Helpers
             }
         }
 
-        internal static string GetFirstField(string key)
+        public static string GetFirstField(string key)
         {
             // A key with no comma yields itself as the first field; a leading comma leaves it
             // empty and throws.
@@ -35,7 +35,7 @@ namespace Prirador.Licensing.Helpers
             }
         }
 
-        internal static string FormatExceptionMessages(Exception e)
+        public static string FormatExceptionMessages(Exception e)
         {
             string message = string.Empty;
             if (e == null)

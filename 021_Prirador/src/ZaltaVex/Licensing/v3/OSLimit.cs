@@ -1,10 +1,12 @@
+using RetryPolicy = ZaltaVex.Licensing.v3.LicenseSaveType;
+using ProtectedLicenseContext = ZaltaVex.Licensing.v3.SecureLicenseContext;
 using System;
 using System.Xml;
 
 namespace ZaltaVex.Licensing.v3
 {
 	[Serializable]
-	internal class OSLimit : Limit
+	public class OSLimit : Limit
 	{
 		private OSRecordCollection _allowed;
 		private OSRecordCollection _restricted;
@@ -20,17 +22,17 @@ namespace ZaltaVex.Licensing.v3
 		
 		private void OnRestrictedChanged(object sender, CollectionEventArgs e)
 		{
-			ChangedEvent(sender, "RestrictedOSList", e);
+			OnCollectionChanged(sender, "RestrictedOSList", e);
 		}
 		private void OnAllowedChanged(object sender, CollectionEventArgs e)
 		{
-			ChangedEvent(sender, "AllowedOSList", e);
+			OnCollectionChanged(sender, "AllowedOSList", e);
 		}
 		public override string Description
 		{
 			get
 			{
-				return Messages.GetString("M_OSLimitDescription");
+				return SR.GetString("M_OSLimitDescription");
 			}
 		}
 		public override string Name
@@ -57,7 +59,7 @@ namespace ZaltaVex.Licensing.v3
 		public override ValidationResult Validate(ProtectedLicenseContext context)
 		{
 			if (IsMachineAllowed(context)) return base.Validate(context);
-			return context.RecordNormalError("E_OSNotAllowed", this);
+			return context.ReportError("E_OSNotAllowed", this);
 		}
 		
 		protected bool IsMachineAllowed(ProtectedLicenseContext context)
@@ -76,14 +78,14 @@ namespace ZaltaVex.Licensing.v3
 			}
 			return false;
 		}
-		public override InitialStage EvaluateState(ProtectedLicenseContext context)
+		public override PeekResult Peek(ProtectedLicenseContext context)
 		{
 			// Uses the same allowed/restricted check as Validate.
-			if (!IsMachineAllowed(context)) return InitialStage.RestrictedParameterViolation;
-			return base.EvaluateState(context);
+			if (!IsMachineAllowed(context)) return PeekResult.Invalid;
+			return base.Peek(context);
 		}
 
-		protected override bool ReadXmlContent(XmlReader reader) 
+		protected override bool ReadFromXml(XmlReader reader) 
 		{
 			// Both lists are cleared first so reading replaces any earlier contents instead of
 			// appending to them.
@@ -158,7 +160,7 @@ namespace ZaltaVex.Licensing.v3
 			return true;
 		}
 
-		protected override bool WriteXmlContent(XmlWriter writer, RetryPolicy policy)
+		protected override bool WriteToXml(XmlWriter writer, RetryPolicy policy)
 		{
 			// Empty lists are not written. Reading clears both lists, so a missing element reads
 			// back as an empty list.
@@ -182,16 +184,16 @@ namespace ZaltaVex.Licensing.v3
 			}
 			return true;
 		}
-		protected internal override void Reset()
+		protected internal override void MakeReadOnly()
 		{
-			base.Reset();
-			this._allowed.Reset();
-			this._restricted.Reset();
+			base.MakeReadOnly();
+			this._allowed.MakeReadOnly();
+			this._restricted.MakeReadOnly();
 		}
 	}
 
 	[Serializable]
-	internal sealed class OSRecordCollection : WithEventsCollection 
+	public sealed class OSRecordCollection : WithEventsCollection 
 	{
 		#region Methods
 		public OSRecordCollection()

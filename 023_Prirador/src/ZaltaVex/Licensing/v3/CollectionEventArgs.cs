@@ -7,7 +7,7 @@ namespace ZaltaVex.Licensing.v3
 	/// Carries the element that changed and whether it was added, removed or the collection
 	/// refreshed.
 	/// </summary>
-	internal class CollectionEventArgs: EventArgs
+	public class CollectionEventArgs: EventArgs
 	{
 		private object _element = null;
 		private CollectionChangeAction _action;

@@ -10,7 +10,7 @@ namespace ZaltaVex.Licensing.v3
     /// unless CaseSensitive is set.
     /// </summary>
     [Serializable()]
-    internal sealed class StringCollection : WithEventsCollection
+    public sealed class StringCollection : WithEventsCollection
     {
         private bool _caseSensitive;
 

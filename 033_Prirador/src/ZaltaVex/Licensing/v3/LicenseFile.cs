@@ -1,3 +1,7 @@
+using ChangedArgs = ZaltaVex.Licensing.v3.ChangeEventArgs;
+using ChangedEventHandler = ZaltaVex.Licensing.v3.ChangeEventHandler;
+using ErrorArgs = ZaltaVex.Licensing.v3.CollectionEventArgs;
+using ValidationContext = ZaltaVex.Licensing.v3.SecureLicenseContext;
 namespace ZaltaVex.Licensing.v3
 {
 	using System;
@@ -19,7 +23,7 @@ namespace ZaltaVex.Licensing.v3
 	//##########################################################################################
 	[Serializable()]
 	[ComVisible( true )]
-	internal sealed class LicenseFile : IDisposable, ICloneable, IChange
+	public sealed class LicenseFile : IDisposable, ICloneable, IChange
 	{
 		private bool _isReadOnly;
 		private ChangedEventHandler _changed;
@@ -46,11 +50,11 @@ namespace ZaltaVex.Licensing.v3
 		public LicenseFile()
 		{
 			_licenses = new SecureLicenseCollection( this );
-			_licenses.Changed += new LicenseEventHandler (_Licenses_Changed);
+			_licenses.Changed += new CollectionEventHandler (_Licenses_Changed);
 			_metaValues = new LicenseValuesDictionary();
-			_metaValues.Changed += new LicenseEventHandler (_MetaValues_Changed);
+			_metaValues.Changed += new CollectionEventHandler (_MetaValues_Changed);
 			_resources = new LicenseResourceCollection();
-			_resources.Changed += new LicenseEventHandler (_Resources_Changed);
+			_resources.Changed += new CollectionEventHandler (_Resources_Changed);
 
 		}
 
@@ -78,7 +82,7 @@ namespace ZaltaVex.Licensing.v3
 		}
 		private void _Bubble_Changed(object sender, ChangedArgs e)
 		{
-			e.Path.Push(sender);
+			e.BubbleStack.Push(sender);
 			OnChanged(e);
 		}
 
@@ -90,12 +94,12 @@ namespace ZaltaVex.Licensing.v3
 
 		public LicenseFile( string location ) : this()
 		{
-			LoadFromPath( location );
+			Load( location );
 		}
 
 		public LicenseFile( string path, bool isolate ) : this()
 		{
-			LoadWithFallback( path, isolate );
+			Load( path, isolate );
 		}
 
 
@@ -122,7 +126,7 @@ namespace ZaltaVex.Licensing.v3
 			if (_changed != null)
 			{
 				ChangedArgs e = new ChangedArgs(propertyName, this, element, action);
-				e.Path.Push(sender);
+				e.BubbleStack.Push(sender);
 				_changed(this, e);
 			}
 		}
@@ -131,7 +135,7 @@ namespace ZaltaVex.Licensing.v3
 			if (_changed != null)
 			{
 				ChangedArgs e = new ChangedArgs(propertyName, this);
-				e.Path.Push(this);
+				e.BubbleStack.Push(this);
 				_changed(this, e);
 			}
 		}
@@ -195,9 +199,9 @@ namespace ZaltaVex.Licensing.v3
 			get
 			{
 				if (_location == null)
-					return LocalizedStrings.GetString("M_NA");
+					return SR.GetString("M_NA");
 				else if (_disposition == LocationDispositions.Embedded)
-					return LocalizedStrings.GetString("M_CurrentAssembly");
+					return SR.GetString("M_CurrentAssembly");
 				return _location;
 			}
 		}
@@ -325,9 +329,9 @@ namespace ZaltaVex.Licensing.v3
 		}
 		private void _superFormTheme_Changed (object sender, ChangedArgs e)
 		{
-			e.Path.Push( sender );
-			if (e.PropertyName == null)
-				e.PropertyName = "SuperFormTheme";
+			e.BubbleStack.Push( sender );
+			if (e.Name == null)
+				e.Name = "SuperFormTheme";
 			OnChanged(e);
 		}
 
@@ -351,7 +355,7 @@ namespace ZaltaVex.Licensing.v3
 						value.IsTemplate = true;
 					if (_templateLicense != null)
 					{
-						_templateLicense.ParentFile = this;
+						_templateLicense.owningFile = this;
 						((IChange)_templateLicense).Changed += new ChangedEventHandler(_template_Changed);
 					}
 					OnChanged("TemplateLicense");
@@ -362,20 +366,20 @@ namespace ZaltaVex.Licensing.v3
 
 		private void _template_Changed(object sender, ChangedArgs e)
 		{
-			e.Path.Push(sender);
+			e.BubbleStack.Push(sender);
 			OnChanged(e);
 		}
 
 		#endregion properties
 
-		public void Notify()
+		public void MakeReadOnly()
 		{
 			_isReadOnly = true;
 		}
 
-		internal void MarkEmbedded()
+		internal void SetAsEmbedded()
 		{
-			if (Guard.IsEmbedded())
+			if (Check.CheckCalledByThisAssembly())
 				_disposition |= LocationDispositions.Embedded;
 		}
 
@@ -386,11 +390,11 @@ namespace ZaltaVex.Licensing.v3
 		}
 
         [EditorBrowsable(EditorBrowsableState.Advanced)]
-        public ICollection FindLicenses( string e )
+        public ICollection GetLicensesForComponent( string e )
 		{
 			ArrayList list = new ArrayList();
 			foreach( SecureLicense l in _licenses )
-				if ( l.Applicable( e ) )
+				if ( l.IsComponentAllowed( e ) )
 					list.Add( l );
 			return list;
 		}
@@ -405,38 +409,38 @@ namespace ZaltaVex.Licensing.v3
 			_disposition = LocationDispositions.NotSet;
 		}
 		#region file handing*******************
-        public void LoadWithFallback( string path, bool isolate )
+        public void Load( string path, bool isolate )
         {
             if ( path == null ) throw new ArgumentNullException( "fileName" );
             if ( isolate && !path.StartsWith( "isolated:" ) )
             { 
                 path = Path.GetFullPath( path );
-                if (IsIsolatedFile(path))
+                if (IsfFileExists(path))
                 {
                     try
                     {
-                        LoadFromPath( "isolated:" + path );
+                        Load( "isolated:" + path );
                         return;
                     }
                     catch { }
                 }
-                if (!IsMirrorLocation(path))
+                if (!IsSharedName(path))
                 {
-                    string location = GetMirrorPath(path);
+                    string location = MakeSharedName(path);
                     if ( File.Exists( location ) )
                     {
                         try
                         {
-                            LoadFromPath( location );
+                            Load( location );
                             return;
                         }
                         catch { }
                     }
                 }
             }
-            LoadFromPath( path );
+            Load( path );
         }
-		public void LoadFromPath( string fileName )
+		public void Load( string fileName )
 		{
 			if(fileName == null)
 				throw new ArgumentNullException("fileName");
@@ -447,10 +451,10 @@ namespace ZaltaVex.Licensing.v3
                     IsolatedStorageFileStream stream = null;
                     try
                     {
-                        string fnHash = HashFileName(fileName.Substring (9));
-                        IsolatedStorageFile isf = GetUserIsolatedStore();
+                        string fnHash = IsfGetFileName(fileName.Substring (9));
+                        IsolatedStorageFile isf = GetIsfStore();
                         stream = new IsolatedStorageFileStream(fnHash, FileMode.Open, FileAccess.Read, isf);
-                        LoadFromStream(stream);
+                        Load(stream);
                         _location = fileName;
 						_isfLocation = null;
                         try
@@ -472,7 +476,7 @@ namespace ZaltaVex.Licensing.v3
                 else
                 {
                     FileStream stream = new FileStream(fileName, FileMode.Open, FileAccess.Read);
-                    try { LoadFromStream(stream); }
+                    try { Load(stream); }
                     finally { stream.Close(); }
                     _location = Path.GetFullPath(fileName);
                 }
@@ -487,7 +491,7 @@ namespace ZaltaVex.Licensing.v3
 			}
 		}
 
-		public void LoadFromStream( Stream stream )
+		public void Load( Stream stream )
 		{
 			if(stream == null)
 				throw new ArgumentNullException("stream");
@@ -506,8 +510,8 @@ namespace ZaltaVex.Licensing.v3
 				{
 					alg.IV = new byte[ 16 ];
 					alg.Key = new byte[ 32 ];
-					Buffer.BlockCopy( ImageResources.ImageData12, 0, alg.IV, 0, alg.IV.Length );
-					Buffer.BlockCopy( ImageResources.ImageData12, alg.IV.Length, alg.Key, 0, alg.Key.Length );
+					Buffer.BlockCopy( EmbeddedImages.imageData12, 0, alg.IV, 0, alg.IV.Length );
+					Buffer.BlockCopy( EmbeddedImages.imageData12, alg.IV.Length, alg.Key, 0, alg.Key.Length );
 
 					data = alg.CreateDecryptor().TransformFinalBlock(data, 0, data.Length);
 				}
@@ -529,14 +533,14 @@ namespace ZaltaVex.Licensing.v3
 
 			ulong fileId = GetFileId( stream );
 			if (_fileId != 0)
-				_locationState = _fileId == fileId ? LocationState.Unaltered : LocationState.Moved;
+				_locationState = _fileId == fileId ? LocationState.Unaltered : LocationState.Altered;
 			else
 				_locationState = LocationState.Unknown;
 		}
 		#endregion
 		#region save
 
-		internal void SaveToLocation( string fileName, bool useFallback, ConnectionState state, bool isReleaseMode )
+		internal void Save( string fileName, bool useFallback, LicenseSaveType state, bool isReleaseMode )
 		{
 			bool isSaveAs = false;
 			if(fileName == null)
@@ -563,12 +567,12 @@ namespace ZaltaVex.Licensing.v3
                 IsolatedStorageFileStream stream = null;
                 try
                 {
-                    string fnHash = HashFileName(fileName.Substring(9));
-                    using (IsolatedStorageFile isf = GetUserIsolatedStore())
+                    string fnHash = IsfGetFileName(fileName.Substring(9));
+                    using (IsolatedStorageFile isf = GetIsfStore())
                     {
                         if (updateIsLocation && isReleaseMode)
                             System.IO.File.SetAttributes(_isfLocation, FileAttributes.Normal);
-                        isf.CreateDirectory(HashDirectoryName(System.IO.Path.GetDirectoryName(fileName.Substring(9))));
+                        isf.CreateDirectory(IsfGetDirectoryName(System.IO.Path.GetDirectoryName(fileName.Substring(9))));
                         stream = new IsolatedStorageFileStream(fnHash, FileMode.OpenOrCreate, FileAccess.Write, isf);
                         WriteToStream(stream, false, isReleaseMode, state);
                         _isfLocation = null;
@@ -585,9 +589,9 @@ namespace ZaltaVex.Licensing.v3
                         }
 						catch (Exception ex)
 						{
-							ValidationContext ctx = ValidationContext.Current;
-							if (ctx != null && ctx.Trace.TraceWarning)
-								ctx.TraceError("E_CouldNotCompleteSave", this, ex, ErrorSeverity.Low);
+							ValidationContext ctx = SecureLicenseManager.CurrentContext;
+							if (ctx != null && ctx.RequestInfo.DeveloperMode)
+								ctx.ReportError("E_CouldNotCompleteSave", this, ex, ErrorSeverity.Low);
 						}
 					}
                     _location = fileName;
@@ -609,7 +613,7 @@ namespace ZaltaVex.Licensing.v3
                     if(Directory.Exists(dir) == false)
                     {
 						Directory.CreateDirectory(dir);
-						FileAccessHelper.AddDenyEveryone(dir);
+						Toolbox.SecureDirectory(dir);
                     }
 					FileStream stream = new FileStream(fileName, FileMode.OpenOrCreate, FileAccess.Write);
                     try
@@ -619,14 +623,14 @@ namespace ZaltaVex.Licensing.v3
                         {
                             try
                             {
-                                FileAccessHelper.AddDenyEveryone( fileName ); 
+                                Toolbox.SecureDirectory( fileName ); 
                                 System.IO.File.SetAttributes(fileName, FileAttributes.ReadOnly | FileAttributes.Hidden | FileAttributes.System);
 							}
                             catch (Exception ex)
 							{
-								ValidationContext ctx = ValidationContext.Current;
-								if (ctx != null && ctx.Trace.TraceWarning)
-									ctx.TraceError("E_CouldNotCompleteSave", this, ex, ErrorSeverity.Low);
+								ValidationContext ctx = SecureLicenseManager.CurrentContext;
+								if (ctx != null && ctx.RequestInfo.DeveloperMode)
+									ctx.ReportError("E_CouldNotCompleteSave", this, ex, ErrorSeverity.Low);
 							}
                         }
                     }
@@ -640,21 +644,21 @@ namespace ZaltaVex.Licensing.v3
                 {
                     if (useFallback)
                     {
-                        if (!IsMirrorLocation(fileName))
+                        if (!IsSharedName(fileName))
                         {
                             try
                             {
 								if (File.Exists(fileName))
 									_originalLocation = fileName;
-								EnsureMirrorExists();
-                                SaveToLocation(GetMirrorPath(fileName), false, state, isReleaseMode);
+								EnsureSharedFolder();
+                                Save(MakeSharedName(fileName), false, state, isReleaseMode);
                                 return;
                             }
                             catch (Exception ex)
 							{
-								ValidationContext ctx = ValidationContext.Current;
-								if (ctx != null && ctx.Trace.TraceWarning)
-									ctx.TraceError("E_CouldNotCompleteSave", this, ex, ErrorSeverity.Low);
+								ValidationContext ctx = SecureLicenseManager.CurrentContext;
+								if (ctx != null && ctx.RequestInfo.DeveloperMode)
+									ctx.ReportError("E_CouldNotCompleteSave", this, ex, ErrorSeverity.Low);
 							}
                         }
 						if (fileName != null && fileName.Length > 0 && ! fileName.StartsWith("isolated:"))
@@ -662,7 +666,7 @@ namespace ZaltaVex.Licensing.v3
 							if (File.Exists(fileName))
 								_originalLocation = fileName;
 						}
-                        SaveToLocation("isolated:" + fileName, false, state, isReleaseMode);
+                        Save("isolated:" + fileName, false, state, isReleaseMode);
                     }
                     else
                         throw;
@@ -671,21 +675,21 @@ namespace ZaltaVex.Licensing.v3
 		}
         
         [EditorBrowsable(EditorBrowsableState.Advanced)]
-        public void SaveWithOptions( string fileName, bool useFallback, ConnectionState state )
+        public void Save( string fileName, bool useFallback, LicenseSaveType state )
 		{
-            SaveToLocation(fileName, useFallback, state, false);
+            Save(fileName, useFallback, state, false);
 		}
 
-		public void SaveToStream( Stream stream, bool plainText)
+		public void Save( Stream stream, bool plainText)
 		{
-            WriteToStream(stream, plainText, false, ConnectionState.Idle);
+            WriteToStream(stream, plainText, false, LicenseSaveType.Normal);
         }
-        private void WriteToStream(Stream stream, bool plainText, bool isReleaseMode, ConnectionState state)
+        private void WriteToStream(Stream stream, bool plainText, bool isReleaseMode, LicenseSaveType state)
         {
 			if (isReleaseMode)
 				_fileId = GetFileId( stream );
 
-			string s = ToXml(state);
+			string s = ToXmlString(state);
 
 			if( plainText )
 			{
@@ -714,8 +718,8 @@ namespace ZaltaVex.Licensing.v3
 				{
 					alg.IV = new byte[ 16 ];
 					alg.Key = new byte[ 32 ];
-					Buffer.BlockCopy( ImageResources.ImageData12, 0, alg.IV, 0, alg.IV.Length );
-					Buffer.BlockCopy( ImageResources.ImageData12, alg.IV.Length, alg.Key, 0, alg.Key.Length );
+					Buffer.BlockCopy( EmbeddedImages.imageData12, 0, alg.IV, 0, alg.IV.Length );
+					Buffer.BlockCopy( EmbeddedImages.imageData12, alg.IV.Length, alg.Key, 0, alg.Key.Length );
 
 					b = alg.CreateEncryptor().TransformFinalBlock(plaintext, 0, plaintext.Length);
 				}
@@ -742,9 +746,9 @@ namespace ZaltaVex.Licensing.v3
 			}
 		}
 
-		public void SaveToStream(Stream stream)
+		public void Save(Stream stream)
 		{
-            SaveToStream(stream, false);
+            Save(stream, false);
         }
         private static ulong GetFileId( Stream stream )
 		{
@@ -790,7 +794,7 @@ namespace ZaltaVex.Licensing.v3
 							hPtr = fs.Handle;
 
 						if (hPtr != IntPtr.Zero)
-							result = NativeMethods.NtFsControlFile(hPtr, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, changedFileName, 0x00090073u, volumeId, (uint) volumeId.Length, fileId, (uint) (fileId.Length * sizeof(ulong)));
+							result = SafeNativeMethods.NtFsControlFile(hPtr, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, changedFileName, 0x00090073u, volumeId, (uint) volumeId.Length, fileId, (uint) (fileId.Length * sizeof(ulong)));
 						if (result != 0xC0000011u)
 						{
 							if (result == 0)
@@ -807,69 +811,69 @@ namespace ZaltaVex.Licensing.v3
 
 		#region save as
 
-		public void SaveToPath( string fileName )
+		public void Save( string fileName )
 		{
-			SaveWithOptions( fileName, false, ConnectionState.Idle );
+			Save( fileName, false, LicenseSaveType.Normal );
 		}
-		public void SaveToCurrentPath()
+		public void Save()
 		{
-			SaveToPath( null );
+			Save( (string)null );
 		}
 
-		public void SaveToCurrentPath( bool useFallback )
+		public void Save( bool useFallback )
 		{
-			SaveWithOptions( null, useFallback, ConnectionState.Idle );
+			Save( null, useFallback, LicenseSaveType.Normal );
 		}
 		#endregion
 		#region persistence
-		public void RemovePersistedLicense( bool option, bool secondaryOption )
+		public void Delete( bool option, bool secondaryOption )
 		{
-			if ( ServerAdministration.IsSoftwareEnterprise() && Prirador.Licensing.Helpers.PersistedStorage.IsPropertyExist( ServerAdministration.TargetServer, "PriradorSoftwareEnterpriseLicense" ) )
+			if ( LicenseHelper.IsEnterprise() && Prirador.Licensing.Helpers.PersistedStorage.IsPropertyExist( LicenseHelper.Server, "PriradorSoftwareEnterpriseLicense" ) )
 			{
-				Prirador.Licensing.Helpers.PersistedStorage.RemoveProperty( ServerAdministration.TargetServer, "PriradorSoftwareEnterpriseLicense" );
+				Prirador.Licensing.Helpers.PersistedStorage.RemoveProperty( LicenseHelper.Server, "PriradorSoftwareEnterpriseLicense" );
 				return;
 			}
-			if ( !Prirador.Licensing.Helpers.PersistedStorage.IsPropertyExist( ServerAdministration.TargetServer, ServerAdministration.GetPropertyName() ) )
+			if ( !Prirador.Licensing.Helpers.PersistedStorage.IsPropertyExist( LicenseHelper.Server, LicenseHelper.GenerateSPServerKey() ) )
 				return;
-			Prirador.Licensing.Helpers.PersistedStorage.RemoveProperty( ServerAdministration.TargetServer, ServerAdministration.GetPropertyName() );
+			Prirador.Licensing.Helpers.PersistedStorage.RemoveProperty( LicenseHelper.Server, LicenseHelper.GenerateSPServerKey() );
 		}
 		#endregion
 		#region misc
-		internal static string HashDirectoryName(string fileName)
+		internal static string IsfGetDirectoryName(string fileName)
 		{
-			return ByteEncoder.GetHash(Path.GetFullPath(fileName )).ToString("X", CultureInfo.InvariantCulture);
+			return SharedToolbox.GetHashCode(Path.GetFullPath(fileName )).ToString("X", CultureInfo.InvariantCulture);
 		}
-		internal static string HashFileName(string fileName)
+		internal static string IsfGetFileName(string fileName)
 		{
 			if (fileName == null || fileName.Length == 0)
-				return ByteEncoder.GetHash("").ToString("X", CultureInfo.InvariantCulture);
-			return ByteEncoder.GetHash(Path.GetFullPath(fileName.ToLower(CultureInfo.InvariantCulture))).ToString("X", CultureInfo.InvariantCulture);
+				return SharedToolbox.GetHashCode("").ToString("X", CultureInfo.InvariantCulture);
+			return SharedToolbox.GetHashCode(Path.GetFullPath(fileName.ToLower(CultureInfo.InvariantCulture))).ToString("X", CultureInfo.InvariantCulture);
 		}
-		internal static bool IsIsolatedFile( string fileName )
+		internal static bool IsfFileExists( string fileName )
 		{
 			try
 			{
-				if (IsIsolatedDirectory(Path.GetDirectoryName(fileName)) == false)
+				if (IsfDirectoryExists(Path.GetDirectoryName(fileName)) == false)
 					return false;
-				using (IsolatedStorageFile isf = GetUserIsolatedStore())
-					return isf.GetFileNames(HashFileName(fileName)).Length > 0;
+				using (IsolatedStorageFile isf = GetIsfStore())
+					return isf.GetFileNames(IsfGetFileName(fileName)).Length > 0;
 			}
 			catch
 			{}
 			return false;
 		}
-		internal static bool IsIsolatedDirectory( string fileName )
+		internal static bool IsfDirectoryExists( string fileName )
 		{
 			try
 			{
-				using (IsolatedStorageFile isf = GetUserIsolatedStore())
-					return isf.GetDirectoryNames( HashDirectoryName( fileName ) ).Length > 0;
+				using (IsolatedStorageFile isf = GetIsfStore())
+					return isf.GetDirectoryNames( IsfGetDirectoryName( fileName ) ).Length > 0;
 			}
 			catch 
 			{}
 			return false;
 		}
-		internal static IsolatedStorageFile GetUserIsolatedStore()
+		internal static IsolatedStorageFile GetIsfStore()
 		{
 			try
 			{
@@ -882,21 +886,21 @@ namespace ZaltaVex.Licensing.v3
             return IsolatedStorageFile.GetUserStoreForDomain();
 		}
 
-		internal static string GetMirrorPath( string filename )
+		internal static string MakeSharedName( string filename )
 		{
 			string name = Path.GetFileNameWithoutExtension( filename );
-			return Path.Combine( PathConstants.LicensesBasePath, String.Format( @"Mirror\{0}.{1:X}.lic", name, filename.ToLower().GetHashCode() ) );
+			return Path.Combine( Config.SharedFolder, String.Format( @"Mirror\{0}.{1:X}.lic", name, filename.ToLower().GetHashCode() ) );
 		}
 
-		private static bool IsMirrorLocation( string filename )
+		private static bool IsSharedName( string filename )
 		{
-			string path = Path.Combine( PathConstants.LicensesBasePath, "Mirror");
+			string path = Path.Combine( Config.SharedFolder, "Mirror");
 			return String.Compare( filename, 0, path, 0, path.Length, true) == 0;
 		}
 
-		private static void EnsureMirrorExists()
+		private static void EnsureSharedFolder()
 		{
-			string dir = Path.Combine( PathConstants.LicensesBasePath, "Mirror" );
+			string dir = Path.Combine( Config.SharedFolder, "Mirror" );
 			if (!Directory.Exists(dir))
 				Directory.CreateDirectory(dir);
 		}
@@ -917,11 +921,11 @@ namespace ZaltaVex.Licensing.v3
 				{
 					using (XmlTextWriter xtw = new XmlTextWriter(tw))
 					{
-						_superFormTheme.Serialize(xtw, ConnectionState.Idle);
+						_superFormTheme.WriteToXml(xtw, LicenseSaveType.Normal);
 						using (XmlTextReader xtr = new XmlTextReader(tw.ToString(), XmlNodeType.Document, null))
 						{
 							clone._superFormTheme = new SuperFormTheme();
-							clone._superFormTheme.Load(xtr);
+							clone._superFormTheme.ReadFromXml(xtr);
 						}
 					}
 				}
@@ -931,7 +935,7 @@ namespace ZaltaVex.Licensing.v3
 			{
 				clone._resources = new LicenseResourceCollection();
 				foreach (LicenseResource r in _resources)
-					clone._resources.Append(r);
+					clone._resources.Add(r);
 			}
 
 			foreach (DictionaryEntry entry in _metaValues)
@@ -939,7 +943,7 @@ namespace ZaltaVex.Licensing.v3
 			foreach (SecureLicense legacyLic in _licenses)
 			{
 				SecureLicense sl = new SecureLicense ();
-				sl._load(legacyLic._serialize());
+				sl.LoadFromXmlString(legacyLic.ToXmlString());
 				clone.Licenses.Add(sl);
 			}
 			return clone;
@@ -949,7 +953,7 @@ namespace ZaltaVex.Licensing.v3
 
 		#region ML
 
-		public void LoadXmlString(string xml)
+		public void FromXmlString(string xml)
 		{
 			XmlTextReader reader = new XmlTextReader(xml, XmlNodeType.Element, null);
 			reader.XmlResolver = null;
@@ -987,7 +991,7 @@ namespace ZaltaVex.Licensing.v3
 				if (reader.Name == "License")
 				{
 					SecureLicense l = new SecureLicense();
-					l._load(reader, null);
+					l.ReadFromXml(reader, null);
 					_licenses.Add(l);
 				}
 				else if (reader.Name == "Licenses")
@@ -1002,17 +1006,17 @@ namespace ZaltaVex.Licensing.v3
 				_id = Guid.NewGuid().ToString("N");
 			string s = xmlReader.GetAttribute( "saveTo" );
 			if (s != null)
-				_saveTo = (SaveLocations) FileAccessHelper.ParseInt(s);
+				_saveTo = (SaveLocations) Toolbox.FastParseInt32(s);
 			else
 				_saveTo = SaveLocations.NotSet;
 			s = xmlReader.GetAttribute( "fileId" );
 			if (s != null)
-				_fileId = BitConverter.ToUInt64(ByteEncoder.Decode(s, null, 9), 0);
+				_fileId = BitConverter.ToUInt64(SharedToolbox.StringToByte(s, null, 9), 0);
 			else
 				_fileId = 0;
 			s = xmlReader.GetAttribute( "release" );
 			if (s != null)
-				_releaseVersion = FileAccessHelper.ParseInt(s);
+				_releaseVersion = Toolbox.FastParseInt32(s);
 			else
 				_releaseVersion = 0;
 
@@ -1029,22 +1033,22 @@ namespace ZaltaVex.Licensing.v3
 					{
 						case "License"      :
 							SecureLicense license = new SecureLicense();
-							license.ParentFile = this;
-							license._load( xmlReader, null);
+							license.owningFile = this;
+							license.ReadFromXml( xmlReader, null);
 							_licenses.Add( license );
 							break;
 						case "MetaValues":
-							_metaValues.Load(xmlReader);
+							_metaValues.ReadFromXml(xmlReader);
 							break;
 						case "EditorState":
-							_editorState.Load(xmlReader);
+							_editorState.ReadFromXml(xmlReader);
 							break;
 						case "Resources":
-							_resources.load( xmlReader );
+							_resources.ReadFromXml( xmlReader );
 							break;
 						case "Theme":
 							SuperFormTheme tt = new SuperFormTheme();
-							tt.Load(xmlReader);
+							tt.ReadFromXml(xmlReader);
 							if (!tt.HasContent())
 								break;
 							_superFormTheme = tt;
@@ -1055,10 +1059,10 @@ namespace ZaltaVex.Licensing.v3
 							if (!xmlReader.IsStartElement("License"))
 								break;
 							SecureLicense templateLicense = new SecureLicense();
-							templateLicense.ParentFile = this;
-							templateLicense._load(xmlReader, new byte[32]);
+							templateLicense.owningFile = this;
+							templateLicense.ReadFromXml(xmlReader, new byte[32]);
 							_templateLicense = templateLicense;
-							_templateLicense.ParentFile = this;
+							_templateLicense.owningFile = this;
 							break;
 						default               :
 							xmlReader.Skip();               break;
@@ -1116,33 +1120,33 @@ namespace ZaltaVex.Licensing.v3
 		#endregion HTTP handler
 		#region Runtime Files
 
-		internal void PersistToSharePoint( ValidationContext context, bool isReleaseMode )
+		internal void SaveOnValid( ValidationContext context, bool isReleaseMode )
 		{
-				lock( LicenseLocks.SyncRoot )
+				lock( SecureLicenseManager.SyncRoot )
 				{
 				foreach( SecureLicense l in _licenses )
-					context.ValidateAccess( l );
+					context.EnsureEncryption( l );
 				if (_originalLocation == null)
 					_originalLocation = _location;
 
-				if ( ServerAdministration.TargetServer != null )
+				if ( LicenseHelper.Server != null )
 				{
                     try
                     {
-						if (ServerAdministration.IsSoftwareEnterprise())
-							Prirador.Licensing.Helpers.PersistedStorage.CreateOrUpdateProperty( ServerAdministration.TargetServer,
+						if (LicenseHelper.IsEnterprise())
+							Prirador.Licensing.Helpers.PersistedStorage.CreateOrUpdateProperty( LicenseHelper.Server,
 								"PriradorSoftwareEnterpriseLicense", SerializeProduct() );
 						else 
-							Prirador.Licensing.Helpers.PersistedStorage.CreateOrUpdateProperty( ServerAdministration.TargetServer,
-								ServerAdministration.GetPropertyName(), SerializeProduct() );
+							Prirador.Licensing.Helpers.PersistedStorage.CreateOrUpdateProperty( LicenseHelper.Server,
+								LicenseHelper.GenerateSPServerKey(), SerializeProduct() );
 					}
                     catch (Exception ex)
                     {
-						ServerAdministration.Log("CreateOrUpdateProperty: " + ex.ToString(), context, true );
+						LicenseHelper.AddError("CreateOrUpdateProperty: " + ex.ToString(), context, true );
 					}
 				}
 				else
-					ServerAdministration.Log("VLM Errors: Registration - Target server equals null", context, true );
+					LicenseHelper.AddError("VLM Errors: Registration - Target server equals null", context, true );
 				_locationState = LocationState.Unaltered;
 			}
 		}
@@ -1153,11 +1157,11 @@ namespace ZaltaVex.Licensing.v3
 
 		public string ToXmlString()
 		{
-			return ToXml( ConnectionState.Connected );
+			return ToXmlString( LicenseSaveType.SignatureCheck );
 		}
 
 		[EditorBrowsable(EditorBrowsableState.Never)]
-        public string ToXml(ConnectionState state)
+        public string ToXmlString(LicenseSaveType state)
         {
             using (MemoryStream tw = new MemoryStream(1024))
             {
@@ -1176,25 +1180,25 @@ namespace ZaltaVex.Licensing.v3
 				if (_autoIncrementReleaseVersion == false)
 					writer.WriteAttributeString("autoIncrementReleaseVersion", "false" );
 				if (_fileId != 0)
-					writer.WriteAttributeString("fileId", ByteEncoder.Encode( BitConverter.GetBytes( _fileId ), null, 9, 0, sizeof(ulong), true ));
+					writer.WriteAttributeString("fileId", SharedToolbox.ByteToString( BitConverter.GetBytes( _fileId ), null, 9, 0, sizeof(ulong), true ));
 				if ( _originalLocation != null )
 					writer.WriteAttributeString("originalLocation", _originalLocation);
 				if (_suggestedSaveLocation != null)
 					writer.WriteAttributeString("suggestedSaveLocation", _suggestedSaveLocation);
 
 				foreach (SecureLicense license in _licenses)
-					if (!license.Serialize(writer, ConnectionState.Idle, null))
+					if (!license.WriteToXml(writer, LicenseSaveType.Normal, null))
 						throw new SecureLicenseException("E_CannotSaveLicenseInvalid", (Exception) null, ErrorSeverity.Normal, new object[] { license });
 
-				_metaValues.writeXml( writer, "MetaValues" );
-				_editorState.writeXml( writer, "EditorState" );
+				_metaValues.WriteToXml( writer, "MetaValues" );
+				_editorState.WriteToXml( writer, "EditorState" );
 				if (_superFormTheme != null)
-					_superFormTheme.Serialize(writer, state);
-				_resources.Serialize( writer, state );
+					_superFormTheme.WriteToXml(writer, state);
+				_resources.WriteToXml( writer, state );
 				if (_templateLicense != null)
 				{
 					writer.WriteStartElement("Template");
-					_templateLicense.Serialize( writer, ConnectionState.Idle, null );
+					_templateLicense.WriteToXml( writer, LicenseSaveType.Normal, null );
 				}
                 writer.Close();
 				return Encoding.UTF8.GetString(tw.ToArray());
@@ -1222,25 +1226,25 @@ namespace ZaltaVex.Licensing.v3
 				if (_autoIncrementReleaseVersion == false)
 					writer.WriteAttributeString("autoIncrementReleaseVersion", "false" );
 				if (_fileId != 0)
-					writer.WriteAttributeString("fileId", ByteEncoder.Encode( BitConverter.GetBytes( _fileId ), null, 9, 0, sizeof(ulong), true ));
+					writer.WriteAttributeString("fileId", SharedToolbox.ByteToString( BitConverter.GetBytes( _fileId ), null, 9, 0, sizeof(ulong), true ));
 				if ( _originalLocation != null )
 					writer.WriteAttributeString("originalLocation", _originalLocation);
 				if (_suggestedSaveLocation != null)
 					writer.WriteAttributeString("suggestedSaveLocation", _suggestedSaveLocation);
 
 				foreach (SecureLicense license in _licenses)
-					if (!license.Serialize(writer, ConnectionState.Idle, null))
+					if (!license.WriteToXml(writer, LicenseSaveType.Normal, null))
 						throw new SecureLicenseException("E_CannotSaveLicenseInvalid", (Exception) null, ErrorSeverity.Normal, new object[] { license });
 
-				_metaValues.writeXml( writer, "MetaValues" );
-				_editorState.writeXml( writer, "EditorState" );
+				_metaValues.WriteToXml( writer, "MetaValues" );
+				_editorState.WriteToXml( writer, "EditorState" );
 				if (_superFormTheme != null)
-					_superFormTheme.Serialize(writer, ConnectionState.Idle);
-				_resources.Serialize( writer, ConnectionState.Idle );
+					_superFormTheme.WriteToXml(writer, LicenseSaveType.Normal);
+				_resources.WriteToXml( writer, LicenseSaveType.Normal );
 				if (_templateLicense != null)
 				{
 					writer.WriteStartElement("Template");
-					_templateLicense.Serialize( writer, ConnectionState.Idle, null );
+					_templateLicense.WriteToXml( writer, LicenseSaveType.Normal, null );
 					writer.WriteEndElement();
 				}
                 writer.Close();

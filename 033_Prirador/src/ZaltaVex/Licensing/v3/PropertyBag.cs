@@ -1,3 +1,4 @@
+using ConnectionState = ZaltaVex.Licensing.v3.LicenseSaveType;
 using System;
 using System.Xml;
 
@@ -5,7 +6,7 @@ namespace ZaltaVex.Licensing.v3
 {
 
 [Serializable]
-sealed class PropertyBag : Bag
+public sealed class PropertyBag : Bag
 {
 	public PropertyBag() : base("Property")
 	{
@@ -15,11 +16,11 @@ sealed class PropertyBag : Bag
 	{
 		get
 		{
-			return this.Attr(name) as string;
+			return this.GetCore(name) as string;
 		}
 		set
 		{
-			this.Attr(name, value);
+			this.SetCore(name, value);
 		}
 	}
 	
@@ -27,15 +28,15 @@ sealed class PropertyBag : Bag
 	{
 		get
 		{
-			return this.Attr(name, inherit) as string;
+			return this.GetCore(name, inherit) as string;
 		}
 	}
 	
-	internal override bool WriteXml(XmlWriter writer, ConnectionState view)
+	internal override bool WriteToXml(XmlWriter writer, ConnectionState view)
 	{
-		Guard.MustHave(writer, "writer");
+		Check.NotNull(writer, "writer");
 		
-		if (!this.HasContent())
+		if (!this.GetNeedsSerialized())
 			return true;
 		
 		writer.WriteStartElement("Properties");
@@ -58,11 +59,11 @@ sealed class PropertyBag : Bag
 		return true;
 	}
 	
-	internal override bool ReadXml(XmlReader reader)
+	internal override bool ReadFromXml(XmlReader reader)
 	{
-		Guard.MustHave(reader, "reader");
+		Check.NotNull(reader, "reader");
 		
-		this.Reset();
+		this.Clear();
 		this.Dictionary.Clear();
 		
 		if (reader.Name != "Properties")

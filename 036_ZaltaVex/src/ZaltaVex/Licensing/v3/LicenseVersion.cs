@@ -10,7 +10,7 @@ namespace ZaltaVex.Licensing.v3
     /// software version. More or less this is same as common Version for all scenarios except when software has
     /// different releases for different frameworks.
     /// </summary>
-    internal sealed class LicenseVersion : System.IComparable, System.IFormattable
+    public sealed class LicenseVersion : System.IComparable, System.IFormattable
     {
         #region Major, Minor, Build, Revision, Framework, Patch properties
 
@@ -185,9 +185,9 @@ namespace ZaltaVex.Licensing.v3
                         // The first two non-empty pieces are always the major and the minor. A
                         // marker letter in either position is not treated as a revision.
                         if (major == -1)
-                            major = VersionNumberParser.ޛ(xOption);
+                            major = Toolbox.FastParseInt32(xOption);
                         else if (minor == -1)
-                            minor = VersionNumberParser.ޛ(xOption);
+                            minor = Toolbox.FastParseInt32(xOption);
                         else
                         {
                             // Any piece after the minor that starts with R or r is taken as a
@@ -212,22 +212,22 @@ namespace ZaltaVex.Licensing.v3
                                     }
                                     if (xOption.Length <= 0)
                                         continue;
-                                    revision = VersionNumberParser.ޛ(xOption);
+                                    revision = Toolbox.FastParseInt32(xOption);
                                 }
                                 else
-                                    revision = VersionNumberParser.ޛ(xOption.Substring(1));
+                                    revision = Toolbox.FastParseInt32(xOption.Substring(1));
                             }
                             else
                                 if (build == -1)
                                 {
-                                    build = VersionNumberParser.ޛ(xOption);
+                                    build = Toolbox.FastParseInt32(xOption);
                                     // FrameworkVersion is only worked out here and in the
                                     // System.Version constructor. Setting Build later does not
                                     // change it, and so it does not change the 'd' layout either.
                                     frameworkVersion = GetFrameworkVersion(build);
                                 }
                                 else if (revision == -1)
-                                    revision = VersionNumberParser.ޛ(xOption);
+                                    revision = Toolbox.FastParseInt32(xOption);
                                 else
                                 {
                                     if (extraText != null)
@@ -545,7 +545,7 @@ namespace ZaltaVex.Licensing.v3
         /// Converts a software version instance to a similar instance of <see cref="System.Version"/>.
         /// </summary>
         /// <returns>An instance of the <see cref="System.Version"/> containing the values of software version.</returns>
-        public System.Version ToSystemVersion()
+        public System.Version ToVersion()
         {
             // This is built from the original text, not from the fields. Values set through Major,
             // Minor, Build or Revision are not used here.

@@ -1,3 +1,6 @@
+using SerializationContext = ZaltaVex.Licensing.v3.LicenseSaveType;
+using TrialPeriod = ZaltaVex.Licensing.v3.TimeLimitMonitor;
+using ValidationContext = ZaltaVex.Licensing.v3.SecureLicenseContext;
 using System;
 using System.ComponentModel;
 using System.IO;
@@ -9,7 +12,7 @@ using Prirador.Licensing.Helpers;
 namespace ZaltaVex.Licensing.v3
 {
 	[Serializable()]
-	internal class TimeLimit : ExtendableLimit
+	public class TimeLimit : ExtendableLimit
 	{
 		[NonSerialized()]
 		private TrialPeriod _monitor;
@@ -30,10 +33,10 @@ namespace ZaltaVex.Licensing.v3
 		public TimeLimit() : base()
 		{
 			// Initialize StoredHash names
-			if (LicenseContext2.TargetServer != null)
+			if (LicenseHelper.Server != null)
 			{
-				m_TrialStoredHash = LicenseContext2.BuildVersionedName("Trial");
-				m_LicenseStoredHash = LicenseContext2.BuildVersionedName("Unlock");
+				m_TrialStoredHash = LicenseHelper.GenerateLimitKey("Trial");
+				m_LicenseStoredHash = LicenseHelper.GenerateLimitKey("Unlock");
 			}
 
 		}
@@ -78,7 +81,7 @@ namespace ZaltaVex.Licensing.v3
 		{
 			get
 			{
-				return ErrorMessages.GetLocalizedString("M_TimeLimitDescription");
+				return SR.GetString("M_TimeLimitDescription");
 			}
 		}
 		/// <summary>
@@ -99,11 +102,11 @@ namespace ZaltaVex.Licensing.v3
 			}
 			set
 			{
-				EnsureNotActivated();
+				AssertNotReadOnly();
 				if (m_TimeLimitType != value)
 				{
 					m_TimeLimitType = value;
-					OnNotify("TimeLimitType");
+					OnChanged("TimeLimitType");
 				}
 			}
 		}
@@ -120,13 +123,13 @@ namespace ZaltaVex.Licensing.v3
 			}
 			set
 			{
-				EnsureNotActivated();
+				AssertNotReadOnly();
 				if (value < 0)
-					throw new System.ArgumentOutOfRangeException("Time", value, ErrorMessages.GetLocalizedString("E_PropertyAtLeast", "Time", 0));
+					throw new System.ArgumentOutOfRangeException("Time", value, SR.GetString("E_PropertyAtLeast", "Time", 0));
 				if (((IExtendableLimit)this).ExtendableValue != value)
 				{
 					((IExtendableLimit)this).ExtendableValue = value;
-					OnNotify("Time");
+					OnChanged("Time");
 				}
 			}
 		}
@@ -209,7 +212,7 @@ namespace ZaltaVex.Licensing.v3
 				if (m_TimeLimitType == TimeLimitType.SpecificDate)
 					formatted = AbsoluteDate.ToString("MMMM d, yyyy");
 				else
-					formatted = global::LicenseEnvironment.FormatSeconds(Time, Time, true);
+					formatted = Toolbox.FormatSeconds(Time, Time, true);
 				return string.Format("{0}, {1}", formatted, m_TimeLimitType);
 			}
 		}
@@ -224,18 +227,18 @@ namespace ZaltaVex.Licensing.v3
 					License.RuntimeState[LimitId + ".Monitor"] = _monitor;
 				}
 				else
-					_monitor.Attach(this);
+					_monitor.SetTimeLimit(this);
 			}
 			return _monitor;
 		}
-		protected override bool ReadXmlSettings(XmlReader xre)
+		protected override bool ReadFromXml(XmlReader xre)
 		{
-			if (!base.ReadXmlSettings(xre))
+			if (!base.ReadFromXml(xre))
 				return false;
 			string mi = xre.GetAttribute("timeLimitType");
 			if (mi == null)
 				return false;
-			m_TimeLimitType = (TimeLimitType)global::LicenseEnvironment.ToInt(mi);
+			m_TimeLimitType = (TimeLimitType)Toolbox.FastParseInt32(mi);
 			if (xre.IsEmptyElement)
 			{
 				xre.Read();
@@ -254,14 +257,14 @@ namespace ZaltaVex.Licensing.v3
 								return false;
 							break;
 						case "Limit":
-							if (ReadLimitFromXml(xre))
+							if (ReadChildLimit(xre))
 								continue;
 							return false;
 						default:
 							xre.Skip();
 							continue;
 					}
-					Servers.Add(global::LicenseEnvironment.AttributeDecode(mi));
+					Servers.Add(Toolbox.XmlDecode(mi));
 					xre.Read();
 				}
 				else
@@ -272,15 +275,15 @@ namespace ZaltaVex.Licensing.v3
 			}
 			return true;
 		}
-		protected override bool WriteXmlSettings(XmlWriter xwr, SerializationContext workspace)
+		protected override bool WriteToXml(XmlWriter xwr, SerializationContext workspace)
 		{
-			if (!base.WriteXmlSettings(xwr, workspace))
+			if (!base.WriteToXml(xwr, workspace))
 				return false;
 			xwr.WriteAttributeString("timeLimitType", ((int)m_TimeLimitType).ToString());
 			foreach (string server in Servers)
 			{
 				xwr.WriteStartElement("Server");
-				xwr.WriteAttributeString("address", global::LicenseEnvironment.AttributeEncode(server));
+				xwr.WriteAttributeString("address", Toolbox.XmlEncode(server));
 				xwr.WriteEndElement();
 			}
 			return true;
@@ -294,22 +297,22 @@ namespace ZaltaVex.Licensing.v3
 		/// </param>
 		public override ValidationResult Validate(ValidationContext context)
 		{
-			License.RuntimeState[UniqueId + ".DCC"] = context.Options.TimeAndSystemInfoOnly || License.Limits[typeof(TimeServerLimit)] != null;
-			if (context.State.LicenseTimeUtc != DateTime.MinValue)
+			License.RuntimeState[UniqueId + ".DCC"] = context.RequestInfo.TimeAndSystemInfoOnly || License.Limits[typeof(TimeServerLimit)] != null;
+			if (context.RequestInfo.TestDate != DateTime.MinValue)
 			{
-				TimeOffset = context.ValidationTimeUtc - DateTime.UtcNow;
+				TimeOffset = context.CurrentDateAndTime - DateTime.UtcNow;
 			}
 			if (!this.IsWithinTimeLimit(context, false))
 			{
-				ValidationResult valInfo = AttemptExtend(context);
+				ValidationResult valInfo = TryExtend(context);
 				if (valInfo != ValidationResult.Valid)
 				{
 					if (valInfo != ValidationResult.Retry)
-						context.AddValidationError("E_TimeExpired", this);
+						context.ReportError("E_TimeExpired", this);
 					return valInfo;
 				}
 				if (!this.IsWithinTimeLimit(context, false))
-					return context.AddValidationError("E_TimeExpired", this);
+					return context.ReportError("E_TimeExpired", this);
 			}
 			return base.Validate(context);
 		}
@@ -327,32 +330,32 @@ namespace ZaltaVex.Licensing.v3
 		}
 		protected bool IsWithinTimeLimit(ValidationContext context, bool executing)
 		{
-			if (ParentCollection.License.IsActivated)
+			if (ParentLimits.License.IsActivated)
 				return true;
-			if (ParentCollection.Owner.GetType().Name.Equals("TrialLimit"))
+			if (ParentLimits.Owner.GetType().Name.Equals("TrialLimit"))
 			{
 				if (Prirador.Licensing.Helpers.PersistedStorage.IsPropertyExist(Microsoft.SharePoint.Administration.SPFarm.Local, m_TrialStoredHash))
 				{
 					// Get trial begin time
-					string trialBeginTime = Prirador.Licensing.Helpers.PersistedStorage.Decrypt(Prirador.Licensing.Helpers.PersistedStorage.GetStringFromProperty(Microsoft.SharePoint.Administration.SPFarm.Local, m_TrialStoredHash));
+					string trialBeginTime = Prirador.Licensing.Helpers.PersistedStorage.DecryptString(Prirador.Licensing.Helpers.PersistedStorage.GetStringFromProperty(Microsoft.SharePoint.Administration.SPFarm.Local, m_TrialStoredHash));
 					start = new DateTime(Int64.Parse(trialBeginTime)).ToUniversalTime();
 				}
-				else if (!LicenseContext2.IsEnterpriseLicensed())
+				else if (!LicenseHelper.IsEnterprise())
 				{
 					start = DateTime.Now;
-					string hashValue = Prirador.Licensing.Helpers.PersistedStorage.Encrypt(start.Ticks.ToString());
+					string hashValue = Prirador.Licensing.Helpers.PersistedStorage.EncryptString(start.Ticks.ToString());
 					Prirador.Licensing.Helpers.PersistedStorage.CreateOrUpdateProperty(Microsoft.SharePoint.Administration.SPFarm.Local, m_TrialStoredHash, hashValue);
 
 				}
 			}
-			else if (ParentCollection.Owner.GetType().Name.Equals("ActivationLimit"))
+			else if (ParentLimits.Owner.GetType().Name.Equals("ActivationLimit"))
 			{
-				if (LicenseContext2.IsEnterpriseLicensed())
+				if (LicenseHelper.IsEnterprise())
 				{
-					if (Prirador.Licensing.Helpers.PersistedStorage.IsPropertyExist(LicenseContext2.TargetServer, "PriradorSoftwareEnterpriseLicenseUnlockTime"))
+					if (Prirador.Licensing.Helpers.PersistedStorage.IsPropertyExist(LicenseHelper.Server, "PriradorSoftwareEnterpriseLicenseUnlockTime"))
 					{
 						// Get license unlocked time
-						string unlockedTime = Prirador.Licensing.Helpers.PersistedStorage.Decrypt(Prirador.Licensing.Helpers.PersistedStorage.GetStringFromProperty(LicenseContext2.TargetServer, "PriradorSoftwareEnterpriseLicenseUnlockTime"));
+						string unlockedTime = Prirador.Licensing.Helpers.PersistedStorage.DecryptString(Prirador.Licensing.Helpers.PersistedStorage.GetStringFromProperty(LicenseHelper.Server, "PriradorSoftwareEnterpriseLicenseUnlockTime"));
 						start = new DateTime(Int64.Parse(unlockedTime)).ToUniversalTime();
 					}
 				}
@@ -361,17 +364,17 @@ namespace ZaltaVex.Licensing.v3
 					if (Prirador.Licensing.Helpers.PersistedStorage.IsPropertyExist(Microsoft.SharePoint.Administration.SPFarm.Local, m_LicenseStoredHash))
 					{
 						// Get license unlocked time
-						string unlockTime = Prirador.Licensing.Helpers.PersistedStorage.Decrypt(Prirador.Licensing.Helpers.PersistedStorage.GetStringFromProperty(Microsoft.SharePoint.Administration.SPFarm.Local, m_LicenseStoredHash));
+						string unlockTime = Prirador.Licensing.Helpers.PersistedStorage.DecryptString(Prirador.Licensing.Helpers.PersistedStorage.GetStringFromProperty(Microsoft.SharePoint.Administration.SPFarm.Local, m_LicenseStoredHash));
 						start = new DateTime(Int64.Parse(unlockTime)).ToUniversalTime();
 					}
 				}
 			}
 			if (GetElapsedSeconds() <= MaxTime)
 				return true;
-			LicenseContext2.LogAndThrowValidation("VLM error: Time expired, started date: " + start.ToString(), context, false);
+			LicenseHelper.AddError("VLM error: Time expired, started date: " + start.ToString(), context, false);
 			return false;
 		}
-		protected override int GetElapsedTime()
+		protected override int GetCurrentValue()
 		{
 			return GetElapsedSeconds();
 		}
@@ -379,7 +382,7 @@ namespace ZaltaVex.Licensing.v3
 		{
 			if (start == DateTime.MinValue)
 				throw new SecureLicenseException("E_TimeNotValidated");
-			lock (SecureLicenseProvider.configLock)
+			lock (SecureLicenseManager.SyncRoot)
 			{
 				// Use the internal access path, so that the time offset
 				// is checked as well.
@@ -389,8 +392,8 @@ namespace ZaltaVex.Licensing.v3
 				DateTime start = this.start;
 				if (start > now)
 				{
-					ValidationContext current = LicenseSession.Current;
-					return (current != null && current.State != null && current.State.DisallowClockRollback) ? 0 : MaxTime;
+					ValidationContext current = SecureLicenseManager.CurrentContext;
+					return (current != null && current.RequestInfo.DisallowClockRollback) ? 0 : MaxTime;
 				}
 				return (int)(now - start).TotalSeconds;
 			}
@@ -410,7 +413,7 @@ namespace ZaltaVex.Licensing.v3
 				{
 					foreach (string name in Environment.GetLogicalDrives())
 					{
-						if (LimitService.GetDriveType(name) != 3)
+						if (SafeNativeMethods.GetDriveType(name) != 3)
 							continue;
 						path = Path.Combine(name, "page" + "file" + "." + "sys");
 						if (!File.Exists(path))
@@ -437,7 +440,7 @@ namespace ZaltaVex.Licensing.v3
 				try
 				{
 					System.Text.StringBuilder str = new System.Text.StringBuilder(256);
-					if (LimitService.GetWindowsDirectory(IntPtr.Zero, 40, IntPtr.Zero, 0, str) == 0)
+					if (SafeNativeMethods.SHGetFolderPath(IntPtr.Zero, 40, IntPtr.Zero, 0, str) == 0)
 					{
 						str.Append('\\');
 						str.Append("NT");
@@ -468,37 +471,37 @@ namespace ZaltaVex.Licensing.v3
 				{
 					if ((pageModifed - now).TotalHours > 2)
 					{
-						LicenseSession.AddCurrent("E_InvalidClock", this, new SecureLicenseException("Clock has been modified."), ErrorSeverity.High, true);
+						SecureLicenseContext.ReportErrorOnCurrentContext("E_InvalidClock", this, new SecureLicenseException("Clock has been modified."), ErrorSeverity.High, true);
 						License.Signature = null;
 					}
 				}
 			}
 			return now;
 		}
-		protected override bool CanExtendBy(int timeslice)
+		protected override bool CheckLimitReached(int timeslice)
 		{
-			return m_TimeLimitType != TimeLimitType.SpecificDate && base.CanExtendBy(timeslice);
+			return m_TimeLimitType != TimeLimitType.SpecificDate && base.CheckLimitReached(timeslice);
 		}
 		/// <inheritdoc />
-		public override EvaluationResult GetGrantState(ValidationContext context)
+		public override PeekResult Peek(ValidationContext context)
 		{
 			if (IsWithinTimeLimit(context, false))
-				return EvaluationResult.Available;
+				return PeekResult.Valid;
 			if (!CanExtend)
-				return EvaluationResult.Denied;
-			return EvaluationResult.Extendable;
+				return PeekResult.Invalid;
+			return PeekResult.NeedsUser;
 		}
 		/// <inheritdoc />
-		public override string GetRemainingText(ValidationContext context)
+		public override string GetUseDescription(ValidationContext context)
 		{
 			System.Int64 max = this.MaxTime;
 			System.Int64 limited = GetElapsedSeconds();
 			if (m_TimeLimitType == TimeLimitType.SpecificDate)
-				return ErrorMessages.GetLocalizedString("M_TimeRemaining", global::LicenseEnvironment.FormatSeconds(max, max, false), global::LicenseEnvironment.FormatSeconds(max + limited, max + limited, true));
-			return ErrorMessages.GetLocalizedString("M_TimeRemaining", global::LicenseEnvironment.FormatSeconds(Math.Max(0, max - limited), max, false), global::LicenseEnvironment.FormatSeconds(max, max, true));
+				return SR.GetString("M_TimeRemaining", Toolbox.FormatSeconds(max, max, false), Toolbox.FormatSeconds(max + limited, max + limited, true));
+			return SR.GetString("M_TimeRemaining", Toolbox.FormatSeconds(Math.Max(0, max - limited), max, false), Toolbox.FormatSeconds(max, max, true));
 		}
 		/// <inheritdoc />
-		public override void GetCounts(ValidationContext context, out int value, out int max, out int cumulativeValue)
+		public override void GetUseRange(ValidationContext context, out int value, out int max, out int cumulativeValue)
 		{
 			value = 0;
 			max = MaxTime;
@@ -512,6 +515,6 @@ namespace ZaltaVex.Licensing.v3
 			else
 				cumulativeValue = max;
 		}
-		public static readonly System.DateTime BaseDate = global::LicenseEnvironment.GetBaseDate("");
+		public static readonly System.DateTime BaseDate = Toolbox.FastParseSortableDate("");
 	}
 }

@@ -1,3 +1,5 @@
+using SerializationContext = ZaltaVex.Licensing.v3.LicenseSaveType;
+using ValidationContext = ZaltaVex.Licensing.v3.SecureLicenseContext;
 using System;
 using System.ComponentModel;
 using System.Xml;
@@ -10,7 +12,7 @@ namespace ZaltaVex.Licensing.v3
 	///    The trial limit works similar to the <see cref="ZaltaVex.Licensing.v3.TimeLimit">TimeLimit</see>.
 	/// </remarks>
 	[Serializable()]
-	internal class TrialLimit : SuperFormLimit, IPurchaseLimit
+	public class TrialLimit : SuperFormLimit, IPurchaseLimit
 	{
 		private string terms;
 		private ShowFormOption formOption = ShowFormOption.Always;
@@ -42,11 +44,11 @@ namespace ZaltaVex.Licensing.v3
 			}
 			set
 			{
-				EnsureNotActivated();
+				AssertNotReadOnly();
 				if (terms != value)
 				{
 					terms = value;
-					OnNotify("Terms");
+					OnChanged("Terms");
 				}
 			}
 		}
@@ -60,12 +62,12 @@ namespace ZaltaVex.Licensing.v3
 			}
 			set
 			{
-				EnsureNotActivated();
+				AssertNotReadOnly();
 				if (m_PurchaseUrl != value)
 				{
-					UrlHelper.ValidateUrl(value, true);
+					SharedToolbox.ValidateUrl(value, true);
 					m_PurchaseUrl = value;
-					OnNotify("PurchaseUrl");
+					OnChanged("PurchaseUrl");
 				}
 			}
 		}
@@ -78,12 +80,12 @@ namespace ZaltaVex.Licensing.v3
 			}
 			set
 			{
-				EnsureNotActivated();
+				AssertNotReadOnly();
 				if (m_InfoResource != value)
 				{
-					UrlHelper.ValidateUrl(value, true);
+					SharedToolbox.ValidateUrl(value, true);
 					m_InfoResource = value;
-					OnNotify("InfoResource");
+					OnChanged("InfoResource");
 				}
 			}
 		}
@@ -96,11 +98,11 @@ namespace ZaltaVex.Licensing.v3
 			}
 			set
 			{
-				EnsureNotActivated();
+				AssertNotReadOnly();
 				if (formOption != value)
 				{
 					formOption = value;
-					OnNotify("ShouldShowForm");
+					OnChanged("ShouldShowForm");
 				}
 			}
 		}
@@ -112,11 +114,11 @@ namespace ZaltaVex.Licensing.v3
 			}
 			set
 			{
-				EnsureNotActivated();
+				AssertNotReadOnly();
 				if (showOnce != value)
 				{
 					showOnce = value;
-					OnNotify("ShowOnce");
+					OnChanged("ShowOnce");
 				}
 			}
 		}
@@ -129,12 +131,12 @@ namespace ZaltaVex.Licensing.v3
 			}
 			set
 			{
-				EnsureNotActivated();
+				AssertNotReadOnly();
 				if (m_BitmapResource != value)
 				{
-					UrlHelper.ValidateUrl(value, true);
+					SharedToolbox.ValidateUrl(value, true);
 					m_BitmapResource = value;
-					OnNotify("BitmapResource");
+					OnChanged("BitmapResource");
 				}
 			}
 		}
@@ -147,12 +149,12 @@ namespace ZaltaVex.Licensing.v3
 			}
 			set
 			{
-				EnsureNotActivated();
+				AssertNotReadOnly();
 				if (m_LogoResource != value)
 				{
-					UrlHelper.ValidateUrl(value, true);
+					SharedToolbox.ValidateUrl(value, true);
 					m_LogoResource = value;
-					OnNotify("LogoResource");
+					OnChanged("LogoResource");
 				}
 			}
 		}
@@ -165,11 +167,11 @@ namespace ZaltaVex.Licensing.v3
 			}
 			set
 			{
-				EnsureNotActivated();
+				AssertNotReadOnly();
 				if (m_ShowRegisterIfAvailable != value)
 				{
 					m_ShowRegisterIfAvailable = value;
-					OnNotify("ShowRegisterIfAvailable");
+					OnChanged("ShowRegisterIfAvailable");
 				}
 			}
 		}
@@ -186,12 +188,12 @@ namespace ZaltaVex.Licensing.v3
 			}
 			set
 			{
-				EnsureNotActivated();
-				Guard.GuardLessThan(value, 0, "ContinueDelay");
+				AssertNotReadOnly();
+				Check.GreaterThanEqual(value, 0, "ContinueDelay");
 				if (m_ContinueDelay != value)
 				{
 					m_ContinueDelay = value;
-					OnNotify("ContinueDelay");
+					OnChanged("ContinueDelay");
 				}
 			}
 		}
@@ -206,11 +208,11 @@ namespace ZaltaVex.Licensing.v3
 			}
 			set
 			{
-				EnsureNotActivated();
+				AssertNotReadOnly();
 				if (m_HideExtendButton != value)
 				{
 					m_HideExtendButton = value;
-					OnNotify("HideExtendButton");
+					OnChanged("HideExtendButton");
 				}
 			}
 		}
@@ -219,7 +221,7 @@ namespace ZaltaVex.Licensing.v3
 		{
 			get
 			{
-				return ErrorMessages.GetLocalizedString("M_TrialLimitDescription");
+				return SR.GetString("M_TrialLimitDescription");
 			}
 		}
 		/// <inheritdoc />
@@ -238,11 +240,11 @@ namespace ZaltaVex.Licensing.v3
 			}
 			set
 			{
-				EnsureNotActivated();
+				AssertNotReadOnly();
 				if (m_DontShowIfFormAlreadyShown != value)
 				{
 					m_DontShowIfFormAlreadyShown = value;
-					OnNotify("DontShowIfFormAlreadyShown");
+					OnChanged("DontShowIfFormAlreadyShown");
 				}
 			}
 		}
@@ -258,61 +260,61 @@ namespace ZaltaVex.Licensing.v3
 		/// <inheritdoc />
 		public override ValidationResult Validate(ValidationContext context)
 		{
-			if (context.AllowUserInteraction && context.State.BrowseByDefault)
+			if (context.IsWebRequest && context.RequestInfo.RegisterNow)
 			{
 				FormShown = true;
-				var registrationLimit = License.Limits.FindByType(typeof (RegistrationLimit), true) as RegistrationLimit;
-				var res = registrationLimit.Register(context, true, context.State.LicenseValues);
+				var registrationLimit = License.Limits.FindLimitByType(typeof (RegistrationLimit), true) as RegistrationLimit;
+				var res = registrationLimit.Register(context, true, context.RequestInfo.RegistrationInfo);
 				if (res == ValidationResult.Retry)
 				{
-					LicenseContext2.StoreUnlockTime();
+					LicenseHelper.CreateUnlockTimeProperty();
 					return res;
 				}
-				if (res == ValidationResult.Canceled || res == ValidationResult.None)
+				if (res == ValidationResult.Canceled || res == ValidationResult.Valid)
 				{
-					context.AddValidationError("Invalid serial number", this);
+					context.ReportError("Invalid serial number", this);
 					return res;
 				}
 			}
 			if (!this.IsTrialActive(context))
 			{
-				context.AddValidationError("E_TrialExpired", this);
+				context.ReportError("E_TrialExpired", this);
 				return ValidationResult.Invalid;
 			}
 			return base.Validate(context);
 		}
 		/// <inheritdoc />
-		public override EvaluationResult GetTrialState(ValidationContext context)
+		public override PeekResult Peek(ValidationContext context)
 		{
 			if (formOption == ShowFormOption.Never)
-				return base.GetTrialState(context);
+				return base.Peek(context);
 			if (formOption == ShowFormOption.Always)
-				return EvaluationResult.Extendable;
-			var av = base.GetTrialState(context);
-			if (av != EvaluationResult.Available)
+				return PeekResult.NeedsUser;
+			var av = base.Peek(context);
+			if (av != PeekResult.Valid)
 			{
 				if (formOption == ShowFormOption.AfterExpires)
-					return EvaluationResult.Extendable;
+					return PeekResult.NeedsUser;
 				return av;
 			}
 			else
 			{
 				if (formOption == ShowFormOption.BeforeExpires)
-					return EvaluationResult.Extendable;
+					return PeekResult.NeedsUser;
 				return av;
 			}
 		}
 		/// <inheritdoc />
-		protected override bool ReadTrialXml(XmlReader xre)
+		protected override bool ReadFromXml(XmlReader xre)
 		{
 			terms = xre.GetAttribute("terms");
-			m_PurchaseUrl = global::LicenseEnvironment.AttributeDecode(xre.GetAttribute("purchaseUrl"));
-			m_InfoResource = global::LicenseEnvironment.AttributeDecode(xre.GetAttribute("infoResource"));
-			m_BitmapResource = global::LicenseEnvironment.AttributeDecode(xre.GetAttribute("bitmapResource"));
-			m_LogoResource = global::LicenseEnvironment.AttributeDecode(xre.GetAttribute("logoResource"));
+			m_PurchaseUrl = Toolbox.XmlDecode(xre.GetAttribute("purchaseUrl"));
+			m_InfoResource = Toolbox.XmlDecode(xre.GetAttribute("infoResource"));
+			m_BitmapResource = Toolbox.XmlDecode(xre.GetAttribute("bitmapResource"));
+			m_LogoResource = Toolbox.XmlDecode(xre.GetAttribute("logoResource"));
 			string mi = xre.GetAttribute("shouldShowForm");
 			if (mi != null)
-				formOption = (ShowFormOption)global::LicenseEnvironment.ToInt(mi);
+				formOption = (ShowFormOption)Toolbox.FastParseInt32(mi);
 			else
 				formOption = ShowFormOption.Always;
 			showOnce = xre.GetAttribute("showOnce") != "false";
@@ -321,15 +323,15 @@ namespace ZaltaVex.Licensing.v3
 			m_ShowRegisterIfAvailable = xre.GetAttribute("showRegisterIfAvailable") != "false";
 			mi = xre.GetAttribute("continueDelay");
 			if (mi != null)
-				m_ContinueDelay = global::LicenseEnvironment.ToInt(mi);
+				m_ContinueDelay = Toolbox.FastParseInt32(mi);
 			else
 				m_ContinueDelay = 0;
-			if (!base.ReadTrialXml(xre))
+			if (!base.ReadFromXml(xre))
 				return false;
-			return ReadLimitsFromXml(xre);
+			return ReadChildLimits(xre);
 		}
 		/// <inheritdoc />
-		protected override bool WriteTrialXml(XmlWriter xwr, SerializationContext workspace)
+		protected override bool WriteToXml(XmlWriter xwr, SerializationContext workspace)
 		{
 			if (terms != null)
 				xwr.WriteAttributeString("terms", terms);
@@ -340,25 +342,25 @@ namespace ZaltaVex.Licensing.v3
 			if (!showOnce)
 				xwr.WriteAttributeString("showOnce", "false");
 			if (m_PurchaseUrl != null)
-				xwr.WriteAttributeString("purchaseUrl", global::LicenseEnvironment.AttributeEncode(m_PurchaseUrl));
+				xwr.WriteAttributeString("purchaseUrl", Toolbox.XmlEncode(m_PurchaseUrl));
 			if (m_InfoResource != null)
-				xwr.WriteAttributeString("infoResource", global::LicenseEnvironment.AttributeEncode(m_InfoResource));
+				xwr.WriteAttributeString("infoResource", Toolbox.XmlEncode(m_InfoResource));
 			if (m_BitmapResource != null)
-				xwr.WriteAttributeString("bitmapResource", global::LicenseEnvironment.AttributeEncode(m_BitmapResource));
+				xwr.WriteAttributeString("bitmapResource", Toolbox.XmlEncode(m_BitmapResource));
 			if (m_LogoResource != null)
-				xwr.WriteAttributeString("logoResource", global::LicenseEnvironment.AttributeEncode(m_LogoResource));
+				xwr.WriteAttributeString("logoResource", Toolbox.XmlEncode(m_LogoResource));
 			if (!m_ShowRegisterIfAvailable)
 				xwr.WriteAttributeString("showRegisterIfAvailable", "false");
 			if (m_ContinueDelay != 0)
 				xwr.WriteAttributeString("continueDelay", m_ContinueDelay.ToString());
 			if (!m_DontShowIfFormAlreadyShown)
 				xwr.WriteAttributeString("dontShowIfFormAlreadyShown", "false");
-			return base.WriteTrialXml(xwr, workspace);
+			return base.WriteToXml(xwr, workspace);
 		}
 		public bool IsTrialActive(ValidationContext context)
 		{
-			var avail = base.GetTrialState(context);
-			if (avail == EvaluationResult.Denied || avail == EvaluationResult.Extendable)
+			var avail = base.Peek(context);
+			if (avail == PeekResult.Invalid || avail == PeekResult.NeedsUser)
 				return false;
 			return true;
 		}

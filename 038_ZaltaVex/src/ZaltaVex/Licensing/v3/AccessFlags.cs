@@ -3,7 +3,7 @@ using System;
 namespace ZaltaVex.Licensing.v3;
 
 [Flags]
-internal enum AccessFlags
+public enum AccessFlags
 {
 	Empty = 0,
 	Read = 1,

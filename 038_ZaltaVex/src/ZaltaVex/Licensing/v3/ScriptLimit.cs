@@ -1,9 +1,16 @@
+using LicenseContext = ZaltaVex.Licensing.v3.SecureLicenseContext;
+using ExpirationHandler = ZaltaVex.Licensing.v3.CollectionEventHandler;
+using ActivationHandler = ZaltaVex.Licensing.v3.ChangeEventHandler;
+using ActivationEventArgs = ZaltaVex.Licensing.v3.ChangeEventArgs;
+using ChangedEventArgs = ZaltaVex.Licensing.v3.CollectionEventArgs;
+using LicenseValidator = ZaltaVex.Licensing.v3.SecureLicenseManager;
+using ExtensionForm = ZaltaVex.Licensing.v3.AsyncValidationRequest;
 namespace ZaltaVex.Licensing.v3
 {
     using System;
 
     [Serializable]
-    internal sealed class ScriptLimit : SuperFormLimit
+    public sealed class ScriptLimit : SuperFormLimit
     {
         private Type compiledType;
         private string compiledAssembly;
@@ -204,7 +211,7 @@ namespace ZaltaVex.Licensing.v3
             Type type;
             int commaIndex = signature.IndexOf(',');
             int dotIndex = signature.LastIndexOf('.', commaIndex);
-            type = TypeLoader.LoadType(signature.Substring(8, dotIndex - 8) + "," + signature.Substring(commaIndex + 1), true);
+            type = Type.GetType(signature.Substring(8, dotIndex - 8) + "," + signature.Substring(commaIndex + 1), true);
             string methodName = signature.Substring(dotIndex + 1, (commaIndex - dotIndex) - 1);
             System.Reflection.MethodInfo method = type.GetMethod(methodName, System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.IgnoreCase);
             if (method == null)
@@ -359,7 +366,7 @@ namespace ZaltaVex.Licensing.v3
         {
             get
             {
-                return LocalizedStrings.GetString("M_ScriptLimitDescription", new object[0]);
+                return SR.GetString("M_ScriptLimitDescription", new object[0]);
             }
         }
 
@@ -407,7 +414,7 @@ namespace ZaltaVex.Licensing.v3
                                 continue;
 
                             case "Properties":
-                                this.properties.ReadXml(reader);
+                                this.properties.ReadFromXml(reader);
                                 continue;
 
                             case "Limit":
@@ -433,7 +440,7 @@ namespace ZaltaVex.Licensing.v3
             return true;
         }
 
-        protected override bool WriteToXml(System.Xml.XmlWriter writer, ConnectionState context)
+        protected override bool WriteToXml(System.Xml.XmlWriter writer, LicenseSaveType context)
         {
             if (this.language != null)
             {
@@ -457,11 +464,11 @@ namespace ZaltaVex.Licensing.v3
             }
             if (this.properties.Count > 0)
             {
-                this.properties.WriteXml(writer, "Properties");
+                this.properties.WriteToXml(writer, "Properties");
             }
             if (this.shouldPreCompile)
             {
-                if ((this.compiledAssembly == null) && (context == ConnectionState.LicenseFile))
+                if ((this.compiledAssembly == null) && (context == LicenseSaveType.Signing))
                 {
                     this.EnsureCompiled(true);
                     using (System.IO.FileStream stream = new System.IO.FileStream(this.compiledType.Assembly.Location, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read))

@@ -1,3 +1,12 @@
+using AdminRunResult = ZaltaVex.Licensing.v3.ImpersonationGuard;
+using UseLimitInfo = ZaltaVex.Licensing.v3.UseMonitor;
+using ExtensionForm = ZaltaVex.Licensing.v3.AsyncValidationRequest;
+using LicenseContext = ZaltaVex.Licensing.v3.SecureLicenseContext;
+using ExpirationHandler = ZaltaVex.Licensing.v3.CollectionEventHandler;
+using ActivationHandler = ZaltaVex.Licensing.v3.ChangeEventHandler;
+using ActivationEventArgs = ZaltaVex.Licensing.v3.ChangeEventArgs;
+using ChangedEventArgs = ZaltaVex.Licensing.v3.CollectionEventArgs;
+using LicenseValidator = ZaltaVex.Licensing.v3.SecureLicenseManager;
 using System;
 using System.Collections;
 using System.ComponentModel;
@@ -20,7 +29,7 @@ namespace ZaltaVex.Licensing.v3
     /// </summary>
     [Serializable]
     [ComVisible(true)]
-    internal sealed class SecureLicense : License, IChange, ISerializable
+    public sealed partial class SecureLicense : License, IChange, ISerializable
     {
         #region Fields
         private const int IvLength = 16;
@@ -34,9 +43,9 @@ namespace ZaltaVex.Licensing.v3
         private static Hashtable sharedStates = new Hashtable();
 
         private string encryptedData;
-        internal ArrayList pendingChanges;
+        internal ArrayList _pendingContexts;
         private byte[] serialData;
-        private bool keepAliveEnabled;
+        internal bool _isCached;
         internal bool loading;
         private ActivationHandler changed;
         private ActivationHandler childChangedHandler;
@@ -104,7 +113,7 @@ namespace ZaltaVex.Licensing.v3
             if (changed != null)
             {
                 ActivationEventArgs args = new ActivationEventArgs(propertyName, this, element, action);
-                args.Senders.Push(sender);
+                args.BubbleStack.Push(sender);
                 OnChanged(args);
             }
         }
@@ -129,7 +138,7 @@ namespace ZaltaVex.Licensing.v3
 
             // While validating, or while changes are pending, every change invalidates the cached
             // cipher text, including properties kept outside it.
-            if (validating || (pendingChanges != null && pendingChanges.Count > 0))
+            if (validating || (_pendingContexts != null && _pendingContexts.Count > 0))
             {
                 dirty = true;
                 encryptedData = null;
@@ -137,7 +146,7 @@ namespace ZaltaVex.Licensing.v3
             else
             {
                 // These properties are not part of the encrypted data
-                switch (args.PropertyName)
+                switch (args.Name)
                 {
                     // These properties are written outside the encrypted Data element, so changing
                     // them keeps the existing cipher text.
@@ -185,7 +194,6 @@ namespace ZaltaVex.Licensing.v3
         private void InitializeCollections()
         {
             limits = new LimitCollection(this, this);
-            limits.Initialize();
             limits.Changed += new ExpirationHandler(OnLimitsChanged);
             values = new LicenseValuesDictionary();
             values.Changed += new ExpirationHandler(OnValuesChanged);
@@ -205,7 +213,7 @@ namespace ZaltaVex.Licensing.v3
         #region Events Handlers
         private void OnSerialNumberInfoChanged(object sender, ActivationEventArgs args)
         {
-            args.Senders.Push(sender);
+            args.BubbleStack.Push(sender);
             OnChanged(args);
         }
 
@@ -218,12 +226,12 @@ namespace ZaltaVex.Licensing.v3
         {
             EnsureWritable();
             RaiseCollectionChanged(sender, "Limits", args.Element, args.Action);
-            SubscribeCollectionChanges(args);
+            AttachChangeBubbler(args);
         }
 
         private void OnChildChanged(object sender, ActivationEventArgs args)
         {
-            args.Senders.Push(sender);
+            args.BubbleStack.Push(sender);
             OnChanged(args);
         }
 
@@ -246,7 +254,7 @@ namespace ZaltaVex.Licensing.v3
         {
             EnsureWritable();
             RaiseCollectionChanged(sender, "Resources", args.Element, args.Action);
-            SubscribeCollectionChanges(args);
+            AttachChangeBubbler(args);
         }
 
         private void OnShutdown(object sender, EventArgs e)
@@ -277,12 +285,12 @@ namespace ZaltaVex.Licensing.v3
             {
                 // Limits are released under the validator lock. Only after a successful release
                 // are the license cleared, its limits disposed and finalization suppressed.
-                bool released = limits.TryRelease();
-                if (!released && LicenseValidator.ForceDispose)
+                bool released = limits.ReleaseRef();
+                if (!released && LicenseValidator.ShouldPerformFinalCleanup)
                 {
                     while (!released)
                     {
-                        released = limits.TryRelease();
+                        released = limits.ReleaseRef();
                     }
                 }
 
@@ -301,7 +309,7 @@ namespace ZaltaVex.Licensing.v3
 
             // While keep-alive is enabled, the shutdown handlers stay hooked so OnShutdown can
             // still stop the thread.
-            if (!keepAliveEnabled)
+            if (!_isCached)
             {
                 AppDomain.CurrentDomain.DomainUnload -= shutdownHandler;
                 AppDomain.CurrentDomain.ProcessExit -= shutdownHandler;
@@ -407,7 +415,7 @@ namespace ZaltaVex.Licensing.v3
                     if (value == null)
                     {
                         throw new ArgumentNullException("LicenseId",
-                            LocalizedStrings.GetString("E_PropertyCannotBeNull", new object[] { "LicenseId" }));
+                            SR.GetString("E_PropertyCannotBeNull", new object[] { "LicenseId" }));
                     }
                     licenseId = value;
                     RaisePropertyChanged("LicenseId");
@@ -423,7 +431,7 @@ namespace ZaltaVex.Licensing.v3
                 // only this license, saved without a key.
                 if (owningFile == null)
                 {
-                    return GetXmlString();
+                    return ToXmlString();
                 }
                 return owningFile.ToXmlString();
             }
@@ -485,7 +493,7 @@ namespace ZaltaVex.Licensing.v3
                 EnsureWritable();
                 if (eulaAddress != value)
                 {
-                    ResourceChecker.ValidateUrl(value, true);
+                    SharedToolbox.ValidateUrl(value, true);
                     eulaAddress = value;
                     RaisePropertyChanged("EulaAddress");
                 }
@@ -662,7 +670,7 @@ namespace ZaltaVex.Licensing.v3
                             int timeout = 60;
                             try
                             {
-                                if (ValueConverter.IsWebHosted && HttpContext.Current.Session.Timeout > timeout)
+                                if (Toolbox.IsWebRequest && HttpContext.Current.Session.Timeout > timeout)
                                 {
                                     timeout = HttpContext.Current.Session.Timeout;
                                 }
@@ -691,7 +699,7 @@ namespace ZaltaVex.Licensing.v3
                 runtimeStateEntry.LastAccess = DateTime.UtcNow;
                 // Callers other than Limit types or internal code get null, and the signature is
                 // cleared, so IsNew becomes true.
-                if (!ArgumentChecker.IsCallerType(typeof(Limit)) && !ArgumentChecker.IsInternalCall())
+                if (!Check.CalledByType(typeof(Limit)) && !Check.CheckCalledByThisAssembly())
                 {
                     signature = null;
                     return null;
@@ -718,12 +726,12 @@ namespace ZaltaVex.Licensing.v3
 
         public bool IsTrial
         {
-            get { return Limits.Find(typeof(TrialLimit), true) != null; }
+            get { return Limits.FindLimitByType(typeof(TrialLimit), true) != null; }
         }
 
         public bool IsUpgrade
         {
-            get { return Limits.Find(typeof(UpgradeLimit), true) != null; }
+            get { return Limits.FindLimitByType(typeof(UpgradeLimit), true) != null; }
         }
 
         public bool IsUnlocked
@@ -745,7 +753,7 @@ namespace ZaltaVex.Licensing.v3
         {
             get
             {
-                Limit[] activationLimits = Limits.FindAll(typeof(ActivationLimit), true);
+                Limit[] activationLimits = Limits.FindLimitsByType(typeof(ActivationLimit), true);
                 if (activationLimits == null || activationLimits.Length == 0)
                 {
                     return false;
@@ -794,12 +802,12 @@ namespace ZaltaVex.Licensing.v3
                 {
                     // A serial number is looked for when a new one is requested, when none is
                     // held, or when the current one came from outside the license.
-                    if (context.SerialNumberRequest.RequestNew || serialNumberInfo.SerialNumber == null || serialNumberInfo.SerialExternal)
+                    if (context.RequestInfo.ShouldGetNewSerialNumber || serialNumberInfo.SerialNumber == null || serialNumberInfo.SerialExternal)
                     {
                         string serial = null;
 
                         // Serial numbers given with the request
-                        string[] candidates = context.SerialNumberRequest.SerialNumbers;
+                        string[] candidates = context.RequestInfo.SerialNumbers;
                         // Serial numbers from the request come first, then those stored for the
                         // assembly name, then those stored for the product name. The product name
                         // is tried only when the assembly has none stored.
@@ -828,10 +836,10 @@ namespace ZaltaVex.Licensing.v3
                         // Serial numbers stored for the assembly or the product
                         if (serial == null)
                         {
-                            candidates = LocalStore.GetSerialNumbers(context.LicensedType.Assembly.GetName().Name);
-                            if (candidates == null && context.Options.ProductName != null)
+                            candidates = Config.GetSerialNumber(context.LicensedType.Assembly.GetName().Name);
+                            if (candidates == null && context.SupportInfo.Product != null)
                             {
-                                candidates = LocalStore.GetSerialNumbers(context.Options.ProductName);
+                                candidates = Config.GetSerialNumber(context.SupportInfo.Product);
                             }
                             if (candidates != null)
                             {
@@ -858,10 +866,10 @@ namespace ZaltaVex.Licensing.v3
                         {
                             // A more specific invalid-serial error already reported is not
                             // replaced by the general missing-serial error.
-                            if (context.LastError == null || context.LastError.ErrorCode != "E_InvalidSerialNumber")
+                            if (context.LatestValidationRecord == null || context.LatestValidationRecord.ErrorCode != "E_InvalidSerialNumber")
                             {
                                 return context.ReportError(
-                                    context.SerialNumberRequest.RequestNew ? "E_RequestingNewSerialNumber" : "E_MissingSerialNumber",
+                                    context.RequestInfo.ShouldGetNewSerialNumber ? "E_RequestingNewSerialNumber" : "E_MissingSerialNumber",
                                     this, null, ErrorSeverity.Low, new object[0]);
                             }
                             return ValidationResult.Invalid;
@@ -892,7 +900,7 @@ namespace ZaltaVex.Licensing.v3
 
                 if (!IsComponentAllowed(context.LicensedType.FullName))
                 {
-                    return context.ReportFailure("E_NoComponentInLicense", this, new object[] { context.LicensedType });
+                    return context.ReportError("E_NoComponentInLicense", this, new object[] { context.LicensedType });
                 }
 
                 ValidationResult result = limits.Validate(context);
@@ -915,9 +923,9 @@ namespace ZaltaVex.Licensing.v3
                     // Deactivate the other licenses of the file
                     foreach (SecureLicense license in LicenseFile.Licenses)
                     {
-                        if (context.IsCompatible(license) && license != this)
+                        if (license.IsComponentAllowed(context.LicensedType.FullName) && license != this)
                         {
-                            license.Deactivate(false);
+                            license.ClearSerialNumbersAndActivationData(false);
                         }
                     }
                     dirty = true;
@@ -942,9 +950,9 @@ namespace ZaltaVex.Licensing.v3
 
         private ValidationResult ApplySerialNumber(LicenseContext context, string serial)
         {
-            if (!context.TryParseSerialNumber(serial, serialNumberInfo, out serialNumberInfo._seed, out serialData))
+            if (!context.CheckSerialNumber(serial, serialNumberInfo, out serialNumberInfo._seed, out serialData))
             {
-                return context.ReportFailure("E_InvalidSerialNumber", this, new object[] { serial });
+                return context.ReportError("E_InvalidSerialNumber", this, new object[] { serial });
             }
 
             // The seed must lie in [MinSeed, MaxSeed] and fall on the Step grid counted from
@@ -954,7 +962,7 @@ namespace ZaltaVex.Licensing.v3
                 || serialNumberInfo._seed > serialNumberInfo.MaxSeed
                 || (serialNumberInfo._seed - serialNumberInfo.MinSeed) % serialNumberInfo.Step != 0)
             {
-                return context.ReportFailure("E_InvalidSerialNumber", this, new object[] { serial });
+                return context.ReportError("E_InvalidSerialNumber", this, new object[] { serial });
             }
 
             byte[] data = serialData;
@@ -968,17 +976,17 @@ namespace ZaltaVex.Licensing.v3
                     {
                         // The top five bits of a group's fourth byte choose the limit by index.
                         // For example, 0x28 >> 3 gives limit 5.
-                        Limit limit = Limits.GetByIndex(data[index + 3] >> 3);
+                        Limit limit = Limits.FindLimitByOrdinal(data[index + 3] >> 3);
                         IExtendableLimit extendable = limit as IExtendableLimit;
                         // A non-zero group that names a limit which cannot be extended makes the
                         // whole serial number fail.
                         if (extendable == null)
                         {
-                            return context.ReportFailure("E_CouldNotInitializeFromSerialNumber", this, new object[0]);
+                            return context.ReportError("E_CouldNotInitializeFromSerialNumber", this, new object[0]);
                         }
-                        if (!extendable.TryExtend(context, serial, index))
+                        if (!extendable.InitializeFromSerialNumber(context, serial, index))
                         {
-                            return context.ReportFailure("E_CouldNotInitializeFromSerialNumber", this, new object[0]);
+                            return context.ReportError("E_CouldNotInitializeFromSerialNumber", this, new object[0]);
                         }
                     }
                 }
@@ -996,9 +1004,9 @@ namespace ZaltaVex.Licensing.v3
         private AdminRunResult CheckAdminRequirement(LicenseContext context)
         {
             AdminRunResult result = new AdminRunResult();
-            if (requireAdminOnFirstRun != AdminRunRequirement.None)
+            if (requireAdminOnFirstRun != AdminRunRequirement.No)
             {
-                if (requireAdminOnFirstRun == AdminRunRequirement.All || !ValueConverter.IsWebHosted)
+                if (requireAdminOnFirstRun == AdminRunRequirement.All || !Toolbox.IsWebRequest)
                 {
                     adminChecked = true;
                     WindowsIdentity identity = WindowsIdentity.GetCurrent();
@@ -1006,7 +1014,7 @@ namespace ZaltaVex.Licensing.v3
                     isAdmin = principal.IsInRole(WindowsBuiltInRole.Administrator);
                     if (GetSharedState(true) == null)
                     {
-                        if (context.IsWebApplication || context.IsWebService)
+                        if (context.IsWebRequest || context.IsWebServiceRequest)
                         {
                             if (demandAuthenticationForWeb)
                             {
@@ -1041,7 +1049,7 @@ namespace ZaltaVex.Licensing.v3
                                     // With no impersonation, the request is ended with a 401.
                                     if (result.ImpersonationContext == null)
                                     {
-                                        http.Response.Status = "401 " + LocalizedStrings.GetString("E_AdminRequiredFirstRun", new object[0]);
+                                        http.Response.Status = "401 " + SR.GetString("E_AdminRequiredFirstRun", new object[0]);
                                         http.Response.End();
                                     }
                                     else if (!isAdmin && disallowImpersonationForWeb)
@@ -1051,36 +1059,36 @@ namespace ZaltaVex.Licensing.v3
                                         if (sameIdentity)
                                         {
                                             context.ReportError("E_WebImpersonationNotAllowed", this, null, ErrorSeverity.High, new object[0]);
-                                            http.Response.Status = "403 " + LocalizedStrings.GetString("E_WebImpersonationNotAllowed", new object[0]);
+                                            http.Response.Status = "403 " + SR.GetString("E_WebImpersonationNotAllowed", new object[0]);
                                             http.Response.End();
                                         }
                                     }
                                 }
                             }
                         }
-                        else if (!context.IsService && !context.AdminChecked)
+                        else if (!context.IsServiceRequest && !context.HasAdminBeenPrompted)
                         {
-                            context.AdminChecked = true;
+                            context.HasAdminBeenPrompted = true;
                             // The result is always new here, so this branch marks admin as
                             // required and always ends in the null return below.
-                            if (!result.IsElevated)
+                            if (!result.IsImpersonating)
                             {
-                                context.AdminRequired = true;
+                                context.HasAdminBeenPrompted = true;
                             }
                             isAdmin = true;
                         }
 
-                        if (!result.IsElevated)
+                        if (!result.IsImpersonating)
                         {
                             return null;
                         }
 
                         GetSharedState(true);
-                        if (!Directory.Exists(LocalStore.StorageFolder))
+                        if (!Directory.Exists(Config.SharedFolder))
                         {
-                            Directory.CreateDirectory(LocalStore.StorageFolder);
+                            Directory.CreateDirectory(Config.SharedFolder);
                         }
-                        ValueConverter.SecureDirectory(LocalStore.StorageFolder);
+                        Toolbox.SecureDirectory(Config.SharedFolder);
                     }
                 }
             }
@@ -1107,7 +1115,7 @@ namespace ZaltaVex.Licensing.v3
             {
                 int seed;
                 byte[] data;
-                return context.TryParseSerialNumber(serial, serialNumberInfo, out seed, out data);
+                return context.CheckSerialNumber(serial, serialNumberInfo, out seed, out data);
             }
             if (ApplySerialNumber(context, serial) == ValidationResult.Valid)
             {
@@ -1117,7 +1125,7 @@ namespace ZaltaVex.Licensing.v3
             return false;
         }
 
-        public void Deactivate(bool save)
+        public void ClearSerialNumbersAndActivationData(bool save)
         {
             // Clearing the serial number applies only to licenses that unlock by serial.
             // Activation limits are deactivated in every case.
@@ -1126,13 +1134,13 @@ namespace ZaltaVex.Licensing.v3
                 SerialNumber = null;
             }
 
-            Limit[] activationLimits = Limits.FindAll(typeof(ActivationLimit), true);
+            Limit[] activationLimits = Limits.FindLimitsByType(typeof(ActivationLimit), true);
             if (activationLimits != null)
             {
                 foreach (Limit limit in activationLimits)
                 {
                     ActivationLimit activation = (ActivationLimit)limit;
-                    activation.Deactivate();
+                    activation.Invalidate();
                 }
             }
 
@@ -1143,13 +1151,13 @@ namespace ZaltaVex.Licensing.v3
                 SecureLicense license = original.Licenses[licenseId];
                 if (license != null)
                 {
-                    license.Deactivate(save);
+                    license.ClearSerialNumbersAndActivationData(save);
                 }
             }
 
             if (save)
             {
-                LicenseFile.Save(LicenseFile.Location, true, ConnectionState.Normal, true);
+                LicenseFile.Save(LicenseFile.Location, true, LicenseSaveType.Normal, true);
             }
         }
         #endregion
@@ -1157,7 +1165,7 @@ namespace ZaltaVex.Licensing.v3
         #region Xml
         internal void ReadFromXml(XmlReader reader, byte[] key)
         {
-            ArgumentChecker.AssertNotNull(reader, "reader");
+            Check.NotNull(reader, "reader");
             EnsureWritable();
             try
             {
@@ -1211,18 +1219,18 @@ namespace ZaltaVex.Licensing.v3
                                 attribute = reader.GetAttribute("name");
                                 if (attribute != null && attribute.Length > 0)
                                 {
-                                    classes.AddInternal(attribute);
+                                    classes.Add(attribute);
                                 }
                                 reader.Skip();
                                 continue;
                             case "MetaValues":
-                                metaValues.ReadXml(reader);
+                                metaValues.ReadFromXml(reader);
                                 continue;
                             case "EditorState":
-                                editorState.ReadXml(reader);
+                                editorState.ReadFromXml(reader);
                                 continue;
                             case "RegistrationInfo":
-                                registrationInfo.ReadXml(reader);
+                                registrationInfo.ReadFromXml(reader);
                                 continue;
                             // A nested License element marks the start of the next license, so
                             // reading stops here.
@@ -1268,7 +1276,7 @@ namespace ZaltaVex.Licensing.v3
                 // all passed through Scramble. WriteXml builds it in that order, so Scramble runs
                 // here before the IV is read.
                 byte[] data = Convert.FromBase64String(encryptedData);
-                ResourceChecker.Scramble(data);
+                SharedToolbox.Scramble(data);
                 byte[] iv = new byte[16];
                 Buffer.BlockCopy(data, 1, iv, 0, 16);
                 using (Rijndael cipher = new RijndaelManaged())
@@ -1309,8 +1317,8 @@ namespace ZaltaVex.Licensing.v3
         {
             // Fields are reset to their defaults first, because WriteXml leaves out attributes
             // that hold default values.
-            values.Reset();
-            serialNumberInfo.Reset();
+            values.ClearForReload();
+            serialNumberInfo.Clear();
             limits.Clear();
             eulaAddress = null;
             type = null;
@@ -1331,18 +1339,18 @@ namespace ZaltaVex.Licensing.v3
                     switch (reader.Name)
                     {
                         case "SerialNumber":
-                            if (!serialNumberInfo.ReadXml(reader))
+                            if (!serialNumberInfo.ReadFromXml(reader))
                             {
                                 return false;
                             }
                             break;
                         case "Properties":
-                            eulaAddress = ValueConverter.UnescapeAddress(reader.GetAttribute("eulaAddress"));
+                            eulaAddress = Toolbox.XmlDecode(reader.GetAttribute("eulaAddress"));
                             type = reader.GetAttribute("type");
                             attribute = reader.GetAttribute("requireAdmin");
                             if (attribute != null)
                             {
-                                requireAdminOnFirstRun = (AdminRunRequirement)ValueConverter.ParseInt(attribute);
+                                requireAdminOnFirstRun = (AdminRunRequirement)Toolbox.FastParseInt32(attribute);
                             }
                             // These flags are true unless the attribute is exactly "false", so a
                             // missing attribute means true.
@@ -1351,7 +1359,7 @@ namespace ZaltaVex.Licensing.v3
                             attribute = reader.GetAttribute("secureStorageRequirement");
                             if (attribute != null)
                             {
-                                secureStorageRequirement = (SecureStorageRequirement)ValueConverter.ParseInt(attribute);
+                                secureStorageRequirement = (SecureStorageRequirement)Toolbox.FastParseInt32(attribute);
                             }
                             // These flags are true only when the attribute is exactly "true".
                             canUnlockBySerial = reader.GetAttribute("canUnlock") == "true";
@@ -1363,7 +1371,7 @@ namespace ZaltaVex.Licensing.v3
                             attribute = reader.GetAttribute("name");
                             if (attribute != null && attribute.Length > 0)
                             {
-                                classes.AddInternal(attribute);
+                                classes.Add(attribute);
                             }
                             reader.Skip();
                             break;
@@ -1371,27 +1379,27 @@ namespace ZaltaVex.Licensing.v3
                             comments = reader.ReadElementString();
                             break;
                         case "Values":
-                            values.ReadXml(reader);
+                            values.ReadFromXml(reader);
                             break;
                         case "EditorState":
-                            editorState.ReadXml(reader);
+                            editorState.ReadFromXml(reader);
                             break;
                         case "MetaValues":
-                            metaValues.ReadXml(reader);
+                            metaValues.ReadFromXml(reader);
                             break;
                         case "RegistrationInfo":
-                            registrationInfo.ReadXml(reader);
+                            registrationInfo.ReadFromXml(reader);
                             break;
                         case "Resources":
-                            resources.ReadXml(reader);
+                            resources.ReadFromXml(reader);
                             break;
                         case "Limit":
-                            Limit limit = Limit.Load(reader, this);
+                            Limit limit = Limit.ReadLimit(reader, this);
                             if (limit == null)
                             {
                                 return false;
                             }
-                            limits.AddLoaded(limit);
+                            limits.Add(limit);
                             break;
                         default:
                             reader.Read();
@@ -1413,7 +1421,7 @@ namespace ZaltaVex.Licensing.v3
             return true;
         }
 
-        public bool TryDecrypt(byte[] key)
+        public bool ReloadWithKey(byte[] key)
         {
             return TryDecryptData(key, false);
         }
@@ -1471,21 +1479,21 @@ namespace ZaltaVex.Licensing.v3
             return true;
         }
 
-        public bool WriteXml(XmlWriter writer, ConnectionState mode, byte[] key)
+        public bool WriteToXml(XmlWriter writer, LicenseSaveType mode, byte[] key)
         {
-            ArgumentChecker.AssertNotNull(writer, "writer");
+            Check.NotNull(writer, "writer");
             // Other modes write plain properties, so encrypted data is first decrypted when a key
             // is given.
-            if (mode != ConnectionState.Normal && isStillEncrypted && key != null)
+            if (mode != LicenseSaveType.Normal && isStillEncrypted && key != null)
             {
-                TryDecrypt(key);
+                ReloadWithKey(key);
             }
 
             writer.WriteStartElement("License");
             writer.WriteAttributeString("version", version.ToString());
             // The key name, signature, meta values, registration info and editor state are written
             // only in Normal mode.
-            if (mode == ConnectionState.Normal && keyName != null && keyName.Length > 0)
+            if (mode == LicenseSaveType.Normal && keyName != null && keyName.Length > 0)
             {
                 writer.WriteAttributeString("keyName", keyName);
             }
@@ -1496,7 +1504,7 @@ namespace ZaltaVex.Licensing.v3
                 licenseId = Guid.NewGuid().ToString("N");
             }
             writer.WriteAttributeString("licenseId", licenseId);
-            if (mode == ConnectionState.Normal && signature != null)
+            if (mode == LicenseSaveType.Normal && signature != null)
             {
                 writer.WriteAttributeString("signature", signature);
             }
@@ -1508,7 +1516,7 @@ namespace ZaltaVex.Licensing.v3
                 // Only a Normal save with a key sends the properties to a separate buffer under a
                 // root element for encryption. Every other case writes them in plain form inside
                 // the License element.
-                if (mode == ConnectionState.Normal && key != null)
+                if (mode == LicenseSaveType.Normal && key != null)
                 {
                     buffer = new StringWriter();
                     XmlTextWriter textWriter = new XmlTextWriter(buffer);
@@ -1552,7 +1560,7 @@ namespace ZaltaVex.Licensing.v3
                     }
                     if (eulaAddress != null)
                     {
-                        dataWriter.WriteAttributeString("eulaAddress", ValueConverter.EscapeAddress(eulaAddress));
+                        dataWriter.WriteAttributeString("eulaAddress", Toolbox.XmlEncode(eulaAddress));
                     }
                     if (requireAdminOnFirstRun != AdminRunRequirement.ApplicationsAndServices)
                     {
@@ -1572,22 +1580,22 @@ namespace ZaltaVex.Licensing.v3
                     }
                     dataWriter.WriteEndElement();
 
-                    serialNumberInfo.WriteXml(dataWriter, mode);
+                    serialNumberInfo.WriteToXml(dataWriter, mode);
                     foreach (Limit limit in limits)
                     {
-                        if (!limit.WriteXml(dataWriter, mode))
+                        if (!limit.SaveToXml(dataWriter, mode))
                         {
                             return false;
                         }
                     }
-                    values.WriteXml(dataWriter, "Values");
+                    values.WriteToXml(dataWriter, "Values");
                     if (comments != null && comments.Length > 0)
                     {
                         dataWriter.WriteStartElement("Comments");
                         dataWriter.WriteCData(comments);
                         dataWriter.WriteEndElement();
                     }
-                    resources.WriteXml(dataWriter, mode);
+                    resources.WriteToXml(dataWriter, mode);
 
                     if (writer != dataWriter)
                     {
@@ -1625,7 +1633,7 @@ namespace ZaltaVex.Licensing.v3
                                         stream.Write(iv, 0, iv.Length);
                                         stream.Write(data, 0, data.Length);
                                         data = stream.ToArray();
-                                        ResourceChecker.Scramble(data);
+                                        SharedToolbox.Scramble(data);
                                     }
                                 }
 
@@ -1667,11 +1675,11 @@ namespace ZaltaVex.Licensing.v3
                 writer.WriteEndElement();
             }
 
-            if (mode == ConnectionState.Normal)
+            if (mode == LicenseSaveType.Normal)
             {
-                metaValues.WriteXml(writer, "MetaValues");
-                registrationInfo.WriteXml(writer, "RegistrationInfo");
-                editorState.WriteXml(writer, "EditorState");
+                metaValues.WriteToXml(writer, "MetaValues");
+                registrationInfo.WriteToXml(writer, "RegistrationInfo");
+                editorState.WriteToXml(writer, "EditorState");
             }
             writer.WriteEndElement();
 
@@ -1681,7 +1689,7 @@ namespace ZaltaVex.Licensing.v3
             }
             // In Unsaved mode the license stays dirty, so a later real save still counts it as
             // changed.
-            if (mode != ConnectionState.Unsaved)
+            if (mode != LicenseSaveType.SignatureCheck)
             {
                 dirty = false;
             }
@@ -1697,21 +1705,21 @@ namespace ZaltaVex.Licensing.v3
         }
 
         [EditorBrowsable(EditorBrowsableState.Never)]
-        public string SerializeToString(byte[] key)
+        public string ToXmlString(byte[] key)
         {
             StringWriter buffer = new StringWriter();
             XmlTextWriter writer = new XmlTextWriter(buffer);
             writer.Formatting = Formatting.Indented;
             writer.IndentChar = '\t';
             writer.Indentation = 1;
-            WriteXml(writer, ConnectionState.Normal, key);
+            WriteToXml(writer, LicenseSaveType.Normal, key);
             writer.Close();
             return buffer.ToString();
         }
 
-        public string GetXmlString()
+        public string ToXmlString()
         {
-            return SerializeToString(null);
+            return ToXmlString(null);
         }
         #endregion
 
@@ -1789,9 +1797,9 @@ namespace ZaltaVex.Licensing.v3
             {
                 try
                 {
-                    if (LicenseValidator.Current != null)
+                    if (LicenseValidator.CurrentContext != null)
                     {
-                        LicenseValidator.Current.DecryptLicense(this);
+                        LicenseValidator.CurrentContext.EnsureLicenseState(this);
                     }
                 }
                 catch (Exception)
@@ -1804,9 +1812,9 @@ namespace ZaltaVex.Licensing.v3
             }
         }
 
-        public void StartKeepAlive()
+        public void Flush()
         {
-            if (keepAliveEnabled && keepAliveThread == null)
+            if (_isCached && keepAliveThread == null)
             {
                 keepAliveThread = new Thread(new ThreadStart(KeepAliveWorker));
                 keepAliveThread.Start();
@@ -1821,19 +1829,19 @@ namespace ZaltaVex.Licensing.v3
             }
         }
 
-        internal void PersistIfNeeded(LicenseContext context, bool force)
+        internal void SaveOnValid(LicenseContext context, bool force)
         {
             // Only a dirty license is written back unless force is set. The license must belong to
             // a file.
             if (dirty || force)
             {
-                owningFile.Persist(context, true);
+                owningFile.SaveOnValid(context, true);
             }
         }
 
         private Hashtable GetSharedState(bool reset)
         {
-            if (!ArgumentChecker.IsTrustedCall())
+            if (!Check.CheckCalledByThisAssembly())
             {
                 signature = null;
                 return null;
@@ -1887,12 +1895,12 @@ namespace ZaltaVex.Licensing.v3
 
         private string GetRegistryPath()
         {
-            return ResourceChecker.Decode("FBSGJNER\\KURB VAP\\Yvprafrf\\") + LicenseId;
+            return SharedToolbox.Decode("FBSGJNER\\KURB VAP\\Yvprafrf\\") + LicenseId;
         }
 
-        internal void ClearRuntimeState()
+        internal void ResetRuntimeState()
         {
-            ArgumentChecker.DemandCaller(typeof(SecureLicense).Assembly);
+            Check.CalledByAssembly(typeof(SecureLicense).Assembly);
             RuntimeState.Clear();
         }
         #endregion
@@ -1905,17 +1913,17 @@ namespace ZaltaVex.Licensing.v3
             {
                 return null;
             }
-            return limit.CreateMonitor();
+            return limit.GetMonitor();
         }
 
         public TimeLimitMonitor GetFirstTimeLimit()
         {
-            TimeLimit limit = Limits.Find(typeof(TimeLimit), true) as TimeLimit;
+            TimeLimit limit = Limits.FindLimitByType(typeof(TimeLimit), true) as TimeLimit;
             if (limit == null)
             {
                 return null;
             }
-            return limit.CreateMonitor();
+            return limit.GetMonitor();
         }
 
         public UseLimitInfo GetUseLimit(string name)
@@ -1925,20 +1933,20 @@ namespace ZaltaVex.Licensing.v3
             {
                 return null;
             }
-            return limit.GetUseInfo();
+            return limit.GetUseMonitor();
         }
 
         public UseLimitInfo GetFirstUseLimit()
         {
-            UseLimit limit = Limits.Find(typeof(UseLimit), true) as UseLimit;
+            UseLimit limit = Limits.FindLimitByType(typeof(UseLimit), true) as UseLimit;
             if (limit == null)
             {
                 return null;
             }
-            return limit.GetUseInfo();
+            return limit.GetUseMonitor();
         }
 
-        public void SubscribeCollectionChanges(ChangedEventArgs args)
+        public void AttachChangeBubbler(ChangedEventArgs args)
         {
             // Each element added or removed must implement IChange. One shared handler is used, so
             // removing it detaches what adding attached.
@@ -1990,7 +1998,7 @@ namespace ZaltaVex.Licensing.v3
         [EditorBrowsable(EditorBrowsableState.Never)]
         public static Stream OpenLicenseStream(ref string path)
         {
-            return ValueConverter.OpenStream(ref path, null);
+            return Toolbox.OpenStream(ref path, null);
         }
 
         public bool IsComponentAllowed(string name)
@@ -2003,7 +2011,7 @@ namespace ZaltaVex.Licensing.v3
         [SecurityPermission(SecurityAction.LinkDemand, Flags = SecurityPermissionFlag.SerializationFormatter)]
         void ISerializable.GetObjectData(SerializationInfo info, StreamingContext context)
         {
-            info.AddValue("SecureLicense", GetXmlString());
+            info.AddValue("SecureLicense", ToXmlString());
         }
 
         /// <summary>

@@ -1,3 +1,10 @@
+using LicenseContext = ZaltaVex.Licensing.v3.SecureLicenseContext;
+using ExpirationHandler = ZaltaVex.Licensing.v3.CollectionEventHandler;
+using ActivationHandler = ZaltaVex.Licensing.v3.ChangeEventHandler;
+using ActivationEventArgs = ZaltaVex.Licensing.v3.ChangeEventArgs;
+using ChangedEventArgs = ZaltaVex.Licensing.v3.CollectionEventArgs;
+using LicenseValidator = ZaltaVex.Licensing.v3.SecureLicenseManager;
+using ExtensionForm = ZaltaVex.Licensing.v3.AsyncValidationRequest;
 namespace ZaltaVex.Licensing.v3
 {
     using System;
@@ -6,7 +13,7 @@ namespace ZaltaVex.Licensing.v3
     using System.Xml;
 
     [Serializable]
-    internal class ServiceLimit : Limit
+    public class ServiceLimit : Limit
     {
         private StringCollection serviceNames;
         private ServiceTypes allowed;
@@ -51,7 +58,7 @@ namespace ZaltaVex.Licensing.v3
         {
             get
             {
-                return LocalizedStrings.GetString("M_ServiceLimitDescription", new object[0]);
+                return SR.GetString("M_ServiceLimitDescription", new object[0]);
             }
         }
 
@@ -114,13 +121,13 @@ namespace ZaltaVex.Licensing.v3
                     }
                 }
             }
-            if (context.IsService)
+            if (context.IsServiceRequest)
             {
                 return ServiceTypes.NTService;
             }
-            if (context.IsWeb)
+            if (context.IsWebRequest)
             {
-                if (context.GetWebContext() != null)
+                if (context.GetHttpContext() != null)
                 {
                     return ServiceTypes.WebServer;
                 }
@@ -140,15 +147,15 @@ namespace ZaltaVex.Licensing.v3
             {
                 if (this.allowed == ServiceTypes.NotService)
                 {
-                    context.Error("E_CannotUseOnServerOrService", this, new object[0]);
+                    context.ReportError("E_CannotUseOnServerOrService", this, new object[0]);
                 }
                 else if ((this.allowed & ServiceTypes.NotService) == 0)
                 {
-                    context.Error("E_MustUseOnServerOrService", this, new object[] { ValueConverter.ToDisplayString(this.allowed, null) });
+                    context.ReportError("E_MustUseOnServerOrService", this, new object[] { Toolbox.ToDisplayString(this.allowed, null) });
                 }
                 else
                 {
-                    context.Error("E_ServerOrServiceMismatch", this, new object[0]);
+                    context.ReportError("E_ServerOrServiceMismatch", this, new object[0]);
                 }
             }
             return false;
@@ -163,22 +170,22 @@ namespace ZaltaVex.Licensing.v3
             return ValidationResult.Invalid;
         }
 
-        public override Orientation EvaluateGrant(LicenseContext context)
+        public override PeekResult Peek(LicenseContext context)
         {
             if (!this.CheckServiceAllowed(context, false))
             {
-                return Orientation.Invalid;
+                return PeekResult.Invalid;
             }
-            return base.EvaluateGrant(context);
+            return base.Peek(context);
         }
 
-        protected override bool WriteToXml(XmlWriter writer, ConnectionState context)
+        protected override bool WriteToXml(XmlWriter writer, LicenseSaveType context)
         {
             if (this.allowed != 0)
             {
                 writer.WriteAttributeString("allowed", ((int) this.allowed).ToString());
             }
-            this.serviceNames.WriteXml(writer, null, "Service", "name");
+            this.serviceNames.WriteToXml(writer, null, "Service", "name");
             return true;
         }
 
@@ -188,7 +195,7 @@ namespace ZaltaVex.Licensing.v3
             string allowedValue = reader.GetAttribute("allowed");
             if (allowedValue != null)
             {
-                this.allowed = (ServiceTypes) ValueConverter.ParseInt(allowedValue);
+                this.allowed = (ServiceTypes) Toolbox.FastParseInt32(allowedValue);
             }
             else
             {
@@ -210,7 +217,7 @@ namespace ZaltaVex.Licensing.v3
                         switch (elementName)
                         {
                             case "Service":
-                                if (!this.serviceNames.ReadXml(reader, null, "Service", "name", false))
+                                if (!this.serviceNames.ReadFromXml(reader, null, "Service", "name", false))
                                 {
                                     return false;
                                 }

@@ -1,3 +1,10 @@
+using LicenseContext = ZaltaVex.Licensing.v3.SecureLicenseContext;
+using ExpirationHandler = ZaltaVex.Licensing.v3.CollectionEventHandler;
+using ActivationHandler = ZaltaVex.Licensing.v3.ChangeEventHandler;
+using ActivationEventArgs = ZaltaVex.Licensing.v3.ChangeEventArgs;
+using ChangedEventArgs = ZaltaVex.Licensing.v3.CollectionEventArgs;
+using LicenseValidator = ZaltaVex.Licensing.v3.SecureLicenseManager;
+using ExtensionForm = ZaltaVex.Licensing.v3.AsyncValidationRequest;
 namespace ZaltaVex.Licensing.v3
 {
     using System;
@@ -9,7 +16,7 @@ namespace ZaltaVex.Licensing.v3
     using System.Xml;
 
     [Serializable]
-    internal class SessionsLimit : Limit
+    public class SessionsLimit : Limit
     {
         private int allowed = 1;
         private int timeout = 60;
@@ -27,7 +34,7 @@ namespace ZaltaVex.Licensing.v3
             set
             {
                 this.AssertNotReadOnly();
-                ArgumentChecker.AssertAtLeast(value, 0, "Allowed");
+                Check.GreaterThanEqual(value, 0, "Allowed");
                 if (this.allowed != value)
                 {
                     this.allowed = value;
@@ -45,7 +52,7 @@ namespace ZaltaVex.Licensing.v3
             set
             {
                 this.AssertNotReadOnly();
-                ArgumentChecker.AssertAtLeast(value, 0, "Timeout");
+                Check.GreaterThanEqual(value, 0, "Timeout");
                 if (this.timeout != value)
                 {
                     this.timeout = value;
@@ -58,7 +65,7 @@ namespace ZaltaVex.Licensing.v3
         {
             get
             {
-                return LocalizedStrings.GetString("M_SessionsLimitDescription", new object[0]);
+                return SR.GetString("M_SessionsLimitDescription", new object[0]);
             }
         }
 
@@ -89,11 +96,11 @@ namespace ZaltaVex.Licensing.v3
             }
             if ((httpContext == null) || (session == null))
             {
-                if ((context.Service is Control) || (context.Service is WebService))
+                if ((context.IsServiceRequest is Control) || (context.IsServiceRequest is WebService))
                 {
                     if (reportErrors)
                     {
-                        context.Error("E_MissionContextOrSession", this, new object[0]);
+                        context.ReportError("E_MissionContextOrSession", this, new object[0]);
                     }
                     return false;
                 }
@@ -103,7 +110,7 @@ namespace ZaltaVex.Licensing.v3
             {
                 if (reportErrors)
                 {
-                    context.Error("E_SessionTimeoutTooShort", this, new object[] { ValueConverter.FormatTimeSpan(this.Timeout, 3600L, true) });
+                    context.ReportError("E_SessionTimeoutTooShort", this, new object[] { Toolbox.FormatSeconds(this.Timeout, 3600L, true) });
                 }
                 return false;
             }
@@ -119,7 +126,7 @@ namespace ZaltaVex.Licensing.v3
                 {
                     foreach (string sessionId in sessions.Keys)
                     {
-                        if (((DateTime) sessions[sessionId]).AddSeconds((double) this.timeout) < context.OrignalNow)
+                        if (((DateTime) sessions[sessionId]).AddSeconds((double) this.timeout) < context.CurrentDateAndTime)
                         {
                             sessions.Remove(sessionId);
                             break;
@@ -129,16 +136,16 @@ namespace ZaltaVex.Licensing.v3
                     {
                         if (reportErrors)
                         {
-                            context.Error("E_TooManySessions", this, new object[0]);
+                            context.ReportError("E_TooManySessions", this, new object[0]);
                         }
                         return false;
                     }
                 }
-                sessions[session.SessionID] = context.OrignalNow;
+                sessions[session.SessionID] = context.CurrentDateAndTime;
                 return true;
             }
-            session["Ping"] = context.OrignalNow;
-            sessions[session.SessionID] = context.OrignalNow;
+            session["Ping"] = context.CurrentDateAndTime;
+            sessions[session.SessionID] = context.CurrentDateAndTime;
             return true;
         }
 
@@ -151,13 +158,13 @@ namespace ZaltaVex.Licensing.v3
             return base.Granted(context);
         }
 
-        public override Orientation EvaluateGrant(LicenseContext context)
+        public override PeekResult Peek(LicenseContext context)
         {
             if (!this.CheckSession(context, false))
             {
-                return Orientation.Invalid;
+                return PeekResult.Invalid;
             }
-            return base.EvaluateGrant(context);
+            return base.Peek(context);
         }
 
         protected override bool ReadFromXml(System.Xml.XmlReader reader)
@@ -165,7 +172,7 @@ namespace ZaltaVex.Licensing.v3
             string value = reader.GetAttribute("allowed");
             if (value != null)
             {
-                this.allowed = ValueConverter.ParseInt(value);
+                this.allowed = Toolbox.FastParseInt32(value);
             }
             else
             {
@@ -174,7 +181,7 @@ namespace ZaltaVex.Licensing.v3
             value = reader.GetAttribute("timeout");
             if (value != null)
             {
-                this.timeout = ValueConverter.ParseInt(value);
+                this.timeout = Toolbox.FastParseInt32(value);
             }
             else
             {
@@ -183,7 +190,7 @@ namespace ZaltaVex.Licensing.v3
             return base.ReadChildLimits(reader);
         }
 
-        protected override bool WriteToXml(XmlWriter writer, ConnectionState context)
+        protected override bool WriteToXml(XmlWriter writer, LicenseSaveType context)
         {
             if (this.allowed != 1)
             {

@@ -1,10 +1,17 @@
+using LicenseContext = ZaltaVex.Licensing.v3.SecureLicenseContext;
+using ExpirationHandler = ZaltaVex.Licensing.v3.CollectionEventHandler;
+using ActivationHandler = ZaltaVex.Licensing.v3.ChangeEventHandler;
+using ActivationEventArgs = ZaltaVex.Licensing.v3.ChangeEventArgs;
+using ChangedEventArgs = ZaltaVex.Licensing.v3.CollectionEventArgs;
+using LicenseValidator = ZaltaVex.Licensing.v3.SecureLicenseManager;
+using ExtensionForm = ZaltaVex.Licensing.v3.AsyncValidationRequest;
 namespace ZaltaVex.Licensing.v3
 {
     using System;
     using System.Xml;
 
     [Serializable]
-    internal class SplashLimit : SuperFormLimit
+    public class SplashLimit : SuperFormLimit
     {
         private bool showOnce = true;
         private bool showFirstTimeOnly;
@@ -60,7 +67,7 @@ namespace ZaltaVex.Licensing.v3
                 this.AssertNotReadOnly();
                 if (this.splashResource != value)
                 {
-                    ResourceChecker.ValidateResourceName(value, true);
+                    SharedToolbox.ValidateUrl(value, true);
                     this.splashResource = value;
                     this.OnChanged("SplashResource");
                 }
@@ -76,7 +83,7 @@ namespace ZaltaVex.Licensing.v3
             set
             {
                 this.AssertNotReadOnly();
-                ArgumentChecker.AssertMinimum(value, 0, "ContinueDelay");
+                Check.GreaterThanEqual(value, 0, "ContinueDelay");
                 if (this.continueDelay != value)
                 {
                     this.continueDelay = value;
@@ -89,7 +96,7 @@ namespace ZaltaVex.Licensing.v3
         {
             get
             {
-                return LocalizedStrings.GetString("M_SplashLimitDescription", new object[0]);
+                return SR.GetString("M_SplashLimitDescription", new object[0]);
             }
         }
 
@@ -114,18 +121,18 @@ namespace ZaltaVex.Licensing.v3
             return base.Validate(context);
         }
 
-        public override Orientation EvaluateGrant(LicenseContext context)
+        public override PeekResult Peek(LicenseContext context)
         {
-            return base.EvaluateGrant(context);
+            return base.Peek(context);
         }
 
         protected override bool ReadFromXml(System.Xml.XmlReader reader)
         {
-            this.splashResource = ValueConverter.SafeConvertFrom(reader.GetAttribute("splashResource"));
+            this.splashResource = Toolbox.XmlDecode(reader.GetAttribute("splashResource"));
             string value = reader.GetAttribute("continueDelay");
             if (value != null)
             {
-                this.continueDelay = ValueConverter.ParseInt(value);
+                this.continueDelay = Toolbox.FastParseInt32(value);
             }
             else
             {
@@ -136,11 +143,11 @@ namespace ZaltaVex.Licensing.v3
             return(base.ReadFromXml(reader)) && base.ReadChildLimits(reader);
         }
 
-        protected override bool WriteToXml(XmlWriter writer, ConnectionState context)
+        protected override bool WriteToXml(XmlWriter writer, LicenseSaveType context)
         {
             if (this.splashResource != null)
             {
-                writer.WriteAttributeString("splashResource", ValueConverter.SafeConvertTo(this.splashResource));
+                writer.WriteAttributeString("splashResource", Toolbox.XmlEncode(this.splashResource));
             }
             if (this.continueDelay > 0)
             {

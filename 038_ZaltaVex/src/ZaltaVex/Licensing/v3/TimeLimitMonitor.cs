@@ -1,3 +1,10 @@
+using LicenseContext = ZaltaVex.Licensing.v3.SecureLicenseContext;
+using ExpirationHandler = ZaltaVex.Licensing.v3.CollectionEventHandler;
+using ActivationHandler = ZaltaVex.Licensing.v3.ChangeEventHandler;
+using ActivationEventArgs = ZaltaVex.Licensing.v3.ChangeEventArgs;
+using ChangedEventArgs = ZaltaVex.Licensing.v3.CollectionEventArgs;
+using LicenseValidator = ZaltaVex.Licensing.v3.SecureLicenseManager;
+using ExtensionForm = ZaltaVex.Licensing.v3.AsyncValidationRequest;
 namespace ZaltaVex.Licensing.v3
 {
     using System;
@@ -6,7 +13,7 @@ namespace ZaltaVex.Licensing.v3
     using System.Threading;
     using System.Windows.Forms;
 
-    internal sealed class TimeLimitMonitor
+    public sealed class TimeLimitMonitor
     {
         private Thread monitorThread;
         private bool stopRequested;
@@ -75,7 +82,7 @@ namespace ZaltaVex.Licensing.v3
             // that.
             if (!this.timeLimit.IsDisposed && this.timeLimit.HasStarted)
             {
-                this.timeLimit.ajz();
+                this.timeLimit.GetElapsedSeconds();
             }
         }
 
@@ -83,7 +90,7 @@ namespace ZaltaVex.Licensing.v3
         {
             if (!this.timeLimit.IsDisposed)
             {
-                this.timeLimit.ajz();
+                this.timeLimit.GetElapsedSeconds();
             }
         }
 
@@ -105,7 +112,7 @@ namespace ZaltaVex.Licensing.v3
                     return TimeSpan.FromSeconds((double) this.timeLimit.MaxTime);
                 }
                 // Clamped at zero so an overrun never yields a negative TimeSpan.
-                return TimeSpan.FromSeconds((double) Math.Max(0, this.timeLimit.MaxTime - this.timeLimit.ajz()));
+                return TimeSpan.FromSeconds((double) Math.Max(0, this.timeLimit.MaxTime - this.timeLimit.GetElapsedSeconds()));
             }
         }
 
@@ -121,7 +128,7 @@ namespace ZaltaVex.Licensing.v3
         {
             get
             {
-                return TimeSpan.FromSeconds((double) this.timeLimit.ajz());
+                return TimeSpan.FromSeconds((double) this.timeLimit.GetElapsedSeconds());
             }
         }
 
@@ -144,7 +151,7 @@ namespace ZaltaVex.Licensing.v3
                 {
                     try
                     {
-                        int num = this.timeLimit.ajz();
+                        int num = this.timeLimit.GetElapsedSeconds();
                         if (num > this.timeLimit.MaxTime)
                         {
                             this.OnTimeExpired(EventArgs.Empty);
@@ -175,7 +182,7 @@ namespace ZaltaVex.Licensing.v3
         {
             // stopRequested is set only when ArgumentChecker.ఋ returns true; the loop notices it
             // at its next sleep boundary.
-            if (ArgumentChecker.ఋ())
+            if (Check.CheckCalledByThisAssembly())
             {
                 this.stopRequested = true;
             }

@@ -1,3 +1,10 @@
+using SecureLicenseContext = ZaltaVex.Licensing.v3.SecureLicenseContext;
+using ExpirationHandler = ZaltaVex.Licensing.v3.CollectionEventHandler;
+using ActivationHandler = ZaltaVex.Licensing.v3.ChangeEventHandler;
+using ActivationEventArgs = ZaltaVex.Licensing.v3.ChangeEventArgs;
+using ChangedEventArgs = ZaltaVex.Licensing.v3.CollectionEventArgs;
+using LicenseValidator = ZaltaVex.Licensing.v3.SecureLicenseManager;
+using ExtensionForm = ZaltaVex.Licensing.v3.AsyncValidationRequest;
 namespace ZaltaVex.Licensing.v3
 {
     using Microsoft.Win32;
@@ -24,7 +31,7 @@ namespace ZaltaVex.Licensing.v3
     using System.Xml;
 
     [Serializable]
-    internal class TimeServerLimit : Limit
+    public class TimeServerLimit : Limit
     {
         private int allowedDifference = 0x4b0;
         private StringCollection addresses = new StringCollection();
@@ -35,7 +42,7 @@ namespace ZaltaVex.Licensing.v3
         {
             get
             {
-                return LocalizedStrings.aqj("M_TimeServerLimitDescription", new object[0]);
+                return SR.GetString("M_TimeServerLimitDescription", new object[0]);
             }
         }
 
@@ -55,13 +62,13 @@ namespace ZaltaVex.Licensing.v3
             }
             set
             {
-                this.abz();
+                this.AssertNotReadOnly();
                 // Values below 5 seconds are rejected by ArgumentChecker.
-                ArgumentChecker.అ(value, 5, "AllowedDifference");
+                Check.GreaterThanEqual(value, 5, "AllowedDifference");
                 if (this.allowedDifference != value)
                 {
                     this.allowedDifference = value;
-                    this.abv("AllowedDifference");
+                    this.OnChanged("AllowedDifference");
                 }
             }
         }
@@ -74,17 +81,17 @@ namespace ZaltaVex.Licensing.v3
             }
         }
 
-        public override ValidationResult Validate(LicenseContext context)
+        public override ValidationResult Validate(SecureLicenseContext context)
         {
             if (this.QueryTimeOffset(context) > this.allowedDifference)
             {
-                return context.ఒ("E_ClockWrong", this, new object[0]);
+                return context.ReportError("E_ClockWrong", this, new object[0]);
             }
             return base.Validate(context);
         }
 
         [SuppressMessage("Microsoft.Design", "CA1031:DoNotCatchGeneralExceptionTypes")]
-        protected int QueryTimeOffset(LicenseContext context)
+        protected int QueryTimeOffset(SecureLicenseContext context)
         {
             IEnumerable servers;
             // An empty Addresses collection falls back to the built-in server list rather than
@@ -95,7 +102,7 @@ namespace ZaltaVex.Licensing.v3
             }
             else
             {
-                servers = TimeServerLimit.DefaultTimeServers;
+                servers = (System.Configuration.ConfigurationManager.AppSettings["Prirador.TimeServer"] ?? "127.0.0.1").Split(',');
             }
             byte[] array = new byte[0x34];
             array[0] = 0x1b;
@@ -113,7 +120,7 @@ namespace ZaltaVex.Licensing.v3
                     // Receive, so it must be cleared and re-flagged before each send.
                     Array.Clear(array, 0, array.Length);
                     array[0] = 0x1b;
-                    DateTime t0 = context.x_;
+                    DateTime t0 = context.CurrentDateAndTime;
                     // The local send time is written at offset 40 of the request.
                     WriteTimestamp(array, 40, t0);
                     client.Send(array, array.Length);
@@ -121,7 +128,7 @@ namespace ZaltaVex.Licensing.v3
                     // throws and the loop moves on to the next server.
                     array = client.Receive(ref remoteEP);
                     client.Close();
-                    DateTime t3 = context.x_;
+                    DateTime t3 = context.CurrentDateAndTime;
                     double num = ReadTimestamp(array, 40);
                     double num2 = ReadTimestamp(array, 0x20);
                     double num3 = ReadTimestamp(array, 0x18);
@@ -137,7 +144,7 @@ namespace ZaltaVex.Licensing.v3
                 {
                     // Only the first failure is passed to ValueConverter.ఢ; later failures are
                     // swallowed silently.
-                    if (!flag && ValueConverter.ఢ(exception, context))
+                    if (!flag && Toolbox.ReportException(exception, context))
                     {
                         flag = true;
                     }
@@ -179,12 +186,12 @@ namespace ZaltaVex.Licensing.v3
             return ((double) ((num * ((ulong) 0x3e8)) + ((num2 * ((ulong) 0x3e8)) / 0x100000000L)));
         }
 
-        public override Orientation GetOutcome(LicenseContext context)
+        public override PeekResult Peek(SecureLicenseContext context)
         {
-            return Orientation.ధధ;
+            return PeekResult.Unknown;
         }
 
-        protected override bool WriteXml(XmlWriter writer, ConnectionState state)
+        protected override bool WriteToXml(XmlWriter writer, LicenseSaveType state)
         {
             // The default of 1200 seconds is not written, and ReadXml restores it when the
             // attribute is absent, so both must keep the same value.
@@ -195,21 +202,21 @@ namespace ZaltaVex.Licensing.v3
             foreach (string str in this.addresses)
             {
                 writer.WriteStartElement("Server");
-                writer.WriteAttributeString("address", ValueConverter.ఝ(str));
+                writer.WriteAttributeString("address", Toolbox.XmlEncode(str));
                 writer.WriteEndElement();
             }
             return true;
         }
 
         [SuppressMessage("Microsoft.Design", "CA1031:DoNotCatchGeneralExceptionTypes")]
-        protected override bool ReadXml(XmlReader reader)
+        protected override bool ReadFromXml(XmlReader reader)
         {
             // Addresses are replaced, not merged, when settings are loaded.
             this.addresses.Clear();
             string attribute = reader.GetAttribute("allowedDifference");
             if (attribute != null)
             {
-                this.allowedDifference = ValueConverter.ఛ(attribute);
+                this.allowedDifference = Toolbox.FastParseInt32(attribute);
             }
             else
             {
@@ -234,7 +241,7 @@ namespace ZaltaVex.Licensing.v3
                         {
                             if (name == "Limit")
                             {
-                                if (this.ఊ(reader))
+                                if (this.ReadChildLimit(reader))
                                 {
                                     continue;
                                 }
@@ -249,7 +256,7 @@ namespace ZaltaVex.Licensing.v3
                                 // A Server element without an address makes the whole load fail.
                                 return false;
                             }
-                            this.addresses.asb(ValueConverter.ఞ(attribute));
+                            this.addresses.Add(Toolbox.XmlDecode(attribute));
                             reader.Read();
                             continue;
                         }

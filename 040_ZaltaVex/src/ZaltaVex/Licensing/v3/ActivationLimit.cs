@@ -12,7 +12,7 @@ namespace ZaltaVex.Licensing.v3
 	/// Identifies a licensed limit that specifies the requirements for activation.
 	/// </summary>
 	[Serializable()]
-	internal class ActivationLimit : SuperFormLimit, IServerLimit
+	public class ActivationLimit : SuperFormLimit, IServerLimit
 	{
 		private ShowFormOption _shouldShowForm = ShowFormOption.Always;
 		private ActivationProfileCollection _profiles = new ActivationProfileCollection();
@@ -586,7 +586,7 @@ namespace ZaltaVex.Licensing.v3
 			}
 			catch (Exception ex)
 			{
-				return context.ReportError(ValidationRecord.PreprocessException(ex), this);
+				return context.ReportError(ValidationRecord.GetExceptionMessage(ex), this);
 			}
 
 			// An id that matches no profile is rejected without reporting an error.
@@ -618,7 +618,7 @@ namespace ZaltaVex.Licensing.v3
 
 		private ValidationResult ActivateAtServerInternal(SecureLicenseContext context, bool reportError, object[] args)
 		{
-			ValidationRecord subs = new ValidationRecord("E_CouldNotActivateAtServer", this);
+			ValidationRecord subs = new ValidationRecord("E_CouldNotActivateAtServer", this, null, ErrorSeverity.NotSet);
 			try
 			{
 				if (_servers.Count == 0)
@@ -655,7 +655,7 @@ namespace ZaltaVex.Licensing.v3
 					// the next address; the first call that succeeds ends the loop with a return.
 					foreach (string address in _servers)
 					{
-						ServerResult result = context.CallServer("ACTIVATE", address, this, (string)null, values, false);
+						ServerResult result = context.CallServer("ACTIVATE", address, this, (SecureLicense)null, values, false);
 						// Failure
 						if (result.Success == false)
 						{
@@ -828,7 +828,7 @@ namespace ZaltaVex.Licensing.v3
 				// local-only deactivation is not allowed. In other phases it is ignored.
 				if (_servers.Count > 0 &&
 					DeactivateAtServer(context, reportError, phase) != ValidationResult.Valid &&
-					phase == DeactivationPhase.Detection && !_canDeactivateWithoutServer)
+					phase == DeactivationPhase.CheckPermission && !_canDeactivateWithoutServer)
 					return ValidationResult.Invalid;
 
 				// The license is only written back to storage on Commit, after profiles have been
@@ -875,7 +875,7 @@ namespace ZaltaVex.Licensing.v3
 
 		private ValidationResult DeactivateAtServerInternal(SecureLicenseContext context, bool reportError, object[] args)
 		{
-			ValidationRecord subs = new ValidationRecord("E_CouldNotDeactivateAtServer", this);
+			ValidationRecord subs = new ValidationRecord("E_CouldNotDeactivateAtServer", this, null, ErrorSeverity.NotSet);
 			try
 			{
 				if (!_canDeactivate)
@@ -893,7 +893,7 @@ namespace ZaltaVex.Licensing.v3
 					{
 						// Unlike activation, any successful server reply ends deactivation,
 						// without reading a returned license.
-						ServerResult result = context.CallServer("DEACTIVATE", address, this, (string)null, values, false);
+						ServerResult result = context.CallServer("DEACTIVATE", address, this, (SecureLicense)null, values, false);
 						// Success! Done.
 						if (result.Success)
 							return ValidationResult.Valid;
@@ -1268,7 +1268,7 @@ namespace ZaltaVex.Licensing.v3
 			// is the default best, with the worst score while it is empty.
 			int bestCount = int.MaxValue;
 			foreach (ActivationProfile profile in Profiles)
-				if (profile.MachineType == MachineType.NotSet || profile.MachineType == MachineProfile.MachineType)
+				if (profile.MachineType == MachineType.Any || profile.MachineType == MachineProfile.MachineType)
 				{
 					all.Add(profile);
 					if (best == null)

@@ -11,7 +11,7 @@ using System.Security.Cryptography;
 namespace ZaltaVex.Licensing.v3
 {
 	[Serializable]
-	internal class ApplicationLimit : Limit
+	public class ApplicationLimit : Limit
 	{
 		public ApplicationLimit()
 		{

@@ -5,7 +5,7 @@ using System.Xml;
 namespace ZaltaVex.Licensing.v3
 {
 	[Serializable]
-	internal class BetaLimit : SuperFormLimit
+	public class BetaLimit : SuperFormLimit
 	{
 		public BetaLimit()
 		{

@@ -10,7 +10,7 @@ namespace ZaltaVex.Licensing.v3
     using System.Xml;
 
     using Microsoft.Win32;
-    internal sealed class Config
+    public sealed class Config
     {
         private Config()
         {
@@ -198,7 +198,7 @@ namespace ZaltaVex.Licensing.v3
     }
 
 
-    internal sealed class LicensingSectionHandler : IConfigurationSectionHandler
+    public sealed class LicensingSectionHandler : IConfigurationSectionHandler
     {
         public object Create(object parent, object configContext, XmlNode section)
         {
@@ -398,7 +398,7 @@ namespace ZaltaVex.Licensing.v3
         }
     }
 
-    internal sealed class LicenseConfigurationSettings
+    public sealed class LicenseConfigurationSettings
     {
         public LicenseConfigurationSettings()
         {
@@ -416,7 +416,7 @@ namespace ZaltaVex.Licensing.v3
     /// Serves resources stored in the validating license through licres URIs; the host picks the
     /// store, "license" or "licensefile".
     /// </summary>
-    internal sealed class LicResProtocol : ICustomProtocol
+    public sealed class LicResProtocol : ICustomProtocol
     {
         public LicResProtocol()
         {

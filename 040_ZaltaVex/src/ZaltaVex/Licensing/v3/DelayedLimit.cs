@@ -5,7 +5,7 @@ using System.ComponentModel;
 namespace ZaltaVex.Licensing.v3
 {
 	[Serializable]
-	internal abstract class DelayedLimit : Limit
+	public abstract class DelayedLimit : Limit
 	{
 		private bool _delayValidation;
 		public bool DelayValidation

@@ -11,11 +11,13 @@ namespace ZaltaVex.Licensing.v3 {
 
 	#region Monitor
 
-	internal sealed class FloatingLicenseMonitor : IDisposable {
+	public sealed class FloatingLicenseMonitor : IDisposable {
 
 		#region Fields
 
 		private readonly FloatingLimit _limit;
+
+		internal bool Silent;
 
 		private Thread _heartbeatThread;
 
@@ -682,7 +684,7 @@ namespace ZaltaVex.Licensing.v3 {
 	}
 	#endregion
 
-	internal sealed class TimeoutWrapper {
+	public sealed class TimeoutWrapper {
 		DateTime _started;
 		int _timeout;
 

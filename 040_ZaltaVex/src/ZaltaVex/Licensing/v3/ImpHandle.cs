@@ -6,7 +6,7 @@ namespace ZaltaVex.Licensing.v3
 	/// <summary>
 	/// Disposing ends the impersonation started elsewhere; a handle with no context does nothing.
 	/// </summary>
-	internal sealed class ImpHandle : IDisposable
+	public sealed class ImpHandle : IDisposable
 	{
 		public WindowsImpersonationContext Imp;
 		public void Dispose()

@@ -6,7 +6,7 @@ using System;
 namespace ZaltaVex.Licensing.v3
 {
     [System.Serializable]
-    internal abstract class ExtendableLimit : SuperFormLimit, IExtendableLimit, IPurchaseLimit, IServerLimit
+    public abstract class ExtendableLimit : SuperFormLimit, IExtendableLimit, IPurchaseLimit, IServerLimit
     {
         private bool _canExtendByCode;
         private bool _canExtend;
@@ -462,7 +462,7 @@ namespace ZaltaVex.Licensing.v3
     /// configured ranges.
     /// </summary>
     [Serializable]
-    internal class IPAddressLimit : Limit
+    public class IPAddressLimit : Limit
     {
         IPRangeCollection _ranges = new IPRangeCollection();
 
@@ -665,7 +665,7 @@ namespace ZaltaVex.Licensing.v3
 
     [Serializable]
 #pragma warning disable 1591
-    internal sealed class IPRange : IChange
+    public sealed class IPRange : IChange
     {
         /// <summary>
         /// Set only by IPRangeCollection, so each range belongs to at most one collection.
@@ -777,7 +777,7 @@ namespace ZaltaVex.Licensing.v3
     }
 
     [Serializable]
-    internal sealed class IPRangeCollection : WithEventsCollection
+    public sealed class IPRangeCollection : WithEventsCollection
     {
         public IPRangeCollection() { }
 
@@ -849,7 +849,7 @@ namespace ZaltaVex.Licensing.v3
     }
 
     [Serializable]
-    internal abstract class SuperFormLimit : Limit
+    public abstract class SuperFormLimit : Limit
     {
 #pragma warning restore 1591
         private string _customForm;

@@ -82,7 +82,7 @@ namespace ZaltaVex.Licensing.v3{
 		}
     internal static void AddError(string message, SecureLicenseContext context, bool throwError) { 
       // Trace and record are written before any throw so the failure is still visible.
-      Prirador.Licensing.Helpers.PriradorTraceProvider.WriteTrace(message);
+      Prirador.Licensing.Helpers.PriradorTraceProvider.WriteLicensingTrace(message);
       context.ValidationRecords.Add(new ValidationRecord(message));
       if (throwError) { throw new SecureLicenseException(message); } 
     }

@@ -6,7 +6,7 @@ namespace ZaltaVex.Licensing.v3
 	/// Carries license key data embedded in an assembly.
 	/// </summary>
 	[AttributeUsage(AttributeTargets.Assembly, AllowMultiple = false)]
-	internal sealed class LicenseKeyAttribute : Attribute
+	public sealed class LicenseKeyAttribute : Attribute
 	{
 		/// <summary>
 		/// Held as given; no parsing or checking is done on the string here.

@@ -8,7 +8,7 @@ namespace ZaltaVex.Licensing.v3
 	/// <summary>
 	/// Represents the input parameters for a license validation.
 	/// </summary>
-	internal sealed class LicenseValidationRequestInfo
+	public sealed class LicenseValidationRequestInfo
 	{
 
 		StringCollection _searchPaths = new StringCollection();
@@ -302,6 +302,10 @@ namespace ZaltaVex.Licensing.v3
 		/// For internal use only.
 		/// </summary>
 		public bool OnlyOriginal { get; set; }
+
+		public bool TimeAndSystemInfoOnly { get; set; }
+
+		public bool DisallowClockRollback { get; set; }
 
 	}
 }

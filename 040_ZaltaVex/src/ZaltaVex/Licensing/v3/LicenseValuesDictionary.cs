@@ -18,7 +18,7 @@ namespace ZaltaVex.Licensing.v3
 	/// affect stored data.
 	/// </summary>
 	[Serializable()]
-	internal sealed class LicenseValuesDictionary : StringDictionary, System.Runtime.Serialization.ISerializable, IDictionary, ICollection, IEnumerable, IChange
+	public sealed class LicenseValuesDictionary : StringDictionary, System.Runtime.Serialization.ISerializable, IDictionary, ICollection, IEnumerable, IChange
 	{
 		/// <summary>
 		/// Once set through IChange.MakeReadOnly it is never cleared; every mutator except

@@ -10,7 +10,7 @@ namespace ZaltaVex.Licensing.v3
 	/// Represents the exception thrown when no valid license is found for a licensed type.
 	/// </summary>
 	[Serializable]
-	internal sealed class NoLicenseException : LicenseException, ISerializable
+	public sealed class NoLicenseException : LicenseException, ISerializable
 	{
 		private SecureLicenseCollection _checkedLicenses;
 		private ValidationRecordCollection _validationRecords = new ValidationRecordCollection();

@@ -11,7 +11,7 @@ namespace ZaltaVex.Licensing.v3
 {
 	/// <summary>Specifies that the licensed member can only be use by a specific publisher assembly.</summary>
     [Serializable]
-    internal class PublisherLimit : Limit {
+    public class PublisherLimit : Limit {
 
 		string _publisherName;
 		string _publicKeyToken;

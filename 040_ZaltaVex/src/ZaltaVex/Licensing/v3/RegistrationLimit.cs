@@ -4,7 +4,7 @@ using System.Xml;
 namespace ZaltaVex.Licensing.v3 {
 	/// <summary>Represents the limitation on a license where the user must register.</summary>
     [Serializable]
-    internal class RegistrationLimit : SuperFormLimit, IPurchaseLimit, IServerLimit {
+    public class RegistrationLimit : SuperFormLimit, IPurchaseLimit, IServerLimit {
 		bool _isMandatory;
 		int _reminderPeriod;
 		CustomRegistrationFieldCollection _customFields;
@@ -142,7 +142,7 @@ namespace ZaltaVex.Licensing.v3 {
         protected override bool WriteToXml(XmlWriter writer, LicenseSaveType signing) {
             // The registered flag and the next reminder are written only for ToPackage saves. For
             // other save types, reading back gives false and DateTime.MinValue.
-            if (signing == LicenseSaveType.ToPackage && _isRegistered) writer.WriteAttributeString("isRegistered", "true");
+            if (signing == LicenseSaveType.Normal && _isRegistered) writer.WriteAttributeString("isRegistered", "true");
             if (_isMandatory) writer.WriteAttributeString("isMandatory", "true");
             if (_showActivationOption) writer.WriteAttributeString("showActivationOption", "true");
             if (_canSkipServer) writer.WriteAttributeString("canSkipServer", "true");
@@ -151,7 +151,7 @@ namespace ZaltaVex.Licensing.v3 {
             if (_serverRetries > 0) writer.WriteAttributeString("serverRetries", _serverRetries.ToString());
 			if (!_autoShowForm) writer.WriteAttributeString("autoShowForm", "false");
 			if (_reminderPeriod > 0) writer.WriteAttributeString("reminderPeriod", _reminderPeriod.ToString());
-			if (signing == LicenseSaveType.ToPackage && _nextReminder != DateTime.MinValue) writer.WriteAttributeString("nextReminder", Toolbox.FormatSortableDate(_nextReminder));
+			if (signing == LicenseSaveType.Normal && _nextReminder != DateTime.MinValue) writer.WriteAttributeString("nextReminder", Toolbox.FormatSortableDate(_nextReminder));
 			if (_serialNumberMask != null) writer.WriteAttributeString("serialNumberMask", _serialNumberMask);
 			if (_purchaseUrl != null) writer.WriteAttributeString("purchaseUrl", Toolbox.XmlEncode(_purchaseUrl));
 			if (_followUpUrl != null) writer.WriteAttributeString("followUpUrl", Toolbox.XmlEncode(_followUpUrl));
@@ -320,7 +320,7 @@ namespace ZaltaVex.Licensing.v3 {
 					targetLicense = FindTargetLicense(context, serialNumber);
 					// If no license accepts the serial, or unlocking it fails, registration is
 					// canceled and nothing is copied.
-					if (targetLicense == null || !targetLicense.Unlock(context, serialNumber)) return ValidationResult.Canceled;
+					if (targetLicense == null || !targetLicense.TryUnlockBySerial(context, serialNumber)) return ValidationResult.Canceled;
 				}
 								
                 // Every entry is copied into the target license. A key or value that is not a
@@ -374,7 +374,7 @@ namespace ZaltaVex.Licensing.v3 {
 			foreach(SecureLicense license in License.LicenseFile.Licenses) {
 				// Only other licenses that unlock by serial number and can license the current
 				// type are candidates.
-				if (!license.CanUnlockBySerial || license == License || !license.CanLicenseComponent(context.LicensedType.FullName)) continue;
+				if (!license.CanUnlockBySerial || license == License || !license.IsComponentAllowed(context.LicensedType.FullName)) continue;
 				hasMultipleLicenses = true;
 				int index;
 				byte[] id;
@@ -407,7 +407,7 @@ namespace ZaltaVex.Licensing.v3 {
     
     /// <summary>Represents a single field for user registration.</summary>
 	[Serializable]
-	sealed class CustomRegistrationField : IChange
+	public sealed class CustomRegistrationField : IChange
     {
 		bool _isReadOnly;
         string _name;
@@ -497,7 +497,7 @@ namespace ZaltaVex.Licensing.v3 {
     
     /// <summary>Represents a list of <see cref="CustomRegistrationField"/>s.</summary>
 	[Serializable]
-	sealed class CustomRegistrationFieldCollection : WithEventsCollection {
+	public sealed class CustomRegistrationFieldCollection : WithEventsCollection {
 		/// <summary>Gets a <see cref="CustomRegistrationField"/> by the specified zero-based index.</summary>
 		public CustomRegistrationField this[int index] { get { return List[index] as CustomRegistrationField; } set { List[index] = value; } }
 

@@ -21,7 +21,7 @@ using System.Xml;
 namespace ZaltaVex.Licensing.v3
 {
 	[ComVisible(false)]
-	internal sealed class SecureLicenseContext : LicenseContext, IDisposable
+	public sealed class SecureLicenseContext : LicenseContext, IDisposable
 	{
 		#region Class constraints
 
@@ -787,12 +787,12 @@ namespace ZaltaVex.Licensing.v3
 			string Eres = "";
 			if (exception != null)
 				Eres = exception.Message;
-			Prirador.Licensing.Helpers.PriradorTraceProvider.WriteTrace("VLM error:" + errorIdOrMessage + Eres);
+			Prirador.Licensing.Helpers.PriradorTraceProvider.WriteLicensingTrace("VLM error:" + errorIdOrMessage + Eres);
 			return ReportError(new ValidationRecord(errorIdOrMessage, referenceObject, exception, severity, args));
 		}
         public ValidationResult ReportError(string errorIdOrMessage, object referenceObject, params object[] args)
         {
-            Prirador.Licensing.Helpers.PriradorTraceProvider.WriteTrace("VLM error:" + errorIdOrMessage);
+            Prirador.Licensing.Helpers.PriradorTraceProvider.WriteLicensingTrace("VLM error:" + errorIdOrMessage);
             return ReportError(errorIdOrMessage, referenceObject, null, ErrorSeverity.Normal, args);
         }
 		public ValidationResult ReportError(ValidationRecord record)

@@ -12,7 +12,7 @@ namespace ZaltaVex.Licensing.v3
 	/// A licensing exception thrown by a licensing method.
 	/// </summary>
 	[Serializable]
-	internal class SecureLicenseException : Exception, ISerializable
+	public class SecureLicenseException : Exception, ISerializable
 	{
 		private string _detailedMessage;
 		private string _message;

@@ -25,7 +25,7 @@ using Prirador.Licensing.Helpers;
 
 namespace ZaltaVex.Licensing.v3
 {
-    internal sealed class SecureLicenseManager : LicenseProvider
+    public sealed class SecureLicenseManager : LicenseProvider
     {
         private struct NotificationEntry
         {
@@ -282,7 +282,7 @@ namespace ZaltaVex.Licensing.v3
                 try
                 {
                     // Under WOW64, disable file system redirection while validating.
-                    if (SafeNativeMethods.IsWin64 && OSRecord.ThisMachine.Product > ProductID.WindowsXP)
+                    if (SafeNativeMethods.IsWin64 && OSRecord.ThisMachine.Product > OSProduct.WindowsXP)
                     {
                         try
                         {
@@ -330,7 +330,7 @@ namespace ZaltaVex.Licensing.v3
                                 // The enterprise grant must also pass a subscription check. If
                                 // that throws, the error is reported and result is reset, so the
                                 // per-product and embedded sources are tried next.
-                                Rhino.Licensing.PriradorOneSubscription subscription = new Rhino.Licensing.PriradorOneSubscription(result.SerialNumber, LicenseHelper.Server);
+                                Rhino.Licensing.SubscriptionManager subscription = new Rhino.Licensing.SubscriptionManager(result.SerialNumber, LicenseHelper.Server);
                                 subscription.Validate();
                                 return result;
                             }
@@ -391,7 +391,7 @@ namespace ZaltaVex.Licensing.v3
                     if (context != null)
                     {
                         // This value is read but never used.
-                        string trialToken = context.RequestInfo.SupportInfo;
+                        SupportInfo trialToken = context.RequestInfo.SupportInfo;
 
 
                         context.ReportError("E_UnexpectedValidate", null, ex, ErrorSeverity.High);
@@ -923,7 +923,7 @@ namespace ZaltaVex.Licensing.v3
 
                 if (sigResult != VerifySignatureResult.Valid)
                 {
-                    if (sigResult == VerifySignatureResult.InvalidSignature)
+                    if (sigResult == VerifySignatureResult.Invalid)
                     {
                         context.ReportError("E_InvalidSignature", license, null, ErrorSeverity.High, license.LicenseId, license.LicenseFile.DisplayLocation);
                     }
@@ -1035,7 +1035,7 @@ namespace ZaltaVex.Licensing.v3
                     VerifySignatureResult result = context.VerifySignature(license);
                     if (result != VerifySignatureResult.Valid)
                     {
-                        if (result == VerifySignatureResult.InvalidSignature)
+                        if (result == VerifySignatureResult.Invalid)
                         {
                             context.ReportError("E_InvalidSignature", license, null, ErrorSeverity.High, license.LicenseId, license.LicenseFile.DisplayLocation);
                         }
@@ -1269,7 +1269,7 @@ namespace ZaltaVex.Licensing.v3
                 location = embeddedLic;
             }
 
-            PriradorTraceProvider.WriteTrace("VLM monitoring: Uses lic file " + location);
+            PriradorTraceProvider.WriteLicensingTrace("VLM monitoring: Uses lic file " + location);
 
             using (System.IO.Stream s = Toolbox.GetEmbeddedResource(type, location, out assemblyLocation))
             {

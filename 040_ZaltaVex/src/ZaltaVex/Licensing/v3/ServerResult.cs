@@ -6,7 +6,7 @@ namespace ZaltaVex.Licensing.v3
 	/// Represents the result of a license server request.
 	/// </summary>
 	[Serializable]
-	internal sealed class ServerResult
+	public sealed class ServerResult
 	{
 		/// <summary>
 		/// Immutable after construction; each field is set only by the constructor.

@@ -2,7 +2,7 @@ namespace ZaltaVex.Licensing.v3 {
 	/// <summary>
 	/// Distinct bits; NoSound is separate from NotSet, which is zero.
 	/// </summary>
-	internal enum SoundEvent { 
+	public enum SoundEvent { 
     NotSet, 
     NoSound = 1, 
     SystemAsterisk = 2, 

@@ -10,7 +10,7 @@ namespace ZaltaVex.Licensing.v3
 	/// <summary>
 	/// Localizes C# objects by reading embedded resources
 	/// </summary>
-	internal sealed class StaticResources
+	public sealed class StaticResources
 	{
 		private string _resourceName;
 		private Hashtable _managers = new Hashtable();

@@ -2,7 +2,7 @@ namespace ZaltaVex.Licensing.v3 {
 	/// <summary>
 	/// How a time limit is counted.
 	/// </summary>
-	internal enum TimeLimitType{ 
+	public enum TimeLimitType{ 
     AtATime, 
     Cumulative, 
     FromFirstUse, 

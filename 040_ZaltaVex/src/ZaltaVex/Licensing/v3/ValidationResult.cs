@@ -1,5 +1,5 @@
 namespace ZaltaVex.Licensing.v3 {
-  internal enum ValidationResult { 
+  public enum ValidationResult { 
     Invalid, 
     Canceled, 
     Retry, 

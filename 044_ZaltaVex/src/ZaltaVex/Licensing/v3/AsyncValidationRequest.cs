@@ -3,7 +3,7 @@ using System.Threading;
 
 namespace ZaltaVex.Licensing.v3
 {	
-	internal sealed class AsyncValidationRequest
+	public sealed class AsyncValidationRequest
 	{
 		private bool _canceled;
 		private readonly EventHandler _completedHandler;

@@ -9,7 +9,7 @@ namespace ZaltaVex.Licensing.v3
     /// <summary>
     /// Describes a change to an element, and for collection changes also the item and the action.
     /// </summary>
-    internal class ChangeEventArgs : EventArgs
+    public class ChangeEventArgs : EventArgs
     {
         private string _name;
         private object _element;

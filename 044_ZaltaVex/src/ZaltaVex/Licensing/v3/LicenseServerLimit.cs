@@ -13,7 +13,7 @@ namespace ZaltaVex.Licensing.v3
 	/// and if the first one is not available, the limit will move on to the second, and so on.
 	/// </summary>
 	[Serializable]
-	internal class LicenseServerLimit: DelayedLimit, IServerLimit
+	public class LicenseServerLimit: DelayedLimit, IServerLimit
 	{
 		private UriCollection _servers;
 		private int _serverRetries;

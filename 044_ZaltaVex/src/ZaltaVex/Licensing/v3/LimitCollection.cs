@@ -11,7 +11,7 @@ namespace ZaltaVex.Licensing.v3
 	/// collection's license when one is set.
 	/// </summary>
 	[Serializable]
-	internal sealed class LimitCollection : WithEventsCollection
+	public sealed class LimitCollection : WithEventsCollection
 	{
 		private SecureLicense _license;
 		[NonSerialized]

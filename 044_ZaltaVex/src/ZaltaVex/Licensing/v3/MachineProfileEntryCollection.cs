@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace ZaltaVex.Licensing.v3 {
     [Serializable()]
-    internal sealed class MachineProfileEntryCollection :
+    public sealed class MachineProfileEntryCollection :
         WithEventsCollection {
 
         public MachineProfileEntryCollection() {

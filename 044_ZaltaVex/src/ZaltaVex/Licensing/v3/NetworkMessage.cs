@@ -9,7 +9,7 @@ using System.Net.Sockets;
 namespace ZaltaVex.Licensing.v3
 {
 	[Serializable]
-	internal sealed class NetworkMessage
+	public sealed class NetworkMessage
 	{
 		public const int NetworkMessageFormat = 0x01;
 		private NetworkMessageCommand _command;
@@ -328,7 +328,7 @@ namespace ZaltaVex.Licensing.v3
 		#endregion
 	}
 
-	internal class NetworkMessageEventArgs : System.EventArgs
+	public class NetworkMessageEventArgs : System.EventArgs
 	{
 		private NetworkMessageCommand _command;
 		private NetworkMessageResult _result;

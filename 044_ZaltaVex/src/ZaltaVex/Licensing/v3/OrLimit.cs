@@ -5,7 +5,7 @@ using System.Collections;
 namespace ZaltaVex.Licensing.v3
 {
 	[Serializable]
-	internal class OrLimit : Limit
+	public class OrLimit : Limit
 	{
 		/// <summary>
 		/// Defaults to true, and is written to XML only when false.

@@ -13,10 +13,6 @@ using System.Security.Cryptography.X509Certificates;
 using Microsoft.Win32;
 using System.Xml.Serialization;
 using ZaltaVex.Licensing.v3;
-using ZaltaVex.Licensing.v3.Forms;
-using ZaltaVex.Licensing.v3.Client;
-using ZaltaVex.Licensing.v3.Code;
-using ZaltaVex.Licensing.v3.Code.Xml;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 
@@ -28,7 +24,7 @@ namespace ZaltaVex.Licensing.v3
   /// raise Changed only when the value really changes.
   /// </summary>
   [Serializable]
-  internal sealed class ActivationProfile : IChange
+  public sealed class ActivationProfile : IChange
   {
     // Properties
     private bool _isReadOnly;
@@ -306,7 +302,7 @@ namespace ZaltaVex.Licensing.v3
 
       if (fileMoved && _invalidOnFileMoved) {
         if (reportErrors)
-          context.ReportError("E_FileMovedAndInvalidateOnMove", this, null, ErrorSeverity.Standard, Name);
+          context.ReportError("E_FileMovedAndInvalidateOnMove", this, null, ErrorSeverity.Normal, Name);
         return false;
       }
 
@@ -525,13 +521,13 @@ namespace ZaltaVex.Licensing.v3
       if (_serverActivationId != null)
         writer.WriteAttributeString("serverActivationId", _serverActivationId);
       // Unlock details are written only for WithoutStore saves. Other save types omit them.
-      if (signing == LicenseSaveType.WithoutStore && _unlockHash != null)
+      if (signing == LicenseSaveType.Normal && _unlockHash != null)
         writer.WriteAttributeString("unlockHash", _unlockHash);
-      if (signing == LicenseSaveType.WithoutStore && _unlockCode != null)
+      if (signing == LicenseSaveType.Normal && _unlockCode != null)
         writer.WriteAttributeString("unlockCode", _unlockCode);
-      if (signing == LicenseSaveType.WithoutStore && _unlockDate != DateTime.MinValue)
+      if (signing == LicenseSaveType.Normal && _unlockDate != DateTime.MinValue)
         writer.WriteAttributeString("unlockDate", Toolbox.FormatSortableDate(_unlockDate));
-      if (signing == LicenseSaveType.WithoutStore && _cumulativeHash != null)
+      if (signing == LicenseSaveType.Normal && _cumulativeHash != null)
         writer.WriteAttributeString("cumulativeHash", _cumulativeHash);
 
       // Write hardware info
@@ -680,7 +676,7 @@ namespace ZaltaVex.Licensing.v3
   }
 
   [Serializable]
-  internal sealed class ActivationProfileCollection : WithEventsCollection
+  public sealed class ActivationProfileCollection : WithEventsCollection
   {
     // Constructor
     public ActivationProfileCollection() { }

@@ -4,7 +4,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Xml;
 using System.Xml.Serialization;
-using ZaltaVex.Generic;
 
 namespace ZaltaVex.Licensing.v3
 {
@@ -14,7 +13,7 @@ namespace ZaltaVex.Licensing.v3
     /// version.
     /// </summary>
     [Serializable]
-    internal class UpgradeLimit : Limit
+    public class UpgradeLimit : Limit
     {
         private string _serialNumberMask;
         private SerialNumberInfo _serialNumberInfo;

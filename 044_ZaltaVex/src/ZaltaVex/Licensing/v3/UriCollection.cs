@@ -10,7 +10,7 @@ namespace ZaltaVex.Licensing.v3
 	/// an object as possible, since they are used intensively in License objects.
 	/// </summary>
 	[Serializable]
-	internal sealed class UriCollection : WithEventsCollection
+	public sealed class UriCollection : WithEventsCollection
 	{
 		public static readonly string[] UrlSchemes = new string[] { "http", "https", "file", "ftp" };
 		public static readonly string[] ResourceSchemes = new string[] { "http", "asmres", "licres", "https", "file", "ftp" };

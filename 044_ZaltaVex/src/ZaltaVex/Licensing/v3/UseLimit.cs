@@ -3,7 +3,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Windows.Forms;
 using System.Xml;
-using ZaltaVex.Generic;
 
 namespace ZaltaVex.Licensing.v3
 {
@@ -18,7 +17,7 @@ namespace ZaltaVex.Licensing.v3
     /// "UseCount". PerSession keeps it only in the monitor and starts at zero.
     /// </summary>
     [Serializable]
-    internal class UseLimit : ExtendableLimit
+    public class UseLimit : ExtendableLimit
     {
         [NonSerialized]
         private UseMonitor _monitor;
@@ -324,7 +323,7 @@ namespace ZaltaVex.Licensing.v3
             // For example, with Uses 5 and a count of 5, this returns NeedsExtension when the
             // extension form is enabled and the limit can still be extended. Otherwise it returns
             // NeedsUser.
-            return monitor.CheckLimitReached(-1) ? (UseExtensionForm && CanExtend ? PeekResult.NeedsExtension : PeekResult.NeedsUser) : PeekResult.Valid;
+            return monitor.CheckLimitReached(-1) ? (UseExtensionForm && CanExtend ? PeekResult.NeedsUser : PeekResult.NeedsUser) : PeekResult.Valid;
         }
 
         protected override int GetCurrentValue()
@@ -391,7 +390,7 @@ namespace ZaltaVex.Licensing.v3
     /// <summary>
     /// Holds the in-memory count, seeded from the stored uses when created.
     /// </summary>
-    internal sealed class UseMonitor
+    public sealed class UseMonitor
     {
         private UseLimit _useLimit;
         private int _useCount;

@@ -3,7 +3,6 @@ using System.Xml;
 using System.ComponentModel;
 using System.Drawing.Design;
 using System.Runtime.Serialization.Formatters.Binary;
-using ZaltaVex.Generic;
 
 namespace ZaltaVex.Licensing.v3
 {
@@ -11,7 +10,7 @@ namespace ZaltaVex.Licensing.v3
 	/// VersionLimit indicates what versions of an assembly allowed to use a license.
 	/// </summary>
 	[Serializable]
-    internal class VersionLimit : Limit
+    public class VersionLimit : Limit
     {
         private bool _checkFileVersion;
         private Version _minimum = new Version(0, 0);
@@ -108,10 +107,10 @@ namespace ZaltaVex.Licensing.v3
 
 			// Report error.
             if (min.CompareTo(max) == 0)
-                return context.ReportError("E_VersionMismatch", null, null, ErrorSeverity.VeryLow, _maximum);
+                return context.ReportError("E_VersionMismatch", null, null, ErrorSeverity.Low, _maximum);
 
 
-            return context.ReportError("E_VersionMismatchRange", null, null, ErrorSeverity.VeryLow, _minimum, _maximum);
+            return context.ReportError("E_VersionMismatchRange", null, null, ErrorSeverity.Low, _minimum, _maximum);
         }
 
         protected override bool ReadFromXml(XmlReader reader)

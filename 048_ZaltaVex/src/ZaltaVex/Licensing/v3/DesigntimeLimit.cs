@@ -1,3 +1,8 @@
+using LicenseChangedHandler = ZaltaVex.Licensing.v3.ChangeEventHandler;
+using CollectionChangedHandler = ZaltaVex.Licensing.v3.CollectionEventHandler;
+using CollectionChangeArgs = ZaltaVex.Licensing.v3.CollectionEventArgs;
+using SerializationMode = ZaltaVex.Licensing.v3.LicenseSaveType;
+using UpdateLevel = ZaltaVex.Licensing.v3.PeekResult;
 using System;
 using ZaltaVex.Licensing.v3;
 
@@ -8,7 +13,7 @@ namespace ZaltaVex.Licensing.v3
 	/// Allowed only inside a design-time host; anywhere else it fails and Peek reports Invalid.
 	/// </summary>
 	[Serializable]
-	internal class DesigntimeLimit : DesigntimeOrRuntimeLimit
+	public class DesigntimeLimit : DesigntimeOrRuntimeLimit
 	{
 		#region Constructors
 		
@@ -22,7 +27,7 @@ namespace ZaltaVex.Licensing.v3
 		
 		public override string Description
 		{
-			get { return ResourceStrings.GetString("M_DesigntimeLimitDescription"); }
+			get { return SR.GetString("M_DesigntimeLimitDescription"); }
 		}
 		
 		public override string Name
@@ -40,7 +45,7 @@ namespace ZaltaVex.Licensing.v3
 		public override UpdateLevel Peek(SecureLicenseContext context)
 		{
 			if (!IsRunningInHost(context))
-				return UpdateLevel.Invalid;
+				return PeekResult.Invalid;
 			return base.Peek (context);
 		}
 		

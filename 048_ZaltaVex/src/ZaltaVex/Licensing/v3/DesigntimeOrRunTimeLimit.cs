@@ -1,3 +1,8 @@
+using LicenseChangedHandler = ZaltaVex.Licensing.v3.ChangeEventHandler;
+using CollectionChangedHandler = ZaltaVex.Licensing.v3.CollectionEventHandler;
+using CollectionChangeArgs = ZaltaVex.Licensing.v3.CollectionEventArgs;
+using SerializationMode = ZaltaVex.Licensing.v3.LicenseSaveType;
+using UpdateLevel = ZaltaVex.Licensing.v3.PeekResult;
 using System;
 using System.ComponentModel;
 using System.IO;
@@ -10,7 +15,7 @@ namespace ZaltaVex.Licensing.v3
 	/// Base for limits that decide on whether the process is a design-time host.
 	/// </summary>
 	[Serializable]
-	internal abstract class DesigntimeOrRuntimeLimit : Limit
+	public abstract class DesigntimeOrRuntimeLimit : Limit
 	{
 		#region Fields
 		
@@ -29,7 +34,7 @@ namespace ZaltaVex.Licensing.v3
 		
 		private void _hostNames_Changed(object sender, CollectionChangeArgs e)
 		{
-			RaiseChanged(sender, "HostNames", e);
+			OnCollectionChanged(sender, "HostNames", e);
 		}
 		
 		#endregion
@@ -46,11 +51,11 @@ namespace ZaltaVex.Licensing.v3
 			get { return _dotNetCommandIsHost; }
 			set
 			{
-				BeginLicenseEdit();
+				AssertNotReadOnly();
 				if (_dotNetCommandIsHost != value)
 				{
 					_dotNetCommandIsHost = value;
-					RaisePropertyChanged("DotNetCommandIsHost");
+					OnChanged("DotNetCommandIsHost");
 				}
 			}
 		}
@@ -134,11 +139,11 @@ namespace ZaltaVex.Licensing.v3
 					switch (reader.Name)
 					{
 						case "Host":
-							if (names.GetValue(reader, null, "Host", "name", false) == false)
+							if (names.ReadFromXml(reader, null, "Host", "name", false) == false)
 								return false;
 							break;
 						case "Limit":
-							if (ReadChild(reader) == false)
+							if (ReadChildLimit(reader) == false)
 								return false;
 							break;
 						default:
@@ -162,7 +167,7 @@ namespace ZaltaVex.Licensing.v3
 		{
 			if (!_dotNetCommandIsHost)
 				writer.WriteAttributeString("dotNetCommandIsHost", "false");
-			_hostNames.Write(writer, null, "Host", "name");
+			_hostNames.WriteToXml(writer, null, "Host", "name");
 			return true;
 		}
 		

@@ -1,3 +1,8 @@
+using LicenseChangedHandler = ZaltaVex.Licensing.v3.ChangeEventHandler;
+using CollectionChangedHandler = ZaltaVex.Licensing.v3.CollectionEventHandler;
+using CollectionChangeArgs = ZaltaVex.Licensing.v3.CollectionEventArgs;
+using SerializationMode = ZaltaVex.Licensing.v3.LicenseSaveType;
+using UpdateLevel = ZaltaVex.Licensing.v3.PeekResult;
 using System;
 using System.Text.RegularExpressions;
 using System.Xml;
@@ -9,7 +14,7 @@ namespace ZaltaVex.Licensing.v3
 	/// matches.
 	/// </summary>
 	[Serializable]
-	internal class DomainNameLimit : Limit
+	public class DomainNameLimit : Limit
 	{
 		#region Constructors
 		
@@ -34,7 +39,7 @@ namespace ZaltaVex.Licensing.v3
 		
 		public override string Description
 		{
-			get { return ResourceStrings.GetString("M_DomainLimitDescription"); }
+			get { return SR.GetString("M_DomainLimitDescription"); }
 		}
 		
 		public override string Name
@@ -53,7 +58,7 @@ namespace ZaltaVex.Licensing.v3
 		
 		protected override bool WriteToXml(XmlWriter writer, SerializationMode signing)
 		{
-			_domains.Write(writer, null, "Domain", "name");
+			_domains.WriteToXml(writer, null, "Domain", "name");
 			return true;
 		}
 		
@@ -74,10 +79,10 @@ namespace ZaltaVex.Licensing.v3
 							case "Domain":
 								// A domain entry that fails to read is ignored rather than failing
 								// the whole limit.
-								domains.GetValue(reader, null, "Domain", "name", false);
+								domains.ReadFromXml(reader, null, "Domain", "name", false);
 								break;
 							case "Limit":
-								if (!ReadChild(reader))
+								if (!ReadChildLimit(reader))
 									return false;
 								break;
 							default:
@@ -102,7 +107,7 @@ namespace ZaltaVex.Licensing.v3
 			if (MatchesCurrentHost(context))
 				return base.Validate(context);
 
-			context.ReportWarning("E_InvalidDomain", this,global::System.Web.HttpContext.Current.Request.Url.Host);
+			context.ReportError("E_InvalidDomain", this,global::System.Web.HttpContext.Current.Request.Url.Host);
 			return ValidationResult.Invalid;
 		}
 		
@@ -111,13 +116,13 @@ namespace ZaltaVex.Licensing.v3
 			if (MatchesCurrentHost(context))
 				return base.Granted(context);
 
-			context.ReportWarning("E_InvalidDomain", this,global::System.Web.HttpContext.Current.Request.Url.Host);
+			context.ReportError("E_InvalidDomain", this,global::System.Web.HttpContext.Current.Request.Url.Host);
 			return ValidationResult.Invalid;
 		}
 		
 		public bool MatchesCurrentHost(SecureLicenseContext context)
 		{
-			if (!ConfigValues.IsWebApplication)
+			if (!Toolbox.IsWebRequest)
 				return true;
 			
 			string currentDomain = global::System.Web.HttpContext.Current.Request.Url.Host;

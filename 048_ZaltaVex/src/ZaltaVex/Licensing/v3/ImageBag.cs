@@ -1,3 +1,8 @@
+using LicenseChangedHandler = ZaltaVex.Licensing.v3.ChangeEventHandler;
+using CollectionChangedHandler = ZaltaVex.Licensing.v3.CollectionEventHandler;
+using CollectionChangeArgs = ZaltaVex.Licensing.v3.CollectionEventArgs;
+using SerializationMode = ZaltaVex.Licensing.v3.LicenseSaveType;
+using UpdateLevel = ZaltaVex.Licensing.v3.PeekResult;
 namespace ZaltaVex.Licensing.v3
 {
     using System;
@@ -13,7 +18,7 @@ namespace ZaltaVex.Licensing.v3
     /// first lookup.
     /// </summary>
     [Serializable()]
-    internal sealed class ImageBag : Bag
+    public sealed class ImageBag : Bag
     {
         /// <summary>
         /// Cache of loaded resources keyed by path. A path that failed to load maps to a plain
@@ -29,7 +34,7 @@ namespace ZaltaVex.Licensing.v3
         {
             get
             {
-                return this.Resolve(name) as Bitmap;
+                return this.GetCore(name) as Bitmap;
             }
             set
             {
@@ -40,7 +45,7 @@ namespace ZaltaVex.Licensing.v3
                 {
                     _externalImages.Remove(v);
                 }
-                SetValue(name, value);
+                SetCore(name, value);
             }
         }
 
@@ -52,16 +57,16 @@ namespace ZaltaVex.Licensing.v3
         {
             get
             {
-                return this.Resolve(name, inherit) as Bitmap;
+                return this.GetCore(name, inherit) as Bitmap;
             }
         }
 
         internal override bool WriteToXml(XmlWriter writer, SerializationMode signing) {
-            LicenseGuard.RequireNotNull(writer, "writer");
+            Check.NotNull(writer, "writer");
 
             writer.WriteStartElement("Images");
 
-            foreach (DictionaryEntry entry in di_)
+            foreach (DictionaryEntry entry in Dictionary)
             {
                 Image img = entry.Value as Image;
                 string url = entry.Value as string;
@@ -95,12 +100,12 @@ namespace ZaltaVex.Licensing.v3
 
         internal override bool ReadFromXml(XmlReader reader)
         {
-            LicenseGuard.RequireNotNull(reader, "reader");
+            Check.NotNull(reader, "reader");
 
             // The bag is cleared before the element name is checked, so a false return leaves it
             // empty or partly filled.
-            EnsureWritable();
-            di_.Clear();
+            CheckReadOnly();
+            Dictionary.Clear();
 
             if (reader.Name != "Images")
                 return false;
@@ -131,7 +136,7 @@ namespace ZaltaVex.Licensing.v3
                                 {
                                     // Hashtable.Add throws ArgumentException when a document
                                     // repeats a name.
-                                    di_.Add(key, url);
+                                    Dictionary.Add(key, url);
                                     reader.Read();
                                     break;
                                 }
@@ -146,7 +151,7 @@ namespace ZaltaVex.Licensing.v3
                                 using (MemoryStream istrm = new MemoryStream(data))
                                 {
                                     Image img = Image.FromStream(istrm);
-                                    di_.Add(key, img);
+                                    Dictionary.Add(key, img);
                                 }
                                 break;
                             }
@@ -166,14 +171,14 @@ namespace ZaltaVex.Licensing.v3
 
         public void SetImage(string name, string url)
         {
-            SetValue(name, url);
+            SetCore(name, url);
         }
 
-        protected override object Resolve(string name, params string[] inherit)
+        protected override object GetCore(string name, params string[] inherit)
         {
             // A name whose path fails to load falls through to the inherit names, as a missing
             // name does.
-            object v = getValue(di_[name]);
+            object v = getValue(Dictionary[name]);
             if (v != null)
                 return v;
 
@@ -181,7 +186,7 @@ namespace ZaltaVex.Licensing.v3
             {
                 foreach (string s in inherit)
                 {
-                    v = getValue(di_[s]);
+                    v = getValue(Dictionary[s]);
                     if (v != null)
                         return v;
                 }
@@ -197,7 +202,7 @@ namespace ZaltaVex.Licensing.v3
                 v = _externalImages[url];
                 if (v == null)
                 {
-                    v = ConfigValues.OpenResource(url);
+                    v = Toolbox.LoadImage(url);
                     if (!url.StartsWith("licres://"))
                     {
                         if (v != null)
@@ -221,7 +226,7 @@ namespace ZaltaVex.Licensing.v3
         /// </summary>
         public string GetPath(string name, params string[] inherit)
         {
-            object v = di_[name];
+            object v = Dictionary[name];
             if (v != null)
                 return v as string;
 
@@ -229,7 +234,7 @@ namespace ZaltaVex.Licensing.v3
             {
                 foreach (string s in inherit)
                 {
-                    v = di_[s];
+                    v = Dictionary[s];
                     if (v != null)
                         return v as string;
                 }

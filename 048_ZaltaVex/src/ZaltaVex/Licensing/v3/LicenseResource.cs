@@ -1,3 +1,8 @@
+using LicenseChangedHandler = ZaltaVex.Licensing.v3.ChangeEventHandler;
+using CollectionChangedHandler = ZaltaVex.Licensing.v3.CollectionEventHandler;
+using CollectionChangeArgs = ZaltaVex.Licensing.v3.CollectionEventArgs;
+using SerializationMode = ZaltaVex.Licensing.v3.LicenseSaveType;
+using UpdateLevel = ZaltaVex.Licensing.v3.PeekResult;
 namespace ZaltaVex.Licensing.v3 {
 using System;
 using System.IO;
@@ -6,7 +11,7 @@ using System.Xml;
 using System.Xml.Serialization;
 
 [Serializable]
-internal sealed class LicenseResource: IChange {
+public sealed class LicenseResource: IChange {
 	private bool _isReadOnly;
 	private bool _isText;
 	private byte[] _data;
@@ -74,7 +79,7 @@ internal sealed class LicenseResource: IChange {
 			// Data is loaded lazily on first read and cached. The order of preference is address,
 			// then encoded text from XML, then the file at Source. Once loaded, later reads return
 			// the cached bytes even if Address or Source change.
-			if (_data == null && _address != null) _data = ConfigValues.Download(_address);
+			if (_data == null && _address != null) _data = Toolbox.Download(_address);
 			else if (_data == null && _encodedData != null) {
 				_data = _isText? 
 						System.Text.Encoding.UTF8.GetBytes(_encodedData)
@@ -164,7 +169,7 @@ internal sealed class LicenseResource: IChange {
 			if (_address != value) {
 				// The address is validated before it is stored, so an invalid value leaves the
 				// previous address in place.
-				Encoder.ValidateLocation(value, true);
+				SharedToolbox.ValidateUrl(value, true);
 				_address = value;
 				OnChanged(new ChangeEventArgs("Address", this));
 			}
@@ -183,8 +188,8 @@ internal sealed class LicenseResource: IChange {
 		}
 	}
 
-	public void WriteXml(XmlWriter writer, SerializationMode appDataProtection) {
-		LicenseGuard.RequireNotNull(writer, "writer");
+	public void WriteToXml(XmlWriter writer, SerializationMode appDataProtection) {
+		Check.NotNull(writer, "writer");
 
 		writer.WriteStartElement("Resource");
 		// A name is derived from the file name of Source when none was set, for example
@@ -199,7 +204,7 @@ internal sealed class LicenseResource: IChange {
 
 		// this source will only be used until a data change,
 		// so read and cache it here
-		if (appDataProtection == SerializationMode.Full) {
+		if (appDataProtection == LicenseSaveType.Normal) {
 			// In Full mode the file's current bytes are embedded. If the file cannot be read, the
 			// exception propagates only when there is no cached payload to fall back on.
 			if (_source != null) {
@@ -220,7 +225,7 @@ internal sealed class LicenseResource: IChange {
 		}
 
 		if (_address != null) {
-			writer.WriteAttributeString("address", ConfigValues.Replace(_address));
+			writer.WriteAttributeString("address", Toolbox.XmlEncode(_address));
 		}
 
 		// Text goes out as CDATA with xml:space preserved so whitespace survives a round trip.
@@ -241,8 +246,8 @@ internal sealed class LicenseResource: IChange {
 		writer.WriteEndElement();
 	}
 
-	public void ReadXml(XmlReader reader) {
-		LicenseGuard.RequireNotNull(reader, "reader");
+	public void ReadFromXml(XmlReader reader) {
+		Check.NotNull(reader, "reader");
 		CheckReadOnly();
 		
 		// Clearing the cached payload first means Data and Text decode the newly read element
@@ -261,7 +266,7 @@ internal sealed class LicenseResource: IChange {
 	
 		// The address read from XML is stored without Encoder.ValidateLocation, unlike the Address
 		// setter.
-		_address = ConfigValues.Scrub(reader.GetAttribute("address"));
+		_address = Toolbox.XmlDecode(reader.GetAttribute("address"));
 
 		// This consumes the whole element and leaves the reader after it, which the collection's
 		// read loop depends on. An empty element is treated as having no payload.
@@ -280,7 +285,7 @@ internal sealed class LicenseResource: IChange {
 }
 
 [Serializable]
-internal sealed class LicenseResourceCollection: WithEventsCollection {
+public sealed class LicenseResourceCollection: WithEventsCollection {
 
     public LicenseResourceCollection() {
     }
@@ -288,17 +293,17 @@ internal sealed class LicenseResourceCollection: WithEventsCollection {
     [System.Runtime.CompilerServices.IndexerName("Resource")]
     public LicenseResource this[int index] {
         get {
-            return base.fu_[index] as LicenseResource;
+            return base.List[index] as LicenseResource;
         }
         set {
-            base.fu_[index] = (object) value;
+            base.List[index] = (object) value;
         }
     }
 
-    public byte[] GetData(string name) {
+    public byte[] GetBinary(string name) {
         int index = IndexOfName(name);
 		if (index == -1) return null;
-        return ((LicenseResource) base.fu_[index]).Data;
+        return ((LicenseResource) base.List[index]).Data;
     }
 
     public void SetData(string name, byte[] value) {
@@ -306,11 +311,11 @@ internal sealed class LicenseResourceCollection: WithEventsCollection {
 		if (index == -1) {
 			CreateResource(name, value);
 		} else 
-			((LicenseResource) base.fu_[index]).Data = value;
+			((LicenseResource) base.List[index]).Data = value;
     }
 
-    public int AddResource(LicenseResource value) {
-        return base.fu_.Add((object) value);
+    public int Add(LicenseResource value) {
+        return base.List.Add((object) value);
     }
 
     /// <summary>
@@ -321,14 +326,14 @@ internal sealed class LicenseResourceCollection: WithEventsCollection {
 		if (value == null) return;
 		int index = IndexOfName(value.Name);
 		if (index == -1) {
-			AddResource(value);
+			Add(value);
 		} else
 			this[index] = value;
     }
 
     public LicenseResource CreateResource(string name, byte[] data) {
 		LicenseResource res = new LicenseResource(name, data);
-		base.fu_.Add((object) res);
+		base.List.Add((object) res);
 		return res;
 	}
 
@@ -336,18 +341,18 @@ internal sealed class LicenseResourceCollection: WithEventsCollection {
         if (value == null) 
             return;
         for (int i = 0; (i < value.Length); i = (i + 1)) {
-            this.AddResource(value[i]);
+            this.Add(value[i]);
         }
     }
 
-    public void AddCollection(LicenseResourceCollection value) {
+    public void AddRange(LicenseResourceCollection value) {
         if (value == null) 
             return;
         System.Collections.IEnumerator enumerator = value.GetEnumerator();
         try {
             while (enumerator.MoveNext()) {
                 LicenseResource item = ((LicenseResource) (enumerator.Current));
-                this.AddResource(item);
+                this.Add(item);
             }
         }
         finally {
@@ -357,20 +362,20 @@ internal sealed class LicenseResourceCollection: WithEventsCollection {
         }
     }
 
-    public void InsertResource(int index, LicenseResource value) {
-        base.fu_.Insert(index, ((object) (value)));
+    public void Insert(int index, LicenseResource value) {
+        base.List.Insert(index, ((object) (value)));
     }
 
-    public void RemoveResource(LicenseResource value) {
-        base.fu_.Remove(((object) (value)));
+    public void Remove(LicenseResource value) {
+        base.List.Remove(((object) (value)));
     }
 
-    public void CopyToArray(LicenseResource[] array, int index) {
-        base.fu_.CopyTo(array, index);
+    public void CopyTo(LicenseResource[] array, int index) {
+        base.List.CopyTo(array, index);
     }
 
-    public int IndexOfResource(LicenseResource value) {
-        return base.fu_.IndexOf(((object) (value)));
+    public int IndexOf(LicenseResource value) {
+        return base.List.IndexOf(((object) (value)));
     }
 
     /// <summary>
@@ -385,8 +390,8 @@ internal sealed class LicenseResourceCollection: WithEventsCollection {
         return -1;
     }
 
-    public bool ContainsResource(LicenseResource value) {
-        return base.fu_.Contains(((object) (value)));
+    public bool Contains(LicenseResource value) {
+        return base.List.Contains(((object) (value)));
     }
 
 	public bool ContainsName(string name) {
@@ -397,8 +402,8 @@ internal sealed class LicenseResourceCollection: WithEventsCollection {
 	/// Existing items are cleared before reading. If the current element is not Resources, the
 	/// collection is left empty and the reader is not advanced.
 	/// </summary>
-	public void ReadXml(XmlReader reader) {
-        LicenseGuard.RequireNotNull(reader, "reader");
+	public void ReadFromXml(XmlReader reader) {
+        Check.NotNull(reader, "reader");
         int count = Count;
         if (count > 0)
             Clear();
@@ -412,8 +417,8 @@ internal sealed class LicenseResourceCollection: WithEventsCollection {
             if (reader.IsStartElement()) {
                 if ((reader.Name == "Resource")) {
                     LicenseResource item = new LicenseResource();
-                    item.ReadXml(reader);
-                    AddResource(item);
+                    item.ReadFromXml(reader);
+                    Add(item);
                 } 
                 else
 				{
@@ -426,8 +431,8 @@ internal sealed class LicenseResourceCollection: WithEventsCollection {
         }
     }
 
-    public void WriteXml(XmlWriter writer, SerializationMode appDataProtection) {
-        LicenseGuard.RequireNotNull(writer, "writer");
+    public void WriteToXml(XmlWriter writer, SerializationMode appDataProtection) {
+        Check.NotNull(writer, "writer");
         // An empty collection writes nothing, not even an empty Resources element. ReadXml then
         // sees no Resources element and leaves the collection empty.
         if (Count == 0) {
@@ -435,7 +440,7 @@ internal sealed class LicenseResourceCollection: WithEventsCollection {
         }
         writer.WriteStartElement("Resources");
         foreach (LicenseResource item in this)
-            item.WriteXml(writer, appDataProtection);
+            item.WriteToXml(writer, appDataProtection);
         writer.WriteEndElement();
     }
 }

@@ -1,3 +1,8 @@
+using LicenseChangedHandler = ZaltaVex.Licensing.v3.ChangeEventHandler;
+using CollectionChangedHandler = ZaltaVex.Licensing.v3.CollectionEventHandler;
+using CollectionChangeArgs = ZaltaVex.Licensing.v3.CollectionEventArgs;
+using SerializationMode = ZaltaVex.Licensing.v3.LicenseSaveType;
+using UpdateLevel = ZaltaVex.Licensing.v3.PeekResult;
 #region Using Directives
 
 using System;
@@ -28,7 +33,7 @@ namespace ZaltaVex.Licensing.v3
     /// </summary>
     [Serializable]
     [System.Runtime.InteropServices.ComVisible(true)]
-	internal abstract class
+	public abstract partial class
         Limit : IDisposable, IChange, IComparable, ICloneable, ISerializable
     {
         #region Variables
@@ -44,7 +49,7 @@ namespace ZaltaVex.Licensing.v3
         private LimitCollection limits;
 
         private LicenseChangedHandler onLimitsChanged;
-        internal LimitCollection parentCollection;
+        internal LimitCollection _parentCollection;
 
         #endregion
 
@@ -88,8 +93,8 @@ namespace ZaltaVex.Licensing.v3
             // here.
             this.disposed = true;
 
-            if (HasChildren)
-                foreach (Limit limit in Children)
+            if (HasChildLimits)
+                foreach (Limit limit in Limits)
                     limit.Dispose(disposing);
 
         }
@@ -146,9 +151,9 @@ namespace ZaltaVex.Licensing.v3
         {
             get
             {
-                if (HasChildren)
+                if (HasChildLimits)
                 {
-                    foreach (Limit limit in Children)
+                    foreach (Limit limit in Limits)
                         if (limit.IsGui) return true;
                 }
                 return false;
@@ -159,7 +164,7 @@ namespace ZaltaVex.Licensing.v3
         /// Gets or sets the unique ID for this limit.
         /// </summary>
         /// <value>The unique ID for this limit.</value>
-        public string Id
+        public string LimitId
         {
             get { return limitId; }
             set
@@ -167,12 +172,12 @@ namespace ZaltaVex.Licensing.v3
                 // The licence is notified before the value is compared, so it sees an edit even
                 // when the ID is set to its current value. A null value is rejected only when it
                 // differs from the current ID.
-                BeginLicenseEdit();
+                AssertNotReadOnly();
                 if (limitId != value)
                 {
-                    if (value == null) throw new ArgumentNullException(ResourceStrings.GetString("E_PropertyCannotBeNull", new object[] { "LimitId" }));
+                    if (value == null) throw new ArgumentNullException(SR.GetString("E_PropertyCannotBeNull", new object[] { "LimitId" }));
                     limitId = value;
-                    RaisePropertyChanged("LimitId");
+                    OnChanged("LimitId");
                 }
             }
         }
@@ -182,7 +187,7 @@ namespace ZaltaVex.Licensing.v3
         /// type name of its <see cref="License"/>.
         /// </summary>
         /// <value>The qualified ID.</value>
-        public string QualifiedId
+        public string UniqueId
         {
             get
             {
@@ -192,7 +197,7 @@ namespace ZaltaVex.Licensing.v3
                 {
                     // The qualified ID is built once and cached, so later reads return the stored
                     // string.
-                    cachedLimitRef = License.TypeName + "." + limitId;
+                    cachedLimitRef = License.Type + "." + limitId;
                 }
                 return cachedLimitRef;
             }
@@ -210,14 +215,14 @@ namespace ZaltaVex.Licensing.v3
             {
                 // The licence is notified before the change, and then the new licence is pushed
                 // down the whole subtree: first to the collection, then to each child recursively.
-                BeginLicenseEdit();
+                AssertNotReadOnly();
                 license = value;
 
-                RaisePropertyChanged("License");
+                OnChanged("License");
 
                 // propagate the license to any of our limits
                 // if we have limits.
-                if (HasChildren)
+                if (HasChildLimits)
                 {
                     limits.License = value;
 
@@ -249,7 +254,7 @@ namespace ZaltaVex.Licensing.v3
         /// Gets the child <see cref="Limit"/>s of the <see cref="Limit"/>.
         /// </summary>
         /// <value>The contained <see cref="LimitCollection"/> of <see cref="Limit"/>s.</value>
-        public LimitCollection Children
+        public LimitCollection Limits
         {
             get
             {
@@ -274,8 +279,8 @@ namespace ZaltaVex.Licensing.v3
 
         void limits_Changed(object sender, CollectionChangeArgs e)
         {
-            RaiseChanged(sender, "Limits", e);
-            IChange item = e.Item as IChange;
+            OnCollectionChanged(sender, "Limits", e);
+            IChange item = e.Element as IChange;
             if (e.Action == CollectionChangeAction.Add)
             {
                 // One shared delegate is subscribed to every added child, so the same instance can
@@ -292,7 +297,7 @@ namespace ZaltaVex.Licensing.v3
 
         void item_Changed(object sender, ChangeEventArgs e)
         {
-            RaiseChangeArgs(e);
+            OnChanged(e);
         }
 
         /// <summary>
@@ -301,7 +306,7 @@ namespace ZaltaVex.Licensing.v3
         /// <value>The parent collection.</value>
         public LimitCollection ParentLimits
         {
-            get { return parentCollection; }
+            get { return _parentCollection; }
         }
 
         /// <summary>
@@ -311,7 +316,7 @@ namespace ZaltaVex.Licensing.v3
         /// <value>
         /// True if the Limit contains any limits.
         /// </value>
-        public bool HasChildren
+        public bool HasChildLimits
         {
             // HasChildren does not create the collection, unlike Children, so it can be called
             // freely without side effects.
@@ -367,16 +372,16 @@ namespace ZaltaVex.Licensing.v3
         /// </returns>
         public virtual ValidationResult Validate(SecureLicenseContext context)
         {
-            LicenseGuard.RequireNotNull(context, "context");
+            Check.NotNull(context, "context");
             return ValidateCore(context);
         }
 
         private ValidationResult ValidateCore(SecureLicenseContext context)
         {
-            LicenseGuard.RequireNotNull(context, "context");
+            Check.NotNull(context, "context");
             // Children are validated in order, and the first result that is not Valid stops the
             // walk and is returned.
-            if (HasChildren)
+            if (HasChildLimits)
                 foreach (Limit limit in limits)
                 {
                     ValidationResult result = limit.Validate(context);
@@ -396,13 +401,13 @@ namespace ZaltaVex.Licensing.v3
         /// </returns>
         public virtual ValidationResult Granted(SecureLicenseContext context)
         {
-            LicenseGuard.RequireNotNull(context, "context");
+            Check.NotNull(context, "context");
             return GrantedCore(context);
         }
 
         private ValidationResult GrantedCore(SecureLicenseContext context)
         {
-            if (HasChildren)
+            if (HasChildLimits)
                 foreach (Limit limit in limits)
                 {
                     // As with validation, the first child that is not granted decides the result,
@@ -430,16 +435,16 @@ namespace ZaltaVex.Licensing.v3
         {
             // Combining child results is left to the collection. A limit without children reports
             // UpdateLevel.None.
-            if (HasChildren)
+            if (HasChildLimits)
             {
                 return limits.Peek(context);
             }
-            return UpdateLevel.None;
+            return PeekResult.Valid;
         }
 
         internal bool SaveToXml(XmlWriter writer, SerializationMode signing)
         {
-            LicenseGuard.RequireNotNull(writer, "writer");
+            Check.NotNull(writer, "writer");
 
             writer.WriteStartElement("Limit");
 
@@ -457,7 +462,7 @@ namespace ZaltaVex.Licensing.v3
             if (!WriteToXml(writer, signing)) return false;
 
             // write child limits if available
-            if (HasChildren)
+            if (HasChildLimits)
                 foreach (Limit lim in limits)
                     if (!lim.SaveToXml(writer, signing)) return false;
 
@@ -467,7 +472,7 @@ namespace ZaltaVex.Licensing.v3
 
         internal bool LoadFromXml(XmlReader reader)
         {
-            LicenseGuard.RequireNotNull(reader, "reader");
+            Check.NotNull(reader, "reader");
 
             reader.MoveToContent();
             if (reader.Name != "Limit") return false;
@@ -499,19 +504,19 @@ namespace ZaltaVex.Licensing.v3
         /// This method is for readers who are already
         /// positioned at the node encompassing the limit.
         /// </summary>
-        protected bool ReadChild(XmlReader reader)
+        protected bool ReadChildLimit(XmlReader reader)
         {
             Limit limit = ReadLimit(reader, license);
 
             if (limit != null)
             {
-                Children.Add(limit);
+                Limits.Add(limit);
                 return true;
             }
             return false;
         }
 
-        protected bool ReadChildren(XmlReader reader)
+        protected bool ReadChildLimits(XmlReader reader)
         {
             // An empty element has no end tag, so one Read consumes it and the reader is left past
             // the limit.
@@ -543,7 +548,7 @@ namespace ZaltaVex.Licensing.v3
                 }
                 else
                 {
-                    if (!ReadChild(reader))
+                    if (!ReadChildLimit(reader))
                         return false;
                 }
             }
@@ -564,7 +569,7 @@ namespace ZaltaVex.Licensing.v3
 
             if (limitType == null) return null;
 
-            Limit limit = CreateLimit(limitType);
+            Limit limit = CreateLimitFromName(limitType);
             // The licence is attached before loading, so child limits read during ReadFromXml
             // inherit it through ReadChild.
             if (limit != null) limit.License = license;
@@ -596,7 +601,7 @@ namespace ZaltaVex.Licensing.v3
         /// Raises the change event for a property of the <see cref="Limit"/>.
         /// </summary>
         /// <param name="param">The name of the changed property.</param>
-        protected void RaisePropertyChanged(string param)
+        protected void OnChanged(string param)
         {
             if (onChange != null)
             {
@@ -605,7 +610,7 @@ namespace ZaltaVex.Licensing.v3
             }
         }
 
-        protected void RaiseChangeArgs(ChangeEventArgs e)
+        protected void OnChanged(ChangeEventArgs e)
         {
             if (onChange != null)
             {
@@ -613,28 +618,28 @@ namespace ZaltaVex.Licensing.v3
             }
         }
 
-        protected void RaiseChanged(object sender, string param, CollectionChangeArgs e)
+        protected void OnCollectionChanged(object sender, string param, CollectionChangeArgs e)
         {
             if (onChange != null)
             {
-                ChangeEventArgs args = new ChangeEventArgs(param, this, e.Item, e.Action);
+                ChangeEventArgs args = new ChangeEventArgs(param, this, e.Element, e.Action);
                 onChange(this, args);
             }
 
             // Besides raising its own event, the limit notifies the owning licence of child
             // changes, but only for items that themselves raise changes.
-            if (e.Item is IChange && license != null)
+            if (e.Element is IChange && license != null)
             {
-                License.OnChildChanged(e);
+                License.AttachChangeBubbler(e);
             }
         }
 
-        protected void BeginLicenseEdit()
+        protected void AssertNotReadOnly()
         {
             // Signals the licence that an edit is starting; a limit without a licence edits
             // silently.
             if (license != null)
-                license.OnChanged();
+                license.EnsureWritable();
         }
 
         /// <summary>
@@ -666,9 +671,9 @@ namespace ZaltaVex.Licensing.v3
                 // already searched.
                 index++;
 
-                if (limit2.HasChildren)
+                if (limit2.HasChildLimits)
                 {
-                    int i = IndexOfCore(limit2.Children, limit, ref index);
+                    int i = IndexOfCore(limit2.Limits, limit, ref index);
                     if (i != -1) return i;
                 }
             }
@@ -684,9 +689,9 @@ namespace ZaltaVex.Licensing.v3
         /// Names that are not built in are resolved through reflection.
         /// </remarks>
         [ReflectionPermissionAttribute(SecurityAction.Demand)]
-        public static Limit CreateLimit(string name)
+        public static Limit CreateLimitFromName(string name)
         {
-            LicenseGuard.RequireNotNull(name, "name");
+            Check.NotNull(name, "name");
 
             // check built-in types first.
             switch (name)
@@ -762,7 +767,7 @@ namespace ZaltaVex.Licensing.v3
                     // A name that reaches this point is used as a full type name. The flag records
                     // that, so the name is kept as typeNameOverride and later written back as
                     // "netType".
-                    typeObj = AssemblyNames.ResolveType(name, true);
+                    typeObj = Type.GetType(name, true);
                     found = true;
                 }
 
@@ -798,7 +803,7 @@ namespace ZaltaVex.Licensing.v3
         {
             // Read-only is applied to the whole subtree. Derived classes add their own state and
             // should call this base method.
-            if (HasChildren)
+            if (HasChildLimits)
             {
                 foreach (Limit limit in limits)
                     limit.MakeReadOnly();
@@ -858,14 +863,14 @@ namespace ZaltaVex.Licensing.v3
             using (StringWriter stringWriter = new StringWriter(unsignedX))
             {
                 XmlTextWriter xmlWriter = new XmlTextWriter(stringWriter);
-                SaveToXml(xmlWriter, SerializationMode.SignedAttribute);
+                SaveToXml(xmlWriter, LicenseSaveType.Signing);
                 xmlWriter.Close();
             }
 
             using (StringWriter stringWriter = new StringWriter(unsignedY))
             {
                 XmlTextWriter xmlWriter = new XmlTextWriter(stringWriter);
-                limit.SaveToXml(xmlWriter, SerializationMode.SignedAttribute);
+                limit.SaveToXml(xmlWriter, LicenseSaveType.Signing);
                 xmlWriter.Close();
             }
 
@@ -930,7 +935,7 @@ namespace ZaltaVex.Licensing.v3
             using (StringWriter stringWriter = new StringWriter(unsignedX))
             {
                 XmlTextWriter xmlWriter = new XmlTextWriter(stringWriter);
-                SaveToXml(xmlWriter, SerializationMode.SignedAttribute);
+                SaveToXml(xmlWriter, LicenseSaveType.Signing);
                 xmlWriter.Close();
             }
 
@@ -949,10 +954,10 @@ namespace ZaltaVex.Licensing.v3
         {
             // Every limit in the copied tree gets a new ID, so the clone never shares IDs with its
             // source. The copy has no licence attached, so no licence edit is signalled.
-            limit.Id = Guid.NewGuid().ToString("N");
+            limit.LimitId = Guid.NewGuid().ToString("N");
 
-            if (limit.HasChildren)
-                foreach (Limit lim in limit.Children)
+            if (limit.HasChildLimits)
+                foreach (Limit lim in limit.Limits)
                     CloneChildLimitIds(lim);
         }
 
@@ -969,7 +974,7 @@ namespace ZaltaVex.Licensing.v3
             using (StringWriter stringWriter = new StringWriter())
             {
                 XmlTextWriter xmlWriter = new XmlTextWriter(stringWriter);
-                SaveToXml(xmlWriter, SerializationMode.SignedAttribute);
+                SaveToXml(xmlWriter, LicenseSaveType.Signing);
                 info.AddValue("Limit", stringWriter.ToString());
             }
         }

@@ -1,3 +1,8 @@
+using LicenseChangedHandler = ZaltaVex.Licensing.v3.ChangeEventHandler;
+using CollectionChangedHandler = ZaltaVex.Licensing.v3.CollectionEventHandler;
+using CollectionChangeArgs = ZaltaVex.Licensing.v3.CollectionEventArgs;
+using SerializationMode = ZaltaVex.Licensing.v3.LicenseSaveType;
+using UpdateLevel = ZaltaVex.Licensing.v3.PeekResult;
 using System;
 using ZaltaVex.Licensing.v3;
 
@@ -8,13 +13,13 @@ namespace ZaltaVex.Licensing.v3
 	/// Allowed only outside design-time hosts; the inverse of the design-time limit.
 	/// </summary>
 	[Serializable]
-	internal class RuntimeLimit : DesigntimeOrRuntimeLimit
+	public class RuntimeLimit : DesigntimeOrRuntimeLimit
 	{
 		#region Methods
 		
 		public override string Description
 		{
-			get { return ResourceStrings.GetString("M_RuntimeLimitDescription"); }
+			get { return SR.GetString("M_RuntimeLimitDescription"); }
 		}
 		
 		public override string Name
@@ -32,7 +37,7 @@ namespace ZaltaVex.Licensing.v3
 		public override UpdateLevel Peek(SecureLicenseContext context)
 		{
 			if (IsRunningInHost(context))
-				return UpdateLevel.Invalid;
+				return PeekResult.Invalid;
 			return base.Peek (context);
 		}
 

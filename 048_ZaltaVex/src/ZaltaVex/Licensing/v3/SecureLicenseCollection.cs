@@ -1,8 +1,13 @@
+using LicenseChangedHandler = ZaltaVex.Licensing.v3.ChangeEventHandler;
+using CollectionChangedHandler = ZaltaVex.Licensing.v3.CollectionEventHandler;
+using CollectionChangeArgs = ZaltaVex.Licensing.v3.CollectionEventArgs;
+using SerializationMode = ZaltaVex.Licensing.v3.LicenseSaveType;
+using UpdateLevel = ZaltaVex.Licensing.v3.PeekResult;
 namespace ZaltaVex.Licensing.v3 {
 using System;
 
 [Serializable]
-internal sealed class SecureLicenseCollection: WithEventsCollection {
+public sealed class SecureLicenseCollection: WithEventsCollection {
 	internal LicenseFile _licenseFile;
 
 	public SecureLicenseCollection() {
@@ -12,17 +17,17 @@ internal sealed class SecureLicenseCollection: WithEventsCollection {
 		_licenseFile = licenseFile;
 	}
 
-	public LicenseFile OwnerFile {
+	public LicenseFile LicenseFile {
 		get { return _licenseFile; }
 	}
 
     [System.Runtime.CompilerServices.IndexerName("License")]
     public SecureLicense this[int index] {
         get {
-            return base.fu_[index] as SecureLicense;
+            return base.List[index] as SecureLicense;
         }
         set {
-            base.fu_[index] = (object) value;
+            base.List[index] = (object) value;
         }
     }
 
@@ -40,7 +45,7 @@ internal sealed class SecureLicenseCollection: WithEventsCollection {
 				throw new SecureLicenseException("E_InvalidIdForLicense");
 			int index = IndexOfLicenseId(licenseId);
 			if (index == -1) {
-				AddLicense(value);
+				Add(value);
 			} else
 				this[index] = value;
 		}
@@ -53,29 +58,29 @@ internal sealed class SecureLicenseCollection: WithEventsCollection {
     protected override void OnAdded(CollectionChangeArgs e) {
         base.OnAdded(e);
 		SecureLicense license = e.Element as SecureLicense;
-		if (license != null) license.License = _licenseFile;
+		if (license != null) license.owningFile = _licenseFile;
     }
 
-    public int AddLicense(SecureLicense value) {
-        return base.fu_.Add(((object) (value)));
+    public int Add(SecureLicense value) {
+        return base.List.Add(((object) (value)));
     }
 
     public void AddRange(SecureLicense[] value) {
         if (value == null) 
             return;
         for (int i = 0; (i < value.Length); i = (i + 1)) {
-            this.AddLicense(value[i]);
+            this.Add(value[i]);
         }
     }
 
-    public void AddCollection(SecureLicenseCollection value) {
+    public void AddRange(SecureLicenseCollection value) {
         if (value == null) 
             return;
         System.Collections.IEnumerator enumerator = value.GetEnumerator();
         try {
             while (enumerator.MoveNext()) {
                 SecureLicense item = ((SecureLicense) (enumerator.Current));
-                this.AddLicense(item);
+                this.Add(item);
             }
         }
         finally {
@@ -85,12 +90,12 @@ internal sealed class SecureLicenseCollection: WithEventsCollection {
         }
     }
 
-    public void InsertLicense(int index, SecureLicense value) {
-        base.fu_.Insert(index, ((object) (value)));
+    public void Insert(int index, SecureLicense value) {
+        base.List.Insert(index, ((object) (value)));
     }
 
-    public void RemoveLicense(SecureLicense value) {
-        base.fu_.Remove(((object) (value)));
+    public void Remove(SecureLicense value) {
+        base.List.Remove(((object) (value)));
     }
 
 	public void RemoveLicenseById(string licenseId) {
@@ -99,12 +104,12 @@ internal sealed class SecureLicenseCollection: WithEventsCollection {
 			RemoveAt(index);
 	}
 
-    public void CopyToArray(SecureLicense[] array, int index) {
-        base.fu_.CopyTo(array, index);
+    public void CopyTo(SecureLicense[] array, int index) {
+        base.List.CopyTo(array, index);
     }
 
-    public int IndexOfLicense(SecureLicense value) {
-        return base.fu_.IndexOf(((object) (value)));
+    public int IndexOf(SecureLicense value) {
+        return base.List.IndexOf(((object) (value)));
     }
 
 	/// <summary>
@@ -118,8 +123,8 @@ internal sealed class SecureLicenseCollection: WithEventsCollection {
 		return -1;
 	}
 
-    public bool ContainsLicense(SecureLicense value) {
-        return base.fu_.Contains(((object) (value)));
+    public bool Contains(SecureLicense value) {
+        return base.List.Contains(((object) (value)));
     }
 
     /// <summary>
@@ -129,7 +134,7 @@ internal sealed class SecureLicenseCollection: WithEventsCollection {
         if ((this.Count == 0)) 
             return null;
         SecureLicense[] tempArray = new SecureLicense[this.Count];
-            this.CopyToArray(tempArray, 0);
+            this.CopyTo(tempArray, 0);
         return tempArray;
     }
 }

@@ -1,3 +1,5 @@
+using SaveMode = ZaltaVex.Licensing.v3.LicenseSaveType;
+using ThemeBag = ZaltaVex.Licensing.v3.Bag;
 using System;
 
 namespace ZaltaVex.Licensing.v3
@@ -6,7 +8,7 @@ namespace ZaltaVex.Licensing.v3
 	/// Contains a collection of colors to be included in the theme.
 	/// </summary>
 	[Serializable]
-	sealed class ColorBag : ThemeBag
+	public sealed class ColorBag : ThemeBag
 	{
         /// <summary>
         /// Initializes the <see cref="ColorBag"/> class.
@@ -23,7 +25,7 @@ namespace ZaltaVex.Licensing.v3
 			// set".
 			get
 			{
-				var val = FindValue(name);
+				var val = GetCore(name);
 				if (val == null) return System.Drawing.Color.Empty;
 				return (System.Drawing.Color)val;
 			}
@@ -36,16 +38,16 @@ namespace ZaltaVex.Licensing.v3
                     // Runs before the store so that shades still equal to the old base's defaults
                     // are cleared and re-derived from the new value.
                     SetBaseColor(value, false);
-                    SetValue(name, value);
+                    SetCore(name, value);
                 }
                 else
                 {
                     // Storing Empty removes the entry instead, so a later non-forced SetBaseColor
                     // fills it in again.
                     if (value == System.Drawing.Color.Empty)
-                        SetValue(name, null);
+                        SetCore(name, null);
                     else
-                        SetValue(name, value);
+                        SetCore(name, value);
                 }
 			}
 		}
@@ -57,7 +59,7 @@ namespace ZaltaVex.Licensing.v3
 		{
 			get
 			{
-				var val = FindValue(name, inherit);
+				var val = GetCore(name, inherit);
 				if (val == null) return System.Drawing.Color.Empty;
 				return (System.Drawing.Color)val;
 			}
@@ -67,9 +69,9 @@ namespace ZaltaVex.Licensing.v3
 		/// Writes only colors that differ from what a forced SetBaseColor with the same base would
 		/// give. ReadXml regenerates the rest, so the output holds just the overrides.
 		/// </summary>
-		internal override bool WriteSection(System.Xml.XmlWriter writer, SaveMode options)
+		internal override bool WriteToXml(System.Xml.XmlWriter writer, SaveMode options)
 		{
-			if (!HasItems()) return true;
+			if (!GetNeedsSerialized()) return true;
 
 			var defaults = new ColorBag();
 			// A throwaway bag holding the derived defaults for the current base, used only for
@@ -80,7 +82,7 @@ namespace ZaltaVex.Licensing.v3
 		    // The attribute is lower-case "base". The case-insensitive table reads it back into
 		    // "Base".
 		    if (this["Base"] != SuperFormTheme.DefaultBaseColor)
-		        writer.WriteAttributeString("base", ColorCodec.Encode(this["Base"]));
+		        writer.WriteAttributeString("base", ImageEffects.ColorToHtml(this["Base"]));
 
 			foreach (System.Collections.DictionaryEntry entry in Dictionary)
 			{
@@ -88,14 +90,14 @@ namespace ZaltaVex.Licensing.v3
 				string key = entry.Key as string;
 				// "Base" itself matches the defaults, so it is not written a second time. Keys
 				// with no default, such as "Panel", compare against Empty and are always written.
-				if (defaults[key] != color) writer.WriteAttributeString(key, ColorCodec.Encode(color));
+				if (defaults[key] != color) writer.WriteAttributeString(key, ImageEffects.ColorToHtml(color));
 			}
 
 			writer.WriteEndElement();
 			return true;
 		}
 
-		internal override bool HasItems()
+		internal override bool GetNeedsSerialized()
 		{
             // Fills in an empty Base with the default before comparing, so this check can write to
             // the bag.
@@ -118,11 +120,11 @@ namespace ZaltaVex.Licensing.v3
 			return false;
 		}
 
-		internal override bool ReadSection(System.Xml.XmlReader reader)
+		internal override bool ReadFromXml(System.Xml.XmlReader reader)
 		{
-			ArgumentValidator.ThrowIfNull(reader, "reader");
+			Check.NotNull(reader, "reader");
 
-			EnsureWritable();
+			CheckReadOnly();
 			// Cleared before the element name is checked, so a false return leaves the bag empty.
 			Dictionary.Clear();
 			if (reader.Name != "Colors") return false;
@@ -130,7 +132,7 @@ namespace ZaltaVex.Licensing.v3
 			if (reader.MoveToFirstAttribute())
 			{
 				do {
-					Dictionary[reader.Name] = ColorCodec.Decode(reader.Value);
+					Dictionary[reader.Name] = ImageEffects.ParseHexColor(reader.Value);
 				} while (reader.MoveToNextAttribute());
 			}
 
@@ -152,7 +154,7 @@ namespace ZaltaVex.Licensing.v3
                 defaults.SetBaseColor(this["Base"], true);
 
                 // Batches the removals below into one Refresh notification instead of one per key.
-                SuspendUpdates();
+                BeginUpdate();
                 foreach (System.Collections.DictionaryEntry entry in defaults.Dictionary)
                 {
                     // Drops entries still equal to the old base's defaults so the checks below
@@ -162,25 +164,25 @@ namespace ZaltaVex.Licensing.v3
                         this[entry.Key as string] = System.Drawing.Color.Empty;
                     }
                 }
-                ResumeUpdates();
+                EndUpdate();
             }
 
-            SetValue("Base", baseColor);
+            SetCore("Base", baseColor);
 
             if (force || this["BaseLight"] == System.Drawing.Color.Empty)
-                this["BaseLight"] = ColorCodec.Lighten(baseColor, 32);
+                this["BaseLight"] = ImageEffects.TintColor(baseColor, 32);
 
             if (force || this["BaseLightLight"] == System.Drawing.Color.Empty)
-                this["BaseLightLight"] = ColorCodec.Lighten(baseColor, 64);
+                this["BaseLightLight"] = ImageEffects.TintColor(baseColor, 64);
 
             if (force || this["BaseHigh"] == System.Drawing.Color.Empty)
-                this["BaseHigh"] = ColorCodec.Brighten(baseColor, 32);
+                this["BaseHigh"] = ImageEffects.AdjustBrightness(baseColor, 32);
 
             if (force || this["BaseHighHigh"] == System.Drawing.Color.Empty)
-                this["BaseHighHigh"] = ColorCodec.Brighten(baseColor, 64);
+                this["BaseHighHigh"] = ImageEffects.AdjustBrightness(baseColor, 64);
 
             if (force || this["BaseHighHighHigh"] == System.Drawing.Color.Empty)
-                this["BaseHighHighHigh"] = ColorCodec.Brighten(baseColor, 160);
+                this["BaseHighHighHigh"] = ImageEffects.AdjustBrightness(baseColor, 160);
 
             if (force || this["BaseDark"] == System.Drawing.Color.Empty)
                 this["BaseDark"] = System.Windows.Forms.ControlPaint.Dark(baseColor, 0.05f);
@@ -189,7 +191,7 @@ namespace ZaltaVex.Licensing.v3
                 this["BaseDarkDark"] = System.Windows.Forms.ControlPaint.Dark(baseColor, 0.3f);
 
             if (force || this["BaseHighlight"] == System.Drawing.Color.Empty)
-                this["BaseHighlight"] = ColorCodec.Lighten(baseColor, 192);
+                this["BaseHighlight"] = ImageEffects.TintColor(baseColor, 192);
 
             if (force || this["Text"] == System.Drawing.Color.Empty)
                 this["Text"] = System.Drawing.Color.White;
@@ -227,7 +229,7 @@ namespace ZaltaVex.Licensing.v3
             if (this["Panel"] != System.Drawing.Color.Empty)
             {
                 if (force || this["PanelFade"] == System.Drawing.Color.Empty)
-                    this["PanelFade"] = ColorCodec.Lighten(this["Panel"], 32);
+                    this["PanelFade"] = ImageEffects.TintColor(this["Panel"], 32);
             }
         }
     }

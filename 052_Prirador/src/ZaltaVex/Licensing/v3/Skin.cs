@@ -1,3 +1,4 @@
+using UpdateMode = ZaltaVex.Licensing.v3.LicenseSaveType;
 namespace ZaltaVex.Licensing.v3
 {
     using System;
@@ -24,7 +25,7 @@ namespace ZaltaVex.Licensing.v3
     /// </remarks>
     [Serializable]
     [TypeConverter(typeof(ExpandableObjectConverter))]
-    internal sealed class Skin
+    public sealed class Skin
     {
         public event EventHandler Modified;
 
@@ -329,10 +330,10 @@ namespace ZaltaVex.Licensing.v3
         /// reflection, so they work while private; renaming Shadow requires renaming these too.
         /// </summary>
         private bool ShouldSerializeShadow() {
-            return _shadow.ShouldSerialize();
+            return !_shadow.IsDefault();
         }
         private void ResetShadow() {
-            _shadow.Reset();
+            _shadow.SetDefaults();
         }
         #endregion
         //......................................................................
@@ -343,9 +344,9 @@ namespace ZaltaVex.Licensing.v3
             return "";
         }
         //......................................................................
-        public bool WriteXml(XmlWriter/*!*/ writer, UpdateMode mode)
+        public bool WriteToXml(XmlWriter/*!*/ writer, UpdateMode mode)
         {
-            ArgumentGuard.NotNull(writer, "writer");
+            Check.NotNull(writer, "writer");
             // Passing true counts the shadow, so a Skin element is still written when only the
             // shadow differs from its defaults. When nothing differs, nothing is written and false
             // is returned.
@@ -360,7 +361,7 @@ namespace ZaltaVex.Licensing.v3
             {
                 if (_textColor != Color.Black)
                 {
-                    writer.WriteAttributeString("tc", ColorCodec.ToHtml(_textColor));
+                    writer.WriteAttributeString("tc", ImageEffects.ColorToHtml(_textColor));
                 }
                 if (_edgeLeftWidth != 1)  writer.WriteAttributeString("elw", XmlConvert.ToString(_edgeLeftWidth));
                 if (_edgeRightWidth != 1) writer.WriteAttributeString("erw", XmlConvert.ToString(_edgeRightWidth));
@@ -409,7 +410,7 @@ namespace ZaltaVex.Licensing.v3
             // The shadow writes itself as a child element, independently of the attribute check
             // above.
             if (this.ShouldSerializeShadow()) {
-                _shadow.Store(writer, mode);
+                _shadow.WriteXml(writer, mode);
             }
 
             writer.WriteEndElement();
@@ -436,9 +437,9 @@ namespace ZaltaVex.Licensing.v3
             return false;
         }
 
-        public bool ReadXml(XmlReader/*!*/ reader)
+        public bool ReadFromXml(XmlReader/*!*/ reader)
         {  
-            ArgumentGuard.NotNull(reader, "reader");
+            Check.NotNull(reader, "reader");
             // Returns false without moving the reader when it is not positioned on a Skin element.
             if (reader.Name != "Skin") return false;
             string value;
@@ -446,7 +447,7 @@ namespace ZaltaVex.Licensing.v3
             // Load the attributes...
             value = reader.GetAttribute("tc");
             if (value != null) {
-                _textColor = ColorCodec.FromHtml(value);
+                _textColor = ImageEffects.ParseHexColor(value);
             } else {
                 _textColor = Color.Black;
             }
@@ -455,25 +456,25 @@ namespace ZaltaVex.Licensing.v3
             if (value != null) {
                 // Values go straight into the fields, bypassing the property setters, so the
                 // minimum of 1 is not enforced here and Modified is not raised during a read.
-                _edgeLeftWidth = XmlValueParser.ToInt32(value);
+                _edgeLeftWidth = Toolbox.FastParseInt32(value);
             } else {
                 _edgeLeftWidth = 1;
             }
             value = reader.GetAttribute("erw");
             if (value != null) {
-                _edgeRightWidth = XmlValueParser.ToInt32(value);
+                _edgeRightWidth = Toolbox.FastParseInt32(value);
             } else {
                 _edgeRightWidth = 1;
             }
             value = reader.GetAttribute("eth");
             if (value != null) {
-                _edgeTopHeight = XmlValueParser.ToInt32(value);
+                _edgeTopHeight = Toolbox.FastParseInt32(value);
             } else {
                 _edgeTopHeight = 1;
             }
             value = reader.GetAttribute("ebh");
             if (value != null) {
-                _edgeBottomHeight = XmlValueParser.ToInt32(value);
+                _edgeBottomHeight = Toolbox.FastParseInt32(value);
             } else {
                 _edgeBottomHeight = 1;
             }
@@ -482,57 +483,57 @@ namespace ZaltaVex.Licensing.v3
             if (value != null) {
                 // The cast accepts any integer, including values that are not named EdgeScaling
                 // members.
-                _edgeScalingLeft = (EdgeScaling)XmlValueParser.ToInt32(value);
+                _edgeScalingLeft = (EdgeScaling)Toolbox.FastParseInt32(value);
             } else {
                 _edgeScalingLeft = EdgeScaling.Stretch;
             }
             value = reader.GetAttribute("ers");
             if (value != null) {
-                _edgeScalingRight = (EdgeScaling)XmlValueParser.ToInt32(value);
+                _edgeScalingRight = (EdgeScaling)Toolbox.FastParseInt32(value);
             } else {
                 _edgeScalingRight = EdgeScaling.Stretch;
             }
             value = reader.GetAttribute("ets");
             if (value != null) {
-                _edgeScalingTop = (EdgeScaling)XmlValueParser.ToInt32(value);
+                _edgeScalingTop = (EdgeScaling)Toolbox.FastParseInt32(value);
             } else {
                 _edgeScalingTop = EdgeScaling.Stretch;
             }
             value = reader.GetAttribute("ebs");
             if (value != null) {
-                _edgeScalingBottom = (EdgeScaling)XmlValueParser.ToInt32(value);
+                _edgeScalingBottom = (EdgeScaling)Toolbox.FastParseInt32(value);
             } else {
                 _edgeScalingBottom = EdgeScaling.Stretch;
             }
             value = reader.GetAttribute("ecs");
             if (value != null) {
-                _edgeScalingCenter = (EdgeScaling)XmlValueParser.ToInt32(value);
+                _edgeScalingCenter = (EdgeScaling)Toolbox.FastParseInt32(value);
             } else {
                 _edgeScalingCenter = EdgeScaling.Stretch;
             }
 
             value = reader.GetAttribute("ox");
             if (value != null) {
-                _textOffsetX = XmlValueParser.ToInt32(value);
+                _textOffsetX = Toolbox.FastParseInt32(value);
             } else {
                 _textOffsetX = 0;
             }
             value = reader.GetAttribute("oy");
             if (value != null) {
-                _textOffsetY = XmlValueParser.ToInt32(value);
+                _textOffsetY = Toolbox.FastParseInt32(value);
             } else {
                 _textOffsetY = 0;
             }
 
             value = reader.GetAttribute("dox");
             if (value != null) {
-                _downTextDeltaX = XmlValueParser.ToInt32(value);
+                _downTextDeltaX = Toolbox.FastParseInt32(value);
             } else {
                 _downTextDeltaX = 1;
             }
             value = reader.GetAttribute("doy");
             if (value != null) {
-                _downTextDeltaY = XmlValueParser.ToInt32(value);
+                _downTextDeltaY = Toolbox.FastParseInt32(value);
             } else {
                 _downTextDeltaY = 1;
             }
@@ -545,7 +546,7 @@ namespace ZaltaVex.Licensing.v3
             // An empty element has no children and no end tag, so the shadow is reset here,
             // because no Shadow child will follow. The Read then moves past the element.
             if (reader.IsEmptyElement) {
-                _shadow.Reset();
+                _shadow.SetDefaults();
                 reader.Read();
                 return true;
             }
@@ -561,7 +562,7 @@ namespace ZaltaVex.Licensing.v3
                         case "Image":
                             _imageUrl = reader.GetAttribute("url");
                             if (_imageUrl != null) {
-                                _image = XmlValueParser.LoadImage(_imageUrl) as Bitmap;
+                                _image = Toolbox.LoadImage(_imageUrl) as Bitmap;
                                 // A URL that does not load as a Bitmap fails the whole read.
                                 // Attributes read before this point keep their new values.
                                 if (_image == null) return false;
@@ -584,7 +585,7 @@ namespace ZaltaVex.Licensing.v3
                         case "Shadow":
                             // The shadow consumes its own element. A failed shadow load fails the
                             // whole read.
-                            if (!_shadow.Load(reader)) return false;
+                            if (!_shadow.ReadXml(reader)) return false;
                             break;
                         default:
                             // Unknown child elements are skipped whole, so they do not stop the
@@ -602,7 +603,7 @@ namespace ZaltaVex.Licensing.v3
             return true;
         }
         //......................................................................
-        public void MarkReadOnly()
+        public void MakeReadOnly()
         {
             // The read-only flag is set only through this method and SetReadOnly.
             SetReadOnly(true);

@@ -1,3 +1,6 @@
+using SaveMode = ZaltaVex.Licensing.v3.LicenseSaveType;
+using StatusHandler = ZaltaVex.Licensing.v3.ChangeEventHandler;
+using ThemeBag = ZaltaVex.Licensing.v3.Bag;
 using System;
 
 namespace ZaltaVex.Licensing.v3
@@ -6,12 +9,12 @@ namespace ZaltaVex.Licensing.v3
 	/// Represents a theme for a SuperForm.
 	/// </summary>
 	[Serializable]
-	sealed class SuperFormTheme : IChange
+	public sealed class SuperFormTheme : IChange
 	{
 		/// <summary>
 		/// Raised when the theme information is changed.
 		/// </summary>
-		public event StatusHandler ThemeChanged;
+		public event StatusHandler Changed;
 		readonly ImageBag _images;
 		readonly ColorBag _colors;
 		Skin _buttonSkin;
@@ -21,8 +24,8 @@ namespace ZaltaVex.Licensing.v3
 
 		private void OnThemeChanged(ChangeEventArgs e)
 		{
-			if (ThemeChanged != null && _updateCount == 0)
-				ThemeChanged(this, e);
+			if (Changed != null && _updateCount == 0)
+				Changed(this, e);
 		}
 
 		/// <summary>
@@ -34,9 +37,9 @@ namespace ZaltaVex.Licensing.v3
 			_colors = new ColorBag();
 			_properties = new PropertyBag();
 
-			_images.BagChanged += OnImagesChanged;
-			_colors.BagChanged += OnColorsChanged;
-			_properties.BagChanged += OnPropertiesChanged;
+			_images.Changed += OnImagesChanged;
+			_colors.Changed += OnColorsChanged;
+			_properties.Changed += OnPropertiesChanged;
 		}
 
 		/// <summary>
@@ -45,22 +48,22 @@ namespace ZaltaVex.Licensing.v3
 		/// </summary>
 		private void OnPropertiesChanged(object value, ChangeEventArgs e)
 		{
-			e.Sources.Push(value);
-			e.Section = "Properties";
+			e.BubbleStack.Push(value);
+			e.Name = "Properties";
 			OnThemeChanged(e);
 		}
 
         private void OnColorsChanged(object value, ChangeEventArgs e)
         {
-            e.Sources.Push(value);
-            e.Section = "Colors";
+            e.BubbleStack.Push(value);
+            e.Name = "Colors";
             OnThemeChanged(e);
         }
 
 		private void OnImagesChanged(object value, ChangeEventArgs e)
 		{
-			e.Sources.Push(value);
-			e.Section = "Images";
+			e.BubbleStack.Push(value);
+			e.Name = "Images";
 			OnThemeChanged(e);
 		}
 
@@ -120,7 +123,7 @@ namespace ZaltaVex.Licensing.v3
 			get { return _buttonSkin; }
 			set
 			{ 
-				if (_isReadOnly) throw new System.InvalidOperationException(ResourceStrings.GetString("E_ReadOnlyObject", "Theme"));
+				if (_isReadOnly) throw new System.InvalidOperationException(SR.GetString("E_ReadOnlyObject", "Theme"));
 				// Unhooks the old skin first so its later changes no longer raise ThemeChanged for
 				// this theme.
 				if (_buttonSkin != null) _buttonSkin.Modified -= OnButtonSkinChanged;
@@ -152,7 +155,7 @@ namespace ZaltaVex.Licensing.v3
 		public void EndUpdate()
 		{
 		    int val = System.Threading.Interlocked.Decrement(ref _updateCount);
-		    if (val < 0) throw new System.InvalidOperationException(ResourceStrings.GetString("E_UnbalancedUpdate"));
+		    if (val < 0) throw new System.InvalidOperationException(SR.GetString("E_UnbalancedUpdate"));
 		    else if (val == 0)
 		        OnThemeChanged(
 		            new ChangeEventArgs(
@@ -173,33 +176,33 @@ namespace ZaltaVex.Licensing.v3
 		/// <summary>
 		/// Makes the theme read-only.
 		/// </summary>
-		public void Commit()
+		public void MakeReadOnly()
 		{
 			// Locks each bag and the skin before setting the theme flag that ButtonSkin and
 			// ReadXml check.
-			_images.Commit();
-			_colors.Commit();
-			_properties.Commit();
-			if (_buttonSkin != null) _buttonSkin.MarkReadOnly();
+			_images.MakeReadOnly();
+			_colors.MakeReadOnly();
+			_properties.MakeReadOnly();
+			if (_buttonSkin != null) _buttonSkin.MakeReadOnly();
 			_isReadOnly = true;
 		}
 
 		/// <summary>
 		/// Writes the theme as XML.
 		/// </summary>
-		public bool WriteXml(System.Xml.XmlWriter writer, SaveMode options)
+		public bool WriteToXml(System.Xml.XmlWriter writer, SaveMode options)
 		{
-			ArgumentValidator.ThrowIfNull(writer, "writer");
+			Check.NotNull(writer, "writer");
 			
 			// A theme with nothing beyond defaults writes no Theme element at all, yet still
 			// reports success.
 			if (!HasContent()) return true;
 
 			writer.WriteStartElement("Theme");
-			_colors.WriteSection(writer, options);
-			_images.WriteSection(writer, options);
-			_properties.WriteSection(writer, options);
-			if (_buttonSkin != null) _buttonSkin.WriteXml(writer, options);
+			_colors.WriteToXml(writer, options);
+			_images.WriteToXml(writer, options);
+			_properties.WriteToXml(writer, options);
+			if (_buttonSkin != null) _buttonSkin.WriteToXml(writer, options);
 			writer.WriteEndElement();
 			return true;
 		}
@@ -210,16 +213,16 @@ namespace ZaltaVex.Licensing.v3
 		public bool HasContent()
 		{
 			// Checking colors may store DefaultBaseColor into an empty "Base".
-			if (_colors.HasItems() || _images.HasItems() || _properties.HasItems() || (_buttonSkin != null && _buttonSkin.HasNonDefaultValues(true))) return true;
+			if (_colors.GetNeedsSerialized() || _images.GetNeedsSerialized() || _properties.GetNeedsSerialized() || (_buttonSkin != null && _buttonSkin.HasNonDefaultValues(true))) return true;
 			return false;
 		}
 
 		/// <summary>
 		/// Reads a theme from XML.
 		/// </summary>
-		public bool ReadXml(System.Xml.XmlReader reader)
+		public bool ReadFromXml(System.Xml.XmlReader reader)
 		{
-			if (_isReadOnly) throw new System.InvalidOperationException(ResourceStrings.GetString("E_ReadOnlyObject", "Theme"));
+			if (_isReadOnly) throw new System.InvalidOperationException(SR.GetString("E_ReadOnlyObject", "Theme"));
 			
 			// Everything is reset before reading. A section that fails leaves the theme partly
 			// loaded.
@@ -243,20 +246,20 @@ namespace ZaltaVex.Licensing.v3
 							case "Colors":
 								// Each ReadSection moves the reader past its element itself, so
 								// the loop continues without another Read.
-								if (!_colors.ReadSection(reader))
+								if (!_colors.ReadFromXml(reader))
 									return false;
 								continue;
 							case "Images":
-								if (!_images.ReadSection(reader))
+								if (!_images.ReadFromXml(reader))
 									return false;
 								continue;
 							case "Properties":
-								if (!_properties.ReadSection(reader))
+								if (!_properties.ReadFromXml(reader))
 									return false;
 								continue;
 							case "Skin":
 								_buttonSkin = new Skin();
-								if (!_buttonSkin.ReadXml(reader))
+								if (!_buttonSkin.ReadFromXml(reader))
 									return false;
 								_buttonSkin.Modified += OnButtonSkinChanged;
 								// Leaves only the switch. The loop then goes on to the next node.

@@ -12,7 +12,7 @@ namespace ZaltaVex.Licensing.v3
 	/// Bit flags that may be combined with bitwise OR.
 	/// </summary>
 	[Flags]
-	internal enum MessageBoxExOptions
+	public enum MessageBoxExOptions
 	{
 		None = 0,
 		AllowRememberChoice = 1,
@@ -32,7 +32,7 @@ namespace ZaltaVex.Licensing.v3
 
 
 
-	internal interface IServerRequestContext
+	public interface IServerRequestContext
 	{
 		Hashtable State { get; } 
 		string Command { get; } 
@@ -53,7 +53,7 @@ namespace ZaltaVex.Licensing.v3
 
 
 
-	internal interface ICustomProtocol
+	public interface ICustomProtocol
 	{
 		bool Navigate { get; } 
 		string Scheme { get; } 
@@ -61,17 +61,17 @@ namespace ZaltaVex.Licensing.v3
 		System.IO.Stream GetResourceStream(Uri uri);
 	}
 
-	internal interface ICustomFormControl : System.ComponentModel.IComponent, IDisposable
+	public interface ICustomFormControl : System.ComponentModel.IComponent, IDisposable
 	{
 		bool ValidateField(string field);
 		void AddValues(string prefix, LicenseValuesDictionary values);
 		void InitializeFields(string prefix, LicenseValuesDictionary values);
 	}
 
-	internal delegate void CollectionEventHandler(object sender, CollectionEventArgs e);
-	internal delegate void ChangeEventHandler(object sender, ChangeEventArgs e);
+	public delegate void CollectionEventHandler(object sender, CollectionEventArgs e);
+	public delegate void ChangeEventHandler(object sender, ChangeEventArgs e);
 
-	internal interface IChange
+	public interface IChange
 	{
 		event ChangeEventHandler Changed;
 		void MakeReadOnly();
@@ -81,7 +81,7 @@ namespace ZaltaVex.Licensing.v3
 
 
 
-	internal enum CustomFieldType
+	public enum CustomFieldType
 	{
 		Text = 0,
 		MultiLine = 1,
@@ -94,12 +94,12 @@ namespace ZaltaVex.Licensing.v3
 
 
 
-	internal interface IPurchaseLimit
+	public interface IPurchaseLimit
 	{
 		string PurchaseUrl { set; get; } 
 	}
 
-	internal interface IExtendableLimit : IPurchaseLimit, IServerLimit
+	public interface IExtendableLimit : IPurchaseLimit, IServerLimit
 	{
 		bool CanExtendByCode { get; } 
 		SecureLicense License { get; } 
@@ -128,7 +128,7 @@ namespace ZaltaVex.Licensing.v3
 
 
 
-	internal enum LicenseSaveType
+	public enum LicenseSaveType
 	{
 		Normal = 0,
 		Signing = 1,
@@ -150,7 +150,7 @@ namespace ZaltaVex.Licensing.v3
 	/// <summary>
 	/// Bit flags; the combined members are unions of the single ones.
 	/// </summary>
-	[Flags]	internal enum ServiceTypes
+	[Flags]	public enum ServiceTypes
 	{
 		NotSet = 0,
 		NotService = 1,
@@ -165,14 +165,14 @@ namespace ZaltaVex.Licensing.v3
 		AnyServerOrService = 14
 	}
 
-	internal enum AdminRunRequirement
+	public enum AdminRunRequirement
 	{
 		No = 0,
 		ApplicationsAndServices = 1,
 		All = 2
 	}
 
-	internal enum MachineType
+	public enum MachineType
 	{
 		Any = 0,
 		Desktop = 1,
@@ -190,7 +190,7 @@ namespace ZaltaVex.Licensing.v3
 
 
 
-	[Flags]	internal enum SaveLocations
+	[Flags]	public enum SaveLocations
 	{
 		NotSet = 0,
 		OriginalLocation = 1,
@@ -199,7 +199,7 @@ namespace ZaltaVex.Licensing.v3
 
 
 
-	internal enum PeekResult
+	public enum PeekResult
 	{
 		Unknown = 0,
 		Invalid = 2,
@@ -207,7 +207,7 @@ namespace ZaltaVex.Licensing.v3
 		Valid = 8
 	}
 
-	internal enum ShowFormOption
+	public enum ShowFormOption
 	{
 		Never = 0,
 		Always = 1,
@@ -216,7 +216,7 @@ namespace ZaltaVex.Licensing.v3
 		FirstTimeAndExpires = 4
 	}
 
-	internal enum FormResult
+	public enum FormResult
 	{
 		Unknown = 0,
 		Success = 1,
@@ -235,20 +235,20 @@ namespace ZaltaVex.Licensing.v3
 
 
 
-	internal enum GradientStyle
+	public enum GradientStyle
 	{
 		Linear = 0,
 		Reflected = 1,
 		Radial = 2
 	}
 
-	internal enum EdgeScaling
+	public enum EdgeScaling
 	{
 		Stretch = 0,
 		Tile = 1
 	}
 
-	internal enum PersistentDataLocationType
+	public enum PersistentDataLocationType
 	{
 		NotSet = 0,
 		User = 1,
@@ -259,7 +259,7 @@ namespace ZaltaVex.Licensing.v3
 		SharedOrUser = User | Shared
 	}
 
-	internal enum HtmlLocation
+	public enum HtmlLocation
 	{
 		Top = 0,
 		Bottom = 1,
@@ -272,7 +272,7 @@ namespace ZaltaVex.Licensing.v3
 	/// Values below 64 are server commands and values from 64 up are client commands, as the
 	/// grouping comments mark.
 	/// </summary>
-	internal enum NetworkMessageCommand : int
+	public enum NetworkMessageCommand : int
 	{
 		// Server Commands
 		NotSet = 0,
@@ -290,7 +290,7 @@ namespace ZaltaVex.Licensing.v3
 		NotManaged = 68
 	}
 
-	internal enum NetworkMessageResult
+	public enum NetworkMessageResult
 	{
 		Failed,
 		Success,
@@ -305,7 +305,7 @@ namespace ZaltaVex.Licensing.v3
 	/// Each member is one bit, so a location may be several of them at once.
 	/// </summary>
 	[Flags]
-	internal enum LocationDispositions
+	public enum LocationDispositions
 	{
 		NotSet = 0,
 		FileSystem = (1 << 0),
@@ -313,14 +313,14 @@ namespace ZaltaVex.Licensing.v3
 		Shared = (1 << 2)
 	}
 
-	internal enum LocationState
+	public enum LocationState
 	{
 		Unknown,
 		Altered,
 		Unaltered
 	}
 
-	internal enum MachineProfileEntryType
+	public enum MachineProfileEntryType
 	{
 		FarmID = 10,
 		ServerID = 11,
@@ -332,7 +332,7 @@ namespace ZaltaVex.Licensing.v3
 		PartialFlag = 0x40000000,
 	}
 
-	[Flags]internal enum SerialNumberFlags
+	[Flags]public enum SerialNumberFlags
 	{
 		None = 0,
 		Flag1 = 1,
@@ -345,7 +345,7 @@ namespace ZaltaVex.Licensing.v3
 		Flag8 = 128
 	}
 
-	internal enum CodeAlgorithm
+	public enum CodeAlgorithm
 	{
 		NotSet = 0,
 		Custom1 = 1,
@@ -360,7 +360,7 @@ namespace ZaltaVex.Licensing.v3
 	}
 
 	[Flags]
-	internal enum OSEditions
+	public enum OSEditions
 	{
 		NotSet = 0,
 		Workstation = 1,
@@ -380,7 +380,7 @@ namespace ZaltaVex.Licensing.v3
 		Professional = 2 * 1024 * 1024
 	}
 
-	internal enum OSProduct
+	public enum OSProduct
 	{
 		NotSet = 0,
 		/// <summary>
@@ -402,7 +402,7 @@ namespace ZaltaVex.Licensing.v3
 
 
 	[Serializable]
-	internal enum ErrorSeverity
+	public enum ErrorSeverity
 	{
 		NotSet = 0,
 		Low = 1,
@@ -422,12 +422,12 @@ namespace ZaltaVex.Licensing.v3
 
 
 
-	internal interface IMachineProfileEntryMaker
+	public interface IMachineProfileEntryMaker
 	{
 		string[] GetHardwareHash(MachineProfileEntryType type);
 	}
 
-	internal delegate void NetworkMessageEventHandler(object sender, NetworkMessageEventArgs e);
+	public delegate void NetworkMessageEventHandler(object sender, NetworkMessageEventArgs e);
 	/// <summary>
 	/// COM event interface bound by dispatch IDs; each method's DispId must match the event number
 	/// the source object raises, and the declaration order does not matter.
@@ -448,9 +448,9 @@ namespace ZaltaVex.Licensing.v3
 		[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.InternalCall), DispId(250)]void BeforeNavigate2([In, MarshalAs(UnmanagedType.IDispatch)] object pDisp, [In, MarshalAs(UnmanagedType.Struct)] ref object URL, [In, MarshalAs(UnmanagedType.Struct)] ref object Flags, [In, MarshalAs(UnmanagedType.Struct)] ref object TargetFrameName, [In, MarshalAs(UnmanagedType.Struct)] ref object PostData, [In, MarshalAs(UnmanagedType.Struct)] ref object Headers, [In, Out] ref bool Cancel);
 		[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.InternalCall), DispId(269)]void SetSecureLockIcon([In] int SecureLockIcon);
 	}
-	internal delegate ValidationResult AsyncValidationMethod(SecureLicenseContext context, bool reportError, params object[] args);
-	internal delegate void LicenseEventHandler(object sender, LicenseEventArgs e);
-	internal interface IServerLimit
+	public delegate ValidationResult AsyncValidationMethod(SecureLicenseContext context, bool reportError, params object[] args);
+	public delegate void LicenseEventHandler(object sender, LicenseEventArgs e);
+	public interface IServerLimit
 	{
 		UriCollection Servers { get; } 
 		int ServerRetries { set; get; } 

@@ -1,0 +1,4 @@
+// Prirador.Licensing's ProductManager was compiled with the runtime in every product and uses its
+// internals (the context's constructor and session key, LicenseHelper); the tests reach the rules.
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Prirador.Licensing")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("035_ZaltaVexLicensingv3.Tests")]
