@@ -8,10 +8,8 @@ namespace Prirador.SharePoint.FilterExpression
 	using System.Xml;
 
 	using Microsoft.SharePoint;
-	using Taxonomy = Microsoft.SharePoint.Taxonomy;
 	using Microsoft.SharePoint.Utilities;
 
-	using Prirador.Helpers;
 
 	#region CamlFilterExpressionProvider
 
@@ -211,6 +209,14 @@ namespace Prirador.SharePoint.FilterExpression
 		}
 
 		/// <summary>
+		/// The two-part form ("web" and "list") that 032's copy offered and its callers use.
+		/// </summary>
+		public static string CreateExpressionPlace(string webUrl, string listName)
+		{
+			return CreateExpressionPlace(null, webUrl, listName);
+		}
+
+		/// <summary>
 		/// Gets the list by expression place.
 		/// </summary>
 		/// <param name="expressionPlace">The expression place.</param>
@@ -249,7 +255,7 @@ namespace Prirador.SharePoint.FilterExpression
 				listName = items[2];
 			}
 
-			return WebHelper.WebListsByUrl(siteCollectionUrl, webUrl)[listName];
+			return new SPSite(webUrl).OpenWeb().Lists[listName];
 		}
 
 		/// <summary>
@@ -269,7 +275,6 @@ namespace Prirador.SharePoint.FilterExpression
 				|| field.Type == SPFieldType.CrossProjectLink
 				|| field.Type == SPFieldType.Error
 				|| field.Type == SPFieldType.GridChoice
-				|| field.Type == SPFieldType.MaxItems
 				|| field.Type == SPFieldType.ModStat
 				|| field.Type == SPFieldType.PageSeparator
 				|| field.Type == SPFieldType.Recurrence
@@ -1154,14 +1159,14 @@ namespace Prirador.SharePoint.FilterExpression
 					{
 						foreach (var el in result)
 						{
-							el.CustomControlType = GetAssemblyQualifiedName(typeof(DateTimeConditionControl));
+							el.CustomControlType = GetAssemblyQualifiedName(typeof(DateTimeFilterControl));
 						}
 					}
 					else
 					{
 						foreach (var el in result)
 						{
-							el.CustomControlType = GetAssemblyQualifiedName(typeof(DateConditionControl));
+							el.CustomControlType = GetAssemblyQualifiedName(typeof(DateFilterControl));
 						}
 					}
 
@@ -1230,7 +1235,7 @@ namespace Prirador.SharePoint.FilterExpression
 					ConditionSelectItemCollection lookupItems = new ConditionSelectItemCollection();
 
 					SPFieldLookup lookup = field as SPFieldLookup;
-					SPList lookupList = WebHelper.WebListsById(lookup.LookupWebId)[new Guid(lookup.LookupList)];
+					SPList lookupList = SPContext.Current.Site.AllWebs[lookup.LookupWebId].Lists[new Guid(lookup.LookupList)];
 
 					if (lookupList != null)
 					{

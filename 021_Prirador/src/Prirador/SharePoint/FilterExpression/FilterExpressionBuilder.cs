@@ -30,6 +30,7 @@ namespace Prirador.SharePoint.FilterExpression
             set
             {
                 ViewState["_ProviderName"] = value;
+                _provider = null;
             }
         }
 
@@ -42,16 +43,17 @@ namespace Prirador.SharePoint.FilterExpression
 
         FilterExpressionProvider _provider;
         /// <summary>
-        /// Always the CAML provider; ProviderName is stored but not consulted here.
+        /// The CAML provider, or the SQL one when ProviderName is "Sql" (as 032's copy chose); callers may set another.
         /// </summary>
         public FilterExpressionProvider Provider
         {
             get
             {
                 if (_provider == null)
-                    _provider = new CamlFilterExpressionProvider();
+                    _provider = ProviderName == "Sql" ? (FilterExpressionProvider)new SqlFilterExpressionProvider() : new CamlFilterExpressionProvider();
                 return _provider;
             }
+            set { _provider = value; }
         }
 
         /// <summary>
@@ -93,7 +95,7 @@ namespace Prirador.SharePoint.FilterExpression
             {
                 if (ViewState["_nodeCollection"] == null)
                 {
-                    FilterExpressionNode rNode = new FilterExpressionNode(FilterExpressionNodeType.Root, Guid.Empty.ToString());
+                    FilterExpressionNode rNode = new FilterExpressionNode(FilterExpressionNodeType.AndBlock, Guid.Empty.ToString());
                     rNode.ReadOnly = true;
                     FilterExpressionNodeCollection nCollection = Provider.LoadFilters(expressionPlace, expressionKey);
                     // A first node keyed with the empty GUID or with a leading '-' is taken as an
@@ -226,14 +228,14 @@ namespace Prirador.SharePoint.FilterExpression
                 {
                     DrawElement(element);
                 }
-            // Only a Method node keyed with the empty GUID is skipped, so every other node gets an
-            // add row unless it already has the special method child.
-            if (nNode.NodeType != FilterExpressionNodeType.Method || nNode.Key != Guid.Empty.ToString())
+            // Element nodes are skipped (the empty-GUID root aside), so every block gets an
+            // add row unless it already has the special choose child.
+            if (nNode.NodeType != FilterExpressionNodeType.Element || nNode.Key == Guid.Empty.ToString())
             {
                 FilterExpressionNode nMethod = nNode.ChildNodes.Find("F8BA7413-CB13-4077-B67A-F238BBFF3A02", true);
                 // nNode.ChildNodes is used on the line above before this null test, so a null
                 // ChildNodes fails there first.
-                if (nNode.ChildNodes == null || nMethod == null || nMethod.NodeType != FilterExpressionNodeType.Method)
+                if (nNode.ChildNodes == null || nMethod == null || nMethod.NodeType != FilterExpressionNodeType.Element)
                 {
                     FilterExpressionItem endEefault = new FilterExpressionItem(this);
                     endEefault.AddElement = true;

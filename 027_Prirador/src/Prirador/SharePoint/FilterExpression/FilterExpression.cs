@@ -53,7 +53,7 @@ namespace Prirador.SharePoint.FilterExpression
                         // A missing section still yields an empty collection, never null.
                         if(section != null)
                         {
-                            foreach (FilterExpressionProvider item in section.Providers)
+                            foreach (FilterExpressionProvider item in section.ProviderCollection)
                             {
                                 tempProviders.Add(item);
                             }

@@ -29,8 +29,8 @@ namespace Prirador.EventHandlers.Features
             doc.XmlResolver = null;
             doc.Load(fileName);
 
-            Prirador.Licensing.Registration.ProductRegistrator reg = new Prirador.Licensing.Registration.ProductRegistrator();
-            reg.SPFRegister(doc.OuterXml);
+            Prirador.Licensing.Registration.ProductRegistration reg = new Prirador.Licensing.Registration.ProductRegistration();
+            reg.AddProducts(doc.OuterXml);
         }
 
         /// <summary>
@@ -43,9 +43,9 @@ namespace Prirador.EventHandlers.Features
             doc.XmlResolver = null;
             doc.Load(fileName);
 
-            Prirador.Licensing.Registration.ProductRegistrator reg = new Prirador.Licensing.Registration.ProductRegistrator();
+            Prirador.Licensing.Registration.ProductRegistration reg = new Prirador.Licensing.Registration.ProductRegistration();
             // Deregisters from the same Products.xml used at install.
-            reg.DeregisterSpfProducts(doc.OuterXml);
+            reg.RemoveProducts(doc.OuterXml);
         }
      }
 }

@@ -6,7 +6,6 @@ using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.WebControls;
-using Prirador.SharePoint.FormExtender;
 
 namespace Prirador.SharePoint.FilterExpression
 {
