@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace Prirador.ResourceUtilization.View
+namespace Prirador.SharePoint.ResourceUtilizationView
 {
     /// <summary>
     /// Using-disposible wrapper which registers processing or a lazy item's id

@@ -1,4 +1,4 @@
-namespace Prirador.ResourceUtilization.View
+namespace Prirador.SharePoint.ResourceUtilizationView
 {
     /// <summary>
     /// Contain info about legend item

@@ -25,18 +25,18 @@ using System.Xml.XPath;
 
 using DevExpress.AgMenu;
 
-using Prirador.ResourceUtilization.View.Controls;
-using Prirador.ResourceUtilization.View.Controls.Converters;
-using Prirador.ResourceUtilization.View.Controls.Gantt;
-using Prirador.ResourceUtilization.View.Controls.Gantt.Data;
-using Prirador.ResourceUtilization.View.Controls.Utils;
-using Prirador.ResourceUtilization.View.Filters;
-using Prirador.ResourceUtilization.View.Services.Lists;
-using Prirador.ResourceUtilization.View.Services.UserGroup;
+using Prirador.SharePoint.ResourceUtilizationView.Controls;
+using Prirador.SharePoint.ResourceUtilizationView.Controls.Converters;
+using Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt;
+using Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt.Data;
+using Prirador.SharePoint.ResourceUtilizationView.Controls.Utils;
+using Prirador.SharePoint.ResourceUtilizationView.Filters;
+using Prirador.SharePoint.FileUploader.Services.Lists;
+using Prirador.SharePoint.ResourceUtilizationView.Services.UserGroup;
 
 using Binding = System.Windows.Data.Binding;
 
-namespace Prirador.ResourceUtilization.View
+namespace Prirador.SharePoint.ResourceUtilizationView
 {
     public partial class MainPage : UserControl
     {
@@ -141,7 +141,7 @@ namespace Prirador.ResourceUtilization.View
                 ((FrameworkElement)ganttControl.GanttTable).LayoutUpdated += new EventHandler(ganttControl_Table_LayoutUpdated);
             };
             ganttControl.AfterPrint += new EventHandler(this.ganttControl_AfterPrint);
-            ganttControl.BeforeContextMenu += new EventHandler<ContextMenuRequestEventArgs>(this.ganttControl_BeforeContextMenu);
+            ganttControl.BeforeContextMenu += new EventHandler<GanttContextMenuEventArgs>(this.ganttControl_BeforeContextMenu);
             this.printAllMenuItem.Click += new EventHandler(this.printAllMenuItem_Click);
             this.printTableMenuItem.Click += new EventHandler(this.printTableMenuItem_Click);
             this.printChartMenuItem.Click += new EventHandler(this.printChartMenuItem_Click);
@@ -214,7 +214,7 @@ namespace Prirador.ResourceUtilization.View
                         {
                             if (groupBy is DateTime)
                             {
-                                initialValues[DataSourceConfig.GroupBy1.DisplayName] = SharePointConvert.ToDateTimeString((DateTime)groupBy);
+                                initialValues[DataSourceConfig.GroupBy1.DisplayName] = SharePointConvert.DateToZuluTimeString((DateTime)groupBy);
                             }
                             else if (groupBy != null)
                             {
@@ -226,8 +226,8 @@ namespace Prirador.ResourceUtilization.View
             }
 
             // Start and end proposed by the chart override the defaults set in createNewTask.
-            initialValues[DataSourceConfig.StartDateFieldName] = SharePointConvert.ToDateTimeString(e.ProposedStart);
-            initialValues[DataSourceConfig.EndDateFieldName] = SharePointConvert.ToDateTimeString(e.ProposedEnd);
+            initialValues[DataSourceConfig.StartDateFieldName] = SharePointConvert.DateToZuluTimeString(e.ProposedStart);
+            initialValues[DataSourceConfig.EndDateFieldName] = SharePointConvert.DateToZuluTimeString(e.ProposedEnd);
 
             // -1 marks a task that does not exist in SharePoint yet.
             createNewTask(-1, amd, initialValues);
@@ -345,14 +345,14 @@ namespace Prirador.ResourceUtilization.View
         /// </summary>
         /// <param name="sender">The source of the event.</param>
         /// <param name="e">The <see cref="Controls.Gantt.ContextMenuRequestEventArgs"/> instance containing the event data.</param>
-        private void ganttControl_BeforeContextMenu(object sender, ContextMenuRequestEventArgs e)
+        private void ganttControl_BeforeContextMenu(object sender, GanttContextMenuEventArgs e)
         {
             var contextMenu = e.Menu;
-            switch (e.Owner)
+            switch (e.Target)
             {
-                case ContextMenuTarget.Row:
+                case MenuTrigger.Row:
                     {
-                        var dgr = (DataGridRow) e.Context;
+                        var dgr = (DataGridRow) e.DataItem;
                         var contextTask = (GanttTaskView)((FrameworkElement)dgr).DataContext;
                         
                         if (contextTask.IsGroup)
@@ -373,9 +373,9 @@ namespace Prirador.ResourceUtilization.View
                         this.buildContextMenu(contextMenu);
                         break;
                     }
-                case ContextMenuTarget.Bar:
+                case MenuTrigger.ContextMenu:
                     {
-                        var timelineBar = (GanttTaskItemBar) e.Context;
+                        var timelineBar = (GanttTaskItemBar) e.DataItem;
                         if (timelineBar.TaskView.IsGroup)
                         {
                             e.Cancel = true;
@@ -510,7 +510,7 @@ namespace Prirador.ResourceUtilization.View
         void viewTaskActionMenuItem_Click(object sender, EventArgs e)
         {
             var ti = ganttControl.SelectedTask.DataSource as TaskInfo;
-            TaskNavigator.ViewTask(ti);
+            TaskNavigator.RequestTaskEdit(ti);
         }
 
         /// <summary>
@@ -521,7 +521,7 @@ namespace Prirador.ResourceUtilization.View
         void editTaskActionMenuItem_Click(object sender, EventArgs e)
         {
             var ti = ganttControl.SelectedTask.DataSource as TaskInfo;
-            TaskNavigator.EditTask(ti);
+            TaskNavigator.RequestTaskCreate(ti);
         }
 
         /// <summary>
@@ -579,7 +579,7 @@ namespace Prirador.ResourceUtilization.View
                     if (task.ID > 0 && task.ParentTask != null && task.ParentTask.ID > 0)
                     {
                         var tv = ganttControl.TaskViews[task];
-                        ganttControl.OutdentTask(tv);
+                        ganttControl.TaskOutdent(tv);
                     }
                 }
             }
@@ -599,7 +599,7 @@ namespace Prirador.ResourceUtilization.View
                     if (task.ID > 0)
                     {
                         var tv = ganttControl.TaskViews[task];
-                        ganttControl.IndentTask(tv);
+                        ganttControl.TaskIndent(tv);
                     }
                 }
             }
@@ -737,13 +737,13 @@ namespace Prirador.ResourceUtilization.View
             if (!string.IsNullOrEmpty(this.DataSourceConfig.StartDateFieldName))
             {
                 valuesDictionary[this.DataSourceConfig.StartDateFieldName] =
-                    SharePointConvert.ToDateTimeString(ganttControl.RoundTime(DateTime.Now));
+                    SharePointConvert.DateToZuluTimeString(ganttControl.RoundTime(DateTime.Now));
             }
 
             if (!string.IsNullOrEmpty(this.DataSourceConfig.EndDateFieldName))
             {
                 valuesDictionary[this.DataSourceConfig.EndDateFieldName] =
-                    SharePointConvert.ToDateTimeString(ganttControl.RoundTime(DateTime.Now.AddHours(this.DataSourceConfig.DefaultTaskDuration)));
+                    SharePointConvert.DateToZuluTimeString(ganttControl.RoundTime(DateTime.Now.AddHours(this.DataSourceConfig.DefaultTaskDuration)));
             }
 
             // Evaluate the default values
@@ -789,7 +789,7 @@ namespace Prirador.ResourceUtilization.View
                         newFormUrl = amd.NewFormUrl;
                     }
 
-                    TaskNavigator.OpenUrl(newFormUrl);
+                    TaskNavigator.RequestTaskAdd(newFormUrl, null, null);
                     break;
             }
         }
@@ -816,7 +816,7 @@ namespace Prirador.ResourceUtilization.View
                         {
                             newTaskWnd.OriginalProperties.Add(
                                 this.DataSourceConfig.StartDateFieldName,
-                                SharePointConvert.ToDateTimeString(ganttControl.RoundTime(DateTime.Now)));
+                                SharePointConvert.DateToZuluTimeString(ganttControl.RoundTime(DateTime.Now)));
                         }
                     }
 
@@ -826,7 +826,7 @@ namespace Prirador.ResourceUtilization.View
                         {
                             newTaskWnd.OriginalProperties.Add(
                                 this.DataSourceConfig.EndDateFieldName,
-                                SharePointConvert.ToDateTimeString(ganttControl.RoundTime(DateTime.Now.AddHours(this.DataSourceConfig.DefaultTaskDuration))));
+                                SharePointConvert.DateToZuluTimeString(ganttControl.RoundTime(DateTime.Now.AddHours(this.DataSourceConfig.DefaultTaskDuration))));
                         }
                     }
 
@@ -971,7 +971,7 @@ namespace Prirador.ResourceUtilization.View
             string errorInfo = string.Empty;
 
             // An error code that is missing or cannot be read is ignored without notice.
-            if (el2 != null && ListRowReader.TryParseLong(el2.Value, out errorCode))
+            if (el2 != null && ListRowReader.TryParseReferenceValue(el2.Value, out errorCode))
             {
                 // 0 is SharePoint's success code. Any other code is reported with the server's
                 // error text.
@@ -1140,7 +1140,7 @@ namespace Prirador.ResourceUtilization.View
         /// <param name="e">The <see cref="System.EventArgs"/> instance containing the event data.</param>
         private void printViewMenuItem_Click(object sender, EventArgs e)
         {
-            this.PrintGantt(Prirador.ResourceUtilization.View.Controls.Gantt.PrintOptions.WYSIWYG);
+            this.PrintGantt(PrintOptions.WYSIWYG);
         }
 
         /// <summary>
@@ -1150,7 +1150,7 @@ namespace Prirador.ResourceUtilization.View
         /// <param name="e">The <see cref="System.EventArgs"/> instance containing the event data.</param>
         private void printChartMenuItem_Click(object sender, EventArgs e)
         {
-            this.PrintGantt(Prirador.ResourceUtilization.View.Controls.Gantt.PrintOptions.Chart);
+            this.PrintGantt(PrintOptions.Chart);
         }
 
         /// <summary>
@@ -1160,7 +1160,7 @@ namespace Prirador.ResourceUtilization.View
         /// <param name="e">The <see cref="System.EventArgs"/> instance containing the event data.</param>
         private void printTableMenuItem_Click(object sender, EventArgs e)
         {
-            this.PrintGantt(Prirador.ResourceUtilization.View.Controls.Gantt.PrintOptions.Grid);
+            this.PrintGantt(PrintOptions.Grid);
         }
 
         /// <summary>
@@ -1170,7 +1170,7 @@ namespace Prirador.ResourceUtilization.View
         /// <param name="e">The <see cref="System.EventArgs"/> instance containing the event data.</param>
         private void printAllMenuItem_Click(object sender, EventArgs e)
         {
-            this.PrintGantt(Prirador.ResourceUtilization.View.Controls.Gantt.PrintOptions.Full);
+            this.PrintGantt(PrintOptions.Full);
         }
 
         /// <summary>
@@ -1239,21 +1239,21 @@ namespace Prirador.ResourceUtilization.View
 
             if (e.PropertyName == "StartTime")
             {
-                modified.Add(this.DataSourceConfig.StartDateFieldName, SharePointConvert.ToDateTimeString(ti.StartTime));
+                modified.Add(this.DataSourceConfig.StartDateFieldName, SharePointConvert.DateToZuluTimeString(ti.StartTime));
 
                 if (!string.IsNullOrEmpty(this.DataSourceConfig.EndDateFieldName))
                 {
                     // SharePoint keeps an end date rather than a duration, so moving the start
                     // also sends a new end of start plus effort. Example: start 09:00 with 8h
                     // effort sends end 17:00.
-                    modified.Add(this.DataSourceConfig.EndDateFieldName, SharePointConvert.ToDateTimeString(ti.StartTime + ti.Effort));
+                    modified.Add(this.DataSourceConfig.EndDateFieldName, SharePointConvert.DateToZuluTimeString(ti.StartTime + ti.Effort));
                 }
             }
             else if (e.PropertyName == "Effort")
             {
                 if (!string.IsNullOrEmpty(this.DataSourceConfig.EndDateFieldName))
                 {
-                    modified.Add(this.DataSourceConfig.EndDateFieldName, SharePointConvert.ToDateTimeString(ti.StartTime + ti.Effort));
+                    modified.Add(this.DataSourceConfig.EndDateFieldName, SharePointConvert.DateToZuluTimeString(ti.StartTime + ti.Effort));
                 }
             }
             else if (e.PropertyName == "ProgressPercent")
@@ -1315,7 +1315,7 @@ namespace Prirador.ResourceUtilization.View
                     }
                     else
                     {
-                        modified.Add(customFieldKey, SharePointConvert.ToDateTimeString((DateTime)customValue));    
+                        modified.Add(customFieldKey, SharePointConvert.DateToZuluTimeString((DateTime)customValue));    
                     }
                 }
                 else if (customValue is double)
@@ -1438,7 +1438,7 @@ namespace Prirador.ResourceUtilization.View
         /// Handles the completion of the task update.
         /// </summary>
         /// <param name="sender">The update command.</param>
-        /// <param name="e">The <see cref="Prirador.ResourceUtilization.View.Services.Lists.UpdateListItemsCompletedEventArgs"/> instance containing the event data.</param>
+        /// <param name="e">The <see cref="Prirador.SharePoint.ResourceUtilizationView.Services.Lists.UpdateListItemsCompletedEventArgs"/> instance containing the event data.</param>
         private void listsClient_UpdateTaskItemCompleted(object sender, UpdateListItemsCompletedEventArgs e)
         { 
             var cmd = (UpdateCommand)sender;
@@ -1465,7 +1465,7 @@ namespace Prirador.ResourceUtilization.View
             long errorCode;
             string errorInfo = string.Empty;
 
-            if (el2 != null && ListRowReader.TryParseLong(el2.Value, out errorCode))
+            if (el2 != null && ListRowReader.TryParseReferenceValue(el2.Value, out errorCode))
             {
                 if (errorCode == 0x00000000)
                 {
@@ -1953,7 +1953,7 @@ namespace Prirador.ResourceUtilization.View
         /// Handles the GetTaskItemsCompleted event of the listsClient control.
         /// </summary>
         /// <param name="sender">The source of the event.</param>
-        /// <param name="e">The <see cref="Prirador.ResourceUtilization.View.Services.Lists.GetListItemsCompletedEventArgs"/> instance containing the event data.</param>
+        /// <param name="e">The <see cref="Prirador.SharePoint.ResourceUtilizationView.Services.Lists.GetListItemsCompletedEventArgs"/> instance containing the event data.</param>
         void listsClient_GetTaskItemsCompleted(object sender, GetListItemsCompletedEventArgs e)
         {
             this.HideBusyIndicator();
@@ -1969,7 +1969,7 @@ namespace Prirador.ResourceUtilization.View
         /// Handles the GetTaskItemsCompleted event of the listsClient control for the additional data sources.
         /// </summary>
         /// <param name="sender">The source of the event.</param>
-        /// <param name="e">The <see cref="Prirador.ResourceUtilization.View.Services.Lists.GetListItemsCompletedEventArgs"/> instance containing the event data.</param>
+        /// <param name="e">The <see cref="Prirador.SharePoint.ResourceUtilizationView.Services.Lists.GetListItemsCompletedEventArgs"/> instance containing the event data.</param>
         void listsClient_GetTaskItemsCompleted_AdditionalTasks(object sender, GetListItemsCompletedEventArgs e)
         {
             this.HideBusyIndicator();
@@ -2487,7 +2487,7 @@ namespace Prirador.ResourceUtilization.View
             ganttControl.GanttTable.Columns.Clear();
             foreach (var column in this.DataSourceConfig.SelectedColumns)
             {
-                var dgColumn = TaskColumnFactory.CreateColumn(column, this.DataSourceConfig.TaskNameFieldName);
+                var dgColumn = GridColumnFactory.CreateTemplateColumn(column, this.DataSourceConfig.TaskNameFieldName);
                 dgColumn.Header = column.DisplayName;
 
                 if (column.Width > 0)
@@ -2545,10 +2545,10 @@ namespace Prirador.ResourceUtilization.View
             ganttControl.GanttTable.SizeChanged += ganttControl_SizeChanged;
 
             // Colors
-            var taskColor = ColorHelper.ToColor(this.ViewConfig.TaskColor);
+            var taskColor = ColorHelper.FromRgb(this.ViewConfig.TaskColor);
             if (this.ViewConfig.Gradient)
             {
-                ganttControl.TaskItemBarFill = ColorHelper.CreateGradientBrush(taskColor);
+                ganttControl.TaskItemBarFill = ColorHelper.CreateGradient(taskColor);
             }
             else
             {
@@ -2556,14 +2556,14 @@ namespace Prirador.ResourceUtilization.View
             }
 
             // Colors
-            var taskProcessColor = ColorHelper.ToColor(this.ViewConfig.ProgressBarColor);
+            var taskProcessColor = ColorHelper.FromRgb(this.ViewConfig.ProgressBarColor);
             ganttControl.TaskItemProgressFill = new SolidColorBrush(taskProcessColor);
 
-            var summaryColor = ColorHelper.ToColor(this.ViewConfig.SummaryColor);
+            var summaryColor = ColorHelper.FromRgb(this.ViewConfig.SummaryColor);
             // The summary and milestone bars fade from a light tint at the top, through the full
             // colour at 20%, to almost clear at the bottom.
-            var summaryColorStart = ColorHelper.SetColorPercentFill(summaryColor, 0.1f);
-            var summaryColorEnd = ColorHelper.SetColorPercentFill(summaryColor, 0.001f);
+            var summaryColorStart = ColorHelper.Brighter(summaryColor, 0.1f);
+            var summaryColorEnd = ColorHelper.Brighter(summaryColor, 0.001f);
             GradientStopCollection summaryFillBrushGradentColors = new GradientStopCollection();
             summaryFillBrushGradentColors.Add(new GradientStop { Color = summaryColorStart, Offset = 0 });
             summaryFillBrushGradentColors.Add(new GradientStop { Color = summaryColor, Offset = 0.2 });
@@ -2575,9 +2575,9 @@ namespace Prirador.ResourceUtilization.View
                 EndPoint = new Point(0, 1)
             };
 
-            var milestoneColor = ColorHelper.ToColor(this.ViewConfig.MilestoneColor);
-            var milestoneColorStart = ColorHelper.SetColorPercentFill(milestoneColor, 0.1f);
-            var milestoneColorEnd = ColorHelper.SetColorPercentFill(milestoneColor, 0.001f);
+            var milestoneColor = ColorHelper.FromRgb(this.ViewConfig.MilestoneColor);
+            var milestoneColorStart = ColorHelper.Brighter(milestoneColor, 0.1f);
+            var milestoneColorEnd = ColorHelper.Brighter(milestoneColor, 0.001f);
             GradientStopCollection milestoneFillBrushGradentColors = new GradientStopCollection();
             milestoneFillBrushGradentColors.Add(new GradientStop { Color = milestoneColorStart, Offset = 0 });
             milestoneFillBrushGradentColors.Add(new GradientStop { Color = milestoneColor, Offset = 0.2 });
@@ -2622,7 +2622,7 @@ namespace Prirador.ResourceUtilization.View
             // Process the URL switches
             if (HtmlPage.Document.QueryString.ContainsKey("vtg_Find"))
             {
-                ganttControl.FilterPanel._isFilterVisible = true;
+                ganttControl.FilterPanel.IsAdvancedFilter = false;
                 ganttControl.FilterPanel.FilterText.Text = HtmlPage.Document.QueryString["vtg_Find"];
             }
 
@@ -2788,8 +2788,8 @@ namespace Prirador.ResourceUtilization.View
                 throw new ArgumentNullException("element");
             }
 
-            DateTime startTime = ListRowReader.GetDateTime(element, "ows_" + this.DataSourceConfig.StartDateFieldName);
-            DateTime endTime = ListRowReader.GetDateTime(element, "ows_" + this.DataSourceConfig.EndDateFieldName);
+            DateTime startTime = ListRowReader.GetDate(element, "ows_" + this.DataSourceConfig.StartDateFieldName);
+            DateTime endTime = ListRowReader.GetDate(element, "ows_" + this.DataSourceConfig.EndDateFieldName);
             TimeSpan effort = TimeSpan.Zero;
             task = null;
 
@@ -2966,11 +2966,11 @@ namespace Prirador.ResourceUtilization.View
             {
                 if (type == "DateTime" || type == "Date")
                 {
-                    result = SharePointConvert.ParseDateTime(value);
+                    result = SharePointConvert.ZuluTimeStringToDate(value);
                 }
                 else if (type == "Number")
                 { 
-                    result = SharePointConvert.ParseNumber(value);
+                    result = SharePointConvert.UnformatDouble(value);
                 }
                 else if (type == "Percent")
                 {
@@ -3218,7 +3218,7 @@ namespace Prirador.ResourceUtilization.View
         private void PrintGantt(PrintOptions printOption)
         {
             this.ShowBusyIndicator(TextResources.main_Printing);
-            this.ganttControl.Print(printOption);
+            this.ganttControl.BeginPrint(printOption);
         }
 
         public void DeleteTaskItemAsync(params TaskInfo[] tasks)
@@ -3279,7 +3279,7 @@ namespace Prirador.ResourceUtilization.View
             XElement el2 = el1.XPathSelectElement("s:ErrorCode", namespaceManager);
             long errorCode;
 
-            if (el2 != null && ListRowReader.TryParseLong(el2.Value, out errorCode))
+            if (el2 != null && ListRowReader.TryParseReferenceValue(el2.Value, out errorCode))
             {
                 if (errorCode == 0x00000000)
                 {
@@ -3445,7 +3445,7 @@ namespace Prirador.ResourceUtilization.View
                 {
                     year = time.Year;
                     DateTime newYear = new DateTime(time.Year, 1, 1);
-                    if (TimeScaleCalculator.GetWeekOfYear(newYear, (CalendarWeekRule)this.ViewConfig.FirstWeekOfYear, (DayOfWeek)this.ViewConfig.FirstDayOfWeek) == 1)
+                    if (TimeScaleCalculator.GetWeekNumber(newYear, (CalendarWeekRule)this.ViewConfig.FirstWeekOfYear, (DayOfWeek)this.ViewConfig.FirstDayOfWeek) == 1)
                     {
                         e.VisibleTimes.Add(newYear);
                     }
@@ -3463,7 +3463,7 @@ namespace Prirador.ResourceUtilization.View
         /// </summary>
         private void weeks_ProvideCustomHeaderText(object sender, TimeLabelEventArgs e)
         {
-            e.Text = TextResources.weeks_Char + TimeScaleCalculator.GetWeekOfYear(e.Time, (CalendarWeekRule)this.ViewConfig.FirstWeekOfYear, (DayOfWeek)this.ViewConfig.FirstDayOfWeek).ToString();
+            e.Text = TextResources.weeks_Char + TimeScaleCalculator.GetWeekNumber(e.Time, (CalendarWeekRule)this.ViewConfig.FirstWeekOfYear, (DayOfWeek)this.ViewConfig.FirstDayOfWeek).ToString();
             e.Label = TextResources.weeksTimescale_ToolTip + " " + e.Time.ToShortDateString();
         }
 
@@ -3654,7 +3654,7 @@ namespace Prirador.ResourceUtilization.View
                 foreach (var userElement in result.XPathSelectElements("//s:User", namespaceManager))
                 {
                     ResourceInfo user = null;
-                    if (SharePointConvert.TryParseUser(userElement, out user))
+                    if (SharePointConvert.ParseMSPResource(userElement, out user))
                     {
                         Users.Add(user);
                     }

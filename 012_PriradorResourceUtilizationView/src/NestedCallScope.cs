@@ -1,6 +1,6 @@
 using System;
 
-namespace Prirador.ResourceUtilization.View
+namespace Prirador.SharePoint.ResourceUtilizationView
 {
     /// <summary>
     /// Using-disposible wrapper which marks a processing request

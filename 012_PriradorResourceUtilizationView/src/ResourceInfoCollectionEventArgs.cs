@@ -1,7 +1,7 @@
 using System;
 using System.Windows;
 
-namespace Prirador.ResourceUtilization.View
+namespace Prirador.SharePoint.ResourceUtilizationView
 {
     /// <summary>
     /// Event args for LoadCompleted event, which release by class ResourceLoader

@@ -188,6 +188,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView
 			// Sent after all controls are created, so lookups queued while building the fields go
 			// out together.
 			ResourceInfoLoader.ProcessPendingRequests();
+			TermChildLoader.ProcessPendingTasks();
 		}
 
 		void AddSelectDataSourceControl()

@@ -5,7 +5,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView {
 	using System.Xml;
 	using System.Xml.Linq;
 	using System.Xml.XPath;
-	using Prirador.SharePoint.ResourceUtilizationView.Services.Lists;
+	using Prirador.SharePoint.FileUploader.Services.Lists;
 	using Prirador.SharePoint.ResourceUtilizationView.Services.UserGroup;
 
 	/// <summary>
@@ -166,8 +166,8 @@ namespace Prirador.SharePoint.ResourceUtilizationView {
 				foreach (XElement user in element.XPathSelectElements("//z:row", ngmgr))
 				{
 					ResourceInfo item = new ResourceInfo();
-					item.ID = int.Parse(XmlFieldReader.GetAttributeValue(user, "ows_ID"));
-					item.Name = XmlFieldReader.GetAttributeValue(user, "ows_" + this._taskInfo.KeyPartFour);
+					item.ID = int.Parse(XmlFieldReader.GetString(user, "ows_ID"));
+					item.Name = XmlFieldReader.GetString(user, "ows_" + this._taskInfo.KeyPartFour);
 					// Calculated columns come back typed as "string;#value" or "float;#value"; the
 					// type prefix is stripped so only the value is shown.
 					if (item.Name.StartsWith("string;#"))
@@ -180,7 +180,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView {
 					}
 					if (!string.IsNullOrEmpty(this._taskInfo.KeyPartSeven))
 					{
-						item.Tag = XmlFieldReader.GetAttributeValue(user, "ows_" + this._taskInfo.KeyPartSeven);
+						item.Tag = XmlFieldReader.GetString(user, "ows_" + this._taskInfo.KeyPartSeven);
 					}
 					// Rows with an empty name are dropped.
 					if (!string.IsNullOrEmpty(item.Name))
@@ -223,14 +223,14 @@ namespace Prirador.SharePoint.ResourceUtilizationView {
 				ngmgr.AddNamespace("s", "http://schemas.microsoft.com/sharepoint/soap/directory/");
 				foreach (XElement user in element.XPathSelectElements("//s:User", ngmgr))
 				{
-					string isDomainGroupAttribute = XmlFieldReader.GetAttributeValue(user, "IsDomainGroup");
+					string isDomainGroupAttribute = XmlFieldReader.GetString(user, "IsDomainGroup");
 					// Domain groups are kept only when IsActive, which RequestResources sets from
 					// showDomainGroups.
 					if ((isDomainGroupAttribute != "True") || this._taskInfo.IsActive)
 					{
 						ResourceInfo item = new ResourceInfo();
-						item.ID = int.Parse(XmlFieldReader.GetAttributeValue(user, "ID"));
-						item.Name = XmlFieldReader.GetAttributeValue(user, "Name");
+						item.ID = int.Parse(XmlFieldReader.GetString(user, "ID"));
+						item.Name = XmlFieldReader.GetString(user, "Name");
 						if (!string.IsNullOrEmpty(item.Name))
 						{
 							result.Add(item);
@@ -267,12 +267,12 @@ namespace Prirador.SharePoint.ResourceUtilizationView {
 				ngmgr.AddNamespace("s", "http://schemas.microsoft.com/sharepoint/soap/directory/");
 				foreach (XElement user in element.XPathSelectElements("//s:User", ngmgr))
 				{
-					string isDomainGroupAttribute = XmlFieldReader.GetAttributeValue(user, "IsDomainGroup");
+					string isDomainGroupAttribute = XmlFieldReader.GetString(user, "IsDomainGroup");
 					if ((isDomainGroupAttribute != "True") || this._taskInfo.IsActive)
 					{
 						ResourceInfo item = new ResourceInfo();
-						item.ID = int.Parse(XmlFieldReader.GetAttributeValue(user, "ID"));
-						item.Name = XmlFieldReader.GetAttributeValue(user, "Name");
+						item.ID = int.Parse(XmlFieldReader.GetString(user, "ID"));
+						item.Name = XmlFieldReader.GetString(user, "Name");
 						if (!string.IsNullOrEmpty(item.Name))
 						{
 							result.Add(item);

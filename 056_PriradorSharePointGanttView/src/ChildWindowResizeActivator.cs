@@ -38,7 +38,7 @@ namespace Prirador.SharePoint.GanttView
             _settingsPrefix = String.Format("{1}:{0}:", childWindows.GetType().FullName, childWindows.GetType().Assembly.FullName);
 
             List<Grid> gList = new List<Grid>();
-            childWindows.FindChildrens<Grid>(ref gList, true, true);
+            VisualTreeHelpers.CollectDescendants(childWindows, ref gList, true, true);
             foreach (Grid g in gList)
             {
                 if (g.Name == "ContentRoot")

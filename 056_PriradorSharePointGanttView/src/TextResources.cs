@@ -8,7 +8,7 @@ namespace Prirador.SharePoint.GanttView
 {
     [GeneratedCodeAttribute("System.Resources.Tools.StronglyTypedResourceBuilder", "4.0.0.0")]
     [DebuggerNonUserCode()]
-    public class TextResources
+    public partial class TextResources
     {
         private static ResourceManager resourceMan;
         private static CultureInfo resourceCulture;

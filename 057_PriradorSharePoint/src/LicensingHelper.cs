@@ -39,7 +39,7 @@ namespace Prirador.SharePoint
             if (HttpContext.Current.Items.Contains("LicUid"))
                 return HttpContext.Current.Items["LicUid"].ToString() == "Trial";
 
-            ܓ options = new ܓ();
+            LicenseValidationRequestInfo options = new LicenseValidationRequestInfo();
 
             SecureLicense license = null;
 
@@ -56,35 +56,35 @@ namespace Prirador.SharePoint
             if (license == null)
             {
                 HttpContext.Current.Items.Add("LicUid", "Trial");
-                return license == null || license.p_;
+                return license == null || license.IsTrial;
             }
 
             // The order of checks decides the edition. A set p_ or a "T-" suffix wins over every
             // other suffix, and "S-" is tested before the mail-server patterns.
-            if (license.p_ || license.f_.dyr.ToUpper().EndsWith("T-"))
+            if (license.IsTrial || license.SerialNumberInfo.Prefix.ToUpper().EndsWith("T-"))
             {
                 HttpContext.Current.Items.Add("LicUid", "Trial");
-                return license == null || license.p_;
+                return license == null || license.IsTrial;
             }
 
-            if (license.f_.dyr.ToUpper().EndsWith("S-"))
+            if (license.SerialNumberInfo.Prefix.ToUpper().EndsWith("S-"))
             {
                 HttpContext.Current.Items.Add("LicUid", "Standard");
-                return license == null || license.p_;
+                return license == null || license.IsTrial;
             }
 
             // Any of four patterns means the mail-server edition: a suffix of "E-" or "D-", or a
             // prefix of "SENT-" or "DENT-". For example, "SENT-S-" ends with "S-", so the earlier
             // test matches and it counts as Standard.
-            if (license.f_.dyr.ToUpper().EndsWith("E-") || license.f_.dyr.ToUpper().EndsWith("D-") || license.f_.dyr.ToUpper().StartsWith("SENT-") || license.f_.dyr.ToUpper().StartsWith("DENT-"))
+            if (license.SerialNumberInfo.Prefix.ToUpper().EndsWith("E-") || license.SerialNumberInfo.Prefix.ToUpper().EndsWith("D-") || license.SerialNumberInfo.Prefix.ToUpper().StartsWith("SENT-") || license.SerialNumberInfo.Prefix.ToUpper().StartsWith("DENT-"))
             {
                 HttpContext.Current.Items.Add("LicUid", "Exch");
-                return license == null || license.p_;
+                return license == null || license.IsTrial;
             }
 
             // A licence that matches no pattern falls back to "Trial".
             HttpContext.Current.Items.Add("LicUid", "Trial");
-            return license == null || license.p_;
+            return license == null || license.IsTrial;
 
         }
 
@@ -98,7 +98,7 @@ namespace Prirador.SharePoint
             if (HttpContext.Current.Items.Contains("LicUid"))
                 return HttpContext.Current.Items["LicUid"].ToString() == "Standard";
 
-            ܓ options = new ܓ();
+            LicenseValidationRequestInfo options = new LicenseValidationRequestInfo();
 
             SecureLicense license = null;
 
@@ -113,29 +113,29 @@ namespace Prirador.SharePoint
             if (license == null)
             {
                 HttpContext.Current.Items.Add("LicUid", "Trial");
-                return license != null && license.f_.dyr.ToUpper().EndsWith("S-");
+                return license != null && license.SerialNumberInfo.Prefix.ToUpper().EndsWith("S-");
             }
 
-            if (license.p_ || license.f_.dyr.ToUpper().EndsWith("T-"))
+            if (license.IsTrial || license.SerialNumberInfo.Prefix.ToUpper().EndsWith("T-"))
             {
                 HttpContext.Current.Items.Add("LicUid", "Trial");
-                return license != null && license.f_.dyr.ToUpper().EndsWith("S-");
+                return license != null && license.SerialNumberInfo.Prefix.ToUpper().EndsWith("S-");
             }
 
-            if (license.f_.dyr.ToUpper().EndsWith("S-"))
+            if (license.SerialNumberInfo.Prefix.ToUpper().EndsWith("S-"))
             {
                 HttpContext.Current.Items.Add("LicUid", "Standard");
-                return license != null && license.f_.dyr.ToUpper().EndsWith("S-");
+                return license != null && license.SerialNumberInfo.Prefix.ToUpper().EndsWith("S-");
             }
 
-            if (license.f_.dyr.ToUpper().EndsWith("E-") || license.f_.dyr.ToUpper().EndsWith("D-") || license.f_.dyr.ToUpper().StartsWith("SENT-") || license.f_.dyr.ToUpper().StartsWith("DENT-"))
+            if (license.SerialNumberInfo.Prefix.ToUpper().EndsWith("E-") || license.SerialNumberInfo.Prefix.ToUpper().EndsWith("D-") || license.SerialNumberInfo.Prefix.ToUpper().StartsWith("SENT-") || license.SerialNumberInfo.Prefix.ToUpper().StartsWith("DENT-"))
             {
                 HttpContext.Current.Items.Add("LicUid", "Exch");
-                return license != null && license.f_.dyr.ToUpper().EndsWith("S-");
+                return license != null && license.SerialNumberInfo.Prefix.ToUpper().EndsWith("S-");
             }
 
             HttpContext.Current.Items.Add("LicUid", "Trial");
-            return license != null && license.f_.dyr.ToUpper().EndsWith("S-");
+            return license != null && license.SerialNumberInfo.Prefix.ToUpper().EndsWith("S-");
 
         }
 
@@ -149,7 +149,7 @@ namespace Prirador.SharePoint
             if (HttpContext.Current.Items.Contains("LicUid"))
                 return HttpContext.Current.Items["LicUid"].ToString() == "Exch";
 
-            ܓ options = new ܓ();
+            LicenseValidationRequestInfo options = new LicenseValidationRequestInfo();
 
             SecureLicense license = null;
 
@@ -164,29 +164,29 @@ namespace Prirador.SharePoint
             if (license == null)
             {
                 HttpContext.Current.Items.Add("LicUid", "Trial");
-                return license != null && (license.f_.dyr.ToUpper().EndsWith("E-") || license.f_.dyr.ToUpper().EndsWith("D-") || license.f_.dyr.ToUpper().StartsWith("SENT-") || license.f_.dyr.ToUpper().StartsWith("DENT-"));
+                return license != null && (license.SerialNumberInfo.Prefix.ToUpper().EndsWith("E-") || license.SerialNumberInfo.Prefix.ToUpper().EndsWith("D-") || license.SerialNumberInfo.Prefix.ToUpper().StartsWith("SENT-") || license.SerialNumberInfo.Prefix.ToUpper().StartsWith("DENT-"));
             }
 
-            if (license.p_ || license.f_.dyr.ToUpper().EndsWith("T-"))
+            if (license.IsTrial || license.SerialNumberInfo.Prefix.ToUpper().EndsWith("T-"))
             {
                 HttpContext.Current.Items.Add("LicUid", "Trial");
-                return license != null && (license.f_.dyr.ToUpper().EndsWith("E-") || license.f_.dyr.ToUpper().EndsWith("D-") || license.f_.dyr.ToUpper().StartsWith("SENT-") || license.f_.dyr.ToUpper().StartsWith("DENT-"));
+                return license != null && (license.SerialNumberInfo.Prefix.ToUpper().EndsWith("E-") || license.SerialNumberInfo.Prefix.ToUpper().EndsWith("D-") || license.SerialNumberInfo.Prefix.ToUpper().StartsWith("SENT-") || license.SerialNumberInfo.Prefix.ToUpper().StartsWith("DENT-"));
             }
 
-            if (license.f_.dyr.ToUpper().EndsWith("S-"))
+            if (license.SerialNumberInfo.Prefix.ToUpper().EndsWith("S-"))
             {
                 HttpContext.Current.Items.Add("LicUid", "Standard");
-                return license != null && (license.f_.dyr.ToUpper().EndsWith("E-") || license.f_.dyr.ToUpper().EndsWith("D-") || license.f_.dyr.ToUpper().StartsWith("SENT-") || license.f_.dyr.ToUpper().StartsWith("DENT-"));
+                return license != null && (license.SerialNumberInfo.Prefix.ToUpper().EndsWith("E-") || license.SerialNumberInfo.Prefix.ToUpper().EndsWith("D-") || license.SerialNumberInfo.Prefix.ToUpper().StartsWith("SENT-") || license.SerialNumberInfo.Prefix.ToUpper().StartsWith("DENT-"));
             }
 
-            if (license.f_.dyr.ToUpper().EndsWith("E-") || license.f_.dyr.ToUpper().EndsWith("D-") || license.f_.dyr.ToUpper().StartsWith("SENT-") || license.f_.dyr.ToUpper().StartsWith("DENT-"))
+            if (license.SerialNumberInfo.Prefix.ToUpper().EndsWith("E-") || license.SerialNumberInfo.Prefix.ToUpper().EndsWith("D-") || license.SerialNumberInfo.Prefix.ToUpper().StartsWith("SENT-") || license.SerialNumberInfo.Prefix.ToUpper().StartsWith("DENT-"))
             {
                 HttpContext.Current.Items.Add("LicUid", "Exch");
-                return license != null && (license.f_.dyr.ToUpper().EndsWith("E-") || license.f_.dyr.ToUpper().EndsWith("D-") || license.f_.dyr.ToUpper().StartsWith("SENT-") || license.f_.dyr.ToUpper().StartsWith("DENT-"));
+                return license != null && (license.SerialNumberInfo.Prefix.ToUpper().EndsWith("E-") || license.SerialNumberInfo.Prefix.ToUpper().EndsWith("D-") || license.SerialNumberInfo.Prefix.ToUpper().StartsWith("SENT-") || license.SerialNumberInfo.Prefix.ToUpper().StartsWith("DENT-"));
             }
 
             HttpContext.Current.Items.Add("LicUid", "Trial");
-            return license != null && (license.f_.dyr.ToUpper().EndsWith("E-") || license.f_.dyr.ToUpper().EndsWith("D-") || license.f_.dyr.ToUpper().StartsWith("SENT-") || license.f_.dyr.ToUpper().StartsWith("DENT-"));
+            return license != null && (license.SerialNumberInfo.Prefix.ToUpper().EndsWith("E-") || license.SerialNumberInfo.Prefix.ToUpper().EndsWith("D-") || license.SerialNumberInfo.Prefix.ToUpper().StartsWith("SENT-") || license.SerialNumberInfo.Prefix.ToUpper().StartsWith("DENT-"));
 
         }
 
@@ -204,8 +204,8 @@ namespace Prirador.SharePoint
         internal static bool CheckLicense(MiniCalendar.BaseWebPart lcb)
         {
 
-            ܓ options = new ܓ();
-            options.ebj = true;
+            LicenseValidationRequestInfo options = new LicenseValidationRequestInfo();
+            options.DontShowForms = true;
 
             try
             {
@@ -224,7 +224,7 @@ namespace Prirador.SharePoint
 
             // When the licence is missing or p_ is set, the licence warning is shown. The
             // inactive-feature message is appended to it, so there is never a second warning box.
-            if (licenseMissing || ((SecureLicense)lcb.License).p_)
+            if (licenseMissing || ((SecureLicense)lcb.License).IsTrial)
             {
 
                 HtmlGenericControl licenseDiv;
@@ -281,7 +281,7 @@ namespace Prirador.SharePoint
         /// Runs validation under elevated privileges. The request object carries the inputs into
         /// the elevated delegate and the result back out of it.
         /// </summary>
-        private static SecureLicense ValidateLicense(object instance, Type type, ZaltaVex.Licensing.v3.ܓ options)
+        private static SecureLicense ValidateLicense(object instance, Type type, ZaltaVex.Licensing.v3.LicenseValidationRequestInfo options)
         {
 
             ElevatedLicenseRequest request = new ElevatedLicenseRequest();
@@ -316,11 +316,11 @@ namespace Prirador.SharePoint
         {
             public SecureLicense Result;
             public object Context;
-            public ZaltaVex.Licensing.v3.ܓ Options;
+            public ZaltaVex.Licensing.v3.LicenseValidationRequestInfo Options;
 
             public void RunValidation()
             {
-                Result = ZaltaVex.Licensing.v3.ܖ.Validate(Context, typeof(Prirador.SharePoint.MiniCalendar.BaseWebPart), Options);
+                Result = ZaltaVex.Licensing.v3.SecureLicenseManager.Validate(Context, typeof(Prirador.SharePoint.MiniCalendar.BaseWebPart), Options);
             }
         }
 

@@ -12,7 +12,10 @@ namespace LicenseServer
         public const string Url = "http://127.0.0.1:8090/";
         private static HttpListener listener;
 
-        /// <summary>Starts listening once; later calls do nothing.</summary>
+        /// <summary>
+        /// Starts listening once; later calls do nothing. Where another process of this machine (another host or
+        /// test run) already listens there, that one refuses in its place.
+        /// </summary>
         public static void Start()
         {
             lock (Url)
@@ -20,7 +23,9 @@ namespace LicenseServer
                 if (listener != null) return;
                 listener = new HttpListener();
                 listener.Prefixes.Add(Url);
-                listener.Start();
+                try { listener.Start(); }
+                catch (System.Net.Sockets.SocketException) { return; }
+                catch (HttpListenerException) { return; }
                 new Thread(Serve) { IsBackground = true }.Start();
             }
         }

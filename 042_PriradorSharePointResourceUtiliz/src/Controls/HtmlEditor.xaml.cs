@@ -48,7 +48,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls
 				return ;
 			}
 
-			ctrl.fieldValue.Text = Converters.HtmlToTextConverter.ConvertHtmlToText( e.NewValue ) ;
+			ctrl.fieldValue.Text = Converters.HtmlToTextConverter.ToShortText( e.NewValue ) ;
 			ctrl.htmlEditor.Html = e.NewValue.ToString() ;
 		}
 

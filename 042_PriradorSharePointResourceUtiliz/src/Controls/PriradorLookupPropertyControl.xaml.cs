@@ -182,7 +182,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls
             loadingText.Visibility = Visibility.Collapsed;
             lookupComboBox.Visibility = Visibility.Visible;
 
-            ResourceInfoCollection choices = e.LookupItems;
+            ResourceInfoCollection choices = e.Resources;
             if (this.EnableRelationship)
             {
                 if (!this.Required)

@@ -17,7 +17,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls
         {
             // Takes the text box from the template, so this should run only after the template has
             // been applied.
-            System.Windows.Controls.TextBox textBox = ControlFinder.die<System.Windows.Controls.TextBox>(this, true);
+            System.Windows.Controls.TextBox textBox = VisualTreeHelpers.FindFirstDescendant<System.Windows.Controls.TextBox>(this, true);
             base.ApplyValue(textBox.Text);
         }
     }

@@ -40,7 +40,7 @@ namespace Prirador.UrlShortener
             }
             catch (Exception ex)
             {
-                PriradorTraceProvider.WriteTrace(ex.Message);
+                PriradorTraceProvider.WriteLicensingTrace(ex.Message);
             }
             var licensed = license != null;
             string msg = string.Empty;
@@ -56,7 +56,7 @@ namespace Prirador.UrlShortener
 
                 if(license.IsTrial)
                 {
-                    var y = license.GetTimeMonitor().TimeRemaining;
+                    var y = license.GetFirstTimeLimit().RemainingTime;
                     // Whole days while at least one remains, else hours: 0 days and 5 hours shows
                     // "5 hours".
                     var remaining = y.Days != 0 ? y.Days.ToString() + " days" : y.Hours.ToString() + " hours";
@@ -99,7 +99,7 @@ namespace Prirador.UrlShortener
             }
             catch (Exception ex)
             {
-                PriradorTraceProvider.WriteTrace(ex.Message);
+                PriradorTraceProvider.WriteLicensingTrace(ex.Message);
             }
             var licensed = license != null;
             return licensed;

@@ -108,7 +108,7 @@ namespace Prirador.SharePoint.GanttView.Controls
 
             // A CheckBox ancestor marks the dropdown layout and a RadioButton ancestor the radio
             // layout, both built in CreateView.
-            CheckBox customChoice = fillInCustomValue.FindVisualAncestorOfType<CheckBox>();
+            CheckBox customChoice = fillInCustomValue.FindAncestorElement<CheckBox>();
             if (customChoice != null)
             {
                 // A nonempty value that matches no choice is shown as a custom value: the fill-in
@@ -137,7 +137,7 @@ namespace Prirador.SharePoint.GanttView.Controls
             }
             else
             {
-                RadioButton customRB = fillInCustomValue.FindVisualAncestorOfType<RadioButton>();
+                RadioButton customRB = fillInCustomValue.FindAncestorElement<RadioButton>();
                 if (customRB != null)
                 {
                     if (FieldValue is string && !string.IsNullOrEmpty((string)FieldValue))
@@ -168,7 +168,7 @@ namespace Prirador.SharePoint.GanttView.Controls
         void customChoice_Click(object sender, RoutedEventArgs e)
         {
             CheckBox customChoice = (CheckBox)sender;
-            TextBox customValue = customChoice.FindVisualChildOfType<TextBox>(false);
+            TextBox customValue = VisualTreeHelpers.FindFirstDescendant<TextBox>(customChoice, false);
             // Unchecking the fill-in falls back to the current dropdown selection, which may be
             // null.
             if (customChoice.IsChecked == true)
@@ -186,7 +186,7 @@ namespace Prirador.SharePoint.GanttView.Controls
         void customValue_TextChanged(object sender, TextChangedEventArgs e)
         {
             TextBox customValue = (TextBox)sender;
-            CheckBox customChoice = customValue.FindVisualAncestorOfType<CheckBox>();
+            CheckBox customChoice = customValue.FindAncestorElement<CheckBox>();
             // Typing changes the value only while the fill-in is checked; otherwise the text is
             // kept for later.
             if (customChoice.IsChecked == true)
@@ -198,7 +198,7 @@ namespace Prirador.SharePoint.GanttView.Controls
         void customRBValue_TextChanged(object sender, TextChangedEventArgs e)
         {
             TextBox customValue = (TextBox)sender;
-            RadioButton customRB = customValue.FindVisualAncestorOfType<RadioButton>();
+            RadioButton customRB = customValue.FindAncestorElement<RadioButton>();
             if (customRB.IsChecked == true)
             {
                 FieldValue = customValue.Text;
@@ -208,7 +208,7 @@ namespace Prirador.SharePoint.GanttView.Controls
 
         void customRB_Checked(object sender, RoutedEventArgs e)
         {
-            TextBox customValue = ((RadioButton)sender).FindVisualChildOfType<TextBox>(false);
+            TextBox customValue = VisualTreeHelpers.FindFirstDescendant<TextBox>((RadioButton)sender, false);
             FieldValue = customValue.Text;
             OnPropertyChanged("FieldValue");
         }

@@ -64,22 +64,22 @@ namespace Prirador.SharePoint.GanttView.Controls
         public string SiteUrl { get; set; }
         public void CreateView()
         {
-            var param = new ParamGetResourceList()
+            var param = new ResourceKey()
             {
-                SiteUrl = this.SiteUrl,
-                WebId = this.WebId,
-                ListGuid = this.ListId,
-                ResourceName = this.ShowField
+                KeyPartOne = this.SiteUrl,
+                KeyPartTwo = this.WebId,
+                KeyPartThree = this.ListId,
+                KeyPartFour = this.ShowField
             };
             // The call completes asynchronously, and the combo box stays hidden behind the loading
             // text until GetResourcesInfoCompleted runs.
-            SharePointServiceManager.GetResourcesInfo(param, GetResourcesInfoCompleted);
+            ResourceInfoLoader.Subscribe(param, GetResourcesInfoCompleted);
         }
-        private void GetResourcesInfoCompleted(object sender, GetResourcesListEventArgs e)
+        private void GetResourcesInfoCompleted(object sender, LoadCompletedEventArgs e)
         {
             loadingText.Visibility = Visibility.Collapsed;
             lookupComboBox.Visibility = Visibility.Visible;
-            ResourceInfoCollection rl = e.Result;
+            ResourceInfoCollection rl = e.Resources;
             // Optional fields get an extra first entry with ID -1 meaning "not set"; required
             // fields have no such entry, so index 0 is then a real value.
             if (!Required)

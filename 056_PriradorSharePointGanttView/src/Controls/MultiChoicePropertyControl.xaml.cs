@@ -95,7 +95,7 @@ namespace Prirador.SharePoint.GanttView.Controls
         protected void FillInCustomValue_Loaded(object sender, RoutedEventArgs e)
         {
             var txt = (TextBox)sender;
-            var originalSourceCb = txt.FindVisualParent<CheckBox>();
+            var originalSourceCb = txt.FindParentElement<CheckBox>();
             // Any selected value that is not a listed choice is treated as the typed-in value.
             // Only the first such value is shown, and the others are dropped on the next change.
             var fillValues = new List<string>(SelectedChoices);
@@ -159,7 +159,7 @@ namespace Prirador.SharePoint.GanttView.Controls
                 {
                     // Checkboxes whose Content is not a string are taken to be the fill-in box,
                     // and the value is read from their templated TextBox.
-                    var fillInValue = item.FindVisualChild<TextBox>(false);
+                    var fillInValue = VisualTreeHelpers.FindFirstDescendant<TextBox>(item, false);
                     chooisesChecked.Add(fillInValue.Text);
                 }
             }

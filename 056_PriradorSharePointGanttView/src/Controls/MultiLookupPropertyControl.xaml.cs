@@ -121,22 +121,22 @@ namespace Prirador.SharePoint.GanttView.Controls
         private ResourceInfoCollection selectedLookupValues { get; set; }
         public void CreateView()
         {
-            var param = new ParamGetResourceList()
+            var param = new ResourceKey()
             {
-                SiteUrl = this.SiteUrl,
-                WebId = this.WebId,
-                ListGuid = this.ListId,
-                ResourceName = this.ShowField
+                KeyPartOne = this.SiteUrl,
+                KeyPartTwo = this.WebId,
+                KeyPartThree = this.ListId,
+                KeyPartFour = this.ShowField
             };
-            SharePointServiceManager.GetResourcesInfo(param, GetResourcesInfoCompleted);
+            ResourceInfoLoader.Subscribe(param, GetResourcesInfoCompleted);
         }
         /// <summary>
         /// allLookupValues is assigned rl itself, so removing the already-selected items from rl
         /// also removes them from the source list.
         /// </summary>
-        private void GetResourcesInfoCompleted(object sender, GetResourcesListEventArgs e)
+        private void GetResourcesInfoCompleted(object sender, LoadCompletedEventArgs e)
         {
-            var rl = e.Result;
+            var rl = e.Resources;
             loadingText.Visibility = Visibility.Collapsed;
             lookupGrid.Visibility = Visibility.Visible;
             allLookupValues = rl;

@@ -218,32 +218,32 @@ namespace Prirador.SharePoint.GanttView.Controls
         /// </summary>
         public void CreateView()
         {
-            GetListItemsByCamlParams queryParams = new GetListItemsByCamlParams
+            ResourceKey queryParams = new ResourceKey
             {
-                SiteUrl = this.SiteUrl,
-                WebId = this.WebId,
-                ListId = this.ListId,
-                ShowField = this.ShowField
+                KeyPartOne = this.SiteUrl,
+                KeyPartTwo = this.WebId,
+                KeyPartThree = this.ListId,
+                KeyPartFour = this.ShowField
             };
 
             // Any FilterType other than "ListView" or "Advanced" leaves Caml unset.
             if (this.FilterType == "ListView")
             {
-                queryParams.Caml = this.FilterListView;
+                queryParams.KeyPartFive = this.FilterListView;
             }
             else if (this.FilterType == "Advanced")
             {
-                queryParams.Caml = this.FilterCaml;
+                queryParams.KeyPartSix = this.FilterCaml;
             }
 
             if (EnableRelationship)
             {
-                queryParams.SourceListColumn = SourceListFilterColumn;
+                queryParams.KeyPartSeven = SourceListFilterColumn;
             }
 
-            SPListService.GetListItemsByCaml(queryParams, (object sender, GetListItemsByCamlCompletedEventArgs e) =>
+            ResourceInfoLoader.Subscribe(queryParams, (object sender, LoadCompletedEventArgs e) =>
             {
-                ResourceInfoCollection LookupData = e.ResourceInfoCollection;
+                ResourceInfoCollection LookupData = e.Resources;
                 this.loadingText.Visibility = Visibility.Collapsed;
                 this.lookupGrid.Visibility = Visibility.Visible;
 
@@ -296,9 +296,9 @@ namespace Prirador.SharePoint.GanttView.Controls
         {
             // Controls are searched from the nearest StackPanel ancestor, so the trigger control
             // must sit under that same panel.
-            StackPanel parent = ControlUtility.GetParent<StackPanel>(this);
+            StackPanel parent = VisualTreeHelpers.FindParentOfType<StackPanel>(this);
             List<UserControl> control = new List<UserControl>();
-            ControlUtility.GetAllChildrenControl(parent, ref control, false, true);
+            VisualTreeHelpers.CollectDescendants(parent, ref control, false, true);
 
             foreach (UserControl item in control)
             {

@@ -96,7 +96,7 @@ namespace Prirador.SharePoint.GanttView.Controls
 			taskInfo.TermSetId = this.TermSetId;
             taskInfo.Language = 1033;
 			taskInfo.Recursive = false;
-			TaxonomyValueLoader.LoadTermsAsync(taskInfo, TaxonomyValueLoaderCallBack);
+			TermChildLoader.RegisterTask(taskInfo, TaxonomyValueLoaderCallBack);
 		}
 
 		private void TaxonomyValueLoaderCallBack(object sender, TaxonomyValueLoadedEventArgs e)

@@ -1920,11 +1920,11 @@ WHERE [TABLE_NAME] = @tableName", myConnection);
 			this.fBuilder.ClearNodeCollection();
             if (!pnSiteCollectionTextBox.Visible)
             {
-                this.fBuilder.DataSource = Prirador.SharePoint.FilterExpression.CamlFilterExpressionProvider.CreateExpressionPlace(ddlSelectSiteCollection.SelectedValue, ddSelectSite.SelectedValue, ddSelectList.SelectedItem.Text) + ";";
+                this.fBuilder.DataSource = Prirador.SharePoint.FilterExpression.CamlFilterExpressionProvider.CreateExpressionPlace(ddlSelectSiteCollection.SelectedValue, this.GetSharePointList(ddlSelectSiteCollection.SelectedValue, ddSelectSite.SelectedValue).Web.Url, ddSelectList.SelectedItem.Text) + ";";
             }
             else
             {
-                this.fBuilder.DataSource = Prirador.SharePoint.FilterExpression.CamlFilterExpressionProvider.CreateExpressionPlace(tbSiteCollection.Text.Trim(), ddSelectSite.SelectedValue, ddSelectList.SelectedItem.Text) + ";";
+                this.fBuilder.DataSource = Prirador.SharePoint.FilterExpression.CamlFilterExpressionProvider.CreateExpressionPlace(tbSiteCollection.Text.Trim(), this.GetSharePointList(tbSiteCollection.Text.Trim(), ddSelectSite.SelectedValue).Web.Url, ddSelectList.SelectedItem.Text) + ";";
             }
 			this.fBuilder.DataBind();
 		}
@@ -2353,7 +2353,7 @@ WHERE [TABLE_NAME] = @tableName", myConnection);
 					var currentIdentity = WindowsIdentity.GetCurrent();
 
 					EtwTraceSession.StartTraceSession();
-					EtwTraceSession.WriteTraceEvent(0u, EtwTraceSession.TraceLevel.High, Guid.Empty, "Prirador.SharePoint.MiniCalendarWebPart", "Prirador Ajax Calendar", "Web parts", "AuthenticationType: " + currentIdentity.AuthenticationType + "; UserName: " + currentIdentity.Name + "; Exception: " + exc.ToString());
+					EtwTraceSession.WriteTraceEvent(0u, EtwTraceSession.TraceLevel.Major, Guid.Empty, "Prirador.SharePoint.MiniCalendarWebPart", "Prirador Ajax Calendar", "Web parts", "AuthenticationType: " + currentIdentity.AuthenticationType + "; UserName: " + currentIdentity.Name + "; Exception: " + exc.ToString());
 					EtwTraceSession.StopTraceSession();
 				}
 				this.ExchangeVerifyConnectionMessageLabel.Visible = true;

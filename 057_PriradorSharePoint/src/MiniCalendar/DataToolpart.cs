@@ -71,7 +71,7 @@ namespace Prirador.SharePoint.MiniCalendar
                 sm.EnablePartialRendering = true;
                 sm.EnableScriptGlobalization = true;
                 sm.EnableScriptLocalization = true;
-                ScriptManager.RegisterStartupScript(this, typeof(AjaxBasePart),
+                ScriptManager.RegisterStartupScript(this, typeof(BaseWebPart),
                    "UpdatePanelFixup", "\r\n_spOriginalFormAction = document.forms[0].action; " +
                    "\r\n_spSuppressFormOnSubmitWrapper=true;\r\n", true);
 

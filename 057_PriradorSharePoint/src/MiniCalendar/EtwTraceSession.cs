@@ -18,6 +18,7 @@ namespace Prirador.SharePoint.MiniCalendar
         /// </summary>
         public static void WriteTraceEvent(uint id, TraceLevel level, Guid activityId, string provider, string description, string category, string message)
         {
+            if (SPDiagnosticsService.Local != null) { TraceLogger.WriteError(message); return; }
             NativeTrace.TraceEventRecord record = default(NativeTrace.TraceEventRecord);
             record.Header.Size = (ushort)Marshal.SizeOf(typeof(NativeTrace.TraceEventRecord));
             record.Header.Flags = 131072u;
@@ -53,6 +54,7 @@ namespace Prirador.SharePoint.MiniCalendar
 
         public static unsafe void StartTraceSession()
         {
+            if (SPDiagnosticsService.Local != null) return;
             SPFarm farm = SPFarm.Local;
             Guid traceGuid = farm.TraceSessionGuid;
             NativeTrace.RegisterTraceGuids(new NativeTrace.TraceControlCallback(ControlCallback), null, ref traceGuid, 0u, IntPtr.Zero, null, null, out registrationHandle);
@@ -60,6 +62,7 @@ namespace Prirador.SharePoint.MiniCalendar
 
         public static void StopTraceSession()
         {
+            if (SPDiagnosticsService.Local != null) return;
             NativeTrace.UnregisterTraceGuids(registrationHandle);
         }
 

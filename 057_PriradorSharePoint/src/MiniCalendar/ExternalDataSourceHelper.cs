@@ -10,7 +10,6 @@ using Microsoft.BusinessData;
 using Microsoft.BusinessData.MetadataModel;
 using Microsoft.BusinessData.MetadataModel.Collections;
 using Microsoft.BusinessData.Runtime;
-using Microsoft.BusinessData.SharedService;
 using Microsoft.SharePoint.BusinessData.MetadataModel;
 using Microsoft.SharePoint.BusinessData.SharedService;
 using Microsoft.SharePoint.Administration;

@@ -14,7 +14,6 @@ using Microsoft.SharePoint.WebPartPages;
 using Microsoft.Win32;
 using System.Web.UI.WebControls;
 using System.Xml.Serialization;
-using Microsoft.SharePoint.ApplicationRuntime;
 using System.Web.Script.Serialization;
 using System.Xml;
 

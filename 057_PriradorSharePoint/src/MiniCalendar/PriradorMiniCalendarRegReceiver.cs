@@ -19,8 +19,8 @@ namespace Prirador.SharePoint.MiniCalendar
             string path = System.IO.Path.Combine(properties.Definition.RootDirectory, "Products\\Products.xml");
             System.Xml.XmlDocument xdoc = new System.Xml.XmlDocument();
             xdoc.Load(path);
-            LicenseRegistrar registrar = new LicenseRegistrar();
-            registrar.RestoreForm(xdoc.OuterXml);
+            ProductRegistration registrar = new ProductRegistration();
+            registrar.AddProducts(xdoc.OuterXml);
         }
 
         /// <summary>
@@ -32,8 +32,8 @@ namespace Prirador.SharePoint.MiniCalendar
             string path = System.IO.Path.Combine(properties.Definition.RootDirectory, "Products\\Products.xml");
             System.Xml.XmlDocument xdoc = new System.Xml.XmlDocument();
             xdoc.Load(path);
-            LicenseRegistrar registrar = new LicenseRegistrar();
-            registrar.prepareUninstallForm(xdoc.OuterXml);
+            ProductRegistration registrar = new ProductRegistration();
+            registrar.RemoveProducts(xdoc.OuterXml);
         }
     }
 }

@@ -34,7 +34,7 @@ namespace Prirador.SharePoint.MiniCalendar
             // then, but the base call still runs.
             if (mwp != null)
             {
-                Dictionary<string, string> properties = mwp.GetSettings();
+                IDictionary<string, string> properties = mwp.GetSettings();
                 // A key absent from the form leaves that property at its current value. Any value
                 // present must parse, or int.Parse or bool.Parse throws and the properties after
                 // it are not written.

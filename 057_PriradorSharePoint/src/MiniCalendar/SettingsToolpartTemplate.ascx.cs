@@ -243,8 +243,8 @@ namespace Prirador.SharePoint.MiniCalendar
             ddlNavigationButtons.Items.Clear();
             // The list value is the numeric enum value as text. That text is what Navigation
             // stores and must match on load.
-            ddlNavigationButtons.Items.Add(new ListItem(CalendarUtils.GetLocalizedString("SettingsToolPart_NavigationOnTailsOnly"), ((int)MiniCalendarPositionType.NavigationOnTails).ToString()));
-            ddlNavigationButtons.Items.Add(new ListItem(CalendarUtils.GetLocalizedString("SettingsToolPart_NavigationOnEachMonth"), ((int)MiniCalendarPositionType.Normal).ToString()));
+            ddlNavigationButtons.Items.Add(new ListItem(CalendarUtils.GetLocalizedString("SettingsToolPart_NavigationOnTailsOnly"), ((int)NavigationButtonsMode.NavigationOnTails).ToString()));
+            ddlNavigationButtons.Items.Add(new ListItem(CalendarUtils.GetLocalizedString("SettingsToolPart_NavigationOnEachMonth"), ((int)NavigationButtonsMode.Normal).ToString()));
 
             ddlLocalization.Items.Clear();
             // Languages come from the available resource file names. The stored Localization value

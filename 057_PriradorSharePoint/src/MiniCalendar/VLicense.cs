@@ -4,7 +4,7 @@ using System.ComponentModel;
 
 namespace Prirador.SharePoint.MiniCalendar
 {
-  [LicenseProvider(typeof(VLicenseFileProvider))] 
+  [LicenseProvider(typeof(SecureLicenseManager))] 
   public class VLicense
   {    
     readonly string ProductName = "Prirador Mini Calendar for SharePoint 2013";
@@ -48,13 +48,13 @@ namespace Prirador.SharePoint.MiniCalendar
       else
       {
         // Full and OEM licences return at once, so no notice div is added or updated for them.
-        if (_license.ProductEdition == ProductEditions.Valid || _license.ProductEdition == ProductEditions.OEM)
+        if (_license.IsActivated || _license.IsUnlocked)
         { 
           return true; 
         } 
-        else if (_license.ProductEdition == ProductEditions.Trial)
+        else if (_license.IsTrial)
         {
-          TimeSpan ts = _license.TrialPeriodRemaining;
+          TimeSpan ts = _license.GetFirstTimeLimit().RemainingTime;
           // Shows whole days while at least one is left, then hours in the last day: 2 days 5
           // hours shows "2 days", 0 days 5 hours shows "5 hours".
           string leftDays = ts.Days != 0 ? ts.Days + " days" : ts.Hours + " hours";

@@ -38,7 +38,7 @@ namespace Prirador.SharePoint.MiniCalendar
                     }
 
                     // When a Sunday-start week hides weekends, rows begin on Monday.
-                    if (vmcwpuc.WeekStartDate == WeekStartDay.Sunday && !vmcwpuc.ShowWeekends)
+                    if (vmcwpuc.WeekStartDate == CalendarWeekStartDay.Sunday && !vmcwpuc.ShowWeekends)
                     {
                         selectedDate = selectedDate.AddDays(1);
                     }
@@ -71,7 +71,7 @@ namespace Prirador.SharePoint.MiniCalendar
                     selectedDate = selectedDate.AddDays(-1);
                 }
 
-                if (vmcwpuc.WeekStartDate == WeekStartDay.Sunday && !vmcwpuc.ShowWeekends)
+                if (vmcwpuc.WeekStartDate == CalendarWeekStartDay.Sunday && !vmcwpuc.ShowWeekends)
                 {
                     selectedDate = selectedDate.AddDays(1);
                 }
@@ -100,7 +100,7 @@ namespace Prirador.SharePoint.MiniCalendar
                     selectedDate = selectedDate.AddDays(-1);
                 }
 
-                if (vmcwpuc.WeekStartDate == WeekStartDay.Sunday && !vmcwpuc.ShowWeekends)
+                if (vmcwpuc.WeekStartDate == CalendarWeekStartDay.Sunday && !vmcwpuc.ShowWeekends)
                 {
                     selectedDate = selectedDate.AddDays(1);
                 }
@@ -142,7 +142,7 @@ namespace Prirador.SharePoint.MiniCalendar
                     selectedDate = selectedDate.AddDays(6);
                     if (!vmcwpuc.ShowWeekends)
                     {
-                        if (vmcwpuc.WeekStartDate == WeekStartDay.Sunday)
+                        if (vmcwpuc.WeekStartDate == CalendarWeekStartDay.Sunday)
                         {
                             selectedDate = selectedDate.AddDays(-1);
                         }
@@ -181,7 +181,7 @@ namespace Prirador.SharePoint.MiniCalendar
                 selectedDate = selectedDate.AddDays(6);
                 if (!vmcwpuc.ShowWeekends)
                 {
-                    if (vmcwpuc.WeekStartDate == WeekStartDay.Sunday)
+                    if (vmcwpuc.WeekStartDate == CalendarWeekStartDay.Sunday)
                     {
                         selectedDate = selectedDate.AddDays(-1);
                     }
@@ -219,7 +219,7 @@ namespace Prirador.SharePoint.MiniCalendar
                 selectedDate = selectedDate.AddDays(6);
                 if (!vmcwpuc.ShowWeekends)
                 {
-                    if (vmcwpuc.WeekStartDate == WeekStartDay.Sunday)
+                    if (vmcwpuc.WeekStartDate == CalendarWeekStartDay.Sunday)
                     {
                         selectedDate = selectedDate.AddDays(-1);
                     }
@@ -246,7 +246,7 @@ namespace Prirador.SharePoint.MiniCalendar
         /// days) / 7). For example, a 31-day month whose 1st is 5 days after the week start needs
         /// (5 + 31) / 7, rounded up, which is 6 rows.
         /// </summary>
-        internal static int GetWeekRowCount(DateTime anyDateInYear, WeekStartDay weekStartDayForCalendar)
+        internal static int GetWeekRowCount(DateTime anyDateInYear, CalendarWeekStartDay weekStartDayForCalendar)
         {
             // This variable holds the month number, not a day.
             int firstDay = anyDateInYear.Month;

@@ -1,8 +1,10 @@
-// Stand-in for SharePoint's request pipeline: starts the farm, sets SPContext for each request and
-// maps /_layouts, /_controltemplates and /_vti_bin onto the setup folder (14\). Not SharePoint.
+// Stand-in for SharePoint's request pipeline: starts the farm, loads the HTTP modules the features
+// registered, sets SPContext for each request and maps /_layouts/images onto the setup folder (14\). Not SharePoint.
 using System;
 using System.Configuration;
+using System.Linq;
 using System.Web;
+using System.Xml;
 using Microsoft.SharePoint;
 
 namespace SharePointHost
@@ -10,19 +12,28 @@ namespace SharePointHost
     public class HostModule : IHttpModule
     {
         public static string Url { get { return ConfigurationManager.AppSettings["Host.Url"] ?? "http://127.0.0.1:8080"; } }
+        /// <summary>Central Administration's address.</summary>
+        public static string AdminUrl { get { return ConfigurationManager.AppSettings["Host.AdminUrl"] ?? "http://127.0.0.1:8081"; } }
 
         public void Init(HttpApplication application)
         {
+            HostRuntime.EnsureStarted(HttpRuntime.AppDomainAppPath, Url, AdminUrl);
+            // The HTTP modules that the features registered in web.config, as IIS would load them.
+            foreach (XmlAttribute type in HostRuntime.Site.WebApplication.WebConfig.SelectNodes("configuration/system.web/httpModules/add/@type"))
+                ((IHttpModule)Activator.CreateInstance(Type.GetType(type.Value, true))).Init(application);
             application.BeginRequest += (sender, e) =>
             {
                 var context = ((HttpApplication)sender).Context;
-                HostRuntime.EnsureStarted(context.Server.MapPath("~/"), Url);
-                SPContext.Current = new SPContext(HostRuntime.Site, HostRuntime.Site.RootWeb);
+                var site = context.Request.Url.Port == new Uri(AdminUrl).Port ? HostRuntime.AdminSite : HostRuntime.Site;
+                SPContext.Current = new SPContext(site, site.RootWeb);
+                Guid listId;
+                if (Guid.TryParse(context.Request.QueryString["List"], out listId))
+                    SPContext.Current.List = site.RootWeb.Lists.FirstOrDefault(l => l.ID == listId);
                 var path = context.Request.AppRelativeCurrentExecutionFilePath;
                 if (path == "~/") context.RewritePath("~/Default.aspx");
-                foreach (var pair in new[] { new[] { "~/_layouts/", "~/14/TEMPLATE/LAYOUTS/" }, new[] { "~/_controltemplates/", "~/14/TEMPLATE/CONTROLTEMPLATES/" }, new[] { "~/_vti_bin/", "~/14/ISAPI/" } })
-                    if (path.StartsWith(pair[0], StringComparison.OrdinalIgnoreCase))
-                        context.RewritePath(pair[1] + path.Substring(pair[0].Length), context.Request.PathInfo, context.Request.QueryString.ToString());
+                // /_layouts, /_controltemplates, /_vti_bin and /_admin are links into 14\ (made by the build); images lie apart.
+                if (path.StartsWith("~/_layouts/images/", StringComparison.OrdinalIgnoreCase))
+                    context.RewritePath("~/14/TEMPLATE/IMAGES/" + path.Substring(18), context.Request.PathInfo, context.Request.QueryString.ToString());
             };
         }
 

@@ -22,19 +22,21 @@ namespace SharePointHost
         public static List<SPFeatureDefinition> Features { get; } = new List<SPFeatureDefinition>();
         public static List<string> Errors { get; } = new List<string>();
         public static SPSite Site { get; private set; }
+        /// <summary>Central Administration's site collection.</summary>
+        public static SPSite AdminSite { get; private set; }
         public static bool Started { get; private set; }
 
         /// <summary>Starts the farm once: seed content from App_Data, then each part's features.</summary>
-        public static void EnsureStarted(string rootPath, string url)
+        public static void EnsureStarted(string rootPath, string url, string adminUrl)
         {
             lock (Gate)
             {
                 if (Started) return;
-                Start(rootPath, url);
+                Start(rootPath, url, adminUrl);
             }
         }
 
-        public static void Start(string rootPath, string url)
+        public static void Start(string rootPath, string url, string adminUrl = "http://127.0.0.1:8081")
         {
             SPFarm.Reset();
             Features.Clear();
@@ -42,11 +44,14 @@ namespace SharePointHost
             SPUtility.SetupRoot = Path.Combine(rootPath, "14");
             var webApplication = new SPWebApplication("SharePoint - " + new Uri(url).Port, new Uri(url));
             Site = webApplication.Sites.Add(url, "SHAREPOINT\\system", "");
+            var admin = new SPAdministrationWebApplication(new Uri(adminUrl));
+            AdminSite = admin.Sites.Add(adminUrl, "SHAREPOINT\\system", "");
             Seed.Load(Path.Combine(rootPath, "App_Data", "seed.xml"), Site);
             Parts = LoadParts(System.Web.HttpRuntime.AppDomainAppId != null ? System.Web.HttpRuntime.BinDirectory : AppDomain.CurrentDomain.BaseDirectory);
             foreach (var definition in FindFeatures())
             {
                 Features.Add(definition);
+                SPFarm.Local.FeatureDefinitions.Add(definition);
                 try
                 {
                     var receiver = definition.ReceiverType == null ? null : (SPFeatureReceiver)Activator.CreateInstance(definition.ReceiverType);

@@ -18,10 +18,13 @@ namespace SharePointHost
         {
             var root = Path.GetFullPath(args.Length > 0 ? args[0] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ".."));
             var url = args.Length > 1 ? args[1] : HostModule.Url;
+            // Central Administration's address: the setting's, unless the caller names the address (a test's own port).
+            var adminUrl = args.Length > 2 ? args[2] : args.Length > 1 ? null : HostModule.AdminUrl;
             LicenseServer.RefusingLicenseServer.Start();
             var bridge = (Bridge)ApplicationHost.CreateApplicationHost(typeof(Bridge), "/", root);
             var listener = new HttpListener();
             listener.Prefixes.Add(url.TrimEnd('/') + "/");
+            if (adminUrl != null) listener.Prefixes.Add(adminUrl.TrimEnd('/') + "/");
             listener.Start();
             Console.WriteLine("Serving {0} at {1}", root, url);
             while (true)
@@ -85,6 +88,13 @@ namespace SharePointHost
 
         public override string GetHttpVerbName() { return exchange.Method; }
         public override string GetUriPath() { return exchange.Path; }
+        /// <summary>The path up to the handler's file (X.aspx, X.asmx ...); what follows it is path info (X.asmx/Method).</summary>
+        public override string GetFilePath()
+        {
+            var match = System.Text.RegularExpressions.Regex.Match(exchange.Path, @"^.*?\.(aspx|asmx|ashx|axd|svc)(?=/|$)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            return match.Success ? match.Value : exchange.Path;
+        }
+        public override string GetPathInfo() { return exchange.Path.Substring(GetFilePath().Length); }
         public override string GetRawUrl() { return exchange.Query.Length > 0 ? exchange.Path + "?" + exchange.Query : exchange.Path; }
         public override string GetHttpVersion() { return exchange.Protocol; }
         public override string GetRemoteAddress() { return exchange.RemoteAddress; }

@@ -57,6 +57,7 @@ namespace SharePointHost
                 var relative = file.Substring(root.Length + 1).Replace('\\', '/');
                 var url = relative.StartsWith("TEMPLATE/LAYOUTS/") ? "/_layouts/" + relative.Substring(17)
                     : relative.StartsWith("TEMPLATE/CONTROLTEMPLATES/") ? "/_controltemplates/" + relative.Substring(26)
+                    : relative.StartsWith("TEMPLATE/ADMIN/") ? HostModule.AdminUrl.TrimEnd('/') + "/_admin/" + relative.Substring(15)
                     : relative.StartsWith("ISAPI/") ? "/_vti_bin/" + relative.Substring(6) : "/14/" + relative;
                 yield return new KeyValuePair<string, string>(url.EndsWith(".asmx") ? "Web service" : url.EndsWith(".ascx") ? "Control" : "Page", url);
             }
@@ -92,6 +93,7 @@ namespace SharePointHost
             {
                 editors.Add(editor);
                 form.Controls.Add(editor);
+                Invoke(editor, "EnsureChildControls", BindingFlags.NonPublic);
             }
             var apply = new Button { ID = "Apply", Text = "Apply" };
             apply.Click += (s, a) => Apply(typeName);
@@ -105,19 +107,21 @@ namespace SharePointHost
             base.OnPreRender(e);
         }
 
+        /// <summary>The web part's tool parts (GetToolParts) and editor parts (CreateEditorParts), each bound to it.</summary>
         private static IEnumerable<Control> EditorsOf(WebPart part)
         {
-            var getToolParts = part.GetType().GetMethod("GetToolParts", BindingFlags.Public | BindingFlags.Instance);
-            var parts = getToolParts != null ? (System.Collections.IEnumerable)getToolParts.Invoke(part, null)
-                : part is System.Web.UI.WebControls.WebParts.IWebEditable ? ((System.Web.UI.WebControls.WebParts.IWebEditable)part).CreateEditorParts() : null;
-            if (parts == null) yield break;
             var index = 0;
-            foreach (Control editor in parts)
+            foreach (var method in new[] { "GetToolParts", "CreateEditorParts" })
             {
-                editor.ID = editor.ID ?? "Editor" + index++;
-                var target = editor.GetType().GetProperty("WebPartToEdit") ?? editor.GetType().GetProperty("SelectedWebPart");
-                HostEditing.Bind(editor, part);
-                yield return editor;
+                var info = part.GetType().GetMethod(method, BindingFlags.Public | BindingFlags.Instance, null, Type.EmptyTypes, null);
+                var parts = info == null ? null : (System.Collections.IEnumerable)info.Invoke(part, null);
+                if (parts == null) continue;
+                foreach (Control editor in parts)
+                {
+                    editor.ID = editor.ID ?? "Editor" + index++;
+                    HostEditing.Bind(editor, part);
+                    yield return editor;
+                }
             }
         }
 
@@ -146,9 +150,9 @@ namespace SharePointHost
                             && (p.IsDefined(typeof(System.Web.UI.WebControls.WebParts.PersonalizableAttribute), true) || p.GetCustomAttributes(true).Any(a => a.GetType().Name == "WebPartStorageAttribute")));
         }
 
-        private static object Invoke(object target, string method)
+        private static object Invoke(object target, string method, BindingFlags visibility = BindingFlags.Public)
         {
-            var info = target.GetType().GetMethod(method, BindingFlags.Public | BindingFlags.Instance, null, Type.EmptyTypes, null);
+            var info = target.GetType().GetMethod(method, visibility | BindingFlags.Instance, null, Type.EmptyTypes, null);
             return info == null ? null : info.Invoke(target, null);
         }
     }
@@ -158,8 +162,18 @@ namespace SharePointHost
     {
         public static void Bind(Control editor, WebPart part)
         {
-            var field = editor.GetType().GetMethod("SetWebPartToEdit", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
-            if (field != null) field.Invoke(editor, new object[] { part });
+            var setter = editor.GetType().GetMethod("SetWebPartToEdit", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
+            if (setter != null) setter.Invoke(editor, new object[] { part });
+            // Mono's EditorPart keeps its web part and zone in private fields that only a zone would set.
+            for (var type = editor.GetType(); type != null; type = type.BaseType)
+                if (type == typeof(System.Web.UI.WebControls.WebParts.EditorPart))
+                {
+                    var webPartField = type.GetField("webPartToEdit", BindingFlags.NonPublic | BindingFlags.Instance);
+                    var zoneField = type.GetField("zone", BindingFlags.NonPublic | BindingFlags.Instance);
+                    if (webPartField != null) webPartField.SetValue(editor, part);
+                    var zoneType = zoneField == null ? null : type.Assembly.GetTypes().FirstOrDefault(t => zoneField.FieldType.IsAssignableFrom(t) && !t.IsAbstract);
+                    if (zoneType != null && zoneField.GetValue(editor) == null) zoneField.SetValue(editor, System.Runtime.Serialization.FormatterServices.GetUninitializedObject(zoneType));
+                }
         }
     }
 

@@ -139,7 +139,7 @@ namespace Microsoft.SharePoint.Administration
             {
                 if (contentService == null || contentService.Farm != SPFarm.Local)
                 {
-                    contentService = new SPWebService("WSS_Administration");
+                    contentService = new SPWebService(string.Empty);
                     SPFarm.Local.Services.Add(contentService);
                 }
                 return contentService;

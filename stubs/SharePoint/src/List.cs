@@ -177,8 +177,13 @@ namespace Microsoft.SharePoint
             {
                 var field = ParentList.Fields.TryGetFieldByStaticName(fieldName) ?? ParentList.Fields.FirstOrDefault(f => f.Title == fieldName);
                 if (field == null) throw new ArgumentException("Value does not fall within the expected range.");
-                // SharePoint keeps numbers as double, whatever numeric type was set.
-                values[field.InternalName] = (field.Type == SPFieldType.Number || field.Type == SPFieldType.Currency) && value != null && !(value is string) ? Convert.ToDouble(value, CultureInfo.InvariantCulture) : value;
+                // SharePoint keeps numbers as double and dates as DateTime, whether set as such or as text.
+                var text = value as string;
+                if ((field.Type == SPFieldType.Number || field.Type == SPFieldType.Currency) && value != null && (text == null || text.Length > 0))
+                    value = Convert.ToDouble(value, CultureInfo.InvariantCulture);
+                else if (field.Type == SPFieldType.DateTime && !string.IsNullOrEmpty(text))
+                    value = DateTime.Parse(text, CultureInfo.InvariantCulture);
+                values[field.InternalName] = value;
             }
         }
 

@@ -25,6 +25,17 @@ namespace Microsoft.SharePoint
         public SPFieldLookup(SPFieldCollection fields, string name) : base(fields, SPFieldType.Lookup, name) { }
         internal SPFieldLookup(SPFieldCollection fields, SPFieldType type, string name) : base(fields, type, name) { }
         public bool AllowMultipleValues { get; set; }
+
+        /// <summary>The value ("id;#text", several for a multi-value column) as lookup values.</summary>
+        public override object GetFieldValue(string value)
+        {
+            if (string.IsNullOrEmpty(value)) return null;
+            if (!AllowMultipleValues) return new SPFieldLookupValue(value);
+            var values = new SPFieldLookupValueCollection();
+            var parts = value.Split(new[] { ";#" }, StringSplitOptions.None);
+            for (var i = 0; i + 1 < parts.Length; i += 2) values.Add(new SPFieldLookupValue(parts[i] + ";#" + parts[i + 1]));
+            return values;
+        }
     }
 
     public enum SPFieldUserSelectionMode { PeopleOnly = 0, PeopleAndGroups = 1 }
@@ -33,6 +44,14 @@ namespace Microsoft.SharePoint
     {
         public SPFieldUser(SPFieldCollection fields, string name) : base(fields, SPFieldType.User, name) { }
         public SPFieldUserSelectionMode SelectionMode { get; set; }
+
+        /// <summary>The value ("id;#name", several for a multi-user column) as user values of the web.</summary>
+        public override object GetFieldValue(string value)
+        {
+            if (string.IsNullOrEmpty(value)) return null;
+            var web = ParentList.ParentWeb;
+            return AllowMultipleValues ? (object)new SPFieldUserValueCollection(web, value) : new SPFieldUserValue(web, value);
+        }
     }
 
     public partial class SPFieldNumber : SPField
@@ -570,8 +589,8 @@ namespace Microsoft.SharePoint
 
     public partial class SPTimeZone
     {
-        /// <summary>SharePoint's number of the web's time zone; 13 is (UTC-08:00) Pacific Time, the default.</summary>
-        public int ID { get; set; } = 13;
+        /// <summary>SharePoint's number of the web's time zone: 93, (UTC) Coordinated Universal Time, the one zone whose Windows name Mono also knows.</summary>
+        public int ID { get; set; } = 93;
     }
 
     public partial class SPAlternateUrl

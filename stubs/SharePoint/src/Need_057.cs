@@ -105,7 +105,8 @@ namespace Microsoft.SharePoint.WebControls
     {
         public ArrayList Entities { get; private set; } = new ArrayList();
         public ArrayList ResolvedEntities { get { return new ArrayList(Entities.Cast<PickerEntity>().Where(e => e.IsResolved).ToArray()); } }
-        public string CustomProperty { get; set; }
+        /// <summary>Kept in view state, so a postback still has it when the posted entities are validated.</summary>
+        public string CustomProperty { get { return (string)ViewState["CustomProperty"]; } set { ViewState["CustomProperty"] = value; } }
         public string ErrorMessage { get; set; }
         public char EntitySeparator { get; set; } = ';';
         public int MaximumHeight { get; set; } = 3;
@@ -117,11 +118,11 @@ namespace Microsoft.SharePoint.WebControls
 
         public virtual PickerEntity ValidateEntity(PickerEntity needsValidation) { return needsValidation; }
 
-        /// <summary>Resolves each unresolved entity; the editor is valid when all are resolved.</summary>
+        /// <summary>Resolves each unresolved entity that has a key; the editor is valid when all are resolved.</summary>
         public virtual void Validate()
         {
             for (int i = 0; i < Entities.Count; i++)
-                if (!((PickerEntity)Entities[i]).IsResolved) Entities[i] = ValidateEntity((PickerEntity)Entities[i]);
+                if (!((PickerEntity)Entities[i]).IsResolved && !string.IsNullOrEmpty(((PickerEntity)Entities[i]).Key)) Entities[i] = ValidateEntity((PickerEntity)Entities[i]);
             IsValid = ResolvedEntities.Count == Entities.Count;
         }
 
@@ -241,6 +242,9 @@ namespace Microsoft.SharePoint.WebControls
 
 namespace Microsoft.SharePoint.WebPartPages
 {
+    /// <summary>A tool part is a naming container, as SharePoint's (an EditorPart) is: two tool parts may hold controls of one ID.</summary>
+    public abstract partial class ToolPart : INamingContainer { }
+
     public partial class WebPart
     {
         /// <summary>Set to have the part's properties stored; the host stores them at Apply.</summary>

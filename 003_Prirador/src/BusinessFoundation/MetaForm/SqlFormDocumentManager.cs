@@ -4,8 +4,6 @@ using System.Data.SqlClient;
 using System.Resources;
 
 using System.Xml;
-using Prirador.BusinessFoundation.Storages.Smt;
-using Prirador.BusinessFoundation.Storages.Core;
 
 namespace Prirador.BusinessFoundation.MetaForm
 {

@@ -7,8 +7,6 @@ using Microsoft.SharePoint;
 using Prirador.BusinessFoundation.MetaForm;
 using System.Data.SqlClient;
 
-using Prirador.BusinessFoundation.Storages.Smt;
-using Prirador.BusinessFoundation.Storages.Core;
 using Prirador.BusinessFoundation;
 
 namespace Prirador.BusinessFoundation.MetaForm

@@ -12,7 +12,7 @@ namespace Prirador.SharePoint.ListFormDesigner
 
         public AboutToolPart()
         {
-            Title = LFD.GetUIStringFromResource("AboutToolPartTitle");
+            Title = VFDUtility.GetLocalResourceObject("AboutToolPartTitle");
         }
 
         protected override void CreateChildControls()
@@ -34,27 +34,27 @@ namespace Prirador.SharePoint.ListFormDesigner
             // Keeps "Version=x.y.z.w" by cutting from "Version=" up to the next comma.
             text = text.Substring(text.IndexOf("Version="));
             string assemblyVersion = text.Substring(0, text.IndexOf(","));
-            string str2 = string.Format("Product Version=<span style='color:#003399'>{0}</span>", LFD.GetVersion());
+            string str2 = string.Format("Product Version=<span style='color:#003399'>{0}</span>", VFDUtility.GetAssemblyVersion());
 
             str1 = string.Format(str1, assemblyName, assemblyVersion, str2);
             writer.Write(str1);
             str1 = string.Empty;
             // Refreshes the License property before it is read below.
-            LFD.CheckLicense(thisWebPart, false);
+            VFDUtility.CheckLicense(thisWebPart, false);
             if (thisWebPart.License != null)
             {
                 // In trial mode the shown date is now plus the trial license's ExpirationDate
                 // ticks. A non-trial license shows "Unlimited".
-                if (((ZaltaVex.Licensing.v3.SecureLicense)thisWebPart.License).TrialMode)
+                if (((ZaltaVex.Licensing.v3.SecureLicense)thisWebPart.License).IsTrial)
                 {
-                    ZaltaVex.Licensing.v3.SecureLicense license = ((ZaltaVex.Licensing.v3.SecureLicense)thisWebPart.License).GetTrialSecureLicense();
-                    str1 += string.Format("<div style='padding:7px;'>{0}</div>", string.Format(LFD.GetUIStringFromResource("AboutLicenseActivated"), DateTime.Now.AddTicks(license.ExpirationDate.Ticks).ToShortDateString()));
+                    ZaltaVex.Licensing.v3.TimeLimitMonitor license = ((ZaltaVex.Licensing.v3.SecureLicense)thisWebPart.License).GetFirstTimeLimit();
+                    str1 += string.Format("<div style='padding:7px;'>{0}</div>", string.Format(VFDUtility.GetLocalResourceObject("AboutLicenseActivated"), DateTime.Now.AddTicks(license.RemainingTime.Ticks).ToShortDateString()));
                 }
                 else
-                    str1 += string.Format("<div style='padding:7px;'>{0}</div>", string.Format(LFD.GetUIStringFromResource("AboutLicenseActivated"), "Unlimited"));
+                    str1 += string.Format("<div style='padding:7px;'>{0}</div>", string.Format(VFDUtility.GetLocalResourceObject("AboutLicenseActivated"), "Unlimited"));
             }
             else
-                str1 += string.Format("<div style='color:red;padding:7px;'>{0}</div>", LFD.GetUIStringFromResource("AboutLicenseNotFound"));
+                str1 += string.Format("<div style='color:red;padding:7px;'>{0}</div>", VFDUtility.GetLocalResourceObject("AboutLicenseNotFound"));
 
             writer.Write(str1);
             var cr = assembly.GetCustomAttributes(typeof(AssemblyCopyrightAttribute), false);

@@ -4,7 +4,6 @@ using Microsoft.SharePoint.WebPartPages;
 using Prirador.BusinessFoundation.MetaForm;
 using Microsoft.SharePoint;
 using System.Security.Permissions;
-using Prirador.BusinessFoundation.ControlAdapters;
 
 namespace Prirador.SharePoint.ListFormDesigner
 {

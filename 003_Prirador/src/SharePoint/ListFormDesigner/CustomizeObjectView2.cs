@@ -3,7 +3,6 @@ using System.Web;
 using Microsoft.SharePoint;
 using System.Web.UI.WebControls;
 using System.Web.UI;
-using Prirador.BusinessFoundation.ControlAdapters;
 using Prirador.BusinessFoundation.MetaForm;
 using Prirador.BusinessFoundation;
 using Microsoft.SharePoint.WebControls;

@@ -163,7 +163,7 @@ namespace Prirador.SharePoint.ListFormDesigner
 
 		private void BindForm()
 		{
-			FormDocument formDocument = FormDocument.LoadFromStorage(FormDocumentId);
+			FormDocument formDocument = LFDListUtilities.LoadFormFromList(FormDocumentId);
 			if (formDocument != null)
 			{
 				fRenderer.FormDocumentData = formDocument;

@@ -23,7 +23,7 @@ namespace Prirador.SharePoint.ListFormDesigner
 		protected override void OnInit(EventArgs e)
 		{
 			base.OnInit(e);
-			LocalizationHelper.SetCurrentCulture(Localization);
+			VFDUtility.SetCurrentLocalization(Localization);
 		}
 		string _localization = "1033.English";
 		[Personalizable(true)]
@@ -96,7 +96,7 @@ namespace Prirador.SharePoint.ListFormDesigner
 			{
 				Controls.Clear();
 				base.CreateChildControls();
-				if (LocalizationHelper.CheckLicense(this, true))
+				if (VFDUtility.CheckLicense(this, true))
 					return;
 				string controlPath = "/_controltemplates/Prirador.SharePoint.ListFormDesigner/ListFormDesignerUserControl.ascx";
 				userControl = (ListFormDesignerUserControl)Page.LoadControl(controlPath);
@@ -130,7 +130,7 @@ namespace Prirador.SharePoint.ListFormDesigner
 				divLic.ID = "priradorDivLic";
 				divLic.InnerHtml = divLic.InnerHtml = string.Format(
 					"<div id='spanPriradorLicense'><div style='background-color:#ffffe1;padding:5px;'><blockquote style='border-left:solid 2px #CE3431; padding-left:10px; margin:5px; margin-left:15px; padding-top:3px; padding-bottom:3px'><table width='90%' style='background-color:#ffffe1;'><tr><td style='padding:3px;'><img alt='' border='0' src='{1}' /></td><td style='padding:5px;color:red;font-size:11px;font-names:Arial;'>{0}</td></tr></table></blockquote></div></div>",
-					LocalizationHelper.Localize("BetaWarning"),
+					VFDUtility.GetLocalResourceObject("BetaWarning"),
 					ResolveUrl("~/_layouts/images/Prirador.SharePoint.ListFormDesigner/attention.gif")
 					);
 				Controls.Add(divLic);
@@ -152,7 +152,7 @@ namespace Prirador.SharePoint.ListFormDesigner
 		}
 		public void RefreshWebPart()
 		{
-			LocalizationHelper.SetCurrentCulture(Localization);
+			VFDUtility.SetCurrentLocalization(Localization);
 			CreateChildControls();
 		}
 	}

@@ -173,7 +173,7 @@ namespace Prirador.SharePoint.ListFormDesigner
         {
             // Cleared first so rebinding does not duplicate entries.
             this.ddlList.Items.Clear();
-            List<SPList> lists = ListExtension.GetAllLists();
+            List<SPList> lists = VFDUtility.GetAllLists();
             
             
             if (lists != null && lists.Count > 0)
@@ -206,7 +206,7 @@ namespace Prirador.SharePoint.ListFormDesigner
             if (listId != null)
             {
                 // The list ID is passed in "B" form, a GUID in braces.
-                DataTable input = ListFormManager.GetListFieldsControls(new Guid(listId).ToString("B"));
+                DataTable input = LFDListUtilities.GetConfigItemsForList(new Guid(listId).ToString("B"));
                 if (input != null && input.Rows.Count > 0)
                 {
                     ddlListForms.Items.Clear();

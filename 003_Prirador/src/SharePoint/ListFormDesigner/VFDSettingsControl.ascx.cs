@@ -129,14 +129,14 @@ namespace Prirador.SharePoint.ListFormDesigner
             if (currentList.Count > 0)
                 groupsString = string.Join(_delimiter, currentList.ToArray());
 
-            VFDSettingsControlCls.SaveSecuritySettings(ListId, groupsString, usersString);
+            LFDListUtilities.CreateNewPermissionSettings(ListId, groupsString, usersString);
         } 
 
         void dgListForms_ItemCommand(object Sender, DataGridCommandEventArgs e)
         {
             if(e.CommandName == "Edit")
             {
-                FormDocument fd = VFDSettingsControlCls.GetFormDocument(int.Parse(e.CommandArgument.ToString()));
+                FormDocument fd = LFDListUtilities.LoadFormFromList(int.Parse(e.CommandArgument.ToString()));
 
                 if(fd != null)
                     fd.Id = int.Parse(e.CommandArgument.ToString());
@@ -152,7 +152,7 @@ namespace Prirador.SharePoint.ListFormDesigner
 
             if(e.CommandName == "Delete")
             {
-                VFDSettingsControlCls.DeleteFormDocument(int.Parse(e.CommandArgument.ToString()));
+                LFDListUtilities.DeleteRecordFromListById(int.Parse(e.CommandArgument.ToString()));
                 BindGrid();
             }
 
@@ -343,7 +343,7 @@ namespace Prirador.SharePoint.ListFormDesigner
 
         private void BindGrid()
         {
-            dgListForms.DataSource = VFDSettingsControlCls.GetFormDocumnets(ListId);
+            dgListForms.DataSource = LFDListUtilities.GetConfigItemsForList(ListId);
             dgListForms.DataBind();
         }
 
@@ -361,7 +361,7 @@ namespace Prirador.SharePoint.ListFormDesigner
             // Get Users
             SPSecurity.RunWithElevatedPrivileges(delegate()
             {
-                SPListItem collListItem = VFDSettingsControlCls.GetFormSetting(ListId);
+                SPListItem collListItem = LFDListUtilities.GetPermissionsConfigItemForList(ListId);
 
                 if(collListItem != null)
                 {

@@ -29,7 +29,7 @@ namespace Prirador.SharePoint.ListFormDesigner
             }
             catch (Exception ex)
             {
-                PriradorTraceProvider.WriteTrace(ex.Message);
+                PriradorTraceProvider.WriteLicensingTrace(ex.Message);
             }
 
             return license != null;
@@ -45,7 +45,7 @@ namespace Prirador.SharePoint.ListFormDesigner
             }
             catch (Exception ex)
             {
-                PriradorTraceProvider.WriteTrace(ex.Message);
+                PriradorTraceProvider.WriteLicensingTrace(ex.Message);
             }
 
             lcb.License = license;
@@ -65,7 +65,7 @@ namespace Prirador.SharePoint.ListFormDesigner
 
                 if (license.IsTrial)
                 {
-                    TimeSpan remaining = license.GetTimeLimit().Remaining;
+                    TimeSpan remaining = license.GetFirstTimeLimit().RemainingTime;
                     string validity;
 
                     if (remaining.Days != 0)

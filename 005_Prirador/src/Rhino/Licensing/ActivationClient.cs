@@ -88,7 +88,7 @@ namespace Rhino.Licensing
 			{
 				Ping pingSender = new Ping();
 
-				string hostNameOrAddress = "activation.example";
+				string hostNameOrAddress = new Uri(System.Configuration.ConfigurationManager.AppSettings["Prirador.LicenseServer"] ?? "http://127.0.0.1:8090/").Host;
 
 				// Create a buffer of 32 bytes of data to be transmitted.
 				byte[] buffer = new byte[32];

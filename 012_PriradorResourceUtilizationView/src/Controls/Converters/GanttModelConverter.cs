@@ -1,10 +1,10 @@
 using System;
 using System.Collections;
 using System.Windows.Data;
-using Prirador.ResourceUtilization.View.Controls.Gantt;
-using Prirador.ResourceUtilization.View.Controls.Gantt.Data;
+using Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt;
+using Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt.Data;
 
-namespace Prirador.ResourceUtilization.View.Controls.Converters
+namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Converters
 {
     internal class GanttModelConverter : IValueConverter
     {

@@ -1,10 +1,10 @@
-namespace Prirador.ResourceUtilization.View.Controls.Converters
+namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Converters
 {
     using System;
     using System.Globalization;
     using System.Windows.Data;
-    using Prirador.ResourceUtilization.View.Controls.Gantt;
-    using Prirador.ResourceUtilization.View.Controls.Gantt.Data;
+    using Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt;
+    using Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt.Data;
 
     /// <summary>
     /// Converter of a GanttModel to a GanttTaskViewCollection.

@@ -1,4 +1,4 @@
-namespace Prirador.ResourceUtilization.View.Controls.Converters
+namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Converters
 {
     using System;
     using System.Globalization;

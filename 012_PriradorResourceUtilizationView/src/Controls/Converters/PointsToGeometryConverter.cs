@@ -3,7 +3,7 @@ using System.Windows;
 using System.Windows.Data;
 using System.Windows.Media;
 
-namespace Prirador.ResourceUtilization.View.Controls.Converters
+namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Converters
 {
     internal class PointsToGeometryConverter : IValueConverter
     {

@@ -1,4 +1,4 @@
-namespace Prirador.ResourceUtilization.View.Controls.Converters
+namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Converters
 {
     /// <summary>
     /// Converter to convert a boolean value into a visibility value, with the reverse of the BoolToVisibilityConverter.

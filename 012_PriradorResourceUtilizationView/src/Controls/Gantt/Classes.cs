@@ -6,7 +6,7 @@ using System.Windows.Controls;
 using System.Windows;
 using System.ComponentModel;
 
-namespace Prirador.ResourceUtilization.View.Controls.Gantt
+namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
 {
     /// <summary>
     /// State for one print job: a timer waits for layout, and BeginPrint sends the work by print
@@ -33,7 +33,7 @@ namespace Prirador.ResourceUtilization.View.Controls.Gantt
                     this.LayoutTimer.Change(2000, Timeout.Infinite);
                     return;
                 }
-                this.OwnerControl.EndPrint(null, null);
+                this.OwnerControl.InvokeAfterPrintEvent(null, null);
             }
         }
 
@@ -49,22 +49,22 @@ namespace Prirador.ResourceUtilization.View.Controls.Gantt
             switch (this.Options)
             {
                 case PrintOptions.WYSIWYG:
-                    this.OwnerControl.PrintWysiwyg(this.Document);
+                    this.OwnerControl.InternalPrint(this.Document);
                     break;
                 case PrintOptions.Full:
                     // Full mode lays out the grid and chart without printing each one, then pages
                     // both canvases together, with the chart first, and restores the layout at the
                     // end.
-                    GridLayoutState layoutState = this.OwnerControl.PrintGrid(this.Document, false, null);
-                    this.OwnerControl.PrintChart(this.Document, false, layoutState);
-                    Size[] desiredSizes = new Size[] { this.OwnerControl.GanttChart.ChartPanel.DesiredSize, this.OwnerControl.GetGrid().DesiredSize };
-                    this.OwnerControl.PrintPages(this.Document, new Canvas[] { this.OwnerControl.ChartPrintCanvas, this.OwnerControl.GridPrintCanvas }, desiredSizes, new GanttControl.OnPrintEndHanlder(this.OwnerControl.RestoreLayout), layoutState);
+                    GridLayoutState layoutState = this.OwnerControl.LargerX(this.Document, false, null);
+                    this.OwnerControl.PrintGanttChart(this.Document, false, layoutState);
+                    Size[] desiredSizes = new Size[] { this.OwnerControl.GanttChart.ChartPanel.DesiredSize, this.OwnerControl.GetGanttDG().DesiredSize };
+                    this.OwnerControl.Print(this.Document, new Canvas[] { this.OwnerControl.PrintCanvas1, this.OwnerControl.PrintCanvas2 }, desiredSizes, new GanttControl.OnPrintEndHanlder(this.OwnerControl.LargerY), layoutState);
                     break;
                 case PrintOptions.Grid:
-                    this.OwnerControl.PrintGrid(this.Document, true, null);
+                    this.OwnerControl.LargerX(this.Document, true, null);
                     break;
                 case PrintOptions.Chart:
-                    this.OwnerControl.PrintChart(this.Document, true, null);
+                    this.OwnerControl.PrintGanttChart(this.Document, true, null);
                     break;
                 default:
                     break;

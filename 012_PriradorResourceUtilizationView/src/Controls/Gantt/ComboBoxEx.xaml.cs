@@ -1,4 +1,4 @@
-namespace Prirador.ResourceUtilization.View.Controls.Gantt {
+namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt {
     using System.Windows;
     using System.Windows.Controls;
     using System.Windows.Input;

@@ -1,4 +1,4 @@
-namespace Prirador.ResourceUtilization.View.Controls.Gantt {
+namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt {
     
     
     /// <summary>
@@ -7,7 +7,7 @@ namespace Prirador.ResourceUtilization.View.Controls.Gantt {
     /// </summary>
     public class CreateNewTaskEventArgs : System.EventArgs {
         
-        private Prirador.ResourceUtilization.View.Controls.Gantt.Data.Task ownerTask;
+        private Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt.Data.Task ownerTask;
 
         private System.DateTime proposedStart;
 
@@ -21,7 +21,7 @@ namespace Prirador.ResourceUtilization.View.Controls.Gantt {
         /// <param name="ownerTask">Task the new task is proposed for.</param>
         /// <param name="proposedStart">Proposed start time of the new task.</param>
         /// <param name="proposedEnd">Proposed end time of the new task.</param>
-        public CreateNewTaskEventArgs(Prirador.ResourceUtilization.View.Controls.Gantt.Data.Task ownerTask, System.DateTime proposedStart, System.DateTime proposedEnd) {
+        public CreateNewTaskEventArgs(Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt.Data.Task ownerTask, System.DateTime proposedStart, System.DateTime proposedEnd) {
             this.OwnerTask = ownerTask;
             this.ProposedStart = proposedStart;
             this.ProposedEnd = proposedEnd;
@@ -32,7 +32,7 @@ namespace Prirador.ResourceUtilization.View.Controls.Gantt {
         /// <summary>
         /// Gets the task the new task is proposed for.
         /// </summary>
-        public Prirador.ResourceUtilization.View.Controls.Gantt.Data.Task OwnerTask {
+        public Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt.Data.Task OwnerTask {
             get {
                 return this.ownerTask;
             }

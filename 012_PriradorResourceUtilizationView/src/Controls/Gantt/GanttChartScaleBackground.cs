@@ -86,10 +86,4 @@ namespace Prirador.ResourceUtilization.View.Controls.Gantt {
         }
         #endregion
     }
-    class ValueEventArgs : EventArgs {
-        public ValueEventArgs(object value) {
-            this.Value = value;
-        }
-        public object Value { get; private set; }
-    }
 }

@@ -13,12 +13,12 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Printing;
-using Prirador.ResourceUtilization.View.Controls.Converters;
-using Prirador.ResourceUtilization.View.Controls.Gantt.Data;
-using Prirador.ResourceUtilization.View.Controls.Utils;
+using Prirador.SharePoint.ResourceUtilizationView.Controls.Converters;
+using Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt.Data;
+using Prirador.SharePoint.ResourceUtilizationView.Controls.Utils;
 
 
-namespace Prirador.ResourceUtilization.View.Controls.Gantt
+namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
 {
 
 	/// <summary>
@@ -28,10 +28,10 @@ namespace Prirador.ResourceUtilization.View.Controls.Gantt
 	/// <![CDATA[
 	/// <Controls:GanttControl ItemsSource="{Binding}"  />
 	/// ]]>
-	public sealed class GanttControl : ItemsControl
+	public sealed partial class GanttControl : ItemsControl
     {
 	    public event System.EventHandler AfterPrint;
-	    internal event EventHandler<ContextMenuRequestEventArgs> BeforeContextMenu;
+	    internal event EventHandler<GanttContextMenuEventArgs> BeforeContextMenu;
 
         internal delegate void OnPrintEndHanlder(object tag);
 
@@ -169,7 +169,7 @@ namespace Prirador.ResourceUtilization.View.Controls.Gantt
         /// </summary>
         internal void InternalPrint(PrintDocument pd)
         {
-            var writeableBitmap = new WriteableBitmap(this, new TranslateTransform());
+            var writeableBitmap = SilverlightWriteableBitmap.Create(this, new TranslateTransform());
             var image = new Image
             {
                 Source = writeableBitmap
@@ -368,7 +368,7 @@ namespace Prirador.ResourceUtilization.View.Controls.Gantt
             TopGridContainer.UpdateLayout();
             var image = new Image
             {
-                Source = new WriteableBitmap(ganttTable, new TranslateTransform())
+                Source = SilverlightWriteableBitmap.Create(ganttTable, new TranslateTransform())
             };
             PrintCanvas2.Children.Clear();
             PrintCanvas2.Children.Add(image);
@@ -450,7 +450,7 @@ namespace Prirador.ResourceUtilization.View.Controls.Gantt
                 type = firstHeader.CustomTimeScaleTypeHint.EquivalentType;
                 units = firstHeader.CustomTimeScaleTypeHint.EquivalentUnits;
             }
-            var intervals = TimeScaleCalculator.ConvertMonthYearScale(this.TimeScaleType, type, units);
+            var intervals = TimeScaleCalculator.ConvertYearMonthScaleUnits(this.TimeScaleType, type, units);
             // Example: if one unit of the first header spans 7 bands and the minimum visible width
             // is 10, any width below 10/7, about 1.43, is raised to about 1.43.
             if (intervals * timeBandWidth < MinTimeBandWidthForHeaderVisibility)
@@ -537,7 +537,7 @@ namespace Prirador.ResourceUtilization.View.Controls.Gantt
             GanttChart.PrintContent.UpdateLayout();
             var image = new Image
             {
-                Source = new WriteableBitmap(chartContent, new TranslateTransform())
+                Source = SilverlightWriteableBitmap.Create(chartContent, new TranslateTransform())
             };
             PrintCanvas1.Children.Clear();
             PrintCanvas1.Children.Add(image);
@@ -631,7 +631,7 @@ namespace Prirador.ResourceUtilization.View.Controls.Gantt
                 type = timeScaleHeaderDefintion.CustomTimeScaleTypeHint.EquivalentType;
                 num = timeScaleHeaderDefintion.CustomTimeScaleTypeHint.EquivalentUnits;
             }
-            var num2 = TimeScaleCalculator.ConvertMonthYearScale(enteringScale, type, num) * TimeBandWidth;
+            var num2 = TimeScaleCalculator.ConvertYearMonthScaleUnits(enteringScale, type, num) * TimeBandWidth;
             if (num2 < MinTimeBandWidthForHeaderVisibility)
             {
                 return false;
@@ -645,7 +645,7 @@ namespace Prirador.ResourceUtilization.View.Controls.Gantt
                 this.AfterPrint(this, e);
             }
         }
-	    internal void OnBeforeContextMenu(ContextMenuRequestEventArgs e)
+	    internal void OnBeforeContextMenu(GanttContextMenuEventArgs e)
 	    {
 	        var eventHandler = BeforeContextMenu;
 	        if (eventHandler != null)
@@ -663,7 +663,7 @@ namespace Prirador.ResourceUtilization.View.Controls.Gantt
 	    void HandleHeaderCollectionChange()
         {
             var timeScaleHeaders = this.TimeScaleHeaders;
-            TimeScaleHeaderDefinitions timeScaleHeaderDefinitions = new IndexedTimeScaleHeaderDefinitions();
+            TimeScaleHeaderDefinitions timeScaleHeaderDefinitions = new TimeScaleHeaderIndexedCollection();
             if (timeScaleHeaders.Count <= 0)
             {
                 base.SetValue(BottomTwoHeadersProperty, null);
@@ -1361,7 +1361,7 @@ namespace Prirador.ResourceUtilization.View.Controls.Gantt
 	        }
 	        // The task is rescheduled at its preferred start while it is detached, before it is
 	        // inserted again.
-	        Model.ScheduleTaskAt(v.Task, v.Task.PreferredStartTime);
+	        Model.SetTaskStartTime(v.Task, v.Task.PreferredStartTime);
 	        // When the task moves down within the same parent, its removal shifts every later
 	        // sibling up by one. For example, a task moved from index 1 to insertion index 4 lands
 	        // at 3.
@@ -1508,7 +1508,7 @@ namespace Prirador.ResourceUtilization.View.Controls.Gantt
                         // removed before the task becomes a child of that parent.
                         if (curView2.ParentView != newParentView)
                         {
-                            Model.RemoveDependenciesBetween(newParentView.Task, curView2.Task);
+                            Model.MergeTaskDependencies(newParentView.Task, curView2.Task);
                         }
                         // Each move returns the slot after the task it inserted, so the collected
                         // rows keep their relative order under the new parent.
@@ -1638,7 +1638,7 @@ namespace Prirador.ResourceUtilization.View.Controls.Gantt
         {
             if (taskItemsControl == null)
             {
-                taskItemsControl = VisualTreeExtensions.FindVisualChildOfType<GanttTaskItemsControl>(GanttChart, false);
+                taskItemsControl = VisualTreeHelpers.FindFirstDescendant<GanttTaskItemsControl>(GanttChart, false);
             }
             if (taskItemsControl != null && index >= 0 && index < taskItemsControl.Items.Count)
             {
@@ -1767,7 +1767,7 @@ namespace Prirador.ResourceUtilization.View.Controls.Gantt
 	    {
 	        if (Model != null)
 	        {
-	            Model.AdjustTimesToWithinBounds(start, dur, ref newStart, ref newEnd);
+	            Model.ComputeStartAndFinish(start, dur, ref newStart, ref newEnd);
 	            return;
 	        }
 	        newStart = start;
@@ -1789,7 +1789,7 @@ namespace Prirador.ResourceUtilization.View.Controls.Gantt
         {
             if (Model != null)
             {
-                return Model.ShiftTasks(dur);
+                return Model.GetTasksEndingAt(dur);
             }
             return new List<Task>();
         }
@@ -1823,7 +1823,7 @@ namespace Prirador.ResourceUtilization.View.Controls.Gantt
 		}
 		UIElement Find(object obj)
 		{
-			return VisualTreeExtensions.FindVisualChildWithDataContext<GanttTaskItemBar>(this.GanttChart, obj);
+			return VisualTreeHelpers.FindDescendantByDataContext<GanttTaskItemBar>(this.GanttChart, obj);
 		}
         /// <summary>
         /// Moves gtv under the nearest earlier row whose indent level equals gtv's own. It is
@@ -1842,7 +1842,7 @@ namespace Prirador.ResourceUtilization.View.Controls.Gantt
                     {
                         // Dependencies between the new parent and the task are removed first,
                         // because a parent may not depend on its own child.
-                        Model.RemoveDependenciesBetween(ganttTaskView.Task, gtv.Task);
+                        Model.MergeTaskDependencies(ganttTaskView.Task, gtv.Task);
                         var dependencies = this.Model.Dependencies;
                         // A parent with a FinishToFinish or StartToFinish dependency cannot take
                         // children. The user is told, and the task stays where it is, although the
@@ -2023,7 +2023,7 @@ namespace Prirador.ResourceUtilization.View.Controls.Gantt
                     }
                 }
                 // Rescheduling runs even when nothing moved.
-                Model.ScheduleTaskAt(ganttTaskView.Task, ganttTaskView.Task.PreferredStartTime);
+                Model.SetTaskStartTime(ganttTaskView.Task, ganttTaskView.Task.PreferredStartTime);
             }
         }
         /// <summary>

@@ -1,4 +1,4 @@
-namespace Prirador.ResourceUtilization.View.Controls.Gantt
+namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
 {
     using System.Windows;
     using System.Windows.Data;
@@ -6,14 +6,14 @@ namespace Prirador.ResourceUtilization.View.Controls.Gantt
     using System.Windows.Media;
     using System.Windows.Media.Effects;
 
-    using Prirador.ResourceUtilization.View.Controls.Converters;
-    using Prirador.ResourceUtilization.View.Controls.Gantt.Data;
-    using Prirador.ResourceUtilization.View.Controls.Utils;
+    using Prirador.SharePoint.ResourceUtilizationView.Controls.Converters;
+    using Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt.Data;
+    using Prirador.SharePoint.ResourceUtilizationView.Controls.Utils;
 
     /// <summary>
     ///     GanttDependencyLine represents a line connecting two tasks in the Gantt chart.
     /// </summary>
-    public class GanttDependencyLine : BaseGanttCharItem, IRefreshable
+    public class GanttDependencyLine : BaseGanttCharItem, IBindableItem
     {
         public static readonly DependencyProperty ArrowGeometryProperty =
             DependencyProperty.Register(
@@ -58,7 +58,7 @@ namespace Prirador.ResourceUtilization.View.Controls.Gantt
 
         public static readonly DependencyProperty RowHeightProperty =
             DependencyProperty.Register(
-                "RowHeight", typeof(double), typeof(GanttDependencyLine), new PropertyMetadata(0.0, HandleBoundPropertyChanged));
+                "RowHeight", typeof(double), typeof(GanttDependencyLine), new PropertyMetadata(0.0, BoundPropertyChangedCallback));
 
         /// <summary>
         /// These two constants are not read anywhere in this class.
@@ -158,7 +158,7 @@ namespace Prirador.ResourceUtilization.View.Controls.Gantt
             get
             {
                 return this.ganttDependenciesControl ??
-                       (this.ganttDependenciesControl = AncestorLocator.FindAncestor<GanttDependenciesControl>(this));
+                       (this.ganttDependenciesControl = VisualTreeHelpers.FindAncestor<GanttDependenciesControl>(this));
             }
         }
 
@@ -513,7 +513,7 @@ namespace Prirador.ResourceUtilization.View.Controls.Gantt
             {
                 if (this.isRightClickAccepted)
                 {
-                    this.GanttDependenciesControl.ShowLineContextMenu(this);
+                    this.GanttDependenciesControl.ShowContextMenu(this);
                 }
 
                 base.OnMouseRightButtonUp(e);
@@ -730,15 +730,15 @@ namespace Prirador.ResourceUtilization.View.Controls.Gantt
         /// Partial updates the specified control.
         /// </summary>
         /// <param name="control">The control.</param>
-        void IRefreshable.PartialUpdate(object control)
+        void IBindableItem.PartialUpdate(object control)
         {
-            ((IRefreshable)this).TotalUpdate();
+            ((IBindableItem)this).TotalUpdate();
         }
 
         /// <summary>
         /// Totals the update.
         /// </summary>
-        void IRefreshable.TotalUpdate()
+        void IBindableItem.TotalUpdate()
         {
             this.RecalculatePolyline();
         }

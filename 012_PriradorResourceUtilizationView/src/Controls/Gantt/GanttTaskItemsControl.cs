@@ -3,9 +3,9 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
-using Prirador.ResourceUtilization.View.Controls.Utils;
+using Prirador.SharePoint.ResourceUtilizationView.Controls.Utils;
 
-namespace Prirador.ResourceUtilization.View.Controls.Gantt
+namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
 {
     /// <summary>
     /// control containing GanttTaskItemBar containers to use in the concept of containers.
@@ -183,7 +183,7 @@ namespace Prirador.ResourceUtilization.View.Controls.Gantt
                 {
                     // The shape sits inside the bar's template, so the owning bar is found by
                     // walking up the visual tree.
-                    ganttTaskItemBar = VisualTreeUtils.FindVisualAncestor<GanttTaskItemBar>(element);
+                    ganttTaskItemBar = VisualTreeHelpers.FindAncestor<GanttTaskItemBar>(element);
                 }
 
                 if (null != ganttTaskItemBar)
@@ -213,7 +213,7 @@ namespace Prirador.ResourceUtilization.View.Controls.Gantt
                 if ((element is System.Windows.Shapes.Rectangle && ((System.Windows.Shapes.Rectangle)element).Name == "BarRectangle") ||
                     (element is System.Windows.Shapes.Polygon && ((System.Windows.Shapes.Polygon)element).Name == "BarPolygon"))
                 {
-                    ganttTaskItemBar = VisualTreeUtils.FindVisualAncestor<GanttTaskItemBar>(element);
+                    ganttTaskItemBar = VisualTreeHelpers.FindAncestor<GanttTaskItemBar>(element);
                 }
 
                 if (null != ganttTaskItemBar)
@@ -253,7 +253,7 @@ namespace Prirador.ResourceUtilization.View.Controls.Gantt
             {
                 // The lookup is cached only once it succeeds; while the control is not yet under a
                 // GanttChart, each call searches again and returns null.
-                return this.ganttChart ?? (this.ganttChart = VisualTreeUtils.FindVisualAncestor<GanttChart>(this));
+                return this.ganttChart ?? (this.ganttChart = VisualTreeHelpers.FindAncestor<GanttChart>(this));
             }
         }
         

@@ -4,12 +4,12 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Media;
-using Prirador.ResourceUtilization.View.Controls.Converters;
-using Prirador.ResourceUtilization.View.Controls.Gantt.Data;
+using Prirador.SharePoint.ResourceUtilizationView.Controls.Converters;
+using Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt.Data;
 
-namespace Prirador.ResourceUtilization.View.Controls.Gantt
+namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
 {
-    using Prirador.ResourceUtilization.View.Controls.Utils;
+    using Prirador.SharePoint.ResourceUtilizationView.Controls.Utils;
 
     /// <summary>
     /// GanttTaskView
@@ -132,7 +132,7 @@ namespace Prirador.ResourceUtilization.View.Controls.Gantt
         public static readonly DependencyProperty ParentTaskProperty =
             DependencyProperty.Register(
             "ParentTask",
-            typeof(Prirador.ResourceUtilization.View.Controls.Gantt.Data.Task),
+            typeof(Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt.Data.Task),
             typeof(GanttTaskView),
             new PropertyMetadata(null));
 
@@ -179,7 +179,7 @@ namespace Prirador.ResourceUtilization.View.Controls.Gantt
         /// <summary>
         /// taskitem for this view
         /// </summary>
-        private Prirador.ResourceUtilization.View.Controls.Gantt.Data.Task task;
+        private Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt.Data.Task task;
 
         /// <summary>
         /// set factually in Task.PredecessorIndexString.. because of recursive loops that are difficult to solve
@@ -203,7 +203,7 @@ namespace Prirador.ResourceUtilization.View.Controls.Gantt
         /// <param name="parentView">parent view</param>
         /// <param name="model">the model to which the task belongs</param>
         /// <param name="ganttControl">Gantt Control</param>
-        public GanttTaskView(Prirador.ResourceUtilization.View.Controls.Gantt.Data.Task task, GanttTaskView parentView, GanttModel model, GanttControl ganttControl)
+        public GanttTaskView(Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt.Data.Task task, GanttTaskView parentView, GanttModel model, GanttControl ganttControl)
         {
             // The view subscribes to its task's events and never unsubscribes here, so the task
             // keeps this view alive as long as the task lives.
@@ -264,7 +264,7 @@ namespace Prirador.ResourceUtilization.View.Controls.Gantt
         /// <summary>
         /// Gets the task
         /// </summary>
-        public Prirador.ResourceUtilization.View.Controls.Gantt.Data.Task Task
+        public Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt.Data.Task Task
         {
             get { return this.task; }
         }
@@ -389,9 +389,9 @@ namespace Prirador.ResourceUtilization.View.Controls.Gantt
         /// <summary>
         /// Gets or sets the ParentTask
         /// </summary>
-        public Prirador.ResourceUtilization.View.Controls.Gantt.Data.Task ParentTask
+        public Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt.Data.Task ParentTask
         {
-            get { return (Prirador.ResourceUtilization.View.Controls.Gantt.Data.Task)GetValue(ParentTaskProperty); }
+            get { return (Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt.Data.Task)GetValue(ParentTaskProperty); }
             set { SetValue(ParentTaskProperty, value); }
         }
 
@@ -475,9 +475,9 @@ namespace Prirador.ResourceUtilization.View.Controls.Gantt
                 string errors;
                 string pred = this.PredecessorIndexString;
                 GanttModel ganttModel = this.Model;
-                Prirador.ResourceUtilization.View.Controls.Gantt.Data.Task task = this.Task;
+                Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt.Data.Task task = this.Task;
                 // Parse errors are ignored; any predecessors that do parse are still applied.
-                GanttModel.ParsePredecessorIndexString(pred, out predIds, out dependencyTypes, out lags, out errors);
+                GanttModel.ParsePredecessorString(pred, out predIds, out dependencyTypes, out lags, out errors);
                 // All dependency changes happen inside one UpdateScope so they are handled as a
                 // single update.
                 using (new UpdateScope())
@@ -487,7 +487,7 @@ namespace Prirador.ResourceUtilization.View.Controls.Gantt
                     ganttModel.Dependencies.ClearDependencies(task);
                     for (int it = 0; it < predIds.Length; it++)
                     {
-                        Prirador.ResourceUtilization.View.Controls.Gantt.Data.Task t = ganttModel[predIds[it]];
+                        Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt.Data.Task t = ganttModel[predIds[it]];
                         // Unknown indices and links the model refuses are skipped without notice.
                         if (t != null && ganttModel.CanCreateDependency(t, task))
                         {
@@ -548,7 +548,7 @@ namespace Prirador.ResourceUtilization.View.Controls.Gantt
             {
                 // The string is rebuilt only when the model is changing dependencies itself;
                 // otherwise the flag is false and the new string flows back into the dependencies.
-                this.IsPredIndexModified(this.Model.Dependencies.isDependencyTrigger);
+                this.IsPredIndexModified(this.Model.Dependencies.IsRaisingCollectionChanged);
             }
         }
 
@@ -609,9 +609,9 @@ namespace Prirador.ResourceUtilization.View.Controls.Gantt
             ((GanttTaskView)d).OnExpandedChanged();
             // The expanded state is stored per task ID only when the app settings exist, for
             // example not at design time.
-            if (AppSettings.Instance != null)
+            if (AppSettings.Current != null)
             {
-                AppSettings.Instance.SetTaskExpanded(((GanttTaskView)d).Task.ID, ((GanttTaskView)d).IsExpanded);
+                AppSettings.Current.SetTaskIsExpanded(((GanttTaskView)d).Task.ID, ((GanttTaskView)d).IsExpanded);
             }
         }
 
@@ -619,7 +619,7 @@ namespace Prirador.ResourceUtilization.View.Controls.Gantt
         /// Gives the task a length of zero
         /// </summary>
         /// <param name="t">a task</param>
-        internal static void MakeMilestone(Prirador.ResourceUtilization.View.Controls.Gantt.Data.Task t)
+        internal static void MakeMilestone(Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt.Data.Task t)
         {
             t.EndTime = t.StartTime;
         }
@@ -629,7 +629,7 @@ namespace Prirador.ResourceUtilization.View.Controls.Gantt
         /// </summary>
         /// <param name="t">a task</param>
         /// <param name="gC">a GanttControl</param>
-        internal static void SetDurationFromScale(Prirador.ResourceUtilization.View.Controls.Gantt.Data.Task t, GanttControl gC)
+        internal static void SetDurationFromScale(Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt.Data.Task t, GanttControl gC)
         {
             TimeScaleHeaderDefinitions headers = gC.GetValue(GanttControl.BottomTwoHeadersProperty) as TimeScaleHeaderDefinitions;
             if (headers != null)
@@ -637,7 +637,7 @@ namespace Prirador.ResourceUtilization.View.Controls.Gantt
                 // Takes one unit of the first bottom header's scale, so with a day scale a task
                 // starting at 09:00 would end 09:00 the next day; nothing changes if the headers
                 // are missing.
-                TimeSpan l = TimeScaleCalculator.ConvertScaleToTimeSpan(headers[0].TimeScaleType, 1d);
+                TimeSpan l = TimeScaleCalculator.ToTimeSpan(headers[0].TimeScaleType, 1d);
                 t.EndTime = t.StartTime + l;
             }
         }

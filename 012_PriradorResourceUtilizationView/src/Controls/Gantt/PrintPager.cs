@@ -2,7 +2,7 @@ using System.Windows.Printing;
 using System.Windows.Controls;
 using System.Windows;
 
-namespace Prirador.ResourceUtilization.View.Controls.Gantt
+namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
 {
     /// <summary>
     /// Splits each canvas into printable-area tiles, going left to right and then top to bottom,
@@ -24,7 +24,7 @@ namespace Prirador.ResourceUtilization.View.Controls.Gantt
 
         public void OnEndPrint(object sender, EndPrintEventArgs a)
         {
-            this.OwnerControl.EndPrint(this.EndPrintHandler, this.PrintState);
+            this.OwnerControl.InvokeAfterPrintEvent(this.EndPrintHandler, this.PrintState);
         }
 
         public void OnPrintPage(object sender, PrintPageEventArgs a)

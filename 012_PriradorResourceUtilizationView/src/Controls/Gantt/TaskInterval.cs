@@ -2,9 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using Prirador.ResourceUtilization.View.Controls.Gantt.Data;
+using Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt.Data;
 
-namespace Prirador.ResourceUtilization.View.Controls.Gantt
+namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
 {
     /// <summary>
     /// Representation ouf time interval which is used to categorize tasks

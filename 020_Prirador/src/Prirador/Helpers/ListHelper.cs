@@ -65,7 +65,7 @@ namespace Prirador.Helpers
             {
                 // ShowInEditForm is nullable, and only an explicit false excludes a field; a null
                 // value lets the field go on to the remaining checks.
-                if (field.ShowInEditForm.HasValue && !field.ShowInEditForm.Value)
+                if (field.ShowInEditForm == false)
                 {
                     continue;
                 }

@@ -6,7 +6,7 @@ namespace Prirador.Helpers
     using System.Web.UI;
     using System.Web.UI.WebControls;
     using Microsoft.SharePoint;
-    using Prirador.SharePoint.BulkEdit.Helpers;
+    using Prirador.Licensing.Helpers;
 
     /// <summary>
     /// Provides helper member functions for the web project.
@@ -186,7 +186,7 @@ namespace Prirador.Helpers
             {
                 // The full exception text is logged through the trace provider before it reaches
                 // the caller.
-                PriradorTraceProvider.LogMessage(ex.ToString());
+                PriradorTraceProvider.WriteLicensingTrace(ex.ToString());
                 throw ex;
             }
         }

@@ -25,7 +25,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Converters
 
             // The resource key is the dependency type's name plus "LinkString", so each type needs
             // a matching entry. A missing key gives null text.
-            string dependencyTypeAsText = Prirador.SharePoint.ResourceUtilizationView.TextResources.ResourceManager.
+            string dependencyTypeAsText = TextResources.ResourceManager.
                 GetString(dependencyView.Dependency.Type.ToString() + "LinkString");
             StackPanel linkType = TaskViewToTooltipContentConverter.CreateFieldPanel(
                 String.Format("{0}: ", TextResources.ResourceManager.GetString("TaskLinkString")), 60.0,
@@ -34,7 +34,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Converters
             
             StackPanel lag = TaskViewToTooltipContentConverter.CreateFieldPanel(
                 String.Format("{0}: ", TextResources.ResourceManager.GetString("LagString")), 30.0,
-                DurationFormatter.FormatDuration(dependencyView.Dependency.Lag, Gantt.RoundToOptions.None));
+                DurationFormatter.FormatDuration(dependencyView.Dependency.Lag, RoundToOptions.None));
             // Lag sits in column 1, right-aligned, with a 5-pixel gap after the link type.
             lag.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
             lag.Margin = new System.Windows.Thickness(5, 0, 0, 0);

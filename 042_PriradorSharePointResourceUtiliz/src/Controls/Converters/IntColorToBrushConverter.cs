@@ -19,10 +19,10 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Converters
 			int? intValue = value as int? ;
 
 			if( intValue.HasValue )
-				return new SolidColorBrush( ColorHelper.GetColorFromInRgba( intValue.Value ) ) ;
+				return new SolidColorBrush( ColorHelper.FromRgb( intValue.Value ) ) ;
 
 			if( parameter != null )
-				return new SolidColorBrush( ColorHelper.GetColorFromInRgba( int.Parse( parameter.ToString() ) ) ) ;
+				return new SolidColorBrush( ColorHelper.FromRgb( int.Parse( parameter.ToString() ) ) ) ;
 
 			// Returning null leaves the target with no brush.
 			return null ;

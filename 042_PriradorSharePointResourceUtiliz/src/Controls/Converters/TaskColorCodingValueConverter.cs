@@ -26,11 +26,11 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Converters
                 {
                     // The view's Gradient setting chooses between a gradient brush and a flat
                     // brush built from the same CSS colour.
-                    sp.TaskItemBarFill = ColorHelper.ColorToLinearGradientBrush(ColorHelper.CssColorToColor(task.TaskColor));
+                    sp.TaskItemBarFill = ColorHelper.CreateGradient(ColorHelper.FromRgb(task.TaskColor));
                 }
                 else
                 {
-                    sp.TaskItemBarFill = new System.Windows.Media.SolidColorBrush(ColorHelper.CssColorToColor(task.TaskColor));
+                    sp.TaskItemBarFill = new System.Windows.Media.SolidColorBrush(ColorHelper.FromRgb(task.TaskColor));
                 }
                 return sp;
             }

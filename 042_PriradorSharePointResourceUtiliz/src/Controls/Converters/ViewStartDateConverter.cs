@@ -37,7 +37,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Converters
             var addDateTime = start_Date + TimeScaleCalculator.ToTimeSpan(timescaleType, columatedTimespanWidth);
             // The end is rounded up to a whole hour on the Hours scale and to a whole day on every
             // other scale.
-            if (timescaleType == Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt.TimeScaleType.Hours)
+            if (timescaleType == TimeScaleType.Hours)
                 return TimeScaleCalculator.RoundUpToNextHour(addDateTime);
             return TimeScaleCalculator.RoundUpToNextDay(addDateTime);
         }

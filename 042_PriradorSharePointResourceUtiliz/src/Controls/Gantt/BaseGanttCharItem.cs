@@ -53,7 +53,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
 
                 if (this._ganttChart == null)
                 {
-                    this._ganttChart = VisualTreeLookup.FindParent<GanttChart>(this.BaseItemsControl);
+                    this._ganttChart = VisualTreeHelpers.FindParentOfType<GanttChart>(this.BaseItemsControl);
                 }
                 return this._ganttChart;
             }
@@ -65,7 +65,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
 
                 if (this._ganttControl == null)
                 {
-                    this._ganttControl = VisualTreeLookup.FindParent<GanttControl>(this.BaseItemsControl);
+                    this._ganttControl = VisualTreeHelpers.FindParentOfType<GanttControl>(this.BaseItemsControl);
                 }
                 return this._ganttControl;
             }

@@ -74,8 +74,8 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
                 RowContextMenu, MenuTrigger.ContextMenu, t);
 
             // Listeners can cancel the menu, or change its items, before it opens.
-            this.GanttControl.RaiseSelectionChanged(args);
-            if (!args.Cancel && ControlFinder.HasItems(RowContextMenu))
+            this.GanttControl.OnBeforeContextMenu(args);
+            if (!args.Cancel && VisualTreeHelpers.HasEnabledMenuItem(RowContextMenu))
             {
                 // The bar is remembered only when the menu actually opens, and OnMenuItemSelected
                 // acts on it.
@@ -102,11 +102,11 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
         {
             if (this.selectedTaskItemBar.IsMilestone == false)
             {
-                GanttTaskView.ConvertToMilestone(this.selectedTaskItemBar.TaskView.Task);
+                GanttTaskView.MakeMilestone(this.selectedTaskItemBar.TaskView.Task);
             }
             else
             {
-                GanttTaskView.ConvertToNormal(this.selectedTaskItemBar.TaskView.Task, this.GanttControl);
+                GanttTaskView.SetDurationFromScale(this.selectedTaskItemBar.TaskView.Task, this.GanttControl);
             }
 
         }
@@ -145,7 +145,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
             {
                 if (this.gc == null)
                 {
-                    this.gc = this.FindAncestor<GanttControl>();
+                    this.gc = this.FindAncestorElement<GanttControl>();
                 }
 
                 return this.gc;

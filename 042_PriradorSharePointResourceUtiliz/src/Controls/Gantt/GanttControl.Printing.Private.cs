@@ -23,7 +23,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
 		public void OnEndPrint(object sender, EndPrintEventArgs e)
 		{
 			// Printing finished, so hand the stored callback and state to the control.
-			this.Gantt.rx(this.PrintEndHandler, this.PrintEndState);
+			this.Gantt.InvokeAfterPrintEvent(this.PrintEndHandler, this.PrintEndState);
 		}
 		public void OnPrintPage(object sender, PrintPageEventArgs e)
 		{

@@ -33,10 +33,10 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt {
       // The Gantt control sees the menu first through DependencyContextMenuShown and can cancel it
       // or replace its items.
       var callBack = new GanttContextMenuEventArgs(DependencyContextMenu, MenuTrigger.Dependency, dependencyLine);
-      GanttChartControl.DependencyContextMenuShown(callBack);
+      GanttChartControl.OnBeforeContextMenu(callBack);
       // The menu opens only when the handler did not cancel and the menu is present; otherwise no
       // line is remembered for Delete.
-      if (!callBack.Cancel && ControlFinder.IsPresent(DependencyContextMenu)) {
+      if (!callBack.Cancel && VisualTreeHelpers.HasEnabledMenuItem(DependencyContextMenu)) {
         _menuForLine = dependencyLine;
         DependencyContextMenu.IsOpen = true;
       }
@@ -49,7 +49,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt {
       base.ClearContainerForItemOverride(element, item);
       // The Gantt control is told before the line's bindings are cleared, so handlers still see
       // the line as it was bound.
-      GanttChartControl.DependencyRemoved(new DependencyLineEventArgs((GanttDependencyLine) element));
+      GanttChartControl.OnDependencyLineRemoved(new DependencyLineEventArgs((GanttDependencyLine) element));
       ((GanttDependencyLine)element).ClearBindings();
     }
 
@@ -72,7 +72,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt {
       var line = new GanttDependencyLine(this);
       // Every new line is reported to the Gantt control as soon as it exists, before it is
       // returned as the container.
-      GanttChartControl.DependencyCreated(new DependencyLineEventArgs(line));
+      GanttChartControl.OnDependencyLineAdded(new DependencyLineEventArgs(line));
       return line;
     }
 
@@ -90,7 +90,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt {
     private GanttControl GanttChartControl {
       // The parent lookup is cached after the first non-null result; used before the control is in
       // the tree, it yields null.
-      get { return _ganttChartControl ?? (_ganttChartControl = ControlFinder.FindParent<GanttControl>(this)); }
+      get { return _ganttChartControl ?? (_ganttChartControl = VisualTreeHelpers.FindParentOfType<GanttControl>(this)); }
     }
 
     private GanttControl _ganttChartControl;

@@ -142,7 +142,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
             if (this.DataContext != null && mainPage.DataSourceConfig.SingleTaskIntervalAsLink && ((TaskInterval)this.DataContext).Tasks.Count == 1)
             {
                 var taskInfo = ((TaskInterval)this.DataContext).Tasks[0].DataSource as TaskInfo;
-                TaskDialogs.ShowTaskView(taskInfo);
+                TaskDialogs.RequestTaskEdit(taskInfo);
             }
             else
             {

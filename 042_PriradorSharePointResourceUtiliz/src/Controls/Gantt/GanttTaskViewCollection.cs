@@ -186,7 +186,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
 					for (int i = startIndex; i <= endIndex; ++i)
 					{
 						this [i].Task.SortOrder = i;
-						this [i].NotifyVisibilityChanges ();
+						this [i].RaiseVerticalPositionChanged ();
 					}
 				}
 				finally
@@ -279,7 +279,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
 				// told to refresh.
 				for (var i = index; i < Count; i++)
 				{
-					this [i].NotifyVisibilityChanges ();
+					this [i].RaiseVerticalPositionChanged ();
 				}
 			}
 		}
@@ -368,7 +368,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
 			// later row may move.
 			for (int index = IndexOf (taskView) + 1; index < Count; index++)
 			{
-				this [index].NotifyVisibilityChanges ();
+				this [index].RaiseVerticalPositionChanged ();
 			}
 
 			OnRowVisiblityChanged ();

@@ -31,7 +31,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
             _taskItem = task;
             // The owning GanttControl is looked up once here; every conversion between pixels and
             // time below depends on it.
-            _ganttChart = Utils.ControlFinder.FindParent<GanttControl>(task);
+            _ganttChart = VisualTreeHelpers.FindParentOfType<GanttControl>(task);
             _started = TimeSpan.Zero;
             _originalWidth = task.OriginalWidth;
             _originalLeft = task.OriginalLeft;
@@ -58,7 +58,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
         /// </summary>
         public void SetStartPoint(double startPosition)
         {
-            ProposedStart = _ganttChart.RoundDateTime(_ganttChart.GanttChart.GanttDateTimeFromPosition(startPosition));
+            ProposedStart = _ganttChart.RoundTime(_ganttChart.GanttChart.GanttDateTimeFromPosition(startPosition));
         }
 
         /// <summary>
@@ -74,7 +74,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
 
             // The rounded value is stored, so the end and the duration text always show a snapped
             // duration.
-            ProposedDuration = _ganttChart.RoundDuration(newDuration);
+            ProposedDuration = _ganttChart.RoundTimeSpan(newDuration);
         }
 
         /// <summary>
@@ -106,7 +106,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
             get
             {
                 // The rounding option of the chart decides which units show up in the text.
-                return Utils.DurationFormatter.FormatDuration(ProposedDuration, _ganttChart.GetDurationRoundToOption());
+                return Utils.DurationFormatter.FormatDuration(ProposedDuration, _ganttChart.GetRoundToOptionsAfterPossibleAutoCalculate());
             }
         }
 
@@ -146,7 +146,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
                 {
                     return ProposedStart + ProposedDuration;
                 }
-                return _taskItem.WorkTimeSchedule.AddWorktimetoDateTime(ProposedStart, ProposedDuration);
+                return _taskItem.WorkTimeSchedule.FinishTimeForWorkTime(ProposedStart, ProposedDuration);
             }
         }
 

@@ -81,7 +81,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
                     // The drop target was already checked during the drag, but the model is asked
                     // again before the dependency is created.
                     if (this.GanttControl.Model.CanCreateDependency(fromTask, toTask))
-                        this.GanttControl.Model.CreateDependency(fromTask, toTask);
+                        this.GanttControl.Model.CreateFinishToStartDependency(fromTask, toTask);
                 }
 
                 if (this.taskItemBarBeingShiftedOrConnected.connectingInfoPopup != null)
@@ -243,7 +243,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
                     if ((uielem is Rectangle && ((Rectangle)uielem).Name == "BarRectangle") ||
                         (uielem is Polygon && ((Polygon)uielem).Name == "BarPolygon"))
                     {
-                        m = ControlFinder.FindAncestor<GanttTaskItemBar>(uielem);
+                        m = VisualTreeHelpers.FindAncestor<GanttTaskItemBar>(uielem);
                     }
 
                     // The first hit is used, as long as it is not the dragged bar itself and not a
@@ -295,13 +295,13 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
             }
 
             //Initialize and set up state variables.
-            this.gc = renderer.FindAncestor<GanttControl>();
-            this.chart = renderer.FindAncestor<GanttChart>();
+            this.gc = renderer.FindAncestorElement<GanttControl>();
+            this.chart = renderer.FindAncestorElement<GanttChart>();
 
             this.xOffsetForItemClickedOn = x;
             this.myItemYClickedOn = y;
             this.taskItemBarBeingShiftedOrConnected = renderer;
-            this.elementBeingClickedOn = renderer.FindAncestor<GanttTaskItemsControl>();
+            this.elementBeingClickedOn = renderer.FindAncestorElement<GanttTaskItemsControl>();
 
             // The original start is kept so HasChanged can compare the proposed start against it.
             this.myOriginalStartTime = renderer.TaskView.Task.StartTime;
@@ -325,7 +325,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
             // The row index times the row height gives the bar's Y offset; for example, index 3
             // with a height of 20 gives 60. If the bar is not in the list, IndexOf returns -1 and
             // the offset becomes negative.
-            elementBeingClickedOn.BuildGanttTaskItemList(ref x2, false, true);
+            VisualTreeHelpers.CollectDescendants(elementBeingClickedOn, ref x2, false, true);
             yOffsetForRectangleClickedOn = x2.IndexOf(taskItemBarBeingShiftedOrConnected) * elementBeingClickedOn.RowHeight;
         }
 
@@ -390,7 +390,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
             {
                 if (ganttControl == null)
                 {
-                    ganttControl = this.elementBeingClickedOn.FindAncestor<GanttControl>();
+                    ganttControl = this.elementBeingClickedOn.FindAncestorElement<GanttControl>();
                 }
                 return ganttControl;
             }

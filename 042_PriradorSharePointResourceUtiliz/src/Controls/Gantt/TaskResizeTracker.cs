@@ -69,7 +69,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
             // reads the properties that need it. HasChanged stays false because the proposal
             // equals the original.
             ProposedDuration = m_originalDuration;
-            m_planner = ControlFinder.FindAncestor<GanttControl>(owner);
+            m_planner = VisualTreeHelpers.FindAncestor<GanttControl>(owner);
         }
 
         protected virtual void OnPropertyChanged(string name) 
@@ -92,7 +92,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
                                   (m_originalLeft + newWidth) / m_planner.TimeBandWidth,
                                   m_owner.WorkTimeSchedule));
            
-            ProposedDuration = m_planner.DurationFromTimeSpan(proposedDuration);
+            ProposedDuration = m_planner.RoundTimeSpan(proposedDuration);
         }
 
         public Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt.Data.Task Task
@@ -135,7 +135,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
 
         public string ProposedDurationString
         {
-            get { return DurationFormatter.FormatDuration(m_proposedDuration, m_planner.GetDurationFormat()); }
+            get { return DurationFormatter.FormatDuration(m_proposedDuration, m_planner.GetRoundToOptionsAfterPossibleAutoCalculate()); }
         }
 
         public DateTime ProposedEnd
@@ -146,7 +146,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
                 if (m_owner.WorkTimeSchedule == null)
                     return m_originalStart + m_proposedDuration;
                 else
-                   return m_owner.WorkTimeSchedule.CalculateEnd(m_originalStart, m_proposedDuration);
+                   return m_owner.WorkTimeSchedule.FinishTimeForWorkTime(m_originalStart, m_proposedDuration);
             }
         }
 

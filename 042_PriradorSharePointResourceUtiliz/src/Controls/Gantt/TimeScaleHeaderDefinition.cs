@@ -167,7 +167,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
             get { return ProvideCustomHeaderText != null; }
         }
 
-        internal void RaiseProvideCustomHeaderText(TimeScaleHeaderTextArgs e)
+        internal void RaiseProvideCustomHeaderText(TimeLabelEventArgs e)
         {
             if (ProvideCustomHeaderText != null)
                 ProvideCustomHeaderText(this, e);
@@ -219,12 +219,12 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
         /// Two instances that compare equal can still hash differently, so using this type as a
         /// hash key groups by identity, not by value.
         /// </summary>
-        public override int GetHashCode()
+        public new int GetHashCode()
         {
             return base.GetHashCode();
         }
 
-        public override bool Equals(object obj)
+        public new bool Equals(object obj)
         {
             // Value comparison through the == operator applies only to other definitions; for any
             // other object the result is the base comparison.

@@ -192,9 +192,9 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Utils
             }
             if (duration >= TimeSpan.Zero)
             {
-                return schedule.amb(start, duration);
+                return schedule.FinishTimeForWorkTime(start, duration);
             }
-            return schedule.amd(start, -duration);
+            return schedule.StartTimeForWorkTime(start, -duration);
         }
 
         /// <summary>
@@ -365,7 +365,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Utils
                         if (schedule != null)
                         {
                             day = start + TimeSpan.FromHours(toUnit - fromUnit);
-                            return schedule.alz(start, day).TotalHours;
+                            return schedule.Between(start, day).TotalHours;
                         }
                         return (toUnit - fromUnit);
                     }
@@ -431,7 +431,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Utils
                             time = start + span;
                             // The schedule call gets the plain clock time, so any adjustment to
                             // working time is left to it.
-                            return schedule.alq(time);
+                            return schedule.GetNextStartOfWorking(time);
                         }
                         return (start + TimeSpan.FromHours(toUnit - fromUnit));
                     }

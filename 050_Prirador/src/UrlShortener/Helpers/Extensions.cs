@@ -1,3 +1,4 @@
+using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 
 namespace Prirador.UrlShortener.Helpers

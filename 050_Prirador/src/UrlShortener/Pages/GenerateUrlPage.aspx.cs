@@ -5,6 +5,7 @@ using Prirador.UrlShortener.Configuration;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.WebControls;
+using Microsoft.SharePoint.Utilities;
 using Prirador.UrlShortener.Helpers;
 using System.Web;
 
@@ -251,7 +252,7 @@ namespace Prirador.UrlShortener.Pages
         /// </summary>
         void btnOk_Click(object sender, EventArgs e)
         {
-            var source = Validation.ClearInputText(txbLongUrl.Text);
+            var source = txbLongUrl.Text;
             if (!Validation.IsValidUrl(source))
             {
                 lblErrorUrl.Visible = true;

@@ -10,6 +10,13 @@ namespace Prirador.Licensing
     using Microsoft.SharePoint;
     using Microsoft.SharePoint.Administration;
     using Prirador.Licensing.Helpers;
+    using SecureLicenseProvider = ZaltaVex.Licensing.v3.SecureLicenseContext;
+    using LicenseProviderParameters = ZaltaVex.Licensing.v3.LicenseValidationRequestInfo;
+    using LicenseManagerEx = ZaltaVex.Licensing.v3.SecureLicenseManager;
+    using LicenseEncryption = ZaltaVex.Licensing.v3.LicenseHelper;
+    using Global = ZaltaVex.Licensing.v3.LicenseHelper;
+    using LicenseTimeLimit = ZaltaVex.Licensing.v3.TimeLimitMonitor;
+    using LicenseMachineInfo = ZaltaVex.Licensing.v3.DeployHelper;
 
     public static class ProductManager
     {
@@ -41,7 +48,7 @@ namespace Prirador.Licensing
             LicenseFile file = new LicenseFile();
             // The licence is parsed from the string stored in the server's persisted properties,
             // not from a file on disk.
-            file.LoadFromString(licenseInfo);
+            file.FromXmlString(licenseInfo);
 
             foreach (SecureLicense license in file.Licenses)
             {
@@ -86,12 +93,12 @@ namespace Prirador.Licensing
         {
             SecureLicense sl = license as SecureLicense;
             // Without a key there is nothing to decrypt, and the licence is left as loaded.
-            if (sl == null || provider.Key == null)
+            if (sl == null || provider._sessionKey == null)
                 return;
 
             // Decryption happens only in strong-encryption mode, and only for licences not yet
             // decrypted.
-            if (LicenseEncryption.UseStrongEncryption() && sl.IsStillEncrypted)
+            if (LicenseEncryption.IsEnterprise() && sl.IsStillEncrypted)
             {
                 byte[] dataDecrypted = null;
                 try
@@ -101,10 +108,10 @@ namespace Prirador.Licensing
                         // The IV is fixed so decryption matches the way the data was encrypted;
                         // changing it would break existing licences.
                         rijndaelManaged.IV = new byte[16];
-                        rijndaelManaged.Key = provider.Key;
-                        dataDecrypted = rijndaelManaged.CreateDecryptor().TransformFinalBlock(provider.Data, 0, provider.Data.Length);
+                        rijndaelManaged.Key = provider._sessionKey;
+                        dataDecrypted = rijndaelManaged.CreateDecryptor().TransformFinalBlock(provider._license, 0, provider._license.Length);
                     }
-                    sl.OldSchoolDecrypted(dataDecrypted);                    
+                    sl.ReloadWithKey(dataDecrypted);                    
                 }
                 finally
                 {
@@ -139,8 +146,8 @@ namespace Prirador.Licensing
             // an optional licence file, a missing licence yields no licence rather than an error.
             LicenseProviderParameters parameters = new LicenseProviderParameters
                                                        {
-                                                           LicenseFileIsOptional = true,
-                                                           ForcedErrorCode = serverID
+                                                           DisableCache = true,
+                                                           ServerId = serverID
                                                        };
             return LicenseManagerEx.Validate(null, activatorType, parameters);
         }
@@ -167,20 +174,20 @@ namespace Prirador.Licensing
             // methods need.
             LicenseProviderParameters parameters = new LicenseProviderParameters
             {
-                CheckForKeysInCERT = true,
-                LicenseFileIsOptional = true,
-                ForcedErrorCode = serverID
+                OnlyOriginal = true,
+                DisableCache = true,
+                ServerId = serverID
             };
             return LicenseManagerEx.Validate(null, activatorType, parameters);
         }
 
         private static string GetRelevantLicenseName(SPServer targetServer)
         {
-            string relevantLicenseName = Global.GetDefaultLicenseStore();
+            string relevantLicenseName = Global.GenerateSPServerKey();
 
             // In strong-encryption mode the enterprise property name replaces the default store
             // name.
-            if (Global.UseStrongEncryption())
+            if (Global.IsEnterprise())
             {
                 relevantLicenseName = "PriradorSoftwareEnterpriseLicense";
             }
@@ -192,6 +199,14 @@ namespace Prirador.Licensing
 
             // GetLicenceActivateInfo lets this propagate when the server holds no stored licence.
             throw new Exception("In target server license not exist");
+        }
+
+        // The runtime's LicenseHelper (Global) reads the product and server that a validation records (InitProductInfo);
+        // a refused validation records none, so they are set for the product and server asked about.
+        private static void SetLicenseState(Type activatorType, SPServer server)
+        {
+            Global.Type = activatorType;
+            Global.Server = server;
         }
 
         private static SPServer GetTargetServer(string serverID)
@@ -237,7 +252,8 @@ namespace Prirador.Licensing
             }
             else
             {
-                keyName = Global.GetDefaultLicenseStore();
+                SetLicenseState(activatorType, GetTargetServer(serverID));
+                keyName = Global.GenerateSPServerKey();
             }
                                    
             PersistedStorage.RemoveProperty(GetTargetServer(serverID), keyName);
@@ -305,8 +321,8 @@ namespace Prirador.Licensing
 
             LicenseProviderParameters parameters = new LicenseProviderParameters
                                                        {
-                                                           LicenseFileIsOptional = true,
-                                                           ForcedErrorCode = serverID
+                                                           DisableCache = true,
+                                                           ServerId = serverID
                                                        };
 
             SecureLicense slic = null;
@@ -376,8 +392,8 @@ namespace Prirador.Licensing
             int timeDifference = -1;
             LicenseProviderParameters parameters = new LicenseProviderParameters
                                                        {
-                                                           LicenseFileIsOptional = true,
-                                                           ForcedErrorCode = serverID
+                                                           DisableCache = true,
+                                                           ServerId = serverID
                                                        };
 
             SecureLicense slic = null;
@@ -393,12 +409,12 @@ namespace Prirador.Licensing
 
             if (slic != null)
             {
-                LicenseTimeLimit license = slic.GetTimeLimit();
+                LicenseTimeLimit license = slic.GetFirstTimeLimit();
 
                 if (null != license)
                 {
                     // Fractions of a day are truncated toward zero, so 2.9 days gives 2.
-                    timeDifference = (int)license.TimeDifference.TotalDays;
+                    timeDifference = (int)license.RemainingTime.TotalDays;
                 }
             }
 
@@ -439,7 +455,7 @@ namespace Prirador.Licensing
                 {
                     // Activation failures are only traced, so the local licence file is still
                     // reset below.
-                    LicenseManagerEx.DoActivate(slic, null, activatorType, null);
+                    LicenseManagerEx.Deactivate(slic, null, activatorType, null);
                 }
                 catch (Exception ex)
                 {
@@ -448,7 +464,7 @@ namespace Prirador.Licensing
 
                 // Resetting clears the licence state for this server even when the activation call
                 // failed.
-                slic.LicenseFile.Reset(false, true);
+                slic.LicenseFile.Delete(false, true);
             }
             else
             {
@@ -484,30 +500,30 @@ namespace Prirador.Licensing
             // present in inputInfo.
             LicenseProviderParameters parameters = new LicenseProviderParameters
                                                        {
-                                                           ForcedErrorCode = serverID,
-                                                           AllowTriggerPromptForDialog = true,
-                                                           LicenseFileIsOptional = true
+                                                           ServerId = serverID,
+                                                           RegisterNow = true,
+                                                           DisableCache = true
                                                        };
 
             if (inputInfo.ContainsKey(NameValueName))
             {
-                parameters.RegistrationInfoFields[NameValueName] = inputInfo[NameValueName];
+                parameters.RegistrationInfo[NameValueName] = inputInfo[NameValueName];
             }
 
             if (inputInfo.ContainsKey(OrgValueName))
             {
-                parameters.RegistrationInfoFields[OrgValueName] = inputInfo[OrgValueName];
+                parameters.RegistrationInfo[OrgValueName] = inputInfo[OrgValueName];
             }
 
             if (inputInfo.ContainsKey(ECodedValueName))
             {
                 // The serial number arrives under the "sn" key and is passed on as "serialNumber".
-                parameters.RegistrationInfoFields["serialNumber"] = inputInfo[ECodedValueName];
+                parameters.RegistrationInfo["serialNumber"] = inputInfo[ECodedValueName];
             }
 
             if (inputInfo.ContainsKey(EmailValueName))
             {
-                parameters.RegistrationInfoFields[EmailValueName] = inputInfo[EmailValueName];
+                parameters.RegistrationInfo[EmailValueName] = inputInfo[EmailValueName];
             }
 
             try
@@ -548,9 +564,9 @@ namespace Prirador.Licensing
 
             LicenseProviderParameters parameters = new LicenseProviderParameters
             {
-                ForcedErrorCode = serverID,
-                ActivationCode = activateCode,                
-                LicenseFileIsOptional = true
+                ServerId = serverID,
+                ActivateCode = activateCode,                
+                DisableCache = true
             };
 
             try
@@ -582,6 +598,7 @@ namespace Prirador.Licensing
             Dictionary<string, string> result = new Dictionary<string, string>();
 
             SPServer targetServer = GetTargetServer(serverID);
+            SetLicenseState(FindProductType(typeName), targetServer);
 
             // Throws if the server is unknown or holds no stored licence. A null list from
             // GetProductRefernceInfo makes the indexing below throw NullReferenceException.
@@ -596,7 +613,7 @@ namespace Prirador.Licensing
             result.Add(PrefixValueName, referenceInfo[4]);
 
             // The machine key is stored under the "mc" key.
-            result.Add(CompanyValueName, new LicenseMachineInfo(targetServer).Mac);
+            result.Add(CompanyValueName, new LicenseMachineInfo(targetServer).MachineCode);
 
             return result;
         }
@@ -608,7 +625,7 @@ namespace Prirador.Licensing
         /// <returns>Machine key</returns>
         public static string GetMachineKey(string serverID)
         {
-            return new LicenseMachineInfo(GetTargetServer(serverID)).Mac;
+            return new LicenseMachineInfo(GetTargetServer(serverID)).MachineCode;
         }
 
         /// <summary>
@@ -631,9 +648,9 @@ namespace Prirador.Licensing
 
             LicenseProviderParameters parameters = new LicenseProviderParameters
             {
-                ForcedErrorCode = serverID,
-                ForceUnlock = true,
-                LicenseFileIsOptional = true
+                ServerId = serverID,
+                ActivateOnline = true,
+                DisableCache = true
             };
 
 
@@ -672,7 +689,7 @@ namespace Prirador.Licensing
                 throw new NullReferenceException("GetLicensePrefixes: type null");
             }
             // Load file
-            LicenseFile file = LicenseManagerEx.LoadLicenseFile(keyType);
+            LicenseFile file = LicenseManagerEx.GetEmbeddedLicense(keyType);
             List<string> prefixs = new List<string>();
             foreach (SecureLicense license in file.Licenses)
             {
@@ -714,7 +731,8 @@ namespace Prirador.Licensing
         {
             // The answer depends only on the global encryption setting; both arguments are
             // ignored.
-            return Global.UseStrongEncryption();
+            SetLicenseState(activatorType, GetTargetServer(serverID));
+            return Global.IsEnterprise();
         }
 
 
@@ -770,14 +788,14 @@ namespace Prirador.Licensing
                 try
                 {
                     // A failure is traced only, and the licence file is still reset afterwards.
-                    LicenseManagerEx.DoActivate(slic, null, activatorType, null);
+                    LicenseManagerEx.Deactivate(slic, null, activatorType, null);
                 }
                 catch (Exception ex)
                 {
                     PriradorTraceProvider.WriteLicensingTrace("VLM: DeactivateOriginal failed " + ex.ToString());
                 }
 
-                slic.LicenseFile.Reset(false, true);
+                slic.LicenseFile.Delete(false, true);
             }
             else
             {

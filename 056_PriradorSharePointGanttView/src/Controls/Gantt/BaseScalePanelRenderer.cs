@@ -46,14 +46,14 @@ namespace Prirador.SharePoint.GanttView.Controls.Gantt
             {
                 foreach (TimeScaleHeaderDefinition headerDefinition in base.Items)
                 {
-                    headerDefinition.SetValue(TimeScaleHeaderDefinition.OverallStartTimeProperty, newValue);
+                    headerDefinition.SetValue(TimeScaleHeaderDefinition.StartTimeProperty, newValue);
                 }
             }
             else if (prop == ViewEndTimeProperty)
             {
                 foreach (TimeScaleHeaderDefinition headerDefinition in base.Items)
                 {
-                    headerDefinition.SetValue(TimeScaleHeaderDefinition.OverallEndTimeProperty, newValue);
+                    headerDefinition.SetValue(TimeScaleHeaderDefinition.EndTimeProperty, newValue);
                 }
             }
             else if (prop == TimeBandWidthProperty)
@@ -72,8 +72,8 @@ namespace Prirador.SharePoint.GanttView.Controls.Gantt
         protected override void PrepareContainerForItemOverride(DependencyObject element, object item)
         {
             base.PrepareContainerForItemOverride(element, item);
-            ((TimeScaleHeaderDefinition)item).SetValue(TimeScaleHeaderDefinition.OverallStartTimeProperty, this.ViewStartTime);
-            ((TimeScaleHeaderDefinition)item).SetValue(TimeScaleHeaderDefinition.OverallEndTimeProperty, this.ViewEndTime);
+            ((TimeScaleHeaderDefinition)item).SetValue(TimeScaleHeaderDefinition.StartTimeProperty, this.ViewStartTime);
+            ((TimeScaleHeaderDefinition)item).SetValue(TimeScaleHeaderDefinition.EndTimeProperty, this.ViewEndTime);
             ((TimeScaleHeaderDefinition)item).SetValue(TimeScaleHeaderDefinition.TimeBandWidthProperty, this.TimeBandWidth);
         }
 

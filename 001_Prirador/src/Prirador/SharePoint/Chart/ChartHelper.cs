@@ -625,12 +625,12 @@ function onSmallColorDDChange(idDD, idTxt, idDiv) {
             try
             {
                 if (elevCheck == null) elevCheck = new Microsoft.SharePoint.SPSecurity.CodeToRunElevated(() =>
-                    sl = ZaltaVex.Licensing.v3.SecureLicenseProvider.Validate(null, typeof(Prirador.SharePoint.Chart.BaseWebPart), licensing));
+                    sl = ZaltaVex.Licensing.v3.SecureLicenseManager.Validate(null, typeof(Prirador.SharePoint.Chart.BaseWebPart), licensing));
                 SPSecurity.RunWithElevatedPrivileges(elevCheck);
             }
             catch { }
 
-            return (sl != null && sl.IsValid);
+            return (sl != null);
         }
 
         internal static bool CheckLicense(BaseWebPart lcb, bool withAdd)

@@ -548,7 +548,7 @@ namespace Prirador.SharePoint.Chart
         {
             pnDataSourceConfig.Visible = pnSPListDS.Visible = pnXAxisDropDown.Visible = pnYAxisDropDown.Visible = true;
             pnSQLDS.Visible = pnXmlDS.Visible = pnExternalDS.Visible = pnXAxisTextBox.Visible = pnYAxisTextBox.Visible = false;
-            cpChartColor.ApplyColor(ChartHelper.RgbStringToArgb(""));
+            cpChartColor.ApplyColor(System.Drawing.Color.Empty.ToArgb());
             _currentEditingDSId = Guid.Empty.ToString();
             tbDataSourceName.Text = "";
             cbShowOnChart.Checked = true;

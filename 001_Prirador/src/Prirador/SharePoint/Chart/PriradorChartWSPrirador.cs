@@ -1,6 +1,7 @@
 using System;
 using System.Web.Services;
 using System.Web.Script.Services;
+using Microsoft.SharePoint.Administration;
 
 namespace Prirador.SharePoint.Chart
 {
@@ -11,10 +12,8 @@ namespace Prirador.SharePoint.Chart
         {
             try
             {
-                using (ChartTraceProvider vtraceClass = new ChartTraceProvider())
-                {
-                    vtraceClass.WriteModuleMessage(ChartTraceProvider.EncodeTag("vcwp"), ChartTraceProvider.TraceLevel.Diagnostic, "Prirador.SharePoint.ChartWebPart.dll", Msg, @"Web Parts", Category);
-                }
+                // ChartTraceProvider's EventProvider is missing on Mono: the line goes to the farm's ULS log.
+                SPDiagnosticsService.Local.WriteTrace(0, new SPDiagnosticsCategory(@"Web Parts", TraceSeverity.Verbose, EventSeverity.Verbose), TraceSeverity.Verbose, Msg + " " + Category);
             }
             catch
             {
@@ -25,10 +24,7 @@ namespace Prirador.SharePoint.Chart
         {
             try
             {
-                using (ChartTraceProvider vtraceClass = new ChartTraceProvider())
-                {
-                    vtraceClass.WriteModuleMessage(ChartTraceProvider.EncodeTag("vcwp"), ChartTraceProvider.TraceLevel.Diagnostic, @"Prirador.SharePoint.ChartWebPart.dll", @"Prirador Chart Web Part for SharePoint 2010", @"Web Parts", Msg);
-                }
+                SPDiagnosticsService.Local.WriteTrace(0, new SPDiagnosticsCategory(@"Web Parts", TraceSeverity.Verbose, EventSeverity.Verbose), TraceSeverity.Verbose, Msg);
             }
             catch
             {

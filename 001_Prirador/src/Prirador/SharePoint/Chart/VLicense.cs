@@ -13,7 +13,7 @@ namespace Prirador.SharePoint.Chart
     /// The attribute tells LicenseManager.Validate to use SecureLicenseProvider for this type; both
     /// CheckLicense overloads depend on it.
     /// </summary>
-    [LicenseProvider(typeof(SecureLicenseProvider))]
+    [LicenseProvider(typeof(SecureLicenseManager))]
     public class VLicense
     {
         private readonly string component = "Prirador jQuery Charts";
@@ -73,11 +73,11 @@ namespace Prirador.SharePoint.Chart
             {
                 // This returns before the banner step, so no banner is created or updated in this
                 // case.
-                if (license.as_ || license.aq_)
+                if (license.IsUnlocked || license.IsActivated)
                     return true;     
-                else if (license.ao_)
+                else if (license.IsTrial)
                 {
-                    TimeSpan span = license.ધ().clq;
+                    TimeSpan span = license.GetFirstTimeLimit().RemainingTime;
                     string span2;
                     // A trial with 2 days 5 hours left shows "2 days". With 0 days 7 hours left it
                     // shows "7 hours", and with under an hour left it shows "0 hours".

@@ -12,14 +12,14 @@ namespace Prirador.SharePoint.ListFormDesigner.MetaForm
     /// Stores each form document as a serialized string in a list item, found by form name, web
     /// URL, list id and form type.
     /// </summary>
-    internal static class SPDesignFormManager
+    public static class SPDesignFormManager
     {
         /// <summary>
         /// Throws ArgumentNullException for a null document. With an Id, that item's stored string
         /// is replaced; without one, a new item is created. Nothing is written when the list is
         /// unavailable.
         /// </summary>
-        internal static void Save(FormDocument document, string webUrl, string listId, int formType)
+        public static void Save(FormDocument document, string webUrl, string listId, int formType)
         {
             if (document == null)
             {
@@ -27,16 +27,16 @@ namespace Prirador.SharePoint.ListFormDesigner.MetaForm
             }
             SPSecurity.RunWithElevatedPrivileges(delegate()
             {
-                SPList dList = SPDesignFormList.GetList();
+                SPList dList = LFDListUtilities.CreateListSettings();
                 if (dList != null)
                 {
                     if (document.Id != null)
                     {
-                        SPDesignFormList.SetNameColumn(document.Id.Value, FormDocument.GetString(document));
+                        LFDListUtilities.SaveRecordToListById(document.Id.Value, FormDocument.GetString(document));
                     }
                     else
                     {
-                            SPDesignFormList.CreateItem(document.Name, webUrl, listId, formType, FormDocument.GetString(document));
+                            LFDListUtilities.CreateNewRecordToSettings(document.Name, webUrl, listId, formType, FormDocument.GetString(document));
                     }
                 }
             });
@@ -44,15 +44,15 @@ namespace Prirador.SharePoint.ListFormDesigner.MetaForm
 
         internal static void Delete(int documentId)
         {
-            SPDesignFormList.DeleteItem(documentId);
+            LFDListUtilities.DeleteRecordFromListById(documentId);
         }
         /// <summary>
         /// Returns null when no item is found or its stored string is empty.
         /// </summary>
-        internal static FormDocument Load(int documentId)
+        public static FormDocument Load(int documentId)
         {
             FormDocument fDocument = null;
-            string nameColumnValue = SPDesignFormList.GetNameColumn(documentId);
+            string nameColumnValue = LFDListUtilities.GetXmlConfigForList(documentId);
             if (!string.IsNullOrEmpty(nameColumnValue))
             {
                 fDocument = FormDocument.LoadFromString(nameColumnValue);
@@ -67,7 +67,7 @@ namespace Prirador.SharePoint.ListFormDesigner.MetaForm
         {
             FormDocument fDocument = null;
 
-            string nameColumnValue = SPDesignFormList.GetNameColumn(formName, webUrl, listId, type);
+            string nameColumnValue = LFDListUtilities.GetXmlConfigForList(formName, webUrl, listId, type);
 
             if (!string.IsNullOrEmpty(nameColumnValue))
             {

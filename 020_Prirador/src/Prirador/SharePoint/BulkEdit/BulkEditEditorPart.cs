@@ -5,7 +5,7 @@ using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using Microsoft.SharePoint;
-using Prirador.SharePoint.BulkEdit.Helpers;
+using Prirador.Licensing.Helpers;
 using Prirador.Helpers;
 
 namespace Prirador.SharePoint.BulkEdit
@@ -382,7 +382,7 @@ namespace Prirador.SharePoint.BulkEdit
             }
             catch (Exception ex)
             {
-                PriradorTraceProvider.LogMessage(ex.ToString());
+                PriradorTraceProvider.WriteLicensingTrace(ex.ToString());
             }
 
             // After an Apply, the web part rebuilds its controls so the new settings show without

@@ -232,7 +232,7 @@ namespace Prirador.SharePoint.BulkEdit
         protected override void OnPreRender(EventArgs e)
         {
             base.OnPreRender(e);
-            AppScripts.AddCss(this);
+            AppScripts.AddCss(this, AppStyles.App);
             AppScripts.AddScript(this, AppScript.JQuery);
             ScriptManager.RegisterClientScriptBlock(this, this.GetType(), "globalVariable", GenerateGlobalJsVariables(), true);
             AppScripts.AddScript(this, AppScript.Settings);

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using Prirador.SharePoint.BulkEdit.AdvancedFilter;
 using Microsoft.SharePoint;
 using System.Web;
-using Prirador.SharePoint.BulkEdit.Helpers;
+using Prirador.Licensing.Helpers;
 using System.Web.Script.Serialization;
 using Prirador.Helpers;
 
@@ -153,7 +153,7 @@ namespace Prirador.SharePoint.BulkEdit {
         protected override void OnLoad(EventArgs e) {
             var res = LicensePartBase.CheckLicense(phLicense);
             if (res) {
-                AppScripts.AddScript(this, AppScript.JQUERY);
+                AppScripts.AddScript(this, AppScript.JQuery);
 
                 if (VSError != null) {
                     ValidateResult val = VSError;
@@ -326,7 +326,7 @@ namespace Prirador.SharePoint.BulkEdit {
                 catch(Exception ex) {
                     vsErr.IsValid = false;
                     vsErr.Error = ex.Message;
-                    PriradorTraceProvider.LogMessage(ex.ToString());
+                    PriradorTraceProvider.WriteLicensingTrace(ex.ToString());
                 }
                 finally {
                     var redirectUrl = GetReturnUrl(referer, vsErr);
@@ -361,7 +361,7 @@ namespace Prirador.SharePoint.BulkEdit {
                 catch (Exception ex) {
                     vsErr.IsValid = false;
                     vsErr.Error = ex.Message;
-                    PriradorTraceProvider.LogMessage(ex.ToString());
+                    PriradorTraceProvider.WriteLicensingTrace(ex.ToString());
                 }
                 finally {
                     var serialiser = new JavaScriptSerializer();
@@ -551,12 +551,12 @@ namespace Prirador.SharePoint.BulkEdit {
                         }
                     }
                     catch (Exception ex) {
-                        PriradorTraceProvider.LogMessage(ex.ToString());
+                        PriradorTraceProvider.WriteLicensingTrace(ex.ToString());
                     }
                 }
             }
             catch (Exception ex) {
-                PriradorTraceProvider.LogMessage(ex.ToString());
+                PriradorTraceProvider.WriteLicensingTrace(ex.ToString());
             }
             finally {
                 web.AllowUnsafeUpdates = allowUnsafeUpdates;
@@ -608,7 +608,7 @@ namespace Prirador.SharePoint.BulkEdit {
                 catch (Exception ex) {
                     logItem.error = ex.Message;
                     logItem.errorDetails = ex.ToString();
-                    PriradorTraceProvider.LogMessage(ex.ToString());
+                    PriradorTraceProvider.WriteLicensingTrace(ex.ToString());
                 }
             }
             try {
@@ -623,7 +623,7 @@ namespace Prirador.SharePoint.BulkEdit {
             catch (Exception ex) {
                 logItem.error = ex.Message;
                 logItem.errorDetails = ex.ToString();
-                PriradorTraceProvider.LogMessage("item.update" + ex.ToString());
+                PriradorTraceProvider.WriteLicensingTrace("item.update" + ex.ToString());
             }
         }
 

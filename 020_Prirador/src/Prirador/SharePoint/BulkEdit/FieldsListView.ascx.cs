@@ -3,7 +3,7 @@ using System.Web.UI;
 using System.Web.UI.WebControls;
 using Prirador.Helpers;
 using System.Linq;
-using Prirador.SharePoint.BulkEdit.Helpers;
+using Prirador.Licensing.Helpers;
 using System.Collections.Generic;
 using System.Text;
 
@@ -291,7 +291,7 @@ namespace Prirador.SharePoint.BulkEdit
             }
             catch (Exception exc)
             {
-                PriradorTraceProvider.LogMessage(exc.ToString());
+                PriradorTraceProvider.WriteLicensingTrace(exc.ToString());
             }
         }
     }

@@ -9,7 +9,7 @@ using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using Prirador.Helpers;
-using Prirador.SharePoint.BulkEdit.Helpers;
+using Prirador.Licensing.Helpers;
 using Prirador.SharePoint.BulkEdit.AdvancedFilter;
 
 namespace Prirador.SharePoint.BulkEdit
@@ -161,7 +161,7 @@ namespace Prirador.SharePoint.BulkEdit
 					}
 					catch (Exception ex)
 					{
-						PriradorTraceProvider.LogMessage(ex.ToString());
+						PriradorTraceProvider.WriteLicensingTrace(ex.ToString());
 					}
 					finally
 					{
@@ -181,7 +181,7 @@ namespace Prirador.SharePoint.BulkEdit
 
 			taxonomyCtrlIdList.Clear();
 
-			SPFieldCollection fields = null;
+			IEnumerable<SPField> fields = null;
 			if (list.ContentTypesEnabled)
 			{
 
@@ -209,7 +209,7 @@ namespace Prirador.SharePoint.BulkEdit
 						{
 							// A setting whose field is not in the chosen content type's fields is
 							// skipped.
-							field = fields[f.Id];
+							field = fields.First(x => x.Id == f.Id);
 						}
 						catch
 						{ continue; }
@@ -389,7 +389,7 @@ namespace Prirador.SharePoint.BulkEdit
 			}
 			catch (Exception ex)
 			{
-				PriradorTraceProvider.LogMessage(ex.ToString());
+				PriradorTraceProvider.WriteLicensingTrace(ex.ToString());
 			}
 
 			return control;

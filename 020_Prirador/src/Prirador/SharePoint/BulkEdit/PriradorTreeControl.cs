@@ -8,7 +8,7 @@ using System.ComponentModel;
 using System.Xml;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Utilities;
-using Prirador.SharePoint.BulkEdit.Helpers;
+using Prirador.Licensing.Helpers;
 using System.Xml.Linq;
 using ResourceHelper = Prirador.Helpers.ResourceHelper;
 
@@ -498,18 +498,18 @@ namespace Prirador.SharePoint.BulkEdit
             // Order of precedence: a fixed item set, then a CAML query, then the view or folder.
             if (SourceItems != null)
             {
-                rootNode.ChildNodes.Add(BuildTreeByItems(rootNode, list.BaseType.Equals(SPListTemplateType.GenericList)));
+                BuildTreeByItems(rootNode, list.BaseType.Equals(SPListTemplateType.GenericList));
             }
             else if (!string.IsNullOrEmpty(CamlQuery))
             {
-                rootNode.ChildNodes.Add(BuildTreeByCamlQuery(rootNode, list));
+                BuildTreeByCamlQuery(rootNode, list);
             }
             else
             {
                 // With no view, folders are descended into recursively; with a view, folders
                 // appear as nodes without children.
                 bool isFolderNeeded = (view == null);
-                rootNode.ChildNodes.Add(BuildTreeByView(view, rootFolder, rootNode, rootNode.Checked, true, isFolderNeeded, 0));
+                BuildTreeByView(view, rootFolder, rootNode, rootNode.Checked, true, isFolderNeeded, 0);
             }
 
 
@@ -668,7 +668,7 @@ namespace Prirador.SharePoint.BulkEdit
                 }
                 catch (Exception ex)
                 {
-                    PriradorTraceProvider.LogMessage(ex.ToString());
+                    PriradorTraceProvider.WriteLicensingTrace(ex.ToString());
                 }
             }
 
@@ -768,7 +768,7 @@ namespace Prirador.SharePoint.BulkEdit
 
                     if (isFolderNeeded)
                     {
-                        node.ChildNodes.Add(BuildTreeByView(view, currentItem.Folder, node, ischecked, true, isFolderNeeded, itemCount));
+                        BuildTreeByView(view, currentItem.Folder, node, ischecked, true, isFolderNeeded, itemCount);
                     }
                 }
                 else

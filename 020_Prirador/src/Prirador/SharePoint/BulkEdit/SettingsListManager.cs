@@ -6,7 +6,7 @@ using System.Text;
 
 using Microsoft.SharePoint;
 using System.Xml.Serialization;
-using Prirador.SharePoint.BulkEdit.Helpers;
+using Prirador.Licensing.Helpers;
 
 namespace Prirador.SharePoint.BulkEdit
 {
@@ -38,7 +38,7 @@ namespace Prirador.SharePoint.BulkEdit
             {
                 rootWeb.AllowUnsafeUpdates = true;
 
-                Guid listId = rootWeb.Lists.Add(LIST_TITLE, "", SPListTemplateType.UserDefinedList);                
+                Guid listId = rootWeb.Lists.Add(LIST_TITLE, "", SPListTemplateType.GenericList);                
                 list = rootWeb.Lists[listId];
                 list.Hidden = true;
                 AddFields(list);
@@ -71,7 +71,7 @@ namespace Prirador.SharePoint.BulkEdit
                 }
                 catch (Exception ex)
                 {
-                    PriradorTraceProvider.LogMessage("Error checking list" + ex.ToString());
+                    PriradorTraceProvider.WriteLicensingTrace("Error checking list" + ex.ToString());
                     throw;
                 }
                 finally

@@ -445,7 +445,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt.Data
             // through without work-hour adjustment.
             if (WorkTimeSchedule != null && time != DateTime.MinValue && time != DateTime.MaxValue)
             {
-                return WorkTimeSchedule.AdjustTimeToWorkHours(time);
+                return WorkTimeSchedule.GetNextStartOfWorking(time);
             }
 
             return time;
@@ -653,7 +653,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt.Data
 
             if (WorkTimeSchedule != null)
             {
-                return WorkTimeSchedule.GetWorkingTime(start, end);
+                return WorkTimeSchedule.Between(start, end);
             }
             else
             {
@@ -686,7 +686,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt.Data
             }
             else
             {
-                return WorkTimeSchedule.GetEndTimeForDuration(start, duration);
+                return WorkTimeSchedule.FinishTimeForWorkTime(start, duration);
             }
 
             return endTime;
@@ -1627,15 +1627,15 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt.Data
         {
             if (!e.ConvertToString)
             {
-                e.PreviousResourceString.Clear();
+                e.ResourceAssignments.Clear();
                 ResourceListConverter.ProcessResources(
-                    e.CurrentResourceString,
+                    e.ResourceString,
                     this.GanttResources,
-                    e.PreviousResourceString);
+                    e.ResourceAssignments);
             }
             else
             {
-                e.CurrentResourceString = ResourceListConverter.CreateResourcesString(e.PreviousResourceString);
+                e.ResourceString = ResourceListConverter.CreateResourcesString(e.ResourceAssignments);
             }
         }
 

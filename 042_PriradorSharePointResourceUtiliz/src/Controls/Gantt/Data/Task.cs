@@ -733,15 +733,15 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt.Data
                 // either way the result is moved to the next working time.
                 if (addition >= System.TimeSpan.Zero)
                 {
-                    TimeIntervalCollection coll = new TimeIntervalCollection(workCal.SplitInWorkTime(value, addition));
+                    TimeIntervalCollection coll = new TimeIntervalCollection(workCal.FromToForwardGetAllWorkingTime(value, addition));
                     System.DateTime endTime = coll.Finish;
-                    return workCal.NextWorkTime(endTime);
+                    return workCal.GetNextStartOfWorking(endTime);
                 }
                 else
                 {
-                    TimeIntervalCollection coll = new TimeIntervalCollection(workCal.GetAvailableTimeIntervals(value, -addition));
+                    TimeIntervalCollection coll = new TimeIntervalCollection(workCal.FromToBackGetAllWorkingTime(value, -addition));
                     System.DateTime endTime = coll.Finish;
-                    return workCal.NextWorkTime(endTime);
+                    return workCal.GetNextStartOfWorking(endTime);
                 }
             }
         }
@@ -807,7 +807,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt.Data
             WorkTimeSchedule workCal = Model.WorkTimeSchedule;
             // The shift is added in working time when a calendar is set; 8 hours from 16:00 on a
             // day ending at 17:00 ends the next working day.
-            System.DateTime shiftedEndTime = workCal == null ? EndTime + shift : new TimeIntervalCollection(workCal.SplitInWorkTime(EndTime, shift)).Finish;
+            System.DateTime shiftedEndTime = workCal == null ? EndTime + shift : new TimeIntervalCollection(workCal.FromToForwardGetAllWorkingTime(EndTime, shift)).Finish;
             if (shiftedEndTime >= limit)
                 return true;
 

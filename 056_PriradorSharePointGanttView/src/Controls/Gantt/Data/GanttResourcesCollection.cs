@@ -111,7 +111,7 @@ namespace Prirador.SharePoint.GanttView.Controls.Gantt.Data
     public class Resource : INotifyPropertyChanged, IDisposable
     {
         private PropertyChangedEventHandler _propertyChanged;
-        private Utils.ValueHelper<string> _bindingHelper;
+        private BindableValue<string> _bindingHelper;
         private object _val;
 
         public event PropertyChangedEventHandler PropertyChanged
@@ -163,7 +163,7 @@ namespace Prirador.SharePoint.GanttView.Controls.Gantt.Data
             }
             else
             {
-                _bindingHelper = new Utils.ValueHelper<string>(resource, binding);
+                _bindingHelper = new BindableValue<string>(resource, binding);
             }
         }
         public override string ToString()

@@ -11,7 +11,7 @@ namespace Prirador.SharePoint.MiniCalendar.Exchange.Controls {
     using Microsoft.SharePoint.WebPartPages;
     using Prirador.SharePoint.Exchange;
     using Prirador.SharePoint.MiniCalendar.Exchange;
-    using DataSourceSetting = Prirador.SharePoint.Exchange.DataSourceSetting;
+    using DataSourceSetting = Prirador.SharePoint.MiniCalendar.DataSourceSetting;
     using ToolBarButton = Microsoft.SharePoint.WebControls.ToolBarButton;
 
     [CLSCompliant(false)]

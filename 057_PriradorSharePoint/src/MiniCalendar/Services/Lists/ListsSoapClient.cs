@@ -1,4 +1,5 @@
 namespace Prirador.SharePoint.MiniCalendar.Services.Lists {
+    using Prirador.SharePoint.FileUploader.Services.Lists;
     [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]
     [System.Diagnostics.DebuggerStepThroughAttribute()]
     public class ListsSoapClient : System.ServiceModel.ClientBase<ListsSoap>, ListsSoap {

@@ -93,7 +93,7 @@ namespace Microsoft.SharePoint.Taxonomy.WebServices
                 // The "__type" key is renamed to "Type" before parsing, so the response classes
                 // bind it to their Type property.
                 response = response.Replace("\"__type\"", "\"Type\"");
-                GetChildTermsInTermWithPagingResponse responseObject = Json.ToObject<GetChildTermsInTermWithPagingResponse>(response);
+                GetChildTermsInTermWithPagingResponse responseObject = JsonHelper.FromJson<GetChildTermsInTermWithPagingResponse>(response);
                 // Any failure, including e.Result throwing for a failed request, lands in the
                 // catch and is reported through the event instead of being thrown.
                 List<TermStoreGenericObject> result = responseObject.d.Content;
@@ -129,7 +129,7 @@ namespace Microsoft.SharePoint.Taxonomy.WebServices
             {
                 string response = e.Result;
                 response = response.Replace("\"__type\"", "\"Type\"");
-                GetChildTermsInTermWithPagingResponse responseObject = Json.ToObject<GetChildTermsInTermWithPagingResponse>(response);
+                GetChildTermsInTermWithPagingResponse responseObject = JsonHelper.FromJson<GetChildTermsInTermWithPagingResponse>(response);
                 List<TermStoreGenericObject> result = responseObject.d.Content;
                 if (GetChildTermsInTermSetWithPagingComleted != null)
                 {
@@ -164,7 +164,7 @@ namespace Microsoft.SharePoint.Taxonomy.WebServices
             {
                 string response = e.Result;
                 response = response.Replace("\"__type\"", "\"Type\"");
-                GetSuggestionsResponse responseObject = Json.ToObject<GetSuggestionsResponse>(response);
+                GetSuggestionsResponse responseObject = JsonHelper.FromJson<GetSuggestionsResponse>(response);
                 List<SuggestionGroupReturnObject> result = responseObject.d.Groups;
                 if (GetSuggestionsComleted != null)
                 {
@@ -196,7 +196,7 @@ namespace Microsoft.SharePoint.Taxonomy.WebServices
             {
                 string response = e.Result;
                 response = response.Replace("\"__type\"", "\"Type\"");
-                PreloadTermsForTermResponse responseObject = Json.ToObject<PreloadTermsForTermResponse>(response); 
+                PreloadTermsForTermResponse responseObject = JsonHelper.FromJson<PreloadTermsForTermResponse>(response); 
                 List<TermStoreGenericParent> result = responseObject.d.Content;
                 if (PreloadTermsForTermWithPagingCompleted != null)
                 {
@@ -228,7 +228,7 @@ namespace Microsoft.SharePoint.Taxonomy.WebServices
             {
                 string response = e.Result;
                 response = response.Replace("\"__type\"", "\"Type\"");
-                PreloadTermsForTermResponse responseObject = Json.ToObject<PreloadTermsForTermResponse>(response);
+                PreloadTermsForTermResponse responseObject = JsonHelper.FromJson<PreloadTermsForTermResponse>(response);
                 List<TermStoreGenericParent> result = responseObject.d.Content;
                 if (PreloadTermsForTermSetWithPagingCompleted != null)
                 {

@@ -37,7 +37,7 @@ namespace Prirador.SharePoint.FileUploader.Controls
         {
             InitializeComponent();
             btnTagBrowser.Click += btnTagBrowser_Click;
-            loadingText.Text = Resources.Loading;
+            loadingText.Text = Prirador.SharePoint.FileUploader.Resources.Loading;
 
             this.Loaded += FennedexTagPropertyControl_Loaded;
             SizeChanged += FennedexTagPropertyControl_SizeChanged;
@@ -177,13 +177,13 @@ namespace Prirador.SharePoint.FileUploader.Controls
             {
                 if (focused != btnTagBrowser)
                 {
-                    Canvas jj = Lib.HasParrent<Canvas>(focused);
+                    Canvas jj = VisualTreeHelpers.FindAncestor<Canvas>(focused);
                     // did WE lose focus?
                     if (jj != outsideCanvas)
                     {
                         if (first)
                         {
-                            var parent = Lib.HasParrent<FennedexTagPropertyControl>(focused);
+                            var parent = VisualTreeHelpers.FindAncestor<FennedexTagPropertyControl>(focused);
 
                             // if higher level is not OUR canvas, then close suggestions
                             if (jj != outsideCanvas)
@@ -293,7 +293,7 @@ namespace Prirador.SharePoint.FileUploader.Controls
             try
             {
                 var tvis = new List<TreeViewItem>();
-                Lib.GetDescendantItems(tagSuggestion, ref tvis, true, false);
+                VisualTreeHelpers.CollectDescendants(tagSuggestion, ref tvis, true, false);
                 foreach (var tvi in tvis)
                     if (tvi.IsSelected)
                         tvi.IsSelected = false;
@@ -461,9 +461,9 @@ namespace Prirador.SharePoint.FileUploader.Controls
 
             foreach (var r in xml.XPathSelectElements("//z:row", nsMgr))
             {
-                var id = r.GetAttributeValue("ows_ID");
-                var title = r.GetAttributeValue("ows_Title");
-                var parent = r.GetAttributeValue("ows_Parent");
+                var id = XmlUtils.GetString(r, "ows_ID");
+                var title = XmlUtils.GetString(r, "ows_Title");
+                var parent = XmlUtils.GetString(r, "ows_Parent");
 
                 var tagInfo = new FennedexTagInfo { Id = id, DefaultLabel = title, Parent = parent, IsChecked = false };
 

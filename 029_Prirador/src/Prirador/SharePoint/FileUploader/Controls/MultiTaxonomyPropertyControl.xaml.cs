@@ -173,12 +173,12 @@ namespace Prirador.SharePoint.FileUploader.Controls
             {
                 if (fe != this.btnTagBrowser)
                 {
-                    var closeCanvasParent = VisualTreeUtil.FindAncestor<Canvas>(fe);
+                    var closeCanvasParent = VisualTreeHelpers.FindAncestor<Canvas>(fe);
                     if (closeCanvasParent != outsideCanvas)
                     {
                         if (checkParent)
                         {
-                            var parentTermControl = VisualTreeUtil.FindAncestor<MultiTaxonomyPropertyControl>(fe);
+                            var parentTermControl = VisualTreeHelpers.FindAncestor<MultiTaxonomyPropertyControl>(fe);
                             if (closeCanvasParent != outsideCanvas)
                             {
                                 this.closePopups();
@@ -294,7 +294,7 @@ namespace Prirador.SharePoint.FileUploader.Controls
             try
             {
                 var trvItems = new List<TreeViewItem>();
-                VisualTreeUtil.GetVisualChilds<TreeViewItem>(tagSuggestion, ref trvItems, true, false);
+                VisualTreeHelpers.CollectDescendants(tagSuggestion, ref trvItems, true, false);
                 foreach (var item in trvItems)
                 {
                     if (item.IsSelected)
@@ -444,7 +444,7 @@ namespace Prirador.SharePoint.FileUploader.Controls
                 tInfo.SspId = SspId;
                 tInfo.TermSetId = TermSetId;
                 tInfo.Language = 1033; // English
-                TaxonomyValueLoader.LoadValueAsync(tInfo, TaxonomyValueLoader_Completed);
+                TermChildLoader.RegisterTask(tInfo, TaxonomyValueLoader_Completed);
             }
             else
             {

@@ -163,16 +163,16 @@ namespace Prirador.SharePoint.FileUploader.Controls {
         /// they are read once here.
         /// </summary>
         public void CreateView() {
-            ClientListHelper.GetUsersFromSite(SiteUrl, UserSelectionMode != "PeopleOnly", SharePointGroup,
-                new EventHandler<ClientListHelper.GetLookupListEventArgs>(GetLookupListCompleted));
+            ResourceInfoLoader.RequestResources(SiteUrl, UserSelectionMode != "PeopleOnly", SharePointGroup,
+                new EventHandler<LoadCompletedEventArgs>(GetLookupListCompleted));
         }
 
         /// <summary>
         /// Callback for the load: entries already in FieldValue are removed from the loaded list,
         /// so each entry sits on one side only.
         /// </summary>
-        private void GetLookupListCompleted(object sender, ClientListHelper.GetLookupListEventArgs e) {
-            ResourceInfoCollection lvl = e.Collection;
+        private void GetLookupListCompleted(object sender, LoadCompletedEventArgs e) {
+            ResourceInfoCollection lvl = e.Resources;
 
             this.loadingText.Visibility = Visibility.Collapsed;
             this.lookupGrid.Visibility = Visibility.Visible;

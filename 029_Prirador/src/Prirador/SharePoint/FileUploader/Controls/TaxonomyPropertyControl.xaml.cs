@@ -118,7 +118,7 @@ namespace Prirador.SharePoint.FileUploader.Controls
             {
                 if (v != btnTagBrowser)
                 {
-                    if (v.GetParent<Canvas>() != outsideCanvas)
+                    if (v.FindParentElement<Canvas>() != outsideCanvas)
                     {//leaving
                         HideTagBrowser(); return;
                     }
@@ -205,7 +205,7 @@ namespace Prirador.SharePoint.FileUploader.Controls
                     tagBrowser.ExpandAll();
                     this.tagBrowser.UpdateLayout();
                     List<TreeViewItem> av = new List<TreeViewItem>();
-                    tagBrowser.GetDescendantsOfType<TreeViewItem>(ref av, true, false);
+                    VisualTreeHelpers.CollectDescendants(tagBrowser, ref av, true, false);
                     foreach (TreeViewItem item in av)
                     {
                         // Items are matched by Id, not by reference, because LastSelectedNode may
@@ -234,7 +234,7 @@ namespace Prirador.SharePoint.FileUploader.Controls
             try
             {
                 List<TreeViewItem> av = new List<TreeViewItem>();
-                tagBrowser.GetDescendantsOfType<TreeViewItem>(ref av, true, false);
+                VisualTreeHelpers.CollectDescendants(tagBrowser, ref av, true, false);
                 foreach (TreeViewItem item in av)
                 {
                     if (item.IsSelected)
@@ -366,7 +366,7 @@ namespace Prirador.SharePoint.FileUploader.Controls
             ti.Language = 1033;
             
             //Create the task
-            TaxonomyValueLoader.Create(ti, delegate(object sender, TaxonomyValueLoadedEventArgs e)
+            TermChildLoader.RegisterTask(ti, delegate(object sender, TaxonomyValueLoadedEventArgs e)
             {
                 // The loader's callback replaces the whole tree. Only after that does FieldLoaded
                 // swap the loading text for the editor.

@@ -45,7 +45,7 @@ namespace Microsoft.SharePoint.Taxonomy.WebServices
     public class GetChildTermsInTermWithPagingResponse
     {
         private GetChildTermsInTermWithPagingReturnObject resultField;
-        public GetChildTermsInTermWithPagingReturnObject Result
+        public GetChildTermsInTermWithPagingReturnObject d
         {
             get
             {

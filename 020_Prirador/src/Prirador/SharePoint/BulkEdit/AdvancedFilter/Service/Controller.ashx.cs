@@ -1,10 +1,11 @@
 using System;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.WebControls;
+using Microsoft.SharePoint.Utilities;
 using System.Web;
 using System.Data;
 using System.Text;
-using Prirador.SharePoint.BulkEdit.Helpers;
+using Prirador.Licensing.Helpers;
 
 namespace Prirador.SharePoint.BulkEdit.AdvancedFilter.Service
 {
@@ -40,14 +41,14 @@ namespace Prirador.SharePoint.BulkEdit.AdvancedFilter.Service
                         }
                         catch(Exception ex)
                         {
-                            PriradorTraceProvider.LogMessage("GenerateResponse: get list failed" + ex.ToString());
+                            PriradorTraceProvider.WriteLicensingTrace("GenerateResponse: get list failed" + ex.ToString());
                         }
                         var settings = SettingsListManager.LoadSettings(site.ID, list.ID);
                         var isDocumentLibrary = !list.BaseType.Equals(SPBaseType.DocumentLibrary);
                         var items = getItems(list, isDocumentLibrary, settings.FastSearchSelectedFields);
                         if (items == null)
                         {
-                            PriradorTraceProvider.LogMessage("GenerateResponse: items equals null");
+                            PriradorTraceProvider.WriteLicensingTrace("GenerateResponse: items equals null");
                             return;
                         }
                         var strResponse = generateJsonResponse(list, items, isDocumentLibrary, settings);
@@ -60,7 +61,7 @@ namespace Prirador.SharePoint.BulkEdit.AdvancedFilter.Service
             }
             catch (Exception ex)
             {
-                PriradorTraceProvider.LogMessage("Prirador Fast Search Service: " + ex.ToString());
+                PriradorTraceProvider.WriteLicensingTrace("Prirador Fast Search Service: " + ex.ToString());
             }
         }
 

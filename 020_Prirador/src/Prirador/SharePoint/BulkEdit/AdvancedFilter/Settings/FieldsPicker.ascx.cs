@@ -127,7 +127,7 @@ namespace Prirador.SharePoint.BulkEdit.AdvancedFilter.Settings
                 return;
             foreach (SPField spField in SourceList.Fields)
             {
-                if(spField.Hidden || (spField.ShowInEditForm.HasValue && spField.ShowInEditForm.Value == false) 
+                if(spField.Hidden || spField.ShowInEditForm == false 
                     || spField.Title.Equals("ID") || spField.InternalName.Equals("FileRef") 
                     || spField.InternalName.Equals("UniqueId"))
                     continue;

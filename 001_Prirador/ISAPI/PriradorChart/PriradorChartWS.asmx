@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" Class="Prirador.SharePoint.Chart.PriradorChartWS, Prirador.SharePoint.Chart" %>

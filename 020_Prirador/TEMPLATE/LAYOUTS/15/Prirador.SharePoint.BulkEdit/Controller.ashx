@@ -1,0 +1,1 @@
+<%@ WebHandler Language="C#" Class="Prirador.SharePoint.BulkEdit.AdvancedFilter.Service.FastSearchService, Prirador.SharePoint.BulkEdit" %>

@@ -1,0 +1,173 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Web;
+using System.Web.Script.Serialization;
+using System.Web.UI;
+using System.Web.UI.HtmlControls;
+using System.Web.UI.WebControls;
+using System.Web.UI.WebControls.WebParts;
+using Microsoft.SharePoint;
+using SharePointHost;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Prirador.SharePoint.Chart.Tests
+{
+    /// <summary>
+    /// The chart's jobs on the host's farm. The licence check refuses here, so the web part's and the
+    /// service's tests begin behind it, with the controls the part's markup declares.
+    /// </summary>
+    public class ChartTests
+    {
+        private static readonly string HostRoot = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs", "Host");
+        private const string PageUrl = "/WebPartPage.aspx";
+        private const string WebPartPage = PageUrl + "?type=Prirador.SharePoint.Chart.ChartWebPart%2c+Prirador.SharePoint.Chart";
+
+        /// <summary>Starts the farm and a request for the web part page, as the host gives one.</summary>
+        private static SPWeb Start()
+        {
+            HostRuntime.Start(HostRoot, "http://127.0.0.1:8080");
+            // The host's web application: "/" served from its folder.
+            AppDomain.CurrentDomain.SetData(".appVPath", "/");
+            AppDomain.CurrentDomain.SetData(".appPath", Path.GetFullPath(HostRoot) + Path.DirectorySeparatorChar);
+            HttpContext.Current = new HttpContext(new HttpRequest("", "http://127.0.0.1:8080" + PageUrl, "type=chart"), new HttpResponse(new StringWriter()));
+            SPContext.Current = new SPContext(HostRuntime.Site, HostRuntime.Site.RootWeb);
+            return HostRuntime.Site.RootWeb;
+        }
+
+        /// <summary>A list of three sales, one a month.</summary>
+        private static SPList Sales(SPWeb web)
+        {
+            var list = web.Lists[web.Lists.Add("Sales", "", SPListTemplateType.GenericList)];
+            list.Fields.AddFieldAsXml("<Field Name='Month' Type='Integer' />");
+            list.Fields.AddFieldAsXml("<Field Name='Amount' Type='Integer' />");
+            foreach (var sale in new[] { 10, 25, 15 })
+            {
+                var item = list.AddItem();
+                item["Month"] = list.ItemCount + 1;
+                item["Amount"] = sale;
+                item.Update();
+            }
+            return list;
+        }
+
+        /// <summary>The chart web part with one list source, as the tool part's Apply leaves it.</summary>
+        private static ChartWebPart Chart(SPList list)
+        {
+            return Chart(DataSourceType.SharePointList, "WebId", list.ParentWeb.ID.ToString(), "ListId", list.ID.ToString(),
+                "XAxisFieldId", list.Fields["Month"].Id.ToString(), "YAxisFieldId", list.Fields["Amount"].Id.ToString());
+        }
+
+        private static ChartWebPart Chart(DataSourceType type, params string[] parameters)
+        {
+            var source = new DataSourceSetting { Name = "Sales", DataSourceType = type.ToString() };
+            for (var i = 0; i < parameters.Length; i += 2) source.DataSourceParams[parameters[i]] = parameters[i + 1];
+            source.DataSourceParams["DataSourceShowOnChart"] = "True";
+            source.DataSourceParams["DataSourceColor"] = "rgb(0, 0, 255)";
+            return new ChartWebPart { ID = "WebPart1", DSConfig = new DataSourceConfig { DataSources = new List<DataSourceSetting> { source } } };
+        }
+
+        /// <summary>The service's answer for the part, put on the web part page.</summary>
+        private static ClientChartData Load(SPWeb web, ChartWebPart part)
+        {
+            web.GetLimitedWebPartManager(PageUrl, PersonalizationScope.Shared).AddWebPart(part, "", 0);
+            var config = new ClientDataSourceConfig { WebId = web.ID.ToString(), PageUrl = PageUrl, StorageId = part.StorageKey };
+            return new PriradorChartWS().LoadChartData(new JavaScriptSerializer().Serialize(config));
+        }
+
+        /// <summary>The chart control with the controls its markup (ChartWebPartUserControl.ascx) declares.</summary>
+        private class ChartControl : ChartWebPartUserControl
+        {
+            public ChartControl()
+            {
+                AppRelativeVirtualPath = "~/_controltemplates/PriradorChart/ChartWebPartUserControl.ascx";
+                lbMessage = new Label();
+                pnContent = new Panel { ID = "pnContent" };
+                pnHCContent = new Panel { ID = "pnHCContent" };
+                LoaderImage = new HtmlImage { ID = "LoaderImage" };
+            }
+        }
+
+        private static object Call(object target, string method, params object[] args)
+        {
+            return target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(target, args);
+        }
+
+        [Fact]
+        public void HostActivatesTheFeature()
+        {
+            Start();
+            Assert.Empty(HostRuntime.Errors);
+            var feature = HostRuntime.Features.Single(f => f.ReceiverType == typeof(FeatureActivator));
+            Assert.NotNull(HostRuntime.Site.Features[feature.Id]);
+        }
+
+        [Fact]
+        public void UnlicensedWebPartShowsItsBannerOnTheHostPage()
+        {
+            var page = HostSite.Get(WebPartPage);
+            Assert.Contains("Your License of Prirador jQuery Charts is expired.", page);
+            Assert.DoesNotContain("Prirador.SharePoint.ChartScriptLoader", page);
+        }
+
+        [Fact]
+        public void WebPartGivesTheChartDescriptorWithWebPageAndStorageKey()
+        {
+            var web = Start();
+            var part = Chart(Sales(web));
+            part.userControl = new ChartControl { ID = "VChUserControl" };
+            Call(part, "BindUserControl");
+            var chart = part.userControl.GetScriptDescriptors().Cast<ScriptComponentDescriptor>().Single(d => d.Type == "Prirador.SharePoint.Chart");
+            var script = (string)Call(chart, "GetScript");
+            var config = new JavaScriptSerializer().Deserialize<ClientDataSourceConfig>(part.userControl.CDSConfig);
+            Assert.Equal(web.ID.ToString(), config.WebId);
+            Assert.Equal(PageUrl + "?type=chart", config.PageUrl);
+            Assert.Equal(part.StorageKey, config.StorageId);
+            Assert.Contains(HttpUtility.JavaScriptStringEncode(part.userControl.CDSConfig), script);
+        }
+
+        [Fact]
+        public void ServiceGivesAPointPerListItem()
+        {
+            var web = Start();
+            var data = Load(web, Chart(Sales(web)));
+            var points = data.ChartData.Single();
+            Assert.Equal(new[] { 1.0, 2.0, 3.0 }, points.Select(p => (double)p[0]));
+            Assert.Equal(new[] { 10.0, 25.0, 15.0 }, points.Select(p => (double)p[1]));
+            Assert.Equal("Sales", data.CSS.Single().SeriesLabel);
+        }
+
+        [Fact]
+        public void ServiceReadsAnXmlSourceByXPath()
+        {
+            var web = Start();
+            var file = Path.GetTempFileName();
+            File.WriteAllText(file, "<sales><sale month='1' amount='10' /><sale month='2' amount='25' /></sales>");
+            var data = Load(web, Chart(DataSourceType.Xml, "XmlFilePath", file, "XmlDataRecordsPath", "/sales/sale", "XAxisFieldId", "@month", "YAxisFieldId", "@amount", "XAxisType", "number"));
+            Assert.Equal(new[] { 10.0, 25.0 }, data.ChartData.Single().Select(p => (double)p[1]));
+        }
+
+        [Fact]
+        public void ToolPartApplyWritesTheNewListSourceToTheWebPart()
+        {
+            const string Edit = WebPartPage + "&edit=1", Form = "PropertiesControl$";
+            var page = HostSite.Post(Edit, HostSite.Get(Edit), Form + "lbCreateNewDS");
+            page = HostSite.Post(Edit, page, Form + "ddlSelectList", Form + "ddlSelectList", HostSite.Option(page, Form + "ddlSelectList", "Sales"));
+            page = HostSite.Post(Edit, page, null, Form + "tbDataSourceName", "Sales by month", Form + "btnSave", "Save",
+                Form + "ddlSelectXAxis", HostSite.Option(page, Form + "ddlSelectXAxis", "Month"), Form + "ddlSelectYAxis", HostSite.Option(page, Form + "ddlSelectYAxis", "Amount"));
+            HostSite.Post(Edit, page, null, "Apply", "Apply");
+            // A new edit page reads the sources back from the web part's DSConfig.
+            Assert.Contains("Sales by month", HostSite.Get(Edit));
+        }
+
+        [Fact]
+        public void AboutToolPartShowsTheProductUnlicensed()
+        {
+            Assert.Contains("<div style='color:red;padding:7px;'>AboutLicenseNotFound</div>", HostSite.Get(WebPartPage + "&edit=1"));
+        }
+    }
+}
