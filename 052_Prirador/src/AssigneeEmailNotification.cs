@@ -11,11 +11,12 @@ using Prirador.KanbanTaskManager.Notifications;
 /// E-mail to a single assignee, built from the global template when one is set, otherwise from
 /// localized default text.
 /// </summary>
-internal class AssigneeEmailNotification : EmailNotification
+internal class AssigneeEmailNotification : ESPSendEmailHelper
 {
     private BoardConfig _board;
     private SPItemEventProperties _itemProperties;
     private SPListItem _item;
+    private bool IsCustomTemplate;
 
     internal AssigneeEmailNotification(BoardConfig board, SPItemEventProperties itemEventProperties, SPListItem item, string toEmail, string baseUrl, bool notSend)
         : base(board, itemEventProperties, item, baseUrl, NotificationType.General)
@@ -26,7 +27,7 @@ internal class AssigneeEmailNotification : EmailNotification
         _board = board;
         _itemProperties = itemEventProperties;
         _item = item;
-        NotSend = notSend;
+        CancelSend = notSend;
         // Starts with an empty board list and overrides the General type passed to the base
         // constructor with Assignee.
         Boards = new System.Collections.Generic.List<BoardConfig>();
@@ -52,7 +53,7 @@ internal class AssigneeEmailNotification : EmailNotification
             return;
         }
 
-        string itemName = GetItemTitle();
+        string itemName = GetSimpleTitleItemValue();
         Subject = string.Format(KanbanCulture.Localize("AssignedNotification_Subject", web.Language), itemName);
         Body = globalSettings.AssigneeNotificationMsg;
 
@@ -69,13 +70,13 @@ internal class AssigneeEmailNotification : EmailNotification
                 case "":
                     return;
                 case "RecipientName":
-                    value = GetRecipientUserName(web, this.Names.First());
+                    value = GetRecipientName(web, this.Names.First());
                     break;
                 case "BoardLink":
-                    value = CreateBoardLink(web, _board.Name);
+                    value = GetKanbanBoardLink(web, _board.Name);
                     break;
                 case "TaskLink":
-                    value = CreateTaskLink();
+                    value = GetTaskLink();
                     break;
                 case "EditorName":
                     value = _itemProperties.UserDisplayName;
@@ -87,8 +88,8 @@ internal class AssigneeEmailNotification : EmailNotification
                     break;
             }
 
-            Body = Body.Substring(0, this.tagStart) + value +
-                   Body.Substring(tagEnd);
+            Body = Body.Substring(0, this.start) + value +
+                   Body.Substring(end);
 
         }
     }
@@ -104,13 +105,13 @@ internal class AssigneeEmailNotification : EmailNotification
 
             Guard.ThrowIfNull(web, "SPWeb");
             dbgStr += "GetItemTitle; ";
-            string itemName = GetItemTitle();
+            string itemName = GetSimpleTitleItemValue();
 
             dbgStr += "Subject; ";
             Subject = string.Format(KanbanCulture.Localize("AssignedNotification_Subject", web.Language), itemName);
 
             dbgStr += "recipientName; ";
-            String recipientName = GetRecipientUserName(web, this.Names.First());
+            String recipientName = GetRecipientName(web, this.Names.First());
 
             dbgStr += "editor; ";
             String editor = _itemProperties.UserDisplayName;
@@ -122,7 +123,7 @@ internal class AssigneeEmailNotification : EmailNotification
             // The resource key spelling must match the localization resource exactly; placeholders
             // are task link, editor and board link, in that order.
             sb.Append(string.Format(KanbanCulture.Localize("AssignedrNotification_Body_Text", web.Language),
-                CreateTaskLink(), editor, CreateBoardLink(web, _board.Name)));
+                GetTaskLink(), editor, GetKanbanBoardLink(web, _board.Name)));
             dbgStr += "Body; ";
             Body = sb.ToString();
 

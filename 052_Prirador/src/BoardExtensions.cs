@@ -403,7 +403,7 @@ internal static class BoardExtensions
                 else
                 {
                     // swimlanes or column
-                    if (cond.ConditionField == "swimlane" && conf.Swimlanes.Field.isLookup)
+                    if (cond.ConditionField == "swimlane" && conf.Swimlanes.Field.IsLookupField)
                     {
                         queries.Add(String.Format(queryTemplateForLookup, "Neq", helpName, SecurityElement.Escape(action.Data[index].EffectorField.LookupValue)));
                     } else
@@ -417,7 +417,7 @@ internal static class BoardExtensions
                 // column or swimlanes
                 var fieldName = cond.ConditionField == "column" ? conf.ColumnFieldName :
                     cond.ConditionField == "swimlane" ? conf.Swimlanes.Field.InternalName : "";
-                var isLookup = cond.ConditionField == "swimlane" ? conf.Swimlanes.Field.isLookup : false;
+                var isLookup = cond.ConditionField == "swimlane" ? conf.Swimlanes.Field.IsLookupField : false;
                 if (isLookup && !String.IsNullOrWhiteSpace(cond.LookupValue))
                 {
                     queries.Add(String.Format(queryTemplateForLookup, cond.ConditionOperator, fieldName, SecurityElement.Escape(cond.LookupValue)));

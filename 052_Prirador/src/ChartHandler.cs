@@ -25,7 +25,7 @@ class ChartHandler : ApiHandlerBase
 		_log.Append("Read JSON; ");
 
 		_log.Append("switch HttpMethod");
-		switch (HttpMethod)
+		switch (Method)
 		{
 			case HttpMethod.Post:
 				ProcessData(data);
@@ -35,11 +35,11 @@ class ChartHandler : ApiHandlerBase
 
 	private void ProcessData(string data)
 	{
-		_log.Clear().Append($"params ={{ {string.Join("; ", Request.Params.Keys.Cast<string>().Select(key => key + ": '" + GetQueryParam(key) + "'").ToArray())}}}); ");
+		_log.Clear().Append($"params ={{ {string.Join("; ", RequestParameters.Keys.Cast<string>().Select(key => key + ": '" + GetParameter(key) + "'").ToArray())}}}); ");
 		_log.Append("ProcessPost; ");
 		string result = string.Empty;
 
-		var command = GetQueryParam("c");
+		var command = GetParameter("c");
 		if (command.ToLower() == "getchartsdata")
 		{
 			var chartData = new List<ChartData>();
@@ -47,19 +47,19 @@ class ChartHandler : ApiHandlerBase
 			var filter = SerializeHelper.JSDeserialize<FilterData>(data);
 			// Colours are handed out in series order, so the same column can get a different
 			// colour when earlier columns have no items.
-			var colourGenerator = new ColourGenerator(500);
+			var colourGenerator = new ColorPalette();
 
 			// Each list is opened and queried once per column, so cost grows with columns times
 			// lists.
-			for (int n = 0; n < ColumnDefinitions.Count; n++)
+			for (int n = 0; n < Config.ColumnDefinitions.Count; n++)
 			{
-				foreach (var list in Source.Lists)
+				foreach (var list in Config.Source.Lists)
 				{
 					_log.Append($"; loop Lists");
 					// Get fields for values
 					var fields = new List<Tuple<string, bool>>();
 					_log.Append($"; web.DoesUserHavePermissions");
-					using (var web = OpenWeb(list.URL))
+					using (var web = Site.OpenWeb(list.URL))
 					{
 						if (web.DoesUserHavePermissions(SPBasePermissions.Open))
 						{
@@ -73,7 +73,7 @@ class ChartHandler : ApiHandlerBase
 							{
 								var listDetail = web.Lists.GetList(new Guid(list.ListID), false);
 
-								var camlColumnQuery = CAML.Eq(CAML.FieldValue(ColumnFieldName, "Choice", ColumnDefinitions[n].Value, ""));
+								var camlColumnQuery = CAML.Eq(CAML.FieldValue(Config.ColumnFieldName, "Choice", Config.ColumnDefinitions[n].Value, ""));
 								fields.AddRange(listDetail.Fields.Cast<SPField>().Where(x => !x.Hidden && x is SPFieldNumber)
 									.Select(x => Tuple.Create(x.InternalName, ((SPFieldNumber)x).ShowAsPercentage)));
 								string filterCaml = string.Empty;
@@ -90,11 +90,11 @@ class ChartHandler : ApiHandlerBase
 									//Filter apply to UseView
 									var useFilterViewList = filter.UseFilterView(listDetail.ID);
 									SPView currentView = listDetail.DefaultView;
-									if (DefaultView != null)
+									if (Config.DefaultView != null)
 									{
 										var listName = listDetail.ID.ToString();
-										if (DefaultView.ContainsKey(listName))
-											currentView = listDetail.Views.Cast<SPView>().FirstOrDefault(x => x.ID.ToString() == DefaultView[listName]); //Get view
+										if (Config.DefaultView.ContainsKey(listName))
+											currentView = listDetail.Views.Cast<SPView>().FirstOrDefault(x => x.ID.ToString() == Config.DefaultView[listName]); //Get view
 									}
 									// When the filter names a view for this list, that view wins
 									// over the configured default; a view id that matches nothing
@@ -153,7 +153,7 @@ class ChartHandler : ApiHandlerBase
 
 									foreach (var liDetailItem in liDetailItems)
 									{
-										var userFieldName = FieldHelper.GetInternalName(liDetailItem.Fields, UserField);
+										var userFieldName = FieldHelper.GetInternalName(liDetailItem.Fields, Config.UserField);
 										// An item is kept when at least one of its assigned people
 										// is among the posted users; an empty or missing user list
 										// keeps every item.
@@ -167,7 +167,7 @@ class ChartHandler : ApiHandlerBase
 
 										chartData.Add(new ChartData()
 										{
-											name = ColumnDefinitions[n].Value,
+											name = Config.ColumnDefinitions[n].Value,
 											userId = userIds.Count() > 0 ? string.Join(";", userIds.ToArray()) : "0",
 											fieldData = new List<ChartFieldData>()
 										});
@@ -218,7 +218,7 @@ class ChartHandler : ApiHandlerBase
 
 				responseChartData.Add(new SerieModel()
 				{
-					color = colourGenerator.NextColour(),
+					color = colourGenerator.TakeNextColor(),
 					count = x.Count(),
 					groups = userCount,
 					name = x.Key.name,
@@ -236,6 +236,6 @@ class ChartHandler : ApiHandlerBase
 		}
 
 
-		JSEnd(result);
+		WriteResponse(result);
 	}
 }

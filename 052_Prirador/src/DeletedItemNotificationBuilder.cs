@@ -7,7 +7,7 @@ using Prirador.KanbanTaskManager.Notifications;
 /// <summary>
 /// Notifications builder for ItemDelete
 /// </summary>
-internal class DeletedItemNotificationBuilder : INotificationsBuilder
+internal class DeletedItemNotificationBuilder : INotificationProvider
 {
     SPWeb _SPWeb;
     SPItemEventProperties _itemEventProperties;

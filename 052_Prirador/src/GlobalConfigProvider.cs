@@ -38,14 +38,14 @@ class GlobalConfigProvider
             StringBuilder sb = new StringBuilder();
             // The language choice below reads the name of the given site, so it needs a site
             // passed to the constructor.
-            KanbanCulture.CurretWeb = this.web;
+            KanbanCulture.CurrentWeb = this.web;
             // The placeholder text depends on the site name: "pl" and "ru" get their own wording,
             // every other name gets the English text.
-            var defaultTaskMessage = (KanbanCulture.CurretWeb.Name == "pl" ? "Link zadania" : (KanbanCulture.CurretWeb.Name == "de" ? @"Task Link" :
-            (KanbanCulture.CurretWeb.Name == "ru" ? "Ссылка на задачу" : @"Task Link")));
+            var defaultTaskMessage = (KanbanCulture.CurrentWeb.Name == "pl" ? "Link zadania" : (KanbanCulture.CurrentWeb.Name == "de" ? @"Task Link" :
+            (KanbanCulture.CurrentWeb.Name == "ru" ? "Ссылка на задачу" : @"Task Link")));
 
-            var defaultBoardMessage = (KanbanCulture.CurretWeb.Name == "pl" ? "Link do tablicy" : (KanbanCulture.CurretWeb.Name == "de" ? @"Board Link" :
-            (KanbanCulture.CurretWeb.Name == "ru" ? "Ссылка на доску" : @"Board Link")));
+            var defaultBoardMessage = (KanbanCulture.CurrentWeb.Name == "pl" ? "Link do tablicy" : (KanbanCulture.CurrentWeb.Name == "de" ? @"Board Link" :
+            (KanbanCulture.CurrentWeb.Name == "ru" ? "Ссылка на доску" : @"Board Link")));
 
              // The placeholders are non-editable spans whose tag attribute (TaskLink, EditorName,
              // BoardLink) marks where the real values go.

@@ -13,10 +13,10 @@ internal class GroupedChartHandler : ApiHandlerBase
 
     protected override void ProcessRequest()
     {
-        var colValues = QueryField("columnValues");
-        var colField = QueryField("columnField");
-        var whoField = QueryField("userField");
-        var connection = QueryField("connection");
+        var colValues = GetParameter("columnValues");
+        var colField = GetParameter("columnField");
+        var whoField = GetParameter("userField");
+        var connection = GetParameter("connection");
 
         if (!string.IsNullOrEmpty(connection))
             connection = HttpUtility.UrlDecode(connection);
@@ -29,7 +29,7 @@ internal class GroupedChartHandler : ApiHandlerBase
 
         var res = GetEntryData(colField, arrValues, whoField, connection);
         var serialized = SerializeHelper.Serialize(res);
-        Response(serialized);
+        WriteResponse(serialized);
     }
 
 
@@ -60,9 +60,9 @@ internal class GroupedChartHandler : ApiHandlerBase
         {
             string color = string.Empty;
 
-            if (g.Key == columnValues.First()) color = defaultColors.RedColor();
-            else if (g.Key == columnValues.Last()) color = defaultColors.GreenColor();
-            else color = defaultColors.BlueColor();
+            if (g.Key == columnValues.First()) color = defaultColors.GetRedColor();
+            else if (g.Key == columnValues.Last()) color = defaultColors.GetGreenColor();
+            else color = defaultColors.GetBlueColor();
 
             var serie = new SerieModel(g.Key, color, 1)
             {

@@ -15,7 +15,7 @@ class KanbanBoardCreator : ApiHandlerBase
         : base(context)
     { }
 
-    protected override void CreateBoard()
+    protected override void ProcessRequest()
     {
         var BoardSettings = RequestBody;
         var newBoard = Prirador.KanbanTaskManager.Model.Boards.NewBoardModel.FromJson(BoardSettings);
@@ -24,12 +24,12 @@ class KanbanBoardCreator : ApiHandlerBase
         {
             if (!Web.DoesUserHavePermissions(SPBasePermissions.ManageLists))
             {
-                WriteTextResponse("{\"err\":\"User does not have permissions to create a list\"}");
+                WriteResponse("{\"err\":\"User does not have permissions to create a list\"}");
                 return;
             }
             var boardConfig = this.CreateNewBoardConfig(Web, newBoard.Name);
-            this.GetAppSetting(newBoard).SaveSetting(boardConfig.ToJson());
-            WriteTextResponse(BoardSettings);
+            this.CreateBoard(newBoard).SaveConfig(boardConfig.ToJson());
+            WriteResponse(BoardSettings);
         });
 
     }
@@ -51,10 +51,10 @@ class KanbanBoardCreator : ApiHandlerBase
         var guid = web.Lists.Add(ListName, string.Empty, SPListTemplateType.TasksWithTimelineAndHierarchy);
         var list = web.Lists[guid];
         list.EnableVersioning = true;
-        var KanbanCommentsTitle = (KanbanCulture.CurrentCulture.Name == "pl") ? "Komentarze do kart": (KanbanCulture.CurrentCulture.Name == "de") ? "Kanban Kommentare" : "Kanban Comments" ;
-        var KanbanLabelsTitle = (KanbanCulture.CurrentCulture.Name == "pl") ? "Etykiety" : (KanbanCulture.CurrentCulture.Name == "de") ? "Etiketten" : "Labels";
-        var KanbanDefaultLabel = (KanbanCulture.CurrentCulture.Name == "pl") ? "Domyślna" : (KanbanCulture.CurrentCulture.Name == "de") ? "Standard" : "Default";
-        var KanbanProjectsTitle = (KanbanCulture.CurrentCulture.Name == "pl") ? "Projekt" : (KanbanCulture.CurrentCulture.Name == "de") ? "Projekt" : "Project";
+        var KanbanCommentsTitle = (KanbanCulture.Culture.Name == "pl") ? "Komentarze do kart": (KanbanCulture.Culture.Name == "de") ? "Kanban Kommentare" : "Kanban Comments" ;
+        var KanbanLabelsTitle = (KanbanCulture.Culture.Name == "pl") ? "Etykiety" : (KanbanCulture.Culture.Name == "de") ? "Etiketten" : "Labels";
+        var KanbanDefaultLabel = (KanbanCulture.Culture.Name == "pl") ? "Domyślna" : (KanbanCulture.Culture.Name == "de") ? "Standard" : "Default";
+        var KanbanProjectsTitle = (KanbanCulture.Culture.Name == "pl") ? "Projekt" : (KanbanCulture.Culture.Name == "de") ? "Projekt" : "Project";
 
         list.Fields.AddFieldAsXml("<Field Type='Note' RichText='TRUE'  RichTextMode='FullHtml'  AppendOnly='TRUE'  Name='KanbanComments' DisplayName='" + KanbanCommentsTitle + "' InternalName='KanbanComments' StaticName='KanbanComments' ID='" + notes_ID + "' AllowDeletion='TRUE' />", false, SPAddFieldOptions.AddFieldInternalNameHint);
         list.Fields.AddFieldAsXml("<Field Type='MultiChoice' DisplayName='"+KanbanLabelsTitle+"' Required='FALSE' FillInChoice='FALSE' ID='" + labels_ID + "' InternalName='KanbanLabels'  StaticName='KanbanLabels' Name='KanbanLabels'><Default></Default><CHOICES><CHOICE>" + KanbanDefaultLabel + " </CHOICE></CHOICES></Field>", false, SPAddFieldOptions.AddFieldInternalNameHint);
@@ -70,7 +70,7 @@ class KanbanBoardCreator : ApiHandlerBase
         }
         list.Update();
         var demoItem = list.AddItem();
-        demoItem["Title"] = (KanbanCulture.CurrentCulture.Name == "pl") ? "Przykładowe zadanie" : (KanbanCulture.CurrentCulture.Name == "de") ? "Willkommen bei Prirador Kanban" : "Welcome To Prirador Kanban";
+        demoItem["Title"] = (KanbanCulture.Culture.Name == "pl") ? "Przykładowe zadanie" : (KanbanCulture.Culture.Name == "de") ? "Willkommen bei Prirador Kanban" : "Welcome To Prirador Kanban";
         if (web.CurrentUser != null)
         {
             demoItem["AssignedTo"] = web.CurrentUser.ID;

@@ -26,7 +26,7 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
             {
               SPList list1 = web1.Lists.GetList(Owner.ListId, false);
               SPListItem objListItem = list1.GetItemById(Owner.ItemId);
-              KanbanItemsProvider kanbanItemsProvider = new KanbanItemsProvider(new SwimlaneProvider(Owner.Config, Owner.Site, Owner.Log), Owner.CurrentUser.ID, Owner.Config);
+              KanbanItemsProvider kanbanItemsProvider = new KanbanItemsProvider(new SwimlaneProvider(Owner.Config, Owner.Site, Owner.ViewType), Owner.CurrentUser.ID, Owner.ViewType);
               string str = Owner.GetParameter("swimlane");
               Owner.TraceLog.Append("fSwimlane=" + str + ";");
               var objItem = kanbanItemsProvider.Create(objListItem, false, str);
@@ -55,7 +55,7 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
               // used. A leading '|' (index 0) skips this and the whole string is used as the name.
               if (str1.IndexOf('|') > 0)
                 str1 = str1.Split('|').FirstOrDefault(field => FieldHelper.FindField(list2.Fields, field) != null);
-              Owner.Log.Append("foreach versions; ");
+              Owner.TraceLog.Append("foreach versions; ");
               foreach (SPListItemVersion row in versions1)
               {
                 // Versions where the field is empty are skipped, so the output only has versions
@@ -76,7 +76,7 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
             {
               SPServices spServices = new SPServices(spSite, web1, Owner.TraceLog, Owner.Config);
               List<HistoryItem> runval = new List<HistoryItem>();
-              string[] array1 = Owner.Config.GetFieldNames().Except(Constants.ReservedFieldNames).ToArray();
+              string[] array1 = Owner.Config.GetRequiredFieldNames().Except(Constants.ReservedFieldNames).ToArray();
               List<FieldData> fields = spServices.GetFields(web1, Owner.ListId, (string) null);
               SPListItemVersionCollection source = web1.Lists[Owner.ListId].GetItemById(Owner.ItemId).Versions;
               Dictionary<string, string> dictionary1 = new Dictionary<string, string>();
@@ -481,7 +481,7 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
               var versionLimit = Owner.GetVersionLimit();
               var excludedUsers = Owner.GetExcludedUsers();
               var runblock = new List<HistoryItem>();
-              var fields1 = Owner.Config.GetFieldNames().Except(Constants.ReservedFieldNames).ToArray();
+              var fields1 = Owner.Config.GetRequiredFieldNames().Except(Constants.ReservedFieldNames).ToArray();
 
               Owner.Config.Source.Lists.ForEach(l =>
               {

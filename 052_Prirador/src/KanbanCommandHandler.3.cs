@@ -14,6 +14,7 @@ using Prirador.KanbanTaskManager.Entities;
 using Prirador.KanbanTaskManager.Helpers;
 using Prirador.KanbanTaskManager.Model;
 using Prirador.KanbanTaskManager.Model.Dto;
+using FilterDefinition = Prirador.KanbanTaskManager.Configuration.v3.FilterDefinition;
 
 internal partial class KanbanCommandHandler : ApiHandlerBase
 {
@@ -46,7 +47,7 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
         public static BoardExtensions.WebListItemHandler LookupKeySelector;
         public static Func<FileInfo, bool> LogFilePredicate;
         public static Func<FileInfo, DateTime> FileWriteTimeSelector;
-        public static Func<SPWeb, WebInfoTuple<Guid, string, string>> WebInfoSelector;
+        public static Func<SPWeb, Tuple<Guid, string, string>> WebInfoSelector;
         public static Func<SPList, bool> DocumentLibraryPredicate;
         public static Func<SPListItem, bool> AspxItemPredicate;
         public static Func<SPList, IEnumerable<SPListItem>> ListItemsSelector;
@@ -146,9 +147,9 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
             return file.LastWriteTime;
         }
 
-        internal WebInfoTuple<Guid, string, string> GetWebInfo(SPWeb web)
+        internal Tuple<Guid, string, string> GetWebInfo(SPWeb web)
         {
-            return new WebInfoTuple<Guid, string, string>(web.ID, web.Title, web.ServerRelativeUrl);
+            return new Tuple<Guid, string, string>(web.ID, web.Title, web.ServerRelativeUrl);
         }
 
         internal bool IsDocumentLibrary(SPList list)
@@ -607,7 +608,7 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
             {
                 DebugInfo.DataEventReceivers.Add(sPEventReceiverDefinition.Name);
                 DebugInfo.DataEventReceivers.Add(sPEventReceiverDefinition.Assembly);
-                foreach (WebPartInfo webPartInfo in WebPartLocator.FindWebParts(web, sPEventReceiverDefinition.Id))
+                foreach (WebPartInfo webPartInfo in WebPartLocator.GetWebPartInfos(web, sPEventReceiverDefinition.Id))
                 {
                     DebugInfo.DataEventReceivers.Add("\t" + webPartInfo.PageURL);
                 }

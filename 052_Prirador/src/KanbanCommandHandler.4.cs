@@ -281,12 +281,12 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
             }
             // The board configuration is built from the template and saved only after the list
             // holds its fields and items.
-            BoardSettings = new BoardConfig(list, BoardTemplateInfo.Board);
+            BoardSettings = new BoardConfig(list);
             Owner.Owner.CreateBoard(new NewBoardModel {
                 Name = BoardSettings.Name,
-                Source = Owner.Owner.ListId,
+                Source = Owner.Owner.PageUrl,
                 WebPartID = Owner.Owner.WebPartId
-            }).Save(BoardSettings.ToJson());
+            }).SaveConfig(BoardSettings.ToJson());
         }
 
         /// <summary>
@@ -297,7 +297,7 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
         {
             var listContext = new ListContext2();
             listContext.List = list;
-            var provider = new SPServices(Owner.Owner.Logger, web, Owner.Owner.TraceLog, Owner.Owner.CurrentUser);
+            var provider = new SPServices(Owner.Owner.Site, web, Owner.Owner.TraceLog, Owner.Owner.Config);
             BoardTemplateSource.Data = new ListData(listContext.List);
             BoardTemplateSource.Data.Fields = provider.GetFieldsData(listContext.List.Fields.Cast<SPField>().ToList());
 
@@ -305,7 +305,7 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
 
             BoardTemplateSource.ContentLength = BoardTemplateSource.Data.ItemCount;
             BoardTemplateSource.IncludeContent = true;
-            var viewFieldNames = CAML.ViewFields(BoardTemplateSource.Data.Fields.Select(x => x.InternalName).ToArray());
+            var viewFieldNames = CAML.ViewFields(BoardTemplateSource.Data.Fields.Select(x => x.internalName).ToArray());
             // Items are queried recursively and ordered by ID, so the index follows ID order. The
             // import relies on this when it matches indexes to new IDs.
             var viewXml = CAML.ViewQuery(SPViewScope.RecursiveAll, string.Empty, "ID", viewFieldNames, 50);
@@ -320,7 +320,7 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
                 var reader = new FieldValueReader();
                 reader.ListContext = listContext;
                 reader.Item = item;
-                BoardTemplateSource.Content.Add(reader.Item.ID, BoardTemplateSource.Data.Fields.ToDictionary(key => key.InternalName, reader.ReadValueAsText));
+                BoardTemplateSource.Content.Add(reader.Item.ID, BoardTemplateSource.Data.Fields.ToDictionary(key => key.internalName, reader.ReadValueAsText));
                 // The index is added after the field values. A list field with the same internal
                 // name as the index key would make Add throw.
                 BoardTemplateSource.Content[reader.Item.ID].Add(Constants.ImportExportItemIndex, (++itemindex).ToString());
@@ -338,8 +338,8 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
             // The site is opened separately and disposed when this block ends. Swimlanes load only
             // when the board has at least one source list.
             using (var site = new SPSite(Context.Owner.Owner.SiteId)) {
-                if (Context.Owner.Owner.Board.Source.Lists.Count > 0) {
-                    Context.Owner.SwimlaneSource = new SwimlaneProvider(Context.Owner.Owner.Board, site, Context.Owner.Owner.Web);
+                if (Context.Owner.Owner.Config.Source.Lists.Count > 0) {
+                    Context.Owner.SwimlaneSource = new SwimlaneProvider(Context.Owner.Owner.Config, site, Context.Owner.Owner.ViewType);
                     Context.Owner.Swimlanes = Context.Owner.SwimlaneSource.GetSwimlanes(ViewName);
                     Context.Owner.ResultJson = SerializeHelper.Serialize(Context.Owner.Swimlanes.Lanes);
                 }
@@ -378,7 +378,7 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
         /// </summary>
         internal bool IsHidden(string fieldName)
         {
-            var board = Parent.Parent.Context.Owner.Owner.Board;
+            var board = Parent.Parent.Context.Owner.Owner.Config;
             if (!board.CardFields.Contains(fieldName) && !Constants.RequiredFields.Contains(fieldName) && !board.DisplayTitleFieldName.Contains(fieldName) && fieldName != board.UserField) {
                 if (!ShowAll) {
                     return true;
@@ -403,7 +403,7 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
 
         internal bool MatchesDefaultView(SPView view)
         {
-            return view.ID.ToString() == Parent.Parent.Parent.Context.Owner.Owner.Board.DefaultView[ViewName];
+            return view.ID.ToString() == Parent.Parent.Parent.Context.Owner.Owner.Config.DefaultView[ViewName];
         }
     }
 
@@ -445,21 +445,21 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
             if (Move.order > 0d) {
                 item["Order"] = Move.order;
             }
-            handler.TraceLog.Append("columnField=" + handler.Board.ColumnFieldName + "; ");
-            string columnField = FieldHelper.GetInternalName(item.Fields, handler.Board.ColumnFieldName);
-            handler.TraceLog.Append("swimlanesField=" + (handler.Board.Swimlanes.Field == null ? "null" : handler.Board.Swimlanes.Field.InternalName) + "; ");
+            handler.TraceLog.Append("columnField=" + handler.Config.ColumnFieldName + "; ");
+            string columnField = FieldHelper.GetInternalName(item.Fields, handler.Config.ColumnFieldName);
+            handler.TraceLog.Append("swimlanesField=" + (handler.Config.Swimlanes.Field == null ? "null" : handler.Config.Swimlanes.Field.InternalName) + "; ");
             // An explicit row field wins. Otherwise the parent lookup is used in parent/child
             // view, then the swimlane field. If none of these applies the name is empty, and a row
             // value then fails the field lookup below.
             string rowField = !string.IsNullOrWhiteSpace(RowField)
                 ? RowField
                 : handler.ViewType == Prirador.KanbanTaskManager.Api.ViewType.ParentChild
-                    ? handler.Board.Parentlookup
-                    : handler.Board.Swimlanes.Field == null
+                    ? handler.Config.Parentlookup
+                    : handler.Config.Swimlanes.Field == null
                         ? ""
-                        : FieldHelper.GetInternalName(item.Fields, handler.Board.Swimlanes.Field.InternalName);
-            handler.TraceLog.Append($"isDynamic={handler.Board.Swimlanes.IsDynamic}; ");
-            Context.Owner.HasSubtaskFlag = handler.Board.Swimlanes.IsDynamic;
+                        : FieldHelper.GetInternalName(item.Fields, handler.Config.Swimlanes.Field.InternalName);
+            handler.TraceLog.Append($"isDynamic={handler.Config.Swimlanes.IsDynamic}; ");
+            Context.Owner.HasSubtaskFlag = handler.Config.Swimlanes.IsDynamic;
 
             if (!string.IsNullOrWhiteSpace(Move.rowValue)) {
                 handler.TraceLog.Append("rowValue is't empty; ");
@@ -498,15 +498,15 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
                 item[columnField] = Move.columnValue;
             }
             // In document libraries the comments field is cleared on every move.
-            if (!string.IsNullOrWhiteSpace(handler.Board.CommentsFieldName) && SharePointListExtensions.IsDocumentLibrary(item.ParentList)) {
-                item[handler.Board.CommentsFieldName] = "";
+            if (!string.IsNullOrWhiteSpace(handler.Config.CommentsFieldName) && SharePointListExtensions.IsDocumentLibrary(item.ParentList)) {
+                item[handler.Config.CommentsFieldName] = "";
             }
             handler.TraceLog.Append("Actions; ");
-            ListItemExtensions.ApplyActions(item, handler.Board, false);
+            ListItemExtensions.ApplyActions(item, handler.Config, false);
             handler.TraceLog.Append("Update; ");
             // When the board disables event receivers, the save runs inside a scope that
             // suppresses item events.
-            if (handler.Board.DisableEventReceivers) {
+            if (new GlobalConfigProvider(web).GetGlobalConfig().DisableEventReceivers) {
                 using (new DisabledItemEventsScope()) {
                     item.Update();
                 }
@@ -517,7 +517,7 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
             // afterwards. If building the card throws, the ID remains as the result.
             Context.Owner.ResultJson = item.ID.ToString();
             handler.TraceLog.Append("Create kanbanItem; ");
-            var provider = new KanbanItemsProvider(new SwimlaneProvider(handler.Board, handler.Site, handler.Web), handler.CurrentUser.ID, handler.Board);
+            var provider = new KanbanItemsProvider(new SwimlaneProvider(handler.Config, handler.Site, handler.ViewType), handler.CurrentUser.ID, handler.ViewType);
             Item kanbanItem = provider.Create(item, false, "");
             provider.Clean();
             handler.TraceLog.Append("Return; ");

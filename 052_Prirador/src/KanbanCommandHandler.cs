@@ -39,7 +39,7 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
         state.Swimlanes = null;
         var handler = new AttachmentHandler();
         handler.Owner = state;
-        switch (CurrentCommand)
+        switch (Command)
         {
             case LicenseStep.GetBoard:
             case LicenseStep.GetScrumBoard:
@@ -78,12 +78,12 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
                         }
                     }
 
-                    state.HasSubtaskFlag = BoardViewType == ViewType.ParentChild ||
+                    state.HasSubtaskFlag = ViewType == ViewType.ParentChild ||
                                           (Config.Swimlanes.IsDynamic && Config.Swimlanes.Field != null &&
                                            !string.IsNullOrEmpty(Config.Swimlanes.Field.InternalName));
 
                     TraceLog.Append(string.Format("isDynamic={0};", state.HasSubtaskFlag));
-                    state.SwimlaneSource = new SwimlaneProvider(Config, Web, CurrentUser);
+                    state.SwimlaneSource = new SwimlaneProvider(Config, Site, ViewType);
                     TraceLog.Append("create provider done;");
                     state.Swimlanes = state.SwimlaneSource.GetSwimlanes(null);
                     TraceLog.Append("get Swimlanes done;");
@@ -114,7 +114,7 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
                                     {
                                         filter.filter.filters.Add(kanbanColumnFilter);
                                     }
-                                    if (BoardViewType == ViewType.Kanban && Config.UseSubtasks &&
+                                    if (ViewType == ViewType.Default && Config.UseSubtasks &&
                                         !filter.filter.ContainsShowSubtasks())
                                     {
                                         filter.filter.filters.Add(showSubtaskFilter);
@@ -243,7 +243,7 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
                     }
 
                     TraceLog.Append("create KanbanItemsProvider;");
-                    var itemsProvider = new KanbanItemsProvider(state.SwimlaneSource, CurrentUser.ID, Config);
+                    var itemsProvider = new KanbanItemsProvider(state.SwimlaneSource, CurrentUser.ID, ViewType);
                     TraceLog.Append("itemsProvider done;");
 
                     if (Config.AllowSorting)
@@ -266,7 +266,7 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
                     }
                     TraceLog.Append("itemsProvider Generate;");
                     var rowData = itemsProvider.Generate(items);
-                    if (Config.UseSubtasks && BoardViewType == ViewType.Kanban)
+                    if (Config.UseSubtasks && ViewType == ViewType.Default)
                     {
                         TraceLog.Append("itemsProvider.Generate fill parent;");
                         List<Item> tasks = new List<Item>();
@@ -335,7 +335,7 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
                                     };
                                     foreach (SPListItem item in list.GetItems(query))
                                     {
-                                        var itemsProvider = new KanbanItemsProvider(new SwimlaneProvider(Config, Web, CurrentUser));
+                                        var itemsProvider = new KanbanItemsProvider(new SwimlaneProvider(Config, Site, ViewType));
                                         var task = itemsProvider.Create(item, true, "");
                                         ListItemExtensions.LoadChildrenCounts(task.children, list, item.ID,
                                             Config.Parentlookup);
@@ -366,7 +366,7 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
                     {
                         siteURL = GetParameter("siteURL"),
                         listID = ListId.ToString(),
-                        itemID = TaskId
+                        itemID = ItemId
                     };
                     BoardExtensions.CheckItemPermissionsAndRun(info, new[] { SPBasePermissions.DeleteListItems }, Site, TraceLog, DelegateCache.Instance.DeleteListItem);
                 }
@@ -537,7 +537,7 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
                                 _log.Append("; Actions");
                                 ListItemExtensions.ApplyActions(item, Config, false);
                                 _log.Append("; finishing");
-                                if (Config.DisableEventReceivers)
+                                if (new GlobalConfigProvider(web).GetGlobalConfig().DisableEventReceivers)
                                 {
                                     using (new DisabledItemEventsScope())
                                     {
@@ -565,7 +565,7 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
                     var watchersList = SerializeHelper.JSDeserialize<List<UserData>>(state.SettingValue);
                     using (var watcherService = new ItemWatcherService(WebApplicationUrl))
                     {
-                        watcherService.UpdateItemWatchers(GetParameter("siteURL"), ListId, new ItemWatchers(TaskId, watchersList));
+                        watcherService.UpdateItemWatchers(GetParameter("siteURL"), ListId, new ItemWatchers(ItemId, watchersList));
                     }
                 }
                 break;
@@ -613,7 +613,7 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
                     _log.Append("gettotals");
                     handler.TotalCounter = SerializeHelper.JSDeserialize<TotalItem>(state.SettingValue);
                     var dict = new Dictionary<string, List<double>>();
-                    state.SwimlaneSource = new SwimlaneProvider(Config, Web, CurrentUser);
+                    state.SwimlaneSource = new SwimlaneProvider(Config, Site, ViewType);
                     var row = handler.TotalCounter.row;
                     var column = Config.ColumnDefinitions[handler.TotalCounter.columnIndex];
 
@@ -682,7 +682,7 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
                                         }
                                         else
                                         {
-                                            swimlaneCaml = Config.Swimlanes.MakeCaml(fieldP, row);
+                                            swimlaneCaml = Config.Swimlanes.BuildValueCaml(fieldP, row);
                                         }
                                         kanbanColumnFilter = CAML.And(kanbanColumnFilter, swimlaneCaml);
                                     }
@@ -731,7 +731,7 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
                         var r = 0.0;
                         if (dict[total.Name].Any())
                         {
-                            r = total.Func == TotalFunc.Sum
+                            r = total.Func == Prirador.KanbanTaskManager.Configuration.v3.Enums.TotalFuncEnum.Sum
                                 ? dict[total.Name].Sum()
                                 : dict[total.Name].Average();
                         }
@@ -937,7 +937,7 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
                     {
                         siteURL = GetParameter("siteURL"),
                         listID = ListId.ToString(),
-                        itemID = TaskId
+                        itemID = ItemId
                     };
                     BoardExtensions.CheckItemPermissionsAndRun(info, new[] { SPBasePermissions.EditListItems }, site, TraceLog, handler.SetItemOrder);
                 }
@@ -992,11 +992,11 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
                                 details = "Recipients: " + string.Join(", ", newCommentsRecipients);
                                 break;
                             case NotificationRuleType.NewCommentAssingedTo:
-                                newCommentsRecipients.AddRange(Config.NotificationsDefinition.GetRecipients(web, null, (item[Config.UserField] ?? "").ToString()));
+                                newCommentsRecipients.AddRange(Config.NotificationsDefinition.GetNotifyRecipients(web, null, (item[Config.UserField] ?? "").ToString()));
                                 details = "Recipients: " + string.Join(", ", newCommentsRecipients);
                                 break;
                             case NotificationRuleType.NewCommentCreatedBy:
-                                newCommentsRecipients.AddRange(Config.NotificationsDefinition.GetRecipients(web, null, (item["Author"] ?? "").ToString()));
+                                newCommentsRecipients.AddRange(Config.NotificationsDefinition.GetNotifyRecipients(web, null, (item["Author"] ?? "").ToString()));
                                 details = "Recipients: " + string.Join(", ", newCommentsRecipients);
                                 break;
                             case NotificationRuleType.NewCommentMention:

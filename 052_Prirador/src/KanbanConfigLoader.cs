@@ -191,7 +191,7 @@ internal static class KanbanConfigLoader
 
         boardConfig.CardSize = 1;
 
-        if (boardConfig.Swimlanes.Field != null && boardConfig.Swimlanes.Field.ExpandOnlyform)
+        if (boardConfig.Swimlanes.Field != null && boardConfig.Swimlanes.Field.IsUserField)
         {
             
             // For lane values that contain both "\" and "#" past index 0, the part after the first

@@ -1,3 +1,4 @@
+using Prirador.KanbanTaskManager.Helpers;
 using Microsoft.SharePoint;
 using System;
 using System.Collections.Generic;
@@ -388,8 +389,8 @@ internal class KanbanScriptRegistrar
         {
             // Scripts are keyed by name, so a library shared by several modules on one page is
             // included only once.
-            if (!cs.IsClientScriptIncludeRegistered(caller, script.ScriptName))
-                cs.RegisterClientScriptInclude(script.ScriptName, string.Format(script.IsEnabled ? "{0}?v={1}" : "{0}", script.Path, Version));
+            if (!cs.IsClientScriptIncludeRegistered(caller, script.Name))
+                cs.RegisterClientScriptInclude(script.Name, string.Format(script.IsEnabled ? "{0}?v={1}" : "{0}", script.Path, Version));
         }
     }
 }

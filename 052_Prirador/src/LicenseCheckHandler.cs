@@ -42,7 +42,7 @@ internal class LicenseCheckHandler : ApiHandlerBase
             answer = SerializeHelper.JSSerialize(vLicense.CheckLicense());
         }
 
-        Response(answer);
+        WriteResponse(answer);
     }
 
     private void PostCall(string callback)

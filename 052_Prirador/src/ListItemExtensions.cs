@@ -705,8 +705,8 @@ internal static class ListItemExtensions
             // The target is the board's user field when the effector is "user" (in any case);
             // otherwise it is the swimlane field.
             string actionInternalName = action.Data[dataIndex].EffectorField.ConditionField.ToLower() == "user" ? config.UserField : config.Swimlanes.Field.InternalName;
-            bool isLookup = action.Data[dataIndex].EffectorField.ConditionField == "swimlane" ? config.Swimlanes.Field.IsLookup : false;
-            bool isUser = action.Data[dataIndex].EffectorField.ConditionField == "user" || (action.Data[dataIndex].EffectorField.ConditionField == "swimlane" ? config.Swimlanes.Field.IsUser : false);
+            bool isLookup = action.Data[dataIndex].EffectorField.ConditionField == "swimlane" ? config.Swimlanes.Field.IsLookupField : false;
+            bool isUser = action.Data[dataIndex].EffectorField.ConditionField == "user" || (action.Data[dataIndex].EffectorField.ConditionField == "swimlane" ? config.Swimlanes.Field.IsUserField : false);
             // Order of choice: a plain string value for non-lookup targets, then a lookup value
             // for lookup swimlanes, then users. Only the first one that applies is written.
             if (!isLookup && !string.IsNullOrWhiteSpace(action.Data[dataIndex].EffectorField.StringValue))

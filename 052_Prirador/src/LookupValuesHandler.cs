@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Web;
 using Microsoft.SharePoint;
+using Prirador.KanbanTaskManager.Api;
 using Prirador.KanbanTaskManager.Entities;
 using Prirador.KanbanTaskManager.Helpers;
 using Prirador.KanbanTaskManager.Model.Dto;
@@ -25,7 +26,7 @@ internal class LookupValuesHandler : ApiHandlerBase
 
     private void GetCall()
     {
-        var callback = QueryField("c");
+        var callback = GetParameter("c");
 
         switch (callback.ToLower())
         {
@@ -41,7 +42,7 @@ internal class LookupValuesHandler : ApiHandlerBase
 
     private void GetLookupValues()
     {
-        var fieldName = QueryField("fieldName");
+        var fieldName = GetParameter("fieldName");
         Guard.ThrowIfNullOrEmpty(fieldName, "FieldName");
 
         SPField field = Web.Lists[ListId].Fields.GetFieldByInternalName(fieldName);
@@ -62,7 +63,7 @@ internal class LookupValuesHandler : ApiHandlerBase
 
         var answer = SerializeHelper.Serialize(lmeta);
 
-        Response(answer);
+        WriteResponse(answer);
     }
 
     private IEnumerable<LookupItemData> GetLookupMeta(SPField field)

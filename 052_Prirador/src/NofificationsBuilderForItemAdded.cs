@@ -8,7 +8,7 @@ using Prirador.KanbanTaskManager.Notifications;
 /// <summary>
 /// Notifications builder for ItemAdded
 /// </summary>
-internal class NofificationsBuilderForItemAdded : INotificationsBuilder
+internal class NofificationsBuilderForItemAdded : INotificationProvider
 {
     SPWeb _SPWeb;
     SPItemEventProperties _itemEventProperties;

@@ -11,7 +11,7 @@ using Prirador.KanbanTaskManager.Notifications;
 /// Builds every mail to send for one item change; a user can appear several times with different
 /// notification kinds, and the caller receives the list unsent.
 /// </summary>
-class NotificationBuilder : INotificationFactory
+class NotificationBuilder : INotificationProvider
 {
 	private SPItemEventProperties itemEventProperties;
 	private SPListItem beforeItem;
@@ -119,7 +119,7 @@ class NotificationBuilder : INotificationFactory
 											// A null old user asks GetEmail for the new user's
 											// address only; a missing assignee becomes an empty
 											// string rather than null.
-											chosenUsers.AddRange(boardConfig.NotificationsDefinition.GetEmail(web, null, (approver ?? "").ToString()));
+											chosenUsers.AddRange(boardConfig.NotificationsDefinition.GetNotifyRecipients(web, null, (approver ?? "").ToString()));
 										}
 										break;
 									case NotificationRuleType.NewCommentCreatedBy:
@@ -129,7 +129,7 @@ class NotificationBuilder : INotificationFactory
 										{
 											notificationType = NotificationType.Comments;
 											var author = beforeItem["Author"];
-											chosenUsers.AddRange(boardConfig.NotificationsDefinition.GetEmail(web, null, (author ?? "").ToString()));
+											chosenUsers.AddRange(boardConfig.NotificationsDefinition.GetNotifyRecipients(web, null, (author ?? "").ToString()));
 										}
 										break;
 									case NotificationRuleType.NewCommentMention:
@@ -231,7 +231,7 @@ class NotificationBuilder : INotificationFactory
 					{
 						// The old assignee is passed with the new one so GetEmail can compare
 						// them, for example when the assignee is unchanged.
-						var emails = boardConfig.NotificationsDefinition.GetEmail(web, oldUser, newUser);
+						var emails = boardConfig.NotificationsDefinition.GetNotifyRecipients(web, oldUser, newUser);
 						TraceProvider.WriteLogInfo("emails=[" + string.Join("; ", emails.Select(x => x)) + "]");
 						if (emails.Count() > 0)
 						{

@@ -1,7 +1,6 @@
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Publishing;
-using Microsoft.SharePoint.Publishing.Fields;
 using Microsoft.SharePoint.Taxonomy;
 using System;
 using System.Collections.Generic;
@@ -21,8 +20,8 @@ internal class PersonaImageHandler : ApiHandlerBase
     protected override void ProcessRequest()
     {
         int _userId = 0;
-        string _userid = QueryField("UserID");
-        string _userLogin = QueryField("UserLogin");
+        string _userid = GetParameter("UserID");
+        string _userLogin = GetParameter("UserLogin");
         byte[] bytes = null;
 
         if (_userid != "-1")

@@ -14,7 +14,7 @@ internal class RequestHandlerFactory
 	/// Because the check uses Contains, "chartsdata.ashx" must stay below "charts.ashx" in no case
 	/// where one name could contain the other. Returns null when no path matches.
 	/// </summary>
-	internal IResettable GetHandler(HttpContext context)
+	internal ApiHandlerBase GetHandler(HttpContext context)
 	{
 		string path = context.Request.Url.AbsolutePath.ToLower();
 		if ( path.Contains("boards.ashx") ) return new KanbanBoardCreator(context); 
@@ -22,10 +22,7 @@ internal class RequestHandlerFactory
         if ( path.Contains("chartsdata.ashx") ) return new ChartHandler(context);             
         if ( path.Contains("customfields.ashx") ) return new LookupValuesHandler(context);            
         if ( path.Contains("images.ashx") ) return new PersonaImageHandler(context);            
-        if ( path.Contains("source.ashx") ) return new HListServiceSource(context);            
         if ( path.Contains("kanbandata.ashx") ) return new KanbanCommandHandler(context);            
-        if ( path.Contains("watchers.ashx") ) return new HWatchers(context);
-        if ( path.Contains("config.ashx") ) return new HRuntimeConfigurationService(context);
         if ( path.Contains("licenses.ashx") ) return new LicenseCheckHandler(context);
 
         return null;

@@ -32,7 +32,7 @@ class ScriptEditorEditPart : SPEditorPart
 		}
 		// Saving first lets the control update Config before it is copied to the board.
 		scriptEditorPartControl.SaveSettings();
-		webPart.ScriptConfigString = scriptEditorPartControl.Config;
+		webPart.ScriptConfigString = scriptEditorPartControl.SerializedSettings;
 		return true;
 	}
 
@@ -43,6 +43,6 @@ class ScriptEditorEditPart : SPEditorPart
 		if (webPart == null) {
 			return;
 		}
-		scriptEditorPartControl.Config = webPart.ScriptConfigString;
+		scriptEditorPartControl.SerializedSettings = webPart.ScriptConfigString;
 	}
 }

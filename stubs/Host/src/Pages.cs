@@ -34,7 +34,7 @@ namespace SharePointHost
                 foreach (var type in HostRuntime.TypesOf<SPJobDefinition>(part))
                     writer.Write("<li>Timer job {0} (<a href='JobsPage.aspx'>timer jobs</a>)</li>", HttpUtility.HtmlEncode(type.FullName));
                 foreach (var link in PageLinks.Of(part))
-                    writer.Write("<li>{0} <a href='{1}'>{1}</a></li>", link.Key, HttpUtility.HtmlEncode(link.Value));
+                    writer.Write("<li>{0} <a href='{1}'>{2}</a></li>", link.Key, link.Key == "Control" ? "ControlPage.aspx?path=" + HttpUtility.UrlEncode(link.Value) : HttpUtility.HtmlEncode(link.Value), HttpUtility.HtmlEncode(link.Value));
                 writer.Write("</ul>");
             }
             writer.Write("<p><a href='ListPage.aspx'>Lists</a> | <a href='JobsPage.aspx'>Timer jobs</a></p></body></html>");
@@ -85,7 +85,7 @@ namespace SharePointHost
             webPart.ID = "WebPart1";
             Restore(typeName);
             form.Controls.Add(new LiteralControl("<div class='ms-WPBody' style='border:1px solid #ccc;padding:4px'>"));
-            form.Controls.Add(webPart);
+            form.Controls.Add(new PartFrame(webPart));
             form.Controls.Add(new LiteralControl("</div>"));
             if (Request.QueryString["edit"] != "1") return;
             form.Controls.Add(new LiteralControl("<h3>Edit</h3>"));
@@ -154,6 +154,37 @@ namespace SharePointHost
         {
             var info = target.GetType().GetMethod(method, visibility | BindingFlags.Instance, null, Type.EmptyTypes, null);
             return info == null ? null : info.Invoke(target, null);
+        }
+    }
+
+    /// <summary>
+    /// Holds a web part in the page. Mono's WebPart throws from Direction while rendering its own tag, so a part that
+    /// does not override Direction is rendered by its contents, inside the host's chrome.
+    /// </summary>
+    public class PartFrame : Control
+    {
+        private readonly WebPart part;
+        public PartFrame(WebPart part) { this.part = part; Controls.Add(part); }
+
+        protected override void Render(HtmlTextWriter writer)
+        {
+            if (part.GetType().GetProperty("Direction").DeclaringType != typeof(WebPart)) { part.RenderControl(writer); return; }
+            if (!part.Visible) return;
+            typeof(WebPart).GetMethod("RenderContents", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(part, new object[] { writer });
+        }
+    }
+
+    /// <summary>Shows one user control by its path (?path=/_controltemplates/...), as a page that holds it would.</summary>
+    public class ControlPage : Page
+    {
+        protected override void OnInit(EventArgs e)
+        {
+            base.OnInit(e);
+            var form = new HtmlForm { ID = "aspnetForm" };
+            Controls.Add(new LiteralControl("<html><head><title>Control</title></head><body><p><a href='Default.aspx'>Home</a></p>"));
+            Controls.Add(form);
+            Controls.Add(new LiteralControl("</body></html>"));
+            form.Controls.Add(LoadControl(Request.QueryString["path"]));
         }
     }
 

@@ -3,7 +3,6 @@ using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using Prirador.KanbanTaskManager.Helpers;
-using Prirador.KanbanTaskManager.WebPart;
 using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls.WebParts;
 

@@ -10,6 +10,8 @@ using Prirador.KanbanTaskManager.Configuration.v3;
 using Prirador.KanbanTaskManager.Entities;
 using Microsoft.SharePoint.Publishing;
 using Prirador.KanbanTaskManager.Model;
+using KanbanConfig = Prirador.KanbanTaskManager.Configuration.KanbanConfig;
+using ScriptConfig = Prirador.KanbanTaskManager.Configuration.ScriptConfig;
 using Prirador.KanbanTaskManager.Helpers;
 
 namespace Prirador.KanbanTaskManager.ControlTemplates
@@ -120,7 +122,7 @@ namespace Prirador.KanbanTaskManager.ControlTemplates
                     KanbanScriptRegistrar ScriptHelper = new KanbanScriptRegistrar(this);
 
                     TraceProvider.WriteLogInfo("AddKanbanScripts", true);
-                    ScriptHelper.RegisterKanbanModule(pnlApp.ClientID, this.Config.AddjQuery, this.Config.AddjQueryUI, this.Config.AddjQueryMigrate, this.Config.AddAngularJS,
+                    ScriptHelper.RegisterKanbanModule(pnlApp.ClientID, this.ScriptConfig.AddjQuery, this.ScriptConfig.AddjQueryUI, this.ScriptConfig.AddjQueryMigrate, this.ScriptConfig.AddAngularJS,
                         this.Config.ToJson(), kanbanCAMLs.ToJson(), contextInfo.ToJson(), this.Config.Configuration.AvatarUrlFormat, this.Config.Configuration.FirstDayOfWeek);
 
                     TraceProvider.WriteLogInfo("user; ", true);
@@ -183,8 +185,9 @@ namespace Prirador.KanbanTaskManager.ControlTemplates
             // page path.
             foreach (DSData ds in Config.Configuration.SourceExt.Data) {
                 using (ListEventReceiverWriter source = new ListEventReceiverWriter(ds.List.Id, ds.Web.Url, SPContext.Current.Web.ServerRelativeUrl)) {
-                    source.RemoveEventReceivers();
-                    source.CreateEventReceivers(Config.ID, Request.Path);
+                    source.RemoveReceivers();
+                    source.EnsureReceivers();
+                    source.AddWebPart(Config.ID, Request.Path);
                 }
             }
         }

@@ -124,7 +124,7 @@ namespace Prirador.KanbanTaskManager.Entities
         {
             Guard.ThrowIfNull(Value, "Value");
 
-            return FormatUserValue(Value.LookupId, Value.LoginName);
+            return FormatUserValue(Value.LookupId, Value.User.LoginName);
         }
 
         /// <summary>

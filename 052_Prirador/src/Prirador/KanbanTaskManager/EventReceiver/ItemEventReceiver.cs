@@ -98,7 +98,7 @@ namespace Prirador.KanbanTaskManager.EventReceiver
                         // For an added item the wrapper is built from the event properties alone;
                         // currentItem is still loaded because the board filter reads its parent
                         // list.
-                        IListItem listItem = new SPListItemWrapper(currentWeb, properties);
+                        INotificationProvider listItem = new NofificationsBuilderForItemAdded(currentWeb, properties);
 
                         this.ProcessEvent(listItem, currentWeb, properties, currentItem, receiverId);
                     }
@@ -123,7 +123,7 @@ namespace Prirador.KanbanTaskManager.EventReceiver
                         var currentItem = currentList.GetItemById(properties.ListItemId);
                         // For updates the builder also receives the stored item, while the new
                         // values come from the event properties.
-                        IListItem listItem = new NotificationBuilder(currentWeb, properties, currentItem);
+                        INotificationProvider listItem = new NotificationBuilder(currentWeb, properties, currentItem);
 
                         this.ProcessEvent(listItem, currentWeb, properties, currentItem, receiverId);
                     }
@@ -141,18 +141,18 @@ namespace Prirador.KanbanTaskManager.EventReceiver
         /// and prune stale registrations. Every exception is traced and never rethrown, so a
         /// failure here does not cancel the user's list operation.
         /// </summary>
-        private void ProcessEvent(IListItem listItem, SPWeb webSite, SPItemEventProperties properties, SPListItem currentItem, Guid receiversId)
+        private void ProcessEvent(INotificationProvider listItem, SPWeb webSite, SPItemEventProperties properties, SPListItem currentItem, Guid receiversId)
         {
             try
             {
                 // Clears the log buffer so that each event gets its own log; the finally block
                 // flushes it even when an exception escapes.
-                TraceProvider.LogInfoClear(includeElevatedPrivilegesInfo: true);
-                TraceProvider.WriteLogInfo("ProcessEvent fired", includeElevatedPrivilegesInfo: true);
-                List<WebPartInfo> eventReceiverWebParts = WebPartLocator.GetEventReceiverWebParts(webSite, receiversId);
+                TraceProvider.LogInfoClear(addVersion: true);
+                TraceProvider.WriteLogInfo("ProcessEvent fired", append: true);
+                List<WebPartInfo> eventReceiverWebParts = WebPartLocator.GetWebPartInfos(webSite, receiversId);
                 List<WebPartInfo> existingWebparts = new List<WebPartInfo>();
                 List<Tuple<string, BoardConfig>> tupleList = new List<Tuple<string, BoardConfig>>();
-                TraceProvider.WriteLogInfo("Subscriber", includeElevatedPrivilegesInfo: true);
+                TraceProvider.WriteLogInfo("Subscriber", append: true);
                 foreach (WebPartInfo webPartInfo in eventReceiverWebParts)
                 {
                     // A failure on one board is traced and skipped, so the other boards are still
@@ -160,61 +160,61 @@ namespace Prirador.KanbanTaskManager.EventReceiver
                     // below.
                     try
                     {
-                        TraceProvider.WriteLogInfo("PageURL=" + webPartInfo.PageURL, includeElevatedPrivilegesInfo: true);
+                        TraceProvider.WriteLogInfo("PageURL=" + webPartInfo.PageURL, append: true);
                         // Each board can live on a different web of the same site collection, so
                         // its config is read from the web named in the board's registration.
                         string webPartConfig = KanbanConfigAccessor.GetConfigString(webSite.Site.OpenWeb(webPartInfo.WebURL), webPartInfo.PageURL, webPartInfo.ID);
                         if (!string.IsNullOrEmpty(webPartConfig))
                         {
-                            TraceProvider.WriteLogInfo("parse config", includeElevatedPrivilegesInfo: true);
+                            TraceProvider.WriteLogInfo("parse config", append: true);
                             var eventReceiverConfig = KanbanConfigLoader.LoadConfig(webSite.Site.Url, webPartConfig, webPartInfo.ID);
                             BoardConfig configuration = eventReceiverConfig.Configuration;
-                            TraceProvider.WriteLogInfo("parse done", includeElevatedPrivilegesInfo: true);
+                            TraceProvider.WriteLogInfo("parse done", append: true);
                             // A registered board is kept only if its configuration lists this
                             // item's parent list as a source, compared by the list ID in string
                             // form.
                             if (configuration.Source.Lists.Any(p => p.ListID == currentItem.ParentList.ID.ToString()))
                             {
-                                TraceProvider.WriteLogInfo("into processing", includeElevatedPrivilegesInfo: true);
+                                TraceProvider.WriteLogInfo("into processing", append: true);
                                 tupleList.Add(new Tuple<string, BoardConfig>(webPartInfo.PageURL, configuration));
                                 existingWebparts.Add(webPartInfo);
                             }
 
-                            TraceProvider.WriteLogInfo("next subscriber", includeElevatedPrivilegesInfo: true);
+                            TraceProvider.WriteLogInfo("next subscriber", append: true);
                         }
                         else
                         {
-                            TraceProvider.WriteLogInfo("webPartConfig empty", includeElevatedPrivilegesInfo: true);
+                            TraceProvider.WriteLogInfo("webPartConfig empty", append: true);
                         }
                     }
                     catch (Exception e)
                     {
-                        TraceProvider.WriteLogInfo("Exception!!!", includeElevatedPrivilegesInfo: true);
+                        TraceProvider.WriteLogInfo("Exception!!!", append: true);
                         TraceProvider.WriteTrace(e);
                     }
                 }
-                TraceProvider.WriteLogInfo("existingWebparts.Count", includeElevatedPrivilegesInfo: true);
+                TraceProvider.WriteLogInfo("existingWebparts.Count", append: true);
                 // Fewer matching boards than registered ones means some registrations point to
                 // boards whose config is empty, failed to load or no longer uses this list; the
                 // registration list is rewritten to keep only the matching ones.
                 if (existingWebparts.Count < eventReceiverWebParts.Count)
                 {
-                    TraceProvider.WriteLogInfo("UpdateEventReceiverWebParts", includeElevatedPrivilegesInfo: true);
+                    TraceProvider.WriteLogInfo("UpdateEventReceiverWebParts", append: true);
                     using (ListEventReceiverWriter currentConfigurationManager = new ListEventReceiverWriter(webSite, properties.ListId))
-                        currentConfigurationManager.UpdateEventReceiverWebParts(existingWebparts);
+                        currentConfigurationManager.UpdateWebPartInfos(existingWebparts);
                 }
                 List<IBoardSettings> notifications = new List<IBoardSettings>();
-                TraceProvider.WriteLogInfo("Get Notifications", includeElevatedPrivilegesInfo: true);
+                TraceProvider.WriteLogInfo("Get Notifications", append: true);
                 foreach (Tuple<string, BoardConfig> tuple in tupleList)
                 {
-                    TraceProvider.WriteLogInfo("tuple", includeElevatedPrivilegesInfo: true);
+                    TraceProvider.WriteLogInfo("tuple", append: true);
                     // A failure while building one board's notifications is traced and the rest
                     // are still collected and sent.
                     try
                     {
                         foreach (IBoardSettings notificationModel in listItem.BuildNotifications(tuple.Item1, tuple.Item2))
                         {
-                            TraceProvider.WriteLogInfo("Prepair send (" + notificationModel.NotificationType + ")", includeElevatedPrivilegesInfo: true);
+                            TraceProvider.WriteLogInfo("Prepair send (" + notificationModel.Notification + ")", append: true);
                             // Watcher and assignee emails that match an earlier one on priority,
                             // first recipient name and notification type are not sent twice; the
                             // later board is added to the Boards of the first match, so one email
@@ -234,12 +234,12 @@ namespace Prirador.KanbanTaskManager.EventReceiver
                     }
                     catch (Exception e)
                     {
-                        TraceProvider.WriteLogInfo("Exception!!!", includeElevatedPrivilegesInfo: true);
+                        TraceProvider.WriteLogInfo("Exception!!!", append: true);
                         TraceProvider.WriteTrace(e);
                     }
                 }
-                TraceProvider.WriteLogInfo("Send Notifications", includeElevatedPrivilegesInfo: true);
-                TraceProvider.WriteLogInfo(string.Format("notifications.Count = {0}", notifications.Count()), includeElevatedPrivilegesInfo: true);
+                TraceProvider.WriteLogInfo("Send Notifications", append: true);
+                TraceProvider.WriteLogInfo(string.Format("notifications.Count = {0}", notifications.Count()), append: true);
                 // Initialize is called after all boards are merged, so each combined notification
                 // is handled once.
                 foreach (IBoardSettings notification in notifications)
@@ -247,12 +247,12 @@ namespace Prirador.KanbanTaskManager.EventReceiver
             }
             catch (Exception e)
             {
-                TraceProvider.WriteLogInfo("Exception!!!", includeElevatedPrivilegesInfo: true);
+                TraceProvider.WriteLogInfo("Exception!!!", append: true);
                 TraceProvider.WriteTrace(e);
             }
             finally
             {
-                TraceProvider.WriteLogInfo("ProcessEvent finished", includeElevatedPrivilegesInfo: true, flush: true);
+                TraceProvider.WriteLogInfo("ProcessEvent finished", append: true, finish: true);
             }
         }
 
@@ -271,7 +271,7 @@ namespace Prirador.KanbanTaskManager.EventReceiver
                         // run for this ID in this process, the indexer throws
                         // KeyNotFoundException, which the catch below only traces.
                         var currentItem = listItems[properties.ListItemId];
-                        IListItem listItem = new DeletedItemNotificationBuilder(currentWeb, properties, currentItem);
+                        INotificationProvider listItem = new DeletedItemNotificationBuilder(currentWeb, properties, currentItem);
 
                         this.ProcessEvent(listItem, currentWeb, properties, currentItem, receiversId);
                     }

@@ -50,13 +50,13 @@ namespace Prirador.KanbanTaskManager.Helpers
         /// <value>
         /// The title.
         /// </value>
-        protected string Title
+        public string Title
         {
             get
             {
                 return title;
             }
-            private set
+            set
             {
                 title = value;
             }
@@ -366,13 +366,13 @@ namespace Prirador.KanbanTaskManager.Helpers
 
         protected string GetCustomizeLink()
         {
-            var web = BoardConfig.Web;
+            var web = CardItem.Web;
 
             return string.Format("<a href='{1}?itemId={2}&listId={3}&siteURL={4}' target='_blank'>{0}</a>",
                 HttpUtility.HtmlEncode(GetSimpleTitleItemValue()),
                 GetBoardForCurrentSite(web),
                 CardItem.ID,
-                BoardConfig.ParentList.ID,
+                CardItem.ParentList.ID,
                 web.ServerRelativeUrl);
         }
 

@@ -7,10 +7,9 @@ using Prirador.KanbanTaskManager.Configuration.v3;
 using Prirador.KanbanTaskManager.Entities;
 using Prirador.KanbanTaskManager.Model.Dto;
 using Microsoft.SharePoint.Taxonomy;
-using Prirador.KanbanTaskManager.Entities.Extentions;
-using Prirador.KanbanTaskManager.Model.CrossPlatform;
 
 namespace Prirador.KanbanTaskManager.Helpers {
+    using Column = Prirador.KanbanTaskManager.Model.Dto.Column;
     public class KanbanItemsProvider {
         /// <summary>
         /// DTO object of the Kanban Board 
@@ -21,7 +20,7 @@ namespace Prirador.KanbanTaskManager.Helpers {
         /// <summary>
         /// The configuration of the board
         /// </summary>
-        private BoardConfig Config => KanbanTasks == null ? new BoardConfig() : KanbanTasks.Config;
+        private BoardConfig Config => SwimlaneProvider.Config;
 
         private SwimlaneProvider SwimlaneProvider { get; set; }
         private Int32 UserId { get; set; }
@@ -47,7 +46,7 @@ namespace Prirador.KanbanTaskManager.Helpers {
             KanbanTasks = new KanbanTasks();
             foreach (var l in SwimlaneProvider.GetSwimlanes(null).Lanes) {
                 var row = new Row() { Value = l.Value, IsDefault = l.IsDefault };
-                foreach (var c in SwimlaneProvider.ColumnDefinitions) {
+                foreach (var c in SwimlaneProvider.Config.ColumnDefinitions) {
                     // Column values are trimmed and lower-cased here so that GetColumn, which
                     // normalizes the item value the same way, can compare with plain equality.
                     row.columns.Add(new Column() { Value = c.Value.Trim().ToLower() });
@@ -60,7 +59,7 @@ namespace Prirador.KanbanTaskManager.Helpers {
         /// Clean the cache
         /// </summary>
         public void Clean() {
-            SwimlaneProvider.Dispose();
+            _watcherService.Dispose();
         }
 
         /// <summary>
@@ -125,7 +124,7 @@ namespace Prirador.KanbanTaskManager.Helpers {
                     }
                 }
 
-                SwimlaneProvider.TaskTemplate = "1234";
+                KanbanTasks.TaskTemplate = "1234";
 
                 return KanbanTasks;
             }
@@ -149,7 +148,7 @@ namespace Prirador.KanbanTaskManager.Helpers {
                 exInfo = "Get field; ";
                 // In parent/child view lanes are keyed by the parent lookup instead of the
                 // swimlane field.
-                var field = FieldHelper.GetField(item.Fields, RequestViewType == ViewType.ParentChild ? SwimlaneProvider.Parentlookup : SwimlaneProvider.Swimlanes.GetInternalName());
+                var field = FieldHelper.GetField(item.Fields, RequestViewType == ViewType.ParentChild ? SwimlaneProvider.Config.Parentlookup : SwimlaneProvider.Swimlanes.GetFieldInternalName());
                 
                 if (field != null) {
                     exInfo += "Get field value; ";
@@ -197,7 +196,7 @@ namespace Prirador.KanbanTaskManager.Helpers {
                     // "12;#Design" matches lane "12;#Design" via prefix "12;#"); otherwise the
                     // values must be equal.
                     row = KanbanTasks.rows.FirstOrDefault(l =>
-                        l != null && field.InternalName == SwimlaneProvider.LabelsFieldName
+                        l != null && field.InternalName == SwimlaneProvider.Config.LabelsFieldName
                             ? (value ?? "").Contains(";#" + l.Value + ";#")
                             : RequestViewType == ViewType.ParentChild
                                 ? (l.Value ?? "").StartsWith(value.Split(';')[0] + ";#")
@@ -247,7 +246,7 @@ namespace Prirador.KanbanTaskManager.Helpers {
                 Column column = null;
 
                 exInfo = "Get field; ";
-                var field = FieldHelper.GetField(item.Fields, SwimlaneProvider.ColumnFieldName);
+                var field = FieldHelper.GetField(item.Fields, SwimlaneProvider.Config.ColumnFieldName);
                 if (field != null) {
                     exInfo += "Get columnVal; ";
                     // Must stay normalized exactly like the column values built in
@@ -279,12 +278,12 @@ namespace Prirador.KanbanTaskManager.Helpers {
                 Item ret = new Item();
                 ret.uniqId = item.UniqueId.ToString();
                 ret.id = item.ID;
-                var parentField = SwimlaneProvider.UseSubtasks && !string.IsNullOrWhiteSpace(SwimlaneProvider.Parentlookup) && item.Fields.ContainsFieldWithStaticName(SwimlaneProvider.Parentlookup) ? FieldHelper.GetField(item.Fields, SwimlaneProvider.Parentlookup) : null;
+                var parentField = SwimlaneProvider.Config.UseSubtasks && !string.IsNullOrWhiteSpace(SwimlaneProvider.Config.Parentlookup) && item.Fields.ContainsFieldWithStaticName(SwimlaneProvider.Config.Parentlookup) ? FieldHelper.GetField(item.Fields, SwimlaneProvider.Config.Parentlookup) : null;
 
                 exInfo = "parent; ";
                 // "0;#" stands for "no parent", so the parse below yields id 0 and an empty title
                 // when subtasks are off or the lookup is blank.
-                var parent = parentField != null ? (item[SwimlaneProvider.Parentlookup] ?? "0;#").ToString() : "0;#";
+                var parent = parentField != null ? (item[SwimlaneProvider.Config.Parentlookup] ?? "0;#").ToString() : "0;#";
                 exInfo = $"parentLU = '{parent}' ; ";
 
                 int parentId = 0;
@@ -322,7 +321,7 @@ namespace Prirador.KanbanTaskManager.Helpers {
                     siteURL = item.ParentList.ParentWeb.ServerRelativeUrl
                 };
                 ret.isHidden = false;
-                ret.useMentionEvent = this.SwimlaneProvider.NotificationsDefinition.Rules.Any(nr => nr.IsSystem && !nr.IsDisabled && nr.NotificationType == NotificationRuleType.NewCommentMention);
+                ret.useMentionEvent = this.SwimlaneProvider.Config.NotificationsDefinition.Rules.Any(nr => nr.IsSystem && !nr.IsDisabled && nr.NotificationType == NotificationRuleType.NewCommentMention);
                 exInfo += "Set rowValue; ";
                 ret.rowValue = row;
                 if (!string.IsNullOrEmpty(rowName)) {
@@ -335,22 +334,22 @@ namespace Prirador.KanbanTaskManager.Helpers {
                 ret.authorID = item.GetUserFieldId("Author");
                 exInfo += "Set calloutData; ";
 
-                ret.calloutData = this.SwimlaneProvider.FormDefinition.UseSPForm ? item.GetItemFieldValues(this.SwimlaneProvider.CalloutDefinition.Fields) : new Dictionary<string, string>();
+                ret.calloutData = this.SwimlaneProvider.Config.FormDefinition.UseSPForm ? item.GetItemFieldValues(this.SwimlaneProvider.Config.CalloutDefinition.Fields) : new Dictionary<string, string>();
 
                 exInfo += "Set cardData; ";
 
                 // If the list of prioritized columns duplicates the field headers, remove all duplicates
-                ret.cardData = addTitles ? item.GetItemFieldValues(SwimlaneProvider.CardFields.Where(f => f != SwimlaneProvider.LabelsFieldName).ToList().Union(new List<string> { "ID" }).Union(this.SwimlaneProvider.DisplayTitleFieldName).Distinct().ToList()) : item.GetItemFieldValues(SwimlaneProvider.CardFields.Where(f => f != SwimlaneProvider.LabelsFieldName).ToList());
+                ret.cardData = addTitles ? item.GetItemFieldValues(SwimlaneProvider.Config.CardFields.Where(f => f != SwimlaneProvider.Config.LabelsFieldName).ToList().Union(new List<string> { "ID" }).Union(this.SwimlaneProvider.Config.DisplayTitleFieldName).Distinct().ToList()) : item.GetItemFieldValues(SwimlaneProvider.Config.CardFields.Where(f => f != SwimlaneProvider.Config.LabelsFieldName).ToList());
 
                 exInfo += "Set color; ";
                 ret.color = new ItemColor() {
-                    bodyColor = this.SwimlaneProvider.ItemColor.bodyColor,
-                    borderColor = !this.SwimlaneProvider.Styles.Any(style => (style.StyleType == StyleRuleType.OverDue)) &&
-                                    this.SwimlaneProvider.OverdueDefinition.FieldName != null &&
-                                    item[this.SwimlaneProvider.OverdueDefinition.FieldName] != null &&
-                                    this.SwimlaneProvider.OverdueDefinition.IsEnable &&
-                                    ((DateTime)item[this.SwimlaneProvider.OverdueDefinition.FieldName]).Date < DateTime.Now.Date ? this.SwimlaneProvider.OverdueDefinition.Color : this.SwimlaneProvider.ItemColor.borderColor,
-                    fontColor = this.SwimlaneProvider.ItemColor.fontColor
+                    bodyColor = this.SwimlaneProvider.Config.ItemColor.bodyColor,
+                    borderColor = !this.SwimlaneProvider.Config.Styles.Any(style => (style.StyleType == StyleRuleType.OverDue)) &&
+                                    this.SwimlaneProvider.Config.OverdueDefinition.FieldName != null &&
+                                    item[this.SwimlaneProvider.Config.OverdueDefinition.FieldName] != null &&
+                                    this.SwimlaneProvider.Config.OverdueDefinition.IsEnable &&
+                                    ((DateTime)item[this.SwimlaneProvider.Config.OverdueDefinition.FieldName]).Date < DateTime.Now.Date ? this.SwimlaneProvider.Config.OverdueDefinition.Color : this.SwimlaneProvider.Config.ItemColor.borderColor,
+                    fontColor = this.SwimlaneProvider.Config.ItemColor.fontColor
                 };
 
                 exInfo += "Set created; ";
@@ -358,52 +357,52 @@ namespace Prirador.KanbanTaskManager.Helpers {
                 ret.createdSort = item.GetIsoDateText("Created");
 
                 exInfo += "Set displayName; ";
-                ret.displayName[0] = item.GetFieldDisplayText(this.SwimlaneProvider.GetDisplayTitleField(0));
-                ret.displayName[1] = item.GetFieldDisplayText(this.SwimlaneProvider.GetDisplayTitleField(1));
-                ret.displayName[2] = item.GetFieldDisplayText(this.SwimlaneProvider.GetDisplayTitleField(2));
+                ret.displayName[0] = item.GetFieldDisplayText(this.SwimlaneProvider.Config.GetDisplayTitleField(0));
+                ret.displayName[1] = item.GetFieldDisplayText(this.SwimlaneProvider.Config.GetDisplayTitleField(1));
+                ret.displayName[2] = item.GetFieldDisplayText(this.SwimlaneProvider.Config.GetDisplayTitleField(2));
 
-                ret.displayNameField[0] = this.SwimlaneProvider.GetDisplayTitleField(0);
-                ret.displayNameField[1] = this.SwimlaneProvider.GetDisplayTitleField(1);
-                ret.displayNameField[2] = this.SwimlaneProvider.GetDisplayTitleField(2);
+                ret.displayNameField[0] = this.SwimlaneProvider.Config.GetDisplayTitleField(0);
+                ret.displayNameField[1] = this.SwimlaneProvider.Config.GetDisplayTitleField(1);
+                ret.displayNameField[2] = this.SwimlaneProvider.Config.GetDisplayTitleField(2);
 
                 exInfo += "Set dueDate; ";
-                ret.dueDate = item.GetIsoDateText(this.SwimlaneProvider.OverdueDefinition.FieldName);
-                ret.dueDateStr = item.GetDateText(this.SwimlaneProvider.OverdueDefinition.FieldName, false);
+                ret.dueDate = item.GetIsoDateText(this.SwimlaneProvider.Config.OverdueDefinition.FieldName);
+                ret.dueDateStr = item.GetDateText(this.SwimlaneProvider.Config.OverdueDefinition.FieldName, false);
                 // Counts item versions where the comments field had a value, used as a comment
                 // count; -1 means no comments field is configured.
-                ret.commentsCount = !string.IsNullOrWhiteSpace(this.SwimlaneProvider.CommentsFieldName) ? item.Versions.Cast<SPListItemVersion>().Count(a => a[this.SwimlaneProvider.CommentsFieldName] != null) : -1;
+                ret.commentsCount = !string.IsNullOrWhiteSpace(this.SwimlaneProvider.Config.CommentsFieldName) ? item.Versions.Cast<SPListItemVersion>().Count(a => a[this.SwimlaneProvider.Config.CommentsFieldName] != null) : -1;
 
-                ret.dueDateField = this.SwimlaneProvider.OverdueDefinition.FieldName;
+                ret.dueDateField = this.SwimlaneProvider.Config.OverdueDefinition.FieldName;
                 ret.editorID = item.GetUserFieldId("Editor");
 
-                ret.usersIds = item.GetUserFieldUsers(this.SwimlaneProvider.UserField).Select(u => u.ID).ToList();
-                ret.usersLogins = item.GetUserFieldUsers(this.SwimlaneProvider.UserField).Select(u => u.LoginName).ToList();
+                ret.usersIds = item.GetUserFieldUsers(this.SwimlaneProvider.Config.UserField).Select(u => u.ID).ToList();
+                ret.usersLogins = item.GetUserFieldUsers(this.SwimlaneProvider.Config.UserField).Select(u => u.LoginName).ToList();
                 ret.isReadOnly = !item.DoesUserHavePermissions(SPBasePermissions.EditListItems);
                 // An item can be edited only with EditListItems permission; in own-tasks mode the
                 // user must also be the task owner or in a matching group, and when the group
                 // check gives no answer the item's author decides.
-                ret.isEnable = !ret.isReadOnly && (!SwimlaneProvider.Permission.IsOwnTasksMode || item.IsTaskOwner(SwimlaneProvider, UserId) || (item.IsUserInGroups(SwimlaneProvider, UserId, ret.usersIds) ?? item.IsAuthoredBy(SwimlaneProvider, UserId)));
+                ret.isEnable = !ret.isReadOnly && (!SwimlaneProvider.Config.Permission.IsOwnTasksMode || item.IsTaskOwner(SwimlaneProvider.Config, UserId) || (item.IsUserInGroups(SwimlaneProvider.Config, UserId, ret.usersIds) ?? item.IsAuthoredBy(SwimlaneProvider.Config, UserId)));
                 ret.modified = item.GetDateText("Modified", true);
                 ret.modifiedSort = item.GetIsoDateText("Modified");
 
-                ret.sortFieldValue = string.IsNullOrEmpty(SwimlaneProvider.GetFirstSortField()) ? "" : (item[SwimlaneProvider.GetFirstSortField()] ?? "").ToString();
+                ret.sortFieldValue = string.IsNullOrEmpty(SwimlaneProvider.Config.GetFirstSortField()) ? "" : (item[SwimlaneProvider.Config.GetFirstSortField()] ?? "").ToString();
                 ret.name = item.Title;
 
                 exInfo += "Set order; ";
                 // -1 marks "no manual order" when sorting is turned off.
-                ret.order = SwimlaneProvider.AllowSorting ? item.GetOrderValue() : -1;
+                ret.order = SwimlaneProvider.Config.AllowSorting ? item.GetOrderValue() : -1;
                 ret.watchers = new List<UserData>();
 
-                ret.canUnwatch = this.SwimlaneProvider.NotificationsDefinition.Rules.Count(rule => rule.IsSystem && !rule.IsDisabled && rule.UsersCanUnsubscribe) > 0;
-                ret.defaultSortValue = item.GetRawValueText(SwimlaneProvider.GetFirstSortField());
+                ret.canUnwatch = this.SwimlaneProvider.Config.NotificationsDefinition.Rules.Count(rule => rule.IsSystem && !rule.IsDisabled && rule.UsersCanUnsubscribe) > 0;
+                ret.defaultSortValue = item.GetRawValueText(SwimlaneProvider.Config.GetFirstSortField());
 
-                ret.labelValues = item.SplitMultiValue(SwimlaneProvider.LabelsFieldName);
+                ret.labelValues = item.SplitMultiValue(SwimlaneProvider.Config.LabelsFieldName);
 
                 exInfo += "Set StyleRule; ";
                 // Enabled styles are reversed, then system rules are placed first and ordered by
                 // type; since every later match overwrites the earlier colors, the last matching
                 // style wins.
-                var activeStyles = this.SwimlaneProvider.Styles?.Where(s => !s.IsDisabled).Reverse().OrderByDescending(s => s.IsSystem).ThenByDescending(a => a.StyleType);
+                var activeStyles = this.SwimlaneProvider.Config.Styles?.Where(s => !s.IsDisabled).Reverse().OrderByDescending(s => s.IsSystem).ThenByDescending(a => a.StyleType);
                 var suitableStyles = activeStyles?.Where(a => a.MatchesItem(item.ParentList.ParentWeb, item));
 
                 if (suitableStyles != null)
@@ -436,12 +435,12 @@ namespace Prirador.KanbanTaskManager.Helpers {
             string col = "";
             string rowName = "";
 
-            SPField fieldColumn = FieldHelper.GetField(item.Fields, this.SwimlaneProvider.ColumnFieldName);
+            SPField fieldColumn = FieldHelper.GetField(item.Fields, this.SwimlaneProvider.Config.ColumnFieldName);
             if (fieldColumn != null)
                 col = (item[fieldColumn.InternalName] ?? "").ToString();
 
             // An explicit swimlane field name overrides the view's own choice of lane field.
-            string fieldViewInternalName = !string.IsNullOrWhiteSpace(swimlaneInternalName) ? swimlaneInternalName : RequestViewType == ViewType.ParentChild ? this.SwimlaneProvider.Parentlookup : this.SwimlaneProvider.Swimlanes.GetInternalName();
+            string fieldViewInternalName = !string.IsNullOrWhiteSpace(swimlaneInternalName) ? swimlaneInternalName : RequestViewType == ViewType.ParentChild ? this.SwimlaneProvider.Config.Parentlookup : this.SwimlaneProvider.Swimlanes.GetFieldInternalName();
 
             SPField fieldView = FieldHelper.GetField(item.Fields, fieldViewInternalName);
             if (fieldView != null) {
@@ -466,7 +465,7 @@ namespace Prirador.KanbanTaskManager.Helpers {
             }
 
             var kanbanItem = Create(row, col, item, rowName, addTitles);
-            kanbanItem.useMentionEvent = this.SwimlaneProvider.NotificationsDefinition.Rules.Any(nr => nr.IsSystem && !nr.IsDisabled && nr.NotificationType == NotificationRuleType.NewCommentMention);
+            kanbanItem.useMentionEvent = this.SwimlaneProvider.Config.NotificationsDefinition.Rules.Any(nr => nr.IsSystem && !nr.IsDisabled && nr.NotificationType == NotificationRuleType.NewCommentMention);
             // Watchers are read for this single item because this path has no per-list watcher
             // cache.
             kanbanItem.watchers = _watcherService.GetWatchers(item);

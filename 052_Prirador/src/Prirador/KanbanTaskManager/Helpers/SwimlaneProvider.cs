@@ -43,7 +43,7 @@ namespace Prirador.KanbanTaskManager.Helpers
         /// <summary>
         /// Make caml to fetch all distincs swimlane values
         /// </summary>
-        public static string DistinctCaml = @"<View Scope=""RecursiveAll""><Query><Where><IsNotNull><FieldRef Name='{0}'/></IsNotNull></Where><FieldRef Name='{0}' /></ViewFields><GroupBy Collapse='TRUE' GroupLimit='1'><FieldRef Name='{0}' /></GroupBy></View>";
+        public static string DistinctCaml = @"<View Scope=""RecursiveAll""><Query><Where><IsNotNull><FieldRef Name='{0}'/></IsNotNull></Where></Query><ViewFields><FieldRef Name='{0}' /></ViewFields><GroupBy Collapse='TRUE' GroupLimit='1'><FieldRef Name='{0}' /></GroupBy></View>";
 
         /// <summary>
         /// Query for getting items whithout parents

@@ -45,11 +45,11 @@ namespace Prirador.KanbanTaskManager.Model
         /// ColumnCamls and Limits are filled in the same loop, so index i of each belongs to the
         /// same column. Calling this twice appends a second set.
         /// </summary>
-        internal void Configure(KanbanConfig config)
+        internal void Configure(Configuration.KanbanConfig config)
         {
             Guard.ThrowIfNull(config, "Config");
 
-            foreach (ColumnDefinition column in config.Configuration.ColumnDefinitions)
+            foreach (var column in config.Configuration.ColumnDefinitions)
             {
                 ColumnCamls.Add(column.BuildColumnMatch(config.Configuration.ColumnFieldName));
                 // A count of zero or less means no limit, so 0 becomes int.MaxValue.
@@ -57,7 +57,7 @@ namespace Prirador.KanbanTaskManager.Model
             }
 
             // The filter and swimlane loops add nothing, so FilterCamls and RowCamls stay empty.
-            foreach (FilterDefinition filter in config.Configuration.Filters)
+            foreach (var filter in config.Configuration.Filters)
             {
             }
 

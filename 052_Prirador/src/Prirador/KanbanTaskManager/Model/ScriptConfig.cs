@@ -25,12 +25,12 @@ namespace Prirador.KanbanTaskManager.Model
         /// </summary>
         public static ScriptConfig FromJSON(string json)
         {
-            return Json.Deserialize<ScriptConfig>(json);
+            return SerializeHelper.Deserialize<ScriptConfig>(json);
         }
 
         internal string ToJSON()
         {
-            return Json.Serialize(this);
+            return SerializeHelper.Serialize(this);
         }
     }
 

@@ -83,12 +83,12 @@ namespace Prirador.KanbanTaskManager.Model
         /// </summary>
         internal static WebPartConfig FromJSON(string json)
         {
-            return Json.Deserialize<WebPartConfig>(json);
+            return SerializeHelper.Deserialize<WebPartConfig>(json);
         }
 
         internal string ToJSON()
         {
-            return Json.Serialize(this);
+            return SerializeHelper.Serialize(this);
         }
     }
 
@@ -116,12 +116,12 @@ namespace Prirador.KanbanTaskManager.Model
 
         internal string ToJSON()
         {
-            return Json.Serialize(this);
+            return SerializeHelper.Serialize(this);
         }
 
         internal static KanbanConfig FromJSON(string json)
         {
-            return Json.Deserialize<KanbanConfig>(json);
+            return SerializeHelper.Deserialize<KanbanConfig>(json);
         }
     }
 }

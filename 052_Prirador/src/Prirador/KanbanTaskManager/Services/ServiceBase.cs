@@ -93,8 +93,8 @@ namespace Prirador.KanbanTaskManager.Services
 
         internal override string GenerateResponse()
         {
-            var item = _parameters._list.GetItemById(_parameters.ItemId);
-            item[_parameters.FieldChoiceId] = _parameters.NewStage;
+            var item = _parameters.ListInstance.GetItemById(_parameters.ItemId);
+            item[_parameters.ChoicesFieldId] = _parameters.Value;
             item.Update();
             return string.Empty;
         }
@@ -123,7 +123,7 @@ namespace Prirador.KanbanTaskManager.Services
 
         internal override string GenerateResponse()
         {
-            var item = _parameters._list.GetItemById(_parameters.ItemId);
+            var item = _parameters.ListInstance.GetItemById(_parameters.ItemId);
             return new JsonItem(item, _parameters).ToJson();
         }
 
@@ -152,9 +152,9 @@ namespace Prirador.KanbanTaskManager.Services
 
         internal override string GenerateResponse()
         {
-            SPQuery query = new SPQuery(_parameters._query);
+            SPQuery query = new SPQuery(_parameters.ViewInstance);
             query.ViewFields = SPHelper.GetViewFields(_parameters);
-            SPListItemCollection itemCollection = _parameters._list.GetItems(query);
+            SPListItemCollection itemCollection = _parameters.ListInstance.GetItems(query);
 
             JsonObjects items = new JsonObjects();
             JsonItem itemJson;
@@ -192,7 +192,7 @@ namespace Prirador.KanbanTaskManager.Services
 
         internal override string GenerateResponse()
         {
-            var views = _parameters._list.Views;
+            var views = _parameters.ListInstance.Views;
             JsonObjects jViews = new JsonObjects();
             foreach (SPView view in views)
             {

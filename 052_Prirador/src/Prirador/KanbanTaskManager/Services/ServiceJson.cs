@@ -106,10 +106,10 @@ namespace Prirador.KanbanTaskManager.Services
             if (folder.ItemCount > 0)
             {
                 this.Child = new JsonObjects();
-                SPQuery qGetChildItems = new SPQuery(_parameters._query);
+                SPQuery qGetChildItems = new SPQuery(_parameters.ViewInstance);
                 qGetChildItems.ViewFields = SPHelper.GetViewFields(_parameters);
                 qGetChildItems.Folder = folder;
-                SPListItemCollection itemCollection = _parameters._list.GetItems(qGetChildItems);
+                SPListItemCollection itemCollection = _parameters.ListInstance.GetItems(qGetChildItems);
                 JsonItem itemJson;
                 foreach (SPListItem childItem in itemCollection)
                 {

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Prirador.KanbanTaskManager.Props;
 using System.Runtime.Serialization;
 using Prirador.KanbanTaskManager.Entities;
 using Prirador.KanbanTaskManager.Helpers;
@@ -144,13 +143,13 @@ namespace Prirador.KanbanTaskManager.Configuration.v2
             {
                 // Member names follow the DataMember names, so renaming a Name value here breaks
                 // reading boards saved earlier.
-                return BoardJson.Deserialize<WebPartConfig>();
+                return SerializeHelper.Deserialize<WebPartConfig>(BoardJson);
             }
             catch (System.Exception exc)
             {
                 // The exception is written to the trace rather than rethrown, so a damaged board
                 // setting never stops the page that reads it.
-                exc.WriteTrace();
+                TraceProvider.WriteTrace(exc);
                 return null;
             }
         }
@@ -161,7 +160,7 @@ namespace Prirador.KanbanTaskManager.Configuration.v2
         /// </summary>
         internal string ToBoardJson()
         {
-            return this.Serialize();
+            return SerializeHelper.Serialize(this);
         }
     }
 }

@@ -474,9 +474,9 @@ namespace Prirador.KanbanTaskManager.Configuration.v3 {
             // All the filters are added disabled. Their names use the locale at creation time and
             // do not change later. Locales other than pl, de and ru get English names.
             var dueDateInTheNextDayFilter = new FilterDefinition {
-                Name = (KanbanCulture.CurrentLocaleName.Name == "pl" ? "Termin następnego dnia"
-                   : (KanbanCulture.CurrentLocaleName.Name == "de" ? "Am nächsten Tag fällig"
-                   : (KanbanCulture.CurrentLocaleName.Name == "ru" ? "Срок истекает завтра" :
+                Name = (KanbanCulture.Culture.Name == "pl" ? "Termin następnego dnia"
+                   : (KanbanCulture.Culture.Name == "de" ? "Am nächsten Tag fällig"
+                   : (KanbanCulture.Culture.Name == "ru" ? "Срок истекает завтра" :
                    "Due in the next day"))),
                 IsEnable = false,
                 Conditions = new List<CamlCondition>() {
@@ -487,9 +487,9 @@ namespace Prirador.KanbanTaskManager.Configuration.v3 {
             this.Filters.Add(dueDateInTheNextDayFilter);
 
             var dueDateInTheNext7DaysFilter = new FilterDefinition {
-                Name = (KanbanCulture.CurrentLocaleName.Name == "pl" ? "Termin realizacji w ciągu najbliższych 7 dni"
-                   : (KanbanCulture.CurrentLocaleName.Name == "de" ? "In den nächsten 7 Tagen fällig"
-                   : (KanbanCulture.CurrentLocaleName.Name == "ru" ? "Срок истекает через 7 дней" :
+                Name = (KanbanCulture.Culture.Name == "pl" ? "Termin realizacji w ciągu najbliższych 7 dni"
+                   : (KanbanCulture.Culture.Name == "de" ? "In den nächsten 7 Tagen fällig"
+                   : (KanbanCulture.Culture.Name == "ru" ? "Срок истекает через 7 дней" :
                    "Due in the next 7 days"))),
                 IsEnable = false,
                 Conditions = new List<CamlCondition>() {
@@ -501,9 +501,9 @@ namespace Prirador.KanbanTaskManager.Configuration.v3 {
             this.Filters.Add(dueDateInTheNext7DaysFilter);
 
             var dueDateInTheNext30DaysFilter = new FilterDefinition {
-                Name = (KanbanCulture.CurrentLocaleName.Name == "pl" ? "Termin płatności to 30 dni"
-                   : (KanbanCulture.CurrentLocaleName.Name == "de" ? "In 30 Tagen fällig"
-                   : (KanbanCulture.CurrentLocaleName.Name == "ru" ? "Срок истекает через 30 дней" :
+                Name = (KanbanCulture.Culture.Name == "pl" ? "Termin płatności to 30 dni"
+                   : (KanbanCulture.Culture.Name == "de" ? "In 30 Tagen fällig"
+                   : (KanbanCulture.Culture.Name == "ru" ? "Срок истекает через 30 дней" :
                    "Due in 30 days"))),
                 IsEnable = false,
                 Conditions = new List<CamlCondition>() {
@@ -515,9 +515,9 @@ namespace Prirador.KanbanTaskManager.Configuration.v3 {
             this.Filters.Add(dueDateInTheNext30DaysFilter);
 
             var dueDateOverdueFilter = new FilterDefinition {
-                Name = (KanbanCulture.CurrentLocaleName.Name == "pl" ? "Zaległy"
-                   : (KanbanCulture.CurrentLocaleName.Name == "de" ? "Überfällig"
-                   : (KanbanCulture.CurrentLocaleName.Name == "ru" ? "Просрочено" :
+                Name = (KanbanCulture.Culture.Name == "pl" ? "Zaległy"
+                   : (KanbanCulture.Culture.Name == "de" ? "Überfällig"
+                   : (KanbanCulture.Culture.Name == "ru" ? "Просрочено" :
                    "Overdue"))),
                 IsEnable = false,
                 Conditions = new List<CamlCondition>() {
@@ -527,9 +527,9 @@ namespace Prirador.KanbanTaskManager.Configuration.v3 {
             this.Filters.Add(dueDateOverdueFilter);
 
             var noDueDateFilter = new FilterDefinition {
-                Name = (KanbanCulture.CurrentLocaleName.Name == "pl" ? "Nie ma terminu"
-                   : (KanbanCulture.CurrentLocaleName.Name == "de" ? "Hat kein Fälligkeitsdatum"
-                   : (KanbanCulture.CurrentLocaleName.Name == "ru" ? "Крайной срок не установлен" :
+                Name = (KanbanCulture.Culture.Name == "pl" ? "Nie ma terminu"
+                   : (KanbanCulture.Culture.Name == "de" ? "Hat kein Fälligkeitsdatum"
+                   : (KanbanCulture.Culture.Name == "ru" ? "Крайной срок не установлен" :
                    "Has no due date"))),
                 IsEnable = false,
                 Conditions = new List<CamlCondition>() {
@@ -540,53 +540,53 @@ namespace Prirador.KanbanTaskManager.Configuration.v3 {
 
             // These strings are fragments that are joined into the message templates below. Even
             // in the de locale, several of them are still in English.
-            string dear = (KanbanCulture.CurrentLocaleName.Name == "pl" ? "Witaj" :
-                KanbanCulture.CurrentLocaleName.Name == "de" ? "Dear" :
-                KanbanCulture.CurrentLocaleName.Name == "ru" ? "Уважаемый" :
+            string dear = (KanbanCulture.Culture.Name == "pl" ? "Witaj" :
+                KanbanCulture.Culture.Name == "de" ? "Dear" :
+                KanbanCulture.Culture.Name == "ru" ? "Уважаемый" :
                 "Dear");
-            string recipientName = (KanbanCulture.CurrentLocaleName.Name == "pl" ? "Nazwa odbiorcy" :
-                KanbanCulture.CurrentLocaleName.Name == "de" ? "Recipient Name" :
-                KanbanCulture.CurrentLocaleName.Name == "ru" ? "Имя получателя" :
+            string recipientName = (KanbanCulture.Culture.Name == "pl" ? "Nazwa odbiorcy" :
+                KanbanCulture.Culture.Name == "de" ? "Recipient Name" :
+                KanbanCulture.Culture.Name == "ru" ? "Имя получателя" :
                 "Recipient Name");
             // The text inside each tag span is only the label shown to the person editing the
             // template. The tag attribute, such as new:Editor, names the value that replaces it.
             // That value must stay in this exact form.
-            string commentEditor = (KanbanCulture.CurrentLocaleName.Name == "pl" ? "Nowy:Zmodyfikowane przez" :
-                KanbanCulture.CurrentLocaleName.Name == "de" ? "New value:Modified By" :
-                KanbanCulture.CurrentLocaleName.Name == "ru" ? "Новое:Редактор" :
+            string commentEditor = (KanbanCulture.Culture.Name == "pl" ? "Nowy:Zmodyfikowane przez" :
+                KanbanCulture.Culture.Name == "de" ? "New value:Modified By" :
+                KanbanCulture.Culture.Name == "ru" ? "Новое:Редактор" :
                 "New value:Modified By");
-            string commentedOnTask = (KanbanCulture.CurrentLocaleName.Name == "pl" ? "skomentował zadanie" :
-                KanbanCulture.CurrentLocaleName.Name == "de" ? "commented on task" :
-                KanbanCulture.CurrentLocaleName.Name == "ru" ? "комментировал(а) в задаче" :
+            string commentedOnTask = (KanbanCulture.Culture.Name == "pl" ? "skomentował zadanie" :
+                KanbanCulture.Culture.Name == "de" ? "commented on task" :
+                KanbanCulture.Culture.Name == "ru" ? "комментировал(а) в задаче" :
                 "commented on task");
-            string mentionedYouInACommentOnTask = (KanbanCulture.CurrentLocaleName.Name == "pl" ? "skomentował zadanie" :
-                KanbanCulture.CurrentLocaleName.Name == "de" ? "mentioned you in a comment on task" :
-                KanbanCulture.CurrentLocaleName.Name == "ru" ? "упоминул(а) Вас в комментарии к задаче" :
+            string mentionedYouInACommentOnTask = (KanbanCulture.Culture.Name == "pl" ? "skomentował zadanie" :
+                KanbanCulture.Culture.Name == "de" ? "mentioned you in a comment on task" :
+                KanbanCulture.Culture.Name == "ru" ? "упоминул(а) Вас в комментарии к задаче" :
                 "mentioned you in a comment on task");
-            string taskLink = (KanbanCulture.CurrentLocaleName.Name == "pl" ? "Link zadania" :
-                KanbanCulture.CurrentLocaleName.Name == "de" ? "Task Link" :
-                KanbanCulture.CurrentLocaleName.Name == "ru" ? "Ссылка на задачу" :
+            string taskLink = (KanbanCulture.Culture.Name == "pl" ? "Link zadania" :
+                KanbanCulture.Culture.Name == "de" ? "Task Link" :
+                KanbanCulture.Culture.Name == "ru" ? "Ссылка на задачу" :
                 "Task Link");
-            string atPriradorKanbanBoard = (KanbanCulture.CurrentLocaleName.Name == "pl" ? "na tablicy" :
-                KanbanCulture.CurrentLocaleName.Name == "de" ? "at Prirador Kanban Board" :
-                KanbanCulture.CurrentLocaleName.Name == "ru" ? "в Prirador Kanban Board" :
+            string atPriradorKanbanBoard = (KanbanCulture.Culture.Name == "pl" ? "na tablicy" :
+                KanbanCulture.Culture.Name == "de" ? "at Prirador Kanban Board" :
+                KanbanCulture.Culture.Name == "ru" ? "в Prirador Kanban Board" :
                 "at Prirador Kanban Board");
-            string boardLink = (KanbanCulture.CurrentLocaleName.Name == "pl" ? "Link do tablicy" :
-                KanbanCulture.CurrentLocaleName.Name == "de" ? "Board Link" :
-                KanbanCulture.CurrentLocaleName.Name == "ru" ? "Ссылка на доску" :
+            string boardLink = (KanbanCulture.Culture.Name == "pl" ? "Link do tablicy" :
+                KanbanCulture.Culture.Name == "de" ? "Board Link" :
+                KanbanCulture.Culture.Name == "ru" ? "Ссылка на доску" :
                 "Board Link");
-            string commentValue = (KanbanCulture.CurrentLocaleName.Name == "pl" ? "Wartość komentarza" :
-                KanbanCulture.CurrentLocaleName.Name == "de" ? "Comment Value" :
-                KanbanCulture.CurrentLocaleName.Name == "ru" ? "Комментарий" :
+            string commentValue = (KanbanCulture.Culture.Name == "pl" ? "Wartość komentarza" :
+                KanbanCulture.Culture.Name == "de" ? "Comment Value" :
+                KanbanCulture.Culture.Name == "ru" ? "Комментарий" :
                 "Comment Value");
-            string wasDeleted = (KanbanCulture.CurrentLocaleName.Name == "pl" ? "zostało usunięte" :
-                KanbanCulture.CurrentLocaleName.Name == "de" ? "wurde gelöscht" :
-                KanbanCulture.CurrentLocaleName.Name == "ru" ? "была удалена" :
+            string wasDeleted = (KanbanCulture.Culture.Name == "pl" ? "zostało usunięte" :
+                KanbanCulture.Culture.Name == "de" ? "wurde gelöscht" :
+                KanbanCulture.Culture.Name == "ru" ? "была удалена" :
                 "was deleted");
             this.NotificationsDefinition.Rules.Add(new NotificationRule(NotificationRuleType.ItemWasDeteted) {
-                Name = (KanbanCulture.CurrentLocaleName.Name == "pl" ? "Zadanie zostało usunięte" :
-                    KanbanCulture.CurrentLocaleName.Name == "de" ? "Aufgabe wurde gelöscht" :
-                    KanbanCulture.CurrentLocaleName.Name == "ru" ? "Задача была удалена" :
+                Name = (KanbanCulture.Culture.Name == "pl" ? "Zadanie zostało usunięte" :
+                    KanbanCulture.Culture.Name == "de" ? "Aufgabe wurde gelöscht" :
+                    KanbanCulture.Culture.Name == "ru" ? "Задача была удалена" :
                      "Task was deleted"),
                 Message = dear + " " + "<span contenteditable='false' style='background-color:#0078d7;display:inline;padding:.2em .6em .3em;" +
                             "font-size:75%;font-weight:700;line-height:1;color:#fff;text-align:center;white-space:nowrap;" +
@@ -609,9 +609,9 @@ namespace Prirador.KanbanTaskManager.Configuration.v3 {
             // except that the mention rule uses the "mentioned you" verb. Changes to the layout
             // have to be made in all four.
             this.NotificationsDefinition.Rules.Add(new NotificationRule(NotificationRuleType.NewCommentMention) {
-                Name = (KanbanCulture.CurrentLocaleName.Name == "pl" ? @"Nowy komentarz do zadania '[tag:Title]' (jesteś wspomniany)" :
-                    KanbanCulture.CurrentLocaleName.Name == "de" ? @"Neuer Kommentar zu Aufgabe  '[tag:Title]' (Sie werden erwähnt)" :
-                    KanbanCulture.CurrentLocaleName.Name == "ru" ? @"Новый комментарий задачи '[tag:Title]' (Вы упомянуты)" :
+                Name = (KanbanCulture.Culture.Name == "pl" ? @"Nowy komentarz do zadania '[tag:Title]' (jesteś wspomniany)" :
+                    KanbanCulture.Culture.Name == "de" ? @"Neuer Kommentar zu Aufgabe  '[tag:Title]' (Sie werden erwähnt)" :
+                    KanbanCulture.Culture.Name == "ru" ? @"Новый комментарий задачи '[tag:Title]' (Вы упомянуты)" :
                      @"New comment to task '[tag:Title]' (you are mentioned)"),
                 Message = dear + " " + "<span contenteditable='false' style='background-color:#0078d7;display:inline;padding:.2em .6em .3em;" +
                             "font-size:75%;font-weight:700;line-height:1;color:#fff;text-align:center;white-space:nowrap;" +
@@ -639,9 +639,9 @@ namespace Prirador.KanbanTaskManager.Configuration.v3 {
 
 
             this.NotificationsDefinition.Rules.Add(new NotificationRule(NotificationRuleType.NewCommentAllCommentators) {
-                Name = (KanbanCulture.CurrentLocaleName.Name == "pl" ? @"Nowy komentarz do zadania '[tag:Title]' (skomentowałeś)" :
-                    KanbanCulture.CurrentLocaleName.Name == "de" ? @"Neuer Kommentar zu Aufgabe '[tag:Title]' (Sie haben kommentiert)" :
-                    KanbanCulture.CurrentLocaleName.Name == "ru" ? @"Новый комментарий к задаче '[tag:Title]' (вы прокомментировали)" :
+                Name = (KanbanCulture.Culture.Name == "pl" ? @"Nowy komentarz do zadania '[tag:Title]' (skomentowałeś)" :
+                    KanbanCulture.Culture.Name == "de" ? @"Neuer Kommentar zu Aufgabe '[tag:Title]' (Sie haben kommentiert)" :
+                    KanbanCulture.Culture.Name == "ru" ? @"Новый комментарий к задаче '[tag:Title]' (вы прокомментировали)" :
                      @"New comment to task '[tag:Title]' (you commented)"),
                 Message = dear + " " + "<span contenteditable='false' style='background-color:#0078d7;display:inline;padding:.2em .6em .3em;" +
                             "font-size:75%;font-weight:700;line-height:1;color:#fff;text-align:center;white-space:nowrap;" +
@@ -668,9 +668,9 @@ namespace Prirador.KanbanTaskManager.Configuration.v3 {
             });
 
             this.NotificationsDefinition.Rules.Add(new NotificationRule(NotificationRuleType.NewCommentCreatedBy) {
-                Name = (KanbanCulture.CurrentLocaleName.Name == "pl" ? @"Nowy komentarz do zadania '[tag:Title]' (utworzony przez Ciebie)" :
-                    KanbanCulture.CurrentLocaleName.Name == "de" ? @"Neuer Kommentar zu Aufgabe '[tag:Title]' (von Ihnen erstellt)" :
-                    KanbanCulture.CurrentLocaleName.Name == "ru" ? @"Новый комментарий к задаче '[tag:Title]' (создана Вами)" :
+                Name = (KanbanCulture.Culture.Name == "pl" ? @"Nowy komentarz do zadania '[tag:Title]' (utworzony przez Ciebie)" :
+                    KanbanCulture.Culture.Name == "de" ? @"Neuer Kommentar zu Aufgabe '[tag:Title]' (von Ihnen erstellt)" :
+                    KanbanCulture.Culture.Name == "ru" ? @"Новый комментарий к задаче '[tag:Title]' (создана Вами)" :
                      @"New comment to task '[tag:Title]' (created by you)"),
                 Message = dear + " " + "<span contenteditable='false' style='background-color:#0078d7;display:inline;padding:.2em .6em .3em;" +
                             "font-size:75%;font-weight:700;line-height:1;color:#fff;text-align:center;white-space:nowrap;" +
@@ -697,9 +697,9 @@ namespace Prirador.KanbanTaskManager.Configuration.v3 {
             });
 
             this.NotificationsDefinition.Rules.Add(new NotificationRule(NotificationRuleType.NewCommentAssingedTo) {
-                Name = (KanbanCulture.CurrentLocaleName.Name == "pl" ? @"Nowy komentarz do zadania '[tag:Title]' (przypisany do Ciebie)" :
-                    KanbanCulture.CurrentLocaleName.Name == "de" ? @"Neuer Kommentar zu Aufgabe '[tag:Title]' (Ihnen zugewiesen)" :
-                    KanbanCulture.CurrentLocaleName.Name == "ru" ? @"Новый комментарий к задаче '[tag:Title]' (назначена на Вас)" :
+                Name = (KanbanCulture.Culture.Name == "pl" ? @"Nowy komentarz do zadania '[tag:Title]' (przypisany do Ciebie)" :
+                    KanbanCulture.Culture.Name == "de" ? @"Neuer Kommentar zu Aufgabe '[tag:Title]' (Ihnen zugewiesen)" :
+                    KanbanCulture.Culture.Name == "ru" ? @"Новый комментарий к задаче '[tag:Title]' (назначена на Вас)" :
                     @"New comment to task '[tag:Title]' (assigned to you)"),
                 Message = dear + " " + "<span contenteditable='false' style='background-color:#0078d7;display:inline;padding:.2em .6em .3em;" +
                             "font-size:75%;font-weight:700;line-height:1;color:#fff;text-align:center;white-space:nowrap;" +

@@ -120,7 +120,7 @@ namespace Prirador.KanbanTaskManager.Configuration.v3
 									// plain id lists are resolved to login names.
 									if (condition.Field.IsUserField && valueOld != null && !valueOld.ToString().Contains("|"))
 										valueOld = ParseUsers(item.ParentList.ParentWeb, valueOld.ToString(), false);
-									else if (condition.Field.IsNumberTypeField)
+									else if (condition.Field.IsNumberField)
 										valueOld = double.Parse(string.IsNullOrWhiteSpace((valueOld ?? "").ToString()) ? "0" : valueOld.ToString());
 									else if (condition.Field.IsDateTimeField)
 										valueOld = DateTime.Parse((valueOld ?? "").ToString().Split('T').First());
@@ -141,7 +141,7 @@ namespace Prirador.KanbanTaskManager.Configuration.v3
 
 									if (condition.Field.IsUserField && valueNew != null && !valueNew.ToString().Contains("|") && item != null)
 										valueNew = ParseUsers(web, valueNew.ToString(), false);
-									else if (condition.Field.IsNumberTypeField)
+									else if (condition.Field.IsNumberField)
 										valueNew = double.Parse(string.IsNullOrWhiteSpace((valueNew ?? "").ToString()) ? "0" : valueNew.ToString());
 									else if (condition.Field.IsDateTimeField)
 										valueNew = DateTime.Parse((valueNew ?? "").ToString().Split('T').First());

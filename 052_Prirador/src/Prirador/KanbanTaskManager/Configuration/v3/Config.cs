@@ -5,7 +5,6 @@ using Microsoft.SharePoint;
 using Prirador.KanbanTaskManager.Entities;
 using System.ServiceModel;
 using System.Runtime.Serialization;
-using Prirador.KanbanTaskManager.Enums;
 
 namespace Prirador.KanbanTaskManager.Configuration.v3
 {

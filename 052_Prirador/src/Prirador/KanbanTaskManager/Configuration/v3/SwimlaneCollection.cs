@@ -234,7 +234,7 @@ namespace Prirador.KanbanTaskManager.Configuration.v3
                 // Reads the field from the current request's web, so this needs an SPContext.
                 SPList list = SPContext.Current.Web.Lists[new Guid(listID)];
                 SPFieldMultiChoice fieldMultiChoice = FieldHelper.GetFieldByInternalName(list.Fields, Field.InternalName) as SPFieldMultiChoice;
-                StringCollection choices = fieldMultiChoice.Choices;
+                var choices = fieldMultiChoice.Choices;
                 result = Helpers.CAML.Eq(Helpers.CAML.FieldValue(Field.InternalName, Field.Type, joinedValues));
                 foreach (string choice in choices) {
                     if (choice != joinedValues) {

@@ -8,6 +8,8 @@ using Prirador.KanbanTaskManager.Helpers;
 
 namespace Prirador.KanbanTaskManager.Model.Dto
 {
+    using FilterDefinition = Prirador.KanbanTaskManager.Configuration.v3.FilterDefinition;
+
     public class FilterData
     {
         public List<FilterDefinition> filters { get; set; }

@@ -77,7 +77,7 @@ namespace Prirador.KanbanTaskManager.Features.Prirador.KanbanBoardWebPart
                             SPList list = lists[jc];
                             using (ListEventReceiverWriter man = new ListEventReceiverWriter(web, list))
                             {
-                                man.DisableExtension();
+                                man.RemoveReceivers();
                             }
                         }
                         catch (Exception ex)

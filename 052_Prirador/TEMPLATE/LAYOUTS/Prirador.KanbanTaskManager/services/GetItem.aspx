@@ -1,0 +1,1 @@
+<%@ Page Language="C#" Inherits="Prirador.KanbanTaskManager.Services.GetItem, Prirador.KanbanTaskManager" %>
