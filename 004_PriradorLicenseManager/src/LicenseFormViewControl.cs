@@ -2,7 +2,6 @@ using System;
 using System.Windows.Forms;
 
 using Microsoft.ManagementConsole;
-using Microsoft.ManagementConsole.Advanced;
 
 namespace Prirador.LicenseManager
 {

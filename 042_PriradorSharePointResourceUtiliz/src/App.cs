@@ -1,4 +1,5 @@
 [assembly: System.Runtime.CompilerServices.InternalsVisibleTo("042_PriradorSharePointResourceUtiliz.Tests")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Prirador.SharePoint.GanttView")]
 
 namespace Prirador.SharePoint.ResourceUtilizationView
 {

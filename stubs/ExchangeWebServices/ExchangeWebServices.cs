@@ -27,7 +27,7 @@ namespace Microsoft.Exchange.WebServices.Data
 
     public class ServiceResponseException : Exception { public ServiceResponseException(string message) : base(message) { } }
 
-    public class ExchangeService
+    public partial class ExchangeService
     {
         /// <summary>The stand-in server's directory: the mailboxes ResolveName finds.</summary>
         public static readonly List<EmailAddress> Directory = new List<EmailAddress>();
@@ -77,7 +77,7 @@ namespace Microsoft.Exchange.WebServices.Data
         }
     }
 
-    public class PropertySet { public static readonly PropertySet FirstClassProperties = new PropertySet(); }
+    public partial class PropertySet { public static readonly PropertySet FirstClassProperties = new PropertySet(); }
 
     public class CalendarView
     {
@@ -170,7 +170,7 @@ namespace Microsoft.Exchange.WebServices.Data
         public DateTime End { get; }
     }
 
-    public abstract class Item
+    public abstract partial class Item
     {
         protected Item(ExchangeService service) { Service = service; }
         public ExchangeService Service { get; internal set; }
@@ -179,7 +179,7 @@ namespace Microsoft.Exchange.WebServices.Data
         public MessageBody Body { get; set; }
     }
 
-    public class Appointment : Item
+    public partial class Appointment : Item
     {
         internal string Folder;
 

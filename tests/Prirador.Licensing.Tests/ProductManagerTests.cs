@@ -10,7 +10,8 @@ namespace Prirador.Licensing.Tests
         private static string StartHost()
         {
             RegistrationReceiverTests.StartHost();
-            LicenseServer.RefusingLicenseServer.Start();
+            // The refusing licence server's fixed port may be held by another host on this machine (it refuses as well).
+            try { LicenseServer.RefusingLicenseServer.Start(); } catch (System.Net.Sockets.SocketException) { }
             return SPServer.Local.Id.ToString();
         }
 

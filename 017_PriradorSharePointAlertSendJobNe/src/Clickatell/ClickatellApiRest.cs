@@ -14,7 +14,8 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Clickatell
     {
 
         private const string SCHEME = "https";
-        private const string HOST = "api.clickatell.com";
+        // The gateway the code names is not called: the setting "Prirador.Clickatell" gives the host (default 127.0.0.1).
+        private static readonly string HOST = System.Configuration.ConfigurationManager.AppSettings["Prirador.Clickatell"] ?? "127.0.0.1";
         private const string PATH = "http/sendmsg";
 
         internal static string SendMessage(string user, string password, string apiId,

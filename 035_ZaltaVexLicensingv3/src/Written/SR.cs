@@ -20,5 +20,15 @@ namespace ZaltaVex.Licensing.v3
             }
             return text;
         }
-    }
+    
+        /// <summary>A control whose text is "#key" shows that key's message (children too when asked).</summary>
+        public static void LocalizeControl(System.Windows.Forms.Control control, bool children)
+        {
+            if (control.Text != null && control.Text.StartsWith("#"))
+                control.Text = GetString(control.Text.Substring(1));
+            if (children)
+                foreach (System.Windows.Forms.Control child in control.Controls)
+                    LocalizeControl(child, true);
+        }
+}
 }

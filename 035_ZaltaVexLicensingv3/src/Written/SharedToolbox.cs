@@ -174,5 +174,19 @@ namespace ZaltaVex.Licensing.v3
             else
                 Clipboard.SetData(format, data);
         }
-    }
+    
+        /// <summary>Window message numbers the edit controls handle.</summary>
+        public static class Win32
+        {
+            public static class WM
+            {
+                public const int SETFOCUS = 0x0007, CTLCOLOREDIT = 0x0133, CUT = 0x0300, COPY = 0x0301, PASTE = 0x0302, CLEAR = 0x0303, UNDO = 0x0304;
+            }
+
+            public static class EM
+            {
+                public const int UNDO = 0x00C7;
+            }
+        }
+}
 }

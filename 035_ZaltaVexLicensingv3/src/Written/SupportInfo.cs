@@ -15,5 +15,9 @@ namespace ZaltaVex.Licensing.v3
         public string Website;
         public string FailureReportUrl;
         public bool ShowFinalErrorReport;
-    }
+            public bool UseFormEffects;
+        public bool IncludeAssemblies;
+        public bool IncludeDetails;
+        public bool IncludeSystemInfo;
+}
 }

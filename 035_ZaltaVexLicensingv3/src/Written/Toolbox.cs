@@ -55,9 +55,13 @@ namespace ZaltaVex.Licensing.v3
             get { return HttpContext.Current != null; }
         }
 
+        /// <summary>
+        /// Neither a web request nor a user's session. Mono answers UserInteractive false in every
+        /// process, so there a process that has an X display counts as the user's.
+        /// </summary>
         public static bool IsServiceRequest
         {
-            get { return !IsWebRequest && !Environment.UserInteractive; }
+            get { return !IsWebRequest && !Environment.UserInteractive && (Type.GetType("Mono.Runtime") == null || Environment.GetEnvironmentVariable("DISPLAY") == null); }
         }
 
         public static bool IisIsAvailable
@@ -321,5 +325,20 @@ namespace ZaltaVex.Licensing.v3
             s.Append(MakeSystemInfoString());
             return s.ToString();
         }
-    }
+    
+        public static bool IsTerminalServices
+        {
+            get { return System.Windows.Forms.SystemInformation.TerminalServerSession; }
+        }
+
+        /// <summary>A picture of the control as it is drawn now; null while it has no size.</summary>
+        public static System.Drawing.Bitmap GetControlAsBitmap(System.Windows.Forms.Control control)
+        {
+            if (control.Width <= 0 || control.Height <= 0)
+                return null;
+            var bitmap = new System.Drawing.Bitmap(control.Width, control.Height);
+            control.DrawToBitmap(bitmap, new System.Drawing.Rectangle(0, 0, control.Width, control.Height));
+            return bitmap;
+        }
+}
 }

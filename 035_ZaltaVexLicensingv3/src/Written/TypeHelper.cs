@@ -24,5 +24,17 @@ namespace ZaltaVex.Licensing.v3
             FileVersionInfo info = FileVersionInfo.GetVersionInfo(assembly.Location);
             return new LicenseVersion(new Version(info.FileMajorPart, info.FileMinorPart, info.FileBuildPart, info.FilePrivatePart));
         }
-    }
+    
+        /// <summary>The type by its (assembly-qualified) name, looked for in every loaded assembly.</summary>
+        public static Type FindType(string name, bool throwOnError)
+        {
+            Type type = Type.GetType(name, false);
+            foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
+                if (type == null)
+                    type = assembly.GetType(name, false);
+            if (type == null && throwOnError)
+                throw new TypeLoadException(name);
+            return type;
+        }
+}
 }

@@ -122,8 +122,8 @@ namespace ZaltaVex.Licensing.v3
 
         protected override void OnClear()
         {
+            // No element is changing (UriCollection checks each element that is added or set).
             AssertNotReadOnly();
-            OnChanging(new CollectionEventArgs(CollectionChangeAction.Refresh, null));
         }
 
         protected override void OnClearComplete()

@@ -21,6 +21,8 @@ namespace SharePointHost
         public static List<Assembly> Parts { get; private set; } = new List<Assembly>();
         public static List<SPFeatureDefinition> Features { get; } = new List<SPFeatureDefinition>();
         public static List<string> Errors { get; } = new List<string>();
+        /// <summary>Features that Central Administration activates by itself (Feature.xml AutoActivateInCentralAdmin="TRUE").</summary>
+        public static HashSet<Guid> AdminFeatures { get; } = new HashSet<Guid>();
         public static SPSite Site { get; private set; }
         /// <summary>Central Administration's site collection.</summary>
         public static SPSite AdminSite { get; private set; }
@@ -41,6 +43,7 @@ namespace SharePointHost
             SPFarm.Reset();
             Features.Clear();
             Errors.Clear();
+            AdminFeatures.Clear();
             SPUtility.SetupRoot = Path.Combine(rootPath, "14");
             var webApplication = new SPWebApplication("SharePoint - " + new Uri(url).Port, new Uri(url));
             Site = webApplication.Sites.Add(url, "SHAREPOINT\\system", "");
@@ -56,7 +59,7 @@ namespace SharePointHost
                 {
                     var receiver = definition.ReceiverType == null ? null : (SPFeatureReceiver)Activator.CreateInstance(definition.ReceiverType);
                     if (receiver != null) receiver.FeatureInstalled(new SPFeatureReceiverProperties(definition, null));
-                    FeaturesOf(definition.Scope).Add(definition);
+                    (AdminFeatures.Contains(definition.Id) ? AdminSite.WebApplication.Features : FeaturesOf(definition.Scope)).Add(definition);
                 }
                 catch (Exception ex)
                 {
@@ -67,7 +70,10 @@ namespace SharePointHost
             Started = true;
         }
 
-        public static bool IsActivated(SPFeatureDefinition definition) { return FeaturesOf(definition.Scope)[definition.Id] != null; }
+        public static bool IsActivated(SPFeatureDefinition definition)
+        {
+            return (AdminFeatures.Contains(definition.Id) ? AdminSite.WebApplication.Features : FeaturesOf(definition.Scope))[definition.Id] != null;
+        }
 
         private static SPFeatureCollection FeaturesOf(SPFeatureScope scope)
         {
@@ -114,6 +120,7 @@ namespace SharePointHost
                     var receiver = receivers.FirstOrDefault(t => t.FullName == (string)xml.Attribute("ReceiverClass"));
                     if (receiver == null) continue;
                     named.Add(receiver);
+                    if ((string)xml.Attribute("AutoActivateInCentralAdmin") == "TRUE") AdminFeatures.Add(new Guid((string)xml.Attribute("Id")));
                     yield return new SPFeatureDefinition(new Guid((string)xml.Attribute("Id")), (string)xml.Attribute("Title") ?? receiver.FullName,
                         (SPFeatureScope)Enum.Parse(typeof(SPFeatureScope), (string)xml.Attribute("Scope") ?? "Site"), receiver) { RootDirectory = Path.GetDirectoryName(file) };
                 }

@@ -89,7 +89,9 @@ namespace Microsoft.SharePoint
 
         public string Add(string name, SPFieldType type, bool required)
         {
-            Add(new SPField(this, type, name) { Required = required });
+            var field = Create(type, name);
+            field.Required = required;
+            Add(field);
             return name;
         }
 
@@ -134,7 +136,7 @@ namespace Microsoft.SharePoint
         public SPList ParentList { get; }
         public Guid ID { get; }
         public string Title { get; set; }
-        public string Query { get; set; }
+        public string Query { get; set; } = "";
         public uint RowLimit { get; set; }
         public bool DefaultView { get; set; }
         public bool Hidden { get; set; }

@@ -69,8 +69,8 @@ namespace Microsoft.SharePoint
             Fields.Add(new SPField(Fields, SPFieldType.Text, "Title") { Id = SPBuiltInFieldId.Title });
             Fields.Add(new SPField(Fields, SPFieldType.DateTime, "Created") { Id = SPBuiltInFieldId.Created, ReadOnlyField = true });
             Fields.Add(new SPField(Fields, SPFieldType.DateTime, "Modified") { Id = SPBuiltInFieldId.Modified, ReadOnlyField = true });
-            Fields.Add(new SPField(Fields, SPFieldType.User, "Author") { Id = SPBuiltInFieldId.Author, Title = "Created By", ReadOnlyField = true });
-            Fields.Add(new SPField(Fields, SPFieldType.User, "Editor") { Id = SPBuiltInFieldId.Editor, Title = "Modified By", ReadOnlyField = true });
+            Fields.Add(new SPFieldUser(Fields, "Author") { Id = SPBuiltInFieldId.Author, Title = "Created By", ReadOnlyField = true });
+            Fields.Add(new SPFieldUser(Fields, "Editor") { Id = SPBuiltInFieldId.Editor, Title = "Modified By", ReadOnlyField = true });
         }
 
         public SPWeb ParentWeb { get; }
@@ -276,7 +276,7 @@ namespace Microsoft.SharePoint
 
         private static List<SPListItem> Limit(SPQuery query, List<SPListItem> items)
         {
-            return query != null && query.RowLimit > 0 ? items.Take((int)query.RowLimit).ToList() : items;
+            return query != null && query.RowLimit > 0 ? items.Take((int)Math.Min(query.RowLimit, int.MaxValue)).ToList() : items;
         }
 
         private static object Value(SPListItem item, string name)

@@ -65,6 +65,8 @@ namespace Microsoft.SharePoint.Taxonomy
     {
         /// <summary>True when the field names a term set (no term store runs here to check it further).</summary>
         public bool IsTermSetValid { get { return TermSetId != System.Guid.Empty; } }
+        /// <summary>An anchor, when set, is a term of that set: always valid here.</summary>
+        public bool IsAnchorValid { get { return true; } }
     }
 }
 

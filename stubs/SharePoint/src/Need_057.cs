@@ -278,16 +278,16 @@ namespace Microsoft.BusinessData.MetadataModel
 {
     public enum MethodInstanceType { Finder = 0, SpecificFinder = 1, IdEnumerator = 2 }
 
-    public interface IMetadataCatalog { IEntity GetEntity(string entityNamespace, string entityName); }
+    public partial interface IMetadataCatalog { IEntity GetEntity(string entityNamespace, string entityName); }
     public interface ILobSystem { INamedLobSystemInstanceDictionary GetLobSystemInstances(); }
     public interface ILobSystemInstance { string Name { get; } }
     public interface IMethodInstance { IFilterCollection GetFilters(); }
     public interface IDataClass { IMethodInstance GetMethodInstance(string methodInstanceName, MethodInstanceType methodInstanceType); }
-    public interface IView { IFieldCollection Fields { get; } }
+    public partial interface IView { IFieldCollection Fields { get; } }
     public interface ITypeDescriptor { string TypeName { get; } bool ContainsIdentifier { get; } }
     public interface IField { string Name { get; } ITypeDescriptor TypeDescriptor { get; } }
 
-    public interface IEntity
+    public partial interface IEntity
     {
         string Name { get; }
         string Namespace { get; }
@@ -299,14 +299,14 @@ namespace Microsoft.BusinessData.MetadataModel
 
 namespace Microsoft.BusinessData.MetadataModel.Collections
 {
-    public interface INamedLobSystemInstanceDictionary : IEnumerable<KeyValuePair<string, ILobSystemInstance>> { }
+    public partial interface INamedLobSystemInstanceDictionary : IEnumerable<KeyValuePair<string, ILobSystemInstance>> { }
     public interface IFieldCollection : IEnumerable<IField> { }
     public interface IFilterCollection : IEnumerable { }
 }
 
 namespace Microsoft.BusinessData.Runtime
 {
-    public interface IEntityInstance { object this[string fieldDotNotation] { get; } }
+    public partial interface IEntityInstance { object this[string fieldDotNotation] { get; set; } }
     public interface IEntityInstanceEnumerator : IEnumerator<IEntityInstance> { }
 }
 

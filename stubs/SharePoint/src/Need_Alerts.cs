@@ -190,6 +190,7 @@ namespace Microsoft.SharePoint
         /// <summary>The folder at a list-relative URL ("Lists/x/..."); its parent is the list's root folder.</summary>
         public SPFolder GetFolder(string url)
         {
+            url = url.StartsWith(Url + "/", StringComparison.OrdinalIgnoreCase) ? url.Substring(Url.Length + 1) : url.TrimStart('/');
             var list = Lists.First(l => url.StartsWith(l.RootFolder.Url + "/", StringComparison.OrdinalIgnoreCase) || url == l.RootFolder.Url);
             return new SPFolder(list, url.Substring(url.LastIndexOf('/') + 1)) { ParentFolder = list.RootFolder };
         }

@@ -161,7 +161,7 @@ namespace Microsoft.SharePoint
 
         public SPList GetList(string url)
         {
-            var path = url.TrimEnd('/');
+            var path = url.TrimEnd('/').Replace(" ", "");
             return Lists.FirstOrDefault(l => path.EndsWith("/" + l.RootFolder.Name, StringComparison.OrdinalIgnoreCase) || path.EndsWith("/Lists/" + l.RootFolder.Name, StringComparison.OrdinalIgnoreCase))
                 ?? throw new System.IO.FileNotFoundException("No list at " + url);
         }
@@ -197,7 +197,7 @@ namespace Microsoft.SharePoint
     public enum SPBasePermissions : ulong
     {
         EmptyMask = 0, ViewListItems = 1, AddListItems = 2, EditListItems = 4, DeleteListItems = 8, ApproveItems = 16,
-        OpenItems = 32, ViewVersions = 64, ManageLists = 2048, Open = 65536, ViewPages = 131072, AddDelPrivateWebParts = 268435456, ManageWeb = 1073741824, FullMask = ulong.MaxValue
+        OpenItems = 32, ViewVersions = 64, CancelCheckout = 256, ManageLists = 2048, Open = 65536, ViewPages = 131072, AddDelPrivateWebParts = 268435456, ManageWeb = 1073741824, FullMask = ulong.MaxValue
     }
 
     public partial class SPMember { }

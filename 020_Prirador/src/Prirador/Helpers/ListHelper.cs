@@ -9,7 +9,7 @@ namespace Prirador.Helpers
     /// <summary>
     /// SharePoint extension helpers
     /// </summary>
-    internal static class ListHelper
+    internal static partial class ListHelper
     {
         /// <summary>
         /// Runs the code with SharePoint's catching of access denied exceptions switched off,

@@ -19,7 +19,7 @@ namespace Prirador.LicenseManager
         private static Type GetActivatorType(Type inheritorType)
         {
             // Find ProductManager type in inheritor assembly...
-            Type activatorType = inheritorType.Assembly.GetType("Prirador.Licensing.ProductManager");
+            Type activatorType = typeof(Prirador.Licensing.ProductManager); // built once in Prirador.Licensing, no longer in the product's assembly
             // Returns null when the assembly holds no type of that full name.
             return activatorType;
         }

@@ -2,7 +2,7 @@ using System;
 using System.Windows.Forms;
 using System.Drawing;
 
-namespace ZaltaVex.Licensing.Ui
+namespace ZaltaVex.Licensing.v3
 {
     using System.Windows.Forms.VisualStyles;
 
@@ -54,13 +54,13 @@ namespace ZaltaVex.Licensing.Ui
         {
             DropShadow d = new DropShadow();
             DropShadow w = new DropShadow();
-            this._trialImage = new ZaltaVex.Licensing.Ui.BufferedPictureBox();
-            this._productLabel = new ZaltaVex.Licensing.Ui.ShadowLabel();
-            this._extend = new ZaltaVex.Licensing.Ui.SkinnedButton();
-            this._companyLabel = new ZaltaVex.Licensing.Ui.ShadowLabel();
-            this._versionLabel = new ZaltaVex.Licensing.Ui.ShadowLabel();
-            this._statusPanel = new ZaltaVex.Licensing.Ui.BufferedPanel();
-            this._warningLabel = new ZaltaVex.Licensing.Ui.ShadowLabel();
+            this._trialImage = new ZaltaVex.Licensing.v3.BufferedPictureBox();
+            this._productLabel = new ZaltaVex.Licensing.v3.ShadowLabel();
+            this._extend = new ZaltaVex.Licensing.v3.SkinnedButton();
+            this._companyLabel = new ZaltaVex.Licensing.v3.ShadowLabel();
+            this._versionLabel = new ZaltaVex.Licensing.v3.ShadowLabel();
+            this._statusPanel = new ZaltaVex.Licensing.v3.BufferedPanel();
+            this._warningLabel = new ZaltaVex.Licensing.v3.ShadowLabel();
             SidePanel.SuspendLayout();
             BodyPanel.SuspendLayout();
             this.SuspendLayout();
@@ -90,7 +90,6 @@ namespace ZaltaVex.Licensing.Ui
             this._trialImage.Dock = System.Windows.Forms.DockStyle.Fill;
             this._trialImage.Location = new System.Drawing.Point(0, 0);
             this._trialImage.Name = "_trialImage";
-            this._trialImage.NoSkin = false;
             this._trialImage.Size = new System.Drawing.Size(514, 421);
             this._trialImage.SizeMode = System.Windows.Forms.PictureBoxSizeMode.CenterImage;
             this._trialImage.TabIndex = 0;
@@ -100,8 +99,8 @@ namespace ZaltaVex.Licensing.Ui
             // 
             this._productLabel.BackColor = System.Drawing.Color.Transparent;
             this._productLabel.Cursor = System.Windows.Forms.Cursors.Default;
-            d.Depth = 8;
-            this._productLabel.Shadow = d;
+            d.Size = 8;
+            this._productLabel.DropShadow = d;
             this._productLabel.Font = new System.Drawing.Font("Microsoft Sans Serif", 18F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
             this._productLabel.Location = new System.Drawing.Point(40, 48);
             this._productLabel.Name = "_productLabel";
@@ -109,8 +108,6 @@ namespace ZaltaVex.Licensing.Ui
             this._productLabel.TabIndex = 1;
             this._productLabel.Text = "Product Title";
             this._productLabel.TextAlign = System.Drawing.ContentAlignment.BottomLeft;
-            this._productLabel.ThemeFont = null;
-            this._productLabel.ShowGlow = false;
             // 
             // _extend
             // 
@@ -132,8 +129,6 @@ namespace ZaltaVex.Licensing.Ui
             this._companyLabel.TabIndex = 3;
             this._companyLabel.Text = "Company";
             this._companyLabel.TextAlign = System.Drawing.ContentAlignment.BottomLeft;
-            this._companyLabel.ThemeFont = null;
-            this._companyLabel.ShowGlow = true;
             // 
             // _versionLabel
             // 
@@ -144,8 +139,6 @@ namespace ZaltaVex.Licensing.Ui
             this._versionLabel.Size = new System.Drawing.Size(184, 23);
             this._versionLabel.TabIndex = 4;
             this._versionLabel.Text = "3.0 R24";
-            this._versionLabel.ThemeFont = null;
-            this._versionLabel.ShowGlow = false;
             // 
             // _statusPanel
             // 
@@ -162,15 +155,13 @@ namespace ZaltaVex.Licensing.Ui
             this._warningLabel.BackColor = System.Drawing.Color.Transparent;
             this._warningLabel.Cursor = System.Windows.Forms.Cursors.Default;
             w.Visible = false;
-            this._warningLabel.Shadow = w;
+            this._warningLabel.DropShadow = w;
             this._warningLabel.Location = new System.Drawing.Point(19, 321);
             this._warningLabel.Name = "_warningLabel";
             this._warningLabel.Size = new System.Drawing.Size(482, 84);
             this._warningLabel.TabIndex = 4;
             this._warningLabel.Text = "#UI_CopyrightWarning";
             this._warningLabel.TextAlign = System.Drawing.ContentAlignment.BottomLeft;
-            this._warningLabel.ThemeFont = null;
-            this._warningLabel.ShowGlow = false;
             // 
             // TrialPanel
             // 
@@ -185,34 +176,34 @@ namespace ZaltaVex.Licensing.Ui
         /// Setup images and labels
         /// </summary>
         /// <param name="context">The activation context.</param>
-        protected internal override void Configure(ActivationState context)
+        protected internal override void LoadPanel(SecureLicenseContext context)
         {
-            base.Configure(context);
+            base.LoadPanel(context);
             TrialLimit limit = (TrialLimit)this.Limit;
-            if(limit.Logo != null)
+            if(limit.LogoResource != null)
             {
-                this.LogoImage = LimitValueHelper.MapResource(limit.Logo);
+                this.Logo = Toolbox.LoadImage(limit.LogoResource);
             }
-            if(limit.Background != null)
+            if(limit.BitmapResource != null)
             {
                 // The current image is passed to GetImage along with the resource name.
-                this._trialImage.Image = this.Host.GetImage(LimitValueHelper.MapResource(limit.Background), this._trialImage.Image);
+                this._trialImage.Image = this.SuperForm.GetScaledImage(Toolbox.LoadImage(limit.BitmapResource), this._trialImage.Image);
             }
             // Product, company and version text is shown only when no background image is set; an
             // image replaces all of the text labels.
             if (this._trialImage.Image == null)
             {
                 this._trialImage.Visible = false;
-                this._productLabel.Text = context.LicenseInfo.Title;
-                if (context.LicenseInfo.Company != null)
+                this._productLabel.Text = context.SupportInfo.Product;
+                if (context.SupportInfo.Company != null)
                 {
-                    this._companyLabel.Text = context.LicenseInfo.Company;
+                    this._companyLabel.Text = context.SupportInfo.Company;
                 }
                 else
                 {
                     this._companyLabel.Visible = false;
                 }
-                this._versionLabel.Text = string.Format("{0}: {1}", Localizer.Get("UI_Version"), context.LicenseInfo.Version);
+                this._versionLabel.Text = string.Format("{0}: {1}", SR.GetString("UI_Version"), context.LicensedType.Assembly.GetName().Version);
             }
             else
             {
@@ -237,31 +228,31 @@ namespace ZaltaVex.Licensing.Ui
         /// </summary>
         protected internal override void InitializePanel()
         {
-            var cancel = CreateButton("#UI_Cancel", 30);
+            var cancel = AddBottomButton("#UI_Cancel", 30);
             cancel.Click += new EventHandler(cancel_Click);
-            PanelHost.CancelButton = cancel;
-            _trial = this.CreateButton("#UI_Try") as SkinnedButton;
+            SuperForm.CancelButton = cancel;
+            _trial = this.AddBottomButton("#UI_Try") as SkinnedButton;
             _trial.Click += new EventHandler(_trial_Click);
-            PanelHost.AcceptButton = _trial;
+            SuperForm.AcceptButton = _trial;
             TrialLimit limit = (TrialLimit)this.Limit;
             // Register is offered only when the trial asks for it and the license actually
             // contains a registration limit.
-            if (limit.IssueRegistration && limit.License.Limits.GetFirst(typeof(RegistrationLimit), true) != null)
+            if (limit.ShowRegisterIfAvailable && limit.License.Limits.FindLimitByType(typeof(RegistrationLimit), true) != null)
             {
-                var register = CreateButton("UI_Register");
+                var register = AddBottomButton("UI_Register");
                 register.Click += new EventHandler(Register_Click);
             }
             // When a trial is not allowed at all, no countdown starts and try stays disabled.
-            if (!limit.CanTry(PanelHost.Context))
+            if (!limit.IsTrialActive(SuperForm.Context))
                 _trial.Enabled = false;
-            else if (limit.TrialDelay > 0)
+            else if (limit.ContinueDelay > 0)
             {
                 // A countdown saved in the context input takes priority over the limit's
                 // configured delay, so reopening the panel resumes where the last countdown
                 // stopped rather than starting over.
-                object delay = PanelHost.Context.Input["TrialDelay"];
+                object delay = SuperForm.Context.Items["TrialDelay"];
                 if (delay == null)
-                    delay = limit.TrialDelay;
+                    delay = limit.ContinueDelay;
                 // The timer is created only once and reused, so calling this method again does not
                 // attach a second tick handler.
                 if (_trialTimer == null)
@@ -279,23 +270,23 @@ namespace ZaltaVex.Licensing.Ui
                 // Try stays disabled and the footer hidden until the tick handler brings the count
                 // to zero.
                 _trial.Enabled = false;
-                FooterVisible = false;
+                CanClose = false;
             }
-            if (limit.BuyNow != null)
+            if (limit.PurchaseUrl != null)
             {
-                var buy = CreateButton("UI_BuyNow");
+                var buy = AddBottomButton("UI_BuyNow");
                 buy.Click += new EventHandler(buy_Click);
             }
-            if (limit.MoreInfoUrl != null || limit.MoreInfo != null)
+            if (limit.InfoResource != null)
             {
-                var info = CreateButton("UI_MoreInfo");
+                var info = AddBottomButton("UI_MoreInfo");
                 info.Click += new EventHandler(moreInfo_Click);
             }
             //Iterate through the extendable limits and display UI for them
             bool extendable = false;
             int top = 0;
             this._statusPanel.Controls.Clear();
-            var limits = this.Limit.Block.GetAll();
+            var limits = this.Limit.License.Limits.FindExtendableLimits(true);
             if (limits != null)
             {
                 foreach (var l in limits)
@@ -303,8 +294,8 @@ namespace ZaltaVex.Licensing.Ui
                     //Calculate the min, max and value of the limiter
                     var extendableLimit = l as IExtendableLimit;
                     int min, max, value;
-                    extendableLimit.GetAllowed(PanelHost.Context, out min, out max, out value);
-                    string display = extendableLimit.GetDisplay(PanelHost.Context);
+                    extendableLimit.GetUseRange(SuperForm.Context, out min, out max, out value);
+                    string display = extendableLimit.GetUseDescription(SuperForm.Context);
                     if (display != null)
                     {
                         var label = new ShadowLabel();
@@ -315,12 +306,10 @@ namespace ZaltaVex.Licensing.Ui
                         if (limits.Length < 4)
                         {
                             label.Height = 40;
-                            label.ShowGlow = true;
                         }
                         else
                         {
                             label.Height = 30;
-                            label.ShowGlow = false;
                         }
                         label.TextAlign = System.Drawing.ContentAlignment.BottomLeft;
                         label.Text = display;
@@ -357,12 +346,12 @@ namespace ZaltaVex.Licensing.Ui
                     }
                     // The extend button is shown if any limit reports Override, and only while the
                     // limit's LabelBackground is off.
-                    extendable |= extendableLimit.Override;
+                    extendable |= extendableLimit.CanExtend;
                 }
             }
             //Toggle the extend button depending upon whether any of the
             //existing limits can be extended
-            this._extend.Visible = extendable && !limit.LabelBackground;
+            this._extend.Visible = extendable && !limit.HideExtendButton;
             _trial.Focus();
         }
 
@@ -372,14 +361,14 @@ namespace ZaltaVex.Licensing.Ui
         protected virtual void ShowExtensionDialog()
         {
             var limit = ((TrialLimit)this.Limit);
-            var exts = this.Limit.License.Limits.GetAll(true);
+            var exts = this.Limit.License.Limits.FindExtendableLimits(true);
             // Navigates only when the license has limits to extend. On success, try is re-enabled
             // if the limit now allows a trial.
             if (exts != null && exts.Length > 0)
-                this.NavigateTo(new ExtensionCodePanel(!limit.CanTry(PanelHost.Context), exts), v =>
+                this.ShowPanel(new ExtensionPanel(!limit.IsTrialActive(SuperForm.Context), exts), v =>
                 {
-                    if (v == PanelResult.Success)
-                        this._trial.Enabled = ((TrialLimit)this.Limit).CanTry(PanelHost.Context);
+                    if (v == FormResult.Success)
+                        this._trial.Enabled = ((TrialLimit)this.Limit).IsTrialActive(SuperForm.Context);
                     }
                 );
         }
@@ -391,17 +380,17 @@ namespace ZaltaVex.Licensing.Ui
         protected virtual void ShowMoreInfo()
         {
             var limit = ((TrialLimit)this.Limit);
-            if(limit.MoreInfoUrl == null && limit.MoreInfo == null)
+            if(limit.InfoResource == null)
                 return;
             // With no URL, the MoreInfo value itself becomes the link target; otherwise the URL is
             // opened and MoreInfo goes as the second argument.
-            if (limit.MoreInfoUrl == null)
+            if (limit.InfoResource == null)
             {
-                this.NavigateTo(new LinkRequest(LimitValueHelper.GetValue(limit.MoreInfo, PanelHost.Context).ToString(), null), null);
+                this.ShowPanel(new InfoPanel(Toolbox.ResolveUrl(limit.InfoResource, SuperForm.Context).ToString(), null), null);
                 return;
             }
             //Else, just display the website
-            this.NavigateTo(new LinkRequest(limit.MoreInfoUrl, LimitValueHelper.GetValue(limit.MoreInfo, PanelHost.Context)), null);
+            this.ShowPanel(new InfoPanel(Toolbox.ResolveUrl(limit.InfoResource, SuperForm.Context).ToString(), null), null);
         }
 
         /// <summary>
@@ -411,8 +400,8 @@ namespace ZaltaVex.Licensing.Ui
         {
             // Checks again at click time, because the limit's state may have changed since the
             // button was enabled.
-            if (((TrialLimit)this.Limit).CanTry(PanelHost.Context))
-                this.RequestAction(PanelResult.Success);
+            if (((TrialLimit)this.Limit).IsTrialActive(SuperForm.Context))
+                this.Return(FormResult.Success);
         }
 
         /// <summary>
@@ -420,20 +409,19 @@ namespace ZaltaVex.Licensing.Ui
         /// </summary>
         protected virtual void RegisterLicense()
         {
-            var limit = ((TrialLimit)this.Limit).License.Limits.GetFirst(typeof(RegistrationLimit), true) as RegistrationLimit;
+            var limit = ((TrialLimit)this.Limit).License.Limits.FindLimitByType(typeof(RegistrationLimit), true) as RegistrationLimit;
             if (limit != null)
             {
                 // Set before showing the registration form. Only Close and Success end this panel;
                 // any other result leaves the trial panel open.
-                NavigatesBack = true;
-                PanelResult reg = limit.ShowRegistrationForm(PanelHost.Context);
+                FormResult reg = limit.ShowRegistrationForm(SuperForm.Context);
                 switch (reg)
                 {
-                    case PanelResult.Close:
-                        this.RequestAction(PanelResult.Close);
+                    case FormResult.Closed:
+                        this.Return(FormResult.Closed);
                         break;
-                    case PanelResult.Success:
-                        this.RequestAction(PanelResult.Success);
+                    case FormResult.Success:
+                        this.Return(FormResult.Success);
                         break;
                 }
             }
@@ -441,7 +429,7 @@ namespace ZaltaVex.Licensing.Ui
 
         private void buy_Click(object sender, EventArgs e)
         {
-            this.OpenPurchasePage();
+            this.HandleBuyNow();
         }
 
         private void moreInfo_Click(object sender, EventArgs e)
@@ -459,25 +447,25 @@ namespace ZaltaVex.Licensing.Ui
             _daysLeft--;
             // Each tick writes the remaining count back to the context, so a later panel for the
             // same context resumes from this value.
-            this.PanelHost.Context.Input["TrialDelay"] = _daysLeft;
+            this.SuperForm.Context.Items["TrialDelay"] = _daysLeft;
             if (_daysLeft > 0)
             {
-                this._trial.Text = string.Format("{0} ({1})", Localizer.Get("UI_Try"), _daysLeft);
+                this._trial.Text = string.Format("{0} ({1})", SR.GetString("UI_Try"), _daysLeft);
             }
             else
             {
                 // At zero the button is re-enabled only if the limit still allows a trial, so it
                 // can stay disabled after the countdown ends.
                 _trialTimer.Stop();
-                this._trial.Enabled = ((TrialLimit)this.Limit).CanTry(PanelHost.Context);
-                this._trial.Text = Localizer.Get("UI_Try");
-                FooterVisible = true;
+                this._trial.Enabled = ((TrialLimit)this.Limit).IsTrialActive(SuperForm.Context);
+                this._trial.Text = SR.GetString("UI_Try");
+                CanClose = true;
             }
         }
 
         private void cancel_Click(object sender, EventArgs e)
         {
-            this.RequestAction(PanelResult.Cancel);
+            this.Return(FormResult.Failure);
         }
 
         private void _extend_Click(object sender, EventArgs e)
@@ -493,9 +481,9 @@ namespace ZaltaVex.Licensing.Ui
         /// <summary>
         /// Dim the warning text
         /// </summary>
-        protected internal override void ApplyColors()
+        protected internal override void UpdateFromTheme()
         {
-            base.ApplyColors();
+            base.UpdateFromTheme();
             // Keeps the themed colour but at half opacity (alpha 128 of 255) to dim the warning.
             this._warningLabel.ForeColor = Color.FromArgb(128, this._warningLabel.ForeColor);
         }

@@ -1,7 +1,7 @@
 using System;
 using System.Windows.Forms;
 
-namespace ZaltaVex.Licensing.Ui
+namespace ZaltaVex.Licensing.v3
 {
 
     /// <summary>
@@ -28,8 +28,8 @@ namespace ZaltaVex.Licensing.Ui
         {
             // Both arguments are required; Configure and ValidateAndUpgrade use them without null
             // checks.
-            ArgumentGuard.IsNotNull(license, "license");
-            ArgumentGuard.IsNotNull(limit, "registrationLimit");
+            Check.NotNull(license, "license");
+            Check.NotNull(limit, "registrationLimit");
             this.InitializeComponent();
             _upgradeLimit = limit;
             _license = license;
@@ -57,11 +57,11 @@ namespace ZaltaVex.Licensing.Ui
         /// </summary>
         private void InitializeComponent()
         {
-            this._upgradeTitle = new ZaltaVex.Licensing.Ui.ShadowLabel();
-            this._upgradePanel = new ZaltaVex.Licensing.Ui.SkinnedPanel();
-            this._serialPrompt = new ZaltaVex.Licensing.Ui.ShadowLabel();
-            this._serialNumber = new ZaltaVex.Licensing.Ui.LicenseCodeTextBox();
-            this._upgradeNotice = new ZaltaVex.Licensing.Ui.ShadowLabel();
+            this._upgradeTitle = new ZaltaVex.Licensing.v3.ShadowLabel();
+            this._upgradePanel = new ZaltaVex.Licensing.v3.SkinnedPanel();
+            this._serialPrompt = new ZaltaVex.Licensing.v3.ShadowLabel();
+            this._serialNumber = new ZaltaVex.Licensing.v3.LicenseCodeTextBox();
+            this._upgradeNotice = new ZaltaVex.Licensing.v3.ShadowLabel();
             BodyPanel.SuspendLayout();
             this._upgradePanel.SuspendLayout();
             this.SuspendLayout();
@@ -90,8 +90,6 @@ namespace ZaltaVex.Licensing.Ui
             this._upgradeTitle.Size = new System.Drawing.Size(89, 15);
             this._upgradeTitle.TabIndex = 0;
             this._upgradeTitle.Text = "#UI_UpgradeTitle";
-            this._upgradeTitle.ThemeFont = null;
-            this._upgradeTitle.ShowGlow = false;
             // 
             // _upgradePanel
             // 
@@ -114,14 +112,10 @@ namespace ZaltaVex.Licensing.Ui
             this._serialPrompt.Size = new System.Drawing.Size(136, 15);
             this._serialPrompt.TabIndex = 1;
             this._serialPrompt.Text = "#UI_PreviousSerialNumber";
-            this._serialPrompt.ThemeFont = null;
-            this._serialPrompt.ShowGlow = false;
             // 
             // _serialNumber
             // 
-            this._serialNumber.Pattern = null;
             this._serialNumber.Location = new System.Drawing.Point(27, 43);
-            this._serialNumber.LicenseCode = null;
             this._serialNumber.Name = "_serialNumber";
             this._serialNumber.Mask = null;
             this._serialNumber.Size = new System.Drawing.Size(441, 20);
@@ -136,8 +130,6 @@ namespace ZaltaVex.Licensing.Ui
             this._upgradeNotice.Size = new System.Drawing.Size(482, 52);
             this._upgradeNotice.TabIndex = 13;
             this._upgradeNotice.Text = "#UI_UpgradeNotice";
-            this._upgradeNotice.ThemeFont = null;
-            this._upgradeNotice.ShowGlow = true;
             // 
             // UpgradePanel
             // 
@@ -154,44 +146,43 @@ namespace ZaltaVex.Licensing.Ui
         /// Setup logo and serial number entry
         /// </summary>
         /// <param name="context">The activation context.</param>
-        protected internal override void Configure(ActivationState context)
+        protected internal override void LoadPanel(SecureLicenseContext context)
         {
-            base.Configure(context);
+            base.LoadPanel(context);
             if (_upgradeLimit.LogoResource != null)
             {
-                this.LogoImage = LimitValueHelper.MapResource(_upgradeLimit.LogoResource);
+                this.Logo = Toolbox.LoadImage(_upgradeLimit.LogoResource);
             }
             string code = null;
             string license = null;
             // The expected code and pattern are only preset when every upgrade limit agrees on
             // both. Any mismatch clears both, so entry falls back to no pattern.
-            foreach (UpgradeLimit limit in this._license.Limits.GetAll(typeof(UpgradeLimit), true))
+            foreach (UpgradeLimit limit in this._license.Limits.FindLimitsByType(typeof(UpgradeLimit), true))
             {
-                if (license == null) license = limit.Options.PublicKey;
-                else if (license != limit.Options.PublicKey)
+                if (license == null) license = limit.SerialNumberInfo.CharacterSet;
+                else if (license != limit.SerialNumberInfo.CharacterSet)
                 {
                     license = null;
                     code = null;
                     break;
                 }
-                if (code == null) code = limit.LicenseCode;
-                else if (code != limit.LicenseCode)
+                if (code == null) code = limit.SerialNumberMask;
+                else if (code != limit.SerialNumberMask)
                 {
                     license = null;
                     code = null;
                     break;
                 }
             }
-            this._serialNumber.LicenseCode = code;
-            this._serialNumber.Pattern = license;
+            this._serialNumber.Mask = code;
+            this._serialNumber.CharacterSet = license;
             // Codes of 41 or more characters use a 10 pt font so they fit the 441 pixel field;
             // shorter or unknown codes use 14 pt.
             this._serialNumber.Font = new System.Drawing.Font("Lucida Console", (code == null || code.Length < 41 ? 14 : 10), System.Drawing.FontStyle.Regular);
-            this._serialNumber.ValidateSerial = true;
             // A suggested serial number is optional. A failed lookup just leaves the field empty.
             try
             {
-                this._serialNumber.Text = context.RequestInfo.ClientAttributes["suggestedupgradeserialnumber"];
+                this._serialNumber.Text = context.RequestInfo.RegistrationInfo["suggestedupgradeserialnumber"];
             }
             catch
             {
@@ -204,12 +195,12 @@ namespace ZaltaVex.Licensing.Ui
         /// </summary>
         protected internal override void InitializePanel()
         {
-            var cancel = CreateButton("UI_Cancel", 30);
+            var cancel = AddBottomButton("UI_Cancel", 30);
             cancel.Click += new EventHandler(cancel_Click);
-            PanelHost.CancelButton = cancel;
-            _upgrade = CreateButton("UI_Register", 30);
+            SuperForm.CancelButton = cancel;
+            _upgrade = AddBottomButton("UI_Register", 30);
             _upgrade.Click += new EventHandler(_upgrade_Click);
-            PanelHost.AcceptButton = _upgrade;
+            SuperForm.AcceptButton = _upgrade;
         }
 
         /// <summary>
@@ -222,24 +213,24 @@ namespace ZaltaVex.Licensing.Ui
             this._serialNumber.Text = this._serialNumber.Text.Trim();
             if(this._serialNumber.Text.Length == 0)
             {
-                this.ShowMessage(Localizer.Get("UI_FieldRequiredNotice", Localizer.Get("UI_PreviousSerialNumber")), null, MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                this.ShowMessageBox(SR.GetString("UI_FieldRequiredNotice", SR.GetString("UI_PreviousSerialNumber")), null, MessageBoxButtons.OK, MessageBoxIcon.Hand);
                 this._serialNumber.Select();
                 return;
             }
 
             // Success needs both a matching upgrade limit for the entered serial and a passing
             // code check. Anything else shows the same invalid-serial message.
-            var upgrade = this._upgradeLimit.FindUpgradeLimit(PanelHost.Context, this._license, this._serialNumber.Text);
-            if(upgrade != null && upgrade.ValidateLicenseCode(PanelHost.Context, this._serialNumber.Text))
+            var upgrade = this._upgradeLimit.FindTargetUpgrade(SuperForm.Context, this._license, this._serialNumber.Text);
+            if(upgrade != null && upgrade.CanUnlock(SuperForm.Context, this._serialNumber.Text))
             {
                 // The accepted serial is stored in the client attributes under
                 // "upgradeSerialNumber" before the panel reports success.
-                PanelHost.Context.RequestInfo.ClientAttributes["upgradeSerialNumber"] = this._serialNumber.Text.Trim();
-                this.RequestAction(PanelResult.Success);
+                SuperForm.Context.RequestInfo.RegistrationInfo["upgradeSerialNumber"] = this._serialNumber.Text.Trim();
+                this.Return(FormResult.Success);
             }
             else
             {
-                this.ShowMessage(Localizer.Get("E_InvalidSerialOrFailure"), null, MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                this.ShowMessageBox(SR.GetString("E_InvalidSerialOrFailure"), null, MessageBoxButtons.OK, MessageBoxIcon.Hand);
             }
         }
 
@@ -250,16 +241,16 @@ namespace ZaltaVex.Licensing.Ui
 
         private void cancel_Click(object sender, EventArgs e)
         {
-            this.RequestAction(PanelResult.Cancel);
+            this.Return(FormResult.Failure);
         }
 
         /// <summary>
         /// Move focus into the serial number entry
         /// </summary>
         /// <param name="busy">The new busy state</param>
-        protected internal override void OnBusyChanged(bool busy)
+        protected internal override void PanelShown(bool busy)
         {
-            base.OnBusyChanged(busy);
+            base.PanelShown(busy);
             // Focus goes back into the serial number area whenever the busy state changes.
             SelectNextControl(this._upgradePanel, true, true, true, true);
         }
@@ -267,9 +258,9 @@ namespace ZaltaVex.Licensing.Ui
         /// <summary>
         /// Setup font for upgrade title
         /// </summary>
-        protected internal override void ApplyColors()
+        protected internal override void UpdateFromTheme()
         {
-            base.ApplyColors();
+            base.UpdateFromTheme();
             // The title is drawn bold and 5 points larger than the panel's font. It is rebuilt on
             // each ApplyColors call so it follows the current font.
             this._upgradeTitle.Font = new System.Drawing.Font(Font.FontFamily, Font.Size + 5, System.Drawing.FontStyle.Bold);

@@ -281,7 +281,7 @@ namespace ZaltaVex.Licensing.v3
 
             ActivationLimit limit = Limit as ActivationLimit;
             if (limit.LogoResource != null)
-                this.Logo = Toolbox.GetImage(limit.LogoResource);
+                this.Logo = Toolbox.LoadImage(limit.LogoResource);
         }
 
         protected internal override void InitializePanel()
@@ -298,7 +298,7 @@ namespace ZaltaVex.Licensing.v3
 
             // The machine code always comes from the first profile. This assumes Profiles holds at
             // least one entry.
-            this._machineCode.Text = limit.Profiles[0].MakeMachineProfile().Hash;
+            this._machineCode.Text = limit.Profiles[0].MakeMachineProfile().GetComparableHash(false);
             if (this._machineCode.Text.Length > 43)
                 this._machineCode.Font = new Font(_machineCode.Font.FontFamily, 10F);
 
@@ -385,18 +385,18 @@ namespace ZaltaVex.Licensing.v3
         {
             // SelectedItem.ToString() fills the reference value, so the placeholder text is used
             // when no profile exists.
-            SharedToolbox.SetClipboard(DataFormats.Text, TemplateFormatter.Format("M_CopyActivation", ActivationLimit.EmailTemplateVariables,
-                 _serialNumber.Text, _machineCode.Text, _machineProfile.SelectedItem.ToString()));
+            SharedToolbox.SetClipboard(DataFormats.Text, TemplateFormatter.Format("M_CopyActivation", ExtendableLimit.EmailTemplateVariables,
+                 new string[] { _serialNumber.Text, _machineCode.Text, _machineProfile.SelectedItem.ToString() }));
             ShowMessageBox("UI_DetailsCopied", "UI_DetailsCopiedTitle", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
 
         private void _copyToEmail_Click(object sender, EventArgs e)
         {
             ActivationLimit limit = Limit as ActivationLimit;
-            string email = limit.UnlockEmailTemplate;
+            string email = "M_CopyActivation";
             // A false result from Mapi.SendMail shows a warning. Nothing is copied as a fallback.
             if (!Mapi.SendMail(SuperForm.Context.SupportInfo.Email, null, SR.GetString("M_ActivationRequest"),
-                TemplateFormatter.Format(email, new string[] { "SerialNumber", "MachineCode", "ReferenceId" }, _serialNumber.Text, _machineCode.Text, _machineProfile.SelectedItem.ToString()), null, null))
+                TemplateFormatter.Format(email, new string[] { "SerialNumber", "MachineCode", "ReferenceId" }, new string[] { _serialNumber.Text, _machineCode.Text, _machineProfile.SelectedItem.ToString() }), null, null))
                 ShowMessageBox("E_CouldNotCreateEmail", null, MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }
         #region User Defined Activation Code Grabbing

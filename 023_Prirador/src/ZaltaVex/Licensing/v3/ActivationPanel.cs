@@ -202,7 +202,7 @@ namespace ZaltaVex.Licensing.v3 {
 		protected override internal void LoadPanel(SecureLicenseContext context) {
 			base.LoadPanel(context);
 			ActivationLimit limit = this.Limit as ActivationLimit;
-			if (limit.LogoResource != null) Logo = Toolbox.GetImage(limit.LogoResource);
+			if (limit.LogoResource != null) Logo = Toolbox.LoadImage(limit.LogoResource);
 			_notice.Text = SR.GetString("UI_ActivationNotice", SuperForm.Context.SupportInfo.Product);
 			_activateOnline.Image = Images.Go_png;
 			_activateManually.Image = Images.Go_png;

@@ -1,3 +1,4 @@
+using CrossFadeControl = ZaltaVex.Licensing.v3.ImageFadeControl;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -87,7 +88,6 @@ namespace ZaltaVex.Licensing.v3
 		/// </summary>
 		private List<Image> _scaledImages = new List<Image>();
 		
-		[Obfuscation(Exclude=true)]
 		[EditorBrowsable(EditorBrowsableState.Never)]
 		public SuperForm(SecureLicenseContext context)
 		{
@@ -529,7 +529,7 @@ namespace ZaltaVex.Licensing.v3
 			else if (!_closedByReturn)
 			{
 				_panelStack.Clear();
-				Return(FormResult.Closed | FormResult.Cancel | FormResult.DontReshowPanel);
+				Return(FormResult.Closed | FormResult.DontReshowPanel);
 			}
 		}
 		
@@ -630,7 +630,7 @@ namespace ZaltaVex.Licensing.v3
 			}
 			_firstPanel = null;
 
-			using (Toolbox.ThreadBoost(ThreadPriority.Highest))
+			using (Toolbox.BoostThreadPriority(ThreadPriority.Highest))
 			{
     			Thread.CurrentThread.Priority = ThreadPriority.Highest;
     			
@@ -669,7 +669,7 @@ namespace ZaltaVex.Licensing.v3
     			// A fade with no target and zero duration freezes the old picture over the client
     			// while the panel is swapped underneath.
     			if (doFades && clientOld != null)
-    				_fader.Fade(clientOld, null, 0);
+    				_fader.StartFade(clientOld, null, 0);
    
     			// A push saves the current theme and makes it read-only. ToArray lists the stack
     			// from the top, so the last index is the first theme ever pushed, and that theme
@@ -737,7 +737,7 @@ namespace ZaltaVex.Licensing.v3
     					if (panel._firstInitialization)
     						panel.Scale(_scaleFactor);
     					clientNew = GetClientBitmap();
-    					_fader.Fade(clientOld, clientNew, 65);
+    					_fader.StartFade(clientOld, clientNew, 65);
     				}
     				else
     				{
@@ -771,7 +771,7 @@ namespace ZaltaVex.Licensing.v3
 		
 		private Bitmap GetClientBitmap()
 		{
-			using (Toolbox.ThreadBoost(ThreadPriority.Highest))
+			using (Toolbox.BoostThreadPriority(ThreadPriority.Highest))
 			{
     			Bitmap clientBitmap = Toolbox.GetControlAsBitmap(_clientPanel);
     			if (clientBitmap == null) return null;
@@ -1012,7 +1012,7 @@ namespace ZaltaVex.Licensing.v3
 				}
 				// After the dialog closes, the unblurred snapshot is put back instantly, then the
 				// fader is hidden.
-				_fader.Fade(oldClient, null, 0);
+				_fader.StartFade(oldClient, null, 0);
 				if (_fader.InvokeRequired)
 				{
 					_fader.Invoke(new MethodInvoker(_fader.Update));
@@ -1047,7 +1047,7 @@ namespace ZaltaVex.Licensing.v3
 			{
 				oldBitmap = GetClientBitmap();
 				if (oldBitmap != null)
-					_fader.Fade(oldBitmap, null, 0);
+					_fader.StartFade(oldBitmap, null, 0);
 			}
 			
 			// Default toggles each control on its own. True and False set all of them alike.
@@ -1058,7 +1058,7 @@ namespace ZaltaVex.Licensing.v3
 			}
 			else
 			{
-				var show2 = show.Resolve(true);
+				var show2 = show.Value == TriBoolValue.Yes;
 				foreach (Control c in controls)
 					c.Visible = show2;
 			}
@@ -1066,7 +1066,7 @@ namespace ZaltaVex.Licensing.v3
 			if (doFades)
 			{
 				newBitmap = GetClientBitmap();
-				_fader.Fade(oldBitmap, newBitmap, 100);
+				_fader.StartFade(oldBitmap, newBitmap, 100);
 			}
 		}
 		
@@ -1075,14 +1075,14 @@ namespace ZaltaVex.Licensing.v3
 			if (!_context.SupportInfo.UseFormEffects) return;
 			Thread.Sleep(10);
 			Application.DoEvents();
-			using (Toolbox.ThreadBoost(ThreadPriority.Highest))
+			using (Toolbox.BoostThreadPriority(ThreadPriority.Highest))
 			{
     			var orig = GetClientBitmap();
-    			var blurred = ImageEffects.Convolution(orig, ImageEffects.CreateGaussianMatrix(6));
+    			var blurred = ImageEffects.BlurBitmap(orig, ImageEffects.GetBlurKernel(6));
     			using (var g = Graphics.FromImage(blurred))
     			using (var brush = new SolidBrush(Color.FromArgb(64, Theme.Colors["BaseDarkDark"])))
     				g.FillRectangle(brush, 0, 0, blurred.Width, blurred.Height);
-    			_fader.Fade(orig, blurred, 50, true);
+    			_fader.StartFade(orig, blurred, 50, true);
 			}
 		}
 		

@@ -276,12 +276,57 @@ namespace ZaltaVex.Licensing.v3
 					return res;
 				}
 			}
+			// The form path of 044's TrialLimit: the user's answer decides.
+			if (context.CanShowWindowsForm && ResolveShouldShowForm(context))
+			{
+				FormResult answer = ShowForm(context, "DEFAULT");
+				if (FormShown)
+					SetPersistentData("ShownOnce", true, PersistentDataLocationType.SharedOrUser);
+				switch (answer)
+				{
+					case FormResult.Retry:
+						return ValidationResult.Retry;
+					case FormResult.Success:
+						context.CanSkipFailureReport = true;
+						return base.Validate(context);
+					case FormResult.Failure:
+					case FormResult.Closed:
+						context.CanSkipFailureReport = true;
+						return context.ReportError("E_DidNotAcceptTrial", this);
+				}
+			}
 			if (!this.IsTrialActive(context))
 			{
 				context.ReportError("E_TrialExpired", this);
 				return ValidationResult.Invalid;
 			}
 			return base.Validate(context);
+		}
+
+		/// <summary>Whether the trial form is shown now (044's TrialLimit): Never wins, then a form already shown, Always, the first run, and the trial state.</summary>
+		protected bool ResolveShouldShowForm(ValidationContext context)
+		{
+			if (formOption == ShowFormOption.Never)
+				return false;
+			if (m_DontShowIfFormAlreadyShown && context.HasFormBeenShown)
+			{
+				context.CanSkipFailureReport = true;
+				return false;
+			}
+			if (formOption == ShowFormOption.Always)
+				return showOnce ? !FormShown : true;
+			if (formOption == ShowFormOption.FirstTimeAndExpires && !(bool)GetPersistentData("ShownOnce", false, PersistentDataLocationType.SharedOrUser))
+				return true;
+			if (IsTrialActive(context))
+				return formOption == ShowFormOption.BeforeExpires;
+			return formOption == ShowFormOption.AfterExpires || formOption == ShowFormOption.FirstTimeAndExpires;
+		}
+
+		internal override SuperFormPanel CreatePanel(string pageId, ValidationContext context)
+		{
+			if (CustomForm == null && pageId == "DEFAULT")
+				return new TrialPanel(this);
+			return base.CreatePanel(pageId, context);
 		}
 		/// <inheritdoc />
 		public override PeekResult Peek(ValidationContext context)

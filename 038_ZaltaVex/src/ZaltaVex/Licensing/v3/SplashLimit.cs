@@ -118,7 +118,17 @@ namespace ZaltaVex.Licensing.v3
 
         public override ValidationResult Validate(LicenseContext context)
         {
+            // The splash (SplashPanel) is shown when a form may be shown, once a session when ShowOnce.
+            if (context.CanShowWindowsForm && !(this.showOnce && FormShown))
+                ShowForm(context, "DEFAULT");
             return base.Validate(context);
+        }
+
+        internal override SuperFormPanel CreatePanel(string pageId, LicenseContext context)
+        {
+            if (CustomForm == null && pageId == "DEFAULT")
+                return new SplashPanel(this);
+            return base.CreatePanel(pageId, context);
         }
 
         public override PeekResult Peek(LicenseContext context)

@@ -544,12 +544,29 @@ namespace ZaltaVex.Licensing.v3
 					return ValidationResult.Invalid;
 				}
 
+				// Elsewhere the activation form (ActivationPanel) decides, when a form may be shown.
+				if (_shouldShowForm != ShowFormOption.Never && context.CanShowWindowsForm)
+				{
+					FormResult answer = ShowForm(context, "DEFAULT");
+					if (answer == FormResult.Success)
+						return ValidationResult.Valid;
+					if (answer == FormResult.Retry)
+						return ValidationResult.Retry;
+				}
+
 				return ValidationResult.Invalid;
 			}
 			finally
 			{
 				context.Items["Activating"] = null;
 			}
+		}
+
+		internal override SuperFormPanel CreatePanel(string pageId, SecureLicenseContext context)
+		{
+			if (CustomForm == null && pageId == "DEFAULT")
+				return new ActivationPanel(this);
+			return base.CreatePanel(pageId, context);
 		}
 
 		protected virtual ValidationResult HandleAspNetActivationRequest(SecureLicenseContext context)

@@ -849,7 +849,7 @@ namespace ZaltaVex.Licensing.v3
     }
 
     [Serializable]
-    public abstract class SuperFormLimit : Limit
+    public abstract partial class SuperFormLimit : Limit
     {
 #pragma warning restore 1591
         private string _customForm;

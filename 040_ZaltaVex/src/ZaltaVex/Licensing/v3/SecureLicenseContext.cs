@@ -21,7 +21,7 @@ using System.Xml;
 namespace ZaltaVex.Licensing.v3
 {
 	[ComVisible(false)]
-	public sealed class SecureLicenseContext : LicenseContext, IDisposable
+	public sealed partial class SecureLicenseContext : LicenseContext, IDisposable
 	{
 		#region Class constraints
 

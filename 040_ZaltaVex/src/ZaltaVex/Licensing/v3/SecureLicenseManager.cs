@@ -546,6 +546,14 @@ namespace ZaltaVex.Licensing.v3
 
                     context.SetValidatingLicense(license);
 
+                    // An interactive UI drives deactivation through a panel (as 044's manager does).
+                    if (context.CanShowWindowsForm)
+                    {
+                        if (context.ShowPanel(new DeactivationPanel(license)) != FormResult.Success)
+                            return false;
+                    }
+                    else
+                    {
                     // First check that every limit permits deactivation, then commit it
                     DeactivationPhase phase = DeactivationPhase.CheckPermission;
                     // Two passes over the same limits. The first uses CheckPermission and the
@@ -561,6 +569,7 @@ namespace ZaltaVex.Licensing.v3
                             }
                         }
                         phase = DeactivationPhase.Commit;
+                    }
                     }
 
                     // Runs only after every limit has committed. It clears activation data and

@@ -42,7 +42,7 @@ namespace ZaltaVex.Licensing.v3
 
 			// Machines at or above the 2008 server product or at or below the 2000 server product
 			// get the elevation path or a notice; others see only the credentials group.
-			if (OSRecord.ThisMachine.Product >= OSRecord.Products.Microsoft2008Server)
+			if (OSRecord.ThisMachine.Product >= OSProduct.WindowsVista)
 			{
 				if (context.RequestInfo.ElevationCommand != null)
 				{
@@ -64,7 +64,7 @@ namespace ZaltaVex.Licensing.v3
 					_vistaNotice.Text = SR.GetString("UI_AdminVistaNotice11");
 				}
 			}
-			else if (OSRecord.ThisMachine.Product <= OSRecord.Products.Microsoft2000Server)
+			else if (OSRecord.ThisMachine.Product <= OSProduct.Windows2000)
 			{
 				if (context.RequestInfo.ElevationCommand != null)
 				{

@@ -10,11 +10,6 @@ using System.Xml;
 using Microsoft.Win32;
 using System.Xml.Serialization;
 using ZaltaVex.Licensing.v3;
-using ZaltaVex.Licensing.v3.Forms;
-using ZaltaVex.Licensing.v3.Client;
-using ZaltaVex.Licensing.v3.Code;
-using ZaltaVex.Licensing.v3.Code.Xml;
-using ZaltaVex.Licensing.v3.Code.Forms;
 
 namespace ZaltaVex.Licensing.v3 {
   /// <summary>
@@ -167,7 +162,7 @@ namespace ZaltaVex.Licensing.v3 {
       return base.WriteToXml(writer, signing);
     }
 
-    protected override SuperFormPanel CreatePanel(string pageId, SecureLicenseContext context) {
+    internal override SuperFormPanel CreatePanel(string pageId, SecureLicenseContext context) {
       if (CustomForm == null) {
         if (pageId == "DEFAULT") {
           // With BrowseUpdate and a URL, the panel shows the update page itself instead of a

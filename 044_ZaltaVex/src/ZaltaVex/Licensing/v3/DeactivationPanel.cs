@@ -134,7 +134,7 @@ namespace ZaltaVex.Licensing.v3
 			// Only the first activation limit's logo is used.
 			if (actLimits != null && actLimits.Length > 0)
 				if (((ActivationLimit)actLimits[0]).LogoResource != null)
-					Logo = Toolbox.GetImage(((ActivationLimit)actLimits[0]).LogoResource);
+					Logo = Toolbox.LoadImage(((ActivationLimit)actLimits[0]).LogoResource);
         
             // Any limit with servers shows the server notice; it is never hidden again once shown.
             foreach (ActivationLimit limit in actLimits)

@@ -347,11 +347,11 @@ namespace ZaltaVex.Licensing.v3
 								!item.Text.StartsWith("vshost"))
 								item.SubItems[0].Font = new Font(Font, FontStyle.Bold);
 
-							ParsedVersion v2 = TypeHelper.GetAssemblyVersion(asm);
+							LicenseVersion v2 = TypeHelper.GetAssemblyVersion(asm);
 
 							item.SubItems.Add(name.Version.ToString(), SystemColors.GrayText, Color.Empty, null);
 							item.SubItems.Add(v2.ToString());
-							item.SubItems.Add(v2.ToString("f"));
+							item.SubItems.Add(v2.ToString2("f"));
 
 							// Dynamic assemblies have no code base or location, so they are
 							// labelled instead of being queried.

@@ -139,7 +139,6 @@ namespace ZaltaVex.Licensing.v3
 		private UriCollection _servers = new UriCollection();
 		[Category("Registration")]
 		[Description("A list of registration servers, which will be contacted via SOAP. If more than one server is specified, they are contacted in turn with the first success being used.")]
-		[Editor(typeof(UriCollectionEditor), typeof(UITypeEditor))]
 		public UriCollection Servers
 		{
 			get { return _servers; }
@@ -180,7 +179,6 @@ namespace ZaltaVex.Licensing.v3
 		}
 
 		private string _logoResource;
-		[Editor(typeof(GraphicResourceEditor), typeof(UITypeEditor))]
 		[Category("Registration")]
 		[Description("Optional logo resource to show in the registration form. If this limit is associated with a custom form, and that form does not follow the standard registration form layout then this field may not be accessible.")]
 		public string LogoResource
@@ -201,7 +199,6 @@ namespace ZaltaVex.Licensing.v3
 		private StringCollection _requiredFields;
 		[Category("Registration")]
 		[Description("Fields that the user will be required to fill in before registering.")]
-		[Editor(typeof(RegistrationFieldEditor), typeof(UITypeEditor))]
 		public StringCollection RequiredFields
 		{
 			get { return _requiredFields; }
@@ -363,7 +360,7 @@ namespace ZaltaVex.Licensing.v3
 		{
 			// isRegistered and nextReminder are per-user state, so they are written only for
 			// Standard saves and left out of the other save types.
-			if (signing == LicenseSaveType.Standard && _isRegistered)
+			if (signing == LicenseSaveType.Normal && _isRegistered)
 				writer.WriteAttributeString("isRegistered", "true");
 			if (_isMandatory)
 				writer.WriteAttributeString("isMandatory", "true");
@@ -379,7 +376,7 @@ namespace ZaltaVex.Licensing.v3
 				writer.WriteAttributeString("autoShowForm", "false");
 			if(_reminderPeriod > 0)
 				writer.WriteAttributeString("reminderPeriod", _reminderPeriod.ToString());
-			if (signing == LicenseSaveType.Standard && _nextReminder != DateTime.MinValue)
+			if (signing == LicenseSaveType.Normal && _nextReminder != DateTime.MinValue)
 				writer.WriteAttributeString("nextReminder", Toolbox.FormatSortableDate(_nextReminder));
 			if (_serialNumberMask != null)
 				writer.WriteAttributeString("serialNumberMask", _serialNumberMask);
@@ -616,7 +613,7 @@ namespace ZaltaVex.Licensing.v3
 
 					string serial = registrationInfo["serialNumber"];
 					license = FindTargetLicense(context, serial);
-					if ((license == null) || !license.Unlock(context, serial))
+					if ((license == null) || !license.TryUnlockBySerial(context, serial))
 						return ValidationResult.Canceled;
 				}
 
@@ -692,7 +689,7 @@ namespace ZaltaVex.Licensing.v3
 						return (license == this.License) ? ValidationResult.Valid : context.RetryWith(license.LicenseFile, license.LicenseId);
 					}
 
-					rootRecord.SubRecords.Add("E_CouldNotRegisterWithServer", this, result.Exception, _canSkipServer ? ErrorSeverity.Warning : ErrorSeverity.Error);
+					rootRecord.SubRecords.Add("E_CouldNotRegisterWithServer", this, result.Exception, _canSkipServer ? ErrorSeverity.Low : ErrorSeverity.High);
 				}
 				if (reportError)
 					context.ReportError(rootRecord);
@@ -744,7 +741,7 @@ namespace ZaltaVex.Licensing.v3
 			bool possible = false;
 			foreach (SecureLicense other in License.LicenseFile.Licenses)
 			{
-				if (other.CanUnlockBySerial && other != License && other.CanLicenseComponent(context.LicensedType.FullName))
+				if (other.CanUnlockBySerial && other != License && other.IsComponentAllowed(context.LicensedType.FullName))
 				{
 					possible = true;
 
@@ -784,7 +781,7 @@ namespace ZaltaVex.Licensing.v3
 			return null;
 		}
 
-		protected override SuperFormPanel CreatePanel(string pageId, SecureLicenseContext context)
+		internal override SuperFormPanel CreatePanel(string pageId, SecureLicenseContext context)
 		{
 			// The built-in panel is used only for the default page without a custom form.
 			if(CustomForm == null && pageId == "DEFAULT")
@@ -862,7 +859,7 @@ namespace ZaltaVex.Licensing.v3
 		private CustomFieldType _fieldType;
 		[Category("Registration")]
 		[Description("The type of input field in the default registration form. If an application uses a custom registration form this property may not apply.")]
-		[DefaultValue(CustomFieldType.String)]
+		[DefaultValue(CustomFieldType.Text)]
 		public CustomFieldType FieldType
 		{
 			get { return _fieldType; }
@@ -880,7 +877,6 @@ namespace ZaltaVex.Licensing.v3
 		private string _customTypeName;
 		[Category("Registration")]
 		[Description("The custom type to use for the input field in the registration form. This property is only used when FieldType is set to Custom. If an application uses a custom registration form this property may not apply.")]
-		[Editor(typeof(CustomTypeEditor), typeof(UITypeEditor))]
 		public string CustomTypeName
 		{
 			get { return _customTypeName; }

@@ -6,8 +6,6 @@ using System.Reflection;
 using System.Windows.Forms;
 using System.Diagnostics;
 using ZaltaVex.Licensing.v3;
-using ZaltaVex.Licensing.v3.Restrictions;
-using ZaltaVex.Licensing.v3.UI;
 
 
 namespace ZaltaVex.Licensing.v3
@@ -252,7 +250,7 @@ namespace ZaltaVex.Licensing.v3
 
 			
 			if (limit.LogoResource != null)
-				this.Logo = Toolbox.GetImage(limit.LogoResource);
+				this.Logo = Toolbox.LoadImage(limit.LogoResource);
 
 
 			// determine the notice
@@ -265,7 +263,7 @@ namespace ZaltaVex.Licensing.v3
                 TrialLimit trialLimit = limit.License.Limits.FindLimitByType(typeof(TrialLimit), true) as TrialLimit;
                 if (trialLimit != null)
                 {
-                    if (trialLimit.CanContinueTrial(_superForm.Context))
+                    if (trialLimit.IsTrialActive(_superForm.Context))
                         _registrationNotice.Text = SR.GetString("UI_RegistrationOrTrialNotice", _superForm.Context.SupportInfo.Product);
                     else
                         _registrationNotice.Text = SR.GetString("UI_RegistrationMandatoryNotice", _superForm.Context.SupportInfo.Product);

@@ -122,12 +122,12 @@ namespace ZaltaVex.Licensing.v3
 
         private bool ShouldSerializeDropShadow()
         {
-            return this._dropShadow.ShouldSerialize();
+            return !this._dropShadow.IsDefault();
         }
 
         private void ResetDropShadow()
         {
-            this._dropShadow.Reset();
+            this._dropShadow.SetDefaults();
         }
 
         [Category("Behavior")]
@@ -180,7 +180,7 @@ namespace ZaltaVex.Licensing.v3
                         Brush foreBrush = new SolidBrush(this.ForeColor);
                         try
                         {
-                            ImageEffects.PaintText(e.Graphics, this.Text, this.ForeColor, font, base.TextAlign, 0, 0, base.Image, false, this._dropShadow, offsetRectangle, this.AutoSize);
+                            ImageEffects.DrawAlignedImageText(e.Graphics, this.Text, this.ForeColor, font, base.TextAlign, 0, 0, base.Image, false, this._dropShadow, offsetRectangle, this.AutoSize);
                         }
                         finally
                         {
@@ -196,7 +196,7 @@ namespace ZaltaVex.Licensing.v3
                     Brush brush = new SolidBrush(this.ForeColor);
                     try
                     {
-                        ImageEffects.PaintText(e.Graphics, this.Text, this.ForeColor, this.Font, base.TextAlign, 0, 0, base.Image, false, this._dropShadow, offsetRectangle, this.AutoSize);
+                        ImageEffects.DrawAlignedImageText(e.Graphics, this.Text, this.ForeColor, this.Font, base.TextAlign, 0, 0, base.Image, false, this._dropShadow, offsetRectangle, this.AutoSize);
                     }
                     finally
                     {
@@ -295,7 +295,7 @@ namespace ZaltaVex.Licensing.v3
 
         private StringFormat MakeStringFormat()
         {
-            StringFormat format = ImageEffects.AdjustFormatToAlignment(StringFormat.GenericTypographic, base.TextAlign);
+            StringFormat format = ImageEffects.CreateStringFormat(StringFormat.GenericTypographic, base.TextAlign);
             format.HotkeyPrefix = base.UseMnemonic ? System.Drawing.Text.HotkeyPrefix.Show : System.Drawing.Text.HotkeyPrefix.None;
             format.FormatFlags &= (StringFormatFlags) (-12289);
             // Trailing spaces are measured so the auto size includes them, and NoClip keeps shadow

@@ -1,7 +1,6 @@
 using System;
 using System.Text;
 using System.Windows.Forms;
-using ZaltaVex.Licensing.v3.Resources;
 using System.Drawing;
 using System.ComponentModel;
 
@@ -41,7 +40,7 @@ namespace ZaltaVex.Licensing.v3
 		{
 			base.LoadPanel(context);
 			SplashLimit splashLimit = this.Limit as SplashLimit; 
-			Image splashImage = Toolbox.GetImage(splashLimit.SplashResource);
+			Image splashImage = Toolbox.LoadImage(splashLimit.SplashResource);
 			
 			if (splashImage != null)
 			{

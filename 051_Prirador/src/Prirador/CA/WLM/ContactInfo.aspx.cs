@@ -41,7 +41,7 @@ namespace Prirador.CA.WLM
             // typed before the Save handler reads it.
             if (!IsPostBack)
             {
-                var ci = ContactInfoHelper.GetContactInfoFromLocalFarm();
+                var ci = Management.GetAdditionalSettings();
                 if (ci != null)
                 {
                     this.txbEmail.Text = ci.EMail;
@@ -76,7 +76,7 @@ namespace Prirador.CA.WLM
                 EMail = SPHttpUtility.HtmlEncode(this.txbEmail.Text)
             };
 
-            ContactInfoHelper.SaveContactInfoToLocalFarm(contactInfo);
+            Management.SaveContactInfoAsAdditionalSettings(contactInfo);
 
             this.GoBack();
         }

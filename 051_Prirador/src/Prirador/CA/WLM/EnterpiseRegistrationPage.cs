@@ -14,6 +14,7 @@ using System.Web.UI.WebControls;
 using Prirador.CA.WLM.Helpers;
 using Prirador.CA.WLM.Model;
 using Prirador.Licensing.Helpers;
+using Prirador.LicenseManager;
 
 namespace Prirador.CA.WLM
 {
@@ -123,7 +124,7 @@ namespace Prirador.CA.WLM
             try
             {
                 Type type = GetLicenseAssembly();
-                Licensing.LicenseStatusType stateStatus = (Licensing.LicenseStatusType)LicenseManager.Instance.GetSnapshotProductStatus(type, Guid.ToString());
+                Licensing.LicenseStatusType stateStatus = (Licensing.LicenseStatusType)ServiceProxy.ServiceGetLicenseStatus(type, Guid.ToString());
                 Dictionary<string, string> parValues = GetRegVerificationParameters(type, Guid.ToString());
 
                 switch (stateStatus)
@@ -153,30 +154,30 @@ namespace Prirador.CA.WLM
                         lbLicStatus.ForeColor = Color.Black;
                         break;
                 }
-                if (stateStatus != Licensing.LicenseStatusType.None)
+                if (stateStatus != Licensing.LicenseStatusType.Error)
                 {
                     lbLicStatus.Text = stateStatus.ToString() + ".";
                 }
                 if (stateStatus == Licensing.LicenseStatusType.Unlocked)
                 {
-                    int daysLeft = LicenseManager.Instance.GetTrialDaysLeft(type, rbtnlServers.SelectedValue);
+                    int daysLeft = ServiceProxy.ServiceGetLicenseTimeLimit(type, rbtnlServers.SelectedValue);
                     if (daysLeft >= 0)
                     {
                         lbLicStatus.Text += " " + daysLeft + " days left.";
                     }
                 }
 
-                lbServerCode.Text = LicenseManager.Instance.GetMachineCode(type, Guid.ToString()).ToString();
+                lbServerCode.Text = ServiceProxy.ServiceGetMachineKey(type, Guid.ToString()).ToString();
                 if (parValues != null)
                 {
                     DateTime endOfSupport = DateTime.MinValue;
-                    if (Rhino.Licensing.ProfitSourceHelper.IsLicenseInstalled())
+                    if (Rhino.Licensing.ActivationClient.IsActivationServerReachable())
                     {
-                        endOfSupport = PriradorLicenseValidator.GetExpirationDate(parValues["sn"], LicenseManager.Instance.GetMachineCode(type, Guid.ToString()).ToString());
+                        endOfSupport = Utilities.GetSubscriptionExpirationDateFromActivationServer(parValues["sn"], ServiceProxy.ServiceGetMachineKey(type, Guid.ToString()).ToString());
                     }
                     else
                     {
-                        Rhino.Licensing.SubscriptionLicenseV1 validationValue = new Rhino.Licensing.SubscriptionLicenseV1(parValues["sn"], Guid.ToString());
+                        Rhino.Licensing.SubscriptionManager validationValue = new Rhino.Licensing.SubscriptionManager(parValues["sn"], Guid.ToString());
                         if (validationValue != null)
                         {
                             endOfSupport = validationValue.GetExpirationDate();
@@ -207,14 +208,14 @@ namespace Prirador.CA.WLM
             }
             catch (Exception exc)
             {
-                PriradorTraceProvider.Write(exc.ToString() + " " + (exc.InnerException != null ? exc.InnerException.ToString() : ""));
+                PriradorTraceProvider.WriteLicensingTrace(exc.ToString() + " " + (exc.InnerException != null ? exc.InnerException.ToString() : ""));
             }
         }
         #endregion
         #region Server
         private void RefreshServerList()
         {
-            List<ListItem> availableSolutions = ServerSolutionHelper.GetSolutions();
+            List<ListItem> availableSolutions = Servers.GetListItems();
             rbtnlServers.Items.Clear();
             if (availableSolutions.Any())
             {
@@ -306,11 +307,11 @@ namespace Prirador.CA.WLM
             Dictionary<string, string> parValues = null;
             try
             {
-                parValues = LicenseManager.Instance.GetRegVerificationParameters(type, uniqueKey);
+                parValues = ServiceProxy.ServiceGetLicenceActivateInfo(type, uniqueKey);
             }
             catch (Exception exc)
             {
-                PriradorTraceProvider.Write(exc.ToString());
+                PriradorTraceProvider.WriteLicensingTrace(exc.ToString());
             }
             return parValues;
         }
@@ -324,7 +325,7 @@ namespace Prirador.CA.WLM
 
             bool validated = true;
 
-            List<string> serialPrefixes = LicenseManager.Instance.GetSerialPrefixes(GetLicenseAssembly(), rbtnlServers.SelectedValue);
+            List<string> serialPrefixes = ServiceProxy.ServiceGetLicensePrefixes(GetLicenseAssembly(), rbtnlServers.SelectedValue);
 
             #region Registration
             if (tbxSerialKey.Visible)
@@ -382,7 +383,7 @@ namespace Prirador.CA.WLM
             }
             catch (Exception exc)
             {
-                PriradorTraceProvider.Write(exc.ToString() + " " + (exc.InnerException != null ? exc.InnerException.ToString() : ""));
+                PriradorTraceProvider.WriteLicensingTrace(exc.ToString() + " " + (exc.InnerException != null ? exc.InnerException.ToString() : ""));
             }
         }
 
@@ -397,7 +398,7 @@ namespace Prirador.CA.WLM
                     #region Activate
                     Type type = GetLicenseAssembly();
                     Dictionary<string, string> parValues = new Dictionary<string, string>();
-                    var userInfo = ContactInfoHelper.GetFarmEmail();
+                    var userInfo = Management.GetAdditionalSettings();
                     parValues.Add("name", userInfo.Name.Trim());
                     if (!string.IsNullOrEmpty(userInfo.Organization))
                     {
@@ -405,30 +406,30 @@ namespace Prirador.CA.WLM
                     }
                     parValues.Add("email", userInfo.EMail.Trim());
                     parValues.Add("sn", tbxSerialKey.Text.Trim());
-                    if (LicenseManager.Instance.GetSnapshotProductStatus(type, rbtnlServers.SelectedValue) != (int)Licensing.LicenseStatusType.Activated)
+                    if (ServiceProxy.ServiceGetLicenseStatus(type, rbtnlServers.SelectedValue) != (int)Licensing.LicenseStatusType.Activated)
                     {
                         try
                         {
-                            LicenseManager.Instance.SetRegVerificationParameters(type, parValues, rbtnlServers.SelectedValue);
+                            ServiceProxy.ServiceRegister(type, parValues, rbtnlServers.SelectedValue);
                         }
                         catch (Exception exc)
                         {
-                            PriradorTraceProvider.Write(exc.ToString() + (exc.InnerException != null ? "; "+ exc.InnerException?.ToString() : ""));
-                            msg += "</br>Registration:</br>" + StringHelper.ProcessExceptionMessage(exc);
+                            PriradorTraceProvider.WriteLicensingTrace(exc.ToString() + (exc.InnerException != null ? "; "+ exc.InnerException?.ToString() : ""));
+                            msg += "</br>Registration:</br>" + StringHelper.FormatExceptionMessages(exc);
                         }
                     }
                     try
                     {
-                        LicenseManager.Instance.Activate(type, rbtnlServers.SelectedValue);
+                        ServiceProxy.ServiceActivateOnline(type, rbtnlServers.SelectedValue);
                         msg = string.Empty;
                     }
                     catch (Exception exc)
                     {
-                        PriradorTraceProvider.Write(exc.ToString() + (exc.InnerException != null ? "; " + exc.InnerException?.ToString() : ""));
-                        msg += "</br>Activation:</br>" + StringHelper.ProcessExceptionMessage(exc);
+                        PriradorTraceProvider.WriteLicensingTrace(exc.ToString() + (exc.InnerException != null ? "; " + exc.InnerException?.ToString() : ""));
+                        msg += "</br>Activation:</br>" + StringHelper.FormatExceptionMessages(exc);
                     }
-                    Rhino.Licensing.SubscriptionLicenseV1 validationValue = new Rhino.Licensing.SubscriptionLicenseV1(tbxSerialKey.Text.Trim(), rbtnlServers.SelectedValue);
-                    validationValue.TryToUse();
+                    Rhino.Licensing.SubscriptionManager validationValue = new Rhino.Licensing.SubscriptionManager(tbxSerialKey.Text.Trim(), rbtnlServers.SelectedValue);
+                    validationValue.TryGet();
 
                     ProcessStatus(new Guid(rbtnlServers.SelectedValue));
                     #endregion
@@ -441,8 +442,8 @@ namespace Prirador.CA.WLM
             }
             catch (Exception exc)
             {
-                PriradorTraceProvider.Write(exc.ToString() + " " + (exc.InnerException != null ? exc.InnerException.ToString() : ""));
-                msg += StringHelper.ProcessExceptionMessage(exc);
+                PriradorTraceProvider.WriteLicensingTrace(exc.ToString() + " " + (exc.InnerException != null ? exc.InnerException.ToString() : ""));
+                msg += StringHelper.FormatExceptionMessages(exc);
             }
             finally
             {
@@ -468,7 +469,7 @@ namespace Prirador.CA.WLM
                     #region Activate offline
                     if (parValues == null)
                     {
-                        var userInfo = ContactInfoHelper.GetFarmEmail();
+                        var userInfo = Management.GetAdditionalSettings();
                         Dictionary<string, string> regParam = new Dictionary<string, string>();
                         regParam.Add("name", userInfo.Name.Trim());
                         if (!string.IsNullOrEmpty(userInfo.Organization))
@@ -476,7 +477,7 @@ namespace Prirador.CA.WLM
                             regParam.Add("organization", userInfo.Organization.Trim());
                         }
                         regParam.Add("email", userInfo.EMail.Trim());
-                        Licensing.LicenseStatusType status = (Licensing.LicenseStatusType)LicenseManager.Instance.GetSnapshotProductStatus(type, rbtnlServers.SelectedValue);
+                        Licensing.LicenseStatusType status = (Licensing.LicenseStatusType)ServiceProxy.ServiceGetLicenseStatus(type, rbtnlServers.SelectedValue);
                         switch (status)
                         {
                             case Licensing.LicenseStatusType.Error:
@@ -498,23 +499,23 @@ namespace Prirador.CA.WLM
                         {
                             try
                             {
-                                LicenseManager.Instance.SetRegVerificationParameters(type, regParam, rbtnlServers.SelectedValue);
+                                ServiceProxy.ServiceRegister(type, regParam, rbtnlServers.SelectedValue);
                             }
                             catch (Exception exc)
                             {
-                                PriradorTraceProvider.Write(exc.ToString() + (exc.InnerException != null ? "; " + exc.InnerException?.ToString() : ""));
-                                msg += "</br>Registration:</br> " + StringHelper.ProcessExceptionMessage(exc);
+                                PriradorTraceProvider.WriteLicensingTrace(exc.ToString() + (exc.InnerException != null ? "; " + exc.InnerException?.ToString() : ""));
+                                msg += "</br>Registration:</br> " + StringHelper.FormatExceptionMessages(exc);
                             }
                         }
                         try
                         {
-                            LicenseManager.Instance.ActivateOffline(type, tbxActivationCode.Text.Trim(), rbtnlServers.SelectedValue);
+                            ServiceProxy.ServiceActivateByCode(type, tbxActivationCode.Text.Trim(), rbtnlServers.SelectedValue);
                             msg = string.Empty;
                         }
                         catch (Exception exc)
                         {
-                            PriradorTraceProvider.Write(exc.ToString() + (exc.InnerException != null ? "; " + exc.InnerException?.ToString() : ""));
-                            msg += "</br>Activation:</br>" + StringHelper.ProcessExceptionMessage(exc);
+                            PriradorTraceProvider.WriteLicensingTrace(exc.ToString() + (exc.InnerException != null ? "; " + exc.InnerException?.ToString() : ""));
+                            msg += "</br>Activation:</br>" + StringHelper.FormatExceptionMessages(exc);
                         }
                     }
                     string sn = string.Empty;
@@ -526,8 +527,8 @@ namespace Prirador.CA.WLM
                     {
                         sn = tbxSerialKey.Text.Trim();
                     }
-                    Rhino.Licensing.SubscriptionLicenseV1 validationValue = new Rhino.Licensing.SubscriptionLicenseV1(sn, rbtnlServers.SelectedValue);
-                    validationValue.UpdateKey(tbxSubscriptionKey.Text);
+                    Rhino.Licensing.SubscriptionManager validationValue = new Rhino.Licensing.SubscriptionManager(sn, rbtnlServers.SelectedValue);
+                    validationValue.SetSubscription(tbxSubscriptionKey.Text);
                     ProcessStatus(new Guid(rbtnlServers.SelectedValue));
                     #endregion
                 }
@@ -539,8 +540,8 @@ namespace Prirador.CA.WLM
             }
             catch (Exception exc)
             {
-                msg += StringHelper.ProcessExceptionMessage(exc);
-                PriradorTraceProvider.Write(exc.ToString() + " " + (exc.InnerException != null ? exc.InnerException.ToString() : ""));
+                msg += StringHelper.FormatExceptionMessages(exc);
+                PriradorTraceProvider.WriteLicensingTrace(exc.ToString() + " " + (exc.InnerException != null ? exc.InnerException.ToString() : ""));
             }
             finally
             {
@@ -556,14 +557,14 @@ namespace Prirador.CA.WLM
             try
             {
                 Type type = GetLicenseAssembly();
-                Rhino.Licensing.SubscriptionLicenseV1.DeactivateRegistry(rbtnlServers.SelectedValue);
-                LicenseManager.Instance.Deactivate(type, rbtnlServers.SelectedValue);
+                Rhino.Licensing.SubscriptionManager.RemoveSubscriptionForServer(rbtnlServers.SelectedValue);
+                ServiceProxy.ServiceDeactivate(type, rbtnlServers.SelectedValue);
                 SPUtility.Redirect(Request.RawUrl, SPRedirectFlags.Default, Context);
             }
             catch (Exception exc)
             {
-                PriradorTraceProvider.Write(exc.ToString() + " " + (exc.InnerException != null ? exc.InnerException.ToString() : ""));
-                ShowError(StringHelper.ProcessExceptionMessage(exc));
+                PriradorTraceProvider.WriteLicensingTrace(exc.ToString() + " " + (exc.InnerException != null ? exc.InnerException.ToString() : ""));
+                ShowError(StringHelper.FormatExceptionMessages(exc));
             }
         }
         #endregion

@@ -50,7 +50,7 @@ namespace Prirador.CA.WLM
                     item["Title"] = product.Name;
                     item[SolutionNameField] = product.SolutionName;
                     item[ProductVersionField] = product.Version;
-                    item[ProductLatestVersionField] = product.LatestVersion;
+                    item[ProductLatestVersionField] = product.UpdateVersion;
                     item[EmailField] = email;
                     item.Update();
                 }
@@ -78,7 +78,7 @@ namespace Prirador.CA.WLM
                     //slq search by solution name
                     sb.Append("<And>"); 
                     sb.AppendFormat("<Eq><FieldRef Name='{0}' /><Value Type='Text'>{1}</Value></Eq>", SolutionNameField, EscapeCamlValue(product.SolutionName));
-                    sb.AppendFormat("<Eq><FieldRef Name='{0}' /><Value Type='Text'>{1}</Value></Eq>", ProductLatestVersionField, EscapeCamlValue(product.LatestVersion));
+                    sb.AppendFormat("<Eq><FieldRef Name='{0}' /><Value Type='Text'>{1}</Value></Eq>", ProductLatestVersionField, EscapeCamlValue(product.UpdateVersion));
                     sb.Append("</And>");
 
 
@@ -149,7 +149,7 @@ namespace Prirador.CA.WLM
 
         private void ListCheker()
         {
-            SPSecurityHelper.RunElevated(rootWeb, EnsureNotificationList);
+            rootWeb.UpdateAllowUnsafe(EnsureNotificationList);
         }
 
         private void EnsureNotificationList()

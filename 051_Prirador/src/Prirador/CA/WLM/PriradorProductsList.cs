@@ -1,4 +1,5 @@
 using Microsoft.SharePoint.Client;
+using Microsoft.SharePoint;
 using Microsoft.SharePoint.WebControls;
 using System;
 using System.Linq;
@@ -57,7 +58,7 @@ namespace Prirador.CA.WLM
         protected override void OnInit(EventArgs e)
         {
             base.OnInit(e);
-            _contactInfo = ContactInfoHelper.GetFarmEmail();
+            _contactInfo = Management.GetAdditionalSettings();
             if (_contactInfo == null)
             {
                 _contactInfo = new ContactInfoModel();
@@ -70,7 +71,7 @@ namespace Prirador.CA.WLM
             {
                 try
                 {
-                    PriradorLicenseValidator.SyncLicense();
+                    KeyManagement.GetKeysFromLicensingServer();
                 }
 
                 catch
@@ -93,17 +94,16 @@ namespace Prirador.CA.WLM
         {
             try
             {
-                FarmExtensions.ExecuteLicenseForAll(SPContext.Current.Web, () =>
+                Extentions.UpdateAllowUnsafe(SPContext.Current.Web, () =>
                 {
-                    CentralAdminJob.ProcessJob(JobType.ProductsInfoJob);
-                    CentralAdminJob.ProcessJob(JobType.LicenseInfoJob);
-                    CentralAdminJob.ProcessJob(JobType.WebAppsInfoJob);
-                    CentralAdminJob.ProcessJob(JobType.SubscriptionInfoJob);
+                    CentralAdminJob.RunNow(EJobType.NewVersionNotification);
+                    CentralAdminJob.RunNow(EJobType.OneLicense);
+                    CentralAdminJob.RunNow(EJobType.Subscription);
                 });
             }
             catch (Exception exc)
             {
-                Licensing.Helpers.PriradorTraceProvider.Write(exc.ToString());
+                Licensing.Helpers.PriradorTraceProvider.WriteLicensingTrace(exc.ToString());
             }
         }
         protected override void OnPreRender(EventArgs e)
@@ -143,9 +143,9 @@ namespace Prirador.CA.WLM
             product.LicenseFeatures.Add(new LicenseFeature() { Assembly = typeof(ELicense).AssemblyQualifiedName });
 
             ExtendedProduct extendedProduct = new ExtendedProduct(product);
-            if (Rhino.Licensing.ProfitSourceHelper.IsLicenseInstalled())
+            if (Rhino.Licensing.ActivationClient.IsActivationServerReachable())
             {
-                extendedProduct.UpdateStatus();
+                extendedProduct.GetUpdateVersion();
             }
             lblWLMUpdate.Text = extendedProduct.UpdateString;
         }
@@ -153,18 +153,18 @@ namespace Prirador.CA.WLM
         #region Products
         private void PopulateProductsInfo()
         {
-            Prirador.Licensing.Registration.ProductCatalog productCatalog = new Licensing.Registration.ProductCatalog();
-            var products = from product in productCatalog.GetAllProducts() where product.Type.Equals("regular", StringComparison.InvariantCultureIgnoreCase) orderby product.Name select product;
+            Prirador.Licensing.Registration.ProductRegistration productCatalog = new Licensing.Registration.ProductRegistration();
+            var products = from product in productCatalog.GetProductsFromFarm() where product.Type.Equals("regular", StringComparison.InvariantCultureIgnoreCase) orderby product.Name select product;
             List<ExtendedProduct> allProducts = new List<ExtendedProduct>();
-            bool isInstalled = Rhino.Licensing.ProfitSourceHelper.IsLicenseInstalled();
+            bool isInstalled = Rhino.Licensing.ActivationClient.IsActivationServerReachable();
             foreach (Licensing.Registration.Product item in products)
             {
                 ExtendedProduct extendedProduct = new ExtendedProduct(item);
-                if (extendedProduct.IsUpdateAvailable)
+                if (extendedProduct.BCheckInPRC)
                 {
                     if (isInstalled)
                     {
-                        extendedProduct.UpdateStatus();
+                        extendedProduct.GetUpdateVersion();
                     }
                     allProducts.Add(extendedProduct);
                 }
@@ -185,22 +185,22 @@ namespace Prirador.CA.WLM
 
         private void ProcessDaysLeft()
         {
-            using (VersionCheck versionCheck = new VersionCheck(true))
+            using (SubscriptionListProvisioning versionCheck = new SubscriptionListProvisioning(true))
             {
-                if (versionCheck.MinDaysLeftIsLessThanYellow())
+                if (versionCheck.HasExpiringSubscriptions())
                 {
                     StatusBar = new StatusBarModel()
                     {
                         Color = StatusBarColor.Yellow,
-                        Value = string.Format("You have one or several subscriptions which will expire soon.&nbsp;<a href='{0}'>View these subscriptions.</a>", Uri.EscapeUriString(versionCheck.GetSubscriptionsUri()))
+                        Value = string.Format("You have one or several subscriptions which will expire soon.&nbsp;<a href='{0}'>View these subscriptions.</a>", Uri.EscapeUriString(versionCheck.GetExpiringViewUrl()))
                     };
                 }
-                if (versionCheck.MinDaysLeftIsLessThanGreen())
+                if (versionCheck.HasExpiredSubscriptions())
                 {
                     StatusBar = new StatusBarModel()
                     {
                         Color = StatusBarColor.Red,
-                        Value = string.Format("You have one or several subscriptions which is expired.&nbsp;<a a href='{0}'>View these subscriptions.</a>", Uri.EscapeUriString(versionCheck.GetRenewUri()))
+                        Value = string.Format("You have one or several subscriptions which is expired.&nbsp;<a a href='{0}'>View these subscriptions.</a>", Uri.EscapeUriString(versionCheck.GetExpiredViewUrl()))
                     };
                 }
             }

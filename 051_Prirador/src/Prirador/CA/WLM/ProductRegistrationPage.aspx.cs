@@ -16,7 +16,6 @@ using Prirador.CA.WLM.ControlTemplates;
 using Prirador.CA.WLM.Model;
 using Prirador.CA.WLM.Helpers;
 using Prirador.LicenseManager;
-using Prirador.Licensing.Model;
 using Prirador.Licensing.Helpers;
 using Prirador.Licensing;
 using Prirador.Licensing.Registration;
@@ -104,14 +103,14 @@ namespace Prirador.CA.WLM
 
             if (_statusBarModel != null)
             {
-                string jsCall = String.Format(@"PriradorRegister.showStatusBar(""{0}"",""{1}"");", _statusBarModel.Message, _statusBarModel.Color.ToString().ToLower());
+                string jsCall = String.Format(@"PriradorRegister.showStatusBar(""{0}"",""{1}"");", _statusBarModel.Value, _statusBarModel.Color.ToString().ToLower());
                 cs.RegisterStartupScript(this.Page.GetType(), "PriradorShowStatusBar", jsCall, true);
             }
         }
 
         private void BindServers()
         {
-            var serversmodel = WLMHelpers.GetServersModel();
+            var serversmodel = Servers.GetListItems();
             rbtnlServers.Items.Clear();
             if (serversmodel.Any())
             {
@@ -190,9 +189,9 @@ namespace Prirador.CA.WLM
                 }
 
                 lbServerCode.Text = licObj.GetServerCode(serverName.ToString()).ToString();
-                if ((licenseStatus == LicenseStatusType.Unlocked || licenseStatus == LicenseStatusType.Activated) && RegOptionsDotnet.CheckRegistrationForDate() && registeredLicenseInfo != null)
+                if ((licenseStatus == LicenseStatusType.Unlocked || licenseStatus == LicenseStatusType.Activated) && ActivationClient.IsActivationServerReachable() && registeredLicenseInfo != null)
                 {
-                    DateTime endDate = SerialNumberHelper.GetDateFromBase64String(registeredLicenseInfo["sn"], licObj.GetServerCode(serverName.ToString()).ToString());
+                    DateTime endDate = Utilities.GetSubscriptionExpirationDateFromActivationServer(registeredLicenseInfo["sn"], licObj.GetServerCode(serverName.ToString()).ToString());
                     if (endDate != DateTime.MinValue)
                     {
                         var msg = string.Format("Contact <a href='mailto:{0}'>Sales</a> to renew.", "support@licensing.example");
@@ -200,17 +199,17 @@ namespace Prirador.CA.WLM
                         if (endDate < DateTime.Now)
                         {
                             statusMsg.Color = StatusBarColor.Red;
-                            statusMsg.Message = string.Format("Subscription is expired on {0}. Support and product upgrades are not available. {1}", endDate, msg);
+                            statusMsg.Value = string.Format("Subscription is expired on {0}. Support and product upgrades are not available. {1}", endDate, msg);
                         }
                         else if ((endDate - DateTime.Now).Days < 45)
                         {
                             statusMsg.Color = StatusBarColor.Yellow;
-                            statusMsg.Message = string.Format("Your subscription will expire on {0} ({1} days left). {2}", endDate.ToShortDateString(), (endDate - DateTime.Now).Days, msg);
+                            statusMsg.Value = string.Format("Your subscription will expire on {0} ({1} days left). {2}", endDate.ToShortDateString(), (endDate - DateTime.Now).Days, msg);
                         }
                         else
                         {
                             statusMsg.Color = StatusBarColor.Green;
-                            statusMsg.Message = "Subscription is active. Support and product upgrades are available.";
+                            statusMsg.Value = "Subscription is active. Support and product upgrades are available.";
                         }
                         _statusBarModel = statusMsg;
                     }
@@ -219,7 +218,7 @@ namespace Prirador.CA.WLM
             }
             catch (Exception ex)
             {
-                PriradorTraceProvider.WriteError(ex + " " + (ex.InnerException != null ? ex.InnerException.ToString() : ""));
+                PriradorTraceProvider.WriteLicensingTrace(ex + " " + (ex.InnerException != null ? ex.InnerException.ToString() : ""));
             }
         }
 
@@ -310,7 +309,7 @@ namespace Prirador.CA.WLM
             }
             catch (Exception ex)
             {
-                PriradorTraceProvider.WriteError(ex + " " + (ex.InnerException != null ? ex.InnerException.ToString() : ""));
+                PriradorTraceProvider.WriteLicensingTrace(ex + " " + (ex.InnerException != null ? ex.InnerException.ToString() : ""));
             }
         }
 
@@ -325,7 +324,7 @@ namespace Prirador.CA.WLM
                     var licObj = GetLicenseClass();
 
                     Dictionary<string, string> model = new Dictionary<string, string>();
-                    ContactInfoModel contactInfo = ContactInfoHelper.GetContactInfoModel();
+                    ContactInfoModel contactInfo = Management.GetAdditionalSettings();
                     model.Add("name", contactInfo.Name.Trim());
                     if (!string.IsNullOrEmpty(contactInfo.Organization))
                         model.Add("organization", contactInfo.Organization.Trim());
@@ -341,8 +340,8 @@ namespace Prirador.CA.WLM
                         }
                         catch (Exception ex)
                         {
-                            PriradorTraceProvider.WriteError(ex + (ex.InnerException != null ? "; " + ex.InnerException?.ToString() : ""));
-                            errText += "<br/>Registration:<br/>" + StringHelper.BuildFullErrorMessage(ex);
+                            PriradorTraceProvider.WriteLicensingTrace(ex + (ex.InnerException != null ? "; " + ex.InnerException?.ToString() : ""));
+                            errText += "<br/>Registration:<br/>" + StringHelper.FormatExceptionMessages(ex);
                         }
                     }
                     try
@@ -352,8 +351,8 @@ namespace Prirador.CA.WLM
                     }
                     catch (Exception ex)
                     {
-                        PriradorTraceProvider.WriteError(ex + (ex.InnerException != null ? "; " + ex.InnerException?.ToString() : ""));
-                        errText += "<br/>Activation:<br/>" + StringHelper.BuildFullErrorMessage(ex);
+                        PriradorTraceProvider.WriteLicensingTrace(ex + (ex.InnerException != null ? "; " + ex.InnerException?.ToString() : ""));
+                        errText += "<br/>Activation:<br/>" + StringHelper.FormatExceptionMessages(ex);
                     }
                     this.BindLicenseStatus(new Guid(rbtnlServers.SelectedValue));
 
@@ -366,8 +365,8 @@ namespace Prirador.CA.WLM
             }
             catch (Exception ex)
             {
-                errText += StringHelper.BuildFullErrorMessage(ex);
-                PriradorTraceProvider.WriteError(ex + " " + (ex.InnerException != null ? ex.InnerException.ToString() : ""));
+                errText += StringHelper.FormatExceptionMessages(ex);
+                PriradorTraceProvider.WriteLicensingTrace(ex + " " + (ex.InnerException != null ? ex.InnerException.ToString() : ""));
             }
             finally
             {
@@ -387,7 +386,7 @@ namespace Prirador.CA.WLM
                 if (Validate(false, out invalidParams))
                 {
                     var licObj = GetLicenseClass();
-                    ContactInfoModel contactInfo = ContactInfoHelper.GetContactInfoModel();
+                    ContactInfoModel contactInfo = Management.GetAdditionalSettings();
                     Dictionary<string, string> model = new Dictionary<string, string>();
                     model.Add("name", contactInfo.Name.Trim());
                     if (!string.IsNullOrEmpty(contactInfo.Organization))
@@ -418,8 +417,8 @@ namespace Prirador.CA.WLM
                         }
                         catch (Exception ex)
                         {
-                            PriradorTraceProvider.WriteError(ex + (ex.InnerException != null ? "; " + ex.InnerException?.ToString() : ""));
-                            errText += "<br/>Registration:<br/> " + StringHelper.BuildFullErrorMessage(ex);
+                            PriradorTraceProvider.WriteLicensingTrace(ex + (ex.InnerException != null ? "; " + ex.InnerException?.ToString() : ""));
+                            errText += "<br/>Registration:<br/> " + StringHelper.FormatExceptionMessages(ex);
                         }
                     }
                     try
@@ -429,8 +428,8 @@ namespace Prirador.CA.WLM
                     }
                     catch (Exception ex)
                     {
-                        PriradorTraceProvider.WriteError(ex + (ex.InnerException != null ? "; " + ex.InnerException?.ToString() : ""));
-                        errText += "<br/>Activation:<br/>" + StringHelper.BuildFullErrorMessage(ex);
+                        PriradorTraceProvider.WriteLicensingTrace(ex + (ex.InnerException != null ? "; " + ex.InnerException?.ToString() : ""));
+                        errText += "<br/>Activation:<br/>" + StringHelper.FormatExceptionMessages(ex);
                     }
                     this.BindLicenseStatus(new Guid(rbtnlServers.SelectedValue));
 
@@ -442,8 +441,8 @@ namespace Prirador.CA.WLM
             }
             catch (Exception ex)
             {
-                errText += StringHelper.BuildFullErrorMessage(ex);
-                PriradorTraceProvider.WriteError(ex + " " + (ex.InnerException != null ? ex.InnerException.ToString() : ""));
+                errText += StringHelper.FormatExceptionMessages(ex);
+                PriradorTraceProvider.WriteLicensingTrace(ex + " " + (ex.InnerException != null ? ex.InnerException.ToString() : ""));
             }
             finally
             {
@@ -464,8 +463,8 @@ namespace Prirador.CA.WLM
             }
             catch (Exception ex)
             {
-                PriradorTraceProvider.WriteError(ex + " " + (ex.InnerException != null ? ex.InnerException.ToString() : ""));
-                this.ShowFullError(StringHelper.BuildFullErrorMessage(ex));
+                PriradorTraceProvider.WriteLicensingTrace(ex + " " + (ex.InnerException != null ? ex.InnerException.ToString() : ""));
+                this.ShowFullError(StringHelper.FormatExceptionMessages(ex));
             }
         }
 
@@ -488,8 +487,8 @@ namespace Prirador.CA.WLM
 
         private string GetAssemblyNameFromTemplate()
         {
-            var licXmlModel = new RegistrationXmlReader();
-            return licXmlModel.ReadTemplate(_solutionName).LicenseFeatures[0].Assembly;
+            var licXmlModel = new ProductRegistration();
+            return licXmlModel.GetProduct(_solutionName).LicenseFeatures[0].Assembly;
         }
 
         private bool Validate(bool online, out List<string> invalidParams)
@@ -545,7 +544,7 @@ namespace Prirador.CA.WLM
             }
             catch (Exception ex)
             {
-                PriradorTraceProvider.WriteError(ex.ToString());
+                PriradorTraceProvider.WriteLicensingTrace(ex.ToString());
             }
             return result;
 

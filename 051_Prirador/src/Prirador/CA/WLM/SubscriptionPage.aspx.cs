@@ -18,7 +18,7 @@ namespace Prirador.CA.WLM
         {
             base.OnLoad(e);
 
-            SPSecurityHelper.RunElevated(SPContext.Current.Web, InitData);
+            SPContext.Current.Web.UpdateAllowUnsafe(InitData);
         }
 
         protected override void OnPreRender(EventArgs e)
@@ -37,15 +37,15 @@ namespace Prirador.CA.WLM
         {
             if (Request.QueryString["a"] == "clean")
             {
-                using (var dataController = new CADataController(true))
+                using (var dataController = new SubscriptionListProvisioning(true))
                 {
-                    dataController.CleanLogs();
+                    dataController.ClearItems();
                 }
             }
          
-            if (!CentralAdminJob.CheckJobExist(JobDefinitionCollection.Notification))
+            if (!CentralAdminJob.IsDefined(EJobType.Notification))
             {
-                CentralAdminJob.CreateNotificationJob(JobDefinitionCollection.Notification);
+                CentralAdminJob.Create(EJobType.Notification);
             }
         }
 

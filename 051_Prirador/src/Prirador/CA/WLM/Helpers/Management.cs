@@ -23,11 +23,11 @@ namespace Prirador.CA.WLM.Helpers
             {
                 try
                 {
-                    info = ContactInfoModel.DeserializeFromString(PersistedStorage.GetStringFromProperty(farm, AdditionalSettingProName));
+                    info = ContactInfoModel.FromString(PersistedStorage.GetStringFromProperty(farm, AdditionalSettingProName));
                 }
                 catch (Exception ex)
                 {
-                    PriradorTraceProvider.TraceToULS(ex.ToString());
+                    PriradorTraceProvider.WriteLicensingTrace(ex.ToString());
                 }
             }
 
@@ -50,11 +50,11 @@ namespace Prirador.CA.WLM.Helpers
             SPFarm farm = SPFarm.Local;
             try
             {
-                PersistedStorage.CreateOrUpdateProperty(farm, AdditionalSettingProName, info.Serialize());
+                PersistedStorage.CreateOrUpdateProperty(farm, AdditionalSettingProName, info.ToString());
             }
             catch (Exception ex)
             {
-                PriradorTraceProvider.TraceToULS(ex.ToString());
+                PriradorTraceProvider.WriteLicensingTrace(ex.ToString());
             }
         }
     }

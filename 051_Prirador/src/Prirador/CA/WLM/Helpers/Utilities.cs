@@ -12,20 +12,22 @@ using Rhino.Licensing;
 using System.Xml;
 using System.Xml.Linq;
 using Prirador.CA.WLM.Model;
+using ProductLicenseInfo = Prirador.CA.WLM.Model.ʤ;
+using ProductCloudTypeEnum = Prirador.CA.WLM.Model.ʧ;
 
 namespace Prirador.CA.WLM.Helpers
 {
     class Utilities
     {
-        private const string SERVICE_URL = "http://activation.vendor.example/CheckSubscription.asmx";
+        private static readonly string SERVICE_URL = System.Configuration.ConfigurationManager.AppSettings["Prirador.LicenseServer"] ?? "http://127.0.0.1:8090/CheckSubscription.asmx";
         private const string GET_EXPIRATION_DATE_METHOD = "GetExpirationDate";
 
         #region Subscription logic
 
         internal static DateTime GetSubscriptionExpirationDateFromActivationServer(string serialNumber, string machineCode)
         {
-            Validator.ValidateArgumentNullOrEmpty(serialNumber, "Serial Number");
-            Validator.ValidateArgumentNullOrEmpty(machineCode, "Machine Code");
+            Checker.TestArgumentStringNullOrEmpty(serialNumber, "Serial Number");
+            Checker.TestArgumentStringNullOrEmpty(machineCode, "Machine Code");
 
             var parameters = new Dictionary<string, string>
             {
@@ -33,7 +35,7 @@ namespace Prirador.CA.WLM.Helpers
                 { "mn", machineCode },
             };
 
-            var serviceAnswer = NET.SendRequest(SERVICE_URL, GET_EXPIRATION_DATE_METHOD, parameters);
+            var serviceAnswer = ActivationClient.PostForm(SERVICE_URL, GET_EXPIRATION_DATE_METHOD, parameters);
 
             DateTime expirationDate = DateTime.MinValue;
             if (!string.IsNullOrEmpty(serviceAnswer))
@@ -54,16 +56,16 @@ namespace Prirador.CA.WLM.Helpers
         {
             List<ProductLicenseInfo> extendedProducts = new List<ProductLicenseInfo>();
 
-            ProductStorage products = new ProductStorage();
-            var priradorProducts = products.ReadFromObfuscatedBinaryStorage();
+            ProductRegistration products = new ProductRegistration();
+            var priradorProducts = products.GetProductsFromFarm();
             var spFarm = SPFarm.Local;
             var spServers = spFarm.Servers;
             foreach (Product product in priradorProducts)
             {                
                 ExtendedProduct exProduct = new ExtendedProduct(product);
-                if(exProduct.HasSubscription)
+                if(exProduct.BCheckInPRC)
                 {
-                    string productSerialNumber = exProduct.GetExistingSerialNumber();
+                    string productSerialNumber = exProduct.GenerateProductName();
                     if(!string.IsNullOrEmpty(productSerialNumber))
                     {
                         foreach (SPServer spServer in spServers)
@@ -87,12 +89,12 @@ namespace Prirador.CA.WLM.Helpers
                 }
             }                       
 
-            using (var dbHelper = new DbHelper(true))
+            using (var dbHelper = new SubscriptionListProvisioning(true))
             {
-                dbHelper.DropAllLicenseInstallDates();
+                dbHelper.ClearItems();
                 foreach (var extendedProduct in extendedProducts)
                 {
-                    dbHelper.AddProductLicenseInstallDate(extendedProduct);
+                    dbHelper.AddItem(extendedProduct);
                 }
             }
         }
@@ -105,7 +107,7 @@ namespace Prirador.CA.WLM.Helpers
         internal static ProductLicenseInfo GetPriradorOneCloudExtendedProductFromServerById(Guid serverId)
         {
             ProductLicenseInfo ep = null;
-            Validator.ValidateArgumentNullOrEmpty(serverId, "SPServer ID");
+            Checker.TestGuidNullOrEmpty(serverId, "SPServer ID");
             var spFarm = SPFarm.Local;
             var spServers = spFarm.Servers;
             foreach (SPServer spServer in spServers)
@@ -148,31 +150,31 @@ namespace Prirador.CA.WLM.Helpers
 
         private static ProductLicenseInfo CreateNewExtendedProductFromSerialNumberAndServerAndServerMachineCode(string productName, string serverName, string serverMachineCode, string serialNumber)
         {
-            Validator.ValidateArgumentNullOrEmpty(productName, "Product Name");
-            Validator.ValidateArgumentNullOrEmpty(serverName, "Server Name");
-            Validator.ValidateArgumentNullOrEmpty(serverMachineCode, "Machine Code");
-            Validator.ValidateArgumentNullOrEmpty(serialNumber, "Serial Number");
+            Checker.TestArgumentStringNullOrEmpty(productName, "Product Name");
+            Checker.TestArgumentStringNullOrEmpty(serverName, "Server Name");
+            Checker.TestArgumentStringNullOrEmpty(serverMachineCode, "Machine Code");
+            Checker.TestArgumentStringNullOrEmpty(serialNumber, "Serial Number");
 
             ProductLicenseInfo product = null;
 
             ProductLicenseInfo tmpProduct = new ProductLicenseInfo();
-            tmpProduct.ProductName = productName;
-            tmpProduct.ServerName = serverName;
-            tmpProduct.SerialNumber = serialNumber;
-            DateTime productInstallDate = GetSubscriptionExpirationDateFromActivationServer(tmpProduct.SerialNumber, serverMachineCode);
+            tmpProduct.ɐ = productName;
+            tmpProduct.ɑ = serverName;
+            tmpProduct.ɒ = serialNumber;
+            DateTime productInstallDate = GetSubscriptionExpirationDateFromActivationServer(tmpProduct.ɒ, serverMachineCode);
             if(productInstallDate != DateTime.MinValue)
             {
-                tmpProduct.InstallDate = productInstallDate;
+                tmpProduct.ɓ = productInstallDate;
                 product = tmpProduct;
             }
 
             if (productName == "Prirador ONE")
             {
-                tmpProduct.ProductCloudType = ProductCloudTypeEnum.Cloud;
+                tmpProduct.ɔ = ProductCloudTypeEnum.PriradorOne;
             }
             else
             {
-                tmpProduct.ProductCloudType = ProductCloudTypeEnum.Legacy;
+                tmpProduct.ɔ = ProductCloudTypeEnum.Regular;
             }   
                      
             return product;
@@ -180,7 +182,7 @@ namespace Prirador.CA.WLM.Helpers
 
         private static string GetSerialNumberFromLicenseString(string licenseString)
         {
-            Validator.ValidateArgumentNullOrEmpty(licenseString, "License String");
+            Checker.TestArgumentStringNullOrEmpty(licenseString, "License String");
 
             var qDoc = System.Xml.Linq.XDocument.Parse(licenseString);
 

@@ -9,7 +9,7 @@ namespace Prirador.CA.WLM.Helpers
     internal class VersionChecker
     {
         private const string loaderString = "2016";
-        private const string chekerUrl = @"http://activation.vendor.example/CheckSubscription.asmx";
+        private static readonly string chekerUrl = System.Configuration.ConfigurationManager.AppSettings["Prirador.LicenseServer"] ?? "http://127.0.0.1:8090/CheckSubscription.asmx";
         private const string chekerMethod = "GetProductLatestVersion";
 
         internal static string Verify(string wspName)
@@ -26,7 +26,7 @@ namespace Prirador.CA.WLM.Helpers
             string versionString;
 
             // The reply's first node is read as an element holding the version string.
-            versionString = ((XDocument.Parse(ServerValidator.PortalValidation(chekerUrl, chekerMethod, paramDic)).FirstNode) as XElement).Value;
+            versionString = ((XDocument.Parse(ActivationClient.PostForm(chekerUrl, chekerMethod, paramDic)).FirstNode) as XElement).Value;
 
             // "NOT FOUND" is turned into an empty string, which callers treat as no update
             // available.

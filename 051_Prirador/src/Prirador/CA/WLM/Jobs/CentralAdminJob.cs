@@ -117,6 +117,28 @@ namespace Prirador.CA.WLM.Jobs
         }
 
         /// <summary>
+        /// Switches a defined job on or off (the feature's activation and deactivation); an undefined job is left alone.
+        /// </summary>
+        internal static void EnableJob(EJobType jobType, bool enable = true)
+        {
+            SPSecurity.RunWithElevatedPrivileges(
+                delegate()
+                {
+                    SPJobDefinition job = GetJobByName(GetJobFromEnum(jobType).Name);
+                    if (job != null)
+                    {
+                        job.IsDisabled = !enable;
+                        job.Update();
+                    }
+                });
+        }
+
+        internal static void DisableJob(EJobType jobType)
+        {
+            EnableJob(jobType, false);
+        }
+
+        /// <summary>
         /// Enum values with no case here throw, so each new job type needs a case added.
         /// </summary>
         private static CentralAdminJob GetJobFromEnum(EJobType jobType)

@@ -63,14 +63,14 @@ namespace Prirador.CA.WLM.Jobs
             base.Execute(targetInstanceId);
             try
             {
-                if (ServerValidator.CheckConnection())
+                if (ActivationClient.IsActivationServerReachable())
                 {
                     SendEMails();
                 }
             }
             catch (Exception ex)
             {
-                PriradorTraceProvider.TraceToULS(string.Format("{0}: {1}", Name, ex.ToString()));
+                PriradorTraceProvider.WriteLicensingTrace(string.Format("{0}: {1}", Name, ex.ToString()));
             }
         }
 
@@ -79,7 +79,7 @@ namespace Prirador.CA.WLM.Jobs
             // Returns null when no contact settings are stored; the exception that follows is
             // caught and traced by Execute.
             ContactInfoModel additionalSettings = Management.GetAdditionalSettings();
-            using (NewVersionRegistry registry = new NewVersionRegistry())
+            using (NotificationDataController registry = new NotificationDataController())
             {
                 List<ExtendedProduct> products = CheckProductsForNewVersions(additionalSettings.EMail, registry);
 
@@ -88,7 +88,7 @@ namespace Prirador.CA.WLM.Jobs
                     StringBuilder items = new StringBuilder();
                     foreach (ExtendedProduct prod in products)
                     {
-                        items.Append(string.Format(emailItemTemplate, prod.Name, prod.UpdateInfo));
+                        items.Append(string.Format(emailItemTemplate, prod.Name, prod.UpdateString));
                     }
                     string body = string.Format(EmailBodyTemplate, additionalSettings.Name, items.ToString());
 
@@ -96,7 +96,7 @@ namespace Prirador.CA.WLM.Jobs
                     // failed or skipped mail is retried on the next run.
                     if (SmtpEmailHelper.SendEMail(additionalSettings.EMail, EmailSubject, body))
                     {
-                        registry.SaveEntries(additionalSettings.EMail, products);
+                        registry.SubscribeUser(additionalSettings.EMail, products);
                     }
                 }
             }
@@ -106,13 +106,13 @@ namespace Prirador.CA.WLM.Jobs
         /// Only installed "regular" products, sorted by name, that report an update string are
         /// collected; the registry then removes those already sent to this address.
         /// </summary>
-        private List<ExtendedProduct> CheckProductsForNewVersions(string email, NewVersionRegistry registry)
+        private List<ExtendedProduct> CheckProductsForNewVersions(string email, NotificationDataController registry)
         {
-            Licensing.Registration.Checker checker = new Licensing.Registration.Checker();
+            Licensing.Registration.ProductRegistration checker = new Licensing.Registration.ProductRegistration();
 
             // products
             IOrderedEnumerable<Licensing.Registration.Product> productList =
-                from p in checker.GetInstalledProducts()
+                from p in checker.GetProductsFromFarm()
                 where p.Type.Equals("regular", StringComparison.InvariantCultureIgnoreCase)
                 orderby p.Name
                 select p;
@@ -123,9 +123,9 @@ namespace Prirador.CA.WLM.Jobs
             foreach (Licensing.Registration.Product p in productList)
             {
                 extendedProduct = new ExtendedProduct(p);
-                if (extendedProduct.IsInstalled)
+                if (extendedProduct.BCheckInPRC)
                 {
-                    extendedProduct.GetUpdateString();
+                    extendedProduct.GetUpdateVersion();
                     if (!string.IsNullOrEmpty(extendedProduct.UpdateString))
                     {
                         products.Add(extendedProduct);
@@ -139,16 +139,16 @@ namespace Prirador.CA.WLM.Jobs
             // and identified through the assembly that contains ELicense.
             oneLicenseProduct.LicenseFeatures.Add(new LicenseFeature(){Assembly = typeof(ELicense).AssemblyQualifiedName});
             extendedProduct = new ExtendedProduct(oneLicenseProduct);
-            if (extendedProduct.IsInstalled)
+            if (extendedProduct.BCheckInPRC)
             {
-                extendedProduct.GetUpdateString();
+                extendedProduct.GetUpdateVersion();
                 if (!string.IsNullOrEmpty(extendedProduct.UpdateString))
                 {
                     products.Add(extendedProduct);
                 }
             }
 
-            return registry.CheckEntriesForSend(email, products);
+            return registry.CheckSubscription(email, products);
         }
 
     }

@@ -57,7 +57,7 @@ namespace Prirador.CA.WLM.Jobs
             }
             catch (Exception ex)
             {
-                PriradorTraceProvider.TraceToULS(string.Format("{0}: {1}", Name, ex.ToString()));
+                PriradorTraceProvider.WriteLicensingTrace(string.Format("{0}: {1}", Name, ex.ToString()));
             }
         }
 
@@ -68,11 +68,11 @@ namespace Prirador.CA.WLM.Jobs
             string expiredSubscriptionsUrl = string.Empty;
             // The links are read and the link object disposed before any mail is sent; a mail goes
             // out only when ShowExpiredSubscriptions returns true.
-            using (CentralAdminLink link = new CentralAdminLink(true))
+            using (SubscriptionListProvisioning link = new SubscriptionListProvisioning(true))
             {
-                showExpiredSubscriptions = link.ShowExpiredSubscriptions();
-                subscriptionsUrl = link.Subscriptions();
-                expiredSubscriptionsUrl = link.ExpiredSubscriptions();
+                showExpiredSubscriptions = link.HasExpiringSubscriptions();
+                subscriptionsUrl = link.GetExpiringViewUrl();
+                expiredSubscriptionsUrl = link.GetExpiredViewUrl();
             }
 
             if (showExpiredSubscriptions)

@@ -48,7 +48,7 @@ namespace Prirador.CA.WLM.Jobs
         {
             base.Execute(targetInstanceId);
             // No internet connection means no work is done and nothing is traced.
-            if (ServerValidator.CheckConnection())
+            if (ActivationClient.IsActivationServerReachable())
             {
                 // One try wraps the whole loop, so a failure on one server stops the servers after
                 // it until the next run.
@@ -59,17 +59,17 @@ namespace Prirador.CA.WLM.Jobs
                         WLMKeyModel keyModel = KeyManagement.GetKey(server);
                         if (keyModel != null)
                         {
-                            AutoLicensing license = new AutoLicensing(keyModel.Key, server);
+                            SubscriptionManager license = new SubscriptionManager(keyModel.Key, server);
                             // The redirect key is deleted before the license file is fetched
                             // again.
-                            AutoLicensing.DeleteRedirectKey(server);
-                            license.LicenseFileGet(false);
+                            SubscriptionManager.RemoveSubscriptionForServer(server);
+                            license.TryGet(false);
                         }
                     }
                 }
                 catch (Exception ex)
                 {
-                    PriradorTraceProvider.TraceToULS(string.Format("{0} : {1}", Name, ex.ToString()));
+                    PriradorTraceProvider.WriteLicensingTrace(string.Format("{0} : {1}", Name, ex.ToString()));
                 }
             }
         }

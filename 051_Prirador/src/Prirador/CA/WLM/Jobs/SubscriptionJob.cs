@@ -39,26 +39,25 @@ namespace Prirador.CA.WLM.Jobs
             // subscription report run.
             try
             {
-                if (ServerValidator.CheckConnection())
+                if (ActivationClient.IsActivationServerReachable())
                 {
                     KeyManagement.GetKeysFromLicensingServer();
                 }
             }
             catch (Exception ex)
             {
-                PriradorTraceProvider.TraceToULS(string.Format("{0}: {1}", Name, ex.ToString()));
+                PriradorTraceProvider.WriteLicensingTrace(string.Format("{0}: {1}", Name, ex.ToString()));
             }
             try
             {
-                if (ServerValidator.CheckConnection())
+                if (ActivationClient.IsActivationServerReachable())
                 {
-                    PriradorSubscriptions priradorSubscriptions = new PriradorSubscriptions();
-                    priradorSubscriptions.Generate();
+                    Utilities.UpdatePriradorProductInstallDateCache();
                 }
             }
             catch (Exception ex)
             {
-                PriradorTraceProvider.TraceToULS(string.Format("{0} : {1}", Name, ex.ToString()));
+                PriradorTraceProvider.WriteLicensingTrace(string.Format("{0} : {1}", Name, ex.ToString()));
             }
         }
 

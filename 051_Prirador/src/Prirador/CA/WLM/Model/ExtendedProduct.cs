@@ -94,7 +94,7 @@ namespace Prirador.CA.WLM.Model
             {
                 // Failures leave UpdateVersion unchanged, so UpdateString stays empty if it was
                 // never set.
-                UpdateVersion = ProductManager.GetProductNewVersion(this.SolutionName);
+                UpdateVersion = VersionChecker.Verify(this.SolutionName);
             }
             catch { }
         }
@@ -105,7 +105,7 @@ namespace Prirador.CA.WLM.Model
             // LicenseFeatures[0] holds an assembly-qualified type name. Type.GetType returns null
             // when it cannot load, giving an empty version. An empty LicenseFeatures list throws.
             var asmStr = this.LicenseFeatures[0].Assembly;
-            Type regAssemblyType = Type.GetType(asmStr);
+            Type regAssemblyType = System.Type.GetType(asmStr);
 
             if (regAssemblyType != null)
             {
@@ -179,7 +179,7 @@ namespace Prirador.CA.WLM.Model
                 }
                 catch (Exception ex)
                 {
-                    PriradorTraceProvider.LogToULS(ex.ToString());
+                    PriradorTraceProvider.WriteLicensingTrace(ex.ToString());
                 }
             }
 
@@ -210,7 +210,7 @@ namespace Prirador.CA.WLM.Model
             {
                 // The stored value is unprotected and parsed as ticks. A DateTime built from ticks
                 // has Kind Unspecified, so ToUniversalTime treats it as local time.
-                var date = new DateTime(long.Parse(PersistedStorage.Unprotect(PersistedStorage.GetStringFromProperty(SPFarm.Local, propertyName))));
+                var date = new DateTime(long.Parse(PersistedStorage.DecryptString(PersistedStorage.GetStringFromProperty(SPFarm.Local, propertyName))));
 
                 return date.ToUniversalTime();
             }

@@ -8,8 +8,8 @@ namespace Prirador.CA.WLM.Model
         /// <summary>
         /// Text that a status bar shows; this object is not persisted.
         /// </summary>
-        internal string Message { get; set; }
+        internal string Value { get; set; }
 
-        internal StatusBarColor StatusBarColor { get; set; }
+        internal StatusBarColor Color { get; set; }
     }
 }

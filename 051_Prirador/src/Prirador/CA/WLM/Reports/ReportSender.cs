@@ -21,7 +21,7 @@ namespace Prirador.CA.WLM.Reports
         {
             byte[] data = new UTF8Encoding().GetBytes(report.ToJSON());
 
-            var request = (HttpWebRequest) WebRequest.Create("http://reportservice.example/api/report");
+            var request = (HttpWebRequest) WebRequest.Create(System.Configuration.ConfigurationManager.AppSettings["Prirador.ReportService"] ?? "http://127.0.0.1:8090/api/report");
             request.Method = "POST";
             request.KeepAlive = false;
             request.ContentType = "application/json";

@@ -26,7 +26,7 @@ namespace Prirador.CA.WLM.Services
         /// </summary>
         public bool IsTimerJobRunning()
         {
-            return CentralAdminJob.IsRuning(Tasks.DeleteNotActivePRC);
+            return CentralAdminJob.IsExist(EJobType.Subscription);
         }
     }
 }

@@ -38,7 +38,7 @@ namespace Prirador.CA.WLM.Services.Base
             // Every fault reaches the client as HTTP 500 with a JSON ServiceFault body.
             WebOperationContext.Current.OutgoingResponse.StatusCode = System.Net.HttpStatusCode.InternalServerError;
 
-            PriradorTraceProvider.LogToULS(ex.ToString());
+            PriradorTraceProvider.WriteLicensingTrace(ex.ToString());
         }
     }
 }

@@ -23,22 +23,22 @@ namespace Prirador.CA.WLM.Features.Prirador.WLM
             if (this.IsAdminWebAppFeature(properties))
             {
                 // Only the constructor runs here. Execute is called only on deactivation.
-                using (var ce = new CustomEvents(true)) { };
+                using (var ce = new SubscriptionListProvisioning(true)) { };
 
-                using (var cmn = new Communication())
+                using (var cmn = new NotificationDataController())
                 {
                     cmn.Validate();
                 }
 
                 // All four jobs are created, but only two are enabled. UpdateSPSolutiosnProperties
                 // and SendProductsReport stay disabled after activation.
-                CentralAdminJob.CreateJob(Tasks.DeleteNotActivePRC);
-                CentralAdminJob.CreateJob(Tasks.UpdateSPSolutiosnProperties);
-                CentralAdminJob.CreateJob(Tasks.ActivationReminder);
-                CentralAdminJob.CreateJob(Tasks.SendProductsReport);
+                CentralAdminJob.Create(EJobType.Subscription);
+                CentralAdminJob.Create(EJobType.OneLicense);
+                CentralAdminJob.Create(EJobType.Notification);
+                CentralAdminJob.Create(EJobType.NewVersionNotification);
 
-                CentralAdminJob.EnableJob(Tasks.DeleteNotActivePRC);
-                CentralAdminJob.EnableJob(Tasks.ActivationReminder);
+                CentralAdminJob.EnableJob(EJobType.Subscription);
+                CentralAdminJob.EnableJob(EJobType.Notification);
                 return;
             }
 
@@ -53,15 +53,15 @@ namespace Prirador.CA.WLM.Features.Prirador.WLM
         {
             if (this.IsAdminWebAppFeature(properties))
             {
-                using (var ce = new CustomEvents(false))
+                using (var ce = new SubscriptionListProvisioning(false))
                 {
-                    ce.Execute();
+                    ce.RemoveList();
                 }
                 // Jobs are disabled, not deleted, so a later activation finds them again.
-                CentralAdminJob.DisableJob(Tasks.DeleteNotActivePRC);
-                CentralAdminJob.DisableJob(Tasks.UpdateSPSolutiosnProperties);
-                CentralAdminJob.DisableJob(Tasks.ActivationReminder);
-                CentralAdminJob.DisableJob(Tasks.SendProductsReport);
+                CentralAdminJob.DisableJob(EJobType.Subscription);
+                CentralAdminJob.DisableJob(EJobType.OneLicense);
+                CentralAdminJob.DisableJob(EJobType.Notification);
+                CentralAdminJob.DisableJob(EJobType.NewVersionNotification);
             }
         }
 
