@@ -60,7 +60,11 @@ namespace ZaltaVex.Licensing.v3
         /// <summary>Laptops report a battery; none does here, so every machine is a desktop.</summary>
         public static bool IsLaptop
         {
-            get { return System.Windows.Forms.SystemInformation.PowerStatus.BatteryChargeStatus != System.Windows.Forms.BatteryChargeStatus.NoSystemBattery && System.Windows.Forms.SystemInformation.PowerStatus.BatteryChargeStatus != System.Windows.Forms.BatteryChargeStatus.Unknown; }
+            get
+            {
+                try { return System.Windows.Forms.SystemInformation.PowerStatus.BatteryChargeStatus != System.Windows.Forms.BatteryChargeStatus.NoSystemBattery && System.Windows.Forms.SystemInformation.PowerStatus.BatteryChargeStatus != System.Windows.Forms.BatteryChargeStatus.Unknown; }
+                catch (NotImplementedException) { return false; } // Mono's X11 driver has no power status
+            }
         }
 
         public static MachineType MachineType
