@@ -13,7 +13,7 @@ namespace Prirador.Sharepoint.Activities
     /// <summary>
     /// Approves item
     /// </summary>
-    [System.ComponentModel.LicenseProvider(typeof(ZaltaVex.Licensing.v3.DeployLicenseProvider))]
+    [System.ComponentModel.LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
 
     public class ApproveItem : BaseSharepointActivity
     {

@@ -14,7 +14,7 @@ namespace Prirador.Sharepoint.Activities
     /// <summary>
     /// Extrac text by regular expression 
     /// </summary>
-    [System.ComponentModel.LicenseProvider(typeof(ZaltaVex.Licensing.v3.DeployLicenseProvider))]
+    [System.ComponentModel.LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
 
     public class CaptureAllText : BaseSharepointActivity
     {

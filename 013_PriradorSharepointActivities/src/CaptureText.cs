@@ -13,7 +13,7 @@ namespace Prirador.Sharepoint.Activities
     /// <summary>
     /// Extract text by regular expression
     /// </summary>
-    [System.ComponentModel.LicenseProvider(typeof(ZaltaVex.Licensing.v3.DeployLicenseProvider))]
+    [System.ComponentModel.LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
 
     public class CaptureText : BaseSharepointActivity
     {

@@ -12,7 +12,7 @@ namespace Prirador.Sharepoint.Activities
     /// <summary>
     /// Changes list item content type
     /// </summary>
-    [System.ComponentModel.LicenseProvider(typeof(ZaltaVex.Licensing.v3.DeployLicenseProvider))]
+    [System.ComponentModel.LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
 
     public class ChangeListItemContentType : BaseSharepointActivity
     {

@@ -16,7 +16,7 @@ namespace Prirador.Sharepoint.Activities
     /// <summary>
     /// Changes page layout
     /// </summary>
-    [System.ComponentModel.LicenseProvider(typeof(ZaltaVex.Licensing.v3.DeployLicenseProvider))]
+    [System.ComponentModel.LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
 
     public class ChangePageLayout : BaseSharepointActivity
     {

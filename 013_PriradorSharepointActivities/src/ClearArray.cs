@@ -9,7 +9,7 @@ using ZaltaVex.Licensing.v3;
 
 namespace Prirador.Sharepoint.Activities
 {
-    [LicenseProvider(typeof(DeployLicenseProvider))]
+    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
     public class ClearArray : BaseSharepointActivity
     {
         public static readonly DependencyProperty __ContextProperty = DependencyProperty.Register("__Context", typeof(Microsoft.SharePoint.WorkflowActions.WorkflowContext), typeof(ClearArray));

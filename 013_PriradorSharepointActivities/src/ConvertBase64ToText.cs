@@ -22,7 +22,7 @@ namespace Prirador.Sharepoint.Activities
     /// Workflow step that decodes InputText from Base64 and writes the bytes as text in the
     /// character encoding named by Encoding.
     /// </summary>
-    [System.ComponentModel.LicenseProvider(typeof(DeployLicenseProvider))]
+    [System.ComponentModel.LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
     public class ConvertBase64ToText : BaseSharepointActivity
     {
         public ConvertBase64ToText()

@@ -20,7 +20,7 @@ namespace Prirador.Sharepoint.Activities
     /// <summary>
     /// Workflow step that returns one numeric part of InputDateTime, chosen by Mode, as a double.
     /// </summary>
-    [System.ComponentModel.LicenseProvider(typeof(DeployLicenseProvider))]
+    [System.ComponentModel.LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
     public class ConvertDateTimeToNumber : BaseSharepointActivity
     {
         public ConvertDateTimeToNumber()

@@ -15,7 +15,6 @@ using System.Data;
 using Microsoft.SharePoint.Taxonomy;
 using System.ServiceModel.Channels;
 using ZaltaVex.Licensing.v3;
-using HtmlToOpenXml;
 using System.Drawing.Imaging;
 using System.Drawing.Drawing2D;
 using Microsoft.Office.DocumentManagement.DocumentSets;
@@ -28,7 +27,7 @@ using Prirador.Sharepoint.Activities.Net.Converting;
 using Prirador.Sharepoint.Activities.Net.Converting.InfoPath.Model;
 namespace Prirador.Sharepoint.Activities
 {
-	[LicenseProvider(typeof(ZaltaVex.Licensing.v3.r))]
+	[LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
     public class ConvertInfoPathToPDF: BaseSharepointActivity
     {
 	    #region Dependency Properties

@@ -20,7 +20,7 @@ namespace Prirador.Sharepoint.Activities
     /// <summary>
     /// Workflow step that writes InputNumber as hexadecimal text.
     /// </summary>
-    [System.ComponentModel.LicenseProvider(typeof(DeployLicenseProvider))]
+    [System.ComponentModel.LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
     public class ConvertNumberToHexString : BaseSharepointActivity
     {
         public ConvertNumberToHexString()

@@ -21,7 +21,7 @@ namespace Prirador.Sharepoint.Activities
     /// Workflow step that passes InputText through ProcessStringField and parses the result into
     /// OutputDateTime.
     /// </summary>
-    [System.ComponentModel.LicenseProvider(typeof(DeployLicenseProvider))]
+    [System.ComponentModel.LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
     public class ConvertStringToDateTime : BaseSharepointActivity
     {
         public ConvertStringToDateTime()

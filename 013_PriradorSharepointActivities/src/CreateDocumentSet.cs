@@ -9,14 +9,13 @@ using Microsoft.SharePoint.Workflow;
 using Microsoft.SharePoint.WorkflowActions;
 using System.Diagnostics;
 using Microsoft.Office.DocumentManagement.DocumentSets;
-using Microsoft.Office.DocumentManagement.DocumentSets.Behaviors;
 
 namespace Prirador.Sharepoint.Activities
 {
     /// <summary>
     /// Workflow step that creates a document set inside the folder at ListItemUrl.
     /// </summary>
-    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.DeployLicenseProvider))]
+    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
     public class CreateDocumentSet : BaseSharepointActivity
     {
 

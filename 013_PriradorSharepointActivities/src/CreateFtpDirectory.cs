@@ -21,7 +21,7 @@ using Microsoft.SharePoint.Administration;
 
 namespace Prirador.Sharepoint.Activities
 {
-	[LicenseProvider(typeof(ZaltaVex.Licensing.v3.DeployLicenseProvider))]
+	[LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
 	public partial class CreateFtpDirectory : BaseSharepointActivity
 	{
 		#region Dependency Properties

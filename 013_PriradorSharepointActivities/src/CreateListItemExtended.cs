@@ -12,7 +12,7 @@ using Prirador.Sharepoint.Activities.Utils;
 
 namespace Prirador.Sharepoint.Activities
 {
-	[LicenseProvider(typeof(DeployLicenseProvider))]
+	[LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
 	public class CreateListItemExtended : BaseSharepointActivity
 	{
 		#region __Context

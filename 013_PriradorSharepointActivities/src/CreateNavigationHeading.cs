@@ -13,7 +13,7 @@ namespace Prirador.Sharepoint.Activities
     /// Adds a navigation link to Url under a fixed parent node of the target site's navigation,
     /// with UrlDescription as its title.
     /// </summary>
-    [LicenseProviderAttribute(typeof(DeployLicenseProvider))]
+    [LicenseProviderAttribute(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
     public class CreateNavigationHeading : BaseSharepointActivity
     {
         /// <summary>

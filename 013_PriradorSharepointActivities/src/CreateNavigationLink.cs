@@ -16,7 +16,7 @@ using ZaltaVex.Licensing.v3;
 
 namespace Prirador.Sharepoint.Activities
 {
-    [LicenseProvider(typeof(DeployLicenseProvider))]
+    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
 	public class CreateNavigationLink : BaseSharepointActivity
 	{
 		public static readonly DependencyProperty __ContextProperty = DependencyProperty.Register("__Context", typeof(WorkflowContext), typeof(CreateNavigationLink));

@@ -28,7 +28,7 @@ namespace Prirador.Sharepoint.Activities
 	/// permission levels, adds members and can list it among the web's associated groups. It runs
 	/// only when the licence check passes.
 	/// </summary>
-	[System.ComponentModel.LicenseProvider(typeof(DeployLicenseProvider))]
+	[System.ComponentModel.LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
 	public class CreateSharePointGroup : BaseSharepointActivity
 {
 	private SPUser currentUser;

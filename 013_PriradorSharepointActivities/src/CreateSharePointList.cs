@@ -18,7 +18,7 @@ namespace Prirador.Sharepoint.Activities
     /// Workflow step that creates a list from a template looked up by name and returns the new
     /// list's URL.
     /// </summary>
-    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.DeployLicenseProvider))]
+    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
     public class CreateSharePointList : BaseSharepointActivity
     {
         [DesignerSerializationVisibility(DesignerSerializationVisibility.Visible)]

@@ -20,7 +20,7 @@ namespace Prirador.Sharepoint.Activities
     /// given by item ID, or under a folder path. It then applies any bulk field updates, saves the
     /// item and publishes its ID through NewItemId.
     /// </summary>
-    [LicenseProvider(typeof(DeployLicenseProvider))]
+    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
     public class CreateSummaryTask: BaseSharepointActivity 
     {
         public static readonly DependencyProperty __ContextProperty = DependencyProperty.Register("__Context", typeof(Microsoft.SharePoint.WorkflowActions.WorkflowContext), typeof(Prirador.Sharepoint.Activities.CreateSummaryTask));

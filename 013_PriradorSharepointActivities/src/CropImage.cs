@@ -25,7 +25,7 @@ namespace Prirador.Sharepoint.Activities
     /// Workflow step that crops the image file at ListItemUrl to the rectangle given by OffsetX,
     /// OffsetY, Width and Height. The result is saved back over the same file.
     /// </summary>
-    [LicenseProvider(typeof(DeployLicenseProvider))]
+    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
     public class CropImage : Prirador.Sharepoint.Activities.BaseSharepointActivity
     {
         #region HelperShit

@@ -12,7 +12,6 @@ namespace Prirador.Sharepoint.Activities
   using System.Workflow.Runtime;
   using System.ComponentModel.Design.Serialization;
   using Microsoft.SharePoint;
-  using Microsoft.SharePoint.WorkflowActions.Behaviors;
   using ZaltaVex.Licensing.v3;
   using Prirador.Sharepoint.Activities.Net.SharePoint;
   using Microsoft.SharePoint.Utilities;
@@ -21,7 +20,7 @@ namespace Prirador.Sharepoint.Activities
   /// Deletes a named site group. A group that does not exist is not an error, unlike in the
   /// user-removal step.
   /// </summary>
-  [LicenseProvider(typeof(DeployLicenseProvider))]
+  [LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
   public class DeleteSharePointGroup : BaseSharepointActivity
   {
     #region Properties

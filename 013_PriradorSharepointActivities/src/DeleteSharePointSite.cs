@@ -24,7 +24,7 @@ namespace Prirador.Sharepoint.Activities {
     /// Workflow step that deletes the sub-site at SiteUrl. It runs only when the licence check
     /// passes, and it refuses the root web of a site collection.
     /// </summary>
-    [System.ComponentModel.LicenseProvider(typeof(DeployLicenseProvider))]
+    [System.ComponentModel.LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
     public class DeleteSharePointSite : BaseSharepointActivity {
         #region Dependency properties
 

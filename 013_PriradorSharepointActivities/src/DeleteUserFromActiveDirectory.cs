@@ -26,7 +26,7 @@ using Microsoft.SharePoint.Taxonomy;
     /// <summary>
     /// Workflow activity that deletes every resolved user from a directory over LDAP.
     /// </summary>
-    [System.ComponentModel.LicenseProvider(typeof(ZaltaVex.Licensing.v3.DeployLicenseProvider))]
+    [System.ComponentModel.LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
     public class DeleteUserFromActiveDirectory: BaseSharepointActivity
     {
 #region DependencyPropeties
@@ -146,7 +146,7 @@ using Microsoft.SharePoint.Taxonomy;
                     }
                     // When no credentials are set, the overload without user name and password is
                     // called.
-                    var credentials = SetActiveDirectoryAuthentication.From(this);
+                    var credentials = SetActiveDirectoryAuthentication.CreateVSetActiveDirectoryAuthentication(this);
 
                     if (credentials != null)
                     {

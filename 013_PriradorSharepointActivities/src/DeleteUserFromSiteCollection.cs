@@ -27,7 +27,7 @@ using Microsoft.SharePoint.Taxonomy;
     /// Workflow activity that removes every resolved user name from the site users of the
     /// workflow's current site.
     /// </summary>
-    [System.ComponentModel.LicenseProvider(typeof(ZaltaVex.Licensing.v3.DeployLicenseProvider))]
+    [System.ComponentModel.LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
     public class DeleteUserFromSiteCollection: BaseSharepointActivity
     {
 #region DependencyPropeties

@@ -15,7 +15,7 @@ using ZaltaVex.Licensing.v3;
 
 namespace Prirador.Sharepoint.Activities
 {
-    [LicenseProvider(typeof(DeployLicenseProvider))]
+    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
     public class DisableUserAccountInAD: BaseSharepointActivity 
     {
         public static readonly DependencyProperty __ContextProperty = DependencyProperty.Register("__Context", typeof(Microsoft.SharePoint.WorkflowActions.WorkflowContext), typeof(Prirador.Sharepoint.Activities.DisableUserAccountInAD));
@@ -127,7 +127,7 @@ namespace Prirador.Sharepoint.Activities
 				userName = userName.Substring(userName.IndexOf('\\') + 1);
 			}
 
-            var adAuthentication = SetActiveDirectoryAuthentication.GetCurrent(this);
+            var adAuthentication = SetActiveDirectoryAuthentication.CreateVSetActiveDirectoryAuthentication(this);
 
             if (adAuthentication != null) {
                 Net.Ldap.LdapDirectory.DisableUserAccount(

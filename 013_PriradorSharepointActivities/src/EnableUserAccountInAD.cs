@@ -17,7 +17,7 @@ namespace Prirador.Sharepoint.Activities
     /// Workflow step that parses a user name and domain, then passes them to LdapDirectory under
     /// raised rights. A licence check gates the work.
     /// </summary>
-    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.DeployLicenseProvider))]
+    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
     public class EnableUserAccountInAD : BaseSharepointActivity
     {
 
@@ -121,11 +121,11 @@ namespace Prirador.Sharepoint.Activities
             }
             // When settings are returned, their user name and password are passed along. Otherwise
             // only the path and the account name are passed.
-            var authenticationSettings = SetActiveDirectoryAuthentication.a(this);
+            var authenticationSettings = SetActiveDirectoryAuthentication.CreateVSetActiveDirectoryAuthentication(this);
             if (authenticationSettings != null)
-                LdapDirectory.x(string.Format("LDAP://{0}", domain), user, authenticationSettings.UserName, authenticationSettings.Password);
+                LdapDirectory.EnableUserAccount(string.Format("LDAP://{0}", domain), user, authenticationSettings.UserName, authenticationSettings.Password);
             else
-                LdapDirectory.w(string.Format("LDAP://{0}", domain), user);
+                LdapDirectory.EnableUserAccount(string.Format("LDAP://{0}", domain), user);
         }
 
 

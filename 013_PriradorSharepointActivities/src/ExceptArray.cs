@@ -21,7 +21,7 @@ namespace Prirador.Sharepoint.Activities
     /// Workflow step that fills OutputResult with the values of FirstArray that do not appear in
     /// SecondArray.
     /// </summary>
-    [LicenseProvider(typeof(DeployLicenseProvider))]
+    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
     public class ExceptArray : Prirador.Sharepoint.Activities.BaseSharepointActivity
     {
         #region WorkflowContext

@@ -19,7 +19,7 @@ using System.IO;
 
 namespace Prirador.Sharepoint.Activities
 {
-	[LicenseProvider(typeof(ZaltaVex.Licensing.v3.r))]
+	[LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
     public class ExecutePowerShellScript: BaseSharepointActivity
     {
 		private static string CREATE_CONTEXT_OBJECT_SCRIPT =

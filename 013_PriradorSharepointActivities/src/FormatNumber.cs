@@ -12,7 +12,7 @@ using ZaltaVex.Licensing.v3;
 
 namespace Prirador.Sharepoint.Activities
 {
-	[LicenseProvider(typeof(DeployLicenseProvider))]
+	[LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
 	public partial class FormatNumber : BaseSharepointActivity
 	{
 

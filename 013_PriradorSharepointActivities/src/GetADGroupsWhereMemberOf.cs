@@ -16,7 +16,7 @@ using Prirador.Sharepoint.Activities.Net.Ldap;
 
 namespace Prirador.Sharepoint.Activities
 {
-	[LicenseProvider(typeof(DeployLicenseProvider))]
+	[LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
 	public partial class GetADGroupsWhereMemberOf : BaseSharepointActivity
 	{
 
@@ -83,7 +83,7 @@ namespace Prirador.Sharepoint.Activities
 
             // Stored credentials are passed only when present. GroupNameStyle 1 passes true; every
             // other value passes false.
-            var authentication = SetActiveDirectoryAuthentication.GetAuthentication(this);
+            var authentication = SetActiveDirectoryAuthentication.CreateVSetActiveDirectoryAuthentication(this);
             if (authentication != null)
             {
                 OutputResult = LdapDirectory.GetADGroupsWhereMemberOf(string.Format("LDAP://{0}", domain), userName, authentication.UserName,

@@ -15,7 +15,7 @@ using System.Web;
 
 namespace Prirador.Sharepoint.Activities
 {
-	[LicenseProvider(typeof(DeployLicenseProvider))]
+	[LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
 	public partial class GetCurrentListItemUrl : BaseSharepointActivity
 	{
 

@@ -16,7 +16,6 @@ using Microsoft.SharePoint.Workflow;
 using Microsoft.SharePoint.Utilities;
 using Microsoft.SharePoint.WebPartPages;
 using System.Security.Cryptography;
-using Microsoft.SharePoint.Publishing.Fields;
 using Microsoft.SharePoint.WorkflowActions;
 using Microsoft.SharePoint.WebPartPages.Communication;
 using System.Data;
@@ -33,7 +32,7 @@ namespace Prirador.Sharepoint.Activities
     /// Workflow step that finds one item in the list at ListUrl and writes its display-form,
     /// edit-form or file address to OutputText, path-encoded.
     /// </summary>
-    [LicenseProvider(typeof(DeployLicenseProvider))]
+    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
     public class GetListItemUrlExtended : BaseSharepointActivity
     {
         public GetListItemUrlExtended()

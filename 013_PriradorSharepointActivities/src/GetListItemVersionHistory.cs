@@ -16,7 +16,7 @@ namespace Prirador.Sharepoint.Activities
     /// Workflow step that reads one field's value from a list item's version history into
     /// OutputValue.
     /// </summary>
-    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.DeployLicenseProvider))]
+    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
     public class GetListItemVersionHistory : BaseSharepointActivity
     {
         [Browsable(true)]

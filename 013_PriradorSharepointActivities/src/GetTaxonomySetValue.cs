@@ -14,7 +14,7 @@ using Prirador.Sharepoint.Activities.Utils;
 
 namespace Prirador.Sharepoint.Activities
 {
-	[LicenseProvider(typeof(DeployLicenseProvider))]
+	[LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
 	public class GetTaxonomySetValue : BaseSharepointActivity
 	{
 		public static readonly DependencyProperty __ContextProperty = DependencyProperty.Register("__Context", typeof(Microsoft.SharePoint.WorkflowActions.WorkflowContext), typeof(GetTaxonomySetValue));

@@ -28,7 +28,7 @@ namespace Prirador.Sharepoint.Activities
     /// writes it to OutputText. The licence provider attribute ties the class to the ZaltaVex
     /// licence checked in Execute.
     /// </summary>
-    [System.ComponentModel.LicenseProviderAttribute(typeof(ZaltaVex.Licensing.v3.DeployLicenseProvider))]
+    [System.ComponentModel.LicenseProviderAttribute(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
     public class GetUserCustomAttributeFromAD : BaseSharepointActivity
     {
         public GetUserCustomAttributeFromAD()

@@ -21,7 +21,7 @@ using Prirador.Sharepoint.Activities.Net.Ldap;
 
 namespace Prirador.Sharepoint.Activities
 {
-	[LicenseProvider(typeof(ZaltaVex.Licensing.v3.DeployLicenseProvider))]
+	[LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
 	public partial class GetUserDisplayNameFromAD : BaseSharepointActivity
 	{
 		#region Dependency Properties
@@ -171,7 +171,7 @@ namespace Prirador.Sharepoint.Activities
 
             // When this returns a non-null value, its user name and password are used for the
             // bind; otherwise no explicit credentials are passed.
-            var aad = SetActiveDirectoryAuthentication.Check(this);
+            var aad = SetActiveDirectoryAuthentication.CreateVSetActiveDirectoryAuthentication(this);
             if (aad != null)
             {
                 OutputText = LdapDirectory.GetUserProperty(string.Format("LDAP://{0}", domain), userName, "displayName",

@@ -27,7 +27,7 @@ namespace Prirador.Sharepoint.Activities
     /// Workflow step that reads a user's "manager" attribute from the directory into OutputText. It
     /// requires the ZaltaVex licence checked in Execute.
     /// </summary>
-    [System.ComponentModel.LicenseProviderAttribute(typeof(ZaltaVex.Licensing.v3.DeployLicenseProvider))]
+    [System.ComponentModel.LicenseProviderAttribute(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
     public class GetUserManagerFromAD : BaseSharepointActivity
     {
         public GetUserManagerFromAD()

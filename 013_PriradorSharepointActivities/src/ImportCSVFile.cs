@@ -14,7 +14,7 @@ using ZaltaVex.Licensing.v3;
 
 namespace Prirador.Sharepoint.Activities
 {
-    [LicenseProvider(typeof(DeployLicenseProvider))]
+    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
     public class ImportCSVFile : BaseSharepointActivity
 	{
 		public static readonly DependencyProperty __ContextProperty = DependencyProperty.Register("__Context", typeof(WorkflowContext), typeof(ImportCSVFile));

@@ -45,11 +45,11 @@ namespace Prirador.Sharepoint.Activities
     {
       get
       {
-        return ((Microsoft.SharePoint.WorkflowActions.WorkflowContext)(base.GetValue(Prirador.Sharepoint.Activities.ResetPermissionInheritance.__ContextProperty)));
+        return ((Microsoft.SharePoint.WorkflowActions.WorkflowContext)(base.GetValue(Prirador.Sharepoint.Activities.InfoPathBaseActivity.__ContextProperty)));
       }
       set
       {
-        base.SetValue(Prirador.Sharepoint.Activities.ResetPermissionInheritance.__ContextProperty, value);
+        base.SetValue(Prirador.Sharepoint.Activities.InfoPathBaseActivity.__ContextProperty, value);
       }
     }
 

@@ -14,7 +14,7 @@ namespace Prirador.Sharepoint.Activities
     /// <summary>
     /// Places an object (Variable, constant value etc.) into an Arraylist
     /// </summary>
-    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.DeployLicenseProvider))]
+    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
     public class InsertArrayItem: BaseSharepointActivity
     {
        public InsertArrayItem()

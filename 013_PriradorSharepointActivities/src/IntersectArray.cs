@@ -20,7 +20,7 @@ namespace Prirador.Sharepoint.Activities
     /// Workflow step that fills OutputResult with the values found in both FirstArray and
     /// SecondArray.
     /// </summary>
-    [LicenseProvider(typeof(DeployLicenseProvider))]
+    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
     public class IntersectArray : Prirador.Sharepoint.Activities.BaseSharepointActivity
     {
         #region WorkflowContext

@@ -11,7 +11,7 @@ using Prirador.Sharepoint.Activities;
 
 namespace Prirador.Sharepoint.Activities
 {
-    [LicenseProvider(typeof(PriradorLicenseProvider))]
+    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
     public  class LogToHistoryListExtended : BaseSharepointActivity
     {
         #region Designer generated code

@@ -16,7 +16,7 @@ using Microsoft.SharePoint.WorkflowActions;
 
 namespace Prirador.Sharepoint.Activities
 {
-    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.DeployLicenseProvider))]
+    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
     public class LoopThroughListItems : BaseSharepointActivity
     {
         #region __Context

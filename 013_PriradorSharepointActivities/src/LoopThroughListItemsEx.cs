@@ -21,7 +21,7 @@ using Microsoft.SharePoint.Workflow;
     /// Workflow activity that writes the values in ItemProperties to list items, either to all of
     /// them or only to the items chosen by Filter.
     /// </summary>
-    [System.ComponentModel.LicenseProvider(typeof(ZaltaVex.Licensing.v3.DeployLicenseProvider))]
+    [System.ComponentModel.LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
     public class LoopThroughListItemsEx : BaseSharepointActivity
     {
         #region DependencyPropeties

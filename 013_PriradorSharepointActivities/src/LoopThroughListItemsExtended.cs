@@ -21,7 +21,7 @@ namespace Prirador.Sharepoint.Activities
     /// The base version of the LoopThroughListItems activity does not apply the specified filter
     /// correctly if it is a view ID.  This version corrects that problem.
     /// </summary>
-    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.DeployLicenseProvider))]
+    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
     public class LoopThroughListItemsExtended: BaseSharepointActivity
     {
         public LoopThroughListItemsExtended()

@@ -10,7 +10,7 @@ using System.Workflow.ComponentModel.Compiler;
 
 namespace Prirador.Sharepoint.Activities
 {
-    [LicenseProvider(typeof(PriradorLicenseProvider))]
+    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
     public class MoveUserIntoOU : BaseSharepointActivity
     {
         #region Public Static Dependency Properties
@@ -201,7 +201,7 @@ namespace Prirador.Sharepoint.Activities
 
 
 
-            var auth = SetActiveDirectoryAuthentication.Get(this);
+            var auth = SetActiveDirectoryAuthentication.CreateVSetActiveDirectoryAuthentication(this);
 
             if (auth != null)
             {

@@ -14,7 +14,7 @@ using System.Globalization;
 
 namespace Prirador.Sharepoint.Activities
 {
-	[global::System.ComponentModel.LicenseProviderAttribute(typeof(global::ZaltaVex.Licensing.v3.DeployLicenseProvider))]
+	[global::System.ComponentModel.LicenseProviderAttribute(typeof(global::ZaltaVex.Licensing.v3.SecureLicenseManager))]
 	public class VLicense
 	{
 		private readonly string product = "Prirador Workflow Activities Kit";
@@ -43,7 +43,7 @@ namespace Prirador.Sharepoint.Activities
 			if (!withAdd)
 				return !notLicensed;
 
-			if (notLicensed || license.af)
+			if (notLicensed || license.IsTrial)
 			{
 				if (DateTime.Now < trialEnd)
 				{
@@ -56,7 +56,7 @@ namespace Prirador.Sharepoint.Activities
 				}
 				else
 				{
-					string daysLeft = license.an().b.Days.ToString() + " days";
+					string daysLeft = license.GetFirstTimeLimit().RemainingTime.Days.ToString() + " days";
 					activity.LogInfoMessage(string.Format(trialmessage, product, daysLeft));
 				}
 			}
@@ -82,7 +82,7 @@ namespace Prirador.Sharepoint.Activities
 			if (!withAdd)
 				return !notLicensed;
 
-			if (notLicensed || license.af)
+			if (notLicensed || license.IsTrial)
 			{
 				if (notLicensed)
 				{
@@ -91,7 +91,7 @@ namespace Prirador.Sharepoint.Activities
 				}
 				else
 				{
-					string daysLeft = license.an().b.Days.ToString() + " days";
+					string daysLeft = license.GetFirstTimeLimit().RemainingTime.Days.ToString() + " days";
 					string message = string.Format(trialmessage, product, daysLeft);
 					BaseSharepointActivity.LogErrorToInstance(context, workflowInstanceId, message);
 				}

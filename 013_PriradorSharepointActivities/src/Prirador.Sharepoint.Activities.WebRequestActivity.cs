@@ -19,7 +19,7 @@ using Prirador.Sharepoint.Activities.Utils;
 
 namespace Prirador.Sharepoint.Activities
 {
-	[global::System.ComponentModel.LicenseProviderAttribute(typeof(global::ZaltaVex.Licensing.v3.DeployLicenseProvider))]
+	[global::System.ComponentModel.LicenseProviderAttribute(typeof(global::ZaltaVex.Licensing.v3.SecureLicenseManager))]
 	public class WebRequestActivity : BaseSharepointActivity
 	{
 		public static readonly DependencyProperty __ContextProperty =

@@ -17,7 +17,7 @@ namespace Prirador.Sharepoint.Activities
     /// Activates a feature by ID or name at the scope its definition declares, on SiteUrl or the
     /// current web.
     /// </summary>
-    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.DeployLicenseProvider))]
+    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
     public class ActivateSharePointFeature : BaseSharepointActivity
     {
         #region Properties
@@ -170,7 +170,7 @@ namespace Prirador.Sharepoint.Activities
     /// <summary>
     /// Appends ArrayItem to the end of the bound ArrayList variable.
     /// </summary>
-    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.DeployLicenseProvider))]
+    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
     public class AddArrayItem : BaseSharepointActivity
     {
         #region Properties
@@ -396,22 +396,22 @@ namespace Prirador.Sharepoint.Activities
                 // The default true selects Level1; false selects Level2.
                 if (OverrideCurrentPermissions)
                 {
-                    request.a = Prirador.Sharepoint.Activities.Permissions.PermissionLevel.Level1;
+                    request.Operation = Prirador.Sharepoint.Activities.Permissions.PermissionLevel.Level1;
                 }
                 else
                 {
-                    request.a = Prirador.Sharepoint.Activities.Permissions.PermissionLevel.Level2;
+                    request.Operation = Prirador.Sharepoint.Activities.Permissions.PermissionLevel.Level2;
                 }
-                request.e = ListItem;
+                request.ItemId = ListItem;
                 // ListId must be a GUID string; a malformed value throws FormatException before
                 // anything is queued.
-                request.d = new Guid(ListId);
+                request.ListId = new Guid(ListId);
                 // The site and web IDs come from the workflow context, so the request always
                 // targets the web the workflow runs in.
-                request.b = __Context.Site.ID;
-                request.c = __Context.Web.ID;
-                request.f = UserName;
-                request.g = PermissionLevel;
+                request.SiteId = __Context.Site.ID;
+                request.WebId = __Context.Web.ID;
+                request.User = UserName;
+                request.PermissionLevel = PermissionLevel;
                 // The request is only queued here. The runtime commits it through the committer
                 // when it commits its work batch, so the permission change does not happen inside
                 // Execute, and it never happens if the workflow ends before that commit.
@@ -443,7 +443,7 @@ namespace Prirador.Sharepoint.Activities
     /// Adds the group's ID to the web's associated group list once. A group already listed is left
     /// alone.
     /// </summary>
-    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.DeployLicenseProvider))]
+    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
     public class AddSharePointGroupToQuickLaunch : BaseSharepointActivity
     {
         #region Properties
@@ -622,7 +622,7 @@ namespace Prirador.Sharepoint.Activities
     /// Adds each resolved user to every group in the ';'-separated GroupPath, deriving the domain
     /// from the user name when Domain is empty.
     /// </summary>
-    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.DeployLicenseProvider))]
+    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
     public class AddUserToGroupAD : BaseSharepointActivity
     {
         #region Properties
@@ -773,22 +773,22 @@ namespace Prirador.Sharepoint.Activities
                     var pathToGroup = path.Trim();
                     // The credentials are looked up again for each group path. When there are
                     // none, a different call is made with no user name or password.
-                    var dAuth = SetActiveDirectoryAuthentication.a(this);
+                    var dAuth = SetActiveDirectoryAuthentication.CreateVSetActiveDirectoryAuthentication(this);
 
                     if (dAuth != null)
                     {
-                        var groupLdapPath = Prirador.Sharepoint.Activities.Net.Ldap.LdapDirectory.ao(string.Format("LDAP://{0}", domain), pathToGroup, dAuth.UserName, dAuth.Password);
+                        var groupLdapPath = Prirador.Sharepoint.Activities.Net.Ldap.LdapDirectory.GetGroupPath(string.Format("LDAP://{0}", domain), pathToGroup, dAuth.UserName, dAuth.Password);
 
                         LogComment(string.Format("Adding member '{2}' to '{1}' group in '{0}' domain", string.Format("LDAP://{0}", domain), groupLdapPath, userName));
-                        Prirador.Sharepoint.Activities.Net.Ldap.LdapDirectory.ad(string.Format("LDAP://{0}", domain), groupLdapPath, userName, dAuth.UserName, dAuth.Password);
+                        Prirador.Sharepoint.Activities.Net.Ldap.LdapDirectory.AddUserToGroup(string.Format("LDAP://{0}", domain), groupLdapPath, userName, dAuth.UserName, dAuth.Password);
 
                     }
                     else
                     {
-                        var groupLdapPath = Prirador.Sharepoint.Activities.Net.Ldap.LdapDirectory.ao(string.Format("LDAP://{0}", domain), pathToGroup, null, null);
+                        var groupLdapPath = Prirador.Sharepoint.Activities.Net.Ldap.LdapDirectory.GetGroupPath(string.Format("LDAP://{0}", domain), pathToGroup, null, null);
 
                         LogComment(string.Format("Adding member '{2}' to '{1}' group in '{0}' domain", string.Format("LDAP://{0}", domain), groupLdapPath, userName));
-                        Prirador.Sharepoint.Activities.Net.Ldap.LdapDirectory.ac(string.Format("LDAP://{0}", domain), groupLdapPath, userName);
+                        Prirador.Sharepoint.Activities.Net.Ldap.LdapDirectory.AddUserToGroup(string.Format("LDAP://{0}", domain), groupLdapPath, userName);
 
                     }
 

@@ -18,7 +18,7 @@ using Prirador.Sharepoint.Activities.Net.Mail;
 
 namespace Prirador.Sharepoint.Activities
 {
-	[LicenseProvider(typeof(DeployLicenseProvider))]
+	[LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
 	public class ReceiveEmail : BaseSharepointActivity
 	{
 

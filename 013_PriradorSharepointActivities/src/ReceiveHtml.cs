@@ -21,7 +21,7 @@ namespace Prirador.Sharepoint.Activities
 {
     using ZaltaVex.Licensing.v3;
 
-    [LicenseProvider(typeof(DeployLicenseProvider))]
+    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
     public class ReceiveHtml : BaseSharepointActivity
     {
         public ReceiveHtml()

@@ -21,7 +21,7 @@ namespace Prirador.Sharepoint.Activities
     /// Rejects one list item or document, found by list GUID and item ID, and records the given
     /// comment on it.
     /// </summary>
-    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.DeployLicenseProvider))]
+    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
     public class RejectItem : BaseSharepointActivity
     {
         public RejectItem()

@@ -22,7 +22,7 @@ namespace Prirador.Sharepoint.Activities
     /// <summary>
     /// Removes one value, in place, from a workflow ArrayList variable.
     /// </summary>
-    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.DeployLicenseProvider))]
+    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
     public class RemoveArrayItem : BaseSharepointActivity
     {
         public RemoveArrayItem()

@@ -22,7 +22,7 @@ namespace Prirador.Sharepoint.Activities
     /// <summary>
     /// Removes the element at a zero-based position, in place, from a workflow ArrayList variable.
     /// </summary>
-    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.DeployLicenseProvider))]
+    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
     public class RemoveArrayItemAt : BaseSharepointActivity
     {
         public RemoveArrayItemAt()

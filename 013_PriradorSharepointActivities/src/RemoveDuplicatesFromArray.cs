@@ -22,7 +22,7 @@ namespace Prirador.Sharepoint.Activities
     /// <summary>
     /// Collapses repeated values, in place, in a workflow ArrayList variable.
     /// </summary>
-    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.DeployLicenseProvider))]
+    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
     public class RemoveDuplicatesFromArray : BaseSharepointActivity
     {
         public RemoveDuplicatesFromArray()

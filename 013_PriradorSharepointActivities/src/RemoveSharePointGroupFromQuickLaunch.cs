@@ -23,7 +23,7 @@ namespace Prirador.Sharepoint.Activities
     /// Takes a site group's ID out of the web's associated-groups property. The log message calls
     /// this removing the group from Quick Launch.
     /// </summary>
-    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.DeployLicenseProvider))]
+    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
     public class RemoveSharePointGroupFromQuickLaunch : BaseSharepointActivity
     {
         public RemoveSharePointGroupFromQuickLaunch()

@@ -12,7 +12,6 @@ namespace Prirador.Sharepoint.Activities
   using System.Workflow.Runtime;
   using System.ComponentModel.Design.Serialization;
   using Microsoft.SharePoint;
-  using Microsoft.SharePoint.WorkflowActions.Behaviors;
   using ZaltaVex.Licensing.v3;
   using Prirador.Sharepoint.Activities.Net.SharePoint;
   using Prirador.Sharepoint.Activities.Utils;
@@ -22,7 +21,7 @@ namespace Prirador.Sharepoint.Activities
   /// Removes each listed user from a named site group. Users that cannot be found are skipped, but
   /// a missing group fails the step.
   /// </summary>
-  [LicenseProvider(typeof(DeployLicenseProvider))]
+  [LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
   public class RemoveUserFromSharePointGroup : BaseSharepointActivity
   {
     #region Properties

@@ -21,7 +21,7 @@ namespace Prirador.Sharepoint.Activities
     /// <summary>
     /// Renames a stored document by setting both its title and its file name to NewFileName.
     /// </summary>
-    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.DeployLicenseProvider))]
+    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
     public class RenameDocument : BaseSharepointActivity
     {
         public RenameDocument()

@@ -18,7 +18,7 @@ namespace Prirador.Sharepoint.Activities
     /// <summary>
     /// Workflow activity that renames the web at SiteUrl by changing SPWeb.Name.
     /// </summary>
-    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.DeployLicenseProvider))]
+    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
     public class RenameSharePointSite : BaseSharepointActivity
     {
         #region DependencyPropeties
@@ -123,7 +123,7 @@ namespace Prirador.Sharepoint.Activities
             // picks the web inside it that gets renamed.
             using (var site = SetUserToken.OpenSiteAsUser(__Context.Web, this, url))
             {
-                using (var web = site.OpenWeb(CreateSharePointSite.GetWebName(url)))
+                using (var web = site.OpenWeb(CreateSharePointSite.GetServerRelativeUrl(url)))
                 {
                     // SPWeb.Name is the web's URL segment, not its Title, so the web's address
                     // changes.

@@ -17,7 +17,7 @@ namespace Prirador.Sharepoint.Activities {
     /// Workflow step that replaces every match of Pattern in the processed InputText with
     /// ReplacementText and writes the result to OutputText.
     /// </summary>
-    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.DeployLicenseProvider))]
+    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
 	public class ReplaceText : Prirador.Sharepoint.Activities.BaseSharepointActivity {
         public static readonly DependencyProperty __ContextProperty = DependencyProperty.Register("__Context", typeof(Microsoft.SharePoint.WorkflowActions.WorkflowContext), typeof(Prirador.Sharepoint.Activities.ReplaceText));
 

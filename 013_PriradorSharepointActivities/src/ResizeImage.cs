@@ -24,7 +24,7 @@ namespace Prirador.Sharepoint.Activities
     /// <summary>
     /// Resize an image of provided URL
     /// </summary>
-    [LicenseProviderAttribute(typeof(DeployLicenseProvider))]
+    [LicenseProviderAttribute(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
     public class ResizeImage : BaseSharepointActivity
     {
         /// <summary>

@@ -25,7 +25,7 @@ namespace Prirador.Sharepoint.Activities
     /// Workflow step that resizes the image file at ListItemUrl with ImageResizer.ResizeBySide,
     /// using NewValue and Mode. The result is saved back over the same file.
     /// </summary>
-    [LicenseProvider(typeof(DeployLicenseProvider))]
+    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
     public class ResizeImageBasedOnOneSide : BaseSharepointActivity
     {
         #region HelperShit

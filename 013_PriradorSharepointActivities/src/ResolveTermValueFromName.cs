@@ -11,7 +11,7 @@ using Microsoft.SharePoint.Taxonomy;
 
 namespace Prirador.Sharepoint.Activities
 {
-	[LicenseProvider(typeof(DeployLicenseProvider))]
+	[LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
 	public class ResolveTermValueFromName : BaseSharepointActivity
 	{
 		public static readonly DependencyProperty __ContextProperty = DependencyProperty.Register("__Context", typeof(Microsoft.SharePoint.WorkflowActions.WorkflowContext), typeof(ResolveTermValueFromName));

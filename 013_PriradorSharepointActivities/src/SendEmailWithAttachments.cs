@@ -26,7 +26,7 @@ namespace Prirador.Sharepoint.Activities
     using ZaltaVex.Licensing.v3;
     using Net.Mail;
 
-    [LicenseProvider(typeof(DeployLicenseProvider))]
+    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
     public class SendEmailWithAttachments : BaseSharepointActivity
     {
         public SendEmailWithAttachments()
@@ -243,7 +243,7 @@ namespace Prirador.Sharepoint.Activities
             var sender = new EmailMessage2();
             BuildHeaders(sender);
             AddAttachments(sender);
-            LogComment(String.Format("Sending email to {0} from {1}", AddressResolver.Concat(sender.To), sender.From.Email));
+            LogComment(String.Format("Sending email to {0} from {1}", AddressResolver.Concat(sender.To), sender.From.Address));
             info.Send(new[] { sender });
 
             if (sender.Error != null)

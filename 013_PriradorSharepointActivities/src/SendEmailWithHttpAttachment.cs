@@ -22,7 +22,7 @@ using System.IO;
 using ZaltaVex.Licensing.v3;
 namespace Prirador.Sharepoint.Activities
 {
-    [LicenseProvider(typeof(DeployLicenseProvider))]
+    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
     public class SendEmailWithHttpAttachment : BaseSharepointActivity
     {
 
@@ -211,14 +211,14 @@ namespace Prirador.Sharepoint.Activities
 
         private void Run()
         {
-            SmtpSender smtp = SmtpSettingsProvider.GetSmtpSettings(__Context, this);
+            SmtpSender smtp = SmtpSettingsProvider.GetSmtpInfo(__Context, this);
             LogComment(string.Format("Connecting to SMTP {0}:{1}", smtp.Host, smtp.Port));
             EmailMessage2 msg = new EmailMessage2();
             this.ComposeMessage(msg);
             this.SetupAttachments(msg);
-            LogComment(string.Format("Sending email to {0} from {1}", AddressResolver.Format(msg.To), msg.From.Strict));
-            smtp.SendMessages(new EmailMessage2[] { msg });
-            if (msg.ActualStatus != null) throw new InvalidOperationException(msg.ActualStatus);
+            LogComment(string.Format("Sending email to {0} from {1}", AddressResolver.Concat(msg.To), msg.From.Address));
+            smtp.Send(new EmailMessage2[] { msg });
+            if (msg.Error != null) throw new InvalidOperationException(msg.Error);
             LogComment("The email has been successfully sent");
         }
 
@@ -226,11 +226,11 @@ namespace Prirador.Sharepoint.Activities
         {
             if (msg == null) throw new ArgumentNullException("msg");
             string f = ProcessStringField(this.FromEmailHeader);
-            msg.From = AddressResolver.RecognizeMailAddress(__Context, f);
+            msg.From = AddressResolver.GetSender(__Context, f);
             if (msg.From == null) throw new ArgumentException("Could not resolve email sender from '" + f + "'.");
-            if (this.ToEmailHeader != null) AddressResolver.ResolveMailAddresses(__Context, this.ToEmailHeader, msg.To);
-            if (this.CcEmailHeader != null) AddressResolver.ResolveMailAddresses(__Context, this.CcEmailHeader, msg.Cc);
-            if (this.BccEmailHeader != null) AddressResolver.ResolveMailAddresses(__Context, this.BccEmailHeader, msg.Bcc);
+            if (this.ToEmailHeader != null) AddressResolver.AddAddresses(__Context, this.ToEmailHeader, msg.To);
+            if (this.CcEmailHeader != null) AddressResolver.AddAddresses(__Context, this.CcEmailHeader, msg.Cc);
+            if (this.BccEmailHeader != null) AddressResolver.AddAddresses(__Context, this.BccEmailHeader, msg.Bcc);
 
             msg.Subject = this.ProcessStringField(Subject);
             msg.Body = this.ProcessStringField(Body);

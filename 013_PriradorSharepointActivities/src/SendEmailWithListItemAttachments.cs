@@ -20,7 +20,7 @@ namespace Prirador.Sharepoint.Activities
     /// <summary>
     /// Sends an email with attached list item attachments 
     /// </summary>
-    [System.ComponentModel.LicenseProvider(typeof(ZaltaVex.Licensing.v3.DeployLicenseProvider))]
+    [System.ComponentModel.LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
     public class SendEmailWithListItemAttachments : BaseSharepointActivity
     {
         /// <summary>
@@ -301,7 +301,7 @@ namespace Prirador.Sharepoint.Activities
         {
             // The server settings are read first, so the log names the host and port even if
             // building the message fails.
-            SmtpSender options = SmtpSettingsProvider.GetSender(__Context, this);
+            SmtpSender options = SmtpSettingsProvider.GetSmtpInfo(__Context, this);
 
             LogComment(string.Format("Connecting to SMTP {0}:{1}", options.Host, options.Port));
 
@@ -312,7 +312,7 @@ namespace Prirador.Sharepoint.Activities
             GetEmailAttachements(msg);
             // Sender is never null here, because GetEmailParameters throws when it cannot resolve
             // one.
-            LogComment(string.Format("Sending email to {0} from {1}", AddressResolver.FormatAddresses(msg.To), msg.Sender.Email));
+            LogComment(string.Format("Sending email to {0} from {1}", AddressResolver.Concat(msg.To), msg.From.Address));
 
             options.Send(new EmailMessage2[] { msg });
 
@@ -337,10 +337,10 @@ namespace Prirador.Sharepoint.Activities
             }         
            
             string sender = ProcessStringField(this.FromEmailHeader);
-            msg.Sender = AddressResolver.ResolveSender(__Context, sender);
+            msg.From = AddressResolver.GetSender(__Context, sender);
             // A sender that cannot be resolved stops the send before any recipient or attachment
             // is processed.
-            if (msg.Sender == null)
+            if (msg.From == null)
             {
                 throw new ArgumentException("Could not resolve email sender from '" + sender + "'.");
             }
@@ -349,23 +349,23 @@ namespace Prirador.Sharepoint.Activities
             // collections. The same holds for CC and BCC below.
             if (this.ToEmailHeader != null)
             {
-                AddressResolver.ResolveRecipients(__Context, this.ToEmailHeader, msg.To);
+                AddressResolver.AddAddresses(__Context, this.ToEmailHeader, msg.To);
             }
 
             if (this.CcEmailHeader != null)
             {
-                AddressResolver.ResolveRecipients(__Context, this.CcEmailHeader, msg.CC);
+                AddressResolver.AddAddresses(__Context, this.CcEmailHeader, msg.Cc);
             }
 
             if (this.BccEmailHeader != null)
             {
-                AddressResolver.ResolveRecipients(__Context, this.BccEmailHeader, msg.Bcc);
+                AddressResolver.AddAddresses(__Context, this.BccEmailHeader, msg.Bcc);
             }
             msg.Subject = ProcessStringField(Subject);
             msg.Body = ProcessStringField(Body);
             // The body is always sent as HTML, so line breaks in plain text collapse unless they
             // are written as markup.
-            msg.IsBodyHtml = true;
+            msg.IsHtml = true;
         }
 
 

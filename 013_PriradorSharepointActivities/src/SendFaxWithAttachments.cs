@@ -23,7 +23,7 @@ using Prirador.Sharepoint.Activities.Net.Mail;
 
 namespace Prirador.Sharepoint.Activities
 {
-    [LicenseProvider(typeof(DeployLicenseProvider))]
+    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
     public class SendFaxWithAttachments : BaseSharepointActivity
     {
         #region Dependency Properties
@@ -295,12 +295,12 @@ namespace Prirador.Sharepoint.Activities
                 string displayNameHeader;
                 Hashtable ht;
 
-                ContentDispositionParser.ParseContentDispositionHeaderValue(fileName, out displayNameHeader, out ht);
+                ContentDispositionParser.ParseHeaderAttributes(fileName, out displayNameHeader, out ht);
 
                 var value = ht["filename"];
                 if (!string.IsNullOrEmpty((string)value))
                 {
-                    return FileNameHelper.FixupFileName((string)ht["filename"]);
+                    return FileNameHelper.DecodeString((string)ht["filename"]);
                 }
             }
 

@@ -12,7 +12,7 @@ namespace Prirador.Sharepoint.Activities
     /// <summary>
     /// Send data using page POST
     /// </summary>
-    [System.ComponentModel.LicenseProvider(typeof(ZaltaVex.Licensing.v3.DeployLicenseProvider))]
+    [System.ComponentModel.LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
     public class SendHttpPost : BaseSharepointActivity
     {
         /// <summary>

@@ -23,13 +23,13 @@ namespace Prirador.Sharepoint.Activities
 	using Microsoft.SharePoint.MobileMessage;
 	using System.Diagnostics;
 	using Prirador.Sharepoint.Activities.Net.Clickatell;
-	using Prirador.Sharepoint.Activities.Net.Oms;
+	using Prirador.SharePoint.AlertSendJob.Net.Oms;
 	
 	/// <summary>
 	/// Workflow step that sends one text message to one or more recipients through an OmsClient. It
 	/// runs only when the licence check passes.
 	/// </summary>
-	[System.ComponentModel.LicenseProvider(typeof(DeployLicenseProvider))]
+	[System.ComponentModel.LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
 	public class SendSmsOfficeMobileService : BaseSharepointActivity
 {
 		#region Dependency properties

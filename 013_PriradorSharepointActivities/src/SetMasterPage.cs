@@ -8,11 +8,10 @@ using System.ComponentModel;
 using System.CodeDom.Compiler;
 using System.Workflow.ComponentModel.Compiler;
 using Prirador.Sharepoint.Activities;
-using Prirador.Sharepoint.Activities.Sharepoint;
 
 namespace Prirador.Sharepoint.Activities
 {
-    [LicenseProvider(typeof(PriradorLicenseProvider))]
+    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
     public  class SetMasterPage : BaseSharepointActivity
     {
         #region Public Static Dependency Properties
@@ -170,7 +169,7 @@ namespace Prirador.Sharepoint.Activities
             string url = MasterPageRelativeUrl;
             if (!url.StartsWith("/"))
                 url = "/" + url;
-            using (SPSite targetSite = SetUserToken.SetToken(__Context.Web, this, targetSiteUrl))
+            using (SPSite targetSite = SetUserToken.OpenSiteAsUser(__Context.Web, this, targetSiteUrl))
             {
                 using (SPWeb spWeb = (!String.Equals((targetSite).Url, targetSiteUrl, StringComparison.InvariantCultureIgnoreCase) && targetSiteUrl.StartsWith(targetSite.Url, StringComparison.InvariantCultureIgnoreCase))
                                                  ? targetSite.OpenWeb(targetSiteUrl.Remove(0, targetSite.Url.Length))

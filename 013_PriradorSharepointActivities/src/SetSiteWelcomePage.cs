@@ -107,7 +107,7 @@ namespace Prirador.Sharepoint.Activities
                     }
                     // The site is opened from webUrl, so a SiteWebUrl pointing elsewhere changes
                     // that site's start page, not the one the workflow runs in.
-                    using (SPSite site = SetUserToken.GetElevatedSite(__Context.Web, this, webUrl))
+                    using (SPSite site = SetUserToken.OpenSiteAsUser(__Context.Web, this, webUrl))
                     {
                         using (SPWeb web = site.OpenWeb())
                         {

@@ -234,7 +234,7 @@ namespace Prirador.Sharepoint.Activities
 
             try
             {
-                using (var site = SetUserToken.c(web, currentActivity, listItemUrl))
+                using (var site = SetUserToken.OpenSiteAsUser(web, currentActivity, listItemUrl))
                 {
                     using (var web2 = site.OpenWeb())
                     {
@@ -358,7 +358,7 @@ namespace Prirador.Sharepoint.Activities
             // The site is opened through SetUserToken.c with the workflow activity, and disposing
             // it here also ends the use of web2, so the handler must finish its work with the item
             // before returning.
-            using (var site = SetUserToken.c(web, currentActivity, listItemUrl))
+            using (var site = SetUserToken.OpenSiteAsUser(web, currentActivity, listItemUrl))
             {
                 using (var web2 = site.OpenWeb())
                 {

@@ -18,7 +18,7 @@ namespace Prirador.Sharepoint.Activities
     /// Workflow step that changes a site's title and description. A null or empty value leaves that
     /// field as it is.
     /// </summary>
-    [LicenseProvider(typeof(DeployLicenseProvider))]
+    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
     public class UpdateSharePointSiteTitleAndDescription : Prirador.Sharepoint.Activities.BaseSharepointActivity
 	{
 		#region WorkflowContext Property
@@ -150,7 +150,7 @@ namespace Prirador.Sharepoint.Activities
             // Update throws.
             using (var siteCollection = SetUserToken.OpenSiteAsUser(__Context.Web, this, url))
             {
-                var web = CreateSharePointSite.GetWebUrl(url);
+                var web = CreateSharePointSite.GetServerRelativeUrl(url);
                 using (SPWeb elevatedWeb = siteCollection.OpenWeb(web))
                 {
                     // Setting only one of the two values is allowed, because an empty value means

@@ -17,7 +17,7 @@ using System.Net;
 
 namespace Prirador.Sharepoint.Activities
 {
-	[System.ComponentModel.LicenseProviderAttribute(typeof(ZaltaVex.Licensing.v3.DeployLicenseProvider))]
+	[System.ComponentModel.LicenseProviderAttribute(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
 	public class UploadAttachments: BaseSharepointActivity
 	{
 		public static readonly DependencyProperty __ContextProperty = DependencyProperty.Register("__Context", typeof(Microsoft.SharePoint.WorkflowActions.WorkflowContext), typeof(Prirador.Sharepoint.Activities.UploadAttachments));
@@ -210,11 +210,11 @@ namespace Prirador.Sharepoint.Activities
 			{
 				string value;
 				Hashtable parts;
-				Prirador.Sharepoint.Activities.Net.Mail.ContentDispositionParser.b(contentDispositionValue,
+				Prirador.Sharepoint.Activities.Net.Mail.ContentDispositionParser.ParseHeaderAttributes(contentDispositionValue,
 					out value, out parts);
 				var filename = (string)parts["filename"];
 				if (!string.IsNullOrEmpty(filename))
-					return Net.Mail.FileNameHelper.i(filename);
+					return Net.Mail.FileNameHelper.DecodeString(filename);
 			}
 			try
 			{

@@ -17,7 +17,7 @@ namespace Prirador.Sharepoint.Activities
     /// <summary>
     /// HTML encode/non-HTML encode or URL encode
     /// </summary>
-    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.DeployLicenseProvider))]
+    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
     public class UrlEncode : BaseSharepointActivity
     {
         public UrlEncode()

@@ -17,7 +17,7 @@ namespace Prirador.Sharepoint.Activities {
     /// Workflow step that sets ValidationResult to true only when Pattern matches the whole
     /// processed InputText, not just part of it.
     /// </summary>
-    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.DeployLicenseProvider))]
+    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
 	public class ValidateText : Prirador.Sharepoint.Activities.BaseSharepointActivity {
         public static readonly DependencyProperty __ContextProperty = DependencyProperty.Register("__Context", typeof(Microsoft.SharePoint.WorkflowActions.WorkflowContext), typeof(Prirador.Sharepoint.Activities.ValidateText));
 

@@ -16,7 +16,7 @@ namespace Prirador.Sharepoint.Activities
 	using V=Prirador.Sharepoint.Activities;
 	using VN=Prirador.Sharepoint.Activities.Net;
 
-	[System.ComponentModel.LicenseProvider(typeof(ZaltaVex.Licensing.v3.r))]
+	[System.ComponentModel.LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
 public class WordTextReplace : V::BaseSharepointActivity
 {
 	public WordTextReplace()
@@ -192,7 +192,7 @@ public class WordTextReplace : V::BaseSharepointActivity
 	void ExecuteInternal()
 	{
 		
-		using (var elevatedSite = SetUserToken.OpenElevatedSite(this.__Context.Web, this, this.__Context.Web.Url))
+		using (var elevatedSite = SetUserToken.OpenSiteAsUser(this.__Context.Web, this, this.__Context.Web.Url))
 		using (var elevatedWeb = elevatedSite.OpenWeb())
 		{
 			// ListId must be a GUID string; any other text makes the Guid constructor throw.

@@ -15,7 +15,7 @@ namespace Prirador.SharePoint.GanttView
     {
         public App()
         {
-            this.UnhandledException += this.Application_UnhandledException;
+            this.DispatcherUnhandledException += (sender, e) => this.Application_UnhandledException(sender, new ApplicationUnhandledExceptionEventArgs(e.Exception, false));
             this.Startup += this.Application_Startup;
             this.Exit += this.Application_Exit;
             this.InitializeComponent();

@@ -39,7 +39,7 @@ namespace Prirador.SharePoint.GanttView
 		{
 			get
 			{
-				if (this.Flag == FlagType.None)
+				if (this.Flag == FlagType.NotSet)
 					return string.Empty;
 				return string.Format("/Images/flag_{0}.png", this.Flag);
 			}

@@ -25,7 +25,7 @@ namespace Prirador.SharePoint.TaskManager
 			}
 			catch (Exception ex)
 			{
-				Prirador.Licensing.Helpers.PriradorTraceProvider.Log(ex.Message);
+				Prirador.Licensing.Helpers.PriradorTraceProvider.WriteLicensingTrace(ex.Message);
 			}
 
 			bool isLicensed = license != null;
@@ -36,18 +36,18 @@ namespace Prirador.SharePoint.TaskManager
 				htmlContent = string.Format(htmlWrong, componentName);
 				isLicensed = false;
 			}
-			else if (license.isTrial || license.isDevelopment)
+			else if (license.IsUnlocked || license.IsActivated)
 			{
 				// Trial and development licences return before the placeholder is touched, so no
 				// notice is shown for them.
 				return true;
 			}
-			else if (license.isTemporary)
+			else if (license.IsTrial)
 			{
 				// Shows whole days when at least one day remains; otherwise shows hours. For
 				// example, 2 days and 5 hours shows "2 days", and 0 days and 7 hours shows "7
 				// hours".
-				TimeSpan validTime = license.get().RemainingTime;
+				TimeSpan validTime = license.GetFirstTimeLimit().RemainingTime;
 				string timeString = validTime.Days != 0
 										? (validTime.Days + " days")
 										: validTime.Hours + " hours";
@@ -91,7 +91,7 @@ namespace Prirador.SharePoint.TaskManager
 			}
 			catch (Exception ex)
 			{
-				Prirador.Licensing.Helpers.PriradorTraceProvider.Log(ex.Message);
+				Prirador.Licensing.Helpers.PriradorTraceProvider.WriteLicensingTrace(ex.Message);
 			}
 
 			return license != null;

@@ -28,11 +28,11 @@ namespace Prirador.Sharepoint.Activities.Permissions
             SPSecurity.RunWithElevatedPrivileges(delegate()
             {
                 int i = 0;
-                using (SPSite elevatedSite = new SPSite(pr.SiteUrl))
+                using (SPSite elevatedSite = new SPSite(pr.SiteId))
                 {
                     using (SPWeb elevatedWeb = elevatedSite.AllWebs[pr.WebId])
                     {
-                        SPList list = elevatedWeb.Lists[pr.List];
+                        SPList list = elevatedWeb.Lists[pr.ListId];
                         SPListItem item = list.GetItemById(pr.ItemId);
                         while (true)
                         {
@@ -63,7 +63,7 @@ namespace Prirador.Sharepoint.Activities.Permissions
                                 {
                                     // Because HasRole reads the stored item, assignments removed
                                     // above but not yet saved may still count as present here.
-                                    if (!HasRole(elevatedSite, elevatedWeb, pr.List.ToString(), pr.ItemId, permissioncheck, principal.Trim()))
+                                    if (!HasRole(elevatedSite, elevatedWeb, pr.ListId.ToString(), pr.ItemId, permissioncheck, principal.Trim()))
                                     {
                                         item = AddRoleAssignment(elevatedWeb, item, permissioncheck, principal.Trim());
                                     }
@@ -107,11 +107,11 @@ namespace Prirador.Sharepoint.Activities.Permissions
             SPSecurity.RunWithElevatedPrivileges(delegate()
             {
                 int i = 0;
-                using (SPSite elevatedSite = new SPSite(pr.SiteUrl))
+                using (SPSite elevatedSite = new SPSite(pr.SiteId))
                 {
                     using (SPWeb elevatedWeb = elevatedSite.AllWebs[pr.WebId])
                     {
-                        SPList list = elevatedWeb.Lists[pr.List];
+                        SPList list = elevatedWeb.Lists[pr.ListId];
                         SPListItem item = list.GetItemById(pr.ItemId);
                         while (true)
                         {
@@ -131,7 +131,7 @@ namespace Prirador.Sharepoint.Activities.Permissions
                                 string permissioncheck = permission.Trim();
                                 foreach (var principal in SplitPrincipals(pr.User))
                                 {
-                                    if (!HasRole(elevatedSite, elevatedWeb, pr.List.ToString(), pr.ItemId, permissioncheck, principal.Trim()))
+                                    if (!HasRole(elevatedSite, elevatedWeb, pr.ListId.ToString(), pr.ItemId, permissioncheck, principal.Trim()))
                                     {
                                         item = AddRoleAssignment(elevatedWeb, item, permissioncheck, principal.Trim());
                                     }
@@ -190,11 +190,11 @@ namespace Prirador.Sharepoint.Activities.Permissions
             SPSecurity.RunWithElevatedPrivileges(delegate()
             {
                 int i = 0;
-                using (SPSite elevatedSite = new SPSite(pr.SiteUrl))
+                using (SPSite elevatedSite = new SPSite(pr.SiteId))
                 {
                     using (SPWeb elevatedWeb = elevatedSite.AllWebs[pr.WebId])
                     {
-                        SPList list = elevatedWeb.Lists[pr.List];
+                        SPList list = elevatedWeb.Lists[pr.ListId];
                         SPListItem item = list.GetItemById(pr.ItemId);
                         while (true)
                         {
@@ -220,7 +220,7 @@ namespace Prirador.Sharepoint.Activities.Permissions
                                     {
                                         // Only bindings the principal holds, as seen in the stored
                                         // item, are removed.
-                                        if (HasRole(elevatedSite, elevatedWeb, pr.List.ToString(), pr.ItemId, permissioncheck, principal.Trim()))
+                                        if (HasRole(elevatedSite, elevatedWeb, pr.ListId.ToString(), pr.ItemId, permissioncheck, principal.Trim()))
                                         {
                                             item = RemoveRoleBinding(elevatedWeb, item, permissioncheck, principal.Trim());
                                         }
@@ -257,11 +257,11 @@ namespace Prirador.Sharepoint.Activities.Permissions
             SPSecurity.RunWithElevatedPrivileges(delegate()
             {
                 int i = 0;
-                using (SPSite elevatedSite = new SPSite(pr.SiteUrl))
+                using (SPSite elevatedSite = new SPSite(pr.SiteId))
                 {
                     using (SPWeb elevatedWeb = elevatedSite.AllWebs[pr.WebId])
                     {
-                        SPList list = elevatedWeb.Lists[pr.List];
+                        SPList list = elevatedWeb.Lists[pr.ListId];
                         while (true)
                         {
                             // The item is fetched again on every pass, so a retry works on a fresh
@@ -303,11 +303,11 @@ namespace Prirador.Sharepoint.Activities.Permissions
             SPSecurity.RunWithElevatedPrivileges(delegate()
             {
                 int i = 0;
-                using (SPSite elevatedSite = new SPSite(pr.SiteUrl))
+                using (SPSite elevatedSite = new SPSite(pr.SiteId))
                 {
                     using (SPWeb elevatedWeb = elevatedSite.AllWebs[pr.WebId])
                     {
-                        SPList list = elevatedWeb.Lists[pr.List];
+                        SPList list = elevatedWeb.Lists[pr.ListId];
                         while (true)
                         {
                             // The item is fetched again on each pass, so a retry starts from the
@@ -395,7 +395,7 @@ namespace Prirador.Sharepoint.Activities.Permissions
         {
             bool flag = false;
 
-            // The list argument must be GUID text. Callers pass pr.List.ToString() for this
+            // The list argument must be GUID text. Callers pass pr.ListId.ToString() for this
             // reason.
             var ListGuid = new Guid(list);
 

@@ -30,7 +30,7 @@ namespace Prirador.Sharepoint.Activities.Utils
             {
             }
 
-            foreach (Microsoft.SharePoint.Administration.SPFeatureDefinition featureDefinition in Microsoft.SharePoint.Administration.SPFarm.Local.FeatureDefinitions)
+            foreach (Microsoft.SharePoint.SPFeatureDefinition featureDefinition in Microsoft.SharePoint.Administration.SPFarm.Local.FeatureDefinitions)
             {
                 // Matches the display name or the title in the current thread culture, and the
                 // first farm definition that matches wins.

@@ -1,5 +1,5 @@
 using Microsoft.SharePoint;
-using SPFeatureDefinition = Microsoft.SharePoint.Administration.SPFeatureDefinition;
+using SPFeatureDefinition = Microsoft.SharePoint.SPFeatureDefinition;
 using SPSite = Microsoft.SharePoint.SPSite;
 
 namespace Prirador.Sharepoint.Activities.Utils

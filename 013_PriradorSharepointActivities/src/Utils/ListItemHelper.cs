@@ -529,7 +529,7 @@ namespace Prirador.Sharepoint.Activities.Utils
         /// Creates one item per reader row; settings.a starts on-create workflows, and settings.b
         /// keeps the loop going after a row fails instead of rethrowing.
         /// </summary>
-        public static void ImportRows(System.Data.IDataReader externalDataReader, Dictionary<string, string> mapping, SPList currentList, string fileName, cn settings)
+        public static void ImportRows(System.Data.IDataReader externalDataReader, Dictionary<string, string> mapping, SPList currentList, string fileName, FlagPair settings)
         {
             if (externalDataReader == null)
             {
@@ -558,14 +558,14 @@ namespace Prirador.Sharepoint.Activities.Utils
                     var newItem = ListItemHelper.CreateItem(externalDataReader, mapping, currentList, fileName);
                     // The item is saved before workflows start, so they run on a stored item.
                     newItem.SystemUpdate();
-                    if (settings.a)
+                    if (settings.FirstFlag)
                     {
                         ListItemHelper.StartWorkflows(newItem, true, false);
                     }
                 }
                 catch (Exception)
                 {
-                    if (!settings.b)
+                    if (!settings.SecondFlag)
                     {
                         throw;
                     }

@@ -396,7 +396,7 @@ namespace Prirador.SharePoint.TaskManager.Controls
                                 // The converted value is HTML-encoded before it is placed inside
                                 // the CAML Value element, so markup characters in filter input do
                                 // not break the XML.
-                                var strValue = SPHttpUtility.HtmlEncode(FieldTypeHelper.ConvertType(value, field.Type));
+                                var strValue = SPHttpUtility.HtmlEncode(FieldHelper.NormalizeDateValue(value, field.Type));
 
                                 // A value that converts to an empty string becomes an IsNull test
                                 // rather than an equality against an empty value.
@@ -472,7 +472,7 @@ namespace Prirador.SharePoint.TaskManager.Controls
         {
             // Works on a clone so the persisted DataSourceConfig keeps field ids and is never
             // overwritten with resolved internal names.
-            var res = dsConfig.Clone<DataSourceConfig>();
+            var res = ObjectCloner.Clone(dsConfig);
             var list = _List;
             // The config stores field ids as Guid strings; GetDateInternalFieldName turns each
             // into the internal name. It is used for every field, not only dates. An unknown or
@@ -520,7 +520,7 @@ namespace Prirador.SharePoint.TaskManager.Controls
                     var f = _List.Fields[col.ID];
                     col.InternalName = f.InternalName;
                     col.DisplayName = f.Title;
-                    col.Type = FieldTypeHelper.ConvertToType(f);
+                    col.Type = FieldHelper.GetDisplayTypeName(f);
                     col.SchemaXml = f.SchemaXml;
                     col.ReadOnlyField = f.ReadOnlyField;
                 }
@@ -558,17 +558,15 @@ namespace Prirador.SharePoint.TaskManager.Controls
             res.NewFormSchema = string.Empty;
             if (res.NewFormMode == NewFormModeType.AddAll)
             {
-                res.NewFormSchema = SchemaFormator.FormatAvailableMetaData(_List, EncodeAvailableMetaFieldType.All);
+                res.NewFormSchema = FieldSchemaHelper.BuildFieldsXml(_List, false);
             }
             else if (res.NewFormMode == NewFormModeType.AddTitle && res.FolderIsParentTask)
             {
-                res.NewFormSchema = SchemaFormator.FormatAvailableMetaData(_List,
-                                                                           EncodeAvailableMetaFieldType.Title);
+                res.NewFormSchema = FieldSchemaHelper.BuildFieldsXml(_List, true);
             }
             else if (res.NewFormMode == NewFormModeType.AddContentType && res.FolderIsParentTask)
             {
-                res.NewFormSchema = SchemaFormator.FormatAvailableMetaData(_List,
-                                                                           EncodeAvailableMetaFieldType.ContentType);
+                res.NewFormSchema = FieldSchemaHelper.BuildFieldsXml(_List, true);
             }
             res.DefaultValues = PrepareDefaultValues(res.DefaultValues);
 
@@ -613,7 +611,7 @@ namespace Prirador.SharePoint.TaskManager.Controls
 
             // Called on every render, so the index field is ensured on the list before the chart
             // reads it.
-            res.TaskIndexFieldName = PriradorTaskFields.EnsureIndexField(list);
+            res.TaskIndexFieldName = PriradorTaskFields.EnsureTaskIndexField(list);
 
 
             return res;
@@ -641,7 +639,7 @@ namespace Prirador.SharePoint.TaskManager.Controls
                     try
                     {
                         var view = list.Views[viewname];
-                        res.ViewId = FieldTypeHelper.Sconvert(view.ID);
+                        res.ViewId = FieldHelper.ToBracedUpper(view.ID);
                     }
                     catch (Exception)
                     {
@@ -736,7 +734,7 @@ namespace Prirador.SharePoint.TaskManager.Controls
         {
             // -1 means "use the site's regional settings". Any other value is the explicit choice
             // kept in the web part.
-            var res = viewConfig.Clone<ViewConfig>();
+            var res = ObjectCloner.Clone(viewConfig);
 
             if (res.FirstDayOfWeek == -1)
                 res.FirstDayOfWeek = (int)SPContext.Current.RegionalSettings.FirstDayOfWeek;
@@ -791,7 +789,7 @@ namespace Prirador.SharePoint.TaskManager.Controls
                 var f = list.Fields[col.ID];
                 col.DisplayName = f.Title;
                 col.InternalName = f.InternalName;
-                col.Type = FieldTypeHelper.ConvertToType(f);
+                col.Type = FieldHelper.GetDisplayTypeName(f);
                 col.SchemaXml = f.SchemaXml;
             }
             catch (Exception)
@@ -822,7 +820,7 @@ namespace Prirador.SharePoint.TaskManager.Controls
                 return string.Empty;
             try
             {
-                return FieldTypeHelper.ConvertToType(list.Fields[new Guid(fieldid)]);
+                return FieldHelper.GetDisplayTypeName(list.Fields[new Guid(fieldid)]);
             }
             catch (Exception)
             {
@@ -853,21 +851,21 @@ namespace Prirador.SharePoint.TaskManager.Controls
         {
             var editorParts = new List<EditorPart>();
             //"Data source" customize edit control
-            var dataSourceEditor = new DataSourceSection(ID + "DataSource", "Data source")
+            var dataSourceEditor = new DataSourceToolPart(ID + "DataSource", "Data source")
                                         {
                                             CollapseState = PartChromeState.Normal
                                         };
             editorParts.Add(dataSourceEditor);
 
             //"Chart settings" Days,Months
-            var chartSettingsEditor = new ViewSection(ID + "ChartSettings", "Gantt settings")
+            var chartSettingsEditor = new ChartToolPart(ID + "ChartSettings", "Gantt settings")
                                           {
                                               CollapseState = PartChromeState.Minimized
                                           };
             editorParts.Add(chartSettingsEditor);
 
             //"About..." dialog
-            var aboutwindow = new AboutPartEditor(ID + "About", "About")
+            var aboutwindow = new AboutToolPart(ID + "About", "About")
                                   {
                                       CollapseState = PartChromeState.Minimized
                                   };
@@ -969,7 +967,7 @@ namespace Prirador.SharePoint.TaskManager.Controls
                         friendlyName = paramFriendlyNames[i];
                     }
 
-                    FilterProperty fp = new FilterProperty(propertyDescriptors[i], friendlyName);
+                    SpecialPropDescriptor fp = new SpecialPropDescriptor(propertyDescriptors[i], friendlyName);
                     returnCollection.Add(fp);
                 }
             }
@@ -984,7 +982,7 @@ namespace Prirador.SharePoint.TaskManager.Controls
             List<string> friendlyNames = new List<string>();
             if (_List != null)
             {
-                foreach (var kvp in _List.downloadFieldsToList())
+                foreach (var kvp in FieldHelper.GetSortedFields(_List))
                 {
                     friendlyNames.Add(kvp.Value);
                 }
@@ -1000,7 +998,7 @@ namespace Prirador.SharePoint.TaskManager.Controls
             List<string> paramNames = new List<string>();
             if (_List != null)
             {
-                foreach (var kvp in _List.downloadFieldsToList())
+                foreach (var kvp in FieldHelper.GetSortedFields(_List))
                 {
                     paramNames.Add(kvp.Key);
                 }

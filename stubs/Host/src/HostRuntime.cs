@@ -88,7 +88,7 @@ namespace SharePointHost
             foreach (var file in Directory.GetFiles(bin, "*.dll"))
             {
                 var name = Path.GetFileNameWithoutExtension(file);
-                if (own.Contains(name) || name.StartsWith("System.") || name.StartsWith("xunit") || name.StartsWith("Microsoft.") || name.StartsWith("Newtonsoft")) continue;
+                if (own.Contains(name) || name.StartsWith("System.") || name.StartsWith("xunit") || name.StartsWith("Microsoft.") || name.StartsWith("Newtonsoft") || name.StartsWith("DocumentFormat")) continue;
                 try { found.Add(Assembly.LoadFrom(file)); }
                 catch (BadImageFormatException) { }
             }

@@ -80,6 +80,8 @@ namespace SharePointHost
             var form = new HtmlForm { ID = "aspnetForm" };
             Controls.Add(new LiteralControl("<html><head><title>Web part</title></head><body><p><a href='Default.aspx'>Home</a></p>"));
             Controls.Add(form);
+            // SharePoint's master page gives every page a script manager first in its form.
+            form.Controls.Add(new ScriptManager { ID = "ScriptManager" });
             Controls.Add(new LiteralControl("</body></html>"));
             webPart = (WebPart)Activator.CreateInstance(Type.GetType(typeName, true));
             webPart.ID = "WebPart1";
@@ -183,6 +185,7 @@ namespace SharePointHost
             var form = new HtmlForm { ID = "aspnetForm" };
             Controls.Add(new LiteralControl("<html><head><title>Control</title></head><body><p><a href='Default.aspx'>Home</a></p>"));
             Controls.Add(form);
+            form.Controls.Add(new ScriptManager { ID = "ScriptManager" });
             Controls.Add(new LiteralControl("</body></html>"));
             form.Controls.Add(LoadControl(Request.QueryString["path"]));
         }

@@ -54,8 +54,9 @@ namespace Microsoft.SharePoint.WebControls
     public class SPMenuField : BoundField
     {
         public string TextFields { get { return DataField; } set { DataField = value; } }
-        public string MenuTemplateId { get; set; }
-        public string TokenNameAndValueFields { get; set; }
+        // Kept in view state: the grid recreates its fields from it on postback.
+        public string MenuTemplateId { get { return (string)ViewState["MenuTemplateId"]; } set { ViewState["MenuTemplateId"] = value; } }
+        public string TokenNameAndValueFields { get { return (string)ViewState["TokenNameAndValueFields"]; } set { ViewState["TokenNameAndValueFields"] = value; } }
 
         protected override void OnDataBindField(object sender, EventArgs e)
         {

@@ -90,7 +90,7 @@ namespace Prirador.SharePoint.TaskManager.Controls.ToolParts
         protected override void OnPreRender(System.EventArgs e)
         {
             EnableShemaColor();
-            string script = ColorPickerControlHelper.OnColorChange();
+            string script = GeneralConstant.GetBtnChangeColorScript();
             string onclientclick = string.Format("BtnChangeColor('{0}', '{1}', '{2}', '{3}','{4}');",
                 "red", this.divColor.ClientID, this.tbRed.ClientID, this.tbGreen.ClientID, this.tbBlue.ClientID);
 
@@ -98,7 +98,7 @@ namespace Prirador.SharePoint.TaskManager.Controls.ToolParts
             {
                 if (item.FindControl("ColorButton") is LinkButton button)
                 {
-                    int color = ColorPickerControlHelper.ConvertColorStringToInt(button.CommandArgument);
+                    int color = GeneralConstant.FromRgbString(button.CommandArgument);
                     // Color.Empty.ToArgb is 0, which is what stays in place when the text boxes do
                     // not parse.
                     int currentcolor = Color.Empty.ToArgb();
@@ -126,7 +126,7 @@ namespace Prirador.SharePoint.TaskManager.Controls.ToolParts
             }
 
 
-            string Fungtion = ColorPickerControlHelper.OnLoadTextBox();
+            string Fungtion = GeneralConstant.GetColorUpdateScript();
             string scriptrcall = "onColorChange('{0}', '{1}', '{2}', '{3}');";
             string FungtionUsers = string.Format(scriptrcall, this.divColor.ClientID, this.tbRed.ClientID, this.tbGreen.ClientID, this.tbBlue.ClientID);
 
@@ -169,7 +169,7 @@ namespace Prirador.SharePoint.TaskManager.Controls.ToolParts
 
         private void CreateComponents()
         {
-            ColorList.DataSource = ColorPickerControlHelper.ColorsDataTable();
+            ColorList.DataSource = GeneralConstant.GetPredefinedColors();
             ColorList.DataBind();
         }
 
@@ -199,7 +199,7 @@ namespace Prirador.SharePoint.TaskManager.Controls.ToolParts
 
         private void GetButtonColor(object sender, CommandEventArgs e)
         {
-            int color = ColorPickerControlHelper.ConvertColorStringToInt(e.CommandArgument.ToString());
+            int color = GeneralConstant.FromRgbString(e.CommandArgument.ToString());
             this.tbRed.Text = Color.FromArgb(color).R.ToString();
             this.tbGreen.Text = Color.FromArgb(color).G.ToString();
             this.tbBlue.Text = Color.FromArgb(color).B.ToString();

@@ -106,7 +106,7 @@ namespace Prirador.SharePoint.TaskManager.Controls.ToolParts
 			webpart.SiteName = properties["SiteName"].ToString();
 			// The stored ListName is the encoded GUID, which the Properties getter later reads
 			// back with new Guid.
-			webpart.ListName = TaskManagerHttpUtility.UrlEncode(((Guid)properties["ListId"]));
+			webpart.ListName = ((Guid)properties["ListId"]).ToString();
 			webpart.DataSourceConfig = ((DataSourceConfig)properties["DataSourceConfig"]);
 			// A new random Version marks the data source config as changed on each apply; the seed
 			// is 0–999 from the millisecond clock.

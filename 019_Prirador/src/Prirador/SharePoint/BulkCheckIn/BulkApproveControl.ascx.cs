@@ -10,7 +10,6 @@ using Microsoft.SharePoint.WebPartPages;
 using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint.Utilities;
 using Prirador.Helpers;
-using Prirador.SharePoint.BulkCheckIn.Services;
 
 namespace Prirador.SharePoint.BulkCheckIn
 {

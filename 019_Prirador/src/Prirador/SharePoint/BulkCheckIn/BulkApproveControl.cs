@@ -12,9 +12,6 @@ using Prirador.Licensing;
 using Prirador.SharePoint.BulkCheckIn.Helpers;
 using Microsoft.SharePoint.Utilities;
 using System.Web.UI;
-using Microsoft.SharePoint.Diagnostics;
-using Microsoft.SharePoint.Navigation;
-using SPExtensions;
 
 namespace Prirador.SharePoint.BulkCheckIn
 {
@@ -153,7 +150,7 @@ namespace Prirador.SharePoint.BulkCheckIn
 
         protected override void OnLoad(EventArgs e)
         {
-            if (!IsDataBound) MakeControl();
+            if (!IsDataBound && Visible) MakeControl();
         }
 
         private void ddlView_SelectedIndexChanged(object sender, EventArgs e)
@@ -216,7 +213,7 @@ namespace Prirador.SharePoint.BulkCheckIn
                 {
                     SPList list = currWeb.Lists[SourceListId];
 
-                    foreach (SPView view in list.GetListViews())
+                    foreach (SPView view in list.GetVisibleViews())
                     {
                         ddlView.Items.Add(new ListItem(view.Title, view.ID.ToString()));
                     }

@@ -160,7 +160,7 @@ namespace Prirador.SharePoint.BulkCheckIn
             config.IsEnableTaxonomy = cbTaxonomyEnable.Checked;            
             config.DefaultFilter = ddlDefaultFilter.SelectedValue;
 
-            configManager.SaveConfig(config.GetJson());
+            configManager.SaveConfig(config.Serialize());
         }
 
         private void FillFormFromConfig(ConfigItem config)
@@ -172,8 +172,8 @@ namespace Prirador.SharePoint.BulkCheckIn
             cbTaxonomyEnable.Checked = config.IsEnableTaxonomy;
             AddDefaultFilterOptions(config);
             fieldsPicker.List = List;
-            fieldsPicker.FillPickedFields();
-            fieldsPicker.FillSelectedFields(config.FastSearchSelectedFields);
+            fieldsPicker.SetListFieldsFromLibrariesWorkflowList();
+            fieldsPicker.SetSelectedFields(config.FastSearchSelectedFields);
             if (!TaxonomyFilterHelper.HasTaxonomyFilter())
             {
                 this.ifsTaxonomySettings.Visible = false;

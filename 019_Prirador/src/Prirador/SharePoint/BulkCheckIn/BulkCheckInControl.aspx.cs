@@ -157,7 +157,7 @@ namespace Prirador.SharePoint.BulkCheckIn
 
         protected override void OnLoad(EventArgs e)
         {
-            if (!IsDataBound)
+            if (!IsDataBound && Visible)
             {
                 MakeControl();
             }           
@@ -236,7 +236,7 @@ namespace Prirador.SharePoint.BulkCheckIn
                 {
                     SPList onList = onWeb.Lists[SourceListId];
 
-                    foreach (SPView view in SPExtensions.SPWebExtensions.GetListViews(onList))
+                    foreach (SPView view in Prirador.Helpers.ListHelper.GetVisibleViews(onList))
                     {
                         ddlView.Items.Add(new ListItem(view.Title, view.ID.ToString()));
                     }

@@ -355,7 +355,7 @@ namespace Prirador.SharePoint.BulkCheckIn
                 {
                     var srcList = srcWeb.Lists[listId];
 
-                    foreach (SPView view in SPExtensions.SPWebExtensions.GetListViews(srcList))
+                    foreach (SPView view in ListHelper.GetVisibleViews(srcList))
                     {
                         this.ddlSourceView.Items.Add(new ListItem(view.Title, view.ID.ToString()));
                     }

@@ -12,7 +12,6 @@ using Prirador.Licensing;
 using Prirador.SharePoint.BulkCheckIn.Helpers;
 using System.Web.UI;
 using System.Web.UI.WebControls;
-using Microsoft.SharePoint.Diagnostics;
 
 namespace Prirador.SharePoint.BulkCheckIn
 {
@@ -180,7 +179,7 @@ namespace Prirador.SharePoint.BulkCheckIn
                     SPView spView = sourceViewIdValue.Equals(System.Guid.Empty) ? null : list.Views[sourceViewIdValue];
                     bool recursive = (spView == null);
 
-                    ndParent.ChildNodes.Add(GetItemsFromView(spView, folder, ndParent, ndParent.Checked, true, recursive));
+                    GetItemsFromView(spView, folder, ndParent, ndParent.Checked, true, recursive);
                     treeViewSource.Nodes.Add(ndParent);
                     ndParent.Expand();
                 }
@@ -236,7 +235,7 @@ namespace Prirador.SharePoint.BulkCheckIn
                     }
                     if (recursive)
                     {
-                        childNode.ChildNodes.Add(GetItemsFromView(view, item.Folder, childNode, isCheck, true, recursive));
+                        GetItemsFromView(view, item.Folder, childNode, isCheck, true, recursive);
                     }
 
                 } // folder

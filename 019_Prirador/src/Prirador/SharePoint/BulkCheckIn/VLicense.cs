@@ -2,7 +2,6 @@ using System;
 using ZaltaVex.Licensing.v3;
 using System.Security.Cryptography;
 using Prirador.Licensing.Helpers;
-using ZaltaVex.Licensing.v3.Detectors;
 using Prirador.SharePoint.BulkCheckIn;
 using System.ComponentModel;
 using ZaltaVex;
@@ -46,7 +45,7 @@ namespace Prirador.SharePoint.BulkCheckIn
             }
             catch (Exception ex)
             {
-                PriradorTraceProvider.WriteTrace(ex.Message);
+                PriradorTraceProvider.WriteLicensingTrace(ex.Message);
             }
 
             bool result = false;
@@ -60,7 +59,7 @@ namespace Prirador.SharePoint.BulkCheckIn
                 {
                     if (lic.IsTrial)
                     {
-                        TimeSpan left = lic.GetTimeMonitor().TimeRemaining;
+                        TimeSpan left = lic.GetFirstTimeLimit().RemainingTime;
                         // Shows days while at least one whole day remains, otherwise hours. For
                         // example, 2 days 5 hours gives "2 days", and 0 days 7 hours gives "7
                         // hours".
@@ -113,7 +112,7 @@ namespace Prirador.SharePoint.BulkCheckIn
             }
             catch (Exception ex)
             {
-                PriradorTraceProvider.WriteTrace(ex.Message);
+                PriradorTraceProvider.WriteLicensingTrace(ex.Message);
             }
 
             bool result = false;
@@ -127,7 +126,7 @@ namespace Prirador.SharePoint.BulkCheckIn
                 {
                     if (lic.IsTrial)
                     {
-                        TimeSpan left = lic.GetTimeMonitor().TimeRemaining;
+                        TimeSpan left = lic.GetFirstTimeLimit().RemainingTime;
                         string outTime = left.Days != 0 ? left.Days + " days" : left.Hours + " hours";
                         messages = string.Format(TrialMessage, ProductName, outTime);
                         result = true;
@@ -172,7 +171,7 @@ namespace Prirador.SharePoint.BulkCheckIn
             }
             catch (Exception ex)
             {
-                PriradorTraceProvider.WriteTrace(ex.Message);
+                PriradorTraceProvider.WriteLicensingTrace(ex.Message);
             }
             return lic != null;         
             #endregion

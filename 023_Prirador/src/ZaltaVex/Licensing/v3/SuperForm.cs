@@ -545,7 +545,8 @@ namespace ZaltaVex.Licensing.v3
 				try
 				{		
 					MethodInfo setState = typeof(Control).GetMethod("SetState", BindingFlags.Instance | BindingFlags.NonPublic);
-					setState.Invoke(this, new object[] { 2, false });
+					if (setState == null) base.SetVisibleCore(value); // Mono's Control has no SetState
+					else setState.Invoke(this, new object[] { 2, false });
 				}
 				catch (Exception ex)
 				{

@@ -427,11 +427,11 @@ namespace Prirador.SharePoint.ResourceUtilization
             {
                 try
                 {
-                    if (contentType.Fields[fld.Id] != null && !contentType.Fields[fld.Id].Hidden && !contentType.Fields[fld.Id].ReadOnlyField)
+                    if (contentType.Fields.Find(f => f.Id == fld.Id) != null && !contentType.Fields.Find(f => f.Id == fld.Id).Hidden && !contentType.Fields.Find(f => f.Id == fld.Id).ReadOnlyField)
                     {
                         //if this ct has this field and this conentType is visible
                         contentTypes.Append(contentType.Name);
-                        if (contentType.Fields[fld.Id].Required)
+                        if (contentType.Fields.Find(f => f.Id == fld.Id).Required)
                         {
                             contentTypes.Append("#Required");
                         }

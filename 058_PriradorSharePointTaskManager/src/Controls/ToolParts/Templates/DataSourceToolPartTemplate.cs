@@ -57,15 +57,15 @@ namespace Prirador.SharePoint.TaskManager.Controls.ToolParts.Templates {
         protected System.Web.UI.WebControls.Panel pnlColorCodingEdit;
         protected System.Web.UI.WebControls.TextBox tbColorCodingName;
         protected System.Web.UI.WebControls.CheckBox cbTaskColor;
-        protected Prirador.SharePoint.TaskManager.Controls.ColorPicker cpTaskColor;
+        protected Prirador.SharePoint.TaskManager.Controls.ToolParts.ColorPicker cpTaskColor;
         protected System.Web.UI.WebControls.CheckBox cbTaskBorderColor;
-        protected Prirador.SharePoint.TaskManager.Controls.ColorPicker cpTaskBorderColor;
+        protected Prirador.SharePoint.TaskManager.Controls.ToolParts.ColorPicker cpTaskBorderColor;
         protected System.Web.UI.WebControls.CheckBox cbTaskProgressColor;
-        protected Prirador.SharePoint.TaskManager.Controls.ColorPicker cpTaskProgressColor;
+        protected Prirador.SharePoint.TaskManager.Controls.ToolParts.ColorPicker cpTaskProgressColor;
         protected System.Web.UI.WebControls.CheckBox cbBackgroundRowColor;
-        protected Prirador.SharePoint.TaskManager.Controls.ColorPicker cpBackgroundRowColor;
+        protected Prirador.SharePoint.TaskManager.Controls.ToolParts.ColorPicker cpBackgroundRowColor;
         protected System.Web.UI.WebControls.CheckBox cbForegroundRowColor;
-        protected Prirador.SharePoint.TaskManager.Controls.ColorPicker cpForegroundRowColor;
+        protected Prirador.SharePoint.TaskManager.Controls.ToolParts.ColorPicker cpForegroundRowColor;
         protected System.Web.UI.WebControls.ListView lvColorCodingConditions;
         protected System.Web.UI.WebControls.LinkButton lbColorCodingConditionAdd;
         protected System.Web.UI.WebControls.Button btnColorCodingConditionSave;
@@ -389,9 +389,9 @@ namespace Prirador.SharePoint.TaskManager.Controls.ToolParts.Templates {
                 using (SPSite currentSite = new SPSite(tbxSiteName.Text)) {
                     using (SPWeb currentWeb = currentSite.OpenWeb()) {
                         SPList sharepointList = currentWeb.Lists[new Guid(ddlLibrary.SelectedValue)];
-                        List<KeyValuePair<string, string>> bindingList = Utilities.GetColumnData(sharepointList, filter, notIncludeDuration);
+                        List<KeyValuePair<string, string>> bindingList = FieldHelper.GetFilteredFields(sharepointList, filter);
 
-                        bindingList.Bind(ddl);
+                        DropDownHelper.AddItems(bindingList, ddl);
                     }
                 }
             }
@@ -614,23 +614,23 @@ namespace Prirador.SharePoint.TaskManager.Controls.ToolParts.Templates {
             // Each mapping dropdown is filled first and then gets its optional "[Not use]" item,
             // because PopulateColumns clears the items.
             PopulateColumns(ddlTitleColumn, FieldFilter.Text | FieldFilter.Note);
-            ddlTitleColumn.SelectByValue(config.TaskNameFieldName, SPBuiltInFieldId.Title.ToString());
+            DropDownHelper.SelectItem(ddlTitleColumn, config.TaskNameFieldName, SPBuiltInFieldId.Title.ToString());
 
             PopulateColumns(ddlStartDateColumn, FieldFilter.DateTime);
-            ddlStartDateColumn.SelectByValue(config.StartDateFieldName, SPBuiltInFieldId.StartDate.ToString());
+            DropDownHelper.SelectItem(ddlStartDateColumn, config.StartDateFieldName, SPBuiltInFieldId.StartDate.ToString());
 
             PopulateColumns(ddlEndDateColumn, FieldFilter.DateTime);
             // An empty value means the mapping is unused; it is saved as an empty field name.
             ddlEndDateColumn.Items.Insert(0, new ListItem { Text = "[Not use]", Value = string.Empty });
-            ddlEndDateColumn.SelectByValue(config.EndDateFieldName, SPBuiltInFieldId.TaskDueDate.ToString());
+            DropDownHelper.SelectItem(ddlEndDateColumn, config.EndDateFieldName, SPBuiltInFieldId.TaskDueDate.ToString());
 
             PopulateColumns(ddlPercentCompletedColumn, FieldFilter.Number);
             ddlPercentCompletedColumn.Items.Insert(0, new ListItem { Text = "[Not use]", Value = string.Empty });
-            ddlPercentCompletedColumn.SelectByValue(config.PercentCompletedFieldName, SPBuiltInFieldId.PercentComplete.ToString());
+            DropDownHelper.SelectItem(ddlPercentCompletedColumn, config.PercentCompletedFieldName, SPBuiltInFieldId.PercentComplete.ToString());
 
             PopulateColumns(ddlResourceColumn, FieldFilter.All);
             ddlResourceColumn.Items.Insert(0, new ListItem { Text = "[Not use]", Value = string.Empty });
-            ddlResourceColumn.SelectByValue(config.ResourceFieldName, SPBuiltInFieldId.AssignedTo.ToString());
+            DropDownHelper.SelectItem(ddlResourceColumn, config.ResourceFieldName, SPBuiltInFieldId.AssignedTo.ToString());
 
             // The trailing true is passed as notIncludeDuration to Utilities.GetColumnData for the
             // parent-task choices.
@@ -647,15 +647,15 @@ namespace Prirador.SharePoint.TaskManager.Controls.ToolParts.Templates {
             // The folder flag takes precedence over any stored ParentTaskFieldName, matching how
             // GetToolPartProperties stores the two.
             if (config.FolderIsParentTask) {
-                ddlParentTaskColumn.SelectByValue("Summary_Task_Folder", string.Empty);
+                DropDownHelper.SelectItem(ddlParentTaskColumn, "Summary_Task_Folder", string.Empty);
             }
             else {
-                ddlParentTaskColumn.SelectByValue(config.ParentTaskFieldName, "OwningTaskID");
+                DropDownHelper.SelectItem(ddlParentTaskColumn, config.ParentTaskFieldName, "OwningTaskID");
             }
 
             PopulateColumns(ddlPredecessorTaskColumn, FieldFilter.Lookup);
             ddlPredecessorTaskColumn.Items.Insert(0, new ListItem { Text = "[Not use]", Value = string.Empty });
-            ddlPredecessorTaskColumn.SelectByValue(config.PredecessorTaskFieldName, "RelationTaskID");
+            DropDownHelper.SelectItem(ddlPredecessorTaskColumn, config.PredecessorTaskFieldName, "RelationTaskID");
 
             #region other
             cbReadOnly.Checked = config.IsReadOnly;
@@ -665,11 +665,11 @@ namespace Prirador.SharePoint.TaskManager.Controls.ToolParts.Templates {
             ddlGroupBy1.Items.Insert(0, new ListItem { Text = "[Not use]", Value = string.Empty });
             // GroupBy IDs are Guids; Guid.Empty does not match any column and falls back to "[Not
             // use]".
-            ddlGroupBy1.SelectByValue(config.GroupBy1.ID.ToString(), string.Empty);
+            DropDownHelper.SelectItem(ddlGroupBy1, config.GroupBy1.ID.ToString(), string.Empty);
 
             PopulateColumns(ddlGroupBy2, FieldFilter.All);
             ddlGroupBy2.Items.Insert(0, new ListItem { Text = "[Not use]", Value = string.Empty });
-            ddlGroupBy2.SelectByValue(config.GroupBy2.ID.ToString(), string.Empty);
+            DropDownHelper.SelectItem(ddlGroupBy2, config.GroupBy2.ID.ToString(), string.Empty);
 
             rbGroupBy1Asc.Checked = config.GroupBy1.Asc;
             rbGroupBy1Desc.Checked = !config.GroupBy1.Asc;
@@ -846,11 +846,11 @@ namespace Prirador.SharePoint.TaskManager.Controls.ToolParts.Templates {
             DropDownList ddlColorCodingConditionFieldName = (e.Item.FindControl("ddlColorCodingConditionFieldName") as DropDownList);
             PopulateColumns(ddlColorCodingConditionFieldName, FieldFilter.All);
             // The field list is filled per row and then set to the row's saved field.
-            ddlColorCodingConditionFieldName.SelectByValue(currentCondition.FieldName, string.Empty);
+            DropDownHelper.SelectItem(ddlColorCodingConditionFieldName, currentCondition.FieldName, string.Empty);
 
             DropDownList ddlColorCodingConditionOperator = (e.Item.FindControl("ddlColorCodingConditionOperator") as DropDownList);
             // An unknown operator falls back to "0".
-            ddlColorCodingConditionOperator.SelectByValue(((int)currentCondition.FilterOperator).ToString(), "0");
+            DropDownHelper.SelectItem(ddlColorCodingConditionOperator, ((int)currentCondition.FilterOperator).ToString(), "0");
         }
 
         void lvColorCodings_ItemDataBound(object sender, ListViewItemEventArgs e) {
@@ -999,25 +999,25 @@ namespace Prirador.SharePoint.TaskManager.Controls.ToolParts.Templates {
                                 view.RequiresClientIntegration == false &&
                                 view.ReadOnlyView == false &&
                                 view.PersonalView == false) {
-                                bindingList.Add(new KeyValuePair<string, string>(Utilities.GetViewURL(view.ID), view.Title));
+                                bindingList.Add(new KeyValuePair<string, string>(FieldHelper.ToBracedUpper(view.ID), view.Title));
                             }
                         }
                     }
                 }
             }
 
-            bindingList.Bind(ddlView);
+            DropDownHelper.AddItems(bindingList, ddlView);
             // The leading empty value means no specific view. It saves an empty ViewId and
             // ViewName.
             ddlView.Items.Insert(0, new ListItem("[All Items]", string.Empty));
 
-            ddlView.SelectByValue(config.ViewId, string.Empty);
+            DropDownHelper.SelectItem(ddlView, config.ViewId, string.Empty);
         }
 
         private void PopulateMoveTask(DataSourceConfig config) {
             // A non-empty ID means the move-task field is already registered, so the Deactivate
             // button is shown.
-            string id = PriradorTaskFields.GetMoveTaskFieldID(tbxSiteName.Text, ddlLibrary.SelectedValue);
+            string id = PriradorTaskFields.GetTaskIndexFieldName(tbxSiteName.Text, ddlLibrary.SelectedValue);
             if (!string.IsNullOrEmpty(id)) {
                 btnActivateMoveTask.Visible = false;
                 btnDeactivateMoveTask.Visible = true;
@@ -1044,7 +1044,7 @@ namespace Prirador.SharePoint.TaskManager.Controls.ToolParts.Templates {
                             }
                         }
 
-                        bindingList.Bind(ddlLibrary);
+                        DropDownHelper.AddItems(bindingList, ddlLibrary);
 
                         // ListId is saved as a Guid, and its text form matches list.ID.ToString(),
                         // so the saved list is reselected.
@@ -1223,11 +1223,11 @@ namespace Prirador.SharePoint.TaskManager.Controls.ToolParts.Templates {
             #region MoveTask
             // Registration follows the button visibility set by PopulateMoveTask or the two toggle
             // handlers.
-            if (btnDeactivateMoveTask.Visible) {
-                PriradorTaskFields.UnregisterProperty(tbxSiteName.Text, ddlLibrary.SelectedValue);
+            if (btnActivateMoveTask.Visible) {
+                PriradorTaskFields.DeleteTaskIndexField(tbxSiteName.Text, ddlLibrary.SelectedValue);
             }
             else {
-                PriradorTaskFields.EnsureProperties(tbxSiteName.Text, ddlLibrary.SelectedValue);
+                PriradorTaskFields.EnsureTaskIndexField(tbxSiteName.Text, ddlLibrary.SelectedValue);
             }
             #endregion
             props.Add("DataSourceConfig", config);

@@ -8,6 +8,7 @@ using Prirador.SharePoint.BulkCheckIn.Helpers;
 using Prirador.SharePoint.BulkCheckIn.helpers;
 using System.Text;
 using Prirador.SharePoint.BulkCheckIn.Configuration;
+using Prirador.Helpers;
 using Microsoft.SharePoint.Utilities;
 using Microsoft.SharePoint.WebControls;
 

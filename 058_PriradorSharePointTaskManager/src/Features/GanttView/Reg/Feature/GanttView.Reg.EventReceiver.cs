@@ -30,10 +30,10 @@ namespace Prirador.SharePoint.TaskManager.Features.GanttView.Reg.Feature
             // With no resolver, external entities and DTDs referenced by the file are not fetched.
             doc.XmlResolver = null;
             doc.Load(solutionPath);
-            var RegistrationService = new RegistrationService();
+            var RegistrationService = new ProductRegistration();
             // FeatureInstalled runs once per server farm install; a load or registration failure
             // throws and fails the install.
-            RegistrationService.Register(doc.OuterXml);
+            RegistrationService.AddProducts(doc.OuterXml);
         }
 
         public override void FeatureUninstalling(SPFeatureReceiverProperties properties)
@@ -44,8 +44,8 @@ namespace Prirador.SharePoint.TaskManager.Features.GanttView.Reg.Feature
             var doc = new XmlDocument();
             doc.XmlResolver = null;
             doc.Load(solutionPath);
-            RegistrationService RegistrationService = new RegistrationService();
-            RegistrationService.UnRegister(doc.OuterXml);
+            ProductRegistration RegistrationService = new ProductRegistration();
+            RegistrationService.RemoveProducts(doc.OuterXml);
         }
     }
 }

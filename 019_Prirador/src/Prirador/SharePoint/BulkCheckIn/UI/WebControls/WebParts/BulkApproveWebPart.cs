@@ -20,7 +20,6 @@ using System.Xml.Serialization;
 using Prirador.SharePoint.BulkCheckIn.Helpers;
 
 using Prirador.SharePoint.BulkCheckIn.UI.WebControls;
-using Prirador.SharePoint.BulkCheckIn.UI.ControlTemplates.Prirador.SharePoint.BulkCheckIn;
 
 namespace Prirador.SharePoint.BulkCheckIn.UI.WebControls.WebParts
 {

@@ -1,0 +1,1 @@
+<%@ Page Language="C#" Inherits="Prirador.SharePoint.BulkCheckIn.AdvancedFilter.FastSearchService, Prirador.SharePoint.BulkCheckIn" %>

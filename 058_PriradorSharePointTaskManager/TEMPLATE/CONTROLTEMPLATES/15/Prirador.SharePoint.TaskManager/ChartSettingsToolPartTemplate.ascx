@@ -1,0 +1,37 @@
+<%@ Control Language="C#" Inherits="Prirador.SharePoint.TaskManager.Controls.ToolParts.Templates.ChartSettingsToolPartTemplate, Prirador.SharePoint.TaskManager" %>
+<%@ Register TagPrefix="gv" TagName="ColorPicker" Src="~/_controltemplates/15/Prirador.SharePoint.TaskManager/ColorPicker.ascx" %>
+<%-- Plainest form: the controls the code-behind names; the code fills the other drop-downs. --%>
+<asp:Label ID="lblGanttWidth" runat="server" Text="Width" /> <asp:TextBox ID="txbGanttWidth" runat="server" /><br />
+<asp:Label ID="lblGanttHeight" runat="server" Text="Height" /> <asp:TextBox ID="txbGanttHeight" runat="server" /><br />
+<asp:Label ID="lblSplitterPosition" runat="server" Text="Splitter position (%)" /> <asp:TextBox ID="txbSplitterPosition" runat="server" /><br />
+<asp:Label ID="lblDefaultTimeScale" runat="server" Text="Default time scale" /> <asp:DropDownList ID="ddlDefaultTimeScale" runat="server" /><br />
+<asp:Label ID="lblStopExpandLevel" runat="server" Text="Expand to level" /> <asp:TextBox ID="txbStopExpandLevel" runat="server" /><br />
+Task color <gv:ColorPicker ID="cpTaskColor" runat="server" /><br />
+Progress bar color <gv:ColorPicker ID="cpProgressBarColor" runat="server" /><br />
+Summary color <gv:ColorPicker ID="cpSummaryColor" runat="server" /><br />
+Milestone color <gv:ColorPicker ID="cpMilestoneColor" runat="server" /><br />
+First day of week <asp:DropDownList ID="ddlFirstDayOfWeek" runat="server">
+  <asp:ListItem Value="-1" Text="[Regional settings]" /><asp:ListItem Value="0" Text="Sunday" /><asp:ListItem Value="1" Text="Monday" /><asp:ListItem Value="2" Text="Tuesday" />
+  <asp:ListItem Value="3" Text="Wednesday" /><asp:ListItem Value="4" Text="Thursday" /><asp:ListItem Value="5" Text="Friday" /><asp:ListItem Value="6" Text="Saturday" />
+</asp:DropDownList><br />
+First week of year <asp:DropDownList ID="ddlFirstWeekOfYear" runat="server">
+  <asp:ListItem Value="-1" Text="[Regional settings]" /><asp:ListItem Value="0" Text="Starts on Jan 1" /><asp:ListItem Value="1" Text="First full week" /><asp:ListItem Value="2" Text="First four-day week" />
+</asp:DropDownList><br />
+<asp:CheckBox ID="cbShowWeekNumbers" runat="server" Text="Show week numbers" /><br />
+<asp:CheckBox ID="cbShowFindAndFilterPanel" runat="server" Text="Show find and filter panel" /><br />
+Scroll to task <asp:DropDownList ID="ddlScrollToTask" runat="server" /><br />
+<asp:CheckBox ID="cbShowColorCodingLegend" runat="server" Text="Show color coding legend" /><br />
+<asp:CheckBox ID="cbGradientTaskColor" runat="server" Text="Gradient task color" /><br />
+<asp:CheckBox ID="cbShowHLines" runat="server" Text="Show horizontal lines" /><br />
+<asp:CheckBox ID="cbShowPrintButton" runat="server" Text="Show print button" /><br />
+View width (px) <asp:TextBox ID="txbGanttViewWidth" runat="server" /><br />
+Paging <asp:DropDownList ID="ddlPaginMode" runat="server" /><br />
+Fit date interval <asp:DropDownList ID="ddlFitDateInterval" runat="server">
+  <asp:ListItem Value="0" Text="None" /><asp:ListItem Value="1" Text="Day" /><asp:ListItem Value="2" Text="Week" /><asp:ListItem Value="3" Text="Month" /><asp:ListItem Value="4" Text="Quarter" /><asp:ListItem Value="5" Text="Year" />
+</asp:DropDownList><br />
+Synchronise <asp:DropDownList ID="ddlSyncMove" runat="server">
+  <asp:ListItem Value="0" Text="None" /><asp:ListItem Value="1" Text="Grid to chart" /><asp:ListItem Value="2" Text="Both" />
+</asp:DropDownList><br />
+<asp:CheckBox ID="cbSummaryTaskBackgroundRowColor" runat="server" Text="Summary task row background" /> <gv:ColorPicker ID="cpSummaryTaskBackgroundRowColor" runat="server" /><br />
+<asp:CheckBox ID="cbSummaryTaskForegroundRowColor" runat="server" Text="Summary task row text" /> <gv:ColorPicker ID="cpSummaryTaskForegroundRowColor" runat="server" /><br />
+<asp:CheckBox ID="cbGroupNameInUpperCase" runat="server" Text="Group names in upper case" />
