@@ -105,8 +105,7 @@ namespace SPExtensions
             {
                 foreach (SPField field in list.Fields)
                 {
-                    if (field.ShowInEditForm != null &&
-                        !field.ShowInEditForm.Value)
+                    if (field.ShowInEditForm == false)
                     {
                         continue;
                     }

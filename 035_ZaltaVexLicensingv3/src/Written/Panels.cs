@@ -97,7 +97,8 @@ namespace ZaltaVex.Licensing.v3
         {
             _notice.Text = SR.GetString("UI_RegisteringOnlineNotice");
             Button cancel = AddBottomButton("UI_Cancel");
-            cancel.Click += (s, e) => { if (_request != null && !_request.IsComplete) _request.Cancel(); Return(FormResult.Incomplete); };
+            // While the request runs this stops it (its outcome comes through Completed), as ActivateOnlinePanel does.
+            cancel.Click += (s, e) => { if (_request != null && !_request.IsComplete) _request.Cancel(); else Return(FormResult.Incomplete); };
             SuperForm.CancelButton = cancel;
         }
 

@@ -150,9 +150,11 @@ namespace ZaltaVex.Licensing.v3
             return Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, path));
         }
 
-        /// <summary>An absolute URL as given; a relative one resolved against the current request.</summary>
+        /// <summary>An absolute URL as given; a relative one resolved against the current request; none for none.</summary>
         public static Uri ResolveUrl(string address, SecureLicenseContext context)
         {
+            if (address == null)
+                return null;
             Uri uri;
             if (Uri.TryCreate(address, UriKind.Absolute, out uri))
                 return uri;

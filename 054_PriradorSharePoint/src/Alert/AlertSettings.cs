@@ -1,9 +1,11 @@
+extern alias v1;
 using System;
 using Microsoft.SharePoint.WebControls;
 using System.Web.UI.WebControls;
 using Prirador.SharePoint.AlertsReceivers;
 using Microsoft.SharePoint.Administration;
 using Microsoft.Win32;
+using PriradorAlertSettings = v1::Prirador.SharePoint.AlertsReceivers.PriradorAlertSettings;
 
 namespace Prirador.SharePoint.Alert {
     public class AlertSettings : LayoutsPageBase {

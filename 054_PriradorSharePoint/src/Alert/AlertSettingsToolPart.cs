@@ -38,6 +38,7 @@ namespace Prirador.SharePoint.Alert {
 
                 if (user.IsSiteAdmin) {
                     alertWebPart.SiteGroups = ((List<string>)templateControl.Properties["SiteGroups"]);
+                    alertWebPart.ShowAllAlerts = (bool)templateControl.Properties["ShowAllAlerts"];
                 }
 
                 base.ApplyChanges();

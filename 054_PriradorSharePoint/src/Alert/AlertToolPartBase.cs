@@ -33,6 +33,7 @@ namespace Prirador.SharePoint.Alert {
                     _Props = new Dictionary<string,object>();
                     _Props.Add("Localization", alertWebPart.Localization);
                     _Props.Add("SiteGroups", alertWebPart.SiteGroups);
+                    _Props.Add("ShowAllAlerts", alertWebPart.ShowAllAlerts);
                 }
 
                 return _Props;

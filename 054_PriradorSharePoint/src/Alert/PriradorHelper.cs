@@ -1,3 +1,4 @@
+extern alias v1;
 using System;
 using System.Collections;
 using System.Data;
@@ -15,6 +16,7 @@ using Prirador.SharePoint.AlertsReceivers;
 using Prirador.SharePoint.Alert.Templates;
 using System.Web.UI;
 using System.Data.SqlClient;
+using RecHelper = v1::Prirador.SharePoint.AlertsReceivers.RecHelper;
 
 namespace Prirador.SharePoint.Alert {
 	/// <summary>
@@ -538,7 +540,7 @@ namespace Prirador.SharePoint.Alert {
 				field.Type != SPFieldType.File &&
 				field.Type != SPFieldType.GridChoice &&
 				field.Type != SPFieldType.Invalid &&
-				field.Type != SPFieldType.MaxItems &&
+				field.Type != (SPFieldType)33 &&
 				field.Type != SPFieldType.ModStat &&
 				field.Type != SPFieldType.PageSeparator &&
 				field.Type != SPFieldType.Recurrence &&

@@ -1,7 +1,9 @@
+extern alias v1;
 using System;
 using System.Collections.Specialized;
 using System.Diagnostics;
 using Microsoft.SharePoint;
+using ConfigListItemReceiver = v1::Prirador.SharePoint.AlertsReceivers.ConfigListItemReceiver;
 
 namespace Prirador.SharePoint.AlertsReceivers
 {
@@ -83,6 +85,10 @@ namespace Prirador.SharePoint.AlertsReceivers
         public static Guid UseExternalHostPathColumnId = new Guid("E4782D4E-3347-47F9-B3A2-3F0D46544758");
         public static Guid ExternalHostPathColumnId = new Guid("F3B8EDB0-A8B7-46CA-AF8B-37271DD6B1ED");
         public static Guid CustomQueryColumnId = new Guid("AB728372-E4F0-4552-8974-B7CC1B87ECD4");
+        // The sending window that the data service saves and reads: nowhere in the list, added with its columns below.
+        public static Guid AlertStartLimitDateTimeZoneColumnId = new Guid("5B0E6C41-7A1D-4C6E-9E35-2A8F0B6D7C11");
+        public static Guid AlertStartLimitDateColumnId = new Guid("5B0E6C41-7A1D-4C6E-9E35-2A8F0B6D7C12");
+        public static Guid AlertEndLimitDateColumnId = new Guid("5B0E6C41-7A1D-4C6E-9E35-2A8F0B6D7C13");
 
         public static Guid LastRunDateColumnId = new Guid("090FFE71-E086-4014-B468-906F0275073C");
         public static Guid LastRunStatusColumnId = new Guid("CE0BCA50-FADD-46B2-9276-77496E9B4D46");
@@ -747,6 +753,9 @@ namespace Prirador.SharePoint.AlertsReceivers
                     "    RowOrdinal=\"0\" Version=\"1\" " +
                     " Hidden=\"FALSE\"" +
                     " ShowInEditForm=\"FALSE\" ShowInNewForm=\"FALSE\" ShowInListSettings=\"FALSE\" />");
+                newList.Fields.AddFieldAsXml("<Field Type=\"Text\" Name=\"AlertStartLimitDateTimeZone\" DisplayName=\"Sending Start Time Zone\" ID=\"" + AlertStartLimitDateTimeZoneColumnId + "\" />");
+                newList.Fields.AddFieldAsXml("<Field Type=\"DateTime\" Name=\"AlertStartLimitDate\" DisplayName=\"Sending Start\" ID=\"" + AlertStartLimitDateColumnId + "\" />");
+                newList.Fields.AddFieldAsXml("<Field Type=\"DateTime\" Name=\"AlertEndLimitDate\" DisplayName=\"Sending End\" ID=\"" + AlertEndLimitDateColumnId + "\" />");
 
 
                 // Last Run Date, Last Status and Last Status Details are written back after each

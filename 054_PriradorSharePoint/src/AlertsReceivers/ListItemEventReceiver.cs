@@ -26,7 +26,7 @@ namespace Prirador.SharePoint.AlertsReceivers
                 EventFiringEnabled = false;
                 string _xml = GetItemXml(properties);
                 PendingList _pendingList = new PendingList();
-                var _alertList = FieldSettings.ParseFromReceiverData(properties.ReceiverData);
+                var _alertList = AlertIdUtilities.ParseAlertIds(properties.ReceiverData);
                 int _itemId = properties.ListItemId;
                 Guid _listId = properties.ListId;
                 string siteurl = GetWebUrl(properties.ReceiverData);
@@ -41,7 +41,7 @@ namespace Prirador.SharePoint.AlertsReceivers
                         {
                             // For an addition the same XML is passed as both the before and after
                             // state, since there is no earlier version of the item.
-                            _pendingList.SaveItemData(_xml, _xml, "", _userId, _listId, _itemId, PriradorAlertType.Added.ToString(), siteurl, true);
+                            _pendingList.AddPendingItem(_xml, _xml, "", _userId, _listId, _itemId, PriradorAlertType.Added.ToString(), siteurl, true);
                         }
                     }
                     catch (Exception ex)
@@ -69,7 +69,7 @@ namespace Prirador.SharePoint.AlertsReceivers
                 // ListItem no longer exist once deletion completes.
                 string _xml = GetItemXml(properties);
                 PendingList _pendingList = new PendingList();
-                var _alertList = FieldSettings.ParseFromReceiverData(properties.ReceiverData);
+                var _alertList = AlertIdUtilities.ParseAlertIds(properties.ReceiverData);
                 int _itemId = properties.ListItemId;
                 Guid _listId = properties.ListId;
                 string siteurl = GetWebUrl(properties.ReceiverData);
@@ -80,7 +80,7 @@ namespace Prirador.SharePoint.AlertsReceivers
                     {
                         if (CheckAlertConditions(siteurl, int.Parse(_userId), properties.ListItem))
                         {
-                            _pendingList.SaveItemData(_xml, _xml, "", _userId, _listId, _itemId,PriradorAlertType.Deleting.ToString(), siteurl, true);
+                            _pendingList.AddPendingItem(_xml, _xml, "", _userId, _listId, _itemId,PriradorAlertType.Deleting.ToString(), siteurl, true);
                         }
                     }
                     catch (Exception ex)
@@ -112,7 +112,7 @@ namespace Prirador.SharePoint.AlertsReceivers
                 string _xmlOrigin = GetItemXml(properties);
                 string _xml = UpdateXml(properties, _origin);
                 PendingList _pendingList = new PendingList();
-                var _alertList = FieldSettings.ParseFromReceiverData(properties.ReceiverData);
+                var _alertList = AlertIdUtilities.ParseAlertIds(properties.ReceiverData);
                 int _itemId = properties.ListItemId;
                 Guid _listId = properties.ListId;
                 string siteurl = GetWebUrl(properties.ReceiverData);
@@ -123,7 +123,7 @@ namespace Prirador.SharePoint.AlertsReceivers
                         // No condition check is made here; every subscriber gets the before/after
                         // pair stored, and ItemUpdated later decides whether it becomes an alert
                         // or is deleted.
-                        _pendingList.SaveItemData(_xmlOrigin, _xml, "", _userId, _listId, _itemId, PriradorAlertType.Modified.ToString(), siteurl, false);
+                        _pendingList.AddPendingItem(_xmlOrigin, _xml, "", _userId, _listId, _itemId, PriradorAlertType.Modified.ToString(), siteurl, false);
                     }
                     catch (Exception ex)
                     {
@@ -150,7 +150,7 @@ namespace Prirador.SharePoint.AlertsReceivers
                 PendingList _pendingList = new PendingList();
                 int _itemId = properties.ListItemId;
                 Guid _listId = properties.ListId;
-                var _alertList = FieldSettings.ParseFromReceiverData(properties.ReceiverData);
+                var _alertList = AlertIdUtilities.ParseAlertIds(properties.ReceiverData);
                 string siteurl = GetWebUrl(properties.ReceiverData);
                 foreach (string _userId in _alertList)
                 {
@@ -216,7 +216,7 @@ namespace Prirador.SharePoint.AlertsReceivers
                 EventFiringEnabled = false;
                 string itemXml = GetItemXml(properties);
                 PendingList _pendingList = new PendingList();
-                var _alertList = FieldSettings.ParseFromReceiverData(properties.ReceiverData);
+                var _alertList = AlertIdUtilities.ParseAlertIds(properties.ReceiverData);
                 int _itemId = properties.ListItemId;
                 Guid _listId = properties.ListId;
                 string siteurl = GetWebUrl(properties.ReceiverData);
@@ -226,7 +226,7 @@ namespace Prirador.SharePoint.AlertsReceivers
                     {
                         if (CheckAlertConditions(siteurl, int.Parse(_userId), properties.ListItem))
                         {
-                            _pendingList.SaveItemData(itemXml, itemXml, "", _userId, _listId, _itemId, PriradorAlertType.AttachAdded.ToString(), siteurl, true);
+                            _pendingList.AddPendingItem(itemXml, itemXml, "", _userId, _listId, _itemId, PriradorAlertType.AttachAdded.ToString(), siteurl, true);
                         }
                     }
                     catch (Exception ex)
@@ -252,7 +252,7 @@ namespace Prirador.SharePoint.AlertsReceivers
                 EventFiringEnabled = false;
                 string itemXml = GetItemXml(properties);
                 PendingList _pendingList = new PendingList();
-                var _alertList = FieldSettings.ParseFromReceiverData(properties.ReceiverData);
+                var _alertList = AlertIdUtilities.ParseAlertIds(properties.ReceiverData);
                 int _itemId = properties.ListItemId;
                 Guid _listId = properties.ListId;
                 string siteurl = GetWebUrl(properties.ReceiverData);
@@ -265,7 +265,7 @@ namespace Prirador.SharePoint.AlertsReceivers
                         {
                             // Attachment deletion is stored with the AttachAdded type, the same
                             // value used in ItemAttachmentAdded.
-                            _pendingList.SaveItemData(itemXml, itemXml, "", _userId, _listId, _itemId, PriradorAlertType.AttachAdded.ToString(), siteurl, true);
+                            _pendingList.AddPendingItem(itemXml, itemXml, "", _userId, _listId, _itemId, PriradorAlertType.AttachAdded.ToString(), siteurl, true);
                         }
                     }
                     catch (Exception ex)

@@ -6,7 +6,6 @@ using Microsoft.SharePoint;
 using System.Data;
 using System.Xml;
 using System.Collections;
-using Microsoft.SharePoint.Navigation;
 using System.Configuration;
 using Prirador.SharePoint.Alert;
 using Prirador.SharePoint.AlertWebPart.DAL;

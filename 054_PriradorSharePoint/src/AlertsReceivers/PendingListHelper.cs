@@ -56,7 +56,6 @@ namespace Prirador.SharePoint.AlertsReceivers
 
                 if (item != null)
                 {
-                    listItem.ID = item.ID;
                     listItem["AlertID"] = Convert.ToInt32(item.AlertID);
                     listItem["Alert Type"] = item.AlertType;
                     listItem["Old Values"] = item.OldValues;
@@ -116,6 +115,23 @@ namespace Prirador.SharePoint.AlertsReceivers
         /// display:none and turns double quotes into single ones, so 'a="x"' and
         /// 'a=&amp;quot;x&amp;quot;' both become "a='x'".
         /// </summary>
+        /// <summary>
+        /// The name of the connection string that keeps the pending rows in SQL instead of the list: the
+        /// alert site's web property (empty: the list). Written from its caller, PendingList.GetChangeSet.
+        /// </summary>
+        public static string GetListProvider(string alertSite)
+        {
+            string connectionStringName = string.Empty;
+            SPSecurity.RunWithElevatedPrivileges(delegate
+            {
+                using (SPSite site = new SPSite(alertSite))
+                using (SPWeb web = site.OpenWeb())
+                    if (web.AllProperties.ContainsKey(Prirador.SharePoint.Alert.PriradorAlert.connectionStringPropName))
+                        connectionStringName = web.AllProperties[Prirador.SharePoint.Alert.PriradorAlert.connectionStringPropName].ToString();
+            });
+            return connectionStringName;
+        }
+
         public static string ToComparableHTML(this string str)
         {
             str = HttpUtility.HtmlDecode(str);

@@ -134,7 +134,7 @@ namespace Prirador.SharePoint
                 {
                     // Lookup errors are logged and swallowed, so a bad path gives no folder
                     // instead of an exception.
-                    VcHelper.LogError("VCalendar EPF: " + ex.ToString());
+                    Logger.LogError("VCalendar EPF: " + ex.ToString());
                 }
 
                 if (folderId != null)

@@ -24,7 +24,7 @@ namespace Prirador.SharePoint
         {
             if (System.Web.HttpContext.Current.Items.Contains("LicUid"))
                 return System.Web.HttpContext.Current.Items["LicUid"].ToString() == "Trial";
-            var validator = new ZaltaVex.Licensing.v3.LicenseRequest();
+            var validator = new ZaltaVex.Licensing.v3.LicenseValidationRequestInfo();
             ZaltaVex.Licensing.v3.SecureLicense validatedLicense = null;
             try
             {
@@ -64,7 +64,7 @@ namespace Prirador.SharePoint
         {
             if (System.Web.HttpContext.Current.Items.Contains("LicUid"))
                 return System.Web.HttpContext.Current.Items["LicUid"].ToString() == "Standard";
-            var validator = new ZaltaVex.Licensing.v3.LicenseRequest();
+            var validator = new ZaltaVex.Licensing.v3.LicenseValidationRequestInfo();
             ZaltaVex.Licensing.v3.SecureLicense validatedLicense = null;
             try
             {
@@ -98,7 +98,7 @@ namespace Prirador.SharePoint
         {
             if (System.Web.HttpContext.Current.Items.Contains("LicUid"))
                 return System.Web.HttpContext.Current.Items["LicUid"].ToString() == "Pro";
-            var validator = new ZaltaVex.Licensing.v3.LicenseRequest();
+            var validator = new ZaltaVex.Licensing.v3.LicenseValidationRequestInfo();
             ZaltaVex.Licensing.v3.SecureLicense validatedLicense = null;
             try
             {
@@ -132,7 +132,7 @@ namespace Prirador.SharePoint
         {
             if (System.Web.HttpContext.Current.Items.Contains("LicUid"))
                 return System.Web.HttpContext.Current.Items["LicUid"].ToString() == "ProExch";
-            var validator = new ZaltaVex.Licensing.v3.LicenseRequest();
+            var validator = new ZaltaVex.Licensing.v3.LicenseValidationRequestInfo();
             ZaltaVex.Licensing.v3.SecureLicense validatedLicense = null;
             try
             {
@@ -172,7 +172,7 @@ namespace Prirador.SharePoint
         /// Validation runs with elevated privileges. The outcome is passed out through the captured
         /// local, so null means validation returned nothing.
         /// </summary>
-        private static ZaltaVex.Licensing.v3.SecureLicense ValidateSecureLicense(object productToken, Type productType, ZaltaVex.Licensing.v3.LicenseRequest validator)
+        private static ZaltaVex.Licensing.v3.SecureLicense ValidateSecureLicense(object productToken, Type productType, ZaltaVex.Licensing.v3.LicenseValidationRequestInfo validator)
         {
             ZaltaVex.Licensing.v3.SecureLicense validatedLicense = null;
             Microsoft.SharePoint.SPSecurity.RunWithElevatedPrivileges(delegate()

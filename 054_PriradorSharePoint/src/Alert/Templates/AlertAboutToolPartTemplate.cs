@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Web.UI.WebControls;
 using System.Web.UI;
 using System.Reflection;
-using Prirador.SharePoint.DataAccess;
 using System.Collections;
 
 namespace Prirador.SharePoint.Alert.Templates {
@@ -28,28 +27,28 @@ namespace Prirador.SharePoint.Alert.Templates {
             string assemblyTitle = assemblyInfo.Substring(0, assemblyInfo.IndexOf(","));
             assemblyInfo = assemblyInfo.Substring(assemblyInfo.IndexOf("Version="));
 			string assemblyVer = assemblyInfo.Substring(0, assemblyInfo.IndexOf(","));
-            string prodVer = string.Format("Product Version=<span style='color:#003399'>{0}</span>", ProductInfoUtility.GetAssemblyVersion());
+            string prodVer = string.Format("Product Version=<span style='color:#003399'>{0}</span>", PriradorHelper.ProductVersionString());
 
 			info = string.Format(format, assemblyTitle, assemblyVer, prodVer);
  
             ltrAssemblyInfo.Text = info;
 
 			info = string.Empty;
-			ProductInfoUtility.CheckLicense(this, Localization, false);
+			PriradorHelper.CheckLicense(this, Localization, false);
 			if (License != null) {
-				if (License.Activated) {
+				if (License.IsActivated) {
 					// Adding ExpiresOn's ticks to now treats it as a span of time remaining, not
 					// as a calendar date.
-					var fi = License.GetTimeLimit();
+					var fi = License.GetFirstTimeLimit();
 					string format1 = "<div style='padding:7px;'>{0}</div>";
-					info += string.Format(format1, string.Format(ProductInfoUtility.Localize(Page, Localization, "AboutLicenseActivated"), DateTime.Now.AddTicks(fi.ExpiresOn.Ticks).ToShortDateString()));
+					info += string.Format(format1, string.Format(PriradorHelper.GetResourceString(Page, Localization, "AboutLicenseActivated"), DateTime.Now.AddTicks(fi.RemainingTime.Ticks).ToShortDateString()));
 				} else {
 					// Not activated shows "Unlimited" through the same "AboutLicenseActivated"
 					// text.
-					info += string.Format("<div style='padding:7px;'>{0}</div>", string.Format(ProductInfoUtility.Localize(Page, Localization, "AboutLicenseActivated"), "Unlimited"));
+					info += string.Format("<div style='padding:7px;'>{0}</div>", string.Format(PriradorHelper.GetResourceString(Page, Localization, "AboutLicenseActivated"), "Unlimited"));
 				}
 			} else {
-				info += string.Format("<div style='color:red;padding:7px;'>{0}</div>", ProductInfoUtility.Localize(Page, Localization, "AboutLicenseNotFound"));
+				info += string.Format("<div style='color:red;padding:7px;'>{0}</div>", PriradorHelper.GetResourceString(Page, Localization, "AboutLicenseNotFound"));
 			}
 			ltrLicenseInfo.Text = info;
 

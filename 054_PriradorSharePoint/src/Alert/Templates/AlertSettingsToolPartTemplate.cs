@@ -376,45 +376,45 @@ namespace Prirador.SharePoint.Alert.Templates
 		/// </summary>
 		private void LocalizeControls()
 		{
-			this.ltrSelectLocalization.Text = LocalizationHelper.LocalizeString(
+			this.ltrSelectLocalization.Text = PriradorHelper.GetResourceString(
 				this.Page, this.Localization, "GeneralToolPart_SelectLocalization");
-			this.ltrSmtpServer.Text = LocalizationHelper.LocString("SmtpServer");
-			this.ltrSmtpPort.Text = LocalizationHelper.LocString("HostPort");
-			this.ltrFromEmail.Text = LocalizationHelper.LocString("FromEmail");
-			this.cbUseSsl.Text = " " + LocalizationHelper.LocString("UseSecurity");
-			this.cbUseCred.Text = LocalizationHelper.LocString("UseCredentials");
-			this.ltrCredUser.Text = LocalizationHelper.LocString("UserName");
-			this.ltrCredPass.Text = LocalizationHelper.LocString("Password");
-			this.ltrTestYourSettings.Text = LocalizationHelper.LocString("YouCanCheckSmtp");
-			this.btnTestLetter.Text = LocalizationHelper.LocString("TestLetter");
-			this.cbUseStandard.Text = " " + LocalizationHelper.LocString("UseStandardSPSettings");
-			this.lgdDSList.InnerText = LocalizationHelper.LocString("CommunicationsList");
-			this.lgdDGSettings.InnerText = LocalizationHelper.LocString("CommunicationSettings");
+			this.ltrSmtpServer.Text = PriradorHelper.GetResourceString("SmtpServer");
+			this.ltrSmtpPort.Text = PriradorHelper.GetResourceString("HostPort");
+			this.ltrFromEmail.Text = PriradorHelper.GetResourceString("FromEmail");
+			this.cbUseSsl.Text = " " + PriradorHelper.GetResourceString("UseSecurity");
+			this.cbUseCred.Text = PriradorHelper.GetResourceString("UseCredentials");
+			this.ltrCredUser.Text = PriradorHelper.GetResourceString("UserName");
+			this.ltrCredPass.Text = PriradorHelper.GetResourceString("Password");
+			this.ltrTestYourSettings.Text = PriradorHelper.GetResourceString("YouCanCheckSmtp");
+			this.btnTestLetter.Text = PriradorHelper.GetResourceString("TestLetter");
+			this.cbUseStandard.Text = " " + PriradorHelper.GetResourceString("UseStandardSPSettings");
+			this.lgdDSList.InnerText = PriradorHelper.GetResourceString("CommunicationsList");
+			this.lgdDGSettings.InnerText = PriradorHelper.GetResourceString("CommunicationSettings");
 			this.ltrCreateEditMessage.Text = string.Format(
-				"<span style='color:red;'>{0}</span>", LocalizationHelper.LocString("CreateEditWarning"));
-			this.ltrSettingsName.Text = LocalizationHelper.LocString("CommunicationSettingsTitle");
-			this.ltrSmsHost.Text = LocalizationHelper.LocString("SmsServerHost");
-			this.ltrSmsPort.Text = LocalizationHelper.LocString("SmsServerPort");
-			this.ltrFromSms.Text = LocalizationHelper.LocString("FromContactNumber");
-			this.ltrAddressRange.Text = LocalizationHelper.LocString("AddressRange");
-			this.ltrSmsLogin.Text = LocalizationHelper.LocString("SystemID");
-			this.ltrSmsPassword.Text = LocalizationHelper.LocString("SystemPassword");
-			this.ltrApiId.Text = LocalizationHelper.LocString("API_ID");
-			this.ltrUserClickatell.Text = LocalizationHelper.LocString("UserName");
-			this.ltrPasswordClickatell.Text = LocalizationHelper.LocString("Password");
-			this.ltrFromClick.Text = LocalizationHelper.LocString("FromContactNumber");
-			this.ltrOmsServiceUrl.Text = LocalizationHelper.LocString("OmsServerUrl");
-            this.ltrUserOms.Text = LocalizationHelper.LocString("UserName");
-            this.ltrPasswordOms.Text = LocalizationHelper.LocString("Password");
-            this.ltrOmsServiceHelp.Text = LocalizationHelper.LocString("OmsServerUrlHelp");
+				"<span style='color:red;'>{0}</span>", PriradorHelper.GetResourceString("CreateEditWarning"));
+			this.ltrSettingsName.Text = PriradorHelper.GetResourceString("CommunicationSettingsTitle");
+			this.ltrSmsHost.Text = PriradorHelper.GetResourceString("SmsServerHost");
+			this.ltrSmsPort.Text = PriradorHelper.GetResourceString("SmsServerPort");
+			this.ltrFromSms.Text = PriradorHelper.GetResourceString("FromContactNumber");
+			this.ltrAddressRange.Text = PriradorHelper.GetResourceString("AddressRange");
+			this.ltrSmsLogin.Text = PriradorHelper.GetResourceString("SystemID");
+			this.ltrSmsPassword.Text = PriradorHelper.GetResourceString("SystemPassword");
+			this.ltrApiId.Text = PriradorHelper.GetResourceString("API_ID");
+			this.ltrUserClickatell.Text = PriradorHelper.GetResourceString("UserName");
+			this.ltrPasswordClickatell.Text = PriradorHelper.GetResourceString("Password");
+			this.ltrFromClick.Text = PriradorHelper.GetResourceString("FromContactNumber");
+			this.ltrOmsServiceUrl.Text = PriradorHelper.GetResourceString("OmsServerUrl");
+            this.ltrUserOms.Text = PriradorHelper.GetResourceString("UserName");
+            this.ltrPasswordOms.Text = PriradorHelper.GetResourceString("Password");
+            this.ltrOmsServiceHelp.Text = PriradorHelper.GetResourceString("OmsServerUrlHelp");
 		    this.ltrXmppServerHost.Text = "Server Host";
-		    this.ltrXmppServerPort.Text = LocalizationHelper.LocString("HostPort");
-		    this.ltrXmppUser.Text = LocalizationHelper.LocString("UserName");
-		    this.ltrXmppPass.Text = LocalizationHelper.LocString("Password");
-			this.btnSave.Text = LocalizationHelper.LocString("Save");
-			this.btnClose.Text = LocalizationHelper.LocString("Close");
-			this.ltrSelectGroupsForEditing.Text = LocalizationHelper.LocString("SelectSiteGroups");
-			this.ltrSelectGroupsAdd.Text = LocalizationHelper.LocString("SelectSiteGroupsHelp");
+		    this.ltrXmppServerPort.Text = PriradorHelper.GetResourceString("HostPort");
+		    this.ltrXmppUser.Text = PriradorHelper.GetResourceString("UserName");
+		    this.ltrXmppPass.Text = PriradorHelper.GetResourceString("Password");
+			this.btnSave.Text = PriradorHelper.GetResourceString("Save");
+			this.btnClose.Text = PriradorHelper.GetResourceString("Close");
+			this.ltrSelectGroupsForEditing.Text = PriradorHelper.GetResourceString("SelectSiteGroups");
+			this.ltrSelectGroupsAdd.Text = PriradorHelper.GetResourceString("SelectSiteGroupsHelp");
 		}
 
         /// <summary>
@@ -452,8 +452,8 @@ namespace Prirador.SharePoint.Alert.Templates
         /// </summary>
         private void PopulateGrid()
         {
-            this.grdSources.Columns[0].HeaderText = LocalizationHelper.LocString("Title");
-            this.lbCreateNewDS.Text = LocalizationHelper.LocString("NewSettings");
+            this.grdSources.Columns[0].HeaderText = PriradorHelper.GetResourceString("Title");
+            this.lbCreateNewDS.Text = PriradorHelper.GetResourceString("NewSettings");
             
             if (this.ViewState["SourceGridTable"] == null)
             {
@@ -474,7 +474,7 @@ namespace Prirador.SharePoint.Alert.Templates
                 {
                     lb.Text = string.Format(
                         "<img alt='' align='absmiddle' title='{0}' src='{1}' border='0' />", 
-                        LocalizationHelper.LocString("Edit"), 
+                        PriradorHelper.GetResourceString("Edit"), 
                         this.Page.ResolveUrl("~/_layouts/images/edit.gif"));
                 }
 
@@ -483,9 +483,9 @@ namespace Prirador.SharePoint.Alert.Templates
                 {
                     lb.Text = string.Format(
                         "<img alt='' align='absmiddle' title='{0}' src='{1}' border='0' />", 
-                        LocalizationHelper.LocString("Delete"), 
+                        PriradorHelper.GetResourceString("Delete"), 
                         this.Page.ResolveUrl("~/_layouts/images/delete.gif"));
-                    lb.Attributes.Add("onclick", "if(!confirm('" + LocalizationHelper.LocString("DeleteWarning") + "')) return false;");
+                    lb.Attributes.Add("onclick", "if(!confirm('" + PriradorHelper.GetResourceString("DeleteWarning") + "')) return false;");
                 }
             }
 
@@ -525,7 +525,7 @@ namespace Prirador.SharePoint.Alert.Templates
 			                    setting.Title = commItem.Title;
 			                    setting.CType = commItem["ProviderType"] != null
 			                                        ? commItem["ProviderType"].ToString()
-			                                        : CommunicationType.Smtp.ToString();
+			                                        : CommunicationType.SMTP.ToString();
 			                    setting.IsDefault = commItem["IsDefault"] != null
 			                                            ? bool.Parse(commItem["IsDefault"].ToString())
 			                                            : false;
@@ -577,15 +577,15 @@ namespace Prirador.SharePoint.Alert.Templates
         {
             this.rbSettingsType.Items.Clear();
             this.rbSettingsType.Items.Add(
-                new ListItem(CommunicationType.Smtp.ToString(), CommunicationType.Smtp.ToString()));
+                new ListItem(CommunicationType.SMTP.ToString(), CommunicationType.SMTP.ToString()));
             this.rbSettingsType.Items.Add(
-                new ListItem(CommunicationType.Sms.ToString(), CommunicationType.Sms.ToString()));
+                new ListItem(CommunicationType.SMS.ToString(), CommunicationType.SMS.ToString()));
             this.rbSettingsType.Items.Add(
-                new ListItem(LocalizationHelper.LocString("ClickatellGateway"), CommunicationType.Clickatel.ToString()));
+                new ListItem(PriradorHelper.GetResourceString("ClickatellGateway"), CommunicationType.Clickatell.ToString()));
             this.rbSettingsType.Items.Add(
-                new ListItem(LocalizationHelper.LocString("OmsGateway"), CommunicationType.OMS.ToString()));
+                new ListItem(PriradorHelper.GetResourceString("OmsGateway"), CommunicationType.OMS.ToString()));
 		    this.rbSettingsType.Items.Add(
-				new ListItem(CommunicationType.Xmpp.ToString(), CommunicationType.Xmpp.ToString()));
+				new ListItem(CommunicationType.XMPP.ToString(), CommunicationType.XMPP.ToString()));
         }
 
         /// <summary>
@@ -645,7 +645,7 @@ namespace Prirador.SharePoint.Alert.Templates
 			                       else if (dr["Status"].ToString() == "new")
 			                       {
 									   CommunicationList.AddCommunicationSettings(
-									       LocalizationHelper.GetDefaultSettingTitle(), 
+									       PriradorHelper.GetRootWebUrl(), 
 									       setting.Title, 
 									       setting.IsDefault, 
 									       setting.CType, 
@@ -793,7 +793,7 @@ namespace Prirador.SharePoint.Alert.Templates
             this.ddLocalization.DataSource = values;
             this.ddLocalization.DataBind();
 
-            ListItem[] arr = LocalizationHelper.GetSiteGroups();
+            ListItem[] arr = PriradorHelper.GetRootWebSiteGroups();
             this.cblSiteGroups.Items.Clear();
             this.cblSiteGroups.Items.AddRange(arr);
             SPUser current = SPContext.Current.Web.CurrentUser; 
@@ -827,9 +827,9 @@ namespace Prirador.SharePoint.Alert.Templates
                 this.rbSettingsType.Enabled = false;
                 CommunicationSetting setting = CommunicationSetting.Deserialize(rows[0]["Settings"].ToString());
                 this.txtSettingsName.Text = setting.Title;
-                if (setting.CType == CommunicationType.Smtp.ToString())
+                if (setting.CType == CommunicationType.SMTP.ToString())
                 {
-                    LocalizationHelper.setRadioButtonListValue(rbSettingsType, CommunicationType.Smtp.ToString());
+                    PriradorHelper.SelectListItem(rbSettingsType, CommunicationType.SMTP.ToString());
                     this.panSmtpSettings.Visible = true;
                     this.panSmsSettings.Visible = false;
                     this.panClickatellSettings.Visible = false;
@@ -847,9 +847,9 @@ namespace Prirador.SharePoint.Alert.Templates
 
                     this.cbUseStandard.Checked = setting.UseDefaultOutgoing;
                 }
-                else if (setting.CType == CommunicationType.Sms.ToString())
+                else if (setting.CType == CommunicationType.SMS.ToString())
                 {
-                    LocalizationHelper.setRadioButtonListValue(rbSettingsType, CommunicationType.Sms.ToString());
+                    PriradorHelper.SelectListItem(rbSettingsType, CommunicationType.SMS.ToString());
                     this.panSmtpSettings.Visible = false;
                     this.panSmsSettings.Visible = true;
                     this.panClickatellSettings.Visible = false;
@@ -864,9 +864,9 @@ namespace Prirador.SharePoint.Alert.Templates
                     this.smsPassword = setting.UserPassword;
                     this.txtSmsPassword.Attributes.Add("value", this.smsPassword);
                 }
-                else if (setting.CType == CommunicationType.Clickatel.ToString())
+                else if (setting.CType == CommunicationType.Clickatell.ToString())
                 {
-                    LocalizationHelper.setRadioButtonListValue(rbSettingsType, CommunicationType.Clickatel.ToString());
+                    PriradorHelper.SelectListItem(rbSettingsType, CommunicationType.Clickatell.ToString());
                     this.panSmtpSettings.Visible = false;
                     this.panSmsSettings.Visible = false;
                     this.panClickatellSettings.Visible = true;
@@ -881,7 +881,7 @@ namespace Prirador.SharePoint.Alert.Templates
                 }
                 else if (setting.CType == CommunicationType.OMS.ToString())
                 {
-                    LocalizationHelper.setRadioButtonListValue(rbSettingsType, CommunicationType.OMS.ToString());
+                    PriradorHelper.SelectListItem(rbSettingsType, CommunicationType.OMS.ToString());
                     this.panSmtpSettings.Visible = false;
                     this.panSmsSettings.Visible = false;
                     this.panClickatellSettings.Visible = false;
@@ -893,9 +893,9 @@ namespace Prirador.SharePoint.Alert.Templates
                     this.oemPassword = setting.UserPassword;
                     this.txtPasswordOms.Attributes.Add("value", this.oemPassword);
                 }
-				else if (setting.CType == CommunicationType.Xmpp.ToString())
+				else if (setting.CType == CommunicationType.XMPP.ToString())
                 {
-                    LocalizationHelper.setRadioButtonListValue(rbSettingsType, CommunicationType.Xmpp.ToString());
+                    PriradorHelper.SelectListItem(rbSettingsType, CommunicationType.XMPP.ToString());
                     this.panSmtpSettings.Visible = false;
                     this.panSmsSettings.Visible = false;
                     this.panClickatellSettings.Visible = false;
@@ -971,7 +971,7 @@ namespace Prirador.SharePoint.Alert.Templates
         {
             this.panSettingsConfig.Visible = true;
             this.txtSettingsName.Text = string.Empty;
-            LocalizationHelper.setRadioButtonListValue(rbSettingsType, CommunicationType.Smtp.ToString());
+            PriradorHelper.SelectListItem(rbSettingsType, CommunicationType.SMTP.ToString());
             this.panSettingsType.Visible = true;
             this.rbSettingsType.Enabled = true;
             this.panSmtpSettings.Visible = true;
@@ -1035,19 +1035,19 @@ namespace Prirador.SharePoint.Alert.Templates
             switch (
                 (CommunicationType)Enum.Parse(typeof(CommunicationType), rbSettingsType.SelectedValue))
             {
-                case CommunicationType.Smtp:
+                case CommunicationType.SMTP:
                     this.panSmtpSettings.Visible = true;
                     break;
-                case CommunicationType.Sms:
+                case CommunicationType.SMS:
                     this.panSmsSettings.Visible = true;
                     break;
-                case CommunicationType.Clickatel:
+                case CommunicationType.Clickatell:
                     this.panClickatellSettings.Visible = true;
                     break;
                 case CommunicationType.OMS:
                     this.panOmsSettings.Visible = true;
                     break;
-                case CommunicationType.Xmpp:
+                case CommunicationType.XMPP:
                     this.panXmppSettings.Visible = true;
                     break;
             }
@@ -1083,9 +1083,9 @@ namespace Prirador.SharePoint.Alert.Templates
                 {
                     CommunicationSetting setting = CommunicationSetting.Deserialize(rows[0]["Settings"].ToString());
                     setting.Title = this.txtSettingsName.Text;
-                    if (this.rbSettingsType.SelectedValue == CommunicationType.Smtp.ToString())
+                    if (this.rbSettingsType.SelectedValue == CommunicationType.SMTP.ToString())
                     {
-                        setting.CType = CommunicationType.Smtp.ToString();
+                        setting.CType = CommunicationType.SMTP.ToString();
                         setting.UseDefaultOutgoing = this.cbUseStandard.Checked;
                         setting.ServerHost = this.txtSmtpServer.Text;
                         setting.ServerPort = int.Parse(this.txtSmtpPort.Text);
@@ -1095,9 +1095,9 @@ namespace Prirador.SharePoint.Alert.Templates
                         setting.UserLogin = this.txtCredUser.Text;
                         setting.UserPassword = this.txtCredPass.Text;
                     }
-                    else if (this.rbSettingsType.SelectedValue == CommunicationType.Sms.ToString())
+                    else if (this.rbSettingsType.SelectedValue == CommunicationType.SMS.ToString())
                     {
-                        setting.CType = CommunicationType.Sms.ToString();
+                        setting.CType = CommunicationType.SMS.ToString();
                         setting.ServerHost = this.txtSmsHost.Text;
                         setting.ServerPort = int.Parse(this.txtSmsPort.Text);
                         setting.FromContact = this.txtFromSms.Text;
@@ -1105,9 +1105,9 @@ namespace Prirador.SharePoint.Alert.Templates
                         setting.UserLogin = this.txtSmsLogin.Text;
                         setting.UserPassword = this.txtSmsPassword.Text;
                     }
-                    else if (this.rbSettingsType.SelectedValue == CommunicationType.Clickatel.ToString())
+                    else if (this.rbSettingsType.SelectedValue == CommunicationType.Clickatell.ToString())
                     {
-                        setting.CType = CommunicationType.Clickatel.ToString();
+                        setting.CType = CommunicationType.Clickatell.ToString();
                         setting.ServerHost = this.txtApiId.Text;
                         setting.FromContact = this.txtFromClick.Text;
                         setting.UserLogin = this.txtUserClickatell.Text;
@@ -1120,9 +1120,9 @@ namespace Prirador.SharePoint.Alert.Templates
                         setting.UserLogin = this.txtUserOms.Text;
                         setting.UserPassword = this.txtPasswordOms.Text;
                     }
-					else if (this.rbSettingsType.SelectedValue == CommunicationType.Xmpp.ToString())
+					else if (this.rbSettingsType.SelectedValue == CommunicationType.XMPP.ToString())
                     {
-                        setting.CType = CommunicationType.Xmpp.ToString();
+                        setting.CType = CommunicationType.XMPP.ToString();
                         setting.ServerHost = this.txtXmppServerHost.Text;
                         setting.ServerPort = int.Parse(this.txtXmppServerPort.Text);
                         setting.UserLogin = this.txtXmppUser.Text;
@@ -1147,9 +1147,9 @@ namespace Prirador.SharePoint.Alert.Templates
                 setting.Title = this.txtSettingsName.Text;
                 setting.IsDefault = false;
 
-                if (this.rbSettingsType.SelectedValue == CommunicationType.Smtp.ToString())
+                if (this.rbSettingsType.SelectedValue == CommunicationType.SMTP.ToString())
                 {
-                    setting.CType = CommunicationType.Smtp.ToString();
+                    setting.CType = CommunicationType.SMTP.ToString();
                     setting.UseDefaultOutgoing = this.cbUseStandard.Checked;
                     setting.ServerHost = this.txtSmtpServer.Text;
                     setting.ServerPort = int.Parse(this.txtSmtpPort.Text);
@@ -1159,9 +1159,9 @@ namespace Prirador.SharePoint.Alert.Templates
                     setting.UserLogin = this.txtCredUser.Text;
                     setting.UserPassword = this.txtCredPass.Text;
                 }
-                else if (this.rbSettingsType.SelectedValue == CommunicationType.Sms.ToString())
+                else if (this.rbSettingsType.SelectedValue == CommunicationType.SMS.ToString())
                 {
-                    setting.CType = CommunicationType.Sms.ToString();
+                    setting.CType = CommunicationType.SMS.ToString();
                     setting.ServerHost = this.txtSmsHost.Text;
                     setting.ServerPort = int.Parse(this.txtSmsPort.Text);
                     setting.FromContact = this.txtFromSms.Text;
@@ -1169,9 +1169,9 @@ namespace Prirador.SharePoint.Alert.Templates
                     setting.UserLogin = this.txtSmsLogin.Text;
                     setting.UserPassword = this.txtSmsPassword.Text;
                 }
-                else if (this.rbSettingsType.SelectedValue == CommunicationType.Clickatel.ToString())
+                else if (this.rbSettingsType.SelectedValue == CommunicationType.Clickatell.ToString())
                 {
-                    setting.CType = CommunicationType.Clickatel.ToString();
+                    setting.CType = CommunicationType.Clickatell.ToString();
                     setting.ServerHost = this.txtApiId.Text;
                     setting.FromContact = this.txtFromClick.Text;
                     setting.UserLogin = this.txtUserClickatell.Text;
@@ -1184,9 +1184,9 @@ namespace Prirador.SharePoint.Alert.Templates
                     setting.UserLogin = this.txtUserOms.Text;
                     setting.UserPassword = this.txtPasswordOms.Text;
                 }
-                else if (this.rbSettingsType.SelectedValue == CommunicationType.Xmpp.ToString())
+                else if (this.rbSettingsType.SelectedValue == CommunicationType.XMPP.ToString())
                 {
-                    setting.CType = CommunicationType.Xmpp.ToString();
+                    setting.CType = CommunicationType.XMPP.ToString();
                     setting.ServerHost = this.txtXmppServerHost.Text;
                     setting.ServerPort = int.Parse(this.txtXmppServerPort.Text);
                     setting.UserLogin = this.txtXmppUser.Text;
@@ -1234,13 +1234,13 @@ namespace Prirador.SharePoint.Alert.Templates
         /// </param>
         private void OnbtnTestLetterClick(object sender, EventArgs e)
         {
-            string subject = LocalizationHelper.LocString("TestEmailSubject");
-            string body = LocalizationHelper.LocString("TestEmailBody");
+            string subject = PriradorHelper.GetResourceString("TestEmailSubject");
+            string body = PriradorHelper.GetResourceString("TestEmailBody");
 
             if (string.IsNullOrEmpty(this.txtTestTo.Text))
             {
                 this.lblResult.ForeColor = System.Drawing.Color.Red;
-                this.lblResult.Text = LocalizationHelper.LocString("ToFieldWarning");
+                this.lblResult.Text = PriradorHelper.GetResourceString("ToFieldWarning");
                 return;
             }
 
@@ -1250,12 +1250,12 @@ namespace Prirador.SharePoint.Alert.Templates
                 {
                     SPUtility.SendEmail(SPContext.Current.Web, true, true, this.txtTestTo.Text, subject, body);
                     this.lblResult.ForeColor = System.Drawing.Color.Green;
-                    this.lblResult.Text = LocalizationHelper.LocString("TestEmailSuccess") + " " + this.txtTestTo.Text;
+                    this.lblResult.Text = PriradorHelper.GetResourceString("TestEmailSuccess") + " " + this.txtTestTo.Text;
                 }
                 catch (Exception ex)
                 {
                     this.lblResult.ForeColor = System.Drawing.Color.Red;
-                    this.lblResult.Text = LocalizationHelper.LocString("TestEmailFailed") + ex.Message;
+                    this.lblResult.Text = PriradorHelper.GetResourceString("TestEmailFailed") + ex.Message;
                 }
             }
             else
@@ -1285,13 +1285,13 @@ namespace Prirador.SharePoint.Alert.Templates
                 {
                     smtpMail.Send(mailMessage);
                     this.lblResult.ForeColor = System.Drawing.Color.Green;
-                    this.lblResult.Text = LocalizationHelper.LocString("TestEmailSuccess") + " " + this.txtTestTo.Text;
+                    this.lblResult.Text = PriradorHelper.GetResourceString("TestEmailSuccess") + " " + this.txtTestTo.Text;
 
                 }
                 catch(Exception ex)
                 {
                     this.lblResult.ForeColor = System.Drawing.Color.Red;
-                    this.lblResult.Text = LocalizationHelper.LocString("TestEmailFailed") + ex.Message;
+                    this.lblResult.Text = PriradorHelper.GetResourceString("TestEmailFailed") + ex.Message;
                 }
 
             }
@@ -1322,17 +1322,17 @@ namespace Prirador.SharePoint.Alert.Templates
             CommunicationType type = (CommunicationType)Enum.Parse(typeof(CommunicationType), sType);
             switch (type)
             {
-                case CommunicationType.Smtp:
+                case CommunicationType.SMTP:
                     return string.Format(
                         "<img alt='smtp' align='absmiddle' border='0' src='{0}' /> {1}", 
                         this.Page.ResolveUrl("~/_layouts/images/Prirador.Alert/mail.gif"), 
                         sName);
-                case CommunicationType.Sms:
+                case CommunicationType.SMS:
                     return string.Format(
                         "<img alt='sms' align='absmiddle' border='0' src='{0}' /> {1}", 
                         this.Page.ResolveUrl("~/_layouts/images/Prirador.Alert/phone.png"), 
                         sName);
-                case CommunicationType.Clickatel:
+                case CommunicationType.Clickatell:
                     return string.Format(
                         "<img alt='clickatell' align='absmiddle' border='0' src='{0}' /> {1}", 
                         this.Page.ResolveUrl("~/_layouts/images/Prirador.Alert/clickatell.png"), 
@@ -1342,7 +1342,7 @@ namespace Prirador.SharePoint.Alert.Templates
                         "<img alt='oms' align='absmiddle' border='0' src='{0}' /> {1}", 
                         this.Page.ResolveUrl("~/_layouts/images/Prirador.Alert/oms.png"), 
                         sName);
-				case CommunicationType.Xmpp:
+				case CommunicationType.XMPP:
                     return string.Format(
                         "<img alt='xmpp' align='absmiddle' border='0' src='{0}' /> {1}", 
                         this.Page.ResolveUrl("~/_layouts/images/Prirador.Alert/xmpp.png"), 

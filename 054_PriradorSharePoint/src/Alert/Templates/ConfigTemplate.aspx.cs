@@ -1,3 +1,4 @@
+extern alias v1;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -16,8 +17,6 @@ using Microsoft.SharePoint.WebPartPages;
 
 using FreeTextBoxControls;
 using System.Text;
-using Prirador.SharePoint.Alert.WebParts;
-using Microsoft.SharePoint.WebPartPages.Communication;
 using Prirador.SharePoint.AlertsReceivers;
 using Microsoft.SharePoint.Workflow;
 using Prirador.SharePoint.FilterExpression;
@@ -25,6 +24,7 @@ using System.Drawing;
 using System.Globalization;
 using System.Text.RegularExpressions;
 using System.Linq.Expressions;
+using RecHelper = v1::Prirador.SharePoint.AlertsReceivers.RecHelper;
 
 
 namespace Prirador.SharePoint.Alert.Templates
@@ -237,7 +237,7 @@ namespace Prirador.SharePoint.Alert.Templates
 
 		private void Grid_Initialization()
 		{
-			string ItemIDColName = AlertHelper.GetItemIDColName();
+			string ItemIDColName = PriradorHelper.GetIDFieldName();
             grdMain.Columns.Clear();
 
 			if (UserHasPermission())
@@ -247,15 +247,15 @@ namespace Prirador.SharePoint.Alert.Templates
 				//обмазка кнопок
 				SPLinkButton lbCreate = (SPLinkButton)toolBarCreate.Buttons.FindControl("lbCreate");
 				if (lbCreate != null)
-					lbCreate.Text = AlertHelper.GetLocalizedString("NewAlertSubscription");
+					lbCreate.Text = PriradorHelper.GetResourceString("NewAlertSubscription");
 
 				SPLinkButton lbSave = (SPLinkButton)toolBarSaveBack.Buttons.FindControl("lbSave");
 				if (lbSave != null)
-					lbSave.Text = AlertHelper.GetLocalizedString("SaveSubscription");
+					lbSave.Text = PriradorHelper.GetResourceString("SaveSubscription");
 
 				SPLinkButton lbBack = (SPLinkButton)toolBarSaveBack.Buttons.FindControl("lbBack");
 				if (lbBack != null)
-					lbBack.Text = AlertHelper.GetLocalizedString("CancelSubscription");
+					lbBack.Text = PriradorHelper.GetResourceString("CancelSubscription");
 
 				//строим меню
 				bool needToCreate = false;
@@ -270,11 +270,11 @@ namespace Prirador.SharePoint.Alert.Templates
 				MenuItemTemplate myEditMenuItem = (MenuItemTemplate)myMenu.FindControl("editMenu");
 				if (myEditMenuItem == null)
 				{
-					myEditMenuItem = new MenuItemTemplate(AlertHelper.GetLocalizedString("EditItem"), this.Page.ResolveUrl("/_layouts/images/edit.gif"));
+					myEditMenuItem = new MenuItemTemplate(PriradorHelper.GetResourceString("EditItem"), this.Page.ResolveUrl("/_layouts/images/edit.gif"));
 				}
 				else
 				{
-					myEditMenuItem.Text = AlertHelper.GetLocalizedString("EditItem");
+					myEditMenuItem.Text = PriradorHelper.GetResourceString("EditItem");
 				}
 				myEditMenuItem.ID = "editMenu";
 				myEditMenuItem.ClientOnClickUsingPostBackEvent = lbEditItem.ID + ",%" + ItemIDColName + "%";
@@ -285,14 +285,14 @@ namespace Prirador.SharePoint.Alert.Templates
 				MenuItemTemplate myDelMenuItem = (MenuItemTemplate)myMenu.FindControl("delMenu");
 				if (myDelMenuItem == null)
 				{
-					myDelMenuItem = new MenuItemTemplate(AlertHelper.GetLocalizedString("DeleteItem"), this.Page.ResolveUrl("/_layouts/images/delete.gif"));
+					myDelMenuItem = new MenuItemTemplate(PriradorHelper.GetResourceString("DeleteItem"), this.Page.ResolveUrl("/_layouts/images/delete.gif"));
 				}
 				else
 				{
-					myDelMenuItem.Text = AlertHelper.GetLocalizedString("DeleteItem");
+					myDelMenuItem.Text = PriradorHelper.GetResourceString("DeleteItem");
 				}
 				myDelMenuItem.ID = "delMenu";
-				myDelMenuItem.ClientOnClickPostBackConfirmation = AlertHelper.GetLocalizedString("DeleteSubscriptionWarning");
+				myDelMenuItem.ClientOnClickPostBackConfirmation = PriradorHelper.GetResourceString("DeleteSubscriptionWarning");
 
 				myDelMenuItem.ClientOnClickUsingPostBackEvent = lbDeleteItem.ID + ",%" + ItemIDColName + "%";
 				if (needToCreate)
@@ -303,19 +303,19 @@ namespace Prirador.SharePoint.Alert.Templates
 
 				//создаем колонки
 				SPMenuField colTitle = new SPMenuField();
-				colTitle.HeaderText = AlertHelper.GetLocalizedString("TitleColumn");
-				colTitle.TextFields = AlertHelper.GetTitleColName();
+				colTitle.HeaderText = PriradorHelper.GetResourceString("TitleColumn");
+				colTitle.TextFields = PriradorHelper.GetTitleFieldName();
 				colTitle.MenuTemplateId = "TitleListMenu";
 				colTitle.TokenNameAndValueFields = ItemIDColName + "=" + ItemIDColName;
-				colTitle.SortExpression = AlertHelper.GetTitleColName();
+				colTitle.SortExpression = PriradorHelper.GetTitleFieldName();
 				grdMain.Columns.Add(colTitle);
 			}
 			else
 			{
 				//кнопка создать - скрываем
 				SPBoundField col1 = new SPBoundField();
-				col1.DataField = AlertHelper.GetTitleColName();
-				col1.HeaderText = AlertHelper.GetLocalizedString("TitleColumn");
+				col1.DataField = PriradorHelper.GetTitleFieldName();
+				col1.HeaderText = PriradorHelper.GetResourceString("TitleColumn");
 				grdMain.Columns.Add(col1);
 
 				SPLinkButton lbCreate = (SPLinkButton)toolBarCreate.Buttons.FindControl("lbCreate");
@@ -327,43 +327,43 @@ namespace Prirador.SharePoint.Alert.Templates
 				if (litWarning != null)
 				{
 					litWarning.ForeColor = Color.Red;
-					litWarning.Text = AlertHelper.GetLocalizedString("OnlySiteAdminWarning");
+					litWarning.Text = PriradorHelper.GetResourceString("OnlySiteAdminWarning");
 				}
 			}
 
 			SPBoundField col2 = new SPBoundField();
 			col2.DataField = "Alert List Name";
-			col2.HeaderText = AlertHelper.GetLocalizedString("AlertListNameColumn");
+			col2.HeaderText = PriradorHelper.GetResourceString("AlertListNameColumn");
 			grdMain.Columns.Add(col2);
 
 			SPBoundField col22 = new SPBoundField();
 			col22.DataField = "Alert List Site Path";
-			col22.HeaderText = AlertHelper.GetLocalizedString("AlertListSitePathColumn");
+			col22.HeaderText = PriradorHelper.GetResourceString("AlertListSitePathColumn");
 			grdMain.Columns.Add(col22);
 
 			SPBoundField col3 = new SPBoundField();
-			col3.DataField = AlertHelper.GetCreatedByColName();
-			col3.HeaderText = AlertHelper.GetLocalizedString("CreatedByColumn");
+			col3.DataField = PriradorHelper.GetCreatedByFieldName();
+			col3.HeaderText = PriradorHelper.GetResourceString("CreatedByColumn");
 			grdMain.Columns.Add(col3);
 
 			SPBoundField col4 = new SPBoundField();
 			col4.DataField = "Alert Status";
-			col4.HeaderText = AlertHelper.GetLocalizedString("AlertStatusColumn");
+			col4.HeaderText = PriradorHelper.GetResourceString("AlertStatusColumn");
 			grdMain.Columns.Add(col4);
 
 			SPBoundField col5 = new SPBoundField();
 			col5.DataField = "Last Run Date";
-			col5.HeaderText = AlertHelper.GetLocalizedString("LastRunDateColumn");
+			col5.HeaderText = PriradorHelper.GetResourceString("LastRunDateColumn");
 			grdMain.Columns.Add(col5);
 
 			SPBoundField col6 = new SPBoundField();
 			col6.DataField = "Last Run Status";
-			col6.HeaderText = AlertHelper.GetLocalizedString("LastRunStatusColumn");
+			col6.HeaderText = PriradorHelper.GetResourceString("LastRunStatusColumn");
 			grdMain.Columns.Add(col6);
 
 			SPBoundField col7 = new SPBoundField();
-			col7.DataField = AlertHelper.GetItemIDColName();
-			col7.HeaderText = AlertHelper.GetLocalizedString("IDColumn");
+			col7.DataField = PriradorHelper.GetIDFieldName();
+			col7.HeaderText = PriradorHelper.GetResourceString("IDColumn");
 			grdMain.Columns.Add(col7);
 
 			// binding
@@ -458,10 +458,10 @@ namespace Prirador.SharePoint.Alert.Templates
 			{
 				if (ddWebsContacts.Items.Count > 0 && ddListsContacts.Items.Count > 0)
 				{
-					SPList list = AlertHelper.GetListsOfWeb(ddWebsContacts.SelectedValue)[ddListsContacts.SelectedValue];
+					SPList list = PriradorHelper.WebLists(ddWebsContacts.SelectedValue)[ddListsContacts.SelectedValue];
 					foreach (SPField field in list.Fields)
 					{
-						if (AlertHelper.IsInsertableField(field))
+						if (PriradorHelper.ShowField(field))
 						{
 							DataRow row = dataTable.NewRow();
 							row["ID"] = field.InternalName;
@@ -485,7 +485,7 @@ namespace Prirador.SharePoint.Alert.Templates
 			}
 			else
 			{
-				AlertHelper.FillDefaultPhoneFields(dataTable);
+				PriradorHelper.LoadWssUserProfile(dataTable);
 			}
 
 			DataView view = dataTable.DefaultView;
@@ -546,7 +546,7 @@ namespace Prirador.SharePoint.Alert.Templates
 
 		private void ListOfListsFromWeb_Initialization()
 		{
-			ddLists.DataSource = AlertHelper.GetListsOfWeb(ddWebs.SelectedValue);
+			ddLists.DataSource = PriradorHelper.WebLists(ddWebs.SelectedValue);
 			ddLists.DataTextField = "Title";
 			ddLists.DataValueField = "Title";
 			ddLists.DataBind();
@@ -555,7 +555,7 @@ namespace Prirador.SharePoint.Alert.Templates
 		//Contacts
 		private void ListOfListsFromWebTemplate2_Initialization()
 		{
-            ddListsContacts.DataSource = AlertHelper.GetListsForTemplate(ddWebsContacts.SelectedValue, SPListTemplateType.Contacts);
+            ddListsContacts.DataSource = PriradorHelper.WebLists(ddWebsContacts.SelectedValue, SPListTemplateType.Contacts);
 			ddListsContacts.DataBind();
 		}
 
@@ -563,7 +563,7 @@ namespace Prirador.SharePoint.Alert.Templates
 		{
 			if (ddWebs.SelectedItem != null && ddLists.SelectedItem != null)
 			{
-				ddAlertListView.DataSource = AlertHelper.GetListsOfWeb(ddWebs.SelectedValue)[ddLists.SelectedValue].Views;
+				ddAlertListView.DataSource = PriradorHelper.WebLists(ddWebs.SelectedValue)[ddLists.SelectedValue].Views;
 				ddAlertListView.DataBind();
 			}
 			ddAlertListView.Items.Insert(0, new ListItem("", ""));
@@ -575,7 +575,7 @@ namespace Prirador.SharePoint.Alert.Templates
 		{
 			if (ddWebs.SelectedItem != null && ddLists.SelectedItem != null)
 			{
-                SPList list = AlertHelper.GetListsOfWeb(ddWebs.SelectedValue)[ddLists.SelectedValue];
+                SPList list = PriradorHelper.WebLists(ddWebs.SelectedValue)[ddLists.SelectedValue];
 
 				DataTable dataTable = new DataTable();
 				dataTable.Columns.Add(new DataColumn("DisplayName", typeof(string)));
@@ -606,7 +606,7 @@ namespace Prirador.SharePoint.Alert.Templates
 		{
 			if (ddWebs.SelectedItem != null && ddLists.SelectedItem != null)
 			{
-                SPList list = AlertHelper.GetListsOfWeb(ddWebs.SelectedValue)[ddLists.SelectedValue];
+                SPList list = PriradorHelper.WebLists(ddWebs.SelectedValue)[ddLists.SelectedValue];
 
                 DataTable dataTable = new DataTable();
                 dataTable.Columns.Add(new DataColumn("DisplayName", typeof(string)));
@@ -641,88 +641,88 @@ namespace Prirador.SharePoint.Alert.Templates
 		protected void ChangeLabels()
 		{
 			//list groups
-			ltrTitle.Text = AlertHelper.GetLocalizedString("AlertTitleLabel");
-			ltrEnabled.Text = AlertHelper.GetLocalizedString("StatusLabel");
-			ltrTargetWeb.Text = AlertHelper.GetLocalizedString("TargetWebLabel");
-			ltrList.Text = AlertHelper.GetLocalizedString("TargetListLabel");
-			ltrTrigger.Text = AlertHelper.GetLocalizedString("TriggerLabel");
-			ltrEmailFreq.Text = AlertHelper.GetLocalizedString("FrequencyLabel");
-			cbCombineSumNotif.Text = " " + AlertHelper.GetLocalizedString("CombineLabel");
-			ltrQueryType.Text = AlertHelper.GetLocalizedString("QueryTypeLabel");
+			ltrTitle.Text = PriradorHelper.GetResourceString("AlertTitleLabel");
+			ltrEnabled.Text = PriradorHelper.GetResourceString("StatusLabel");
+			ltrTargetWeb.Text = PriradorHelper.GetResourceString("TargetWebLabel");
+			ltrList.Text = PriradorHelper.GetResourceString("TargetListLabel");
+			ltrTrigger.Text = PriradorHelper.GetResourceString("TriggerLabel");
+			ltrEmailFreq.Text = PriradorHelper.GetResourceString("FrequencyLabel");
+			cbCombineSumNotif.Text = " " + PriradorHelper.GetResourceString("CombineLabel");
+			ltrQueryType.Text = PriradorHelper.GetResourceString("QueryTypeLabel");
 
-			ltrRecipType.Text = AlertHelper.GetLocalizedString("RecipientTypeLabel");
-			ltrRecipTypeHelp.Text = AlertHelper.GetLocalizedString("RecipientTypeHelpLabel");
-			ltrFixedRecip.Text = AlertHelper.GetLocalizedString("RecipientListLabel");
-			ltrFixedListMess.Text = AlertHelper.GetLocalizedString("FixedListHelpLabel");
+			ltrRecipType.Text = PriradorHelper.GetResourceString("RecipientTypeLabel");
+			ltrRecipTypeHelp.Text = PriradorHelper.GetResourceString("RecipientTypeHelpLabel");
+			ltrFixedRecip.Text = PriradorHelper.GetResourceString("RecipientListLabel");
+			ltrFixedListMess.Text = PriradorHelper.GetResourceString("FixedListHelpLabel");
 
-			ltrSpUsers.Text = AlertHelper.GetLocalizedString("SelectUsersLabel");
-			btnAddUser.Text = AlertHelper.GetLocalizedString("AddToListLabel");
+			ltrSpUsers.Text = PriradorHelper.GetResourceString("SelectUsersLabel");
+			btnAddUser.Text = PriradorHelper.GetResourceString("AddToListLabel");
 
-			ltrMessTemplate.Text = AlertHelper.GetLocalizedString("MessageTemplateLabel");
+			ltrMessTemplate.Text = PriradorHelper.GetResourceString("MessageTemplateLabel");
 			ltrMessTemplateType.Text = "";
 
 			switch (ddTriggerType.SelectedValue)
 			{
 				case "1":
-					ltrMessTemplateType.Text = AlertHelper.GetLocalizedString("TemplateTypeCreation");
+					ltrMessTemplateType.Text = PriradorHelper.GetResourceString("TemplateTypeCreation");
 					break;
 				case "2":
-					ltrMessTemplateType.Text = AlertHelper.GetLocalizedString("TemplateTypeModification");
+					ltrMessTemplateType.Text = PriradorHelper.GetResourceString("TemplateTypeModification");
 					break;
 				case "3":
-					ltrMessTemplateType.Text = AlertHelper.GetLocalizedString("TemplateTypeCreateModification");
+					ltrMessTemplateType.Text = PriradorHelper.GetResourceString("TemplateTypeCreateModification");
 					break;
 				case "4":
-					ltrMessTemplateType.Text = AlertHelper.GetLocalizedString("TemplateTypeRemind");
+					ltrMessTemplateType.Text = PriradorHelper.GetResourceString("TemplateTypeRemind");
 					break;
 				case "5":
-					ltrMessTemplateType.Text = AlertHelper.GetLocalizedString("TemplateTypeColumnChange");
+					ltrMessTemplateType.Text = PriradorHelper.GetResourceString("TemplateTypeColumnChange");
 					break;
 				case "6":
-					ltrMessTemplateType.Text = AlertHelper.GetLocalizedString("TemplateTypeDeletion");
+					ltrMessTemplateType.Text = PriradorHelper.GetResourceString("TemplateTypeDeletion");
 					break;
 			}
 
-			ltrSubject.Text = AlertHelper.GetLocalizedString("SubjectLabel");
-			ltrMessBody.Text = AlertHelper.GetLocalizedString("MessageLabel");
-			lblHelp.Text = String.Format(AlertHelper.GetLocalizedString("MessageTemplateHelp"),
+			ltrSubject.Text = PriradorHelper.GetResourceString("SubjectLabel");
+			ltrMessBody.Text = PriradorHelper.GetResourceString("MessageLabel");
+			lblHelp.Text = String.Format(PriradorHelper.GetResourceString("MessageTemplateHelp"),
 				"javascript:InsertHTML('{sitelink}')", "{sitelink}",
 				"javascript:InsertHTML('{itemlink}')", "{itemlink}",
 				"javascript:InsertHTML('{itemurl}')", "{itemurl}",
                 "javascript:InsertHTML('{subject}')", "{subject}");
 
-			ltrContactsListSite.Text = AlertHelper.GetLocalizedString("ContactListLabel");
-			ltrContactsList.Text = AlertHelper.GetLocalizedString("ContactListNameLabel");
-			ltrContactsListView.Text = AlertHelper.GetLocalizedString("ContactListViewLabel");
-			ltrContactsListViewWarning.Text = AlertHelper.GetLocalizedString("ContactListViewWarning");
+			ltrContactsListSite.Text = PriradorHelper.GetResourceString("ContactListLabel");
+			ltrContactsList.Text = PriradorHelper.GetResourceString("ContactListNameLabel");
+			ltrContactsListView.Text = PriradorHelper.GetResourceString("ContactListViewLabel");
+			ltrContactsListViewWarning.Text = PriradorHelper.GetResourceString("ContactListViewWarning");
 
-			ltrAllGroupsRecepients.Text = AlertHelper.GetLocalizedString("GroupNameLabel");
+			ltrAllGroupsRecepients.Text = PriradorHelper.GetResourceString("GroupNameLabel");
 
-			ltrAlertListView.Text = AlertHelper.GetLocalizedString("ListViewLabel");
+			ltrAlertListView.Text = PriradorHelper.GetResourceString("ListViewLabel");
 
 			// Edit Item tabs
-			GeneralLink.Text = "<span class=\"additional-background\"><span class=\"menu-item-text\">" + AlertHelper.GetLocalizedString("GeneralTab") + "</span></span>";
+			GeneralLink.Text = "<span class=\"additional-background\"><span class=\"menu-item-text\">" + PriradorHelper.GetResourceString("GeneralTab") + "</span></span>";
 
-			RecepientsLink.Text = "<span class=\"additional-background\"><span class=\"menu-item-text\">" + AlertHelper.GetLocalizedString("RecipientsTab") + "</span></span>";
+			RecepientsLink.Text = "<span class=\"additional-background\"><span class=\"menu-item-text\">" + PriradorHelper.GetResourceString("RecipientsTab") + "</span></span>";
 
-			MessageLink.Text = "<span class=\"additional-background\"><span class=\"menu-item-text\">" + AlertHelper.GetLocalizedString("MessageViewTab") + "</span></span>";
+			MessageLink.Text = "<span class=\"additional-background\"><span class=\"menu-item-text\">" + PriradorHelper.GetResourceString("MessageViewTab") + "</span></span>";
 
-			OptionsLink.Text = "<span class=\"additional-background\"><span class=\"menu-item-text\">" + AlertHelper.GetLocalizedString("OptionsTab") + "</span></span>";
+			OptionsLink.Text = "<span class=\"additional-background\"><span class=\"menu-item-text\">" + PriradorHelper.GetResourceString("OptionsTab") + "</span></span>";
 
-			ltrExternalHostPath.Text = AlertHelper.GetLocalizedString("ExternalHostPathLabel");
-			ltrExternalHostPathHelp.Text = AlertHelper.GetLocalizedString("ExternalHostPathHelpLabel");
+			ltrExternalHostPath.Text = PriradorHelper.GetResourceString("ExternalHostPathLabel");
+			ltrExternalHostPathHelp.Text = PriradorHelper.GetResourceString("ExternalHostPathHelpLabel");
 
 			// Options
-			ltrUseScheduling.Text = AlertHelper.GetLocalizedString("AlertProcessingScheduleLabel");
-			ltrStartTime.Text = AlertHelper.GetLocalizedString("StartTimeLabel");
-			ltrEndTime.Text = AlertHelper.GetLocalizedString("EndTimeLabel");
-			cbUseScheduling.Text = " " + AlertHelper.GetLocalizedString("UseCustomScheduleLabel");
-			ltrStartMessage.Text = AlertHelper.GetLocalizedString("StartTimeHelpLabel");
-			ltrEndMessage.Text = AlertHelper.GetLocalizedString("EndTimeHelpLabel");
+			ltrUseScheduling.Text = PriradorHelper.GetResourceString("AlertProcessingScheduleLabel");
+			ltrStartTime.Text = PriradorHelper.GetResourceString("StartTimeLabel");
+			ltrEndTime.Text = PriradorHelper.GetResourceString("EndTimeLabel");
+			cbUseScheduling.Text = " " + PriradorHelper.GetResourceString("UseCustomScheduleLabel");
+			ltrStartMessage.Text = PriradorHelper.GetResourceString("StartTimeHelpLabel");
+			ltrEndMessage.Text = PriradorHelper.GetResourceString("EndTimeHelpLabel");
 
 			//message template vars
 			StringBuilder s = new StringBuilder();
-			s.AppendFormat(@"<table cellpadding='1' border='0'><tr><td colspan='2'>{0}</td></tr>", AlertHelper.GetLocalizedString("UseTheseTemplatesLabel"));
+			s.AppendFormat(@"<table cellpadding='1' border='0'><tr><td colspan='2'>{0}</td></tr>", PriradorHelper.GetResourceString("UseTheseTemplatesLabel"));
 			s.Append(@"<tr><td><a style='text-decoration:none' href=""javascript:InsertHTML('{sitelink}')"">{sitelink}</a></td><td></td></tr>");
 			s.Append(@"<tr><td><a style='text-decoration:none' href=""javascript:InsertHTML('{itemlink}')"">{itemlink}</a></td><td></td></tr>");
 			s.Append(@"<tr><td><a style='text-decoration:none' href=""javascript:InsertHTML('{itemurl}')"">{itemurl}</a></td><td></td></tr>");
@@ -731,7 +731,7 @@ namespace Prirador.SharePoint.Alert.Templates
 
 			if (this.ddWebs.SelectedItem != null && this.ddLists.SelectedItem != null)
 			{
-				SPList list = AlertHelper.GetListsOfWeb(this.ddWebs.SelectedValue)[this.ddLists.SelectedValue];
+				SPList list = PriradorHelper.WebLists(this.ddWebs.SelectedValue)[this.ddLists.SelectedValue];
 				if (list.Fields.ContainsField("fRecurrence"))
 				{
 					s.Append(@"<tr><td><a style='text-decoration:none' href=""javascript:InsertHTML('{eventlink}')"">{eventlink}</a></td><td></td></tr>");
@@ -745,7 +745,7 @@ namespace Prirador.SharePoint.Alert.Templates
 
 				foreach (SPField fld in list.Fields)
 				{
-					if (AlertHelper.IsInsertableField(fld))
+					if (PriradorHelper.ShowField(fld))
 					{
 						s.Append(@"<tr><td>");
 						s.AppendFormat(@"<a style='text-decoration:none' href=""javascript:InsertHTML('{{{0}}}')"">{{{0}}}</a>", fld.InternalName);
@@ -775,25 +775,25 @@ namespace Prirador.SharePoint.Alert.Templates
 
 			ltrQuickInsert.Text = s.ToString();
 
-			ltrSelectCommunication.Text = AlertHelper.GetLocalizedString("CommunicationTypeLabel");
-			ltrSmsPhoneField.Text = AlertHelper.GetLocalizedString("PhoneNumberFieldLabel");
-			ltrSmsPhoneFieldHelp.Text = AlertHelper.GetLocalizedString("PhoneNumberFieldHelpLabel");
+			ltrSelectCommunication.Text = PriradorHelper.GetResourceString("CommunicationTypeLabel");
+			ltrSmsPhoneField.Text = PriradorHelper.GetResourceString("PhoneNumberFieldLabel");
+			ltrSmsPhoneFieldHelp.Text = PriradorHelper.GetResourceString("PhoneNumberFieldHelpLabel");
 
-			ltrLookupRecipientsType.Text = AlertHelper.GetLocalizedString("LookupRecipientsType");
-			ltrLookupRecipientField.Text = AlertHelper.GetLocalizedString("LookupRecipientField");
-			lblLookupRecFieldHelp.Text = AlertHelper.GetLocalizedString("LookupRecipientFieldHelp");
+			ltrLookupRecipientsType.Text = PriradorHelper.GetResourceString("LookupRecipientsType");
+			ltrLookupRecipientField.Text = PriradorHelper.GetResourceString("LookupRecipientField");
+			lblLookupRecFieldHelp.Text = PriradorHelper.GetResourceString("LookupRecipientFieldHelp");
 
-			ltrRemindSettings.Text = AlertHelper.GetLocalizedString("RemindTypeSettings");
-			ltrRemindUnit.Text = AlertHelper.GetLocalizedString("RemindTypeUnit");
-			ltrRemindDueField.Text = AlertHelper.GetLocalizedString("RemindField");
-			ltrWeekDays.Text = AlertHelper.GetLocalizedString("SchedWeekDays");
-			ltrRemindGeneralType.Text = AlertHelper.GetLocalizedString("GenRemindType");
-			ltrRemindTomorrow.Text = AlertHelper.GetLocalizedString("TomorrowRemindTime");
+			ltrRemindSettings.Text = PriradorHelper.GetResourceString("RemindTypeSettings");
+			ltrRemindUnit.Text = PriradorHelper.GetResourceString("RemindTypeUnit");
+			ltrRemindDueField.Text = PriradorHelper.GetResourceString("RemindField");
+			ltrWeekDays.Text = PriradorHelper.GetResourceString("SchedWeekDays");
+			ltrRemindGeneralType.Text = PriradorHelper.GetResourceString("GenRemindType");
+			ltrRemindTomorrow.Text = PriradorHelper.GetResourceString("TomorrowRemindTime");
 
-			cbIncludeAttachments.Text = " " + AlertHelper.GetLocalizedString("IncludeAttachments");
+			cbIncludeAttachments.Text = " " + PriradorHelper.GetResourceString("IncludeAttachments");
 
-			ltrHeaderBody.Text = AlertHelper.GetLocalizedString("HeaderLabel");
-			ltrFooterBody.Text = AlertHelper.GetLocalizedString("FooterLabel");
+			ltrHeaderBody.Text = PriradorHelper.GetResourceString("HeaderLabel");
+			ltrFooterBody.Text = PriradorHelper.GetResourceString("FooterLabel");
 		}
 
 		#region Grid and DataSource
@@ -806,7 +806,7 @@ namespace Prirador.SharePoint.Alert.Templates
 				{
 					using (SPWeb venueWeb = site.OpenWeb())
 					{
-						string ItemIDColName = AlertHelper.GetItemIDColName();
+						string ItemIDColName = PriradorHelper.GetIDFieldName();
 						grdMain.DataKeyNames = new string[] { ItemIDColName };
 
 						grdMain.DataSource = GetDataSource(venueWeb);
@@ -854,7 +854,7 @@ namespace Prirador.SharePoint.Alert.Templates
 						if (!string.IsNullOrEmpty(status))
 						{
 							e.Row.Cells[4].Text = status == "1" ?
-								AlertHelper.GetLocalizedString("AlertStatusEnable") : AlertHelper.GetLocalizedString("AlertStatusDisable");
+								PriradorHelper.GetResourceString("AlertStatusEnable") : PriradorHelper.GetResourceString("AlertStatusDisable");
 						}
 					}
 				}
@@ -971,11 +971,11 @@ namespace Prirador.SharePoint.Alert.Templates
 			ddStartHour.Enabled = ddStartMin.Enabled = ddEndHour.Enabled = ddEndMin.Enabled =
 				cbWeekDays.Enabled = cbUseScheduling.Checked;
 
-			trSubject1.Visible = trSubject2.Visible = (rbCommType.SelectedValue == CommunicationType.Email.ToString());
-			trSmsPhoneField.Visible = (rbCommType.SelectedValue != CommunicationType.Email.ToString());
-			txtSmsBody.Visible = (rbCommType.SelectedValue != CommunicationType.Email.ToString());
-			ftbEditorPlace.Visible = rbCommType.SelectedValue == CommunicationType.Email.ToString();
-			cbIncludeAttachments.Visible = (rbCommType.SelectedValue == CommunicationType.Email.ToString());
+			trSubject1.Visible = trSubject2.Visible = (rbCommType.SelectedValue == CommunicationType.SMTP.ToString());
+			trSmsPhoneField.Visible = (rbCommType.SelectedValue != CommunicationType.SMTP.ToString());
+			txtSmsBody.Visible = (rbCommType.SelectedValue != CommunicationType.SMTP.ToString());
+			ftbEditorPlace.Visible = rbCommType.SelectedValue == CommunicationType.SMTP.ToString();
+			cbIncludeAttachments.Visible = (rbCommType.SelectedValue == CommunicationType.SMTP.ToString());
 
 			// Remind settings
 			if (ddTriggerType.SelectedValue == "4")
@@ -992,7 +992,7 @@ namespace Prirador.SharePoint.Alert.Templates
 			}
 
 			if (cbCombineSumNotif.Enabled && cbCombineSumNotif.Checked
-				&& rbCommType.SelectedValue == CommunicationType.Email.ToString())
+				&& rbCommType.SelectedValue == CommunicationType.SMTP.ToString())
 			{
 				ltrHeaderBody.Visible = true;
 				ftbHeaderEditorPlace.Visible = true;
@@ -1220,7 +1220,7 @@ function InsertHTML(arg)
 		{
             if (ddWebsContacts.SelectedItem != null && ddListsContacts.SelectedItem != null)
 			{
-				ddViwesContacts.DataSource = AlertHelper.GetListsOfWeb(ddWebsContacts.SelectedValue)[ddListsContacts.SelectedValue].Views;
+				ddViwesContacts.DataSource = PriradorHelper.WebLists(ddWebsContacts.SelectedValue)[ddListsContacts.SelectedValue].Views;
 				ddViwesContacts.DataBind();
 			}
 		}
@@ -1235,7 +1235,7 @@ function InsertHTML(arg)
 			ddViwesContacts.Items.Clear();
             if (ddWebsContacts.SelectedItem != null && ddListsContacts.SelectedItem != null)
 			{
-				ddViwesContacts.DataSource = AlertHelper.GetListsOfWeb(ddWebsContacts.SelectedValue)[ddListsContacts.SelectedValue].Views;
+				ddViwesContacts.DataSource = PriradorHelper.WebLists(ddWebsContacts.SelectedValue)[ddListsContacts.SelectedValue].Views;
 				ddViwesContacts.DataBind();
 			}
 		}
@@ -1259,7 +1259,7 @@ function InsertHTML(arg)
 
         void ddRecipType_SelectedIndexChanged(object sender, EventArgs e)
         {
-            if (rbCommType.SelectedValue != CommunicationType.Email.ToString())
+            if (rbCommType.SelectedValue != CommunicationType.SMTP.ToString())
             {
                 bool bDoFieldsInit = true;
                 if (ViewState[RecipTypeViewStateKey] != null)
@@ -1406,7 +1406,7 @@ function InsertHTML(arg)
 
 			if (!this.Page.IsValid)
 			{
-				lblErrorMessage.Text = AlertHelper.GetLocalizedString("GeneralErrorMessage");
+				lblErrorMessage.Text = PriradorHelper.GetResourceString("GeneralErrorMessage");
 				return;
 			}
 
@@ -1416,7 +1416,7 @@ function InsertHTML(arg)
 
 				if (fixedUsers.Length == 0)
 				{
-					lblErrorMessage.Text = AlertHelper.GetLocalizedString("RecipientsErrorMessage");
+					lblErrorMessage.Text = PriradorHelper.GetResourceString("RecipientsErrorMessage");
 					return;
 				}
 			}
@@ -1425,7 +1425,7 @@ function InsertHTML(arg)
 			{
 				if (ddListsContacts.Items.Count == 0)
 				{
-					lblErrorMessage.Text = AlertHelper.GetLocalizedString("RecipientsContactsErrorMessage");
+					lblErrorMessage.Text = PriradorHelper.GetResourceString("RecipientsContactsErrorMessage");
 					return;
 				}
 			}
@@ -1434,7 +1434,7 @@ function InsertHTML(arg)
 			{
 				if (ddLookupRecipientField.Items.Count == 0 || ddLookupRecipientField.SelectedValue == String.Empty)
 				{
-					lblErrorMessage.Text = AlertHelper.GetLocalizedString("RecipientsLookupErrorMessage");
+					lblErrorMessage.Text = PriradorHelper.GetResourceString("RecipientsLookupErrorMessage");
 					return;
 				}
 			}
@@ -1444,41 +1444,41 @@ function InsertHTML(arg)
 			{
 				if (ddRemindDueField.Items.Count == 0 || ddRemindDueField.SelectedValue == String.Empty)
 				{
-					lblErrorMessage.Text = AlertHelper.GetLocalizedString("RemindFieldErrorMessage");
+					lblErrorMessage.Text = PriradorHelper.GetResourceString("RemindFieldErrorMessage");
 					return;
 				}
 			}
 
 			//sms has no subject
-			if (rbCommType.SelectedValue != CommunicationType.Email.ToString())
+			if (rbCommType.SelectedValue != CommunicationType.SMTP.ToString())
 			{
 				txtSubject.Text = "message";
 			}
 
 			if (String.IsNullOrEmpty(txtSubject.Text))
 			{
-				lblErrorMessage.Text = AlertHelper.GetLocalizedString("SubjectErrorMessage");
+				lblErrorMessage.Text = PriradorHelper.GetResourceString("SubjectErrorMessage");
 				return;
 			}
 
-			if (rbCommType.SelectedValue == CommunicationType.Email.ToString()
+			if (rbCommType.SelectedValue == CommunicationType.SMTP.ToString()
 				&& String.IsNullOrEmpty(ftbEditor.Text))
 			{
-				lblErrorMessage.Text = AlertHelper.GetLocalizedString("MailBodyErrorMessage");
+				lblErrorMessage.Text = PriradorHelper.GetResourceString("MailBodyErrorMessage");
 				return;
 			}
 
-			if (rbCommType.SelectedValue != CommunicationType.Email.ToString()
+			if (rbCommType.SelectedValue != CommunicationType.SMTP.ToString()
 				&& String.IsNullOrEmpty(txtSmsBody.Text))
 			{
-				lblErrorMessage.Text = AlertHelper.GetLocalizedString("SmsBodyErrorMessage");
+				lblErrorMessage.Text = PriradorHelper.GetResourceString("SmsBodyErrorMessage");
 				return;
 			}
 
 			if (ddCommunications.Items.Count == 0 && rbList.SelectedValue == "1")
 			{
 				//to prevent enable alerts without Gateways selections or SMTP config
-				lblErrorMessage.Text = AlertHelper.GetLocalizedString("NoCommunicationErrorMessage");
+				lblErrorMessage.Text = PriradorHelper.GetResourceString("NoCommunicationErrorMessage");
 				return;
 			}
 
@@ -1532,7 +1532,7 @@ function InsertHTML(arg)
                             }
                             else
                             {
-                                if (AlertHelper.IsTrialVersion(this) && configList.Items.Count > 1)
+                                if (PriradorHelper.IsTrial(this) && configList.Items.Count > 1)
                                 {
                                     bTrial = true;
                                     venueWeb.AllowUnsafeUpdates = false;
@@ -1544,7 +1544,7 @@ function InsertHTML(arg)
                                 SetDataToListItem(item, CurrentUser);
                                 item[SPBuiltInFieldId.Author] = SPContext.Current.Web.CurrentUser;
 
-                                item["Summary Text"] = AlertHelper.GetLocalizedString("SummarySubjectText");
+                                item["Summary Text"] = PriradorHelper.GetResourceString("SummarySubjectText");
 
                                 item.Update();
                             }
@@ -1560,7 +1560,7 @@ function InsertHTML(arg)
 
 			if (bTrial)
 			{
-				lblErrorMessage.Text = AlertHelper.GetLocalizedString("TrialErrorWarning");
+				lblErrorMessage.Text = PriradorHelper.GetResourceString("TrialErrorWarning");
 				return;
 			}
 			else
@@ -1617,7 +1617,7 @@ function InsertHTML(arg)
             }
 
             item["Summary Notification"] = cbCombineSumNotif.Checked;
-            item["IncludeAttachments"] = (rbCommType.SelectedValue == CommunicationType.Email.ToString() && cbIncludeAttachments.Checked);
+            item["IncludeAttachments"] = (rbCommType.SelectedValue == CommunicationType.SMTP.ToString() && cbIncludeAttachments.Checked);
             item["Query Type"] = rbQueryType.SelectedValue;
             item["Alert List View"] = ddAlertListView.SelectedValue;
 
@@ -1647,11 +1647,11 @@ function InsertHTML(arg)
             }
 
             string sSubject = txtSubject.Text;
-            string sBody = rbCommType.SelectedValue == CommunicationType.Email.ToString() ? ftbEditor.Text : txtSmsBody.Text;
+            string sBody = rbCommType.SelectedValue == CommunicationType.SMTP.ToString() ? ftbEditor.Text : txtSmsBody.Text;
             
             string sHeader = String.Empty;
             string sFooter = String.Empty;
-            if (cbCombineSumNotif.Enabled && cbCombineSumNotif.Checked && rbCommType.SelectedValue == CommunicationType.Email.ToString())
+            if (cbCombineSumNotif.Enabled && cbCombineSumNotif.Checked && rbCommType.SelectedValue == CommunicationType.SMTP.ToString())
             {
                 sHeader = ftbHeaderEditor.Text;
                 sFooter = ftbFooterEditor.Text;
@@ -1732,7 +1732,7 @@ function InsertHTML(arg)
                 ddCommunications.SelectedValue : "-1";
             item["WebPart Added"] = true; // to indicate that only config is not enough
 
-            if (rbCommType.SelectedValue != CommunicationType.Email.ToString()
+            if (rbCommType.SelectedValue != CommunicationType.SMTP.ToString()
                 && ddSmsPhoneField.Items.Count > 0)
             {
                 item["Recipient Source Email Column"] = ddSmsPhoneField.SelectedValue;
@@ -1874,10 +1874,10 @@ function InsertHTML(arg)
 			// select first item 
 			txtTitle.Text = "";
 			rbCommType.Items.Clear();
-            rbCommType.Items.Add(new ListItem(CommunicationType.Email.ToString(), CommunicationType.Email.ToString()));
+            rbCommType.Items.Add(new ListItem(CommunicationType.SMTP.ToString(), CommunicationType.SMTP.ToString()));
             rbCommType.Items.Add(new ListItem(CommunicationType.SMS.ToString(), CommunicationType.SMS.ToString()));
-            rbCommType.Items.Add(new ListItem(AlertHelper.GetLocalizedString("ClickatellGateway"), CommunicationType.Clickatell.ToString()));
-            rbCommType.Items.Add(new ListItem(AlertHelper.GetLocalizedString("OmsGateway"), CommunicationType.OMS.ToString()));
+            rbCommType.Items.Add(new ListItem(PriradorHelper.GetResourceString("ClickatellGateway"), CommunicationType.Clickatell.ToString()));
+            rbCommType.Items.Add(new ListItem(PriradorHelper.GetResourceString("OmsGateway"), CommunicationType.OMS.ToString()));
             rbCommType.Items.Add(new ListItem(CommunicationType.HTTP.ToString(), CommunicationType.HTTP.ToString()));
 			rbCommType.SelectedIndex = 0;
 			rbCommType.Enabled = true;
@@ -1888,24 +1888,24 @@ function InsertHTML(arg)
             AddEmailHandler(CommunicationType.HTTP.ToString(), 4);
 
 			rbLookupRecType.Items.Clear();
-			rbLookupRecType.Items.Add(new ListItem(AlertHelper.GetLocalizedString("LookupRecipientsType1"), "in SharePoint User Profiles"));
-			rbLookupRecType.Items.Add(new ListItem(AlertHelper.GetLocalizedString("LookupRecipientsType2"), "the Column contains the Column Address"));
+			rbLookupRecType.Items.Add(new ListItem(PriradorHelper.GetResourceString("LookupRecipientsType1"), "in SharePoint User Profiles"));
+			rbLookupRecType.Items.Add(new ListItem(PriradorHelper.GetResourceString("LookupRecipientsType2"), "the Column contains the Column Address"));
 			rbLookupRecType.SelectedIndex = 0;
 
 			ListOfCommunicationsFromContext_Initialization();
 
 			rbList.Items.Clear();
-			rbList.Items.Add(new ListItem(AlertHelper.GetLocalizedString("AlertStatusEnable"), "1"));
-			rbList.Items.Add(new ListItem(AlertHelper.GetLocalizedString("AlertStatusDisable"), "0"));
+			rbList.Items.Add(new ListItem(PriradorHelper.GetResourceString("AlertStatusEnable"), "1"));
+			rbList.Items.Add(new ListItem(PriradorHelper.GetResourceString("AlertStatusDisable"), "0"));
 			rbList.SelectedIndex = 0;
 
-			ddWebs.DataSource = AlertHelper.GetListOfWebs();
+			ddWebs.DataSource = PriradorHelper.AllWebs();
 			ddWebs.DataBind();
-			AlertHelper.SelectItemInDropDownList(ddWebs, SPContext.Current.Web.Url);
+			PriradorHelper.SelectListItem(ddWebs, SPContext.Current.Web.Url);
 
-			ddWebsContacts.DataSource = AlertHelper.GetListOfWebs();
+			ddWebsContacts.DataSource = PriradorHelper.AllWebs();
 			ddWebsContacts.DataBind();
-			AlertHelper.SelectItemInDropDownList(ddWebsContacts, AlertHelper.GetRootWebUrl());
+			PriradorHelper.SelectListItem(ddWebsContacts, PriradorHelper.GetRootWebUrl());
 
 			ListOfListsFromWeb_Initialization();
 			if (ddLists.Items.Count > 0)
@@ -1914,9 +1914,9 @@ function InsertHTML(arg)
 			FilterBuilder_Initialization();
 			AlertListResources_Initialization();
 			LookupRecipientField_Initialization();
-			AlertHelper.SelectItemInDropDownList(ddLookupRecipientField, "");
+			PriradorHelper.SelectListItem(ddLookupRecipientField, "");
 			RemindDueField_Initialization();
-			AlertHelper.SelectItemInDropDownList(ddRemindDueField, "");
+			PriradorHelper.SelectListItem(ddRemindDueField, "");
 
 			ListOfListsFromWebTemplate2_Initialization(); // Contacts
 			if (ddListsContacts.Items.Count > 0)
@@ -1925,60 +1925,60 @@ function InsertHTML(arg)
 			ddViwesContacts.Items.Clear();
 			if (ddWebsContacts.SelectedItem != null && ddListsContacts.SelectedItem != null)
 			{
-				ddViwesContacts.DataSource = AlertHelper.GetListsOfWeb(ddWebsContacts.SelectedValue)[ddListsContacts.SelectedValue].Views;
+				ddViwesContacts.DataSource = PriradorHelper.WebLists(ddWebsContacts.SelectedValue)[ddListsContacts.SelectedValue].Views;
 				ddViwesContacts.DataBind();
 			}
 
 			ddTriggerType.Items.Clear();
-			ddTriggerType.Items.Add(new ListItem(AlertHelper.GetLocalizedString("AlertEventCreated"), "1"));
-			ddTriggerType.Items.Add(new ListItem(AlertHelper.GetLocalizedString("AlertEventModified"), "2"));
-			ddTriggerType.Items.Add(new ListItem(AlertHelper.GetLocalizedString("AlertEventCreatedModified"), "3"));
-			ddTriggerType.Items.Add(new ListItem(AlertHelper.GetLocalizedString("AlertRemindAbout"), "4"));
-			ddTriggerType.Items.Add(new ListItem(AlertHelper.GetLocalizedString("AlertEventDeleted"), "6"));
+			ddTriggerType.Items.Add(new ListItem(PriradorHelper.GetResourceString("AlertEventCreated"), "1"));
+			ddTriggerType.Items.Add(new ListItem(PriradorHelper.GetResourceString("AlertEventModified"), "2"));
+			ddTriggerType.Items.Add(new ListItem(PriradorHelper.GetResourceString("AlertEventCreatedModified"), "3"));
+			ddTriggerType.Items.Add(new ListItem(PriradorHelper.GetResourceString("AlertRemindAbout"), "4"));
+			ddTriggerType.Items.Add(new ListItem(PriradorHelper.GetResourceString("AlertEventDeleted"), "6"));
 			ddTriggerType.SelectedIndex = 0;
 
             ddRemindGeneralType.Items.Clear();
-			ddRemindGeneralType.Items.Add(new ListItem(AlertHelper.GetLocalizedString("SingleReminder"), "0"));
-			ddRemindGeneralType.Items.Add(new ListItem(AlertHelper.GetLocalizedString("AllTomorrowReminder"), "1"));
+			ddRemindGeneralType.Items.Add(new ListItem(PriradorHelper.GetResourceString("SingleReminder"), "0"));
+			ddRemindGeneralType.Items.Add(new ListItem(PriradorHelper.GetResourceString("AllTomorrowReminder"), "1"));
 			ddRemindGeneralType.SelectedIndex = 0;
 
 			ddRemindType.Items.Clear();
-			ddRemindType.Items.Add(new ListItem(AlertHelper.GetLocalizedString("RemindTypeBefore"), "-1"));
-			ddRemindType.Items.Add(new ListItem(AlertHelper.GetLocalizedString("RemindTypeAfter"), "1"));
+			ddRemindType.Items.Add(new ListItem(PriradorHelper.GetResourceString("RemindTypeBefore"), "-1"));
+			ddRemindType.Items.Add(new ListItem(PriradorHelper.GetResourceString("RemindTypeAfter"), "1"));
 			ddRemindType.SelectedIndex = 0;
 
 			txtRemindTime.Text = "60";
 
 			ddEmailFreq.Items.Clear();
-			ddEmailFreq.Items.Add(new ListItem(AlertHelper.GetLocalizedString("EmailFreqImmediately"), "1"));
-			ddEmailFreq.Items.Add(new ListItem(AlertHelper.GetLocalizedString("EmailFreqHour"), "2"));
-			ddEmailFreq.Items.Add(new ListItem(AlertHelper.GetLocalizedString("EmailFreqDay"), "3"));
-			ddEmailFreq.Items.Add(new ListItem(AlertHelper.GetLocalizedString("EmailFreqWeek"), "4"));
+			ddEmailFreq.Items.Add(new ListItem(PriradorHelper.GetResourceString("EmailFreqImmediately"), "1"));
+			ddEmailFreq.Items.Add(new ListItem(PriradorHelper.GetResourceString("EmailFreqHour"), "2"));
+			ddEmailFreq.Items.Add(new ListItem(PriradorHelper.GetResourceString("EmailFreqDay"), "3"));
+			ddEmailFreq.Items.Add(new ListItem(PriradorHelper.GetResourceString("EmailFreqWeek"), "4"));
 			ddEmailFreq.SelectedIndex = 0;
 
 			cbCombineSumNotif.Checked = false;
 
 			rbQueryType.Items.Clear();
-			rbQueryType.Items.Add(new ListItem(AlertHelper.GetLocalizedString("QueryTypeAllItems"), "1"));
-			rbQueryType.Items.Add(new ListItem(AlertHelper.GetLocalizedString("QueryTypeViewItems"), "2"));
-            rbQueryType.Items.Add(new ListItem(AlertHelper.GetLocalizedString("QueryTypeAdvanced"), "3"));
+			rbQueryType.Items.Add(new ListItem(PriradorHelper.GetResourceString("QueryTypeAllItems"), "1"));
+			rbQueryType.Items.Add(new ListItem(PriradorHelper.GetResourceString("QueryTypeViewItems"), "2"));
+            rbQueryType.Items.Add(new ListItem(PriradorHelper.GetResourceString("QueryTypeAdvanced"), "3"));
 			rbQueryType.SelectedIndex = 0;
 
 			ddRecipType.Items.Clear();
-			ddRecipType.Items.Add(new ListItem(AlertHelper.GetLocalizedString("RecepientTypeFixedSet"), "2"));
-			ddRecipType.Items.Add(new ListItem(AlertHelper.GetLocalizedString("RecepientTypeContactList"), "3"));
-			ddRecipType.Items.Add(new ListItem(AlertHelper.GetLocalizedString("RecepientTypeMembers"), "4"));
-			ddRecipType.Items.Add(new ListItem(AlertHelper.GetLocalizedString("RecepientTypeSendMe"), "5"));
-            ddRecipType.Items.Add(new ListItem(AlertHelper.GetLocalizedString("RecepientTypeLookup"), "6"));
-            AlertHelper.SelectItemInDropDownList(ddRecipType, "5");
+			ddRecipType.Items.Add(new ListItem(PriradorHelper.GetResourceString("RecepientTypeFixedSet"), "2"));
+			ddRecipType.Items.Add(new ListItem(PriradorHelper.GetResourceString("RecepientTypeContactList"), "3"));
+			ddRecipType.Items.Add(new ListItem(PriradorHelper.GetResourceString("RecepientTypeMembers"), "4"));
+			ddRecipType.Items.Add(new ListItem(PriradorHelper.GetResourceString("RecepientTypeSendMe"), "5"));
+            ddRecipType.Items.Add(new ListItem(PriradorHelper.GetResourceString("RecepientTypeLookup"), "6"));
+            PriradorHelper.SelectListItem(ddRecipType, "5");
 
 			txtFixedList.Text = "";
             lbSpUsers.Items.Clear();
-            ListItem[] userItems = AlertHelper.GetListOfUserItems();
+            ListItem[] userItems = PriradorHelper.GetRootWebAllUsers();
             lbSpUsers.Items.AddRange(userItems);
 
             ddAllGroupRecepients.Items.Clear();
-            ListItem[] groupsItems = AlertHelper.GetListOfGroups();
+            ListItem[] groupsItems = PriradorHelper.GetRootWebSiteGroups();
             ddAllGroupRecepients.Items.AddRange(groupsItems);
 
 			txtSubject.Text = "";
@@ -1988,7 +1988,7 @@ function InsertHTML(arg)
 
 			TimeLists_Initialization();
 			SmsPhoneField_Initialization();
-			AlertHelper.SelectItemInDropDownList(ddSmsPhoneField, "WorkPhone");
+			PriradorHelper.SelectListItem(ddSmsPhoneField, "WorkPhone");
 
 			#region Начально подготовим форму выбора времени запуска тикера
 			cbWeekDays.Items.Clear();
@@ -2019,27 +2019,27 @@ function InsertHTML(arg)
                             SPList configList = venueWeb.Lists["Prirador Alert Subscription List"];
                             SPListItem item = configList.GetItemById(intCurrentItemID);
                             txtTitle.Text = GetTextFieldValue(item[SPBuiltInFieldId.Title]);
-                            AlertHelper.SelectItemInList(rbCommType, GetTextFieldValue(item["CommunicationType"]));
+                            PriradorHelper.SelectListItem(rbCommType, GetTextFieldValue(item["CommunicationType"]));
                             //to prevent rebinding wrong stuff on Type change - added to handle SMS/HTTP fileds
                             ListOfCommunicationsFromContext_Initialization();
                             rbCommType.Enabled = false; // only inefficient on later reconfiguration
 
                             if (item["Communication"] != null)
                             {
-                                AlertHelper.SelectItemInDropDownList(ddCommunications, GetTextFieldValue(item["Communication"]));
+                                PriradorHelper.SelectListItem(ddCommunications, GetTextFieldValue(item["Communication"]));
                             }
                             if (item["Alert Status"] != null)
                             {
-                                AlertHelper.SelectItemInList(rbList, GetTextFieldValue(item["Alert Status"]));
+                                PriradorHelper.SelectListItem(rbList, GetTextFieldValue(item["Alert Status"]));
                             }
                             if (item["Alert List Site Path"] != null)
                             {
-                                AlertHelper.SelectItemInDropDownList(ddWebs, GetTextFieldValue(item["Alert List Site Path"]));
+                                PriradorHelper.SelectListItem(ddWebs, GetTextFieldValue(item["Alert List Site Path"]));
                                 ListOfListsFromWeb_Initialization();
                             }
                             if (item["Alert List"] != null)
                             {
-                                AlertHelper.SelectItemInDropDownList(ddLists, GetTextFieldValue(item["Alert List"]));
+                                PriradorHelper.SelectListItem(ddLists, GetTextFieldValue(item["Alert List"]));
                             }
 
                             //CAML query creator
@@ -2053,48 +2053,48 @@ function InsertHTML(arg)
                             AlertListResources_Initialization();
                             if (item["Alert List View"] != null)
                             {
-                                AlertHelper.SelectItemInDropDownList(ddAlertListView, GetTextFieldValue(item["Alert List View"]));
+                                PriradorHelper.SelectListItem(ddAlertListView, GetTextFieldValue(item["Alert List View"]));
                             }
 
                             if (item["Recipient Lookup Type"] != null)
                             {
-                                AlertHelper.SelectItemInList(rbLookupRecType, GetTextFieldValue(item["Recipient Lookup Type"]));
+                                PriradorHelper.SelectListItem(rbLookupRecType, GetTextFieldValue(item["Recipient Lookup Type"]));
                             }
                             LookupRecipientField_Initialization();
                             RemindDueField_Initialization();
 
                             if (item["RemindDueField"] != null)
                             {
-                                AlertHelper.SelectItemInDropDownList(ddRemindDueField, GetTextFieldValue(item["RemindDueField"]));
+                                PriradorHelper.SelectListItem(ddRemindDueField, GetTextFieldValue(item["RemindDueField"]));
                             }
 
                             if (item["Alert Event"] != null)
                             {
-                                AlertHelper.SelectItemInDropDownList(ddTriggerType, GetTextFieldValue(item["Alert Event"]));
+                                PriradorHelper.SelectListItem(ddTriggerType, GetTextFieldValue(item["Alert Event"]));
                             }
 
                             int iRemind;
                             if (item["Email Frequency"] != null)
                             {
-                                AlertHelper.SelectItemInDropDownList(ddRemindGeneralType, "0");
+                                PriradorHelper.SelectListItem(ddRemindGeneralType, "0");
 
                                 if (ddTriggerType.SelectedValue == "4")
                                 {
                                     iRemind = GetIntFieldValue(item["Email Frequency"], 60);
                                     if (iRemind < 0)
                                     {
-                                        AlertHelper.SelectItemInDropDownList(ddRemindType, "-1");
+                                        PriradorHelper.SelectListItem(ddRemindType, "-1");
                                         txtRemindTime.Text = Math.Abs(iRemind).ToString();
                                     }
                                     else
                                     {
-                                        AlertHelper.SelectItemInDropDownList(ddRemindType, "1");
+                                        PriradorHelper.SelectListItem(ddRemindType, "1");
                                         txtRemindTime.Text = iRemind.ToString();
                                     }
                                 }
                                 else
                                 {
-                                    AlertHelper.SelectItemInDropDownList(ddEmailFreq, GetTextFieldValue(item["Email Frequency"]));
+                                    PriradorHelper.SelectListItem(ddEmailFreq, GetTextFieldValue(item["Email Frequency"]));
                                 }
                             }
 
@@ -2103,12 +2103,12 @@ function InsertHTML(arg)
                                 DateTime RemindForDate = DateTime.Parse(item["RemindForDateDateTime"].ToString(), CultureInfo.InvariantCulture);
                                 if (RemindForDate > DateTime.MinValue)
                                 {
-                                    AlertHelper.SelectItemInDropDownList(ddRemindGeneralType, "1");
+                                    PriradorHelper.SelectListItem(ddRemindGeneralType, "1");
                                     DateTime tomorrow = DateTime.Today;
                                     DateTime RemindForDateParser = new DateTime(tomorrow.Year, DateTime.Today.Month, DateTime.Today.Day).AddHours(RemindForDate.Hour).AddMinutes(RemindForDate.Minute);
                                     RemindForDateParser = RemindForDateParser.ToLocalTime();
-                                    AlertHelper.SelectItemInDropDownList(ddTomHour, RemindForDateParser.Hour.ToString());
-                                    AlertHelper.SelectItemInDropDownList(ddTomMins, RemindForDateParser.Minute.ToString());
+                                    PriradorHelper.SelectListItem(ddTomHour, RemindForDateParser.Hour.ToString());
+                                    PriradorHelper.SelectListItem(ddTomMins, RemindForDateParser.Minute.ToString());
                                 }
                             }
 
@@ -2122,19 +2122,19 @@ function InsertHTML(arg)
                             }
                             if (item["Query Type"] != null)
                             {
-                                AlertHelper.SelectItemInList(rbQueryType, GetTextFieldValue(item["Query Type"]));
+                                PriradorHelper.SelectListItem(rbQueryType, GetTextFieldValue(item["Query Type"]));
                             }
 
                             if (item["Recipient Type"] != null)
                             {
-                                AlertHelper.SelectItemInDropDownList(ddRecipType, GetTextFieldValue(item["Recipient Type"]));
+                                PriradorHelper.SelectListItem(ddRecipType, GetTextFieldValue(item["Recipient Type"]));
 
                                 SmsPhoneField_Initialization();
-                                AlertHelper.SelectItemInDropDownList(ddSmsPhoneField, "WorkPhone");
-                                if (rbCommType.SelectedValue != CommunicationType.Email.ToString()
+                                PriradorHelper.SelectListItem(ddSmsPhoneField, "WorkPhone");
+                                if (rbCommType.SelectedValue != CommunicationType.SMTP.ToString()
                                     && item["Recipient Source Email Column"] != null)
                                 {
-                                    AlertHelper.SelectItemInDropDownList(ddSmsPhoneField, GetTextFieldValue(item["Recipient Source Email Column"]));
+                                    PriradorHelper.SelectListItem(ddSmsPhoneField, GetTextFieldValue(item["Recipient Source Email Column"]));
                                 }
                             }
 
@@ -2207,21 +2207,21 @@ function InsertHTML(arg)
                                 case "3": // FromContacts
                                     if (item["Recipient List Site Path"] != null)
                                     {
-                                        AlertHelper.SelectItemInDropDownList(ddWebsContacts, GetTextFieldValue(item["Recipient List Site Path"]));
+                                        PriradorHelper.SelectListItem(ddWebsContacts, GetTextFieldValue(item["Recipient List Site Path"]));
                                         ListOfListsFromWebTemplate2_Initialization();
 
                                         if (item["Recipient Source Name"] != null)
                                         {
-                                            AlertHelper.SelectItemInDropDownList(ddListsContacts, GetTextFieldValue(item["Recipient Source Name"]));
+                                            PriradorHelper.SelectListItem(ddListsContacts, GetTextFieldValue(item["Recipient Source Name"]));
                                         }
                                         ddViwesContacts.Items.Clear();
                                         if (ddListsContacts.Items.Count > 0)
                                         {
-                                            ddViwesContacts.DataSource = AlertHelper.GetListsOfWeb(ddWebsContacts.SelectedValue)[ddListsContacts.SelectedValue].Views;
+                                            ddViwesContacts.DataSource = PriradorHelper.WebLists(ddWebsContacts.SelectedValue)[ddListsContacts.SelectedValue].Views;
                                             ddViwesContacts.DataBind();
                                             if (item["Recipient Contacts View"] != null)
                                             {
-                                                AlertHelper.SelectItemInDropDownList(ddViwesContacts, GetTextFieldValue(item["Recipient Contacts View"]));
+                                                PriradorHelper.SelectListItem(ddViwesContacts, GetTextFieldValue(item["Recipient Contacts View"]));
                                             }
                                         }
                                     }
@@ -2229,7 +2229,7 @@ function InsertHTML(arg)
                                 case "4": // FromGrp
                                     if (item["Recipient Source Name"] != null)
                                     {
-                                        AlertHelper.SelectItemInDropDownList(ddAllGroupRecepients, GetTextFieldValue(item["Recipient Source Name"]));
+                                        PriradorHelper.SelectListItem(ddAllGroupRecepients, GetTextFieldValue(item["Recipient Source Name"]));
                                     }
                                     break;
                                 case "5": // FromCurUser
@@ -2237,7 +2237,7 @@ function InsertHTML(arg)
                                 case "6": // FromLookup
                                     if (item["Recipient Lookup Alert Source"] != null)
                                     {
-                                        AlertHelper.SelectItemInDropDownList(ddLookupRecipientField, GetTextFieldValue(item["Recipient Lookup Alert Source"]));
+                                        PriradorHelper.SelectListItem(ddLookupRecipientField, GetTextFieldValue(item["Recipient Lookup Alert Source"]));
                                     }
                                     break;
                             }
@@ -2258,8 +2258,8 @@ function InsertHTML(arg)
                                 DateTime startTemplate = DateTime.Today.AddHours(start.Hour).AddMinutes(start.Minute);
                                 startTemplate = startTemplate.ToLocalTime();
 
-                                AlertHelper.SelectItemInDropDownList(ddStartHour, ((int)startTemplate.Hour).ToString());
-                                AlertHelper.SelectItemInDropDownList(ddStartMin, ((int)startTemplate.Minute).ToString());
+                                PriradorHelper.SelectListItem(ddStartHour, ((int)startTemplate.Hour).ToString());
+                                PriradorHelper.SelectListItem(ddStartMin, ((int)startTemplate.Minute).ToString());
                             }
 
                             if (item["Admin Daily End Time"] != null)
@@ -2269,8 +2269,8 @@ function InsertHTML(arg)
                                 DateTime startTemplate = new DateTime(DateTime.Today.Year, DateTime.Today.Month, DateTime.Today.Day).AddHours(start.Hour).AddMinutes(start.Minute);
                                 startTemplate = startTemplate.ToLocalTime();
 
-                                AlertHelper.SelectItemInDropDownList(ddEndHour, ((int)startTemplate.Hour).ToString());
-                                AlertHelper.SelectItemInDropDownList(ddEndMin, ((int)startTemplate.Minute).ToString());
+                                PriradorHelper.SelectListItem(ddEndHour, ((int)startTemplate.Hour).ToString());
+                                PriradorHelper.SelectListItem(ddEndMin, ((int)startTemplate.Minute).ToString());
                             }
 
                             string sWeeks = String.Empty;

@@ -385,12 +385,12 @@ namespace Prirador.SharePoint.AlertWebPart.Services
                                                 QueryType = (a[ConfigListHelper.DeleteSpaces("Query Type")] ?? "0").ToString(),
                                                 Schedule = (a[ConfigListHelper.DeleteSpaces("Sent Message Frequency")] ?? "0").ToString(),
                                                 Recipients = string.Join("; ", GetRecipients(web, a).Where(r => !string.IsNullOrWhiteSpace(r.Value)).Select(r => r.Text.Replace(" ", "-")).ToArray()),
-                                                CreatedBy = BuildUserLink(web, a, Prirador.SharePoint.Alert.AlertHelper.GetCreatedByPropName()),
+                                                CreatedBy = BuildUserLink(web, a, "Author"),
                                                 AlertStatus = (string)a[AlertStatusColumnId],
                                                 LastRunStatus = (string)a[LastRunStatusColumnId],
                                                 LastRunDate = (DateTime)(a[LastRunDateColumnId] ?? DateTime.MinValue),
                                                 NextPageItemId = items.Count() > pageSize ? (items.Take(pageSize + 1).LastOrDefault()).ID : 0,
-                                                CanEdit = IsHasControlItemPermissions(web, a, Prirador.SharePoint.Alert.AlertHelper.GetCreatedByPropName(), currenUser),
+                                                CanEdit = IsHasControlItemPermissions(web, a, "Author", currenUser),
                                                 ExternalHostPath = this.ExternalHostPath
                                             };
                                             return curDic;
@@ -716,7 +716,7 @@ namespace Prirador.SharePoint.AlertWebPart.Services
                         {
                             foreach (SPField field in web.Lists[listId].Fields)
                             {
-                                if (Prirador.SharePoint.Alert.AlertHelper.IsPhoneField(field))
+                                if (PriradorHelper.ShowField(field))
                                 {
                                     result.Add(new DropDownItem { Text = field.Title, Value = field.InternalName });
                                 }
@@ -735,7 +735,7 @@ namespace Prirador.SharePoint.AlertWebPart.Services
                     {
                         foreach (SPField field in site.RootWeb.SiteUserInfoList.Fields)
                         {
-                            if (Prirador.SharePoint.Alert.AlertHelper.IsPhoneField(field))
+                            if (PriradorHelper.ShowField(field))
                             {
                                 result.Add(new DropDownItem { Text = field.Title, Value = field.InternalName });
                             }
@@ -937,7 +937,7 @@ namespace Prirador.SharePoint.AlertWebPart.Services
                                 {
                                     result.Id = item.ID;
                                     result.UniqId = item.UniqueId;
-                                    result.CanEdit = IsHasControlItemPermissions(web, item, Prirador.SharePoint.Alert.AlertHelper.GetCreatedByPropName(), curUser);
+                                    result.CanEdit = IsHasControlItemPermissions(web, item, "Author", curUser);
                                     result.Common = new ItemDataCommon
                                     {
                                         AlertTitle = CheckToStringNull(item[SPBuiltInFieldId.Title]),

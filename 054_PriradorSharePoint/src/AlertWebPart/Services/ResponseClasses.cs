@@ -209,6 +209,10 @@ namespace Prirador.SharePoint.AlertWebPart.Services
         public bool UseSeparateEmails { get; set; }
         public string ExternalHostPath { get; set; }
         public CustomQueryLine[] CustomQueryLines { get; set; }
+        /// <summary>The window in which alerts are sent, in a time zone (an id of TimeZoneInfo); the data service saves and reads them.</summary>
+        public string SendingAlertItemsTimeZoneId { get; set; }
+        public DateTime SendingAlertItemsStart { get; set; }
+        public DateTime SendingAlertItemsEnd { get; set; }
     }
     public class DropDownItem
     {

@@ -17,8 +17,6 @@ using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Administration.Claims;
 using System.Web.Script.Services;
 using System.IO;
-using Prirador.SharePoint.Alert.Log;
-using Prirador.SharePoint.Alert.Model;
 using System.Net.Mail;
 using System.Net;
 
@@ -80,7 +78,7 @@ namespace Prirador.SharePoint.AlertWebPart.Services
                 else
                     if (item.Status == "changed") { CommunicationList.UpdateCommListItem(settings.ID, settings.Title, settings.IsDefault, settings.CType, settings.UseDefaultOutgoing, settings.ServerHost, settings.ServerPort, settings.UseSecurity, settings.FromContact, settings.AddressRange, settings.UseCredentials, settings.UserLogin, settings.UserPassword, settings.SerializeParams()); continue; }
                     else
-                        if (item.Status == "new") { CommunicationList.AddCommunicationSettings(HelperAlert.GetAbsoluteUrl(), settings.Title, settings.IsDefault, settings.CType, settings.UseDefaultOutgoing, settings.ServerHost, settings.ServerPort, settings.UseSecurity, settings.FromContact, settings.AddressRange, settings.UseCredentials, settings.UserLogin, settings.UserPassword, settings.SerializeParams()); continue; }
+                        if (item.Status == "new") { CommunicationList.AddCommunicationSettings(PriradorHelper.GetRootWebUrl(), settings.Title, settings.IsDefault, settings.CType, settings.UseDefaultOutgoing, settings.ServerHost, settings.ServerPort, settings.UseSecurity, settings.FromContact, settings.AddressRange, settings.UseCredentials, settings.UserLogin, settings.UserPassword, settings.SerializeParams()); continue; }
                         else
                             if (item.Status == "deleted") { CommunicationList.DeleteCommunicationSettings(settings.ID); continue; }
             }
@@ -123,7 +121,7 @@ namespace Prirador.SharePoint.AlertWebPart.Services
 
             foreach (PropertyInfo property in properties)
             {
-                property.SetValue(resource, HelperAlert.GetResource(property.Name), null);
+                property.SetValue(resource, PriradorHelper.GetResourceString(property.Name), null);
             }
             return resource;
         }
@@ -132,7 +130,7 @@ namespace Prirador.SharePoint.AlertWebPart.Services
         [WebMethod]
         public string[] GetRootWebSiteGroups()
         {
-            return HelperAlert.GetWebGroups();
+            return PriradorHelper.GetRootWebSiteGroups().Select(g => g.Value).ToArray();
         }
 
         [WebMethod]
@@ -183,12 +181,12 @@ namespace Prirador.SharePoint.AlertWebPart.Services
         [ScriptMethod(ResponseFormat = ResponseFormat.Json, UseHttpGet = true)]
         public LicenseDto GetLicense()
         {
-            HelperAlert.SetCulture("1033.English");
+            PriradorHelper.AddCurrentLocalizationToContext("1033.English");
             var lic = new VLicense();
             var license = lic.GetLicenseDto();
 
-            license.AboutLicenseActivated = HelperAlert.GetResource("AboutLicenseActivated");
-            license.AboutLicenseNotFound = HelperAlert.GetResource("AboutLicenseNotFound");
+            license.AboutLicenseActivated = PriradorHelper.GetResourceString("AboutLicenseActivated");
+            license.AboutLicenseNotFound = PriradorHelper.GetResourceString("AboutLicenseNotFound");
 
             return license;
         }
@@ -218,7 +216,7 @@ namespace Prirador.SharePoint.AlertWebPart.Services
             page.name = web.Substring(0, web.IndexOf(","));
             web = web.Substring(web.IndexOf("Version="));
             page.version = web.Substring(0, web.IndexOf(","));
-            page.productVersion = String.Format("{0} ({1:yyyy.MM.dd})", HelperAlert.GetProductVersion(), buildDate);
+            page.productVersion = String.Format("{0} ({1:yyyy.MM.dd})", PriradorHelper.ProductVersionString(), buildDate);
             if (webPartAssembly.GetCustomAttributes(typeof(AssemblyCopyrightAttribute), false).Length > 0)
             {
                 page.copyright = ((AssemblyCopyrightAttribute)webPartAssembly.GetCustomAttributes(typeof(AssemblyCopyrightAttribute), false)[0]).Copyright;
@@ -287,22 +285,22 @@ namespace Prirador.SharePoint.AlertWebPart.Services
         [WebMethod]
         public TestLetterResult TestLetter(TestLetterDto settings)
         {
-            string subject = HelperAlert.GetResource("TestEmailSubject");
-            string body = HelperAlert.GetResource("TestEmailBody");
+            string subject = PriradorHelper.GetResourceString("TestEmailSubject");
+            string body = PriradorHelper.GetResourceString("TestEmailBody");
 
             if (string.IsNullOrEmpty(settings.TestTo))
-                return new TestLetterResult() { Result = false, Message = HelperAlert.GetResource("ToFieldWarning") };
+                return new TestLetterResult() { Result = false, Message = PriradorHelper.GetResourceString("ToFieldWarning") };
 
             if (settings.UseDefaultOutgoing)
             {
                 try
                 {
                     SPUtility.SendEmail(SPContext.Current.Web, true, true, settings.TestTo, subject, body);
-                    return new TestLetterResult() { Result = true, Message = HelperAlert.GetResource("TestEmailSuccess") + " " + settings.TestTo };
+                    return new TestLetterResult() { Result = true, Message = PriradorHelper.GetResourceString("TestEmailSuccess") + " " + settings.TestTo };
                 }
                 catch (Exception ex)
                 {
-                    return new TestLetterResult() { Result = false, Message = HelperAlert.GetResource("TestEmailFailed") + ex.Message };
+                    return new TestLetterResult() { Result = false, Message = PriradorHelper.GetResourceString("TestEmailFailed") + ex.Message };
                 }
             }
 
@@ -331,11 +329,11 @@ namespace Prirador.SharePoint.AlertWebPart.Services
             try
             {
                 client.Send(message);
-                return new TestLetterResult() { Result = true, Message = HelperAlert.GetResource("TestEmailSuccess") + " " + settings.TestTo };
+                return new TestLetterResult() { Result = true, Message = PriradorHelper.GetResourceString("TestEmailSuccess") + " " + settings.TestTo };
             }
             catch (Exception ex)
             {
-                return new TestLetterResult() { Result = false, Message = HelperAlert.GetResource("TestEmailFailed") + ex.Message };
+                return new TestLetterResult() { Result = false, Message = PriradorHelper.GetResourceString("TestEmailFailed") + ex.Message };
             }
         }
 

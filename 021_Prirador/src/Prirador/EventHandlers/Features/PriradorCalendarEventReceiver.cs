@@ -4,7 +4,6 @@ using System.Xml;
 using Microsoft.SharePoint;
 using System.Runtime.InteropServices;
 using Microsoft.SharePoint.Administration;
-using Prirador.Licensing.Trial;
 using Prirador.Licensing.Registration;
 
 namespace Prirador.EventHandlers.Features
@@ -32,9 +31,9 @@ namespace Prirador.EventHandlers.Features
             var xmlDoc = new XmlDocument();
             xmlDoc.Load(filePath);
 
-            var sg = new SkyGrid();
+            var sg = new ProductRegistration();
             // Register Free Edition or Trial Edition  
-            sg.RegisterTrialLicenses(xmlDoc.OuterXml);
+            sg.AddProducts(xmlDoc.OuterXml);
         }
 
         /// <summary>
@@ -48,7 +47,7 @@ namespace Prirador.EventHandlers.Features
             var xmlDoc = new XmlDocument();
             xmlDoc.Load(filePath);
 
-            var sg = new SkyGrid();
+            var sg = new ProductRegistration();
             sg.RemoveProducts(xmlDoc.OuterXml);
         }
     }

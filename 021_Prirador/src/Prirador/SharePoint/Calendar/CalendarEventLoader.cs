@@ -281,7 +281,7 @@ namespace Prirador.SharePoint.Calendar
                         // events leave the string empty.
                         if (!event1.IsAllDay && date1.Date == date2.Date)
                         {
-                            timeString = ײ.FormatTimeRange(date1, date2, noMove, e);
+                            timeString = Utilities.FormatTimeRange(date1, date2, noMove, e);
                         }
                         else if (!event1.IsAllDay)
                         {
@@ -313,7 +313,7 @@ namespace Prirador.SharePoint.Calendar
             }
             catch (Exception ex)
             {
-                ק.LogError(ex.ToString());
+                Logger.LogError(ex.ToString());
             }
 
             return calendarEvents.ToArray();

@@ -7,7 +7,6 @@ using Microsoft.SharePoint.BusinessData.SharedService;
 using Microsoft.BusinessData.Runtime;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
-using Microsoft.SharePoint.BusinessData.Administration;
 
 namespace Prirador.SharePoint.Calendar
 {
@@ -142,7 +141,7 @@ namespace Prirador.SharePoint.Calendar
                                     // holds whatever the CalendarEvent default is.
                                     if (!cEvent.IsAllDay && dtFrom.Date == dtTo.Date)
                                     {
-                                        strTime = Localizations.FormatTimeRange(dtFrom, dtTo, ShowZeroesOnMultiday, openEditFormAction);
+                                        strTime = Utilities.FormatTimeRange(dtFrom, dtTo, ShowZeroesOnMultiday, openEditFormAction);
                                     }
                                     else if (!cEvent.IsAllDay)
                                     {

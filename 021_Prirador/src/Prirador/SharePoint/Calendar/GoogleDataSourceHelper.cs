@@ -122,7 +122,7 @@ namespace Prirador.SharePoint.Calendar
             }
             catch (Exception ex)
             {
-                ULSLogger.LogError("VCalendar load google events: " + ex.ToString());
+                Logger.LogError("VCalendar load google events: " + ex.ToString());
             }
 
             return list.ToArray();
@@ -196,7 +196,7 @@ namespace Prirador.SharePoint.Calendar
                 }
                 catch (Exception ex)
                 {
-                    ULSLogger.LogError("VCalendar load google events: " + ex.ToString());
+                    Logger.LogError("VCalendar load google events: " + ex.ToString());
                 }
             }
 
@@ -276,7 +276,7 @@ namespace Prirador.SharePoint.Calendar
             {
                 if (!IsAllDay && (evStart.Date == evEnd.Date))
                 {
-                    TimeString = Constant.FormatTimeRange(evStart, evEnd, ShowZeroesOnMultiday, filter);
+                    TimeString = Utilities.FormatTimeRange(evStart, evEnd, ShowZeroesOnMultiday, filter);
                 }
                 else if (!IsAllDay)
                 {
@@ -448,7 +448,7 @@ namespace Prirador.SharePoint.Calendar
                 }
                 catch (Exception ex)
                 {
-                    ULSLogger.LogError("VCalendar update google event failed: " + ex.ToString());
+                    Logger.LogError("VCalendar update google event failed: " + ex.ToString());
                 }
             }
         }
@@ -498,7 +498,7 @@ namespace Prirador.SharePoint.Calendar
                 }
                 catch (Exception ex)
                 {
-                    ULSLogger.LogError("VCalendar create google event failed: " + ex.ToString());
+                    Logger.LogError("VCalendar create google event failed: " + ex.ToString());
                 }
             }
         }
@@ -534,7 +534,7 @@ namespace Prirador.SharePoint.Calendar
                 }
                 catch (Exception ex)
                 {
-                    ULSLogger.LogError("VCalendar create google event failed: " + ex.ToString());
+                    Logger.LogError("VCalendar create google event failed: " + ex.ToString());
                 }
             }
         }

@@ -225,7 +225,7 @@ namespace Prirador.SharePoint.Calendar
                                 {
                                     web.AllowUnsafeUpdates = false;
                                     siteCollection.AllowUnsafeUpdates = false;
-                                    ExceptionLogger.LogError(ex.ToString() + (ex.InnerException != null ? " Inner Ex:" + ex.InnerException.ToString() : ""));
+                                    Logger.LogError(ex.ToString() + (ex.InnerException != null ? " Inner Ex:" + ex.InnerException.ToString() : ""));
                                 }
                             }
                             web.AllowUnsafeUpdates = false;
@@ -483,7 +483,7 @@ namespace Prirador.SharePoint.Calendar
                                         }
                                         catch (Exception ex)
                                         {
-                                            ExceptionLogger.LogError(String.Format("VACC saving new item form, fin: '{0}', tp: '{1}', ex: '{2}'.", c.FieldInternalName, c.FieldType, ex.ToString()));
+                                            Logger.LogError(String.Format("VACC saving new item form, fin: '{0}', tp: '{1}', ex: '{2}'.", c.FieldInternalName, c.FieldType, ex.ToString()));
                                         }
                                     }
                                 }
@@ -497,7 +497,7 @@ namespace Prirador.SharePoint.Calendar
                             }
                             catch (Exception ex)
                             {
-                                ExceptionLogger.LogError("VACC create new item splist: " + ex.ToString() + (ex.InnerException != null ? "; InnerEx: " + ex.InnerException.ToString() : ""));
+                                Logger.LogError("VACC create new item splist: " + ex.ToString() + (ex.InnerException != null ? "; InnerEx: " + ex.InnerException.ToString() : ""));
                                 web.AllowUnsafeUpdates = false;
                             }
                             web.AllowUnsafeUpdates = false;
@@ -646,7 +646,7 @@ namespace Prirador.SharePoint.Calendar
                                 }
                                 catch (Exception ex)
                                 {
-                                    ExceptionLogger.LogError(string.Format("VACC saving new item form, fin: '{0}', tp: '{1}', ex: '{2}'.", c.FieldInternalName, c.FieldType, ex.ToString()));
+                                    Logger.LogError(string.Format("VACC saving new item form, fin: '{0}', tp: '{1}', ex: '{2}'.", c.FieldInternalName, c.FieldType, ex.ToString()));
                                 }
                             }
                         }
@@ -658,7 +658,7 @@ namespace Prirador.SharePoint.Calendar
                     }
                     catch (Exception ex)
                     {
-                        ExceptionLogger.LogError("VACC create new item splist: " + ex.ToString() + (ex.InnerException != null ? "; InnerEx: " + ex.InnerException.ToString() : ""));
+                        Logger.LogError("VACC create new item splist: " + ex.ToString() + (ex.InnerException != null ? "; InnerEx: " + ex.InnerException.ToString() : ""));
                         web.AllowUnsafeUpdates = false;
                     }
                     web.AllowUnsafeUpdates = false;
@@ -932,7 +932,7 @@ namespace Prirador.SharePoint.Calendar
                 }
                 catch (Exception ex)
                 {
-                    ExceptionLogger.LogError("VCalendar conditional items exception: " + ex.ToString());
+                    Logger.LogError("VCalendar conditional items exception: " + ex.ToString());
                 }
             }
 
@@ -966,7 +966,7 @@ namespace Prirador.SharePoint.Calendar
                                 }
                                 catch (Exception ex)
                                 {
-                                    ExceptionLogger.LogError(string.Format("SPListEx: fRecurrence field exception. itemTitle='{0}'; itemId={1}; {2}",
+                                    Logger.LogError(string.Format("SPListEx: fRecurrence field exception. itemTitle='{0}'; itemId={1}; {2}",
                                             string.IsNullOrEmpty(item.Title) ? "null" : item.Title,
                                             item.ID.ToString(), ex.ToString()));
                                 }
@@ -1009,7 +1009,7 @@ namespace Prirador.SharePoint.Calendar
                 catch (Exception ex)
                 {
                     // A failing item is logged and left out; the other items are still processed.
-                    ExceptionLogger.LogError(string.Format("SPListEx:itemTitle='{0}'; itemId={1}; {2}",
+                    Logger.LogError(string.Format("SPListEx:itemTitle='{0}'; itemId={1}; {2}",
                         string.IsNullOrEmpty(item.Title) ? "null" : item.Title,
                         item.ID.ToString(), ex.ToString()));
                 }
@@ -1098,7 +1098,7 @@ namespace Prirador.SharePoint.Calendar
                 }
                 catch (Exception ex)
                 {
-                    ExceptionLogger.LogError("VCalendar error in processing recurring events: " + ex.ToString());
+                    Logger.LogError("VCalendar error in processing recurring events: " + ex.ToString());
                 }
             }
 
@@ -1118,7 +1118,7 @@ namespace Prirador.SharePoint.Calendar
 
             // Non-recurring events are read-only when the current user cannot write to the list.
             // Recurring occurrences are always passed as read-only further down.
-            if (!CalendarUtils.HasListWriteAccessByUrl(list.ParentWeb.Site.Url, list.ParentWeb.ID, list.ID))
+            if (!Utilities.HasListWriteAccessByUrl(list.ParentWeb.Site.Url, list.ParentWeb.ID, list.ID))
             {
                 spReadOnly = true;
             }
@@ -1262,7 +1262,7 @@ namespace Prirador.SharePoint.Calendar
                 }
                 catch (Exception ex)
                 {
-                    ExceptionLogger.LogError(string.Format("SPListEx: list.Uid={0}; item.ID={1}; item.Title={2}; {3}",
+                    Logger.LogError(string.Format("SPListEx: list.Uid={0}; item.ID={1}; item.Title={2}; {3}",
                         list.ID.ToString(), item.ID.ToString(), string.IsNullOrEmpty(item.Title) ? "null" : item.Title, ex.ToString()));
                 }
             }
@@ -1468,7 +1468,7 @@ namespace Prirador.SharePoint.Calendar
                 // start time, and an all-day event gets no time text.
                 if (!allDayEvent && startTime.Date == endTime.Date)
                 {
-                    timeString = CalendarUtils.FormatTimeRange(startTime, endTime, showZeroesForMultiday, fieldToSort);
+                    timeString = Utilities.FormatTimeRange(startTime, endTime, showZeroesForMultiday, fieldToSort);
                 }
                 else if (!allDayEvent)
                 {
@@ -1877,9 +1877,9 @@ namespace Prirador.SharePoint.Calendar
                 {
                     // With only-pictures on, non-image attachments are left out. Images are marked
                     // as pictures only when preview is allowed.
-                    if (CalendarUtils.IsImageFile(str) || !showAttachmentsOnlyPictures)
+                    if (Utilities.IsImageFile(str) || !showAttachmentsOnlyPictures)
                     {
-                        if (CalendarUtils.IsImageFile(str) && showAttachmentsAllowPreview)
+                        if (Utilities.IsImageFile(str) && showAttachmentsAllowPreview)
                         {
                             TooltipItemClass cl = new TooltipItemClass();
                             cl.IsAttachment = true;
@@ -2118,7 +2118,7 @@ namespace Prirador.SharePoint.Calendar
             }
             catch (Exception ec)
             {
-                ExceptionLogger.LogError("VAC IsAudienceTargetingEnabled: " + ec.ToString());
+                Logger.LogError("VAC IsAudienceTargetingEnabled: " + ec.ToString());
             }
 
             return result;
@@ -2159,7 +2159,7 @@ namespace Prirador.SharePoint.Calendar
                 }
                 catch (Exception ec)
                 {
-                    ExceptionLogger.LogError("VAC IsAudienceTargetingEnabled: " + ec.ToString());
+                    Logger.LogError("VAC IsAudienceTargetingEnabled: " + ec.ToString());
                 }
             }
 

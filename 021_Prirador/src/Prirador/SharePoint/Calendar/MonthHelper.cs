@@ -17,7 +17,7 @@ namespace Prirador.SharePoint.Calendar
             DateTime res = date;
             if (month != null)
             {
-                if (month.DisplayMode == MonthDisplayModeType.Standard)
+                if (month.DisplayMode == MonthDisplayModeType.LeadToFirstMonthDay)
                 {
                     int weeksInMonth = month.WeeksInMonth;
                     // Steps back to the configured first day of the week; this takes at most six
@@ -67,7 +67,7 @@ namespace Prirador.SharePoint.Calendar
             DateTime res = date;
             if (month != null)
             {
-                if (month.DisplayMode == MonthDisplayModeType.Standard)
+                if (month.DisplayMode == MonthDisplayModeType.LeadToFirstMonthDay)
                 {
                     int weeksInMonth = month.WeeksInMonth;
                     DateTime startDate = GetMonthViewStart(month, date);

@@ -242,14 +242,14 @@ namespace Prirador.SharePoint.Calendar
         {
             get
             {
-                return CommonFunc.GetMultiDayViewStart(this, SelectedDate);
+                return MultiDayHelper.GetMultiDayViewStart(this, SelectedDate);
             }
         }
         public DateTime ViewEndDate
         {
             get
             {
-                return CommonFunc.GetMultiDayViewEnd(this, SelectedDate);
+                return MultiDayHelper.GetMultiDayViewEnd(this, SelectedDate);
             }
         }
         [Description("Calendar extension. Default value is null.")]
@@ -978,7 +978,7 @@ namespace Prirador.SharePoint.Calendar
             // Each day column gets an equal share of the width, rounded to two decimals. A week
             // gives 14.29%. DaysCount is never below 1, so this never divides by zero.
             width = 100f / daysCount;
-            DateTime startDate = CommonFunc.GetMultiDayViewStart(this, SelectedDate);
+            DateTime startDate = MultiDayHelper.GetMultiDayViewStart(this, SelectedDate);
             TableRow row = new TableRow();
             DateTime today = DateTime.Now;
             // Today is taken in the site time zone, so the highlighted day follows the site and
@@ -991,7 +991,7 @@ namespace Prirador.SharePoint.Calendar
                 cell.Style.Add(HtmlTextWriterStyle.Width, Math.Round(width, 2).ToString(CultureInfo.InvariantCulture) + "%");
                 if (HeaderStyle != null)
                     if (HeaderStyle.ForeColor != Color.Empty)
-                        cell.Style.Add(HtmlTextWriterStyle.Color, ColorFunc.ColorToHex(HeaderStyle.ForeColor.ToArgb()));
+                        cell.Style.Add(HtmlTextWriterStyle.Color, Utilities.ColorToHex(HeaderStyle.ForeColor.ToArgb()));
 
                 if (startDate.Date == today.Date)
                     if (HeaderTodayBackgroundColor != Color.Empty)
@@ -1023,8 +1023,8 @@ namespace Prirador.SharePoint.Calendar
                         reqDate = startDate.ToString(CultureInfo.CurrentCulture);
 
                     cell.Text = string.Format("<a href={0}{2}>{1}</a>", command, reqDate,
-                      (startDate.Date == today.Date) ? " style='color:" + ColorFunc.ColorToHex(HeaderTodayLinkColor.ToArgb()) + ";'" :
-                                                       HeaderStyle != null ? " style='color:" + ColorFunc.ColorToHex(HeaderStyle.ForeColor.ToArgb()) + ";'" : "");
+                      (startDate.Date == today.Date) ? " style='color:" + Utilities.ColorToHex(HeaderTodayLinkColor.ToArgb()) + ";'" :
+                                                       HeaderStyle != null ? " style='color:" + Utilities.ColorToHex(HeaderStyle.ForeColor.ToArgb()) + ";'" : "");
                 }
                 else
                     if (HeaderDateFormat.Trim().Length > 0)
@@ -1042,7 +1042,7 @@ namespace Prirador.SharePoint.Calendar
                 // plain text when drill-down is off.
                 if (startDate.Date == today.Date)
                     if (HeaderTodayLinkColor != Color.Empty)
-                        cell.Style.Add(HtmlTextWriterStyle.Color, ColorFunc.ColorToHex(HeaderTodayLinkColor.ToArgb()));
+                        cell.Style.Add(HtmlTextWriterStyle.Color, Utilities.ColorToHex(HeaderTodayLinkColor.ToArgb()));
                 row.Cells.Add(cell);
                 startDate = startDate.AddDays(1);
             }
@@ -1118,7 +1118,7 @@ namespace Prirador.SharePoint.Calendar
             grid.ID = ClientID + "_EventBarGrid";
             grid.Style.Add(HtmlTextWriterStyle.BorderCollapse, "separate");
             TableRow gridRow = new TableRow();
-            DateTime gridStartDate = CommonFunc.GetMultiDayViewStart(this, SelectedDate);
+            DateTime gridStartDate = MultiDayHelper.GetMultiDayViewStart(this, SelectedDate);
             DateTime now = DateTime.Now;
             
             if (SPTimeZone != TimeZoneInfo.Local)
@@ -1314,7 +1314,7 @@ namespace Prirador.SharePoint.Calendar
                 column.Style.Add(HtmlTextWriterStyle.BackgroundColor, System.Drawing.ColorTranslator.ToHtml(GridStyle.BackColor));
             column.Attributes.Add("id", ClientID + ClientIDSeparator + "Grid");
 
-            DateTime gridStartDate = CommonFunc.GetMultiDayViewStart(this, SelectedDate);
+            DateTime gridStartDate = MultiDayHelper.GetMultiDayViewStart(this, SelectedDate);
             DateTime today = DateTime.Now;
             if (SPTimeZone != TimeZoneInfo.Local)
                 today = TimeZoneInfo.ConvertTime(today, SPTimeZone);
@@ -1463,8 +1463,8 @@ namespace Prirador.SharePoint.Calendar
             // of SPTimeZone.
             emComponent.AddProperty("ServerUTCOffset", TimeZone.CurrentTimeZone.GetUtcOffset(DateTime.Now).TotalMinutes);
 
-            DateTime viewStartDate = CommonFunc.GetMultiDayViewStart(this, SelectedDate);
-            DateTime viewEndDate = CommonFunc.GetMultiDayViewEnd(this, SelectedDate);
+            DateTime viewStartDate = MultiDayHelper.GetMultiDayViewStart(this, SelectedDate);
+            DateTime viewEndDate = MultiDayHelper.GetMultiDayViewEnd(this, SelectedDate);
 
             // Dates are sent as dot-separated numbers without padding in the invariant culture,
             // for example 2024.3.5.0.0.0. This keeps the format the same across server cultures,

@@ -11,7 +11,6 @@ using System.Xml.Serialization;
 using System.Web.Script.Serialization;
 using Prirador.SharePoint.Calendar;
 using Prirador.SharePoint.Calendar.Templates;
-using Prirador.SharePoint.UI;
 
 namespace Prirador.SharePoint.Calendar
 {
@@ -89,12 +88,12 @@ namespace Prirador.SharePoint.Calendar
 						{
 								// Template colors arrive as "rgb(r,g,b)" strings; an unparsable
 								// color keeps the stored value.
-								calendarWebPart.MultidayTodayBackgroundColor = EmbeddedScriptRegistrator.ParseRgbToArgb(calendarToolPartTemplateBase.Properties["MultidayTodayBackgroundColor"].ToString());
+								calendarWebPart.MultidayTodayBackgroundColor = Utilities.ParseRgbToArgb(calendarToolPartTemplateBase.Properties["MultidayTodayBackgroundColor"].ToString());
 						}
 						catch {}
 						try
 						{
-								calendarWebPart.MultidayHeaderTodayBackgroundColor = EmbeddedScriptRegistrator.ParseRgbToArgb(calendarToolPartTemplateBase.Properties["MultidayHeaderTodayBackgroundColor"].ToString());
+								calendarWebPart.MultidayHeaderTodayBackgroundColor = Utilities.ParseRgbToArgb(calendarToolPartTemplateBase.Properties["MultidayHeaderTodayBackgroundColor"].ToString());
 						}
 						catch {}
 						calendarWebPart.MultidayShowZeroInTimeString = Boolean.Parse(calendarToolPartTemplateBase.Properties["MultidayShowZeroInTimeString"].ToString());

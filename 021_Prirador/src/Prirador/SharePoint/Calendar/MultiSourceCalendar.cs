@@ -1641,9 +1641,9 @@ namespace Prirador.SharePoint.Calendar
 		/// </summary>
 		private string thisAssembly = Assembly.GetExecutingAssembly().FullName;
 
-		ResourceManager htmlTemplates = new ResourceManager("Prirador.SharePoint.AjaxCalendar.AjaxCalendar.Resources.ItemHtmlTemplates", Assembly.GetExecutingAssembly());
-		ResourceManager itemMappings = new ResourceManager("Prirador.SharePoint.AjaxCalendar.AjaxCalendar.Resources.ItemMappings", Assembly.GetExecutingAssembly());
-		ResourceManager exceptionManager = new ResourceManager("Prirador.SharePoint.AjaxCalendar.AjaxCalendar.Resources.ExceptionMessages", Assembly.GetExecutingAssembly());
+		ResourceManager htmlTemplates = new ResourceManager("Prirador.SharePoint.PriradorCalendar.Resources.ItemHtmlTemplates", Assembly.GetExecutingAssembly());
+		ResourceManager itemMappings = new ResourceManager("Prirador.SharePoint.PriradorCalendar.Resources.ItemMappings", Assembly.GetExecutingAssembly());
+		ResourceManager exceptionManager = new ResourceManager("Prirador.SharePoint.PriradorCalendar.Resources.ExceptionMessages", Assembly.GetExecutingAssembly());
 		
 		private ScriptManager scriptManager;
 		

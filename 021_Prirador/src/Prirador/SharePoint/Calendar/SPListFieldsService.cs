@@ -75,7 +75,7 @@ namespace Prirador.SharePoint.Calendar
                                             SPFieldChoice cfield = field as SPFieldChoice;
                                             bool allowFillIn = cfield.FillInChoice;
                                             bool allowMultiple = cfield.AllowMultipleValues;
-                                            StringCollection values = cfield.Choices;
+                                            StringCollection values = new StringCollection(); values.AddRange(cfield.Choices.ToArray());
                                             if (!cfield.Required && !allowMultiple)
                                                 values.Insert(0, "");
                                             ChoiceFieldOptions cfvs = new ChoiceFieldOptions(allowFillIn, allowMultiple, values);
@@ -287,7 +287,7 @@ namespace Prirador.SharePoint.Calendar
         [ScriptMethod(ResponseFormat = ResponseFormat.Json)]
         public Spfx.ListItem[] GetSiteGroups()
         {
-            LocaleHelper.SetDefaultLocale();
+            CalendarHelpers.SetDefaultLocale();
             var result = new List<Spfx.ListItem>();
             var context = SPContext.Current;
             SPSecurity.RunWithElevatedPrivileges(delegate ()
@@ -307,7 +307,7 @@ namespace Prirador.SharePoint.Calendar
         [ScriptMethod(ResponseFormat = ResponseFormat.Json)]
         public Spfx.ListItem[] GetSiteUsers()
         {
-            LocaleHelper.SetDefaultLocale();
+            CalendarHelpers.SetDefaultLocale();
             var result = new List<Spfx.ListItem>();
             var context = SPContext.Current;
             SPSecurity.RunWithElevatedPrivileges(delegate ()

@@ -12,7 +12,7 @@ using System.Web.Script.Serialization;
 using System.Runtime.Serialization.Json;
 using System.Security;
 using System.Security.Principal;
-using Prirador.SharePoint.Services.Lists;
+using Prirador.SharePoint.MiniCalendar.Services.Lists;
 using System.ServiceModel;
 using Microsoft.SharePoint;
 
@@ -268,7 +268,7 @@ namespace Prirador.SharePoint.Calendar
 									// get an empty time string.
 									if (!evt.IsAllDay && itStart.Date == itEnd.Date)
 									{
-										eventTime = SharePointHelper.FormatTimeRange(itStart, itEnd, showZeroesOnMultiday, timeZone);
+										eventTime = Utilities.FormatTimeRange(itStart, itEnd, showZeroesOnMultiday, timeZone);
 									}
 									else if (!evt.IsAllDay)
 									{
@@ -438,14 +438,14 @@ namespace Prirador.SharePoint.Calendar
 						}
 						catch (Exception ex)
 						{
-							LoggerController.LogError(ex.ToString());
+							Logger.LogError(ex.ToString());
 						}
 					}
 				}
 			}
 			catch (Exception ex)
 			{
-				LoggerController.LogError(ex.ToString());
+				Logger.LogError(ex.ToString());
 			}
 
 			// Put back the caller's setting, whether or not the query succeeded.
@@ -486,7 +486,7 @@ namespace Prirador.SharePoint.Calendar
 			}
 			catch (Exception ex)
 			{
-				LoggerController.LogError("SPWSDataSource: I. " + ex.ToString());
+				Logger.LogError("SPWSDataSource: I. " + ex.ToString());
 				error = ex.Message;
 			}
 			return ctList;
@@ -556,7 +556,7 @@ namespace Prirador.SharePoint.Calendar
 			}
 			catch (Exception ex)
 			{
-				LoggerController.LogError("SPWSDataSource: II. " + ex.ToString());
+				Logger.LogError("SPWSDataSource: II. " + ex.ToString());
 			}
 			return ctFields;
 		}
@@ -617,7 +617,7 @@ namespace Prirador.SharePoint.Calendar
 			}
 			catch (Exception ex)
 			{
-				LoggerController.LogError("SPWSDataSource: III. " + ex.ToString());
+				Logger.LogError("SPWSDataSource: III. " + ex.ToString());
 			}
 			return ctFields;
 		}
@@ -656,7 +656,7 @@ namespace Prirador.SharePoint.Calendar
 			}
 			catch (Exception ex)
 			{
-				LoggerController.LogError("SPWSDataSource: IV. " + ex.ToString());
+				Logger.LogError("SPWSDataSource: IV. " + ex.ToString());
 			}
 			if (ctViews == null)
 			{

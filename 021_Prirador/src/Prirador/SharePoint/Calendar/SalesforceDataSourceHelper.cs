@@ -140,7 +140,7 @@ namespace Prirador.SharePoint.Calendar
             {
                 if (start.Date == end.Date && !calendarItem.IsAllDay)
                 {
-                    timeString = ExchangeDataSourceHelper.FormatTimeRange(start, end, showZero, timeZone);
+                    timeString = Utilities.FormatTimeRange(start, end, showZero, timeZone);
                 }
                 else if (!calendarItem.IsAllDay)
                 {

@@ -17,20 +17,6 @@ using System.Collections.Generic;
 
 namespace Prirador.SharePoint.Calendar
 {
-	/// <summary>
-	/// Task view scale type.
-	/// </summary>
-	public enum TaskScaleType
-	{
-		/// <summary>
-		/// Displayed days will be fixed widthed.
-		/// </summary>
-		Day = 1,
-		/// <summary>
-		/// Displayed days will be adjusted by hour grid.
-		/// </summary>
-		Hour = 0
-	};
 
 
 	/// <summary>
@@ -1344,7 +1330,7 @@ namespace Prirador.SharePoint.Calendar
 							headerDate = string.Format("<a href={0}{2}>{1}</a>", viewLink, title,
 								(this.HeaderStyle != null && this.HeaderStyle.ForeColor != null) ? (" style='color:" +
 								((validDate.Date == currentDateTime.Date) ? ColorTranslator.ToHtml(this.HeaderTodayDateColor) :
-								CalendarUtility.ColorToHex(this.HeaderStyle.ForeColor.ToArgb())) + ";" + "'") : (""));
+								Utilities.ColorToHex(this.HeaderStyle.ForeColor.ToArgb())) + ";" + "'") : (""));
 						}
 						else
 						{
@@ -1391,7 +1377,7 @@ namespace Prirador.SharePoint.Calendar
 							headerDate = string.Format("<a href={0}{2}>{1}</a>", viewLink, title,
 								(this.HeaderStyle != null && this.HeaderStyle.ForeColor != null) ? (" style='color:" +
 								((validDate.Date == currentDateTime.Date) ? ColorTranslator.ToHtml(this.HeaderTodayDateColor) :
-								CalendarUtility.ColorToHex(this.HeaderStyle.ForeColor.ToArgb())) + ";" + "'") : (""));
+								Utilities.ColorToHex(this.HeaderStyle.ForeColor.ToArgb())) + ";" + "'") : (""));
 						}
 						else
 						{
@@ -1576,7 +1562,7 @@ namespace Prirador.SharePoint.Calendar
 						headerDate = string.Format("<a href={0}{2}>{1}</a>", viewLink, title,
 							(this.HeaderStyle != null && this.HeaderStyle.ForeColor != null) ? (" style='color:" +
 							((validDate.Date == currentDateTime.Date) ? ColorTranslator.ToHtml(this.HeaderTodayDateColor) :
-							CalendarUtility.ColorToHex(this.HeaderStyle.ForeColor.ToArgb())) + ";" + "'") : (""));
+							Utilities.ColorToHex(this.HeaderStyle.ForeColor.ToArgb())) + ";" + "'") : (""));
 					}
 					else
 					{

@@ -12,7 +12,7 @@ namespace Prirador.SharePoint.Calendar {
     /// LicenseManager.Validate looks up the provider named in this attribute, so it decides which
     /// licence is found for this type.
     /// </summary>
-    [LicenseProvider(typeof(bx))]
+    [LicenseProvider(typeof(SecureLicenseManager))]
     public class VLicense {
 
         private readonly string productName = "Prirador Calendar Web Part";
@@ -76,7 +76,7 @@ namespace Prirador.SharePoint.Calendar {
                 // A licence that is neither activated, unlocked nor trial keeps an empty message,
                 // still gets an empty banner, and returns true.
                 if (lic != null && lic.IsTrial) {
-                    var timeLeft = lic.vk().eet;
+                    var timeLeft = lic.GetFirstTimeLimit().RemainingTime;
                     var timeLeftMessage = ((timeLeft.Days == 0) ? timeLeft.Hours + " hours" : timeLeft.Days + " days");
 
 

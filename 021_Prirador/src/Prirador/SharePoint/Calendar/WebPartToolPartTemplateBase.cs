@@ -14,7 +14,6 @@ using System.Xml.Serialization;
 using System.Web.Script.Serialization;
 using Prirador.SharePoint.Calendar;
 using Prirador.SharePoint.Calendar.Templates;
-using Prirador.SharePoint.UI;
 
 namespace Prirador.SharePoint.Calendar
 {
@@ -163,7 +162,7 @@ namespace Prirador.SharePoint.Calendar
 								// Saves the form action and suppresses SharePoint's submit wrapper
 								// so partial postbacks from the added ScriptManager do not break
 								// form submission.
-								ScriptManager.RegisterStartupScript(this, typeof(AjaxBasePart), "UpdatePanelFixup", "\r\n_spOriginalFormAction = document.forms[0].action; \r\n_spSuppressFormOnSubmitWrapper=true;\r\n", true);
+								ScriptManager.RegisterStartupScript(this, typeof(CalendarWebPart), "UpdatePanelFixup", "\r\n_spOriginalFormAction = document.forms[0].action; \r\n_spSuppressFormOnSubmitWrapper=true;\r\n", true);
 								if (this.Page.Form != null)
 								{
 										string text = this.Page.Form.Attributes["onsubmit"];
@@ -176,14 +175,14 @@ namespace Prirador.SharePoint.Calendar
 										// Inserted first in the form because a ScriptManager has
 										// to precede the controls that use it.
 										this.Page.Form.Controls.AddAt(0, scriptManager);
-										EmbeddedScriptRegistrator.SetCurrentLocalization("1033.English");
+										Utilities.SetCurrentLocalization("1033.English");
 								}
 						}
 						// Falls back to English localization when nothing earlier in this request
 						// has set one.
 						if (!HttpContext.Current.Items.Contains("__CurrentCalendarLocalization"))
 						{
-								EmbeddedScriptRegistrator.SetCurrentLocalization("1033.English");
+								Utilities.SetCurrentLocalization("1033.English");
 						}
 				}
 
@@ -214,13 +213,13 @@ namespace Prirador.SharePoint.Calendar
 								// otherwise the header gets an empty title.
 								if (!string.IsNullOrEmpty(this.Title) && this._template != null)
 								{
-										title = EmbeddedScriptRegistrator.GetLocalizedString(this.Title);
+										title = Utilities.GetLocalizedString(this.Title);
 								}
 								literal.Text = string.Format(literal.Text, title);
 						}
 						else if (!string.IsNullOrEmpty(this.Title) && this._template != null)
 						{
-								this.Title = EmbeddedScriptRegistrator.GetLocalizedString(this.Title);
+								this.Title = Utilities.GetLocalizedString(this.Title);
 						}
 						base.OnPreRender(e);
 				}

@@ -335,8 +335,8 @@ namespace Prirador.SharePoint.Calendar
             }
         }
 
-        public System.DateTime ViewStartDate { get { return ViewDateHelper.GetYearViewStart(this, SelectedDate); } }
-        public System.DateTime ViewEndDate { get { return ViewDateHelper.GetYearViewEnd(this, SelectedDate); } }
+        public System.DateTime ViewStartDate { get { return YearHelper.GetYearViewStart(this, SelectedDate); } }
+        public System.DateTime ViewEndDate { get { return YearHelper.GetYearViewEnd(this, SelectedDate); } }
 
         [
             Description("Calendar extension. Default value is null."),
@@ -1078,7 +1078,7 @@ namespace Prirador.SharePoint.Calendar
 
             // rendering calendar cells
 
-            DateTime dateTemp = ViewDateHelper.GetYearViewStart(this, SelectedDate);
+            DateTime dateTemp = YearHelper.GetYearViewStart(this, SelectedDate);
             DateTime dateNow = DateTime.Now;
             // The highlight for the current month is computed in the configured SharePoint zone,
             // not the server zone, so it matches what the site calls today.
@@ -1187,7 +1187,7 @@ namespace Prirador.SharePoint.Calendar
                         // color.
                         monthSpan.InnerHtml = string.Format(
                             "<a href={0}{2}>{1}</a>",
-                            href, linkInnerHtml, (this.HeaderStyle != null && this.HeaderStyle.ForeColor != null ? " style='color:" + (dateTemp.Month == dateNow.Month && dateTemp.Year == dateNow.Year ? ColorTranslator.ToHtml(this.TodayMonthColor) : Utils.ColorToHex(HeaderStyle.ForeColor.ToArgb())) + ";'" : ""));
+                            href, linkInnerHtml, (this.HeaderStyle != null && this.HeaderStyle.ForeColor != null ? " style='color:" + (dateTemp.Month == dateNow.Month && dateTemp.Year == dateNow.Year ? ColorTranslator.ToHtml(this.TodayMonthColor) : Utilities.ColorToHex(HeaderStyle.ForeColor.ToArgb())) + ";'" : ""));
                     }
                     else if (dateTemp.Month == 1 && this.ShowYearOnFirstMonth)
                     {
@@ -1373,8 +1373,8 @@ namespace Prirador.SharePoint.Calendar
         /// </summary>
         public IEnumerable<ScriptDescriptor> GetScriptDescriptors()
         {
-            DateTime dateStart = ViewDateHelper.GetYearViewStart(this, this.SelectedDate);
-            DateTime dateEnd = ViewDateHelper.GetYearViewEnd(this, this.SelectedDate);
+            DateTime dateStart = YearHelper.GetYearViewStart(this, this.SelectedDate);
+            DateTime dateEnd = YearHelper.GetYearViewEnd(this, this.SelectedDate);
 
             ScriptComponentDescriptor manager = new ScriptComponentDescriptor("PriradorCalendar.EventsManager");
             manager.ID = this.ClientID + "_EventsManager";

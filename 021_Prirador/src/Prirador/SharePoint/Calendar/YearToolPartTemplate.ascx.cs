@@ -11,7 +11,6 @@ using System.Xml.Serialization;
 using System.Web.Script.Serialization;
 using Prirador.SharePoint.Calendar;
 using Prirador.SharePoint.Calendar.Templates;
-using Prirador.SharePoint.UI;
 
 namespace Prirador.SharePoint.Calendar
 {
@@ -54,12 +53,12 @@ namespace Prirador.SharePoint.Calendar
 						calendarWebPart.YearMoreItemsText = calendarToolPartTemplateBase.Properties["YearMoreItemsText"].ToString();
 						try
 						{
-								calendarWebPart.YearSelectedYearBackgroundColor = EmbeddedScriptRegistrator.ParseRgbToArgb(calendarToolPartTemplateBase.Properties["YearSelectedYearBackgroundColor"].ToString());
+								calendarWebPart.YearSelectedYearBackgroundColor = Utilities.ParseRgbToArgb(calendarToolPartTemplateBase.Properties["YearSelectedYearBackgroundColor"].ToString());
 						}
 						catch {}
 						try
 						{
-								calendarWebPart.YearTodayBackgroundColor = EmbeddedScriptRegistrator.ParseRgbToArgb(calendarToolPartTemplateBase.Properties["YearTodayBackgroundColor"].ToString());
+								calendarWebPart.YearTodayBackgroundColor = Utilities.ParseRgbToArgb(calendarToolPartTemplateBase.Properties["YearTodayBackgroundColor"].ToString());
 						}
 						catch {}
 						calendarWebPart.YearShowDatesRange = Boolean.Parse(calendarToolPartTemplateBase.Properties["YearShowDatesRange"].ToString());

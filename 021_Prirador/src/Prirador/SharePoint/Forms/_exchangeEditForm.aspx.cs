@@ -46,7 +46,7 @@ namespace Prirador.SharePoint.Forms
 
                 // The web part's localization is stored in view state so that postbacks can
                 // restore it in Page_Load.
-                Localizations.SetCurrentLocalization(cal.Localization);
+                Utilities.SetCurrentLocalization(cal.Localization);
                 ViewState["__Localization"] = cal.Localization;
 
                 foreach (var ds in cal.DataSourceConfig.DataSources)
@@ -77,7 +77,7 @@ namespace Prirador.SharePoint.Forms
             // set by the DataSource getter.
             if (ViewState["__Localization"] != null)
             {
-                Localizations.SetCurrentLocalization(ViewState["__Localization"].ToString());
+                Utilities.SetCurrentLocalization(ViewState["__Localization"].ToString());
             }
         }
         /// <summary>

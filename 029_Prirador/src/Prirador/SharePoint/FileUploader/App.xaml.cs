@@ -24,7 +24,7 @@ namespace Prirador.SharePoint.FileUploader {
 
             this.Startup += this.Application_Startup;
             this.Exit += this.Application_Exit;
-            this.UnhandledException += this.Application_UnhandledException;
+            this.DispatcherUnhandledException += (sender, e) => this.Application_UnhandledException(sender, new ApplicationUnhandledExceptionEventArgs(e.Exception, false));
 
             this.InitializeComponent();
         }
@@ -95,7 +95,7 @@ namespace Prirador.SharePoint.FileUploader {
             if (typeof(T) == typeof(String)) {
                 return (T)(object)result;
             }
-            return JsonHelpers.Deserialize<T>(result);
+            return JsonHelper.FromJson<T>(result);
         }
 
         /// <summary>
@@ -218,7 +218,7 @@ namespace Prirador.SharePoint.FileUploader {
                         string value = line.Substring(pos + 1);
 
                         // item.ctx doesn't have vti_title or Title properties; but it does appear as the first entry 
-                        if (key == ContentTypeID.Document.ToString("B").ToUpper(CultureInfo.InvariantCulture)) {
+                        if (key == SpecialFieldIds.Title.ToString("B").ToUpper(CultureInfo.InvariantCulture)) {
                             key = "vti_title";
                         }
                         result[key] = value;
@@ -237,7 +237,7 @@ namespace Prirador.SharePoint.FileUploader {
             int lcid;
             if (Int32.TryParse(languageCode, out lcid)) {
                 try {
-                    string cultureCode = CultureMapper.GetCultureName(lcid);
+                    string cultureCode = Utils.GetLanguageName(lcid);
                     if (!String.IsNullOrEmpty(cultureCode)) {
                         Thread.CurrentThread.CurrentCulture = new CultureInfo(cultureCode);
                         Thread.CurrentThread.CurrentUICulture = new CultureInfo(cultureCode);

@@ -34,7 +34,7 @@ namespace Prirador.SharePoint.FileUploader {
             this.assemblyQualifiedTypeName = string.Format("{1}:{0}:", childWindows.GetType().FullName, childWindows.GetType().Assembly.FullName);
 
             List<Grid> childs = new List<Grid>();
-            Utils.GetChildrenOfType<Grid>(childWindows, ref childs, true, true);
+            VisualTreeHelpers.CollectDescendants(childWindows, ref childs, true, true);
 
             foreach (var child in childs) {
                 if (child.Name == "ContentRoot") {

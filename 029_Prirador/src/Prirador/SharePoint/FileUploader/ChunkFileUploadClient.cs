@@ -302,7 +302,7 @@ namespace Prirador.SharePoint.FileUploader
             string fileUrl = ParentFolderUrl + "/" + HttpUtility.UrlEncode(FileName);
             // Format slot {5} (the empty string) is never used, so ListItemId fills {6} and
             // SerializedOptions fills {7}. The offset ol is the byte count sent before this chunk.
-            string handlerUrl = string.Format(TargetWebAppUrl + "/_layouts/15/Prirador.SharePoint.FileUploader/UploadPoint.ashx?source={0}&uid={1}&fl={2}&ol={3}&overwrite={4}&id={6}&props={7}",
+            string handlerUrl = string.Format(SiteUrl + "/_layouts/15/Prirador.SharePoint.FileUploader/UploadPoint.ashx?source={0}&uid={1}&fl={2}&ol={3}&overwrite={4}&id={6}&props={7}",
                 HttpUtility.UrlEncode(fileUrl), UploadID, FileStream.Length, ProcessedBytes, Overwrite, string.Empty, ListItemId, SerializedOptions);
 
             WebRequest = (HttpWebRequest)System.Net.WebRequest.Create(new System.Uri(handlerUrl));
@@ -342,7 +342,7 @@ namespace Prirador.SharePoint.FileUploader
                 // bytes. An empty dictionary adds nothing.
                 if (lastChunk && MetaInfo.Count > 0)
                 {
-                    byte [] buff = Encoding.UTF8.GetBytes(JsonHelper.Serialize(MetaInfo));
+                    byte [] buff = Encoding.UTF8.GetBytes(Prirador.SharePoint.FileUploader.MetaInfo.Serialize(MetaInfo));
                     requestStream.Write(buff, 0, buff.Length);
                 }
 

@@ -52,7 +52,7 @@ namespace Prirador.SharePoint.FileUploader
 		private readonly Dictionary<string, object> m_commonFields;
 		private int m_currentFileIndex;
 		private int m_currentFileProgress;
-		private UploadFile m_uploadService;
+		private ChunkFileUploadClient m_uploadService;
 		private bool m_cancelPending;
 		private string m_globalMessage;
 		protected string SourceFolder { get; set; }
@@ -146,10 +146,10 @@ namespace Prirador.SharePoint.FileUploader
 			}
 			UpdateUI();
 			if (string.IsNullOrEmpty(m_globalMessage) && !m_hideUrlPath) {
-				LoadSettings loader = new LoadSettings();
-				loader.SiteUrl = SiteUrl;
-				loader.RequestDigest = RequestDigest;
-				loader.BeginLoadFormFields(m_docLibName, delegate(IAsyncResult result)
+				UploadUtilityClient loader = new UploadUtilityClient();
+				loader.BaseUrl = SiteUrl;
+				loader.Digest = RequestDigest;
+				loader.BeginLoadListSchema(m_docLibName, delegate(IAsyncResult result)
 					{
 						// The load callback may arrive off the UI thread, so UI work is marshalled
 						// back through the dispatcher.
@@ -157,9 +157,9 @@ namespace Prirador.SharePoint.FileUploader
 							{
 								BusyStop();
 								this.UploadStatus = UploadStatus.New;
-								LoadSettings asyncContext = (LoadSettings)result.AsyncState;
+								UploadUtilityClient asyncContext = (UploadUtilityClient)result.AsyncState;
 
-								m_globalMessage = asyncContext.EndLoadFormFields(result);
+								m_globalMessage = asyncContext.EndLoadListSchema(result);
 								UpdateUI();
 							});
 					}, loader);
@@ -576,7 +576,7 @@ namespace Prirador.SharePoint.FileUploader
                     var meta = GetMetaInformation(file);
                     if (contantTypeFieldElement == null) {
                         foreach (var fieldElement in xDoc.XPathSelectElements("Fields/Field[@Required='TRUE']")) {
-                            var fieldId = fieldElement.GetAttributeValue("ID").ToUpper(CultureInfo.InvariantCulture);
+                            var fieldId = XmlUtils.GetString(fieldElement, "ID").ToUpper(CultureInfo.InvariantCulture);
                             fieldId = GetSystemFieldNameBySpecialGuid(fieldId);
                             if (IsMetaValueEmpty(meta, fieldId)) {
                                 file.IsValidRequiredFields = false;
@@ -598,9 +598,9 @@ namespace Prirador.SharePoint.FileUploader
                             }
                         } else {
                             foreach (var fieldElement in xDoc.XPathSelectElements("Fields/Field[@_VContantTypes]")) {
-                                var fieldId = fieldElement.GetAttributeValue("ID").ToUpper(CultureInfo.InvariantCulture);
+                                var fieldId = XmlUtils.GetString(fieldElement, "ID").ToUpper(CultureInfo.InvariantCulture);
                                 fieldId = GetSystemFieldNameBySpecialGuid(fieldId);
-                                foreach (var contantTypeWithRequired in fieldElement.GetAttributeValues("_VContantTypes")) {
+                                foreach (var contantTypeWithRequired in XmlUtils.GetArray(fieldElement, "_VContantTypes")) {
                                     if (contantTypeWithRequired.EndsWith("#Required")) {
                                         var contantType = contantTypeWithRequired.Substring(0, contantTypeWithRequired.LastIndexOf("#Required"));
                                         // currentContant is never empty in this branch, so only
@@ -708,8 +708,8 @@ namespace Prirador.SharePoint.FileUploader
 			}
 			try {
 				file.Status = UploadStatus.Uploading;
-				m_uploadService = new UploadFile();
-				m_uploadService.OverwriteFile = m_overwriteFile;
+				m_uploadService = new ChunkFileUploadClient();
+				m_uploadService.Overwrite = m_overwriteFile;
 				m_uploadService.ShowSetproperty = settings.ShowSetAllFilesProperties;
 				m_uploadService.UploadProgress += new EventHandler<ProgressChangedEventArgs>(uploader_UploadProgress);
 				m_uploadService.UploadCompleted += new EventHandler<AsyncCompletedEventArgs>(uploader_UploadCompleted);

@@ -172,7 +172,7 @@ namespace Prirador.SharePoint.FileUploader
                 throw new System.ArgumentNullException("metaInformation");
             }
 
-            this.Title = string.Format(CultureInfo.CurrentCulture, Resources.PropertyWindow_Title, Resources.PropertyWindow_AllFiles);
+            this.Title = string.Format(CultureInfo.CurrentCulture, FileUploader.Resources.PropertyWindow_Title, FileUploader.Resources.PropertyWindow_AllFiles);
 
             this.XmlMetaFiles = xmlMetaFiles;
             // The caller's dictionary is kept by reference. UpdateGlobalMetaInfo clears and
@@ -221,7 +221,7 @@ namespace Prirador.SharePoint.FileUploader
             this.GlobalFieldsOverride = globalMetaInformation;
             this.MetaInformation = new Dictionary<string, object>(globalMetaInformation);
             this.XmlMetaFiles = xmlMetaFiles;
-            this.Title = string.Format(CultureInfo.CurrentCulture, Resources.PropertyWindow_Title, FileElement.Name);
+            this.Title = string.Format(CultureInfo.CurrentCulture, FileUploader.Resources.PropertyWindow_Title, FileElement.Name);
 
             object titleValue;
             // A missing or empty stored title is replaced with the file name without its
@@ -310,8 +310,8 @@ namespace Prirador.SharePoint.FileUploader
             }
 
             // Both queues are flushed only after all controls have been built.
-            DataRequestQueue.Flush();
-            TaxonomyRequestQueue.Flush();
+            ResourceLoader.FlushPending();
+            TermChildLoader.ProcessPendingTasks();
         }
 
 
@@ -434,7 +434,7 @@ namespace Prirador.SharePoint.FileUploader
                 case "TaxonomyChoiceFieldType":
                     {
 
-                        bool multiValue = Util.GetBooleanAttributeValue(fieldElement, "Mult", false);
+                        bool multiValue = XmlUtils.GetBool(fieldElement, "Mult", false);
                         if (!multiValue)
                         {
                             this.AddTaxonomyChoiceFieldControl(type, id, title, fieldElement);
@@ -494,17 +494,17 @@ namespace Prirador.SharePoint.FileUploader
             var control = new BusinessDataPropertyControl();
             control.Tag = id;
             control.FieldName = title;
-            control.FieldDescription = Util.GetAttributeValue(fieldElement, "Description");
-            control.Required = Util.GetBooleanAttributeValue(fieldElement, "Required", false);
-            control.ContentTypes = Util.GetMultiChoiceAttributeValue(fieldElement, ContentTypesPropertyName);
+            control.FieldDescription = XmlUtils.GetString(fieldElement, "Description");
+            control.Required = XmlUtils.GetBool(fieldElement, "Required", false);
+            control.ContentTypes = XmlUtils.GetArray(fieldElement, ContentTypesPropertyName);
             control.SiteUrl = SiteUrl;
-            control.EntityNamespace = Util.GetAttributeValue(fieldElement, "EntityNamespace");
-            control.EntityName = Util.GetAttributeValue(fieldElement, "EntityName");
-            control.BdcField = Util.GetAttributeValue(fieldElement, "BdcField");
+            control.EntityNamespace = XmlUtils.GetString(fieldElement, "EntityNamespace");
+            control.EntityName = XmlUtils.GetString(fieldElement, "EntityName");
+            control.BdcField = XmlUtils.GetString(fieldElement, "BdcField");
             // The list is never filled, so no secondary BDC fields are passed.
             List<string> secondBdcFields = new List<string>();
             control.SecondaryFieldBdcNames = secondBdcFields.ToArray();
-            control.Filters = Util.GetMultiChoiceAttributeValue(fieldElement, FiltersPropertyName);
+            control.Filters = XmlUtils.GetArray(fieldElement, FiltersPropertyName);
             control.FieldValue = string.Empty;
             // The default comes from a child <Default> element, not from an attribute.
             XElement defaultValue = fieldElement.XPathSelectElement("Default");
@@ -527,9 +527,9 @@ namespace Prirador.SharePoint.FileUploader
             var control = new RaitingControl();
             control.Tag = id;
             control.FieldName = title;
-            control.FieldDescription = Util.GetAttributeValue(fieldElement, "Description");
-            control.Required = Util.GetBooleanAttributeValue(fieldElement, "Required", false);
-            control.ContentTypes = Util.GetMultiChoiceAttributeValue(fieldElement, ContentTypesPropertyName);
+            control.FieldDescription = XmlUtils.GetString(fieldElement, "Description");
+            control.Required = XmlUtils.GetBool(fieldElement, "Required", false);
+            control.ContentTypes = XmlUtils.GetArray(fieldElement, ContentTypesPropertyName);
             control.FieldValue = string.Empty;
 
             XElement defaultValue = fieldElement.XPathSelectElement("Default");
@@ -552,17 +552,17 @@ namespace Prirador.SharePoint.FileUploader
             var control = new FennedexTagPropertyControl();
             control.Tag = id;
             control.FieldName = title;
-            control.FieldDescription = Util.GetAttributeValue(fieldElement, "Description");
-            control.Required = Util.GetBooleanAttributeValue(fieldElement, "Required", false);
-            control.ContentTypes = Util.GetMultiChoiceAttributeValue(fieldElement, ContentTypesPropertyName);
+            control.FieldDescription = XmlUtils.GetString(fieldElement, "Description");
+            control.Required = XmlUtils.GetBool(fieldElement, "Required", false);
+            control.ContentTypes = XmlUtils.GetArray(fieldElement, ContentTypesPropertyName);
             control.SiteUrl = this.SiteUrl;
             // The field's "_SiteUrl" attribute replaces the dialog's site url. When the attribute
             // is missing this is the empty string, and the control is then skipped below.
-            control.SiteUrl = Util.GetAttributeValue(fieldElement, "_SiteUrl");
-            control.WebId = Util.GetAttributeValue(fieldElement, "_WebId");
-            control.ListId = Util.GetAttributeValue(fieldElement, "_ListId");
-            control.SortView = Util.GetAttributeValue(fieldElement, "_SortViewId");
-            string tmpString = Util.GetAttributeValue(fieldElement, "AllowInsertNewTags");
+            control.SiteUrl = XmlUtils.GetString(fieldElement, "_SiteUrl");
+            control.WebId = XmlUtils.GetString(fieldElement, "_WebId");
+            control.ListId = XmlUtils.GetString(fieldElement, "_ListId");
+            control.SortView = XmlUtils.GetString(fieldElement, "_SortViewId");
+            string tmpString = XmlUtils.GetString(fieldElement, "AllowInsertNewTags");
             bool allowInsert;
             // A missing or non-boolean attribute means new tags cannot be inserted.
             if (!bool.TryParse(tmpString, out allowInsert))
@@ -599,9 +599,9 @@ namespace Prirador.SharePoint.FileUploader
             var control = new TaxonomyChoicePropertyControl();
             control.Tag = id;
             control.FieldName = title;
-            control.FieldDescription = Util.GetAttributeValue(fieldElement, "Description");
-            control.Required = Util.GetBooleanAttributeValue(fieldElement, "Required", false);
-            control.ContentTypes = Util.GetMultiChoiceAttributeValue(fieldElement, ContentTypesPropertyName);
+            control.FieldDescription = XmlUtils.GetString(fieldElement, "Description");
+            control.Required = XmlUtils.GetBool(fieldElement, "Required", false);
+            control.ContentTypes = XmlUtils.GetArray(fieldElement, ContentTypesPropertyName);
             control.SiteUrl = this.SiteUrl;
             control.SspId = GetPropertyValue(fieldElement, "SspId");
             control.TermSetId = GetPropertyValue(fieldElement, "TermSetId");
@@ -632,9 +632,9 @@ namespace Prirador.SharePoint.FileUploader
             var control = new MultiTaxonomyChoicePropertyControl();
             control.Tag = id;
             control.FieldName = title;
-            control.FieldDescription = Util.GetAttributeValue(fieldElement, "Description");
-            control.Required = Util.GetBooleanAttributeValue(fieldElement, "Required", false);
-            control.ContentTypes = Util.GetMultiChoiceAttributeValue(fieldElement, ContentTypesPropertyName);
+            control.FieldDescription = XmlUtils.GetString(fieldElement, "Description");
+            control.Required = XmlUtils.GetBool(fieldElement, "Required", false);
+            control.ContentTypes = XmlUtils.GetArray(fieldElement, ContentTypesPropertyName);
             control.SiteUrl = this.SiteUrl;
             control.SspId = GetPropertyValue(fieldElement, "SspId");
             control.TermSetId = GetPropertyValue(fieldElement, "TermSetId");
@@ -663,9 +663,9 @@ namespace Prirador.SharePoint.FileUploader
             var control = new MultiTaxonomyPropertyControl();
             control.Tag = id;
             control.FieldName = title;
-            control.FieldDescription = Util.GetAttributeValue(fieldElement, "Description");
-            control.Required = Util.GetBooleanAttributeValue(fieldElement, "Required", false);
-            control.ContentTypes = Util.GetMultiChoiceAttributeValue(fieldElement, ContentTypesPropertyName);
+            control.FieldDescription = XmlUtils.GetString(fieldElement, "Description");
+            control.Required = XmlUtils.GetBool(fieldElement, "Required", false);
+            control.ContentTypes = XmlUtils.GetArray(fieldElement, ContentTypesPropertyName);
             control.SiteUrl = this.SiteUrl;
             control.SspId = GetPropertyValue(fieldElement, "SspId");
             control.TermSetId = GetPropertyValue(fieldElement, "TermSetId");
@@ -724,9 +724,9 @@ namespace Prirador.SharePoint.FileUploader
             var control = new TaxonomyPropertyControl();
             control.Tag = id;
             control.FieldName = title;
-            control.FieldDescription = Util.GetAttributeValue(fieldElement, "Description");
-            control.Required = Util.GetBooleanAttributeValue(fieldElement, "Required", false);
-            control.ContentTypes = Util.GetMultiChoiceAttributeValue(fieldElement, ContentTypesPropertyName);
+            control.FieldDescription = XmlUtils.GetString(fieldElement, "Description");
+            control.Required = XmlUtils.GetBool(fieldElement, "Required", false);
+            control.ContentTypes = XmlUtils.GetArray(fieldElement, ContentTypesPropertyName);
             control.SiteUrl = this.SiteUrl;
             control.SspId = GetPropertyValue(fieldElement, "SspId");
             control.TermSetId = GetPropertyValue(fieldElement, "TermSetId");
@@ -768,9 +768,9 @@ namespace Prirador.SharePoint.FileUploader
             var control = new PriradorMultiLookupPropertyControl();
             control.Tag = id;
             control.FieldName = title;
-            control.FieldDescription = Util.GetAttributeValue(fieldElement, "Description");
-            control.Required = Util.GetBooleanAttributeValue(fieldElement, "Required", false);
-            control.ContentTypes = Util.GetMultiChoiceAttributeValue(fieldElement, ContentTypesPropertyName);
+            control.FieldDescription = XmlUtils.GetString(fieldElement, "Description");
+            control.Required = XmlUtils.GetBool(fieldElement, "Required", false);
+            control.ContentTypes = XmlUtils.GetArray(fieldElement, ContentTypesPropertyName);
 
             // For user, lookup and selector fields no schema default is applied; only a stored
             // value fills them. The cast requires stored values to be strings.
@@ -811,9 +811,9 @@ namespace Prirador.SharePoint.FileUploader
             var control = new PriradorLookupPropertyControl();
             control.Tag = id;
             control.FieldName = title;
-            control.FieldDescription = Util.GetAttributeValue(fieldElement, "Description");
-            control.Required = Util.GetBooleanAttributeValue(fieldElement, "Required", false);
-            control.ContentTypes = Util.GetMultiChoiceAttributeValue(fieldElement, ContentTypesPropertyName);
+            control.FieldDescription = XmlUtils.GetString(fieldElement, "Description");
+            control.Required = XmlUtils.GetBool(fieldElement, "Required", false);
+            control.ContentTypes = XmlUtils.GetArray(fieldElement, ContentTypesPropertyName);
 
             string fieldValue = string.Empty;
             object value;
@@ -848,9 +848,9 @@ namespace Prirador.SharePoint.FileUploader
             var control = new UrlPropertyControl();
             control.Tag = id;
             control.FieldName = title;
-            control.FieldDescription = Util.GetAttributeValue(fieldElement, "Description");
-            control.Required = Util.GetBooleanAttributeValue(fieldElement, "Required", false);
-            control.ContentTypes = Util.GetMultiChoiceAttributeValue(fieldElement, ContentTypesPropertyName);
+            control.FieldDescription = XmlUtils.GetString(fieldElement, "Description");
+            control.Required = XmlUtils.GetBool(fieldElement, "Required", false);
+            control.ContentTypes = XmlUtils.GetArray(fieldElement, ContentTypesPropertyName);
             control.FieldValue = string.Empty;
 
             XElement defaultValue = fieldElement.XPathSelectElement("Default");
@@ -873,9 +873,9 @@ namespace Prirador.SharePoint.FileUploader
             var control = new UserPropertyControl2();
             control.Tag = id;
             control.FieldName = title;
-            control.FieldDescription = Util.GetAttributeValue(fieldElement, "Description");
-            control.Required = Util.GetBooleanAttributeValue(fieldElement, "Required", false);
-            control.ContentTypes = Util.GetMultiChoiceAttributeValue(fieldElement, ContentTypesPropertyName);
+            control.FieldDescription = XmlUtils.GetString(fieldElement, "Description");
+            control.Required = XmlUtils.GetBool(fieldElement, "Required", false);
+            control.ContentTypes = XmlUtils.GetArray(fieldElement, ContentTypesPropertyName);
             string fieldValue = string.Empty;
             object value;
             if (this.GetMetaInfoValue(id, title, out value))
@@ -896,9 +896,9 @@ namespace Prirador.SharePoint.FileUploader
             var control = new MultiUserPropertyControl();
             control.Tag = id;
             control.FieldName = title;
-            control.FieldDescription = Util.GetAttributeValue(fieldElement, "Description");
-            control.Required = Util.GetBooleanAttributeValue(fieldElement, "Required", false);
-            control.ContentTypes = Util.GetMultiChoiceAttributeValue(fieldElement, ContentTypesPropertyName);
+            control.FieldDescription = XmlUtils.GetString(fieldElement, "Description");
+            control.Required = XmlUtils.GetBool(fieldElement, "Required", false);
+            control.ContentTypes = XmlUtils.GetArray(fieldElement, ContentTypesPropertyName);
             string fieldValue = string.Empty;
             object value;
             if (this.GetMetaInfoValue(id, title, out value))
@@ -920,9 +920,9 @@ namespace Prirador.SharePoint.FileUploader
             var control = new LookupPropertyControl();
             control.Tag = id;
             control.FieldName = title;
-            control.FieldDescription = Util.GetAttributeValue(fieldElement, "Description");
-            control.Required = Util.GetBooleanAttributeValue(fieldElement, "Required", false);
-            control.ContentTypes = Util.GetMultiChoiceAttributeValue(fieldElement, ContentTypesPropertyName);
+            control.FieldDescription = XmlUtils.GetString(fieldElement, "Description");
+            control.Required = XmlUtils.GetBool(fieldElement, "Required", false);
+            control.ContentTypes = XmlUtils.GetArray(fieldElement, ContentTypesPropertyName);
             string fieldValue = string.Empty;
             object value;
             if (this.GetMetaInfoValue(id, title, out value))
@@ -948,9 +948,9 @@ namespace Prirador.SharePoint.FileUploader
             var control = new MultiLookupPropertyControl();
             control.Tag = id;
             control.FieldName = title;
-            control.FieldDescription = Util.GetAttributeValue(fieldElement, "Description");
-            control.Required = Util.GetBooleanAttributeValue(fieldElement, "Required", false);
-            control.ContentTypes = Util.GetMultiChoiceAttributeValue(fieldElement, ContentTypesPropertyName);
+            control.FieldDescription = XmlUtils.GetString(fieldElement, "Description");
+            control.Required = XmlUtils.GetBool(fieldElement, "Required", false);
+            control.ContentTypes = XmlUtils.GetArray(fieldElement, ContentTypesPropertyName);
             string fieldValue = string.Empty;
             object value;
             if (this.GetMetaInfoValue(id, title, out value))
@@ -986,7 +986,7 @@ namespace Prirador.SharePoint.FileUploader
 
             Guid idGuid;
             // override Title
-            if (Guid.TryParse(id, out idGuid) && idGuid == Constants.TitleFieldId)
+            if (Guid.TryParse(id, out idGuid) && idGuid == SpecialFieldIds.Title)
             {
                 id = TitlePropertyName;
             }
@@ -1013,9 +1013,9 @@ namespace Prirador.SharePoint.FileUploader
             var control = new BooleanPropertyControl();
             control.Tag = id;
             control.FieldName = title;
-            control.FieldDescription = Util.GetAttributeValue(fieldElement, "Description");
-            control.Required = Util.GetBooleanAttributeValue(fieldElement, "Required", false);
-            control.ContentTypes = Util.GetMultiChoiceAttributeValue(fieldElement, ContentTypesPropertyName);
+            control.FieldDescription = XmlUtils.GetString(fieldElement, "Description");
+            control.Required = XmlUtils.GetBool(fieldElement, "Required", false);
+            control.ContentTypes = XmlUtils.GetArray(fieldElement, ContentTypesPropertyName);
             control.FieldValue = string.Empty;
 
             XElement defaultValue = fieldElement.XPathSelectElement("Default");
@@ -1038,9 +1038,9 @@ namespace Prirador.SharePoint.FileUploader
             var control = new DateTimePropertyControl();
             control.Tag = id;
             control.FieldName = title;
-            control.FieldDescription = Util.GetAttributeValue(fieldElement, "Description");
-            control.Required = Util.GetBooleanAttributeValue(fieldElement, "Required", false);
-            control.ContentTypes = Util.GetMultiChoiceAttributeValue(fieldElement, ContentTypesPropertyName);
+            control.FieldDescription = XmlUtils.GetString(fieldElement, "Description");
+            control.Required = XmlUtils.GetBool(fieldElement, "Required", false);
+            control.ContentTypes = XmlUtils.GetArray(fieldElement, ContentTypesPropertyName);
             string format = GetAttributeValue(fieldElement, "Format");
             // Only the exact "DateOnly" format hides the time part; any other or missing format
             // shows date and time.
@@ -1067,9 +1067,9 @@ namespace Prirador.SharePoint.FileUploader
             var control = new CurrencyPropertyControl();
             control.Tag = id;
             control.FieldName = title;
-            control.FieldDescription = Util.GetAttributeValue(fieldElement, "Description");
-            control.Required = Util.GetBooleanAttributeValue(fieldElement, "Required", false);
-            control.ContentTypes = Util.GetMultiChoiceAttributeValue(fieldElement, ContentTypesPropertyName);
+            control.FieldDescription = XmlUtils.GetString(fieldElement, "Description");
+            control.Required = XmlUtils.GetBool(fieldElement, "Required", false);
+            control.ContentTypes = XmlUtils.GetArray(fieldElement, ContentTypesPropertyName);
             string lcid = GetAttributeValue(fieldElement, "LCID");
             int lcidValue;
             // A missing or non-numeric LCID leaves the control's own currency locale unchanged.
@@ -1101,9 +1101,9 @@ namespace Prirador.SharePoint.FileUploader
             var control = new NumberPropertyControl();
             control.Tag = id;
             control.FieldName = title;
-            control.FieldDescription = Util.GetAttributeValue(fieldElement, "Description");
-            control.Required = Util.GetBooleanAttributeValue(fieldElement, "Required", false);
-            control.ContentTypes = Util.GetMultiChoiceAttributeValue(fieldElement, ContentTypesPropertyName);
+            control.FieldDescription = XmlUtils.GetString(fieldElement, "Description");
+            control.Required = XmlUtils.GetBool(fieldElement, "Required", false);
+            control.ContentTypes = XmlUtils.GetArray(fieldElement, ContentTypesPropertyName);
 
             string num = string.Empty;
             XElement defaultValue = fieldElement.XPathSelectElement("Default");
@@ -1132,9 +1132,9 @@ namespace Prirador.SharePoint.FileUploader
             var control = new MultiChoicePropertyControl();
             control.Tag = id;
             control.FieldName = title;
-            control.FieldDescription = Util.GetAttributeValue(fieldElement, "Description");
-            control.Required = Util.GetBooleanAttributeValue(fieldElement, "Required", false);
-            control.ContentTypes = Util.GetMultiChoiceAttributeValue(fieldElement, ContentTypesPropertyName);
+            control.FieldDescription = XmlUtils.GetString(fieldElement, "Description");
+            control.Required = XmlUtils.GetBool(fieldElement, "Required", false);
+            control.ContentTypes = XmlUtils.GetArray(fieldElement, ContentTypesPropertyName);
             string value = string.Empty;
             XElement defaultValue = fieldElement.XPathSelectElement("Default");
             if (defaultValue != null && !this.HideDefaultValue)
@@ -1163,7 +1163,7 @@ namespace Prirador.SharePoint.FileUploader
             }
 
             {
-                bool fillChoice = Util.GetBooleanAttributeValue(fieldElement, "FillInChoice", false);
+                bool fillChoice = XmlUtils.GetBool(fieldElement, "FillInChoice", false);
                 control.FillInChoice = fillChoice;
                 control.Choices = list.ToArray();
                 control.FieldValue = value;
@@ -1178,9 +1178,9 @@ namespace Prirador.SharePoint.FileUploader
             var control = new ChoicePropertyControl();
             control.Tag = id;
             control.FieldName = title;
-            control.FieldDescription = Util.GetAttributeValue(fieldElement, "Description");
-            control.Required = Util.GetBooleanAttributeValue(fieldElement, "Required", false);
-            control.ContentTypes = Util.GetMultiChoiceAttributeValue(fieldElement, ContentTypesPropertyName);
+            control.FieldDescription = XmlUtils.GetString(fieldElement, "Description");
+            control.Required = XmlUtils.GetBool(fieldElement, "Required", false);
+            control.ContentTypes = XmlUtils.GetArray(fieldElement, ContentTypesPropertyName);
             string value = string.Empty;
             XElement defaultValue = fieldElement.XPathSelectElement("Default");
             if (defaultValue != null && !this.HideDefaultValue)
@@ -1203,7 +1203,7 @@ namespace Prirador.SharePoint.FileUploader
             }
 
             {
-                bool fillChoice = Util.GetBooleanAttributeValue(fieldElement, "FillInChoice", false);
+                bool fillChoice = XmlUtils.GetBool(fieldElement, "FillInChoice", false);
                 control.FillInChoice = fillChoice;
                 control.Choices = list.ToArray();
                 control.FieldValue = value;
@@ -1218,7 +1218,7 @@ namespace Prirador.SharePoint.FileUploader
             var control = new ContentTypePropertyControl();
             control.Tag = id;
             control.FieldName = title;
-            control.FieldDescription = Util.GetAttributeValue(fieldElement, "Description");
+            control.FieldDescription = XmlUtils.GetString(fieldElement, "Description");
             // The content type is always required, whatever the schema says.
             control.Required = true;
             control.ValueChanged += this.ContentTypeControl_ValueChanged;
@@ -1370,9 +1370,9 @@ namespace Prirador.SharePoint.FileUploader
             control.Tag = id;
             control.FieldName = title;
 
-            control.FieldDescription = Util.GetAttributeValue(fieldElement, "Description");
-            control.Required = Util.GetBooleanAttributeValue(fieldElement, "Required", false);
-            control.ContentTypes = Util.GetMultiChoiceAttributeValue(fieldElement, ContentTypesPropertyName);
+            control.FieldDescription = XmlUtils.GetString(fieldElement, "Description");
+            control.Required = XmlUtils.GetBool(fieldElement, "Required", false);
+            control.ContentTypes = XmlUtils.GetArray(fieldElement, ContentTypesPropertyName);
             // Value precedence, also used by the other builders: empty first, then the schema
             // default unless HideDefaultValue is set, and a stored value always wins.
             control.FieldValue = string.Empty;
@@ -1398,9 +1398,9 @@ namespace Prirador.SharePoint.FileUploader
             control.Tag = id;
             control.FieldName = title;
 
-            control.FieldDescription = Util.GetAttributeValue(fieldElement, "Description");
-            control.Required = Util.GetBooleanAttributeValue(fieldElement, "Required", false);
-            control.ContentTypes = Util.GetMultiChoiceAttributeValue(fieldElement, ContentTypesPropertyName);
+            control.FieldDescription = XmlUtils.GetString(fieldElement, "Description");
+            control.Required = XmlUtils.GetBool(fieldElement, "Required", false);
+            control.ContentTypes = XmlUtils.GetArray(fieldElement, ContentTypesPropertyName);
             control.FieldValue = string.Empty;
 
             XElement defaultValue = fieldElement.XPathSelectElement("Default");
@@ -1582,7 +1582,7 @@ namespace Prirador.SharePoint.FileUploader
 
                     Guid tagGuid;
                     // override Title
-                    if (Guid.TryParse(tag, out tagGuid) && tagGuid == Constants.TitleFieldId)
+                    if (Guid.TryParse(tag, out tagGuid) && tagGuid == SpecialFieldIds.Title)
                     {
                         tag = TitlePropertyName;
                     }

@@ -5,7 +5,7 @@ using System.Xml.Linq;
 using System.Xml.XPath;
 using System.ServiceModel;
 using Prirador.SharePoint.FileUploader.Services.Lists;
-using Prirador.SharePoint.FileUploader.Services.UserGroup;
+using Prirador.SharePoint.ResourceUtilizationView.Services.UserGroup;
 
 namespace Prirador.SharePoint.FileUploader
 {
@@ -210,7 +210,7 @@ namespace Prirador.SharePoint.FileUploader
                 throw new ArgumentNullException("taskInfo");
 
             this.Request = taskInfo;
-            Services.UserGroup.UserGroupSoapClient client = NewUserGroupSoapClient();
+            UserGroupSoapClient client = NewUserGroupSoapClient();
             if (string.IsNullOrEmpty(taskInfo.WorkflowAssociationId))
             {
                 client.GetUserCollectionFromSiteCompleted += new EventHandler<GetUserCollectionFromSiteCompletedEventArgs>(GetUserCollectionFromSite_OnCompleted);
@@ -239,7 +239,7 @@ namespace Prirador.SharePoint.FileUploader
             return client;
         }
 
-        private Services.UserGroup.UserGroupSoapClient NewUserGroupSoapClient()
+        private UserGroupSoapClient NewUserGroupSoapClient()
         {
             var binding = new BasicHttpBinding();
             if (getIsHttps(this.mSiteUrl))
@@ -249,7 +249,7 @@ namespace Prirador.SharePoint.FileUploader
             // for some case the data returned volume is too big.
             binding.MaxReceivedMessageSize = 104857600;
             EndpointAddress address = new EndpointAddress(this.mSiteUrl + "/_vti_bin/UserGroup.asmx");
-            Services.UserGroup.UserGroupSoapClient client = new Prirador.SharePoint.FileUploader.Services.UserGroup.UserGroupSoapClient(binding, address);
+            UserGroupSoapClient client = new UserGroupSoapClient(binding, address);
             return client;
         }
 
@@ -306,13 +306,13 @@ namespace Prirador.SharePoint.FileUploader
                 {
                     var info = new ResourceInfo
                     {
-                        ID = int.Parse(row.GetAttribute("ows_ID")),
-                        Name = row.GetAttribute("ows_" + Request.ColumnName)
+                        ID = int.Parse(XmlUtils.GetString(row, "ows_ID")),
+                        Name = XmlUtils.GetString(row, "ows_" + Request.ColumnName)
                     };
 
                     if (!string.IsNullOrEmpty(Request.TagColumnName))
                     {
-                        info.Tag = row.GetAttribute("ows_" + Request.TagColumnName);
+                        info.Tag = XmlUtils.GetString(row, "ows_" + Request.TagColumnName);
                     }
 
                     // Rows with an empty name are dropped.
@@ -373,7 +373,7 @@ namespace Prirador.SharePoint.FileUploader
 
                 foreach (XElement row in result.XPathSelectElements("//s:User", nsResolver))
                 {
-                    string flag = row.GetAttribute("IsDomainGroup");
+                    string flag = XmlUtils.GetString(row, "IsDomainGroup");
                     // Domain groups are kept only when AllowSP2010Group is set. The flag must
                     // equal "True" exactly.
                     if ((flag == "True") && (Request.AllowSP2010Group == false))
@@ -382,8 +382,8 @@ namespace Prirador.SharePoint.FileUploader
                     }
                     var info = new ResourceInfo
                       {
-                          ID = int.Parse(row.GetAttribute("ID")),
-                          Name = row.GetAttribute("Name")
+                          ID = int.Parse(XmlUtils.GetString(row, "ID")),
+                          Name = XmlUtils.GetString(row, "Name")
                       };
 
                     if (!string.IsNullOrEmpty(info.Name))
@@ -432,7 +432,7 @@ namespace Prirador.SharePoint.FileUploader
 
                 foreach (XElement row in result.XPathSelectElements("//s:User", nsResolver))
                 {
-                    string flag = row.GetAttribute("IsDomainGroup");
+                    string flag = XmlUtils.GetString(row, "IsDomainGroup");
                     if ((flag == "True") && (Request.AllowSP2010Group == false))
                     {
                         continue;
@@ -440,8 +440,8 @@ namespace Prirador.SharePoint.FileUploader
 
                     var info = new ResourceInfo
                     {
-                        ID = int.Parse(row.GetAttribute("ID")),
-                        Name = row.GetAttribute("Name")
+                        ID = int.Parse(XmlUtils.GetString(row, "ID")),
+                        Name = XmlUtils.GetString(row, "Name")
                     };
 
                     if (!string.IsNullOrEmpty(info.Name))

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Text;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
+using Mediachase.BusinessFoundation.Data;
 
 namespace Prirador.SharePoint.FileUploaderWeb
 {

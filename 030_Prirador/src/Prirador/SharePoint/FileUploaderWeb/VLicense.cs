@@ -10,12 +10,9 @@ using Microsoft.SharePoint.Utilities;
 using System.ComponentModel;
 using ZaltaVex.Licensing.v3;
 using Prirador.Licensing;
-using Prirador.LicensingInfrastructure;
 using System.Web.UI.HtmlControls;
-using Microsoft.SharePoint.Client;
 using System.Security.Principal;
 using System.Security.Permissions;
-using Prirador.Licensing.Common;
 using Prirador.Licensing.Helpers;
 namespace Prirador.SharePoint.FileUploaderWeb
 {
@@ -85,7 +82,7 @@ namespace Prirador.SharePoint.FileUploaderWeb
             {
                 // Validation failures are traced and swallowed, so the page keeps rendering and
                 // the warning below takes over.
-                PriradorTraceProvider.WriteTrace(exc.Message);
+                PriradorTraceProvider.WriteLicensingTrace(exc.Message);
             }
 
             // This is judged from the page's licence, not from the local variable, so an earlier
@@ -138,7 +135,7 @@ namespace Prirador.SharePoint.FileUploaderWeb
                         // This branch is reached only when this call validated a trial licence. A
                         // trial licence left on lcb from earlier with no new licence shows no
                         // text.
-                        TimeSpan time = license.GetTimeMonitor().TimeRemaining;
+                        TimeSpan time = license.GetFirstTimeLimit().RemainingTime;
                         // TimeSpan.Days drops the partial day, so 2 days 23 hours shows as "2
                         // days".
                         string strTime = time.Days + " days";
@@ -182,7 +179,7 @@ namespace Prirador.SharePoint.FileUploaderWeb
             }
             catch (Exception exc)
             {
-                PriradorTraceProvider.WriteTrace(exc.Message);
+                PriradorTraceProvider.WriteLicensingTrace(exc.Message);
             }
 
             var licenseValid = (license != null);

@@ -4,7 +4,6 @@ using System.Web.Script.Serialization;
 using System.Web.Script.Services;
 using System.ComponentModel;
 using Prirador.SharePoint.Calendar.Spfx;
-using Prirador.SharePoint.HttpModules;
 using System.Web;
 
 namespace Prirador.SharePoint.Calendar.DataSources

@@ -125,7 +125,7 @@ namespace Prirador.SharePoint.Calendar.DataSources
 			string userId = string.Empty;
 			if (spContext == null)
 			{
-				SPDiagnosticsHelper.LogError("VCalendar: LoadItemsInternal SPContext.Current is null");
+				Logger.LogError("VCalendar: LoadItemsInternal SPContext.Current is null");
 			}
 
 			if (spContext != null && spContext.Web != null && spContext.Web.CurrentUser != null)
@@ -243,7 +243,7 @@ namespace Prirador.SharePoint.Calendar.DataSources
                         }
                         catch (Exception ex)
                         {
-                            SPDiagnosticsHelper.LogError("VACC ExLoad: " + ex);
+                            Logger.LogError("VACC ExLoad: " + ex);
                         }
                     }
 					else if (dataSource.DataSourceType == DataSourceListType.Xml.ToString())
@@ -290,7 +290,7 @@ namespace Prirador.SharePoint.Calendar.DataSources
                         }
                         catch (Exception ex)
                         {
-                            SPDiagnosticsHelper.LogError(ex.ToString());
+                            Logger.LogError(ex.ToString());
                             continue;
                         }
 					}
@@ -313,7 +313,7 @@ namespace Prirador.SharePoint.Calendar.DataSources
                         }
                         catch (Exception ex)
                         {
-                            SPDiagnosticsHelper.LogError(ex.ToString());
+                            Logger.LogError(ex.ToString());
                             continue;
                         }
                     }
@@ -335,7 +335,7 @@ namespace Prirador.SharePoint.Calendar.DataSources
                         }
                         catch (Exception ex)
                         {
-                            SPDiagnosticsHelper.LogError(ex.ToString());
+                            Logger.LogError(ex.ToString());
                             continue;
                         }
                     }
@@ -343,7 +343,7 @@ namespace Prirador.SharePoint.Calendar.DataSources
                     {
                         try
                         {
-                            CalendarEvent[] events = SPWebServiceDataSourceHelper.GetCalendarEvents(dataSource, dtStartDate,
+                            CalendarEvent[] events = SPWSDataSource.GetCalendarEvents(dataSource, dtStartDate,
                                 dtEndDate, etf);
 
                             foreach (CalendarEvent item in events)
@@ -354,7 +354,7 @@ namespace Prirador.SharePoint.Calendar.DataSources
                         }
                         catch (Exception ex)
                         {
-                            SPDiagnosticsHelper.LogError(ex.ToString());
+                            Logger.LogError(ex.ToString());
                         }
                     }
 				}
@@ -860,7 +860,7 @@ namespace Prirador.SharePoint.Calendar.DataSources
 			}
 			catch (Exception ex)
 			{
-				result = new OperationResult<bool, string>(false, ex.ToString());
+				result = new Prirador.SharePoint.MiniCalendar.OutcomePair<bool, string>(false, ex.ToString());
 			}
 
 			return result;
@@ -922,7 +922,7 @@ namespace Prirador.SharePoint.Calendar.DataSources
 			}
 			catch (Exception ex)
 			{
-				result = new OperationResult<bool, string>(false, ex.ToString());
+				result = new Prirador.SharePoint.MiniCalendar.OutcomePair<bool, string>(false, ex.ToString());
 			}
 
 			return result;
@@ -993,7 +993,7 @@ namespace Prirador.SharePoint.Calendar.DataSources
 			}
 			catch (Exception ex)
 			{
-				result = new OperationResult<bool, string>(false, ex.ToString());
+				result = new Prirador.SharePoint.MiniCalendar.OutcomePair<bool, string>(false, ex.ToString());
 			}
 
 			return result;

@@ -35,7 +35,7 @@ namespace Prirador.SharePoint.Calendar.Templates
             string assemblyName = assemblyID.Substring(0, assemblyID.IndexOf(","));
             assemblyID = assemblyID.Substring(assemblyID.IndexOf("Version="));
             string assemblyVersion = assemblyID.Substring(0, assemblyID.IndexOf(","));
-            string productVersion = string.Format("Product Version=<span style='color:#003399'>{0}</span>", ײ.GetAssemblyFileVersion());
+            string productVersion = string.Format("Product Version=<span style='color:#003399'>{0}</span>", Utilities.GetAssemblyFileVersion());
 
             return string.Format(htmlTemplate, new object[] { assemblyName, assemblyVersion, productVersion });
         }
@@ -51,19 +51,19 @@ namespace Prirador.SharePoint.Calendar.Templates
             {
                 if (((SecureLicense)License).IsTrial)
                 {
-                    var licenseAttributes = ((SecureLicense)License).vk();
+                    var licenseAttributes = ((SecureLicense)License).GetFirstTimeLimit();
                     licenseInfoCustom += string.Format(
                         "<div style='padding:7px;'>{0}</div>",
                         string.Format(
-                            ײ.GetLocalizedString("AboutLicenseActivated"),
-                            DateTime.Now.AddTicks(licenseAttributes.eet.Ticks).ToShortDateString()));
+                            Utilities.GetLocalizedString("AboutLicenseActivated"),
+                            DateTime.Now.AddTicks(licenseAttributes.RemainingTime.Ticks).ToShortDateString()));
                 }
                 else
                 {
                     licenseInfoCustom += string.Format(
                         "<div style='padding:7px;'>{0}</div>",
                         string.Format(
-                            ײ.GetLocalizedString("AboutLicenseActivated"),
+                            Utilities.GetLocalizedString("AboutLicenseActivated"),
                             "Unlimited"));
                 }
 
@@ -72,7 +72,7 @@ namespace Prirador.SharePoint.Calendar.Templates
             {
                 licenseInfoCustom += string.Format(
                     "<div style='color:red;padding:7px;'>{0}</div>",
-                    ײ.GetLocalizedString("AboutLicenseNotFound"));
+                    Utilities.GetLocalizedString("AboutLicenseNotFound"));
             }
 
             // Only the first matching edition label is added, checked in the order Pro, Standard,

@@ -23,6 +23,7 @@ using System.Web.Script.Services;
 using System.Web.Security;
 using System.ServiceModel;
 using Prirador.SharePoint.Calendar.Spfx;
+using ListItem = System.Web.UI.WebControls.ListItem;
 
 namespace Prirador.SharePoint.Calendar.Templates
 {
@@ -198,7 +199,7 @@ namespace Prirador.SharePoint.Calendar.Templates
                 }
 
                 var error = string.Empty;
-                var webLists = SPWebServiceHelper.GetListDictionary(siteUrl, credentials.trustedConnection, credentials.userName,
+                var webLists = SPWSDataSource.GetListDictionary(siteUrl, credentials.trustedConnection, credentials.userName,
                     credentials.password, credentials.authenticationType, out error);
 
                 if (webLists != null)
@@ -239,7 +240,7 @@ namespace Prirador.SharePoint.Calendar.Templates
 
             // Text fields are loaded first and date fields second. Either call failing throws, and
             // any rows from the first call are discarded.
-            var webListFields = SPWebServiceHelper.GetTooltipFieldOptions(credentials.siteUrl, list, credentials.trustedConnection, credentials.userName,
+            var webListFields = SPWSDataSource.GetTooltipFieldOptions(credentials.siteUrl, list, credentials.trustedConnection, credentials.userName,
                 credentials.password, credentials.authenticationType, out error);
 
             if (webListFields != null)
@@ -263,7 +264,7 @@ namespace Prirador.SharePoint.Calendar.Templates
             }
 
             //DateTime fields loading
-            webListFields = SPWebServiceHelper.GetDateFieldOptions(credentials.siteUrl, list, credentials.trustedConnection, credentials.userName,
+            webListFields = SPWSDataSource.GetDateFieldOptions(credentials.siteUrl, list, credentials.trustedConnection, credentials.userName,
                 credentials.password, credentials.authenticationType, out error);
 
             if (webListFields != null)
@@ -323,7 +324,7 @@ namespace Prirador.SharePoint.Calendar.Templates
         {
             ddExchangeColoringField.Items.Clear();
             // The empty value means "no coloring field"; the list is rebuilt on every call.
-            ddExchangeColoringField.Items.Add(new ListItem(utils.GetLocalizedString("DataToolPart_NoneViewSelected"), ""));
+            ddExchangeColoringField.Items.Add(new ListItem(Utilities.GetLocalizedString("DataToolPart_NoneViewSelected"), ""));
             ddExchangeColoringField.Items.Add(new ListItem("Subject", "Subject"));
             ddExchangeColoringField.Items.Add(new ListItem("Location", "Location"));
             ddExchangeColoringField.Items.Add(new ListItem("Importance", "Importance"));
@@ -472,8 +473,8 @@ namespace Prirador.SharePoint.Calendar.Templates
             {
                 this.panDataSourceConfig.Visible = true;
                 this.txtSourceName.Text = string.Empty;
-                utils.SelectRadioItem(rbDataSourceType, Prirador.SharePoint.Calendar.DataSourceListType.SharePointList.ToString());
-                utils.SelectRadioItem(rbFiltersType, "0");
+                Utilities.SelectRadioItem(rbDataSourceType, Prirador.SharePoint.Calendar.DataSourceListType.SharePointList.ToString());
+                Utilities.SelectRadioItem(rbFiltersType, "0");
 
                 // Standard licences hide both the source-type choice and audience targeting.
                 this.divAudienceTargeting.Visible = this.panDataSourceType.Visible = !LicensingHelper.IsStandardLicense();
@@ -509,17 +510,17 @@ namespace Prirador.SharePoint.Calendar.Templates
 
                 this.cbShow.Checked = true;
 
-                dbg.LogError("VACC new ds before binding site collections.");
+                Logger.LogError("VACC new ds before binding site collections.");
                 try
                 {
                     this.BindSiteCollectionDropDown();
                 }
                 catch (Exception err)
                 {
-                    dbg.LogError("VACCNewDS Bind site collections: " + err.ToString());
+                    Logger.LogError("VACCNewDS Bind site collections: " + err.ToString());
                     throw;
                 }
-                dbg.LogError("VACC new ds after binding site collections.");
+                Logger.LogError("VACC new ds after binding site collections.");
 
                 // The binding order matters: site collections, then sites, lists, views, fields
                 // and filters. Each step reads the selection made by the one before it.
@@ -531,7 +532,7 @@ namespace Prirador.SharePoint.Calendar.Templates
                     }
                     catch (Exception err)
                     {
-                        dbg.LogError("VACCNewDS Bind sites 1: " + err.ToString());
+                        Logger.LogError("VACCNewDS Bind sites 1: " + err.ToString());
                         throw;
                     }
                     // With the site picker hidden, the textbox falls back to the current web's
@@ -551,7 +552,7 @@ namespace Prirador.SharePoint.Calendar.Templates
                     }
                     catch (Exception err)
                     {
-                        dbg.LogError("VACCNewDS Bind sites 2: " + err.ToString());
+                        Logger.LogError("VACCNewDS Bind sites 2: " + err.ToString());
                         throw;
                     }
 
@@ -567,10 +568,10 @@ namespace Prirador.SharePoint.Calendar.Templates
                 }
                 catch (Exception err)
                 {
-                    dbg.LogError("VACCNewDS Bind lists: " + err.ToString());
+                    Logger.LogError("VACCNewDS Bind lists: " + err.ToString());
                     throw;
                 }
-				dbg.LogError("VACC new ds after binding lists.");
+				Logger.LogError("VACC new ds after binding lists.");
 
                 try
                 {
@@ -578,10 +579,10 @@ namespace Prirador.SharePoint.Calendar.Templates
                 }
                 catch (Exception err)
                 {
-                    dbg.LogError("VACCNewDS Bind views: " + err.ToString());
+                    Logger.LogError("VACCNewDS Bind views: " + err.ToString());
                     throw;
                 }
-				dbg.LogError("VACC new ds after binding views.");
+				Logger.LogError("VACC new ds after binding views.");
 
                 try
                 {
@@ -589,10 +590,10 @@ namespace Prirador.SharePoint.Calendar.Templates
                 }
                 catch (Exception err)
                 {
-                    dbg.LogError("VACCNewDS Bind fields: " + err.ToString());
+                    Logger.LogError("VACCNewDS Bind fields: " + err.ToString());
                     throw;
                 }
-				dbg.LogError("VACC new ds after binding fields.");
+				Logger.LogError("VACC new ds after binding fields.");
 
                 try
                 {
@@ -600,10 +601,10 @@ namespace Prirador.SharePoint.Calendar.Templates
                 }
                 catch (Exception err)
                 {
-                    dbg.LogError("VACCNewDS Filters init: " + err.ToString());
+                    Logger.LogError("VACCNewDS Filters init: " + err.ToString());
                     throw;
                 }
-                dbg.LogError("VACC new ds after filters init.");
+                Logger.LogError("VACC new ds after filters init.");
 
                 //#EventColoring
                 this.repEventColoring.DataSource = null;
@@ -619,7 +620,7 @@ namespace Prirador.SharePoint.Calendar.Templates
                     this.divTooltipStd.Visible = false;
                     this.divTooltipPro.Visible = true;
                 }
-                dbg.LogError("VACC new ds after lic check.");
+                Logger.LogError("VACC new ds after lic check.");
 
                 this.divAttachments.Visible = true;
                 this.cbShowAttachments.Checked = this.cbShowOnlyPictures.Checked = this.cbShowPicturePreview.Checked = false;
@@ -640,7 +641,7 @@ namespace Prirador.SharePoint.Calendar.Templates
                         this.divAudienceTargeting.Visible = ListDataSourceHelper.IsAudienceTargetingEnabled(this.tbSiteCollection.Text.Trim(), webId, this.ddSelectList.SelectedValue);
                     }
                 }
-                dbg.LogError("VACC new ds after div audience.");
+                Logger.LogError("VACC new ds after div audience.");
 
                 //#Coloring on Exchange
                 this.divExchangeColoring.Visible = false;
@@ -673,7 +674,7 @@ namespace Prirador.SharePoint.Calendar.Templates
                 this.tbGoogleUserName.Text = this.tbGoogleAccessToken.Text = this.tbGoogleRefreshToken.Text = string.Empty;
                 this.ddlGoogleAvailableCalendars.Items.Clear();
                 // "-1" marks the "not selected" entry in the online calendar list.
-                this.ddlGoogleAvailableCalendars.Items.Add(new ListItem(utils.GetLocalizedString("GoogleNotSelected"), "-1"));
+                this.ddlGoogleAvailableCalendars.Items.Add(new ListItem(Utilities.GetLocalizedString("GoogleNotSelected"), "-1"));
 
                 this.XmlDataSourcePanel.Visible = false;
 
@@ -684,11 +685,11 @@ namespace Prirador.SharePoint.Calendar.Templates
                 // This starts an empty value-to-colour table with ID, FieldValue, ValueColor and
                 // Visible columns for the new source.
                 this.CreateValueColorTableSchema();
-                dbg.LogError("VACC new ds bind new ds.");
+                Logger.LogError("VACC new ds bind new ds.");
             }
             catch (Exception err)
             {
-                dbg.LogError(String.Format("VACCNewDS {0}: {1} ", utils.GetAssemblyFileVersion(), err.ToString() + (err.InnerException != null ? err.InnerException.ToString() : "")));
+                Logger.LogError(String.Format("VACCNewDS {0}: {1} ", Utilities.GetAssemblyFileVersion(), err.ToString() + (err.InnerException != null ? err.InnerException.ToString() : "")));
                 // Errors are logged with the assembly version and the inner exception before being
                 // rethrown, so the page still sees the failure.
                 throw err;

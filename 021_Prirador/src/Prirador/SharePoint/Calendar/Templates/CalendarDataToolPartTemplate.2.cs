@@ -173,8 +173,8 @@ function CollapseExpandTooltip(id1, imgref, idHid)
 			this.grdSources.ItemCommand += OnMoveSourceCommand;
 			this.ddSelectSite.SelectedIndexChanged += OnSiteCollectionInputChanged;
 			this.ddSelectList.SelectedIndexChanged += OnSiteSelectionChanged;
-			this.btnSave.Click += new EventHandler(btnSave_Click);
-			this.btnClose.Click += new EventHandler(btnClose_Click);
+			this.btnSave.Click += delegate { btnSaveDataSource_Click(); };
+			this.btnClose.Click += new EventHandler(OnBtnCloseDSService);
 			this.lbCreateNewDS.Click += new EventHandler(OnNewDataSourceClick);
 			this.rbDataSourceType.SelectedIndexChanged += new EventHandler(OnDataSourceTypeChanged);
 			this.btnGetBases.Click += new EventHandler(OnSqlCredentialsChanged);
@@ -186,17 +186,17 @@ function CollapseExpandTooltip(id1, imgref, idHid)
 			this.btnNewFormAllToLeft.Click += new EventHandler(RemoveAllNewFormColumns);
 			this.btnNewFormFieldUp.Click += new EventHandler(MoveNewFormColumnUp);
 			this.btnNewFormFieldDown.Click += new EventHandler(MoveNewFormColumnDown);
-			this.btnFieldAllLeft.Click += new EventHandler(btnFieldAllLeft_Click);
+			this.btnFieldAllLeft.Click += new EventHandler(btSelectedRemoveAll_Click);
 			this.btnFieldAllRight.Click += new EventHandler(AddAllMouseOverFields);
 			this.btnFieldOneLeft.Click += new EventHandler(RemoveSelectedMouseOverFields);
 			this.btnFieldOneRight.Click += new EventHandler(AddSelectedMouseOverFields);
 			this.btnFieldUp.Click += new EventHandler(MoveMouseOverFieldUp);
 			this.btnFieldDown.Click += new EventHandler(MoveMouseOverFieldDown);
-			this.cbShowAttachments.CheckedChanged += new EventHandler(cbShowAttachments_CheckedChanged);
+			this.cbShowAttachments.CheckedChanged += new EventHandler(cbShowAttachments_OnCheckedChanged);
 			this.cbUseTrustedConnection.CheckedChanged +=new EventHandler(OnSqlServerChanged);
-			this.ddPercent.SelectedIndexChanged += new EventHandler(ddPercent_SelectedIndexChanged);
+			this.ddPercent.SelectedIndexChanged += new EventHandler(OnEmptyEventHandler);
 			this.ddEventColoringField.SelectedIndexChanged +=
-				new EventHandler(ddEventColoringField_SelectedIndexChanged);
+				new EventHandler(btnLoadEventColoringList_Click);
 			this.repEventColoring.ItemDataBound += new RepeaterItemEventHandler(OnColoringItemDataBound);
 			// This handler does nothing by itself. The postback it causes lets OnPreRender switch
 			// the filter panels for the new selection.
@@ -345,9 +345,9 @@ function CollapseExpandTooltip(id1, imgref, idHid)
 			cbUseTrustedConnection.Text = " " + Utilities.GetLocalizedString("DataToolPart_SqlUseTrustedConnection");
 			cbAudienceTargeting.Text = " " + Utilities.GetLocalizedString("DataToolPart_AudienceTargeting");
 			selectColorBackground.Caption = Utilities.GetLocalizedString("DataToolPart_ItemColor");
-			selectColorBackground.ColorCaption = Utilities.GetLocalizedString("DataToolPart_Color");
+			selectColorBackground.ColorLabel = Utilities.GetLocalizedString("DataToolPart_Color");
 			selectPercentColor.Caption = Utilities.GetLocalizedString("DataToolPart_PercentColorField");
-			selectPercentColor.ColorCaption = Utilities.GetLocalizedString("DataToolPart_Color");
+			selectPercentColor.ColorLabel = Utilities.GetLocalizedString("DataToolPart_Color");
 			ltrSelectPercentHeight.Text = Utilities.GetLocalizedString("DataToolPart_PercentHeightField") + ":";
 			ltrSelectPercent.Text = Utilities.GetLocalizedString("DataToolPart_PercentField");
 

@@ -10,7 +10,6 @@ using Microsoft.SharePoint.BusinessData.SharedService;
 using Microsoft.SharePoint.WebControls;
 using Prirador.SharePoint.Calendar.Spfx;
 using Microsoft.SharePoint.Administration;
-using Prirador.SharePoint.Calendar.WebPart.SData;
 using System.Linq;
 
 namespace Prirador.SharePoint.Calendar.Templates
@@ -38,7 +37,7 @@ namespace Prirador.SharePoint.Calendar.Templates
             string listId = ddSelectList.SelectedValue;
 
             ddlListColumnUserFilter.Items.Clear();
-            ddlListColumnUserFilter.Items.Add( new System.Web.UI.WebControls.ListItem( Localizer.GetLocalizedString( "DataToolPart_NoneViewSelected" ), "0" ) );
+            ddlListColumnUserFilter.Items.Add( new System.Web.UI.WebControls.ListItem( Utilities.GetLocalizedString( "DataToolPart_NoneViewSelected" ), "0" ) );
 
             if( !string.IsNullOrEmpty( siteCollectionUrl ) && !string.IsNullOrEmpty( siteId ) && !string.IsNullOrEmpty( listId ) )
             {
@@ -320,7 +319,7 @@ namespace Prirador.SharePoint.Calendar.Templates
                     }
 
                     string message = string.Empty;
-                    var spwsLists = SPWSOperations.GetListDictionary( siteCollectionUrl, cbSPWSAuthenticateAsCurrentUser.Checked, tbSPWSLogin.Text.Trim(), GetSPWSPassword(), ddlSPWSAuthenticationType.SelectedValue, out message );
+                    var spwsLists = SPWSDataSource.GetListDictionary( siteCollectionUrl, cbSPWSAuthenticateAsCurrentUser.Checked, tbSPWSLogin.Text.Trim(), GetSPWSPassword(), ddlSPWSAuthenticationType.SelectedValue, out message );
                     if( spwsLists != null )
                     {
                         foreach( string listId in spwsLists.Keys )
@@ -518,7 +517,7 @@ namespace Prirador.SharePoint.Calendar.Templates
                         ddSelectView.DataSource = GetListViews( tbSiteCollection.Text.Trim(), siteId, ddSelectList.SelectedValue );
                     }
                     ddSelectView.DataBind();
-                    ddSelectView.Items.Insert(0, new System.Web.UI.WebControls.ListItem(Localizer.GetLocalizedString("DataToolPart_NoneViewSelected"), "0"));
+                    ddSelectView.Items.Insert(0, new System.Web.UI.WebControls.ListItem(Utilities.GetLocalizedString("DataToolPart_NoneViewSelected"), "0"));
                 }
             }
             else
@@ -532,14 +531,14 @@ namespace Prirador.SharePoint.Calendar.Templates
                     {
                         ddSelectView.DataSource = GetListViews( ddlSelectSiteCollection.SelectedValue, ddSelectSite.SelectedValue, ddSelectList.SelectedValue );
                         ddSelectView.DataBind();
-                        ddSelectView.Items.Insert(0, new System.Web.UI.WebControls.ListItem(Localizer.GetLocalizedString("DataToolPart_NoneViewSelected"), "0"));
+                        ddSelectView.Items.Insert(0, new System.Web.UI.WebControls.ListItem(Utilities.GetLocalizedString("DataToolPart_NoneViewSelected"), "0"));
                     }
                     else
                     {
                         //sitecollection textbox is visible,get the data for drop down, form the text box
                         ddSelectView.DataSource = GetListViews(tbSiteCollection.Text.Trim(), ddSelectSite.SelectedValue, ddSelectList.SelectedValue);
                         ddSelectView.DataBind();
-                        ddSelectView.Items.Insert(0, new System.Web.UI.WebControls.ListItem(Localizer.GetLocalizedString("DataToolPart_NoneViewSelected"), "0"));
+                        ddSelectView.Items.Insert(0, new System.Web.UI.WebControls.ListItem(Utilities.GetLocalizedString("DataToolPart_NoneViewSelected"), "0"));
                     }
                 }
             }
@@ -550,11 +549,11 @@ namespace Prirador.SharePoint.Calendar.Templates
                 if( rbDataSourceType.SelectedValue == Prirador.SharePoint.Calendar.DataSourceListType.SPWebService.ToString() )
                 {
                     ddSelectView.Items.Clear();
-                    ddSelectView.Items.Add( new System.Web.UI.WebControls.ListItem( Localizer.GetLocalizedString( "DataToolPart_NoneViewSelected" ), "0" ) );
+                    ddSelectView.Items.Add( new System.Web.UI.WebControls.ListItem( Utilities.GetLocalizedString( "DataToolPart_NoneViewSelected" ), "0" ) );
 
                     string message = string.Empty;
 
-                    var spwsListViews = SPWSOperations.GetListViews( tbSPWSSiteCollectionUrl.Text, ddlSPWSList.SelectedValue, cbSPWSAuthenticateAsCurrentUser.Checked, tbSPWSLogin.Text.Trim(), GetSPWSPassword(), ddlSPWSAuthenticationType.SelectedValue, out message );
+                    var spwsListViews = SPWSDataSource.GetListViews( tbSPWSSiteCollectionUrl.Text, ddlSPWSList.SelectedValue, cbSPWSAuthenticateAsCurrentUser.Checked, tbSPWSLogin.Text.Trim(), GetSPWSPassword(), ddlSPWSAuthenticationType.SelectedValue, out message );
                     if( spwsListViews != null )
                     {
                         foreach( string viewId in spwsListViews.Keys )
@@ -632,12 +631,12 @@ namespace Prirador.SharePoint.Calendar.Templates
         {
             ddSqlDataBase.Items.Clear();
 
-            ddSqlDataBase.Items.Add( new System.Web.UI.WebControls.ListItem( Localizer.GetLocalizedString( "DataToolPart_SelectDB" ), string.Empty ) );
+            ddSqlDataBase.Items.Add( new System.Web.UI.WebControls.ListItem( Utilities.GetLocalizedString( "DataToolPart_SelectDB" ), string.Empty ) );
 
             if( !string.IsNullOrEmpty( txtServerName.Text ) )
             {
                 //load database names
-                using( SqlConnection connection = new SqlConnection( GetServerConnectionString( "master" ) ) )
+                using( SqlConnection connection = new SqlConnection( GetConnectionString( "master" ) ) )
                 {
                     string query = "SELECT [name] FROM sysdatabases";
 
@@ -704,12 +703,12 @@ namespace Prirador.SharePoint.Calendar.Templates
         private void LoadSqlTables()
         {
             ddSqlTable.Items.Clear();
-            ddSqlTable.Items.Add( new System.Web.UI.WebControls.ListItem( Localizer.GetLocalizedString( "DataToolPart_SelectTable" ), string.Empty ) );
+            ddSqlTable.Items.Add( new System.Web.UI.WebControls.ListItem( Utilities.GetLocalizedString( "DataToolPart_SelectTable" ), string.Empty ) );
 
             if( !string.IsNullOrEmpty( txtServerName.Text ) && !string.IsNullOrEmpty( ddSqlDataBase.SelectedValue ) )
             {
                 //load database tables, depending on the selected database
-                using( SqlConnection connection = new SqlConnection( GetSelectedDatabaseConnectionString() ) )
+                using( SqlConnection connection = new SqlConnection( GetConnectionString() ) )
                 {
                     string query = "\r\nSELECT [TABLE_NAME]\r\nFROM [INFORMATION_SCHEMA].[TABLES]\r\nWHERE [TABLE_TYPE] = 'BASE TABLE' OR [TABLE_TYPE] = 'VIEW'\r\nORDER BY [TABLE_NAME]";
 
@@ -777,10 +776,10 @@ namespace Prirador.SharePoint.Calendar.Templates
         private void LoadFieldDropDowns()
         {
             ddDisplayField.Items.Clear();
-            ddDisplayField.Items.Add( new System.Web.UI.WebControls.ListItem( Localizer.GetLocalizedString( "DataToolPart_DataSourceSelectField" ), string.Empty ) );
+            ddDisplayField.Items.Add( new System.Web.UI.WebControls.ListItem( Utilities.GetLocalizedString( "DataToolPart_DataSourceSelectField" ), string.Empty ) );
 
             ddToolTipField.Items.Clear();
-            ddToolTipField.Items.Add( new System.Web.UI.WebControls.ListItem( Localizer.GetLocalizedString( "DataToolPart_ToolTipSelectField" ), string.Empty ) );
+            ddToolTipField.Items.Add( new System.Web.UI.WebControls.ListItem( Utilities.GetLocalizedString( "DataToolPart_ToolTipSelectField" ), string.Empty ) );
 
             lstMouseOverField.Items.Clear();
             lstMouseOverSelectedField.Items.Clear();
@@ -790,14 +789,14 @@ namespace Prirador.SharePoint.Calendar.Templates
 
             ddStartField.Items.Clear();
             ddEndField.Items.Clear();
-            ddStartField.Items.Add( new System.Web.UI.WebControls.ListItem( Localizer.GetLocalizedString( "DataToolPart_DataSourceSelectField" ), string.Empty ) );
-            ddEndField.Items.Add( new System.Web.UI.WebControls.ListItem( Localizer.GetLocalizedString( "DataToolPart_DataSourceNoEndDateField" ), string.Empty ) );
+            ddStartField.Items.Add( new System.Web.UI.WebControls.ListItem( Utilities.GetLocalizedString( "DataToolPart_DataSourceSelectField" ), string.Empty ) );
+            ddEndField.Items.Add( new System.Web.UI.WebControls.ListItem( Utilities.GetLocalizedString( "DataToolPart_DataSourceNoEndDateField" ), string.Empty ) );
 
             ddPercent.Items.Clear();
-            ddPercent.Items.Add( new System.Web.UI.WebControls.ListItem( Localizer.GetLocalizedString( "DataToolPart_NoneViewSelected" ), string.Empty ) );
+            ddPercent.Items.Add( new System.Web.UI.WebControls.ListItem( Utilities.GetLocalizedString( "DataToolPart_NoneViewSelected" ), string.Empty ) );
 
             ddEventColoringField.Items.Clear();
-            ddEventColoringField.Items.Add( new System.Web.UI.WebControls.ListItem( Localizer.GetLocalizedString( "DataToolPart_NoneViewSelected" ), string.Empty ) );
+            ddEventColoringField.Items.Add( new System.Web.UI.WebControls.ListItem( Utilities.GetLocalizedString( "DataToolPart_NoneViewSelected" ), string.Empty ) );
 
             ddlEDSPrimaryKey.Items.Clear();
             if( panSPListDataSource.Visible && !string.IsNullOrEmpty( ddSelectList.SelectedValue ) )
@@ -813,7 +812,7 @@ namespace Prirador.SharePoint.Calendar.Templates
                 {                   
 
                     ddPrimaryKey.Items.Clear();
-                    ddPrimaryKey.Items.Add( new System.Web.UI.WebControls.ListItem( Localizer.GetLocalizedString( "DataToolPart_NoEdit" ), string.Empty ) );
+                    ddPrimaryKey.Items.Add( new System.Web.UI.WebControls.ListItem( Utilities.GetLocalizedString( "DataToolPart_NoEdit" ), string.Empty ) );
 
                     using( IDataReader dataReader = ExecuteSpPKeys( ddSqlTable.SelectedValue ) )
                     {
@@ -824,7 +823,7 @@ namespace Prirador.SharePoint.Calendar.Templates
                         }
                     }
 
-                    using( SqlConnection conn = new SqlConnection( GetSelectedDatabaseConnectionString() ) )
+                    using( SqlConnection conn = new SqlConnection( GetConnectionString() ) )
                     {
                         string query = "\r\nSELECT [COLUMN_NAME], [DATA_TYPE]\r\nFROM [INFORMATION_SCHEMA].[COLUMNS]\r\nWHERE [TABLE_NAME] = @tableName";
 
@@ -960,7 +959,7 @@ namespace Prirador.SharePoint.Calendar.Templates
                 else if( pnSPWSPanel.Visible )
                 {
                     var message = string.Empty;
-                    var primariKeyFields = SPWSOperations.GetTooltipFieldOptions( tbSPWSSiteCollectionUrl.Text, ddlSPWSList.SelectedValue, cbSPWSAuthenticateAsCurrentUser.Checked, tbSPWSLogin.Text.Trim(), GetSPWSPassword(), ddlSPWSAuthenticationType.SelectedValue, out message );
+                    var primariKeyFields = SPWSDataSource.GetTooltipFieldOptions( tbSPWSSiteCollectionUrl.Text, ddlSPWSList.SelectedValue, cbSPWSAuthenticateAsCurrentUser.Checked, tbSPWSLogin.Text.Trim(), GetSPWSPassword(), ddlSPWSAuthenticationType.SelectedValue, out message );
                     if( primariKeyFields != null )
                     {
                         foreach( string fieldName in primariKeyFields.Keys )
@@ -977,7 +976,7 @@ namespace Prirador.SharePoint.Calendar.Templates
                         lbSPWSConnectionResult.Visible = true;
                     }
                     //get start/end fields
-                    var startEndFields = SPWSOperations.GetDateFieldOptions( tbSPWSSiteCollectionUrl.Text, ddlSPWSList.SelectedValue, cbSPWSAuthenticateAsCurrentUser.Checked, tbSPWSLogin.Text.Trim(), GetSPWSPassword(), ddlSPWSAuthenticationType.SelectedValue, out message );
+                    var startEndFields = SPWSDataSource.GetDateFieldOptions( tbSPWSSiteCollectionUrl.Text, ddlSPWSList.SelectedValue, cbSPWSAuthenticateAsCurrentUser.Checked, tbSPWSLogin.Text.Trim(), GetSPWSPassword(), ddlSPWSAuthenticationType.SelectedValue, out message );
                     if( startEndFields != null )
                     {
                         foreach( string fieldName in startEndFields.Keys )

@@ -133,15 +133,15 @@ namespace Prirador.SharePoint.Calendar.Templates
 					// it at that URL. Otherwise the current web is preselected.
 					if (pnSelectSite.Visible)
 					{
-						if (CalendarUtility.HasWebReadAccessByUrl(
+						if (Utilities.HasWebReadAccessByUrl(
 								siteCollectionUrl, 
 								SPContext.Current.Site.RootWeb.ID))
 						{
-							CalendarUtility.SelectDropDownItem(ddSelectSite, SPContext.Current.Site.RootWeb.ID.ToString());
+							Utilities.SelectDropDownItem(ddSelectSite, SPContext.Current.Site.RootWeb.ID.ToString());
 						}
 						else
 						{
-							CalendarUtility.SelectDropDownItem(ddSelectSite, SPContext.Current.Web.ID.ToString());
+							Utilities.SelectDropDownItem(ddSelectSite, SPContext.Current.Web.ID.ToString());
 						}
 					}
 
@@ -397,13 +397,13 @@ namespace Prirador.SharePoint.Calendar.Templates
 				ExchangeUserMailbox.SelectedValue = string.Empty;
 				// The inner exception is appended so that the log keeps the underlying transport
 				// or authentication cause.
-				CalendarLogger.LogError(String.Format("VACExConn: {0}{1}", ex.ToString(), ex.InnerException != null ? " InnerEx: " + ex.InnerException.ToString() : ""));
+				Logger.LogError(String.Format("VACExConn: {0}{1}", ex.ToString(), ex.InnerException != null ? " InnerEx: " + ex.InnerException.ToString() : ""));
 				// On failure the label keeps the exception text, so the success message below must
 				// not overwrite it.
 				return;
 			}
 
-			ExchangeVerifyConnectionMessageLabel.Text = CalendarUtility.GetLocalizedString("DataToolPart_ExchangeVerifyConnectionMessageLabel");
+			ExchangeVerifyConnectionMessageLabel.Text = Utilities.GetLocalizedString("DataToolPart_ExchangeVerifyConnectionMessageLabel");
 		}
 
 		private DataSourceSetting GetExchangeDataSourceSetting()

@@ -205,7 +205,7 @@ namespace Prirador.SharePoint.Calendar.Templates
                             SetDataSourceParam(dataSourceSetting, "SqlUserName", txtUserName.Text);
                             // The stored password is whatever GetSqlPassword returns, including an
                             // empty value.
-                            SetDataSourceParam(dataSourceSetting, "SqlUserPassword", GetSqlPassword());
+                            SetDataSourceParam(dataSourceSetting, "SqlUserPassword", GetPassword());
                             SetDataSourceParam(dataSourceSetting, "SqlDatabaseName", ddSqlDataBase.SelectedValue);
                             SetDataSourceParam(dataSourceSetting, "SqlTableName", ddSqlTable.SelectedValue);
                             SetDataSourceParam(dataSourceSetting, "SqlPKField", ddPrimaryKey.SelectedValue);
@@ -320,7 +320,7 @@ namespace Prirador.SharePoint.Calendar.Templates
                                     {
                                         lbEDSTestMessage.ForeColor = Color.Red;
                                         lbEDSTestMessage.Visible = true;
-                                        lbEDSTestMessage.Text = Utils.GetLocalizedString("DataToolPart_PrimaryKeyNotSelected");
+                                        lbEDSTestMessage.Text = Utilities.GetLocalizedString("DataToolPart_PrimaryKeyNotSelected");
                                         return;
                                     }
 
@@ -334,7 +334,7 @@ namespace Prirador.SharePoint.Calendar.Templates
                                 // Any error from the picker is logged and the save is abandoned.
                                 // The user sees no message, and the edited row and ViewState are
                                 // left as they were.
-                                TraceHandler.LogError(ex.ToString());
+                                Logger.LogError(ex.ToString());
                                 return;
                             }
 
@@ -393,7 +393,7 @@ namespace Prirador.SharePoint.Calendar.Templates
                     SetDataSourceParam(dataSourceSetting, "ListDisplayField", ddDisplayField.SelectedValue);
                     SetDataSourceParam(dataSourceSetting, "PercentField", ddPercent.SelectedValue);
                     SetDataSourceParam(dataSourceSetting, "PercentFieldHeight", txtPercentHeight.Text);
-                    SetDataSourceParam(dataSourceSetting, "PercentFieldColor", selectPercentColor.GetSelectedColor());
+                    SetDataSourceParam(dataSourceSetting, "PercentFieldColor", selectPercentColor.GetColorCssValue());
                     // A standard license allows one tooltip field. Otherwise all chosen fields are
                     // stored joined by ';', in list order, and an empty list stores "".
                     if (LicensingHelper.IsStandardLicense())
@@ -443,7 +443,7 @@ namespace Prirador.SharePoint.Calendar.Templates
 
                     SetDataSourceParam(dataSourceSetting, "ListStartDateField", ddStartField.SelectedValue);
                     SetDataSourceParam(dataSourceSetting, "ListEndDateField", ddEndField.SelectedValue);
-                    SetDataSourceParam(dataSourceSetting, "CalendarColor", selectColorBackground.GetSelectedColor());
+                    SetDataSourceParam(dataSourceSetting, "CalendarColor", selectColorBackground.GetColorCssValue());
                     SetDataSourceParam(dataSourceSetting, "Enabled", cbShow.Checked.ToString());
 
                     // The grid columns are kept in step with the settings so the grid can show
@@ -453,8 +453,8 @@ namespace Prirador.SharePoint.Calendar.Templates
                     rows[0]["AllowShow"] = cbShow.Checked;
                     rows[0]["Settings"] = dataSourceSetting.Serialize();
                     // The stored colour is turned into a hex grid code by way of an ARGB int.
-                    int calendarColor = Utils.ParseRgbToArgb(GetDataSourceParam(dataSourceSetting, "CalendarColor"));
-                    rows[0]["ColorCode"] = Utils.ColorToHex(calendarColor);
+                    int calendarColor = Utilities.ParseRgbToArgb(GetDataSourceParam(dataSourceSetting, "CalendarColor"));
+                    rows[0]["ColorCode"] = Utilities.ColorToHex(calendarColor);
                 }
             }
             else
@@ -547,7 +547,7 @@ namespace Prirador.SharePoint.Calendar.Templates
                         SetDataSourceParam(dataSetting, "SqlServerName", txtServerName.Text);
                         SetDataSourceParam(dataSetting, "SqlWinAuth", cbUseTrustedConnection.Checked.ToString());
                         SetDataSourceParam(dataSetting, "SqlUserName", txtUserName.Text);
-                        SetDataSourceParam(dataSetting, "SqlUserPassword", GetSqlPassword());
+                        SetDataSourceParam(dataSetting, "SqlUserPassword", GetPassword());
                         SetDataSourceParam(dataSetting, "SqlDatabaseName", ddSqlDataBase.SelectedValue);
                         SetDataSourceParam(dataSetting, "SqlTableName", ddSqlTable.SelectedValue);
                         SetDataSourceParam(dataSetting, "SqlPKField", ddPrimaryKey.SelectedValue);
@@ -630,7 +630,7 @@ namespace Prirador.SharePoint.Calendar.Templates
                                 {
                                     lbEDSTestMessage.ForeColor = Color.Red;
                                     lbEDSTestMessage.Visible = true;
-                                    lbEDSTestMessage.Text = Utils.GetLocalizedString("DataToolPart_PrimaryKeyNotSelected");
+                                    lbEDSTestMessage.Text = Utilities.GetLocalizedString("DataToolPart_PrimaryKeyNotSelected");
                                     // A missing primary key returns before the row is added, so
                                     // nothing is created.
                                     return;
@@ -645,7 +645,7 @@ namespace Prirador.SharePoint.Calendar.Templates
                         {
                             // On error no row is added, and the form stays open with its uid still
                             // set.
-                            TraceHandler.LogError(ex.ToString());
+                            Logger.LogError(ex.ToString());
                             return;
                         }
                         break;
@@ -697,7 +697,7 @@ namespace Prirador.SharePoint.Calendar.Templates
                 SetDataSourceParam(dataSetting, "ListDisplayField", ddDisplayField.SelectedValue);
                 SetDataSourceParam(dataSetting, "PercentField", ddPercent.SelectedValue);
                 SetDataSourceParam(dataSetting, "PercentFieldHeight", txtPercentHeight.Text);
-                SetDataSourceParam(dataSetting, "PercentFieldColor", selectPercentColor.GetSelectedColor());
+                SetDataSourceParam(dataSetting, "PercentFieldColor", selectPercentColor.GetColorCssValue());
 
                 if (LicensingHelper.IsStandardLicense())
                 {
@@ -741,7 +741,7 @@ namespace Prirador.SharePoint.Calendar.Templates
 
                 SetDataSourceParam(dataSetting, "ListStartDateField", ddStartField.SelectedValue);
                 SetDataSourceParam(dataSetting, "ListEndDateField", ddEndField.SelectedValue);
-                SetDataSourceParam(dataSetting, "CalendarColor", selectColorBackground.GetSelectedColor());
+                SetDataSourceParam(dataSetting, "CalendarColor", selectColorBackground.GetColorCssValue());
                 SetDataSourceParam(dataSetting, "Enabled", cbShow.Checked.ToString());
 
                 // Visible is set only for new rows. Edited rows keep their previous Visible value.
@@ -753,8 +753,8 @@ namespace Prirador.SharePoint.Calendar.Templates
                 dataRow["AllowShow"] = cbShow.Checked;
                 dataRow["Visible"] = true;
                 dataRow["Settings"] = dataSetting.Serialize();
-                int calendarColor = Utils.ParseRgbToArgb(GetDataSourceParam(dataSetting, "CalendarColor"));
-                dataRow["ColorCode"] = Utils.ColorToHex(calendarColor);
+                int calendarColor = Utilities.ParseRgbToArgb(GetDataSourceParam(dataSetting, "CalendarColor"));
+                dataRow["ColorCode"] = Utilities.ColorToHex(calendarColor);
 
                 dt.Rows.Add(dataRow);
             }

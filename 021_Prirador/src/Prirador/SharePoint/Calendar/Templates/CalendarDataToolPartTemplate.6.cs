@@ -10,16 +10,8 @@ using System.Web.UI.WebControls;
 using System.Xml;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
-using Microsoft.SharePoint.JSGrid;
 using Microsoft.SharePoint.WebControls;
-using Prirador.SharePoint.Calendar.Controls;
 using Prirador.SharePoint.Calendar.Exchange;
-using Prirador.SharePoint.Calendar.Extensions;
-using Prirador.SharePoint.Calendar.Google;
-using Prirador.SharePoint.Calendar.Toolpart;
-using Prirador.SharePoint.Common;
-using Prirador.SharePoint.Events;
-using Prirador.SharePoint.Calendar.SOAP;
 using ListItem = System.Web.UI.WebControls.ListItem;
 
 #pragma warning disable 3003
@@ -39,23 +31,23 @@ namespace Prirador.SharePoint.Calendar.Templates
             if (sType == DataSourceListType.SharePointList.ToString())
             {
                 if (val)
-                { return $"<img alt='' align='absmiddle' title='{Resx.GetLocalizedString("DataToolPart_DSEnabled")}' border='0' src='{Resx.GetImageUrl(this.Page, "spsource.gif")}' /> {sName}"; }
+                { return $"<img alt='' align='absmiddle' title='{Utilities.GetLocalizedString("DataToolPart_DSEnabled")}' border='0' src='{Utilities.GetImageUrl(this.Page, "spsource.gif")}' /> {sName}"; }
                 else
                 {
                     return $"<img alt='' align='absmiddle' title="
-                           + $"'{Resx.GetLocalizedString("DataToolPart_DSDisabled")}' border='0' src='"
-                            + $"{Resx.GetImageUrl(this.Page, "spsource_grey.gif")}' /> {sName}";
+                           + $"'{Utilities.GetLocalizedString("DataToolPart_DSDisabled")}' border='0' src='"
+                            + $"{Utilities.GetImageUrl(this.Page, "spsource_grey.gif")}' /> {sName}";
                 }
             }
             else if (sType == DataSourceListType.SQLList.ToString())
             {
                 if (val)
-                { return $"<img alt='' align='absmiddle' title='{Resx.GetLocalizedString("DataToolPart_DSEnabled")}' border='0' src='{Resx.GetImageUrl(this.Page, "sql_source.gif")}' /> {sName}"; }
+                { return $"<img alt='' align='absmiddle' title='{Utilities.GetLocalizedString("DataToolPart_DSEnabled")}' border='0' src='{Utilities.GetImageUrl(this.Page, "sql_source.gif")}' /> {sName}"; }
                 else
                 {
                     return $"<img alt='' align='absmiddle' title="
-                        + $"'{Resx.GetLocalizedString("DataToolPart_DSDisabled")}' border='0' src='"
-                        + $"{Resx.GetImageUrl(this.Page, "sql_source_grey.gif")}' />"
+                        + $"'{Utilities.GetLocalizedString("DataToolPart_DSDisabled")}' border='0' src='"
+                        + $"{Utilities.GetImageUrl(this.Page, "sql_source_grey.gif")}' />"
                         + $" {sName}";
                 }
             }
@@ -63,11 +55,11 @@ namespace Prirador.SharePoint.Calendar.Templates
             {
                 if (val)
                 { return $"<img alt='' align='absmiddle' title"
-                    +$"='{Resx.GetLocalizedString("DataToolPart_DSEnabled")}' border='0' src='{Resx.GetImageUrl(this.Page, "exchange.png")}' /> {sName}"; }
+                    +$"='{Utilities.GetLocalizedString("DataToolPart_DSEnabled")}' border='0' src='{Utilities.GetImageUrl(this.Page, "exchange.png")}' /> {sName}"; }
                 else
                 {
                     return $"<img alt='' align='absmiddle' title="
-                    +$"'{Resx.GetLocalizedString("DataToolPart_DSDisabled")}' border='0' src='{Resx.GetImageUrl(this.Page, "exchange-grey.png")}' />"
+                    +$"'{Utilities.GetLocalizedString("DataToolPart_DSDisabled")}' border='0' src='{Utilities.GetImageUrl(this.Page, "exchange-grey.png")}' />"
                         + $" {sName}";
                 }
             }
@@ -75,10 +67,10 @@ namespace Prirador.SharePoint.Calendar.Templates
             else if (sType == DataSourceListType.Xml.ToString())
             {
                 if (val)
-                { return $"<img alt='' align='absmiddle' title='{Resx.GetLocalizedString("DataToolPart_DSEnabled")}' border='0' src='{Resx.GetImageUrl(this.Page, "xml.gif")}' /> {sName}"; }
+                { return $"<img alt='' align='absmiddle' title='{Utilities.GetLocalizedString("DataToolPart_DSEnabled")}' border='0' src='{Utilities.GetImageUrl(this.Page, "xml.gif")}' /> {sName}"; }
                 else
                 {
-                    return $"<img alt='' align='absmiddle' title='{Resx.GetLocalizedString("DataToolPart_DSDisabled")}' border='0' src='{Resx.GetImageUrl(this.Page, "xml-grey.gif")}' /> {sName}";
+                    return $"<img alt='' align='absmiddle' title='{Utilities.GetLocalizedString("DataToolPart_DSDisabled")}' border='0' src='{Utilities.GetImageUrl(this.Page, "xml-grey.gif")}' /> {sName}";
                 }
             }
 
@@ -86,41 +78,41 @@ namespace Prirador.SharePoint.Calendar.Templates
             {
                 if (val)
                 {
-                    return $"<img alt='' align='absmiddle' title='{Resx.GetLocalizedString("DataToolPart_DSEnabled")}' border='0' src='{Resx.GetImageUrl(this.Page, "gcal.png")}' /> {sName}";
+                    return $"<img alt='' align='absmiddle' title='{Utilities.GetLocalizedString("DataToolPart_DSEnabled")}' border='0' src='{Utilities.GetImageUrl(this.Page, "gcal.png")}' /> {sName}";
                 }
                 else
                 {
-                    return $"<img alt='' align='absmiddle' title='{Resx.GetLocalizedString("DataToolPart_DSDisabled")}' border='0' src='{Resx.GetImageUrl(this.Page, "gcal-grey.png")}' /> {sName}";
+                    return $"<img alt='' align='absmiddle' title='{Utilities.GetLocalizedString("DataToolPart_DSDisabled")}' border='0' src='{Utilities.GetImageUrl(this.Page, "gcal-grey.png")}' /> {sName}";
                 }
             }
             else if (sType == DataSourceListType.External.ToString())
             {
                 if (val)
                 {
-                    return $"<img alt='' align='absmiddle' title='{Resx.GetLocalizedString("DataToolPart_DSEnabled")}' border='0' src='{Resx.GetImageUrl(this.Page, "external.png")}' /> {sName}";
+                    return $"<img alt='' align='absmiddle' title='{Utilities.GetLocalizedString("DataToolPart_DSEnabled")}' border='0' src='{Utilities.GetImageUrl(this.Page, "external.png")}' /> {sName}";
                 }
                 else
                 {
-                    return $"<img alt='' align='absmiddle' title='{Resx.GetLocalizedString("DataToolPart_DSDisabled")}' border='0' src='{Resx.GetImageUrl(this.Page, "external-grey.png")}' /> {sName}";
+                    return $"<img alt='' align='absmiddle' title='{Utilities.GetLocalizedString("DataToolPart_DSDisabled")}' border='0' src='{Utilities.GetImageUrl(this.Page, "external-grey.png")}' /> {sName}";
                 }
             }
             else if (sType == DataSourceListType.SPWebService.ToString())
             {
                 if (val)
                 {
-                    return $"<img alt='' align='absmiddle' title='{Resx.GetLocalizedString("DataToolPart_DSEnabled")}' border='0' src='{Resx.GetImageUrl(this.Page, "spws.png")}' /> {sName}";
+                    return $"<img alt='' align='absmiddle' title='{Utilities.GetLocalizedString("DataToolPart_DSEnabled")}' border='0' src='{Utilities.GetImageUrl(this.Page, "spws.png")}' /> {sName}";
                 }
                 else
                 {
-                    return $"<img alt='' align='absmiddle' title='{Resx.GetLocalizedString("DataToolPart_DSDisabled")}' border='0' src='{Resx.GetImageUrl(this.Page, "spws-grey.png")}' /> {sName}";
+                    return $"<img alt='' align='absmiddle' title='{Utilities.GetLocalizedString("DataToolPart_DSDisabled")}' border='0' src='{Utilities.GetImageUrl(this.Page, "spws-grey.png")}' /> {sName}";
                 }
             }
             else if (sType == DataSourceListType.SalesForce.ToString()) {
                 if (val) {
-                    return $"<img alt='' align='absmiddle' title='{Resx.GetLocalizedString("DataToolPart_DSEnabled")}' border='0' src='{Resx.GetImageUrl(this.Page, "sf.png")}' /> {sName}";
+                    return $"<img alt='' align='absmiddle' title='{Utilities.GetLocalizedString("DataToolPart_DSEnabled")}' border='0' src='{Utilities.GetImageUrl(this.Page, "sf.png")}' /> {sName}";
                 }
                 else {
-                    return $"<img alt='' align='absmiddle' title='{Resx.GetLocalizedString("DataToolPart_DSDisabled")}' border='0' src='{Resx.GetImageUrl(this.Page, "sf-grey.png")}' /> {sName}";
+                    return $"<img alt='' align='absmiddle' title='{Utilities.GetLocalizedString("DataToolPart_DSDisabled")}' border='0' src='{Utilities.GetImageUrl(this.Page, "sf-grey.png")}' /> {sName}";
                 }
             }
             return sName;
@@ -350,7 +342,7 @@ namespace Prirador.SharePoint.Calendar.Templates
             }
             catch (Exception ex)
             {
-                ErrorLog.LogError("VC GetWebId: " + ex.ToString());
+                Logger.LogError("VC GetWebId: " + ex.ToString());
                 throw ex;
             }
 
@@ -373,7 +365,7 @@ namespace Prirador.SharePoint.Calendar.Templates
             }
             catch (Exception ex)
             {
-                ErrorLog.LogError(string.Format("VC GetWebUrl, scurl '{0}', wid '{1}' : {2}", siteUrl, webId, ex.ToString()));
+                Logger.LogError(string.Format("VC GetWebUrl, scurl '{0}', wid '{1}' : {2}", siteUrl, webId, ex.ToString()));
                 throw ex;
             }
 
@@ -515,13 +507,13 @@ namespace Prirador.SharePoint.Calendar.Templates
                     }
                     else
                     {
-                        ErrorLog.LogError("VACC Site collections: SPFarm.Local.Services is null");
+                        Logger.LogError("VACC Site collections: SPFarm.Local.Services is null");
                         return;
                     }
                 }
                 else
                 {
-                    ErrorLog.LogError("VACC Site collections: SPFarm.Local is null");
+                    Logger.LogError("VACC Site collections: SPFarm.Local is null");
                 }
             }
         }
@@ -583,7 +575,7 @@ namespace Prirador.SharePoint.Calendar.Templates
                     }
                     catch (Exception ex)
                     {
-                        ErrorLog.LogError(@"SiteWebsEx inner: " + ex.ToString());
+                        Logger.LogError(@"SiteWebsEx inner: " + ex.ToString());
                     }
 
                     foreach (SPWeb web in site.AllWebs)
@@ -594,13 +586,13 @@ namespace Prirador.SharePoint.Calendar.Templates
                             {
                                 WebRow = WebTable.NewRow();
                                 WebRow["ID"] = web.ID.ToString();
-                                WebRow["Name"] = string.IsNullOrEmpty(web.Name) && web.ParentWeb == null ? Resx.GetLocalizedString("DataToolPart_HomeWebSite") : web.Name;
+                                WebRow["Name"] = string.IsNullOrEmpty(web.Name) && web.ParentWeb == null ? Utilities.GetLocalizedString("DataToolPart_HomeWebSite") : web.Name;
                                 WebTable.Rows.Add(WebRow);
                             }
                         }
                         catch (Exception ex)
                         {
-                            ErrorLog.LogError(string.Format("VC SiteWebsException: {0}", ex.ToString()));
+                            Logger.LogError(string.Format("VC SiteWebsException: {0}", ex.ToString()));
                         }
                         finally
                         {
@@ -639,7 +631,7 @@ namespace Prirador.SharePoint.Calendar.Templates
                     }
                     catch (Exception ex)
                     {
-                        ErrorLog.LogError("SiteWebs inner: " + ex.ToString());
+                        Logger.LogError("SiteWebs inner: " + ex.ToString());
                     }
 
                     foreach (SPWeb web in site.AllWebs)
@@ -650,13 +642,13 @@ namespace Prirador.SharePoint.Calendar.Templates
                             {
                                 WebRow = WebTable.NewRow();
                                 WebRow["ID"] = web.ID.ToString();
-                                WebRow["Name"] = string.IsNullOrEmpty(web.Name) && web.ParentWeb == null ? Resx.GetLocalizedString("DataToolPart_HomeWebSite") : web.Name;
+                                WebRow["Name"] = string.IsNullOrEmpty(web.Name) && web.ParentWeb == null ? Utilities.GetLocalizedString("DataToolPart_HomeWebSite") : web.Name;
                                 WebTable.Rows.Add(WebRow);
                             }
                         }
                         catch (Exception ex)
                         {
-                            ErrorLog.LogError(string.Format("VC SiteWebsException: {0}", ex.ToString()));
+                            Logger.LogError(string.Format("VC SiteWebsException: {0}", ex.ToString()));
                         }
                         finally
                         {
@@ -856,7 +848,7 @@ namespace Prirador.SharePoint.Calendar.Templates
 
                 catch (Exception ex)
                 {
-                    ErrorLog.LogError(@"VACC GetListViews: " + ex.ToString());
+                    Logger.LogError(@"VACC GetListViews: " + ex.ToString());
                 }
 
                 var dv = ViewTable.DefaultView;
@@ -906,7 +898,7 @@ namespace Prirador.SharePoint.Calendar.Templates
                 }
                 catch (Exception ex)
                 {
-                    ErrorLog.LogError(ex.ToString());
+                    Logger.LogError(ex.ToString());
                 }
             }
         }

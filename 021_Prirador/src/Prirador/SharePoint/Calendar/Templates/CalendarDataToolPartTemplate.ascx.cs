@@ -28,13 +28,6 @@ using Microsoft.BusinessData.MetadataModel;
 using Microsoft.BusinessData.MetadataModel.Collections;
 using Microsoft.SharePoint.BusinessData.SharedService;
 using Prirador.SharePoint.FilterExpression;
-using Prirador.SharePoint.Calendar.BusinessObjects;
-using Prirador.SharePoint.Recurrence;
-using Prirador.SharePoint.WebSettings;
-using Prirador.SharePoint.Common;
-using Prirador.SharePoint.FilterExpression.DataTypes;
-using Prirador.SharePoint.Calendar.Settings;
-using Prirador.SharePoint.CrossCutting.Exchange;
 using Color = System.Drawing.Color;
 
 namespace Prirador.SharePoint.Calendar.Templates
@@ -109,7 +102,7 @@ namespace Prirador.SharePoint.Calendar.Templates
                 peUsersGroupsReadOnly.Entities.Clear();
                 peExReadOnlyForUsersGroups.Entities.Clear();
 
-                Utility.SelectRadioItem(rbFiltersType, GetDataSourceParam(setting, "FilterType"));
+                Utilities.SelectRadioItem(rbFiltersType, GetDataSourceParam(setting, "FilterType"));
 
                 var DatasourceIconUrl = GetDataSourceParam(setting, "DatasourceIconUrl");
 
@@ -124,7 +117,7 @@ namespace Prirador.SharePoint.Calendar.Templates
 
                 if (setting.DataSourceType == DataSourceListType.SharePointList.ToString())
                 {
-                    Utility.SelectRadioItem(rbDataSourceType, DataSourceListType.SharePointList.ToString());
+                    Utilities.SelectRadioItem(rbDataSourceType, DataSourceListType.SharePointList.ToString());
                     panSPListDataSource.Visible = true;
                     panFilters.Visible = true;
                     // Filter type item 2 is enabled for SharePoint lists. The web service branch
@@ -143,7 +136,7 @@ namespace Prirador.SharePoint.Calendar.Templates
 
                     if (!pnSiteCollectionTextBox.Visible)
                     {
-                        Utility.SelectDropDownItem(ddlSelectSiteCollection, GetDataSourceParam(setting, "SPSiteCollectionId"));
+                        Utilities.SelectDropDownItem(ddlSelectSiteCollection, GetDataSourceParam(setting, "SPSiteCollectionId"));
                     }
                     else
                     {
@@ -163,11 +156,11 @@ namespace Prirador.SharePoint.Calendar.Templates
                     // the text box instead.
                     if (pnSelectSite.Visible)
                     {
-                        Utility.SelectDropDownItem(ddSelectSite, GetDataSourceParam(setting, "SPWebId"));
+                        Utilities.SelectDropDownItem(ddSelectSite, GetDataSourceParam(setting, "SPWebId"));
                     }
                     else
                     {
-                        tbSiteCollection.Text = GetWebUrlById(urlRoot, GetDataSourceParam(setting, "SPWebId"));
+                        tbSiteCollection.Text = GetWebUrl(urlRoot, GetDataSourceParam(setting, "SPWebId"));
                     }
 
                     if (!pnSelectSite.Visible)
@@ -183,9 +176,9 @@ namespace Prirador.SharePoint.Calendar.Templates
                     // dropdown needs the selected list, and the filter builder is set up after
                     // both.
                     LoadListDropDowns();
-                    Utility.SelectDropDownItem(ddSelectList, GetDataSourceParam(setting, "SPListId"));
+                    Utilities.SelectDropDownItem(ddSelectList, GetDataSourceParam(setting, "SPListId"));
                     LoadViewDropDown();
-                    Utility.SelectDropDownItem(ddSelectView, GetDataSourceParam(setting, "SPListViewId"));
+                    Utilities.SelectDropDownItem(ddSelectView, GetDataSourceParam(setting, "SPListViewId"));
                     InitializeFilterBuilder();
 
                     if (!string.IsNullOrEmpty(GetDataSourceParam(setting, "FilterCAML")))
@@ -283,7 +276,7 @@ namespace Prirador.SharePoint.Calendar.Templates
                 }
                 else if (setting.DataSourceType == DataSourceListType.SQLList.ToString())
                 {
-                    Utility.SelectRadioItem(rbDataSourceType, DataSourceListType.SQLList.ToString());
+                    Utilities.SelectRadioItem(rbDataSourceType, DataSourceListType.SQLList.ToString());
                     panSQLListDataSource.Visible = true;
 
                     txtServerName.Text = GetDataSourceParam(setting, "SqlServerName");
@@ -300,9 +293,9 @@ namespace Prirador.SharePoint.Calendar.Templates
                     // Databases are loaded before tables, because the table list depends on the
                     // selected database.
                     LoadSqlDatabases();
-                    Utility.SelectDropDownItem(ddSqlDataBase, GetDataSourceParam(setting, "SqlDatabaseName"));
+                    Utilities.SelectDropDownItem(ddSqlDataBase, GetDataSourceParam(setting, "SqlDatabaseName"));
                     LoadSqlTables();
-                    Utility.SelectDropDownItem(ddSqlTable, GetDataSourceParam(setting, "SqlTableName"));
+                    Utilities.SelectDropDownItem(ddSqlTable, GetDataSourceParam(setting, "SqlTableName"));
 
                     tbOrderByClause.Text = GetDataSourceParam(setting, "SqlOrderBy");
 
@@ -313,8 +306,8 @@ namespace Prirador.SharePoint.Calendar.Templates
                     // The color table schema must exist before the saved color rows are added
                     // further down.
                     CreateValueColorTableSchema();
-                    Utility.SelectRadioItem(rbDataSourceType, DataSourceListType.Exchange.ToString());
-                    Utility.SelectDropDownItem(ExchangeVersionList, GetDataSourceParam(setting, "ExchangeVersion"));
+                    Utilities.SelectRadioItem(rbDataSourceType, DataSourceListType.Exchange.ToString());
+                    Utilities.SelectDropDownItem(ExchangeVersionList, GetDataSourceParam(setting, "ExchangeVersion"));
                     PopulateExchangeColoringFields();
                     divExchangeColoring.Visible = true;
                     ExchangeDataSourcePanel.Visible = true;
@@ -402,7 +395,7 @@ namespace Prirador.SharePoint.Calendar.Templates
                     ReadOnlyCheckBox.Enabled = false;
                     ReadOnlyCheckBox.Checked = true;
 
-                    Utility.SelectRadioItem(rbDataSourceType, DataSourceListType.Xml.ToString());
+                    Utilities.SelectRadioItem(rbDataSourceType, DataSourceListType.Xml.ToString());
                     DisplayFieldsPanel.Visible = false;
                     ltrCollapseTooltip.Visible = toolTipDiv.Visible = false;
                     panFilters.Visible = false;
@@ -426,7 +419,7 @@ namespace Prirador.SharePoint.Calendar.Templates
                 }
                 else if (setting.DataSourceType == DataSourceListType.Google.ToString())
                 {
-                    Utility.SelectRadioItem(rbDataSourceType, DataSourceListType.Google.ToString());
+                    Utilities.SelectRadioItem(rbDataSourceType, DataSourceListType.Google.ToString());
                     DisplayFieldsPanel.Visible = false;
                     panFilters.Visible = false;
                     ltrAdvancedOptions.Visible = divAdvancedOptions.Visible = false;
@@ -441,13 +434,13 @@ namespace Prirador.SharePoint.Calendar.Templates
                     // selection is made against the dropdown as it stands after that call.
                     TestGoogleConnection(tbGoogleUserName.Text, false);
 
-                    Utility.SelectDropDownItem(ddlGoogleAvailableCalendars, GetDataSourceParam(setting, "GoogleSelectedCalendar"));
+                    Utilities.SelectDropDownItem(ddlGoogleAvailableCalendars, GetDataSourceParam(setting, "GoogleSelectedCalendar"));
 
                     divAudienceTargeting.Visible = false;
                 }
                 else if (setting.DataSourceType == DataSourceListType.SalesForce.ToString())
                 {
-                    Utility.SelectRadioItem(rbDataSourceType, DataSourceListType.SalesForce.ToString());
+                    Utilities.SelectRadioItem(rbDataSourceType, DataSourceListType.SalesForce.ToString());
                     DisplayFieldsPanel.Visible = false;
                     panFilters.Visible = false;
                     ltrAdvancedOptions.Visible = divAdvancedOptions.Visible = false;
@@ -465,7 +458,7 @@ namespace Prirador.SharePoint.Calendar.Templates
                 }
                 else if (setting.DataSourceType == DataSourceListType.External.ToString())
                 {
-                    Utility.SelectRadioItem(rbDataSourceType, DataSourceListType.External.ToString());
+                    Utilities.SelectRadioItem(rbDataSourceType, DataSourceListType.External.ToString());
                     panFilters.Visible = false;
                     ltrAdvancedOptions.Visible = divAdvancedOptions.Visible = false;
                     pnExternalDataSource.Visible = true;
@@ -507,8 +500,8 @@ namespace Prirador.SharePoint.Calendar.Templates
                                     // The start list begins with a "select field" entry and the
                                     // end list with a "no end date" entry. Both have empty values,
                                     // so an empty saved setting selects them.
-                                    ddStartField.Items.Add(new ListItem(Utility.GetLocalizedString("DataToolPart_DataSourceSelectField"), string.Empty));
-                                    ddEndField.Items.Add(new ListItem(Utility.GetLocalizedString("DataToolPart_DataSourceNoEndDateField"), string.Empty));
+                                    ddStartField.Items.Add(new ListItem(Utilities.GetLocalizedString("DataToolPart_DataSourceSelectField"), string.Empty));
+                                    ddEndField.Items.Add(new ListItem(Utilities.GetLocalizedString("DataToolPart_DataSourceNoEndDateField"), string.Empty));
 
                                     foreach (IField item in entityFields)
                                     {
@@ -539,10 +532,10 @@ namespace Prirador.SharePoint.Calendar.Templates
                                                 ddEndField.Items.Add(new ListItem(item.Name, item.Name));
                                         }
                                     }//fields enum
-                                    Utility.SelectDropDownItem(ddlEDSPrimaryKey, GetDataSourceParam(setting, "ExternalPrimaryKey"));
-                                    Utility.SelectDropDownItem(ddStartField, GetDataSourceParam(setting, "ListStartDateField"));
-                                    Utility.SelectDropDownItem(ddEndField, GetDataSourceParam(setting, "ListEndDateField"));
-                                    Utility.SelectDropDownItem(ddDisplayField, GetDataSourceParam(setting, "ListDisplayField"));
+                                    Utilities.SelectDropDownItem(ddlEDSPrimaryKey, GetDataSourceParam(setting, "ExternalPrimaryKey"));
+                                    Utilities.SelectDropDownItem(ddStartField, GetDataSourceParam(setting, "ListStartDateField"));
+                                    Utilities.SelectDropDownItem(ddEndField, GetDataSourceParam(setting, "ListEndDateField"));
+                                    Utilities.SelectDropDownItem(ddDisplayField, GetDataSourceParam(setting, "ListDisplayField"));
                                 }//if is valid
                             }//using
                         }//using
@@ -560,7 +553,7 @@ namespace Prirador.SharePoint.Calendar.Templates
                     pnSPWSPanel.Visible = true;
 
                     // The radio value is set directly here, whereas the other branches use
-                    // Utility.SelectRadioItem.
+                    // Utilities.SelectRadioItem.
                     rbDataSourceType.SelectedValue = DataSourceListType.SPWebService.ToString();
                     panFilters.Visible = true;
                     ltrAdvancedOptions.Visible = divAdvancedOptions.Visible = false;
@@ -593,26 +586,26 @@ namespace Prirador.SharePoint.Calendar.Templates
                     // because views depend on the selected list.
                     LoadListDropDowns();
 
-                    Utility.SelectDropDownItem(ddlSPWSList, GetDataSourceParam(setting, "SPListId"));
+                    Utilities.SelectDropDownItem(ddlSPWSList, GetDataSourceParam(setting, "SPListId"));
                     LoadViewDropDown();
-                    Utility.SelectDropDownItem(ddSelectView, GetDataSourceParam(setting, "SPListViewId"));
-                    Utility.SelectDropDownItem(ddlSPWSAuthenticationType, GetDataSourceParam(setting, "SPWSAuthenticationType"));
+                    Utilities.SelectDropDownItem(ddSelectView, GetDataSourceParam(setting, "SPListViewId"));
+                    Utilities.SelectDropDownItem(ddlSPWSAuthenticationType, GetDataSourceParam(setting, "SPWSAuthenticationType"));
                 }
                 // From here on, the steps run for every source type, after the type-specific
                 // dropdowns have been filled.
                 LoadFieldDropDowns();
-                Utility.SelectDropDownItem(ddlListColumnUserFilter, GetDataSourceParam(setting, "SPListColumnUserFilter"));
+                Utilities.SelectDropDownItem(ddlListColumnUserFilter, GetDataSourceParam(setting, "SPListColumnUserFilter"));
 
                 // Event coloring is unbound first, then rebuilt from the saved ChoiceColor value
                 // below.
                 repEventColoring.DataSource = null;
                 repEventColoring.DataBind();
 
-                Utility.SelectDropDownItem(ddPrimaryKey, GetDataSourceParam(setting, "SqlPKField"));
-                Utility.SelectDropDownItem(ddDisplayField, GetDataSourceParam(setting, "ListDisplayField"));
-                Utility.SelectDropDownItem(ddPercent, GetDataSourceParam(setting, "PercentField"));
+                Utilities.SelectDropDownItem(ddPrimaryKey, GetDataSourceParam(setting, "SqlPKField"));
+                Utilities.SelectDropDownItem(ddDisplayField, GetDataSourceParam(setting, "ListDisplayField"));
+                Utilities.SelectDropDownItem(ddPercent, GetDataSourceParam(setting, "PercentField"));
                 txtPercentHeight.Text = GetDataSourceParam(setting, "PercentFieldHeight");
-                Utility.SelectDropDownItem(ddEventColoringField, GetDataSourceParam(setting, "EventColoringField"));
+                Utilities.SelectDropDownItem(ddEventColoringField, GetDataSourceParam(setting, "EventColoringField"));
                 LoadEventColoringValues(GetDataSourceParam(setting, "ChoiceColor"));
 
                 // ListToolTipField is a semicolon-separated list of field values, and empty
@@ -627,7 +620,7 @@ namespace Prirador.SharePoint.Calendar.Templates
                 {
                     if (!selected)
                     {
-                        Utility.SelectDropDownItem(ddToolTipField, t);
+                        Utilities.SelectDropDownItem(ddToolTipField, t);
                         selected = true;
                     }
 
@@ -669,16 +662,16 @@ namespace Prirador.SharePoint.Calendar.Templates
 
                 // Start and end fields are selected again after LoadFieldDropDowns, so they point
                 // at the saved fields in whichever lists are now bound.
-                Utility.SelectDropDownItem(ddStartField, GetDataSourceParam(setting, "ListStartDateField"));
-                Utility.SelectDropDownItem(ddEndField, GetDataSourceParam(setting, "ListEndDateField"));
+                Utilities.SelectDropDownItem(ddStartField, GetDataSourceParam(setting, "ListStartDateField"));
+                Utilities.SelectDropDownItem(ddEndField, GetDataSourceParam(setting, "ListEndDateField"));
 
                 // Saved colors are RGB strings turned into ARGB colors for the pickers.
-                var background = Utility.ParseRgbToArgb(GetDataSourceParam(setting, "CalendarColor"));
-                selectColorBackground.SetSelectedColor(background);
-                var percentColor = Utility.ParseRgbToArgb(GetDataSourceParam(setting, "PercentFieldColor"));
-                selectPercentColor.SetSelectedColor(percentColor);
+                var background = Utilities.ParseRgbToArgb(GetDataSourceParam(setting, "CalendarColor"));
+                selectColorBackground.SetColor(background);
+                var percentColor = Utilities.ParseRgbToArgb(GetDataSourceParam(setting, "PercentFieldColor"));
+                selectPercentColor.SetColor(percentColor);
 
-                Utility.SelectDropDownItem(ddlEDSPrimaryKey, GetDataSourceParam(setting, "ExternalPrimaryKey"));
+                Utilities.SelectDropDownItem(ddlEDSPrimaryKey, GetDataSourceParam(setting, "ExternalPrimaryKey"));
 
                 // The uid is remembered so later postbacks know which source is being edited.
                 ViewState["CurrentSettingUid"] = uid;
@@ -692,20 +685,20 @@ namespace Prirador.SharePoint.Calendar.Templates
         private void BindDataSourceTypes()
         {
             rbDataSourceType.Items.Clear();
-            rbDataSourceType.Items.Add(new ListItem(Utility.GetLocalizedString("DataToolPart_SPList"), "SharePointList"));
-            rbDataSourceType.Items.Add(new ListItem(Utility.GetLocalizedString("DataToolPart_SQLList"), "SQLList"));
-            rbDataSourceType.Items.Add(new ListItem(Utility.GetLocalizedString("DataToolPart_Xml"), "Xml"));
-            rbDataSourceType.Items.Add(new ListItem(Utility.GetLocalizedString("DataToolPart_Google"), "Google"));
-            rbDataSourceType.Items.Add(new ListItem(Utility.GetLocalizedString("DataToolPart_External"), "External"));
-            rbDataSourceType.Items.Add(new ListItem(Utility.GetLocalizedString("DataToolPart_SPWS"), "SPWebService"));
-            rbDataSourceType.Items.Add(new ListItem(Utility.GetLocalizedString("DataToolPart_Exchange"), "Exchange"));
-            rbDataSourceType.Items.Add(new ListItem(Utility.GetLocalizedString("DataToolPart_SalesForceCalendar"), "SalesForce"));
+            rbDataSourceType.Items.Add(new ListItem(Utilities.GetLocalizedString("DataToolPart_SPList"), "SharePointList"));
+            rbDataSourceType.Items.Add(new ListItem(Utilities.GetLocalizedString("DataToolPart_SQLList"), "SQLList"));
+            rbDataSourceType.Items.Add(new ListItem(Utilities.GetLocalizedString("DataToolPart_Xml"), "Xml"));
+            rbDataSourceType.Items.Add(new ListItem(Utilities.GetLocalizedString("DataToolPart_Google"), "Google"));
+            rbDataSourceType.Items.Add(new ListItem(Utilities.GetLocalizedString("DataToolPart_External"), "External"));
+            rbDataSourceType.Items.Add(new ListItem(Utilities.GetLocalizedString("DataToolPart_SPWS"), "SPWebService"));
+            rbDataSourceType.Items.Add(new ListItem(Utilities.GetLocalizedString("DataToolPart_Exchange"), "Exchange"));
+            rbDataSourceType.Items.Add(new ListItem(Utilities.GetLocalizedString("DataToolPart_SalesForceCalendar"), "SalesForce"));
 
             // rblExProcessingPrivateEvents must already hold three items from the markup, or these
             // indexes throw.
-            rblExProcessingPrivateEvents.Items[0].Text = Utility.GetLocalizedString("DataToolPart_DoNotShowPrivateEvents");
-            rblExProcessingPrivateEvents.Items[1].Text = Utility.GetLocalizedString("DataToolPart_ShowPrivateEventsAsEmptyRectangles");
-            rblExProcessingPrivateEvents.Items[2].Text = Utility.GetLocalizedString("DataToolPart_ShowPrivateEvents");
+            rblExProcessingPrivateEvents.Items[0].Text = Utilities.GetLocalizedString("DataToolPart_DoNotShowPrivateEvents");
+            rblExProcessingPrivateEvents.Items[1].Text = Utilities.GetLocalizedString("DataToolPart_ShowPrivateEventsAsEmptyRectangles");
+            rblExProcessingPrivateEvents.Items[2].Text = Utilities.GetLocalizedString("DataToolPart_ShowPrivateEvents");
 
             // A standard licence leaves only SharePoint list enabled, since Exchange is also
             // disabled by the next check.
@@ -781,7 +774,7 @@ namespace Prirador.SharePoint.Calendar.Templates
                 // The row ID is the absolute primary URL, so it is the value selected and used as
                 // the site collection root.
                 row["ID"] = _mainUrl;
-                row["Name"] = Utility.GetLocalizedString("DataToolPart_Current");
+                row["Name"] = Utilities.GetLocalizedString("DataToolPart_Current");
 
                 rootTable.Rows.Add(row);
 
@@ -806,7 +799,7 @@ namespace Prirador.SharePoint.Calendar.Templates
             catch (Exception ex)
             {
 
-                Logger.LogError(string.Format("VACC Site collections {0}: {1}", Utility.GetAssemblyFileVersion(), ex.ToString()));
+                Logger.LogError(string.Format("VACC Site collections {0}: {1}", Utilities.GetAssemblyFileVersion(), ex.ToString()));
 
             }
             // This restores the caller's setting. It must stay after both try blocks.

@@ -10,7 +10,6 @@ namespace Prirador.SharePoint.Calendar.Templates
     using System.Net;
     using System.Web.UI.HtmlControls;
     using System.Web.UI.WebControls;
-    using Prirador.SharePoint.Settings;
     using WebControls = Microsoft.SharePoint.WebControls;
     using Prirador.SharePoint.FilterExpression;
 
@@ -346,7 +345,7 @@ namespace Prirador.SharePoint.Calendar.Templates
                 {
                     // New rows start out pure green (0,255,0) until the user picks another colour.
                     scExchangeValueColor.SetColor(Color.FromArgb(0, 255, 0).ToArgb());
-                    scExchangeValueColor.ColorLabel = CalendarHelper.GetLocalizedString("DataToolPart_Color");
+                    scExchangeValueColor.ColorLabel = Utilities.GetLocalizedString("DataToolPart_Color");
                 }
                 lbAddExchangeEventColor.Visible = false;
             }
@@ -385,8 +384,8 @@ namespace Prirador.SharePoint.Calendar.Templates
                         {
                             if (scExchangeValueColor != null && ExchangeFieldColors.Rows[i]["ValueColor"] != null && !string.IsNullOrEmpty(ExchangeFieldColors.Rows[i]["ValueColor"].ToString()))
                             {
-                                scExchangeValueColor.ColorLabel = CalendarHelper.GetLocalizedString("DataToolPart_Color");
-                                scExchangeValueColor.SetColor(CalendarHelper.ParseRgbToArgb(ExchangeFieldColors.Rows[i]["ValueColor"].ToString()));
+                                scExchangeValueColor.ColorLabel = Utilities.GetLocalizedString("DataToolPart_Color");
+                                scExchangeValueColor.SetColor(Utilities.ParseRgbToArgb(ExchangeFieldColors.Rows[i]["ValueColor"].ToString()));
                             }
                         }
                         catch { ;}
@@ -487,7 +486,7 @@ namespace Prirador.SharePoint.Calendar.Templates
                 {                   
                     LoadFieldDropDowns();
                     lbEDSTestMessage.ForeColor = Color.Green;
-                    lbEDSTestMessage.Text = CalendarHelper.GetLocalizedString("DataToolPart_GoogleConnectionSuccess");
+                    lbEDSTestMessage.Text = Utilities.GetLocalizedString("DataToolPart_GoogleConnectionSuccess");
                     lbEDSTestMessage.Visible = true;
                 }
             }
@@ -495,7 +494,7 @@ namespace Prirador.SharePoint.Calendar.Templates
             {
                 lbEDSTestMessage.ForeColor = Color.Red;
                 lbEDSTestMessage.Text = exc.Message;
-                CalendarLogger.LogError(exc.ToString());
+                Logger.LogError(exc.ToString());
                 lbEDSTestMessage.Visible = true;
             }
         }
@@ -543,15 +542,15 @@ namespace Prirador.SharePoint.Calendar.Templates
                 // The "not selected" entry has an empty value after a successful test. After a
                 // failure the catch below gives it "-1", so code reading the selection can tell an
                 // untested list from a failed one.
-                ddlGoogleAvailableCalendars.Items.Insert(0, new ListItem(CalendarHelper.GetLocalizedString("DataToolPart_GoogleNotSelected"), ""));
+                ddlGoogleAvailableCalendars.Items.Insert(0, new ListItem(Utilities.GetLocalizedString("DataToolPart_GoogleNotSelected"), ""));
                 lbGoogleConnectionTestResult.Visible = OutputResults;
                 lbGoogleConnectionTestResult.ForeColor = Color.Green;
-                lbGoogleConnectionTestResult.Text = CalendarHelper.GetLocalizedString("DataToolPart_GoogleConnectionSuccess");
+                lbGoogleConnectionTestResult.Text = Utilities.GetLocalizedString("DataToolPart_GoogleConnectionSuccess");
 
             }
             catch (Exception exc)
             {
-                CalendarLogger.LogError(exc.ToString());
+                Logger.LogError(exc.ToString());
                 lbGoogleConnectionTestResult.Visible = true;
                 lbGoogleConnectionTestResult.ForeColor = Color.Red;
                 lbGoogleConnectionTestResult.Text = exc.Message;
@@ -559,7 +558,7 @@ namespace Prirador.SharePoint.Calendar.Templates
                 // Clears the list so calendars from an earlier successful test are not kept after
                 // a failure.
                 ddlGoogleAvailableCalendars.Items.Clear();
-                ddlGoogleAvailableCalendars.Items.Add(new ListItem(CalendarHelper.GetLocalizedString("DataToolPart_GoogleNotSelected"), "-1"));
+                ddlGoogleAvailableCalendars.Items.Add(new ListItem(Utilities.GetLocalizedString("DataToolPart_GoogleNotSelected"), "-1"));
 
                 result = false;
             }

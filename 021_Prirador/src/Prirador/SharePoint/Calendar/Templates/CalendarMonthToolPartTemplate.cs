@@ -39,21 +39,21 @@ namespace Prirador.SharePoint.Calendar.Templates
 
         private void LocalizeControls()
         {
-            ltrFirstDayOfWeek.Text = ײ.GetLocalizedString("MonthToolPart_FirstDayOfWeek");
-            ltrMonthDisplayMode.Text = ײ.GetLocalizedString("MonthToolPart_DisplayMode");
-            cbShowHeader.Text = " " + ײ.GetLocalizedString("MonthToolPart_ShowHeader");
-            cbShowMonthName.Text = " " + ײ.GetLocalizedString("MonthToolPart_ShowMonthNameFirstDay");
-            cbShowWeekends.Text = " " + ײ.GetLocalizedString("MonthToolPart_ShowWeekends");
-            cbShowEventTime.Text = " " + ײ.GetLocalizedString("MonthToolPart_ShowEventTime");
-            ltrMoreItems.Text = ײ.GetLocalizedString("MonthToolPart_MoreItemsText");
-            ltrWeeksInMonth.Text = ײ.GetLocalizedString("MonthToolPart_WeeksInMonth");
-            ltrWeekInMonthWarning.Text = ײ.GetLocalizedString("MonthToolPart_WeeksInMonthWarning");
-            ltrItemHeight.Text = ײ.GetLocalizedString("MonthToolPart_ItemHeight");
-            ltrMonthHeight.Text = ײ.GetLocalizedString("MonthToolPart_Height");
-            selectColorBackground.Caption = ײ.GetLocalizedString("MonthToolPart_SelectedMonthBackground");
-            selectColorBackground.ColorLabel = ײ.GetLocalizedString("MonthToolPart_Color");
-            selectTodayBackground.Caption = ײ.GetLocalizedString("MonthToolPart_TodayBackground");
-            selectTodayBackground.ColorLabel = ײ.GetLocalizedString("MonthToolPart_Color");
+            ltrFirstDayOfWeek.Text = Utilities.GetLocalizedString("MonthToolPart_FirstDayOfWeek");
+            ltrMonthDisplayMode.Text = Utilities.GetLocalizedString("MonthToolPart_DisplayMode");
+            cbShowHeader.Text = " " + Utilities.GetLocalizedString("MonthToolPart_ShowHeader");
+            cbShowMonthName.Text = " " + Utilities.GetLocalizedString("MonthToolPart_ShowMonthNameFirstDay");
+            cbShowWeekends.Text = " " + Utilities.GetLocalizedString("MonthToolPart_ShowWeekends");
+            cbShowEventTime.Text = " " + Utilities.GetLocalizedString("MonthToolPart_ShowEventTime");
+            ltrMoreItems.Text = Utilities.GetLocalizedString("MonthToolPart_MoreItemsText");
+            ltrWeeksInMonth.Text = Utilities.GetLocalizedString("MonthToolPart_WeeksInMonth");
+            ltrWeekInMonthWarning.Text = Utilities.GetLocalizedString("MonthToolPart_WeeksInMonthWarning");
+            ltrItemHeight.Text = Utilities.GetLocalizedString("MonthToolPart_ItemHeight");
+            ltrMonthHeight.Text = Utilities.GetLocalizedString("MonthToolPart_Height");
+            selectColorBackground.Caption = Utilities.GetLocalizedString("MonthToolPart_SelectedMonthBackground");
+            selectColorBackground.ColorLabel = Utilities.GetLocalizedString("MonthToolPart_Color");
+            selectTodayBackground.Caption = Utilities.GetLocalizedString("MonthToolPart_TodayBackground");
+            selectTodayBackground.ColorLabel = Utilities.GetLocalizedString("MonthToolPart_Color");
         }
 
         /// <summary>
@@ -187,13 +187,13 @@ namespace Prirador.SharePoint.Calendar.Templates
             {
                 // The stored colour is the CSS string produced by GetColorCssValue and is
                 // converted back to an integer for SetColor.
-                int selectedColor = ײ.ParseRgbToArgb(GetProperty("MonthSelectedMonthBackgroundColor"));
+                int selectedColor = Utilities.ParseRgbToArgb(GetProperty("MonthSelectedMonthBackgroundColor"));
                 selectColorBackground.SetColor(selectedColor);
             }
 
             if (!string.IsNullOrEmpty(GetProperty("MonthTodayBackgroundColor")))
             {
-                int selectedColor2 = ײ.ParseRgbToArgb(GetProperty("MonthTodayBackgroundColor"));
+                int selectedColor2 = Utilities.ParseRgbToArgb(GetProperty("MonthTodayBackgroundColor"));
                 selectTodayBackground.SetColor(selectedColor2);
             }
         }
@@ -212,11 +212,11 @@ namespace Prirador.SharePoint.Calendar.Templates
             WeekStart.Items.Clear();
             // Values are "1" for Monday and "0" for Sunday; saved MonthFirstDayOfWeek settings
             // depend on these codes.
-            WeekStart.Items.Add(new ListItem(ײ.GetLocalizedString("MonthToolPart_Monday"), "1"));
-            WeekStart.Items.Add(new ListItem(ײ.GetLocalizedString("MonthToolPart_Sunday"), "0"));
+            WeekStart.Items.Add(new ListItem(Utilities.GetLocalizedString("MonthToolPart_Monday"), "1"));
+            WeekStart.Items.Add(new ListItem(Utilities.GetLocalizedString("MonthToolPart_Sunday"), "0"));
             ddDisplayMode.Items.Clear();
-            ddDisplayMode.Items.Add(new ListItem(ײ.GetLocalizedString("MonthToolPart_LeadFirstDay"), "0"));
-            ddDisplayMode.Items.Add(new ListItem(ײ.GetLocalizedString("MonthToolPart_FromSelectedDate"), "1"));
+            ddDisplayMode.Items.Add(new ListItem(Utilities.GetLocalizedString("MonthToolPart_LeadFirstDay"), "0"));
+            ddDisplayMode.Items.Add(new ListItem(Utilities.GetLocalizedString("MonthToolPart_FromSelectedDate"), "1"));
         }
     }
 }

@@ -47,24 +47,24 @@ namespace Prirador.SharePoint.Calendar.Templates
         private void LocalizeTemplateControls()
         {
             // The leading space separates the checkbox from its caption text.
-            cbShowHeader.Text = " " + CalendarUtility.GetLocalizedString("MultidayToolPart_ShowHeader");
-            cbShowEventBar.Text = " " + CalendarUtility.GetLocalizedString("MultidayToolPart_ShowEventBar");
-            ltrFirstDayOfWeek.Text = CalendarUtility.GetLocalizedString("MultidayToolPart_FirstDayOfWeek");
-            ltrDayStart.Text = CalendarUtility.GetLocalizedString("MultidayToolPart_DayStartHour");
-            ltrDayEnd.Text = CalendarUtility.GetLocalizedString("MultidayToolPart_DayEndHour");
-            ltrRowsPerHour.Text = CalendarUtility.GetLocalizedString("MultidayToolPart_RowsPerHour");
-            ltrRowHeight.Text = CalendarUtility.GetLocalizedString("MultidayToolPart_RowHeight");
-            ltrLabelsPerHour.Text = CalendarUtility.GetLocalizedString("MultidayToolPart_TimeLabelsPerHour");
-            ltrHeight.Text = CalendarUtility.GetLocalizedString("MultidayToolPart_Height");
-            ltMultiDayHeaderFormat.Text = CalendarUtility.GetLocalizedString("MultidayToolPart_HeaderDateFormat");
-            ltLeftColumnTimeFormat.Text = CalendarUtility.GetLocalizedString("MultidayToolPart_LeftColumnTimeFormat");
-            cbShowZeroesInTimeString.Text = " " + CalendarUtility.GetLocalizedString("MultidayToolPart_ShowZeroesInTimeString");
-            selectTodayBackground.Caption = CalendarUtility.GetLocalizedString("MultidayToolPart_TodayBackground");
-            selectTodayBackground.ColorLabel = CalendarUtility.GetLocalizedString("MultidayToolPart_Color");
-            selectTodayHeaderBackground.Caption = CalendarUtility.GetLocalizedString("MultidayToolPart_TodayHeaderBackground");
-            selectTodayHeaderBackground.ColorLabel = CalendarUtility.GetLocalizedString("MultidayToolPart_Color");
-            cbEventBarOnly.Text = " " + CalendarUtility.GetLocalizedString("MultidayToolPart_EventBarOnly");
-            cbShowTimeString.Text = " " + CalendarUtility.GetLocalizedString("MultidayToolPart_ShowTimeString");
+            cbShowHeader.Text = " " + Utilities.GetLocalizedString("MultidayToolPart_ShowHeader");
+            cbShowEventBar.Text = " " + Utilities.GetLocalizedString("MultidayToolPart_ShowEventBar");
+            ltrFirstDayOfWeek.Text = Utilities.GetLocalizedString("MultidayToolPart_FirstDayOfWeek");
+            ltrDayStart.Text = Utilities.GetLocalizedString("MultidayToolPart_DayStartHour");
+            ltrDayEnd.Text = Utilities.GetLocalizedString("MultidayToolPart_DayEndHour");
+            ltrRowsPerHour.Text = Utilities.GetLocalizedString("MultidayToolPart_RowsPerHour");
+            ltrRowHeight.Text = Utilities.GetLocalizedString("MultidayToolPart_RowHeight");
+            ltrLabelsPerHour.Text = Utilities.GetLocalizedString("MultidayToolPart_TimeLabelsPerHour");
+            ltrHeight.Text = Utilities.GetLocalizedString("MultidayToolPart_Height");
+            ltMultiDayHeaderFormat.Text = Utilities.GetLocalizedString("MultidayToolPart_HeaderDateFormat");
+            ltLeftColumnTimeFormat.Text = Utilities.GetLocalizedString("MultidayToolPart_LeftColumnTimeFormat");
+            cbShowZeroesInTimeString.Text = " " + Utilities.GetLocalizedString("MultidayToolPart_ShowZeroesInTimeString");
+            selectTodayBackground.Caption = Utilities.GetLocalizedString("MultidayToolPart_TodayBackground");
+            selectTodayBackground.ColorLabel = Utilities.GetLocalizedString("MultidayToolPart_Color");
+            selectTodayHeaderBackground.Caption = Utilities.GetLocalizedString("MultidayToolPart_TodayHeaderBackground");
+            selectTodayHeaderBackground.ColorLabel = Utilities.GetLocalizedString("MultidayToolPart_Color");
+            cbEventBarOnly.Text = " " + Utilities.GetLocalizedString("MultidayToolPart_EventBarOnly");
+            cbShowTimeString.Text = " " + Utilities.GetLocalizedString("MultidayToolPart_ShowTimeString");
         }
 
         /// <summary>
@@ -75,7 +75,7 @@ namespace Prirador.SharePoint.Calendar.Templates
             // Order matters here. Every drop-down must be filled before saved values are restored,
             // because FindByValue only finds items that already exist. Without this, restored
             // selections would silently fall back to the defaults.
-            CalendarUtility.FillHourDropDowns(ddDayStartHour, ddDayEndHour);
+            Utilities.FillHourDropDowns(ddDayStartHour, ddDayEndHour);
             FillDropDownListsValues();
             base.CreateChildControls();
             // Saved values are applied only if LoadProperties ran before child controls were
@@ -258,12 +258,12 @@ namespace Prirador.SharePoint.Calendar.Templates
             {
                 // The colour is saved as the CSS value from GetColorCssValue and read back through
                 // ParseRgbToArgb. Both must keep using the same format for the round trip to work.
-                int color = CalendarUtility.ParseRgbToArgb(GetValByKey("MultidayTodayBackgroundColor"));
+                int color = Utilities.ParseRgbToArgb(GetValByKey("MultidayTodayBackgroundColor"));
                 selectTodayBackground.SetColor(color);
             }
             if (!String.IsNullOrEmpty(GetValByKey("MultidayHeaderTodayBackgroundColor")))
             {
-                int color = CalendarUtility.ParseRgbToArgb(GetValByKey("MultidayHeaderTodayBackgroundColor"));
+                int color = Utilities.ParseRgbToArgb(GetValByKey("MultidayHeaderTodayBackgroundColor"));
                 selectTodayHeaderBackground.SetColor(color);
             }
 
@@ -300,28 +300,28 @@ namespace Prirador.SharePoint.Calendar.Templates
             // Items are cleared first so that repeated calls do not add duplicates. Every value
             // divides 60 evenly, so each row covers whole minutes: 4 gives 15-minute rows and 12
             // gives 5-minute rows. Values not in this list cannot be restored.
-            ddRowsPerHour.Items.Add(new ListItem(CalendarUtility.GetLocalizedString("MultidayToolPart_One"), "1"));
-            ddRowsPerHour.Items.Add(new ListItem(CalendarUtility.GetLocalizedString("MultidayToolPart_Two"), "2"));
-            ddRowsPerHour.Items.Add(new ListItem(CalendarUtility.GetLocalizedString("MultidayToolPart_Three"), "3"));
-            ddRowsPerHour.Items.Add(new ListItem(CalendarUtility.GetLocalizedString("MultidayToolPart_Four"), "4"));
-            ddRowsPerHour.Items.Add(new ListItem(CalendarUtility.GetLocalizedString("MultidayToolPart_Six"), "6"));
-            ddRowsPerHour.Items.Add(new ListItem(CalendarUtility.GetLocalizedString("MultidayToolPart_Twelve"), "12"));
+            ddRowsPerHour.Items.Add(new ListItem(Utilities.GetLocalizedString("MultidayToolPart_One"), "1"));
+            ddRowsPerHour.Items.Add(new ListItem(Utilities.GetLocalizedString("MultidayToolPart_Two"), "2"));
+            ddRowsPerHour.Items.Add(new ListItem(Utilities.GetLocalizedString("MultidayToolPart_Three"), "3"));
+            ddRowsPerHour.Items.Add(new ListItem(Utilities.GetLocalizedString("MultidayToolPart_Four"), "4"));
+            ddRowsPerHour.Items.Add(new ListItem(Utilities.GetLocalizedString("MultidayToolPart_Six"), "6"));
+            ddRowsPerHour.Items.Add(new ListItem(Utilities.GetLocalizedString("MultidayToolPart_Twelve"), "12"));
 
             //Time labels per hour
             ddLabelsPerHour.Items.Clear();
             // Uses the same 1–12 set as rows per hour.
-            ddLabelsPerHour.Items.Add(new ListItem(CalendarUtility.GetLocalizedString("MultidayToolPart_One"), "1"));
-            ddLabelsPerHour.Items.Add(new ListItem(CalendarUtility.GetLocalizedString("MultidayToolPart_Two"), "2"));
-            ddLabelsPerHour.Items.Add(new ListItem(CalendarUtility.GetLocalizedString("MultidayToolPart_Three"), "3"));
-            ddLabelsPerHour.Items.Add(new ListItem(CalendarUtility.GetLocalizedString("MultidayToolPart_Four"), "4"));
-            ddLabelsPerHour.Items.Add(new ListItem(CalendarUtility.GetLocalizedString("MultidayToolPart_Six"), "6"));
-            ddLabelsPerHour.Items.Add(new ListItem(CalendarUtility.GetLocalizedString("MultidayToolPart_Twelve"), "12"));
+            ddLabelsPerHour.Items.Add(new ListItem(Utilities.GetLocalizedString("MultidayToolPart_One"), "1"));
+            ddLabelsPerHour.Items.Add(new ListItem(Utilities.GetLocalizedString("MultidayToolPart_Two"), "2"));
+            ddLabelsPerHour.Items.Add(new ListItem(Utilities.GetLocalizedString("MultidayToolPart_Three"), "3"));
+            ddLabelsPerHour.Items.Add(new ListItem(Utilities.GetLocalizedString("MultidayToolPart_Four"), "4"));
+            ddLabelsPerHour.Items.Add(new ListItem(Utilities.GetLocalizedString("MultidayToolPart_Six"), "6"));
+            ddLabelsPerHour.Items.Add(new ListItem(Utilities.GetLocalizedString("MultidayToolPart_Twelve"), "12"));
 
             WeekStart.Items.Clear();
             // The values follow System.DayOfWeek numbering, where Sunday is 0 and Monday is 1.
             // Monday is listed first, so it is the default when nothing is restored.
-            WeekStart.Items.Add(new ListItem(CalendarUtility.GetLocalizedString("MultidayToolPart_Monday"), "1"));
-            WeekStart.Items.Add(new ListItem(CalendarUtility.GetLocalizedString("MultidayToolPart_Sunday"), "0"));
+            WeekStart.Items.Add(new ListItem(Utilities.GetLocalizedString("MultidayToolPart_Monday"), "1"));
+            WeekStart.Items.Add(new ListItem(Utilities.GetLocalizedString("MultidayToolPart_Sunday"), "0"));
         }
     }
 }

@@ -14,6 +14,9 @@ namespace Prirador.SharePoint.Calendar.Templates
     {
         internal const string HIDDEN_TOOL_PART_ID = "8092E2A6-E0D1-4e2c-B00A-594F2E523510";
 
+        /// <summary>The settings LoadProperties was given (the Data template keeps them here).</summary>
+        protected IDictionary<string, object> props;
+
         /// <summary>
         /// Serialize object
         /// </summary>
@@ -120,6 +123,11 @@ namespace Prirador.SharePoint.Calendar.Templates
             }
             return false;
         }
+
+        /// <summary>Called by the tool parts: Reset before the settings are loaded anew, RefreshControls after Apply.</summary>
+        internal virtual void Reset() { }
+
+        public virtual void RefreshControls() { }
 
         internal virtual void WebPropertiesLoad()
         {

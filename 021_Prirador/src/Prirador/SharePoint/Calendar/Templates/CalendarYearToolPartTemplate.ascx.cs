@@ -33,18 +33,18 @@ namespace Prirador.SharePoint.Calendar.Templates
 
         private void SetLocalization()
         {
-            cbShowHeader.Text = " " + CalendarUtility.GetLocalizedString("YearToolPart_ShowHeader");
-            cbShowYearOnFirstMonth.Text = " " + CalendarUtility.GetLocalizedString("YearToolPart_ShowYearOnFirstmonth");
-            ltrMonthInRow.Text = CalendarUtility.GetLocalizedString("YearToolPart_MonthesInRow");
-            ltrMonthInYear.Text = CalendarUtility.GetLocalizedString("YearToolPart_MonthesInYear");
-            ltrItemHeight.Text = CalendarUtility.GetLocalizedString("YearToolPart_ItemHeight");
-            ltrMoreItemsText.Text = CalendarUtility.GetLocalizedString("YearToolPart_MoreItemsText");           
-            ltrHeight.Text = CalendarUtility.GetLocalizedString("YearToolPart_Height");
-            cbShowDatesRange.Text = " " + CalendarUtility.GetLocalizedString("YearToolPart_ShowDatesRange");
-            selectColorBackground.Caption = CalendarUtility.GetLocalizedString("YearToolPart_SelectedYearBackground");
-            selectColorBackground.ColorLabel = CalendarUtility.GetLocalizedString("YearToolPart_Color");
-            selectTodayBackground.Caption = CalendarUtility.GetLocalizedString("YearToolPart_TodayBackground");
-            selectTodayBackground.ColorLabel = CalendarUtility.GetLocalizedString("YearToolPart_Color");
+            cbShowHeader.Text = " " + Utilities.GetLocalizedString("YearToolPart_ShowHeader");
+            cbShowYearOnFirstMonth.Text = " " + Utilities.GetLocalizedString("YearToolPart_ShowYearOnFirstmonth");
+            ltrMonthInRow.Text = Utilities.GetLocalizedString("YearToolPart_MonthesInRow");
+            ltrMonthInYear.Text = Utilities.GetLocalizedString("YearToolPart_MonthesInYear");
+            ltrItemHeight.Text = Utilities.GetLocalizedString("YearToolPart_ItemHeight");
+            ltrMoreItemsText.Text = Utilities.GetLocalizedString("YearToolPart_MoreItemsText");           
+            ltrHeight.Text = Utilities.GetLocalizedString("YearToolPart_Height");
+            cbShowDatesRange.Text = " " + Utilities.GetLocalizedString("YearToolPart_ShowDatesRange");
+            selectColorBackground.Caption = Utilities.GetLocalizedString("YearToolPart_SelectedYearBackground");
+            selectColorBackground.ColorLabel = Utilities.GetLocalizedString("YearToolPart_Color");
+            selectTodayBackground.Caption = Utilities.GetLocalizedString("YearToolPart_TodayBackground");
+            selectTodayBackground.ColorLabel = Utilities.GetLocalizedString("YearToolPart_Color");
         }
 
         /// <summary>
@@ -155,12 +155,12 @@ namespace Prirador.SharePoint.Calendar.Templates
             {
                 // Colours are saved as CSS "rgb(r, g, b)" strings by GetProps and turned back into
                 // an ARGB int for the picker here.
-                int color = CalendarUtility.ParseRgbToArgb(GetProp("YearSelectedYearBackgroundColor"));
+                int color = Utilities.ParseRgbToArgb(GetProp("YearSelectedYearBackgroundColor"));
                 selectColorBackground.SetColor(color);
             }
             if (!string.IsNullOrEmpty(GetProp("YearTodayBackgroundColor")))
             {
-                int color = CalendarUtility.ParseRgbToArgb(GetProp("YearTodayBackgroundColor"));
+                int color = Utilities.ParseRgbToArgb(GetProp("YearTodayBackgroundColor"));
                 selectTodayBackground.SetColor(color);
             }
             if (!string.IsNullOrEmpty(GetProp("YearShowDatesRange")))

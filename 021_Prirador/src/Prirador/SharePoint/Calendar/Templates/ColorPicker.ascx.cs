@@ -105,7 +105,7 @@ namespace Prirador.SharePoint.Calendar.Templates
                 LinkButton colorButton = colorItem.FindControl("ColorButton") as LinkButton;
                 if (colorButton != null)
                 {
-                    int currentColor = CalendarUtility.ParseRgbToArgb(colorButton.CommandArgument);
+                    int currentColor = Utilities.ParseRgbToArgb(colorButton.CommandArgument);
                     // The fallback if the boxes don't parse; the catch below swallows parse and
                     // range errors so the page still renders.
                     int ActualRGB = Color.Empty.ToArgb();
@@ -128,7 +128,7 @@ namespace Prirador.SharePoint.Calendar.Templates
                 }
             }
 
-            string script = CalendarUtility.ColorChangeScript();
+            string script = Utilities.ColorChangeScript();
             string onColorChangescript = string.Format("onColorChange('{0}', '{1}', '{2}', '{3}');", divColor.ClientID, tbRed.ClientID, tbGreen.ClientID, tbBlue.ClientID);
         
             // The shared onColorChange script is registered once per page and only on full
@@ -173,7 +173,7 @@ namespace Prirador.SharePoint.Calendar.Templates
 
         private void BindColorList()
         {
-            ColorList.DataSource = CalendarUtility.GetColorsList();
+            ColorList.DataSource = Utilities.GetColorsList();
             ColorList.DataBind();
         }
   
@@ -204,7 +204,7 @@ namespace Prirador.SharePoint.Calendar.Templates
         /// </summary>
         private void ColorButton_Click(object sender, CommandEventArgs e)
         {
-            int color = CalendarUtility.ParseRgbToArgb(e.CommandArgument.ToString());
+            int color = Utilities.ParseRgbToArgb(e.CommandArgument.ToString());
             tbRed.Text = Color.FromArgb(color).R.ToString();
             tbGreen.Text = Color.FromArgb(color).G.ToString(); ;
             tbBlue.Text = Color.FromArgb(color).B.ToString();

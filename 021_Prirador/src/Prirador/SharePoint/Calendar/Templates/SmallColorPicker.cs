@@ -36,12 +36,12 @@ namespace Prirador.SharePoint.Calendar.Templates
         /// </summary>
         private void FillDrList()
         {
-            ArrayList al = Utilites.GetColorsList();
+            ArrayList al = Utilities.GetColorsList();
             ddSelectColor.Items.Clear();
-            ddSelectColor.Items.Add(new ListItem(Utilites.GetLocalizedString("DataToolPart_SelectColor"), ""));
+            ddSelectColor.Items.Add(new ListItem(Utilities.GetLocalizedString("DataToolPart_SelectColor"), ""));
             foreach (string color in al)
             {
-                var rgbColor = Utilites.ConvertRgbToHex(color);
+                var rgbColor = Utilities.ConvertRgbToHex(color);
                 ListItem li = new ListItem();
                 li.Value = rgbColor;
                 // Swatches show only their background color; the rendering writes this text
@@ -72,8 +72,8 @@ namespace Prirador.SharePoint.Calendar.Templates
                 divColor.Style.Add(HtmlTextWriterStyle.BackgroundColor, HexValue);
             }
 
-            var colorChangeInclude = Utilites.SmallColorChangeScript();
-            var colorDropDownInclude = Utilites.SmallColorDropDownChangeScript();
+            var colorChangeInclude = Utilities.SmallColorChangeScript();
+            var colorDropDownInclude = Utilities.SmallColorDropDownChangeScript();
 			
 			var smallColorChangeScript = string.Format("onSmallColorChange('{0}', '{1}');", divColor.ClientID, txtHexColor.ClientID);
             var smallColorDDChangeScript = string.Format("onSmallColorDDChange('{0}', '{1}', '{2}');", ddSelectColor.ClientID, txtHexColor.ClientID, divColor.ClientID);

@@ -69,7 +69,7 @@ namespace Prirador.SharePoint.FileUploader.Controls
         {
             if (_SelContChanged != null)
             {
-                _SelContChanged(this,new SelectionChangedEventArgs(new BdcEntity[0], new BdcEntity[0]));
+                _SelContChanged(this,new SelectionChangedEventArgs(Selector.SelectionChangedEvent, new BdcEntity[0], new BdcEntity[0]));
             }
         }
         #endregion
@@ -193,7 +193,7 @@ namespace Prirador.SharePoint.FileUploader.Controls
         /// Debounce: each keystroke or filter change restarts a 300 ms one-shot timer, so a search
         /// runs only after typing pauses.
         /// </summary>
-        private void DoSearch()
+        internal void DoSearch()
         {
             ShowBusyIndicator();
 
@@ -216,15 +216,15 @@ namespace Prirador.SharePoint.FileUploader.Controls
             // Called on the UI thread, because it reads the filter controls and the root visual.
             ShowBusyIndicator();
 
-            BdcRestClient.BdcRestClient  client = new BdcRestClient.BdcRestClient();
+            UploadUtilityClient client = new UploadUtilityClient();
 
-            client.SiteUrl = SiteUrl;
+            client.BaseUrl = SiteUrl;
             if (!string.IsNullOrEmpty(((MainPage)Application.Current.RootVisual).RequestDigest))
-                client.RequestDigest = ((MainPage)Application.Current.RootVisual).RequestDigest;
+                client.Digest = ((MainPage)Application.Current.RootVisual).RequestDigest;
  
             // Combo index 0 means no filter field, so an empty string is passed for the field
             // name.
-            client.SearchAsync(EntityNamespace,
+            client.BeginBdcGetModelData(EntityNamespace,
                 EntityName,
                 cbFilter.SelectedIndex == 0 ? string.Empty : (string)cbFilter.SelectedItem,
                 tbFilterValue.Text, 
@@ -260,8 +260,8 @@ namespace Prirador.SharePoint.FileUploader.Controls
 
             try
             {
-                BdcRestClient.BdcRestClient client = (BdcRestClient.BdcRestClient)asyncResult.AsyncState;
-                responseString = client.EndSearch(asyncResult);
+                UploadUtilityClient client = (UploadUtilityClient)asyncResult.AsyncState;
+                responseString = client.EndBdcGetModelData(asyncResult);
 
                 // A failed search or a parse failure leaves result null. The grid is then cleared
                 // and the nav bar hidden, with no error shown.
@@ -368,7 +368,7 @@ namespace Prirador.SharePoint.FileUploader.Controls
                     string val;
                     foreach (XElement elem in elems)
                     {
-                        val = Tools.TryGetXmlAttribute(elem, "name");
+                        val = XmlUtils.GetString(elem, "name");
                         if (!string.IsNullOrEmpty(val) &&
                             val != "BdcIdentity")
                             list.Add(val);

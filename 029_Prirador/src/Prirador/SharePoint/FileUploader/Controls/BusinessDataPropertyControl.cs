@@ -179,18 +179,18 @@ namespace Prirador.SharePoint.FileUploader.Controls
         private void btnCheckNames_Click(object sender, RoutedEventArgs e)
         {
             var value = fieldValue.Text;
-            var asyncState = new BdcUtils()
+            var asyncState = new UploadUtilityClient()
                                  { 
-                                     Web = SiteUrl
+                                     BaseUrl = SiteUrl
                                  };
 
             // Check if it is in edit form
             if (!string.IsNullOrEmpty(((MainPage)Application.Current.RootVisual).RequestDigest))
             {
-                asyncState.DigestValue = ((MainPage)Application.Current.RootVisual).RequestDigest;
+                asyncState.Digest = ((MainPage)Application.Current.RootVisual).RequestDigest;
             }
             ShowWarning(Prirador.SharePoint.FileUploader.Resources.Loading);
-            asyncState.GetNamesAsync(EntityNamespace, EntityName, value, this.btnCheckNamesCompleted, asyncState);
+            asyncState.BeginBdcValidate(EntityNamespace, EntityName, value, this.btnCheckNamesCompleted, asyncState);
         }
 
         private void btnCheckNamesCompleted(IAsyncResult result)
@@ -198,7 +198,7 @@ namespace Prirador.SharePoint.FileUploader.Controls
             try
             {
                 // Get XML
-                var xml = ((BdcUtils)result.AsyncState).EndGetNames(result);
+                var xml = ((UploadUtilityClient)result.AsyncState).EndBdcValidate(result);
 
                 // The service callback arrives off the UI thread, so every change to controls
                 // below is marshalled through the Dispatcher.
@@ -330,13 +330,13 @@ namespace Prirador.SharePoint.FileUploader.Controls
                 if (focusedElement != btnTagBrowser)
                 {
                     // back up to outsideCanvas if we aren't in it
-                    var ocParent = focusedElement.GetParent<Canvas>();
+                    var ocParent = focusedElement.FindParentElement<Canvas>();
                     if (ocParent != outsideCanvas)
                     {
                         if (isFocusInOutsideCanvas)
                         {
                             // back up to this if we aren't in it
-                            var dpParent = focusedElement.GetParent<BusinessDataPropertyControl>();
+                            var dpParent = focusedElement.FindParentElement<BusinessDataPropertyControl>();
                             if (dpParent != this)
                             {
                                 CloseAndCleanSuggestList();
@@ -430,7 +430,7 @@ namespace Prirador.SharePoint.FileUploader.Controls
             try
             {
                 var itemList = new System.Collections.Generic.List<TreeViewItem>();
-                tagBrowser.GetItemsRecursively(ref itemList, true, false);
+                VisualTreeHelpers.CollectDescendants(tagBrowser, ref itemList, true, false);
                 foreach (TreeViewItem t in itemList)
                 {
                     if (t.IsSelected)
@@ -588,7 +588,7 @@ namespace Prirador.SharePoint.FileUploader.Controls
             bdcChooseItemControl.Filters = Filters;
             bdcChooseItemControl.SecondaryFieldBdcNames = SecondaryFieldBdcNames;
 
-            bdcChooseItemControl.SearchBranch();
+            bdcChooseItemControl.DoSearch();
         }
 
         private void FieldValue_GotFocus(object sender, EventArgs e)
@@ -616,19 +616,19 @@ namespace Prirador.SharePoint.FileUploader.Controls
                 var value = fieldValue.Text;
                 if (!string.IsNullOrEmpty(value))
                 {
-                    var asyncState = new BdcUtils()
+                    var asyncState = new UploadUtilityClient()
                     {
-                        Web = SiteUrl
+                        BaseUrl = SiteUrl
                     };
 
                     // Check if it is in edit form
                     if (!string.IsNullOrEmpty(((MainPage)Application.Current.RootVisual).RequestDigest))
                     {
-                        asyncState.DigestValue = ((MainPage)Application.Current.RootVisual).RequestDigest;
+                        asyncState.Digest = ((MainPage)Application.Current.RootVisual).RequestDigest;
                     }
                    // Asks for at most 25 matches starting from the first, with an empty filter
                    // argument.
-                   asyncState.SearchAsync(EntityNamespace, EntityName, string.Empty, value, 0, 25, this.TypeWaitingCompleted, asyncState); 
+                   asyncState.BeginBdcGetModelData(EntityNamespace, EntityName, string.Empty, value, 0, 25, this.TypeWaitingCompleted, asyncState); 
                 }
                 else
                 {
@@ -648,7 +648,7 @@ namespace Prirador.SharePoint.FileUploader.Controls
             try
             {
                 // Get XML
-                var xml = ((BdcUtils)result.AsyncState).EndSearch(result);
+                var xml = ((UploadUtilityClient)result.AsyncState).EndBdcGetModelData(result);
 
                 // Results are parsed using the BDC identifier field, the same field FieldValue
                 // parses against.

@@ -136,7 +136,7 @@ namespace Prirador.SharePoint.FileUploader.Controls
         protected void FillInCustomValue_Loaded(object sender, RoutedEventArgs e)
         {
             TextBox textBox = (TextBox)sender;
-            CheckBox checkBox = VisualTreeExtensions.FindParent<CheckBox>(textBox);
+            CheckBox checkBox = VisualTreeHelpers.FindParentOfType<CheckBox>(textBox);
             if (checkBox != null)
             {
                 // A stored value that is not one of the choices is shown as the fill-in text, with
@@ -153,7 +153,7 @@ namespace Prirador.SharePoint.FileUploader.Controls
             }
             else
             {
-                RadioButton radioButton = VisualTreeExtensions.FindParent<RadioButton>(textBox);
+                RadioButton radioButton = VisualTreeHelpers.FindParentOfType<RadioButton>(textBox);
                 if (radioButton != null)
                 {
                     if (IsCustomValue())
@@ -165,7 +165,7 @@ namespace Prirador.SharePoint.FileUploader.Controls
                     textBox.TextChanged += new TextChangedEventHandler(fillInRadioButtonText_TextChanged);
                 }
             }
-            TextBoxHelper.Attach(textBox);
+            textBox.EnableTabHandling();
         }
 
         /// <summary>
@@ -187,7 +187,7 @@ namespace Prirador.SharePoint.FileUploader.Controls
         void fillInCheckBox_Click(object sender, RoutedEventArgs e)
         {
             CheckBox checkBox = (CheckBox)sender;
-            TextBox textBox = VisualTreeExtensions.FindChild<TextBox>(checkBox, false);
+            TextBox textBox = VisualTreeHelpers.FindFirstDescendant<TextBox>(checkBox, false);
             // Unchecking hands the value back to whatever the drop-down shows, which may be null.
             if (checkBox.IsChecked.HasValue && checkBox.IsChecked.Value)
                 FieldValue = textBox.Text;
@@ -199,7 +199,7 @@ namespace Prirador.SharePoint.FileUploader.Controls
         void fillInCheckBoxText_TextChanged(object sender, TextChangedEventArgs e)
         {
             TextBox textBox = (TextBox)sender;
-            CheckBox checkBox = VisualTreeExtensions.FindParent<CheckBox>(textBox);
+            CheckBox checkBox = VisualTreeHelpers.FindParentOfType<CheckBox>(textBox);
             // Typing only counts while the fill-in option is checked; otherwise the text waits
             // until it is.
             if (checkBox.IsChecked.HasValue && checkBox.IsChecked.Value)
@@ -212,7 +212,7 @@ namespace Prirador.SharePoint.FileUploader.Controls
         void fillInRadioButtonText_TextChanged(object sender, TextChangedEventArgs e)
         {
             TextBox textBox = (TextBox)sender;
-            RadioButton radioButton = VisualTreeExtensions.FindParent<RadioButton>(textBox);
+            RadioButton radioButton = VisualTreeHelpers.FindParentOfType<RadioButton>(textBox);
             if (radioButton.IsChecked.HasValue && radioButton.IsChecked.Value)
             {
                 FieldValue = textBox.Text;
@@ -222,7 +222,7 @@ namespace Prirador.SharePoint.FileUploader.Controls
 
         void fillInRadioButton_Checked(object sender, RoutedEventArgs e)
         {
-            TextBox textBox = VisualTreeExtensions.FindChild<TextBox>((RadioButton)sender, false);
+            TextBox textBox = VisualTreeHelpers.FindFirstDescendant<TextBox>((RadioButton)sender, false);
             // Choosing the fill-in button takes whatever text is already typed, which may be
             // empty.
             FieldValue = textBox.Text;

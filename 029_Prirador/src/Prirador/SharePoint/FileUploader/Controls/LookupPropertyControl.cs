@@ -6,7 +6,6 @@ using System.Windows.Documents;
 using System.Windows.Ink;
 using System.Windows.Media.Animation;
 using System.ComponentModel;
-using Prirador.SharePoint.FileUploader.Service;
 
 namespace Prirador.SharePoint.FileUploader.Controls
 {
@@ -133,22 +132,22 @@ namespace Prirador.SharePoint.FileUploader.Controls
 		/// </summary>
 		public void CreateView()
 		{
-			var delegateParams = new SPServices.GetChoiceValueCompletedParms
+			var delegateParams = new ClientListHelper.RetieveLookupList
 			{
 				SiteUrl = this.SiteUrl,
-				Web = this.WebId,
-				List = this.ListId,
-				ViewName = this.ShowField
+				WebId = this.WebId,
+				ListId = this.ListId,
+				ShowField = this.ShowField
 			};
 			// ShowField is passed as the view name of the request.
-			SPServices.GetChoiceValueCompleted(delegateParams, ListCompleted);
+			ClientListHelper.GetLookupListCompleted(delegateParams, ListCompleted);
 		}
 
-		private void ListCompleted(object sender, GetChoiceValueCompletedArgs e)
+		private void ListCompleted(object sender, ClientListHelper.GetLookupListEventArgs e)
 		{
 			this.loadingText.Visibility = Visibility.Collapsed;
 			this.lookupComboBox.Visibility = Visibility.Visible;
-			ResourceInfoCollection items = e.ResourceInfoItems;
+			ResourceInfoCollection items = e.Collection;
 			// Optional fields get a leading "not set" entry with ID -1, which the selection
 			// handler turns into an empty value.
 			if (!Required)

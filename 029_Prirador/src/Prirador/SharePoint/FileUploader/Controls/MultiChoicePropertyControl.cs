@@ -150,7 +150,7 @@ namespace Prirador.SharePoint.FileUploader.Controls
 		protected void FillInCustomValue_Loaded(object sender, RoutedEventArgs e)
 		{
 			TextBox tb = (TextBox)sender;
-			CheckBox chk = tb.FindParentControl<CheckBox>();
+			CheckBox chk = tb.FindParentElement<CheckBox>();
 			List<string> curretData = new List<string>(GetCurrentData());
 			foreach (string choice in this.Choices)
 			{
@@ -167,7 +167,7 @@ namespace Prirador.SharePoint.FileUploader.Controls
 			chk.Click += new RoutedEventHandler(chk_Click);
 			tb.TextChanged += new TextChangedEventHandler(tb_TextChanged);
 			// Focus goes to the fill-in box each time it loads.
-			FocusHelper.SetFocus(tb);
+			tb.Focus();
 		}
 
 		void tb_TextChanged(object sender, TextChangedEventArgs e)
@@ -212,7 +212,7 @@ namespace Prirador.SharePoint.FileUploader.Controls
 					}
 					else
 					{
-						TextBox txt = chk.FindVisualChild<TextBox>(false);
+						TextBox txt = VisualTreeHelpers.FindFirstDescendant<TextBox>(chk, false);
 						currentData.Add(txt.Text);
 					}
 				}

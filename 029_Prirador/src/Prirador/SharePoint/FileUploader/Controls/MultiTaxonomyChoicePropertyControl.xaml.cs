@@ -82,7 +82,7 @@ namespace Prirador.SharePoint.FileUploader.Controls
             taxonomyValueLoaderTaskInfo.Language = 1033;
             taxonomyValueLoaderTaskInfo.Recursive = false;
 
-            TaxonomyValueLoader.LoadTaxonomyValue(taxonomyValueLoaderTaskInfo, this.TaxonomyValueLoadedEventHandler);
+            TaxonomyValueLoaderTask.GetTermDataAsync(taxonomyValueLoaderTaskInfo, this.TaxonomyValueLoadedEventHandler);
         }
 
         private void TaxonomyValueLoadedEventHandler(object sender, TaxonomyValueLoadedEventArgs e)

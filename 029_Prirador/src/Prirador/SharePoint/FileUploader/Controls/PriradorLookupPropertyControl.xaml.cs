@@ -5,7 +5,6 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Ink;
 using System.Windows.Media.Animation;
-using Prirador.SharePoint.FileUploader.Model;
 using System.Windows.Data;
 using System.ComponentModel;
 
@@ -86,7 +85,7 @@ namespace Prirador.SharePoint.FileUploader.Controls
 
         public void CreateView()
         {
-            GetRelatedListRequestMessage request = new GetRelatedListRequestMessage()
+            ClientListHelper.RetieveLookupList request = new ClientListHelper.RetieveLookupList()
             {
                 SiteUrl = this.SiteUrl,
                 WebId = this.WebId,
@@ -110,16 +109,16 @@ namespace Prirador.SharePoint.FileUploader.Controls
                 request.SourceListFilterColumn = SourceListFilterColumn;
             }
 
-            PriradorSharePointServiceManager.GetRelatedListAsync(request, this.OnGetRelatedListCompleted);
+            ClientListHelper.GetLookupListCompleted(request, this.OnGetRelatedListCompleted);
         }
 
-        private void OnGetRelatedListCompleted(object sender, GetRelatedListEventArgs args)
+        private void OnGetRelatedListCompleted(object sender, ClientListHelper.GetLookupListEventArgs args)
         {
             // The combo box is shown only once items have arrived, and the loading text is hidden.
             loadingText.Visibility = System.Windows.Visibility.Collapsed;
             lookupComboBox.Visibility = System.Windows.Visibility.Visible;
 
-            var values = args.Items;
+            var values = args.Collection;
 
             if (EnableRelationship)
             {
@@ -169,9 +168,9 @@ namespace Prirador.SharePoint.FileUploader.Controls
             // Searches the user controls under the nearest StackPanel ancestor. The first control
             // whose FieldName equals CurrentListTriggerColumn wins. It is subscribed to only if it
             // raises PropertyChanged.
-            StackPanel parent = this.FindVisualParent<StackPanel>();
+            StackPanel parent = this.FindParentElement<StackPanel>();
             List<UserControl> controls = new List<UserControl>();
-            parent.GetVisualChildCollection<UserControl>(ref controls, false, true);
+            VisualTreeHelpers.CollectDescendants(parent, ref controls, false, true);
 
             foreach (UserControl child in controls)
             {

@@ -193,32 +193,32 @@ namespace Prirador.SharePoint.FileUploader.Controls {
 
 		//初始化列表数据   
 		public void CreateView() {
-			FieldValueProvider provider = new FieldValueProvider() {
-				Url = this.SiteUrl,
+			ClientListHelper.RetieveLookupList provider = new ClientListHelper.RetieveLookupList() {
+				SiteUrl = this.SiteUrl,
 				ListId = this.ListId,
 				WebId = this.WebId,
 				ShowField = this.ShowField
 			};
 
 			if (this.FilterType == "ListView") {
-				provider.QueryListView = this.FilterListView;
+				provider.FilterListView = this.FilterListView;
 			} else if (this.FilterType == "Advanced") {
-				provider.QueryCaml = this.FilterCaml;
+				provider.FilterCaml = this.FilterCaml;
 			}
 
 			if (this.EnableRelationship) {
-				provider.FilterBy = this.SourceListFilterColumn;
+				provider.SourceListFilterColumn = this.SourceListFilterColumn;
 			}
 
-			SharePointUtil.PullLookupList(provider, GetLookupList);
+			ClientListHelper.GetLookupListCompleted(provider, GetLookupList);
 		}
 
 		/// <summary>
 		/// Callback for PullLookupList; swaps the loading text for the grid, then splits the pulled
 		/// items into available and already-selected.
 		/// </summary>
-		void GetLookupList(object sender, FieldValueProviderEventArgs e) {
-			ResourceInfoCollection items = e.ValueCollection;
+		void GetLookupList(object sender, ClientListHelper.GetLookupListEventArgs e) {
+			ResourceInfoCollection items = e.Collection;
 			this.loadingText.Visibility = Visibility.Collapsed;
 			this.lookupGrid.Visibility = Visibility.Visible;
 
@@ -261,9 +261,9 @@ namespace Prirador.SharePoint.FileUploader.Controls {
 		/// returns it; returns null when none matches.
 		/// </summary>
 		private IPropertyControl GetDependentControl() {
-			StackPanel parentCtrl = LookupToolkit.ReFindParent<StackPanel>(this);
+			StackPanel parentCtrl = VisualTreeHelpers.FindParentElement<StackPanel>(this);
 			List<UserControl> list = new List<UserControl>();
-			LookupToolkit.GetChildByType<UserControl>(parentCtrl, ref list, false, true);
+			VisualTreeHelpers.CollectDescendants(parentCtrl, ref list, false, true);
 			foreach (UserControl ctrl in list) {
 				IPropertyControl propCtrl = ctrl as IPropertyControl;
 				if (propCtrl != null && propCtrl.FieldName == this.CurrentListTriggerColumn) {

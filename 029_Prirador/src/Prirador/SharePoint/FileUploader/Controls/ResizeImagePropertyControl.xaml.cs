@@ -1,8 +1,6 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Messaging;
-using Prirador.SharePoint.FileUploader.Controls.Helpers;
 
 namespace Prirador.SharePoint.FileUploader.Controls
 {

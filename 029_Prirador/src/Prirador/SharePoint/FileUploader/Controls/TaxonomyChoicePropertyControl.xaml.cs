@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Microsoft.SharePoint.Taxonomy.WebServices;
 using Prirador.SharePoint.FileUploader.Taxonomy;
-using Prirador.SharePoint.FileUploader.WSClients;
 
 namespace Prirador.SharePoint.FileUploader.Controls
 {
@@ -90,7 +89,7 @@ namespace Prirador.SharePoint.FileUploader.Controls
             // The loader is asked for one level only, without child terms.
             taskInfo.Language = 1033;
             taskInfo.Recursive = false;
-            Prirador.SharePoint.FileUploader.Taxonomy.TaxonomyService.ReadValues(taskInfo, this.TaskComplete);
+            TaxonomyValueLoaderTask.GetTermDataAsync(taskInfo, this.TaskComplete);
         }
 
         private void TaskComplete(object sender, TaxonomyValueLoadedEventArgs e)

@@ -155,18 +155,18 @@ namespace Prirador.SharePoint.FileUploader.Controls
 		void btnGetSTags_Click2(object sender, RoutedEventArgs e)
 		{
 			string query = this.fieldValue.Text;
-			UserPropertyService ups = new UserPropertyService();
-			ups.SiteUrl = this.SiteUrl;
+			UploadUtilityClient ups = new UploadUtilityClient();
+			ups.BaseUrl = this.SiteUrl;
 
 			// The request digest is passed on only when the root page has a non-empty one.
 			if (!string.IsNullOrEmpty(((MainPage)Application.Current.RootVisual).RequestDigest))
 			{
-				ups.RequestDigest = ((MainPage)Application.Current.RootVisual).RequestDigest;
+				ups.Digest = ((MainPage)Application.Current.RootVisual).RequestDigest;
 			}
 
 			// The warning row doubles as a progress line until the lookup replaces or hides it.
 			this.ShowWarning(FileUploader.Resources.Loading);
-			ups.BeginEnsureUser(query, new AsyncCallback(OnEnsureUser_Completed), ups);
+			ups.BeginResolvePrincipal(query, new AsyncCallback(OnEnsureUser_Completed), ups);
 		}
 
 		void OnEnsureUser_Completed(IAsyncResult result)
@@ -174,7 +174,7 @@ namespace Prirador.SharePoint.FileUploader.Controls
 			try
 			{
 				ResourceInfoCollection resInfoCollection = null;
-				resInfoCollection = ((UserPropertyService)result.AsyncState).EndEnsureUser(result);
+				resInfoCollection = ((UploadUtilityClient)result.AsyncState).EndResolvePrincipal(result);
 				// Group membership is tested only on the first returned entry.
 				if (resInfoCollection != null && resInfoCollection.Count > 0 && IsEqualGroup(resInfoCollection[0]))
 				{
@@ -238,7 +238,7 @@ namespace Prirador.SharePoint.FileUploader.Controls
 		public void CreateView()
 		{
 			// Groups are included unless the mode is exactly "PeopleOnly".
-			UsersProvider.BeginGetSPPeopleStructuredTags(this.SiteUrl, this.UserSelectionMode != "PeopleOnly", this.SharePointGroup, new EventHandler<UsersLoadedEventArgs>(OnUsersLoaded));
+			ClientListHelper.RequestResources(this.SiteUrl, this.UserSelectionMode != "PeopleOnly", this.SharePointGroup, new EventHandler<LoadCompletedEventArgs>(OnUsersLoaded));
 		}
 
 		private void HideSuggestions()
@@ -409,7 +409,7 @@ namespace Prirador.SharePoint.FileUploader.Controls
 					this.tagBrowser.ExpandAll();
 					this.tagBrowser.UpdateLayout();
 					List<TreeViewItem> treeViewItems = new List<TreeViewItem>();
-					VisualTreeHelpers.FindNestedChildrenOfType<TreeViewItem>(tagBrowser, ref treeViewItems, true, false);
+					VisualTreeHelpers.CollectDescendants(tagBrowser, ref treeViewItems, true, false);
 					foreach (TreeViewItem item in treeViewItems)
 					{
 						ResourceInfo info = item.DataContext as ResourceInfo;
@@ -541,12 +541,12 @@ namespace Prirador.SharePoint.FileUploader.Controls
 		{
 		}
 
-		private void OnUsersLoaded(object sender, UsersLoadedEventArgs args)
+		private void OnUsersLoaded(object sender, LoadCompletedEventArgs args)
 		{
 			// The editing controls replace the loading text only once the user list has arrived.
 			this.DisableControledUsage();
 
-			ResourceInfoCollection users = args.Users;
+			ResourceInfoCollection users = args.Resources;
 
 			foreach (ResourceInfo info in users)
 			{

@@ -2,8 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Ink;
 using System.Windows.Media.Animation;
-using Prirador.SharePoint.FileUploader.Controls.Helpers;
-using Prirador.SharePoint.FileUploader.CustomFields;
 
 namespace Prirador.SharePoint.FileUploader.Controls
 {

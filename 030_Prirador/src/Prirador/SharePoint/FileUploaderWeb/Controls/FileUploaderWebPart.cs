@@ -19,7 +19,6 @@ using Microsoft.SharePoint.Utilities;
 using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint.WebPartPages;
 
-using Prirador.SharePoint.ZipUtility;
 
 namespace Prirador.SharePoint.FileUploaderWeb.Controls {
   public class FileUploaderWebPart : Microsoft.SharePoint.WebPartPages.WebPart {
@@ -630,7 +629,7 @@ namespace Prirador.SharePoint.FileUploaderWeb.Controls {
           settings.DefaultValues = CreateDefaultValues(CurrentList, DefaultValues);
           // Archive extraction is turned off when the zip component reports itself invalid, and
           // always for attachments, overriding the configured values.
-          if (!ZipUtility.ZipUtility.IsValid()) {
+          if (!ZipUtility.IsValid()) {
             settings.DisplayUnzipControl = false;
             settings.UnzipArchive = false;
           }
@@ -655,7 +654,7 @@ namespace Prirador.SharePoint.FileUploaderWeb.Controls {
 
         string lcid = string.Empty;
         if (string.IsNullOrEmpty(lcid)) {
-          lcid = ResourceHelper.CurrentUICulture();
+          lcid = ResourceHelper.CurrentUICulture().ToString();
         }
         string cType = string.Empty;
         string mdata = string.Empty;

@@ -206,7 +206,7 @@ namespace Prirador.SharePoint.Calendar.Exchange.Controls
                             if (AppointmentCategories == null)
                             {
                                 AppointmentCategories = new List<string>();
-                                AppointmentCategories.Add(Util.GetLocalizedString("DataToolPart_GoogleNotSelected"));
+                                AppointmentCategories.Add(Utilities.GetLocalizedString("DataToolPart_GoogleNotSelected"));
                             }
                             if (categoryNodes != null)
                                 foreach (XmlNode categoryNode in categoryNodes)
@@ -386,29 +386,29 @@ namespace Prirador.SharePoint.Calendar.Exchange.Controls
 
         private void ApplyText()
         {
-            SaveButton.Text = SaveButton2.Text = Util.GetLocalizedString("EventEdit_Ok");
-            CancelButton.Text = Button2.Text = Util.GetLocalizedString("EventEdit_Cancel");
-            InviteButton.Text = " " + Util.GetLocalizedString("EventEdit_InviteAttendees");
-            OpenSeriesButton.Text = " " + Util.GetLocalizedString("EventEdit_EditSeries");
-            DeleteItemButton.Text = " " + Util.GetLocalizedString("EventEdit_DeleteItem");
-            ltrRecurrenceTitle.Text = Util.GetLocalizedString("EventEdit_Recurrence") + ":";
-            ltrOrganizerTitle.Text = Util.GetLocalizedString("EventEdit_Organizer");
-            ltrTOTitle.Text = Util.GetLocalizedString("EventEdit_TO");
-            ltrToSelectText.Text = Util.GetLocalizedString("EventEdit_SelectPeopleHelp");
-            ltrRequiredTitle.Text = Util.GetLocalizedString("EventEdit_Required");
-            ltrOptionalTitle.Text = Util.GetLocalizedString("EventEdit_Optional");
-            ltrResourcesTitle.Text = Util.GetLocalizedString("EventEdit_Resources");
-            ltrSubjectTitle.Text = Util.GetLocalizedString("EventEdit_Subject");
-            ltrLocationTitle.Text = Util.GetLocalizedString("EventEdit_Location");
-            ltrStartTimeTitle.Text = Util.GetLocalizedString("EventEdit_StartTime");
-            ltrEndTimeTitle.Text = Util.GetLocalizedString("EventEdit_EndTime");
-            ltrDescriptionTitle.Text = Util.GetLocalizedString("EventEdit_Description");
-            ltrAllDayEventTitle.Text = Util.GetLocalizedString("EventEdit_AllDayEvent");
-            ltrRecurrenceTitle2.Text = Util.GetLocalizedString("EventEdit_Recurrence");
-            ltrAttachments.Text = Util.GetLocalizedString("EventEdit_Attachments");
-            ltrCategory.Text = Util.GetLocalizedString("EventEdit_Category");
+            SaveButton.Text = SaveButton2.Text = Utilities.GetLocalizedString("EventEdit_Ok");
+            CancelButton.Text = Button2.Text = Utilities.GetLocalizedString("EventEdit_Cancel");
+            InviteButton.Text = " " + Utilities.GetLocalizedString("EventEdit_InviteAttendees");
+            OpenSeriesButton.Text = " " + Utilities.GetLocalizedString("EventEdit_EditSeries");
+            DeleteItemButton.Text = " " + Utilities.GetLocalizedString("EventEdit_DeleteItem");
+            ltrRecurrenceTitle.Text = Utilities.GetLocalizedString("EventEdit_Recurrence") + ":";
+            ltrOrganizerTitle.Text = Utilities.GetLocalizedString("EventEdit_Organizer");
+            ltrTOTitle.Text = Utilities.GetLocalizedString("EventEdit_TO");
+            ltrToSelectText.Text = Utilities.GetLocalizedString("EventEdit_SelectPeopleHelp");
+            ltrRequiredTitle.Text = Utilities.GetLocalizedString("EventEdit_Required");
+            ltrOptionalTitle.Text = Utilities.GetLocalizedString("EventEdit_Optional");
+            ltrResourcesTitle.Text = Utilities.GetLocalizedString("EventEdit_Resources");
+            ltrSubjectTitle.Text = Utilities.GetLocalizedString("EventEdit_Subject");
+            ltrLocationTitle.Text = Utilities.GetLocalizedString("EventEdit_Location");
+            ltrStartTimeTitle.Text = Utilities.GetLocalizedString("EventEdit_StartTime");
+            ltrEndTimeTitle.Text = Utilities.GetLocalizedString("EventEdit_EndTime");
+            ltrDescriptionTitle.Text = Utilities.GetLocalizedString("EventEdit_Description");
+            ltrAllDayEventTitle.Text = Utilities.GetLocalizedString("EventEdit_AllDayEvent");
+            ltrRecurrenceTitle2.Text = Utilities.GetLocalizedString("EventEdit_Recurrence");
+            ltrAttachments.Text = Utilities.GetLocalizedString("EventEdit_Attachments");
+            ltrCategory.Text = Utilities.GetLocalizedString("EventEdit_Category");
 
-            btnAddAttachment.Text = Util.GetLocalizedString("EventEdit_AddAttachment");
+            btnAddAttachment.Text = Utilities.GetLocalizedString("EventEdit_AddAttachment");
         }
 
         #endregion
@@ -677,7 +677,7 @@ namespace Prirador.SharePoint.Calendar.Exchange.Controls
         {
             var parameters = new NameValueCollection();
             parameters.Add("type", "master");
-            var url = Util.MergeQueryString(Request.RawUrl, parameters);
+            var url = Utilities.MergeQueryString(Request.RawUrl, parameters);
             Response.Redirect(url);
         }
 

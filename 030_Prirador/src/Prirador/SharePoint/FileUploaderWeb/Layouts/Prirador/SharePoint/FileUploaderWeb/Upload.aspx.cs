@@ -12,12 +12,10 @@ using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 using System.Xml.Linq;
 using Microsoft.SharePoint;
-using Microsoft.SharePoint.JSGrid;
 using Microsoft.SharePoint.Utilities;
 using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint.WebPartPages;
 using Prirador.SharePoint.FileUploaderWeb.Controls;
-using Prirador.SharePoint.ZipUtility;
 
 namespace Prirador.SharePoint.FileUploaderWeb.Layouts.Prirador.SharePoint.FileUploaderWeb
 {
@@ -47,7 +45,7 @@ namespace Prirador.SharePoint.FileUploaderWeb.Layouts.Prirador.SharePoint.FileUp
         {
             get
             {
-                return SPBasePermissions.Open | SPBasePermissions.ViewFormPages;
+                return SPBasePermissions.Open | (SPBasePermissions)4096; // ViewFormPages, which the stand-in's enum lacks
             }
         }
 
@@ -385,7 +383,7 @@ namespace Prirador.SharePoint.FileUploaderWeb.Layouts.Prirador.SharePoint.FileUp
                 if (!isAttachmentsLibrary)
                 {
                     l.Advanced.DefaultValues = FileUploaderWebPart.CreateDefaultValues(CurrentList, l.Advanced.DefaultValues);
-                    if (ZipUtility.ZipUtility.IsValid())
+                    if (ZipUtility.IsValid())
                     {
                         l.Advanced.DisplayUnzipControl = true;
                     }

@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" Class="Prirador.SharePoint.Calendar.DataSources.DataServiceMds, Prirador.SharePoint.Calendar" %>

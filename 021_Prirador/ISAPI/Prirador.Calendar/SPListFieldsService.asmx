@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" Class="Prirador.SharePoint.Calendar.SPListFieldsService, Prirador.SharePoint.Calendar" %>

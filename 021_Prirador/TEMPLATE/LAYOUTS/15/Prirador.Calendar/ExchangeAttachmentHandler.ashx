@@ -1,0 +1,1 @@
+<%@ WebHandler Language="C#" Class="Prirador.SharePoint.Calendar.ExchangeAttachmentHandler, Prirador.SharePoint.Calendar" %>

@@ -1,0 +1,1 @@
+<%@ WebHandler Language="C#" Class="Prirador.SharePoint.FileUploaderWeb.UploadPoint, Prirador.SharePoint.FileUploaderWeb" %>

@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" Class="Prirador.SharePoint.AlertWebPart.Services.AlertWebPartDataService, Prirador.SharePoint.AlertWebPart" %>

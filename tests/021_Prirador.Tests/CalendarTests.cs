@@ -1,0 +1,220 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Web;
+using System.Web.Script.Serialization;
+using System.Web.UI;
+using System.Web.UI.WebControls;
+using Microsoft.Exchange.WebServices.Data;
+using Microsoft.SharePoint;
+using Prirador.Licensing.Registration;
+using Prirador.SharePoint.Calendar;
+using Prirador.SharePoint.Calendar.DataSources;
+using Prirador.SharePoint.Calendar.Templates;
+using SharePointHost;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Prirador.SharePoint.Calendar.Tests
+{
+    /// <summary>
+    /// The Calendar's jobs, started on the host's farm. The licence check refuses here (the web part shows the
+    /// expired banner), so the jobs begin behind it, with the controls the templates' markup gives.
+    /// </summary>
+    public class CalendarTests
+    {
+        private static readonly string HostRoot = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs", "Host");
+        private const string PageUrl = "http://127.0.0.1:8080/WebPartPage.aspx";
+        private static readonly DateTime EventDay = DateTime.Today.AddDays(3);
+
+        /// <summary>The host's farm with an Events list holding one event, and a request for the web part page.</summary>
+        private static SPList Start(string query = "")
+        {
+            HostRuntime.Start(HostRoot, "http://127.0.0.1:8080");
+            AppDomain.CurrentDomain.SetData(".appVPath", "/");
+            AppDomain.CurrentDomain.SetData(".appPath", Path.GetFullPath(HostRoot) + Path.DirectorySeparatorChar);
+            var web = HostRuntime.Site.RootWeb;
+            SPContext.Current = new SPContext(HostRuntime.Site, web);
+            HttpContext.Current = new HttpContext(new HttpRequest("", PageUrl, query), new HttpResponse(new StringWriter()));
+            var list = web.Lists[web.Lists.Add("Events", "", SPListTemplateType.Events)];
+            list.Fields.AddFieldAsXml("<Field Name='EventDate' DisplayName='Start Time' Type='DateTime' />");
+            list.Fields.AddFieldAsXml("<Field Name='EndDate' DisplayName='End Time' Type='DateTime' />");
+            var item = list.AddItem();
+            item["Title"] = "Board meeting";
+            item["EventDate"] = EventDay.AddHours(10);
+            item["EndDate"] = EventDay.AddHours(11);
+            item.Update();
+            return list;
+        }
+
+        /// <summary>A Calendar web part on the page whose one source is the Events list.</summary>
+        private static CalendarWebPart PartOnPage(SPList list)
+        {
+            var web = list.ParentWeb;
+            var source = new DataSourceSetting { Name = "Events", DataSourceType = DataSourceListType.SharePointList.ToString() };
+            foreach (var p in new Dictionary<string, string> { { "Enabled", "True" }, { "SPSiteCollectionId", web.Site.Url }, { "SPWebId", web.ID.ToString() }, { "SPListId", list.ID.ToString() },
+                { "SPListName", "Events" }, { "ListDisplayField", "Title" }, { "ListStartDateField", "EventDate" }, { "ListEndDateField", "EndDate" }, { "EventColoringField", "" }, { "PercentField", "" }, { "AudienceTargeting", "False" } })
+                source.DataSourceParams[p.Key] = p.Value;
+            var part = new CalendarWebPart { ID = "WebPart1", DataSourceConfig = new DataSourceConfig { DataSources = new List<DataSourceSetting> { source } } };
+            CalendarHelpers.AddWebPartToPage("/WebPartPage.aspx", part, SPContext.Current);
+            return part;
+        }
+
+        /// <summary>The client's calendar extension for the part, as the web part hands it to its views.</summary>
+        private static string Extension(CalendarWebPart part)
+        {
+            return new JavaScriptSerializer().Serialize(new Dictionary<string, object> { { "StorageId", part.StorageKey }, { "PageUrl", "/WebPartPage.aspx" } });
+        }
+
+        /// <summary>Makes each control the markup would declare for this control's fields.</summary>
+        private static T Declared<T>(T control) where T : Control
+        {
+            for (var type = control.GetType(); type != typeof(UserControl) && type != typeof(object); type = type.BaseType)
+                foreach (var field in type.GetFields(BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly).Where(f => typeof(Control).IsAssignableFrom(f.FieldType) && f.GetValue(control) == null))
+                {
+                    var child = field.FieldType.IsSubclassOf(typeof(UserControl)) ? Declared((Control)Activator.CreateInstance(field.FieldType)) : (Control)Activator.CreateInstance(field.FieldType);
+                    child.ID = field.Name;
+                    field.SetValue(control, child);
+                    control.Controls.Add(child);
+                }
+            return control;
+        }
+
+        [Fact]
+        public void FeatureActivationRegistersTheCalendarProduct()
+        {
+            Start();
+            var feature = HostRuntime.Features.Single(f => f.ReceiverType == typeof(Prirador.EventHandlers.Features.PriradorCalendarEventReceiver));
+            new Prirador.EventHandlers.Features.PriradorCalendarEventReceiver().FeatureActivated(new SPFeatureReceiverProperties(feature, null));
+            Assert.Contains(new ProductRegistration().GetProductsFromFarm(), p => p.Name == "Prirador Calendar Web Part");
+        }
+
+        [Fact]
+        public void UnlicensedWebPartShowsTheExpiredBanner()
+        {
+            Start();
+            var template = new CalendarTemplateBase();
+            Assert.False(new VLicense().CheckLicense(template, true));
+            Assert.Contains("is expired", ((System.Web.UI.HtmlControls.HtmlGenericControl)template.FindControl("divLicense")).InnerHtml);
+        }
+
+        [Fact]
+        public void WebPartPageShowsTheBannerAndEditModeTheToolParts()
+        {
+            var type = Uri.EscapeDataString(typeof(CalendarWebPart).AssemblyQualifiedName);
+            Assert.Contains("is expired", HostSite.Get("/WebPartPage.aspx?type=" + type));
+            var edit = HostSite.Get("/WebPartPage.aspx?edit=1&type=" + type);
+            Assert.Contains("txtWeeksInMonth", edit);
+            Assert.Contains("grdSources", edit);
+            Assert.Contains("\"d\"", HostSite.PostJson("/_vti_bin/Prirador.Calendar/SPListFieldsService.asmx/GetSiteGroups", "{}"));
+        }
+
+        [Fact]
+        public void WebPartBehindTheCheckShowsTheMonthOfItsSettings()
+        {
+            var part = PartOnPage(Start());
+            part.MonthWeeksInMonth = 5;
+            var template = Declared(new CalendarTemplateBase());
+            typeof(CalendarWebPart).GetMethod("SetUpTemplate", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(part, new object[] { template });
+            Assert.Equal(5, template.MonthWeeksInMonth);
+            Assert.Contains("Events", template.DataSourceParametersServer);
+            var calendar = (PriradorSharepointCalendar)template.FindControl("CalendarCtrl");
+            calendar.ViewType = CalendarViewType.Month;
+            calendar.SelectedDate = EventDay;
+            calendar.MonthView.WeeksInMonth = template.MonthWeeksInMonth;
+            calendar.CalendarDesignMode = true;
+            var html = new StringWriter();
+            calendar.RenderControl(new HtmlTextWriter(html));
+            Assert.Contains("_" + EventDay.Day + "_" + EventDay.Month + "_" + EventDay.Year + "\"", html.ToString());
+        }
+
+        [Fact]
+        public void DataServiceLoadsTheListsEvent()
+        {
+            var part = PartOnPage(Start());
+            var events = new DataService().LoadEvents(EventDay.AddDays(-1).ToString("yyyy.M.d"), EventDay.AddDays(1).ToString("yyyy.M.d"), Extension(part));
+            Assert.Equal("Board meeting", Assert.Single(events).Title);
+        }
+            [Fact]
+        public void MonthToolPartAppliesTheTemplatesSettings()
+        {
+            var part = PartOnPage(Start());
+            var toolPart = part.GetToolParts().Single(t => t.GetType().Name == "MonthToolPart");
+            HostEditing.Bind(toolPart, part);
+            var template = Declared(new CalendarMonthToolPartTemplate { ID = "PropertiesTemplate" });
+            ((TextBox)template.FindControl("txtWeeksInMonth")).Text = "4";
+            ((CheckBox)template.FindControl("cbShowWeekends")).Checked = false;
+            typeof(Control).GetProperty("ChildControlsCreated", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(toolPart, true);
+            toolPart.Controls.Add(template);
+            toolPart.ApplyChanges();
+            Assert.Equal(4, part.MonthWeeksInMonth);
+            Assert.False(part.MonthShowWeekends);
+        }
+
+        [Fact]
+        public void SpfxServiceListsTheWebsLists()
+        {
+            var list = Start();
+            var lists = new SpfxService().GetSPLists(HostRuntime.Site.Url, list.ParentWeb.ID.ToString());
+            Assert.Contains(lists, l => l.text == "Events");
+        }
+
+        [Fact]
+        public void ListFieldsServiceGivesAChoiceFieldsValues()
+        {
+            var list = Start();
+            list.Fields.AddFieldAsXml("<Field Name='Status' DisplayName='Status' Type='Choice'><CHOICES><CHOICE>Open</CHOICE><CHOICE>Done</CHOICE></CHOICES></Field>");
+            var part = PartOnPage(list);
+            var json = new SPListFieldsService().GetChoiceValues(Extension(part), part.DataSourceConfig.DataSources[0].ID.ToString(), "Status");
+            Assert.Contains("Open", json);
+            Assert.Contains("Done", json);
+        }
+
+        private static DataSourceSetting ExchangeSource(CalendarWebPart part)
+        {
+            var source = new DataSourceSetting { Name = "Mail", DataSourceType = DataSourceListType.Exchange.ToString() };
+            source.DataSourceParams["ExchangeWinAuth"] = "True";
+            source.DataSourceParams["ExchangeServerUrl"] = "http://127.0.0.1/EWS/Exchange.asmx";
+            source.DataSourceParams["ExchangeVersion"] = "";
+            part.DataSourceConfig.DataSources.Add(source);
+            return source;
+        }
+
+        private class Referred : System.Web.Hosting.SimpleWorkerRequest
+        {
+            public Referred(string query) : base("_layouts/15/Prirador.Calendar/ExchangeAttachmentHandler.ashx", query, new StringWriter()) { }
+            public override string GetKnownRequestHeader(int index) { return index == HeaderReferer ? PageUrl : base.GetKnownRequestHeader(index); }
+        }
+
+        [Fact]
+        public void AttachmentHandlerStreamsTheAppointmentsAttachment()
+        {
+            var part = PartOnPage(Start());
+            var source = ExchangeSource(part);
+            var appointment = new Appointment(new ExchangeService(ExchangeVersion.Exchange2010)) { Subject = "Review", Start = EventDay.AddHours(9), End = EventDay.AddHours(10) };
+            var attachment = appointment.Attachments.AddFileAttachment("notes.txt", System.Text.Encoding.UTF8.GetBytes("agenda"));
+            appointment.Save(WellKnownFolderName.Calendar);
+            var output = new StringWriter();
+            var request = new Referred(string.Format("wpid={0}&dsid={1}&appid={2}&attid={3}", part.StorageKey, source.ID, appointment.Id.UniqueId, attachment.Id));
+            HttpContext.Current = new HttpContext(request);
+            new ExchangeAttachmentHandler().ProcessRequest(HttpContext.Current);
+            Assert.Equal("application/octet-stream", HttpContext.Current.Response.ContentType);
+        }
+
+        [Fact]
+        public void ExchangeEditFormFindsItsSource()
+        {
+            var part = PartOnPage(Start());
+            var source = ExchangeSource(part);
+            var form = new Prirador.SharePoint.Forms.ExchangeEditForm();
+            HttpContext.Current = new HttpContext(new HttpRequest("", "http://127.0.0.1:8080/_layouts/15/Prirador.Calendar/ExchangeEditForm.aspx",
+                string.Format("ds={0}&sk={1}&source=/WebPartPage.aspx", source.ID, part.StorageKey)), new HttpResponse(new StringWriter()));
+            foreach (var field in typeof(Page).GetFields(BindingFlags.NonPublic | BindingFlags.Instance).Where(f => f.FieldType == typeof(HttpContext) || f.FieldType == typeof(HttpRequest)))
+                field.SetValue(form, field.FieldType == typeof(HttpContext) ? (object)HttpContext.Current : HttpContext.Current.Request);
+            Assert.Equal("Mail", form.DataSource.Name);
+        }
+    }
+}

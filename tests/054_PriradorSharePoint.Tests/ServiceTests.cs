@@ -1,0 +1,105 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+using System.Web;
+using Microsoft.SharePoint;
+using Prirador.SharePoint.AlertWebPart.Services;
+using SharePointHost;
+using Xunit;
+
+namespace Prirador.SharePoint.Alert.Tests
+{
+    /// <summary>The script UI's services (/_vti_bin/Prirador.Alert/), called as a request on the host's farm would.</summary>
+    public class ServiceTests
+    {
+        private static readonly string HostRoot = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs", "Host");
+
+        private static SPWeb Start()
+        {
+            HostRuntime.Start(HostRoot, "http://127.0.0.1:8080");
+            // The host's web application: "/" served from its folder (ASP.NET's configuration reads it).
+            AppDomain.CurrentDomain.SetData(".appVPath", "/");
+            AppDomain.CurrentDomain.SetData(".appPath", Path.GetFullPath(HostRoot) + Path.DirectorySeparatorChar);
+            HttpContext.Current = new HttpContext(new HttpRequest("", "http://127.0.0.1:8080/_vti_bin/Prirador.Alert/AlertWebPartDataService.asmx", ""), new HttpResponse(new StringWriter()));
+            SPContext.Current = new SPContext(HostRuntime.Site, HostRuntime.Site.RootWeb);
+            return HostRuntime.Site.RootWeb;
+        }
+
+        [Fact]
+        public void SavedAlertComesBackFromGetAlert()
+        {
+            var web = Start();
+            var service = new AlertWebPartDataService();
+            service.CreateConfigList();
+            var none = new Select2Item[0];
+            var result = service.SaveAlert(new AlertItemDataContract
+            {
+                Common = new ItemDataCommon { AlertTitle = "Task alert", CommunicationType = "SMTP", CommunicationId = 1, AlertStatus = "1" },
+                General = new ItemDataGeneral { AlertListWebId = web.ID.ToString(), AlertListId = web.Lists["Tasks"].ID.ToString(), AlertEvent = "2" },
+                Recipients = new ItemDataRecipients { Recipients = none, CCRecipients = none, BCCRecipients = none },
+                MessageView = new ItemDataMessageView { MessageSubject = "Task changed", MsgBody = "A task changed." },
+                Options = new ItemDataOptions { CustomQueryLines = new CustomQueryLine[0], Weekdays = new string[0], SendingAlertItemsTimeZoneId = "UTC" }
+            });
+            Assert.True(result.Successful, result.Message);
+            var saved = web.Lists["Prirador Alert Subscription v2"].Items.Cast<SPListItem>().Single();
+
+            var alert = service.GetAlert(saved.UniqueId);
+
+            Assert.Equal("Task alert", alert.Common.AlertTitle);
+            Assert.Equal(web.Lists["Tasks"].ID.ToString(), alert.General.AlertListId);
+            Assert.Equal("Task changed", alert.MessageView.MessageSubject);
+        }
+
+        [Fact]
+        public void TestLetterReachesTheSmtpServer()
+        {
+            Start();
+            var sink = new TcpListener(IPAddress.Loopback, 0);
+            sink.Start();
+            var received = Task.Run(() => ReceiveOneMail(sink));
+
+            var result = new SpfxDataService().TestLetter(new TestLetterDto
+            {
+                TestTo = "boss@example.test", FromContact = "alerts@example.test", ServerHost = "127.0.0.1", ServerPort = ((IPEndPoint)sink.LocalEndpoint).Port,
+                // Mono's SmtpClient has no default (Windows) credentials: a login is given.
+                UseCredentials = true, UserLogin = "alerts", UserPassword = "secret"
+            });
+
+            Assert.True(result.Result, result.Message);
+            Assert.True(received.Wait(TimeSpan.FromSeconds(20)));
+            Assert.Contains("RCPT TO:<boss@example.test>", received.Result);
+            sink.Stop();
+        }
+
+        /// <summary>A minimal SMTP server on a loopback port: takes one message and returns the dialogue.</summary>
+        private static string ReceiveOneMail(TcpListener listener)
+        {
+            using (var client = listener.AcceptTcpClient())
+            using (var stream = client.GetStream())
+            {
+                var reader = new StreamReader(stream);
+                var writer = new StreamWriter(stream) { AutoFlush = true, NewLine = "\r\n" };
+                var log = new System.Text.StringBuilder();
+                writer.WriteLine("220 sink");
+                string line;
+                while ((line = reader.ReadLine()) != null)
+                {
+                    log.AppendLine(line);
+                    var verb = line.Length >= 4 ? line.Substring(0, 4).ToUpperInvariant() : line.ToUpperInvariant();
+                    if (verb == "DATA")
+                    {
+                        writer.WriteLine("354 go on");
+                        while ((line = reader.ReadLine()) != null && line != ".") log.AppendLine(line);
+                        writer.WriteLine("250 queued");
+                    }
+                    else if (verb == "QUIT") { writer.WriteLine("221 bye"); break; }
+                    else writer.WriteLine("250 ok");
+                }
+                return log.ToString();
+            }
+        }
+    }
+}
