@@ -14,10 +14,11 @@ using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint.Utilities;
 
 using Prirador.SharePoint.Calendar;
+using Prirador.SharePoint.Exchange;
 using Microsoft.Exchange.WebServices.Data;
 
 
-namespace Prirador.SharePoint.Exchange
+namespace Prirador.SharePoint.Calendar.ExchangePicker
 {
 	public class ExchangeUserEntityEditor : EntityEditorWithPicker
 	{

@@ -3,10 +3,11 @@ using System.Collections;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.WebControls;
 using Prirador.SharePoint.Calendar;
+using Prirador.SharePoint.Exchange;
 using Microsoft.Exchange.WebServices.Data;
 
 
-namespace Prirador.SharePoint.Exchange
+namespace Prirador.SharePoint.Calendar.ExchangePicker
 {
 	public class ExchangeUserPickerDialog : PickerDialog
 	{

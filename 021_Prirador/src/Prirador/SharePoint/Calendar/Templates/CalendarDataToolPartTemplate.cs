@@ -211,7 +211,7 @@ namespace Prirador.SharePoint.Calendar.Templates
         protected System.Web.UI.WebControls.Label ExchangeVerifyConnectionMessageLabel;
         protected System.Web.UI.WebControls.Panel ExchangeUserPanel;
         protected System.Web.UI.WebControls.DropDownList ExchangeVersionList;
-        protected Prirador.SharePoint.Exchange.ExchangeUserEntityEditor ExchangeUserMailbox;
+        protected Prirador.SharePoint.Calendar.ExchangePicker.ExchangeUserEntityEditor ExchangeUserMailbox;
         protected System.Web.UI.WebControls.Literal ExchangeMailboxLabel;
         protected System.Web.UI.WebControls.Literal ltrUserEntityEditorHelp;
         protected System.Web.UI.WebControls.Literal ExchangeVersionLabel;

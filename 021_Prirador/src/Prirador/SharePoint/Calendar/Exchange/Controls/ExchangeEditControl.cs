@@ -36,9 +36,9 @@ namespace Prirador.SharePoint.Calendar.Exchange.Controls
         protected Label OrganizerLabel;
         protected Label ModifiedLabel;
         protected Label RecurrenceDescriptionLabel;
-        protected Prirador.SharePoint.Exchange.ExchangeUserEntityEditor RequiredUsers;
-        protected Prirador.SharePoint.Exchange.ExchangeUserEntityEditor OptionalUsers;
-        protected Prirador.SharePoint.Exchange.ExchangeUserEntityEditor ResourceUsers;
+        protected Prirador.SharePoint.Calendar.ExchangePicker.ExchangeUserEntityEditor RequiredUsers;
+        protected Prirador.SharePoint.Calendar.ExchangePicker.ExchangeUserEntityEditor OptionalUsers;
+        protected Prirador.SharePoint.Calendar.ExchangePicker.ExchangeUserEntityEditor ResourceUsers;
         protected ToolBarButton InviteButton;
         protected ToolBarButton OpenSeriesButton;
         protected ToolBarButton DeleteItemButton;
@@ -1097,7 +1097,7 @@ document.getElementById('{0}').style.display='{1}';
 </SCRIPT>", ErrorDisplayDivName, DisplayType, Text);
         }
 
-        private void BindEntities(Prirador.SharePoint.Exchange.ExchangeUserEntityEditor entityEditor, AttendeeCollection attendees)
+        private void BindEntities(Prirador.SharePoint.Calendar.ExchangePicker.ExchangeUserEntityEditor entityEditor, AttendeeCollection attendees)
         {
             var entities = new ArrayList();
 
