@@ -78,7 +78,11 @@ namespace SharePointHost
             base.OnInit(e);
             var typeName = Request.QueryString["type"];
             var form = new HtmlForm { ID = "aspnetForm" };
-            Controls.Add(new LiteralControl("<html><head><title>Web part</title></head><body><p><a href='Default.aspx'>Home</a></p>"));
+            Controls.Add(new LiteralControl("<html>"));
+            Controls.Add(new HtmlHead { Title = "Web part" });
+            Controls.Add(new LiteralControl("<body><p><a href='Default.aspx'>Home</a></p>"));
+            if (Request.QueryString["edit"] == "1")
+                SPContext.Current.FormContext = Microsoft.SharePoint.WebControls.SPControlMode.Edit;
             Controls.Add(form);
             // SharePoint's master page gives every page a script manager first in its form.
             form.Controls.Add(new ScriptManager { ID = "ScriptManager" });

@@ -36,8 +36,12 @@ namespace Microsoft.SharePoint
         public DataTable GetDataTable()
         {
             var table = new DataTable();
-            foreach (var field in List.Fields) table.Columns.Add(field.InternalName);
-            foreach (var item in this) table.Rows.Add(List.Fields.Select(f => item[f.InternalName] ?? DBNull.Value).ToArray());
+            // As SharePoint's table: dates as DateTime columns, Yes/No values as "1" and "0", the rest as text.
+            foreach (var field in List.Fields) table.Columns.Add(field.InternalName, field.Type == SPFieldType.DateTime ? typeof(DateTime) : typeof(string));
+            foreach (var item in this)
+                table.Rows.Add(List.Fields.Select(f => item[f.InternalName] is bool ? ((bool)item[f.InternalName] ? "1" : "0")
+                    : f.Type == SPFieldType.Boolean && item[f.InternalName] is string ? ((string)item[f.InternalName] == "1" || string.Equals((string)item[f.InternalName], "true", StringComparison.OrdinalIgnoreCase) ? "1" : "0")
+                    : item[f.InternalName] ?? DBNull.Value).ToArray());
             return table;
         }
     }

@@ -141,7 +141,7 @@ namespace Prirador.SharePoint.PasswordExpiration
                     {
                         // The directory stores this age as a negative interval; Duration() makes
                         // it positive, e.g. -42 days in ticks becomes +42 days.
-                        maxPasswordAge = TimeSpan.FromTicks((long)result.Properties["maxPwdAge"][0]).Duration();
+                        maxPasswordAge = TimeSpan.FromTicks(Convert.ToInt64(result.Properties["maxPwdAge"][0])).Duration();
                     }
                     catch { }
                 }
@@ -240,6 +240,8 @@ namespace Prirador.SharePoint.PasswordExpiration
         /// </summary>
         internal static long ToInt64FromLargeInteger(object largeInteger)
         {
+            if (largeInteger is string || largeInteger is long)
+                return Convert.ToInt64(largeInteger); // Mono's System.DirectoryServices gives the value as a string
             var type = largeInteger.GetType();
             var highPart = (int)type.InvokeMember("HighPart", System.Reflection.BindingFlags.GetProperty, null, largeInteger, null);
             var lowPart = (int)type.InvokeMember("LowPart", System.Reflection.BindingFlags.GetProperty, null, largeInteger, null);

@@ -123,7 +123,7 @@ namespace Prirador.SharePoint.Tabs {
             ToolPart[] toolparts = new ToolPart[3];
 
             toolparts[0] = new DataToolpart();
-            toolparts[0].Title = TabUtilities.Get("PriradorTabsProperties");
+            toolparts[0].Title = TabUtilities.LocalizeText("PriradorTabsProperties");
             toolparts[1] = new AboutToolPart();
             toolparts[2] = new WebPartToolPart();
 
@@ -137,7 +137,7 @@ namespace Prirador.SharePoint.Tabs {
             base.OnInit(e);
 
             // Runs before child controls are created so localized strings use the stored language.
-            TabUtilities.SetLanguage(Localization);
+            TabUtilities.SetCurrentLocale(Localization);
         }
 
         protected override void OnPreRender(EventArgs e) {

@@ -10,7 +10,7 @@ namespace Prirador.SharePoint.Gantt
 	/// <summary>
 	/// LicenseManager.Validate reads this attribute to pick the provider that validates the type.
 	/// </summary>
-	[LicenseProvider(typeof(LicenseKeyProvider))]
+	[LicenseProvider(typeof(SecureLicenseManager))]
 	public class VLicense
 	{
 		private readonly string ProductName = "Prirador HTML5 Gantt Chart";
@@ -44,7 +44,7 @@ namespace Prirador.SharePoint.Gantt
 			}
 			catch (Exception ex)
 			{
-				Prirador.Licensing.Helpers.PriradorTraceProvider.WriteToTrace(ex.Message);
+				Prirador.Licensing.Helpers.PriradorTraceProvider.WriteLicensingTrace(ex.Message);
 			}
 			bool licenseExpired = false;
 			licenseExpired = license == null;
@@ -53,7 +53,7 @@ namespace Prirador.SharePoint.Gantt
 			if (!withAdd)
 				return !licenseExpired;
 
-			if (licenseExpired || license.Expired)
+			if (licenseExpired || license.IsTrial)
 			{
 				if (lcb != null)
 				{
@@ -94,7 +94,7 @@ namespace Prirador.SharePoint.Gantt
 					{
 						// The trial notice shows whole days only, so 2 days and 20 hours reads as
 						// "2 days".
-						TimeSpan timeLeft = license.ExpirationStatus.ExpirationTime;
+						TimeSpan timeLeft = license.GetFirstTimeLimit().RemainingTime;
 						string timeString = timeLeft.Days.ToString() + " days";
 						string strLicense = strTrial;
 						strLicense = string.Format(strLicense, ProductName, timeString);
@@ -121,7 +121,7 @@ namespace Prirador.SharePoint.Gantt
 			}
 			catch (Exception ex)
 			{
-				Prirador.Licensing.Helpers.PriradorTraceProvider.WriteToTrace(ex.Message);
+				Prirador.Licensing.Helpers.PriradorTraceProvider.WriteLicensingTrace(ex.Message);
 			}
 			return license != null;
 		}

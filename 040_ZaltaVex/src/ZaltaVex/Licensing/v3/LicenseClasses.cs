@@ -453,7 +453,21 @@ namespace ZaltaVex.Licensing.v3
                         return result;
                 }
             }
+            // The extension form (as 044's ExtendableLimit shows it): ExtensionPanel extends by code or at the servers.
+            if (this.UseExtensionForm && this.CanExtend && context.CanShowWindowsForm)
+            {
+                FormResult answer = this.ShowForm(context, "DEFAULT");
+                if (answer == FormResult.Success) return ValidationResult.Valid;
+                if (answer == FormResult.Retry) return ValidationResult.Retry;
+            }
             return ValidationResult.Invalid;
+        }
+
+        internal override SuperFormPanel CreatePanel(string pageId, SecureLicenseContext context)
+        {
+            if (this.CustomForm == null && pageId == "DEFAULT")
+                return new ExtensionPanel(true, this.ParentLimits.FindExtendableLimits(true));
+            return base.CreatePanel(pageId, context);
         }
     }
 

@@ -10,16 +10,7 @@ namespace ZaltaVex.Licensing.v3
 	using System.Web.UI.WebControls;
 	using System.Xml;
 
-	using SR = ZaltaVex.Licensing.v3.SR;
-	using ErrorType = ZaltaVex.Licensing.v3.ErrorType;
-	using ErrorSeverity = ZaltaVex.Licensing.v3.ErrorSeverity;
-	using SerialNumberInfo = ZaltaVex.Licensing.v3.SerialNumberInfo;
-	using LicenseValidationState = ZaltaVex.Licensing.v3.LicenseValidationState;
-	using ErrorRecord = ZaltaVex.Licensing.v3.ErrorRecord;
-	using ValidationRecord = ZaltaVex.Licensing.v3.ValidationRecord;
-	using ValidationRecordCollection = ZaltaVex.Licensing.v3.ValidationRecordCollection;
 
-	using Guid3 = ZaltaVex.Licensing.v3.Guid;
 
 
 	/// <summary>
@@ -209,18 +200,18 @@ namespace ZaltaVex.Licensing.v3
 
 				// Each colour takes the first name found among the listed keys, the first being a
 				// fallback. There are nineteen values, one for each entry of TemplateVariables.
-				string[] values = new string[] {LimitId, License.LicenseId, License.SerialNumber, url, MachineProfile.Profile.Hash, 
+				string[] values = new string[] {LimitId, License.LicenseId, License.SerialNumber, url, MachineProfile.Profile.GetComparableHash(false), 
 									(sample ? "(123) 456-7890" : context.SupportInfo.Phone), (sample ? "support@company.com" : context.SupportInfo.Email), supWeb, 
-									ImageEffects.ToRGBHex(theme.Colors["buttonface", "WebPanel", "WebBase", "Panel", "Back", "Base"]), 
-									ImageEffects.ToRGBHex(theme.Colors["button", "WebText", "Text"]),
-									ImageEffects.ToRGBHex(theme.Colors["blue", "WebLinkText", "WebText", "LinkText", "Text"]), 
-									ImageEffects.ToRGBHex(theme.Colors["buttonface", "WebSide", "WebPanel", "WebBase", "Panel", "Back", "Base"]), 
-									ImageEffects.ToRGBHex(theme.Colors["buttonface", "WebSideText", "WebText", "Text"]),
-									ImageEffects.ToRGBHex(theme.Colors["buttonface", "WebSideLinkText", "WebLinkText", "LinkText", "Text"]), 
-									ImageEffects.ToRGBHex(theme.Colors["white", "WebSideSplitterFade", "SideSplitterFade", "BaseHighlight"]),  
-									ImageEffects.ToRGBHex(theme.Colors["button", "WebSupportTitleText", "SupportTitleText", "HeaderText", "Text"]),
-									ImageEffects.ToRGBHex(theme.Colors["button", "WebHeaderColor", "WebPanel", "WebBase", "Panel", "Back", "Base"]),  
-									ImageEffects.ToRGBHex(theme.Colors["button", "WebHeaderTextColor", "WebText", "Text"]),
+									ImageEffects.ColorToHtml(theme.Colors["buttonface", "WebPanel", "WebBase", "Panel", "Back", "Base"]), 
+									ImageEffects.ColorToHtml(theme.Colors["button", "WebText", "Text"]),
+									ImageEffects.ColorToHtml(theme.Colors["blue", "WebLinkText", "WebText", "LinkText", "Text"]), 
+									ImageEffects.ColorToHtml(theme.Colors["buttonface", "WebSide", "WebPanel", "WebBase", "Panel", "Back", "Base"]), 
+									ImageEffects.ColorToHtml(theme.Colors["buttonface", "WebSideText", "WebText", "Text"]),
+									ImageEffects.ColorToHtml(theme.Colors["buttonface", "WebSideLinkText", "WebLinkText", "LinkText", "Text"]), 
+									ImageEffects.ColorToHtml(theme.Colors["white", "WebSideSplitterFade", "SideSplitterFade", "BaseHighlight"]),  
+									ImageEffects.ColorToHtml(theme.Colors["button", "WebSupportTitleText", "SupportTitleText", "HeaderText", "Text"]),
+									ImageEffects.ColorToHtml(theme.Colors["button", "WebHeaderColor", "WebPanel", "WebBase", "Panel", "Back", "Base"]),  
+									ImageEffects.ColorToHtml(theme.Colors["button", "WebHeaderTextColor", "WebText", "Text"]),
 									TemplateFormatter.CreateInstanceId(context)};
 			return values;
 		}

@@ -35,7 +35,7 @@ namespace Prirador.SharePoint.UserRedirect
 					return;
 				var spContext = SPContext.Current;
 				var spUser = SPContext.Current.Web.CurrentUser;
-				var dataTable = PriradorSharePointRepository.GetUserRedirectTable();
+				var dataTable = Util.GetRedirects();
 				if(dataTable != null)
 				{
 					var serializer = new JavaScriptSerializer();

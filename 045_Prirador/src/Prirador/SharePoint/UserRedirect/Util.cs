@@ -142,7 +142,7 @@ namespace Prirador.SharePoint.UserRedirect
                         }
                         catch (Exception exc)
                         {
-                            Logger.TraceMessage(exc.ToString());
+                            TraceHelper.TraceMessage(exc.ToString());
                         }
                         finally
                         {
@@ -183,7 +183,7 @@ namespace Prirador.SharePoint.UserRedirect
                         }
                         catch (Exception exc)
                         {
-                            Logger.TraceMessage(exc.ToString());
+                            TraceHelper.TraceMessage(exc.ToString());
                         }
                         finally
                         {
@@ -218,7 +218,7 @@ namespace Prirador.SharePoint.UserRedirect
                         }
                         catch (Exception exc)
                         {
-                            Logger.TraceMessage(exc.ToString());
+                            TraceHelper.TraceMessage(exc.ToString());
                         }
                         finally
                         {
@@ -266,7 +266,7 @@ namespace Prirador.SharePoint.UserRedirect
                         }
                         catch (Exception exc)
                         {
-                            Logger.TraceMessage(exc.ToString());
+                            TraceHelper.TraceMessage(exc.ToString());
                         }
                         finally
                         {

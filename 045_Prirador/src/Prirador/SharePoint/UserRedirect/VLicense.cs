@@ -2,7 +2,7 @@ using System;
 using System.Web;
 using System.Web.UI;
 using System.Web.UI.HtmlControls;
-using ZaltaVex.Licensing.Artwork;
+using ZaltaVex.Licensing.v3;
 using Microsoft.SharePoint;
 using System.ComponentModel;
 using Microsoft.SharePoint.WebControls;
@@ -13,7 +13,7 @@ using Microsoft.SharePoint.Utilities;
 
 namespace Prirador.SharePoint.UserRedirect
 {
-	[LicenseProviderAttribute(typeof(ZaltaVex.Licensing.Artwork.LicenseProvider))]
+	[LicenseProviderAttribute(typeof(SecureLicenseManager))]
 	public class VLicense
 	{
 		readonly string productName = "Prirador User Redirect";
@@ -38,7 +38,7 @@ namespace Prirador.SharePoint.UserRedirect
 			}
 			catch(Exception ex)
 			{
-				PriradorTraceProvider.TraceToDeveloper(ex.Message);
+				PriradorTraceProvider.WriteLicensingTrace(ex.Message);
 			}
 
 			// A failed validation or a non-SecureLicense result both count as no license.
@@ -48,7 +48,7 @@ namespace Prirador.SharePoint.UserRedirect
 
 
 			// The notice is shown both when no license is found and for ValidForever licenses.
-			if(noLicense || secureLicense.ValidForever == true)
+			if(noLicense || secureLicense.IsTrial == true)
 			{
 
 				if(lcb != null)
@@ -88,7 +88,7 @@ namespace Prirador.SharePoint.UserRedirect
 						{
 							// Expiration is read as a TimeSpan; only its whole days are shown, so
 							// less than a day left shows "0 days".
-							var daysLeft = secureLicense.GetLicenseInfo().Expiration;
+							var daysLeft = secureLicense.GetFirstTimeLimit().RemainingTime;
 							var trialMessageHead = daysLeft.Days + " days";
 							string trialMessage = String.Format(expirationMessageTemplate, productName, trialMessageHead);
 							innerHtml = trialMessage;

@@ -50,6 +50,12 @@ namespace Prirador.SharePoint.Gantt.VisualWebPart1
 			}
 			else
 				pnControl.Visible = true;
+			ShowGantt();
+		}
+
+		/// <summary>What OnPreRender does once the license check has passed.</summary>
+		private void ShowGantt()
+		{
 			// Registering in PreRender keeps the includes and header links out of pages where the
 			// license check failed.
 			RegisterClientScripts();

@@ -44,7 +44,7 @@ namespace Prirador.SharePoint.UserRedirect.Features.PriradorUserRedirectWA
             }
             catch (Exception exc)
             {
-                Logger.TraceMessage(exc.ToString());
+                TraceHelper.TraceMessage(exc.ToString());
             }
         }
 
@@ -61,7 +61,7 @@ namespace Prirador.SharePoint.UserRedirect.Features.PriradorUserRedirectWA
             }
             catch (Exception exc)
             {
-                Logger.TraceMessage("VUR: deactivating feature exception - " + exc.ToString());
+                TraceHelper.TraceMessage("VUR: deactivating feature exception - " + exc.ToString());
             }
         }
 
@@ -107,7 +107,7 @@ namespace Prirador.SharePoint.UserRedirect.Features.PriradorUserRedirectWA
             }
             catch (Exception exc)
             {
-                Logger.TraceMessage("VUR: removing customization exception - " + exc.ToString());
+                TraceHelper.TraceMessage("VUR: removing customization exception - " + exc.ToString());
             }
         }
 

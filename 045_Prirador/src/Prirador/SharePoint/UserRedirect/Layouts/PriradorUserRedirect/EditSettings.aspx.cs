@@ -98,7 +98,7 @@ namespace Prirador.SharePoint.UserRedirect.Layouts.PriradorUserRedirect
 			{
 				endDate = dtRedirectEndDate.SelectedDate;
 			};
-			DbSettings.UpdateRule(sourceUrl, userToRedirectJson, destUrl, startDate, endDate, cbRedirectEnabled.Checked);
+			Util.SaveRedirect(sourceUrl, userToRedirectJson, destUrl, startDate, endDate, cbRedirectEnabled.Checked);
 			Response.Redirect(SPContext.Current.Site.Url + "/_layouts/15/PriradorUserRedirect/URSettings.aspx", true);
 		}
 
@@ -181,7 +181,7 @@ namespace Prirador.SharePoint.UserRedirect.Layouts.PriradorUserRedirect
 
 		private void SetRuleToUpdate()
 		{
-			System.Data.DataTable dt = DbSettings.GetSettingsData(RuleId);
+			System.Data.DataTable dt = Util.GetRedirectById(RuleId);
 			if (dt != null && dt.Rows.Count > 0)
 			{
 				System.Data.DataRow dr = dt.Rows[0];

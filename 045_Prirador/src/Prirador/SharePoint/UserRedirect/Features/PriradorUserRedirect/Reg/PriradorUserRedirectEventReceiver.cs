@@ -26,8 +26,8 @@ namespace Prirador.SharePoint.UserRedirect.Features.PriradorUserRedirect.Reg
             XmlDocument xDoc = new XmlDocument();
             xDoc.Load(productsFile);
 
-            Prirador.Licensing.Registration.Registrator reg = new Prirador.Licensing.Registration.Registrator();
-            reg.ProcessProducts(xDoc.OuterXml);
+            Prirador.Licensing.Registration.ProductRegistration reg = new Prirador.Licensing.Registration.ProductRegistration();
+            reg.AddProducts(xDoc.OuterXml);
         }
 
         public override void FeatureUninstalling(SPFeatureReceiverProperties properties)
@@ -36,8 +36,8 @@ namespace Prirador.SharePoint.UserRedirect.Features.PriradorUserRedirect.Reg
             XmlDocument xDoc = new XmlDocument();
             xDoc.Load(productsFile);
 
-            Prirador.Licensing.Registration.Registrator reg = new Prirador.Licensing.Registration.Registrator();
-            reg.UnRegFarmSolutions(xDoc.OuterXml);
+            Prirador.Licensing.Registration.ProductRegistration reg = new Prirador.Licensing.Registration.ProductRegistration();
+            reg.RemoveProducts(xDoc.OuterXml);
         }
     }
 }

@@ -103,7 +103,7 @@ namespace Prirador.SharePoint.UserRedirect.Layouts.Prirador.SharePoint.UserRedir
 
 		private void gvSettings_Sorting(object sender, System.Web.UI.WebControls.GridViewSortEventArgs e)
 		{
-			System.Data.DataTable dt = DbSettings.GetSettingsData();
+			System.Data.DataTable dt = Util.GetRedirects();
 			if (dt != null)
 			{
 				JavaScriptSerializer serializer = new JavaScriptSerializer();
@@ -167,7 +167,7 @@ namespace Prirador.SharePoint.UserRedirect.Layouts.Prirador.SharePoint.UserRedir
 		{
 			if (e.CommandName == "Delete")
 			{
-				DbSettings.DeleteRule(int.Parse(e.CommandArgument.ToString()));
+				Util.DeleteRedirect(int.Parse(e.CommandArgument.ToString()));
 				gvSettings_LoadData();
 			}
 			if (e.CommandName == "Edit")
@@ -299,7 +299,7 @@ namespace Prirador.SharePoint.UserRedirect.Layouts.Prirador.SharePoint.UserRedir
 
 		private void gvSettings_LoadData()
 		{
-			System.Data.DataTable dt = DbSettings.GetSettingsData();
+			System.Data.DataTable dt = Util.GetRedirects();
 			if (dt != null)
 			{
 				JavaScriptSerializer serializer = new JavaScriptSerializer();

@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" Class="Prirador.SharePoint.Tabs.TabsService, Prirador.SharePoint.Tabs" %>

@@ -1,0 +1,2 @@
+<%@ Control Language="C#" Inherits="Prirador.SharePoint.Tabs.TabsUserControl, Prirador.SharePoint.Tabs" %>
+<asp:Panel ID="pnTabs" runat="server" />
