@@ -265,5 +265,20 @@ namespace Prirador.Sharepoint.Activities.Tests
             Assert.StartsWith("%PDF-1.4", pdf);
             Assert.Contains("(customer: Ann)", pdf);
         }
+        [Fact]
+        public void FaxStepQueuesTheAttachmentsThatExistOnTheFaxServer()
+        {
+            Start();
+            var file = Path.GetTempFileName();
+            File.WriteAllText(file, "order");
+            var server = "fax" + Guid.NewGuid().ToString("N");
+            var step = Step(new SendFaxWithAttachments { FaxServerName = server, RecipientFaxNumber = "+1555", RecipientName = "Ann", FaxSubject = "Order", Attachments = file + "\n" + file + ".missing" });
+
+            Run(new Behind(step, "ExecuteInternal"));
+
+            var jobs = File.ReadAllLines(Path.Combine(Path.GetTempPath(), "Fax", server, "jobs.txt"));
+            Assert.Equal("+1555\tAnn\tOrder\t" + Path.GetFileName(file), Assert.Single(jobs).Substring(33));
+            Assert.True(File.Exists(file));
+        }
     }
 }

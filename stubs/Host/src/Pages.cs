@@ -2,14 +2,17 @@
 // the list pages (adding, editing and deleting items fires the receivers) and the timer job page.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Web;
 using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
+using System.Xml.Linq;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
+using Microsoft.SharePoint.Utilities;
 using WebPart = System.Web.UI.WebControls.WebParts.WebPart;
 
 namespace SharePointHost
@@ -254,7 +257,10 @@ namespace SharePointHost
                 row.Cells.Add(cell);
                 table.Rows.Add(row);
             }
-            form.Controls.Add(table);
+            var listView = new Microsoft.SharePoint.WebPartPages.ListViewWebPart { ID = "ListView", ListName = list.ID.ToString(), ViewGuid = list.DefaultView.ID.ToString() };
+            foreach (var action in ListActions()) listView.Controls.Add(action);
+            listView.Controls.Add(table);
+            form.Controls.Add(new PartFrame(listView));
             form.Controls.Add(new LiteralControl("<h3>Add or edit (ID empty adds)</h3>ID "));
             var id = new TextBox { ID = "ItemId" };
             form.Controls.Add(id);
@@ -276,6 +282,20 @@ namespace SharePointHost
             });
             form.Controls.Add(new LiteralControl("<br/>"));
             form.Controls.Add(save);
+        }
+
+        /// <summary>The controls that the features' CustomAction elements (ControlAssembly, ControlClass) put in a list view's menus.</summary>
+        private static IEnumerable<Control> ListActions()
+        {
+            var root = SPUtility.GetGenericSetupPath(@"TEMPLATE\FEATURES");
+            if (!Directory.Exists(root)) yield break;
+            foreach (var file in Directory.GetFiles(root, "*.xml", SearchOption.AllDirectories).OrderBy(f => f))
+                foreach (var action in XElement.Load(file).Descendants().Where(x => x.Name.LocalName == "CustomAction" && x.Attribute("ControlClass") != null))
+                {
+                    var assembly = HostRuntime.Parts.FirstOrDefault(p => p.GetName().Name == ((string)action.Attribute("ControlAssembly")).Split(',')[0].Trim());
+                    var type = assembly?.GetType((string)action.Attribute("ControlClass"));
+                    if (type != null) yield return (Control)Activator.CreateInstance(type);
+                }
         }
 
         private void Run(Label error, Action action)

@@ -1,6 +1,7 @@
 // Stand-in for SharePoint's utilities, request context, security and logging. Not SharePoint.
 using System;
 using System.IO;
+using System.Linq;
 using System.Web;
 using Microsoft.SharePoint.Administration;
 
@@ -46,7 +47,16 @@ namespace Microsoft.SharePoint.Utilities
             if (!web.CurrentUser.IsSiteAdmin) throw new UnauthorizedAccessException("Access denied.");
         }
 
-        public static string GetLocalizedString(string source, string defaultResourceFile, uint language) { return source; }
+        /// <summary>"$Resources:File,Key" (or "$Resources:Key" in the default file) is the value of Key in the setup folder's Resources\File.resx; other text stays.</summary>
+        public static string GetLocalizedString(string source, string defaultResourceFile, uint language)
+        {
+            if (source == null || !source.StartsWith("$Resources:")) return source;
+            var parts = source.Substring("$Resources:".Length).Split(new[] { ',' }, 2);
+            var file = Path.Combine(GetGenericSetupPath("Resources"), (parts.Length == 2 ? parts[0] : defaultResourceFile) + ".resx");
+            if (!File.Exists(file)) return source;
+            var value = System.Xml.Linq.XElement.Load(file).Elements("data").FirstOrDefault(d => (string)d.Attribute("name") == parts[parts.Length - 1].Trim());
+            return value == null ? source : (string)value.Element("value");
+        }
     }
 
     public static partial class SPHttpUtility

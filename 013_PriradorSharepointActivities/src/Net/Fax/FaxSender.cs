@@ -14,7 +14,7 @@ namespace Prirador.Sharepoint.Activities.Net.Fax
         /// document is stored in its Error and the others are still sent. subject is not checked
         /// here, so a null subject ends up in each document's Error.
         /// </summary>
-        public static void SendMultipleFilesToFax(string serverName, string faxNumber, string recipientName, string subject, params FaxAttachment[] documents)
+        public static void SendAttachedDocument(string serverName, string faxNumber, string recipientName, string subject, params FaxAttachment[] documents)
         {
             if (serverName == null)
             {

@@ -4,6 +4,7 @@ using System.Security.Policy;
 using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
+using Prirador.SharePoint.ImageSlider.Utils.Helpers;
 
 namespace Prirador.SharePoint.ImageSlider
 {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using Prirador.SharePoint.ImageSlider.Helpers;
+using Prirador.SharePoint.ImageSlider.Utils.Helpers;
 using Prirador.SharePoint.ImageSlider.HoverSlideEffect;
 using Prirador.SharePoint.ImageSlider.EnginesProperties;
 namespace Prirador.SharePoint.ImageSlider

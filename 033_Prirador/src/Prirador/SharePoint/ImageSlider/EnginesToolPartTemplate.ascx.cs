@@ -7,7 +7,7 @@ using Prirador.SharePoint.ImageSlider.Helpers;
 using System.Collections;
 using Prirador.SharePoint.ImageSlider.HoverSlideEffect;
 using Prirador.SharePoint.ImageSlider.EnginesProperties;
-using Prirador.SharePoint.ImageSlider.EnginesProperties.Carousel;
+using Prirador.SharePoint.ImageSlider.EnginesProperties.CarouselStyle;
 namespace Prirador.SharePoint.ImageSlider
 {
     /// <summary>

@@ -41,7 +41,7 @@ namespace Prirador.SharePoint.ImageSlider
                 // Any parse failure, such as a missing "ReSize" value where Enum.Parse gets an
                 // empty string, stops binding at that point and is swallowed.
                 var colorid = ColorHelpers.ParseArgbFromRgbString(ssf("BgColor"));
-                selectColorBackground1.SetSelectedColor(colorid);
+                selectColorBackground1.SetColor(colorid);
                 tbxImageWidth.Text = ssf("ImageWidth");
                 tbxImageHeight.Text = ssf("ImageHeight");
                 ReSizeEnum reSize = (ReSizeEnum)Enum.Parse(typeof(ReSizeEnum), ssf("ReSize"));
@@ -100,7 +100,7 @@ namespace Prirador.SharePoint.ImageSlider
             else if (rbtnFit.Checked) re = ReSizeEnum.Fit;
 
             props.Add("ReSize", re);
-            props.Add("BgColor", selectColorBackground1.GetSelectedColor());
+            props.Add("BgColor", selectColorBackground1.GetRgbString());
             return props;
         }
     }

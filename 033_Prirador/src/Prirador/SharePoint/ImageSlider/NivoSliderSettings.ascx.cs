@@ -94,7 +94,7 @@ namespace Prirador.SharePoint.ImageSlider
                         EnumUtils.stringValueOf(transitionType)
                         ));
                 }
-                DropDownHelper.PopulateDropDown(
+                Prirador.Helpers.DropDownBinder.PopulateDropDown(
                                             sourceTransitionType,
                                             ref ddlTransitionType);
                 

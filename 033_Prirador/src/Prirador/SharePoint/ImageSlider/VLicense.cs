@@ -10,7 +10,7 @@ namespace Prirador.SharePoint.ImageSlider
 	/// <summary>
 	/// License Info.
 	/// </summary>
-    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.cg))]	
+    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]	
 	public class VLicense
     {
                                              
@@ -51,7 +51,7 @@ namespace Prirador.SharePoint.ImageSlider
 			{
 				// Only the message is traced, and the exception is swallowed so the page still
 				// renders.
-				PriradorTraceProvider.WriteTrace3(ex.Message);		
+				PriradorTraceProvider.WriteLicensingTrace(ex.Message);		
 			}  
         
 			//step1, pass license validation
@@ -79,7 +79,7 @@ namespace Prirador.SharePoint.ImageSlider
 				{
 					// Under one full day left, the text shows hours, e.g. 0 days 5 hours gives "5
 					// hours" and 3 days 2 hours gives "3 days".
-					TimeSpan ts = license.GetTrialLicense().TotalTimeRemaining;
+					TimeSpan ts = license.GetFirstTimeLimit().RemainingTime;
                     string whenExp = ts.Days == 0 ? ts.Hours + " hours" : ts.Days + " days";
                     msg = string.Format(_strTrialCheckMessage, _strProductName, whenExp);                    				
 				}
@@ -123,7 +123,7 @@ namespace Prirador.SharePoint.ImageSlider
                 license = LicenseManager.Validate(typeof(VLicense), this) as SecureLicense;
             }
             catch (Exception ex) {
-                PriradorTraceProvider.WriteTrace3(ex.Message);
+                PriradorTraceProvider.WriteLicensingTrace(ex.Message);
             }
             return license != null;
         }

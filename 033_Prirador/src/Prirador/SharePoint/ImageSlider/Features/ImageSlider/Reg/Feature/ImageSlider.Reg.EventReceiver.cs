@@ -32,7 +32,7 @@ namespace Prirador.SharePoint.ImageSlider.Features.ImageSlider.Reg.Feature
             ProductRegistration reg = new ProductRegistration();
             // Activation and deactivation send the same serialized XML, so both must read the same
             // file.
-            reg.RegisterProduct(xmlString);
+            reg.AddProducts(xmlString);
 
 		}
 
@@ -49,7 +49,7 @@ namespace Prirador.SharePoint.ImageSlider.Features.ImageSlider.Reg.Feature
             string xmlString = doc.OuterXml;
 
             ProductRegistration reg = new ProductRegistration();
-            reg.UnregisterProduct(xmlString);
+            reg.RemoveProducts(xmlString);
 		}
 	}
 }
