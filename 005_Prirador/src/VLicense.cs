@@ -3,4 +3,4 @@ using System;using System.Collections.Generic;using System.Linq;using System.Tex
 /// Validation failures are only traced, never rethrown; any exception or non-SecureLicense result
 /// makes CheckLicense return false.
 /// </summary>
-[LicenseProvider(typeof(LicenseLocks))]public class VLicense{public bool CheckLicense(){SecureLicense license=null;try{license=LicenseManager.Validate(typeof(VLicense),this)as SecureLicense;}catch(Exception e){PriradorTraceProvider.WriteLicensingTrace(e.Message);}return!(license==null);}}}
+[LicenseProvider(typeof(SecureLicenseManager))]public class VLicense{public bool CheckLicense(){SecureLicense license=null;try{license=LicenseManager.Validate(typeof(VLicense),this)as SecureLicense;}catch(Exception e){PriradorTraceProvider.WriteLicensingTrace(e.Message);}return!(license==null);}}}

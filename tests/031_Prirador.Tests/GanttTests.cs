@@ -31,7 +31,7 @@ namespace Prirador.SharePoint.Gantt.Tests
             AppDomain.CurrentDomain.SetData(".appVPath", "/");
             AppDomain.CurrentDomain.SetData(".appPath", Path.GetFullPath(HostRoot) + Path.DirectorySeparatorChar);
             HttpContext.Current = new HttpContext(new HttpRequest("", "http://127.0.0.1:8080/WebPartPage.aspx", ""), new HttpResponse(new StringWriter()));
-            SPContext.Current = new SPContext(HostRuntime.Site, HostRuntime.Site.RootWeb) { FormContext = mode };
+            SPContext.Current = new SPContext(HostRuntime.Site, HostRuntime.Site.RootWeb) { FormContext = { FormMode = mode } };
             page = new Page { EnableEventValidation = false };
             var head = new HtmlHead();
             page.Controls.Add(head);

@@ -20,6 +20,7 @@ namespace Prirador.SharePoint.ImageSlider.Tests
     internal static class HostSite
     {
         private static string url;
+        private static bool prepared;
 
         public static readonly string Root = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "HostSite");
 
@@ -30,7 +31,9 @@ namespace Prirador.SharePoint.ImageSlider.Tests
         {
             lock (typeof(HostSite))
             {
-                if (Directory.Exists(Path.Combine(Root, "bin"))) return Root;
+                if (prepared) return Root;
+                prepared = true;
+                if (Directory.Exists(Root)) Directory.Delete(Root, true);
                 var main = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
                 var host = Path.Combine(main, "stubs", "Host");
                 foreach (var file in Directory.GetFiles(host, "*.aspx").Concat(new[] { Path.Combine(host, "web.config") }))
@@ -55,6 +58,9 @@ namespace Prirador.SharePoint.ImageSlider.Tests
             listener.Start();
             var address = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
+            // The farm's site answers at this address (pages redirect to its URL).
+            var config = Path.Combine(Root, "web.config");
+            File.WriteAllText(config, File.ReadAllText(config).Replace("http://127.0.0.1:8080", address));
             try { LicenseServer.RefusingLicenseServer.Start(); } catch (SocketException) { }
             new Thread(() => HostServer.Main(new[] { Root, address })) { IsBackground = true }.Start();
             for (var i = 0; ; i++)

@@ -151,7 +151,7 @@ namespace Prirador.SharePoint.UserRedirect.Tests
             SaveRule("/SitePages/A.aspx", "/SitePages/B.aspx");
             var page = PageAt<URSettings>(ContentUrl + "_layouts/15/PriradorUserRedirect/URSettings.aspx");
             Call(page, "gvSettings_LoadData");
-            var rows = (System.Data.DataView)Control<GridView>(page, "gvSettings").DataSource;
+            var rows = (System.Data.DataView)Control<System.Web.UI.WebControls.GridView>(page, "gvSettings").DataSource;
             Assert.Equal("/SitePages/A.aspx", rows[0]["VSourceUrl"]);
             Assert.Equal("Anonymous User", rows[0]["VUsersToRedirect"]);
 

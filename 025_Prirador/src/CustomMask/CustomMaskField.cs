@@ -115,9 +115,9 @@ namespace Prirador.CustomMask
         {
             get
             {
-                BaseFieldControl field = new CustomMaskFieldControl(this);
-                field.FieldName = InternalName;
-                return field;
+                BaseFieldControl @field = new CustomMaskFieldControl(this);
+                @field.FieldName = InternalName;
+                return @field;
             }
         }
 

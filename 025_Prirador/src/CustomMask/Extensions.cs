@@ -20,7 +20,7 @@ namespace Prirador.CustomMask
         /// uppercases the first character, so "hELLO wORLD" becomes "Hello world". A null p throws
         /// for the three named cases.
         /// </summary>
-        public static string SetFieldCase(string p, string fieldCase)
+        public static string SetFieldCase(this string p, string fieldCase)
         {
             string tempValue = p;
             switch (fieldCase)
@@ -130,7 +130,7 @@ namespace Prirador.CustomMask
         /// <summary>
         /// The serializer is built from the runtime type, so obj must not be null.
         /// </summary>
-        public static string SerializeToString(object obj)
+        public static string SerializeToString(this object obj)
         {
             var serializer = new XmlSerializer(obj.GetType());
             using (var reader = new StringWriter())
@@ -140,7 +140,7 @@ namespace Prirador.CustomMask
             }
         }
 
-        public static T SerializeFromString<T>(string xml)
+        public static T SerializeFromString<T>(this string xml)
         {
             var serializer = new XmlSerializer(typeof(T));
             using (var reader = new StringReader(xml))
@@ -155,7 +155,7 @@ namespace Prirador.CustomMask
         /// offered only to admins. The field named fieldName is left out, so a field cannot refer
         /// to itself.
         /// </summary>
-        internal static List<SPField> GetVisibleFields(SPList list, string fieldName, bool isAdmin)
+        internal static List<SPField> GetVisibleFields(this SPList list, string fieldName, bool isAdmin)
         {
             List<SPField> fieldList = new List<SPField>();
             foreach (SPField field in list.Fields)

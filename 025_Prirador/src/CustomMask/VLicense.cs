@@ -8,7 +8,7 @@ using Prirador.Licensing.Helpers;
 
 namespace Prirador.CustomMask
 {
-    [LicenseProvider(typeof(LicenseService))]
+    [LicenseProvider(typeof(SecureLicenseManager))]
     public class VLicense
     {
     #region Variables
@@ -37,7 +37,7 @@ namespace Prirador.CustomMask
             }
             catch (Exception ex)
             {
-                PriradorTraceProvider.TraceErrorMessage(ex.Message);
+                PriradorTraceProvider.WriteLicensingTrace(ex.Message);
             }
 
             bool isValid = lic != null;
@@ -49,11 +49,11 @@ namespace Prirador.CustomMask
             }
             else
             {
-                if (lic.InTrial || lic.IsFree)
+                if (lic.IsUnlocked || lic.IsActivated)
                     return true;
-                if (lic.IsLicensed)
+                if (lic.IsTrial)
                 {
-                    TimeSpan span = lic.TrialTimeLeft;
+                    TimeSpan span = lic.GetFirstTimeLimit().RemainingTime;
                     // Uses days when there is at least one, otherwise hours, e.g. "3 days" or "5
                     // hours".
                     string timeLeft = span.Days != 0 ? span.Days + " days" : span.Hours + " hours";
@@ -96,7 +96,7 @@ namespace Prirador.CustomMask
             }
             catch (Exception ex)
             {
-                PriradorTraceProvider.TraceErrorMessage(ex.Message);
+                PriradorTraceProvider.WriteLicensingTrace(ex.Message);
             }
 
             bool isValid = lic != null;

@@ -83,7 +83,7 @@ namespace SharePointHost
 
         private static List<Assembly> LoadParts(string bin)
         {
-            var own = new[] { "SharePointHost", "Microsoft.SharePoint", "LicenseServer" };
+            var own = new[] { "SharePointHost", "Microsoft.SharePoint", "LicenseServer", "WeatherServer" };
             var found = new List<Assembly>();
             foreach (var file in Directory.GetFiles(bin, "*.dll"))
             {

@@ -21,6 +21,8 @@ namespace SharePointHost
             // Central Administration's address: the setting's, unless the caller names the address (a test's own port).
             var adminUrl = args.Length > 2 ? args[2] : args.Length > 1 ? null : HostModule.AdminUrl;
             LicenseServer.RefusingLicenseServer.Start();
+            // The weather stand-in runs beside the host's own start; a test that needs it starts it in its process.
+            if (args.Length < 2) WeatherServer.WeatherServices.Start();
             var bridge = (Bridge)ApplicationHost.CreateApplicationHost(typeof(Bridge), "/", root);
             var listener = new HttpListener();
             listener.Prefixes.Add(url.TrimEnd('/') + "/");

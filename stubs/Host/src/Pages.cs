@@ -85,7 +85,7 @@ namespace SharePointHost
             Controls.Add(new HtmlHead { Title = "Web part" });
             Controls.Add(new LiteralControl("<body><p><a href='Default.aspx'>Home</a></p>"));
             if (Request.QueryString["edit"] == "1")
-                SPContext.Current.FormContext = Microsoft.SharePoint.WebControls.SPControlMode.Edit;
+                SPContext.Current.FormContext.FormMode = Microsoft.SharePoint.WebControls.SPControlMode.Edit;
             Controls.Add(form);
             // SharePoint's master page gives every page a script manager first in its form.
             form.Controls.Add(new ScriptManager { ID = "ScriptManager" });
@@ -229,6 +229,7 @@ namespace SharePointHost
             Controls.Add(new LiteralControl("<html><head><title>Lists</title></head><body><p><a href='Default.aspx'>Home</a></p>"));
             Controls.Add(form);
             Controls.Add(new LiteralControl("</body></html>"));
+            form.Controls.Add(new ScriptManager { ID = "ScriptManager" });
             var title = Request.QueryString["list"];
             if (title == null)
             {
@@ -257,17 +258,39 @@ namespace SharePointHost
                 row.Cells.Add(cell);
                 table.Rows.Add(row);
             }
+            // The list view: SharePoint 2010's ListViewWebPart within 2013's XsltListViewWebPart, so a menu control finds either.
             var listView = new Microsoft.SharePoint.WebPartPages.ListViewWebPart { ID = "ListView", ListName = list.ID.ToString(), ViewGuid = list.DefaultView.ID.ToString() };
-            foreach (var action in ListActions()) listView.Controls.Add(action);
+            var xsltListView = new Microsoft.SharePoint.WebPartPages.XsltListViewWebPart { ID = "XsltListView", ListName = list.ID.ToString("B"), ListId = list.ID, ViewGuid = list.DefaultView.ID.ToString("B"), WebId = web.ID };
+            foreach (var action in FeatureControls(x => x.Name.LocalName == "CustomAction")) listView.Controls.Add(action);
+            foreach (var head in FeatureControls(x => x.Name.LocalName == "Control" && (string)x.Attribute("Id") == "AdditionalPageHead")) form.Controls.Add(head);
             listView.Controls.Add(table);
-            form.Controls.Add(new PartFrame(listView));
+            xsltListView.Controls.Add(new PartFrame(listView));
+            form.Controls.Add(new PartFrame(xsltListView));
             form.Controls.Add(new LiteralControl("<h3>Add or edit (ID empty adds)</h3>ID "));
             var id = new TextBox { ID = "ItemId" };
             form.Controls.Add(id);
+            if (Request.QueryString["ID"] != null)
+            {
+                id.Text = Request.QueryString["ID"];
+                SPContext.Current.ListItem = list.GetItemById(int.Parse(id.Text));
+            }
             var boxes = new Dictionary<string, TextBox>();
+            var controls = new Dictionary<string, Microsoft.SharePoint.WebControls.BaseFieldControl>();
             foreach (var f in fields)
             {
                 form.Controls.Add(new LiteralControl("<br/>" + HttpUtility.HtmlEncode(f.Title) + " "));
+                // A field type's own control (FieldRenderingControl), as SharePoint's item forms place it; else a text box.
+                var control = f.FieldRenderingControl;
+                if (control.GetType() != typeof(Microsoft.SharePoint.WebControls.BaseFieldControl))
+                {
+                    control.ID = "C_" + f.InternalName;
+                    control.FieldName = f.InternalName;
+                    control.ListId = list.ID;
+                    control.ControlMode = SPContext.Current.ListItem == null ? Microsoft.SharePoint.WebControls.SPControlMode.New : Microsoft.SharePoint.WebControls.SPControlMode.Edit;
+                    controls[f.InternalName] = control;
+                    form.Controls.Add(control);
+                    continue;
+                }
                 var box = new TextBox { ID = "F_" + f.InternalName };
                 boxes[f.InternalName] = box;
                 form.Controls.Add(box);
@@ -278,19 +301,71 @@ namespace SharePointHost
                 var item = string.IsNullOrEmpty(id.Text) ? list.AddItem() : list.GetItemById(int.Parse(id.Text));
                 foreach (var pair in boxes)
                     if (pair.Value.Text.Length > 0) item[pair.Key] = pair.Value.Text;
+                foreach (var pair in controls)
+                    if (pair.Value.Value != null) item[pair.Key] = pair.Value.Value.ToString();
                 item.Update();
             });
             form.Controls.Add(new LiteralControl("<br/>"));
             form.Controls.Add(save);
+            AddColumn(form, list, error);
+            if (list.BaseType != SPBaseType.DocumentLibrary) return;
+            form.Controls.Add(new LiteralControl("<h3>Upload a file</h3>"));
+            var file = new FileUpload { ID = "File" };
+            form.Enctype = "multipart/form-data";
+            var upload = new Button { ID = "Upload", Text = "Upload" };
+            upload.Click += (s, a) => Run(error, () => list.RootFolder.Files.Add(file.FileName, file.FileBytes, true));
+            form.Controls.Add(file);
+            form.Controls.Add(upload);
         }
 
-        /// <summary>The controls that the features' CustomAction elements (ControlAssembly, ControlClass) put in a list view's menus.</summary>
-        private static IEnumerable<Control> ListActions()
+        /// <summary>
+        /// The column page: the field types of 14\TEMPLATE\XML\fldtypes*.xml, and for the chosen one (?newfield=) a name and
+        /// the type's editor control (FieldEditorUserControl); OK makes the field class (FieldTypeClass), lets the editor
+        /// save into it and adds it to the list, as SharePoint's fldnew.aspx does.
+        /// </summary>
+        private void AddColumn(HtmlForm form, SPList list, Label error)
+        {
+            var root = SPUtility.GetGenericSetupPath(@"TEMPLATE\XML");
+            if (!Directory.Exists(root)) return;
+            var types = Directory.GetFiles(root, "fldtypes*.xml").SelectMany(f => XElement.Load(f).Elements("FieldType"))
+                .Select(t => t.Elements("Field").ToDictionary(f => (string)f.Attribute("Name"), f => f.Value)).ToList();
+            form.Controls.Add(new LiteralControl("<h3>Add a column</h3>"));
+            foreach (var t in types)
+                form.Controls.Add(new LiteralControl(string.Format("<a href='ListPage.aspx?list={0}&amp;newfield={1}'>{2}</a> ", HttpUtility.UrlEncode(list.Title), HttpUtility.UrlEncode(t["TypeName"]), HttpUtility.HtmlEncode(t["TypeDisplayName"]))));
+            var type = types.FirstOrDefault(t => t["TypeName"] == Request.QueryString["newfield"]);
+            if (type == null) return;
+            form.Controls.Add(new LiteralControl("<br/>Column name "));
+            var title = new TextBox { ID = "ColumnName" };
+            form.Controls.Add(title);
+            string editorPath;
+            var editor = type.TryGetValue("FieldEditorUserControl", out editorPath) ? LoadControl(editorPath) : null;
+            if (editor != null)
+            {
+                editor.ID = "FieldEditor";
+                form.Controls.Add(editor);
+                Load += (s, a) => ((Microsoft.SharePoint.WebControls.IFieldEditor)editor).InitializeWithField(null);
+            }
+            var ok = new Button { ID = "AddColumn", Text = "OK" };
+            ok.Click += (s, a) => Run(error, () =>
+            {
+                var field = (SPField)Activator.CreateInstance(System.Type.GetType(type["FieldTypeClass"], true), list.Fields, type["TypeName"], title.Text);
+                if (editor != null) ((Microsoft.SharePoint.WebControls.IFieldEditor)editor).OnSaveChange(field, true);
+                list.Fields.Add(field);
+                field.OnAdded(SPAddFieldOptions.Default);
+            });
+            form.Controls.Add(ok);
+        }
+
+        /// <summary>
+        /// The controls (ControlAssembly, ControlClass) that the features' elements place: CustomAction elements in a list
+        /// view's menus, Control elements of the AdditionalPageHead delegate in the page's head.
+        /// </summary>
+        private static IEnumerable<Control> FeatureControls(Func<XElement, bool> where)
         {
             var root = SPUtility.GetGenericSetupPath(@"TEMPLATE\FEATURES");
             if (!Directory.Exists(root)) yield break;
             foreach (var file in Directory.GetFiles(root, "*.xml", SearchOption.AllDirectories).OrderBy(f => f))
-                foreach (var action in XElement.Load(file).Descendants().Where(x => x.Name.LocalName == "CustomAction" && x.Attribute("ControlClass") != null))
+                foreach (var action in XElement.Load(file).Descendants().Where(x => where(x) && x.Attribute("ControlClass") != null))
                 {
                     var assembly = HostRuntime.Parts.FirstOrDefault(p => p.GetName().Name == ((string)action.Attribute("ControlAssembly")).Split(',')[0].Trim());
                     var type = assembly?.GetType((string)action.Attribute("ControlClass"));
@@ -301,7 +376,7 @@ namespace SharePointHost
         private void Run(Label error, Action action)
         {
             try { action(); Response.Redirect(Request.RawUrl, false); }
-            catch (Exception ex) { error.Text = HttpUtility.HtmlEncode((ex.InnerException ?? ex).Message); }
+            catch (Exception ex) { error.Text = HttpUtility.HtmlEncode((ex.InnerException ?? ex).Message); Console.Error.WriteLine(ex); }
         }
     }
 

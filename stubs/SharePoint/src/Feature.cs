@@ -3,7 +3,9 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Xml.Linq;
 using Microsoft.SharePoint.Administration;
 
 namespace Microsoft.SharePoint
@@ -28,6 +30,15 @@ namespace Microsoft.SharePoint
         /// <summary>The feature's folder, where its element files (Products.xml and the like) lie.</summary>
         public string RootDirectory { get; set; }
         public Hashtable Properties { get; } = new Hashtable();
+
+        /// <summary>The Receiver elements of the feature's element files that SharePoint adds to each list of a template.</summary>
+        internal IEnumerable<XElement> ListReceivers(int listTemplate)
+        {
+            if (RootDirectory == null) return Enumerable.Empty<XElement>();
+            return Directory.GetFiles(RootDirectory, "*.xml", SearchOption.AllDirectories).SelectMany(f => XElement.Load(f).Descendants())
+                .Where(x => x.Name.LocalName == "Receivers" && (int?)x.Attribute("ListTemplateId") == listTemplate)
+                .SelectMany(x => x.Elements().Where(r => r.Name.LocalName == "Receiver"));
+        }
     }
 
     public partial class SPFeature
@@ -55,6 +66,8 @@ namespace Microsoft.SharePoint
             features.Add(feature);
             var receiver = definition.ReceiverType == null ? null : (SPFeatureReceiver)Activator.CreateInstance(definition.ReceiverType);
             if (receiver != null) receiver.FeatureActivated(new SPFeatureReceiverProperties(definition, feature));
+            var webs = parent is SPWeb web ? new[] { web } : parent is SPSite site ? site.RootWeb.SelfAndDescendants() : Enumerable.Empty<SPWeb>();
+            foreach (var list in webs.SelectMany(w => w.Lists).ToList()) list.AddFeatureReceivers(new[] { feature });
             return feature;
         }
 

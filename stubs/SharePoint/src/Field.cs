@@ -57,7 +57,7 @@ namespace Microsoft.SharePoint
         public bool Hidden { get; set; }
         public bool Required { get; set; }
         public bool ReadOnlyField { get; set; }
-        public string DefaultValue { get; set; }
+        public virtual string DefaultValue { get; set; }
         public string Group { get; set; }
         public string SchemaXml { get; set; }
         public List<string> Choices { get; } = new List<string>();
@@ -66,7 +66,7 @@ namespace Microsoft.SharePoint
 
         public virtual object GetFieldValue(string value) { return value; }
         public virtual string GetFieldValueAsText(object value) { return value == null ? "" : value.ToString(); }
-        public void Update() { }
+        public virtual void Update() { }
         public void Delete() { ParentList.Fields.Remove(this); }
     }
 

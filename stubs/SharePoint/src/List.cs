@@ -37,6 +37,7 @@ namespace Microsoft.SharePoint
         {
             var list = new SPList(web, title, templateType) { Description = description };
             Add(list);
+            list.AddFeatureReceivers(web.Features.Concat(web.Site.Features ?? Enumerable.Empty<SPFeature>()));
             return list.ID;
         }
 
@@ -107,6 +108,17 @@ namespace Microsoft.SharePoint
 
         internal int NextId() { return ++lastId; }
 
+        /// <summary>Adds the list receivers that the features' element files declare for this list's template.</summary>
+        internal void AddFeatureReceivers(IEnumerable<SPFeature> features)
+        {
+            foreach (var receiver in features.SelectMany(f => f.Definition.ListReceivers((int)BaseTemplate)))
+            {
+                string Value(string name) { return (string)receiver.Elements().FirstOrDefault(e => e.Name.LocalName == name); }
+                EventReceivers.Add(new SPEventReceiverDefinition { Name = Value("Name"), Type = (SPEventReceiverType)Enum.Parse(typeof(SPEventReceiverType), Value("Type")),
+                    Assembly = Value("Assembly"), Class = Value("Class"), SequenceNumber = int.Parse(Value("SequenceNumber") ?? "10000"), Data = Value("Data"), Owner = EventReceivers });
+            }
+        }
+
         /// <summary>Runs the list's receivers of one event type, in sequence order; a cancel stops the change.</summary>
         internal void Fire(SPEventReceiverType type, SPListItem item, Hashtable after)
         {
@@ -132,7 +144,7 @@ namespace Microsoft.SharePoint
     public partial class SPListItemCollection : IEnumerable<SPListItem>
     {
         private readonly List<SPListItem> items;
-        internal SPListItemCollection(SPList list, List<SPListItem> items) { List = list; this.items = items; }
+        internal SPListItemCollection(SPList list, List<SPListItem> items) { List = list; this.items = items; foreach (var item in items) item.ReadThrough(this); }
 
         public SPList List { get; }
         public int Count { get { return items.Count; } }
@@ -140,7 +152,7 @@ namespace Microsoft.SharePoint
         public SPListItem Add() { return List.AddItem(); }
         public SPListItem GetItemById(int id) { return List.GetItemById(id); }
         public void DeleteItemById(int id) { List.GetItemById(id).Delete(); }
-        internal void AddInternal(SPListItem item) { items.Add(item); }
+        internal void AddInternal(SPListItem item) { items.Add(item); item.ReadThrough(this); }
         internal void RemoveInternal(SPListItem item) { items.Remove(item); }
         public IEnumerator<SPListItem> GetEnumerator() { return items.ToList().GetEnumerator(); }
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
@@ -148,7 +160,17 @@ namespace Microsoft.SharePoint
 
     public partial class SPListItem
     {
-        private readonly Hashtable values = new Hashtable(StringComparer.OrdinalIgnoreCase);
+        private Hashtable values = new Hashtable(StringComparer.OrdinalIgnoreCase);
+        /// <summary>The values as last stored: what the item shows to ItemUpdating receivers (the change is in AfterProperties).</summary>
+        private Hashtable stored;
+        /// <summary>The collections the item was read through: a deleted item leaves them, as in SharePoint.</summary>
+        private readonly List<WeakReference> collections = new List<WeakReference>();
+
+        internal void ReadThrough(SPListItemCollection collection)
+        {
+            collections.RemoveAll(c => !c.IsAlive);
+            collections.Add(new WeakReference(collection));
+        }
 
         internal SPListItem(SPList list, int id) { ParentList = list; ID = id; UniqueId = Guid.NewGuid(); }
 
@@ -202,7 +224,13 @@ namespace Microsoft.SharePoint
         public void Update()
         {
             var isNew = ID == 0;
-            ParentList.Fire(isNew ? SPEventReceiverType.ItemAdding : SPEventReceiverType.ItemUpdating, isNew ? null : this, values);
+            var after = values;
+            if (!isNew) values = stored ?? values;
+            try { ParentList.Fire(isNew ? SPEventReceiverType.ItemAdding : SPEventReceiverType.ItemUpdating, isNew ? null : this, after); }
+            finally { values = after; }
+            // What receivers wrote in AfterProperties is stored as the item setter stores it.
+            foreach (var key in values.Keys.Cast<string>().ToList())
+                if (ParentList.Fields.TryGetFieldByStaticName(key) != null) this[key] = values[key];
             if (isNew)
             {
                 ID = ParentList.NextId();
@@ -212,6 +240,7 @@ namespace Microsoft.SharePoint
             }
             values["Modified"] = DateTime.Now;
             values["Editor"] = ParentList.ParentWeb.CurrentUser.ID + ";#" + ParentList.ParentWeb.CurrentUser.Name;
+            stored = (Hashtable)values.Clone();
             ParentList.Fire(isNew ? SPEventReceiverType.ItemAdded : SPEventReceiverType.ItemUpdated, this, values);
         }
 
@@ -222,7 +251,7 @@ namespace Microsoft.SharePoint
         public void Delete()
         {
             ParentList.Fire(SPEventReceiverType.ItemDeleting, this, null);
-            ParentList.Items.RemoveInternal(this);
+            foreach (var collection in collections.Select(c => c.Target).OfType<SPListItemCollection>().ToList()) collection.RemoveInternal(this);
             ParentList.Fire(SPEventReceiverType.ItemDeleted, this, null);
         }
 

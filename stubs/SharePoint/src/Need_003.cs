@@ -22,7 +22,7 @@ namespace Microsoft.SharePoint
     public partial class SPField
     {
         /// <summary>The field's editor: a text box for every type here.</summary>
-        public BaseFieldControl FieldRenderingControl { get { return new BaseFieldControl(); } }
+        public virtual BaseFieldControl FieldRenderingControl { get { return new BaseFieldControl(); } }
     }
 
     public partial class SPList

@@ -688,7 +688,7 @@ namespace Microsoft.SharePoint
     public partial class SPField
     {
         /// <summary>The value as the field keeps it; a value the field cannot take throws.</summary>
-        public string GetValidatedString(object value)
+        public virtual string GetValidatedString(object value)
         {
             if ((Type == SPFieldType.Number || Type == SPFieldType.Currency || Type == SPFieldType.Integer) && value != null && value.ToString().Length > 0)
                 return Convert.ToDouble(value, CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture);

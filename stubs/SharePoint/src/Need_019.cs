@@ -40,7 +40,11 @@ namespace Microsoft.SharePoint
         public void UndoCheckOut() { CheckedOutByUser = null; }
     }
 
-    public partial class SPFolderCollection : List<SPFolder> { }
+    public partial class SPFolderCollection : List<SPFolder>
+    {
+        /// <summary>The folder whose sub-folders these are.</summary>
+        internal SPFolder Parent { get; set; }
+    }
 
     public partial class SPFolder
     {
@@ -50,7 +54,7 @@ namespace Microsoft.SharePoint
         {
             get
             {
-                var folders = new SPFolderCollection();
+                var folders = new SPFolderCollection { Parent = this };
                 folders.AddRange(ParentList.Items.Where(i => i.Folder != null && i.Folder.ParentFolder != null && i.Folder.ParentFolder.Url == Url).Select(i => i.Folder));
                 return folders;
             }

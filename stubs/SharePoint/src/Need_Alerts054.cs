@@ -41,7 +41,7 @@ namespace Microsoft.SharePoint.Administration
 
 namespace Microsoft.SharePoint.WebControls
 {
-    public class SPGridView : GridView
+    public partial class SPGridView : GridView
     {
         public SPGridView() { AutoGenerateColumns = false; }
     }
@@ -97,7 +97,7 @@ namespace Microsoft.SharePoint.WebControls
 
     /// <summary>A tool bar (SharePoint's is a user control, so a naming container): its buttons come from the Template_Buttons template.</summary>
     [ParseChildren(true), PersistChildren(false)]
-    public class ToolBar : WebControl, INamingContainer
+    public partial class ToolBar : WebControl, INamingContainer
     {
         private readonly PlaceHolder buttons = new PlaceHolder();
 
@@ -170,7 +170,7 @@ namespace Microsoft.SharePoint.WebControls
     }
 
     /// <summary>The items of a list that its SelectCommand query (&lt;Query&gt;...&lt;/Query&gt;) selects.</summary>
-    public class SPDataSource : DataSourceControl
+    public partial class SPDataSource : DataSourceControl
     {
         public SPDataSourceMode DataSourceMode { get; set; }
         public SPList List { get; set; }

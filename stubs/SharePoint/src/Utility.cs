@@ -104,7 +104,7 @@ namespace Microsoft.SharePoint
         public SPListItem ListItem { get; set; }
         public int ItemId { get { return ListItem == null ? 0 : ListItem.ID; } }
         public Guid ListId { get { return List == null ? Guid.Empty : List.ID; } }
-        public WebControls.SPControlMode FormContext { get; set; }
+        public WebControls.SPFormContext FormContext { get; } = new WebControls.SPFormContext();
         public bool IsDesignTime { get { return false; } }
         public bool IsPopUI { get { return HttpContext.Current != null && HttpContext.Current.Request.QueryString["IsDlg"] == "1"; } }
         public static SPContext GetContext(HttpContext context) { return context.Items[Key] as SPContext; }

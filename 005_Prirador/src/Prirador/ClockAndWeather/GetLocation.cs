@@ -86,7 +86,8 @@ namespace Prirador.ClockAndWeather
     /// </summary>
     public class FreeGeoLocation : IGeoLocation
     {
-        private const string GetLocationUrl = "http://freegeoip.net/xml/";
+        // The look-up services the code names are not called: the setting gives the stand-in's address (stubs/WeatherServer).
+        private static readonly string GetLocationUrl = (System.Configuration.ConfigurationManager.AppSettings["Prirador.ClockAndWeather.Services"] ?? "http://127.0.0.1:8092") + "/xml/";
         public string GetLocationByIp(string ip)
         {
             return GetLocationByIp(ip, false);
@@ -173,7 +174,7 @@ namespace Prirador.ClockAndWeather
             
             if (ip == "unknown")
             {
-                var dr = new DataRequester("http://www.geekpedia.com/ip.php");
+                var dr = new DataRequester((System.Configuration.ConfigurationManager.AppSettings["Prirador.ClockAndWeather.Services"] ?? "http://127.0.0.1:8092") + "/ip.php");
                 HttpContext.Current.Items.Add("currentSessionIp", dr.GetData());
                 return dr.GetData();
             }

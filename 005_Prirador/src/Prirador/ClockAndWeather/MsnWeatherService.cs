@@ -10,7 +10,8 @@ namespace Prirador.ClockAndWeather
     /// </summary>
     public class MsnWeatherService : IWeatherService
     {
-        private const string WeatherServiceUrl = "http://weather.service.msn.com";
+        // The weather service the code names is not called: the setting gives the stand-in's address (stubs/WeatherServer).
+        private static readonly string WeatherServiceUrl = (System.Configuration.ConfigurationManager.AppSettings["Prirador.ClockAndWeather.Services"] ?? "http://127.0.0.1:8092");
         private const string WeatherNodeName = "weatherdata/weather";
         private const string WeatherCurrentConditionNodeName = "weatherdata/weather/current";
         private const string WeatherForecastNodeName = "weatherdata/weather/forecast";
@@ -45,7 +46,7 @@ namespace Prirador.ClockAndWeather
         /// </summary>
         List<WeatherLocation> IWeatherService.GetWeatherLocations(string serchString)
         {
-            var url = "http://weather.service.msn.com/data.aspx?weadegreetype=F&culture=en-US&weasearchstr=";
+            var url = WeatherServiceUrl + "/data.aspx?weadegreetype=F&culture=en-US&weasearchstr=";
             var request = new DataRequester(url + serchString);
             var doc = request.GetXmlData();
             var result = new List<WeatherLocation>();

@@ -11,7 +11,7 @@ namespace Prirador.ImageGallery
     /// <summary>
     /// The attribute names the provider that LicenseManager.Validate uses for this type.
     /// </summary>
-    [LicenseProvider(typeof(ReflectedPersistenceStringLicenseProvider))]
+    [LicenseProvider(typeof(SecureLicenseManager))]
     public class VLicense
     {
         /// <summary>
@@ -41,13 +41,13 @@ namespace Prirador.ImageGallery
             }
             else
             {
-                if (license.IsTrial || license.IsEvaluation)
+                if (license.IsTrial)
                 {
                     return true;
                 }
-                if (license.IsActivation)
+                if (license.IsActivated)
                 {
-                    TimeSpan timeLeft = license.GetLicenseUsage().TimeLeft;
+                    TimeSpan timeLeft = license.GetFirstTimeLimit().RemainingTime;
                     // Days is used when non-zero, otherwise Hours. For example, 2 days 5 hours
                     // shows "2 days", and 0 days 7 hours shows "7 hours".
                     string span = (timeLeft.Days != 0) ? timeLeft.Days.ToString() + " days" : timeLeft.Hours.ToString() + " hours";

@@ -32,7 +32,12 @@ namespace Prirador.ImageGallery
 
                 this.Page.ClientScript.RegisterClientScriptBlock(this.GetType(), "ShowPrettyPhotoKey", script, true);
             }
-            else
+            else RegisterGallery();
+        }
+
+        /// <summary>What the control does with a licence: the gallery's settings, scripts and thumbnail variables.</summary>
+        internal void RegisterGallery()
+        {
             {
 
                 GallerySettings setting = null;

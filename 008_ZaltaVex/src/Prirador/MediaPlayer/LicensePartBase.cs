@@ -30,7 +30,7 @@ namespace Prirador.MediaPlayer
             // runs whatever the result.
             bool rez = false;
 
-            var lcBehavior = new ZaltaVex.Licensing.Ui.LicenseValidationOptions();
+            var lcBehavior = new ZaltaVex.Licensing.v3.LicenseValidationRequestInfo();
             lcBehavior.DontShowForms = true;
 
             try
@@ -42,7 +42,7 @@ namespace Prirador.MediaPlayer
                 // reached whatever the rights of the current user.
                 SPSecurity.RunWithElevatedPrivileges(() =>
                 {
-                    lcb.License = ZaltaVex.Licensing.Ui.LicenseValidator.Validate(lcb, typeof(LicensePartBase), lcBehavior);
+                    lcb.License = ZaltaVex.Licensing.v3.SecureLicenseManager.Validate(lcb, typeof(LicensePartBase), lcBehavior);
                 });
                 rez = true;
             }
@@ -55,7 +55,7 @@ namespace Prirador.MediaPlayer
                 bool lcMissing = lcb.License == null;
                 // A trial license also takes the message path. A missing license shows the expired
                 // text and a trial shows the trial text.
-                bool lcExpired = (lcMissing || ((ZaltaVex.Licensing.Ui.SecureLicense)lcb.License).IsTrial);
+                bool lcExpired = (lcMissing || ((ZaltaVex.Licensing.v3.SecureLicense)lcb.License).IsTrial);
                 if (lcExpired)
                 {
                     string lcNetScript = "Your License of Prirador Media Player is expired.<br />Please visit <a href='http://www.vendor.example/' target='_blank' style='color:red;font-weight:bold;'>http://www.vendor.example/</a>"

@@ -4,6 +4,7 @@ using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 using Microsoft.SharePoint;
+using Microsoft.SharePoint.WebControls;
 
 namespace Prirador.ResourceManager
 {
@@ -19,10 +20,10 @@ namespace Prirador.ResourceManager
 		{
 			get
 			{
-				var webPartManager = WebPartManager.GetCurrentWebPartManager(Page);
+				var webPartManager = Microsoft.SharePoint.WebPartPages.SPWebPartManager.GetCurrentWebPartManager(Page);
 				// the page itself is being edited
 				return (webPartManager != null
-					&& webPartManager.DisplayMode != WebPartManager.BrowseDisplayMode)
+					&& webPartManager.DisplayMode != Microsoft.SharePoint.WebPartPages.SPWebPartManager.BrowseDisplayMode)
 					// or the form is in a mode other than display
 					|| (SPContext.Current.FormContext.FormMode != Microsoft.SharePoint.WebControls.SPControlMode.Invalid
 					&& SPContext.Current.FormContext.FormMode != Microsoft.SharePoint.WebControls.SPControlMode.Display);
@@ -41,7 +42,7 @@ namespace Prirador.ResourceManager
 				meta.HttpEquiv = "X-UA-Compatible";
 				meta.Content = "IE=EDGE";
 				Page.Header.Controls.AddAt(0, meta);
-				var wpm = WebPartManager.GetCurrentWebPartManager(this.Page);
+				var wpm = Microsoft.SharePoint.WebPartPages.SPWebPartManager.GetCurrentWebPartManager(this.Page);
 
 				_userControl = Page.LoadControl(_ascxPath) as ControlTemplates.ResourceManagerControl;
 

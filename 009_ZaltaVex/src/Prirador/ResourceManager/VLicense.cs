@@ -12,7 +12,7 @@ namespace Prirador.ResourceManager
     /// The license provider attribute is what LicenseManager.Validate reads to choose the validator
     /// for this type.
     /// </summary>
-    [LicenseProvider(typeof(LicenseValidator))]
+    [LicenseProvider(typeof(SecureLicenseManager))]
     public class VLicense
     {
         private readonly string _productName = "Prirador Resource Manager Web Part";
@@ -68,7 +68,7 @@ namespace Prirador.ResourceManager
                 // empty bar is still rendered.
                 if (lic.IsTrial)
                 {
-                    var timeEks = lic.GetLicenseInfo().Remaining;
+                    var timeEks = lic.GetFirstTimeLimit().RemainingTime;
                     string exp = timeEks.Days == 0 ? timeEks.Hours.ToString() + " hours" : timeEks.Days.ToString() + " days";
 
                     statusMessage = string.Format(_trialText, _productName, exp);
@@ -146,7 +146,7 @@ namespace Prirador.ResourceManager
 
                 if (lic.IsTrial)
                 {
-                    var timeEks = lic.GetLicenseInfo().Remaining;
+                    var timeEks = lic.GetFirstTimeLimit().RemainingTime;
                     string exp = timeEks.Days == 0 ? timeEks.Hours.ToString() + " hours" : timeEks.Days.ToString() + " days";
                     statusMessage = string.Format(_trialText, _productName, exp);
                 }
@@ -172,7 +172,7 @@ namespace Prirador.ResourceManager
             }
             catch (Exception ex)
             {
-                PriradorTraceProvider.WriteTrace2(ex.Message);
+                PriradorTraceProvider.WriteLicensingTrace(ex.Message);
             }
 
             return result;

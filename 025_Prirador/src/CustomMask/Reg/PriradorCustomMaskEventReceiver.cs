@@ -21,8 +21,8 @@ namespace Prirador.CustomMask.Reg
             string productsFile = Path.Combine(properties.Definition.RootDirectory, @"Products\Products.xml");
             XmlDocument xDoc = new XmlDocument();
             xDoc.Load(productsFile);
-            Prirador.Licensing.Registration.LicenseRegistrar reg = new Prirador.Licensing.Registration.LicenseRegistrar();
-            reg.SendOrder(xDoc.OuterXml);
+            Prirador.Licensing.Registration.ProductRegistration reg = new Prirador.Licensing.Registration.ProductRegistration();
+            reg.AddProducts(xDoc.OuterXml);
         }
 
         public override void FeatureUninstalling(SPFeatureReceiverProperties properties)
@@ -30,8 +30,8 @@ namespace Prirador.CustomMask.Reg
             string productsFile = Path.Combine(properties.Definition.RootDirectory, @"Products\Products.xml");
             XmlDocument xDoc = new XmlDocument();
             xDoc.Load(productsFile);
-            Prirador.Licensing.Registration.LicenseRegistrar reg = new Prirador.Licensing.Registration.LicenseRegistrar();
-            reg.ProductDeactivated(xDoc.OuterXml);
+            Prirador.Licensing.Registration.ProductRegistration reg = new Prirador.Licensing.Registration.ProductRegistration();
+            reg.RemoveProducts(xDoc.OuterXml);
         }
 
         #endregion Public Methods

@@ -16,7 +16,6 @@ namespace Prirador.SharePoint.GridView
 	using Microsoft.SharePoint.WebPartPages;
 
 	using Mediachase.BusinessFoundation.Data;
-	using Mediachase.BusinessFoundation.Data.Meta.Management;
 
 	using Prirador.Licensing.Helpers;
 	using ZaltaVex.Licensing.v3;

@@ -4,11 +4,9 @@ using Microsoft.SharePoint.WebPartPages;
 using Microsoft.SharePoint;
 using System.Web;
 using Microsoft.SharePoint.Administration;
-using Prirador.Licensing.Quota;
 using Prirador.Licensing;
 using Prirador.Licensing.Helpers;
 using System.Resources;
-using Prirador.Commons;
 
 namespace Prirador.SharePoint.GridView
 {

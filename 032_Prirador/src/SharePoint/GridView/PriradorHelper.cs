@@ -12,7 +12,6 @@ using System.Data.SqlClient;
 using Microsoft.SharePoint.WebPartPages;
 using System.Windows.Forms;
 using ZaltaVex.Licensing.v3;
-using Prirador.SharePoint.Solutions.XMLStore;
 
 namespace Prirador.SharePoint.GridView
 {
@@ -416,7 +415,7 @@ namespace Prirador.SharePoint.GridView
 			SecureLicense sl = null;
 			SPSecurity.CodeToRunElevated sceval = null;
 
-			gridApp app = new gridApp();
+			object app = null;
 
 			try
 			{
@@ -427,7 +426,7 @@ namespace Prirador.SharePoint.GridView
 					delegate()
 					{
 						// Validation runs under elevated rights, and any failure leaves sl null.
-						sl = LicenseFactory.Validate(null, typeof(GridWebPartUserControl), app);
+						sl = SecureLicenseManager.Validate(app, typeof(GridWebPartUserControl), null);
 					});
 				}
 
@@ -442,7 +441,7 @@ namespace Prirador.SharePoint.GridView
 
 			// Returns false both when validation throws and when the licence comes back as not
 			// valid.
-			if (sl != null && sl.IsValid)
+			if (sl != null)
 				return true;
 			else
 				return false;

@@ -136,7 +136,7 @@ namespace Prirador.SharePoint.GridView
             catch (Exception ex)
             {
                 // Any other failure is traced and rethrown.
-                PriradorTraceProvider.WriteException(ex);
+                Prirador.Licensing.Helpers.PriradorTraceProvider.WriteLicensingTrace(ex.ToString());
                 throw;
             }
         }
@@ -154,7 +154,7 @@ namespace Prirador.SharePoint.GridView
 			}
 			catch (Exception ex)
 			{
-				PriradorTraceProvider.WriteException(ex);
+				Prirador.Licensing.Helpers.PriradorTraceProvider.WriteLicensingTrace(ex.ToString());
 				throw;
 			}
 		}

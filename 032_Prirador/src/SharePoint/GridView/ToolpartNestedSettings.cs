@@ -77,7 +77,7 @@ namespace Prirador.SharePoint.GridView
             }
             catch(Exception ex)
             {
-                PriradorTraceProvider.WriteException(ex);
+                Prirador.Licensing.Helpers.PriradorTraceProvider.WriteLicensingTrace(ex.ToString());
                 throw;
             }
         }
@@ -92,7 +92,7 @@ namespace Prirador.SharePoint.GridView
             }
             catch(Exception ex)
             {
-                PriradorTraceProvider.WriteException(ex);
+                Prirador.Licensing.Helpers.PriradorTraceProvider.WriteLicensingTrace(ex.ToString());
                 throw;
             }
         }

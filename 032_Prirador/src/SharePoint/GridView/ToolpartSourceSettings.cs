@@ -5,9 +5,7 @@ namespace Prirador.SharePoint.GridView
     using System.Web.UI;
     using Microsoft.SharePoint.Security;
     using Microsoft.SharePoint;
-    using Prirador.CMS.FieldMappingControl;
     using Prirador.SharePoint.GridView.Templates;
-    using Prirador.SharePoint.Helpers;
     using Microsoft.SharePoint.WebPartPages;
 
     /// <summary>
@@ -128,7 +126,7 @@ namespace Prirador.SharePoint.GridView
             {
                 // The exception is logged and then rethrown, so the tool pane still sees the
                 // failure.
-                PriradorTraceProvider.WriteException(exception);
+                Prirador.Licensing.Helpers.PriradorTraceProvider.WriteLicensingTrace(exception.ToString());
                 throw;
             }
         }
@@ -142,7 +140,7 @@ namespace Prirador.SharePoint.GridView
             }
             catch (Exception exception)
             {
-                PriradorTraceProvider.WriteException(exception);
+                Prirador.Licensing.Helpers.PriradorTraceProvider.WriteLicensingTrace(exception.ToString());
                 throw;
             }
         }

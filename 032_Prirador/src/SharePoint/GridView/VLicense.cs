@@ -10,7 +10,7 @@ namespace Prirador.SharePoint.GridView
     /// <summary>
     /// LicenseManager.Validate finds the ZaltaVex provider for this type through this attribute.
     /// </summary>
-    [ComponentModel.LicenseProvider(typeof(ZaltaVex.Licensing.v3.LicenseProvider))]
+    [ComponentModel.LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
     public class VLicense
     {
         private readonly string productName = "Prirador DataGrid Web Part";
@@ -30,11 +30,11 @@ namespace Prirador.SharePoint.GridView
                 // A validation exception is traced and then handled like a missing license, so the
                 // expired notice is shown instead of the exception reaching the page.
                 license = ComponentModel.LicenseManager.Validate(typeof(VLicense), this) as SecureLicense;
-                lcb.License = license;
+                lcb.Object_ = license;
             }
             catch (Exception ex)
             {
-                Prirador.Licensing.Helpers.PriradorTraceProvider.WriteTrace(ex.Message);
+                Prirador.Licensing.Helpers.PriradorTraceProvider.WriteLicensingTrace(ex.Message);
             }
 
             bool result = license != null;
@@ -48,11 +48,11 @@ namespace Prirador.SharePoint.GridView
             {
                 // Offline and SPS modes return before the placeholder is touched, so no notice div
                 // is added or updated for them.
-                if (license.OfflineMode || license.SPSMode) return true;
+                if (license.IsActivated || license.IsUnlocked) return true;
 
-                if (license.TrialMode)
+                if (license.IsTrial)
                 {
-                    var interval = license.GetTrialLimit().TimeRemaining;
+                    var interval = license.GetFirstTimeLimit().RemainingTime;
                     string days;
                     // Whole days are shown while at least one day is left, otherwise hours. For
                     // example, 2 days 5 hours gives "2 days" and 0 days 5 hours gives "5 hours".
@@ -110,7 +110,7 @@ namespace Prirador.SharePoint.GridView
             }
             catch (Exception ex)
             {
-                PriradorTraceProvider.WriteTrace(ex.Message);
+                PriradorTraceProvider.WriteLicensingTrace(ex.Message);
             }
             bool result = license != null;
             return result;

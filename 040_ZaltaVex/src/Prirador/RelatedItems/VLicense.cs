@@ -14,7 +14,7 @@ namespace Prirador.RelatedItems
                 //license checking.
                 LicenseManager.Validate(typeof(VLicense), this);
             }
-            catch (Exception ex) { PriradorTraceProvider.WriteTrace(ex.Message); }
+            catch (Exception ex) { PriradorTraceProvider.WriteLicensingTrace(ex.Message); }
         }
     }
 }

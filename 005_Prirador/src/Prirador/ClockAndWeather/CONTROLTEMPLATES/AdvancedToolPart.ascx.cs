@@ -142,6 +142,13 @@ namespace Prirador.ClockAndWeather.CONTROLTEMPLATES
             set { ViewState["EnableNonWorking"] = value; }
         }
 
+        // Joined from 006's AdvancedToolpartTemplate.
+        public bool AddJQuery
+        {
+            get { return ViewState["AddJQuery"] == null || (bool)ViewState["AddJQuery"]; }
+            set { ViewState["AddJQuery"] = value; }
+        }
+
         /// <summary>
         /// Same rules as EndHour: clamped to 0..23, and 0 when the text does not parse.
         /// </summary>
@@ -192,11 +199,12 @@ namespace Prirador.ClockAndWeather.CONTROLTEMPLATES
                 tbPickerEndMin.Text = ClockWebPart.WorkDayEnd.Minutes.ToString("00");
                 tbImageHeight.Text = ClockWebPart.ImageHeight.ToString(CultureInfo.InvariantCulture);
                 EnableNonWorking = ClockWebPart.EnableNonWorking;
-                ((ColorPicker)selectColorText).SelectedColor = WebPart.WebPartHelpers.RgbToArgb(TextColor);
-                ((ColorPicker)selectColorBackground).SelectedColor = WebPart.WebPartHelpers.RgbToArgb(BackgroundColor);
-                ((ColorPicker)selectColorNonWorking).SelectedColor = WebPart.WebPartHelpers.RgbToArgb(NonWorkingBGColor);
+                ((ColorPicker)selectColorText).SetColorFields(WebPart.WebPartHelpers.RgbToArgb(TextColor));
+                ((ColorPicker)selectColorBackground).SetColorFields(WebPart.WebPartHelpers.RgbToArgb(BackgroundColor));
+                ((ColorPicker)selectColorNonWorking).SetColorFields(WebPart.WebPartHelpers.RgbToArgb(NonWorkingBGColor));
                 ((ColorPicker)selectColorNonWorking).IsEnabled = EnableNonWorking;
                 cbEnableBackground.Checked = EnableNonWorking;
+                cbAddJQuery.Checked = ClockWebPart.AddJQuery;
                 // Items are added only on first load. ViewState keeps them on postback, and adding
                 // them again would duplicate them.
                 ddForecast.Items.Add(new ListItem("One day", "Day1"));
@@ -247,10 +255,11 @@ namespace Prirador.ClockAndWeather.CONTROLTEMPLATES
         /// </summary>
         protected override void OnPreRender(EventArgs e)
         {
-            TextColor = ((ColorPicker)selectColorText).SelectedColor;
-            BackgroundColor = ((ColorPicker)selectColorBackground).SelectedColor;
-            NonWorkingBGColor = ((ColorPicker)selectColorNonWorking).SelectedColor;
+            TextColor = ((ColorPicker)selectColorText).GetRgbColor();
+            BackgroundColor = ((ColorPicker)selectColorBackground).GetRgbColor();
+            NonWorkingBGColor = ((ColorPicker)selectColorNonWorking).GetRgbColor();
             EnableNonWorking = cbEnableBackground.Checked;
+            AddJQuery = cbAddJQuery.Checked;
         }
 
         protected UpdatePanel UpdatePanel1;
@@ -271,6 +280,7 @@ namespace Prirador.ClockAndWeather.CONTROLTEMPLATES
         protected Label Label6;
         protected TextBox tbPickerEndHour;
         protected TextBox tbPickerEndMin;
+        protected CheckBox cbAddJQuery;
         public ClockAndWeatherWebPart ClockWebPart;
 	}
 }

@@ -41,6 +41,7 @@ namespace Prirador.ClockAndWeather.ToolParts
             webPart.WorkDayStart = new TimeSpan(_control.StartHour, _control.StartMin, 0);
             webPart.WorkDayEnd = new TimeSpan(_control.EndHour, _control.EndMin, 0);
             webPart.EnableNonWorking = _control.EnableNonWorking;
+            webPart.AddJQuery = _control.AddJQuery;
 
             return true;
         }

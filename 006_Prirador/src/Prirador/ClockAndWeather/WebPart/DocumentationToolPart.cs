@@ -4,14 +4,22 @@ using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using Microsoft.SharePoint.WebPartPages;
+using Prirador.ClockAndWeather.ToolParts;
 
 namespace Prirador.ClockAndWeather.WebPart
 {
-    public class DocumentationToolPart : ToolPart
+    // Joined to 005 as an editor part (005's web part gives editor parts, not tool parts).
+    public class DocumentationToolPart : SPEditorPart
     {
+        public DocumentationToolPart(string id, string title) : base(id, title)
+        {
+        }
+
         #region Private variables
         private ClockAndWeatherWebPart clockWeatherPart;
         private HtmlGenericControl newVersion;
+        // The vendor's version XML is not called: the setting gives the stand-in's (stubs/WeatherServer).
+        private static readonly string VersionUrl = (System.Configuration.ConfigurationManager.AppSettings["Prirador.ClockAndWeather.Services"] ?? "http://127.0.0.1:8092") + "/ClockAndWeather.xml";
         private LinkButton userGuide;
         #endregion
 
@@ -21,7 +29,7 @@ namespace Prirador.ClockAndWeather.WebPart
             {
                 // Throws InvalidCastException when the selected part is not a
                 // ClockAndWeatherWebPart. The exception is caught below and the field stays null.
-                this.clockWeatherPart = (ClockAndWeatherWebPart)ParentToolPane.SelectedWebPart;
+                this.clockWeatherPart = (ClockAndWeatherWebPart)WebPartToEdit;
             }
             catch (Exception ex)
             {
@@ -41,19 +49,23 @@ namespace Prirador.ClockAndWeather.WebPart
             }
         }
 
-        public override void ApplyChanges()
+        public override void SyncChanges()
+        {
+        }
+
+        public override bool ApplyChanges()
         {
             try
             {
                 // Saves before base.ApplyChanges so the saved values are in place when the base
                 // applies changes.
                 this.SaveData();
-                base.ApplyChanges();
             }
             catch (Exception ex)
             {
                 this.SetErrorMessage(ex, "ApplyChanges");
             }
+            return true;
         }
 
         #region Private methods
@@ -99,7 +111,7 @@ namespace Prirador.ClockAndWeather.WebPart
                 // Prohibiting DTDs makes any document that contains one throw, which ends in the
                 // catch below.
                 readerSettings.DtdProcessing = System.Xml.DtdProcessing.Prohibit;
-                using (System.Xml.XmlReader reader = System.Xml.XmlReader.Create("http://www.vendor.example/ClockAndWeather.xml", readerSettings))
+                using (System.Xml.XmlReader reader = System.Xml.XmlReader.Create(VersionUrl, readerSettings))
                 {
                     xmlDocument.Load(reader);
                 }

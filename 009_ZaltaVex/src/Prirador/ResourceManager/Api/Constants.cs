@@ -20,7 +20,9 @@ namespace Prirador.ResourceManager.Api
         None,
         CheckLicense = 1,
         ActivateLicense = 2,
-        ReleaseLicense = 3
+        ReleaseLicense = 3,
+        ResourceText,
+        RegionalSetting
     }
 
     internal interface IResourceApi

@@ -39,7 +39,7 @@ namespace Prirador.ResourceManager.Helpers
                     // culture, which is tried like any other candidate.
                     var languages = new List<string>
                     {
-                        (((Dictionary<string, object>)SPContext.Current.Web.ClientFormWebData)["LCID"] ?? "").ToString()
+                        (SPContext.Current.Web.ClientFormWebData["LCID"] ?? "").ToString()
                     };
                     // UserLanguages can be null when the header is absent. That throws here and
                     // ends in the catch, which returns null.

@@ -255,7 +255,14 @@ namespace Prirador.SharePoint.FilterExpression
 				listName = items[2];
 			}
 
-			return new SPSite(webUrl).OpenWeb().Lists[listName];
+			// An empty web or list gives no list; a web may be named by its id (032 keeps the id).
+			if (string.IsNullOrEmpty(webUrl) || string.IsNullOrEmpty(listName))
+			{
+				return null;
+			}
+
+			Guid webId;
+			return (Guid.TryParse(webUrl, out webId) ? SPContext.Current.Site.OpenWeb(webId) : new SPSite(webUrl).OpenWeb()).Lists[listName];
 		}
 
 		/// <summary>

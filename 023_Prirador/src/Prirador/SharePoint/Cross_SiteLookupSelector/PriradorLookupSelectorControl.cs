@@ -86,7 +86,7 @@ namespace Prirador.SharePoint.Cross_SiteLookupSelector
             PlaceHolder ph = new PlaceHolder();
             // The license check runs late, in PreRender, so a failed check clears every child
             // control already built, and only the placeholder with the check's output is kept.
-            var checkLicense = Prirador.SharePoint.Cross_SiteLookupSelector.FieldTypeCode.FieldLicenseBaseControl.CheckLicense(this, this.Page, ph, true);
+            var checkLicense = Prirador.SharePoint.Cross_SiteLookupSelector.FieldTypeCode.FieldLicenseBaseControl.CheckLicense(this, ph);
             if (!checkLicense)
             {
                 Controls.Clear();
@@ -101,7 +101,7 @@ namespace Prirador.SharePoint.Cross_SiteLookupSelector
                     Page.ClientScript.RegisterClientScriptInclude("jQuery", "/_layouts/Prirador.Cross-SiteLookupSelector/jquery-1.7.2.js");
                 }
 
-                Microsoft.SharePoint.WebControls.CssRegistration.Register(Constants.StyleCssPath);
+                Microsoft.SharePoint.WebControls.CssRegistration.Register(Helpers.Constants.StyleCssPath);
             }
 
             base.OnPreRender(e);

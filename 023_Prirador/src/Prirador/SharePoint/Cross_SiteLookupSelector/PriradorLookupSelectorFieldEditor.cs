@@ -783,7 +783,7 @@ namespace Prirador.SharePoint.Cross_SiteLookupSelector
 					isCorrect = false;
 				}
 
-				if (((int)fieldTypes & (int)FieldTypes.LookupAllowed) == (int)FieldTypes.LookupAllowed)
+				if (((int)fieldTypes & (int)FieldTypes.ForLookup) == (int)FieldTypes.ForLookup)
 				{
 					if (spField.Type != SPFieldType.Counter && spField.Type != SPFieldType.Text && spField.Type != SPFieldType.Number && spField.Type != SPFieldType.DateTime)
 					{

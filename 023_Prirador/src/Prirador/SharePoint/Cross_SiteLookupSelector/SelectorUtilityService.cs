@@ -83,10 +83,10 @@ namespace Prirador.SharePoint.Cross_SiteLookupSelector
             if (cList.ContentTypesEnabled)
             {
                 // The field is taken from the first content type that contains it.
-                SPContentType ct = cList.ContentTypes.Cast<SPContentType>().FirstOrDefault(c => c.Fields.ContainsField(fieldName));
+                SPContentType ct = cList.ContentTypes.Cast<SPContentType>().FirstOrDefault(c => c.Fields.Cast<SPField>().Any(f => f.InternalName == fieldName || f.Title == fieldName));
                 if (ct != null)
                 {
-                    currentField = ct.Fields[fieldName] as PriradorLookupSelector;
+                    currentField = ct.Fields.Cast<SPField>().FirstOrDefault(f => f.InternalName == fieldName || f.Title == fieldName) as PriradorLookupSelector;
                 }
             }
             else

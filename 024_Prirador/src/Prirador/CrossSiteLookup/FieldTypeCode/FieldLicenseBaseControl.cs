@@ -3,7 +3,7 @@ using System.Web.UI.WebControls;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.WebControls;
 
-namespace Prirador.CrossSiteLookup.FieldTypeCode
+namespace Prirador.SharePoint.Cross_SiteLookupSelector.FieldTypeCode
 {
     public class FieldLicenseBaseControl : BaseFieldControl
     {

@@ -44,8 +44,8 @@ namespace Prirador.SharePoint.FileDeleter
             }
 
             bool result = false;
-            AddInCompsLicenseAttributes attributes = new AddInCompsLicenseAttributes();
-            attributes.AllowTrial = true;
+            LicenseValidationRequestInfo attributes = new LicenseValidationRequestInfo();
+            attributes.DisableTrials = false;
             try
             {
                 lcb.LicenseState = null;
@@ -66,7 +66,7 @@ namespace Prirador.SharePoint.FileDeleter
             bool isEqualNull = lcb.LicenseState == null;
             // A null state shows the expired notice. A non-null state that is expired shows the
             // trial notice, because the null test alone picks the message.
-            if (isEqualNull || ((SecureLicense)lcb.LicenseState).IsExpired)
+            if (isEqualNull || ((SecureLicense)lcb.LicenseState).IsTrial)
             {
                 const string expiredMessage = "Your License of Prirador Bulk File Delete is expired.<br />Please visit <a href='http://www.vendor.example/' target='_blank' style='color:red;font-weight:bold;'>http://www.vendor.example/</a>for product support and purchasing information." +
                     "If you have a valid license and your system configuration has changed,please refer to the support section at <a href='http://www.vendor.example/blogs/support/pages/default.aspx' target='_blank' style='color:red;font-weight:bold;'>http://www.vendor.example/blogs/support/pages/default.aspx</a>." +

@@ -169,8 +169,8 @@ namespace Prirador.SharePoint.FileDeleter
                 this.btnCancelCln.OnClientClick = "window.frameElement.commonModalDialogClose(1,'');";
             }
 
-            this.btnDelete.OnClientClick = fastSearchControl.GetConfirmMessage();
-            this.btnDeleteCln.OnClientClick = fastSearchControl.GetConfirmMessage();
+            this.btnDelete.OnClientClick = fastSearchControl.GetDownloadCallScript();
+            this.btnDeleteCln.OnClientClick = fastSearchControl.GetDownloadCallScript();
 
             this.btnDelete.OnClientClick += "return ConfirmDelete(this);";
             this.btnDeleteCln.OnClientClick += "return ConfirmDelete(this);";
@@ -339,15 +339,15 @@ namespace Prirador.SharePoint.FileDeleter
 
             if (!string.IsNullOrEmpty(compareField))
             {
-                this.rootNode.ChildNodes.Add(LoadTreeViewCAMLBuilder(rootNode));
+                LoadTreeViewCAMLBuilder(rootNode);
             } 
             else if (taxonomyItemKeys != null)
             {
-                this.rootNode.ChildNodes.Add(LoadTreeViewTaxonomyBuilder(rootNode, this.currentList.BaseType.Equals(SPListTemplateType.GenericList)));
+                LoadTreeViewTaxonomyBuilder(rootNode, this.currentList.BaseType.Equals(SPListTemplateType.GenericList));
             }
             else
             {
-                this.rootNode.ChildNodes.Add(LoadTreeView(this.folder, this.rootNode, true, true, Guid.Empty.Equals(this.currentListId), 0));
+                LoadTreeView(this.folder, this.rootNode, true, true, Guid.Empty.Equals(this.currentListId), 0);
             }
 
             this.treeView.Nodes.Add(this.rootNode);
@@ -368,7 +368,7 @@ namespace Prirador.SharePoint.FileDeleter
         private void LoadFastSearchControl()
         {
             this.panelFastSearch.Visible = true;
-            this.fastSearchControl.InitControl(siteUrl, siteId);
+            this.fastSearchControl.RegisterFastSearchInit(siteUrl, siteId);
 
             this.panelCamlBuilder.Visible = false;
             this.panelTaxonomyControl.Visible = false;
@@ -384,7 +384,7 @@ namespace Prirador.SharePoint.FileDeleter
 
             camlBuilderControl.SiteUrl = this.siteUrl;
             camlBuilderControl.ListId = this.siteId.ToString();
-            camlBuilderControl.AddFilterControl();
+            camlBuilderControl.BindExpressionBuilder();
 
             if(!string.IsNullOrEmpty(compareField))
                 camlBuilderControl.SetCamlQuery(compareField);
@@ -518,7 +518,7 @@ namespace Prirador.SharePoint.FileDeleter
                         childNode.Target = "_blank";
                     }
                     if (noView)
-                        childNode.ChildNodes.Add(LoadTreeView(child.Folder, childNode, true, true, noView, limitCount));
+                        LoadTreeView(child.Folder, childNode, true, true, noView, limitCount);
                 }
                 else if (child.ParentList.BaseType != SPBaseType.DocumentLibrary)
                 {
@@ -763,11 +763,11 @@ namespace Prirador.SharePoint.FileDeleter
         {
             if (panelFastSearch.Visible)
             {
-                var ids = this.fastSearchControl.GetSelectedIDs();
+                var ids = this.fastSearchControl.GetSelectedItemIds();
 
                 if (ids == null)
                 {
-                    PriradorTraceProvider.TraceToDeveloper("DeleteFiles(): ids == null");
+                    PriradorTraceProvider.LogToSharepointPortalDiagnostics("DeleteFiles(): ids == null");
                     return;
                 }
 

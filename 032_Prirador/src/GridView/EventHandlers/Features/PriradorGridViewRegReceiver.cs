@@ -18,8 +18,8 @@ namespace Prirador.GridView.EventHandlers.Features
             string filename = Path.Combine(properties.Definition.RootDirectory, @"Products\Products.xml");
             XmlDocument onfigDocument = new XmlDocument();
             onfigDocument.Load(filename);
-            Registrator registrator = new Registrator();
-            registrator.RegisterProducts(onfigDocument.OuterXml);
+            ProductRegistration registrator = new ProductRegistration();
+            registrator.AddProducts(onfigDocument.OuterXml);
         }
 
         /// <summary>
@@ -30,8 +30,8 @@ namespace Prirador.GridView.EventHandlers.Features
             string filename = Path.Combine(properties.Definition.RootDirectory, @"Products\Products.xml");
             XmlDocument onfigDocument = new XmlDocument();
             onfigDocument.Load(filename);
-            Registrator registrator = new Registrator();
-            registrator.UnRegisterProducts(onfigDocument.OuterXml);
+            ProductRegistration registrator = new ProductRegistration();
+            registrator.RemoveProducts(onfigDocument.OuterXml);
         }
     }
 }

@@ -90,7 +90,7 @@ namespace Prirador.SharePoint.IncomingEmail
                 ImapCommands commands = new ImapCommands(client);
                 ImapFolderList mailboxesInfo = commands.ListMailboxes();
                 FillMailboxesList(mailboxes, mailboxesInfo);
-                client.Close();
+                client.Disconnect();
             }
             return mailboxes.ToArray();
         }
@@ -342,7 +342,7 @@ namespace Prirador.SharePoint.IncomingEmail
                             }
                             
                         }
-                        client.Close();
+                        client.Disconnect();
                     }
                 }
                 catch (Exception ex)
@@ -646,11 +646,11 @@ namespace Prirador.SharePoint.IncomingEmail
             SPListItem listItem = null;
             string title = msg.Subject;
 
-            string from = MailHelper.PrepareStringHeader(msg.Headers["From"]);
-            string sender = MailHelper.PrepareStringHeader(msg.Headers["Sender"]);
-            string to = MailHelper.PrepareStringHeader(msg.Headers["To"]);
-            string cc = MailHelper.PrepareStringHeader(msg.Headers["Cc"]);
-            string body = MailHelper.GetMessageText(msg);
+            string from = MailHelper.ExtractEmailAddresses(msg.Headers["From"]);
+            string sender = MailHelper.ExtractEmailAddresses(msg.Headers["Sender"]);
+            string to = MailHelper.ExtractEmailAddresses(msg.Headers["To"]);
+            string cc = MailHelper.ExtractEmailAddresses(msg.Headers["Cc"]);
+            string body = MailHelper.GetMessageBody(msg);
 
             listItem = SPUtility.CreateNewDiscussion(list.Items, title);
             listItem[SPBuiltInFieldId.Body] = body;
@@ -660,7 +660,7 @@ namespace Prirador.SharePoint.IncomingEmail
             listItem[SPBuiltInFieldId.EmailFrom] = from;
             listItem[SPBuiltInFieldId.EmailSubject] = title;
             listItem[EmailStorageHelper.EmailHtmlBody] = body;
-            listItem.Attachments.Add("Original Email.eml", MailHelper.PrepareListItemEmailData(msg));
+            listItem.Attachments.Add("Original Email.eml", MailHelper.GetMessageBytes(msg));
             PutEmailMessageAsAttachments(msg.MimeEntries, listItem);
             listItem.Update();
             PrepareWorkflows(listItem);
@@ -685,11 +685,11 @@ namespace Prirador.SharePoint.IncomingEmail
             SPListItem listItem = null;
             string title = msg.Subject;
 
-            string from = MailHelper.PrepareStringHeader(msg.Headers["From"]);
-            string sender = MailHelper.PrepareStringHeader(msg.Headers["Sender"]);
-            string to = MailHelper.PrepareStringHeader(msg.Headers["To"]);
-            string cc = MailHelper.PrepareStringHeader(msg.Headers["Cc"]);
-            string body = MailHelper.GetMessageText(msg);
+            string from = MailHelper.ExtractEmailAddresses(msg.Headers["From"]);
+            string sender = MailHelper.ExtractEmailAddresses(msg.Headers["Sender"]);
+            string to = MailHelper.ExtractEmailAddresses(msg.Headers["To"]);
+            string cc = MailHelper.ExtractEmailAddresses(msg.Headers["Cc"]);
+            string body = MailHelper.GetMessageBody(msg);
 
             listItem = list.Items.Add();
             listItem[SPBuiltInFieldId.Title] = title;
@@ -699,7 +699,7 @@ namespace Prirador.SharePoint.IncomingEmail
             listItem[SPBuiltInFieldId.EmailFrom] = from;
             listItem[SPBuiltInFieldId.EmailSubject] = title;
             listItem[EmailStorageHelper.EmailHtmlBody] = body;
-            listItem.Attachments.Add("Original Email.eml", MailHelper.PrepareListItemEmailData(msg));
+            listItem.Attachments.Add("Original Email.eml", MailHelper.GetMessageBytes(msg));
             PutEmailMessageAsAttachments(msg.MimeEntries, listItem);
             listItem.Update();
             PrepareWorkflows(listItem);
@@ -723,7 +723,7 @@ namespace Prirador.SharePoint.IncomingEmail
                 throw new ArgumentNullException("list");
 
             string fileName = GetDocumentLibraryFileName(list.RootFolder, msg.Subject, ".eml");
-            DeliverMessageToDocumentLibrary(fileName, MailHelper.PrepareListItemEmailData(msg), list.RootFolder, msg, attachmentMode);
+            DeliverMessageToDocumentLibrary(fileName, MailHelper.GetMessageBytes(msg), list.RootFolder, msg, attachmentMode);
         }
 
         /// <summary>
@@ -791,11 +791,11 @@ namespace Prirador.SharePoint.IncomingEmail
         {
             string subject = message.Subject;
 
-            string from = MailHelper.PrepareStringHeader(message.Headers["From"]);
-            string sender = MailHelper.PrepareStringHeader(message.Headers["Sender"]);
-            string to = MailHelper.PrepareStringHeader(message.Headers["To"]);
-            string cc = MailHelper.PrepareStringHeader(message.Headers["Cc"]);
-            string body = MailHelper.GetMessageText(message);
+            string from = MailHelper.ExtractEmailAddresses(message.Headers["From"]);
+            string sender = MailHelper.ExtractEmailAddresses(message.Headers["Sender"]);
+            string to = MailHelper.ExtractEmailAddresses(message.Headers["To"]);
+            string cc = MailHelper.ExtractEmailAddresses(message.Headers["Cc"]);
+            string body = MailHelper.GetMessageBody(message);
 
             file.Item[SPBuiltInFieldId.EmailSender] = sender;
             file.Item[SPBuiltInFieldId.EmailTo] = to;
@@ -884,7 +884,7 @@ namespace Prirador.SharePoint.IncomingEmail
             string fileName;
             foreach (MimeEntry entry in mimeEntries)
             {
-                if (entry.ContentDisposition == Disposition.None ||
+                if (entry.ContentDisposition == Disposition.Attachment ||
                     entry.ContentDisposition == Disposition.Inline ||
                     entry.ContentType == "message/rfc822" ||
                     entry.ContentType == "application/ms-tnef" ||
@@ -1056,7 +1056,7 @@ namespace Prirador.SharePoint.IncomingEmail
             int count;
             foreach (MimeEntry entry in mimeEntries)
             {
-                if (entry.ContentDisposition == Disposition.None ||
+                if (entry.ContentDisposition == Disposition.Attachment ||
                     entry.ContentDisposition == Disposition.Inline || 
                     entry.ContentType == "message/rfc822" ||
                     entry.ContentType == "application/ms-tnef" ||

@@ -29,14 +29,14 @@ namespace Prirador.SharePoint.IncomingEmail
             }
 
             bool result = false;
-            var record = new ZaltaVex.Licensing.v3.LicenseRecord();
-            record.ຏ = true;
+            var record = new ZaltaVex.Licensing.v3.LicenseValidationRequestInfo();
+            record.DontShowForms = true;
             try
             {
                 lcb.LicenseData = null;
                 Microsoft.SharePoint.SPSecurity.RunWithElevatedPrivileges(delegate()
                 {
-                    lcb.LicenseData = ZaltaVex.Licensing.v3.LicenseValidator2.Validate(lcb, typeof (LicensePageBase), record);
+                    lcb.LicenseData = ZaltaVex.Licensing.v3.SecureLicenseManager.Validate(lcb, typeof (LicensePageBase), record);
                 });
 
                 result = true;
@@ -51,7 +51,7 @@ namespace Prirador.SharePoint.IncomingEmail
             }
 
             bool flag = (lcb.LicenseData == null);
-            if (flag || ((ZaltaVex.Licensing.v3.SecureLicense)lcb.LicenseData).bc_)
+            if (flag || ((ZaltaVex.Licensing.v3.SecureLicense)lcb.LicenseData).IsTrial)
             {
                 string text = "Your License of Prirador Incoming E-Mail for SharePoint 2013 is expired.<br />" +
                               "Please visit <a href=\'http://www.vendor.example/\' target=\'_blank\' style=\'color:red;font-weight:bold;\'>http://www.vendor.example/</a>" +

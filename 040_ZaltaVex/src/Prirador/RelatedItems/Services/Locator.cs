@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel;
 using ZaltaVex.Licensing.v3;
 using Prirador.Licensing.Helpers;
-using Prirador.RelatedItems.Model.Validation;
 
 namespace Prirador.RelatedItems.Services
 {
@@ -45,7 +44,7 @@ namespace Prirador.RelatedItems.Services
 				}
 				catch (Exception ex)
 				{
-					PriradorTraceProvider.WriteTrace(ex.Message);
+					PriradorTraceProvider.WriteLicensingTrace(ex.Message);
 				}
 				return license;
 			}

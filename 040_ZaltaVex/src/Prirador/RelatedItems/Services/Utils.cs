@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration.Claims;
 using Microsoft.SharePoint.Utilities;
@@ -18,6 +20,15 @@ namespace Prirador.RelatedItems.Services
 			{
 				return String.Format("/_layouts/{0}/", SPUtility.ContextCompatibilityLevel);
 			}
+		}
+
+		/// <summary>
+		/// Written from its callers (defined nowhere): the logins a person field's value names, "login;login"
+		/// or "id;#login;#id;#login" (the ids left out); each is ensured by the caller.
+		/// </summary>
+		internal static IEnumerable<string> GetUsersData(SPFieldUser field, string value)
+		{
+			return (value ?? string.Empty).Split(new[] { ";#", ";" }, StringSplitOptions.RemoveEmptyEntries).Select(u => u.Trim()).Where(u => u.Length > 0 && !u.All(char.IsDigit));
 		}
 
 		/// <summary>

@@ -31,7 +31,7 @@ namespace Prirador.SharePoint.ResourceUtilization
             this.DisableEventFiring();
             try
             {
-                if (PriradorTaskFields.IsPriradorTaskList(properties.ListItem.ParentList))
+                if (PriradorTaskFields.IsPriradorTaskList(properties.List))
                 {
                     OnTaskAdding(properties);
                 }
@@ -66,7 +66,7 @@ namespace Prirador.SharePoint.ResourceUtilization
             // A return of -1 means no parent was chosen. Every parent check in this class compares
             // against -1.
             int owningTaskId =
-                FieldHelper.GetLookupId(properties.AfterProperties[PriradorTaskFields.ParentTaskFieldName]);
+                FieldHelper.ToInt32OrMinusOne(properties.AfterProperties[PriradorTaskFields.ParentTaskFieldName]);
 
             if (owningTaskId != -1)
             {
@@ -125,7 +125,7 @@ namespace Prirador.SharePoint.ResourceUtilization
             // field later.
             resultPair.Revision = owningTaskId;
             // The sequence is taken from the item's current TaskIndex. It is not recomputed here.
-            resultPair.Sequence = (int)(double)properties.ListItem[PriradorTaskFields.TaskIndexFieldId];
+            resultPair.Sequence = properties.ListItem != null ? (int)(double)properties.ListItem[PriradorTaskFields.TaskIndexFieldId] : FieldHelper.ToInt32OrMinusOne(properties.AfterProperties[PriradorTaskFields.TaskIndexFieldName]);
             SPSecurity.RunWithElevatedPrivileges(delegate()
             {
                 using (SPSite taskSite = new SPSite(properties.WebUrl))
@@ -291,7 +291,7 @@ namespace Prirador.SharePoint.ResourceUtilization
             result.Number = (string)task[PriradorTaskFields.OutlineNumberFieldId];
             result.Sequence = (int)(double)task[PriradorTaskFields.TaskIndexFieldId];
             // Revision becomes the parent ID, or -1 when the task has no parent.
-            result.Revision = FieldHelper.GetLookupId(task[PriradorTaskFields.ParentTaskFieldId]);
+            result.Revision = FieldHelper.ToInt32OrMinusOne(task[PriradorTaskFields.ParentTaskFieldId]);
 
             return result;
         }
@@ -408,8 +408,8 @@ namespace Prirador.SharePoint.ResourceUtilization
         {
             // The old parent comes from the stored item and the new parent from the incoming
             // values. Nothing is renumbered when the two are equal.
-            int oldOwningTaskID = FieldHelper.GetLookupId(properties.ListItem[PriradorTaskFields.ParentTaskFieldId]);
-            int newOwningTaskID = FieldHelper.GetLookupId(properties.AfterProperties[PriradorTaskFields.ParentTaskFieldName]);
+            int oldOwningTaskID = FieldHelper.ToInt32OrMinusOne(properties.ListItem[PriradorTaskFields.ParentTaskFieldId]);
+            int newOwningTaskID = FieldHelper.ToInt32OrMinusOne(properties.AfterProperties[PriradorTaskFields.ParentTaskFieldName]);
             // Snapshot of the task's outline data before any change, used to find and move its
             // descendants.
             HierarchicalNumber currentOutlinePair = GetOutlinePairForItem(properties.ListItem);
@@ -645,7 +645,7 @@ namespace Prirador.SharePoint.ResourceUtilization
             result.Number = HierarchicalNumber.IncrementNumber(formerParent.Number);
             // The detached task keeps its current TaskIndex.
             result.Sequence = (int)(double)properties.ListItem[PriradorTaskFields.TaskIndexFieldId];
-            result.Revision = FieldHelper.GetLookupId(properties.AfterProperties[PriradorTaskFields.ParentTaskFieldName]);
+            result.Revision = FieldHelper.ToInt32OrMinusOne(properties.AfterProperties[PriradorTaskFields.ParentTaskFieldName]);
             // The outline fields are written into AfterProperties so that they are saved together
             // with the user's change.
             UpdateTaskFieldsBeforeInsert(properties, result);

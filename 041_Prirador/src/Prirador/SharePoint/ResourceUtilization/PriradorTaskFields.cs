@@ -32,7 +32,8 @@ namespace Prirador.SharePoint.ResourceUtilization
         /// </summary>
         public static bool IsPriradorTaskList(SPList list)
         {
-            return false;
+            return list.Fields.Contains(ParentTaskFieldId) && list.Fields.Contains(OutlineNumberFieldId) && list.Fields.Contains(OutlineLevelFieldId)
+                && list.Fields.Contains(TaskIndexFieldId) && list.Fields.Contains(WBSFieldId);
         }
 
     }

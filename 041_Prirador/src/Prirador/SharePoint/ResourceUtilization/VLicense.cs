@@ -11,7 +11,7 @@ namespace Prirador.SharePoint.ResourceUtilization
     /// <summary>
     /// This is an Offline Activation
     /// </summary>
-    [LicenseProviderAttribute(typeof(SecureLicenseProvider))] 
+    [LicenseProviderAttribute(typeof(SecureLicenseManager))] 
     public class VLicense
     {
         private readonly string ProductName = "Prirador Resource Utilization Web Part";
@@ -31,7 +31,7 @@ namespace Prirador.SharePoint.ResourceUtilization
             }
             catch (Exception ex)
             {
-                PriradorTraceProvider.TraceToDeveloper(ex.Message);
+                PriradorTraceProvider.WriteLicensingTrace(ex.Message);
             }
 
             return license != null;
@@ -46,7 +46,7 @@ namespace Prirador.SharePoint.ResourceUtilization
             }
             catch (Exception ex)
             {
-                PriradorTraceProvider.TraceToDeveloper(ex.Message);
+                PriradorTraceProvider.WriteLicensingTrace(ex.Message);
             }
             bool isValid = license != null;
             string message = string.Empty;
@@ -59,7 +59,7 @@ namespace Prirador.SharePoint.ResourceUtilization
             {
                 // Dependent and enterprise licenses return before the banner is written, so an
                 // earlier banner in the placeholder stays unchanged.
-                if (license.IsDependActivation)
+                if (license.IsActivated)
                 {
                     return true;
                 }
@@ -69,9 +69,9 @@ namespace Prirador.SharePoint.ResourceUtilization
                 }
                 // The trial message is shown only when IsExpired is set; a valid non-trial license
                 // gets a banner with an empty message.
-                if (license.IsExpired)
+                if (license.IsTrial)
                 {
-                    TimeSpan ts = license.TrialRemaining().Remaining;
+                    TimeSpan ts = license.GetFirstTimeLimit().RemainingTime;
                     // Days are shown when at least one whole day remains, otherwise hours, for
                     // example 0 days 5 hours gives "5 hours".
                     string trialTime = ts.Days != 0 ? string.Concat(ts.Days.ToString(), " days") : string.Concat(ts.Hours.ToString(), " hours");

@@ -8,7 +8,7 @@ namespace Prirador.SharePoint.WorkflowMonitor
     using System.Web;
     using System.Web.UI.WebControls;
 
-    using Helpers = Prirador.SharePoint.Helpers;
+    using SPHelpers = Prirador.SharePoint.Helpers;
 
 	/// <summary>
 	/// Settings User Control
@@ -90,19 +90,19 @@ namespace Prirador.SharePoint.WorkflowMonitor
 		/// </summary>
 		private void AddLocalization()
 		{
-			this.cbAutoRestartTerminated.Text = Helpers.ResourceHelper.GetLocalizedString("AutoRestartTerminated");
-			this.cbInProgress.Text = Helpers.ResourceHelper.GetLocalizedString("cbInProgress");
-			this.cbErrorOccurred.Text = Helpers.ResourceHelper.GetLocalizedString("cbErrorOccurred");
-			this.ltIntervalDescr.Text = Helpers.ResourceHelper.GetLocalizedString("ltIntervalDescr");
-			this.ltIntervalHeader.Text = Helpers.ResourceHelper.GetLocalizedString("ltIntervalHeader");
-			this.cbReportEnable.Text = Helpers.ResourceHelper.GetLocalizedString("Enable");
-			this.lblInterval.Text = Helpers.ResourceHelper.GetLocalizedString("lblInterval");
-			this.lblStoreLast.Text = Helpers.ResourceHelper.GetLocalizedString("lblStoreLast");
-			this.lblStoreLastEnd.Text = Helpers.ResourceHelper.GetLocalizedString("Days");
+			this.cbAutoRestartTerminated.Text = SPHelpers.ResourceHelper.GetLocalizedString("AutoRestartTerminated");
+			this.cbInProgress.Text = SPHelpers.ResourceHelper.GetLocalizedString("cbInProgress");
+			this.cbErrorOccurred.Text = SPHelpers.ResourceHelper.GetLocalizedString("cbErrorOccurred");
+			this.ltIntervalDescr.Text = SPHelpers.ResourceHelper.GetLocalizedString("ltIntervalDescr");
+			this.ltIntervalHeader.Text = SPHelpers.ResourceHelper.GetLocalizedString("ltIntervalHeader");
+			this.cbReportEnable.Text = SPHelpers.ResourceHelper.GetLocalizedString("Enable");
+			this.lblInterval.Text = SPHelpers.ResourceHelper.GetLocalizedString("lblInterval");
+			this.lblStoreLast.Text = SPHelpers.ResourceHelper.GetLocalizedString("lblStoreLast");
+			this.lblStoreLastEnd.Text = SPHelpers.ResourceHelper.GetLocalizedString("Days");
 			// Evaluated on every init, so the report list must exist in the current web or this
 			// throws before the page loads.
-			lbtnReportList.PostBackUrl = Helpers.WebHelper.GetReportList(SPContext.Current.Web).DefaultViewUrl;
-			lbtnReportList.Text = Helpers.ResourceHelper.GetLocalizedString("ReportList");
+			lbtnReportList.PostBackUrl = SPHelpers.WebHelper.GetReportList(SPContext.Current.Web).DefaultViewUrl;
+			lbtnReportList.Text = SPHelpers.ResourceHelper.GetLocalizedString("ReportList");
 		}
 
 		#endregion

@@ -42,7 +42,7 @@ namespace Prirador.SharePoint.WorkflowMonitor
 			}
 			catch (Exception ex)
 			{
-				PriradorTraceProvider.WriteTrace(ex.Message);
+				PriradorTraceProvider.WriteLicensingTrace(ex.Message);
 			}
 
 			return (lic != null);
@@ -61,7 +61,7 @@ namespace Prirador.SharePoint.WorkflowMonitor
 			}
 			catch (Exception ex)
 			{
-				PriradorTraceProvider.WriteTrace(ex.Message);
+				PriradorTraceProvider.WriteLicensingTrace(ex.Message);
 			}
 
 			bool valid = (lic != null);
@@ -93,7 +93,7 @@ namespace Prirador.SharePoint.WorkflowMonitor
 					return true;
 				if (lic.IsTrial)
 				{
-					TimeSpan tspan = lic.GetTimeMonitor().TimeRemaining;
+					TimeSpan tspan = lic.GetFirstTimeLimit().RemainingTime;
 					string timeLeft = tspan.Days != 0 ? tspan.Days + " days" : tspan.Hours + " hours";
 					message = string.Format(TrialMessage, ProductName, timeLeft);
 				}

@@ -12,7 +12,7 @@ namespace Prirador.SharePoint.WorkflowScheduler
 	/// <summary>
 	/// LicenseManager.Validate looks up the license through the provider named in this attribute.
 	/// </summary>
-	[LicenseProvider(typeof(LicenseProviderType))]
+	[LicenseProvider(typeof(SecureLicenseManager))]
 	public class VLicense
 	{
 		private readonly string product_name = "Prirador Workflow Scheduler";
@@ -30,7 +30,7 @@ namespace Prirador.SharePoint.WorkflowScheduler
 			}
 			catch (Exception e)
 			{
-				PriradorTraceProvider.TraceError(e.Message);
+				PriradorTraceProvider.WriteLicensingTrace(e.Message);
 			}
 
 			bool isValid = (secureLicense != null);
@@ -40,14 +40,14 @@ namespace Prirador.SharePoint.WorkflowScheduler
 			if (isValid)
 			{
 				// Site and full licenses return at once, so no notice is shown for them.
-				if (secureLicense.IsSitelicense || secureLicense.IsFullLicense)
+				if (secureLicense.IsActivated || secureLicense.IsUnlocked)
 				{
 					return true;
 				}
-				else if (secureLicense.IsLimited)
+				else if (secureLicense.IsTrial)
 				{
 					//Evaluation mode
-					TimeSpan evaluation = secureLicense.expirationDate().RemainingDays;
+					TimeSpan evaluation = secureLicense.GetFirstTimeLimit().RemainingTime;
 
 					// When under one day remains, the time is shown in hours; for example 0 days
 					// and 5 hours shows "5 hours".
@@ -98,7 +98,7 @@ namespace Prirador.SharePoint.WorkflowScheduler
 			}
 			catch (Exception e)
 			{
-				PriradorTraceProvider.TraceError(e.Message);
+				PriradorTraceProvider.WriteLicensingTrace(e.Message);
 			}
 
 			return (secureLicense != null);

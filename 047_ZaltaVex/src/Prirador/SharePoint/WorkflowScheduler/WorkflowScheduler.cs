@@ -343,7 +343,7 @@ namespace Prirador.SharePoint.WorkflowScheduler
 				// link to their list, all others to the web.
 				using (SPWeb spweb = SPContext.Current.Site.AllWebs[sch.WebId])
 				{
-					if (sch.GetWorkflowSource() == ScheduleTriggerType.WorkflowTimer)
+					if (sch.GetWorkflowSource() == Schedules.Enums.ScheduleOptions.None)
 					{
 						SPList sl = spweb.Lists[sch.ListId];
 						linkForList.Text = SPHttpUtility.HtmlEncode(sl.Title);

@@ -15,7 +15,7 @@ namespace Prirador.SharePoint.ZipUtility
     /// <summary>
     /// The attribute makes LicenseManager.Validate use the ZaltaVex provider for this type.
     /// </summary>
-    [LicenseProvider(typeof(SecureLicenseProvider))]
+    [LicenseProvider(typeof(SecureLicenseManager))]
     public class VLicense
     {
         private const string ProductName = "Prirador SharePoint Zip Utility";
@@ -48,7 +48,7 @@ namespace Prirador.SharePoint.ZipUtility
             }
             catch (Exception ex)
             {
-                PriradorTraceProvider.WriteLog(ex.Message);
+                PriradorTraceProvider.WriteLicensingTrace(ex.Message);
             }
 
             // Expiry is judged from the page's License property, which keeps its earlier value if
@@ -88,7 +88,7 @@ namespace Prirador.SharePoint.ZipUtility
             }
             else
             {
-                TimeSpan remaining = license.GetTimeLimit().Remaining;
+                TimeSpan remaining = license.GetFirstTimeLimit().RemainingTime;
                 // Days truncates partial days. For example, 3 days 20 hours left shows as "3
                 // days".
                 string days = remaining.Days.ToString() + " days";

@@ -33,17 +33,17 @@ namespace Prirador.SharePoint.ZipUtility
             using (var lp = new Layouts.PriradorZipUtility.PriradorUnzipPage())
             {
                 object license = null;
-                var request = new LicenseRequest();
+                var request = new LicenseValidationRequestInfo();
                 // Suppresses licence forms, so a failed check only yields a null licence instead
                 // of showing UI.
-                request.SuppressForms = true;
+                request.DontShowForms = true;
                 try
                 {
                     // Validation runs with elevated privileges, so the current user's rights do
                     // not affect the result.
                     SPSecurity.RunWithElevatedPrivileges(delegate()
                     {
-                        license = SecureLicenseProvider.Validate(lp, typeof(BaseLicPage), request);
+                        license = SecureLicenseManager.Validate(lp, typeof(BaseLicPage), request);
                     });
                 }
                 catch

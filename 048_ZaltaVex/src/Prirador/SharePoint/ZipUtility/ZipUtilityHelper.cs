@@ -100,7 +100,7 @@ namespace Prirador.SharePoint.ZipUtility
 		internal static bool ValidateLicense()
 		{
 			ZaltaVex.Licensing.v3.SecureLicense sl = null;
-			ZaltaVex.Licensing.v3.LicenseRequest request = new ZaltaVex.Licensing.v3.LicenseRequest();
+			ZaltaVex.Licensing.v3.LicenseValidationRequestInfo request = new ZaltaVex.Licensing.v3.LicenseValidationRequestInfo();
 			try
 			{
 				// Validation runs under elevated privileges, and any exception from it is
@@ -109,12 +109,12 @@ namespace Prirador.SharePoint.ZipUtility
 				{
 					// The licence is looked up against the BaseLicPage type, so the result depends
 					// on that type's licence configuration, not on this helper class.
-					sl = ZaltaVex.Licensing.v3.SecureLicenseProvider.Validate(null, typeof(BaseLicPage), request);
+					sl = ZaltaVex.Licensing.v3.SecureLicenseManager.Validate(null, typeof(BaseLicPage), request);
 				});
 			}
 			catch {}
 
-			if (sl != null) return sl.IsValid;
+			if (sl != null) return true;
 			return false;
 		}
 

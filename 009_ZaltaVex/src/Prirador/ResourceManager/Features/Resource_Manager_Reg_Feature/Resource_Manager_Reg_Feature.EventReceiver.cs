@@ -33,8 +33,8 @@ namespace Prirador.ResourceManager.Features.Resource_Manager_Reg_Feature
             xmlDocument.Load(filePath);
 
             //Register Product
-            var productRegister = new ProductRegistrar();
-            productRegister.RegisterProducts(xmlDocument.OuterXml);
+            var productRegister = new ProductRegistration();
+            productRegister.AddProducts(xmlDocument.OuterXml);
         }
 
         /// <summary>
@@ -48,8 +48,8 @@ namespace Prirador.ResourceManager.Features.Resource_Manager_Reg_Feature
             xmlDocument.Load(filePath);
 
             //Unregister Product
-            var productRegister = new ProductRegistrar();
-            productRegister.UpdateProducts(xmlDocument.OuterXml);
+            var productRegister = new ProductRegistration();
+            productRegister.RemoveProducts(xmlDocument.OuterXml);
         }
     }
 }

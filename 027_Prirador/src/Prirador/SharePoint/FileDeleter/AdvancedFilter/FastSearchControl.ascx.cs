@@ -58,7 +58,7 @@ namespace Prirador.SharePoint.FileDeleter.AdvancedFilter
                 catch (Exception ex)
                 {
 
-                    PriradorTraceProvider.clk(ex.ToString());
+                    PriradorTraceProvider.LogToSharepointPortalDiagnostics(ex.ToString());
                 }
             }
             return selectedItemIds;

@@ -338,7 +338,7 @@ namespace Prirador.SharePoint.ResourceUtilization.Controls
 
         private DataSourceConfig GetDataSourceConfigWithFields(DataSourceConfig dataSourceConfig, Boolean filtered)
         {
-            DataSourceConfig ret = dataSourceConfig.Clone();
+            DataSourceConfig ret = dataSourceConfig.DeepCopy();
             SPList list = List;
 
             ret.StartDateFieldName = GetFieldInternalName(list, ret.StartDateFieldName);

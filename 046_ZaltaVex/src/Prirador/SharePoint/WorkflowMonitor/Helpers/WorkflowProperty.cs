@@ -2,6 +2,7 @@ using System;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Workflow;
 using Microsoft.SharePoint.WorkflowServices;
+using Microsoft.SharePoint.Utilities;
 
 namespace Prirador.SharePoint.WorkflowMonitor.Helpers
 {

@@ -47,7 +47,7 @@ namespace Prirador.SharePoint.WorkflowScheduler.Helpers
             // Any enum value other than UseValueProperty matches by text.
             switch (enSelectUsing)
             {
-                case TextValueEnum.UseValueProperty:
+                case TextValueEnum.Value:
                     selectedItem = listControl.Items.FindByValue(valueText);
                     break;
                 default:

@@ -14,7 +14,7 @@ namespace Prirador.SharePoint.WorkflowScheduler.Schedules
 	/// Starts one named workflow association on a web or on list items. The association is resolved
 	/// once and cached for later items.
 	/// </summary>
-	internal class WorkflowSchedule : ItemProcessor
+	internal class ListProcessor : ItemProcessor
     {
 		private SPWorkflowManager _workflowManager;
 		private SPWorkflowAssociation _association;
@@ -24,7 +24,7 @@ namespace Prirador.SharePoint.WorkflowScheduler.Schedules
 
 #region Constructor
 
-		internal WorkflowSchedule(string workflowName, string workflowData)
+		internal ListProcessor(string workflowName, string workflowData)
 		{
 			ArgumentChecks.ThrowIfNullOrEmpty(workflowName, "Workflow Name");
 			ArgumentChecks.ThrowIfNullOrEmpty(workflowData, "Workfow Data");

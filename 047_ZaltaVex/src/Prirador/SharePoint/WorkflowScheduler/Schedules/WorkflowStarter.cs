@@ -13,7 +13,7 @@ namespace Prirador.SharePoint.WorkflowScheduler.Schedules
 	/// Starts workflows from one subscription, either on a whole site or on single list items,
 	/// passing the initiation fields from the workflow data as start parameters.
 	/// </summary>
-	internal class WorkflowStarter : ItemProcessor
+	internal class WebProcessor : ItemProcessor
 	{
 		private string _workflowId;
 		private string _workflowData;
@@ -64,7 +64,7 @@ namespace Prirador.SharePoint.WorkflowScheduler.Schedules
 		/// Both arguments must be non-empty; the workflow ID must also parse as a Guid when the
 		/// subscription is looked up.
 		/// </summary>
-		public WorkflowStarter(string workflowID, string workflowData)
+		public WebProcessor(string workflowID, string workflowData)
 		{
 			ArgumentChecks.ThrowIfNullOrEmpty(workflowID, "Worklfow ID");
 			ArgumentChecks.ThrowIfNullOrEmpty(workflowData, "WorkflowData");

@@ -18,7 +18,7 @@ namespace Prirador.ClockAndWeather.Features.ClockAndWeather.Reg
 			XmlDocument doc = new XmlDocument();
 			doc.XmlResolver = null;
 			doc.Load(fn);
-			var install = new ProductStore();
+			var install = new ProductRegistration();
 			install.AddProducts(doc.OuterXml);
 		}
 
@@ -29,7 +29,7 @@ namespace Prirador.ClockAndWeather.Features.ClockAndWeather.Reg
 			XmlDocument doc = new XmlDocument();
 			doc.XmlResolver = null;
 			doc.Load(fn);
-			var uninstall = new ProductStore();
+			var uninstall = new ProductRegistration();
 			uninstall.RemoveProducts(doc.OuterXml);
 		}
 

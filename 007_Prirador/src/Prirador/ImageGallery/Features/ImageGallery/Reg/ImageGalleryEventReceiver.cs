@@ -30,9 +30,9 @@ namespace Prirador.ImageGallery.Features.ImageGallery.Reg
 			var document= new  XmlDocument();
 			document.Load(path);
 
-			var reg = new Registration();
+			var reg = new ProductRegistration();
 
-			reg.RegisterProduct(document.OuterXml);
+			reg.AddProducts(document.OuterXml);
         }
 
         public override void FeatureDeactivating(SPFeatureReceiverProperties properties)
@@ -42,9 +42,9 @@ namespace Prirador.ImageGallery.Features.ImageGallery.Reg
 			var document = new XmlDocument();
 			document.Load(path);
 
-			var reg = new Registration();
+			var reg = new ProductRegistration();
 
-			reg.UnregisterProduct(document.OuterXml);
+			reg.RemoveProducts(document.OuterXml);
         }
     }
 }

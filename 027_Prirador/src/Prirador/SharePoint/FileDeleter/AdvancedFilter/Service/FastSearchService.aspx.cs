@@ -49,7 +49,7 @@ namespace Prirador.SharePoint.FileDeleter.AdvancedFilter.Service
                         }
                         catch (Exception ex)
                         {
-                            PriradorTraceProvider.clk("GenerateResponse: get list failed" + ex.ToString());
+                            PriradorTraceProvider.LogToSharepointPortalDiagnostics("GenerateResponse: get list failed" + ex.ToString());
                         }
 
                         SettingsListItem settings = SettingsListHelper.GetSettings(list);
@@ -58,7 +58,7 @@ namespace Prirador.SharePoint.FileDeleter.AdvancedFilter.Service
                         var items = this.LoadItems(list, isListBaseType, settings.FastSearchSelectedFields);
                         if (items == null)
                         {
-                            PriradorTraceProvider.clk("GenerateResponse: items equals null");
+                            PriradorTraceProvider.LogToSharepointPortalDiagnostics("GenerateResponse: items equals null");
                             return;
                         }
                         string response = this.BuildResponse(list, items, isListBaseType, settings.FastSearchResultLenght);
@@ -71,7 +71,7 @@ namespace Prirador.SharePoint.FileDeleter.AdvancedFilter.Service
             catch (Exception ex)
             {
 
-                PriradorTraceProvider.clk("Prirador Fast Search Service: " + ex.ToString());
+                PriradorTraceProvider.LogToSharepointPortalDiagnostics("Prirador Fast Search Service: " + ex.ToString());
             }
         }
         /// <summary>

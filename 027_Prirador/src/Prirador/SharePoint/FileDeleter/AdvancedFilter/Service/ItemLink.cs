@@ -1,5 +1,6 @@
 using System.Data;
 using Microsoft.SharePoint;
+using Microsoft.SharePoint.Utilities;
 
 namespace Prirador.SharePoint.FileDeleter.AdvancedFilter.Service
 {

@@ -27,8 +27,8 @@ namespace Prirador.SharePoint.FileDeleter.Features.FileDeleterFeatureReg
             string pathProductsXml = Path.Combine(properties.Definition.RootDirectory, @"Products\Products.xml");
             XmlDocument xmlDoc = new XmlDocument();
             xmlDoc.Load(pathProductsXml);
-            var registration = new ProductRegistry();
-            registration.RegisterProducts(xmlDoc.OuterXml);
+            var registration = new ProductRegistration();
+            registration.AddProducts(xmlDoc.OuterXml);
         }
 
         /// <summary>
@@ -39,8 +39,8 @@ namespace Prirador.SharePoint.FileDeleter.Features.FileDeleterFeatureReg
             string pathProductsXml = Path.Combine(properties.Definition.RootDirectory, @"Products\Products.xml");
             XmlDocument xmlDoc = new XmlDocument();
             xmlDoc.Load(pathProductsXml);
-            var registration = new ProductRegistry();
-            registration.UnregisterProducts(xmlDoc.OuterXml);
+            var registration = new ProductRegistration();
+            registration.RemoveProducts(xmlDoc.OuterXml);
         }
     }
 }

@@ -151,7 +151,7 @@ namespace Prirador.SharePoint.WorkflowScheduler.Schedules.Base
             ArgumentChecks.ThrowIfEmptyGuid(siteID, "SiteID");
             // v2010 works per list and v4 per web. Any other version leaves Processor as it was,
             // which may be null, and the next lines then throw.
-            if (this.Version == WorkflowVersion.v2010)
+            if (this.Version == WorkflowVersion.v3)
             {
                 this.Processor = new ListProcessor(this.ListName, this.FolderPath);
             }

@@ -135,7 +135,7 @@ namespace Prirador.SharePoint.WorkflowScheduler.Schedules.Base
                 // after this run's end.
                 if (schedule.Timer.TimerType != TimerType.OneTime)
                 {
-                    schedule.StartDate = schedule.Timer.GetNextRunDate(schedule.EndDate);
+                    schedule.StartDate = schedule.Timer.GetNextRunTime(schedule.EndDate);
                 }
                 repository.SaveSchedule(schedule);
             }

@@ -7,5 +7,6 @@ namespace Prirador.SharePoint.WorkflowScheduler.Schedules.Enums
     {
         None = 0,
         Enabled = 1,
+        Site = 2,
     }
 }

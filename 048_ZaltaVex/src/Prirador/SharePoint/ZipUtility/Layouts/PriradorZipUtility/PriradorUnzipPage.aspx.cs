@@ -194,6 +194,7 @@ namespace Prirador.SharePoint.ZipUtility.Layouts.PriradorZipUtility
         {
             //Set culture
             string langStr = "1033.English";
+            ZipUtilityHelper.SetCurrentLocalization(langStr);
             base.OnLoad(e);
             // Without a licence every panel is hidden and nothing else in the load runs.
             if (!ZipUtilityHelper.CheckLicense(this, true))
@@ -413,8 +414,7 @@ namespace Prirador.SharePoint.ZipUtility.Layouts.PriradorZipUtility
                                                         {
                                                             continue;
                                                         }
-                                                        // The stream position is left as extraction left it
-                                                        // when it is passed to Files.Add.
+                                                        stream.Position = 0;
                                                         SPFolder folder = destinationFolder;
                                                         List<string> folders = null;
                                                         string filename = null;

@@ -21,8 +21,8 @@ namespace Prirador.ImageGallery.Features.Prirador.ImageGallery.Reg
             // Load throws if the file is missing or malformed, which aborts install before any
             // products are registered.
             doc.Load(products);
-            PLicenseClass rc = new PLicenseClass();
-            rc.RegisterProducts(doc.OuterXml);
+            ProductRegistration rc = new ProductRegistration();
+            rc.AddProducts(doc.OuterXml);
         }
 
         /// <summary>
@@ -33,8 +33,8 @@ namespace Prirador.ImageGallery.Features.Prirador.ImageGallery.Reg
             string products = Path.Combine(properties.Definition.RootDirectory, "Products\\Products.xml");
             XmlDocument doc = new XmlDocument();
             doc.Load(products);
-            PLicenseClass rc = new PLicenseClass();
-            rc.UnregisterProducts(doc.OuterXml);
+            ProductRegistration rc = new ProductRegistration();
+            rc.RemoveProducts(doc.OuterXml);
         }
     }
 }

@@ -21,8 +21,8 @@ namespace Prirador.SharePoint.WorkflowScheduler.Features.WorkflowScheduler.Reg
            var document  = new XmlDocument();
            document.Load(srhInfo);
 
-           var logic = new Prirador.Licensing.Registration.DispatcherLicensing();
-           logic.ActivateFeature(document.OuterXml);
+           var logic = new Prirador.Licensing.Registration.ProductRegistration();
+           logic.AddProducts(document.OuterXml);
        }
 
        public override void FeatureDeactivating(SPFeatureReceiverProperties properties)
@@ -34,8 +34,8 @@ namespace Prirador.SharePoint.WorkflowScheduler.Features.WorkflowScheduler.Reg
            var document = new XmlDocument();
            document.Load(srhInfo);
 
-           var logic = new Prirador.Licensing.Registration.DispatcherLicensing();
-           logic.DiactivateFeature(document.OuterXml);
+           var logic = new Prirador.Licensing.Registration.ProductRegistration();
+           logic.RemoveProducts(document.OuterXml);
        }
     }
 }

@@ -21,9 +21,9 @@ namespace Prirador.SharePoint.ZipUtility.Features.ZipUtility.Reg
             string productsDocument = System.IO.Path.Combine(properties.Definition.RootDirectory, @"Products\Products.xml");
             System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
             doc.Load(productsDocument);
-            Licensing.Registration.LicenseRegistrar reg = new Licensing.Registration.LicenseRegistrar();
+            global::Prirador.Licensing.Registration.ProductRegistration reg = new global::Prirador.Licensing.Registration.ProductRegistration();
             // The whole document is passed as XML text to the registrar.
-            reg.Activate(doc.OuterXml);
+            reg.AddProducts(doc.OuterXml);
         }
 
 
@@ -34,8 +34,8 @@ namespace Prirador.SharePoint.ZipUtility.Features.ZipUtility.Reg
             string productsDocument = System.IO.Path.Combine(properties.Definition.RootDirectory, @"Products\Products.xml");
             System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
             doc.Load(productsDocument);
-            Licensing.Registration.LicenseRegistrar reg = new Licensing.Registration.LicenseRegistrar();
-            reg.Deactivate(doc.OuterXml);
+            global::Prirador.Licensing.Registration.ProductRegistration reg = new global::Prirador.Licensing.Registration.ProductRegistration();
+            reg.RemoveProducts(doc.OuterXml);
         }
     }
 }

@@ -1,0 +1,1 @@
+<%@ Page Language="C#" Inherits="Prirador.ImageGallery.Layouts.Prirador.ImageGallery.ImgGen, Prirador.ImageGallery" %>

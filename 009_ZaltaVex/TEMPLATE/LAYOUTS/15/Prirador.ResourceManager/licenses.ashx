@@ -1,0 +1,1 @@
+<%@ WebHandler Language="C#" Class="Prirador.ResourceManager.Api.Licenses, Prirador.ResourceManager" %>

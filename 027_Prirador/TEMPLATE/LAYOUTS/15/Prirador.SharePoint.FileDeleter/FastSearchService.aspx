@@ -1,0 +1,1 @@
+<%@ Page Language="C#" Inherits="Prirador.SharePoint.FileDeleter.AdvancedFilter.Service.FastSearchService, Prirador.SharePoint.FileDeleter" %>

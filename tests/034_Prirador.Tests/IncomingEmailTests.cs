@@ -1,0 +1,147 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Web;
+using Microsoft.SharePoint;
+using Microsoft.SharePoint.Administration;
+using IncomingEmail.Features.Feature1;
+using Prirador.Licensing.Registration;
+using SharePointHost;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Prirador.SharePoint.IncomingEmail.Tests
+{
+    /// <summary>
+    /// Incoming E-mail's jobs against a tiny POP3/IMAP server on a loopback port (the box item names it, as it would
+    /// name dovecot). The timer job refuses without a licence, so its mail test begins behind the check.
+    /// </summary>
+    public class IncomingEmailTests
+    {
+        private const string Settings = "/_layouts/15/PriradorIncomingEmail/PriradorIncomingEmailSettings.aspx";
+        private const string Edit = "/_layouts/15/PriradorIncomingEmail/EditPop3Box.aspx";
+        private static readonly Type Importer = typeof(EmailRoutingJob).Assembly.GetType("Prirador.SharePoint.IncomingEmail.EmailImporter");
+
+        private static SPWeb Start()
+        {
+            var root = HostSite.Prepare();
+            HostRuntime.Start(root, "http://127.0.0.1:8080");
+            AppDomain.CurrentDomain.SetData(".appVPath", "/");
+            AppDomain.CurrentDomain.SetData(".appPath", root + Path.DirectorySeparatorChar);
+            SPContext.Current = new SPContext(HostRuntime.Site, HostRuntime.Site.RootWeb);
+            HttpContext.Current = new HttpContext(new HttpRequest("", "http://127.0.0.1:8080" + Settings, ""), new HttpResponse(new StringWriter()));
+            return HostRuntime.Site.RootWeb;
+        }
+
+        /// <summary>A box in the boxes list, as the edit form saves it: this server, into the Mail list.</summary>
+        private static SPListItem Box(SPWeb web, MailServer server)
+        {
+            var item = web.Lists["PriradorPop3Box"].Items.Add();
+            item["Title"] = "Reports";
+            item["IsActive"] = true;
+            item["ConnectionType"] = server.Imap ? 1 : 0;
+            item["Pop3ServerHost"] = "127.0.0.1";
+            item["Pop3ServerPort"] = server.Port;
+            item["SecureConnectionType"] = 0;
+            item["UserName"] = MailServer.User;
+            item["Password"] = MailServer.Password;
+            item["ProcessorType"] = 1;
+            item["ListName"] = "Mail";
+            item["WebUrl"] = web.Url;
+            item["CheckPeriod"] = 5;
+            item["ImapSubscriptions"] = "INBOX";
+            item["AttachmentMode"] = 0;
+            item.Update();
+            return item;
+        }
+
+        private static object Call(string method, params object[] args)
+        {
+            try { return Importer.GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args); }
+            catch (TargetInvocationException ex) { throw ex.InnerException; }
+        }
+
+        [Fact]
+        public void Pop3MailBecomesAnItemWithItsEml()
+        {
+            var web = Start();
+            var server = new MailServer(false, MailServer.Mail("Quarterly report"));
+            var session = (EmailHistorySession)Call("ReceivePop3Box", Box(web, server));
+            Assert.Empty(session.Errors);
+            var item = web.Lists["Mail"].Items.Single();
+            Assert.Equal("Quarterly report", item.Title);
+            Assert.Equal("alice@example.test", item[SPBuiltInFieldId.EmailFrom]);
+            Assert.Equal(new[] { "Original Email.eml", "report.txt" }, item.Attachments.Cast<string>().ToArray());
+            Assert.Empty(server.Messages);
+        }
+
+        [Fact]
+        public void ImapMailBecomesAnItemAndIsMarkedSeen()
+        {
+            var web = Start();
+            var server = new MailServer(true, MailServer.Mail("From IMAP"));
+            Assert.Equal(new[] { "INBOX", "Archive" }, (string[])Call("GetImapFolderNames", "127.0.0.1", server.Port, Net.Mail.SecureConnectionType.None, MailServer.User, MailServer.Password));
+            var session = (EmailHistorySession)Call("ReceiveImapBox", Box(web, server));
+            Assert.Empty(session.Errors);
+            Assert.Equal("From IMAP", web.Lists["Mail"].Items.Single().Title);
+            Assert.Contains(1, server.Seen);
+        }
+
+        [Fact]
+        public void TimerJobRefusesWithoutALicence()
+        {
+            var web = Start();
+            var job = web.Site.WebApplication.JobDefinitions.OfType<EmailRoutingJob>().Single();
+            var error = Assert.Throws<Exception>(() => job.Execute(Guid.Empty));
+            Assert.Contains("License expired", error.Message);
+        }
+
+        [Fact]
+        public void ActivationInstallsTheJobAndTheBoxesList()
+        {
+            var web = Start();
+            Assert.Empty(HostRuntime.Errors);
+            var job = web.Site.WebApplication.JobDefinitions.OfType<EmailRoutingJob>().Single();
+            Assert.Equal(EmailRoutingJob.JobName, job.Name);
+            Assert.Equal(1, ((SPMinuteSchedule)job.Schedule).Interval);
+            Assert.True(web.Lists["PriradorPop3Box"].Fields.ContainsField("Pop3ServerHost"));
+            Assert.Equal("Prirador Incoming E-Mail for SharePoint 2013", new ProductRegistration().GetProduct("Prirador.SharePoint.IncomingEmail.wsp").Name);
+            var feature = HostRuntime.Features.Single(f => f.ReceiverType == typeof(Feature1EventReceiver));
+            web.Site.Features.Remove(feature.Id);
+            Assert.Empty(web.Site.WebApplication.JobDefinitions.OfType<EmailRoutingJob>());
+        }
+
+        [Fact]
+        public void EditFormChecksSettingsAndSavesTheBox()
+        {
+            var server = new MailServer(false);
+            var page = HostSite.Get(Edit);
+            Assert.Contains("Creating E-mail Box", page);
+            Assert.Contains("Your License of Prirador Incoming E-Mail for SharePoint 2013 is expired", page);
+            string[] fields = { "tbName", "Team box", "tbPop3ServerHost", "127.0.0.1", "tbPop3ServerPort", server.Port.ToString(), "tbUserName", MailServer.User, "tbPassword", MailServer.Password };
+            var check = HostSite.Post(Edit, page, null, fields.Concat(new[] { "btnCheckSettings", "Check settings" }).ToArray());
+            Assert.Contains("Connection was successful.", check);
+            var wrong = HostSite.Post(Edit, page, null, fields.Concat(new[] { "tbPassword", "nope", "btnCheckSettings", "Check settings" }).ToArray());
+            Assert.Contains("wrong password", wrong);
+            var list = HostSite.Post(Edit, check, null, fields.Concat(new[] { "btnSave", "Save" }).ToArray());
+            Assert.Contains("Team box", list);
+            Assert.Contains("127.0.0.1", list);
+        }
+
+        [Fact]
+        public void SettingsPageListsAndDeletesBoxes()
+        {
+            var server = new MailServer(false);
+            var page = HostSite.Get(Edit);
+            HostSite.Post(Edit, page, null, "tbName", "Old box", "tbPop3ServerHost", "127.0.0.1", "tbPop3ServerPort", server.Port.ToString(), "tbUserName", "u", "tbPassword", "p", "btnSave", "Save");
+            page = HostSite.Get(Settings);
+            Assert.Contains("Old box", page);
+            Assert.Contains("EditPop3Box.aspx", page);
+            var row = System.Text.RegularExpressions.Regex.Match(page, "Old box.*?__doPostBack\\(&#39;([^&]*lbDelete)&#39;", System.Text.RegularExpressions.RegexOptions.Singleline).Groups[1].Value;
+            page = HostSite.Post(Settings, page, row);
+            Assert.DoesNotContain("Old box", page);
+        }
+    }
+}
