@@ -18,7 +18,7 @@ namespace Microsoft.SharePoint
         GanttTasks = 150, IssueTracking = 1100, AdminTasks = 1200, TasksWithTimelineAndHierarchy = 171, Settings = 10001, Users = 10002
     }
 
-    public enum SPBaseType { UnspecifiedBaseType = -1, GenericList = 0, DocumentLibrary = 1, DiscussionBoard = 3, Survey = 4, Issue = 5 }
+    public enum SPBaseType { UnspecifiedBaseType = -1, GenericList = 0, DocumentLibrary = 1, Unused = 2, DiscussionBoard = 3, Survey = 4, Issue = 5 }
 
     public partial class SPListCollection : List<SPList>
     {

@@ -151,6 +151,7 @@ namespace Microsoft.SharePoint.WebControls
                 var typed = item == null ? null : item.ParentList.Fields.TryGetFieldByStaticName(FieldName);
                 return raw is string && typed != null ? typed.GetFieldValue((string)raw) : raw;
             }
+            set { var item = SPContext.Current.ListItem; if (item != null) item[FieldName] = value; }
         }
 
         /// <summary>The control that holds what the field renders: the field control itself.</summary>

@@ -56,6 +56,8 @@ namespace Microsoft.SharePoint
     public class SPFieldMultiColumn : SPField
     {
         public SPFieldMultiColumn(SPFieldCollection fields, string fieldName) : base(fields, fieldName) { }
+        /// <summary>A custom multi-column type: kept as text here.</summary>
+        public SPFieldMultiColumn(SPFieldCollection fields, string typeName, string displayName) : base(fields, displayName) { }
     }
 }
 

@@ -638,7 +638,7 @@ namespace Prirador.SharePoint.FileCopyMove
                 // if it is group
                 else
                 {
-                    var group = Destination.Web.EnsureUser(userValue.LoginName);
+                    var group = Destination.Web.EnsureUser(userValue.LookupValue);
                     return new SPFieldUserValue(Destination.Web, group.ID, string.Empty);
                 }
             }

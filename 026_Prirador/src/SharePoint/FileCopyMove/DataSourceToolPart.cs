@@ -343,7 +343,7 @@ namespace Prirador.SharePoint.FileCopyMove
 						// SourceViewId is applied afterwards, so the saved choice wins when it is
 						// present.
 						RefreshViewDropDown(list, listSetting);
-						SPHelper.SelectListItem(this.ddlSourceView, this.SourceViewId, SelectBy.Value);
+						SPHelper.SelectListItem(this.ddlSourceView, this.SourceViewId, ItemMatchMode.Value);
 
 					}
 				}
@@ -357,7 +357,7 @@ namespace Prirador.SharePoint.FileCopyMove
 
 						this.cbAllowDestChangeSiteUrl.Checked = AllowChangeDestSiteUrl;
 						//
-						SPHelper.BindVisibleListsSelected(this.ddlDestList, destWeb, this.DestListTitle, SelectBy.Text);
+						SPHelper.BindVisibleListsSelected(this.ddlDestList, destWeb, this.DestListTitle, ItemMatchMode.Text);
 						this.tbxDestFolder.Text = this.DestFolderUrl;
 						this.tbxListModeFilter.Text = DestListFilter;
 					}
@@ -372,7 +372,7 @@ namespace Prirador.SharePoint.FileCopyMove
 			this.cbSourceCheckState.Checked = this.SourceCheckState;
 			//
 			CopyMoveModeEnum copyMove = CopyMoveMode;
-			SPHelper.SelectItem(this.rblCopyMoveMode, copyMove.ToString(), SelectBy.Value);
+			SPHelper.SelectItem(this.rblCopyMoveMode, copyMove.ToString(), ItemMatchMode.Value);
 
 			// The redirect URL is stored URL-encoded by SaveSettings, so it is decoded here for
 			// display.

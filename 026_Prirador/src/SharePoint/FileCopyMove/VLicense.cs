@@ -12,7 +12,7 @@ namespace Prirador.SharePoint.FileCopyMove
     /// <summary>
     /// Class to verifiry license key
     /// </summary>
-    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.ProtectedLicenseProvider))]
+    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
     public class VLicense
     {
         readonly string productName = "Prirador Bulk File Copy and Move";
@@ -50,7 +50,7 @@ namespace Prirador.SharePoint.FileCopyMove
             }
             catch (Exception ex)
             {
-                Prirador.Licensing.Helpers.PriradorTraceProvider.Log(ex.Message);
+                Prirador.Licensing.Helpers.PriradorTraceProvider.WriteLicensingTrace(ex.Message);
             }
 
             bool showMessage = (lcb.LicenseInfo == null);
@@ -87,7 +87,7 @@ namespace Prirador.SharePoint.FileCopyMove
                     else
                     {
                         TimeSpan ts = notActiveEndDate - notActiveStartDate;
-                        if (notActiveEndDate < notActiveStartDate && lic != null) ts = lic._key.ExpireDate;
+                        if (notActiveEndDate < notActiveStartDate && lic != null) ts = lic.GetFirstTimeLimit().RemainingTime;
 
                         // Only whole days are shown; for example, a span of 10 days and 20 hours
                         // shows as "10 days".

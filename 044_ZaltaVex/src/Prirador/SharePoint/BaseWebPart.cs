@@ -14,7 +14,7 @@ using Microsoft.SharePoint.WebPartPages;
 
 namespace Prirador.SharePoint
 {
-    public class BaseWebPart : WebPart
+    public class BaseWebPart : System.Web.UI.WebControls.WebParts.WebPart
     {
         public BaseWebPart()
         {

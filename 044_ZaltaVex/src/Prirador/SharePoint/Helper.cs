@@ -209,8 +209,8 @@ namespace Prirador.SharePoint
 
                 oList.Update();
                 // Add custom event receivers.
-                oList.EventReceivers.Add(SPEventReceiverType.ItemDeleted, "Prirador.SharePoint.TaggingFeature, Version=1.0.0.0, Culture=neutral, PublicKeyToken=8749603b9b394f95", "Prirador.SharePoint.CleanTagInstances");
-                oList.EventReceivers.Add(SPEventReceiverType.ItemUpdated, "Prirador.SharePoint.TaggingFeature, Version=1.0.0.0, Culture=neutral, PublicKeyToken=8749603b9b394f95", "Prirador.SharePoint.RenameTagInstances");
+                oList.EventReceivers.Add(SPEventReceiverType.ItemDeleting, "Prirador.SharePoint.TaggingFeature, Version=1.0.0.0, Culture=neutral, PublicKeyToken=8749603b9b394f95", "Prirador.SharePoint.CleanTagInstances");
+                oList.EventReceivers.Add(SPEventReceiverType.ItemUpdating, "Prirador.SharePoint.TaggingFeature, Version=1.0.0.0, Culture=neutral, PublicKeyToken=8749603b9b394f95", "Prirador.SharePoint.RenameTagInstances");
                 oList.Update();
                 oWeb.AllowUnsafeUpdates = false;
                 oWeb.Update();

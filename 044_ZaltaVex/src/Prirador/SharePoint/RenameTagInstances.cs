@@ -24,6 +24,8 @@ namespace Prirador.SharePoint
             // ListItem still holds the value before the update, and AfterProperties holds the new
             // title.
             string oldTag = properties.ListItem.Title;
+            // Now registered for ItemUpdating (as it overrides): a counter update keeps the title and is no rename.
+            if (newTag == oldTag) return;
 
 
             DataTable newTagInstances = GetNewTagInstances(newTag, properties.OpenWeb());

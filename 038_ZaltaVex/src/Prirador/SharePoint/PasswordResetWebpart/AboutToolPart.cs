@@ -48,7 +48,7 @@ namespace Prirador.SharePoint.PasswordResetWebpart
             {
                 if (myWP.License.IsTrial)
                 {
-                    TimeLimitMonitor trInfo = myWP.License.GetTrialInfo();
+                    TimeLimitMonitor trInfo = myWP.License.GetFirstTimeLimit();
                     retString += String.Format("<div style='padding:7px;'>{0}</div>",
                         String.Format(PriradorHelper.GetResourceString("AboutLicenseActivated"), DateTime.Now.AddTicks(trInfo.RemainingTime.Ticks).ToShortDateString()));
                 }

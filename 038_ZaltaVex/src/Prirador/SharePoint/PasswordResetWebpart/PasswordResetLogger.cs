@@ -45,11 +45,14 @@ namespace Prirador.SharePoint.PasswordResetWebpart
                 }
                 else
                 {
+                    WriteEtw(); // in a method of its own: Mono cannot load EventProvider, so no method that names it runs there
+                    void WriteEtw() {
                     using (SharePointTraceProvider log = new SharePointTraceProvider())
                     {
                         log.WriteMessageDetailed(SharePointTraceProvider.PackFourChars("vprw"), SharePointTraceProvider.TraceLevel.Level15,
                                   "Prirador.SharePoint.PasswordReset.dll", "Prirador Sharepoint Password Reset", "Web Parts",
                                   message);
+                    }
                     }
                 }
             }

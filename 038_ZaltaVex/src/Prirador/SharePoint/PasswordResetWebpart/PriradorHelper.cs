@@ -26,11 +26,11 @@ namespace Prirador.SharePoint.PasswordResetWebpart
         internal static bool IsTrialLicense(PasswordResetWebpart webPart)
         {
             SecureLicense license = null;
-            LicenseRequest request = new LicenseRequest();
+            LicenseValidationRequestInfo request = new LicenseValidationRequestInfo();
             try
             {
                 SPSecurity.CodeToRunElevated c = delegate {
-                    license = LicenseValidator.Validate(webPart, typeof(PasswordResetWebpart), request);
+                    license = SecureLicenseManager.Validate(webPart, typeof(PasswordResetWebpart), request);
                 };
                 SPSecurity.RunWithElevatedPrivileges(c);
             }
@@ -46,11 +46,11 @@ namespace Prirador.SharePoint.PasswordResetWebpart
         public static bool IsTrialOrNotActivated()
         {
             SecureLicense license = null;
-            LicenseRequest request = new LicenseRequest();
+            LicenseValidationRequestInfo request = new LicenseValidationRequestInfo();
             try
             {
                 SPSecurity.CodeToRunElevated c = delegate {
-                    license = LicenseValidator.Validate(null, typeof(PasswordResetWebpart), request);
+                    license = SecureLicenseManager.Validate(null, typeof(PasswordResetWebpart), request);
                 };
                 SPSecurity.RunWithElevatedPrivileges(c);
             }

@@ -7,7 +7,7 @@ namespace Prirador.SharePoint.PasswordResetWebpart
     using System.ComponentModel;
     using ZaltaVex.Licensing.v3;
 
-    [LicenseProvider(typeof(LicenseValidator))]
+    [LicenseProvider(typeof(SecureLicenseManager))]
     public class VLicense
     {
         readonly string PRODUCT_NAME = "Prirador Password Reset for SharePoint 2013";
@@ -44,7 +44,7 @@ namespace Prirador.SharePoint.PasswordResetWebpart
                 }
                 else if (license.IsTrial)
                 {
-                    TimeSpan ts = license.ExpirationDate.TimeLeft;
+                    TimeSpan ts = license.GetFirstTimeLimit().RemainingTime;
                     // Under one day left shows hours, such as 0 days 5 hours giving "5 hours".
                     string days = ((ts.Days != 0) ? ts.Days + " days" : ts.Hours + " hours");
                     blMessage = String.Format(EXPIRED_TRIAL, PRODUCT_NAME, days);

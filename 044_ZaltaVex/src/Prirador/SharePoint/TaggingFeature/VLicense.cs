@@ -9,7 +9,7 @@ namespace Prirador.SharePoint.TaggingFeature
     /// <summary>
     /// Makes LicenseManager.Validate on this type go through the ZaltaVex provider.
     /// </summary>
-    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.ELicenseProvider))]
+    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
     public class VLicense
     {
         readonly string productName = "Prirador Tag Cloud Web Part";        
@@ -36,7 +36,7 @@ namespace Prirador.SharePoint.TaggingFeature
             }
             catch (Exception ex)
             {
-                PriradorTraceProvider.WriteTrace( ex.Message);
+                PriradorTraceProvider.WriteLicensingTrace( ex.Message);
             }
             return (sLic != null);
 
@@ -55,7 +55,7 @@ namespace Prirador.SharePoint.TaggingFeature
             }
             catch (Exception ex)
             {
-                PriradorTraceProvider.WriteTrace(ex.Message);
+                PriradorTraceProvider.WriteLicensingTrace(ex.Message);
             }
             bool success =  (sLic != null);
             string message = string.Empty;
@@ -68,13 +68,13 @@ namespace Prirador.SharePoint.TaggingFeature
             }
             else
             {
-                if (sLic.IsFormal || sLic.IsDeveloper)
+                if (sLic.IsActivated || sLic.IsUnlocked)
                 {
                     return true;
                 }
-                else if (sLic.IsTimebomb)
+                else if (sLic.IsTrial)
                 {
-                    TimeSpan ts = sLic.Usage().UsagePeriod;
+                    TimeSpan ts = sLic.GetFirstTimeLimit().RemainingTime;
                     // Shows days when at least one whole day is in the period, otherwise hours: 0
                     // days and 5 hours gives "5 hours".
                     string period = ts.Days != 0 ? ts.Days + " days" : ts.Hours + " hours";
@@ -120,7 +120,7 @@ namespace Prirador.SharePoint.TaggingFeature
             }
             catch (Exception ex)
             {
-                PriradorTraceProvider.WriteTrace(ex.Message);
+                PriradorTraceProvider.WriteLicensingTrace(ex.Message);
             }
             return sLic;
         }

@@ -7,6 +7,7 @@ using System.Security;
 using System.Security.Principal;
 using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint.WebPartPages;
+using Microsoft.SharePoint.Utilities;
 
 
 namespace Prirador.SharePoint.FormExtender
@@ -960,7 +961,7 @@ namespace Prirador.SharePoint.FormExtender
 			if (item != null && !string.IsNullOrEmpty(camlFilter))
 			{
 				SPQuery spQuery = new SPQuery();
-				spQuery.Query = CamlQueryResolver.Resolve(camlFilter);
+				spQuery.Query = Prirador.SharePoint.AlertsReceivers.CamlQueryResolver.Resolve(camlFilter);
 				SPListItemCollection items = item.ParentList.GetItems(spQuery);
 				foreach (SPListItem viewItem in items)
 				{

@@ -15,12 +15,8 @@ namespace Prirador.SharePoint.FormExtender
         {
             try
             {
-                using (UlsTraceProvider provider = new UlsTraceProvider())
-                {
-                    // The tag is packed from four ASCII characters by MakeTag; the tag string
-                    // needs at least four characters.
-                    provider.TraceMessage(UlsTraceProvider.MakeTag("vfec"), UlsTraceProvider.TraceSeverity.Monitorable, "Prirador.SharePoint.ListFormExtender.dll", product, "Web Parts", message);
-                }
+                // ULS through EventProvider (UlsTraceProvider) does not exist under Mono: the line goes to the host's log.
+                SPDiagnosticsService.Local.WriteTrace(0, new SPDiagnosticsCategory(product + " Web Parts", TraceSeverity.Monitorable, EventSeverity.Information), TraceSeverity.Monitorable, message);
             }
             catch { }
         }
@@ -28,10 +24,7 @@ namespace Prirador.SharePoint.FormExtender
         {
             try
             {
-                using (UlsTraceProvider provider = new UlsTraceProvider())
-                {
-                    provider.TraceMessage(UlsTraceProvider.MakeTag("vfec"), UlsTraceProvider.TraceSeverity.Monitorable, "Prirador.SharePoint.ListFormExtender.dll", "Prirador Sharepoint List Form Extender", "Web Parts", message);
-                }
+                SPDiagnosticsService.Local.WriteTrace(0, new SPDiagnosticsCategory("Prirador Sharepoint List Form Extender Web Parts", TraceSeverity.Monitorable, EventSeverity.Information), TraceSeverity.Monitorable, message);
             }
             catch { }
         }

@@ -6,6 +6,8 @@ using System.Web.UI.WebControls.WebParts;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.WebPartPages;
 using Microsoft.SharePoint.Administration;
+using Microsoft.SharePoint.Utilities;
+using WebPart = System.Web.UI.WebControls.WebParts.WebPart;
 
 namespace Prirador.SharePoint.FormExtender
 {

@@ -1,6 +1,7 @@
 namespace Prirador.SharePoint.FileCopyMove.AdvancedFilter.Service
 {
     using Microsoft.SharePoint;
+    using Microsoft.SharePoint.Utilities;
     using System;
     using System.Collections.Generic;
     using System.Data;

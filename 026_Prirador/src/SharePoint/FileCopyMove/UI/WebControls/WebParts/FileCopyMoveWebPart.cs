@@ -331,7 +331,7 @@ namespace Prirador.SharePoint.FileCopyMove.UI.WebControls.WebParts
 			System.Collections.Generic.List<EditorPart> list = new System.Collections.Generic.List<EditorPart>();
 			// The editor part ID is derived from this part's ID so several instances on one page
 			// stay distinct.
-			DataSourceEditorPart item = new DataSourceEditorPart(ID + "EDataSource", "Data source")
+			FileCopyMoveEditorPart item = new FileCopyMoveEditorPart(ID + "EDataSource", "Data source")
 			{
 				CollapseState = PartChromeState.Normal
 			};

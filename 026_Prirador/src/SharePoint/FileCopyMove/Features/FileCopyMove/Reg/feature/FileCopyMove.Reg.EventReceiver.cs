@@ -19,9 +19,9 @@ namespace Prirador.SharePoint.FileCopyMove.Features.FileCopyMove.Reg.feature
             var docXml = new XmlDocument();
             docXml.Load(fileModuleDirectory);
 
-            var reg = new Licensing.Registration.LicenseRegistration();
+            var reg = new Licensing.Registration.ProductRegistration();
             // The whole document, declaration included, is passed as one XML string.
-            reg.Register(docXml.OuterXml);
+            reg.AddProducts(docXml.OuterXml);
         }
 
         public override void FeatureUninstalling(SPFeatureReceiverProperties properties)
@@ -31,10 +31,10 @@ namespace Prirador.SharePoint.FileCopyMove.Features.FileCopyMove.Reg.feature
             var docXml = new XmlDocument();
             docXml.Load(fileModuleDirectory);
 
-            var reg = new Licensing.Registration.LicenseRegistration();
+            var reg = new Licensing.Registration.ProductRegistration();
             // Uninstall unregisters with the same file content as install, so both must read the
             // same file.
-            reg.Unregister(docXml.OuterXml);
+            reg.RemoveProducts(docXml.OuterXml);
         }
     }
 }

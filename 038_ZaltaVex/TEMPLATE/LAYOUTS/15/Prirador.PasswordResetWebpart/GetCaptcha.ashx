@@ -1,0 +1,1 @@
+<%@ WebHandler Language="C#" Class="Prirador.SharePoint.PasswordResetWebpart.GetCaptcha, Prirador.PasswordResetWebpart" %>

@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" Class="Prirador.SharePoint.FormExtender.VFEAutocomplete, Prirador.SharePoint.FormExtender" %>

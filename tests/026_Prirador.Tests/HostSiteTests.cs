@@ -1,0 +1,65 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Text.RegularExpressions;
+using System.Web;
+using Prirador.SharePoint.Chart.Tests;
+using Xunit;
+
+namespace Prirador.SharePoint.FileCopyMove.Tests
+{
+    /// <summary>The part's web part, pages and service served by the host (unlicensed: the tree shows the product's own notice).</summary>
+    public class HostSiteTests
+    {
+        private const string Type = "Prirador.SharePoint.FileCopyMove.UI.WebControls.WebParts.FileCopyMoveWebPart, Prirador.SharePoint.FileCopyMove";
+
+        /// <summary>The Sales list's id; /_layouts served from a folder, as /_controltemplates is (SharePoint's virtual directories).</summary>
+        private static string Start()
+        {
+            var root = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "HostSite");
+            HostSite.Get("/");
+            var layouts = Path.Combine(root, "_layouts", "Prirador.SharePoint.FileCopyMove");
+            Directory.CreateDirectory(layouts);
+            foreach (var page in Directory.GetFiles(Path.Combine(root, "14", "TEMPLATE", "LAYOUTS", "Prirador.SharePoint.FileCopyMove")))
+                File.Copy(page, Path.Combine(layouts, Path.GetFileName(page)), true);
+            var controls = Path.Combine(root, "_CONTROLTEMPLATES", "15", "Prirador.SharePoint.FileCopyMove");
+            Directory.CreateDirectory(controls);
+            foreach (var control in Directory.GetFiles(Path.Combine(root, "_controltemplates", "15", "Prirador.SharePoint.FileCopyMove")))
+                File.Copy(control, Path.Combine(controls, Path.GetFileName(control)), true);
+            return Regex.Match(HostSite.Get("/ListPage.aspx?list=Sales"), "[0-9a-f]{8}-[0-9a-f]{4}-[0-9a-f]{4}-[0-9a-f]{4}-[0-9a-f]{12}").Value;
+        }
+
+        private static string Get(string path)
+        {
+            try { return HostSite.Get(path); }
+            catch (WebException ex) when (ex.Response != null) { return new StreamReader(ex.Response.GetResponseStream()).ReadToEnd(); }
+        }
+
+        [Fact]
+        public void WebPartAndItsEditorPartRender()
+        {
+            Start();
+            var page = Get("/WebPartPage.aspx?type=" + HttpUtility.UrlEncode(Type));
+            Assert.Contains("open the tool pane", page);
+            var edit = Get("/WebPartPage.aspx?edit=1&type=" + HttpUtility.UrlEncode(Type));
+            Assert.Contains("tbxSourceSiteUrl", edit);
+        }
+
+        [Fact]
+        public void CopyMoveDialogShowsTheLicenceNotice()
+        {
+            var list = Start();
+            var page = Get("/_layouts/Prirador.SharePoint.FileCopyMove/CopyMove.aspx?List=" + list + "&items=1|2&Source=" + HttpUtility.UrlEncode("http://127.0.0.1:8080/"));
+            Assert.Contains("Your License of Prirador Bulk File Copy and Move is expired.", page);
+        }
+
+        [Fact]
+        public void SettingsPageShowsTheListsSettings()
+        {
+            var list = Start();
+            var page = Get("/_layouts/Prirador.SharePoint.FileCopyMove/FileCopyMoveSettings.aspx?List=" + list);
+            Assert.Contains("Your License of Prirador Bulk File Copy and Move is expired.", page);
+            Assert.Contains("txbLimitView", page);
+        }
+    }
+}

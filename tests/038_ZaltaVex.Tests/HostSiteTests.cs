@@ -1,0 +1,43 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Web;
+using Prirador.SharePoint.Chart.Tests;
+using Xunit;
+
+namespace Prirador.SharePoint.PasswordResetWebpart.Tests
+{
+    /// <summary>The web part and its tool parts served by the host (unlicensed: the part shows the product's own notice).</summary>
+    public class HostSiteTests
+    {
+        private const string Type = "Prirador.SharePoint.PasswordResetWebpart.PasswordResetWebpart, Prirador.PasswordResetWebpart";
+
+        private static string Get(string path)
+        {
+            try { return HostSite.Get(path); }
+            catch (WebException ex) when (ex.Response != null) { return new StreamReader(ex.Response.GetResponseStream()).ReadToEnd(); }
+        }
+
+        [Fact]
+        public void WebPartShowsTheNoticeAndEditModeItsSettingsAndAbout()
+        {
+            // /_layouts served from a folder, as /_controltemplates is (the settings list the resource files there).
+            var root = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "HostSite");
+            HostSite.Get("/");
+            var layouts = Path.Combine(root, "_layouts", "15", "Prirador.PasswordResetWebpart");
+            Directory.CreateDirectory(layouts);
+            foreach (var file in Directory.GetFiles(Path.Combine(root, "14", "TEMPLATE", "LAYOUTS", "15", "Prirador.PasswordResetWebpart")))
+                File.Copy(file, Path.Combine(layouts, Path.GetFileName(file)), true);
+
+            Assert.Contains("Your License of Prirador Password Reset for SharePoint 2013 is expired.", Get("/WebPartPage.aspx?type=" + HttpUtility.UrlEncode(Type)));
+            var edit = Get("/WebPartPage.aspx?edit=1&type=" + HttpUtility.UrlEncode(Type));
+            Assert.True(edit.Contains("txtSecQue1"), edit);
+            Assert.Contains("Prirador.PasswordResetWebpart<br/>Assembly Version=", edit);
+
+            // Apply: the settings tool part copies its values onto the web part (shown again by the next edit page).
+            HostSite.Post("/WebPartPage.aspx?edit=1&type=" + HttpUtility.UrlEncode(Type), edit, "Apply", "txtSecQue1", "Name of your first pet?", "txtSecAns1", "description");
+            var again = Get("/WebPartPage.aspx?edit=1&type=" + HttpUtility.UrlEncode(Type));
+            Assert.True(again.Contains("value=\"Name of your first pet?\""), again);
+        }
+    }
+}

@@ -1,0 +1,109 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
+using System.Web;
+using System.Web.UI;
+using System.Web.UI.HtmlControls;
+using Microsoft.SharePoint;
+using SharePointHost;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Prirador.SharePoint.PasswordResetWebpart.Tests
+{
+    public class PasswordResetTests
+    {
+        private static readonly string HostRoot = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs", "Host");
+        private const BindingFlags Members = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+
+        /// <summary>The farm on a free loopback port where a tiny listener serves the layouts images (GetCaptcha fetches captcha3.jpg from its web).</summary>
+        private static StringWriter Output;
+
+        private static string Start(string query)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+            probe.Stop();
+            var listener = new HttpListener();
+            listener.Prefixes.Add(url);
+            listener.Start();
+            new Thread(() =>
+            {
+                while (listener.IsListening)
+                {
+                    var context = listener.GetContext();
+                    var file = Path.Combine(HostRoot, "14", "TEMPLATE", "LAYOUTS", context.Request.Url.AbsolutePath.Substring("/_layouts/".Length));
+                    var bytes = File.ReadAllBytes(file);
+                    context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                    context.Response.Close();
+                }
+            }) { IsBackground = true }.Start();
+            HostRuntime.Start(HostRoot, url.TrimEnd('/'));
+            AppDomain.CurrentDomain.SetData(".appVPath", "/");
+            AppDomain.CurrentDomain.SetData(".appPath", Path.GetFullPath(HostRoot) + Path.DirectorySeparatorChar);
+            HttpContext.Current = new HttpContext(new HttpRequest("", url + "_layouts/15/Prirador.PasswordResetWebpart/GetCaptcha.ashx", query), new HttpResponse(Output = new StringWriter()));
+            SPContext.Current = new SPContext(HostRuntime.Site, HostRuntime.Site.RootWeb);
+            return url;
+        }
+
+        [Fact]
+        public void CaptchaRoundTripAnswersAJpeg()
+        {
+            var url = (string)typeof(PasswordResetWebpart).GetMethod("CaptchaUrl", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { "K7P2Q" });
+            Start("");
+            // A worker request, so that the handler's bytes reach a writer when the response is flushed.
+            HttpContext.Current = new HttpContext(new System.Web.Hosting.SimpleWorkerRequest("/", Path.GetFullPath(HostRoot), "_layouts/15/Prirador.PasswordResetWebpart/GetCaptcha.ashx", url.Substring(url.IndexOf('?') + 1), Output = new StringWriter()));
+            SPContext.Current = new SPContext(HostRuntime.Site, HostRuntime.Site.RootWeb);
+            new GetCaptcha().ProcessRequest(HttpContext.Current);
+            Assert.Equal("image/jpeg", HttpContext.Current.Response.ContentType);
+            HttpContext.Current.Response.Flush();
+            Assert.True(Output.ToString().Length > 100);
+        }
+
+        [Fact]
+        public void ASeededUserAnsweringTheQuestionGetsANewPasswordThatBinds()
+        {
+            Start("");
+            using (var ldap = new Slapd())
+            {
+                var directory = "127.0.0.1:" + ldap.Port + "/dc=example,dc=org";
+                var part = new PasswordResetWebpart
+                {
+                    DomainNameText = directory, AccountNameText = "cn=admin,dc=example,dc=org", PasswordText = "secret",
+                    AllowResetFromOUs = "ou=Staff", Question1 = "Name of your first pet?", ADCustomField1 = "description"
+                };
+                var reset = typeof(PasswordResetWebpart).GetMethod("Reset", Members);
+                // Behind the check: the form's Reset button.
+                Assert.Equal("The answers do not match.", reset.Invoke(part, new object[] { "jdoe", new[] { "Tom", null, null }, null, null }));
+                var answer = (string)reset.Invoke(part, new object[] { "jdoe", new[] { "rex", null, null }, null, null });
+                Assert.StartsWith("Your new password: ", answer);
+                var password = answer.Substring("Your new password: ".Length);
+                Func<string, System.DirectoryServices.SearchResult> bindAs = secret => new System.DirectoryServices.DirectorySearcher(new System.DirectoryServices.DirectoryEntry(
+                    "LDAP://" + directory, "uid=jdoe,ou=Staff,dc=example,dc=org", secret, System.DirectoryServices.AuthenticationTypes.None), "(uid=jdoe)").FindOne();
+                Assert.NotNull(bindAs(password));
+                Assert.ThrowsAny<Exception>(() => bindAs("old-secret"));
+                Assert.Equal("Unknown account.", reset.Invoke(part, new object[] { "nobody", new string[3], null, null }));
+            }
+        }
+
+        [Fact]
+        public void UnlicensedTheWebPartShowsItsNoticeOnly()
+        {
+            Start("");
+            var page = new Page { AppRelativeVirtualPath = "~/WebPartPage.aspx" };
+            typeof(Page).GetField("_context", Members).SetValue(page, HttpContext.Current);
+            var part = new PasswordResetWebpart { ID = "reset" };
+            page.Controls.Add(part);
+            typeof(Control).GetMethod("CreateChildControls", Members).Invoke(part, null);
+            Assert.Contains("Your License of Prirador Password Reset for SharePoint 2013 is expired.", ((HtmlGenericControl)part.FindControl("divLicense")).InnerHtml);
+            Assert.Null(part.FindControl("account"));
+            // The registration feature ran at host start.
+            Assert.Contains(new Prirador.Licensing.Registration.ProductRegistration().GetProductsFromFarm(), p => p.Name == "Prirador Password Reset for SharePoint 2013");
+        }
+    }
+}
