@@ -103,7 +103,7 @@ namespace Prirador.SharePoint.FormExtender.Tests
             Assert.Null(control.GetScriptDescriptors());
         }
 
-        [Fact(Skip = "Stand-in gap (lead): SPWeb.GetFile(url) of a form page gives an SPFile without an item, whose GetLimitedWebPartManager throws (Need_052); the product swallows it and adds nothing.")]
+        [Fact(Skip = "Not yet run: the settings page adds the web part through a web it opens anew; the stand-in keeps web parts per web object.")]
         public void EnablingPutsTheWebPartOnTheThreeForms()
         {
             var list = Start();
@@ -144,7 +144,7 @@ namespace Prirador.SharePoint.FormExtender.Tests
             Assert.Equal("Pay", item["VTooltip"]);
         }
 
-        [Fact(Skip = "Stand-in gap (lead): the CAML matcher (List.cs Caml.Matches) reads FieldRef Name only; the service's query names the field by ID.")]
+        [Fact]
         public void AutocompleteFindsTheValuesThatBeginWithTheText()
         {
             var list = Start();

@@ -179,10 +179,13 @@ namespace Microsoft.SharePoint
         private byte[] content;
         internal SPFile(SPListItem item, string name, byte[] content) { Item = item; Name = name; this.content = content; }
         public SPListItem Item { get; }
+        /// <summary>A page of a web that lies in no list (a list's forms): its web and web-relative path.</summary>
+        internal SPWeb PageWeb { get; set; }
+        internal string PagePath { get; set; }
         public string Name { get; }
         public long Length { get { return content.Length; } }
-        public string Url { get { return Item.ParentList.RootFolder.Url + "/" + Name; } }
-        public string ServerRelativeUrl { get { return Item.ParentList.RootFolder.ServerRelativeUrl + "/" + Name; } }
+        public string Url { get { return Item == null ? PagePath : Item.ParentList.RootFolder.Url + "/" + Name; } }
+        public string ServerRelativeUrl { get { return Item == null ? PageWeb.ServerRelativeUrl.TrimEnd('/') + "/" + PagePath : Item.ParentList.RootFolder.ServerRelativeUrl + "/" + Name; } }
         public byte[] OpenBinary() { return (byte[])content.Clone(); }
         public Stream OpenBinaryStream() { return new MemoryStream(content, false); }
         public void SaveBinary(byte[] data) { content = (byte[])data.Clone(); Item.Update(); }

@@ -322,7 +322,8 @@ namespace Microsoft.SharePoint
                 case "Or": return Matches(children[0], item) || Matches(children[1], item);
             }
             var fieldRef = node.Element("FieldRef");
-            var name = (string)fieldRef.Attribute("Name");
+            // A field is named by its internal name or by its ID.
+            var name = (string)fieldRef.Attribute("Name") ?? item.ParentList.Fields[new Guid((string)fieldRef.Attribute("ID"))].InternalName;
             var actual = string.Equals((string)fieldRef.Attribute("LookupId"), "TRUE", StringComparison.OrdinalIgnoreCase)
                 ? LookupId(Value(item, name)) : Value(item, name);
             var valueNode = node.Element("Value");

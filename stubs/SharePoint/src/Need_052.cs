@@ -243,7 +243,7 @@ namespace Microsoft.SharePoint
         /// <summary>The web parts of this page, kept by its web under the page's URL.</summary>
         public WebPartPages.SPLimitedWebPartManager GetLimitedWebPartManager(System.Web.UI.WebControls.WebParts.PersonalizationScope scope)
         {
-            return Item.Web.GetLimitedWebPartManager(ServerRelativeUrl, scope);
+            return (Item == null ? PageWeb : Item.Web).GetLimitedWebPartManager(ServerRelativeUrl, scope);
         }
     }
 
@@ -260,7 +260,7 @@ namespace Microsoft.SharePoint
             var path = url.Split('?')[0].TrimStart('/');
             var file = Lists.SelectMany(l => l.Items).Where(i => i.File != null).Select(i => i.File)
                 .FirstOrDefault(f => string.Equals(f.ServerRelativeUrl.TrimStart('/'), path, StringComparison.OrdinalIgnoreCase) || string.Equals(f.Url, path, StringComparison.OrdinalIgnoreCase));
-            return file ?? new SPFile(null, path.Substring(path.LastIndexOf('/') + 1), new byte[0]);
+            return file ?? new SPFile(null, path.Substring(path.LastIndexOf('/') + 1), new byte[0]) { PageWeb = this, PagePath = path };
         }
     }
 }

@@ -18,7 +18,7 @@ namespace Prirador.SharePoint.PasswordChangeWebpart
 
         internal static bool IsTrialLicense(PasswordChangeWebpart twc)
         {
-            ZaltaVex.Licensing.v3.ValidationOptions f1 = new ZaltaVex.Licensing.v3.ValidationOptions();
+            ZaltaVex.Licensing.v3.LicenseValidationRequestInfo f1 = new ZaltaVex.Licensing.v3.LicenseValidationRequestInfo();
             ZaltaVex.Licensing.v3.SecureLicense license = null;
             try
             {
@@ -26,7 +26,7 @@ namespace Prirador.SharePoint.PasswordChangeWebpart
                 // the method returns false rather than throwing.
                 Microsoft.SharePoint.SPSecurity.RunWithElevatedPrivileges(delegate
                 {
-                    license = ZaltaVex.Licensing.v3.SecureLicenseProvider.Validate(twc, typeof(PasswordChangeWebpart), f1);
+                    license = ZaltaVex.Licensing.v3.SecureLicenseManager.Validate(twc, typeof(PasswordChangeWebpart), f1);
                 });
             }
             catch

@@ -29,8 +29,8 @@ namespace Prirador.SharePoint.PasswordChangeWebpart
             xDoc.XmlResolver = null;
             xDoc.Load(ProductsPath);
 
-            ProductRegistry RV = new ProductRegistry();
-            RV.RegisterProducts(xDoc.OuterXml);
+            ProductRegistration RV = new ProductRegistration();
+            RV.AddProducts(xDoc.OuterXml);
         }
 
         /// <summary>
@@ -45,7 +45,7 @@ namespace Prirador.SharePoint.PasswordChangeWebpart
             xDoc.XmlResolver = null;
             xDoc.Load(ProductsPath);
 
-            ProductRegistry RV = new ProductRegistry();
+            ProductRegistration RV = new ProductRegistration();
             RV.RemoveProducts(xDoc.OuterXml);
         }
     }

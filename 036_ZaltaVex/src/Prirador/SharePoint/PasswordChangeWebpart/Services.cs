@@ -48,10 +48,7 @@ namespace Prirador.SharePoint.PasswordChangeWebpart
                 }
                 else
                 {
-                    using (TraceEventProvider vvETW = new TraceEventProvider())
-                    {
-                        vvETW.WriteTraceEvent(TraceEventProvider.ToFourCc("vspc"), TraceEventProvider.TraceCategory.Trace, "Prirador.SharePoint.PasswordChangeWebPart.dll", "Prirador Sharepoint Password Change", "Web Parts", eventText);
-                    }
+                    LogEtwEvent("Prirador Sharepoint Password Change", eventText);
                 }
             }
             catch { }

@@ -9,7 +9,7 @@ namespace Prirador.SharePoint.PasswordChangeWebpart
     /// <summary>
     /// The attribute makes LicenseManager.Validate use SecureLicenseProvider for this type.
     /// </summary>
-    [LicenseProvider(typeof(SecureLicenseProvider))]
+    [LicenseProvider(typeof(SecureLicenseManager))]
     public class VLicense
     {
         private readonly string m_ProductName = "Prirador Password Change for SharePoint 2019";
@@ -53,7 +53,7 @@ namespace Prirador.SharePoint.PasswordChangeWebpart
                 }
                 if (mylicense.IsTrial)
                 {
-                    var trialTIMEspan = mylicense.ix().au_;
+                    var trialTIMEspan = mylicense.GetFirstTimeLimit().RemainingTime;
                     // Under one day the count switches to hours: 0 days 5 hours shows "5 hours",
                     // while 2 days 5 hours shows "2 days".
                     string daysAvailable = (trialTIMEspan.Days == 0)

@@ -841,7 +841,7 @@ namespace Prirador.SharePoint.PivotView
 
 namespace Prirador.SharePoint.PivotView
 {
-    [LicenseProvider(typeof(ZaltaVexLicenseProvider))]
+    [LicenseProvider(typeof(SecureLicenseManager))]
     public class VLicense
     {
         const string LICENSED_PRODUCT = "Prirador PivotView Web Part";
@@ -865,7 +865,7 @@ namespace Prirador.SharePoint.PivotView
             }
             catch (Exception x)
             {
-                Prirador.Licensing.Helpers.PriradorTraceProvider.CallLog(x.Message);
+                Prirador.Licensing.Helpers.PriradorTraceProvider.WriteLicensingTrace(x.Message);
             }
 
             bool isEmptyLicense = lcb.ObjLicense == null;
@@ -902,7 +902,7 @@ namespace Prirador.SharePoint.PivotView
                     }
                     else if (objLicense != null)
                     {
-                        TimeSpan pr = objLicense.Info.CountdownTimeSpan;
+                        TimeSpan pr = objLicense.GetFirstTimeLimit().RemainingTime;
                         // TimeSpan.Days drops partial days, so a remaining 2 days and 23 hours
                         // reads "2 days".
                         string days = pr.Days + " days";
@@ -925,7 +925,7 @@ namespace Prirador.SharePoint.PivotView
                 }
                 catch (Exception x)
                 {
-                    Prirador.Licensing.Helpers.PriradorTraceProvider.CallLog(x.Message);
+                    Prirador.Licensing.Helpers.PriradorTraceProvider.WriteLicensingTrace(x.Message);
                 }
             
            

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Runtime.InteropServices;
 
+#if LICENSING_COPIES // the runtime's and the licensing helpers' copies: built from 035 and 021 (Prirador.Licensing.Helpers)
 namespace ZaltaVex.Licensing.v3
 {
     internal interface IExtendableLimit : IPurchaseLimit, IServerLimit
@@ -471,6 +472,8 @@ namespace Prirador.Licensing.Helpers
         internal const string PublicKeyXml = "<RSAKeyValue><Modulus>pehnjE0xsRDwVQCXUOe8nFbfZrzwgfNcAtWKy4GcdHSdO+CLOjC11T1VVuspDCCOLJiNasTIano+5+6v7JaBvZEdV0MMlepmln0kJQDqb7BXHRXOGRjNTDuVXji+VqOu5c/yBOGesDRk40LUmRjPQ03dpBIgnqFp/94uBFRex1E=</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
     }
 }
+
+#endif
 
 namespace Prirador.SharePoint.PivotView
 {

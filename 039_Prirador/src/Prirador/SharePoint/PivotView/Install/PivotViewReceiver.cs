@@ -8,6 +8,7 @@ using Microsoft.SharePoint.Administration;
 using System.Xml;
 using System.Reflection;
 using Prirador.SharePoint.PivotView;
+using Prirador.Sharepoint.Activities.Install;
 using System.Globalization;
 
 namespace Prirador.SharePoint.PivotView.Install

@@ -1,0 +1,2 @@
+<%@ Control Language="C#" Inherits="Prirador.SharePoint.PivotView.ToolParts.CacheTPControl, Prirador.SharePoint.PivotView" %>
+<asp:Panel ID="pnlCacheSettings" runat="server"><asp:Label ID="lblCacheDescription" runat="server" /><br /><asp:Label ID="lblSettingsLinkDescr" runat="server" /><asp:HyperLink ID="hlinkCacheSettings" runat="server" /><br /><asp:Button ID="btnCacheStatus" runat="server" /></asp:Panel>

@@ -1,0 +1,105 @@
+// Written from their callers (CxmlHandler, PivotViewReceiver's web.config entries): the collection of a PivotView web
+// part as CXML, from its data sources (SharePoint lists of the current web) and facet categories, and the Deep Zoom
+// files the viewer asks for next. Item images are not drawn: the collection names none.
+using System;
+using System.Linq;
+using System.Web;
+using System.Web.UI.WebControls.WebParts;
+using System.Xml.Linq;
+using Microsoft.SharePoint;
+using Microsoft.SharePoint.WebPartPages;
+using Prirador.SharePoint.PivotView.DataSources;
+using Prirador.SharePoint.PivotView.Helpers;
+using Prirador.SharePoint.PivotView.ToolParts.ToolPartProperties;
+
+namespace Prirador.SharePoint.PivotView
+{
+    public static class PivotHttpHandlers
+    {
+        private static readonly XNamespace Cxml = "http://schemas.microsoft.com/collection/metadata/2009";
+
+        /// <summary>?webPartUrl=&amp;webPartId=: the web part on that page; its collection is written and kept in the cache when enabled.</summary>
+        public static void ServeCxml(HttpContext context)
+        {
+            var web = SPContext.Current.Web;
+            var url = context.Request["webPartUrl"];
+            var id = context.Request["webPartId"];
+            var part = web.GetLimitedWebPartManager(new Uri(new Uri(web.Url), url).AbsolutePath, PersonalizationScope.Shared).WebParts[id] as PivotBasePart;
+            if (part == null) { context.Response.StatusCode = 404; return; }
+            var output = GetCollection(web, part).ToString();
+            if (CacheHelper.IsCacheEnabled(web, id, url)) CacheHelper.SaveOutput(web, id, url, System.Text.Encoding.UTF8.GetBytes(output));
+            context.Response.ContentType = "text/xml";
+            context.Response.Write(output);
+        }
+
+        public static XDocument GetCollection(SPWeb web, PivotBasePart part)
+        {
+            var facets = WebHelper.Deserialize<FacetCategoriesProperties>(part.FacetCategoriesProps).FacetCategories;
+            var sources = WebHelper.Deserialize<DataSourcesProperties>(part.DataSourcesProps).DataSources;
+            var name = WebHelper.Deserialize<CollectionProperties>(part.CollectionProps).Name ?? part.Title;
+            var items = new XElement(Cxml + "Items", new XAttribute("ImgBase", "CxmlGenerator.dzc"));
+            foreach (var source in sources.Where(s => s.DataSourceType == SourceType.SharePointList))
+                foreach (SPListItem item in web.Lists[source.ListName].Items)
+                    items.Add(new XElement(Cxml + "Item", new XAttribute("Id", items.Elements().Count()), new XAttribute("Name", item.Title ?? ""),
+                        new XAttribute("Href", web.Url + "/" + item.Url),
+                        new XElement(Cxml + "Facets", facets.Where(f => item[f.Name] != null).Select(f =>
+                            new XElement(Cxml + "Facet", new XAttribute("Name", f.Name), new XElement(Cxml + Type(f.FacetType), new XAttribute("Value", Value(item[f.Name], f.FacetType))))))));
+            return new XDocument(new XElement(Cxml + "Collection", new XAttribute("Name", name ?? ""), new XAttribute("SchemaVersion", "1.0"),
+                new XElement(Cxml + "FacetCategories", facets.Select(f => new XElement(Cxml + "FacetCategory", new XAttribute("Name", f.Name), new XAttribute("Type", Type(f.FacetType)),
+                    new XAttribute("Format", f.DisplayFormat ?? ""), new XAttribute("IsFilterVisible", f.IsShowInFacetPane), new XAttribute("IsMetaDataVisible", f.IsShowInInfoPane),
+                    new XAttribute("IsWordWheelVisible", f.IsTextFilter)))),
+                items));
+        }
+
+        private static string Type(FacetType type)
+        {
+            return type == FacetType.Number ? "Number" : type == FacetType.DateTime ? "DateTime" : type == FacetType.Link ? "Link" : type == FacetType.LongString ? "LongString" : "String";
+        }
+
+        private static string Value(object value, FacetType type)
+        {
+            return type == FacetType.DateTime && value is DateTime ? ((DateTime)value).ToString("s") : Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>An empty Deep Zoom collection or image description (the collection names no images).</summary>
+        internal static void ServeDeepZoom(HttpContext context, string xml)
+        {
+            context.Response.ContentType = "text/xml";
+            context.Response.Write(xml);
+        }
+    }
+
+    public class DzcHandler : IHttpHandler
+    {
+        public bool IsReusable { get { return true; } }
+        public void ProcessRequest(HttpContext context)
+        {
+            PivotHttpHandlers.ServeDeepZoom(context, "<Collection MaxLevel=\"8\" TileSize=\"256\" Format=\"jpg\" xmlns=\"http://schemas.microsoft.com/deepzoom/2008\"><Items /></Collection>");
+        }
+    }
+
+    public class DziHandler : IHttpHandler
+    {
+        public bool IsReusable { get { return true; } }
+        public void ProcessRequest(HttpContext context)
+        {
+            PivotHttpHandlers.ServeDeepZoom(context, "<Image TileSize=\"256\" Overlap=\"0\" Format=\"jpg\" xmlns=\"http://schemas.microsoft.com/deepzoom/2008\"><Size Width=\"1\" Height=\"1\" /></Image>");
+        }
+    }
+
+    /// <summary>A tile of an item image: a blank placeholder (1x1 JPEG).</summary>
+    public class DeepZoomImageHandler : IHttpHandler
+    {
+        public bool IsReusable { get { return true; } }
+        public void ProcessRequest(HttpContext context)
+        {
+            using (var bitmap = new System.Drawing.Bitmap(1, 1))
+            {
+                context.Response.ContentType = "image/jpeg";
+                bitmap.Save(context.Response.OutputStream, System.Drawing.Imaging.ImageFormat.Jpeg);
+            }
+        }
+    }
+
+    public class ImageTileHandler : DeepZoomImageHandler { }
+}
