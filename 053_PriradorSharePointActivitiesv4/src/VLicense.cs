@@ -14,7 +14,9 @@ namespace Prirador.SharePoint.Activities.v4
 		public bool CheckLicense( out string message )
 		{
 			SecureLicense license = null;
-			license = LicenseManager.Validate( typeof( VLicense ), this ) as SecureLicense;
+			// A refused licence throws; it is the expired case below.
+			try { license = LicenseManager.Validate( typeof( VLicense ), this ) as SecureLicense; }
+			catch ( Exception e ) { Helper.TraceProvider.WriteTrace( e.Message ); }
 
 			bool result = false;
 
@@ -26,7 +28,7 @@ namespace Prirador.SharePoint.Activities.v4
 			{
 				if ( license.IsTrial )
 				{
-					var timeRemaining = license.GetTimeMonitor().TimeRemaining;
+					var timeRemaining = license.GetFirstTimeLimit().RemainingTime;
 					// Shows whole days while at least one day remains, otherwise hours, for
 					// example a remaining span of 0 days 5 hours reads "5 hours".
 					string timeValue = ( timeRemaining.Days != 0 ) ? string.Format( "{0} days", timeRemaining.Days ) : string.Format( "{0} hours", timeRemaining.Hours );

@@ -69,15 +69,16 @@ namespace WeatherServer
             {
                 Func<string, object> degrees = name => fahrenheit ? (int)place.Attribute(name) * 9 / 5 + 32 : (int)place.Attribute(name);
                 var weather = new XElement("weather", new XAttribute("weatherlocationcode", place.Attribute("code").Value), new XAttribute("weatherlocationname", place.Attribute("name").Value),
-                    place.Attribute("long"), place.Attribute("lat"), place.Attribute("timezone"), new XAttribute("provider", "Stand-in"), new XAttribute("url", Url));
+                    place.Attribute("long"), place.Attribute("lat"), place.Attribute("timezone"), new XAttribute("provider", "Stand-in"), new XAttribute("attribution", "Stand-in"), new XAttribute("attribution2", "Stand-in"), new XAttribute("url", Url));
                 answer.Add(weather);
                 if (search != null) continue;
                 var today = DateTime.UtcNow.Date;
                 weather.Add(new XElement("current", new XAttribute("temperature", degrees("temperature")), place.Attribute("skycode"), place.Attribute("skytext"),
-                    new XAttribute("date", today.ToString("yyyy-MM-dd")), new XAttribute("day", today.DayOfWeek), new XAttribute("observationpoint", place.Attribute("name").Value), new XAttribute("feelslike", degrees("temperature"))));
+                    new XAttribute("date", today.ToString("yyyy-MM-dd")), new XAttribute("day", today.DayOfWeek), new XAttribute("observationpoint", place.Attribute("name").Value), new XAttribute("feelslike", degrees("temperature")),
+                    place.Attribute("humidity"), place.Attribute("windspeed"), place.Attribute("winddisplay")));
                 for (var i = 0; i < 5; i++)
                     weather.Add(new XElement("forecast", new XAttribute("low", degrees("low")), new XAttribute("high", degrees("high")), new XAttribute("skycodeday", place.Attribute("skycode").Value),
-                        new XAttribute("skytextday", place.Attribute("skytext").Value), new XAttribute("date", today.AddDays(i).ToString("yyyy-MM-dd")), new XAttribute("day", today.AddDays(i).DayOfWeek)));
+                        new XAttribute("skytextday", place.Attribute("skytext").Value), new XAttribute("date", today.AddDays(i).ToString("yyyy-MM-dd")), new XAttribute("day", today.AddDays(i).DayOfWeek), place.Attribute("precip")));
             }
             return answer.ToString();
         }

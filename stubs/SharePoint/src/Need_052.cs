@@ -257,7 +257,8 @@ namespace Microsoft.SharePoint
         /// <summary>The file at this URL (server-relative, or relative to the web) in one of the web's lists.</summary>
         public SPFile GetFile(string url)
         {
-            var path = url.Split('?')[0].TrimStart('/');
+            Uri absolute;
+            var path = (Uri.TryCreate(url, UriKind.Absolute, out absolute) && absolute.Scheme.StartsWith("http") ? absolute.AbsolutePath : url.Split('?')[0]).TrimStart('/');
             var file = Lists.SelectMany(l => l.Items).Where(i => i.File != null).Select(i => i.File)
                 .FirstOrDefault(f => string.Equals(f.ServerRelativeUrl.TrimStart('/'), path, StringComparison.OrdinalIgnoreCase) || string.Equals(f.Url, path, StringComparison.OrdinalIgnoreCase));
             return file ?? new SPFile(null, path.Substring(path.LastIndexOf('/') + 1), new byte[0]) { PageWeb = this, PagePath = path };

@@ -905,13 +905,13 @@ namespace Prirador.SocialAggregator
                     if (_isRss20Node)
                     {
                         var method = typeof(Rss20FeedFormatter).GetMethod("DateFromString", BindingFlags.NonPublic | BindingFlags.Static);
-                        method.Invoke(null, new object[] { str, this });
+                        method?.Invoke(null, new object[] { str, this });
                     }
 
                     if (_isAtom10Node)
                     {
                         var method = typeof(Atom10FeedFormatter).GetMethod("DateFromString", BindingFlags.NonPublic | BindingFlags.Instance);
-                        method.Invoke(new Atom10FeedFormatter(), new object[] { str, this });
+                        method?.Invoke(new Atom10FeedFormatter(), new object[] { str, this });
                     }
                 }
                 catch (TargetInvocationException)

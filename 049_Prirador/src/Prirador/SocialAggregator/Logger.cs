@@ -16,7 +16,7 @@ namespace Prirador.SocialAggregator
         {
             try
             {
-                uint appId = TracingEventProvider.PackFourCc("vssa");
+                uint appId = 0; // was TracingEventProvider.PackFourCc("vssa"): Mono cannot load TracingEventProvider (no EventProvider), so naming it fails the method
                 SPDiagnosticsService.Local.WriteTrace(
                     appId, 
                     new SPDiagnosticsCategory("SocAgg", TraceSeverity.Monitorable, EventSeverity.Error), 

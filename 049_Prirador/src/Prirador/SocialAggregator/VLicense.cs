@@ -10,7 +10,7 @@ using System.ComponentModel;
 
 namespace Prirador.SocialAggregator
 {
-    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseProvider))]
+    [LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
     public class VLicense
     {
         private readonly string _PRODUCTNAME = "Prirador Social Aggregator";
@@ -60,11 +60,11 @@ namespace Prirador.SocialAggregator
             }
             else
             {
-                if (securedLicense.IsActivated || securedLicense.HasCustomSerial) return true;
+                if (securedLicense.IsActivated || securedLicense.IsUnlocked) return true;
 
-                if (securedLicense.HasTrialLimit)
+                if (securedLicense.IsTrial)
                 {
-                    TimeSpan remaining = securedLicense.GetTimeRemaining().Remaining;
+                    TimeSpan remaining = securedLicense.GetFirstTimeLimit().RemainingTime;
                     var validity = remaining.Days == 0
                         ? remaining.Hours.ToString() + " hours"
                         : remaining.Days.ToString() + " days";

@@ -60,10 +60,10 @@ namespace Prirador.SharePoint.ADConfigFeature
             {
 				if (((SecureLicense)_bcWebPart.License).IsTrial)
 				{
-					LicenseInfo trialLicense = ((SecureLicense)_bcWebPart.License).GetLicenseInfo();
+					TimeLimitMonitor trialLicense = ((SecureLicense)_bcWebPart.License).GetFirstTimeLimit();
 					strHTML = strHTML + String.Format("<div style='padding:7px;'>{0}</div>",
 						String.Format(LicenseHelper.GetLocalizedResource("AboutLicenseActivated"),
-						DateTime.Now.AddTicks(trialLicense.DateLimit.Ticks).ToShortDateString()));
+						DateTime.Now.AddTicks(trialLicense.RemainingTime.Ticks).ToShortDateString()));
 				}
 				else
 				{

@@ -36,6 +36,8 @@ namespace Prirador.SharePoint.ADConfigFeature
             }
             else
             {
+                WriteEtw(); // in a method of its own: Mono cannot load TraceEventProvider, so no method that names it runs there
+                void WriteEtw() {
                 using (TraceEventProvider l_oEventProvider = new TraceEventProvider())
                 {
                     l_oEventProvider.WriteTrace(TraceEventProvider.HashCategory("vdum"),
@@ -45,6 +47,7 @@ namespace Prirador.SharePoint.ADConfigFeature
                         "Web Parts",
                         message
                         );
+                }
                 }
             }
         }

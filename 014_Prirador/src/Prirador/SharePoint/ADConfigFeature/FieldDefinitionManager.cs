@@ -867,7 +867,7 @@ namespace Prirador.SharePoint.ADConfigFeature
                 SPFieldChoice choiceField = CoreProfileList.Fields.GetField("TabName") as SPFieldChoice;
                 if (choiceField != null)
                 {
-                    return choiceField.Choices;
+                    StringCollection tabs = new StringCollection(); tabs.AddRange(choiceField.Choices.ToArray()); return tabs;
                 }
             }
             return null;

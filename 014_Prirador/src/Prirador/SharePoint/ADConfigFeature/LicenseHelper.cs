@@ -19,14 +19,14 @@ namespace Prirador.SharePoint.ADConfigFeature
         internal static bool IsTrialLicense()
         {
             SecureLicense decoded = null;
-            bg requestInfo = new bg();
+            LicenseValidationRequestInfo requestInfo = new LicenseValidationRequestInfo();
             try
             {
                 // Validation runs with elevated privileges so it does not depend on the current
                 // user's rights.
                 SPSecurity.RunWithElevatedPrivileges(delegate()
                 {
-                    decoded = ഔ.Validate(null, typeof(BaseWebPart), requestInfo);
+                    decoded = SecureLicenseManager.Validate(null, typeof(BaseWebPart), requestInfo);
                 });
             }
             catch

@@ -1499,7 +1499,7 @@ namespace Prirador.SharePoint.ADConfigFeature
             sb = sb.Append("(&(objectCategory=Person)(objectClass=user)");
             if (!ShowInactiveUsers)
             {
-                sb = sb.Append("(!UserAccountControl:1.2.840.113556.1.4.803:=2)");
+                sb = sb.Append("(!(UserAccountControl:1.2.840.113556.1.4.803:=2))");
             }                
             sb = sb.Append(")");
             
@@ -1579,7 +1579,7 @@ namespace Prirador.SharePoint.ADConfigFeature
                             TreeNode tn = new TreeNode("&nbsp;" + (!string.IsNullOrEmpty(displayName) ? displayName : foundEntry.Properties["sAMAccountName"].Value.ToString()), foundEntry.Properties["sAMAccountName"].Value.ToString());
                             tn.ImageUrl = SPContext.Current.Web.Url + "/_layouts/15/images/ADConfigFeature/user.png";
                             tn.ImageToolTip = "User";
-                            if (foundEntry.Properties["UserAccountControl"] != null && foundEntry.Properties["UserAccountControl"].Value != null && ((int)foundEntry.Properties["UserAccountControl"].Value & 2) > 0)
+                            if (foundEntry.Properties["UserAccountControl"] != null && foundEntry.Properties["UserAccountControl"].Value != null && (Convert.ToInt32(foundEntry.Properties["UserAccountControl"].Value) & 2) > 0)
                             {
                                 if (!ShowInactiveUsers)
                                 {
@@ -1725,7 +1725,7 @@ namespace Prirador.SharePoint.ADConfigFeature
                             tn.NavigateUrl = string.Empty;
                             tn.ImageUrl = SPContext.Current.Web.Url + "/_layouts/15/images/ADConfigFeature/user.png";
                             tn.ImageToolTip = "User";
-                            if (de.Properties["UserAccountControl"] != null && de.Properties["UserAccountControl"].Value != null && ((int)de.Properties["UserAccountControl"].Value & 2) > 0)
+                            if (de.Properties["UserAccountControl"] != null && de.Properties["UserAccountControl"].Value != null && (Convert.ToInt32(de.Properties["UserAccountControl"].Value) & 2) > 0)
                             {
                                 if (!ShowInactiveUsers)
                                 {
@@ -1837,7 +1837,7 @@ namespace Prirador.SharePoint.ADConfigFeature
                 sb = sb.Append("(&(objectCategory=Person)(objectClass=user)");
                 if (!ShowInactiveUsers)
                 {
-                    sb = sb.Append("(!UserAccountControl:1.2.840.113556.1.4.803:=2)");
+                    sb = sb.Append("(!(UserAccountControl:1.2.840.113556.1.4.803:=2))");
                 }
                 sb = sb.Append(")");
 
@@ -1928,7 +1928,7 @@ namespace Prirador.SharePoint.ADConfigFeature
                 sb = sb.Append("(&(objectCategory=Person)(objectClass=user)");
                 if (!ShowInactiveUsers)
                 {
-                    sb = sb.Append("(!UserAccountControl:1.2.840.113556.1.4.803:=2)");
+                    sb = sb.Append("(!(UserAccountControl:1.2.840.113556.1.4.803:=2))");
                 }
                 sb = sb.Append(")");
 

@@ -52,7 +52,7 @@ namespace Prirador.SharePoint.ADConfigFeature
                                 StringBuilder strFilter = new StringBuilder();
                                 strFilter = strFilter.Append("(&(objectCategory=Person)(objectClass=user)");
                                 if (!webPart.ShowInactiveUsers)
-                                    strFilter = strFilter.Append("(!UserAccountControl:1.2.840.113556.1.4.803:=2)");
+                                    strFilter = strFilter.Append("(!(UserAccountControl:1.2.840.113556.1.4.803:=2))");
                                 bool searchFieldExists = false;
                                 DataTable tbl = FieldDefinitionManager.GetFieldDefinitions(webPart.CurrentFieldset);
                                 if (tbl == null)
@@ -122,7 +122,7 @@ namespace Prirador.SharePoint.ADConfigFeature
                                             bool isActive = true;
                                             if (de.Properties["UserAccountControl"] != null && de.Properties["UserAccountControl"].Value != null)
                                             {
-                                                if (((int)de.Properties["UserAccountControl"].Value & 0x202) == 0x202)
+                                                if ((Convert.ToInt32(de.Properties["UserAccountControl"].Value) & 0x202) == 0x202)
                                                 {
                                                     isActive = false;
                                                 }

@@ -8,7 +8,7 @@ using Microsoft.SharePoint;
 
 namespace Prirador.SharePoint.ADConfigFeature
 {
-	[LicenseProvider(typeof(ZaltaVex.Licensing.v3.ഔ))]
+	[LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
 	public class VLicense
 	{
 		/// <summary>

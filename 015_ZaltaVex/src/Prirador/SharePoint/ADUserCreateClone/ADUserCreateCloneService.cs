@@ -191,7 +191,7 @@ namespace Prirador.SharePoint.ADUserCreateClone
 			bool b = false;
 
 			ZaltaVex.Licensing.v3.SecureLicense l = null;
-			ZaltaVex.Licensing.v3.CompatibleLicenseRequest request = new ZaltaVex.Licensing.v3.CompatibleLicenseRequest();
+			ZaltaVex.Licensing.v3.LicenseValidationRequestInfo request = new ZaltaVex.Licensing.v3.LicenseValidationRequestInfo();
 			try
 			{
 				if (del == null)
@@ -200,7 +200,7 @@ namespace Prirador.SharePoint.ADUserCreateClone
 					{
 						// Validation runs under elevated privileges, and the delegate captures the
 						// result in l.
-						l = ZaltaVex.Licensing.v3.LicenseLocks.Validate(null, typeof(BaseWebPart), request);
+						l = ZaltaVex.Licensing.v3.SecureLicenseManager.Validate(null, typeof(BaseWebPart), request);
 					};
 				}
 				SPSecurity.RunWithElevatedPrivileges(del);
@@ -211,7 +211,7 @@ namespace Prirador.SharePoint.ADUserCreateClone
 			}
 
 			if(l != null)
-				b = l.HasActiveFeatures;
+				b = l.IsTrial;
 
 			return b;
 		}
@@ -251,7 +251,7 @@ namespace Prirador.SharePoint.ADUserCreateClone
 		#endregion
 	}
 
-	[System.ComponentModel.LicenseProvider(typeof(ZaltaVex.Licensing.v3.LicenseLocks))]
+	[System.ComponentModel.LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
 	public class VLicense
 	{
 		/// <summary>
@@ -283,7 +283,7 @@ namespace Prirador.SharePoint.ADUserCreateClone
 			}
 			// A banner appears when the license is missing, or when HasActiveFeatures is true; the
 			// second case is what shows the trial text.
-			if (((isNull) || (((ZaltaVex.Licensing.v3.SecureLicense)lcb.License).HasActiveFeatures))) 
+			if (((isNull) || (((ZaltaVex.Licensing.v3.SecureLicense)lcb.License).IsTrial))) 
 			{
 				System.Web.UI.HtmlControls.HtmlGenericControl div = null;
 				// The banner div is reused when it already exists, so repeated calls never stack

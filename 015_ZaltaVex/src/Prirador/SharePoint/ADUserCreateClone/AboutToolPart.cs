@@ -46,13 +46,13 @@ namespace Prirador.SharePoint.ADUserCreateClone
             Localization.CheckLicense(_webPart, false);
             if (_webPart.License != null)
             {
-                ZaltaVex.Licensing.v3.TrialPeriod period;
+                ZaltaVex.Licensing.v3.TimeLimitMonitor period;
                 if (((ZaltaVex.Licensing.v3.SecureLicense)_webPart.License).IsTrial)
                 {
                     // The displayed end date is today plus period.Span.
-                    period = ((ZaltaVex.Licensing.v3.SecureLicense)_webPart.License).TrialPeriod();
+                    period = ((ZaltaVex.Licensing.v3.SecureLicense)_webPart.License).GetFirstTimeLimit();
                     text += string.Format("<div style='padding:7px;'>{0}</div>",
-                       string.Format(Localization.GetLocalizedString("AboutLicenseActivated"), DateTime.Now.AddTicks(period.Span.Ticks).ToShortDateString()));
+                       string.Format(Localization.GetLocalizedString("AboutLicenseActivated"), DateTime.Now.AddTicks(period.RemainingTime.Ticks).ToShortDateString()));
                 }
                 else
                 {

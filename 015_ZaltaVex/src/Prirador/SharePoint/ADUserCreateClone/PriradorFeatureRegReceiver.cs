@@ -27,8 +27,8 @@ namespace Prirador.SharePoint.ADUserCreateClone
             doc.XmlResolver = null;
             doc.Load(rootdir);
 
-            LicenseManager lm = new LicenseManager();
-            lm.AddProduct(doc.OuterXml);
+            ProductRegistration lm = new ProductRegistration();
+            lm.AddProducts(doc.OuterXml);
         }
 
 
@@ -43,8 +43,8 @@ namespace Prirador.SharePoint.ADUserCreateClone
             doc.XmlResolver = null;
             doc.Load(rootdir);
 
-            LicenseManager lm = new LicenseManager();
-            lm.RemoveProduct(doc.OuterXml);
+            ProductRegistration lm = new ProductRegistration();
+            lm.RemoveProducts(doc.OuterXml);
         }
     }
 }

@@ -8,7 +8,6 @@ using Microsoft.SharePoint.WebControls;
 using ICSharpCode.SharpZipLib.Zip;
 using System.IO;
 using Prirador.SharePoint;
-using Prirador.Entities;
 using Prirador.Helpers;
 using Microsoft.SharePoint.Administration;
 

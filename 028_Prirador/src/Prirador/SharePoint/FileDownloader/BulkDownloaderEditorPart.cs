@@ -28,6 +28,10 @@ namespace Prirador.SharePoint.FileDownloader
 
 		#region Override Properties
 
+        // Set by FileDownloaderWebPart (its editor, FileDownloaderWebPartEditor, is this class).
+        internal bool ShowOnlyLibraries { get; set; }
+        internal bool UseFullMode { get; set; }
+
 		#endregion
 
 		#region Override Methods

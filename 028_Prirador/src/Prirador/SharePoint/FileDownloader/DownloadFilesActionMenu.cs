@@ -33,8 +33,8 @@ namespace Prirador.SharePoint.FileDownloader
             string url = HttpContext.Current.Request.Url.ToString();
             MenuItemTemplate child = new MenuItemTemplate {
                 ID = "FileDownloader",
-                Text = Helpers.ResourceHelper.GetLocalizedString("DownloadMenuItem_Text"),
-                Description = Helpers.ResourceHelper.GetLocalizedString("DownloadMenuItem_Description"),
+                Text = Prirador.Helpers.ResourceHelper.GetLocalizedString("DownloadMenuItem_Text"),
+                Description = Prirador.Helpers.ResourceHelper.GetLocalizedString("DownloadMenuItem_Description"),
                 ImageUrl = "/_layouts/15/images/Prirador.SharePoint.FileDownloader/FileDownloader.png"
             };
             // UI version 3 navigates to the download page directly; other versions open it in a

@@ -109,9 +109,9 @@ namespace Prirador.SharePoint.FileDownloader
 						{
 							// Only IsPreserveFolders is copied from the stored config item. A null
 							// item leaves the JSON value as it was.
-							using (var configManager = new ConfigManager(Config.ListId, site, web.ID.ToString()))
+							using (var configManager = new Configuration.Configuration(Config.ListId, site, web.ID.ToString()))
 							{
-								ConfigItem configItem = configManager.GetConfigItem();
+								ConfigItem configItem = configManager.Get();
 								if (configItem != null)
 								{
 									Config.IsPreserveFolders = configItem.IsPreserveFolders;

@@ -4,10 +4,7 @@ using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint.WebPartPages;
 using System;
 using System.Web.UI.WebControls;
-using Prirador.Components;
-using Prirador.Entities;
 using Prirador.Helpers;
-using Prirador.SharePoint.FileDownloader.ZaltaVex.Licensing.v3;
 
 namespace Prirador.SharePoint.FileDownloader
 {
@@ -29,8 +26,7 @@ namespace Prirador.SharePoint.FileDownloader
             bool blnReturn = false;
             // Built outside the elevated delegate so the delegate captures an already-initialised
             // settings object.
-            LicenseManager oVLMSettings = new LicenseManager();
-            oVLMSettings.Initialize = true;
+            LicenseValidationRequestInfo oVLMSettings = new LicenseValidationRequestInfo();
 
             try
             {
@@ -43,7 +39,7 @@ namespace Prirador.SharePoint.FileDownloader
                     codeToElevate = new SPSecurity.CodeToRunElevated(
                         delegate()
                         {
-                            lcb.LicenseState = LicenseValidator.Validate(lcb, typeof(LicensePartBase), oVLMSettings);
+                            lcb.LicenseState = SecureLicenseManager.Validate(lcb, typeof(LicensePartBase), oVLMSettings);
                         });
 
                 // Validation runs under elevated privileges, so its outcome does not depend on the
@@ -65,7 +61,7 @@ namespace Prirador.SharePoint.FileDownloader
 
             // The cast assumes Validate returns a SecureLicense; any other non-null type would
             // throw here.
-            if (regstatus || ((SecureLicense)lcb.LicenseState).EXPIRED)
+            if (regstatus || ((SecureLicense)lcb.LicenseState).IsTrial)
             {
                 String strShow = "Your License of Prirador Bulk File Download Web Part is expired.<br />" +
                     "Please visit <a href='http://www.vendor.example/' target='_blank' style='color:red;font-weight:bold;'>http://www.vendor.example/" +

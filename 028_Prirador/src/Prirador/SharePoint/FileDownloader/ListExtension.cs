@@ -19,7 +19,7 @@ namespace Prirador.SharePoint.FileDownloader
 				case SPListTemplateType.DocumentLibrary:
 				case SPListTemplateType.PictureLibrary:
 				case SPListTemplateType.WebPageLibrary:
-				case SPListTemplateType.MySiteDocumentLibrary:
+				case (SPListTemplateType)700: // MySiteDocumentLibrary
 					return true;
 				default: return false;
 			}
@@ -43,7 +43,7 @@ namespace Prirador.SharePoint.FileDownloader
 			switch (list.BaseTemplate)
 			{
 				case SPListTemplateType.Events:
-				case SPListTemplateType.Holidays:
+				case (SPListTemplateType)421: // Holidays
 					return true;
 				default: return false;
 			}

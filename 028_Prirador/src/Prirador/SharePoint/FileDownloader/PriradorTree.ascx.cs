@@ -114,7 +114,7 @@ namespace Prirador.SharePoint.FileDownloader
             this.TreeContent();
             if (isDataBinding)
             {
-                Helpers.SharePointUtilities.CheckTreeNodes(this.treeViewSource, this.SelectedItems);
+                Prirador.Helpers.SharePointUtilities.CheckTreeNodes(this.treeViewSource, this.SelectedItems);
             }
         }
 
@@ -183,7 +183,7 @@ namespace Prirador.SharePoint.FileDownloader
             TreeNode secondGroupNode = null;
             int firstGroupCount = 0;
             int secondGroupCount = 0;
-            string localizedString = Helpers.ResourceHelper.GetLocalizedString("Msg_NoTitle");
+            string localizedString = Prirador.Helpers.ResourceHelper.GetLocalizedString("Msg_NoTitle");
             using (new SPMonitoredScope("Prirador - For loop"))
             {
                 for (int i = 0; i < items.Count; i++)

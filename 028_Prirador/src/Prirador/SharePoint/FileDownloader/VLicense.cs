@@ -12,7 +12,7 @@ namespace Prirador.SharePoint.FileDownloader
 	/// <summary>
 	/// This attribute makes LicenseManager.Validate use the secure licence provider for this type.
 	/// </summary>
-	[LicenseProvider(typeof(SecureLicenseProvider))]
+	[LicenseProvider(typeof(SecureLicenseManager))]
 	public class VLicense
 	{
 		#region License Validation
@@ -47,7 +47,7 @@ namespace Prirador.SharePoint.FileDownloader
 			{
 				// A validation failure is only logged. The null licence then falls through to the
 				// built-in trial check.
-				PriradorTraceProvider.LogWarning(ex.Message);
+				PriradorTraceProvider.WriteLicensingTrace(ex.Message);
 			}
 			bool upgrade = (lic != null);
 			String licErrorMsg = String.Empty;
@@ -77,7 +77,7 @@ namespace Prirador.SharePoint.FileDownloader
 				{
 					// The same days-or-hours formatting is applied to the licence's remaining
 					// tolerance.
-					TimeSpan ts = lic.GetTimeRemaining().RemainingTolerance;
+					TimeSpan ts = lic.GetFirstTimeLimit().RemainingTime;
 					string s3 = ((int)ts.Days == 0 ? ((int)ts.Hours).ToString() + " hours" : ((int)ts.Days).ToString() + " days");
 					licErrorMsg = string.Format(trialWarning, dy, s3);
 				}
@@ -112,7 +112,7 @@ namespace Prirador.SharePoint.FileDownloader
 			}
 			catch (System.Exception ex)
 			{
-				PriradorTraceProvider.LogWarning(ex.Message);
+				PriradorTraceProvider.WriteLicensingTrace(ex.Message);
 			}
 			return lic;
 		}
@@ -147,7 +147,7 @@ namespace Prirador.SharePoint.FileDownloader
 					return Tuple.Create(true, "");
 				else if (lic.IsTrial)
 				{
-					TimeSpan ts = lic.GetTimeRemaining().RemainingTolerance;
+					TimeSpan ts = lic.GetFirstTimeLimit().RemainingTime;
 					string s3 = ((int)ts.Days == 0 ? ((int)ts.Hours).ToString() + " hours" : ((int)ts.Days).ToString() + " days");
 					licErrorMsg = string.Format(trialWarning, dy, s3);
 				}

@@ -4,7 +4,6 @@ using System;
 using System.IO;
 using System.Web;
 using Prirador.SharePoint.FileDownloader.Archive;
-using Prirador.SharePoint.FileDownloader.Extensions;
 using Prirador.SharePoint.FileDownloader.Helpers;
 using Prirador.SharePoint.FileDownloader.HttpHandler;
 using Prirador.SharePoint.FileDownloader.Configuration;

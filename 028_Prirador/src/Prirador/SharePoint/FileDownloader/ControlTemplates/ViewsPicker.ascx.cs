@@ -43,10 +43,10 @@ namespace Prirador.SharePoint.FileDownloader.ControlTemplates
 				if (!string.IsNullOrEmpty(vfd_hfViews.Value))
 				{
 					var views = vfd_hfViews.Value.Split(',');
-					foreach (var field in views)
+					foreach (var @field in views)
 					{
-						if (!string.IsNullOrEmpty(field))
-							retval.Add(field);
+						if (!string.IsNullOrEmpty(@field))
+							retval.Add(@field);
 					}
 				}
 

@@ -41,11 +41,11 @@ namespace Prirador.SharePoint.FileDownloader.ControlTemplates
                 if (!string.IsNullOrEmpty(this.vfd_hfFields.Value))
                 {
                     string[] fields = this.vfd_hfFields.Value.Split(',');
-                    foreach (string field in fields)
+                    foreach (string @field in fields)
                     {
-                        if (!string.IsNullOrEmpty(field))
+                        if (!string.IsNullOrEmpty(@field))
                         {
-                            retval.Add(field);
+                            retval.Add(@field);
                         }
                     }
                 }

@@ -39,7 +39,7 @@ namespace Prirador.SharePoint.FileDownloader.HttpHandler
 			}
 			catch (Exception ex)
 			{
-				TraceProvider.LogException(ex);
+				TraceProvider.LogError(ex);
 				ResponseError(ex.Message);
 			}
 		}

@@ -112,11 +112,11 @@ namespace Prirador.SharePoint.FileDownloader.Pages
             SPWeb web = SPContext.Current.Web;
             // The storage is scoped to this list and web and is disposed once the control is
             // configured.
-            using (ConfigurationStorage _configurationStorage = new ConfigurationStorage(ID, site, web.ID.ToString()))
+            using (Configuration.Configuration _configurationStorage = new Configuration.Configuration(ID, site, web.ID.ToString()))
             {
                 // Without saved settings a default ConfigItem is used, so JSConfig never gets a
                 // null config.
-                ConfigItem _webPartConfig = _configurationStorage.GetPortalConfig() ?? new ConfigItem();
+                ConfigItem _webPartConfig = _configurationStorage.Get() ?? new ConfigItem();
                 // Throws if the List parameter is missing or is not a valid Guid.
                 List list = web.Lists[new Guid(ID)];
                 bool isList = list.BaseType != Microsoft.SharePoint.SPBaseType.DocumentLibrary;

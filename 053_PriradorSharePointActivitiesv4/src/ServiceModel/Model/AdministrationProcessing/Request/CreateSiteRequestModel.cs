@@ -2,7 +2,6 @@
 
 using System.Runtime.Serialization;
 using Prirador.SharePoint.Activities.v4.Helper;
-using Prirador.SharePoint.Activities.v4.Properties;
 
 #endregion
 

@@ -3,7 +3,6 @@
 using System.Collections.ObjectModel;
 using System.Runtime.Serialization;
 using Prirador.SharePoint.Activities.v4.Helper;
-using Prirador.SharePoint.Activities.v4.Properties;
 
 #endregion
 

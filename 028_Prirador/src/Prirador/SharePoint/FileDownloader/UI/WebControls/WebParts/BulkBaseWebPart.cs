@@ -5,7 +5,6 @@ using Microsoft.SharePoint;
 using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint.WebPartPages;
 
-using Prirador.Components;
 
 namespace Prirador.SharePoint.FileDownloader.UI.WebControls.WebParts
 {
@@ -134,7 +133,7 @@ namespace Prirador.SharePoint.FileDownloader.UI.WebControls.WebParts
             get { return true; }
         }
 
-        internal virtual void ReservedHook()
+        internal virtual void RenderContents()
         {
         }
     }

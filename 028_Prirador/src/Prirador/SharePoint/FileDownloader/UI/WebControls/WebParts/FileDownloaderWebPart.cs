@@ -4,7 +4,6 @@ using System.Web.UI;
 using System.Web.UI.WebControls.WebParts;
 using Prirador.Helpers;
 using Prirador.SharePoint.FilterExpression;
-using Prirador.SharePoint.FileDownloader.UI.WebControls.WebParts.Editors;
 using System.Collections.Generic;
 using System.Web.UI.WebControls;
 using System.Web.UI.HtmlControls;
@@ -95,7 +94,7 @@ namespace Prirador.SharePoint.FileDownloader.UI.WebControls.WebParts
             List<EditorPart> editorCollection = new List<EditorPart>();
             // The editor ID is derived from this part's ID, so two web parts on one page get
             // distinct editors.
-            FileDownloaderWebPartEditor editor = new FileDownloaderWebPartEditor(this.ID + "EDataSource", "Data source");
+            BulkDownloaderEditorPart editor = new BulkDownloaderEditorPart(this.ID + "EDataSource", "Data source");
             editor.ShowOnlyLibraries = ShowOnlyLibrariesInEditToolPart;
             editor.UseFullMode = true;
             editor.CollapseState = PartChromeState.Normal;
@@ -131,8 +130,8 @@ namespace Prirador.SharePoint.FileDownloader.UI.WebControls.WebParts
 
             // The folder ID is passed to IsListExists and the list ID to IsListItemExists;
             // rendering stops unless both checks pass.
-            var listExists = Prirador.Helpers.FileDownloaderHelper.IsListExists(ActualSourceSiteUrl, SourceFolderId);
-            var listItemExists = Prirador.Helpers.FileDownloaderHelper.IsListItemExists(ActualSourceSiteUrl, SourceListId);
+            var listExists = Prirador.Helpers.FileDownloaderHelper.IsListExists(ActualSourceSiteUrl, SourceListId);
+            var listItemExists = Prirador.Helpers.FileDownloaderHelper.IsListItemExists(ActualSourceSiteUrl, SourceFolderId);
 
             if (!listExists || !listItemExists)
             {
@@ -157,7 +156,7 @@ namespace Prirador.SharePoint.FileDownloader.UI.WebControls.WebParts
             }
 
             //load control
-            Prirador.SharePoint.FileDownloader.UI.WebControls.WebParts.BulkDownloaderControl documentTemplateControl = (BulkDownloaderControl)Page.LoadControl(_controlToLoad);
+            Prirador.SharePoint.FileDownloader.BulkDownloaderControl documentTemplateControl = (BulkDownloaderControl)Page.LoadControl(_controlToLoad);
 
             documentTemplateControl.ID = "vtc";
 

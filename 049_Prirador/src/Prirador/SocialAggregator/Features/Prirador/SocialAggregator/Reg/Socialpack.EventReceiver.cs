@@ -28,8 +28,8 @@ namespace Prirador.SocialAggregator.Features.Prirador.SocialAggregator.Reg
 
 			xDoc.Load(productFile);
 			
-            LicenseRegistrar licensingService = new LicenseRegistrar();
-            licensingService.RegisterNewProducts(xDoc.OuterXml);
+            ProductRegistration licensingService = new ProductRegistration();
+            licensingService.AddProducts(xDoc.OuterXml);
 
 		}
 
@@ -41,7 +41,7 @@ namespace Prirador.SocialAggregator.Features.Prirador.SocialAggregator.Reg
 			System.Xml.XmlDocument xDoc = new System.Xml.XmlDocument();
 			xDoc.Load(productFile);
 			
-            LicenseRegistrar licensingService = new LicenseRegistrar();
+            ProductRegistration licensingService = new ProductRegistration();
             licensingService.RemoveProducts(xDoc.OuterXml);
 
 

@@ -24,8 +24,8 @@ namespace Prirador.SharePoint.FileDownloader.Features.Prirador.Download.Reg
             string p = System.IO.Path.Combine(properties.Definition.RootDirectory, @"Products\Products.xml");
             XmlDocument xml = new XmlDocument();
             xml.Load(p);
-            global::Prirador.Licensing.Registration.Registrator reg = new global::Prirador.Licensing.Registration.Registrator();
-            reg.Register(xml.OuterXml);
+            global::Prirador.Licensing.Registration.ProductRegistration reg = new global::Prirador.Licensing.Registration.ProductRegistration();
+            reg.AddProducts(xml.OuterXml);
             // Runs after registration, so a failed copy throws with the product already
             // registered.
             CopySPCoreLibraryIfNeed();
@@ -38,8 +38,8 @@ namespace Prirador.SharePoint.FileDownloader.Features.Prirador.Download.Reg
             string p = System.IO.Path.Combine(properties.Definition.RootDirectory, @"Products\Products.xml");
             XmlDocument xml = new XmlDocument();
             xml.Load(p);
-            global::Prirador.Licensing.Registration.Registrator reg = new global::Prirador.Licensing.Registration.Registrator();
-            reg.UnRegister(xml.OuterXml);
+            global::Prirador.Licensing.Registration.ProductRegistration reg = new global::Prirador.Licensing.Registration.ProductRegistration();
+            reg.RemoveProducts(xml.OuterXml);
         }
 
         private void CopySPCoreLibraryIfNeed()

@@ -540,7 +540,7 @@ namespace Prirador.SharePoint.FileDownloader.Layouts.Prirador.SharePoint.FileDow
       ((ViewsPicker)viewsPicker).ItemList = currentList;
     }
 
-    private ConfigService InitConfigService()
+    private Configuration.Configuration InitConfigService()
     {
       // Without a list, the service is keyed by Guid.Empty as the list id. Farm scope also uses
       // Guid.Empty as the web id in place of the current web's id.
@@ -557,7 +557,7 @@ namespace Prirador.SharePoint.FileDownloader.Layouts.Prirador.SharePoint.FileDow
 
       // The caller owns the returned service and must dispose it. Both OnLoad and save do this in
       // a finally block.
-      return new ConfigService(listId, SPContext.Current.Site, webId);
+      return new Configuration.Configuration(listId, SPContext.Current.Site, webId);
     }
   }
 }

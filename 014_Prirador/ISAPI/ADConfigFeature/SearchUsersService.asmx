@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" Class="Prirador.SharePoint.ADConfigFeature.SearchUsersService, Prirador.SharePoint.ADConfigFeature" %>

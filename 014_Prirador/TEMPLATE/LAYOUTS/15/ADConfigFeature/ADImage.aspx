@@ -1,0 +1,1 @@
+<%@ Page Language="C#" Inherits="Prirador.SharePoint.ADConfigFeature.ADImage, Prirador.SharePoint.ADConfigFeature" %>

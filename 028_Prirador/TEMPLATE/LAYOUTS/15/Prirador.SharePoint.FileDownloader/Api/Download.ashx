@@ -1,0 +1,1 @@
+<%@ WebHandler Language="C#" Class="Prirador.SharePoint.FileDownloader.Api.Download, Prirador.SharePoint.FileDownloader" %>

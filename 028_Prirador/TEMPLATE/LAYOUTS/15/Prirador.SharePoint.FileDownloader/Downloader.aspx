@@ -1,0 +1,1 @@
+<%@ Page Language="C#" Inherits="Prirador.SharePoint.FileDownloader.Downloader, Prirador.SharePoint.FileDownloader" %>

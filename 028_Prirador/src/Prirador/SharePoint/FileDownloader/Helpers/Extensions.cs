@@ -1,0 +1,16 @@
+using System;
+using System.Web.Script.Serialization;
+
+namespace Prirador.SharePoint.FileDownloader.Helpers
+{
+    /// <summary>Small extensions the part calls (defined nowhere; written from their callers).</summary>
+    internal static class Extensions
+    {
+        internal static string ToJavaScriptString(this object value) { return new JavaScriptSerializer().Serialize(value); }
+        internal static string ToJson(this object value) { return new JavaScriptSerializer().Serialize(value); }
+        internal static void ThrowIfNull(this object value, string name) { if (value == null) throw new ArgumentNullException(name); }
+        /// <summary>Throws when the request value named so is missing.</summary>
+        internal static void RequireValueFrom(this string value, string name) { if (string.IsNullOrEmpty(value) || value == "null") throw new ArgumentNullException(name); }
+        internal static string GetLocalizedString(this string key) { return Prirador.Helpers.ResourceHelper.GetLocalizedString(key); }
+    }
+}

@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" Class="Prirador.SocialAggregator.DataSources.FeedWebService, Prirador.SocialAggregator" %>

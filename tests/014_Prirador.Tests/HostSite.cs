@@ -1,0 +1,114 @@
+using System;
+using System.Collections.Specialized;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Web;
+using SharePointHost;
+
+namespace Prirador.SharePoint.ADConfigFeature.Tests
+{
+    /// <summary>
+    /// The host's web server, started in this process on a folder of its own (bin\HostSite): the host's pages and
+    /// setup folder (14\), this test's bin, an empty seed, and /_controltemplates as a folder
+    /// (Page.LoadControl reads the control templates from there, as from SharePoint's virtual directory).
+    /// </summary>
+    internal static class HostSite
+    {
+        private static string url;
+
+        public static string Url { get { lock (typeof(HostSite)) return url ?? (url = Start()); } }
+
+        private static string Start()
+        {
+            var host = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs", "Host"));
+            var root = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "HostSite");
+            if (Directory.Exists(root)) Directory.Delete(root, true);
+            foreach (var file in Directory.GetFiles(host, "*.aspx").Concat(new[] { Path.Combine(host, "web.config") }))
+                Copy(file, Path.Combine(root, Path.GetFileName(file)));
+            Copy(Path.Combine(host, "14"), Path.Combine(root, "14"));
+            Copy(Path.Combine(host, "14", "TEMPLATE", "CONTROLTEMPLATES"), Path.Combine(root, "_controltemplates"));
+            foreach (var file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory))
+                Copy(file, Path.Combine(root, "bin", Path.GetFileName(file)));
+            Directory.CreateDirectory(Path.Combine(root, "App_Data"));
+            File.WriteAllText(Path.Combine(root, "App_Data", "seed.xml"),
+                "<seed />");
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var address = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            // The refusing licence server's fixed port may be held by another host on this machine (it refuses as well).
+            try { LicenseServer.RefusingLicenseServer.Start(); } catch (SocketException) { }
+            new Thread(() => HostServer.Main(new[] { root, address })) { IsBackground = true }.Start();
+            for (var i = 0; ; i++)
+                try { new WebClient().DownloadString(address + "/"); return address; }
+                catch (WebException) { if (i == 120) throw; Thread.Sleep(1000); }
+        }
+
+        private static void Copy(string source, string target)
+        {
+            if (File.Exists(source)) { Directory.CreateDirectory(Path.GetDirectoryName(target)); File.Copy(source, target, true); return; }
+            foreach (var file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
+                Copy(file, Path.Combine(target, file.Substring(source.TrimEnd(Path.DirectorySeparatorChar).Length + 1)));
+        }
+
+        public static string Get(string path) { return new WebClient { Encoding = Encoding.UTF8 }.DownloadString(Url + path); }
+
+        /// <summary>
+        /// Posts the page's form back as a browser does: its fields, the given changes, and the control that posts;
+        /// controls are named by the end of their name (the host's tool pane prefixes them).
+        /// </summary>
+        public static string Post(string path, string page, string eventTarget, params string[] changes)
+        {
+            var form = new NameValueCollection();
+            foreach (Match input in Regex.Matches(page, "<input [^>]*>"))
+            {
+                var type = Attribute(input.Value, "type");
+                if (type == "hidden" || type == "text" || type == "password" || input.Value.Contains("checked=\"checked\""))
+                    form[Attribute(input.Value, "name")] = HttpUtility.HtmlDecode(Attribute(input.Value, "value") ?? (type == "text" ? "" : "on"));
+            }
+            foreach (Match select in Regex.Matches(page, "<select name=\"([^\"]+)\".*?</select>", RegexOptions.Singleline))
+            {
+                if (!select.Value.Contains("<option")) continue; // an empty list posts nothing
+                var option = Regex.Match(select.Value, "<option selected=\"selected\" value=\"([^\"]*)\"");
+                form[select.Groups[1].Value] = (option.Success ? option : Regex.Match(select.Value, "<option value=\"([^\"]*)\"")).Groups[1].Value;
+            }
+            form["__EVENTTARGET"] = eventTarget == null ? "" : Name(page, eventTarget);
+            for (var i = 0; i < changes.Length; i += 2) form[Name(page, changes[i])] = changes[i + 1];
+            return Encoding.UTF8.GetString(new Client().UploadValues(Url + path, form));
+        }
+
+        /// <summary>Does not follow redirects: the pages redirect to the farm's own address, which this host does not serve.</summary>
+        private class Client : WebClient
+        {
+            protected override WebRequest GetWebRequest(Uri address)
+            {
+                var request = (HttpWebRequest)base.GetWebRequest(address);
+                request.AllowAutoRedirect = false;
+                return request;
+            }
+        }
+
+        private static string Name(string page, string end)
+        {
+            return Regex.Match(page, "(?<=\"|&#39;)[^\"&]*" + Regex.Escape(end) + "(?=\"|&#39;)").Value;
+        }
+
+        /// <summary>The value of the option with this text in the named select.</summary>
+        public static string Option(string page, string select, string text)
+        {
+            var list = Regex.Match(page, "<select name=\"" + Regex.Escape(Name(page, select)) + "\".*?</select>", RegexOptions.Singleline).Value;
+            return Regex.Match(list, "value=\"([^\"]*)\">" + Regex.Escape(text) + "<").Groups[1].Value;
+        }
+
+        private static string Attribute(string tag, string name)
+        {
+            var match = Regex.Match(tag, " " + name + "=\"([^\"]*)\"");
+            return match.Success ? match.Groups[1].Value : null;
+        }
+    }
+}
