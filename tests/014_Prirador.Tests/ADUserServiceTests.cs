@@ -9,6 +9,7 @@ using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 using Microsoft.SharePoint;
 using SharePointHost;
+using Prirador.Tests.Common;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]

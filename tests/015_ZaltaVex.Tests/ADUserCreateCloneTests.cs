@@ -8,6 +8,7 @@ using System.Web.UI;
 using System.Web.UI.WebControls;
 using Microsoft.SharePoint;
 using SharePointHost;
+using Prirador.Tests.Common;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]

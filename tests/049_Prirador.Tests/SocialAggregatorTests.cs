@@ -11,6 +11,7 @@ using Microsoft.SharePoint;
 using Prirador.SocialAggregator.DataSources;
 using Prirador.SocialAggregator.Dto;
 using SharePointHost;
+using Prirador.Tests.Common;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]

@@ -14,6 +14,7 @@ using Microsoft.SharePoint.Administration;
 using Prirador.CA.WLM.Features.Prirador.WLM;
 using Prirador.CA.WLM.Jobs;
 using Prirador.EventHandlers.Features;
+using Prirador.Tests.Common;
 using SharePointHost;
 using Xunit;
 
@@ -257,10 +258,9 @@ namespace Prirador.CA.WLM.Tests
         }
 
         [Fact]
-        public void AdminServiceReportsNoRunningJob()
+        public void AdminServiceReportsNoRunningJobThroughItsEndpoint()
         {
-            Start();
-            Assert.False(new Services.AdminService().IsTimerJobRunning());
+            Assert.Equal("false", HostSite.Get("/_admin/Prirador.CA.WLM/Services/AdminService.svc/IsTimerJobRunning"));
         }
 
         private sealed class Template : ITemplate

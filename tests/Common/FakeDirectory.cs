@@ -7,7 +7,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 
-namespace Prirador.SharePoint.ADUserCreateClone.Tests
+namespace Prirador.Tests.Common
 {
     /// <summary>
     /// A tiny LDAP server on a loopback port, holding a few AD-shaped entries (DN -> attribute -> values): every bind

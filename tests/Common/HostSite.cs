@@ -10,11 +10,11 @@ using System.Threading;
 using System.Web;
 using SharePointHost;
 
-namespace Prirador.SharePoint.ADConfigFeature.Tests
+namespace Prirador.Tests.Common
 {
     /// <summary>
     /// The host's web server, started in this process on a folder of its own (bin\HostSite): the host's pages and
-    /// setup folder (14\), this test's bin, an empty seed, and /_controltemplates as a folder
+    /// setup folder (14\), this test's bin, an empty seed, and /_controltemplates, /_layouts and /_admin as folders
     /// (Page.LoadControl reads the control templates from there, as from SharePoint's virtual directory).
     /// </summary>
     internal static class HostSite
@@ -32,6 +32,8 @@ namespace Prirador.SharePoint.ADConfigFeature.Tests
                 Copy(file, Path.Combine(root, Path.GetFileName(file)));
             Copy(Path.Combine(host, "14"), Path.Combine(root, "14"));
             Copy(Path.Combine(host, "14", "TEMPLATE", "CONTROLTEMPLATES"), Path.Combine(root, "_controltemplates"));
+            Copy(Path.Combine(host, "14", "TEMPLATE", "LAYOUTS"), Path.Combine(root, "_layouts"));
+            Copy(Path.Combine(host, "14", "TEMPLATE", "ADMIN"), Path.Combine(root, "_admin"));
             foreach (var file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory))
                 Copy(file, Path.Combine(root, "bin", Path.GetFileName(file)));
             Directory.CreateDirectory(Path.Combine(root, "App_Data"));
