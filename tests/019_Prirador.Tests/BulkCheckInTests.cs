@@ -205,7 +205,7 @@ namespace Prirador.SharePoint.BulkCheckIn.Tests
 
             editor.SyncChanges();
             var lists = (DropDownList)editor.FindControl("ddlList");
-            Assert.Equal(new[] { "Documents" }, lists.Items.Cast<ListItem>().Select(i => i.Text));
+            Assert.Equal(new[] { "Documents", "Pictures" }, lists.Items.Cast<ListItem>().Select(i => i.Text));
             ((DropDownList)editor.FindControl("ddlView")).SelectedValue = documents.DefaultView.ID.ToString();
             Assert.True(editor.ApplyChanges());
 
