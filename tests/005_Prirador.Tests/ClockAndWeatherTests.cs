@@ -9,6 +9,7 @@ using System.Web.UI.WebControls.WebParts;
 using Microsoft.SharePoint;
 using Prirador.ClockAndWeather.CONTROLTEMPLATES;
 using Prirador.ClockAndWeather.ToolParts;
+using Prirador.Tests.Common;
 using SharePointHost;
 using WeatherServer;
 using Xunit;

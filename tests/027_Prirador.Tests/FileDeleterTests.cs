@@ -12,6 +12,7 @@ using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint.WebPartPages;
 using Prirador.Licensing.Registration;
 using Prirador.SharePoint.FileDeleter.EventHandlers.Features;
+using Prirador.Tests.Common;
 using SharePointHost;
 using Xunit;
 

@@ -12,6 +12,7 @@ using Microsoft.SharePoint.WebControls;
 using Prirador.SharePoint.FilterExpression;
 using Prirador.SharePoint.GridView;
 using Prirador.SharePoint.GridView.Templates;
+using Prirador.Tests.Common;
 using SharePointHost;
 using Xunit;
 

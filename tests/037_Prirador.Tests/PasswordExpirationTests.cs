@@ -10,6 +10,7 @@ using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using Microsoft.SharePoint;
+using Prirador.Tests.Common;
 using SharePointHost;
 using Xunit;
 

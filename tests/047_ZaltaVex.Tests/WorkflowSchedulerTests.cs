@@ -10,6 +10,7 @@ using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint.Workflow;
 using Prirador.SharePoint.WorkflowScheduler;
+using Prirador.Tests.Common;
 using SharePointHost;
 using Xunit;
 using NewScheduleControl = Prirador.SharePoint.WorkflowScheduler.ControlTemplates.Prirador.SharePoint.WorkflowScheduler.NewScheduleControl;

@@ -1,5 +1,6 @@
 using System;
 using System.Net;
+using Prirador.Tests.Common;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]

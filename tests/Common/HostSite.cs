@@ -14,7 +14,7 @@ namespace Prirador.Tests.Common
 {
     /// <summary>
     /// The host's web server, started in this process on a folder of its own (bin\HostSite): the host's pages and
-    /// setup folder (14\), this test's bin, an empty seed, and /_controltemplates, /_layouts and /_admin as folders
+    /// setup folder (14\), this test's bin, the test's seed.xml (or an empty seed), and /_controltemplates, /_layouts, /_admin and /_vti_bin as folders
     /// (Page.LoadControl reads the control templates from there, as from SharePoint's virtual directory).
     /// </summary>
     internal static class HostSite
@@ -34,11 +34,12 @@ namespace Prirador.Tests.Common
             Copy(Path.Combine(host, "14", "TEMPLATE", "CONTROLTEMPLATES"), Path.Combine(root, "_controltemplates"));
             Copy(Path.Combine(host, "14", "TEMPLATE", "LAYOUTS"), Path.Combine(root, "_layouts"));
             Copy(Path.Combine(host, "14", "TEMPLATE", "ADMIN"), Path.Combine(root, "_admin"));
+            Copy(Path.Combine(host, "14", "ISAPI"), Path.Combine(root, "_vti_bin"));
             foreach (var file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory))
                 Copy(file, Path.Combine(root, "bin", Path.GetFileName(file)));
             Directory.CreateDirectory(Path.Combine(root, "App_Data"));
-            File.WriteAllText(Path.Combine(root, "App_Data", "seed.xml"),
-                "<seed />");
+            var seed = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "seed.xml");
+            File.WriteAllText(Path.Combine(root, "App_Data", "seed.xml"), File.Exists(seed) ? File.ReadAllText(seed) : "<seed />");
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             var address = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
