@@ -93,6 +93,18 @@ namespace Prirador.SharePoint.Calendar.Tests
         }
 
         [Fact]
+        public void RegistrationFeatureRegistersTheCalendarProduct()
+        {
+            Start();
+            var feature = HostRuntime.Features.Single(f => Path.GetFileName(f.RootDirectory) == "PriradorCalendarReg");
+            var receiver = new Prirador.EventHandlers.Features.PriradorRegReceiver();
+            receiver.FeatureUninstalling(new SPFeatureReceiverProperties(feature, null));
+            Assert.DoesNotContain(new ProductRegistration().GetProductsFromFarm(), p => p.Name == "Prirador Calendar Web Part");
+            receiver.FeatureInstalled(new SPFeatureReceiverProperties(feature, null));
+            Assert.Contains(new ProductRegistration().GetProductsFromFarm(), p => p.Name == "Prirador Calendar Web Part");
+        }
+
+        [Fact]
         public void UnlicensedWebPartShowsTheExpiredBanner()
         {
             Start();
@@ -110,6 +122,14 @@ namespace Prirador.SharePoint.Calendar.Tests
             Assert.Contains("txtWeeksInMonth", edit);
             Assert.Contains("grdSources", edit);
             Assert.Contains("\"d\"", HostSite.PostJson("/_vti_bin/Prirador.Calendar/SPListFieldsService.asmx/GetSiteGroups", "{}"));
+        }
+
+        [Fact]
+        public void ToolPartsApplyFromTheHostsEditPage()
+        {
+            var page = "/WebPartPage.aspx?edit=1&type=" + Uri.EscapeDataString(typeof(CalendarWebPart).AssemblyQualifiedName);
+            HostSite.PostBack(page, "Editor3$PropertiesTemplate$txtWeeksInMonth", "3", "Apply", "Apply");
+            Assert.Contains("value=\"3\" name=\"Editor3$PropertiesTemplate$txtWeeksInMonth\"", HostSite.Get(page));
         }
 
         [Fact]
@@ -173,6 +193,64 @@ namespace Prirador.SharePoint.Calendar.Tests
             Assert.Contains("Done", json);
         }
 
+        private const string Services = "/_vti_bin/Prirador.Calendar/";
+        private static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
+
+        /// <summary>Calls a service method on the host with these arguments and gives its result ("d").</summary>
+        private static object Call(string method, object arguments, string cookie = null)
+        {
+            return ((Dictionary<string, object>)Json.DeserializeObject(HostSite.PostJson(Services + method, Json.Serialize(arguments), cookie)))["d"];
+        }
+
+        /// <summary>A Calendar web part that the set-up service puts on the host's page, its source the seeded Events list; gives the client's calendar extension.</summary>
+        private static string HostCalendar(out string sourceId)
+        {
+            var config = (Dictionary<string, object>)Call("SpfxService.asmx/GetInitialConfig", new { pageUrl = "/WebPartPage.aspx" });
+            var source = (Dictionary<string, object>)((System.Collections.IList)config["DataSources"])[0];
+            var settings = (Dictionary<string, object>)source["DataSourceParams"];
+            settings["ListDisplayField"] = "Title"; settings["ListStartDateField"] = "EventDate"; settings["ListEndDateField"] = "EndDate"; settings["ListToolTipField"] = "Title";
+            settings["AudienceTargeting"] = "False"; settings["EventColoringField"] = ""; settings["PercentField"] = "";
+            Call("SpfxService.asmx/SaveAsDraft", new { pageUrl = "/WebPartPage.aspx", config });
+            sourceId = (string)source["ID"];
+            return Json.Serialize(new { StorageId = config["StorageId"], PageUrl = "/WebPartPage.aspx", DataSources = new[] { new { ID = sourceId } } });
+        }
+
+        private static List<Dictionary<string, object>> HostEvents(string service, string calendarExtension, DateTime day, string cookie = null)
+        {
+            var events = (System.Collections.IEnumerable)Call(service + ".asmx/LoadEvents", new { startDate = day.ToString("yyyy.M.d"), endDate = day.ToString("yyyy.M.d"), calendarExtension }, cookie);
+            return events.Cast<Dictionary<string, object>>().ToList();
+        }
+
+        [Fact]
+        public void DataServiceCreatesUpdatesAndDeletesEventsOnTheHost()
+        {
+            string id, calendarExtension = HostCalendar(out id), day = EventDay.AddDays(1).ToString("yyyy.M.d");
+            Call("DataService.asmx/CreateEvent", new { title = "Review", startDate = day + ".10.0.0", endDate = day + ".11.0.0", description = "", isAllDay = false, extensions = id, calendarExtension });
+            var uid = (string)HostEvents("DataService", calendarExtension, EventDay.AddDays(1)).Single(e => (string)e["Title"] == "Review")["Uid"];
+            Call("DataServiceMds.asmx/UpdateEvent", new { uid, title = "Review moved", startDate = day + ".14.0.0", endDate = day + ".15.0.0", description = "", isAllDay = false,
+                extensions = new { ID = id, DataSourceParams = new { } }, sourceUid = id, calendarExtension });
+            var moved = HostEvents("DataServiceMds", calendarExtension, EventDay.AddDays(1)).Single(e => (string)e["Uid"] == uid);
+            Assert.Equal("Review moved", moved["Title"]);
+            Assert.Contains("Review moved", (string)Call("DataService.asmx/LoadTooltip", new { extension = new { ID = id }, uid, calendarExtension }));
+            Call("DataService.asmx/DeleteEvent", new { uid, calendarExtension });
+            Assert.DoesNotContain(HostEvents("DataService", calendarExtension, EventDay.AddDays(1)), e => (string)e["Uid"] == uid);
+        }
+
+        /// <summary>Hiding all sources keeps their events out of the loads made with that cookie; showing all brings them back.
+        /// (Hiding one source, ChangeDataSourceVisibility, sets the cookie's SameSite, which Mono's System.Web lacks.)</summary>
+        [Fact]
+        public void HiddenSourcesCookieKeepsTheirEventsOut()
+        {
+            string id, calendarExtension = HostCalendar(out id), day = EventDay.AddDays(2).ToString("yyyy.M.d");
+            Call("DataService.asmx/CreateEvent", new { title = "Standup", startDate = day + ".9.0.0", endDate = day + ".9.15.0", description = "", isAllDay = false, extensions = id, calendarExtension });
+            Assert.Equal(true, Call("DataService.asmx/DeselectAllDataSources", new { calendarExtension }));
+            var hidden = HostSite.SetCookie.Split(';')[0];
+            Assert.Contains(id, HttpUtility.UrlDecode(hidden));
+            Assert.Empty(HostEvents("DataService", calendarExtension, EventDay.AddDays(2), hidden));
+            Call("DataService.asmx/SelectAllDataSources", new { calendarExtension }, hidden);
+            Assert.Contains(HostEvents("DataService", calendarExtension, EventDay.AddDays(2), HostSite.SetCookie.Split(';')[0]), e => (string)e["Title"] == "Standup");
+        }
+
         private static DataSourceSetting ExchangeSource(CalendarWebPart part)
         {
             var source = new DataSourceSetting { Name = "Mail", DataSourceType = DataSourceListType.Exchange.ToString() };
@@ -202,6 +280,41 @@ namespace Prirador.SharePoint.Calendar.Tests
             HttpContext.Current = new HttpContext(request);
             new ExchangeAttachmentHandler().ProcessRequest(HttpContext.Current);
             Assert.Equal("application/octet-stream", HttpContext.Current.Response.ContentType);
+        }
+
+        [Fact]
+        public void ExchangeEditFormShowsTheAppointmentOnTheHost()
+        {
+            var config = (Dictionary<string, object>)Call("SpfxService.asmx/GetInitialConfig", new { pageUrl = "/WebPartPage.aspx" });
+            var id = Guid.NewGuid().ToString();
+            config["DataSources"] = new[] { new { ID = id, Name = "Mail", DataSourceType = "Exchange", DataSourceParams = new Dictionary<string, string> {
+                { "Enabled", "True" }, { "ExchangeWinAuth", "True" }, { "ExchangeServerUrl", "http://127.0.0.1/EWS/Exchange.asmx" }, { "ExchangeVersion", "" } } } };
+            Call("SpfxService.asmx/SaveAsDraft", new { pageUrl = "/WebPartPage.aspx", config });
+            string calendarExtension = Json.Serialize(new { StorageId = config["StorageId"], PageUrl = "/WebPartPage.aspx" }), day = EventDay.AddDays(3).ToString("yyyy.M.d");
+            Call("DataService.asmx/CreateEvent", new { title = "Planning", startDate = day + ".13.0.0", endDate = day + ".14.0.0", description = "", isAllDay = false, extensions = id, calendarExtension });
+            var uid = (string)HostEvents("DataService", calendarExtension, EventDay.AddDays(3)).Single(e => (string)e["Title"] == "Planning")["Uid"];
+            var page = string.Format("/_layouts/15/Prirador.Calendar/ExchangeEditForm.aspx?ds={0}&sk={1}&source={2}&ID={3}", id, config["StorageId"],
+                HttpUtility.UrlEncode("/WebPartPage.aspx?type=" + typeof(CalendarWebPart).AssemblyQualifiedName), HttpUtility.UrlEncode(uid));
+            var form = HostSite.Get(page);
+            Assert.Contains("value=\"Planning\"", form);
+            Assert.Contains("RequiredUsers", form);
+            HostSite.PostBack(page, "ExchangeEditCtrl$TitleTextBox", "Planning moved", "ExchangeEditCtrl$RequiredUsers", "Alice", "ExchangeEditCtrl$SaveButton", "OK");
+            Assert.Contains(HostEvents("DataService", calendarExtension, EventDay.AddDays(3)), e => (string)e["Title"] == "Planning moved");
+            Assert.Contains("name='ExchangeEditCtrl$RequiredUsers' value='alice@localhost'", HostSite.Get(page));
+        }
+
+        [Fact]
+        public void PickerDialogFindsTheMailbox()
+        {
+            ExchangeService.Directory.Add(new EmailAddress("Carol Jones", "carol@localhost"));
+            var source = new DataSourceSetting { Name = "Mail", DataSourceType = DataSourceListType.Exchange.ToString() };
+            source.DataSourceParams["ExchangeWinAuth"] = "True";
+            source.DataSourceParams["ExchangeServerUrl"] = "http://127.0.0.1/EWS/Exchange.asmx";
+            source.DataSourceParams["ExchangeVersion"] = "";
+            var dialog = new Prirador.SharePoint.Calendar.ExchangePicker.ExchangeUserPickerDialog { CustomProperty = source.Serialize() };
+            var count = (int)dialog.QueryControl.GetType().GetMethod("IssueQuery", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(dialog.QueryControl, new object[] { "carol", null, 0, 10 });
+            Assert.Equal(1, count);
+            Assert.Equal("carol@localhost", dialog.QueryControl.GetEntity(dialog.Results.Rows[0]).Key);
         }
 
         [Fact]

@@ -14,12 +14,7 @@ namespace Prirador.SharePoint.Calendar.Tests
 {
     /// <summary>
     /// The host's web server, started in this process on a folder of its own (bin\HostSite): the host's pages and
-    /// setup folder (14\), this test's bin, a seed with a Sales list, and /_controltemplates as a folder
-    /// (Page.LoadControl reads the control templates from there, as from SharePoint's virtual directory).
-    /// </summary>
-    /// <summary>
-    /// The host's web server, started in this process on a folder of its own (bin\HostSite): the host's pages and
-    /// setup folder (14\, with this part's TEMPLATE and ISAPI), this test's bin, an empty seed, and /_controltemplates
+    /// setup folder (14\, with this part's TEMPLATE and ISAPI), this test's bin, a seed with an Events list and an Exchange mailbox, and /_controltemplates
     /// as a folder (Page.LoadControl reads the control templates from there).
     /// </summary>
     internal static class HostSite
@@ -45,7 +40,9 @@ namespace Prirador.SharePoint.Calendar.Tests
             foreach (var file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory))
                 Copy(file, Path.Combine(root, "bin", Path.GetFileName(file)));
             Directory.CreateDirectory(Path.Combine(root, "App_Data"));
-            File.WriteAllText(Path.Combine(root, "App_Data", "seed.xml"), "<seed />");
+            File.WriteAllText(Path.Combine(root, "App_Data", "seed.xml"), "<seed><list title='Events' template='Events'><Field Name='EventDate' DisplayName='Start Time' Type='DateTime' />"
+                + "<Field Name='EndDate' DisplayName='End Time' Type='DateTime' /></list></seed>");
+            File.WriteAllText(Path.Combine(root, "App_Data", "exchange.xml"), "<exchange><mailbox name='Alice' address='alice@localhost' /></exchange>");
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             var address = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -65,11 +62,27 @@ namespace Prirador.SharePoint.Calendar.Tests
         }
 
         /// <summary>Calls a script service method with a JSON body, as the pages' scripts do.</summary>
-        public static string PostJson(string path, string json)
+        public static string PostJson(string path, string json, string cookie = null)
         {
             var client = new WebClient { Encoding = Encoding.UTF8 };
             client.Headers[HttpRequestHeader.ContentType] = "application/json; charset=utf-8";
-            return client.UploadString(Url + path, json);
+            if (cookie != null) client.Headers[HttpRequestHeader.Cookie] = cookie;
+            var result = client.UploadString(Url + path, json);
+            SetCookie = client.ResponseHeaders[HttpResponseHeader.SetCookie];
+            return result;
+        }
+
+        /// <summary>The cookie the last script call set.</summary>
+        public static string SetCookie { get; private set; }
+
+        /// <summary>Posts the page's form back with these fields (name, value, ...) set, as a browser does on a button.</summary>
+        public static string PostBack(string path, params string[] fields)
+        {
+            var values = new NameValueCollection();
+            foreach (Match hidden in Regex.Matches(Get(path), "name=\"(__\\w+)\"[^>]*value=\"([^\"]*)\""))
+                values[hidden.Groups[1].Value] = HttpUtility.HtmlDecode(hidden.Groups[2].Value);
+            for (var i = 0; i < fields.Length; i += 2) values[fields[i]] = fields[i + 1];
+            return Encoding.UTF8.GetString(new WebClient().UploadValues(Url + path, values));
         }
 
         public static string Get(string path) { try { return new WebClient { Encoding = Encoding.UTF8 }.DownloadString(Url + path); } catch (WebException ex) when (ex.Response != null) { throw new Exception(new StreamReader(ex.Response.GetResponseStream()).ReadToEnd(), ex); } }

@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using System.Text.RegularExpressions;
-using Prirador.SharePoint.Chart.Tests;
+using Prirador.Tests.Common;
 using Xunit;
 
 namespace Prirador.CustomMask.Tests

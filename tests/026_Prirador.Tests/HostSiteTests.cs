@@ -3,7 +3,7 @@ using System.IO;
 using System.Net;
 using System.Text.RegularExpressions;
 using System.Web;
-using Prirador.SharePoint.Chart.Tests;
+using Prirador.Tests.Common;
 using Xunit;
 
 namespace Prirador.SharePoint.FileCopyMove.Tests

@@ -37,6 +37,15 @@ namespace Prirador.SharePoint.FileDownloader.Tests
             Copy(Path.Combine(root, "14", "TEMPLATE", "LAYOUTS"), Path.Combine(root, "_layouts"));
             foreach (var file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory))
                 Copy(file, Path.Combine(root, "bin", Path.GetFileName(file)));
+            var pages = Path.Combine(part, "TEMPLATE", "LAYOUTS", "15", "Prirador.SharePoint.FileDownloader");
+            Behind(root, "DownloaderBehindTheCheck", Path.Combine(pages, "Downloader.aspx"), "Prirador.SharePoint.FileDownloader.Downloader");
+            Behind(root, "FileDownloadBehindTheCheck", Path.Combine(pages, "Pages", "FileDownload.aspx"), "Prirador.SharePoint.FileDownloader.Pages.FileDownload");
+            File.WriteAllText(Path.Combine(root, "BulkDownloaderBehindTheCheck.ascx"), File.ReadAllText(Path.Combine(part, "TEMPLATE", "CONTROLTEMPLATES", "Prirador.SharePoint.FileDownloader", "BulkDownloaderControl.ascx"))
+                .Replace("Prirador.SharePoint.FileDownloader.BulkDownloaderControl, Prirador.SharePoint.FileDownloader", "Prirador.SharePoint.FileDownloader.Tests.BulkDownloaderBehindTheCheck, 028_Prirador.Tests")
+                .Replace("Src=\"PriradorTree.ascx\"", "Src=\"/_controltemplates/Prirador.SharePoint.FileDownloader/PriradorTree.ascx\""));
+            File.WriteAllText(Path.Combine(root, "CamlBuilderSetUpByItsOwner.ascx"), File.ReadAllText(Path.Combine(part, "TEMPLATE", "CONTROLTEMPLATES", "Prirador.SharePoint.FileDownloader", "CamlBuilderControl.ascx"))
+                .Replace("Prirador.SharePoint.FileDownloader.AdvancedFilter.CamlBuilderControl, Prirador.SharePoint.FileDownloader", "Prirador.SharePoint.FileDownloader.Tests.CamlBuilderSetUpByItsOwner, 028_Prirador.Tests"));
+            Behind(root, "RequestTimeoutBehindTheCheck", Path.Combine(pages, "Pages", "FileDownloadRequestTimeout.aspx"), "Prirador.SharePoint.FileDownloader.Layouts.Prirador.SharePoint.FileDownloader.Pages.FileDownloadRequestTimeout");
             Directory.CreateDirectory(Path.Combine(root, "App_Data"));
             File.WriteAllText(Path.Combine(root, "App_Data", "seed.xml"), "<seed><list title='Docs' template='DocumentLibrary'><item Title='one' /></list></seed>");
             var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -48,6 +57,12 @@ namespace Prirador.SharePoint.FileDownloader.Tests
             for (var i = 0; ; i++)
                 try { new WebClient().DownloadString(address + "/"); return address; }
                 catch (WebException) { if (i == 120) throw; Thread.Sleep(1000); }
+        }
+
+        /// <summary>A copy of one of the part's pages at the root (name.aspx) whose code is this test's subclass of that name.</summary>
+        private static void Behind(string root, string name, string page, string type)
+        {
+            File.WriteAllText(Path.Combine(root, name + ".aspx"), File.ReadAllText(page).Replace(type + ", Prirador.SharePoint.FileDownloader", "Prirador.SharePoint.FileDownloader.Tests." + name + ", 028_Prirador.Tests"));
         }
 
         private static void Copy(string source, string target)
@@ -84,6 +99,12 @@ namespace Prirador.SharePoint.FileDownloader.Tests
             for (var i = 0; i < changes.Length; i += 2) form[Name(page, changes[i])] = changes[i + 1];
             try { return Encoding.UTF8.GetString(new WebClient().UploadValues(Url + path, form)); }
             catch (WebException ex) when (ex.Response != null) { throw new Exception(new StreamReader(ex.Response.GetResponseStream()).ReadToEnd(), ex); }
+        }
+
+        /// <summary>The value of the page's input whose name ends so.</summary>
+        public static string InputValue(string page, string end)
+        {
+            return Attribute(Regex.Match(page, "<input [^>]*name=\"[^\"]*" + Regex.Escape(end) + "\"[^>]*>").Value, "value");
         }
 
         private static string Name(string page, string end)

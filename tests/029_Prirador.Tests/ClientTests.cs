@@ -105,6 +105,59 @@ public class ClientTests
     }
 
     [Fact]
+    public void ResourceLoader_LoadsTheSiteUsersThroughUserGroupAsmx()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        var http = new HttpListener();
+        http.Prefixes.Add("http://127.0.0.1:" + port + "/");
+        http.Start();
+        string asked = null;
+        new Thread(() =>
+        {
+            try
+            {
+                var context = http.GetContext();
+                asked = context.Request.Url.AbsolutePath + " " + context.Request.Headers["SOAPAction"];
+                var answer = Encoding.UTF8.GetBytes("<soap:Envelope xmlns:soap='http://schemas.xmlsoap.org/soap/envelope/'><soap:Body>"
+                    + "<GetUserCollectionFromSiteResponse xmlns='http://schemas.microsoft.com/sharepoint/soap/directory/'><GetUserCollectionFromSiteResult>"
+                    + "<GetUserCollectionFromSite><Users><User ID='7' Name='Alice' IsDomainGroup='False' /><User ID='9' Name='Staff' IsDomainGroup='True' /></Users></GetUserCollectionFromSite>"
+                    + "</GetUserCollectionFromSiteResult></GetUserCollectionFromSiteResponse></soap:Body></soap:Envelope>");
+                context.Response.ContentType = "text/xml; charset=utf-8";
+                context.Response.OutputStream.Write(answer, 0, answer.Length);
+                context.Response.Close();
+            }
+            catch (HttpListenerException) { }
+        }) { IsBackground = true }.Start();
+        try
+        {
+            // What the user property controls start: ResourceLoader.LoadUsers for the site (no group asked).
+            var siteUrl = "http://127.0.0.1:" + port;
+            var loader = Activator.CreateInstance(Client.GetType("Prirador.SharePoint.FileUploader.ResourceLoader"), siteUrl);
+            var request = Activator.CreateInstance(Client.GetType("Prirador.SharePoint.FileUploader.LoadRequest"));
+            request.GetType().GetProperty("SiteUrl").SetValue(request, siteUrl);
+            var done = new ManualResetEvent(false);
+            ResourceInfoCollection found = null;
+            var argsType = Client.GetType("Prirador.SharePoint.FileUploader.LoadCompletedEventArgs");
+            Action<object, EventArgs> completed = (s, e) => { found = (ResourceInfoCollection)argsType.GetProperty("Resources").GetValue(e); done.Set(); };
+            var loadCompleted = loader.GetType().GetEvent("LoadCompleted");
+            loadCompleted.AddEventHandler(loader, Delegate.CreateDelegate(loadCompleted.EventHandlerType, completed.Target, completed.Method));
+            loader.GetType().GetMethod("LoadUsers").Invoke(loader, new[] { request });
+
+            Assert.True(done.WaitOne(TimeSpan.FromSeconds(30)));
+            Assert.Equal("/_vti_bin/UserGroup.asmx \"http://schemas.microsoft.com/sharepoint/soap/directory/GetUserCollectionFromSite\"", asked);
+            // The domain group is left out (AllowSP2010Group is off).
+            Assert.Equal(new[] { "Alice" }, found.Select(r => r.Name).ToArray());
+        }
+        finally
+        {
+            http.Stop();
+        }
+    }
+
+    [Fact]
     public void UserPropertyControl_ReadsTheResolvedPrincipals()
     {
         // UploadUtility.ashx's ResolvePrincipal answer, as UploadUtilityClient.EndResolvePrincipal parses it.

@@ -75,10 +75,10 @@ namespace Prirador.SharePoint.FileUploaderWeb.Tests
         }
 
         /// <summary>Posts one chunk as ChunkFileUploadClient does: the file's bytes, then (last chunk) the metadata.</summary>
-        private static string PostChunk(SPList library, Guid uid, string name, byte[] file, int offset, int length, string meta = "")
+        private static string PostChunk(SPList library, Guid uid, string name, byte[] file, int offset, int length, string meta = "", string id = "")
         {
             var source = library.ParentWeb.Url + "/" + library.RootFolder.Url + "/" + HttpUtility.UrlEncode(name);
-            var query = string.Format("source={0}&uid={1}&fl={2}&ol={3}&overwrite=True&id=&props=", HttpUtility.UrlEncode(source), uid, file.Length, offset);
+            var query = string.Format("source={0}&uid={1}&fl={2}&ol={3}&overwrite=True&id={4}&props=", HttpUtility.UrlEncode(source), uid, file.Length, offset, HttpUtility.UrlEncode(id));
             var body = file.Skip(offset).Take(length).Concat(Encoding.UTF8.GetBytes(meta)).ToArray();
             var context = Request(Layouts + "UploadPoint.ashx", query, body);
             new UploadPoint().ProcessRequest(context);
@@ -163,6 +163,17 @@ namespace Prirador.SharePoint.FileUploaderWeb.Tests
         }
 
         [Fact]
+        public void AFileForAnOccurrenceOfARecurringEventIsAttachedToItsItem()
+        {
+            var tasks = Start().Lists["Tasks"];
+            var item = tasks.Items[0];
+            var file = Encoding.UTF8.GetBytes("minutes");
+            // An occurrence's id: the item's id, then the recurrence's number and date.
+            Assert.Equal("OK", PostChunk(tasks, Guid.NewGuid(), "minutes.txt", file, 0, file.Length, "", item.ID + ".0.2026-04-01T10:00:00Z"));
+            Assert.Contains("minutes.txt", tasks.GetItemById(item.ID).Attachments.Cast<string>());
+        }
+
+        [Fact]
         public void AChunkOutOfOrderIsRefused()
         {
             var docs = Start().Lists["Documents"];
@@ -170,6 +181,37 @@ namespace Prirador.SharePoint.FileUploaderWeb.Tests
             var uid = Guid.NewGuid();
             Assert.Equal("OK", PostChunk(docs, uid, "a.txt", file, 0, 4));
             Assert.NotEqual("OK", PostChunk(docs, uid, "a.txt", file, 6, 4));
+        }
+
+        [Fact]
+        public void AZipIsUnpackedWithTheMetadataBehindTheZipUtilitysCheck()
+        {
+            var docs = Start().Lists["Documents"];
+            var zip = new MemoryStream();
+            using (var archive = new Ionic.Zip.ZipFile())
+            {
+                archive.AddEntry("inner/note.txt", Encoding.UTF8.GetBytes("inside"));
+                archive.Save(zip);
+            }
+            var meta = "<metaInfo><mi id=\"vti_title\" t=\"S\">From the archive</mi><mi id=\"11111111-FFFF-425A-9537-58F052FE90E0\" t=\"S\">True;#True;#True;#False;#</mi></metaInfo>";
+            Assert.Equal("OK", PostChunk(docs, Guid.NewGuid(), "pack.zip", zip.ToArray(), 0, (int)zip.Length, meta));
+            // 048's licence is refused here, so ZipUtility.IsValid() is false and the archive stays as it came.
+            var archiveItem = docs.Items.Single(i => i.File != null && i.File.Name == "pack.zip");
+            Assert.DoesNotContain(docs.Items.Cast<SPListItem>(), i => i.File != null && i.File.Name == "note.txt");
+
+            // Behind the check: what UploadPoint.SaveFile does next, the file's metadata on each unpacked file. (ZUPHelper reads
+            // the library's CheckoutUser column, which SharePoint's libraries have and the stand-in's lack.)
+            if (docs.Fields.TryGetFieldByStaticName("CheckoutUser") == null) docs.Fields.Add("CheckoutUser", SPFieldType.User, false);
+            var zipUtility = typeof(UploadPoint).Assembly.GetType("Prirador.SharePoint.FileUploaderWeb.ZipUtility");
+            Assert.False((bool)zipUtility.GetMethod("IsValid").Invoke(null, null));
+            var values = typeof(UploadPoint).Assembly.GetType("Prirador.SharePoint.FileUploaderWeb.MetaInfoUtility").GetMethod("Parse").Invoke(null, new object[] { meta });
+            Action<SPFile> apply = f => typeof(UploadPoint).Assembly.GetType("Prirador.SharePoint.FileUploaderWeb.MetaInfoUtility").GetMethod("Apply").Invoke(null, new[] { f.Item, values });
+            var callBack = Delegate.CreateDelegate(zipUtility.GetNestedType("SetPropertiesCallBack"), apply, "Invoke");
+            zipUtility.GetMethod("UnpackArchives").Invoke(null, new object[] { archiveItem.File, true, true, false, null, callBack });
+            var note = docs.Items.Single(i => i.File != null && i.File.Name == "note.txt");
+            Assert.Equal("inside", Encoding.UTF8.GetString(note.File.OpenBinary()));
+            Assert.Equal("From the archive", note["Title"]);
+            Assert.DoesNotContain(docs.Items.Cast<SPListItem>(), i => i.File != null && i.File.Name == "pack.zip");
         }
 
         [Fact]
@@ -187,6 +229,11 @@ namespace Prirador.SharePoint.FileUploaderWeb.Tests
             var fields = XElement.Parse(Answer(context)).Elements("Field").ToList();
             Assert.Contains(fields, f => (string)f.Attribute("Name") == "Title");
             Assert.DoesNotContain(fields, f => (string)f.Attribute("Name") == "FileLeafRef");
+
+            // No Business Data Connectivity here: no external content type, so no entity matches.
+            context = Request(Layouts + "UploadUtility.ashx", "method=BdcValidate&input=42&entityNamespace=Crm&entityName=Customer");
+            new UploadUtility().ProcessRequest(context);
+            Assert.Equal("<Entities />", Answer(context));
         }
 
         /// <summary>A request of the host's application, with a body for a POST; the answer is kept in Output.</summary>

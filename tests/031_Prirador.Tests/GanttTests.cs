@@ -101,5 +101,14 @@ namespace Prirador.SharePoint.Gantt.Tests
                 Assert.DoesNotContain("PriradorGantt.js", html);
             }
         }
+
+        /// <summary>SelectedGantt is set in SharePoint's standard tool pane (its [WebBrowsable] properties).</summary>
+        [Fact(Skip = "The host's edit mode has no property grid for [WebBrowsable] properties yet (Mono has no PropertyGridEditorPart); report 41.s3 gives the host's lines.")]
+        public void FromTheHostTheToolPaneSetsTheSelectedGantt()
+        {
+            const string page = "/WebPartPage.aspx?edit=1&type=Prirador.SharePoint.Gantt.VisualWebPart1.PriradorGantt%2c+Prirador.SharePoint.Gantt";
+            HostSite.PostBack(page, "PropertyGrid$SelectedGantt", "G1", "Apply", "Apply");
+            Assert.Contains("value=\"G1\" name=\"PropertyGrid$SelectedGantt\"", HostSite.Get(page));
+        }
     }
 }

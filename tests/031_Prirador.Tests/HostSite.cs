@@ -56,5 +56,15 @@ namespace Prirador.SharePoint.Gantt.Tests
         }
 
         public static string Get(string path) { return new WebClient { Encoding = Encoding.UTF8 }.DownloadString(Url + path); }
+
+        /// <summary>Posts the page's form back with these fields (name, value, ...) set, as a browser does on a button.</summary>
+        public static string PostBack(string path, params string[] fields)
+        {
+            var values = new NameValueCollection();
+            foreach (Match hidden in Regex.Matches(Get(path), "name=\"(__\\w+)\"[^>]*value=\"([^\"]*)\""))
+                values[hidden.Groups[1].Value] = HttpUtility.HtmlDecode(hidden.Groups[2].Value);
+            for (var i = 0; i < fields.Length; i += 2) values[fields[i]] = fields[i + 1];
+            return Encoding.UTF8.GetString(new WebClient().UploadValues(Url + path, values));
+        }
     }
 }

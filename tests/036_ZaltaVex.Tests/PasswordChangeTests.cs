@@ -9,7 +9,7 @@ using System.Web.UI;
 using System.Web.UI.WebControls;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
-using Prirador.SharePoint.Chart.Tests;
+using Prirador.Tests.Common;
 using SharePointHost;
 using Xunit;
 
@@ -59,11 +59,13 @@ namespace Prirador.SharePoint.PasswordChangeWebpart.Tests
         private static bool Binds(FakeDirectory directory, string password)
         {
             using (var entry = new DirectoryEntry("LDAP://127.0.0.1:" + directory.Port + "/" + FakeDirectory.Dn("jdoe"), FakeDirectory.Dn("jdoe"), password, AuthenticationTypes.None))
-                try { entry.RefreshCache(); return true; }
+                // A search that reads its answer to the end: RefreshCache stops at the first entry, and disposing the entry while
+                // the rest is still arriving lets Mono's LDAP reader thread die on the closed stream, which ends the test process.
+                try { using (var search = new DirectorySearcher(entry, "(objectClass=*)", new string[0], SearchScope.Base)) search.FindOne(); return true; }
                 catch (Exception) { return false; }
         }
 
-        [Fact(Skip = "Hangs here: Mono's LDAP client waits on the in-process directory after the bind; to be looked into.")]
+        [Fact]
         public void SeededUserChangesThePasswordAndBindsWithTheNewOne()
         {
             Start();

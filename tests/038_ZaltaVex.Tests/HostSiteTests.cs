@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Web;
-using Prirador.SharePoint.Chart.Tests;
+using Prirador.Tests.Common;
 using Xunit;
 
 namespace Prirador.SharePoint.PasswordResetWebpart.Tests

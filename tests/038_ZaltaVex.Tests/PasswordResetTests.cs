@@ -3,6 +3,9 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using System.Threading;
 using System.Web;
 using System.Web.UI;
@@ -88,6 +91,72 @@ namespace Prirador.SharePoint.PasswordResetWebpart.Tests
                 Assert.NotNull(bindAs(password));
                 Assert.ThrowsAny<Exception>(() => bindAs("old-secret"));
                 Assert.Equal("Unknown account.", reset.Invoke(part, new object[] { "nobody", new string[3], null, null }));
+            }
+        }
+
+        [Fact]
+        public void AMailedCodeResetsThePasswordAndMailsIt()
+        {
+            Start("");
+            var app = HostRuntime.Site.WebApplication;
+            var sink = new TcpListener(IPAddress.Any, 0);
+            sink.Start();
+            app.OutboundMailServiceInstance = new Microsoft.SharePoint.Administration.SPOutboundMailServiceInstance();
+            app.OutboundMailPort = ((IPEndPoint)sink.LocalEndpoint).Port;
+            try
+            {
+                using (var ldap = new Slapd())
+                {
+                    var directory = "127.0.0.1:" + ldap.Port + "/dc=example,dc=org";
+                    var part = new PasswordResetWebpart
+                    {
+                        DomainNameText = directory, AccountNameText = "cn=admin,dc=example,dc=org", PasswordText = "secret",
+                        Mode = 1, ConfirmationEmailMessage = true, ShowPassToUser = false, Subject = "Password reset"
+                    };
+                    // Behind the check: the form's "Send code" button, then Reset with the code from the mail.
+                    var mail = Task.Run(() => ReceiveOneMail(sink));
+                    typeof(PasswordResetWebpart).GetMethod("SendCode", Members).Invoke(part, new object[] { "jdoe" });
+                    Assert.True(mail.Wait(10000));
+                    Assert.Contains("RCPT TO:<jdoe@example.org>", mail.Result);
+                    var code = Regex.Match(mail.Result, @"Your confirmation code: (\d+)").Groups[1].Value;
+                    Assert.Equal(6, code.Length);
+                    var reset = typeof(PasswordResetWebpart).GetMethod("Reset", Members);
+                    Assert.Equal("The confirmation code does not match.", reset.Invoke(part, new object[] { "jdoe", null, "000000", null }));
+                    mail = Task.Run(() => ReceiveOneMail(sink));
+                    Assert.Equal("Your password was reset and mailed to you.", reset.Invoke(part, new object[] { "jdoe", null, code, null }));
+                    Assert.True(mail.Wait(10000));
+                    var password = Regex.Match(mail.Result, @"Your new password: (\S+)").Groups[1].Value;
+                    Assert.NotNull(new System.DirectoryServices.DirectorySearcher(new System.DirectoryServices.DirectoryEntry(
+                        "LDAP://" + directory, "uid=jdoe,ou=Staff,dc=example,dc=org", password, System.DirectoryServices.AuthenticationTypes.None), "(uid=jdoe)").FindOne());
+                }
+            }
+            finally { sink.Stop(); app.OutboundMailServiceInstance = null; }
+        }
+
+        /// <summary>A one-message SMTP sink: the session as the client sent it.</summary>
+        private static string ReceiveOneMail(TcpListener listener)
+        {
+            using (var client = listener.AcceptTcpClient())
+            using (var stream = client.GetStream())
+            {
+                var reader = new StreamReader(stream, Encoding.ASCII);
+                var writer = new StreamWriter(stream, Encoding.ASCII) { AutoFlush = true, NewLine = "\r\n" };
+                var log = new StringBuilder();
+                writer.WriteLine("220 sink");
+                for (var line = reader.ReadLine(); line != null; line = reader.ReadLine())
+                {
+                    log.AppendLine(line);
+                    var verb = line.Length >= 4 ? line.Substring(0, 4).ToUpperInvariant() : line.ToUpperInvariant();
+                    if (verb == "DATA")
+                    {
+                        writer.WriteLine("354 go on");
+                        while ((line = reader.ReadLine()) != null && line != ".") log.AppendLine(line);
+                        writer.WriteLine("250 queued");
+                    }
+                    else if (verb == "QUIT") { writer.WriteLine("221 bye"); break; }
+                    else writer.WriteLine("250 ok");
+                }
+                return log.ToString();
             }
         }
 

@@ -8,7 +8,7 @@ using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls.WebParts;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
-using Prirador.SharePoint.Chart.Tests;
+using Prirador.Tests.Common;
 using Prirador.SharePoint.PivotView.Helpers;
 using Prirador.SharePoint.PivotView.ToolParts.ToolPartProperties;
 using Prirador.SharePoint.PivotView.UI.WebControls.WebParts;
@@ -133,16 +133,55 @@ namespace Prirador.SharePoint.PivotView.Tests
         }
 
         [Fact]
-        public void CacheJobRebuildsTheEnabledCachesWhichTheHandlerThenServes()
+        public void CacheJobRebuildsTheCachesThatAreDue()
         {
             var web = Start();
             SeedProducts(web);
             const string url = "http://127.0.0.1:8080/Documents/Pivot.aspx";
-            CacheHelper.SaveSetings(web, "WebPart1", url, CacheHelper.GetSettingsFromSPSite(), true);
+            var start = DateTime.Now.AddHours(1);
+            CacheHelper.SaveSetings(web, "WebPart1", url, new TimerSettings { TimerType = TimerType.Daily, DailyRecur = 1, DailyStartTime = start }, true);
             var job = web.Site.WebApplication.JobDefinitions.Cast<SPJobDefinition>().Single(j => j.Name == "PriradorPivotCacheSettingsJobId");
             job.Execute(Guid.Empty);
-            Assert.True(CacheHelper.CachedOutputExists(web, "WebPart1", url));
+            Assert.False(CacheHelper.CachedOutputExists(web, "WebPart1", url)); // due at its start only
+            // The cache manager's Rebuild makes it due now (CacheSettingsManager.SetRebuild).
+            var item = CacheHelper.GetCurrentListItems(CacheHelper.GetSPListCache(web), "WebPart1");
+            item["NextRuntime"] = DateTime.Now;
+            item.Update();
+            job.Execute(Guid.Empty);
             Assert.Contains("Name=\"Desk\"", System.Text.Encoding.UTF8.GetString(CacheHelper.GetCachedOutput(web, "WebPart1", url)));
+            var cache = CacheHelper.GetList(web).Single();
+            Assert.Equal(start, cache.NextRuntime);
+            Assert.NotEqual(DateTime.MinValue, cache.LastRuntime);
+        }
+
+        [Fact]
+        public void DirectoryAndUserDirectorySourcesGiveTheirEntries()
+        {
+            var web = Start();
+            var part = Configured(new PivotViewWebPart());
+            using (var directory = new FakeDirectory())
+            {
+                directory.Add("CN=John Doe,CN=Users,DC=example,DC=test", "objectClass", "user", "cn", "John Doe", "mail", "jdoe@example.test", "department", "Sales");
+                directory.Add("CN=Sales,CN=Users,DC=example,DC=test", "objectClass", "group", "cn", "Sales");
+                part.DataSourcesProps = WebHelper.Serialize(new DataSourcesProperties { DataSources = { new DataSourceBase { DataSourceType = DataSources.SourceType.AD,
+                    ConnectionString = "LDAP://127.0.0.1:" + directory.Port + "/DC=example,DC=test", Query = "(objectClass=user)" } } });
+                part.FacetCategoriesProps = WebHelper.Serialize(new FacetCategoriesProperties { FacetCategories = {
+                    new FacetCategory { Name = "E-mail", FacetType = DataSources.FacetType.String }, new FacetCategory { Name = "department", FacetType = DataSources.FacetType.String } } });
+                var cxml = PivotHttpHandlers.GetCollection(web, part).ToString();
+                Assert.Contains("Name=\"John Doe\" Href=\"ldap://127.0.0.1:" + directory.Port + "/CN=John Doe,CN=Users,DC=example,DC=test\"", cxml.Replace("LDAP://", "ldap://"));
+                Assert.Contains("<String Value=\"jdoe@example.test\" />", cxml);
+                Assert.Contains("<String Value=\"Sales\" />", cxml);
+                Assert.DoesNotContain("Name=\"Sales\"", cxml);
+            }
+            var user = web.SiteUserInfoList.AddItem();
+            user["Title"] = "Jane Roe";
+            user["Name"] = "example\\jroe";
+            user.Update();
+            part.DataSourcesProps = WebHelper.Serialize(new DataSourcesProperties { DataSources = { new DataSourceBase { DataSourceType = DataSources.SourceType.UserDirectory } } });
+            part.FacetCategoriesProps = WebHelper.Serialize(new FacetCategoriesProperties { FacetCategories = { new FacetCategory { Name = "Name", FacetType = DataSources.FacetType.String } } });
+            var users = PivotHttpHandlers.GetCollection(web, part).ToString();
+            Assert.Contains("Name=\"Jane Roe\"", users);
+            Assert.Contains("<String Value=\"example\\jroe\" />", users);
         }
 
         [Fact]
@@ -157,20 +196,51 @@ namespace Prirador.SharePoint.PivotView.Tests
 
         /// <summary>The web part and its editor parts once through the host's own web server.</summary>
         [Fact]
-        public void HostShowsThePartAndItsEditorPartsInEditMode()
+        public void HostShowsThePartAndAppliesItsEditorParts()
         {
             var path = "/WebPartPage.aspx?type=" + HttpUtility.UrlEncode(typeof(PivotViewWebPart).AssemblyQualifiedName);
             Assert.Contains("open the tool pane", HostSite.Get(path));
             var edit = HostSite.Get(path + "&edit=1");
             Assert.Contains("Prirador PivotView WebPart in edit mode", edit);
             Assert.Contains("is expired", edit);
-            // The cache pages (the host's /_layouts is a link into 14\ in its own folder).
-            var pages = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "HostSite", "_layouts", "15", "Prirador.SharePoint.PivotView");
-            Directory.CreateDirectory(pages);
-            foreach (var file in Directory.GetFiles(Path.Combine(HostRoot, "14", "TEMPLATE", "LAYOUTS", "15", "Prirador.SharePoint.PivotView"), "*.aspx"))
-                File.Copy(file, Path.Combine(pages, Path.GetFileName(file)), true);
+            // Apply: the collection, actions and facet/data source editors write their settings into the part, which then shows its viewer.
+            HostSite.Post(path + "&edit=1", edit, null, "tbxName", "Products", "tbActionName", "Order", "$cbActionEnabled", "on", "Apply", "Apply");
+            var browse = HostSite.Get(path);
+            Assert.Contains("createSL('WebPart1_silverlightHost'", browse);
+            Assert.Contains("actionName=Order,actionDescr=,actionInNewWindow=False", browse);
             Assert.Contains("is expired", HostSite.Get("/_layouts/15/Prirador.SharePoint.PivotView/CacheSettingsManager.aspx"));
-            Assert.Contains("TimerSettings", HostSite.Get("/_layouts/15/Prirador.SharePoint.PivotView/CacheSettings.aspx?webPartUrl=/Documents/Pivot.aspx&webPartId=WebPart1"));
+        }
+
+        /// <summary>
+        /// From the host end to end: the quick set-up (a list and its columns), Apply, and the viewer's collection (CxmlGenerator.cxml).
+        /// Needs three host changes (report 20.s3): the feature's HTTP handlers mapped, the page's web part kept on the page, editors synced
+        /// only when opened and after Apply. Tried on a copy of the host with them.
+        /// </summary>
+        [Fact(Skip = "needs the host changes of /work/notes/reports/20.s3.md")]
+        public void HostServesTheCollectionOfAQuickSetUpPart()
+        {
+            var path = "/WebPartPage.aspx?type=" + HttpUtility.UrlEncode(typeof(Html5Pivot.Html5Pivot).AssemblyQualifiedName);
+            var page = HostSite.Post(path + "&edit=1", HostSite.Get(path + "&edit=1"), "lbtnQuickDS");
+            page = HostSite.Post(path + "&edit=1", page, null, "qsSPList$tbListName", "Products", "qsSPList$tbColumns", "Color", "btnGenerate", "Generate");
+            HostSite.Post(path + "&edit=1", page, null, "tbxName", "My products", "Apply", "Apply");
+            var collection = HttpUtility.HtmlDecode(System.Text.RegularExpressions.Regex.Match(HostSite.Get(path), "data-collection=\"([^\"]*)\"").Groups[1].Value);
+            var cxml = HostSite.Get(new Uri(collection).PathAndQuery);
+            Assert.Contains("<Collection Name=\"My products\"", cxml);
+            Assert.Contains("<Item Id=\"1\" Name=\"Desk\"", cxml);
+            Assert.Contains("<String Value=\"Oak\" />", cxml);
+        }
+
+        /// <summary>The cache schedule page holds 047's TimeControl: the part's (daily) schedule, no hourly choice; OK saves it and registers the cache job.</summary>
+        [Fact]
+        public void CacheSettingsPageSchedulesThroughTheTimeControl()
+        {
+            const string path = "/_layouts/15/Prirador.SharePoint.PivotView/CacheSettings.aspx?webPartUrl=/Documents/Pivot.aspx&webPartId=WebPart1";
+            var page = HostSite.Get(path);
+            Assert.Contains("<option selected=\"selected\" value=\"Daily\">", page);
+            Assert.DoesNotContain("value=\"Hourly\"", page);
+            Assert.Matches("value=\"1\" name=\"[^\"]*tbxDailyRecur\"", page);
+            HostSite.Post(path, page, null, "tbxDailyRecur", "2", "btnOK", "OK");
+            Assert.Contains("Prirador PivotView cache", HostSite.Get("/JobsPage.aspx"));
         }
     }
 }

@@ -10,7 +10,7 @@ using Microsoft.SharePoint;
 using Microsoft.SharePoint.WebPartPages.Communication;
 using Prirador.Licensing.Registration;
 using Prirador.ResourceUtilization;
-using Prirador.SharePoint.Chart.Tests;
+using Prirador.Tests.Common;
 using Prirador.SharePoint.ResourceUtilization;
 using Prirador.SharePoint.ResourceUtilization.Controls;
 using SharePointHost;

@@ -11,7 +11,7 @@ using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 using Microsoft.SharePoint;
 using Prirador.Licensing.Registration;
-using Prirador.SharePoint.Chart.Tests;
+using Prirador.Tests.Common;
 using Prirador.SharePoint.ResourceUtilization;
 using Prirador.SharePoint.TaskManager.Controls;
 using Prirador.SharePoint.TaskManager.Controls.ToolParts.Templates;

@@ -9,11 +9,13 @@ using Prirador.SharePoint.PivotView.ToolParts.ToolPartProperties;
 
 namespace Prirador.SharePoint.PivotView.ToolParts
 {
-    /// <summary>The settings of one data source type; the SharePoint list settings ask for the list's name.</summary>
+    /// <summary>The settings of one data source type: the list's name, or the directory's or database's connection and query.</summary>
     public class SourceSettingsBase : UserControl
     {
         protected TextBox tbListName = new TextBox { ID = "tbListName" };
-        protected override void CreateChildControls() { Controls.Add(tbListName); }
+        protected TextBox tbConnectionString = new TextBox { ID = "tbConnectionString" };
+        protected TextBox tbQuery = new TextBox { ID = "tbQuery" };
+        protected override void CreateChildControls() { Controls.Add(tbListName); Controls.Add(tbConnectionString); Controls.Add(tbQuery); }
         internal virtual SourceType SourceType { get { return SourceType.SharePointList; } }
         public List<FacetCategory> EditorSettings { get; set; }
 
@@ -21,11 +23,13 @@ namespace Prirador.SharePoint.PivotView.ToolParts
         {
             EnsureChildControls();
             tbListName.Text = source == null ? "" : source.ListName;
+            tbConnectionString.Text = source == null ? "" : source.ConnectionString;
+            tbQuery.Text = source == null ? "" : source.Query;
         }
 
         public DataSourceBase GetValues()
         {
-            return new DataSourceBase { DataSourceType = SourceType, ListName = tbListName.Text };
+            return new DataSourceBase { DataSourceType = SourceType, ListName = tbListName.Text, ConnectionString = tbConnectionString.Text, Query = tbQuery.Text };
         }
     }
 
@@ -44,24 +48,25 @@ namespace Prirador.SharePoint.PivotView.ToolParts.SourceSettingsControls.QuickSe
         public DataSourcesProperties DataSourcesProperties { get; set; } = new DataSourcesProperties();
     }
 
-    /// <summary>Quick set-up of one source type: a list name and its columns (comma separated) as string facets.</summary>
+    /// <summary>Quick set-up of one source type: its settings (as SourceSettingsBase) and its columns (comma separated) as string facets.</summary>
     public class QuickSettingsBase : UserControl
     {
         protected TextBox tbListName = new TextBox { ID = "tbListName" };
+        protected TextBox tbConnectionString = new TextBox { ID = "tbConnectionString" };
+        protected TextBox tbQuery = new TextBox { ID = "tbQuery" };
         protected TextBox tbColumns = new TextBox { ID = "tbColumns" };
-        protected override void CreateChildControls() { Controls.Add(tbListName); Controls.Add(tbColumns); }
+        protected override void CreateChildControls() { Controls.Add(tbListName); Controls.Add(tbConnectionString); Controls.Add(tbQuery); Controls.Add(tbColumns); }
         internal virtual SourceType SourceType { get { return SourceType.SharePointList; } }
 
         public void ResetControls()
         {
-            tbListName.Text = "";
-            tbColumns.Text = "";
+            tbListName.Text = tbConnectionString.Text = tbQuery.Text = tbColumns.Text = "";
         }
 
         public QuickSettingsValues GetToolPartProperties()
         {
             var values = new QuickSettingsValues();
-            values.DataSourcesProperties.DataSources.Add(new DataSourceBase { DataSourceType = SourceType, ListName = tbListName.Text });
+            values.DataSourcesProperties.DataSources.Add(new DataSourceBase { DataSourceType = SourceType, ListName = tbListName.Text, ConnectionString = tbConnectionString.Text, Query = tbQuery.Text });
             foreach (var column in tbColumns.Text.Split(new[] { ',' }, System.StringSplitOptions.RemoveEmptyEntries))
                 values.FacetCategoriesProperties.FacetCategories.Add(new FacetCategory { Name = column.Trim(), FacetType = FacetType.String, IsShowInFacetPane = true, IsShowInInfoPane = true });
             return values;
@@ -105,12 +110,33 @@ namespace Prirador.SharePoint.PivotView
         }
     }
 
-    /// <summary>A cache schedule (plainest: the TimerSettings as its XML text). 047's TimeControl is not joined yet.</summary>
+    /// <summary>
+    /// The cache schedule: 047's TimeControl (the products' schedule control, with its .ascx), given and giving this part's
+    /// TimerSettings through their common XML form. Its CurrentSettings is internal to 047 (set by reflection); this part's
+    /// TimerSettings has no hourly timer, so that choice is left out.
+    /// </summary>
     public class TimeControl : UserControl
     {
-        protected TextBox tbSettings = new TextBox { ID = "tbSettings", TextMode = TextBoxMode.MultiLine };
-        protected override void CreateChildControls() { Controls.Add(tbSettings); }
-        public TimerSettings TimerSettings { set { EnsureChildControls(); tbSettings.Text = value == null ? "" : value.ToString(); } }
-        public TimerSettings GetValue() { return TimerSettings.CreateFromString(tbSettings.Text); }
+        private WorkflowScheduler.TimeControl schedule;
+
+        protected override void OnInit(System.EventArgs e)
+        {
+            base.OnInit(e);
+            Controls.Add(schedule = (WorkflowScheduler.TimeControl)Page.LoadControl("~/_controltemplates/15/Prirador.SharePoint.WorkflowScheduler/TimeControl.ascx"));
+        }
+
+        public TimerSettings TimerSettings
+        {
+            set { typeof(WorkflowScheduler.TimeControl).GetField("CurrentSettings", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(schedule, WorkflowScheduler.TimerSettings.CreateFromString(value.ToString())); }
+        }
+
+        public TimerSettings GetValue() { return TimerSettings.CreateFromString(schedule.GetValue().ToString()); }
+
+        protected override void OnPreRender(System.EventArgs e)
+        {
+            var types = (DropDownList)schedule.FindControl("ddlTimeTriggerType");
+            types.Items.Remove(types.Items.FindByValue("Hourly"));
+            base.OnPreRender(e);
+        }
     }
 }

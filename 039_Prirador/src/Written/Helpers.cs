@@ -1,6 +1,7 @@
 // Written from their callers: settings (de)serialisation and drop-down helpers (WebHelper), the product's resource
 // strings (ResourceHelper; no resource file stands here, so SharePoint gives back the expression), and the cache of
-// generated collections (CacheHelper), kept in the web's list "PivotView Cache" (one item per web part).
+// generated collections (CacheHelper), kept in the web's list "PivotView Cache" (one item per web part, with its schedule,
+// its next and last run, and the status the cache manager's Rebuild sets).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -76,9 +77,11 @@ namespace Prirador.SharePoint.PivotView.Helpers
             var list = web.Lists.TryGetList(ListTitle);
             if (list != null) return list;
             list = web.Lists[web.Lists.Add(ListTitle, "", SPListTemplateType.GenericList)];
-            foreach (var name in new[] { "WebPartId", "WebPartUrl", "Settings", "Output" })
+            foreach (var name in new[] { "WebPartId", "WebPartUrl", "Settings", "Output", "CurrentStatus", "LastResolved" })
                 list.Fields.Add(name, SPFieldType.Note, false);
             list.Fields.Add("Enabled", SPFieldType.Boolean, false);
+            list.Fields.Add("NextRuntime", SPFieldType.DateTime, false);
+            list.Fields.Add("LastRuntime", SPFieldType.DateTime, false);
             list.Update();
             return list;
         }
@@ -120,11 +123,18 @@ namespace Prirador.SharePoint.PivotView.Helpers
             item.Update();
         }
 
-        /// <summary>Generates the part's collection again and keeps it.</summary>
+        /// <summary>Generates the part's collection again and keeps it; its schedule gives the next run.</summary>
         public static void Rebuild(SPWeb web, string id, string url)
         {
             var part = web.GetLimitedWebPartManager(new Uri(new Uri(web.Url), url).AbsolutePath, System.Web.UI.WebControls.WebParts.PersonalizationScope.Shared).WebParts[id] as PivotBasePart;
-            if (part != null) SaveOutput(web, id, url, Encoding.UTF8.GetBytes(PivotHttpHandlers.GetCollection(web, part).ToString()));
+            if (part == null) return;
+            SaveOutput(web, id, url, Encoding.UTF8.GetBytes(PivotHttpHandlers.GetCollection(web, part).ToString()));
+            var item = Find(web, id, url);
+            item["LastRuntime"] = DateTime.Now;
+            item["NextRuntime"] = GetCacheSettings(web, id, url).GetNextOccurrence(DateTime.Now);
+            item["CurrentStatus"] = CacheListItemStatus.Ok.ToString();
+            item["LastResolved"] = "Succeeded";
+            item.Update();
         }
 
         public static bool IsCacheEnabled(SPWeb web, string id, string url) { var item = Find(web, id, url); return item != null && true.Equals(item["Enabled"]); }
@@ -150,6 +160,7 @@ namespace Prirador.SharePoint.PivotView.Helpers
             PivotCacheJob.Ensure(web.Site.WebApplication);
             var item = Ensure(web, id, url);
             item["Settings"] = settings.ToString();
+            item["NextRuntime"] = settings.GetNextOccurrence(DateTime.Now);
             item["Enabled"] = enabled;
             item.Update();
         }
@@ -186,7 +197,8 @@ namespace Prirador.SharePoint.PivotView.Helpers
         {
             return GetSPListCache(web).Items.Cast<SPListItem>().Select(i => new ItemCacheProperty((string)i["WebPartUrl"], (string)i["WebPartId"],
                 string.IsNullOrEmpty((string)i["Settings"]) ? null : TimerSettings.CreateFromString((string)i["Settings"]), true.Equals(i["Enabled"]),
-                DateTime.MinValue, DateTime.MinValue, "", i["Output"] == null ? CacheListItemStatus.NotGenerated : CacheListItemStatus.Ok, (string)i["WebPartId"])).ToList();
+                i["NextRuntime"] as DateTime? ?? DateTime.MinValue, i["LastRuntime"] as DateTime? ?? DateTime.MinValue, (string)i["LastResolved"],
+                i["Output"] == null ? CacheListItemStatus.NotGenerated : CacheListItemStatus.Ok, (string)i["WebPartId"])).ToList();
         }
     }
 }

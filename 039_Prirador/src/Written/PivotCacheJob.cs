@@ -1,5 +1,6 @@
 // Written from its callers (PivotViewReceiver deletes it by name; CacheHelper.SaveSetings registers it): the cache timer
-// job. Each run rebuilds the collection of every web part whose cache is enabled, in every site of the web application.
+// job. Each run rebuilds the collection of every web part whose cache is enabled and due (its next run, from its schedule or
+// the cache manager's Rebuild, has come), in every site of the web application.
 using System;
 using System.Linq;
 using Microsoft.SharePoint;
@@ -25,7 +26,7 @@ namespace Prirador.SharePoint.PivotView
         public override void Execute(Guid targetInstanceId)
         {
             foreach (SPSite site in WebApplication.Sites)
-                foreach (var cache in CacheHelper.GetList(site.RootWeb).Where(c => c.Enabled))
+                foreach (var cache in CacheHelper.GetList(site.RootWeb).Where(c => c.Enabled && c.NextRuntime != DateTime.MinValue && c.NextRuntime <= DateTime.Now))
                     CacheHelper.Rebuild(site.RootWeb, cache.WebPartId, cache.WebPartPageUrl);
         }
     }

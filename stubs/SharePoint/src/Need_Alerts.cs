@@ -187,11 +187,12 @@ namespace Microsoft.SharePoint
 
     public partial class SPWeb
     {
-        /// <summary>The folder at a list-relative URL ("Lists/x/..."); its parent is the list's root folder.</summary>
+        /// <summary>The folder at a list-relative URL ("Lists/x/..."); its parent is the list's root folder (the root folder's, the web's).</summary>
         public SPFolder GetFolder(string url)
         {
             url = url.StartsWith(Url + "/", StringComparison.OrdinalIgnoreCase) ? url.Substring(Url.Length + 1) : url.TrimStart('/');
             var list = Lists.First(l => url.StartsWith(l.RootFolder.Url + "/", StringComparison.OrdinalIgnoreCase) || url == l.RootFolder.Url);
+            if (url == list.RootFolder.Url) return GetFolder(list.RootFolder.UniqueId);
             return new SPFolder(list, url.Substring(url.LastIndexOf('/') + 1)) { ParentFolder = list.RootFolder };
         }
 

@@ -2,6 +2,7 @@
 <%@ Register TagPrefix="SharePoint" Namespace="Microsoft.SharePoint.WebControls" Assembly="Microsoft.SharePoint" %>
 <%@ Register TagPrefix="cal" Namespace="Prirador.SharePoint.Calendar.Templates" Assembly="Prirador.SharePoint.Calendar" %>
 <%@ Register TagPrefix="fe" Namespace="Prirador.SharePoint.FilterExpression" Assembly="Prirador.SharePoint.FilterExpression" %>
+<%@ Register TagPrefix="xp" Namespace="Prirador.SharePoint.Calendar.ExchangePicker" Assembly="Prirador.SharePoint.Calendar" %>
 <%@ Register TagPrefix="uc" TagName="ColorPicker" Src="~/_controltemplates/15/Prirador.Calendar/ColorPicker.ascx" %>
 <%@ Register TagPrefix="uc" TagName="SmallColorPicker" Src="~/_controltemplates/15/Prirador.Calendar/SmallColorPicker.ascx" %>
 <%-- Plainest form: the controls the code-behind uses. --%>
@@ -162,7 +163,7 @@
 <asp:Label ID="ExchangeVerifyConnectionMessageLabel" runat="server"></asp:Label>
 <asp:Panel ID="ExchangeUserPanel" runat="server"></asp:Panel>
 <asp:DropDownList ID="ExchangeVersionList" runat="server"></asp:DropDownList>
-<%-- ExchangeUserMailbox: the Exchange people picker; 057 holds a public type of the same name, so the page compiler cannot name it while both parts are in bin. --%>
+<xp:ExchangeUserEntityEditor ID="ExchangeUserMailbox" runat="server" />
 <asp:Literal ID="ExchangeMailboxLabel" runat="server"></asp:Literal>
 <asp:Literal ID="ltrUserEntityEditorHelp" runat="server"></asp:Literal>
 <asp:Literal ID="ExchangeVersionLabel" runat="server"></asp:Literal>

@@ -3,5 +3,5 @@
 <%-- Plainest form: the Exchange appointment editor (?ds=source id&sk=web part storage key&source=page URL&id=appointment id). --%>
 <html><head><title>Edit appointment</title></head><body>
 <form id="aspnetForm" runat="server">
-<asp:PlaceHolder ID="PlaceHolderMain" runat="server"><uc:ExchangeEditControl ID="ExchangeEditCtrl" runat="server" /></asp:PlaceHolder>
+<asp:PlaceHolder ID="PlaceHolderMain" runat="server"><uc:ExchangeEditControl ID="ExchangeEditCtrl" runat="server" DataSource="<%# DataSource %>" /></asp:PlaceHolder>
 </form></body></html>

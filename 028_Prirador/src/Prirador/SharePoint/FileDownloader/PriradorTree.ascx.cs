@@ -150,7 +150,8 @@ namespace Prirador.SharePoint.FileDownloader
                         // node, so the next line also adds the root to its own child list.
                         result = this.GetItemsFromView(view, folder, rootNode, rootNode.Checked, true, displayItems);
                     }
-                    rootNode.ChildNodes.Add(result);
+                    // ASP.NET takes a node out of its own child list once it is added to a parent; Mono does not (a cycle).
+                    if (result != rootNode) rootNode.ChildNodes.Add(result);
                     this.treeViewSource.Nodes.Add(rootNode);
                     rootNode.Expand();
                 }
@@ -205,7 +206,8 @@ namespace Prirador.SharePoint.FileDownloader
                         {
                             // The recursive call returns the child itself, so child is added to
                             // its own child list.
-                            child.ChildNodes.Add(this.GetItemsFromView(view, viewItem.Folder, child, checkBox, true, displayItems));
+                            TreeNode children = this.GetItemsFromView(view, viewItem.Folder, child, checkBox, true, displayItems);
+                            if (children != child) child.ChildNodes.Add(children);
                         }
                         itemNode = child;
                     }

@@ -28,11 +28,7 @@ namespace Prirador.SharePoint.FileUploaderWeb
         {
             try
             {
-#if ZIPUTILITY
                 return Prirador.SharePoint.ZipUtility.ZUPHelper.IsValid();
-#else
-                return false; // the Zip Utility (048) is not built yet: as with its licence refused
-#endif
             }
             catch( Exception )
             {
@@ -49,12 +45,8 @@ namespace Prirador.SharePoint.FileUploaderWeb
         {
             // The local callback is wrapped in the helper's own delegate type through Invoke. A
             // null callBack throws here, before the helper is called.
-#if ZIPUTILITY
             Prirador.SharePoint.ZipUtility.ZUPHelper.UnpackArchives( file, overwriteFiles, deleteArchive,
                 keepOrCrModTime, password, new Prirador.SharePoint.ZipUtility.SetPropertiesCallBack( callBack.Invoke ) );
-#else
-            throw new NotSupportedException( "The Zip Utility (048) is not built." );
-#endif
         }
 
         /// <summary>

@@ -204,6 +204,7 @@ namespace Prirador.SharePoint.ZipUtility
                                         // created from the paths of the files inside them.
                                         if (zipEntry.IsDirectory)
                                             continue;
+                                        mstream.Position = 0;
 
                                         // save file to file library
                                         var folder = parentFolder;

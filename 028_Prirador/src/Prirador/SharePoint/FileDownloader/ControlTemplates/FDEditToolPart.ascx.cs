@@ -2,6 +2,7 @@ using System;
 using Microsoft.SharePoint;
 using System.Web.UI.WebControls;
 using System.Web.UI;
+using Prirador.Helpers;
 using Prirador.SharePoint.FileDownloader.Helpers;
 using System.Linq;
 using Prirador.SharePoint.FileDownloader.Model;
@@ -24,23 +25,23 @@ namespace Prirador.SharePoint.FileDownloader.ControlTemplates
 
 		private void InitializeControls()
 		{
-			lblSiteUrl.Text = Resources.GetString("WebPart_Config_SiteUrlTitle");
-			btnApplySite.Text = Resources.GetString("WebPart_Config_SiteUrlBtn");
-			lblList.Text = Resources.GetString("WebPart_Config_ListTitle");
-			lblView.Text = Resources.GetString("WebPart_Config_ViewTitle");
-			lblFilter.Text = Resources.GetString("WebPart_Config_FilterViewTitle");
-			cbEnableFilter.Text = Resources.GetString("WebPart_Config_FilterEnable");
-			lblFastSearch.Text = Resources.GetString("WebPart_Config_FastSearchView");
-			cbEnableFastSearch.Text = Resources.GetString("WebPart_Config_FastSearchEnable");
-			lblTaxonomyPicker.Text = Resources.GetString("WebPart_Config_TaxonomyPickerView");
-			cbTaxonomyPicker.Text = Resources.GetString("WebPart_Config_TaxonomyPickerEnable");
-			lblFileSize.Text = Resources.GetString("WebPart_Config_FileSize");
-			lblDisplayedFieldName.Text = Resources.GetString("WebPart_Config_DisplayedField");
-			cbEnableLink.Text = Resources.GetString("WebPart_Config_Link");
-			cbShowFileSize.Text = Resources.GetString("Setting_Page_ShowFileSizeTitle");
-			lblItemCount.Text = Resources.GetString("WebPart_Config_ItemCount");
-			lblAllowedViews.Text = Resources.GetString("WebPart_Config_AllowedViews");
-			lblFastSearchViews.Text = Resources.GetString("FastSearch_View_Title");
+			lblSiteUrl.Text = ResourceHelper.GetLocalizedString("WebPart_Config_SiteUrlTitle");
+			btnApplySite.Text = ResourceHelper.GetLocalizedString("WebPart_Config_SiteUrlBtn");
+			lblList.Text = ResourceHelper.GetLocalizedString("WebPart_Config_ListTitle");
+			lblView.Text = ResourceHelper.GetLocalizedString("WebPart_Config_ViewTitle");
+			lblFilter.Text = ResourceHelper.GetLocalizedString("WebPart_Config_FilterViewTitle");
+			cbEnableFilter.Text = ResourceHelper.GetLocalizedString("WebPart_Config_FilterEnable");
+			lblFastSearch.Text = ResourceHelper.GetLocalizedString("WebPart_Config_FastSearchView");
+			cbEnableFastSearch.Text = ResourceHelper.GetLocalizedString("WebPart_Config_FastSearchEnable");
+			lblTaxonomyPicker.Text = ResourceHelper.GetLocalizedString("WebPart_Config_TaxonomyPickerView");
+			cbTaxonomyPicker.Text = ResourceHelper.GetLocalizedString("WebPart_Config_TaxonomyPickerEnable");
+			lblFileSize.Text = ResourceHelper.GetLocalizedString("WebPart_Config_FileSize");
+			lblDisplayedFieldName.Text = ResourceHelper.GetLocalizedString("WebPart_Config_DisplayedField");
+			cbEnableLink.Text = ResourceHelper.GetLocalizedString("WebPart_Config_Link");
+			cbShowFileSize.Text = ResourceHelper.GetLocalizedString("Setting_Page_ShowFileSizeTitle");
+			lblItemCount.Text = ResourceHelper.GetLocalizedString("WebPart_Config_ItemCount");
+			lblAllowedViews.Text = ResourceHelper.GetLocalizedString("WebPart_Config_AllowedViews");
+			lblFastSearchViews.Text = ResourceHelper.GetLocalizedString("FastSearch_View_Title");
 		}
 
 		private void InitializeControlEvents()

@@ -5,6 +5,7 @@ using System;
 using System.Text;
 using System.Web.UI;
 using System.Web.UI.WebControls;
+using Prirador.Helpers;
 using Prirador.SharePoint.FileDownloader.Helpers;
 using Prirador.SharePoint.FileDownloader.Model;
 
@@ -163,47 +164,47 @@ namespace Prirador.SharePoint.FileDownloader.ControlTemplates
             all.Append("<script>\n");
             all.Append("var DownloaderStrings = {");
 
-            all.AppendFormat("{0}: '{1}',", "working_on_it", ResourceHelper.Get("Client_Working_On_It"));
-            all.AppendFormat("{0}: '{1}',", "please_wait", ResourceHelper.Get("Client_Please_Wait"));
-            all.AppendFormat("{0}: '{1}',", "creating_archive", ResourceHelper.Get("Client_Creating_Archive"));
-            all.AppendFormat("{0}: '{1}',", "please_dontClose", ResourceHelper.Get("Client_Dont_Close"));
-            all.AppendFormat("{0}: '{1}',", "something_wrong", ResourceHelper.Get("Client_Something_Wrong"));
+            all.AppendFormat("{0}: '{1}',", "working_on_it", ResourceHelper.GetLocalizedString("Client_Working_On_It"));
+            all.AppendFormat("{0}: '{1}',", "please_wait", ResourceHelper.GetLocalizedString("Client_Please_Wait"));
+            all.AppendFormat("{0}: '{1}',", "creating_archive", ResourceHelper.GetLocalizedString("Client_Creating_Archive"));
+            all.AppendFormat("{0}: '{1}',", "please_dontClose", ResourceHelper.GetLocalizedString("Client_Dont_Close"));
+            all.AppendFormat("{0}: '{1}',", "something_wrong", ResourceHelper.GetLocalizedString("Client_Something_Wrong"));
 
-            all.AppendFormat("{0}: '{1}',", "or", ResourceHelper.Get("Client_Or"));
-            all.AppendFormat("{0}: '{1}',", "and", ResourceHelper.Get("Client_And"));
-            all.AppendFormat("{0}: '{1}',", "is_equal_to", ResourceHelper.Get("Client_Is_Equal_To"));
-            all.AppendFormat("{0}: '{1}',", "is_not_equal_to", ResourceHelper.Get("Client_Is_Not_Equal_To"));
-            all.AppendFormat("{0}: '{1}',", "is_greater_than", ResourceHelper.Get("Client_Is_Greater_Than"));
-            all.AppendFormat("{0}: '{1}',", "is_less_than", ResourceHelper.Get("Client_Is_Less_Than"));
-            all.AppendFormat("{0}: '{1}',", "is_greater_than_or_equal_to", ResourceHelper.Get("Client_Is_Greater_Than_Or_Equal_To"));
-            all.AppendFormat("{0}: '{1}',", "is_less_than_or_equal_to", ResourceHelper.Get("Client_Is_Less_Than_Or_Equal_To"));
-            all.AppendFormat("{0}: '{1}',", "begins_with", ResourceHelper.Get("Client_Begins_With"));
-            all.AppendFormat("{0}: '{1}',", "contains", ResourceHelper.Get("Client_Contains"));
-            all.AppendFormat("{0}: '{1}',", "none", ResourceHelper.Get("Client_None"));
+            all.AppendFormat("{0}: '{1}',", "or", ResourceHelper.GetLocalizedString("Client_Or"));
+            all.AppendFormat("{0}: '{1}',", "and", ResourceHelper.GetLocalizedString("Client_And"));
+            all.AppendFormat("{0}: '{1}',", "is_equal_to", ResourceHelper.GetLocalizedString("Client_Is_Equal_To"));
+            all.AppendFormat("{0}: '{1}',", "is_not_equal_to", ResourceHelper.GetLocalizedString("Client_Is_Not_Equal_To"));
+            all.AppendFormat("{0}: '{1}',", "is_greater_than", ResourceHelper.GetLocalizedString("Client_Is_Greater_Than"));
+            all.AppendFormat("{0}: '{1}',", "is_less_than", ResourceHelper.GetLocalizedString("Client_Is_Less_Than"));
+            all.AppendFormat("{0}: '{1}',", "is_greater_than_or_equal_to", ResourceHelper.GetLocalizedString("Client_Is_Greater_Than_Or_Equal_To"));
+            all.AppendFormat("{0}: '{1}',", "is_less_than_or_equal_to", ResourceHelper.GetLocalizedString("Client_Is_Less_Than_Or_Equal_To"));
+            all.AppendFormat("{0}: '{1}',", "begins_with", ResourceHelper.GetLocalizedString("Client_Begins_With"));
+            all.AppendFormat("{0}: '{1}',", "contains", ResourceHelper.GetLocalizedString("Client_Contains"));
+            all.AppendFormat("{0}: '{1}',", "none", ResourceHelper.GetLocalizedString("Client_None"));
 
-            all.AppendFormat("{0}: '{1}',", "tree_View", ResourceHelper.Get("Client_TreeView"));
-            all.AppendFormat("{0}: '{1}',", "filter_View", ResourceHelper.Get("Client_FilterView"));
-            all.AppendFormat("{0}: '{1}',", "fast_Search", ResourceHelper.Get("Client_FastSearch"));
-            all.AppendFormat("{0}: '{1}',", "taxonomy_Picker", ResourceHelper.Get("Client_TaxonomyPicker"));
+            all.AppendFormat("{0}: '{1}',", "tree_View", ResourceHelper.GetLocalizedString("Client_TreeView"));
+            all.AppendFormat("{0}: '{1}',", "filter_View", ResourceHelper.GetLocalizedString("Client_FilterView"));
+            all.AppendFormat("{0}: '{1}',", "fast_Search", ResourceHelper.GetLocalizedString("Client_FastSearch"));
+            all.AppendFormat("{0}: '{1}',", "taxonomy_Picker", ResourceHelper.GetLocalizedString("Client_TaxonomyPicker"));
 
-            all.AppendFormat("{0}: '{1}',", "close", ResourceHelper.Get("Client_Close"));
+            all.AppendFormat("{0}: '{1}',", "close", ResourceHelper.GetLocalizedString("Client_Close"));
 
-            all.AppendFormat("{0}: '{1}',", "search_isnot_configured", ResourceHelper.Get("Client_Search_Isnot_Configured"));
-            all.AppendFormat("{0}: '{1}',", "search_placeholder", ResourceHelper.Get("Client_Search_placeholder"));
-            all.AppendFormat("{0}: '{1}',", "search_noresults", ResourceHelper.Get("Client_Search_Noresults"));
+            all.AppendFormat("{0}: '{1}',", "search_isnot_configured", ResourceHelper.GetLocalizedString("Client_Search_Isnot_Configured"));
+            all.AppendFormat("{0}: '{1}',", "search_placeholder", ResourceHelper.GetLocalizedString("Client_Search_placeholder"));
+            all.AppendFormat("{0}: '{1}',", "search_noresults", ResourceHelper.GetLocalizedString("Client_Search_Noresults"));
 
-            all.AppendFormat("{0}: '{1}',", "show_items", ResourceHelper.Get("Client_Show_Items"));
-            all.AppendFormat("{0}: '{1}',", "when_Column", ResourceHelper.Get("Client_When_Column"));
-            all.AppendFormat("{0}: '{1}',", "show_more_columns", ResourceHelper.Get("Client_Show_More_Columns"));
-            all.AppendFormat("{0}: '{1}',", "no_taxonomy_fields", ResourceHelper.Get("Client_No_Taxonomy_Fields"));
-            all.AppendFormat("{0}: '{1}',", "more", ResourceHelper.Get("Client_More"));
-            all.AppendFormat("{0}: '{1}',", "view", ResourceHelper.Get("Client_View"));
+            all.AppendFormat("{0}: '{1}',", "show_items", ResourceHelper.GetLocalizedString("Client_Show_Items"));
+            all.AppendFormat("{0}: '{1}',", "when_Column", ResourceHelper.GetLocalizedString("Client_When_Column"));
+            all.AppendFormat("{0}: '{1}',", "show_more_columns", ResourceHelper.GetLocalizedString("Client_Show_More_Columns"));
+            all.AppendFormat("{0}: '{1}',", "no_taxonomy_fields", ResourceHelper.GetLocalizedString("Client_No_Taxonomy_Fields"));
+            all.AppendFormat("{0}: '{1}',", "more", ResourceHelper.GetLocalizedString("Client_More"));
+            all.AppendFormat("{0}: '{1}',", "view", ResourceHelper.GetLocalizedString("Client_View"));
 
-            all.AppendFormat("{0}: '{1}',", "optionsText", ResourceHelper.Get("Client_Options_Text"));
-            all.AppendFormat("{0}: '{1}',", "cancelButtonText", ResourceHelper.Get("Client_Cancel_Button_Text"));
-            all.AppendFormat("{0}: '{1}',", "downloadButtonText", ResourceHelper.Get("Client_Download_Button_Text"));
-            all.AppendFormat("{0}: '{1}',", "configureWebPartText", ResourceHelper.Get("Client_Configure_WebPart_Text"));
-            all.AppendFormat("{0}: '{1}',", "maxFilesSize", ResourceHelper.Get("Settings_Max_Files"));
+            all.AppendFormat("{0}: '{1}',", "optionsText", ResourceHelper.GetLocalizedString("Client_Options_Text"));
+            all.AppendFormat("{0}: '{1}',", "cancelButtonText", ResourceHelper.GetLocalizedString("Client_Cancel_Button_Text"));
+            all.AppendFormat("{0}: '{1}',", "downloadButtonText", ResourceHelper.GetLocalizedString("Client_Download_Button_Text"));
+            all.AppendFormat("{0}: '{1}',", "configureWebPartText", ResourceHelper.GetLocalizedString("Client_Configure_WebPart_Text"));
+            all.AppendFormat("{0}: '{1}',", "maxFilesSize", ResourceHelper.GetLocalizedString("Settings_Max_Files"));
 
             all.Append("};\n");
 

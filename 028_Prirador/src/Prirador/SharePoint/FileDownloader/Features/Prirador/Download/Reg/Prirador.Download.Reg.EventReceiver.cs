@@ -47,8 +47,9 @@ namespace Prirador.SharePoint.FileDownloader.Features.Prirador.Download.Reg
             var spServices = @"sp-core-library.js";
             // Both paths sit in the version 16 hive. File.Copy throws if the source script is
             // absent and otherwise overwrites the target.
-            var s1 = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonProgramFiles), @"microsoft shared\Web Server Extensions\16" + @"\TEMPLATE\LAYOUTS\Prirador.SharePoint.FileDownloader\scripts\spfx", spServices);
-            var s2 = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonProgramFiles), @"microsoft shared\Web Server Extensions\16" + @"\TEMPLATE\LAYOUTS\Next\odspnext\@microsoft");
+            // The version 16 hive through SharePoint's own call (the Common Files path is Windows-only).
+            var s1 = System.IO.Path.Combine(Microsoft.SharePoint.Utilities.SPUtility.GetVersionedGenericSetupPath(@"TEMPLATE\LAYOUTS\Prirador.SharePoint.FileDownloader\scripts\spfx", 16), spServices);
+            var s2 = Microsoft.SharePoint.Utilities.SPUtility.GetVersionedGenericSetupPath(@"TEMPLATE\LAYOUTS\Next\odspnext\@microsoft", 16);
 
             if (!System.IO.Directory.Exists(s2))
                 System.IO.Directory.CreateDirectory(s2);

@@ -10,11 +10,11 @@ namespace Prirador.SharePoint.FileDownloader.Layouts.Prirador.SharePoint.FileDow
     {
         protected System.Web.UI.WebControls.PlaceHolder phLicense;
         protected System.Web.UI.WebControls.PlaceHolder phContent;
-        protected System.Web.UI.UserControl ifsWebApplication;
-        protected System.Web.UI.UserControl ifcWebApplication;
+        protected InputFormSection ifsWebApplication;
+        protected InputFormControl ifcWebApplication;
         protected WebApplicationSelector webAppSelector;
-        protected System.Web.UI.UserControl ifsRequestTimeout;
-        protected System.Web.UI.UserControl ifcRequestTimeout;
+        protected InputFormSection ifsRequestTimeout;
+        protected InputFormControl ifcRequestTimeout;
         protected System.Web.UI.WebControls.TextBox txbRequestTimeout;
         protected System.Web.UI.WebControls.Button btnOk;
         protected System.Web.UI.WebControls.Button btnBack;

@@ -6,6 +6,7 @@ using System.Web;
 using System.Web.UI.WebControls;
 using Prirador.SharePoint.FileDownloader.ControlTemplates;
 using Prirador.SharePoint.FileDownloader.Configuration;
+using Prirador.Helpers;
 using Prirador.SharePoint.FileDownloader.Helpers;
 using System.Collections.Generic;
 using System.Linq;
@@ -23,89 +24,89 @@ namespace Prirador.SharePoint.FileDownloader.Layouts.Prirador.SharePoint.FileDow
     protected PlaceHolder phLicense;
     protected PlaceHolder phContent;
     // public disable settings
-    protected UserControl ifsDisable;
-    protected UserControl ifcDisable;
+    protected InputFormSection ifsDisable;
+    protected InputFormControl ifcDisable;
     protected CheckBox cbDisable;
 
     // public follow web settings
-    protected UserControl ifsFollowWebSettings;
-    protected UserControl ifcFollowWebSettings;
+    protected InputFormSection ifsFollowWebSettings;
+    protected InputFormControl ifcFollowWebSettings;
     protected CheckBox cbFollowWebSettings;
 
     // public allowed list types checkboxes
-    protected UserControl ifsAllowedLists;
-    protected UserControl ifcAllowedLists;
+    protected InputFormSection ifsAllowedLists;
+    protected InputFormControl ifcAllowedLists;
     protected CheckBoxList ddlAllowedListTypes;
 
     //public dropdown for selecting default view
-    protected UserControl ifsDefaultView;
-    protected UserControl ifcDefaultView;
+    protected InputFormSection ifsDefaultView;
+    protected InputFormControl ifcDefaultView;
     protected DropDownList ddlDefaultView;
 
     // public views checkboxes
-    protected UserControl ifsAllowedViews;
-    protected UserControl ifcAllowedViews;
+    protected InputFormSection ifsAllowedViews;
+    protected InputFormControl ifcAllowedViews;
     protected UserControl viewsPicker;
 
     // public filterview settings
-    protected UserControl ifsFilterEnable;
-    protected UserControl ifcFilterEnable;
+    protected InputFormSection ifsFilterEnable;
+    protected InputFormControl ifcFilterEnable;
     protected CheckBox cbFilterEnable;
 
     // public openfastsearchdialog settings
-    protected UserControl ifsFastSearch;
-    protected UserControl ifcFastSearchEnable;
+    protected InputFormSection ifsFastSearch;
+    protected InputFormControl ifcFastSearchEnable;
     protected CheckBox cbFastSearchEnable;
-    protected UserControl ifcFastSearchFieldsPicker;
+    protected InputFormControl ifcFastSearchFieldsPicker;
     protected UserControl fieldsPicker;
 
     // public fast search view settings
-    protected UserControl ifcFastSearchViews;
+    protected InputFormControl ifcFastSearchViews;
     protected DropDownList ddlFastSearchViews;
 
     // public taxonomy settings
-    protected UserControl ifsTaxonomyPickerEnable;
-    protected UserControl ifcTaxonomyPickerEnable;
+    protected InputFormSection ifsTaxonomyPickerEnable;
+    protected InputFormControl ifcTaxonomyPickerEnable;
     protected CheckBox cbTaxonomyPickerEnable;
 
     // public filesizeselect settings
-    protected UserControl ifsFileSizeLimit;
-    protected UserControl ifcFileSizeLimit;
+    protected InputFormSection ifsFileSizeLimit;
+    protected InputFormControl ifcFileSizeLimit;
     protected TextBox txbFileSizeLimit;
 
     // public displayedfield settings
-    protected UserControl ifsDisplayFieldName;
-    protected UserControl ifcDisplayFieldName;
+    protected InputFormSection ifsDisplayFieldName;
+    protected InputFormControl ifcDisplayFieldName;
     protected DropDownList ddlDisplayFieldName;
 
     // public links settings
-    protected UserControl ifsIsLinkEnable;
-    protected UserControl ifcIsLinkEnable;
+    protected InputFormSection ifsIsLinkEnable;
+    protected InputFormControl ifcIsLinkEnable;
     protected CheckBox cbIsLinkEnable;
 
     // public filesize displayed settings
-    protected UserControl ifsIsFileSizeDisplayed;
-    protected UserControl ifcIsFileSizeDisplayed;
+    protected InputFormSection ifsIsFileSizeDisplayed;
+    protected InputFormControl ifcIsFileSizeDisplayed;
     protected CheckBox cbIsFileSizeDisplayed;
 
     // public selected items count settings
-    protected UserControl ifsItemCount;
-    protected UserControl ifcItemCount;
+    protected InputFormSection ifsItemCount;
+    protected InputFormControl ifcItemCount;
     protected TextBox txbItemCount;
 
     // public preserve folder settings
-    protected UserControl ifsPreserveFolder;
-    protected UserControl ifcPreserveFolder;
+    protected InputFormSection ifsPreserveFolder;
+    protected InputFormControl ifcPreserveFolder;
     protected CheckBox cbPreserveFolder;
 
     // public CheckOut settings
 
-    protected UserControl ifsCheckoutFiles;
-    protected UserControl ifcCheckoutFiles;
+    protected InputFormSection ifsCheckoutFiles;
+    protected InputFormControl ifcCheckoutFiles;
     protected CheckBox cbCheckoutFiles;
 
-    protected UserControl ifsTempPath;
-    protected UserControl ifcTempPath;
+    protected InputFormSection ifsTempPath;
+    protected InputFormControl ifcTempPath;
     protected TextBox txbTempPath;
 
     //public save, cancel buttons
@@ -257,82 +258,82 @@ namespace Prirador.SharePoint.FileDownloader.Layouts.Prirador.SharePoint.FileDow
 
     private void implementationxattributs()
     {
-      ((InputFormSection)ifsFollowWebSettings).Title = Localization.Get("Setting_Page_FollowTitle");
+      ((InputFormSection)ifsFollowWebSettings).Title = ResourceHelper.GetLocalizedString("Setting_Page_FollowTitle");
       switch (configType)
       {
         case ConfigType.List:
-          ((InputFormSection)ifsFollowWebSettings).Description = Localization.Get("Setting_Page_FollowDescrList");
-          cbFollowWebSettings.Text = Localization.Get("Setting_Page_FollowTextList");
+          ((InputFormSection)ifsFollowWebSettings).Description = ResourceHelper.GetLocalizedString("Setting_Page_FollowDescrList");
+          cbFollowWebSettings.Text = ResourceHelper.GetLocalizedString("Setting_Page_FollowTextList");
           break;
         case ConfigType.Site:
-          ((InputFormSection)ifsFollowWebSettings).Description = Localization.Get("Setting_Page_FollowDescrWeb");
-          cbFollowWebSettings.Text = Localization.Get("Setting_Page_FollowTextWeb");
+          ((InputFormSection)ifsFollowWebSettings).Description = ResourceHelper.GetLocalizedString("Setting_Page_FollowDescrWeb");
+          cbFollowWebSettings.Text = ResourceHelper.GetLocalizedString("Setting_Page_FollowTextWeb");
           break;
       }
 
-      ((InputFormSection)ifsDisable).Title = Localization.Get("Setting_Page_DisableTitle");
-      ((InputFormSection)ifsDisable).Description = Localization.Get("Setting_Page_DisableDescr");
-      ((InputFormControl)ifcDisable).LabelText = Localization.Get("Setting_Page_DisableText");
+      ((InputFormSection)ifsDisable).Title = ResourceHelper.GetLocalizedString("Setting_Page_DisableTitle");
+      ((InputFormSection)ifsDisable).Description = ResourceHelper.GetLocalizedString("Setting_Page_DisableDescr");
+      ((InputFormControl)ifcDisable).LabelText = ResourceHelper.GetLocalizedString("Setting_Page_DisableText");
 
-      ((InputFormSection)ifsDefaultView).Title = Localization.Get("Setting_Page_ViewTitle");
-      ((InputFormSection)ifsDefaultView).Description = Localization.Get("Setting_Page_ViewDescr");
-      ((InputFormControl)ifcDefaultView).LabelText = Localization.Get("Setting_Page_ViewText");
+      ((InputFormSection)ifsDefaultView).Title = ResourceHelper.GetLocalizedString("Setting_Page_ViewTitle");
+      ((InputFormSection)ifsDefaultView).Description = ResourceHelper.GetLocalizedString("Setting_Page_ViewDescr");
+      ((InputFormControl)ifcDefaultView).LabelText = ResourceHelper.GetLocalizedString("Setting_Page_ViewText");
 
-      ((InputFormSection)ifsFilterEnable).Title = Localization.Get("Setting_Page_FilterViewTitle");
-      ((InputFormSection)ifsFilterEnable).Description = Localization.Get("Setting_Page_FilterViewDescr");
-      cbFilterEnable.Text = Localization.Get("Setting_Page_FilterViewText");
+      ((InputFormSection)ifsFilterEnable).Title = ResourceHelper.GetLocalizedString("Setting_Page_FilterViewTitle");
+      ((InputFormSection)ifsFilterEnable).Description = ResourceHelper.GetLocalizedString("Setting_Page_FilterViewDescr");
+      cbFilterEnable.Text = ResourceHelper.GetLocalizedString("Setting_Page_FilterViewText");
 
-      ((InputFormSection)ifsFastSearch).Title = Localization.Get("Setting_Page_FastSearchTitle");
-      ((InputFormSection)ifsFastSearch).Description = Localization.Get("Setting_Page_FastSearchDescr");
-      cbFastSearchEnable.Text = Localization.Get("Setting_Page_FastSearchEnable");
-      ((InputFormControl)ifcFastSearchFieldsPicker).LabelText = Localization.Get("Setting_Page_FastSearchFields");
-      ((InputFormControl)ifcFastSearchViews).LabelText = Localization.Get("FastSearch_View_Title");
+      ((InputFormSection)ifsFastSearch).Title = ResourceHelper.GetLocalizedString("Setting_Page_FastSearchTitle");
+      ((InputFormSection)ifsFastSearch).Description = ResourceHelper.GetLocalizedString("Setting_Page_FastSearchDescr");
+      cbFastSearchEnable.Text = ResourceHelper.GetLocalizedString("Setting_Page_FastSearchEnable");
+      ((InputFormControl)ifcFastSearchFieldsPicker).LabelText = ResourceHelper.GetLocalizedString("Setting_Page_FastSearchFields");
+      ((InputFormControl)ifcFastSearchViews).LabelText = ResourceHelper.GetLocalizedString("FastSearch_View_Title");
 
-      ((InputFormSection)ifsTaxonomyPickerEnable).Title = Localization.Get("Setting_Page_TaxonomyPickerTitle");
-      ((InputFormSection)ifsTaxonomyPickerEnable).Description = Localization.Get("Setting_Page_TaxonomyPickerDescr");
-      cbTaxonomyPickerEnable.Text = Localization.Get("Setting_Page_TaxonomyPickerText");
+      ((InputFormSection)ifsTaxonomyPickerEnable).Title = ResourceHelper.GetLocalizedString("Setting_Page_TaxonomyPickerTitle");
+      ((InputFormSection)ifsTaxonomyPickerEnable).Description = ResourceHelper.GetLocalizedString("Setting_Page_TaxonomyPickerDescr");
+      cbTaxonomyPickerEnable.Text = ResourceHelper.GetLocalizedString("Setting_Page_TaxonomyPickerText");
 
-      ((InputFormSection)ifsFileSizeLimit).Title = Localization.Get("Setting_Page_FileSizeTitle");
-      ((InputFormSection)ifsFileSizeLimit).Description = Localization.Get("Setting_Page_FileSizeDescr");
-      ((InputFormControl)ifcFileSizeLimit).LabelText = Localization.Get("Setting_Page_FileSizeText");
+      ((InputFormSection)ifsFileSizeLimit).Title = ResourceHelper.GetLocalizedString("Setting_Page_FileSizeTitle");
+      ((InputFormSection)ifsFileSizeLimit).Description = ResourceHelper.GetLocalizedString("Setting_Page_FileSizeDescr");
+      ((InputFormControl)ifcFileSizeLimit).LabelText = ResourceHelper.GetLocalizedString("Setting_Page_FileSizeText");
 
-      ((InputFormSection)ifsDisplayFieldName).Title = Localization.Get("Setting_Page_DisplayedFieldTitle");
-      ((InputFormSection)ifsDisplayFieldName).Description = Localization.Get("Setting_Page_DisplayedFieldDescr");
-      ((InputFormControl)ifcDisplayFieldName).LabelText = Localization.Get("Setting_Page_DisplayedFieldText");
+      ((InputFormSection)ifsDisplayFieldName).Title = ResourceHelper.GetLocalizedString("Setting_Page_DisplayedFieldTitle");
+      ((InputFormSection)ifsDisplayFieldName).Description = ResourceHelper.GetLocalizedString("Setting_Page_DisplayedFieldDescr");
+      ((InputFormControl)ifcDisplayFieldName).LabelText = ResourceHelper.GetLocalizedString("Setting_Page_DisplayedFieldText");
 
-      ((InputFormSection)ifsIsLinkEnable).Title = Localization.Get("Setting_Page_LinkTitle");
-      ((InputFormSection)ifsIsLinkEnable).Description = Localization.Get("Setting_Page_LinkDescr");
-      cbIsLinkEnable.Text = Localization.Get("Setting_Page_LinkText");
+      ((InputFormSection)ifsIsLinkEnable).Title = ResourceHelper.GetLocalizedString("Setting_Page_LinkTitle");
+      ((InputFormSection)ifsIsLinkEnable).Description = ResourceHelper.GetLocalizedString("Setting_Page_LinkDescr");
+      cbIsLinkEnable.Text = ResourceHelper.GetLocalizedString("Setting_Page_LinkText");
 
-      ((InputFormSection)ifsIsFileSizeDisplayed).Title = Localization.Get("Setting_Page_ShowFileSizeTitle");
-      ((InputFormSection)ifsIsFileSizeDisplayed).Description = Localization.Get("Setting_Page_ShowFileSizeDescr");
-      cbIsFileSizeDisplayed.Text = Localization.Get("Setting_Page_ShowFileSizeText");
+      ((InputFormSection)ifsIsFileSizeDisplayed).Title = ResourceHelper.GetLocalizedString("Setting_Page_ShowFileSizeTitle");
+      ((InputFormSection)ifsIsFileSizeDisplayed).Description = ResourceHelper.GetLocalizedString("Setting_Page_ShowFileSizeDescr");
+      cbIsFileSizeDisplayed.Text = ResourceHelper.GetLocalizedString("Setting_Page_ShowFileSizeText");
 
-      ((InputFormSection)ifsItemCount).Title = Localization.Get("Setting_Page_ItemCountTitle");
-      ((InputFormSection)ifsItemCount).Description = Localization.Get("Setting_Page_ItemCountDescr");
-      ((InputFormControl)ifcItemCount).LabelText = Localization.Get("Setting_Page_ItemCountText");
+      ((InputFormSection)ifsItemCount).Title = ResourceHelper.GetLocalizedString("Setting_Page_ItemCountTitle");
+      ((InputFormSection)ifsItemCount).Description = ResourceHelper.GetLocalizedString("Setting_Page_ItemCountDescr");
+      ((InputFormControl)ifcItemCount).LabelText = ResourceHelper.GetLocalizedString("Setting_Page_ItemCountText");
 
-      ((InputFormSection)ifsAllowedViews).Title = Localization.Get("Setting_Page_AllowedViewsTitle");
-      ((InputFormSection)ifsAllowedViews).Description = Localization.Get("Setting_Page_AllowedViewsDescr");
-      ((InputFormControl)ifcAllowedViews).LabelText = Localization.Get("Setting_Page_AllowedViewsText");
+      ((InputFormSection)ifsAllowedViews).Title = ResourceHelper.GetLocalizedString("Setting_Page_AllowedViewsTitle");
+      ((InputFormSection)ifsAllowedViews).Description = ResourceHelper.GetLocalizedString("Setting_Page_AllowedViewsDescr");
+      ((InputFormControl)ifcAllowedViews).LabelText = ResourceHelper.GetLocalizedString("Setting_Page_AllowedViewsText");
 
-      ((InputFormSection)ifsPreserveFolder).Title = Localization.Get("Setting_Page_PreserveFolderTitle");
-      ((InputFormSection)ifsPreserveFolder).Description = Localization.Get("Setting_Page_PreserveFolderDescr");
-      cbPreserveFolder.Text = Localization.Get("Setting_Page_PreserveFolderText");
+      ((InputFormSection)ifsPreserveFolder).Title = ResourceHelper.GetLocalizedString("Setting_Page_PreserveFolderTitle");
+      ((InputFormSection)ifsPreserveFolder).Description = ResourceHelper.GetLocalizedString("Setting_Page_PreserveFolderDescr");
+      cbPreserveFolder.Text = ResourceHelper.GetLocalizedString("Setting_Page_PreserveFolderText");
 
-      ((InputFormSection)ifsCheckoutFiles).Title = Localization.Get("Setting_Page_CheckoutFilesTitle");
-      ((InputFormSection)ifsCheckoutFiles).Description = Localization.Get("Setting_Page_CheckoutFilesDescr");
-      cbCheckoutFiles.Text = Localization.Get("Setting_Page_CheckoutFilesText");
+      ((InputFormSection)ifsCheckoutFiles).Title = ResourceHelper.GetLocalizedString("Setting_Page_CheckoutFilesTitle");
+      ((InputFormSection)ifsCheckoutFiles).Description = ResourceHelper.GetLocalizedString("Setting_Page_CheckoutFilesDescr");
+      cbCheckoutFiles.Text = ResourceHelper.GetLocalizedString("Setting_Page_CheckoutFilesText");
 
-      ((InputFormSection)ifsTempPath).Title = Localization.Get("Setting_Page_TempPathTitle");
-      ((InputFormSection)ifsTempPath).Description = Localization.Get("Setting_Page_TempPathDescr");
-      ((InputFormControl)ifcTempPath).LabelText = Localization.Get("Setting_Page_TempPathText");
+      ((InputFormSection)ifsTempPath).Title = ResourceHelper.GetLocalizedString("Setting_Page_TempPathTitle");
+      ((InputFormSection)ifsTempPath).Description = ResourceHelper.GetLocalizedString("Setting_Page_TempPathDescr");
+      ((InputFormControl)ifcTempPath).LabelText = ResourceHelper.GetLocalizedString("Setting_Page_TempPathText");
 
-      ((InputFormSection)ifsAllowedLists).Title = Localization.Get("Setting_Page_AllowedListsTitle");
-      ((InputFormSection)ifsAllowedLists).Description = Localization.Get("Setting_Page_AllowedListsDescr");
+      ((InputFormSection)ifsAllowedLists).Title = ResourceHelper.GetLocalizedString("Setting_Page_AllowedListsTitle");
+      ((InputFormSection)ifsAllowedLists).Description = ResourceHelper.GetLocalizedString("Setting_Page_AllowedListsDescr");
 
-      btnSave.Text = Localization.Get("Setting_Page_BtnSave");
-      btnCancel.Text = Localization.Get("Setting_Page_BtnBack");
+      btnSave.Text = ResourceHelper.GetLocalizedString("Setting_Page_BtnSave");
+      btnCancel.Text = ResourceHelper.GetLocalizedString("Setting_Page_BtnBack");
     }
 
     private void BtnSaveClick(object sender, EventArgs e)
@@ -366,8 +367,8 @@ namespace Prirador.SharePoint.FileDownloader.Layouts.Prirador.SharePoint.FileDow
       {
         config.ViewID = ddlDefaultView.SelectedValue;
         config.DisplayFieldName = ddlDisplayFieldName.SelectedValue;
-        config.FastSearchFields = ((FieldsPicker)fieldsPicker).Fields;
-        config.AllowedViews = ((ViewsPicker)viewsPicker).Views;
+        config.FastSearchFields = ((FieldsPicker)fieldsPicker).SelectedFields;
+        config.AllowedViews = ((ViewsPicker)viewsPicker).SelectedViews;
         config.FastSearchViewID = ddlFastSearchViews.SelectedValue;
       }
 
@@ -472,8 +473,8 @@ namespace Prirador.SharePoint.FileDownloader.Layouts.Prirador.SharePoint.FileDow
       ddlDefaultView.SelectItemIfExist(config.ViewID);
       ddlDisplayFieldName.SelectItemIfExist(config.DisplayFieldName);
       ddlFastSearchViews.SelectItemIfExist(config.FastSearchViewID);
-      ((FieldsPicker)fieldsPicker).Fields = config.FastSearchFields;
-      ((ViewsPicker)viewsPicker).Views = config.AllowedViews;
+      ((FieldsPicker)fieldsPicker).SelectedFields = config.FastSearchFields;
+      ((ViewsPicker)viewsPicker).SelectedViews = config.AllowedViews;
 
       WriteIfNotReinherit(config, false);
     }
@@ -537,7 +538,7 @@ namespace Prirador.SharePoint.FileDownloader.Layouts.Prirador.SharePoint.FileDow
             ddlDisplayFieldName.Items.Add(new ListItem(fields.Title, fields.InternalName.ToString()));
       }
       ((FieldsPicker)fieldsPicker).List = currentList;
-      ((ViewsPicker)viewsPicker).ItemList = currentList;
+      ((ViewsPicker)viewsPicker).List = currentList;
     }
 
     private Configuration.Configuration InitConfigService()
