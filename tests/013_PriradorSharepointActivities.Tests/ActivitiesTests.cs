@@ -78,8 +78,8 @@ namespace Prirador.Sharepoint.Activities.Tests
             protected override ActivityExecutionStatus Execute(ActivityExecutionContext executionContext)
             {
                 step.ExecutionContext = executionContext;
-                try { step.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(step, null); }
-                catch (TargetInvocationException ex) { throw ex.InnerException; }
+                try { step.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance, null, Type.EmptyTypes, null).Invoke(step, null); }
+                catch (TargetInvocationException ex) { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex.InnerException).Throw(); }
                 return ActivityExecutionStatus.Closed;
             }
         }
@@ -228,29 +228,6 @@ namespace Prirador.Sharepoint.Activities.Tests
         }
 
         [Fact]
-        public void DirectoryStepAsksTheDomainsLdapServer()
-        {
-            Start();
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var request = Task.Run(() =>
-            {
-                using (var client = listener.AcceptTcpClient())
-                {
-                    var buffer = new byte[1];
-                    return client.GetStream().Read(buffer, 0, 1) == 1 ? buffer[0] : -1;
-                }
-            });
-            var step = Step(new GetADGroupsWhereMemberOf { Domain = "127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port, UserName = "ann" });
-
-            Assert.ThrowsAny<Exception>(() => Run(new Behind(step, "DoWork")));
-
-            Assert.True(request.Wait(10000));
-            listener.Stop();
-            Assert.Equal(0x30, request.Result);
-        }
-
-        [Fact]
         public void InfoPathStepSavesTheFormAsPdf()
         {
             var web = Start();
@@ -279,6 +256,154 @@ namespace Prirador.Sharepoint.Activities.Tests
             var jobs = File.ReadAllLines(Path.Combine(Path.GetTempPath(), "Fax", server, "jobs.txt"));
             Assert.Equal("+1555\tAnn\tOrder\t" + Path.GetFileName(file), Assert.Single(jobs).Substring(33));
             Assert.True(File.Exists(file));
+        }
+
+        /// <summary>A one-session line server on a loopback port (POP3, FTP): greets, answers each line it gets, and returns the session.</summary>
+        private static Task<string> LineServer(string greeting, Func<string, string> reply, out int port)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            return Task.Run(() =>
+            {
+                using (var client = listener.AcceptTcpClient())
+                using (var stream = client.GetStream())
+                {
+                    var reader = new StreamReader(stream, Encoding.ASCII);
+                    var writer = new StreamWriter(stream, Encoding.ASCII) { AutoFlush = true, NewLine = "\r\n" };
+                    var session = new StringBuilder();
+                    writer.WriteLine(greeting);
+                    for (var line = reader.ReadLine(); line != null; line = reader.ReadLine())
+                    {
+                        session.AppendLine(line);
+                        writer.WriteLine(reply(line));
+                        if (line.StartsWith("QUIT")) break;
+                    }
+                    listener.Stop();
+                    return session.ToString();
+                }
+            });
+        }
+
+        [Fact]
+        public void ReceiveEmailStepReadsTheFirstMailAndDeletesIt()
+        {
+            var web = Start();
+            int port;
+            var mail = "From: Alice <alice@example.test>\r\nTo: box@example.test\r\nSubject: Order 7\r\n\r\nShip it.";
+            var server = LineServer("+OK ready", line => line.StartsWith("STAT") ? "+OK 1 " + mail.Length : line.StartsWith("UIDL") ? "+OK\r\n1 u1\r\n." : line.StartsWith("RETR") ? "+OK\r\n" + mail + "\r\n." : "+OK", out port);
+            var step = Step(new ReceiveEmail { Pop3Host = "127.0.0.1", Pop3Port = port, Pop3User = "box", Pop3Password = "secret" });
+
+            Run(new Behind(step, "ReceiveEmailElevated"));
+
+            Assert.True(step.HasEmail);
+            Assert.Equal("alice@example.test", step.FromEmailHeader);
+            Assert.Equal("Order 7", step.Subject);
+            Assert.Equal("Ship it.", step.Body.Trim());
+            Assert.True(server.Wait(10000));
+            Assert.Contains("PASS secret\nSTAT\nUIDL\nRETR 1\nDELE 1\nQUIT", server.Result.Replace("\r", ""));
+        }
+
+        [Fact]
+        public void FtpStepMakesTheDirectory()
+        {
+            var web = Start();
+            int port;
+            var server = LineServer("220 ready", line => line.StartsWith("USER") ? "331 password" : line.StartsWith("PASS") ? "230 in" : line.StartsWith("PWD") ? "257 \"/\"" :
+                line.StartsWith("MKD") ? "257 \"" + line.Substring(4) + "\" created" : line.StartsWith("QUIT") ? "221 bye" : line.StartsWith("SYST") ? "215 UNIX" : line.StartsWith("CWD") ? "250 ok" : "200 ok", out port);
+            var step = Step(new CreateFtpDirectory { FtpHost = "127.0.0.1", FtpPort = port, Path = "Reports", DirectoryName = "2026", FtpUser = "ftp", FtpPassword = "secret" });
+
+            Run(new Behind(step, "executeIt"));
+
+            Assert.True(server.Wait(10000));
+            Assert.Matches("MKD /?Reports/2026", server.Result);
+            Assert.Contains(History(web), h => h.Contains("created"));
+        }
+
+        [Fact]
+        public void HttpStepsPostGetAndReadTheAnswer()
+        {
+            var web = Start();
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+            probe.Stop();
+            var listener = new HttpListener();
+            listener.Prefixes.Add(url);
+            listener.Start();
+            var requests = new System.Collections.Concurrent.ConcurrentQueue<string>();
+            Task.Run(() =>
+            {
+                while (listener.IsListening)
+                {
+                    var context = listener.GetContext();
+                    var body = new StreamReader(context.Request.InputStream).ReadToEnd();
+                    requests.Enqueue(context.Request.HttpMethod + " " + context.Request.Url.AbsolutePath + " " + body);
+                    context.Response.StatusCode = context.Request.Url.AbsolutePath == "/missing" ? 404 : 200;
+                    var answer = Encoding.UTF8.GetBytes(context.Request.Url.AbsolutePath == "/missing" ? "no such page" : "<html>Hello</html>");
+                    context.Response.OutputStream.Write(answer, 0, answer.Length);
+                    context.Response.Close();
+                }
+            });
+            try
+            {
+                Run(new Behind(Step(new SendHttpPost { WebUrl = url + "orders", PostData = "id=7" }), "Default"));
+                var html = Step(new ReceiveHtml { WebUrl = url + "page" });
+                Run(new Behind(html, "InnerExecute"));
+                var put = Step(new WebRequestActivity { WebUrl = url + "orders/7", Method = "put", PostData = "shipped" });
+                Run(new Behind(put, "ExecActivity"));
+                var missing = Step(new WebRequestActivity { WebUrl = url + "missing", Method = "GET" });
+                Run(new Behind(missing, "ExecActivity"));
+
+                Assert.Equal(new[] { "POST /orders id=7", "GET /page ", "PUT /orders/7 shipped", "GET /missing " }, requests.ToArray());
+                Assert.Equal("<html>Hello</html>", html.Html);
+                Assert.Equal(200, put.HttpStatusCode);
+                Assert.Equal(404, missing.HttpStatusCode);
+                Assert.Equal("no such page", missing.Response);
+            }
+            finally { listener.Close(); }
+        }
+
+        /// <summary>The directory steps against slapd, each after a SetActiveDirectoryAuthentication in its sequence (as a workflow sets the account).</summary>
+        [Fact]
+        public void DirectoryStepsReadAndChangeTheDirectory()
+        {
+            Start();
+            using (var ldap = new Slapd())
+            {
+                var domain = "127.0.0.1:" + ldap.Port;
+                var sequence = new SequenceActivity();
+                sequence.Activities.Add(new SetActiveDirectoryAuthentication { UserName = "cn=admin,dc=example,dc=org", Password = "secret" });
+                Func<BaseSharepointActivity, string, BaseSharepointActivity> run = (step, method) => { sequence.Activities.Add(Step(step)); Run(new Behind(step, method)); return step; };
+                Func<string, System.DirectoryServices.SearchResult> find = filter => new System.DirectoryServices.DirectorySearcher(new System.DirectoryServices.DirectoryEntry(
+                    "LDAP://" + domain + "/dc=example,dc=org", "cn=admin,dc=example,dc=org", "secret", System.DirectoryServices.AuthenticationTypes.None), filter).FindOne();
+                var work = Task.Run(() =>
+                {
+                    Assert.Equal("ann@example.org", ((GetUserEmailFromAD)run(new GetUserEmailFromAD { Domain = domain, UserName = "ann" }, "getEmailFromAD")).OutputText);
+                    Assert.Equal("Lee", ((GetUserCustomAttributeFromAD)run(new GetUserCustomAttributeFromAD { Domain = domain, UserName = "EXAMPLE\\ann", AttributeName = "sn" }, "getCustomAttribute")).OutputText);
+                    Assert.Equal(new[] { "Buyers" }, ((GetADGroupsWhereMemberOf)run(new GetADGroupsWhereMemberOf { Domain = domain, UserName = "ann", GroupNameStyle = 1 }, "DoWork")).OutputResult.Cast<string>());
+                    Assert.Equal("Buyer", ((GetUserTitleFromAD)run(new GetUserTitleFromAD { Domain = domain, UserName = "ann" }, "getTitleFromAD")).OutputText);
+                    Assert.Equal("Ann Lee", ((GetUserDisplayNameFromAD)run(new GetUserDisplayNameFromAD { Domain = domain, UserName = "ann" }, "executeIt")).OutputText);
+                    Assert.Equal("Purchasing", ((GetUserDepartmentFromAD)run(new GetUserDepartmentFromAD { Domain = domain, UserName = "ann" }, "getDepartmentFromAD")).OutputText);
+                    Assert.Equal("uid=bob,ou=Staff,dc=example,dc=org", ((GetUserManagerFromAD)run(new GetUserManagerFromAD { Domain = domain, UserName = "ann" }, "getManagerFromAD")).OutputText);
+                    var context = sequence.Activities.OfType<GetUserEmailFromAD>().Single().__Context;
+                    var item = properties.Item;
+                    // IsUserPartOfADGroup runs under HostingEnvironment.Impersonate, which Mono does not implement.
+                    Assert.True(UserConditions.IsMemberExistInAD(context, item.ParentList.ID.ToString(), item.ID, "ann", domain));
+                    Assert.False(UserConditions.IsMemberExistInAD(context, item.ParentList.ID.ToString(), item.ID, "nobody", domain));
+                    run(new AddUserToGroupAD { Domain = domain, UserName = new ArrayList { "bob" }, GroupPath = "Sellers" }, "AddUsersToGroups");
+                    Assert.Contains("uid=bob,ou=Staff,dc=example,dc=org", find("(cn=Sellers)").Properties["member"].Cast<string>());
+                    run(new DisableUserAccountInAD { Domain = domain, UserName = "ann" }, "ExecuteInternal");
+                    Assert.Equal("514", Convert.ToString(find("(uid=ann)").Properties["userAccountControl"][0]));
+                    run(new EnableUserAccountInAD { Domain = domain, UserName = "ann" }, "SetUserAccountAsEnabled");
+                    Assert.Equal("512", Convert.ToString(find("(uid=ann)").Properties["userAccountControl"][0]));
+                    run(new MoveUserIntoOU { Domain = domain, UserName = "ann", OrganizationalUnit = "ou=Archive,dc=example,dc=org" }, "Execute");
+                    Assert.Contains("ou=Archive", find("(uid=ann)").Path);
+                    run(new DeleteUserFromActiveDirectory { Domain = domain, UserName = new ArrayList { "bob" } }, "DoWork");
+                    Assert.Null(find("(uid=bob)"));
+                });
+                Assert.True(work.Wait(120000), "the directory steps did not finish");
+            }
         }
     }
 }

@@ -22,12 +22,12 @@ namespace Prirador.SharePoint.IncomingEmail.Tests
         private static string url;
         private static bool prepared;
 
-        /// <summary>A custom list the mail goes to, with the e-mail columns (SharePoint's built-in ones and the product's HTML body) by their ids.</summary>
-        private const string Seed = "<seed><list title='Mail'>" +
+        /// <summary>A custom list and a library the mail goes to, with the e-mail columns (SharePoint's built-in ones and the product's HTML body) by their ids.</summary>
+        private const string Fields =
             "<Field ID='4ce600fb-a927-4911-bfc1-11076b76b522' Name='EmailSender' Type='Note' /><Field ID='caa2cb1e-a124-4068-9496-14feef1a901f' Name='EmailTo' Type='Note' />" +
             "<Field ID='a6af6df4-feb5-4dbf-bef6-d81230d4a071' Name='EmailCc' Type='Note' /><Field ID='e7cb6f60-f676-4b1d-89a3-975b6bc78cad' Name='EmailFrom' Type='Text' />" +
-            "<Field ID='072e9bb6-a643-44ce-b6fb-8b574a792556' Name='EmailSubject' Type='Text' /><Field ID='edefbc54-33be-41b4-a88a-9e32d2f79093' Name='EmailHtmlBody' Type='Note' />" +
-            "</list></seed>";
+            "<Field ID='072e9bb6-a643-44ce-b6fb-8b574a792556' Name='EmailSubject' Type='Text' /><Field ID='edefbc54-33be-41b4-a88a-9e32d2f79093' Name='EmailHtmlBody' Type='Note' />";
+        private const string Seed = "<seed><list title='Mail'>" + Fields + "</list><list title='Library' template='DocumentLibrary'>" + Fields + "</list></seed>";
 
         public static readonly string Root = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "HostSite");
 

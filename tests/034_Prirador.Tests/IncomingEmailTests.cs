@@ -36,7 +36,7 @@ namespace Prirador.SharePoint.IncomingEmail.Tests
         }
 
         /// <summary>A box in the boxes list, as the edit form saves it: this server, into the Mail list.</summary>
-        private static SPListItem Box(SPWeb web, MailServer server)
+        private static SPListItem Box(SPWeb web, MailServer server, string listName = "Mail", int attachmentMode = 0)
         {
             var item = web.Lists["PriradorPop3Box"].Items.Add();
             item["Title"] = "Reports";
@@ -48,11 +48,11 @@ namespace Prirador.SharePoint.IncomingEmail.Tests
             item["UserName"] = MailServer.User;
             item["Password"] = MailServer.Password;
             item["ProcessorType"] = 1;
-            item["ListName"] = "Mail";
+            item["ListName"] = listName;
             item["WebUrl"] = web.Url;
             item["CheckPeriod"] = 5;
             item["ImapSubscriptions"] = "INBOX";
-            item["AttachmentMode"] = 0;
+            item["AttachmentMode"] = attachmentMode;
             item.Update();
             return item;
         }
@@ -75,6 +75,37 @@ namespace Prirador.SharePoint.IncomingEmail.Tests
             Assert.Equal("alice@example.test", item[SPBuiltInFieldId.EmailFrom]);
             Assert.Equal(new[] { "Original Email.eml", "report.txt" }, item.Attachments.Cast<string>().ToArray());
             Assert.Empty(server.Messages);
+        }
+
+        [Fact]
+        public void WinmailDatIsUnpackedIntoTheItemsAttachments()
+        {
+            var web = Start();
+            var server = new MailServer(false, MailServer.Mail("From Outlook", "winmail.dat", "application/ms-tnef", MailServer.Tnef("minutes.txt", "Minutes body")));
+            var session = (EmailHistorySession)Call("ReceivePop3Box", Box(web, server));
+            Assert.Empty(session.Errors);
+            var item = web.Lists["Mail"].Items.Single();
+            Assert.Equal(new[] { "Original Email.eml", "minutes.txt" }, item.Attachments.Cast<string>().ToArray());
+        }
+
+        /// <summary>Library targets: the .eml as a document; mode 1 files the attachments beside it, 2-4 in a sub-folder
+        /// named by subject, sender or the .eml's name (the stand-in keeps a library's files at the list, so only the folder shows where).</summary>
+        [Theory]
+        [InlineData(0, null, new[] { "Quarterly report.eml" })]
+        [InlineData(1, null, new[] { "Quarterly report.eml", "report.txt" })]
+        [InlineData(2, "Library/Quarterly report", new[] { "Quarterly report.eml", "report.txt" })]
+        [InlineData(3, "Library/Alice (alice@example.test)", new[] { "Quarterly report.eml", "report.txt" })]
+        [InlineData(4, "Library/Quarterly report", new[] { "Quarterly report.eml", "report.txt" })]
+        public void LibraryAttachmentModes(int mode, string folder, string[] files)
+        {
+            var web = Start();
+            var server = new MailServer(false, MailServer.Mail("Quarterly report"));
+            var session = (EmailHistorySession)Call("ReceivePop3Box", Box(web, server, "Library", mode));
+            Assert.Empty(session.Errors);
+            var library = web.Lists["Library"];
+            Assert.Equal(files, library.RootFolder.Files.Select(f => f.Name).ToArray());
+            Assert.Equal("alice@example.test", library.RootFolder.Files.First().Item[SPBuiltInFieldId.EmailFrom]);
+            Assert.Equal(folder == null ? new string[0] : new[] { folder }, library.RootFolder.SubFolders.Select(f => f.Url).ToArray());
         }
 
         [Fact]
@@ -128,6 +159,25 @@ namespace Prirador.SharePoint.IncomingEmail.Tests
             var list = HostSite.Post(Edit, check, null, fields.Concat(new[] { "btnSave", "Save" }).ToArray());
             Assert.Contains("Team box", list);
             Assert.Contains("127.0.0.1", list);
+        }
+
+        [Fact]
+        public void ReceiveNowFilesALibraryMailInTheSendersFolder()
+        {
+            var server = new MailServer(false, MailServer.Mail("Board minutes"));
+            var page = HostSite.Get(Edit);
+            var library = System.Text.RegularExpressions.Regex.Match(page, "<option value=\"([^\"]*)\">Library").Groups[1].Value;
+            HostSite.Post(Edit, page, null, "tbName", "Library box", "tbPop3ServerHost", "127.0.0.1", "tbPop3ServerPort", server.Port.ToString(), "tbUserName", MailServer.User,
+                "tbPassword", MailServer.Password, "ddlAvailableLists", HttpUtility.HtmlDecode(library), "$Attachments", "rbSaveAttachmentInFolderGroupBySender", "btnSave", "Save");
+            var settings = HostSite.Get(Settings);
+            var edit = System.Text.RegularExpressions.Regex.Match(settings, "Library box.*?__doPostBack\\(&#39;([^&]*lbEdit)&#39;", System.Text.RegularExpressions.RegexOptions.Singleline).Groups[1].Value;
+            page = HostSite.Post(Settings, settings, edit);
+            var id = System.Text.RegularExpressions.Regex.Match(page, "EditPop3Box.aspx\\?ID=(\\d+)").Groups[1].Value;
+            Assert.Contains("Received 1 emails.", HostSite.Post(Edit + "?ID=" + id, page, null, "tbPassword", MailServer.Password, "btnReceiveEmail", "Receive e-mail now"));
+            var list = HostSite.Get("/ListPage.aspx?list=Library");
+            Assert.Contains("Alice (alice@example.test)", list);
+            Assert.Contains("report.txt", list);
+            Assert.Contains("Board minutes.eml", list);
         }
 
         [Fact]

@@ -91,13 +91,25 @@ namespace Prirador.SharePoint.IncomingEmail.Tests
             }
         }
 
-        /// <summary>A mail with a text body and one attached file.</summary>
-        public static string Mail(string subject)
+        /// <summary>A mail with a text body and one attached file (by default report.txt).</summary>
+        public static string Mail(string subject, string name = "report.txt", string type = "text/plain", byte[] body = null)
         {
             return "From: Alice <alice@example.test>\r\nTo: box@localhost\r\nSubject: " + subject + "\r\nMIME-Version: 1.0\r\n" +
                    "Content-Type: multipart/mixed; boundary=\"b1\"\r\n\r\n--b1\r\nContent-Type: text/plain; charset=us-ascii\r\n\r\nPlease find the report attached.\r\n" +
-                   "--b1\r\nContent-Type: text/plain; name=\"report.txt\"\r\nContent-Disposition: attachment; filename=\"report.txt\"\r\nContent-Transfer-Encoding: base64\r\n\r\n" +
-                   Convert.ToBase64String(Encoding.ASCII.GetBytes("Report body")) + "\r\n--b1--\r\n";
+                   "--b1\r\nContent-Type: " + type + "; name=\"" + name + "\"\r\nContent-Disposition: attachment; filename=\"" + name + "\"\r\nContent-Transfer-Encoding: base64\r\n\r\n" +
+                   Convert.ToBase64String(body ?? Encoding.ASCII.GetBytes("Report body")) + "\r\n--b1--\r\n";
+        }
+
+        /// <summary>A winmail.dat (TNEF) holding one file: signature, key, then attachment-level records (data, then title), each with a checksum.</summary>
+        public static byte[] Tnef(string fileName, string content)
+        {
+            var data = new MemoryStream();
+            var writer = new BinaryWriter(data);
+            writer.Write(0x223e9f78); writer.Write((short)0);
+            Action<int, byte[]> record = (attribute, value) => { writer.Write((byte)2); writer.Write(attribute); writer.Write(value.Length); writer.Write(value); writer.Write((short)0); };
+            record(0x0006800f, Encoding.ASCII.GetBytes(content));
+            record(0x00018010, Encoding.ASCII.GetBytes(fileName + "\0"));
+            return data.ToArray();
         }
     }
 }

@@ -107,7 +107,7 @@ namespace Prirador.Sharepoint.Activities.Net.Ldap
             using (var entry = User(domainPath, userName, user, password))
             {
                 var flags = Convert.ToInt32(entry.Properties["userAccountControl"].Value ?? 0);
-                entry.Properties["userAccountControl"].Value = disabled ? flags | AccountDisabled : flags & ~AccountDisabled;
+                entry.Properties["userAccountControl"].Value = (disabled ? flags | AccountDisabled : flags & ~AccountDisabled).ToString(); // as text: Mono commits text values only
                 entry.CommitChanges();
             }
         }

@@ -18,8 +18,8 @@ namespace Microsoft.SharePoint
 
     public partial class SPFileCollection
     {
-        /// <summary>Adds the file; one of that name already there is an error.</summary>
-        public SPFile Add(string urlOfFile, byte[] file) { return Add(urlOfFile, file, false); }
+        /// <summary>Adds the file at this (escaped) URL; one of that name already there is an error.</summary>
+        public SPFile Add(string urlOfFile, byte[] file) { return Add(Uri.UnescapeDataString(urlOfFile), file, false); }
     }
 
     public partial class SPFolderCollection

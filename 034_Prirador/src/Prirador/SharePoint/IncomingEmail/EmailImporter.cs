@@ -901,7 +901,7 @@ namespace Prirador.SharePoint.IncomingEmail
                         {
                             foreach (AttachmentInfo attachInfo in tnef.Attachments)
                             {
-                                DeliverMessageToDocumentLibrary(fileName, tnef.GetAttachmentBytes(attachInfo), parentFolder, msg, 0);
+                                DeliverMessageToDocumentLibrary(GetDocumentLibraryFileName(parentFolder, Path.GetFileNameWithoutExtension(attachInfo.FileName), Path.GetExtension(attachInfo.FileName)), tnef.GetAttachmentBytes(attachInfo), parentFolder, msg, 0);
                             }
                         }
                         else
