@@ -309,6 +309,18 @@ namespace Prirador.KanbanTaskManager.Tests
         }
 
         [Fact]
+        public void BoardsHandlerMakesTheNewBoardsTaskListAndKeepsItsConfigurationInTheBoardPagesWebPart()
+        {
+            var web = Start();
+            var part = new KanbanWebPart { ID = "WebPart1" }; // a board page whose part has no board yet (the welcome app)
+            web.Lists["Documents"].RootFolder.Files.Add("Board.aspx", new byte[0], false).GetLimitedWebPartManager(PersonalizationScope.Shared).SaveChanges(part);
+            Api("boards.ashx", "", "{\"listName\":\"Sprint\",\"source\":\"/Documents/Board.aspx\",\"webpartID\":\"WebPart1\"}");
+            var list = web.Lists["Sprint"];
+            Assert.Equal("Welcome To Prirador Kanban", list.GetItemById(1)["Title"]);
+            Assert.Contains(list.ID.ToString(), part.ConfigString, StringComparison.OrdinalIgnoreCase);
+        }
+
+        [Fact]
         public void ChartHandlersCountTheCardsOfEachColumn()
         {
             var web = Start();
@@ -347,7 +359,7 @@ namespace Prirador.KanbanTaskManager.Tests
             return thread;
         }
 
-        [Fact(Skip = "Sends no mail since 041's outline receiver is on every task list too; to be looked into.")]
+        [Fact]
         public void ItemReceiverMailsTheNewAssigneeOfABoardCard()
         {
             var web = Start();

@@ -36,6 +36,10 @@ namespace Microsoft.SharePoint
         public Guid Add(string title, string description, SPListTemplateType templateType)
         {
             var list = new SPList(web, title, templateType) { Description = description };
+            // A task list with timeline and hierarchy comes with its template's task columns.
+            if (templateType == SPListTemplateType.TasksWithTimelineAndHierarchy)
+                foreach (var column in new[] { "Priority:Choice", "Status:Choice", "AssignedTo:User", "Body:Note", "StartDate:DateTime", "DueDate:DateTime", "PercentComplete:Number" })
+                    list.Fields.Add(column.Split(':')[0], (SPFieldType)Enum.Parse(typeof(SPFieldType), column.Split(':')[1]), false);
             Add(list);
             list.AddFeatureReceivers(web.Features.Concat(web.Site.Features ?? Enumerable.Empty<SPFeature>()));
             return list.ID;
@@ -125,7 +129,7 @@ namespace Microsoft.SharePoint
             foreach (var definition in EventReceivers.Where(d => d.Type == type).OrderBy(d => d.SequenceNumber).ToList())
             {
                 var receiver = (SPItemEventReceiver)Activator.CreateInstance(Type.GetType(definition.Class + ", " + definition.Assembly, true));
-                var properties = new SPItemEventProperties(this, item, type, after) { ReceiverData = definition.Data };
+                var properties = new SPItemEventProperties(this, item, type, after) { ReceiverData = definition.Data, ReceiverId = definition.Id };
                 switch (type)
                 {
                     case SPEventReceiverType.ItemAdding: receiver.ItemAdding(properties); break;

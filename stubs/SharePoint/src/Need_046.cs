@@ -32,6 +32,9 @@ namespace Microsoft.SharePoint.Workflow
         public DateTime Created { get; set; } = DateTime.Now;
         /// <summary>The status column's value (SPWorkflowStatus).</summary>
         public int StatusValue { get; set; } = (int)SPWorkflowStatus.InProgress;
+        // SharePoint's internal status readers (the Workflow Monitor calls them by reflection): the status text and value.
+        internal string GetIStatusAsHtml() { return System.Text.RegularExpressions.Regex.Replace(((SPWorkflowStatus)StatusValue).ToString(), "(?<=[a-z])(?=[A-Z])", " "); }
+        internal int GetIStatus(int column) { return StatusValue; }
         public SPList ParentList { get { return ParentItem == null ? null : ParentItem.ParentList; } }
         public SPWeb ParentWeb { get { return ParentList != null ? ParentList.ParentWeb : web; } }
         public Guid ListId { get { return ParentList == null ? Guid.Empty : ParentList.ID; } }
@@ -85,10 +88,30 @@ namespace Microsoft.SharePoint
 
 namespace Microsoft.SharePoint.WebControls
 {
-    public partial class ToolBarButton
+    /// <summary>A tool bar button (SharePoint's is a user control, ToolBarButton.ascx): a link to NavigateUrl, else one that posts back and raises Click.</summary>
+    public partial class ToolBarButton : System.Web.UI.UserControl, System.Web.UI.IPostBackEventHandler
     {
         /// <summary>The button's icon, shown before its text.</summary>
         public string ImageUrl { get; set; }
+        public string Text { get { return (string)ViewState["Text"] ?? ""; } set { ViewState["Text"] = value; } }
+        public string ToolTip { get; set; }
+        public string OnClientClick { get; set; }
+        public event EventHandler Click;
+
+        public void RaisePostBackEvent(string eventArgument) { if (Click != null) Click(this, EventArgs.Empty); }
+
+        protected override void Render(System.Web.UI.HtmlTextWriter writer)
+        {
+            writer.AddAttribute("id", ClientID);
+            writer.AddAttribute("href", string.IsNullOrEmpty(NavigateUrl) ? "javascript:" + Page.ClientScript.GetPostBackEventReference(this, "") : ResolveClientUrl(NavigateUrl));
+            if (!string.IsNullOrEmpty(OnClientClick)) writer.AddAttribute("onclick", OnClientClick);
+            if (!string.IsNullOrEmpty(ToolTip)) writer.AddAttribute("title", ToolTip);
+            Attributes.AddAttributes(writer);
+            writer.RenderBeginTag("a");
+            if (!string.IsNullOrEmpty(ImageUrl)) writer.Write("<img src=\"{0}\" alt=\"\" /> ", ResolveClientUrl(ImageUrl));
+            writer.Write(Text);
+            writer.RenderEndTag();
+        }
     }
 
     /// <summary>Controls rendered one after another with SeparatorHtml between them (a tool bar's button rows).</summary>

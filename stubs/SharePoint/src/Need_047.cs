@@ -178,11 +178,5 @@ namespace Microsoft.SharePoint.WebControls
     {
         /// <summary>Where the button goes: set, the button is a plain link there rather than a postback.</summary>
         public string NavigateUrl { get; set; }
-
-        protected override void AddAttributesToRender(System.Web.UI.HtmlTextWriter writer)
-        {
-            if (string.IsNullOrEmpty(NavigateUrl)) { base.AddAttributesToRender(writer); return; }
-            writer.AddAttribute(System.Web.UI.HtmlTextWriterAttribute.Href, ResolveClientUrl(NavigateUrl));
-        }
     }
 }

@@ -445,7 +445,9 @@ namespace Microsoft.SharePoint
     {
         public SPSite Site { get { return List.ParentWeb.Site; } }
         public string UserDisplayName { get { return List.ParentWeb.CurrentUser.Name; } }
-        public SPEventContext Context { get { return new SPEventContext(List.EventReceivers.Where(d => d.Type == EventType).Select(d => d.Id).FirstOrDefault()); } }
+        /// <summary>The receiver that runs.</summary>
+        internal Guid ReceiverId { get; set; }
+        public SPEventContext Context { get { return new SPEventContext(ReceiverId); } }
     }
 
     public partial class SPField

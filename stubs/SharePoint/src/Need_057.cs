@@ -221,7 +221,7 @@ namespace Microsoft.SharePoint.WebControls
     }
 
     /// <summary>A toolbar button: a link that posts back and raises Click.</summary>
-    public partial class ToolBarButton : LinkButton { }
+    public partial class ToolBarButton { }
 
     public partial class SPControl
     {

@@ -95,10 +95,21 @@ namespace Microsoft.SharePoint.WebControls
         public string ClientOnClickPostBackConfirmation { get; set; }
     }
 
-    /// <summary>A tool bar (SharePoint's is a user control, so a naming container): its buttons come from the Template_Buttons template.</summary>
+    /// <summary>A tool bar (SharePoint's is a user control, ToolBar.ascx): its buttons come from the Template_Buttons template.</summary>
     [ParseChildren(true), PersistChildren(false)]
-    public partial class ToolBar : WebControl, INamingContainer
+    public partial class ToolBar : UserControl
     {
+        public string CssClass { get { return (string)ViewState["CssClass"]; } set { ViewState["CssClass"] = value; } }
+
+        protected override void Render(HtmlTextWriter writer)
+        {
+            if (ID != null) writer.AddAttribute(HtmlTextWriterAttribute.Id, ClientID);
+            if (!string.IsNullOrEmpty(CssClass)) writer.AddAttribute(HtmlTextWriterAttribute.Class, CssClass);
+            writer.RenderBeginTag(HtmlTextWriterTag.Span);
+            base.Render(writer);
+            writer.RenderEndTag();
+        }
+
         private readonly PlaceHolder buttons = new PlaceHolder();
 
         [PersistenceMode(PersistenceMode.InnerProperty), TemplateInstance(TemplateInstance.Single)]

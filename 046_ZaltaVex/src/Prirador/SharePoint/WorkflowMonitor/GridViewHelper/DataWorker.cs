@@ -69,7 +69,8 @@ namespace Prirador.SharePoint.WorkflowMonitor.GridViewHelper
                 }
             }
 
-            return null;
+            // No data: .NET's ObjectDataSource binds nothing for null, Mono's binds one null row (which the grid's fields cannot read).
+            return new DataTable();
         }
 
 
