@@ -216,7 +216,7 @@ namespace Prirador.SharePoint.PivotView.Tests
         /// Needs three host changes (report 20.s3): the feature's HTTP handlers mapped, the page's web part kept on the page, editors synced
         /// only when opened and after Apply. Tried on a copy of the host with them.
         /// </summary>
-        [Fact(Skip = "needs the host changes of /work/notes/reports/20.s3.md")]
+        [Fact]
         public void HostServesTheCollectionOfAQuickSetUpPart()
         {
             var path = "/WebPartPage.aspx?type=" + HttpUtility.UrlEncode(typeof(Html5Pivot.Html5Pivot).AssemblyQualifiedName);

@@ -1,8 +1,9 @@
-// Stand-in for SharePoint's request pipeline: starts the farm, loads the HTTP modules the features
+// Stand-in for SharePoint's request pipeline: starts the farm, loads the HTTP modules and handlers the features
 // registered, sets SPContext for each request and maps /_layouts/images onto the setup folder (14\). Not SharePoint.
 using System;
 using System.Configuration;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Web;
 using System.Xml;
 using Microsoft.SharePoint;
@@ -29,11 +30,22 @@ namespace SharePointHost
                 Guid listId;
                 if (Guid.TryParse(context.Request.QueryString["List"], out listId))
                     SPContext.Current.List = site.RootWeb.Lists.FirstOrDefault(l => l.ID == listId);
+                int itemId;
+                if (SPContext.Current.List != null && int.TryParse(context.Request.QueryString["ID"], out itemId))
+                    SPContext.Current.ListItem = SPContext.Current.List.Items.Cast<SPListItem>().FirstOrDefault(i => i.ID == itemId);
                 var path = context.Request.AppRelativeCurrentExecutionFilePath;
                 if (path == "~/") context.RewritePath("~/Default.aspx");
                 // /_layouts, /_controltemplates, /_vti_bin and /_admin are links into 14\ (made by the build); images lie apart.
                 if (path.StartsWith("~/_layouts/images/", StringComparison.OrdinalIgnoreCase))
                     context.RewritePath("~/14/TEMPLATE/IMAGES/" + path.Substring(18), context.Request.PathInfo, context.Request.QueryString.ToString());
+                // The HTTP handlers that the features registered in web.config (path wildcards such as *.cxml), as IIS would map them.
+                foreach (XmlElement handler in HostRuntime.Site.WebApplication.WebConfig.SelectNodes("configuration/system.web/httpHandlers/add"))
+                {
+                    var type = Type.GetType(handler.GetAttribute("type"), false);
+                    if (type == null || !Regex.IsMatch(path.Substring(2), "^" + Regex.Escape(handler.GetAttribute("path")).Replace(@"\*", ".*") + "$", RegexOptions.IgnoreCase)) continue;
+                    context.RemapHandler((IHttpHandler)Activator.CreateInstance(type));
+                    break;
+                }
             };
         }
 

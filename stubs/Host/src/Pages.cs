@@ -93,6 +93,9 @@ namespace SharePointHost
             webPart = (WebPart)Activator.CreateInstance(Type.GetType(typeName, true));
             webPart.ID = "WebPart1";
             Restore(typeName);
+            // The page's web parts, as SharePoint keeps them (handlers such as a viewer's data find the part by page and ID).
+            if (webPart is Microsoft.SharePoint.WebPartPages.WebPart)
+                SPContext.Current.Web.GetLimitedWebPartManager(Request.Path, System.Web.UI.WebControls.WebParts.PersonalizationScope.Shared).AddWebPart(webPart, "", 0);
             form.Controls.Add(new LiteralControl("<div class='ms-WPBody' style='border:1px solid #ccc;padding:4px'>"));
             form.Controls.Add(new PartFrame(webPart));
             form.Controls.Add(new LiteralControl("</div>"));
@@ -111,8 +114,10 @@ namespace SharePointHost
 
         protected override void OnPreRender(EventArgs e)
         {
-            foreach (var editor in editors)
-                Invoke(editor, "SyncChanges");
+            // As ASP.NET's editor zone: when the part is opened for editing and after Apply, not on the editors' own postbacks.
+            if (!IsPostBack || applied)
+                foreach (var editor in editors)
+                    Invoke(editor, "SyncChanges");
             base.OnPreRender(e);
         }
 
@@ -120,9 +125,18 @@ namespace SharePointHost
         private static IEnumerable<Control> EditorsOf(WebPart part)
         {
             var index = 0;
+            // SharePoint's tool pane also lists a part's [WebBrowsable] text properties (Mono has no PropertyGridEditorPart).
+            if (part.GetType().GetMethod("GetToolParts", Type.EmptyTypes) == null && BrowsablePropertiesEditor.Properties(part).Any())
+            {
+                var grid = new BrowsablePropertiesEditor { ID = "PropertyGrid" };
+                HostEditing.Bind(grid, part);
+                yield return grid;
+            }
             foreach (var method in new[] { "GetToolParts", "CreateEditorParts" })
             {
                 var info = part.GetType().GetMethod(method, BindingFlags.Public | BindingFlags.Instance, null, Type.EmptyTypes, null);
+                // Editor parts through IWebEditable where the web part implements it explicitly.
+                info = part.GetType().GetMethod(typeof(System.Web.UI.WebControls.WebParts.IWebEditable).FullName + "." + method, BindingFlags.NonPublic | BindingFlags.Instance) ?? info;
                 var parts = info == null ? null : (System.Collections.IEnumerable)info.Invoke(part, null);
                 if (parts == null) continue;
                 foreach (Control editor in parts)
@@ -134,8 +148,11 @@ namespace SharePointHost
             }
         }
 
+        private bool applied;
+
         private void Apply(string typeName)
         {
+            applied = true;
             foreach (var editor in editors)
                 Invoke(editor, "ApplyChanges");
             var values = new Dictionary<string, object>();
@@ -163,6 +180,39 @@ namespace SharePointHost
         {
             var info = target.GetType().GetMethod(method, visibility | BindingFlags.Instance, null, Type.EmptyTypes, null);
             return info == null ? null : info.Invoke(target, null);
+        }
+    }
+
+    /// <summary>The tool pane's property grid: a text box for each [WebBrowsable] text property of the edited part; Apply sets them.</summary>
+    public class BrowsablePropertiesEditor : System.Web.UI.WebControls.WebParts.EditorPart
+    {
+        private readonly Dictionary<PropertyInfo, TextBox> boxes = new Dictionary<PropertyInfo, TextBox>();
+
+        public static IEnumerable<PropertyInfo> Properties(WebPart part)
+        {
+            return part.GetType().GetProperties().Where(p => p.CanWrite && p.PropertyType == typeof(string) && p.DeclaringType.Assembly != typeof(WebPart).Assembly && p.IsDefined(typeof(System.Web.UI.WebControls.WebParts.WebBrowsableAttribute), true));
+        }
+
+        protected override void CreateChildControls()
+        {
+            foreach (var property in Properties(WebPartToEdit))
+            {
+                Controls.Add(new LiteralControl(HttpUtility.HtmlEncode(property.Name) + " "));
+                Controls.Add(boxes[property] = new TextBox { ID = property.Name });
+            }
+        }
+
+        public override bool ApplyChanges()
+        {
+            EnsureChildControls();
+            foreach (var box in boxes) box.Key.SetValue(WebPartToEdit, box.Value.Text);
+            return true;
+        }
+
+        public override void SyncChanges()
+        {
+            EnsureChildControls();
+            foreach (var box in boxes) box.Value.Text = (string)box.Key.GetValue(WebPartToEdit);
         }
     }
 
@@ -226,18 +276,24 @@ namespace SharePointHost
             base.OnInit(e);
             var web = SPContext.Current.Web;
             var form = new HtmlForm { ID = "aspnetForm" };
-            Controls.Add(new LiteralControl("<html><head><title>Lists</title></head><body><p><a href='Default.aspx'>Home</a></p>"));
+            // A head control (Page.Header), as SharePoint's master page has, for the styles and scripts field controls put there.
+            Controls.Add(new LiteralControl("<html>"));
+            Controls.Add(new HtmlHead { Title = "Lists" });
+            Controls.Add(new LiteralControl("<body><p><a href='Default.aspx'>Home</a></p>"));
             Controls.Add(form);
             Controls.Add(new LiteralControl("</body></html>"));
             form.Controls.Add(new ScriptManager { ID = "ScriptManager" });
             var title = Request.QueryString["list"];
             if (title == null)
             {
+                // The web's and lists' ids, as SharePoint's settings pages show them (some column settings name them).
+                form.Controls.Add(new LiteralControl(string.Format("<p>Web id {0}</p>", web.ID)));
                 foreach (var l in web.Lists)
-                    form.Controls.Add(new LiteralControl(string.Format("<p><a href='ListPage.aspx?list={0}'>{1}</a> ({2} items)</p>", HttpUtility.UrlEncode(l.Title), HttpUtility.HtmlEncode(l.Title), l.ItemCount)));
+                    form.Controls.Add(new LiteralControl(string.Format("<p><a href='ListPage.aspx?list={0}'>{1}</a> ({2} items, id {3}, view {4})</p>", HttpUtility.UrlEncode(l.Title), HttpUtility.HtmlEncode(l.Title), l.ItemCount, l.ID, l.DefaultView.ID)));
                 return;
             }
             var list = web.Lists[title];
+            SPContext.Current.List = list;
             var fields = list.Fields.Where(f => !f.ReadOnlyField && !f.Hidden).ToList();
             var error = new Label { ForeColor = System.Drawing.Color.Red };
             form.Controls.Add(error);
@@ -298,12 +354,16 @@ namespace SharePointHost
             var save = new Button { ID = "Save", Text = "Save" };
             save.Click += (s, a) => Run(error, () =>
             {
+                // SharePoint's Save button validates the form once more before it saves (field controls act on that pass).
+                Validate();
                 var item = string.IsNullOrEmpty(id.Text) ? list.AddItem() : list.GetItemById(int.Parse(id.Text));
                 foreach (var pair in boxes)
                     if (pair.Value.Text.Length > 0) item[pair.Key] = pair.Value.Text;
                 foreach (var pair in controls)
                     if (pair.Value.Value != null) item[pair.Key] = pair.Value.Value.ToString();
-                item.Update();
+                // The form's Save: the handlers a control set on the form context (SPFormContext.OnSaveHandler), else the item's update.
+                SPContext.Current.ListItem = item;
+                SPContext.Current.FormContext.Save(s, item);
             });
             form.Controls.Add(new LiteralControl("<br/>"));
             form.Controls.Add(save);
@@ -327,7 +387,8 @@ namespace SharePointHost
         {
             var root = SPUtility.GetGenericSetupPath(@"TEMPLATE\XML");
             if (!Directory.Exists(root)) return;
-            var types = Directory.GetFiles(root, "fldtypes*.xml").SelectMany(f => XElement.Load(f).Elements("FieldType"))
+            var typeXml = Directory.GetFiles(root, "fldtypes*.xml").SelectMany(f => XElement.Load(f).Elements("FieldType")).ToList();
+            var types = typeXml
                 .Select(t => t.Elements("Field").ToDictionary(f => (string)f.Attribute("Name"), f => f.Value)).ToList();
             form.Controls.Add(new LiteralControl("<h3>Add a column</h3>"));
             foreach (var t in types)
@@ -345,11 +406,20 @@ namespace SharePointHost
                 form.Controls.Add(editor);
                 Load += (s, a) => ((Microsoft.SharePoint.WebControls.IFieldEditor)editor).InitializeWithField(null);
             }
+            // The type's custom properties (PropertySchema) that are not hidden, each a text box, as fldnew.aspx shows them.
+            var properties = new Dictionary<string, TextBox>();
+            foreach (var p in typeXml[types.IndexOf(type)].Elements("PropertySchema").Descendants("Field").Where(p => (string)p.Attribute("Hidden") != "TRUE"))
+            {
+                form.Controls.Add(new LiteralControl("<br/>" + HttpUtility.HtmlEncode((string)p.Attribute("DisplayName")) + " "));
+                form.Controls.Add(properties[(string)p.Attribute("Name")] = new TextBox { ID = "P_" + (string)p.Attribute("Name") });
+            }
             var ok = new Button { ID = "AddColumn", Text = "OK" };
             ok.Click += (s, a) => Run(error, () =>
             {
                 var field = (SPField)Activator.CreateInstance(System.Type.GetType(type["FieldTypeClass"], true), list.Fields, type["TypeName"], title.Text);
                 if (editor != null) ((Microsoft.SharePoint.WebControls.IFieldEditor)editor).OnSaveChange(field, true);
+                foreach (var p in properties)
+                    field.GetType().GetMethod("SetCustomProperty", new[] { typeof(string), typeof(object) }).Invoke(field, new object[] { p.Key, p.Value.Text });
                 list.Fields.Add(field);
                 field.OnAdded(SPAddFieldOptions.Default);
             });
@@ -375,7 +445,8 @@ namespace SharePointHost
 
         private void Run(Label error, Action action)
         {
-            try { action(); Response.Redirect(Request.RawUrl, false); }
+            // Done, the page redirects and its form is not rendered (as SharePoint's forms end the response after saving).
+            try { action(); Response.Redirect(Request.RawUrl, false); Form.Visible = false; }
             catch (Exception ex) { error.Text = HttpUtility.HtmlEncode((ex.InnerException ?? ex).Message); Console.Error.WriteLine(ex); }
         }
     }

@@ -94,14 +94,14 @@ namespace Microsoft.SharePoint.WebPartPages
         public SPWeb Web { get; }
         public SPLimitedWebPartCollection WebParts { get; } = new SPLimitedWebPartCollection();
 
-        /// <summary>Keeps the part on the page; a part of the same type and ID replaces the earlier one and keeps its key.</summary>
+        /// <summary>Keeps the part on the page; it replaces an earlier part of its ID, and keeps that one's key if of the same type.</summary>
         public void AddWebPart(System.Web.UI.WebControls.WebParts.WebPart webPart, string zoneId, int zoneIndex)
         {
             var part = (WebPart)webPart;
             lock (WebParts.Parts)
             {
-                var same = WebParts.Parts.FirstOrDefault(p => p.ID == part.ID && p.GetType() == part.GetType());
-                part.storageKey = same != null ? same.storageKey : Guid.NewGuid();
+                var same = WebParts.Parts.FirstOrDefault(p => p.ID == part.ID);
+                part.storageKey = same != null && same.GetType() == part.GetType() ? same.storageKey : Guid.NewGuid();
                 WebParts.Parts.Remove(same);
                 WebParts.Parts.Add(part);
             }

@@ -137,11 +137,14 @@ namespace Microsoft.SharePoint.WebControls
     /// <summary>An application page that anonymous users may open.</summary>
     public partial class UnsecuredLayoutsPageBase : LayoutsPageBase { }
 
-    /// <summary>A titled section of an application page's form; its controls are its children.</summary>
-    public partial class InputFormSection : Panel
+    /// <summary>A titled section of an application page's form; its controls are its children (a naming container, as SharePoint's user control is).</summary>
+    public partial class InputFormSection : Panel, INamingContainer
     {
         public string Title { get; set; }
         public string Description { get; set; }
+        /// <summary>The declared controls go in its placeholder PlaceHolderControls, as in SharePoint's InputFormSection.ascx.</summary>
+        private readonly PlaceHolder placeHolder = new PlaceHolder { ID = "PlaceHolderControls" };
+        protected override void AddParsedSubObject(object obj) { if (placeHolder.Parent == null) Controls.Add(placeHolder); placeHolder.Controls.Add((Control)obj); }
         protected override void RenderContents(HtmlTextWriter writer)
         {
             writer.Write("<h3>{0}</h3><p>{1}</p>", HttpUtility.HtmlEncode(Title), HttpUtility.HtmlEncode(Description));
@@ -149,10 +152,13 @@ namespace Microsoft.SharePoint.WebControls
         }
     }
 
-    /// <summary>A labelled control of an input form section; its controls are its children.</summary>
-    public partial class InputFormControl : Panel
+    /// <summary>A labelled control of an input form section; its controls are its children (a naming container, as SharePoint's user control is).</summary>
+    public partial class InputFormControl : Panel, INamingContainer
     {
         public string LabelText { get; set; }
+        /// <summary>The declared controls go in its placeholder PlaceHolderControl, as in SharePoint's InputFormControl.ascx.</summary>
+        private readonly PlaceHolder placeHolder = new PlaceHolder { ID = "PlaceHolderControl" };
+        protected override void AddParsedSubObject(object obj) { if (placeHolder.Parent == null) Controls.Add(placeHolder); placeHolder.Controls.Add((Control)obj); }
         protected override void RenderContents(HtmlTextWriter writer)
         {
             writer.Write("<label>{0}</label> ", HttpUtility.HtmlEncode(LabelText));

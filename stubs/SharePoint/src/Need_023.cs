@@ -154,7 +154,30 @@ namespace Microsoft.SharePoint.WebControls
             set { var item = SPContext.Current.ListItem; if (item != null) item[FieldName] = value; }
         }
 
-        /// <summary>The control that holds what the field renders: the field control itself.</summary>
-        public Control TemplateContainer { get { return this; } }
+        private bool templateLoaded;
+
+        /// <summary>
+        /// The control that holds what the field renders: the field control itself. On first use it takes in the field's
+        /// rendering template (DisplayTemplateName in display mode, else DefaultTemplateName), a RenderingTemplate of the
+        /// .ascx files under CONTROLTEMPLATES, as SharePoint's control template manager gives it.
+        /// </summary>
+        public Control TemplateContainer
+        {
+            get
+            {
+                if (templateLoaded || Page == null) return this;
+                templateLoaded = true;
+                var name = ControlMode == SPControlMode.Display ? DisplayTemplateName ?? DefaultTemplateName : DefaultTemplateName;
+                var root = Utilities.SPUtility.GetGenericSetupPath(@"TEMPLATE\CONTROLTEMPLATES");
+                if (name == null || !System.IO.Directory.Exists(root)) return this;
+                foreach (var file in System.IO.Directory.GetFiles(root, "*.ascx", System.IO.SearchOption.AllDirectories))
+                    if (System.IO.File.ReadAllText(file).Contains("ID=\"" + name + "\""))
+                    {
+                        var template = Page.LoadControl("/_controltemplates/" + file.Substring(root.Length).Trim('/', '\\').Replace('\\', '/')).FindControl(name) as RenderingTemplate;
+                        if (template != null) { template.Template.InstantiateIn(this); break; }
+                    }
+                return this;
+            }
+        }
     }
 }

@@ -136,6 +136,14 @@ namespace Microsoft.SharePoint.WebControls
         protected virtual string DefaultTemplateName { get { return null; } }
     }
 
+    /// <summary>A named template in a .ascx under CONTROLTEMPLATES; field controls instantiate it (BaseFieldControl.TemplateContainer).</summary>
+    [System.Web.UI.ParseChildren(true)]
+    public class RenderingTemplate : System.Web.UI.Control
+    {
+        [System.Web.UI.PersistenceMode(System.Web.UI.PersistenceMode.InnerProperty), System.Web.UI.TemplateContainer(typeof(BaseFieldControl))]
+        public System.Web.UI.ITemplate Template { get; set; }
+    }
+
     /// <summary>
     /// A form's context: its mode, and the handlers that replace the form's default save (SharePoint's SaveButton runs
     /// them). For SPContext.FormContext to be one, Utility.cs's FormContext must be of this type (lead; report 21).
@@ -187,6 +195,8 @@ namespace Microsoft.SharePoint.WebPartPages
 // ---- Part B: once SPGridView and SPDataSource (Need_Alerts054) are partial (report 21). ----
 namespace Microsoft.SharePoint.WebControls
 {
+    using System.Web.UI.WebControls;
+
     /// <summary>The grid's column filter (SharePoint's filter menu); the chosen field and value are kept here.</summary>
     public partial class SPGridView
     {
@@ -196,6 +206,12 @@ namespace Microsoft.SharePoint.WebControls
         public string FilterDataFields { get; set; }
         public string FilterFieldName { get; set; }
         public string FilterFieldValue { get; set; }
+
+        /// <summary>Its rows are SPGridViewRows, as SharePoint's grid makes them.</summary>
+        protected override GridViewRow CreateRow(int rowIndex, int dataSourceIndex, DataControlRowType rowType, DataControlRowState rowState)
+        {
+            return new SPGridViewRow(rowIndex, dataSourceIndex, rowType, rowState);
+        }
     }
 
     public partial class SPDataSource

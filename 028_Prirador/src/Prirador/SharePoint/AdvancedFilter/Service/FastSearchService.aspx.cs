@@ -7,6 +7,7 @@ using Prirador.Helpers;
 using Prirador.SharePoint.FileDownloader.Helpers;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.WebControls;
+using Microsoft.SharePoint.Utilities;
 using System.Web;
 using Prirador.SharePoint.FileDownloader;
 using Prirador.SharePoint.FilterExpression;

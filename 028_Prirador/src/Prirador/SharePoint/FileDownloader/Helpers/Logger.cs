@@ -7,6 +7,10 @@ namespace Prirador.SharePoint.FileDownloader.Helpers
     internal static class Logger
     {
         internal static void Log(object value, string name) { TraceProvider.WriteTrace(name + ": " + value); }
+        /// <summary>A message alone (FastSearchService's form).</summary>
+        internal static void Log(string message) { TraceProvider.WriteTrace(message); }
+        /// <summary>Whether the current user may see the item (FastSearchService lists only those; 019's ListHelper.CheckIsValidItem asks edit rights).</summary>
+        internal static bool HaveViewItemPermissions(SPListItem item) { return item.DoesUserHavePermissions(SPBasePermissions.ViewListItems); }
     }
 
     /// <summary>The regional settings the client asks for (defined nowhere; written from Api/Spfx.ashx).</summary>

@@ -1,0 +1,1 @@
+<%@ Page Language="C#" Inherits="Prirador.SharePoint.AdvancedFilter.Service.FastSearchService, Prirador.SharePoint.FileDownloader" %>

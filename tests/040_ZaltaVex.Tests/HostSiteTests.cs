@@ -1,0 +1,38 @@
+using System.Text.RegularExpressions;
+using Prirador.Tests.Common;
+using Xunit;
+
+namespace Prirador.RelatedItems.Tests
+{
+    /// <summary>
+    /// From the host's list pages (seed.xml: Projects, and Work items whose lookup Project points at a project): the column
+    /// added on the column page with its settings, then the item forms of Projects with the column's control.
+    /// </summary>
+    public class HostSiteTests
+    {
+        [Fact]
+        public void ColumnAddedOnTheColumnPageShowsTheChildrenInTheItemForms()
+        {
+            var lists = HostSite.Get("/ListPage.aspx");
+            var web = Regex.Match(lists, "Web id ([0-9a-f-]{36})").Groups[1].Value;
+            var work = Regex.Match(lists, @"Work</a> \(\d+ items, id ([0-9a-f-]{36}), view ([0-9a-f-]{36})");
+            var settings = "{\"WebId\":\"" + web + "\",\"ListId\":\"" + work.Groups[1].Value + "\",\"FieldId\":\"6a1f2c3d-0000-4000-8000-000000000040\",\"ViewId\":\""
+                           + work.Groups[2].Value + "\",\"PerPage\":10,\"AllowAdd\":true}";
+            const string column = "/ListPage.aspx?list=Projects&newfield=RelatedItemsField";
+            HostSite.Post(column, HostSite.Get(column), null, "ColumnName", "Related", "P_JData", settings, "AddColumn", "OK");
+
+            // The edit form of project 1: its child (Work item 1) a row of the grid (the stand-in's default view has no
+            // columns); unlicensed, the product's notice and no "add new".
+            var edit = HostSite.Get("/ListPage.aspx?list=Projects&ID=1");
+            Assert.Contains("relManager.editItem(event, this, &#39;Work&#39;, &#39;Project&#39;,1,", edit);
+            Assert.Contains("prirador-license", edit);
+            Assert.DoesNotContain("ms-addnew", edit);
+
+            // The new form: Save runs the control's save handler (SaveNewItems), which saves the new parent.
+            var form = HostSite.Get("/ListPage.aspx?list=Projects");
+            Assert.Contains("prirador-license", form);
+            HostSite.Post("/ListPage.aspx?list=Projects", form, null, "F_Title", "Kickoff", "Save", "Save");
+            Assert.Contains("Kickoff", HostSite.Get("/ListPage.aspx?list=Projects"));
+        }
+    }
+}

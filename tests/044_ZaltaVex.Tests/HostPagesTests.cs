@@ -1,0 +1,46 @@
+using System.Net;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace Prirador.SharePoint.TaggingFeature.Tests
+{
+    /// <summary>Served by the host: the settings page makes a tag list, the column page adds a tag column over it, the item form tags an item.</summary>
+    public class HostPagesTests
+    {
+        private const string Settings = "/_layouts/TaggingFeature/TaggingSettings.aspx";
+
+        [Fact]
+        public void SettingsPageAndColumnPageMakeATagColumnThatCountsTheTags()
+        {
+            var page = HostSite.Get(Settings);
+            // Saving redirects to SharePoint's site settings page, which the host does not serve.
+            try { HostSite.Post(Settings, page, null, "tbHelpString", "Pick tags", "btn_Submit", "Save"); } catch (WebException) { }
+            page = HostSite.Get(Settings);
+            Assert.Contains("value=\"Pick tags\"", page);
+            try { HostSite.Post(Settings, page, "btnAddTagsList", "tbTagsListName", "Colors"); } catch (WebException) { }
+            Assert.Contains(">Colors<", HostSite.Get(Settings));
+
+            const string column = "/ListPage.aspx?list=Documents+to+tag&newfield=TagField";
+            page = HostSite.Get(column);
+            Assert.Contains("<option value=\"Colors\">Colors</option>", page);
+            HostSite.Post(column, page, null, "ColumnName", "TagField", "AddColumn", "OK");
+
+            page = HostSite.Get("/ListPage.aspx?list=Documents+to+tag");
+            Assert.Contains("tbTest", page);
+            HostSite.Post("/ListPage.aspx?list=Documents+to+tag", page, null, "F_Title", "Offer", "tbTest", "red;blue", "Save", "Save");
+            var tags = HostSite.Get("/ListPage.aspx?list=Colors");
+            Assert.Contains(">red<", tags);
+            Assert.Contains(">blue<", tags);
+
+            // The tag pages: every tag with its count, the items with a tag; the cloud shows its licence notice.
+            Assert.Contains(">red</a></td><td>1<", HostSite.Get("/_layouts/TaggingFeature/AllTags.aspx?TagsList=Colors"));
+            Assert.Contains(">Offer<", HostSite.Get("/_layouts/TaggingFeature/TagsBrowser.aspx?tag=red&list=Colors"));
+            const string cloud = "/WebPartPage.aspx?type=Prirador.SharePoint.TagCloudWebPart,+Prirador.SharePoint.TaggingFeature";
+            Assert.Contains("is expired", HostSite.Get(cloud));
+            // Its editor part (ToolPart.ascx): the tag list and count; then the cloud links the list's tags.
+            page = HostSite.Get(cloud + "&edit=1");
+            HostSite.Post(cloud + "&edit=1", page, null, "ddListName", "Colors", "tbTagCount", "5", "Apply", "Apply");
+            Assert.Contains("TagsBrowser.aspx?tag=red", HostSite.Get(cloud));
+        }
+    }
+}
