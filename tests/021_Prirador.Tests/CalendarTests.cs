@@ -13,6 +13,7 @@ using Prirador.Licensing.Registration;
 using Prirador.SharePoint.Calendar;
 using Prirador.SharePoint.Calendar.DataSources;
 using Prirador.SharePoint.Calendar.Templates;
+using Prirador.Tests.Common;
 using SharePointHost;
 using Xunit;
 

@@ -241,6 +241,16 @@ namespace Prirador.SharePoint.FileDownloader.Tests
         }
 
         [Fact]
+        public void FastSearchServiceAnswersTheListsMatchingItems()
+        {
+            // SiteUrl: the site collection as the host's farm names it.
+            var answer = HostSite.Get("/_layouts/Prirador.SharePoint.FileDownloader/FastSearchService.aspx?SiteUrl=http://127.0.0.1:8080&ListId=" + HostSite.ListId("Notes") + "&SearchQuery=review");
+            Assert.StartsWith("{\"priradorResponse\":{\"query\":\"review\",\"type\":\"list\",\"items\":[{\"name\":\"Review the plan\",\"urlItem\":", answer);
+            Assert.DoesNotContain("Write the plan", answer);
+            Assert.EndsWith("}],\"count\":\"1\"}}", answer);
+        }
+
+        [Fact]
         public void HostActivatesTheFeatures()
         {
             var home = HostSite.Get("/");

@@ -8,6 +8,7 @@ using System.Web.UI.WebControls;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.WebControls;
 using Prirador.SharePoint.Gantt.VisualWebPart1;
+using Prirador.Tests.Common;
 using SharePointHost;
 using Xunit;
 
@@ -103,7 +104,7 @@ namespace Prirador.SharePoint.Gantt.Tests
         }
 
         /// <summary>SelectedGantt is set in SharePoint's standard tool pane (its [WebBrowsable] properties).</summary>
-        [Fact(Skip = "The host's edit mode has no property grid for [WebBrowsable] properties yet (Mono has no PropertyGridEditorPart); report 41.s3 gives the host's lines.")]
+        [Fact]
         public void FromTheHostTheToolPaneSetsTheSelectedGantt()
         {
             const string page = "/WebPartPage.aspx?edit=1&type=Prirador.SharePoint.Gantt.VisualWebPart1.PriradorGantt%2c+Prirador.SharePoint.Gantt";

@@ -7,6 +7,7 @@ using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using IncomingEmail.Features.Feature1;
 using Prirador.Licensing.Registration;
+using Prirador.Tests.Common;
 using SharePointHost;
 using Xunit;
 

@@ -21,14 +21,6 @@ namespace Prirador.SharePoint.PasswordResetWebpart.Tests
         [Fact]
         public void WebPartShowsTheNoticeAndEditModeItsSettingsAndAbout()
         {
-            // /_layouts served from a folder, as /_controltemplates is (the settings list the resource files there).
-            var root = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "HostSite");
-            HostSite.Get("/");
-            var layouts = Path.Combine(root, "_layouts", "15", "Prirador.PasswordResetWebpart");
-            Directory.CreateDirectory(layouts);
-            foreach (var file in Directory.GetFiles(Path.Combine(root, "14", "TEMPLATE", "LAYOUTS", "15", "Prirador.PasswordResetWebpart")))
-                File.Copy(file, Path.Combine(layouts, Path.GetFileName(file)), true);
-
             Assert.Contains("Your License of Prirador Password Reset for SharePoint 2013 is expired.", Get("/WebPartPage.aspx?type=" + HttpUtility.UrlEncode(Type)));
             var edit = Get("/WebPartPage.aspx?edit=1&type=" + HttpUtility.UrlEncode(Type));
             Assert.True(edit.Contains("txtSecQue1"), edit);

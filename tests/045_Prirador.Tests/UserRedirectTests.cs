@@ -12,6 +12,7 @@ using Prirador.Licensing.Registration;
 using Prirador.SharePoint.UserRedirect;
 using Prirador.SharePoint.UserRedirect.Layouts.PriradorUserRedirect;
 using Prirador.SharePoint.UserRedirect.Layouts.Prirador.SharePoint.UserRedirect;
+using Prirador.Tests.Common;
 using SharePointHost;
 using Xunit;
 
@@ -89,7 +90,7 @@ namespace Prirador.SharePoint.UserRedirect.Tests
         public void HostServesBothPagesWithTheProductsOwnBanner()
         {
             foreach (var page in new[] { "URSettings.aspx", "EditSettings.aspx?VRuleId=1" })
-                Assert.Contains("Your License of Prirador User Redirect is expired", Calendar.Tests.HostSite.Get("/_layouts/15/PriradorUserRedirect/" + page));
+                Assert.Contains("Your License of Prirador User Redirect is expired", HostSite.Get("/_layouts/15/PriradorUserRedirect/" + page));
         }
 
         [Fact]

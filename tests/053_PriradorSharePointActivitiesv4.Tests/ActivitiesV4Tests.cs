@@ -20,6 +20,7 @@ using Prirador.SharePoint.Activities.v4.ServiceModel.Model.OfficeProcessing.Requ
 using Prirador.SharePoint.Activities.v4.ServiceModel.Model.PermissionsProcessing.Request;
 using Prirador.SharePoint.Activities.v4.ServiceModel.Model.StringProcessing.Request;
 using Prirador.SharePoint.Activities.v4.ServiceModel.Services;
+using Prirador.Tests.Common;
 using SharePointHost;
 using Xunit;
 

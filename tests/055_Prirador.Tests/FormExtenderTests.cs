@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
@@ -12,6 +13,7 @@ using Microsoft.SharePoint.Utilities;
 using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint.WebPartPages;
 using Prirador.Licensing.Registration;
+using Prirador.Tests.Common;
 using SharePointHost;
 using Xunit;
 
@@ -103,7 +105,7 @@ namespace Prirador.SharePoint.FormExtender.Tests
             Assert.Null(control.GetScriptDescriptors());
         }
 
-        [Fact(Skip = "Not yet run: the settings page adds the web part through a web it opens anew; the stand-in keeps web parts per web object.")]
+        [Fact]
         public void EnablingPutsTheWebPartOnTheThreeForms()
         {
             var list = Start();
@@ -112,8 +114,24 @@ namespace Prirador.SharePoint.FormExtender.Tests
                 .Select(t => web.GetFile(list.Forms[t].Url).GetLimitedWebPartManager(PersonalizationScope.Shared)).ToList();
             foreach (var form in forms) form.AddWebPart(new ListFormWebPart { ID = "ListForm" }, "Main", 0);
             var settings = Declared(new VFESettingsControl());
+            // On the settings page's request (?ListId=), which the control reads.
+            var page = new Page();
+            typeof(Page).GetField("_request", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(page, HttpContext.Current.Request);
+            page.Controls.Add(settings);
             typeof(VFESettingsControl).GetMethod("AddExtenderToWPElevated", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(settings, null);
+            Assert.Equal("Extender has been successfully added", ((Label)settings.FindControl("lbMessage")).Text);
             Assert.All(forms, form => Assert.Single(form.WebParts.Cast<object>().OfType<FormExtenderWebPart>()));
+        }
+
+        [Fact]
+        public void SettingsPagesAreServed()
+        {
+            // The served farm's list id, as the host's list index shows it.
+            var orders = Regex.Match(HostSite.Get("/ListPage.aspx"), @"Orders</a> \(\d+ items, id ([0-9a-f-]{36})").Groups[1].Value;
+            Assert.Contains("Enable List Form Extender for this list", HostSite.Get("/_layouts/15/PriradorFormExtender/VFESettings.aspx?ListId=" + orders));
+            Assert.Contains("Salary", HostSite.Get("/_layouts/15/PriradorFormExtender/VFETabSettings.aspx?ListId=" + orders));
+            Assert.Contains("^\\d+$", HostSite.Get("/_layouts/15/PriradorFormExtender/VFEValidators.aspx?ListId=" + orders));
+            Assert.Contains("Salary", HostSite.Get("/_layouts/15/PriradorFormExtender/VFEEditFieldSettings.aspx?ListId=" + orders));
         }
 
         [Fact]

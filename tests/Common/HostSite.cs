@@ -14,36 +14,56 @@ namespace Prirador.Tests.Common
 {
     /// <summary>
     /// The host's web server, started in this process on a folder of its own (bin\HostSite): the host's pages and
-    /// setup folder (14\), this test's bin, the test's seed.xml (or an empty seed), and /_controltemplates, /_layouts, /_admin and /_vti_bin as folders
+    /// setup folder (14\), this test's bin, its pages, App_Data and seed.xml (or an empty seed), and /_controltemplates, /_layouts, /_admin and /_vti_bin as folders
     /// (Page.LoadControl reads the control templates from there, as from SharePoint's virtual directory).
     /// </summary>
-    internal static class HostSite
+    internal static partial class HostSite
     {
-        private static string url;
+        private static string url, address;
+
+        public static readonly string Root = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "HostSite");
 
         public static string Url { get { lock (typeof(HostSite)) return url ?? (url = Start()); } }
 
-        private static string Start()
+        /// <summary>A test project's own steps on the laid-out folder before the host starts on it (in a HostSite.*.cs of its own).</summary>
+        static partial void SetUp(string root, string address);
+
+        /// <summary>Lays out the folder once (tests that start the farm in this domain, HostRuntime.Start, take it from here).</summary>
+        public static string Prepare() { lock (typeof(HostSite)) return address != null ? Root : LayOut(); }
+
+        private static string LayOut()
         {
             var host = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs", "Host"));
-            var root = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "HostSite");
+            var root = Root;
             if (Directory.Exists(root)) Directory.Delete(root, true);
             foreach (var file in Directory.GetFiles(host, "*.aspx").Concat(new[] { Path.Combine(host, "web.config") }))
                 Copy(file, Path.Combine(root, Path.GetFileName(file)));
             Copy(Path.Combine(host, "14"), Path.Combine(root, "14"));
             Copy(Path.Combine(host, "14", "TEMPLATE", "CONTROLTEMPLATES"), Path.Combine(root, "_controltemplates"));
+            Copy(Path.Combine(host, "14", "TEMPLATE", "CONTROLTEMPLATES"), Path.Combine(root, "_CONTROLTEMPLATES"));
             Copy(Path.Combine(host, "14", "TEMPLATE", "LAYOUTS"), Path.Combine(root, "_layouts"));
             Copy(Path.Combine(host, "14", "TEMPLATE", "ADMIN"), Path.Combine(root, "_admin"));
             Copy(Path.Combine(host, "14", "ISAPI"), Path.Combine(root, "_vti_bin"));
             foreach (var file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory))
                 Copy(file, Path.Combine(root, "bin", Path.GetFileName(file)));
+            // The test's own pages (*.aspx) and App_Data files beside its seed.xml.
+            foreach (var file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*.aspx"))
+                Copy(file, Path.Combine(root, Path.GetFileName(file)));
+            if (Directory.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App_Data"))) Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App_Data"), Path.Combine(root, "App_Data"));
             Directory.CreateDirectory(Path.Combine(root, "App_Data"));
             var seed = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "seed.xml");
             File.WriteAllText(Path.Combine(root, "App_Data", "seed.xml"), File.Exists(seed) ? File.ReadAllText(seed) : "<seed />");
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
-            var address = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
+            address = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
+            SetUp(root, address);
+            return root;
+        }
+
+        private static string Start()
+        {
+            var root = Prepare();
             // The refusing licence server's fixed port may be held by another host on this machine (it refuses as well).
             try { LicenseServer.RefusingLicenseServer.Start(); } catch (SocketException) { }
             new Thread(() => HostServer.Main(new[] { root, address })) { IsBackground = true }.Start();
@@ -60,6 +80,29 @@ namespace Prirador.Tests.Common
         }
 
         public static string Get(string path) { return new WebClient { Encoding = Encoding.UTF8 }.DownloadString(Url + path); }
+
+        /// <summary>Calls a script service method with a JSON body, as the pages' scripts do (a fault answers with its body).</summary>
+        public static string PostJson(string path, string json, string cookie = null)
+        {
+            var client = new WebClient { Encoding = Encoding.UTF8 };
+            client.Headers[HttpRequestHeader.ContentType] = "application/json; charset=utf-8";
+            if (cookie != null) client.Headers[HttpRequestHeader.Cookie] = cookie;
+            try { var result = client.UploadString(Url + path, json); SetCookie = client.ResponseHeaders[HttpResponseHeader.SetCookie]; return result; }
+            catch (WebException ex) when (ex.Response != null) { return new StreamReader(ex.Response.GetResponseStream()).ReadToEnd(); }
+        }
+
+        /// <summary>The cookie the last script call set.</summary>
+        public static string SetCookie { get; private set; }
+
+        /// <summary>Posts the page's form back with these fields (name, value, ...) set, as a browser does on a button.</summary>
+        public static string PostBack(string path, params string[] fields)
+        {
+            var values = new NameValueCollection();
+            foreach (Match hidden in Regex.Matches(Get(path), "name=\"(__\\w+)\"[^>]*value=\"([^\"]*)\""))
+                values[hidden.Groups[1].Value] = HttpUtility.HtmlDecode(hidden.Groups[2].Value);
+            for (var i = 0; i < fields.Length; i += 2) values[fields[i]] = fields[i + 1];
+            return Encoding.UTF8.GetString(new WebClient().UploadValues(Url + path, values));
+        }
 
         /// <summary>
         /// Posts the page's form back as a browser does: its fields, the given changes, and the control that posts;
@@ -85,13 +128,16 @@ namespace Prirador.Tests.Common
             return Encoding.UTF8.GetString(new Client().UploadValues(Url + path, form));
         }
 
+        /// <summary>Set by a test's SetUp that points the farm's site at this host (in web.config): the pages' redirects are then followed.</summary>
+        private static bool redirects;
+
         /// <summary>Does not follow redirects: the pages redirect to the farm's own address, which this host does not serve.</summary>
         private class Client : WebClient
         {
             protected override WebRequest GetWebRequest(Uri address)
             {
                 var request = (HttpWebRequest)base.GetWebRequest(address);
-                request.AllowAutoRedirect = false;
+                request.AllowAutoRedirect = redirects;
                 return request;
             }
         }

@@ -190,7 +190,8 @@ namespace SharePointHost
 
         public static IEnumerable<PropertyInfo> Properties(WebPart part)
         {
-            return part.GetType().GetProperties().Where(p => p.CanWrite && p.PropertyType == typeof(string) && p.DeclaringType.Assembly != typeof(WebPart).Assembly && p.IsDefined(typeof(System.Web.UI.WebControls.WebParts.WebBrowsableAttribute), true));
+            return part.GetType().GetProperties().Where(p => p.CanWrite && p.PropertyType == typeof(string) && p.DeclaringType.Assembly != typeof(WebPart).Assembly
+                && p.GetCustomAttributes(typeof(System.Web.UI.WebControls.WebParts.WebBrowsableAttribute), true).Cast<System.Web.UI.WebControls.WebParts.WebBrowsableAttribute>().Any(a => a.Browsable));
         }
 
         protected override void CreateChildControls()
@@ -351,6 +352,16 @@ namespace SharePointHost
                 boxes[f.InternalName] = box;
                 form.Controls.Add(box);
             }
+            // SharePoint's item forms are web part pages: the list's form web part and the other parts kept for that form page.
+            var formPage = list.Forms[SPContext.Current.ListItem == null ? PAGETYPE.PAGE_NEWFORM : PAGETYPE.PAGE_EDITFORM].ServerRelativeUrl;
+            form.Controls.Add(new Microsoft.SharePoint.WebPartPages.ListFormWebPart { ID = "ListForm", ListName = list.ID.ToString("B") });
+            foreach (WebPart kept in web.GetLimitedWebPartManager(formPage, System.Web.UI.WebControls.WebParts.PersonalizationScope.Shared).WebParts)
+                if (!(kept is Microsoft.SharePoint.WebPartPages.ListFormWebPart))
+                {
+                    var part = (WebPart)Activator.CreateInstance(kept.GetType());
+                    part.ID = kept.ID;
+                    form.Controls.Add(new PartFrame(part));
+                }
             var save = new Button { ID = "Save", Text = "Save" };
             save.Click += (s, a) => Run(error, () =>
             {

@@ -57,7 +57,13 @@ namespace Microsoft.SharePoint
             lock (webPartPages)
             {
                 SPLimitedWebPartManager manager;
-                if (!webPartPages.TryGetValue(path, out manager)) webPartPages[path] = manager = new SPLimitedWebPartManager(this);
+                if (!webPartPages.TryGetValue(path, out manager))
+                {
+                    webPartPages[path] = manager = new SPLimitedWebPartManager(this);
+                    // A list's form page holds the list's form web part.
+                    var formList = Lists.FirstOrDefault(l => new[] { "NewForm.aspx", "EditForm.aspx", "DispForm.aspx" }.Any(p => string.Equals(path, l.RootFolder.ServerRelativeUrl + "/" + p, StringComparison.OrdinalIgnoreCase)));
+                    if (formList != null) manager.AddWebPart(new ListFormWebPart { ID = "ListForm", ListName = formList.ID.ToString("B") }, "Main", 0);
+                }
                 return manager;
             }
         }
