@@ -21,8 +21,13 @@ namespace Prirador.Sharepoint.Activities.Net.Ldap
         private static SearchResult Find(string domainPath, string filter, string user, string password)
         {
             using (var root = Entry(domainPath, null, user, password))
-            using (var searcher = new DirectorySearcher(root, filter))
-                return searcher.FindOne();
+            {
+                var searcher = new DirectorySearcher(root, filter);
+                var found = searcher.FindOne();
+                // Mono's LDAP client can fail closing the searcher's connection while its reader thread closes it too.
+                try { searcher.Dispose(); } catch (NullReferenceException) { }
+                return found;
+            }
         }
 
         private static DirectoryEntry User(string domainPath, string userName, string user, string password)
