@@ -28,6 +28,11 @@ namespace Prirador.RelatedItems.Tests
             Assert.Contains("prirador-license", edit);
             Assert.DoesNotContain("ms-addnew", edit);
 
+            // The grid alone, as the dialog opens it (?list=&fld=, and the item of ?ID=): in display mode, the child's row only.
+            var projects = Regex.Match(lists, @"Projects</a> \(\d+ items, id ([0-9a-f-]{36})").Groups[1].Value;
+            var grid = HostSite.Get("/_layouts/15/prirador.relateditems/RelatedFieldList.aspx?list=" + projects + "&fld=Related&ID=1");
+            Assert.Single(Regex.Matches(grid, "<tr class=\"ms-itmHoverEnabled ms-itmhover\">"));
+
             // The new form: Save runs the control's save handler (SaveNewItems), which saves the new parent.
             var form = HostSite.Get("/ListPage.aspx?list=Projects");
             Assert.Contains("prirador-license", form);

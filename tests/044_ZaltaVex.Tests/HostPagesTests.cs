@@ -31,6 +31,8 @@ namespace Prirador.SharePoint.TaggingFeature.Tests
             var tags = HostSite.Get("/ListPage.aspx?list=Colors");
             Assert.Contains(">red<", tags);
             Assert.Contains(">blue<", tags);
+            // The item forms list the tag list's tags (TagLinkControl) for the picker.
+            Assert.Contains("<span>red;</span>", HostSite.Get("/ListPage.aspx?list=Documents+to+tag&ID=1"));
 
             // The tag pages: every tag with its count, the items with a tag; the cloud shows its licence notice.
             Assert.Contains(">red</a></td><td>1<", HostSite.Get("/_layouts/TaggingFeature/AllTags.aspx?TagsList=Colors"));
@@ -41,6 +43,10 @@ namespace Prirador.SharePoint.TaggingFeature.Tests
             page = HostSite.Get(cloud + "&edit=1");
             HostSite.Post(cloud + "&edit=1", page, null, "ddListName", "Colors", "tbTagCount", "5", "Apply", "Apply");
             Assert.Contains("TagsBrowser.aspx?tag=red", HostSite.Get(cloud));
+
+            // The column editor's other choice: a new tag list, made for the new column.
+            HostSite.Post(column, HostSite.Get(column), null, "ColumnName", "Size tags", "TagsListSource", "CreateNewListRadioButton", "TagsListNameTextBoxR2", "Sizes", "AddColumn", "OK");
+            Assert.Contains(">Sizes</a>", HostSite.Get("/ListPage.aspx"));
         }
     }
 }

@@ -134,6 +134,22 @@ namespace Prirador.SharePoint.FormExtender.Tests
             Assert.Contains("Salary", HostSite.Get("/_layouts/15/PriradorFormExtender/VFEEditFieldSettings.aspx?ListId=" + orders));
         }
 
+        /// <summary>The extender's licence notice (its image); the host's other parts show notices of their own.</summary>
+        private const string Notice = "PriradorFormExtender/attention.gif";
+
+        [Fact]
+        public void EnableOnTheSettingsPagePutsTheExtenderOnTheItemForms()
+        {
+            var orders = Regex.Match(HostSite.Get("/ListPage.aspx"), @"Orders</a> \(\d+ items, id ([0-9a-f-]{36})").Groups[1].Value;
+            var settings = "/_layouts/15/PriradorFormExtender/VFESettings.aspx?ListId=" + orders;
+            Assert.DoesNotContain(Notice, HostSite.Get("/ListPage.aspx?list=Orders&ID=1"));
+            HostSite.Post(settings, HostSite.Get(settings), "$lbChangeFEStatus");
+            Assert.Contains("Disable List Form Extender for this list", HostSite.Get(settings));
+            // The item forms now hold the extender, which shows its own licence notice (unlicensed here).
+            Assert.Contains(Notice, HostSite.Get("/ListPage.aspx?list=Orders&ID=1"));
+            Assert.Contains(Notice, HostSite.Get("/ListPage.aspx?list=Orders"));
+        }
+
         [Fact]
         public void NewTabIsStored()
         {

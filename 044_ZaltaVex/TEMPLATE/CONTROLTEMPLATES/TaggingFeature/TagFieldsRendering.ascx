@@ -1,7 +1,8 @@
 <%@ Control Language="C#" %>
 <%@ Register TagPrefix="SharePoint" Namespace="Microsoft.SharePoint.WebControls" Assembly="Microsoft.SharePoint" %>
 <%@ Register TagPrefix="tf" Namespace="Prirador.SharePoint" Assembly="Prirador.SharePoint.TaggingFeature" %>
-<%-- Plainest form: the rendering template TagsFieldControl names (TagFieldsRendering), with the controls it finds. --%>
+<%-- Plainest form: the rendering template TagsFieldControl names (TagFieldsRendering), with the controls it finds,
+     and TagsFieldRendering, which puts the suggestion service on a page that has no script manager. --%>
 <SharePoint:RenderingTemplate ID="TagFieldsRendering" runat="server">
   <Template>
     <div id="lblTrialExpired" runat="server"></div>
@@ -11,6 +12,7 @@
       <asp:CustomValidator ID="tagValidator" runat="server" ControlToValidate="tbTest" /><asp:Label ID="lblWarning" runat="server" />
       <asp:Panel ID="divContainer" runat="server" />
       <tf:TagPickerExtender ID="ctrlPicker" runat="server" TargetControlID="tbTest" />
+      <tf:TagsFieldRendering ID="suggestionService" runat="server" />
     </div>
   </Template>
 </SharePoint:RenderingTemplate>
