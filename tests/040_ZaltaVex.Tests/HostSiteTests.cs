@@ -30,8 +30,16 @@ namespace Prirador.RelatedItems.Tests
 
             // The grid alone, as the dialog opens it (?list=&fld=, and the item of ?ID=): in display mode, the child's row only.
             var projects = Regex.Match(lists, @"Projects</a> \(\d+ items, id ([0-9a-f-]{36})").Groups[1].Value;
-            var grid = HostSite.Get("/_layouts/15/prirador.relateditems/RelatedFieldList.aspx?list=" + projects + "&fld=Related&ID=1");
-            Assert.Single(Regex.Matches(grid, "<tr class=\"ms-itmHoverEnabled ms-itmhover\">"));
+            var grid = "/_layouts/15/prirador.relateditems/RelatedFieldList.aspx?list=" + projects + "&fld=Related&ID=1";
+            const string row = "<tr class=\"[^\"]*ms-itmhover\">";
+            Assert.Single(Regex.Matches(HostSite.Get(grid), row));
+
+            // The "add new" dialog's page: the child list's form; its Save gives the new child the parent lookup.
+            var add = "/_layouts/15/prirador.relateditems/addform.aspx?list=" + work.Groups[1].Value + "&Mode=1&ParentFld=Project&ParentId=1";
+            var dialog = HostSite.Get(add);
+            Assert.DoesNotContain("ms-error", dialog);
+            Assert.Contains("commitPopup({})", HostSite.Post(add, dialog, null, "F_Title", "Print flyers", "SaveItem", "Save"));
+            Assert.Equal(2, Regex.Matches(HostSite.Get(grid), row).Count);
 
             // The new form: Save runs the control's save handler (SaveNewItems), which saves the new parent.
             var form = HostSite.Get("/ListPage.aspx?list=Projects");

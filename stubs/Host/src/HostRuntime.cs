@@ -157,7 +157,12 @@ namespace SharePointHost
                 var template = (SPListTemplateType)Enum.Parse(typeof(SPListTemplateType), (string)listXml.Attribute("template") ?? "GenericList");
                 var list = web.Lists[web.Lists.Add((string)listXml.Attribute("title"), "", template)];
                 foreach (var field in listXml.Elements("Field"))
+                {
+                    // A lookup names its list by title here; SharePoint keeps the list's id (SPFieldLookup.LookupList).
+                    var target = web.Lists.FirstOrDefault(l => l.Title == (string)field.Attribute("List"));
+                    if (target != null) field.SetAttributeValue("List", target.ID.ToString("B"));
                     list.Fields.AddFieldAsXml(field.ToString());
+                }
                 foreach (var itemXml in listXml.Elements("item"))
                 {
                     var item = list.AddItem();

@@ -167,6 +167,7 @@ namespace Microsoft.SharePoint.WebControls
 namespace Microsoft.SharePoint.WebPartPages
 {
     using System;
+    using System.Linq;
     using Microsoft.SharePoint.Utilities;
 
     public partial class ListFormWebPart
@@ -188,6 +189,33 @@ namespace Microsoft.SharePoint.WebPartPages
                 var list = web.Lists[new Guid(ListName)];
                 return itemContext = new SPContext(web.Site, web) { List = list, ListItem = ListItemId > 0 ? list.GetItemById(ListItemId) : list.AddItem() };
             }
+        }
+
+        /// <summary>
+        /// With a rendering template named (TemplateName, as a form page names "ListForm"): a text box for each field the
+        /// form shows and Save, which sets them on the item and saves it through the form's context (its save handlers,
+        /// else the item's update). The host's item pages draw their own form around a part without one.
+        /// </summary>
+        protected override void CreateChildControls()
+        {
+            if (string.IsNullOrEmpty(TemplateName)) return;
+            var context = ItemContext;
+            var boxes = new System.Collections.Generic.Dictionary<string, System.Web.UI.WebControls.TextBox>();
+            foreach (var field in context.List.Fields.Where(f => !f.ReadOnlyField && !f.Hidden && (PageType == PAGETYPE.PAGE_NEWFORM ? f.ShowInNewForm != false : f.ShowInEditForm)))
+            {
+                Controls.Add(new System.Web.UI.LiteralControl("<br/>" + System.Web.HttpUtility.HtmlEncode(field.Title) + " "));
+                var box = new System.Web.UI.WebControls.TextBox { ID = "F_" + field.InternalName, Text = Convert.ToString(context.ListItem[field.InternalName]) };
+                boxes[field.InternalName] = box;
+                Controls.Add(box);
+            }
+            var save = new System.Web.UI.WebControls.Button { ID = "SaveItem", Text = "Save" };
+            save.Click += (sender, e) =>
+            {
+                foreach (var pair in boxes)
+                    if (pair.Value.Text.Length > 0) context.ListItem[pair.Key] = pair.Value.Text;
+                context.FormContext.Save(sender, context.ListItem);
+            };
+            Controls.Add(save);
         }
     }
 }
