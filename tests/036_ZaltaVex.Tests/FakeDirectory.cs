@@ -75,7 +75,7 @@ namespace Prirador.SharePoint.PasswordChangeWebpart.Tests
                             Passwords[dn] = value;
                             Send(s, id, Tlv(0x67, Done(0)));
                         }
-                        // An unbind (0x42) is left for the client to close: closing first races Mono's LDAP client (its reader thread and its disconnect both shut down).
+                        else if (op == 0x42) return;
                     }
                 }
                 catch (IOException) { }

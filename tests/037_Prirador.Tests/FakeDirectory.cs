@@ -49,7 +49,7 @@ namespace Prirador.SharePoint.PasswordExpiration.Tests
                             Send(s, id, Tlv(0x64, Concat(Str(0x04, "CN=jdoe,DC=example,DC=test"), Tlv(0x30, Concat(attrs)))));
                             Send(s, id, Tlv(0x65, Done()));
                         }
-                        // An unbind (0x42) is left for the client to close: closing first races Mono's LDAP client (its reader thread and its disconnect both shut down).
+                        else if (opTag == 0x42) return;
                     }
                 }
                 catch (IOException) { }

@@ -181,9 +181,11 @@ namespace Prirador.SharePoint.FormExtender.Tests
         [Fact]
         public void AutocompleteFindsTheValuesThatBeginWithTheText()
         {
-            var list = Start();
-            var found = new VFEAutocomplete().SearchValues("ab", list.ParentWeb.Url, list.ID.ToString(), list.Fields.GetFieldByInternalName("Code").Id.ToString(), "false", false);
-            Assert.Equal(new List<string> { "abc", "abd" }, found);
+            // As the form's script calls it, on the served farm: its Orders list and the seeded Code column's id.
+            var orders = Regex.Match(HostSite.Get("/ListPage.aspx"), @"Orders</a> \(\d+ items, id ([0-9a-f-]{36})").Groups[1].Value;
+            var found = HostSite.PostJson("/_vti_bin/PriradorFormExtender/VFEAutocomplete.asmx/SearchValues", "{\"searchString\":\"ab\",\"webUrl\":\"http://127.0.0.1:8080\",\"listId\":\""
+                + orders + "\",\"fieldId\":\"{5a1c0de0-0000-4000-8000-000000000055}\",\"useAutosuggestion\":\"false\",\"showOnlyAllowedItems\":false}");
+            Assert.Equal("{\"d\":[\"abc\",\"abd\"]}", found);
         }
 
         [Fact]

@@ -65,7 +65,7 @@ namespace Prirador.Tests.Common
                         else if (opTag == 0x66) { lock (Entries) Modify(op); Send(s, id, Tlv(0x67, Done())); }
                         else if (opTag == 0x68) { lock (Entries) AddEntry(op); Send(s, id, Tlv(0x69, Done())); }
                         else if (opTag == 0x4a) { lock (Entries) { Deleted.Add(Encoding.UTF8.GetString(op)); Entries.Remove(Encoding.UTF8.GetString(op)); } Send(s, id, Tlv(0x6b, Done())); }
-                        // An unbind (0x42) is left for the client to close: closing first races Mono's LDAP client (its reader thread and its disconnect both shut down).
+                        else if (opTag == 0x42) return;
                     }
                 }
                 catch (IOException) { }
