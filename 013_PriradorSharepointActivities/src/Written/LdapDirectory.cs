@@ -15,7 +15,22 @@ namespace Prirador.Sharepoint.Activities.Net.Ldap
         private static DirectoryEntry Entry(string domainPath, string dn, string user, string password)
         {
             var path = string.IsNullOrEmpty(dn) ? domainPath : domainPath.TrimEnd('/') + "/" + dn;
-            return user == null ? new DirectoryEntry(path) : new DirectoryEntry(path, user, password);
+            return user == null ? new Closing(path) : new Closing(path, user, password);
+        }
+
+        /// <summary>
+        /// An entry whose close survives Mono's LDAP client: its reader thread can shut the connection down while the
+        /// close does (a NullReferenceException inside Connection.shutdown); the connection is closed either way.
+        /// </summary>
+        private class Closing : DirectoryEntry
+        {
+            public Closing(string path) : base(path) { }
+            public Closing(string path, string user, string password) : base(path, user, password) { }
+
+            protected override void Dispose(bool disposing)
+            {
+                try { base.Dispose(disposing); } catch (NullReferenceException) { }
+            }
         }
 
         private static SearchResult Find(string domainPath, string filter, string user, string password)
@@ -24,7 +39,7 @@ namespace Prirador.Sharepoint.Activities.Net.Ldap
             {
                 var searcher = new DirectorySearcher(root, filter);
                 var found = searcher.FindOne();
-                // Mono's LDAP client can fail closing the searcher's connection while its reader thread closes it too.
+                // The same race as Closing's, on the searcher's own connection.
                 try { searcher.Dispose(); } catch (NullReferenceException) { }
                 return found;
             }
