@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Xml;
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Prirador.SharePoint.AlertWebPart")] // 054 uses these shared classes from this assembly
 
 namespace Prirador.SharePoint.AlertsReceivers {
     /// <summary>
