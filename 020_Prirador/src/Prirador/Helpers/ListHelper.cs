@@ -1,3 +1,4 @@
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Prirador.SharePoint.BulkCheckIn")] // 019 uses this ListHelper
 namespace Prirador.Helpers
 {
     using System;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq.Expressions;
 using System.Web.UI.WebControls;
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Prirador.SharePoint.ImageSlider")] // 033 uses DropDownBinder
 
 namespace Prirador.Helpers {
     static class DropDownBinder {

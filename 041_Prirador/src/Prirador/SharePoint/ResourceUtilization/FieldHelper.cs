@@ -5,6 +5,7 @@ using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using System.Globalization;
 using System.Web.UI.WebControls;
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Prirador.SharePoint.ResourceUtilization")] // built in 058; 041 uses these helpers from there
 
 namespace Prirador.SharePoint.ResourceUtilization
 {
