@@ -1,5 +1,6 @@
 [assembly: System.Runtime.CompilerServices.InternalsVisibleTo("042_PriradorSharePointResourceUtiliz.Tests")]
 [assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Prirador.SharePoint.GanttView")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Prirador.SharePoint.FileUploader")]
 
 namespace Prirador.SharePoint.ResourceUtilizationView
 {

@@ -30,7 +30,7 @@ public class ClientTests
         string xs = Convert.ToBase64String(Encoding.UTF8.GetBytes(json));
 
         // App.ParseEncodedObject<SettingsListItemAdvanced>(xs)
-        var fromJson = Client.GetType("Prirador.SharePoint.ResourceUtilizationView.JsonHelper").GetMethod("FromJson").MakeGenericMethod(typeof(SettingsListItemAdvanced));
+        var fromJson = Type.GetType("Prirador.SharePoint.ResourceUtilizationView.JsonHelper, Prirador.SharePoint.ResourceUtilizationView").GetMethod("FromJson").MakeGenericMethod(typeof(SettingsListItemAdvanced));
         var settings = (SettingsListItemAdvanced)fromJson.Invoke(null, new object[] { Encoding.UTF8.GetString(Convert.FromBase64String(xs)) });
 
         Assert.Equal(10, settings.MaxFileSize);

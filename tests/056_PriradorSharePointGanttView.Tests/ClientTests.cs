@@ -12,6 +12,8 @@ using Prirador.SharePoint.ResourceUtilizationView.Filters;
 using Xunit;
 using ClientConfig = Prirador.SharePoint.GanttView.DataSourceConfig;
 using ServerConfig = server::Prirador.SharePoint.TaskManager.DataSourceConfig;
+using FlagType = server::Prirador.SharePoint.GanttView.FlagType;
+using FilterOperatorType = server::Prirador.SharePoint.GanttView.Filters.FilterOperatorType;
 
 public class ClientTests
 {
