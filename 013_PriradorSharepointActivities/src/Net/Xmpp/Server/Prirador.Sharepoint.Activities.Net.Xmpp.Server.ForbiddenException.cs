@@ -1,3 +1,5 @@
+using Prirador.SharePoint.AlertSendJob.Net.Xmpp;
+
 namespace Prirador.Sharepoint.Activities.Net.Xmpp.Server
 {
 	/// <summary>
