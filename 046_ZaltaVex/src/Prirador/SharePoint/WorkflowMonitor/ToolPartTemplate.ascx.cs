@@ -88,6 +88,8 @@ namespace Prirador.SharePoint.WorkflowMonitor
 		/// </summary>
 		private void BindDdlList()
 		{
+			// On a postback the list still holds the items it was posted with.
+			this.ddlList.Items.Clear();
 			// Hidden lists are left out, so a saved ListId for a hidden list will find no matching
 			// entry.
 			foreach (Microsoft.SharePoint.SPList list in Microsoft.SharePoint.SPContext.Current.Web.Lists)

@@ -42,8 +42,9 @@ namespace Prirador.SharePoint.WorkflowMonitor.GridViewHelper
 
         public static DataTable GetWorkflows(int maximumRows, int startRowIndex)
         {
+            // No WorkflowList yet (unlicensed, OnLoad returns before it makes one): no data, as below.
             if (wfList == null)
-                return null;
+                return new DataTable();
 
             if (wfList.ShowWorkflows)
             {
