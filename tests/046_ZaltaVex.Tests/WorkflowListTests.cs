@@ -1,4 +1,5 @@
 using System.IO;
+using System.Text.RegularExpressions;
 using Prirador.Tests.Common;
 using Xunit;
 
@@ -55,6 +56,23 @@ protected override void OnLoad(EventArgs e)
             Assert.Contains(">In Progress<", page);
             page = HostSite.Post("/WorkflowList.aspx", page, "$toolbuttonTerminate", "$RowLevelCheckBox", "on");
             Assert.DoesNotContain(">Approval<", page);
+        }
+
+        /// <summary>The web part configured in its tool pane (a list's scope, page size 5), then viewed: unlicensed, the notice and no rows.</summary>
+        [Fact]
+        public void ConfiguredWebPartShowsTheLicenceNoticeAndNoRows()
+        {
+            const string Part = "/WebPartPage.aspx?type=Prirador.SharePoint.WorkflowMonitor.WorkflowMonitorWebPart,+Prirador.SharePoint.WorkflowMonitor";
+            var edit = HostSite.Get(Part + "&edit=1");
+            var list = Regex.Match(edit, "<option value=\"([^\"]+)\">").Groups[1].Value;
+            var applied = HostSite.Post(Part + "&edit=1", edit, null, "$Scope", "rbtnList", "$ddlList", list, "$tbxPageSize", "5", "Apply", "Apply");
+            Assert.Equal(Regex.Matches(edit, "<option ").Count, Regex.Matches(applied, "<option ").Count);
+            Assert.Contains("selected=\"selected\" value=\"" + list + "\"", applied);
+            foreach (var page in new[] { HostSite.Get(Part), HostSite.Get(Part + "&edit=1") })
+            {
+                Assert.Contains("Your License of Prirador Workflow Monitor is expired.", page);
+                Assert.DoesNotContain("RowLevelCheckBox", page);
+            }
         }
     }
 }
