@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Workflow.Activities;
 using System.Workflow.ComponentModel;
@@ -16,6 +17,7 @@ using Microsoft.SharePoint;
 using Microsoft.SharePoint.Workflow;
 using Microsoft.SharePoint.WorkflowActions;
 using Prirador.Sharepoint.Activities;
+using Prirador.Tests.Common;
 using SharePointHost;
 using Xunit;
 
@@ -55,6 +57,14 @@ namespace Prirador.Sharepoint.Activities.Tests
             context.Initialize(properties);
             step.GetType().GetProperty("__Context").SetValue(step, context);
             return step;
+        }
+
+        /// <summary>The workflow context a designer rule hands a condition.</summary>
+        private static WorkflowContext Context()
+        {
+            var context = new WorkflowContext();
+            context.Initialize(properties);
+            return context;
         }
 
         private static ActivityExecutionStatus Run(Activity activity)
@@ -404,6 +414,102 @@ namespace Prirador.Sharepoint.Activities.Tests
                 });
                 Assert.True(work.Wait(120000), "the directory steps did not finish");
             }
+        }
+
+        /// <summary>A condition of each class from the host's workflow page, on an item of Tasks (seed.xml): its result, or its failure and history entry.</summary>
+        [Fact]
+        public void ConditionsRunFromTheWorkflowPage()
+        {
+            Func<string, string, string> run = (type, condition) => HostSite.Get("/WorkflowPage.aspx?step=Prirador.Sharepoint.Activities." + type +
+                ",+Prirador.Sharepoint.Activities&list=Tasks&ID=1&condition=" + condition);
+
+            Assert.Contains("IsWorkflowRunning(workflowName, targetListId, targetListItem)", HostSite.Get("/WorkflowPage.aspx"));
+            Assert.Contains("UserConditions.IsUserPartOfSharepointGroup: True", run("UserConditions", "IsUserPartOfSharepointGroup&value=HOST%5Calice&value=Members"));
+            Assert.Contains("ListConditons.DoesFolderExist: True", run("ListConditons", "DoesFolderExist&value=" + HostSite.Url + "/Documents"));
+            Assert.Contains("ArrayConditions.Contains: False", run("ArrayConditions", "Contains&value=a,b&value=c"));
+            Assert.Contains("ArgumentOutOfRangeException: Could not resolve permission", run("ListConditons", "DoesUserHavePermissions&value=HOST%5Calice&value=Editor"));
+            Assert.Contains("Could not resolve permission", HostSite.Get("/ListPage.aspx?list=Workflow%20History"));
+        }
+
+        /// <summary>The file conditions on a document of Docs: the same name in another library, its check-out, and the item and folder addresses given.</summary>
+        [Fact]
+        public void FileConditionsLookAtTheAddressesTheyAreGiven()
+        {
+            var web = Start();
+            Func<string, SPList> library = title => web.Lists[web.Lists.Add(title, "", SPListTemplateType.DocumentLibrary)];
+            var docs = library("Docs");
+            var archive = library("Archive");
+            var empty = library("Empty");
+            var file = docs.RootFolder.Files.Add("Plan.txt", Encoding.UTF8.GetBytes("plan"), true);
+            var copy = archive.RootFolder.Files.Add("Plan.txt", Encoding.UTF8.GetBytes("plan"), true);
+            var context = Context();
+            string id = docs.ID.ToString(), archiveUrl = web.Url + "/" + archive.RootFolder.Url;
+            var item = file.Item.ID;
+
+            Assert.True(ListConditons.IsItemExist(context, id, item, archiveUrl));
+            Assert.False(ListConditons.IsItemExist(context, id, item, web.Url + "/" + empty.RootFolder.Url));
+            Assert.False(ListConditons.IsItemExist(context, id, item, web.Url + "/" + properties.Item.ParentList.RootFolder.Url)); // not a library
+            Assert.False(ListConditons.IsCurrentItemCheckedOut(context, id, item));
+            file.CheckOut();
+            Assert.True(ListConditons.IsCurrentItemCheckedOut(context, id, item));
+            Assert.True(ListConditons.IsItemCheckedOut(context, id, item, web.Url + "/" + file.Url));
+            Assert.False(ListConditons.IsItemCheckedOut(context, id, item, web.Url + "/" + copy.Url));
+            Assert.True(ListConditons.IsItemExistExtended(context, id, item, web.Url + "/" + copy.Url));
+            Assert.False(ListConditons.IsItemExistExtended(context, id, item, archiveUrl + "/Missing.txt"));
+            Assert.True(ListConditons.DoesFolderExist(context, id, item, archiveUrl));
+            Assert.False(ListConditons.DoesFolderExist(context, id, item, archiveUrl + "/Missing"));
+        }
+
+        /// <summary>Ann given Contribute on the item and a document: role and permission names, and a SharePoint group's members.</summary>
+        [Fact]
+        public void PermissionConditionsResolveRolesPermissionNamesAndGroupMembers()
+        {
+            var web = Start();
+            var item = properties.Item;
+            var id = item.ParentList.ID.ToString();
+            var docs = web.Lists[web.Lists.Add("Docs", "", SPListTemplateType.DocumentLibrary)];
+            var file = docs.RootFolder.Files.Add("Plan.txt", Encoding.UTF8.GetBytes("plan"), true);
+            Run(Step(new AddPermissionAssignment { ListId = id, ListItem = item.ID, UserName = "CONTOSO\\ann", PermissionLevel = "Contribute" }));
+            Run(Step(new AddPermissionAssignment { ListId = docs.ID.ToString(), ListItem = file.Item.ID, UserName = "CONTOSO\\ann", PermissionLevel = "Contribute" }));
+            var context = Context();
+
+            Assert.True(ListConditons.DoesUserHavePermissions(context, id, item.ID, "CONTOSO\\ann", "EditListItems"));
+            Assert.False(ListConditons.DoesUserHavePermissions(context, id, item.ID, "CONTOSO\\ann", "ManageLists"));
+            Assert.Throws<ArgumentOutOfRangeException>(() => ListConditons.DoesUserHavePermissions(context, id, item.ID, "CONTOSO\\ann", "Editor"));
+            Assert.True(ListConditons.DoesUserHavePermissionsEx(context, id, item.ID, "CONTOSO\\ann", "EditListItems", web.Url + "/" + file.Url));
+            Assert.Throws<ArgumentException>(() => ListConditons.DoesUserHavePermissionsEx(context, id, item.ID, "CONTOSO\\ann", "Contribute", web.Url + "/" + file.Url));
+            Assert.True(UserConditions.IsUserRoleAssigned(context, id, item.ID, "Contribute", "CONTOSO\\ann"));
+            Assert.False(UserConditions.IsUserRoleAssigned(context, id, item.ID, "Full Control", "CONTOSO\\ann"));
+            Assert.False(UserConditions.IsUserRoleAssigned(context, id, item.ID, "Contribute", ""));
+            web.SiteGroups.Add("Buyers", web.CurrentUser, null, "");
+            web.SiteGroups["Buyers"].AddUser(web.SiteUsers["CONTOSO\\ann"]);
+            Assert.True(UserConditions.IsUserPartOfSharepointGroup(context, id, item.ID, "contoso\\ANN", "Buyers"));
+            Assert.False(UserConditions.IsUserPartOfSharepointGroup(context, id, item.ID, web.CurrentUser.LoginName, "Buyers"));
+            Assert.False(UserConditions.IsUserPartOfSharepointGroup(context, id, item.ID, "CONTOSO\\ann", ""));
+        }
+
+        /// <summary>An "Approval" workflow on the item: running (whatever other flags it has) on that item only; an unknown name fails into the history.</summary>
+        [Fact]
+        public void WorkflowRunningConditionLooksForARunningInstanceOfTheNamedAssociation()
+        {
+            var web = Start();
+            var item = properties.Item;
+            var list = item.ParentList;
+            var id = list.ID.ToString();
+            var other = list.AddItem();
+            other.Update();
+            var association = new SPWorkflowAssociation { Name = "Approval" };
+            list.WorkflowAssociations.Add(association);
+            var workflow = web.Site.WorkflowManager.StartWorkflow(item, association, "");
+            var context = Context();
+
+            workflow.InternalState = SPWorkflowState.Running | SPWorkflowState.HasNewEvents;
+            Assert.True(ListConditons.IsWorkflowRunning(context, id, other.ID, "Approval", id, item.ID));
+            Assert.False(ListConditons.IsWorkflowRunning(context, id, item.ID, "Approval", id, other.ID));
+            workflow.InternalState = SPWorkflowState.Completed;
+            Assert.False(ListConditons.IsWorkflowRunning(context, id, other.ID, "Approval", id, item.ID));
+            Assert.Throws<Exception>(() => ListConditons.IsWorkflowRunning(context, id, item.ID, "Review", id, item.ID));
+            Assert.Contains(History(web), h => h.Contains("Couldn't find SPWorkflowAssociation by 'Review' in list 'Reviews'"));
         }
     }
 }
