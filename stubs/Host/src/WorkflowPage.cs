@@ -37,7 +37,7 @@ namespace SharePointHost
             return type == typeof(ArrayList) ? new ArrayList(text.Split(',')) : TypeDescriptor.GetConverter(type).ConvertFromInvariantString(text);
         }
 
-        /// <summary>Runs a condition in the workflow's run, as a rule is evaluated (a failing condition's history is committed with it).</summary>
+        /// <summary>Runs a condition inside the workflow's run, as a rule is evaluated (a failing condition's history entry gets the workflow's id).</summary>
         private sealed class Rule : Activity
         {
             private readonly Func<bool> condition;
