@@ -1,3 +1,6 @@
+using System.IO;
+using System.Reflection;
+using System.Web;
 using Xunit;
 
 namespace ZaltaVex.Licensing.v3.Tests
@@ -47,6 +50,24 @@ namespace ZaltaVex.Licensing.v3.Tests
             Assert.Equal(PeekResult.NeedsUser, First(before).Peek(context));
             after.Limits.Granted(context);
             Assert.Equal(PeekResult.NeedsUser, First(after).Peek(context));
+        }
+
+        /// <summary>
+        /// A registration sent from a page (051's registration page: RegisterNow in a web request) through a trial: once it
+        /// succeeds, the trial decides. (A server's refusal needs the product's key, which stays missing.)
+        /// </summary>
+        [Fact]
+        public void TrialGoesOnAfterARegistrationFromAPage()
+        {
+            var license = License("<Limit type='Trial' shouldShowForm='0'><Limit type='Registration' /><Limit type='Use' useLimitType='1' extendableValue='1' /></Limit>");
+            var context = SecureLicenseContext.CreateResolveContext(license);
+            typeof(SecureLicenseContext).GetField("_requestInfo", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(context, new LicenseValidationRequestInfo { RegisterNow = true });
+            // The context notes once that it runs in a web request (outside ASP.NET, Mono's configuration reads fail while one is set).
+            HttpContext.Current = new HttpContext(new HttpRequest("", "http://127.0.0.1/", ""), new HttpResponse(new StringWriter()));
+            Assert.True(context.IsWebRequest);
+            HttpContext.Current = null;
+            Assert.Equal(ValidationResult.Valid, First(license).Validate(context));
+            Assert.Null(context.LatestValidationRecord);
         }
 
         [Fact]

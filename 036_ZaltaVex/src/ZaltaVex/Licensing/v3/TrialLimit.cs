@@ -270,7 +270,7 @@ namespace ZaltaVex.Licensing.v3
 					LicenseHelper.CreateUnlockTimeProperty();
 					return res;
 				}
-				if (res == ValidationResult.Canceled || res == ValidationResult.Valid)
+				if (res == ValidationResult.Canceled || res == ValidationResult.Invalid)
 				{
 					context.ReportError("Invalid serial number", this);
 					return res;
