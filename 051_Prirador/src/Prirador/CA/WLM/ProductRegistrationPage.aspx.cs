@@ -488,7 +488,8 @@ namespace Prirador.CA.WLM
         private string GetAssemblyNameFromTemplate()
         {
             var licXmlModel = new ProductRegistration();
-            return licXmlModel.GetProduct(_solutionName).LicenseFeatures[0].Assembly;
+            // An unknown solution names no licence class: Type.GetType("") is null, so the page shows its not-found notice.
+            return licXmlModel.GetProduct(_solutionName)?.LicenseFeatures[0].Assembly ?? string.Empty;
         }
 
         private bool Validate(bool online, out List<string> invalidParams)
