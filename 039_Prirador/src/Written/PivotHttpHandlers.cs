@@ -1,5 +1,5 @@
 // Written from their callers (CxmlHandler, PivotViewReceiver's web.config entries): the collection of a PivotView web
-// part as CXML, from its data sources (DataSourceBase.GetRows) and facet categories, and the Deep Zoom
+// part as CXML, from its data sources (DataSourceBase.GetRows; unlicensed, the freeware edition's first source and 300 items) and facet categories, and the Deep Zoom
 // files the viewer asks for next. Item images are not drawn: the collection names none.
 using System;
 using System.Linq;
@@ -17,6 +17,7 @@ namespace Prirador.SharePoint.PivotView
     public static class PivotHttpHandlers
     {
         private static readonly XNamespace Cxml = "http://schemas.microsoft.com/collection/metadata/2009";
+        private const int FreewareItems = 300;
 
         /// <summary>?webPartUrl=&amp;webPartId=: the web part on that page; its collection is written and kept in the cache when enabled.</summary>
         public static void ServeCxml(HttpContext context)
@@ -38,12 +39,14 @@ namespace Prirador.SharePoint.PivotView
             var sources = WebHelper.Deserialize<DataSourcesProperties>(part.DataSourcesProps).DataSources;
             var name = WebHelper.Deserialize<CollectionProperties>(part.CollectionProps).Name ?? part.Title;
             var items = new XElement(Cxml + "Items", new XAttribute("ImgBase", "CxmlGenerator.dzc"));
-            foreach (var source in sources)
-                foreach (var item in source.GetRows(web))
-                    items.Add(new XElement(Cxml + "Item", new XAttribute("Id", items.Elements().Count()), new XAttribute("Name", item.Name ?? ""),
-                        new XAttribute("Href", item.Href),
-                        new XElement(Cxml + "Facets", facets.Where(f => item.Value(f.Name) != null).Select(f =>
-                            new XElement(Cxml + "Facet", new XAttribute("Name", f.Name), new XElement(Cxml + Type(f.FacetType), new XAttribute("Value", Value(item.Value(f.Name), f.FacetType))))))));
+            // Unlicensed, the freeware edition that the tool pane states: only 1 data source and up to 300 items.
+            var licensed = new VLicense().CheckLicense();
+            var rows = sources.Take(licensed ? sources.Count : 1).SelectMany(source => source.GetRows(web));
+            foreach (var item in licensed ? rows : rows.Take(FreewareItems))
+                items.Add(new XElement(Cxml + "Item", new XAttribute("Id", items.Elements().Count()), new XAttribute("Name", item.Name ?? ""),
+                    new XAttribute("Href", item.Href),
+                    new XElement(Cxml + "Facets", facets.Where(f => item.Value(f.Name) != null).Select(f =>
+                        new XElement(Cxml + "Facet", new XAttribute("Name", f.Name), new XElement(Cxml + Type(f.FacetType), new XAttribute("Value", Value(item.Value(f.Name), f.FacetType))))))));
             return new XDocument(new XElement(Cxml + "Collection", new XAttribute("Name", name ?? ""), new XAttribute("SchemaVersion", "1.0"),
                 new XElement(Cxml + "FacetCategories", facets.Select(f => new XElement(Cxml + "FacetCategory", new XAttribute("Name", f.Name), new XAttribute("Type", Type(f.FacetType)),
                     new XAttribute("Format", f.DisplayFormat ?? ""), new XAttribute("IsFilterVisible", f.IsShowInFacetPane), new XAttribute("IsMetaDataVisible", f.IsShowInInfoPane),
