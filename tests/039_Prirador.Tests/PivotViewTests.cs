@@ -132,6 +132,30 @@ namespace Prirador.SharePoint.PivotView.Tests
             Assert.Contains("<String Value=\"Red\" />", cxml);
         }
 
+        /// <summary>Unlicensed, the collection is the freeware edition's that the tool pane states: the first data source, up to 300 items.</summary>
+        [Fact]
+        public void UnlicensedCollectionGivesTheFirstSourceUpTo300Items()
+        {
+            var web = Start();
+            SeedProducts(web);
+            var stock = web.Lists[web.Lists.Add("Stock", "", SPListTemplateType.GenericList)];
+            for (var i = 0; i < 301; i++)
+            {
+                var item = stock.AddItem();
+                item["Title"] = "Part " + i;
+                item.Update();
+            }
+            var part = Configured(new PivotViewWebPart());
+            part.DataSourcesProps = WebHelper.Serialize(new DataSourcesProperties { DataSources = { new DataSourceBase { ListName = "Stock" }, new DataSourceBase { ListName = "Products" } } });
+            part.FacetCategoriesProps = WebHelper.Serialize(new FacetCategoriesProperties());
+            web.Lists["Documents"].RootFolder.Files.Add("Stock.aspx", new byte[0], true).GetLimitedWebPartManager(PersonalizationScope.Shared).SaveChanges(part);
+            var output = Request("/CxmlGenerator.cxml", "webPartUrl=" + HttpUtility.UrlEncode("http://127.0.0.1:8080/Documents/Stock.aspx") + "&webPartId=WebPart1");
+            new CxmlHandler().ProcessRequest(HttpContext.Current);
+            var cxml = output.ToString();
+            Assert.Equal(300, System.Text.RegularExpressions.Regex.Matches(cxml, "<Item ").Count);
+            Assert.DoesNotContain("Name=\"Chair\"", cxml);
+        }
+
         [Fact]
         public void CacheJobRebuildsTheCachesThatAreDue()
         {

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Web;
 using System.Web.UI;
@@ -13,7 +14,6 @@ using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Prirador.CA.WLM.Features.Prirador.WLM;
 using Prirador.CA.WLM.Jobs;
-using Prirador.EventHandlers.Features;
 using Prirador.Tests.Common;
 using SharePointHost;
 using Xunit;
@@ -22,18 +22,15 @@ using Xunit;
 
 namespace Prirador.CA.WLM.Tests
 {
-    /// <summary>A product's licence class, deployed with the product (no licence is made for it: the runtime refuses it).</summary>
-    public class TestProductLicense { }
-
     /// <summary>
     /// The licence manager on the host's farm: its feature on Central Administration (8081), its pages there, its timer jobs,
-    /// and a product registered through the shared registration receiver. The licence server stand-in refuses everything.
+    /// and the parts' products, registered by their own registration features. The licence server stand-in refuses everything.
     /// </summary>
     public class LicenseManagerTests
     {
         private static readonly string HostRoot = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs", "Host");
         private const string ContentUrl = "http://127.0.0.1:8080/", AdminUrl = "http://127.0.0.1:8081/", Pages = AdminUrl + "_admin/Prirador.CA.WLM/";
-        private const string Solution = "Prirador.Test.wsp";
+        private const string Solution = "Prirador.SharePoint.PivotView.wsp"; // 039's, from its PriradorPivotViewReg feature
 
         private static SPFeatureDefinition Start()
         {
@@ -47,12 +44,6 @@ namespace Prirador.CA.WLM.Tests
             // Feature.xml: AutoActivateInCentralAdmin="TRUE" (Central Administration activates it).
             if (HostRuntime.AdminSite.WebApplication.Features[wlm.Id] == null)
                 HostRuntime.AdminSite.WebApplication.Features.Add(wlm);
-            var products = Path.Combine(Path.GetTempPath(), "wlm-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Path.Combine(products, "Products"));
-            File.WriteAllText(Path.Combine(products, "Products", "Products.xml"), "<Products><Product><Name>Prirador Test</Name><SolutionName>" + Solution +
-                "</SolutionName><Type>Regular</Type><Version>1.0.0.0</Version><LicenseFeatures><LicenseFeature><Assembly>" + typeof(TestProductLicense).AssemblyQualifiedName +
-                "</Assembly></LicenseFeature></LicenseFeatures></Product></Products>");
-            new PriradorRegReceiver().FeatureInstalled(new SPFeatureReceiverProperties(new SPFeatureDefinition(Guid.NewGuid(), "Prirador Test registration", SPFeatureScope.Farm, typeof(PriradorRegReceiver)) { RootDirectory = products }, null));
             return wlm;
         }
 
@@ -143,19 +134,22 @@ namespace Prirador.CA.WLM.Tests
             Assert.Null(AdminWeb.Lists.TryGetList("Prirador Subscriptions List"));
         }
 
+        /// <summary>From the host: with the contact saved, the products list shows the installed parts' products (their own Products.xml), each opening its registration page.</summary>
         [Fact]
-        public void ProductsListShowsTheRegisteredProductsAndTheContact()
+        public void HostListsTheInstalledProductsWithTheirRegistrationLinks()
         {
-            Start();
-            SaveContact();
-            var page = PageAt<PriradorProductsList>(Pages + "PriradorProductsList.aspx");
-            var list = Control<ListView>(page, "lvProducts");
-            list.LayoutTemplate = new Template(() => new PlaceHolder { ID = "itemPlaceholder" });
-            list.ItemTemplate = new Template(() => new Literal());
-            Call(page, "OnInit", EventArgs.Empty);
-            Call(page, "OnLoad", EventArgs.Empty);
-            Assert.Contains("Prirador Test", list.Items.Select(i => ((Model.ExtendedProduct)i.DataItem).Name));
-            Assert.Equal("Ann Admin", Control<Label>(page, "lblName").Text);
+            HostSite.PostBack("/_admin/Prirador.CA.WLM/ContactInfo.aspx", "txbName", "Ann Admin", "txbEmail", "ann@example.test", "btnSave", "Save");
+            var list = HostSite.Get("/_admin/Prirador.CA.WLM/PriradorProductsList.aspx");
+            Assert.Contains(">Prirador Bulk Check In</a>", list);
+            Assert.Contains("Ann Admin", list);
+            var link = Regex.Match(list, "__doPostBack\\(&#39;([^&]*)&#39;,&#39;&#39;\\)\">Prirador PivotView Web Part</a>").Groups[1].Value;
+            Assert.Contains("ProductRegistrationPage.aspx?sln=" + Solution, HostSite.Post("/_admin/Prirador.CA.WLM/PriradorProductsList.aspx", list, link));
+        }
+
+        [Fact]
+        public void HostShowsTheNoticeForAnUnknownSolution()
+        {
+            Assert.Contains("of solution Unknown.wsp was not found on server", HostSite.Get("/_admin/Prirador.CA.WLM/ProductRegistrationPage.aspx?sln=Unknown.wsp"));
         }
 
         [Fact]
@@ -261,13 +255,6 @@ namespace Prirador.CA.WLM.Tests
         public void AdminServiceReportsNoRunningJobThroughItsEndpoint()
         {
             Assert.Equal("false", HostSite.Get("/_admin/Prirador.CA.WLM/Services/AdminService.svc/IsTimerJobRunning"));
-        }
-
-        private sealed class Template : ITemplate
-        {
-            private readonly Func<Control> make;
-            public Template(Func<Control> make) { this.make = make; }
-            public void InstantiateIn(Control container) { container.Controls.Add(make()); }
         }
     }
 }
