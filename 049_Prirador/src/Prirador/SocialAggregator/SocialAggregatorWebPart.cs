@@ -265,10 +265,10 @@ namespace Prirador.SocialAggregator
 
             // general
             toolparts[0] = new SettingsToolPart();
-            toolparts[0].Title = "GeneralSettingsTitle";
+            toolparts[0].Title = Feed.GetLocalizedValueString("GeneralSettingsTitle");
             // data source
             toolparts[1] = new DataToolPart();
-            toolparts[1].Title = "DataSourceSettingsTitle";
+            toolparts[1].Title = Feed.GetLocalizedValueString("DataSourceSettingsTitle");
             toolparts[2] = wptp;
             toolparts[3] = custom;
             return toolparts;

@@ -1264,8 +1264,8 @@ namespace Prirador.SharePoint.Alert.Templates
                 smtpMail.Port = int.Parse(this.txtSmtpPort.Text);
                 smtpMail.Host = this.txtSmtpServer.Text;
                 smtpMail.EnableSsl = this.cbUseSsl.Checked;
-                smtpMail.UseDefaultCredentials = !this.cbUseCred.Checked;
-                if (!smtpMail.UseDefaultCredentials)
+                // Without a login no credentials are set: Mono's SmtpClient has no default credentials (its setter throws).
+                if (this.cbUseCred.Checked)
                 {
                     NetworkCredential credentialInfo = new NetworkCredential();
                     credentialInfo.UserName = this.txtCredUser.Text;

@@ -308,9 +308,8 @@ namespace Prirador.SharePoint.AlertWebPart.Services
             client.Port = settings.ServerPort;
             client.Host = settings.ServerHost;
             client.EnableSsl = settings.UseSecurity;
-            client.UseDefaultCredentials = !settings.UseCredentials;
-
-            if (!client.UseDefaultCredentials)
+            // Without a login no credentials are set: Mono's SmtpClient has no default credentials (its setter throws).
+            if (settings.UseCredentials)
             {
                 NetworkCredential customCredentials = new NetworkCredential();
                 customCredentials.UserName = settings.UserLogin;

@@ -889,7 +889,7 @@ namespace Prirador.SharePoint.AlertSendJob
             smtpClient.Host = hostSrv;
             smtpClient.Port = port;
             smtpClient.EnableSsl = useSSL;
-            smtpClient.UseDefaultCredentials = useDefCred;
+            // Without a login no credentials are set: Mono's SmtpClient has no default credentials (its setter throws).
             
             if (!useDefCred)
             {

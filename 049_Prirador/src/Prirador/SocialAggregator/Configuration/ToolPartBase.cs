@@ -95,16 +95,10 @@ namespace Prirador.SocialAggregator.Configuration
                 string displayTitle = string.Empty;
                 if (!string.IsNullOrEmpty(this.Title) && this._templateControl != null)
                 {
-                    displayTitle = ResourceHelper.GetLocalizedString(this.Title);
+                    // The web part gives the title already localized (GetToolParts): a second lookup would wrap it as an unknown key.
+                    displayTitle = this.Title;
                 }
                 literal.Text = string.Format(literal.Text, displayTitle);
-            }
-            else if (!string.IsNullOrEmpty(this.Title))
-            {
-                if (this._templateControl != null)
-                {
-                    this.Title = ResourceHelper.GetLocalizedString(this.Title);
-                }
             }
             base.OnPreRender(e);
         }
