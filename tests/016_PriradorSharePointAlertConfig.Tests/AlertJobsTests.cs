@@ -1,9 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Threading.Tasks;
 using Microsoft.SharePoint;
 using Prirador.SharePoint.Alert.Config;
 using Prirador.SharePoint.AlertSendJob;
@@ -93,65 +90,6 @@ namespace Prirador.SharePoint.Alert.Config.Tests
             var item = ConfigList.GetList(web).AddItem();
             item["Title"] = "x";
             Assert.Throws<SPException>(() => item.Update());
-        }
-
-        [Fact]
-        public void SendJobDeliversAPendingRowToTheSmtpSink()
-        {
-            var web = Start();
-            var sink = new TcpListener(IPAddress.Loopback, 0);
-            sink.Start();
-            var port = ((IPEndPoint)sink.LocalEndpoint).Port;
-            var received = Task.Run(() => ReceiveOneMail(sink));
-            var channel = CommunicationList.AddCommunicationSettings(web.Url, "Sink", true, "SMTP", false, "127.0.0.1", port, false, "alerts@example.test", "", true, "alerts", "secret", "");
-            var subscription = Subscribe(web, "2", channel);
-            var task = web.Lists["Alerted Tasks"].AddItem();
-            task["Title"] = "Write report";
-            task.Update();
-            var row = web.Lists[PendingList.AlertPendingListName].AddItem();
-            row["AlertID"] = (double)subscription.ID;
-            row["Alert Type"] = "Modified";
-            row["Old Values"] = task.Xml;
-            row["New Values"] = task.Xml;
-            row["ItemID"] = (double)task.ID;
-            row["Confirmed"] = true;
-            row.Update();
-
-            new SendEmailJob(HostRuntime.Site.WebApplication).Execute(Guid.Empty);
-
-            Assert.True(received.Wait(TimeSpan.FromSeconds(20)));
-            Assert.Contains("boss@example.test", received.Result);
-            Assert.Contains("Task changed", received.Result);
-            Assert.Equal(0, web.Lists[PendingList.AlertPendingListName].ItemCount);
-            sink.Stop();
-        }
-
-        /// <summary>A minimal SMTP sink: accepts one message and returns the whole dialogue.</summary>
-        private static string ReceiveOneMail(TcpListener listener)
-        {
-            using (var client = listener.AcceptTcpClient())
-            using (var stream = client.GetStream())
-            {
-                var reader = new StreamReader(stream);
-                var writer = new StreamWriter(stream) { AutoFlush = true, NewLine = "\r\n" };
-                var log = new System.Text.StringBuilder();
-                writer.WriteLine("220 sink");
-                string line;
-                while ((line = reader.ReadLine()) != null)
-                {
-                    log.AppendLine(line);
-                    var verb = line.Length >= 4 ? line.Substring(0, 4).ToUpperInvariant() : line.ToUpperInvariant();
-                    if (verb == "DATA")
-                    {
-                        writer.WriteLine("354 go on");
-                        while ((line = reader.ReadLine()) != null && line != ".") log.AppendLine(line);
-                        writer.WriteLine("250 queued");
-                    }
-                    else if (verb == "QUIT") { writer.WriteLine("221 bye"); break; }
-                    else writer.WriteLine("250 ok");
-                }
-                return log.ToString();
-            }
         }
     }
 }

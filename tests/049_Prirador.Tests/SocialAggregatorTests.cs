@@ -130,6 +130,8 @@ namespace Prirador.SocialAggregator.Tests
             Assert.True(page.Contains("open the tool pane") || page.Contains("spanPriradorLicense"));
             Assert.Contains("MaxDisplayCount", page);
             Assert.Contains("CreateNewDataSourceButton", page);
+            // The data tool part draws its own title, read from the part's resources.
+            Assert.Contains("&nbsp;&nbsp;Data sources</a>", page);
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Net;
+using System.Text.RegularExpressions;
 using Prirador.Tests.Common;
 using Xunit;
 
@@ -21,11 +22,12 @@ namespace Prirador.SharePoint.Alert.Tests
         {
             var page = HostSite.Get(WebPartPage);
             Assert.Contains("LicenseNotFound", page);
+            Assert.DoesNotContain("Feature_Not_Activated", page);
             page = HostSite.Post(WebPartPage, page, "$lbCreate");
             page = HostSite.Post(WebPartPage, page, "$MessageLink", "$txtTitle", "Task alert", "$rbList", "0");
             page = HostSite.Post(WebPartPage, page, "$lbSave", "$txtSubject", "Task changed", "$ftbEditor", "A task changed.");
             Assert.DoesNotContain("$txtTitle", page);
-            Assert.Single(System.Text.RegularExpressions.Regex.Matches(page, "<td>Task alert "));
+            Assert.Single(Regex.Matches(page, "<td>Task alert "));
         }
 
         [Fact]
@@ -35,6 +37,45 @@ namespace Prirador.SharePoint.Alert.Tests
             page = HostSite.Post(Edit, page, null, "$txtSettingsName", "Sink", "$txtSmtpServer", "127.0.0.1", "$txtSmtpPort", "2525", "$txtFromEmail", "alerts@example.test", "$btnSave", "Save");
             HostSite.Post(Edit, page, null, "Apply", "Apply");
             Assert.Contains("Sink</td>", HostSite.Get(Edit));
+        }
+
+        [Fact]
+        public void SettingsToolPartSendsATestLetterWithoutALogin()
+        {
+            var mail = ServiceTests.Sink(out var port);
+            var page = HostSite.Post(Edit, HostSite.Get(Edit), "$lbCreateNewDS");
+            page = HostSite.Post(Edit, page, null, "$txtSmtpServer", "127.0.0.1", "$txtSmtpPort", port.ToString(), "$txtFromEmail", "alerts@example.test",
+                "$txtTestTo", "boss@example.test", "$btnTestLetter", "Test");
+            Assert.Contains("TestEmailSuccess boss@example.test", page);
+            Assert.True(mail.Wait(TimeSpan.FromSeconds(20)));
+            Assert.Contains("RCPT TO:<boss@example.test>", mail.Result);
+        }
+
+        /// <summary>A channel without a login, a subscription to changed tasks over it, a task changed, then 017's send job run now.</summary>
+        [Fact]
+        public void SendJobRunNowMailsAChangedTaskWithoutALogin()
+        {
+            var mail = ServiceTests.Sink(out var port);
+            var page = HostSite.Post(Edit, HostSite.Get(Edit), "$lbCreateNewDS");
+            page = HostSite.Post(Edit, page, null, "$txtSettingsName", "Job sink", "$txtSmtpServer", "127.0.0.1", "$txtSmtpPort", port.ToString(),
+                "$txtFromEmail", "alerts@example.test", "$btnSave", "Save");
+            HostSite.Post(Edit, page, null, "Apply", "Apply");
+            page = HostSite.Post(WebPartPage, HostSite.Get(WebPartPage), "$lbCreate");
+            page = HostSite.Post(WebPartPage, page, "$RecepientsLink", "$txtTitle", "Changed tasks", "$ddTriggerType", "2",
+                "$ddCommunications", HostSite.Option(page, "$ddCommunications", "Job sink"));
+            page = HostSite.Post(WebPartPage, page, "$ddRecipType", "$ddRecipType", "2");
+            page = HostSite.Post(WebPartPage, page, "$MessageLink", "$txtFixedList", "boss@example.test");
+            HostSite.Post(WebPartPage, page, "$lbSave", "$txtSubject", "Task changed", "$ftbEditor", "A task changed.");
+            const string TaskForm = "/ListPage.aspx?list=Tasks&ID=1";
+            HostSite.Post(TaskForm, HostSite.Get(TaskForm), null, "ItemId", "1", "F_Title", "Write the whole plan", "Save", "Save");
+
+            var jobs = HostSite.Get("/JobsPage.aspx");
+            page = HostSite.Post("/JobsPage.aspx", jobs, null, Regex.Match(jobs, "SendEmailJob\\)[^<]*<input type=\"submit\" name=\"(\\w+)\"").Groups[1].Value, "Run now");
+
+            Assert.Contains("Prirador_Alerts_Customizer_Job ran.", page);
+            Assert.True(mail.Wait(TimeSpan.FromSeconds(20)));
+            Assert.Contains("RCPT TO:<boss@example.test>", mail.Result);
+            Assert.Contains("Subject: Task changed", mail.Result);
         }
 
         [Fact]

@@ -54,24 +54,25 @@ namespace Prirador.SharePoint.Alert.Tests
         }
 
         [Fact]
-        public void TestLetterReachesTheSmtpServer()
+        public void TestLetterWithoutALoginReachesTheSmtpServer()
         {
-            Start();
-            var sink = new TcpListener(IPAddress.Loopback, 0);
-            sink.Start();
-            var received = Task.Run(() => ReceiveOneMail(sink));
+            var mail = Sink(out var port);
 
-            var result = new SpfxDataService().TestLetter(new TestLetterDto
-            {
-                TestTo = "boss@example.test", FromContact = "alerts@example.test", ServerHost = "127.0.0.1", ServerPort = ((IPEndPoint)sink.LocalEndpoint).Port,
-                // Mono's SmtpClient has no default (Windows) credentials: a login is given.
-                UseCredentials = true, UserLogin = "alerts", UserPassword = "secret"
-            });
+            var answer = Prirador.Tests.Common.HostSite.PostJson("/_vti_bin/Prirador.Alert/SpfxDataService.asmx/TestLetter",
+                "{\"settings\":{\"TestTo\":\"boss@example.test\",\"FromContact\":\"alerts@example.test\",\"ServerHost\":\"127.0.0.1\",\"ServerPort\":" + port + "}}");
 
-            Assert.True(result.Result, result.Message);
-            Assert.True(received.Wait(TimeSpan.FromSeconds(20)));
-            Assert.Contains("RCPT TO:<boss@example.test>", received.Result);
-            sink.Stop();
+            Assert.Contains("\"Result\":true", answer);
+            Assert.True(mail.Wait(TimeSpan.FromSeconds(20)));
+            Assert.Contains("RCPT TO:<boss@example.test>", mail.Result);
+        }
+
+        /// <summary>Starts <see cref="ReceiveOneMail"/> on a free loopback port.</summary>
+        internal static Task<string> Sink(out int port)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            return Task.Run(() => { try { return ReceiveOneMail(listener); } finally { listener.Stop(); } });
         }
 
         /// <summary>A minimal SMTP server on a loopback port: takes one message and returns the dialogue.</summary>
