@@ -45,6 +45,7 @@ namespace System.Windows.Interop
         public double ActualHeight { get; }
         public double ActualWidth { get; }
         public bool IsFullScreen { get; set; }
+        public double ZoomFactor { get; }
     }
 }
 

@@ -1,8 +1,8 @@
 using System.Collections.Generic;
-using Prirador.ResourceUtilization.View.Controls.Gantt.Data;
-using Prirador.ResourceUtilization.View.Controls.Utils;
+using Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt.Data;
+using Prirador.SharePoint.ResourceUtilizationView.Controls.Utils;
 
-namespace Prirador.ResourceUtilization.View.Controls.Converters
+namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Converters
 {
     internal static class ResourceAssignmentFormatter
     {

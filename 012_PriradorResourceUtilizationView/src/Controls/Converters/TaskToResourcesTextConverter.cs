@@ -1,12 +1,12 @@
-namespace Prirador.ResourceUtilization.View.Controls.Converters
+namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Converters
 {
     using System;
     using System.Collections.Generic;
     using System.Globalization;
     using System.Text;
     using System.Windows.Data;
-    using Prirador.ResourceUtilization.View.Controls.Gantt;
-    using Prirador.ResourceUtilization.View.Controls.Gantt.Data;
+    using Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt;
+    using Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt.Data;
 
     /// <summary>
     /// Text converter which can convert a text with the resources information

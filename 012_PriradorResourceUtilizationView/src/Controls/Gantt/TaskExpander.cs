@@ -3,7 +3,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media.Effects;
 
-namespace Prirador.ResourceUtilization.View.Controls.Gantt
+namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
 {
     /// <summary>
     /// Expander control to show/hide tasks within a gantt control

@@ -1,21 +1,21 @@
 using System;
 using System.Collections.ObjectModel;
 
-namespace Prirador.ResourceUtilization.View.Controls.Gantt
+namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
 {
-    public class TaskInfoIntervalCollection : ObservableCollection<TaskInfoInterval>
+    public class TaskInfoIntervalCollection : ObservableCollection<TaskInfo>
     {
         public TaskInfoIntervalCollection()
         {
             // Sample data: two tasks five days apart, both starting relative to the current clock,
             // so their times differ on every construction.
-            TaskInfoInterval t1 = new TaskInfoInterval();
+            TaskInfo t1 = new TaskInfo();
             t1.ID = 1;
             t1.Name = "Task1";
             t1.StartTime = DateTime.Now;
             this.Add(t1);
 
-            TaskInfoInterval t2 = new TaskInfoInterval();
+            TaskInfo t2 = new TaskInfo();
             t2.ID = 2;
             // Both samples carry the same Name and differ only in ID and start time.
             t2.Name = "Task1";

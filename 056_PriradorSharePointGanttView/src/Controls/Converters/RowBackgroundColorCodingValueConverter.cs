@@ -20,7 +20,7 @@ namespace Prirador.SharePoint.GanttView.Controls.Converters
             {
                 if (schema.BackgroundColor != null)
                 {
-                    return new SolidColorBrush(schema.BackgroundColor.Value.ToColor());
+                    return new SolidColorBrush(ColorHelper.FromRgb(schema.BackgroundColor.Value));
                 }
             }
 
@@ -32,7 +32,7 @@ namespace Prirador.SharePoint.GanttView.Controls.Converters
                 // Only rows with a positive task ID that are parents get the summary colour.
                 if (ganttTask != null && ganttTask.Task != null && ganttTask.Task.ID > 0 && ganttTask.IsParent)
                 {
-                    return new SolidColorBrush(summaryTaskBackgroundColor.Value.ToColor());
+                    return new SolidColorBrush(ColorHelper.FromRgb(summaryTaskBackgroundColor.Value));
                 }
             }
 

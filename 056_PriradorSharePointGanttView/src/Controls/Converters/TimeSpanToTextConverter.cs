@@ -14,7 +14,7 @@ namespace Prirador.SharePoint.GanttView.Controls.Converters
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
             TimeSpan timeSpan = (TimeSpan)value;
-            return DurationFormatter.Format(timeSpan, RoundToOptions.None);
+            return DurationFormatter.FormatDuration(timeSpan, RoundToOptions.None);
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
