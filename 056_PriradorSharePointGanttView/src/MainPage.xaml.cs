@@ -21,7 +21,7 @@ namespace Prirador.SharePoint.GanttView
 
     /// <summary>
     /// Written from its callers (App: the initParams 058 writes; AppCore: the task forms) over the present
-    /// controls: the Gantt control built in 042 (grid, bars, dependencies, time scale, filter panel, printing),
+    /// controls: the Gantt control built in 042 (grid with the configured columns, bars, dependencies, time scale, filter panel, printing),
     /// 042's NewTaskWindow, the zoom slider and colour legend. Tasks load by Lists.asmx GetListItems and every
     /// edit is saved by UpdateListItems (MainPageRequests, below, builds both).
     /// </summary>
@@ -49,6 +49,8 @@ namespace Prirador.SharePoint.GanttView
                     foreach (TaskInfo task in e.NewItems) task.PropertyChanged += Task_PropertyChanged;
             };
             ganttControl.TemplateApplied += (s, e) => ganttControl.FilterPanel.FilterModified += (s2, e2) => ApplyFilters();
+            // The table exists once the control's template is applied; its columns once its own is (as in 042's page).
+            ganttControl.TemplateApplied += (s, e) => ganttControl.GanttTable.TemplateApplied += (s2, e2) => AddColumns();
             ganttControl.AfterPrint += (s, e) => busyIndicator.IsBusy = false;
             ganttControl.CreateNewTask += (s, e) => CreateTask(e.ProposedStart, e.ProposedEnd);
             newTaskButton.Click += (s, e) => CreateTask(ganttControl.RoundTime(DateTime.Now), ganttControl.RoundTime(DateTime.Now.AddHours(DataSourceConfig.DefaultTaskDuration)));
@@ -79,6 +81,22 @@ namespace Prirador.SharePoint.GanttView
                 colorLegend.Children.Add(legend);
             }
             timeScaleBox.SelectedIndex = Math.Min(ViewConfig.DefaultTimeScale, timeScaleBox.Items.Count - 1);
+        }
+
+        /// <summary>The table's columns: the configured ones, each built by TaskColumnFactory, and the frozen count.</summary>
+        private void AddColumns()
+        {
+            var table = ganttControl.GanttTable;
+            table.Columns.Clear();
+            foreach (var column in DataSourceConfig.SelectedColumns)
+            {
+                var gridColumn = TaskColumnFactory.CreateColumn(column, DataSourceConfig.TaskNameFieldName);
+                gridColumn.Header = column.DisplayName;
+                if (column.Width > 0)
+                    gridColumn.Width = new DataGridLength(column.Width);
+                table.Columns.Add(gridColumn);
+            }
+            table.FrozenColumnCount = DataSourceConfig.FrozenColumnCount;
         }
 
         /// <summary>Loads the list's tasks (the view, the filters the web part received) into the Gantt control.</summary>

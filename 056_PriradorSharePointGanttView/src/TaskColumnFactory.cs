@@ -26,11 +26,11 @@ namespace Prirador.SharePoint.GanttView
             sb.Append(@"<dg:DataGridTemplateColumn 
 					xmlns=""http://schemas.microsoft.com/winfx/2006/xaml/presentation""
 					xmlns:x=""http://schemas.microsoft.com/winfx/2006/xaml""
-					xmlns:gantt=""clr-namespace:Prirador.SharePoint.GanttView.Controls.Gantt;assembly=Prirador.SharePoint.GanttView"" 
-					xmlns:converters=""clr-namespace:Prirador.SharePoint.GanttView.Controls.Converters;assembly=Prirador.SharePoint.GanttView""
+					xmlns:gantt=""clr-namespace:Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt;assembly=Prirador.SharePoint.ResourceUtilizationView"" 
+					xmlns:converters=""clr-namespace:Prirador.SharePoint.ResourceUtilizationView.Controls.Converters;assembly=Prirador.SharePoint.ResourceUtilizationView""
 					xmlns:ctrl=""clr-namespace:System.Windows.Controls;assembly=System.Windows.Controls""
 					xmlns:dg=""clr-namespace:System.Windows.Controls;assembly=System.Windows.Controls.Data""
-					xmlns:local_controls=""clr-namespace:Prirador.SharePoint.GanttView.Controls;assembly=Prirador.SharePoint.GanttView""
+					xmlns:local_controls=""clr-namespace:Prirador.SharePoint.ResourceUtilizationView.Controls;assembly=Prirador.SharePoint.ResourceUtilizationView""
 					Header="""" >");
 
             DataGridTemplateColumn c;
