@@ -48,28 +48,6 @@ namespace Prirador.SharePoint.FileCopyMove.Tests
             return page;
         }
 
-        /// <summary>Gives a control the child controls its markup declares (each unset field of a control type).</summary>
-        private static T Declare<T>(T control) where T : Control
-        {
-            for (var type = control.GetType(); type.Assembly != typeof(Control).Assembly; type = type.BaseType)
-                foreach (var field in type.GetFields(Members | BindingFlags.DeclaredOnly))
-                    if (typeof(Control).IsAssignableFrom(field.FieldType) && !field.FieldType.IsAbstract && field.GetValue(control) == null)
-                    {
-                        var child = (Control)Activator.CreateInstance(field.FieldType);
-                        child.ID = field.Name;
-                        field.SetValue(control, child);
-                        control.Controls.Add(child);
-                    }
-            return control;
-        }
-
-        private static T Get<T>(object control, string name)
-        {
-            var type = control.GetType();
-            while (type.GetField(name, Members | BindingFlags.DeclaredOnly) == null) type = type.BaseType;
-            return (T)type.GetField(name, Members | BindingFlags.DeclaredOnly).GetValue(control);
-        }
-
         private static object Static(Type type, string method, params object[] arguments)
         {
             return type.GetMethod(method, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Invoke(null, arguments);
@@ -130,6 +108,15 @@ namespace Prirador.SharePoint.FileCopyMove.Tests
         {
             Start();
             Assert.Contains(new ProductRegistration().GetProductsFromFarm(), p => p.Name == "Prirador Bulk File Copy and Move");
+            // Registered anew, the product's licence check (VLicense.CheckLicense(), named by Products.xml) runs by reflection.
+            var products = File.ReadAllText(Path.Combine(HostRoot, "14", "TEMPLATE", "FEATURES", "FileCopyMoveReg", "Products", "Products.xml"));
+            new ProductRegistration().RemoveProducts(products);
+            var log = new StringWriter();
+            var host = SPDiagnosticsService.Log;
+            SPDiagnosticsService.Log = log;
+            try { new ProductRegistration().AddProducts(products); }
+            finally { SPDiagnosticsService.Log = host; }
+            Assert.DoesNotContain("RegisterTrialLicenses failed", log.ToString());
             // 052 Kanban's install replaces every modification of the owner both products name ("Kanban.Owner"):
             // activation writes them again.
             new Features.Feature1.Feature1EventReceiver().FeatureActivated(null);
@@ -190,28 +177,6 @@ namespace Prirador.SharePoint.FileCopyMove.Tests
             HttpContext.Current.Response.Flush();
             Assert.Contains("\"name\":\"February\"", output.ToString());
             Assert.DoesNotContain("January", output.ToString());
-        }
-
-        [Fact]
-        public void EditorPartAppliesTheToolPartsSettingsToTheWebPart()
-        {
-            var web = Start();
-            var list = Library(web, "Contracts");
-            var part = new FileCopyMoveWebPart { ID = "fcm" };
-            var tool = Declare(new DataSourceToolPart());
-            Get<TextBox>(tool, "tbxSourceSiteUrl").Text = web.Url;
-            Get<DropDownList>(tool, "ddlSourceList").Items.Add(new ListItem(list.Title, list.ID.ToString()));
-            Get<TextBox>(tool, "tbxDestSiteUrl").Text = web.Url;
-            Get<RadioButton>(tool, "rbtnListModeAll").Checked = true;
-            var mode = Get<RadioButtonList>(tool, "rblCopyMoveMode");
-            mode.Items.Add(new ListItem("Move", "Move") { Selected = true });
-            var editor = part.CreateEditorParts()[0];
-            editor.GetType().GetField("dataSourcePartCtrl", Members).SetValue(editor, tool);
-            HostEditing.Bind(editor, part);
-            try { editor.ApplyChanges(); } catch (Exception ex) when (ex is NullReferenceException || ex is HttpException) { /* BuildControls needs a page */ }
-            Assert.Equal(list.ID.ToString(), part.SourceListId);
-            Assert.Equal(CopyMoveModeEnum.Move, part.CopyMoveMode);
-            Assert.Equal(web.Url, part.DestSiteUrl);
         }
     }
 }

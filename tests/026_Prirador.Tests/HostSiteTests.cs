@@ -35,14 +35,19 @@ namespace Prirador.SharePoint.FileCopyMove.Tests
             catch (WebException ex) when (ex.Response != null) { return new StreamReader(ex.Response.GetResponseStream()).ReadToEnd(); }
         }
 
+        /// <summary>The tool pane's Apply, posted as the pane posts it: the part rebuilds its tree over the chosen list and the page shows again.</summary>
         [Fact]
-        public void WebPartAndItsEditorPartRender()
+        public void ToolPanesApplyStoresTheSettingsAndThePageShowsAgain()
         {
             Start();
-            var page = Get("/WebPartPage.aspx?type=" + HttpUtility.UrlEncode(Type));
-            Assert.Contains("open the tool pane", page);
-            var edit = Get("/WebPartPage.aspx?edit=1&type=" + HttpUtility.UrlEncode(Type));
-            Assert.Contains("tbxSourceSiteUrl", edit);
+            var path = "/WebPartPage.aspx?type=" + HttpUtility.UrlEncode(Type);
+            Assert.Contains("open the tool pane", Get(path));
+            var edit = Get(path + "&edit=1");
+            var sales = HostSite.Option(edit, "ddlSourceList", "Sales");
+            var page = HostSite.Post(path + "&edit=1", edit, null, "ddlSourceList", sales, "Apply", "Apply");
+            Assert.Contains("Your License of Prirador Bulk File Copy and Move is expired.", page);
+            Assert.DoesNotContain("open the tool pane", Get(path));
+            Assert.Contains("<option selected=\"selected\" value=\"" + sales + "\">Sales</option>", Get(path + "&edit=1"));
         }
 
         [Fact]

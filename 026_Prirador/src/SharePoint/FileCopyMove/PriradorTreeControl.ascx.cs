@@ -819,10 +819,11 @@ namespace Prirador.SharePoint.FileCopyMove
                                           : "~/_layouts/images/folder.gif";
                     TreeNode root = new TreeNode(string.IsNullOrEmpty(SourceFolderUrl) ? list.Title : folder.Name, folder.UniqueId.ToString(), imageUrl, SPUtility.ConcatUrls(web.Url, folder.Url), "_blank");
                     root.Checked = SourceCheckState;
+                    TreeNode nodes;
                     if (!string.IsNullOrEmpty(CamlQuery))
-                        root.ChildNodes.Add(GetNodesByCaml(root, list));
+                        nodes = GetNodesByCaml(root, list);
                     else if (ItemsByTaxonomy != null)
-                        root.ChildNodes.Add(GetNodesByTaxonomy(root, list.BaseType.Equals(SPListTemplateType.GenericList)));
+                        nodes = GetNodesByTaxonomy(root, list.BaseType.Equals(SPListTemplateType.GenericList));
                     else
                     {
                         Guid viewId = Guid.Empty;
@@ -840,8 +841,10 @@ namespace Prirador.SharePoint.FileCopyMove
                         // this flag to wholechecked, so subfolders are expanded only when no view
                         // is chosen.
                         var currentChecked = view == null;
-                        root.ChildNodes.Add(GetNodesWithView(list, view, folder, root, SourceCheckState, true, currentChecked));
+                        nodes = GetNodesWithView(list, view, folder, root, SourceCheckState, true, currentChecked);
                     }
+                    // Each of the three fills root and returns it: a node added to its own child list is a cycle.
+                    if (nodes != root) root.ChildNodes.Add(nodes);
                     TreeView.Nodes.Add(root);
 
                     root.Expand();
@@ -971,7 +974,8 @@ namespace Prirador.SharePoint.FileCopyMove
                             }
                             var imageUrl = dstFolder.UniqueId != dstList.RootFolder.UniqueId ? "~/_layouts/images/folder.gif" : "~/_layouts/images/itdl.gif";
                             siteNode = new TreeNode(dstFolder.Name, dstFolder.UniqueId.ToString(), imageUrl);
-                            siteNode.ChildNodes.Add(GetFolder(dstFolder, siteNode));
+                            var folders = GetFolder(dstFolder, siteNode);
+                            if (folders != siteNode) siteNode.ChildNodes.Add(folders);
                         }
                         else
                         {
@@ -1219,7 +1223,10 @@ namespace Prirador.SharePoint.FileCopyMove
                             itemNode.Target = "_blank";
                         }
                         if (wholechecked)
-                            itemNode.ChildNodes.Add(GetNodesWithView(list, view, item.Folder, itemNode, currentChecked, true, wholechecked));
+                        {
+                            var children = GetNodesWithView(list, view, item.Folder, itemNode, currentChecked, true, wholechecked);
+                            if (children != itemNode) itemNode.ChildNodes.Add(children);
+                        }
                     }
                     else
                     {

@@ -33,6 +33,15 @@ namespace Prirador.SharePoint.FileCopyMove
 
         readonly string htmlMsg = @"<div id='spanPriradorLicense' style='background-color:#ffffe1;padding:5px;'><div style='border-left:solid 2px #CE3431;padding:0 10px;font-size:13px;color:#ff0000;display:flex;align-items:center'><img alt='Attention' border='0' src='/_layouts/15/images/Prirador.SharePoint.FileCopyMove/attention.gif' /><div style='padding:0 10px'>{0}</div></div></div>";
         /// <summary>
+        /// The check the licence manager (051) runs by reflection when it registers the product
+        /// (its Products.xml names this class): the result only, no page touched.
+        /// </summary>
+        public bool CheckLicense()
+        {
+            return CheckLicense(new LicensePartBase(), null, false);
+        }
+
+        /// <summary>
         /// This validates the license, stores the result on lcb, and, when withAdd is true, puts a
         /// notice at the top of ph. It returns false only when the notice to be shown is the expiry
         /// one.
