@@ -167,6 +167,19 @@ namespace Prirador.SharePoint.GridView.Tests
             catch (System.Net.WebException ex) when (ex.Response != null) { throw new Exception(path + ": " + new StreamReader(ex.Response.GetResponseStream()).ReadToEnd()); }
         }
 
+        /// <summary>
+        /// The source tool part's list chosen (its drop-down posts back) and Apply posted as the tool pane does: the filter
+        /// tool part starts over for the new list, and a new edit page holds the list.
+        /// </summary>
+        [Fact]
+        public void ToolPanesApplyStoresTheChosenList()
+        {
+            var edit = Page + "&edit=1";
+            var page = HostSite.Post(edit, Get(edit), "ddSelectList", "ddSelectList", "Sessions");
+            HostSite.Post(edit, page, null, "Apply", "Apply");
+            Assert.Contains("<option selected=\"selected\" value=\"Sessions\">Sessions</option>", Get(edit));
+        }
+
         [Fact]
         public void HostPagesServeTheGridPartAndTheJsonRows()
         {
