@@ -80,6 +80,14 @@ namespace Prirador.SharePoint.Cross_SiteLookupSelector.Tests
             Assert.Contains("DispForm.aspx?ID=2\">Paris", html);
         }
 
+        /// <summary>The host's item form of a list with a multi-value column: its control loads SelectorMulti.ascx (unlicensed, it then shows the notice).</summary>
+        [Fact]
+        public void ItemFormLoadsTheMultiValueColumnsControl()
+        {
+            var form = Prirador.Tests.Common.HostSite.Get("/ListPage.aspx?list=Orders");
+            Assert.Contains("Your License of Prirador Cross-Site Lookup Selector is expired.", form);
+        }
+
         [Fact]
         public void FieldEditorSavesTheChosenListAndColumnIntoTheField()
         {
