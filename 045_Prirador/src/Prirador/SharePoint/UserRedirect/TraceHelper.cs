@@ -47,6 +47,8 @@ namespace Prirador.SharePoint.UserRedirect
 				}
 				else
 				{
+					WriteEtw(); // in a method of its own: Mono cannot load TraceEventProvider, so no method that names it runs there
+					void WriteEtw() {
 					// The event id is built from the four-character tag; ToEventId needs at least
 					// four characters.
 					using (TraceEventProvider provider = new TraceEventProvider())
@@ -58,6 +60,7 @@ namespace Prirador.SharePoint.UserRedirect
 							"Prirador User Redirect Feature",
 							"Web Parts",
 							message);
+					}
 					}
 				}
 			}
