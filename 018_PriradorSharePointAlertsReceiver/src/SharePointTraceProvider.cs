@@ -12,8 +12,18 @@ using Process = System.Diagnostics.Process;
 namespace Prirador.SharePoint.AlertsReceivers
 {
 	/// <summary>Native (non-managed) code contract for writing trace messages to the farm trace session</summary>
-	internal class SharePointTraceProvider : EventProvider
+	/// <remarks>The ETW write is kept in a class of its own (EtwSession): Mono has no EventProvider, so no method that
+	/// names it runs there, and a message goes to the farm's diagnostics service where there is one.</remarks>
+	internal class SharePointTraceProvider : IDisposable
 	{
+		private sealed class EtwSession : EventProvider
+		{
+			public EtwSession() : base(SPFarm.Local.TraceSessionGuid) { }
+			public bool Write(ref EventDescriptor eventDescriptor, IntPtr data) { return WriteEvent(ref eventDescriptor, 1, data); }
+		}
+
+		private IDisposable session;
+
 		private const uint PayloadVersion = 2u;
 		private const uint FlushSequence = uint.MaxValue;
 		private const TraceLevel FlushLevel = default(TraceLevel);
@@ -100,8 +110,13 @@ namespace Prirador.SharePoint.AlertsReceivers
 		private static string ProcessName = Process.GetCurrentProcess().ProcessName;
 
 		public SharePointTraceProvider()
-			: base(SPFarm.Local.TraceSessionGuid)
 		{ }
+
+		public void Dispose()
+		{
+			if(session != null)
+				session.Dispose();
+		}
 
 		private void WriteMessageEventEx(TraceLevel level, TracePayload data)
 		{
@@ -110,7 +125,7 @@ namespace Prirador.SharePoint.AlertsReceivers
 			{
 				using(NativeEventBuffer refDataStruct = new NativeEventBuffer(dataRef))
 				{
-					bool ret = WriteEvent(ref eventDescriptor, 1, refDataStruct.Pointer);
+					bool ret = ((EtwSession) (session ?? (session = new EtwSession()))).Write(ref eventDescriptor, refDataStruct.Pointer);
 					if(!ret)
 						System.Console.WriteLine("Failed to call WriteEvent for real payload {0}", Marshal.GetLastWin32Error());
 				}
@@ -155,12 +170,16 @@ namespace Prirador.SharePoint.AlertsReceivers
 
 		public void TraceMessage(uint sequence, TraceLevel level, string category, string operation, string message)
 		{
-			this.WriteMessageEvent(MessageFlags.None, sequence, level, ProcessName, category, operation, message);
+			this.TraceMessageWithDetail(sequence, level, ProcessName, category, operation, message);
 		}
 
 		public void TraceMessageWithDetail(uint sequence, TraceLevel level, string source, string category, string operation, string message)
 		{
-			this.WriteMessageEvent(MessageFlags.None, sequence, level, source, category, operation, message);
+			// The trace levels share their values with SharePoint's trace severities.
+			if(SPDiagnosticsService.Local != null)
+				SPDiagnosticsService.Local.WriteTrace(sequence, new SPDiagnosticsCategory(category, (TraceSeverity) level, EventSeverity.Information), (TraceSeverity) level, message);
+			else
+				this.WriteMessageEvent(MessageFlags.None, sequence, level, source, category, operation, message);
 		}
 
 		private void SendSignalToService()

@@ -87,6 +87,30 @@ namespace Prirador.SharePoint.Alert.Config.Tests
         }
 
         [Fact]
+        public void AReceiversCaughtErrorIsTracedToTheDiagnosticsLog()
+        {
+            var web = Start();
+            var list = web.Lists["Alerted Tasks"];
+            var receiver = list.EventReceivers.Add();
+            receiver.Type = SPEventReceiverType.ItemAdded;
+            receiver.Assembly = typeof(ListItemEventReceiver).Assembly.FullName;
+            receiver.Class = typeof(ListItemEventReceiver).FullName;
+            receiver.Data = "<Receiver />"; // no AlertID: the receiver's parse fails and its catch traces the error
+            receiver.Update();
+            var log = new StringWriter();
+            var standard = Microsoft.SharePoint.Administration.SPDiagnosticsService.Log;
+            Microsoft.SharePoint.Administration.SPDiagnosticsService.Log = log;
+            try
+            {
+                var task = list.AddItem();
+                task["Title"] = "Write report";
+                task.Update();
+            }
+            finally { Microsoft.SharePoint.Administration.SPDiagnosticsService.Log = standard; }
+            Assert.Contains("NullReferenceException", log.ToString());
+        }
+
+        [Fact]
         public void AddingASubscriptionOutsideTheFormIsRefused()
         {
             var web = Start();
