@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Text.RegularExpressions;
 using System.Reflection;
 using System.Threading;
 using System.Web;
@@ -91,6 +93,40 @@ namespace Prirador.SharePoint.UserRedirect.Tests
         {
             foreach (var page in new[] { "URSettings.aspx", "EditSettings.aspx?VRuleId=1" })
                 Assert.Contains("Your License of Prirador User Redirect is expired", HostSite.Get("/_layouts/15/PriradorUserRedirect/" + page));
+        }
+
+        private const string Editor = "/_layouts/15/PriradorUserRedirect/EditSettings.aspx", Settings = "/_layouts/15/PriradorUserRedirect/URSettings.aspx";
+
+        /// <summary>EditSettings' Save as a browser posts it, a rule for the host's current user.</summary>
+        private static void SaveRuleAtHost(string source, string destination)
+        {
+            HostSite.Post(Editor, HostSite.Get(Editor), null, "tbSourceUrl", source, "tbDestinationUrl", destination,
+                "peUsersToRedirect", "SHAREPOINT\\system", "cbRedirectEnabled", "on", "btnSave", "Save");
+        }
+
+        [Fact]
+        public void HostRedirectsTheRulesSourceToItsDestination()
+        {
+            SaveRuleAtHost("/JobsPage.aspx", "/SitePages/New.aspx");
+            var request = (HttpWebRequest)WebRequest.Create(HostSite.Url + "/JobsPage.aspx");
+            request.AllowAutoRedirect = false;
+            using (var response = (HttpWebResponse)request.GetResponse())
+            {
+                Assert.Equal(HttpStatusCode.Found, response.StatusCode);
+                Assert.Equal("/SitePages/New.aspx", response.Headers[HttpResponseHeader.Location]);
+            }
+        }
+
+        [Fact]
+        public void HostEditorShowsTheRuleItsEditLinkNames()
+        {
+            SaveRuleAtHost("/SitePages/Edited.aspx", "/SitePages/Target.aspx");
+            var rules = HostSite.Get(Settings);
+            var edit = Regex.Match(rules, "<td>/SitePages/Edited.aspx</td>.*?__doPostBack\\(&#39;([^&]+)&#39;", RegexOptions.Singleline).Groups[1].Value;
+            var editor = Regex.Match(HostSite.Post(Settings, rules, edit), "EditSettings.aspx\\?VRuleId=\\d+").Value;
+            var page = HostSite.Get("/_layouts/15/PriradorUserRedirect/" + editor);
+            Assert.Contains("value=\"/SitePages/Edited.aspx\" name=\"tbSourceUrl\"", page);
+            Assert.Contains("value=\"/SitePages/Target.aspx\" name=\"tbDestinationUrl\"", page);
         }
 
         [Fact]
