@@ -64,13 +64,16 @@ namespace Prirador.SharePoint.PasswordResetWebpart
             }
             void CreateNoiseBackground(ref Bitmap bitmap)
             {
+                // The noise image is loaded once and its response closed: responses left open hold the web's
+                // connections, and the next request waits for one until it times out.
+                WebRequest webRequest = WebRequest.Create(SPContext.Current.Web.Url + "/_layouts/15/images/Prirador.PasswordResetWebpart/captcha3.jpg");
+                MemoryStream imageStream = new MemoryStream();
+                using (WebResponse webResponse = webRequest.GetResponse())
+                    webResponse.GetResponseStream().CopyTo(imageStream);
+                Image Imagup = Image.FromStream(imageStream);
                 for (int count = 0; count < 200; count++)
                 {
                     Graphics graphics = Graphics.FromImage(bitmap);
-                    WebRequest webRequest = WebRequest.Create(SPContext.Current.Web.Url + "/_layouts/15/images/Prirador.PasswordResetWebpart/captcha3.jpg");
-                    WebResponse webResponse = webRequest.GetResponse();
-                    Stream imageStream = webResponse.GetResponseStream();
-                    Image Imagup = Image.FromStream(imageStream);
                     graphics.DrawImage(Imagup, new Rectangle(0, 0, bitmap.Width, bitmap.Height));
                 }
             }
