@@ -1,4 +1,6 @@
 using System;
+using System.Diagnostics;
+using System.Reflection;
 using System.IO;
 using System.Net;
 using System.Web;
@@ -16,6 +18,19 @@ namespace Prirador.SharePoint.PasswordResetWebpart.Tests
         {
             try { return HostSite.Get(path); }
             catch (WebException ex) when (ex.Response != null) { return new StreamReader(ex.Response.GetResponseStream()).ReadToEnd(); }
+        }
+
+        [Fact]
+        public void HostServesTheCaptchaOfThePartsOwnTokenWithinASecond()
+        {
+            var url = (string)typeof(PasswordResetWebpart).GetMethod("CaptchaUrl", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { "K7P2Q" });
+            var client = new WebClient();
+            client.DownloadData(HostSite.Url + url); // the first compiles the handler
+            var watch = Stopwatch.StartNew();
+            var image = client.DownloadData(HostSite.Url + url);
+            Assert.True(watch.Elapsed < TimeSpan.FromSeconds(1), watch.Elapsed.ToString());
+            Assert.Equal("image/jpeg", client.ResponseHeaders[HttpResponseHeader.ContentType]);
+            Assert.Equal(0xFF, image[0]);
         }
 
         [Fact]

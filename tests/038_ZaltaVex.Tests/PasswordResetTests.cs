@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -68,6 +69,40 @@ namespace Prirador.SharePoint.PasswordResetWebpart.Tests
             Assert.True(Output.ToString().Length > 100);
         }
 
+        /// <summary>What the control's view state holds, which travels to the browser.</summary>
+        private static object[] ViewStateOf(Control control)
+        {
+            var state = (System.Web.UI.StateBag)typeof(Control).GetProperty("ViewState", Members).GetValue(control);
+            return state.Keys.Cast<string>().Select(key => state[key]).ToArray();
+        }
+
+        /// <summary>The captcha's answer as the image shows it: GetCaptcha's reading of the token that the form's image carries.</summary>
+        private static string CaptchaShown(PasswordResetWebpart part)
+        {
+            typeof(PasswordResetWebpart).GetMethod("OnPreRender", Members).Invoke(part, new object[] { EventArgs.Empty });
+            var image = ((LiteralControl)typeof(PasswordResetWebpart).GetField("captchaImage", Members).GetValue(part)).Text;
+            var token = HttpUtility.UrlDecode(Regex.Match(image, "CaptchaText=([^']+)").Groups[1].Value);
+            return (string)typeof(PasswordResetWebpart).Assembly.GetType("CaptchaCrypto").GetMethod("DecryptToString", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { Convert.FromBase64String(token) });
+        }
+
+        [Fact]
+        public void TheCaptchasAnswerStaysOnTheServerAndServesOneTry()
+        {
+            Start("");
+            using (var ldap = new Slapd())
+            {
+                var part = new PasswordResetWebpart { DomainNameText = "127.0.0.1:" + ldap.Port + "/dc=example,dc=org", ShowCaptcha = true, Question1 = "Pet?", ADCustomField1 = "description" };
+                typeof(PasswordResetWebpart).GetMethod("CreateForm", Members).Invoke(part, null);
+                var reset = typeof(PasswordResetWebpart).GetMethod("Reset", Members);
+                var answer = CaptchaShown(part);
+                Assert.Equal(5, answer.Length);
+                Assert.DoesNotContain(answer, ViewStateOf(part));
+                Assert.Equal("The code in the picture does not match.", reset.Invoke(part, new object[] { "jdoe", new string[3], null, "WRONG" }));
+                Assert.Equal("The code in the picture does not match.", reset.Invoke(part, new object[] { "jdoe", new string[3], null, answer }));
+                Assert.Equal("The answers do not match.", reset.Invoke(part, new object[] { "jdoe", new string[3], null, CaptchaShown(part) }));
+            }
+        }
+
         [Fact]
         public void ASeededUserAnsweringTheQuestionGetsANewPasswordThatBinds()
         {
@@ -120,6 +155,7 @@ namespace Prirador.SharePoint.PasswordResetWebpart.Tests
                     Assert.Contains("RCPT TO:<jdoe@example.org>", mail.Result);
                     var code = Regex.Match(mail.Result, @"Your confirmation code: (\d+)").Groups[1].Value;
                     Assert.Equal(6, code.Length);
+                    Assert.DoesNotContain(ViewStateOf(part), value => value.ToString().Contains(code));
                     var reset = typeof(PasswordResetWebpart).GetMethod("Reset", Members);
                     Assert.Equal("The confirmation code does not match.", reset.Invoke(part, new object[] { "jdoe", null, "000000", null }));
                     mail = Task.Run(() => ReceiveOneMail(sink));

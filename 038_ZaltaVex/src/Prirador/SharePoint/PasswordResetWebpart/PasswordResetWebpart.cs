@@ -1,6 +1,7 @@
 namespace Prirador.SharePoint.PasswordResetWebpart
 {
     using System;
+    using System.Collections.Concurrent;
     using System.ComponentModel;
     using System.DirectoryServices;
     using System.Linq;
@@ -25,6 +26,10 @@ namespace Prirador.SharePoint.PasswordResetWebpart
         private TextBox account, code, captcha;
         private TextBox[] answers;
         private Label message;
+        private LiteralControl captchaImage;
+
+        /// <summary>Captcha answers and mailed codes by a token, kept on the server: the view state carries only the token.</summary>
+        private static readonly ConcurrentDictionary<string, string> Kept = new ConcurrentDictionary<string, string>();
 
         [WebBrowsable(false), Personalizable(PersonalizationScope.Shared)] public int AuthentificationMode { get; set; }
         [WebBrowsable(false), Personalizable(PersonalizationScope.Shared)] public int Mode { get; set; }
@@ -101,9 +106,7 @@ namespace Prirador.SharePoint.PasswordResetWebpart
             }
             if (ShowCaptcha)
             {
-                var text = NewPassword(5, false, true, true, false);
-                ViewState["captcha"] = text;
-                Controls.Add(new LiteralControl(string.Format("<br/><img alt='' src='{0}' /> ", CaptchaUrl(text))));
+                Controls.Add(captchaImage = new LiteralControl());
                 Controls.Add(captcha = new TextBox { ID = "captcha" });
             }
             var reset = new Button { ID = "reset", Text = "Reset password" };
@@ -112,6 +115,32 @@ namespace Prirador.SharePoint.PasswordResetWebpart
             Controls.Add(reset);
             Controls.Add(new LiteralControl("<br/>"));
             Controls.Add(message = new Label { ID = "message" });
+        }
+
+        /// <summary>A new captcha for each rendering: its answer stays on the server under the token that the form carries.</summary>
+        protected override void OnPreRender(EventArgs e)
+        {
+            base.OnPreRender(e);
+            if (captchaImage == null) return;
+            KeptValue("captcha", true); // the last one, left unanswered
+            var text = NewPassword(5, false, true, true, false);
+            ViewState["captcha"] = Keep(text);
+            captchaImage.Text = string.Format("<br/><img alt='' src='{0}' /> ", CaptchaUrl(text));
+        }
+
+        private static string Keep(string value)
+        {
+            var token = Guid.NewGuid().ToString("N");
+            Kept[token] = value;
+            return token;
+        }
+
+        /// <summary>The value kept under the form's token (taken from the server when remove is set), or null.</summary>
+        private string KeptValue(string key, bool remove)
+        {
+            var token = ViewState[key] as string;
+            string value;
+            return token != null && (remove ? Kept.TryRemove(token, out value) : Kept.TryGetValue(token, out value)) ? value : null;
         }
 
         internal static string CaptchaUrl(string text)
@@ -153,7 +182,7 @@ namespace Prirador.SharePoint.PasswordResetWebpart
             var mail = user == null ? null : Attribute(user, "mail");
             if (mail == null) { if (message != null) message.Text = "Unknown account."; return; }
             var confirmation = NewPassword(6, false, false, true, false);
-            ViewState["code"] = confirmation;
+            ViewState["code"] = Keep(login + "\n" + confirmation); // the code is good for the account it was mailed to
             SPUtility.SendEmail(SPContext.Current.Web, false, false, mail, Subject, string.Format(EmailConfirmMessage, confirmation));
         }
 
@@ -164,7 +193,7 @@ namespace Prirador.SharePoint.PasswordResetWebpart
         /// </summary>
         internal string Reset(string login, string[] given, string givenCode, string givenCaptcha)
         {
-            if (ShowCaptcha && !string.Equals(givenCaptcha, ViewState["captcha"] as string, StringComparison.OrdinalIgnoreCase)) return "The code in the picture does not match.";
+            if (ShowCaptcha && !string.Equals(givenCaptcha, KeptValue("captcha", true), StringComparison.OrdinalIgnoreCase)) return "The code in the picture does not match.";
             var user = FindUser(login);
             if (user == null) return "Unknown account.";
             if (!string.IsNullOrEmpty(AllowResetFromOUs) && !AllowResetFromOUs.Split(';').Any(ou => ou.Trim().Length > 0 && user.Path.IndexOf(ou.Trim(), StringComparison.OrdinalIgnoreCase) >= 0))
@@ -176,7 +205,8 @@ namespace Prirador.SharePoint.PasswordResetWebpart
                     if (!string.IsNullOrEmpty(fields[i]) && !string.Equals(Attribute(user, fields[i]), given == null ? null : given[i], StringComparison.OrdinalIgnoreCase))
                         return "The answers do not match.";
             }
-            else if (string.IsNullOrEmpty(givenCode) || givenCode != ViewState["code"] as string) return "The confirmation code does not match.";
+            else if (string.IsNullOrEmpty(givenCode) || login + "\n" + givenCode != KeptValue("code", false)) return "The confirmation code does not match.";
+            else KeptValue("code", true);
 
             var password = NewPassword(PasswordLengthProperty > 0 ? PasswordLengthProperty : 10, IncludeLettersToPassword, IncludeUpperLettersToPassword, IncludeDigitsToPassword, IncludeSpecSignsToPassword);
             user.Properties["userPassword"].Value = password;
