@@ -19,6 +19,8 @@ namespace Prirador.SharePoint.PasswordChangeWebpart.Tests
         public const string Base = "dc=example,dc=test";
         readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
         public readonly ConcurrentDictionary<string, string> Passwords = new ConcurrentDictionary<string, string>();
+        /// <summary>What the clients asked, in order: "bind " + the name, "search " + the request's text.</summary>
+        public readonly ConcurrentQueue<string> Requests = new ConcurrentQueue<string>();
         public int Port { get { return ((IPEndPoint)listener.LocalEndpoint).Port; } }
         public string Server { get { return "127.0.0.1:" + Port + "/" + Base; } }
         public static string Dn(string uid) { return "uid=" + uid + "," + Base; }
@@ -50,6 +52,7 @@ namespace Prirador.SharePoint.PasswordChangeWebpart.Tests
                             Next(body, ref j, out var name);
                             Next(body, ref j, out var password);
                             var dn = Encoding.UTF8.GetString(name);
+                            Requests.Enqueue("bind " + dn);
                             string known;
                             var ok = dn == "" || Passwords.TryGetValue(dn, out known) && known == Encoding.UTF8.GetString(password);
                             if (ok) bound = dn;
@@ -58,6 +61,7 @@ namespace Prirador.SharePoint.PasswordChangeWebpart.Tests
                         else if (op == 0x63)
                         {
                             var request = Encoding.UTF8.GetString(body);
+                            Requests.Enqueue("search " + request);
                             foreach (var dn in Passwords.Keys.Where(d => request.Contains(d) || request.Contains(d.Substring(4, d.IndexOf(',') - 4))))
                                 Send(s, id, Tlv(0x64, Concat(Str(0x04, dn), Tlv(0x30, Tlv(0x30, Concat(Str(0x04, "uid"), Tlv(0x31, Str(0x04, dn.Substring(4, dn.IndexOf(',') - 4)))))))));
                             Send(s, id, Tlv(0x65, Done(0)));

@@ -71,12 +71,38 @@ namespace Prirador.SharePoint.PasswordChangeWebpart.Tests
             Start();
             using (var directory = new FakeDirectory("jdoe", "Old-pass1"))
             {
-                var part = new PasswordChangeWebpart { DomenNameOnly = directory.Server, HideDomainName = true, MinPasswordLength = 8, MinDigitsNumber = 1 };
+                // An LDAP directory's account (uid), with the simple bind that the tool part sets for it.
+                var part = new PasswordChangeWebpart { DomenNameOnly = directory.Server, HideDomainName = true, MinPasswordLength = 8, MinDigitsNumber = 1, AccountMode = 2, AuthentificationMode = 1 };
                 Assert.Equal("PasswordChanged", Submit(part, "jdoe", "Old-pass1", "New-pass2"));
                 Assert.True(Binds(directory, "New-pass2"));
                 Assert.False(Binds(directory, "Old-pass1"));
-                Assert.Equal("PasswordChangeError", Submit(new PasswordChangeWebpart { DomenNameOnly = directory.Server, HideDomainName = true }, "jdoe", "wrong", "Other-pass3"));
+                Assert.Equal("PasswordChangeError", Submit(new PasswordChangeWebpart { DomenNameOnly = directory.Server, HideDomainName = true, AccountMode = 2, AuthentificationMode = 1 }, "jdoe", "wrong", "Other-pass3"));
                 Assert.Equal("New-pass2", directory.Passwords[FakeDirectory.Dn("jdoe")]);
+            }
+        }
+
+        /// <summary>The account mode names the attribute the account is looked up by; the authentication mode, the user's bind.</summary>
+        [Fact]
+        public void TheAccountAndAuthenticationModesChooseTheLookupAndTheBind()
+        {
+            Start();
+            using (var directory = new FakeDirectory("jdoe", "Old-pass1"))
+            {
+                string Change(int accountMode, int authentificationMode, string account)
+                {
+                    while (directory.Requests.TryDequeue(out _)) { }
+                    return Submit(new PasswordChangeWebpart { DomenNameOnly = directory.Server, HideDomainName = true, AllowDomainNameInUserName = true, AccountMode = accountMode, AuthentificationMode = authentificationMode },
+                        account, directory.Passwords[FakeDirectory.Dn("jdoe")], "Next-pass" + accountMode + authentificationMode);
+                }
+                // A domain logon name, Windows authentication: the account is looked up by sAMAccountName and the user binds with the name as typed.
+                Assert.Equal("PasswordChangeError", Change(0, 0, "EXAMPLE\\jdoe")); // this directory binds distinguished names only
+                Assert.Contains(directory.Requests, r => r.StartsWith("search ") && r.Contains("sAMAccountName") && !r.Contains("uid"));
+                Assert.Contains("bind EXAMPLE\\jdoe", directory.Requests);
+                // A user principal name, a simple bind: looked up by userPrincipalName, bound by its distinguished name.
+                Assert.Equal("PasswordChanged", Change(1, 1, "jdoe@example.test"));
+                Assert.Contains(directory.Requests, r => r.StartsWith("search ") && r.Contains("userPrincipalName"));
+                Assert.Contains("bind " + FakeDirectory.Dn("jdoe"), directory.Requests);
+                Assert.Equal("Next-pass11", directory.Passwords[FakeDirectory.Dn("jdoe")]);
             }
         }
 

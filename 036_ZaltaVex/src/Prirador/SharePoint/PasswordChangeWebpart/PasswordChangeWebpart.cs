@@ -15,13 +15,20 @@ using ZaltaVex.Licensing.v3;
 namespace Prirador.SharePoint.PasswordChangeWebpart
 {
     /// <summary>
-    /// The password change form, written from its callers (MainToolPart, VLicense, LocalizationHelper). The account and
-    /// authentication modes are kept as chosen; every mode asks for the account, the old and the new password. The
-    /// directory is "LDAP://" + the domain (the setting DomenNameOnly when the domain field is hidden).
+    /// The password change form, written from its callers (MainToolPart, VLicense, LocalizationHelper): the account, the
+    /// old and the new password. The directory is "LDAP://" + the domain (the setting DomenNameOnly when the domain field
+    /// is hidden). AccountMode is the kind of account named: 0 an Active Directory logon name (sAMAccountName), 1 a user
+    /// principal name (account@domain), 2 an account of another LDAP directory (uid), which takes only a simple bind (so
+    /// the tool part sets AuthentificationMode 1 with it). AuthentificationMode is how the user's own bind, with the old
+    /// password, authenticates: 0 Windows (Secure, with the name as typed), 1 a simple bind with the account's
+    /// distinguished name, 2 that simple bind over SSL.
     /// </summary>
     [ToolboxItem(false)]
     public class PasswordChangeWebpart : Microsoft.SharePoint.WebPartPages.WebPart
     {
+        /// <summary>The directory attribute that names the account, by AccountMode.</summary>
+        private static readonly string[] AccountAttributes = { "sAMAccountName", "userPrincipalName", "uid" };
+
         /// <summary>Captcha codes by token, kept on the server.</summary>
         private static readonly ConcurrentDictionary<string, string> Captchas = new ConcurrentDictionary<string, string>();
 
@@ -131,6 +138,7 @@ namespace Prirador.SharePoint.PasswordChangeWebpart
         private void ChangePassword()
         {
             var account = txtAccount.Text.Trim();
+            var typed = account;
             var domain = HideDomainName ? DomenNameOnly : txtDomain.Text.Trim();
             string code;
             if (account.Contains("\\"))
@@ -148,7 +156,7 @@ namespace Prirador.SharePoint.PasswordChangeWebpart
             if (rule != null) { Show(rule); return; }
             try
             {
-                ChangeDirectoryPassword(domain, account, txtOldPassword.Text, txtNewPassword.Text);
+                ChangeDirectoryPassword(domain, account, txtOldPassword.Text, txtNewPassword.Text, AccountMode, AuthentificationMode, typed);
                 Show("PasswordChanged");
             }
             catch (Exception ex)
@@ -176,22 +184,26 @@ namespace Prirador.SharePoint.PasswordChangeWebpart
         }
 
         /// <summary>
-        /// Finds the account in the directory, checks the old password by binding as the user and writes the new one over
-        /// that binding (the password attribute; Mono's DirectoryEntry has no ChangePassword).
+        /// Finds the account in the directory by the attribute its account mode names, checks the old password by binding
+        /// as the user as its authentication mode says (the Windows name is the account as typed) and writes the new one
+        /// over that binding (the password attribute; Mono's DirectoryEntry has no ChangePassword).
         /// </summary>
-        internal static void ChangeDirectoryPassword(string domain, string account, string oldPassword, string newPassword)
+        internal static void ChangeDirectoryPassword(string domain, string account, string oldPassword, string newPassword, int accountMode, int authentificationMode, string typed)
         {
             string path;
             var name = account.Replace("\\", "\\5c").Replace("*", "\\2a").Replace("(", "\\28").Replace(")", "\\29");
+            var attribute = AccountAttributes[accountMode > 0 && accountMode < AccountAttributes.Length ? accountMode : 0];
             using (var root = new DirectoryEntry("LDAP://" + domain))
-            using (var searcher = new DirectorySearcher(root, "(|(sAMAccountName=" + name + ")(uid=" + name + "))"))
+            using (var searcher = new DirectorySearcher(root, "(" + attribute + "=" + name + ")"))
             {
                 var result = searcher.FindOne();
                 if (result == null) throw new InvalidOperationException("No account " + account + " in " + domain);
                 path = result.Path;
             }
             var dn = Uri.UnescapeDataString(new Uri(path).AbsolutePath.TrimStart('/'));
-            using (var user = new DirectoryEntry(path, dn, oldPassword, AuthenticationTypes.None))
+            var windows = authentificationMode == 0;
+            using (var user = new DirectoryEntry(path, windows ? typed : dn, oldPassword,
+                windows ? AuthenticationTypes.Secure : authentificationMode == 2 ? AuthenticationTypes.SecureSocketsLayer : AuthenticationTypes.None))
             {
                 user.Properties["userPassword"].Value = newPassword;
                 user.CommitChanges();
