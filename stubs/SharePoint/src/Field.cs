@@ -28,6 +28,11 @@ namespace Microsoft.SharePoint
         public static readonly Guid FileLeafRef = new Guid("8553196d-ec8d-4564-9861-3dbe931050c8");
         public static readonly Guid FileRef = new Guid("94f89715-e097-4e8b-ba79-ea02aa8b7adb");
         public static readonly Guid ContentTypeId = new Guid("03e45e84-1992-4d42-9116-26f756012634");
+        public static readonly Guid FSObjType = new Guid("30bb605f-5bae-48fe-b4e3-1f81d9772af9");
+        public static readonly Guid UniqueId = new Guid("4b7403de-8d94-43e8-9f0f-137a3e298126");
+        public static readonly Guid Edit = new Guid("503f1caa-358e-4918-9094-4a2cdc4bc034");
+        public static readonly Guid LinkTitle = new Guid("82642ec8-ef9b-478f-acf9-31f7d45fbc31");
+        public static readonly Guid DocIcon = new Guid("081c6e4c-5c14-4f20-b23e-1a71ceb6a67c");
     }
 
     public partial class SPField
@@ -85,7 +90,11 @@ namespace Microsoft.SharePoint
         public bool Contains(Guid id) { return this.Any(f => f.Id == id); }
         public SPField GetField(string name) { return this[name]; }
         public SPField GetFieldByInternalName(string name) { return TryGetFieldByStaticName(name) ?? throw new ArgumentException("Field '" + name + "' does not exist."); }
-        public SPField TryGetFieldByStaticName(string name) { return this.FirstOrDefault(f => string.Equals(f.InternalName, name, StringComparison.OrdinalIgnoreCase)); }
+        public SPField TryGetFieldByStaticName(string name)
+        {
+            return this.FirstOrDefault(f => string.Equals(f.InternalName, name, StringComparison.OrdinalIgnoreCase))
+                ?? this.FirstOrDefault(f => string.Equals(f.StaticName, name, StringComparison.OrdinalIgnoreCase));
+        }
 
         public string Add(string name, SPFieldType type, bool required)
         {
@@ -106,8 +115,10 @@ namespace Microsoft.SharePoint
             if (!Enum.TryParse((string)x.Attribute("Type") ?? "Text", true, out type)) type = SPFieldType.Text;
             var field = Create(type, name);
             field.Title = (string)x.Attribute("DisplayName") ?? name;
+            field.StaticName = (string)x.Attribute("StaticName") ?? name;
             field.Required = string.Equals((string)x.Attribute("Required"), "TRUE", StringComparison.OrdinalIgnoreCase);
             field.Hidden = string.Equals((string)x.Attribute("Hidden"), "TRUE", StringComparison.OrdinalIgnoreCase);
+            field.ReadOnlyField = string.Equals((string)x.Attribute("ReadOnly"), "TRUE", StringComparison.OrdinalIgnoreCase);
             field.LookupList = (string)x.Attribute("List");
             field.LookupField = (string)x.Attribute("ShowField");
             field.SchemaXml = schemaXml;
@@ -210,8 +221,6 @@ namespace Microsoft.SharePoint
                 return existing;
             }
             var item = folder.ParentList.AddItem();
-            if (folder.ParentList.Fields.TryGetFieldByStaticName("FileLeafRef") == null)
-                folder.ParentList.Fields.Add(new SPField(folder.ParentList.Fields, SPFieldType.File, "FileLeafRef") { Id = SPBuiltInFieldId.FileLeafRef, Title = "Name" });
             item["FileLeafRef"] = name;
             item.File = new SPFile(item, name, (byte[])file.Clone());
             item.Update();

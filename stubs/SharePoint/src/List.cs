@@ -35,11 +35,19 @@ namespace Microsoft.SharePoint
 
         public Guid Add(string title, string description, SPListTemplateType templateType)
         {
+            if (string.IsNullOrWhiteSpace(title)) throw new SPException("The list title cannot be blank.");
             var list = new SPList(web, title, templateType) { Description = description };
             // A task list with timeline and hierarchy comes with its template's task columns.
             if (templateType == SPListTemplateType.TasksWithTimelineAndHierarchy)
-                foreach (var column in new[] { "Priority:Choice", "Status:Choice", "AssignedTo:User", "Body:Note", "StartDate:DateTime", "DueDate:DateTime", "PercentComplete:Number" })
+            {
+                list.Fields.AddFieldAsXml("<Field Type='Choice' Name='Priority' ID='{a8eb573e-9e11-481a-a8c9-1104a54b2fbd}'><CHOICES><CHOICE>(1) High</CHOICE><CHOICE>(2) Normal</CHOICE><CHOICE>(3) Low</CHOICE></CHOICES><Default>(2) Normal</Default></Field>");
+                list.Fields.AddFieldAsXml("<Field Type='Choice' Name='Status' DisplayName='Task Status' ID='{c15b34c3-ce7d-490a-b133-3f4de8801b76}'><CHOICES><CHOICE>Not Started</CHOICE><CHOICE>In Progress</CHOICE><CHOICE>Completed</CHOICE>"
+                    + "<CHOICE>Deferred</CHOICE><CHOICE>Waiting on someone else</CHOICE></CHOICES><Default>Not Started</Default></Field>");
+                foreach (var column in new[] { "AssignedTo:User", "Body:Note", "StartDate:DateTime", "DueDate:DateTime", "PercentComplete:Number" })
                     list.Fields.Add(column.Split(':')[0], (SPFieldType)Enum.Parse(typeof(SPFieldType), column.Split(':')[1]), false);
+                // The parent task of a subtask: a lookup to the list itself.
+                list.Fields.AddFieldAsXml("<Field Type='Lookup' Name='ParentID' DisplayName='Parent ID' ReadOnly='TRUE' List='" + list.ID.ToString("B") + "' ShowField='ID' ID='{fd447db5-3908-4b47-8f8c-a5895ed0aa6a}' />");
+            }
             Add(list);
             list.AddFeatureReceivers(web.Features.Concat(web.Site.Features ?? Enumerable.Empty<SPFeature>()));
             return list.ID;
@@ -71,11 +79,22 @@ namespace Microsoft.SharePoint
             Views = new SPViewCollection(this);
             EventReceivers = new SPEventReceiverDefinitionCollection();
             Fields.Add(new SPField(Fields, SPFieldType.Counter, "ID") { Id = SPBuiltInFieldId.ID, ReadOnlyField = true });
-            Fields.Add(new SPField(Fields, SPFieldType.Text, "Title") { Id = SPBuiltInFieldId.Title });
+            Fields.Add(new SPFieldText(Fields, "Title") { Id = SPBuiltInFieldId.Title });
             Fields.Add(new SPField(Fields, SPFieldType.DateTime, "Created") { Id = SPBuiltInFieldId.Created, ReadOnlyField = true });
             Fields.Add(new SPField(Fields, SPFieldType.DateTime, "Modified") { Id = SPBuiltInFieldId.Modified, ReadOnlyField = true });
             Fields.Add(new SPFieldUser(Fields, "Author") { Id = SPBuiltInFieldId.Author, Title = "Created By", ReadOnlyField = true });
             Fields.Add(new SPFieldUser(Fields, "Editor") { Id = SPBuiltInFieldId.Editor, Title = "Modified By", ReadOnlyField = true });
+            // What every item tells of itself: a file or item (0) or a folder (1), its unique id, its URL and name and, in lists, whether it has attachments.
+            Fields.Add(new SPField(Fields, SPFieldType.Integer, "FSObjType") { Id = SPBuiltInFieldId.FSObjType, Title = "Item Type", Hidden = true, ReadOnlyField = true });
+            Fields.Add(new SPField(Fields, SPFieldType.Guid, "UniqueId") { Id = SPBuiltInFieldId.UniqueId, Title = "Unique Id", Hidden = true, ReadOnlyField = true });
+            Fields.Add(new SPField(Fields, SPFieldType.Lookup, "FileRef") { Id = SPBuiltInFieldId.FileRef, Title = "URL Path", Hidden = true, ReadOnlyField = true });
+            Fields.Add(new SPField(Fields, SPFieldType.File, "FileLeafRef") { Id = SPBuiltInFieldId.FileLeafRef, Title = "Name", Hidden = BaseType != SPBaseType.DocumentLibrary });
+            if (BaseType != SPBaseType.DocumentLibrary)
+                Fields.Add(new SPField(Fields, SPFieldType.Attachments, "Attachments") { Id = SPBuiltInFieldId.Attachments, ReadOnlyField = true });
+            // The computed columns that views show: the edit link, the title linked to the item, the file type's icon.
+            Fields.Add(new SPFieldComputed(Fields, "Edit") { Id = SPBuiltInFieldId.Edit, ReadOnlyField = true });
+            Fields.Add(new SPFieldComputed(Fields, "LinkTitle") { Id = SPBuiltInFieldId.LinkTitle, Title = "Title", ReadOnlyField = true });
+            Fields.Add(new SPFieldComputed(Fields, "DocIcon") { Id = SPBuiltInFieldId.DocIcon, Title = "Type", ReadOnlyField = true });
         }
 
         public SPWeb ParentWeb { get; }
@@ -197,6 +216,13 @@ namespace Microsoft.SharePoint
                 if (string.Equals(fieldName, "ID", StringComparison.OrdinalIgnoreCase)) return ID;
                 var field = ParentList.Fields.TryGetFieldByStaticName(fieldName) ?? ParentList.Fields.FirstOrDefault(f => f.Title == fieldName);
                 if (field == null) throw new ArgumentException("Value does not fall within the expected range.");
+                if (field.Id == SPBuiltInFieldId.FSObjType) return Folder == null ? 0 : 1;
+                if (field.Id == SPBuiltInFieldId.UniqueId) return UniqueId;
+                if (field.Id == SPBuiltInFieldId.FileLeafRef && values[field.InternalName] == null) return Folder != null ? Folder.Name.Split('/').Last() : ID + "_.000";
+                if (field.Id == SPBuiltInFieldId.FileRef) return File != null ? File.ServerRelativeUrl : Folder != null ? Folder.ServerRelativeUrl : Web.ServerRelativeUrl.TrimEnd('/') + "/" + Url;
+                if (field.Id == SPBuiltInFieldId.Attachments) return Attachments.Count > 0;
+                if (field.Id == SPBuiltInFieldId.LinkTitle) return values["Title"];
+                if (field.Id == SPBuiltInFieldId.DocIcon) return File == null ? null : System.IO.Path.GetExtension(File.Name).TrimStart('.');
                 return values[field.InternalName];
             }
             set
@@ -237,6 +263,12 @@ namespace Microsoft.SharePoint
                 if (ParentList.Fields.TryGetFieldByStaticName(key) != null) this[key] = values[key];
             if (isNew)
             {
+                // A new item takes its fields' default values where it sets none.
+                double number;
+                foreach (var field in ParentList.Fields.Where(f => !string.IsNullOrEmpty(f.DefaultValue) && values[f.InternalName] == null && f.Type != SPFieldType.DateTime).ToList())
+                    if (field.Type == SPFieldType.Boolean) values[field.InternalName] = field.DefaultValue == "1" || string.Equals(field.DefaultValue, "TRUE", StringComparison.OrdinalIgnoreCase);
+                    else if (field.Type != SPFieldType.Number && field.Type != SPFieldType.Currency) values[field.InternalName] = field.DefaultValue;
+                    else if (double.TryParse(field.DefaultValue, NumberStyles.Any, CultureInfo.InvariantCulture, out number)) values[field.InternalName] = number;
                 ID = ParentList.NextId();
                 values["Created"] = DateTime.Now;
                 values["Author"] = ParentList.ParentWeb.CurrentUser.ID + ";#" + ParentList.ParentWeb.CurrentUser.Name;

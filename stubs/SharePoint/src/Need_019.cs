@@ -111,15 +111,25 @@ namespace Microsoft.SharePoint.WebControls
     using System.Web;
     using System.Web.UI;
 
-    /// <summary>A menu item that opens a page: a link to its address (~site is the current web), with its description as the tip.</summary>
+    /// <summary>A menu item that opens a page: a link to its address (~site is the current web), with its description as the tip;
+    /// or one that runs its script on click, with SharePoint's client script (sp.js) and the page's list.</summary>
     public partial class MenuItemTemplate
     {
         public string Description { get; set; }
         public string ClientOnClickNavigateUrl { get; set; }
+        protected override void OnPreRender(EventArgs e)
+        {
+            base.OnPreRender(e);
+            if (string.IsNullOrEmpty(ClientOnClickScript) || Page == null) return;
+            Page.ClientScript.RegisterClientScriptInclude(typeof(MenuItemTemplate), "sp.js", "/_layouts/15/sp.js");
+            if (SPContext.Current.List != null)
+                Page.ClientScript.RegisterStartupScript(typeof(MenuItemTemplate), "pageListId", "var _spPageContextInfo = { pageListId: '" + SPContext.Current.List.ID.ToString("B") + "' };", true);
+        }
         protected override void Render(HtmlTextWriter writer)
         {
             var url = (ClientOnClickNavigateUrl ?? "").Replace("~site", SPContext.Current.Web.Url);
-            writer.Write("<a href='{0}' title='{1}'>{2}</a>", HttpUtility.HtmlAttributeEncode(url), HttpUtility.HtmlAttributeEncode(Description), HttpUtility.HtmlEncode(Text));
+            var onClick = string.IsNullOrEmpty(ClientOnClickScript) ? "" : string.Format(" onclick=\"{0}; return false;\"", HttpUtility.HtmlAttributeEncode(ClientOnClickScript));
+            writer.Write("<a href='{0}' title='{1}'{3}>{2}</a>", HttpUtility.HtmlAttributeEncode(url.Length == 0 && onClick.Length > 0 ? "#" : url), HttpUtility.HtmlAttributeEncode(Description), HttpUtility.HtmlEncode(Text), onClick);
         }
     }
 

@@ -17,6 +17,7 @@ namespace Microsoft.SharePoint
             x.SetAttributeValue(name, value);
             SchemaXml = x.ToString();
             if (name == "List") LookupList = value;
+            if (name == "WebId" && this is SPFieldLookup) ((SPFieldLookup)this).LookupWebId = new Guid(value);
         }
 
         internal void SetFieldBoolValue(string name, bool value) { SetFieldAttributeValue(name, value ? "TRUE" : "FALSE"); }

@@ -33,8 +33,13 @@ namespace Microsoft.SharePoint
 {
     public partial class SPFieldCollection
     {
-        /// <summary>Adds the field; gives its internal name.</summary>
-        public new string Add(SPField field) { base.Add(field); return field.InternalName; }
+        /// <summary>Adds the field; a site column comes to a list as a copy of its schema. Gives its internal name.</summary>
+        public new string Add(SPField field)
+        {
+            if (List != null && field.ParentList == null && field.SchemaXml != null) return AddFieldAsXml(field.SchemaXml);
+            base.Add(field);
+            return field.InternalName;
+        }
     }
 
     /// <summary>A query over the items of the site collection's lists: Lists (BaseType), Webs, Query, ViewFields.</summary>

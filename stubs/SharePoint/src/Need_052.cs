@@ -261,6 +261,11 @@ namespace Microsoft.SharePoint
             var path = (Uri.TryCreate(url, UriKind.Absolute, out absolute) && absolute.Scheme.StartsWith("http") ? absolute.AbsolutePath : url.Split('?')[0]).TrimStart('/');
             var file = Lists.SelectMany(l => l.Items).Where(i => i.File != null).Select(i => i.File)
                 .FirstOrDefault(f => string.Equals(f.ServerRelativeUrl.TrimStart('/'), path, StringComparison.OrdinalIgnoreCase) || string.Equals(f.Url, path, StringComparison.OrdinalIgnoreCase));
+            // An item's attachment: <list folder>/Attachments/<item id>/<name>.
+            var attachment = file != null ? null : Lists.SelectMany(l => l.Items).Where(i => i.Attachments.Count > 0)
+                .Select(i => new { i.Attachments, Name = path.Substring(path.LastIndexOf('/') + 1) })
+                .FirstOrDefault(a => string.Equals(a.Attachments.UrlPrefix.TrimStart('/') + a.Name, path, StringComparison.OrdinalIgnoreCase) && a.Attachments.Files.ContainsKey(a.Name));
+            if (attachment != null) return new SPFile(null, attachment.Name, attachment.Attachments.Files[attachment.Name]) { PageWeb = this, PagePath = path };
             return file ?? new SPFile(null, path.Substring(path.LastIndexOf('/') + 1), new byte[0]) { PageWeb = this, PagePath = path };
         }
     }
@@ -587,7 +592,7 @@ namespace Microsoft.SharePoint
 
     public partial class SPAttachmentCollection
     {
-        public void Delete(string name) { names.Remove(name); }
+        public void Delete(string name) { names.Remove(name); Files.Remove(name); }
     }
 
     public partial class SPTimeZone

@@ -10,6 +10,7 @@ using System.Data;
 using System.Linq;
 using System.Web;
 using System.Web.UI;
+using System.Xml.Linq;
 using System.Web.UI.WebControls;
 using Microsoft.BusinessData.MetadataModel;
 using Microsoft.BusinessData.MetadataModel.Collections;
@@ -60,8 +61,24 @@ namespace Microsoft.SharePoint
     public partial class SPWeb
     {
         private SPFieldCollection siteColumns;
-        /// <summary>The web's site columns (none until added).</summary>
-        public SPFieldCollection Fields { get { return siteColumns ?? (siteColumns = new SPFieldCollection(null)); } }
+        /// <summary>The web's site columns: the root web's begin with SharePoint's e-mail columns.</summary>
+        public SPFieldCollection Fields
+        {
+            get
+            {
+                if (siteColumns != null) return siteColumns;
+                siteColumns = new SPFieldCollection(null);
+                if (IsRootWeb)
+                    foreach (var column in new[] { "EmailSender:Note:" + SPBuiltInFieldId.EmailSender, "EmailTo:Note:" + SPBuiltInFieldId.EmailTo, "EmailCc:Note:" + SPBuiltInFieldId.EmailCc,
+                        "EmailFrom:Text:" + SPBuiltInFieldId.EmailFrom, "EmailSubject:Text:" + SPBuiltInFieldId.EmailSubject })
+                    {
+                        var parts = column.Split(':');
+                        siteColumns.AddFieldAsXml(new XElement("Field", new XAttribute("ID", parts[2]), new XAttribute("Name", parts[0]), new XAttribute("Type", parts[1]),
+                            new XAttribute("DisplayName", parts[0].Replace("Email", "E-Mail "))).ToString());
+                    }
+                return siteColumns;
+            }
+        }
         public SPBasePermissions AnonymousPermMask64 { get; set; }
     }
 

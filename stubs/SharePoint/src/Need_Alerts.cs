@@ -143,14 +143,16 @@ namespace Microsoft.SharePoint
         public static readonly Guid Email3 = new Guid("8bd5c4ab-0ca4-4cc8-9d0c-8a00f4fa6e3c");
     }
 
-    /// <summary>An item's attachment file names; the stand-in keeps none unless added.</summary>
+    /// <summary>An item's attachments: their file names, in the order added, and their bytes.</summary>
     public partial class SPAttachmentCollection : IEnumerable
     {
         private readonly List<string> names = new List<string>();
-        internal SPAttachmentCollection(SPListItem item) { UrlPrefix = item.ParentList.RootFolder.ServerRelativeUrl + "/Attachments/" + item.ID + "/"; }
-        public string UrlPrefix { get; }
+        internal readonly Dictionary<string, byte[]> Files = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
+        private readonly SPListItem item;
+        internal SPAttachmentCollection(SPListItem item) { this.item = item; }
+        public string UrlPrefix { get { return item.ParentList.RootFolder.ServerRelativeUrl + "/Attachments/" + item.ID + "/"; } }
         public int Count { get { return names.Count; } }
-        public void Add(string name, byte[] data) { names.Add(name); }
+        public void Add(string name, byte[] data) { names.Add(name); Files[name] = (byte[])data.Clone(); }
         public IEnumerator GetEnumerator() { return names.GetEnumerator(); }
     }
 

@@ -22,7 +22,7 @@ namespace Microsoft.SharePoint.Utilities
         public static bool Redirect(string url, SPRedirectFlags flags, HttpContext context)
         {
             if ((flags & SPRedirectFlags.RelativeToLayoutsPage) != 0)
-                url = "/_layouts/" + url;
+                url = (SPContext.Current == null ? "" : SPContext.Current.Web.ServerRelativeUrl.TrimEnd('/')) + "/_layouts/15/" + url;
             context.Response.Redirect(url, (flags & SPRedirectFlags.DoNotEndResponse) == 0);
             return true;
         }
