@@ -256,10 +256,8 @@ namespace Prirador.SharePoint.BulkCheckIn.Tests
         {
             var web = Start();
             var tasks = web.Lists["Tasks"];
-            // SharePoint's own columns: items (0) or folders (1), and the number of attachments (a list's hits need one); the stand-in's lists lack them.
-            tasks.Fields.Add("FSObjType", SPFieldType.Integer, false);
-            tasks.Fields.Add("Attachments", SPFieldType.Integer, false);
-            foreach (var item in tasks.Items) { item["FSObjType"] = 0; item["Attachments"] = 1; item.Update(); }
+            // A list's hits are its items with attachments.
+            foreach (var item in tasks.Items) { item.Attachments.Add("plan.txt", new byte[] { 1 }); item.Update(); }
             var writer = new StringWriter();
             Request("SiteUrl=" + HttpUtility.UrlEncode(web.Url) + "&ListId=" + tasks.ID + "&SearchQuery=review&IsCheckIn=true", writer);
 

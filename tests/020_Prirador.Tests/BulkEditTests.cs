@@ -246,9 +246,6 @@ namespace Prirador.SharePoint.BulkEdit.Tests
         {
             var web = Start();
             var tasks = web.Lists["Tasks"];
-            // SharePoint's own column that tells items (0) from folders (1); the stand-in's lists lack it.
-            tasks.Fields.Add("FSObjType", SPFieldType.Integer, false);
-            foreach (var item in tasks.Items) { item["FSObjType"] = 0; item.Update(); }
             var writer = new StringWriter();
             Request("SiteUrl=" + HttpUtility.UrlEncode(web.Url) + "&ListId=" + tasks.ID + "&SearchQuery=review", null, writer);
 

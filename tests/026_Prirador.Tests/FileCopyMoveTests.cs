@@ -173,13 +173,10 @@ namespace Prirador.SharePoint.FileCopyMove.Tests
         {
             var web = Start();
             var list = web.Lists[web.Lists.Add("Sales", "", SPListTemplateType.GenericList)];
-            // SharePoint's built-in FSObjType column (0 = item), which the stand-in's lists lack.
-            list.Fields.Add("FSObjType", SPFieldType.Integer, false);
             foreach (var month in new[] { "January", "February" })
             {
                 var item = list.AddItem();
                 item["Title"] = month;
-                item["FSObjType"] = "0";
                 item.Update();
             }
             var output = new StringWriter();

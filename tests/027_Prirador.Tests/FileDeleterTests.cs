@@ -192,15 +192,10 @@ namespace Prirador.SharePoint.FileDeleter.Tests
         {
             var web = StartWithLibrary().ParentWeb;
             var notes = web.Lists[web.Lists.Add("Notes", "", SPListTemplateType.GenericList)];
-            // SharePoint's own columns: items (0) or folders (1), and the number of attachments; the stand-in's lists lack them.
-            notes.Fields.Add("FSObjType", SPFieldType.Integer, false);
-            notes.Fields.Add("Attachments", SPFieldType.Integer, false);
             foreach (var title in new[] { "Review the plan", "Write the plan" })
             {
                 var item = notes.AddItem();
                 item["Title"] = title;
-                item["FSObjType"] = 0;
-                item["Attachments"] = 1;
                 item.Update();
             }
             var writer = new StringWriter();

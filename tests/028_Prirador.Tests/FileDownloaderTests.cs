@@ -241,10 +241,10 @@ namespace Prirador.SharePoint.FileDownloader.Tests
         }
 
         [Fact]
-        public void FastSearchServiceAnswersTheListsMatchingItems()
+        public void FastSearchServiceAnswersTheLibrarysMatchingItems()
         {
             // SiteUrl: the site collection as the host's farm names it.
-            var answer = HostSite.Get("/_layouts/Prirador.SharePoint.FileDownloader/FastSearchService.aspx?SiteUrl=http://127.0.0.1:8080&ListId=" + HostSite.ListId("Notes") + "&SearchQuery=review");
+            var answer = HostSite.Get("/_layouts/Prirador.SharePoint.FileDownloader/FastSearchService.aspx?SiteUrl=http://127.0.0.1:8080&ListId=" + HostSite.ListId("Plans") + "&SearchQuery=review");
             Assert.StartsWith("{\"priradorResponse\":{\"query\":\"review\",\"type\":\"list\",\"items\":[{\"name\":\"Review the plan\",\"urlItem\":", answer);
             Assert.DoesNotContain("Write the plan", answer);
             Assert.EndsWith("}],\"count\":\"1\"}}", answer);

@@ -48,9 +48,7 @@ namespace Prirador.SharePoint.FileDownloader.Tests
             Behind(root, "RequestTimeoutBehindTheCheck", Path.Combine(pages, "Pages", "FileDownloadRequestTimeout.aspx"), "Prirador.SharePoint.FileDownloader.Layouts.Prirador.SharePoint.FileDownloader.Pages.FileDownloadRequestTimeout");
             Directory.CreateDirectory(Path.Combine(root, "App_Data"));
             File.WriteAllText(Path.Combine(root, "App_Data", "seed.xml"), "<seed><list title='Docs' template='DocumentLibrary'><item Title='one' /></list>"
-                // Notes: items with attachments, as SharePoint's own columns (items are FSObjType 0) tell FastSearchService.
-                + "<list title='Notes'><Field Type='Integer' Name='FSObjType' /><Field Type='Integer' Name='Attachments' />"
-                + "<item Title='Review the plan' FSObjType='0' Attachments='1' /><item Title='Write the plan' FSObjType='0' Attachments='1' /></list></seed>");
+                + "<list title='Plans' template='DocumentLibrary'><item Title='Review the plan' FileLeafRef='review.txt' /><item Title='Write the plan' FileLeafRef='write.txt' /></list></seed>");
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             var address = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;

@@ -240,6 +240,7 @@ namespace Prirador.SharePoint.PivotView.Tests
             Assert.DoesNotContain("value=\"Hourly\"", page);
             Assert.Matches("value=\"1\" name=\"[^\"]*tbxDailyRecur\"", page);
             HostSite.Post(path, page, null, "tbxDailyRecur", "2", "btnOK", "OK");
+            Assert.Equal("/_layouts/15/Prirador.SharePoint.PivotView/CacheSettingsManager.aspx", HostSite.Location);
             Assert.Contains("Prirador PivotView cache", HostSite.Get("/JobsPage.aspx"));
         }
     }

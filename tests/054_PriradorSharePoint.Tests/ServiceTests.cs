@@ -51,6 +51,10 @@ namespace Prirador.SharePoint.Alert.Tests
             Assert.Equal("Task alert", alert.Common.AlertTitle);
             Assert.Equal(web.Lists["Tasks"].ID.ToString(), alert.General.AlertListId);
             Assert.Equal("Task changed", alert.MessageView.MessageSubject);
+            // The list reads its columns by their static names (AlertEvent for Alert_x0020_Event).
+            var row = service.GetAlertListData("", 0, 10).Single();
+            Assert.Equal("Task alert", row.Title);
+            Assert.Equal("2", row.AlertEvent);
         }
 
         [Fact]

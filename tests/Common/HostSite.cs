@@ -140,7 +140,17 @@ namespace Prirador.Tests.Common
                 request.AllowAutoRedirect = redirects;
                 return request;
             }
+
+            protected override WebResponse GetWebResponse(WebRequest request)
+            {
+                var response = base.GetWebResponse(request);
+                Location = response.Headers[HttpResponseHeader.Location];
+                return response;
+            }
         }
+
+        /// <summary>Where the last post was sent on (its redirect's Location), or null.</summary>
+        public static string Location { get; private set; }
 
         private static string Name(string page, string end)
         {

@@ -39,6 +39,14 @@ namespace Microsoft.SharePoint
                 .Where(x => x.Name.LocalName == "Receivers" && (int?)x.Attribute("ListTemplateId") == listTemplate)
                 .SelectMany(x => x.Elements().Where(r => r.Name.LocalName == "Receiver"));
         }
+
+        /// <summary>The site columns (Field elements) of the feature's element files.</summary>
+        internal IEnumerable<XElement> SiteColumns()
+        {
+            if (RootDirectory == null) return Enumerable.Empty<XElement>();
+            return Directory.GetFiles(RootDirectory, "*.xml", SearchOption.AllDirectories).Select(XElement.Load)
+                .Where(x => x.Name.LocalName == "Elements").SelectMany(x => x.Elements().Where(f => f.Name.LocalName == "Field"));
+        }
     }
 
     public partial class SPFeature
@@ -64,6 +72,9 @@ namespace Microsoft.SharePoint
         {
             var feature = new SPFeature(definition, parent);
             features.Add(feature);
+            var columnsWeb = parent is SPWeb ? (SPWeb)parent : parent is SPSite ? ((SPSite)parent).RootWeb : null;
+            foreach (var column in columnsWeb == null ? Enumerable.Empty<XElement>() : definition.SiteColumns())
+                if (!columnsWeb.Fields.Contains(new Guid((string)column.Attribute("ID")))) columnsWeb.Fields.AddFieldAsXml(new XElement("Field", column.Attributes()).ToString());
             var receiver = definition.ReceiverType == null ? null : (SPFeatureReceiver)Activator.CreateInstance(definition.ReceiverType);
             if (receiver != null) receiver.FeatureActivated(new SPFeatureReceiverProperties(definition, feature));
             var webs = parent is SPWeb web ? new[] { web } : parent is SPSite site ? site.RootWeb.SelfAndDescendants() : Enumerable.Empty<SPWeb>();
