@@ -17,7 +17,7 @@ namespace Prirador.CustomMask.Tests
             HostSite.Get("/");
             Directory.CreateDirectory(layouts);
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "HostSite", "14", "TEMPLATE", "LAYOUTS", "15", "Prirador.CustomMask", "Settings.aspx"), Path.Combine(layouts, "Settings.aspx"), true);
-            var listId = Regex.Match(HostSite.Get("/ListPage.aspx?list=Sales"), "[0-9a-f]{8}-[0-9a-f]{4}-[0-9a-f]{4}-[0-9a-f]{4}-[0-9a-f]{12}").Value;
+            var listId = Regex.Match(HostSite.Get("/ListPage.aspx"), @">Sales</a> \(\d+ items, id ([0-9a-f-]{36})").Groups[1].Value;
             var settings = HostSite.Get("/_layouts/15/Prirador.CustomMask/Settings.aspx?List=" + listId);
             Assert.Contains("Your License of Prirador Custom Mask is expired.", settings);
             Assert.DoesNotContain("btnOK", settings);

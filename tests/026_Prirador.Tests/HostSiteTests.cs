@@ -26,7 +26,7 @@ namespace Prirador.SharePoint.FileCopyMove.Tests
             Directory.CreateDirectory(controls);
             foreach (var control in Directory.GetFiles(Path.Combine(root, "_controltemplates", "15", "Prirador.SharePoint.FileCopyMove")))
                 File.Copy(control, Path.Combine(controls, Path.GetFileName(control)), true);
-            return Regex.Match(HostSite.Get("/ListPage.aspx?list=Sales"), "[0-9a-f]{8}-[0-9a-f]{4}-[0-9a-f]{4}-[0-9a-f]{4}-[0-9a-f]{12}").Value;
+            return Regex.Match(HostSite.Get("/ListPage.aspx"), @">Sales</a> \(\d+ items, id ([0-9a-f-]{36})").Groups[1].Value;
         }
 
         private static string Get(string path)

@@ -245,8 +245,8 @@ namespace Prirador.SharePoint.FileDownloader.Tests
         {
             // SiteUrl: the site collection as the host's farm names it.
             var answer = HostSite.Get("/_layouts/Prirador.SharePoint.FileDownloader/FastSearchService.aspx?SiteUrl=http://127.0.0.1:8080&ListId=" + HostSite.ListId("Plans") + "&SearchQuery=review");
-            Assert.StartsWith("{\"priradorResponse\":{\"query\":\"review\",\"type\":\"list\",\"items\":[{\"name\":\"Review the plan\",\"urlItem\":", answer);
-            Assert.DoesNotContain("Write the plan", answer);
+            Assert.StartsWith("{\"priradorResponse\":{\"query\":\"review\",\"type\":\"library\",\"items\":[{\"name\":\"review.txt\",\"urlItem\":", answer);
+            Assert.DoesNotContain("write.txt", answer);
             Assert.EndsWith("}],\"count\":\"1\"}}", answer);
         }
 

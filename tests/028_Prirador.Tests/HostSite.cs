@@ -75,10 +75,10 @@ namespace Prirador.SharePoint.FileDownloader.Tests
 
         public static string Get(string path) { try { return new WebClient { Encoding = Encoding.UTF8 }.DownloadString(Url + path); } catch (WebException ex) when (ex.Response != null) { throw new Exception(new StreamReader(ex.Response.GetResponseStream()).ReadToEnd(), ex); } }
 
-        /// <summary>A list's id, as the host's list page shows it.</summary>
+        /// <summary>A list's id, as the host's page of lists shows it.</summary>
         public static string ListId(string title)
         {
-            return Regex.Match(Get("/ListPage.aspx?list=" + Uri.EscapeDataString(title)), "[0-9a-f]{8}-[0-9a-f]{4}-[0-9a-f]{4}-[0-9a-f]{4}-[0-9a-f]{12}").Value;
+            return Regex.Match(Get("/ListPage.aspx"), ">" + Regex.Escape(title) + @"</a> \(\d+ items, id ([0-9a-f-]{36})").Groups[1].Value;
         }
 
         /// <summary>Posts the page's form back as a browser does: its fields, the changes (name ends, values) and the control that posts.</summary>

@@ -42,11 +42,6 @@ namespace Prirador.KanbanTaskManager.Tests
             list.Fields.Add(new SPFieldChoice(list.Fields, "Status"));
             list.Fields["Status"].Choices.AddRange(new[] { "Not Started", "In Progress", "Completed" });
             list.Fields.Add(new SPFieldUser(list.Fields, "AssignedTo"));
-            foreach (var name in new[] { "Author", "Editor" }) // SharePoint's built-in user columns are user fields
-            {
-                var plain = list.Fields.GetFieldByInternalName(name);
-                list.Fields[list.Fields.IndexOf(plain)] = new SPFieldUser(list.Fields, name) { Id = plain.Id, Title = plain.Title, ReadOnlyField = true };
-            }
             list.Fields.Add(new SPFieldDateTime(list.Fields, "DueDate"));
             list.Fields.Add(new SPFieldNumber(list.Fields, "Order") { Hidden = true }); // every SharePoint list has it
             list.Fields.Add(new SPFieldChoice(list.Fields, "KanbanProjects"));
@@ -318,6 +313,12 @@ namespace Prirador.KanbanTaskManager.Tests
             var list = web.Lists["Sprint"];
             Assert.Equal("Welcome To Prirador Kanban", list.GetItemById(1)["Title"]);
             Assert.Contains(list.ID.ToString(), part.ConfigString, StringComparison.OrdinalIgnoreCase);
+            // The template's task columns: the first card takes the status column's default, and the items service reads it.
+            var service = new Services.GetItems();
+            var query = new System.Collections.Specialized.NameValueCollection { { "listId", list.ID.ToString() }, { "viewId", list.DefaultView.ID.ToString() }, { "includeFolder", "false" },
+                { "choicesFieldId", SPBuiltInFieldId.TaskStatus.ToString() }, { "titleFieldId", SPBuiltInFieldId.Title.ToString() }, { "userFieldId", SPBuiltInFieldId.AssignedTo.ToString() }, { "shortDescFieldId", "null" } };
+            typeof(Services.ServiceBase).GetField("_parameters", Any).SetValue(service, typeof(Services.RequestParameter).GetConstructors(Any)[0].Invoke(new object[] { query, Services.ServicesType.Items }));
+            Assert.Contains("\"Status\":\"Not Started\"", (string)Call(service, "GenerateResponse"));
         }
 
         [Fact]

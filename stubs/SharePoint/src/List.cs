@@ -43,8 +43,9 @@ namespace Microsoft.SharePoint
                 list.Fields.AddFieldAsXml("<Field Type='Choice' Name='Priority' ID='{a8eb573e-9e11-481a-a8c9-1104a54b2fbd}'><CHOICES><CHOICE>(1) High</CHOICE><CHOICE>(2) Normal</CHOICE><CHOICE>(3) Low</CHOICE></CHOICES><Default>(2) Normal</Default></Field>");
                 list.Fields.AddFieldAsXml("<Field Type='Choice' Name='Status' DisplayName='Task Status' ID='{c15b34c3-ce7d-490a-b133-3f4de8801b76}'><CHOICES><CHOICE>Not Started</CHOICE><CHOICE>In Progress</CHOICE><CHOICE>Completed</CHOICE>"
                     + "<CHOICE>Deferred</CHOICE><CHOICE>Waiting on someone else</CHOICE></CHOICES><Default>Not Started</Default></Field>");
-                foreach (var column in new[] { "AssignedTo:User", "Body:Note", "StartDate:DateTime", "DueDate:DateTime", "PercentComplete:Number" })
-                    list.Fields.Add(column.Split(':')[0], (SPFieldType)Enum.Parse(typeof(SPFieldType), column.Split(':')[1]), false);
+                foreach (var column in new[] { "AssignedTo:User:" + SPBuiltInFieldId.AssignedTo, "Body:Note:" + SPBuiltInFieldId.Body, "StartDate:DateTime:" + SPBuiltInFieldId.StartDate,
+                    "DueDate:DateTime:" + SPBuiltInFieldId.TaskDueDate, "PercentComplete:Number:" + SPBuiltInFieldId.PercentComplete })
+                    list.Fields.AddFieldAsXml(string.Format("<Field Name='{0}' Type='{1}' ID='{2}' />", column.Split(':')));
                 // The parent task of a subtask: a lookup to the list itself.
                 list.Fields.AddFieldAsXml("<Field Type='Lookup' Name='ParentID' DisplayName='Parent ID' ReadOnly='TRUE' List='" + list.ID.ToString("B") + "' ShowField='ID' ID='{fd447db5-3908-4b47-8f8c-a5895ed0aa6a}' />");
             }
@@ -90,7 +91,7 @@ namespace Microsoft.SharePoint
             Fields.Add(new SPField(Fields, SPFieldType.Lookup, "FileRef") { Id = SPBuiltInFieldId.FileRef, Title = "URL Path", Hidden = true, ReadOnlyField = true });
             Fields.Add(new SPField(Fields, SPFieldType.File, "FileLeafRef") { Id = SPBuiltInFieldId.FileLeafRef, Title = "Name", Hidden = BaseType != SPBaseType.DocumentLibrary });
             if (BaseType != SPBaseType.DocumentLibrary)
-                Fields.Add(new SPField(Fields, SPFieldType.Attachments, "Attachments") { Id = SPBuiltInFieldId.Attachments, ReadOnlyField = true });
+                Fields.Add(new SPFieldAttachments(Fields, "Attachments") { Id = SPBuiltInFieldId.Attachments, ReadOnlyField = true });
             // The computed columns that views show: the edit link, the title linked to the item, the file type's icon.
             Fields.Add(new SPFieldComputed(Fields, "Edit") { Id = SPBuiltInFieldId.Edit, ReadOnlyField = true });
             Fields.Add(new SPFieldComputed(Fields, "LinkTitle") { Id = SPBuiltInFieldId.LinkTitle, Title = "Title", ReadOnlyField = true });
