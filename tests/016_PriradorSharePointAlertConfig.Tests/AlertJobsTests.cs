@@ -43,7 +43,7 @@ namespace Prirador.SharePoint.Alert.Config.Tests
             item["Query Type"] = "1";
             item["Recipient Type"] = "2";
             item["Recipient List"] = "boss@example.test";
-            item["Subject Modify"] = "Task changed";
+            item["Subject Modify"] = "Task changed: {Title}";
             item["Message Modify"] = "A task changed.";
             item["Communication"] = communicationId;
             item["CommunicationType"] = "SMTP";
@@ -121,7 +121,7 @@ namespace Prirador.SharePoint.Alert.Config.Tests
 
             Assert.True(received.Wait(TimeSpan.FromSeconds(20)));
             Assert.Contains("boss@example.test", received.Result);
-            Assert.Contains("Task changed", received.Result);
+            Assert.Contains("Task changed: Write report", received.Result);
             Assert.Equal(0, web.Lists[PendingList.AlertPendingListName].ItemCount);
             sink.Stop();
         }

@@ -131,12 +131,13 @@ namespace Prirador.RelatedItems.Tests
             child["Title"] = "Book the hall";
             child["Project"] = parent.ID;
             child.Update();
+            tasks.DefaultView.ViewFields.AddRange(new[] { "Edit", "LinkTitle", "DocIcon" }); // a view of SharePoint's computed columns
             SPContext.Current.ListItem = parent;
             var page = OnPage(new Page());
             var container = new Panel();
             page.Controls.Add(container);
             var grid = Activator.CreateInstance(Grid, Members, null, new object[] { container, field, SPControlMode.Display, new StateBag(), false }, null);
-            Assert.Single(container.Controls.OfType<SPGridView>());
+            Assert.Equal(new[] { "Title", "Type" }, container.Controls.OfType<SPGridView>().Single().Columns.Cast<DataControlField>().Select(c => c.HeaderText));
             Assert.Empty(container.Controls.OfType<HyperLink>().Where(l => l.CssClass == "ms-addnew"));
         }
 
