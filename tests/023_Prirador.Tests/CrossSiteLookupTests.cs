@@ -94,7 +94,11 @@ namespace Prirador.SharePoint.Cross_SiteLookupSelector.Tests
             Get<DropDownList>("ddlDisplayColumn").Items.Add(new ListItem("Title") { Selected = true });
             Get<ListBox>("lbShowOtherColumns").Items.Add(new ListItem("Created"));
             Get<CheckBox>("cbRmvDplItems").Checked = true;
+            var web = field.LookupWebId; // the chosen web: the column looks up there
+            typeof(PriradorLookupSelectorFieldEditor).GetProperty("SelectedWebId", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(editor, web);
+            field.LookupWebId = Guid.Empty;
             editor.OnSaveChange(field, false);
+            Assert.Equal(web, field.LookupWebId);
             Assert.Equal("Created", field.showOtherColumns);
             Assert.Equal("True", field.rmvDplItems);
             Assert.Equal("None", field.feType);

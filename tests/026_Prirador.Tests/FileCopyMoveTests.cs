@@ -150,7 +150,10 @@ namespace Prirador.SharePoint.FileCopyMove.Tests
             typeof(Control).GetMethod("CreateChildControls", Members).Invoke(menu, null);
             var item = (MenuItemTemplate)menu.Controls[0];
             Assert.Equal("Copy/Move", item.Text);
-            Assert.Contains("_layouts/Prirador.SharePoint.FileCopyMove/CopyMove.aspx", item.ClientOnClickNavigateUrl + item.ClientOnClickScript);
+            // The list's menu shows the item as a link that opens the dialog.
+            var link = new StringWriter();
+            item.RenderControl(new HtmlTextWriter(link));
+            Assert.Contains("_layouts/Prirador.SharePoint.FileCopyMove/CopyMove.aspx", HttpUtility.HtmlDecode(link.ToString()));
         }
 
         [Fact]

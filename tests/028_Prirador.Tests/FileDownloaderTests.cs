@@ -76,6 +76,7 @@ namespace Prirador.SharePoint.FileDownloader.Tests
             var answer = Call(query + "X.TXT", new Attachments());
             Assert.StartsWith("{\"Url\":\"" + SiteUrl + "/", answer);
             Assert.Contains("/Attachments/" + item.ID + "/X.TXT\"", answer);
+            Assert.EndsWith("\"Size\":1}", answer);
             Assert.Equal("{\"Message\":\"attachment not found\"}", Call(query + "y.txt", new Attachments()));
         }
 

@@ -48,6 +48,15 @@ namespace Prirador.SharePoint.TaggingFeature.Tests
             Assert.All(tags.Items.Cast<SPListItem>(), i => Assert.Equal("1", Convert.ToString(i[TaggingResources.TagsCounter])));
         }
 
+        [Fact]
+        public void TagListWithoutANameIsRefused()
+        {
+            var web = Start();
+            var lists = web.Lists.Count;
+            Assert.Throws<SPException>(() => new Helper().CreateTagsList("", web, false));
+            Assert.Equal(lists, web.Lists.Count);
+        }
+
         /// <summary>A list with a tag column over the Topics tags, and one item tagged with these tags.</summary>
         private static SPListItem Tagged(SPWeb web, SPList tags, string value)
         {
