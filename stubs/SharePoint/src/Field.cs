@@ -112,8 +112,9 @@ namespace Microsoft.SharePoint
             var x = XElement.Parse(schemaXml);
             var name = (string)x.Attribute("Name") ?? (string)x.Attribute("StaticName") ?? (string)x.Attribute("DisplayName");
             SPFieldType type;
-            if (!Enum.TryParse((string)x.Attribute("Type") ?? "Text", true, out type)) type = SPFieldType.Text;
-            var field = Create(type, name);
+            var typeName = (string)x.Attribute("Type") ?? "Text";
+            var field = Enum.TryParse(typeName, true, out type) ? Create(type, name) : CreateCustom(typeName, name) ?? Create(SPFieldType.Text, name);
+            if (field is SPFieldLookup) ((SPFieldLookup)field).AllowMultipleValues = string.Equals((string)x.Attribute("Mult"), "TRUE", StringComparison.OrdinalIgnoreCase);
             field.Title = (string)x.Attribute("DisplayName") ?? name;
             field.StaticName = (string)x.Attribute("StaticName") ?? name;
             field.Required = string.Equals((string)x.Attribute("Required"), "TRUE", StringComparison.OrdinalIgnoreCase);
@@ -131,6 +132,17 @@ namespace Microsoft.SharePoint
         }
 
         public void Delete(string name) { Remove(GetFieldByInternalName(name)); }
+
+        /// <summary>A registered custom field type (14\TEMPLATE\XML\fldtypes*.xml): its FieldTypeClass, made with (fields, type name, display name).</summary>
+        private SPField CreateCustom(string typeName, string name)
+        {
+            var folder = Utilities.SPUtility.GetGenericSetupPath(@"TEMPLATE\XML");
+            var fieldClass = !Directory.Exists(folder) ? null : Directory.GetFiles(folder, "fldtypes*.xml").SelectMany(f => XElement.Load(f).Elements("FieldType"))
+                .Where(t => t.Elements("Field").Any(f => (string)f.Attribute("Name") == "TypeName" && f.Value == typeName))
+                .SelectMany(t => t.Elements("Field").Where(f => (string)f.Attribute("Name") == "FieldTypeClass").Select(f => f.Value)).FirstOrDefault();
+            var fieldType = fieldClass == null ? null : Type.GetType(fieldClass, false);
+            return fieldType == null ? null : (SPField)Activator.CreateInstance(fieldType, this, typeName, name);
+        }
 
         /// <summary>Makes the typed field class of a field type (SPFieldText, SPFieldNumber ...) where this stand-in has one.</summary>
         private SPField Create(SPFieldType type, string name)
@@ -177,6 +189,8 @@ namespace Microsoft.SharePoint
     {
         internal SPFolder(SPList list, string name) { ParentList = list; Name = name; }
         public SPList ParentList { get; }
+        /// <summary>The web whose root folder this is (a folder in no list).</summary>
+        internal SPWeb PageWeb { get; set; }
         public string Name { get; set; }
         public Hashtable Properties { get; } = new Hashtable();
         public string Url { get { return ParentList.BaseType == SPBaseType.DocumentLibrary ? Name : "Lists/" + Name; } }
@@ -199,7 +213,7 @@ namespace Microsoft.SharePoint
         public string ServerRelativeUrl { get { return Item == null ? PageWeb.ServerRelativeUrl.TrimEnd('/') + "/" + PagePath : Item.ParentList.RootFolder.ServerRelativeUrl + "/" + Name; } }
         public byte[] OpenBinary() { return (byte[])content.Clone(); }
         public Stream OpenBinaryStream() { return new MemoryStream(content, false); }
-        public void SaveBinary(byte[] data) { content = (byte[])data.Clone(); Item.Update(); }
+        public void SaveBinary(byte[] data) { content = (byte[])data.Clone(); if (Item != null) Item.Update(); }
         public void Delete() { Item.Delete(); }
     }
 
@@ -220,6 +234,12 @@ namespace Microsoft.SharePoint
                 existing.SaveBinary(file);
                 return existing;
             }
+            if (folder.ParentList == null)
+            {
+                var page = new SPFile(null, name, (byte[])file.Clone()) { PageWeb = folder.PageWeb, PagePath = name };
+                folder.PageWeb.Pages.Add(page);
+                return page;
+            }
             var item = folder.ParentList.AddItem();
             item["FileLeafRef"] = name;
             item.File = new SPFile(item, name, (byte[])file.Clone());
@@ -236,7 +256,7 @@ namespace Microsoft.SharePoint
 
         public SPFile this[string name] { get { return this.FirstOrDefault(f => string.Equals(f.Name, name, StringComparison.OrdinalIgnoreCase)) ?? throw new ArgumentException("File not found."); } }
 
-        public IEnumerator<SPFile> GetEnumerator() { return folder.ParentList.Items.Where(i => i.File != null).Select(i => i.File).GetEnumerator(); }
+        public IEnumerator<SPFile> GetEnumerator() { return (folder.ParentList == null ? folder.PageWeb.Pages : folder.ParentList.Items.Where(i => i.File != null).Select(i => i.File)).GetEnumerator(); }
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }
 }

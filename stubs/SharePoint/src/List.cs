@@ -224,7 +224,8 @@ namespace Microsoft.SharePoint
                 if (field.Id == SPBuiltInFieldId.Attachments) return Attachments.Count > 0;
                 if (field.Id == SPBuiltInFieldId.LinkTitle) return values["Title"];
                 if (field.Id == SPBuiltInFieldId.DocIcon) return File == null ? null : System.IO.Path.GetExtension(File.Name).TrimStart('.');
-                return values[field.InternalName];
+                // A multi-column field's text comes back as its value class.
+                return field is SPFieldMultiColumn && values[field.InternalName] is string ? field.GetFieldValue((string)values[field.InternalName]) : values[field.InternalName];
             }
             set
             {

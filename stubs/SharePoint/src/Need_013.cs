@@ -450,7 +450,9 @@ namespace Microsoft.SharePoint
         public SPUser Author { get { return SiteUsers.First(); } }
         /// <summary>The web's root folder: the welcome page is kept in its WelcomePage.</summary>
         private static readonly ConditionalWeakTable<SPWeb, SPFolder> rootFolders = new ConditionalWeakTable<SPWeb, SPFolder>();
-        public SPFolder RootFolder { get { return rootFolders.GetValue(this, w => new SPFolder(null, "")); } }
+        public SPFolder RootFolder { get { return rootFolders.GetValue(this, w => new SPFolder(null, "") { PageWeb = w }); } }
+        /// <summary>The pages kept in the web's root folder, in no list.</summary>
+        internal readonly List<SPFile> Pages = new List<SPFile>();
         public SPWebFileCollection Files { get { return new SPWebFileCollection(this); } }
 
         /// <summary>The item at this URL (absolute, server-relative or web-relative): a file, or "Lists/x/DispForm.aspx?ID=n".</summary>
@@ -463,6 +465,9 @@ namespace Microsoft.SharePoint
                 return list.GetItemById(int.Parse(url.Substring(query + 3).Split('&')[0]));
             }
             var path = url.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? new Uri(url).AbsolutePath : url;
+            // A list item's own address: <list URL>/<id>_.000.
+            var itemAddress = System.Text.RegularExpressions.Regex.Match(path, @"^(.*)/(\d+)_\.000$");
+            if (itemAddress.Success) return GetList(itemAddress.Groups[1].Value).GetItemById(int.Parse(itemAddress.Groups[2].Value));
             var file = GetFile(path);
             if (file.Item == null) throw new FileNotFoundException("No item at " + url);
             return file.Item;

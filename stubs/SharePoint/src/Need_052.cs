@@ -234,7 +234,7 @@ namespace Microsoft.SharePoint
     public partial class SPFile
     {
         /// <summary>True while the file is in its library; a URL that names no file gives one that does not exist.</summary>
-        public bool Exists { get { return Item != null && Item.ParentList.Items.Contains(Item); } }
+        public bool Exists { get { return Item != null ? Item.ParentList.Items.Contains(Item) : PageWeb != null && PageWeb.Pages.Contains(this); } }
         public SPUser CheckedOutByUser { get; private set; }
         public void CheckOut() { CheckedOutByUser = Item.Web.CurrentUser; }
         public void CheckIn(string comment, SPCheckinType type) { CheckedOutByUser = null; }
@@ -259,7 +259,7 @@ namespace Microsoft.SharePoint
         {
             Uri absolute;
             var path = (Uri.TryCreate(url, UriKind.Absolute, out absolute) && absolute.Scheme.StartsWith("http") ? absolute.AbsolutePath : url.Split('?')[0]).TrimStart('/');
-            var file = Lists.SelectMany(l => l.Items).Where(i => i.File != null).Select(i => i.File)
+            var file = Pages.Concat(Lists.SelectMany(l => l.Items).Where(i => i.File != null).Select(i => i.File))
                 .FirstOrDefault(f => string.Equals(f.ServerRelativeUrl.TrimStart('/'), path, StringComparison.OrdinalIgnoreCase) || string.Equals(f.Url, path, StringComparison.OrdinalIgnoreCase));
             // An item's attachment: <list folder>/Attachments/<item id>/<name>.
             var attachment = file != null ? null : Lists.SelectMany(l => l.Items).Where(i => i.Attachments.Count > 0)

@@ -58,6 +58,8 @@ namespace Microsoft.SharePoint
         public SPFieldMultiColumn(SPFieldCollection fields, string fieldName) : base(fields, fieldName) { }
         /// <summary>A custom multi-column type: kept as text here.</summary>
         public SPFieldMultiColumn(SPFieldCollection fields, string typeName, string displayName) : base(fields, displayName) { }
+        /// <summary>The text ";#a;#b;#" as the field's value class.</summary>
+        public override object GetFieldValue(string value) { return string.IsNullOrEmpty(value) ? null : new SPFieldMultiColumnValue(value); }
     }
 }
 

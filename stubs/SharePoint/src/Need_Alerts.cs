@@ -193,7 +193,8 @@ namespace Microsoft.SharePoint
         public SPFolder GetFolder(string url)
         {
             url = url.StartsWith(Url + "/", StringComparison.OrdinalIgnoreCase) ? url.Substring(Url.Length + 1) : url.TrimStart('/');
-            var list = Lists.First(l => url.StartsWith(l.RootFolder.Url + "/", StringComparison.OrdinalIgnoreCase) || url == l.RootFolder.Url);
+            var list = Lists.FirstOrDefault(l => url.StartsWith(l.RootFolder.Url + "/", StringComparison.OrdinalIgnoreCase) || url == l.RootFolder.Url);
+            if (list == null) return new SPFolder(null, url.Substring(url.LastIndexOf('/') + 1)) { PageWeb = this }; // no such folder: Exists is false
             if (url == list.RootFolder.Url) return GetFolder(list.RootFolder.UniqueId);
             return new SPFolder(list, url.Substring(url.LastIndexOf('/') + 1)) { ParentFolder = list.RootFolder };
         }

@@ -24,7 +24,8 @@ namespace Microsoft.SharePoint.WebControls
         {
             writer.AddAttribute(HtmlTextWriterAttribute.Type, DateOnly ? "date" : "datetime-local");
             writer.AddAttribute(HtmlTextWriterAttribute.Name, UniqueID);
-            writer.AddAttribute(HtmlTextWriterAttribute.Value, SelectedDate.ToString(DateOnly ? "yyyy-MM-dd" : "yyyy-MM-ddTHH:mm", CultureInfo.InvariantCulture));
+            // No date chosen: an empty box.
+            writer.AddAttribute(HtmlTextWriterAttribute.Value, ViewState["SelectedDate"] == null ? "" : SelectedDate.ToString(DateOnly ? "yyyy-MM-dd" : "yyyy-MM-ddTHH:mm", CultureInfo.InvariantCulture));
             if (AutoPostBack) writer.AddAttribute(HtmlTextWriterAttribute.Onchange, Page.ClientScript.GetPostBackEventReference(this, string.Empty));
             writer.RenderBeginTag(HtmlTextWriterTag.Input);
             writer.RenderEndTag();
