@@ -314,6 +314,7 @@ namespace Prirador.KanbanTaskManager.Tests
             Assert.Equal("Welcome To Prirador Kanban", list.GetItemById(1)["Title"]);
             Assert.Contains(list.ID.ToString(), part.ConfigString, StringComparison.OrdinalIgnoreCase);
             // The template's task columns: the first card takes the status column's default, and the items service reads it.
+            HttpContext.Current = null;
             var service = new Services.GetItems();
             var query = new System.Collections.Specialized.NameValueCollection { { "listId", list.ID.ToString() }, { "viewId", list.DefaultView.ID.ToString() }, { "includeFolder", "false" },
                 { "choicesFieldId", SPBuiltInFieldId.TaskStatus.ToString() }, { "titleFieldId", SPBuiltInFieldId.Title.ToString() }, { "userFieldId", SPBuiltInFieldId.AssignedTo.ToString() }, { "shortDescFieldId", "null" } };
