@@ -40,7 +40,7 @@ namespace Prirador.SharePoint.Alert.Config.Tests
             item["Query Type"] = "1";
             item["Recipient Type"] = "2";
             item["Recipient List"] = "boss@example.test";
-            item["Subject Modify"] = "Task changed";
+            item["Subject Modify"] = "Task changed: {Title}";
             item["Message Modify"] = "A task changed.";
             item["Communication"] = communicationId;
             item["CommunicationType"] = "SMTP";

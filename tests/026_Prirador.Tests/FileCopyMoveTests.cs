@@ -137,7 +137,10 @@ namespace Prirador.SharePoint.FileCopyMove.Tests
             typeof(Control).GetMethod("CreateChildControls", Members).Invoke(menu, null);
             var item = (MenuItemTemplate)menu.Controls[0];
             Assert.Equal("Copy/Move", item.Text);
-            Assert.Contains("_layouts/Prirador.SharePoint.FileCopyMove/CopyMove.aspx", item.ClientOnClickNavigateUrl + item.ClientOnClickScript);
+            // The list's menu shows the item as a link that opens the dialog.
+            var link = new StringWriter();
+            item.RenderControl(new HtmlTextWriter(link));
+            Assert.Contains("_layouts/Prirador.SharePoint.FileCopyMove/CopyMove.aspx", HttpUtility.HtmlDecode(link.ToString()));
         }
 
         [Fact]
@@ -160,13 +163,10 @@ namespace Prirador.SharePoint.FileCopyMove.Tests
         {
             var web = Start();
             var list = web.Lists[web.Lists.Add("Sales", "", SPListTemplateType.GenericList)];
-            // SharePoint's built-in FSObjType column (0 = item), which the stand-in's lists lack.
-            list.Fields.Add("FSObjType", SPFieldType.Integer, false);
             foreach (var month in new[] { "January", "February" })
             {
                 var item = list.AddItem();
                 item["Title"] = month;
-                item["FSObjType"] = "0";
                 item.Update();
             }
             var output = new StringWriter();

@@ -76,6 +76,7 @@ namespace Prirador.SharePoint.FileDownloader.Tests
             var answer = Call(query + "X.TXT", new Attachments());
             Assert.StartsWith("{\"Url\":\"" + SiteUrl + "/", answer);
             Assert.Contains("/Attachments/" + item.ID + "/X.TXT\"", answer);
+            Assert.EndsWith("\"Size\":1}", answer);
             Assert.Equal("{\"Message\":\"attachment not found\"}", Call(query + "y.txt", new Attachments()));
         }
 
@@ -241,12 +242,12 @@ namespace Prirador.SharePoint.FileDownloader.Tests
         }
 
         [Fact]
-        public void FastSearchServiceAnswersTheListsMatchingItems()
+        public void FastSearchServiceAnswersTheLibrarysMatchingItems()
         {
             // SiteUrl: the site collection as the host's farm names it.
-            var answer = HostSite.Get("/_layouts/Prirador.SharePoint.FileDownloader/FastSearchService.aspx?SiteUrl=http://127.0.0.1:8080&ListId=" + HostSite.ListId("Notes") + "&SearchQuery=review");
-            Assert.StartsWith("{\"priradorResponse\":{\"query\":\"review\",\"type\":\"list\",\"items\":[{\"name\":\"Review the plan\",\"urlItem\":", answer);
-            Assert.DoesNotContain("Write the plan", answer);
+            var answer = HostSite.Get("/_layouts/Prirador.SharePoint.FileDownloader/FastSearchService.aspx?SiteUrl=http://127.0.0.1:8080&ListId=" + HostSite.ListId("Plans") + "&SearchQuery=review");
+            Assert.StartsWith("{\"priradorResponse\":{\"query\":\"review\",\"type\":\"library\",\"items\":[{\"name\":\"review.txt\",\"urlItem\":", answer);
+            Assert.DoesNotContain("write.txt", answer);
             Assert.EndsWith("}],\"count\":\"1\"}}", answer);
         }
 

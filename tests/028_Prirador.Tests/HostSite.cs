@@ -48,9 +48,7 @@ namespace Prirador.SharePoint.FileDownloader.Tests
             Behind(root, "RequestTimeoutBehindTheCheck", Path.Combine(pages, "Pages", "FileDownloadRequestTimeout.aspx"), "Prirador.SharePoint.FileDownloader.Layouts.Prirador.SharePoint.FileDownloader.Pages.FileDownloadRequestTimeout");
             Directory.CreateDirectory(Path.Combine(root, "App_Data"));
             File.WriteAllText(Path.Combine(root, "App_Data", "seed.xml"), "<seed><list title='Docs' template='DocumentLibrary'><item Title='one' /></list>"
-                // Notes: items with attachments, as SharePoint's own columns (items are FSObjType 0) tell FastSearchService.
-                + "<list title='Notes'><Field Type='Integer' Name='FSObjType' /><Field Type='Integer' Name='Attachments' />"
-                + "<item Title='Review the plan' FSObjType='0' Attachments='1' /><item Title='Write the plan' FSObjType='0' Attachments='1' /></list></seed>");
+                + "<list title='Plans' template='DocumentLibrary'><item Title='Review the plan' FileLeafRef='review.txt' /><item Title='Write the plan' FileLeafRef='write.txt' /></list></seed>");
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             var address = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -77,10 +75,10 @@ namespace Prirador.SharePoint.FileDownloader.Tests
 
         public static string Get(string path) { try { return new WebClient { Encoding = Encoding.UTF8 }.DownloadString(Url + path); } catch (WebException ex) when (ex.Response != null) { throw new Exception(new StreamReader(ex.Response.GetResponseStream()).ReadToEnd(), ex); } }
 
-        /// <summary>A list's id, as the host's list page shows it.</summary>
+        /// <summary>A list's id, as the host's page of lists shows it.</summary>
         public static string ListId(string title)
         {
-            return Regex.Match(Get("/ListPage.aspx?list=" + Uri.EscapeDataString(title)), "[0-9a-f]{8}-[0-9a-f]{4}-[0-9a-f]{4}-[0-9a-f]{4}-[0-9a-f]{12}").Value;
+            return Regex.Match(Get("/ListPage.aspx"), ">" + Regex.Escape(title) + @"</a> \(\d+ items, id ([0-9a-f-]{36})").Groups[1].Value;
         }
 
         /// <summary>Posts the page's form back as a browser does: its fields, the changes (name ends, values) and the control that posts.</summary>

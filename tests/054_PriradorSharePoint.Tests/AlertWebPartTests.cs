@@ -25,7 +25,7 @@ namespace Prirador.SharePoint.Alert.Tests
             Assert.DoesNotContain("Feature_Not_Activated", page);
             page = HostSite.Post(WebPartPage, page, "$lbCreate");
             page = HostSite.Post(WebPartPage, page, "$MessageLink", "$txtTitle", "Task alert", "$rbList", "0");
-            page = HostSite.Post(WebPartPage, page, "$lbSave", "$txtSubject", "Task changed", "$ftbEditor", "A task changed.");
+            page = HostSite.Post(WebPartPage, page, "$lbSave", "$txtSubject", "Task changed: {Title}", "$ftbEditor", "A task changed.");
             Assert.DoesNotContain("$txtTitle", page);
             Assert.Single(Regex.Matches(page, "<td>Task alert "));
         }
@@ -65,7 +65,7 @@ namespace Prirador.SharePoint.Alert.Tests
                 "$ddCommunications", HostSite.Option(page, "$ddCommunications", "Job sink"));
             page = HostSite.Post(WebPartPage, page, "$ddRecipType", "$ddRecipType", "2");
             page = HostSite.Post(WebPartPage, page, "$MessageLink", "$txtFixedList", "boss@example.test");
-            HostSite.Post(WebPartPage, page, "$lbSave", "$txtSubject", "Task changed", "$ftbEditor", "A task changed.");
+            HostSite.Post(WebPartPage, page, "$lbSave", "$txtSubject", "Task changed: {Title}", "$ftbEditor", "A task changed.");
             const string TaskForm = "/ListPage.aspx?list=Tasks&ID=1";
             HostSite.Post(TaskForm, HostSite.Get(TaskForm), null, "ItemId", "1", "F_Title", "Write the whole plan", "Save", "Save");
 
@@ -75,7 +75,7 @@ namespace Prirador.SharePoint.Alert.Tests
             Assert.Contains("Prirador_Alerts_Customizer_Job ran.", page);
             Assert.True(mail.Wait(TimeSpan.FromSeconds(20)));
             Assert.Contains("RCPT TO:<boss@example.test>", mail.Result);
-            Assert.Contains("Subject: Task changed", mail.Result);
+            Assert.Contains("Subject: Task changed: Write the whole plan", mail.Result);
         }
 
         [Fact]

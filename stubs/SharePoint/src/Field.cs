@@ -28,6 +28,11 @@ namespace Microsoft.SharePoint
         public static readonly Guid FileLeafRef = new Guid("8553196d-ec8d-4564-9861-3dbe931050c8");
         public static readonly Guid FileRef = new Guid("94f89715-e097-4e8b-ba79-ea02aa8b7adb");
         public static readonly Guid ContentTypeId = new Guid("03e45e84-1992-4d42-9116-26f756012634");
+        public static readonly Guid FSObjType = new Guid("30bb605f-5bae-48fe-b4e3-1f81d9772af9");
+        public static readonly Guid UniqueId = new Guid("4b7403de-8d94-43e8-9f0f-137a3e298126");
+        public static readonly Guid Edit = new Guid("503f1caa-358e-4918-9094-4a2cdc4bc034");
+        public static readonly Guid LinkTitle = new Guid("82642ec8-ef9b-478f-acf9-31f7d45fbc31");
+        public static readonly Guid DocIcon = new Guid("081c6e4c-5c14-4f20-b23e-1a71ceb6a67c");
     }
 
     public partial class SPField
@@ -85,7 +90,11 @@ namespace Microsoft.SharePoint
         public bool Contains(Guid id) { return this.Any(f => f.Id == id); }
         public SPField GetField(string name) { return this[name]; }
         public SPField GetFieldByInternalName(string name) { return TryGetFieldByStaticName(name) ?? throw new ArgumentException("Field '" + name + "' does not exist."); }
-        public SPField TryGetFieldByStaticName(string name) { return this.FirstOrDefault(f => string.Equals(f.InternalName, name, StringComparison.OrdinalIgnoreCase)); }
+        public SPField TryGetFieldByStaticName(string name)
+        {
+            return this.FirstOrDefault(f => string.Equals(f.InternalName, name, StringComparison.OrdinalIgnoreCase))
+                ?? this.FirstOrDefault(f => string.Equals(f.StaticName, name, StringComparison.OrdinalIgnoreCase));
+        }
 
         public string Add(string name, SPFieldType type, bool required)
         {
@@ -103,11 +112,14 @@ namespace Microsoft.SharePoint
             var x = XElement.Parse(schemaXml);
             var name = (string)x.Attribute("Name") ?? (string)x.Attribute("StaticName") ?? (string)x.Attribute("DisplayName");
             SPFieldType type;
-            if (!Enum.TryParse((string)x.Attribute("Type") ?? "Text", true, out type)) type = SPFieldType.Text;
-            var field = Create(type, name);
+            var typeName = (string)x.Attribute("Type") ?? "Text";
+            var field = Enum.TryParse(typeName, true, out type) ? Create(type, name) : CreateCustom(typeName, name) ?? Create(SPFieldType.Text, name);
+            if (field is SPFieldLookup) ((SPFieldLookup)field).AllowMultipleValues = string.Equals((string)x.Attribute("Mult"), "TRUE", StringComparison.OrdinalIgnoreCase);
             field.Title = (string)x.Attribute("DisplayName") ?? name;
+            field.StaticName = (string)x.Attribute("StaticName") ?? name;
             field.Required = string.Equals((string)x.Attribute("Required"), "TRUE", StringComparison.OrdinalIgnoreCase);
             field.Hidden = string.Equals((string)x.Attribute("Hidden"), "TRUE", StringComparison.OrdinalIgnoreCase);
+            field.ReadOnlyField = string.Equals((string)x.Attribute("ReadOnly"), "TRUE", StringComparison.OrdinalIgnoreCase);
             field.LookupList = (string)x.Attribute("List");
             field.LookupField = (string)x.Attribute("ShowField");
             field.SchemaXml = schemaXml;
@@ -120,6 +132,17 @@ namespace Microsoft.SharePoint
         }
 
         public void Delete(string name) { Remove(GetFieldByInternalName(name)); }
+
+        /// <summary>A registered custom field type (14\TEMPLATE\XML\fldtypes*.xml): its FieldTypeClass, made with (fields, type name, display name).</summary>
+        private SPField CreateCustom(string typeName, string name)
+        {
+            var folder = Utilities.SPUtility.GetGenericSetupPath(@"TEMPLATE\XML");
+            var fieldClass = !Directory.Exists(folder) ? null : Directory.GetFiles(folder, "fldtypes*.xml").SelectMany(f => XElement.Load(f).Elements("FieldType"))
+                .Where(t => t.Elements("Field").Any(f => (string)f.Attribute("Name") == "TypeName" && f.Value == typeName))
+                .SelectMany(t => t.Elements("Field").Where(f => (string)f.Attribute("Name") == "FieldTypeClass").Select(f => f.Value)).FirstOrDefault();
+            var fieldType = fieldClass == null ? null : Type.GetType(fieldClass, false);
+            return fieldType == null ? null : (SPField)Activator.CreateInstance(fieldType, this, typeName, name);
+        }
 
         /// <summary>Makes the typed field class of a field type (SPFieldText, SPFieldNumber ...) where this stand-in has one.</summary>
         private SPField Create(SPFieldType type, string name)
@@ -166,6 +189,8 @@ namespace Microsoft.SharePoint
     {
         internal SPFolder(SPList list, string name) { ParentList = list; Name = name; }
         public SPList ParentList { get; }
+        /// <summary>The web whose root folder this is (a folder in no list).</summary>
+        internal SPWeb PageWeb { get; set; }
         public string Name { get; set; }
         public Hashtable Properties { get; } = new Hashtable();
         public string Url { get { return ParentList.BaseType == SPBaseType.DocumentLibrary ? Name : "Lists/" + Name; } }
@@ -188,7 +213,7 @@ namespace Microsoft.SharePoint
         public string ServerRelativeUrl { get { return Item == null ? PageWeb.ServerRelativeUrl.TrimEnd('/') + "/" + PagePath : Item.ParentList.RootFolder.ServerRelativeUrl + "/" + Name; } }
         public byte[] OpenBinary() { return (byte[])content.Clone(); }
         public Stream OpenBinaryStream() { return new MemoryStream(content, false); }
-        public void SaveBinary(byte[] data) { content = (byte[])data.Clone(); Item.Update(); }
+        public void SaveBinary(byte[] data) { content = (byte[])data.Clone(); if (Item != null) Item.Update(); }
         public void Delete() { Item.Delete(); }
     }
 
@@ -209,9 +234,13 @@ namespace Microsoft.SharePoint
                 existing.SaveBinary(file);
                 return existing;
             }
+            if (folder.ParentList == null)
+            {
+                var page = new SPFile(null, name, (byte[])file.Clone()) { PageWeb = folder.PageWeb, PagePath = name };
+                folder.PageWeb.Pages.Add(page);
+                return page;
+            }
             var item = folder.ParentList.AddItem();
-            if (folder.ParentList.Fields.TryGetFieldByStaticName("FileLeafRef") == null)
-                folder.ParentList.Fields.Add(new SPField(folder.ParentList.Fields, SPFieldType.File, "FileLeafRef") { Id = SPBuiltInFieldId.FileLeafRef, Title = "Name" });
             item["FileLeafRef"] = name;
             item.File = new SPFile(item, name, (byte[])file.Clone());
             item.Update();
@@ -227,7 +256,7 @@ namespace Microsoft.SharePoint
 
         public SPFile this[string name] { get { return this.FirstOrDefault(f => string.Equals(f.Name, name, StringComparison.OrdinalIgnoreCase)) ?? throw new ArgumentException("File not found."); } }
 
-        public IEnumerator<SPFile> GetEnumerator() { return folder.ParentList.Items.Where(i => i.File != null).Select(i => i.File).GetEnumerator(); }
+        public IEnumerator<SPFile> GetEnumerator() { return (folder.ParentList == null ? folder.PageWeb.Pages : folder.ParentList.Items.Where(i => i.File != null).Select(i => i.File)).GetEnumerator(); }
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }
 }
