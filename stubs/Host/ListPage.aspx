@@ -1,1 +1,1 @@
-<%@ Page Language="C#" Inherits="SharePointHost.ListPage" %>
+<%@ Page Language="C#" Inherits="SharePointHost.ListPage" ValidateRequest="false" %>

@@ -38,6 +38,8 @@ namespace SharePointHost
                 // /_layouts, /_controltemplates, /_vti_bin and /_admin are links into 14\ (made by the build); images lie apart.
                 if (path.StartsWith("~/_layouts/images/", StringComparison.OrdinalIgnoreCase))
                     context.RewritePath("~/14/TEMPLATE/IMAGES/" + path.Substring(18), context.Request.PathInfo, context.Request.QueryString.ToString());
+                // SharePoint's own list settings and site settings pages (where the parts' settings pages return): plain pages of the host's.
+                if (Regex.IsMatch(path, @"^~/_layouts/(15/)?(listedit|settings)\.aspx$", RegexOptions.IgnoreCase)) context.RemapHandler(new SettingsPage());
                 // The HTTP handlers that the features registered in web.config (path wildcards such as *.cxml), as IIS would map them.
                 foreach (XmlElement handler in HostRuntime.Site.WebApplication.WebConfig.SelectNodes("configuration/system.web/httpHandlers/add"))
                 {
@@ -46,6 +48,14 @@ namespace SharePointHost
                     context.RemapHandler((IHttpHandler)Activator.CreateInstance(type));
                     break;
                 }
+            };
+            // A redirect to an application-relative URL (~/...) reaches the browser resolved, as ASP.NET resolves it (Mono's
+            // Response.Redirect leaves it as it is when its query holds a colon).
+            application.EndRequest += (sender, e) =>
+            {
+                var response = ((HttpApplication)sender).Context.Response;
+                if (response.RedirectLocation != null && response.RedirectLocation.StartsWith("~/"))
+                    response.RedirectLocation = VirtualPathUtility.ToAbsolute("~/") + response.RedirectLocation.Substring(2);
             };
         }
 

@@ -17,9 +17,11 @@ namespace SharePointHost
         public static void Main(string[] args)
         {
             var root = Path.GetFullPath(args.Length > 0 ? args[0] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ".."));
-            var url = args.Length > 1 ? args[1] : HostModule.Url;
+            // The addresses are the application's settings (web.config's Host.Url and Host.AdminUrl), not this program's.
+            var settings = System.Xml.Linq.XElement.Load(Path.Combine(root, "web.config")).Element("appSettings").Elements("add").ToDictionary(a => (string)a.Attribute("key"), a => (string)a.Attribute("value"));
+            var url = args.Length > 1 ? args[1] : settings["Host.Url"];
             // Central Administration's address: the setting's, unless the caller names the address (a test's own port).
-            var adminUrl = args.Length > 2 ? args[2] : args.Length > 1 ? null : HostModule.AdminUrl;
+            var adminUrl = args.Length > 2 ? args[2] : args.Length > 1 ? null : settings["Host.AdminUrl"];
             LicenseServer.RefusingLicenseServer.Start();
             // The weather stand-in runs beside the host's own start; a test that needs it starts it in its process.
             if (args.Length < 2) WeatherServer.WeatherServices.Start();
@@ -101,6 +103,8 @@ namespace SharePointHost
         public override string GetHttpVersion() { return exchange.Protocol; }
         public override string GetRemoteAddress() { return exchange.RemoteAddress; }
         public override int GetLocalPort() { return exchange.LocalPort; }
+        /// <summary>HttpListener frames the body itself: as behind a CGI gateway, ASP.NET then writes no chunks of its own on Flush.</summary>
+        public override string GetServerVariable(string name) { return name == "GATEWAY_INTERFACE" ? "CGI/1.1" : base.GetServerVariable(name); }
         public override byte[] GetPreloadedEntityBody() { return exchange.Body; }
         public override bool IsEntireEntityBodyIsPreloaded() { return true; }
 

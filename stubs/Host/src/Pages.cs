@@ -93,9 +93,19 @@ namespace SharePointHost
             webPart = (WebPart)Activator.CreateInstance(Type.GetType(typeName, true));
             webPart.ID = "WebPart1";
             Restore(typeName);
-            // The page's web parts, as SharePoint keeps them (handlers such as a viewer's data find the part by page and ID).
-            if (webPart is Microsoft.SharePoint.WebPartPages.WebPart)
-                SPContext.Current.Web.GetLimitedWebPartManager(Request.Path, System.Web.UI.WebControls.WebParts.PersonalizationScope.Shared).AddWebPart(webPart, "", 0);
+            // The page's web parts, as SharePoint keeps them (handlers such as a viewer's data find the part by page and ID,
+            // and may save its settings there): the part shown takes what the page keeps for it, and stands in its place.
+            var manager = SPContext.Current.Web.GetLimitedWebPartManager(Request.Path, System.Web.UI.WebControls.WebParts.PersonalizationScope.Shared);
+            var kept = manager.WebParts[webPart.ID];
+            if (kept != null && kept.GetType() == webPart.GetType())
+                foreach (var property in Personalizable(webPart.GetType()))
+                    property.SetValue(webPart, property.GetValue(kept));
+            if (webPart is Microsoft.SharePoint.WebPartPages.WebPart) manager.AddWebPart(webPart, "", 0);
+            else
+            {
+                if (kept != null) manager.DeleteWebPart(kept);
+                manager.SaveChanges(webPart);
+            }
             form.Controls.Add(new LiteralControl("<div class='ms-WPBody' style='border:1px solid #ccc;padding:4px'>"));
             form.Controls.Add(new PartFrame(webPart));
             form.Controls.Add(new LiteralControl("</div>"));
@@ -459,6 +469,22 @@ namespace SharePointHost
             // Done, the page redirects and its form is not rendered (as SharePoint's forms end the response after saving).
             try { action(); Response.Redirect(Request.RawUrl, false); Form.Visible = false; }
             catch (Exception ex) { error.Text = HttpUtility.HtmlEncode((ex.InnerException ?? ex).Message); Console.Error.WriteLine(ex); }
+        }
+    }
+
+    /// <summary>SharePoint's list settings page (listedit.aspx?List=) and site settings page (settings.aspx): the list or site, and links on.</summary>
+    public class SettingsPage : IHttpHandler
+    {
+        public bool IsReusable { get { return true; } }
+
+        public void ProcessRequest(HttpContext context)
+        {
+            var list = SPContext.Current.List;
+            context.Response.ContentType = "text/html";
+            context.Response.Write("<html><head><title>Settings</title></head><body><p><a href='/Default.aspx'>Home</a></p>");
+            context.Response.Write(list == null ? "<h1>Site settings</h1><p><a href='/ListPage.aspx'>Lists</a> | <a href='/JobsPage.aspx'>Timer jobs</a></p>"
+                : string.Format("<h1>List settings: {0}</h1><p><a href='/ListPage.aspx?list={1}'>{0}</a></p>", HttpUtility.HtmlEncode(list.Title), HttpUtility.UrlEncode(list.Title)));
+            context.Response.Write("</body></html>");
         }
     }
 
