@@ -125,7 +125,7 @@ namespace Prirador.SharePoint.Cross_SiteLookupSelector.Tests
         public void RegistrationReceiverRegistersTheProduct()
         {
             HostRuntime.Start(HostRoot, "http://127.0.0.1:8080");
-            Assert.Contains(HostRuntime.Features, f => f.ReceiverType.Name == "CrossSiteLookupRegEventReceiver");
+            Assert.Contains(HostRuntime.Features, f => f.ReceiverType?.Name == "CrossSiteLookupRegEventReceiver");
             var products = new Prirador.Licensing.Registration.ProductRegistration().GetProductsFromFarm();
             Assert.Contains(products, p => p.Name == "Prirador Cross-Site Lookup Selector");
         }

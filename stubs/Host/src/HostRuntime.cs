@@ -104,7 +104,7 @@ namespace SharePointHost
         }
 
         /// <summary>
-        /// Each Feature.xml under 14\TEMPLATE\FEATURES whose receiver is loaded is a feature, with its Id, Scope and
+        /// Each Feature.xml under 14\TEMPLATE\FEATURES whose receiver is loaded (or that names none) is a feature, with its Id, Scope and
         /// folder, as in SharePoint. A part's receiver that no Feature.xml names is a site-scoped feature of its own;
         /// a shared library's receiver is installed only through the parts' Feature.xml files.
         /// </summary>
@@ -118,10 +118,11 @@ namespace SharePointHost
                 {
                     var xml = XElement.Load(file);
                     var receiver = receivers.FirstOrDefault(t => t.FullName == (string)xml.Attribute("ReceiverClass"));
-                    if (receiver == null) continue;
-                    named.Add(receiver);
+                    // A feature without a receiver is one as well (its elements alone); one whose receiver is not loaded is not joined.
+                    if (receiver == null && xml.Attribute("ReceiverClass") != null) continue;
+                    if (receiver != null) named.Add(receiver);
                     if ((string)xml.Attribute("AutoActivateInCentralAdmin") == "TRUE") AdminFeatures.Add(new Guid((string)xml.Attribute("Id")));
-                    yield return new SPFeatureDefinition(new Guid((string)xml.Attribute("Id")), (string)xml.Attribute("Title") ?? receiver.FullName,
+                    yield return new SPFeatureDefinition(new Guid((string)xml.Attribute("Id")), (string)xml.Attribute("Title") ?? receiver?.FullName ?? Path.GetFileName(Path.GetDirectoryName(file)),
                         (SPFeatureScope)Enum.Parse(typeof(SPFeatureScope), (string)xml.Attribute("Scope") ?? "Site"), receiver) { RootDirectory = Path.GetDirectoryName(file) };
                 }
             foreach (var type in receivers.Where(t => !named.Contains(t) && char.IsDigit(t.Assembly.GetName().Name[0])))

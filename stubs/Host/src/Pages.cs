@@ -27,7 +27,7 @@ namespace SharePointHost
             foreach (var part in HostRuntime.Parts.OrderBy(p => p.GetName().Name))
             {
                 writer.Write("<h2>{0}</h2><ul>", HttpUtility.HtmlEncode(part.GetName().Name));
-                foreach (var feature in HostRuntime.Features.Where(f => f.ReceiverType.Assembly == part))
+                foreach (var feature in HostRuntime.Features.Where(f => f.ReceiverType != null && f.ReceiverType.Assembly == part))
                     writer.Write("<li>Feature {0}: {1}</li>", HttpUtility.HtmlEncode(feature.DisplayName),
                         HostRuntime.IsActivated(feature) ? "activated" : "not activated");
                 foreach (var type in HostRuntime.TypesOf<WebPart>(part))
@@ -40,6 +40,10 @@ namespace SharePointHost
                     writer.Write("<li>{0} <a href='{1}'>{2}</a></li>", link.Key, link.Key == "Control" ? "ControlPage.aspx?path=" + HttpUtility.UrlEncode(link.Value) : HttpUtility.HtmlEncode(link.Value), HttpUtility.HtmlEncode(link.Value));
                 writer.Write("</ul>");
             }
+            writer.Write("<h2>Features without a receiver</h2><ul>");
+            foreach (var feature in HostRuntime.Features.Where(f => f.ReceiverType == null))
+                writer.Write("<li>Feature {0}: {1}</li>", HttpUtility.HtmlEncode(feature.DisplayName), HostRuntime.IsActivated(feature) ? "activated" : "not activated");
+            writer.Write("</ul>");
             writer.Write("<p><a href='ListPage.aspx'>Lists</a> | <a href='JobsPage.aspx'>Timer jobs</a></p></body></html>");
         }
     }
@@ -114,6 +118,10 @@ namespace SharePointHost
             foreach (var editor in EditorsOf(webPart))
             {
                 editors.Add(editor);
+                // SharePoint's tool pane heads each tool part with its title, unless its chrome is none.
+                var title = editor.GetType().GetProperty("Title")?.GetValue(editor) as string;
+                if (!string.IsNullOrEmpty(title) && !Equals(editor.GetType().GetProperty("ChromeType")?.GetValue(editor), System.Web.UI.WebControls.WebParts.PartChromeType.None))
+                    form.Controls.Add(new LiteralControl("<h4>" + HttpUtility.HtmlEncode(title) + "</h4>"));
                 form.Controls.Add(editor);
                 Invoke(editor, "EnsureChildControls", BindingFlags.NonPublic);
             }
