@@ -24,6 +24,14 @@ namespace SharePointHost
                 ((IHttpModule)Activator.CreateInstance(Type.GetType(type.Value, true))).Init(application);
             application.BeginRequest += (sender, e) =>
             {
+                // A module that ended the response (Response.End) within its own catch: .NET raises the abort again at the catch's
+                // end, Mono not always, and its pipeline would go on past the module. The pending abort ends the request here.
+                if ((System.Threading.Thread.CurrentThread.ThreadState & System.Threading.ThreadState.AbortRequested) != 0)
+                {
+                    System.Threading.Thread.ResetAbort();
+                    ((HttpApplication)sender).CompleteRequest();
+                    return;
+                }
                 var context = ((HttpApplication)sender).Context;
                 var site = context.Request.Url.Port == new Uri(AdminUrl).Port ? HostRuntime.AdminSite : HostRuntime.Site;
                 SPContext.Current = new SPContext(site, site.RootWeb);
