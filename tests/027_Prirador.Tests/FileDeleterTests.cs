@@ -165,6 +165,11 @@ namespace Prirador.SharePoint.FileDeleter.Tests
             var page = HostSite.Get(Layouts + "FileDeleterSettings.aspx?listId=" + listId);
             Assert.Contains("Enable the filter", page);
             Assert.Contains("txbLimitView", page);
+            // Save returns to SharePoint's list settings page of the list.
+            var saved = HostSite.Post(Layouts + "FileDeleterSettings.aspx?listId=" + listId, page, null, "txbLimitView", "7", "btnSave", "Save");
+            var location = new Uri(Regex.Match(saved, "Object moved to <a href=\"([^\"]+)\"").Groups[1].Value);
+            Assert.Equal("/_layouts/15/listedit.aspx", location.AbsolutePath);
+            Assert.Contains("<h1>List settings: Sales</h1>", HostSite.Get(location.PathAndQuery));
         }
 
         [Fact]

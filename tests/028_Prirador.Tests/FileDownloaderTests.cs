@@ -223,8 +223,9 @@ namespace Prirador.SharePoint.FileDownloader.Tests
         public void SpfxLicenceCheckAnswersTheExpiredNotice()
         {
             var answer = HostSite.Get("/_layouts/15/Prirador.SharePoint.FileDownloader/Api/Spfx.ashx?action=checklicense");
-            // The host passes a flushed response's chunk framing into the body (ResponseJson flushes): hence Contains.
-            Assert.Contains("{\"Status\":false,\"Message\":\"Your License of Prirador Bulk File Download is expired.", answer);
+            // The handler flushes its answer (ResponseJson): the body is the JSON alone, with no chunk framing in it.
+            Assert.StartsWith("{\"Status\":false,\"Message\":\"Your License of Prirador Bulk File Download is expired.", answer);
+            Assert.EndsWith("}", answer);
         }
 
         [Fact]
@@ -235,7 +236,7 @@ namespace Prirador.SharePoint.FileDownloader.Tests
             var request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(HostSite.Url + "/_layouts/15/Prirador.SharePoint.FileDownloader/Downloader.aspx?" + query);
             request.AllowAutoRedirect = false;
             using (var response = (System.Net.HttpWebResponse)request.GetResponse())
-                Assert.Contains("/_layouts/15/Prirador.SharePoint.FileDownloader/FileDownloader.aspx?list=", response.Headers["Location"]);
+                Assert.StartsWith("/_layouts/15/Prirador.SharePoint.FileDownloader/FileDownloader.aspx?list=", response.Headers["Location"]);
             var page = HostSite.Get("/_layouts/15/Prirador.SharePoint.FileDownloader/FileDownloader.aspx?" + query);
             Assert.Contains("Your License of Prirador Bulk File Download Web Part is expired.", page);
         }

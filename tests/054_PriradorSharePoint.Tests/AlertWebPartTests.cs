@@ -1,5 +1,5 @@
 using System;
-using System.Net;
+using System.Text.RegularExpressions;
 using Prirador.Tests.Common;
 using Xunit;
 
@@ -47,9 +47,9 @@ namespace Prirador.SharePoint.Alert.Tests
         public void AlertSettingsPageKeepsTheAdAccount()
         {
             const string Page = "/_layouts/Prirador.Alert/AlertSettings.aspx";
-            // Saving redirects to SharePoint's settings page, which the host does not have.
-            try { HostSite.Post(Page, HostSite.Get(Page), null, "uxADDomain", "HOST", "uxADUser", "alerts", "uxADPassword", "secret", "btnSubmit", "OK"); }
-            catch (WebException) { }
+            // OK saves and returns to SharePoint's site settings page.
+            var saved = HostSite.Post(Page, HostSite.Get(Page), null, "uxADDomain", "HOST", "uxADUser", "alerts", "uxADPassword", "secret", "btnSubmit", "OK");
+            Assert.Contains("<h1>Site settings</h1>", HostSite.Get(Regex.Match(saved, "Object moved to <a href=\"([^\"]+)\"").Groups[1].Value));
             var page = HostSite.Get(Page);
             Assert.Contains("value=\"HOST\"", page);
             Assert.Contains("value=\"alerts\"", page);

@@ -21,6 +21,9 @@ namespace Prirador.Tests.Common
     {
         private static string url, address;
 
+        /// <summary>Central Administration's address, served beside the site (web.config's Host.AdminUrl points there).</summary>
+        public static string AdminUrl { get; private set; }
+
         public static readonly string Root = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "HostSite");
 
         public static string Url { get { lock (typeof(HostSite)) return url ?? (url = Start()); } }
@@ -57,6 +60,12 @@ namespace Prirador.Tests.Common
             listener.Start();
             address = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
+            listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            AdminUrl = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            var config = Path.Combine(root, "web.config");
+            File.WriteAllText(config, File.ReadAllText(config).Replace("http://127.0.0.1:8081", AdminUrl));
             SetUp(root, address);
             return root;
         }
@@ -66,7 +75,7 @@ namespace Prirador.Tests.Common
             var root = Prepare();
             // The refusing licence server's fixed port may be held by another host on this machine (it refuses as well).
             try { LicenseServer.RefusingLicenseServer.Start(); } catch (SocketException) { }
-            new Thread(() => HostServer.Main(new[] { root, address })) { IsBackground = true }.Start();
+            new Thread(() => HostServer.Main(new[] { root, address, AdminUrl })) { IsBackground = true }.Start();
             for (var i = 0; ; i++)
                 try { new WebClient().DownloadString(address + "/"); return address; }
                 catch (WebException) { if (i == 120) throw; Thread.Sleep(1000); }
@@ -79,7 +88,10 @@ namespace Prirador.Tests.Common
                 Copy(file, Path.Combine(target, file.Substring(source.TrimEnd(Path.DirectorySeparatorChar).Length + 1)));
         }
 
-        public static string Get(string path) { return new WebClient { Encoding = Encoding.UTF8 }.DownloadString(Url + path); }
+        /// <summary>A page of the site (path) or at an address (Central Administration's).</summary>
+        public static string Get(string path) { return new WebClient { Encoding = Encoding.UTF8 }.DownloadString(Address(path)); }
+
+        private static string Address(string path) { return path.StartsWith("http") ? path : Url + path; }
 
         /// <summary>Calls a script service method with a JSON body, as the pages' scripts do (a fault answers with its body).</summary>
         public static string PostJson(string path, string json, string cookie = null)
@@ -125,7 +137,7 @@ namespace Prirador.Tests.Common
             }
             form["__EVENTTARGET"] = eventTarget == null ? "" : Name(page, eventTarget);
             for (var i = 0; i < changes.Length; i += 2) form[Name(page, changes[i])] = changes[i + 1];
-            return Encoding.UTF8.GetString(new Client().UploadValues(Url + path, form));
+            return Encoding.UTF8.GetString(new Client().UploadValues(Address(path), form));
         }
 
         /// <summary>Set by a test's SetUp that points the farm's site at this host (in web.config): the pages' redirects are then followed.</summary>
