@@ -47,6 +47,14 @@ namespace Prirador.SharePoint.TaggingFeature.Tests
             // The column editor's other choice: a new tag list, made for the new column.
             HostSite.Post(column, HostSite.Get(column), null, "ColumnName", "Size tags", "TagsListSource", "CreateNewListRadioButton", "TagsListNameTextBoxR2", "Sizes", "AddColumn", "OK");
             Assert.Contains(">Sizes</a>", HostSite.Get("/ListPage.aspx"));
+
+            // Deleting on the list page fires the delete receivers: a deleted tag leaves the items that had it (CleanTagInstances),
+            // a deleted item takes its references from its tags, and a tag left with none goes (TagsDeleteReceiver).
+            const string colors = "/ListPage.aspx?list=Colors", documents = "/ListPage.aspx?list=Documents+to+tag";
+            HostSite.Post(colors, HostSite.Get(colors), null, "Delete2", "Delete");
+            Assert.DoesNotContain("blue", HostSite.Get(documents));
+            HostSite.Post(documents, HostSite.Get(documents), null, "Delete2", "Delete");
+            Assert.DoesNotContain(">red<", HostSite.Get(colors));
         }
     }
 }

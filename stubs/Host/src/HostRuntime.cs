@@ -50,6 +50,9 @@ namespace SharePointHost
             var admin = new SPAdministrationWebApplication(new Uri(adminUrl));
             AdminSite = admin.Sites.Add(adminUrl, "SHAREPOINT\\system", "");
             Seed.Load(Path.Combine(rootPath, "App_Data", "seed.xml"), Site);
+            // The web part page is a page of the site, as a SharePoint page holding parts is (SPWeb.GetFile finds it).
+            var webPartPage = Path.Combine(rootPath, "WebPartPage.aspx");
+            if (File.Exists(webPartPage)) Site.RootWeb.RootFolder.Files.Add("WebPartPage.aspx", File.ReadAllBytes(webPartPage), true);
             Parts = LoadParts(System.Web.HttpRuntime.AppDomainAppId != null ? System.Web.HttpRuntime.BinDirectory : AppDomain.CurrentDomain.BaseDirectory);
             foreach (var definition in FindFeatures())
             {

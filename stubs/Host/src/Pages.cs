@@ -318,12 +318,15 @@ namespace SharePointHost
             form.Controls.Add(error);
             var table = new Table { BorderWidth = 1 };
             var header = new TableRow();
+            header.Cells.Add(new TableHeaderCell());
             header.Cells.Add(new TableHeaderCell { Text = "ID" });
             foreach (var f in fields) header.Cells.Add(new TableHeaderCell { Text = HttpUtility.HtmlEncode(f.Title) });
             table.Rows.Add(header);
             foreach (var item in list.Items)
             {
                 var row = new TableRow();
+                // SharePoint's item check box, whose checked ones are the view's selection (SP.ListOperation.Selection).
+                row.Cells.Add(new TableCell { Text = string.Format("<input type='checkbox' class='s4-itm-cbx' value='{0}' />", item.ID) });
                 row.Cells.Add(new TableCell { Text = item.ID.ToString() });
                 foreach (var f in fields) row.Cells.Add(new TableCell { Text = HttpUtility.HtmlEncode(Convert.ToString(item[f.InternalName])) });
                 var delete = new Button { ID = "Delete" + item.ID, Text = "Delete", CommandArgument = item.ID.ToString() };
