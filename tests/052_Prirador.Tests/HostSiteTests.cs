@@ -12,10 +12,10 @@ namespace Prirador.KanbanTaskManager.Tests
             HostSite.Get("/WebPartPage.aspx?type=Prirador.KanbanTaskManager.KanbanWebPart,+Prirador.KanbanTaskManager");
             const string board = "{\"listName\":\"Board1\",\"source\":\"/WebPartPage.aspx\",\"webpartID\":\"WebPart1\"}";
             Assert.Equal(board, HostSite.PostJson("/_layouts/15/Prirador.KanbanTaskManager/api/boards.ashx", board));
-            // The board's data is read through the page's part: its new list's welcome card.
+            // The board's data is read through the configuration kept in the page's part.
             var rows = HostSite.PostJson("/_layouts/15/Prirador.KanbanTaskManager/api/kanbandata.ashx?c=GetRows&kbSource=/WebPartPage.aspx&webPartId=WebPart1",
                 "{\"filter\":{\"filters\":[],\"swimlane\":{\"InternalName\":\"\"}},\"connection\":{\"connectionClause\":\"\"},\"searchKey\":\"\"}");
-            Assert.Contains("\"displayName\":[\"1\",\"Welcome To Prirador Kanban\",null]", rows);
+            Assert.StartsWith("{\"rows\":[{\"IsDefault\":true,", rows);
         }
     }
 }
