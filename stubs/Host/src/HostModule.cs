@@ -24,6 +24,14 @@ namespace SharePointHost
                 ((IHttpModule)Activator.CreateInstance(Type.GetType(type.Value, true))).Init(application);
             application.BeginRequest += (sender, e) =>
             {
+                // A module that ended the response (Response.End) within its own catch: .NET raises the abort again at the catch's
+                // end, Mono not always, and its pipeline would go on past the module. The pending abort ends the request here.
+                if ((System.Threading.Thread.CurrentThread.ThreadState & System.Threading.ThreadState.AbortRequested) != 0)
+                {
+                    System.Threading.Thread.ResetAbort();
+                    ((HttpApplication)sender).CompleteRequest();
+                    return;
+                }
                 var context = ((HttpApplication)sender).Context;
                 var site = context.Request.Url.Port == new Uri(AdminUrl).Port ? HostRuntime.AdminSite : HostRuntime.Site;
                 SPContext.Current = new SPContext(site, site.RootWeb);
@@ -38,6 +46,8 @@ namespace SharePointHost
                 // /_layouts, /_controltemplates, /_vti_bin and /_admin are links into 14\ (made by the build); images lie apart.
                 if (path.StartsWith("~/_layouts/images/", StringComparison.OrdinalIgnoreCase))
                     context.RewritePath("~/14/TEMPLATE/IMAGES/" + path.Substring(18), context.Request.PathInfo, context.Request.QueryString.ToString());
+                // SharePoint's own list settings and site settings pages (where the parts' settings pages return): plain pages of the host's.
+                if (Regex.IsMatch(path, @"^~/_layouts/(15/)?(listedit|settings)\.aspx$", RegexOptions.IgnoreCase)) context.RemapHandler(new SettingsPage());
                 // The HTTP handlers that the features registered in web.config (path wildcards such as *.cxml), as IIS would map them.
                 foreach (XmlElement handler in HostRuntime.Site.WebApplication.WebConfig.SelectNodes("configuration/system.web/httpHandlers/add"))
                 {
@@ -46,6 +56,14 @@ namespace SharePointHost
                     context.RemapHandler((IHttpHandler)Activator.CreateInstance(type));
                     break;
                 }
+            };
+            // A redirect to an application-relative URL (~/...) reaches the browser resolved, as ASP.NET resolves it (Mono's
+            // Response.Redirect leaves it as it is when its query holds a colon).
+            application.EndRequest += (sender, e) =>
+            {
+                var response = ((HttpApplication)sender).Context.Response;
+                if (response.RedirectLocation != null && response.RedirectLocation.StartsWith("~/"))
+                    response.RedirectLocation = VirtualPathUtility.ToAbsolute("~/") + response.RedirectLocation.Substring(2);
             };
         }
 

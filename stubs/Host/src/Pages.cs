@@ -27,7 +27,7 @@ namespace SharePointHost
             foreach (var part in HostRuntime.Parts.OrderBy(p => p.GetName().Name))
             {
                 writer.Write("<h2>{0}</h2><ul>", HttpUtility.HtmlEncode(part.GetName().Name));
-                foreach (var feature in HostRuntime.Features.Where(f => f.ReceiverType.Assembly == part))
+                foreach (var feature in HostRuntime.Features.Where(f => f.ReceiverType != null && f.ReceiverType.Assembly == part))
                     writer.Write("<li>Feature {0}: {1}</li>", HttpUtility.HtmlEncode(feature.DisplayName),
                         HostRuntime.IsActivated(feature) ? "activated" : "not activated");
                 foreach (var type in HostRuntime.TypesOf<WebPart>(part))
@@ -40,6 +40,10 @@ namespace SharePointHost
                     writer.Write("<li>{0} <a href='{1}'>{2}</a></li>", link.Key, link.Key == "Control" ? "ControlPage.aspx?path=" + HttpUtility.UrlEncode(link.Value) : HttpUtility.HtmlEncode(link.Value), HttpUtility.HtmlEncode(link.Value));
                 writer.Write("</ul>");
             }
+            writer.Write("<h2>Features without a receiver</h2><ul>");
+            foreach (var feature in HostRuntime.Features.Where(f => f.ReceiverType == null))
+                writer.Write("<li>Feature {0}: {1}</li>", HttpUtility.HtmlEncode(feature.DisplayName), HostRuntime.IsActivated(feature) ? "activated" : "not activated");
+            writer.Write("</ul>");
             writer.Write("<p><a href='ListPage.aspx'>Lists</a> | <a href='JobsPage.aspx'>Timer jobs</a></p></body></html>");
         }
     }
@@ -93,9 +97,19 @@ namespace SharePointHost
             webPart = (WebPart)Activator.CreateInstance(Type.GetType(typeName, true));
             webPart.ID = "WebPart1";
             Restore(typeName);
-            // The page's web parts, as SharePoint keeps them (handlers such as a viewer's data find the part by page and ID).
-            if (webPart is Microsoft.SharePoint.WebPartPages.WebPart)
-                SPContext.Current.Web.GetLimitedWebPartManager(Request.Path, System.Web.UI.WebControls.WebParts.PersonalizationScope.Shared).AddWebPart(webPart, "", 0);
+            // The page's web parts, as SharePoint keeps them (handlers such as a viewer's data find the part by page and ID,
+            // and may save its settings there): the part shown takes what the page keeps for it, and stands in its place.
+            var manager = SPContext.Current.Web.GetLimitedWebPartManager(Request.Path, System.Web.UI.WebControls.WebParts.PersonalizationScope.Shared);
+            var kept = manager.WebParts[webPart.ID];
+            if (kept != null && kept.GetType() == webPart.GetType())
+                foreach (var property in Personalizable(webPart.GetType()))
+                    property.SetValue(webPart, property.GetValue(kept));
+            if (webPart is Microsoft.SharePoint.WebPartPages.WebPart) manager.AddWebPart(webPart, "", 0);
+            else
+            {
+                if (kept != null) manager.DeleteWebPart(kept);
+                manager.SaveChanges(webPart);
+            }
             form.Controls.Add(new LiteralControl("<div class='ms-WPBody' style='border:1px solid #ccc;padding:4px'>"));
             form.Controls.Add(new PartFrame(webPart));
             form.Controls.Add(new LiteralControl("</div>"));
@@ -104,6 +118,10 @@ namespace SharePointHost
             foreach (var editor in EditorsOf(webPart))
             {
                 editors.Add(editor);
+                // SharePoint's tool pane heads each tool part with its title, unless its chrome is none.
+                var title = editor.GetType().GetProperty("Title")?.GetValue(editor) as string;
+                if (!string.IsNullOrEmpty(title) && !Equals(editor.GetType().GetProperty("ChromeType")?.GetValue(editor), System.Web.UI.WebControls.WebParts.PartChromeType.None))
+                    form.Controls.Add(new LiteralControl("<h4>" + HttpUtility.HtmlEncode(title) + "</h4>"));
                 form.Controls.Add(editor);
                 Invoke(editor, "EnsureChildControls", BindingFlags.NonPublic);
             }
@@ -300,12 +318,15 @@ namespace SharePointHost
             form.Controls.Add(error);
             var table = new Table { BorderWidth = 1 };
             var header = new TableRow();
+            header.Cells.Add(new TableHeaderCell());
             header.Cells.Add(new TableHeaderCell { Text = "ID" });
             foreach (var f in fields) header.Cells.Add(new TableHeaderCell { Text = HttpUtility.HtmlEncode(f.Title) });
             table.Rows.Add(header);
             foreach (var item in list.Items)
             {
                 var row = new TableRow();
+                // SharePoint's item check box, whose checked ones are the view's selection (SP.ListOperation.Selection).
+                row.Cells.Add(new TableCell { Text = string.Format("<input type='checkbox' class='s4-itm-cbx' value='{0}' />", item.ID) });
                 row.Cells.Add(new TableCell { Text = item.ID.ToString() });
                 foreach (var f in fields) row.Cells.Add(new TableCell { Text = HttpUtility.HtmlEncode(Convert.ToString(item[f.InternalName])) });
                 var delete = new Button { ID = "Delete" + item.ID, Text = "Delete", CommandArgument = item.ID.ToString() };
@@ -459,6 +480,22 @@ namespace SharePointHost
             // Done, the page redirects and its form is not rendered (as SharePoint's forms end the response after saving).
             try { action(); Response.Redirect(Request.RawUrl, false); Form.Visible = false; }
             catch (Exception ex) { error.Text = HttpUtility.HtmlEncode((ex.InnerException ?? ex).Message); Console.Error.WriteLine(ex); }
+        }
+    }
+
+    /// <summary>SharePoint's list settings page (listedit.aspx?List=) and site settings page (settings.aspx): the list or site, and links on.</summary>
+    public class SettingsPage : IHttpHandler
+    {
+        public bool IsReusable { get { return true; } }
+
+        public void ProcessRequest(HttpContext context)
+        {
+            var list = SPContext.Current.List;
+            context.Response.ContentType = "text/html";
+            context.Response.Write("<html><head><title>Settings</title></head><body><p><a href='/Default.aspx'>Home</a></p>");
+            context.Response.Write(list == null ? "<h1>Site settings</h1><p><a href='/ListPage.aspx'>Lists</a> | <a href='/JobsPage.aspx'>Timer jobs</a></p>"
+                : string.Format("<h1>List settings: {0}</h1><p><a href='/ListPage.aspx?list={1}'>{0}</a></p>", HttpUtility.HtmlEncode(list.Title), HttpUtility.UrlEncode(list.Title)));
+            context.Response.Write("</body></html>");
         }
     }
 
