@@ -41,8 +41,6 @@ namespace Prirador.SharePoint.Calendar.Tests
             SPContext.Current = new SPContext(HostRuntime.Site, web);
             HttpContext.Current = new HttpContext(new HttpRequest("", PageUrl, query), new HttpResponse(new StringWriter()));
             var list = web.Lists[web.Lists.Add("Events", "", SPListTemplateType.Events)];
-            list.Fields.AddFieldAsXml("<Field Name='EventDate' DisplayName='Start Time' Type='DateTime' />");
-            list.Fields.AddFieldAsXml("<Field Name='EndDate' DisplayName='End Time' Type='DateTime' />");
             var item = list.AddItem();
             item["Title"] = "Board meeting";
             item["EventDate"] = EventDay.AddHours(10);

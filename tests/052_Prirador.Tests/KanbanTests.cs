@@ -39,11 +39,6 @@ namespace Prirador.KanbanTaskManager.Tests
             SPContext.Current = new SPContext(HostRuntime.Site, HostRuntime.Site.RootWeb);
             var web = HostRuntime.Site.RootWeb;
             var list = web.Lists[web.Lists.Add("Board Tasks", "", SPListTemplateType.Tasks)];
-            list.Fields.Add(new SPFieldChoice(list.Fields, "Status"));
-            list.Fields["Status"].Choices.AddRange(new[] { "Not Started", "In Progress", "Completed" });
-            list.Fields.Add(new SPFieldUser(list.Fields, "AssignedTo"));
-            list.Fields.Add(new SPFieldDateTime(list.Fields, "DueDate"));
-            list.Fields.Add(new SPFieldNumber(list.Fields, "Order") { Hidden = true }); // every SharePoint list has it
             list.Fields.Add(new SPFieldChoice(list.Fields, "KanbanProjects"));
             list.Fields["KanbanProjects"].Choices.Add("Internal project");
             web.SiteUsers.AddUser("HOST\\carol", "carol@localhost", "Carol", "");
@@ -232,7 +227,10 @@ namespace Prirador.KanbanTaskManager.Tests
             lists.SelectedValue = Tasks(web).ID.ToString();
             Call(editor, "DdlLists_SelectedIndexChanged", lists, EventArgs.Empty);
             Assert.Equal(Tasks(web).DefaultView.ID.ToString(), ((DropDownList)editor.FindControl("ddlViews")).SelectedValue);
-            Assert.Equal(3, view.Items.Count);
+            var fields = (DropDownList)editor.FindControl("ddlFields");
+            fields.SelectedValue = Tasks(web).Fields["Status"].Id.ToString(); // the task list's Status, beside its Priority
+            Call(editor, "DdlFields_SelectedIndexChanged", fields, EventArgs.Empty);
+            Assert.Equal(5, view.Items.Count);
             HttpContext.Current = null; // Mono's XmlSerializer reads web.config through a hosted context
             Assert.True((bool)Call(editor, "GetSetting"));
             Assert.Contains("In Progress", editor.Setting.ColumnConfig);

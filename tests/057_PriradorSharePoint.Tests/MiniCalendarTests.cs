@@ -42,9 +42,6 @@ namespace Prirador.SharePoint.MiniCalendar.Tests
             SPContext.Current = new SPContext(HostRuntime.Site, web);
             HttpContext.Current = new HttpContext(new HttpRequest("", PageUrl, "type=MiniCalendarWebPart"), new HttpResponse(new StringWriter()));
             var list = web.Lists[web.Lists.Add("Events", "", SPListTemplateType.Events)];
-            list.Fields.AddFieldAsXml("<Field Name='EventDate' DisplayName='Start Time' Type='DateTime' />");
-            list.Fields.AddFieldAsXml("<Field Name='EndDate' DisplayName='End Time' Type='DateTime' />");
-            list.Fields.AddFieldAsXml("<Field Name='Location' DisplayName='Location' Type='Text' />");
             var item = list.AddItem();
             item["Title"] = "Board meeting";
             item["EventDate"] = EventDay.AddHours(10);

@@ -37,17 +37,25 @@ namespace Microsoft.SharePoint
         {
             if (string.IsNullOrWhiteSpace(title)) throw new SPException("The list title cannot be blank.");
             var list = new SPList(web, title, templateType) { Description = description };
-            // A task list with timeline and hierarchy comes with its template's task columns.
-            if (templateType == SPListTemplateType.TasksWithTimelineAndHierarchy)
+            // A task list comes with its template's task columns.
+            if (templateType == SPListTemplateType.Tasks || templateType == SPListTemplateType.GanttTasks || templateType == SPListTemplateType.TasksWithTimelineAndHierarchy)
             {
                 list.Fields.AddFieldAsXml("<Field Type='Choice' Name='Priority' ID='{a8eb573e-9e11-481a-a8c9-1104a54b2fbd}'><CHOICES><CHOICE>(1) High</CHOICE><CHOICE>(2) Normal</CHOICE><CHOICE>(3) Low</CHOICE></CHOICES><Default>(2) Normal</Default></Field>");
-                list.Fields.AddFieldAsXml("<Field Type='Choice' Name='Status' DisplayName='Task Status' ID='{c15b34c3-ce7d-490a-b133-3f4de8801b76}'><CHOICES><CHOICE>Not Started</CHOICE><CHOICE>In Progress</CHOICE><CHOICE>Completed</CHOICE>"
+                list.Fields.AddFieldAsXml("<Field Type='Choice' Name='Status' DisplayName='" + (templateType == SPListTemplateType.TasksWithTimelineAndHierarchy ? "Task Status" : "Status") + "' ID='{c15b34c3-ce7d-490a-b133-3f4de8801b76}'><CHOICES><CHOICE>Not Started</CHOICE><CHOICE>In Progress</CHOICE><CHOICE>Completed</CHOICE>"
                     + "<CHOICE>Deferred</CHOICE><CHOICE>Waiting on someone else</CHOICE></CHOICES><Default>Not Started</Default></Field>");
                 foreach (var column in new[] { "AssignedTo:User:" + SPBuiltInFieldId.AssignedTo, "Body:Note:" + SPBuiltInFieldId.Body, "StartDate:DateTime:" + SPBuiltInFieldId.StartDate,
                     "DueDate:DateTime:" + SPBuiltInFieldId.TaskDueDate, "PercentComplete:Number:" + SPBuiltInFieldId.PercentComplete })
                     list.Fields.AddFieldAsXml(string.Format("<Field Name='{0}' Type='{1}' ID='{2}' />", column.Split(':')));
                 // The parent task of a subtask: a lookup to the list itself.
-                list.Fields.AddFieldAsXml("<Field Type='Lookup' Name='ParentID' DisplayName='Parent ID' ReadOnly='TRUE' List='" + list.ID.ToString("B") + "' ShowField='ID' ID='{fd447db5-3908-4b47-8f8c-a5895ed0aa6a}' />");
+                if (templateType == SPListTemplateType.TasksWithTimelineAndHierarchy)
+                    list.Fields.AddFieldAsXml("<Field Type='Lookup' Name='ParentID' DisplayName='Parent ID' ReadOnly='TRUE' List='" + list.ID.ToString("B") + "' ShowField='ID' ID='{fd447db5-3908-4b47-8f8c-a5895ed0aa6a}' />");
+            }
+            // A calendar comes with its events' start, end and location.
+            if (templateType == SPListTemplateType.Events)
+            {
+                list.Fields.AddFieldAsXml("<Field Name='EventDate' DisplayName='Start Time' Type='DateTime' ID='{64cd368d-2f95-4bfc-a1f9-8d4324ecb007}' />");
+                list.Fields.AddFieldAsXml("<Field Name='EndDate' DisplayName='End Time' Type='DateTime' ID='{2684f9f2-54be-429f-ba06-76754fc056bf}' />");
+                list.Fields.AddFieldAsXml("<Field Name='Location' DisplayName='Location' Type='Text' ID='{288f5f32-8462-4175-8f09-dd7ba29359a9}' />");
             }
             Add(list);
             list.AddFeatureReceivers(web.Features.Concat(web.Site.Features ?? Enumerable.Empty<SPFeature>()));
@@ -96,6 +104,7 @@ namespace Microsoft.SharePoint
             Fields.Add(new SPFieldComputed(Fields, "Edit") { Id = SPBuiltInFieldId.Edit, ReadOnlyField = true });
             Fields.Add(new SPFieldComputed(Fields, "LinkTitle") { Id = SPBuiltInFieldId.LinkTitle, Title = "Title", ReadOnlyField = true });
             Fields.Add(new SPFieldComputed(Fields, "DocIcon") { Id = SPBuiltInFieldId.DocIcon, Title = "Type", ReadOnlyField = true });
+            Fields.Add(new SPFieldNumber(Fields, "Order") { Hidden = true });
         }
 
         public SPWeb ParentWeb { get; }
