@@ -246,7 +246,7 @@ namespace Prirador.SharePoint.FileDownloader.Tests
         public void FastSearchServiceAnswersTheLibrarysMatchingItems()
         {
             // SiteUrl: the site collection as the host's farm names it.
-            var answer = HostSite.Get("/_layouts/Prirador.SharePoint.FileDownloader/FastSearchService.aspx?SiteUrl=http://127.0.0.1:8080&ListId=" + HostSite.ListId("Plans") + "&SearchQuery=review");
+            var answer = HostSite.Get("/_layouts/15/Prirador.SharePoint.FileDownloader/FastSearchService.aspx?SiteUrl=http://127.0.0.1:8080&ListId=" + HostSite.ListId("Plans") + "&SearchQuery=review");
             Assert.StartsWith("{\"priradorResponse\":{\"query\":\"review\",\"type\":\"library\",\"items\":[{\"name\":\"review.txt\",\"urlItem\":", answer);
             Assert.DoesNotContain("write.txt", answer);
             Assert.EndsWith("}],\"count\":\"1\"}}", answer);

@@ -68,6 +68,9 @@ protected override void OnLoad(EventArgs e)
             var applied = HostSite.Post(Part + "&edit=1", edit, null, "$Scope", "rbtnList", "$ddlList", list, "$tbxPageSize", "5", "Apply", "Apply");
             Assert.Equal(Regex.Matches(edit, "<option ").Count, Regex.Matches(applied, "<option ").Count);
             Assert.Contains("selected=\"selected\" value=\"" + list + "\"", applied);
+            // The configured part applied again (its settings changed once more) shows again too.
+            applied = HostSite.Post(Part + "&edit=1", applied, null, "$tbxPageSize", "10", "Apply", "Apply");
+            Assert.Contains("selected=\"selected\" value=\"" + list + "\"", applied);
             foreach (var page in new[] { HostSite.Get(Part), HostSite.Get(Part + "&edit=1") })
             {
                 Assert.Contains("Your License of Prirador Workflow Monitor is expired.", page);

@@ -46,6 +46,10 @@ namespace SharePointHost
                 // /_layouts, /_controltemplates, /_vti_bin and /_admin are links into 14\ (made by the build); images lie apart.
                 if (path.StartsWith("~/_layouts/images/", StringComparison.OrdinalIgnoreCase))
                     context.RewritePath("~/14/TEMPLATE/IMAGES/" + path.Substring(18), context.Request.PathInfo, context.Request.QueryString.ToString());
+                // SharePoint serves its hive's LAYOUTS at /_layouts/15/ too: a file of LAYOUTS that LAYOUTS\15 does not hold.
+                if (path.StartsWith("~/_layouts/15/", StringComparison.OrdinalIgnoreCase) && !System.IO.File.Exists(context.Server.MapPath(path))
+                    && System.IO.File.Exists(context.Server.MapPath("~/_layouts/" + path.Substring(14))))
+                    context.RewritePath("~/_layouts/" + path.Substring(14), context.Request.PathInfo, context.Request.QueryString.ToString());
                 // SharePoint's own list settings and site settings pages (where the parts' settings pages return): plain pages of the host's.
                 if (Regex.IsMatch(path, @"^~/_layouts/(15/)?(listedit|settings)\.aspx$", RegexOptions.IgnoreCase)) context.RemapHandler(new SettingsPage());
                 // The HTTP handlers that the features registered in web.config (path wildcards such as *.cxml), as IIS would map them.

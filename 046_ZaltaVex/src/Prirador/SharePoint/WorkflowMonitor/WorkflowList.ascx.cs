@@ -479,6 +479,7 @@ namespace Prirador.SharePoint.WorkflowMonitor
 
         internal void RefreshSource()
         {
+            if (this.wfSource == null) return; // unlicensed: OnLoad made no source (and no toolbar) to refresh
             this.wfSource.Refresh();
             this.gvWorkflows.PageSize = this.Config.PageSize;
             this.ShowWorkflows = false;
