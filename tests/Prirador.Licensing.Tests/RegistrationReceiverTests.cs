@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Prirador.EventHandlers.Features;
@@ -33,6 +34,32 @@ namespace Prirador.Licensing.Tests
 
             new PriradorRegReceiver().FeatureUninstalling(new SPFeatureReceiverProperties(feature, null));
             Assert.DoesNotContain("Prirador.SharePoint.BulkCheckIn.wsp", (string)SPFarm.Local.Properties["TORBEREL_LICENSED_PRODUCTS"]);
+        }
+
+        /// <summary>Registered anew, each part's product runs the licence check that its own Products.xml names, by reflection
+        /// (as in the host, whose bin holds every part).</summary>
+        [Fact]
+        public void EachPartsProductFindsTheLicenceCheckItNames()
+        {
+            StartHost();
+            AppDomain.CurrentDomain.AssemblyResolve += (sender, args) =>
+            {
+                var file = Path.Combine(HostRoot, "bin", new AssemblyName(args.Name).Name + ".dll");
+                return File.Exists(file) ? Assembly.LoadFrom(file) : null;
+            };
+            var log = new StringWriter();
+            var host = SPDiagnosticsService.Log;
+            SPDiagnosticsService.Log = log;
+            try
+            {
+                foreach (var products in Directory.GetFiles(Path.Combine(HostRoot, "14", "TEMPLATE", "FEATURES"), "Products.xml", SearchOption.AllDirectories).Select(File.ReadAllText))
+                {
+                    new ProductRegistration().RemoveProducts(products);
+                    new ProductRegistration().AddProducts(products);
+                }
+            }
+            finally { SPDiagnosticsService.Log = host; }
+            Assert.DoesNotContain("RegisterTrialLicenses failed", log.ToString());
         }
 
         [Fact]

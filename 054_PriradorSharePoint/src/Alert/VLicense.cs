@@ -13,6 +13,15 @@ namespace Prirador.SharePoint.Alert
     [LicenseProvider(typeof(SecureLicenseManager))]
     public class VLicense
     {
+        /// <summary>
+        /// The check the licence manager (051) runs by reflection when it registers the product
+        /// (its Products.xml names this class): the result only.
+        /// </summary>
+        public bool CheckLicense()
+        {
+            return GetLicenseDto().Validate;
+        }
+
         public LicenseDto GetLicenseDto()
         {
             var dto = new LicenseDto();

@@ -20,6 +20,15 @@ namespace Prirador.SharePoint.Cross_SiteLookupSelector
         readonly string ExpiredMessage = "Your License of {0} is expired.<br />Please visit <a href='http://www.product-vendor.example/' target='_blank' style='color:red;font-weight:bold;'>http://www.product-vendor.example/</a> for product support and purchasing information.";
 
         /// <summary>
+        /// The check the licence manager (051) runs by reflection when it registers the product
+        /// (its Products.xml names this class): the result only, no page touched.
+        /// </summary>
+        public bool CheckLicense()
+        {
+            return CheckLicense(null);
+        }
+
+        /// <summary>
         /// True for an activated, unlocked or trial licence (a trial with a notice of the time left);
         /// false with the expiry notice when there is none.
         /// </summary>

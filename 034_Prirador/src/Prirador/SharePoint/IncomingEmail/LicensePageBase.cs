@@ -21,6 +21,15 @@ namespace Prirador.SharePoint.IncomingEmail
             set { license = value; }
         }
 
+        /// <summary>
+        /// The check the licence manager (051) runs by reflection when it registers the product
+        /// (its Products.xml names this class): the result only, no page touched.
+        /// </summary>
+        public bool CheckLicense()
+        {
+            return CheckLicense(this, null, false);
+        }
+
         internal static bool CheckLicense(LicensePageBase lcb, PlaceHolder ph, bool withAdd)
         {
             if (lcb == null)

@@ -17,6 +17,23 @@ namespace Prirador.SharePoint.FormExtender
         private readonly string htmlTrial = "You are using Trial Version of {0}. It's valid within {1}. For more information please refer to <a style='color:red;font-weight:bold;' target='_blank' href='http://www.productvendor.example'>http://www.productvendor.example</a>.";
         private readonly string htmlWrong = "Your License of {0} is expired.<br />Please visit <a href='http://www.productvendor.example/' target='_blank' style='color:red;font-weight:bold;'>http://www.productvendor.example/</a> for product support and purchasing information.";
 
+        /// <summary>
+        /// The check the licence manager (051) runs by reflection when it registers the product
+        /// (its Products.xml names this class): the result only, no control touched.
+        /// </summary>
+        public bool CheckLicense()
+        {
+            try
+            {
+                return LicenseManager.Validate(typeof(VLicense), this) is SecureLicense;
+            }
+            catch (Exception ex)
+            {
+                Prirador.Licensing.Helpers.PriradorTraceProvider.WriteLicensingTrace(ex.Message);
+                return false;
+            }
+        }
+
         public bool CheckLicense(PriradorFormExtenderUserControl control, Literal message)
         {
             SecureLicense license = null;
