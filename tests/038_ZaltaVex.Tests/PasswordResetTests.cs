@@ -113,11 +113,13 @@ namespace Prirador.SharePoint.PasswordResetWebpart.Tests
                 var part = new PasswordResetWebpart
                 {
                     DomainNameText = directory, AccountNameText = "cn=admin,dc=example,dc=org", PasswordText = "secret",
-                    AllowResetFromOUs = "ou=Staff", Question1 = "Name of your first pet?", ADCustomField1 = "description"
+                    AllowResetFromOUs = "ou=Staff", Question1 = "Name of your first pet?", ADCustomField1 = "description", ValidUser = true
                 };
                 var reset = typeof(PasswordResetWebpart).GetMethod("Reset", Members);
                 // Behind the check: the form's Reset button.
                 Assert.Equal("The answers do not match.", reset.Invoke(part, new object[] { "jdoe", new[] { "Tom", null, null }, null, null }));
+                // The settings' "valid user" check: an account without a valid mail is not reset.
+                Assert.Equal("This account has no valid e-mail address.", reset.Invoke(part, new object[] { "kroe", new[] { "rex", null, null }, null, null }));
                 var answer = (string)reset.Invoke(part, new object[] { "jdoe", new[] { "rex", null, null }, null, null });
                 Assert.StartsWith("Your new password: ", answer);
                 var password = answer.Substring("Your new password: ".Length);

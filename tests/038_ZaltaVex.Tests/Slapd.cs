@@ -9,7 +9,7 @@ namespace Prirador.SharePoint.PasswordResetWebpart.Tests
 {
     /// <summary>
     /// Debian's slapd on a free loopback port, in a folder of its own: suffix dc=example,dc=org, admin
-    /// cn=admin,dc=example,dc=org / secret, and the user uid=jdoe in ou=Staff (mail, description = the answer).
+    /// cn=admin,dc=example,dc=org / secret, and the user uid=jdoe in ou=Staff (mail, description = the answer), and uid=kroe there without a mail.
     /// </summary>
     internal sealed class Slapd : IDisposable
     {
@@ -35,7 +35,9 @@ namespace Prirador.SharePoint.PasswordResetWebpart.Tests
                 "dn: dc=example,dc=org", "objectClass: dcObject", "objectClass: organization", "o: Example", "dc: example", "",
                 "dn: ou=Staff,dc=example,dc=org", "objectClass: organizationalUnit", "ou: Staff", "",
                 "dn: uid=jdoe,ou=Staff,dc=example,dc=org", "objectClass: inetOrgPerson", "uid: jdoe", "cn: John Doe", "sn: Doe",
-                "mail: jdoe@example.org", "description: Rex", "userPassword: old-secret", ""));
+                "mail: jdoe@example.org", "description: Rex", "userPassword: old-secret", "",
+                "dn: uid=kroe,ou=Staff,dc=example,dc=org", "objectClass: inetOrgPerson", "uid: kroe", "cn: Kim Roe", "sn: Roe",
+                "description: Rex", "userPassword: old-secret", ""));
             Run("/usr/sbin/slapadd", "-f " + conf + " -l " + ldif);
             process = Process.Start(new ProcessStartInfo("/usr/sbin/slapd", "-f " + conf + " -h ldap://127.0.0.1:" + Port + "/ -d 0") { UseShellExecute = false, RedirectStandardError = true });
             for (var i = 0; ; i++)

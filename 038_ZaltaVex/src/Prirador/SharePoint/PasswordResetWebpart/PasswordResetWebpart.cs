@@ -187,7 +187,7 @@ namespace Prirador.SharePoint.PasswordResetWebpart
         }
 
         /// <summary>
-        /// Checks the captcha, the answers (or the mailed code) and the OU; then writes a new password to the account over
+        /// Checks the captcha, the OU, the account's mail (when ValidUser is set) and the answers (or the mailed code); then writes a new password to the account over
         /// LDAP (Mono's DirectoryEntry.Invoke("SetPassword") is not implemented), unlocks or enables it if set, and shows
         /// or mails the password. Returns the message for the user.
         /// </summary>
@@ -198,6 +198,7 @@ namespace Prirador.SharePoint.PasswordResetWebpart
             if (user == null) return "Unknown account.";
             if (!string.IsNullOrEmpty(AllowResetFromOUs) && !AllowResetFromOUs.Split(';').Any(ou => ou.Trim().Length > 0 && user.Path.IndexOf(ou.Trim(), StringComparison.OrdinalIgnoreCase) >= 0))
                 return "This account may not be reset here.";
+            if (ValidUser && !ValidMail(Attribute(user, "mail"))) return "This account has no valid e-mail address.";
             if (Mode == 0)
             {
                 var fields = new[] { ADCustomField1, ADCustomField2, ADCustomField3 };
@@ -219,6 +220,12 @@ namespace Prirador.SharePoint.PasswordResetWebpart
                 SPUtility.SendEmail(SPContext.Current.Web, false, false, mail, Subject, string.Format(EmailMessage, password));
             if (!string.IsNullOrEmpty(PageRedirectUrl) && HttpContext.Current != null) HttpContext.Current.Response.Redirect(PageRedirectUrl, false);
             return ShowPassToUser ? "Your new password: " + password : "Your password was reset and mailed to you.";
+        }
+
+        private static bool ValidMail(string mail)
+        {
+            try { return mail != null && new System.Net.Mail.MailAddress(mail).Address == mail; }
+            catch (FormatException) { return false; }
         }
 
         internal static string NewPassword(int length, bool letters, bool upper, bool digits, bool signs)
