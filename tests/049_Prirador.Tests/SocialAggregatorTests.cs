@@ -132,6 +132,8 @@ namespace Prirador.SocialAggregator.Tests
             Assert.Contains("CreateNewDataSourceButton", page);
             // The data tool part draws its own title, read from the part's resources.
             Assert.Contains("&nbsp;&nbsp;Data sources</a>", page);
+            // So do its own texts (the new source's link).
+            Assert.Contains(">Create a new data source</a>", page);
         }
     }
 }
