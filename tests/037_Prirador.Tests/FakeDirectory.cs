@@ -16,6 +16,9 @@ namespace Prirador.SharePoint.PasswordExpiration.Tests
     public sealed class FakeDirectory : IDisposable
     {
         readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+        /// <summary>The connections, closed with the directory: each client's reader thread then ends on its own, and no
+        /// finalizer has to abort one that still waits (Mono's runtime can crash making that abort).</summary>
+        readonly List<TcpClient> clients = new List<TcpClient>();
         readonly Dictionary<string, string> entry;
         public int Port { get { return ((IPEndPoint)listener.LocalEndpoint).Port; } }
 
@@ -23,7 +26,7 @@ namespace Prirador.SharePoint.PasswordExpiration.Tests
         {
             this.entry = entry;
             listener.Start();
-            Task.Run(() => { try { while (true) { var c = listener.AcceptTcpClient(); Task.Run(() => Serve(c)); } } catch { } });
+            Task.Run(() => { try { while (true) { var c = listener.AcceptTcpClient(); lock (clients) clients.Add(c); Task.Run(() => Serve(c)); } } catch { } });
         }
 
         void Serve(TcpClient client)
@@ -89,6 +92,6 @@ namespace Prirador.SharePoint.PasswordExpiration.Tests
             return buf;
         }
 
-        public void Dispose() { listener.Stop(); }
+        public void Dispose() { listener.Stop(); lock (clients) clients.ForEach(c => c.Close()); }
     }
 }

@@ -17,6 +17,9 @@ namespace Prirador.Tests.Common
     public sealed class FakeDirectory : IDisposable
     {
         readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+        /// <summary>The connections, closed with the directory: each client's reader thread then ends on its own, and no
+        /// finalizer has to abort one that still waits (Mono's runtime can crash making that abort).</summary>
+        readonly List<TcpClient> clients = new List<TcpClient>();
         public readonly Dictionary<string, Dictionary<string, List<byte[]>>> Entries = new Dictionary<string, Dictionary<string, List<byte[]>>>(StringComparer.OrdinalIgnoreCase);
         /// <summary>The entries that searches returned, in order.</summary>
         public readonly List<string> Found = new List<string>();
@@ -27,7 +30,7 @@ namespace Prirador.Tests.Common
         public FakeDirectory()
         {
             listener.Start();
-            Task.Run(() => { try { while (true) { var c = listener.AcceptTcpClient(); Task.Run(() => Serve(c)); } } catch { } });
+            Task.Run(() => { try { while (true) { var c = listener.AcceptTcpClient(); lock (clients) clients.Add(c); Task.Run(() => Serve(c)); } } catch { } });
         }
 
         public void Add(string dn, params string[] attributes)
@@ -220,6 +223,6 @@ namespace Prirador.Tests.Common
             return buf;
         }
 
-        public void Dispose() { listener.Stop(); }
+        public void Dispose() { listener.Stop(); lock (clients) clients.ForEach(c => c.Close()); }
     }
 }
