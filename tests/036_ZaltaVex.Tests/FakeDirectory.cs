@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -18,6 +19,9 @@ namespace Prirador.SharePoint.PasswordChangeWebpart.Tests
     {
         public const string Base = "dc=example,dc=test";
         readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+        /// <summary>The connections, closed with the directory: each client's reader thread then ends on its own, and no
+        /// finalizer has to abort one that still waits (Mono's runtime can crash making that abort).</summary>
+        readonly List<TcpClient> clients = new List<TcpClient>();
         public readonly ConcurrentDictionary<string, string> Passwords = new ConcurrentDictionary<string, string>();
         /// <summary>What the clients asked, in order: "bind " + the name, "search " + the request's text.</summary>
         public readonly ConcurrentQueue<string> Requests = new ConcurrentQueue<string>();
@@ -29,7 +33,7 @@ namespace Prirador.SharePoint.PasswordChangeWebpart.Tests
         {
             Passwords[Dn(uid)] = password;
             listener.Start();
-            Task.Run(() => { try { while (true) { var c = listener.AcceptTcpClient(); Task.Run(() => Serve(c)); } } catch { } });
+            Task.Run(() => { try { while (true) { var c = listener.AcceptTcpClient(); lock (clients) clients.Add(c); Task.Run(() => Serve(c)); } } catch { } });
         }
 
         void Serve(TcpClient client)
@@ -118,6 +122,6 @@ namespace Prirador.SharePoint.PasswordChangeWebpart.Tests
             return buf;
         }
 
-        public void Dispose() { listener.Stop(); }
+        public void Dispose() { listener.Stop(); lock (clients) clients.ForEach(c => c.Close()); }
     }
 }
