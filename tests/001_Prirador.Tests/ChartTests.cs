@@ -168,7 +168,7 @@ namespace Prirador.SharePoint.Chart.Tests
         [Fact]
         public void AboutToolPartShowsTheProductUnlicensed()
         {
-            Assert.Contains("<div style='color:red;padding:7px;'>AboutLicenseNotFound</div>", HostSite.Get(WebPartPage + "&edit=1"));
+            Assert.Contains("<div style='color:red;padding:7px;'>License not found</div>", HostSite.Get(WebPartPage + "&edit=1"));
         }
     }
 }
