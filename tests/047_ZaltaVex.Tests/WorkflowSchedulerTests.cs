@@ -112,7 +112,7 @@ namespace Prirador.SharePoint.WorkflowScheduler.Tests
             var boxes = (System.Collections.Generic.List<CheckBox>)Field(page, "checkboxs");
             boxes[1].Checked = true;
             typeof(WorkflowScheduler).GetMethod("DisableButton_Click", Members).Invoke(page, new object[] { null, EventArgs.Empty });
-            Assert.Contains("Disable", ((Panel)Field(page, "pnlSchedule")).Controls[0].Controls.OfType<TableRow>().Skip(1).Single().Cells[5].Text);
+            Assert.Contains(">Disabled<", ((Panel)Field(page, "pnlSchedule")).Controls[0].Controls.OfType<TableRow>().Skip(1).Single().Cells[5].Text);
         }
 
         [Fact]
