@@ -235,6 +235,15 @@ namespace Prirador.SharePoint.PivotView.Tests
             Assert.Contains("is expired", HostSite.Get("/_layouts/15/Prirador.SharePoint.PivotView/CacheSettingsManager.aspx"));
         }
 
+        /// <summary>The tool parts' texts come from the part's resource file (Resources/Prirador.SharePoint.PivotView.resx, in the host's 14\Resources), not as their keys.</summary>
+        [Fact]
+        public void HostShowsTheToolPartsTextsFromTheResourceFile()
+        {
+            var edit = HostSite.Get("/WebPartPage.aspx?type=" + HttpUtility.UrlEncode(typeof(PivotViewWebPart).AssemblyQualifiedName) + "&edit=1");
+            Assert.Contains("Add a facet category", edit);
+            Assert.DoesNotContain("$Resources:", edit);
+        }
+
         /// <summary>
         /// From the host end to end: the quick set-up (a list and its columns), Apply, and the viewer's collection (CxmlGenerator.cxml).
         /// Needs three host changes (report 20.s3): the feature's HTTP handlers mapped, the page's web part kept on the page, editors synced

@@ -1,5 +1,5 @@
 // Written from their callers: settings (de)serialisation and drop-down helpers (WebHelper), the product's resource
-// strings (ResourceHelper; no resource file stands here, so SharePoint gives back the expression), and the cache of
+// strings (ResourceHelper, from Resources/Prirador.SharePoint.PivotView.resx), and the cache of
 // generated collections (CacheHelper), kept in the web's list "PivotView Cache" (one item per web part, with its schedule,
 // its next and last run, and the status the cache manager's Rebuild sets).
 using System;
