@@ -91,7 +91,7 @@ namespace Prirador.SharePoint.FileDownloader.Tests
             var item = (Microsoft.SharePoint.WebControls.MenuItemTemplate)menu.FindControl("FileDownloader");
             Assert.Contains("_layouts/15/Prirador.SharePoint.FileDownloader/FileDownloader.aspx?items=' + myItems + '&list=' +  listId", item.ClientOnClickScript);
             Assert.Contains("var listId = '" + library.ID + "'", item.ClientOnClickScript);
-            Assert.Contains("DownloadMenuItem_Text", HostSite.Get("/ListPage.aspx?list=Docs"));
+            Assert.Contains("Download files", HostSite.Get("/ListPage.aspx?list=Docs"));
         }
 
         [Fact]
@@ -135,7 +135,7 @@ namespace Prirador.SharePoint.FileDownloader.Tests
             Assert.Equal("42", HostSite.InputValue(page, "txbFileSizeLimit"));
             Assert.Equal("9", HostSite.InputValue(page, "txbItemCount"));
             Assert.Contains("Your License of Prirador Bulk File Download is expired.", HostSite.Get(Pages + "FileDownloadSettings.aspx?listId=" + HostSite.ListId("Docs")));
-            Assert.Contains("Archive_Name", HostSite.Get(Pages + "ArchiveConfig.aspx"));
+            Assert.Contains("Archive name", HostSite.Get(Pages + "ArchiveConfig.aspx"));
         }
 
         [Fact]
