@@ -4,11 +4,11 @@
 <%-- Plainest form: the controls the code-behind names, one after another. --%>
 <asp:Literal ID="ltTabNames" runat="server" /><br />
 <asp:ListBox ID="lbTabNames" runat="server" SelectionMode="Multiple" /><br />
-<asp:LinkButton ID="ibDeleteTab" runat="server" Text="DeleteTab" CausesValidation="false" /><br />
+<asp:LinkButton ID="ibDeleteTab" runat="server" Text="Delete tab" CausesValidation="false" /><br />
 <asp:ImageButton ID="ibUpTab" runat="server" ImageUrl="/_layouts/15/images/PriradorFormExtender/attention.gif" CausesValidation="false" /><br />
 <asp:ImageButton ID="ibDownTab" runat="server" ImageUrl="/_layouts/15/images/PriradorFormExtender/attention.gif" CausesValidation="false" /><br />
 <asp:TextBox ID="tbNewTabName" runat="server" /><br />
-<asp:LinkButton ID="lbAddTab" runat="server" Text="AddTab" CausesValidation="false" /><br />
+<asp:LinkButton ID="lbAddTab" runat="server" Text="Add tab" CausesValidation="false" /><br />
 <asp:Image ID="imAddTab" runat="server" /><br />
 <asp:ListBox ID="lbAvailableFields" runat="server" SelectionMode="Multiple" /><br />
 <asp:ImageButton ID="ibMoveFieldLeft" runat="server" ImageUrl="/_layouts/15/images/PriradorFormExtender/attention.gif" CausesValidation="false" /><br />
@@ -16,7 +16,7 @@
 <asp:ListBox ID="lbFieldsInCurrentTab" runat="server" SelectionMode="Multiple" /><br />
 <asp:ImageButton ID="ibFieldUp" runat="server" ImageUrl="/_layouts/15/images/PriradorFormExtender/attention.gif" CausesValidation="false" /><br />
 <asp:ImageButton ID="ibFieldDown" runat="server" ImageUrl="/_layouts/15/images/PriradorFormExtender/attention.gif" CausesValidation="false" /><br />
-<asp:LinkButton ID="lbRenameTab" runat="server" Text="RenameTab" CausesValidation="false" /><br />
+<asp:LinkButton ID="lbRenameTab" runat="server" Text="Rename tab" CausesValidation="false" /><br />
 <div id="divRenameTab" runat="server"></div><br />
 <asp:TextBox ID="tbRenamedTabName" runat="server" /><br />
 <asp:ImageButton ID="ibSaveRenamedButton" runat="server" ImageUrl="/_layouts/15/images/PriradorFormExtender/attention.gif" CausesValidation="false" /><br />
@@ -38,7 +38,7 @@
 <asp:RadioButtonList ID="rblTSNewForm" runat="server" /><br />
 <asp:CheckBoxList ID="cblTSNewForm" runat="server" /><br />
 <SharePoint:PeopleEditor ID="peTSNewForm" runat="server" MultiSelect="true" /><br />
-<asp:Button ID="btnSaveTSSettings" runat="server" Text="SaveTSSettings" CausesValidation="false" /><br />
+<asp:Button ID="btnSaveTSSettings" runat="server" Text="Save tab settings" CausesValidation="false" /><br />
 <asp:Button ID="btnCancel2" runat="server" Text="Cancel2" CausesValidation="false" /><br />
 <asp:Button ID="btnCancel" runat="server" Text="Cancel" CausesValidation="false" /><br />
 <asp:Button ID="btnSave2" runat="server" Text="Save2" CausesValidation="false" /><br />

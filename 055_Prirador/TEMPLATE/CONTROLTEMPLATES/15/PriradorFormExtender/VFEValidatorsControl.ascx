@@ -1,7 +1,7 @@
 <%@ Control Language="C#" Inherits="Prirador.SharePoint.FormExtender.VFEValidatorsControl, Prirador.SharePoint.FormExtender" %>
 <%-- Plainest form: the controls the code-behind names, one after another. --%>
-<asp:LinkButton ID="lbNewValidator" runat="server" Text="NewValidator" CausesValidation="false" /><br />
-<asp:LinkButton ID="lbAddValidatedField" runat="server" Text="AddValidatedField" CausesValidation="false" /><br />
+<asp:LinkButton ID="lbNewValidator" runat="server" Text="New validator" CausesValidation="false" /><br />
+<asp:LinkButton ID="lbAddValidatedField" runat="server" Text="Add a validated field" CausesValidation="false" /><br />
 <asp:DataGrid ID="dgValidators" runat="server" AutoGenerateColumns="false">
   <Columns>
     <asp:TemplateColumn HeaderText="Validator">
