@@ -38,7 +38,7 @@ namespace Prirador.SharePoint.ZipUtility.Tests
         /// <summary>A request to the page with this query and the page on it holding the controls its code-behind declares.</summary>
         private static T PageAt<T>(T page, string path, string query) where T : Page
         {
-            HttpContext.Current = new HttpContext(new HttpRequest("", "http://127.0.0.1:8080" + path, query), new HttpResponse(new StringWriter()));
+            HttpContext.Current = new HttpContext(new HostRequest(path.TrimStart('/'), query));
             SPContext.Current = new SPContext(HostRuntime.Site, HostRuntime.Site.RootWeb);
             page.AppRelativeVirtualPath = "~" + path;
             page.EnableEventValidation = false;
@@ -54,6 +54,13 @@ namespace Prirador.SharePoint.ZipUtility.Tests
                     page.Controls.Add(control);
                 }
             return page;
+        }
+
+        /// <summary>A request on the host's folder, which maps the page's virtual paths (its texts' file in _layouts) there.</summary>
+        private class HostRequest : System.Web.Hosting.SimpleWorkerRequest
+        {
+            public HostRequest(string page, string query) : base("/", Path.GetFullPath(HostRoot), page, query, new StringWriter()) { }
+            public override string MapPath(string path) { return Path.Combine(GetAppPathTranslated(), path.TrimStart('/')); }
         }
 
         private class UnzipPage : PriradorUnzipPage
@@ -86,7 +93,7 @@ namespace Prirador.SharePoint.ZipUtility.Tests
         {
             var page = PageAt(new UnzipPage(), "/_layouts/PriradorZipUtility/PriradorUnzipPage.aspx", "listId=" + list.ID + "&itemId=" + itemId + "&Source=%2FDocuments");
             page.Init();
-            // As OnLoad does before its licence check: the page's texts in English (their ids here: no file is mapped in-process).
+            // As OnLoad does before its licence check: the page's texts in English.
             HttpContext.Current.Items["__CurrentZipUtilityLocalization"] = "1033.English";
             page.Extract(password);
             return HttpContext.Current.Response.RedirectLocation;
@@ -119,7 +126,7 @@ namespace Prirador.SharePoint.ZipUtility.Tests
             var list = Documents();
             var wrong = Unzip(list, Archive(list, "secret"), "other");
             Assert.DoesNotContain(list.Items, i => i.File != null && i.File.Name == "a.txt");
-            Assert.Contains("PartialUnpacking", Result(list.ParentWeb, wrong));
+            Assert.Contains("The archive was unpacked partly", Result(list.ParentWeb, wrong));
             Unzip(list, list.Items.Single(i => i.File != null && i.File.Name == "archive.zip").ID, "secret");
             Assert.Contains(list.Items, i => i.File != null && i.File.Name == "a.txt");
         }
