@@ -130,6 +130,20 @@ namespace Prirador.SharePoint.UserRedirect.Tests
         }
 
         [Fact]
+        public void HostDeletesTheRuleItsDeleteLinkNamesAndAnswersThePageWithoutIt()
+        {
+            SaveRuleAtHost("/SitePages/Kept.aspx", "/SitePages/Target.aspx");
+            SaveRuleAtHost("/SitePages/Deleted.aspx", "/SitePages/Target.aspx");
+            var rules = HostSite.Get(Settings);
+            var delete = Regex.Match(rules, "<td>/SitePages/Deleted.aspx</td>.*?__doPostBack\\(&#39;[^&]+&#39;.*?__doPostBack\\(&#39;([^&]+)&#39;", RegexOptions.Singleline).Groups[1].Value;
+            HostSite.Post(Settings, rules, delete);
+            Assert.EndsWith(Settings, HostSite.Location);
+            var page = HostSite.Get(Settings);
+            Assert.DoesNotContain("<td>/SitePages/Deleted.aspx</td>", page);
+            Assert.Contains("<td>/SitePages/Kept.aspx</td>", page);
+        }
+
+        [Fact]
         public void HostActivationRegistersTheModuleAndDeactivationRemovesIt()
         {
             Start();

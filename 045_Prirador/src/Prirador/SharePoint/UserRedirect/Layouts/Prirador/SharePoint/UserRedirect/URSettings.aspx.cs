@@ -168,7 +168,8 @@ namespace Prirador.SharePoint.UserRedirect.Layouts.Prirador.SharePoint.UserRedir
 			if (e.CommandName == "Delete")
 			{
 				Util.DeleteRedirect(int.Parse(e.CommandArgument.ToString()));
-				gvSettings_LoadData();
+				// The page is asked for again: Mono's GridView goes on to look the command's argument (the rule's ID) up as a row index.
+				Response.Redirect(Request.RawUrl);
 			}
 			if (e.CommandName == "Edit")
 			{
