@@ -226,10 +226,10 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Taxonomy
                         continue;
                     TermNode item = new TermNode();
                     item.Id = node.Id;
-                    item.DefaultLabel = node.DefaultLabel;
+                    item.DefaultLabel = node.Nm;
                     TermNode termNode = item;
                     result.Add(termNode);
-                    long depth = node.ChildCount;
+                    long depth = node.Cc;
                     // A nested request is only made for recursive tasks, and the counter is raised
                     // before the call so completion cannot be reported early.
                     if ((depth > 0) && (CurrentTask.Recursive))
