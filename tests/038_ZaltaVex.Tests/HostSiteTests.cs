@@ -21,14 +21,15 @@ namespace Prirador.SharePoint.PasswordResetWebpart.Tests
         }
 
         [Fact]
-        public void HostServesTheCaptchaOfThePartsOwnTokenWithinASecond()
+        public void HostServesTheCaptchaOfThePartsOwnTokenWithoutHanging()
         {
             var url = (string)typeof(PasswordResetWebpart).GetMethod("CaptchaUrl", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { "K7P2Q" });
             var client = new WebClient();
             client.DownloadData(HostSite.Url + url); // the first compiles the handler
             var watch = Stopwatch.StartNew();
             var image = client.DownloadData(HostSite.Url + url);
-            Assert.True(watch.Elapsed < TimeSpan.FromSeconds(1), watch.Elapsed.ToString());
+            // The fault hung the request for about 100 s; a slow machine answers within far less.
+            Assert.True(watch.Elapsed < TimeSpan.FromSeconds(30), watch.Elapsed.ToString());
             Assert.Equal("image/jpeg", client.ResponseHeaders[HttpResponseHeader.ContentType]);
             Assert.Equal(0xFF, image[0]);
         }
