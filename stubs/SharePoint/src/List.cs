@@ -246,6 +246,9 @@ namespace Microsoft.SharePoint
                     value = Convert.ToDouble(value, CultureInfo.InvariantCulture);
                 else if (field.Type == SPFieldType.DateTime && !string.IsNullOrEmpty(text))
                     value = DateTime.Parse(text, CultureInfo.InvariantCulture);
+                // A user set by its ID is held as its lookup value (id;#name), as Author and Editor are.
+                else if (field.Type == SPFieldType.User && value is int)
+                    value = value + ";#" + Web.SiteUsers.GetByID((int)value).Name;
                 values[field.InternalName] = value;
             }
         }
