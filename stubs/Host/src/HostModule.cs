@@ -50,6 +50,15 @@ namespace SharePointHost
                 if (path.StartsWith("~/_layouts/15/", StringComparison.OrdinalIgnoreCase) && !System.IO.File.Exists(context.Server.MapPath(path))
                     && System.IO.File.Exists(context.Server.MapPath("~/_layouts/" + path.Substring(14))))
                     context.RewritePath("~/_layouts/" + path.Substring(14), context.Request.PathInfo, context.Request.QueryString.ToString());
+                // A library's document or an item's attachment (no file of the host's): its bytes at its URL, as SharePoint serves them.
+                var file = System.IO.File.Exists(context.Request.PhysicalPath) ? null : site.RootWeb.GetFile(context.Request.Path);
+                if (file != null && file.Exists)
+                {
+                    context.Response.ContentType = MimeMapping.GetMimeMapping(file.Name);
+                    context.Response.BinaryWrite(file.OpenBinary());
+                    ((HttpApplication)sender).CompleteRequest();
+                    return;
+                }
                 // SharePoint's own list settings and site settings pages (where the parts' settings pages return): plain pages of the host's.
                 if (Regex.IsMatch(path, @"^~/_layouts/(15/)?(listedit|settings)\.aspx$", RegexOptions.IgnoreCase)) context.RemapHandler(new SettingsPage());
                 // The HTTP handlers that the features registered in web.config (path wildcards such as *.cxml), as IIS would map them.

@@ -233,8 +233,10 @@ namespace Microsoft.SharePoint
 
     public partial class SPFile
     {
-        /// <summary>True while the file is in its library; a URL that names no file gives one that does not exist.</summary>
-        public bool Exists { get { return Item != null ? Item.ParentList.Items.Contains(Item) : PageWeb != null && PageWeb.Pages.Contains(this); } }
+        /// <summary>True while the file is in its library (an attachment, on its item); a URL that names no file gives one that does not exist.</summary>
+        public bool Exists { get { return Item != null ? Item.ParentList.Items.Contains(Item) : AttachedTo != null ? AttachedTo.Attachments.Files.ContainsKey(Name) : PageWeb != null && PageWeb.Pages.Contains(this); } }
+        /// <summary>The item whose attachment this is (SPWeb.GetFile at the attachment's URL).</summary>
+        internal SPListItem AttachedTo { get; set; }
         public SPUser CheckedOutByUser { get; private set; }
         public void CheckOut() { CheckedOutByUser = Item.Web.CurrentUser; }
         public void CheckIn(string comment, SPCheckinType type) { CheckedOutByUser = null; }
@@ -263,9 +265,9 @@ namespace Microsoft.SharePoint
                 .FirstOrDefault(f => string.Equals(f.ServerRelativeUrl.TrimStart('/'), path, StringComparison.OrdinalIgnoreCase) || string.Equals(f.Url, path, StringComparison.OrdinalIgnoreCase));
             // An item's attachment: <list folder>/Attachments/<item id>/<name>.
             var attachment = file != null ? null : Lists.SelectMany(l => l.Items).Where(i => i.Attachments.Count > 0)
-                .Select(i => new { i.Attachments, Name = path.Substring(path.LastIndexOf('/') + 1) })
+                .Select(i => new { Item = i, i.Attachments, Name = path.Substring(path.LastIndexOf('/') + 1) })
                 .FirstOrDefault(a => string.Equals(a.Attachments.UrlPrefix.TrimStart('/') + a.Name, path, StringComparison.OrdinalIgnoreCase) && a.Attachments.Files.ContainsKey(a.Name));
-            if (attachment != null) return new SPFile(null, attachment.Name, attachment.Attachments.Files[attachment.Name]) { PageWeb = this, PagePath = path };
+            if (attachment != null) return new SPFile(null, attachment.Name, attachment.Attachments.Files[attachment.Name]) { PageWeb = this, PagePath = path, AttachedTo = attachment.Item };
             return file ?? new SPFile(null, path.Substring(path.LastIndexOf('/') + 1), new byte[0]) { PageWeb = this, PagePath = path };
         }
     }
