@@ -186,9 +186,9 @@ namespace Prirador.SharePoint.PasswordChangeWebpart.Tests
             File.Copy(Path.Combine(HostRoot, "14", "TEMPLATE", "LAYOUTS", "15", "Prirador.SharePoint.PasswordChangeWebpart", "1033.English.xml"), Path.Combine(languages, "1033.English.xml"), true);
             Assert.Contains("Your License of Prirador Password Change for SharePoint 2019 is expired", HostSite.Get(path));
             var edit = HostSite.Get(path + "&edit=1");
-            Assert.Contains("PasswordValidationOptions", edit);
+            Assert.Contains("Password validation options", edit);
             Assert.Contains("1033.English", edit);
-            Assert.Contains("PasswordValidationOptions", HostSite.Post(path + "&edit=1", edit, null, "Apply", "Apply"));
+            Assert.Contains("Password validation options", HostSite.Post(path + "&edit=1", edit, null, "Apply", "Apply"));
         }
     }
 }

@@ -10,7 +10,7 @@ namespace Prirador.SharePoint.Alert.Tests
 {
     /// <summary>
     /// The alert web part, its tool parts and the AD settings page, on the host's web server (HostSite). Unlicensed,
-    /// the part shows its banner above the subscriptions; the resource file is empty, so texts show their ids.
+    /// the part shows its banner above the subscriptions; its texts come from its language file (1033.English.xml).
     /// </summary>
     public class AlertWebPartTests
     {
@@ -21,7 +21,7 @@ namespace Prirador.SharePoint.Alert.Tests
         public void CreateAddsOneSubscription()
         {
             var page = HostSite.Get(WebPartPage);
-            Assert.Contains("LicenseNotFound", page);
+            Assert.Contains("License not found. Please activate your license.", page);
             Assert.DoesNotContain("Feature_Not_Activated", page);
             page = HostSite.Post(WebPartPage, page, "$lbCreate");
             page = HostSite.Post(WebPartPage, page, "$MessageLink", "$txtTitle", "Task alert", "$rbList", "0");
@@ -46,7 +46,7 @@ namespace Prirador.SharePoint.Alert.Tests
             var page = HostSite.Post(Edit, HostSite.Get(Edit), "$lbCreateNewDS");
             page = HostSite.Post(Edit, page, null, "$txtSmtpServer", "127.0.0.1", "$txtSmtpPort", port.ToString(), "$txtFromEmail", "alerts@example.test",
                 "$txtTestTo", "boss@example.test", "$btnTestLetter", "Test");
-            Assert.Contains("TestEmailSuccess boss@example.test", page);
+            Assert.Contains("A test message was sent to boss@example.test", page);
             Assert.True(mail.Wait(TimeSpan.FromSeconds(20)));
             Assert.Contains("RCPT TO:<boss@example.test>", mail.Result);
         }
@@ -81,7 +81,16 @@ namespace Prirador.SharePoint.Alert.Tests
         [Fact]
         public void AboutToolPartShowsTheLicenceState()
         {
-            Assert.Contains("<div style='color:red;padding:7px;'>AboutLicenseNotFound</div>", HostSite.Get(Edit));
+            Assert.Contains("<div style='color:red;padding:7px;'>License not found.</div>", HostSite.Get(Edit));
+        }
+
+        /// <summary>The settings tool part's labels: read from the layouts folder's 1033.English.xml under the language the web part set on the request.</summary>
+        [Fact]
+        public void ToolPartShowsTheTextsOfTheLanguageFile()
+        {
+            var edit = HostSite.Get(Edit);
+            Assert.Contains("_lgdDSList\">Communication channels</legend>", edit);
+            Assert.DoesNotContain("CommunicationsList", edit);
         }
 
         [Fact]
