@@ -131,6 +131,16 @@ namespace Prirador.SharePoint.Calendar.Tests
             Assert.Contains("value=\"3\" name=\"Editor3$PropertiesTemplate$txtWeeksInMonth\"", HostSite.Get(page));
         }
 
+        /// <summary>"Create a new data source" opens the form of a SharePoint list source, its site and list chosen.</summary>
+        [Fact]
+        public void DataToolPartOpensANewSourcesForm()
+        {
+            var page = "/WebPartPage.aspx?edit=1&type=" + Uri.EscapeDataString(typeof(CalendarWebPart).AssemblyQualifiedName);
+            var form = HostSite.Post(page, HostSite.Get(page), "$lbCreateNewDS");
+            Assert.Contains("value=\"SharePointList\" checked=\"checked\"", form);
+            Assert.Matches("<select name=\"[^\"]*\\$ddSelectList\"[^>]*>\\s*<option selected=\"selected\" value=\"[0-9a-f-]{36}\"", form);
+        }
+
         [Fact]
         public void WebPartBehindTheCheckShowsTheMonthOfItsSettings()
         {

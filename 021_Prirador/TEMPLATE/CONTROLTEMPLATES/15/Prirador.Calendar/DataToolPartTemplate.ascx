@@ -26,17 +26,17 @@
 <asp:Literal ID="ltrSelectSqlTable" runat="server"></asp:Literal>
 <asp:Literal ID="ltrPrimaryKeyFieldSql" runat="server"></asp:Literal>
 <asp:Literal ID="ltrTooltipColumn" runat="server"></asp:Literal>
-<asp:Panel ID="panDataSourceConfig" runat="server" Visible="false"><fe:FilterExpressionBuilder ID="fBuilder" runat="server" /></asp:Panel>
+<asp:Panel ID="panDataSourceConfig" runat="server"><fe:FilterExpressionBuilder ID="fBuilder" runat="server" /></asp:Panel>
 <asp:Panel ID="panSPListDataSource" runat="server"></asp:Panel>
 <asp:TextBox ID="txtSourceName" runat="server"></asp:TextBox>
 <asp:DataGrid ID="grdSources" runat="server"><Columns><asp:BoundColumn DataField="Name" HeaderText="Name" /><asp:TemplateColumn><ItemTemplate><asp:LinkButton ID="lbEdit" runat="server" CommandName="Edit" /><asp:LinkButton ID="lbDelete" runat="server" CommandName="Delete" /><asp:LinkButton ID="lbDown" runat="server" CommandName="Down" /><asp:LinkButton ID="lbUp" runat="server" CommandName="Up" /></ItemTemplate></asp:TemplateColumn></Columns></asp:DataGrid>
-<asp:DropDownList ID="ddSelectSite" runat="server"></asp:DropDownList>
-<asp:DropDownList ID="ddlSelectSiteCollection" runat="server"></asp:DropDownList>
+<asp:DropDownList ID="ddSelectSite" runat="server" AutoPostBack="true" DataTextField="Name" DataValueField="ID"></asp:DropDownList>
+<asp:DropDownList ID="ddlSelectSiteCollection" runat="server" AutoPostBack="true" DataTextField="Name" DataValueField="ID"></asp:DropDownList>
 <asp:Panel ID="pnSiteCollectionTextBox" runat="server"></asp:Panel>
 <asp:TextBox ID="tbSiteCollection" runat="server"></asp:TextBox>
 <asp:Button ID="btnTestSiteCollection" runat="server"></asp:Button>
 <asp:Panel ID="pnSelectSite" runat="server"></asp:Panel>
-<asp:DropDownList ID="ddSelectList" runat="server"></asp:DropDownList>
+<asp:DropDownList ID="ddSelectList" runat="server" AutoPostBack="true" DataTextField="Title" DataValueField="ID"></asp:DropDownList>
 <asp:DropDownList ID="ddDisplayField" runat="server"></asp:DropDownList>
 <asp:DropDownList ID="ddStartField" runat="server"></asp:DropDownList>
 <asp:DropDownList ID="ddEndField" runat="server"></asp:DropDownList>
@@ -119,7 +119,7 @@
 <asp:CheckBox ID="cbShowPicturePreview" runat="server"></asp:CheckBox>
 <div id="divAttachments" runat="server"></div>
 <asp:Literal ID="ltrSelectView" runat="server"></asp:Literal>
-<asp:DropDownList ID="ddSelectView" runat="server"></asp:DropDownList>
+<asp:DropDownList ID="ddSelectView" runat="server" DataTextField="Title" DataValueField="ID"></asp:DropDownList>
 <asp:CheckBox ID="cbUseTrustedConnection" runat="server"></asp:CheckBox>
 <div id="divAudienceTargeting" runat="server"></div>
 <asp:CheckBox ID="cbAudienceTargeting" runat="server"></asp:CheckBox>
