@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Web;
 using System.Web.Script.Serialization;
 using System.Web.UI;
@@ -291,25 +292,75 @@ namespace Prirador.SharePoint.Calendar.Tests
             Assert.Equal("application/octet-stream", HttpContext.Current.Response.ContentType);
         }
 
-        [Fact]
-        public void ExchangeEditFormShowsTheAppointmentOnTheHost()
+        /// <summary>An Exchange source on the host's page holding one appointment; gives its edit form's address.</summary>
+        private static string HostAppointmentForm(string title, DateTime day, out string calendarExtension)
         {
             var config = (Dictionary<string, object>)Call("SpfxService.asmx/GetInitialConfig", new { pageUrl = "/WebPartPage.aspx" });
             var id = Guid.NewGuid().ToString();
             config["DataSources"] = new[] { new { ID = id, Name = "Mail", DataSourceType = "Exchange", DataSourceParams = new Dictionary<string, string> {
                 { "Enabled", "True" }, { "ExchangeWinAuth", "True" }, { "ExchangeServerUrl", "http://127.0.0.1/EWS/Exchange.asmx" }, { "ExchangeVersion", "" } } } };
             Call("SpfxService.asmx/SaveAsDraft", new { pageUrl = "/WebPartPage.aspx", config });
-            string calendarExtension = Json.Serialize(new { StorageId = config["StorageId"], PageUrl = "/WebPartPage.aspx" }), day = EventDay.AddDays(3).ToString("yyyy.M.d");
-            Call("DataService.asmx/CreateEvent", new { title = "Planning", startDate = day + ".13.0.0", endDate = day + ".14.0.0", description = "", isAllDay = false, extensions = id, calendarExtension });
-            var uid = (string)HostEvents("DataService", calendarExtension, EventDay.AddDays(3)).Single(e => (string)e["Title"] == "Planning")["Uid"];
-            var page = string.Format("/_layouts/15/Prirador.Calendar/ExchangeEditForm.aspx?ds={0}&sk={1}&source={2}&ID={3}", id, config["StorageId"],
+            calendarExtension = Json.Serialize(new { StorageId = config["StorageId"], PageUrl = "/WebPartPage.aspx" });
+            var date = day.ToString("yyyy.M.d");
+            Call("DataService.asmx/CreateEvent", new { title, startDate = date + ".13.0.0", endDate = date + ".14.0.0", description = "", isAllDay = false, extensions = id, calendarExtension });
+            var uid = (string)HostEvents("DataService", calendarExtension, day).Single(e => (string)e["Title"] == title)["Uid"];
+            return string.Format("/_layouts/15/Prirador.Calendar/ExchangeEditForm.aspx?ds={0}&sk={1}&source={2}&ID={3}", id, config["StorageId"],
                 HttpUtility.UrlEncode("/WebPartPage.aspx?type=" + typeof(CalendarWebPart).AssemblyQualifiedName), HttpUtility.UrlEncode(uid));
+        }
+
+        [Fact]
+        public void ExchangeEditFormShowsTheAppointmentOnTheHost()
+        {
+            string calendarExtension, page = HostAppointmentForm("Planning", EventDay.AddDays(3), out calendarExtension);
             var form = HostSite.Get(page);
             Assert.Contains("value=\"Planning\"", form);
             Assert.Contains("RequiredUsers", form);
             HostSite.PostBack(page, "ExchangeEditCtrl$TitleTextBox", "Planning moved", "ExchangeEditCtrl$RequiredUsers", "Alice", "ExchangeEditCtrl$SaveButton", "OK");
             Assert.Contains(HostEvents("DataService", calendarExtension, EventDay.AddDays(3)), e => (string)e["Title"] == "Planning moved");
             Assert.Contains("name='ExchangeEditCtrl$RequiredUsers' value='alice@localhost'", HostSite.Get(page));
+        }
+
+        /// <summary>Posts the form as a browser does when a file is chosen in it (multipart): its fields, the button pressed and the file.</summary>
+        private static string PostFile(string path, string page, string button, string fileInput, string fileName, string content)
+        {
+            var boundary = Guid.NewGuid().ToString("N");
+            var body = new System.Text.StringBuilder();
+            Action<string, string, string> part = (name, file, value) => body.Append("--" + boundary + "\r\nContent-Disposition: form-data; name=\"" + name + "\"" +
+                (file == null ? "" : "; filename=\"" + file + "\"\r\nContent-Type: text/plain") + "\r\n\r\n" + value + "\r\n");
+            foreach (Match input in Regex.Matches(page, "<input [^>]*>"))
+            {
+                Func<string, string> attribute = name => Regex.Match(input.Value, " " + name + "=\"([^\"]*)\"").Groups[1].Value;
+                if (Regex.IsMatch(input.Value, "type=\"(hidden|text)\"") || input.Value.Contains("checked=\"checked\""))
+                    part(attribute("name"), null, input.Value.Contains(" value=\"") ? HttpUtility.HtmlDecode(attribute("value")) : input.Value.Contains("type=\"text\"") ? "" : "on");
+            }
+            foreach (Match select in Regex.Matches(page, "<select name=\"([^\"]+)\".*?</select>", RegexOptions.Singleline))
+            {
+                var option = Regex.Match(select.Value, "<option selected=\"selected\" value=\"([^\"]*)\"");
+                if (!option.Success) option = Regex.Match(select.Value, "<option value=\"([^\"]*)\"");
+                if (option.Success) part(select.Groups[1].Value, null, HttpUtility.HtmlDecode(option.Groups[1].Value));
+            }
+            part(button, null, "Save");
+            part(Regex.Match(page, "name=\"([^\"]*" + fileInput + ")\"").Groups[1].Value, fileName, content);
+            body.Append("--" + boundary + "--\r\n");
+            var client = new System.Net.WebClient();
+            client.Headers[System.Net.HttpRequestHeader.ContentType] = "multipart/form-data; boundary=" + boundary;
+            return client.UploadString(HostSite.Url + path, body.ToString());
+        }
+
+        /// <summary>After Add, the attachment's Save takes the file (the list is bound before its button is found); Delete then drops it.</summary>
+        [Fact]
+        public void ExchangeEditFormAddsAndDeletesAnAttachment()
+        {
+            string calendarExtension, page = HostAppointmentForm("Retro", EventDay.AddDays(4), out calendarExtension);
+            var form = HostSite.Post(page, HostSite.Get(page), null, "$btnAddAttachment", "Add attachment");
+            form = PostFile(page, form, Regex.Match(form, "name=\"([^\"]*dlAttachments[^\"]*)\" value=\"Save\"").Groups[1].Value, "fuNewAttachment", "notes.txt", "agenda");
+            HostSite.Post(page, form, null, "$SaveButton", "OK");
+            form = HostSite.Get(page);
+            Assert.Contains("notes.txt", form);
+            form = HostSite.Post(page, form, Regex.Match(form, "__doPostBack\\(&#39;([^&]*dlAttachments[^&]*)&#39;").Groups[1].Value);
+            Assert.DoesNotContain("notes.txt", form);
+            HostSite.Post(page, form, null, "$SaveButton", "OK");
+            Assert.DoesNotContain("notes.txt", HostSite.Get(page));
         }
 
         [Fact]

@@ -64,6 +64,6 @@
 <asp:TextBox ID="repeatInstances" runat="server"></asp:TextBox>
 <table><tr id="trCategory" runat="server"><td></td></tr></table>
 <asp:DropDownList ID="ddlCategory" runat="server"></asp:DropDownList>
-<asp:DataList ID="dlAttachments" runat="server"><ItemTemplate><%# Eval("Name") %> <asp:LinkButton runat="server" CommandName="Delete" CommandArgument='<%# Eval("Id") %>' Text="Delete" /></ItemTemplate>
+<asp:DataList ID="dlAttachments" runat="server"><ItemTemplate><asp:PlaceHolder runat="server" Visible='<%# Eval("Visible") %>'><%# Eval("Name") %> <asp:LinkButton runat="server" CommandName="Delete" CommandArgument='<%# Eval("Id") %>' Text="Delete" /></asp:PlaceHolder></ItemTemplate>
 <EditItemTemplate><asp:FileUpload ID="fuNewAttachment" runat="server" /><asp:Button runat="server" CommandName="Save" Text="Save" /><asp:Button runat="server" CommandName="Cancel" Text="Cancel" /></EditItemTemplate></asp:DataList>
 <asp:Button ID="btnAddAttachment" runat="server"></asp:Button>

@@ -44,8 +44,8 @@ namespace Prirador.SharePoint.Forms
                     cal = wpm.WebParts[skey] as CalendarWebPart;
                 }
 
-                // The web part's localization is stored in view state so that postbacks can
-                // restore it in Page_Load.
+                // The web part's localization is set for this request (the page binds at init on every
+                // request, before view state is tracked, so Page_Load's restore finds it only when set later).
                 Utilities.SetCurrentLocalization(cal.Localization);
                 ViewState["__Localization"] = cal.Localization;
 
@@ -70,9 +70,15 @@ namespace Prirador.SharePoint.Forms
             return this.Page.Form.FindControl("PlaceHolderMain").FindControl(controlID);
         }
 
-        protected void Page_Load(object sender, EventArgs e)
+        // Bound at init, before the posted form is read: binding on load rebuilt the attachment list after
+        // its posting button had been found, which event validation then refused.
+        protected void Page_Init(object sender, EventArgs e)
         {
             this.DataBind();
+        }
+
+        protected void Page_Load(object sender, EventArgs e)
+        {
             // Runs after DataBind, so bound expressions on the first request use the localization
             // set by the DataSource getter.
             if (ViewState["__Localization"] != null)
