@@ -26,7 +26,8 @@ namespace Microsoft.SharePoint
 
     public partial class SPWeb
     {
-        public SPWeb[] GetSubwebsForCurrentUser() { return Webs.ToArray(); }
+        /// <summary>The webs the data tool part offers: this web and those beneath it (its callers pre-select the root web).</summary>
+        public SPWeb[] GetSubwebsForCurrentUser() { return SelfAndDescendants().ToArray(); }
         public bool HasUniqueRoleAssignments { get; set; }
         /// <summary>The host has no master page: pages that take the web's master render on their own.</summary>
         public string MasterUrl { get; set; }
