@@ -36,6 +36,12 @@ namespace Microsoft.SharePoint
         public Guid Add(string title, string description, SPListTemplateType templateType)
         {
             if (string.IsNullOrWhiteSpace(title)) throw new SPException("The list title cannot be blank.");
+            // As SharePoint, a web holds one list of a title: of two requests that create the same list at once, one is refused.
+            lock (this) { if (this.Any(l => string.Equals(l.Title, title, StringComparison.OrdinalIgnoreCase))) throw new SPException("A list, survey, discussion board, or document library with the specified title already exists in this Web site."); return Create(title, description, templateType); }
+        }
+
+        private Guid Create(string title, string description, SPListTemplateType templateType)
+        {
             var list = new SPList(web, title, templateType) { Description = description };
             // A task list comes with its template's task columns.
             if (templateType == SPListTemplateType.Tasks || templateType == SPListTemplateType.GanttTasks || templateType == SPListTemplateType.TasksWithTimelineAndHierarchy)
