@@ -31,6 +31,8 @@ namespace Prirador.SharePoint.GridView.Tests
             AppDomain.CurrentDomain.SetData(".appVPath", "/");
             AppDomain.CurrentDomain.SetData(".appPath", Path.GetFullPath(HostRoot) + Path.DirectorySeparatorChar);
             var web = HostRuntime.Site.RootWeb;
+            // A web holds one list of a title: the seed's is replaced by this test's own.
+            web.Lists.TryGetList("dvslist4")?.Delete();
             var list = web.Lists[web.Lists.Add("dvslist4", "", SPListTemplateType.GenericList)];
             foreach (var name in new[] { "Ann", "Bob", "Cid", "Dan", "Eve" }) { var item = list.AddItem(); item["Title"] = name; item.Update(); }
             HttpContext.Current = new HttpContext(new HttpRequest("", "http://127.0.0.1:8080/WebPartPage.aspx", ""), new HttpResponse(new StringWriter()));

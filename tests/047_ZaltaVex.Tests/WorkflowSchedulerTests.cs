@@ -30,6 +30,8 @@ namespace Prirador.SharePoint.WorkflowScheduler.Tests
             AppDomain.CurrentDomain.SetData(".appVPath", "/");
             AppDomain.CurrentDomain.SetData(".appPath", Path.GetFullPath(HostRoot) + Path.DirectorySeparatorChar);
             var web = HostRuntime.Site.RootWeb;
+            // A web holds one list of a title: the seed's is replaced by this test's own.
+            web.Lists.TryGetList("Tasks")?.Delete();
             var list = web.Lists[web.Lists.Add("Tasks", "", SPListTemplateType.GenericList)];
             foreach (var title in new[] { "One", "Two" }) { var item = list.AddItem(); item["Title"] = title; item.Update(); }
             list.WorkflowAssociations.Add(new SPWorkflowAssociation { Name = "Approval" });

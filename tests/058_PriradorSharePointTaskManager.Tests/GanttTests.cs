@@ -41,6 +41,8 @@ namespace Prirador.SharePoint.TaskManager.Tests
             var web = HostRuntime.Site.RootWeb;
             SPContext.Current = new SPContext(HostRuntime.Site, web);
             HttpContext.Current = new HttpContext(new HttpRequest("", "http://127.0.0.1:8080/WebPartPage.aspx", ""), new HttpResponse(new StringWriter()));
+            // A web holds one list of a title: the seed's is replaced by this test's own.
+            web.Lists.TryGetList("Tasks")?.Delete();
             return web.Lists[web.Lists.Add("Tasks", "", SPListTemplateType.Tasks)];
         }
 
