@@ -381,10 +381,8 @@ namespace Prirador.SharePoint.Chart
 								else
 								{
 
-									// Grouping on exact x values. Non-number x is cast to DateTime
-									// here, so a string x type ("" or any other value) fails at
-									// the cast; the catch below then logs it and the method
-									// returns null.
+									// Grouping on exact x values. Datetime x values are formatted
+									// as text and any other non-number x is used as its string.
 									double yDataValue = 0;
 
 									switch (minYAxisGrouping)
@@ -414,11 +412,11 @@ namespace Prirador.SharePoint.Chart
 													{
 														if (xAxisLabelsField == "0")
 														{
-															pointsList.Add(new object[] { ((DateTime)pair[0]).ToString("yyyy-MM-dd HH:mm"), (double)pair[1] });
+															pointsList.Add(new object[] { FormatXValue(pair[0]), (double)pair[1] });
 														}
 														else
 														{
-															pointsList.Add(new object[] { ((DateTime)pair[0]).ToString("yyyy-MM-dd HH:mm"), (double)pair[1], (string)pair[2] });
+															pointsList.Add(new object[] { FormatXValue(pair[0]), (double)pair[1], (string)pair[2] });
 														}
 													}
 												}
@@ -466,11 +464,11 @@ namespace Prirador.SharePoint.Chart
 													{
 														if (xAxisLabelsField == "0")
 														{
-															pointsList.Add(new object[] { ((DateTime)curX1).ToString("yyyy-MM-dd HH:mm"), yDataValue });
+															pointsList.Add(new object[] { FormatXValue(curX1), yDataValue });
 														}
 														else
 														{
-															pointsList.Add(new object[] { ((DateTime)curX1).ToString("yyyy-MM-dd HH:mm"), yDataValue, xLabel });
+															pointsList.Add(new object[] { FormatXValue(curX1), yDataValue, xLabel });
 														}
 													}
 												}
@@ -516,11 +514,11 @@ namespace Prirador.SharePoint.Chart
 													{
 														if (xAxisLabelsField == "0")
 														{
-															pointsList.Add(new object[] { ((DateTime)curX1).ToString("yyyy-MM-dd HH:mm"), yDataValue });
+															pointsList.Add(new object[] { FormatXValue(curX1), yDataValue });
 														}
 														else
 														{
-															pointsList.Add(new object[] { ((DateTime)curX1).ToString("yyyy-MM-dd HH:mm"), yDataValue, xLabel });
+															pointsList.Add(new object[] { FormatXValue(curX1), yDataValue, xLabel });
 														}
 													}
 
@@ -564,11 +562,11 @@ namespace Prirador.SharePoint.Chart
 													{
 														if (xAxisLabelsField == "0")
 														{
-															pointsList.Add(new object[] { ((DateTime)curX1).ToString("yyyy-MM-dd HH:mm"), yDataValue });
+															pointsList.Add(new object[] { FormatXValue(curX1), yDataValue });
 														}
 														else
 														{
-															pointsList.Add(new object[] { ((DateTime)curX1).ToString("yyyy-MM-dd HH:mm"), yDataValue, xLabel });
+															pointsList.Add(new object[] { FormatXValue(curX1), yDataValue, xLabel });
 														}
 													}
 												}
@@ -613,11 +611,11 @@ namespace Prirador.SharePoint.Chart
 													{
 														if (xAxisLabelsField == "0")
 														{
-															pointsList.Add(new object[] { ((DateTime)curX1).ToString("yyyy-MM-dd HH:mm"), yDataValue });
+															pointsList.Add(new object[] { FormatXValue(curX1), yDataValue });
 														}
 														else
 														{
-															pointsList.Add(new object[] { ((DateTime)curX1).ToString("yyyy-MM-dd HH:mm"), yDataValue, xLabel });
+															pointsList.Add(new object[] { FormatXValue(curX1), yDataValue, xLabel });
 														}
 													}
 												}
@@ -672,6 +670,11 @@ namespace Prirador.SharePoint.Chart
 				}
 			}
 			return sb.ToString();
+		}
+
+		private static string FormatXValue(object x)
+		{
+			return x is DateTime ? ((DateTime)x).ToString("yyyy-MM-dd HH:mm") : x.ToString();
 		}
 
 
