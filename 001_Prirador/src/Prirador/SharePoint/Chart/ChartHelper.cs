@@ -783,10 +783,12 @@ internal static System.Drawing.Size GetImageSize(string path)
             {
                 HttpWebRequest w = (HttpWebRequest)WebRequest.Create(path);
                 w.Method = "GET";
-                HttpWebResponse r = (HttpWebResponse)w.GetResponse();
-                Stream imgStream = r.GetResponseStream();
-                Bitmap iBitmap = new Bitmap(imgStream);
-                retVal = new Size(iBitmap.Width, iBitmap.Height);
+                using (HttpWebResponse r = (HttpWebResponse)w.GetResponse())
+                using (Stream imgStream = r.GetResponseStream())
+                using (Bitmap iBitmap = new Bitmap(imgStream))
+                {
+                    retVal = new Size(iBitmap.Width, iBitmap.Height);
+                }
             }
             catch
             {
