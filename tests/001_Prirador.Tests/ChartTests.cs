@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Web;
 using System.Web.Script.Serialization;
 using System.Web.UI;
@@ -80,6 +82,15 @@ namespace Prirador.SharePoint.Chart.Tests
             return new PriradorChartWS().LoadChartData(new JavaScriptSerializer().Serialize(config));
         }
 
+        /// <summary>The service's answer on a server whose culture writes decimals with a comma.</summary>
+        private static ClientChartData LoadOnCommaCulture(SPWeb web, ChartWebPart part)
+        {
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try { return Load(web, part); }
+            finally { Thread.CurrentThread.CurrentCulture = culture; }
+        }
+
         /// <summary>The chart control with the controls its markup (ChartWebPartUserControl.ascx) declares.</summary>
         private class ChartControl : ChartWebPartUserControl
         {
@@ -150,6 +161,19 @@ namespace Prirador.SharePoint.Chart.Tests
             File.WriteAllText(file, "<sales><sale month='1' amount='10' /><sale month='2' amount='25' /></sales>");
             var data = Load(web, Chart(DataSourceType.Xml, "XmlFilePath", file, "XmlDataRecordsPath", "/sales/sale", "XAxisFieldId", "@month", "YAxisFieldId", "@amount", "XAxisType", "number"));
             Assert.Equal(new[] { 10.0, 25.0 }, data.ChartData.Single().Select(p => (double)p[1]));
+        }
+
+        [Fact]
+        public void ServiceReadsACalculatedNumberOnACommaCultureServer()
+        {
+            var web = Start();
+            var list = Sales(web);
+            var price = (SPFieldCalculated)list.Fields[list.Fields.AddFieldAsXml("<Field Name='Price' Type='Calculated' />")];
+            price.OutputType = SPFieldType.Number;
+            foreach (SPListItem item in list.Items) { item["Price"] = "float;#12.5"; item.Update(); }
+            var part = Chart(DataSourceType.SharePointList, "WebId", web.ID.ToString(), "ListId", list.ID.ToString(),
+                "XAxisFieldId", list.Fields["Month"].Id.ToString(), "YAxisFieldId", price.Id.ToString());
+            Assert.Equal(new[] { 12.5, 12.5, 12.5 }, LoadOnCommaCulture(web, part).ChartData.Single().Select(p => (double)p[1]));
         }
 
         [Fact]

@@ -982,7 +982,7 @@ namespace Prirador.SharePoint.Chart
                 // separators, returns false with value 0.
                 if (parts != null && parts.Length == 2)
                 {
-                    success = double.TryParse(parts[1], out value);
+                    success = double.TryParse(parts[1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value);
                 }
             }
             return success;
