@@ -177,6 +177,16 @@ namespace Prirador.SharePoint.Chart.Tests
         }
 
         [Fact]
+        public void ServiceReadsAnXmlSourceWithoutAxisTypeOnACommaCultureServer()
+        {
+            var web = Start();
+            var file = Path.GetTempFileName();
+            File.WriteAllText(file, "<sales><sale month='1' amount='10.5' name='Jan' /><sale month='2' amount='25' /></sales>");
+            var data = LoadOnCommaCulture(web, Chart(DataSourceType.Xml, "XmlFilePath", file, "XmlDataRecordsPath", "/sales/sale", "XAxisFieldId", "@month", "YAxisFieldId", "@amount", "XAxisLabelsField", "@name"));
+            Assert.Equal(new[] { "1|10.5|Jan", "2|25|" }, data.ChartData.Single().Select(p => string.Join("|", p.Select(v => Convert.ToString(v, CultureInfo.InvariantCulture)))));
+        }
+
+        [Fact]
         public void ToolPartApplyWritesTheNewListSourceToTheWebPart()
         {
             const string Edit = WebPartPage + "&edit=1", Form = "PropertiesControl$";

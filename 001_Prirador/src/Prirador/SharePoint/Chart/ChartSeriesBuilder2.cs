@@ -190,14 +190,13 @@ namespace Prirador.SharePoint.Chart
                                                 // therefore have length 2 or 3.
                                                 if (labelfield == null)
                                                 {
-                                                    // double.Parse uses the current culture. A Y value
-                                                    // like "1.5" on a comma-decimal server throws, and
-                                                    // the whole series is lost.
-                                                    records.Add(new object[] { xdata, double.Parse(yaxisfield.Value.Trim()) });
+                                                    // double.Parse uses the invariant culture, so a Y value
+                                                    // like "1.5" reads the same on every server.
+                                                    records.Add(new object[] { xdata, double.Parse(yaxisfield.Value.Trim(), System.Globalization.CultureInfo.InvariantCulture) });
                                                 }
                                                 else
                                                 {
-                                                    records.Add(new object[] { xdata, double.Parse(yaxisfield.Value.Trim()), labelfield.Value.Trim() });
+                                                    records.Add(new object[] { xdata, double.Parse(yaxisfield.Value.Trim(), System.Globalization.CultureInfo.InvariantCulture), labelfield.Value.Trim() });
                                                 }
                                             }
                                         }
@@ -208,11 +207,11 @@ namespace Prirador.SharePoint.Chart
                                                 // X and Y are stored as boxed doubles. Later code
                                                 // casts them back with (double), so the boxed type
                                                 // must stay double.
-                                                records.Add(new object[] { double.Parse(xaxisfield.Value.Trim()), double.Parse(yaxisfield.Value.Trim()) });
+                                                records.Add(new object[] { double.Parse(xaxisfield.Value.Trim(), System.Globalization.CultureInfo.InvariantCulture), double.Parse(yaxisfield.Value.Trim(), System.Globalization.CultureInfo.InvariantCulture) });
                                             }
                                             else
                                             {
-                                                records.Add(new object[] { double.Parse(xaxisfield.Value.Trim()), double.Parse(yaxisfield.Value.Trim()), labelfield.Value.Trim() });
+                                                records.Add(new object[] { double.Parse(xaxisfield.Value.Trim(), System.Globalization.CultureInfo.InvariantCulture), double.Parse(yaxisfield.Value.Trim(), System.Globalization.CultureInfo.InvariantCulture), labelfield.Value.Trim() });
                                             }
                                         }
                                     }
@@ -450,9 +449,9 @@ namespace Prirador.SharePoint.Chart
                                                 // For pie charts this filters on the raw Y value
                                                 // before any output row is built.
                                                 if (func == "Pie" && (double)item[1] <= 0) continue;
-                                                // Only the exact string "number" keeps X numeric.
-                                                // Any other value expects X to be a DateTime.
-                                                if (XAxisType == "number")
+                                                // Any value other than "datetime" keeps X numeric,
+                                                // matching how the records were parsed.
+                                                if (XAxisType != "datetime")
                                                 {
                                                     // The label is emitted according to the configured
                                                     // label field, not according to the length of the
@@ -463,7 +462,7 @@ namespace Prirador.SharePoint.Chart
                                                     }
                                                     else
                                                     {
-                                                        data.Add(new object[] { (double)item[0], (double)item[1], (string)item[2] });
+                                                        data.Add(new object[] { (double)item[0], (double)item[1], item.Length > 2 ? (string)item[2] : string.Empty });
                                                     }
                                                 }
                                                 else
@@ -477,7 +476,7 @@ namespace Prirador.SharePoint.Chart
                                                     }
                                                     else
                                                     {
-                                                        data.Add(new object[] { ((DateTime)item[0]).ToString("yyyy-MM-dd HH:mm"), (double)item[1], (string)item[2] });
+                                                        data.Add(new object[] { ((DateTime)item[0]).ToString("yyyy-MM-dd HH:mm"), (double)item[1], item.Length > 2 ? (string)item[2] : string.Empty });
                                                     }
                                                 }
                                             }
@@ -509,7 +508,7 @@ namespace Prirador.SharePoint.Chart
                                                 // The label lookup runs before this check, so
                                                 // skipped pie rows still pay for it.
                                                 if (func == "Pie" && pvalue <= 0) continue;
-                                                if (XAxisType == "number")
+                                                if (XAxisType != "datetime")
                                                 {
                                                     if (string.IsNullOrEmpty(labelfieldid))
                                                     {
@@ -549,7 +548,7 @@ namespace Prirador.SharePoint.Chart
                                                     catch { }
                                                 }
                                                 if (func == "Pie" && pvalue <= 0) continue;
-                                                if (XAxisType == "number")
+                                                if (XAxisType != "datetime")
                                                 {
                                                     if (string.IsNullOrEmpty(labelfieldid))
                                                     {
@@ -590,7 +589,7 @@ namespace Prirador.SharePoint.Chart
                                                     catch { }
                                                 }
                                                 if (func == "Pie" && pvalue <= 0) continue;
-                                                if (XAxisType == "number")
+                                                if (XAxisType != "datetime")
                                                 {
                                                     if (string.IsNullOrEmpty(labelfieldid))
                                                     {
@@ -631,7 +630,7 @@ namespace Prirador.SharePoint.Chart
                                                     catch { }
                                                 }
                                                 if (func == "Pie" && pvalue <= 0) continue;
-                                                if (XAxisType == "number")
+                                                if (XAxisType != "datetime")
                                                 {
                                                     if (string.IsNullOrEmpty(labelfieldid))
                                                     {
