@@ -125,9 +125,9 @@ namespace ZaltaVex.Licensing.v3
                                 reader.Read();
                                 var b = Convert.FromBase64String(reader.ReadString());
                                 reader.Read();
-                                using (var stream = new MemoryStream(b))
+                                var stream = new MemoryStream(b);
                                 {
-                                    // The picture is created from a stream that is then disposed;
+                                    // The picture is created from a stream that is left open;
                                     // GDI+ may need that stream for the picture's lifetime.
                                     var image = Image.FromStream(stream);
                                     this.Entries.Add(key, image);

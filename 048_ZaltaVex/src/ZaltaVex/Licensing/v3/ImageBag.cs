@@ -148,11 +148,9 @@ namespace ZaltaVex.Licensing.v3
 
                                 reader.Read();
                                 byte[] data = Convert.FromBase64String(reader.ReadString()); reader.Read();
-                                using (MemoryStream istrm = new MemoryStream(data))
-                                {
-                                    Image img = Image.FromStream(istrm);
-                                    Dictionary.Add(key, img);
-                                }
+                                // The stream stays open for the life of the image, as Image.FromStream requires.
+                                Image img = Image.FromStream(new MemoryStream(data));
+                                Dictionary.Add(key, img);
                                 break;
                             }
                         default:
