@@ -404,8 +404,17 @@ internal sealed class DeflateCodec
 
 		internal void ReadBytes(byte[] buffer, int offset, int count)
 		{
-			int read = stream.Read(buffer, offset, count);
-			Position += read << 3;
+			int total = 0;
+			while (total < count)
+			{
+				int read = stream.Read(buffer, offset + total, count - total);
+				if (read <= 0)
+				{
+					throw new EndOfStreamException("Compressed data ended inside a stored block.");
+				}
+				total += read;
+			}
+			Position += (long)total << 3;
 		}
 	}
 
@@ -437,7 +446,7 @@ internal sealed class DeflateCodec
 			totalWritten += count;
 			if (count >= capacity)
 			{
-				Array.Copy(data, offset, buffer, 0, capacity);
+				Array.Copy(data, offset + count - capacity, buffer, 0, capacity);
 				position = 0;
 				return;
 			}

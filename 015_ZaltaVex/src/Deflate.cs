@@ -391,10 +391,17 @@ internal sealed class Deflate
 
         internal void ReadRawBytes(byte[] buffer, int offset, int count)
         {
-            int read = stream.Read(buffer, offset, count);
-            // The position advances by the bytes actually returned, which may be fewer than
-            // requested.
-            BitPosition += read << 3;
+            int read = 0;
+            while (read < count)
+            {
+                int n = stream.Read(buffer, offset + read, count - read);
+                if (n <= 0)
+                {
+                    throw new EndOfStreamException("Compressed data ended inside a stored block.");
+                }
+                read += n;
+            }
+            BitPosition += (long)read << 3;
         }
     }
 
@@ -431,7 +438,7 @@ internal sealed class Deflate
             totalWritten += count;
             if (count >= windowSize)
             {
-                Array.Copy(data, offset, buffer, 0, windowSize);
+                Array.Copy(data, offset + count - windowSize, buffer, 0, windowSize);
                 position = 0;
                 return;
             }

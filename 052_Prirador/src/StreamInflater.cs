@@ -311,8 +311,15 @@ internal sealed class StreamInflater
 
         internal void ReadBytes(byte[] buffer, int offset, int count)
         {
-            int read = stream.Read(buffer, offset, count);
-            position += read << 3;
+            int read = 0;
+            while (read < count)
+            {
+                int n = stream.Read(buffer, offset + read, count - read);
+                if (n <= 0)
+                    throw new EndOfStreamException("Compressed data ended inside a stored block.");
+                read += n;
+            }
+            position += (long)read << 3;
         }
     }
 
@@ -343,7 +350,7 @@ internal sealed class StreamInflater
 
             if (count >= size)
             {
-                Array.Copy(data, offset, buffer, 0, size);
+                Array.Copy(data, offset + count - size, buffer, 0, size);
                 writePosition = 0;
                 return;
             }
