@@ -556,12 +556,12 @@ namespace Prirador.SharePoint.Tabs
             {
                 System.Net.HttpWebRequest request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(url);
                 request.Method = "GET";
-                System.Net.HttpWebResponse response = (System.Net.HttpWebResponse)request.GetResponse();
-                System.IO.Stream ds = response.GetResponseStream();
+                using (System.Net.HttpWebResponse response = (System.Net.HttpWebResponse)request.GetResponse())
+                using (System.IO.Stream ds = response.GetResponseStream())
                 // The image is decoded fully, only to read its size. Any network or decode failure
                 // returns Size.Empty.
-                Bitmap bmp = new Bitmap(ds);
-                ret = new Size(bmp.Width, bmp.Height);
+                using (Bitmap bmp = new Bitmap(ds))
+                    ret = new Size(bmp.Width, bmp.Height);
             }
             catch { }
             return ret;
