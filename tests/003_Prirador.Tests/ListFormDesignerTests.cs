@@ -166,6 +166,20 @@ namespace Prirador.SharePoint.ListFormDesigner.Tests
         }
 
         [Fact]
+        public void SectionMovesDownInACellOfTwoAddedSections()
+        {
+            var web = Start();
+            var doc = SPFormController.CreateFormDocument(web.Url, TasksId(web), "Task form", NewForm, "50%;*", Unit.Percentage(100), 0);
+            var controller = new SPFormController(doc);
+            var first = BaseFormController.CreateSectionSTL(BorderType.None, true, "First", Unit.Percentage(100), "*", 0);
+            var second = BaseFormController.CreateSectionSTL(BorderType.None, true, "Second", Unit.Percentage(100), "*", 0);
+            controller.AddSection(first, "cell_21");
+            controller.AddSection(second, "cell_21");
+            controller.MoveSectionDown(new Guid(first.Uid));
+            Assert.Equal(new[] { second, first }, doc.FormTable.Rows[1].Cells[0].Sections);
+        }
+
+        [Fact]
         public void ItemAddIsSaved()
         {
             var web = Start();

@@ -267,6 +267,7 @@ namespace Prirador.BusinessFoundation.MetaForm
                     {
                         if (matrix[y - 1, x - 1] != Guid.Empty)
                         {
+                            y = yMax;
                             break;
                         }
                         else
@@ -368,9 +369,9 @@ namespace Prirador.BusinessFoundation.MetaForm
         #region Add Section Helper Methods
         /// <summary>
         /// Adds to the first cell of the first row only, because the inner loop returns on its
-        /// first pass. The new ItemIndex is one above the cell's highest index, but never below 2,
-        /// because the scan starts from 1. For example, an empty cell gives the new section
-        /// ItemIndex 2.
+        /// first pass. The new ItemIndex is one above the cell's highest index, and the scan starts
+        /// from 0. For example, an empty cell gives the new section
+        /// ItemIndex 1.
         /// </summary>
         public void AddSection(FormSection sec)
         {
@@ -378,7 +379,7 @@ namespace Prirador.BusinessFoundation.MetaForm
             {
                 foreach (FormCell cell in row.Cells)
                 {
-                    Int32 index = 1;
+                    Int32 index = 0;
                     foreach (FormSection fmSec in cell.Sections)
                     {
                         if (fmSec.ItemIndex > index)
@@ -413,12 +414,12 @@ namespace Prirador.BusinessFoundation.MetaForm
         }
 
         /// <summary>
-        /// Appends to the end of the list with ItemIndex = max + 1, at least 2. The list position
+        /// Appends to the end of the list with ItemIndex = max + 1, at least 1. The list position
         /// and ItemIndex therefore agree only when the existing indexes are 1..n.
         /// </summary>
         protected void AddSection(FormSection sec, FormCell itemCell)
         {
-            Int32 index = 1;
+            Int32 index = 0;
             foreach (FormSection fmSec in itemCell.Sections)
             {
                 if (fmSec.ItemIndex > index)
@@ -1374,7 +1375,7 @@ namespace Prirador.BusinessFoundation.MetaForm
                                                     freeRows++;
                                                 }
                                             }
-                                            Int32 rowsToShift = ySpan - freeRows;
+                                            Int32 rowsToShift = Math.Max(0, ySpan - freeRows);
                                             if (freeRows >= ySpan)
                                             {
                                                 stlItem.RowIndex = itemAbove.RowIndex - stlItem.RowSpan;
