@@ -91,8 +91,7 @@ namespace Prirador.BusinessFoundation.MetaForm
         private static bool _initialized;
 
         /// <summary>
-        /// The fieldName argument is not read here; the added item always gets the default label
-        /// and an empty source.
+        /// The added item gets the default label and fieldName as its source.
         /// </summary>
         private void AddDefaultField(string fieldName)
         {
@@ -140,8 +139,8 @@ namespace Prirador.BusinessFoundation.MetaForm
             //Добавляем в смарт лейаут поле по умолчанию
             int itemId = 1;
             // The arguments are row 1, cell 1, row span 1, col span 1, shown label, the default
-            // label, a label 120 pixels wide, tab index 0, an empty source and editable.
-            FormItem item = CreateFormItemPrimitive(1, 1, itemId, 1, true, DefaultLabelValue, Unit.Pixel(120), 0, "", false);
+            // label, a label 120 pixels wide, tab index 0, fieldName as source and editable.
+            FormItem item = CreateFormItemPrimitive(1, 1, itemId, 1, true, DefaultLabelValue, Unit.Pixel(120), 0, fieldName, false);
             AddFormItem(item, lastSection);
         }
 
