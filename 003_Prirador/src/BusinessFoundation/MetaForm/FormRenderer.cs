@@ -616,10 +616,10 @@ namespace Prirador.BusinessFoundation.MetaForm
                         {
                             _tableLabelCell.Width = Unit.Parse(fi.LabelWidth);
                         }
-                        // Label and editor are both set to New mode regardless of FormType.
+                        // Label and editor are both set to the mode matching FormType.
                         FieldLabel flabel = new FieldLabel()
                         {
-                            ControlMode = SPControlMode.New,
+                            ControlMode = GetControlMode(),
                             ListId = ilist.ID,
                             FieldName = f.InternalName
                         };
@@ -630,7 +630,7 @@ namespace Prirador.BusinessFoundation.MetaForm
                         BaseFieldControl fc = f.FieldRenderingControl;
                         if (fc != null)
                         {
-                            fc.ControlMode = SPControlMode.New;
+                            fc.ControlMode = GetControlMode();
                             fc.ListId = ilist.ID;
                             fc.FieldName = f.InternalName;
                         }
@@ -651,6 +651,17 @@ namespace Prirador.BusinessFoundation.MetaForm
 
                     SPSecurity.CatchAccessDeniedException = catchDenied;
                 });
+            }
+        }
+
+        private SPControlMode GetControlMode()
+        {
+            switch (FormType)
+            {
+                case ListFormType.Display:
+                    return SPControlMode.Display;
+                default:
+                    return SPControlMode.New;
             }
         }
 
