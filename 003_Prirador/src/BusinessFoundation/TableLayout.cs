@@ -308,7 +308,7 @@ namespace Prirador.BusinessFoundation
                     // Every data item must expose Uid as Guid and RowIndex, CellIndex and
                     // ItemIndex as int. Otherwise these casts throw.
                     Guid itemUid = (Guid)DataBinder.Eval(enumerator.Current, "Uid");
-                    string itemTitle = DataBinder.Eval(enumerator.Current, "Title").ToString();
+                    string itemTitle = Convert.ToString(DataBinder.Eval(enumerator.Current, "Title"));
                     int _rowIndex = (int)DataBinder.Eval(enumerator.Current, "RowIndex");
                     int _colIndex = (int)DataBinder.Eval(enumerator.Current, "CellIndex");
                     int _itemIndex = (int)DataBinder.Eval(enumerator.Current, "ItemIndex");

@@ -36,7 +36,7 @@ namespace Prirador.BusinessFoundation.MetaForm
             {
                 IDataItemContainer dataItemCont = (IDataItemContainer)c.NamingContainer;
 
-                if (string.IsNullOrEmpty(DataBinder.Eval(dataItemCont.DataItem, "Title").ToString()))
+                if (string.IsNullOrEmpty(Convert.ToString(DataBinder.Eval(dataItemCont.DataItem, "Title"))))
                 {
                     // Entities make the brackets show as text instead of being read as a tag.
                     c.InnerHtml = "&lt;No title&gt;";
