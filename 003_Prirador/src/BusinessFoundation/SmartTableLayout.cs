@@ -390,9 +390,9 @@ namespace Prirador.BusinessFoundation
 
                     if (!duplicate)
                     {
-                        // The first item that overlaps an earlier one stops the loop, so it and
-                        // every item after it are left out.
-                        break;
+                        // An item that overlaps an earlier one is left out; the items after it
+                        // are still placed.
+                        continue;
                     }
 
                     for (int i = rowIndex; i < rowIndex + rowSpan; i++)
