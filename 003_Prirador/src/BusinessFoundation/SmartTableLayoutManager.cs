@@ -530,7 +530,7 @@ namespace Prirador.BusinessFoundation
                                     }
                                 }
 
-                                int increaseRowCount = rowSpan - itemToEmptyRowBlock;
+                                int increaseRowCount = Math.Max(0, rowSpan - itemToEmptyRowBlock);
 
                                 if (itemToEmptyRowBlock >= rowSpan)
                                 {
