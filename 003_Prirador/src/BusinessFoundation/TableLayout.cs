@@ -314,7 +314,7 @@ namespace Prirador.BusinessFoundation
                     int _itemIndex = (int)DataBinder.Eval(enumerator.Current, "ItemIndex");
                     // Row and cell indexes are 1-based. CellIndex counts cells, not columns, so
                     // after a span of 2 the second cell is CellIndex 2.
-                    if (_rowIndex <= containerTable.Rows.Count && _colIndex <= containerTable.Rows[_rowIndex-1].Cells.Count)
+                    if (_rowIndex > 0 && _colIndex > 0 && _rowIndex <= containerTable.Rows.Count && _colIndex <= containerTable.Rows[_rowIndex-1].Cells.Count)
                     {
                         TableCell container = containerTable.Rows[_rowIndex-1].Cells[_colIndex-1];
                         container.VerticalAlign = VerticalAlign.Top;
