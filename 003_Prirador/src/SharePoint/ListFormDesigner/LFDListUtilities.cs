@@ -43,9 +43,10 @@ namespace Prirador.SharePoint.ListFormDesigner
             {
                 // A fresh SPSite is opened inside the elevated block so that the elevated identity
                 // applies; objects from SPContext keep the caller's rights.
-                using (SPSite site = new SPSite(SPContext.Current.Site.ID))
+                // The site and web stay open because the returned list is used through ParentWeb.
+                SPSite site = new SPSite(SPContext.Current.Site.ID);
                 {
-                    using (SPWeb web = site.OpenWeb())
+                    SPWeb web = site.OpenWeb();
                     {
                         web.AllowUnsafeUpdates = true;
                         try
@@ -381,9 +382,10 @@ namespace Prirador.SharePoint.ListFormDesigner
             SPList spListBackupSettingsTemp = null;
             SPSecurity.RunWithElevatedPrivileges(delegate()
             {
-                using (SPSite site = new SPSite(SPContext.Current.Site.ID))
+                // The site and web stay open because the returned list is used through ParentWeb.
+                SPSite site = new SPSite(SPContext.Current.Site.ID);
                 {
-                    using (SPWeb web = site.OpenWeb())
+                    SPWeb web = site.OpenWeb();
                     {
                         web.AllowUnsafeUpdates = true;
                         try
