@@ -278,6 +278,7 @@ namespace Prirador.SharePoint.ListFormDesigner.MetaForm
 
             string title = "";
             SPList dtl = null;
+            var listItems = new List<FormItem>();
             // When the list cannot be opened, dtl stays null and title stays empty. The section is
             // then labelled "Section 1" and gets one placeholder item.
             SPSecurity.RunWithElevatedPrivileges(delegate()
@@ -290,6 +291,8 @@ namespace Prirador.SharePoint.ListFormDesigner.MetaForm
                         {
                             dtl = web.Lists[new Guid(listId)];
                             title = dtl.Title;
+                            int listRowIndex = 1;
+                            AddMetaFormItems(dtl, ref listRowIndex, listItems);
                         }
                         catch
                         {
@@ -322,7 +325,7 @@ namespace Prirador.SharePoint.ListFormDesigner.MetaForm
             var itemsCollectio = new List<FormItem>();
             if (!string.IsNullOrEmpty(title))
             {
-                AddMetaFormItems(dtl, ref rowIndex, itemsCollectio);
+                itemsCollectio.AddRange(listItems);
             }
             else
             {
