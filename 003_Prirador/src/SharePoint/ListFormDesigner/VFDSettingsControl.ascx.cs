@@ -426,7 +426,6 @@ namespace Prirador.SharePoint.ListFormDesigner
         {
             if (ListId != Guid.Empty)
             {
-                using (SPContext.Current.Web)
                 {
                     hlListSettings.Text = "List settings";
                     hlListSettings.NavigateUrl = SPContext.Current.Web.Url + "/_layouts/listedit.aspx?List=" + ListId.ToString();
