@@ -219,7 +219,7 @@ namespace Prirador.SharePoint.ListFormDesigner
                     {
                         if (web.DoesUserHavePermissions(SPContext.Current.Web.CurrentUser.LoginName, SPBasePermissions.Open))
                         {
-                            foreach (SPList list in web.Lists)
+                            foreach (SPList list in SPContext.Current.Web.Lists)
                             {
                                 if (!list.Hidden)
                                 {
