@@ -47,9 +47,18 @@ namespace Prirador.ClockAndWeather.CONTROLTEMPLATES
 
 		public int ImageHeight
 		{
-            // Defaults to 64 when nothing is stored. A stored value that is not an integer makes
+            // Reads the height text box. When its text is not an integer, falls back to the stored
+            // value, or 64 when nothing is stored. A stored value that is not an integer makes
             // Convert.ToInt32 throw here.
-            get { return ViewState["ImageHeight"] != null ? Convert.ToInt32(ViewState["ImageHeight"].ToString(), CultureInfo.InvariantCulture) : 64; }
+            get
+            {
+                int height;
+                if (tbImageHeight != null && int.TryParse(tbImageHeight.Text, NumberStyles.Integer, CultureInfo.InvariantCulture, out height))
+                {
+                    return height;
+                }
+                return ViewState["ImageHeight"] != null ? Convert.ToInt32(ViewState["ImageHeight"].ToString(), CultureInfo.InvariantCulture) : 64;
+            }
             set { ViewState["ImageHeight"] = value; }
 		}
 
