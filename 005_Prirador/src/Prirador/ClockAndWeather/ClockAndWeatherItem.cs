@@ -80,13 +80,14 @@ namespace Prirador.ClockAndWeather
         }
 
         /// <summary>
-        /// Stores the degree type but leaves IsCelsius and IsFahrenheit false, since the chained
-        /// constructor passed None.
+        /// Stores the degree type and sets IsCelsius and IsFahrenheit to match it.
         /// </summary>
         public ClockAndWeatherItem(string locationName, string locationCode, DegreeType degreeType)
             : this(locationName, locationCode)
         {
             _degreeType = degreeType;
+            IsCelsius = degreeType == DegreeType.Celsius || degreeType == DegreeType.Both;
+            IsFahrenheit = degreeType == DegreeType.Fahrenheit || degreeType == DegreeType.Both;
         }
 
         public bool IsAutolocation
