@@ -132,7 +132,7 @@ namespace Prirador.ClockAndWeather
                 // empty, so it cannot recurse again.
                 if(!string.IsNullOrEmpty(ip))
                 {
-                    return GetLocationByIp(string.Empty, true);
+                    return GetLocationByIp(string.Empty, getError);
                 }
 
                 return getError ? webexc.ToString() : "unknown";
