@@ -101,5 +101,18 @@ namespace ZaltaVex.Licensing.v3.Tests
                 LicenseHelper.OnlyOriginal = false;
             }
         }
+
+        [Fact]
+        public void ThemeKeepsTheButtonSkinsImageAndTheShadowAfterIt()
+        {
+            var theme = new SuperFormTheme(SuperFormTheme.DefaultBaseColor) { ButtonSkin = new Skin { Image = new System.Drawing.Bitmap(4, 2) } };
+            var xml = new System.Text.StringBuilder();
+            using (var writer = XmlWriter.Create(xml)) theme.WriteToXml(writer, LicenseSaveType.Normal);
+            var read = new SuperFormTheme();
+            Assert.True(read.ReadFromXml(XmlReader.Create(new System.IO.StringReader(xml.ToString().Replace("</Image>", "</Image><Shadow ox='5' />")))));
+            Assert.Equal(new System.Drawing.Size(4, 2), read.ButtonSkin.Image.Size);
+            Assert.Equal(5, read.ButtonSkin.Shadow.OffsetX);
+        }
+
     }
 }

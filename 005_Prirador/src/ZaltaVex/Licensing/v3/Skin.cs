@@ -374,10 +374,9 @@ namespace ZaltaVex.Licensing.v3 {
                writer.WriteAttributeString("dox", XmlConvert.ToString(_downTextDeltaX));
             if (_downTextDeltaY != 1)
                writer.WriteAttributeString("doy", XmlConvert.ToString(_downTextDeltaY));
-            // The Image element is written only when the image came with an encoding or a URL. A
-            // bitmap assigned through the Image setter clears both, so it is not written at all
-            // and does not by itself make ShouldWrite return true.
-            if (_imageEncoding != null || _imageUrl != null) {
+            // The Image element is written when there is a bitmap, an encoding or a URL. A bitmap
+            // assigned through the Image setter clears both, so it is encoded again below.
+            if (_imageEncoding != null || _imageUrl != null || _image != null) {
                writer.WriteStartElement("Image");
                if (_imageUrl != null)
                   writer.WriteAttributeString("url", _imageUrl);
@@ -385,9 +384,9 @@ namespace ZaltaVex.Licensing.v3 {
                // attribute is written and the encoded text is omitted.
                if (_imageUrl == null) {
                   if (_imageEncoding == null) {
-                     // This branch runs only if _imageUrl is null while the outer test held, which
-                     // implies _imageEncoding is set, so the re-encode step is reached only in
-                     // that case. The stream capacity, width times height, is only an initial size
+                     // This branch runs when _imageUrl and _imageEncoding are both null while the
+                     // outer test held, which implies _image is set, so the bitmap is encoded
+                     // here. The stream capacity, width times height, is only an initial size
                      // hint. For example, a 40 by 20 image starts with 800 bytes and the stream
                      // grows as needed.
                      using (MemoryStream m = new MemoryStream(_image.Width * _image.Height)) {
@@ -415,7 +414,7 @@ namespace ZaltaVex.Licensing.v3 {
          // Each test mirrors a default that WriteXml omits: Black text, edge sizes of 1, scaling
          // of 0, offsets of 0, down deltas of 1. A field changed here must change in WriteXml and
          // in ReadXml too, or the saved and reloaded values will drift apart.
-         if (_textColor != Color.Black || _edgeLeftWidth != 1 || _edgeRightWidth != 1 || _edgeTopHeight != 1 || _edgeBottomHeight != 1 || _edgeScalingLeft != 0 || _edgeScalingRight != 0 || _edgeScalingTop != 0 || _edgeScalingBottom != 0 || _edgeScalingCenter != 0 || _textOffsetX != 0 || _textOffsetY != 0 || _downTextDeltaX != 1 || _downTextDeltaY != 1 || _imageEncoding != null || _imageUrl != null)
+         if (_textColor != Color.Black || _edgeLeftWidth != 1 || _edgeRightWidth != 1 || _edgeTopHeight != 1 || _edgeBottomHeight != 1 || _edgeScalingLeft != 0 || _edgeScalingRight != 0 || _edgeScalingTop != 0 || _edgeScalingBottom != 0 || _edgeScalingCenter != 0 || _textOffsetX != 0 || _textOffsetY != 0 || _downTextDeltaX != 1 || _downTextDeltaY != 1 || _imageEncoding != null || _imageUrl != null || _image != null)
             return true;
          if (includeShadow && ShouldSerializeShadow())
             return true;
@@ -548,7 +547,6 @@ namespace ZaltaVex.Licensing.v3 {
                         // write it back unchanged.
                         using (MemoryStream m = new MemoryStream(Convert.FromBase64String(_imageEncoding)))
                            _image = System.Drawing.Image.FromStream(m) as Bitmap;
-                        reader.Read();
                      }
                      break;
                   case "Shadow":

@@ -380,10 +380,9 @@ namespace ZaltaVex.Licensing.v3
                 if (_downTextDeltaX != 1) writer.WriteAttributeString("dox", XmlConvert.ToString(_downTextDeltaX));
                 if (_downTextDeltaY != 1) writer.WriteAttributeString("doy", XmlConvert.ToString(_downTextDeltaY));
 
-                // The Image element is written only when the image came from a URL or an encoding.
-                // Assigning a bitmap through the Image property clears both, so an image set that
-                // way does not reach this branch.
-                if ((_imageEncoding != null) || (_imageUrl != null))
+                // The Image element is written when there is a bitmap, a URL or an encoding.
+                // Assigning a bitmap through the Image property clears both, so it is encoded below.
+                if ((_imageEncoding != null) || (_imageUrl != null) || (_image != null))
                 {
                     writer.WriteStartElement("Image");
                     if (_imageUrl != null) {
@@ -427,7 +426,7 @@ namespace ZaltaVex.Licensing.v3
                 _edgeScalingBottom != EdgeScaling.Stretch || _edgeScalingCenter != EdgeScaling.Stretch ||
                 _textOffsetX != 0 || _textOffsetY != 0 ||
                 _downTextDeltaX != 1 || _downTextDeltaY != 1 ||
-                _imageEncoding != null || _imageUrl != null)
+                _imageEncoding != null || _imageUrl != null || _image != null)
                 return true;
 
             // With forceChildren false only the skin's own fields count, which lets WriteXml
@@ -579,13 +578,13 @@ namespace ZaltaVex.Licensing.v3
                                 using (MemoryStream stream = new MemoryStream(Convert.FromBase64String(_imageEncoding))) {
                                     _image = System.Drawing.Image.FromStream(stream) as Bitmap;
                                 }
-                                reader.Read();
                             }
                             break;
                         case "Shadow":
-                            // The shadow consumes its own element. A failed shadow load fails the
-                            // whole read.
+                            // A failed shadow load fails the whole read. The shadow reads only
+                            // its attributes, so its element is skipped here.
                             if (!_shadow.ReadXml(reader)) return false;
+                            reader.Skip();
                             break;
                         default:
                             // Unknown child elements are skipped whole, so they do not stop the
