@@ -114,5 +114,13 @@ namespace ZaltaVex.Licensing.v3.Tests
             Assert.Equal(5, read.ButtonSkin.Shadow.OffsetX);
         }
 
+        [Fact]
+        public void ReadOnlyThemeWithoutABaseColourIsSaved()
+        {
+            var theme = new SuperFormTheme();
+            theme.MakeReadOnly();
+            using (var writer = XmlWriter.Create(new System.Text.StringBuilder()))
+                Assert.True(theme.WriteToXml(writer, LicenseSaveType.Normal));
+        }
     }
 }

@@ -87,6 +87,7 @@ namespace ZaltaVex.Licensing.v3
 			if (t._buttonSkin != null)
 			{
 				_buttonSkin = new Skin(t._buttonSkin);
+				_buttonSkin.Changed += new EventHandler(OnButtonSkinChanged);
 			}
 
 			if (baseColor != Color.Empty)
@@ -426,12 +427,15 @@ namespace ZaltaVex.Licensing.v3
 			if (IsCustom() == false)
 				return true;
 
+			Color baseColor = this["Base"];
+			if (baseColor == Color.Empty)
+				baseColor = SuperFormTheme.DefaultBaseColor;
 			ColorBag dummy = new ColorBag();
-			dummy.ApplyBaseColor(this["Base"], true);
+			dummy.ApplyBaseColor(baseColor, true);
 
 			writer.WriteStartElement("Colors");
-			if (this["Base"] != SuperFormTheme.DefaultBaseColor)
-				writer.WriteAttributeString("base", ColorUtil.ToXmlString(this["Base"]));
+			if (baseColor != SuperFormTheme.DefaultBaseColor)
+				writer.WriteAttributeString("base", ColorUtil.ToXmlString(baseColor));
 			
 			foreach (DictionaryEntry ent in Items)
 			{
@@ -446,17 +450,18 @@ namespace ZaltaVex.Licensing.v3
 		}
 
 		/// <summary>
-		/// Reading this also writes into the bag: a missing base is set to the default.
+		/// A missing base is treated as the default.
 		/// </summary>
 		internal override bool IsCustom()
 		{
-			if (this["Base"] == Color.Empty)
-				this["Base"] = SuperFormTheme.DefaultBaseColor;
-			if (this["Base"] != SuperFormTheme.DefaultBaseColor)
+			Color baseColor = this["Base"];
+			if (baseColor == Color.Empty)
+				baseColor = SuperFormTheme.DefaultBaseColor;
+			if (baseColor != SuperFormTheme.DefaultBaseColor)
 				return true;
 
 			ColorBag dummy = new ColorBag();
-			dummy.ApplyBaseColor(this["Base"], true);
+			dummy.ApplyBaseColor(baseColor, true);
 			foreach (DictionaryEntry ent in Items)
 			{
 				Color value = (Color)ent.Value;

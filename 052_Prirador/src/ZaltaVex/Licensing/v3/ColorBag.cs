@@ -73,16 +73,18 @@ namespace ZaltaVex.Licensing.v3
 		{
 			if (!GetNeedsSerialized()) return true;
 
+			// A missing base counts as the default.
+			var baseColor = this["Base"] == System.Drawing.Color.Empty ? SuperFormTheme.DefaultBaseColor : this["Base"];
 			var defaults = new ColorBag();
 			// A throwaway bag holding the derived defaults for the current base, used only for
 			// comparison.
-			defaults.SetBaseColor(this["Base"], true);
+			defaults.SetBaseColor(baseColor, true);
 			writer.WriteStartElement("Colors");
 
 		    // The attribute is lower-case "base". The case-insensitive table reads it back into
 		    // "Base".
-		    if (this["Base"] != SuperFormTheme.DefaultBaseColor)
-		        writer.WriteAttributeString("base", ImageEffects.ColorToHtml(this["Base"]));
+		    if (baseColor != SuperFormTheme.DefaultBaseColor)
+		        writer.WriteAttributeString("base", ImageEffects.ColorToHtml(baseColor));
 
 			foreach (System.Collections.DictionaryEntry entry in Dictionary)
 			{
@@ -99,15 +101,14 @@ namespace ZaltaVex.Licensing.v3
 
 		internal override bool GetNeedsSerialized()
 		{
-            // Fills in an empty Base with the default before comparing, so this check can write to
-            // the bag.
-            if (this["Base"] == System.Drawing.Color.Empty)
-                this["Base"] = SuperFormTheme.DefaultBaseColor;
+            // An empty Base counts as the default; the bag itself is not written, as it may be
+            // read-only.
+            var baseColor = this["Base"] == System.Drawing.Color.Empty ? SuperFormTheme.DefaultBaseColor : this["Base"];
 
-            if (this["Base"] != SuperFormTheme.DefaultBaseColor) return true;
+            if (baseColor != SuperFormTheme.DefaultBaseColor) return true;
 
             var defaults = new ColorBag();
-			defaults.SetBaseColor(this["Base"], true);
+			defaults.SetBaseColor(baseColor, true);
 
 			foreach (System.Collections.DictionaryEntry entry in Dictionary)
 			{

@@ -212,7 +212,7 @@ namespace ZaltaVex.Licensing.v3
 		/// </summary>
 		public bool HasContent()
 		{
-			// Checking colors may store DefaultBaseColor into an empty "Base".
+			// An empty "Base" in the colors counts as DefaultBaseColor.
 			if (_colors.GetNeedsSerialized() || _images.GetNeedsSerialized() || _properties.GetNeedsSerialized() || (_buttonSkin != null && _buttonSkin.HasNonDefaultValues(true))) return true;
 			return false;
 		}
