@@ -35,7 +35,7 @@ namespace ZaltaVex.Licensing.v3
         [Flags]
         public enum CommandStateKind {
             Forward = 1,
-            Back = 0,
+            Back = 2,
             UpdateAll = -1,
         }
         public enum SecureIconState {
@@ -407,13 +407,14 @@ namespace ZaltaVex.Licensing.v3
 
         /// <summary>
         /// A URL requested before the control attached is replayed once the event sink is
-        /// connected, so the events for that navigation are not lost. pendingUrl is not cleared
+        /// connected, so the events for that navigation are not lost. pendingUrl is cleared
         /// afterwards.
         /// </summary>
         protected override void CreateSink() {
             this.cookie = new AxHost.ConnectionPointCookie(this.ocx, this, typeof(IWebBrowserEvents));
             if (this.pendingUrl != null) {
                 this.Navigate(this.pendingUrl);
+                this.pendingUrl = null;
             }
         }
 
@@ -555,7 +556,7 @@ namespace ZaltaVex.Licensing.v3
         }
 
         /// <summary>
-        /// Back and Forward are tracked even though the enum is marked Flags. Back is 0 and
+        /// Back and Forward are tracked even though the enum is marked Flags. Back is 2 and
         /// UpdateAll is -1, so any other value reaches handlers without changing state. State is
         /// only cached while a handler is subscribed.
         /// </summary>
