@@ -84,9 +84,8 @@ namespace Prirador.ClockAndWeather.WebPart
             this.userGuide.ID = "userGuide";
             this.userGuide.Text = "User Guide for Clock&Weather Web Part";
             this.userGuide.Style.Add(HtmlTextWriterStyle.Color, "Red");
-            // PostBackUrl makes a click post the page to this address rather than simply
-            // navigating to it.
-            this.userGuide.PostBackUrl = "http://www.vendor.example/media/p/98.aspx";
+            // A click opens the guide in a new window without posting the page.
+            this.userGuide.OnClientClick = "window.open('http://www.vendor.example/media/p/98.aspx', '_blank'); return false;";
             cellLink.Controls.Add(this.userGuide);
             rowLink.Cells.Add(cellLink);
             docTabel.Rows.Add(rowLink);
