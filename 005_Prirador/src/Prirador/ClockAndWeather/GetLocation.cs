@@ -150,8 +150,8 @@ namespace Prirador.ClockAndWeather
         }
 
         /// <summary>
-        /// Returns the caller's address and caches it for the request. "::1" (IPv6 loopback)
-        /// triggers a lookup through the external service instead.
+        /// Returns the caller's address and caches it for the request. "::1" (IPv6 loopback) or an
+        /// address the look-up cannot place triggers a lookup through the external service instead.
         /// </summary>
         public string GetServerIp()
         {
@@ -167,9 +167,9 @@ namespace Prirador.ClockAndWeather
             }
             else
             {
-                // The result is discarded. The call only primes the per-IP location cache, and ip
-                // stays empty, so the branch below runs only for loopback.
-                GetLocationByIp(HttpContext.Current.Request.UserHostAddress);
+                // The call also primes the per-IP location cache; "unknown" means the address is
+                // not public, so the branch below looks the public address up.
+                ip = GetLocationByIp(HttpContext.Current.Request.UserHostAddress);
             }
             
             if (ip == "unknown")

@@ -66,16 +66,16 @@ namespace Prirador.ClockAndWeather.WebPart
                 return HttpContext.Current.Items["currentSessionIp"].ToString();
 
             string serverIp = string.Empty;
-            // Only the IPv6 loopback takes the service path; other addresses, IPv4 loopback
-            // included, are returned as the public address.
+            // The IPv6 loopback and addresses the lookup cannot resolve take the service path;
+            // other addresses are returned as the public address.
             if (HttpContext.Current.Request.UserHostAddress == "::1")
             {
                 serverIp = "unknown";
             }
             else
             {
-                // The lookup only warms the per-request city cache; its result is not used here.
-                GetLocationByIp(HttpContext.Current.Request.UserHostAddress);
+                // The lookup also warms the per-request city cache; "unknown" means the address is not public.
+                serverIp = GetLocationByIp(HttpContext.Current.Request.UserHostAddress);
             }
 			
             if (serverIp == "unknown")
