@@ -116,6 +116,13 @@ namespace Prirador.ClockAndWeather.WebPart.Templates
         {
             get
             {
+                // The height text box is read here, as ApplyChanges runs before OnPreRender.
+                int imageHeight;
+                if (tbImageHeight != null && int.TryParse(tbImageHeight.Text, NumberStyles.Integer, CultureInfo.InvariantCulture, out imageHeight))
+                {
+                    return imageHeight;
+                }
+
                 if (ViewState["ImageHeight"] != null)
                 {
                     return Convert.ToInt32(ViewState["ImageHeight"].ToString(), CultureInfo.InvariantCulture);
