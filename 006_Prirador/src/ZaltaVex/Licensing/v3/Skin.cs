@@ -278,8 +278,8 @@ namespace ZaltaVex.Licensing.v3
 				if(_downTextDeltaX != 1)writer.WriteAttributeString("dox",XmlConvert.ToString(_downTextDeltaX));
 				if(_downTextDeltaY != 1)writer.WriteAttributeString("doy",XmlConvert.ToString(_downTextDeltaY));
 				// An image set through the Image property clears both the URL and the encoding, so
-				// it is written only after a read has filled one of them in.
-				if (_imageEncoding != null || _imageUrl != null)
+				// it is encoded from the bitmap below.
+				if (_image != null || _imageEncoding != null || _imageUrl != null)
 				{
 					writer.WriteStartElement("Image");
 					// A URL takes precedence; the bitmap is then never embedded as data.
@@ -333,6 +333,7 @@ namespace ZaltaVex.Licensing.v3
 				|| _downTextDeltaY != 1
 				|| _imageEncoding != null
 				|| _imageUrl != null
+				|| _image != null
 				) return true;
 			
 			if(checkDefaults)
@@ -436,10 +437,11 @@ namespace ZaltaVex.Licensing.v3
 									// The bitmap is decoded from the text just read, and the text
 									// is kept so that a later write does not encode it again.
 									using (MemoryStream stream = new MemoryStream(Convert.FromBase64String(this._imageEncoding)))
+									using (System.Drawing.Image decoded = System.Drawing.Image.FromStream(stream))
 									{
-										this._image = System.Drawing.Image.FromStream(stream) as Bitmap;
+										this._image = new Bitmap(decoded);
 									}
-									reader.Read();
+									reader.MoveToContent();
                                 }
 								break;
 							case "Shadow":

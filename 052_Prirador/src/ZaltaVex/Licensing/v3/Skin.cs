@@ -575,8 +575,9 @@ namespace ZaltaVex.Licensing.v3
                                 // without encoding the image again.
                                 _imageEncoding = reader.ReadString();
                                 reader.Read();
-                                using (MemoryStream stream = new MemoryStream(Convert.FromBase64String(_imageEncoding))) {
-                                    _image = System.Drawing.Image.FromStream(stream) as Bitmap;
+                                using (MemoryStream stream = new MemoryStream(Convert.FromBase64String(_imageEncoding)))
+                                using (System.Drawing.Image decoded = System.Drawing.Image.FromStream(stream)) {
+                                    _image = new Bitmap(decoded);
                                 }
                             }
                             break;
