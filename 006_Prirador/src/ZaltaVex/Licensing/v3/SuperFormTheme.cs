@@ -93,7 +93,11 @@ namespace ZaltaVex.Licensing.v3
 			foreach(DictionaryEntry color in sourceTheme._colors.Dictionary) _colors.Dictionary.Add(color.Key, color.Value);
 			foreach(DictionaryEntry image in sourceTheme._images.Dictionary) _images.Dictionary.Add(image.Key, image.Value);
 			foreach(DictionaryEntry img in sourceTheme._properties.Dictionary) _properties.Dictionary.Add(img.Key, img.Value);
-			if(sourceTheme._buttonSkin != null) _buttonSkin = new Skin(sourceTheme._buttonSkin);
+			if(sourceTheme._buttonSkin != null)
+			{
+				_buttonSkin = new Skin(sourceTheme._buttonSkin);
+				_buttonSkin.Changed += ButtonSkin_Changed;
+			}
 
 			if(newBaseColor != Color.Empty) ApplyBaseColor(newBaseColor, true);
 		}

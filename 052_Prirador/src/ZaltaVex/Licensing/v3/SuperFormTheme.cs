@@ -98,6 +98,7 @@ namespace ZaltaVex.Licensing.v3
 			if (copy._buttonSkin != null)
 			{
 				_buttonSkin = new Skin(copy._buttonSkin);
+				_buttonSkin.Modified += OnButtonSkinChanged;
 			}
 
 			// Passing Color.Empty keeps the copied colors exactly as they were.
