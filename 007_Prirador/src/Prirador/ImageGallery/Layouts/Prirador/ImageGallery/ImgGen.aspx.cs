@@ -79,7 +79,8 @@ namespace Prirador.ImageGallery.Layouts.Prirador.ImageGallery
                     {
                         try
                         {
-                            img = Image.FromStream(ms);
+                            using (Image loaded = Image.FromStream(ms))
+                                img = new Bitmap(loaded);
                         }
                         catch
                         { }
@@ -136,9 +137,13 @@ namespace Prirador.ImageGallery.Layouts.Prirador.ImageGallery
                 Response.End();
 
             }
-            catch (Exception ex)
+            catch (System.Threading.ThreadAbortException)
             {
-                Response.Write(ex.ToString());
+                throw;
+            }
+            catch (Exception)
+            {
+                Response.Redirect(imgUnavailable, false);
                 return;
             }
         }
