@@ -34,6 +34,8 @@ namespace Prirador.MediaPlayer.Tests
             AppDomain.CurrentDomain.SetData(".appPath", Path.GetFullPath(HostRoot) + Path.DirectorySeparatorChar);
             HttpContext.Current = new HttpContext(new HttpRequest("", "http://127.0.0.1:8080/WebPartPage.aspx", ""), new HttpResponse(new StringWriter()));
             SPContext.Current = new SPContext(HostRuntime.Site, HostRuntime.Site.RootWeb);
+            // The player needs Permissive browser file handling; under Strict it shows a notice instead.
+            HostRuntime.Site.WebApplication.BrowserFileHandling = SPBrowserFileHandling.Permissive;
             var page = new Page { AppRelativeVirtualPath = "~/WebPartPage.aspx", EnableEventValidation = false };
             typeof(Page).GetField("_context", Members).SetValue(page, HttpContext.Current);
             typeof(Page).GetField("_request", Members).SetValue(page, HttpContext.Current.Request);

@@ -27,9 +27,9 @@ namespace Prirador.MediaPlayer.MediaPlayer
         protected override void OnPreRender(EventArgs e)
         {
             base.OnPreRender(e);
-            // Under Permissive browser file handling the player is replaced by a notice linking to
+            // Unless browser file handling is Permissive, the player is replaced by a notice linking to
             // Central Administration's general settings for this web application.
-            if (SPContext.Current.Site.WebApplication.BrowserFileHandling == SPBrowserFileHandling.Permissive)
+            if (SPContext.Current.Site.WebApplication.BrowserFileHandling != SPBrowserFileHandling.Permissive)
             {
                 jplayerContainer.Controls.Clear();
                 string wpSettingsUrl = SPAdministrationWebApplication.Local.GetResponseUri(SPUrlZone.Default).AbsoluteUri + "_admin/vsgeneralsettings.aspx?type=gen&WebApplicationId=" + SPContext.Current.Site.WebApplication.Id;
@@ -82,8 +82,8 @@ namespace Prirador.MediaPlayer.MediaPlayer
                             // become "dru".
                             var filenameWithoutExt = new FileInfo(file.Name).Name.TrimEnd(extention.ToCharArray()).TrimEnd('.');
 
-                            // The extension is compared case-sensitively, so "MP3" does not match.
-                            // The extension also becomes the jPlayer media key, for example
+                            // The extension is compared case-insensitively, so "MP3" also matches.
+                            // The lowercased extension also becomes the jPlayer media key, for example
                             // mp3:'url'.
                             if (IsVideoSupported(extention))
                             {
@@ -95,8 +95,8 @@ namespace Prirador.MediaPlayer.MediaPlayer
                                     "poster: '{4}' }},",
                                     EscapeJsString(filenameWithoutExt),
                                     freeAttr,
-                                    extention,
-                                    EscapeJsString(SPContext.Current.Site.Url + file.ServerRelativeUrl),
+                                    extention.ToLowerInvariant(),
+                                    EscapeJsString(SPContext.Current.Site.MakeFullUrl(file.ServerRelativeUrl)),
                                     posterUrl);
                             }
                         }
@@ -212,7 +212,7 @@ namespace Prirador.MediaPlayer.MediaPlayer
             string[] SupportFormats = new string[] { "flv", "mp3", "m4v", "m4a" };
             foreach (var item in SupportFormats)
             {
-                if (item == extention)
+                if (string.Equals(item, extention, StringComparison.OrdinalIgnoreCase))
                     return true;
             }
             return false;
