@@ -166,8 +166,8 @@ namespace Prirador.ResourceManager.Api
                 HttpContext.Current = context;
             }
             Console.WriteLine(SPContext.Current);
-            // Site and Web come from SPContext.Current and are disposed in Connect's finally
-            // block, so the handler owns them for the rest of the request.
+            // Site and Web come from SPContext.Current and belong to the request, so Connect's
+            // finally block leaves them open.
             Site = SPContext.Current.Site;
             SiteUrl = Site.Url;
             Web = SPContext.Current.Web;
@@ -342,13 +342,13 @@ namespace Prirador.ResourceManager.Api
             }
             finally
             {
-                // Disposal runs on success and on failure alike, so Site and Web must not be used
-                // after Connect returns.
-                if (this.Web != null)
+                // Disposal runs on success and on failure alike, but only for a Site or Web that is
+                // not the one held by SPContext.Current, which belongs to the request.
+                if (this.Web != null && (SPContext.Current == null || !object.ReferenceEquals(this.Web, SPContext.Current.Web)))
                 {
                     this.Web.Dispose();
                 }
-                if (this.Site != null)
+                if (this.Site != null && (SPContext.Current == null || !object.ReferenceEquals(this.Site, SPContext.Current.Site)))
                 {
                     this.Site.Dispose();
                 }
