@@ -32,7 +32,7 @@ namespace Prirador.ResourceManager.Features.Prirador.Resource_Manager_WebPart
         public override void FeatureActivated(SPFeatureReceiverProperties properties)
         {
 
-            using (var site = properties.Feature.Parent as SPSite)
+            var site = properties.Feature.Parent as SPSite;
             {
                 using (var web = site.OpenWeb(site.RootWeb.ID))
                 {
@@ -43,12 +43,12 @@ namespace Prirador.ResourceManager.Features.Prirador.Resource_Manager_WebPart
         }
 
         /// <summary>
-        /// Uses the same site-scoped pattern as activation. Both using blocks dispose the site and
-        /// web they opened.
+        /// Uses the same site-scoped pattern as activation. The using block disposes the
+        /// web it opened.
         /// </summary>
         public override void FeatureDeactivating(SPFeatureReceiverProperties properties)
         {
-            using (var site = properties.Feature.Parent as SPSite)
+            var site = properties.Feature.Parent as SPSite;
             {
                 using (var web = site.OpenWeb(site.RootWeb.ID))
                 {
