@@ -22,20 +22,24 @@ namespace Prirador.ResourceManager.Helpers
         }
 
         private static StringBuilder LogInfo = new StringBuilder();
+        private static readonly object LogInfoLock = new object();
 
         /// <summary>
         /// Empties the buffer and resets hasError.
         /// </summary>
         public static void LogInfoClear()
         {
-            LogInfo.Clear();
-            hasError = false;
+            lock (LogInfoLock)
+            {
+                LogInfo.Clear();
+                hasError = false;
+            }
         }
 
         public static bool hasError
         {
-            get { return _hasError; }
-            set { _hasError = value; }
+            get { lock (LogInfoLock) { return _hasError; } }
+            set { lock (LogInfoLock) { _hasError = value; } }
         }
 
         /// <summary>
@@ -43,13 +47,16 @@ namespace Prirador.ResourceManager.Helpers
         /// </summary>
         public static string GetLogInfo(bool clear = true)
         {
-            string logInfo = LogInfo.ToString();
-            if (clear)
+            lock (LogInfoLock)
             {
-                LogInfoClear();
-            }
+                string logInfo = LogInfo.ToString();
+                if (clear)
+                {
+                    LogInfoClear();
+                }
 
-            return logInfo;
+                return logInfo;
+            }
         }
 
         /// <summary>
@@ -58,23 +65,26 @@ namespace Prirador.ResourceManager.Helpers
         /// </summary>
         public static void WriteLogInfo(string msg, bool append = true, bool finish = false)
         {
-            // flag to clear current log info
-            bool clear = !append || finish;
-
-            if (clear)
+            lock (LogInfoLock)
             {
-                if (!string.IsNullOrWhiteSpace(msg))
-                    LogInfo.AppendFormat("{0}; ", msg);
-                WriteTrace(LogInfo.ToString());
-                LogInfo.Clear();
-                hasError = false;
+                // flag to clear current log info
+                bool clear = !append || finish;
+
+                if (clear)
+                {
+                    if (!string.IsNullOrWhiteSpace(msg))
+                        LogInfo.AppendFormat("{0}; ", msg);
+                    WriteTrace(LogInfo.ToString());
+                    LogInfo.Clear();
+                    hasError = false;
+                }
+
+                // Blank messages are never buffered.
+                if (string.IsNullOrWhiteSpace(msg)) return;
+                if (finish) return;
+
+                LogInfo.AppendFormat("{0}; ", msg);
             }
-
-            // Blank messages are never buffered.
-            if (string.IsNullOrWhiteSpace(msg)) return;
-            if (finish) return;
-
-            LogInfo.AppendFormat("{0}; ", msg);
         }
 
     }

@@ -39,6 +39,7 @@ namespace Prirador.KanbanTaskManager.Helpers
         }
 
         private static StringBuilder _sbldInfo;
+        private static readonly object _sbldLock = new object();
 
         /// <summary>
         /// Empties the buffer and resets hasError. It can also start the buffer with the assembly
@@ -46,11 +47,14 @@ namespace Prirador.KanbanTaskManager.Helpers
         /// </summary>
         public static void LogInfoClear(bool addVersion = false)
         {
-            _sbldInfo.Clear();
-            hasError = false;
-            if (addVersion)
+            lock (_sbldLock)
             {
-                _sbldInfo.AppendFormat("Assembly version {0}; ", KanbanInfo.KanbanVersion);
+                _sbldInfo.Clear();
+                hasError = false;
+                if (addVersion)
+                {
+                    _sbldInfo.AppendFormat("Assembly version {0}; ", KanbanInfo.KanbanVersion);
+                }
             }
         }
 
@@ -68,11 +72,14 @@ namespace Prirador.KanbanTaskManager.Helpers
         }
         public static string GetLogInfo(bool clear = true)
         {
-            string sbldInfoReturn;
-            sbldInfoReturn = _sbldInfo.ToString();
-            // By default, reading the buffer also empties it.
-            if (clear) LogInfoClear();
-            return sbldInfoReturn;
+            lock (_sbldLock)
+            {
+                string sbldInfoReturn;
+                sbldInfoReturn = _sbldInfo.ToString();
+                // By default, reading the buffer also empties it.
+                if (clear) LogInfoClear();
+                return sbldInfoReturn;
+            }
         }
         /// <summary>
         /// With append=false or finish=true, the buffer is written as one trace entry and then
@@ -83,19 +90,22 @@ namespace Prirador.KanbanTaskManager.Helpers
         {
             // The non-short-circuit | evaluates both operands, which gives the same result here
             // because they are plain booleans.
-            if (!append | finish)
+            lock (_sbldLock)
             {
-                if (!string.IsNullOrWhiteSpace(msg))
+                if (!append | finish)
+                {
+                    if (!string.IsNullOrWhiteSpace(msg))
+                    {
+                        _sbldInfo.AppendFormat("{0}; ", msg);
+                    }
+                    WriteTrace(_sbldInfo.ToString());
+                    _sbldInfo.Clear();
+                    hasError = false;
+                }
+                if (!string.IsNullOrWhiteSpace(msg) && !finish)
                 {
                     _sbldInfo.AppendFormat("{0}; ", msg);
                 }
-                WriteTrace(_sbldInfo.ToString());
-                _sbldInfo.Clear();
-                hasError = false;
-            }
-            if (!string.IsNullOrWhiteSpace(msg) && !finish)
-            {
-                _sbldInfo.AppendFormat("{0}; ", msg);
             }
 
         }
