@@ -111,9 +111,8 @@ namespace ZaltaVex.Licensing.v3
 
             if (InvokeRequired)
             {
-                // The marshalled call passes only three arguments and so binds to the
-                // three-argument overload.
-                BeginInvoke(new StartFadeCallback(StartFade), from, to, duration);
+                // The marshalled call passes all four arguments to this overload.
+                BeginInvoke((System.Windows.Forms.MethodInvoker)delegate { StartFade(from, to, duration, showFinalAtEnd); });
                 return;
             }
 
@@ -180,7 +179,9 @@ namespace ZaltaVex.Licensing.v3
             }
 
             System.IDisposable a = _priorityScope;
-            a.Dispose();
+            _priorityScope = null;
+            if (a != null)
+                a.Dispose();
             Timer b = _timer;
             b.Stop();
             // The bitmaps handed to StartFade are disposed here, so callers must not use them
