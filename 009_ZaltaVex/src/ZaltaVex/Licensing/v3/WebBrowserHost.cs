@@ -278,7 +278,7 @@ namespace ZaltaVex.Licensing.v3
 			if (CommandStateChanged != null) 
 			{ 
 				CommandStateFlags c = (CommandStateFlags)Command;
-				// Back is 0 and Forward is 1, so the values are matched exactly; other commands
+				// Back is 2 and Forward is 1, so the values are matched exactly; other commands
 				// only raise the event.
 				switch (c) 
 				{
@@ -630,13 +630,13 @@ namespace ZaltaVex.Licensing.v3
 		public delegate void SecureIconChangedHandler(object sender, OnStatusTextChange icon);
 
 		/// <summary>
-		/// The values are matched exactly rather than tested as bits, because Back is 0.
+		/// The values are matched exactly rather than tested as bits.
 		/// </summary>
 		[Flags]
 		public enum CommandStateFlags : int
 		{
 			Forward = 1,
-			Back = 0,
+			Back = 2,
 			All = -1,
 		}
 
