@@ -135,8 +135,9 @@ namespace ZaltaVex.Licensing.v3
 						byte[] buffer = Convert.FromBase64String(r.ReadString());
 						r.Read();
 						using (MemoryStream stream = new MemoryStream(buffer))
+						using (Image loaded = Image.FromStream(stream))
 						{
-							Image value = Image.FromStream(stream);
+							Image value = new Bitmap(loaded);
 							Dictionary.Add(attribute, value);
 							continue;
 						}
