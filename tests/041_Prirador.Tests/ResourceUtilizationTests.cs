@@ -134,6 +134,49 @@ namespace Prirador.SharePoint.ResourceUtilization.Tests
             Assert.Empty(list.Items);
         }
 
+        private static SPListItem AddTask(SPList list, string title, SPListItem parent)
+        {
+            if (list.Fields.TryGetFieldByStaticName("OutlineNumber") == null)
+            {
+                list.Fields.AddFieldAsXml("<Field ID='{50A43AA4-FF54-4B97-8D4D-0AF47A709241}' Name='OwningTaskID' Type='Lookup' />");
+                list.Fields.AddFieldAsXml("<Field ID='{219A5BE2-15F0-44D1-B538-ED598C6AFE0D}' Name='OutlineNumber' Type='Text' />");
+                list.Fields.AddFieldAsXml("<Field ID='{EB9395C7-953E-490E-8DAF-81751D37AB6B}' Name='OutlineLevel' Type='Number' />");
+                list.Fields.AddFieldAsXml("<Field ID='{E162355F-39D0-4A16-BD9F-7A4CC419AA10}' Name='TaskIndex' Type='Number' />");
+                list.Fields.AddFieldAsXml("<Field ID='{5C10E863-107A-4A7A-85C8-8FC75847E446}' Name='WBS' Type='Text' />");
+            }
+            var task = list.AddItem();
+            task["Title"] = title;
+            if (parent != null) task["OwningTaskID"] = parent.ID.ToString();
+            task.Update();
+            return task;
+        }
+
+        [Fact]
+        public void TaskMovedUnderAnotherGoesRightAfterItsNewParent()
+        {
+            var list = Start();
+            var design = AddTask(list, "Design", null);
+            var build = AddTask(list, "Build", null);
+            var test = AddTask(list, "Test", null);
+            test["OwningTaskID"] = design.ID.ToString();
+            test.Update();
+            Assert.Equal("1.1", test["OutlineNumber"]);
+            Assert.Equal(2, Convert.ToInt32(test["TaskIndex"]));
+            Assert.Equal(3, Convert.ToInt32(build["TaskIndex"]));
+        }
+
+        [Fact]
+        public void DeletingATaskWithSubtasksNumbersTheNextTaskOneLower()
+        {
+            var list = Start();
+            var design = AddTask(list, "Design", null);
+            AddTask(list, "Sketch", design);
+            var build = AddTask(list, "Build", null);
+            Assert.Equal("2", build["OutlineNumber"]);
+            design.Delete();
+            Assert.Equal("1", build["OutlineNumber"]);
+        }
+
         [Fact]
         public void ListWithoutOutlineFieldsIsLeftAlone()
         {

@@ -21,7 +21,7 @@ namespace Prirador.ResourceUtilization
             this.DisableEventFiring();
             try
             {
-                if (PriradorTaskFields.IsPriradorTaskList(properties.ListItem.ParentList))
+                if (PriradorTaskFields.IsPriradorTaskList(properties.List))
                     this.OnTaskInserting(properties);
                 base.ItemAdding(properties);
             }
@@ -106,8 +106,7 @@ namespace Prirador.ResourceUtilization
             // get parent Outline and TaskIndex
             OutlinePair pair = new OutlinePair();
             pair.ParentTaskId = ownerId;
-            // The index is the task's current stored index, not a position under the owner.
-            pair.TaskIndex = (int)(double)properties.ListItem[PriradorTaskFields.TaskIndexFieldId];
+            // The index is the position after the owner's last descendant, set below.
 
             SPSecurity.RunWithElevatedPrivileges(
                 new SPSecurity.CodeToRunElevated(
@@ -119,6 +118,11 @@ namespace Prirador.ResourceUtilization
                             {
                                 SPList list = web.Lists[properties.ListId];
                                 SPListItem owner = list.GetItemById(ownerId);
+                                OutlinePair ownerPair = ToOutline(owner);
+                                SPListItemCollection descendants = GetTasks(list, ownerPair.OutlineNumber, GetOutlineFields());
+                                pair.TaskIndex = descendants.Count > 0
+                                    ? (int)(double)descendants[descendants.Count - 1][PriradorTaskFields.TaskIndexFieldId] + 1
+                                    : ownerPair.TaskIndex + 1;
                                 int count = 0;
                                 SPListItemCollection items = GetTasks(list, ownerId, "<FieldRef Name=\"ID\"/>");
                                 if (items != null)
@@ -449,7 +453,7 @@ namespace Prirador.ResourceUtilization
             OutlinePair childPair = ToOutline(properties.ListItem);
 
             // Subtask becomes a top-level task. Its number is taken as the one after its former
-            // parent's number.
+            // parent's top-level number.
             if (sourceOwnerId != -1 && newOwnerId == -1)
             {
                 OutlinePair newOwner = this.MoveSubtaskToRoot(properties, sourceOwnerId);
@@ -669,9 +673,9 @@ namespace Prirador.ResourceUtilization
 
             // calculate new outline pair
             OutlinePair newPair = new OutlinePair();
-            // The former parent's number plus one at the same level. For example, the parent "3"
-            // gives "4", and "1.2" gives "1.3".
-            newPair.OutlineNumber = OutlinePair.IncrementNumber(sibling.OutlineNumber);
+            // The former parent's top-level number plus one. For example, the parent "3"
+            // gives "4", and "1.2" gives "2".
+            newPair.OutlineNumber = OutlinePair.IncrementNumber(sibling.OutlineNumber.Split('.')[0]);
             // The task keeps its current index here. Only the tasks around it are reindexed in
             // SaveTask.
             newPair.TaskIndex = (int)(double)properties.ListItem[PriradorTaskFields.TaskIndexFieldId];
@@ -784,7 +788,7 @@ namespace Prirador.ResourceUtilization
                 // number segment shifts.
                 if (p.OutlineNumber.StartsWith(parentOutline+".") || string.IsNullOrEmpty(parentOutline))
                 {
-                    string newOutline = OutlinePair.AdjustNumber(p.OutlineNumber, shift, pair.OutlineLevel);
+                    string newOutline = OutlinePair.AdjustNumber(p.OutlineNumber, Math.Sign(shift), pair.OutlineLevel);
                     p.OutlineNumber = newOutline;
                 }
                 ApplyOutline(task, p);

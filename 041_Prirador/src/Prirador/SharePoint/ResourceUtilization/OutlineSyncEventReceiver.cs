@@ -124,8 +124,7 @@ namespace Prirador.SharePoint.ResourceUtilization
             // The parent ID is carried in Revision so that it can be written back to the lookup
             // field later.
             resultPair.Revision = owningTaskId;
-            // The sequence is taken from the item's current TaskIndex. It is not recomputed here.
-            resultPair.Sequence = properties.ListItem != null ? (int)(double)properties.ListItem[PriradorTaskFields.TaskIndexFieldId] : FieldHelper.ToInt32OrMinusOne(properties.AfterProperties[PriradorTaskFields.TaskIndexFieldName]);
+            // The sequence is the position after the parent's last descendant, set below.
             SPSecurity.RunWithElevatedPrivileges(delegate()
             {
                 using (SPSite taskSite = new SPSite(properties.WebUrl))
@@ -133,6 +132,9 @@ namespace Prirador.SharePoint.ResourceUtilization
                 {
                     SPList list = web.Lists[properties.ListId];
                     SPListItem parentTask = list.GetItemById(owningTaskId);
+                    HierarchicalNumber parentPair = GetOutlinePairForItem(parentTask);
+                    SPListItemCollection subTasks = GetSubTaskItems(list, parentPair.Number, GetRelatedTaskItemsFieldViewDefinition());
+                    resultPair.Sequence = subTasks.Count > 0 ? GetOutlinePairForItem(subTasks[subTasks.Count - 1]).Sequence + 1 : parentPair.Sequence + 1;
                     int lastIndex = 0;
                     // Only direct children are counted, because the query matches on the parent
                     // lookup ID.
@@ -642,7 +644,7 @@ namespace Prirador.SharePoint.ResourceUtilization
         {
             HierarchicalNumber formerParent = InitializeOutlinePairForTask(properties, formerParentTaskId);
             HierarchicalNumber result = new HierarchicalNumber();
-            result.Number = HierarchicalNumber.IncrementNumber(formerParent.Number);
+            result.Number = HierarchicalNumber.IncrementNumber(formerParent.Number.Split('.')[0]);
             // The detached task keeps its current TaskIndex.
             result.Sequence = (int)(double)properties.ListItem[PriradorTaskFields.TaskIndexFieldId];
             result.Revision = FieldHelper.ToInt32OrMinusOne(properties.AfterProperties[PriradorTaskFields.ParentTaskFieldName]);
@@ -784,7 +786,7 @@ namespace Prirador.SharePoint.ResourceUtilization
                 itemPair.Sequence += shiftOutlineCount;
                 if (itemPair.Number.StartsWith(outlineNumberToCompareWith + ".") || string.IsNullOrEmpty(outlineNumberToCompareWith))
                 {
-                    string newOutlineNumber = HierarchicalNumber.AddToPart(itemPair.Number, shiftOutlineCount, pair.PartCount);
+                    string newOutlineNumber = HierarchicalNumber.AddToPart(itemPair.Number, Math.Sign(shiftOutlineCount), pair.PartCount);
                     itemPair.Number = newOutlineNumber;
                 }
                 SetOutlinePairForItem(item, itemPair);
