@@ -31,7 +31,7 @@ namespace Prirador.ResourceUtilization.View.Controls.Converters
             this.gantttaskview = task;
             // Only the first assignment's resource is shown; a task with no assignments shows
             // null.
-            if (this.gantttaskview.Task.Assignments.Count > 0)
+            if (this.gantttaskview != null && this.gantttaskview.Task.Assignments.Count > 0)
             {
                 return this.gantttaskview.Task.Assignments[0].Resource;
             }

@@ -12,11 +12,11 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Converters
         public object Convert(object value, Type targetType, object parameter,
             System.Globalization.CultureInfo culture)
         {
-            // A value that is not a GanttTaskView throws here. The view is kept so that
+            // A value that is not a GanttTaskView gives null. The view is kept so that
             // ConvertBack edits the same task.
             _ganttTaskView = value as GanttTaskView;
             Resource resourceList = null;
-            if (_ganttTaskView.Task.Assignments.Count > 0)
+            if (_ganttTaskView != null && _ganttTaskView.Task.Assignments.Count > 0)
             {
                 // Only the first assignment is shown, and a task with no assignments gives null.
                 resourceList = _ganttTaskView.Task.Assignments[0].Resource;

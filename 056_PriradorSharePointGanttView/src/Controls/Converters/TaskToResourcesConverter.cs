@@ -17,8 +17,8 @@ namespace Prirador.SharePoint.GanttView.Controls.Converters
         {
             var currentView = value as GanttTaskView;
             this.currentView = currentView;
-            // A null or non-GanttTaskView value throws here.
-            if (this.currentView.Task.Assignments.Count > 0)
+            // A null or non-GanttTaskView value gives null.
+            if (this.currentView != null && this.currentView.Task.Assignments.Count > 0)
             {
                 // Only the first assignment is shown.
                 return this.currentView.Task.Assignments[0].Resource;
