@@ -212,8 +212,8 @@ namespace Prirador.ResourceUtilization.View.Controls.Gantt.Data
       get
       {
         // Duration is derived from effort and assignments and cached;
-        // OnPropertyChanged("Duration") clears it, and an assignment change clears only the end
-        // time, so the two caches must be cleared together to stay consistent.
+        // OnPropertyChanged("Duration") clears it, and an assignment change clears it and the end
+        // time, since the two caches must be cleared together to stay consistent.
         if (this.cachedDuration == null) this.cachedDuration = this.Model.ConvertEffortToDuration(this);   // NOTE: keep in sync with AssignmentsCollectionChanged
         return this.cachedDuration.Value;
       }
@@ -666,11 +666,12 @@ namespace Prirador.ResourceUtilization.View.Controls.Gantt.Data
 
     public void PartialUpdate(object tag)
     {
-      // An assignment change only clears the end-time cache; every other tag recomputes summary
-      // values.
+      // An assignment change only clears the duration and end-time caches; every other tag
+      // recomputes summary values.
       if ((string)tag == "AssignmentsCollectionChanged")
       {
         OnPropertyChanged("Assignments");
+        OnPropertyChanged("Duration");
         OnPropertyChanged("EndTime");   //  NOTE: keep in sync with the get for Duration and EndTime
       }
       else
