@@ -230,15 +230,12 @@ namespace Prirador.ResourceUtilization.View.Controls.Gantt.Data
 
         protected override void ClearItems()
         {
-            // Handlers are detached only when times are auto-calculated, matching the
-            // subscriptions AddTask made in that mode. Because the children are unhooked here
-            // before the base clear, the Reset notification carries no OldItems to process.
-            if (Model.AutoCalculateSummaryTaskTimes)
+            // RemoveTask detaches the mode-dependent handlers under the same check AddTask used.
+            // Because the children are unhooked here before the base clear, the Reset
+            // notification carries no OldItems to process.
+            foreach (Task item in this)
             {
-                foreach (Task item in this)
-                {
-                    RemoveTask(item);
-                }
+                RemoveTask(item);
             }
             base.ClearItems();
         }

@@ -104,12 +104,9 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt.Data
         /// </summary>
         protected override void ClearItems()
         {
-            if (Model.AutoCalculateSummaryTaskTimes)
+            foreach (Task task in this)
             {
-                foreach (Task task in this)
-                {
-                    RemoveTaskImpl(task);
-                }
+                RemoveTaskImpl(task);
             }
             base.ClearItems();
         }
