@@ -361,6 +361,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
             }
             // Marks the state as changed by printing, so LargerY restores the sizes it captured.
             layoutState.SetAutoSized(true);
+            PrintFix(ganttTable);
             // Row 1 of the container and column 0 hold the grid. Both must be enlarged before the
             // bitmap is taken, or the capture would be clipped to the screen size.
             TopGridContainer.RowDefinitions[1].Height = new GridLength(GetTablePrintHeight(ganttTable));
