@@ -57,11 +57,10 @@ namespace Prirador.ResourceUtilization.View.Controls.Gantt {
 			// Times are set before the bindings below, so WorkTimeSchedule_Changed firing during
 			// SetBinding only recomputes the same values.
 			UpdateTimesFromDependency();
-			dependency.PropertyChanged += Dependency_PropertyChanged;
-			// Handlers on both tasks are never removed here, so the tasks keep this view alive
-			// after it leaves the collection.
-			dependency.From.PropertyChanged += TaskTimeChanged;
-			dependency.To.PropertyChanged += TaskTimeChanged;
+			// Handlers are removed when the view is unloaded and added again when it is loaded.
+			SubscribeToDependency();
+			Loaded += (s, e) => { SubscribeToDependency(); UpdateTimesFromDependency(); };
+			Unloaded += (s, e) => UnsubscribeFromDependency();
 			// GanttControl must be set before the bindings, because they read it through a
 			// Self-relative path.
 			GanttControl = ganttControl;
@@ -81,6 +80,28 @@ namespace Prirador.ResourceUtilization.View.Controls.Gantt {
 
 		void Dependency_PropertyChanged(object sender, PropertyChangedEventArgs e) {
 			UpdateTimesFromDependency();
+		}
+
+		private bool _subscribed;
+
+		private void SubscribeToDependency() {
+			if (_subscribed) {
+				return;
+			}
+			_subscribed = true;
+			Dependency.PropertyChanged += Dependency_PropertyChanged;
+			Dependency.From.PropertyChanged += TaskTimeChanged;
+			Dependency.To.PropertyChanged += TaskTimeChanged;
+		}
+
+		private void UnsubscribeFromDependency() {
+			if (!_subscribed) {
+				return;
+			}
+			_subscribed = false;
+			Dependency.PropertyChanged -= Dependency_PropertyChanged;
+			Dependency.From.PropertyChanged -= TaskTimeChanged;
+			Dependency.To.PropertyChanged -= TaskTimeChanged;
 		}
 
 		public static readonly DependencyProperty WorkTimeScheduleProperty = DependencyProperty.Register("WorkTimeSchedule", typeof (WorkTimeSchedule), typeof (GanttDependencyView), new PropertyMetadata(null, WorkTimeSchedule_Changed));

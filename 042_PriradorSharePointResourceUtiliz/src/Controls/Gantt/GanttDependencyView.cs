@@ -27,8 +27,8 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
         #region Constructors
         /// <summary>
         /// Both tasks must be present in ganttTaskViews, because the indexer is used before
-        /// anything else. The handlers added to the dependency and both tasks are never removed
-        /// here, so the tasks keep this view alive.
+        /// anything else. The handlers on the dependency and both tasks are removed when the view
+        /// is unloaded and added again when it is loaded.
         /// </summary>
         public GanttDependencyView(Dependency dependency, GanttTaskViewCollection ganttTaskViews, GanttControl ganttControl)
         {
@@ -43,9 +43,9 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
             // fires its callback and recalculates once it is attached.
             SetStartEndTimes();
 
-            dependency.PropertyChanged += new System.ComponentModel.PropertyChangedEventHandler(Dependency_PropertyChanged);
-            dependency.From.PropertyChanged += new System.ComponentModel.PropertyChangedEventHandler(StartOrEndTask_PropertyChanged);
-            dependency.To.PropertyChanged += new System.ComponentModel.PropertyChangedEventHandler(StartOrEndTask_PropertyChanged);
+            SubscribeToDependency();
+            this.Loaded += (s, e) => { SubscribeToDependency(); SetStartEndTimes(); };
+            this.Unloaded += (s, e) => UnsubscribeFromDependency();
 
             this.GanttControl = ganttControl;
 
@@ -263,6 +263,32 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
         private void Dependency_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
             SetStartEndTimes();
+        }
+
+        private bool _subscribed;
+
+        private void SubscribeToDependency()
+        {
+            if (_subscribed)
+            {
+                return;
+            }
+            _subscribed = true;
+            Dependency.PropertyChanged += new System.ComponentModel.PropertyChangedEventHandler(Dependency_PropertyChanged);
+            Dependency.From.PropertyChanged += new System.ComponentModel.PropertyChangedEventHandler(StartOrEndTask_PropertyChanged);
+            Dependency.To.PropertyChanged += new System.ComponentModel.PropertyChangedEventHandler(StartOrEndTask_PropertyChanged);
+        }
+
+        private void UnsubscribeFromDependency()
+        {
+            if (!_subscribed)
+            {
+                return;
+            }
+            _subscribed = false;
+            Dependency.PropertyChanged -= new System.ComponentModel.PropertyChangedEventHandler(Dependency_PropertyChanged);
+            Dependency.From.PropertyChanged -= new System.ComponentModel.PropertyChangedEventHandler(StartOrEndTask_PropertyChanged);
+            Dependency.To.PropertyChanged -= new System.ComponentModel.PropertyChangedEventHandler(StartOrEndTask_PropertyChanged);
         }
 
         private static void OnWorkTimeScheduleChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
