@@ -38,13 +38,14 @@ namespace Prirador.ResourceUtilization.View.Controls.Gantt {
         {
             DefaultStyleKey = typeof(GanttTaskIntervalsControl);
 
-            var viewWidthBinding = new System.Windows.Data.Binding("ViewWidth");
-            // Here the source is read in the constructor, before the control has a parent. The
-            // ancestor search can find nothing at that point, which leaves the binding without a
-            // source.
-            viewWidthBinding.Source = GanttChart;
+            Loaded += (sender, e) => {
+                var viewWidthBinding = new System.Windows.Data.Binding("ViewWidth");
+                // The source is read once the control is loaded and placed under its parent, so
+                // the ancestor search can find the chart.
+                viewWidthBinding.Source = GanttChart;
 
-            SetBinding(ViewWidthProperty, viewWidthBinding);
+                SetBinding(ViewWidthProperty, viewWidthBinding);
+            };
         }
 
         protected override void ClearContainerForItemOverride(DependencyObject element, object item) {

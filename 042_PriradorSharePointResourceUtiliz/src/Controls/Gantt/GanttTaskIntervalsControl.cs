@@ -44,10 +44,9 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
             : base()
         {
             DefaultStyleKey = typeof(GanttTaskIntervalsControl);
-            // The binding source is resolved while the constructor runs, before the control is in
-            // the visual tree. At that point the GanttChart lookup may give null, so ViewWidth can
-            // keep its default of 0.
-            SetBinding(ViewWidthProperty, new Binding("ViewWidth") { Source = this.GanttChart });
+            // The binding source is resolved once the control is loaded and placed under the
+            // chart, so the GanttChart lookup can find it.
+            Loaded += (sender, e) => SetBinding(ViewWidthProperty, new Binding("ViewWidth") { Source = this.GanttChart });
         }
 
 		protected override void ClearContainerForItemOverride(DependencyObject element, object item)
