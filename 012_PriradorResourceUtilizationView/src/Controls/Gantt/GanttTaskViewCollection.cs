@@ -147,7 +147,27 @@ namespace Prirador.ResourceUtilization.View.Controls.Gantt
                 indentLevel = parentView.IndentLevel + 1;
             }
 
+            // A child row goes right after the last row of its parent's subtree.
+            int insertIndex = this.Count;
+            if (parentView != null)
+            {
+                insertIndex = this.IndexOf(parentView) + 1;
+                while (insertIndex < this.Count && this[insertIndex].IndentLevel > parentView.IndentLevel)
+                {
+                    insertIndex++;
+                }
+            }
+
             CreateAndAddTaskView(newTask, parentView, _model, indentLevel);
+
+            if (insertIndex < this.Count - 1)
+            {
+                MoveItem(this.Count - 1, insertIndex);
+                for (int i = insertIndex; i < this.Count; i++)
+                {
+                    this[i].RaiseVerticalPositionChanged();
+                }
+            }
         }
 
         protected virtual void OnRowVisiblityChanged()

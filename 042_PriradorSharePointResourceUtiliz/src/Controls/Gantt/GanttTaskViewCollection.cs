@@ -356,8 +356,25 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
 
 
 
-			// The view is appended at the end of the list, not placed after its parent's rows.
+			// A child row goes right after the last row of its parent's subtree.
+			int insertIndex = Count;
+			if (parentView != null)
+			{
+				insertIndex = IndexOf (parentView) + 1;
+				while (insertIndex < Count && this [insertIndex].IndentLevel > parentView.IndentLevel)
+					insertIndex++;
+			}
+
 			InsertTasks (task, parentView, _model, indentLevel);
+
+			if (insertIndex < Count - 1)
+			{
+				MoveItem (Count - 1, insertIndex);
+				for (int index = insertIndex; index < Count; index++)
+				{
+					this [index].RaiseVerticalPositionChanged ();
+				}
+			}
 		}
 
 		private void IsExpandedChanged (object sender, EventArgs e)
