@@ -28,12 +28,12 @@ namespace Prirador.ResourceUtilization.View.Controls.Gantt {
         }
 
         /// <summary>
-        /// Later items are not renumbered here, so after a removal their indexes stay one higher
-        /// until the next insert.
+        /// Later items shift down on removal, so the whole list is renumbered afterwards.
         /// </summary>
         protected override void RemoveItem(int index) {
             SetIndex(this[index], -1);
             base.RemoveItem(index);
+            this.ReindexItems();
         }
 
         public static void SetIndex(System.Windows.DependencyObject element, int value) {

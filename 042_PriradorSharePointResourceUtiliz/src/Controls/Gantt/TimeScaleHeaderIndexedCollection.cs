@@ -54,6 +54,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
             // position.
             SetIndex(this[index], -1);
             base.RemoveItem(index);
+            RenumberItems();
         }
 
         protected override void SetItem(int index, TimeScaleHeaderDefinition item)
