@@ -481,6 +481,7 @@ namespace Prirador.ResourceUtilization.View.Controls.Gantt
 
             _Owner = renderer;
             _TaskItemsControl = VisualTreeUtils.FindLogicalParentOfType<GanttTaskItemsControl>(renderer);
+            _ownerGanttControl = null;
             _OriginalStartTime = _Owner.TaskView.Task.StartTime;
             _OriginalEndTime = _Owner.TaskView.Task.EndTime;
             _OriginalCueBorderLeft = _Owner.CueBorderCanvasLeft;

@@ -302,6 +302,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
             this.myItemYClickedOn = y;
             this.taskItemBarBeingShiftedOrConnected = renderer;
             this.elementBeingClickedOn = renderer.FindAncestorElement<GanttTaskItemsControl>();
+            this.ganttControl = null;
 
             // The original start is kept so HasChanged can compare the proposed start against it.
             this.myOriginalStartTime = renderer.TaskView.Task.StartTime;
