@@ -174,8 +174,9 @@ namespace Prirador.ResourceUtilization.View.Controls.Gantt
                                 band.Type = TimeScaleType.Years;
                                 band.Tag = p;
                                 // Only the difference in years is used, so every date within one
-                                // year maps to the same position.
-                                band.Width = TimeScaleCalculator.ConvertScaleValue(this.TimeScaleType, TimeScaleType.Weeks, p.LineDateTime.Year - ViewStartTime.Year) * TimeBandWidth;
+                                // year maps to the same position. The count is already in years
+                                // (ConvertScaleValue takes no year source).
+                                band.Width = (p.LineDateTime.Year - ViewStartTime.Year) * TimeBandWidth;
                                 break;
                             default:
                                 break;
