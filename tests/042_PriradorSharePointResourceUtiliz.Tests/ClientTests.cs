@@ -102,6 +102,15 @@ public class ClientTests
     }
 
     [Fact]
+    public void Gantt_DayWithoutWorkCountsOnlyWhenPassedWhole()
+    {
+        // 2011-01-01 is a Saturday, a day without work intervals in the 8x5 schedule.
+        var schedule = WorkTimeSchedule.Schedule8X5;
+        Assert.Equal(1.0, TimeScaleCalculator.CountWorkUnitsBetween(TimeScaleType.Days, new DateTime(2010, 12, 31), new DateTime(2011, 1, 1, 12, 0, 0), schedule));
+        Assert.Equal(2.0, TimeScaleCalculator.CountWorkUnitsBetween(TimeScaleType.Days, new DateTime(2011, 1, 1), new DateTime(2011, 1, 3), schedule));
+    }
+
+    [Fact]
     public void Loaders_KeyRequestsAndKeepViewSettings()
     {
         var key = new ResourceKey { KeyPartOne = "a", KeyPartTwo = "b", KeyPartThree = "c", KeyPartFour = "d", KeyPartFive = "e", KeyPartSix = "f", KeyPartSeven = "g", KeyPartEight = "h" };

@@ -167,9 +167,10 @@ namespace Prirador.ResourceUtilization.View.Controls.Utils
             TimeIntervalCollection localTimeIntervals = schedule.WorkTimeScheduleProvider(day);
             if (localTimeIntervals == null)
             {
-                // A day with no interval collection counts as one whole unit, whatever range is
-                // asked for.
-                return 1;
+                // A day with no interval collection has no work time, so all of it falls at the
+                // day's start: only a range that runs to the day's end counts, as one whole unit
+                // (the days between are counted whole by the callers).
+                return to < TimeSpan.FromHours(24) ? 0 : 1;
             }
 
             foreach (TimeInterval item in localTimeIntervals)

@@ -148,7 +148,8 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Utils
         /// <summary>
         /// Share of the day's working time that falls between the from and to offsets. With a
         /// schedule of 8 working hours, 4 of them inside the range gives 0.5. Equal offsets give 0
-        /// before any schedule lookup. A day without intervals counts as fully worked, 1.0.
+        /// before any schedule lookup. A day without intervals has its work at its start: only a range
+        /// that runs to the day's end counts, as 1.0.
         /// </summary>
         private static double GetWorkDayFraction(DateTime day, TimeSpan from, TimeSpan to, WorkTimeSchedule schedule)
         {
@@ -177,7 +178,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Utils
                 // If the day's intervals have zero total duration, this divides by zero.
                 return (worked.TotalHours / intervals.Duration.TotalHours);
             }
-            return 1.0;
+            return to < TimeSpan.FromHours(24.0) ? 0.0 : 1.0;
         }
 
         /// <summary>
