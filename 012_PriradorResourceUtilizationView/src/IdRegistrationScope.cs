@@ -20,6 +20,9 @@ namespace Prirador.SharePoint.ResourceUtilizationView
         // Save lady item's id
         private int _stateGuard;
 
+        // True for a registered parameterless scope
+        private bool _isGuard;
+
         /// <summary>
         /// Flag semafore
         /// </summary>
@@ -58,6 +61,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView
                 // The parameterless form acts as a process-wide guard. Only the scope opened while
                 // no guard is active becomes registered.
                 this.IsRegistered = true;
+                _isGuard = true;
             }
 
             // Set "processing request" flag
@@ -134,9 +138,12 @@ namespace Prirador.SharePoint.ResourceUtilizationView
                 }
 
                 // Unset semofore
-                IsActive = false;
-                // Releasing a keyed scope also clears the shared IsActive flag, even if a
-                // parameterless scope set it.
+                if (_isGuard)
+                {
+                    IsActive = false;
+                    _isGuard = false;
+                }
+                // Only the parameterless scope that set the shared IsActive flag clears it.
                 this.IsRegistered = false;
             }
         }
