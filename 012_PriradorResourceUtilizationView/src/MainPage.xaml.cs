@@ -3789,14 +3789,19 @@ namespace Prirador.SharePoint.ResourceUtilizationView
         {
             // Each command in the batch gets the same result document. Each one looks up its own
             // Result element by its method ID.
-            foreach (UpdateCommand cmd in ProceedingUpdateTaskRequests)
+            try
             {
-                cmd.RaiseCompleted(sender, e);
+                foreach (UpdateCommand cmd in ProceedingUpdateTaskRequests)
+                {
+                    cmd.RaiseCompleted(sender, e);
+                }
             }
-
-            // Releasing the batch must come after the completions have run, because
-            // ProcessUpdateQueue starts the next batch straight away.
-            CompleteBatch();
+            finally
+            {
+                // Releasing the batch must come after the completions have run, because
+                // ProcessUpdateQueue starts the next batch straight away.
+                CompleteBatch();
+            }
         }
 
         /// <summary>
