@@ -87,6 +87,8 @@ namespace Prirador.ResourceUtilization.View
 
         private List<AdditionalDataSource> m_addtionalDataSources;
 
+        private Dictionary<UserControl, bool> m_requiredBySchema = new Dictionary<UserControl, bool>();
+
         public void Show(string xmlSchema, List<AdditionalDataSource> addtionalDataSources, Dictionary<string, object> originalProperties, string rootFolder)
         {
             // Only a null schema is rejected here; a malformed one fails later, when it is parsed
@@ -117,6 +119,7 @@ namespace Prirador.ResourceUtilization.View
             // Every rebuild starts from an empty container. When additional data sources exist,
             // the selector is always child 0 and the field controls follow it.
             this.FieldsContainer.Children.Clear();
+            this.m_requiredBySchema.Clear();
 
             if (this.m_addtionalDataSources != null && this.m_addtionalDataSources.Count > 0)
             {
@@ -1115,12 +1118,17 @@ namespace Prirador.ResourceUtilization.View
                 // always shown.
                 if (propControl != null && propControl.ContentTypes != null)
                 {
+                    if (!this.m_requiredBySchema.ContainsKey(control))
+                    {
+                        this.m_requiredBySchema[control] = propControl.Required;
+                    }
                     if (!string.IsNullOrEmpty(текущийТипКонтента))
                     {
                         // A plain entry shows the field as is.
                         if (propControl.ContentTypes.Contains(текущийТипКонтента))
                         {
                             control.Visibility = Visibility.Visible;
+                            propControl.Required = this.m_requiredBySchema[control];
                         }
                         else if (propControl.ContentTypes.Contains(текущийТипКонтента + "#Required"))
                         {

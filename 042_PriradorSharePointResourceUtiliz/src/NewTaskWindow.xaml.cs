@@ -20,6 +20,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView
 		public string SiteUrl { get; set; }
 
 		Dictionary<string, object> _originalProperties;
+		Dictionary<UserControl, bool> _requiredBySchema = new Dictionary<UserControl, bool>();
 		internal Dictionary<string, object> OriginalProperties
 		{
 			get { return _originalProperties; }
@@ -133,6 +134,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView
 			// Every control is recreated on each call, so values typed before a data source switch
 			// are kept only if they were also in OriginalProperties.
 			FieldsContainer.Children.Clear();
+			_requiredBySchema.Clear();
 
 			if (DataSources != null && DataSources.Count > 0)
 			{
@@ -896,8 +898,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView
 		/// Shows or hides each property control for the chosen content type. A ContentTypes entry
 		/// of "&lt;name&gt;#Required" shows the field and also makes it required. For example, with
 		/// content type "Bug", a field listing "Bug#Required" is shown with Required set to true.
-		/// Required is never reset to false here, so it stays true after a switch to another
-		/// content type.
+		/// A plain entry gives the field back the Required value its schema set.
 		/// </summary>
 		void ct_ValueChanged(object sender, EventArgs e)
 		{
@@ -915,10 +916,15 @@ namespace Prirador.SharePoint.ResourceUtilizationView
 				IPropertyControl ppc = control as IPropertyControl;
 				if (ppc != null && ppc.ContentTypes != null)
 				{
+					if (!_requiredBySchema.ContainsKey(control))
+						_requiredBySchema[control] = ppc.Required;
 					if (!string.IsNullOrEmpty(ctName))
 					{
 						if (ppc.ContentTypes.Contains(ctName))
+						{
 							control.Visibility = Visibility.Visible;
+							ppc.Required = _requiredBySchema[control];
+						}
 						else if (ppc.ContentTypes.Contains(ctName + "#Required"))
 						{
 							control.Visibility = Visibility.Visible;
