@@ -286,9 +286,10 @@ namespace Prirador.ResourceUtilization.View
         {
             // Create collection of resource
             ResourceInfoCollection resourceList = new ResourceInfoCollection();
+            bool loadFailed = false;
 
-            // Any failure while parsing leaves a partial or empty list. That list is still cached
-            // and sent to the handlers.
+            // Any failure while parsing leaves an empty list. That list is sent to the handlers
+            // but not cached.
             try
             {
                 // Ignore sender
@@ -345,6 +346,8 @@ namespace Prirador.ResourceUtilization.View
             }
             catch (Exception)
             {
+                loadFailed = true;
+                resourceList = new ResourceInfoCollection();
             }
 
             // Add in local store 
@@ -353,7 +356,10 @@ namespace Prirador.ResourceUtilization.View
                 // The cache key is rebuilt from the task info, so changing TaskInfo before the
                 // reply arrives stores the result under a different key.
                 string hash = this.TaskInfo.GetCacheKey();
-                resultCache[hash] = resourceList;
+                if (!loadFailed)
+                {
+                    resultCache[hash] = resourceList;
+                }
             }
 
             // Release event
@@ -378,6 +384,7 @@ namespace Prirador.ResourceUtilization.View
         {
             // Create result resource collection
             ResourceInfoCollection resourceList = new ResourceInfoCollection();
+            bool loadFailed = false;
             try
             {
                 // Skip sender parameter
@@ -417,6 +424,8 @@ namespace Prirador.ResourceUtilization.View
             }
             catch (Exception)
             {
+                loadFailed = true;
+                resourceList = new ResourceInfoCollection();
             }
 
             // Save in local store  
@@ -424,7 +433,10 @@ namespace Prirador.ResourceUtilization.View
             {
                 // add in store
                 string hash = this.TaskInfo.GetCacheKey();
-                resultCache[hash] = resourceList;
+                if (!loadFailed)
+                {
+                    resultCache[hash] = resourceList;
+                }
             }
 
             // Release Load complete event
@@ -446,6 +458,7 @@ namespace Prirador.ResourceUtilization.View
         {
             // Create result resource collection
             ResourceInfoCollection resourceList = new ResourceInfoCollection();
+            bool loadFailed = false;
             try
             {
                 // Skip sender parameter
@@ -483,6 +496,8 @@ namespace Prirador.ResourceUtilization.View
             }
             catch (Exception)
             {
+                loadFailed = true;
+                resourceList = new ResourceInfoCollection();
             }
 
             // Save in local store  
@@ -490,7 +505,10 @@ namespace Prirador.ResourceUtilization.View
             {
                 // add in store
                 string hash = this.TaskInfo.GetCacheKey();
-                resultCache[hash] = resourceList;
+                if (!loadFailed)
+                {
+                    resultCache[hash] = resourceList;
+                }
             }
 
             // Release Load complete event
@@ -608,10 +626,11 @@ namespace Prirador.ResourceUtilization.View
             lock (resultCache)
             {
                 // Go throw waiter in order
-                foreach (var waiter in waiterPool.Values)
+                foreach (var waiter in waiterPool.Values.ToList())
                 {
                     // Calculate hash
                     string key = waiter.GetCacheKey();
+                    waiterPool.Remove(key);
 
                     // Check data is already loaded
                     if (resultCache.ContainsKey(key))

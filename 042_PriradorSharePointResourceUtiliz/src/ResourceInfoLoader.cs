@@ -152,9 +152,10 @@ namespace Prirador.SharePoint.ResourceUtilizationView {
 		private void client_GetListItemsCompleted(object sender, GetListItemsCompletedEventArgs e)
 		{
 			// Any failure, whether a faulted call, a missing attribute or a non-numeric ID, is
-			// swallowed and leaves a partial or empty collection. That collection is still cached
-			// and delivered, so subscribers are always called back.
+			// swallowed and leaves an empty collection. That collection is delivered but not
+			// cached, so subscribers are always called back.
 			ResourceInfoCollection result = new ResourceInfoCollection();
+			bool failed = false;
 			try
 			{
 				ListsSoapClient client = (ListsSoapClient) sender;
@@ -192,13 +193,17 @@ namespace Prirador.SharePoint.ResourceUtilizationView {
 			}
 			catch (Exception)
 			{
+				failed = true;
+				result = new ResourceInfoCollection();
 			}
 			lock (_res)
 			{
 				string infoKey = this._taskInfo.BuildKey();
 				// Stores the result before notifying, so a later ProcessPendingRequests for the
-				// same key is answered from the cache without another request.
-				_res[infoKey] = result;
+				// same key is answered from the cache without another request. A failed load is
+				// not stored.
+				if (!failed)
+					_res[infoKey] = result;
 			}
 			if (this.LoadCompleted != null)
 			{
@@ -215,6 +220,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView {
 		private void client_GetUserCollectionFromGroupCompleted(object sender, GetUserCollectionFromGroupCompletedEventArgs e)
 		{
 			ResourceInfoCollection result = new ResourceInfoCollection();
+			bool failed = false;
 			try
 			{
 				UserGroupSoapClient client = (UserGroupSoapClient) sender;
@@ -240,11 +246,14 @@ namespace Prirador.SharePoint.ResourceUtilizationView {
 			}
 			catch (Exception)
 			{
+				failed = true;
+				result = new ResourceInfoCollection();
 			}
 			lock (_res)
 			{
 				string infoKey = this._taskInfo.BuildKey();
-				_res[infoKey] = result;
+				if (!failed)
+					_res[infoKey] = result;
 			}
 			if (this.LoadCompleted != null)
 			{
@@ -259,6 +268,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView {
 		private void client_GetUserCollectionFromSiteCompleted(object sender, GetUserCollectionFromSiteCompletedEventArgs e)
 		{
 			ResourceInfoCollection result = new ResourceInfoCollection();
+			bool failed = false;
 			try
 			{
 				UserGroupSoapClient client = (UserGroupSoapClient) sender;
@@ -282,11 +292,14 @@ namespace Prirador.SharePoint.ResourceUtilizationView {
 			}
 			catch (Exception)
 			{
+				failed = true;
+				result = new ResourceInfoCollection();
 			}
 			lock (_res)
 			{
 				string infoKey = this._taskInfo.BuildKey();
-				_res[infoKey] = result;
+				if (!failed)
+					_res[infoKey] = result;
 			}
 			if (this.LoadCompleted != null)
 			{
@@ -366,9 +379,12 @@ namespace Prirador.SharePoint.ResourceUtilizationView {
 				string key;
 				ResourceInfoCollection coll;
 				ResourceInfoLoader loader;
-				foreach (ResourceKey info in _infoDictionary.Values)
+				foreach (ResourceKey info in new List<ResourceKey>(_infoDictionary.Values))
 				{
 					key = info.BuildKey();
+					// Taken out before its load starts, so a load that throws is neither sent again
+					// nor left to block the next drain.
+					_infoDictionary.Remove(key);
 					if (_res.ContainsKey(key))
 					{
 						coll = _res[key];
