@@ -165,9 +165,9 @@ namespace Prirador.Sharepoint.Activities
                         break;
                     case 9: //Week of year
                         // Integer division counts seven-day blocks from 1 January rather than
-                        // calendar weeks: day 1 gives 1, day 7 gives 2 and day 32 (1 February)
+                        // calendar weeks: days 1 to 7 give 1, day 8 gives 2 and day 32 (1 February)
                         // gives 5.
-                        OutputNumber = (InputDateTime.DayOfYear / 7) + 1;
+                        OutputNumber = ((InputDateTime.DayOfYear - 1) / 7) + 1;
                         break;
                 }
             }
