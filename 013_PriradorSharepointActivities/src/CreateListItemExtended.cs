@@ -167,6 +167,10 @@ namespace Prirador.Sharepoint.Activities
 					ListItemHelper.StartWorkflows(currentItem, true, false);
 				}
 			}
+			else
+			{
+				currentItem.SystemUpdate();
+			}
 		}
 
 		[DebuggerNonUserCode]

@@ -147,6 +147,18 @@ namespace Prirador.Sharepoint.Activities.Tests
         }
 
         [Fact]
+        public void CreateItemStepSavesAnItemWithoutBulkValues()
+        {
+            var web = Start();
+            var step = Step(new CreateListItemExtended { ListUrl = web.Url + "/Lists/Reviews" });
+
+            Run(new Behind(step, "ExtendPermissions"));
+
+            Assert.Equal(2, properties.Item.ParentList.ItemCount);
+            Assert.NotEqual(0, step.NewItemId);
+        }
+
+        [Fact]
         public void ImportCsvStepAddsOneItemARow()
         {
             var web = Start();
