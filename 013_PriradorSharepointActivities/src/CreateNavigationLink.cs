@@ -163,7 +163,7 @@ namespace Prirador.Sharepoint.Activities
 					heading = web.Navigation.GetNodeById(id);
 				}
 				else
-					heading = FindHeadingByName(heading.Children, this.Heading);
+					heading = FindHeadingByName(heading != null ? heading.Children : web.Navigation.QuickLaunch, this.Heading);
 			}
 			return heading;
 		}

@@ -159,6 +159,18 @@ namespace Prirador.Sharepoint.Activities.Tests
         }
 
         [Fact]
+        public void NavigationLinkStepFindsTheHeadingByName()
+        {
+            var web = Start();
+            var heading = web.Navigation.QuickLaunch.AddAsLast(new Microsoft.SharePoint.Navigation.SPNavigationNode("Projects", "", false));
+            var step = Step(new CreateNavigationLink { Url = "/Lists/Reviews", UrlDescription = "Reviews", Heading = "Projects" });
+
+            Run(new Behind(step, "Run"));
+
+            Assert.Equal("Reviews", Assert.Single(heading.Children).Title);
+        }
+
+        [Fact]
         public void ImportCsvStepAddsOneItemARow()
         {
             var web = Start();
