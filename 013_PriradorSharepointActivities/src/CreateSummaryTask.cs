@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Linq;
 using System.Workflow.ComponentModel.Compiler;
 using System.Workflow.ComponentModel.Serialization;
 using System.Workflow.ComponentModel;
@@ -278,7 +279,7 @@ namespace Prirador.Sharepoint.Activities
                 var item = list.Items.Add(currentPath, SPFileSystemObjectType.Folder, this.TaskTitle);
                 // The content type is set explicitly because Add uses the list's default content
                 // type.
-                var taskType = web.AvailableContentTypes[SPBuiltInContentTypeId.SummaryTask];
+                var taskType = list.ContentTypes.Cast<SPContentType>().FirstOrDefault(t => t.Id.IsChildOf(SPBuiltInContentTypeId.SummaryTask)) ?? web.AvailableContentTypes[SPBuiltInContentTypeId.SummaryTask];
                 item[SPBuiltInFieldId.ContentTypeId] = taskType.Id;
                 item[SPBuiltInFieldId.Title] = this.TaskTitle;
                 item[SPBuiltInFieldId.StartDate] = this.StartDate;
