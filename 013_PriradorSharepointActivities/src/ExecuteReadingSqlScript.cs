@@ -310,7 +310,7 @@ namespace Prirador.Sharepoint.Activities
                         string trimmedLine = line.Trim();
                         if (trimmedLine == string.Empty)
                             continue;
-                        if (!trimmedLine.StartsWith("GO", StringComparison.InvariantCultureIgnoreCase))
+                        if (!string.Equals(trimmedLine.Split()[0], "GO", StringComparison.InvariantCultureIgnoreCase))
                         {
                             sb.Append(line);
                             sb.Append("\r\n");
