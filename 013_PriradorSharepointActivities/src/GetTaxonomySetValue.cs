@@ -52,7 +52,7 @@ namespace Prirador.Sharepoint.Activities
 		}
 
 
-		public static DependencyProperty InputValueProperty = DependencyProperty.Register("InputValue", typeof(string), typeof(GetTaxonomySetValue));
+		public static DependencyProperty InputValueProperty = DependencyProperty.Register("FieldName", typeof(string), typeof(GetTaxonomySetValue));
 
 		[Description("Field Name")]
 		[Browsable(true)]
