@@ -19,12 +19,17 @@ namespace Prirador.Sharepoint.Activities
     SPFile spFile;
     [NonSerialized]
     XmlNamespaceManager nsmgr;
+    [NonSerialized]
+    SPSite spSite;
+    [NonSerialized]
+    SPWeb spWeb;
     #region properties
     private string _namespaceValue;
     public string FormNamespace
     {
       get { return _namespaceValue; }
     }
+    [NonSerialized]
     public XmlDocument FormData;
     public SPWorkflowActivationProperties WorkflowProperties;
     public SPWeb ItemWeb
@@ -51,8 +56,9 @@ namespace Prirador.Sharepoint.Activities
       {
         if (spFile == null)
         {
-          var spSite = new SPSite(this.WorkflowProperties.SiteId);
-          var spWeb = spSite.AllWebs[this.WorkflowProperties.WebId];
+          ReleaseSite();
+          spSite = new SPSite(this.WorkflowProperties.SiteId);
+          spWeb = spSite.AllWebs[this.WorkflowProperties.WebId];
           spFile = spWeb.GetFile(this.WorkflowProperties.ItemUrl);
         }
         return spFile;
@@ -189,8 +195,24 @@ namespace Prirador.Sharepoint.Activities
       return ((SPWorkflowActivationProperties)(field.GetValue(vbWorkflowContext)));
     }
 
+    private void ReleaseSite()
+    {
+      if (spWeb != null)
+      {
+        spWeb.Dispose();
+        spWeb = null;
+      }
+      if (spSite != null)
+      {
+        spSite.Dispose();
+        spSite = null;
+      }
+    }
+
     public void Dispose()
     {
+      ReleaseSite();
+      spFile = null;
       GC.SuppressFinalize(this);
     }
   }
