@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 namespace Prirador.Sharepoint.Activities.Net.Dns
 {
 	/// <summary>
-	/// Each entry binds kernel32's CopyMemory under a different managed signature, so raw bytes
+	/// Each entry binds kernel32's RtlMoveMemory under a different managed signature, so raw bytes
 	/// from a buffer or pointer land directly in a marshaled struct. The size argument must not
 	/// exceed the destination struct's size.
 	/// </summary>
@@ -15,7 +15,7 @@ namespace Prirador.Sharepoint.Activities.Net.Dns
 		* 
 		* This function finds the structure behind a memory location.
 		*/
-		[DllImport("kernel32", EntryPoint = "CopyMemory")]
+		[DllImport("kernel32", EntryPoint = "RtlMoveMemory")]
 		public static extern void ByteArray_To_FixedInfo(ref FixedInfo dst, byte[] src, int size);
 
 
@@ -25,7 +25,7 @@ namespace Prirador.Sharepoint.Activities.Net.Dns
 		* This function finds the structure behind a memory location.
 		* 
 		*/
-		[DllImport("kernel32", EntryPoint = "CopyMemory")]
+		[DllImport("kernel32", EntryPoint = "RtlMoveMemory")]
 		public static extern void IntPtr_To_IPAddrString(ref IPAddrString dst, IntPtr src, int size);
 
 		/*
@@ -33,7 +33,7 @@ namespace Prirador.Sharepoint.Activities.Net.Dns
 		* 
 		* This function finds the structure behind a memory location.
 		*/
-		[DllImport("kernel32", EntryPoint = "CopyMemory")]
+		[DllImport("kernel32", EntryPoint = "RtlMoveMemory")]
 		public static extern void ByteArray_To_IPAdapterInfo(ref IPAdapterInfo dst, byte[] src, int size);
 
 		/*
@@ -41,7 +41,7 @@ namespace Prirador.Sharepoint.Activities.Net.Dns
 		* 
 		* This function finds the structure behind a memory location.
 		*/
-		[DllImport("kernel32", EntryPoint = "CopyMemory")]
+		[DllImport("kernel32", EntryPoint = "RtlMoveMemory")]
 		public static extern void IntPtr_To_IPAdapterInfo(ref IPAdapterInfo dst, IntPtr src, int size);
 	}
 }
