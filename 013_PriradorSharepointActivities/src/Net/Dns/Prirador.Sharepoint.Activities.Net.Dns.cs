@@ -165,6 +165,10 @@ namespace Prirador.Sharepoint.Activities.Net.Dns
 			// We create a new buffer of the correct size and make the call
 			// again.
 			byte[] fib = new byte[pos];
+			// The buffer stays pinned while the NextPointer addresses into it are followed.
+			GCHandle fibHandle = GCHandle.Alloc(fib, GCHandleType.Pinned);
+			try
+			{
 			// The second call uses the buffer sized by the first. Any result other than success
 			// becomes a plain Exception with the numeric code appended.
 			ret = Iphlpapi.GetNetworkParams(fib, ref pos);
@@ -202,7 +206,7 @@ namespace Prirador.Sharepoint.Activities.Net.Dns
 
 			// A zero NextPointer ends the linked list. Each step copies one IPAddrString from
 			// native memory and moves on to its NextPointer.
-			while(ptrToNext.ToInt32() != 0)
+			while(ptrToNext != IntPtr.Zero)
 			{
 				// We match the next pointer to our IPADDRString structure,
 				// and add it to his DNSServer property.
@@ -216,6 +220,11 @@ namespace Prirador.Sharepoint.Activities.Net.Dns
 			// point is reached.
 			if(list.Count > 0) // should always be the case
 				dnsServers = (string[])list.ToArray(typeof(string));
+			}
+			finally
+			{
+				fibHandle.Free();
+			}
 
 		}
 
