@@ -20,9 +20,9 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Dns
         internal SRVRecord(Pointer pointer)
         {
           
-                priority = pointer.NextShort();
-                weight   = pointer.NextShort();
-                port     = pointer.NextShort();
+                priority = (ushort)pointer.NextShort();
+                weight   = (ushort)pointer.NextShort();
+                port     = (ushort)pointer.NextShort();
                 target   = pointer.NextString();
           
         }

@@ -551,9 +551,9 @@ namespace Prirador.Sharepoint.Activities.Net.Dns
 
         internal SRVRecord(DnsReader offset)
         {
-            m_Priority = offset.ReadInt16();
-            m_Weight = offset.ReadInt16();
-            m_Port = offset.ReadInt16();
+            m_Priority = (ushort)offset.ReadInt16();
+            m_Weight = (ushort)offset.ReadInt16();
+            m_Port = (ushort)offset.ReadInt16();
             m_Target = offset.ReadDomainName();
         }
 
