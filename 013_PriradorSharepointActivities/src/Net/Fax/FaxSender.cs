@@ -162,7 +162,14 @@ namespace Prirador.Sharepoint.Activities.Net.Fax
             oDocument.Recipients.Add(faxNumber, recipientName);
             var faxServer = new FaxServerClass();
             faxServer.Connect(serverName);
-            oDocument.ConnectedSubmit(faxServer);
+            try
+            {
+                oDocument.ConnectedSubmit(faxServer);
+            }
+            finally
+            {
+                faxServer.Disconnect();
+            }
         }
         
     }
