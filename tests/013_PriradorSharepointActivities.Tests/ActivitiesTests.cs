@@ -218,6 +218,22 @@ namespace Prirador.Sharepoint.Activities.Tests
         }
 
         [Fact]
+        public void ResizeImageStepWritesTheResizedPicture()
+        {
+            var web = Start();
+            var library = web.Lists[web.Lists.Add("Photos", "", SPListTemplateType.DocumentLibrary)];
+            var png = new MemoryStream();
+            using (var bitmap = new System.Drawing.Bitmap(40, 20)) bitmap.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+            var file = library.RootFolder.Files.Add("Logo.png", png.ToArray(), true);
+            var step = Step(new ResizeImage { ListItemUrl = web.Url + "/" + file.Url, NewWidth = 20, NewHeight = 10, SmartCropping = false });
+
+            Run(new Behind(step, "DoExecute"));
+
+            using (var image = System.Drawing.Image.FromStream(new MemoryStream(library.RootFolder.Files["Logo.png"].OpenBinary())))
+                Assert.Equal(new System.Drawing.Size(20, 10), image.Size);
+        }
+
+        [Fact]
         public void MailStepSendsThroughTheOutgoingServer()
         {
             var web = Start();

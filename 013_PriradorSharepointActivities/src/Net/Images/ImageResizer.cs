@@ -64,6 +64,7 @@ namespace Prirador.Sharepoint.Activities.Net.Images
 
                 // Writes into the same SPFile that was passed in, so the item keeps its name and
                 // URL.
+                memoryStream.Position = 0;
                 sharePointFile.SaveBinary(memoryStream, true, true, null, null, null, out errorText);
             }
         }
