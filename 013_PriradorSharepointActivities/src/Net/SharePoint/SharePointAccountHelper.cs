@@ -253,7 +253,7 @@ internal static bool GroupExists(SPGroupCollection groups, string group)
       {
         // Entries are split on ";" but not on ";#", blanks are dropped, and each entry is resolved
         // and joined with ";#". For example, "dom\a; dom\b" becomes "5;#dom\a;#6;#dom\b".
-        string userLoginNames = value.ToString();
+        string userLoginNames = (value != null) ? value.ToString() : string.Empty;
         string[] rgsz = Split(userLoginNames, ";", ";#");
         string str = string.Empty;
         bool flag = false;
@@ -301,7 +301,7 @@ internal static bool GroupExists(SPGroupCollection groups, string group)
             }
           }
         }
-        else if (((field.Type == SPFieldType.Number) || (field.Type == SPFieldType.Currency)) && (value != null))
+        else if (((field.Type == SPFieldType.Number) || (field.Type == SPFieldType.Currency)) && (value != null) && !string.Empty.Equals(value))
         {
           // Parsed with the invariant culture, so "1.5" reads as one and a half whatever the
           // server locale. Infinity and NaN are stored as null.
