@@ -16,7 +16,7 @@ namespace Prirador.Sharepoint.Activities.Net.Smpp
 
 		public DestinationAddress( DestinationAddressType type )
 		{
-			this._type = DestinationAddressType.SMEAddress;
+			this._type = type;
 		}
 
 		/// <summary>
