@@ -27,6 +27,7 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Smpp {
 		private Hashtable waitingResponseHashtable = new Hashtable();
 
 		private byte[] incomingCommandLengthBuffer = new byte[4];
+		private int incomingCommandLengthBytesRead;
 
 		private byte[] incomingCommandBuffer = new byte[1024];
 
@@ -551,8 +552,8 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Smpp {
 			this.ConnectionInfo.SetDataBeginReceive();
 			this.receivingAsyncResult = this.Connection.BeginReceive( 
 				this.incomingCommandLengthBuffer,
-				0,
-				4, 
+				this.incomingCommandLengthBytesRead,
+				4 - this.incomingCommandLengthBytesRead, 
 				SocketFlags.None,
 				new AsyncCallback( this.OnReadIncomingCommandLengthCompleted ),
 				this );
@@ -566,6 +567,10 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Smpp {
 			try {
 				this.receivingAsyncResult = null;
 				int length = this.Connection.EndReceive( result );
+				if( length > 0 ) {
+					length += this.incomingCommandLengthBytesRead;
+				}
+				this.incomingCommandLengthBytesRead = 0;
 
 				if( length == 4 ) {
 					this.incomingCommandLength = 
@@ -602,7 +607,8 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Smpp {
 						"The socket connection has been closed by server.", 
 						new SmppException() );
 				} else {
-					throw new SmppException(); 
+					this.incomingCommandLengthBytesRead = length;
+					this.ReadIncomingCommandLength();
 				}
 			} catch( SocketException exc ) {
 				if( this.innerSwitch.TraceWarning ) {

@@ -27,6 +27,7 @@ namespace Prirador.Sharepoint.Activities.Net.Smpp {
         private uint incomingCommandLength;
         private uint incomingBytesRead;
         private byte[] lengthBuffer = new byte[4];
+        private int lengthBytesRead;
         private uint outgoingCommandLength;
         private IAsyncResult sendAsyncResult;
         private byte[] receiveBuffer = new byte[1024];
@@ -534,7 +535,7 @@ namespace Prirador.Sharepoint.Activities.Net.Smpp {
             }
 
             Info.MarkDataBeginReceive();
-            receiveAsyncResult = Connection.BeginReceive(lengthBuffer, 0, 4, SocketFlags.None, new AsyncCallback(OnReadCommandLengthCompleted), this);
+            receiveAsyncResult = Connection.BeginReceive(lengthBuffer, lengthBytesRead, 4 - lengthBytesRead, SocketFlags.None, new AsyncCallback(OnReadCommandLengthCompleted), this);
         }
 
 
@@ -546,6 +547,10 @@ namespace Prirador.Sharepoint.Activities.Net.Smpp {
             try {
                 receiveAsyncResult = null;
                 int bytes = Connection.EndReceive(result);
+                if (bytes > 0) {
+                    bytes += lengthBytesRead;
+                }
+                lengthBytesRead = 0;
 
                 if (bytes == 4) {
                     incomingCommandLength = BigEndianHelper.ByteToUInt32(lengthBuffer, 0);
@@ -573,7 +578,8 @@ namespace Prirador.Sharepoint.Activities.Net.Smpp {
                     CloseAllPendingCommands("The socket connection has been closed by server.", new SmppException());
                 }
                 else {
-                    throw new SmppException();
+                    lengthBytesRead = bytes;
+                    BeginReadCommandLength();
                 }
             }
             catch (SocketException e) {
