@@ -41,7 +41,7 @@ namespace Prirador.Sharepoint.Activities.Net.Smpp
 
 		public virtual SmppParameterInfo[] ToArray()
 		{
-			return (SmppParameterInfo[])base.InnerList.ToArray();
+			return (SmppParameterInfo[])base.InnerList.ToArray(typeof(SmppParameterInfo));
 		}
 
 		public virtual SmppParameterInfo this[int index]
