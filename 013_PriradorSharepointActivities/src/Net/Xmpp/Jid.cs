@@ -39,7 +39,7 @@ namespace Prirador.Sharepoint.Activities.Net.Xmpp {
     }
 
     public override int GetHashCode() {
-      return ToString().GetHashCode();
+      return StringComparer.CurrentCultureIgnoreCase.GetHashCode(ToString());
     }
 
     public static bool operator ==(Jid jid1, Jid jid2) {
