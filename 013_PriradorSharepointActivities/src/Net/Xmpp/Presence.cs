@@ -24,7 +24,7 @@ namespace Prirador.Sharepoint.Activities.Net.Xmpp {
     /// </summary>
     public PresenceType PresenceType {
       get {
-        if (XmppElementUtil.CanGetMessageType(Type)) {
+        if (XmppElementUtil.CanGetPresenceType(Type)) {
           return XmppElementUtil.GetPresenceType(Type);
         }
         return PresenceType.Unavailable;
