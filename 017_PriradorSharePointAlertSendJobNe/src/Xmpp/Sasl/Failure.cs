@@ -79,9 +79,10 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Xmpp.Sasl
                 XmlNode condition = this.SelectSingleNode("sasl:*", namespaceManager);
                 if (condition != null)
                 {
-                    // An unknown existing child yields a null lookup, and the unboxing cast
-                    // throws.
-                    SaslErrorCondition current = (SaslErrorCondition)saslTable[condition.Name];
+                    // An unknown existing child, such as a text element, reads as UndefinedCondition.
+                    SaslErrorCondition current = saslTable.ContainsKey(condition.Name)
+                        ? (SaslErrorCondition)saslTable[condition.Name]
+                        : SaslErrorCondition.UndefinedCondition;
                     // Setting the same condition leaves the element unchanged.
                     if (current == value) return;
                     this.RemoveChild(condition);

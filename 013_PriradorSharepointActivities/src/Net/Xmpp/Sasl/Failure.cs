@@ -58,8 +58,9 @@ namespace Prirador.Sharepoint.Activities.Net.Xmpp.Sasl {
         nsm.AddNamespace("sasl", "urn:ietf:params:xml:ns:xmpp-sasl");
         var node = SelectSingleNode("sasl:*", nsm);
         if (node != null) {
-          SaslErrorCondition condition
-              = (SaslErrorCondition) conditionTagNameMappingTable[node.Name];
+          SaslErrorCondition condition = conditionTagNameMappingTable.ContainsKey(node.Name)
+              ? (SaslErrorCondition) conditionTagNameMappingTable[node.Name]
+              : SaslErrorCondition.UndefinedCondition;
           // Setting the current condition leaves the element untouched. Any other value replaces
           // the old condition element.
           if (condition == value) {
