@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 namespace Prirador.Sharepoint.Activities.Net.Xmpp.X
 {
@@ -17,13 +18,20 @@ namespace Prirador.Sharepoint.Activities.Net.Xmpp.X
 		}
 
 		/// <summary>
-		/// Written in the sortable "s" format with no time-zone suffix. Reading uses DateTime.Parse
-		/// with the current culture.
+		/// Written in UTC in the compact "yyyyMMddTHH:mm:ss" format. Reading takes that format as UTC
+		/// and otherwise uses DateTime.Parse with the current culture.
 		/// </summary>
 		public DateTime Stamp
 		{
-			get { return DateTime.Parse(GetAttribute("stamp")); }
-			set { SetAttribute("stamp", value.ToString("s")); }
+			get
+			{
+				string stamp = GetAttribute("stamp");
+				DateTime result;
+				if (DateTime.TryParseExact(stamp, "yyyyMMdd'T'HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out result))
+					return result;
+				return DateTime.Parse(stamp);
+			}
+			set { SetAttribute("stamp", value.ToUniversalTime().ToString("yyyyMMdd'T'HH:mm:ss", CultureInfo.InvariantCulture)); }
 		}
 	}
 }
