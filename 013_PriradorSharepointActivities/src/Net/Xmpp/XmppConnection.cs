@@ -631,7 +631,7 @@ namespace Prirador.Sharepoint.Activities.Net.Xmpp
             ServerStreamPrefix = String.Empty;
             sender.ResetParser();
 
-            string host = ConnectionSetup.Host;
+            string host = Account.Jid.Domain;
             // we need to validate certificate
             sender.AuthenticateAsClient(host);
 
