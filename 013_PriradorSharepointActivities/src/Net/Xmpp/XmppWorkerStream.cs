@@ -40,6 +40,10 @@ namespace Prirador.Sharepoint.Activities.Net.Xmpp
 
 		Encoding encoding = Encoding.UTF8;
 
+		// Keeps incomplete multi-byte sequences between chunks.
+		Decoder _decoder;
+		Encoding _decoderEncoding;
+
 		ILightXmlParser parser = new XmlParser();
 
 		/// <summary>
@@ -334,6 +338,7 @@ namespace Prirador.Sharepoint.Activities.Net.Xmpp
 			_isTlsSession = false;
 			bufferSize = 1024 * 10;
 			encoding = Encoding.UTF8;
+			_decoder = null;
 			_inBuffer = null;
 			_bytesReceived = 0;
 			parser = new XmlParser();
@@ -494,7 +499,14 @@ namespace Prirador.Sharepoint.Activities.Net.Xmpp
 		{
 			// Only the first BytesReceived bytes are decoded, using the Encoding in effect before
 			// this chunk.
-			string xmlChunk = Encoding.GetString(InBuffer, 0, BytesReceived);
+			if (_decoder == null || _decoderEncoding != Encoding)
+			{
+				_decoder = Encoding.GetDecoder();
+				_decoderEncoding = Encoding;
+			}
+			char[] chars = new char[_decoder.GetCharCount(InBuffer, 0, BytesReceived)];
+			int charCount = _decoder.GetChars(InBuffer, 0, BytesReceived, chars, 0);
+			string xmlChunk = new string(chars, 0, charCount);
 
 			Trace.WriteLine(xmlChunk, "In");
 
