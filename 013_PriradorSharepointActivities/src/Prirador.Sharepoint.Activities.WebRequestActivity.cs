@@ -363,7 +363,7 @@ namespace Prirador.Sharepoint.Activities
 						}
 					}
 					else {
-						using (StreamWriter writer = new StreamWriter(requestStream, Encoding.UTF8))
+						using (StreamWriter writer = new StreamWriter(requestStream, new UTF8Encoding(false)))
 						{
 							writer.Write(postData);
 						}
