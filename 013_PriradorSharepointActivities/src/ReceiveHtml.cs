@@ -120,8 +120,12 @@ namespace Prirador.Sharepoint.Activities
 
         private void InnerExecute()
         {
-            System.Net.WebRequest wr = System.Net.WebRequest.Create(this.ProcessStringField(WebUrl));
-            wr.Credentials = CredentialCache.DefaultNetworkCredentials;
+            Uri targetUri = new Uri(this.ProcessStringField(WebUrl));
+            System.Net.WebRequest wr = System.Net.WebRequest.Create(targetUri);
+            if (__Context != null && Uri.Compare(targetUri, new Uri(__Context.Site.Url), UriComponents.SchemeAndServer, UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) == 0)
+            {
+                wr.Credentials = CredentialCache.DefaultNetworkCredentials;
+            }
             var response = wr.GetResponse();
             using (StreamReader sr = new StreamReader(response.GetResponseStream()))
             {
