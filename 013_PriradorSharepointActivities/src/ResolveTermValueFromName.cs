@@ -163,7 +163,7 @@ namespace Prirador.Sharepoint.Activities
 									break;
 							}
 						}
-						if (targetSet == null)
+						if (!(targetSet is Microsoft.SharePoint.Taxonomy.Term))
 						{
 							LogErrorMessage("Could not find Term by name '" + terms[0] + "'");
 							return;
