@@ -178,6 +178,8 @@ namespace Prirador.Sharepoint.Activities
                     spWeb.AllowUnsafeUpdates = true;
                     try
                     {
+                        if (spWeb.ServerRelativeUrl.EndsWith("/"))
+                            url = url.Substring(1);
                         switch (this.MasterPageType)
                         {
                             case 1://Default

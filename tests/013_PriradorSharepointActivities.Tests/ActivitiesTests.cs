@@ -171,6 +171,18 @@ namespace Prirador.Sharepoint.Activities.Tests
         }
 
         [Fact]
+        public void MasterPageStepGivesTheRootWebAServerRelativeUrl()
+        {
+            var web = Start();
+            var step = Step(new SetMasterPage { MasterPageRelativeUrl = "_catalogs/masterpage/custom.master", MasterPageType = 3 });
+
+            Run(new Behind(step, "Execute"));
+
+            Assert.Equal("/_catalogs/masterpage/custom.master", web.MasterUrl);
+            Assert.Equal("/_catalogs/masterpage/custom.master", web.CustomMasterUrl);
+        }
+
+        [Fact]
         public void ImportCsvStepAddsOneItemARow()
         {
             var web = Start();
