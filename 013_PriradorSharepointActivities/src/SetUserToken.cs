@@ -57,6 +57,7 @@ namespace Prirador.Sharepoint.Activities
 				return null;
 			}
 
+			SetUserToken found = null;
 			foreach (Activity activity in current.Parent.Activities)
 			{
 				if (activity == current)
@@ -66,10 +67,10 @@ namespace Prirador.Sharepoint.Activities
 				var setUserToken = activity as SetUserToken;
 				if (setUserToken != null)
 				{
-					return setUserToken;
+					found = setUserToken;
 				}
 			}
-			return null;
+			return found;
 		}
 
 		internal static SPUser ResolveUser(SPWeb web, Activity currentActivity)

@@ -23,7 +23,7 @@ namespace Prirador.Sharepoint.Activities
 
     /// <summary>
     /// The step before the Active Directory steps that gives them the account to bind with, as SetUserToken does
-    /// for the SharePoint steps: the AD steps take the first one before them in their sequence.
+    /// for the SharePoint steps: the AD steps take the nearest one before them in their sequence.
     /// </summary>
     public class SetActiveDirectoryAuthentication : BaseSharepointActivity
     {
@@ -37,7 +37,7 @@ namespace Prirador.Sharepoint.Activities
         internal static SetActiveDirectoryAuthentication CreateVSetActiveDirectoryAuthentication(Activity current)
         {
             if (current == null || current.Parent == null) return null;
-            return current.Parent.Activities.TakeWhile(a => a != current).OfType<SetActiveDirectoryAuthentication>().FirstOrDefault();
+            return current.Parent.Activities.TakeWhile(a => a != current).OfType<SetActiveDirectoryAuthentication>().LastOrDefault();
         }
     }
 
