@@ -207,7 +207,7 @@ namespace Prirador.Sharepoint.Activities
                 // place of the form segment, e.g. ".../Lists/Tasks/DispForm.aspx?ID=42" becomes
                 // ".../Lists/Tasks/42_.000", so the result can be passed to GetListItem. Any regex
                 // failure leaves the address unchanged.
-                itemUrl = Regex.Replace(itemUrl, @"(Forms/DispForm.aspx|DispForm.aspx|Forms/EditForm.aspx|EditForm.aspx).+ID=(\d+)", "$2_.000", RegexOptions.IgnoreCase | RegexOptions.Multiline);
+                itemUrl = Regex.Replace(itemUrl, @"(Forms/DispForm.aspx|DispForm.aspx|Forms/EditForm.aspx|EditForm.aspx)\?(?:.*?&)?ID=(\d+)(?:&.*)?", "$2_.000", RegexOptions.IgnoreCase | RegexOptions.Multiline);
             }
             catch (Exception)
             {
