@@ -614,6 +614,9 @@ namespace Prirador.Sharepoint.Activities.Utils
                         catch (ArgumentException)
                         {
                         }
+                        catch (IndexOutOfRangeException)
+                        {
+                        }
                     }
                 }
             }
