@@ -392,7 +392,16 @@ internal sealed class Inflater
         }
         internal void ReadRaw(byte[] buffer, int offset, int count)
         {
-            int read = this.stream.Read(buffer, offset, count);
+            int read = 0;
+            while (read < count)
+            {
+                int n = this.stream.Read(buffer, offset + read, count - read);
+                if (n <= 0)
+                {
+                    throw new EndOfStreamException("Compressed data ended inside a stored block.");
+                }
+                read += n;
+            }
             // Position counts bits, so the byte count is multiplied by 8.
             this.Position += (long)(read << 3);
         }
