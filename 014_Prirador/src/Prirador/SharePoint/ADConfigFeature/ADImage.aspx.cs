@@ -94,6 +94,14 @@ namespace Prirador.SharePoint.ADConfigFeature
                 #region if still not found, try with shared scope
                 if (wpm == null || (adconfigwebpart == null))
                 {
+                    if (wpm != null)
+                    {
+                        try
+                        {
+                            wpm.Web.Dispose();
+                        }
+                        catch { }
+                    }
                     wpm = SPContext.Current.Web.GetLimitedWebPartManager(PageUrl, System.Web.UI.WebControls.WebParts.PersonalizationScope.Shared);
                     switch (WebPartType)
                     {
