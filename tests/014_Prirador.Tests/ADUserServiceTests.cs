@@ -217,6 +217,13 @@ namespace Prirador.SharePoint.ADConfigFeature.Tests
         }
 
         [Fact]
+        public void SettingsPageDoesNotShowTheStoredPassword()
+        {
+            HostSite.Post(Layouts + "ADSettings.aspx", HostSite.Get(Layouts + "ADSettings.aspx"), null, "tbPassword", "Stored-Pw-1", "btnDefaultLoginInfoSave", "Save");
+            Assert.DoesNotContain("Stored-Pw-1", HostSite.Get(Layouts + "ADSettings.aspx"));
+        }
+
+        [Fact]
         public void FieldsPageSavesANewFieldFormat()
         {
             var page = HostSite.Post(Layouts + "ADFields.aspx", HostSite.Get(Layouts + "ADFields.aspx"), "$lbNewFieldFormat");

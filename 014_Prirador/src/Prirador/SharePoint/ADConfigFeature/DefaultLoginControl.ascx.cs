@@ -90,8 +90,13 @@ namespace Prirador.SharePoint.ADConfigFeature
                 }
                 if (settingslistitem != null)
                 {
-                    DefaultLoginInfo settings = new DefaultLoginInfo(tbDomainName.Text, tbAccountName.Text, tbPassword.Text);
                     JavaScriptSerializer js = new JavaScriptSerializer();
+                    string password = tbPassword.Text;
+                    if (string.IsNullOrEmpty(password) && settingslistitem[ADConfigResources.SettingsValueField] != null)
+                    {
+                        password = js.Deserialize<DefaultLoginInfo>(settingslistitem[ADConfigResources.SettingsValueField].ToString()).Password;
+                    }
+                    DefaultLoginInfo settings = new DefaultLoginInfo(tbDomainName.Text, tbAccountName.Text, password);
                     settingslistitem[ADConfigResources.SettingsValueField] = js.Serialize(settings);
                     settingslistitem.Update();
                     lbMessage.ForeColor = Color.Green;
@@ -125,8 +130,8 @@ namespace Prirador.SharePoint.ADConfigFeature
                     DefaultLoginInfo settings = js.Deserialize<DefaultLoginInfo>(v);
                     tbDomainName.Text = settings.DomainName;
                     tbAccountName.Text = settings.AccountName;
-                    tbPassword.Attributes.Add("value", settings.Password);
-                    tbPassword.Text = settings.Password;
+                    tbPassword.Attributes.Remove("value");
+                    tbPassword.Text = string.Empty;
                 }
             }
         }
