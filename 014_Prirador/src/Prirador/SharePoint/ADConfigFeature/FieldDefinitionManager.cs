@@ -76,7 +76,7 @@ namespace Prirador.SharePoint.ADConfigFeature
                     newItem["FieldSetUid"] = sNewFieldSetUid;
                     newItem["AllowView"] = item["AllowView"];
                     newItem["AllowEdit"] = item["AllowEdit"];
-                    newItem["DisplayName"] = item["DisplayName"];
+                    newItem["Title"] = item["Title"];
                     newItem["AllowSearch"] = item["AllowSearch"];
                     newItem["AllowEmptyValues"] = item["AllowEmptyValues"];
                     newItem["AllowMultipleValues"] = item["AllowMultipleValues"];
@@ -752,9 +752,9 @@ namespace Prirador.SharePoint.ADConfigFeature
                     // field set.
                     if (items != null && items.Count > 0)
                     {
-                        foreach (SPListItem item in items)
+                        for (int i = items.Count - 1; i >= 0; i--)
                         {
-                            item.Delete();
+                            items[i].Delete();
                         }
                         CoreProfileList.Update();
                         return true;
@@ -1122,7 +1122,10 @@ namespace Prirador.SharePoint.ADConfigFeature
             /// </summary>
             internal void Create()
             {
-
+                using (SPSite site = new SPSite(SPContext.Current.Site.ID))
+                {
+                Web = site.RootWeb;
+                FormatList = ActiveDirectoryConfigSetup.GetOrCreateFieldTypesList(Web);
                 if (FormatList != null)
                 {
                     Web.AllowUnsafeUpdates = true;
@@ -1150,6 +1153,7 @@ namespace Prirador.SharePoint.ADConfigFeature
                     cItem.Update();
                     Web.AllowUnsafeUpdates = false;
                     Created = true;
+                }
                 }
             }
         }
@@ -1196,6 +1200,10 @@ namespace Prirador.SharePoint.ADConfigFeature
             /// </summary>
             internal void Apply()
             {
+                using (SPSite site = new SPSite(SPContext.Current.Site.ID))
+                {
+                Web = site.RootWeb;
+                FormatList = ActiveDirectoryConfigSetup.GetOrCreateFieldTypesList(Web);
                 if (FormatList != null)
                 {
                     Web.AllowUnsafeUpdates = true;
@@ -1211,6 +1219,7 @@ namespace Prirador.SharePoint.ADConfigFeature
                     }
                     Web.AllowUnsafeUpdates = false;
                 }
+                }
             }
 
 
@@ -1225,6 +1234,10 @@ namespace Prirador.SharePoint.ADConfigFeature
             /// </summary>
             internal void Delete2()
             {
+                using (SPSite site = new SPSite(SPContext.Current.Site.ID))
+                {
+                Web = site.RootWeb;
+                FormatList = ActiveDirectoryConfigSetup.GetOrCreateFieldTypesList(Web);
                 if (FormatList != null)
                 {
                     Web.AllowUnsafeUpdates = true;
@@ -1236,6 +1249,7 @@ namespace Prirador.SharePoint.ADConfigFeature
                         FormatList.Update();
                     }
                     Web.AllowUnsafeUpdates = false;
+                }
                 }
             }
 
