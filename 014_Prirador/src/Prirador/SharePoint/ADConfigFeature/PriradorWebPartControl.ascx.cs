@@ -670,13 +670,13 @@ namespace Prirador.SharePoint.ADConfigFeature
         private void btnSave_Click(object sender, EventArgs e)
         {            
             SPUser loggedinUser = SPContext.Current.Web.CurrentUser;
-            SPGroupCollection userGroups = loggedinUser.Groups;
+            SPGroupCollection userGroups = SPContext.Current.Web.SiteGroups;
             bool accessGranted = false;
             foreach (SPGroup s in userGroups)
             {
                 if (SiteGroups != null)
                 {
-                    if (SiteGroups.Contains(s.Name))
+                    if (SiteGroups.Contains(s.Name) && s.ContainsCurrentUser)
                     {
                         accessGranted = true;
                         break;
@@ -1512,7 +1512,8 @@ namespace Prirador.SharePoint.ADConfigFeature
                 tnWholeUserTree.ImageUrl = SPContext.Current.Web.Url + "/_layouts/15/images/ADConfigFeature/folder.png";
                 try
                 {
-                    foreach (SearchResult sr in ds.FindAll())
+                    using (SearchResultCollection results = ds.FindAll())
+                    foreach (SearchResult sr in results)
                     {
                         DirectoryEntry foundEntry = sr.GetDirectoryEntry();
 
@@ -1615,7 +1616,8 @@ namespace Prirador.SharePoint.ADConfigFeature
             {
                 try
                 {
-                    foreach (SearchResult sr in ds.FindAll())
+                    using (SearchResultCollection results = ds.FindAll())
+                    foreach (SearchResult sr in results)
                     {
                         DirectoryEntry foundEntry = sr.GetDirectoryEntry();
                         bool flag = false;
@@ -1846,7 +1848,8 @@ namespace Prirador.SharePoint.ADConfigFeature
                 {
                     try
                     {
-                        foreach (SearchResult sr in ds.FindAll())
+                        using (SearchResultCollection results = ds.FindAll())
+                        foreach (SearchResult sr in results)
                         {
                             DirectoryEntry de = sr.GetDirectoryEntry();
                             if (tbSearchString.Text.Trim().Length > 0)
@@ -1937,7 +1940,8 @@ namespace Prirador.SharePoint.ADConfigFeature
                 {
                     try
                     {
-                        foreach (SearchResult sr in ds.FindAll())
+                        using (SearchResultCollection results = ds.FindAll())
+                        foreach (SearchResult sr in results)
                         {
                             DirectoryEntry foundEntry = sr.GetDirectoryEntry();
                             if (tbSearchString.Text.Trim().Length > 0)
