@@ -41,9 +41,12 @@ namespace Prirador.SharePoint.ADConfigFeature
                         SPLimitedWebPartManager wpManager = pageWeb.GetLimitedWebPartManager(settings.PageUrl, PersonalizationScope.User);
                         if (wpManager != null)
                         {
+                            try
+                            {
                             webPart = wpManager.WebParts[settings.StorageKey] as ADConfigWebPart;
                             if (wpManager == null || webPart == null)
                             {
+                                wpManager.Web.Dispose();
                                 wpManager = pageWeb.GetLimitedWebPartManager(settings.PageUrl, PersonalizationScope.Shared);
                                 webPart = wpManager.WebParts[settings.StorageKey] as ADConfigWebPart;
                             }
@@ -85,7 +88,8 @@ namespace Prirador.SharePoint.ADConfigFeature
                                     {
                                         int maxRes = webPart.SearchResultsCount;
                                         int count = 0;
-                                        foreach (SearchResult sr in ent.FindAll())
+                                        using (SearchResultCollection results = ent.FindAll())
+                                        foreach (SearchResult sr in results)
                                         {
                                             DirectoryEntry de = sr.GetDirectoryEntry();
                                             if (!string.IsNullOrEmpty(webPart.OrganizationUnitPath) && webPart.OrganizationUnitPath.Trim().Length > 0) 
@@ -146,11 +150,21 @@ namespace Prirador.SharePoint.ADConfigFeature
                                         TraceHelper.TraceMessage("VADUS_SearchEx: " + ex.ToString());
                                         result = null;
                                     }
+                                    finally
+                                    {
+                                        ent.SearchRoot.Dispose();
+                                        ent.Dispose();
+                                    }
                                 }
                             }
                             else
                             {
                                 result = null;
+                            }
+                            }
+                            finally
+                            {
+                                wpManager.Web.Dispose();
                             }
                         }
                     }
