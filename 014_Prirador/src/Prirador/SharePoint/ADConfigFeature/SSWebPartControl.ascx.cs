@@ -1937,7 +1937,7 @@ namespace Prirador.SharePoint.ADConfigFeature
         {
             DefaultLoginInfo context = ActiveDirectoryConfigSetup.LoadDefaultLoginInfo();
 
-            string LDAPUser = AccountName;
+            string LDAPUser = (UseDefaultProfile && context != null) ? context.AccountName : AccountName;
 
             // For a user in another domain, the bind account is qualified with its own domain,
             // "DOM\account", so the bind does not resolve it against the user's domain.

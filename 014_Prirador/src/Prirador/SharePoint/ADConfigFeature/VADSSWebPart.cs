@@ -195,7 +195,7 @@ namespace Prirador.SharePoint.ADConfigFeature
         internal DirectorySearcher CreateSearcher(string filter)
         {
             var cred = ActiveDirectoryConfigSetup.LoadDefaultLoginInfo();
-            string accountname = AccountName;
+            string accountname = (UseDefaultProfile && cred != null) ? cred.AccountName : AccountName;
             // When the user's domain differs from the configured one, the account is qualified
             // with a domain, e.g. "CORP\svc", so the bind targets the right domain.
             if (!string.IsNullOrEmpty(CurrentDomain) && CurrentDomain != DomainName)
