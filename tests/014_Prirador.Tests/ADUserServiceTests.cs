@@ -250,6 +250,17 @@ namespace Prirador.SharePoint.ADConfigFeature.Tests
             }
         }
 
+        /// <summary>Unlicensed, as here, the tool pane's Apply stores the settings and the page shows the banner again.</summary>
+        [Fact]
+        public void ToolPaneApplyWithoutALicenceShowsTheBanner()
+        {
+            foreach (var type in new[] { "Prirador.SharePoint.ADConfigWebPart", "Prirador.SharePoint.ADConfigFeature.AdWebPart" })
+            {
+                var edit = "/WebPartPage.aspx?type=" + type + "%2c+Prirador.SharePoint.ADConfigFeature&edit=1";
+                Assert.Contains("spanPriradorLicense", HostSite.Post(edit, HostSite.Get(edit), null, "Apply", "Apply"));
+            }
+        }
+
         [Fact]
         public void RegistrationPutsTheProductInTheFarm()
         {

@@ -189,6 +189,8 @@ namespace Prirador.SharePoint
         {
             LicenseHelper.SetCurrentLocalization(this.Localization);
             this.EnsureChildControls();
+            if (this.userControl == null)
+                return;
             this.userControl.AccountName = AccountName;
             this.userControl.DomainName = DomainName;
             this.userControl.Password = Password;

@@ -173,6 +173,8 @@ namespace Prirador.SharePoint.ADConfigFeature
 		{
 			LicenseHelper.SetCurrentLocalization(Localization);
 			this.EnsureChildControls();
+			if (userControl == null)
+				return;
 			userControl.AccountName = this.AccountName;
 			userControl.DomainName = this.DomainName;
 			userControl.Password = this.Password;
