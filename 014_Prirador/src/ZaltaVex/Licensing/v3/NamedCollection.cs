@@ -231,8 +231,9 @@ namespace ZaltaVex.Licensing.v3
 				}
 				else
 				{
-					// An end element stops the loop and is consumed.
-					reader.Read();
+					// An end element stops the loop. The wrapper's end element is consumed after the loop.
+					if (collectionName == null)
+						reader.Read();
 					break;
 				}
 			}
