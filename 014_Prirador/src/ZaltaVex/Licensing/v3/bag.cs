@@ -131,7 +131,8 @@ namespace ZaltaVex.Licensing.v3
 							byte[] rawData = Convert.FromBase64String(reader.ReadString());
 							reader.Read();
 
-							using (MemoryStream strm = new MemoryStream(rawData))
+							// The stream stays open for the life of the image, as Image.FromStream requires.
+							MemoryStream strm = new MemoryStream(rawData);
 							{
 								Image img = Image.FromStream(strm);
 								Dictionary.Add(name, img);
