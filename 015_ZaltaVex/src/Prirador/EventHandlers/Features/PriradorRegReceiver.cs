@@ -11,7 +11,9 @@ namespace Prirador.EventHandlers.Features
     {
         public override void FeatureInstalled(SPFeatureReceiverProperties properties)
         {
+#if DEBUG
 			System.Diagnostics.Debugger.Launch();
+#endif
             // Reads Products\Products.xml from the feature's root folder.
             string path = Path.Combine(properties.Definition.RootDirectory, @"Products\Products.xml");
             XmlDocument doc = new XmlDocument();
