@@ -663,7 +663,7 @@ namespace Prirador.SharePoint.ADUserCreateClone
             }
             // Returns a fresh searcher on the same entry, not the one already used for the trial
             // query.
-            return new DirectorySearcher(ent, filter);
+            return new DirectorySearcher(ent, filter) { PageSize = 1000 };
         }
 
         #endregion Additional methods
