@@ -71,6 +71,9 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Dns
 			};
 
 			byte[] b = new byte[size];
+			GCHandle bufferHandle = GCHandle.Alloc(b, GCHandleType.Pinned);
+			try
+			{
 			result = Prirador.SharePoint.AlertSendJob.Net.Dns.Iphlpapi.
 				GetNetworkParams(b,ref size);
 
@@ -90,7 +93,7 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Dns
 			ArrayList list = new ArrayList(){fi.DnsServerList.IPAddressString};
 			
 			next = fi.DnsServerList.NextPointer;
-			while(next.ToInt32() != 0)
+			while(next != IntPtr.Zero)
 			{
 				Prirador.SharePoint.AlertSendJob.Net.Dns.
 					MemoryCopier.IntPtr_To_IPAddrString(ref ipaddr,next,Marshal.SizeOf(ipaddr));
@@ -99,6 +102,11 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Dns
 			}
 			if(list.Count > 0)
 				DnsServerList = (string[])list.ToArray(typeof(string));
+			}
+			finally
+			{
+				bufferHandle.Free();
+			}
 
 		}
 
