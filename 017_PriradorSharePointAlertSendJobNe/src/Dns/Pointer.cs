@@ -74,6 +74,7 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Dns
         {
             char currentChar = 'c';
             int count        = 0;
+            int start        = this.index;
 
             System.Text.StringBuilder buffer = new System.Text.StringBuilder();
             
@@ -90,7 +91,12 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Dns
 
 
                     Pointer tracker = this.Copy();
-                    tracker.Skip((count & ~((1 << 7) | (1 << 6))) << 8 | this.NextByte());
+                    int offset = (count & ~((1 << 7) | (1 << 6))) << 8 | this.NextByte();
+                    if (offset >= start)
+                    {
+                        throw new FormatException("DNS name compression pointer must refer to an earlier position.");
+                    }
+                    tracker.Skip(offset);
                     
                     buffer.Append(tracker.NextString());
 
