@@ -25,6 +25,7 @@ namespace Prirador.SharePoint.AlertSendJob {
 
         public override void Execute(Guid targetInstanceId) {
             foreach (SPSite site in WebApplication.Sites) {
+                using (site)
                 using (var web = site.OpenWeb()) {
                     if (RecHelper.IsConfigListExists(web) && RecHelper.IsPendingListExists(web)) {
                         var pendingList = web.Lists["Prirador Alert Pending List"];
