@@ -624,7 +624,8 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Smpp
                                     }
                                     else
                                     {
-                                        oValue = Encoding.ASCII.GetString(Buffer, Index, usLength);
+                                        oValue = Encoding.ASCII.GetString(Buffer, Index,
+                                            Buffer[Index + usLength - 1] == 0 ? usLength - 1 : usLength);
                                     }
                                 }
                                 else if (parameterInfo.DataType == typeof(Byte))

@@ -631,7 +631,8 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Smpp
                 }
                 else
                 {
-                  optionalValue = Encoding.ASCII.GetString(Buffer, Index, (int)tlvLength);
+                  optionalValue = Encoding.ASCII.GetString(Buffer, Index,
+                    Buffer[Index + (int)tlvLength - 1] == 0 ? (int)tlvLength - 1 : (int)tlvLength);
                 }
               }
               else
