@@ -69,9 +69,8 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Xmpp
         /// <returns></returns>
         public override int GetHashCode()
         {
-            // Hashes the case-sensitive string while Equals compares case-insensitively, so equal
-            // Jids that differ in case can hash differently.
-            return ToString().GetHashCode();
+            // Hashes the string ignoring case, matching the case-insensitive comparison in Equals.
+            return StringComparer.CurrentCultureIgnoreCase.GetHashCode(ToString());
         }
 
         /// <summary>
