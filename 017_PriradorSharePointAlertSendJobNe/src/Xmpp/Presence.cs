@@ -70,9 +70,9 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Xmpp
         {
             get
             {
-                // The type string is checked with the message-type helper before it is mapped to a
-                // presence type; when the check fails the result is Unavailable.
-                if (XmppElementUtil.CanGetMessageType(this.Type))
+                // The type string is checked against the known presence type strings before it is
+                // mapped to a presence type; when the check fails the result is Unavailable.
+                if (XmppElementUtil.CanGetPresenceType(this.Type))
                     return XmppElementUtil.GetPresenceType(this.Type);
                 else
                     return PresenceType.Unavailable;

@@ -26,7 +26,7 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Xmpp {
 		{
 			get
 			{
-				if ( XmppElementUtil.CanGetMessageType( Type ) )
+				if ( XmppElementUtil.CanGetPresenceType( Type ) )
 				{
 					return XmppElementUtil.GetPresenceType( Type );
 				}
