@@ -36,7 +36,8 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Xmpp.VCardTemp {
 			set {
 				// First pass updates the markers already present and clears each handled bit, so
 				// the tail below adds only the ones still missing.
-				foreach( XmlNode subNode in this.ChildNodes ) {
+				for( int i = this.ChildNodes.Count - 1; i >= 0; i-- ) {
+					XmlNode subNode = this.ChildNodes[i];
 					if ( subNode.NamespaceURI == "vcard-temp" ) {
 						switch ( subNode.Name ) {
 							case "WORK":
