@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Xml;
 
 namespace Prirador.SharePoint.AlertSendJob.Net.Xmpp.VCardTemp
@@ -121,7 +122,13 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Xmpp.VCardTemp
 			}
 			set
 			{
-				foreach (XmlNode node in ChildNodes)
+				List<XmlNode> nodes = new List<XmlNode>();
+				foreach (XmlNode child in ChildNodes)
+				{
+					nodes.Add(child);
+				}
+
+				foreach (XmlNode node in nodes)
 				{
 					if (node.NamespaceURI == "vcard-temp")
 					{

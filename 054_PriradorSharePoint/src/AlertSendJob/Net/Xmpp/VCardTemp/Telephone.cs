@@ -93,7 +93,8 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Xmpp.VCardTemp {
 				// First pass: for each marker already in the element, keep it (empty text) or
 				// remove it (null) to match the value, then clear that bit so the second pass
 				// skips it.
-				foreach( XmlNode subNode in this.ChildNodes ) {
+				for( int i = this.ChildNodes.Count - 1; i >= 0; i-- ) {
+					XmlNode subNode = this.ChildNodes[i];
 					if ( subNode.NamespaceURI == "vcard-temp" ) {
 						switch ( subNode.Name ) {
 							case "WORK":
