@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 namespace Prirador.SharePoint.AlertSendJob.Net.Xmpp.X
 {
@@ -42,11 +43,15 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Xmpp.X
 		{
 			get
 			{
-				return DateTime.Parse(GetAttribute("stamp"));
+				string stamp = GetAttribute("stamp");
+				DateTime result;
+				if (DateTime.TryParseExact(stamp, "yyyyMMdd'T'HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out result))
+					return result;
+				return DateTime.Parse(stamp);
 			}
 			set
 			{
-				SetAttribute("stamp", value.ToString("s"));
+				SetAttribute("stamp", value.ToUniversalTime().ToString("yyyyMMdd'T'HH:mm:ss", CultureInfo.InvariantCulture));
 			}
 		}
 

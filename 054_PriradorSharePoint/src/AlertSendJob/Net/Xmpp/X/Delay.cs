@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 namespace Prirador.SharePoint.AlertSendJob.Net.Xmpp.X
 {
@@ -31,14 +32,19 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Xmpp.X
         {
             get
             {
-                // Parsed with the current culture. A missing stamp attribute makes this throw.
-                return DateTime.Parse(this.GetAttribute("stamp"));
+                // The legacy compact form is read as UTC; any other is parsed with the current
+                // culture. A missing stamp attribute makes this throw.
+                string stamp = this.GetAttribute("stamp");
+                DateTime result;
+                if (DateTime.TryParseExact(stamp, "yyyyMMdd'T'HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out result))
+                    return result;
+                return DateTime.Parse(stamp);
             }
 
             set
             {
-                // yyyy-MM-ddTHH:mm:ss
-                this.SetAttribute("stamp", value.ToString("s"));
+                // yyyyMMddTHH:mm:ss in UTC
+                this.SetAttribute("stamp", value.ToUniversalTime().ToString("yyyyMMdd'T'HH:mm:ss", CultureInfo.InvariantCulture));
             }
         }
     }
