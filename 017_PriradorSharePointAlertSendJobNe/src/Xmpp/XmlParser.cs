@@ -90,9 +90,9 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Xmpp
 				// Depending on parser state calls needed method.
 				if (this.ParserState.MachineState == StateReadingClosingTag)
 				{
-					// A true result from the resumed reader means the tag is still open and the
+					// A false result from the resumed reader means the tag is still open and the
 					// buffer is exhausted, so more data must be pushed before the tag completes.
-					if (this.ReadingClosingTag())
+					if (!this.ReadingClosingTag())
 					{
 						return false;
 					}
@@ -104,7 +104,7 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Xmpp
 				}
 				else if (this.ParserState.MachineState == StateReadingOpeningTag)
 				{
-					if (this.ReadingOpeningTag())
+					if (!this.ReadingOpeningTag())
 					{
 						return false;
 					}
@@ -116,7 +116,7 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Xmpp
 				}
 				else if (this.ParserState.MachineState == StateReadingXmlDeclaration)
 				{
-					if (this.ReadingXmlDeclaration())
+					if (!this.ReadingXmlDeclaration())
 					{
 						return false;
 					}
@@ -214,7 +214,7 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Xmpp
 					// Remote XMPP party sends incomplete XML tag or
 					// incomplete XMPP message. We need more data from
 					// the XMPP party to be able to parse XML tag or message.
-					this.ParserState.ParsedChar = this.XmlString.Length;
+					return false;
 				}
 			}
 

@@ -181,7 +181,7 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Xmpp {
 				}
 				else
 				{
-					ParserState.ParsedChar = XmlString.Length;
+					return false;
 				}
 			}
 
