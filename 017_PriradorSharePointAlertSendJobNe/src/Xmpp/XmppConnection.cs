@@ -557,14 +557,14 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Xmpp
 
         /// <summary>
         /// The parser and stored header are reset before the TLS handshake, because the stream
-        /// restarts over the encrypted channel. The handshake uses ConnectionSetup.Host as the
-        /// target name.
+        /// restarts over the encrypted channel. The handshake uses the JID domain as the target
+        /// name, the name the server's certificate carries, whatever host or SRV target was dialled.
         /// </summary>
         private void ProcessTlsProceed(XmppWorkerStream workerStream)
         {
             ServerStreamPrefix = string.Empty;
             workerStream.ResetParser();
-            string targetHost = ConnectionSetup.Host;
+            string targetHost = Account.Jid.Domain;
             workerStream.AuthenticateAsClient(targetHost);
             InternalSendOpenStream();
         }
@@ -589,6 +589,10 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Xmpp
             else if (saslMechnismsElement != null)
             {
                 SetConnectionState(XmppConnectionState.Authenticating);
+                if (!workerStream.IsTlsSession)
+                {
+                    throw new XmppException("Encrypted connection is required for authentication.");
+                }
                 if (saslMechnismsElement.ContainsMechanism("PLAIN"))
                 {
                     ProcessSaslPlainMech(workerStream);
