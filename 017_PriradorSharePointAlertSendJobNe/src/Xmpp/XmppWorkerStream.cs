@@ -41,6 +41,7 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Xmpp
         private int bufferSize = 10240;
         private Encoding encoding = Encoding.UTF8;
         private ILightXmlParser xmlParser = new XmlParser();
+        private Decoder decoder;
         private bool receiverActive = true;
         private bool suspended;
         private X509Certificate serverCertificate;
@@ -177,7 +178,7 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Xmpp
         public Encoding Encoding
         {
             get { return encoding; }
-            protected set { encoding = value; }
+            protected set { encoding = value; decoder = null; }
         }
 
         protected ILightXmlParser Parser
@@ -340,6 +341,7 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Xmpp
             this.tls = false;
             this.bufferSize = 10240;
             this.encoding = Encoding.UTF8;
+            this.decoder = null;
             this.inBuffer = null;
             this.bytesReceived = 0;
             this.xmlParser = new XmlParser();
@@ -482,7 +484,13 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Xmpp
         protected void ParseIncomingData()
         {
             // Convert bytes to string. String length can be > or < than bytesReceived
-            string xmlString = this.Encoding.GetString(this.InBuffer, 0, this.BytesReceived);
+            if (this.decoder == null)
+            {
+                this.decoder = this.Encoding.GetDecoder();
+            }
+            char[] chars = new char[this.decoder.GetCharCount(this.InBuffer, 0, this.BytesReceived)];
+            int charCount = this.decoder.GetChars(this.InBuffer, 0, this.BytesReceived, chars, 0);
+            string xmlString = new string(chars, 0, charCount);
 
             Trace.WriteLine(xmlString, "In");
 
@@ -612,7 +620,7 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Xmpp
         public void AuthenticateAsServer()
         {
             SslStream sslStream = new SslStream(InnerStream);
-            sslStream.AuthenticateAsServer(ServerCertificate, false, SslProtocols.Tls, true);
+            sslStream.AuthenticateAsServer(ServerCertificate, false, SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12, true);
 
             this.tls = true;
             this.InnerStream = sslStream;

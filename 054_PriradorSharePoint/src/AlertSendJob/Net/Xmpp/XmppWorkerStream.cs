@@ -23,6 +23,7 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Xmpp
 
         private int _bufferSize = 10 * 1024;
         private Encoding _encoding = Encoding.UTF8;
+        private Decoder _decoder;
         private X509Certificate _serverCertificate;
 
         private ILightXmlParser _parser = new XmlParser();
@@ -231,6 +232,7 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Xmpp
             protected set
             {
                 _encoding = value;
+                _decoder = null;
             }
         }
 
@@ -427,6 +429,7 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Xmpp
 
             _bufferSize = 10 * 1024;
             _encoding = Encoding.UTF8;
+            _decoder = null;
             _inBuffer = null;
             _bytesReceived = 0;
             _parser = new XmlParser();
@@ -583,9 +586,14 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Xmpp
 
         protected void ParseIncomingData()
         {
-            // Each read is decoded by itself. A multi-byte character split across two reads
-            // decodes incorrectly in both parts.
-            String incomingString = this.Encoding.GetString(this.InBuffer, 0, this.BytesReceived);
+            // The decoder keeps a multi-byte character split across two reads until it is whole.
+            if (_decoder == null)
+            {
+                _decoder = this.Encoding.GetDecoder();
+            }
+            char[] chars = new char[_decoder.GetCharCount(this.InBuffer, 0, this.BytesReceived)];
+            int charCount = _decoder.GetChars(this.InBuffer, 0, this.BytesReceived, chars, 0);
+            String incomingString = new String(chars, 0, charCount);
             System.Diagnostics.Trace.WriteLine(incomingString, "In");
 
             String trimString = incomingString.Trim();
