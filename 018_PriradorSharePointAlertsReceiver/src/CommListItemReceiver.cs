@@ -81,10 +81,10 @@ namespace Prirador.SharePoint.AlertsReceivers
                                     if (properties.ListItem["ProviderType"].ToString() == CommunicationType.SMTP.ToString())
                                     {
                                         isDefaultQuery = new SPQuery();
-                                        // The default query does not exclude the channel being
-                                        // deleted, so a deleted default can be picked as its own
+                                        // The default query excludes the channel being deleted,
+                                        // so a deleted default is never picked as its own
                                         // replacement.
-                                        isDefaultQuery.Query = string.Format("<Where><And><Eq><FieldRef Name='{0}' /><Value Type='Text' >{1}</Value></Eq><Eq><FieldRef Name='{2}' /><Value Type='Boolean' >{3}</Value></Eq></And></Where>", "ProviderType", CommunicationType.SMTP.ToString(), "IsDefault", "1");
+                                        isDefaultQuery.Query = string.Format("<Where><And><And><Eq><FieldRef Name='{0}' /><Value Type='Text' >{1}</Value></Eq><Eq><FieldRef Name='{2}' /><Value Type='Boolean' >{3}</Value></Eq></And><Neq><FieldRef Name='ID' /><Value Type='Text' >{4}</Value></Neq></And></Where>", "ProviderType", CommunicationType.SMTP.ToString(), "IsDefault", "1", currCommID);
                                         isDefaultCommColl = commList.GetItems(isDefaultQuery);
                                         if (isDefaultCommColl.Count > 0)
                                             UpdateAlertsByCommId(web, alertsComm, isDefaultCommColl);

@@ -52,7 +52,7 @@ namespace Prirador.SharePoint.AlertsReceivers
                                 if (properties.ListItem["ProviderType"].ToString() == CommunicationType.SMTP.ToString())
                                 {
                                     q.Query = string.Format(
-                                    "<Where><And><Eq><FieldRef Name='{0}' /><Value Type='Text' >{1}</Value></Eq><Eq><FieldRef Name='{2}' /><Value Type='Boolean' >{3}</Value></Eq></And></Where>", CommunicationList.ProviderTypeColumn, CommunicationType.SMTP.ToString(), CommunicationList.IsDefaultColumn, 1);
+                                    "<Where><And><And><Eq><FieldRef Name='{0}' /><Value Type='Text' >{1}</Value></Eq><Eq><FieldRef Name='{2}' /><Value Type='Boolean' >{3}</Value></Eq></And><Neq><FieldRef Name='ID' /><Value Type='Text' >{4}</Value></Neq></And></Where>", CommunicationList.ProviderTypeColumn, CommunicationType.SMTP.ToString(), CommunicationList.IsDefaultColumn, 1, id);
                                     SPListItemCollection retCommitems = commList.GetItems(q);
                                     if (retCommitems.Count > 0)
                                     {
