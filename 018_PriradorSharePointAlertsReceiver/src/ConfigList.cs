@@ -417,17 +417,11 @@ namespace Prirador.SharePoint.AlertsReceivers
 
         /// <summary>
         /// Requires a current SharePoint request context, because SPContext.Current is read to find
-        /// the site. The site and web opened here are disposed as soon as the using blocks end.
+        /// the site. The root web used here belongs to the request context and stays open for it.
         /// </summary>
         public static SPList GetList()
         {
-            using (SPSite site = new SPSite(SPContext.Current.Site.ID))
-            {
-                using (SPWeb web = site.OpenWeb())
-                {                    
-                    return web.Lists[AlertConfigListName];
-                }
-            }
+            return SPContext.Current.Site.RootWeb.Lists[AlertConfigListName];
         }
         /// <summary>
         /// The string indexer looks the list up by title and throws if no list with that title
