@@ -27,20 +27,24 @@ namespace Prirador.SharePoint.AlertsReceivers
             using (var searchRoot = new DirectoryEntry(ldapRoot))
             {
                 // Prepare the search.
-                var searcher = new DirectorySearcher(searchRoot);
-                // The value is escaped so that characters such as '*' or '(' in the account name
-                // cannot widen or break the LDAP filter.
-                searcher.Filter = String.Format("(&(|(objectClass=user)(objectClass=group))(sAMAccountName={0}))", EscapeFilterValue(sAMAccountName));
-
-                // Find the user or group in the domain.
-                var results = searcher.FindAll();
-                if (results.Count == 0)
+                using (var searcher = new DirectorySearcher(searchRoot))
                 {
-                    throw new ArgumentException(String.Format("Could not find user or group '{0}' in Active Directory", sAMAccountName), "sAMAccountName");
-                }
+                    // The value is escaped so that characters such as '*' or '(' in the account name
+                    // cannot widen or break the LDAP filter.
+                    searcher.Filter = String.Format("(&(|(objectClass=user)(objectClass=group))(sAMAccountName={0}))", EscapeFilterValue(sAMAccountName));
 
-                // Get group directory entry
-                return results[0].GetDirectoryEntry();
+                    // Find the user or group in the domain.
+                    using (var results = searcher.FindAll())
+                    {
+                        if (results.Count == 0)
+                        {
+                            throw new ArgumentException(String.Format("Could not find user or group '{0}' in Active Directory", sAMAccountName), "sAMAccountName");
+                        }
+
+                        // Get group directory entry
+                        return results[0].GetDirectoryEntry();
+                    }
+                }
             }
         }
         /// <summary>
@@ -63,18 +67,22 @@ namespace Prirador.SharePoint.AlertsReceivers
             using (var searchRoot = new DirectoryEntry(ldapRoot, adminUserName, adminPassword))
             {
                 // Prepare the search.
-                var searcher = new DirectorySearcher(searchRoot);
-                searcher.Filter = String.Format("(&(|(objectClass=user)(objectClass=group))(sAMAccountName={0}))", EscapeFilterValue(sAMAccountName));
-
-                // Find the user or group in the domain.
-                var results = searcher.FindAll();
-                if (results.Count == 0)
+                using (var searcher = new DirectorySearcher(searchRoot))
                 {
-                    throw new ArgumentException(String.Format("Could not find user or group '{0}' in Active Directory", sAMAccountName), "sAMAccountName");
-                }
+                    searcher.Filter = String.Format("(&(|(objectClass=user)(objectClass=group))(sAMAccountName={0}))", EscapeFilterValue(sAMAccountName));
 
-                // Get group directory entry
-                return results[0].GetDirectoryEntry();
+                    // Find the user or group in the domain.
+                    using (var results = searcher.FindAll())
+                    {
+                        if (results.Count == 0)
+                        {
+                            throw new ArgumentException(String.Format("Could not find user or group '{0}' in Active Directory", sAMAccountName), "sAMAccountName");
+                        }
+
+                        // Get group directory entry
+                        return results[0].GetDirectoryEntry();
+                    }
+                }
             }
         }
         /// <summary>
@@ -91,20 +99,24 @@ namespace Prirador.SharePoint.AlertsReceivers
             using (var searchRoot = new DirectoryEntry(ldapRoot))
             {
                 // Prepare the search.
-                var searcher = new DirectorySearcher(searchRoot);
-                // The DN is escaped as a filter value. A DN that contains characters which need
-                // escaping is therefore searched for literally.
-                searcher.Filter = String.Format("(&(|(objectClass=user)(objectClass=group))(distinguishedName={0}))", EscapeFilterValue(distinguishedName));
-
-                // Find the user or group in the domain.
-                var results = searcher.FindAll();
-                if (results.Count == 0)
+                using (var searcher = new DirectorySearcher(searchRoot))
                 {
-                    throw new ArgumentException(String.Format("Could not find user or group '{0}' in Active Directory", distinguishedName), "distinguishedName");
-                }
+                    // The DN is escaped as a filter value. A DN that contains characters which need
+                    // escaping is therefore searched for literally.
+                    searcher.Filter = String.Format("(&(|(objectClass=user)(objectClass=group))(distinguishedName={0}))", EscapeFilterValue(distinguishedName));
 
-                // Get group directory entry
-                return results[0].GetDirectoryEntry();
+                    // Find the user or group in the domain.
+                    using (var results = searcher.FindAll())
+                    {
+                        if (results.Count == 0)
+                        {
+                            throw new ArgumentException(String.Format("Could not find user or group '{0}' in Active Directory", distinguishedName), "distinguishedName");
+                        }
+
+                        // Get group directory entry
+                        return results[0].GetDirectoryEntry();
+                    }
+                }
             }
         }
         /// <summary>
@@ -125,18 +137,22 @@ namespace Prirador.SharePoint.AlertsReceivers
             using (var searchRoot = new DirectoryEntry(ldapRoot, adminUserName, adminPassword))
             {
                 // Prepare the search.
-                var searcher = new DirectorySearcher(searchRoot);
-                searcher.Filter = String.Format("(&(|(objectClass=user)(objectClass=group))(distinguishedName={0}))", EscapeFilterValue(distinguishedName));
-
-                // Find the user or group in the domain.
-                var results = searcher.FindAll();
-                if (results.Count == 0)
+                using (var searcher = new DirectorySearcher(searchRoot))
                 {
-                    throw new ArgumentException(String.Format("Could not find user or group '{0}' in Active Directory", distinguishedName), "distinguishedName");
-                }
+                    searcher.Filter = String.Format("(&(|(objectClass=user)(objectClass=group))(distinguishedName={0}))", EscapeFilterValue(distinguishedName));
 
-                // Get group directory entry
-                return results[0].GetDirectoryEntry();
+                    // Find the user or group in the domain.
+                    using (var results = searcher.FindAll())
+                    {
+                        if (results.Count == 0)
+                        {
+                            throw new ArgumentException(String.Format("Could not find user or group '{0}' in Active Directory", distinguishedName), "distinguishedName");
+                        }
+
+                        // Get group directory entry
+                        return results[0].GetDirectoryEntry();
+                    }
+                }
             }
         }
 
