@@ -310,7 +310,7 @@ namespace Prirador.SharePoint.AlertsReceivers
                 try
                 {
                     InternalName = properties.ListItem.Fields[j].InternalName.ToString();
-                    if (!string.IsNullOrEmpty(properties.AfterProperties[InternalName].ToString()))
+                    if (properties.AfterProperties[InternalName].ToString() != null)
                     {
                         afterValue = properties.AfterProperties[InternalName].ToString();
                         dicChangedItemsProperties.Add(InternalName, afterValue);
@@ -378,7 +378,7 @@ namespace Prirador.SharePoint.AlertsReceivers
                             switch (configItem["Query Type"].ToString())
                             {
                                 case "2":
-                                    if (!string.IsNullOrEmpty(configItem["Alert List View"].ToString()))
+                                    if (!string.IsNullOrEmpty(Convert.ToString(configItem["Alert List View"])))
                                     {
                                         SPView alertview = list.Views[configItem["Alert List View"].ToString()];
                                         // Loads every item the view returns to test membership, so
@@ -396,7 +396,7 @@ namespace Prirador.SharePoint.AlertsReceivers
                                     break;
 
                                 case "3":
-                                    if (!string.IsNullOrEmpty(configItem["CAML Query"].ToString()))
+                                    if (!string.IsNullOrEmpty(Convert.ToString(configItem["CAML Query"])))
                                     {
                                         SPQuery query = new SPQuery();
                                         query.Query = CamlQueryResolver.Resolve(configItem["CAML Query"].ToString());

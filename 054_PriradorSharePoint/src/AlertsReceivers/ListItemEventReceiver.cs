@@ -367,9 +367,9 @@ namespace Prirador.SharePoint.AlertsReceivers
 
                     if (!string.IsNullOrWhiteSpace(internalname))
                     {
-                        // Only non-empty AfterProperties are kept, so a field cleared to empty is
-                        // not carried into the updated XML.
-                        if (!string.IsNullOrEmpty((listItem.AfterProperties[internalname] ?? "").ToString()))
+                        // Only fields present in AfterProperties are kept; a field cleared to empty
+                        // is carried into the updated XML as empty.
+                        if (listItem.AfterProperties[internalname] != null)
                         {
                             string afterProp = (listItem.AfterProperties[internalname] ?? "").ToString();
                             newlistItem.Add(internalname, afterProp);
@@ -448,7 +448,7 @@ namespace Prirador.SharePoint.AlertsReceivers
                                     break;
                                 //выбран пункт - "Любые изменения внутри Представления"
                                 case "1":
-                                    if (!string.IsNullOrEmpty(configListItemById[ConfigList.AlertListViewColumnId].ToString()))
+                                    if (!string.IsNullOrEmpty(Convert.ToString(configListItemById[ConfigList.AlertListViewColumnId])))
                                     {
                                         // Membership is checked by running the view's query and
                                         // scanning for the item ID, so the cost grows with the
@@ -475,7 +475,7 @@ namespace Prirador.SharePoint.AlertsReceivers
                                     // Each condition line is separated by "!~" and its parts by
                                     // "~>" in the order conjunction, operation, field id, field
                                     // type, value. A line with fewer than five parts throws.
-                                    if (!string.IsNullOrEmpty(configListItemById[ConfigList.CustomQueryColumnId].ToString()))
+                                    if (!string.IsNullOrEmpty(Convert.ToString(configListItemById[ConfigList.CustomQueryColumnId])))
                                     {
                                         SPQuery query = new SPQuery();
 
