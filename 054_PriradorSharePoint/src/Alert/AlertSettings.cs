@@ -43,6 +43,9 @@ namespace Prirador.SharePoint.Alert {
 		}
 
 		public void BtnSubmit_Click(object sender, EventArgs e) {
+			// The settings object lets any caller save it (HasAdditionalUpdateAccess), so only a site
+			// administrator may save the account here.
+			Microsoft.SharePoint.Utilities.SPUtility.EnsureSiteAdminAccess(Microsoft.SharePoint.SPContext.Current.Web);
 			InitAlertSettings();
 
 			if (_alertSettings == null) {
