@@ -17,6 +17,7 @@ namespace Prirador.SharePoint.AlertsReceivers
 		private string plug_ApplicationListsUrl;
 		private string plug_ApplicationListName;
 		private string plug_SiteUrl;
+		private SPSite plug_Site;
 
 		public PriradorEventReceiverManager(string siteUrl, string applicationListsUrl, string applicationListName)
 		{
@@ -242,21 +243,20 @@ namespace Prirador.SharePoint.AlertsReceivers
 		}
 
 		/// <summary>
-		/// The site and web are disposed when the using blocks end, yet the list obtained in them
-		/// is returned and used later.
+		/// The site stays open so the returned list can be used later; it is disposed on the next call.
 		/// </summary>
 		private SPList getList()
 		{
 			SPList list = null;
 			SPSecurity.RunWithElevatedPrivileges(delegate()
 			{
-				using (SPSite spSite = new SPSite(plug_ApplicationListsUrl))
+				if (plug_Site != null)
 				{
-					using (SPWeb spWeb = spSite.OpenWeb())
-					{
-						list = spWeb.Lists[plug_ApplicationListName];
-					}
+					plug_Site.Dispose();
 				}
+				plug_Site = new SPSite(plug_ApplicationListsUrl);
+				SPWeb spWeb = plug_Site.OpenWeb();
+				list = spWeb.Lists[plug_ApplicationListName];
 				// Unsafe updates are switched on here and off again by updateSettings.
 				list.ParentWeb.AllowUnsafeUpdates = true;
 				list.ParentWeb.Update();
