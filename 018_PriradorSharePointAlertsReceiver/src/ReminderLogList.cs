@@ -210,24 +210,19 @@ namespace Prirador.SharePoint.AlertsReceivers
         /// </summary>
         public static SPList GetList()
         {
-            // Opens a new site from the root web URL of the current request, so this overload
-            // needs an SPContext.
-            using (SPSite rootSite = new SPSite(SPContext.Current.Site.RootWeb.Url))
+            // Uses the root web of the current request's site, which the context owns and keeps
+            // open, so this overload needs an SPContext.
+            SPWeb rootWeb = SPContext.Current.Site.RootWeb;
+            // Looking up a missing list name throws, and that exception is taken as the
+            // signal to create the list.
+            try
             {
-                using (SPWeb rootWeb = rootSite.OpenWeb())
-                {
-                    // Looking up a missing list name throws, and that exception is taken as the
-                    // signal to create the list.
-                    try
-                    {
-                        return rootWeb.Lists[ReminderLogList.ReminderLogListName];
-                    }
-                    catch
-                    {
-                        ReminderLogList.CreateReminderLogList(rootWeb);
-                        return rootWeb.Lists[ReminderLogList.ReminderLogListName];
-                    }
-                }
+                return rootWeb.Lists[ReminderLogList.ReminderLogListName];
+            }
+            catch
+            {
+                ReminderLogList.CreateReminderLogList(rootWeb);
+                return rootWeb.Lists[ReminderLogList.ReminderLogListName];
             }
         }
         /// <summary>
