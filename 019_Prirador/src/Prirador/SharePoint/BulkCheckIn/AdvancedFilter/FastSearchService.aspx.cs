@@ -137,14 +137,13 @@ namespace Prirador.SharePoint.BulkCheckIn.AdvancedFilter
                     var strObj = obj.ToString().ToLower();
                     if (strObj.Contains(_requestQueryString.ToLower()) && !CheckValueIsInLibraryHiddenField(row, obj, isLibrary))
                     {
-                        count++;
                         int id = int.Parse(row["ID"].ToString());
                         if (isLibrary)
                         {
                             var item = tmpList.Items.GetItemById(id);
                             if (!ListHelper.CheckIsValidItem(item))
                             {
-                                continue;
+                                break;
                             }
                             SearchResultRow tmpLibraryItem = new SearchResultRow(item, string.Empty);
                             values.Append(tmpLibraryItem.GetTmpItem());
@@ -154,6 +153,7 @@ namespace Prirador.SharePoint.BulkCheckIn.AdvancedFilter
                             SearchResultRow tmpListItems = new SearchResultRow(disposFormUrl, id, row);
                             values.Append(tmpListItems.GetTmpItem());
                         }
+                        count++;
                         if ((count >= maxResultRows))
                         {
                             resultIsExceed = true;
