@@ -345,11 +345,12 @@ namespace Prirador.SharePoint.BulkCheckIn
         }
         protected override void OnPreRender(EventArgs e)
         {
-            // The discard button asks for confirmation first; cancelling the browser confirm stops
+            // Both discard buttons ask for confirmation first; cancelling the browser confirm stops
             // the postback.
             btnDiscard.OnClientClick = @"
             var msg = '" + Prirador.Helpers.ResourceHelper.GetLocalizedString("TerminateConfirmMsg") + @"';
             return confirm(msg)";
+            btnDiscardCln.OnClientClick = btnDiscard.OnClientClick;
         }   
     }
 
