@@ -301,13 +301,19 @@ namespace Prirador.SharePoint.BulkCheckIn
 
             try
             {
-                SPFolder folder = GetFolderById(siteUrl, folderId);
-                if (folder.Exists)
+                using (SPSite srcSite = new SPSite(siteUrl))
                 {
-                    SPList list = folder.ParentWeb.Lists[folder.ParentListId];
-                    if (!string.IsNullOrEmpty(folder.ParentFolder.Name) && !string.Equals(folder.ParentFolder.Name, "Lists"))
+                    using (SPWeb srcWeb = srcSite.OpenWeb())
                     {
-                        folderName = folder.ServerRelativeUrl.Replace(folder.ParentWeb.Lists[folder.ParentListId].RootFolder.ServerRelativeUrl + "/", "");
+                        SPFolder folder = srcWeb.GetFolder(new Guid(folderId));
+                        if (folder.Exists)
+                        {
+                            SPList list = srcWeb.Lists[folder.ParentListId];
+                            if (!string.IsNullOrEmpty(folder.ParentFolder.Name) && !string.Equals(folder.ParentFolder.Name, "Lists"))
+                            {
+                                folderName = folder.ServerRelativeUrl.Replace(list.RootFolder.ServerRelativeUrl + "/", "");
+                            }
+                        }
                     }
                 }
             }
