@@ -217,7 +217,7 @@ namespace Prirador.SharePoint.BulkCheckIn
             int count1 = 0, count2 = 0;
             string noTitle = ResourceHelper.GetLocalizedString("Msg_NoTitle");
 
-            if (Request["i"] != null) return null;
+            if (Request["i"] != null) return node;
 
             foreach (SPListItem item in items)
             {
@@ -324,14 +324,14 @@ namespace Prirador.SharePoint.BulkCheckIn
                     }
 
                     count1++;
-                    parentNode1.Text = string.Format("<span style=\"color:#003399;font-weight:bold;font-family:tahoma,sans-serif; font-size:8pt;\">{0} : <span style=\"color:Black;\">{1} <span style=\"font-weight:lighter;\">({2})</span></span></span>", fName1, groupName1, count1);
+                    parentNode1.Text = string.Format("<span style=\"color:#003399;font-weight:bold;font-family:tahoma,sans-serif; font-size:8pt;\">{0} : <span style=\"color:Black;\">{1} <span style=\"font-weight:lighter;\">({2})</span></span></span>", System.Web.HttpUtility.HtmlEncode(fName1), System.Web.HttpUtility.HtmlEncode(groupName1), count1);
                     parentNode1.Checked = isCheck;
                     parentNode1.SelectAction = TreeNodeSelectAction.Expand;
 
                     if (groupFields.Count > 1)
                     {
                         count2++;
-                        parentNode2.Text = string.Format("<span style=\"color:#003399;font-family:tahoma,sans-serif; font-size:8pt;\">{0} : <span style=\"color:#4c4c4c;\">{1} <span style=\"font-weight:lighter;\">({2})</span></span></span>", fName2, groupName2, count2);
+                        parentNode2.Text = string.Format("<span style=\"color:#003399;font-family:tahoma,sans-serif; font-size:8pt;\">{0} : <span style=\"color:#4c4c4c;\">{1} <span style=\"font-weight:lighter;\">({2})</span></span></span>", System.Web.HttpUtility.HtmlEncode(fName2), System.Web.HttpUtility.HtmlEncode(groupName2), count2);
                         parentNode2.Checked = isCheck;
                     }
                 }

@@ -601,14 +601,14 @@ namespace Prirador.SharePoint.FileDeleter
                     }
 
                     groupCount++;
-                    newNode.Text = string.Format("<span style=\"color:#003399;font-weight:bold;font-family:tahoma,sans-serif; font-size:8pt;\">{0} : <span style=\"color:Black;\">{1} <span style=\"font-weight:lighter;\">({2})</span></span></span>", fieldTag1, key1, groupCount);
+                    newNode.Text = string.Format("<span style=\"color:#003399;font-weight:bold;font-family:tahoma,sans-serif; font-size:8pt;\">{0} : <span style=\"color:Black;\">{1} <span style=\"font-weight:lighter;\">({2})</span></span></span>", HttpUtility.HtmlEncode(fieldTag1), HttpUtility.HtmlEncode(key1), groupCount);
                     newNode.Checked = true;
                     newNode.SelectAction = TreeNodeSelectAction.Expand;
 
                     if (groupByFields.Count > 1)
                     {
                         groupCount2++;
-                        newNode2.Text = string.Format("<span style=\"color:#003399;font-family:tahoma,sans-serif; font-size:8pt;\">{0} : <span style=\"color:#4c4c4c;\">{1} <span style=\"font-weight:lighter;\">({2})</span></span></span>", fieldTag2, key2, groupCount2);
+                        newNode2.Text = string.Format("<span style=\"color:#003399;font-family:tahoma,sans-serif; font-size:8pt;\">{0} : <span style=\"color:#4c4c4c;\">{1} <span style=\"font-weight:lighter;\">({2})</span></span></span>", HttpUtility.HtmlEncode(fieldTag2), HttpUtility.HtmlEncode(key2), groupCount2);
                     }
                 }
                 else
