@@ -58,6 +58,14 @@ namespace Prirador.SharePoint.FilterExpression.Tests
         }
 
         [Fact]
+        public void CamlProviderKeepsAnOrOfNotEqualsOnAChoice()
+        {
+            var caml = new CamlFilterExpressionProvider { CamlSource = "<Where><Or><Neq><FieldRef Name=\"Status\" /><Value Type=\"Choice\">Open</Value></Neq>"
+                + "<Neq><FieldRef Name=\"Status\" /><Value Type=\"Choice\">Late</Value></Neq></Or></Where>" };
+            Assert.Equal(new[] { "Neq", "Neq" }, caml.LoadFilters(Place, "key")[0].ChildNodes.Select(n => n.Condition.Key));
+        }
+
+        [Fact]
         public void SqlProviderNodesBecomeAWhereClause()
         {
             var sql = new SqlFilterExpressionProvider();

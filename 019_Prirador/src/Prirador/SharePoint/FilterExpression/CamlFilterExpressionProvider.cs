@@ -258,18 +258,17 @@ namespace Prirador.SharePoint.FilterExpression
                         {
                             fieldName = this.GetFieldName(subNode);
                             foundField = this.FindSPField(fieldName);
-                            // FindSPField returns null for an unknown column, and reading Type
-                            // would then throw here.
-                            if ((foundField.Type != SPFieldType.Choice) && (foundField.Type != SPFieldType.MultiChoice) && (foundField.Type != SPFieldType.Lookup) && (foundField.Type != SPFieldType.User))
+                            // FindSPField returns null for an unknown column or a nested block,
+                            // and the block is then left as it is.
+                            if ((foundField == null) || ((foundField.Type != SPFieldType.Choice) && (foundField.Type != SPFieldType.MultiChoice) && (foundField.Type != SPFieldType.Lookup) && (foundField.Type != SPFieldType.User)))
                             {
                                 areAllElements = false;
                                 break;
                             }
                         }
-                        // Only element nodes are compared. A nested block fails the test and stops
-                        // the collapse. The condition key is not checked, so for example Neq
-                        // children would also be gathered as values.
-                        if ((subNode.NodeType == FilterExpressionNodeType.Element) && (foundField.InternalName == this.GetFieldName(subNode)))
+                        // Only Eq element nodes are compared. A nested block or any other
+                        // condition fails the test and stops the collapse.
+                        if ((subNode.NodeType == FilterExpressionNodeType.Element) && (subNode.Condition.Key == "Eq") && (foundField.InternalName == this.GetFieldName(subNode)))
                         {
                             values.Add((string)subNode.Value);
                         }
@@ -679,11 +678,15 @@ namespace Prirador.SharePoint.FilterExpression
                         value = dValue / 100.0;
                     }
                 }
-                // DateTime values go out as ISO 8601. Other values use ToString, so a double uses
-                // the current culture's format.
+                // DateTime values go out as ISO 8601. A double uses the invariant culture's format
+                // and other values use ToString.
                 if (value is DateTime)
                 {
                     valueElement.InnerText = SPUtility.CreateISO8601DateTimeFromSystemDateTime((DateTime)value);
+                }
+                else if (value is double)
+                {
+                    valueElement.InnerText = ((double)value).ToString(CultureInfo.InvariantCulture);
                 }
                 else
                 {

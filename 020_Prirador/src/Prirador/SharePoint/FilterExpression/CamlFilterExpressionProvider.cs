@@ -485,6 +485,7 @@ namespace Prirador.SharePoint.FilterExpression
 							}
 
 							if (childNode.NodeType == FilterExpressionNodeType.Element &&
+								childNode.Condition.Key == EqCondition &&
 								field.InternalName == this.GetFieldName(childNode))
 							{
 								// Values are collected as strings, which is how ReadChildNodes
