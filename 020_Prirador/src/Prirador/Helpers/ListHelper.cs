@@ -28,7 +28,7 @@ namespace Prirador.Helpers
                 // Switched off inside the try so that an exception thrown by the delegate still
                 // passes through the finally block and the setting is restored.
                 SPSecurity.CatchAccessDeniedException = false;
-                codeToRun();
+                SPSecurity.RunWithElevatedPrivileges(codeToRun);
             }
             finally
             {
