@@ -21,10 +21,10 @@ namespace Prirador.Helpers
         /// <returns>true if item exists and selected.</returns>
         internal static bool SelectByValueIgnoreCase(this DropDownList ddl, string value)
         {
-            // Only the all-uppercase and all-lowercase forms of the value are tried, so an item
-            // stored in mixed case, such as "AbC", is not found.
-            ListItem item = ddl.Items.FindByValue(value.ToUpper())
-                            ?? ddl.Items.FindByValue(value.ToLower());
+            // Item values are compared with the value ignoring case, so an item stored in mixed
+            // case, such as "AbC", is found.
+            ListItem item = ddl.Items.Cast<ListItem>()
+                            .FirstOrDefault(i => string.Equals(i.Value, value, StringComparison.OrdinalIgnoreCase));
 
             if (item == null)
             {
@@ -172,11 +172,11 @@ namespace Prirador.Helpers
 
             try
             {
-                // The site is opened from siteCollectionUrl, and OpenWeb() without arguments opens
-                // the web that URL points to.
+                // The site is opened from siteCollectionUrl and the web is opened at webUrl within
+                // it.
                 using (var site = new SPSite(siteCollectionUrl))
                 {
-                    using (SPWeb web = site.OpenWeb())
+                    using (SPWeb web = site.OpenWeb(webUrl))
                     {
                         return web.Lists;
                     }
