@@ -108,6 +108,7 @@ namespace Prirador.SharePoint.BulkCheckIn.AdvancedFilter
             {
                 sb.Append(String.Format("<FieldRef Name='{0}' />", "ID"));
                 sb.Append(String.Format("<FieldRef Name='{0}' />", "FileRef"));
+                sb.Append(String.Format("<FieldRef Name='{0}' />", "FileLeafRef"));
                 sb.Append(String.Format("<FieldRef Name='{0}' />", "UniqueId"));
             }
             return sb.ToString();

@@ -104,6 +104,7 @@ namespace Prirador.SharePoint.BulkEdit.AdvancedFilter.Service
                 return sbRefs.ToString();
             sbRefs.Append(String.Format("<FieldRef Name='{0}' />", "ID"));
             sbRefs.Append(String.Format("<FieldRef Name='{0}' />", "FileRef"));
+            sbRefs.Append(String.Format("<FieldRef Name='{0}' />", "FileLeafRef"));
             sbRefs.Append(String.Format("<FieldRef Name='{0}' />", "UniqueId"));
             return sbRefs.ToString();
         }
