@@ -413,14 +413,19 @@ namespace Prirador.SharePoint.BulkEdit
                 webpart.SourceListId = ListDropDown.SelectedValue;
                 var currentListFolder = FolderTextBox.Text;
 
-                // A folder is stored relative to the web, prefixed with the list title. For
-                // example, "2024" in list "Docs" becomes "Docs/2024". A value that already starts
-                // with the title is kept as is.
+                // A folder is stored relative to the web, prefixed with the list's root folder URL.
+                // For example, "2024" in a list at "Docs" becomes "Docs/2024". A value that already
+                // starts with that URL is kept as is.
                 if (!string.IsNullOrEmpty(currentListFolder))
                 {
-                    // Uses the list's display title, which SyncChanges later passes to
-                    // SPWeb.GetFolder.
-                    var oList = ListDropDown.SelectedItem.Text;
+                    // Uses the list's root folder URL relative to the web, which SyncChanges later
+                    // passes to SPWeb.GetFolder.
+                    string oList;
+                    using (var oSite = new SPSite(SiteUrlTextBox.Text))
+                    using (var oWeb = oSite.OpenWeb())
+                    {
+                        oList = oWeb.Lists[new Guid(ListDropDown.SelectedValue)].RootFolder.Url;
+                    }
                     if (!currentListFolder.StartsWith(oList))
                     {
                         currentListFolder = oList + "/" + currentListFolder;
