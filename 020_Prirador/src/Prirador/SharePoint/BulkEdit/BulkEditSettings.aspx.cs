@@ -218,6 +218,10 @@ namespace Prirador.SharePoint.BulkEdit
                 cbTreeChecked.Checked = item.TreeViewCheckBoxState;
                 cbStartWorkflow.Checked = item.WFAutoStartEnabled;
                 cbChangeCT.Checked = item.ChangeCTEnabled;
+                if (item.LongOperLeadingHtml != null)
+                    txbLongOperLeading.Text = item.LongOperLeadingHtml;
+                if (item.LongOperTrailingHtml != null)
+                    txbLongOperTrailing.Text = item.LongOperTrailingHtml;
 
                 fieldsPicker.SetSelectedFields(item.FastSearchSelectedFields);
                 txbLimitView.Text = item.LimitView.ToString();
@@ -300,9 +304,9 @@ namespace Prirador.SharePoint.BulkEdit
         private void BindFields(SettingsListItem item)
         {
             List<Field> fields = item.SelectedFields;
-            bool apply = fields.Count == 0;
             if (fields == null)
                 fields = new List<Field>();
+            bool apply = fields.Count == 0;
 
             foreach (SPField spfield in ListHelper.GetEditableFields(CurrentList))
             {
@@ -346,7 +350,7 @@ namespace Prirador.SharePoint.BulkEdit
 
         private static void AddBreadcrumbElement(List<string> breadcrumb, String url, String title)
         {
-            breadcrumb.Add(String.Format("<span><a class=\"ms-sitemapdirectional\" href=\"{0}\">{1}</a></span><span> &gt; </span>", url, title));
+            breadcrumb.Add(String.Format("<span><a class=\"ms-sitemapdirectional\" href=\"{0}\">{1}</a></span><span> &gt; </span>", url, HttpUtility.HtmlEncode(title)));
         }
     }
 }
