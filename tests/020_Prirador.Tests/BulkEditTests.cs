@@ -210,7 +210,7 @@ namespace Prirador.SharePoint.BulkEdit.Tests
 
             Assert.Equal("Completed", tasks.GetItemById(1)["Status"]);
             Assert.Equal("Not Started", tasks.GetItemById(2)["Status"]);
-            Assert.Equal("http://127.0.0.1:8080/_layouts/15/Prirador.SharePoint.BulkEdit/BulkEdit.aspx?List=x&selectedView=0", HttpContext.Current.Response.RedirectLocation);
+            Assert.Matches(@"^http://127\.0\.0\.1:8080/_layouts/15/Prirador\.SharePoint\.BulkEdit/BulkEdit\.aspx\?List=x&vs-res=[0-9a-f-]{36}&selectedView=0$", HttpContext.Current.Response.RedirectLocation);
         }
 
         [Fact]
@@ -218,6 +218,15 @@ namespace Prirador.SharePoint.BulkEdit.Tests
         {
             Start("items=3|x|7");
             Assert.Equal(new List<int> { 3, 7 }, Call(OnPage(new BulkEdit()), "GetSelectedListItems"));
+        }
+
+        [Fact]
+        public void AServerRelativeSourceGivesItsListFilter()
+        {
+            Start("Source=" + HttpUtility.UrlEncode("/Lists/Tasks/AllItems.aspx?FilterField1=Status&FilterValue1=Open"));
+            var ui = new TestUI();
+            OnPage(new Page()).Controls.Add(ui);
+            Assert.Single((System.Collections.IEnumerable)typeof(BulkEditUI).GetProperty("Filter", Members).GetValue(ui));
         }
 
         [Fact]

@@ -97,7 +97,7 @@ namespace Prirador.SharePoint.BulkEdit {
             get {
                 List<SimpleFilter> res = null;
                 if (Request.QueryString["Source"] != null) {
-                    Uri source = new Uri(Request.QueryString["Source"]);
+                    Uri source = new Uri(Request.Url, Request.QueryString["Source"]);
                     res = ProcessQueryString(source.Query);
                 }
                 return res;
@@ -329,7 +329,6 @@ namespace Prirador.SharePoint.BulkEdit {
                     PriradorTraceProvider.WriteLicensingTrace(ex.ToString());
                 }
                 finally {
-                    var redirectUrl = GetReturnUrl(referer, vsErr);
                     var context = HttpContext.Current;
                     var serialiser = new JavaScriptSerializer();
                     if (vsErr.IsValid && context.Request.QueryString["IsDlg"] != null) {
@@ -341,7 +340,10 @@ namespace Prirador.SharePoint.BulkEdit {
                     }
                     else {
                         _guid = Guid.NewGuid();
-                        _dictionary.Add(_guid, serialiser.Serialize(_log));
+                        lock (_dictionary) {
+                            _dictionary.Add(_guid, serialiser.Serialize(_log));
+                        }
+                        var redirectUrl = GetReturnUrl(referer, vsErr);
                         op.End(AddViewToQS(redirectUrl));
                     }
                 }
@@ -366,7 +368,9 @@ namespace Prirador.SharePoint.BulkEdit {
                 finally {
                     var serialiser = new JavaScriptSerializer();
                     _guid = Guid.NewGuid();
-                    _dictionary.Add(_guid, serialiser.Serialize(_log));
+                    lock (_dictionary) {
+                        _dictionary.Add(_guid, serialiser.Serialize(_log));
+                    }
                     var redirectUrl = GetReturnUrl(referer, vsErr);
                     var res = AddViewToQS(redirectUrl);
                     System.Console.WriteLine(redirectUrl);
@@ -382,10 +386,12 @@ namespace Prirador.SharePoint.BulkEdit {
                 if (!string.IsNullOrEmpty(logId)) {
                     Guid id;
                     if (Guid.TryParse(logId, out id)) {
-                        if (_dictionary.ContainsKey(id)) {
-                            var value = _dictionary[id];
-                            _dictionary.Remove(id);
-                            return value;
+                        lock (_dictionary) {
+                            if (_dictionary.ContainsKey(id)) {
+                                var value = _dictionary[id];
+                                _dictionary.Remove(id);
+                                return value;
+                            }
                         }
                     }
                 }
@@ -599,7 +605,7 @@ namespace Prirador.SharePoint.BulkEdit {
                     SPField field = item.Fields[id];
                     logItem.fields.Add(field.Title, val != null ? val.ToString() : null);
                     if (field.TypeAsString == "TaxonomyFieldType" || field.TypeAsString == "TaxonomyFieldTypeMulti") {
-                        TaxonomyFieldHelper.SetTaxonomyValue(field, item, val.ToString());
+                        TaxonomyFieldHelper.SetTaxonomyValue(field, item, Convert.ToString(val));
                     }
                     else {
                         item[field.Id] = val;
