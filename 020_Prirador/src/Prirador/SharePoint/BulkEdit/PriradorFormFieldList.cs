@@ -197,7 +197,7 @@ namespace Prirador.SharePoint.BulkEdit
 
 			// Saved settings, when present, decide which fields appear and their initial check
 			// state. Without them, every editable field appears unchecked.
-			if (this.FieldsSettings.Count > 0)
+			if (this.FieldsSettings != null && this.FieldsSettings.Count > 0)
 			{
 
 				foreach (Field f in FieldsSettings)
