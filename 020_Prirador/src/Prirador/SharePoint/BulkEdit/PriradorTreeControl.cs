@@ -328,7 +328,7 @@ namespace Prirador.SharePoint.BulkEdit
         /// </summary>
         internal void RestoreCheckedNodes()
         {
-            if (SelectedItems.Count > 0)
+            if (SelectedItems != null && SelectedItems.Count > 0)
             {
                 SPList list = SourceList;
 
@@ -686,7 +686,7 @@ namespace Prirador.SharePoint.BulkEdit
                     {
 
                         if (string.IsNullOrEmpty(query.Query)) query.Query = "<OrderBy><FieldRef Name='ID' /></OrderBy>";
-                        query.Query = query.Query.TrimEnd("</OrderBy>".ToCharArray());
+                        query.Query = query.Query.EndsWith("</OrderBy>") ? query.Query.Substring(0, query.Query.Length - "</OrderBy>".Length) : query.Query;
                         String ascending = (filterKey.Value == "Asc") ? "TRUE" : "FALSE";
                         query.Query += "<FieldRef Name='" + SecurityElement.Escape(filterKey.Field) + "' " + "Ascending='" + ascending + "' />" + "</OrderBy>";
 
@@ -893,7 +893,7 @@ namespace Prirador.SharePoint.BulkEdit
                 }
                 // Stops once the running count reaches ViewLimit, including the count passed in
                 // from a parent folder.
-                if (itemCount >= ViewLimit) return currentNode;
+                if (ViewLimit > 0 && itemCount >= ViewLimit) return currentNode;
             }
 
             return currentNode;
@@ -963,6 +963,11 @@ namespace Prirador.SharePoint.BulkEdit
                 }
             }
             base.Dispose();
+        }
+
+        public override void Dispose()
+        {
+            ((IDisposable)this).Dispose();
         }
         #endregion
 
