@@ -41,9 +41,8 @@ namespace Prirador.SharePoint.BulkEdit
                 fieldControl.IsSpanTermSets = true;
                 fieldControl.IsSpanTermStores = false;
             }
-            // The chosen store's id is added to TermSetId; keyword fields use the default keywords
-            // store, all others the first store.
-            fieldControl.TermSetId.Add(termStoreId);
+            // The field's own term set id is added to TermSetId.
+            fieldControl.TermSetId.Add(taxonomyField.TermSetId);
 
 
 			fieldControl.FieldName = field.Title;
