@@ -474,7 +474,8 @@ namespace Prirador.SharePoint.FilterExpression
 								string fieldName = this.GetFieldName(childNode);
 								field = this.FindSPField(fieldName);
 
-								if (field.Type != SPFieldType.Choice && 
+								if (field == null ||
+									field.Type != SPFieldType.Choice && 
 									field.Type != SPFieldType.MultiChoice &&
 									field.Type != SPFieldType.User && 
 									field.Type != SPFieldType.Lookup)
@@ -676,11 +677,11 @@ namespace Prirador.SharePoint.FilterExpression
 										// 1. Get double value from string
 										double fieldDouble;
 										string fieldString = fieldValue.ToString();
-										// The current culture is tried first, then the invariant
-										// culture, so both "0,25" and "0.25" parse where the local
-										// separator differs.
-										if (double.TryParse(fieldString, NumberStyles.Any, CultureInfo.CurrentCulture, out fieldDouble)
-											|| double.TryParse(fieldString, NumberStyles.Any, CultureInfo.InvariantCulture, out fieldDouble))
+										// The invariant culture is tried first without group
+										// separators, then the current culture, so both "0,25" and
+										// "0.25" parse where the local separator differs.
+										if (double.TryParse(fieldString, NumberStyles.Float, CultureInfo.InvariantCulture, out fieldDouble)
+											|| double.TryParse(fieldString, NumberStyles.Any, CultureInfo.CurrentCulture, out fieldDouble))
 										{
 											// 2. Multiple to 100
 											fieldValue = fieldDouble * 100;
@@ -1044,7 +1045,7 @@ namespace Prirador.SharePoint.FilterExpression
 				}
 				else
 				{
-					valueElement.InnerText = value.ToString();
+					valueElement.InnerText = Convert.ToString(value, CultureInfo.InvariantCulture);
 				}
 
 				element.AppendChild(valueElement);
@@ -1370,7 +1371,7 @@ namespace Prirador.SharePoint.FilterExpression
 
 			try
 			{
-				string strCaml = this.GetCaml(this.LoadCamlString(expressionKey, expressionPlace), filters);
+				string strCaml = this.GetCaml(this.LoadCamlString(expressionPlace, expressionKey), filters);
 				this.SaveCamlString(expressionPlace, expressionKey, strCaml);
 			}
 			finally
