@@ -109,7 +109,7 @@ namespace Prirador.SharePoint.FilterExpression
         public void BindData(string expressionPlace, string expressionKey,  FilterExpressionNode node, ConditionElement condition)
         {
             this.EnsureChildControls();
-            if (this.Value == null)
+            if (this.Value == null && node.Value == null)
             {
                 this.DatePicker.SelectedDate = DateTime.Today;
                 this.DateLabel.Text = GetDateText(DateTime.Today);
