@@ -175,12 +175,11 @@ namespace Prirador.SharePoint.FilterExpression
     public static class FilterExpression
     {
         /// <summary>
-        /// Creates an empty collection up front, so the null check in Initialize is false from then
-        /// on and configuration is never read through it.
+        /// Leaves the collection unset, so Initialize loads it from configuration on first use.
         /// </summary>
         static FilterExpression()
         {
-            _providers = new FilterExpressionProviderCollection();
+            _providers = null;
         }
 
         /// <summary>
