@@ -18,8 +18,8 @@ namespace Prirador.SharePoint.FilterExpression
         protected Panel mainDiv;
 
         /// <summary>
-        /// Fixed key so the startup script is registered once per page even if several builders
-        /// render.
+        /// Key prefix for the startup script; combined with the container's client ID so each
+        /// builder on the page registers its own block.
         /// </summary>
         private const string scriptBlockKey = "689736B5-5CB3-40ba-8854-5C4392D665DC";
 
@@ -201,7 +201,8 @@ namespace Prirador.SharePoint.FilterExpression
             // mainDiv is null until child controls have been created, so the script is registered
             // only once the container exists.
             if (mainDiv != null)
-                ScriptManager.RegisterClientScriptBlock(this, this.GetType(), scriptBlockKey + "_block", string.Format("if (typeof(attachEventToMainContainer) != 'undefined') attachEventToMainContainer('{0}');", mainDiv.ClientID), true);
+                ScriptManager.RegisterClientScriptBlock(this, this.GetType(), scriptBlockKey + "_block_" + mainDiv.ClientID, string.Format("if (typeof(attachEventToMainContainer) != 'undefined') attachEventToMainContainer('{0}');", mainDiv.ClientID), true);
+            base.OnPreRender(e);
         }
 
         public void PerformControls()

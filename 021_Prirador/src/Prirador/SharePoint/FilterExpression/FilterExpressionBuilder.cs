@@ -162,7 +162,8 @@ namespace Prirador.SharePoint.FilterExpression
         protected override void OnPreRender(EventArgs e)
         {
             // The check for typeof guards pages where the builder script has not loaded yet.
-            ScriptManager.RegisterClientScriptBlock(this, this.GetType(), ScriptKey + "_block", string.Format("if (typeof(attachEventToMainContainer) != 'undefined') attachEventToMainContainer('{0}');", mainDiv.ClientID), true);
+            ScriptManager.RegisterClientScriptBlock(this, this.GetType(), ScriptKey + "_block_" + mainDiv.ClientID, string.Format("if (typeof(attachEventToMainContainer) != 'undefined') attachEventToMainContainer('{0}');", mainDiv.ClientID), true);
+            base.OnPreRender(e);
         }
 
         protected Panel mainDiv, itemsDiv;
