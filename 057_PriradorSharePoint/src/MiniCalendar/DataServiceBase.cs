@@ -316,7 +316,7 @@ namespace Prirador.SharePoint.MiniCalendar
             Dictionary<string, object> jsonExt = (Dictionary<string, object>)extentions;
             Guid extId = new Guid(jsonExt["ID"].ToString());
 
-            Dictionary<string, object> lostrings = jsonExt["DataSourceParams"] as Dictionary<string, object>;
+            Dictionary<string, object> lostrings = jsonExt.ContainsKey("DataSourceParams") ? jsonExt["DataSourceParams"] as Dictionary<string, object> : null;
 
             DataSourceConfig calendarSettings = CalendarUtils.DeserializeDataSourceConfig(calendarExtension);
             foreach (var dataSource in calendarSettings.DataSources)

@@ -519,7 +519,7 @@ namespace Prirador.SharePoint.Calendar.DataSources
 			Guid guid = new Guid(extensionsDic["ID"].ToString());
 			// This is null when "DataSourceParams" is not an object; it is passed only to the
 			// Exchange update.
-			Dictionary<string, object> dataSourceParams = extensionsDic["DataSourceParams"] as Dictionary<string, object>;
+			Dictionary<string, object> dataSourceParams = extensionsDic.ContainsKey("DataSourceParams") ? extensionsDic["DataSourceParams"] as Dictionary<string, object> : null;
 
 			JavaScriptSerializer jsSerializer = new JavaScriptSerializer();
 			ClientDataSourceConfig clientConfig = null;
