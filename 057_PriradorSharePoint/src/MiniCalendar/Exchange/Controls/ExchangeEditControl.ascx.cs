@@ -191,7 +191,7 @@ namespace Prirador.SharePoint.MiniCalendar.Exchange.Controls {
                 }
 
                 // change meeting start/end time to sharepoint Time zone
-                if (!DatesAdjusted) {
+                if (!DatesAdjusted && appointment != null) {
                     SPTimeZone spTimeZone = SPContext.Current.Web.RegionalSettings.TimeZone;
                     if ((SPContext.Current.Web.CurrentUser != null) && (SPContext.Current.Web.CurrentUser.RegionalSettings != null) && (SPContext.Current.Web.CurrentUser.RegionalSettings.TimeZone != null)) {
                         spTimeZone = SPContext.Current.Web.CurrentUser.RegionalSettings.TimeZone;
@@ -256,6 +256,7 @@ namespace Prirador.SharePoint.MiniCalendar.Exchange.Controls {
 
             // Update Appointment User
             if ((RequiredUsers.Entities != null) && (RequiredUsers.Entities.Count > 0)) {
+                meeting.RequiredAttendees.Clear();
                 foreach (PickerEntity entity in RequiredUsers.Entities) {
                     meeting.RequiredAttendees.Add(entity.Key);
                 }
@@ -266,6 +267,7 @@ namespace Prirador.SharePoint.MiniCalendar.Exchange.Controls {
             }
 
             if ((OptionalUsers.Entities != null) && (OptionalUsers.Entities.Count > 0)) {
+                meeting.OptionalAttendees.Clear();
                 foreach (PickerEntity entity in OptionalUsers.Entities) {
                     meeting.OptionalAttendees.Add(entity.Key);
                 }
@@ -276,6 +278,7 @@ namespace Prirador.SharePoint.MiniCalendar.Exchange.Controls {
             }
 
             if ((ResourceUsers.Entities != null) && (ResourceUsers.Entities.Count > 0)) {
+                meeting.Resources.Clear();
                 foreach (PickerEntity entity in ResourceUsers.Entities) {
                     meeting.Resources.Add(entity.Key);
                 }

@@ -230,7 +230,7 @@ namespace Prirador.SharePoint.Calendar.Exchange.Controls
                 {
                     _appointment = Appointment.Bind(helper.Service, new ItemId(ItemId), new PropertySet(BasePropertySet.FirstClassProperties));
                 }
-                if (!DatesAdjusted)
+                if (!DatesAdjusted && _appointment != null)
                 {
                     SPTimeZone timeZone = SPContext.Current.Web.RegionalSettings.TimeZone;
                     if (SPContext.Current.Web.CurrentUser != null && SPContext.Current.Web.CurrentUser.RegionalSettings != null && SPContext.Current.Web.CurrentUser.RegionalSettings.TimeZone != null)
@@ -421,6 +421,7 @@ namespace Prirador.SharePoint.Calendar.Exchange.Controls
 
             if ((RequiredUsers).Entities != null && (RequiredUsers).Entities.Count > 0)
             {
+                appointment.RequiredAttendees.Clear();
                 foreach (PickerEntity entity in (RequiredUsers).Entities)
                 {
                     appointment.RequiredAttendees.Add(entity.Key);
@@ -433,6 +434,7 @@ namespace Prirador.SharePoint.Calendar.Exchange.Controls
 
             if ((OptionalUsers).Entities != null && (OptionalUsers).Entities.Count > 0)
             {
+                appointment.OptionalAttendees.Clear();
                 foreach (PickerEntity entity in (OptionalUsers).Entities)
                 {
                     appointment.OptionalAttendees.Add(entity.Key);
@@ -445,6 +447,7 @@ namespace Prirador.SharePoint.Calendar.Exchange.Controls
 
             if ((ResourceUsers).Entities != null && (ResourceUsers).Entities.Count > 0)
             {
+                appointment.Resources.Clear();
                 foreach (PickerEntity entity in (ResourceUsers).Entities)
                 {
                     appointment.Resources.Add(entity.Key);
@@ -486,8 +489,8 @@ namespace Prirador.SharePoint.Calendar.Exchange.Controls
 
             if (IsAllDayCkeckBox.Checked)
             {
-                appointment.Start = new DateTime(appointment.Start.Year, appointment.Start.Month, appointment.Start.Day, 0, 0, 0, 0);
-                appointment.End = new DateTime(appointment.End.Year, appointment.End.Month, appointment.End.Day, 0, 0, 0, 0);
+                appointment.Start = new DateTime(StartTimeDateTime.SelectedDate.Year, StartTimeDateTime.SelectedDate.Month, StartTimeDateTime.SelectedDate.Day, 0, 0, 0, 0);
+                appointment.End = new DateTime(EndTimeDateTime.SelectedDate.Year, EndTimeDateTime.SelectedDate.Month, EndTimeDateTime.SelectedDate.Day, 0, 0, 0, 0);
             }
 
             if (IsAllDayCkeckBox.Checked)
