@@ -35,6 +35,11 @@ namespace Prirador.SharePoint.Calendar
                     cwp = wpManagerUser.WebParts[wpid] as CalendarWebPart;
                 if (wpManagerUser == null || cwp == null)
                 {
+                    if (wpManagerUser != null)
+                    {
+                        wpManagerUser.Web.Dispose();
+                        wpManagerUser.Dispose();
+                    }
                     wpManagerUser = SPContext.Current.Web.GetLimitedWebPartManager(context.Request.UrlReferrer.AbsoluteUri, PersonalizationScope.Shared);
                     cwp = wpManagerUser.WebParts[wpid] as CalendarWebPart;
                 }
@@ -94,6 +99,12 @@ namespace Prirador.SharePoint.Calendar
                             Logger.LogError("VCalendar: loading exchange attachments - " + ex.ToString());
                         }
                     }
+                }
+
+                if (wpManagerUser != null)
+                {
+                    wpManagerUser.Web.Dispose();
+                    wpManagerUser.Dispose();
                 }
             }
         }
