@@ -72,8 +72,8 @@ namespace Prirador.SharePoint.Calendar
                             // Always the first LOB system instance; an entity without one throws
                             // here and ends up in the log.
                             ILobSystemInstance lsi = eqpEntity.GetLobSystem().GetLobSystemInstances()[0].Value;
-                            IMethodInstance mi = eqpEntity.GetMethodInstance("Read List", Microsoft.BusinessData.MetadataModel.MethodInstanceType.SpecificFinder);
-                            IEntityInstanceEnumerator items = eqpEntity.FindFiltered(mi.GetFilters(), lsi);
+                            IMethodInstance mi = eqpEntity.GetMethodInstance("Read List", Microsoft.BusinessData.MetadataModel.MethodInstanceType.Finder);
+                            using (IEntityInstanceEnumerator items = eqpEntity.FindFiltered(mi.GetFilters(), lsi))
                             while (items.MoveNext())
                             {
                                 // MinValue marks a missing start date; such items are skipped
@@ -300,7 +300,7 @@ namespace Prirador.SharePoint.Calendar
                             IMetadataCatalog serviceCatalog = SPFarm.Local.Services.GetValue<BdcService>(string.Empty).GetDatabaseBackedMetadataCatalog(SPServiceContext.Current);
                             IEntity eqpEntity = serviceCatalog.GetEntity(externalEntityNamespace, externalEntityName);
                             ILobSystemInstance lsi = eqpEntity.GetLobSystem().GetLobSystemInstances()[0].Value;
-                            IMethodInstance mi = eqpEntity.GetMethodInstance("Read List", Microsoft.BusinessData.MetadataModel.MethodInstanceType.SpecificFinder);
+                            IMethodInstance mi = eqpEntity.GetMethodInstance("Read List", Microsoft.BusinessData.MetadataModel.MethodInstanceType.Finder);
                             IFieldValueDictionary initialValues = eqpEntity.GetCreatorView("Create").GetDefaultValues();
                             initialValues[listDisplayField] = title;
                             initialValues[listStartField] = start.ToUniversalTime();
@@ -378,7 +378,7 @@ namespace Prirador.SharePoint.Calendar
                             IMetadataCatalog serviceCatalog = SPFarm.Local.Services.GetValue<BdcService>(string.Empty).GetDatabaseBackedMetadataCatalog(SPServiceContext.Current);
                             IEntity eqpEntity = serviceCatalog.GetEntity(externalEntityNamespace, externalEntityName);
                             ILobSystemInstance lsi = eqpEntity.GetLobSystem().GetLobSystemInstances()[0].Value;
-                            IMethodInstance mi = eqpEntity.GetMethodInstance("Read List", Microsoft.BusinessData.MetadataModel.MethodInstanceType.SpecificFinder);
+                            IMethodInstance mi = eqpEntity.GetMethodInstance("Read List", Microsoft.BusinessData.MetadataModel.MethodInstanceType.Finder);
 
                             Guid runtimeGuid = Guid.Empty;
                             // A key that does not parse as a GUID leaves Guid.Empty, which sends
@@ -472,7 +472,7 @@ namespace Prirador.SharePoint.Calendar
                             IMetadataCatalog serviceCatalog = SPFarm.Local.Services.GetValue<BdcService>(string.Empty).GetDatabaseBackedMetadataCatalog(SPServiceContext.Current);
                             IEntity eqpEntity = serviceCatalog.GetEntity(externalEntityNamespace, externalEntityName);
                             ILobSystemInstance lsi = eqpEntity.GetLobSystem().GetLobSystemInstances()[0].Value;
-                            IMethodInstance mi = eqpEntity.GetMethodInstance("Read List", Microsoft.BusinessData.MetadataModel.MethodInstanceType.SpecificFinder);
+                            IMethodInstance mi = eqpEntity.GetMethodInstance("Read List", Microsoft.BusinessData.MetadataModel.MethodInstanceType.Finder);
 
                             // The all-zero GUID cannot be told apart from a failed parse, so it is
                             // also treated as an integer key.
