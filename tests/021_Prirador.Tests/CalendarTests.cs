@@ -162,6 +162,18 @@ namespace Prirador.SharePoint.Calendar.Tests
         }
 
         [Fact]
+        public void DrillingIntoADayOpensTheMultiDayViewInDayMode()
+        {
+            Start();
+            var calendar = new PriradorSharepointCalendar();
+            new Page().Controls.Add(calendar);
+            calendar.ViewMode = ViewModeType.Week;
+            typeof(PriradorSharepointCalendar).GetMethod("ProcessEvents", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(calendar, new object[] { "OnSelectedViewChange," + EventDay.ToString("yyyy-MM-dd") + "," + (int)CalendarViewType.MultiDay });
+            Assert.Equal(ViewModeType.Day, calendar.ViewMode);
+        }
+
+        [Fact]
         public void DataServiceLoadsTheListsEvent()
         {
             var part = PartOnPage(Start());

@@ -482,7 +482,7 @@ namespace Prirador.SharePoint.Calendar
                             // Drilling into the multi-day view always opens it in day mode.
                             if (viewSelectEvtArgs.NewViewType == CalendarViewType.MultiDay)
                             {
-                                MultiDayView.ViewMode = ViewModeType.Day;
+                                ViewMode = ViewModeType.Day;
                             }
                             ViewType = viewSelectEvtArgs.NewViewType;
                             SelectedDate = viewSelectEvtArgs.NewDate;
