@@ -215,6 +215,29 @@ namespace Prirador.SharePoint.Calendar.Tests
             Assert.Contains("Done", json);
         }
 
+        [Fact]
+        public void ListFieldsServiceGivesLookupValuesWhenOneIsEmpty()
+        {
+            var list = Start();
+            var projects = list.ParentWeb.Lists[list.ParentWeb.Lists.Add("Projects", "", SPListTemplateType.GenericList)];
+            var item = projects.AddItem();
+            item["Title"] = "Apollo";
+            item.Update();
+            projects.AddItem().Update();
+            list.Fields.AddFieldAsXml("<Field Name='Project' DisplayName='Project' Type='Lookup' List='" + projects.ID.ToString("B") + "' ShowField='Title' />");
+            var part = PartOnPage(list);
+            var json = new SPListFieldsService().GetLookupValues(Extension(part), part.DataSourceConfig.DataSources[0].ID.ToString(), "Project");
+            Assert.Contains("Apollo", json);
+        }
+
+        [Fact]
+        public void ListFieldsServiceFindsUsersWhateverTheCase()
+        {
+            var part = PartOnPage(Start());
+            var json = new SPListFieldsService().FindUsers(Extension(part), part.DataSourceConfig.DataSources[0].ID.ToString(), "Author", "ALICE");
+            Assert.Contains("Alice", json);
+        }
+
         private const string Services = "/_vti_bin/Prirador.Calendar/";
         private static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
 

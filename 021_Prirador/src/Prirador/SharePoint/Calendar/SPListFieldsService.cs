@@ -41,6 +41,7 @@ namespace Prirador.SharePoint.Calendar
                     webpart = limitedWebpart.WebParts[calendarConfig.StorageId] as CalendarWebPart;
                 if (limitedWebpart == null || webpart == null)
                 {
+                    DisposeManager(limitedWebpart);
                     limitedWebpart = context.Web.GetLimitedWebPartManager(webPartPageUrl, PersonalizationScope.Shared);
                     webpart = limitedWebpart.WebParts[calendarConfig.StorageId] as CalendarWebPart;
                 }
@@ -91,6 +92,7 @@ namespace Prirador.SharePoint.Calendar
                         }
                     }
                 }
+                DisposeManager(limitedWebpart);
             }
             );
             return result;
@@ -112,6 +114,7 @@ namespace Prirador.SharePoint.Calendar
                 webpart = limitedWebpart.WebParts[calendarConfig.StorageId] as CalendarWebPart;
             if (limitedWebpart == null || webpart == null)
             {
+                DisposeManager(limitedWebpart);
                 limitedWebpart = SPContext.Current.Web.GetLimitedWebPartManager(webPartPageUrl, PersonalizationScope.Shared);
                 webpart = limitedWebpart.WebParts[calendarConfig.StorageId] as CalendarWebPart;
             }
@@ -161,7 +164,7 @@ namespace Prirador.SharePoint.Calendar
                                                     List<string[]> lvs = new List<string[]>();
                                                     foreach (SPListItem item in items)
                                                     {
-                                                        lvs.Add(new string[] { item[SPBuiltInFieldId.ID].ToString(), item[lookupKeyField.Title].ToString() });
+                                                        lvs.Add(new string[] { item[SPBuiltInFieldId.ID].ToString(), Convert.ToString(item[lookupKeyField.Title]) });
                                                     }
 
                                                     lvs = lvs.OrderBy(v => v[1]).ToList();
@@ -184,6 +187,7 @@ namespace Prirador.SharePoint.Calendar
                     }
                 }
             }
+            DisposeManager(limitedWebpart);
 
             return result;
         }
@@ -205,6 +209,7 @@ namespace Prirador.SharePoint.Calendar
                     webpart = limitedWebpart.WebParts[calendarConfig.StorageId] as CalendarWebPart;
                 if (limitedWebpart == null || webpart == null)
                 {
+                    DisposeManager(limitedWebpart);
                     limitedWebpart = context.Web.GetLimitedWebPartManager(webPartPageUrl, PersonalizationScope.Shared);
                     webpart = limitedWebpart.WebParts[calendarConfig.StorageId] as CalendarWebPart;
                 }
@@ -245,7 +250,7 @@ namespace Prirador.SharePoint.Calendar
                                                 //seach in users
                                                 foreach (SPUser user in web.SiteUsers)
                                                 {
-                                                    if (!user.IsHiddenInUI && (user.LoginName.Contains(searchString) || user.Email.Contains(searchString) || user.Name.Contains(searchString)))
+                                                    if (!user.IsHiddenInUI && (user.LoginName.IndexOf(searchString, StringComparison.OrdinalIgnoreCase) >= 0 || user.Email.IndexOf(searchString, StringComparison.OrdinalIgnoreCase) >= 0 || user.Name.IndexOf(searchString, StringComparison.OrdinalIgnoreCase) >= 0))
                                                     {
                                                         resultUsers.Add(new FoundUser(user.ID, user.Name, user.Email));
                                                     }
@@ -256,7 +261,7 @@ namespace Prirador.SharePoint.Calendar
                                                 {
                                                     foreach (SPGroup user in web.Groups)
                                                     {
-                                                        if (!user.IsHiddenInUI && user.Name.Contains(searchString))
+                                                        if (!user.IsHiddenInUI && user.Name.IndexOf(searchString, StringComparison.OrdinalIgnoreCase) >= 0)
                                                         {
                                                             resultUsers.Add(new FoundUser(user.ID, user.Name, null));
                                                         }
@@ -277,6 +282,7 @@ namespace Prirador.SharePoint.Calendar
                         }
                     }
                 }
+                DisposeManager(limitedWebpart);
             }
             );
             return result;
@@ -321,6 +327,15 @@ namespace Prirador.SharePoint.Calendar
                 }
             });
             return result.ToArray();
+        }
+
+        private static void DisposeManager(SPLimitedWebPartManager manager)
+        {
+            if (manager != null)
+            {
+                manager.Web.Dispose();
+                manager.Dispose();
+            }
         }
     }
 
