@@ -1342,7 +1342,7 @@ namespace Prirador.SharePoint.Calendar
 							cell.Style.Add(HtmlTextWriterStyle.BackgroundColor, ColorTranslator.ToHtml(this.HeaderTodayBackgroundColor));
 						}
 						cell.Text = headerDate;
-						cell.Style.Add(HtmlTextWriterStyle.Width, Math.Round(padding, 2).ToString() + "%");
+						cell.Style.Add(HtmlTextWriterStyle.Width, Math.Round(padding, 2).ToString(CultureInfo.InvariantCulture) + "%");
 						secondRow.Cells.Add(cell);
 					}
 					else
@@ -1390,7 +1390,7 @@ namespace Prirador.SharePoint.Calendar
 						}
 						cell.Text = headerDate;
 
-						cell.Style.Add(HtmlTextWriterStyle.Width, Math.Round(padding, 2).ToString() + "%");
+						cell.Style.Add(HtmlTextWriterStyle.Width, Math.Round(padding, 2).ToString(CultureInfo.InvariantCulture) + "%");
 						secondRow.Cells.Add(cell);
 					}
 					validDate = validDate.AddDays(1);
@@ -1543,7 +1543,7 @@ namespace Prirador.SharePoint.Calendar
 					headerDataDay.Style.Add(HtmlTextWriterStyle.Position, "absolute");
 					headerDataDay.Style.Add(HtmlTextWriterStyle.Height, currHeight.ToString() + "px");
 					headerDataDay.Style.Add(HtmlTextWriterStyle.Top, "0px");
-					headerDataDay.Style.Add(HtmlTextWriterStyle.Width, padding2.ToString() + "%");
+					headerDataDay.Style.Add(HtmlTextWriterStyle.Width, padding2.ToString(CultureInfo.InvariantCulture) + "%");
 					headerDataDay.Style.Add(HtmlTextWriterStyle.ZIndex, "10000");
 					headerDataDay.Style.Add(HtmlTextWriterStyle.Left, Math.Round((float)(i * padding2), 2).ToString(CultureInfo.InvariantCulture) + "%");
 					if ((this.GridColumnSeparatorBorderStyle != System.Web.UI.WebControls.BorderStyle.NotSet) &&
