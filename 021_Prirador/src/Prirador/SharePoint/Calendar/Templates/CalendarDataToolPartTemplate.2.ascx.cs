@@ -346,10 +346,11 @@ namespace Prirador.SharePoint.Calendar.Templates
                 // When the site collection textbox is shown, the typed URL wins over the
                 // drop-down.
                 var siteCollectionUrl = !this.pnSiteCollectionTextBox.Visible ? this.ddlSelectSiteCollection.SelectedValue : this.tbSiteCollection.Text.Trim();
+                var webId = this.pnSelectSite.Visible ? this.ddSelectSite.SelectedValue : this.GetWebId(siteCollectionUrl);
 
                 SPSecurity.RunWithElevatedPrivileges(delegate ()
                 {
-                    this.repEventColoring.DataSource = GetColoringValues(siteCollectionUrl, this.ddSelectSite.SelectedValue,
+                    this.repEventColoring.DataSource = GetColoringValues(siteCollectionUrl, webId,
                         ddSelectList.SelectedValue, ddEventColoringField.SelectedValue);
                     repEventColoring.DataBind();
                 });
