@@ -161,6 +161,9 @@ function CollapseExpandTooltip(id1, imgref, idHid)
 			this.Page.ClientScript.RegisterClientScriptInclude("my_fbb_script",
 				this.Page.ClientScript.GetWebResourceUrl(typeof (FilterExpressionBuilder),
 					"Prirador.SharePoint.FilterExpression.Scripts.FilterExpressionBuilder.js"));
+			// The page view state is encrypted while it holds a web service, SQL or Exchange password.
+			if (ViewState["__SPWSPassword"] != null || ViewState["__SqlPassword"] != null || ViewState["__ExchangePassword"] != null)
+				this.Page.RegisterRequiresViewStateEncryption();
 			// The base render step runs last, after all panels and labels have been set for this
 			// request.
 			base.OnPreRender(e);
