@@ -200,7 +200,7 @@ namespace Prirador.SharePoint.Calendar.Templates
                             if( user.CurrentPincipal == null )
                             {
                                 wrapper = new UserTokenWrapper( ossite.SystemAccount.UserToken );
-                                web = ossite.OpenWeb(new Guid(), wrapper);
+                                web = ossite.OpenWeb(web.ID, wrapper);
                             }
 
 
