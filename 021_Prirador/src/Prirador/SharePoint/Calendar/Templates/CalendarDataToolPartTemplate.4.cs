@@ -159,6 +159,8 @@ namespace Prirador.SharePoint.Calendar.Templates
 
 					string webId = pnSelectSite.Visible ? ddSelectSite.SelectedValue : GetWebId(tbSiteCollection.Text.Trim());
 
+					divAudienceTargeting.Visible = !LicensingHelper.IsStandardLicense();
+
 					if (divAudienceTargeting.Visible)
 					{
 						divAudienceTargeting.Visible = ListDataSourceHelper.IsAudienceTargetingEnabled(siteCollectionUrl, webId, ddSelectList.SelectedValue);
