@@ -102,13 +102,12 @@ namespace Prirador.SharePoint.Calendar.Templates
                             formsPagesChecker.SiteUrl = targetSiteCollection;
 
                             SetDataSourceParam(dataSourceSetting, "SPSiteCollectionId", targetSiteCollection);
-                            // The web id is looked up from the typed site collection text whenever
-                            // the site picker is hidden, even when the site collection itself came
-                            // from the dropdown.
+                            // When the site picker is hidden, the web id is looked up from the
+                            // resolved site collection, which may come from the dropdown.
                             SetDataSourceParam(dataSourceSetting, "SPWebId",
                                                         pnSelectSite.Visible
                                                             ? ddSelectSite.SelectedValue
-                                                            : GetWebId(tbSiteCollection.Text.Trim()));
+                                                            : GetWebId(targetSiteCollection));
                             SetDataSourceParam(dataSourceSetting, "SPListName", ddSelectList.SelectedItem.Text);
                             SetDataSourceParam(dataSourceSetting, "SPListId", ddSelectList.SelectedValue);
                             // The filter builder saves its state before the filter type is
@@ -489,7 +488,7 @@ namespace Prirador.SharePoint.Calendar.Templates
                                                        : tbSiteCollection.Text.Trim();
 
                         SetDataSourceParam(dataSetting, "SPSiteCollectionId", targetSiteCollection);
-                        // Unlike the edit path, the web id lookup uses the resolved site
+                        // As on the edit path, the web id lookup uses the resolved site
                         // collection, which may come from the dropdown.
                         SetDataSourceParam(dataSetting, "SPWebId", pnSelectSite.Visible ? ddSelectSite.SelectedValue : GetWebId(targetSiteCollection));
                         SetDataSourceParam(dataSetting, "SPListName", ddSelectList.SelectedItem.Text);
