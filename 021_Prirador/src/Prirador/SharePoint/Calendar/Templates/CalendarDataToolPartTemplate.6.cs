@@ -168,6 +168,7 @@ namespace Prirador.SharePoint.Calendar.Templates
 
         private string GetPassword()
         {
+            Page.RegisterRequiresViewStateEncryption();
             var pass = txtSqlPassword.Text;
             if (ViewState["__SqlServer"] != null && ViewState["__SqlUser"] != null)
             {
@@ -278,7 +279,7 @@ namespace Prirador.SharePoint.Calendar.Templates
                 var builder = new SqlConnectionStringBuilder
                 {
                     DataSource = txtServerName.Text,
-                    InitialCatalog = ddSqlDataBase.SelectedValue,
+                    InitialCatalog = db,
                     IntegratedSecurity = true
                 };
                 conn = builder.ConnectionString;
@@ -489,14 +490,24 @@ namespace Prirador.SharePoint.Calendar.Templates
 
                                         foreach (SPSite site in webApplication.Sites)
                                         {
-                                            if (site != null && !string.Equals(CurrentSiteUrl, site.PrimaryUri.AbsoluteUri, StringComparison.InvariantCultureIgnoreCase))
+                                            try
                                             {
-                                                SiteRow = SiteTable.NewRow();
-                                                SiteRow["ID"] = site.PrimaryUri.AbsoluteUri;
-                                                SiteRow["Name"] = site.PrimaryUri.AbsoluteUri;
-                                                SiteTable.Rows.Add(SiteRow);
+                                                if (site != null && !string.Equals(CurrentSiteUrl, site.PrimaryUri.AbsoluteUri, StringComparison.InvariantCultureIgnoreCase))
+                                                {
+                                                    SiteRow = SiteTable.NewRow();
+                                                    SiteRow["ID"] = site.PrimaryUri.AbsoluteUri;
+                                                    SiteRow["Name"] = site.PrimaryUri.AbsoluteUri;
+                                                    SiteTable.Rows.Add(SiteRow);
 
-                                                SiteTable.AcceptChanges();
+                                                    SiteTable.AcceptChanges();
+                                                }
+                                            }
+                                            finally
+                                            {
+                                                if (site != null)
+                                                {
+                                                    site.Dispose();
+                                                }
                                             }
                                         }
                                     }
