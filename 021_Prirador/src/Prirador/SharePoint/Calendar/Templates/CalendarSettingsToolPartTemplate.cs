@@ -533,7 +533,7 @@ namespace Prirador.SharePoint.Calendar.Templates
                             // kept in TitleValue, so it round-trips through
                             // GetShowTabsParametersFromViewState.
                             tabRow["Title"] = Utilities.GetLocalizedString(setting.TabTitle);
-                            tabRow["TitleValue"] = Utilities.GetLocalizedString(setting.TabTitle);
+                            tabRow["TitleValue"] = setting.TabTitle;
                             tabRow["Order"] = setting.TabOrder;
                             tabRow["AllowShow"] = setting.TabShowing;
                             ourTable.Rows.Add(tabRow);
