@@ -99,13 +99,16 @@ namespace Prirador.SharePoint.MiniCalendar
             if (a != null)
             {
                 double d;
-                // The invariant culture is tried first, so "1,5" parses as 15 rather than 1.5.
-                // With NumberStyles.Any, thousands separators, currency symbols and parentheses
-                // are also accepted.
-                if (double.TryParse(a.Value, NumberStyles.Any, CultureInfo.InvariantCulture, out d))
+                // The invariant culture is tried first, without thousands separators, so "1,5"
+                // falls through to the current culture. The NumberStyles.Any attempts also accept
+                // thousands separators, currency symbols and parentheses.
+                if (double.TryParse(a.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out d))
                     return d;
 
                 if (double.TryParse(a.Value, NumberStyles.Any, CultureInfo.CurrentCulture, out d))
+                    return d;
+
+                if (double.TryParse(a.Value, NumberStyles.Any, CultureInfo.InvariantCulture, out d))
                     return d;
             }
             return defaultValue;

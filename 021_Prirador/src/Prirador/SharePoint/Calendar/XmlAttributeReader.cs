@@ -80,13 +80,18 @@ namespace Prirador.SharePoint.Calendar
             {
                 double result;
                 // The invariant culture is tried first, so "1.5" reads as 1.5 even under a culture
-                // that uses a comma decimal separator. NumberStyles.Any also accepts currency
+                // that uses a comma decimal separator. That first attempt takes no thousands separators,
+                // so "1,5" falls through; the later NumberStyles.Any attempts accept currency
                 // symbols and thousands separators.
-                if (double.TryParse(xattribute.Value, NumberStyles.Any, CultureInfo.InvariantCulture, out result))
+                if (double.TryParse(xattribute.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out result))
                 {
                     return result;
                 }
                 if (double.TryParse(xattribute.Value, NumberStyles.Any, CultureInfo.CurrentCulture, out result))
+                {
+                    return result;
+                }
+                if (double.TryParse(xattribute.Value, NumberStyles.Any, CultureInfo.InvariantCulture, out result))
                 {
                     return result;
                 }
