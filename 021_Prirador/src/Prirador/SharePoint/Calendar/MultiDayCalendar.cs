@@ -1022,7 +1022,7 @@ namespace Prirador.SharePoint.Calendar
                     else
                         reqDate = startDate.ToString(CultureInfo.CurrentCulture);
 
-                    cell.Text = string.Format("<a href={0}{2}>{1}</a>", command, reqDate,
+                    cell.Text = string.Format("<a href=\"{0}\"{2}>{1}</a>", command, reqDate,
                       (startDate.Date == today.Date) ? " style='color:" + Utilities.ColorToHex(HeaderTodayLinkColor.ToArgb()) + ";'" :
                                                        HeaderStyle != null ? " style='color:" + Utilities.ColorToHex(HeaderStyle.ForeColor.ToArgb()) + ";'" : "");
                 }

@@ -1327,7 +1327,7 @@ namespace Prirador.SharePoint.Calendar
 							// The link colour is set inline so that it overrides the anchor's own
 							// colour. Today uses HeaderTodayDateColor, and other days use the
 							// header fore colour.
-							headerDate = string.Format("<a href={0}{2}>{1}</a>", viewLink, title,
+							headerDate = string.Format("<a href=\"{0}\"{2}>{1}</a>", viewLink, title,
 								(this.HeaderStyle != null && this.HeaderStyle.ForeColor != null) ? (" style='color:" +
 								((validDate.Date == currentDateTime.Date) ? ColorTranslator.ToHtml(this.HeaderTodayDateColor) :
 								Utilities.ColorToHex(this.HeaderStyle.ForeColor.ToArgb())) + ";" + "'") : (""));
@@ -1374,7 +1374,7 @@ namespace Prirador.SharePoint.Calendar
 						{
 							string viewLink = "javascript:" + this.Page.ClientScript.GetPostBackEventReference((PriradorSharepointCalendar)this.OwnerCalendar, "OnSelectedViewChange," + validDate.ToShortDateString() + "," + CalendarViewType.MultiDay.GetHashCode().ToString(CultureInfo.InvariantCulture));
 							string title = validDate.ToString(HeaderDayFormat, System.Globalization.CultureInfo.CurrentCulture);
-							headerDate = string.Format("<a href={0}{2}>{1}</a>", viewLink, title,
+							headerDate = string.Format("<a href=\"{0}\"{2}>{1}</a>", viewLink, title,
 								(this.HeaderStyle != null && this.HeaderStyle.ForeColor != null) ? (" style='color:" +
 								((validDate.Date == currentDateTime.Date) ? ColorTranslator.ToHtml(this.HeaderTodayDateColor) :
 								Utilities.ColorToHex(this.HeaderStyle.ForeColor.ToArgb())) + ";" + "'") : (""));
@@ -1559,7 +1559,7 @@ namespace Prirador.SharePoint.Calendar
 					{
 						string viewLink = "javascript:" + this.Page.ClientScript.GetPostBackEventReference((PriradorSharepointCalendar)this.OwnerCalendar, "OnSelectedViewChange," + validDate.ToShortDateString() + "," + CalendarViewType.MultiDay.GetHashCode().ToString(CultureInfo.InvariantCulture));
 						string title = validDate.ToString(HeaderDayFormat, System.Globalization.CultureInfo.CurrentCulture);
-						headerDate = string.Format("<a href={0}{2}>{1}</a>", viewLink, title,
+						headerDate = string.Format("<a href=\"{0}\"{2}>{1}</a>", viewLink, title,
 							(this.HeaderStyle != null && this.HeaderStyle.ForeColor != null) ? (" style='color:" +
 							((validDate.Date == currentDateTime.Date) ? ColorTranslator.ToHtml(this.HeaderTodayDateColor) :
 							Utilities.ColorToHex(this.HeaderStyle.ForeColor.ToArgb())) + ";" + "'") : (""));

@@ -1186,7 +1186,7 @@ namespace Prirador.SharePoint.Calendar
                         // reuse the header fore color so the links do not take the browser default
                         // color.
                         monthSpan.InnerHtml = string.Format(
-                            "<a href={0}{2}>{1}</a>",
+                            "<a href=\"{0}\"{2}>{1}</a>",
                             href, linkInnerHtml, (this.HeaderStyle != null && this.HeaderStyle.ForeColor != null ? " style='color:" + (dateTemp.Month == dateNow.Month && dateTemp.Year == dateNow.Year ? ColorTranslator.ToHtml(this.TodayMonthColor) : Utilities.ColorToHex(HeaderStyle.ForeColor.ToArgb())) + ";'" : ""));
                     }
                     else if (dateTemp.Month == 1 && this.ShowYearOnFirstMonth)
@@ -1393,8 +1393,8 @@ namespace Prirador.SharePoint.Calendar
             manager.AddProperty("RefreshTimeout", this.ClientRefreshTimeout);
             manager.AddProperty("OR", this.ReadOnly);
             manager.AddProperty("CalendarExtension", this.CalendarExtension);
-            manager.AddProperty("IsDefaultCreateHandler", false);
-            manager.AddProperty("IsDefaultUpdateHandler", false);
+            manager.AddProperty("IsDefaultCreateHandler", this.UseDefaultCreateHandler);
+            manager.AddProperty("IsDefaultUpdateHandler", this.UseDefaultUpdateHandler);
             manager.AddProperty("IsDefaultDeleteHandler", this.UseDefaultDeleteHandler);
             manager.AddProperty("EventsStartLoadingHandler", this.EventsStartLoadingHandler);
             manager.AddProperty("EventsLoadedHandler", this.EventsLoadedHandler);
