@@ -238,6 +238,13 @@ namespace Prirador.SharePoint.Calendar.Tests
             Assert.Contains("Alice", json);
         }
 
+        [Fact]
+        public void YearViewOfSixMonthsHoldsTheSelectedMonth()
+        {
+            var year = new YearCalendar { MonthInYear = 6, SelectedDate = new DateTime(2024, 8, 15) };
+            Assert.InRange(year.SelectedDate, year.ViewStartDate, year.ViewEndDate);
+        }
+
         private const string Services = "/_vti_bin/Prirador.Calendar/";
         private static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
 

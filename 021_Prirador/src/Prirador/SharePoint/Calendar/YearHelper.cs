@@ -13,9 +13,9 @@ namespace Prirador.SharePoint.Calendar
             if (year != null)
             {
                 int monthsInYear = year.MonthInYear;
-                // Goes back as many as MonthInYear months but never past January, so the range
+                // Goes back as many as MonthInYear - 1 months but never past January, so the range
                 // stays in the selected year whenever possible.
-                while (res.Month > 1 && monthsInYear > 0)
+                while (res.Month > 1 && monthsInYear > 1)
                 {
                     res = res.AddMonths(-1);
                     monthsInYear--;
