@@ -34,8 +34,9 @@ namespace Prirador.SharePoint
             // exchange version
             string exchangeVersion = setting.DataSourceParams["ExchangeVersion"];
 
-            // The handler is added on each construction, so repeated helpers stack duplicate
-            // delegates on the process-wide callback.
+            // The handler is removed before it is added, so the process-wide callback holds one
+            // copy however many helpers are built.
+            ServicePointManager.ServerCertificateValidationCallback -= new RemoteCertificateValidationCallback(TrustAllCertificatePolicy.RemoteCertValidate);
             ServicePointManager.ServerCertificateValidationCallback += new RemoteCertificateValidationCallback(TrustAllCertificatePolicy.RemoteCertValidate);
 
             if (string.IsNullOrEmpty(exchangeVersion))

@@ -34,8 +34,9 @@ namespace Prirador.SharePoint
             var exchangeServerUrl = dataSource.DataSourceParams["ExchangeServerUrl"];
             var exchangeVersion = dataSource.DataSourceParams["ExchangeVersion"];
 
-            // The callback is added with +=, so each new helper adds it again to the process-wide
-            // ServicePointManager; it accepts only certificates with no policy errors.
+            // The callback is removed before it is added, so the process-wide ServicePointManager
+            // holds one copy; it accepts only certificates with no policy errors.
+            ServicePointManager.ServerCertificateValidationCallback -= TrustAllCertificatePolicy.RemoteCertValidate;
             ServicePointManager.ServerCertificateValidationCallback += TrustAllCertificatePolicy.RemoteCertValidate;
             // This sets the protocols for every outbound connection in the app domain, not just
             // this service.
@@ -88,7 +89,7 @@ namespace Prirador.SharePoint
             FindItemsResults<Appointment> findAppointments = null;
 
             // A configured public folder path takes priority over the mailbox address. If the
-            // folder is not found, nothing is searched and findAppointments stays null.
+            // folder is not found, nothing is searched and an empty array is returned.
             if (dss != null && dss.DataSourceParams != null
                     && dss.DataSourceParams.ContainsKey("ExchangePublicFolderPath")
                     && !string.IsNullOrEmpty(dss.DataSourceParams["ExchangePublicFolderPath"]))
@@ -99,11 +100,10 @@ namespace Prirador.SharePoint
                 {
                     var mailboxRootFolder = Folder.Bind(Service, WellKnownFolderName.PublicFoldersRoot);
 
-                    // A backslash after the first character marks a full path, which is followed
+                    // A backslash anywhere marks a full path, which is followed
                     // level by level from the public folders root. A name with no backslash is
-                    // searched for anywhere beneath the root. A path starting with a backslash has
-                    // IndexOf equal to 0, so it is treated as a plain name.
-                    if (publicFolderPath.IndexOf("\\") > 0)
+                    // searched for anywhere beneath the root.
+                    if (publicFolderPath.IndexOf("\\") >= 0)
                     {
                         var paths = publicFolderPath.Split(new[] { @"\" }, StringSplitOptions.RemoveEmptyEntries);
                         if (paths != null && paths.Length > 0)
@@ -139,6 +139,8 @@ namespace Prirador.SharePoint
 
                 if (folderId != null)
                     findAppointments = Service.FindAppointments(folderId, cView);
+                else
+                    return new Appointment[0];
             }
             else if (!string.IsNullOrEmpty(email))
             {
@@ -166,7 +168,7 @@ namespace Prirador.SharePoint
         {
             FolderId folderId = null;
 
-            // Folders are read in pages of 10 until the server reports none left.
+            // Folders are read in pages of 10 until a match is found or the server reports none left.
             FolderView fView = new FolderView(10, 0);
             fView.OffsetBasePoint = OffsetBasePoint.Beginning;
             fView.PropertySet = new PropertySet(FolderSchema.DisplayName, FolderSchema.Id, FolderSchema.ChildFolderCount);
@@ -183,8 +185,8 @@ namespace Prirador.SharePoint
                         folderId = FindFolderId(service, folder.Id, displayName, isRecursive);
                         if (folderId != null)
                         {
-                            // This break leaves only the inner foreach. The do-while still asks
-                            // for further pages, and a later match can overwrite folderId.
+                            // This break leaves only the inner foreach. The do-while stops
+                            // asking for further pages once folderId is set.
                             break;
                         }
                     }
@@ -198,7 +200,7 @@ namespace Prirador.SharePoint
 
                 if (findFolderResults.NextPageOffset.HasValue)
                     fView.Offset = findFolderResults.NextPageOffset.Value;
-            } while (findFolderResults.MoreAvailable);
+            } while (folderId == null && findFolderResults.MoreAvailable);
 
 
             return folderId;
