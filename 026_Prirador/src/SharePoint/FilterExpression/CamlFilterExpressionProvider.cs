@@ -396,14 +396,14 @@ namespace Prirador.SharePoint.FilterExpression
 										// Percentage fields store fractions, but the editor shows
 										// percents, so the stored value is multiplied by 100, e.g.
 										// 0.25 shows as 25. CreateElement divides by 100 on save.
-										// The current culture is tried before the invariant one.
+										// The invariant culture is tried before the current one.
 										if (numberField.ShowAsPercentage)
 										{
 
 											double valueDouble = 0d;
 											string stringValue = value.ToString();
-											if (double.TryParse(stringValue, NumberStyles.Any, CultureInfo.CurrentCulture, out valueDouble) ||
-												double.TryParse(stringValue, NumberStyles.Any, CultureInfo.InvariantCulture, out valueDouble))
+											if (double.TryParse(stringValue, NumberStyles.Float, CultureInfo.InvariantCulture, out valueDouble) ||
+												double.TryParse(stringValue, NumberStyles.Any, CultureInfo.CurrentCulture, out valueDouble))
 											{
 
 												value = valueDouble * 100;
@@ -659,7 +659,7 @@ namespace Prirador.SharePoint.FilterExpression
 							double.TryParse(stringValue, NumberStyles.Any, CultureInfo.InvariantCulture, out valueDouble))
 						{
 
-							value = valueDouble / 100;
+							value = (valueDouble / 100).ToString(CultureInfo.InvariantCulture);
 						}
 					}
 				}

@@ -439,16 +439,16 @@ namespace Prirador.SharePoint.FilterExpression
                                 SPFieldNumber fieldNumber = field as SPFieldNumber;
                                 // Percentage fields store a fraction, so the editor shows it
                                 // multiplied by 100, for example 0.25 becomes 25. CreateCondition
-                                // divides by 100 on save. The current culture is tried before the
-                                // invariant one, and text that parses in neither is kept
+                                // divides by 100 on save. The invariant culture is tried before the
+                                // current one, and text that parses in neither is kept
                                 // unchanged.
                                 if (value != null && fieldNumber != null && fieldNumber.ShowAsPercentage)
                                 {
                                     string valueString = value.ToString();
                                     double temp;
                                     if (
-                                        double.TryParse(valueString, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out temp) ||
-                                        double.TryParse(valueString, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out temp)
+                                        double.TryParse(valueString, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out temp) ||
+                                        double.TryParse(valueString, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out temp)
                                         )
                                         value = temp * 100;
                                 }
@@ -726,7 +726,7 @@ namespace Prirador.SharePoint.FilterExpression
                         double.TryParse(valueString, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out temp) ||
                         double.TryParse(valueString, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out temp)
                         )
-                        value = temp / 100;
+                        value = (temp / 100).ToString(System.Globalization.CultureInfo.InvariantCulture);
                 }
 
                 if (value is DateTime)

@@ -405,10 +405,10 @@ namespace Prirador.SharePoint.FilterExpression
                                 {
                                     double dValue;
                                     string numberText = value.ToString();
-                                    // The current culture is tried first and the invariant culture
-                                    // second, so both "0,25" and "0.25" can parse, depending on
-                                    // the server culture.
-                                    if (double.TryParse(numberText, NumberStyles.Any, CultureInfo.CurrentCulture, out dValue) || double.TryParse(numberText, NumberStyles.Any, CultureInfo.InvariantCulture, out dValue))
+                                    // The invariant culture is tried first and the current culture
+                                    // second, so both "0.25" and "0,25" can parse, whatever the
+                                    // server culture.
+                                    if (double.TryParse(numberText, NumberStyles.Float, CultureInfo.InvariantCulture, out dValue) || double.TryParse(numberText, NumberStyles.Any, CultureInfo.CurrentCulture, out dValue))
                                     {
                                         value = dValue * 100.0;
                                     }
@@ -948,9 +948,8 @@ namespace Prirador.SharePoint.FilterExpression
             this.CurrentList = GetListByExpressionPlace(expressionPlace);
             try
             {
-                // The key and place are passed to LoadCamlString in the reverse order from
-                // LoadFilters. The base implementation ignores both.
-                string camlXml = this.BuildCaml(this.LoadCamlString(expressionKey, expressionPlace), filters);
+                // The stored query is loaded first, so the parts outside Where survive the save.
+                string camlXml = this.BuildCaml(this.LoadCamlString(expressionPlace, expressionKey), filters);
                 this.SaveCamlString(expressionPlace, expressionKey, camlXml);
             }
             finally

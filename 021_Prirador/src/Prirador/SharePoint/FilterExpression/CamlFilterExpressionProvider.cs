@@ -248,10 +248,11 @@ namespace Prirador.SharePoint.FilterExpression
 							string fieldName = GetFieldName(childNode);
 							// Get field from list
 							spField = FindSPField(fieldName);
-							if (spField.Type != SPFieldType.Choice && 
+							if (spField == null ||
+								(spField.Type != SPFieldType.Choice && 
                                 spField.Type != SPFieldType.MultiChoice &&
                                 spField.Type != SPFieldType.Lookup &&
-                                spField.Type != SPFieldType.User)
+                                spField.Type != SPFieldType.User))
 							{
 								isChoices = false;
 								break;
@@ -420,14 +421,14 @@ namespace Prirador.SharePoint.FilterExpression
 										SPFieldNumber spFieldNumber = spField as SPFieldNumber;
 										// Percentage fields store fractions but are edited as
 										// percentages, so the stored value is scaled up. For
-										// example, 0.25 becomes 25. The current culture is tried
-										// before the invariant one.
+										// example, 0.25 becomes 25. The invariant culture is tried
+										// before the current one.
 										if (value != null && spFieldNumber != null && spFieldNumber.ShowAsPercentage)
 										{
 											double percent;
 											string valueText = value.ToString();
-											if (double.TryParse(valueText, NumberStyles.Any, CultureInfo.CurrentCulture, out percent) ||
-												double.TryParse(valueText, NumberStyles.Any, CultureInfo.InvariantCulture, out percent))
+											if (double.TryParse(valueText, NumberStyles.Float, CultureInfo.InvariantCulture, out percent) ||
+												double.TryParse(valueText, NumberStyles.Any, CultureInfo.CurrentCulture, out percent))
 											{
 												value = percent * 100.0;
 											}
@@ -722,7 +723,7 @@ namespace Prirador.SharePoint.FilterExpression
 					if (double.TryParse(valueText, NumberStyles.Any, CultureInfo.CurrentCulture, out percent) ||
 						double.TryParse(valueText, NumberStyles.Any, CultureInfo.InvariantCulture, out percent))
 					{
-						value = percent / 100.0;
+						value = (percent / 100.0).ToString(CultureInfo.InvariantCulture);
 					}
 				}
 
@@ -992,7 +993,7 @@ namespace Prirador.SharePoint.FilterExpression
 			CurrentList = GetListByExpressionPlace(expressionPlace);
 			try
 			{
-				string camlStr = LoadCamlString(expressionKey, expressionPlace);
+				string camlStr = LoadCamlString(expressionPlace, expressionKey);
 				string resultCamlStr = FilterExpressionNodesToCamlString(camlStr, filters);
 				SaveCamlString(expressionPlace, expressionKey, resultCamlStr);
 			}

@@ -568,15 +568,15 @@ namespace Prirador.SharePoint.FilterExpression
 
                                 SPFieldNumber fieldNumber = field as SPFieldNumber;
                                 // Percentage number fields store fractions, but the editor shows
-                                // whole percent, so 0.25 loads as 25. Both the current and
-                                // invariant cultures are tried, so "0.25" and "0,25" both parse.
+                                // whole percent, so 0.25 loads as 25. The invariant culture is
+                                // tried before the current one, so "0.25" and "0,25" both parse.
                                 // Text that parses in neither culture stays as it is.
                                 if (value != null && fieldNumber != null && fieldNumber.ShowAsPercentage)
                                 {
                                     String valueString = value.ToString();
                                     Double valueNum;
-                                    if (Double.TryParse(valueString, NumberStyles.Any, CultureInfo.CurrentCulture, out valueNum) ||
-                                        Double.TryParse(valueString, NumberStyles.Any, CultureInfo.InvariantCulture, out valueNum))
+                                    if (Double.TryParse(valueString, NumberStyles.Float, CultureInfo.InvariantCulture, out valueNum) ||
+                                        Double.TryParse(valueString, NumberStyles.Any, CultureInfo.CurrentCulture, out valueNum))
                                     {
                                         value = valueNum * 100;
                                     }
