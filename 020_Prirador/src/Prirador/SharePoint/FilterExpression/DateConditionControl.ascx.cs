@@ -97,14 +97,13 @@ namespace Prirador.SharePoint.FilterExpression
         }
 
         /// <summary>
-        /// With no stored value and no date on the node, it defaults to now and returns.
-        /// Otherwise it takes the node's value, which must be a DateTime or the cast throws. The
-        /// stored value itself is not put back into the picker on this path.
+        /// With no date on the node, it defaults to now and returns. Otherwise it takes the node's
+        /// date.
         /// </summary>
         public void BindData(string expressionPlace, string expressionKey,  FilterExpressionNode node, ConditionElement condition)
         {
             this.EnsureChildControls();
-            if (this.Value == null && !(node?.Value is DateTime))
+            if (!(node?.Value is DateTime))
             {
                 this.DatePicker.SelectedDate = DateTime.Now;
                 this.DateLabel.Text = GetDateText(DateTime.Now);

@@ -103,13 +103,13 @@ namespace Prirador.SharePoint.FilterExpression
         }
 
         /// <summary>
-        /// With no stored value, it defaults to today at midnight, unlike the date-only control,
+        /// With no value on the node, it defaults to today at midnight, unlike the date-only control,
         /// which uses the current time. Otherwise node.Value must be a DateTime.
         /// </summary>
         public void BindData(string expressionPlace, string expressionKey,  FilterExpressionNode node, ConditionElement condition)
         {
             this.EnsureChildControls();
-            if (this.Value == null && node.Value == null)
+            if (node.Value == null)
             {
                 this.DatePicker.SelectedDate = DateTime.Today;
                 this.DateLabel.Text = GetDateText(DateTime.Today);

@@ -126,17 +126,18 @@ namespace Prirador.SharePoint.FilterExpression
 		public void BindData(string expressionPlace, string expressionKey, FilterExpressionNode node, ConditionElement condition)
 		{
 			this.EnsureChildControls();
-			// With no stored value, today with the current time is shown and stored, and
-			// node.Value is ignored.
-			if (Value == null)
+			// When the node holds no date, the stored value is kept, or today with the current
+			// time is shown and stored when there is none.
+			if (node == null || node.Value == null)
 			{
 				// когда меняется выбор условия, обновить лэйбл.
-				DateControl.SelectedDate = DateTime.Now;
-				TextLabel.Text = GetLabelTimeBetween(DateTime.Now);
-				Value = DateTime.Now;
+				if (Value == null)
+					Value = DateTime.Now;
+				DateControl.SelectedDate = (DateTime)Value;
+				TextLabel.Text = GetLabelDate();
 				return;
 			}
-			// Throws if node.Value is null or not a DateTime.
+			// Throws if node.Value is not a DateTime.
 			Value = (DateTime)node.Value;
 			DateControl.ClearSelection();
 			DateControl.SelectedDate = (DateTime)node.Value;
