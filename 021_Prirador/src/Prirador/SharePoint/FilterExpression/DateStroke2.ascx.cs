@@ -125,7 +125,7 @@ namespace Prirador.SharePoint.FilterExpression
 		{
 			this.EnsureChildControls();
 			// Default is midnight today, where the date-only control takes the current time.
-			if (Value == null)
+			if (node.Value == null)
 			{
 				// когда меняется выбор условия, обновить лэйбл.
 				DateTimeControl.SelectedDate = DateTime.Today;
