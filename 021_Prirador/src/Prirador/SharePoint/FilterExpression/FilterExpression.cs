@@ -1,5 +1,7 @@
 using System;
 using System.Collections.ObjectModel;
+using System.Configuration;
+using System.Web.Configuration;
 using Prirador.SharePoint.FilterExpression.Configuration;
 
 namespace Prirador.SharePoint.FilterExpression
@@ -78,6 +80,7 @@ namespace Prirador.SharePoint.FilterExpression
     {
         static FilterExpressionProvider _provider;
         static FilterExpressionProviderCollection _providers;
+        static volatile bool _loaded;
 
         static FilterExpression()
         {
@@ -92,9 +95,8 @@ namespace Prirador.SharePoint.FilterExpression
         {
             get
             {
-                // Because _providers is already non-null from the static constructor,
-                // LoadConfigurationOptions returns at once here and _provider keeps whatever was
-                // assigned through the setter.
+                // Once the configuration has been loaded, LoadConfigurationOptions returns at
+                // once here and _provider keeps whatever was assigned through the setter.
                 if (_provider == null)
                     LoadConfigurationOptions();
                 return _provider;
@@ -120,11 +122,11 @@ namespace Prirador.SharePoint.FilterExpression
         /// </summary>
         static void LoadConfigurationOptions()
         {
-            if (_providers == null)
+            if (!_loaded)
             {
                 lock (typeof(FilterExpression))
                 {
-                    if (_providers == null)
+                    if (!_loaded)
                     {
                         FilterExpressionSection section = FilterExpressionSection.GetSection();
 
@@ -134,9 +136,9 @@ namespace Prirador.SharePoint.FilterExpression
 
                         if (section != null)
                         {
-                            foreach (FilterExpressionProvider provider in section.Providers)
+                            foreach (ProviderSettings settings in section.Providers)
                             {
-                                configProviders.Add(provider);
+                                configProviders.Add((FilterExpressionProvider)ProvidersHelper.InstantiateProvider(settings, typeof(FilterExpressionProvider)));
                             }
 
                             // An empty DefaultProvider leaves _provider unset instead of indexing
@@ -146,6 +148,7 @@ namespace Prirador.SharePoint.FilterExpression
                         }
 
                         _providers = configProviders;
+                        _loaded = true;
                     }
                 }
             }
