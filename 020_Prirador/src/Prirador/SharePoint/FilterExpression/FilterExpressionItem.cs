@@ -171,6 +171,8 @@ namespace Prirador.SharePoint.FilterExpression
             }
             if (ctrlFuncParams != null)
                 CurrentNode.Method.Params = ctrlFuncParams.Value;
+            // The flag only applies to the postback in which the field changed.
+            FieldChanged = false;
             RegisterEvents();
         }
 

@@ -233,6 +233,8 @@ namespace Prirador.SharePoint.FilterExpression
 
         protected override void OnPreRender(EventArgs e)
         {
+            // The flag only applies to the postback in which the field changed.
+            FieldChanged = false;
             if (ctrlCondition != null)
             {
                 // The typed value and the function parameters are copied back into the node here,

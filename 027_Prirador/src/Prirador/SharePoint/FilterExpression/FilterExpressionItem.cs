@@ -136,6 +136,8 @@ namespace Prirador.SharePoint.FilterExpression
             {
                 CurrentNode.Method.Params = ctrlFuncParams.Value;
             }
+            // The flag only applies to the postback in which the field changed.
+            _fieldChanged = false;
             RenderStyle();
         }
         private void RenderStyle()
