@@ -1083,8 +1083,8 @@ namespace ZaltaVex.Licensing.v3
 
       StringBuilder req = new StringBuilder();
       string prefix = null;
-      // Dereferences limit even though the code above tolerates null, so a null limit throws here.
-      if (!limit.ShouldShow(c))
+      // A null limit, which the code above tolerates, needs no activation first.
+      if (limit == null || !limit.ShouldShow(c))
       {
         req.Append(Str.Get("UI_AboutActivationImmediately", c.LocalizationValues.ProductName));
       }
@@ -1095,8 +1095,12 @@ namespace ZaltaVex.Licensing.v3
         string and = (limit.License.Limits.FindLimitByType(typeof(OrLimit), true) == null ? Str.Get("M_Or") : Str.Get("M_And"));
         foreach (Limit aLimit in limit.Unlocks.GetAll())
         {
-          // Assumes every unlocked limit implements IExtendableLimit; the cast throws otherwise.
-          IExtendableLimit ext = (IExtendableLimit)aLimit;
+          // Unlocked limits that do not implement IExtendableLimit are skipped.
+          IExtendableLimit ext = aLimit as IExtendableLimit;
+          if (ext == null)
+          {
+            continue;
+          }
 
           if (req.Length > 0)
           {

@@ -981,9 +981,12 @@ namespace ZaltaVex.Licensing.v3  {
 				string oar = activateLimit.License.Limits.FindType(typeof (OrLimit), true) == null ? LicenseLog.Format("M_Or") : LicenseLog.Format("M_And");
 				Limit[] limits = activateLimit.Limits.GetLimits();
 				for (int i = 0; i < limits.Length; i++) {
-					// This cast assumes every child limit implements IExtendableLimit, which
-					// CanExtend checks only for at least one of them.
-					IExtendableLimit limit = (IExtendableLimit)limits[i];
+					// CanExtend checks only that at least one child limit implements
+					// IExtendableLimit, so the others are skipped.
+					IExtendableLimit limit = limits[i] as IExtendableLimit;
+					if (limit == null) {
+						continue;
+					}
 					if (what.Length > 0) {
 						what.Append(' ');
 						what.Append(oar);

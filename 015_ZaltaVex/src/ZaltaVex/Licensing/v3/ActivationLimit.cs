@@ -831,13 +831,14 @@ internal class ActivationLimit : SuperFormLimit, IServerLimit {
 		
 		StringBuilder sb = new StringBuilder();
 		string activationNeeded = null;
-		if (!limit.CanExtendActivation(context)) sb.Append(ResourceStrings.GetString("UI_AboutActivationImmediately", context.SupportInfo.ApplicationName));
+		if (limit == null || !limit.CanExtendActivation(context)) sb.Append(ResourceStrings.GetString("UI_AboutActivationImmediately", context.SupportInfo.ApplicationName));
 		else {
 			activationNeeded = ResourceStrings.GetString("UI_AboutActivationToActivate", context.SupportInfo.ApplicationName);
 			// The separator is "or" when the license has no OrLimit and "and" when it has one.
 			String sep = limit.License.Limits.FindLimit(typeof(OrLimit), true) == null ? ResourceStrings.GetString("M_Or") : ResourceStrings.GetString("M_And");
 			foreach (Limit item in limit._limitCollection.ToKeyArray()) {
-				IExtendableLimit extendable = (IExtendableLimit)item;
+				IExtendableLimit extendable = item as IExtendableLimit;
+				if (extendable == null) continue;
 				if (sb.Length > 0) {
 					sb.Append(' ');
 					sb.Append(sep);

@@ -924,14 +924,18 @@ namespace ZaltaVex.Licensing.v3 {
       StringBuilder sb = new StringBuilder();
       string extAct = null;
 
-      if (!limit.HasExtendableChildLimits(context)) {
+      if (limit == null || !limit.HasExtendableChildLimits(context)) {
         sb.Append(Messages.GetMessage("UI_AboutActivationImmediately", context.Settings.ProductName));
       }
       else {
         extAct = Messages.GetMessage("UI_AboutActivationToActivate", context.Settings.ProductName);
         // The joining word is M_Or when the license contains no OrLimit, otherwise M_And.
         string _and = limit.License.Limits.Find(typeof(OrLimit), true) == null ? Messages.GetMessage("M_Or") : Messages.GetMessage("M_And");
-        foreach (IExtendableLimit extendable in limit.Limits.FindAll()) {
+        foreach (object child in limit.Limits.FindAll()) {
+          IExtendableLimit extendable = child as IExtendableLimit;
+          if (extendable == null) {
+            continue;
+          }
           if (sb.Length > 0) {
             sb.Append(' ');
             sb.Append(_and);

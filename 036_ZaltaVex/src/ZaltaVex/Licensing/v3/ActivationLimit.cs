@@ -1115,7 +1115,7 @@ namespace ZaltaVex.Licensing.v3
 			
 			StringBuilder desc = new StringBuilder();
 			string actProfString = null;
-			if (!topAct.AllowsExtension(context))
+			if (topAct == null || !topAct.AllowsExtension(context))
 				desc.Append(LocalizedStrings.GetString("UI_AboutActivationImmediately",
 				                                       context.FormSettings._productName));
 			else
@@ -1131,8 +1131,11 @@ namespace ZaltaVex.Licensing.v3
 				else
 					andor = LocalizedStrings.GetString("M_And");
 				
-				foreach (IExtendableLimit l in topAct.Limits.GetAllLimits())
+				foreach (object child in topAct.Limits.GetAllLimits())
 				{
+					IExtendableLimit l = child as IExtendableLimit;
+					if (l == null)
+						continue;
 					if (desc.Length > 0)
 					{
 						desc.Append(' ');

@@ -977,8 +977,11 @@ namespace ZaltaVex.Licensing.v3
 				requiredMsg = ResourceStrings.JustGetString("UI_AboutActivationToActivate", context.ConfigurationSource.ProductName);
 				string connstr = limit.License.Limits.FindFirst(typeof(OrLimit), true) == null ? ResourceStrings.JustGetString("M_Or") : ResourceStrings.JustGetString("M_And");
 				
-				foreach (IExtendableLimit extendable in limit.Limits.GetTopLevel())
+				foreach (object child in limit.Limits.GetTopLevel())
 				{
+					IExtendableLimit extendable = child as IExtendableLimit;
+					if (extendable == null)
+						continue;
 					if (props.Length > 0)
 					{
 						props.Append(' ');

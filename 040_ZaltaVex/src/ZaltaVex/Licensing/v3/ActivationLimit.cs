@@ -1246,7 +1246,7 @@ namespace ZaltaVex.Licensing.v3
 
 			StringBuilder extList = new StringBuilder();
 			string activeText = null;
-			if (!limit.CanDelayActivation(context))
+			if (limit == null || !limit.CanDelayActivation(context))
 				extList.Append(SR.GetString("UI_AboutActivationImmediately", context.SupportInfo.Product));
 			else
 			{

@@ -1115,7 +1115,7 @@ namespace ZaltaVex.Licensing.v3
 
 			StringBuilder actSum = new StringBuilder();
 			string storeContact = null;
-			if (!limit.CheckExtendableLimits(context))
+			if (limit == null || !limit.CheckExtendableLimits(context))
 			{
 				actSum.Append(ResourceStrings.ಀ("UI_AboutActivationImmediately", context.ServerSettings.ಇ));
 			}
@@ -1129,7 +1129,9 @@ namespace ZaltaVex.Licensing.v3
 
 				for(int cx = 0; cx < reqLimits.Length;cx++)
 				{
-					IExtendableLimit reqLimit = (IExtendableLimit)reqLimits[cx];
+					IExtendableLimit reqLimit = reqLimits[cx] as IExtendableLimit;
+					if (reqLimit == null)
+						continue;
 					if (actSum.Length > 0)
 					{
 						actSum.Append(' ');

@@ -1087,9 +1087,8 @@ namespace ZaltaVex.Licensing.v3
 
             StringBuilder contStr = new StringBuilder();
 
-            // The limit is used here without the null check above, so a null limit fails at this
-            // line.
-            if (!limit.RequiresActivation(context))
+            // A null limit, which the code above tolerates, needs no activation first.
+            if (limit == null || !limit.RequiresActivation(context))
                 contStr.Append(ResourceStrings.GetString("UI_AboutActivationImmediately", context.Provider.Product));
             else
             {
@@ -1102,9 +1101,10 @@ namespace ZaltaVex.Licensing.v3
                 Limit[] lims = limit.Limits.FlattenArray();
                 for (int i = 0; i < lims.Length; i++)
                 {
-                    // Every flattened child is cast to IExtendableLimit. A child that does not
-                    // implement it throws here.
-                    IExtendableLimit lim = (IExtendableLimit)lims[i];
+                    // A flattened child that does not implement IExtendableLimit is skipped.
+                    IExtendableLimit lim = lims[i] as IExtendableLimit;
+                    if (lim == null)
+                        continue;
                     if (contStr.Length > 0) { contStr.Append(' '); contStr.Append(conj); contStr.Append(' '); }
                     contStr.Append(lim.GetRequirementText(context));
                 }
