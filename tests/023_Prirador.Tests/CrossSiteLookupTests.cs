@@ -80,6 +80,25 @@ namespace Prirador.SharePoint.Cross_SiteLookupSelector.Tests
             Assert.Contains("DispForm.aspx?ID=2\">Paris", html);
         }
 
+        /// <summary>The value the user picked comes back with the form's postback and is what the control saves.</summary>
+        [Fact]
+        public void SelectorKeepsThePostedChoice()
+        {
+            var field = Start();
+            var selector = new Prirador.SharePoint.Cross_SiteLookupSelector.FieldTypeCode.Selector { Field = field };
+            var hidden = new HiddenField { Value = "City::2#;Paris" }; // as posted back
+            var type = typeof(Prirador.SharePoint.Cross_SiteLookupSelector.FieldTypeCode.Selector);
+            type.GetField("hfValues", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(selector, hidden);
+            type.GetField("SelectList", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(selector, new System.Web.UI.HtmlControls.HtmlSelect());
+            type.GetField("imgLoader", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(selector, new Image());
+            var page = new Page();
+            typeof(Page).GetField("isPostBack", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(page, true);
+            page.Controls.Add(selector);
+            type.GetMethod("OnLoad", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(selector, new object[] { EventArgs.Empty });
+            var value = (SPFieldLookupValue)type.GetMethod("GetValue", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(selector, null);
+            Assert.Equal(2, value.LookupId);
+        }
+
         /// <summary>The host's item form of a list with a multi-value column: its control loads SelectorMulti.ascx (unlicensed, it then shows the notice).</summary>
         [Fact]
         public void ItemFormLoadsTheMultiValueColumnsControl()

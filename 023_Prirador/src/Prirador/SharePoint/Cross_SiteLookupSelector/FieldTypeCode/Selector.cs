@@ -33,8 +33,11 @@ namespace Prirador.SharePoint.Cross_SiteLookupSelector.FieldTypeCode
         {
             base.OnLoad(e);
             // The hidden field holds "Title::id#;text". The client script fills in the part after
-            // "::"; on load only the title prefix is set, which reads as no selection.
-            hfValues.Value = Field.Title + @"::";
+            // "::"; on first load only the title prefix is set, which reads as no selection.
+            if (!Page.IsPostBack)
+            {
+                hfValues.Value = Field.Title + @"::";
+            }
             SelectList.Attributes.Add("title", Field.Title);
             // The "prirador" attribute marks this select so the client script can find it.
             SelectList.Attributes.Add("prirador", "selector");

@@ -21,7 +21,10 @@ namespace Prirador.CrossSiteLookup.ControlTemplates.CrossSiteLookup
             base.OnLoad(e);
             // The hidden field starts as "Title::". Client script appends "id#;text" after it, and
             // GetValue parses that format back.
-            this.hfValues.Value = Field.Title + "::";
+            if (!Page.IsPostBack)
+            {
+                this.hfValues.Value = Field.Title + "::";
+            }
             this.ddlx.Attributes.Add("title", Field.Title);
             this.ddlx.Attributes.Add("prirador", "selector");
             this.imgLoader.Attributes.Add("title", Field.Title);
