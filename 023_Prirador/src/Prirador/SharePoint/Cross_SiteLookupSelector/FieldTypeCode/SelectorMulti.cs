@@ -28,7 +28,10 @@ namespace Prirador.SharePoint.Cross_SiteLookupSelector.FieldTypeCode
             base.OnLoad(e);
             btnAdd.Attributes.Add("vclBtnAdd", base.Field.Title);
             btnRemove.Attributes.Add("vclBtnRemove", base.Field.Title);
-            hfValues.Value = base.Field.Title + "::";
+            if (string.IsNullOrEmpty(hfValues.Value))
+            {
+                hfValues.Value = base.Field.Title + "::";
+            }
             lbFrom.Attributes.Add("title", base.Field.Title);
             lbFrom.Attributes.Add("prirador", "multiselector");
             lbTo.Attributes.Add("vcltarget", base.Field.Title);
@@ -48,7 +51,7 @@ namespace Prirador.SharePoint.Cross_SiteLookupSelector.FieldTypeCode
                 for (int index = 1; index < valsrray.Length; index++)
                 {
                     string[] valsrrayMini = valsrray[index].Split(new string[] { "#;" }, StringSplitOptions.RemoveEmptyEntries);
-                    arrayValues.Add(new SPFieldLookupValue(int.Parse(valsrrayMini[0]), valsrrayMini[1]));
+                    arrayValues.Add(new SPFieldLookupValue(int.Parse(valsrrayMini[0]), valsrrayMini.Length > 1 ? valsrrayMini[1] : string.Empty));
                 }
             }
 

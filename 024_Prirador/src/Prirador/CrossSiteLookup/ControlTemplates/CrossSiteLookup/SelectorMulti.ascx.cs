@@ -24,7 +24,10 @@ namespace Prirador.CrossSiteLookup.ControlTemplates.CrossSiteLookup
             this.btnRemove.Attributes.Add("vclBtnRemove", Field.Title);
             // The hidden field starts as "Title::". Each chosen item is appended as "::id#;text",
             // for example "Tags::3#;A::7#;B".
-            this.hfValues.Value = Field.Title + "::";
+            if (string.IsNullOrEmpty(this.hfValues.Value))
+            {
+                this.hfValues.Value = Field.Title + "::";
+            }
             this.lbFrom.Attributes.Add("title", Field.Title);
 
             this.lbFrom.Attributes.Add("prirador", "multiselector");
