@@ -104,11 +104,12 @@ namespace Prirador.SharePoint.Cross_SiteLookupSelector
             {
                 if (AllowMultipleValues)
                 {
-                    singleValue = ((SPFieldLookupValueCollection)value)[0];
+                    SPFieldLookupValueCollection values = value as SPFieldLookupValueCollection ?? new SPFieldLookupValueCollection(value + "");
+                    singleValue = values[0];
                 }
                 else
                 {
-                    singleValue = (SPFieldLookupValue)value;
+                    singleValue = !string.IsNullOrEmpty(value as string) ? new SPFieldLookupValue((string)value) : (SPFieldLookupValue)value;
                 }
             }
             catch { }
@@ -135,7 +136,7 @@ namespace Prirador.SharePoint.Cross_SiteLookupSelector
         public override void Update()
         {            
             string[] additionalFields = showAdditionalFields.Split(new char[1] { '#' }, StringSplitOptions.RemoveEmptyEntries);
-            if (additionalFields.Length > 0)
+            if (additionalFields.Length > 0 && base.ParentList != null)
             {
                 using (SPSite site = new SPSite(base.ParentList.ParentWeb.Site.ID))
                 {
@@ -166,6 +167,7 @@ namespace Prirador.SharePoint.Cross_SiteLookupSelector
                                     setFieldAttributeValueMethodInfo = DerivedType.GetMethod("SetFieldBoolValue", BindingFlags.NonPublic | BindingFlags.Instance);
                                     setFieldAttributeValueMethodInfo.Invoke(addedField, new object[] { "Mult", mult });
                                     addedField.AllowMultipleValues = mult;
+                                    addedField.Update();
                                 }
                             }
                             catch (System.Exception e)
