@@ -265,8 +265,8 @@ namespace Prirador.SharePoint.Cross_SiteLookupSelector
 
         private string GetComposedUrl(SPList list, int id)
         {
-            // Produces an absolute link such as site URL + "/Lists/X/DispForm.aspx?ID=7".
-            return SPUtility.ConcatUrls(list.ParentWeb.Site.Url, list.DefaultDisplayFormUrl + "?ID=" + id);
+            // Produces an absolute link from the server root and the server-relative form URL, such as "http://server/sites/a/Lists/X/DispForm.aspx?ID=7".
+            return list.ParentWeb.Site.MakeFullUrl(list.DefaultDisplayFormUrl + "?ID=" + id);
         }
     }
 }
