@@ -241,7 +241,7 @@ namespace Prirador.SharePoint.Cross_SiteLookupSelector
 		/// <param name="e"></param>
 		void ddlTriggerColumnGroup_SelectedIndexChanged(object sender, EventArgs e)
 		{
-			var triggeringColumns = SPContext.Current.Web.AvailableFields.Cast<SPField>().Where(f => f.Group.Equals(ddlTriggerColumnGroup.SelectedItem.Text));
+			var triggeringColumns = SPContext.Current.Web.AvailableFields.Cast<SPField>().Where(f => ddlTriggerColumnGroup.SelectedItem.Text.Equals(f.Group));
 			ddlTrigger.DataSource = triggeringColumns;
 			ddlTrigger.DataTextField = "Title";
 			ddlTrigger.DataValueField = "InternalName";
@@ -343,6 +343,11 @@ namespace Prirador.SharePoint.Cross_SiteLookupSelector
 			SetError(false);
 
 			Guid selectedWebId = ParseWebId(tbxSiteUrl.Text);
+			if (selectedWebId == Guid.Empty)
+			{
+				SetError(true, tbxSiteUrl.Text);
+				return;
+			}
 			tbxSiteUrl.Text = GetWebUrl(selectedWebId);
             SelectedWebId = selectedWebId;
 
@@ -892,9 +897,16 @@ namespace Prirador.SharePoint.Cross_SiteLookupSelector
 				url = url.Replace(SPContext.Current.Site.Url, "");
             }
 
-			using (SPWeb web = SPContext.Current.Site.OpenWeb(url, false))
+			try
 			{
-				webId = web.ID;
+				using (SPWeb web = SPContext.Current.Site.OpenWeb(url, false))
+				{
+					webId = web.ID;
+				}
+			}
+			catch (Exception ex)
+			{
+				ErrorLogger.WriteException(ex);
 			}
 			return webId;
 		}
@@ -1009,7 +1021,7 @@ namespace Prirador.SharePoint.Cross_SiteLookupSelector
 			String groupName;
 
 			//triggering column
-			if (SelectedField != null)
+			if (SelectedField != null && !String.IsNullOrEmpty(SelectedField.parentColumnInternalName))
 				groupName = SelectedField.parentColumnInternalName;
 			else
 				groupName = availableColumnGroups.ToList()[0].InternalName;
@@ -1018,7 +1030,7 @@ namespace Prirador.SharePoint.Cross_SiteLookupSelector
 
 			CalendarUtils.SelectItem(ddlTriggerColumnGroup, spField.Group, TextValueEnum.Text);
 
-			var triggeringColumns = SPContext.Current.Web.AvailableFields.Cast<SPField>().Where(f => f.Group.Equals(ddlTriggerColumnGroup.SelectedItem.Text));
+			var triggeringColumns = SPContext.Current.Web.AvailableFields.Cast<SPField>().Where(f => ddlTriggerColumnGroup.SelectedItem.Text.Equals(f.Group));
 			ddlTrigger.DataSource = triggeringColumns;
 			ddlTrigger.DataTextField = "Title";
 			ddlTrigger.DataValueField = "InternalName";
