@@ -64,6 +64,26 @@ namespace Prirador.SharePoint.Cross_SiteLookupSelector.Tests
             Assert.True(text.IndexOf(">Paris<") < text.IndexOf(">Rome<"));
         }
 
+        /// <summary>A dependent column filtered by a view of the lookup list: the parent's value picks the options.</summary>
+        [Fact]
+        public void DependentServiceFiltersTheOptionsOfAListView()
+        {
+            var field = Start();
+            var cities = SPContext.Current.Site.OpenWeb(field.LookupWebId).Lists[new Guid(field.LookupList)];
+            field.enableRelationship = "True";
+            field.parentColumnInternalName = "Title";
+            field.filterColumn = "Title";
+            field.feType = "ListView";
+            field.feListView = cities.DefaultView.ID.ToString();
+            var output = new StringWriter();
+            HttpContext.Current = new HttpContext(new HttpRequest("", "http://127.0.0.1:8080/_layouts/Prirador.Cross-SiteLookupSelector/SelectorUtilityService.aspx",
+                "ListId=" + field.ParentList.ID + "&FieldName=City&ParentFieldValue=2.,Paris"), new HttpResponse(output));
+            new SelectorUtilityService().ProcessRequest(HttpContext.Current);
+            HttpContext.Current.Response.Flush();
+            Assert.Contains(">Paris<", output.ToString());
+            Assert.DoesNotContain(">Rome<", output.ToString());
+        }
+
         [Fact]
         public void FieldControlShowsLinksToTheLookedUpItems()
         {

@@ -348,7 +348,8 @@ namespace Prirador.SharePoint.Cross_SiteLookupSelector
                                     string viewCamlWhere = camlQuery.Query.Replace(System.Environment.NewLine,"");
                                     string filterCamlWhere = CalendarUtils.MatchBetween(viewCamlWhere, "<Where>", "</Where>").FirstOrDefault();
 
-                                    string mainquery = string.Format(@"<Where><And>{0}{1}</And></Where>",viewCamlWhere,cQuery.Query);
+                                    string mainquery = string.IsNullOrEmpty(GroupWhereBy) ? "<Where>" + filterCamlWhere + "</Where>" : string.Format(@"<Where><And>{0}{1}</And></Where>", filterCamlWhere, GroupWhereBy);
+                                    mainquery += string.IsNullOrEmpty(GroupOrderBy) ? "" : "<OrderBy>" + GroupOrderBy + "</OrderBy>";
                                     camlQuery.Query = mainquery;
                                     _items = LookupList.GetItems(camlQuery);
                                 }
@@ -357,7 +358,7 @@ namespace Prirador.SharePoint.Cross_SiteLookupSelector
                             {
                                 // Both the filter and the custom CAML lose their Where tags and
                                 // are joined under one And, so an item must satisfy both.
-                                string viewcamlQuery = @"<Where><And>" + camlQuery.Query.Replace("<Where>", "").Replace("</Where>", "") + "{0}</And></Where>";
+                                string viewcamlQuery = @"<Where><And>" + camlQuery.Query.Replace("<Where>", "").Replace("</Where>", "").Replace("{", "{{").Replace("}", "}}") + "{0}</And></Where>";
                                 string feCAML = field.feCAML.Replace("<Where>", "").Replace("</Where>", "");
                                 viewcamlQuery = string.Format(viewcamlQuery, feCAML);
                                 camlQuery.Query = viewcamlQuery;

@@ -377,7 +377,7 @@ namespace Prirador.CrossSiteLookup.Layouts.CrossSiteLookup
                                 // condition, so the parent filter and custom filter are joined
                                 // under And.
                                 var where = "<Where><And>"
-                                    + query.Query.Replace("<Where>", "").Replace("</Where>", "")
+                                    + query.Query.Replace("<Where>", "").Replace("</Where>", "").Replace("{", "{{").Replace("}", "}}")
                                     + "{0}</And></Where>";
                                 var q2 = field.feCAML.Replace("<Where>", "").Replace("</Where>", "");
 
