@@ -504,12 +504,12 @@ function onSmallColorDDChange(idDD, idTxt, idDiv) {
 
         /// <summary>
         /// Returns null for anonymous users, for users without ViewListItems, or when the web
-        /// cannot be read. The collection comes from a web that is disposed when the using block
-        /// ends.
+        /// cannot be read.
         /// </summary>
         internal static SPListCollection GetWebListsById(Guid webId)
         {
             SPListCollection lc = null;
+            bool canView = false;
             if (SPContext.Current.Web.CurrentUser != null)
                 SPSecurity.RunWithElevatedPrivileges(delegate()
                 {
@@ -518,12 +518,14 @@ function onSmallColorDDChange(idDD, idTxt, idDiv) {
                         try
                         {
                             if (w.DoesUserHavePermissions(SPContext.Current.Web.CurrentUser.LoginName, SPBasePermissions.ViewListItems))
-                                lc = w.Lists;
+                                canView = true;
                         }
                         catch
                         {
                         }
                 });
+            if (canView)
+                lc = SPContext.Current.Site.AllWebs[webId].Lists;
 
             return lc;
         }

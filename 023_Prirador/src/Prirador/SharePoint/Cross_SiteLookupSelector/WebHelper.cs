@@ -587,6 +587,7 @@ function onSmallColorDDChange(idDD, idTxt, idDiv) {
         internal static SPListCollection WebLists(Guid webId)
         {
             SPListCollection coll = null;
+            bool canView = false;
             // Returns null for anonymous users, for users without view rights, or when opening or
             // checking the web throws.
             if (SPContext.Current.Web.CurrentUser != null)
@@ -599,12 +600,14 @@ function onSmallColorDDChange(idDD, idTxt, idDiv) {
                             try
                             {
                                 if (childWeb.DoesUserHavePermissions(SPContext.Current.Web.CurrentUser.LoginName, SPBasePermissions.ViewListItems))
-                                    coll = childWeb.Lists;
+                                    canView = true;
                             }
                             catch { }
                         }
                     }
                 });
+            if (canView)
+                coll = SPContext.Current.Site.AllWebs[webId].Lists;
             return coll;
         }
         #endregion
