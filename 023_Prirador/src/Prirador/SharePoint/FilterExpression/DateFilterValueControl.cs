@@ -99,10 +99,10 @@ namespace Prirador.SharePoint.FilterExpression
 		{
 			EnsureChildControls();
 
-			// With no stored value it defaults to today. Otherwise the date comes from node.Value,
-			// not from the value already stored, and node.Value must hold a DateTime or the cast
-			// throws.
-			if (Value == null)
+			// With neither a date in node.Value nor a stored value it defaults to today. Otherwise
+			// the date comes from node.Value when it holds a DateTime, else from the value already
+			// stored.
+			if (!(node.Value is DateTime) && Value == null)
 			{
 				_dtControl.SelectedDate = DateTime.Today;
 				displayLabel.Text = GetDateAsString(DateTime.Today);
@@ -110,11 +110,12 @@ namespace Prirador.SharePoint.FilterExpression
 			}
 			else
 			{
-				Value = (DateTime)node.Value;
+				DateTime date = node.Value is DateTime ? (DateTime)node.Value : (DateTime)Value;
+				Value = date;
 
 				// Reset the DateTimeControl's value
 				_dtControl.ClearSelection();
-				_dtControl.SelectedDate = (DateTime)node.Value;
+				_dtControl.SelectedDate = date;
 				displayLabel.Text = GetValueAsString();
 			}
 		}
