@@ -110,8 +110,9 @@ namespace Prirador.SharePoint.FilterExpression
       {
          EnsureChildControls();
 
-         // The first bind defaults to the current date; later binds take the date from the node.
-         if (Value == null)
+         // With no date on the node or in ViewState the current date is used; otherwise the node's
+         // date is taken, or the date already held when the node has none.
+         if (Value == null && node.Value == null)
          {
             dtControl.SelectedDate = DateTime.Now;
             lblText.Text = getStringFromValue(DateTime.Now);
@@ -119,9 +120,9 @@ namespace Prirador.SharePoint.FilterExpression
          }
          else
          {
-            Value = (DateTime)node.Value;
+            Value = (DateTime)(node.Value ?? Value);
             dtControl.ClearSelection();
-            dtControl.SelectedDate = (DateTime)node.Value;
+            dtControl.SelectedDate = (DateTime)Value;
             lblText.Text = getStringFromValue();
          }
 
