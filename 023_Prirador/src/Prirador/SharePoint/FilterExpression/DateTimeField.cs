@@ -104,7 +104,7 @@ namespace Prirador.SharePoint.FilterExpression
             EnsureChildControls();
 
             // With no stored value, the field defaults to today at midnight.
-            if (Value == null)
+            if (node.Value == null)
             {
                 dtControl.SelectedDate = DateTime.Today;
 
