@@ -11,7 +11,7 @@ namespace Prirador.SharePoint.FilterExpression
 
         static FilterExpression()
         {
-            _providers = new FilterExpressionProviderCollection();
+            _providers = null;
         }
 
         public static FilterExpressionProvider Provider
@@ -56,7 +56,7 @@ namespace Prirador.SharePoint.FilterExpression
                         FilterExpressionProviderCollection mp = new FilterExpressionProviderCollection();
                         if (baseConfig != null)
                         {
-                            foreach (FilterExpressionProvider p in baseConfig.Providers)
+                            foreach (FilterExpressionProvider p in baseConfig.ProviderCollection)
                             {
                                 mp.Add(p);
                             }
