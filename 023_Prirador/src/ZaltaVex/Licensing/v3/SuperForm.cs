@@ -980,13 +980,13 @@ namespace ZaltaVex.Licensing.v3
 				{
 					return (DialogResult)form.Invoke(new MethodInvokerForm(form.ShowDialog));
 				}
-				else if (InvokeRequired && form.IsHandleCreated)
+				else if (InvokeRequired && !form.IsHandleCreated)
 				{
 					return (DialogResult)Invoke(new ShowDialogWithEffectsDelegate(ShowDialogWithEffects), form);
 				}
 				else
 				{
-					return form.ShowDialog(this);
+					return form.ShowDialog(InvokeRequired ? null : this);
 				}
 			
 			if (InvokeRequired && !form.IsHandleCreated)
