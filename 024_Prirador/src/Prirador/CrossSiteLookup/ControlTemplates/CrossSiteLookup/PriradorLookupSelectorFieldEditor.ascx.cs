@@ -226,7 +226,7 @@ namespace Prirador.CrossSiteLookup.ControlTemplates.CrossSiteLookup
         }
         private void ddlTriggerColumnGroup_SelectedIndexChanged(object sender, EventArgs e)
         {
-            var filteretFields = SPContext.Current.Web.AvailableFields.Cast<SPField>().Where(x => x.Group.Equals(ddlTriggerColumnGroup.SelectedItem.Text));
+            var filteretFields = SPContext.Current.Web.AvailableFields.Cast<SPField>().Where(x => ddlTriggerColumnGroup.SelectedItem.Text.Equals(x.Group));
             ddlTrigger.DataSource = filteretFields;
             ddlTrigger.DataTextField = "Title";
             ddlTrigger.DataValueField = "InternalName";
@@ -343,7 +343,17 @@ namespace Prirador.CrossSiteLookup.ControlTemplates.CrossSiteLookup
                 return;
             }
             ShowError(false, null);
-            Guid siteId = GetWebId(tbxSiteUrl.Text);
+            Guid siteId;
+            try
+            {
+                siteId = GetWebId(tbxSiteUrl.Text);
+            }
+            catch (Exception ex)
+            {
+                LogHelper.WriteToLog(ex);
+                ShowError(true, tbxSiteUrl.Text);
+                return;
+            }
             tbxSiteUrl.Text = GetWebUrlById(siteId);
             SelectedWebId = siteId;
             using (SPSite selectedSite = new SPSite(CurrentSiteId))
@@ -871,10 +881,10 @@ namespace Prirador.CrossSiteLookup.ControlTemplates.CrossSiteLookup
             ddlTriggerColumnGroup.DataTextField = "Group";
             ddlTriggerColumnGroup.DataValueField = "InternalName";
             ddlTriggerColumnGroup.DataBind();
-            var triggerInternalName = fldPriradorLookupSelector != null ? fldPriradorLookupSelector.parentColumnInternalName : groups.ToList()[0].InternalName;
+            var triggerInternalName = fldPriradorLookupSelector != null && !string.IsNullOrEmpty(fldPriradorLookupSelector.parentColumnInternalName) ? fldPriradorLookupSelector.parentColumnInternalName : groups.ToList()[0].InternalName;
             var parentTrigger = SPContext.Current.Web.AvailableFields.Cast<SPField>().First(x => x.InternalName.Equals(triggerInternalName));
             WebHelper.SelectListControlItem(ddlTriggerColumnGroup, parentTrigger.Group, TextValueEnum.Text);
-            var filteretFields = SPContext.Current.Web.AvailableFields.Cast<SPField>().Where(x => x.Group.Equals(ddlTriggerColumnGroup.SelectedItem.Text));
+            var filteretFields = SPContext.Current.Web.AvailableFields.Cast<SPField>().Where(x => ddlTriggerColumnGroup.SelectedItem.Text.Equals(x.Group));
             ddlTrigger.DataSource = filteretFields;
             ddlTrigger.DataTextField = "Title";
             ddlTrigger.DataValueField = "InternalName";
