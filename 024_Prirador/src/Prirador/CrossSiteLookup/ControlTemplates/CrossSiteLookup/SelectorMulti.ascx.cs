@@ -56,7 +56,7 @@ namespace Prirador.CrossSiteLookup.ControlTemplates.CrossSiteLookup
             {
                 for (int i = 1; i < index.Length; i++)
                 {
-                    var res = index[i].Split(new string[] { "#;" }, StringSplitOptions.RemoveEmptyEntries);
+                    var res = index[i].Split(new string[] { "#;" }, StringSplitOptions.None);
                     lookupCollection.Add(new SPFieldLookupValue(int.Parse(res[0]), res[1]));
                 }
             }
