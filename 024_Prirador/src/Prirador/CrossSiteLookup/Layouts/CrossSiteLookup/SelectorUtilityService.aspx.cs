@@ -259,9 +259,8 @@ namespace Prirador.CrossSiteLookup.Layouts.CrossSiteLookup
 
                     var text = string.Join(", ", fvalues.ToArray());
                     // The first non-null shown value becomes data-orig; an item with all shown
-                    // fields null makes First throw, which is caught and logged, ending the loop
-                    // with the items gathered so far.
-                    var firstValue = fvalues.First();
+                    // fields null gets no data-orig value.
+                    var firstValue = fvalues.FirstOrDefault();
 
                     var ls = new ListItem(text, item.ID.ToString());
                     ls.Attributes.Add("data-orig", firstValue);
@@ -362,9 +361,11 @@ namespace Prirador.CrossSiteLookup.Layouts.CrossSiteLookup
 
                                 var whereFilters = query.Query.Replace(Environment.NewLine, "");
                                 var parentWhere = WebHelper.GetSubStrings(whereFilters, "<Where>", "</Where>").FirstOrDefault();
-                                // The parent filter and the view's Where are joined under one And;
+                                // The parent filter and the view's Where, if any, are joined under one And;
                                 // the view's OrderBy is extracted but not added to the query.
-                                var newSameType = string.Format("<Where><And>{0}{1}</And></Where>",
+                                var newSameType = string.IsNullOrEmpty(viewWhere)
+                                    ? "<Where>" + parentWhere + "</Where>"
+                                    : string.Format("<Where><And>{0}{1}</And></Where>",
                                     parentWhere,
                                     viewWhere
                                     );
