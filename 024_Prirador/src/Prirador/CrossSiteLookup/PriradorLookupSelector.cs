@@ -143,9 +143,9 @@ namespace Prirador.CrossSiteLookup
             try
             {
                 if (AllowMultipleValues)
-                    lookup = (value as SPFieldLookupValueCollection)[0];
+                    lookup = (value as SPFieldLookupValueCollection ?? new SPFieldLookupValueCollection(value + ""))[0];
                 else
-                    lookup = value as SPFieldLookupValue;
+                    lookup = !string.IsNullOrEmpty(value as string) ? new SPFieldLookupValue((string)value) : value as SPFieldLookupValue;
             }
             catch
             {
@@ -177,7 +177,7 @@ namespace Prirador.CrossSiteLookup
         {
             string[] fields = this.showAdditionalFields.Split(new char[] { '#' }, StringSplitOptions.RemoveEmptyEntries); //get form fields
 
-            if (fields.Length > 0)
+            if (fields.Length > 0 && ParentList != null)
             {
                 using (var currentSite = new SPSite(ParentList.ParentWeb.Site.ID)) //for cross collection lookups
                 {
@@ -219,6 +219,7 @@ namespace Prirador.CrossSiteLookup
 
                                     setFieldAttrValueMi.Invoke(fld, new object[] { "Mult", allowMultipleValues });
                                     fld.AllowMultipleValues = allowMultipleValues;
+                                    fld.Update();//target list
                                 }
                             }
                             catch (Exception e)
