@@ -89,6 +89,8 @@ namespace Prirador.CustomMask
             // Event firing is off while checking so nothing done here raises these receivers
             // again; it is turned back on afterwards.
             EventFiringEnabled = false;
+            try
+            {
             SPSecurity.RunWithElevatedPrivileges(delegate ()
             {
                 using (SPSite currentSite = new SPSite(siteId))
@@ -158,7 +160,11 @@ namespace Prirador.CustomMask
                     }
                 }
             });
-            EventFiringEnabled = true;
+            }
+            finally
+            {
+                EventFiringEnabled = true;
+            }
         }
 
         /// <summary>
@@ -186,8 +192,9 @@ namespace Prirador.CustomMask
 
                     case "URL":
                         // URL values come as "address, description"; only the address is compared.
-                        // A value without a comma makes Substring throw.
-                        fieldValue = fieldValue.Substring(0, fieldValue.IndexOf(','));
+                        // A value without a comma is compared whole.
+                        if (fieldValue.IndexOf(',') >= 0)
+                            fieldValue = fieldValue.Substring(0, fieldValue.IndexOf(','));
                         break;
                 }
                 SPQuery query = new SPQuery();
