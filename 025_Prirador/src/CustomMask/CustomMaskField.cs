@@ -152,31 +152,32 @@ namespace Prirador.CustomMask
             }
             else
                 stCntrl.SaveFieldSetting(Title, InternalName, false, Scope.List, Type);
-            // This needs a request context with a list. SPContext.Current.ListId must resolve in
-            // the current web.
-            SPWeb web = SPContext.Current.Web;
-            SPList list = web.Lists[SPContext.Current.ListId];
-            Assembly assFromMethod = Assembly.GetExecutingAssembly();
-            string strongName = assFromMethod.FullName;
-            string className = typeof(ExistingFieldEventReceiver).FullName;
-
-            AddListEventReceiver(list, SPEventReceiverType.ItemAdding, strongName, className);
-            AddListEventReceiver(list, SPEventReceiverType.ItemUpdating, strongName, className);
-            // Sequence numbers 100, 200, … are given in collection order to this assembly's
-            // receivers on the list, so they run in a fixed relative order.
-            int seqNo = 100;
-            for (int receiverIndex = 0; receiverIndex < list.EventReceivers.Count; receiverIndex++)
+            // List event receivers are registered only when the field belongs to a list.
+            SPList list = ParentList;
+            if (list != null)
             {
-                SPEventReceiverDefinition spEventReceiverDefinition = list.EventReceivers[receiverIndex];
+                Assembly assFromMethod = Assembly.GetExecutingAssembly();
+                string strongName = assFromMethod.FullName;
+                string className = typeof(ExistingFieldEventReceiver).FullName;
 
-                if (spEventReceiverDefinition.Class == className)
+                AddListEventReceiver(list, SPEventReceiverType.ItemAdding, strongName, className);
+                AddListEventReceiver(list, SPEventReceiverType.ItemUpdating, strongName, className);
+                // Sequence numbers 100, 200, … are given in collection order to this assembly's
+                // receivers on the list, so they run in a fixed relative order.
+                int seqNo = 100;
+                for (int receiverIndex = 0; receiverIndex < list.EventReceivers.Count; receiverIndex++)
                 {
-                    spEventReceiverDefinition.SequenceNumber = seqNo;
-                    seqNo += 100;
-                    spEventReceiverDefinition.Update();
+                    SPEventReceiverDefinition spEventReceiverDefinition = list.EventReceivers[receiverIndex];
+
+                    if (spEventReceiverDefinition.Class == className)
+                    {
+                        spEventReceiverDefinition.SequenceNumber = seqNo;
+                        seqNo += 100;
+                        spEventReceiverDefinition.Update();
+                    }
                 }
+                list.Update();
             }
-            list.Update();
 
             WritePropContext();
             base.Update();
@@ -227,7 +228,7 @@ namespace Prirador.CustomMask
             // The control reports client-side errors by appending "#errors:" and text. Any text
             // after the marker rejects the save with CustomErrorMessage. For example,
             // "AB-12#errors:bad" is rejected and "AB-12#errors:" passes.
-            if (value.ToString().Contains("#errors"))
+            if (value != null && value.ToString().Contains("#errors"))
             {
                 string erMessage = value.ToString().Split(new string[] { "#errors:" }, StringSplitOptions.None)[1];
                 if (!String.IsNullOrEmpty(erMessage))
