@@ -199,6 +199,17 @@ namespace Prirador.CustomMask.Tests
         }
 
         [Fact]
+        public void ARenamedColumnGetsTheGeneratedValueUnderItsInternalName()
+        {
+            var web = Start().ParentWeb;
+            var documents = web.Lists[web.Lists.Add("Contracts", "", SPListTemplateType.DocumentLibrary)];
+            MaskField(documents, "Current List").Title = "Contract code";
+            var after = new Hashtable(StringComparer.OrdinalIgnoreCase);
+            Call(new ExistingFieldEventReceiver(), "FilterPatternInListItem", Adding(documents, after));
+            Assert.Equal("<span style=\"color:Black\">INV</span>-<span style=\"color:Black\">0001</span>", after["Code"]);
+        }
+
+        [Fact]
         public void SettingsOkStoresTheTickedColumnAndTheReceiverRefusesADuplicate()
         {
             var list = Start();

@@ -186,8 +186,8 @@ namespace Prirador.CustomMask
                                             sb.AppendFormat("<span style=\"color:{0}\">{1}</span>{2}", System.Drawing.ColorTranslator.ToHtml(color), HttpUtility.HtmlEncode(fieldValue), separator);
                                     }
                                     
-                                    // Keyed by the field's display title, not its internal name.
-                                    properties.AfterProperties[each.Title] = sb.ToString();
+                                    // Keyed by the field's internal name, not its display title.
+                                    properties.AfterProperties[each.InternalName] = sb.ToString();
                                 }
                             }
 
