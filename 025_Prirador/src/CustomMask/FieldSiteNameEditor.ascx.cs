@@ -43,13 +43,16 @@ namespace Prirador.CustomMask
                 {
                     using (SPSite site = new SPSite(siteId))
                     {
-                        // The SPWeb objects from the AllWebs enumeration are never disposed here.
+                        // Each SPWeb object from the AllWebs enumeration is disposed after use.
                         foreach (SPWeb web in site.AllWebs)
                         {
-                            if (!web.Title.Equals(currentSiteTitle))
+                            using (web)
                             {
-                                this.ddlSiteName.Items.Add(
-                                    new ListItem(web.Title, web.Title));
+                                if (!web.Title.Equals(currentSiteTitle))
+                                {
+                                    this.ddlSiteName.Items.Add(
+                                        new ListItem(web.Title, web.Title));
+                                }
                             }
                         }
                     }
