@@ -101,9 +101,10 @@ namespace Prirador.CustomMask
             // not editable.
             maskDescriptor.TextPattern = cbEditable.Checked ? tbxPattern.Text : "";
             maskDescriptor.TextColor = tbxTextColor.Text;
-            // Int32.Parse throws on a blank or non-numeric max length, unlike the TryParse used
-            // for width.
-            maskDescriptor.MaxLength = cbEditable.Checked ? Int32.Parse(tbxMaxLength.Text) : 0;
+            // A blank or non-numeric max length is read as 0, in the same way as the width.
+            int maxLength;
+            int.TryParse(tbxMaxLength.Text, out maxLength);
+            maskDescriptor.MaxLength = cbEditable.Checked ? maxLength : 0;
             maskDescriptor.Editable = cbEditable.Checked;
             if(cbEditable.Checked)
             {
