@@ -12,16 +12,17 @@ namespace Prirador.CustomMask
         /// </summary>
         public const string ConfigListName = "Prirador Custom Identifier Storage list";
         public const string IncrementProperty = "_PriradorIncrementProperty";
+        private static readonly object CounterLock = new object();
         /// <summary>
         /// Increments and returns the counter for the scope key, starting at 1. The read, the
-        /// remove and the write are not locked, so two requests running at once can both get the
-        /// same number.
+        /// remove and the write run under one lock, so requests in this process take turns.
         /// </summary>
         internal static int NextCounterValue(Guid siteId, Guid listId, string customValue, string keyPrefix, string scopeName)
         {
             int retVal = 1;
             SPSecurity.RunWithElevatedPrivileges(() =>
             {
+                lock (CounterLock)
                 using (SPSite site = new SPSite(siteId))
                 {
                     using (SPWeb web = site.RootWeb)
