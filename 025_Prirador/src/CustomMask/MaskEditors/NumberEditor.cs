@@ -128,6 +128,10 @@ namespace Prirador.CustomMask.MaskEditors
                         currentNumber = Extensions.NextCounterValue(siteId, listId, listName, ExistingColumnInternalName, ExistingColumnValue);
                     }
                 }
+                else
+                {
+                    currentNumber = int.Parse(HttpUtility.HtmlDecode(this._lblNumberText.Text));
+                }
             }
             else
             {
