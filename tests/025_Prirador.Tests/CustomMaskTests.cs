@@ -210,6 +210,19 @@ namespace Prirador.CustomMask.Tests
         }
 
         [Fact]
+        public void AnEditedValueKeepsItsTextOnTheNextSave()
+        {
+            var list = Start();
+            var preview = new PreviewControl { ID = "preview", Field = MaskField(list, "[Not use]"), Separator = "[Not use]", Case = "UPPER",
+                PreviewList = new List<MaskDescriptor> { new MaskDescriptor(FieldEditorTypeEnum.Text) { Text = "R&D", TextColor = "#000000" } } };
+            preview.Initialize();
+            var saved = preview.GetValue();
+            // The edit form loads the saved value into the control, which saves it again.
+            Call(preview, "SetValuesFromHtml", saved);
+            Assert.Equal("<span style=\"color:Black\">R&amp;D</span>", preview.GetValue());
+        }
+
+        [Fact]
         public void SettingsOkStoresTheTickedColumnAndTheReceiverRefusesADuplicate()
         {
             var list = Start();

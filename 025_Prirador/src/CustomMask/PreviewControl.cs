@@ -170,7 +170,7 @@ namespace Prirador.CustomMask
             var ctrls = new List<string>();
             while (m.Success)
             {
-                ctrls.Add(m.Groups[1].Value);
+                ctrls.Add(HttpUtility.HtmlDecode(m.Groups[1].Value));
                 m = m.NextMatch();
             }
             // An empty value skips the loop, so the editors keep whatever they already hold.
