@@ -105,6 +105,8 @@ namespace Prirador.CustomMask
                         SPQuery query = new SPQuery();
                         query.Query = string.Format(ListIdQuery, CurrentListId.ToString());
                         items = list.GetItems(query);
+                        // Reading Count loads the items now, while the web is still open.
+                        int loadedCount = items.Count;
                     }
                 }
             });
