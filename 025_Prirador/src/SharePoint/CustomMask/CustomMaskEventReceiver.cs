@@ -39,9 +39,11 @@ namespace Prirador.SharePoint.CustomMask
         /// </summary>
         void CheckSettings(SPItemEventProperties properties)
         {
-            // Event firing is off during the check and back on afterwards; an exception inside
-            // leaves it off.
+            // Event firing is off during the check and back on afterwards, also when an
+            // exception is thrown inside.
             base.EventFiringEnabled = false;
+            try
+            {
             SPSecurity.RunWithElevatedPrivileges(delegate()
             {
                 Guid siteGuid = properties.SiteId;
@@ -117,7 +119,11 @@ namespace Prirador.SharePoint.CustomMask
                 }
             }
             );
-            base.EventFiringEnabled = true;
+            }
+            finally
+            {
+                base.EventFiringEnabled = true;
+            }
         }
 
         /// <summary>
@@ -143,9 +149,9 @@ namespace Prirador.SharePoint.CustomMask
                         break;
                     case "URL":
                         // URL values are "address, description"; only the part before the first
-                        // comma is compared. With no comma, IndexOf returns -1 and Substring
-                        // throws.
-                        checkValue = checkValue.Substring(0, checkValue.IndexOf(','));
+                        // comma is compared. A value without a comma is compared whole.
+                        if (checkValue.IndexOf(',') >= 0)
+                            checkValue = checkValue.Substring(0, checkValue.IndexOf(','));
                         break;
                     default:
                         break;
