@@ -13,6 +13,7 @@ namespace Prirador.SharePoint.CustomMask
     {
         public const string ConfigListName = "Prirador Custom Identifier Storage list";      
         public const string IncrementProperty = "_PriradorIncrementProperty";
+        private static readonly object incrementLock = new object();
 
         public static bool ListExists(this SPWeb web, string listName)
         {
@@ -225,6 +226,7 @@ namespace Prirador.SharePoint.CustomMask
             int incrementValue = 1;
             SPSecurity.RunWithElevatedPrivileges(delegate()
             {
+                lock (incrementLock)
                 using (SPSite elS = new SPSite(siteGuid))
                 using (SPWeb elW = elS.RootWeb)
                 {
