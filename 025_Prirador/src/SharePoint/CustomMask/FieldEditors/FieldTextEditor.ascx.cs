@@ -163,9 +163,12 @@ namespace Prirador.SharePoint.CustomMask.FieldEditors
             md.Text = tbxText.Text;
             md.TextPattern = cbEditable.Checked ? tbxPattern.Text : "";
             md.TextColor = tbxTextColor.Text;
-            // When editable, int.Parse throws on empty or non-numeric input; non-editable parts
+            // When editable, a maximum length that fails to parse is stored as 0; non-editable parts
             // store 0.
-            md.MaxLength = cbEditable.Checked ? int.Parse(tbxMaxLength.Text) : 0;
+            int maxLength = 0;
+            if (cbEditable.Checked)
+                int.TryParse(tbxMaxLength.Text, out maxLength);
+            md.MaxLength = maxLength;
             md.Editable = cbEditable.Checked;
             if (cbEditable.Checked)
             {
