@@ -132,6 +132,11 @@ namespace Prirador.SharePoint.FileCopyMove.AdvancedFilter
         /// </summary>
         internal List<SPListItem> QueryItemsByTerms()
         {
+            if (string.IsNullOrEmpty(_webUrl))
+            {
+                return null;
+            }
+
             using (SPSite site = new SPSite(_webUrl))
             {
                 using (SPWeb web = site.OpenWeb())
