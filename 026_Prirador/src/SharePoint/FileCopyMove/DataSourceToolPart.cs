@@ -423,8 +423,8 @@ namespace Prirador.SharePoint.FileCopyMove
 			// Both taxonomy checks open the source site; they only run when the setting is on,
 			// because && stops at the first false.
 			if (settings.IsEnableTaxonomy && 
-                TaxonomyUtils.HasTaxonomy(this.SourceSiteUrl) &&
-                TaxonomyUtils.CheckExistingMetadataFields(this.SourceSiteUrl, listId))
+                TaxonomyUtils.HasTaxonomy(this.tbxSourceSiteUrl.Text) &&
+                TaxonomyUtils.CheckExistingMetadataFields(this.tbxSourceSiteUrl.Text, listId))
 			{
 				ddlSourceView.Items.Add(new ListItem(ResourceHelper.GetLocalizedString("TaxonomyPicker"), Constants.FeatureGuidD));
 			}
