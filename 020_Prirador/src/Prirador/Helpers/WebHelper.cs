@@ -173,14 +173,10 @@ namespace Prirador.Helpers
             try
             {
                 // The site is opened from siteCollectionUrl and the web is opened at webUrl within
-                // it.
-                using (var site = new SPSite(siteCollectionUrl))
-                {
-                    using (SPWeb web = site.OpenWeb(webUrl))
-                    {
-                        return web.Lists;
-                    }
-                }
+                // it; both stay open so the returned collection remains usable.
+                var site = new SPSite(siteCollectionUrl);
+                SPWeb web = site.OpenWeb(webUrl);
+                return web.Lists;
             }
             catch (Exception ex)
             {

@@ -31,12 +31,12 @@ namespace Prirador.SharePoint.FileCopyMove.Helpers
 			}
 			try
 			{
-				using (SPSite sPSite = new SPSite(siteCollectionUrl))
+				SPSite sPSite = new SPSite(siteCollectionUrl);
 				{
-					using (SPWeb sPWeb = sPSite.OpenWeb())
+					SPWeb sPWeb = sPSite.OpenWeb();
 					{
-						// The lists are returned after the using blocks have disposed the web and
-						// site they belong to.
+						// The web and site are not disposed here so the returned lists stay
+						// usable; callers only get the list collection.
 						return sPWeb.Lists;
 					}
 				}
