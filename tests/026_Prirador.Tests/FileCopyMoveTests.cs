@@ -158,6 +158,24 @@ namespace Prirador.SharePoint.FileCopyMove.Tests
             Assert.True(HostRuntime.Site.RootWeb.Lists["Prirador.SharePoint.FileCopyMove.Settings"].Hidden);
         }
 
+        /// <summary>The tree's item query over a list in library source mode with no view: only the items with attachments.</summary>
+        [Fact]
+        public void LibrarySourceModeListsTheItemsWithAttachments()
+        {
+            var web = Start();
+            var list = web.Lists[web.Lists.Add("Claims", "", SPListTemplateType.GenericList)];
+            foreach (var title in new[] { "Receipt", "Note" })
+            {
+                var item = list.AddItem();
+                item["Title"] = title;
+                item.Update();
+                if (title == "Receipt") item.Attachments.Add("receipt.pdf", new byte[] { 1 });
+            }
+            var tree = new PriradorTreeControl { IsLibrarySourceMode = true };
+            var query = (SPQuery)typeof(PriradorTreeControl).GetMethod("GetSPQueryFromView", Members).Invoke(tree, new object[] { list, null, list.RootFolder });
+            Assert.Equal(new[] { "Receipt" }, list.GetItems(query).Cast<SPListItem>().Select(i => i.Title));
+        }
+
         [Fact]
         public void FastSearchServiceAnswersTheMatchingItemsAsJson()
         {

@@ -401,7 +401,7 @@ namespace Prirador.SharePoint.FileCopyMove
             // the enabled state of the destination depends on path length.
             var isValid = IsVisibleSelectedNode();
             Enabled_Copy(isValid);
-            Enabled_Move(isValid);
+            Enabled_Move(isValid && !IsLibrarySourceMode);
         }
 
         #region Methods
@@ -642,9 +642,8 @@ namespace Prirador.SharePoint.FileCopyMove
             // In Single mode the root node is the target folder itself and stays selectable; in
             // other modes the root is the site, which cannot take items, so selecting it is undone
             // and copy and move are disabled.
-            if (!DestListMode.Equals(DestListModeEnum.Single))
             {
-                if (treeViewDest.SelectedNode != null && treeViewDest.SelectedNode.ValuePath.Equals(treeViewDest.Nodes[0].ValuePath))
+                if (!DestListMode.Equals(DestListModeEnum.Single) && treeViewDest.SelectedNode != null && treeViewDest.SelectedNode.ValuePath.Equals(treeViewDest.Nodes[0].ValuePath))
                 {
                     Enabled_Copy(false);
                     Enabled_Move(false);
@@ -1098,7 +1097,7 @@ namespace Prirador.SharePoint.FileCopyMove
             SPQuery query = new SPQuery();
             query.Folder = folder;
             var isDocLibrary = list.BaseType == SPBaseType.DocumentLibrary;
-            var attachmentsCamlFilter = "<Where><Eq><FieldRef Name='Attachments' /><Value Type='Attachments'>1</Value></Eq></Where></Query>";
+            var attachmentsCamlFilter = "<Where><Eq><FieldRef Name='Attachments' /><Value Type='Attachments'>1</Value></Eq></Where>";
 
             if (view != null)
             {
@@ -1118,8 +1117,8 @@ namespace Prirador.SharePoint.FileCopyMove
                 "<FieldRef Name='FSObjType' />";
             // For a list in library source mode only items with attachments are wanted. An
             // existing Where clause is wrapped in an And with the attachments test; with no Where,
-            // a whole Where block is appended. The appended block ends with a closing Query tag,
-            // so it relies on the query text having none of its own.
+            // a whole Where block is appended. The appended block carries no Query tags, matching
+            // the view query text.
             if (!isDocLibrary)
             {
                 if (IsLibrarySourceMode)

@@ -332,9 +332,8 @@ namespace Prirador.SharePoint.FileDownloader
                 Folder = curFolder
             };
             bool isDocumentLibrary = targetList.BaseType == SPBaseType.DocumentLibrary;
-            // The trailing closing tag matches the closing Query tag assumed to end an existing
-            // query string.
-            string attachmentsFilter = "<Where><Eq><FieldRef Name='Attachments' /><Value Type='Attachments'>1</Value></Eq></Where></Query>";
+            // The block carries no Query tags, matching the view query text.
+            string attachmentsFilter = "<Where><Eq><FieldRef Name='Attachments' /><Value Type='Attachments'>1</Value></Eq></Where>";
             if (curView != null)
             {
                 query.Query = curView.Query;
