@@ -43,9 +43,9 @@ namespace Prirador.SharePoint.FileCopyMove
             // reopened inside the delegate so the elevated identity applies.
             SPSecurity.RunWithElevatedPrivileges(delegate ()
             {
-                // This uses the current context web, not list.ParentWeb as SaveSettings does, so
-                // reads and writes can reach different webs' settings lists.
-                using (SPSite site = new SPSite(SPContext.Current.Web.Url))
+                // This uses list.ParentWeb as SaveSettings does, so reads and writes reach the
+                // same web's settings list.
+                using (SPSite site = new SPSite(list.ParentWeb.Url))
                 {
                     using (SPWeb web = site.OpenWeb())
                     {

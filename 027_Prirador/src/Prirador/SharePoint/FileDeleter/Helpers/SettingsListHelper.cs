@@ -43,11 +43,11 @@ namespace Prirador.SharePoint.FileDeleter.Helpers
             }
             SettingsListItem settings = new SettingsListItem();
             // The settings list is created on first use, which needs rights the current user may
-            // not have, so the work runs elevated in a fresh SPSite opened from the current web's
-            // URL.
+            // not have, so the work runs elevated in a fresh SPSite opened from the list's web
+            // URL, as SaveSettings does.
             SPSecurity.RunWithElevatedPrivileges(delegate()
             {
-                using (SPSite elevatedSite = new SPSite(SPContext.Current.Web.Url))
+                using (SPSite elevatedSite = new SPSite(list.ParentWeb.Url))
                 using (SPWeb elevatedWeb = elevatedSite.OpenWeb())
                 {
                     SPList settingsList = GetSettingsList(elevatedWeb);
