@@ -314,7 +314,14 @@ namespace Prirador.SharePoint.FileCopyMove.UI.WebControls.WebParts
 				base.OnLoad(e);
 				// Controls are built in OnLoad, after personalization has loaded the property
 				// values they read.
-				BuildControls();
+				try
+				{
+					BuildControls();
+				}
+				catch (Exception ex)
+				{
+					SetInvalidState(ex);
+				}
 			}
 		}
 
