@@ -111,7 +111,7 @@ namespace Prirador.SharePoint.FileCopyMove
 			}
 
 			if (node.Checked && !string.IsNullOrWhiteSpace(node.Text))
-				pathsItems.Add(node.Parent.Checked ? path : node.Text);
+				pathsItems.Add(node.Parent == null || node.Parent.Checked ? path : node.Text);
 
 			return pathsItems;
 		}
