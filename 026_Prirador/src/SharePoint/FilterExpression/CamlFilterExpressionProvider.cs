@@ -233,7 +233,7 @@ namespace Prirador.SharePoint.FilterExpression
 							{
 								string fieldName = GetFieldName(childNode);
 								field = FindSPField(fieldName);
-								if (!(field.Type == SPFieldType.Choice || field.Type == SPFieldType.MultiChoice || field.Type == SPFieldType.Lookup || field.Type == SPFieldType.User))
+								if (field == null || !(field.Type == SPFieldType.Choice || field.Type == SPFieldType.MultiChoice || field.Type == SPFieldType.Lookup || field.Type == SPFieldType.User))
 								{
 									isChoicesOrBlock = false;
 									break;
@@ -884,7 +884,7 @@ namespace Prirador.SharePoint.FilterExpression
 
 			try
 			{
-				string newCamlString = CreateCamlString(LoadCamlString(expressionKey, expressionPlace), filters);
+				string newCamlString = CreateCamlString(LoadCamlString(expressionPlace, expressionKey), filters);
 				SaveCamlString(expressionPlace, expressionKey, newCamlString);
 			}
 			finally
