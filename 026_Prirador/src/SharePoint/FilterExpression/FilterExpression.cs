@@ -13,7 +13,7 @@ namespace Prirador.SharePoint.FilterExpression
 
     static FilterExpression()
     {
-      _providers = new FilterExpressionProviderCollection();
+      _providers = null;
     }
 
     public static FilterExpressionProvider Provider
@@ -60,7 +60,7 @@ namespace Prirador.SharePoint.FilterExpression
 
             if (section != null)
             {
-              foreach (FilterExpressionProvider provider in section.Providers)
+              foreach (FilterExpressionProvider provider in section.ProviderCollection)
               {
                 col.Add(provider);
               }
