@@ -175,6 +175,7 @@ namespace Prirador.SharePoint.FilterExpression
 		}
 		protected override void OnPreRender(EventArgs e)
 		{
+			base.OnPreRender(e);
 				if (this.Controls.Count > 0)
 				{
 					// The script block is registered once per control type, keyed by the constant
