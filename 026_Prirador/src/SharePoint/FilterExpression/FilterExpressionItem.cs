@@ -142,6 +142,7 @@ namespace Prirador.SharePoint.FilterExpression
                 CurrentNode.Value = ctrlCondition.Value;
             if (ctrlFuncParams != null)
                 CurrentNode.Method.Params = ctrlFuncParams.Value;
+            _fieldChanged = false;
             DoPreRender();
         }
 
