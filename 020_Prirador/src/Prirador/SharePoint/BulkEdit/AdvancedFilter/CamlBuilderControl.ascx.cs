@@ -42,7 +42,7 @@ namespace Prirador.SharePoint.BulkEdit.AdvancedFilter
         internal void RebindFilterSource()
         {
             fBuilder.ClearNodeCollection();
-            if (!string.IsNullOrEmpty(SiteUrl) || !string.IsNullOrEmpty(ListId))
+            if (!string.IsNullOrEmpty(SiteUrl) && !string.IsNullOrEmpty(ListId))
             {
                 using (SPSite site = new SPSite(SiteUrl))
                 using (SPWeb web = site.OpenWeb())

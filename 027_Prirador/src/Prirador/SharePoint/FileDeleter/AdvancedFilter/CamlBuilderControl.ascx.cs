@@ -73,7 +73,7 @@ namespace Prirador.SharePoint.FileDeleter.AdvancedFilter
         internal void BindExpressionBuilder()
         {
             this.fBuilder.ClearNodeCollection();
-            if (!string.IsNullOrEmpty(this.SiteUrl) || !string.IsNullOrEmpty(this.ListId))
+            if (!string.IsNullOrEmpty(this.SiteUrl) && !string.IsNullOrEmpty(this.ListId))
             {
                 using (SPSite currentSite = new SPSite(this.SiteUrl))
                 {
