@@ -1,4 +1,5 @@
 using System.Data;
+using System.Web;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Utilities;
 
@@ -49,7 +50,7 @@ namespace Prirador.SharePoint.AdvancedFilter.Service
             {
                 return string.Empty;
             }
-            return string.Format("{{\"name\":\"{0}\",\"urlItem\":\"{1}\",\"itemId\":\"{2}\",\"uniqueId\":\"{3}\"}},", name, url, id, uniqueId);
+            return string.Format("{{\"name\":\"{0}\",\"urlItem\":\"{1}\",\"itemId\":\"{2}\",\"uniqueId\":\"{3}\"}},", HttpUtility.JavaScriptStringEncode(name), HttpUtility.JavaScriptStringEncode(url), id, HttpUtility.JavaScriptStringEncode(uniqueId));
         }
     }
 }

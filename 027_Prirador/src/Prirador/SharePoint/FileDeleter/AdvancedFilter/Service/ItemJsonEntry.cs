@@ -1,3 +1,5 @@
+using System.Web;
+
 namespace Prirador.SharePoint.FileDeleter.AdvancedFilter.Service
 {
     /// <summary>
@@ -25,9 +27,9 @@ namespace Prirador.SharePoint.FileDeleter.AdvancedFilter.Service
                 return string.Empty;
             }
 
-            // Values are inserted without escaping, and the trailing comma lets callers
+            // Values are escaped for JSON, and the trailing comma lets callers
             // concatenate entries directly.
-            return string.Format("{{\"name\":\"{0}\",\"urlItem\":\"{1}\",\"itemId\":\"{2}\",\"uniqueId\":\"{3}\"}},", nameFile, urlItem, itemId, itemUniqueId);
+            return string.Format("{{\"name\":\"{0}\",\"urlItem\":\"{1}\",\"itemId\":\"{2}\",\"uniqueId\":\"{3}\"}},", HttpUtility.JavaScriptStringEncode(nameFile), HttpUtility.JavaScriptStringEncode(urlItem), HttpUtility.JavaScriptStringEncode(itemId), HttpUtility.JavaScriptStringEncode(itemUniqueId));
         }
 
         /// <summary>
