@@ -171,8 +171,8 @@ namespace Prirador.SharePoint.FileDeleter.AdvancedFilter
         }
 
         /// <summary>
-        /// True only when every selected value equals the text of a single-value taxonomy field on
-        /// the item; values from multi-value fields are not collected.
+        /// True only when every selected value equals the text of a taxonomy field value on the
+        /// item; values from both single and multi-value fields are collected.
         /// </summary>
         private bool NeedAddCurrentItemToList(SPListItem item, string[] values, string[] fieldNames)
         {
@@ -181,10 +181,20 @@ namespace Prirador.SharePoint.FileDeleter.AdvancedFilter
 
             for (int fieldIndex = 0; fieldIndex < fieldNames.Length; fieldIndex++)
             {
-                var currTaxValue = item[fieldNames[fieldIndex]] as TaxonomyFieldValue;
+                var fieldValue = item[fieldNames[fieldIndex]];
+                var currTaxValue = fieldValue as TaxonomyFieldValue;
                 if (currTaxValue != null)
                 {
                     fieldTagValues.Add(currTaxValue.ToString());
+                }
+
+                var currTaxValues = fieldValue as TaxonomyFieldValueCollection;
+                if (currTaxValues != null)
+                {
+                    foreach (var taxValue in currTaxValues)
+                    {
+                        fieldTagValues.Add(taxValue.ToString());
+                    }
                 }
             }
 
