@@ -7,6 +7,7 @@ using System.Text.RegularExpressions;
 using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
+using System.Web.UI.WebControls.WebParts;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint.WebPartPages;
@@ -108,6 +109,22 @@ namespace Prirador.SharePoint.FileDeleter.Tests
             var list = StartWithLibrary();
             var nodes = FileNodes(Tree(list, "<Where><Eq><FieldRef Name='Title' /><Value Type='Text'>budget.xlsx</Value></Eq></Where>"));
             Assert.Equal(new[] { "budget.xlsx" }, nodes.Select(n => n.Text));
+        }
+
+        /// <summary>The editor's Apply when the library list is empty (its loading failed): the part keeps no folder.</summary>
+        [Fact]
+        public void ApplyWithNoLibraryKeepsNoFolder()
+        {
+            var web = StartWithLibrary().ParentWeb;
+            var editor = (EditorPart)Activator.CreateInstance(typeof(PriradorTreeControl).Assembly.GetType("Prirador.SharePoint.FileDeleter.FileDeleterEditorPart"), "ep", "Data source");
+            foreach (var field in editor.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance).Where(f => typeof(Control).IsAssignableFrom(f.FieldType)))
+                field.SetValue(editor, Activator.CreateInstance(field.FieldType));
+            Field<TextBox>(editor, "siteUrlTextBox").Text = web.Url;
+            var part = new UI.WebControls.WebParts.FileDeleterWebPart();
+            HostEditing.Bind(editor, part);
+            Assert.True(editor.ApplyChanges());
+            Assert.Equal(web.Url, part.SiteName);
+            Assert.Equal("", part.LibFolder);
         }
 
         [Fact]

@@ -176,7 +176,7 @@ namespace Prirador.SharePoint.BulkCheckIn
         /// </summary>
         public override void SyncChanges()
         {
-            base.CreateChildControls();
+            EnsureChildControls();
             var part = base.WebPartToEdit as BulkBaseWebPart;
 
             this.tbxSourceSiteUrl.Text = part.SourceSiteUrl;

@@ -108,7 +108,7 @@ namespace Prirador.SharePoint.FileDeleter
             wp.SiteName = siteUrlTextBox.Text;
             wp.ListSource = listDropDown.SelectedValue;
             var folder = GetLibFolder(siteUrlTextBox.Text, listDropDown.SelectedValue, folderTextBox.Text);
-            wp.LibFolder = folder.UniqueId.ToString();
+            wp.LibFolder = folder == null ? string.Empty : folder.UniqueId.ToString();
             wp.ListViewSource = viewDropDown.SelectedValue;
             // The redirect address is stored encoded and decoded again in SyncChanges.
             wp.RedirectUrl = HttpUtility.UrlEncode(redirectUrlTextBox.Text);
@@ -120,9 +120,8 @@ namespace Prirador.SharePoint.FileDeleter
         }
         public override void SyncChanges()
         {
-            // Calls the base rather than this class's override, so the controls created earlier
-            // are kept.
-            base.CreateChildControls();
+            // Makes sure this class's controls exist; controls created earlier are kept.
+            EnsureChildControls();
 
             var wp = ((FileDeleterWebPart)this.WebPartToEdit);
             // Libraries must be loaded for the stored site before the view list, which reads the
@@ -136,9 +135,10 @@ namespace Prirador.SharePoint.FileDeleter
                 // field; the old setting is put back in finally.
                 bool throwSecurityException = SPSecurity.CatchAccessDeniedException;
                 SPSecurity.CatchAccessDeniedException = false;
+                SPFolder libFolder = null;
                 try
                 {
-                    var libFolder = GeLibFolderFromSite(wp.SiteName, wp.LibFolder);
+                    libFolder = GeLibFolderFromSite(wp.SiteName, wp.LibFolder);
                     if (libFolder.Exists)
                     {
                         var lib = libFolder.ParentWeb.Lists[new Guid(wp.ListSource)];
@@ -160,6 +160,8 @@ namespace Prirador.SharePoint.FileDeleter
                 }
                 finally
                 {
+                    if (libFolder != null)
+                        libFolder.ParentWeb.Site.Dispose();
                     SPSecurity.CatchAccessDeniedException = throwSecurityException;
                 }
             }
@@ -208,7 +210,7 @@ namespace Prirador.SharePoint.FileDeleter
                     {
                     }
                     // Covers both an unmatched path and any exception above.
-                    if(folder == null)
+                    if(folder == null && !string.IsNullOrEmpty(listId))
                         folder = web.Lists[new Guid(listId)].RootFolder;
 
                     return folder;
@@ -277,16 +279,21 @@ namespace Prirador.SharePoint.FileDeleter
         }
 
         /// <summary>
-        /// Looks the folder up by unique id within the web opened from the site address.
+        /// Looks the folder up by unique id within the web opened from the site address; the
+        /// caller disposes the site through the folder's parent web.
         /// </summary>
         private SPFolder GeLibFolderFromSite(string siteUrl, string folderId)
         {
-            using (SPSite site = new SPSite(siteUrl))
+            SPSite site = new SPSite(siteUrl);
+            try
             {
-                using (SPWeb inSite = site.OpenWeb())
-                {
-                    return inSite.GetFolder(new Guid(folderId));
-                }
+                SPWeb inSite = site.OpenWeb();
+                return inSite.GetFolder(new Guid(folderId));
+            }
+            catch
+            {
+                site.Dispose();
+                throw;
             }
         }
         #endregion
@@ -440,16 +447,17 @@ namespace Prirador.SharePoint.FileDeleter
             {
                 ddlBox.Items.Clear();
 
-                // This site and web are not disposed.
-                SPSite collection = new SPSite(site);
-                var inSite = collection.OpenWeb();
                 List<KeyValuePair<string, string>> lstLists = new List<KeyValuePair<string, string>>();
-                foreach (SPList list in inSite.Lists)
+                using (SPSite collection = new SPSite(site))
+                using (var inSite = collection.OpenWeb())
                 {
-                    // Hidden lists are left out; the list id is the value and the title is the
-                    // text.
-                    if (!list.Hidden)
-                        lstLists.Add(new KeyValuePair<string, string>(list.ID.ToString(), list.Title));
+                    foreach (SPList list in inSite.Lists)
+                    {
+                        // Hidden lists are left out; the list id is the value and the title is the
+                        // text.
+                        if (!list.Hidden)
+                            lstLists.Add(new KeyValuePair<string, string>(list.ID.ToString(), list.Title));
+                    }
                 }
 
                 Prirador.Helpers.DropDownBinder.PopulateDropDown(lstLists, ref ddlBox);
