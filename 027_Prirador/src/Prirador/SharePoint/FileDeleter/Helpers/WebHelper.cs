@@ -20,13 +20,11 @@ namespace Prirador.SharePoint.FileDeleter.Helpers
             if (string.IsNullOrEmpty(siteCollectionUrl) || string.IsNullOrEmpty(webUrl))
                 throw new NullReferenceException("WebHelper.WebList(string siteCollectionUrl, string webUrl)"); 
             try {
-                using(SPSite siteCollection = new SPSite(siteCollectionUrl)) {
-                    using(SPWeb web = siteCollection.OpenWeb()) {
-                        // The web is disposed when the using block exits, so callers receive a
-                        // collection whose parent web is already disposed.
-                        return web.Lists;
-                    }
-                }
+                SPSite siteCollection = new SPSite(siteCollectionUrl);
+                SPWeb web = siteCollection.OpenWeb();
+                // The site and web stay open so the returned collection remains usable;
+                // callers own their disposal.
+                return web.Lists;
             } catch(Exception ex) {
                 PriradorTraceProvider.LogToSharepointPortalDiagnostics(ex.ToString());
                 throw ex;
