@@ -55,6 +55,11 @@ namespace Prirador.SharePoint.FileDeleter.UI.WebControls.WebParts
         /// </summary>
         private string _redirectUrl;
 
+        /// <summary>
+        /// site and web objects kept open while the tree uses them
+        /// </summary>
+        private readonly List<IDisposable> _spObjects = new List<IDisposable>();
+
         #region Configurations
 
         /// <summary>
@@ -204,6 +209,20 @@ namespace Prirador.SharePoint.FileDeleter.UI.WebControls.WebParts
         }
 
         /// <summary>
+        /// On unload
+        /// </summary>
+        /// <param name="e"></param>
+        protected override void OnUnload(EventArgs e)
+        {
+            for (int i = this._spObjects.Count - 1; i >= 0; i--)
+            {
+                this._spObjects[i].Dispose();
+            }
+            this._spObjects.Clear();
+            base.OnUnload(e);
+        }
+
+        /// <summary>
         /// Handle Exception
         /// </summary>
         /// <param name="e">Exception</param>
@@ -320,9 +339,11 @@ namespace Prirador.SharePoint.FileDeleter.UI.WebControls.WebParts
         /// <returns></returns>
         private SPFolder GetFolderToUpload(string siteName, string libFolder)
         {
-            using (SPSite sSite = new SPSite(siteName))
+            SPSite sSite = new SPSite(siteName);
+            this._spObjects.Add(sSite);
             {
-                using (SPWeb sWeb = sSite.OpenWeb())
+                SPWeb sWeb = sSite.OpenWeb();
+                this._spObjects.Add(sWeb);
                 {
                     SPFolder folder = null;
                     // Access-denied handling is turned off so a denied lookup throws into the
@@ -333,8 +354,8 @@ namespace Prirador.SharePoint.FileDeleter.UI.WebControls.WebParts
                     try
                     {
                         folder = sWeb.GetFolder(new Guid(libFolder));
-                        // The returned SPFolder belongs to an SPWeb that the using block disposes
-                        // when this method returns.
+                        // The returned SPFolder belongs to an SPWeb that stays open until the
+                        // part unloads.
                         return (folder.Exists) ? folder : null;
                     }
                     catch
@@ -358,9 +379,11 @@ namespace Prirador.SharePoint.FileDeleter.UI.WebControls.WebParts
             try
             {
                 // The outer catch also turns a bad site URL in the SPSite constructor into null.
-                using (SPSite sSite = new SPSite(site))
+                SPSite sSite = new SPSite(site);
+                this._spObjects.Add(sSite);
                 {
-                    using (SPWeb sWeb = sSite.OpenWeb())
+                    SPWeb sWeb = sSite.OpenWeb();
+                    this._spObjects.Add(sWeb);
                     {
                         var temp = SPSecurity.CatchAccessDeniedException;
                         SPList list = null;
@@ -368,7 +391,7 @@ namespace Prirador.SharePoint.FileDeleter.UI.WebControls.WebParts
                         try
                         {
                             // An unknown GUID throws and is turned into null; the SPList returned
-                            // here belongs to an SPWeb disposed on exit.
+                            // here belongs to an SPWeb kept open until the part unloads.
                             list = sWeb.Lists[new Guid(libFolder)];
                             return list;
                         }
