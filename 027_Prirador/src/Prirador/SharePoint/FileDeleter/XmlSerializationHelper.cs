@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Microsoft.SharePoint.Utilities;
 using System.IO;
 using System.Text;
@@ -14,6 +15,26 @@ namespace Prirador.SharePoint.FileDeleter
     /// </summary>
     internal static class XmlSerializationHelper
     {
+        private static readonly Dictionary<string, XmlSerializer> serializerCache = new Dictionary<string, XmlSerializer>();
+        private static readonly object serializerCacheLock = new object();
+
+        private static XmlSerializer GetSerializer(Type type, Type[] extraTypes)
+        {
+            StringBuilder key = new StringBuilder(type == null ? string.Empty : type.AssemblyQualifiedName);
+            if (extraTypes != null)
+                foreach (Type t in extraTypes)
+                    key.Append('|').Append(t == null ? string.Empty : t.AssemblyQualifiedName);
+            lock (serializerCacheLock)
+            {
+                XmlSerializer s;
+                if (!serializerCache.TryGetValue(key.ToString(), out s))
+                {
+                    s = new XmlSerializer(type, extraTypes);
+                    serializerCache.Add(key.ToString(), s);
+                }
+                return s;
+            }
+        }
         public static object DeserializeXml(Type type, string xmlString)
         {
             // An empty string returns null before XmlSerializer sees it, so it never raises a
@@ -31,7 +52,7 @@ namespace Prirador.SharePoint.FileDeleter
         {
             if (string.IsNullOrEmpty(xmlString))
                 return null;
-            XmlSerializer s = new XmlSerializer(type, extraTypes);
+            XmlSerializer s = GetSerializer(type, extraTypes);
             using (MemoryStream stream = new MemoryStream(Encoding.UTF8.GetBytes(xmlString)))
             {
                 return s.Deserialize(stream);
@@ -69,7 +90,7 @@ namespace Prirador.SharePoint.FileDeleter
         {
             if (string.IsNullOrEmpty(xmlString))
                 return default(T);
-            XmlSerializer s = new XmlSerializer(typeof(T), extraTypes);
+            XmlSerializer s = GetSerializer(typeof(T), extraTypes);
             using (MemoryStream stream = new MemoryStream(Encoding.UTF8.GetBytes(xmlString)))
             {
                 return (T)s.Deserialize(stream);
@@ -93,7 +114,7 @@ namespace Prirador.SharePoint.FileDeleter
         {
             if (string.IsNullOrEmpty(xmlFile))
                 return default(T);
-            XmlSerializer s = new XmlSerializer(typeof(T), extraTypes);
+            XmlSerializer s = GetSerializer(typeof(T), extraTypes);
             using (FileStream stream = File.OpenRead(xmlFile))
             {
                 return (T)s.Deserialize(stream);
@@ -134,7 +155,7 @@ namespace Prirador.SharePoint.FileDeleter
         {
             if (value == null)
                 return string.Empty;
-            XmlSerializer s = new XmlSerializer(typeof(T), extraTypes);
+            XmlSerializer s = GetSerializer(typeof(T), extraTypes);
             using (MemoryStream stream = new MemoryStream())
             {
                 s.Serialize(stream, value);
@@ -178,7 +199,7 @@ namespace Prirador.SharePoint.FileDeleter
             {
                 throw new ArgumentNullException("value");
             }
-            XmlSerializer serilaizer = new XmlSerializer(typeof(T), extraTypes);
+            XmlSerializer serilaizer = GetSerializer(typeof(T), extraTypes);
             using (FileStream fStream = new FileStream(xmlFile, FileMode.Create, FileAccess.Write))
             {
                 serilaizer.Serialize(fStream, value);
