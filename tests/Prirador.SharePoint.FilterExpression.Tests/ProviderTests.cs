@@ -66,6 +66,15 @@ namespace Prirador.SharePoint.FilterExpression.Tests
         }
 
         [Fact]
+        public void CamlProviderReadsAValueTypeThatSPFieldTypeLacks()
+        {
+            var caml = new CamlFilterExpressionProvider { CamlSource = "<Where><Eq><FieldRef Name=\"Status\" /><Value Type=\"LookupMulti\">Open</Value></Eq></Where>" };
+            var loaded = caml.LoadFilters(Place, "key");
+            Assert.Equal("Eq", loaded[0].Condition.Key);
+            Assert.Equal("Open", loaded[0].Value);
+        }
+
+        [Fact]
         public void SqlProviderNodesBecomeAWhereClause()
         {
             var sql = new SqlFilterExpressionProvider();

@@ -407,7 +407,7 @@ namespace Prirador.SharePoint.FilterExpression
                         {
                             String fieldName = this.GetFieldName(childNode);
                             nodeField = this.FindSPField(fieldName);
-                            if (nodeField.Type != SPFieldType.Choice && nodeField.Type != SPFieldType.MultiChoice && nodeField.Type != SPFieldType.User && nodeField.Type != SPFieldType.Lookup)
+                            if (nodeField == null || nodeField.Type != SPFieldType.Choice && nodeField.Type != SPFieldType.MultiChoice && nodeField.Type != SPFieldType.User && nodeField.Type != SPFieldType.Lookup)
                             {
                                 foundedIsOrBlockIsAnyOfNode = false;
                                 break;
@@ -492,12 +492,15 @@ namespace Prirador.SharePoint.FilterExpression
                             String attrTypeValue = nodeValue.Attributes[Attribute_Type].Value;
                             // SPFieldType has no UserMulti member. Mapping it to User lets
                             // Enum.Parse succeed. Any other Type name that is not an SPFieldType
-                            // member makes Enum.Parse throw.
+                            // member leaves the type Invalid.
                             if (String.Equals(attrTypeValue, "UserMulti", StringComparison.OrdinalIgnoreCase))
                             {
                                 attrTypeValue = "User";
                             }
-                            type = (SPFieldType)Enum.Parse(typeof(SPFieldType), attrTypeValue);
+                            if (Enum.IsDefined(typeof(SPFieldType), attrTypeValue))
+                            {
+                                type = (SPFieldType)Enum.Parse(typeof(SPFieldType), attrTypeValue);
+                            }
                         }
 
                         SPField field = this.FindSPField(fieldName);
@@ -873,7 +876,7 @@ namespace Prirador.SharePoint.FilterExpression
                     {
                         // Converts the editor's whole percent back to the stored fraction, e.g. 25
                         // becomes 0.25. This reverses the ×100 applied when loading.
-                        value = valueNum / 100;
+                        value = (valueNum / 100).ToString(CultureInfo.InvariantCulture);
                     }
                 }
                 //end hack to lookup values
@@ -1164,7 +1167,7 @@ namespace Prirador.SharePoint.FilterExpression
             {
                 // The stored query is loaded first so that everything outside its Where is
                 // preserved.
-                String camlFilterExpression = this.ConstructCamlFromObjectModel(LoadCamlString(expressionKey, expressionPlace), filters);
+                String camlFilterExpression = this.ConstructCamlFromObjectModel(LoadCamlString(expressionPlace, expressionKey), filters);
                 SaveCamlString(expressionPlace, expressionKey, camlFilterExpression);
             }
             finally
