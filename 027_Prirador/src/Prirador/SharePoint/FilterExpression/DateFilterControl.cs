@@ -85,9 +85,9 @@ namespace Prirador.SharePoint.FilterExpression
 
         public void BindData(string expressionPlace, string expressionKey, FilterExpressionNode node, ConditionElement condition) {
             this.EnsureChildControls();
-            // The first bind uses DateTime.Now, including the current time, not just today's date.
-            // Later binds cast node.Value, which throws on null or a non-DateTime value.
-            if (this.Value == null) {
+            // A bind without a stored date uses DateTime.Now, including the current time, not just today's date.
+            // Other binds take the date from node.Value.
+            if (node == null || !(node.Value is DateTime)) {
                 DatePicker.SelectedDate = DateTime.Now;
                 DateLabel.Text = DateToStr(DateTime.Now);
                 Value = DateTime.Now;
