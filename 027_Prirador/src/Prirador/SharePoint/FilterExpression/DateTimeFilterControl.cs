@@ -92,10 +92,9 @@ namespace Prirador.SharePoint.FilterExpression
 
         public void BindData(string expressionPlace, string expressionKey, FilterExpressionNode node, ConditionElement condition) {
             this.EnsureChildControls();
-            // The branch depends on this control's own ViewState and ignores node.Value. The first
-            // bind defaults to today at midnight. Later binds read node.Value and cast it to
-            // DateTime, which throws if it is null or another type.
-            if (this.Value == null) {
+            // The branch depends on node.Value. A bind without a stored DateTime defaults to today
+            // at midnight; otherwise the date and time come from node.Value.
+            if (node == null || !(node.Value is DateTime)) {
                 DateTimePicker.SelectedDate = DateTime.Today;
                 DateLabel.Text = DateTimeToStr(DateTime.Today);
                 Value = DateTime.Today;
