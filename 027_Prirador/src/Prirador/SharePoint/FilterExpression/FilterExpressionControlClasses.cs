@@ -829,7 +829,7 @@ namespace Prirador.SharePoint.FilterExpression
 			// The raw text is stored as the value. The Integer case is not converted back to a
 			// number here.
 			this.Value = this.tbValue.Text;
-			this.lblValue.Text = this.tbValue.Text;
+			this.lblValue.Text = HttpUtility.HtmlEncode(this.tbValue.Text);
 		}
 
         /// <summary>
