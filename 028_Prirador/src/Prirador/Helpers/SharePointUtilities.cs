@@ -58,7 +58,7 @@ namespace Prirador.Helpers
             if (string.IsNullOrEmpty(spSiteGuidString) || string.IsNullOrEmpty(spWebGuidString))
                 return false;
 
-            using (SPSite spSite = new SPSite(spSiteGuidString))
+            using (SPSite spSite = new SPSite(new Guid(spSiteGuidString)))
             {
                 using (SPWeb spWeb = spSite.OpenWeb())
                 {
@@ -99,7 +99,7 @@ namespace Prirador.Helpers
                 if (string.IsNullOrEmpty(spSiteGuidString) || string.IsNullOrEmpty(spListGuidString))
                     return false;
 
-                using (SPSite spSite = new SPSite(spSiteGuidString))
+                using (SPSite spSite = new SPSite(new Guid(spSiteGuidString)))
                 {
                     using (SPWeb spWeb = spSite.OpenWeb())
                     {
