@@ -182,7 +182,6 @@ namespace Prirador.SharePoint.AdvancedFilter.Service
                     temSearchQuery = colItem.ToString().ToLower();
                     if (temSearchQuery.Contains(_searchQuery.ToLower()) && !CompareItemHscking(row, colItem, listUse))
                     {
-                        counter++;
                         int rowId = Int32.Parse(row["ID"].ToString());
                         if (listUse)
                         {
@@ -190,7 +189,7 @@ namespace Prirador.SharePoint.AdvancedFilter.Service
 
                             if (!Logger.HaveViewItemPermissions(item))
                             {
-                                continue;
+                                break;
                             }
                             Items viewItem = new Items(item, String.Empty);
                             itemContent.Append(viewItem.Display());    
@@ -200,6 +199,7 @@ namespace Prirador.SharePoint.AdvancedFilter.Service
                             Items viewItem = new Items(viewUrl, rowId, row);
                             itemContent.Append(viewItem.Display());
                         }
+                        counter++;
                         if (counter < resultLength)
                         {
                             break;
