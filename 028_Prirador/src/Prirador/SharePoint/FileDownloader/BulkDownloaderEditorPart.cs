@@ -160,7 +160,7 @@ namespace Prirador.SharePoint.FileDownloader
 
         public override void SyncChanges()
         {
-            base.CreateChildControls();
+            EnsureChildControls();
 
             var webPart = (Prirador.SharePoint.FileDownloader.UI.WebControls.WebParts.BulkBaseWebPart)WebPartToEdit;
 
@@ -260,7 +260,11 @@ namespace Prirador.SharePoint.FileDownloader
 
 	        try
             {
-                var folder = InternalGetFolder(webUrl, folderId);
+                using (var site = new SPSite(webUrl))
+                {
+                    using (var web = site.OpenWeb())
+                    {
+                var folder = web.GetFolder(new Guid(folderId));
                 if (folder.Exists)
                 {
                     var list = folder.ParentWeb.Lists[folder.ParentListId];
@@ -268,6 +272,8 @@ namespace Prirador.SharePoint.FileDownloader
                     if (!String.IsNullOrEmpty(folder.ParentFolder.Name) && !String.Equals(folder.ParentFolder.Name, "Lists"))
                     {
                         folderUrl = folder.ServerRelativeUrl.Replace(folder.ParentWeb.Lists[folder.ParentListId].RootFolder.ServerRelativeUrl + "/", "");
+                    }
+                }
                     }
                 }
 	        }
