@@ -124,6 +124,17 @@ namespace Prirador.SharePoint.FileDownloader.Tests
         }
 
         [Fact]
+        public void WebPartsEditorPartKeepsNoLimitsWhenAppliedAgain()
+        {
+            var path = "/WebPartPage.aspx?type=Prirador.SharePoint.FileDownloader.FileDownloadWebPart,+Prirador.SharePoint.FileDownloader&edit=1";
+            HostSite.Post(path, HostSite.Get(path), "Apply", "txbFileSize", "", "txbItemCount", "");
+            HostSite.Post(path, HostSite.Get(path), "Apply");
+            var page = HostSite.Get(path);
+            Assert.True(string.IsNullOrEmpty(HostSite.InputValue(page, "txbFileSize")));
+            Assert.True(string.IsNullOrEmpty(HostSite.InputValue(page, "txbItemCount")));
+        }
+
+        [Fact]
         public void FarmSettingsPageSavesTheFarmsSettingsAndListSettingsAreLicensed()
         {
             const string Pages = "/_layouts/15/Prirador.SharePoint.FileDownloader/Pages/";

@@ -98,10 +98,10 @@ namespace Prirador.SharePoint.FileDownloader.ControlTemplates
 						FDUtility.SelectItemInDropdown(ddlDisplayedField, JSConfig.DisplayFieldName);
 
 						//set other properties
-						txbFileSize.Text = JSConfig.FileSize == long.MaxValue ? "0" : JSConfig.FileSize.ToString();
+						txbFileSize.Text = JSConfig.FileSize == long.MaxValue ? string.Empty : JSConfig.FileSize.ToString();
 						// This reverses the save logic: int.MaxValue is stored when no count was
-						// entered, and it is shown as "0" instead of the raw maximum.
-						txbItemCount.Text = JSConfig.ItemCount == int.MaxValue ? "0" : JSConfig.ItemCount.ToString();
+						// entered, and it is shown as an empty box instead of the raw maximum.
+						txbItemCount.Text = JSConfig.ItemCount == int.MaxValue ? string.Empty : JSConfig.ItemCount.ToString();
 
 						//set other properties
 						cbEnableFastSearch.Checked = JSConfig.IsEnableFastSearchView;
@@ -173,16 +173,18 @@ namespace Prirador.SharePoint.FileDownloader.ControlTemplates
 					{
 						try
 						{
-							using (var site = new SPSite(txbSiteUrl.Text))
-							using (var webFromTextBox = site.OpenWeb())
-							{
-								// The cached web belongs to a site and web that are disposed when
-								// the using blocks end. Callers use it later in the same request.
-								currentWeb = webFromTextBox;
-							}
+							// The site and web stay open until the control unloads, since
+							// callers use the web later in the same request.
+							currentSite = new SPSite(txbSiteUrl.Text);
+							currentWeb = currentSite.OpenWeb();
 						}
 						catch (Exception)
 						{
+							if (currentSite != null)
+							{
+								currentSite.Dispose();
+								currentSite = null;
+							}
 							currentWeb = SPContext.Current.Web;
 						}
 					}
@@ -196,6 +198,20 @@ namespace Prirador.SharePoint.FileDownloader.ControlTemplates
 		/// The current web
 		/// </summary>
 		private SPWeb currentWeb;
+
+		private SPSite currentSite;
+
+		protected override void OnUnload(EventArgs e)
+		{
+			if (currentSite != null)
+			{
+				currentWeb.Dispose();
+				currentSite.Dispose();
+				currentSite = null;
+				currentWeb = null;
+			}
+			base.OnUnload(e);
+		}
 
 		/// <summary>
 		///   Fills the Web lists into DropDownList
@@ -313,7 +329,7 @@ namespace Prirador.SharePoint.FileDownloader.ControlTemplates
 			}
 
 			int itemCount;
-			// Text that does not parse stores int.MaxValue. OnLoad shows that value as "0".
+			// Text that does not parse stores int.MaxValue. OnLoad shows that value as an empty box.
 			if (int.TryParse(txbItemCount.Text, out itemCount))
 			{
 				JSConfig.ItemCount = itemCount;
