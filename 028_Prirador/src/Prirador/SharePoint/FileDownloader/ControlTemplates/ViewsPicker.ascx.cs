@@ -166,7 +166,7 @@ namespace Prirador.SharePoint.FileDownloader.ControlTemplates
 			script.Append(@"pub.addElementToSelect = function(select, element){");
 			script.Append("var option = document.createElement('option');");
 			script.Append("option.value = element.value;");
-			script.Append("option.innerHTML = element.text;");
+			script.Append("option.text = element.text;");
 			script.Append("select.appendChild(option);");
 			script.Append("};");
 
@@ -216,15 +216,15 @@ namespace Prirador.SharePoint.FileDownloader.ControlTemplates
 			script.Append(string.Format("pub.addBtn.disabled = {0};", (sourceItems.Count == 0).ToString().ToLower()));
 			foreach (var item in sourceItems)
 			{
-				// The text is HTML-encoded because addElementToSelect assigns it to innerHTML. It
-				// is then JavaScript-encoded to fit inside the single-quoted literal.
-				script.Append(string.Format("pub.addElementToSelect(pub.source, {{ value: '{0}', text: '{1}' }});", HttpUtility.JavaScriptStringEncode(item.Value), HttpUtility.JavaScriptStringEncode(HttpUtility.HtmlEncode(item.Text))));
+				// The text is assigned as plain option text by addElementToSelect. It is
+				// JavaScript-encoded to fit inside the single-quoted literal.
+				script.Append(string.Format("pub.addElementToSelect(pub.source, {{ value: '{0}', text: '{1}' }});", HttpUtility.JavaScriptStringEncode(item.Value), HttpUtility.JavaScriptStringEncode(item.Text)));
 			}
 
 			script.Append(string.Format("pub.removeBtn.disabled = {0};", (selectedItems.Count == 0).ToString().ToLower()));
 			foreach (var item in selectedItems)
 			{
-				script.Append(string.Format("pub.addElementToSelect(pub.selected, {{ value: '{0}', text: '{1}' }});", HttpUtility.JavaScriptStringEncode(item.Value), HttpUtility.JavaScriptStringEncode(HttpUtility.HtmlEncode(item.Text))));
+				script.Append(string.Format("pub.addElementToSelect(pub.selected, {{ value: '{0}', text: '{1}' }});", HttpUtility.JavaScriptStringEncode(item.Value), HttpUtility.JavaScriptStringEncode(item.Text)));
 			}
 
 			script.Append("pub.addBtn.addEventListener('click', pub.addClick);");
