@@ -141,7 +141,7 @@ namespace Prirador.SharePoint.FileDownloader.ControlTemplates
             tempscript.Append("pub.addElementToSelect = function(select, element){");
             tempscript.Append("var option = document.createElement('option');");
             tempscript.Append("option.value = element.value;");
-            tempscript.Append("option.innerHTML = element.text;");
+            tempscript.Append("option.text = element.text;");
             tempscript.Append("select.appendChild(option);");
             tempscript.Append("};");
             tempscript.Append("pub.removeElementFromSelect = function(select){");
