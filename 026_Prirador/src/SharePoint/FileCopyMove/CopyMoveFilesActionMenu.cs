@@ -74,7 +74,7 @@ namespace Prirador.SharePoint.FileCopyMove
 "var k;" + Environment.NewLine +
 "for (k in items) { myItems += '|' + items[k].id; }" + Environment.NewLine +
 "var options = {            " + Environment.NewLine +
-        "	url: site +  '_layouts/Prirador.SharePoint.FileCopyMove/CopyMove.aspx?items=' + myItems + '&list=' +  SP.ListOperation.Selection.getSelectedList() + '&Source=' + window.location + '&listView=' + '" + strListViewID + "'," + Environment.NewLine +
+        "	url: site +  '_layouts/Prirador.SharePoint.FileCopyMove/CopyMove.aspx?items=' + myItems + '&list=' +  SP.ListOperation.Selection.getSelectedList() + '&Source=' + encodeURIComponent(window.location.href) + '&listView=' + '" + strListViewID + "'," + Environment.NewLine +
 "   title: 'Copy-Move Documents'," + Environment.NewLine +
 "   allowMaximize: true," + Environment.NewLine +
 "   showClose: true," + Environment.NewLine +

@@ -82,7 +82,7 @@ namespace Prirador.SharePoint.FileDeleter
                                   +"var k;" + Environment.NewLine
                                   +"for (k in items) { myItems += '|' + items[k].id; }" + Environment.NewLine
                                   +"var options = {            " + Environment.NewLine
-                              +"\turl: site + '_layouts/15/Prirador.SharePoint.FileDeleter/Deleter.aspx?items=' + myItems + '&list=' + listId + '&Source=' + window.location + '&listView=' + lv," + Environment.NewLine
+                              +"\turl: site + '_layouts/15/Prirador.SharePoint.FileDeleter/Deleter.aspx?items=' + myItems + '&list=' + listId + '&Source=' + encodeURIComponent(window.location.href) + '&listView=' + lv," + Environment.NewLine
                                  +"   title: 'Prirador Bulk File Delete'," + Environment.NewLine
                                  +"   allowMaximize: true," + Environment.NewLine
                                  +"   showClose: true," + Environment.NewLine

@@ -51,7 +51,7 @@ namespace Prirador.SharePoint.FileDownloader
                     serverRelativeUrl = serverRelativeUrl + "/";
                 }
                 // The selected ids are joined with a leading bar each, e.g. items 4 and 9 give
-                // "|4|9". Source is the page location, unencoded.
+                // "|4|9". Source is the page location, URL-encoded.
                 child.ClientOnClickScript = "var ctx = SP.ClientContext.get_current();" + Environment.NewLine +
                                             "var site='" + serverRelativeUrl + "'; " + Environment.NewLine +
                                             "var lv = '" + viewGuid + "'; " + Environment.NewLine +
@@ -69,7 +69,7 @@ namespace Prirador.SharePoint.FileDownloader
                                             "var k;" + Environment.NewLine +
                                             "for (k in items) { myItems += '|' + items[k].id; }" + Environment.NewLine +
                                             "var options = {            " + Environment.NewLine +
-                                            "\turl: site + '_layouts/15/Prirador.SharePoint.FileDownloader/FileDownloader.aspx?items=' + myItems + '&list=' +  listId + '&Source=' + window.location + '&listView=' + lv," + Environment.NewLine +
+                                            "\turl: site + '_layouts/15/Prirador.SharePoint.FileDownloader/FileDownloader.aspx?items=' + myItems + '&list=' +  listId + '&Source=' + encodeURIComponent(window.location.href) + '&listView=' + lv," + Environment.NewLine +
                                             "   title: 'Prirador Bulk File Download'," + Environment.NewLine +
                                             "   allowMaximize: true," + Environment.NewLine +
                                             "   showClose: true," + Environment.NewLine +
