@@ -199,8 +199,8 @@ namespace Prirador.SharePoint.BulkCheckIn
         private static void RenderBreadcrumb(List<string> breadCrumbLines, string currentItemUrl, string currentItemName)
         {
             breadCrumbLines.Add(string.Format("<span><a class=\"ms-sitemapdirectional\" href=\"{0}\">{1}</a></span><span> &gt; </span>",
-                currentItemUrl,
-                currentItemName));
+                SPHttpUtility.HtmlUrlAttributeEncode(currentItemUrl),
+                SPHttpUtility.HtmlEncode(currentItemName)));
         }
         /// <summary>
         /// Walks from the source folder up to the list root, then adds the web. Entries are
@@ -239,7 +239,7 @@ namespace Prirador.SharePoint.BulkCheckIn
             }
             catch (Exception ex)
             {
-                return string.Format("Source Folder Url: {0}<br/>Error:{1}", this.SourceFolder.UniqueId, ex.ToString().Replace(Environment.NewLine, "<br/>"));
+                return string.Format("Source Folder Url: {0}<br/>Error:{1}", this.SourceFolder.UniqueId, SPHttpUtility.HtmlEncode(ex.ToString()).Replace(Environment.NewLine, "<br/>"));
             }
         }
     }

@@ -2,6 +2,7 @@ using Microsoft.SharePoint;
 using Microsoft.SharePoint.WebControls;
 using System;
 using System.Collections.Generic;
+using System.Web;
 using System.Web.UI;
 using Prirador.Helpers;
 
@@ -166,7 +167,7 @@ namespace Prirador.SharePoint.FileDownloader
 
 		private static void AddCrumb(List<string> items, string link, string title)
 		{
-			items.Add(String.Format("<span><a class=\"ms-sitemapdirectional\" href=\"{0}\">{1}</a></span><span> &gt; </span>", link, title));
+			items.Add(String.Format("<span><a class=\"ms-sitemapdirectional\" href=\"{0}\">{1}</a></span><span> &gt; </span>", HttpUtility.HtmlAttributeEncode(link), HttpUtility.HtmlEncode(title)));
 		}
 
 		public string GetFolderBreadcrumbsHtml()
@@ -193,7 +194,7 @@ namespace Prirador.SharePoint.FileDownloader
             }
             catch (Exception e)
             {
-                return String.Format("Source Folder Url: {0}<br/>Error:{1}", SourceFolderUrl, e.ToString().Replace(Environment.NewLine, "<br/>"));
+                return String.Format("Source Folder Url: {0}<br/>Error:{1}", HttpUtility.HtmlEncode(SourceFolderUrl), HttpUtility.HtmlEncode(e.Message));
             }
 		}
 	}
