@@ -21,10 +21,11 @@ namespace Prirador.SharePoint.FileDownloader.Pages
         protected Literal ltOptionsPageTitleInTitleArea1;
         /// <summary>
         /// Labels are set in OnInit so they are in place before the page renders; base.OnInit is
-        /// not called here.
+        /// called first.
         /// </summary>
         protected override void OnInit(EventArgs e)
         {
+            base.OnInit(e);
             ltOptionsPageTitleInTitleArea1.Text = "Archive_Options".GetLocalizedString();
             ltOptionsPageTitleInTitleArea2.Text = "Archive_Options".GetLocalizedString();
             ltArchiveName.Text = "Archive_Name".GetLocalizedString();
