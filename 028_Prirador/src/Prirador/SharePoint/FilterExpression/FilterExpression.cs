@@ -14,9 +14,8 @@ namespace Prirador.SharePoint.FilterExpression {
 			// Avoid claiming lock if providers are already loaded
 			if (providers == null) {
 				lock (typeof (Prirador.SharePoint.FilterExpression.FilterExpression)) {
-					// The static constructor already assigns an empty collection, so this branch
-					// never runs. As a result, Providers returns that empty collection and
-					// Provider stays null unless it is set.
+					// Check again inside the lock, in case another thread has loaded the
+					// providers in the meantime.
 					if (providers == null) {
 						// Get a reference to the filter expression configuration section
 						Prirador.SharePoint.FilterExpression.Configuration.FilterExpressionSection section = Prirador.SharePoint.FilterExpression.Configuration.FilterExpressionSection.GetSection();
@@ -24,7 +23,7 @@ namespace Prirador.SharePoint.FilterExpression {
 						// to the default provider
 						Prirador.SharePoint.FilterExpression.FilterExpressionProviderCollection providerCollection = new Prirador.SharePoint.FilterExpression.FilterExpressionProviderCollection();
 						if (section != null) {
-							foreach (Prirador.SharePoint.FilterExpression.FilterExpressionProvider registeredProvider in section.Providers) {
+							foreach (Prirador.SharePoint.FilterExpression.FilterExpressionProvider registeredProvider in section.ProviderCollection) {
 								providerCollection.Add(registeredProvider);
 							}
 
@@ -42,7 +41,7 @@ namespace Prirador.SharePoint.FilterExpression {
 		}
 
 		static FilterExpression() {
-			providers = new Prirador.SharePoint.FilterExpression.FilterExpressionProviderCollection();
+			providers = null;
 		}
 
 		public static Prirador.SharePoint.FilterExpression.FilterExpressionProvider Provider {
