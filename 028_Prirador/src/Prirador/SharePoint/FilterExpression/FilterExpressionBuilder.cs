@@ -134,6 +134,8 @@ namespace Prirador.SharePoint.FilterExpression
 
         protected override void OnPreRender(EventArgs e)
         {
+            base.OnPreRender(e);
+            if (mainDiv != null)
             System.Web.UI.ScriptManager.RegisterClientScriptBlock(this, this.GetType(), scriptKey + "_block", string.Format("if (typeof(attachEventToMainContainer) != 'undefined') attachEventToMainContainer('{0}');", mainDiv.ClientID), true);
         }
 
@@ -215,9 +217,9 @@ namespace Prirador.SharePoint.FilterExpression
                 currentNode.Key == Guid.Empty.ToString())
                 return;
 
-            // When the ChildNodes of a node that reaches this point is null, Find throws before
-            // the null check on the next line runs.
-            var finalNode = currentNode.ChildNodes.Find("F8BA7413-CB13-4077-B67A-F238BBFF3A02", true);
+            // When the ChildNodes of a node that reaches this point is null, no search is made
+            // and the add item is appended.
+            var finalNode = currentNode.ChildNodes == null ? null : currentNode.ChildNodes.Find("F8BA7413-CB13-4077-B67A-F238BBFF3A02", true);
             if (currentNode.ChildNodes == null
                 || finalNode == null
                 || finalNode.NodeType != FilterExpressionNodeType.Element)
