@@ -384,7 +384,7 @@ namespace Prirador.SharePoint.FilterExpression {
 
 		private void tbValue_Changed(object sender, System.EventArgs e) {
 			Value = tbValue.Text;
-			lblValue.Text = tbValue.Text;
+			lblValue.Text = System.Web.HttpUtility.HtmlEncode(tbValue.Text);
 		}
 
 		/// <summary>
