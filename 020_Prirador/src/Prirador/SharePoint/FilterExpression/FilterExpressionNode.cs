@@ -274,7 +274,7 @@ namespace Prirador.SharePoint.FilterExpression
         }
 
         /// <summary>
-        /// A shallow copy: children, parent and Method are not copied, and Condition and Value are
+        /// A shallow copy: children and parent are not copied, and Condition, Value and Method are
         /// shared references. Only the attributes are copied into a new collection, so edits to
         /// them stay separate.
         /// </summary>
@@ -284,7 +284,9 @@ namespace Prirador.SharePoint.FilterExpression
             if (_attributes != null)
                 nvc = new NameValueCollection(_attributes);
 
-            return new FilterExpressionNode(this.NodeType, this.Key, this.Name, this.Condition, this.Value, this.Description, nvc);
+            FilterExpressionNode clone = new FilterExpressionNode(this.NodeType, this.Key, this.Name, this.Condition, this.Value, this.Description, nvc);
+            clone.Method = this.Method;
+            return clone;
         }
 
         /// <summary>

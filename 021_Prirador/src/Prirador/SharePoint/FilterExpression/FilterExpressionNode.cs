@@ -420,14 +420,15 @@ namespace Prirador.SharePoint.FilterExpression
         public virtual FilterExpressionNode Clone()
         {
             // Shallow copy: attributes are copied into a new collection, but condition, value and
-            // method are shared, and Method is not carried over. Children and the parent are not
-            // copied.
+            // method are shared. Children and the parent are not copied.
             NameValueCollection nameValueEntries = null;
             if (_attributes != null)
             {
                 nameValueEntries = new NameValueCollection(_attributes);
             }
-            return new FilterExpressionNode(this.NodeType, this.Key, this.Name, this.Condition, this.Value, this.Description, nameValueEntries);
+            FilterExpressionNode clone = new FilterExpressionNode(this.NodeType, this.Key, this.Name, this.Condition, this.Value, this.Description, nameValueEntries);
+            clone.Method = this.Method;
+            return clone;
         }
 
         /// <summary>

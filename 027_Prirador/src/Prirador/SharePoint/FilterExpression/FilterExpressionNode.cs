@@ -316,12 +316,14 @@ namespace Prirador.SharePoint.FilterExpression {
     ///<returns>A new FilterExpressionNode that is a copy of this node.</returns>
     public virtual FilterExpressionNode Clone() {
       // Attributes get a new NameValueCollection so edits to the copy do not reach the source.
-      // Condition and Value are shared references, and Method and children are not copied.
+      // Condition, Value and Method are shared references, and children are not copied.
       NameValueCollection attributes = null;
       if (_attributes != null)
         attributes = new NameValueCollection(_attributes);
 
-      return new FilterExpressionNode(NodeType, Key, Name, Condition, Value, Description, attributes);
+      FilterExpressionNode clone = new FilterExpressionNode(NodeType, Key, Name, Condition, Value, Description, attributes);
+      clone.Method = Method;
+      return clone;
     }
 
     /// <summary>

@@ -282,7 +282,9 @@ namespace Prirador.SharePoint.FilterExpression
                 attributes = new NameValueCollection(_attributes);
             }
 
-            return new FilterExpressionNode(NodeType, Key, Name, Condition, Value, Description, attributes);
+            FilterExpressionNode cloned = new FilterExpressionNode(NodeType, Key, Name, Condition, Value, Description, attributes);
+            cloned.Method = Method;
+            return cloned;
         }
 
         public virtual FilterExpressionNode Clone(bool cloneParentNodes)
