@@ -185,9 +185,9 @@ namespace Microsoft.SharePoint.Taxonomy.WebServices
             string format = "{{\"sspId\":\"{1}\",\"lcid\":{4},\"includeDeprecated\":false,\"includeNoneTaggableTermset\":false,"+
                             "\"webId\":\"00000000-0000-0000-0000-000000000000\",\"listId\":\"00000000-0000-0000-0000-000000000000\","+
                             "\"guid\":\"{3}\",\"termsetId\":\"{2}\",\"pageLimit\":10000}}";
-            // parentId fills {0}, which this format never references; the request identifies the
-            // node by AnchorId.
-            string data = String.Format(format, parentId, SspId, TermSetId, AnchorId, Language);
+            // The request identifies the node by parentId ({3}); a null or empty parentId falls
+            // back to AnchorId.
+            string data = String.Format(format, parentId, SspId, TermSetId, String.IsNullOrEmpty(parentId) ? AnchorId : parentId, Language);
             this.CallAsync("PreloadTermsForTermWithPaging", data, this.PreloadTermsForTermWithPagingCompletedHandle, state);
         }
         private void PreloadTermsForTermWithPagingCompletedHandle(object sender, UploadStringCompletedEventArgs e)
