@@ -16,16 +16,13 @@ namespace Prirador.SharePoint.FileUploader {
 
         public virtual object Convert(object value, Type targetType, object parameter, CultureInfo culture) {
 
-            // Passing "Reverse" once sets the flag for good, so a shared converter instance stays
-            // reversed for every later conversion and ConvertBack.
-            if (parameter is string && ((string)parameter) == "Reverse") {
-                this.Reverse = true;
-            }
+            // Passing "Reverse" inverts the result for this conversion only.
+            bool reverse = this.Reverse || (parameter is string && ((string)parameter) == "Reverse");
 
             // A null or non-bool value throws on this unboxing cast.
             bool boolValue = (bool)value;
 
-            if (!this.Reverse) {
+            if (!reverse) {
                 return boolValue ? Visibility.Visible : Visibility.Collapsed;
             } else {
                 return boolValue ? Visibility.Collapsed : Visibility.Visible;
@@ -34,8 +31,9 @@ namespace Prirador.SharePoint.FileUploader {
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) {
             var visibilityValue = (Visibility)value;
+            bool reverse = this.Reverse || (parameter is string && ((string)parameter) == "Reverse");
 
-            if (!this.Reverse) {
+            if (!reverse) {
                 return visibilityValue == Visibility.Visible;
             } else {
                 return visibilityValue != Visibility.Visible;
