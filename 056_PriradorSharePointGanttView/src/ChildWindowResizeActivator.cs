@@ -167,7 +167,7 @@ namespace Prirador.SharePoint.GanttView
             if (_parentGrid != null)
             {
                 _resizeImage.CaptureMouse();
-                _currentSize = new Size(_parentGrid.Width, _parentGrid.Height);
+                _currentSize = new Size(_parentGrid.ActualWidth, _parentGrid.ActualHeight);
                 _currentPoint = e.GetPosition(_parentGrid);
                 _isChanging = true;
             }

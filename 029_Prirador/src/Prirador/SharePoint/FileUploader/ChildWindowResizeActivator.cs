@@ -158,9 +158,9 @@ namespace Prirador.SharePoint.FileUploader {
 
             if (contentRoot != null) {
                 resizeGripperImage.CaptureMouse();
-                // If the grid has no explicit size, Width and Height are NaN, so the drag computes
-                // NaN until a size is set.
-                this.originalSize = new Size(contentRoot.Width, contentRoot.Height);
+                // The rendered size is used, since Width and Height are NaN when the grid has no
+                // explicit size.
+                this.originalSize = new Size(contentRoot.ActualWidth, contentRoot.ActualHeight);
                 this.mouseClickPosition = e.GetPosition(contentRoot);
                 this.captureMouse = true;
             }
