@@ -361,7 +361,11 @@ namespace Prirador.SharePoint.FileUploader
             }
             catch (Exception ex)
             {
-                RaiseError(ex);
+                WebException webEx = ex as WebException;
+                if (webEx != null && webEx.Status == WebExceptionStatus.RequestCanceled)
+                    RaiseCancel(ex);
+                else
+                    RaiseError(ex);
             }
         }
 
@@ -398,7 +402,11 @@ namespace Prirador.SharePoint.FileUploader
             }
             catch (Exception ex)
             {
-                RaiseError(ex);
+                WebException webEx = ex as WebException;
+                if (webEx != null && webEx.Status == WebExceptionStatus.RequestCanceled)
+                    RaiseCancel(ex);
+                else
+                    RaiseError(ex);
             }
         }
 
