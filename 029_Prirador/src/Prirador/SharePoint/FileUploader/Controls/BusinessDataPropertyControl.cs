@@ -170,7 +170,7 @@ namespace Prirador.SharePoint.FileUploader.Controls
             {
                 // The text is set before the entity because the TextChanged handler would
                 // otherwise set BdcEntity back to null.
-                ignoreTextChanged = true;
+                ignoreTextChanged = fieldValue.Text != bdcChooseItemControl.SelectedEntity.DisplayName;
                 fieldValue.Text = bdcChooseItemControl.SelectedEntity.DisplayName;
                 BdcEntity = bdcChooseItemControl.SelectedEntity;
             }
@@ -220,7 +220,7 @@ namespace Prirador.SharePoint.FileUploader.Controls
                         this.Dispatcher.BeginInvoke(
                             delegate()
                                 {
-                                    ignoreTextChanged = true;
+                                    ignoreTextChanged = this.fieldValue.Text != suggestions[0].DisplayName;
                                     this.fieldValue.Text = suggestions[0].DisplayName;
                                     this.BdcEntity = suggestions[0];
                                 });
@@ -239,7 +239,11 @@ namespace Prirador.SharePoint.FileUploader.Controls
             catch (Exception ex)
             {
                 // Show warning if there was error in check name service
-                ShowWarning(Prirador.SharePoint.FileUploader.Resources.UserPropertyControl_NotFoundWaring);
+                Dispatcher.BeginInvoke(
+                    delegate
+                        {
+                            ShowWarning(Prirador.SharePoint.FileUploader.Resources.UserPropertyControl_NotFoundWaring);
+                        });
             }
         }
 
@@ -674,7 +678,11 @@ namespace Prirador.SharePoint.FileUploader.Controls
             catch (Exception ex)
             {
                 // Show warning if there was error in check name service
-                ShowWarning(Prirador.SharePoint.FileUploader.Resources.UserPropertyControl_NotFoundWaring);
+                Dispatcher.BeginInvoke(
+                    delegate
+                        {
+                            ShowWarning(Prirador.SharePoint.FileUploader.Resources.UserPropertyControl_NotFoundWaring);
+                        });
             }
         }
 
