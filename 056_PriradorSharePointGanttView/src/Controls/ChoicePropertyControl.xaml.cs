@@ -116,7 +116,7 @@ namespace Prirador.SharePoint.GanttView.Controls
                 if (FieldValue is string && !string.IsNullOrEmpty((string)FieldValue))
                 {
                     bool isCustom = true;
-                    foreach (string choice in Choices)
+                    foreach (string choice in Choices ?? new string[0])
                     {
                         if (choice == (string)FieldValue)
                         {

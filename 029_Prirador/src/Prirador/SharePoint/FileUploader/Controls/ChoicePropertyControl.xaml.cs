@@ -176,7 +176,7 @@ namespace Prirador.SharePoint.FileUploader.Controls
         {
             if (!(FieldValue is string) || string.IsNullOrEmpty((string)FieldValue))
                 return false;
-            foreach (string choice in Choices)
+            foreach (string choice in Choices ?? new string[0])
             {
                 if (choice == (string)FieldValue)
                     return false;
