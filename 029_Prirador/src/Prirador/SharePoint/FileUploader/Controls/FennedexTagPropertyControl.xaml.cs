@@ -131,9 +131,9 @@ namespace Prirador.SharePoint.FileUploader.Controls
             else if (!string.IsNullOrEmpty(text) && !text.EndsWith(";"))
                 text += ";";
 
-            // Removes every exact "fullvalue;" substring. This relies on the list being
-            // ';'-terminated, which the step above ensures.
-            text = text.Replace(string.Format("{0};", tag.GetFullValue()), string.Empty);
+            // Drops every entry equal to the full value and rebuilds the ';'-terminated list
+            // from the remaining entries.
+            text = string.Join(string.Empty, GetTagNames(text).Where(n => n != tag.GetFullValue()).Select(n => n + ";").ToArray());
 
             fieldValue.Text = text;
         }
@@ -569,7 +569,7 @@ namespace Prirador.SharePoint.FileUploader.Controls
 
         /// <summary>
         /// Only the segment after the last ';' is matched, against labels by prefix, ignoring case.
-        /// The suggestion items are fresh copies with no Path or PropertyChanged handler, so
+        /// The suggestion items are fresh copies with no PropertyChanged handler, so
         /// ticking them does not edit the text.
         /// </summary>
         void fieldValue_TextChanged(object sender, RoutedEventArgs e)
@@ -581,17 +581,17 @@ namespace Prirador.SharePoint.FileUploader.Controls
                 if (index != -1)
                     text = text.Substring(index + 1).Trim();
 
-                if (!string.IsNullOrEmpty(text))
+                if (!string.IsNullOrEmpty(text) && m_AllTags != null)
                 {
                     var collection = new List<FennedexTagInfo>();
 
-                    // m_AllTags is null until the list loads, so typing before that would throw
-                    // here.
+                    // m_AllTags is null until the list loads, so no suggestions are shown before
+                    // that.
                     foreach (var tag in m_AllTags)
                     {
                         if (tag.DefaultLabel.StartsWith(text, StringComparison.CurrentCultureIgnoreCase))
                         {
-                            var tag2 = new FennedexTagInfo { Id = tag.Id, DefaultLabel = tag.DefaultLabel, IsChecked = false };
+                            var tag2 = new FennedexTagInfo { Id = tag.Id, DefaultLabel = tag.DefaultLabel, Path = tag.Path, IsChecked = false };
 
                             tag2.IsChecked = IsSuggestionChecked(tag2);
 
@@ -787,8 +787,8 @@ namespace Prirador.SharePoint.FileUploader.Controls
             public string Path { get; set; }
 
             /// <summary>
-            /// Path is set only by LoadTreeview, so before the tree is built, or on the flat copies
-            /// made for suggestions, this is just the label. The semicolon list stores these full
+            /// Path is set by LoadTreeview and copied onto the suggestion items, so before the tree
+            /// is built this is just the label. The semicolon list stores these full
             /// values, and GetTagByLabel and IsSuggestionChecked compare against them.
             /// </summary>
             internal string GetFullValue()
