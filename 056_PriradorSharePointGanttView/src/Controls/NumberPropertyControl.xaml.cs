@@ -52,7 +52,7 @@ namespace Prirador.SharePoint.GanttView.Controls
 				{
 					double temp;
 
-					if(double.TryParse(fValue, System.Globalization.NumberStyles.Any, CultureInfo.CurrentCulture, out temp))
+					if(double.TryParse(fValue, System.Globalization.NumberStyles.Any & ~System.Globalization.NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out temp))
 					{
 						return (temp / 100.0).ToString(CultureInfo.InvariantCulture);
 					}
@@ -65,7 +65,7 @@ namespace Prirador.SharePoint.GanttView.Controls
 				else
 				{
 					double temp;
-					if(double.TryParse(fValue, System.Globalization.NumberStyles.Any, CultureInfo.CurrentCulture, out temp))
+					if(double.TryParse(fValue, System.Globalization.NumberStyles.Any & ~System.Globalization.NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out temp))
 					{
 						return temp.ToString(CultureInfo.InvariantCulture);
 					}

@@ -83,7 +83,7 @@ namespace Prirador.SharePoint.FileUploader.Controls
                 {
                     // The user entered the value in % in the form, so we need first 
                     // to parse it as a number and then divide it by 100.
-                    if (Double.TryParse(sValue, NumberStyles.Any,
+                    if (Double.TryParse(sValue, NumberStyles.Any & ~NumberStyles.AllowThousands,
                         CultureInfo.CurrentCulture, out dblValue))
                     {
                         // A percentage field stores the fraction: typing 25 in the box yields
@@ -102,7 +102,7 @@ namespace Prirador.SharePoint.FileUploader.Controls
                 else
                 {
                     // First try the current culture, the data is entered without inariant format
-                    if (Double.TryParse(sValue, NumberStyles.Any,
+                    if (Double.TryParse(sValue, NumberStyles.Any & ~NumberStyles.AllowThousands,
                                         CultureInfo.CurrentCulture, out dblValue))
                     {
                         return dblValue.ToString(CultureInfo.InvariantCulture);
