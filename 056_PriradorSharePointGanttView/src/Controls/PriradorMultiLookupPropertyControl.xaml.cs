@@ -87,6 +87,8 @@ namespace Prirador.SharePoint.GanttView.Controls
                 ResourceInfo selectedItem = (ResourceInfo)destLookupValues.SelectedItem;
                 this.destLookupData.Remove(selectedItem);
                 this.srcLookupData.Add(selectedItem);
+                existsLookupData.Clear();
+                (this.srcLookupValues.ItemsSource as PagedCollectionView).Refresh();
 
                 this.FieldValue = this.destLookupData.ToSharePointValue();
                 OnPropertyChanged("FieldValue");
@@ -442,6 +444,9 @@ namespace Prirador.SharePoint.GanttView.Controls
                 this.destLookupData.Remove(selectedItem);
                 this.srcLookupData.Add(selectedItem);
             }
+
+            existsLookupData.Clear();
+            (this.srcLookupValues.ItemsSource as PagedCollectionView).Refresh();
 
             this.FieldValue = this.destLookupData.ToSharePointValue();
             OnPropertyChanged("FieldValue");

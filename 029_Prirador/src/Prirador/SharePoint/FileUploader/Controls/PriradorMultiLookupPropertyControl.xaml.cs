@@ -80,6 +80,8 @@ namespace Prirador.SharePoint.FileUploader.Controls {
 				ResourceInfo item = (ResourceInfo)destLookupValues.SelectedItem;
 				_innerLookupValues.Remove(item);
 				_outerLookupValues.Add(item);
+				duplicationFilterTable.Clear();
+				((PagedCollectionView)srcLookupValues.ItemsSource).Refresh();
 				FieldValue = _innerLookupValues.ToString();
 				NotifyPropertyChanged("FieldValue");
 			}
@@ -401,6 +403,9 @@ namespace Prirador.SharePoint.FileUploader.Controls {
 				_innerLookupValues.Remove(item);
 				_outerLookupValues.Add(item);
 			}
+
+			duplicationFilterTable.Clear();
+			((PagedCollectionView)srcLookupValues.ItemsSource).Refresh();
 
 			FieldValue = _innerLookupValues.ToString();
 			NotifyPropertyChanged("FieldValue");
