@@ -39,16 +39,16 @@ namespace Prirador.SharePoint.FileUploader.Controls
                 // even if no mode button is checked; then the mode falls back to 0.
                 fieldValue.ResizeEnable = !this.DontResizeRadioButton.IsChecked.Value;
                 fieldValue.ResizeMode = this.ResizeMode0RadioButton.IsChecked.Value ? 0 : this.ResizeMode1RadioButton.IsChecked.Value ? 1 : this.ResizeMode2RadioButton.IsChecked.Value ? 2 : 0;
-                // Int32.Parse throws FormatException or OverflowException on empty, non-numeric or
-                // out-of-range text, and every box is parsed even when its mode is not selected.
-                fieldValue.ResizeMode0NewWidth = Int32.Parse(this.ResizeMode0_NewWidthTextBox.Text);
-                fieldValue.ResizeMode0NewHeight = Int32.Parse(this.ResizeMode0_NewHeightTextBox.Text);
+                // Empty, non-numeric or out-of-range text keeps the default of the new value, and
+                // every box is parsed even when its mode is not selected.
+                fieldValue.ResizeMode0NewWidth = ParseOrDefault(this.ResizeMode0_NewWidthTextBox.Text, fieldValue.ResizeMode0NewWidth);
+                fieldValue.ResizeMode0NewHeight = ParseOrDefault(this.ResizeMode0_NewHeightTextBox.Text, fieldValue.ResizeMode0NewHeight);
                 fieldValue.ResizeMode0SmartCroppingEnable = this.ResizeMode0_SmartCroppingCheckBox.IsChecked.Value;
-                fieldValue.ResizeMode1Percent = Int32.Parse(this.ResizeMode1_PercentageTextBox.Text);
+                fieldValue.ResizeMode1Percent = ParseOrDefault(this.ResizeMode1_PercentageTextBox.Text, fieldValue.ResizeMode1Percent);
                 // The side type is stored as the combo box index, so reordering its items changes
                 // the meaning of saved values; -1 means nothing selected.
                 fieldValue.ResizeMode2SideType = this.ResizeMode2_SideTypeComboBox.SelectedIndex;
-                fieldValue.ResizeMode2Pixels = Int32.Parse(this.ResizeMode2_PixelsTextBox.Text);
+                fieldValue.ResizeMode2Pixels = ParseOrDefault(this.ResizeMode2_PixelsTextBox.Text, fieldValue.ResizeMode2Pixels);
                 
                 return fieldValue;
             }
@@ -62,6 +62,12 @@ namespace Prirador.SharePoint.FileUploader.Controls
                 
                 this.SetCurrentFieldValue(fieldValue);
             }
+        }
+
+        private static int ParseOrDefault(string text, int defaultValue)
+        {
+            int result;
+            return Int32.TryParse(text, out result) ? result : defaultValue;
         }
 
         private void SetCurrentFieldValue(ResizeImageFieldValue fieldValue)
