@@ -185,7 +185,7 @@ namespace Prirador.SharePoint.FileUploader.Controls
 						this.Dispatcher.BeginInvoke(() =>
 						{
 							// Если в ответ получили 1 значение, то нужно его сразу подставить
-							this.IsEqualGroupValue = true;
+							this.IsEqualGroupValue = (this.fieldValue.Text != resInfoCollection[0].Name);
 							this.fieldValue.Text = resInfoCollection[0].Name;
 							this.ResInfo = resInfoCollection[0];
 						});
@@ -282,7 +282,7 @@ namespace Prirador.SharePoint.FileUploader.Controls
 				{
 					// Same ordering as in OnEnsureUser_Completed: the flag, then Text, then
 					// ResInfo.
-					this.IsEqualGroupValue = true;
+					this.IsEqualGroupValue = (this.fieldValue.Text != newUser.Name);
 					this.fieldValue.Text = newUser.Name;
 					this.ResInfo = newUser;
 				}
