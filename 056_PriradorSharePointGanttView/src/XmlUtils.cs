@@ -123,9 +123,9 @@ namespace Prirador.SharePoint.GanttView
             if (attr != null)
             {
                 double result;
-                // Invariant culture is tried first. NumberStyles.Any allows thousands separators,
-                // so "1,5" parses here as 15 and never reaches the current-culture attempt.
-                if (double.TryParse(attr.Value, NumberStyles.Any, CultureInfo.InvariantCulture, out result))
+                // Invariant culture is tried first. NumberStyles.Float allows no thousands separators,
+                // so "1,5" fails here and reaches the current-culture attempt.
+                if (double.TryParse(attr.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out result))
                 {
                     return result;
                 }

@@ -74,7 +74,7 @@ namespace Prirador.SharePoint.FileUploader
             if (attribute != null)
             {
                 double num;
-                if (double.TryParse(attribute.Value, NumberStyles.Any, CultureInfo.InvariantCulture, out num))
+                if (double.TryParse(attribute.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out num))
                 {
                     return num;
                 }
