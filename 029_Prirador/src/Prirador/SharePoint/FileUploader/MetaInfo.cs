@@ -33,7 +33,7 @@ namespace Prirador.SharePoint.FileUploader
                             break;
                         case "System.DateTime":
                             // Formatted as yyyy-MM-ddTHH:mm:ss with "Z" appended.
-                            Value = ((DateTime)item.Value).ToString("s") + "Z";
+                            Value = ((DateTime)item.Value).ToUniversalTime().ToString("s") + "Z";
                             break;
                     }
                     root.Add(new XElement("mi",
