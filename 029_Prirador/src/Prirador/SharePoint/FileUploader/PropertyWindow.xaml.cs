@@ -60,6 +60,11 @@ namespace Prirador.SharePoint.FileUploader
         /// </summary>
         private readonly ChildWindowResizeActivator resizeActivator = new ChildWindowResizeActivator();
 
+        /// <summary>
+        /// The required flag each control had from the schema, before any content type changed it.
+        /// </summary>
+        private readonly Dictionary<IPropertyControl, bool> schemaRequired = new Dictionary<IPropertyControl, bool>();
+
         #endregion
 
         public PropertyWindow(string siteUrl)
@@ -1272,6 +1277,13 @@ namespace Prirador.SharePoint.FileUploader
                 var pControl = iControl as IPropertyControl;
                 if (pControl != null && pControl.ContentTypes != null)
                 {
+                    if (!this.schemaRequired.ContainsKey(pControl))
+                    {
+                        this.schemaRequired[pControl] = pControl.Required;
+                    }
+
+                    pControl.Required = this.schemaRequired[pControl];
+
                     // An empty content type falls through to the show-once-per-tag rule below
                     // instead of hiding everything.
                     if (!string.IsNullOrEmpty(contentType))
