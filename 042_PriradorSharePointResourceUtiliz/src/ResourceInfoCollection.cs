@@ -140,9 +140,8 @@ namespace Prirador.SharePoint.ResourceUtilizationView
 			{
 				ResourceInfo key = this[j];
 				int i;
-				// Only a result of exactly 1 counts as greater, so a comparer that returns other
-				// positive numbers leaves the items unsorted.
-				for (i = j; i > 0 && comparer.Compare(this[i - 1], key) == 1; i--)
+				// Any positive result counts as greater.
+				for (i = j; i > 0 && comparer.Compare(this[i - 1], key) > 0; i--)
 				{
 					this[i] = this[i - 1];
 				}

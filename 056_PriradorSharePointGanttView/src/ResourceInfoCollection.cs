@@ -149,9 +149,9 @@ namespace Prirador.SharePoint.GanttView
             {
                 int loopIndex;
                 ResourceInfo item = this[current];
-                // An item is shifted only when Compare returns exactly 1. The default comparer
+                // An item is shifted when Compare returns any positive value. The default comparer
                 // forwards to CompareTo.
-                for (loopIndex = current; loopIndex > 0 && comparer.Compare(this[loopIndex - 1], item) == 1; loopIndex--)
+                for (loopIndex = current; loopIndex > 0 && comparer.Compare(this[loopIndex - 1], item) > 0; loopIndex--)
                 {
                     this[loopIndex] = this[loopIndex - 1];
                 }

@@ -63,13 +63,13 @@ namespace Prirador.SharePoint.FileUploader
         public void Sort(IComparer<ResourceInfo> comparer)
         {
             // Insertion sort done in place so the ObservableCollection raises replace
-            // notifications rather than being rebuilt. Items shift only when Compare returns
-            // exactly 1, so a comparer returning other positive values leaves the order unchanged.
+            // notifications rather than being rebuilt. Items shift when Compare returns
+            // any positive value.
             for (int i = 1; i < this.Count; ++i)
             {
                 ResourceInfo value = this[i];
                 int j = i;
-                for (; j > 0 && comparer.Compare(this[j - 1], value) == 1; --j)
+                for (; j > 0 && comparer.Compare(this[j - 1], value) > 0; --j)
                 {
                     this[j] = this[j - 1];
                 }
