@@ -75,10 +75,10 @@ namespace Prirador.SharePoint.GanttView
 
             // A trailing comma would be doubled and then run into the separator, so it is stripped
             // first.
-            if (url.EndsWith(","))
+            if (url != null && url.EndsWith(","))
                 url = url.Substring(0, url.Length - 1);
 
-            return url.Replace(",", ",,") + separator + description;
+            return (url ?? string.Empty).Replace(",", ",,") + separator + description;
         }
 
         public string Description

@@ -71,9 +71,9 @@ namespace Prirador.SharePoint.FileUploader
                 return string.Empty;
             // A trailing comma is trimmed first because doubling it would collide with the
             // separator that follows.
-            if (_url.EndsWith(","))
+            if (_url != null && _url.EndsWith(","))
                 _url = _url.Substring(0, _url.Length - 1);
-            return _url.Replace(",", ",,") + SEPARATOR + _description;
+            return (_url ?? string.Empty).Replace(",", ",,") + SEPARATOR + _description;
         }
         public string Description
         {
