@@ -137,6 +137,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Taxonomy
         /// placed here.
         /// </summary>
         private List<TermNode> _result;
+        private bool _loadFailed;
 
         #endregion Instance fields
 
@@ -250,6 +251,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Taxonomy
             }
             catch (Exception)
             {
+                _loadFailed = true;
             }
 
             lock (this)
@@ -258,11 +260,15 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Taxonomy
                 if (_numOfNested == 0)
                 {
                     string res = JsonHelper.ToJson<List<TermNode>>(_result);
-                    lock (resultCache)
+                    // A tree with a failed reply is not cached.
+                    if (!_loadFailed)
                     {
-                        string key = CurrentTask.GetKey();
-                        // Stored as JSON, so later readers can deserialize a separate copy.
-                        resultCache[key] = res;
+                        lock (resultCache)
+                        {
+                            string key = CurrentTask.GetKey();
+                            // Stored as JSON, so later readers can deserialize a separate copy.
+                            resultCache[key] = res;
+                        }
                     }
                     if (null != CurrentTask.Callbacks)
                     {

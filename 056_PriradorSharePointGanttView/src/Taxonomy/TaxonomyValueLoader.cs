@@ -191,20 +191,24 @@ namespace Prirador.SharePoint.GanttView.Taxonomy
             }
             catch (Exception)
             {
+                this.LoadFailed = true;
             }
 
             // Exactly one reply sees the count at zero, and only that reply caches the tree and
             // notifies callers. A reply that fails still runs this step, so the waiters are
-            // answered with whatever was loaded.
+            // answered with whatever was loaded, but that tree is not cached.
             lock (this)
             {
                 if (this.InternalCalls == 0)
                 {
                     var json = JSONHelper.Serialize(this.TermNodes);
-                    lock (cachedValues)
+                    if (!this.LoadFailed)
                     {
-                        var key = this.Info.GetKey();
-                        cachedValues[key] = json;
+                        lock (cachedValues)
+                        {
+                            var key = this.Info.GetKey();
+                            cachedValues[key] = json;
+                        }
                     }
 
                     if (this.Info.Callbacks != null)
@@ -219,6 +223,8 @@ namespace Prirador.SharePoint.GanttView.Taxonomy
         }
 
         private int InternalCalls { get; set; }
+
+        private bool LoadFailed { get; set; }
 
         private List<TermNode> TermNodes { get; set; }
 

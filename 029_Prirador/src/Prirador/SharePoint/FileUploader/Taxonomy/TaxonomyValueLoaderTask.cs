@@ -19,6 +19,7 @@ namespace Prirador.SharePoint.FileUploader.Taxonomy
 		private TaxonomyValueLoaderTaskInfo _taxonomyValueLoaderTaskInfo;
 		private int _taskCount;
 		private List<TermNode> _termTree;
+		private bool _loadFailed;
 		/// <summary>
 		/// Pending requests by key. It is filled by GetTermDataAsync and emptied by LoadTasks. Both
 		/// dictionaries are guarded by locking _taskResults.
@@ -197,8 +198,8 @@ namespace Prirador.SharePoint.FileUploader.Taxonomy
 
             try
             {
-                // Any failure here, including a service error raised by Items, is swallowed. The
-                // tree is then kept as far as it was built.
+                // Any failure here, including a service error raised by Items, is recorded. The
+                // tree is then kept as far as it was built, but it is not cached.
                 TermNode parent = TermNode.FindTermNodeById(TermTree, (e.UserState as string));
                 List<TermNode> childrens = parent == null ? TermTree : parent.Children;
 
@@ -238,19 +239,22 @@ namespace Prirador.SharePoint.FileUploader.Taxonomy
             }
             catch(Exception)
             {
-
+                _loadFailed = true;
             }
 
             lock (this)
             {
-                // Zero means every child reply has arrived. The tree is then cached and each
-                // waiting callback receives its own deserialized copy.
+                // Zero means every child reply has arrived. The tree is then cached unless a reply
+                // failed, and each waiting callback receives its own deserialized copy.
                 if (TaskCount == 0)
                 {
                     var json = JsonHelper.ToJson(TermTree);
-                    lock (_taskResults)
+                    if (!_loadFailed)
                     {
-                        _taskResults[this.TaxonomyValueLoaderTaskInfo.GetKey()] = json;
+                        lock (_taskResults)
+                        {
+                            _taskResults[this.TaxonomyValueLoaderTaskInfo.GetKey()] = json;
+                        }
                     }
                     if (this.TaxonomyValueLoaderTaskInfo.Callbacks != null)
                     {
