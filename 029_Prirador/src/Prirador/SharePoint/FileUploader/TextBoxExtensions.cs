@@ -49,12 +49,13 @@ namespace Prirador.SharePoint.FileUploader
         /// <param name="e">KeyEvent Arguments.</param>
         private static void TextBoxKeyUp(object sender, KeyEventArgs e)
         {
-            // The space is always appended at the end of the text, not at the caret, and the caret
-            // then moves to the end.
+            // The space is inserted at the caret, replacing any selected text, and the caret
+            // then moves past it.
             if (e.Key == Key.Space)
             {
-                (sender as TextBox).Text += " ";
-                (sender as TextBox).Select((sender as TextBox).Text.Length, 1);
+                int caret = (sender as TextBox).SelectionStart;
+                (sender as TextBox).SelectedText = " ";
+                (sender as TextBox).Select(caret + 1, 0);
                 e.Handled = true;
             }
         }        
