@@ -127,6 +127,16 @@ namespace Prirador.SharePoint.FileUploaderWeb.Tests
         private static string SPHelperGuid(Guid id) { return id.ToString("B").ToUpperInvariant(); }
 
         [Fact]
+        public void DefaultValuesAreReadFromAQueryThatHasAKeyWithoutAValue()
+        {
+            var docs = Start().Lists["Documents"];
+            PageRequest("WebPartPage.aspx", "t=Report&embed");
+            var values = (string)typeof(FileUploaderWebPart).GetMethod("CreateDefaultValues", BindingFlags.Static | BindingFlags.NonPublic)
+                .Invoke(null, new object[] { docs, "Title=[QueryString:t]" });
+            Assert.Contains(SPHelperGuid(docs.Fields.GetFieldByInternalName("Title").Id) + "=Report", values);
+        }
+
+        [Fact]
         public void UploadPageWritesTheHostForAnItemsAttachments()
         {
             var web = Start();

@@ -324,16 +324,14 @@ namespace Prirador.SharePoint.FileUploaderWeb.Controls {
           try {
             using (SPSite oSPSite = new SPSite(SiteName)) {
               using (SPWeb oSPWeb = oSPSite.OpenWeb()) {
-                using (SPSite oSPElevatedSite = new SPSite(oSPSite.ID, SPContext.Current.Site.Zone)) {
-                  // The list is opened through a second SPSite built from the site ID and the
-                  // current request's zone, so the returned list belongs to that web rather than
-                  // to the one opened from SiteName. ListName must hold a GUID string; an empty or
-                  // non-GUID value, or a missing list, is swallowed and leaves CurrentList null,
-                  // which CreateSilverlightObject reports as an unlinked library.
-                  using (SPWeb oSPElevatedWeb = oSPElevatedSite.OpenWeb(oSPWeb.ID)) {
-                    _currentList = oSPElevatedWeb.Lists[new Guid(ListName)];
-                  }
-                }
+                _elevatedSite = new SPSite(oSPSite.ID, SPContext.Current.Site.Zone);
+                // The list is opened through a second SPSite built from the site ID and the
+                // current request's zone, so the returned list belongs to that web rather than
+                // to the one opened from SiteName. ListName must hold a GUID string; an empty or
+                // non-GUID value, or a missing list, is swallowed and leaves CurrentList null,
+                // which CreateSilverlightObject reports as an unlinked library.
+                _elevatedWeb = _elevatedSite.OpenWeb(oSPWeb.ID);
+                _currentList = _elevatedWeb.Lists[new Guid(ListName)];
               }
             }
           }
@@ -344,6 +342,20 @@ namespace Prirador.SharePoint.FileUploaderWeb.Controls {
       }
     }
     private SPList _currentList;
+    private SPSite _elevatedSite;
+    private SPWeb _elevatedWeb;
+
+    public override void Dispose() {
+      if (_elevatedWeb != null) {
+        _elevatedWeb.Dispose();
+        _elevatedWeb = null;
+      }
+      if (_elevatedSite != null) {
+        _elevatedSite.Dispose();
+        _elevatedSite = null;
+      }
+      base.Dispose();
+    }
 
     private string SourceFolderUrl {
       get {
@@ -508,7 +520,7 @@ namespace Prirador.SharePoint.FileUploaderWeb.Controls {
             sb.AppendLine();
             sb.AppendFormat("{0}={1}", internalName, internalValue);
           }
-          else if (key.StartsWith("vti_", StringComparison.OrdinalIgnoreCase)) {
+          else if (key != null && key.StartsWith("vti_", StringComparison.OrdinalIgnoreCase)) {
             // For example ?vti_Category=News becomes the line "Category=News". Each entry begins
             // with a line break so it stays separate from the configured text it is appended to.
             string internalName = key.Substring("vti_".Length);
