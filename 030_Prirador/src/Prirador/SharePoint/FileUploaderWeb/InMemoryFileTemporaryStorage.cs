@@ -135,12 +135,15 @@ namespace Prirador.SharePoint.FileUploaderWeb
         {
             var removingIds = new List<Guid>();
             var minBorder = DateTime.Now.AddMinutes(-minutesTimeout);
-            foreach (var key in hashTable.Keys)
+            lock (hashTable.SyncRoot)
             {
-                var item = (InMemoryItem)hashTable[key];
-                if (minBorder > item.LastRequest)
+                foreach (var key in hashTable.Keys)
                 {
-                    removingIds.Add((Guid)key);
+                    var item = (InMemoryItem)hashTable[key];
+                    if (item != null && minBorder > item.LastRequest)
+                    {
+                        removingIds.Add((Guid)key);
+                    }
                 }
             }
             foreach (var id in removingIds)
