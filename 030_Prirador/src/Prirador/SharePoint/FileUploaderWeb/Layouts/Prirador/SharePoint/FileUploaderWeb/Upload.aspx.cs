@@ -417,7 +417,7 @@ namespace Prirador.SharePoint.FileUploaderWeb.Layouts.Prirador.SharePoint.FileUp
                     string.Empty,
                     l.CheckRequiredFields,
                     l.Overwrite,
-                    RecurrenceId ?? ListItemId.ToString(),
+                    HttpUtility.JavaScriptStringEncode(RecurrenceId ?? ListItemId.ToString()),
                     isAttachmentsLibrary,
                     l.AllowChangeDestFolder,
                     customSettings,
