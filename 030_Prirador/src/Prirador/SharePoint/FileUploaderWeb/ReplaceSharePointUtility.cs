@@ -30,7 +30,7 @@ namespace Prirador.SharePoint.FileUploaderWeb
             "var site='" + serverRelativeUrl + "'; " + Environment.NewLine +
             "var pageUrl = site + '_layouts/15/Prirador.SharePoint.FileUploader/Upload.aspx?List=" + listId + "';" + Environment.NewLine +
             "pageUrl = pageUrl + '&Source=' + GetSource();" + Environment.NewLine +
-            "alert(pageUrl)" + Environment.NewLine +Environment.NewLine+
+            Environment.NewLine +Environment.NewLine+
             @"if(UseDialogsForFormsPages(pageUrl))" + Environment.NewLine +
             "{" + Environment.NewLine +
             "var options = {            " + Environment.NewLine +
