@@ -1,6 +1,7 @@
 namespace Mediachase.BusinessFoundation.Data
 {
 	using System;
+	using System.Collections.Generic;
 	using System.IO;
 	using System.Xml;
 	using System.Xml.Serialization;
@@ -22,6 +23,31 @@ namespace Mediachase.BusinessFoundation.Data
 			// With no resolver, external entities and DTDs are never fetched while reading.
 			settings.XmlResolver = null;
 			return XmlReader.Create(stream, settings);
+		}
+
+		private static readonly Dictionary<string, XmlSerializer> _extraTypesSerializers = new Dictionary<string, XmlSerializer>();
+		private static readonly object _extraTypesLock = new object();
+
+		/// <summary>
+		/// Returns a shared serializer for the type and extra types, creating it once.
+		/// </summary>
+		private static XmlSerializer GetSerializer(Type type, Type[] extraTypes)
+		{
+			StringBuilder key = new StringBuilder(type == null ? string.Empty : type.AssemblyQualifiedName);
+			if (extraTypes != null)
+				foreach (Type extraType in extraTypes)
+					key.Append('|').Append(extraType == null ? string.Empty : extraType.AssemblyQualifiedName);
+			string keyText = key.ToString();
+			lock (_extraTypesLock)
+			{
+				XmlSerializer xs;
+				if (!_extraTypesSerializers.TryGetValue(keyText, out xs))
+				{
+					xs = new XmlSerializer(type, extraTypes);
+					_extraTypesSerializers.Add(keyText, xs);
+				}
+				return xs;
+			}
 		}
 
 		#region GetObject
@@ -53,7 +79,7 @@ namespace Mediachase.BusinessFoundation.Data
 			if (string.IsNullOrEmpty(value))
 				return null;
 
-			XmlSerializer xs = new XmlSerializer(type, extraTypes);
+			XmlSerializer xs = GetSerializer(type, extraTypes);
 			using (MemoryStream ms = new MemoryStream(Encoding.UTF8.GetBytes(value)))
 				return xs.Deserialize(CreateReader(ms));
 		}
@@ -106,7 +132,7 @@ namespace Mediachase.BusinessFoundation.Data
 			if (string.IsNullOrEmpty(value))
 				return default(T);
 
-			XmlSerializer xs = new XmlSerializer(typeof(T), extraTypes);
+			XmlSerializer xs = GetSerializer(typeof(T), extraTypes);
 			using (MemoryStream ms = new MemoryStream(Encoding.UTF8.GetBytes(value)))
 				return (T)xs.Deserialize(CreateReader(ms));
 		}
@@ -140,7 +166,7 @@ namespace Mediachase.BusinessFoundation.Data
 			if (string.IsNullOrEmpty(path))
 				return default(T);
 
-			XmlSerializer xs = new XmlSerializer(typeof(T), extraTypes);
+			XmlSerializer xs = GetSerializer(typeof(T), extraTypes);
 			using (FileStream fs = File.OpenRead(path))
 				return (T)xs.Deserialize(CreateReader(fs));
 		}
@@ -198,7 +224,7 @@ namespace Mediachase.BusinessFoundation.Data
 			if (value == null)
 				return string.Empty;
 
-			XmlSerializer xs = new XmlSerializer(typeof(T), extraTypes);
+			XmlSerializer xs = GetSerializer(typeof(T), extraTypes);
 			using (MemoryStream ms = new MemoryStream())
 			{
 				xs.Serialize(ms, value);
@@ -259,7 +285,7 @@ namespace Mediachase.BusinessFoundation.Data
 			if (value == null)
 				throw new ArgumentNullException("value");
 
-			XmlSerializer xs = new XmlSerializer(typeof(T), extraTypes);
+			XmlSerializer xs = GetSerializer(typeof(T), extraTypes);
 			using (FileStream fs = new FileStream(path, FileMode.Create, FileAccess.Write))
 			{
 				xs.Serialize(fs, value);

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Xml;
 using System.Xml.Serialization;
@@ -10,6 +11,26 @@ namespace Mediachase.BusinessFoundation.Data {
 	/// and deserialize back the object instances
 	/// </summary>
 	public static class McXmlSerializer {
+
+		private static readonly Dictionary<string, XmlSerializer> _extraTypesSerializers = new Dictionary<string, XmlSerializer>();
+
+		/// <summary>
+		/// Returns a shared serializer for the type and extra types, creating it once.
+		/// </summary>
+		private static XmlSerializer GetSerializer(Type type, Type[] extraTypes) {
+			StringBuilder key = new StringBuilder(type == null ? string.Empty : type.AssemblyQualifiedName);
+			if (extraTypes != null)
+				foreach (Type extraType in extraTypes)
+					key.Append('|').Append(extraType == null ? string.Empty : extraType.AssemblyQualifiedName);
+			lock (_extraTypesSerializers) {
+				XmlSerializer xs;
+				if (!_extraTypesSerializers.TryGetValue(key.ToString(), out xs)) {
+					xs = new XmlSerializer(type, extraTypes);
+					_extraTypesSerializers.Add(key.ToString(), xs);
+				}
+				return xs;
+			}
+		}
 
 		/// <summary>
 		/// Deserialize the Xml string into an object instance
@@ -42,7 +63,7 @@ namespace Mediachase.BusinessFoundation.Data {
 			if (string.IsNullOrEmpty(value))
 				return null;
 
-			XmlSerializer bizObjXmlSerializer = new XmlSerializer(type, extraTypes);
+			XmlSerializer bizObjXmlSerializer = GetSerializer(type, extraTypes);
 			using (MemoryStream readStream = new MemoryStream(UTF8Encoding.UTF8.GetBytes(value))) {
 				return bizObjXmlSerializer.Deserialize(readStream);
 			}
@@ -95,7 +116,7 @@ namespace Mediachase.BusinessFoundation.Data {
 			if (string.IsNullOrEmpty(value))
 				return default(T);
 
-			XmlSerializer bizObjXmlSerializer = new XmlSerializer(typeof(T), extraTypes);
+			XmlSerializer bizObjXmlSerializer = GetSerializer(typeof(T), extraTypes);
 			using (MemoryStream readStream = new MemoryStream(UTF8Encoding.UTF8.GetBytes(value))) {
 				return (T)bizObjXmlSerializer.Deserialize(readStream);
 			}
@@ -129,7 +150,7 @@ namespace Mediachase.BusinessFoundation.Data {
 			if (string.IsNullOrEmpty(path))
 				return default(T);
 
-			XmlSerializer bizObjXmlSerializer = new XmlSerializer(typeof(T), extraTypes);
+			XmlSerializer bizObjXmlSerializer = GetSerializer(typeof(T), extraTypes);
 			using (FileStream readStream = File.OpenRead(path)) {
 				return (T)bizObjXmlSerializer.Deserialize(readStream);
 			}
@@ -191,7 +212,7 @@ namespace Mediachase.BusinessFoundation.Data {
 				return string.Empty;
 
 			// serialize it instead
-			XmlSerializer bizObjXmlSerializer = new XmlSerializer(typeof(T), extraTypes);
+			XmlSerializer bizObjXmlSerializer = GetSerializer(typeof(T), extraTypes);
 
 			using (MemoryStream writeMemStream = new MemoryStream()) {
 				bizObjXmlSerializer.Serialize(writeMemStream, value);
@@ -248,7 +269,7 @@ namespace Mediachase.BusinessFoundation.Data {
 			if (value == null)
 				throw new ArgumentNullException("value");
 
-			XmlSerializer bizObjXmlSerializer = new XmlSerializer(typeof(T), extraTypes);
+			XmlSerializer bizObjXmlSerializer = GetSerializer(typeof(T), extraTypes);
 			using (FileStream fs = new FileStream(path, FileMode.Create, FileAccess.Write)) {
 				bizObjXmlSerializer.Serialize(fs, value);
 				fs.Flush();
