@@ -242,7 +242,7 @@ namespace Prirador.SharePoint.FilterExpression
 
 							// A nested block or a different field in the Or means the values
 							// cannot be folded into one IsAnyOf.
-							if ((childNode.NodeType == FilterExpressionNodeType.Element) && (field.InternalName == GetFieldName(childNode)))
+							if ((childNode.NodeType == FilterExpressionNodeType.Element) && (childNode.Condition.Key == conditionEq) && (field.InternalName == GetFieldName(childNode)))
 							{
 								values.Add((string)childNode.Value);
 							}
@@ -315,7 +315,11 @@ namespace Prirador.SharePoint.FilterExpression
 								{
 									typeValue = "User";
 								}
-								valueType = (SPFieldType)Enum.Parse(typeof(SPFieldType), typeValue);
+								// Another type name that SPFieldType lacks leaves the type Invalid.
+								if (Enum.IsDefined(typeof(SPFieldType), typeValue))
+								{
+									valueType = (SPFieldType)Enum.Parse(typeof(SPFieldType), typeValue);
+								}
 							}
 						}
 

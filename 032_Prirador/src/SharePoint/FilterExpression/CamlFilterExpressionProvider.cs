@@ -250,7 +250,7 @@ namespace Prirador.SharePoint.FilterExpression
             {
                 FilterExpressionNode node = nodes[i];
 
-                // An Or whose children are all single conditions on the same choice, multi-choice,
+                // An Or whose children are all Eq conditions on the same choice, multi-choice,
                 // lookup or user field becomes one IsAnyOf node holding their values. Any other
                 // child or field type leaves the Or as it is.
                 if (node.NodeType == FilterExpressionNodeType.OrBlock && node.HasChildNodes)
@@ -265,7 +265,7 @@ namespace Prirador.SharePoint.FilterExpression
                         {
                             string fieldName = GetFieldName(child);
                             field = this.FindSPField(fieldName);
-                            if (field.Type != SPFieldType.Choice &&
+                            if (field == null || field.Type != SPFieldType.Choice &&
                                 field.Type != SPFieldType.MultiChoice &&
                                 field.Type != SPFieldType.Lookup &&
                                 field.Type != SPFieldType.User
@@ -276,6 +276,7 @@ namespace Prirador.SharePoint.FilterExpression
                             }
                         }
                         if (child.NodeType == FilterExpressionNodeType.Element &&
+                            child.Condition.Key == EqTag &&
                             field.InternalName == GetFieldName(child))
                         {
                             // The value is taken as a string. NormalizeState later reads it back
@@ -357,14 +358,21 @@ namespace Prirador.SharePoint.FilterExpression
                         if (valueNode != null && valueNode.Attributes[TypeTag] != null)
                         {
                             string valueType = valueNode.Attributes[TypeTag].Value;
-                            // SPFieldType has no UserMulti member, so it is read as User.
-                            // Enum.Parse is case-sensitive and throws on any other type name it
-                            // does not know.
+                            // SPFieldType has no UserMulti or LookupMulti member, so they are
+                            // read as User and Lookup.
+                            // Any other type name it does not know leaves the type Invalid.
                             if (string.Equals(valueType, "UserMulti", StringComparison.OrdinalIgnoreCase))
                             {
                                 valueType = "User";
                             }
-                            fieldType = (SPFieldType)Enum.Parse(typeof(SPFieldType), valueType);
+                            else if (string.Equals(valueType, "LookupMulti", StringComparison.OrdinalIgnoreCase))
+                            {
+                                valueType = "Lookup";
+                            }
+                            if (Enum.IsDefined(typeof(SPFieldType), valueType))
+                            {
+                                fieldType = (SPFieldType)Enum.Parse(typeof(SPFieldType), valueType);
+                            }
                         }
 
                         SPField field = FindSPField(fieldName);
@@ -1011,7 +1019,7 @@ namespace Prirador.SharePoint.FilterExpression
             try
             {
                 // The stored query is read first, so the parts outside Where survive the save.
-                string newCamlString = SaveFilters(LoadCamlString(expressionKey, expressionPlace), filters);
+                string newCamlString = SaveFilters(LoadCamlString(expressionPlace, expressionKey), filters);
 
                 this.SaveCamlString(expressionPlace, expressionKey, newCamlString);
             }

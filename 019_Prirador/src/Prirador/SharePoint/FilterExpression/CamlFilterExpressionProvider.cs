@@ -331,10 +331,13 @@ namespace Prirador.SharePoint.FilterExpression
                         {
                             valueType = "User";
                         }
-                        // The value type must match an SPFieldType name exactly, otherwise
-                        // Enum.Parse throws. With no Type attribute the type stays Invalid and the
-                        // default branch keeps the raw text.
-                        type = (SPFieldType)Enum.Parse(typeof(SPFieldType), valueType);
+                        // A value type that is no SPFieldType name, like a missing Type
+                        // attribute, leaves the type Invalid and the default branch keeps the raw
+                        // text.
+                        if (Enum.IsDefined(typeof(SPFieldType), valueType))
+                        {
+                            type = (SPFieldType)Enum.Parse(typeof(SPFieldType), valueType);
+                        }
                     }
                     SPField foundField = this.FindSPField(name);
                     switch (type)

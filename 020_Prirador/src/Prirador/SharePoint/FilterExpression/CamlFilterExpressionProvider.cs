@@ -582,7 +582,12 @@ namespace Prirador.SharePoint.FilterExpression
 								fieldTypeString = "User";
 							}
 
-							fieldType = (SPFieldType)Enum.Parse(typeof(SPFieldType), fieldTypeString);
+							// Another type name that SPFieldType lacks (LookupMulti, a custom type)
+							// leaves the type Invalid, so the value is read as text.
+							if (Enum.IsDefined(typeof(SPFieldType), fieldTypeString))
+							{
+								fieldType = (SPFieldType)Enum.Parse(typeof(SPFieldType), fieldTypeString);
+							}
 						}
 
 						// Get the value and their value type.

@@ -259,7 +259,7 @@ namespace Prirador.SharePoint.FilterExpression
 							}
 						}
 						// If node type is Element and FieldName is the same, then this node is from Choice_IsAnyOf
-						if (childNode.NodeType == FilterExpressionNodeType.Element && spField.InternalName == GetFieldName(childNode))
+						if (childNode.NodeType == FilterExpressionNodeType.Element && childNode.Condition.Key == tagEq && spField.InternalName == GetFieldName(childNode))
 						{
 							choices.Add((string)childNode.Value);
 						}
@@ -336,10 +336,11 @@ namespace Prirador.SharePoint.FilterExpression
 								string spFieldTypeStr = valueNode.Attributes[attrType].Value;
 								// A multi-user value type is treated as User so that Enum.Parse
 								// succeeds and the field gets the person conditions. Any other
-								// type name not in SPFieldType makes Enum.Parse throw.
+								// type name not in SPFieldType leaves the type Invalid.
 								if (string.Equals(spFieldTypeStr, "UserMulti", StringComparison.OrdinalIgnoreCase))
 									spFieldTypeStr = "User";
-								spFieldType = (SPFieldType)Enum.Parse(typeof(SPFieldType), spFieldTypeStr);
+								if (Enum.IsDefined(typeof(SPFieldType), spFieldTypeStr))
+									spFieldType = (SPFieldType)Enum.Parse(typeof(SPFieldType), spFieldTypeStr);
 							}
 							// Get field from list
 							SPField spField = FindSPField(fieldName);

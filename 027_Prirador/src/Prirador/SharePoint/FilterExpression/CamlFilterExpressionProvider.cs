@@ -416,7 +416,7 @@ namespace Prirador.SharePoint.FilterExpression
 
                         // Any child that is a block or names another field leaves the Or
                         // unchanged.
-                        if (childNode.NodeType == FilterExpressionNodeType.Element && nodeField.InternalName == this.GetFieldName(childNode))
+                        if (childNode.NodeType == FilterExpressionNodeType.Element && childNode.Condition.Key == Condition_Equals && nodeField.InternalName == this.GetFieldName(childNode))
                         {
                             // The values are cast to String. For User and Lookup fields these are
                             // the ID strings read from CAML.
