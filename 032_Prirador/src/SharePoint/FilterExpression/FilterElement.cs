@@ -128,12 +128,12 @@ namespace Prirador.SharePoint.FilterExpression
                     return false;
             }
 
-            // Value is compared with object ==, which is a reference comparison. Two boxed equal
-            // numbers, or two equal strings made separately, do not match.
+            // Value is compared with Object.Equals, so two boxed equal numbers, or two equal
+            // strings made separately, match.
             return this.Uid == fe.Uid &&
                    this.Source == fe.Source &&
                    this.Type == fe.Type &&
-                   this.Value == fe.Value;
+                   Object.Equals(this.Value, fe.Value);
         }
 
         /// <summary>
@@ -270,8 +270,8 @@ namespace Prirador.SharePoint.FilterExpression
         [Obsolete("Use FilterElement.EqualElement method.")]
         public static FilterElement IntFilter(string source, int value)
         {
-            // The value is stored as a string, so with reference equality it never equals an
-            // element built from another string instance.
+            // The value is stored as a string, so it never equals an element whose value is the
+            // boxed int.
             return new FilterElement(source, FilterElementType.Equal, value.ToString());
         }
 
