@@ -20,13 +20,11 @@ namespace Prirador.SharePoint.FilterExpression
         #region Constructors
 
         /// <summary>
-        /// _providers is set here, so Initialize's null check is never true after the type has
-        /// loaded. That means configuration is never read and Provider can stay null unless it is
-        /// set.
+        /// _providers is left unset here, so Initialize reads the configuration on first use.
         /// </summary>
         static FilterExpression()
         {
-            _providers = new FilterExpressionProviderCollection();
+            _providers = null;
         }
 
         #endregion
@@ -81,7 +79,7 @@ namespace Prirador.SharePoint.FilterExpression
                         FilterExpressionProviderCollection providerCollection = new FilterExpressionProviderCollection();
                         if (configuration != null)
                         {
-                            foreach (FilterExpressionProvider provider in configuration.Providers)
+                            foreach (FilterExpressionProvider provider in configuration.ProviderCollection)
                             {
                                 providerCollection.Add(provider);
                             }
