@@ -158,6 +158,7 @@ namespace Prirador.SharePoint.FilterExpression
 
         protected override void OnPreRender(EventArgs e)
         {
+            base.OnPreRender(e);
             // The typeof guard lets the page render even if the included script has not loaded
             // yet.
             Page.ClientScript.RegisterClientScriptBlock(this.GetType(), AttachEventsJSClientKey + "_block",

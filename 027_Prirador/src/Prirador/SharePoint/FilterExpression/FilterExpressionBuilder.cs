@@ -199,6 +199,7 @@ namespace Prirador.SharePoint.FilterExpression
 		/// <param name="e">An <see cref="T:System.EventArgs"></see> object that contains the event data.</param>
 		protected override void OnPreRender(EventArgs e)
 		{
+			base.OnPreRender(e);
 			// mainDiv exists only after child controls were built. Without this check, a request
 			// that never built them would skip the client hookup.
 			if (mainDiv != null)
