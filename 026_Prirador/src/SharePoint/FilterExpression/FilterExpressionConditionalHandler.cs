@@ -110,7 +110,7 @@ namespace Prirador.SharePoint.FilterExpression
           tbValue.CssClass = "vsTextBox";
           tbValue.Attributes.Add("changeVisibility", "1");
           tbValue.Hide();
-          tbValue.AutoPostBack = true;
+          tbValue.AutoPostBack = false;
           // Client validation runs first, so only digits post back; the pattern has no anchors,
           // though, so it matches any text that holds a digit.
           tbValue.Attributes.Add("onblur", string.Format(@"if (Page_ClientValidate('intValidator')) {{ {0}; }}", Page.ClientScript.GetPostBackEventReference(tbValue, string.Empty)));
@@ -409,10 +409,11 @@ namespace Prirador.SharePoint.FilterExpression
 
 	  private void OnTextChanged(object sender, EventArgs e)
 	  {
-		// Text from the text box is stored as typed; it is encoded only when the control is built
-		// again.
+		// Text from the text box is stored as typed; the label shows it encoded.
+		if (Element.Type == ConditionElementType.Integer && !System.Text.RegularExpressions.Regex.IsMatch(tbValue.Text, "^[0-9]+$"))
+			return;
 		Value = tbValue.Text;
-		lblValue.Text = tbValue.Text;
+		lblValue.Text = HttpUtility.HtmlEncode(tbValue.Text);
 	  }
 
 	  /// <summary>

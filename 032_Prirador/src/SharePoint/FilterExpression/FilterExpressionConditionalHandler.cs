@@ -124,7 +124,7 @@ namespace Prirador.SharePoint.FilterExpression
 					// script find editors that are currently shown.
 					tbValue.Attributes.Add("changeVisibility", "1");
 					tbValue.Style.Add(HtmlTextWriterStyle.Display, "none");
-					tbValue.AutoPostBack = true;
+					tbValue.AutoPostBack = false;
 					// Posts back on blur only when the 'intValidator' group passes on the client,
 					// so non-digit text never reaches TextChanged.
 					tbValue.Attributes.Add("onblur", string.Format("if (Page_ClientValidate('intValidator')) {{ {0}; }}", Page.ClientScript.GetPostBackEventReference(tbValue, string.Empty)));
@@ -472,6 +472,8 @@ namespace Prirador.SharePoint.FilterExpression
 		/// </summary>
 		void tbValue_TextChanged(object sender, EventArgs e)
 		{
+			if (this.Element.Type == ConditionElementType.Integer && !System.Text.RegularExpressions.Regex.IsMatch(this.tbValue.Text, "^[0-9]+$"))
+				return;
 			this.Value = this.tbValue.Text;
 			this.lblValue.Text = HttpUtility.HtmlEncode(this.tbValue.Text);
 		}

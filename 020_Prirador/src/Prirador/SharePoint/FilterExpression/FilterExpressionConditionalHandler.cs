@@ -109,7 +109,7 @@ namespace Prirador.SharePoint.FilterExpression
                     tbValue.CssClass = "dropLabelText";
                     tbValue.Attributes.Add("changeVisibility", "1");
                     tbValue.Style.Add(HtmlTextWriterStyle.Display, "none");
-                    tbValue.AutoPostBack = true;
+                    tbValue.AutoPostBack = false;
 
                     // Posts back on blur only when the client-side integer validator in the
                     // "intValidator" group passes.
@@ -458,6 +458,8 @@ namespace Prirador.SharePoint.FilterExpression
         /// </summary>
         void tbValue_TextChanged(object sender, EventArgs e)
         {
+            if (Element.Type == ConditionElementType.Integer && !System.Text.RegularExpressions.Regex.IsMatch(tbValue.Text, "^[0-9]+$"))
+                return;
             string val = tbValue.Text;            
             lblValue.Text = System.Web.HttpUtility.HtmlEncode(tbValue.Text);
             Value = val;

@@ -354,7 +354,7 @@ namespace Prirador.SharePoint.FilterExpression
                     tbValue.CssClass = "dropLabelText";
                     tbValue.Attributes.Add("changeVisibility", "1");
                     tbValue.Style.Add(HtmlTextWriterStyle.Display, "none");
-                    tbValue.AutoPostBack = true;
+                    tbValue.AutoPostBack = false;
                     // Posts back only when the client validation group passes, so non-digit text
                     // does not reach TextChanged.
                     tbValue.Attributes.Add("onblur", string.Format("if (Page_ClientValidate('intValidator')) {{ {0}; }}", Page.ClientScript.GetPostBackEventReference(tbValue, string.Empty)));
@@ -610,6 +610,8 @@ namespace Prirador.SharePoint.FilterExpression
         }
         void tbValue_TextChanged(Object sender, EventArgs e)
         {
+            if (Element.Type == ConditionElementType.Integer && !System.Text.RegularExpressions.Regex.IsMatch(tbValue.Text, "^[0-9]+$"))
+                return;
             Value = tbValue.Text;
             lblValue.Text = System.Web.HttpUtility.HtmlEncode(tbValue.Text);
         }

@@ -444,7 +444,7 @@ namespace Prirador.SharePoint.FilterExpression
                             
 							this.tbValue.Attributes.Add("changeVisibility", "1");
 							this.tbValue.Style.Add(HtmlTextWriterStyle.Display, "none");
-							this.tbValue.AutoPostBack = true;
+							this.tbValue.AutoPostBack = false;
 							// The postback runs only when the 'intValidator' group validates, so
 							// text with no digits never posts back.
 							this.tbValue.Attributes.Add("onblur", string.Format("if (Page_ClientValidate('intValidator')) {{ {0}; }}", this.Page.ClientScript.GetPostBackEventReference(this.tbValue, string.Empty)));
@@ -828,6 +828,8 @@ namespace Prirador.SharePoint.FilterExpression
 		{
 			// The raw text is stored as the value. The Integer case is not converted back to a
 			// number here.
+			if (this.Element.Type == ConditionElementType.Integer && !System.Text.RegularExpressions.Regex.IsMatch(this.tbValue.Text, "^[0-9]+$"))
+				return;
 			this.Value = this.tbValue.Text;
 			this.lblValue.Text = HttpUtility.HtmlEncode(this.tbValue.Text);
 		}

@@ -92,7 +92,7 @@ namespace Prirador.SharePoint.FilterExpression {
 					tbValue.CssClass = "dropLabelText";
 					tbValue.Attributes.Add("changeVisibility", "1");
 					tbValue.Style.Add(System.Web.UI.HtmlTextWriterStyle.Display, "none");
-					tbValue.AutoPostBack = true;
+					tbValue.AutoPostBack = false;
 					// The postback only fires when the 'intValidator' group passes on the client,
 					// so a blur on non-numeric text does not post back.
 					tbValue.Attributes.Add("onblur", string.Format("if (Page_ClientValidate('intValidator')) {{ {0}; }}", Page.ClientScript.GetPostBackEventReference(tbValue, string.Empty)));
@@ -383,6 +383,8 @@ namespace Prirador.SharePoint.FilterExpression {
 		}
 
 		private void tbValue_Changed(object sender, System.EventArgs e) {
+			if (Element.Type == ConditionElementType.Integer && !System.Text.RegularExpressions.Regex.IsMatch(tbValue.Text, "^[0-9]+$"))
+				return;
 			Value = tbValue.Text;
 			lblValue.Text = System.Web.HttpUtility.HtmlEncode(tbValue.Text);
 		}
