@@ -86,7 +86,7 @@ namespace Prirador.SharePoint.FilterExpression.Tests
                 node("Paid", "IsTrue", null),
                 node("Shipped", "Today", null) }));
 
-            Assert.Equal("WHERE ([Customer]=N'O''Brien') AND (([Total]>=100) OR ([Customer] LIKE N'%Ltd%')) AND ([Paid]=True)"
+            Assert.Equal("WHERE ([Customer]=N'O''Brien') AND (([Total]>=100) OR ([Customer] LIKE N'%Ltd%')) AND ([Paid]=1)"
                 + " AND ([Shipped] BETWEEN {DateTime:TodayStart} AND {DateTime:TodayEnd})", Where.Build(sql.LoadFilters("db#Orders", "key")));
         }
 

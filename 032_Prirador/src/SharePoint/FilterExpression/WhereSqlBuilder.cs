@@ -217,7 +217,13 @@ namespace Prirador.SharePoint.FilterExpression
 				return;
 			}
 
-			InnerBuilder.Append(value);
+			if (value is bool)
+			{
+				InnerBuilder.Append((bool)value ? "1" : "0");
+				return;
+			}
+
+			InnerBuilder.AppendFormat(CultureInfo.InvariantCulture, "{0}", value);
 		}
 
 		/// <summary>
