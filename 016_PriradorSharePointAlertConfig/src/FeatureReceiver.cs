@@ -151,11 +151,11 @@ namespace Prirador.SharePoint.Alert.Config
             }
 
             ApplyConfigModification(parentApp, remove);
+            // This persists the changed WebConfigModifications collection of the web application.
+            parentApp.Update();
             // This pushes the pending web.config modifications out to the farm's web applications.
             SPWebService webService = parentApp.Farm.Services.GetValue<SPWebService>();
             webService.ApplyWebConfigModifications();
-            // This persists the changed WebConfigModifications collection of the web application.
-            parentApp.Update();
         }
 
         private static void ApplyConfigModification(SPWebApplication parentApp, bool remove)

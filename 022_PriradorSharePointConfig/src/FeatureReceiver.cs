@@ -65,11 +65,11 @@ namespace Prirador.SharePoint.Config {
             ProcessLicenseWebConfigModifications(webApplication, isUninstalling);
             ProcessAjaxControlToolkitWebConfigModifications(webApplication, isUninstalling);
 
-            // Registered changes reach the web.config files only here, where every server in the
-            // farm applies them, so all three Process calls must run first. Update then saves the
-            // changed modification list.
-            webApplication.Farm.Services.GetValue<SPWebService>().ApplyWebConfigModifications();
+            // Update saves the changed modification list. Registered changes reach the web.config
+            // files only then, where every server in the farm applies them, so all three Process
+            // calls must run first.
             webApplication.Update();
+            webApplication.Farm.Services.GetValue<SPWebService>().ApplyWebConfigModifications();
         }
 
         private static void ProcessWebConfigModifications(SPWebApplication webApplication, bool isUninstalling) {

@@ -77,8 +77,8 @@ namespace Prirador.SharePoint.SocialAggregator
 
             ChangeHttpModule(webApp, removeModule);
 
-            webApp.Farm.Services.GetValue<SPWebService>().ApplyWebConfigModifications();
             webApp.Update();
+            webApp.Farm.Services.GetValue<SPWebService>().ApplyWebConfigModifications();
         }
 
     }

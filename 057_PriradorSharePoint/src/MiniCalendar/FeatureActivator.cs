@@ -75,10 +75,10 @@ namespace Prirador.SharePoint.MiniCalendar
 
             UpdateConfigSettings(webapp, uninstall);
 
-            // Applies the pending modifications to every server's web.config. Update then saves
-            // the changed collection on the web application.
-            webapp.Farm.Services.GetValue<SPWebService>().ApplyWebConfigModifications();
+            // Update saves the changed collection on the web application, then the pending
+            // modifications are applied to every server's web.config.
             webapp.Update();
+            webapp.Farm.Services.GetValue<SPWebService>().ApplyWebConfigModifications();
         }
     }
 }

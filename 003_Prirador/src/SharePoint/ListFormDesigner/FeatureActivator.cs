@@ -84,12 +84,12 @@ namespace Prirador.SharePoint.ListFormDesigner
 
             ApplyModification(webApplication, remove);
 
+            webApplication.Update();
+
             SPWebService webService = webApplication.Farm.Services.GetValue<SPWebService>();
             // This writes the collection's current entries into web.config, so the add or remove
-            // above must already be done.
+            // above must already be done and saved.
             webService.ApplyWebConfigModifications();
-
-            webApplication.Update();
         }
     }
 }

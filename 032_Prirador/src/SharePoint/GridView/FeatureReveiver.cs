@@ -93,10 +93,10 @@ namespace Prirador.SharePoint.GridView
 
             // Apply the changes and save the web application
             SPWebService service = webApp.Farm.Services.GetValue<SPWebService>();
-            // Pushes the stored modifications to the web.config files on the farm's servers before
+            // Pushes the stored modifications to the web.config files on the farm's servers after
             // the web application is saved.
-            service.ApplyWebConfigModifications();
             webApp.Update();
+            service.ApplyWebConfigModifications();
         }
 
         /// <summary>

@@ -118,10 +118,10 @@ namespace Prirador.SharePoint.Chart
             }
 
             AddModificationToWebApplication(webApp, forRetraction);
-            // Queued modifications are written to web.config across the farm. The web application
-            // is then saved so the changed modification list persists.
-            webApp.Farm.Services.GetValue<SPWebService>().ApplyWebConfigModifications();
+            // The web application is saved so the changed modification list persists, then the
+            // queued modifications are written to web.config across the farm.
             webApp.Update();
+            webApp.Farm.Services.GetValue<SPWebService>().ApplyWebConfigModifications();
         }
     }
 }

@@ -96,10 +96,10 @@ namespace Prirador.SharePoint.Tabs
 
             UpdateWebConfig(webApp, remove);
            
-            // Applies all pending web.config modifications across the farm, then Update persists
-            // the changed collection.
-            webApp.Farm.Services.GetValue<SPWebService>().ApplyWebConfigModifications();
+            // Update persists the changed collection, then all pending web.config modifications
+            // are applied across the farm.
             webApp.Update();
+            webApp.Farm.Services.GetValue<SPWebService>().ApplyWebConfigModifications();
         }
     }
 }

@@ -83,8 +83,8 @@ namespace Prirador.SharePoint.ADConfigFeature
                 throw new System.IO.FileNotFoundException();
             }
             AddRemoveWebConfigModification(webApplication, deactivation);
-            webApplication.Farm.Services.GetValue<SPWebService>().ApplyWebConfigModifications();
             webApplication.Update();
+            webApplication.Farm.Services.GetValue<SPWebService>().ApplyWebConfigModifications();
         }
     }
 }

@@ -148,11 +148,11 @@ namespace Prirador.SharePoint.FormExtender
 		
 			// pass in the web application that this feature is being activated/deactivated in
 			UpdateWebConfig(targetWebApplication, uninstall);
-			// Commit these changes to the target web application object and all its child objects
-			targetWebApplication.Farm.Services.GetValue<SPWebService>().ApplyWebConfigModifications(); 
 			// Persists the changed WebConfigModifications collection so the entry survives and can
 			// be found again on deactivation.
 			targetWebApplication.Update();
+			// Commit these changes to the target web application object and all its child objects
+			targetWebApplication.Farm.Services.GetValue<SPWebService>().ApplyWebConfigModifications(); 
 
 			if (contentService != null)
 			{

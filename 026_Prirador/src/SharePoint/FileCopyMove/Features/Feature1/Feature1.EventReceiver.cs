@@ -118,8 +118,8 @@ namespace Prirador.SharePoint.FileCopyMove.Features.Feature1
                         // something was added or changed.
                         if(isChanged)
                         {
-                            webService.ApplyWebConfigModifications();
                             webService.Update();
+                            webService.ApplyWebConfigModifications();
                         }
                     }
                     );
