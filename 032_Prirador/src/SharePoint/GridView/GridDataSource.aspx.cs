@@ -79,8 +79,9 @@ namespace Prirador.SharePoint.GridView
             StringBuilder theControlHtml = new StringBuilder();
             StringWriter theStringWriter = new StringWriter(theControlHtml);
             HtmlTextWriter theTextWriter = new HtmlTextWriter(theStringWriter);
-            // Throws when the list is empty, as Rows[0] does not exist.
-            ctrlGridView.Rows[0].Cells[0].RenderControl(theTextWriter);
+            // Renders the first cell only when the list has rows.
+            if (ctrlGridView.Rows.Count > 0)
+                ctrlGridView.Rows[0].Cells[0].RenderControl(theTextWriter);
         }
 
 
@@ -96,9 +97,8 @@ namespace Prirador.SharePoint.GridView
             StringWriter theStringWriter = new StringWriter(theControlHtml);
             HtmlTextWriter theTextWriter = new HtmlTextWriter(theStringWriter);
 
-            // Emits exactly five rows of two cells each, so the list must hold at least five items
-            // or Rows[i] throws.
-            for (int i = 0; i < 5; ++i)
+            // Emits one row of two cells for each item in the list.
+            for (int i = 0; i < ctrlGridView.Rows.Count; ++i)
             {
                 jsonBuilder.Append("{\"id\":\"" + i.ToString() + "\",\"cell\":[");
                 for (int j = 0; j < 2; ++j)
@@ -109,14 +109,15 @@ namespace Prirador.SharePoint.GridView
                     jsonBuilder.Append("\"" + RemoveTds(theControlHtml.ToString()) + "\",");
                     theControlHtml = theControlHtml.Remove(0, theControlHtml.Length);
                 }
-                // Drops the trailing comma after the last cell; five rows always leave one to
+                // Drops the trailing comma after the last cell; two cells always leave one to
                 // drop.
                 jsonBuilder.Length -= 1;
                 jsonBuilder.Append("]},");
             }
 
-            // Drops the comma after the last row, then closes the rows array and the object.
-            jsonBuilder.Length -= 1;
+            // Drops the comma after the last row, if any, then closes the rows array and the object.
+            if (ctrlGridView.Rows.Count > 0)
+                jsonBuilder.Length -= 1;
             jsonBuilder.Append("]}");
 
             return jsonBuilder.ToString();
@@ -131,8 +132,9 @@ namespace Prirador.SharePoint.GridView
             if (html.EndsWith("</td>", StringComparison.InvariantCultureIgnoreCase))
                 html = html.Remove(html.Length - 5);
 
-            // Quotes are escaped here so the cell text can sit inside a JSON string literal.
-            html = html.Replace("\"", "\\\"");
+            // Backslashes, quotes and line breaks are escaped here so the cell text can sit inside a JSON string literal.
+            html = html.Replace("\\", "\\\\").Replace("\"", "\\\"");
+            html = html.Replace("\r", "\\r").Replace("\n", "\\n").Replace("\t", "\\t");
             // Swaps the fixed menu template ID for the caller's menuid. When menuid is absent,
             // EncodeMenuId returns null and Replace with null removes the ID.
             html = html.Replace("PresenterListMenuUniqueId", EncodeMenuId(Request["menuid"]));
@@ -154,12 +156,13 @@ namespace Prirador.SharePoint.GridView
         protected override void OnPreRender(EventArgs e)
         {
             // The JSON replaces the page output, so buffered markup is cleared first and the
-            // controls are hidden before Render.
+            // response is ended after the JSON is written.
             Response.Clear();
             
             string json = GenerateJson();
             Response.Write(json);
             Response.Flush(); 
+            Response.End();
             divTemplateContainer.Visible = false;
             ctrlGridView.Visible = false;
             
@@ -172,7 +175,8 @@ namespace Prirador.SharePoint.GridView
             StringWriter theStringWriter = new StringWriter(theControlHtml);
             HtmlTextWriter theTextWriter = new HtmlTextWriter(theStringWriter);
 
-            ctrlGridView.Rows[0].Cells[0].RenderControl(theTextWriter);
+            if (ctrlGridView.Rows.Count > 0)
+                ctrlGridView.Rows[0].Cells[0].RenderControl(theTextWriter);
             base.Render(writer);
         }
 
