@@ -91,8 +91,8 @@ namespace Prirador.SharePoint.GridView
             get
             {
                 // Wrapped in the divider so ToString emits the value unquoted, as a script
-                // expression; a null value gives an empty expression, not null.
-                return string.Format( "{0}{1}{0}", _quotDivider, _pager );
+                // expression; a null value is emitted as the script literal null.
+                return string.Format( "{0}{1}{0}", _quotDivider, _pager ?? "null" );
             }
 
             set
@@ -107,7 +107,7 @@ namespace Prirador.SharePoint.GridView
         { 
             get
             {
-                return string.Format("{0}{1}{0}", _quotDivider, _gridComplete);
+                return string.Format("{0}{1}{0}", _quotDivider, _gridComplete ?? "null");
             }
             set
             {
@@ -137,7 +137,7 @@ namespace Prirador.SharePoint.GridView
             {
                 // Raw script like the other wrapped members, so the value should be a valid script
                 // expression.
-                return string.Format("{0}{1}{0}", _quotDivider, _postData);;
+                return string.Format("{0}{1}{0}", _quotDivider, _postData ?? "null");;
             }
             set
             {
@@ -173,7 +173,7 @@ namespace Prirador.SharePoint.GridView
         { 
             get
             {
-                return string.Format("{0}{1}{0}", _quotDivider, _serializeSubGridData);
+                return string.Format("{0}{1}{0}", _quotDivider, _serializeSubGridData ?? "null");
             }
             set
             {
@@ -200,7 +200,7 @@ namespace Prirador.SharePoint.GridView
         { 
             get
             {
-                return string.Format("{0}{1}{0}", _quotDivider, _subGridModel);
+                return string.Format("{0}{1}{0}", _quotDivider, _subGridModel ?? "null");
             }
             set
             {
@@ -251,7 +251,7 @@ namespace Prirador.SharePoint.GridView
         {
             get
             {
-                return string.Format("{0}{1}{0}", _quotDivider, _resizeStop);
+                return string.Format("{0}{1}{0}", _quotDivider, _resizeStop ?? "null");
             }
             set
             {
