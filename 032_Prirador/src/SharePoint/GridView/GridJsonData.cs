@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Web.Script.Serialization;
+using System.Text.RegularExpressions;
 using System;
 
 namespace Prirador.SharePoint.GridView
@@ -46,9 +47,9 @@ namespace Prirador.SharePoint.GridView
             JavaScriptSerializer serializer = new JavaScriptSerializer();
             string res = serializer.Serialize(this);
 
-            // Collapses an escaped backslash run of three to one, so an escape sequence placed in
+            // Collapses an escaped backslash run of exactly three to one, so an escape sequence placed in
             // a cell survives serialization as a single backslash before its code.
-            return res.Replace(@"\\\", @"\");
+            return Regex.Replace(res, @"(?<!\\)\\\\\\(?!\\)", @"\");
         }
     }
 
