@@ -24,8 +24,8 @@ namespace Prirador.SharePoint.GridView.Tests
         private const BindingFlags Members = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
         private const string Page = "/WebPartPage.aspx?type=Prirador.SharePoint.GridView.GridWebPart%2c+Prirador.SharePoint.GridView";
 
-        /// <summary>The host's farm with the prototype's list "dvslist4" (five presenters) and a page of the current request.</summary>
-        private static Page Start()
+        /// <summary>The host's farm with the prototype's list "dvslist4" (five presenters, or the first few) and a page of the current request.</summary>
+        private static Page Start(int presenters = 5)
         {
             HostRuntime.Start(HostRoot, "http://127.0.0.1:8080");
             AppDomain.CurrentDomain.SetData(".appVPath", "/");
@@ -34,7 +34,7 @@ namespace Prirador.SharePoint.GridView.Tests
             // A web holds one list of a title: the seed's is replaced by this test's own.
             web.Lists.TryGetList("dvslist4")?.Delete();
             var list = web.Lists[web.Lists.Add("dvslist4", "", SPListTemplateType.GenericList)];
-            foreach (var name in new[] { "Ann", "Bob", "Cid", "Dan", "Eve" }) { var item = list.AddItem(); item["Title"] = name; item.Update(); }
+            foreach (var name in new[] { "Ann", "Bob", "Cid", "Dan", "Eve" }.Take(presenters)) { var item = list.AddItem(); item["Title"] = name; item.Update(); }
             HttpContext.Current = new HttpContext(new HttpRequest("", "http://127.0.0.1:8080/WebPartPage.aspx", ""), new HttpResponse(new StringWriter()));
             SPContext.Current = new SPContext(HostRuntime.Site, web);
             var page = new Page { AppRelativeVirtualPath = "~/WebPartPage.aspx" };
@@ -82,6 +82,16 @@ namespace Prirador.SharePoint.GridView.Tests
             var grid = (SPGridView)Field(control, "ctrlGridView");
             Assert.Equal(new[] { "Ann", "Bob", "Cid", "Dan", "Eve" }, grid.Rows.Cast<GridViewRow>().Select(r => r.Cells[1].Text.Split(' ')[0]));
             Assert.Equal("PresenterListMenu", ((HtmlGenericControl)Field(control, "divTemplateContainer")).Controls[0].ID);
+        }
+
+        [Fact]
+        public void GridShowsAnEmptyList()
+        {
+            var page = Start(0);
+            var control = Filled(new GridWebPartUserControl());
+            page.Controls.Add(control);
+            typeof(Control).GetMethod("EnsureChildControls", Members).Invoke(control, null);
+            Assert.Empty(((SPGridView)Field(control, "ctrlGridView")).Rows);
         }
 
         [Fact]

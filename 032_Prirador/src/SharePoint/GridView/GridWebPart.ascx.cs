@@ -82,8 +82,9 @@ namespace Prirador.SharePoint.GridView
             StringBuilder theControlHtml = new StringBuilder();
             StringWriter theStringWriter = new StringWriter(theControlHtml);
             HtmlTextWriter theTextWriter = new HtmlTextWriter(theStringWriter);
-            // Throws when the list has no items, as Rows[0] does not exist.
-            ctrlGridView.Rows[0].Cells[0].RenderControl(theTextWriter);
+            // Renders the first cell only when the list has items, as Rows[0] exists only then.
+            if (ctrlGridView.Rows.Count > 0)
+                ctrlGridView.Rows[0].Cells[0].RenderControl(theTextWriter);
 
             base.CreateChildControls();
         }
