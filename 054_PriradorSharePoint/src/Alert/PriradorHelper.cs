@@ -475,8 +475,9 @@ namespace Prirador.SharePoint.Alert {
 						using( SPWeb web = site.OpenWeb() ) {
 							if( web.DoesUserHavePermissions( SPContext.Current.Web.CurrentUser.LoginName, SPBasePermissions.ViewListItems ) ) {
 								// The collection comes from a web disposed at the end of this
-								// using block. Callers enumerate it after that disposal.
+								// using block: reading the count loads the list data while the web is still open.
 								lists = web.Lists;
+								int listCount = lists.Count;
 							}
 						}
 					}
@@ -498,6 +499,8 @@ namespace Prirador.SharePoint.Alert {
 						using(SPWeb web = site.AllWebs[webId]) {
 							if(web.DoesUserHavePermissions(SPContext.Current.Web.CurrentUser.LoginName, SPBasePermissions.ViewListItems)) {
 								lists = web.Lists;
+								// Reading the count loads the list data while the web is still open.
+								int listCount = lists.Count;
 							}
 						}
 					}

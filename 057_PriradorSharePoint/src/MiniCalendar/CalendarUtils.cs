@@ -664,7 +664,11 @@ function onSmallColorDDChange(idDD, idTxt, idDiv) {
                             try
                             {
                                 if (web.DoesUserHavePermissions(SPContext.Current.Web.CurrentUser.LoginName, SPBasePermissions.ViewListItems))
+                                {
                                     res = web.Lists;
+                                    // Reading the count loads the list data while the web is still open.
+                                    int listCount = res.Count;
+                                }
                             }
                             catch { }
 						}
@@ -691,7 +695,11 @@ function onSmallColorDDChange(idDD, idTxt, idDiv) {
 							try
 							{
 								if (web.DoesUserHavePermissions(SPContext.Current.Web.CurrentUser.LoginName, SPBasePermissions.ViewListItems))
+								{
 									res = web.Lists;
+									// Reading the count loads the list data while the web is still open.
+									int listCount = res.Count;
+								}
 							}
 							catch { }
 						}

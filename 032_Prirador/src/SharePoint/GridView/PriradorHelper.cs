@@ -249,6 +249,8 @@ namespace Prirador.SharePoint.GridView
 								// The collection comes from a web that is disposed when the using
 								// block ends.
 								lCollection = web.Lists;
+								// Reading the count loads the list data while the web is still open.
+								int listCount = lCollection.Count;
 							}
 						}
 					}
@@ -283,6 +285,8 @@ namespace Prirador.SharePoint.GridView
 							if (web.DoesUserHavePermissions(SPContext.Current.Web.CurrentUser.LoginName, SPBasePermissions.ViewListItems))
 							{
 								lCollection = web.Lists;
+								// Reading the count loads the list data while the web is still open.
+								int listCount = lCollection.Count;
 							}
 						}
 					}
@@ -302,8 +306,10 @@ namespace Prirador.SharePoint.GridView
 		{
 			ArrayList lists = new ArrayList();
 			SPListCollection lCollection = GetListCollection(webUrl);
-			// GetListCollection returns null on failure or missing rights, and that makes this
-			// loop throw.
+			// GetListCollection returns null on failure or missing rights; an empty list is
+			// returned then.
+			if (lCollection == null)
+				return lists;
 			foreach (SPList l in lCollection)
 			{
 				if (l.BaseTemplate == templateType)

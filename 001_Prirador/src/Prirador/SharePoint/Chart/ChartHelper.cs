@@ -573,6 +573,8 @@ function onSmallColorDDChange(idDD, idTxt, idDiv) {
                                     if (web.DoesUserHavePermissions(Microsoft.SharePoint.SPContext.Current.Web.CurrentUser.LoginName, SPBasePermissions.ViewListItems))
                                     {
                                         retVal = web.Lists;
+                                        // Reading the count loads the list data while the web is still open.
+                                        int listCount = retVal.Count;
                                     }
                                 }
                                 catch

@@ -527,11 +527,13 @@ namespace Prirador.SharePoint.Tabs
                             try
                             {
                                 // web.Lists is handed out after the using blocks have disposed the
-                                // web and the site, so callers receive a collection whose parent
-                                // objects are already disposed. Errors while checking leave the
-                                // result null.
+                                // web and the site, so its lists are loaded first. Errors while
+                                // checking leave the result null.
                                 if (web.DoesUserHavePermissions(SPContext.Current.Web.CurrentUser.LoginName, SPBasePermissions.ViewListItems))
+                                {
                                     outLists = web.Lists;
+                                    int listCount = outLists.Count;
+                                }
                             }
                             catch
                             { }

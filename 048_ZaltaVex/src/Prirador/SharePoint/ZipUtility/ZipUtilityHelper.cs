@@ -671,6 +671,8 @@ function onSmallColorDDChange(idDD, idTxt, idDiv) {
 								if (web.DoesUserHavePermissions(SPContext.Current.Web.CurrentUser.LoginName, SPBasePermissions.ViewListItems))
 								{
 									lists = web.Lists;
+									// Reading the count loads the list data while the web is still open.
+									int listCount = lists.Count;
 								}
 							}
 							catch {}
