@@ -315,6 +315,7 @@ namespace Prirador.SharePoint.GridView.Templates
                 var web = SPContext.Current.Site.OpenWeb(new Guid(ToolpartSource.SiteName));
                 ddNestedList.DataSource = web.Lists;
                 ddNestedList.DataBind();
+                web.Dispose();
             }
             else
             {
@@ -342,6 +343,7 @@ namespace Prirador.SharePoint.GridView.Templates
                     if (PriradorHelper.ShowField(field))
                         ddChildColumn.Items.Add(new ListItem(field.Title, field.InternalName));
                 }
+                web.Dispose();
                 foreach (ListItem item in ddChildColumn.Items)
                 {
                     item.Selected = NestedChildColumnName == item.Value;
@@ -369,6 +371,7 @@ namespace Prirador.SharePoint.GridView.Templates
                     if (PriradorHelper.ShowField(field))
                         ddParentColumn.Items.Add(new ListItem(field.Title, field.InternalName));
                 }
+                web.Dispose();
                 foreach (ListItem item in ddParentColumn.Items)
                 {
                     item.Selected = NestedParentColumnName == item.Value;
@@ -386,7 +389,7 @@ namespace Prirador.SharePoint.GridView.Templates
                 return;
             // Swaps with the previous entry. The first entry, or no selection, still falls through
             // and just renumbers and rebinds.
-            if (lbVisibleColumns.SelectedIndex != 0)
+            if (lbVisibleColumns.SelectedIndex > 0)
             {
                 // Index-based swapping assumes lbVisibleColumns and ListVisibleItems are in the
                 // same order. BindVisibleColumns keeps them aligned by sorting before it fills the
@@ -401,6 +404,8 @@ namespace Prirador.SharePoint.GridView.Templates
 
         private void btnRight_Click(object sender, EventArgs e)
         {
+            if (lbAvailableColumns.SelectedItem == null)
+                return;
             ListVisibleItems.Add(new SerializableOrderedListItem(lbAvailableColumns.SelectedItem.Text,
                                                                  lbAvailableColumns.SelectedItem.Value,
                                                                  ListVisibleItems.Count));
@@ -437,9 +442,9 @@ namespace Prirador.SharePoint.GridView.Templates
         {
             if (lbVisibleColumns.Items.Count == 0)
                 return;
-            // The last entry is not swapped. A SelectedIndex of -1 with items present would index
-            // ListVisibleItems[-1].
-            if (lbVisibleColumns.SelectedIndex < lbVisibleColumns.Items.Count - 1)
+            // The last entry is not swapped. A SelectedIndex of -1 with items present is not
+            // swapped either.
+            if (lbVisibleColumns.SelectedIndex >= 0 && lbVisibleColumns.SelectedIndex < lbVisibleColumns.Items.Count - 1)
             {
                 var tempItem = ListVisibleItems[lbVisibleColumns.SelectedIndex];
                 ListVisibleItems[lbVisibleColumns.SelectedIndex] = ListVisibleItems[lbVisibleColumns.SelectedIndex + 1];
@@ -523,6 +528,7 @@ namespace Prirador.SharePoint.GridView.Templates
                     if (PriradorHelper.ShowField(field))
                         lbAvailableColumns.Items.Add(new ListItem(field.Title, field.InternalName));
                 }
+                web.Dispose();
             }
             else
             {
