@@ -95,6 +95,20 @@ namespace Prirador.SharePoint.GridView.Tests
         }
 
         [Fact]
+        public void JsonHasARowForEachItemOfTheList()
+        {
+            Start(3);
+            var source = Filled(new GridDataSource());
+            typeof(Page).GetField("_context", Members).SetValue(source, HttpContext.Current);
+            typeof(Page).GetField("_request", Members).SetValue(source, HttpContext.Current.Request);
+            typeof(Control).GetMethod("EnsureChildControls", Members).Invoke(source, null);
+            var json = (string)typeof(GridDataSource).GetMethod("GenerateJson", Members).Invoke(source, null);
+            Assert.Equal(3, json.Split(new[] { "{\"id\":" }, StringSplitOptions.None).Length - 1);
+            Assert.Contains("Cid", json);
+            Assert.EndsWith("]}]}", json);
+        }
+
+        [Fact]
         public void SourceToolPartApplySetsListAndVisibleFields()
         {
             var page = Start();
@@ -111,6 +125,19 @@ namespace Prirador.SharePoint.GridView.Tests
             Assert.Equal("Title", grid.VisibleFields.Single().ItemValue);
             Assert.Equal(GridDataSourceType.SharepointList, grid.DataSourceType);
             Assert.Equal("10", HostRuntime.Site.RootWeb.Properties["priradorGridViewDefault"]);
+        }
+
+        [Fact]
+        public void SourceToolPartUpWithNoColumnSelectedKeepsTheOrder()
+        {
+            var page = Start();
+            var template = Filled(new ToolpartSourceSettingsTemplate());
+            page.Controls.Add(template);
+            template.ListVisibleItems = new List<SerializableOrderedListItem> { new SerializableOrderedListItem("Title", "Title", 0), new SerializableOrderedListItem("Created", "Created", 1) };
+            var visible = (ListBox)Field(template, "lbVisibleColumns");
+            visible.Items.AddRange(new[] { new ListItem("Title"), new ListItem("Created") });
+            typeof(ToolpartSourceSettingsTemplate).GetMethod("BtnUpClick", Members).Invoke(template, new object[] { null, EventArgs.Empty });
+            Assert.Equal(new[] { "Title", "Created" }, visible.Items.Cast<ListItem>().Select(i => i.Value));
         }
 
         [Fact]
@@ -199,6 +226,7 @@ namespace Prirador.SharePoint.GridView.Tests
             var json = Get("/_layouts/Prirador.SharePoint.GridView/GridDataSource.aspx?menuid=m1");
             Assert.Contains("{\"page\":\"1\",\"total\":2,\"records\":\"13\",\"rows\":[{\"id\":\"0\",\"cell\":[\"Ann\"", json);
             Assert.Contains("Eve", json);
+            Assert.EndsWith("]}", json);
         }
     }
 }

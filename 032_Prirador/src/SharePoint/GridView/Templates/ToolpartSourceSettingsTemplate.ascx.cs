@@ -77,6 +77,8 @@ namespace Prirador.SharePoint.GridView.Templates
         protected GridWebPart gridWebPart;
         private SPList m_spList;
         private SPListCollection m_spListCollection;
+        private SPSite m_spSite;
+        private SPWeb m_spWeb;
         #endregion
 
         #region Properties
@@ -414,6 +416,12 @@ namespace Prirador.SharePoint.GridView.Templates
             this.tbPass.Attributes.Add("value", this.SqlPassword);
         }
 
+        protected override void OnUnload(EventArgs e)
+        {
+            this.ReleaseListWeb();
+            base.OnUnload(e);
+        }
+
         /// <summary>
         /// Sets the selected value.
         /// </summary>
@@ -582,6 +590,11 @@ namespace Prirador.SharePoint.GridView.Templates
         private void BtnRightClick(object sender, EventArgs e)
         {
             // add field to gridview
+            if (this.lbAvailableColumns.SelectedItem == null)
+            {
+                return;
+            }
+
             ListItem listitem = new ListItem(this.lbAvailableColumns.SelectedItem.Text, this.lbAvailableColumns.SelectedItem.Value);
 
             listitem.Selected = false;
@@ -629,7 +642,7 @@ namespace Prirador.SharePoint.GridView.Templates
                 return;
             }
 
-            if (this.lbVisibleColumns.SelectedIndex != 0)
+            if (this.lbVisibleColumns.SelectedIndex > 0)
             {
                 SerializableOrderedListItem temp = this.ListVisibleItems[this.lbVisibleColumns.SelectedIndex];
                 this.ListVisibleItems[this.lbVisibleColumns.SelectedIndex] = this.ListVisibleItems[this.lbVisibleColumns.SelectedIndex - 1];
@@ -648,7 +661,7 @@ namespace Prirador.SharePoint.GridView.Templates
                 return;
             }
 
-            if (this.lbVisibleColumns.SelectedIndex < this.lbVisibleColumns.Items.Count - 1)
+            if (this.lbVisibleColumns.SelectedIndex >= 0 && this.lbVisibleColumns.SelectedIndex < this.lbVisibleColumns.Items.Count - 1)
             {
                 SerializableOrderedListItem temp = this.ListVisibleItems[this.lbVisibleColumns.SelectedIndex];
                 this.ListVisibleItems[this.lbVisibleColumns.SelectedIndex] = this.ListVisibleItems[this.lbVisibleColumns.SelectedIndex + 1];
@@ -732,6 +745,8 @@ namespace Prirador.SharePoint.GridView.Templates
                             r["Name"] = string.IsNullOrEmpty(web.Name) && web.ParentWeb == null ? PriradorHelper.GetResourceString("DataToolPart_HomeWebSite") : web.Name;
                             s.Rows.Add(r);
                         }
+
+                        web.Dispose();
                     }
                 }
             });
@@ -772,7 +787,7 @@ namespace Prirador.SharePoint.GridView.Templates
                 this.SetSelectedValue();
             }
 
-            this.m_spList = this.m_spListCollection[this.ddSelectList.SelectedValue];
+            this.m_spList = this.m_spListCollection == null ? null : this.m_spListCollection[this.ddSelectList.SelectedValue];
         }
 
         private SPListCollection GetSPListCollection(string siteGUID)
@@ -783,25 +798,38 @@ namespace Prirador.SharePoint.GridView.Templates
 
                 SPSecurity.RunWithElevatedPrivileges(delegate()
                 {
+                    this.ReleaseListWeb();
                     SPSite osite = SPContext.Current.Site;
-                    using (SPSite site = new SPSite(osite.ID))
+                    this.m_spSite = new SPSite(osite.ID);
+                    this.m_spWeb = this.m_spSite.OpenWeb(new Guid(siteGUID));
+                    if (this.m_spWeb.DoesUserHavePermissions(SPContext.Current.Web.CurrentUser.LoginName, SPBasePermissions.ViewListItems))
                     {
-                        using (SPWeb web = site.OpenWeb(new Guid(siteGUID)))
-                        {
-                            if (web.DoesUserHavePermissions(SPContext.Current.Web.CurrentUser.LoginName, SPBasePermissions.ViewListItems))
-                            {
-                                collection = web.Lists;
-                            }
-                        }
+                        collection = this.m_spWeb.Lists;
                     }
                 });
                 return collection;
             }
-            catch
+            catch (Exception ex)
             {
+                this.lblError.Text = ex.Message;
             }
 
             return null;
+        }
+
+        private void ReleaseListWeb()
+        {
+            if (this.m_spWeb != null)
+            {
+                this.m_spWeb.Dispose();
+                this.m_spWeb = null;
+            }
+
+            if (this.m_spSite != null)
+            {
+                this.m_spSite.Dispose();
+                this.m_spSite = null;
+            }
         }
         
         private void UpdateColumnSelection(object sender, EventArgs e)
@@ -848,6 +876,11 @@ namespace Prirador.SharePoint.GridView.Templates
                 if (forceToReload || this.lbAvailableColumns.Items.Count == 0)
                 {
                     this.lbAvailableColumns.Items.Clear();
+                    if (this.m_spList == null)
+                    {
+                        return;
+                    }
+
                     foreach (SPField field in this.m_spList.Fields)
                     {
                         if (PriradorHelper.ShowField(field))

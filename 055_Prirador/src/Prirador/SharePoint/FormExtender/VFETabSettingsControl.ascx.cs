@@ -866,7 +866,7 @@ namespace Prirador.SharePoint.FormExtender
         /// </summary>
         protected void ibDownTab_Click(object sender, ImageClickEventArgs e)
         {
-            if (lbTabNames.Items.Count > 0 && lbTabNames.SelectedIndex < lbTabNames.Items.Count - 1)
+            if (lbTabNames.Items.Count > 0 && lbTabNames.SelectedIndex >= 0 && lbTabNames.SelectedIndex < lbTabNames.Items.Count - 1)
             {
                 int newIndex = lbTabNames.SelectedIndex + 1;
                 TabsSource.Rows[lbTabNames.SelectedIndex]["VTabOrder"] = lbTabNames.SelectedIndex + 1;
