@@ -182,7 +182,10 @@ namespace ZaltaVex.Licensing.v3
                 }
                 else
                 {
-                    reader.Read();
+                    if (element == null)
+                    {
+                        reader.Read();
+                    }
                     break;
                 }
             }
