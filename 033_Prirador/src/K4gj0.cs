@@ -527,7 +527,20 @@ internal sealed class DeflateDecoder
 
         internal void ReadBytes(byte[] buffer, int offset, int length)
         {
-            int num = stream.Read(buffer, offset, length);
+            int num = 0;
+
+            while (num < length)
+            {
+                int got = stream.Read(buffer, offset + num, length - num);
+
+                if (got <= 0)
+                {
+                    break;
+                }
+
+                num += got;
+            }
+
             // Position is measured in bits, so the count of bytes read is multiplied by eight.
             Position += num << 3;
         }
@@ -568,10 +581,10 @@ internal sealed class DeflateDecoder
         {
             TotalWritten += length;
 
-            // Input at least the window size fills the whole buffer from the start of that input.
+            // Input at least the window size fills the whole buffer with the last bytes of that input.
             if (length >= size)
             {
-                Array.Copy(buffer, offset, bytes, 0, bytes.Length);
+                Array.Copy(buffer, offset + length - size, bytes, 0, size);
                 position = 0;
             }
             else
