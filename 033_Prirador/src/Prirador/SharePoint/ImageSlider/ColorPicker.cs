@@ -70,8 +70,8 @@ namespace Prirador.SharePoint.ImageSlider
             PrepareControls();
 
             var script = ColorHelpers.ButtonChangeColorScript();
-            var onclickSender = string.Format("BtnChangeColor('{0}', '{1}', '{2}', '{3}','{4}');",
-                "red", divColor.ClientID, tbRed.ClientID, tbGreen.ClientID, tbBlue.ClientID);
+            var onclickSender = string.Format("BtnChangeColor({0}, '{1}', '{2}', '{3}','{4}'); return false;",
+                "this.style.backgroundColor", divColor.ClientID, tbRed.ClientID, tbGreen.ClientID, tbBlue.ClientID);
 
 
             foreach (var item in ColorList.Items)
