@@ -146,6 +146,14 @@ namespace Prirador.SharePoint.ImageSlider
             }
             catch (Exception)
             {
+                // The typed site could not be opened, so the lists of the previous site are
+                // emptied rather than left to be saved with the new site name.
+                ddlLibrary.Items.Clear();
+                ddlListView.Items.Clear();
+                ddlDescriptionField.Items.Clear();
+                ddlAltField.Items.Clear();
+                ddlFilterField.Items.Clear();
+                ddlUrlField.Items.Clear();
                 return;
             }
         }
