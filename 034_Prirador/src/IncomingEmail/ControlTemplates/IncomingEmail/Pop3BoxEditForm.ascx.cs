@@ -244,6 +244,8 @@ namespace IncomingEmail.ControlTemplates.IncomingEmail
                 SecureConnectionType securityType = GetSecurityType();
 
                 var sections = ddlAvailableLists.SelectedValue.Split(new[] { sectionSeparator }, StringSplitOptions.None);
+                if (sections.Length < 2 && !rbList.Checked)
+                    sections = new[] { string.Empty, string.Empty };
 
                 EmailHistorySession session = null;
                 if (connectionType != ConnectionType.Imap)
@@ -376,6 +378,8 @@ namespace IncomingEmail.ControlTemplates.IncomingEmail
                 return;
             
             var sections = ddlAvailableLists.SelectedValue.Split(new[] { sectionSeparator }, StringSplitOptions.None);
+            if (sections.Length < 2 && !rbList.Checked)
+                sections = new[] { string.Empty, string.Empty };
 
             var imapSubscriptionsRaw = string.Join(";", GetChecked(cblIMAPSubscriptions));
 
