@@ -70,7 +70,7 @@ namespace IncomingEmail.Features.Feature1
             };
 
             emailRoutingJob.Update();
-            EmailBoxList.GetBoxListBySiteId(site.ID);
+            EmailBoxList.GetBoxListBySiteId((site ?? ((SPWeb)properties.Feature.Parent).Site).ID);
         }
 
         public override void FeatureDeactivating(SPFeatureReceiverProperties properties)

@@ -60,7 +60,7 @@ namespace Prirador.SharePoint.IncomingEmail
             };
 
             emailRoutingJob.Update();
-            EmailBoxList.GetBoxListBySiteId(site.ID);
+            EmailBoxList.GetBoxListBySiteId((site ?? ((SPWeb)properties.Feature.Parent).Site).ID);
         }
 
         public override void FeatureDeactivating(SPFeatureReceiverProperties properties)
