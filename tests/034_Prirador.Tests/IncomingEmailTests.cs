@@ -89,6 +89,17 @@ namespace Prirador.SharePoint.IncomingEmail.Tests
             Assert.Equal(new[] { "Original Email.eml", "minutes.txt" }, item.Attachments.Cast<string>().ToArray());
         }
 
+        [Fact]
+        public void WinmailDatKeepsTwoFilesOfOneName()
+        {
+            var web = Start();
+            var server = new MailServer(false, MailServer.Mail("From Outlook", "winmail.dat", "application/ms-tnef", MailServer.Tnef("minutes.txt", "Minutes body", 2)));
+            var session = (EmailHistorySession)Call("ReceivePop3Box", Box(web, server));
+            Assert.Empty(session.Errors);
+            var item = web.Lists["Mail"].Items.Single();
+            Assert.Equal(new[] { "Original Email.eml", "minutes.txt", "2_minutes.txt" }, item.Attachments.Cast<string>().ToArray());
+        }
+
         /// <summary>Library targets: the .eml as a document; mode 1 files the attachments beside it, 2-4 in a sub-folder
         /// named by subject, sender or the .eml's name (the stand-in keeps a library's files at the list, so only the folder shows where).</summary>
         [Theory]

@@ -100,15 +100,18 @@ namespace Prirador.SharePoint.IncomingEmail.Tests
                    Convert.ToBase64String(body ?? Encoding.ASCII.GetBytes("Report body")) + "\r\n--b1--\r\n";
         }
 
-        /// <summary>A winmail.dat (TNEF) holding one file: signature, key, then attachment-level records (data, then title), each with a checksum.</summary>
-        public static byte[] Tnef(string fileName, string content)
+        /// <summary>A winmail.dat (TNEF) holding one file (or copies of it): signature, key, then attachment-level records (data, then title), each with a checksum.</summary>
+        public static byte[] Tnef(string fileName, string content, int copies = 1)
         {
             var data = new MemoryStream();
             var writer = new BinaryWriter(data);
             writer.Write(0x223e9f78); writer.Write((short)0);
             Action<int, byte[]> record = (attribute, value) => { writer.Write((byte)2); writer.Write(attribute); writer.Write(value.Length); writer.Write(value); writer.Write((short)0); };
-            record(0x0006800f, Encoding.ASCII.GetBytes(content));
-            record(0x00018010, Encoding.ASCII.GetBytes(fileName + "\0"));
+            for (var copy = 0; copy < copies; copy++)
+            {
+                record(0x0006800f, Encoding.ASCII.GetBytes(content));
+                record(0x00018010, Encoding.ASCII.GetBytes(fileName + "\0"));
+            }
             return data.ToArray();
         }
     }

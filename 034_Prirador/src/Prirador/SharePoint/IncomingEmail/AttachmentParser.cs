@@ -223,7 +223,7 @@ namespace Prirador.SharePoint.IncomingEmail
                 offset = 0;
                 while (true)
                 {
-                    if (stream.Seek(offset, SeekOrigin.Begin) == -1)
+                    if (offset + 4 > streamLength || stream.Seek(offset, SeekOrigin.Begin) == -1)
                     {
                         return false;
                     }
@@ -296,6 +296,10 @@ namespace Prirador.SharePoint.IncomingEmail
                     }
                     if (currentEntry != null)
                     {
+                        if (attachmentEntries.ContainsKey(title))
+                        {
+                            title = string.Format("{0}_{1}", attachmentEntries.Count + 1, title);
+                        }
                         AttachmentInfo info = new AttachmentInfo(title, GetContentType(title), currentEntry.DataLength);
                         attachments.Add(info);
                         attachmentEntries.Add(title, currentEntry);
@@ -410,8 +414,8 @@ namespace Prirador.SharePoint.IncomingEmail
         /// Generic case. skips all other non interesting Tnef streams</summary>
         private void SkipAttribute(int attribute)
         {
-            byte[] buffer = new byte[4000];
             int length = ReadInt32(), index;
+            byte[] buffer = new byte[Math.Max(0, Math.Min(length, streamLength))];
             switch (attribute & 0xffff0000)
             {
                 case AttributeTypeString:
