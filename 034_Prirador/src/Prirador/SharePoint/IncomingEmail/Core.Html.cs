@@ -53,12 +53,37 @@ namespace Prirador.SharePoint.IncomingEmail
                 html = match.Groups["HtmlBody"].Value;
             }
 
-            html = Regex.Replace(html, @"<script[^>]*>[\s\S]*?</script>", string.Empty, RegexOptions.Compiled |
-                 RegexOptions.IgnoreCase | RegexOptions.Multiline);
-            html = Regex.Replace(html, @"</?(form|input|button|textarea|object)[^>]*>", string.Empty, RegexOptions.Compiled
-                | RegexOptions.IgnoreCase | RegexOptions.Multiline);
+            string previous;
+            do
+            {
+                previous = html;
+                html = Regex.Replace(html, @"<script[^>]*>[\s\S]*?</script>", string.Empty, RegexOptions.Compiled |
+                     RegexOptions.IgnoreCase | RegexOptions.Multiline);
+                html = Regex.Replace(html, @"</?(form|input|button|textarea|object|script|iframe|frame|frameset|embed|applet|meta|link|base)[^>]*>", string.Empty, RegexOptions.Compiled
+                    | RegexOptions.IgnoreCase | RegexOptions.Multiline);
+            }
+            while (html != previous);
+
+            html = Regex.Replace(html, @"<(?:""[^""]*""|'[^']*'|[^'"">])*>", SanitizeTag);
 
             return html;
+        }
+
+        private static string SanitizeTag(Match tag)
+        {
+            return Regex.Replace(tag.Value, @"(?<sep>[\s/]*)(?<name>[^\s/=>]+)(?:\s*=\s*(?<value>""[^""]*""|'[^']*'|[^\s>]*))?", SanitizeAttribute);
+        }
+
+        private static string SanitizeAttribute(Match attribute)
+        {
+            string value = HttpUtility.HtmlDecode(attribute.Groups["value"].Value.Trim('"', '\''));
+            value = Regex.Replace(value, @"[\s\x00-\x1f]+", string.Empty);
+            if (attribute.Groups["name"].Value.StartsWith("on", StringComparison.OrdinalIgnoreCase)
+                || Regex.IsMatch(value, @"^((java|vb|live)script:|data:text/html)|expression\(|behavior:|-moz-binding", RegexOptions.IgnoreCase))
+            {
+                return attribute.Groups["sep"].Value;
+            }
+            return attribute.Value;
         }
 
         public static string ExtractEmailAddress(string strEmail)
