@@ -49,13 +49,10 @@ namespace Prirador.SharePoint.IncomingEmail
             
             SPSecurity.RunWithElevatedPrivileges(delegate()
             {
-                using (SPSite site = new SPSite(siteGuid))
-                {
-                    using (SPWeb oWeb = site.OpenWeb())
-                    {
-                        oEmailBoxesList = EnsureBoxList(oWeb);
-                    }
-                }
+                //site and web stay open: the returned list and its ParentWeb depend on them
+                SPSite site = new SPSite(siteGuid);
+                SPWeb oWeb = site.OpenWeb();
+                oEmailBoxesList = EnsureBoxList(oWeb);
             });
             
             return oEmailBoxesList;
