@@ -12,7 +12,7 @@ namespace Prirador.SharePoint.IncomingEmail
         }
 
         public EmailRoutingJob(SPWebApplication webApplication)
-            : base(JobName, webApplication, null, SPJobLockType.ContentDatabase)
+            : base(JobName, webApplication, null, SPJobLockType.Job)
         {
         }
 
