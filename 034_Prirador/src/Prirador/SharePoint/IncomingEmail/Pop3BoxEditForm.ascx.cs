@@ -247,6 +247,8 @@ namespace Prirador.SharePoint.IncomingEmail
                 ConnectionType connectionType = GetSelectedConnectionType();
                 SecureConnectionType secureConnectionType = GetSelectedSecureConnectionType();
                 string[] pair = ddlAvailableLists.SelectedValue.Split(new string[] { "^#*-*#^" }, StringSplitOptions.None);
+                if (pair.Length < 2 && !rbList.Checked)
+                    pair = new string[] { string.Empty, string.Empty };
                 EmailHistorySession session;
                 if (connectionType != ConnectionType.Imap)
                 {
@@ -395,6 +397,8 @@ namespace Prirador.SharePoint.IncomingEmail
                 return;
 
             var pair = ddlAvailableLists.SelectedValue.Split(new string[] { "^#*-*#^" }, StringSplitOptions.None);
+            if (pair.Length < 2 && !rbList.Checked)
+                pair = new string[] { string.Empty, string.Empty };
             var imapSubscriptions = String.Join(";", GetCheckedItems(cblIMAPSubscriptions));
 
             if (Id < 0)
