@@ -102,14 +102,14 @@ namespace Cloner
 				const int CorILMethod_Sect_FatFormat = 0x40;
 				const int CorILMethod_Sect_EHTable = 0x01;
 
-				// The small layout stores the section size in one byte: 20 clauses need 20*12+2 =
-				// 242 bytes, which still fits, while 21 would need 254 and more would overflow.
+				// The small layout stores the section size in one byte: 20 clauses need 20*12+4 =
+				// 244 bytes, which still fits, while 21 would need 256 and more would overflow.
 				if (exceptions.Length < 21 && !fatFormat)
 				{
 					// A flags byte of 1 marks an exception-handling section in the small layout,
 					// followed by a one-byte size and two padding bytes.
 					bw.Write((byte)1);
-					bw.Write((byte)(exceptions.Length * 12 + 2));
+					bw.Write((byte)(exceptions.Length * 12 + 4));
 					bw.Write(new byte[2]);
 
 					// Exceptions
