@@ -104,7 +104,10 @@ internal sealed partial class WebBrowserHost : AxHost, IScriptHostAutomation
         sinkCookie = new ConnectionPointCookie(this.ocx, this, typeof(IScriptHostAutomation));
 
         if (pendingUrl != null)
+        {
             Navigate(pendingUrl);
+            pendingUrl = null;
+        }
     }
 
     /// <summary>

@@ -97,6 +97,7 @@ namespace ZaltaVex.Licensing.v3
             if (this.nextNavigationUrl != null)
             {
                 this.Navigate(this.nextNavigationUrl);
+                this.nextNavigationUrl = null;
             }
         }
 

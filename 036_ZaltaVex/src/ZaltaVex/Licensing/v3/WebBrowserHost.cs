@@ -24,7 +24,7 @@ namespace ZaltaVex.Licensing.v3
 		public enum HistoryDirection
 		{
 			Forward = 1,
-			Back = 0,
+			Back = 2,
 			Unknown = -1,
 		}
 
@@ -280,7 +280,10 @@ namespace ZaltaVex.Licensing.v3
 		{
 			cookie = new ConnectionPointCookie(browser, this, typeof(IBrowserEvents));
 			if (pendingUrl != null)
+			{
 				Navigate(pendingUrl);
+				pendingUrl = null;
+			}
 		}
 
 		/// <summary>
@@ -454,7 +457,7 @@ namespace ZaltaVex.Licensing.v3
 		/// </summary>
 		public void CanGoForward(bool showPrompt)
 		{
-			ExecWB(OleCommandId.PrintCommand, showPrompt ? OleExecOption.PromptUser : OleExecOption.DoDefault);
+			ExecWB(OleCommandId.PrintCommand, showPrompt ? OleExecOption.DoDefault : OleExecOption.PromptUser);
 		}
 
 		/// <summary>

@@ -146,6 +146,7 @@ namespace ZaltaVex.Licensing.v3
             if ((this.pendingUrl != null))
             {
                 this.Navigate(this.pendingUrl);
+                this.pendingUrl = null;
             }
         }
 
@@ -561,7 +562,7 @@ namespace ZaltaVex.Licensing.v3
         public enum CommandState : int
         {
             Forward = 1,
-            Back = 0,
+            Back = 2,
             All = -1,
         }
 
