@@ -369,7 +369,13 @@ internal sealed class Inflater {
         }
 
         internal void ReadInput(byte[] output, int index, int length) {
-            int read = stream.Read(output, index, length);
+            int read = 0;
+            while (read < length) {
+                int n = stream.Read(output, index + read, length - read);
+                if (n <= 0)
+                    throw new InvalidDataException("Unexpected end of stored block data.");
+                read += n;
+            }
             // Position counts bits, so the number of bytes read is shifted left by 3.
             Position += read << 3;
         }
