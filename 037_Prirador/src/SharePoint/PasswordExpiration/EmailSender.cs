@@ -49,6 +49,7 @@ namespace Prirador.SharePoint.PasswordExpiration
         {
             err = string.Empty;
             bool isSent = true;
+            SecurityProtocolType protocol = ServicePointManager.SecurityProtocol;
             try
             {
                 SmtpClient smtpClient = new SmtpClient(serverName, port);
@@ -57,7 +58,6 @@ namespace Prirador.SharePoint.PasswordExpiration
                     smtpClient.EnableSsl = true;
                 }
                 smtpClient.UseDefaultCredentials = false;
-                SecurityProtocolType protocol = ServicePointManager.SecurityProtocol;
                 if (securitytype == 2)
                 {
                     ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls;
@@ -100,6 +100,13 @@ namespace Prirador.SharePoint.PasswordExpiration
                 err = ex.ToString();
                 isSent = false;
 
+            }
+            finally
+            {
+                if (securitytype == 2)
+                {
+                    ServicePointManager.SecurityProtocol = protocol;
+                }
             }
             return isSent;
         }
