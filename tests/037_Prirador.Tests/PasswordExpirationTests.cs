@@ -36,7 +36,7 @@ namespace Prirador.SharePoint.PasswordExpiration.Tests
         }
 
         /// <summary>The host's farm, the current user DOMAIN\jdoe, and the settings pointing at the directory and the SMTP sink.</summary>
-        private static SPWeb Start(int ldapPort, int smtpPort)
+        private static SPWeb Start(int ldapPort, int smtpPort, int secondNotice = 7, int dailyNotice = 5)
         {
             HostRuntime.Start(HostRoot, "http://127.0.0.1:8080");
             var web = HostRuntime.Site.RootWeb;
@@ -47,7 +47,7 @@ namespace Prirador.SharePoint.PasswordExpiration.Tests
             HttpContext.Current = new HttpContext(new HttpRequest("", "http://127.0.0.1:8080/default.aspx", ""), new HttpResponse(new StringWriter()));
             Part.GetType("Prirador.SharePoint.PasswordExpiration.PassExpirationHelper").GetMethod("SaveSettings", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] {
                 "127.0.0.1:" + ldapPort, "DOMAIN\\admin", "secret", 1, "127.0.0.1", smtpPort, "it", "secret", 0, "IT", "it@example.test",
-                14, 7, 5, "", "Password expires", "Dear {UserDisplayName}, {DaysLeft} days left", "", "0", "", "0:0", true, "" });
+                14, secondNotice, dailyNotice, "", "Password expires", "Dear {UserDisplayName}, {DaysLeft} days left", "", "0", "", "0:0", true, "" });
             return web;
         }
 
@@ -69,6 +69,43 @@ namespace Prirador.SharePoint.PasswordExpiration.Tests
                 Assert.Contains("RCPT TO:<jdoe@example.test>", mails.Single());
             }
             sink.Stop();
+        }
+
+        [Fact]
+        public void JobMailsTheFirstNoticeOnceWhenNoLaterNoticeIsSet()
+        {
+            var sink = new TcpListener(IPAddress.Loopback, 0);
+            sink.Start();
+            using (var directory = Directory())
+            {
+                Start(directory.Port, ((IPEndPoint)sink.LocalEndpoint).Port, 0, 0);
+                var mails = new System.Collections.Concurrent.ConcurrentQueue<string>();
+                Task.Run(() => { try { while (true) mails.Enqueue(ReceiveOneMail(sink)); } catch { } });
+                var job = new PEJob(HostRuntime.Site.WebApplication);
+                for (int run = 0; run < 4; run++)
+                    job.Execute(Guid.Empty);
+                Assert.Single(mails);
+            }
+            sink.Stop();
+        }
+
+        [Fact]
+        public void FailedSmtpMailLeavesTheProcessSecurityProtocolAsItWas()
+        {
+            var closed = new TcpListener(IPAddress.Loopback, 0);
+            closed.Start();
+            var port = ((IPEndPoint)closed.LocalEndpoint).Port;
+            closed.Stop();
+            var before = ServicePointManager.SecurityProtocol;
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
+            try
+            {
+                var send = Part.GetType("Prirador.SharePoint.PasswordExpiration.EmailSender").GetMethod("SendSmtpEmail", BindingFlags.NonPublic | BindingFlags.Static);
+                var args = new object[] { "jdoe@example.test", "Password expires", "5 days left", null, "127.0.0.1", port, "it", "secret", 2, "IT", "it@example.test", null };
+                Assert.False((bool)send.Invoke(null, args));
+                Assert.Equal(SecurityProtocolType.Tls12, ServicePointManager.SecurityProtocol);
+            }
+            finally { ServicePointManager.SecurityProtocol = before; }
         }
 
         [Fact]

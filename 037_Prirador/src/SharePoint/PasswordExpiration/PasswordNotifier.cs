@@ -480,8 +480,10 @@ namespace Prirador.SharePoint.PasswordExpiration
                                                     }
 
                                                     // With no later phase to move to, the record is
-                                                    // deleted, so a future run rebuilds it from the
-                                                    // current phase.
+                                                    // kept until the expiry date, when it is removed
+                                                    // once no days remain.
+                                                    if (nextSendingTime == DateTime.MinValue)
+                                                        nextSendingTime = expiryDate.Date.AddHours(sendingHour).AddMinutes(sendingMinute);
                                                     if (nextSendingTime != DateTime.MinValue)
                                                     {
                                                         // A fresh dictionary is saved, so no "Failed" result
@@ -746,7 +748,7 @@ namespace Prirador.SharePoint.PasswordExpiration
 
                     SPWebCollection webs = site.AllWebs;
 
-                    if (webs != null && webs.Any())
+                    if (webs != null && webs.Count > 0)
                     {
                         // Each web from AllWebs is disposed after use; the same user in several
                         // webs is processed once per web.
