@@ -47,5 +47,15 @@ namespace Prirador.SharePoint.PasswordResetWebpart.Tests
             var again = Get("/WebPartPage.aspx?edit=1&type=" + HttpUtility.UrlEncode(Type));
             Assert.True(again.Contains("value=\"Name of your first pet?\""), again);
         }
+
+        [Fact]
+        public void SettingsPageDoesNotShowTheStoredDirectoryPassword()
+        {
+            var path = "/WebPartPage.aspx?edit=1&type=" + HttpUtility.UrlEncode(Type);
+            HostSite.Post(path, Get(path), "Apply", "txtUserName", "cn=admin,dc=example,dc=org", "txtPassword", "Adm1n-secret");
+            var again = Get(path);
+            Assert.True(again.Contains("value=\"cn=admin,dc=example,dc=org\""), again);
+            Assert.DoesNotContain("Adm1n-secret", again);
+        }
     }
 }

@@ -148,7 +148,8 @@ namespace Prirador.SharePoint.PasswordResetWebpart
             dic.Add("ConfirmationEmailMessage", this.cbConfirmMail.Checked.ToString());
             dic.Add("DomainNameText", this.txtDomainName.Text);
             dic.Add("AccountNameText", this.txtUserName.Text);
-            dic.Add("PasswordText", this.txtPassword.Text);
+            dic.Add("PasswordText", string.IsNullOrEmpty(this.txtPassword.Text) && propertiesLoaded
+                ? this.GetPropertyValue("PasswordText") : this.txtPassword.Text);
             dic.Add("AllowResetFromOUs", this.tbAllowResetUsersFromOUs.Text);
             dic.Add("ShowPassToUser", this.cbShowPasswordToUser.Checked.ToString().ToLower());
             dic.Add("PageRedirectUrl", this.tbPageRedirectUrl.Text);
@@ -353,12 +354,12 @@ namespace Prirador.SharePoint.PasswordResetWebpart
         }
 
         /// <summary>
-        /// A password TextBox does not echo its text back to the browser, so the value attribute is
-        /// set here so the stored password survives a postback.
+        /// A password TextBox does not echo its text back to the browser, and the value attribute is
+        /// kept unset; an empty posted password keeps the stored one in GetProperties.
         /// </summary>
         protected override void Render(HtmlTextWriter writer)
         {
-            this.txtPassword.Attributes.Add("value", this.txtPassword.Text);
+            this.txtPassword.Attributes.Remove("value");
 
             base.Render(writer);
         }
