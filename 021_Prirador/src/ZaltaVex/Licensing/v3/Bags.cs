@@ -110,8 +110,8 @@ namespace ZaltaVex.Licensing.v3 {
                         byte[] maligned = Convert.FromBase64String(reader.ReadString());
                         reader.Read();
                         using (System.IO.MemoryStream ms = new System.IO.MemoryStream(maligned)) {
-                            Image img = Image.FromStream(ms);
-                            Dictionary.Add(name, img);
+                            using (Image img = Image.FromStream(ms))
+                                Dictionary.Add(name, new Bitmap(img));
                         }
                     } else {
                         reader.Skip();

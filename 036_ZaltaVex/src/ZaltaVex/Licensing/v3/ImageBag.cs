@@ -131,9 +131,9 @@ namespace ZaltaVex.Licensing.v3
 							
 							using (var ms = new MemoryStream(data))
 							{	
-								// The image is created from a stream that is disposed right after.
-								var image = Image.FromStream(ms);
-								Dictionary.Add(name, image);
+								// The image is copied, so it outlives the stream that is disposed right after.
+								using (var loaded = Image.FromStream(ms))
+									Dictionary.Add(name, new Bitmap(loaded));
 							}
 						}
 					}

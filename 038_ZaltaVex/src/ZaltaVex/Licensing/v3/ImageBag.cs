@@ -90,8 +90,10 @@ namespace ZaltaVex.Licensing.v3 {
 								byte[] data = Convert.FromBase64String( xmlReader.ReadString() );
 								xmlReader.Read();
 								using( MemoryStream stream = new MemoryStream( data ) ) {
-									Image img = Image.FromStream( stream );
-									Dictionary.Add( name, img );
+									using( Image loaded = Image.FromStream( stream ) ) {
+										Image img = new Bitmap( loaded );
+										Dictionary.Add( name, img );
+									}
 								}
 							}
 							break;

@@ -84,8 +84,8 @@ namespace ZaltaVex.Licensing.v3 {
                                 var byteArray = Convert.FromBase64String(reader.ReadString());
                                 reader.Read();
                                 using (var stream = new MemoryStream(byteArray)) {
-                                    var image = Image.FromStream(stream);
-                                    Dictionary.Add(name, image);
+                                    using (var loaded = Image.FromStream(stream))
+                                        Dictionary.Add(name, new Bitmap(loaded));
                                 }
                             }
                             break;

@@ -124,9 +124,9 @@ namespace ZaltaVex.Licensing.v3
                                 reader.Read();
                                 using (MemoryStream ms = new MemoryStream(bytes))
                                 {
-                                    // The stream is disposed right after FromStream.
-                                    Image val = Image.FromStream(ms);
-                                    _objects.Add(name, val);
+                                    // The stream is disposed right after FromStream, so the image is copied.
+                                    using (Image val = Image.FromStream(ms))
+                                        _objects.Add(name, new Bitmap(val));
                                 }
                             }
                             break;

@@ -104,9 +104,9 @@ namespace ZaltaVex.Licensing.v3 {
 						reader.Read();
 						using (MemoryStream mem = new MemoryStream(data)) {
 							// The stream is disposed right after FromStream; GDI+ may need the
-							// stream for the image's lifetime.
-							Image img = System.Drawing.Image.FromStream(mem);
-							Items.Add(name, img);
+							// stream for the image's lifetime, so the image is copied.
+							using (Image img = System.Drawing.Image.FromStream(mem))
+								Items.Add(name, new Bitmap(img));
 						}
 						break;
 					default:
