@@ -209,7 +209,8 @@ namespace ZaltaVex.Licensing.v3 {
         if (property != null) {
           // Only readable and writable string properties can be replaced in place.
           if (property.PropertyType == typeof(string) && property.CanWrite && property.CanRead) {
-            string value = property.GetValue(target, noIndex) as string;
+            string value;
+            try { value = property.GetValue(target, noIndex) as string; } catch { continue; }
             if (value != null && (value.Length > 1) && value[0] == '#') {
               string key = value.Substring(1);
               value = GetString(key, fromResources, args);

@@ -272,7 +272,8 @@ namespace ZaltaVex.Licensing.v3
 					// Only strings that can be both read and written back are translated.
 					if (pi.PropertyType == typeof(string) && pi.CanWrite && pi.CanRead)
 					{
-						string s = pi.GetValue(root, emptyArgs) as string;
+						string s;
+						try { s = pi.GetValue(root, emptyArgs) as string; } catch { continue; }
 						// A lone "#" is left alone; anything longer is treated as a resource key.
 						if (s != null && s.Length > 1 && s[0] == '#')
 						{

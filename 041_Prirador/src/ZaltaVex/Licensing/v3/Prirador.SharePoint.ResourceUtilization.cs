@@ -238,7 +238,8 @@ namespace ZaltaVex.Licensing.v3 {
 					// a key.
 					if (((property.PropertyType == typeof(string)) 
 								&& (property.CanWrite && property.CanRead))) {
-						string text = (property.GetValue(target, noIndex) as string);
+						string text;
+						try { text = (property.GetValue(target, noIndex) as string); } catch { continue; }
 						if (((text != null) 
 									&& ((1 < text.Length) 
 									&& ('#' == text[0])))) {

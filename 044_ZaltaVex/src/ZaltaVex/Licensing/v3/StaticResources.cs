@@ -281,7 +281,8 @@ namespace ZaltaVex.Licensing.v3
                     if (pi.PropertyType != typeof(string)) continue;
                     if (!pi.CanWrite || !pi.CanRead) continue;
 
-                    string v = pi.GetValue(root, index) as string;
+                    string v;
+                    try { v = pi.GetValue(root, index) as string; } catch { continue; }
                     // Only values of "#" plus at least one character are tokens. A lone "#" is
                     // left alone.
                     if (v == null || v.Length <= 1 || v[0] != '#') continue;
