@@ -51,6 +51,11 @@ namespace Prirador.SharePoint.PivotView
                 objGraphics.Dispose();
                 objGraphics = null;
             }
+            if (objBitmap != null)
+            {
+                objBitmap.Dispose();
+                objBitmap = null;
+            }
             if (OutlinePen != null)
             {
                 OutlinePen.Dispose();
