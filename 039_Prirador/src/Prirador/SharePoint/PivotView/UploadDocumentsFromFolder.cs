@@ -34,6 +34,7 @@ namespace Prirador.Sharepoint.PivotView
                 }
                 catch (Exception)
                 {
+                    throw;
                 }
             }
             if (upSubFolders == true)
