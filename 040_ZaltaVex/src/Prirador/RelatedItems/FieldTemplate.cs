@@ -245,7 +245,7 @@ namespace Prirador.RelatedItems
     }
 
     /// <summary>
-    /// Shows a fixed icon chosen by whether the item is a document library file, a document set, or
+    /// Shows an icon chosen by whether the item is a document library file, a document set, or
     /// anything else.
     /// </summary>
     internal class IconFieldTemplate : FieldTemplate
@@ -272,10 +272,10 @@ namespace Prirador.RelatedItems
             var iconName = "icgen.gif";
             if (ListItem.ParentList is SPDocumentLibrary)
             {
-                // Items with a file and items whose content type derives from DocSetCTID get the
-                // same icon.
+                // Items with a file get the file's own icon; items whose content type derives from
+                // DocSetCTID get the document set icon.
                 if (ListItem.File != null)
-                    iconName = "icdocset.gif";
+                    iconName = ListItem.File.IconUrl;
                 else if (ListItem.ContentType.Id.IsChildOf(DocSetCTID))
                     iconName = "icdocset.gif";
             }
