@@ -142,6 +142,23 @@ namespace Prirador.RelatedItems.Tests
         }
 
         [Fact]
+        public void NewFormGridShowsAPendingChildThatHasNoAttachmentsValue()
+        {
+            tasks.DefaultView.ViewFields.AddRange(new[] { "Title", "Attachments" });
+            SPContext.Current.ListItem = projects.AddItem();
+            var page = OnPage(new Page());
+            var container = new Panel();
+            page.Controls.Add(container);
+            var grid = Activator.CreateInstance(Grid, Members, null, new object[] { container, field, SPControlMode.New, new StateBag(), false }, null);
+            var pending = (List<NewItem>)Grid.GetMethod("GetItems", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { projects.ID, field.Id });
+            pending.Add(new NewItem { Fields = { new FieldData { Name = "Title", Value = "Book the hall" } } });
+            Grid.GetMethod("PreRender", Members).Invoke(grid, null);
+            IEnumerable<Control> All(Control c) => new[] { c }.Concat(c.Controls.Cast<Control>().SelectMany(All));
+            var row = container.Controls.OfType<SPGridView>().Single().Rows.Cast<GridViewRow>().Single();
+            Assert.Contains(All(row).OfType<Literal>(), l => l.Text == "Book the hall");
+        }
+
+        [Fact]
         public void RegistrationFeatureRegistersTheProduct()
         {
             Assert.Equal("Prirador Related Items", new ProductRegistration().GetProduct("Prirador.RelatedItems.wsp").Name);

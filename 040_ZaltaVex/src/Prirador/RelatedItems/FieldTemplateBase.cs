@@ -83,11 +83,10 @@ namespace Prirador.RelatedItems
             }
             try
             {
-                // First throws when no field matches, and a null fd throws here before the null
-                // check below. Both cases land in the catch.
-                var field = List.Fields.Cast<SPField>().First(f => f.InternalName == fd.Name);
+                // First throws when no field matches, which lands in the catch.
                 if (fd != null)
                 {
+                    var field = List.Fields.Cast<SPField>().First(f => f.InternalName == fd.Name);
 
                     switch (field.Type)
                     {
@@ -177,7 +176,7 @@ namespace Prirador.RelatedItems
             var fd = DataItem[InternalName];
             // An empty value leaves the label blank. Text that TryParse cannot read counts as
             // false and shows "No".
-            if (!string.IsNullOrEmpty(fd.Value))
+            if (fd != null && !string.IsNullOrEmpty(fd.Value))
             {
                 bool b;
                 bool.TryParse(fd.Value, out b);
