@@ -70,11 +70,11 @@ namespace Prirador.RelatedItems
             if (field is SPFieldComputed)
             {
                 // A computed field whose first referenced field is a URL field takes both the link
-                // and the text from its own value. A null value throws here.
+                // and the text from its own value. A null value keeps the link and text set above.
                 if (field.FieldReferences != null && field.FieldReferences.Length > 0)
                 {
                     var refField = ListItem.Fields.GetFieldByInternalName(field.FieldReferences[0]);
-                    if (refField is SPFieldUrl)
+                    if (refField is SPFieldUrl && ListItem[InternalName] != null)
                     {
                         var urlValue = new SPFieldUrlValue(ListItem[InternalName].ToString());
                         url = urlValue.Url;
