@@ -23,6 +23,7 @@ namespace Prirador.RelatedItems.Model
 		/// shared by every request in the application domain and lives until Clear removes a key.
 		/// </summary>
 		private static Dictionary<string, List<NewItem>> _data;
+		private static readonly object _dataLock = new object();
 		private readonly char[] _sep = new char[] {','};
 		private readonly string[] _ssep = new string[] { "AND" };
 		/// <summary>
@@ -725,22 +726,25 @@ namespace Prirador.RelatedItems.Model
 		internal static List<NewItem> GetItems(Guid listId, Guid fieldId)
 		{
 			string key = GetSessionKey(listId, fieldId);
-			return _data.ContainsKey(key) ? _data[key] : null;
+			return _data != null && _data.ContainsKey(key) ? _data[key] : null;
 		}
 		/// <summary>
 		/// Ensures an entry list exists for the key, then empties it.
 		/// </summary>
 		internal void Init(Guid listId, Guid fieldId)
 		{
-			if (_data == null)
-				_data = new Dictionary<string, List<NewItem>>();
-
-			string key = GetSessionKey(listId, fieldId);
-			if (!_data.ContainsKey(key))
+			lock (_dataLock)
 			{
-				_data.Add(key, new List<NewItem>());
+				if (_data == null)
+					_data = new Dictionary<string, List<NewItem>>();
+
+				string key = GetSessionKey(listId, fieldId);
+				if (!_data.ContainsKey(key))
+				{
+					_data.Add(key, new List<NewItem>());
+				}
+				NewItems.Clear();
 			}
-			NewItems.Clear();
 		}
 
 		internal static void Clear(Guid listId, Guid fieldId)
@@ -771,6 +775,8 @@ namespace Prirador.RelatedItems.Model
 		public static IEnumerable<NewItem> SelectData(string listId, string fieldId, string expression)
 		{
 			var dataSource = GetItems(new Guid(listId), new Guid(fieldId));
+			if (dataSource == null)
+				return new List<NewItem>();
 
 			if (!string.IsNullOrEmpty(expression) && dataSource.Count > 0)
 			{
