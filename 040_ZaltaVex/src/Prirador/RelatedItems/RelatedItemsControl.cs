@@ -75,7 +75,9 @@ namespace Prirador.RelatedItems
                    if (relatedList == null) return;
                    var parentField = relatedList.Fields[RField.Settings.FieldId];
                    
-                    foreach (var newItem in RelatedGrid.GetItems(SPContext.Current.ListId, RField.Id))
+                   var newItems = RelatedGrid.GetItems(SPContext.Current.ListId, RField.Id);
+                   if (newItems == null) return;
+                    foreach (var newItem in newItems)
                     {
                         var item = relatedList.Items.Add();
                         item[parentField.InternalName] = SPContext.Current.ListItem.ID;
@@ -91,6 +93,7 @@ namespace Prirador.RelatedItems
             catch (Exception ex)
             {
                 Services.Locator.Logger.Trace(ex);
+                throw;
             }
         }
     }
