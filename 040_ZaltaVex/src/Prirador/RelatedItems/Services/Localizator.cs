@@ -6,27 +6,16 @@ namespace Prirador.RelatedItems.Services
 {
 	internal static class Localizator
 	{
-		private static readonly uint Language;
-
 		private const string ResourceFmt = "$Resources:PriradorRelatedItems,{0}";
 		private const string ResourceFile = "PriradorRelatedItems";
-
-		/// <summary>
-		/// The language is read once per application domain, so every later lookup uses the web
-		/// language of the first request that touched this class.
-		/// </summary>
-		static Localizator()
-		{
-			// Outside a SharePoint request there is no context, so the thread culture's LCID is
-			// used instead.
-			Language = (uint)(SPContext.Current != null ? (int)SPContext.Current.Web.Language : CultureInfo.CurrentCulture.LCID);
-		}
 
 		private static string GetLocalizedString(string resString)
 		{
 			// Builds a "$Resources:PriradorRelatedItems,Key" expression and resolves it from the
-			// PriradorRelatedItems resource file in the cached language.
-			return SPUtility.GetLocalizedString(string.Format(ResourceFmt, resString), ResourceFile, Language);
+			// PriradorRelatedItems resource file in the current request's language. Outside a
+			// SharePoint request there is no context, so the thread culture's LCID is used instead.
+			uint language = (uint)(SPContext.Current != null ? (int)SPContext.Current.Web.Language : CultureInfo.CurrentCulture.LCID);
+			return SPUtility.GetLocalizedString(string.Format(ResourceFmt, resString), ResourceFile, language);
 		}
 
 		/// <summary>
