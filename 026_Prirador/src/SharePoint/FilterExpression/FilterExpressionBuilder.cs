@@ -178,9 +178,9 @@ namespace Prirador.SharePoint.FilterExpression
 			base.OnPreRender(e);
 				if (this.Controls.Count > 0)
 				{
-					// The script block is registered once per control type, keyed by the constant
-					// Guid.
-					ScriptManager.RegisterClientScriptBlock(this, this.GetType(), _constantGuid + "_block", string.Format(@"Prirador.CopyMove.QueryBuilder.attachEvents('{0}');", 
+					// The script block is registered once per builder, keyed by the constant Guid
+					// and the builder's client ID.
+					ScriptManager.RegisterClientScriptBlock(this, this.GetType(), _constantGuid + "_block_" + this.ClientID, string.Format(@"Prirador.CopyMove.QueryBuilder.attachEvents('{0}');", 
 						this.ClientID), true);
 				}
 		}

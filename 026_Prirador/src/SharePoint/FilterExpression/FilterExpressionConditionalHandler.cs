@@ -410,7 +410,7 @@ namespace Prirador.SharePoint.FilterExpression
 	  private void OnTextChanged(object sender, EventArgs e)
 	  {
 		// Text from the text box is stored as typed; the label shows it encoded.
-		if (Element.Type == ConditionElementType.Integer && !System.Text.RegularExpressions.Regex.IsMatch(tbValue.Text, "^[0-9]+$"))
+		if (Element.Type == ConditionElementType.Integer && !System.Text.RegularExpressions.Regex.IsMatch(tbValue.Text, "^[0-9]*$"))
 			return;
 		Value = tbValue.Text;
 		lblValue.Text = HttpUtility.HtmlEncode(tbValue.Text);

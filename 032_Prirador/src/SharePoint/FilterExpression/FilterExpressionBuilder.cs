@@ -161,7 +161,8 @@ namespace Prirador.SharePoint.FilterExpression
             base.OnPreRender(e);
             // The typeof guard lets the page render even if the included script has not loaded
             // yet.
-            Page.ClientScript.RegisterClientScriptBlock(this.GetType(), AttachEventsJSClientKey + "_block",
+            if (mainDiv != null)
+            Page.ClientScript.RegisterClientScriptBlock(this.GetType(), AttachEventsJSClientKey + "_block_" + mainDiv.ClientID,
                 String.Format("if (typeof(attachEventToMainContainer) != 'undefined') attachEventToMainContainer('{0}');", mainDiv.ClientID),
                 true);
         }

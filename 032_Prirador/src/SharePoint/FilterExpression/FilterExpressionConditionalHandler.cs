@@ -472,7 +472,7 @@ namespace Prirador.SharePoint.FilterExpression
 		/// </summary>
 		void tbValue_TextChanged(object sender, EventArgs e)
 		{
-			if (this.Element.Type == ConditionElementType.Integer && !System.Text.RegularExpressions.Regex.IsMatch(this.tbValue.Text, "^[0-9]+$"))
+			if (this.Element.Type == ConditionElementType.Integer && !System.Text.RegularExpressions.Regex.IsMatch(this.tbValue.Text, "^[0-9]*$"))
 				return;
 			this.Value = this.tbValue.Text;
 			this.lblValue.Text = HttpUtility.HtmlEncode(this.tbValue.Text);

@@ -458,7 +458,7 @@ namespace Prirador.SharePoint.FilterExpression
         /// </summary>
         void tbValue_TextChanged(object sender, EventArgs e)
         {
-            if (Element.Type == ConditionElementType.Integer && !System.Text.RegularExpressions.Regex.IsMatch(tbValue.Text, "^[0-9]+$"))
+            if (Element.Type == ConditionElementType.Integer && !System.Text.RegularExpressions.Regex.IsMatch(tbValue.Text, "^[0-9]*$"))
                 return;
             string val = tbValue.Text;            
             lblValue.Text = System.Web.HttpUtility.HtmlEncode(tbValue.Text);

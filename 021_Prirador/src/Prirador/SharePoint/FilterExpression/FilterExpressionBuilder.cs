@@ -35,8 +35,8 @@ namespace Prirador.SharePoint.FilterExpression
         }
 
         /// <summary>
-        /// Fixed key so the script include and the startup block are each registered once per page,
-        /// however many builders it holds.
+        /// Fixed key so the script include is registered once per page, however many builders it
+        /// holds; each builder's startup block adds its own container ID to the key.
         /// </summary>
         private const string ScriptKey = "689736B5-5CB3-40ba-8854-5C4392D665DC";
 
@@ -162,7 +162,8 @@ namespace Prirador.SharePoint.FilterExpression
         protected override void OnPreRender(EventArgs e)
         {
             // The check for typeof guards pages where the builder script has not loaded yet.
-            ScriptManager.RegisterClientScriptBlock(this, this.GetType(), ScriptKey + "_block_" + mainDiv.ClientID, string.Format("if (typeof(attachEventToMainContainer) != 'undefined') attachEventToMainContainer('{0}');", mainDiv.ClientID), true);
+            if (mainDiv != null)
+                ScriptManager.RegisterClientScriptBlock(this, this.GetType(), ScriptKey + "_block_" + mainDiv.ClientID, string.Format("if (typeof(attachEventToMainContainer) != 'undefined') attachEventToMainContainer('{0}');", mainDiv.ClientID), true);
             base.OnPreRender(e);
         }
 
@@ -233,9 +234,7 @@ namespace Prirador.SharePoint.FilterExpression
             // add row unless it already has the special choose child.
             if (nNode.NodeType != FilterExpressionNodeType.Element || nNode.Key == Guid.Empty.ToString())
             {
-                FilterExpressionNode nMethod = nNode.ChildNodes.Find("F8BA7413-CB13-4077-B67A-F238BBFF3A02", true);
-                // nNode.ChildNodes is used on the line above before this null test, so a null
-                // ChildNodes fails there first.
+                FilterExpressionNode nMethod = nNode.ChildNodes == null ? null : nNode.ChildNodes.Find("F8BA7413-CB13-4077-B67A-F238BBFF3A02", true);
                 if (nNode.ChildNodes == null || nMethod == null || nMethod.NodeType != FilterExpressionNodeType.Element)
                 {
                     FilterExpressionItem endEefault = new FilterExpressionItem(this);
@@ -610,7 +609,7 @@ namespace Prirador.SharePoint.FilterExpression
         }
         void tbValue_TextChanged(Object sender, EventArgs e)
         {
-            if (Element.Type == ConditionElementType.Integer && !System.Text.RegularExpressions.Regex.IsMatch(tbValue.Text, "^[0-9]+$"))
+            if (Element.Type == ConditionElementType.Integer && !System.Text.RegularExpressions.Regex.IsMatch(tbValue.Text, "^[0-9]*$"))
                 return;
             Value = tbValue.Text;
             lblValue.Text = System.Web.HttpUtility.HtmlEncode(tbValue.Text);

@@ -203,7 +203,7 @@ namespace Prirador.SharePoint.FilterExpression
 			// mainDiv exists only after child controls were built. Without this check, a request
 			// that never built them would skip the client hookup.
 			if (mainDiv != null)
-				System.Web.UI.ScriptManager.RegisterClientScriptBlock(this, GetType(), filterExpressionBlock + "_block", string.Format("if (typeof(attachEventToMainContainer) != 'undefined') attachEventToMainContainer('{0}');", mainDiv.ClientID), true);
+				System.Web.UI.ScriptManager.RegisterClientScriptBlock(this, GetType(), filterExpressionBlock + "_block_" + mainDiv.ClientID, string.Format("if (typeof(attachEventToMainContainer) != 'undefined') attachEventToMainContainer('{0}');", mainDiv.ClientID), true);
 		}
 
 		/// <summary>

@@ -828,7 +828,7 @@ namespace Prirador.SharePoint.FilterExpression
 		{
 			// The raw text is stored as the value. The Integer case is not converted back to a
 			// number here.
-			if (this.Element.Type == ConditionElementType.Integer && !System.Text.RegularExpressions.Regex.IsMatch(this.tbValue.Text, "^[0-9]+$"))
+			if (this.Element.Type == ConditionElementType.Integer && !System.Text.RegularExpressions.Regex.IsMatch(this.tbValue.Text, "^[0-9]*$"))
 				return;
 			this.Value = this.tbValue.Text;
 			this.lblValue.Text = HttpUtility.HtmlEncode(this.tbValue.Text);

@@ -136,7 +136,7 @@ namespace Prirador.SharePoint.FilterExpression
         {
             base.OnPreRender(e);
             if (mainDiv != null)
-            System.Web.UI.ScriptManager.RegisterClientScriptBlock(this, this.GetType(), scriptKey + "_block", string.Format("if (typeof(attachEventToMainContainer) != 'undefined') attachEventToMainContainer('{0}');", mainDiv.ClientID), true);
+            System.Web.UI.ScriptManager.RegisterClientScriptBlock(this, this.GetType(), scriptKey + "_block_" + mainDiv.ClientID, string.Format("if (typeof(attachEventToMainContainer) != 'undefined') attachEventToMainContainer('{0}');", mainDiv.ClientID), true);
         }
 
         public void PerformControls()

@@ -383,7 +383,7 @@ namespace Prirador.SharePoint.FilterExpression {
 		}
 
 		private void tbValue_Changed(object sender, System.EventArgs e) {
-			if (Element.Type == ConditionElementType.Integer && !System.Text.RegularExpressions.Regex.IsMatch(tbValue.Text, "^[0-9]+$"))
+			if (Element.Type == ConditionElementType.Integer && !System.Text.RegularExpressions.Regex.IsMatch(tbValue.Text, "^[0-9]*$"))
 				return;
 			Value = tbValue.Text;
 			lblValue.Text = System.Web.HttpUtility.HtmlEncode(tbValue.Text);
