@@ -111,6 +111,20 @@ namespace Prirador.SharePoint.FileDeleter.Tests
             Assert.Equal(new[] { "budget.xlsx" }, nodes.Select(n => n.Text));
         }
 
+        /// <summary>Items preselected in the dialog while the default filter shows no tree (CAML builder, fast search, taxonomy).</summary>
+        [Fact]
+        public void PreselectedItemsWithoutATreeAreLeftAlone()
+        {
+            var list = StartWithLibrary();
+            var tree = new PriradorTreeControl();
+            foreach (var field in typeof(PriradorTreeControl).GetFields(BindingFlags.NonPublic | BindingFlags.Instance).Where(f => typeof(Control).IsAssignableFrom(f.FieldType)))
+                field.SetValue(tree, Activator.CreateInstance(field.FieldType));
+            Set(tree, "CurrentList", list);
+            Set(tree, "CheckedItemIds", new System.Collections.Generic.List<int> { 1 });
+            Call(tree, "CheckNodes");
+            Assert.Empty(Field<TreeView>(tree, "treeView").Nodes);
+        }
+
         /// <summary>The editor's Apply when the library list is empty (its loading failed): the part keeps no folder.</summary>
         [Fact]
         public void ApplyWithNoLibraryKeepsNoFolder()

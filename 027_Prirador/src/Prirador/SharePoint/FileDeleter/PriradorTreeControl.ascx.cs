@@ -415,7 +415,7 @@ namespace Prirador.SharePoint.FileDeleter
         /// </summary>
         private void CheckNodes()
         {
-            if (selectedIDs == null || selectedIDs.Count == 0)
+            if (selectedIDs == null || selectedIDs.Count == 0 || treeView.Nodes.Count == 0)
                 return;
 
             for (int i = treeView.CheckedNodes.Count - 1; i >= 0; i--)
