@@ -142,6 +142,16 @@ namespace Prirador.SharePoint.Calendar.Tests
             Assert.Matches("<select name=\"[^\"]*\\$ddSelectList\"[^>]*>\\s*<option selected=\"selected\" value=\"[0-9a-f-]{36}\"", form);
         }
 
+        /// <summary>Choosing a colouring column lists the values its items hold, each with its colour picker.</summary>
+        [Fact]
+        public void DataToolPartListsTheValuesOfTheColouringColumn()
+        {
+            var page = "/WebPartPage.aspx?edit=1&type=" + Uri.EscapeDataString(typeof(CalendarWebPart).AssemblyQualifiedName);
+            var form = HostSite.Post(page, HostSite.Get(page), "$lbCreateNewDS");
+            var coloring = HostSite.Post(page, form, "$ddEventColoringField", "$ddEventColoringField", "Status");
+            Assert.Matches("\\$hfId\" value=\"[^\"]+\"", coloring);
+        }
+
         [Fact]
         public void WebPartBehindTheCheckShowsTheMonthOfItsSettings()
         {

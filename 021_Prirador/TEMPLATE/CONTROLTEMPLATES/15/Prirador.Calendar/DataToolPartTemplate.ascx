@@ -121,8 +121,7 @@
 <asp:Literal ID="ltrSelectView" runat="server"></asp:Literal>
 <asp:DropDownList ID="ddSelectView" runat="server" DataTextField="Title" DataValueField="ID"></asp:DropDownList>
 <asp:CheckBox ID="cbUseTrustedConnection" runat="server"></asp:CheckBox>
-<div id="divAudienceTargeting" runat="server"></div>
-<asp:CheckBox ID="cbAudienceTargeting" runat="server"></asp:CheckBox>
+<div id="divAudienceTargeting" runat="server"><asp:CheckBox ID="cbAudienceTargeting" runat="server"></asp:CheckBox></div>
 <uc:ColorPicker ID="selectColorBackground" runat="server" />
 <asp:Literal ID="ltrSelectPercent" runat="server"></asp:Literal>
 <asp:DropDownList ID="ddPercent" runat="server"></asp:DropDownList>
@@ -133,7 +132,7 @@
 <div id="divTaskPercent" runat="server"></div>
 <asp:Literal ID="ltrEventColoringField" runat="server"></asp:Literal>
 <asp:DropDownList ID="ddEventColoringField" runat="server"></asp:DropDownList>
-<asp:Repeater ID="repEventColoring" runat="server"><ItemTemplate><div><%# Eval("Value") %> <asp:HiddenField ID="hfId" runat="server" Value='<%# Eval("Value") %>' /><asp:HiddenField ID="hfSmall" runat="server" Value='<%# Eval("Color") %>' /><uc:SmallColorPicker ID="smallColor" runat="server" /></div></ItemTemplate></asp:Repeater>
+<asp:Repeater ID="repEventColoring" runat="server"><ItemTemplate><div><%# Eval("Title") %> <asp:HiddenField ID="hfId" runat="server" Value='<%# Eval("ID") %>' /><asp:HiddenField ID="hfSmall" runat="server" /><uc:SmallColorPicker ID="smallColor" runat="server" /></div></ItemTemplate></asp:Repeater>
 <div id="toolTipDiv" runat="server"></div>
 <asp:Literal ID="ltrCollapseTooltip" runat="server"></asp:Literal>
 <div id="divAdvancedOptions" runat="server"></div>
