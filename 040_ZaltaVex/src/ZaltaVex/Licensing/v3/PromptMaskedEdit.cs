@@ -675,7 +675,8 @@ namespace ZaltaVex.Licensing.v3
 								xOffset ++;
 								break;
 						}
-						IntPtr maskBrush = SafeNativeMethods.CreatePatternBrush(_back.GetHbitmap());
+						IntPtr maskBitmap = _back.GetHbitmap();
+						IntPtr maskBrush = SafeNativeMethods.CreatePatternBrush(maskBitmap);
 						if (maskBrush != new IntPtr(-1))
 						{
 							// A 16-byte RECT with left and top at zero and right and bottom set to
@@ -686,6 +687,7 @@ namespace ZaltaVex.Licensing.v3
 							SafeNativeMethods.FillRect(dc, bytes, maskBrush);
 							SafeNativeMethods.DeleteObject(maskBrush);
 						}
+						SafeNativeMethods.DeleteObject(maskBitmap);
 						Color textColor = _maskColor;
 						if (textColor == Color.Empty)
 						{
@@ -717,7 +719,9 @@ namespace ZaltaVex.Licensing.v3
 			{
 				SafeNativeMethods.DeleteObject(_backBrush);
 			}
-			_backBrush = SafeNativeMethods.CreatePatternBrush(_back.GetHbitmap());
+			IntPtr backBitmap = _back.GetHbitmap();
+			_backBrush = SafeNativeMethods.CreatePatternBrush(backBitmap);
+			SafeNativeMethods.DeleteObject(backBitmap);
 			pevent.Graphics.DrawImage(_back, 0, 0);
 		}
 		#endregion
@@ -761,7 +765,7 @@ namespace ZaltaVex.Licensing.v3
 						lastPosition = _parsedMask.Length;
 						return false;
 					}
-					if (output.Length > readPosition)
+					if (output.Length > writePosition)
 					{
 						char c = output[writePosition];
 						if (!IsValidChar(ref c, readPosition))
@@ -852,6 +856,8 @@ namespace ZaltaVex.Licensing.v3
 						return false;
 					}
 					if (writePosition == finalChar) break;
+					writePosition++;
+					readPosition++;
 				}
 				// Copies right-to-left so no source character is overwritten before it is moved.
 				while (finalChar > -1 && lastPosition < readPosition)

@@ -1523,7 +1523,7 @@ namespace ZaltaVex.Licensing.v3
 					}
 
 					// check if shifting symbols are valid
-					if (output.Length > sourceStart)
+					if (output.Length > e)
 					{
 						char c = output[e];
 
