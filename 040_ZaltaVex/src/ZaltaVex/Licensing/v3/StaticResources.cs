@@ -88,8 +88,12 @@ namespace ZaltaVex.Licensing.v3
 			bool inherit, object[] args)
 		{
 			StackFrame[] frames = trace.GetFrames();
-			// Without inherit only frame 0, the nearest caller, is searched.
-			int count = inherit ? trace.FrameCount : 1;
+			// Without inherit only the nearest frame outside this class (LocalizeObject/LocalizeControl) is searched.
+			int first = 0;
+			while (!inherit && frames != null && first < frames.Length - 1 && frames[first].GetMethod() != null
+				&& frames[first].GetMethod().DeclaringType == typeof(StaticResources))
+				first++;
+			int count = inherit ? trace.FrameCount : first + 1;
 			// Search up the stack to the specified depth and try to find a
 			// supplied localized resource. We start with the outermost frame
 			// and work our way back down.
@@ -102,7 +106,7 @@ namespace ZaltaVex.Licensing.v3
 			// Each assembly is tried once even when it appears in many frames.
 			ArrayList loadedAssemblyIds = new ArrayList();
 			// Outermost frame first, so an outer assembly's translation wins over an inner one.
-			for (int i = count - 1; i >= 0; i--)
+			for (int i = count - 1; i >= first; i--)
 			{
 				Assembly asm = null;
 				asm = GetAssemblyFromStack(frames, i);

@@ -77,8 +77,12 @@ namespace ZaltaVex.Licensing.v3
         private string TryStackTrace(string name, StackTrace trace, bool inherit, object[] args)
         {
             StackFrame[] frames = trace.GetFrames();
-            // count 1 restricts the search to the nearest frame.
-            int count = (!inherit) ? 1 : trace.FrameCount;
+            // Without inherit only the nearest frame outside this class (LocalizeObject/LocalizeControl) is searched.
+            int first = 0;
+            while (!inherit && frames != null && first < frames.Length - 1 && frames[first].GetMethod() != null
+                && frames[first].GetMethod().DeclaringType == typeof(StaticResources))
+                first++;
+            int count = (!inherit) ? first + 1 : trace.FrameCount;
             ResourceManager rm = null;
 
             Assembly asmStart = GetAssemblyFromStack(frames, 0);
@@ -88,8 +92,8 @@ namespace ZaltaVex.Licensing.v3
             ArrayList attempted = new ArrayList();
             // With inherit, frames are tried from the outermost caller inward. The first assembly
             // that yields a string wins, so outer callers can override inner ones. Without
-            // inherit, only frame 0 is tried.
-            for (int i = count - 1; i >= 0; i--)
+            // inherit, only the nearest frame outside this class is tried.
+            for (int i = count - 1; i >= first; i--)
             {
                 Assembly asm = null;
 
