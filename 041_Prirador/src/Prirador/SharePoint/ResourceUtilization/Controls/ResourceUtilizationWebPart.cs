@@ -101,24 +101,50 @@ namespace Prirador.SharePoint.ResourceUtilization.Controls
 
         // Cached list instance
         private SPList m_list;
+        private SPSite m_site;
+        private SPWeb m_web;
         private SPList List
         {
             get
             {
                 if (m_list == null)
                 {
+                    SPSite site = null;
+                    SPWeb web = null;
                     try
                     {
-                        using (SPSite site = new SPSite(SiteName))
-                        using (SPWeb web = site.OpenWeb())
-                            m_list = web.Lists[new Guid(ListId)];
+                        site = new SPSite(SiteName);
+                        web = site.OpenWeb();
+                        m_list = web.Lists[new Guid(ListId)];
+                        m_site = site;
+                        m_web = web;
                     }
                     catch
                     {
+                        if (web != null)
+                            web.Dispose();
+                        if (site != null)
+                            site.Dispose();
                     }
                 }
                 return m_list;
             }
+        }
+
+        public override void Dispose()
+        {
+            if (m_web != null)
+            {
+                m_web.Dispose();
+                m_web = null;
+            }
+            if (m_site != null)
+            {
+                m_site.Dispose();
+                m_site = null;
+            }
+            m_list = null;
+            base.Dispose();
         }
 
         protected override void CreateChildControls()
