@@ -91,8 +91,8 @@ namespace Prirador.SharePoint.TaskManager.Controls.ToolParts
         {
             EnableShemaColor();
             string script = GeneralConstant.GetBtnChangeColorScript();
-            string onclientclick = string.Format("BtnChangeColor('{0}', '{1}', '{2}', '{3}','{4}');",
-                "red", this.divColor.ClientID, this.tbRed.ClientID, this.tbGreen.ClientID, this.tbBlue.ClientID);
+            string onclientclick = string.Format("BtnChangeColor({0}, '{1}', '{2}', '{3}','{4}');",
+                "this.style.backgroundColor", this.divColor.ClientID, this.tbRed.ClientID, this.tbGreen.ClientID, this.tbBlue.ClientID);
 
             foreach (RepeaterItem item in this.ColorList.Items)
             {
@@ -118,9 +118,7 @@ namespace Prirador.SharePoint.TaskManager.Controls.ToolParts
                         button.Style.Add(HtmlTextWriterStyle.BorderColor, "#000");
                         button.Attributes.Remove("onmouseout");
                         button.Attributes.Remove("onmouseover");
-                        // The selected swatch loses the "return false" added at binding, so
-                        // clicking it also posts back.
-                        button.OnClientClick = onclientclick;
+                        button.OnClientClick = onclientclick + " return false;";
                     }
                 }
             }

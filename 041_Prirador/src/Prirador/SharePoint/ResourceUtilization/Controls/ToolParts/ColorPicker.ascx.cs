@@ -98,8 +98,8 @@ namespace Prirador.SharePoint.ResourceUtilization.Controls.ToolParts
         {
             PrepareRender();
             string startupScript = ClientScripts.GetBtnChangeColorScript();
-            string changeBtnScript = "BtnChangeColor('{0}', '{1}', '{2}', '{3}','{4}');";
-            string changeBtnScriptFormated = string.Format(changeBtnScript, "red", divColor.ClientID, tbRed.ClientID, tbGreen.ClientID, tbBlue.ClientID);
+            string changeBtnScript = "BtnChangeColor({0}, '{1}', '{2}', '{3}','{4}');";
+            string changeBtnScriptFormated = string.Format(changeBtnScript, "this.style.backgroundColor", divColor.ClientID, tbRed.ClientID, tbGreen.ClientID, tbBlue.ClientID);
             foreach (RepeaterItem item in ColorList.Items)
             {
                 LinkButton linkbtn = (item.FindControl("ColorButton") as LinkButton);
@@ -123,7 +123,7 @@ namespace Prirador.SharePoint.ResourceUtilization.Controls.ToolParts
                         linkbtn.Style.Add(HtmlTextWriterStyle.BorderColor, "#000");
                         linkbtn.Attributes.Remove("onmouseout");
                         linkbtn.Attributes.Remove("onmouseover");
-                        linkbtn.OnClientClick = changeBtnScriptFormated;
+                        linkbtn.OnClientClick = changeBtnScriptFormated + " return false;";
                     }
                 }
             }
