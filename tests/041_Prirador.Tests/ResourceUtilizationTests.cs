@@ -104,6 +104,18 @@ namespace Prirador.SharePoint.ResourceUtilization.Tests
         }
 
         [Fact]
+        public void SavedDurationColumnStaysInTheColumnList()
+        {
+            const string Edit = WebPartPage + "&edit=1";
+            var page = HostSite.Get(Edit);
+            page = HostSite.Post(Edit, page, "$ddlLibrary", "$ddlLibrary", HostSite.Option(page, "$ddlLibrary", "Sales"));
+            page = HostSite.Post(Edit, page, "$lbCreateNewColumn");
+            page = HostSite.Post(Edit, page, "$lbSave", "$ddlAvailabelFields", PriradorTaskFields.DurationFieldId.ToString(), "$txtWidth", "80");
+            HostSite.Post(Edit, page, null, "Apply", "Apply");
+            Assert.Matches("<td>Duration</td>\\s*<td>80</td>", HostSite.Get(Edit));
+        }
+
+        [Fact]
         public void NewSubtaskGetsItsOutlineFields()
         {
             var list = Start();

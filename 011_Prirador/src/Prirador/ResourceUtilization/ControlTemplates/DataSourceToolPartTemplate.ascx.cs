@@ -573,13 +573,12 @@ namespace Prirador.ResourceUtilization.ControlTemplates
                         {
                             try
                             {
-                                field = sList.Fields[columnInfo.ID];
+                                field = columnInfo.ID == PriradorTaskFields.DurationFieldId ? null : sList.Fields[columnInfo.ID];
 
                                 viewsRow = viewsTable.NewRow();
 
                                 // The duration column is not a list field, so it gets a fixed
-                                // name. The field lookup above still runs for it, and if that
-                                // lookup throws, the row is dropped before this point.
+                                // name. The field lookup above is skipped for it.
                                 if (columnInfo.ID == PriradorTaskFields.DurationFieldId)
                                 {
                                     viewsRow["FieldID"] = PriradorTaskFields.DurationFieldId.ToString();
@@ -655,15 +654,16 @@ namespace Prirador.ResourceUtilization.ControlTemplates
             ApplyDataSource();
 
             // The lookup runs after rebinding, for the same reason as in lbCreateNewColumn_Click.
-            // The current FieldID is pre-selected. Setting SelectedValue to a value that is not in
-            // the list throws, for example for the duration column, whose entry is not added here.
+            // The current FieldID is pre-selected when the list holds it (a new column has none).
             DropDownList dropDownList = (DropDownList)ViewsList.Items[ViewsList.EditItemIndex].FindControl("ddlAvailabelFields");
 
             if (dropDownList != null)
             {
                 LoadAllFields(dropDownList, FieldFilter.All);
+                dropDownList.Items.Add(new ListItem { Text = "[Task.Duration]", Value = PriradorTaskFields.DurationFieldId.ToString() });
                 string itemId = ViewsList.DataKeys[ViewsList.EditItemIndex].ToString();
-                dropDownList.SelectedValue = itemId;
+                if (dropDownList.Items.FindByValue(itemId) != null)
+                    dropDownList.SelectedValue = itemId;
             }
         }
 

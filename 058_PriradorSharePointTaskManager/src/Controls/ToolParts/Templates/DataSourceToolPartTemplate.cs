@@ -375,7 +375,8 @@ namespace Prirador.SharePoint.TaskManager.Controls.ToolParts.Templates {
                 // Preselects the field this row currently holds. This runs after the items are
                 // added, because SelectedValue needs a matching item.
                 string columnID = ViewsList.DataKeys[ViewsList.EditItemIndex].ToString();
-                ddlAvailabelFields.SelectedValue = columnID;
+                if (ddlAvailabelFields.Items.FindByValue(columnID) != null)
+                    ddlAvailabelFields.SelectedValue = columnID;
                 #endregion
             }
         }
@@ -449,11 +450,12 @@ namespace Prirador.SharePoint.TaskManager.Controls.ToolParts.Templates {
             DataRow[] rows = selectedColumns.Select("FieldID='" + ViewsList.DataKeys[e.Item.ItemIndex].ToString() + "'");
 
             if (rows.Length > 0) {
+                int deletedOrder = (int)rows[0]["Order"];
                 foreach (DataRow row in selectedColumns.Rows) {
                     // Every order from the deleted one onward drops by one, including the deleted
                     // row itself, which is removed next. For example, deleting order 1 of 0..3
                     // leaves 0,1,2.
-                    if ((int)row["Order"] >= (int)rows[0]["Order"]) {
+                    if ((int)row["Order"] >= deletedOrder) {
                         row["Order"] = (int)row["Order"] - 1;
                     }
                 }

@@ -566,7 +566,7 @@ namespace Prirador.SharePoint.ResourceUtilization.Controls.ToolParts.Templates
 								// A saved column that no longer exists on the list throws here and
 								// is skipped. The order counter is not increased for it, so the
 								// Orders stay without gaps.
-								fld = list.Fields[colInfo.ID];
+								fld = colInfo.ID == PriradorTaskFields.DurationFieldId ? null : list.Fields[colInfo.ID];
 								// Set field data
 								dr = dt.NewRow();
 
@@ -655,8 +655,12 @@ namespace Prirador.SharePoint.ResourceUtilization.Controls.ToolParts.Templates
 			if (availabelFieldsDDL != null)
 			{
 				LoadAvailableColumns(availabelFieldsDDL, FieldFilter.All);
+				availabelFieldsDDL.Items.Add(new ListItem() { Text = "[Task.Duration]", Value = PriradorTaskFields.DurationFieldId.ToString() });
 				string key = ViewsList.DataKeys[ViewsList.EditItemIndex].ToString();
-				availabelFieldsDDL.SelectedValue = key;
+				if (availabelFieldsDDL.Items.FindByValue(key) != null)
+				{
+					availabelFieldsDDL.SelectedValue = key;
+				}
 			}
 		}
 
@@ -758,9 +762,10 @@ namespace Prirador.SharePoint.ResourceUtilization.Controls.ToolParts.Templates
 				// includes the deleted row itself, which is removed right after. The remaining
 				// Orders stay 0..n-1 with no gap, and the Up and Down swaps depend on that. For
 				// example, deleting Order 1 out of 0,1,2 leaves 0,1.
+				int deletedOrder = (int)foundRows[0]["Order"];
 				foreach (DataRow row in dt.Rows)
 				{
-					if ((int)row["Order"] >= (int)foundRows[0]["Order"])
+					if ((int)row["Order"] >= deletedOrder)
 					{
 						row["Order"] = (int)row["Order"] - 1;
 					}
