@@ -114,7 +114,7 @@ namespace Prirador.SharePoint.ResourceUtilization
 					{
 						// An unknown field name throws inside the try and the method returns an
 						// empty string instead.
-						SPField field = list.Fields[internalFieldName];
+						SPField field = list.Fields.GetFieldByInternalName(internalFieldName);
 						return FieldHelper.GetDisplayTypeName(field);
 					}
 					catch { }
@@ -215,7 +215,7 @@ namespace Prirador.SharePoint.ResourceUtilization
 					// time part is always midnight UTC.
 					result = arrayDTime[2] + "-" + PadTwoDigits(arrayDTime[0]) + "-" + PadTwoDigits(arrayDTime[1]) + "T00:00:00Z";
 				}
-				catch (ArgumentException)
+				catch (Exception)
 				{
 					result = stringValue;
 				}
