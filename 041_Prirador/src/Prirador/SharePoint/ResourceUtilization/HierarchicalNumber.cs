@@ -74,7 +74,7 @@ namespace Prirador.SharePoint.ResourceUtilization
         {
             HierarchicalNumber other = obj as HierarchicalNumber;
             if (other == null) return false;
-            return other.PartCount == this.PartCount && this.Number == other.Number && this.Sequence == other.Sequence &&
+            return this.Number == other.Number && (this.Number == null || other.PartCount == this.PartCount) && this.Sequence == other.Sequence &&
                 this.Revision == other.Revision;
         }
         public static bool operator ==(HierarchicalNumber x, HierarchicalNumber y)
@@ -89,7 +89,7 @@ namespace Prirador.SharePoint.ResourceUtilization
         {
             // Bitwise OR keeps hash codes consistent with Equals, since equal objects give equal
             // inputs.
-            if (Number == null) return PartCount.GetHashCode() | Sequence.GetHashCode() | Revision.GetHashCode();
+            if (Number == null) return Sequence.GetHashCode() | Revision.GetHashCode();
             else return PartCount.GetHashCode() | Number.GetHashCode() | Sequence.GetHashCode() | Revision.GetHashCode();
         }
 
