@@ -122,7 +122,7 @@ namespace ZaltaVex.Licensing.v3 {
       object templateInstanceId = context.d_["__TemplateInstanceId"];
       int result;
       if (templateInstanceId == null) {
-        templateInstanceId = 1;
+        templateInstanceId = 2;
         result = 1;
       } else {
         result = (int)templateInstanceId;

@@ -133,7 +133,7 @@ namespace ZaltaVex.Licensing.v3
 			int id;
 			if (o == null)
 			{
-				o = 1;
+				o = 2;
 				id = 1;
 			}
 			else

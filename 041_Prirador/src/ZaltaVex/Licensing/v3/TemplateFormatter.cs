@@ -154,8 +154,8 @@ namespace ZaltaVex.Licensing.v3 {
 				val = ret = 1;
 			}
 			else {
-				ret = ((int)(val));
-				val = (ret + 1);
+				ret = (((int)(val)) + 1);
+				val = ret;
 			}
 			context.Items["__TemplateInstanceId"] = val;
 			return ret.ToString();
