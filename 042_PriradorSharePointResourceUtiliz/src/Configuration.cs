@@ -349,6 +349,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView
         public ReentrancyGuard(int key)
         {
             Key = key;
+            keyed = true;
             if (!activeKeys.ContainsKey(key))
             {
                 activeKeys.Add(key, null);
@@ -360,6 +361,8 @@ namespace Prirador.SharePoint.ResourceUtilizationView
 
         public int Key { get; private set; }
 
+        private bool keyed;
+
         /// <summary>
         /// Release is idempotent: once OwnsGuard is cleared, later calls do nothing.
         /// </summary>
@@ -367,15 +370,17 @@ namespace Prirador.SharePoint.ResourceUtilizationView
         {
             if (OwnsGuard)
             {
-                // Key 0 is treated as having no key, so a keyed guard with key 0 or less is never
-                // removed from activeKeys. Any owning guard, keyed or not, clears IsGlobalActive,
-                // including one that never set it.
-                if (Key > 0)
+                // A keyed guard removes its key from activeKeys, whatever its value. Only a
+                // global guard clears IsGlobalActive.
+                if (keyed)
                 {
                     activeKeys.Remove(Key);
                     Key = 0;
                 }
-                IsGlobalActive = false;
+                else
+                {
+                    IsGlobalActive = false;
+                }
                 OwnsGuard = false;
             }
         }
