@@ -131,12 +131,15 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt.Data
         }
 
         /// <summary>
-        /// Old items are handled before new ones so that a replacement leaves the index holding
-        /// only the new dependency.
+        /// Old items are handled before new ones. Moves keep the same items and replacements are
+        /// indexed and disposed by SetItem, so neither is handled here.
         /// </summary>
         protected override void OnCollectionChanged(NotifyCollectionChangedEventArgs e)
         {
-            if (e.OldItems != null)
+            var handleItems = e.Action != NotifyCollectionChangedAction.Move &&
+                              e.Action != NotifyCollectionChangedAction.Replace;
+
+            if (handleItems && e.OldItems != null)
                 foreach (var item in e.OldItems.Cast<Dependency>())
                 {
                     OnBeforeChange(item);
@@ -144,7 +147,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt.Data
                     item.Dispose();
                 }
 
-            if (e.NewItems != null)
+            if (handleItems && e.NewItems != null)
                 foreach (var item in e.NewItems.Cast<Dependency>())
                 {
                     AddIndex(item);
