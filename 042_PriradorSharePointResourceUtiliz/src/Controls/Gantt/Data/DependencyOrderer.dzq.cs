@@ -14,6 +14,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt.Data
         OrderNode head;
         OrderNode tail;
         DependenciesCollection deps;
+        HashSet<Dependency> merging = new HashSet<Dependency>();
 
         public TaskOrder(DependenciesCollection deps)
         {
@@ -105,14 +106,17 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt.Data
                     {
                         this.InsertBefore(fromNode, toNode);
                         // From's own predecessors are merged again so they move in front of From's
-                        // new place. A cyclic dependency set would make this recurse without end.
+                        // new place. Dependencies already being merged further up are skipped, so a
+                        // cyclic dependency set still ends.
+                        merging.Add(dep);
                         foreach (Dependency d in deps.GetPredecessors(fromNode.ScheduledTask))
                         {
-                            if (d != dep)
+                            if (d != dep && !merging.Contains(d))
                             {
                                 MergeDependency(d);
                             }
                         }
+                        merging.Remove(dep);
                     }
 
                 }
