@@ -263,12 +263,14 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt.Data
         }
 
         /// <summary>
-        /// Walks predecessor links backwards from task2 looking for task1. There is no visited set,
-        /// so a cycle in the graph makes the recursion unbounded. Shared ancestors are also
-        /// revisited.
+        /// Walks predecessor links backwards from task2 looking for task1. Tasks already visited
+        /// are skipped, so a cycle in the graph still ends.
         /// </summary>
-        bool DoesPathExist(Task task1, Task task2, bool onlyDirect)
+        bool DoesPathExist(Task task1, Task task2, bool onlyDirect, HashSet<Task> visited = null)
         {
+            visited = visited ?? new HashSet<Task>();
+            if (!visited.Add(task2))
+                return false;
             // Check to see if we have already found a connection between the two tasks
             foreach (var dep in GetPredecessors(task2))
             {
@@ -276,7 +278,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt.Data
                     return true;
                 if (!onlyDirect)
                 {
-                    if (DoesPathExist(task1, dep.From, onlyDirect))
+                    if (DoesPathExist(task1, dep.From, onlyDirect, visited))
                         return true;
                 }
             }

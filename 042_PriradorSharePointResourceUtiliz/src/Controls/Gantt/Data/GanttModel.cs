@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.ComponentModel;
+using System.Globalization;
 using System.Linq;
 using System.Windows.Data;
 using Prirador.SharePoint.ResourceUtilizationView.Controls.Converters;
@@ -312,11 +313,13 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt.Data
                 // The walk then spreads to the children and successors of "to" and to the children
                 // and predecessors of "from". A link is refused if any task downstream of "to" is
                 // related by hierarchy to any task upstream of "from".
+                historyDict[key] = true;
+
                 foreach (Task childTask in to.ChildTasks)
                 {
                     if (!this.IsValidDependencyRecursive(from, childTask, historyDict))
                     {
-                        historyDict.Add(key, false);
+                        historyDict[key] = false;
                         return false;
                     }
                 }
@@ -325,7 +328,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt.Data
                 {
                     if (!this.IsValidDependencyRecursive(from, dependency.To, historyDict))
                     {
-                        historyDict.Add(key, false);
+                        historyDict[key] = false;
                         return false;
                     }
                 }
@@ -334,7 +337,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt.Data
                 {
                     if (!this.IsValidDependencyRecursive(childTask, to, historyDict))
                     {
-                        historyDict.Add(key, false);
+                        historyDict[key] = false;
                         return false;
                     }
                 }
@@ -343,12 +346,12 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt.Data
                 {
                     if (!this.IsValidDependencyRecursive(dependency.From, to, historyDict))
                     {
-                        historyDict.Add(key, false);
+                        historyDict[key] = false;
                         return false;
                     }
                 }
 
-                historyDict.Add(key, true);
+                historyDict[key] = true;
             }
 
             return true;
@@ -410,6 +413,23 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt.Data
         private void OnTaskCollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
             var task = sender as Task;
+            if (e.Action == NotifyCollectionChangedAction.Reset)
+            {
+                this.idToTask.Clear();
+                foreach (Task topTask in this.tasks)
+                {
+                    this.AddTaskToListRecursive(topTask);
+                }
+            }
+
+            if (e.OldItems != null)
+            {
+                foreach (Task o in e.OldItems)
+                {
+                    this.RemoveFromTaskListRecursive(o);
+                }
+            }
+
             if (e.NewItems != null)
             {
                 foreach (Task o in e.NewItems)
@@ -423,13 +443,6 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt.Data
                     }
 
                     this.AddTaskToListRecursive(o);
-                }
-            }
-            else if (e.OldItems != null)
-            {
-                foreach (Task o in e.OldItems)
-                {
-                    this.RemoveFromTaskListRecursive(o);
                 }
             }
         }
@@ -847,9 +860,9 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt.Data
             var tasks = new List<Task>();
             foreach (Dependency dependency in this.Dependencies.GetPredecessors(task))
             {
-                // The leaves are collected from dependency.To. For a predecessor link that is the
-                // task passed in, not the predecessor.
-                AddChildrenRecursiveIfLeaf(tasks, dependency.To);
+                // The leaves are collected from dependency.From, the predecessor of the task
+                // passed in.
+                AddChildrenRecursiveIfLeaf(tasks, dependency.From);
             }
 
             return tasks;
@@ -1546,11 +1559,11 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt.Data
                     // "4SS-2".
                     if (dependency.Lag > TimeSpan.Zero)
                     {
-                        dep += "+" + dependency.Lag.TotalHours;
+                        dep += "+" + dependency.Lag.TotalHours.ToString(CultureInfo.InvariantCulture);
                     }
                     else if (dependency.Lag < TimeSpan.Zero)
                     {
-                        dep += "-" + (-dependency.Lag.TotalHours);
+                        dep += "-" + (-dependency.Lag.TotalHours).ToString(CultureInfo.InvariantCulture);
                     }
 
                     dependencyString += dep;
@@ -1772,7 +1785,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt.Data
                             double lag = 0;
                             // A lag that does not parse leaves lag at 0 but still reports an
                             // error; callers that ignore the message get a zero lag.
-                            var isValid = double.TryParse(val[1].Trim(), out lag);
+                            var isValid = double.TryParse(val[1].Trim(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out lag);
                             if (!isValid)
                             {
                                 validationMessage += val[1].Trim()

@@ -58,18 +58,21 @@ namespace Prirador.SharePoint.GanttView.Controls.Gantt.Data
 
         /// <summary>
         /// Walks backwards from predecessor and returns true if task is found among its
-        /// predecessors; with onlyDirect false it follows the whole chain. A cycle in the links
-        /// would recurse without end.
+        /// predecessors; with onlyDirect false it follows the whole chain. Tasks already visited
+        /// are skipped, so a cycle in the links still ends.
         /// </summary>
-        private bool HasPredecessorsRecursively(Task task, Task predecessor, bool onlyDirect)
+        private bool HasPredecessorsRecursively(Task task, Task predecessor, bool onlyDirect, HashSet<Task> visited = null)
         {
+            visited = visited ?? new HashSet<Task>();
+            if (!visited.Add(predecessor))
+                return false;
             foreach (Dependency dep in GetPredecessors(predecessor))
             {
                 if (dep.From == task)
                     return true;
                 if (!onlyDirect)
                 {
-                    if (HasPredecessorsRecursively(task, dep.From, onlyDirect))
+                    if (HasPredecessorsRecursively(task, dep.From, onlyDirect, visited))
                         return true;
                 }
             }

@@ -6,6 +6,7 @@ namespace Prirador.SharePoint.GanttView.Controls.Gantt.Data
     using System.Collections.ObjectModel;
     using System.Collections.Specialized;
     using System.ComponentModel;
+    using System.Globalization;
     using System.Linq;
     using System.Windows;
     using System.Windows.Data;
@@ -407,9 +408,9 @@ namespace Prirador.SharePoint.GanttView.Controls.Gantt.Data
                     }
 
                     if (dependency.Lag > TimeSpan.Zero)
-                        id += '+' + dependency.Lag.TotalHours.ToString();
+                        id += '+' + dependency.Lag.TotalHours.ToString(CultureInfo.InvariantCulture);
                     else if (dependency.Lag < TimeSpan.Zero)
-                        id += '-' + (-dependency.Lag.TotalHours).ToString();
+                        id += '-' + (-dependency.Lag.TotalHours).ToString(CultureInfo.InvariantCulture);
 
                     ids += id;
                     ids += ',';
@@ -1120,7 +1121,7 @@ namespace Prirador.SharePoint.GanttView.Controls.Gantt.Data
                                 double value = 0.0;
                                 // An unparsable lag is reported in errorString but still added as
                                 // zero.
-                                if (!double.TryParse(dependencyIdEq[1].Trim(), out value))
+                                if (!double.TryParse(dependencyIdEq[1].Trim(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value))
                                     errorString += dependencyIdEq[1].Trim() + " is not a valid lag string. Specify a valid number.";
 
                                 lag = TimeSpan.FromHours(value);
