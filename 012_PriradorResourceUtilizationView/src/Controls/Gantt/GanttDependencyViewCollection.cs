@@ -37,9 +37,15 @@ namespace Prirador.ResourceUtilization.View.Controls.Gantt {
 
 		/// <summary>
 		/// Removals are handled before additions so a Replace drops the old view before the new one
-		/// is appended. A Reset carries no old items, so existing views stay.
+		/// is appended. A Reset carries no old items, so all views are rebuilt from the model.
 		/// </summary>
 		private void Task_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e) {
+			if (e.Action == NotifyCollectionChangedAction.Reset) {
+				Clear();
+				foreach (var dependency in _model.Dependencies) {
+					Add(CreateDependencyView(dependency));
+				}
+			}
 			if (e.OldItems != null) {
 				foreach (Dependency dependency in e.OldItems) {
 					var oldIndex = IndexOfDependencyView(dependency);

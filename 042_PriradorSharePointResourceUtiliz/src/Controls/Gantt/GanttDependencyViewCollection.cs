@@ -78,8 +78,9 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
                         this.RemoveAt(index);
                 }
             }
-            // A Reset event has no old or new items, so existing views stay until refreshAll runs
-            // again.
+            // A Reset event has no old or new items, so all views are rebuilt from the model.
+            if (e.Action == NotifyCollectionChangedAction.Reset)
+                refreshAll(this.model);
             if (e.NewItems != null)
             {
                 foreach (Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt.Data.Dependency dep in e.NewItems)
