@@ -111,11 +111,11 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
 			base.SetBinding(BackgroundProperty, binding);
 
 			binding = new Binding("TaskInterval.StartTime");
-			binding.RelativeSource = new RelativeSource(RelativeSourceMode.TemplatedParent);
+			binding.RelativeSource = new RelativeSource(RelativeSourceMode.Self);
 			base.SetBinding(BaseGanttCharItem.StartTimeProperty, binding);
 
 			binding = new Binding("TaskInterval.EndTime");
-			binding.RelativeSource = new RelativeSource(RelativeSourceMode.TemplatedParent);
+			binding.RelativeSource = new RelativeSource(RelativeSourceMode.Self);
 			base.SetBinding(BaseGanttCharItem.EndTimeProperty, binding);
 
 			binding = new Binding("ViewWidth");
