@@ -85,6 +85,18 @@ public class ClientTests
     }
 
     [Fact]
+    public void Gantt_AnIntervalCoveringSeveralMergesThemAll()
+    {
+        var day = new DateTime(2011, 1, 3);
+        var busy = new TimeIntervalCollection(new[] { new TimeInterval(day.AddHours(8), day.AddHours(10)), new TimeInterval(day.AddHours(11), day.AddHours(12)), new TimeInterval(day.AddHours(13), day.AddHours(14)) });
+
+        busy.Add(new TimeInterval(day.AddHours(7), day.AddHours(15)));
+
+        Assert.Equal(1, busy.Count);
+        Assert.Equal(TimeSpan.FromHours(8), busy.Duration);
+    }
+
+    [Fact]
     public void Gantt_CountsScaleUnitsAndBatchesUpdates()
     {
         Assert.Equal(3.0, TimeScaleCalculator.CountWorkUnitsBetween(TimeScaleType.Days, new DateTime(2011, 1, 1), new DateTime(2011, 1, 4), null));

@@ -107,6 +107,12 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
 						_duration += tp2.Duration - tp.Duration;
 						if(tp2.End > _end)
 							_end = tp2.End;
+						if(i < Count - 1 && tp2.End >= _timeIntervals[i+1].Start)
+						{
+							_timeIntervals.RemoveAt(i);
+							_duration -= tp2.Duration;
+							Add(tp2);
+						}
 						return;
 					}
 					// The time period does overlap with a previous time period.
@@ -123,6 +129,12 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
 					_duration += tp4.Duration - tp.Duration - tp3.Duration;
 					if(tp4.End > _end)
 						_end = tp4.End;
+					if(i < Count && tp4.End >= _timeIntervals[i].Start)
+					{
+						_timeIntervals.RemoveAt(i-1);
+						_duration -= tp4.Duration;
+						Add(tp4);
+					}
 					return;
 				}	
 				// The new interval starts inside tp.
@@ -153,6 +165,12 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
 					_duration += tp4.Duration - tp.Duration - tp3.Duration;
 					if(tp4.End > _end)
 						_end = tp4.End;
+					if(i < Count - 1 && tp4.End >= _timeIntervals[i+1].Start)
+					{
+						_timeIntervals.RemoveAt(i);
+						_duration -= tp4.Duration;
+						Add(tp4);
+					}
 					return;
 				}
 			}
