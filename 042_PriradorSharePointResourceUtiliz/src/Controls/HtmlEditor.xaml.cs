@@ -1,3 +1,4 @@
+using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -91,10 +92,10 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls
 			{
 				Point mousePositionWorld = e.GetPosition( this.editor ) ;
 				// Example: drag starting at 290,190 on a 300x200 editor, mouse now at 340,230,
-				// gives 350x240. No lower bound is applied, so dragging past the anchor shrinks
+				// gives 350x240. The size never goes below zero; dragging past the anchor shrinks
 				// the editor.
-				this.editor.Width = this.anchorSize.Width + mousePositionWorld.X - this.anchor.X ;
-				this.editor.Height = this.anchorSize.Height + mousePositionWorld.Y - this.anchor.Y ;
+				this.editor.Width = Math.Max( 0 , this.anchorSize.Width + mousePositionWorld.X - this.anchor.X ) ;
+				this.editor.Height = Math.Max( 0 , this.anchorSize.Height + mousePositionWorld.Y - this.anchor.Y ) ;
 			}
 		}
 

@@ -93,8 +93,8 @@ namespace Prirador.SharePoint.GanttView.Controls
         // The new size is the size at press plus the pointer's movement since then, both measured
         // in the editor's own space. For example, a 300 wide editor pressed at x 295 and dragged
         // to x 345 becomes 350 wide.
-        this.editor.Width = this.initialSize.Width + (p.X - this.mouseOffset.X);
-        this.editor.Height = this.initialSize.Height + (p.Y - this.mouseOffset.Y);
+        this.editor.Width = Math.Max(0, this.initialSize.Width + (p.X - this.mouseOffset.X));
+        this.editor.Height = Math.Max(0, this.initialSize.Height + (p.Y - this.mouseOffset.Y));
       }
     }
 
