@@ -338,7 +338,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls
             ResourceInfo selectedItem = (ResourceInfo)this.lookupComboBox.SelectedValue;
             // SelectedValue is null when the selection is cleared, for example when a refresh
             // filters out the current item. It must be null-checked before ID is read.
-            if (selectedItem.ID == -1)
+            if (selectedItem == null || selectedItem.ID == -1)
             {
                 this.FieldValue = string.Empty;
             }

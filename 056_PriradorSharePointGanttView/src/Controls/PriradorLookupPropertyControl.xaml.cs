@@ -359,11 +359,10 @@ namespace Prirador.SharePoint.GanttView.Controls
 
         private void LookupComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            // SelectedValue is cast without a null check, so a selection change that leaves
-            // nothing selected would throw here.
+            // SelectedValue is null when a selection change leaves nothing selected.
             var resource = (ResourceInfo)lookupComboBox.SelectedValue;
             // The "not set" entry stores an empty string and not a lookup value.
-            if (resource.ID == -1)
+            if (resource == null || resource.ID == -1)
             {
                 this.FieldValue = string.Empty;
             }
