@@ -85,6 +85,17 @@ public class ClientTests
     }
 
     [Fact]
+    public void FilterPanel_OrdersTextAndSearchesNumbers()
+    {
+        var tasks = new List<TaskInfo> { new TaskInfo { Name = "Build", ProgressPercent = 30 }, new TaskInfo { Name = "Design", ProgressPercent = 50 } };
+        var afterC = new FilterExpressionCollection { new FilterExpression { Property = new PropertyData { PropertyName = "Name" }, FilterOperator = FilterOperatorType.GreaterThan, FilterValue = "C" } };
+        var fives = new FilterExpressionCollection { new FilterExpression { Property = new PropertyData { PropertyName = "ProgressPercent" }, FilterOperator = FilterOperatorType.Contains, FilterValue = "5" } };
+
+        Assert.Equal(new[] { "Design" }, afterC.GetFilteredData(tasks).Select(t => t.Name).ToArray());
+        Assert.Equal(new[] { "Design" }, fives.GetFilteredData(tasks).Select(t => t.Name).ToArray());
+    }
+
+    [Fact]
     public void Gantt_AnIntervalCoveringSeveralMergesThemAll()
     {
         var day = new DateTime(2011, 1, 3);

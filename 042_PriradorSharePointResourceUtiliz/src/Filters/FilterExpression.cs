@@ -202,6 +202,12 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Filters
 
             }
 
+            if (left.Type == typeof(string) && (this.FilterOperator == FilterOperatorType.GreaterThan || this.FilterOperator == FilterOperatorType.GreaterThanOrEqual || this.FilterOperator == FilterOperatorType.LessThan || this.FilterOperator == FilterOperatorType.LessThanOrEqual))
+            {
+                left = Expression.Call(typeof(string).GetMethod("Compare", new[] { typeof(string), typeof(string) }), left, right);
+                right = Expression.Constant(0);
+            }
+
             switch (this.FilterOperator)
             {
                 case FilterOperatorType.Equal:
@@ -220,11 +226,11 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Filters
                 // object parameters. A DateTime or Double left side is boxed, and the match runs
                 // on its ToString text.
                 case FilterOperatorType.Contains:
-                    return Expression.IsTrue(Expression.Call(GetMethodInfoByName("Contains"), left, right));
+                    return Expression.IsTrue(Expression.Call(GetMethodInfoByName("Contains"), Expression.Convert(left, typeof(object)), Expression.Convert(right, typeof(object))));
                 case FilterOperatorType.StartsWith:
-                    return Expression.IsTrue(Expression.Call(GetMethodInfoByName("StartsWith"), left, right));
+                    return Expression.IsTrue(Expression.Call(GetMethodInfoByName("StartsWith"), Expression.Convert(left, typeof(object)), Expression.Convert(right, typeof(object))));
                 case FilterOperatorType.EndWith:
-                    return Expression.IsTrue(Expression.Call(GetMethodInfoByName("EndsWith"), left, right));
+                    return Expression.IsTrue(Expression.Call(GetMethodInfoByName("EndsWith"), Expression.Convert(left, typeof(object)), Expression.Convert(right, typeof(object))));
                 default:
                     return null;
             }

@@ -153,6 +153,12 @@ namespace Prirador.SharePoint.GanttView.Filters
             #endregion 
             // Both operands must have the same type, which is why the column value is converted
             // and FilterValue parsed to match it.
+            if (exp.Type == typeof(string) && (FilterOperator == FilterOperatorType.GreaterThan || FilterOperator == FilterOperatorType.GreaterThanOrEqual || FilterOperator == FilterOperatorType.LessThan || FilterOperator == FilterOperatorType.LessThanOrEqual))
+            {
+                exp = Expression.Call(typeof(string).GetMethod("Compare", new[] { typeof(string), typeof(string) }), exp, value);
+                value = Expression.Constant(0);
+            }
+
             switch (FilterOperator)
             {
                 case FilterOperatorType.Equal:
@@ -176,13 +182,13 @@ namespace Prirador.SharePoint.GanttView.Filters
                 case FilterOperatorType.Contains:
                     // Text operators go through the static helpers below and ignore case in the
                     // current culture.
-                    return Expression.IsTrue(Expression.Call(GetMethod("Contains"), exp, value));
+                    return Expression.IsTrue(Expression.Call(GetMethod("Contains"), Expression.Convert(exp, typeof(object)), Expression.Convert(value, typeof(object))));
 
                 case FilterOperatorType.StartsWith:
-                    return Expression.IsTrue(Expression.Call(GetMethod("StartsWith"), exp, value));
+                    return Expression.IsTrue(Expression.Call(GetMethod("StartsWith"), Expression.Convert(exp, typeof(object)), Expression.Convert(value, typeof(object))));
 
                 case FilterOperatorType.EndWith:
-                    return Expression.IsTrue(Expression.Call(GetMethod("EndsWith"), exp, value));
+                    return Expression.IsTrue(Expression.Call(GetMethod("EndsWith"), Expression.Convert(exp, typeof(object)), Expression.Convert(value, typeof(object))));
 
                 default:
                     return null;
