@@ -162,7 +162,11 @@ namespace Microsoft.SharePoint.Taxonomy.WebServices
             {
                 if (this.Id == null)
                 {
-                    return 1;
+                    return term.Id == null ? 0 : 1;
+                }
+                if (term.Id == null)
+                {
+                    return -1;
                 }
                 
                 int result = this.Id.CompareTo(term.Id);
@@ -197,13 +201,13 @@ namespace Microsoft.SharePoint.Taxonomy.WebServices
         /// </returns>
         public override int GetHashCode()
         {
-            // Hashes by Id so that equal terms hash alike. A null Id falls back to the object's
-            // own hash.
+            // Hashes by Id so that equal terms hash alike. All null-Id terms are equal and
+            // share one hash.
             if (Id != null)
             {
                 return Id.GetHashCode();
             }
-            return base.GetHashCode();
+            return 0;
         }
 
         /// <summary>

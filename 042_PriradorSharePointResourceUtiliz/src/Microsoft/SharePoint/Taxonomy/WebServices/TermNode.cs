@@ -110,7 +110,9 @@ namespace Microsoft.SharePoint.Taxonomy.WebServices
             if (term != null)
             {
                 if (Id == null)
-                    return 1;
+                    return term.Id == null ? 0 : 1;
+                if (term.Id == null)
+                    return -1;
 
                 int idCompare = Id.CompareTo(term.Id); 
                 if (idCompare == 0 &&  Id == Guid.Empty.ToString() &&  DefaultLabel != null)
@@ -139,7 +141,7 @@ namespace Microsoft.SharePoint.Taxonomy.WebServices
         {
             if (Id != null)
                 return Id.GetHashCode();
-            return base.GetHashCode();
+            return 0;
         }
         /// <summary>
         /// Object.Equals handles null on either side before calling the override.

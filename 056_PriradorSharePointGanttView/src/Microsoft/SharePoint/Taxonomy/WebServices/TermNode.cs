@@ -119,7 +119,11 @@ namespace Microsoft.SharePoint.Taxonomy.WebServices
                 // false for a node with a null Id, even against itself.
                 if (this.Id == null)
                 {
-                    return 1;
+                    return node.Id == null ? 0 : 1;
+                }
+                if (node.Id == null)
+                {
+                    return -1;
                 }
 
                 int nCmp = this.Id.CompareTo(node.Id);
@@ -152,9 +156,8 @@ namespace Microsoft.SharePoint.Taxonomy.WebServices
                 return this.Id.GetHashCode();
             }
 
-            // Falls back to reference hashing, which agrees with Equals because a null Id is never
-            // equal to anything.
-            return base.GetHashCode();
+            // All null-Id nodes are equal and share one hash.
+            return 0;
         }
 
         public static bool operator ==(TermNode obj1, TermNode obj2)
