@@ -133,14 +133,15 @@ namespace Prirador.SharePoint.ResourceUtilizationView
         /// </summary>
         public static DataGridRow GetTopmostDataGridRow(DataGrid dataGrid)
         {
-            // The result of this search is dereferenced without a null check.
+            // The result of this search is null before the template is applied.
             DataGridRowsPresenter presenter = FindFirstDescendant<DataGridRowsPresenter>(dataGrid, true);
 
-            if (dataGrid.ItemsSource != null)
+            if (presenter != null && dataGrid.ItemsSource != null)
             {
                 IEnumerable source = dataGrid.ItemsSource;
 
                 int index = int.MaxValue;
+                DataGridRow topmostRow = null;
                 foreach (DataGridRow dataGridRow in presenter.Children)
                 {
                     object dataContext = dataGridRow.DataContext;
@@ -152,6 +153,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView
                             if (i < index)
                             {
                                 index = i;
+                                topmostRow = dataGridRow;
                             }
                             break;
                         }
@@ -159,12 +161,11 @@ namespace Prirador.SharePoint.ResourceUtilizationView
                     }
                 }
 
-                // The index is a position in ItemsSource but is used as a position in
-                // presenter.Children. The bound check also rejects int.MaxValue when no row
-                // matched.
-                if (presenter.Children.Count > index)
+                // The row whose item has the lowest position in ItemsSource is returned. It stays
+                // null when no row matched.
+                if (topmostRow != null)
                 {
-                    return presenter.Children[index] as DataGridRow;
+                    return topmostRow;
                 }
             }
 
