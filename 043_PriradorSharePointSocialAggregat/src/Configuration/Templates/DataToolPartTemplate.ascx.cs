@@ -293,7 +293,12 @@ namespace Prirador.SharePoint.SocialAggregator.Configuration.Templates
                     // but that row is removed right after. Example: weights 1,2,3,4 with 2 deleted
                     // become 1,(1 removed),2,3, which leaves no gap.
                     if ((int)r["Weight"] >= (int)row[0]["Weight"])
+                    {
                         r["Weight"] = (int)r["Weight"] - 1;
+                        FeedDataSource settings = (FeedDataSource)DeserializeData(r["Settings"].ToString());
+                        settings.Weight = (int)r["Weight"];
+                        r["Settings"] = SerializeData(settings);
+                    }
                 }
 
                 // Do a delete operation
