@@ -44,9 +44,13 @@ namespace Prirador.SharePoint.SocialAggregator
 
             if (removeModule)
             {
-                if (webApp.WebConfigModifications.Contains(webConfigModification))
+                for (int i = webApp.WebConfigModifications.Count - 1; i >= 0; i--)
                 {
-                    webApp.WebConfigModifications.Remove(webConfigModification);
+                    SPWebConfigModification existing = webApp.WebConfigModifications[i];
+                    if (existing.Owner == webConfigModification.Owner && existing.Name == webConfigModification.Name && existing.Path == webConfigModification.Path)
+                    {
+                        webApp.WebConfigModifications.RemoveAt(i);
+                    }
                 }
             }
             else
