@@ -114,7 +114,7 @@ namespace Prirador.SharePoint.SocialAggregator
                 }
                 catch (Exception ex)
                 {
-                    result.IsError = false;
+                    result.IsError = true;
                     result.Param1 = ex.Message;
                 }
                 return result;
@@ -152,7 +152,7 @@ namespace Prirador.SharePoint.SocialAggregator
                 }
                 catch (Exception ex)
                 {
-                    result.IsError = false;
+                    result.IsError = true;
                     result.Param1 = ex.Message;
                 }
             }
@@ -457,6 +457,8 @@ namespace Prirador.SharePoint.SocialAggregator
         {
             for (int i = 0; i < feed.Items.ToArray().Length; i++)
             {
+                if (feed.Items.ToArray()[i].Summary == null)
+                    continue;
                 string summary = feed.Items.ToArray()[i].Summary.Text;
                 summary = CutOfText(summary, maxLength, "...");
                 TextSyndicationContent textContent = new TextSyndicationContent(summary);
@@ -522,7 +524,7 @@ namespace Prirador.SharePoint.SocialAggregator
                         }
                     }
                     NoHtmlLenght += match.Index - SubstrFrom;
-                    if (!match.Value.EndsWith("/>")
+                    if (!match.Value.EndsWith("/>") && !match.Value.StartsWith("</")
                         && string.Compare(tagname, "BR", true) != 0
                         && string.Compare(tagname, "HR", true) != 0)
                         tagsStack.Push(tagname);
@@ -542,9 +544,11 @@ namespace Prirador.SharePoint.SocialAggregator
         private static void AbsoulteUrl(SyndicationFeed feed, string baseurl)
         {
             string imgPattern = @"<img[^>]*?src\=[\x27\x22](?<Url>[^\x27\x22]*)[\x27\x22][^>]*?/>";
-            string ancorPattern = @"<a[^>]*?href\=[\x27\x22](?<Url>[^\x27\x22]*)[\x27\x22][^>]*?/>";
+            string ancorPattern = @"<a[^>]*?href\=[\x27\x22](?<Url>[^\x27\x22]*)[\x27\x22][^>]*?>";
             for (int i = 0; i < feed.Items.ToArray().Length; i++)
             {
+                if (feed.Items.ToArray()[i].Summary == null)
+                    continue;
                 string summary = feed.Items.ToArray()[i].Summary.Text;
                 // compose absolute path urls for the image src
                 summary = ComposeAbsolute(summary, imgPattern, baseurl);
@@ -776,6 +780,8 @@ namespace Prirador.SharePoint.SocialAggregator
         {
             for(int i=0; i < feed.Items.ToArray().Length; i++ )
             {
+                if (feed.Items.ToArray()[i].Summary == null)
+                    continue;
                 string summary = feed.Items.ToArray()[i].Summary.Text;
                 summary = RemoveHtml(summary);
                 TextSyndicationContent textContent = new TextSyndicationContent(summary);
@@ -858,7 +864,7 @@ namespace Prirador.SharePoint.SocialAggregator
                 FeedItem itemHtml = new FeedItem();
                 itemHtml.Html = p;
                 itemHtml.Id = item.Id;
-                itemHtml.LastUpdated = item.PublishDate.UtcDateTime;
+                itemHtml.LastUpdated = (item.PublishDate.Year < 1900 ? item.LastUpdatedTime : item.PublishDate).UtcDateTime;
                 res.Add(itemHtml);
 
             }

@@ -47,33 +47,54 @@ namespace Prirador.SocialAggregator.Tests
                 DataSource = new List<ClientFeedDataSource> { new ClientFeedDataSource { ID = source.ID, Name = source.Name, DataSourceType = source.DataSourceType } } };
         }
 
-        [Fact]
-        public void LoadFeedsReturnsTheRssItemsNewestFirst()
+        /// <summary>Serves the feed once on this machine; its URL.</summary>
+        private static string ServeOnce(HttpListener listener, string contentType, string feed)
         {
-            var web = Start();
-            var listener = new HttpListener();
             var port = new Random().Next(20000, 40000);
             listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
             listener.Start();
             Task.Run(() =>
             {
                 var context = listener.GetContext();
-                var rss = "<rss version='2.0'><channel><title>News</title><link>http://127.0.0.1/</link><description>d</description>"
-                    + "<item><title>Older</title><link>http://127.0.0.1/1</link><description>one</description><pubDate>Mon, 01 Jan 2024 10:00:00 GMT</pubDate></item>"
-                    + "<item><title>Newer</title><link>http://127.0.0.1/2</link><description>two</description><pubDate>Tue, 02 Jan 2024 10:00:00 GMT</pubDate></item></channel></rss>";
-                var bytes = Encoding.UTF8.GetBytes(rss);
-                context.Response.ContentType = "application/rss+xml";
+                var bytes = Encoding.UTF8.GetBytes(feed);
+                context.Response.ContentType = contentType;
                 context.Response.OutputStream.Write(bytes, 0, bytes.Length);
                 context.Response.Close();
             });
+            return "http://127.0.0.1:" + port + "/feed.xml";
+        }
+
+        [Fact]
+        public void LoadFeedsReturnsTheRssItemsNewestFirst()
+        {
+            var web = Start();
+            var listener = new HttpListener();
             var source = new FeedDataSource { Name = "News", DataSourceType = "RSS" };
-            source.DataSourceParams["_url"] = "http://127.0.0.1:" + port + "/feed.xml";
+            source.DataSourceParams["_url"] = ServeOnce(listener, "application/rss+xml", "<rss version='2.0'><channel><title>News</title><link>http://127.0.0.1/</link><description>d</description>"
+                + "<item><title>Older</title><link>http://127.0.0.1/1</link><description>one</description><pubDate>Mon, 01 Jan 2024 10:00:00 GMT</pubDate></item>"
+                + "<item><title>Newer</title><link>http://127.0.0.1/2</link><description>two</description><pubDate>Tue, 02 Jan 2024 10:00:00 GMT</pubDate></item></channel></rss>");
             source.DataSourceParams["DisplayMode"] = "Plain text";
             var feeds = new FeedWebService().LoadFeeds("2000.1.1.0.0.0", PartWith(web, source), false);
             listener.Stop();
             Assert.True(feeds.Items.Length == 2, string.Join(" | ", feeds.Items.Select(i => i.Html)));
             Assert.Contains("Newer", feeds.Items[0].Html);
             Assert.Contains("Older", feeds.Items[1].Html);
+        }
+
+        [Fact]
+        public void LoadFeedsShowsAtomEntriesWithoutSummaryByTheirUpdatedDate()
+        {
+            var web = Start();
+            var listener = new HttpListener();
+            var source = new FeedDataSource { Name = "News", DataSourceType = "RSS" };
+            source.DataSourceParams["_url"] = ServeOnce(listener, "application/atom+xml", "<feed xmlns='http://www.w3.org/2005/Atom'><title>News</title><id>urn:news</id><updated>2024-01-02T10:00:00Z</updated>"
+                + "<entry><title>Older</title><id>urn:1</id><updated>2024-01-01T10:00:00Z</updated><content>one</content></entry>"
+                + "<entry><title>Newer</title><id>urn:2</id><updated>2024-01-02T10:00:00Z</updated><content>two</content></entry></feed>");
+            source.DataSourceParams["DisplayMode"] = "HTML";
+            var feeds = new FeedWebService().LoadFeeds("2000.1.1.0.0.0", PartWith(web, source), false);
+            listener.Stop();
+            Assert.True(feeds.Items.Length == 2, string.Join(" | ", feeds.Items.Select(i => i.Html)));
+            Assert.Contains("Newer", feeds.Items[0].Html);
         }
 
         [Fact]

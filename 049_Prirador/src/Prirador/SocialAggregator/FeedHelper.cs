@@ -156,7 +156,7 @@ namespace Prirador.SocialAggregator
                 }
                 catch (Exception ex)
                 {
-                    oper.IsError = false;
+                    oper.IsError = true;
                     oper.Param1 = ex.Message;
                     return oper;
                 }
@@ -196,7 +196,7 @@ namespace Prirador.SocialAggregator
                 }
                 catch (Exception ex)
                 {
-                    oper.IsError = false;
+                    oper.IsError = true;
                     oper.Param1 = ex.Message;
                 }                
             }
@@ -546,6 +546,8 @@ namespace Prirador.SocialAggregator
         {
             for (int i = 0; i < feed.Items.ToArray().Length; ++i)
             {
+                if (feed.Items.ToArray()[i].Summary == null)
+                    continue;
                 string html = feed.Items.ToArray()[i].Summary.Text;
                 html = stripHTML(html, maxLength, null) + "...";
                 TextSyndicationContent summary = new TextSyndicationContent(html);
@@ -632,9 +634,11 @@ namespace Prirador.SocialAggregator
         private static void RewriteUrl(SyndicationFeed feed, string feedName)
         {
             string patternImg = @"<img[^>]*?src\=[\x27\x22](?<Url>[^\x27\x22]*)[\x27\x22][^>]*?/>";
-            string patternA = @"<a[^>]*?href\=[\x27\x22](?<Url>[^\x27\x22]*)[\x27\x22][^>]*?/>";
+            string patternA = @"<a[^>]*?href\=[\x27\x22](?<Url>[^\x27\x22]*)[\x27\x22][^>]*?>";
             for (int i = 0; i < feed.Items.ToArray().Length; i++)
             {
+                if (feed.Items.ToArray()[i].Summary == null)
+                    continue;
                 string html = feed.Items.ToArray()[i].Summary.Text;
                 html = ReplaceUrl(html, patternImg, feedName);
                 html = ReplaceUrl(html, patternA, feedName);
@@ -778,6 +782,8 @@ namespace Prirador.SocialAggregator
         {
             for (int i = 0; i < feed.Items.ToArray().Length; ++i)
             {
+                if (feed.Items.ToArray()[i].Summary == null)
+                    continue;
                 string html = feed.Items.ToArray()[i].Summary.Text;
                 html = RemoveHtml(html);
                 TextSyndicationContent summary = new TextSyndicationContent(html);
@@ -843,7 +849,7 @@ namespace Prirador.SocialAggregator
                 FeedItem feedItem = new FeedItem();
                 feedItem.Html = htmlString;
                 feedItem.Id = item.Id;
-                feedItem.LastUpdated = item.PublishDate.UtcDateTime;
+                feedItem.LastUpdated = (item.PublishDate.Year < 1900 ? item.LastUpdatedTime : item.PublishDate).UtcDateTime;
 
                 feedList.Add(feedItem);
             }
