@@ -43,6 +43,7 @@ namespace Prirador.SharePoint
             tagsListGrid = this.Page.Form.FindControl("PlaceHolderMain").FindControl("tagsLists") as Microsoft.SharePoint.WebControls.SPGridView;
             lettersPanel = this.Page.Form.FindControl("PlaceHolderMain").FindControl("lettersPanel") as Panel;
             btnCancel = this.Page.Form.FindControl("PlaceHolderMain").FindControl("btnCancel") as Button;
+            hfLetter = this.Page.Form.FindControl("PlaceHolderMain").FindControl("hfLetter") as HiddenField;
             btnCancel.Click += new EventHandler(btnCancel_Click);
             btnCancel.Text = TaggingResources.Cancel;
 
