@@ -434,10 +434,9 @@ namespace Prirador.SharePoint
 
                     string tagsCount = "0";
 
-                    // Membership uses substring Contains on the raw string, not a split token, so
-                    // "art" counts as present when old tags hold "party" and is then not
-                    // incremented.
-                    if (!tagsOld.Contains(removeIllegalChars(name)))
+                    // Membership compares trimmed split tokens of the old tags, so only a tag that
+                    // was already present is not incremented.
+                    if (!ContainsTag(tagsOld, splitter, removeIllegalChars(name)))
                     {
                         if (item != null)
                         {
@@ -472,9 +471,8 @@ namespace Prirador.SharePoint
 
                     string tagsCount = "0";
 
-                    // Same substring test in reverse. A removed tag that is a substring of a
-                    // remaining tag keeps its count.
-                    if (!tags.Contains(removeIllegalChars(name)))
+                    // Same token test in reverse. Only a tag that remains keeps its count.
+                    if (!ContainsTag(tags, splitter, removeIllegalChars(name)))
                     {
                         if (item != null)
                         {
@@ -525,6 +523,16 @@ namespace Prirador.SharePoint
             return str;
         }
 
+        private static bool ContainsTag(string tagList, char splitter, string tag)
+        {
+            foreach (string t in tagList.Split(splitter))
+            {
+                if (removeIllegalChars(t) == tag)
+                    return true;
+            }
+            return false;
+        }
+
         /// <summary>
         /// Delete Tags from SPListItem.
         /// </summary>
@@ -544,7 +552,7 @@ namespace Prirador.SharePoint
                 if (name != "")
                 {
                     // Serach tag in tags list.
-                    SPListItem item = GetItemByTitle(tagsList, name);
+                    SPListItem item = GetItemByTitle(tagsList, removeIllegalChars(name));
 
                     string tagsCount = "0";
                     if (item != null)
@@ -587,6 +595,8 @@ namespace Prirador.SharePoint
                     break;
 
                 GetListByUrl(listUrl, subweb);
+                if (list != null)
+                    break;
                 subweb.Dispose();
             }
 
