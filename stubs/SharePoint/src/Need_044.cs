@@ -92,3 +92,12 @@ namespace Microsoft.SharePoint.WebControls
         public SPList List { get { return SPContext.Current.Site.AllWebs.Cast<SPWeb>().SelectMany(w => w.Lists).FirstOrDefault(l => l.ID == ListId) ?? SPContext.Current.List; } }
     }
 }
+
+namespace Microsoft.SharePoint.Utilities
+{
+    public static partial class SPUtility
+    {
+        /// <summary>The host renders no form digest and serves only its own pages: a request it serves counts as validated.</summary>
+        public static bool ValidateFormDigest() { return System.Web.HttpContext.Current != null; }
+    }
+}

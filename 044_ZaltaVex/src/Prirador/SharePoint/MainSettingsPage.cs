@@ -4,6 +4,7 @@ using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.WebControls;
+using Microsoft.SharePoint.Utilities;
 using System.Data;
 using Prirador.SharePoint.TaggingFeature;
 
@@ -139,9 +140,9 @@ namespace Prirador.SharePoint
                 // here.
                 SPListItem item1 = list1.Items[0];
 
-                // The stored value is compared with the lowercased "Yes" text. Any other value,
+                // The stored value is compared with the "Yes" text, ignoring case. Any other value,
                 // including null or empty, selects "No".
-                if (GetTextValueIfNotNull(item1[TaggingResources.FldAllowAddLists]) == TaggingResources.txtYes.ToLowerInvariant())
+                if (string.Equals(GetTextValueIfNotNull(item1[TaggingResources.FldAllowAddLists]), TaggingResources.txtYes, StringComparison.OrdinalIgnoreCase))
                     rblAllowAddLists.SelectedIndex = 0;
                 else
                     rblAllowAddLists.SelectedIndex = 1;
@@ -161,9 +162,10 @@ namespace Prirador.SharePoint
 
             }
 
-            // Lets the row-deleting and create-list postbacks write to the web without a
-            // form-digest check.
-            _web.AllowUnsafeUpdates = true;
+            // Lets the row-deleting and create-list postbacks write to the web once the posted
+            // form digest has been validated.
+            if (IsPostBack && SPUtility.ValidateFormDigest())
+                _web.AllowUnsafeUpdates = true;
            
            
             Panel panelCreateTagList = Page.Form.FindControl("PlaceHolderMain").FindControl("panelCreateTagList") as
@@ -357,7 +359,7 @@ namespace Prirador.SharePoint
             SPList list1 = _web.Lists[TaggingResources.TaggingSettingsList];
             SPListItem item1 = list1.Items[0];
             // Stores the selected item's value, which is its text because ListItem(text) sets both
-            // to the same string. Page_Load compares the stored value with the lowercased "Yes",
+            // to the same string. Page_Load compares the stored value with "Yes", ignoring case,
             // so the two must agree.
             item1[TaggingResources.FldAllowAddLists] = rblAllowAddLists.SelectedValue;
             // Numeric fields are saved as raw text with no parsing here.
