@@ -22,7 +22,8 @@ namespace Prirador.SharePoint
         {
             string tag = properties.ListItem.Title;
 
-            this.GetTagInfoTable(tag, properties.OpenWeb());
+            using (SPWeb web = properties.OpenWeb())
+                this.GetTagInfoTable(tag, web);
         }
 
         //gets info table(title, tagfield, id) to remove instances of deleted tag from
@@ -96,6 +97,9 @@ namespace Prirador.SharePoint
                                 using (SPWeb web_first = SPContext.Current.Site.OpenWeb(referencesString.Remove(referencesString.IndexOf("/Lists/"))))
                                 {
                                     list = web_first.GetListFromUrl(referencesString);
+                                    item = list.GetItemById(ID);
+                                    this.RemoveTag(item, tag, web);
+                                    continue;
                                 }
                             }
 
@@ -121,17 +125,10 @@ namespace Prirador.SharePoint
             SPFieldMultiColumnValue referencesValueCollection = item[fieldTitle] as SPFieldMultiColumnValue;
             string referencesString = referencesValueCollection[0];
 
-            // The tag is removed together with its trailing delimiter when present, so no empty
-            // entry is left. A last tag without a delimiter is removed alone, and any text
-            // containing the tag is also changed.
-            if (referencesString.Contains(tag + tagsDelimitor))
-            {
-                referencesValueCollection[0] = referencesString.Replace(tag + tagsDelimitor, "");
-            }
-            else
-            {
-                referencesValueCollection[0] = referencesString.Replace(tag, "");
-            }
+            // Only whole tags between delimitors are removed, each with its delimitor.
+            List<string> tags = new List<string>(referencesString.Split(new string[] { tagsDelimitor }, StringSplitOptions.None));
+            tags.RemoveAll(t => t.Trim() == tag);
+            referencesValueCollection[0] = string.Join(tagsDelimitor, tags.ToArray());
             item[fieldTitle] = referencesValueCollection;
 
             item.Update();

@@ -28,7 +28,9 @@ namespace Prirador.SharePoint
             if (newTag == oldTag) return;
 
 
-            DataTable newTagInstances = GetNewTagInstances(newTag, properties.OpenWeb());
+            using (SPWeb eventWeb = properties.OpenWeb())
+            {
+            DataTable newTagInstances = GetNewTagInstances(newTag, eventWeb);
             // Counts any item whose TagField contains the new name as a substring, so a longer
             // existing tag can block the rename.
             if (newTagInstances.Rows.Count > 0)
@@ -40,7 +42,8 @@ namespace Prirador.SharePoint
             {
 
 
-                this.GetTagInfoTable(oldTag, newTag, properties.OpenWeb());
+                this.GetTagInfoTable(oldTag, newTag, eventWeb);
+            }
             }
         }
 
@@ -121,6 +124,9 @@ namespace Prirador.SharePoint
                                  using (SPWeb web_first = SPContext.Current.Site.OpenWeb(referencesString.Remove(referencesString.IndexOf("/Lists/"))))
                                  {
                                      list = web_first.GetListFromUrl(referencesString);
+                                     item = list.GetItemById(ID);
+                                     this.RenameTag(item, tagOld, tagNew, web);
+                                     continue;
                                  }
                              }
 
@@ -144,9 +150,14 @@ namespace Prirador.SharePoint
              SPFieldMultiColumnValue referencesValueCollection = item[fieldTitle] as SPFieldMultiColumnValue;
              string referencesString = referencesValueCollection[0];
 
-             // A plain substring Replace, so "net" to "web" also turns "dotnet" into "dotweb", and
-             // changes every occurrence.
-             referencesValueCollection[0] = referencesString.Replace(tagOld, tagNew);
+             // Only whole tags between delimitors are renamed.
+             string[] tags = referencesString.Split(new string[] { tagsDelimitor }, StringSplitOptions.None);
+             for (int i = 0; i < tags.Length; i++)
+             {
+                 if (tags[i].Trim() == tagOld)
+                     tags[i] = tags[i].Replace(tagOld, tagNew);
+             }
+             referencesValueCollection[0] = string.Join(tagsDelimitor, tags);
              	
 
              item[fieldTitle] = referencesValueCollection;
