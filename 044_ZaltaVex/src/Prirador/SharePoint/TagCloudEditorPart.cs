@@ -32,6 +32,7 @@ namespace Prirador.SharePoint {
             // The control names below must match the IDs in ToolPart.ascx; a missing ID gives null
             // and throws on first use.
             toolPart = this.Page.LoadControl("~/_controltemplates/TaggingFeature/ToolPart.ascx");
+            Controls.Add(toolPart);
             tbTagCount = toolPart.FindControl("tbTagCount") as TextBox;
             tbMinFont = toolPart.FindControl("tbMinFont") as TextBox;
             tbMaxFont = toolPart.FindControl("tbMaxFont") as TextBox;
@@ -44,6 +45,8 @@ namespace Prirador.SharePoint {
             string selectedValue = Page.Request.Form[rbScopeSelect.UniqueID];
             Helper web = new Helper();           
             ddListName.Items.Clear();
+            rbScopeSelect.Items.Clear();
+            ddSortType.Items.Clear();
             tbTagCount.Style.Add(HtmlTextWriterStyle.TextAlign, "right");            
             tbMinFont.Style.Add(HtmlTextWriterStyle.TextAlign, "right");            
             tbMaxFont.Style.Add(HtmlTextWriterStyle.TextAlign, "right");
@@ -65,7 +68,6 @@ namespace Prirador.SharePoint {
                     ddListName.Items.Add(tagListName);
                 }
             }
-            Controls.Add(toolPart);
         }
 
         protected override void OnPreRender(EventArgs e) {
@@ -102,9 +104,10 @@ namespace Prirador.SharePoint {
             EnsureChildControls();
             TagCloudWebPart webPart = WebPartToEdit as TagCloudWebPart;
             if (webPart != null) {
-                // Setting SelectedValue to a value not in the list, such as a deleted list name,
-                // throws.
-                ddListName.SelectedValue = webPart.TagListName;
+                // A value not in the list, such as a deleted list name, is not selected.
+                if (webPart.TagListName == null || ddListName.Items.FindByValue(webPart.TagListName) != null) {
+                    ddListName.SelectedValue = webPart.TagListName;
+                }
                 if (webPart.TagsCount == "" || webPart.TagsCount == null) {
                     tbTagCount.Text = Helper.GetSettingsValue(TaggingResources.FldMaxTagCount);
                 }
