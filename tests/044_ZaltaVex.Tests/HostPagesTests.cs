@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Net;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -8,6 +9,18 @@ namespace Prirador.SharePoint.TaggingFeature.Tests
     public class HostPagesTests
     {
         private const string Settings = "/_layouts/TaggingFeature/TaggingSettings.aspx";
+
+        [Fact]
+        public void CloudOverADeletedTagListShowsItsWarning()
+        {
+            const string edit = "/WebPartPage.aspx?type=Prirador.SharePoint.TagCloudWebPart,+Prirador.SharePoint.TaggingFeature&edit=1";
+            try { HostSite.Post(Settings, HostSite.Get(Settings), "btnAddTagsList", "tbTagsListName", "Gone"); } catch (WebException) { }
+            HostSite.Post(edit, HostSite.Get(edit), null, "ddListName", "Gone", "Apply", "Apply");
+            var page = HostSite.Get(Settings);
+            var row = Regex.Matches(page, "Lists/(\\w+)/TagsList.aspx").Cast<Match>().ToList().FindIndex(m => m.Groups[1].Value == "Gone");
+            try { HostSite.Post(Settings, page, "tagsLists", "__EVENTARGUMENT", "Delete$" + row); } catch (WebException) { }
+            Assert.Contains("tags list has been deleted", HostSite.Get(edit));
+        }
 
         [Fact]
         public void SettingsPageAndColumnPageMakeATagColumnThatCountsTheTags()

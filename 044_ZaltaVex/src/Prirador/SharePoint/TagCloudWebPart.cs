@@ -98,14 +98,18 @@ namespace Prirador.SharePoint {
                 SPQuery q = new SPQuery();
                 // Items come back ordered by counter, highest first, so the first maxCount items
                 // with a counter are the most used tags.
-                q.Query = string.Format(@"<OrderBy><FieldRef Name='{0}' Ascending='False'/></OrderBy>",
-                     list.Fields[TaggingResources.TagsCounter].InternalName);
-                SPListItemCollection items = list.GetItems(q);
+                SPListItemCollection items = null;
+                if (list != null) {
+                    q.Query = string.Format(@"<OrderBy><FieldRef Name='{0}' Ascending='False'/></OrderBy>",
+                         list.Fields[TaggingResources.TagsCounter].InternalName);
+                    items = list.GetItems(q);
+                }
                 int n = 0;
                 int k = 0;
                 int minValue = int.MaxValue;
                 int maxValue = 0;
                 List<SPListItem> stackItemsByDate = new List<SPListItem>();
+                if (items != null)
                 foreach (SPListItem item in items) {
                     // k counts only items that have a counter, so items with an empty counter do
                     // not use up the tag quota.
