@@ -62,7 +62,8 @@ namespace Prirador.SharePoint
             {
                 // A value held for the current request overrides the stored one, so the editor's
                 // new-field choice is seen before the field is saved.
-                return updatedTagsListProperty.ContainsKey(ContextId) ? updatedTagsListProperty[ContextId] : tagsListProperty;
+                lock (updatedTagsListProperty)
+                    return updatedTagsListProperty.ContainsKey(ContextId) ? updatedTagsListProperty[ContextId] : tagsListProperty;
             }
             set { tagsListProperty = value; }
         }
@@ -73,7 +74,8 @@ namespace Prirador.SharePoint
         {
             get
             {
-                return updatedAllowAddTagsProperty.ContainsKey(ContextId) ? updatedAllowAddTagsProperty[ContextId] : allowAddTagsProperty;
+                lock (updatedAllowAddTagsProperty)
+                    return updatedAllowAddTagsProperty.ContainsKey(ContextId) ? updatedAllowAddTagsProperty[ContextId] : allowAddTagsProperty;
             }
             set { allowAddTagsProperty = value; }
         }
@@ -102,7 +104,8 @@ namespace Prirador.SharePoint
         /// <param name="value"></param>
         public void UpdateTagsListProperty(string value)
         {
-            updatedTagsListProperty[ContextId] = value;
+            lock (updatedTagsListProperty)
+                updatedTagsListProperty[ContextId] = value;
         }
         /// <summary>
         /// Update property temporary
@@ -110,7 +113,8 @@ namespace Prirador.SharePoint
         /// <param name="value"></param>
         public void UpdateAllowAddTagsProperty(string value)
         {
-            updatedAllowAddTagsProperty[ContextId] = value;
+            lock (updatedAllowAddTagsProperty)
+                updatedAllowAddTagsProperty[ContextId] = value;
         }
         /// <summary>
         /// Return the custom rendering control defined for the field type.
@@ -134,8 +138,8 @@ namespace Prirador.SharePoint
         /// <returns></returns>
         public override string GetValidatedString(object value)
         {
-            // Throws NullReferenceException when value is null.
-            return value.ToString();
+            // Returns an empty string when value is null.
+            return value == null ? string.Empty : value.ToString();
         }
 
         /// <summary>
@@ -151,8 +155,10 @@ namespace Prirador.SharePoint
             base.Update();
 
             // Cleanup temporary properties
-            if (updatedTagsListProperty.ContainsKey(ContextId)) updatedTagsListProperty.Remove(ContextId);
-            if (updatedAllowAddTagsProperty.ContainsKey(ContextId)) updatedAllowAddTagsProperty.Remove(ContextId);
+            lock (updatedTagsListProperty)
+                if (updatedTagsListProperty.ContainsKey(ContextId)) updatedTagsListProperty.Remove(ContextId);
+            lock (updatedAllowAddTagsProperty)
+                if (updatedAllowAddTagsProperty.ContainsKey(ContextId)) updatedAllowAddTagsProperty.Remove(ContextId);
         }
 
         #endregion Properties
@@ -191,7 +197,8 @@ namespace Prirador.SharePoint
             SPList list = ParentList;
 
             // Use the SPEventReceiverDefinitionCollection.Add method to add the events to the new list.
-            list.EventReceivers.Add(SPEventReceiverType.ItemDeleting, "Prirador.SharePoint.TaggingFeature, Version=1.0.0.0, Culture=neutral, PublicKeyToken=8749603b9b394f95", "Prirador.SharePoint.TagsDeleteReceiver");
+            if (list != null)
+                list.EventReceivers.Add(SPEventReceiverType.ItemDeleting, "Prirador.SharePoint.TaggingFeature, Version=1.0.0.0, Culture=neutral, PublicKeyToken=8749603b9b394f95", "Prirador.SharePoint.TagsDeleteReceiver");
 
             // Saves the restored title and pushes any held property values into the schema.
             Update();
