@@ -158,7 +158,8 @@ namespace Prirador.SharePoint
 
             // An element property, so the client receives the DOM element with this client ID, not
             // the string. An empty ID gives no container.
-            descriptor.AddElementProperty("divContainer", DivContainerClientId);
+            if (!string.IsNullOrEmpty(DivContainerClientId))
+                descriptor.AddElementProperty("divContainer", DivContainerClientId);
             descriptor.AddProperty("divider", Divider);
             descriptor.AddProperty("maxRecords", MaxRecords);
             descriptor.AddProperty("webServicePath", WebServicePath);
