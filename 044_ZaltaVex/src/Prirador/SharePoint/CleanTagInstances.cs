@@ -92,8 +92,10 @@ namespace Prirador.SharePoint
                             }
                             if (list == null)
                             {
+                                if (referencesString.IndexOf("/Lists/") == -1)
+                                    continue;
                                 // Fallback for lists in subwebs. The web path is everything before
-                                // "/Lists/", and this throws if "/Lists/" is absent.
+                                // "/Lists/"; an item whose URL lacks it is skipped.
                                 using (SPWeb web_first = SPContext.Current.Site.OpenWeb(referencesString.Remove(referencesString.IndexOf("/Lists/"))))
                                 {
                                     list = web_first.GetListFromUrl(referencesString);

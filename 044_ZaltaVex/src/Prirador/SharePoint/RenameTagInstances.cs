@@ -119,8 +119,10 @@ namespace Prirador.SharePoint
                              }
                              if (list == null)
                              {
-                                 // Finds the subweb from the part before "/Lists/". It throws when
-                                 // that part is missing.
+                                 if (referencesString.IndexOf("/Lists/") == -1)
+                                     continue;
+                                 // Finds the subweb from the part before "/Lists/". An item whose
+                                 // URL lacks it is skipped.
                                  using (SPWeb web_first = SPContext.Current.Site.OpenWeb(referencesString.Remove(referencesString.IndexOf("/Lists/"))))
                                  {
                                      list = web_first.GetListFromUrl(referencesString);

@@ -264,15 +264,20 @@ namespace Prirador.SharePoint
                             {
                                 list = null;
                             }
+                            SPWeb subWeb = null;
                             if (list == null)
                             {
                                 // Fallback for lists in subwebs, opening the web by the URL part
-                                // before "/Lists/". IndexOf returns -1 when that segment is
-                                // absent, and Remove then throws.
-                                using (SPWeb subWeb = SPContext.Current.Site.OpenWeb(reference.Remove(reference.IndexOf("/Lists/"))))
+                                // before "/Lists/". Rows whose URL lacks that segment are
+                                // dropped.
+                                int listsIndex = reference.IndexOf("/Lists/");
+                                if (listsIndex == -1)
                                 {
-                                    list = subWeb.GetListFromUrl(reference);
+                                    tempRows.Add(row);
+                                    continue;
                                 }
+                                subWeb = SPContext.Current.Site.OpenWeb(reference.Remove(listsIndex));
+                                list = subWeb.GetListFromUrl(reference);
                             }
 
                             // Patch for viewing only those tags which appear only on certain page
@@ -293,6 +298,7 @@ namespace Prirador.SharePoint
                             // Columns are filled even for rows marked for removal, since removal
                             // happens after the loop.
                             row["ListTitle"] = list.Title;
+                            if (subWeb != null) subWeb.Dispose();
                             row["ListUrl"] = reference;
 
                             // Generate item url.
