@@ -111,6 +111,18 @@ namespace Prirador.SharePoint.TaggingFeature.Tests
         }
 
         [Fact]
+        public void ItemWithoutTagsIsDeleted()
+        {
+            var web = Start();
+            var list = web.Lists["Documents to tag"];
+            var field = new TagField(list.Fields, "TagField", "TagField") { TagsListProperty = new Helper().CreateTagsList("Topics", web, true).Title };
+            list.Fields.Add(field);
+            field.OnAdded(SPAddFieldOptions.Default);
+            list.Items.Cast<SPListItem>().Single().Delete();
+            Assert.Empty(list.Items.Cast<SPListItem>());
+        }
+
+        [Fact]
         public void CloudTagSizeFollowsItsCount()
         {
             var tag = new WebPartTag { Count = 6, MinCount = 2, MaxCount = 10, MinFont = 10, MaxFont = 20 };

@@ -39,19 +39,24 @@ namespace Prirador.SharePoint
             // String that includes all the references
             // To-be-parsed string, to get tags and specific tags' references
             SPFieldMultiColumnValue tagFieldValueCollection = properties.ListItem[tagField.Title] as SPFieldMultiColumnValue;
+            if (tagFieldValueCollection == null)
+                return;
             // The string of joined tags and references
             string referencesString = tagFieldValueCollection[0];
 
             // Tag separator taken from the feature settings of the web where the event fired.
-            string tagsDelimitor = Helper.GetSettingsValueNoContext(TaggingFeature.TaggingResources.FldDelimitor, properties.OpenWeb());
+            using (SPWeb web = properties.OpenWeb())
+            {
+                string tagsDelimitor = Helper.GetSettingsValueNoContext(TaggingFeature.TaggingResources.FldDelimitor, web);
 
-            // Tags list is required by the delete method, but it is well-known
-            SPList tagsList = Helper.GetTagsListByName(properties.OpenWeb().Site, tagField.TagsListProperty);
+                // Tags list is required by the delete method, but it is well-known
+                SPList tagsList = Helper.GetTagsListByName(web.Site, tagField.TagsListProperty);
 
-            // Iterate through all tags and delete references
-            // It doesnt need to check whether the tags list exists...
-            // ...as its already known that it exists
-            Helper.DeleteTagInstance(referencesString, tagsList, tagsDelimitor);
+                // Iterate through all tags and delete references
+                // It doesnt need to check whether the tags list exists...
+                // ...as its already known that it exists
+                Helper.DeleteTagInstance(referencesString, tagsList, tagsDelimitor);
+            }
             #endregion
 
         }
