@@ -2,7 +2,7 @@
 <%@ Register TagPrefix="SharePoint" Namespace="Microsoft.SharePoint.WebControls" Assembly="Microsoft.SharePoint" %>
 <%@ Register TagPrefix="tf" Namespace="Prirador.SharePoint" Assembly="Prirador.SharePoint.TaggingFeature" %>
 <%-- Plainest form: the rendering template TagsFieldControl names (TagFieldsRendering), with the controls it finds,
-     and TagsFieldRendering, which puts the suggestion service on a page that has no script manager. --%>
+     and TagsFieldRendering, which puts the suggestion service on the page's script manager (adding one where the page has none). --%>
 <SharePoint:RenderingTemplate ID="TagFieldsRendering" runat="server">
   <Template>
     <div id="lblTrialExpired" runat="server"></div>

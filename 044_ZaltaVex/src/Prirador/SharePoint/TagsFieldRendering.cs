@@ -24,14 +24,15 @@ namespace Prirador.SharePoint
             EnsureChildControls();
 
             // Adds a ScriptManager only when the page has none, because a page may hold only one;
-            // when one exists, the suggestion service reference is not added to it here.
-            if (ScriptManager.GetCurrent(this.Page) == null)
+            // when one exists, the suggestion service reference is added to it here.
+            ScriptManager manager = ScriptManager.GetCurrent(this.Page);
+            if (manager == null)
             {
-                ScriptManager manager = new ScriptManager();
-                // The service path starts at the server root rather than the current site.
-                manager.Services.Add(new ServiceReference("/_vti_bin/TaggingFeature/TagsSuggestion.asmx"));
+                manager = new ScriptManager();
                 Controls.Add(manager);
             }
+            // The service path starts at the server root rather than the current site.
+            manager.Services.Add(new ServiceReference("/_vti_bin/TaggingFeature/TagsSuggestion.asmx"));
         }
 
         /// <summary>
