@@ -87,7 +87,8 @@ namespace ZaltaVex.Licensing.v3
 				int r = Win32.MAPISendMail(IntPtr.Zero,IntPtr.Zero,ref mesg,Win32.MAPI_LOGON_UI|Win32.MAPI_DIALOG,0);
 				// Read right after the call, before other interop can overwrite the last error.
 				int err = Marshal.GetLastWin32Error();
-				Marshal.ThrowExceptionForHR(r);
+				if (r != 0)
+					throw new COMException("MAPISendMail returned an error.", r);
 				if (err != 0) 
 					Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
 
