@@ -580,6 +580,7 @@ namespace ZaltaVex.Licensing.v3
 			if (_back != null)
 				_back.Dispose();
 			SafeNativeMethods.DeleteObject(_backBrush);
+			_backBrush = IntPtr.Zero;
 			_back = null;
 		}
 		#endregion
@@ -701,7 +702,7 @@ namespace ZaltaVex.Licensing.v3
 						}
 						// GDI expects COLORREF order 0x00BBGGRR.
 						SafeNativeMethods.SetTextColor(dc, textColor.B << 16 | textColor.G << 8 | textColor.R);
-						SafeNativeMethods.SelectObject(dc, font);
+						IntPtr oldFont = SafeNativeMethods.SelectObject(dc, font);
 						SafeNativeMethods.SetBkMode(dc, 1);
 						byte [] extent = new byte[8];
 						SafeNativeMethods.GetTextExtentPoint32(dc, text, text.Length, extent);
@@ -710,6 +711,7 @@ namespace ZaltaVex.Licensing.v3
 						int textLength = BitConverter.ToInt32(extent, 0);
 						SafeNativeMethods.TextOut(dc, textLength + xOffset, yOffset, //Let the mask show through
 							_displayMask.Substring(text.Length), _displayMask.Length - text.Length);
+						SafeNativeMethods.SelectObject(dc, oldFont);
 						SafeNativeMethods.DeleteObject(font);
 						backGraphics.ReleaseHdc(dc);
 					}
@@ -1520,9 +1522,9 @@ namespace ZaltaVex.Licensing.v3
 						_edit._output.Length = 0;
 						_edit._output.Append(Text);
 						int lastPosition;
-						// The range end passed here is start+length, one past the selection,
-						// unlike PlaceChar, which passes start+length-1.
-						if (!_edit.Replace(_edit._output, text, start, start + length, out lastPosition))
+						// The range end passed here is start+length-1, as PlaceChar passes it;
+						// with no selection the text is inserted.
+						if (!(length > 0 ? _edit.Replace(_edit._output, text, start, start + length - 1, out lastPosition) : _edit.Insert(_edit._output, text, start, out lastPosition)))
 							return false;
 						SetOutputToText(_edit._output.ToString(), false);
 						Text = _edit._output.ToString();

@@ -344,7 +344,7 @@ namespace ZaltaVex.Licensing.v3
 
 						int caret;
 
-						if (!_edit.Replace(_edit._output, text, start, start + length, out caret)) return false;
+						if (!(length > 0 ? _edit.Replace(_edit._output, text, start, start + length - 1, out caret) : _edit.Insert(_edit._output, text, start, out caret))) return false;
 									
 						SetOutputToText(_edit._output.ToString(), false);
 						this.Text = _edit._output.ToString();
@@ -1272,6 +1272,7 @@ namespace ZaltaVex.Licensing.v3
 			if (_back != null) _back.Dispose();
 
 			SafeNativeMethods.DeleteObject(_backBrush);
+			_backBrush = IntPtr.Zero;
 			
 			_back = null;
 		}
@@ -1384,7 +1385,9 @@ namespace ZaltaVex.Licensing.v3
 
 									// fill background with backgroud
 																		 
-									IntPtr b = SafeNativeMethods.CreatePatternBrush(_back.GetHbitmap());
+									IntPtr hbmp = _back.GetHbitmap();
+									IntPtr b = SafeNativeMethods.CreatePatternBrush(hbmp);
+									SafeNativeMethods.DeleteObject(hbmp);
 									
 									if (b != new IntPtr(-1))
 									{
@@ -1424,7 +1427,7 @@ namespace ZaltaVex.Licensing.v3
 									// GDI expects a COLORREF laid out as 0x00BBGGRR, so pure red
 									// (255, 0, 0) becomes 0x0000FF.
 									SafeNativeMethods.SetTextColor(hdc, (maskedColor.B << 16) | (maskedColor.G << 8) | maskedColor.R);
-									SafeNativeMethods.SelectObject(hdc, font);
+									IntPtr oldFont = SafeNativeMethods.SelectObject(hdc, font);
 									SafeNativeMethods.SetBkMode(hdc, 1); // transperent
 							
 									// SIZE is two 32-bit ints, and cx at offset 0 is the pixel
@@ -1439,6 +1442,7 @@ namespace ZaltaVex.Licensing.v3
 									SafeNativeMethods.TextOut(hdc, width + x, y, _displayMask.Substring(s.Length), _displayMask.Length - s.Length);
 	
 									// free resources
+									SafeNativeMethods.SelectObject(hdc, oldFont);
 									SafeNativeMethods.DeleteObject(font);									
 								}
 							}
@@ -1457,10 +1461,12 @@ namespace ZaltaVex.Licensing.v3
 			// matches it.
 			if (_backBrush != IntPtr.Zero) SafeNativeMethods.DeleteObject(_backBrush);
 
+			IntPtr backBitmap = _back.GetHbitmap();
 			_backBrush = SafeNativeMethods.CreatePatternBrush
 			(
-				_back.GetHbitmap()
+				backBitmap
 			);
+			SafeNativeMethods.DeleteObject(backBitmap);
 			
 			pevent.Graphics.DrawImage(_back, 0, 0);
 		}
