@@ -221,7 +221,7 @@ namespace ZaltaVex.Licensing.v3
             }
             // True for the middle row; vertical shadow insets apply only to top and bottom
             // alignments.
-            bool flag = (base.TextAlign & (ContentAlignment.MiddleRight | ContentAlignment.MiddleLeft | ContentAlignment.MiddleCenter)) != ContentAlignment.TopLeft;
+            bool flag = (base.TextAlign & (ContentAlignment.MiddleRight | ContentAlignment.MiddleLeft | ContentAlignment.MiddleCenter)) != 0;
             // True for the centre column; horizontal shadow insets apply only to left and right
             // alignments.
             bool flag2 = (base.TextAlign & (ContentAlignment.TopCenter | ContentAlignment.MiddleCenter | ContentAlignment.BottomCenter)) != 0;
