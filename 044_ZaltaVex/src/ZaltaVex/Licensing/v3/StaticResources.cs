@@ -283,7 +283,7 @@ namespace ZaltaVex.Licensing.v3
                 if (pi != null)
                 {
                     if (pi.PropertyType != typeof(string)) continue;
-                    if (!pi.CanWrite || !pi.CanRead) continue;
+                    if (!pi.CanWrite || !pi.CanRead || pi.GetIndexParameters().Length > 0) continue;
 
                     string v;
                     try { v = pi.GetValue(root, index) as string; } catch { continue; }
