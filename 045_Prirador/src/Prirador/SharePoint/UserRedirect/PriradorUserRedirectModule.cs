@@ -124,9 +124,8 @@ namespace Prirador.SharePoint.UserRedirect
 										// block so that the check runs with the elevated rights.
 										using (var spSite = new SPSite(spContext.Site.ID))
 										using (var spSubWeb = spSite.OpenWeb(spContext.Web.ID))
-											redirectRequired = itUserToRed.Any(osEl => spSubWeb.SiteGroups[osEl.Login] != null &&
-												FindUserInGroupById(spSubWeb.SiteGroups[osEl.Login],
-																	  spUser.ID));
+											redirectRequired = itUserToRed.Any(osEl => { var spGroup = spSubWeb.SiteGroups.Cast<SPGroup>().FirstOrDefault(g => String.Equals(g.Name, osEl.Login, StringComparison.OrdinalIgnoreCase));
+												return spGroup != null && FindUserInGroupById(spGroup, spUser.ID); });
 									};
 								}
 								SPSecurity.RunWithElevatedPrivileges(codeToElevate);

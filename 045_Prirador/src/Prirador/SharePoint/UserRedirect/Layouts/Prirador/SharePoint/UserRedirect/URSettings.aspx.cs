@@ -226,7 +226,7 @@ namespace Prirador.SharePoint.UserRedirect.Layouts.Prirador.SharePoint.UserRedir
 						{
 							foreach (UserToRedirect group in groups)
 							{
-								var spGroup = SPContext.Current.Web.SiteGroups[group.Login];
+								var spGroup = SPContext.Current.Web.SiteGroups.Cast<SPGroup>().FirstOrDefault(g => String.Equals(g.Name, group.Login, StringComparison.OrdinalIgnoreCase));
 								if (spGroup != null)
 								{
 									if (spGroup.ContainsCurrentUser)
