@@ -152,7 +152,7 @@ namespace Prirador.SharePoint.UserRedirect.Layouts.PriradorUserRedirect
 							{
 								foreach (UserToRedirect group in groups)
 								{
-									var spGroup = SPContext.Current.Web.SiteGroups[group.Login];
+									var spGroup = SPContext.Current.Web.SiteGroups.Cast<SPGroup>().FirstOrDefault(g => String.Equals(g.Name, group.Login, StringComparison.OrdinalIgnoreCase));
 									if (spGroup != null)
 									{
 										if (spGroup.ContainsCurrentUser)
