@@ -182,6 +182,28 @@ namespace Prirador.SharePoint.UserRedirect.Tests
         }
 
         [Fact]
+        public void ModuleStopsTwoRulesThatPointAtEachOtherAfterOneRedirect()
+        {
+            Start();
+            // Saving refuses the exact reverse of a rule; one destination written in full passes that check.
+            SaveRule("/SitePages/A.aspx", "http://127.0.0.1:8080/SitePages/B.aspx");
+            SaveRule("/SitePages/B.aspx", "/SitePages/A.aspx");
+            foreach (SPListItem item in Rules().Items) { item["VRedirectEnabled"] = "1"; item.Update(); }
+            var module = new PriradorUserRedirectModule();
+
+            Request(ContentUrl + "SitePages/A.aspx", null);
+            Call(module, "OnLogPreRequest", null, EventArgs.Empty);
+            Assert.Equal("http://127.0.0.1:8080/SitePages/B.aspx", HttpContext.Current.Response.RedirectLocation);
+            var cookies = HttpContext.Current.Response.Cookies;
+
+            // The browser follows the redirect with the cookies the response set.
+            Request(ContentUrl + "SitePages/B.aspx", null);
+            foreach (string name in cookies) HttpContext.Current.Request.Cookies.Add(cookies[name]);
+            Call(module, "OnLogPreRequest", null, EventArgs.Empty);
+            Assert.Null(HttpContext.Current.Response.RedirectLocation);
+        }
+
+        [Fact]
         public void EditSettingsSavesARuleAndCancelReturns()
         {
             Start();

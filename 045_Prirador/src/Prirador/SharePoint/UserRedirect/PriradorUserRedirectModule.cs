@@ -40,6 +40,10 @@ namespace Prirador.SharePoint.UserRedirect
 				{
 					var serializer = new JavaScriptSerializer();
 					string urlToRedirect = null;
+					var redirectedFromCookie = context.Request.Cookies["PriradorRedirectedFrom"];
+					var redirectedFrom = redirectedFromCookie != null ? HttpUtility.UrlDecode(redirectedFromCookie.Value) : null;
+					if(redirectedFromCookie != null)
+						context.Response.Cookies.Set(new HttpCookie("PriradorRedirectedFrom") { Expires = DateTime.Now.AddDays(-1) });
 					foreach(DataRow row in dataTable.Rows)
 					{
 						// A row applies when the request URL ends with the decoded source URL, or
@@ -67,10 +71,10 @@ namespace Prirador.SharePoint.UserRedirect
 						}
 						if(DateTime.Now < redirStart || DateTime.Now > redirEnd)
 							continue;
-						// Skips a row whose destination ends with the page this request was marked
-						// as redirected from, so two rows pointing at each other do not loop.
-						if(context.Request.Headers["PriradorRedirectedFrom"] != null &&
-							HttpUtility.UrlDecode(row["VDestinationUrl"].ToString()).EndsWith(context.Request.Headers["PriradorRedirectedFrom"]))
+						// Skips a row whose destination (full or relative, as the source) the page this
+						// request was redirected from ends with, so two rows pointing at each other do not loop.
+						if(!string.IsNullOrEmpty(redirectedFrom) &&
+							redirectedFrom.EndsWith(HttpUtility.UrlDecode(row["VDestinationUrl"].ToString()), StringComparison.InvariantCultureIgnoreCase))
 						{
 
 
@@ -143,7 +147,7 @@ namespace Prirador.SharePoint.UserRedirect
 					// The first matching row wins because the loop breaks on a match.
 					if(urlToRedirect != null)
 					{
-						context.Response.Headers.Add("PriradorRedirectedFrom", requestUrl);
+						context.Response.Cookies.Set(new HttpCookie("PriradorRedirectedFrom", HttpUtility.UrlEncode(requestUrl)));
 
 						// Redirect with endResponse true raises ThreadAbortException, which the
 						// catch below also traces.
