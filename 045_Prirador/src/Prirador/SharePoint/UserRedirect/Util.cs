@@ -116,7 +116,7 @@ namespace Prirador.SharePoint.UserRedirect
 
                                 // Update redirection for specified user if exists
                                 SPQuery spQuery = new SPQuery();
-                                string queryString = "<Where><And><Eq><FieldRef Name=\"{0}\"/><Value Type=\"Note\">{1}</Value></Eq><Contains><FieldRef Name=\"{2}\"/><Value Type=\"Note\">{3}</Value></Contains></And></Where>";
+                                string queryString = "<Where><And><Eq><FieldRef Name=\"{0}\"/><Value Type=\"Note\">{1}</Value></Eq><Eq><FieldRef Name=\"{2}\"/><Value Type=\"Note\">{3}</Value></Eq></And></Where>";
                                 string query = string.Format(queryString, SourceUrlField, source, UsersToRedirectField, escapedUsers);
                                 spQuery.RowLimit = uint.MaxValue;
                                 spQuery.Query = query;
