@@ -153,9 +153,9 @@ namespace Prirador.SharePoint.Helpers
             // to committed columns.
             latestReportList.Update();
 
-            string dateFilterTodayField = CreateDateFilterField(fields, "FilterToday", 1);
-            string dateFilterLast3Field = CreateDateFilterField(fields, "FilterLast3", 3);
-            string dateFilterLast7Field = CreateDateFilterField(fields, "FilterLast7", 7);
+            string dateFilterTodayField = CreateDateFilterField(fields, "FilterToday", 0);
+            string dateFilterLast3Field = CreateDateFilterField(fields, "FilterLast3", 2);
+            string dateFilterLast7Field = CreateDateFilterField(fields, "FilterLast7", 6);
             // Despite the variable name, this column adds 31 days and backs the "Last month" view.
             string dateFilterLast61Field = CreateDateFilterField(fields, "FilterLast31", 31);
 
