@@ -481,7 +481,7 @@ namespace Prirador.SharePoint.WorkflowMonitor.GridViewHelper
                     string initiatorUrl = wf.ParentWeb.Url + "/_layouts/15/userdisp.aspx?ID=" + wf.AuthorUser.ID.ToString();
 
                     string itemName = String.Empty;
-                    string itemId = String.Empty;
+                    object itemId = DBNull.Value;
                     Guid webGuid = wf.ParentWeb.ID;
 
                     try
@@ -741,8 +741,8 @@ namespace Prirador.SharePoint.WorkflowMonitor.GridViewHelper
             if (wfList.Config != null)
             {               
                 // An empty ListId formats as a non-empty GUID string, so whenever Config exists
-                // the key depends on the list ID alone and the current web is not part of it.
-                listGuid = wfList.Config.ListId.ToString();
+                // the key depends on the list ID and the current web.
+                listGuid = wfList.Config.ListId.ToString() + SPContext.Current.Web.ID.ToString();
             }
 
             if (!String.IsNullOrEmpty(listGuid))
