@@ -453,7 +453,9 @@ namespace Prirador.SharePoint.WorkflowMonitor
                     }
                 }
             }
-            // Every path ends here. UseSource prefers a Source query parameter over the given URL.
+            // Every path except an invalid query ends here. UseSource prefers a Source query parameter over the given URL.
+            if (!cvCAML.IsValid)
+                return;
             Redirect();
         }
 
