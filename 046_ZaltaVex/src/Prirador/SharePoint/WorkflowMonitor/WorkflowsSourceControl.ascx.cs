@@ -186,7 +186,7 @@ namespace Prirador.SharePoint.WorkflowMonitor
             return new WPConfig
             {
                 SourceType = CheckState(),
-                ListId = new Guid(ddlLists.SelectedValue),
+                ListId = string.IsNullOrEmpty(ddlLists.SelectedValue) ? Guid.Empty : new Guid(ddlLists.SelectedValue),
                 WebId = new Guid(ddlWebs.SelectedValue),
                 PageSize = config != null ? config.PageSize : 50
             };
@@ -304,8 +304,10 @@ namespace Prirador.SharePoint.WorkflowMonitor
                 {
                     for (int i = 0; i < site.AllWebs.Count; i++)
                     {
-                        ddlWebs.Items.Add(new ListItem(site.AllWebs[i].Title,
-                            site.AllWebs[i].ID.ToString()));
+                        using (SPWeb web = site.AllWebs[i])
+                        {
+                            ddlWebs.Items.Add(new ListItem(web.Title, web.ID.ToString()));
+                        }
                     }
 
                     if (ddlWebs.Items.Count != 0)

@@ -379,7 +379,8 @@ namespace Prirador.SharePoint.WorkflowMonitor.GridViewHelper
                             }
                         }
 
-                        if (wfList.Config.SourceType == SourceTypeEnum.List)
+                        // An empty list id: no list was found for list mode (WorkflowsSourceControl.GenerateSource).
+                        if (wfList.Config.SourceType == SourceTypeEnum.List && wfList.Config.ListId != Guid.Empty)
                         {
                             using (SPWeb web = elevatedSite.OpenWeb(webGuid))
                             {
