@@ -332,7 +332,7 @@ internal sealed class DeflateCompressor
 			{
 				bitWriter.WriteBits(StoredBlockType, BlockTypeBits);
 				bitWriter.AlignToByte();
-				bitWriter.WriteBits(0, 16);
+				bitWriter.WriteBits(0 ^ LengthMask, 16);
 			}
 			else
 			{
