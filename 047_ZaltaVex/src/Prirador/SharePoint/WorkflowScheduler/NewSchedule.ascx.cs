@@ -542,6 +542,8 @@ namespace Prirador.SharePoint.WorkflowScheduler
             // SetWorkflows runs after SetLists, because it reads the list or site selection that
             // SetLists made.
             SetWorkflows(wf_value);
+            if (!string.IsNullOrEmpty(schedule.EventData))
+                tbxEventData.Text = schedule.EventData;
 
             vTimeControl.Settings = schedule.TimerSettings;
 

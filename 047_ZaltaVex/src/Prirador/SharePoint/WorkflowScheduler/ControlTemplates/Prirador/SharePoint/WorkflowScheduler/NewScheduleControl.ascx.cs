@@ -812,6 +812,7 @@ namespace Prirador.SharePoint.WorkflowScheduler.ControlTemplates.Prirador.ShareP
         if (Schedule.IsDefaultSource)
         {
           rbtnAll.Checked = true;
+          cbIncludeFolder.Checked = Schedule.UsesCurrentItem;
         }
         else if (Schedule.UsesListView)
         {
@@ -845,6 +846,8 @@ namespace Prirador.SharePoint.WorkflowScheduler.ControlTemplates.Prirador.ShareP
       else
         workflowValue = !string.IsNullOrEmpty(Schedule.LinkedFieldName) ? string.Format("{0}#{1}", Schedule.WorkflowName, Schedule.LinkedFieldName) : Schedule.WorkflowName;
       BindWorkflows(workflowValue);
+      if (!string.IsNullOrEmpty(Schedule.WorkflowData))
+        tbxEventData.Text = Schedule.WorkflowData;
 
       ((TimeControl)vTimeControl).CurrentSettings = Schedule.Timer;
       cbSpecificAccount.Checked = Schedule.HasScheduleCondition;
