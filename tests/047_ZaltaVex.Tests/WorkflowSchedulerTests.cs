@@ -158,6 +158,16 @@ namespace Prirador.SharePoint.WorkflowScheduler.Tests
         }
 
         [Fact]
+        public void DeactivatingTheSchedulerFeatureOnItsOnlySiteDeletesTheMasterJob()
+        {
+            Start();
+            var app = HostRuntime.Site.WebApplication;
+            Assert.Single(app.Sites);
+            HostRuntime.Site.Features.Remove(new Guid("d13e233b-5a60-42a6-81d5-ffb9a9ab9e88"));
+            Assert.DoesNotContain(app.JobDefinitions, j => j.Name == JobName);
+        }
+
+        [Fact]
         public void HostServesBothPagesWithTheBannerWhileUnlicensed()
         {
             var list = HostSite.Get("/_layouts/15/Prirador.SharePoint.WorkflowScheduler/WorkflowScheduler.aspx");

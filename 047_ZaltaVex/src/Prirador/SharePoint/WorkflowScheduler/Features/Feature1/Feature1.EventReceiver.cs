@@ -54,10 +54,10 @@ namespace Prirador.SharePoint.WorkflowScheduler.Features.Feature1
             var includeFeature = false;
 
             // The job is shared by every site in the web application, so it is deleted only when
-            // no site collection still has the scheduler feature.
+            // no other site collection still has the scheduler feature.
             foreach (SPSite sSite in webApp.Sites)
             {
-                if (sSite.HasSchedulerFeature())
+                if (sSite.ID != site.ID && sSite.HasSchedulerFeature())
                 {
                     includeFeature = true;
                     break;
