@@ -974,7 +974,7 @@ namespace Prirador.SharePoint.WorkflowScheduler
                 int nID;
                 // SpecificAccount is set only when the entity carries a numeric SPUserID.
                 // Otherwise it is left unset, even though EnableSpecificAccount stays true.
-                bool bSuccess = int.TryParse(entity.EntityData["SPUserID"].ToString(), out nID);
+                bool bSuccess = int.TryParse(Convert.ToString(entity.EntityData["SPUserID"]), out nID);
                 if (bSuccess)
                     schedule.SpecificAccount = entity.Key;
             }
