@@ -44,11 +44,11 @@ namespace Prirador.SharePoint.WorkflowScheduler.Schedules
             query.RowLimit = uint.MaxValue;
             SPListItemCollection items = base.List.GetItems(query);
             bool hasError = false;
-            // hasError is overwritten on each item, so only the last item's result reaches the
+            // hasError stays set once any item fails, so every item's result reaches the
             // schedule. An empty result counts as success.
             foreach (SPListItem item in items)
             {
-                hasError = !base.TryProcessItem(item);
+                hasError |= !base.TryProcessItem(item);
             }
             base.RunElevated(base.List.ParentWeb.Site, hasError);
         }

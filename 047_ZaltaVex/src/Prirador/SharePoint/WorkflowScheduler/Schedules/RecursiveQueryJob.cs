@@ -38,11 +38,11 @@ namespace Prirador.SharePoint.WorkflowScheduler.Schedules
             }
             SPListItemCollection items = base.List.GetItems(query);
             bool flag = false;
-            // Only the last item's outcome is kept in flag. Earlier failures are logged but not
-            // recorded on the schedule.
+            // flag stays set once any item fails, so every item's outcome is recorded on the
+            // schedule.
             foreach (SPListItem item in items)
             {
-                flag = !this.TryProcessItem(item);
+                flag |= !this.TryProcessItem(item);
             }
             base.RunElevated(base.List.ParentWeb.Site, flag);
         }

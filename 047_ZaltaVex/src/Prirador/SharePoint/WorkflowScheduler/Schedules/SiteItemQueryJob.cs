@@ -46,9 +46,8 @@ namespace Prirador.SharePoint.WorkflowScheduler.Schedules
 
 			foreach (SPListItem item in items)
 			{
-				// Only the result for the last item reaches the flag, because each pass overwrites
-				// it.
-				allCancelled = !TryProcessItem(item);
+				// The flag stays set once any item fails, so every item's result reaches it.
+				allCancelled |= !TryProcessItem(item);
 			}
 
 			RunElevated(List.ParentWeb.Site, allCancelled);
