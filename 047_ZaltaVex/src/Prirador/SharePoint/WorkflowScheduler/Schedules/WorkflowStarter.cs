@@ -124,12 +124,13 @@ namespace Prirador.SharePoint.WorkflowScheduler.Schedules
 		protected override void ProcessListItemCore(SPListItem spListItem)
 		{
 			ArgumentChecks.ThrowIfNull(spListItem, "SPListItem");
-			// Looks up the instance by the workflow ID, not by the list item, so the same instance
-			// is checked for every item.
-			var workflowInstance = _instanceService.GetInstance(new Guid(_workflowId));
-			if (workflowInstance != null && (workflowInstance.Status.Equals(WorkflowStatus.Started) || workflowInstance.Status.Equals(WorkflowStatus.Suspended)))
+			// Checks the instances on this list item that belong to this subscription.
+			foreach (var workflowInstance in _instanceService.EnumerateInstancesForListItem(spListItem.ParentList.ID, spListItem.ID))
 			{
-				_instanceService.CancelWorkflow(workflowInstance);
+				if (workflowInstance != null && workflowInstance.WorkflowSubscriptionId == _workflowSubscription.Id && (workflowInstance.Status.Equals(WorkflowStatus.Started) || workflowInstance.Status.Equals(WorkflowStatus.Suspended)))
+				{
+					_instanceService.CancelWorkflow(workflowInstance);
+				}
 			}
 		}
 
