@@ -123,8 +123,8 @@ namespace Prirador.SharePoint.WorkflowScheduler
 			}
 
 			// When a host sets CurrentSettings, it is applied on every load, including postbacks.
-			// Otherwise the panels follow the selected trigger type and the start dates are reset
-			// to their defaults.
+			// Otherwise the panels follow the selected trigger type and the start dates are set to
+			// their defaults on the first request, or on a postback only when they are empty.
 			if (CurrentSettings != null)
 			{
 				LoadSettings(CurrentSettings);
@@ -173,27 +173,32 @@ namespace Prirador.SharePoint.WorkflowScheduler
 						// The default start is the next whole hour: at 14:37 the hour is cut to
 						// 14:00 and one hour is added, giving 15:00. AddHours also rolls over the
 						// day, so at 23:37 the result is 00:00 on the next day.
-						dtcHourlyStart.SelectedDate = new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day, DateTime.Now.Hour, 0, 0).AddHours(1);
+						if (!IsPostBack || dtcHourlyStart.IsDateEmpty)
+							dtcHourlyStart.SelectedDate = new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day, DateTime.Now.Hour, 0, 0).AddHours(1);
 						break;
 					}
 				case TimerType.Daily:
 					{
-						dtcDailyStart.SelectedDate = new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day, DateTime.Now.Hour, 0, 0).AddHours(1);
+						if (!IsPostBack || dtcDailyStart.IsDateEmpty)
+							dtcDailyStart.SelectedDate = new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day, DateTime.Now.Hour, 0, 0).AddHours(1);
 						break;
 					}
 				case TimerType.Weekly:
 					{
-						dtcWeeklyStart.SelectedDate = new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day, DateTime.Now.Hour, 0, 0).AddHours(1);
+						if (!IsPostBack || dtcWeeklyStart.IsDateEmpty)
+							dtcWeeklyStart.SelectedDate = new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day, DateTime.Now.Hour, 0, 0).AddHours(1);
 						break;
 					}
 				case TimerType.Monthly:
 					{
-						dtcMonthlyStart.SelectedDate = new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day, DateTime.Now.Hour, 0, 0).AddHours(1);
+						if (!IsPostBack || dtcMonthlyStart.IsDateEmpty)
+							dtcMonthlyStart.SelectedDate = new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day, DateTime.Now.Hour, 0, 0).AddHours(1);
 						break;
 					}
 				case TimerType.OneTime:
 					{
-						dtcOneTimeStart.SelectedDate = new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day, DateTime.Now.Hour, 0, 0).AddHours(1);
+						if (!IsPostBack || dtcOneTimeStart.IsDateEmpty)
+							dtcOneTimeStart.SelectedDate = new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day, DateTime.Now.Hour, 0, 0).AddHours(1);
 						break;
 					}
 			}
