@@ -67,9 +67,10 @@ namespace Prirador.SharePoint.ZipUtility.Tests
         {
             public void Init() { OnInit(EventArgs.Empty); }
             public void Load() { OnLoad(EventArgs.Empty); }
-            public void Extract(string password)
+            public void Extract(string password, bool remove = false)
             {
                 tbPassword.Text = password;
+                if (remove) cbRemoveArchiveAfterExtracting.Checked = true;
                 ((IPostBackEventHandler)btnExtract).RaisePostBackEvent("");
             }
             public bool OptionsShown { get { return pnOptions.Visible; } }
@@ -89,13 +90,13 @@ namespace Prirador.SharePoint.ZipUtility.Tests
             }
         }
 
-        private static string Unzip(SPList list, int itemId, string password)
+        private static string Unzip(SPList list, int itemId, string password, bool remove = false)
         {
             var page = PageAt(new UnzipPage(), "/_layouts/PriradorZipUtility/PriradorUnzipPage.aspx", "listId=" + list.ID + "&itemId=" + itemId + "&Source=%2FDocuments");
             page.Init();
             // As OnLoad does before its licence check: the page's texts in English.
             HttpContext.Current.Items["__CurrentZipUtilityLocalization"] = "1033.English";
-            page.Extract(password);
+            page.Extract(password, remove);
             return HttpContext.Current.Response.RedirectLocation;
         }
 
@@ -129,6 +130,32 @@ namespace Prirador.SharePoint.ZipUtility.Tests
             Assert.Contains("The archive was unpacked partly", Result(list.ParentWeb, wrong));
             Unzip(list, list.Items.Single(i => i.File != null && i.File.Name == "archive.zip").ID, "secret");
             Assert.Contains(list.Items, i => i.File != null && i.File.Name == "a.txt");
+        }
+
+        /// <summary>A library's own receiver that refuses a new item titled "refused".</summary>
+        public class RefuseItem : SPItemEventReceiver
+        {
+            public override void ItemAdding(SPItemEventProperties properties) { properties.Cancel = "refused".Equals(properties.AfterProperties["Title"]); }
+        }
+
+        [Fact]
+        public void ArchiveIsKeptWhenAnEntrysFolderCannotBeMade()
+        {
+            var list = Documents();
+            list.EventReceivers.Add(SPEventReceiverType.ItemAdding, typeof(RefuseItem).Assembly.FullName, typeof(RefuseItem).FullName);
+            try
+            {
+                using (var zip = new ZipFile())
+                using (var data = new MemoryStream())
+                {
+                    zip.AddEntry("refused/c.txt", "third");
+                    zip.Save(data);
+                    var id = list.RootFolder.Files.Add("kept.zip", data.ToArray(), true).Item.ID;
+                    Unzip(list, id, "", true);
+                    Assert.Contains(list.Items, i => i.ID == id);
+                }
+            }
+            finally { list.EventReceivers.RemoveAll(d => d.Class == typeof(RefuseItem).FullName); }
         }
 
         [Fact]

@@ -255,6 +255,7 @@ namespace Prirador.SharePoint.ZipUtility
                                                     try
                                                     {
                                                         ze.Extract(zipStream);
+                                                        zipStream.Position = 0;
 
                                                         if (ze.IsDirectory)
                                                         {
@@ -509,6 +510,7 @@ namespace Prirador.SharePoint.ZipUtility
                         catch
                         {
                             resultFolder = null;
+                            throw;
                         }
                     }
                 }

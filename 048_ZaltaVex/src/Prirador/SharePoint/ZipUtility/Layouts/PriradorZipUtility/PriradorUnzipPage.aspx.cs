@@ -438,8 +438,7 @@ namespace Prirador.SharePoint.ZipUtility.Layouts.PriradorZipUtility
                                                             }
 
                                                             // A null folder means a path segment could not be
-                                                            // found or created; the entry is then skipped
-                                                            // silently, with no error raised.
+                                                            // found.
                                                             if (folder != null)
                                                             {
                                                                 //Placeholder to check out file if need
@@ -753,9 +752,10 @@ namespace Prirador.SharePoint.ZipUtility.Layouts.PriradorZipUtility
                     }
                     catch
                     {
-                        // A creation failure, for example an invalid name, yields null and is
-                        // swallowed.
+                        // A creation failure, for example an invalid name, is rethrown so the
+                        // entry is reported and the archive kept.
                         folder = null;
+                        throw;
                     }
                 }
             }
