@@ -228,9 +228,12 @@ namespace Prirador.SharePoint.ZipUtility
                                             foreach (var path in pathParts)
                                             {
                                                 // If any level fails, null propagates to the rest of
-                                                // the chain and the entry is skipped without an
-                                                // error.
+                                                // the chain and the entry is reported as failed.
                                                 folder = AddListSubFolder(folder, path);
+                                            }
+                                            if (folder == null)
+                                            {
+                                                throw new SPException("Folder could not be created for " + zipEntry.FileName);
                                             }
 
                                             if (folder != null)
