@@ -698,8 +698,12 @@ function onSmallColorDDChange(idDD, idTxt, idDiv) {
 				// The response stream is decoded by System.Drawing, so any download, network or
 				// format failure lands in the catch and the method returns Size.Empty (0 x 0)
 				// rather than throwing.
-				Bitmap b = new Bitmap(((HttpWebResponse)request.GetResponse()).GetResponseStream());
-				sz = new Size(b.Width, b.Height);
+				using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
+				using (Stream stream = response.GetResponseStream())
+				using (Bitmap b = new Bitmap(stream))
+				{
+					sz = new Size(b.Width, b.Height);
+				}
 			}
 			catch {}
 			return sz;
