@@ -49,9 +49,8 @@ namespace ZaltaVex.Licensing.v3
 			this._shadow.Changed += new EventHandler(this.OnDropShadowChanged);
 		}
 		/// <summary>
-		/// Copies layout, scaling, text deltas and image, and gives the copy its own shadow wired
-		/// to this instance. Text colour, text offsets, flat image and the image encoding or URL
-		/// are not copied.
+		/// Copies layout, scaling, text, images and image source, and gives the copy its own shadow
+		/// wired to this instance.
 		/// </summary>
 		public Skin(Skin source)
 		{
@@ -67,6 +66,12 @@ namespace ZaltaVex.Licensing.v3
 			_edgeScalingTop = source._edgeScalingTop;
 			_edgeTopHeight = source._edgeTopHeight;
 			_image = source._image;
+			_imageEncoding = source._imageEncoding;
+			_imageUrl = source._imageUrl;
+			_flatImage = source._flatImage;
+			_textColor = source._textColor;
+			_textOffsetX = source._textOffsetX;
+			_textOffsetY = source._textOffsetY;
 
 			// Unhook the shadow made by the field initializer before replacing it, so that it no
 			// longer raises this skin's Changed.

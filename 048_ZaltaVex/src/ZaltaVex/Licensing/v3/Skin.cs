@@ -83,6 +83,12 @@ namespace ZaltaVex.Licensing.v3 {
 			_edgeScalingTop = skin._edgeScalingTop;
 			_edgeTopHeight = skin._edgeTopHeight;
 			_image = skin._image;
+			_imageEncoding = skin._imageEncoding;
+			_imageUrl = skin._imageUrl;
+			_flatImage = skin._flatImage;
+			_textColor = skin._textColor;
+			_textOffsetX = skin._textOffsetX;
+			_textOffsetY = skin._textOffsetY;
 			// The field initializer already created a DropShadow. This skin gets its own instance
 			// built from the source's, so the two skins never share one shadow object, and Changed
 			// is hooked to that new instance.
@@ -322,7 +328,7 @@ namespace ZaltaVex.Licensing.v3 {
 					if(_downTextDeltaY != 1) writer.WriteAttributeString("doy", XmlConvert.ToString(_downTextDeltaY));
 					// A linked url takes priority. It is written as an attribute with no Base64
 					// text, so the image is reloaded from the url on read.
-					if(_imageEncoding != null || _imageUrl != null) {
+					if(_image != null || _imageUrl != null) {
 						writer.WriteStartElement("Image");
 						if(_imageUrl != null) writer.WriteAttributeString("url", _imageUrl);
 						if(_imageUrl == null) {
@@ -355,7 +361,7 @@ namespace ZaltaVex.Licensing.v3 {
 			if(_edgeTopHeight != 1 || _edgeBottomHeight != 1 || _edgeScalingLeft != EdgeScaling.Stretch
 				|| _edgeScalingRight != EdgeScaling.Stretch || _edgeScalingTop != EdgeScaling.Stretch || _edgeScalingBottom != EdgeScaling.Stretch
 				|| _edgeScalingCenter != EdgeScaling.Stretch || _textOffsetX != 0 || _textOffsetY != 0 || _downTextDeltaX != 1
-				|| _downTextDeltaY != 1 || _imageEncoding != null) return true;
+				|| _downTextDeltaY != 1 || _image != null) return true;
 			if(_imageUrl != null) return true;
 			if(includeShadow && ShouldSerializeShadow()) return true;
 			return false;
@@ -477,7 +483,6 @@ namespace ZaltaVex.Licensing.v3 {
 								reader.Read();
 								using(MemoryStream stream = new MemoryStream(Convert.FromBase64String(_imageEncoding)))
 									_image = Bitmap.FromStream(stream) as Bitmap;
-								reader.Read();
 							}
 							break;
 						case "Shadow":

@@ -111,6 +111,12 @@ namespace ZaltaVex.Licensing.v3
             _edgeTopHeight = src._edgeTopHeight;
             // The bitmap is shared by reference with the source skin, not cloned.
             _image = src._image;
+            _imageEncoding = src._imageEncoding;
+            _imageUrl = src._imageUrl;
+            _flatImage = src._flatImage;
+            _textColor = src._textColor;
+            _textOffsetX = src._textOffsetX;
+            _textOffsetY = src._textOffsetY;
 
             _shadow.Changed -= new EventHandler(OnShadowChanged);
             // The shadow is a separate copy of the source's, hooked to this skin, so changes to
