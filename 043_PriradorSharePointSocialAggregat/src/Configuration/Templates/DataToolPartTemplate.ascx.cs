@@ -287,12 +287,13 @@ namespace Prirador.SharePoint.SocialAggregator.Configuration.Templates
             if (row.Length > 0)
             {
                 // Shift weights
+                int deletedWeight = (int)row[0]["Weight"];
                 foreach (DataRow r in table.Rows)
                 {
                     // The condition also matches the deleted row itself, so its weight drops too,
                     // but that row is removed right after. Example: weights 1,2,3,4 with 2 deleted
                     // become 1,(1 removed),2,3, which leaves no gap.
-                    if ((int)r["Weight"] >= (int)row[0]["Weight"])
+                    if ((int)r["Weight"] >= deletedWeight)
                     {
                         r["Weight"] = (int)r["Weight"] - 1;
                         FeedDataSource settings = (FeedDataSource)DeserializeData(r["Settings"].ToString());
@@ -706,6 +707,9 @@ namespace Prirador.SharePoint.SocialAggregator.Configuration.Templates
                     RSSUrlTextBox.Text = GetParameterValue(storedSettings,"_url");
                     var atoken = GetParameterValue(storedSettings,"_auth");
                     // A missing or unknown "_auth" value falls back to "None".
+                    rbtnCredentialsNone.Checked = rbtnCredentialsDefault.Checked = rbtnCredentialsElevated.Checked = rbtnCredentialsCustom.Checked = false;
+                    pnlBasicAuth.Enabled = false;
+                    tbxUserName.Text = tbxUserPass.Text = tbxUserDomain.Text = string.Empty;
                     switch (atoken)
                     {
                         case "Default":

@@ -449,6 +449,9 @@ namespace Prirador.SocialAggregator.ControlTemplates
         {
             // Any value other than the three named ones, including an empty one, selects None.
             // Only Custom fills in the credential fields.
+            rbtnCredentialsNone.Checked = rbtnCredentialsDefault.Checked = rbtnCredentialsElevated.Checked = rbtnCredentialsCustom.Checked = false;
+            pnlBasicAuth.Enabled = false;
+            tbxUserName.Text = tbxUserPass.Text = tbxUserDomain.Text = string.Empty;
             switch (auth)
             {
                 case "Default":
@@ -525,16 +528,20 @@ namespace Prirador.SocialAggregator.ControlTemplates
             DataRow[] Result = SourcesTable.Select("ID='" + SourcesList.DataKeys[e.Item.ItemIndex].ToString() + "'");
             if (Result.Length > 0)
             {
+                int DeletedWeight = (int)Result[0]["Weight"];
                 foreach (DataRow r in SourcesTable.Rows)
                 {
-                    // Every row whose weight is at or above the deleted row's weight moves down by
-                    // one. This includes the deleted row, which is removed right after. Example:
-                    // with weights 1,2,3, deleting weight 2 leaves 1,2. Only the "Weight" column
-                    // changes here and the serialized "Settings" keep the old weight, so
-                    // Properties returns the weight from before the delete until the source is
-                    // saved again.
-                    if ((int)r["Weight"] >= (int)Result[0]["Weight"])
+                    // Every row whose weight is above the deleted row's weight moves down by
+                    // one. The deleted row is removed right after. Example:
+                    // with weights 1,2,3, deleting weight 2 leaves 1,2. Both the "Weight" column
+                    // and the serialized "Settings" are updated so they stay in step.
+                    if ((int)r["Weight"] > DeletedWeight)
+                    {
                         r["Weight"] = (int)r["Weight"] - 1;
+                        FeedDataSource feedDataSource = (FeedDataSource)this.DeserializeData(r["Settings"].ToString());
+                        feedDataSource.Weight = (int)r["Weight"];
+                        r["Settings"] = SerializeData(feedDataSource);
+                    }
                 }
                 SourcesTable.Rows.Remove(Result[0]);
                 this.ViewState["SourceGridTable"] = SourcesTable;
