@@ -617,6 +617,7 @@ namespace Prirador.SocialAggregator
                     }
                     totalLength += (tagMatch.Index - tagMatchEndIndex);
                     if (!tagMatch.Value.EndsWith("/>")
+                        && !tagMatch.Value.StartsWith("</")
                         && (string.Compare(tagName, "BR", true) != 0)
                         && (string.Compare(tagName, "HR", true) != 0))
                         tagStack.Push(tagName);
