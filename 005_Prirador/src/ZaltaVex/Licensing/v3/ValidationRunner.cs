@@ -14,6 +14,16 @@ namespace ZaltaVex.Licensing.v3
 		private ValidationResult _result;
 		private bool _finished;
 		private Exception _exception;
+		private int _callbackDone;
+
+		private void Finish()
+		{
+			if (this._finishedCallback != null && Interlocked.Exchange(ref this._callbackDone, 1) == 0)
+			{
+				this._finishedCallback((object)this, EventArgs.Empty);
+			}
+		}
+
 		public ValidationRunner(ValidationHandler handler, LicenseValidator validator, bool reportErrors, object[] args, EventHandler finishedCallback)
 		{
 			// The runner is registered before its thread starts and is removed in Run's finally
@@ -77,10 +87,7 @@ namespace ZaltaVex.Licensing.v3
 			}
 			finally
 			{
-				if (this._finishedCallback != null)
-				{
-					this._finishedCallback((object)this, EventArgs.Empty);
-				}
+				this.Finish();
 				this._validator.RemoveParallelThread(this);
 			}
 		}
@@ -92,10 +99,7 @@ namespace ZaltaVex.Licensing.v3
 			try
 			{
 				this._finished = true;
-				if (this._finishedCallback != null)
-				{
-					this._finishedCallback((object)this, EventArgs.Empty);
-				}
+				this.Finish();
 			}
 			catch (Exception exception)
 			{
@@ -117,6 +121,10 @@ namespace ZaltaVex.Licensing.v3
 			{
 				// Blocks until Run has finished and stored _result.
 				this._thread.Join();
+			}
+			if (this._canceled)
+			{
+				return ValidationResult.Canceled;
 			}
 			return this._result;
 		}

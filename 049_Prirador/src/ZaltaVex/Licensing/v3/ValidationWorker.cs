@@ -22,6 +22,13 @@ namespace ZaltaVex.Licensing.v3
 		private bool _finished;
 		private Exception _exception;
 		private object[] _args;
+		private int _doneSignaled;
+
+		private void SignalDone ()
+		{
+			if ( _done != null && System.Threading.Interlocked.Exchange ( ref _doneSignaled , 1 ) == 0 )
+				_done ( this , EventArgs.Empty );
+		}
 
 		public ValidationWorker ( OperationDelegate cb , SecureLicenseContext helper ,
 			bool helperExceptions , object[] args , EventHandler done )
@@ -85,9 +92,8 @@ namespace ZaltaVex.Licensing.v3
 			finally
 			{
 				// The done callback runs before the request leaves the context's pending list, on
-				// the worker thread.
-				if ( _done != null )
-					_done ( this , EventArgs.Empty );
+				// the worker thread unless Cancel has already signaled it.
+				SignalDone ();
 				_helper.RemovePendingRequest ( this );
 			}
 		}
@@ -101,8 +107,7 @@ namespace ZaltaVex.Licensing.v3
 			try
 			{
 				_finished = true;
-				if ( _done != null )
-					_done ( this , EventArgs.Empty );
+				SignalDone ();
 			}
 			catch ( Exception e )
 			{
@@ -118,6 +123,8 @@ namespace ZaltaVex.Licensing.v3
 				return ValidationResult.Canceled;
 			if ( !_finished )
 				_thread.Join ();
+			if ( _aborted )
+				return ValidationResult.Canceled;
 			return _logic;
 		}
 	}
