@@ -129,6 +129,17 @@ namespace Prirador.UrlShortener.Tests
         }
 
         [Fact]
+        public void GenerateUrlPageKeepsTheEndOfAnAbsoluteUrl()
+        {
+            Start();
+            const string query = "PriradorUrl=http://127.0.0.1:8080/SitePages/Page.html&IsDlg=1";
+            var page = PageAt<GenerateUrlPage>(ContentUrl + "_layouts/15/Prirador.UrlShortener/GenerateUrlPage.aspx?" + query);
+            // The page reads the raw query from the request's URL, which holds it as in ASP.NET.
+            typeof(Page).GetField("_request", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(page, new HttpRequest("", page.Request.Url + "?" + query, query));
+            Assert.Equal("http://127.0.0.1:8080/sitepages/page.html", page.GetType().GetProperty("SourceUrl", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(page));
+        }
+
+        [Fact]
         public void GenerateUrlPageLinksToTheSettingsWithoutADefault()
         {
             Start();

@@ -15,7 +15,7 @@ namespace Prirador.UrlShortener.Pages
     {
         /// <summary>
         /// Target URL to shorten, read from the PriradorUrl query value. A server-relative value is
-        /// prefixed with the current web URL. An absolute one keeps its path but takes the host of
+        /// made into a full URL of the current site collection. An absolute one keeps its path but takes the host of
         /// the current site collection. The result is lowercased.
         /// </summary>
         private string SourceUrl
@@ -27,12 +27,20 @@ namespace Prirador.UrlShortener.Pages
                 if (url.StartsWith("/"))
                 {
                     var relativeurl = Request.QueryString["PriradorUrl"].ToString();
-                    url = SPContext.Current.Web.Url + relativeurl;
+                    url = SPContext.Current.Site.MakeFullUrl(relativeurl);
                 }
                 else
                 {
                     var current = Request.Url;
-                    var absoluteUrl =  current.Query.TrimStart("?PriradorUrl=".ToCharArray()).Trim("&IsDlg=1".ToCharArray());
+                    var absoluteUrl =  current.Query;
+                    if (absoluteUrl.StartsWith("?PriradorUrl="))
+                    {
+                        absoluteUrl = absoluteUrl.Substring("?PriradorUrl=".Length);
+                    }
+                    if (absoluteUrl.EndsWith("&IsDlg=1"))
+                    {
+                        absoluteUrl = absoluteUrl.Substring(0, absoluteUrl.Length - "&IsDlg=1".Length);
+                    }
                     var builder = new UriBuilder(new Uri(absoluteUrl))
                     {
                         Host = new Uri(CurrentSiteUrl).Host
