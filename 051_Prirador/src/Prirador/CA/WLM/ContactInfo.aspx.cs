@@ -44,9 +44,9 @@ namespace Prirador.CA.WLM
                 var ci = Management.GetAdditionalSettings();
                 if (ci != null)
                 {
-                    this.txbEmail.Text = ci.EMail;
-                    this.txbName.Text = ci.Name;
-                    this.txbOrg.Text = ci.Organization;
+                    this.txbEmail.Text = SPHttpUtility.HtmlDecode(ci.EMail);
+                    this.txbName.Text = SPHttpUtility.HtmlDecode(ci.Name);
+                    this.txbOrg.Text = SPHttpUtility.HtmlDecode(ci.Organization);
                 }
             }
         }
