@@ -11,7 +11,8 @@ namespace Prirador.CA.WLM.Helpers
         {
             // Sending is possible only when an outbound SMTP server address is configured for
             // Central Administration.
-            return !string.IsNullOrEmpty(SPAdministrationWebApplication.Local.OutboundMailServiceInstance.Server.Address);
+            var mailInstance = SPAdministrationWebApplication.Local.OutboundMailServiceInstance;
+            return mailInstance != null && !string.IsNullOrEmpty(mailInstance.Server.Address);
         }
 
         internal static void SendEmail(SPWeb web, string to, string from, string subject, string body)
