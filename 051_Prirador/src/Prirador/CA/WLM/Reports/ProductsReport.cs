@@ -54,7 +54,7 @@ namespace Prirador.CA.WLM.Reports
             using (var ms = new MemoryStream())
             {
                 serializer.WriteObject(ms, this);
-                retVal = Encoding.Default.GetString(ms.ToArray());
+                retVal = Encoding.UTF8.GetString(ms.ToArray());
             }
 
             return retVal;
