@@ -110,6 +110,8 @@ namespace Microsoft.SharePoint
 
     public partial class SPWeb
     {
+        public bool UserIsSiteAdmin { get { return CurrentUser != null && CurrentUser.IsSiteAdmin; } }
+
         /// <summary>Runs a batch of list commands (Method elements: SetList, ID, Cmd); here the Delete command.</summary>
         public string ProcessBatchData(string batchXml)
         {

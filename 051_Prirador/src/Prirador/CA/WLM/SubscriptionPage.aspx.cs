@@ -35,7 +35,7 @@ namespace Prirador.CA.WLM
        
         private void InitData()
         {
-            if (Request.QueryString["a"] == "clean")
+            if (Request.QueryString["a"] == "clean" && SPContext.Current.Web.UserIsSiteAdmin)
             {
                 using (var dataController = new SubscriptionListProvisioning(true))
                 {
