@@ -392,12 +392,15 @@ internal static class BoardExtensions
                 {
                     if (cond.UserValue != null && cond.UserValue.Length > 0)
                     {
+                        string userQuery = null;
                         foreach (var user in cond.UserValue)
                         {
-                            // Adds one NotIncludes per user, so an item is matched when it lacks
-                            // any of the target users, compared by lookup id.
-                            queries.Add($"<NotIncludes><FieldRef Name='{helpName}' LookupId='TRUE'/><Value Type='Lookup'>{user.id}</Value></NotIncludes>");
+                            // Joins one NotIncludes per user with Or, so an item is matched when it
+                            // lacks any of the target users, compared by lookup id.
+                            var notIncludes = $"<NotIncludes><FieldRef Name='{helpName}' LookupId='TRUE'/><Value Type='Lookup'>{user.id}</Value></NotIncludes>";
+                            userQuery = userQuery == null ? notIncludes : "<Or>" + userQuery + notIncludes + "</Or>";
                         }
+                        queries.Add(userQuery);
                     }
                 }
                 else
