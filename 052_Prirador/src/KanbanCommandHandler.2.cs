@@ -271,7 +271,7 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
                         {
                           // The swimlane value sent for a subtask is resolved as a user login; if
                           // it cannot be resolved the field is left out of the result.
-                          if (Owner.Config.UseSubtasks && parentTask != 0 && !String.IsNullOrWhiteSpace(parentRow) && fieldName == Owner.Config.Swimlanes.Field.InternalName)
+                          if (Owner.Config.UseSubtasks && parentTask != 0 && !String.IsNullOrWhiteSpace(parentRow) && Owner.Config.Swimlanes != null && Owner.Config.Swimlanes.Field != null && fieldName == Owner.Config.Swimlanes.Field.InternalName)
                           {
                             try
                             {
@@ -415,7 +415,7 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
                           // plain fields; other fields take their defaults.
                           if (Owner.Config.UseSubtasks && parentTask != 0)
                           {
-                            if (!string.IsNullOrWhiteSpace(parentRow) && fieldName == Owner.Config.Swimlanes.Field.InternalName)
+                            if (!string.IsNullOrWhiteSpace(parentRow) && Owner.Config.Swimlanes != null && Owner.Config.Swimlanes.Field != null && fieldName == Owner.Config.Swimlanes.Field.InternalName)
                             {
                               itemProperties.Add(name, parentRow);
                             }
@@ -510,7 +510,7 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
                           Dictionary<string, string> valuesLastVersion = new Dictionary<string, string>();
                           Dictionary<string, string> valuesVersions = new Dictionary<string, string>();
 
-                          foreach (SPListItemVersion v in item.Versions)
+                          foreach (SPListItemVersion v in item.Versions.Cast<SPListItemVersion>().OrderBy(ver => ver.Created))
                           {
                             List<string> internalNames = new List<string>();
                             foreach (SPField field in v.Fields)
@@ -535,7 +535,7 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
                               // The editor field holds "id;#name"; splitting on ';' and '#' with
                               // empty entries removed leaves the numeric id first, e.g. "12;#Ann"
                               // gives 12.
-                              int editorId = int.Parse(((string)v.ListItem["Editor"]).ToString().Split(";#".ToCharArray(), StringSplitOptions.RemoveEmptyEntries)[0]);
+                              int editorId = int.Parse(((string)v["Editor"]).ToString().Split(";#".ToCharArray(), StringSplitOptions.RemoveEmptyEntries)[0]);
                               if (Owner.IsActivityVisible(startDate, endDate, versionLimit, modifiedTimeZone, excludedUsers, editorId, fieldsModify))
                               {
                                 Dictionary<string, string> cleanFieldsModify = new Dictionary<string, string>();
