@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Security;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Taxonomy;
 using Prirador.KanbanTaskManager;
@@ -16,6 +17,10 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
 {
     private sealed partial class AttachmentHandler
     {
+        private static string EscapeFieldXmlValue(object value) {
+            return SecurityElement.Escape(Convert.ToString(value, CultureInfo.InvariantCulture));
+        }
+
         /// <summary>
         /// Imports the loaded template into the list in two stages: first it creates or adjusts the
         /// fields and adds them to the default view, then it writes the items. Lookup values that
@@ -35,10 +40,8 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
             foreach (var field in continueFileds) {
                 if (!fields.Contains(field.InternalName)) {
 
-                    // The attribute values go into the XML unescaped, apart from the `&`
-                    // replacement done below. A quote or `<` in a name breaks the field
-                    // definition.
-                    string xmlfield = $"<Field ID='{Guid.NewGuid()}' Name='{field.InternalName}' InternalName='{field.InternalName}' StaticName='{field.InternalName}' DisplayName= '{field.Name}' Required='{field.IsRequired}' ";
+                    // The template values are escaped before they go into the XML.
+                    string xmlfield = $"<Field ID='{Guid.NewGuid()}' Name='{EscapeFieldXmlValue(field.InternalName)}' InternalName='{EscapeFieldXmlValue(field.InternalName)}' StaticName='{EscapeFieldXmlValue(field.InternalName)}' DisplayName= '{EscapeFieldXmlValue(field.Name)}' Required='{field.IsRequired}' ";
 
                     if (field.Type == SPFieldType.Number) {
                         var numberfield = field.GetField<NumberFieldData>();
@@ -73,8 +76,8 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
                         var choicefield = field.GetField<ChoiceFieldData>();
                         xmlfield +=
                             $"Type='{(choicefield.isMulti ? "MultiChoice" : "Choice")}'>" +
-                            $"<CHOICES>{String.Join("", choicefield.listChoices[0].Values.Select(x => $"<CHOICE>{x}</CHOICE>"))}</CHOICES>" +
-                            $"<Default>{choicefield.defaultValue}</Default> </Field>";
+                            $"<CHOICES>{String.Join("", choicefield.listChoices[0].Values.Select(x => $"<CHOICE>{EscapeFieldXmlValue(x)}</CHOICE>"))}</CHOICES>" +
+                            $"<Default>{EscapeFieldXmlValue(choicefield.defaultValue)}</Default> </Field>";
                     } else if (field.Type == SPFieldType.User) {
                         var userfeild = field.GetField<UserFieldData>();
                         xmlfield +=
@@ -88,10 +91,10 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
                         var lookupField = field.GetField<LookupFieldData>();
 
                         xmlfield +=
-                            $"Type='Lookup' List='{lookupField.lookupList}' ShowField = '{lookupField.titleField}' Mult='{lookupField.isMulti.ToString().ToUpper()}' /> ";
+                            $"Type='Lookup' List='{EscapeFieldXmlValue(lookupField.lookupList)}' ShowField = '{EscapeFieldXmlValue(lookupField.titleField)}' Mult='{lookupField.isMulti.ToString().ToUpper()}' /> ";
                     } else if (field.Type == SPFieldType.Boolean) {
                          xmlfield += "Type='Boolean'>" +
-                            $"<Default>{field.DefaultValue ?? "0"}</Default> " +
+                            $"<Default>{EscapeFieldXmlValue(field.DefaultValue ?? "0")}</Default> " +
                             "</Field>";
                     } else {
                         // Field types not handled above are neither created nor added to the view.
@@ -100,7 +103,7 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
 
                     // AddFieldInternalNameHint asks for the given internal name. The name is then
                     // recorded so the item loop will write values to it.
-                    list.Fields.AddFieldAsXml(xmlfield.Replace("&", "&amp;"), false, SPAddFieldOptions.AddFieldInternalNameHint);
+                    list.Fields.AddFieldAsXml(xmlfield, false, SPAddFieldOptions.AddFieldInternalNameHint);
                     fields.Add(field.InternalName);
 
                 }
@@ -260,8 +263,8 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
                             }
 
                         }
-                        // An item whose update fails is neither recorded as created nor queued, so
-                        // lookups pointing at it never resolve. The exception is swallowed.
+                        // An item whose update fails stops the import, and the exception is
+                        // passed on to the caller.
                         try {
                             listItem.Update();
                             // The item is recorded under its template key, and the lookup checks
@@ -273,6 +276,7 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
                                 fieldonUdateList.Remove(item.Key);
                             }
                         } catch {
+                            throw;
                         }
 
                     }
