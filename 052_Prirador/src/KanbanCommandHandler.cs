@@ -290,9 +290,11 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
                         {
                             foreach (var task in tasks)
                             {
-                                var web = Site.OpenWeb(task.info.siteURL);
-                                var list = web.TryGetList(new Guid(task.info.listID));
-                                ListItemExtensions.LoadChildrenCounts(task.children, list, task.info.itemID, Config.Parentlookup);
+                                using (var web = Site.OpenWeb(task.info.siteURL))
+                                {
+                                    var list = web.TryGetList(new Guid(task.info.listID));
+                                    ListItemExtensions.LoadChildrenCounts(task.children, list, task.info.itemID, Config.Parentlookup);
+                                }
                             }
                         }
                     }
@@ -802,8 +804,10 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
                                 {
                                     foreach (var itemData in columnList.SelectMany(DelegateCache.Instance.GetListItems).Where(DelegateCache.Instance.IsItemPresent))
                                     {
-                                        var limitedWebPartManager =
-                                            itemData.File.GetLimitedWebPartManager(PersonalizationScope.Shared);
+                                        using (var limitedWebPartManager =
+                                            itemData.File.GetLimitedWebPartManager(PersonalizationScope.Shared))
+                                        using (limitedWebPartManager.Web)
+                                        {
                                         var webparts = new List<WebPartRecord>();
                                         var pageUrl = web.ServerRelativeUrl.TrimEnd('/') + "/" + itemData.Url;
                                         foreach (var webPart in limitedWebPartManager.WebParts.Cast<WebPart>()
@@ -840,6 +844,7 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
                                                 PageName = itemData.Name ?? ""
                                             };
                                             webRecord.Pages.Add(pageRecord);
+                                        }
                                         }
                                     }
                                 }
