@@ -31,7 +31,7 @@ internal static class KanbanConfigLoader
         // before parsing and then completed from the current site. The check is exact and
         // case-sensitive, so leading whitespace counts as a fragment.
         bool needCompletion = !webPartConfigJson.StartsWith("{\"configuration\":{");
-        KanbanConfig configuration = KanbanConfig.Parse(needCompletion ? "{\"configuration\":{ " + webPartConfigJson + " }" : webPartConfigJson);
+        KanbanConfig configuration = KanbanConfig.Parse(needCompletion ? "{\"configuration\":{ " + webPartConfigJson + " }}" : webPartConfigJson);
 
         // The site and web are opened with elevated rights, but only the ID is assigned inside the
         // block. The using blocks dispose both objects.
