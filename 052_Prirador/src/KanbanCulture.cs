@@ -31,6 +31,7 @@ internal class KanbanCulture
     {
         // Candidates are limited to the site's supported UI cultures; a browser language outside
         // this list is never returned.
+        if (CurrentWeb == null) return null;
         var cultures = new List<CultureInfo>(CurrentWeb.SupportedUICultures);
         var httpctx = HttpContext.Current;
         if (httpctx != null)
