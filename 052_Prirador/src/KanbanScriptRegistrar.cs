@@ -314,8 +314,8 @@ internal class KanbanScriptRegistrar
 
         var moduleParams = new Dictionary<string, string>();
         moduleParams.Add("imgUrlFormat", string.Empty);
-        moduleParams.Add("webPartID", WebPartID);
-        moduleParams.Add("pageURL", CurrentPageURL);
+        moduleParams.Add("webPartID", HttpUtility.JavaScriptStringEncode(WebPartID));
+        moduleParams.Add("pageURL", HttpUtility.JavaScriptStringEncode(CurrentPageURL));
         moduleParams.Add("contextJson", string.Empty);
         // Lowercased so the value reads "true" or "false" as in JavaScript.
         moduleParams.Add("disableQuickBoard", disableQuickBoard.ToString().ToLower());
