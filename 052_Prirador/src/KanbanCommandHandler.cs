@@ -983,8 +983,8 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
                                 {
                                     foreach (SPListItemVersion version in versions)
                                     {
-                                        if (version[Config.UserField] != null &&
-                                            !string.IsNullOrEmpty(version[Config.UserField].ToString()))
+                                        if (version[Config.CommentsFieldName] != null &&
+                                            !string.IsNullOrEmpty(version[Config.CommentsFieldName].ToString()))
                                         {
                                             var commentator = new NameMatcher { Name = version.CreatedBy.User.Email };
                                             if (!newCommentsRecipients.Any(commentator.Matches))

@@ -89,13 +89,12 @@ class NotificationBuilder : INotificationProvider
 											TraceProvider.WriteLogInfo("foreach versions; ");
 											if (!string.IsNullOrWhiteSpace(boardConfig.CommentsFieldName))
 											{
-												// Every version that has the assignee field set adds
-												// its creator once, so earlier commenters are
-												// approximated by the editors of versions with an
-												// assignee, not by who wrote a comment.
+												// Every version that has the comments field set adds
+												// its creator once, so earlier commenters are the
+												// editors of versions that carry a comment.
 												foreach (SPListItemVersion version in versions)
 												{
-													if (version[boardConfig.UserField] != null && !string.IsNullOrEmpty(version[boardConfig.UserField].ToString()))
+													if (version[boardConfig.CommentsFieldName] != null && !string.IsNullOrEmpty(version[boardConfig.CommentsFieldName].ToString()))
 													{
 														var author = version.CreatedBy.User.Email;
 														if (!chosenUsers.Any(x => x == author))
