@@ -66,7 +66,16 @@ internal class PersonaImageHandler : ApiHandlerBase
 
     private string GetPersonalPictureFromUserInfoList(int uId)
     {
-        object pictureField = Web.SiteUserInfoList.GetItemById(uId)["Picture"];
+        object pictureField;
+        try
+        {
+            pictureField = Web.SiteUserInfoList.GetItemById(uId)["Picture"];
+        }
+        catch (ArgumentException ex)
+        {
+            TraceProvider.WriteTrace(ex);
+            return null;
+        }
 
         return pictureField != null ? pictureField.ToString().Split(',').First() : null;
     }
@@ -81,7 +90,17 @@ internal class PersonaImageHandler : ApiHandlerBase
         byte[] buffer = null;
 
         url = url.Replace(" ", "%20");
-        using (SPSite site = new SPSite(url))
+        SPSite site;
+        try
+        {
+            site = new SPSite(url);
+        }
+        catch (Exception ex)
+        {
+            TraceProvider.WriteTrace(ex);
+            return GetFileFromSharePoint2010(url);
+        }
+        using (site)
         {
             using (SPWeb web = site.OpenWeb())
             {

@@ -331,6 +331,15 @@ namespace Prirador.KanbanTaskManager.Tests
             Assert.Contains("\"name\":\"Not Started\"", data);
         }
     
+        [Fact]
+        public void PersonaImageOfAnUnknownUserIsTheDefaultPicture()
+        {
+            Start();
+            var context = Request("/_layouts/15/Prirador.KanbanTaskManager/api/images.ashx", "UserID=999");
+            new KanbanApiHandler().ProcessRequest(context);
+            Assert.Equal("application/octet-stream", context.Response.ContentType);
+        }
+
         /// <summary>An SMTP server on this machine that takes one mail; gives its recipients and text.</summary>
         private static Thread MailSink(int port, List<string> mail)
         {
