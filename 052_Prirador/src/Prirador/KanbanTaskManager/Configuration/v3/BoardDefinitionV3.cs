@@ -331,7 +331,7 @@ namespace Prirador.KanbanTaskManager.Configuration.v3
 							// Each user in the current field value is removed from the recipients.
 							// A leftover leading ";#" is trimmed so the id/value pairing stays
 							// aligned.
-							allusers = allusers.Replace(investigator, string.Empty);
+							allusers = allusers.Replace(investigator + ";#", string.Empty).Replace(investigator, string.Empty);
 							if(allusers.StartsWith(";#"))
 							{
 								allusers = allusers.Substring(2);
