@@ -230,7 +230,7 @@ namespace Prirador.KanbanTaskManager.Configuration.v3
                             // including null, becomes 0.
                             int lookupId = ((this.Value ?? "").Trim().ToLower() == "true" || (this.Value ?? "").Trim() == "1") ? 1 : 0;
                             string valueStr = lookupId.ToString();
-                            condition = camlExpresssion(CAML.FieldValue(this.Field.InternalName, this.Field.Type, valueStr, string.Empty));
+                            condition = camlExpresssion(CAML.FieldValue(this.Field.InternalName, GetCamlFieldType(), valueStr, string.Empty));
                         }
                         break;
                     case "DateTime":
@@ -548,10 +548,10 @@ namespace Prirador.KanbanTaskManager.Configuration.v3
         private bool IsTargetUser(SPUser u)
         {
             // A plain login is compared case-insensitively as a whole. A claims login must end
-            // with "|" followed by Value. Only the login side is lowercased.
+            // with "|" followed by Value. Both sides are lowercased.
             if (!u.LoginName.Contains("|"))
                 return u.LoginName.ToLower() == this.Value.ToLower();
-            return (u.LoginName.ToLower().EndsWith(string.Format("|{0}", this.Value)));
+            return (u.LoginName.ToLower().EndsWith(string.Format("|{0}", this.Value.ToLower())));
         }
         #endregion Support methods
     }
