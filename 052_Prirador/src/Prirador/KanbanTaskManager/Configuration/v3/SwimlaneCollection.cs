@@ -185,8 +185,8 @@ namespace Prirador.KanbanTaskManager.Configuration.v3
                 }
             }
             else {
-                // Lanes must not be null here, yet SetUserSwimlane sets it to null.
-                foreach (SwimlaneDefinition lane in Lanes) {
+                // SetUserSwimlane sets Lanes to null, which is treated as an empty list.
+                foreach (SwimlaneDefinition lane in Lanes ?? new List<SwimlaneDefinition>()) {
                     if (!lane.IsDefault)
                         if (String.IsNullOrEmpty(result))
                             result = GetSwimlaneExceptCaml(listID, lane);
@@ -206,9 +206,9 @@ namespace Prirador.KanbanTaskManager.Configuration.v3
             if (Field.Type == "MultiChoice" && !rowDef.Value.Contains(",")) {
                 result = Helpers.CAML.Neq(Helpers.CAML.FieldValue(Field.InternalName, Field.Type, rowDef.Value));
             } else {
-                // Every "Eq" in the CAML text is replaced, including any "Eq" that appears inside
-                // field names or values.
-                result = BuildLaneCaml(listID, rowDef).Replace("Eq", "Neq");
+                // Only the Eq element tags in the CAML text are replaced; field names and values
+                // are left as they are.
+                result = BuildLaneCaml(listID, rowDef).Replace("<Eq>", "<Neq>").Replace("</Eq>", "</Neq>");
             }
             return result;
         }
