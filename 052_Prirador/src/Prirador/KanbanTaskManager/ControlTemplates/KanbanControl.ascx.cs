@@ -207,7 +207,7 @@ namespace Prirador.KanbanTaskManager.ControlTemplates
                 }
                 else
                 {
-                    hfConnection.Value = @"{connectionClause:''}";
+                    hfConnection.Value = @"{""connectionClause"":""""}";
                 }
                 TraceProvider.LogInfoClear();
             }
