@@ -25,11 +25,11 @@ namespace Prirador.KanbanTaskManager.Entities
         {
             Guard.ThrowIfNullOrEmpty(lookupString, "lookupString");
 
-            // Splits on the characters ';' and '#' one at a time, not on the ";#" pair, and empty
-            // entries are dropped: "5;#Done" gives ["5","Done"].
-            string[] lo = lookupString.Split(";#".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+            // Splits on the first ";#" pair only, and empty entries are dropped: "5;#Done" gives
+            // ["5","Done"].
+            string[] lo = lookupString.Split(new string[] { ";#" }, 2, StringSplitOptions.RemoveEmptyEntries);
 
-            // Exactly two parts are needed, so a name containing ';' or '#' is rejected.
+            // Exactly two parts are needed; the name keeps any ';' or '#' it contains.
             if (lo.Length != 2)
             {
                 throw new ArgumentOutOfRangeException("lookupString");
@@ -69,8 +69,7 @@ namespace Prirador.KanbanTaskManager.Entities
         {
             Guard.ThrowIfNull(Value, "Value");
 
-            // Writes the "id;#value" form that the string constructor reads back, as long as the
-            // value has no ';' or '#'.
+            // Writes the "id;#value" form that the string constructor reads back.
             return String.Format("{0};#{1}", Value.LookupId, Value.LookupValue);
         }
 
