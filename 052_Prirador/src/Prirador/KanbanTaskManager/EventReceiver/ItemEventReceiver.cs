@@ -270,7 +270,9 @@ namespace Prirador.KanbanTaskManager.EventReceiver
                         // from the static cache filled in ItemDeleting; if ItemDeleting did not
                         // run for this ID in this process, the indexer throws
                         // KeyNotFoundException, which the catch below only traces.
-                        var currentItem = listItems[properties.ListItemId];
+                        SPListItem currentItem;
+                        lock (listItems)
+                            currentItem = listItems[properties.ListItemId];
                         INotificationProvider listItem = new DeletedItemNotificationBuilder(currentWeb, properties, currentItem);
 
                         this.ProcessEvent(listItem, currentWeb, properties, currentItem, receiversId);
@@ -295,13 +297,16 @@ namespace Prirador.KanbanTaskManager.EventReceiver
                 {
                     // A repeated delete event for the same ID replaces the earlier entry instead
                     // of throwing on a duplicate key.
-                    if (listItems.ContainsKey(properties.ListItem.ID))
+                    lock (listItems)
                     {
-                        listItems[properties.ListItem.ID] = properties.ListItem;
-                    }
-                    else
-                    {
-                        listItems.Add(properties.ListItem.ID, properties.ListItem);
+                        if (listItems.ContainsKey(properties.ListItem.ID))
+                        {
+                            listItems[properties.ListItem.ID] = properties.ListItem;
+                        }
+                        else
+                        {
+                            listItems.Add(properties.ListItem.ID, properties.ListItem);
+                        }
                     }
                 }
                 catch (Exception e)
