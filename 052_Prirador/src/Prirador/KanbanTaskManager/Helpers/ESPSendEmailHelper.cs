@@ -209,6 +209,10 @@ namespace Prirador.KanbanTaskManager.Helpers
         protected string SetSubject(string value)
         {
             start = value.IndexOf("<span contenteditable");
+            if (start < 0)
+            {
+                return "";
+            }
             end = start + value.Substring(start).IndexOf("</span>") + 7;
 
             int bgn;
