@@ -21,7 +21,7 @@ namespace Prirador.KanbanTaskManager.Helpers
             if (!_parameters.ShortDescFieldId.Equals(Guid.Empty))
             {
                 string fieldShortDescriptionName = _parameters.ListInstance.Fields[_parameters.ShortDescFieldId].InternalName;
-                fields += string.Format(",<FieldRef Name='{0}'/>", fieldShortDescriptionName);
+                fields += string.Format("<FieldRef Name='{0}' />", fieldShortDescriptionName);
             }
 
             return fields;
