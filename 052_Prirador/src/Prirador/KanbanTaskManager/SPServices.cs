@@ -66,7 +66,7 @@ namespace Prirador.KanbanTaskManager
             {
                 try {
                     webDatas.Add(WebToWebData(subWeb));
-                } catch { }
+                } catch { } finally { subWeb.Dispose(); }
             }
             return webDatas;
         }
@@ -587,7 +587,7 @@ namespace Prirador.KanbanTaskManager
                 };
                 // Recursion covers every subweb. If reading a web fails, the error message is put
                 // in Name and the stack trace in Url, and that node has no children.
-                data.SubWebs = web.Webs.Count > 0 ? web.Webs.Cast<SPWeb>().Select(w => WebToWebTreeData(w, currentWebUrl)).ToList() : new List<WebTreeData>();
+                data.SubWebs = web.Webs.Count > 0 ? web.Webs.Cast<SPWeb>().Select(w => { try { return WebToWebTreeData(w, currentWebUrl); } finally { w.Dispose(); } }).ToList() : new List<WebTreeData>();
                 // A node starts expanded only when one of its direct children is the current web.
                 // Deeper selections do not expand their ancestors.
                 data.Collapsed = !(data.SubWebs.Any(a => a.Selected));
