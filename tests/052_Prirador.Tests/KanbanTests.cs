@@ -318,6 +318,10 @@ namespace Prirador.KanbanTaskManager.Tests
                 { "choicesFieldId", SPBuiltInFieldId.TaskStatus.ToString() }, { "titleFieldId", SPBuiltInFieldId.Title.ToString() }, { "userFieldId", SPBuiltInFieldId.AssignedTo.ToString() }, { "shortDescFieldId", "null" } };
             typeof(Services.ServiceBase).GetField("_parameters", Any).SetValue(service, typeof(Services.RequestParameter).GetConstructors(Any)[0].Invoke(new object[] { query, Services.ServicesType.Items }));
             Assert.Contains("\"Status\":\"Not Started\"", (string)Call(service, "GenerateResponse"));
+            var card = list.GetItemById(1); // a card whose status is cleared is still listed
+            card["Status"] = null;
+            card.Update();
+            Assert.Contains("\"Status\":\"\"", (string)Call(service, "GenerateResponse"));
         }
 
         [Fact]

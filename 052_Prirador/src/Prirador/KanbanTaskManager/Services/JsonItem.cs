@@ -106,9 +106,9 @@ namespace Prirador.KanbanTaskManager.Services
             // The value and the field are passed in the reverse order of GetColumnValue, matching
             // GetUsers' own signature.
             Users = GetUsers(listItem.Fields[parameter.UserFieldId], listItem[parameter.UserFieldId], parameter);
-            // Status is the raw stored choice value; an item with no status makes ToString throw
-            // on null.
-            Status = listItem[parameter.ChoicesFieldId].ToString();
+            // Status is the raw stored choice value; an item with no status gets an empty
+            // string.
+            Status = Convert.ToString(listItem[parameter.ChoicesFieldId]);
             // The edit form is addressed by the numeric item ID, while Id above holds the item's
             // GUID.
             EditUrl = listItem.ParentList.DefaultEditFormUrl + "?ID=" + listItem.ID;
