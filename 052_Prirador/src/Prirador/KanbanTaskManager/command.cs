@@ -23,7 +23,7 @@ namespace Prirador.KanbanTaskManager
 
         protected override void HandleRequest()
         {
-            if (command == h.ActionType.GetNewOrder)
+            if (command != h.ActionType.GetNewOrder)
             {
                 this.GetNewOrder();
             }
@@ -50,6 +50,11 @@ namespace Prirador.KanbanTaskManager
                     using (SPWeb web = site.OpenWeb(webUrl))
                     {
                         logText.Append($@"Web is opened ({web.CurrentUser?.LoginName}); ");
+                        if (user == null || !web.DoesUserHavePermissions(user.LoginName, SPBasePermissions.ViewListItems))
+                        {
+                            logText.Append($@"Access denied; ");
+                            return;
+                        }
                         var manager = new Prirador.KanbanTaskManager.SPServices(site, web, info, logText);
                         logText.Append($@"Handle command; ");
 
