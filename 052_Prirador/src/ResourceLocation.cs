@@ -19,7 +19,7 @@ internal class ResourceLocation {
     }
 
     internal string Path {
-        get { return _useSandbox ? _url : _sandboxUrl; }
+        get { return _useSandbox ? _sandboxUrl : _url; }
     }
 
     internal ResourceLocation(string name, string url, string sandboxUrl, bool? allowPublish = true) {
