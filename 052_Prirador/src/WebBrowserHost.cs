@@ -247,7 +247,7 @@ internal sealed partial class WebBrowserHost : AxHost, IScriptHostAutomation
 
     public void PrintSilently()
     {
-        Print(false);
+        Print(true);
     }
 
     /// <summary>
