@@ -97,6 +97,14 @@ namespace Prirador.SharePoint.Activities.v4.Helper
             if (HttpContext.Current != null)
             {
                 initiator = HttpContext.Current.Request.Headers[Constants.WorkflowInitiatorHeader];
+                if (!string.IsNullOrEmpty(initiator))
+                {
+                    SPUser currentUser = SPContext.Current != null ? SPContext.Current.Web.CurrentUser : null;
+                    if (currentUser == null || !string.Equals(currentUser.LoginName, initiator, StringComparison.OrdinalIgnoreCase))
+                    {
+                        throw new UnauthorizedAccessException("The workflow initiator does not match the authenticated user.");
+                    }
+                }
             }
             return initiator;
         }
