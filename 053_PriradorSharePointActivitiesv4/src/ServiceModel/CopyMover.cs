@@ -260,7 +260,7 @@ namespace Prirador.SharePoint.Activities.v4.ServiceModel {
             if (sourceContent==false) {
                 // Without sourceContent a same-named folder is created first so the source
                 // folder's items keep their own folder.
-                destinationFolder = listRep.AddFolder(destinationFolder + "/" + sourceFolder.Name);
+                destinationFolder = listRep.AddFolder(destinationFolder.Url + "/" + sourceFolder.Name);
             }
 
             SPListItemCollection items = this.GetItemsFromFolder(sourceFolder);
