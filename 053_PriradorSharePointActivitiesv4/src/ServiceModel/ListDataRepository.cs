@@ -198,7 +198,7 @@ namespace Prirador.SharePoint.Activities.v4.ServiceModel
         {
             // Items are always added as file objects, never as folders. Field values are buffered
             // in FieldMapper and written once by its Update.
-            SPListItem itemToAdd = list.AddItem(folder.Url, SPFileSystemObjectType.File);
+            SPListItem itemToAdd = list.AddItem(folder.ServerRelativeUrl, SPFileSystemObjectType.File);
             var fieldMapper = new FieldMapper(itemToAdd);
             foreach (var fieldVal in fieldValues)
             {
@@ -330,6 +330,8 @@ namespace Prirador.SharePoint.Activities.v4.ServiceModel
                         newFolder["Title"] = curItem;
                         newFolder.Update();
                     }
+
+                    folder = list.ParentWeb.GetFolder(list.ParentWeb.BuildAbsoluteURL(newFolderURL));
                 }
 
                 curFolder = folder;
