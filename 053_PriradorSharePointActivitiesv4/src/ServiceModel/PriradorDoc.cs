@@ -139,7 +139,7 @@ namespace Prirador.SharePoint.Activities.v4.ServiceModel
                 {
                     elevated = () =>
                     {
-                        using (SPSite site = new SPSite(e.ImageUrl.AbsoluteUri))
+                        using (SPSite site = new SPSite(e.ImageUrl.AbsoluteUri, SPContext.Current.Web.CurrentUser.UserToken))
                         {
                             using (SPWeb web = site.OpenWeb())
                             {
@@ -152,7 +152,7 @@ namespace Prirador.SharePoint.Activities.v4.ServiceModel
                         }
                     };
                 }
-                SPSecurity.RunWithElevatedPrivileges(elevated);
+                elevated();
             }
         }
 
@@ -302,7 +302,7 @@ namespace Prirador.SharePoint.Activities.v4.ServiceModel
                 {
                     var tbl = (Table)item;
                     AddGridLines(tbl);
-                    contentCell.Append(TrimParagraph(tbl));
+                    paraphParent.Append(TrimParagraph(tbl));
 
                 }
                 else
