@@ -95,6 +95,19 @@ namespace Prirador.SharePoint.Activities.v4.Tests
         }
 
         [Fact]
+        public void CopyItemLandsInTheListOfTheDestinationSite()
+        {
+            var web = Start();
+            var item = List(web, "Orders").AddItem();
+            item["Title"] = "Order 8";
+            item.Update();
+            var archive = HostRuntime.Site.WebApplication.Sites.Add(SiteUrl + "/sites/archive", "", "").RootWeb;
+            var target = List(archive, "Orders");
+            Behind<ListProcessing>().CopyMoveItem(new CopyMoveItemRequestModel { SourceURL = SiteUrl, DestinationURL = SiteUrl + "/sites/archive", SourceList = "Orders", DestinationList = "Orders", ItemID = item.ID });
+            Assert.Equal("Order 8", Assert.Single(target.Items.Cast<SPListItem>()).Title);
+        }
+
+        [Fact]
         public void AddedUserIsMemberOfTheGroup()
         {
             var web = Start();

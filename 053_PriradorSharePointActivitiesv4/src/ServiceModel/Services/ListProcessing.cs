@@ -302,7 +302,7 @@ namespace Prirador.SharePoint.Activities.v4.ServiceModel.Services
                 {
                     sourceWeb.CheckAuthorization();
 
-                    using (var destinationSite = SPServiceHelper.CreateSite(postData.SourceURL))
+                    using (var destinationSite = SPServiceHelper.CreateSite(postData.DestinationURL))
                     {
                         using (var destinationWeb = destinationSite.OpenWeb())
                         {
