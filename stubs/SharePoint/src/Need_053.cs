@@ -37,6 +37,21 @@ namespace Microsoft.SharePoint
         public SPListItem AddItem(string folderUrl, SPFileSystemObjectType underlyingObjectType) { return Items.Add(folderUrl, underlyingObjectType, null); }
     }
 
+    public partial class SPListItem
+    {
+        /// <summary>The permissions that the user's role assignments on the item give; all of them for a site admin.</summary>
+        public SPBasePermissions GetUserEffectivePermissions(string userName)
+        {
+            var user = Web.SiteUsers[userName];
+            if (user != null && user.IsSiteAdmin) return SPBasePermissions.FullMask;
+            var permissions = SPBasePermissions.EmptyMask;
+            foreach (SPRoleAssignment a in RoleAssignments)
+                if (user != null && (a.Member.ID == user.ID || (a.Member is SPGroup && ((SPGroup)a.Member).Users.Contains(user))))
+                    foreach (SPRoleDefinition d in a.RoleDefinitionBindings) permissions |= d.BasePermissions;
+            return permissions;
+        }
+    }
+
     public partial class SPWeb
     {
         /// <summary>The users given permissions on the web: here the site's users.</summary>

@@ -25,6 +25,7 @@ namespace Prirador.SharePoint.Activities.v4.ServiceModel.Services
         public void WordTextReplace(WordTextReplaceModel postData)
         {
             postData.Validate();
+            var callerLogin = GetCallerLogin();
 
             SPSecurity.RunWithElevatedPrivileges(delegate()
             {
@@ -66,6 +67,7 @@ namespace Prirador.SharePoint.Activities.v4.ServiceModel.Services
                                     ms.Position = 0;
                                 }
                                 var vdoc = new PriradorDoc(ms);
+                                EnsureCallerCanEdit(listItem, callerLogin);
                                 vdoc.ReplaceText(postData.OldValue, postData.NewValue, postData.MatchCase == 1, (ReplaceMode)postData.ReplaceMode);
                                 ms.Position = 0;
                                 currentWeb.Files.Add(file.Url, ms, true);
@@ -83,6 +85,7 @@ namespace Prirador.SharePoint.Activities.v4.ServiceModel.Services
         public void WordUpdate(WordUpdateModel postData)
         {
             postData.Validate();
+            var callerLogin = GetCallerLogin();
 
             SPSecurity.RunWithElevatedPrivileges(delegate()
             {
@@ -124,6 +127,7 @@ namespace Prirador.SharePoint.Activities.v4.ServiceModel.Services
                                     ms.Position = 0;
                                 }
                                 var vdoc = new PriradorDoc(ms);
+                                EnsureCallerCanEdit(listItem, callerLogin);
                                 vdoc.UpdateControl(postData.ControlName, postData.Value, (ValueType)postData.Format);
                                 ms.Position = 0;
                                 currentWeb.Files.Add(file.Url, ms, true);
@@ -132,6 +136,24 @@ namespace Prirador.SharePoint.Activities.v4.ServiceModel.Services
                     }
                 }
             });
+        }
+
+        private static string GetCallerLogin()
+        {
+            var context = SPContext.Current;
+            if (context == null || context.Web == null || context.Web.CurrentUser == null)
+            {
+                throw new UnauthorizedAccessException("Access denied");
+            }
+            return context.Web.CurrentUser.LoginName;
+        }
+
+        private static void EnsureCallerCanEdit(SPListItem listItem, string callerLogin)
+        {
+            if ((listItem.GetUserEffectivePermissions(callerLogin) & SPBasePermissions.EditListItems) != SPBasePermissions.EditListItems)
+            {
+                throw new UnauthorizedAccessException("Access denied");
+            }
         }
     }
 }
