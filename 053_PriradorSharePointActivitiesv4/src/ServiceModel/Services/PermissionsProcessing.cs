@@ -463,10 +463,16 @@ namespace Prirador.SharePoint.Activities.v4.ServiceModel.Services
                                     postData.UsersGroups.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries))
                             {
                                 SPPrincipal userorgroup = PermissionsHelper.ResolvePrincipal(web, userOrGroup.Trim());
-                                // The result of ResolvePrincipal is not null-checked here. The
-                                // site grant method throws ArgumentNullException for a null
-                                // principal, which ends the whole loop.
-                                this.GrantPermissionsToPrincipal(userorgroup, postData.PermissionLevels, web);
+                                // Unresolved principals are traced and skipped, so the remaining
+                                // ones are still granted.
+                                if (userorgroup != null)
+                                {
+                                    this.GrantPermissionsToPrincipal(userorgroup, postData.PermissionLevels, web);
+                                }
+                                else
+                                {
+                                    TraceProvider.WriteTrace(string.Format("Could not resolve '{0}'.", userOrGroup));
+                                }
                             }
 
                             web.Update();
@@ -495,9 +501,16 @@ namespace Prirador.SharePoint.Activities.v4.ServiceModel.Services
                                     postData.UsersGroups.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries))
                             {
                                 SPPrincipal userorgroup = PermissionsHelper.ResolvePrincipal(web, userOrGroup.Trim());
-                                // The site remove method throws for a null principal or an empty
-                                // level string, which ends the whole loop.
-                                this.RemovePermissionsForPrincipal(userorgroup, postData.PermissionLevels, web);
+                                // Unresolved principals are traced and skipped, so the remaining
+                                // ones still lose the levels.
+                                if (userorgroup != null)
+                                {
+                                    this.RemovePermissionsForPrincipal(userorgroup, postData.PermissionLevels, web);
+                                }
+                                else
+                                {
+                                    TraceProvider.WriteTrace(string.Format("Could not resolve '{0}'.", userOrGroup));
+                                }
                             }
 
                             web.Update();
