@@ -517,8 +517,12 @@ namespace Prirador.SharePoint.Alert.Templates
 			                    DataRow dr = dtsrc.NewRow();
 			                    dr["ID"] = commItem.ID.ToString();
 			                    dr["Name"] = commItem.Title;
-			                    dr["Type"] = commItem["ProviderType"].ToString();
-			                    dr["IsDefault"] = bool.Parse(commItem["IsDefault"].ToString());
+			                    dr["Type"] = commItem["ProviderType"] != null
+			                                     ? commItem["ProviderType"].ToString()
+			                                     : CommunicationType.SMTP.ToString();
+			                    dr["IsDefault"] = commItem["IsDefault"] != null
+			                                          ? bool.Parse(commItem["IsDefault"].ToString())
+			                                          : false;
 			                    dr["Status"] = "old";
 			                    CommunicationSetting setting = new CommunicationSetting();
 			                    setting.ID = commItem.ID;
@@ -1273,16 +1277,16 @@ namespace Prirador.SharePoint.Alert.Templates
                     smtpMail.Credentials = credentialInfo;
                 }
 
-                MailMessage mailMessage = new MailMessage();
-                mailMessage.From = new MailAddress(this.txtFromEmail.Text);
-                mailMessage.IsBodyHtml = false;
-                mailMessage.Priority = MailPriority.Normal;
-                mailMessage.Subject = subject;
-                mailMessage.Body = body;
-                mailMessage.To.Add(this.txtTestTo.Text);
-                
                 try
                 {
+                    MailMessage mailMessage = new MailMessage();
+                    mailMessage.From = new MailAddress(this.txtFromEmail.Text);
+                    mailMessage.IsBodyHtml = false;
+                    mailMessage.Priority = MailPriority.Normal;
+                    mailMessage.Subject = subject;
+                    mailMessage.Body = body;
+                    mailMessage.To.Add(this.txtTestTo.Text);
+                
                     smtpMail.Send(mailMessage);
                     this.lblResult.ForeColor = System.Drawing.Color.Green;
                     this.lblResult.Text = PriradorHelper.GetResourceString("TestEmailSuccess") + " " + this.txtTestTo.Text;

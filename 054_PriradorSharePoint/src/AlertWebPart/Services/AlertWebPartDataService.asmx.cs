@@ -673,8 +673,8 @@ namespace Prirador.SharePoint.AlertWebPart.Services
                                 Id = a.ID,
                                 UniqId = a.UniqueId,
                                 Title = (string)a[SPBuiltInFieldId.Title],
-                                IsDefault = (bool)a["IsDefault"],
-                                Type = (string)a["ProviderType"],
+                                IsDefault = a["IsDefault"] != null && (bool)a["IsDefault"],
+                                Type = (string)a["ProviderType"] ?? CommunicationType.SMTP.ToString(),
                             }).ToList();
                             var typeArr = commItems.OrderBy(a => a.IsDefault).Select(a => a.Type).Distinct().ToList();
                             typeArr.ForEach(a =>

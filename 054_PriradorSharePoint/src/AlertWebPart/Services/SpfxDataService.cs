@@ -40,8 +40,8 @@ namespace Prirador.SharePoint.AlertWebPart.Services
                 CommunicationsListDataContract commListItem = new CommunicationsListDataContract();
                 commListItem.Id = SPCommunicationItem.ID;
                 commListItem.Name = SPCommunicationItem.Title;
-                commListItem.Type = SPCommunicationItem["ProviderType"].ToString();
-                commListItem.IsDefault = Boolean.Parse(SPCommunicationItem["IsDefault"].ToString());
+                commListItem.Type = SPCommunicationItem["ProviderType"] != null ? SPCommunicationItem["ProviderType"].ToString() : Prirador.SharePoint.AlertsReceivers.CommunicationType.SMTP.ToString();
+                commListItem.IsDefault = SPCommunicationItem["IsDefault"] != null ? Boolean.Parse(SPCommunicationItem["IsDefault"].ToString()) : false;
                 commListItem.Status = "old";
 
                 commListItem.Settings = new Prirador.SharePoint.Alert.CommunicationSetting()
