@@ -1121,7 +1121,7 @@ function InsertHTML(arg)
 		{
 			foreach (GridViewRow button in grdMain.Rows)
 			{
-				string dataKey = grdMain.DataKeys[button.DataItemIndex].Value.ToString();
+				string dataKey = grdMain.DataKeys[button.RowIndex].Value.ToString();
                 this.Page.ClientScript.RegisterForEventValidation(lbDeleteItem.UniqueID, string.Format("{0}", dataKey));
                 this.Page.ClientScript.RegisterForEventValidation(lbEditItem.UniqueID, string.Format("{0}", dataKey));
 			}
@@ -1191,18 +1191,18 @@ function InsertHTML(arg)
         void ddlPageIndex_SelectedIndexChanged(object sender, EventArgs e)
         {
             grdMain.PageIndex = ddlPageIndex.SelectedIndex;
-            grdMain.DataBind();
+            SPDataSource_DataBind();
         }
 
         private void ClickPrevious_EventHandler(object sender, EventArgs e)
         {
-            grdMain.DataBind();
+            SPDataSource_DataBind();
             ddlPageIndex.SelectedIndex = grdMain.PageIndex;
         }
 
         private void ClickNext_EventHandler(object sender, EventArgs e)
         {
-            grdMain.DataBind();
+            SPDataSource_DataBind();
             ddlPageIndex.SelectedIndex = grdMain.PageIndex;
         }
 
@@ -2255,7 +2255,7 @@ function InsertHTML(arg)
                             {
                                 // only hours and min matter today (a dummy date)
                                 DateTime start = DateTime.Parse(item["Admin Daily Start Time"].ToString(), CultureInfo.InvariantCulture);
-                                DateTime startTemplate = DateTime.Today.AddHours(start.Hour).AddMinutes(start.Minute);
+                                DateTime startTemplate = new DateTime(DateTime.Today.Year, DateTime.Today.Month, DateTime.Today.Day).AddHours(start.Hour).AddMinutes(start.Minute);
                                 startTemplate = startTemplate.ToLocalTime();
 
                                 PriradorHelper.SelectListItem(ddStartHour, ((int)startTemplate.Hour).ToString());
