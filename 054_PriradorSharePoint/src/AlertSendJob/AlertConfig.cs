@@ -201,7 +201,7 @@ namespace Prirador.SharePoint.AlertSendJob
                     }
                     else
                     {
-                        colDate = TimeZone.LocalTimeToUTC(Convert.ToDateTime(colVal));
+                        colDate = TimeZone.LocalTimeToUTC(Convert.ToDateTime(colVal)).ToLocalTime();
                     }
                     // With SetTimeDayOffset the configured send time sets the hour. Otherwise the
                     // time part of the item's own date is used.
