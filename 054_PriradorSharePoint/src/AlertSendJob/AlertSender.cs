@@ -357,7 +357,7 @@ namespace Prirador.SharePoint.AlertSendJob
             {
                 SPSecurity.RunWithElevatedPrivileges(() =>
                 {
-                    using (SPSite site = item.ParentList.ParentWeb.Site)
+                    using (SPSite site = new SPSite(item.ParentList.ParentWeb.Url))
                     {
                         using (SPWeb web = site.OpenWeb())
                         {
@@ -461,9 +461,10 @@ namespace Prirador.SharePoint.AlertSendJob
                     om.Recipients = addresses;
                     foreach (AlertMessage item1 in messList)
                     {
+                        om.Recipients = new List<string>(addresses);
                         if (item1.RecipientsEmailsFromField[0].Count > 0)
                         {
-                            om.Recipients = item1.RecipientsEmailsFromField[0];
+                            om.Recipients = new List<string>(item1.RecipientsEmailsFromField[0]);
                         }
 
                         if (item1.RecipientsEMails.Count > 0)
