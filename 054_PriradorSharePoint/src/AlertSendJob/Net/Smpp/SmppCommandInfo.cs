@@ -17,7 +17,7 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Smpp
 
     }
     public SmppCommandInfo(string Name, SmppCommandId commandId, SmppConnectionState requiredSmppSessionState, params SmppParameterInfo[] list)
-      : this(commandId.ToString(), commandId, requiredSmppSessionState, true, list)
+      : this(Name, commandId, requiredSmppSessionState, true, list)
     {
 
     }
