@@ -59,8 +59,9 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Xmpp.VCardTemp
 			}
 			set
 			{
-				foreach (XmlNode node in ChildNodes)
+				for (int i = ChildNodes.Count - 1; i >= 0; i--)
 				{
+					XmlNode node = ChildNodes[i];
 					if (node.NamespaceURI == "vcard-temp")
 					{
 						switch (node.Name)

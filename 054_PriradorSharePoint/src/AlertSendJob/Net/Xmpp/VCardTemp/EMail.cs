@@ -40,7 +40,8 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Xmpp.VCardTemp {
 			set {
 				// Existing markers are kept or removed to match the value, and their bits are
 				// cleared so the appends below never duplicate them.
-				foreach( XmlNode subNode in this.ChildNodes ) {
+				for( int i = this.ChildNodes.Count - 1; i >= 0; i-- ) {
+					XmlNode subNode = this.ChildNodes[i];
 					if ( subNode.NamespaceURI == "vcard-temp" ) {
 						switch ( subNode.Name ) {
 							case "WORK":
