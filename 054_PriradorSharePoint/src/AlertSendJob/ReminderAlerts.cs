@@ -262,8 +262,9 @@ namespace Prirador.SharePoint.AlertSendJob
                         {
                             // A single-value user field gives one address or phone for that field.
                             var fieldValue = (SPFieldUserValue)field.GetFieldValue((remindItem[f.InternalName] ?? "").ToString());
-                            var user = fieldValue.User;
-                            dict.Add(f.Id, EmailType ? fieldValue.User.Email : CommonBase.GetWorkCellPhoneFromUser(fieldValue.User, configItem, "CellPhone"));
+                            var user = fieldValue == null ? null : fieldValue.User;
+                            if (user != null)
+                                dict.Add(f.Id, EmailType ? fieldValue.User.Email : CommonBase.GetWorkCellPhoneFromUser(fieldValue.User, configItem, "CellPhone"));
                         }
 
                     }
@@ -289,11 +290,12 @@ namespace Prirador.SharePoint.AlertSendJob
                         foreach (var tmplItem in list.GetItems(view))
                         {
                             /// Считать почтовый адрес
-                            if (!string.IsNullOrWhiteSpace((string)((SPItem)tmplItem)[SPBuiltInFieldId.EMail]))
+                            var contact = EmailType ? (string)((SPItem)tmplItem)[SPBuiltInFieldId.EMail] : (string)((SPItem)tmplItem)[SPBuiltInFieldId.MobilePhone];
+                            if (!string.IsNullOrWhiteSpace(contact))
                             {
-                                // A row counts only if its e-mail column is filled, even in SMS
-                                // mode, where its mobile phone is taken instead.
-                                emailsTo.Add(EmailType ? (string)((SPItem)tmplItem)[SPBuiltInFieldId.EMail] : (string)((SPItem)tmplItem)[SPBuiltInFieldId.MobilePhone]);
+                                // A row counts only if its e-mail column is filled, or in SMS
+                                // mode its mobile phone.
+                                emailsTo.Add(contact);
                             }
                         }
                     }

@@ -216,10 +216,18 @@ namespace Prirador.SharePoint.AlertSendJob {
                 SPListItem pendingItem = current;
                 // The "ItemID" field is read as a double and floored, so it must be numeric and
                 // non-null; a fractional value like 12.0 becomes item 12.
-                int sourceItemId = (int)Math.Floor((double)pendingItem["ItemID"]);
+                int sourceItemId;
                 // The "Alert Type" text must match a PriradorAlertType member name exactly, or
-                // Enum.Parse throws and stops the whole loop, not just this entry.
-                Prirador.SharePoint.AlertsReceivers.PriradorAlertType alertType = (Prirador.SharePoint.AlertsReceivers.PriradorAlertType)Enum.Parse(typeof(Prirador.SharePoint.AlertsReceivers.PriradorAlertType), pendingItem["Alert Type"].ToString());
+                // Enum.Parse throws; such an entry is logged and skipped, and the loop goes on.
+                Prirador.SharePoint.AlertsReceivers.PriradorAlertType alertType;
+                try {
+                    sourceItemId = (int)Math.Floor((double)pendingItem["ItemID"]);
+                    alertType = (Prirador.SharePoint.AlertsReceivers.PriradorAlertType)Enum.Parse(typeof(Prirador.SharePoint.AlertsReceivers.PriradorAlertType), pendingItem["Alert Type"].ToString());
+                } catch (Exception e) {
+                    lc.ejt("RunSendMessages. Pending entry read error: " + e.Message, e.StackTrace, true, false);
+                    lc.eiq = true;
+                    continue;
+                }
                 // Each pending entry is checked under elevated privileges; CheckAlert catches its
                 // own errors, so one bad entry only sets the error flag and the loop goes on.
                 SPSecurity.RunWithElevatedPrivileges(delegate {
@@ -420,7 +428,9 @@ namespace Prirador.SharePoint.AlertSendJob {
                         }
                     } else {
                         SPFieldUserValue spfieldUserValue = (SPFieldUserValue)spfieldUser.GetFieldValue(newValues.Attributes["ows_" + field.InternalName].Value);
-                        fieldRecipients.Add(field.Id, isSmtp ? spfieldUserValue.User.Email : kr.eft(spfieldUserValue.User, config.ConfigItem, "CellPhone"));
+                        if (spfieldUserValue != null && spfieldUserValue.User != null) {
+                            fieldRecipients.Add(field.Id, isSmtp ? spfieldUserValue.User.Email : kr.eft(spfieldUserValue.User, config.ConfigItem, "CellPhone"));
+                        }
                     }
                 }
             });
@@ -433,10 +443,11 @@ namespace Prirador.SharePoint.AlertSendJob {
                         SPList list2 = spweb.Lists[new Guid(config.ContactListId)];
                         SPView view = list2.Views[new Guid(config.ContactListViewId)];
                         foreach (SPListItem spListItem in list2.GetItems(view)) {
-                            // A contact is included only if it has an e-mail, even for text
-                            // messages, where its mobile phone is added instead and may be empty.
-                            if (!string.IsNullOrWhiteSpace((string)spListItem[SPBuiltInFieldId.EMail])) {
-                                list.Add(isSmtp ? ((string)spListItem[SPBuiltInFieldId.EMail]) : ((string)spListItem[SPBuiltInFieldId.MobilePhone]));
+                            // A contact is included only if it has an e-mail for SMTP, or a
+                            // mobile phone for text messages.
+                            string contact = isSmtp ? ((string)spListItem[SPBuiltInFieldId.EMail]) : ((string)spListItem[SPBuiltInFieldId.MobilePhone]);
+                            if (!string.IsNullOrWhiteSpace(contact)) {
+                                list.Add(contact);
                             }
                         }
                     }

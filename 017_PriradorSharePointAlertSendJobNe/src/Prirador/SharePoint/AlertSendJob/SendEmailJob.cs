@@ -133,15 +133,15 @@ namespace Prirador.SharePoint.AlertSendJob {
                                     }
                                     List<SendPackage> alerts = new List<SendPackage>();
                                     foreach (var pendingItem in itemToSubscriptionList[key]) {
-                                        // Despite the name this is the changed list item's ID, not
-                                        // the subscription ID.
-                                        var alertID = (int)(Math.Floor((double)pendingItem["ItemID"]));
                                         // Opens the target site with elevated rights, since the
                                         // alerted list may lie in another site collection.
                                         SPSecurity.RunWithElevatedPrivileges(delegate() {
                                             using (SPSite alertSite = new SPSite(subscriptionListItem["Alert List Site Path"].ToString())) {
                                                 using (SPWeb alertWeb = alertSite.OpenWeb()) {
                                                     try {
+                                                        // Despite the name this is the changed list item's ID, not
+                                                        // the subscription ID.
+                                                        var alertID = (int)(Math.Floor((double)pendingItem["ItemID"]));
                                                         // A missing list is only traced; the indexer below
                                                         // then throws and the entry stays pending.
                                                         if (alertWeb.Lists.TryGetList(subscriptionListItem["Alert List"].ToString()) == null)
