@@ -55,6 +55,8 @@ namespace Prirador.SharePoint.Alert.Tests
             var row = service.GetAlertListData("", 0, 10).Single();
             Assert.Equal("Task alert", row.Title);
             Assert.Equal("2", row.AlertEvent);
+            // The search box finds it by its title.
+            Assert.Equal("Task alert", service.GetAlertListData("alert", 0, 10).Single().Title);
         }
 
         [Fact]

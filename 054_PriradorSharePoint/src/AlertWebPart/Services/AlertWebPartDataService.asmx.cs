@@ -328,7 +328,7 @@ namespace Prirador.SharePoint.AlertWebPart.Services
                                                         <And>
                                                             <Or>
                                                                 <Contains>
-                                                                    <FieldRef Name='{2}' /><Value Type='Text'>{1}</Value>
+                                                                    <FieldRef ID='{2}' /><Value Type='Text'>{1}</Value>
                                                                 </Contains>
                                                                 <Contains>
                                                                     <FieldRef Name='{4}' /><Value Type='Text'>{1}</Value>
@@ -354,7 +354,7 @@ namespace Prirador.SharePoint.AlertWebPart.Services
                                                                 <FieldRef Name='{3}' /><Value Type='Text'>{0}</Value>
                                                             </Contains>
                                                             <Contains>
-                                                                <FieldRef Name='{1}' /><Value Type='Text'>{0}</Value>
+                                                                <FieldRef ID='{1}' /><Value Type='Text'>{0}</Value>
                                                             </Contains>
                                                         </Or>
                                                         <Geq>
