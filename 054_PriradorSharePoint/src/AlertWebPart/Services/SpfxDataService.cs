@@ -138,6 +138,7 @@ namespace Prirador.SharePoint.AlertWebPart.Services
         public AlertProperties GetAlertProperties()
         {
             AlertProperties alertProp = new AlertProperties();
+            bool canManage = SecurityHelper.HasExtendPermission();
 
             SPSecurity.RunWithElevatedPrivileges(delegate ()
             {
@@ -162,12 +163,15 @@ namespace Prirador.SharePoint.AlertWebPart.Services
                             alertProp.ExternalHostPath = (string)web.AllProperties[externalHostPath];
                         }
 
-                        if (web.AllProperties.ContainsKey(connectionString))
+                        if (canManage && web.AllProperties.ContainsKey(connectionString))
                         {
                             alertProp.ConnectionString = (string)web.AllProperties[connectionString];
                         }
 
-                        alertProp.CommunicationsList = GetCommunicationsList(web);
+                        if (canManage)
+                        {
+                            alertProp.CommunicationsList = GetCommunicationsList(web);
+                        }
 
                     }
                 }
@@ -229,6 +233,9 @@ namespace Prirador.SharePoint.AlertWebPart.Services
         [WebMethod]
         public void SaveProperties(AlertProperties properties)
         {
+            if (!SecurityHelper.HasExtendPermission())
+                throw new UnauthorizedAccessException();
+
             SPSecurity.RunWithElevatedPrivileges(delegate ()
             {
                 using (SPSite site = new SPSite(SPContext.Current.Site.ID))
@@ -285,6 +292,9 @@ namespace Prirador.SharePoint.AlertWebPart.Services
         [WebMethod]
         public TestLetterResult TestLetter(TestLetterDto settings)
         {
+            if (!SecurityHelper.HasExtendPermission())
+                throw new UnauthorizedAccessException();
+
             string subject = PriradorHelper.GetResourceString("TestEmailSubject");
             string body = PriradorHelper.GetResourceString("TestEmailBody");
 
