@@ -637,7 +637,7 @@ namespace Prirador.SharePoint.AlertsReceivers
                     "           DisplayName=\"Schedule Send Date Field\"" +
                     "         ID=\"" + SendDateFieldColumnId + "\"" +
                     "        SourceID=\"http://schemas.microsoft.com/sharepoint/v3\"" +
-                    "  ColName=\"nvarchar19\"" +
+                    "  ColName=\"nvarchar26\"" +
                     " RowOrdinal=\"0\" Version=\"1\" " +
                     " Hidden=\"FALSE\"" +
                     " ShowInEditForm=\"FALSE\" ShowInNewForm=\"FALSE\" ShowInListSettings=\"FALSE\" />");
