@@ -7,6 +7,7 @@ using System.Data;
 using System.Xml;
 using System.Collections;
 using System.Configuration;
+using System.Globalization;
 using Prirador.SharePoint.Alert;
 using Prirador.SharePoint.AlertWebPart.DAL;
 using Microsoft.SharePoint.Administration;
@@ -283,22 +284,22 @@ namespace Prirador.SharePoint.AlertsReceivers
 
                         #region DoubleFields
 
-                        // Doubles are reprinted with the current culture's formatting, so both
+                        // Doubles are parsed and reprinted with invariant formatting, so both
                         // sides use the same representation.
                         if (fcoll[i].FieldValueType.Name.StartsWith("Double"))
                         {
                             if (columns.Attributes["ows_" + fieldInternalName] != null)
                             {
-                                double db = Convert.ToDouble(columns.Attributes["ows_" + fieldInternalName].Value);
+                                double db = Convert.ToDouble(columns.Attributes["ows_" + fieldInternalName].Value, CultureInfo.InvariantCulture);
 
-                                columns.Attributes["ows_" + fieldInternalName].Value = db.ToString();
+                                columns.Attributes["ows_" + fieldInternalName].Value = db.ToString(CultureInfo.InvariantCulture);
                             }
 
                             if (newColumns.Attributes["ows_" + fieldInternalName] != null)
                             {
-                                double dbnew = Convert.ToDouble(newColumns.Attributes["ows_" + fieldInternalName].Value);
+                                double dbnew = Convert.ToDouble(newColumns.Attributes["ows_" + fieldInternalName].Value, CultureInfo.InvariantCulture);
 
-                                newColumns.Attributes["ows_" + fieldInternalName].Value = dbnew.ToString();
+                                newColumns.Attributes["ows_" + fieldInternalName].Value = dbnew.ToString(CultureInfo.InvariantCulture);
                             }
                         }
 
@@ -430,12 +431,7 @@ namespace Prirador.SharePoint.AlertsReceivers
                             {
                                 // The newest record by DateCreated wins when several share the
                                 // same alert, list and item.
-                                PriradorPending pItem = (from li in db.PriradorPendings
-                                                 orderby li.DateCreated descending
-                                                 where li.AlertID == Convert.ToInt32(alertID)
-                                                 where li.ItemID == itemID
-                                                 where li.ListID == listID.ToString()
-                                                 select li).FirstOrDefault();
+                                PriradorPending pItem = NewestPending(db, alertID, listID, itemID);
 
                                 if (pItem != null)
                                 {
@@ -495,7 +491,7 @@ namespace Prirador.SharePoint.AlertsReceivers
         /// <param name="fields">list fields</param>
         public void SaveItemUpdatedData(string afterXml, string alertID, Guid listID, int itemID, string alertSite, SPFieldCollection fields)
         {
-            // Writes only to the site list, even when a SQL provider is configured.
+            // Writes to the database when a SQL provider is configured, otherwise to the site list.
             SPSecurity.RunWithElevatedPrivileges(delegate()
             {
 
@@ -503,6 +499,29 @@ namespace Prirador.SharePoint.AlertsReceivers
                 {
                     using (SPWeb web = site.OpenWeb())
                     {
+                        string sqlConnection = PendingListHelper.GetListProvider(alertSite);
+
+                        if (!string.IsNullOrEmpty(sqlConnection))
+                        {
+                            using (PriradorAlertsDataDataContext db = new PriradorAlertsDataDataContext(ConfigurationManager.ConnectionStrings[sqlConnection].ConnectionString))
+                            {
+                                PriradorPending pItem = NewestPending(db, alertID, listID, itemID);
+
+                                if (pItem != null)
+                                {
+                                    string oldValues = (pItem.OldValues ?? "").ToString();
+                                    pItem.NewValues =
+                                        afterXml.Substring(0, afterXml.LastIndexOf('/')) +
+                                        " ows__changed=\"" +
+                                        string.Join("| ", this.GetChangedColumns(afterXml, oldValues, fields)) +
+                                        "\" />";
+                                    pItem.Confirmed = true;
+                                    db.SubmitChanges();
+                                }
+                            }
+                            return;
+                        }
+
                         SPList pendingList = this.GetPendingList(alertSite, web);
 
                         SPQuery query = new SPQuery();
@@ -556,6 +575,23 @@ namespace Prirador.SharePoint.AlertsReceivers
                 {
                     using (SPWeb web = site.OpenWeb())
                     {
+                        string sqlConnection = PendingListHelper.GetListProvider(alertSite);
+
+                        if (!string.IsNullOrEmpty(sqlConnection))
+                        {
+                            using (PriradorAlertsDataDataContext db = new PriradorAlertsDataDataContext(ConfigurationManager.ConnectionStrings[sqlConnection].ConnectionString))
+                            {
+                                PriradorPending pItem = NewestPending(db, alertID, listID, itemID);
+
+                                if (pItem != null)
+                                {
+                                    db.PriradorPendings.DeleteOnSubmit(pItem);
+                                    db.SubmitChanges();
+                                }
+                            }
+                            return;
+                        }
+
                         SPList pendingList = this.GetPendingList(alertSite, web);
 
                         SPQuery query = new SPQuery();
@@ -690,6 +726,17 @@ namespace Prirador.SharePoint.AlertsReceivers
                 // could not be added.
                 PriradorTraceProvider.WriteException(ex);
             }
+        }
+
+        /// <summary>The newest database record of the alert, list and item, or null.</summary>
+        private static PriradorPending NewestPending(PriradorAlertsDataDataContext db, string alertID, Guid listID, int itemID)
+        {
+            return (from li in db.PriradorPendings
+                    orderby li.DateCreated descending
+                    where li.AlertID == Convert.ToInt32(alertID)
+                    where li.ItemID == itemID
+                    where li.ListID == listID.ToString()
+                    select li).FirstOrDefault();
         }
     }
 }
