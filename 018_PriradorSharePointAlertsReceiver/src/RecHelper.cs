@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reflection;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
+using Microsoft.SharePoint.Utilities;
 using System.DirectoryServices;
 
 namespace Prirador.SharePoint.AlertsReceivers
@@ -310,7 +311,7 @@ namespace Prirador.SharePoint.AlertsReceivers
                                         {
                                             // Builds an HTML report with one line per receiver,
                                             // joined by <br />.
-                                            ret += (strFolder + " " + list.Title);
+                                            ret += (strFolder + " " + SPEncode.HtmlEncode(list.Title));
                                             try
                                             {
                                                 web.AllowUnsafeUpdates = true;

@@ -5,6 +5,7 @@ using System.Linq;
 using Microsoft.SharePoint;
 using System.Reflection;
 using Microsoft.SharePoint.Administration;
+using Microsoft.SharePoint.Utilities;
 
 namespace Prirador.SharePoint.AlertsReceivers
 {
@@ -297,7 +298,7 @@ namespace Prirador.SharePoint.AlertsReceivers
 
                                     foreach (Guid eid in eventIds)
                                     {
-                                        result += subSiteUrl + " " + list.Title;
+                                        result += subSiteUrl + " " + SPEncode.HtmlEncode(list.Title);
 
                                         try
                                         {
