@@ -235,6 +235,7 @@ namespace Prirador.SharePoint.FilterExpression
                 // An int outside the list's range would make this assignment throw, although
                 // GetConstantString would clamp it.
                 ddlConstant.SelectedIndex = (int)Value;
+                DisplayViewModeControl();
                 lblText.Text = getStringFromValue();
             }
             
