@@ -232,6 +232,7 @@ namespace Prirador.SharePoint.FilterExpression
                 ConstantDropDown.ClearSelection();
                 ConstantDropDown.SelectedIndex = (int)Value;
                 TextLabel.Text = GetTextValue();
+                ModeChanged();
             }
         }
 
