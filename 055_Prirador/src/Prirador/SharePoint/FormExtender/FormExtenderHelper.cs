@@ -699,6 +699,7 @@ namespace Prirador.SharePoint.FormExtender
 					SPListItem validator = validatorsList.Items.GetItemById(validatorId);
 					if (validator != null)
 					{
+						validator["Title"] = validatorName;
 						validator[ValidatorMessageColumn] = validatorMessage;
 						validator[ValidatorRegexColumn] = validatorRegex;
 						validator.Update();
@@ -2156,20 +2157,17 @@ namespace Prirador.SharePoint.FormExtender
 			List<SPList> lists = new List<SPList>();
 			try
 			{
-				using (SPSite site = new SPSite(SPContext.Current.Web.Url))
+				SPWeb web = SPContext.Current.Web;
 				{
-					using (SPWeb web = site.OpenWeb())
+					// Only visible lists of the current web are returned, and only if the user
+					// can view items there. Any error gives an empty list.
+					if (web.DoesUserHavePermissions(SPContext.Current.Web.CurrentUser.LoginName, SPBasePermissions.ViewListItems))
 					{
-						// Only visible lists of the current web are returned, and only if the user
-						// can view items there. Any error gives an empty list.
-						if (web.DoesUserHavePermissions(SPContext.Current.Web.CurrentUser.LoginName, SPBasePermissions.ViewListItems))
+						foreach (SPList list in web.Lists)
 						{
-							foreach (SPList list in web.Lists)
+							if (!list.Hidden)
 							{
-								if (!list.Hidden)
-								{
-									lists.Add(list);
-								}
+								lists.Add(list);
 							}
 						}
 					}
