@@ -94,6 +94,19 @@ namespace Prirador.SharePoint.FormExtender.Tests
         }
 
         [Fact]
+        public void FormLoadsWhenAFieldRuleHasNoValidator()
+        {
+            var list = Start();
+            Assert.True(SaveSalaryRule(list, ""));
+            SPContext.Current.List = list;
+            var control = Declared(new PriradorFormExtenderUserControl());
+            var page = new Page();
+            typeof(Page).GetField("_request", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(page, HttpContext.Current.Request);
+            page.Controls.Add(control);
+            Call(control, "OnLoad", EventArgs.Empty);
+        }
+
+        [Fact]
         public void UnlicensedExtenderShowsTheNoticeAndNoClientComponent()
         {
             Start();

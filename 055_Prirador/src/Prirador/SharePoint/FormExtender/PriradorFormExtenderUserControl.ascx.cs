@@ -341,7 +341,7 @@ namespace Prirador.SharePoint.FormExtender
                     // Only "1" counts as enabled. Null or any other text means off.
                     bool useAutosuggestion = ((fieldRow["VUseAutosuggestion"] != null) && (fieldRow["VUseAutosuggestion"].ToString() == "1"));
 
-                    int? validatorForFiledId = (int?)fieldRow["VValidatorId"];
+                    int? validatorForFiledId = fieldRow.IsNull("VValidatorId") ? (int?)null : Convert.ToInt32(fieldRow["VValidatorId"]);
 
                     bool showOnlyAllowedItems = (fieldRow["VShowOnlyAllowedItems"].ToString() == "1");
 
