@@ -678,7 +678,7 @@ namespace Prirador.SharePoint.FormExtender
 
         private void btnCancel_Click(object sender, EventArgs e)
         {
-            using (SPWeb spWeb = SPContext.Current.Web)
+            SPWeb spWeb = SPContext.Current.Web;
             {
                 string url = spWeb.Url;
                 url = url + "/_layouts/15/PriradorFormExtender/VFESettings.aspx?ListId=" + ListId.ToString();

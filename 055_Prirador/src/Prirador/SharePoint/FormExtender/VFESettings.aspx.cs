@@ -30,7 +30,8 @@ namespace Prirador.SharePoint.FormExtender
         protected override void OnLoad(EventArgs e) {
             // Guid.Empty means no list was given, so the link falls back to the site home page.
             if (ListId != Guid.Empty) {
-                using (SPWeb web = SPContext.Current.Web) {
+                {
+                        SPWeb web = SPContext.Current.Web;
                         hlListSettings.Text = "List settings";
                         // Example: ListId 1b2c... gives <web
                         // url>/_layouts/15/listedit.aspx?List=1b2c...

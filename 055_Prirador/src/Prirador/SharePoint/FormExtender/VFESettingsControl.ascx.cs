@@ -319,7 +319,7 @@ namespace Prirador.SharePoint.FormExtender
         {
             using (SPSite site = new SPSite(SPContext.Current.Web.Url))
             {
-                using (SPWeb web = SPContext.Current.Web)
+                SPWeb web = SPContext.Current.Web;
                 {
                     var redirectURL = SPContext.Current.Web.Url;
 
@@ -333,7 +333,7 @@ namespace Prirador.SharePoint.FormExtender
         {
             if (e.CommandName == "Edit")
             {
-                using (SPWeb web = SPContext.Current.Web)
+                SPWeb web = SPContext.Current.Web;
                 {
                     var redirectURL = SPContext.Current.Web.Url;
 
