@@ -35,7 +35,7 @@ namespace Prirador.SharePoint.FormExtender
             // A missing ListId yields Guid.Empty, which selects the home-site link.
             if (ListId != Guid.Empty)
             {
-                using (SPWeb web = SPContext.Current.Web)
+                SPWeb web = SPContext.Current.Web;
                 {
                     hlListSettings.Text = "List settings";
                     hlListSettings.NavigateUrl = SPContext.Current.Web.Url + "/_layouts/15/listedit.aspx?List=" + ListId.ToString();
