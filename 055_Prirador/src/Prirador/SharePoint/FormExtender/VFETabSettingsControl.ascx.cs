@@ -319,6 +319,7 @@ namespace Prirador.SharePoint.FormExtender
 
                 BindTabs();
                 BindAvailableFields();
+                BindPeopleAndGroups();
                 // The first tab is selected so that its fields and settings show straight away.
                 // CurrentTab must be set before the settings are filled, so that the next postback
                 // saves the values back into the right row.
@@ -329,7 +330,6 @@ namespace Prirador.SharePoint.FormExtender
                     BindFieldsInTab();
                     FillTabSettings();
                 }
-                BindPeopleAndGroups();
                 BindThemes();
                 BindQueryBuilders();
             }
@@ -657,6 +657,10 @@ namespace Prirador.SharePoint.FormExtender
                 // SortTabs selects the first tab, so the previous selection is restored
                 // afterwards. The order does not change when a tab is renamed.
                 lbTabNames.SelectedIndex = iSelectedTabIndex;
+                CurrentTab = int.Parse(lbTabNames.SelectedValue);
+                BindAvailableFields();
+                BindFieldsInTab();
+                FillTabSettings();
             }
             lbRenameTab.Visible = true;
             tbRenamedTabName.Text = string.Empty;
@@ -861,7 +865,7 @@ namespace Prirador.SharePoint.FormExtender
 
         /// <summary>
         /// Order values are swapped by list position. This depends on TabsSource rows matching the
-        /// list order. For example, selected index 1 gets order 2 and index 2 gets order 1. After
+        /// list order. For example, selected index 1 gets order 3 and index 2 gets order 2. After
         /// sorting, the selection follows the moved tab.
         /// </summary>
         protected void ibDownTab_Click(object sender, ImageClickEventArgs e)
@@ -869,9 +873,9 @@ namespace Prirador.SharePoint.FormExtender
             if (lbTabNames.Items.Count > 0 && lbTabNames.SelectedIndex >= 0 && lbTabNames.SelectedIndex < lbTabNames.Items.Count - 1)
             {
                 int newIndex = lbTabNames.SelectedIndex + 1;
-                TabsSource.Rows[lbTabNames.SelectedIndex]["VTabOrder"] = lbTabNames.SelectedIndex + 1;
+                TabsSource.Rows[lbTabNames.SelectedIndex]["VTabOrder"] = lbTabNames.SelectedIndex + 2;
                 TabsSource.AcceptChanges();
-                TabsSource.Rows[lbTabNames.SelectedIndex + 1]["VTabOrder"] = lbTabNames.SelectedIndex;
+                TabsSource.Rows[lbTabNames.SelectedIndex + 1]["VTabOrder"] = lbTabNames.SelectedIndex + 1;
                 TabsSource.AcceptChanges();
                 SortTabs();
                 lbTabNames.SelectedIndex = newIndex;
@@ -883,17 +887,17 @@ namespace Prirador.SharePoint.FormExtender
         }
 
         /// <summary>
-        /// Mirror of the down move. For example, selected index 2 gets order 1 and index 1 gets
-        /// order 2.
+        /// Mirror of the down move. For example, selected index 2 gets order 2 and index 1 gets
+        /// order 3.
         /// </summary>
         protected void ibUpTab_Click(object sender, ImageClickEventArgs e)
         {
             if (lbTabNames.Items.Count > 0 && lbTabNames.SelectedIndex > 0)
             {
                 int newIndex = lbTabNames.SelectedIndex - 1;
-                TabsSource.Rows[lbTabNames.SelectedIndex]["VTabOrder"] = lbTabNames.SelectedIndex - 1;
+                TabsSource.Rows[lbTabNames.SelectedIndex]["VTabOrder"] = lbTabNames.SelectedIndex;
                 TabsSource.AcceptChanges();
-                TabsSource.Rows[lbTabNames.SelectedIndex - 1]["VTabOrder"] = lbTabNames.SelectedIndex;
+                TabsSource.Rows[lbTabNames.SelectedIndex - 1]["VTabOrder"] = lbTabNames.SelectedIndex + 1;
                 TabsSource.AcceptChanges();
                 SortTabs();
                 lbTabNames.SelectedIndex = newIndex;
@@ -1204,6 +1208,10 @@ namespace Prirador.SharePoint.FormExtender
                 {
                     bool bViewSettingsSet = false;
                     divTVCaml.Visible = true;
+                    foreach (ListItem li in cblTSViewForm.Items)
+                    {
+                        li.Selected = false;
+                    }
                     if (dr["VTabViewAllowedGroups"] != null)
                     {
                         string sGroups = dr["VTabViewAllowedGroups"].ToString();
@@ -1316,6 +1324,10 @@ namespace Prirador.SharePoint.FormExtender
                 {
                     bool bEditSettingsSet = false;
                     divTECaml.Visible = true;
+                    foreach (ListItem li in cblTSEditForm.Items)
+                    {
+                        li.Selected = false;
+                    }
                     if (dr["VTabEditAllowedGroups"] != null)
                     {
                         string sGroups = dr["VTabEditAllowedGroups"].ToString();
@@ -1419,6 +1431,10 @@ namespace Prirador.SharePoint.FormExtender
                 if (bShowNewForm)
                 {
                     bool bNewSettingsSet = false;
+                    foreach (ListItem li in cblTSNewForm.Items)
+                    {
+                        li.Selected = false;
+                    }
                     if (dr["VTabNewAllowedGroups"] != null)
                     {
                         string sGroups = dr["VTabNewAllowedGroups"].ToString();
