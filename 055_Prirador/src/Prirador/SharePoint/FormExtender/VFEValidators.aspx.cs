@@ -40,7 +40,7 @@ namespace Prirador.SharePoint.FormExtender
         {
             if (this.ListId != Guid.Empty)
             {
-                using (SPWeb spWebCurrent = SPContext.Current.Web)
+                SPWeb spWebCurrent = SPContext.Current.Web;
                 {
                     this.hlListSettings.Text = "List settings";
                     // The link is built from the list id in the query string, so listedit.aspx
