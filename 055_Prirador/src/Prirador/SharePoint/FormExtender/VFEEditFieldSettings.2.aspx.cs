@@ -1412,16 +1412,15 @@ namespace Prirador.SharePoint.FormExtender
                         var mgr = file.GetLimitedWebPartManager(PersonalizationScope.Shared);
                         string zoneName = string.Empty;
                         int zoneIndex = 0;
-                        // If the display form already holds the extender web part, the method
-                        // returns at once and does not look at the edit and new forms. A display
-                        // form that already has it is therefore taken to mean all three forms are
-                        // done.
+                        bool hasExtension = false;
+                        // A form that already holds the extender web part is left as it is; the
+                        // forms after it are still checked.
                         foreach (System.Web.UI.WebControls.WebParts.WebPart webpart in mgr.WebParts)
                         {
                             if (webpart is FormExtenderWebPart)
                             {
-                                spSiteWeb.AllowUnsafeUpdates = false;
-                                return;
+                                hasExtension = true;
+                                break;
                             }
                         }
                         foreach (System.Web.UI.WebControls.WebParts.WebPart webpart in mgr.WebParts)
@@ -1435,7 +1434,7 @@ namespace Prirador.SharePoint.FormExtender
                                 break;
                             }
                         }
-                        if (!string.IsNullOrEmpty(zoneName))
+                        if (!hasExtension && !string.IsNullOrEmpty(zoneName))
                         {
                             FormExtenderWebPart fewp = new FormExtenderWebPart();
                             // The extender goes directly after the list form web part, at its zone
@@ -1449,12 +1448,13 @@ namespace Prirador.SharePoint.FormExtender
                         mgr = file.GetLimitedWebPartManager(PersonalizationScope.Shared);
                         zoneName = string.Empty;
                         zoneIndex = 0;
+                        hasExtension = false;
                         foreach (System.Web.UI.WebControls.WebParts.WebPart webpart in mgr.WebParts)
                         {
                             if (webpart is FormExtenderWebPart)
                             {
-                                spSiteWeb.AllowUnsafeUpdates = false;
-                                return;
+                                hasExtension = true;
+                                break;
                             }
                         }
                         foreach (System.Web.UI.WebControls.WebParts.WebPart webpart in mgr.WebParts)
@@ -1466,7 +1466,7 @@ namespace Prirador.SharePoint.FormExtender
                                 break;
                             }
                         }
-                        if (!string.IsNullOrEmpty(zoneName))
+                        if (!hasExtension && !string.IsNullOrEmpty(zoneName))
                         {
                             FormExtenderWebPart fewp = new FormExtenderWebPart();
                             mgr.AddWebPart(fewp, zoneName, zoneIndex + 1);

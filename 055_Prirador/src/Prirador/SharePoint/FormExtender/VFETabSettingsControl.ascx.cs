@@ -1704,12 +1704,13 @@ namespace Prirador.SharePoint.FormExtender
                             SPLimitedWebPartManager webpartManager = file.GetLimitedWebPartManager(PersonalizationScope.Shared);
                             string zoneId = string.Empty;
                             int zoneIndex = 0;
+                            bool hasExtension = false;
                             foreach (System.Web.UI.WebControls.WebParts.WebPart webPart in webpartManager.WebParts)
                             {
                                 if (webPart is FormExtenderWebPart)
                                 {
-                                    web.AllowUnsafeUpdates = false;
-                                    return;
+                                    hasExtension = true;
+                                    break;
                                 }
                             }
                             foreach (System.Web.UI.WebControls.WebParts.WebPart webPart in webpartManager.WebParts)
@@ -1722,7 +1723,7 @@ namespace Prirador.SharePoint.FormExtender
                                 }
                             }
                             // A form with no list form web part gets no add-on part.
-                            if (!string.IsNullOrEmpty(zoneId))
+                            if (!hasExtension && !string.IsNullOrEmpty(zoneId))
                             {
                                 FormExtenderWebPart newWebPart = new FormExtenderWebPart();
                                 webpartManager.AddWebPart(newWebPart, zoneId, zoneIndex + 1);
@@ -1733,12 +1734,13 @@ namespace Prirador.SharePoint.FormExtender
                             webpartManager = file.GetLimitedWebPartManager(PersonalizationScope.Shared);
                             zoneId = string.Empty;
                             zoneIndex = 0;
+                            hasExtension = false;
                             foreach (System.Web.UI.WebControls.WebParts.WebPart webPart in webpartManager.WebParts)
                             {
                                 if (webPart is FormExtenderWebPart)
                                 {
-                                    web.AllowUnsafeUpdates = false;
-                                    return;
+                                    hasExtension = true;
+                                    break;
                                 }
                             }
                             foreach (System.Web.UI.WebControls.WebParts.WebPart webPart in webpartManager.WebParts)
@@ -1750,7 +1752,7 @@ namespace Prirador.SharePoint.FormExtender
                                     break;
                                 }
                             }
-                            if (!string.IsNullOrEmpty(zoneId))
+                            if (!hasExtension && !string.IsNullOrEmpty(zoneId))
                             {
                                 FormExtenderWebPart newWebPart = new FormExtenderWebPart();
                                 webpartManager.AddWebPart(newWebPart, zoneId, zoneIndex + 1);

@@ -450,15 +450,16 @@ namespace Prirador.SharePoint.FormExtender
 
                             string sZoneId = String.Empty;
                             int icZoneIndex = 0;
+                            bool hasExtension = false;
 
                             foreach (WebPart o in m.WebParts)
                             {
-                                // Returning as soon as any one form already has the extension
-                                // leaves the forms after it unchecked.
+                                // A form that already has the extension is left as it is; the
+                                // forms after it are still checked.
                                 if (o is FormExtenderWebPart)
                                 {
-                                    spWeb.AllowUnsafeUpdates = false;
-                                    return;
+                                    hasExtension = true;
+                                    break;
                                 }
                             }
 
@@ -473,7 +474,7 @@ namespace Prirador.SharePoint.FormExtender
                                 }
                             }
 
-                            if (!string.IsNullOrEmpty(sZoneId))
+                            if (!hasExtension && !string.IsNullOrEmpty(sZoneId))
                             {
                                 FormExtenderWebPart of = new FormExtenderWebPart();
                                 // The extension goes one position after the list form web part, in
@@ -491,13 +492,14 @@ namespace Prirador.SharePoint.FormExtender
 
                             sZoneId = String.Empty;
                             icZoneIndex = 0;
+                            hasExtension = false;
 
                             foreach (WebPart o in m.WebParts)
                             {
                                 if (o is FormExtenderWebPart)
                                 {
-                                    spWeb.AllowUnsafeUpdates = false;
-                                    return;
+                                    hasExtension = true;
+                                    break;
                                 }
                             }
 
@@ -512,7 +514,7 @@ namespace Prirador.SharePoint.FormExtender
                                 }
                             }
 
-                            if (!string.IsNullOrEmpty(sZoneId))
+                            if (!hasExtension && !string.IsNullOrEmpty(sZoneId))
                             {
                                 FormExtenderWebPart of = new FormExtenderWebPart();
                                 m.AddWebPart(of, sZoneId, icZoneIndex + 1);
