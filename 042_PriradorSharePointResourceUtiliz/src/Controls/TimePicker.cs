@@ -15,7 +15,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls
         /// </summary>
         public TimePicker()
         {
-            base.Value = new DateTime(DateTime.Now.Ticks - DateTime.Now.Date.Ticks);
+            base.Value = new DateTime(DateTime.Now.TimeOfDay.Ticks);
             base.IsTabStop = false;
         }
 

@@ -15,7 +15,7 @@ namespace Prirador.SharePoint.GanttView.Controls
             DependencyProperty.Register("SelectedDate", typeof(DateTime), typeof(DateTimePicker), new PropertyMetadata(DateTime.Now.Date, OnDateOrTimeChanged));
 
         public static readonly DependencyProperty SelectedTime =
-            DependencyProperty.Register("SelectedTime", typeof(DateTime), typeof(DateTimePicker), new PropertyMetadata(new DateTime(DateTime.Now.Ticks - DateTime.Now.Ticks), OnDateOrTimeChanged));
+            DependencyProperty.Register("SelectedTime", typeof(DateTime), typeof(DateTimePicker), new PropertyMetadata(new DateTime(DateTime.Now.TimeOfDay.Ticks), OnDateOrTimeChanged));
 
         public static readonly DependencyProperty SelectedDateTimeProperty =
             DependencyProperty.Register("SelectedDateTime", typeof(DateTime), typeof(DateTimePicker), new PropertyMetadata(DateTime.Now, OnSelectedDateTimeChanged));
