@@ -241,9 +241,9 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt.Data
                     break;
 
                 case DependencyType.FinishToFinish:
-                    // The start that would let To finish together with From, assuming To has the
-                    // same effort as From.
-                    startOfConnectedTask = From.EndTime - From.Effort;
+                    // The start that would let To, with its own effort, finish together with
+                    // From.
+                    startOfConnectedTask = From.EndTime - To.Effort;
                     break;
                 case DependencyType.StartToFinish:
                     startOfConnectedTask = From.StartTime;

@@ -114,7 +114,7 @@ namespace Prirador.SharePoint.GanttView.Controls.Gantt.Data
                 // newFinishTime is passed by ref and may change too.
                 Model.RebalanceFinishTimeAndStart(newFinishTime, t.Effort, ref newFinishTime, ref newStart);
 
-                TimeSpan distance = GetTimeDistance(From.StartTime, From.EndTime, newFinishTime, newStart);
+                TimeSpan distance = GetTimeDistance(From.StartTime, From.EndTime, newStart, newFinishTime);
 
                 // A negative distance means the successor would overlap its predecessor's
                 // constrained endpoint.
@@ -145,9 +145,9 @@ namespace Prirador.SharePoint.GanttView.Controls.Gantt.Data
                     time = From.StartTime;
                     break;
                 case DependencyType.FinishToFinish:
-                    // FinishToFinish gives the start that would let a task with From's effort
-                    // finish with From.
-                    time = From.EndTime - From.Effort;
+                    // FinishToFinish gives the start that would let the successor, with its own
+                    // effort, finish with From.
+                    time = From.EndTime - To.Effort;
                     break;
                 case DependencyType.StartToFinish:
                     time = From.StartTime;
