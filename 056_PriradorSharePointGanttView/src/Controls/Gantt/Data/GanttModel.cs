@@ -513,15 +513,15 @@ namespace Prirador.SharePoint.GanttView.Controls.Gantt.Data
         }
 
         /// <summary>
-        /// Returns the leaf tasks found under dep.To for each predecessor link of task, which is
-        /// task itself or its descendants, and not under the predecessors.
+        /// Returns the leaf tasks found under dep.From for each predecessor link of task, that is,
+        /// under the predecessors.
         /// </summary>
         protected List<Task> GetPredecessorsHierarchy(Task task)
         {
             List<Task> hierarchyTasks = new List<Task>();
 
             foreach (Dependency dep in this.Dependencies.GetPredecessors(task))
-                GanttModel.AddIndependentTasks(hierarchyTasks, dep.To);  // Add the leaf tasks to the collection
+                GanttModel.AddIndependentTasks(hierarchyTasks, dep.From);  // Add the leaf tasks to the collection
 
             return hierarchyTasks;
         }
