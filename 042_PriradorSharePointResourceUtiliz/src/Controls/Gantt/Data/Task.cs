@@ -827,10 +827,13 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt.Data
                         {
                             if (dependency.From == ancestor && (dependency.Type == DependencyType.FinishToStart || dependency.Type == DependencyType.StartToStart))
                             {
-                                // A successor is followed only if the shifted end plus lag reaches
-                                // its current start; a successor with enough slack takes up the
-                                // delay.
-                                if (AddTimeSpanForTaskWorkCalendar(shiftedEndTime, dependency.Lag, workCal) >= successor.StartTime && successor.CanFinishWithin(limit, shift, taskLimits))
+                                // A successor is followed only if the shifted end (or shifted
+                                // start, for start-to-start) plus lag reaches its current start; a
+                                // successor with enough slack takes up the delay.
+                                System.DateTime shiftedFrom = dependency.Type == DependencyType.StartToStart
+                                    ? (workCal == null ? StartTime + shift : new TimeIntervalCollection(workCal.FromToForwardGetAllWorkingTime(StartTime, shift)).Finish)
+                                    : shiftedEndTime;
+                                if (AddTimeSpanForTaskWorkCalendar(shiftedFrom, dependency.Lag, workCal) >= successor.StartTime && successor.CanFinishWithin(limit, shift, taskLimits))
                                     return true;
                             }
                         }

@@ -82,7 +82,8 @@ namespace Prirador.SharePoint.GanttView.Controls.Gantt.Data
 			_StartTime = model.AdjustForWorkingTime(DateTime.Today);
 
             // by default, we are not indented
-            IndentLevel = -1;
+            _IndentLevel = -1;
+            ChildTasks.IndentLevel = _IndentLevel + 1;
 
 			this.dataSource = dataSource;
 
@@ -475,10 +476,15 @@ namespace Prirador.SharePoint.GanttView.Controls.Gantt.Data
 								{
 									if (dependency.Type == DependencyType.FinishToStart || dependency.Type == DependencyType.StartToStart)
 									{
-										// A successor whose start the shifted end plus lag stays
-										// before is not pushed, so the recursion stops along that
-										// branch.
-										if (AddWorkingTime(shiftedEnd, dependency.Lag, schedule) >= successor.StartTime
+										// A successor whose start the shifted end (or shifted start,
+										// for start-to-start) plus lag stays before is not pushed, so
+										// the recursion stops along that branch.
+										DateTime shiftedFrom = dependency.Type == DependencyType.StartToStart
+											? (schedule == null
+												? StartTime + shift
+												: new TimeIntervalCollection(schedule.GetWorkingIntervalsAfter(StartTime, shift)).Finish)
+											: shiftedEnd;
+										if (AddWorkingTime(shiftedFrom, dependency.Lag, schedule) >= successor.StartTime
 											&& successor.WouldShiftReachLimit(limit, shift, taskLimits))
 											return true;
 									}
