@@ -148,12 +148,16 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt.Data
                     AddTaskImpl(task);
                 }
             }
-            // An empty collection goes back to the same start and end as a new one: no start yet
-            // and no end yet.
-            if (e.Action == NotifyCollectionChangedAction.Remove && Count == 0 && Model.AutoCalculateSummaryTaskTimes)
+            // An empty collection goes back to the same start, end and progress as a new one: no
+            // start yet, no end yet and no progress.
+            if ((e.Action == NotifyCollectionChangedAction.Remove || e.Action == NotifyCollectionChangedAction.Reset) && Count == 0 && Model.AutoCalculateSummaryTaskTimes)
             {
                 StartTime = DateTime.MaxValue;
                 EndTime = DateTime.MinValue;
+            }
+            if ((e.Action == NotifyCollectionChangedAction.Remove || e.Action == NotifyCollectionChangedAction.Reset) && Count == 0 && Model.AutoCalculateSummaryTaskProgress)
+            {
+                ProgressPercent = 0d;
             }
         }
 
@@ -365,6 +369,8 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt.Data
                 task.ParentTask = parentTask;
             }
             task.ChildCollectionChanged += new NotifyCollectionChangedEventHandler(HandleChildCollectionChanged);
+            internalIDs[task.ID] = task;
+            internalIDsByLink[task] = task.ID;
             if (Model.AutoCalculateSummaryTaskTimes)
             {
                 task.PropertyChanged += new PropertyChangedEventHandler(OnChildPropertyChanged);
@@ -392,6 +398,12 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt.Data
                 task.ParentTask = null;
             }
             task.ChildCollectionChanged -= new NotifyCollectionChangedEventHandler(HandleChildCollectionChanged);
+            if (internalIDsByLink.ContainsKey(task))
+            {
+                int oldId = internalIDsByLink[task];
+                internalIDs.Remove(oldId);
+                internalIDsByLink.Remove(task);
+            }
             if (Model.AutoCalculateSummaryTaskTimes)
             {
                 task.PropertyChanged -= new PropertyChangedEventHandler(OnChildPropertyChanged);

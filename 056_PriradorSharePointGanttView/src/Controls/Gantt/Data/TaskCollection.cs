@@ -174,18 +174,15 @@ namespace Prirador.SharePoint.GanttView.Controls.Gantt.Data
 
         /// <summary>
         /// ClearItems raises a Reset, which carries no OldItems. Without this loop the handlers on
-        /// the removed children would stay attached. Unsubscribing only happens when auto times are
-        /// on.
+        /// the removed children would stay attached. DefinedTask detaches the mode-dependent
+        /// handlers under the same check SubscribeTask used.
         /// </summary>
         protected override void ClearItems()
         {
-            if (Model.AutoCalculateSummaryTaskTimes)
+            // Unsubscribe times updater event created by api only
+            foreach (Task item in this)
             {
-                // Unsubscribe times updater event created by api only
-                foreach (Task item in this)
-                {
-                    DefinedTask(item);
-                }
+                DefinedTask(item);
             }
 
             base.ClearItems();
@@ -228,12 +225,16 @@ namespace Prirador.SharePoint.GanttView.Controls.Gantt.Data
 
             // With no children left, the span goes back to its empty sentinels. RecalculateTimes
             // does nothing on an empty collection.
-            if (e.Action == NotifyCollectionChangedAction.Remove && Count == 0)
+            if ((e.Action == NotifyCollectionChangedAction.Remove || e.Action == NotifyCollectionChangedAction.Reset) && Count == 0)
             {
                 if (Model.AutoCalculateSummaryTaskTimes)
                 {
                     StartTime = DateTime.MaxValue;
                     EndTime = DateTime.MinValue;
+                }
+                if (Model.AutoCalculateSummaryTaskProgress)
+                {
+                    ProgressPercent = 0;
                 }
             }
         }
@@ -413,6 +414,8 @@ namespace Prirador.SharePoint.GanttView.Controls.Gantt.Data
                 childtask.ParentTask = mParent;
             }
             childtask.ChildCollectionChanged += TaskCollection_ChildCollectionChanged;
+            mTaskDictionary[childtask.ID] = childtask;
+            mTaskToId[childtask] = childtask.ID;
 
             if (Model.AutoCalculateSummaryTaskTimes)
             {
@@ -445,6 +448,13 @@ namespace Prirador.SharePoint.GanttView.Controls.Gantt.Data
                 child.ParentTask = null;
             }
             child.ChildCollectionChanged -= TaskCollection_ChildCollectionChanged;
+
+            int oldId;
+            if (mTaskToId.TryGetValue(child, out oldId))
+            {
+                mTaskDictionary.Remove(oldId);
+                mTaskToId.Remove(child);
+            }
 
             if (Model.AutoCalculateSummaryTaskTimes)
             {
