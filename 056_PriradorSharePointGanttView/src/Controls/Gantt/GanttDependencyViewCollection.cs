@@ -53,6 +53,11 @@ namespace Prirador.SharePoint.GanttView.Controls.Gantt
 		/// </summary>
 		void Dependencies_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
 		{
+			if (e.Action == NotifyCollectionChangedAction.Reset)
+			{
+				Init(_ganttModel);
+				return;
+			}
 			if (e.OldItems != null)
 			{
 				int index;
