@@ -205,9 +205,19 @@ namespace Prirador.SharePoint.GanttView.Controls.Gantt
                 IndentLevel = ParentView.IndentLevel + 1;
             }
 
-            // InitTask appends at the end of the collection, so the new row lands after every
-            // existing row, not under its parent's subtree.
+            // A child row goes right after the last row of its parent's subtree.
+            int insertIndex = Count;
+            if (ParentView != null)
+            {
+                insertIndex = IndexOf(ParentView) + 1;
+                while (insertIndex < Count && this[insertIndex].IndentLevel > ParentView.IndentLevel)
+                    insertIndex++;
+            }
+
+            // InitTask appends at the end of the collection; the new row is then moved there.
             InitTask(newTask, ParentView, model, IndentLevel);
+            if (insertIndex < Count - 1)
+                base.Move(Count - 1, insertIndex);
         }
 
         /// <summary>
