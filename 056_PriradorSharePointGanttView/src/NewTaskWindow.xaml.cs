@@ -1203,21 +1203,23 @@ namespace Prirador.SharePoint.GanttView
                 // every control when no content type is selected.
                 if (ctrl != null && ctrl.ContentTypes != null && !string.IsNullOrEmpty(selcetctedContentType))
                 {
+                    if (!_requiredBySchema.ContainsKey(child))
+                        _requiredBySchema[child] = ctrl.Required;
                     // Membership is an exact string match on the content type name. For example,
                     // the list ["Task", "Issue#Required"] shows the field for "Task", and shows
                     // and requires it for "Issue".
                     if (ctrl.ContentTypes.Contains(selcetctedContentType))
                     {
                         child.Visibility = Visibility.Visible;
+                        ctrl.Required = _requiredBySchema[child];
                     }
                     //--check if the type with suffix Required is part of listing, and if so, 
                     //--mark the field as required and show
                     else if (ctrl.ContentTypes.Contains(selcetctedContentType + "#Required"))
                     {
                         child.Visibility = Visibility.Visible;
-                        // Required is only ever set to true here and never reset. After switching
-                        // away from a "#Required" type, the field stays required for other content
-                        // types that show it.
+                        // A plain entry for another content type gives back the schema's
+                        // Required value.
                         ctrl.Required = true;
                     }//if
                     else
@@ -1232,6 +1234,9 @@ namespace Prirador.SharePoint.GanttView
                 }//if
             }//for
         }//ContentTypeControl_ValueChanged()
+
+        // Required value each control had from the schema before any content type changed it.
+        Dictionary<UserControl, bool> _requiredBySchema = new Dictionary<UserControl, bool>();
 
         /// <summary>
         /// Gets the attribute.
