@@ -173,10 +173,11 @@ namespace Prirador.SharePoint.GanttView
         private void OnFillResourceCollectionFromListCompletedEvent(object sender, GetListItemsCompletedEventArgs e)
         {
             ResourceInfoCollection resourceInfoCollection = new ResourceInfoCollection();
+            bool failed = false;
 
             // Any failure, such as a faulted call or a non-numeric ows_ID, is swallowed. The
-            // finally block still caches and reports whatever rows were collected before the
-            // failure, possibly none.
+            // finally block still reports whatever rows were collected before the failure,
+            // possibly none, but does not cache them.
             try
             {
                 ListsSoapClient client = (ListsSoapClient)sender;
@@ -218,15 +219,17 @@ namespace Prirador.SharePoint.GanttView
             }
             catch(Exception)
             {
+                failed = true;
             }
             finally
             {
                 string resultFilterKey = this.TaskInfo.GetTaskInfoKey();
                 lock (_resourceLoaderCache)
                 {
-                    // Results are cached even when empty or partial, so later requests with the
+                    // Results of a load that did not fail are cached, so later requests with the
                     // same key reuse them without calling the service.
-                    _resourceLoaderCache[resultFilterKey] = resourceInfoCollection;
+                    if (!failed)
+                        _resourceLoaderCache[resultFilterKey] = resourceInfoCollection;
                 }
 
                 if (this.LoadCompleted != null)
@@ -247,6 +250,7 @@ namespace Prirador.SharePoint.GanttView
         private void OnFillResourceCollectionFromUserGroupCompletedEvent(object sender, GetUserCollectionFromGroupCompletedEventArgs e)
         {
             ResourceInfoCollection resourceInfoCollection = new ResourceInfoCollection();
+            bool failed = false;
 
             try
             {
@@ -277,13 +281,15 @@ namespace Prirador.SharePoint.GanttView
             }
             catch (Exception)
             {
+                failed = true;
             }
             finally
             {
                 string resultFilterKey = this.TaskInfo.GetTaskInfoKey();
                 lock (_resourceLoaderCache)
                 {
-                    _resourceLoaderCache[resultFilterKey] = resourceInfoCollection;
+                    if (!failed)
+                        _resourceLoaderCache[resultFilterKey] = resourceInfoCollection;
                 }
 
                 if (this.LoadCompleted != null)
@@ -305,6 +311,7 @@ namespace Prirador.SharePoint.GanttView
         private void OnFillResourceCollectionFromUserGroupCompletedEvent(object sender, GetUserCollectionFromSiteCompletedEventArgs e)
         {
             ResourceInfoCollection resourceInfoCollection = new ResourceInfoCollection();
+            bool failed = false;
 
             try
             {
@@ -333,13 +340,15 @@ namespace Prirador.SharePoint.GanttView
             }
             catch (Exception)
             {
+                failed = true;
             }
             finally
             {
                 string resultFilterKey = this.TaskInfo.GetTaskInfoKey();
                 lock (_resourceLoaderCache)
                 {
-                    _resourceLoaderCache[resultFilterKey] = resourceInfoCollection;
+                    if (!failed)
+                        _resourceLoaderCache[resultFilterKey] = resourceInfoCollection;
                 }
 
                 if (this.LoadCompleted != null)
