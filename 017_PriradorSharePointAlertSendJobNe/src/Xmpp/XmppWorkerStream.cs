@@ -342,7 +342,7 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Xmpp
             this.bufferSize = 10240;
             this.encoding = Encoding.UTF8;
             this.decoder = null;
-            this.inBuffer = null;
+            this.inBuffer = new byte[this.bufferSize];
             this.bytesReceived = 0;
             this.xmlParser = new XmlParser();
             this.receiverActive = true;

@@ -339,7 +339,7 @@ namespace Prirador.Sharepoint.Activities.Net.Xmpp
 			bufferSize = 1024 * 10;
 			encoding = Encoding.UTF8;
 			_decoder = null;
-			_inBuffer = null;
+			_inBuffer = new byte[bufferSize];
 			_bytesReceived = 0;
 			parser = new XmlParser();
 			IsReceiverActive = true;

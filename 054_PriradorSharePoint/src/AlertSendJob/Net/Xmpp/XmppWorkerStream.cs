@@ -418,8 +418,8 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Xmpp
 
         /// <summary>
         /// Puts every field back to its starting value so the object can be bound again. It does
-        /// not close the inner stream and raises no StateChanged event. InBuffer is set to null, so
-        /// the next receive needs a new buffer first.
+        /// not close the inner stream and raises no StateChanged event. InBuffer is replaced by a
+        /// new buffer of the default size.
         /// </summary>
         public void Unbind()
         {
@@ -430,7 +430,7 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Xmpp
             _bufferSize = 10 * 1024;
             _encoding = Encoding.UTF8;
             _decoder = null;
-            _inBuffer = null;
+            _inBuffer = new byte[_bufferSize];
             _bytesReceived = 0;
             _parser = new XmlParser();
             _needStartNewReceive = true;
