@@ -118,6 +118,8 @@ namespace Prirador.SharePoint.FormExtender
 				contentService.Update();
 			}
 
+			try
+			{
 			// get the web application
 			SPWebApplication targetWebApplication = null;
 
@@ -141,8 +143,8 @@ namespace Prirador.SharePoint.FormExtender
 			}
 
 			// Thrown for feature scopes that have no web application, such as a farm or web
-			// application scope. No web.config change has been made yet, but the remote
-			// administrator setting stays switched off.
+			// application scope. No web.config change has been made yet, and the remote
+			// administrator setting is restored below.
 			if (targetWebApplication == null)
 				throw new FileNotFoundException();
 		
@@ -153,14 +155,16 @@ namespace Prirador.SharePoint.FormExtender
 			targetWebApplication.Update();
 			// Commit these changes to the target web application object and all its child objects
 			targetWebApplication.Farm.Services.GetValue<SPWebService>().ApplyWebConfigModifications(); 
-
+			}
+			finally
+			{
 			if (contentService != null)
 			{
 				// reset the value back to how we found it 
 				contentService.RemoteAdministratorAccessDenied = restoreValue;
-				// Not reached if an earlier step throws, in which case the setting stays switched
-				// off.
+				// Runs even if an earlier step throws, so the setting is always put back.
 				contentService.Update();
+			}
 			}
 		}
 		#endregion
