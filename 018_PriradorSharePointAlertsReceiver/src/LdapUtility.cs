@@ -22,30 +22,7 @@ namespace Prirador.SharePoint.AlertsReceivers
             if (ldapRoot == null) throw new ArgumentNullException("ldapRoot");
             if (sAMAccountName == null) throw new ArgumentNullException("sAMAccountName");
 
-            // Disposing the search root does not dispose the returned entry; the caller owns that
-            // entry and should dispose it.
-            using (var searchRoot = new DirectoryEntry(ldapRoot))
-            {
-                // Prepare the search.
-                using (var searcher = new DirectorySearcher(searchRoot))
-                {
-                    // The value is escaped so that characters such as '*' or '(' in the account name
-                    // cannot widen or break the LDAP filter.
-                    searcher.Filter = String.Format("(&(|(objectClass=user)(objectClass=group))(sAMAccountName={0}))", EscapeFilterValue(sAMAccountName));
-
-                    // Find the user or group in the domain.
-                    using (var results = searcher.FindAll())
-                    {
-                        if (results.Count == 0)
-                        {
-                            throw new ArgumentException(String.Format("Could not find user or group '{0}' in Active Directory", sAMAccountName), "sAMAccountName");
-                        }
-
-                        // Get group directory entry
-                        return results[0].GetDirectoryEntry();
-                    }
-                }
-            }
+            return FindUserOrGroup(new DirectoryEntry(ldapRoot), "sAMAccountName", sAMAccountName, "sAMAccountName");
         }
         /// <summary>
         /// Get a user or group directory entry from AD under the specified LDAP root using its SAM Account Name
@@ -64,26 +41,7 @@ namespace Prirador.SharePoint.AlertsReceivers
 
             // This overload binds with explicit credentials instead of the process identity;
             // otherwise it matches the two-argument lookup.
-            using (var searchRoot = new DirectoryEntry(ldapRoot, adminUserName, adminPassword))
-            {
-                // Prepare the search.
-                using (var searcher = new DirectorySearcher(searchRoot))
-                {
-                    searcher.Filter = String.Format("(&(|(objectClass=user)(objectClass=group))(sAMAccountName={0}))", EscapeFilterValue(sAMAccountName));
-
-                    // Find the user or group in the domain.
-                    using (var results = searcher.FindAll())
-                    {
-                        if (results.Count == 0)
-                        {
-                            throw new ArgumentException(String.Format("Could not find user or group '{0}' in Active Directory", sAMAccountName), "sAMAccountName");
-                        }
-
-                        // Get group directory entry
-                        return results[0].GetDirectoryEntry();
-                    }
-                }
-            }
+            return FindUserOrGroup(new DirectoryEntry(ldapRoot, adminUserName, adminPassword), "sAMAccountName", sAMAccountName, "sAMAccountName");
         }
         /// <summary>
         /// Get a user or group directory entry from AD under the specified LDAP root using its distinguished name
@@ -96,28 +54,9 @@ namespace Prirador.SharePoint.AlertsReceivers
             if (ldapRoot == null) throw new ArgumentNullException("ldapRoot");
             if (distinguishedName == null) throw new ArgumentNullException("distinguishedName");
 
-            using (var searchRoot = new DirectoryEntry(ldapRoot))
-            {
-                // Prepare the search.
-                using (var searcher = new DirectorySearcher(searchRoot))
-                {
-                    // The DN is escaped as a filter value. A DN that contains characters which need
-                    // escaping is therefore searched for literally.
-                    searcher.Filter = String.Format("(&(|(objectClass=user)(objectClass=group))(distinguishedName={0}))", EscapeFilterValue(distinguishedName));
-
-                    // Find the user or group in the domain.
-                    using (var results = searcher.FindAll())
-                    {
-                        if (results.Count == 0)
-                        {
-                            throw new ArgumentException(String.Format("Could not find user or group '{0}' in Active Directory", distinguishedName), "distinguishedName");
-                        }
-
-                        // Get group directory entry
-                        return results[0].GetDirectoryEntry();
-                    }
-                }
-            }
+            // The DN is escaped as a filter value. A DN that contains characters which need
+            // escaping is therefore searched for literally.
+            return FindUserOrGroup(new DirectoryEntry(ldapRoot), "distinguishedName", distinguishedName, "distinguishedName");
         }
         /// <summary>
         /// Get a user or group directory entry from AD under the specified LDAP root using its distinguished name
@@ -134,19 +73,29 @@ namespace Prirador.SharePoint.AlertsReceivers
             if (adminUserName == null) throw new ArgumentNullException("adminUserName");
             if (adminPassword == null) throw new ArgumentNullException("adminPassword");
 
-            using (var searchRoot = new DirectoryEntry(ldapRoot, adminUserName, adminPassword))
+            return FindUserOrGroup(new DirectoryEntry(ldapRoot, adminUserName, adminPassword), "distinguishedName", distinguishedName, "distinguishedName");
+        }
+
+        // Finds the first user or group whose attribute holds the value, searching under the root (disposed here).
+        private static DirectoryEntry FindUserOrGroup(DirectoryEntry root, string attribute, string value, string parameterName)
+        {
+            // Disposing the search root does not dispose the returned entry; the caller owns that
+            // entry and should dispose it.
+            using (var searchRoot = root)
             {
                 // Prepare the search.
                 using (var searcher = new DirectorySearcher(searchRoot))
                 {
-                    searcher.Filter = String.Format("(&(|(objectClass=user)(objectClass=group))(distinguishedName={0}))", EscapeFilterValue(distinguishedName));
+                    // The value is escaped so that characters such as '*' or '(' in the name
+                    // cannot widen or break the LDAP filter.
+                    searcher.Filter = String.Format("(&(|(objectClass=user)(objectClass=group))({0}={1}))", attribute, EscapeFilterValue(value));
 
                     // Find the user or group in the domain.
                     using (var results = searcher.FindAll())
                     {
                         if (results.Count == 0)
                         {
-                            throw new ArgumentException(String.Format("Could not find user or group '{0}' in Active Directory", distinguishedName), "distinguishedName");
+                            throw new ArgumentException(String.Format("Could not find user or group '{0}' in Active Directory", value), parameterName);
                         }
 
                         // Get group directory entry
