@@ -18,7 +18,9 @@ namespace Prirador.SharePoint.TaggingFeature.Tests
             HostSite.Post(edit, HostSite.Get(edit), null, "ddListName", "Gone", "Apply", "Apply");
             var page = HostSite.Get(Settings);
             var row = Regex.Matches(page, "Lists/(\\w+)/TagsList.aspx").Cast<Match>().ToList().FindIndex(m => m.Groups[1].Value == "Gone");
-            try { HostSite.Post(Settings, page, "tagsLists", "__EVENTARGUMENT", "Delete$" + row); } catch (WebException) { }
+            // The row's delete icon, clicked: its __doPostBack call posts the grid and "Delete$row".
+            var click = Regex.Matches(WebUtility.HtmlDecode(page), "__doPostBack\\('([^']+)','(Delete\\$\\d+)'\\)").Cast<Match>().First(m => m.Groups[2].Value == "Delete$" + row);
+            try { HostSite.Post(Settings, page, null, "__EVENTTARGET", click.Groups[1].Value, "__EVENTARGUMENT", click.Groups[2].Value); } catch (WebException) { }
             Assert.Contains("tags list has been deleted", HostSite.Get(edit));
         }
 

@@ -101,11 +101,9 @@ namespace Prirador.SharePoint.TaggingFeature.Tests
             catch (WebException ex) when (ex.Response != null) { throw new WebException(new StreamReader(ex.Response.GetResponseStream()).ReadToEnd(), ex); }
         }
 
-        /// <summary>A field that the page lacks (such as __EVENTARGUMENT on a page without postback script) keeps the given name.</summary>
         private static string Name(string page, string end)
         {
-            var name = Regex.Match(page, "(?<=name=\")[^\"]*" + Regex.Escape(end) + "(?=\")").Value;
-            return name.Length > 0 ? name : end;
+            return Regex.Match(page, "(?<=name=\")[^\"]*" + Regex.Escape(end) + "(?=\")").Value;
         }
 
         private static string Attribute(string tag, string name)

@@ -70,6 +70,13 @@ namespace SharePointHost
                     break;
                 }
             };
+            // SharePoint's pages all carry the postback script (__doPostBack and its two fields: the master page's controls
+            // register it), which the parts' own links call; the host's plain pages carry it too.
+            application.PreRequestHandlerExecute += (sender, e) =>
+            {
+                var page = ((HttpApplication)sender).Context.CurrentHandler as System.Web.UI.Page;
+                if (page != null) page.PreRender += (s, a) => page.ClientScript.GetPostBackEventReference(page, string.Empty);
+            };
             // A redirect to an application-relative URL (~/...) reaches the browser resolved, as ASP.NET resolves it (Mono's
             // Response.Redirect leaves it as it is when its query holds a colon).
             application.EndRequest += (sender, e) =>
