@@ -10,8 +10,8 @@
 <asp:TemplateColumn><ItemTemplate>
 <asp:LinkButton ID="SourceListEditLinkButton" runat="server" CommandName="Edit" Text="Edit" />
 <asp:LinkButton ID="SourceListDeleteLinkButton" runat="server" CommandName="Delete" Text="Delete" />
-<asp:LinkButton ID="SourceListUpLinkButton" runat="server" CommandName="Up" Text="Up" />
-<asp:LinkButton ID="SourceListDownLinkButton" runat="server" CommandName="Down" Text="Down" />
+<asp:LinkButton ID="SourceListUpLinkButton" runat="server" CommandName="Up" CommandArgument='<%# Eval("Weight") %>' Text="Up" />
+<asp:LinkButton ID="SourceListDownLinkButton" runat="server" CommandName="Down" CommandArgument='<%# Eval("Weight") %>' Text="Down" />
 </ItemTemplate></asp:TemplateColumn>
 </Columns>
 </asp:DataGrid>
