@@ -144,6 +144,21 @@ namespace Prirador.SocialAggregator.Tests
         }
 
         [Fact]
+        public void DataToolPartMovesASourceUp()
+        {
+            const string edit = "/WebPartPage.aspx?type=Prirador.SocialAggregator.SocialAggregatorWebPart%2c+Prirador.SocialAggregator&edit=1";
+            var page = HostSite.Get(edit);
+            foreach (var name in new[] { "First", "Second" })
+            {
+                page = HostSite.Post(edit, page, "$CreateNewDataSourceButton");
+                page = HostSite.Post(edit, page, null, "DataSourceName", name, "RSSUrlTextBox", "http://127.0.0.1:9/" + name, "SaveButton", "Save");
+            }
+            var up = System.Text.RegularExpressions.Regex.Match(page, "Second</td>.*?__doPostBack\\(&#39;([^&]*SourceListUpLinkButton)&#39;", System.Text.RegularExpressions.RegexOptions.Singleline).Groups[1].Value;
+            page = HostSite.Post(edit, page, up);
+            Assert.True(page.IndexOf("Second</td>") < page.IndexOf("First</td>"));
+        }
+
+        [Fact]
         public void WebPartAsksForTheToolPaneOrShowsItsBannerAndShowsItsToolParts()
         {
             var page = HostSite.Get("/WebPartPage.aspx?type=Prirador.SocialAggregator.SocialAggregatorWebPart%2c+Prirador.SocialAggregator&edit=1");
