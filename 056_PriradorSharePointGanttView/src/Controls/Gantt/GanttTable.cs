@@ -517,7 +517,7 @@ namespace Prirador.SharePoint.GanttView.Controls.Gantt
             ScrollBar verScrl = null;
             foreach (ScrollBar scrollbar in scrollBarList)
             {
-                if (scrollbar.Orientation == Orientation.Horizontal)
+                if (scrollbar.Orientation == Orientation.Vertical)
                 {
                     verScrl = scrollbar;
                     break;
