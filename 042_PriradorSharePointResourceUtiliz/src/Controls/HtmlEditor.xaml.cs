@@ -214,6 +214,11 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls
 				// height, not a new one.
 				editor.Width = fieldValue.ActualWidth ;
 				double popupHeight = editor.ActualHeight ;
+				if( popupHeight == 0 )
+				{
+					editor.Measure( new Size( double.PositiveInfinity , double.PositiveInfinity ) ) ;
+					popupHeight = editor.DesiredSize.Height ;
+				}
 
 				double sizeBoxMargin = 2 ;
 				double sizeBoxHeight = fieldValue.ActualHeight + sizeBoxMargin ;

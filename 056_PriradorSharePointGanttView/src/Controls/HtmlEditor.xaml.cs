@@ -207,6 +207,11 @@ namespace Prirador.SharePoint.GanttView.Controls
           // the field changes size.
           this.editor.Width = this.fieldValue.ActualWidth;
           double popupHeight = this.editor.ActualHeight;
+          if (popupHeight == 0)
+          {
+            this.editor.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
+            popupHeight = this.editor.DesiredSize.Height;
+          }
           // Two extra pixels leave a gap between the field and the panel below it.
           double inputHeight = this.fieldValue.ActualHeight + 2;
 
