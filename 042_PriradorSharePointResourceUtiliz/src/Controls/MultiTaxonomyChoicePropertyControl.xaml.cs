@@ -150,6 +150,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls
                 }
             }
             FieldValue = TermNode.ToTaxonomyString(selected);
+            RaisePropertyChanged("FieldValue");
         }
         #endregion 
 

@@ -184,6 +184,7 @@ namespace Prirador.SharePoint.GanttView.Controls
 			// Rebuilds the whole value from every ticked box on each click; with none ticked the
 			// string is built from an empty list.
 			this.FieldValue = TermNode.ToTaxonomyString(values);
+			NotifyPropertyChanged("FieldValue");
 		}
 	}
 }

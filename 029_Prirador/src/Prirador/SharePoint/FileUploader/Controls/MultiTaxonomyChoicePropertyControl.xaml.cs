@@ -131,8 +131,9 @@ namespace Prirador.SharePoint.FileUploader.Controls
                 }
             }
             // Rebuilds the whole value from every checkbox on each click, so order follows the
-            // term tree rather than the order of clicks; PropertyChanged is not raised.
+            // term tree rather than the order of clicks.
             this.FieldValue = TermNode.ToTaxonomyString(terms);
+            OnPropertyChanged("FieldValue");
         }
 
         private void OnPropertyChanged(string propertyName)
