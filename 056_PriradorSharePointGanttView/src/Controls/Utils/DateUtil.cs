@@ -158,11 +158,11 @@ namespace Prirador.SharePoint.GanttView.Controls.Utils
             TimeSpan workTimeInDay = TimeSpan.Zero;
 
             var wtds = schedule.WorkTimeScheduleProvider(begin);
-            // A date with no schedule entry counts as one whole day here, unlike
-            // InternalWorkTimeInDate, which counts it as zero.
+            // A date with no schedule entry counts as zero, and as one whole day only for a
+            // range that runs to the day's end, as in 042's TimeScaleCalculator.
             if (wtds == null)
             {
-                return 1;
+                return endTimeInDay < TimeSpan.FromHours(24) ? 0 : 1;
             }
 
             foreach (var item in wtds)
