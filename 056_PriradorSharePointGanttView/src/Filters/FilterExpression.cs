@@ -134,7 +134,7 @@ namespace Prirador.SharePoint.GanttView.Filters
                     if (string.Equals(FilterValue, "[Today]", StringComparison.OrdinalIgnoreCase))
                         dateResult = DateTime.Today;
                     else if (string.Equals(FilterValue, "[Now]", StringComparison.OrdinalIgnoreCase))
-                        dateResult = DateTime.Today;
+                        dateResult = DateTime.Now;
                     else
                         DateTime.TryParse(FilterValue, out dateResult);
                     value = Expression.Constant(dateResult);
