@@ -39,14 +39,16 @@ namespace Prirador.SharePoint.GanttView.Filters
 
                         if (whereClause == null)
                         {
-                            gc.MoveNext();
-                            whereClause = Expression.And(whereExpression, gc.Current.GetExpression<T>(pe));
+                            whereClause = whereExpression;
                         }
                         else
                             whereClause = Expression.And(whereClause, whereExpression);
                     }
                 }
             }
+
+            if (whereClause == null)
+                return collection;
 
             // AsQueryable over a List runs the tree in memory. The query is deferred: it runs on
             // each enumeration and sees later changes to the list.
