@@ -35,6 +35,7 @@ namespace Prirador.SharePoint.GanttView
                 this.IsLockOwner = true;
             }
             HasLock = true;
+            this._isGlobalLock = true;
         }
 
         /// <summary>
@@ -52,7 +53,10 @@ namespace Prirador.SharePoint.GanttView
         /// </summary>
         public static bool IsLocked(int lockId)
         {
-            return _operationLockDictionary.ContainsKey(lockId);
+            lock (_operationLockDictionary)
+            {
+                return _operationLockDictionary.ContainsKey(lockId);
+            }
         }
 
         public bool IsLockOwner
@@ -86,17 +90,23 @@ namespace Prirador.SharePoint.GanttView
         /// </summary>
         public static bool AddLock(int lockId)
         {
-            if (!_operationLockDictionary.ContainsKey(lockId))
+            lock (_operationLockDictionary)
             {
-                _operationLockDictionary.Add(lockId, null);
-                return true;
+                if (!_operationLockDictionary.ContainsKey(lockId))
+                {
+                    _operationLockDictionary.Add(lockId, null);
+                    return true;
+                }
+                return false;
             }
-            return false;
         }
 
         public static bool RemoveLock(int lockId)
         {
-            return _operationLockDictionary.Remove(lockId);
+            lock (_operationLockDictionary)
+            {
+                return _operationLockDictionary.Remove(lockId);
+            }
         }
 
         public void ReleaseLock()
@@ -110,8 +120,11 @@ namespace Prirador.SharePoint.GanttView
                     RemoveLock(this.LockId);
                     this.LockId = 0;
                 }
-                // Also clears the global flag, including for keyed owners.
-                HasLock = false;
+                // Clears the global flag for global owners only.
+                if (this._isGlobalLock)
+                {
+                    HasLock = false;
+                }
                 this.IsLockOwner = false;
             }
         }
@@ -126,6 +139,7 @@ namespace Prirador.SharePoint.GanttView
         /// </summary>
         static Dictionary<int, object> _operationLockDictionary = new Dictionary<int, object>();
         bool _isLockOwner;
+        bool _isGlobalLock;
         int _lockId;
     }
 }
