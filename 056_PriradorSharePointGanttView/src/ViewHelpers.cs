@@ -126,13 +126,14 @@ namespace Prirador.SharePoint.GanttView
             // Only a visible rows presenter is considered.
             DataGridRowsPresenter presenter = GetFirstChild<DataGridRowsPresenter>(grid, true);
 
-            if (grid.ItemsSource != null)
+            if (presenter != null && grid.ItemsSource != null)
             {
                 IEnumerable data = grid.ItemsSource;
 
                 // Stays int.MaxValue when no realized row's item is found in ItemsSource. The
-                // count test below then fails and null is returned.
+                // row test below then fails and null is returned.
                 int lowestIndex = int.MaxValue;
+                DataGridRow lowestRow = null;
                 // special handling for Virtual Canvas
                 foreach (DataGridRow row in presenter.Children)
                 {
@@ -149,14 +150,15 @@ namespace Prirador.SharePoint.GanttView
                             if (i >= lowestIndex)
                                 break;
                             lowestIndex = i;
+                            lowestRow = row;
                             break;
                         }
                         i++;
                     }
                 }
-                if (presenter.Children.Count > lowestIndex)
+                if (lowestRow != null)
                 {
-                    return presenter.Children[lowestIndex] as DataGridRow;
+                    return lowestRow;
                 }
             }
             return null;
