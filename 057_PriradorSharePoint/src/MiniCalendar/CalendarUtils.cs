@@ -411,7 +411,7 @@ function onSmallColorDDChange(idDD, idTxt, idDiv) {
 						using (SPWeb web = site.OpenWeb(webId))
 						{
 							SPList list = web.Lists.GetList(listId, false);
-							if (list.DoesUserHavePermissions(currentUser, SPBasePermissions.ViewListItems))
+							if ((list.GetUserEffectivePermissions(currentUser.LoginName) & SPBasePermissions.ViewListItems) == SPBasePermissions.ViewListItems)
 								result = true;
 						}
 					}
@@ -488,7 +488,7 @@ function onSmallColorDDChange(idDD, idTxt, idDiv) {
 						using (SPWeb web = site.OpenWeb(webId))
 						{
 							SPList list = web.Lists.GetList(listId, false);
-							if (list.DoesUserHavePermissions(currentUser, SPBasePermissions.EditListItems))
+							if ((list.GetUserEffectivePermissions(currentUser.LoginName) & SPBasePermissions.EditListItems) == SPBasePermissions.EditListItems)
 								result = true;
 						}
 					}

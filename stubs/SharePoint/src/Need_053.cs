@@ -35,21 +35,25 @@ namespace Microsoft.SharePoint
         public void ResetRoleInheritance() { uniqueAssignments = null; }
         /// <summary>A new item (or folder) in the folder at this URL; save it with Update.</summary>
         public SPListItem AddItem(string folderUrl, SPFileSystemObjectType underlyingObjectType) { return Items.Add(folderUrl, underlyingObjectType, null); }
+        /// <summary>The permissions that the user's role assignments on the list give; all of them for a site admin.</summary>
+        public SPBasePermissions GetUserEffectivePermissions(string userName) { return EffectivePermissions(ParentWeb, RoleAssignments, userName); }
+
+        internal static SPBasePermissions EffectivePermissions(SPWeb web, SPRoleAssignmentCollection assignments, string userName)
+        {
+            var user = web.SiteUsers[userName];
+            if (user != null && user.IsSiteAdmin) return SPBasePermissions.FullMask;
+            var permissions = SPBasePermissions.EmptyMask;
+            foreach (SPRoleAssignment a in assignments)
+                if (user != null && (a.Member.ID == user.ID || (a.Member is SPGroup && ((SPGroup)a.Member).Users.Contains(user))))
+                    foreach (SPRoleDefinition d in a.RoleDefinitionBindings) permissions |= d.BasePermissions;
+            return permissions;
+        }
     }
 
     public partial class SPListItem
     {
         /// <summary>The permissions that the user's role assignments on the item give; all of them for a site admin.</summary>
-        public SPBasePermissions GetUserEffectivePermissions(string userName)
-        {
-            var user = Web.SiteUsers[userName];
-            if (user != null && user.IsSiteAdmin) return SPBasePermissions.FullMask;
-            var permissions = SPBasePermissions.EmptyMask;
-            foreach (SPRoleAssignment a in RoleAssignments)
-                if (user != null && (a.Member.ID == user.ID || (a.Member is SPGroup && ((SPGroup)a.Member).Users.Contains(user))))
-                    foreach (SPRoleDefinition d in a.RoleDefinitionBindings) permissions |= d.BasePermissions;
-            return permissions;
-        }
+        public SPBasePermissions GetUserEffectivePermissions(string userName) { return SPList.EffectivePermissions(Web, RoleAssignments, userName); }
     }
 
     public partial class SPWeb
