@@ -275,6 +275,7 @@ namespace Prirador.SharePoint.MiniCalendar
 		#region ++++++[ Event Handlers ]++++++
         protected override void OnInit(EventArgs e)
         {
+            Page.RegisterRequiresViewStateEncryption();
             if (panDataSourceConfig.Visible)
             {
                 PrepareComponentSourceType();
@@ -1304,13 +1305,20 @@ function CollapseExpandTooltip(id1, imgref, idHid)
 									{
 										foreach (SPSite site in webApp.Sites)
 										{
-											if (!string.Equals(SPContext.Current.Site.Url, site.Url, StringComparison.InvariantCultureIgnoreCase))
+											try
 											{
-												dr = dt.NewRow();
-												dr["ID"] = site.Url;
-												dr["Name"] = site.Url;
-												dt.Rows.Add(dr);
-												dt.AcceptChanges();
+												if (!string.Equals(SPContext.Current.Site.Url, site.Url, StringComparison.InvariantCultureIgnoreCase))
+												{
+													dr = dt.NewRow();
+													dr["ID"] = site.Url;
+													dr["Name"] = site.Url;
+													dt.Rows.Add(dr);
+													dt.AcceptChanges();
+												}
+											}
+											finally
+											{
+												site.Dispose();
 											}
 										}
 									}
@@ -2754,6 +2762,7 @@ WHERE [TABLE_NAME] = @tableName", myConnection);
 							SetSpSetting(dss, "SPWebId", ddSelectSite.SelectedValue);
 							SetSpSetting(dss, "SPListName", ddSelectList.SelectedItem.Text);
 							SetSpSetting(dss, "SPListId", ddSelectList.SelectedValue);
+							this.fBuilder.Save();
 							if (rbFiltersType.SelectedValue == "1" && ddSelectView.SelectedValue == "0")
 							{
 								SetSpSetting(dss, "FilterType", "0");
@@ -2766,6 +2775,10 @@ WHERE [TABLE_NAME] = @tableName", myConnection);
 								SetSpSetting(dss, "SPListViewId", ddSelectView.SelectedValue);
 							else
 								SetSpSetting(dss, "SPListViewId", "0");
+							if (GetSpSetting(dss, "FilterType") == "2")
+								SetSpSetting(dss, "FilterCAML", ((Prirador.SharePoint.FilterExpression.CamlFilterExpressionProvider)fBuilder.Provider).CamlSource);
+							else
+								SetSpSetting(dss, "FilterCAML", string.Empty);
 							SetSpSetting(dss, "EventColoringField", ddEventColoringField.SelectedValue);
 							string colorCfg = string.Empty;
 							if (!string.IsNullOrEmpty(ddEventColoringField.SelectedValue))
