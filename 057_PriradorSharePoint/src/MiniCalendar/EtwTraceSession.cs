@@ -11,6 +11,7 @@ namespace Prirador.SharePoint.MiniCalendar
     {
         private static ulong loggerHandle;
         private static ulong registrationHandle;
+        private static NativeTrace.TraceControlCallback controlCallback;
 
         /// <summary>
         /// Builds a fixed-layout ETW record whose strings are inlined. The payload sizes must match
@@ -57,7 +58,8 @@ namespace Prirador.SharePoint.MiniCalendar
             if (SPDiagnosticsService.Local != null) return;
             SPFarm farm = SPFarm.Local;
             Guid traceGuid = farm.TraceSessionGuid;
-            NativeTrace.RegisterTraceGuids(new NativeTrace.TraceControlCallback(ControlCallback), null, ref traceGuid, 0u, IntPtr.Zero, null, null, out registrationHandle);
+            controlCallback = new NativeTrace.TraceControlCallback(ControlCallback);
+            NativeTrace.RegisterTraceGuids(controlCallback, null, ref traceGuid, 0u, IntPtr.Zero, null, null, out registrationHandle);
         }
 
         public static void StopTraceSession()
