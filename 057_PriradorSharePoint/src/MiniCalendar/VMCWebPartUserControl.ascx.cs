@@ -56,7 +56,7 @@ namespace Prirador.SharePoint.MiniCalendar
             if (SelectedDateChange != null) SelectedDateChange(this, new CalendarDateChangedEventArgs(date));
         }
 
-        /// <summary>The days of the view that hold an event, each with the titles of its events.</summary>
+        /// <summary>The days of the view that hold an event, each with the titles of its events (as text: the sources give them as HTML).</summary>
         public Dictionary<DateTime, List<string>> GetEventDays()
         {
             var days = new Dictionary<DateTime, List<string>>();
@@ -65,7 +65,7 @@ namespace Prirador.SharePoint.MiniCalendar
                 for (DateTime day = DayOf(item.StartDate); day <= DayOf(item.EndDate) && day <= end; day = day.AddDays(1))
                 {
                     if (!days.ContainsKey(day)) days[day] = new List<string>();
-                    days[day].Add(item.Title);
+                    days[day].Add(HttpUtility.HtmlDecode(item.Title));
                 }
             return days;
         }
