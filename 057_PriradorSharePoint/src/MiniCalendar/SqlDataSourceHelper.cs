@@ -123,7 +123,7 @@ namespace Prirador.SharePoint.MiniCalendar
                         if (dr[displayField] != null)
                             title = dr[displayField].ToString();
 
-                        if (!String.IsNullOrEmpty(setting.DataSourceParams["SqlPKField"]))
+                        if (setting.DataSourceParams.ContainsKey("SqlPKField") && !String.IsNullOrEmpty(setting.DataSourceParams["SqlPKField"]))
                             pkField = setting.DataSourceParams["SqlPKField"];
 
                         if (!String.IsNullOrEmpty(pkField) && dr[pkField] != null)
@@ -249,7 +249,7 @@ namespace Prirador.SharePoint.MiniCalendar
         /// </summary>
         internal static void InsertSqlItem(DataSourceSetting setting, string title, DateTime startdate, DateTime enddate, string localization, bool requestRegistration)
         {
-            if (string.IsNullOrEmpty(setting.DataSourceParams["SqlPKField"]))
+            if (!setting.DataSourceParams.ContainsKey("SqlPKField") || string.IsNullOrEmpty(setting.DataSourceParams["SqlPKField"]))
                 return;
 
             string connection = CalendarUtils.BuildConnectionString(setting);
@@ -287,7 +287,7 @@ namespace Prirador.SharePoint.MiniCalendar
         /// </summary>
         internal static void UpdateSqlItem(DataSourceSetting setting, string id, string title, DateTime startdate, DateTime enddate, string localization, bool requestRegistration)
         {
-            if (string.IsNullOrEmpty(setting.DataSourceParams["SqlPKField"]))
+            if (!setting.DataSourceParams.ContainsKey("SqlPKField") || string.IsNullOrEmpty(setting.DataSourceParams["SqlPKField"]))
                 return;
 
             string connection = CalendarUtils.BuildConnectionString(setting);
@@ -326,7 +326,7 @@ namespace Prirador.SharePoint.MiniCalendar
         /// </summary>
         public static void DeleteSqlItem(DataSourceSetting setting, object uid)
         {
-            if (string.IsNullOrEmpty(setting.DataSourceParams["SqlPKField"]))
+            if (!setting.DataSourceParams.ContainsKey("SqlPKField") || string.IsNullOrEmpty(setting.DataSourceParams["SqlPKField"]))
             {
                 return;
             }
