@@ -152,14 +152,15 @@ namespace Prirador.SharePoint.MiniCalendar
                         }
                     }
 
-                    // The day count is taken once, for the month of the first candidate row end.
-                    int daysInMonth = DateTime.DaysInMonth(selectedDate.Year, selectedDate.Month);
+                    // The day count is taken once, for the selected month.
+                    int daysInMonth = DateTime.DaysInMonth(vmcwpuc.SelectedDate.Year, vmcwpuc.SelectedDate.Month);
 
                     // Whole weeks are stepped forward until the row reaches the month's last day
                     // or runs into the next month.
-                    while (selectedDate.Day < daysInMonth
+                    while (selectedDate < new DateTime(vmcwpuc.SelectedDate.Year, vmcwpuc.SelectedDate.Month, 1)
+                        || (selectedDate.Day < daysInMonth
                         && selectedDate.Month == vmcwpuc.SelectedDate.Month
-                        && selectedDate.Year == vmcwpuc.SelectedDate.Year)
+                        && selectedDate.Year == vmcwpuc.SelectedDate.Year))
                     {
                         selectedDate = selectedDate.AddDays(7);
                     }
@@ -191,10 +192,11 @@ namespace Prirador.SharePoint.MiniCalendar
                     }
                 }
 
-                int daysInMonthEx = DateTime.DaysInMonth(selectedDate.Year, selectedDate.Month);
-                while (selectedDate.Day < daysInMonthEx
+                int daysInMonthEx = DateTime.DaysInMonth(SixthWeekDate.Year, SixthWeekDate.Month);
+                while (selectedDate < new DateTime(SixthWeekDate.Year, SixthWeekDate.Month, 1)
+                    || (selectedDate.Day < daysInMonthEx
                     && selectedDate.Month == SixthWeekDate.Month
-                    && selectedDate.Year == SixthWeekDate.Year)
+                    && selectedDate.Year == SixthWeekDate.Year))
                 {
                     selectedDate = selectedDate.AddDays(7);
                 }
