@@ -278,6 +278,7 @@ namespace Prirador.SharePoint.GanttView.Controls
                 // loaded here and to entries later moved back by unselect.
                 var viewLayout = new PagedCollectionView(this.srcLookupData);
                 viewLayout.Filter = new Predicate<object>(CompareRelationship);
+                existsLookupData.Clear();
                 viewLayout.SortDescriptions.Add(new SortDescription("Name", ListSortDirection.Ascending));
 
                 this.srcLookupValues.ItemsSource = viewLayout;

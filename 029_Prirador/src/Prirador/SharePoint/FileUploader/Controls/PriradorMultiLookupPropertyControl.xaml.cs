@@ -248,6 +248,7 @@ namespace Prirador.SharePoint.FileUploader.Controls {
 			// Filtering runs only on the available side; the selected side is sorted but never
 			// filtered.
 			srcView.Filter = this.PredicateTest;
+			duplicationFilterTable.Clear();
 			srcView.SortDescriptions.Add(new SortDescription("Name", ListSortDirection.Ascending));
 			srcLookupValues.ItemsSource = srcView;
 
