@@ -91,8 +91,11 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Taxonomy
             lock (resultCache)
             {
                 // Every pending task either gets an answer from the cached result or starts a
-                // loader; the pending list is then emptied.
-                foreach (TaxonomyValueLoaderTaskInfo info in loaderCache.Values)
+                // loader. The pending list is emptied first, so tasks registered by the handlers
+                // themselves wait for the next call.
+                var pending = new List<TaxonomyValueLoaderTaskInfo>(loaderCache.Values);
+                loaderCache.Clear();
+                foreach (TaxonomyValueLoaderTaskInfo info in pending)
                 {
                     key = info.GetKey();
                     if (resultCache.ContainsKey(key))
@@ -112,9 +115,6 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Taxonomy
                         loader.Load(info);
                     }
                 }
-                // Clearing under the lock means tasks registered afterwards wait for the next
-                // call.
-                loaderCache.Clear();
             }
         }
 

@@ -61,7 +61,11 @@ namespace Prirador.SharePoint.GanttView.Taxonomy
             
             lock (cachedValues)
             {
-                foreach (var task in tasks.Values)
+                // Taken out of the queue before any callback runs, so tasks queued by the
+                // callbacks themselves stay queued for the next RunAll.
+                var pending = new List<TaxonomyValueLoaderTaskInfo>(tasks.Values);
+                tasks.Clear();
+                foreach (var task in pending)
                 {
                     string key = task.GetKey();
                     if (cachedValues.ContainsKey(key))
@@ -82,10 +86,6 @@ namespace Prirador.SharePoint.GanttView.Taxonomy
                         helper.Run(task);
                     }
                 }
-
-                // Cleared only after every task has been answered or started; tasks queued by the
-                // callbacks themselves would block on this lock until it is released.
-                tasks.Clear();
             }
         }
         

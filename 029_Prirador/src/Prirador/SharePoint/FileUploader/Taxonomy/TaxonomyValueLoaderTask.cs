@@ -113,7 +113,11 @@ namespace Prirador.SharePoint.FileUploader.Taxonomy
 		{
 			lock (_taskResults)
 			{
-				foreach (TaxonomyValueLoaderTaskInfo info in _taskInfos.Values)
+				// Emptied before any callback runs, so requests queued by the callbacks wait for the
+				// next call.
+				var pending = new List<TaxonomyValueLoaderTaskInfo>(_taskInfos.Values);
+				_taskInfos.Clear();
+				foreach (TaxonomyValueLoaderTaskInfo info in pending)
 				{
 					string key = info.GetKey();
 					if (_taskResults.ContainsKey(key))
@@ -130,7 +134,6 @@ namespace Prirador.SharePoint.FileUploader.Taxonomy
 						loader.DoLoadTask(info);
 					}
 				}
-				_taskInfos.Clear();
 			}
 		}
         #endregion
