@@ -192,9 +192,9 @@ namespace Prirador.SharePoint.GanttView
                 {
                     ResourceInfo resourceInfo = new ResourceInfo();
                     resourceInfo.ID = int.Parse(row.GetAttributeValue("ows_ID"));
-                    resourceInfo.Name = row.GetAttributeValue("ows_" + this.TaskInfo.ValueField);
+                    resourceInfo.Name = row.GetAttributeValue("ows_" + this.TaskInfo.ValueField) ?? string.Empty;
                     // Strips type prefixes from lookup-style values, e.g. "float;#3.5" becomes
-                    // "3.5". A missing attribute would throw here and end the loop.
+                    // "3.5". A missing attribute gives an empty name.
                     if (resourceInfo.Name.StartsWith("string;#"))
                     {
                         resourceInfo.Name = resourceInfo.Name.Substring("string;#".Length);
