@@ -96,6 +96,16 @@ public class ClientTests
     }
 
     [Fact]
+    public void FilterPanel_SkipsEmptyConditions()
+    {
+        var tasks = new List<TaskInfo> { new TaskInfo { Name = "Build" }, new TaskInfo { Name = "Design" } };
+        var design = new FilterExpression { Property = new PropertyData { PropertyName = "Name" }, FilterOperator = FilterOperatorType.Equal, FilterValue = "Design" };
+
+        Assert.Equal(2, new FilterExpressionCollection { null }.GetFilteredData(tasks).Count());
+        Assert.Equal(new[] { "Design" }, new FilterExpressionCollection { null, design }.GetFilteredData(tasks).Select(t => t.Name).ToArray());
+    }
+
+    [Fact]
     public void Gantt_AnIntervalCoveringSeveralMergesThemAll()
     {
         var day = new DateTime(2011, 1, 3);
