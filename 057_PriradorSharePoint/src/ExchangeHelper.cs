@@ -51,12 +51,16 @@ namespace Prirador.SharePoint
             }
             _ser.Url = new Uri(dataSourceUrl);
             // Without Windows authentication, explicit credentials are taken from the settings.
-            // With it, the service keeps its default credentials.
+            // With it, the service uses the default credentials.
             if (!isWinDomainAuth)
             {
                 string exusername = setting.DataSourceParams["ExchangeUserName"];
                 string expassword = setting.DataSourceParams["ExchangeUserPassword"];
                 _ser.Credentials = new NetworkCredential(exusername, expassword);
+            }
+            else
+            {
+                _ser.UseDefaultCredentials = true;
             }
         }
 
@@ -75,9 +79,9 @@ namespace Prirador.SharePoint
             {
                 fiR = Service.FindAppointments(WellKnownFolderName.Calendar, gg);
             }
-            // TotalCount can exceed the returned items, in which case the trailing slots stay null
-            // and the reading loop in ExchangeDataSourceHelper fails on them.
-            Appointment[] a = new Appointment[fiR.TotalCount];
+            // TotalCount can exceed the returned items, so the array is sized to the items
+            // actually returned.
+            Appointment[] a = new Appointment[fiR.Items.Count];
             fiR.Items.CopyTo(a, 0);
             return a;
         }

@@ -152,9 +152,9 @@ namespace Prirador.SharePoint
             }
 
 
-            // The array is sized from TotalCount and filled from Items. Both come from a single
-            // CalendarView request.
-            var appts = new Appointment[findAppointments.TotalCount];
+            // TotalCount can exceed the returned items, so the array is sized to the items
+            // actually returned.
+            var appts = new Appointment[findAppointments.Items.Count];
             findAppointments.Items.CopyTo(appts, 0);
             return appts;
         }
