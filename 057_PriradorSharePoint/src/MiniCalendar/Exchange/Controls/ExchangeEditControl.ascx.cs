@@ -311,7 +311,7 @@ namespace Prirador.SharePoint.MiniCalendar.Exchange.Controls {
                 }
             }
 
-            meeting.IsAllDayEvent = false;
+            meeting.IsAllDayEvent = IsAllDayCkeckBox.Checked;
 
             // Delete Recurrence
             if (!IsRecurringCheckBox.Checked) {
@@ -439,7 +439,7 @@ namespace Prirador.SharePoint.MiniCalendar.Exchange.Controls {
         private string GetSourceUrl() {
             string sourceUrl = Request.QueryString["source"];
             if (string.IsNullOrEmpty(sourceUrl)) {
-                return sourceUrl;
+                return SPContext.Current.Web.Url;
             }
 
             Uri target;
