@@ -207,6 +207,39 @@ namespace Prirador.SharePoint.MiniCalendar.Tests
         }
 
         [Fact]
+        public void ExchangeEditCancelWithoutSourceGoesBackToTheWeb()
+        {
+            Start();
+            var context = new HttpContext(new HttpRequest("", "http://127.0.0.1:8080/_layouts/15/PriradorMiniCalendar/ExchangeEdit.aspx", "ID=1"), new HttpResponse(new StringWriter()));
+            HttpContext.Current = context;
+            var page = new Page();
+            typeof(Page).GetField("_context", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(page, context);
+            typeof(Page).GetField("_request", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(page, context.Request);
+            typeof(Page).GetField("_response", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(page, context.Response);
+            var control = Declared(new ExchangeEditControl { DataSource = ExchangeSource() });
+            page.Controls.Add(control);
+            try { Call(control, "CancelButton_Command", null, new CommandEventArgs("Cancel", null)); }
+            catch (TargetInvocationException e) when (e.InnerException is System.Threading.ThreadAbortException) { System.Threading.Thread.ResetAbort(); }
+            Assert.Equal(SPContext.Current.Web.Url, context.Response.RedirectLocation);
+        }
+
+        [Fact]
+        public void ExchangePrivateItemKeepsItsSubjectOutOfTheTimeString()
+        {
+            Start();
+            var appointment = new Appointment(new ExchangeService(ExchangeVersion.Exchange2010)) { Subject = "Doctor visit", Start = EventDay.AddHours(9), End = EventDay.AddHours(9).AddMinutes(30), Sensitivity = Sensitivity.Private };
+            appointment.Save(WellKnownFolderName.Calendar);
+            var source = ExchangeSource();
+            source.DataSourceParams["ExchangePrivateEventsProcessing"] = "1";
+            source.DataSourceParams["ShowTimeString"] = "True";
+            var items = (CalendarItem[])typeof(ExchangeDataSourceHelper).GetMethod("GetCalendarItemsFromExchange", BindingFlags.NonPublic | BindingFlags.Static)
+                .Invoke(null, new object[] { source, EventDay, EventDay.AddDays(1), false, null, null, null });
+            var timeString = ((DataSourceSetting)items.Single(i => i.Uid == appointment.Id.UniqueId).Extensions).DataSourceParams["TimeString"];
+            Assert.Contains(" - ", timeString);
+            Assert.DoesNotContain("Doctor visit", timeString);
+        }
+
+        [Fact]
         public void ExchangeUserEditorResolvesAName()
         {
             Start();
