@@ -92,6 +92,22 @@ namespace Prirador.SharePoint.MiniCalendar.Tests
         }
 
         [Fact]
+        public void MonthStartingOnAHiddenSundayShowsItsEvents()
+        {
+            var list = Start();
+            var item = list.AddItem();
+            item["Title"] = "Review";
+            item["EventDate"] = new DateTime(2024, 9, 10, 10, 0, 0);
+            item["EndDate"] = new DateTime(2024, 9, 10, 11, 0, 0);
+            item.Update();
+            var control = ShowWebPart(new MiniCalendarWebPart { ID = "WebPart1" });
+            control.WeekStartDate = Prirador.SharePoint.Calendar.CalendarWeekStartDay.Monday;
+            control.ShowWeekends = false;
+            control.SelectedDate = new DateTime(2024, 9, 1);
+            Assert.Equal(new[] { "Review" }, control.GetEventDays()[new DateTime(2024, 9, 10)]);
+        }
+
+        [Fact]
         public void ClickedDayBecomesTheSelectedDateTheConnectionProvides()
         {
             Start();
