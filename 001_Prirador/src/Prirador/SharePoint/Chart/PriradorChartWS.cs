@@ -173,7 +173,7 @@ namespace Prirador.SharePoint.Chart
                             }
                             else if (dss.DataSourceType == DataSourceType.Xml.ToString())
                             {
-                                List<object[]> xmlData = ChartSeriesBuilder2.BuildChartSeries(dsc, dss.ID, chartType);
+                                List<object[]> xmlData = XmlChartSeriesBuilder.BuildChartSeries(dsc, dss.ID, chartType);
                                 if (xmlData != null)
                                 {
                                     cd.Add(xmlData);

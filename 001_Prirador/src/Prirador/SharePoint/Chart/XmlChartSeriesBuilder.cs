@@ -16,7 +16,7 @@ namespace Prirador.SharePoint.Chart
     /// Builds chart series from the XML data source configured for a web part. Each output row is
     /// an object array of x, y and an optional label.
     /// </summary>
-    static class ChartSeriesBuilder2
+    static class XmlChartSeriesBuilder
     {
         /// <summary>
         /// Returns null when config is null, guid is empty, no data source matches, the source is
