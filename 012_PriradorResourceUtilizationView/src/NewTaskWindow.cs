@@ -1108,7 +1108,7 @@ namespace Prirador.ResourceUtilization.View
             // type is selected.
             Dictionary<object, object> processed = new Dictionary<object, object>();
 
-            string текущийТипКонтента = fieldValue.ToString();
+            string currentContentType = fieldValue.ToString();
             // Every child is cast to UserControl, so a child of any other type throws
             // InvalidCastException. The selector and the property controls both pass this.
             foreach (UserControl control in this.FieldsContainer.Children)
@@ -1122,15 +1122,15 @@ namespace Prirador.ResourceUtilization.View
                     {
                         this.m_requiredBySchema[control] = propControl.Required;
                     }
-                    if (!string.IsNullOrEmpty(текущийТипКонтента))
+                    if (!string.IsNullOrEmpty(currentContentType))
                     {
                         // A plain entry shows the field as is.
-                        if (propControl.ContentTypes.Contains(текущийТипКонтента))
+                        if (propControl.ContentTypes.Contains(currentContentType))
                         {
                             control.Visibility = Visibility.Visible;
                             propControl.Required = this.m_requiredBySchema[control];
                         }
-                        else if (propControl.ContentTypes.Contains(текущийТипКонтента + "#Required"))
+                        else if (propControl.ContentTypes.Contains(currentContentType + "#Required"))
                         {
                             control.Visibility = Visibility.Visible;
                             propControl.Required = true;
