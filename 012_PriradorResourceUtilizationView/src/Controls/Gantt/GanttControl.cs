@@ -1925,15 +1925,15 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
         /// </summary>
         public override void OnApplyTemplate()
         {
-            this.FilterPanel = (object)base.GetTemplateChild("FilterPanel") as FilterPanel;
-            this.NavigationPanel = (object)base.GetTemplateChild("NavigationPanel") as NavigationPanel;
-            this.GanttTable = (object)base.GetTemplateChild("GanttTableGrid") as GanttTable;
+            this.FilterPanel = base.GetTemplateChild("FilterPanel") as FilterPanel;
+            this.NavigationPanel = base.GetTemplateChild("NavigationPanel") as NavigationPanel;
+            this.GanttTable = base.GetTemplateChild("GanttTableGrid") as GanttTable;
             this.SetupGanttTable();
-            PrintCanvas1 = (object)base.GetTemplateChild("printCanvas1") as Canvas;
-            PrintCanvas2 = (object)base.GetTemplateChild("printCanvas2") as Canvas;
-            this.GanttChart = (object)base.GetTemplateChild("GanttChart") as GanttChart;
-            GanttSplitter = (object)base.GetTemplateChild("GanttSplitter") as GridSplitter;
-            TopGridContainer = (object)base.GetTemplateChild("TopGridContainer") as Grid;
+            PrintCanvas1 = base.GetTemplateChild("printCanvas1") as Canvas;
+            PrintCanvas2 = base.GetTemplateChild("printCanvas2") as Canvas;
+            this.GanttChart = base.GetTemplateChild("GanttChart") as GanttChart;
+            GanttSplitter = base.GetTemplateChild("GanttSplitter") as GridSplitter;
+            TopGridContainer = base.GetTemplateChild("TopGridContainer") as Grid;
             base.OnApplyTemplate();
             this.OnTemplateApplied();
         }

@@ -415,7 +415,7 @@ namespace Prirador.ResourceUtilization.View.Controls.Gantt.Data
         internal void RaiseConvertResourceListFromResourceString(ConvertResourceListEventArgs e)
         {
             if (ConvertResourceListFromResourceString != null)
-                this.ConvertResourceListFromResourceString((object)this, e);
+                this.ConvertResourceListFromResourceString(this, e);
         }
 
         private void ChildTask_ConvertResourceListFromResourceString(object sender,
