@@ -965,20 +965,20 @@ namespace Prirador.SharePoint.ResourceUtilizationView
             namespaceManager.AddNamespace("z", "#RowsetSchema");
 
             // The batch answer holds one Result per method, with the ID "<methodId>,<Cmd>".
-            XElement el1 = xml.XPathSelectElement("s:Result[@ID='" + cmd.MethodId + ",New']", namespaceManager);
-            XElement el2 = el1.XPathSelectElement("s:ErrorCode", namespaceManager);
+            XElement resultElement = xml.XPathSelectElement("s:Result[@ID='" + cmd.MethodId + ",New']", namespaceManager);
+            XElement errorCodeElement = resultElement.XPathSelectElement("s:ErrorCode", namespaceManager);
             long errorCode;
             string errorInfo = string.Empty;
 
             // An error code that is missing or cannot be read is ignored without notice.
-            if (el2 != null && ListRowReader.TryParseReferenceValue(el2.Value, out errorCode))
+            if (errorCodeElement != null && ListRowReader.TryParseReferenceValue(errorCodeElement.Value, out errorCode))
             {
                 // 0 is SharePoint's success code. Any other code is reported with the server's
                 // error text.
                 if (errorCode == 0x00000000)
                 {
                     // Write operation completed successfully
-                    var rowElement = el1.XPathSelectElement("z:row", namespaceManager);
+                    var rowElement = resultElement.XPathSelectElement("z:row", namespaceManager);
 
                     TaskInfo newTask;
                     if (this.ExtractTask(cmd.DataSource, rowElement, out newTask))
@@ -1029,10 +1029,10 @@ namespace Prirador.SharePoint.ResourceUtilizationView
                 }
                 else
                 {
-                    var el3 = el1.XPathSelectElement("s:ErrorText", namespaceManager);
-                    if (el3 != null)
+                    var errorTextElement = resultElement.XPathSelectElement("s:ErrorText", namespaceManager);
+                    if (errorTextElement != null)
                     {
-                        errorInfo = el3.Value;
+                        errorInfo = errorTextElement.Value;
                     }
 
                     throw new Exception(string.Format("Server error:\r\n{0}\r\n\r\nCode: 0x{1:X}", errorInfo, errorCode));
@@ -1460,17 +1460,17 @@ namespace Prirador.SharePoint.ResourceUtilizationView
             namespaceManager.AddNamespace("rs", "urn:schemas-microsoft-com:rowset");
             namespaceManager.AddNamespace("z", "#RowsetSchema");
 
-            XElement el1 = xml.XPathSelectElement("s:Result[@ID='" + cmd.MethodId + ",Update']", namespaceManager);
-            XElement el2 = el1.XPathSelectElement("s:ErrorCode", namespaceManager);
+            XElement resultElement = xml.XPathSelectElement("s:Result[@ID='" + cmd.MethodId + ",Update']", namespaceManager);
+            XElement errorCodeElement = resultElement.XPathSelectElement("s:ErrorCode", namespaceManager);
             long errorCode;
             string errorInfo = string.Empty;
 
-            if (el2 != null && ListRowReader.TryParseReferenceValue(el2.Value, out errorCode))
+            if (errorCodeElement != null && ListRowReader.TryParseReferenceValue(errorCodeElement.Value, out errorCode))
             {
                 if (errorCode == 0x00000000)
                 {
                     // write operation completed successfully
-                    var rowElement = el1.XPathSelectElement("z:row", namespaceManager);
+                    var rowElement = resultElement.XPathSelectElement("z:row", namespaceManager);
                     TaskInfo ti;
                     if (this.ExtractTask(cmd.DataSource, rowElement, out ti))
                     {
@@ -1506,10 +1506,10 @@ namespace Prirador.SharePoint.ResourceUtilizationView
                 }
                 else
                 {
-                    var el3 = el1.XPathSelectElement("s:ErrorText", namespaceManager);
-                    if (el3 != null)
+                    var errorTextElement = resultElement.XPathSelectElement("s:ErrorText", namespaceManager);
+                    if (errorTextElement != null)
                     {
-                        errorInfo = el3.Value;
+                        errorInfo = errorTextElement.Value;
                     }
 
                     throw new Exception(string.Format("Server error:\r\n{0}\r\n\r\nCode: 0x{1:X}", errorInfo, errorCode));
@@ -3275,11 +3275,11 @@ namespace Prirador.SharePoint.ResourceUtilizationView
             namespaceManager.AddNamespace("rs", "urn:schemas-microsoft-com:rowset");
             namespaceManager.AddNamespace("z", "#RowsetSchema");
 
-            XElement el1 = xml.XPathSelectElement("s:Result[@ID='" + cmd.MethodId + ",Delete']", namespaceManager);
-            XElement el2 = el1.XPathSelectElement("s:ErrorCode", namespaceManager);
+            XElement resultElement = xml.XPathSelectElement("s:Result[@ID='" + cmd.MethodId + ",Delete']", namespaceManager);
+            XElement errorCodeElement = resultElement.XPathSelectElement("s:ErrorCode", namespaceManager);
             long errorCode;
 
-            if (el2 != null && ListRowReader.TryParseReferenceValue(el2.Value, out errorCode))
+            if (errorCodeElement != null && ListRowReader.TryParseReferenceValue(errorCodeElement.Value, out errorCode))
             {
                 if (errorCode == 0x00000000)
                 {
