@@ -2431,8 +2431,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView
         {
             var value1 = GetGroupKey(task1, column);
             var value2 = GetGroupKey(task2, column);
-            int r = value1.CompareTo(value2);
-            return r;
+            return value1.CompareTo(value2);
         }
 
         private static string GetGroupKey(TaskInfo task, GroupColumnInfo column)
