@@ -341,7 +341,7 @@ namespace Prirador.SharePoint.Chart
                                                                     hasY = TryGetNumericValue(yFieldId, list, item, out yValue);
                                                                     if (hasY)
                                                                     {
-                                                                        endY.Add(new object[] { DateTime.Parse(!string.IsNullOrEmpty(dateText) ? dateText : item[xFieldId].ToString(), new CultureInfo((int)SPContext.Current.Web.Locale.LCID)), yValue });
+                                                                        endY.Add(new object[] { DateTime.Parse(!string.IsNullOrEmpty(dateText) ? dateText : item[xFieldId].ToString(), new CultureInfo(SPContext.Current.Web.Locale.LCID)), yValue });
                                                                     }
                                                                 }
                                                                 catch
