@@ -242,13 +242,13 @@ namespace Prirador.SharePoint.Chart
 
 
 							//Labels on X axis
-							IEnumerable<object> xValues1 = sqlValuesLine.Select(c1 => c1.ElementAt(0)).Distinct();
+							IEnumerable<object> xValues = sqlValuesLine.Select(c1 => c1.ElementAt(0)).Distinct();
 
 
 							// pointsList stays null when no row survives the filter above, which
 							// is different from an empty list (for example when every value is
 							// dropped for a Pie chart).
-							if (xValues1 != null && xValues1.Count() > 0)
+							if (xValues != null && xValues.Count() > 0)
 							{
 								pointsList = new List<object[]>();
 
@@ -262,113 +262,113 @@ namespace Prirador.SharePoint.Chart
 									// "2020-03-01 00:00".
 									string format = "yyyy-01-01 00:00";
 
-									List<DateTime> xValues2 = null;
+									List<DateTime> bucketStarts = null;
 
-									// An unknown unit leaves xValues2 null, and the chart then has
+									// An unknown unit leaves bucketStarts null, and the chart then has
 									// an empty, not null, point list.
 									switch (xAxisDateAggregationUnit)
 									{
 										// Each row is truncated to the start of its unit; Distinct
 										// then yields one bucket per unit, kept in first-seen
 										// order.
-										case "year": xValues2 = sqlValuesLine.Select(c1 => new DateTime(((DateTime)c1.ElementAt(0)).Year, 1, 1, 0, 0, 0)).Distinct().ToList(); format = "yyyy-01-01 00:00"; break;
-										case "month": xValues2 = sqlValuesLine.Select(c1 => new DateTime(((DateTime)c1.ElementAt(0)).Year, ((DateTime)c1.ElementAt(0)).Month, 1, 0, 0, 0)).Distinct().ToList(); format = "yyyy-MM-01 00:00"; break;
-										case "day": xValues2 = sqlValuesLine.Select(c1 => new DateTime(((DateTime)c1.ElementAt(0)).Year, ((DateTime)c1.ElementAt(0)).Month, ((DateTime)c1.ElementAt(0)).Day, 0, 0, 0)).Distinct().ToList(); format = "yyyy-MM-dd 00:00"; break;
-										case "hour": xValues2 = sqlValuesLine.Select(c1 => new DateTime(((DateTime)c1.ElementAt(0)).Year, ((DateTime)c1.ElementAt(0)).Month, ((DateTime)c1.ElementAt(0)).Day, ((DateTime)c1.ElementAt(0)).Hour, 0, 0)).Distinct().ToList(); format = "yyyy-MM-dd HH:00"; break;
-										case "minute": xValues2 = sqlValuesLine.Select(c1 => new DateTime(((DateTime)c1.ElementAt(0)).Year, ((DateTime)c1.ElementAt(0)).Month, ((DateTime)c1.ElementAt(0)).Day, ((DateTime)c1.ElementAt(0)).Hour, ((DateTime)c1.ElementAt(0)).Minute, 0)).Distinct().ToList(); format = "yyyy-MM-dd HH:mm"; break;
+										case "year": bucketStarts = sqlValuesLine.Select(c1 => new DateTime(((DateTime)c1.ElementAt(0)).Year, 1, 1, 0, 0, 0)).Distinct().ToList(); format = "yyyy-01-01 00:00"; break;
+										case "month": bucketStarts = sqlValuesLine.Select(c1 => new DateTime(((DateTime)c1.ElementAt(0)).Year, ((DateTime)c1.ElementAt(0)).Month, 1, 0, 0, 0)).Distinct().ToList(); format = "yyyy-MM-01 00:00"; break;
+										case "day": bucketStarts = sqlValuesLine.Select(c1 => new DateTime(((DateTime)c1.ElementAt(0)).Year, ((DateTime)c1.ElementAt(0)).Month, ((DateTime)c1.ElementAt(0)).Day, 0, 0, 0)).Distinct().ToList(); format = "yyyy-MM-dd 00:00"; break;
+										case "hour": bucketStarts = sqlValuesLine.Select(c1 => new DateTime(((DateTime)c1.ElementAt(0)).Year, ((DateTime)c1.ElementAt(0)).Month, ((DateTime)c1.ElementAt(0)).Day, ((DateTime)c1.ElementAt(0)).Hour, 0, 0)).Distinct().ToList(); format = "yyyy-MM-dd HH:00"; break;
+										case "minute": bucketStarts = sqlValuesLine.Select(c1 => new DateTime(((DateTime)c1.ElementAt(0)).Year, ((DateTime)c1.ElementAt(0)).Month, ((DateTime)c1.ElementAt(0)).Day, ((DateTime)c1.ElementAt(0)).Hour, ((DateTime)c1.ElementAt(0)).Minute, 0)).Distinct().ToList(); format = "yyyy-MM-dd HH:mm"; break;
 									}
 
 
 									double yDataValue = 0;
-									if (xValues2 != null && xValues2.Count > 0)
+									if (bucketStarts != null && bucketStarts.Count > 0)
 									{
 
 										switch (minYAxisGrouping)
 										{
 											case "sum":
 
-												for (int j = 0; j < xValues2.Count; j++)
+												for (int j = 0; j < bucketStarts.Count; j++)
 												{
-													// curYear is the bucket start for any unit; only the
+													// bucketStart is the bucket start for any unit; only the
 													// fields up to the unit are compared when matching
 													// rows.
-													DateTime curYear = xValues2.ElementAt(j);
+													DateTime bucketStart = bucketStarts.ElementAt(j);
 													switch (xAxisDateAggregationUnit)
 													{
-														case "year": yDataValue = sqlValuesLine.Where(c1 => ((DateTime)c1.ElementAt(0)).Year == curYear.Year).Select(c1 => (double)c1.ElementAt(1)).Sum(); break;
-														case "month": yDataValue = sqlValuesLine.Where(c1 => ((DateTime)c1.ElementAt(0)).Year == curYear.Year && ((DateTime)c1.ElementAt(0)).Month == curYear.Month).Select(c1 => (double)c1.ElementAt(1)).Sum(); break;
-														case "day": yDataValue = sqlValuesLine.Where(c1 => ((DateTime)c1.ElementAt(0)).Year == curYear.Year && ((DateTime)c1.ElementAt(0)).Month == curYear.Month && ((DateTime)c1.ElementAt(0)).Day == curYear.Day).Select(c1 => (double)c1.ElementAt(1)).Sum(); break;
-														case "hour": yDataValue = sqlValuesLine.Where(c1 => ((DateTime)c1.ElementAt(0)).Year == curYear.Year && ((DateTime)c1.ElementAt(0)).Month == curYear.Month && ((DateTime)c1.ElementAt(0)).Day == curYear.Day && ((DateTime)c1.ElementAt(0)).Hour == curYear.Hour).Select(c1 => (double)c1.ElementAt(1)).Sum(); break;
-														case "minute": yDataValue = sqlValuesLine.Where(c1 => ((DateTime)c1.ElementAt(0)).Year == curYear.Year && ((DateTime)c1.ElementAt(0)).Month == curYear.Month && ((DateTime)c1.ElementAt(0)).Day == curYear.Day && ((DateTime)c1.ElementAt(0)).Hour == curYear.Hour && ((DateTime)c1.ElementAt(0)).Minute == curYear.Minute).Select(c1 => (double)c1.ElementAt(1)).Sum(); break;
+														case "year": yDataValue = sqlValuesLine.Where(c1 => ((DateTime)c1.ElementAt(0)).Year == bucketStart.Year).Select(c1 => (double)c1.ElementAt(1)).Sum(); break;
+														case "month": yDataValue = sqlValuesLine.Where(c1 => ((DateTime)c1.ElementAt(0)).Year == bucketStart.Year && ((DateTime)c1.ElementAt(0)).Month == bucketStart.Month).Select(c1 => (double)c1.ElementAt(1)).Sum(); break;
+														case "day": yDataValue = sqlValuesLine.Where(c1 => ((DateTime)c1.ElementAt(0)).Year == bucketStart.Year && ((DateTime)c1.ElementAt(0)).Month == bucketStart.Month && ((DateTime)c1.ElementAt(0)).Day == bucketStart.Day).Select(c1 => (double)c1.ElementAt(1)).Sum(); break;
+														case "hour": yDataValue = sqlValuesLine.Where(c1 => ((DateTime)c1.ElementAt(0)).Year == bucketStart.Year && ((DateTime)c1.ElementAt(0)).Month == bucketStart.Month && ((DateTime)c1.ElementAt(0)).Day == bucketStart.Day && ((DateTime)c1.ElementAt(0)).Hour == bucketStart.Hour).Select(c1 => (double)c1.ElementAt(1)).Sum(); break;
+														case "minute": yDataValue = sqlValuesLine.Where(c1 => ((DateTime)c1.ElementAt(0)).Year == bucketStart.Year && ((DateTime)c1.ElementAt(0)).Month == bucketStart.Month && ((DateTime)c1.ElementAt(0)).Day == bucketStart.Day && ((DateTime)c1.ElementAt(0)).Hour == bucketStart.Hour && ((DateTime)c1.ElementAt(0)).Minute == bucketStart.Minute).Select(c1 => (double)c1.ElementAt(1)).Sum(); break;
 													}
 
 													// Pie charts cannot draw zero or negative slices, so
 													// such buckets are omitted. Other chart types keep
 													// them.
-													if (!(chartType == "Pie" && yDataValue <= 0)) pointsList.Add(new object[] { curYear.ToString(format), yDataValue });
+													if (!(chartType == "Pie" && yDataValue <= 0)) pointsList.Add(new object[] { bucketStart.ToString(format), yDataValue });
 
 												}
 												break;
 
 											case "average":
-												for (int j = 0; j < xValues2.Count; j++)
+												for (int j = 0; j < bucketStarts.Count; j++)
 												{
-													DateTime curYear = xValues2.ElementAt(j);
+													DateTime bucketStart = bucketStarts.ElementAt(j);
 													switch (xAxisDateAggregationUnit)
 													{
 														// Average never sees an empty set, because every
 														// bucket comes from at least one row.
-														case "year": yDataValue = sqlValuesLine.Where(c1 => ((DateTime)c1.ElementAt(0)).Year == curYear.Year).Select(c1 => (double)c1.ElementAt(1)).Average(); break;
-														case "month": yDataValue = sqlValuesLine.Where(c1 => ((DateTime)c1.ElementAt(0)).Year == curYear.Year && ((DateTime)c1.ElementAt(0)).Month == curYear.Month).Select(c1 => (double)c1.ElementAt(1)).Average(); break;
-														case "day": yDataValue = sqlValuesLine.Where(c1 => ((DateTime)c1.ElementAt(0)).Year == curYear.Year && ((DateTime)c1.ElementAt(0)).Month == curYear.Month && ((DateTime)c1.ElementAt(0)).Day == curYear.Day).Select(c1 => (double)c1.ElementAt(1)).Average(); break;
-														case "hour": yDataValue = sqlValuesLine.Where(c1 => ((DateTime)c1.ElementAt(0)).Year == curYear.Year && ((DateTime)c1.ElementAt(0)).Month == curYear.Month && ((DateTime)c1.ElementAt(0)).Day == curYear.Day && ((DateTime)c1.ElementAt(0)).Hour == curYear.Hour).Select(c1 => (double)c1.ElementAt(1)).Average(); break;
-														case "minute": yDataValue = sqlValuesLine.Where(c1 => ((DateTime)c1.ElementAt(0)).Year == curYear.Year && ((DateTime)c1.ElementAt(0)).Month == curYear.Month && ((DateTime)c1.ElementAt(0)).Day == curYear.Day && ((DateTime)c1.ElementAt(0)).Hour == curYear.Hour && ((DateTime)c1.ElementAt(0)).Minute == curYear.Minute).Select(c1 => (double)c1.ElementAt(1)).Average(); break;
+														case "year": yDataValue = sqlValuesLine.Where(c1 => ((DateTime)c1.ElementAt(0)).Year == bucketStart.Year).Select(c1 => (double)c1.ElementAt(1)).Average(); break;
+														case "month": yDataValue = sqlValuesLine.Where(c1 => ((DateTime)c1.ElementAt(0)).Year == bucketStart.Year && ((DateTime)c1.ElementAt(0)).Month == bucketStart.Month).Select(c1 => (double)c1.ElementAt(1)).Average(); break;
+														case "day": yDataValue = sqlValuesLine.Where(c1 => ((DateTime)c1.ElementAt(0)).Year == bucketStart.Year && ((DateTime)c1.ElementAt(0)).Month == bucketStart.Month && ((DateTime)c1.ElementAt(0)).Day == bucketStart.Day).Select(c1 => (double)c1.ElementAt(1)).Average(); break;
+														case "hour": yDataValue = sqlValuesLine.Where(c1 => ((DateTime)c1.ElementAt(0)).Year == bucketStart.Year && ((DateTime)c1.ElementAt(0)).Month == bucketStart.Month && ((DateTime)c1.ElementAt(0)).Day == bucketStart.Day && ((DateTime)c1.ElementAt(0)).Hour == bucketStart.Hour).Select(c1 => (double)c1.ElementAt(1)).Average(); break;
+														case "minute": yDataValue = sqlValuesLine.Where(c1 => ((DateTime)c1.ElementAt(0)).Year == bucketStart.Year && ((DateTime)c1.ElementAt(0)).Month == bucketStart.Month && ((DateTime)c1.ElementAt(0)).Day == bucketStart.Day && ((DateTime)c1.ElementAt(0)).Hour == bucketStart.Hour && ((DateTime)c1.ElementAt(0)).Minute == bucketStart.Minute).Select(c1 => (double)c1.ElementAt(1)).Average(); break;
 													}
 
-													if (!(chartType == "Pie" && yDataValue <= 0)) pointsList.Add(new object[] { curYear.ToString(format), yDataValue });
+													if (!(chartType == "Pie" && yDataValue <= 0)) pointsList.Add(new object[] { bucketStart.ToString(format), yDataValue });
 
 												}
 
 												break;
 
 											case "amount":
-												for (int j = 0; j < xValues2.Count; j++)
+												for (int j = 0; j < bucketStarts.Count; j++)
 												{
-													DateTime curYear = xValues2.ElementAt(j);
+													DateTime bucketStart = bucketStarts.ElementAt(j);
 													switch (xAxisDateAggregationUnit)
 													{
 														// "amount" counts the rows in a bucket; the y values
 														// are ignored.
-														case "year": yDataValue = sqlValuesLine.Where(c1 => ((DateTime)c1.ElementAt(0)).Year == curYear.Year).Select(c1 => (double)c1.ElementAt(1)).Count(); break;
-														case "month": yDataValue = sqlValuesLine.Where(c1 => ((DateTime)c1.ElementAt(0)).Year == curYear.Year && ((DateTime)c1.ElementAt(0)).Month == curYear.Month).Select(c1 => (double)c1.ElementAt(1)).Count(); break;
-														case "day": yDataValue = sqlValuesLine.Where(c1 => ((DateTime)c1.ElementAt(0)).Year == curYear.Year && ((DateTime)c1.ElementAt(0)).Month == curYear.Month && ((DateTime)c1.ElementAt(0)).Day == curYear.Day).Select(c1 => (double)c1.ElementAt(1)).Count(); break;
-														case "hour": yDataValue = sqlValuesLine.Where(c1 => ((DateTime)c1.ElementAt(0)).Year == curYear.Year && ((DateTime)c1.ElementAt(0)).Month == curYear.Month && ((DateTime)c1.ElementAt(0)).Day == curYear.Day && ((DateTime)c1.ElementAt(0)).Hour == curYear.Hour).Select(c1 => (double)c1.ElementAt(1)).Count(); break;
-														case "minute": yDataValue = sqlValuesLine.Where(c1 => ((DateTime)c1.ElementAt(0)).Year == curYear.Year && ((DateTime)c1.ElementAt(0)).Month == curYear.Month && ((DateTime)c1.ElementAt(0)).Day == curYear.Day && ((DateTime)c1.ElementAt(0)).Hour == curYear.Hour && ((DateTime)c1.ElementAt(0)).Minute == curYear.Minute).Select(c1 => (double)c1.ElementAt(1)).Count(); break;
+														case "year": yDataValue = sqlValuesLine.Where(c1 => ((DateTime)c1.ElementAt(0)).Year == bucketStart.Year).Select(c1 => (double)c1.ElementAt(1)).Count(); break;
+														case "month": yDataValue = sqlValuesLine.Where(c1 => ((DateTime)c1.ElementAt(0)).Year == bucketStart.Year && ((DateTime)c1.ElementAt(0)).Month == bucketStart.Month).Select(c1 => (double)c1.ElementAt(1)).Count(); break;
+														case "day": yDataValue = sqlValuesLine.Where(c1 => ((DateTime)c1.ElementAt(0)).Year == bucketStart.Year && ((DateTime)c1.ElementAt(0)).Month == bucketStart.Month && ((DateTime)c1.ElementAt(0)).Day == bucketStart.Day).Select(c1 => (double)c1.ElementAt(1)).Count(); break;
+														case "hour": yDataValue = sqlValuesLine.Where(c1 => ((DateTime)c1.ElementAt(0)).Year == bucketStart.Year && ((DateTime)c1.ElementAt(0)).Month == bucketStart.Month && ((DateTime)c1.ElementAt(0)).Day == bucketStart.Day && ((DateTime)c1.ElementAt(0)).Hour == bucketStart.Hour).Select(c1 => (double)c1.ElementAt(1)).Count(); break;
+														case "minute": yDataValue = sqlValuesLine.Where(c1 => ((DateTime)c1.ElementAt(0)).Year == bucketStart.Year && ((DateTime)c1.ElementAt(0)).Month == bucketStart.Month && ((DateTime)c1.ElementAt(0)).Day == bucketStart.Day && ((DateTime)c1.ElementAt(0)).Hour == bucketStart.Hour && ((DateTime)c1.ElementAt(0)).Minute == bucketStart.Minute).Select(c1 => (double)c1.ElementAt(1)).Count(); break;
 													}
 
-													if (!(chartType == "Pie" && yDataValue <= 0)) pointsList.Add(new object[] { curYear.ToString(format), yDataValue });
+													if (!(chartType == "Pie" && yDataValue <= 0)) pointsList.Add(new object[] { bucketStart.ToString(format), yDataValue });
 
 												}
 
 												break;
 
 											case "percent":
-												for (int j = 0; j < xValues2.Count; j++)
+												for (int j = 0; j < bucketStarts.Count; j++)
 												{
-													DateTime curYear = xValues2.ElementAt(j);
+													DateTime bucketStart = bucketStarts.ElementAt(j);
 													switch (xAxisDateAggregationUnit)
 													{
 														// Percent is this bucket's row count over all kept
 														// rows, times 100. Example: 3 of 12 rows gives 25.
 														// The cast to double avoids integer division.
-														case "year": yDataValue = ((double)sqlValuesLine.Where(c1 => ((DateTime)c1.ElementAt(0)).Year == curYear.Year).Select(c1 => (double)c1.ElementAt(1)).Count() / sqlValuesLine.Count() * 100); break;
-														case "month": yDataValue = ((double)sqlValuesLine.Where(c1 => ((DateTime)c1.ElementAt(0)).Year == curYear.Year && ((DateTime)c1.ElementAt(0)).Month == curYear.Month).Select(c1 => (double)c1.ElementAt(1)).Count() / sqlValuesLine.Count() * 100); break;
-														case "day": yDataValue = ((double)sqlValuesLine.Where(c1 => ((DateTime)c1.ElementAt(0)).Year == curYear.Year && ((DateTime)c1.ElementAt(0)).Month == curYear.Month && ((DateTime)c1.ElementAt(0)).Day == curYear.Day).Select(c1 => (double)c1.ElementAt(1)).Count() / sqlValuesLine.Count() * 100); break;
-														case "hour": yDataValue = ((double)sqlValuesLine.Where(c1 => ((DateTime)c1.ElementAt(0)).Year == curYear.Year && ((DateTime)c1.ElementAt(0)).Month == curYear.Month && ((DateTime)c1.ElementAt(0)).Day == curYear.Day && ((DateTime)c1.ElementAt(0)).Hour == curYear.Hour).Select(c1 => (double)c1.ElementAt(1)).Count() / sqlValuesLine.Count() * 100); break;
-														case "minute": yDataValue = ((double)sqlValuesLine.Where(c1 => ((DateTime)c1.ElementAt(0)).Year == curYear.Year && ((DateTime)c1.ElementAt(0)).Month == curYear.Month && ((DateTime)c1.ElementAt(0)).Day == curYear.Day && ((DateTime)c1.ElementAt(0)).Hour == curYear.Hour && ((DateTime)c1.ElementAt(0)).Minute == curYear.Minute).Select(c1 => (double)c1.ElementAt(1)).Count() / sqlValuesLine.Count() * 100); break;
+														case "year": yDataValue = ((double)sqlValuesLine.Where(c1 => ((DateTime)c1.ElementAt(0)).Year == bucketStart.Year).Select(c1 => (double)c1.ElementAt(1)).Count() / sqlValuesLine.Count() * 100); break;
+														case "month": yDataValue = ((double)sqlValuesLine.Where(c1 => ((DateTime)c1.ElementAt(0)).Year == bucketStart.Year && ((DateTime)c1.ElementAt(0)).Month == bucketStart.Month).Select(c1 => (double)c1.ElementAt(1)).Count() / sqlValuesLine.Count() * 100); break;
+														case "day": yDataValue = ((double)sqlValuesLine.Where(c1 => ((DateTime)c1.ElementAt(0)).Year == bucketStart.Year && ((DateTime)c1.ElementAt(0)).Month == bucketStart.Month && ((DateTime)c1.ElementAt(0)).Day == bucketStart.Day).Select(c1 => (double)c1.ElementAt(1)).Count() / sqlValuesLine.Count() * 100); break;
+														case "hour": yDataValue = ((double)sqlValuesLine.Where(c1 => ((DateTime)c1.ElementAt(0)).Year == bucketStart.Year && ((DateTime)c1.ElementAt(0)).Month == bucketStart.Month && ((DateTime)c1.ElementAt(0)).Day == bucketStart.Day && ((DateTime)c1.ElementAt(0)).Hour == bucketStart.Hour).Select(c1 => (double)c1.ElementAt(1)).Count() / sqlValuesLine.Count() * 100); break;
+														case "minute": yDataValue = ((double)sqlValuesLine.Where(c1 => ((DateTime)c1.ElementAt(0)).Year == bucketStart.Year && ((DateTime)c1.ElementAt(0)).Month == bucketStart.Month && ((DateTime)c1.ElementAt(0)).Day == bucketStart.Day && ((DateTime)c1.ElementAt(0)).Hour == bucketStart.Hour && ((DateTime)c1.ElementAt(0)).Minute == bucketStart.Minute).Select(c1 => (double)c1.ElementAt(1)).Count() / sqlValuesLine.Count() * 100); break;
 													}
 
-													if (!(chartType == "Pie" && yDataValue <= 0)) pointsList.Add(new object[] { curYear.ToString(format), yDataValue });
+													if (!(chartType == "Pie" && yDataValue <= 0)) pointsList.Add(new object[] { bucketStart.ToString(format), yDataValue });
 
 												}
 
@@ -427,9 +427,9 @@ namespace Prirador.SharePoint.Chart
 											// Count() and ElementAt(j) re-evaluate the Distinct
 											// query on every pass, so the loop is quadratic in the
 											// number of distinct x values.
-											for (int j = 0; j < xValues1.Count(); j++)
+											for (int j = 0; j < xValues.Count(); j++)
 											{
-												object curX1 = xValues1.ElementAt(j);
+												object curX1 = xValues.ElementAt(j);
 
 												string xLabel = string.Empty;
 												if (xAxisLabelsField != "0")
@@ -479,9 +479,9 @@ namespace Prirador.SharePoint.Chart
 
 
 										case "average":
-											for (int j = 0; j < xValues1.Count(); j++)
+											for (int j = 0; j < xValues.Count(); j++)
 											{
-												object curX1 = xValues1.ElementAt(j);
+												object curX1 = xValues.ElementAt(j);
 
 												string xLabel = string.Empty;
 												if (xAxisLabelsField != "0")
@@ -529,9 +529,9 @@ namespace Prirador.SharePoint.Chart
 											break;
 
 										case "amount":
-											for (int j = 0; j < xValues1.Count(); j++)
+											for (int j = 0; j < xValues.Count(); j++)
 											{
-												object curX1 = xValues1.ElementAt(j);
+												object curX1 = xValues.ElementAt(j);
 
 												string xLabel = string.Empty;
 												if (xAxisLabelsField != "0")
@@ -576,9 +576,9 @@ namespace Prirador.SharePoint.Chart
 
 
 										case "percent":
-											for (int j = 0; j < xValues1.Count(); j++)
+											for (int j = 0; j < xValues.Count(); j++)
 											{
-												object curX1 = xValues1.ElementAt(j);
+												object curX1 = xValues.ElementAt(j);
 
 												string xLabel = string.Empty;
 												if (xAxisLabelsField != "0")
