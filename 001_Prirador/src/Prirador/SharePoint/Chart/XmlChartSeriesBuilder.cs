@@ -236,18 +236,18 @@ namespace Prirador.SharePoint.Chart
                                 {
                                     // Truncated bucket starts, in first-seen order. For "month",
                                     // 2020-03-17 14:05 becomes 2020-03-01 00:00.
-                                    List<DateTime> pList = null;
+                                    List<DateTime> bucketStarts = null;
                                     // The literal digits in the format pin the fields that were
                                     // truncated. A "year" bucket prints as "2020-01-01 00:00".
                                     string dtFormat = "yyyy-01-01 00:00";
                                     switch (dateAggregationunit)
                                     {
                                         case "year":
-                                            pList = records.Select(c => new DateTime(((DateTime)c.ElementAt(0)).Year, 1, 1, 0, 0, 0)).Distinct().ToList();
+                                            bucketStarts = records.Select(c => new DateTime(((DateTime)c.ElementAt(0)).Year, 1, 1, 0, 0, 0)).Distinct().ToList();
                                             dtFormat = "yyyy-01-01 00:00";
                                             break;
                                         case "month":
-                                            pList = records.Select(c =>
+                                            bucketStarts = records.Select(c =>
                                             {
                                                 DateTime dt = (DateTime)c.ElementAt(0);
                                                 return new DateTime(dt.Year, ((DateTime)c.ElementAt(0)).Month, 1, 0, 0, 0);
@@ -255,7 +255,7 @@ namespace Prirador.SharePoint.Chart
                                             dtFormat = "yyyy-MM-01 00:00";
                                             break;
                                         case "day":
-                                            pList = records.Select(c =>
+                                            bucketStarts = records.Select(c =>
                                             {
                                                 DateTime dt = (DateTime)c.ElementAt(0);
                                                 return new DateTime(dt.Year, ((DateTime)c.ElementAt(0)).Month, ((DateTime)c.ElementAt(0)).Day, 0, 0, 0);
@@ -263,7 +263,7 @@ namespace Prirador.SharePoint.Chart
                                             dtFormat = "yyyy-MM-dd 00:00";
                                             break;
                                         case "hour":
-                                            pList = records.Select(c =>
+                                            bucketStarts = records.Select(c =>
                                             {
                                                 DateTime dt = (DateTime)c.ElementAt(0);
                                                 return new DateTime(dt.Year, ((DateTime)c.ElementAt(0)).Month, ((DateTime)c.ElementAt(0)).Day, ((DateTime)c.ElementAt(0)).Hour, 0, 0);
@@ -271,53 +271,53 @@ namespace Prirador.SharePoint.Chart
                                             dtFormat = "yyyy-MM-dd HH:00";
                                             break;
                                         case "minute":
-                                            pList = records.Select(c =>
+                                            bucketStarts = records.Select(c =>
                                             {
                                                 DateTime dt = (DateTime)c.ElementAt(0);
                                                 return new DateTime(dt.Year, ((DateTime)c.ElementAt(0)).Month, ((DateTime)c.ElementAt(0)).Day, ((DateTime)c.ElementAt(0)).Hour, ((DateTime)c.ElementAt(0)).Minute, 0);
                                             }).Distinct().ToList();
                                             dtFormat = "yyyy-MM-dd HH:mm";
                                             break;
-                                        // An unknown unit leaves pList null, so nothing is added
+                                        // An unknown unit leaves bucketStarts null, so nothing is added
                                         // and an empty list is returned.
                                         default:
                                             break;
                                     }
 
                                     // pvalue carries over between iterations. It is assigned in
-                                    // every known unit case, because pList is only filled for
+                                    // every known unit case, because bucketStarts is only filled for
                                     // those units.
                                     double pvalue = 0;
-                                    // Every bucket in pList comes from at least one record, so
+                                    // Every bucket in bucketStarts comes from at least one record, so
                                     // Sum, Average and Count below never run on an empty set.
-                                    if (pList != null && pList.Count > 0)
+                                    if (bucketStarts != null && bucketStarts.Count > 0)
                                     {
                                         switch (YAxisGrouping)
                                         {
                                             case "sum":
-                                                for (int i = 0; i < pList.Count; i++)
+                                                for (int i = 0; i < bucketStarts.Count; i++)
                                                 {
-                                                    DateTime dtp_i = pList.ElementAt<DateTime>(i);
+                                                    DateTime bucketStart = bucketStarts.ElementAt<DateTime>(i);
                                                     // Matching compares every field down to the unit,
-                                                    // mirroring how pList was truncated. For "hour",
+                                                    // mirroring how bucketStarts was truncated. For "hour",
                                                     // 10:05 and 10:55 on the same day fall in one
                                                     // bucket, while 10:05 on the next day does not.
                                                     switch (dateAggregationunit)
                                                     {
                                                         case "year":
-                                                            pvalue = records.Where(c => ((DateTime)c.ElementAt(0)).Year == dtp_i.Year).Select(c => (double)c.ElementAt(1)).Sum();
+                                                            pvalue = records.Where(c => ((DateTime)c.ElementAt(0)).Year == bucketStart.Year).Select(c => (double)c.ElementAt(1)).Sum();
                                                             break;
                                                         case "month":
-                                                            pvalue = records.Where(c => ((DateTime)c.ElementAt(0)).Year == dtp_i.Year && ((DateTime)c.ElementAt(0)).Month == dtp_i.Month).Select(c => (double)c.ElementAt(1)).Sum();
+                                                            pvalue = records.Where(c => ((DateTime)c.ElementAt(0)).Year == bucketStart.Year && ((DateTime)c.ElementAt(0)).Month == bucketStart.Month).Select(c => (double)c.ElementAt(1)).Sum();
                                                             break;
                                                         case "day":
-                                                            pvalue = records.Where(c => ((DateTime)c.ElementAt(0)).Year == dtp_i.Year && ((DateTime)c.ElementAt(0)).Month == dtp_i.Month && ((DateTime)c.ElementAt(0)).Day == dtp_i.Day).Select(c => (double)c.ElementAt(1)).Sum();
+                                                            pvalue = records.Where(c => ((DateTime)c.ElementAt(0)).Year == bucketStart.Year && ((DateTime)c.ElementAt(0)).Month == bucketStart.Month && ((DateTime)c.ElementAt(0)).Day == bucketStart.Day).Select(c => (double)c.ElementAt(1)).Sum();
                                                             break;
                                                         case "hour":
-                                                            pvalue = records.Where(c => ((DateTime)c.ElementAt(0)).Year == dtp_i.Year && ((DateTime)c.ElementAt(0)).Month == dtp_i.Month && ((DateTime)c.ElementAt(0)).Day == dtp_i.Day && ((DateTime)c.ElementAt(0)).Hour == dtp_i.Hour).Select(c => (double)c.ElementAt(1)).Sum();
+                                                            pvalue = records.Where(c => ((DateTime)c.ElementAt(0)).Year == bucketStart.Year && ((DateTime)c.ElementAt(0)).Month == bucketStart.Month && ((DateTime)c.ElementAt(0)).Day == bucketStart.Day && ((DateTime)c.ElementAt(0)).Hour == bucketStart.Hour).Select(c => (double)c.ElementAt(1)).Sum();
                                                             break;
                                                         case "minute":
-                                                            pvalue = records.Where(c => ((DateTime)c.ElementAt(0)).Year == dtp_i.Year && ((DateTime)c.ElementAt(0)).Month == dtp_i.Month && ((DateTime)c.ElementAt(0)).Day == dtp_i.Day && ((DateTime)c.ElementAt(0)).Hour == dtp_i.Hour && ((DateTime)c.ElementAt(0)).Minute == dtp_i.Minute).Select(c => (double)c.ElementAt(1)).Sum();
+                                                            pvalue = records.Where(c => ((DateTime)c.ElementAt(0)).Year == bucketStart.Year && ((DateTime)c.ElementAt(0)).Month == bucketStart.Month && ((DateTime)c.ElementAt(0)).Day == bucketStart.Day && ((DateTime)c.ElementAt(0)).Hour == bucketStart.Hour && ((DateTime)c.ElementAt(0)).Minute == bucketStart.Minute).Select(c => (double)c.ElementAt(1)).Sum();
                                                             break;
                                                         default:
                                                             break;
@@ -327,103 +327,103 @@ namespace Prirador.SharePoint.Chart
                                                     if (func == "Pie" && pvalue <= 0) continue;
                                                     // Grouped date rows never carry a label, even when a
                                                     // label field is configured.
-                                                    data.Add(new object[] { dtp_i.ToString(dtFormat), pvalue });
+                                                    data.Add(new object[] { bucketStart.ToString(dtFormat), pvalue });
                                                 }
                                                 break;
                                             case "average":
-                                                for (int i = 0; i < pList.Count; i++)
+                                                for (int i = 0; i < bucketStarts.Count; i++)
                                                 {
-                                                    DateTime dtp_i = pList.ElementAt(i);
+                                                    DateTime bucketStart = bucketStarts.ElementAt(i);
                                                     switch (dateAggregationunit)
                                                     {
                                                         case "year":
                                                             // The average is over the raw Y values in the
                                                             // bucket, not weighted by time.
-                                                            pvalue = records.Where(c => ((DateTime)c.ElementAt(0)).Year == dtp_i.Year).Select(c => (double)c.ElementAt(1)).Average();
+                                                            pvalue = records.Where(c => ((DateTime)c.ElementAt(0)).Year == bucketStart.Year).Select(c => (double)c.ElementAt(1)).Average();
                                                             break;
                                                         case "month":
-                                                            pvalue = records.Where(c => ((DateTime)c.ElementAt(0)).Year == dtp_i.Year && ((DateTime)c.ElementAt(0)).Month == dtp_i.Month).Select(c => (double)c.ElementAt(1)).Average();
+                                                            pvalue = records.Where(c => ((DateTime)c.ElementAt(0)).Year == bucketStart.Year && ((DateTime)c.ElementAt(0)).Month == bucketStart.Month).Select(c => (double)c.ElementAt(1)).Average();
                                                             break;
                                                         case "day":
-                                                            pvalue = records.Where(c => ((DateTime)c.ElementAt(0)).Year == dtp_i.Year && ((DateTime)c.ElementAt(0)).Month == dtp_i.Month && ((DateTime)c.ElementAt(0)).Day == dtp_i.Day).Select(c => (double)c.ElementAt(1)).Average();
+                                                            pvalue = records.Where(c => ((DateTime)c.ElementAt(0)).Year == bucketStart.Year && ((DateTime)c.ElementAt(0)).Month == bucketStart.Month && ((DateTime)c.ElementAt(0)).Day == bucketStart.Day).Select(c => (double)c.ElementAt(1)).Average();
                                                             break;
                                                         case "hour":
-                                                            pvalue = records.Where(c => ((DateTime)c.ElementAt(0)).Year == dtp_i.Year && ((DateTime)c.ElementAt(0)).Month == dtp_i.Month && ((DateTime)c.ElementAt(0)).Day == dtp_i.Day && ((DateTime)c.ElementAt(0)).Hour == dtp_i.Hour).Select(c => (double)c.ElementAt(1)).Average();
+                                                            pvalue = records.Where(c => ((DateTime)c.ElementAt(0)).Year == bucketStart.Year && ((DateTime)c.ElementAt(0)).Month == bucketStart.Month && ((DateTime)c.ElementAt(0)).Day == bucketStart.Day && ((DateTime)c.ElementAt(0)).Hour == bucketStart.Hour).Select(c => (double)c.ElementAt(1)).Average();
                                                             break;
                                                         case "minute":
-                                                            pvalue = records.Where(c => ((DateTime)c.ElementAt(0)).Year == dtp_i.Year && ((DateTime)c.ElementAt(0)).Month == dtp_i.Month && ((DateTime)c.ElementAt(0)).Day == dtp_i.Day && ((DateTime)c.ElementAt(0)).Hour == dtp_i.Hour && ((DateTime)c.ElementAt(0)).Minute == dtp_i.Minute).Select(c => (double)c.ElementAt(1)).Average();
+                                                            pvalue = records.Where(c => ((DateTime)c.ElementAt(0)).Year == bucketStart.Year && ((DateTime)c.ElementAt(0)).Month == bucketStart.Month && ((DateTime)c.ElementAt(0)).Day == bucketStart.Day && ((DateTime)c.ElementAt(0)).Hour == bucketStart.Hour && ((DateTime)c.ElementAt(0)).Minute == bucketStart.Minute).Select(c => (double)c.ElementAt(1)).Average();
                                                             break;
                                                         default:
                                                             break;
                                                     }
                                                     if (func == "Pie" && pvalue <= 0) continue;
-                                                    data.Add(new object[] { dtp_i.ToString(dtFormat), pvalue });
+                                                    data.Add(new object[] { bucketStart.ToString(dtFormat), pvalue });
                                                 }
                                                 break;
                                             // "amount" counts records per bucket and ignores their
                                             // Y values. Three records in March give 3.
                                             case "amount":
-                                                for (int i = 0; i < pList.Count; i++)
+                                                for (int i = 0; i < bucketStarts.Count; i++)
                                                 {
-                                                    DateTime dtp_i = pList.ElementAt(i);
+                                                    DateTime bucketStart = bucketStarts.ElementAt(i);
                                                     switch (dateAggregationunit)
                                                     {
                                                         case "year":
                                                             // The int count is widened to double so all
                                                             // groupings produce the same row shape.
-                                                            pvalue = records.Where(c => ((DateTime)c.ElementAt(0)).Year == dtp_i.Year).Select(c => (double)c.ElementAt(1)).Count();
+                                                            pvalue = records.Where(c => ((DateTime)c.ElementAt(0)).Year == bucketStart.Year).Select(c => (double)c.ElementAt(1)).Count();
                                                             break;
                                                         case "month":
-                                                            pvalue = records.Where(c => ((DateTime)c.ElementAt(0)).Year == dtp_i.Year && ((DateTime)c.ElementAt(0)).Month == dtp_i.Month).Select(c => (double)c.ElementAt(1)).Count();
+                                                            pvalue = records.Where(c => ((DateTime)c.ElementAt(0)).Year == bucketStart.Year && ((DateTime)c.ElementAt(0)).Month == bucketStart.Month).Select(c => (double)c.ElementAt(1)).Count();
                                                             break;
                                                         case "day":
-                                                            pvalue = records.Where(c => ((DateTime)c.ElementAt(0)).Year == dtp_i.Year && ((DateTime)c.ElementAt(0)).Month == dtp_i.Month && ((DateTime)c.ElementAt(0)).Day == dtp_i.Day).Select(c => (double)c.ElementAt(1)).Count();
+                                                            pvalue = records.Where(c => ((DateTime)c.ElementAt(0)).Year == bucketStart.Year && ((DateTime)c.ElementAt(0)).Month == bucketStart.Month && ((DateTime)c.ElementAt(0)).Day == bucketStart.Day).Select(c => (double)c.ElementAt(1)).Count();
                                                             break;
                                                         case "hour":
-                                                            pvalue = records.Where(c => ((DateTime)c.ElementAt(0)).Year == dtp_i.Year && ((DateTime)c.ElementAt(0)).Month == dtp_i.Month && ((DateTime)c.ElementAt(0)).Day == dtp_i.Day && ((DateTime)c.ElementAt(0)).Hour == dtp_i.Hour).Select(c => (double)c.ElementAt(1)).Count();
+                                                            pvalue = records.Where(c => ((DateTime)c.ElementAt(0)).Year == bucketStart.Year && ((DateTime)c.ElementAt(0)).Month == bucketStart.Month && ((DateTime)c.ElementAt(0)).Day == bucketStart.Day && ((DateTime)c.ElementAt(0)).Hour == bucketStart.Hour).Select(c => (double)c.ElementAt(1)).Count();
                                                             break;
                                                         case "minute":
-                                                            pvalue = records.Where(c => ((DateTime)c.ElementAt(0)).Year == dtp_i.Year && ((DateTime)c.ElementAt(0)).Month == dtp_i.Month && ((DateTime)c.ElementAt(0)).Day == dtp_i.Day && ((DateTime)c.ElementAt(0)).Hour == dtp_i.Hour && ((DateTime)c.ElementAt(0)).Minute == dtp_i.Minute).Select(c => (double)c.ElementAt(1)).Count();
+                                                            pvalue = records.Where(c => ((DateTime)c.ElementAt(0)).Year == bucketStart.Year && ((DateTime)c.ElementAt(0)).Month == bucketStart.Month && ((DateTime)c.ElementAt(0)).Day == bucketStart.Day && ((DateTime)c.ElementAt(0)).Hour == bucketStart.Hour && ((DateTime)c.ElementAt(0)).Minute == bucketStart.Minute).Select(c => (double)c.ElementAt(1)).Count();
                                                             break;
                                                         default:
                                                             break;
                                                     }
                                                     if (func == "Pie" && pvalue <= 0) continue;
-                                                    data.Add(new object[] { dtp_i.ToString(dtFormat), pvalue });
+                                                    data.Add(new object[] { bucketStart.ToString(dtFormat), pvalue });
                                                 }
                                                 break;
                                             // "percent" is the bucket's share of the record count,
                                             // not of the Y total. For example, 3 of 12 records
                                             // gives 25. Y values are ignored.
                                             case "percent":
-                                                for (int i = 0; i < pList.Count; i++)
+                                                for (int i = 0; i < bucketStarts.Count; i++)
                                                 {
-                                                    DateTime dtp_i = pList.ElementAt(i);
+                                                    DateTime bucketStart = bucketStarts.ElementAt(i);
                                                     switch (dateAggregationunit)
                                                     {
                                                         case "year":
                                                             // The cast to double comes before the division, so
                                                             // the integer count is not truncated. records.Count
                                                             // is at least 1 here.
-                                                            pvalue = (double)records.Where(c => ((DateTime)c.ElementAt(0)).Year == dtp_i.Year).Select(c => (double)c.ElementAt(1)).Count() / records.Count * 100;
+                                                            pvalue = (double)records.Where(c => ((DateTime)c.ElementAt(0)).Year == bucketStart.Year).Select(c => (double)c.ElementAt(1)).Count() / records.Count * 100;
                                                             break;
                                                         case "month":
-                                                            pvalue = (double)records.Where(c => ((DateTime)c.ElementAt(0)).Year == dtp_i.Year && ((DateTime)c.ElementAt(0)).Month == dtp_i.Month).Select(c => (double)c.ElementAt(1)).Count() / records.Count * 100;
+                                                            pvalue = (double)records.Where(c => ((DateTime)c.ElementAt(0)).Year == bucketStart.Year && ((DateTime)c.ElementAt(0)).Month == bucketStart.Month).Select(c => (double)c.ElementAt(1)).Count() / records.Count * 100;
                                                             break;
                                                         case "day":
-                                                            pvalue = (double)records.Where(c => ((DateTime)c.ElementAt(0)).Year == dtp_i.Year && ((DateTime)c.ElementAt(0)).Month == dtp_i.Month && ((DateTime)c.ElementAt(0)).Day == dtp_i.Day).Select(c => (double)c.ElementAt(1)).Count() / records.Count * 100;
+                                                            pvalue = (double)records.Where(c => ((DateTime)c.ElementAt(0)).Year == bucketStart.Year && ((DateTime)c.ElementAt(0)).Month == bucketStart.Month && ((DateTime)c.ElementAt(0)).Day == bucketStart.Day).Select(c => (double)c.ElementAt(1)).Count() / records.Count * 100;
                                                             break;
                                                         case "hour":
-                                                            pvalue = (double)records.Where(c => ((DateTime)c.ElementAt(0)).Year == dtp_i.Year && ((DateTime)c.ElementAt(0)).Month == dtp_i.Month && ((DateTime)c.ElementAt(0)).Day == dtp_i.Day && ((DateTime)c.ElementAt(0)).Hour == dtp_i.Hour).Select(c => (double)c.ElementAt(1)).Count() / records.Count * 100;
+                                                            pvalue = (double)records.Where(c => ((DateTime)c.ElementAt(0)).Year == bucketStart.Year && ((DateTime)c.ElementAt(0)).Month == bucketStart.Month && ((DateTime)c.ElementAt(0)).Day == bucketStart.Day && ((DateTime)c.ElementAt(0)).Hour == bucketStart.Hour).Select(c => (double)c.ElementAt(1)).Count() / records.Count * 100;
                                                             break;
                                                         case "minute":
-                                                            pvalue = (double)records.Where(c => ((DateTime)c.ElementAt(0)).Year == dtp_i.Year && ((DateTime)c.ElementAt(0)).Month == dtp_i.Month && ((DateTime)c.ElementAt(0)).Day == dtp_i.Day && ((DateTime)c.ElementAt(0)).Hour == dtp_i.Hour && ((DateTime)c.ElementAt(0)).Minute == dtp_i.Minute).Select(c => (double)c.ElementAt(1)).Count() / records.Count * 100;
+                                                            pvalue = (double)records.Where(c => ((DateTime)c.ElementAt(0)).Year == bucketStart.Year && ((DateTime)c.ElementAt(0)).Month == bucketStart.Month && ((DateTime)c.ElementAt(0)).Day == bucketStart.Day && ((DateTime)c.ElementAt(0)).Hour == bucketStart.Hour && ((DateTime)c.ElementAt(0)).Minute == bucketStart.Minute).Select(c => (double)c.ElementAt(1)).Count() / records.Count * 100;
                                                             break;
                                                         default:
                                                             break;
                                                     }
                                                     if (func == "Pie" && pvalue <= 0) continue;
-                                                    data.Add(new object[] { dtp_i.ToString(dtFormat), pvalue });
+                                                    data.Add(new object[] { bucketStart.ToString(dtFormat), pvalue });
                                                 }
                                                 break;
                                             // An unknown grouping adds nothing, which leaves an
