@@ -16,8 +16,7 @@ namespace Prirador.ImageGallery
         {
             // Inside a SharePoint request the site's language wins; outside one (no SPContext) the
             // thread's current culture LCID is used instead.
-            uint currentUICulture = SPContext.Current != null ? SPContext.Current.Web.Language : (uint)CultureInfo.CurrentCulture.LCID;
-            return currentUICulture;
+            return SPContext.Current != null ? SPContext.Current.Web.Language : (uint)CultureInfo.CurrentCulture.LCID;
         }
 
         /// <summary>
