@@ -201,7 +201,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
         {
             // The hour is held separately so the minute cases can carry into it, and from there
             // into the next day.
-            var num = orig.Hour;
+            var hour = orig.Hour;
             var x = roundingMethod;
             if (x != RoundToOptions.None)
             {
@@ -230,7 +230,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
                             {
                                 // A minute past 45 carries over to the next hour.
                                 minute = 0;
-                                num++;
+                                hour++;
                             }
                         }
                         else
@@ -239,13 +239,13 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
                         }
                         // A carry out of hour 23 wraps to midnight. One day is added to the date
                         // so the result is still the next quarter hour.
-                        if (num > 23)
+                        if (hour > 23)
                         {
-                            num = 0;
+                            hour = 0;
                             orig += TimeSpan.FromDays(1.0);
                         }
                         // The DateTime is rebuilt from its parts, so its Kind is not carried over.
-                        return new DateTime(orig.Year, orig.Month, orig.Day, num, minute, 0);
+                        return new DateTime(orig.Year, orig.Month, orig.Day, hour, minute, 0);
                     case RoundToOptions.ThirtyMinutes:
                         {
                             // Examples: 10:20 becomes 10:30, 10:40 becomes 11:00 and 23:45 becomes
@@ -260,25 +260,25 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
                                 else if (minute2 <= 59)
                                 {
                                     minute2 = 0;
-                                    num++;
+                                    hour++;
                                 }
                             }
                             else
                             {
                                 minute2 = 0;
                             }
-                            if (num > 23)
+                            if (hour > 23)
                             {
-                                num = 0;
+                                hour = 0;
                                 orig += TimeSpan.FromDays(1.0);
                             }
-                            return new DateTime(orig.Year, orig.Month, orig.Day, num, minute2, 0);
+                            return new DateTime(orig.Year, orig.Month, orig.Day, hour, minute2, 0);
                         }
                     case RoundToOptions.Hour:
                         {
                             // Truncates to the hour and rounds up only when something was cut off.
                             // For example, 10:00:00 stays 10:00 and 10:00:30 becomes 11:00.
-                            var dateTime = new DateTime(orig.Year, orig.Month, orig.Day, num, 0, 0);
+                            var dateTime = new DateTime(orig.Year, orig.Month, orig.Day, hour, 0, 0);
                             if (dateTime >= orig)
                             {
                                 return dateTime;
