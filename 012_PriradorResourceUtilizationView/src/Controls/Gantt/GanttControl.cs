@@ -202,11 +202,10 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
             // The hour is held separately so the minute cases can carry into it, and from there
             // into the next day.
             var hour = orig.Hour;
-            var x = roundingMethod;
-            if (x != RoundToOptions.None)
+            if (roundingMethod != RoundToOptions.None)
             {
                 int minute;
-                switch (x)
+                switch (roundingMethod)
                 {
                     // Examples: 10:07 becomes 10:15, 10:31 becomes 10:45, 10:50 becomes 11:00 and
                     // 23:50 becomes 00:00 on the following day.
