@@ -139,9 +139,9 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
         int GetVisibleRowCount()
         {
             var count = 0;
-            foreach (var v2 in TaskViews)
+            foreach (var view in TaskViews)
             {
-                if (v2.IsVisible == Visibility.Visible)
+                if (view.IsVisible == Visibility.Visible)
                 {
                     count++;
                 }
@@ -156,12 +156,12 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
             {
                 return (itemsSource as IList).Count;
             }
-            var num = 0;
+            var count = 0;
             foreach (var obj in itemsSource)
             {
-                num++;
+                count++;
             }
-            return num;
+            return count;
         }
         /// <summary>
         /// Prints the whole control as it currently appears, at its DesiredSize. Nothing needs
@@ -504,12 +504,12 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
 	    /// </summary>
 	    double GetTablePrintWidth(DataGrid table)
 	    {
-	        var num = 101.0;
+	        var width = 101.0;
 	        foreach (var columnBase in table.Columns)
 	        {
-	            num += columnBase.ActualWidth;
+	            width += columnBase.ActualWidth;
 	        }
-	        return num;
+	        return width;
 	    }
 
         static void OnWorkTimeSchedulePropertyChanged(DependencyObject d,DependencyPropertyChangedEventArgs e)
@@ -621,7 +621,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
         internal bool TimeScaleVisible(TimeScaleHeaderDefinition timeScaleHeaderDefintion, TimeScaleType enteringScale)
         {
             var type = timeScaleHeaderDefintion.Type;
-            var num = 1;
+            var units = 1;
             if (type == TimeScaleType.Custom)
             {
                 if (timeScaleHeaderDefintion.CustomTimeScaleTypeHint == null)
@@ -629,10 +629,10 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
                     throw new ArgumentNullException("TimeScaleHeaderDefinition.CustomTimeScaleTypeHint");
                 }
                 type = timeScaleHeaderDefintion.CustomTimeScaleTypeHint.EquivalentType;
-                num = timeScaleHeaderDefintion.CustomTimeScaleTypeHint.EquivalentUnits;
+                units = timeScaleHeaderDefintion.CustomTimeScaleTypeHint.EquivalentUnits;
             }
-            var num2 = TimeScaleCalculator.ConvertYearMonthScaleUnits(enteringScale, type, num) * TimeBandWidth;
-            if (num2 < MinTimeBandWidthForHeaderVisibility)
+            var bandWidth = TimeScaleCalculator.ConvertYearMonthScaleUnits(enteringScale, type, units) * TimeBandWidth;
+            if (bandWidth < MinTimeBandWidthForHeaderVisibility)
             {
                 return false;
             }
@@ -669,13 +669,13 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
                 base.SetValue(BottomTwoHeadersProperty, null);
                 return;
             }
-            var num = timeScaleHeaders.Count - 1;
+            var lastIndex = timeScaleHeaders.Count - 1;
             // The scale of the bottom header decides the scale type for the whole chart, which is
             // always Hours or Days.
-            var bottomScaleType = this.GetDefaultShortTimeScale(timeScaleHeaders[num]);
+            var bottomScaleType = this.GetDefaultShortTimeScale(timeScaleHeaders[lastIndex]);
             if (timeScaleHeaders != null)
             {
-                for (var i = num; i >= 0; i--)
+                for (var i = lastIndex; i >= 0; i--)
                 {
                     if (TimeScaleVisible(timeScaleHeaders[i], bottomScaleType))
                     {
@@ -791,11 +791,11 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
                     var y = o.Y;
                     if (dataGridRow.DataContext != null)
                     {
-                        var num = Find(dataGridRow.DataContext).TransformToVisual(this).Transform(new Point(0.0, 0.0)).Y - y;
-                        if (num != 0.0 && Math.Abs(num) > 3.0)
+                        var offset = Find(dataGridRow.DataContext).TransformToVisual(this).Transform(new Point(0.0, 0.0)).Y - y;
+                        if (offset != 0.0 && Math.Abs(offset) > 3.0)
                         {
                             var scrollViewerElement = GanttChart.VerticalScrollViewerElement;
-                            scrollViewerElement.ScrollToVerticalOffset(scrollViewerElement.VerticalOffset + num);
+                            scrollViewerElement.ScrollToVerticalOffset(scrollViewerElement.VerticalOffset + offset);
                         }
                     }
                 }
@@ -813,14 +813,14 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
             {
                 return;
             }
-            var num = GanttChart.ScrollingContentControl.ActualHeight - GanttTable.VerticalScrollBar.ActualHeight;
-            if (verticalScrollBar.Maximum < num)
+            var extraHeight = GanttChart.ScrollingContentControl.ActualHeight - GanttTable.VerticalScrollBar.ActualHeight;
+            if (verticalScrollBar.Maximum < extraHeight)
             {
-                verticalScrollBar.Maximum = num;
+                verticalScrollBar.Maximum = extraHeight;
             }
-            if (verticalScrollBar.Maximum > num + 5.0)
+            if (verticalScrollBar.Maximum > extraHeight + 5.0)
             {
-                verticalScrollBar.Maximum = num;
+                verticalScrollBar.Maximum = extraHeight;
             }
         }
 
@@ -1813,13 +1813,13 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
 				return TaskViews.IndexOf(gtv);
 			}
 			var lastChildTask = gtv.Task.ChildTasks.Last<Task>();
-			var gtv2 = TaskViews[lastChildTask];
-			var num = FindIndex(gtv2);
-			if (num != -1)
+			var lastChildView = TaskViews[lastChildTask];
+			var index = FindIndex(lastChildView);
+			if (index != -1)
 			{
-				return num;
+				return index;
 			}
-			return TaskViews.IndexOf(gtv2);
+			return TaskViews.IndexOf(lastChildView);
 		}
 		UIElement Find(object obj)
 		{
@@ -1894,7 +1894,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
         /// </summary>
         internal Task CreateNewTaskBeforeDraggedTask(object draggedData, int targetDropIndex, bool allowSelfReference)
         {
-            var num = CreateNewTaskInFrontOfADraggedTask(draggedData, allowSelfReference);
+            var newTask = CreateNewTaskInFrontOfADraggedTask(draggedData, allowSelfReference);
             GanttTaskView ganttTaskView = null;
             var isExpanded = true;
             if (targetDropIndex != -1)
@@ -1908,7 +1908,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
             {
                 ganttTaskView.IsExpanded = isExpanded;
             }
-            return num;
+            return newTask;
         }
 
         internal void LevelResources(bool schedule, DateTime limit)
@@ -1981,34 +1981,34 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
         {
             using (new UpdateScope())
             {
-                var num = TaskViews.IndexOf(ganttTaskView);
+                var index = TaskViews.IndexOf(ganttTaskView);
                 var indentLevel = ganttTaskView.IndentLevel;
                 // Root rows and the first row cannot move any further out.
-                if (num > 0 && indentLevel > 0)
+                if (index > 0 && indentLevel > 0)
                 {
                     if (indentLevel > 1)
                     {
                         // The grandparent is the row two levels up. The task is inserted just
                         // after its old parent among the grandparent's children.
-                        var ganttTaskView2 = FindNewParentView(num - 1, indentLevel - 2);
-                        if (ganttTaskView2 != null)
+                        var grandparentView = FindNewParentView(index - 1, indentLevel - 2);
+                        if (grandparentView != null)
                         {
-                            var num2 = ganttTaskView2.Task.ChildTasks.IndexOf(ganttTaskView.ParentTask);
+                            var insertIndex = grandparentView.Task.ChildTasks.IndexOf(ganttTaskView.ParentTask);
                             // When the old parent is not found, -1 is passed on, which appends the
                             // task.
-                            if (num2 != -1)
+                            if (insertIndex != -1)
                             {
-                                num2++;
+                                insertIndex++;
                             }
-                            MoveGanttTaskIntoAnother(ganttTaskView, ganttTaskView2, num2);
-                            ganttTaskView.SetParentView(ganttTaskView2);
+                            MoveGanttTaskIntoAnother(ganttTaskView, grandparentView, insertIndex);
+                            ganttTaskView.SetParentView(grandparentView);
                         }
                     }
                     else if (indentLevel == 1)
                     {
                         // For a level 1 task, the nearest earlier root row is its parent. The task
                         // becomes the next root after that parent.
-                        var indexOfRowView = FindParentIndex(0, num - 1, false);
+                        var indexOfRowView = FindParentIndex(0, index - 1, false);
                         var insertionIndex = this.Model.Tasks.IndexOf(this.TaskViews[indexOfRowView].Task) + 1;
                         MoveGanttTaskIntoAnother(ganttTaskView, null, insertionIndex);
                         ganttTaskView.SetParentView(null);
@@ -2016,10 +2016,10 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
                     // Indices are collected before the move, while the flat order still holds the
                     // old layout. Each later sibling is appended in turn, so the original order is
                     // kept.
-                    foreach (var num3 in this.FindChildrenIndex(num + 1, indentLevel))
+                    foreach (var childIndex in this.FindChildrenIndex(index + 1, indentLevel))
                     {
-                        MoveGanttTaskIntoAnother(TaskViews[num3], ganttTaskView, -1);
-                        this.TaskViews[num3].SetParentView(ganttTaskView);
+                        MoveGanttTaskIntoAnother(TaskViews[childIndex], ganttTaskView, -1);
+                        this.TaskViews[childIndex].SetParentView(ganttTaskView);
                     }
                 }
                 // Rescheduling runs even when nothing moved.
@@ -2926,13 +2926,13 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
 	    /// </summary>
 	    int CountDescendants(Task task)
 	    {
-	        var num = 0;
+	        var count = 0;
 	        foreach (var child in task.ChildTasks)
 	        {
-	            num++;
-	            num += CountDescendants(child);
+	            count++;
+	            count += CountDescendants(child);
 	        }
-	        return num;
+	        return count;
 	    }
         /// <summary>
         /// Depth-first removal, so no child view stays in TaskViews after its parent is gone.
