@@ -138,7 +138,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView
             {
                 ganttControl.GanttTable.TemplateApplied += ganttControl_Table_TemplateApplied;
 
-                ((FrameworkElement)ganttControl.GanttTable).LayoutUpdated += new EventHandler(ganttControl_Table_LayoutUpdated);
+                ganttControl.GanttTable.LayoutUpdated += new EventHandler(ganttControl_Table_LayoutUpdated);
             };
             ganttControl.AfterPrint += new EventHandler(this.ganttControl_AfterPrint);
             ganttControl.BeforeContextMenu += new EventHandler<GanttContextMenuEventArgs>(this.ganttControl_BeforeContextMenu);
@@ -353,7 +353,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView
                 case MenuTrigger.Row:
                     {
                         var dgr = (DataGridRow) e.DataItem;
-                        var contextTask = (GanttTaskView)((FrameworkElement)dgr).DataContext;
+                        var contextTask = (GanttTaskView)dgr.DataContext;
                         
                         if (contextTask.IsGroup)
                         {
@@ -1960,7 +1960,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView
 
             ListsSoapClient listsClient = (ListsSoapClient)sender;
 
-            var list = (XElement)e.Result;
+            var list = e.Result;
 
             this.processTaskItems(list);
         }
@@ -1976,7 +1976,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView
 
             ListsSoapClient listsClient = (ListsSoapClient)sender;
 
-            var list = (XElement)e.Result;
+            var list = e.Result;
             var ds = e.UserState as AdditionalDataSource;
 
             this.processAdditionalTaskItems(ds, list);

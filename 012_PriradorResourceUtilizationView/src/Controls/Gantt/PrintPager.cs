@@ -66,7 +66,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
             if (this.PageIndex < this.PageCanvases.Length)
             {
                 // Assumes each canvas holds its content as its first child.
-                this.CurrentVisual = ((System.Windows.Controls.Panel)this.PageCanvases[this.PageIndex]).Children[0];
+                this.CurrentVisual = this.PageCanvases[this.PageIndex].Children[0];
                 a.HasMorePages = true;
             }
         }
