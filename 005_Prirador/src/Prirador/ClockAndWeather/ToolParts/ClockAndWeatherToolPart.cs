@@ -527,10 +527,10 @@ namespace Prirador.ClockAndWeather.ToolParts
 			// The "No location selected" row stays in the table even when hidden. It has no cawRow
 			// class, so ApplyChanges skips it, as it skips the header.
 			row2.Visible = this.Source.Count == 0;
-			int num = 0;
+			int rowNumber = 0;
 			foreach (ClockAndWeatherItem item2 in this.Source)
 			{
-				num++;
+				rowNumber++;
 				TableRow row3 = new TableRow();
 				row3.CssClass = "cawRow";
 				TableCell cell6 = new TableCell();
@@ -538,13 +538,13 @@ namespace Prirador.ClockAndWeather.ToolParts
 				// Control IDs use a 1-based running number (cbCelsius_1, cbCelsius_2, ...). They
 				// must come out the same on the postback, so that the posted check states and text
 				// are restored into the matching rows.
-				box.ID = string.Format("cbCelsius_{0}", num);
+				box.ID = string.Format("cbCelsius_{0}", rowNumber);
 				box.Checked = item2.IsCelsius;
 				cell6.Controls.Add(box);
 				row3.Controls.Add(cell6);
 				TableCell cell7 = new TableCell();
 				CheckBox box2 = new CheckBox();
-				box2.ID = string.Format("cbFahrenheit_{0}", num);
+				box2.ID = string.Format("cbFahrenheit_{0}", rowNumber);
 				box2.Checked = item2.IsFahrenheit;
 				cell7.Controls.Add(box2);
 				row3.Controls.Add(cell7);
@@ -576,14 +576,14 @@ namespace Prirador.ClockAndWeather.ToolParts
 				else
 				{
 					TextBox box3 = new TextBox();
-					box3.ID = string.Format("tbLocationName_{0}", num);
+					box3.ID = string.Format("tbLocationName_{0}", rowNumber);
 					box3.Text = item2.LocationName;
 					cell8.Controls.Add(box3);
 				}
 				row3.Cells.Add(cell8);
 				LinkButton button = new LinkButton();
 				button.Text = "Delete";
-				button.ID = string.Format("lblDelete_{0}", num);
+				button.ID = string.Format("lblDelete_{0}", rowNumber);
 				button.OnClientClick = "return confirm('Delete?');";
 				// Delete is matched by LocationCode carried in this attribute, not by row
 				// position. Two entries with the same code would make the first of them the one
