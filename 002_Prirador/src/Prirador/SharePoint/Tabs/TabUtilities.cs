@@ -92,18 +92,17 @@ namespace Prirador.SharePoint.Tabs
             // try below is reached.
             string colorRedValue = colorValue.Substring(4, colorValue.IndexOf(",") - 4);
             colorValue = colorValue.Substring(colorValue.IndexOf(",") + 1);
-            string colorBlueValue = colorValue.Substring(0, colorValue.IndexOf(","));
+            string colorGreenValue = colorValue.Substring(0, colorValue.IndexOf(","));
             colorValue = colorValue.Substring(colorValue.IndexOf(",") + 1);
-            string colorGreenValue = colorValue.Substring(0, colorValue.IndexOf(")"));
+            string colorBlueValue = colorValue.Substring(0, colorValue.IndexOf(")"));
 
             int fillColor = Color.Empty.ToArgb();
             try
             {
-                // The second and third parts go to the green and blue arguments of FromArgb,
-                // whatever the local names say. A part outside 0 to 255, or one that is not a
+                // A part outside 0 to 255, or one that is not a
                 // number, is swallowed by the catch, and Color.Empty's ARGB is returned instead.
                 // Example: "rgb(255,128,0)" gives 0xFFFF8000.
-                fillColor = Color.FromArgb(int.Parse(colorRedValue), int.Parse(colorBlueValue), int.Parse(colorGreenValue)).ToArgb();
+                fillColor = Color.FromArgb(int.Parse(colorRedValue), int.Parse(colorGreenValue), int.Parse(colorBlueValue)).ToArgb();
             }
             catch { }
 
@@ -117,9 +116,9 @@ namespace Prirador.SharePoint.Tabs
             // way when a comma or ")" is missing.
             string colorRedValue = colorValue.Substring(4, colorValue.IndexOf(",") - 4);
             colorValue = colorValue.Substring(colorValue.IndexOf(",") + 1);
-            string colorBlueValue = colorValue.Substring(0, colorValue.IndexOf(","));
+            string colorGreenValue = colorValue.Substring(0, colorValue.IndexOf(","));
             colorValue = colorValue.Substring(colorValue.IndexOf(",") + 1);
-            string colorGreenValue = colorValue.Substring(0, colorValue.IndexOf(")"));
+            string colorBlueValue = colorValue.Substring(0, colorValue.IndexOf(")"));
 
             string fillColor = string.Empty;
             try
@@ -128,8 +127,8 @@ namespace Prirador.SharePoint.Tabs
                 // empty string. Single-digit hex values are padded to two digits below, so
                 // "rgb(10,0,255)" becomes "#0A00FF" in upper case.
                 string hex1 = byte.Parse(colorRedValue).ToString("X");
-                string hex2 = byte.Parse(colorBlueValue).ToString("X");
-                string hex3 = byte.Parse(colorGreenValue).ToString("X");
+                string hex2 = byte.Parse(colorGreenValue).ToString("X");
+                string hex3 = byte.Parse(colorBlueValue).ToString("X");
                 fillColor = string.Format("#{0}{1}{2}",hex1.Length == 1?"0" + hex1: hex1,
                     hex2.Length == 1 ? "0" + hex2 : hex2,
                     hex3.Length == 1 ? "0" + hex3 : hex3);
