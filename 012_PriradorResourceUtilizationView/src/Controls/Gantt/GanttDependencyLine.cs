@@ -539,9 +539,9 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
             }
 
             var rowHeight = this.DependencyView.GanttControl.RowHeight;
-            // Despite the name this is half the row height, so Y values fall on the middle of a
-            // row. With RowHeight 24, row index 3 gives 3 * 24 + 12 = 84.
-            var twiceTheRowHeight = rowHeight / 2;
+            // Half the row height, so Y values fall on the middle of a row. With RowHeight 24, row
+            // index 3 gives 3 * 24 + 12 = 84.
+            var halfRowHeight = rowHeight / 2;
             // Vertical gap from the row edge to a bar assumed to be 11 pixels tall, plus 2. With
             // RowHeight 24: (24 - 11) / 2 + 2 = 8.5.
             var distanceFromEdgeToBorder = (this.DependencyView.GanttControl.RowHeight - 11.0) / 2 + 2;
@@ -555,7 +555,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
                         var firstPointX = TimeScaleCalculator.CountWorkUnitsBetween(this.TimeScaleType, this.ViewStartTime, this.StartTime, this.WorkTimeSchedule)
                                           * this.GanttControl.TimeBandWidth;
 
-                        var firstPointY = this.DependencyView.StartItemIndex * rowHeight + twiceTheRowHeight;
+                        var firstPointY = this.DependencyView.StartItemIndex * rowHeight + halfRowHeight;
 
                         var polylinePoints = new PointCollection();
 
@@ -585,7 +585,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
                         var firstPointX = TimeScaleCalculator.CountWorkUnitsBetween(this.TimeScaleType, this.ViewStartTime, this.StartTime, this.WorkTimeSchedule)
                                           * this.GanttControl.TimeBandWidth;
 
-                        var firstPointY = this.DependencyView.StartItemIndex * rowHeight + twiceTheRowHeight;
+                        var firstPointY = this.DependencyView.StartItemIndex * rowHeight + halfRowHeight;
 
                         var polylinePoints = new PointCollection();
 
@@ -623,7 +623,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
                         var firstPointX = TimeScaleCalculator.CountWorkUnitsBetween(this.TimeScaleType, this.ViewStartTime, this.StartTime, this.WorkTimeSchedule)
                                           * this.GanttControl.TimeBandWidth;
 
-                        var firstPointY = this.DependencyView.StartItemIndex * rowHeight + twiceTheRowHeight;
+                        var firstPointY = this.DependencyView.StartItemIndex * rowHeight + halfRowHeight;
 
                         var polylinePoints = new PointCollection();
 
@@ -665,7 +665,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt
                         var firstPointX = TimeScaleCalculator.CountWorkUnitsBetween(this.TimeScaleType, this.ViewStartTime, this.StartTime, this.WorkTimeSchedule)
                                           * this.GanttControl.TimeBandWidth;
 
-                        var firstPointY = this.DependencyView.StartItemIndex * rowHeight + twiceTheRowHeight;
+                        var firstPointY = this.DependencyView.StartItemIndex * rowHeight + halfRowHeight;
 
                         var polylinePoints = new PointCollection();
 
