@@ -263,13 +263,13 @@ namespace Prirador.ResourceUtilization.View.Controls.Gantt
                 // start, times the band width. With 3 units and a 40 px band, the bar sits at 120
                 // px.
                 double left = TimeScaleCalculator.CountWorkUnitsBetween(TimeScaleType, ViewStartTime, StartTime, WorkTimeSchedule) * GanttControl.TimeBandWidth;
-                // Despite its name, this value is the bar's width (work units from start to end
-                // times the band width), not a right edge. For 2 units at 40 px it is 80 px.
-                double right = TimeScaleCalculator.CountWorkUnitsBetween(TimeScaleType, StartTime, EndTime, WorkTimeSchedule) * GanttControl.TimeBandWidth;
+                // The bar's width is the work units from start to end times the band width. For 2
+                // units at 40 px it is 80 px.
+                double width = TimeScaleCalculator.CountWorkUnitsBetween(TimeScaleType, StartTime, EndTime, WorkTimeSchedule) * GanttControl.TimeBandWidth;
 
                 Canvas.SetLeft(this, left );
                 CanvasLeft = left;
-                Width = right;
+                Width = width;
                 // CanvasRight is derived from CanvasLeft plus Width, so it must be set after both.
                 // With 120 and 80 it becomes 200.
                 CanvasRight = CanvasLeft + Width;
