@@ -6,8 +6,8 @@ namespace Prirador.ResourceManager.Api
 {
     internal class ActionHandler : ApiHandlerBase
     {
-        internal ActionHandler(HttpContext a)
-            : base(a)
+        internal ActionHandler(HttpContext context)
+            : base(context)
         {
         }
 
@@ -15,14 +15,14 @@ namespace Prirador.ResourceManager.Api
         {
             // The body is read before the verb is checked, so it is consumed even for GET requests
             // and for methods that are not handled.
-            string text = RequestBody;
+            string body = RequestBody;
             switch (Verb)
             {
                 case HttpMethod.Get:
-                    HandleGet(text);
+                    HandleGet(body);
                     return;
                 case HttpMethod.Post:
-                    HandlePost(text);
+                    HandlePost(body);
                     return;
                 // Methods other than GET and POST write no response body.
                 default:
