@@ -56,9 +56,9 @@ namespace Prirador.Sharepoint.Activities
     }
 
     /// <summary>A login as the web application knows it: the host's web application takes Windows logins as they are.</summary>
-    internal static class cz
+    internal static class LoginHelper
     {
-        internal static string k(string login, SPWebApplication webApplication) { return login; }
+        internal static string ToWebApplicationLogin(string login, SPWebApplication webApplication) { return login; }
     }
 }
 

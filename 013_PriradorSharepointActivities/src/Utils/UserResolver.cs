@@ -110,7 +110,7 @@ namespace Prirador.Sharepoint.Activities.Utils
             }
 
             entity = entity.Trim();
-            entity = cz.k(entity, currentWeb.Site.WebApplication);
+            entity = LoginHelper.ToWebApplicationLogin(entity, currentWeb.Site.WebApplication);
 
             try
             {
