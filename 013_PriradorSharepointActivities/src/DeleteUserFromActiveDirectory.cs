@@ -146,7 +146,7 @@ using Microsoft.SharePoint.Taxonomy;
                     }
                     // When no credentials are set, the overload without user name and password is
                     // called.
-                    var credentials = SetActiveDirectoryAuthentication.CreateVSetActiveDirectoryAuthentication(this);
+                    var credentials = SetActiveDirectoryAuthentication.FindPreceding(this);
 
                     if (credentials != null)
                     {

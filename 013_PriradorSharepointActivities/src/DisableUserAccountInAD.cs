@@ -127,7 +127,7 @@ namespace Prirador.Sharepoint.Activities
 				userName = userName.Substring(userName.IndexOf('\\') + 1);
 			}
 
-            var adAuthentication = SetActiveDirectoryAuthentication.CreateVSetActiveDirectoryAuthentication(this);
+            var adAuthentication = SetActiveDirectoryAuthentication.FindPreceding(this);
 
             if (adAuthentication != null) {
                 Net.Ldap.LdapDirectory.DisableUserAccount(

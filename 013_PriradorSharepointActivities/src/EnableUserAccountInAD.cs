@@ -121,7 +121,7 @@ namespace Prirador.Sharepoint.Activities
             }
             // When settings are returned, their user name and password are passed along. Otherwise
             // only the path and the account name are passed.
-            var authenticationSettings = SetActiveDirectoryAuthentication.CreateVSetActiveDirectoryAuthentication(this);
+            var authenticationSettings = SetActiveDirectoryAuthentication.FindPreceding(this);
             if (authenticationSettings != null)
                 LdapDirectory.EnableUserAccount(string.Format("LDAP://{0}", domain), user, authenticationSettings.UserName, authenticationSettings.Password);
             else

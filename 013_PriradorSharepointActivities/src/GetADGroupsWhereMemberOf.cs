@@ -83,7 +83,7 @@ namespace Prirador.Sharepoint.Activities
 
             // Stored credentials are passed only when present. GroupNameStyle 1 passes true; every
             // other value passes false.
-            var authentication = SetActiveDirectoryAuthentication.CreateVSetActiveDirectoryAuthentication(this);
+            var authentication = SetActiveDirectoryAuthentication.FindPreceding(this);
             if (authentication != null)
             {
                 OutputResult = LdapDirectory.GetADGroupsWhereMemberOf(string.Format("LDAP://{0}", domain), userName, authentication.UserName,

@@ -171,7 +171,7 @@ namespace Prirador.Sharepoint.Activities
 
             // When this returns a non-null value, its user name and password are used for the
             // bind; otherwise no explicit credentials are passed.
-            var aad = SetActiveDirectoryAuthentication.CreateVSetActiveDirectoryAuthentication(this);
+            var aad = SetActiveDirectoryAuthentication.FindPreceding(this);
             if (aad != null)
             {
                 OutputText = LdapDirectory.GetUserProperty(string.Format("LDAP://{0}", domain), userName, "displayName",

@@ -182,7 +182,7 @@ namespace Prirador.Sharepoint.Activities
 
             // A plain name such as "jdoe" is passed unchanged, and Domain alone supplies the
             // domain. A null result means the lookup uses the overload without stored credentials.
-            var VSetActiveDirectoryAuthentication = SetActiveDirectoryAuthentication.CreateVSetActiveDirectoryAuthentication(this);
+            var VSetActiveDirectoryAuthentication = SetActiveDirectoryAuthentication.FindPreceding(this);
             if (VSetActiveDirectoryAuthentication != null)
             {
                 OutputText = LdapDirectory.GetUserAttributeFromLA(string.Format("LDAP://{0}", domain), username, "manager", VSetActiveDirectoryAuthentication.UserName, VSetActiveDirectoryAuthentication.Password);

@@ -34,7 +34,7 @@ namespace Prirador.Sharepoint.Activities
         public string Password { get { return (string)GetValue(PasswordProperty); } set { SetValue(PasswordProperty, value); } }
 
         /// <summary>The account set before the given step in its sequence; null when none is.</summary>
-        internal static SetActiveDirectoryAuthentication CreateVSetActiveDirectoryAuthentication(Activity current)
+        internal static SetActiveDirectoryAuthentication FindPreceding(Activity current)
         {
             if (current == null || current.Parent == null) return null;
             return current.Parent.Activities.TakeWhile(a => a != current).OfType<SetActiveDirectoryAuthentication>().LastOrDefault();

@@ -201,7 +201,7 @@ namespace Prirador.Sharepoint.Activities
 
 
 
-            var auth = SetActiveDirectoryAuthentication.CreateVSetActiveDirectoryAuthentication(this);
+            var auth = SetActiveDirectoryAuthentication.FindPreceding(this);
 
             if (auth != null)
             {

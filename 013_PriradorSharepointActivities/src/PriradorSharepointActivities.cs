@@ -773,7 +773,7 @@ namespace Prirador.Sharepoint.Activities
                     var pathToGroup = path.Trim();
                     // The credentials are looked up again for each group path. When there are
                     // none, a different call is made with no user name or password.
-                    var dAuth = SetActiveDirectoryAuthentication.CreateVSetActiveDirectoryAuthentication(this);
+                    var dAuth = SetActiveDirectoryAuthentication.FindPreceding(this);
 
                     if (dAuth != null)
                     {
