@@ -203,10 +203,10 @@ namespace Prirador.Sharepoint.Activities
             // A plain name such as "jdoe" arrives here unchanged, with the domain coming only from
             // Domain. If no stored credentials come back (null), the overload without a user name
             // and password is used.
-            var VSetActiveDirectoryAuthentication = SetActiveDirectoryAuthentication.FindPreceding(this);
-            if (VSetActiveDirectoryAuthentication != null)
+            var authentication = SetActiveDirectoryAuthentication.FindPreceding(this);
+            if (authentication != null)
             {
-                OutputText = LdapDirectory.GetUserCustomAttributeFromLA(string.Format("LDAP://{0}", domain), username, AttributeName, VSetActiveDirectoryAuthentication.UserName, VSetActiveDirectoryAuthentication.Password);
+                OutputText = LdapDirectory.GetUserCustomAttributeFromLA(string.Format("LDAP://{0}", domain), username, AttributeName, authentication.UserName, authentication.Password);
             }
             else
             {

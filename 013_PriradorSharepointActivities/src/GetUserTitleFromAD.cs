@@ -182,10 +182,10 @@ namespace Prirador.Sharepoint.Activities
 
             // A plain name such as "jdoe" is passed unchanged, and Domain alone supplies the
             // domain. A null result means the lookup uses the overload without stored credentials.
-            var VSetActiveDirectoryAuthentication = SetActiveDirectoryAuthentication.FindPreceding(this);
-            if (VSetActiveDirectoryAuthentication != null)
+            var authentication = SetActiveDirectoryAuthentication.FindPreceding(this);
+            if (authentication != null)
             {
-                OutputText = LdapDirectory.GetUserAttributeFromLA(string.Format("LDAP://{0}", domain), username, "title", VSetActiveDirectoryAuthentication.UserName, VSetActiveDirectoryAuthentication.Password);
+                OutputText = LdapDirectory.GetUserAttributeFromLA(string.Format("LDAP://{0}", domain), username, "title", authentication.UserName, authentication.Password);
             }
             else
             {
