@@ -163,8 +163,8 @@ namespace Prirador.Sharepoint.Activities
 
 						ListItemHelper.ImportRows(csvReader, mapping, list, folder,
                             new FlagPair{
-								SecondFlag = true,
-								FirstFlag = TriggerUpdateEvent
+								ContinueOnError = true,
+								StartWorkflows = TriggerUpdateEvent
 							});
 					}
 				}

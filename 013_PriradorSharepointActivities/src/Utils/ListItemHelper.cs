@@ -526,7 +526,7 @@ namespace Prirador.Sharepoint.Activities.Utils
         }
 
         /// <summary>
-        /// Creates one item per reader row; settings.a starts on-create workflows, and settings.b
+        /// Creates one item per reader row; settings.StartWorkflows starts on-create workflows, and settings.ContinueOnError
         /// keeps the loop going after a row fails instead of rethrowing.
         /// </summary>
         public static void ImportRows(System.Data.IDataReader externalDataReader, Dictionary<string, string> mapping, SPList currentList, string fileName, FlagPair settings)
@@ -558,14 +558,14 @@ namespace Prirador.Sharepoint.Activities.Utils
                     var newItem = ListItemHelper.CreateItem(externalDataReader, mapping, currentList, fileName);
                     // The item is saved before workflows start, so they run on a stored item.
                     newItem.SystemUpdate();
-                    if (settings.FirstFlag)
+                    if (settings.StartWorkflows)
                     {
                         ListItemHelper.StartWorkflows(newItem, true, false);
                     }
                 }
                 catch (Exception)
                 {
-                    if (!settings.SecondFlag)
+                    if (!settings.ContinueOnError)
                     {
                         throw;
                     }

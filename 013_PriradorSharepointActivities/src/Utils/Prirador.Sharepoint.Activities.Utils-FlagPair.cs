@@ -5,8 +5,8 @@ namespace Prirador.Sharepoint.Activities.Utils
 	/// </summary>
 	internal class FlagPair
 	{
-		public bool FirstFlag { get; set; }
+		public bool StartWorkflows { get; set; }
 
-		public bool SecondFlag { get; set; }
+		public bool ContinueOnError { get; set; }
 	}
 }
