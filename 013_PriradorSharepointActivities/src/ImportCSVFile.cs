@@ -153,7 +153,7 @@ namespace Prirador.Sharepoint.Activities
 
                     char delimeterChar;
                     char quoteChar;
-                    Extensions(out delimeterChar, out quoteChar);
+                    ResolveDelimiterAndQuote(out delimeterChar, out quoteChar);
 					using (
 						var csvReader = new CsvReader(ResolveReader(csvFileUrl), true,
 													  delimeterChar, quoteChar, quoteChar, '#',
@@ -171,7 +171,7 @@ namespace Prirador.Sharepoint.Activities
 			}
 		}
 
-        private void Extensions(out char delimeterChar, out char quoteChar)
+        private void ResolveDelimiterAndQuote(out char delimeterChar, out char quoteChar)
         {
             delimeterChar = ',';
             switch (Delimiter)
