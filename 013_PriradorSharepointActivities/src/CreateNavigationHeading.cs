@@ -191,14 +191,12 @@ namespace Prirador.Sharepoint.Activities
 
         private SPNavigationNode GetParentNode(SPWeb web)
         {
-            var inXmlNode = web.Navigation.GetNodeById(1025);
-            return inXmlNode;
+            return web.Navigation.GetNodeById(1025);
         }
 
         private string GetSelectedUrl(SPWeb web)
         {
-            var dynamicUrlValue = this.Url;
-            return dynamicUrlValue;
+            return this.Url;
         }
 
         private string GetNavigationHeadingText()

@@ -170,8 +170,7 @@ namespace Prirador.Sharepoint.Activities
 
 		private string ResolveUrl(SPWeb web)
 		{
-			var newUrl = this.Url;
-			return newUrl;
+			return this.Url;
 		}
 
 		private string ResolveTitle()

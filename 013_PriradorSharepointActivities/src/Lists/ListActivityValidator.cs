@@ -13,8 +13,7 @@ namespace Prirador.Sharepoint.Activities.Lists {
         /// The validator that checks for declarative validity.
         /// </summary>
         public override ValidationErrorCollection Validate(ValidationManager manager, object obj) {
-            ValidationErrorCollection ValidationErrors = base.Validate(manager, obj);
-            return ValidationErrors;
+            return base.Validate(manager, obj);
         }
     }
 }
