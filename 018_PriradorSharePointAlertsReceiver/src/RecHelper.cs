@@ -230,8 +230,7 @@ namespace Prirador.SharePoint.AlertsReceivers
             object obj = ThreadStateStore.Instance.Get(cacheKey);
             if (obj != null)
             {
-                bool found = (bool)(obj);
-                return found;
+                return (bool)obj;
             }
 
             bool IsMossResult = false;
