@@ -111,7 +111,7 @@ using Microsoft.SharePoint.Workflow;
             }
         }
 
-        public static readonly DependencyProperty TriggerUpdateEventProperty = DependencyProperty.Register("TriggerUpdateEvent", typeof(bool), typeof(LoopThroughListItemsEx), new PropertyMetadata((bool)false));
+        public static readonly DependencyProperty TriggerUpdateEventProperty = DependencyProperty.Register("TriggerUpdateEvent", typeof(bool), typeof(LoopThroughListItemsEx), new PropertyMetadata(false));
 
         [Description("TriggerUpdateEvent")]
         [DefaultValue(false)]
