@@ -113,7 +113,7 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Dns
                 
                 if (this.Current() != 0)
                 {
-                    buffer.Append((char) '.');
+                    buffer.Append('.');
                 }
             }
             return buffer.ToString();
