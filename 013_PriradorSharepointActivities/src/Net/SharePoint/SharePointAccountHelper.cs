@@ -254,26 +254,26 @@ internal static bool GroupExists(SPGroupCollection groups, string group)
         // Entries are split on ";" but not on ";#", blanks are dropped, and each entry is resolved
         // and joined with ";#". For example, "dom\a; dom\b" becomes "5;#dom\a;#6;#dom\b".
         string userLoginNames = (value != null) ? value.ToString() : string.Empty;
-        string[] rgsz = Split(userLoginNames, ";", ";#");
-        string str = string.Empty;
-        bool flag = false;
-        foreach (string str3 in rgsz)
+        string[] entries = Split(userLoginNames, ";", ";#");
+        string joined = string.Empty;
+        bool hasPrevious = false;
+        foreach (string entry in entries)
         {
-          if (str3 != null)
+          if (entry != null)
           {
-            string str2 = str3.Trim();
-            if (!string.IsNullOrEmpty(str2))
+            string trimmed = entry.Trim();
+            if (!string.IsNullOrEmpty(trimmed))
             {
-              if (flag)
+              if (hasPrevious)
               {
-                str = str + ";#";
+                joined = joined + ";#";
               }
-              str = str + LookupAndFormatUserGroupField(str2);
-              flag = true;
+              joined = joined + LookupAndFormatUserGroupField(trimmed);
+              hasPrevious = true;
             }
           }
         }
-        value = str;
+        value = joined;
       }
       else
       {
