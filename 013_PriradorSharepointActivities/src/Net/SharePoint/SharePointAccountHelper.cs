@@ -324,7 +324,7 @@ internal static bool GroupExists(SPGroupCollection groups, string group)
       {
         bool bIsNtLMAuth = false;
 
-        if ((SPWebApplication)null != webApplication)
+        if (webApplication != null)
         {
           foreach (SPIisSettings iss in webApplication.IisSettings.Values)
           {
