@@ -249,10 +249,10 @@ namespace Prirador.SharePoint.ADUserCreateClone
                             DirectorySearcher deSearch2 = ToolpartTemplate.CreateSearcher(GetToolpartPropertyValue("DomainName"), GetToolpartPropertyValue("UserName"), GetToolpartPropertyValue("Password"), strLdapQuery);
                             if (deSearch2 != null)
                             {
-                                SearchResult result333 = deSearch2.FindOne();
-                                if (result333 != null)
+                                SearchResult userForCloningResult = deSearch2.FindOne();
+                                if (userForCloningResult != null)
                                 {
-                                    DirectoryEntry userForCloningDir = result333.GetDirectoryEntry();
+                                    DirectoryEntry userForCloningDir = userForCloningResult.GetDirectoryEntry();
                                     foreach (string fieldName in fields)
                                     {
                                         if (userForCloningDir.Properties[fieldName].Value != null)
@@ -605,10 +605,10 @@ namespace Prirador.SharePoint.ADUserCreateClone
                             DirectorySearcher deSearch2 = ToolpartTemplate.CreateSearcher(GetToolpartPropertyValue("DomainName"), GetToolpartPropertyValue("UserName"), GetToolpartPropertyValue("Password"), strLdapQuery);
                             if (deSearch2 != null)
                             {
-                                SearchResult result333 = deSearch2.FindOne();
-                                if (result333 != null)
+                                SearchResult userForCloningResult = deSearch2.FindOne();
+                                if (userForCloningResult != null)
                                 {
-                                    DirectoryEntry userForCloningDir = result333.GetDirectoryEntry();
+                                    DirectoryEntry userForCloningDir = userForCloningResult.GetDirectoryEntry();
                                     foreach (string fieldName in fields)
                                     {
                                         if (userForCloningDir.Properties[fieldName].Value != null)
