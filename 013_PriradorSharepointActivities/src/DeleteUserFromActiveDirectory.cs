@@ -119,30 +119,30 @@ using Microsoft.SharePoint.Taxonomy;
         {
             foreach (string un in UserResolver.ResolveUserNames(__Context, UserName))
             {
-                var un1 = un.Trim();
+                var trimmedName = un.Trim();
                 // Names that are empty or only whitespace are skipped.
-                if (!string.IsNullOrEmpty(un1))
+                if (!string.IsNullOrEmpty(trimmedName))
                 {
                     // Domain is read again for each user, so a domain taken from one name never
                     // carries over to the next.
                     string domain = Domain;
-                    if (un1.Contains("@"))
+                    if (trimmedName.Contains("@"))
                     {
                         if (string.IsNullOrEmpty(domain))
                         {
                             // IndexOf finds the first '@', so anything after it, including further
                             // '@' signs, becomes the domain.
-                            domain = un1.Substring(un1.IndexOf('@') + 1);
+                            domain = trimmedName.Substring(trimmedName.IndexOf('@') + 1);
                         }
-                        un1 = un1.Substring(0, un1.IndexOf('@'));
+                        trimmedName = trimmedName.Substring(0, trimmedName.IndexOf('@'));
                     }
-                    else if (un1.Contains("\\"))
+                    else if (trimmedName.Contains("\\"))
                     {
                         if (string.IsNullOrEmpty(domain))
                         {
-                            domain = un1.Substring(0, un1.IndexOf('\\'));
+                            domain = trimmedName.Substring(0, trimmedName.IndexOf('\\'));
                         }
-                        un1 = un1.Substring(un1.IndexOf('\\') + 1);
+                        trimmedName = trimmedName.Substring(trimmedName.IndexOf('\\') + 1);
                     }
                     // When no credentials are set, the overload without user name and password is
                     // called.
@@ -150,11 +150,11 @@ using Microsoft.SharePoint.Taxonomy;
 
                     if (credentials != null)
                     {
-                        Prirador.Sharepoint.Activities.Net.Ldap.LdapDirectory.DeleteLdapUser(string.Format("LDAP://{0}", domain), un1, credentials.UserName, credentials.Password);
+                        Prirador.Sharepoint.Activities.Net.Ldap.LdapDirectory.DeleteLdapUser(string.Format("LDAP://{0}", domain), trimmedName, credentials.UserName, credentials.Password);
                     }
                     else
                     {
-                        Prirador.Sharepoint.Activities.Net.Ldap.LdapDirectory.DeleteLdapUser(string.Format("LDAP://{0}", domain), un1);
+                        Prirador.Sharepoint.Activities.Net.Ldap.LdapDirectory.DeleteLdapUser(string.Format("LDAP://{0}", domain), trimmedName);
                     }
 
                 }

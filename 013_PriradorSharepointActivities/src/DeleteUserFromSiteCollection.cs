@@ -114,10 +114,10 @@ using Microsoft.SharePoint.Taxonomy;
                 {
                     foreach (string un in UserResolver.ResolveUserNames(__Context, UserName))
                     {
-                        var tmp1 = un.Trim();
+                        var trimmedName = un.Trim();
                         // Each entry is trimmed, then resolved to an account name against this
                         // site's web application before it is removed.
-                        var username = Prirador.Sharepoint.Activities.Net.SharePoint.SharePointAccountHelper.ResolveAccountName(tmp1, web.Site.WebApplication);
+                        var username = Prirador.Sharepoint.Activities.Net.SharePoint.SharePointAccountHelper.ResolveAccountName(trimmedName, web.Site.WebApplication);
                         // AllowUnsafeUpdates is raised only around each single Remove and is reset
                         // in the finally even when Remove throws.
                         web.AllowUnsafeUpdates = true;

@@ -301,22 +301,22 @@ namespace Prirador.Sharepoint.Activities
                 // "Streaming" all ///
                 foreach (var fileKey in strictAtts.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
                 {
-                    var fileKey1 = fileKey.Trim();
+                    var trimmedKey = fileKey.Trim();
                     try
                     {
                         // They could be a local path ///
-                        if (File.Exists(fileKey1))
+                        if (File.Exists(trimmedKey))
                         {
-                            var att = new MailAttachment(ContentTypeResolver.GetContentType(fileKey1), fileKey1);
+                            var att = new MailAttachment(ContentTypeResolver.GetContentType(trimmedKey), trimmedKey);
                             msg.Attachments.Add(att);
                         }
                         // Absolute remote uri
-                        else if (Uri.IsWellFormedUriString(fileKey1, UriKind.Absolute))
+                        else if (Uri.IsWellFormedUriString(trimmedKey, UriKind.Absolute))
                         {
                             var sharepointElevate = false;
                             try
                             {
-                                var webRequest = WebRequest.Create(fileKey1);
+                                var webRequest = WebRequest.Create(trimmedKey);
                                 webRequest.Credentials = CredentialCache.DefaultNetworkCredentials;
                                 var webResponse = webRequest.GetResponse();
                                 var fileName = GetFileNameFromWebResponse(webResponse);
@@ -333,10 +333,10 @@ namespace Prirador.Sharepoint.Activities
                             if (sharepointElevate)
                                 SPSecurity.RunWithElevatedPrivileges(delegate()
                                                                          {
-                                                                             using (var site = new SPSite(fileKey1))
+                                                                             using (var site = new SPSite(trimmedKey))
                                                                                  using (var web = site.OpenWeb())
                                                                                  {
-                                                                                     SPFile file = web.GetFile(fileKey1);
+                                                                                     SPFile file = web.GetFile(trimmedKey);
                                                                                      var fileName = file.Name;
                                                                                      msg.Attachments.Add(new MailAttachment(ContentTypeResolver.GetContentType(fileName), fileName, file.OpenBinaryStream()));
                                                                                  }
@@ -344,7 +344,7 @@ namespace Prirador.Sharepoint.Activities
                                                                          });
                         }
                         else
-                            throw new NotSupportedException("Could not process '" + fileKey1 + "' attachment.");
+                            throw new NotSupportedException("Could not process '" + trimmedKey + "' attachment.");
                     }
                     catch (Exception ex)
                     {
