@@ -13,11 +13,9 @@ namespace Prirador.Sharepoint.Activities
 	using System.Workflow.Runtime;
 	using System.Workflow.Activities;
 	using System.Workflow.Activities.Rules;
-	using V=Prirador.Sharepoint.Activities;
-	using VN=Prirador.Sharepoint.Activities.Net;
 
 	[System.ComponentModel.LicenseProvider(typeof(ZaltaVex.Licensing.v3.SecureLicenseManager))]
-public class WordTextReplace : V::BaseSharepointActivity
+public class WordTextReplace : BaseSharepointActivity
 {
 	public WordTextReplace()
 	{
@@ -239,11 +237,11 @@ public class WordTextReplace : V::BaseSharepointActivity
 					updatedDocumentStream.Position = 0;
 				}
 
-				var processor = new VN::Office.WordProcessor(updatedDocumentStream);
+				var processor = new Net.Office.WordProcessor(updatedDocumentStream);
 				// Only a MatchCase of 1 means case-sensitive; 0 or any other value matches without
 				// case. ReplaceMode is cast without a range check, so its numbers must follow
 				// SearchMode.
-				processor.SearchAndReplace(this.OldValue, this.NewValue, this.MatchCase==1, (VN::Office.SearchMode)(ReplaceMode));
+				processor.SearchAndReplace(this.OldValue, this.NewValue, this.MatchCase==1, (Net.Office.SearchMode)(ReplaceMode));
 
 				// Rewind again, or the upload would start from wherever the processor left the
 				// position.
