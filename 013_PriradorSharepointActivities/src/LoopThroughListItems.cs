@@ -89,7 +89,7 @@ namespace Prirador.Sharepoint.Activities
         {
             get
             {
-                return ((object)(base.GetValue(ValueProperty)));
+                return base.GetValue(ValueProperty);
             }
             set
             {

@@ -233,7 +233,7 @@ using Microsoft.SharePoint.Workflow;
             // UpdateWorkflowItemData and the method returns before SystemUpdate.
             if (TriggerUpdateEvent)
             {
-                var service = (IListItemService)this.ExecutionContext.GetService<IListItemService>();
+                var service = this.ExecutionContext.GetService<IListItemService>();
                 var fieldOther = ItemProperties;
 
                 SharePointAccountHelper.UpdateWorkflowItemData(__Context, currentItem.ID, currentItem.ParentList.ID,fieldOther, service);

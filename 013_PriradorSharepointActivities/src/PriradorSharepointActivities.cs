@@ -572,7 +572,7 @@ namespace Prirador.Sharepoint.Activities
                     // The web property holds group IDs joined by ';'. For example, "3;5" with
                     // group 7 becomes "3;5;7". If 5 is already in the list, the method returns
                     // without updating the web or logging.
-                    string query = spWeb.AllProperties[(object)"vti_associategroups"] as string;
+                    string query = spWeb.AllProperties["vti_associategroups"] as string;
 
                     if (!string.IsNullOrEmpty(query))
                     {
@@ -598,7 +598,7 @@ namespace Prirador.Sharepoint.Activities
                         query = group.ID.ToString();
                     }
 
-                    spWeb.AllProperties[(object)"vti_associategroups"] = (object)query;
+                    spWeb.AllProperties["vti_associategroups"] = query;
                     // The property bag change is only saved by Update; without it the new ID is
                     // lost when the web is disposed.
                     spWeb.Update();

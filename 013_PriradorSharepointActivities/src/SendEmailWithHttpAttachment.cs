@@ -248,7 +248,7 @@ namespace Prirador.Sharepoint.Activities
                 throw new ArgumentException("Attachment url '" + url + "' must use http or https.");
             WebRequest request = WebRequest.Create(uri);
             request.Credentials = CredentialCache.DefaultNetworkCredentials;
-            WebResponse response = (WebResponse)request.GetResponse();
+            WebResponse response = request.GetResponse();
 
             msg.Attachments.Add(new MailAttachment(ContentTypeResolver.GetContentType(ProcessStringField(AttachmentFileName)), ProcessStringField(AttachmentFileName), response.GetResponseStream()));
         }

@@ -112,7 +112,7 @@ namespace Prirador.Sharepoint.Activities
             if ((context == null) || (shortDescription == null) || (String.IsNullOrEmpty(longDescription)))
                 return;
 
-            SPWorkflow.CreateHistoryEvent(context.Web, WorkflowEnvironment.WorkflowInstanceId, 10, context.AssociatorUser, TimeSpan.MinValue, shortDescription, longDescription, ((string)(string.Empty)));
+            SPWorkflow.CreateHistoryEvent(context.Web, WorkflowEnvironment.WorkflowInstanceId, 10, context.AssociatorUser, TimeSpan.MinValue, shortDescription, longDescription, string.Empty);
         }
 
         /// <summary>
