@@ -312,7 +312,7 @@ namespace Prirador.SharePoint.ADConfigFeature
 				// Saves the original form action and turns off the SharePoint submit wrapper so
 				// partial postbacks from update panels submit correctly.
 				ScriptManager.RegisterStartupScript(
-					 (Control)this, typeof(AjaxBasePart), "UpdatePanelFixup", "\r\n_spOriginalFormAction = document.forms[0].action; \r\n_spSuppressFormOnSubmitWrapper=true;\r\n", true);
+					 this, typeof(AjaxBasePart), "UpdatePanelFixup", "\r\n_spOriginalFormAction = document.forms[0].action; \r\n_spSuppressFormOnSubmitWrapper=true;\r\n", true);
 
 				if (Page.Form != null)
 				{
