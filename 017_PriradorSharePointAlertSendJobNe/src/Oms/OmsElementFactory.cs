@@ -46,7 +46,7 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Oms
         /// <returns>Element instance.</returns>
         static public OmsElement CreateElement(OmsDocument doc, string tagName, string namespaceUri)
         {
-            OmsElementTypeInfo t = (OmsElementTypeInfo)mItems[OmsElementTypeInfo.GetKey(tagName, namespaceUri)];
+            OmsElementTypeInfo t = mItems[OmsElementTypeInfo.GetKey(tagName, namespaceUri)];
             if (t != null)
             {
                 return t.CreateInstance(doc);

@@ -86,7 +86,7 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Xmpp
 				throw new NotSupportedException("Collection Read Only");
 			// Appends even when the key is already present; an existing entry is never replaced.
 			// Use Set or the indexer to overwrite.
-			BaseAdd(name, (XmppElementTypeInfo)value);
+			BaseAdd(name, value);
 		}
 
 		/// <summary>
@@ -163,7 +163,7 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Xmpp
 			if(IsReadOnly)
 				throw new NotSupportedException("Collection Read Only");
 			// Replaces the first entry with this name, or adds a new one if the name is absent.
-			BaseSet(name, (XmppElementTypeInfo)value);
+			BaseSet(name, value);
 		}
 
 		/// <summary>
@@ -204,7 +204,7 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Xmpp
 				if(IsReadOnly)
 					throw new NotSupportedException("Collection Read Only");
 				// Shares the read-only check with Set, so a read-only collection rejects both.
-				BaseSet(name, (XmppElementTypeInfo)value);
+				BaseSet(name, value);
 			}
 		}
 
