@@ -52,7 +52,7 @@ namespace Prirador.SharePoint.AlertsReceivers
             viewFields.Add(AlertListItemIdColumn);
             viewFields.Add(AlertDateTimeColumn);
             // The default view shows all five log columns, 100 rows per page, paged.
-            newList.Views.Add(ReminderLogListViewName, viewFields, string.Empty, (uint)100, true, true, SPViewCollection.SPViewType.Html, false);
+            newList.Views.Add(ReminderLogListViewName, viewFields, string.Empty, 100, true, true, SPViewCollection.SPViewType.Html, false);
             newList.Update();
             
             // Unsafe updates are switched off only after the list, fields and view are saved; an
