@@ -3,6 +3,7 @@ namespace Prirador.SharePoint.FilterExpression
 	/// <summary>
 	/// Contract for the controls that edit a condition's value; the value is read back through
 	/// Value.
+	/// A value editor for one condition, bound to its place in the filter tree.
 	/// </summary>
 	public interface IConditionValue
 	{
