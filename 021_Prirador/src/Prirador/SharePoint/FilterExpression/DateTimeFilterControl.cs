@@ -9,7 +9,7 @@ namespace Prirador.SharePoint.FilterExpression
 	/// <summary>
 	/// Содержит одну дату со временем.
 	/// </summary>
-	internal class DateStroke2 : WebControl, IConditionValue
+	internal class DateTimeFilterControl : WebControl, IConditionValue
 	{
 		protected System.Web.UI.HtmlControls.HtmlGenericControl ContainerDiv;
 		protected System.Web.UI.HtmlControls.HtmlGenericControl TextContainerDiv;

@@ -9,7 +9,7 @@ namespace Prirador.SharePoint.FilterExpression
 	/// <summary>
 	/// Содержит одну дату.
 	/// </summary>
-	internal class DateStroke1 : WebControl, IConditionValue
+	internal class DateFilterControl : WebControl, IConditionValue
 	{
 		protected System.Web.UI.HtmlControls.HtmlGenericControl ContainerDiv;
 		protected System.Web.UI.HtmlControls.HtmlGenericControl TextContainerDiv;
