@@ -118,14 +118,14 @@ namespace Prirador.SharePoint.BulkEdit.AdvancedFilter.Service
             var sbResult = new StringBuilder();
             var jsonResponseBodyStart = String.Format("{{\"priradorResponse\":{{\"query\":\"{0}\",\"type\":\"{1}\",\"items\":[",
                                                         HttpUtility.JavaScriptStringEncode(searchQuery), elementIsItem ? "list" : "library");
-            var ddd = new StringBuilder();
+            var hitsJson = new StringBuilder();
 
-            var sssss = items.GetDataTable();
+            var itemsTable = items.GetDataTable();
 
             int countFounded = 0;
             bool needBreak = false;
 
-            foreach (DataRow row in sssss.Rows)
+            foreach (DataRow row in itemsTable.Rows)
             {                
                 foreach (var item in row.ItemArray)
                 {
@@ -143,12 +143,12 @@ namespace Prirador.SharePoint.BulkEdit.AdvancedFilter.Service
                             }
 
                             SearchHit itemBuilder = new SearchHit(listItem, fieldGuid);
-                            ddd.Append(itemBuilder.ToJson());
+                            hitsJson.Append(itemBuilder.ToJson());
                         }
                         else
                         {
                             SearchHit builder = new SearchHit(listFromsUrl, itemId, row);
-                            ddd.Append(builder.ToJson());
+                            hitsJson.Append(builder.ToJson());
                         }
                         if (countFounded >= settings.FastSearchResultLenght)
                             needBreak = true;
@@ -158,12 +158,12 @@ namespace Prirador.SharePoint.BulkEdit.AdvancedFilter.Service
                 if (needBreak)
                     break;
             }
-            if (ddd.Length > 0)
-                ddd.Remove(ddd.Length - 1, 1);
+            if (hitsJson.Length > 0)
+                hitsJson.Remove(hitsJson.Length - 1, 1);
 
 
             sbResult.Append(jsonResponseBodyStart);
-            sbResult.Append(ddd);
+            sbResult.Append(hitsJson);
             sbResult.Append("],");
             sbResult.Append(String.Format("\"count\":\"{0}\"", countFounded));
             sbResult.Append("}}");
