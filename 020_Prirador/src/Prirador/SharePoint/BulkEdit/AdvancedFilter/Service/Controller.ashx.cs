@@ -111,8 +111,7 @@ namespace Prirador.SharePoint.BulkEdit.AdvancedFilter.Service
 
         private string generateJsonResponse(SPList list, SPListItemCollection items, bool elementIsItem, SettingsListItem settings)
         {
-            var numberOfItemsAchtung = items.Count;
-            if (numberOfItemsAchtung == 0)
+            if (items.Count == 0)
                 return String.Empty;
             var listFromsUrl = list.Forms[PAGETYPE.PAGE_DISPLAYFORM].ServerRelativeUrl;
             var sbResult = new StringBuilder();
