@@ -1107,12 +1107,12 @@ namespace Prirador.SharePoint.Calendar
             string showAttachmentsPreviewVal = setting.DataSourceParams.ContainsKey("ShowAttachmentsAllowPreview") ? setting.DataSourceParams["ShowAttachmentsAllowPreview"] : "false";
 
             // Missing or unparsable attachment flags count as false.
-            bool sp1 = false;
-            bool.TryParse(showAttachmentsVal, out sp1);
-            bool sp2 = false;
-            bool.TryParse(showAttachmentsPicturesVal, out sp2);
-            bool sp3 = false;
-            bool.TryParse(showAttachmentsPreviewVal, out sp3);
+            bool showAttachments = false;
+            bool.TryParse(showAttachmentsVal, out showAttachments);
+            bool showAttachmentsOnlyPictures = false;
+            bool.TryParse(showAttachmentsPicturesVal, out showAttachmentsOnlyPictures);
+            bool showAttachmentsAllowPreview = false;
+            bool.TryParse(showAttachmentsPreviewVal, out showAttachmentsAllowPreview);
 
             bool spReadOnly = false;
 
@@ -1251,12 +1251,12 @@ namespace Prirador.SharePoint.Calendar
                     if (item.Fields.ContainsField("fRecurrence") && item["fRecurrence"] != null && (bool)item["fRecurrence"])
                     {
                         // Recurring occurrences are always read-only and marked as recurring.
-                        CalendarEvent ev = GetEvent(setting, item, true, sp1, sp2, sp3, true, k2Enabled, fieldToSort);
+                        CalendarEvent ev = GetEvent(setting, item, true, showAttachments, showAttachmentsOnlyPictures, showAttachmentsAllowPreview, true, k2Enabled, fieldToSort);
                         events.Add(ev);
                     }
                     else
                     {
-                        CalendarEvent ev = GetEvent(setting, item, spReadOnly, sp1, sp2, sp3, false, k2Enabled, fieldToSort);
+                        CalendarEvent ev = GetEvent(setting, item, spReadOnly, showAttachments, showAttachmentsOnlyPictures, showAttachmentsAllowPreview, false, k2Enabled, fieldToSort);
                         events.Add(ev);
                     }
                 }
@@ -1983,14 +1983,14 @@ namespace Prirador.SharePoint.Calendar
             string showAttachmentsPicturesVal = dataSource.DataSourceParams.ContainsKey("ShowAttachmentsOnlyPictures") ? dataSource.DataSourceParams["ShowAttachmentsOnlyPictures"] : "false";
             string showAttachmentsPreviewVal = dataSource.DataSourceParams.ContainsKey("ShowAttachmentsAllowPreview") ? dataSource.DataSourceParams["ShowAttachmentsAllowPreview"] : "false";
 
-            bool sp1 = false;
-            bool.TryParse(showAttachmentsVal, out sp1);
-            bool sp2 = false;
-            bool.TryParse(showAttachmentsPicturesVal, out sp2);
-            bool sp3 = false;
-            bool.TryParse(showAttachmentsPreviewVal, out sp3);
+            bool showAttachments = false;
+            bool.TryParse(showAttachmentsVal, out showAttachments);
+            bool showAttachmentsOnlyPictures = false;
+            bool.TryParse(showAttachmentsPicturesVal, out showAttachmentsOnlyPictures);
+            bool showAttachmentsAllowPreview = false;
+            bool.TryParse(showAttachmentsPreviewVal, out showAttachmentsAllowPreview);
 
-            return GetTooltip(sp1, sp2, sp3, item, dataSource, k2Enabled);
+            return GetTooltip(showAttachments, showAttachmentsOnlyPictures, showAttachmentsAllowPreview, item, dataSource, k2Enabled);
         }
 
         /// <summary>
