@@ -401,18 +401,18 @@ namespace Prirador.SharePoint.Calendar.Templates
                     }
                     else
                     {
-                        var smp = new List<string>();
-                        string smpStr;
+                        var mouseOverFields = new List<string>();
+                        string mouseOverFieldsValue;
                         if (lstMouseOverSelectedField.Items.Count > 0)
                         {
                             for (int i = 0; i < lstMouseOverSelectedField.Items.Count; i++)
                             {
-                                smp.Add(lstMouseOverSelectedField.Items[i].Value);
+                                mouseOverFields.Add(lstMouseOverSelectedField.Items[i].Value);
                             }
                         }
-                        smpStr = string.Join(";", smp.ToArray());
+                        mouseOverFieldsValue = string.Join(";", mouseOverFields.ToArray());
 
-                        SetDataSourceParam(dataSourceSetting, "ListToolTipField", smpStr);
+                        SetDataSourceParam(dataSourceSetting, "ListToolTipField", mouseOverFieldsValue);
                     }
 
                     // These are the extra columns for the new-item form, joined by ';'. An empty
@@ -705,18 +705,18 @@ namespace Prirador.SharePoint.Calendar.Templates
                 else
                 {
 
-                    var smp = new List<string>();
-                    string smpStr;
+                    var mouseOverFields = new List<string>();
+                    string mouseOverFieldsValue;
                     if (lstMouseOverSelectedField.Items.Count > 0)
                     {
                         for (int i = 0; i < lstMouseOverSelectedField.Items.Count; i++)
                         {
-                            smp.Add(lstMouseOverSelectedField.Items[i].Value);
+                            mouseOverFields.Add(lstMouseOverSelectedField.Items[i].Value);
                         }
                     }
-                    smpStr = string.Join(";", smp.ToArray());
+                    mouseOverFieldsValue = string.Join(";", mouseOverFields.ToArray());
 
-                    SetDataSourceParam(dataSetting, "ListToolTipField", smpStr);
+                    SetDataSourceParam(dataSetting, "ListToolTipField", mouseOverFieldsValue);
                 }
 
                 var newFormSelectedColumns = new List<string>();
