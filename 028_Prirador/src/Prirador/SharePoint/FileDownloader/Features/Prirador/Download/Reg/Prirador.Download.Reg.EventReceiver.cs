@@ -44,18 +44,18 @@ namespace Prirador.SharePoint.FileDownloader.Features.Prirador.Download.Reg
 
         private void CopySPCoreLibraryIfNeed()
         {
-            var spServices = @"sp-core-library.js";
+            var scriptFileName = @"sp-core-library.js";
             // Both paths sit in the version 16 hive. File.Copy throws if the source script is
             // absent and otherwise overwrites the target.
             // The version 16 hive through SharePoint's own call (the Common Files path is Windows-only).
-            var s1 = System.IO.Path.Combine(Microsoft.SharePoint.Utilities.SPUtility.GetVersionedGenericSetupPath(@"TEMPLATE\LAYOUTS\Prirador.SharePoint.FileDownloader\scripts\spfx", 16), spServices);
-            var s2 = Microsoft.SharePoint.Utilities.SPUtility.GetVersionedGenericSetupPath(@"TEMPLATE\LAYOUTS\Next\odspnext\@microsoft", 16);
+            var sourceScript = System.IO.Path.Combine(Microsoft.SharePoint.Utilities.SPUtility.GetVersionedGenericSetupPath(@"TEMPLATE\LAYOUTS\Prirador.SharePoint.FileDownloader\scripts\spfx", 16), scriptFileName);
+            var targetFolder = Microsoft.SharePoint.Utilities.SPUtility.GetVersionedGenericSetupPath(@"TEMPLATE\LAYOUTS\Next\odspnext\@microsoft", 16);
 
-            if (!System.IO.Directory.Exists(s2))
-                System.IO.Directory.CreateDirectory(s2);
+            if (!System.IO.Directory.Exists(targetFolder))
+                System.IO.Directory.CreateDirectory(targetFolder);
 
 
-            System.IO.File.Copy(s1, System.IO.Path.Combine(s2, spServices), true);
+            System.IO.File.Copy(sourceScript, System.IO.Path.Combine(targetFolder, scriptFileName), true);
 
         }
 
