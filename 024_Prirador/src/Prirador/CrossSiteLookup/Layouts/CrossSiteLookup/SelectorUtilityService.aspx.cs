@@ -323,13 +323,13 @@ namespace Prirador.CrossSiteLookup.Layouts.CrossSiteLookup
                         // if both field refers to lookup and refer to same lookup list and field , then use forced type lookup to security
                         if (filterLookup != null && parentField != null)
                         {
-                            var l1 = new Guid(filterLookup.LookupList);
-                            var lfl1 = filterLookup.LookupField;
-                            var l2 = new Guid(parentField.LookupList);
-                            var lfl2 = parentField.LookupField;
+                            var filterListId = new Guid(filterLookup.LookupList);
+                            var filterLookupField = filterLookup.LookupField;
+                            var parentListId = new Guid(parentField.LookupList);
+                            var parentLookupField = parentField.LookupField;
                             // Only when both columns look up the same list and field can the
                             // parent's lookup IDs be matched against the filter column's IDs.
-                            if (l1.Equals(l2) && lfl1.Equals(lfl2))
+                            if (filterListId.Equals(parentListId) && filterLookupField.Equals(parentLookupField))
                             {
                                 fieldRefValueType = SPFieldType.Lookup.ToString();
                             }
