@@ -33,10 +33,10 @@ namespace Prirador.SharePoint.Calendar
         /// This store keeps tokens in the settings dictionary. The key is not used, and only the
         /// access and refresh tokens are kept, so every user and key share one token pair.
         /// </summary>
-        public class MyStore : Google.Apis.Util.Store.IDataStore
+        public class SettingsTokenStore : Google.Apis.Util.Store.IDataStore
         {
             IDictionary<string, string> _values = null;
-            public MyStore(IDictionary<string, string> values)
+            public SettingsTokenStore(IDictionary<string, string> values)
             {
                 _values = values;
             }
@@ -541,7 +541,7 @@ namespace Prirador.SharePoint.Calendar
 
         /// <summary>
         /// The authorize call is blocked on with .Result, so it runs synchronously on the request
-        /// thread. Tokens are read from and written to the given dictionary through MyStore, so a
+        /// thread. Tokens are read from and written to the given dictionary through SettingsTokenStore, so a
         /// refreshed token ends up in the component's settings.
         /// </summary>
         private static CalendarService GetSerivce(IDictionary<string, string> dataSourceSetting)
@@ -555,7 +555,7 @@ namespace Prirador.SharePoint.Calendar
                 Scopes,
                             "user",
                             CancellationToken.None,
-                            new MyStore(dataSourceSetting)).Result;
+                            new SettingsTokenStore(dataSourceSetting)).Result;
 
             // Create Google Calendar API service.
             var service = new CalendarService(new BaseClientService.Initializer()
