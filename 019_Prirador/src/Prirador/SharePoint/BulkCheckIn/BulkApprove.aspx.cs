@@ -39,8 +39,7 @@ namespace Prirador.SharePoint.BulkCheckIn
         {
             get
             {
-                string sourceSite = Request["Source"];
-                return sourceSite;
+                return Request["Source"];
             }
         }
 

@@ -28,8 +28,7 @@ namespace Prirador.SharePoint.BulkCheckIn
         {
             get
             {
-                string strId = Request["Source"];
-                return strId;
+                return Request["Source"];
             }
         }
 
