@@ -37,8 +37,7 @@ namespace Prirador.SharePoint.FileDeleter
 
         protected String SourceUrl{
             get{		
-                string source=Request["Source"];
-                return source;
+                return Request["Source"];
             }
         }
         private String _fullFolderUrl;
