@@ -47,8 +47,7 @@ namespace Prirador.SharePoint.FileDownloader
 		{
 			get
 			{
-				string sourceUrl = Page.Request.QueryString["Source"];
-				return sourceUrl;
+				return Page.Request.QueryString["Source"];
 			}
 		}
 

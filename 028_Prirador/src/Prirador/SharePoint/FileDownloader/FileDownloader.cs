@@ -45,8 +45,7 @@ namespace Prirador.SharePoint.FileDownloader
 		{
 			get
 			{
-				string sourceUrl = Request["Source"];
-				return sourceUrl;
+				return Request["Source"];
 			}
 		}
 
