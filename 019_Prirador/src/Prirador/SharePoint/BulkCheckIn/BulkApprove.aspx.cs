@@ -180,7 +180,7 @@ namespace Prirador.SharePoint.BulkCheckIn
                     using (SPWeb web = site.OpenWeb())
                     {
                         SPList list = web.Lists[this.SourceListId];
-                        foreach (var itemId in WebHelper.GetSelectedItems(Request["items"] as string))
+                        foreach (var itemId in WebHelper.GetSelectedItems(Request["items"]))
                         {
                             SPListItem item = list.GetItemById(itemId);
                             items.Add(item.UniqueId);
