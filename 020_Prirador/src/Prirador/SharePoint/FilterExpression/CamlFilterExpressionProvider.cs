@@ -1082,7 +1082,7 @@ namespace Prirador.SharePoint.FilterExpression
 				// conditions.
 				try
 				{
-					var field = fields[fieldIndex] as SPField;
+					var field = fields[fieldIndex];
 
 					if (field != null && field.InternalName == internalName)
 					{
@@ -1403,7 +1403,7 @@ namespace Prirador.SharePoint.FilterExpression
 				{
 					try
 					{
-						SPField field = fields[fieldIndex] as SPField;
+						SPField field = fields[fieldIndex];
 
 						if (field != null && this.ShowField(field))
 						{
