@@ -63,11 +63,11 @@ namespace Prirador.SharePoint.FileDownloader.Layouts.Prirador.SharePoint.FileDow
 
         private void ConfigureTextControls()
         {
-            ((InputFormSection)this.ifsWebApplication).Title = "Web Application";
-            ((InputFormSection)this.ifsWebApplication).Description = "Select the Web Application which the changes are made for";
-            ((InputFormSection)this.ifsRequestTimeout).Title = "Request timeout";
-            ((InputFormSection)this.ifsRequestTimeout).Description = "Define the maximum time for request";
-            ((InputFormControl)this.ifcRequestTimeout).LabelText = "Type the request timeout in seconds";
+            this.ifsWebApplication.Title = "Web Application";
+            this.ifsWebApplication.Description = "Select the Web Application which the changes are made for";
+            this.ifsRequestTimeout.Title = "Request timeout";
+            this.ifsRequestTimeout.Description = "Define the maximum time for request";
+            this.ifcRequestTimeout.LabelText = "Type the request timeout in seconds";
 
             this.btnBack.Text = "Back";
             this.btnOk.Text = "Save";

@@ -258,79 +258,79 @@ namespace Prirador.SharePoint.FileDownloader.Layouts.Prirador.SharePoint.FileDow
 
     private void implementationxattributs()
     {
-      ((InputFormSection)ifsFollowWebSettings).Title = ResourceHelper.GetLocalizedString("Setting_Page_FollowTitle");
+      ifsFollowWebSettings.Title = ResourceHelper.GetLocalizedString("Setting_Page_FollowTitle");
       switch (configType)
       {
         case ConfigType.List:
-          ((InputFormSection)ifsFollowWebSettings).Description = ResourceHelper.GetLocalizedString("Setting_Page_FollowDescrList");
+          ifsFollowWebSettings.Description = ResourceHelper.GetLocalizedString("Setting_Page_FollowDescrList");
           cbFollowWebSettings.Text = ResourceHelper.GetLocalizedString("Setting_Page_FollowTextList");
           break;
         case ConfigType.Site:
-          ((InputFormSection)ifsFollowWebSettings).Description = ResourceHelper.GetLocalizedString("Setting_Page_FollowDescrWeb");
+          ifsFollowWebSettings.Description = ResourceHelper.GetLocalizedString("Setting_Page_FollowDescrWeb");
           cbFollowWebSettings.Text = ResourceHelper.GetLocalizedString("Setting_Page_FollowTextWeb");
           break;
       }
 
-      ((InputFormSection)ifsDisable).Title = ResourceHelper.GetLocalizedString("Setting_Page_DisableTitle");
-      ((InputFormSection)ifsDisable).Description = ResourceHelper.GetLocalizedString("Setting_Page_DisableDescr");
-      ((InputFormControl)ifcDisable).LabelText = ResourceHelper.GetLocalizedString("Setting_Page_DisableText");
+      ifsDisable.Title = ResourceHelper.GetLocalizedString("Setting_Page_DisableTitle");
+      ifsDisable.Description = ResourceHelper.GetLocalizedString("Setting_Page_DisableDescr");
+      ifcDisable.LabelText = ResourceHelper.GetLocalizedString("Setting_Page_DisableText");
 
-      ((InputFormSection)ifsDefaultView).Title = ResourceHelper.GetLocalizedString("Setting_Page_ViewTitle");
-      ((InputFormSection)ifsDefaultView).Description = ResourceHelper.GetLocalizedString("Setting_Page_ViewDescr");
-      ((InputFormControl)ifcDefaultView).LabelText = ResourceHelper.GetLocalizedString("Setting_Page_ViewText");
+      ifsDefaultView.Title = ResourceHelper.GetLocalizedString("Setting_Page_ViewTitle");
+      ifsDefaultView.Description = ResourceHelper.GetLocalizedString("Setting_Page_ViewDescr");
+      ifcDefaultView.LabelText = ResourceHelper.GetLocalizedString("Setting_Page_ViewText");
 
-      ((InputFormSection)ifsFilterEnable).Title = ResourceHelper.GetLocalizedString("Setting_Page_FilterViewTitle");
-      ((InputFormSection)ifsFilterEnable).Description = ResourceHelper.GetLocalizedString("Setting_Page_FilterViewDescr");
+      ifsFilterEnable.Title = ResourceHelper.GetLocalizedString("Setting_Page_FilterViewTitle");
+      ifsFilterEnable.Description = ResourceHelper.GetLocalizedString("Setting_Page_FilterViewDescr");
       cbFilterEnable.Text = ResourceHelper.GetLocalizedString("Setting_Page_FilterViewText");
 
-      ((InputFormSection)ifsFastSearch).Title = ResourceHelper.GetLocalizedString("Setting_Page_FastSearchTitle");
-      ((InputFormSection)ifsFastSearch).Description = ResourceHelper.GetLocalizedString("Setting_Page_FastSearchDescr");
+      ifsFastSearch.Title = ResourceHelper.GetLocalizedString("Setting_Page_FastSearchTitle");
+      ifsFastSearch.Description = ResourceHelper.GetLocalizedString("Setting_Page_FastSearchDescr");
       cbFastSearchEnable.Text = ResourceHelper.GetLocalizedString("Setting_Page_FastSearchEnable");
-      ((InputFormControl)ifcFastSearchFieldsPicker).LabelText = ResourceHelper.GetLocalizedString("Setting_Page_FastSearchFields");
-      ((InputFormControl)ifcFastSearchViews).LabelText = ResourceHelper.GetLocalizedString("FastSearch_View_Title");
+      ifcFastSearchFieldsPicker.LabelText = ResourceHelper.GetLocalizedString("Setting_Page_FastSearchFields");
+      ifcFastSearchViews.LabelText = ResourceHelper.GetLocalizedString("FastSearch_View_Title");
 
-      ((InputFormSection)ifsTaxonomyPickerEnable).Title = ResourceHelper.GetLocalizedString("Setting_Page_TaxonomyPickerTitle");
-      ((InputFormSection)ifsTaxonomyPickerEnable).Description = ResourceHelper.GetLocalizedString("Setting_Page_TaxonomyPickerDescr");
+      ifsTaxonomyPickerEnable.Title = ResourceHelper.GetLocalizedString("Setting_Page_TaxonomyPickerTitle");
+      ifsTaxonomyPickerEnable.Description = ResourceHelper.GetLocalizedString("Setting_Page_TaxonomyPickerDescr");
       cbTaxonomyPickerEnable.Text = ResourceHelper.GetLocalizedString("Setting_Page_TaxonomyPickerText");
 
-      ((InputFormSection)ifsFileSizeLimit).Title = ResourceHelper.GetLocalizedString("Setting_Page_FileSizeTitle");
-      ((InputFormSection)ifsFileSizeLimit).Description = ResourceHelper.GetLocalizedString("Setting_Page_FileSizeDescr");
-      ((InputFormControl)ifcFileSizeLimit).LabelText = ResourceHelper.GetLocalizedString("Setting_Page_FileSizeText");
+      ifsFileSizeLimit.Title = ResourceHelper.GetLocalizedString("Setting_Page_FileSizeTitle");
+      ifsFileSizeLimit.Description = ResourceHelper.GetLocalizedString("Setting_Page_FileSizeDescr");
+      ifcFileSizeLimit.LabelText = ResourceHelper.GetLocalizedString("Setting_Page_FileSizeText");
 
-      ((InputFormSection)ifsDisplayFieldName).Title = ResourceHelper.GetLocalizedString("Setting_Page_DisplayedFieldTitle");
-      ((InputFormSection)ifsDisplayFieldName).Description = ResourceHelper.GetLocalizedString("Setting_Page_DisplayedFieldDescr");
-      ((InputFormControl)ifcDisplayFieldName).LabelText = ResourceHelper.GetLocalizedString("Setting_Page_DisplayedFieldText");
+      ifsDisplayFieldName.Title = ResourceHelper.GetLocalizedString("Setting_Page_DisplayedFieldTitle");
+      ifsDisplayFieldName.Description = ResourceHelper.GetLocalizedString("Setting_Page_DisplayedFieldDescr");
+      ifcDisplayFieldName.LabelText = ResourceHelper.GetLocalizedString("Setting_Page_DisplayedFieldText");
 
-      ((InputFormSection)ifsIsLinkEnable).Title = ResourceHelper.GetLocalizedString("Setting_Page_LinkTitle");
-      ((InputFormSection)ifsIsLinkEnable).Description = ResourceHelper.GetLocalizedString("Setting_Page_LinkDescr");
+      ifsIsLinkEnable.Title = ResourceHelper.GetLocalizedString("Setting_Page_LinkTitle");
+      ifsIsLinkEnable.Description = ResourceHelper.GetLocalizedString("Setting_Page_LinkDescr");
       cbIsLinkEnable.Text = ResourceHelper.GetLocalizedString("Setting_Page_LinkText");
 
-      ((InputFormSection)ifsIsFileSizeDisplayed).Title = ResourceHelper.GetLocalizedString("Setting_Page_ShowFileSizeTitle");
-      ((InputFormSection)ifsIsFileSizeDisplayed).Description = ResourceHelper.GetLocalizedString("Setting_Page_ShowFileSizeDescr");
+      ifsIsFileSizeDisplayed.Title = ResourceHelper.GetLocalizedString("Setting_Page_ShowFileSizeTitle");
+      ifsIsFileSizeDisplayed.Description = ResourceHelper.GetLocalizedString("Setting_Page_ShowFileSizeDescr");
       cbIsFileSizeDisplayed.Text = ResourceHelper.GetLocalizedString("Setting_Page_ShowFileSizeText");
 
-      ((InputFormSection)ifsItemCount).Title = ResourceHelper.GetLocalizedString("Setting_Page_ItemCountTitle");
-      ((InputFormSection)ifsItemCount).Description = ResourceHelper.GetLocalizedString("Setting_Page_ItemCountDescr");
-      ((InputFormControl)ifcItemCount).LabelText = ResourceHelper.GetLocalizedString("Setting_Page_ItemCountText");
+      ifsItemCount.Title = ResourceHelper.GetLocalizedString("Setting_Page_ItemCountTitle");
+      ifsItemCount.Description = ResourceHelper.GetLocalizedString("Setting_Page_ItemCountDescr");
+      ifcItemCount.LabelText = ResourceHelper.GetLocalizedString("Setting_Page_ItemCountText");
 
-      ((InputFormSection)ifsAllowedViews).Title = ResourceHelper.GetLocalizedString("Setting_Page_AllowedViewsTitle");
-      ((InputFormSection)ifsAllowedViews).Description = ResourceHelper.GetLocalizedString("Setting_Page_AllowedViewsDescr");
-      ((InputFormControl)ifcAllowedViews).LabelText = ResourceHelper.GetLocalizedString("Setting_Page_AllowedViewsText");
+      ifsAllowedViews.Title = ResourceHelper.GetLocalizedString("Setting_Page_AllowedViewsTitle");
+      ifsAllowedViews.Description = ResourceHelper.GetLocalizedString("Setting_Page_AllowedViewsDescr");
+      ifcAllowedViews.LabelText = ResourceHelper.GetLocalizedString("Setting_Page_AllowedViewsText");
 
-      ((InputFormSection)ifsPreserveFolder).Title = ResourceHelper.GetLocalizedString("Setting_Page_PreserveFolderTitle");
-      ((InputFormSection)ifsPreserveFolder).Description = ResourceHelper.GetLocalizedString("Setting_Page_PreserveFolderDescr");
+      ifsPreserveFolder.Title = ResourceHelper.GetLocalizedString("Setting_Page_PreserveFolderTitle");
+      ifsPreserveFolder.Description = ResourceHelper.GetLocalizedString("Setting_Page_PreserveFolderDescr");
       cbPreserveFolder.Text = ResourceHelper.GetLocalizedString("Setting_Page_PreserveFolderText");
 
-      ((InputFormSection)ifsCheckoutFiles).Title = ResourceHelper.GetLocalizedString("Setting_Page_CheckoutFilesTitle");
-      ((InputFormSection)ifsCheckoutFiles).Description = ResourceHelper.GetLocalizedString("Setting_Page_CheckoutFilesDescr");
+      ifsCheckoutFiles.Title = ResourceHelper.GetLocalizedString("Setting_Page_CheckoutFilesTitle");
+      ifsCheckoutFiles.Description = ResourceHelper.GetLocalizedString("Setting_Page_CheckoutFilesDescr");
       cbCheckoutFiles.Text = ResourceHelper.GetLocalizedString("Setting_Page_CheckoutFilesText");
 
-      ((InputFormSection)ifsTempPath).Title = ResourceHelper.GetLocalizedString("Setting_Page_TempPathTitle");
-      ((InputFormSection)ifsTempPath).Description = ResourceHelper.GetLocalizedString("Setting_Page_TempPathDescr");
-      ((InputFormControl)ifcTempPath).LabelText = ResourceHelper.GetLocalizedString("Setting_Page_TempPathText");
+      ifsTempPath.Title = ResourceHelper.GetLocalizedString("Setting_Page_TempPathTitle");
+      ifsTempPath.Description = ResourceHelper.GetLocalizedString("Setting_Page_TempPathDescr");
+      ifcTempPath.LabelText = ResourceHelper.GetLocalizedString("Setting_Page_TempPathText");
 
-      ((InputFormSection)ifsAllowedLists).Title = ResourceHelper.GetLocalizedString("Setting_Page_AllowedListsTitle");
-      ((InputFormSection)ifsAllowedLists).Description = ResourceHelper.GetLocalizedString("Setting_Page_AllowedListsDescr");
+      ifsAllowedLists.Title = ResourceHelper.GetLocalizedString("Setting_Page_AllowedListsTitle");
+      ifsAllowedLists.Description = ResourceHelper.GetLocalizedString("Setting_Page_AllowedListsDescr");
 
       btnSave.Text = ResourceHelper.GetLocalizedString("Setting_Page_BtnSave");
       btnCancel.Text = ResourceHelper.GetLocalizedString("Setting_Page_BtnBack");
