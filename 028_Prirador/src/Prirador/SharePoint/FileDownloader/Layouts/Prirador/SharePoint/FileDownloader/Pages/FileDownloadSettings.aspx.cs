@@ -171,7 +171,7 @@ namespace Prirador.SharePoint.FileDownloader.Layouts.Prirador.SharePoint.FileDow
       {
         // The Click handlers are wired here in OnInit so that they are attached before postback
         // events are raised. Wiring them later would stop Save and Cancel from firing.
-        implementationxattributs();
+        LocalizeControls();
         Init();
       }
       else
@@ -256,7 +256,7 @@ namespace Prirador.SharePoint.FileDownloader.Layouts.Prirador.SharePoint.FileDow
       btnCancel.Click += BtnCancelClick;
     }
 
-    private void implementationxattributs()
+    private void LocalizeControls()
     {
       ifsFollowWebSettings.Title = ResourceHelper.GetLocalizedString("Setting_Page_FollowTitle");
       switch (configType)
