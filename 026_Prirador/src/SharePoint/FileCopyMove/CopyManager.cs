@@ -747,7 +747,7 @@ namespace Prirador.SharePoint.FileCopyMove
                         }
                         else
                         {
-                            var sourceUser = (SPFieldUserValue)field.GetFieldValue((string)sourceValue.ToString());
+                            var sourceUser = (SPFieldUserValue)field.GetFieldValue(sourceValue.ToString());
                             sourceValue = LookUpUser(sourceUser);
                         }
                     }
@@ -796,7 +796,7 @@ namespace Prirador.SharePoint.FileCopyMove
                         }
                         else
                         {
-                            var sourceUser = (SPFieldUserValue)field.GetFieldValue((string)sourceValue.ToString());
+                            var sourceUser = (SPFieldUserValue)field.GetFieldValue(sourceValue.ToString());
                             sourceValue = LookUpUser(sourceUser);
                         }
                     }
