@@ -167,7 +167,7 @@ namespace Prirador.SharePoint.Calendar
 
                                 // Length of the item in whole minutes, with seconds dropped. For
                                 // example, 1 day 2 h 15 min gives 1440 + 120 + 15 = 1575.
-                                int minutesInterval = (int)(dtTo - dtFrom).Days * 24 * 60 + (int)(dtTo - dtFrom).Hours * 60 + (int)(dtTo - dtFrom).Minutes;
+                                int minutesInterval = (dtTo - dtFrom).Days * 24 * 60 + (dtTo - dtFrom).Hours * 60 + (dtTo - dtFrom).Minutes;
                                 int minInterval = 30;
 
                                 if (localSetting.DataSourceParams.ContainsKey("MultiDayInterval"))

@@ -226,7 +226,7 @@ namespace Prirador.SharePoint.Calendar
 
             cEvent.Title = g_event.Summary;
             
-            var eventStart = g_event.Start as EventDateTime;
+            var eventStart = g_event.Start;
             DateTime evStart = DateTime.MinValue;
             DateTime evEnd = DateTime.MaxValue;
             bool IsAllDay = false;
@@ -246,7 +246,7 @@ namespace Prirador.SharePoint.Calendar
             }
             cEvent.StartDate = evStart.ToString("yyyy.MM.dd.HH.mm.ss");
                     
-            var eventStartEnd = g_event.End as EventDateTime;
+            var eventStartEnd = g_event.End;
             if (eventStartEnd.Date != null && !String.IsNullOrEmpty(eventStartEnd.Date))
             {
                 IsAllDay = true;

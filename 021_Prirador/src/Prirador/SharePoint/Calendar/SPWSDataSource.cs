@@ -746,7 +746,7 @@ namespace Prirador.SharePoint.Calendar
 			webServicesBinding.ReaderQuotas.MaxDepth = 999999999;
 			webServicesBinding.ReaderQuotas.MaxBytesPerRead = 999999999;
 			webServicesBinding.ReaderQuotas.MaxArrayLength = 999999999;
-			webServicesBinding.MaxReceivedMessageSize = (long)0x3b9ac9ff;
+			webServicesBinding.MaxReceivedMessageSize = 0x3b9ac9ff;
 
 			return webServicesBinding;
 		}
