@@ -12,8 +12,8 @@ namespace Prirador.SharePoint.FileDeleter.Helpers
             uint lcid;
             // Inside a SharePoint request this uses the web's language. Otherwise it falls back to
             // the thread culture, not the UI culture.
-            lcid = (uint)(SPContext.Current != null ?
-                (uint)SPContext.Current.Web.Language : (uint)CultureInfo.CurrentCulture.LCID);
+            lcid = SPContext.Current != null ?
+                SPContext.Current.Web.Language : (uint)CultureInfo.CurrentCulture.LCID;
             return lcid;
         }
 
