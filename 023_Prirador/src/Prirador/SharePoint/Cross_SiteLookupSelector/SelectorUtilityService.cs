@@ -163,7 +163,7 @@ namespace Prirador.SharePoint.Cross_SiteLookupSelector
         {
             List<ListItem> ItemsColl = new List<ListItem>();
             SPWeb curWeb = null;
-            bool flag = false;
+            bool webOpenedHere = false;
             try
             {
                 Guid curWebId = vclField.LookupWebId;
@@ -174,7 +174,7 @@ namespace Prirador.SharePoint.Cross_SiteLookupSelector
                 else
                 {
                     curWeb = SPContext.Current.Site.OpenWeb(vclField.LookupWebId);
-                    flag = true;
+                    webOpenedHere = true;
                 }
                 Guid LookupListId = new Guid(vclField.LookupList);
                 SPList LookupList = curWeb.Lists[LookupListId];
@@ -260,7 +260,7 @@ namespace Prirador.SharePoint.Cross_SiteLookupSelector
             {
                 // Only a web opened here is disposed, because the context web belongs to the
                 // current request.
-                if (flag && curWeb != null)
+                if (webOpenedHere && curWeb != null)
                 {
                     curWeb.Dispose();
                 }
@@ -271,7 +271,7 @@ namespace Prirador.SharePoint.Cross_SiteLookupSelector
         protected List<ListItem> GetItemsByParentField(PriradorLookupSelector field, string filterValue)
         {
             SPWeb curWeb = null;
-            bool flag = false;
+            bool webOpenedHere = false;
             var ItemsColl = new List<ListItem>();
 
             try
@@ -285,7 +285,7 @@ namespace Prirador.SharePoint.Cross_SiteLookupSelector
                 else
                 {
                     curWeb = SPContext.Current.Site.OpenWeb(field.LookupWebId);
-                    flag = true;
+                    webOpenedHere = true;
                 }
 
                 Guid LookupListId = new Guid(field.LookupList);
@@ -402,7 +402,7 @@ namespace Prirador.SharePoint.Cross_SiteLookupSelector
             }
             finally
             {
-                if (flag && curWeb != null)
+                if (webOpenedHere && curWeb != null)
                 {
                     curWeb.Dispose();
                 }
@@ -494,7 +494,7 @@ namespace Prirador.SharePoint.Cross_SiteLookupSelector
         {
             Guid curUserIdI = Guid.Empty;
             SPWeb cWeb = null;
-            bool flag = false;
+            bool webOpenedHere = false;
             try
             {
                 if (curUserIdI.Equals(SPContext.Current.Web.ID))
@@ -504,7 +504,7 @@ namespace Prirador.SharePoint.Cross_SiteLookupSelector
                 else
                 {
                     SPContext.Current.Site.OpenWeb(cWeb.ID);
-                    flag = true;
+                    webOpenedHere = true;
                 }
                 acao.Invoke(cWeb);
             }
@@ -513,7 +513,7 @@ namespace Prirador.SharePoint.Cross_SiteLookupSelector
             }
             finally
             {
-                if (cWeb != null && flag)
+                if (cWeb != null && webOpenedHere)
                 {
                     cWeb.Dispose();
                 }
