@@ -278,14 +278,14 @@ namespace Prirador.SharePoint.BulkEdit.AdvancedFilter.Service
 
         private bool DataIsValid()
         {
-            var flag = String.IsNullOrEmpty(_name);
-            if (!flag)
-                flag = String.IsNullOrEmpty(_itemUrl);
-            if (!flag)
-                flag = String.IsNullOrEmpty(_itemUniqueId);
-            if (!flag)
-                flag = String.IsNullOrEmpty(_itemId);
-            return !flag;
+            var anyMissing = String.IsNullOrEmpty(_name);
+            if (!anyMissing)
+                anyMissing = String.IsNullOrEmpty(_itemUrl);
+            if (!anyMissing)
+                anyMissing = String.IsNullOrEmpty(_itemUniqueId);
+            if (!anyMissing)
+                anyMissing = String.IsNullOrEmpty(_itemId);
+            return !anyMissing;
         }    
     }
 }
