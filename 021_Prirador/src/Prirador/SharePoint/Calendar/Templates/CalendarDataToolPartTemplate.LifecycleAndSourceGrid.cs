@@ -575,8 +575,8 @@ function CollapseExpandTooltip(id1, imgref, idHid)
 					dr["Visible"] = setting.DataSourceType == DataSourceListType.SQLList.ToString() && LicensingHelper.IsStandardLicense() ? false : true;
 					// The stored CalendarColor is turned into an ARGB integer and then into hex
 					// text, so the grid can show the source's color swatch.
-					int num = Utilities.ParseRgbToArgb(GetDataSourceParam(setting, "CalendarColor"));
-					dr["ColorCode"] = Utilities.ColorToHex(num);
+					int argb = Utilities.ParseRgbToArgb(GetDataSourceParam(setting, "CalendarColor"));
+					dr["ColorCode"] = Utilities.ColorToHex(argb);
 					dt.Rows.Add(dr);
 				}
 			}
