@@ -339,21 +339,21 @@ namespace Prirador.SharePoint.FileDownloader
             byte[] buffer = new byte[65536];
             using (Stream stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
-                long num = stream.Length;
-                // Reads in 64 KB chunks and flushes each one; setting num to -1 stops the loop as
+                long bytesLeft = stream.Length;
+                // Reads in 64 KB chunks and flushes each one; setting bytesLeft to -1 stops the loop as
                 // soon as the client disconnects.
-                while (num > 0L)
+                while (bytesLeft > 0L)
                 {
                     if (Response.IsClientConnected)
                     {
                         int count = stream.Read(buffer, 0, 65536);
                         Response.OutputStream.Write(buffer, 0, count);
                         Response.Flush();
-                        num -= count;
+                        bytesLeft -= count;
                     }
                     else
                     {
-                        num = -1L;
+                        bytesLeft = -1L;
                     }
                 }
             }
