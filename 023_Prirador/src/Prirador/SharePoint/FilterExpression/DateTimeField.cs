@@ -93,7 +93,7 @@ namespace Prirador.SharePoint.FilterExpression
         {
             // Value lives in ViewState so it survives postbacks; the event is bubbled so parent
             // controls see the change.
-            Value = (object)dtControl.SelectedDate;
+            Value = dtControl.SelectedDate;
             RaiseBubbleEvent(this, e);
         }
 
@@ -109,12 +109,12 @@ namespace Prirador.SharePoint.FilterExpression
                 dtControl.SelectedDate = DateTime.Today;
 
                 lblText.Text = getStringFromValue(DateTime.Today);
-                Value = (object)DateTime.Today;
+                Value = DateTime.Today;
             }
             else
             {
                 // node.Value must be a DateTime here; any other type throws InvalidCastException.
-                Value = (object)((DateTime)node.Value);
+                Value = (DateTime)node.Value;
 
                 dtControl.ClearSelection();
 
