@@ -23,9 +23,9 @@ namespace Prirador.SharePoint.FileDownloader.Api
         }
         protected override void ProcessRequestInternal()
         {
-            var cbn = "";
+            var listId = "";
             ConfigItem config;
-            using (Configuration.Configuration configuration = new Configuration.Configuration(cbn, Site, Web.ID.ToString()))
+            using (Configuration.Configuration configuration = new Configuration.Configuration(listId, Site, Web.ID.ToString()))
             {
                 config = configuration.GetAsByPass();
                 fileHelper = new FileHelper(config.TempPath);
