@@ -59,12 +59,12 @@ namespace Prirador.SharePoint.FileUploader.Services.UserGroup {
         private void OnGetUserLoginFromEmailCompleted(object state) {
             // The event field is only read once here; with no subscriber the result is dropped
             // silently and any error from the call is never observed.
-            if ((this.alk != null)) {
+            if ((this.GetUserLoginFromEmailCompleted != null)) {
                 InvokeAsyncCompletedEventArgs e = ((InvokeAsyncCompletedEventArgs)(state));
                 // Wraps the raw InvokeAsync outcome in the typed event args; Error, Cancelled and
                 // the caller's userState are passed through unchanged so callers can match replies
                 // to requests.
-                this.alk(this, new GetUserLoginFromEmailCompletedEventArgs(e.Results, e.Error, e.Cancelled, e.UserState));
+                this.GetUserLoginFromEmailCompleted(this, new GetUserLoginFromEmailCompletedEventArgs(e.Results, e.Error, e.Cancelled, e.UserState));
             }
         }
         
@@ -84,20 +84,20 @@ namespace Prirador.SharePoint.FileUploader.Services.UserGroup {
             // The three delegates are created lazily once and reused for every later call,
             // avoiding a new allocation per request; each is kept apart per operation so
             // completions are not mixed up.
-            if ((this.ajh == null)) {
-                this.ajh = new BeginOperationDelegate(this.OnBeginGetUserLoginFromEmail);
+            if ((this.OnBeginGetUserLoginFromEmailDelegate == null)) {
+                this.OnBeginGetUserLoginFromEmailDelegate = new BeginOperationDelegate(this.OnBeginGetUserLoginFromEmail);
             }
-            if ((this.aji == null)) {
-                this.aji = new EndOperationDelegate(this.OnEndGetUserLoginFromEmail);
+            if ((this.OnEndGetUserLoginFromEmailDelegate == null)) {
+                this.OnEndGetUserLoginFromEmailDelegate = new EndOperationDelegate(this.OnEndGetUserLoginFromEmail);
             }
-            if ((this.ajj == null)) {
-                this.ajj = new System.Threading.SendOrPostCallback(this.OnGetUserLoginFromEmailCompleted);
+            if ((this.OnGetUserLoginFromEmailCompletedDelegate == null)) {
+                this.OnGetUserLoginFromEmailCompletedDelegate = new System.Threading.SendOrPostCallback(this.OnGetUserLoginFromEmailCompleted);
             }
             // Starts the call without blocking; the begin delegate receives the argument array,
             // the end delegate produces the results array, and the callback raises the completion
             // event on the captured context.
-            base.InvokeAsync(this.ajh, new object[] {
-                        emailXml}, this.aji, this.ajj, userState);
+            base.InvokeAsync(this.OnBeginGetUserLoginFromEmailDelegate, new object[] {
+                        emailXml}, this.OnEndGetUserLoginFromEmailDelegate, this.OnGetUserLoginFromEmailCompletedDelegate, userState);
         }
         
         [EditorBrowsableAttribute(EditorBrowsableState.Advanced)]
@@ -143,9 +143,9 @@ namespace Prirador.SharePoint.FileUploader.Services.UserGroup {
         
         private void OnGetRolesAndPermissionsForCurrentUserCompleted(object state) {
             // With no handler attached, the reply, including any fault, is discarded.
-            if ((this.all != null)) {
+            if ((this.GetRolesAndPermissionsForCurrentUserCompleted != null)) {
                 InvokeAsyncCompletedEventArgs e = ((InvokeAsyncCompletedEventArgs)(state));
-                this.all(this, new GetRolesAndPermissionsForCurrentUserCompletedEventArgs(e.Results, e.Error, e.Cancelled, e.UserState));
+                this.GetRolesAndPermissionsForCurrentUserCompleted(this, new GetRolesAndPermissionsForCurrentUserCompletedEventArgs(e.Results, e.Error, e.Cancelled, e.UserState));
             }
         }
         
@@ -158,17 +158,17 @@ namespace Prirador.SharePoint.FileUploader.Services.UserGroup {
         /// handler and event fire for this operation.
         /// </summary>
         public void GetRolesAndPermissionsForCurrentUserAsync(object userState) {
-            if ((this.ajk == null)) {
-                this.ajk = new BeginOperationDelegate(this.OnBeginGetRolesAndPermissionsForCurrentUser);
+            if ((this.OnBeginGetRolesAndPermissionsForCurrentUserDelegate == null)) {
+                this.OnBeginGetRolesAndPermissionsForCurrentUserDelegate = new BeginOperationDelegate(this.OnBeginGetRolesAndPermissionsForCurrentUser);
             }
-            if ((this.ajl == null)) {
-                this.ajl = new EndOperationDelegate(this.OnEndGetRolesAndPermissionsForCurrentUser);
+            if ((this.OnEndGetRolesAndPermissionsForCurrentUserDelegate == null)) {
+                this.OnEndGetRolesAndPermissionsForCurrentUserDelegate = new EndOperationDelegate(this.OnEndGetRolesAndPermissionsForCurrentUser);
             }
-            if ((this.ajm == null)) {
-                this.ajm = new System.Threading.SendOrPostCallback(this.OnGetRolesAndPermissionsForCurrentUserCompleted);
+            if ((this.OnGetRolesAndPermissionsForCurrentUserCompletedDelegate == null)) {
+                this.OnGetRolesAndPermissionsForCurrentUserCompletedDelegate = new System.Threading.SendOrPostCallback(this.OnGetRolesAndPermissionsForCurrentUserCompleted);
             }
             // Passes null as the argument array since the begin adapter takes no inputs.
-            base.InvokeAsync(this.ajk, null, this.ajl, this.ajm, userState);
+            base.InvokeAsync(this.OnBeginGetRolesAndPermissionsForCurrentUserDelegate, null, this.OnEndGetRolesAndPermissionsForCurrentUserDelegate, this.OnGetRolesAndPermissionsForCurrentUserCompletedDelegate, userState);
         }
         
         [EditorBrowsableAttribute(EditorBrowsableState.Advanced)]
@@ -212,9 +212,9 @@ namespace Prirador.SharePoint.FileUploader.Services.UserGroup {
         private void OnGetRolesAndPermissionsForSiteCompleted(object state) {
             // Without a subscriber the site's roles and permissions, or the error, are silently
             // dropped.
-            if ((this.alm != null)) {
+            if ((this.GetRolesAndPermissionsForSiteCompleted != null)) {
                 InvokeAsyncCompletedEventArgs e = ((InvokeAsyncCompletedEventArgs)(state));
-                this.alm(this, new GetRolesAndPermissionsForSiteCompletedEventArgs(e.Results, e.Error, e.Cancelled, e.UserState));
+                this.GetRolesAndPermissionsForSiteCompleted(this, new GetRolesAndPermissionsForSiteCompletedEventArgs(e.Results, e.Error, e.Cancelled, e.UserState));
             }
         }
         
@@ -227,16 +227,16 @@ namespace Prirador.SharePoint.FileUploader.Services.UserGroup {
         /// itself is not guarded against overlapping calls, each completing with its own userState.
         /// </summary>
         public void GetRolesAndPermissionsForSiteAsync(object userState) {
-            if ((this.ajn == null)) {
-                this.ajn = new BeginOperationDelegate(this.OnBeginGetRolesAndPermissionsForSite);
+            if ((this.OnBeginGetRolesAndPermissionsForSiteDelegate == null)) {
+                this.OnBeginGetRolesAndPermissionsForSiteDelegate = new BeginOperationDelegate(this.OnBeginGetRolesAndPermissionsForSite);
             }
-            if ((this.ajo == null)) {
-                this.ajo = new EndOperationDelegate(this.OnEndGetRolesAndPermissionsForSite);
+            if ((this.OnEndGetRolesAndPermissionsForSiteDelegate == null)) {
+                this.OnEndGetRolesAndPermissionsForSiteDelegate = new EndOperationDelegate(this.OnEndGetRolesAndPermissionsForSite);
             }
-            if ((this.ajp == null)) {
-                this.ajp = new System.Threading.SendOrPostCallback(this.OnGetRolesAndPermissionsForSiteCompleted);
+            if ((this.OnGetRolesAndPermissionsForSiteCompletedDelegate == null)) {
+                this.OnGetRolesAndPermissionsForSiteCompletedDelegate = new System.Threading.SendOrPostCallback(this.OnGetRolesAndPermissionsForSiteCompleted);
             }
-            base.InvokeAsync(this.ajn, null, this.ajo, this.ajp, userState);
+            base.InvokeAsync(this.OnBeginGetRolesAndPermissionsForSiteDelegate, null, this.OnEndGetRolesAndPermissionsForSiteDelegate, this.OnGetRolesAndPermissionsForSiteCompletedDelegate, userState);
         }
         
         /// <summary>
@@ -261,9 +261,9 @@ namespace Prirador.SharePoint.FileUploader.Services.UserGroup {
         /// result to expose.
         /// </summary>
         private void OnOpenCompleted(object state) {
-            if ((this.aln != null)) {
+            if ((this.OpenCompleted != null)) {
                 InvokeAsyncCompletedEventArgs e = ((InvokeAsyncCompletedEventArgs)(state));
-                this.aln(this, new System.ComponentModel.AsyncCompletedEventArgs(e.Error, e.Cancelled, e.UserState));
+                this.OpenCompleted(this, new System.ComponentModel.AsyncCompletedEventArgs(e.Error, e.Cancelled, e.UserState));
             }
         }
         
@@ -277,16 +277,16 @@ namespace Prirador.SharePoint.FileUploader.Services.UserGroup {
         /// event.
         /// </summary>
         public void OpenAsync(object userState) {
-            if ((this.ajq == null)) {
-                this.ajq = new BeginOperationDelegate(this.OnBeginOpen);
+            if ((this.OnBeginOpenDelegate == null)) {
+                this.OnBeginOpenDelegate = new BeginOperationDelegate(this.OnBeginOpen);
             }
-            if ((this.ajr == null)) {
-                this.ajr = new EndOperationDelegate(this.OnEndOpen);
+            if ((this.OnEndOpenDelegate == null)) {
+                this.OnEndOpenDelegate = new EndOperationDelegate(this.OnEndOpen);
             }
-            if ((this.ajs == null)) {
-                this.ajs = new System.Threading.SendOrPostCallback(this.OnOpenCompleted);
+            if ((this.OnOpenCompletedDelegate == null)) {
+                this.OnOpenCompletedDelegate = new System.Threading.SendOrPostCallback(this.OnOpenCompleted);
             }
-            base.InvokeAsync(this.ajq, null, this.ajr, this.ajs, userState);
+            base.InvokeAsync(this.OnBeginOpenDelegate, null, this.OnEndOpenDelegate, this.OnOpenCompletedDelegate, userState);
         }
         
         /// <summary>
@@ -311,9 +311,9 @@ namespace Prirador.SharePoint.FileUploader.Services.UserGroup {
         /// unnoticed.
         /// </summary>
         private void OnCloseCompleted(object state) {
-            if ((this.alo != null)) {
+            if ((this.CloseCompleted != null)) {
                 InvokeAsyncCompletedEventArgs e = ((InvokeAsyncCompletedEventArgs)(state));
-                this.alo(this, new System.ComponentModel.AsyncCompletedEventArgs(e.Error, e.Cancelled, e.UserState));
+                this.CloseCompleted(this, new System.ComponentModel.AsyncCompletedEventArgs(e.Error, e.Cancelled, e.UserState));
             }
         }
         
@@ -326,16 +326,16 @@ namespace Prirador.SharePoint.FileUploader.Services.UserGroup {
         /// further calls.
         /// </summary>
         public void CloseAsync(object userState) {
-            if ((this.ajt == null)) {
-                this.ajt = new BeginOperationDelegate(this.OnBeginClose);
+            if ((this.OnBeginCloseDelegate == null)) {
+                this.OnBeginCloseDelegate = new BeginOperationDelegate(this.OnBeginClose);
             }
-            if ((this.aju == null)) {
-                this.aju = new EndOperationDelegate(this.OnEndClose);
+            if ((this.OnEndCloseDelegate == null)) {
+                this.OnEndCloseDelegate = new EndOperationDelegate(this.OnEndClose);
             }
-            if ((this.ajv == null)) {
-                this.ajv = new System.Threading.SendOrPostCallback(this.OnCloseCompleted);
+            if ((this.OnCloseCompletedDelegate == null)) {
+                this.OnCloseCompletedDelegate = new System.Threading.SendOrPostCallback(this.OnCloseCompleted);
             }
-            base.InvokeAsync(this.ajt, null, this.aju, this.ajv, userState);
+            base.InvokeAsync(this.OnBeginCloseDelegate, null, this.OnEndCloseDelegate, this.OnCloseCompletedDelegate, userState);
         }
         
         /// <summary>
