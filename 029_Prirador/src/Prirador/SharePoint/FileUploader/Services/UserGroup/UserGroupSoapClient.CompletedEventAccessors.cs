@@ -11,10 +11,10 @@ namespace Prirador.SharePoint.FileUploader.Services.UserGroup
             // Adding the same handler twice makes it run twice per completion; removing an
             // unsubscribed handler leaves the list unchanged, following delegate combine and
             // remove rules.
-            add { this.akg += value; }
+            add { this.addUserCollectionToRoleCompletedHandlers += value; }
             // Handlers stay attached after a call completes, so a subscriber reused across calls
             // is notified for every later completion until it is removed here.
-            remove { this.akg -= value; }
+            remove { this.addUserCollectionToRoleCompletedHandlers -= value; }
         }
 
         /// <summary>
@@ -22,43 +22,43 @@ namespace Prirador.SharePoint.FileUploader.Services.UserGroup
         /// deliver one operation's completion to the other's subscribers.
         /// </summary>
         public event System.EventHandler<System.ComponentModel.AsyncCompletedEventArgs> UpdateUserInfoCompleted {
-            add { this.akh += value; }
-            remove { this.akh -= value; }
+            add { this.updateUserInfoCompletedHandlers += value; }
+            remove { this.updateUserInfoCompletedHandlers -= value; }
         }
 
         public event System.EventHandler<System.ComponentModel.AsyncCompletedEventArgs> RemoveUserFromSiteCompleted {
-            add { this.aki += value; }
-            remove { this.aki -= value; }
+            add { this.removeUserFromSiteCompletedHandlers += value; }
+            remove { this.removeUserFromSiteCompletedHandlers -= value; }
         }
 
         public event System.EventHandler<System.ComponentModel.AsyncCompletedEventArgs> RemoveUserCollectionFromSiteCompleted {
-            add { this.akj += value; }
-            remove { this.akj -= value; }
+            add { this.removeUserCollectionFromSiteCompletedHandlers += value; }
+            remove { this.removeUserCollectionFromSiteCompletedHandlers -= value; }
         }
 
         public event System.EventHandler<System.ComponentModel.AsyncCompletedEventArgs> RemoveUserFromWebCompleted {
-            add { this.akk += value; }
-            remove { this.akk -= value; }
+            add { this.removeUserFromWebCompletedHandlers += value; }
+            remove { this.removeUserFromWebCompletedHandlers -= value; }
         }
 
         public event System.EventHandler<System.ComponentModel.AsyncCompletedEventArgs> RemoveUserFromGroupCompleted {
-            add { this.akl += value; }
-            remove { this.akl -= value; }
+            add { this.removeUserFromGroupCompletedHandlers += value; }
+            remove { this.removeUserFromGroupCompletedHandlers -= value; }
         }
 
         public event System.EventHandler<System.ComponentModel.AsyncCompletedEventArgs> RemoveUserCollectionFromGroupCompleted {
-            add { this.akm += value; }
-            remove { this.akm -= value; }
+            add { this.removeUserCollectionFromGroupCompletedHandlers += value; }
+            remove { this.removeUserCollectionFromGroupCompletedHandlers -= value; }
         }
 
         public event System.EventHandler<System.ComponentModel.AsyncCompletedEventArgs> RemoveUserFromRoleCompleted {
-            add { this.akn += value; }
-            remove { this.akn -= value; }
+            add { this.removeUserFromRoleCompletedHandlers += value; }
+            remove { this.removeUserFromRoleCompletedHandlers -= value; }
         }
 
         public event System.EventHandler<System.ComponentModel.AsyncCompletedEventArgs> RemoveUserCollectionFromRoleCompleted {
-            add { this.ako += value; }
-            remove { this.ako -= value; }
+            add { this.removeUserCollectionFromRoleCompletedHandlers += value; }
+            remove { this.removeUserCollectionFromRoleCompletedHandlers -= value; }
         }
 
         /// <summary>
@@ -67,58 +67,58 @@ namespace Prirador.SharePoint.FileUploader.Services.UserGroup
         /// read success or Error and nothing else.
         /// </summary>
         public event System.EventHandler<GetGroupCollectionFromSiteCompletedEventArgs> GetGroupCollectionFromSiteCompleted {
-            add { this.akp += value; }
-            remove { this.akp -= value; }
+            add { this.getGroupCollectionFromSiteCompletedHandlers += value; }
+            remove { this.getGroupCollectionFromSiteCompletedHandlers -= value; }
         }
 
         public event System.EventHandler<GetGroupCollectionFromWebCompletedEventArgs> GetGroupCollectionFromWebCompleted {
-            add { this.akq += value; }
-            remove { this.akq -= value; }
+            add { this.getGroupCollectionFromWebCompletedHandlers += value; }
+            remove { this.getGroupCollectionFromWebCompletedHandlers -= value; }
         }
 
         public event System.EventHandler<GetGroupCollectionFromRoleCompletedEventArgs> GetGroupCollectionFromRoleCompleted {
-            add { this.akr += value; }
-            remove { this.akr -= value; }
+            add { this.getGroupCollectionFromRoleCompletedHandlers += value; }
+            remove { this.getGroupCollectionFromRoleCompletedHandlers -= value; }
         }
 
         public event System.EventHandler<GetGroupCollectionFromUserCompletedEventArgs> GetGroupCollectionFromUserCompleted {
-            add { this.aks += value; }
-            remove { this.aks -= value; }
+            add { this.getGroupCollectionFromUserCompletedHandlers += value; }
+            remove { this.getGroupCollectionFromUserCompletedHandlers -= value; }
         }
 
         public event System.EventHandler<GetGroupCollectionCompletedEventArgs> GetGroupCollectionCompleted {
-            add { this.akt += value; }
-            remove { this.akt -= value; }
+            add { this.getGroupCollectionCompletedHandlers += value; }
+            remove { this.getGroupCollectionCompletedHandlers -= value; }
         }
 
         public event System.EventHandler<GetGroupInfoCompletedEventArgs> GetGroupInfoCompleted {
-            add { this.aku += value; }
-            remove { this.aku -= value; }
+            add { this.getGroupInfoCompletedHandlers += value; }
+            remove { this.getGroupInfoCompletedHandlers -= value; }
         }
 
         public event System.EventHandler<System.ComponentModel.AsyncCompletedEventArgs> AddGroupCompleted {
-            add { this.akv += value; }
-            remove { this.akv -= value; }
+            add { this.addGroupCompletedHandlers += value; }
+            remove { this.addGroupCompletedHandlers -= value; }
         }
 
         public event System.EventHandler<System.ComponentModel.AsyncCompletedEventArgs> AddGroupToRoleCompleted {
-            add { this.akw += value; }
-            remove { this.akw -= value; }
+            add { this.addGroupToRoleCompletedHandlers += value; }
+            remove { this.addGroupToRoleCompletedHandlers -= value; }
         }
 
         public event System.EventHandler<System.ComponentModel.AsyncCompletedEventArgs> UpdateGroupInfoCompleted {
-            add { this.akx += value; }
-            remove { this.akx -= value; }
+            add { this.updateGroupInfoCompletedHandlers += value; }
+            remove { this.updateGroupInfoCompletedHandlers -= value; }
         }
 
         public event System.EventHandler<System.ComponentModel.AsyncCompletedEventArgs> RemoveGroupCompleted {
-            add { this.aky += value; }
-            remove { this.aky -= value; }
+            add { this.removeGroupCompletedHandlers += value; }
+            remove { this.removeGroupCompletedHandlers -= value; }
         }
 
         public event System.EventHandler<System.ComponentModel.AsyncCompletedEventArgs> RemoveGroupFromRoleCompleted {
-            add { this.akz += value; }
-            remove { this.akz -= value; }
+            add { this.removeGroupFromRoleCompletedHandlers += value; }
+            remove { this.removeGroupFromRoleCompletedHandlers -= value; }
         }
 
         /// <summary>
@@ -126,8 +126,8 @@ namespace Prirador.SharePoint.FileUploader.Services.UserGroup
         /// report through the plain completion events above.
         /// </summary>
         public event System.EventHandler<GetRoleCollectionFromWebCompletedEventArgs> GetRoleCollectionFromWebCompleted {
-            add { this.ala += value; }
-            remove { this.ala -= value; }
+            add { this.getRoleCollectionFromWebCompletedHandlers += value; }
+            remove { this.getRoleCollectionFromWebCompletedHandlers -= value; }
         }
     }
 }
