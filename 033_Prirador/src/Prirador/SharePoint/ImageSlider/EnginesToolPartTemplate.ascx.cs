@@ -49,7 +49,7 @@ namespace Prirador.SharePoint.ImageSlider
                     ddlEngineName.Items.Add(
                         new ListItem(EnumUtils.stringValueOf(engineType), engineType.ToString()));
                 }
-                ListItem item = ddlEngineName.Items.FindByText(ssf("EngineName"));
+                ListItem item = ddlEngineName.Items.FindByText(GetPropertyValue("EngineName"));
                 if (item != null)
                 {
                     ddlEngineName.ClearSelection();
@@ -109,7 +109,7 @@ namespace Prirador.SharePoint.ImageSlider
         {
             _props = props;
         }
-        private string ssf(string pm_szPropertyName)
+        private string GetPropertyValue(string pm_szPropertyName)
         {
             if (_props.ContainsKey(pm_szPropertyName))
                 return _props[pm_szPropertyName].ToString();
@@ -145,7 +145,7 @@ namespace Prirador.SharePoint.ImageSlider
         {
             bool jq_ = true;
             // A missing or unparsable value defaults to checked.
-            cbAddJQuery.Checked = bool.TryParse(ssf("UseJQuery"), out jq_) ? jq_ : true;
+            cbAddJQuery.Checked = bool.TryParse(GetPropertyValue("UseJQuery"), out jq_) ? jq_ : true;
         }
     }
 }

@@ -40,11 +40,11 @@ namespace Prirador.SharePoint.ImageSlider
             {
                 // Any parse failure, such as a missing "ReSize" value where Enum.Parse gets an
                 // empty string, stops binding at that point and is swallowed.
-                var colorid = ColorHelpers.ParseArgbFromRgbString(ssf("BgColor"));
+                var colorid = ColorHelpers.ParseArgbFromRgbString(GetPropertyValue("BgColor"));
                 selectColorBackground1.SetColor(colorid);
-                tbxImageWidth.Text = ssf("ImageWidth");
-                tbxImageHeight.Text = ssf("ImageHeight");
-                ReSizeEnum reSize = (ReSizeEnum)Enum.Parse(typeof(ReSizeEnum), ssf("ReSize"));
+                tbxImageWidth.Text = GetPropertyValue("ImageWidth");
+                tbxImageHeight.Text = GetPropertyValue("ImageHeight");
+                ReSizeEnum reSize = (ReSizeEnum)Enum.Parse(typeof(ReSizeEnum), GetPropertyValue("ReSize"));
                 // All three radio buttons are cleared first, so exactly one is set when ReSize
                 // parses to a known member.
                 rbtnReSize.Checked = false;
@@ -71,7 +71,7 @@ namespace Prirador.SharePoint.ImageSlider
             _props = props;
         }
 
-        private string ssf(string pm_szPropertyName)
+        private string GetPropertyValue(string pm_szPropertyName)
         {
             if (_props.ContainsKey(pm_szPropertyName))
                 return _props[pm_szPropertyName].ToString();
