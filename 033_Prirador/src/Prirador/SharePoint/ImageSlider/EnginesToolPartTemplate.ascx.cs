@@ -143,9 +143,9 @@ namespace Prirador.SharePoint.ImageSlider
         }
         public override void BindValues()
         {
-            bool jq_ = true;
+            bool useJQuery = true;
             // A missing or unparsable value defaults to checked.
-            cbAddJQuery.Checked = bool.TryParse(GetPropertyValue("UseJQuery"), out jq_) ? jq_ : true;
+            cbAddJQuery.Checked = bool.TryParse(GetPropertyValue("UseJQuery"), out useJQuery) ? useJQuery : true;
         }
     }
 }
