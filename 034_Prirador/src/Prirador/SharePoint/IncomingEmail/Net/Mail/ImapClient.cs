@@ -413,21 +413,21 @@ namespace Prirador.SharePoint.IncomingEmail.Net.Mail
 	/// <summary>
 	/// This is the common base of every exception below, so catching it covers them all.
 	/// </summary>
-	internal class ImapException2 : Exception
+	internal class ImapExceptionBase : Exception
 	{
-		public ImapException2() { }
-		public ImapException2(string message) : base(message) { }
-		public ImapException2(string message, System.Exception inner) : base(message, inner) { }
+		public ImapExceptionBase() { }
+		public ImapExceptionBase(string message) : base(message) { }
+		public ImapExceptionBase(string message, System.Exception inner) : base(message, inner) { }
 	}
 
-	internal class ImapConnectionException : ImapException2
+	internal class ImapConnectionException : ImapExceptionBase
 	{
 		public ImapConnectionException() { }
 		public ImapConnectionException(string message) : base(message) { }
 		public ImapConnectionException(string message, System.Exception inner) : base(message, inner) { }
 	}
 
-	internal class ImapCommandException : ImapException2
+	internal class ImapCommandException : ImapExceptionBase
 	{
 		public ImapCommandException() { }
 		public ImapCommandException(string message) : base(message) { }
@@ -441,7 +441,7 @@ namespace Prirador.SharePoint.IncomingEmail.Net.Mail
 		public ImapResponseException(string message, System.Exception inner) : base(message, inner) { }
 	}
 
-	internal class ImapException : ImapException2
+	internal class ImapException : ImapExceptionBase
 	{
 		public ImapException() { }
 		public ImapException(string message) : base(message) { }
