@@ -479,11 +479,11 @@ namespace Prirador.SharePoint.GridView.Templates
         /// </summary>
         private void SaveColumnsOrder()
         {
-            int xx = 0;
+            int order = 0;
             foreach (var item in ListVisibleItems)
             {
-                item.Order = xx;
-                xx++;
+                item.Order = order;
+                order++;
             }
         }
 
@@ -496,17 +496,17 @@ namespace Prirador.SharePoint.GridView.Templates
         {
             lbVisibleColumns.Items.Clear();
             ListVisibleItems.Sort();
-            var xx = 0;
+            var foundCount = 0;
             foreach (var item in ListVisibleItems)
             {
                 lbVisibleColumns.Items.Add(new ListItem(item.ItemText, item.ItemValue));
                 if (lbAvailableColumns.Items.FindByText(item.ItemText) != null)
                 {
                     lbAvailableColumns.Items.Remove(new ListItem(item.ItemText, item.ItemValue));
-                    xx++;
+                    foundCount++;
                 }
             }
-            if (xx == 0)
+            if (foundCount == 0)
             {
                 ListVisibleItems.Clear();
             }
