@@ -103,9 +103,9 @@ namespace Prirador.SharePoint.FileUploader {
         /// The title argument and the current metaInfo are ignored; the metadata holds only Title,
         /// set to the file name without its extension, so "report.pdf" gives "report".
         /// </summary>
-        public void UploadFile(Stream f, string p, string fileName, string listItemId, string title) {
+        public void UploadFile(Stream fileStream, string parentFolderUrl, string fileName, string listItemId, string title) {
             var metadata = new Dictionary<string, object> { { "Title", Path.GetFileNameWithoutExtension(fileName) } };
-            this.BeginUpload(f, p, fileName, listItemId, metadata);
+            this.BeginUpload(fileStream, parentFolderUrl, fileName, listItemId, metadata);
         }
 
         /// <summary>
