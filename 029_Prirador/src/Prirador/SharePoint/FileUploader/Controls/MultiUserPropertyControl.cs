@@ -54,8 +54,8 @@ namespace Prirador.SharePoint.FileUploader.Controls {
         /// event is raised.
         /// </summary>
         private void DummyRectForDoubleClickHandler(object sender, MouseButtonEventArgs e) {
-            if ((object)this.srcLookupValues.SelectedItem != null) {
-                ResourceInfo ri = (ResourceInfo)((object)this.srcLookupValues.SelectedItem);
+            if (this.srcLookupValues.SelectedItem != null) {
+                ResourceInfo ri = (ResourceInfo)this.srcLookupValues.SelectedItem;
                 this.availableItems.Remove(ri);
                 this.selectedItems.Add(ri);
 
@@ -75,8 +75,8 @@ namespace Prirador.SharePoint.FileUploader.Controls {
         /// A double-click moves the focused entry from chosen back to available.
         /// </summary>
         private void DummyRectForDoubleClickHandler2(object sender, MouseButtonEventArgs e) {
-            if ((object)this.destLookupValues.SelectedItem != null) {
-                ResourceInfo ri = (ResourceInfo)((object)this.destLookupValues.SelectedItem);
+            if (this.destLookupValues.SelectedItem != null) {
+                ResourceInfo ri = (ResourceInfo)this.destLookupValues.SelectedItem;
                 this.selectedItems.Remove(ri);
                 this.availableItems.Add(ri);
 
