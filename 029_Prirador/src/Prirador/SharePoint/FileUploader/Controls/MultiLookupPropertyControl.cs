@@ -44,7 +44,7 @@ namespace Prirador.SharePoint.FileUploader.Controls {
         /// </summary>
         protected void SelectDummyRectForDoubleClick_Loaded(object sender, RoutedEventArgs e) {
             GraphicsUtils.DoubleClickHandler dblclkhdlr =
-            new GraphicsUtils.DoubleClickHandler(DummyRectForDoubleClickHandler);
+            new GraphicsUtils.DoubleClickHandler(SelectDummyRectForDoubleClickHandler);
             GraphicsUtils gu = new GraphicsUtils();
             gu.AttachDoubleClick(sender, dblclkhdlr);
         }
@@ -53,7 +53,7 @@ namespace Prirador.SharePoint.FileUploader.Controls {
         /// A double-click moves the single focused entry from available to chosen. With no
         /// selection nothing happens.
         /// </summary>
-        private void DummyRectForDoubleClickHandler(object sender, MouseButtonEventArgs e) {
+        private void SelectDummyRectForDoubleClickHandler(object sender, MouseButtonEventArgs e) {
             if (this.srcLookupValues.SelectedItem != null) {
                 ResourceInfo ri = (ResourceInfo)this.srcLookupValues.SelectedItem;
                 this.availableItems.Remove(ri);
@@ -76,12 +76,12 @@ namespace Prirador.SharePoint.FileUploader.Controls {
         /// </summary>
         protected void UnSelectDummyRectForDoubleClick_Loaded(object sender, RoutedEventArgs e) {
             GraphicsUtils.DoubleClickHandler dblclkhdlr =
-            new GraphicsUtils.DoubleClickHandler(DummyRectForDoubleClickHandler2);
+            new GraphicsUtils.DoubleClickHandler(UnSelectDummyRectForDoubleClickHandler);
             GraphicsUtils gu = new GraphicsUtils();
             gu.AttachDoubleClick(sender, dblclkhdlr);
         }
 
-        private void DummyRectForDoubleClickHandler2(object sender, MouseButtonEventArgs e) {
+        private void UnSelectDummyRectForDoubleClickHandler(object sender, MouseButtonEventArgs e) {
             if (this.destLookupValues.SelectedItem != null) {
                 ResourceInfo ri = (ResourceInfo)this.destLookupValues.SelectedItem;
                 this.selectedItems.Remove(ri);

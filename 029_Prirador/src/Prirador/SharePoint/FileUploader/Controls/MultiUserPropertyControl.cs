@@ -44,7 +44,7 @@ namespace Prirador.SharePoint.FileUploader.Controls {
 
         protected void SelectDummyRectForDoubleClick_Loaded(object sender, RoutedEventArgs e) {
             GraphicsUtils.DoubleClickHandler dblclkhdlr =
-            new GraphicsUtils.DoubleClickHandler(DummyRectForDoubleClickHandler);
+            new GraphicsUtils.DoubleClickHandler(SelectDummyRectForDoubleClickHandler);
             GraphicsUtils gu = new GraphicsUtils();
             gu.AttachDoubleClick(sender, dblclkhdlr);
         }
@@ -53,7 +53,7 @@ namespace Prirador.SharePoint.FileUploader.Controls {
         /// A double-click moves the focused entry to chosen. Unlike the lookup control, no change
         /// event is raised.
         /// </summary>
-        private void DummyRectForDoubleClickHandler(object sender, MouseButtonEventArgs e) {
+        private void SelectDummyRectForDoubleClickHandler(object sender, MouseButtonEventArgs e) {
             if (this.srcLookupValues.SelectedItem != null) {
                 ResourceInfo ri = (ResourceInfo)this.srcLookupValues.SelectedItem;
                 this.availableItems.Remove(ri);
@@ -66,7 +66,7 @@ namespace Prirador.SharePoint.FileUploader.Controls {
         }
         protected void UnSelectDummyRectForDoubleClick_Loaded(object sender, RoutedEventArgs e) {
             GraphicsUtils.DoubleClickHandler dblclkhdlr =
-            new GraphicsUtils.DoubleClickHandler(DummyRectForDoubleClickHandler2);
+            new GraphicsUtils.DoubleClickHandler(UnSelectDummyRectForDoubleClickHandler);
             GraphicsUtils gu = new GraphicsUtils();
             gu.AttachDoubleClick(sender, dblclkhdlr);
         }
@@ -74,7 +74,7 @@ namespace Prirador.SharePoint.FileUploader.Controls {
         /// <summary>
         /// A double-click moves the focused entry from chosen back to available.
         /// </summary>
-        private void DummyRectForDoubleClickHandler2(object sender, MouseButtonEventArgs e) {
+        private void UnSelectDummyRectForDoubleClickHandler(object sender, MouseButtonEventArgs e) {
             if (this.destLookupValues.SelectedItem != null) {
                 ResourceInfo ri = (ResourceInfo)this.destLookupValues.SelectedItem;
                 this.selectedItems.Remove(ri);
