@@ -46,7 +46,7 @@ namespace Prirador.SharePoint.FileUploader.Controls
             LostFocus += TagControl_LostFocus;
             tagSuggestion.SelectedItemChanged += tagSuggestion_SelectedItemChanged;
             fieldValue.TextChanged += fieldValue_TextChanged;
-            outsideCanvas.LostFocus += TagControl_LostFocus2;
+            outsideCanvas.LostFocus += OutsideCanvas_LostFocus;
         }
 
         void CloseDropDown()
@@ -160,7 +160,7 @@ namespace Prirador.SharePoint.FileUploader.Controls
             HideSuggestions(true);
         }
 
-        void TagControl_LostFocus2(object sender, RoutedEventArgs e)
+        void OutsideCanvas_LostFocus(object sender, RoutedEventArgs e)
         {
             HideSuggestions(false);
         }

@@ -138,7 +138,7 @@ namespace Prirador.SharePoint.FileUploader.Controls
 
 			this.btnTagBrowser.Click += UserPropertyControl2_Click;
 
-			this.btnCheckNames.Click += new RoutedEventHandler(btnGetSTags_Click2);
+			this.btnCheckNames.Click += new RoutedEventHandler(btnCheckNames_Click);
 			this.loadingText.Text = FileUploader.Resources.Loading;
 			this.Loaded += new RoutedEventHandler(UserPropertyControl2_Loaded);
 			this.SizeChanged += new SizeChangedEventHandler(UserPropertyControl2_SizeChanged);
@@ -152,7 +152,7 @@ namespace Prirador.SharePoint.FileUploader.Controls
 			this.outsideCanvas.LostFocus += new RoutedEventHandler(outsideCanvas_LostFocus);
 		}
 
-		void btnGetSTags_Click2(object sender, RoutedEventArgs e)
+		void btnCheckNames_Click(object sender, RoutedEventArgs e)
 		{
 			string query = this.fieldValue.Text;
 			UploadUtilityClient ups = new UploadUtilityClient();
