@@ -153,7 +153,7 @@ namespace Prirador.SharePoint.FileUploader.Controls
         {
             if (this.PropertyChanged != null)
             {
-                this.PropertyChanged((object)this, new PropertyChangedEventArgs(propName));
+                this.PropertyChanged(this, new PropertyChangedEventArgs(propName));
             }
         }
 
