@@ -308,7 +308,7 @@ namespace Prirador.SharePoint.IncomingEmail
                     ReadInt16();
                     break;
 
-                case 425999: // attachment data
+                case AttachmentDataAttribute: // attachment data
                     length = ReadInt32();
                     currentEntry = new AttachmentEntry();
                     currentEntry.DataLength = length;
