@@ -199,10 +199,10 @@ namespace Prirador.SharePoint.GridView
 		{
 			// Every call adds 50 to the shared static field and returns the new value, so
 			// consecutive calls give 100, 150, 200 for every user and request.
-			return x+=50;
+			return LastColumnWidth+=50;
 		}
 
-		public static int x = 50;
+		public static int LastColumnWidth = 50;
 
 		/// <summary>
 		/// Set column width
