@@ -255,11 +255,11 @@ namespace Prirador.SharePoint.ResourceUtilization.Controls
                 String scriptTxt =
                     "<script type=\"text/javascript\">createSL('{4}', '{2}', '{3}', '{0}', '{1}');</script>";
 
-                string ttt = String.Format(scriptTxt, c_silverlightUrl + "?" + version, initParams,
+                string scriptHtml = String.Format(scriptTxt, c_silverlightUrl + "?" + version, initParams,
                     ViewConfig.Width ?? "100%",
                     ViewConfig.Height ?? "500", contentCtl.ClientID);
 
-                LiteralControl scriptHtmlCtl = new LiteralControl(ttt);
+                LiteralControl scriptHtmlCtl = new LiteralControl(scriptHtml);
 
                 Controls.Add(scriptHtmlCtl);
             }
