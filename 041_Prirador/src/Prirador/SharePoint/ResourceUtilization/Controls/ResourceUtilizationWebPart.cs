@@ -564,8 +564,7 @@ namespace Prirador.SharePoint.ResourceUtilization.Controls
             if (String.IsNullOrEmpty(str))
                 return String.Empty;
 
-            var str1 = Regex.Replace(str, @"\[QueryString:(?<value>[^]]+)]", new MatchEvaluator(ReplaceQueryString), RegexOptions.IgnoreCase);
-            return str1;
+            return Regex.Replace(str, @"\[QueryString:(?<value>[^]]+)]", new MatchEvaluator(ReplaceQueryString), RegexOptions.IgnoreCase);
         }
 
         private static String ReplaceQueryString(Match m)
