@@ -177,16 +177,16 @@ namespace Prirador.SharePoint.FileUploader.Controls
             {
                 if (focused != btnTagBrowser)
                 {
-                    Canvas jj = VisualTreeHelpers.FindAncestor<Canvas>(focused);
+                    Canvas focusedCanvas = VisualTreeHelpers.FindAncestor<Canvas>(focused);
                     // did WE lose focus?
-                    if (jj != outsideCanvas)
+                    if (focusedCanvas != outsideCanvas)
                     {
                         if (first)
                         {
                             var parent = VisualTreeHelpers.FindAncestor<FennedexTagPropertyControl>(focused);
 
                             // if higher level is not OUR canvas, then close suggestions
-                            if (jj != outsideCanvas)
+                            if (focusedCanvas != outsideCanvas)
                                 CloseDropDown();
                         }
                         else
