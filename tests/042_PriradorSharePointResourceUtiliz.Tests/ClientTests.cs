@@ -127,7 +127,7 @@ public class ClientTests
         using (new UpdateScope())
         {
             UpdateScope.RequestUpdate(item, "a");
-            UpdateScope.jj(item, "b");
+            UpdateScope.RequestUpdate(item, "b");
             Assert.Empty(item.Calls);
         }
         UpdateScope.RequestUpdate(item, "c");

@@ -7,7 +7,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Utils
     /// Written from its callers (the Gantt model, collections, bars and dependency lines): while a scope
     /// is open, update requests are collected, one per item, and delivered when the outermost scope
     /// closes; outside a scope they are delivered at once. An item asked twice with different tags, or
-    /// asked for a total update, gets one TotalUpdate. (jj is the obfuscated name of RequestUpdate.)
+    /// asked for a total update, gets one TotalUpdate.
     /// </summary>
     internal sealed class UpdateScope : IDisposable
     {
@@ -45,11 +45,6 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Utils
         }
 
         public static void RequestUpdate(object item, object tag)
-        {
-            Request((IBindableItem)item, tag);
-        }
-
-        public static void jj(object item, object tag)
         {
             Request((IBindableItem)item, tag);
         }

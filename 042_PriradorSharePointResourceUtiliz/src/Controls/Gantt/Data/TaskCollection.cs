@@ -335,11 +335,11 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt.Data
         {
             if (e.PropertyName == "StartTime" || e.PropertyName == "EndTime")
             {
-                UpdateScope.jj(this, task);
+                UpdateScope.RequestUpdate(this, task);
             }
             if (e.PropertyName == "ProgressPercent")
             {
-                UpdateScope.jj(this, task);
+                UpdateScope.RequestUpdate(this, task);
             }
             if (e.PropertyName == "ID")
             {
@@ -382,7 +382,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt.Data
                 {
                     task.ShiftForwardTo(adjustedStart);
                 }
-                UpdateScope.jj(this, task);
+                UpdateScope.RequestUpdate(this, task);
             }
         }
 
@@ -408,7 +408,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt.Data
             {
                 task.PropertyChanged -= new PropertyChangedEventHandler(OnChildPropertyChanged);
                 task.AdjustStartTimeForConstraints -= new AdjustStartTimeForConstraintsEventHandler(OnChildAdjustStartTimeForConstraints);
-                UpdateScope.jj(this, null);
+                UpdateScope.RequestUpdate(this, null);
             }
         }
 
