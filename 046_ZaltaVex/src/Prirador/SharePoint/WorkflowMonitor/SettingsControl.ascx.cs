@@ -240,7 +240,7 @@ namespace Prirador.SharePoint.WorkflowMonitor
 			else
 			{
 				// Default limit shown when none has been saved yet.
-				txbLimit.Text = 1000.ToString();
+				txbLimit.Text = GridViewHelper.Constants.DefaultLimit.ToString();
 			}
 		}
 

@@ -123,7 +123,7 @@ namespace Prirador.SharePoint.WorkflowMonitor
                     return int.Parse(thisWeb.Properties["PriradorMonitorLimitWorkflow"]);
                 }
 
-                return 1000;
+                return Constants.DefaultLimit;
             }
         }
 
