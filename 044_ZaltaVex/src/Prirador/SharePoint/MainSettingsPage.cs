@@ -135,28 +135,28 @@ namespace Prirador.SharePoint
             // before butOK_Click reads them.
             if (!IsPostBack)
             {
-                SPList list1 = _web.Lists[TaggingResources.TaggingSettingsList];
+                SPList settingsList = _web.Lists[TaggingResources.TaggingSettingsList];
                 // Settings are kept in the first item of the settings list. An empty list throws
                 // here.
-                SPListItem item1 = list1.Items[0];
+                SPListItem settingsItem = settingsList.Items[0];
 
                 // The stored value is compared with the "Yes" text, ignoring case. Any other value,
                 // including null or empty, selects "No".
-                if (string.Equals(GetTextValueIfNotNull(item1[TaggingResources.FldAllowAddLists]), TaggingResources.txtYes, StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(GetTextValueIfNotNull(settingsItem[TaggingResources.FldAllowAddLists]), TaggingResources.txtYes, StringComparison.OrdinalIgnoreCase))
                     rblAllowAddLists.SelectedIndex = 0;
                 else
                     rblAllowAddLists.SelectedIndex = 1;
-                tbAutoCompleteMaxCount.Text = GetTextValueIfNotNull(item1[TaggingResources.FldAutoCompleteListCount]);
+                tbAutoCompleteMaxCount.Text = GetTextValueIfNotNull(settingsItem[TaggingResources.FldAutoCompleteListCount]);
                 // Only ";" maps to the first dropdown entry. Every other stored delimiter selects
                 // the second entry.
-                if (GetTextValueIfNotNull(item1[TaggingResources.FldDelimitor]) == ";")
+                if (GetTextValueIfNotNull(settingsItem[TaggingResources.FldDelimitor]) == ";")
                     ddDelimiter.SelectedIndex = 0;
                 else
                     ddDelimiter.SelectedIndex = 1;
-                tbHelpString.Text = GetTextValueIfNotNull(item1[TaggingResources.FldHelpString]);
-                tbMaxtagsCount.Text = GetTextValueIfNotNull(item1[TaggingResources.FldMaxTagCount]);
-                tbMaxFont.Text = GetTextValueIfNotNull(item1[TaggingResources.FldMaxFontSize]);
-                tbMinFont.Text = GetTextValueIfNotNull(item1[TaggingResources.FldMinFontSize]);
+                tbHelpString.Text = GetTextValueIfNotNull(settingsItem[TaggingResources.FldHelpString]);
+                tbMaxtagsCount.Text = GetTextValueIfNotNull(settingsItem[TaggingResources.FldMaxTagCount]);
+                tbMaxFont.Text = GetTextValueIfNotNull(settingsItem[TaggingResources.FldMaxFontSize]);
+                tbMinFont.Text = GetTextValueIfNotNull(settingsItem[TaggingResources.FldMinFontSize]);
 
                 
 
@@ -356,20 +356,20 @@ namespace Prirador.SharePoint
             TextBox tbMinFont = GetInputControl("tbMinFont", "fontSize") as
                 TextBox;
 
-            SPList list1 = _web.Lists[TaggingResources.TaggingSettingsList];
-            SPListItem item1 = list1.Items[0];
+            SPList settingsList = _web.Lists[TaggingResources.TaggingSettingsList];
+            SPListItem settingsItem = settingsList.Items[0];
             // Stores the selected item's value, which is its text because ListItem(text) sets both
             // to the same string. Page_Load compares the stored value with "Yes", ignoring case,
             // so the two must agree.
-            item1[TaggingResources.FldAllowAddLists] = rblAllowAddLists.SelectedValue;
+            settingsItem[TaggingResources.FldAllowAddLists] = rblAllowAddLists.SelectedValue;
             // Numeric fields are saved as raw text with no parsing here.
-            item1[TaggingResources.FldAutoCompleteListCount] = tbAutoCompleteMaxCount.Text;
-            item1[TaggingResources.FldDelimitor] = ddDelimiter.SelectedValue;
-            item1[TaggingResources.FldHelpString] = tbHelpString.Text;
-            item1[TaggingResources.FldMaxTagCount] = tbMaxtagsCount.Text;
-            item1[TaggingResources.FldMaxFontSize] = tbMaxFont.Text;
-            item1[TaggingResources.FldMinFontSize] = tbMinFont.Text;
-            item1.Update();
+            settingsItem[TaggingResources.FldAutoCompleteListCount] = tbAutoCompleteMaxCount.Text;
+            settingsItem[TaggingResources.FldDelimitor] = ddDelimiter.SelectedValue;
+            settingsItem[TaggingResources.FldHelpString] = tbHelpString.Text;
+            settingsItem[TaggingResources.FldMaxTagCount] = tbMaxtagsCount.Text;
+            settingsItem[TaggingResources.FldMaxFontSize] = tbMaxFont.Text;
+            settingsItem[TaggingResources.FldMinFontSize] = tbMinFont.Text;
+            settingsItem.Update();
 
             
 
