@@ -42,11 +42,11 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Converters
                 return 0.0;
             }
           
-            double result2;
+            double days;
             if (value is TimeSpan)
                 return value;
-            if (double.TryParse(value.ToString(), out result2))
-                return TimeSpan.FromDays(result2);
+            if (double.TryParse(value.ToString(), out days))
+                return TimeSpan.FromDays(days);
             return TimeSpan.Zero;
         }
 

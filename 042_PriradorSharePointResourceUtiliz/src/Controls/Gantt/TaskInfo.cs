@@ -46,14 +46,14 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt {
 		{
 			get
 			{
-				object obj2;
+				object fieldValue;
 				// Missing keys read as null instead of throwing, so bindings to fields a task
 				// lacks show empty.
-				if (!this._fields.TryGetValue(indexer, out obj2))
+				if (!this._fields.TryGetValue(indexer, out fieldValue))
 				{
 					return null;
 				}
-				return obj2;
+				return fieldValue;
 			}
 			set
 			{
@@ -321,11 +321,11 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt {
 					{
 						builder.AppendLine(this.ID.ToString());
 					}
-					foreach (object obj2 in this.CustomFields.Values)
+					foreach (object fieldValue in this.CustomFields.Values)
 					{
-						if (obj2 != null)
+						if (fieldValue != null)
 						{
-							builder.AppendLine(obj2.ToString());
+							builder.AppendLine(fieldValue.ToString());
 						}
 					}
 					this._allItemsText = builder.ToString();
