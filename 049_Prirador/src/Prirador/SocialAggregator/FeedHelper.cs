@@ -973,8 +973,7 @@ namespace Prirador.SocialAggregator
         {
             Encoding utf8 = Encoding.UTF8;
             byte[] encodedBytes = utf8.GetBytes(decodedString);
-            string decodedString2 = utf8.GetString(encodedBytes);
-            return decodedString2;
+            return utf8.GetString(encodedBytes);
         }
         #endregion
 
