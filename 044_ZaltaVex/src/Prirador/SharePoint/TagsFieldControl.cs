@@ -99,7 +99,7 @@ namespace Prirador.SharePoint
 
                 // Posted text is normalised before storing; with delimiter "," the input "a,,b,a"
                 // becomes "a,b,".
-                string tags = RemoveRepeatsagsFromString(Page.Request.Form[tagsBox.UniqueID]);
+                string tags = RemoveRepeatedTagsFromString(Page.Request.Form[tagsBox.UniqueID]);
 
                 // Column 0 holds the tag string and column 1 the list's default view URL.
                 SPFieldMultiColumnValue newFieldValue = new SPFieldMultiColumnValue(2);
@@ -239,12 +239,12 @@ namespace Prirador.SharePoint
                     }
                     if (args.IsValid)
                     {
-                        Helper.AddEditTagInstance(RemoveRepeatsagsFromString(newValue), tagsList, delimitor, ControlMode, oldValue);
+                        Helper.AddEditTagInstance(RemoveRepeatedTagsFromString(newValue), tagsList, delimitor, ControlMode, oldValue);
                     }
                 }
                 else
                 {
-                    Helper.AddEditTagInstance(RemoveRepeatsagsFromString(newValue), tagsList, delimitor, ControlMode, oldValue);
+                    Helper.AddEditTagInstance(RemoveRepeatedTagsFromString(newValue), tagsList, delimitor, ControlMode, oldValue);
                 }
 
             }
@@ -256,9 +256,9 @@ namespace Prirador.SharePoint
         /// delimiter, so a non-empty result always has a trailing delimiter. The delimiter setting
         /// must be exactly one character or Convert.ToChar throws.
         /// </summary>
-        private string RemoveRepeatsagsFromString(string inputTags)
+        private string RemoveRepeatedTagsFromString(string inputTags)
         {
-            string returnSting = string.Empty;
+            string returnString = string.Empty;
             char delim = Convert.ToChar(delimitor);
             List<string> collTags = new List<string>();
             foreach (string tag in inputTags.Split(delim))
@@ -269,10 +269,10 @@ namespace Prirador.SharePoint
             }
             foreach (string tag in collTags)
             {
-                returnSting += string.Format("{0}{1}", tag, delim);
+                returnString += string.Format("{0}{1}", tag, delim);
             }
 
-            return returnSting;
+            return returnString;
         }
 
         public override void Focus()
