@@ -465,7 +465,7 @@ namespace Prirador.SharePoint.WorkflowMonitor.GridViewHelper
                     // Both status members are non-public and reached by reflection, so a failure
                     // is logged and the row is still added.
                     string statusHtml = (string)type.InvokeMember("GetIStatusAsHtml", System.Reflection.BindingFlags.InvokeMethod | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance, null, wf, args);
-                    statusId = (int)type.InvokeMember("GetIStatus", System.Reflection.BindingFlags.InvokeMethod | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance, null, wf, new object[] { (int)0 });
+                    statusId = (int)type.InvokeMember("GetIStatus", System.Reflection.BindingFlags.InvokeMethod | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance, null, wf, new object[] { 0 });
 
                     wStatus = statusHtml;
                 }
@@ -574,7 +574,7 @@ namespace Prirador.SharePoint.WorkflowMonitor.GridViewHelper
                     Type type = typeof(SPWorkflow);
                     object[] args = new object[0];
                     string statusHtml = (string)type.InvokeMember("GetIStatusAsHtml", System.Reflection.BindingFlags.InvokeMethod | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance, null, wf, args);
-                    statusId = (int)type.InvokeMember("GetIStatus", System.Reflection.BindingFlags.InvokeMethod | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance, null, wf, new object[] { (int)0 });
+                    statusId = (int)type.InvokeMember("GetIStatus", System.Reflection.BindingFlags.InvokeMethod | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance, null, wf, new object[] { 0 });
                     wStatus = statusHtml;
                 }
                 catch (Exception ex)
