@@ -234,7 +234,7 @@ namespace Prirador.SharePoint.ZipUtility
         /// <summary>
         /// Saves unzip options for the given title and list id.
         /// </summary>
-        internal static void ControlFinder(SPWeb curWeb, string itemTitle, string listId, UnzipOptions options)
+        internal static void SaveOptions(SPWeb curWeb, string itemTitle, string listId, UnzipOptions options)
         {
             SPSecurity.RunWithElevatedPrivileges(() =>
             {

@@ -63,7 +63,7 @@ namespace Prirador.SharePoint.ZipUtility.Layouts.PriradorZipUtility
                 {
                     if (ListId != Guid.Empty)
                     {
-                        ListStore.ControlFinder(web, SPContext.Current.Web.ID.ToString(), ListId.ToString(), opt);
+                        ListStore.SaveOptions(web, SPContext.Current.Web.ID.ToString(), ListId.ToString(), opt);
                     }
                     else
                     {
@@ -71,7 +71,7 @@ namespace Prirador.SharePoint.ZipUtility.Layouts.PriradorZipUtility
                         // scope saves nothing but still redirects.
                         if (Scope == "s")
                         {
-                            ListStore.ControlFinder(web, SPContext.Current.Web.ID.ToString(), String.Empty, opt);
+                            ListStore.SaveOptions(web, SPContext.Current.Web.ID.ToString(), String.Empty, opt);
                         }
                     }
                 }
