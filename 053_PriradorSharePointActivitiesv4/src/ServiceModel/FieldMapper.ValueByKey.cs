@@ -2,7 +2,7 @@ using Microsoft.SharePoint;
 using Microsoft.SharePoint.Taxonomy;
 
 namespace Prirador.SharePoint.Activities.v4.ServiceModel {
-    /// <summary>The rest of FieldMapper (declared partial; the other half is nowhere): get and set a value by field key.</summary>
+    /// <summary>FieldMapper's get and set of a value by field key.</summary>
     internal partial class FieldMapper {
         private string GetValueAsString(string fieldKey) {
             var field = GetField(fieldKey);

@@ -4,7 +4,7 @@ using DocumentFormat.OpenXml.Wordprocessing;
 
 namespace Prirador.SharePoint.Activities.v4.ServiceModel
 {
-    /// <summary>The rest of PriradorDoc (declared partial; the other half is nowhere).</summary>
+    /// <summary>PriradorDoc's trimming of paragraphs.</summary>
     partial class PriradorDoc
     {
         /// <summary>Drops the empty runs at the end of a paragraph (or of each paragraph of a table).</summary>
