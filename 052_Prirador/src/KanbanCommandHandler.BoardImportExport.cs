@@ -15,7 +15,7 @@ using Prirador.KanbanTaskManager.Model.Dto;
 
 internal partial class KanbanCommandHandler : ApiHandlerBase
 {
-    private sealed partial class AttachmentHandler
+    private sealed partial class CommandContext
     {
         private static string EscapeFieldXmlValue(object value) {
             return SecurityElement.Escape(Convert.ToString(value, CultureInfo.InvariantCulture));
@@ -335,7 +335,7 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
     private sealed class ElevatedContext
     {
         public string ViewName;
-        public AttachmentHandler Context;
+        public CommandContext Context;
 
         internal void LoadSwimlanes()
         {
@@ -354,7 +354,7 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
     private sealed class RowsFilterContext
     {
         public RowsFilter Filter;
-        public AttachmentHandler Context;
+        public CommandContext Context;
     }
 
     private sealed class ListContext
@@ -435,7 +435,7 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
     {
         public MoveItem Move;
         public string RowField;
-        public AttachmentHandler Context;
+        public CommandContext Context;
 
         /// <summary>
         /// Writes the order, row and column values from the move, saves the item, and returns the
@@ -547,6 +547,6 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
     private sealed partial class ListFieldsContext
     {
         public SPList List;
-        public AttachmentHandler Context;
+        public CommandContext Context;
     }
 }

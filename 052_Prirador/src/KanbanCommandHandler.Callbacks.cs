@@ -391,7 +391,7 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
         }
     }
 
-    private sealed partial class AttachmentHandler
+    private sealed partial class CommandContext
     {
         public TotalItem TotalCounter;
         public HttpFileCollection UploadedFiles;

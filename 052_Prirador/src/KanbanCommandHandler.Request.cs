@@ -199,7 +199,7 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
     /// <summary>Makes the item a subtask of the task the user typed.</summary>
     private sealed class JoinTaskContext
     {
-        public AttachmentHandler Context;
+        public CommandContext Context;
         public JoinTaskData TaskData;
 
         internal void AssignParent(SPWeb web, SPList list, SPListItem item)

@@ -37,14 +37,14 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
         state.HasSubtaskFlag = false;
         state.SwimlaneSource = null;
         state.Swimlanes = null;
-        var handler = new AttachmentHandler();
-        handler.Owner = state;
+        var commandContext = new CommandContext();
+        commandContext.Owner = state;
         switch (Command)
         {
             case LicenseStep.GetBoard:
             case LicenseStep.GetScrumBoard:
                 {
-                    var elevated = new ElevatedContext { Context = handler };
+                    var elevated = new ElevatedContext { Context = commandContext };
                     _log.Append("RunWithElevatedPrivileges; ");
                     elevated.ViewName = GetParameter("swimlane");
                     SPSecurity.RunWithElevatedPrivileges(elevated.LoadSwimlanes);
@@ -53,7 +53,7 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
             case LicenseStep.GetRows:
             case LicenseStep.GetKanbanBoard:
                 {
-                    var rowsContext = new RowsFilterContext { Context = handler };
+                    var rowsContext = new RowsFilterContext { Context = commandContext };
                     if (!BoardExtensions.CanUserAccessBoard(Config.Permission))
                     {
                         ThrowAccessDenied();
@@ -355,7 +355,7 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
             case LicenseStep.ItemMove:
             case LicenseStep.Move:
                 {
-                    var mover = new ItemMover { Context = handler };
+                    var mover = new ItemMover { Context = commandContext };
                     mover.Move = SerializeHelper.JSDeserialize<MoveItem>(state.SettingValue);
                     mover.RowField = GetParameter("swimlane");
                     TraceLog.Append("fSwimlane=" + mover.RowField + ";");
@@ -613,11 +613,11 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
             case LicenseStep.GetTotals:
                 {
                     _log.Append("gettotals");
-                    handler.TotalCounter = SerializeHelper.JSDeserialize<TotalItem>(state.SettingValue);
+                    commandContext.TotalCounter = SerializeHelper.JSDeserialize<TotalItem>(state.SettingValue);
                     var dict = new Dictionary<string, List<double>>();
                     state.SwimlaneSource = new SwimlaneProvider(Config, Site, ViewType);
-                    var row = handler.TotalCounter.row;
-                    var column = Config.ColumnDefinitions[handler.TotalCounter.columnIndex];
+                    var row = commandContext.TotalCounter.row;
+                    var column = Config.ColumnDefinitions[commandContext.TotalCounter.columnIndex];
 
                     foreach (var total in column.Totals)
                     {
@@ -629,7 +629,7 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
                         {
                             if (web.DoesUserHavePermissions(SPBasePermissions.Open))
                             {
-                                var fieldsContext = new ListFieldsContext { Context = handler };
+                                var fieldsContext = new ListFieldsContext { Context = commandContext };
                                 var timeZoneOffset =
                                     TimeZoneResolver.GetTimeZoneById(web.RegionalSettings.TimeZone.ID)
                                         .GetUtcOffset(DateTime.UtcNow);
@@ -637,8 +637,8 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
                                 var spList = fieldsContext.List;
                                 if (spList.DoesUserHavePermissions(SPBasePermissions.Open))
                                 {
-                                    string caml = handler.TotalCounter.filter.MakeCAML(web, timeZoneOffset, spList, (Config.OperatorUnionFilter ?? "And").ToLower() != "or");
-                                    var useFilterViewForLoading = handler.TotalCounter.filter.UseFilterView(spList.ID);
+                                    string caml = commandContext.TotalCounter.filter.MakeCAML(web, timeZoneOffset, spList, (Config.OperatorUnionFilter ?? "And").ToLower() != "or");
+                                    var useFilterViewForLoading = commandContext.TotalCounter.filter.UseFilterView(spList.ID);
                                     var defView = spList.DefaultView;
 
                                     if (Config.DefaultView != null)
@@ -745,30 +745,30 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
             case LicenseStep.Upload:
                 {
                     var request = HttpContext.Current.Request;
-                    handler.UploadedFiles = request.Files;
-                    handler.CreatedFileIds = new List<int>();
-                    if (handler.UploadedFiles.Count > 0)
+                    commandContext.UploadedFiles = request.Files;
+                    commandContext.CreatedFileIds = new List<int>();
+                    if (commandContext.UploadedFiles.Count > 0)
                     {
                         var itemInfo = SerializeHelper.JSDeserialize<Info>(request.Form["itemInfo"]);
                         if (itemInfo.itemID > 0)
                         {
-                            BoardExtensions.CheckItemPermissionsAndRun(itemInfo, new[] { SPBasePermissions.EditListItems }, Site, TraceLog, handler.AddAttachments);
+                            BoardExtensions.CheckItemPermissionsAndRun(itemInfo, new[] { SPBasePermissions.EditListItems }, Site, TraceLog, commandContext.AddAttachments);
                         }
                         else
                         {
-                            BoardExtensions.CheckListPermissionsAndRun(itemInfo, new[] { SPBasePermissions.EditListItems }, Site, TraceLog, handler.UploadFilesToFolder);
+                            BoardExtensions.CheckListPermissionsAndRun(itemInfo, new[] { SPBasePermissions.EditListItems }, Site, TraceLog, commandContext.UploadFilesToFolder);
                         }
                     }
-                    state.ResultJson = SerializeHelper.JSSerialize(handler.CreatedFileIds);
+                    state.ResultJson = SerializeHelper.JSSerialize(commandContext.CreatedFileIds);
                     break;
                 }
             case LicenseStep.ZipLog:
                 {
-                    handler.ExportResult = new ResultFile();
-                    handler.LogItemSuffix = GetParameter("correlationId");
-                    handler.ExportFileName = string.Format("Logs{0:yyyy.MM.dd_HH.mm.ss}.txt", DateTime.Now);
-                    SPSecurity.RunWithElevatedPrivileges(handler.ExportLogs);
-                    state.ResultJson = SerializeHelper.JSSerialize(handler.ExportResult);
+                    commandContext.ExportResult = new ResultFile();
+                    commandContext.LogItemSuffix = GetParameter("correlationId");
+                    commandContext.ExportFileName = string.Format("Logs{0:yyyy.MM.dd_HH.mm.ss}.txt", DateTime.Now);
+                    SPSecurity.RunWithElevatedPrivileges(commandContext.ExportLogs);
+                    state.ResultJson = SerializeHelper.JSSerialize(commandContext.ExportResult);
                 }
                 break;
             case LicenseStep.GetList:
@@ -931,11 +931,11 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
                 }
                 break;
             case LicenseStep.DeleteAttachment:
-                handler.DeleteAttachmentsRequest = SerializeHelper.JSDeserialize<DeleteAttacmentsData>(state.SettingValue);
-                BoardExtensions.CheckItemPermissionsAndRun(handler.DeleteAttachmentsRequest.itemInfo, new[] { SPBasePermissions.EditListItems }, Site, TraceLog, handler.DeleteAttachments);
+                commandContext.DeleteAttachmentsRequest = SerializeHelper.JSDeserialize<DeleteAttacmentsData>(state.SettingValue);
+                BoardExtensions.CheckItemPermissionsAndRun(commandContext.DeleteAttachmentsRequest.itemInfo, new[] { SPBasePermissions.EditListItems }, Site, TraceLog, commandContext.DeleteAttachments);
                 break;
             case LicenseStep.GetAttachments:
-                handler.OrderValue = SerializeHelper.JSDeserialize<double>(state.SettingValue);
+                commandContext.OrderValue = SerializeHelper.JSDeserialize<double>(state.SettingValue);
                 using (var site = new SPSite(WebApplicationUrl))
                 {
                     var info = new Info
@@ -944,7 +944,7 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
                         listID = ListId.ToString(),
                         itemID = ItemId
                     };
-                    BoardExtensions.CheckItemPermissionsAndRun(info, new[] { SPBasePermissions.EditListItems }, site, TraceLog, handler.SetItemOrder);
+                    BoardExtensions.CheckItemPermissionsAndRun(info, new[] { SPBasePermissions.EditListItems }, site, TraceLog, commandContext.SetItemOrder);
                 }
                 break;
             case LicenseStep.GetUsers:
@@ -959,14 +959,14 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
                 break;
             case LicenseStep.SendTestMessage:
                 {
-                    handler.Message = SerializeHelper.JSDeserialize<TestMessage>(state.SettingValue);
-                    var testMessage = handler.Message;
+                    commandContext.Message = SerializeHelper.JSDeserialize<TestMessage>(state.SettingValue);
+                    var testMessage = commandContext.Message;
                     using (var web = Site.OpenWeb((testMessage.siteURL)))
                     {
                         web.AllowUnsafeUpdates = true;
                         var item = web.Lists.GetList(new Guid(testMessage.listID), true, true)
                             .GetItemById(Convert.ToInt32(testMessage.itemID));
-                        var rule = Config.NotificationsDefinition.Rules.FirstOrDefault(handler.IsMatchingNotification);
+                        var rule = Config.NotificationsDefinition.Rules.FirstOrDefault(commandContext.IsMatchingNotification);
                         var notificationType = NotificationType.Comments;
 
                         var details = string.Empty;
@@ -1023,24 +1023,24 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
             case LicenseStep.PostDebug:
                 {
                     var debugRequest = SerializeHelper.JSDeserialize<DebugRequest>(state.SettingValue);
-                    handler.DebugInfo = new DebugData();
+                    commandContext.DebugInfo = new DebugData();
                     try
                     {
-                        BoardExtensions.CheckListPermissionsAndRun(debugRequest.ToInfo(), new[] { SPBasePermissions.Open }, Site, TraceLog, handler.CollectEventReceivers);
+                        BoardExtensions.CheckListPermissionsAndRun(debugRequest.ToInfo(), new[] { SPBasePermissions.Open }, Site, TraceLog, commandContext.CollectEventReceivers);
                     }
                     catch (Exception ex)
                     {
-                        handler.DebugInfo.DataEventReceivers.Add(ex.Message);
-                        handler.DebugInfo.DataEventReceivers.Add(ex.StackTrace);
+                        commandContext.DebugInfo.DataEventReceivers.Add(ex.Message);
+                        commandContext.DebugInfo.DataEventReceivers.Add(ex.StackTrace);
                     }
-                    state.ResultJson = SerializeHelper.JSSerialize(handler.DebugInfo);
+                    state.ResultJson = SerializeHelper.JSSerialize(commandContext.DebugInfo);
                 }
                 break;
             case LicenseStep.SetParent:
                 {
                     try
                     {
-                        var joinContext = new JoinTaskContext { Context = handler };
+                        var joinContext = new JoinTaskContext { Context = commandContext };
                         joinContext.TaskData = SerializeHelper.JSDeserialize<JoinTaskData>(state.SettingValue);
                         if (!joinContext.TaskData.taskID.HasValue || joinContext.TaskData.taskID == 0)
                             throw new Exception("Type Task ID to add it as subtask");
@@ -1180,21 +1180,21 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
                 break;
             case LicenseStep.CreateBoard:
                 {
-                    handler.BoardTemplateInfo = SerializeHelper.Deserialize<BoardTemplateData>(state.SettingValue, new DataContractJsonSerializerSettings { UseSimpleDictionaryFormat = true });
-                    handler.BoardSettings = new BoardConfig();
-                    var listId = Web.Lists.Add(handler.BoardTemplateInfo.Data.Name, string.Empty, handler.BoardTemplateInfo.Data.BaseTemplate);
+                    commandContext.BoardTemplateInfo = SerializeHelper.Deserialize<BoardTemplateData>(state.SettingValue, new DataContractJsonSerializerSettings { UseSimpleDictionaryFormat = true });
+                    commandContext.BoardSettings = new BoardConfig();
+                    var listId = Web.Lists.Add(commandContext.BoardTemplateInfo.Data.Name, string.Empty, commandContext.BoardTemplateInfo.Data.BaseTemplate);
                     var info = new Info() { siteURL = Web.ServerRelativeUrl, listID = listId.ToString() };
-                    BoardExtensions.CheckListPermissionsAndRun(info, new[] { SPBasePermissions.EditListItems }, Site, TraceLog, handler.ImportBoard);
-                    state.ResultJson = SerializeHelper.Serialize(handler.BoardSettings, new DataContractJsonSerializerSettings { UseSimpleDictionaryFormat = true });
+                    BoardExtensions.CheckListPermissionsAndRun(info, new[] { SPBasePermissions.EditListItems }, Site, TraceLog, commandContext.ImportBoard);
+                    state.ResultJson = SerializeHelper.Serialize(commandContext.BoardSettings, new DataContractJsonSerializerSettings { UseSimpleDictionaryFormat = true });
                 }
                 break;
             case LicenseStep.ShowBoardTemplates:
                 {
                     var s = SerializeHelper.JSDeserialize<DataSource>(state.SettingValue);
-                    handler.BoardTemplateSource = new BoardTemplateData();
+                    commandContext.BoardTemplateSource = new BoardTemplateData();
                     var info = new Info() { siteURL = s.Lists[0].URL, listID = s.Lists[0].ListID };
-                    BoardExtensions.CheckListPermissionsAndRun(info, new[] { SPBasePermissions.EditListItems }, Site, TraceLog, handler.ExportBoard);
-                    state.ResultJson = SerializeHelper.Serialize(handler.BoardTemplateSource, new DataContractJsonSerializerSettings { UseSimpleDictionaryFormat = true });
+                    BoardExtensions.CheckListPermissionsAndRun(info, new[] { SPBasePermissions.EditListItems }, Site, TraceLog, commandContext.ExportBoard);
+                    state.ResultJson = SerializeHelper.Serialize(commandContext.BoardTemplateSource, new DataContractJsonSerializerSettings { UseSimpleDictionaryFormat = true });
 
                 }
                 break;
