@@ -11,7 +11,7 @@ using Prirador.KanbanTaskManager.Model.Dto;
 
 internal partial class KanbanCommandHandler : ApiHandlerBase
 {
-  private sealed partial class ExportJob
+  private sealed partial class GetCommandRunner
   {
     internal void Run()
     {

@@ -13,7 +13,7 @@ using Prirador.KanbanTaskManager.Helpers;
 using Prirador.KanbanTaskManager.Model.Dto;
 
 /// <summary>
-/// The rest of the kanbandata handler: the request entry (GET commands read through ExportJob, POST
+/// The rest of the kanbandata handler: the request entry (GET commands read through GetCommandRunner, POST
 /// commands change through ProcessCommand), the request's values, and the small callback holders.
 /// </summary>
 internal partial class KanbanCommandHandler : ApiHandlerBase
@@ -32,7 +32,7 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
             ProcessCommand(RequestBody);
             return;
         }
-        var job = new ExportJob { Owner = this, WebUrl = GetParameter("siteURL") };
+        var job = new GetCommandRunner { Owner = this, WebUrl = GetParameter("siteURL") };
         job.Run();
         WriteResponse(job.Output);
     }
@@ -113,7 +113,7 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
         return Convert.ToString(field == null ? item.Title : item[field.InternalName]);
     }
 
-    private sealed partial class ExportJob
+    private sealed partial class GetCommandRunner
     {
         public KanbanCommandHandler Owner;
         public string WebUrl;
