@@ -299,7 +299,7 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
         /// </summary>
         internal void ExportBoard(SPWeb web, SPList list)
         {
-            var listContext = new ListContext2();
+            var listContext = new ExportListContext();
             listContext.List = list;
             var provider = new SPServices(Owner.Owner.Site, web, Owner.Owner.TraceLog, Owner.Owner.Config);
             BoardTemplateSource.Data = new ListData(listContext.List);

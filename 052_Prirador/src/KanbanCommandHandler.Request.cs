@@ -152,7 +152,7 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
         }
     }
 
-    private sealed class ListContext2
+    private sealed class ExportListContext
     {
         public SPList List;
     }
@@ -160,7 +160,7 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
     /// <summary>A field's value as the board template stores it (see ImportBoard).</summary>
     private sealed class FieldValueReader
     {
-        public ListContext2 ListContext;
+        public ExportListContext ListContext;
         public SPListItem Item;
 
         internal string ReadValueAsText(FieldData field)
