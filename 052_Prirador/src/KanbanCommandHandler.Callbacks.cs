@@ -375,11 +375,11 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
             ResultJson = SerializeHelper.JSSerialize(new IsSubtaskResult()
             {
                 Message = (flag ? "isSubtaskMessage" : ""),
-                IsSubtask = new bool?(flag),
-                ParentID = new int?(flag ? Convert.ToInt32(text.Split(new char[]
+                IsSubtask = flag,
+                ParentID = flag ? Convert.ToInt32(text.Split(new char[]
                 {
                     ';'
-                }).First<string>()) : 0)
+                }).First<string>()) : 0
             });
         }
 

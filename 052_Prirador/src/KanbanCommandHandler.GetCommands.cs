@@ -32,7 +32,7 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
               var objItem = kanbanItemsProvider.Create(objListItem, false, str);
               // Child counts are loaded only when subtasks are enabled and the card mode value is
               // 0.
-              if (Owner.Config.UseSubtasks && (int)Owner.CardMode == 0)
+              if (Owner.Config.UseSubtasks && Owner.CardMode == 0)
               {
                 Owner.TraceLog.Append("itemsProvider.Generate fill parent;");
                 ListItemExtensions.LoadChildrenCounts(objItem.children, list1, objListItem.ID, Owner.Config.Parentlookup);
@@ -77,7 +77,7 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
               SPServices spServices = new SPServices(spSite, web1, Owner.TraceLog, Owner.Config);
               List<HistoryItem> runval = new List<HistoryItem>();
               string[] array1 = Owner.Config.GetRequiredFieldNames().Except(Constants.ReservedFieldNames).ToArray();
-              List<FieldData> fields = spServices.GetFields(web1, Owner.ListId, (string) null);
+              List<FieldData> fields = spServices.GetFields(web1, Owner.ListId, null);
               SPListItemVersionCollection source = web1.Lists[Owner.ListId].GetItemById(Owner.ItemId).Versions;
               Dictionary<string, string> dictionary1 = new Dictionary<string, string>();
               // Versions are sorted oldest first so each one is compared with its predecessor; the
@@ -495,7 +495,7 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
                     var list3 = kanbanWeb.TryGetList(new Guid(l.ListID));
                     if (list3 != null)
                     {
-                      var fields2 = new SPServices(spSite, kanbanWeb, Owner.TraceLog, Owner.Config).GetFields(kanbanWeb, new Guid(l.ListID), (string) null);
+                      var fields2 = new SPServices(spSite, kanbanWeb, Owner.TraceLog, Owner.Config).GetFields(kanbanWeb, new Guid(l.ListID), null);
                       SPListItemCollectionPosition position = null;
                       SPQuery query = new SPQuery() { RowLimit = 100 };
                       // Items are read in pages of 100; the position returned by each page drives
