@@ -17,25 +17,25 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
     {
       using (SPSite spSite = new SPSite(Owner.SiteUrl))
       {
-        using (SPWeb web1 = spSite.OpenWeb(WebUrl))
+        using (SPWeb web = spSite.OpenWeb(WebUrl))
         {
           switch (Owner.Command)
           {
             case LicenseStep.GetCard:
             case LicenseStep.RefreshCard:
             {
-              SPList list1 = web1.Lists.GetList(Owner.ListId, false);
-              SPListItem objListItem = list1.GetItemById(Owner.ItemId);
+              SPList cardList = web.Lists.GetList(Owner.ListId, false);
+              SPListItem objListItem = cardList.GetItemById(Owner.ItemId);
               KanbanItemsProvider kanbanItemsProvider = new KanbanItemsProvider(new SwimlaneProvider(Owner.Config, Owner.Site, Owner.ViewType), Owner.CurrentUser.ID, Owner.ViewType);
-              string str = Owner.GetParameter("swimlane");
-              Owner.TraceLog.Append("fSwimlane=" + str + ";");
-              var objItem = kanbanItemsProvider.Create(objListItem, false, str);
+              string swimlane = Owner.GetParameter("swimlane");
+              Owner.TraceLog.Append("fSwimlane=" + swimlane + ";");
+              var objItem = kanbanItemsProvider.Create(objListItem, false, swimlane);
               // Child counts are loaded only when subtasks are enabled and the card mode value is
               // 0.
               if (Owner.Config.UseSubtasks && Owner.CardMode == 0)
               {
                 Owner.TraceLog.Append("itemsProvider.Generate fill parent;");
-                ListItemExtensions.LoadChildrenCounts(objItem.children, list1, objListItem.ID, Owner.Config.Parentlookup);
+                ListItemExtensions.LoadChildrenCounts(objItem.children, cardList, objListItem.ID, Owner.Config.Parentlookup);
               }
               // Clean runs before serializing so the JSON is built from the cleaned provider
               // state.
@@ -45,27 +45,27 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
             }
             case LicenseStep.GetComments:
               List<CommentData> comments = new List<CommentData>();
-              string str1 = Owner.GetParameter("fieldName");
-              ImageFormat = SPServices.GetImageFormat(Owner.Config, web1);
-              Guard.ThrowIfNullOrEmpty(str1, "FieldName");
-              SPList list2 = web1.Lists[Owner.ListId];
-              SPListItemVersionCollection versions1 = list2.GetItemById(Owner.ItemId).Versions;
-              SPTimeZone timeZone1 = web1.RegionalSettings.TimeZone;
+              string commentFieldName = Owner.GetParameter("fieldName");
+              ImageFormat = SPServices.GetImageFormat(Owner.Config, web);
+              Guard.ThrowIfNullOrEmpty(commentFieldName, "FieldName");
+              SPList commentList = web.Lists[Owner.ListId];
+              SPListItemVersionCollection versions = commentList.GetItemById(Owner.ItemId).Versions;
+              SPTimeZone timeZone = web.RegionalSettings.TimeZone;
               // A name with '|' lists alternative fields; the first one that exists on the list is
               // used. A leading '|' (index 0) skips this and the whole string is used as the name.
-              if (str1.IndexOf('|') > 0)
-                str1 = str1.Split('|').FirstOrDefault(field => FieldHelper.FindField(list2.Fields, field) != null);
+              if (commentFieldName.IndexOf('|') > 0)
+                commentFieldName = commentFieldName.Split('|').FirstOrDefault(field => FieldHelper.FindField(commentList.Fields, field) != null);
               Owner.TraceLog.Append("foreach versions; ");
-              foreach (SPListItemVersion row in versions1)
+              foreach (SPListItemVersion row in versions)
               {
                 // Versions where the field is empty are skipped, so the output only has versions
                 // that held comment text.
-                if (row[str1] != null && !string.IsNullOrEmpty(row[str1].ToString()))
+                if (row[commentFieldName] != null && !string.IsNullOrEmpty(row[commentFieldName].ToString()))
                 {
-                  string content = StringExtensions.RestoreImageSrc(row[str1] == null ? "" : row[str1].ToString());
-                  var author = new UserData(row.CreatedBy.User, ImageFormat, web1);
+                  string content = StringExtensions.RestoreImageSrc(row[commentFieldName] == null ? "" : row[commentFieldName].ToString());
+                  var author = new UserData(row.CreatedBy.User, ImageFormat, web);
                   DateTime created = row.Created;
-                  DateTime localTime = timeZone1.UTCToLocalTime(created);
+                  DateTime localTime = timeZone.UTCToLocalTime(created);
                   CommentData commentData = new CommentData(content, localTime, author);
                   comments.Add(commentData);
                 }
@@ -74,12 +74,12 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
               break;
             case LicenseStep.GetItemHistory:
             {
-              SPServices spServices = new SPServices(spSite, web1, Owner.TraceLog, Owner.Config);
-              List<HistoryItem> runval = new List<HistoryItem>();
-              string[] array1 = Owner.Config.GetRequiredFieldNames().Except(Constants.ReservedFieldNames).ToArray();
-              List<FieldData> fields = spServices.GetFields(web1, Owner.ListId, null);
-              SPListItemVersionCollection source = web1.Lists[Owner.ListId].GetItemById(Owner.ItemId).Versions;
-              Dictionary<string, string> dictionary1 = new Dictionary<string, string>();
+              SPServices spServices = new SPServices(spSite, web, Owner.TraceLog, Owner.Config);
+              List<HistoryItem> history = new List<HistoryItem>();
+              string[] comparedFieldNames = Owner.Config.GetRequiredFieldNames().Except(Constants.ReservedFieldNames).ToArray();
+              List<FieldData> fields = spServices.GetFields(web, Owner.ListId, null);
+              SPListItemVersionCollection source = web.Lists[Owner.ListId].GetItemById(Owner.ItemId).Versions;
+              Dictionary<string, string> previousValues = new Dictionary<string, string>();
               // Versions are sorted oldest first so each one is compared with its predecessor; the
               // first version is compared with an empty baseline, so every field it holds counts
               // as changed.
@@ -91,26 +91,26 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
                 // sets; the values passed on are limited to these names.
                 foreach (SPField field in listItemVersion.Fields)
                   internalNames.Add(field.InternalName);
-                Dictionary<string, string> values1 = ListItemExtensions.GetVersionFieldValues(listItemVersion, internalNames);
+                Dictionary<string, string> versionValues = ListItemExtensions.GetVersionFieldValues(listItemVersion, internalNames);
 
                 // Only fields in the configured list, minus the reserved names, are compared; a
                 // version whose changes fall outside that list adds no entry.
-                Dictionary<string, string> source1 = Owner.GetChangedValues(dictionary1, values1, array1, (IEnumerable<FieldData>) fields);
-                if (source1.Keys.Any<string>())
-                  runval.Add(new HistoryItem()
+                Dictionary<string, string> changedValues = Owner.GetChangedValues(previousValues, versionValues, comparedFieldNames, fields);
+                if (changedValues.Keys.Any<string>())
+                  history.Add(new HistoryItem()
                   {
                     VersionId = listItemVersion.VersionId,
                     VersionLabel = listItemVersion.VersionLabel,
                     IsCurrentVersion = listItemVersion.IsCurrentVersion,
-                    ChangeValues = source1,
-                    CreatedBy = values1["Editor"],
-                    Created = values1["Modified"]
+                    ChangeValues = changedValues,
+                    CreatedBy = versionValues["Editor"],
+                    Created = versionValues["Modified"]
                   });
                 // The baseline becomes this version's values, so each history entry shows only
                 // what changed since the previous version, not since the first one.
-                dictionary1 = ListItemExtensions.GetVersionFieldValues(listItemVersion, internalNames);
+                previousValues = ListItemExtensions.GetVersionFieldValues(listItemVersion, internalNames);
               }
-              Output = SerializeHelper.JSSerialize<List<HistoryItem>>(runval);
+              Output = SerializeHelper.JSSerialize<List<HistoryItem>>(history);
               break;
             }
             case LicenseStep.GetItemFields:
@@ -118,15 +118,15 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
               // Unsafe updates are allowed while reading fields, e.g. for EnsureUser on a GET
               // request; the flag is reset once the output is built, but not when an exception is
               // thrown.
-              web1.AllowUnsafeUpdates = true;
+              web.AllowUnsafeUpdates = true;
               var itemProperties = new Dictionary<string, object>();
 
               SPList list;
 
               SPListItem objListItem = null;
-              ImageFormat = SPServices.GetImageFormat(Owner.Config, web1);
+              ImageFormat = SPServices.GetImageFormat(Owner.Config, web);
               Owner.TraceLog.Append("Get listID; ");
-              list = web1.Lists.GetList(Owner.ListId, false);
+              list = web.Lists.GetList(Owner.ListId, false);
               Owner.TraceLog.Append("Get itemID; ");
               // A negative item id marks an existing item whose fields are returned under the
               // "name|Title" keys used for new items; its absolute value still loads the item.
@@ -275,8 +275,8 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
                           {
                             try
                             {
-                              SPUser parentUser = web1.EnsureUser(parentRow);
-                              List<UserData> parentList = new List<UserData>() { new UserData(parentUser, ImageFormat, web1) };
+                              SPUser parentUser = web.EnsureUser(parentRow);
+                              List<UserData> parentList = new List<UserData>() { new UserData(parentUser, ImageFormat, web) };
                               itemProperties.Add(name, parentList);
                             }
                             catch (Exception)
@@ -294,7 +294,7 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
                       foreach (SPUser user in ListItemExtensions.GetUserFieldUsers(objListItem,
                         field.InternalName))
                       {
-                        users.Add(new UserData(user, ImageFormat, web1));
+                        users.Add(new UserData(user, ImageFormat, web));
                       }
 
                       itemProperties.Add(name, users);
@@ -472,7 +472,7 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
               }
               Owner.TraceLog.Append("Finishing");
               Output = SerializeHelper.JSSerialize<Dictionary<string, object>>(itemProperties);
-              web1.AllowUnsafeUpdates = false;
+              web.AllowUnsafeUpdates = false;
               break;
             }
             case LicenseStep.GetBoardActivity:
@@ -480,8 +480,8 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
               var endDate = Owner.GetEndDate();
               var versionLimit = Owner.GetVersionLimit();
               var excludedUsers = Owner.GetExcludedUsers();
-              var runblock = new List<HistoryItem>();
-              var fields1 = Owner.Config.GetRequiredFieldNames().Except(Constants.ReservedFieldNames).ToArray();
+              var activities = new List<HistoryItem>();
+              var activityFieldNames = Owner.Config.GetRequiredFieldNames().Except(Constants.ReservedFieldNames).ToArray();
 
               Owner.Config.Source.Lists.ForEach(l =>
               {
@@ -492,10 +492,10 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
                   if (kanbanWeb.DoesUserHavePermissions(SPBasePermissions.Open))
                   {
                     Owner.TraceLog.Append("User Have Permissions;");
-                    var list3 = kanbanWeb.TryGetList(new Guid(l.ListID));
-                    if (list3 != null)
+                    var sourceList = kanbanWeb.TryGetList(new Guid(l.ListID));
+                    if (sourceList != null)
                     {
-                      var fields2 = new SPServices(spSite, kanbanWeb, Owner.TraceLog, Owner.Config).GetFields(kanbanWeb, new Guid(l.ListID), null);
+                      var listFields = new SPServices(spSite, kanbanWeb, Owner.TraceLog, Owner.Config).GetFields(kanbanWeb, new Guid(l.ListID), null);
                       SPListItemCollectionPosition position = null;
                       SPQuery query = new SPQuery() { RowLimit = 100 };
                       // Items are read in pages of 100; the position returned by each page drives
@@ -503,7 +503,7 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
                       do
                       {
                         query.ListItemCollectionPosition = position;
-                        SPListItemCollection spItems = list3.GetItems(query);
+                        SPListItemCollection spItems = sourceList.GetItems(query);
                         position = spItems.ListItemCollectionPosition;
                         foreach (SPListItem item in spItems)
                         {
@@ -527,7 +527,7 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
                               // versions.
                               valuesVersions["Modified"] = valuesVersions["Created"];
                             }
-                            Dictionary<string, string> fieldsModify = Owner.GetChangedValues(valuesLastVersion, valuesVersions, fields1, fields2);
+                            Dictionary<string, string> fieldsModify = Owner.GetChangedValues(valuesLastVersion, valuesVersions, activityFieldNames, listFields);
                             var modifiedTimeZone = DateTime.Parse(valuesVersions["Modified"]);
                             string modifiedHours = ListItemExtensions.GetDateText(item, "Modified", true);
                             if (fieldsModify.Keys.Any())
@@ -544,10 +544,10 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
                                   // Each changed key is looked up in this list's field data; First
                                   // throws if a key has no match, which aborts the whole activity
                                   // request.
-                                  cleanFieldsModify[fields2.First(f => f.name == key).name] = fieldsModify[key];
+                                  cleanFieldsModify[listFields.First(f => f.name == key).name] = fieldsModify[key];
                                 }
 
-                                runblock.Add(new HistoryItem()
+                                activities.Add(new HistoryItem()
                                 {
                                   VersionId = v.VersionId,
                                   VersionLabel = v.VersionLabel,
@@ -578,7 +578,7 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
 
               // Entries from all lists are merged and sorted newest first by the parsed modified
               // time.
-              Output = SerializeHelper.JSSerialize(runblock.OrderByDescending(v => v.CreatedDate).ToList());
+              Output = SerializeHelper.JSSerialize(activities.OrderByDescending(v => v.CreatedDate).ToList());
               break;
           }
         }
