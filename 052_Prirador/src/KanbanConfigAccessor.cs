@@ -70,18 +70,17 @@ internal class KanbanConfigAccessor
 
 	private void NormalizeConditionGroups(List<CamlCondition> conditions)
 	{
-		int num = 1;
-		int num2 = 1;
+		int block = 1;
+		int group = 1;
 		if (conditions.Any())
 		{
-			conditions[0].Block = num;
-			conditions[0].Group = num2;
+			conditions[0].Block = block;
+			conditions[0].Group = group;
 			for (int i = 1; i < conditions.Count(); i++)
 			{
-				int num3 = num2 + 1;
-				num2 = num3;
-				conditions[i].Group = num3;
-				conditions[i].Block = num;
+				group++;
+				conditions[i].Group = group;
+				conditions[i].Block = block;
 			}
 		}
 	}
