@@ -228,8 +228,7 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
                                             TraceLog.Append("Filter by Users started;");
                                             foreach (SPListItem item in newItems.Cast<SPListItem>().ToList())
                                             {
-                                                bool flag = filter.filter.CanAdd(item, Config.UserField);
-                                                if (flag)
+                                                if (filter.filter.CanAdd(item, Config.UserField))
                                                 {
                                                     items.Add(item);
                                                 }
