@@ -29,7 +29,7 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
         internal void ImportBoard(SPWeb web, SPList list) {
             var fields = list.Fields.Cast<SPField>().Select(x => x.InternalName).ToList();
 
-            var continueFileds = ((IEnumerable<object>)(BoardTemplateInfo.TemplateFields)).Select(DelegateCache.Instance.ParseFieldJson).Where(DelegateCache.Instance.IsCorrectFieldJson).ToList();
+            var continueFileds = BoardTemplateInfo.TemplateFields.Select(DelegateCache.Instance.ParseFieldJson).Where(DelegateCache.Instance.IsCorrectFieldJson).ToList();
 
             SPView view = list.DefaultView;
 
