@@ -70,8 +70,7 @@ internal static class SharePointListExtensions
 
     public static bool IsTaskList(this SPList list)
     {
-        // Task lists match either the built-in Tasks template or base template 171; the numeric
-        // value is compared because it is cast to int rather than named.
-        return list.BaseTemplate == SPListTemplateType.Tasks || (int)list.BaseTemplate == 171;
+        // Task lists match either the built-in Tasks template or the tasks-with-timeline template (171).
+        return list.BaseTemplate == SPListTemplateType.Tasks || list.BaseTemplate == SPListTemplateType.TasksWithTimelineAndHierarchy;
     }
 }
