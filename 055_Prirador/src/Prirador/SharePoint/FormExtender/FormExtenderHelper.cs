@@ -64,7 +64,7 @@ namespace Prirador.SharePoint.FormExtender
 		const string TabShowOnNewFormColumn = "VTabShowOnNewForm";
 		const string SettingsAllowedUsersColumn = "VSettingsAllowedUsers";
 		const string SettingsAllowedGroupsColumn = "VSettingsAllowedGroups";
-		const string PflofvColumn = "VPFLOFV";
+		const string PlaceFieldTitleOverValueColumn = "VPFLOFV";
 		const string TopBorderColorColumn = "VTopBorderColor";
 		const string LeftBorderColorColumn = "VLeftBorderColor";
 		const string TabViewCamlFilterColumn = "VTabViewCamlFilter";
@@ -2215,7 +2215,7 @@ namespace Prirador.SharePoint.FormExtender
 								if (!settingsList.Fields.ContainsField(TabAsBlockColumn)) settingsList.Fields.Add(TabAsBlockColumn, SPFieldType.Boolean, false);
 								if (!settingsList.Fields.ContainsField(SettingsAllowedGroupsColumn)) settingsList.Fields.Add(SettingsAllowedGroupsColumn, SPFieldType.Note, false);
 								if (!settingsList.Fields.ContainsField(SettingsAllowedUsersColumn)) settingsList.Fields.Add(SettingsAllowedUsersColumn, SPFieldType.Note, false);
-								if (!settingsList.Fields.ContainsField(PflofvColumn)) settingsList.Fields.Add(PflofvColumn, SPFieldType.Boolean, false);
+								if (!settingsList.Fields.ContainsField(PlaceFieldTitleOverValueColumn)) settingsList.Fields.Add(PlaceFieldTitleOverValueColumn, SPFieldType.Boolean, false);
 								if (!settingsList.Fields.ContainsField(TopBorderColorColumn)) settingsList.Fields.Add(TopBorderColorColumn, SPFieldType.Text, false);
 								if (!settingsList.Fields.ContainsField(LeftBorderColorColumn)) settingsList.Fields.Add(LeftBorderColorColumn, SPFieldType.Text, false);
 								settingsList.Hidden = true;
@@ -2259,7 +2259,7 @@ namespace Prirador.SharePoint.FormExtender
 					if (!settingsList.Fields.ContainsField(TabAsBlockColumn)) settingsList.Fields.Add(TabAsBlockColumn, SPFieldType.Boolean, false);
 					if (!settingsList.Fields.ContainsField(SettingsAllowedGroupsColumn)) settingsList.Fields.Add(SettingsAllowedGroupsColumn, SPFieldType.Note, false);
 					if (!settingsList.Fields.ContainsField(SettingsAllowedUsersColumn)) settingsList.Fields.Add(SettingsAllowedUsersColumn, SPFieldType.Note, false);
-					if (!settingsList.Fields.ContainsField(PflofvColumn)) settingsList.Fields.Add(PflofvColumn, SPFieldType.Boolean, false);
+					if (!settingsList.Fields.ContainsField(PlaceFieldTitleOverValueColumn)) settingsList.Fields.Add(PlaceFieldTitleOverValueColumn, SPFieldType.Boolean, false);
 					if (!settingsList.Fields.ContainsField(TopBorderColorColumn)) settingsList.Fields.Add(TopBorderColorColumn, SPFieldType.Text, false);
 					if (!settingsList.Fields.ContainsField(LeftBorderColorColumn)) settingsList.Fields.Add(LeftBorderColorColumn, SPFieldType.Text, false);
 					settingsList.Hidden = true;
@@ -2306,7 +2306,7 @@ namespace Prirador.SharePoint.FormExtender
 								if (!settingsList.Fields.ContainsField(TabAsBlockColumn)) settingsList.Fields.Add(TabAsBlockColumn, SPFieldType.Boolean, false);
 								if (!settingsList.Fields.ContainsField(SettingsAllowedGroupsColumn)) settingsList.Fields.Add(SettingsAllowedGroupsColumn, SPFieldType.Note, false);
 								if (!settingsList.Fields.ContainsField(SettingsAllowedUsersColumn)) settingsList.Fields.Add(SettingsAllowedUsersColumn, SPFieldType.Note, false);
-								if (!settingsList.Fields.ContainsField(PflofvColumn)) settingsList.Fields.Add(PflofvColumn, SPFieldType.Boolean, false);
+								if (!settingsList.Fields.ContainsField(PlaceFieldTitleOverValueColumn)) settingsList.Fields.Add(PlaceFieldTitleOverValueColumn, SPFieldType.Boolean, false);
 								if (!settingsList.Fields.ContainsField(TopBorderColorColumn)) settingsList.Fields.Add(TopBorderColorColumn, SPFieldType.Text, false);
 								if (!settingsList.Fields.ContainsField(LeftBorderColorColumn)) settingsList.Fields.Add(LeftBorderColorColumn, SPFieldType.Text, false);
 								settingsList.Hidden = true;
@@ -2491,7 +2491,7 @@ namespace Prirador.SharePoint.FormExtender
 			});
 		}
 
-		internal static void SavePflofv(string title, bool pflofv, string topBorderColor, string leftBorderColor)
+		internal static void SaveFieldsAlignment(string title, bool placeFieldTitleOverValue, string topBorderColor, string leftBorderColor)
 		{
 			SPSecurity.RunWithElevatedPrivileges(delegate()
 			{
@@ -2513,7 +2513,7 @@ namespace Prirador.SharePoint.FormExtender
 							if (items != null && items.Count > 0)
 							{
 								SPListItem item = items[0];
-								item[PflofvColumn] = pflofv;
+								item[PlaceFieldTitleOverValueColumn] = placeFieldTitleOverValue;
 								item[TopBorderColorColumn] = topBorderColor;
 								item[LeftBorderColorColumn] = leftBorderColor;
 								item.Update();
@@ -2524,7 +2524,7 @@ namespace Prirador.SharePoint.FormExtender
 							{
 								Microsoft.SharePoint.SPListItem newItem = settingsList.Items.Add();
 								newItem["Title"] = title;
-								newItem[PflofvColumn] = pflofv;
+								newItem[PlaceFieldTitleOverValueColumn] = placeFieldTitleOverValue;
 								newItem[TopBorderColorColumn] = topBorderColor;
 								newItem[LeftBorderColorColumn] = leftBorderColor;
 								newItem.Update();

@@ -1467,7 +1467,7 @@ namespace Prirador.SharePoint.FormExtender
             descriptor.AddProperty("DateFormat", DateFormat);
             descriptor.AddProperty("TSettings", TSettings);
 
-            bool isPFTOFV = false;
+            bool placeFieldTitleOverValue = false;
 
             string topBorderColor = string.Empty;
 
@@ -1487,7 +1487,7 @@ namespace Prirador.SharePoint.FormExtender
                             {
                                 // The stored value must be a boolean. Any other type makes this
                                 // cast throw.
-                                isPFTOFV = (bool)listSettings["VPFLOFV"];
+                                placeFieldTitleOverValue = (bool)listSettings["VPFLOFV"];
                             }
                             if (listSettings["VTopBorderColor"] != null)
                             {
@@ -1503,7 +1503,7 @@ namespace Prirador.SharePoint.FormExtender
 
             });
 
-            descriptor.AddProperty("PFTOFV", isPFTOFV);
+            descriptor.AddProperty("PFTOFV", placeFieldTitleOverValue);
 
             descriptor.AddProperty("TBC", topBorderColor);
 

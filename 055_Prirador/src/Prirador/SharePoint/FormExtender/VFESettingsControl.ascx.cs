@@ -297,7 +297,7 @@ namespace Prirador.SharePoint.FormExtender
 
         void btnSaveFieldsAlign_Click(object sender, EventArgs e)
         {           
-            FormExtenderHelper.SavePflofv(ListId.ToString(), cbPlaceFieldTitleOverFieldValue.Checked,
+            FormExtenderHelper.SaveFieldsAlignment(ListId.ToString(), cbPlaceFieldTitleOverFieldValue.Checked,
                 this.tbTBColor.Text.Trim(), this.tbLBColor.Text.Trim());
         }
 
