@@ -270,7 +270,7 @@ namespace Prirador.SharePoint.FormExtender
                 {
                     #region get settings
                     //try to get field name in elevated mode
-                    string filedName = string.Empty;
+                    string fieldTitle = string.Empty;
                     // Prefers the live field title so renamed fields show their current name. If
                     // the list or field cannot be resolved, it falls back to the title stored in
                     // the settings row.
@@ -286,20 +286,20 @@ namespace Prirador.SharePoint.FormExtender
                                 {
                                     SPList spList = web.Lists[listId];
                                     SPField spField = spList.Fields[fieldId];
-                                    filedName = spField.Title;
+                                    fieldTitle = spField.Title;
                                     // Encodes "&" first. If it ran after the other two, the "&"
                                     // inside "&#39;" and "&quot;" would be encoded again.
-                                    if (filedName.Contains("&"))
+                                    if (fieldTitle.Contains("&"))
                                     {
-                                        filedName = filedName.Replace("&", "&amp;");
+                                        fieldTitle = fieldTitle.Replace("&", "&amp;");
                                     }
-                                    if (filedName.Contains("'"))
+                                    if (fieldTitle.Contains("'"))
                                     {
-                                        filedName = filedName.Replace("'", "&#39;");
+                                        fieldTitle = fieldTitle.Replace("'", "&#39;");
                                     }
-                                    if (filedName.Contains("\""))
+                                    if (fieldTitle.Contains("\""))
                                     {
-                                        filedName = filedName.Replace("\"", "&quot;");
+                                        fieldTitle = fieldTitle.Replace("\"", "&quot;");
                                     }
                                 }
                             }
@@ -310,18 +310,18 @@ namespace Prirador.SharePoint.FormExtender
                         TraceHelper.LogFormExtenderMessage(ex.ToString());
                         // Same encoding as in the elevated branch, so both paths hand the client
                         // the same escaped form.
-                        filedName = fieldRow["Title"].ToString();
-                        if (filedName.Contains("&"))
+                        fieldTitle = fieldRow["Title"].ToString();
+                        if (fieldTitle.Contains("&"))
                         {
-                            filedName = filedName.Replace("&", "&amp;");
+                            fieldTitle = fieldTitle.Replace("&", "&amp;");
                         }
-                        if (filedName.Contains("'"))
+                        if (fieldTitle.Contains("'"))
                         {
-                            filedName = filedName.Replace("'", "&#39;");
+                            fieldTitle = fieldTitle.Replace("'", "&#39;");
                         }
-                        if (filedName.Contains("\""))
+                        if (fieldTitle.Contains("\""))
                         {
-                            filedName = filedName.Replace("\"", "&quot;");
+                            fieldTitle = fieldTitle.Replace("\"", "&quot;");
                         }
                     }
 
@@ -672,7 +672,7 @@ namespace Prirador.SharePoint.FormExtender
                     // The argument order must match the FieldSettings constructor exactly. Several
                     // neighbouring arguments are bools or strings, so swapping two of them still
                     // compiles.
-                    FdsSettings.Add(new FieldSettings(filedName, tabName, fieldTooltip, fieldReplaceDatePicker, viewForm, newForm, editForm,
+                    FdsSettings.Add(new FieldSettings(fieldTitle, tabName, fieldTooltip, fieldReplaceDatePicker, viewForm, newForm, editForm,
                          useAutocomplete, useAutosuggestion, autocompleteListWebUrl, autocompleteListId, autocompleteFieldInternalName, isCascadingLookup, fieldDefaultValue,
                          fieldCascadingLookupField, rowIndexInTab, showOnlyAllowedItems, filedLabelColumnWidth, filedValueColumnWidth,
                          filedClientScriptConditionOnEditForm, filedClientScriptConditionOnNewForm));
