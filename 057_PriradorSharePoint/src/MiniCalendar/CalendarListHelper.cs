@@ -84,14 +84,14 @@ namespace Prirador.SharePoint.MiniCalendar
                             // straight into the CAML text.
                             elQuery = XElement.Parse(string.Format("<Query><Where><And><Leq>\r\n\t\t\t\t\t\t<FieldRef Name='{2}' />\r\n\t\t\t\t\t\t<Value Type='DateTime'>{1}</Value>\r\n\t\t\t\t\t </Leq>\r\n\t\t\t\t\t <Geq>\r\n\t\t\t\t\t\t<FieldRef Name='{3}' />\r\n\t\t\t\t\t\t<Value Type='DateTime'>{0}</Value>\r\n\t\t\t\t\t </Geq></And></Where></Query>", new object[4]
             {
-              (object) startDate.ToUniversalTime().ToString("s"),
-              (object) endDate.ToUniversalTime().ToString("s"),
-              (object) System.Security.SecurityElement.Escape(startFieldName),
-              (object) System.Security.SecurityElement.Escape(endFieldName)
+              startDate.ToUniversalTime().ToString("s"),
+              endDate.ToUniversalTime().ToString("s"),
+              System.Security.SecurityElement.Escape(startFieldName),
+              System.Security.SecurityElement.Escape(endFieldName)
             }));
                         }
                         else
-                            elQuery = XElement.Parse(string.Format("<Query><Where><And><Leq>\r\n\t\t\t\t\t\t<FieldRef Name='{2}' />\r\n\t\t\t\t\t\t<Value Type='DateTime'>{1}</Value>\r\n\t\t\t\t\t </Leq>\r\n\t\t\t\t\t <Geq>\r\n\t\t\t\t\t\t<FieldRef Name='{2}' />\r\n\t\t\t\t\t\t<Value Type='DateTime'>{0}</Value>\r\n\t\t\t\t\t </Geq></And></Where></Query>", (object)startDate.ToUniversalTime().ToString("s"), (object)endDate.ToUniversalTime().ToString("s"), (object)System.Security.SecurityElement.Escape(startFieldName)));
+                            elQuery = XElement.Parse(string.Format("<Query><Where><And><Leq>\r\n\t\t\t\t\t\t<FieldRef Name='{2}' />\r\n\t\t\t\t\t\t<Value Type='DateTime'>{1}</Value>\r\n\t\t\t\t\t </Leq>\r\n\t\t\t\t\t <Geq>\r\n\t\t\t\t\t\t<FieldRef Name='{2}' />\r\n\t\t\t\t\t\t<Value Type='DateTime'>{0}</Value>\r\n\t\t\t\t\t </Geq></And></Where></Query>", startDate.ToUniversalTime().ToString("s"), endDate.ToUniversalTime().ToString("s"), System.Security.SecurityElement.Escape(startFieldName)));
                         XName queryOptionsName = "QueryOptions";
                         // DateInUtc FALSE makes the service return dates in local time, which the
                         // labels below format directly. Scope RecursiveAll also brings back items
@@ -138,21 +138,21 @@ namespace Prirador.SharePoint.MiniCalendar
                                 if (XmlAttributeReader.GetIntAttributeOrDefault(element, "ows_fRecurrence", -1) == 1) continue;
 
                                 CalendarItem calendarItem = new CalendarItem();
-                                calendarItem.Uid = XmlAttributeReader.GetStringAttribute(element, string.Format( "ows_{0}", (object)"ID"));
-                                calendarItem.Title = XmlAttributeReader.GetStringAttribute(element, string.Format( "ows_{0}",(object)displayFieldName)) ;
-                                DateTime itemStart = XmlAttributeReader.GetDateAttribute(element, string.Format( "ows_{0}",(object)startFieldName));
+                                calendarItem.Uid = XmlAttributeReader.GetStringAttribute(element, string.Format( "ows_{0}", "ID"));
+                                calendarItem.Title = XmlAttributeReader.GetStringAttribute(element, string.Format( "ows_{0}",displayFieldName)) ;
+                                DateTime itemStart = XmlAttributeReader.GetDateAttribute(element, string.Format( "ows_{0}",startFieldName));
                                 DateTime itemEnd = itemStart;
                                 // Dates are written as "yyyy.M.d.H.m.s" without padding. For
                                 // example, 5 March 2024 09:07:00 becomes "2024.3.5.9.7.0".
                                 calendarItem.StartDate = itemStart.ToString("yyyy.M.d.H.m.s");
                                 if (!string.IsNullOrEmpty(endFieldName))
                                 {
-                                    itemEnd = XmlAttributeReader.GetDateAttribute(element, string.Format( "ows_{0}",(object)endFieldName));
+                                    itemEnd = XmlAttributeReader.GetDateAttribute(element, string.Format( "ows_{0}",endFieldName));
                                     calendarItem.EndDate = itemEnd.ToString("yyyy.M.d.H.m.s");
                                 }
                                 else
                                     calendarItem.EndDate = calendarItem.StartDate;
-                                calendarItem.IsAllDay = XmlAttributeReader.GetBoolAttribute(element, string.Format( "ows_{0}",(object) "fAllDayEvent"), false);
+                                calendarItem.IsAllDay = XmlAttributeReader.GetBoolAttribute(element, string.Format( "ows_{0}","fAllDayEvent"), false);
                                 string timeString = string.Empty;
                                 bool showZeroesOnMultiday = false;
                                 if (setting.DataSourceParams.ContainsKey("ShowZeroesOnMultiday"))
@@ -296,7 +296,7 @@ namespace Prirador.SharePoint.MiniCalendar
                                     // All tooltip entries for the item are serialized as a single
                                     // JSON array. When no tooltip fields are configured,
                                     // TooltipField is an empty string.
-                                    tooltipJson = javaScriptSerializer.Serialize((object)tooltipItems.ToArray());
+                                    tooltipJson = javaScriptSerializer.Serialize(tooltipItems.ToArray());
                                 }
                                 dataSourceSetting.DataSourceParams.Add("TooltipField", tooltipJson);
                                 calendarItem.Extensions = dataSourceSetting;
@@ -371,25 +371,25 @@ namespace Prirador.SharePoint.MiniCalendar
                                     foreach (XElement element in listItems.XPathSelectElements("//z:row", nsManager))
                                     {
                                         CalendarItem calendarItem = new CalendarItem();
-                                        calendarItem.Uid = XmlAttributeReader.GetStringAttribute(element, string.Format("ows_{0}", (object)"ID"));
+                                        calendarItem.Uid = XmlAttributeReader.GetStringAttribute(element, string.Format("ows_{0}", "ID"));
                                         if (!processedIds.Contains(calendarItem.Uid))
                                         {
                                             processedIds.Add(calendarItem.Uid);
-                                            calendarItem.Title = XmlAttributeReader.GetStringAttribute(element, string.Format("ows_{0}", (object)displayFieldName));
+                                            calendarItem.Title = XmlAttributeReader.GetStringAttribute(element, string.Format("ows_{0}", displayFieldName));
                                             // Start and end are read from the configured date
                                             // fields, not from the fixed EventDate/EndDate used in
                                             // the query.
-                                            DateTime itemStart = XmlAttributeReader.GetDateAttribute(element, string.Format("ows_{0}", (object)startFieldName));
+                                            DateTime itemStart = XmlAttributeReader.GetDateAttribute(element, string.Format("ows_{0}", startFieldName));
                                             DateTime itemEnd = itemStart;
                                             calendarItem.StartDate = itemStart.ToString("yyyy.M.d.H.m.s");
                                             if (!string.IsNullOrEmpty(endFieldName))
                                             {
-                                                itemEnd = XmlAttributeReader.GetDateAttribute(element, string.Format("ows_{0}", (object)endFieldName));
+                                                itemEnd = XmlAttributeReader.GetDateAttribute(element, string.Format("ows_{0}", endFieldName));
                                                 calendarItem.EndDate = itemEnd.ToString("yyyy.M.d.H.m.s");
                                             }
                                             else
                                                 calendarItem.EndDate = calendarItem.StartDate;
-                                            calendarItem.IsAllDay = XmlAttributeReader.GetBoolAttribute(element, string.Format("ows_{0}", (object)"fAllDayEvent"), false);
+                                            calendarItem.IsAllDay = XmlAttributeReader.GetBoolAttribute(element, string.Format("ows_{0}", "fAllDayEvent"), false);
                                             string timeString = string.Empty;
                                             bool showZeroesOnMultiday = false;
                                             if (setting.DataSourceParams.ContainsKey("ShowZeroesOnMultiday"))
@@ -502,7 +502,7 @@ namespace Prirador.SharePoint.MiniCalendar
                                                         tooltipItemClass.Value = XmlAttributeReader.GetStringAttribute(element, string.Format("ows_{0}", dictionary["Name"]));
                                                     tooltipItems.Add(tooltipItemClass);
                                                 }
-                                                tooltipJson = javaScriptSerializer.Serialize((object)tooltipItems.ToArray());
+                                                tooltipJson = javaScriptSerializer.Serialize(tooltipItems.ToArray());
                                             }
                                             dataSourceSetting.DataSourceParams.Add("TooltipField", tooltipJson);
                                             calendarItem.Extensions = dataSourceSetting;
@@ -641,7 +641,7 @@ namespace Prirador.SharePoint.MiniCalendar
                                     source.Add("Format", XmlAttributeReader.GetStringAttribute(element, "Format"));
                                     source.Add("ResultType", XmlAttributeReader.GetStringAttribute(element, "ResultType"));
                                     source.Add("Percentage", XmlAttributeReader.GetStringAttribute(element, "Percentage"));
-                                    string json = new JavaScriptSerializer().Serialize((object)source);
+                                    string json = new JavaScriptSerializer().Serialize(source);
                                     // Two fields with identical JSON make Add throw. The catch
                                     // then returns the entries collected so far, because the
                                     // dictionary already exists.
@@ -710,7 +710,7 @@ namespace Prirador.SharePoint.MiniCalendar
                                     source.Add("Type", XmlAttributeReader.GetStringAttribute(element, "Type"));
                                     source.Add("Format", XmlAttributeReader.GetStringAttribute(element, "Format"));
                                     source.Add("ResultType", XmlAttributeReader.GetStringAttribute(element, "ResultType"));
-                                    string json = new JavaScriptSerializer().Serialize((object)source);
+                                    string json = new JavaScriptSerializer().Serialize(source);
                                     dictionary.Add(json, XmlAttributeReader.GetStringAttribute(element, "DisplayName"));
                                 }
                             }
