@@ -31,10 +31,10 @@ namespace Prirador.SharePoint.GanttView.Controls.Converters
             // The resource key is the dependency type name followed by "LinkString", so every type
             // value needs a matching resource entry.
             string linkTypeString = TextResources.ResourceManager.GetString(link.Dependency.Type.ToString() + "LinkString");
-            var typeStackPanel = TaskViewToTooltipContentConverter.ɐ(string.Format("{0}: ", TextResources.ResourceManager.GetString("TaskLinkString")), 60, linkTypeString);
+            var typeStackPanel = TaskViewToTooltipContentConverter.CreateLabeledValue(string.Format("{0}: ", TextResources.ResourceManager.GetString("TaskLinkString")), 60, linkTypeString);
             grid.Children.Add(typeStackPanel);
 
-            var lagStackPanel = TaskViewToTooltipContentConverter.ɐ(string.Format("{0}: ", TextResources.ResourceManager.GetString("LagString")), 30, ʃ.ɐ(link.Dependency.Lag, RoundToOptions.None));
+            var lagStackPanel = TaskViewToTooltipContentConverter.CreateLabeledValue(string.Format("{0}: ", TextResources.ResourceManager.GetString("LagString")), 30, ʃ.ɐ(link.Dependency.Lag, RoundToOptions.None));
             lagStackPanel.HorizontalAlignment = HorizontalAlignment.Right;
             lagStackPanel.Margin = new Thickness(5, 0, 0, 0);
             grid.Children.Add(lagStackPanel);
@@ -43,13 +43,13 @@ namespace Prirador.SharePoint.GanttView.Controls.Converters
             // The placeholders are ordered so the localized ID label comes first, giving output
             // like "(ID 3) Design".
             string fromTaskInfo = string.Format("({2} {0}) {1}", link.Dependency.From.ID, link.Dependency.From.TaskName, TextResources.ResourceManager.GetString("IDString"));
-            var fromStackPanel = TaskViewToTooltipContentConverter.ɐ(string.Format("{0}: ", TextResources.ResourceManager.GetString("FromString")), 50, fromTaskInfo);
+            var fromStackPanel = TaskViewToTooltipContentConverter.CreateLabeledValue(string.Format("{0}: ", TextResources.ResourceManager.GetString("FromString")), 50, fromTaskInfo);
             grid.Children.Add(fromStackPanel);
             Grid.SetRow(fromStackPanel, 1);
             Grid.SetColumnSpan(fromStackPanel, 2);
 
             string toTaskInfo = string.Format("({2} {0}) {1}", link.Dependency.To.ID, link.Dependency.To.TaskName, TextResources.ResourceManager.GetString("IDString"));
-            var toStackPanel = TaskViewToTooltipContentConverter.ɐ(string.Format("{0}: ", TextResources.ResourceManager.GetString("ToXString")), 50, toTaskInfo);
+            var toStackPanel = TaskViewToTooltipContentConverter.CreateLabeledValue(string.Format("{0}: ", TextResources.ResourceManager.GetString("ToXString")), 50, toTaskInfo);
             grid.Children.Add(toStackPanel);
             Grid.SetRow(toStackPanel, 2);
             Grid.SetColumnSpan(toStackPanel, 2);
