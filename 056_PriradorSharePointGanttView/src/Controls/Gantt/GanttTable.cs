@@ -227,7 +227,7 @@ namespace Prirador.SharePoint.GanttView.Controls.Gantt
 			}
 		}
 
-        internal ScrollBar _VerticalScrollBar
+        internal ScrollBar VerticalScrollBar
 		{
 			get { return _verticalScrollBar; }
 			private set { _verticalScrollBar = value; }
@@ -317,7 +317,7 @@ namespace Prirador.SharePoint.GanttView.Controls.Gantt
 		{
 			GanttTaskViewCollection taskViews = this.ItemsSource as GanttTaskViewCollection;
 			bool repositionView = false;
-			if (_VerticalScrollBar.Value > _VerticalScrollBar.Maximum - (RowHeight * 2))
+			if (VerticalScrollBar.Value > VerticalScrollBar.Maximum - (RowHeight * 2))
 			{
 				repositionView = true;
 			}
@@ -525,7 +525,7 @@ namespace Prirador.SharePoint.GanttView.Controls.Gantt
             }
             if (verScrl != null)
             {
-                _VerticalScrollBar = verScrl;
+                VerticalScrollBar = verScrl;
             }
 
             GanttControl gttControl = this.FindParentOfType<GanttControl>();

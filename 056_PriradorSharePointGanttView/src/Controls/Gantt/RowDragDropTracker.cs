@@ -64,7 +64,7 @@ namespace Prirador.SharePoint.GanttView.Controls.Gantt
             {
                 throw new NotSupportedException("Cannot find the Grid parent of the DataGridRowsPresenter within DataGrid. Make sure to call the RowDragDropTracker constructor after the tracked DataGrid is loaded.");
             }
-            trackedGrid.y_.Scroll += OnScroll;
+            trackedGrid.VerticalScrollBar.Scroll += OnScroll;
             trackedGrid.KeyDown += OnKeyDown;
 
             dragThumb = new Thumb()
@@ -141,7 +141,7 @@ namespace Prirador.SharePoint.GanttView.Controls.Gantt
                 // boundary.
                 double dropThumbMargin = GetRowHeight() * GetDropIndex();
                 dropLine.Margin = new Thickness(0,
-                                             (dropThumbMargin - trackedGrid.y_.Value) - 1,
+                                             (dropThumbMargin - trackedGrid.VerticalScrollBar.Value) - 1,
                                              0,
                                              0);
 
@@ -409,7 +409,7 @@ namespace Prirador.SharePoint.GanttView.Controls.Gantt
         {
             // Scroll positions that are not a whole number of rows cause the value binding to be
             // rebuilt.
-            double double_value_check = trackedGrid.y_.Value / GetRowHeight();
+            double double_value_check = trackedGrid.VerticalScrollBar.Value / GetRowHeight();
 
             if (double_value_check != Math.Floor(double_value_check))
             {
@@ -523,7 +523,7 @@ namespace Prirador.SharePoint.GanttView.Controls.Gantt
                 double dropThumbMargin = GetRowHeight() * GetThumbRowIndex();
 
                 // The thumb is hidden once its row scrolls above the top of the visible area.
-                dragThumb.Margin = new Thickness(2, dropThumbMargin + 2 - trackedGrid.y_.Value, 0, 0);
+                dragThumb.Margin = new Thickness(2, dropThumbMargin + 2 - trackedGrid.VerticalScrollBar.Value, 0, 0);
 
                 if (dragThumb.Margin.Top < 0)
                 {
@@ -564,7 +564,7 @@ namespace Prirador.SharePoint.GanttView.Controls.Gantt
         public void Dispose()
         {
             trackedGrid.SelectionChanged -= OnSelectionChanged;
-            trackedGrid.y_.Scroll -= OnScroll;
+            trackedGrid.VerticalScrollBar.Scroll -= OnScroll;
 
             parentGrid.Children.Remove(dragThumb);
             parentGrid.Children.Remove(dropLine);
@@ -631,7 +631,7 @@ namespace Prirador.SharePoint.GanttView.Controls.Gantt
             }
 
             Binding vertScrollBinding = new Binding("Value");
-            scrollValueBinding = new ScrollViewerScrollValueBinding<double>(trackedGrid.y_, vertScrollBinding, BindingMode.OneWay);
+            scrollValueBinding = new ScrollViewerScrollValueBinding<double>(trackedGrid.VerticalScrollBar, vertScrollBinding, BindingMode.OneWay);
             scrollValueBinding.ValueChanged += OnScrollValueChanged;
         }
 
