@@ -280,25 +280,25 @@ namespace Prirador.SharePoint.GanttView.Controls.Gantt
         /// Binds the task view's background and selection fill to the row's frozen area, so other
         /// parts of the Gantt can mirror the row's look. Collapsed rows are skipped.
         /// </summary>
-        private void GanttTable_SelectedTasksDrag(DataGridRow _firstTaskRow)
+        private void GanttTable_SelectedTasksDrag(DataGridRow firstTaskRow)
         {
-            if (_firstTaskRow.Visibility != Visibility.Collapsed)
+            if (firstTaskRow.Visibility != Visibility.Collapsed)
             {
-                GanttTaskView gnttVw = _firstTaskRow.DataContext as GanttTaskView;
-                DataGridFrozenGrid _frozenGridArea = _firstTaskRow.GetFirstDescendantByTypeWithName<DataGridFrozenGrid>(false);
-                Rectangle _selectionBackground = _frozenGridArea.GetFirstDescendantByTypeWithName<Rectangle>(false);
+                GanttTaskView taskView = firstTaskRow.DataContext as GanttTaskView;
+                DataGridFrozenGrid frozenGridArea = firstTaskRow.GetFirstDescendantByTypeWithName<DataGridFrozenGrid>(false);
+                Rectangle selectionBackground = frozenGridArea.GetFirstDescendantByTypeWithName<Rectangle>(false);
 
-                Binding bndng_frozenGridArea = new Binding("Background");
-                bndng_frozenGridArea.Source = _frozenGridArea;
-                gnttVw.SetBinding(GanttTaskView.BackgroundProperty, bndng_frozenGridArea);
+                Binding backgroundBinding = new Binding("Background");
+                backgroundBinding.Source = frozenGridArea;
+                taskView.SetBinding(GanttTaskView.BackgroundProperty, backgroundBinding);
 
-                Binding bndng_selectionBckgrnd = new Binding("Fill");
-                bndng_selectionBckgrnd.Source = _selectionBackground;
-                gnttVw.SetBinding(GanttTaskView.SelectionFillProperty, bndng_selectionBckgrnd);
+                Binding selectionBinding = new Binding("Fill");
+                selectionBinding.Source = selectionBackground;
+                taskView.SetBinding(GanttTaskView.SelectionFillProperty, selectionBinding);
 
-                bndng_selectionBckgrnd = new Binding("Opacity");
-                bndng_selectionBckgrnd.Source = _selectionBackground;
-                gnttVw.SetBinding(GanttTaskView.SelectionFillOpacityProperty, bndng_selectionBckgrnd);
+                selectionBinding = new Binding("Opacity");
+                selectionBinding.Source = selectionBackground;
+                taskView.SetBinding(GanttTaskView.SelectionFillOpacityProperty, selectionBinding);
             }
         }
 
@@ -542,22 +542,22 @@ namespace Prirador.SharePoint.GanttView.Controls.Gantt
             DataGridRow dataGridRow = e.Row;
             object item = dataGridRow.DataContext;
             //visibility binding
-            Binding bndng_visibility = new Binding("IsVisible");
-            bndng_visibility.Mode = BindingMode.OneWay;
-            dataGridRow.SetBinding(DataGridRow.VisibilityProperty, bndng_visibility);
+            Binding visibilityBinding = new Binding("IsVisible");
+            visibilityBinding.Mode = BindingMode.OneWay;
+            dataGridRow.SetBinding(DataGridRow.VisibilityProperty, visibilityBinding);
             //bold text binding
-            Binding bndng_FontWeight = new Binding("IsParent");
-            bndng_FontWeight.Converter = new BoolToBoldConverter();
-            dataGridRow.SetBinding(DataGridRow.FontWeightProperty, bndng_FontWeight);
+            Binding fontWeightBinding = new Binding("IsParent");
+            fontWeightBinding.Converter = new BoolToBoldConverter();
+            dataGridRow.SetBinding(DataGridRow.FontWeightProperty, fontWeightBinding);
             //colorcoding binding
-            Binding bndng_background = new Binding("Task.DataSource[__ColorSchema]");
-            bndng_background.ConverterParameter = item;
-            bndng_background.Converter = new RowBackgroundColorCodingValueConverter();
-            dataGridRow.SetBinding(DataGridRow.BackgroundProperty, bndng_background);
-            bndng_background = new Binding("Task.DataSource[__ColorSchema]");
-            bndng_background.ConverterParameter = item;
-            bndng_background.Converter = new RowForegroundColorCodingValueConverter();
-            dataGridRow.SetBinding(DataGridRow.ForegroundProperty, bndng_background);
+            Binding colorCodingBinding = new Binding("Task.DataSource[__ColorSchema]");
+            colorCodingBinding.ConverterParameter = item;
+            colorCodingBinding.Converter = new RowBackgroundColorCodingValueConverter();
+            dataGridRow.SetBinding(DataGridRow.BackgroundProperty, colorCodingBinding);
+            colorCodingBinding = new Binding("Task.DataSource[__ColorSchema]");
+            colorCodingBinding.ConverterParameter = item;
+            colorCodingBinding.Converter = new RowForegroundColorCodingValueConverter();
+            dataGridRow.SetBinding(DataGridRow.ForegroundProperty, colorCodingBinding);
             //sync background
             if (GanttControl.SyncRowBackgrounds)
             {
