@@ -1834,14 +1834,14 @@ WHERE [TABLE_NAME] = @tableName", myConnection);
 									this.lbSPWSConnectionResult.Visible = true;
 								}
 
-								System.Collections.Generic.Dictionary<string, string> nameList1 = 
+								System.Collections.Generic.Dictionary<string, string> dateFields = 
 									CalendarListHelper.GetDateFields(tbSPWSSiteCollectionUrl.Text, ddlSPWSList.SelectedValue, cbSPWSAuthenticateAsCurrentUser.Checked, tbSPWSLogin.Text.Trim(), GetSPWSPassword(), ddlSPWSAuthenticationType.SelectedValue, out msgerror);
-								if (nameList1 != null)
+								if (dateFields != null)
 								{
-									foreach (string str in nameList1.Keys)
+									foreach (string str in dateFields.Keys)
 									{
-										ddStartField.Items.Add(new ListItem(nameList1[str], str));
-										ddEndField.Items.Add(new ListItem(nameList1[str], str));
+										ddStartField.Items.Add(new ListItem(dateFields[str], str));
+										ddEndField.Items.Add(new ListItem(dateFields[str], str));
 									}
 								}
 								else
@@ -3055,14 +3055,14 @@ WHERE [TABLE_NAME] = @tableName", myConnection);
 			try
 			{
 				// Create and populate a SqlCommand object.
-				SqlCommand cmd1 = new SqlCommand("sp_pkeys", connection);
-				cmd1.CommandType = CommandType.StoredProcedure;
-				cmd1.Parameters.Add(tableNameParam);
+				SqlCommand command = new SqlCommand("sp_pkeys", connection);
+				command.CommandType = CommandType.StoredProcedure;
+				command.Parameters.Add(tableNameParam);
 
 				// Start returning results.
-				reader = cmd1.ExecuteReader(CommandBehavior.CloseConnection);
+				reader = command.ExecuteReader(CommandBehavior.CloseConnection);
 				// Clean up the command object.
-				cmd1.Parameters.Clear();
+				command.Parameters.Clear();
 			}
 			catch
 			{
