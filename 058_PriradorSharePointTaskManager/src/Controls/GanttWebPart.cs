@@ -53,14 +53,14 @@ namespace Prirador.SharePoint.TaskManager.Controls
                         using (var web = site.OpenWeb())
                         {
                             // The using blocks dispose site and web, so the list is taken from
-                            // site1/web1 instead. These are opened in the current request's zone
+                            // listSite/listWeb instead. These are opened in the current request's zone
                             // and stay open as long as _list refers to them. Render closes them
                             // and clears _list.
-                            var site1 = new SPSite(site.ID, SPContext.Current.Site.Zone);
-                            var web1 = site1.OpenWeb(web.ID);
+                            var listSite = new SPSite(site.ID, SPContext.Current.Site.Zone);
+                            var listWeb = listSite.OpenWeb(web.ID);
                             // An empty ListName falls back to the obsolete ListId, so older stored
                             // configurations still resolve.
-                            _list = web1.Lists[string.IsNullOrEmpty(ListName) ? ListId : new Guid(ListName)];
+                            _list = listWeb.Lists[string.IsNullOrEmpty(ListName) ? ListId : new Guid(ListName)];
                         }
                     }
                     catch (Exception)
