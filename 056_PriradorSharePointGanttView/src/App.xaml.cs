@@ -85,10 +85,10 @@ namespace Prirador.SharePoint.GanttView
             if (string.IsNullOrEmpty(str))
                 return default(T);
             byte[] bytes = Convert.FromBase64String(str);
-            string str2 = System.Text.Encoding.UTF8.GetString(bytes, 0, bytes.Length);
+            string text = System.Text.Encoding.UTF8.GetString(bytes, 0, bytes.Length);
             if (typeof(T) == typeof(string))
-                return (T)(object)str2;
-            return Json.JsonConvert.DeserializeObject<T>(str2);
+                return (T)(object)text;
+            return Json.JsonConvert.DeserializeObject<T>(text);
         }
         
 
