@@ -197,7 +197,7 @@ namespace Prirador.SharePoint.FormExtender
             // Rebuilt on every load. GetScriptDescriptors sends this list to the client, so it
             // must be filled before rendering.
             FdsSettings = new List<FieldSettings>();
-            DataTable filedsTabSettingsTable = null;
+            DataTable fieldsTabSettingsTable = null;
             bool isViewPage = false;
             bool isEditPage = false;
             bool isNewPage = false;
@@ -213,7 +213,7 @@ namespace Prirador.SharePoint.FormExtender
                     // cannot read the settings store.
                     using (SPWeb web = site.OpenWeb(SPContext.Current.Site.RootWeb.ID))
                     {
-                        filedsTabSettingsTable = FormExtenderHelper.LoadTabFieldsWithNames(web, ListId.ToString());
+                        fieldsTabSettingsTable = FormExtenderHelper.LoadTabFieldsWithNames(web, ListId.ToString());
                     }
                 }
             });
@@ -261,12 +261,12 @@ namespace Prirador.SharePoint.FormExtender
 
             // With no stored field settings, FdsSettings stays empty and TabNames and TSettings
             // keep their prior values. The client then receives empty arrays for the first two.
-            if (filedsTabSettingsTable != null && filedsTabSettingsTable.Rows.Count > 0)
+            if (fieldsTabSettingsTable != null && fieldsTabSettingsTable.Rows.Count > 0)
             {
                 // Can be null, for example for anonymous access. All group and user matching below
                 // is then skipped.
                 var currentUser = SPContext.Current.Web.CurrentUser;
-                foreach (DataRow fieldRow in filedsTabSettingsTable.Rows)
+                foreach (DataRow fieldRow in fieldsTabSettingsTable.Rows)
                 {
                     #region get settings
                     //try to get field name in elevated mode
@@ -341,7 +341,7 @@ namespace Prirador.SharePoint.FormExtender
                     // Only "1" counts as enabled. Null or any other text means off.
                     bool useAutosuggestion = ((fieldRow["VUseAutosuggestion"] != null) && (fieldRow["VUseAutosuggestion"].ToString() == "1"));
 
-                    int? validatorForFiledId = fieldRow.IsNull("VValidatorId") ? (int?)null : Convert.ToInt32(fieldRow["VValidatorId"]);
+                    int? validatorForFieldId = fieldRow.IsNull("VValidatorId") ? (int?)null : Convert.ToInt32(fieldRow["VValidatorId"]);
 
                     bool showOnlyAllowedItems = (fieldRow["VShowOnlyAllowedItems"].ToString() == "1");
 
@@ -599,7 +599,7 @@ namespace Prirador.SharePoint.FormExtender
                     bool isCascadingLookup = false;
                     // A validator id links the field to a value pair. First becomes the default
                     // value and Second the cascading lookup field sent to the client.
-                    if (validatorForFiledId != null)
+                    if (validatorForFieldId != null)
                     {
                         SPSecurity.RunWithElevatedPrivileges(delegate ()
                         {
@@ -607,12 +607,12 @@ namespace Prirador.SharePoint.FormExtender
                             {
                                 using (SPWeb web = site.OpenWeb())
                                 {
-                                    var validatorObh = FormExtenderHelper.GetValidatorPair(web, (int)validatorForFiledId);
-                                    if (validatorObh != null)
+                                    var validatorPair = FormExtenderHelper.GetValidatorPair(web, (int)validatorForFieldId);
+                                    if (validatorPair != null)
                                     {
                                         isCascadingLookup = true;
-                                        fieldDefaultValue = validatorObh.First.ToString();
-                                        fieldCascadingLookupField = validatorObh.Second.ToString();
+                                        fieldDefaultValue = validatorPair.First.ToString();
+                                        fieldCascadingLookupField = validatorPair.Second.ToString();
                                     }
                                 }
                             }
@@ -630,25 +630,25 @@ namespace Prirador.SharePoint.FormExtender
                     #endregion
 
                     #region Field Label Column Width
-                    string filedLabelColumnWidth = string.Empty;
+                    string fieldLabelColumnWidth = string.Empty;
                     if (fieldRow["VFieldLabelColumnWidth"] != null && fieldRow["VFieldLabelColumnWidth"].ToString().Length > 0)
                     {
-                        filedLabelColumnWidth = fieldRow["VFieldLabelColumnWidth"].ToString();
+                        fieldLabelColumnWidth = fieldRow["VFieldLabelColumnWidth"].ToString();
                     }
                     #endregion
                     #region Field Value Column Width
-                    string filedValueColumnWidth = string.Empty;
+                    string fieldValueColumnWidth = string.Empty;
                     if (fieldRow["VFieldValueColumnWidth"] != null && fieldRow["VFieldValueColumnWidth"].ToString().Length > 0)
                     {
-                        filedValueColumnWidth = fieldRow["VFieldValueColumnWidth"].ToString();
+                        fieldValueColumnWidth = fieldRow["VFieldValueColumnWidth"].ToString();
                     }
                     #endregion
 
 
                     #region Client Script Condition
 
-                    string filedClientScriptConditionOnEditForm = string.Empty;
-                    string filedClientScriptConditionOnNewForm = string.Empty;
+                    string fieldClientScriptConditionOnEditForm = string.Empty;
+                    string fieldClientScriptConditionOnNewForm = string.Empty;
 
                     // A client script condition is only forwarded on the form type it belongs to.
                     // It is empty on every other page.
@@ -656,14 +656,14 @@ namespace Prirador.SharePoint.FormExtender
                     {
                         if (isEditPage)
                         {
-                            filedClientScriptConditionOnEditForm = fieldRow["VFieldEditClientJSFilter"].ToString();
+                            fieldClientScriptConditionOnEditForm = fieldRow["VFieldEditClientJSFilter"].ToString();
                         }
                     }
                     if (fieldRow["VFieldNewClientJSFilter"] != null && !string.IsNullOrEmpty(fieldRow["VFieldNewClientJSFilter"].ToString()))
                     {
                         if (isNewPage)
                         {
-                            filedClientScriptConditionOnNewForm = fieldRow["VFieldNewClientJSFilter"].ToString();
+                            fieldClientScriptConditionOnNewForm = fieldRow["VFieldNewClientJSFilter"].ToString();
                         }
                     }
 
@@ -674,8 +674,8 @@ namespace Prirador.SharePoint.FormExtender
                     // compiles.
                     FdsSettings.Add(new FieldSettings(fieldTitle, tabName, fieldTooltip, fieldReplaceDatePicker, viewForm, newForm, editForm,
                          useAutocomplete, useAutosuggestion, autocompleteListWebUrl, autocompleteListId, autocompleteFieldInternalName, isCascadingLookup, fieldDefaultValue,
-                         fieldCascadingLookupField, rowIndexInTab, showOnlyAllowedItems, filedLabelColumnWidth, filedValueColumnWidth,
-                         filedClientScriptConditionOnEditForm, filedClientScriptConditionOnNewForm));
+                         fieldCascadingLookupField, rowIndexInTab, showOnlyAllowedItems, fieldLabelColumnWidth, fieldValueColumnWidth,
+                         fieldClientScriptConditionOnEditForm, fieldClientScriptConditionOnNewForm));
                     #endregion
                 }
 
@@ -684,11 +684,11 @@ namespace Prirador.SharePoint.FormExtender
                 // Sorts by tab order, then keeps distinct (tab name, tab id) pairs. TabNames
                 // therefore follows the configured order, with one entry per tab rather than per
                 // field.
-                DataView view = new DataView(filedsTabSettingsTable);
+                DataView view = new DataView(fieldsTabSettingsTable);
                 view.Sort = "VListTabOrder";
                 string[] columns = new string[] { "VListTabName", "VTabName" };
-                filedsTabSettingsTable = view.ToTable(true, columns);
-                foreach (DataRow tabItem in filedsTabSettingsTable.Rows)
+                fieldsTabSettingsTable = view.ToTable(true, columns);
+                foreach (DataRow tabItem in fieldsTabSettingsTable.Rows)
                 {
                     // Rows for fields outside any tab have an empty tab name and are left out.
                     if (tabItem["VListTabName"].ToString().Length > 0)
@@ -707,14 +707,14 @@ namespace Prirador.SharePoint.FormExtender
                         {
                             // Reuses the variable for the tab table of this list. The field rows
                             // are no longer needed at this point.
-                            filedsTabSettingsTable = FormExtenderHelper.LoadTabsTableForList(web, ListId.ToString());
+                            fieldsTabSettingsTable = FormExtenderHelper.LoadTabsTableForList(web, ListId.ToString());
                         }
                     }
                 });
 
-                if (filedsTabSettingsTable != null && filedsTabSettingsTable.Rows.Count > 0)
+                if (fieldsTabSettingsTable != null && fieldsTabSettingsTable.Rows.Count > 0)
                 {
-                    foreach (DataRow tabItem in filedsTabSettingsTable.Rows)
+                    foreach (DataRow tabItem in fieldsTabSettingsTable.Rows)
                     {
                         if (tabItem["Title"] != null && tabItem["Title"].ToString().Length > 0)
                         {
