@@ -34,7 +34,7 @@ namespace Prirador.SharePoint.GanttView.Controls.Converters
             var typeStackPanel = TaskViewToTooltipContentConverter.CreateLabeledValue(string.Format("{0}: ", TextResources.ResourceManager.GetString("TaskLinkString")), 60, linkTypeString);
             grid.Children.Add(typeStackPanel);
 
-            var lagStackPanel = TaskViewToTooltipContentConverter.CreateLabeledValue(string.Format("{0}: ", TextResources.ResourceManager.GetString("LagString")), 30, ʃ.ɐ(link.Dependency.Lag, RoundToOptions.None));
+            var lagStackPanel = TaskViewToTooltipContentConverter.CreateLabeledValue(string.Format("{0}: ", TextResources.ResourceManager.GetString("LagString")), 30, DurationFormatter.FormatDuration(link.Dependency.Lag, RoundToOptions.None));
             lagStackPanel.HorizontalAlignment = HorizontalAlignment.Right;
             lagStackPanel.Margin = new Thickness(5, 0, 0, 0);
             grid.Children.Add(lagStackPanel);

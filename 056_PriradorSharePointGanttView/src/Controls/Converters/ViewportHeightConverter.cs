@@ -14,7 +14,7 @@ namespace Prirador.SharePoint.GanttView.Controls.Converters {
         /// </summary>
         public static double GetViewportHeight(GanttChart chart) {
             var presenters = new List<ScrollContentPresenter>();
-            ʆ.ɓ<ScrollContentPresenter>(chart, ref presenters, false, false);
+            VisualTreeHelpers.CollectDescendants<ScrollContentPresenter>(chart, ref presenters, false, false);
             if (presenters.Count > 0)
                 return presenters[0].ActualHeight;
             double height = chart.ActualHeight - 18;

@@ -50,7 +50,7 @@ namespace Prirador.SharePoint.GanttView.Controls.Gantt
             SetMouseOver(false);
 
             List<DataGridRowsPresenter> presenters = new List<DataGridRowsPresenter>();
-            ʆ.ɓ<DataGridRowsPresenter>(trackedGrid, ref presenters, false, false);
+            VisualTreeHelpers.CollectDescendants<DataGridRowsPresenter>(trackedGrid, ref presenters, false, false);
             if (presenters.Count <= 0)
             {
                 throw new NotSupportedException("Cannot find DataGridRowsPresenter within DataGrid. Make sure to call the RowDragDropTracker constructor after the tracked DataGrid is loaded.");
