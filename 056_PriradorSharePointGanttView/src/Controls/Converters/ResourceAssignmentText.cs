@@ -72,7 +72,7 @@ namespace Prirador.SharePoint.GanttView.Controls.Converters
             if (!AreEqual(parsed, assignments)) {
                 // The clear and re-add happen inside the scope object, which is disposed when the
                 // block ends.
-                using (ʁ scope = new ʁ()) {
+                using (UpdateScope scope = new UpdateScope()) {
                     assignments.Clear();
                     foreach (var assignment in parsed) {
                         assignments.Add(assignment);
