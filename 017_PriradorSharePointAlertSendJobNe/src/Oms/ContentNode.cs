@@ -5,13 +5,13 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Oms
 		public const string TagName = "content";
 		public const string NamespaceUri = "http://schemas.microsoft.com/office/Outlook/2006/OMS";
 
-		public const string TextContentеTypeName				= "text/plain";
-		public const string StaticImageContentеTypeName			= "image/jpeg";
-		public const string MultiFrameImageContentеTypeName		= "image/gif";
-		public const string MidiAudioContentеTypeName			= "Audio/mid";
-		public const string AmrSoundContentеTypeName			= "Audio/AMR";
+		public const string TextContentTypeName				= "text/plain";
+		public const string StaticImageContentTypeName			= "image/jpeg";
+		public const string MultiFrameImageContentTypeName		= "image/gif";
+		public const string MidiAudioContentTypeName			= "Audio/mid";
+		public const string AmrSoundContentTypeName			= "Audio/AMR";
 
-        public string ContentеType
+        public string ContentType
         {
             get { return GetAttribute("contentType"); }
             set { SetAttribute("contentType", value); }

@@ -56,7 +56,7 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Oms
         public ContentNode AddTextContent(string text)
         {
             ContentNode node = (ContentNode)AddElement("content", NamespaceUri);
-            node.ContentеType = "text/plain";
+            node.ContentType = "text/plain";
             string location;
             node.ContentId = GenerateContentIdAndLocation("txt",out location);
             node.ContentLocation = location;            
