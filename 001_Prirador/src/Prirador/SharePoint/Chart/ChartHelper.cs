@@ -564,9 +564,9 @@ function onSmallColorDDChange(idDD, idTxt, idDiv) {
                 {
                     elevatedGetListCollection = new SPSecurity.CodeToRunElevated(delegate()
                     {
-                        using (SPSite site = new SPSite(Microsoft.SharePoint.SPContext.Current.Site.ID))
+                        SPSite site = new SPSite(Microsoft.SharePoint.SPContext.Current.Site.ID);
                         {
-                            using (SPWeb web = site.AllWebs[webId])
+                            SPWeb web = site.AllWebs[webId];
                             {
                                 try
                                 {
@@ -581,7 +581,7 @@ function onSmallColorDDChange(idDD, idTxt, idDiv) {
                                 {
                                 }
                             }
-                        } // dispose web, site objects
+                        } // web and site stay open: the returned lists belong to them
                     });
                 }
 
