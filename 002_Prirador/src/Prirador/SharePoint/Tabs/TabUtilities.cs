@@ -519,15 +519,14 @@ namespace Prirador.SharePoint.Tabs
             if(code == null)
                 code = delegate()
                 {
-                    using (SPSite site = new SPSite(SPContext.Current.Site.ID))
+                    SPSite site = new SPSite(SPContext.Current.Site.ID);
                     {
-                        using (SPWeb web = site.AllWebs[guid])
+                        SPWeb web = site.AllWebs[guid];
                         {
                             try
                             {
-                                // web.Lists is handed out after the using blocks have disposed the
-                                // web and the site, so its lists are loaded first. Errors while
-                                // checking leave the result null.
+                                // The web and the site stay open, as the lists handed out belong to
+                                // them. Errors while checking leave the result null.
                                 if (web.DoesUserHavePermissions(SPContext.Current.Web.CurrentUser.LoginName, SPBasePermissions.ViewListItems))
                                 {
                                     outLists = web.Lists;
