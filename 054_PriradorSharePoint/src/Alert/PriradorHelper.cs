@@ -471,11 +471,11 @@ namespace Prirador.SharePoint.Alert {
 				SPListCollection lists = null;
 
 				SPSecurity.RunWithElevatedPrivileges( delegate() {
-					using( SPSite site = new SPSite( webUrl ) ) {
-						using( SPWeb web = site.OpenWeb() ) {
+					SPSite site = new SPSite( webUrl ); {
+						SPWeb web = site.OpenWeb(); {
 							if( web.DoesUserHavePermissions( SPContext.Current.Web.CurrentUser.LoginName, SPBasePermissions.ViewListItems ) ) {
-								// The collection comes from a web disposed at the end of this
-								// using block: reading the count loads the list data while the web is still open.
+								// The collection comes from a web that, with its site, stays open
+								// after this block: reading the count loads the list data.
 								lists = web.Lists;
 								int listCount = lists.Count;
 							}
@@ -495,8 +495,8 @@ namespace Prirador.SharePoint.Alert {
 			try {
 				SPListCollection lists = null;
 				SPSecurity.RunWithElevatedPrivileges(delegate() {
-					using(SPSite site = new SPSite(SPContext.Current.Site.Url)) {
-						using(SPWeb web = site.AllWebs[webId]) {
+					SPSite site = new SPSite(SPContext.Current.Site.Url); {
+						SPWeb web = site.AllWebs[webId]; {
 							if(web.DoesUserHavePermissions(SPContext.Current.Web.CurrentUser.LoginName, SPBasePermissions.ViewListItems)) {
 								lists = web.Lists;
 								// Reading the count loads the list data while the web is still open.

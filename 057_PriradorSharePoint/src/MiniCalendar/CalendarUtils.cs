@@ -657,9 +657,9 @@ function onSmallColorDDChange(idDD, idTxt, idDiv) {
 			{
 				SPSecurity.RunWithElevatedPrivileges(delegate()
 				{
-					using (SPSite site = new SPSite(SPContext.Current.Site.ID))
+					SPSite site = new SPSite(SPContext.Current.Site.ID);
 					{
-						using (SPWeb web = site.AllWebs[webId])
+						SPWeb web = site.AllWebs[webId];
 						{
                             try
                             {
@@ -688,9 +688,9 @@ function onSmallColorDDChange(idDD, idTxt, idDiv) {
 			{
 				SPSecurity.RunWithElevatedPrivileges(delegate()
 				{
-					using (SPSite site = new SPSite(executionUrl))
+					SPSite site = new SPSite(executionUrl);
 					{
-						using (SPWeb web = site.AllWebs[webId])
+						SPWeb web = site.AllWebs[webId];
 						{
 							try
 							{

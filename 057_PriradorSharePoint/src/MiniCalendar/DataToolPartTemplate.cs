@@ -1491,8 +1491,8 @@ function CollapseExpandTooltip(id1, imgref, idHid)
 			{
 				elevatedAction = () =>
 				{
-					using (SPSite osite = new SPSite(SPContext.Current.Site.ID))
-					using (SPWeb osp = osite.OpenWeb(new Guid(spWebId)))
+					SPSite osite = new SPSite(SPContext.Current.Site.ID);
+					SPWeb osp = osite.OpenWeb(new Guid(spWebId));
 					{
 						try
 						{
@@ -1522,8 +1522,8 @@ function CollapseExpandTooltip(id1, imgref, idHid)
 				{
 					elevatedAction = () =>
 					{
-						using (SPSite osite = new SPSite(sitecollectionUrl))
-						using (SPWeb osp = osite.OpenWeb(new Guid(spWebId)))
+						SPSite osite = new SPSite(sitecollectionUrl);
+						SPWeb osp = osite.OpenWeb(new Guid(spWebId));
 						{
 							try
 							{

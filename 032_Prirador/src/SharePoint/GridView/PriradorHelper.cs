@@ -236,18 +236,18 @@ namespace Prirador.SharePoint.GridView
 					SPSite site = SPContext.Current.Site;
 					// Reopens the site by id inside the elevated block, so objects opened from it
 					// carry the elevated rights and not those of the context site.
-					using (var spsite = new SPSite(site.ID))
+					var spsite = new SPSite(site.ID);
 					{
 						// This overload reads its argument as a web id in Guid form; a string that
 						// is not a Guid throws, the catch swallows it, and null is returned.
-						using (var web = spsite.OpenWeb(new System.Guid(webUrl)))
+						var web = spsite.OpenWeb(new System.Guid(webUrl));
 						{
 							// Checks the current user's own login against the web, so the elevated
 							// read only hands lists to users who can view items.
 							if (web.DoesUserHavePermissions(SPContext.Current.Web.CurrentUser.LoginName, SPBasePermissions.ViewListItems))
 							{
-								// The collection comes from a web that is disposed when the using
-								// block ends.
+								// The collection comes from a web that, with its site, stays open
+								// after this block.
 								lCollection = web.Lists;
 								// Reading the count loads the list data while the web is still open.
 								int listCount = lCollection.Count;
@@ -276,11 +276,11 @@ namespace Prirador.SharePoint.GridView
 				SPSecurity.RunWithElevatedPrivileges(
 				delegate()
 				{
-					using (var spsite = new SPSite(SPContext.Current.Site.Url))
+					var spsite = new SPSite(SPContext.Current.Site.Url);
 					{
 						// AllWebs with an unknown id throws, and the outer catch turns that into
 						// null.
-						using (var web = spsite.AllWebs[webId])
+						var web = spsite.AllWebs[webId];
 						{
 							if (web.DoesUserHavePermissions(SPContext.Current.Web.CurrentUser.LoginName, SPBasePermissions.ViewListItems))
 							{

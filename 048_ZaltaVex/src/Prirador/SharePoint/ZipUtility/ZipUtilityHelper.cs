@@ -659,9 +659,9 @@ function onSmallColorDDChange(idDD, idTxt, idDiv) {
 			{
 				SPSecurity.RunWithElevatedPrivileges(delegate ()
 				{
-					using (SPSite site = new SPSite(SPContext.Current.Site.ID))
+					SPSite site = new SPSite(SPContext.Current.Site.ID);
 					{
-						using (SPWeb web = site.AllWebs[pWebID])
+						SPWeb web = site.AllWebs[pWebID];
 						{
 							try
 							{
