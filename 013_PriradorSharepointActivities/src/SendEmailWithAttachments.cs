@@ -304,8 +304,8 @@ namespace Prirador.Sharepoint.Activities
                     var trimmedKey = fileKey.Trim();
                     try
                     {
-                        // They could be a local path ///
-                        if (File.Exists(trimmedKey))
+                        // They could be a local path, inside the farm's files folder ///
+                        if (File.Exists(trimmedKey) && SharePointWorkflowHelpers.IsInFilesFolder(trimmedKey))
                         {
                             var att = new MailAttachment(ContentTypeResolver.GetContentType(trimmedKey), trimmedKey);
                             msg.Attachments.Add(att);

@@ -278,6 +278,23 @@ namespace Prirador.Sharepoint.Activities
         }
 
         /// <summary>
+        /// Whether a server path named by workflow data lies inside the folder that the farm's
+        /// administrator names in the farm property "PriradorActivities.FilesFolder". With no folder
+        /// named, no server path is read.
+        /// </summary>
+        internal static bool IsInFilesFolder(string path)
+        {
+            var folder = SPFarm.Local.Properties["PriradorActivities.FilesFolder"] as string;
+            if (string.IsNullOrEmpty(folder))
+            {
+                return false;
+            }
+
+            folder = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            return Path.GetFullPath(path).StartsWith(folder, StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>
         /// Copies from the current position to the end of the stream in 16 KB chunks; the stream is
         /// not disposed or rewound.
         /// </summary>

@@ -256,7 +256,8 @@ namespace Prirador.Sharepoint.Activities.Tests
             app.OutboundMailPort = ((IPEndPoint)listener.LocalEndpoint).Port;
             app.OutboundMailSenderAddress = "sharepoint@example.test";
             var mail = Task.Run(() => ReceiveOneMail(listener));
-            var step = Step(new SendEmailWithAttachments { ToEmailHeader = new ArrayList { "CONTOSO\\ann" }, Subject = "Review", Body = "<b>Please review</b>" });
+            var files = FilesFolder();
+            var step = Step(new SendEmailWithAttachments { ToEmailHeader = new ArrayList { "CONTOSO\\ann" }, Subject = "Review", Body = "<b>Please review</b>", Attachments = files[0] + "\n" + files[1] });
 
             Run(new Behind(step, "SendMail"));
 
@@ -264,7 +265,21 @@ namespace Prirador.Sharepoint.Activities.Tests
             listener.Stop();
             Assert.Contains("RCPT TO:<ann@example.test>", mail.Result);
             Assert.Contains("Subject: Review", mail.Result);
+            Assert.Contains("order.txt", mail.Result);
+            Assert.DoesNotContain(Path.GetFileName(files[1]), mail.Result);
             Assert.Contains(History(web), h => h == "The email has been successfully sent");
+        }
+
+        /// <summary>A file in the farm's files folder (a new folder under temp) and a server file outside it.</summary>
+        private static string[] FilesFolder()
+        {
+            var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+            Microsoft.SharePoint.Administration.SPFarm.Local.Properties["PriradorActivities.FilesFolder"] = folder;
+            var inside = Path.Combine(folder, "order.txt");
+            File.WriteAllText(inside, "order");
+            var outside = Path.GetTempFileName();
+            File.WriteAllText(outside, "server file");
+            return new[] { inside, outside };
         }
 
         /// <summary>A one-message SMTP sink: the session as the client sent it.</summary>

@@ -124,8 +124,11 @@ namespace Prirador.SharePoint.Activities.v4.Tests
         public void MailWithItsAttachmentReachesTheSink()
         {
             var web = Start();
-            var attachment = Path.Combine(Path.GetTempPath(), "week.txt");
+            var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+            SPFarm.Local.Properties["PriradorActivities.FilesFolder"] = folder;
+            var attachment = Path.Combine(folder, "week.txt");
             File.WriteAllText(attachment, "all well");
+            var outside = Path.GetTempFileName();
             HostRuntime.Site.WebApplication.OutboundMailServiceInstance = new SPOutboundMailServiceInstance();
             var listener = new TcpListener(IPAddress.Any, 25);
             listener.Start();
@@ -135,13 +138,14 @@ namespace Prirador.SharePoint.Activities.v4.Tests
                 Behind<EmailProcessing>().SendEmailWithAttachments(new EmailWithAttachmentsModel
                 {
                     CurrentSiteURL = SiteUrl, To = new Collection<string> { "ann@example.test" }, From = "kit@example.test",
-                    Subject = "Weekly", Body = "See the report", Attachments = attachment
+                    Subject = "Weekly", Body = "See the report", Attachments = attachment + ";" + outside
                 });
                 Assert.True(mail.Wait(10000));
                 Assert.Contains("RCPT TO:<ann@example.test>", mail.Result);
                 Assert.Contains("Subject: Weekly", mail.Result);
                 Assert.Contains("week.txt", mail.Result);
                 Assert.Contains(Convert.ToBase64String(Encoding.UTF8.GetBytes("all well")), mail.Result);
+                Assert.DoesNotContain(Path.GetFileName(outside), mail.Result);
             }
             finally { listener.Stop(); }
         }

@@ -3,10 +3,12 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text.RegularExpressions;
 using Microsoft.SharePoint;
+using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Workflow;
 
 namespace Prirador.SharePoint.Activities.v4.Helper
@@ -23,6 +25,10 @@ namespace Prirador.SharePoint.Activities.v4.Helper
         internal static void FileExists(SPFile file) { if (file == null || !file.Exists) throw new Exception("File not found: " + (file == null ? "" : file.Name)); }
         internal static void FolderExists(SPFolder folder) { if (folder == null || !folder.Exists) throw new Exception("Folder not found: " + (folder == null ? "" : folder.Url)); }
         internal static bool isAbsoluteURL(string url) { return Uri.IsWellFormedUriString(url, UriKind.Absolute); }
+        /// <summary>A server path inside the folder that the farm's administrator names in the farm property "PriradorActivities.FilesFolder" (none named, none is).</summary>
+        internal static bool IsInFilesFolder(string path) { var folder = SPFarm.Local.Properties["PriradorActivities.FilesFolder"] as string; return !string.IsNullOrEmpty(folder) && Path.GetFullPath(path).StartsWith(Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase); }
+        /// <summary>An http or https address; a file: address (a server path is one) would read the server's disk.</summary>
+        internal static bool IsWebURL(Uri uri) { return uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps; }
         internal static bool IsNumber(string value) { int number; return int.TryParse(value, out number); }
         internal static bool IsEmail(string value) { return value != null && Regex.IsMatch(value, @"^[^@\s]+@[^@\s]+\.[^@\s]+$"); }
         internal static bool isGuid(this string value) { Guid guid; return Guid.TryParse(value, out guid); }

@@ -195,7 +195,7 @@ namespace Prirador.SharePoint.Activities.v4.Mail
         }
         
         /// <summary>
-        /// Creates the attachment by a local file path or an absolute URL.
+        /// Creates the attachment by a local file path inside the farm's files folder or an absolute http or https URL.
         /// If the URL cannot be downloaded, the file is read from the SharePoint site.
         /// If cannot create the attachment, return null
         /// </summary>
@@ -206,7 +206,7 @@ namespace Prirador.SharePoint.Activities.v4.Mail
             Attachment file = null;
             try
             {
-                if (File.Exists(attachmentURL))
+                if (File.Exists(attachmentURL) && Validation.IsInFilesFolder(attachmentURL))
                 {
                     file = new Attachment(attachmentURL, ContentType.ResolveByPath(attachmentURL));
                 }
@@ -214,7 +214,7 @@ namespace Prirador.SharePoint.Activities.v4.Mail
                 {
                     Uri targetLibUri = null;
                     var isCorrectUri = Uri.TryCreate(attachmentURL, UriKind.Absolute, out targetLibUri);
-                    if (isCorrectUri)
+                    if (isCorrectUri && Validation.IsWebURL(targetLibUri))
                     {
                         bool useBackUpMethod = false;
                         try
