@@ -221,7 +221,7 @@ namespace Prirador.Sharepoint.Activities
 
 		private static TextReader ResolveReader(string uri)
 		{
-			if (File.Exists(uri))
+			if (File.Exists(uri) && SharePointWorkflowHelpers.IsInFilesFolder(uri))
 				return new StreamReader(uri, true);
 
 			StreamReader reIn;

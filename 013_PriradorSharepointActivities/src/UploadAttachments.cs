@@ -169,7 +169,7 @@ namespace Prirador.Sharepoint.Activities
 						{
 							listItem.Attachments.Add(attFile.Name, attFile.OpenBinary());
 						}
-						else if (global::System.IO.File.Exists(src))
+						else if (global::System.IO.File.Exists(src) && SharePointWorkflowHelpers.IsInFilesFolder(src))
 						{
 							using (Stream stream = global::System.IO.File.OpenRead(src))
 							{

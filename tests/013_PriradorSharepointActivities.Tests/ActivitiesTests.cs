@@ -188,13 +188,30 @@ namespace Prirador.Sharepoint.Activities.Tests
             var web = Start();
             var list = web.Lists[web.Lists.Add("People", "", SPListTemplateType.GenericList)];
             list.Fields.Add("City", SPFieldType.Text, false);
-            var csv = Path.GetTempFileName();
+            var files = FilesFolder();
+            var csv = files[0];
             File.WriteAllText(csv, "Title;City\r\nAnn;\"Oslo; Norway\"\r\nBob;Rome\r\n");
+            File.WriteAllText(files[1], "Title;City\r\nEve;Lima\r\n");
             var step = Step(new ImportCSVFile { ListUrl = web.Url + "/Lists/People", CsvFileUrl = csv, Delimiter = ";", Quote = "\"" });
 
             Run(new Behind(step, "Run"));
 
             Assert.Equal(new[] { "Ann|Oslo; Norway", "Bob|Rome" }, list.Items.Select(i => i["Title"] + "|" + i["City"]));
+            Assert.Throws<NotSupportedException>(() => Run(new Behind(Step(new ImportCSVFile { ListUrl = web.Url + "/Lists/People", CsvFileUrl = files[1], Delimiter = ";", Quote = "\"" }), "Run")));
+        }
+
+        /// <summary>The attachment list names a file in the farm's files folder and a server file outside it: only the first is attached.</summary>
+        [Fact]
+        public void UploadStepAttachesServerFilesOnlyFromTheFilesFolder()
+        {
+            var web = Start();
+            var files = FilesFolder();
+            var item = properties.Item;
+            var step = Step(new UploadAttachments { ListItemUrl = web.Url + "/" + item.Url, Attachments = files[0] + "\n" + files[1] });
+
+            Run(new Behind(step, "RunWorkflow"));
+
+            Assert.Equal(new[] { "order.txt" }, item.ParentList.GetItemById(item.ID).Attachments.Cast<string>());
         }
 
         [Fact]
