@@ -338,7 +338,7 @@ namespace Prirador.Sharepoint.Activities
 							var fileData = attFile.OpenBinary();
 							requestStream.Write(fileData, 0, fileData.Length);
 						}
-						else if (System.IO.File.Exists(postData))
+						else if (System.IO.File.Exists(postData) && SharePointWorkflowHelpers.IsInFilesFolder(postData))
 						{
 							using (Stream stream = System.IO.File.OpenRead(postData))
 							{

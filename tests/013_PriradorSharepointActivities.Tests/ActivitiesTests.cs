@@ -448,8 +448,11 @@ namespace Prirador.Sharepoint.Activities.Tests
                 Run(new Behind(put, "ExecActivity"));
                 var missing = Step(new WebRequestActivity { WebUrl = url + "missing", Method = "GET" });
                 Run(new Behind(missing, "ExecActivity"));
+                var files = FilesFolder();
+                Run(new Behind(Step(new WebRequestActivity { WebUrl = url + "files", Mode = 1, PostData = files[0] }), "ExecActivity"));
+                Assert.Throws<NotSupportedException>(() => Run(new Behind(Step(new WebRequestActivity { WebUrl = url + "files", Mode = 1, PostData = files[1] }), "ExecActivity")));
 
-                Assert.Equal(new[] { "POST /orders id=7", "GET /page ", "PUT /orders/7 shipped", "GET /missing " }, requests.ToArray());
+                Assert.Equal(new[] { "POST /orders id=7", "GET /page ", "PUT /orders/7 shipped", "GET /missing ", "POST /files order" }, requests.ToArray());
                 Assert.Equal("<html>Hello</html>", html.Html);
                 Assert.Equal(200, put.HttpStatusCode);
                 Assert.Equal(404, missing.HttpStatusCode);
