@@ -253,7 +253,7 @@ namespace Prirador.Sharepoint.Activities
                     string attachmentPath = attachment.Trim();
                     try
                     {
-                        if (File.Exists(attachmentPath))
+                        if (File.Exists(attachmentPath) && SharePointWorkflowHelpers.IsInFilesFolder(attachmentPath))
                         {
                             result.Add(new FaxAttachment(attachmentPath));
                         }

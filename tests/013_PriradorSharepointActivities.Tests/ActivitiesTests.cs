@@ -340,10 +340,10 @@ namespace Prirador.Sharepoint.Activities.Tests
         public void FaxStepQueuesTheAttachmentsThatExistOnTheFaxServer()
         {
             Start();
-            var file = Path.GetTempFileName();
-            File.WriteAllText(file, "order");
+            var files = FilesFolder();
+            var file = files[0];
             var server = "fax" + Guid.NewGuid().ToString("N");
-            var step = Step(new SendFaxWithAttachments { FaxServerName = server, RecipientFaxNumber = "+1555", RecipientName = "Ann", FaxSubject = "Order", Attachments = file + "\n" + file + ".missing" });
+            var step = Step(new SendFaxWithAttachments { FaxServerName = server, RecipientFaxNumber = "+1555", RecipientName = "Ann", FaxSubject = "Order", Attachments = file + "\n" + file + ".missing\n" + files[1] });
 
             Run(new Behind(step, "ExecuteInternal"));
 
