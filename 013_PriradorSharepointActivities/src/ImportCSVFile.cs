@@ -228,10 +228,13 @@ namespace Prirador.Sharepoint.Activities
 			if (TryResolveAbsoluteSp2010Uri(uri, out reIn))
 				return reIn;
 
-			if (Uri.IsWellFormedUriString(uri, UriKind.Absolute))
+			if (Uri.IsWellFormedUriString(uri, UriKind.Absolute) && SharePointWorkflowHelpers.IsWebUrl(uri))
 			{
 				WebRequest request = WebRequest.Create(uri);
-				request.Credentials = CredentialCache.DefaultNetworkCredentials;
+				if (SharePointWorkflowHelpers.IsFarmUrl(uri))
+				{
+					request.Credentials = CredentialCache.DefaultNetworkCredentials;
+				}
 				WebResponse response = request.GetResponse();
 				return new StreamReader(response.GetResponseStream());
 			}

@@ -311,13 +311,16 @@ namespace Prirador.Sharepoint.Activities
                             msg.Attachments.Add(att);
                         }
                         // Absolute remote uri
-                        else if (Uri.IsWellFormedUriString(trimmedKey, UriKind.Absolute))
+                        else if (Uri.IsWellFormedUriString(trimmedKey, UriKind.Absolute) && SharePointWorkflowHelpers.IsWebUrl(trimmedKey))
                         {
                             var sharepointElevate = false;
                             try
                             {
                                 var webRequest = WebRequest.Create(trimmedKey);
-                                webRequest.Credentials = CredentialCache.DefaultNetworkCredentials;
+                                if (SharePointWorkflowHelpers.IsFarmUrl(trimmedKey))
+                                {
+                                    webRequest.Credentials = CredentialCache.DefaultNetworkCredentials;
+                                }
                                 var webResponse = webRequest.GetResponse();
                                 var fileName = GetFileNameFromWebResponse(webResponse);
                                 msg.Attachments.Add(new MailAttachment(ContentTypeResolver.GetContentType(fileName),

@@ -247,7 +247,10 @@ namespace Prirador.Sharepoint.Activities
             if (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps)
                 throw new ArgumentException("Attachment url '" + url + "' must use http or https.");
             WebRequest request = WebRequest.Create(uri);
-            request.Credentials = CredentialCache.DefaultNetworkCredentials;
+            if (SharePointWorkflowHelpers.IsFarmUrl(url))
+            {
+                request.Credentials = CredentialCache.DefaultNetworkCredentials;
+            }
             WebResponse response = request.GetResponse();
 
             msg.Attachments.Add(new MailAttachment(ContentTypeResolver.GetContentType(ProcessStringField(AttachmentFileName)), ProcessStringField(AttachmentFileName), response.GetResponseStream()));

@@ -257,12 +257,15 @@ namespace Prirador.Sharepoint.Activities
                         {
                             result.Add(new FaxAttachment(attachmentPath));
                         }
-                        else if (Uri.IsWellFormedUriString(attachmentPath, UriKind.Absolute))
+                        else if (Uri.IsWellFormedUriString(attachmentPath, UriKind.Absolute) && SharePointWorkflowHelpers.IsWebUrl(attachmentPath))
                         {
                             // Download file
 
                             WebRequest webRequest = WebRequest.Create(attachmentPath);
-                            webRequest.Credentials = CredentialCache.DefaultNetworkCredentials;
+                            if (SharePointWorkflowHelpers.IsFarmUrl(attachmentPath))
+                            {
+                                webRequest.Credentials = CredentialCache.DefaultNetworkCredentials;
+                            }
 
                             WebResponse webResponse = webRequest.GetResponse();
 

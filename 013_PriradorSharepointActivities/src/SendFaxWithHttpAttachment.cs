@@ -261,8 +261,16 @@ namespace Prirador.Sharepoint.Activities
 
             // Download file
 
-            WebRequest webRequest = WebRequest.Create(ProcessStringField(AttachmentWebUrl));
-            webRequest.Credentials = CredentialCache.DefaultNetworkCredentials;
+            string url = ProcessStringField(AttachmentWebUrl);
+            if (!SharePointWorkflowHelpers.IsWebUrl(url))
+            {
+                throw new ArgumentException("Attachment url '" + url + "' must use http or https.");
+            }
+            WebRequest webRequest = WebRequest.Create(url);
+            if (SharePointWorkflowHelpers.IsFarmUrl(url))
+            {
+                webRequest.Credentials = CredentialCache.DefaultNetworkCredentials;
+            }
 
             WebResponse webResponse = webRequest.GetResponse();
 

@@ -295,6 +295,24 @@ namespace Prirador.Sharepoint.Activities
         }
 
         /// <summary>
+        /// Whether an address is an http or https one; a file: address would read the server's disk.
+        /// </summary>
+        internal static bool IsWebUrl(string url)
+        {
+            Uri uri;
+            return Uri.TryCreate(url, UriKind.Absolute, out uri) && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps);
+        }
+
+        /// <summary>
+        /// Whether an address is a web address of this farm, the only hosts that the server's own
+        /// network credentials are sent to.
+        /// </summary>
+        internal static bool IsFarmUrl(string url)
+        {
+            return IsWebUrl(url) && SPAlternateUrl.Lookup(new Uri(url)) != null;
+        }
+
+        /// <summary>
         /// Copies from the current position to the end of the stream in 16 KB chunks; the stream is
         /// not disposed or rewound.
         /// </summary>

@@ -177,10 +177,13 @@ namespace Prirador.Sharepoint.Activities
 								listItem.Attachments.Add(System.IO.Path.GetFileName(src), data);
 							}
 						}
-						else if (System.Uri.IsWellFormedUriString(src, UriKind.Absolute))
+						else if (System.Uri.IsWellFormedUriString(src, UriKind.Absolute) && SharePointWorkflowHelpers.IsWebUrl(src))
 						{
 							WebRequest webRequest = WebRequest.Create(src);
-							webRequest.Credentials = CredentialCache.DefaultNetworkCredentials;
+							if (SharePointWorkflowHelpers.IsFarmUrl(src))
+							{
+								webRequest.Credentials = CredentialCache.DefaultNetworkCredentials;
+							}
 							WebResponse webResponse = webRequest.GetResponse();
 							string fileName = GetWebFileName(webResponse);
 							using (Stream stream = webResponse.GetResponseStream())

@@ -346,10 +346,13 @@ namespace Prirador.Sharepoint.Activities
 								requestStream.Write(data, 0, data.Length);
 							}
 						}
-						else if (System.Uri.IsWellFormedUriString(postData, UriKind.Absolute))
+						else if (System.Uri.IsWellFormedUriString(postData, UriKind.Absolute) && SharePointWorkflowHelpers.IsWebUrl(postData))
 						{
 							WebRequest file = WebRequest.Create(postData);
-							file.Credentials = CredentialCache.DefaultNetworkCredentials;
+							if (SharePointWorkflowHelpers.IsFarmUrl(postData))
+							{
+								file.Credentials = CredentialCache.DefaultNetworkCredentials;
+							}
 							WebResponse webResponse = file.GetResponse();
 							using (Stream stream = webResponse.GetResponseStream())
 							{

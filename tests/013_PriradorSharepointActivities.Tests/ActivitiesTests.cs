@@ -200,14 +200,14 @@ namespace Prirador.Sharepoint.Activities.Tests
             Assert.Throws<NotSupportedException>(() => Run(new Behind(Step(new ImportCSVFile { ListUrl = web.Url + "/Lists/People", CsvFileUrl = files[1], Delimiter = ";", Quote = "\"" }), "Run")));
         }
 
-        /// <summary>The attachment list names a file in the farm's files folder and a server file outside it: only the first is attached.</summary>
+        /// <summary>The attachment list names a file in the farm's files folder, and a server file outside it by path and by file: address: only the first is attached.</summary>
         [Fact]
         public void UploadStepAttachesServerFilesOnlyFromTheFilesFolder()
         {
             var web = Start();
             var files = FilesFolder();
             var item = properties.Item;
-            var step = Step(new UploadAttachments { ListItemUrl = web.Url + "/" + item.Url, Attachments = files[0] + "\n" + files[1] });
+            var step = Step(new UploadAttachments { ListItemUrl = web.Url + "/" + item.Url, Attachments = files[0] + "\n" + files[1] + "\n" + new Uri(files[1]).AbsoluteUri });
 
             Run(new Behind(step, "RunWorkflow"));
 
@@ -350,6 +350,7 @@ namespace Prirador.Sharepoint.Activities.Tests
             var jobs = File.ReadAllLines(Path.Combine(Path.GetTempPath(), "Fax", server, "jobs.txt"));
             Assert.Equal("+1555\tAnn\tOrder\t" + Path.GetFileName(file), Assert.Single(jobs).Substring(33));
             Assert.True(File.Exists(file));
+            Assert.Throws<ArgumentException>(() => Run(new Behind(Step(new SendFaxWithHttpAttachment { FaxServerName = server, RecipientFaxNumber = "+1555", RecipientName = "Ann", FaxSubject = "Order", AttachmentWebUrl = new Uri(files[1]).AbsoluteUri }), "ExecuteInternal")));
         }
 
         /// <summary>A one-session line server on a loopback port (POP3, FTP): greets, answers each line it gets, and returns the session.</summary>

@@ -29,6 +29,8 @@ namespace Prirador.SharePoint.Activities.v4.Helper
         internal static bool IsInFilesFolder(string path) { var folder = SPFarm.Local.Properties["PriradorActivities.FilesFolder"] as string; return !string.IsNullOrEmpty(folder) && Path.GetFullPath(path).StartsWith(Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase); }
         /// <summary>An http or https address; a file: address (a server path is one) would read the server's disk.</summary>
         internal static bool IsWebURL(Uri uri) { return uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps; }
+        /// <summary>A web address of this farm, the only hosts that the server's own network credentials are sent to.</summary>
+        internal static bool IsFarmURL(Uri uri) { return IsWebURL(uri) && SPAlternateUrl.Lookup(uri) != null; }
         internal static bool IsNumber(string value) { int number; return int.TryParse(value, out number); }
         internal static bool IsEmail(string value) { return value != null && Regex.IsMatch(value, @"^[^@\s]+@[^@\s]+\.[^@\s]+$"); }
         internal static bool isGuid(this string value) { Guid guid; return Guid.TryParse(value, out guid); }

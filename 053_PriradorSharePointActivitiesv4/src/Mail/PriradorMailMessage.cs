@@ -220,7 +220,10 @@ namespace Prirador.SharePoint.Activities.v4.Mail
                         try
                         {
                             WebRequest webRequest = WebRequest.Create(targetLibUri.AbsoluteUri);
-                            webRequest.Credentials = CredentialCache.DefaultNetworkCredentials;
+                            if (Validation.IsFarmURL(targetLibUri))
+                            {
+                                webRequest.Credentials = CredentialCache.DefaultNetworkCredentials;
+                            }
                             WebResponse downloadResponse = webRequest.GetResponse();
                             string fileName = downloadResponse.GetFileName();
                             file = new Attachment(downloadResponse.GetResponseStream(), fileName, ContentType.ResolveByPath(fileName));
