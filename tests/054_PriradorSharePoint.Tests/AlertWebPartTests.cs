@@ -78,6 +78,15 @@ namespace Prirador.SharePoint.Alert.Tests
             Assert.Contains("Subject: Task changed: Write the whole plan", mail.Result);
         }
 
+        /// <summary>017's XMPP library: a file-transfer offer of 3 GB.</summary>
+        [Fact]
+        public void XmppFileOfferReadsASizeAbove2GB()
+        {
+            var doc = new Prirador.SharePoint.AlertSendJob.Net.Xmpp.XmppDocument();
+            doc.LoadXml("<file xmlns='http://jabber.org/protocol/si/profile/file-transfer' name='disk.iso' size='3000000000'/>");
+            Assert.Equal(3000000000L, ((Prirador.SharePoint.AlertSendJob.Net.Xmpp.SiFileTransfer.File)doc.DocumentElement).Size);
+        }
+
         [Fact]
         public void AboutToolPartShowsTheLicenceState()
         {

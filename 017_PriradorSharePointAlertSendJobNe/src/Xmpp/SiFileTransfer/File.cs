@@ -42,11 +42,11 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Xmpp.SiFileTransfer
 		/// <summary>
 		/// 
 		/// </summary>
-		public int Size
+		public long Size
 		{
 			get
 			{
-				return int.Parse(GetAttribute("size"));
+				return long.Parse(GetAttribute("size"));
 			}
 			set
 			{

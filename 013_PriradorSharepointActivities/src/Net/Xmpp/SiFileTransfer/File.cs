@@ -21,8 +21,8 @@ namespace Prirador.Sharepoint.Activities.Net.Xmpp.SiFileTransfer {
     /// <summary>
     /// Negative sizes throw. A missing or non-numeric attribute makes the getter throw.
     /// </summary>
-    public int Size {
-      get { return int.Parse(GetAttribute("size")); }
+    public long Size {
+      get { return long.Parse(GetAttribute("size")); }
       set {
         if (value < 0) {
           throw new ArgumentOutOfRangeException("size");

@@ -17,12 +17,11 @@ namespace Prirador.SharePoint.AlertSendJob.Net.Xmpp.SiFileTransfer {
 			}
 		}
 		/// <summary>
-		/// Values above int.MaxValue in the attribute make the getter throw OverflowException; a
-		/// missing size attribute makes it throw as well.
+		/// A missing size attribute makes the getter throw.
 		/// </summary>
-		public int Size {
+		public long Size {
 			get {
-				return int.Parse(this.GetAttribute("size"));
+				return long.Parse(this.GetAttribute("size"));
 			}
 			set {
 				if ( value < 0 ) {
