@@ -535,7 +535,7 @@ internal sealed class DeflateDecoder
 
                 if (got <= 0)
                 {
-                    break;
+                    throw new System.IO.EndOfStreamException("Compressed data ended inside a stored block.");
                 }
 
                 num += got;
