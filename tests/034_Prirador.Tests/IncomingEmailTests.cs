@@ -157,6 +157,16 @@ namespace Prirador.SharePoint.IncomingEmail.Tests
         }
 
         [Fact]
+        public void BoxesListIsNotReadableByTheSitesReaders()
+        {
+            var web = Start();
+            var reader = new SPRoleAssignment(web.EnsureUser("HOST\\bob"));
+            reader.RoleDefinitionBindings.Add(web.RoleDefinitions["Read"]);
+            web.RoleAssignments.Add(reader);
+            Assert.False(web.Lists["PriradorPop3Box"].GetUserEffectivePermissions("HOST\\bob").HasFlag(SPBasePermissions.ViewListItems));
+        }
+
+        [Fact]
         public void EditFormChecksSettingsAndSavesTheBox()
         {
             var server = new MailServer(false);

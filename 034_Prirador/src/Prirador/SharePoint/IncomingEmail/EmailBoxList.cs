@@ -91,6 +91,9 @@ namespace Prirador.SharePoint.IncomingEmail
                     CheckAndUpdateListStruct(oEmailBoxesList);
                     oEmailBoxesList.Update();
                 }
+                //the items hold the mail passwords: site readers lose the list (made before too), the code reads it elevated or as the timer account
+                if (!oEmailBoxesList.HasUniqueRoleAssignments)
+                    oEmailBoxesList.BreakRoleInheritance(false);
             }
             finally
             {
