@@ -184,6 +184,18 @@ namespace Prirador.SharePoint.PasswordExpiration.Tests
         }
 
         [Fact]
+        public void SavedPasswordsAreNotReadableByTheSitesReaders()
+        {
+            var web = Start(389, 25);
+            var reader = new SPRoleAssignment(web.EnsureUser("DOMAIN\\reader"));
+            reader.RoleDefinitionBindings.Add(web.RoleDefinitions["Read"]);
+            web.RoleAssignments.Add(reader);
+            Assert.False(web.Lists["VPassExpirationConfig"].GetUserEffectivePermissions("DOMAIN\\reader").HasFlag(SPBasePermissions.ViewListItems));
+            var settings = (Dictionary<string, object>)Part.GetType("Prirador.SharePoint.PasswordExpiration.PassExpirationHelper").GetMethod("LoadSettings", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { HostRuntime.Site.ID });
+            Assert.Equal("secret", settings["VDPass"]);
+        }
+
+        [Fact]
         /// <summary>The test's host site copies 14\ but not the /_layouts and /_vti_bin links: the pages are reached through 14\.</summary>
         public void HostShowsTheUnlicensedBannerOnTheWebPartAndTheSettingsPage()
         {

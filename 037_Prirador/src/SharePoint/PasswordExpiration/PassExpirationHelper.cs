@@ -345,6 +345,14 @@ namespace Prirador.SharePoint.PasswordExpiration
 				}
 			}
 
+			// The item holds the directory and SMTP passwords, so the list stops inheriting the web's
+			// readers: only site collection administrators and this helper's elevated callers read it.
+			// Runs for existing lists too, as above.
+			if (!sPList.HasUniqueRoleAssignments)
+			{
+				sPList.BreakRoleInheritance(false);
+			}
+
 			return sPList;
 		}
 
