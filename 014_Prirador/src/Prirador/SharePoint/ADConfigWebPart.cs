@@ -86,8 +86,9 @@ namespace Prirador.SharePoint
         [Personalizable(PersonalizationScope.User)]
         public string AccountName { get; set; }
 
+        // Sensitive: the directory account's password is left out when the part is exported.
         [WebBrowsable(false)]
-        [Personalizable(PersonalizationScope.User)]
+        [Personalizable(PersonalizationScope.User, true)]
         public string Password { get; set; }
 
         [WebBrowsable(false)]

@@ -70,7 +70,8 @@ namespace Prirador.SharePoint.ADUserCreateClone
         }
 
         private string _password;
-        [Personalizable(PersonalizationScope.User)]
+        // Sensitive: the directory account's password is left out when the part is exported.
+        [Personalizable(PersonalizationScope.User, true)]
         [WebBrowsable(false)]
         public string Password
         {
