@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Web;
 using System.Web.Script.Serialization;
 using System.Web.UI;
@@ -162,7 +163,7 @@ namespace Prirador.SharePoint.ADConfigFeature.Tests
             Start();
             using (var directory = Directory())
             {
-                var part = OnPage(new ADConfigWebPart());
+                var part = OnPage(new ADConfigWebPart { Password = "secret" });
                 part.userControl = Declared(new WebPartControl());
                 ((DataList)part.userControl.FindControl("dlUsers")).ItemTemplate = new UserLink();
                 part.Controls.Add(part.userControl);
@@ -183,6 +184,8 @@ namespace Prirador.SharePoint.ADConfigFeature.Tests
                 Assert.False(part.UseDefaultProfile);
                 Assert.Equal("127.0.0.1:" + directory.Port, part.DomainName);
                 Assert.Equal("Sales", part.OrganizationUnitPath);
+                // The password box came back empty (the page holds no stored password): the stored one stays.
+                Assert.Equal("secret", part.Password);
             }
         }
 
@@ -258,6 +261,21 @@ namespace Prirador.SharePoint.ADConfigFeature.Tests
             {
                 var edit = "/WebPartPage.aspx?type=" + type + "%2c+Prirador.SharePoint.ADConfigFeature&edit=1";
                 Assert.Contains("spanPriradorLicense", HostSite.Post(edit, HostSite.Get(edit), null, "Apply", "Apply"));
+            }
+        }
+
+        /// <summary>The directory password applied in the tool pane: opened again, neither the page nor its view state holds it.</summary>
+        [Fact]
+        public void ToolPaneDoesNotShowTheStoredPassword()
+        {
+            foreach (var type in new[] { "Prirador.SharePoint.ADConfigWebPart", "Prirador.SharePoint.ADConfigFeature.AdWebPart" })
+            {
+                var edit = "/WebPartPage.aspx?type=" + type + "%2c+Prirador.SharePoint.ADConfigFeature&edit=1";
+                HostSite.Post(edit, HostSite.Get(edit), null, "tbPassword", "Directory-Pw-1", "Apply", "Apply");
+                var page = HostSite.Get(edit);
+                var viewState = Convert.FromBase64String(HttpUtility.HtmlDecode(Regex.Match(page, "id=\"__VIEWSTATE\" value=\"([^\"]*)\"").Groups[1].Value));
+                Assert.Contains("tbPassword", page);
+                Assert.DoesNotContain("Directory-Pw-1", page + System.Text.Encoding.UTF8.GetString(viewState));
             }
         }
 

@@ -46,7 +46,8 @@ namespace Prirador.SharePoint.ADConfigFeature
             this.m_AdwebPart.UseDefaultProfile = this.toolPart.UseDefaultProfile;
             this.m_AdwebPart.DomainName = this.toolPart.DomainName;
             this.m_AdwebPart.AccountName = this.toolPart.AccountName;
-            this.m_AdwebPart.Password = this.toolPart.Password;
+            // The page does not hold the stored password (a password box renders none): an empty box keeps it.
+            this.m_AdwebPart.Password = string.IsNullOrEmpty(this.toolPart.Password) ? this.m_AdwebPart.Password : this.toolPart.Password;
             this.m_AdwebPart.CurrentFieldset = this.toolPart.CurrentFieldset;
             this.toolPart.LoadFromWebPart(this.m_AdwebPart);
             this.m_AdwebPart.RefreshWebPart();

@@ -58,7 +58,8 @@ namespace Prirador.SharePoint.ADConfigFeature
             o_webpart.UseDefaultProfile = templateControl.UseDefaultProfile;
             o_webpart.DomainName = templateControl.DomainName;
             o_webpart.AccountName = templateControl.AccountName;
-            o_webpart.Password = templateControl.Password;
+            // The page does not hold the stored password (a password box renders none): an empty box keeps it.
+            o_webpart.Password = string.IsNullOrEmpty(templateControl.Password) ? o_webpart.Password : templateControl.Password;
             o_webpart.SiteGroups = templateControl.SiteGroups;
             o_webpart.OrganizationUnitPath = templateControl.OrganozationUnitPath;
             o_webpart.CurrentFieldset = templateControl.CurrentFieldset;

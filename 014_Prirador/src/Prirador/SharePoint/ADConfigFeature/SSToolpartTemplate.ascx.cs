@@ -107,7 +107,6 @@ namespace Prirador.SharePoint.ADConfigFeature
                 tbDomainName.Text = wp.DomainName;
                 tbAccountName.Text = wp.AccountName;
                 tbPassword.Text = wp.Password;
-                tbPassword.Attributes.Add("value", wp.Password);         
 
                 SPUser curUser = SPContext.Current.Web.CurrentUser;
 

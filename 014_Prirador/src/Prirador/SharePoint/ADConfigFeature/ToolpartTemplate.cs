@@ -213,15 +213,14 @@ namespace Prirador.SharePoint.ADConfigFeature
 
                 tbDomainName.Text = lcb.DomainName;
                 tbAccountName.Text = lcb.AccountName;
+                // A password TextBox does not render its Text, so the stored password stays on the
+                // server; ConfigEditorPart keeps it when the box comes back empty.
                 tbPassword.Text = lcb.Password;
                 // Zero or negative counts show as an empty box, which SearchResultsCount reads
                 // back as -1.
                 if (lcb.SearchResultsCount > 0)
                     tbSearchResultsCount.Text = "" + lcb.SearchResultsCount;
                 else tbSearchResultsCount.Text = "";
-                // A password TextBox does not render its Text, so the value attribute is set so
-                // the stored password survives the round trip.
-                tbPassword.Attributes.Add("value", lcb.Password);
 
                 SPGroupCollection spgc = SPContext.Current.Site.RootWeb.SiteGroups;
 
