@@ -39,6 +39,27 @@ namespace Prirador.SharePoint.Alert.Tests
             Assert.Contains("Sink</td>", HostSite.Get(Edit));
         }
 
+        /// <summary>A channel's password, saved: the tool part and its editor hold it on neither page nor view state, and saving another change keeps it.</summary>
+        [Fact]
+        public void SettingsToolPartKeepsTheStoredPasswordOffThePage()
+        {
+            var page = HostSite.Post(Edit, HostSite.Get(Edit), "$lbCreateNewDS");
+            page = HostSite.Post(Edit, page, null, "$txtSettingsName", "Login sink", "$txtSmtpServer", "127.0.0.1", "$txtSmtpPort", "2525", "$txtFromEmail", "alerts@example.test",
+                "$cbUseCred", "on", "$txtCredUser", "alerts", "$txtCredPass", "Gateway-Pw-1", "$btnSave", "Save");
+            HostSite.Post(Edit, page, null, "Apply", "Apply");
+            page = HostSite.Get(Edit);
+            page = HostSite.Post(Edit, page, Regex.Match(page, "Login sink</td><td>.*?__doPostBack\\(&#39;([^&]*lbEdit)&#39;", RegexOptions.Singleline).Groups[1].Value);
+            Assert.Contains("value=\"alerts\"", page);
+            var viewState = Convert.FromBase64String(WebUtility.HtmlDecode(Regex.Match(page, "id=\"__VIEWSTATE\" value=\"([^\"]*)\"").Groups[1].Value));
+            Assert.DoesNotContain("Gateway-Pw-1", page + System.Text.Encoding.UTF8.GetString(viewState));
+            page = HostSite.Post(Edit, page, null, "$txtSmtpPort", "2526", "$btnSave", "Save");
+            HostSite.Post(Edit, page, null, "Apply", "Apply");
+            var client = new WebClient();
+            client.Headers[HttpRequestHeader.ContentType] = "application/json; charset=utf-8";
+            Assert.Contains("\"ServerPort\":2526,\"UseSecurity\":false,\"FromContact\":\"alerts@example.test\",\"AddressRange\":\"\",\"UseCredentials\":true,\"UserLogin\":\"alerts\",\"UserPassword\":\"Gateway-Pw-1\"",
+                client.DownloadString(HostSite.Url + "/_vti_bin/Prirador.Alert/SpfxDataService.asmx/GetAlertProperties"));
+        }
+
         [Fact]
         public void SettingsToolPartSendsATestLetterWithoutALogin()
         {

@@ -557,9 +557,9 @@ namespace Prirador.SharePoint.Alert.Templates
 			                    setting.UserLogin = commItem["UserLogin"] != null
 			                                            ? commItem["UserLogin"].ToString()
 			                                            : string.Empty;
-			                    setting.UserPassword = commItem["UserPassword"] != null
-			                                               ? commItem["UserPassword"].ToString()
-			                                               : string.Empty;
+			                    // The stored password stays in the list, off the page and its view state: an empty one
+			                    // keeps it on save and stands for it in the test letter (GetStoredPassword).
+			                    setting.UserPassword = string.Empty;
 			                    setting.CParams = commItem["ParamsColumn"] != null
 			                                          ? CommunicationSetting.DeserializeParams(
 			                                              commItem["ParamsColumn"].ToString())
@@ -643,7 +643,9 @@ namespace Prirador.SharePoint.Alert.Templates
 			                               setting.AddressRange,
 			                               setting.UseCredentials,
 			                               setting.UserLogin,
-			                               setting.UserPassword,
+			                               string.IsNullOrEmpty(setting.UserPassword)
+			                                   ? Convert.ToString(listcomm.GetItemById(setting.ID)["UserPassword"])
+			                                   : setting.UserPassword,
 			                               setting.SerializeParams());
 			                       }
 			                       else if (dr["Status"].ToString() == "new")
@@ -763,7 +765,8 @@ namespace Prirador.SharePoint.Alert.Templates
         }
 
         /// <summary>
-        ///   The render.
+        ///   The render. Only a password typed in this editor is written back (stored ones stay on the server),
+        ///   so that a postback before saving, such as the test letter, keeps it.
         /// </summary>
         /// <param name="writer"> The writer. </param>
         protected override void Render(HtmlTextWriter writer)
@@ -1273,7 +1276,9 @@ namespace Prirador.SharePoint.Alert.Templates
                 {
                     NetworkCredential credentialInfo = new NetworkCredential();
                     credentialInfo.UserName = this.txtCredUser.Text;
-                    credentialInfo.Password = this.txtCredPass.Text;
+                    credentialInfo.Password = string.IsNullOrEmpty(this.txtCredPass.Text)
+                                                  ? this.GetStoredPassword(this.ViewState["CurrentSettingUid"])
+                                                  : this.txtCredPass.Text;
                     smtpMail.Credentials = credentialInfo;
                 }
 
@@ -1299,6 +1304,33 @@ namespace Prirador.SharePoint.Alert.Templates
                 }
 
             }
+        }
+
+        /// <summary>
+        /// The password that the communications list keeps for a stored setting; none for one added in this editor.
+        /// </summary>
+        /// <param name="id">The setting's ID in the grid.</param>
+        /// <returns>The stored password.</returns>
+        private string GetStoredPassword(object id)
+        {
+            string password = string.Empty;
+            DataTable dtsrc = (DataTable)this.ViewState["SourceGridTable"];
+            if (dtsrc.Select("ID='" + id + "' AND Status <> 'new'").Length > 0)
+            {
+                SPSecurity.RunWithElevatedPrivileges(delegate
+                    {
+                        using (SPSite site = new SPSite(SPContext.Current.Site.RootWeb.Url))
+                        {
+                            using (SPWeb rootWeb = site.OpenWeb())
+                            {
+                                password = Convert.ToString(
+                                    CommunicationList.GetList(rootWeb).GetItemById(int.Parse(id.ToString()))["UserPassword"]);
+                            }
+                        }
+                    });
+            }
+
+            return password;
         }
 
         private void OncbUseStandardCheckedChanged(object sender, EventArgs e)
