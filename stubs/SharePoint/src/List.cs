@@ -103,7 +103,7 @@ namespace Microsoft.SharePoint
             Fields.Add(new SPField(Fields, SPFieldType.Integer, "FSObjType") { Id = SPBuiltInFieldId.FSObjType, Title = "Item Type", Hidden = true, ReadOnlyField = true });
             Fields.Add(new SPField(Fields, SPFieldType.Guid, "UniqueId") { Id = SPBuiltInFieldId.UniqueId, Title = "Unique Id", Hidden = true, ReadOnlyField = true });
             Fields.Add(new SPField(Fields, SPFieldType.Lookup, "FileRef") { Id = SPBuiltInFieldId.FileRef, Title = "URL Path", Hidden = true, ReadOnlyField = true });
-            Fields.Add(new SPField(Fields, SPFieldType.File, "FileLeafRef") { Id = SPBuiltInFieldId.FileLeafRef, Title = "Name", Hidden = BaseType != SPBaseType.DocumentLibrary });
+            Fields.Add(new SPFieldFile(Fields, "FileLeafRef") { Id = SPBuiltInFieldId.FileLeafRef, Title = "Name", Hidden = BaseType != SPBaseType.DocumentLibrary });
             if (BaseType != SPBaseType.DocumentLibrary)
                 Fields.Add(new SPFieldAttachments(Fields, "Attachments") { Id = SPBuiltInFieldId.Attachments, ReadOnlyField = true });
             // The computed columns that views show: the edit link, the title linked to the item, the file type's icon.

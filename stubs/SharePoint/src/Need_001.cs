@@ -26,7 +26,12 @@ namespace Microsoft.SharePoint
     public partial class SPList
     {
         public bool DoesUserHavePermissions(SPBasePermissions permissions) { return DoesUserHavePermissions(ParentWeb.CurrentUser, permissions); }
-        public bool DoesUserHavePermissions(SPUser user, SPBasePermissions permissions) { return ParentWeb.DoesUserHavePermissions(user.LoginName, permissions); }
+        /// <summary>A list with its own role assignments answers from them; one that inherits answers as its web does.</summary>
+        public bool DoesUserHavePermissions(SPUser user, SPBasePermissions permissions)
+        {
+            return HasUniqueRoleAssignments ? (EffectivePermissions(ParentWeb, RoleAssignments, user.LoginName) & permissions) == permissions
+                : ParentWeb.DoesUserHavePermissions(user.LoginName, permissions);
+        }
     }
 
     public partial class SPListItem
