@@ -206,6 +206,21 @@ namespace Prirador.SharePoint.Calendar.Tests
             Assert.False(part.MonthShowWeekends);
         }
 
+        /// <summary>A document's tooltip links its file; a quote in the file name stays inside the link's address.</summary>
+        [Fact]
+        public void TooltipLinksTheDocumentWithAQuoteInItsName()
+        {
+            var web = Start().ParentWeb;
+            var library = web.Lists[web.Lists.Add("Papers", "", SPListTemplateType.DocumentLibrary)];
+            var file = library.RootFolder.Files.Add("Bob's notes.txt", new byte[] { 1 }, true);
+            var part = PartOnPage(library);
+            var source = part.DataSourceConfig.DataSources[0];
+            source.DataSourceParams["ListToolTipField"] = "FileLeafRef";
+            var tooltip = new DataService().LoadTooltip(new Dictionary<string, object> { { "ID", source.ID.ToString() } }, file.Item.ID, Extension(part));
+            var link = (string)((Dictionary<string, object>)((object[])new JavaScriptSerializer().DeserializeObject(tooltip)).Single())["Value"];
+            Assert.Equal("<a href='" + web.Url + "/Papers/Bob&#39;s notes.txt'>Bob&#39;s notes.txt</a>", link);
+        }
+
         [Fact]
         public void SpfxServiceListsTheWebsLists()
         {

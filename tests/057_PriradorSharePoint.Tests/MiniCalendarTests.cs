@@ -192,6 +192,22 @@ namespace Prirador.SharePoint.MiniCalendar.Tests
             Assert.Equal((int)NavigationButtonsMode.NavigationOnTails, part.NavigationButtons);
         }
 
+        /// <summary>A document's tooltip links its file; a quote in the file name stays inside the link's address.</summary>
+        [Fact]
+        public void TooltipLinksTheDocumentWithAQuoteInItsName()
+        {
+            var web = Start().ParentWeb;
+            var library = web.Lists[web.Lists.Add("Papers", "", SPListTemplateType.DocumentLibrary)];
+            var file = library.RootFolder.Files.Add("Bob's notes.txt", new byte[] { 1 }, true);
+            var source = new DataSourceSetting { Name = "Papers", DataSourceType = "SharePointList" };
+            source.DataSourceParams["SPWebId"] = web.ID.ToString();
+            source.DataSourceParams["SPListId"] = library.ID.ToString();
+            source.DataSourceParams["ListToolTipField"] = "FileLeafRef";
+            var tooltip = (string)typeof(ListDataSourceHelper).GetMethod("GetItemTooltip", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { source, file.Item.ID.ToString() });
+            var link = (string)((Dictionary<string, object>)((object[])new System.Web.Script.Serialization.JavaScriptSerializer().DeserializeObject(tooltip)).Single())["Value"];
+            Assert.Equal("<a href='" + web.Url + "/Papers/Bob&#39;s notes.txt'>Bob&#39;s notes.txt</a>", link);
+        }
+
         private static DataSourceSetting ExchangeSource()
         {
             var source = new DataSourceSetting { Name = "Mail", DataSourceType = "Exchange" };

@@ -816,7 +816,7 @@ namespace Prirador.SharePoint.MiniCalendar
                                 if (list.BaseType == SPBaseType.DocumentLibrary)
                                 {
                                     if (item.File != null && field.InternalName == item.Fields[SPBuiltInFieldId.FileLeafRef].InternalName)
-                                        fieldValue = String.Format("<a href='{1}'>{0}</a>", file.GetFieldValueAsHtml(item[fieldName]), list.ParentWeb.Url + "/" + item.File.Url);
+                                        fieldValue = String.Format("<a href='{1}'>{0}</a>", file.GetFieldValueAsHtml(item[fieldName]), HttpUtility.HtmlAttributeEncode(list.ParentWeb.Url + "/" + item.File.Url));
                                 }
                                 else
                                 {

@@ -1849,7 +1849,7 @@ namespace Prirador.SharePoint.Calendar
                                     // text already set.
                                     if (item.File != null && fd.InternalName == item.Fields[SPBuiltInFieldId.FileLeafRef].InternalName)
                                     {
-                                        fValue = string.Format("<a href='{1}'>{0}</a>", fdatafile.GetFieldValueAsHtml(item[f]), list.ParentWeb.Url + "/" + item.File.Url);
+                                        fValue = string.Format("<a href='{1}'>{0}</a>", fdatafile.GetFieldValueAsHtml(item[f]), HttpUtility.HtmlAttributeEncode(list.ParentWeb.Url + "/" + item.File.Url));
                                     }
                                 }
                                 else
