@@ -159,6 +159,32 @@ namespace Prirador.SharePoint.WorkflowMonitor.Tests
             Assert.Contains("<SourceType>Site</SourceType>", part.WPConfigProperty);
         }
 
+        private class Source : WorkflowsSourceControl
+        {
+            public string[] ListsOf(Guid webId)
+            {
+                typeof(WorkflowsSourceControl).GetMethod("BindListsDropDown", Members).Invoke(this, new object[] { webId });
+                return ddlLists.Items.Cast<ListItem>().Select(i => i.Text).ToArray();
+            }
+        }
+
+        /// <summary>Choosing a web offers its lists with workflows that the user may view, and not a list closed to them.</summary>
+        [Fact]
+        public void SourceOffersOnlyTheListsTheUserMayView()
+        {
+            var page = Start();
+            var web = HostRuntime.Site.RootWeb;
+            foreach (var title in new[] { "Open", "Closed" })
+                web.Lists[web.Lists.Add(title, "", SPListTemplateType.GenericList)].WorkflowAssociations.Add(new SPWorkflowAssociation { Name = "Approval" });
+            web.Lists["Closed"].BreakRoleInheritance(false);
+            web.CurrentUser = web.EnsureUser("CONTOSO\\bob");
+            var source = Declare(new Source());
+            page.Controls.Add(source);
+            var lists = source.ListsOf(web.ID);
+            Assert.Contains("Open", lists);
+            Assert.DoesNotContain("Closed", lists);
+        }
+
         private class Starter : WorkflowStarterControl
         {
             public void Start(SPList list, SPWorkflowAssociation association)

@@ -262,7 +262,7 @@ namespace Prirador.SharePoint.WorkflowMonitor
                         for (int i = 0; i < web.Lists.Count; i++)
                         {
                             SPList spl = web.Lists[i];
-                            if (!spl.Hidden)
+                            if (!spl.Hidden && spl.DoesUserHavePermissions(SPContext.Current.Web.CurrentUser, SPBasePermissions.ViewListItems))
                             {
                                 if (spl.WorkflowAssociations.Count > 0 ||
                                     WorkflowFourUtility.CheckExistenceWorkflows(spl))
