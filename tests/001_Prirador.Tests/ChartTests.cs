@@ -199,6 +199,21 @@ namespace Prirador.SharePoint.Chart.Tests
             Assert.Contains("Sales by month", HostSite.Get(Edit));
         }
 
+        /// <summary>A SQL password with a semicolon, as the tool part's form and the chart service put it in the connection.</summary>
+        [Fact]
+        public void SqlConnectionStringsKeepAPasswordWithASemicolon()
+        {
+            var source = new DataSourceSetting();
+            source.DataSourceParams = new Dictionary<string, string> { { "SQLServer", "db1" }, { "SQLDatabaseName", "Sales" }, { "SQLUseTrustedConnection", "False" }, { "SQLUserName", "chart" }, { "SQLPassword", "p;w" } };
+            var service = (string)typeof(DataSourceTTemplate).Assembly.GetType("Prirador.SharePoint.Chart.ChartHelper").GetMethod("BuildConnectionString", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { source });
+            var form = new DataSourceTTemplate();
+            foreach (var field in new[] { "tbSQLServerName", "tbSQLUserName", "tbSQLPassword", "cbSQLUseTrustedConnection", "ddlSQLDbName" })
+                typeof(DataSourceTTemplate).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, field.StartsWith("tb") ? new TextBox() : field.StartsWith("cb") ? (Control)new CheckBox() : new DropDownList());
+            ((TextBox)typeof(DataSourceTTemplate).GetField("tbSQLPassword", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form)).Text = "p;w";
+            foreach (var connection in new[] { service, (string)Call(form, "_GetLocalConnectionString", "Sales") })
+                Assert.Equal("p;w", new System.Data.SqlClient.SqlConnectionStringBuilder(connection).Password);
+        }
+
         [Fact]
         public void AboutToolPartShowsTheProductUnlicensed()
         {

@@ -155,6 +155,26 @@ namespace Prirador.SharePoint.GridView.Tests
             Assert.NotEmpty(((Label)Field(template, "lblError")).Text);
         }
 
+        /// <summary>A SQL password with a semicolon, as the nested tool part and the helper put it in the connection.</summary>
+        [Fact]
+        public void SqlConnectionStringsKeepAPasswordWithASemicolon()
+        {
+            var page = Start();
+            var source = Filled(new ToolpartSourceSettingsTemplate());
+            page.Controls.Add(source);
+            page.Items[typeof(ToolpartSourceSettingsTemplate)] = source;
+            source.SqlServerName = "db1";
+            source.SqlDatabaseName = "Sales";
+            source.SqlUserName = "grid";
+            source.SqlPassword = "p;w";
+            var nested = Filled(new ToolpartNestedSettingsTemplate());
+            page.Controls.Add(nested);
+            var connections = new[] { (string)typeof(ToolpartNestedSettingsTemplate).GetMethod("GetSqlConnectionString", Members).Invoke(nested, null),
+                PriradorHelper.GetSqlConnectionString("Sales", "db1", "grid", "p;w", false) };
+            foreach (var connection in connections)
+                Assert.Equal("p;w", new System.Data.SqlClient.SqlConnectionStringBuilder(connection).Password);
+        }
+
         [Fact]
         public void FilterToolPartApplyStoresTheFilter()
         {

@@ -170,6 +170,17 @@ namespace Prirador.SharePoint.MiniCalendar.Tests
             Assert.Equal(before.DataSourceParams["SPListId"], kept.DataSourceParams["SPListId"]);
         }
 
+        /// <summary>A SQL source's password with a semicolon, as the source's events are read with it.</summary>
+        [Fact]
+        public void SqlConnectionStringKeepsAPasswordWithASemicolon()
+        {
+            var source = new DataSourceSetting();
+            source.DataSourceParams = new Dictionary<string, string> { { "SqlServerName", "db1" }, { "SqlDatabaseName", "Sales" }, { "SqlWinAuth", "False" }, { "SqlUserName", "calendar" }, { "SqlUserPassword", "p;w" } };
+            var connection = (string)typeof(DataToolPartTemplate).Assembly.GetType("Prirador.SharePoint.MiniCalendar.CalendarUtils")
+                .GetMethod("BuildConnectionString", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { source });
+            Assert.Equal("p;w", new System.Data.SqlClient.SqlConnectionStringBuilder(connection).Password);
+        }
+
         [Fact]
         public void SettingsToolPartAppliesTheSettings()
         {

@@ -3,6 +3,7 @@ using System.Web;
 using System.Web.UI;
 using System.IO;
 using System.Collections.Generic;
+using System.Data.SqlClient;
 using System.Xml;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.WebPartPages;
@@ -541,17 +542,18 @@ function onSmallColorDDChange(idDD, idTxt, idDiv) {
 		{
 			string connString = string.Empty;
 			if (bool.Parse(desc.DataSourceParams["SqlWinAuth"]))
-				connString = string.Format("Data source={0};Initial catalog={1};Integrated Security=SSPI",
-					desc.DataSourceParams["SqlServerName"],
-					desc.DataSourceParams["SqlDatabaseName"]
-					);
+				connString = new SqlConnectionStringBuilder {
+					DataSource = desc.DataSourceParams["SqlServerName"],
+					InitialCatalog = desc.DataSourceParams["SqlDatabaseName"],
+					IntegratedSecurity = true
+					}.ConnectionString;
 			else
-				connString = string.Format("Data source={0};Initial catalog={3};User ID={1};Password={2}",
-					desc.DataSourceParams["SqlServerName"],
-					desc.DataSourceParams["SqlUserName"],
-					desc.DataSourceParams["SqlUserPassword"],
-					desc.DataSourceParams["SqlDatabaseName"]
-					);
+				connString = new SqlConnectionStringBuilder {
+					DataSource = desc.DataSourceParams["SqlServerName"],
+					UserID = desc.DataSourceParams["SqlUserName"],
+					Password = desc.DataSourceParams["SqlUserPassword"],
+					InitialCatalog = desc.DataSourceParams["SqlDatabaseName"]
+					}.ConnectionString;
 			return connString;
 		}
 
@@ -559,17 +561,18 @@ function onSmallColorDDChange(idDD, idTxt, idDiv) {
 		{
 			string connString = string.Empty;
 			if (bool.Parse(desc["SqlWinAuth"].ToString()))
-				connString = string.Format("Data source={0};Initial catalog={1};Integrated Security=SSPI",
-					desc["SqlServerName"],
-					desc["SqlDatabaseName"]
-					);
+				connString = new SqlConnectionStringBuilder {
+					DataSource = Convert.ToString(desc["SqlServerName"]),
+					InitialCatalog = Convert.ToString(desc["SqlDatabaseName"]),
+					IntegratedSecurity = true
+					}.ConnectionString;
 			else
-				connString = string.Format("Data source={0};Initial catalog={3};User ID={1};Password={2}",
-					desc["SqlServerName"],
-					desc["SqlUserName"],
-					desc["SqlUserPassword"],
-					desc["SqlDatabaseName"]
-					);
+				connString = new SqlConnectionStringBuilder {
+					DataSource = Convert.ToString(desc["SqlServerName"]),
+					UserID = Convert.ToString(desc["SqlUserName"]),
+					Password = Convert.ToString(desc["SqlUserPassword"]),
+					InitialCatalog = Convert.ToString(desc["SqlDatabaseName"])
+					}.ConnectionString;
 			return connString;
 		}
 

@@ -375,13 +375,11 @@ namespace Prirador.SharePoint.GridView
 			if (winAuth)
 			{
 				// With Windows authentication the user name and password are not used.
-				result = string.Format("Data source={0};Initial catalog={1};Integrated Security=SSPI", serverName, dbName);
+				result = new SqlConnectionStringBuilder { DataSource = serverName, InitialCatalog = dbName, IntegratedSecurity = true }.ConnectionString;
 			}
 			else
 			{
-				// The format indexes are not in argument order: {1} is the user, {2} the password,
-				// {3} the database.
-				result = string.Format("Data source={0};Initial catalog={3};User ID={1};Password={2}", serverName, userName, password, dbName);
+				result = new SqlConnectionStringBuilder { DataSource = serverName, InitialCatalog = dbName, UserID = userName, Password = password }.ConnectionString;
 			}
 			return result;
 		}

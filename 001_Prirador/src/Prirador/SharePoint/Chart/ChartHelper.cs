@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Data.SqlClient;
 using System.IO;
 using System.Web;
 using System.Xml;
@@ -448,9 +449,9 @@ function onSmallColorDDChange(idDD, idTxt, idDiv) {
         {
             string ConnectionString = string.Empty;
             if (bool.Parse(DSSetup.DataSourceParams["SQLUseTrustedConnection"]))
-                ConnectionString = string.Format("Data source={0};Initial catalog={1};Integrated Security=SSPI", DSSetup.DataSourceParams["SQLServer"], DSSetup.DataSourceParams["SQLDatabaseName"]);
+                ConnectionString = new SqlConnectionStringBuilder { DataSource = DSSetup.DataSourceParams["SQLServer"], InitialCatalog = DSSetup.DataSourceParams["SQLDatabaseName"], IntegratedSecurity = true }.ConnectionString;
             else
-                ConnectionString = string.Format("Data source={0};Initial catalog={3};User ID={1};Password={2}", DSSetup.DataSourceParams["SQLServer"], DSSetup.DataSourceParams["SQLUserName"], DSSetup.DataSourceParams["SQLPassword"], DSSetup.DataSourceParams["SQLDatabaseName"]);
+                ConnectionString = new SqlConnectionStringBuilder { DataSource = DSSetup.DataSourceParams["SQLServer"], InitialCatalog = DSSetup.DataSourceParams["SQLDatabaseName"], UserID = DSSetup.DataSourceParams["SQLUserName"], Password = DSSetup.DataSourceParams["SQLPassword"] }.ConnectionString;
 
             return ConnectionString;
         }
@@ -459,9 +460,9 @@ function onSmallColorDDChange(idDD, idTxt, idDiv) {
         {
             string ConnectionString = string.Empty;
             if (bool.Parse(dataSourceParams["SQLUseTrustedConnection"].ToString()))
-                ConnectionString = string.Format("Data source={0};Initial catalog={1};Integrated Security=SSPI", dataSourceParams["SQLServer"], dataSourceParams["SQLDatabaseName"]);
+                ConnectionString = new SqlConnectionStringBuilder { DataSource = Convert.ToString(dataSourceParams["SQLServer"]), InitialCatalog = Convert.ToString(dataSourceParams["SQLDatabaseName"]), IntegratedSecurity = true }.ConnectionString;
             else
-                ConnectionString = string.Format("Data source={0};Initial catalog={3};User ID={1};Password={2}", dataSourceParams["SQLServer"], dataSourceParams["SQLUserName"], dataSourceParams["SQLPassword"], dataSourceParams["SQLDatabaseName"]);
+                ConnectionString = new SqlConnectionStringBuilder { DataSource = Convert.ToString(dataSourceParams["SQLServer"]), InitialCatalog = Convert.ToString(dataSourceParams["SQLDatabaseName"]), UserID = Convert.ToString(dataSourceParams["SQLUserName"]), Password = Convert.ToString(dataSourceParams["SQLPassword"]) }.ConnectionString;
 
             return ConnectionString;
         }

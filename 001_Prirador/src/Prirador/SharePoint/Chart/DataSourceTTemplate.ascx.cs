@@ -1280,10 +1280,10 @@ namespace Prirador.SharePoint.Chart
             string connStr = string.Empty;
             dbName = string.IsNullOrEmpty(dbName) ? ddlSQLDbName.SelectedValue : dbName;
             if (cbSQLUseTrustedConnection.Checked)
-                connStr = string.Format("Data source={0};Initial catalog={1};Integrated Security=SSPI", tbSQLServerName.Text, dbName);
+                connStr = new SqlConnectionStringBuilder { DataSource = tbSQLServerName.Text, InitialCatalog = dbName, IntegratedSecurity = true }.ConnectionString;
             else
-                connStr = string.Format("Data source={0};Initial catalog={3};User ID={1};Password={2}",
-                    tbSQLServerName.Text, tbSQLUserName.Text, _GenerateSQLPassword(), dbName);
+                connStr = new SqlConnectionStringBuilder { DataSource = tbSQLServerName.Text, InitialCatalog = dbName,
+                    UserID = tbSQLUserName.Text, Password = _GenerateSQLPassword() }.ConnectionString;
 
             return connStr;
         }

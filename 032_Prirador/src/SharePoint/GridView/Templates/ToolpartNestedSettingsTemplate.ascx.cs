@@ -712,15 +712,14 @@ namespace Prirador.SharePoint.GridView.Templates
             var databaseName = ToolpartSource.SqlDatabaseName;
             if (ToolpartSource.SqlWindowsAuthentication)
             {
-                // Server and database names are inserted into the connection string unescaped.
-                connectionString = String.Format("Data source={0};Initial catalog={1};Integrated Security=SSPI",
-                                                 ToolpartSource.SqlServerName, databaseName);
+                connectionString = new SqlConnectionStringBuilder { DataSource = ToolpartSource.SqlServerName,
+                                                 InitialCatalog = databaseName, IntegratedSecurity = true }.ConnectionString;
             }
             else
             {
-                connectionString = String.Format("Data source={0};Initial catalog={3};User ID={1};Password={2}",
-                                                 ToolpartSource.SqlServerName, ToolpartSource.SqlUserName,
-                                                 ToolpartSource.SqlPassword, databaseName);
+                connectionString = new SqlConnectionStringBuilder { DataSource = ToolpartSource.SqlServerName,
+                                                 InitialCatalog = databaseName, UserID = ToolpartSource.SqlUserName,
+                                                 Password = ToolpartSource.SqlPassword }.ConnectionString;
             }
             return connectionString;
         }
