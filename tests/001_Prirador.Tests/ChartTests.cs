@@ -214,6 +214,57 @@ namespace Prirador.SharePoint.Chart.Tests
                 Assert.Equal("p;w", new System.Data.SqlClient.SqlConnectionStringBuilder(connection).Password);
         }
 
+        /// <summary>The tool part's form, holding the stored sources, the controls its markup declares and its own view state tracked (as in a page).</summary>
+        private static DataSourceTTemplate SqlForm(DataSourceConfig stored)
+        {
+            var form = new DataSourceTTemplate();
+            foreach (var field in typeof(DataSourceTTemplate).GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.DeclaredOnly).Where(f => typeof(Control).IsAssignableFrom(f.FieldType)))
+                field.SetValue(form, Activator.CreateInstance(field.FieldType));
+            form.Properties["DataSources"] = stored;
+            Call(form, "TrackViewState");
+            return form;
+        }
+
+        private static StateBag ViewStateOf(Control control)
+        {
+            return (StateBag)typeof(Control).GetProperty("ViewState", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(control);
+        }
+
+        /// <summary>
+        /// A stored SQL source's password and the one typed in the form go through a postback: the view state the page gets holds
+        /// neither, and the next postback has both back (the stored one also when the server's cache has lost them); browsing
+        /// again with the password box empty, as the browser sends it, keeps the typed one.
+        /// </summary>
+        [Fact]
+        public void ToolPartKeepsSqlPasswordsOutOfTheViewState()
+        {
+            var source = new DataSourceSetting { Name = "Orders", DataSourceType = DataSourceType.SQLList.ToString() };
+            source.DataSourceParams["SQLPassword"] = "Stored42";
+            var stored = new DataSourceConfig { DataSources = new List<DataSourceSetting> { source } };
+            var form = SqlForm(stored);
+            Call(form, "_FillDataSources", false);
+            ViewStateOf(form)["__SqlPassword"] = "Typed42";
+            var saved = Call(form, "SaveViewState");
+            var page = new StringWriter();
+            new LosFormatter().Serialize(page, saved);
+            var sent = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(page.ToString()));
+            Assert.DoesNotContain("Stored42", sent);
+            Assert.DoesNotContain("Typed42", sent);
+            foreach (var cacheLost in new[] { false, true })
+            {
+                if (cacheLost) HttpRuntime.Cache.Remove((string)ViewStateOf(form)["__SqlPasswords"]);
+                var next = SqlForm(stored);
+                Call(next, "LoadViewState", saved);
+                var table = (System.Data.DataTable)typeof(DataSourceTTemplate).GetProperty("DataSourceTable", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(next);
+                Assert.Contains("Stored42", (string)table.Rows[0]["Params"]);
+                Assert.Equal(cacheLost ? null : "Typed42", ViewStateOf(next)["__SqlPassword"]);
+            }
+            ViewStateOf(form)["__SqlServer"] = ViewStateOf(form)["__SqlUser"] = "";
+            ViewStateOf(form)["__SqlPassword"] = "Typed42";
+            Call(form, "OnBrowseClick", null, EventArgs.Empty);
+            Assert.Equal("Typed42", ViewStateOf(form)["__SqlPassword"]);
+        }
+
         [Fact]
         public void AboutToolPartShowsTheProductUnlicensed()
         {

@@ -250,6 +250,62 @@ namespace Prirador.SharePoint.Chart
             }
         }
 
+        /// <summary>
+        /// The SQL passwords, the one typed in the form and those in the data sources' parameters, are not
+        /// written into the page's view state: they are held in the server's cache, under a key kept in the
+        /// view state, until the next postback (30 minutes at most). If the cache has lost them, the data
+        /// sources take their stored passwords again.
+        /// </summary>
+        protected override object SaveViewState()
+        {
+            var passwords = new Dictionary<string, string>();
+            passwords["__SqlPassword"] = (string)ViewState["__SqlPassword"];
+            ViewState.Remove("__SqlPassword");
+            var serializer = new JavaScriptSerializer();
+            foreach (DataRow dr in DataSourceTable.Rows)
+            {
+                Dictionary<string, string> props = dr["Params"].ToString().Contains("\"SQLPassword\"") ? serializer.Deserialize<Dictionary<string, string>>(dr["Params"].ToString()) : null;
+                if (props == null || !props.ContainsKey("SQLPassword"))
+                    continue;
+                passwords[dr["ID"].ToString()] = props["SQLPassword"];
+                props.Remove("SQLPassword");
+                dr["Params"] = serializer.Serialize(props);
+            }
+            DataSourceTable.AcceptChanges();
+            if (ViewState["__SqlPasswords"] == null)
+                ViewState["__SqlPasswords"] = Guid.NewGuid().ToString();
+            HttpRuntime.Cache.Insert((string)ViewState["__SqlPasswords"], passwords, null, System.Web.Caching.Cache.NoAbsoluteExpiration, TimeSpan.FromMinutes(30));
+            return base.SaveViewState();
+        }
+
+        protected override void LoadViewState(object savedState)
+        {
+            base.LoadViewState(savedState);
+            var passwords = ViewState["__SqlPasswords"] == null ? null : HttpRuntime.Cache[(string)ViewState["__SqlPasswords"]] as Dictionary<string, string>;
+            if (passwords == null)
+            {
+                passwords = new Dictionary<string, string>();
+                if (Properties.ContainsKey("DataSources") && Properties["DataSources"] != null)
+                    foreach (DataSourceSetting ds in ((DataSourceConfig)Properties["DataSources"]).DataSources)
+                        if (ds.DataSourceParams != null && ds.DataSourceParams.ContainsKey("SQLPassword"))
+                            passwords[ds.ID.ToString()] = ds.DataSourceParams["SQLPassword"];
+                if (_currentEditingDSId != null && passwords.ContainsKey(_currentEditingDSId))
+                    passwords["__SqlPassword"] = passwords[_currentEditingDSId];
+            }
+            if (passwords.ContainsKey("__SqlPassword"))
+                ViewState["__SqlPassword"] = passwords["__SqlPassword"];
+            var serializer = new JavaScriptSerializer();
+            foreach (DataRow dr in DataSourceTable.Rows)
+            {
+                if (!passwords.ContainsKey(dr["ID"].ToString()))
+                    continue;
+                Dictionary<string, string> props = serializer.Deserialize<Dictionary<string, string>>(dr["Params"].ToString());
+                props["SQLPassword"] = passwords[dr["ID"].ToString()];
+                dr["Params"] = serializer.Serialize(props);
+            }
+            DataSourceTable.AcceptChanges();
+        }
+
         protected override void OnLoad(EventArgs e)
         {
             base.OnLoad(e);
@@ -360,9 +416,14 @@ namespace Prirador.SharePoint.Chart
 
         void OnBrowseClick(object sender, EventArgs e)
         {
+            // The password box comes back empty after a postback: left empty, it keeps the password held
+            // for the same server and user.
+            bool keepPassword = string.IsNullOrEmpty(tbSQLPassword.Text) && (string)ViewState["__SqlServer"] == tbSQLServerName.Text
+                && (string)ViewState["__SqlUser"] == tbSQLUserName.Text;
             ViewState["__SqlServer"] = tbSQLServerName.Text;
             ViewState["__SqlUser"] = tbSQLUserName.Text;
-            ViewState["__SqlPassword"] = tbSQLPassword.Text;
+            if (!keepPassword)
+                ViewState["__SqlPassword"] = tbSQLPassword.Text;
 
             _FillDatabases();
             _FillTables();
