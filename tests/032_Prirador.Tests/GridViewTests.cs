@@ -239,6 +239,27 @@ namespace Prirador.SharePoint.GridView.Tests
             Assert.Contains("<option selected=\"selected\" value=\"Sessions\">Sessions</option>", Get(edit));
         }
 
+        /// <summary>
+        /// A SQL password typed in the source tool part is written neither into the page nor into its view state, and a later
+        /// postback, its box empty as the browser sends it, still connects with it.
+        /// </summary>
+        [Fact]
+        public void SourceToolPartKeepsTheSqlPasswordOutOfThePage()
+        {
+            var edit = Page + "&edit=1";
+            var page = HostSite.Post(edit, Get(edit), "rblList", "rblList", "SQLTable");
+            page = HostSite.Post(edit, page, null, "tbServerName", "127.0.0.1,1", "tbSqlUsername", "grid", "tbPass", "Secret42", "btnConnect", "Connect");
+            var state = System.Text.RegularExpressions.Regex.Match(page, "id=\"__VIEWSTATE\" value=\"([^\"]*)\"").Groups[1].Value;
+            Assert.DoesNotContain("Secret42", page + System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(state)));
+            var form = Filled(new ToolpartSourceSettingsTemplate());
+            Start().Controls.Add(form);
+            form.SqlPassword = "Secret42";
+            ((TextBox)Field(form, "tbServerName")).Text = "127.0.0.1,1";
+            ((TextBox)Field(form, "tbSqlUsername")).Text = "grid";
+            var connection = (string)typeof(ToolpartSourceSettingsTemplate).GetMethod("CreateConnection", Members, null, new[] { typeof(string) }, null).Invoke(form, new object[] { "Sales" });
+            Assert.Equal("Secret42", new System.Data.SqlClient.SqlConnectionStringBuilder(connection).Password);
+        }
+
         [Fact]
         public void HostPagesServeTheGridPartAndTheJsonRows()
         {

@@ -351,21 +351,31 @@ namespace Prirador.SharePoint.GridView.Templates
             }
         }
 
+        /// <summary>
+        /// Gets or sets the SQL password. It is not written into the page: it is held in the server's cache,
+        /// under a key kept in the view state, for 30 minutes after the last postback; when none is held, the
+        /// web part's stored password stands.
+        /// </summary>
         public string SqlPassword
         {
             get
             {
-                if (ViewState["SqlPassword"] == null)
+                if (ViewState["SqlPasswordKey"] == null || HttpRuntime.Cache[ViewState["SqlPasswordKey"].ToString()] == null)
                 {
-                    return string.Empty;
+                    return this.gridWebPart == null ? string.Empty : this.gridWebPart.SqlPassword ?? string.Empty;
                 }
 
-                return ViewState["SqlPassword"].ToString();
+                return HttpRuntime.Cache[ViewState["SqlPasswordKey"].ToString()].ToString();
             }
 
             set
             {
-                ViewState["SqlPassword"] = value;
+                if (ViewState["SqlPasswordKey"] == null)
+                {
+                    ViewState["SqlPasswordKey"] = Guid.NewGuid().ToString();
+                }
+
+                HttpRuntime.Cache.Insert(ViewState["SqlPasswordKey"].ToString(), value ?? string.Empty, null, System.Web.Caching.Cache.NoAbsoluteExpiration, TimeSpan.FromMinutes(30));
             }
         }
 
@@ -402,7 +412,11 @@ namespace Prirador.SharePoint.GridView.Templates
             this.ListName = this.ddSelectList.SelectedValue;
             this.SiteName = this.ddSite.SelectedValue;
             this.SqlDatabaseName = this.ddSqlDatabase.SelectedValue;
-            this.SqlPassword = this.tbPass.Text;
+            if (!string.IsNullOrEmpty(this.tbPass.Text))
+            {
+                this.SqlPassword = this.tbPass.Text;
+            }
+
             this.SqlServerName = this.tbServerName.Text;
             this.SqlTableName = this.ddSqlTables.SelectedValue;
             this.SqlUserName = this.tbSqlUsername.Text;
@@ -413,7 +427,6 @@ namespace Prirador.SharePoint.GridView.Templates
             this.AssociateVisibleItems();
 
             this.tbPass.Text = this.SqlPassword;
-            this.tbPass.Attributes.Add("value", this.SqlPassword);
         }
 
         protected override void OnUnload(EventArgs e)
@@ -449,7 +462,6 @@ namespace Prirador.SharePoint.GridView.Templates
             this.tbServerName.Text = this.SqlServerName;
             this.tbSqlUsername.Text = this.SqlUserName;
             this.tbPass.Text = this.SqlPassword;
-            this.tbPass.Attributes.Add("value", this.SqlPassword);
             this.cbWinAuth.Checked = this.SqlWindowsAuthentication;
             this.tbSqlUsername.Enabled = !this.cbWinAuth.Checked;
             this.tbPass.Enabled = !this.cbWinAuth.Checked;
@@ -583,7 +595,6 @@ namespace Prirador.SharePoint.GridView.Templates
 
             this.InitializeTemplate();
 
-            this.tbPass.Attributes.Add("value", this.SqlPassword);
             this.tbPass.Text = this.SqlPassword;
         }
 
@@ -1059,7 +1070,7 @@ namespace Prirador.SharePoint.GridView.Templates
             else
             {
                 builder.UserID = this.tbSqlUsername.Text;
-                builder.Password = this.tbPass.Text;
+                builder.Password = string.IsNullOrEmpty(this.tbPass.Text) ? this.SqlPassword : this.tbPass.Text;
             }
 
             return builder.ConnectionString;
