@@ -142,6 +142,66 @@ namespace Prirador.SharePoint.Calendar.Tests
             Assert.Matches("<select name=\"[^\"]*\\$ddSelectList\"[^>]*>\\s*<option selected=\"selected\" value=\"[0-9a-f-]{36}\"", form);
         }
 
+        private static StateBag ViewStateOf(Control control)
+        {
+            return (StateBag)typeof(Control).GetProperty("ViewState", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(control);
+        }
+
+        private static object Call(object target, string method, params object[] args)
+        {
+            return target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(target, args);
+        }
+
+        /// <summary>
+        /// The SQL password typed in the data tool part is not shown in its box. A stored SQL source's password and the typed
+        /// one go through a postback: the view state the page gets holds neither, the next postback has both back (the stored
+        /// one also when the server's cache has lost them); getting the databases again with the password box empty, as the
+        /// browser sends it, keeps the typed one.
+        /// </summary>
+        [Fact]
+        public void DataToolPartKeepsSqlPasswordsOutOfThePage()
+        {
+            var page = "/WebPartPage.aspx?edit=1&type=" + Uri.EscapeDataString(typeof(CalendarWebPart).AssemblyQualifiedName);
+            var form = HostSite.Post(page, HostSite.Get(page), "$lbCreateNewDS");
+            form = HostSite.Post(page, form, null, "$rbDataSourceType", "SQLList", "$txtServerName", "127.0.0.1,1", "$txtUserName", "calendar", "$txtSqlPassword", "Typed42", "$btnGetBases", "x");
+            Assert.DoesNotContain("Typed42", form);
+            var source = new DataSourceSetting { Name = "Orders", DataSourceType = DataSourceListType.SQLList.ToString() };
+            source.DataSourceParams["SqlUserPassword"] = "Stored42";
+            var stored = new Dictionary<string, object> { { "DataSourceConfig", new DataSourceConfig { DataSources = new List<DataSourceSetting> { source } } } };
+            var table = new System.Data.DataTable();
+            table.Columns.Add("ID");
+            table.Columns.Add("Settings");
+            table.Rows.Add(source.ID.ToString(), source.Serialize());
+            var template = new CalendarDataToolPartTemplate();
+            template.LoadProperties(stored);
+            Call(template, "TrackViewState");
+            ViewStateOf(template)["SourceGridTable"] = table;
+            ViewStateOf(template)["__SqlPassword"] = "Typed42";
+            var saved = Call(template, "SaveViewState");
+            var state = new StringWriter();
+            new LosFormatter().Serialize(state, saved);
+            var sent = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(state.ToString()));
+            Assert.DoesNotContain("Stored42", sent);
+            Assert.DoesNotContain("Typed42", sent);
+            foreach (var cacheLost in new[] { false, true })
+            {
+                if (cacheLost) HttpRuntime.Cache.Remove((string)ViewStateOf(template)["__SqlPasswords"]);
+                var next = new CalendarDataToolPartTemplate();
+                next.LoadProperties(stored);
+                Call(next, "TrackViewState");
+                Call(next, "LoadViewState", saved);
+                var row = ((System.Data.DataTable)ViewStateOf(next)["SourceGridTable"]).Rows[0];
+                Assert.Equal("Stored42", DataSourceSetting.Deserialize((string)row["Settings"]).DataSourceParams["SqlUserPassword"]);
+                Assert.Equal(cacheLost ? null : "Typed42", ViewStateOf(next)["__SqlPassword"]);
+            }
+            var again = Declared(new CalendarDataToolPartTemplate());
+            again.LoadProperties(stored);
+            ViewStateOf(again)["__SqlServer"] = ViewStateOf(again)["__SqlUser"] = "";
+            ViewStateOf(again)["__SqlPassword"] = "Typed42";
+            Call(again, "OnSqlCredentialsChanged", null, EventArgs.Empty);
+            Assert.Equal("Typed42", ViewStateOf(again)["__SqlPassword"]);
+        }
+
         /// <summary>Choosing a colouring column lists the values its items hold, each with its colour picker.</summary>
         [Fact]
         public void DataToolPartListsTheValuesOfTheColouringColumn()

@@ -181,6 +181,26 @@ namespace Prirador.SharePoint.MiniCalendar.Tests
             Assert.Equal("p;w", new System.Data.SqlClient.SqlConnectionStringBuilder(connection).Password);
         }
 
+        /// <summary>
+        /// The SQL password typed in the data tool part is not shown in its box, and getting the databases again with the box
+        /// empty, as the browser sends it, keeps the password held for the same server and user.
+        /// </summary>
+        [Fact]
+        public void DataToolPartKeepsTheSqlPasswordOutOfItsBox()
+        {
+            var page = "/WebPartPage.aspx?edit=1&type=" + Uri.EscapeDataString(typeof(MiniCalendarWebPart).AssemblyQualifiedName);
+            var form = Prirador.Tests.Common.HostSite.Post(page, Prirador.Tests.Common.HostSite.Get(page), "$lbCreateNewDS");
+            form = Prirador.Tests.Common.HostSite.Post(page, form, null, "$rbDataSourceType", "SQLList", "$txtServerName", "127.0.0.1,1", "$txtUserName", "calendar", "$txtSqlPassword", "Typed42", "$btnGetBases", "x");
+            Assert.DoesNotContain("Typed42", form);
+            Start();
+            var template = Declared(new DataToolPartTemplate());
+            var viewState = (StateBag)typeof(Control).GetProperty("ViewState", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(template);
+            viewState["__SqlServer"] = viewState["__SqlUser"] = "";
+            viewState["__SqlPassword"] = "Typed42";
+            Call(template, "BtnGetBasesClick", null, EventArgs.Empty);
+            Assert.Equal("Typed42", viewState["__SqlPassword"]);
+        }
+
         [Fact]
         public void SettingsToolPartAppliesTheSettings()
         {

@@ -2304,9 +2304,14 @@ WHERE [TABLE_NAME] = @tableName", myConnection);
 
 		void BtnGetBasesClick(object sender, EventArgs e)
 		{
+			// The password box comes back empty after a postback: left empty, it keeps the password held
+			// for the same server and user.
+			bool keepPassword = string.IsNullOrEmpty(txtSqlPassword.Text) && (string)this.ViewState["__SqlServer"] == txtServerName.Text
+				&& (string)this.ViewState["__SqlUser"] == txtUserName.Text;
 			this.ViewState["__SqlServer"] = txtServerName.Text;
 			this.ViewState["__SqlUser"] = txtUserName.Text;
-			this.ViewState["__SqlPassword"] = txtSqlPassword.Text;
+			if (!keepPassword)
+				this.ViewState["__SqlPassword"] = txtSqlPassword.Text;
 			BindSqlDatabase();
 			BindSqlTable();
 			BindFieldsInfo();

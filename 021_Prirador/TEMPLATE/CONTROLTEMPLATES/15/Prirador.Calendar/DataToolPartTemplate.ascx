@@ -52,7 +52,7 @@
 <asp:Panel ID="panSQLListDataSource" runat="server"></asp:Panel>
 <asp:TextBox ID="txtServerName" runat="server"></asp:TextBox>
 <asp:TextBox ID="txtUserName" runat="server"></asp:TextBox>
-<asp:TextBox ID="txtSqlPassword" runat="server"></asp:TextBox>
+<asp:TextBox ID="txtSqlPassword" runat="server" TextMode="Password"></asp:TextBox>
 <asp:DropDownList ID="ddSqlDataBase" runat="server"></asp:DropDownList>
 <asp:Button ID="btnGetBases" runat="server"></asp:Button>
 <asp:DropDownList ID="ddSqlTable" runat="server"></asp:DropDownList>

@@ -69,7 +69,7 @@
     <asp:Literal ID="ltrSelectSqlUser" runat="server" />
     <asp:TextBox ID="txtUserName" runat="server" /><br />
     <asp:Literal ID="ltrSqlPassword" runat="server" />
-    <asp:TextBox ID="txtSqlPassword" runat="server" /><br />
+    <asp:TextBox ID="txtSqlPassword" runat="server" TextMode="Password" /><br />
     <asp:Button ID="btnGetBases" runat="server" /><br />
     <asp:Literal ID="ltrSelectDataBase" runat="server" />
     <asp:DropDownList ID="ddSqlDataBase" runat="server" AutoPostBack="true" /><br />

@@ -329,10 +329,15 @@ namespace Prirador.SharePoint.Calendar.Templates
 		private void OnSqlCredentialsChanged(object sender, EventArgs e)
 		{
 			// ViewState keeps the connection values across postbacks, so the database and table
-			// loads can reuse them. This includes the password.
+			// loads can reuse them. This includes the password, which SaveViewState holds on the
+			// server rather than in the page. The password box comes back empty after a postback: left
+			// empty, it keeps the password held for the same server and user.
+			bool keepPassword = string.IsNullOrEmpty(txtSqlPassword.Text) && (string)ViewState["__SqlServer"] == txtServerName.Text
+				&& (string)ViewState["__SqlUser"] == txtUserName.Text;
 			ViewState["__SqlServer"] = txtServerName.Text;
 			ViewState["__SqlUser"] = txtUserName.Text;
-			ViewState["__SqlPassword"] = txtSqlPassword.Text;
+			if (!keepPassword)
+				ViewState["__SqlPassword"] = txtSqlPassword.Text;
 
 			LoadSqlDatabases();
 			LoadSqlTables();

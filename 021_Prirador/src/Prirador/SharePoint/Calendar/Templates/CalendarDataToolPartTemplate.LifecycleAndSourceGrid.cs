@@ -169,6 +169,66 @@ function CollapseExpandTooltip(id1, imgref, idHid)
 			base.OnPreRender(e);
 		}
 
+		/// <summary>
+		/// The SQL passwords, the one typed in the form and those in the sources' settings, are not written
+		/// into the page's view state: they are held in the server's cache, under a key kept in the view
+		/// state, until the next postback (30 minutes at most). If the cache has lost them, the sources take
+		/// their stored passwords again.
+		/// </summary>
+		protected override object SaveViewState()
+		{
+			var passwords = new Dictionary<string, string>();
+			passwords["__SqlPassword"] = (string)ViewState["__SqlPassword"];
+			ViewState.Remove("__SqlPassword");
+			if (ViewState["SourceGridTable"] != null)
+			{
+				foreach (DataRow row in ((DataTable)ViewState["SourceGridTable"]).Rows)
+				{
+					DataSourceSetting setting = row["Settings"].ToString().Contains("\"SqlUserPassword\"") ? DataSourceSetting.Deserialize(row["Settings"].ToString()) : null;
+					if (setting == null || setting.DataSourceParams == null || !setting.DataSourceParams.ContainsKey("SqlUserPassword"))
+						continue;
+					passwords[row["ID"].ToString()] = setting.DataSourceParams["SqlUserPassword"];
+					setting.DataSourceParams.Remove("SqlUserPassword");
+					row["Settings"] = setting.Serialize();
+				}
+				((DataTable)ViewState["SourceGridTable"]).AcceptChanges();
+			}
+			if (ViewState["__SqlPasswords"] == null)
+				ViewState["__SqlPasswords"] = Guid.NewGuid().ToString();
+			System.Web.HttpRuntime.Cache.Insert((string)ViewState["__SqlPasswords"], passwords, null, System.Web.Caching.Cache.NoAbsoluteExpiration, TimeSpan.FromMinutes(30));
+			return base.SaveViewState();
+		}
+
+		protected override void LoadViewState(object savedState)
+		{
+			base.LoadViewState(savedState);
+			var passwords = ViewState["__SqlPasswords"] == null ? null : System.Web.HttpRuntime.Cache[(string)ViewState["__SqlPasswords"]] as Dictionary<string, string>;
+			if (passwords == null)
+			{
+				passwords = new Dictionary<string, string>();
+				if (GetDataSourceConfig().DataSources != null)
+					foreach (DataSourceSetting stored in GetDataSourceConfig().DataSources)
+						if (stored.DataSourceParams != null && stored.DataSourceParams.ContainsKey("SqlUserPassword"))
+							passwords[stored.ID.ToString()] = stored.DataSourceParams["SqlUserPassword"];
+				if (ViewState["CurrentSettingUid"] != null && passwords.ContainsKey(ViewState["CurrentSettingUid"].ToString()))
+					passwords["__SqlPassword"] = passwords[ViewState["CurrentSettingUid"].ToString()];
+			}
+			if (passwords.ContainsKey("__SqlPassword"))
+				ViewState["__SqlPassword"] = passwords["__SqlPassword"];
+			if (ViewState["SourceGridTable"] != null)
+			{
+				foreach (DataRow row in ((DataTable)ViewState["SourceGridTable"]).Rows)
+				{
+					if (!passwords.ContainsKey(row["ID"].ToString()))
+						continue;
+					DataSourceSetting setting = DataSourceSetting.Deserialize(row["Settings"].ToString());
+					setting.DataSourceParams["SqlUserPassword"] = passwords[row["ID"].ToString()];
+					row["Settings"] = setting.Serialize();
+				}
+				((DataTable)ViewState["SourceGridTable"]).AcceptChanges();
+			}
+		}
+
 		private void WireEventHandlers()
 		{
 			this.grdSources.EditCommand += OnEditSourceCommand;

@@ -281,9 +281,9 @@ namespace Prirador.SharePoint.Calendar.Templates
 
                     txtServerName.Text = GetDataSourceParam(setting, "SqlServerName");
                     cbUseTrustedConnection.Checked = Boolean.Parse(GetDataSourceParam(setting, "SqlWinAuth"));
-                    // Server, user and password are also kept in view state, so database and table
-                    // lookups on later postbacks can reconnect. The encryption request above
-                    // covers these values.
+                    // Server, user and password are also kept in view state (SaveViewState holds the
+                    // password on the server), so database and table lookups on later postbacks can
+                    // reconnect. The encryption request above covers the server and user.
                     ViewState["__SqlServer"] = GetDataSourceParam(setting, "SqlServerName");
                     txtUserName.Text = GetDataSourceParam(setting, "SqlUserName");
                     ViewState["__SqlUser"] = GetDataSourceParam(setting, "SqlUserName");
