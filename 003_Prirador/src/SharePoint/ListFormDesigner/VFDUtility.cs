@@ -180,9 +180,10 @@ namespace Prirador.SharePoint.ListFormDesigner
                 {
                     try
                     {
-                        using (SPSite site = new SPSite(webApp))
+                        // site and web stay open: the returned lists belong to them
+                        SPSite site = new SPSite(webApp);
                         {
-                            using (SPWeb web = site.OpenWeb())
+                            SPWeb web = site.OpenWeb();
                             {
 
                                 if (web.DoesUserHavePermissions(SPContext.Current.Web.CurrentUser.LoginName, SPBasePermissions.Open))

@@ -281,9 +281,10 @@ namespace Prirador.SharePoint.IncomingEmail
             {
                 try
                 {
-                    using (SPSite site = new SPSite(webUrl))
+                    //site and web stay open: the returned lists and their ParentWeb belong to them
+                    SPSite site = new SPSite(webUrl);
                     {
-                        using (SPWeb web = site.OpenWeb())
+                        SPWeb web = site.OpenWeb();
                         {
                             if (web.DoesUserHavePermissions(SPContext.Current.Web.CurrentUser.LoginName, SPBasePermissions.ViewListItems))
                             {

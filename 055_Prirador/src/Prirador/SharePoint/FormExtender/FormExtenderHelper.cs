@@ -2121,14 +2121,15 @@ namespace Prirador.SharePoint.FormExtender
 				}
 			}
 			// Second pass: each recorded web is reopened by URL, and its visible lists are
-			// collected. Any failure skips that web.
+			// collected. Any failure skips that web. The site and web stay open: the returned
+			// lists belong to them.
 			foreach (string webUrl in webUrls)
 			{
 				try
 				{
-					using (SPSite urlSite = new SPSite(webUrl))
+					SPSite urlSite = new SPSite(webUrl);
 					{
-						using (SPWeb urlWeb = urlSite.OpenWeb())
+						SPWeb urlWeb = urlSite.OpenWeb();
 						{
 							// The user's login name from the current context is checked against
 							// each web's permissions.
