@@ -202,6 +202,25 @@ namespace Prirador.SharePoint.IncomingEmail.Tests
             Assert.Contains("Board minutes.eml", list);
         }
 
+        /// <summary>A saved box's edit form keeps its password off the page; with the box left empty, Save and Check settings use the stored one.</summary>
+        [Fact]
+        public void EditFormKeepsTheStoredPasswordOffThePage()
+        {
+            var server = new MailServer(false);
+            HostSite.Post(Edit, HostSite.Get(Edit), null, "tbName", "Kept box", "tbPop3ServerHost", "127.0.0.1", "tbPop3ServerPort", server.Port.ToString(), "tbUserName", MailServer.User,
+                "tbPassword", MailServer.Password, "btnSave", "Save");
+            var settings = HostSite.Get(Settings);
+            var edit = System.Text.RegularExpressions.Regex.Match(settings, "Kept box.*?__doPostBack\\(&#39;([^&]*lbEdit)&#39;", System.Text.RegularExpressions.RegexOptions.Singleline).Groups[1].Value;
+            var path = Edit + "?ID=" + System.Text.RegularExpressions.Regex.Match(HostSite.Post(Settings, settings, edit), "EditPop3Box.aspx\\?ID=(\\d+)").Groups[1].Value;
+            var page = HostSite.Get(path);
+            var viewState = System.Text.RegularExpressions.Regex.Match(page, "__VIEWSTATE\" value=\"([^\"]*)\"").Groups[1].Value;
+            Assert.Contains("Kept box", page);
+            Assert.DoesNotContain(MailServer.Password, page + System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(HttpUtility.HtmlDecode(viewState))));
+            HostSite.Post(path, page, null, "tbName", "Kept box 2", "tbPassword", "", "btnSave", "Save");
+            Assert.Contains("Kept box 2", HostSite.Get(Settings));
+            Assert.Contains("Connection was successful.", HostSite.Post(path, HostSite.Get(path), null, "tbPassword", "", "btnCheckSettings", "Check settings"));
+        }
+
         [Fact]
         public void SettingsPageListsAndDeletesBoxes()
         {

@@ -81,6 +81,15 @@ namespace IncomingEmail.ControlTemplates.IncomingEmail
             get { return ViewState["EF_IsBound"] != null && bool.Parse(ViewState["EF_IsBound"].ToString()); }
             set { ViewState["EF_IsBound"] = value; }
         }
+
+        /// <summary>
+        /// The password typed in the box; for a saved box an empty box means its stored password,
+        /// which is not written into the page.
+        /// </summary>
+        private string Password
+        {
+            get { return tbPassword.Text.Length == 0 && Id > 0 ? (string)EmailBoxList.GetBoxItemById(Id)["Password"] : tbPassword.Text; }
+        }
         #endregion
 
         #region Event Handlers
@@ -88,6 +97,7 @@ namespace IncomingEmail.ControlTemplates.IncomingEmail
         {
             base.OnLoad(e);
             rvCheckPeriod.MaximumValue = Int32.MaxValue.ToString();
+            rfvPassword.Enabled = Id < 0;
             lbResultMessage.Visible = false;
             lbGetAllImapFoldersResult.Visible = false;
 			if (!IsBound)
@@ -122,7 +132,7 @@ namespace IncomingEmail.ControlTemplates.IncomingEmail
 
             try
             {
-                string[] folders = EmailImporter.GetImapFolderNames(tbPop3ServerHost.Text, int.Parse(tbPop3ServerPort.Text), securityType, tbUserName.Text, tbPassword.Text);
+                string[] folders = EmailImporter.GetImapFolderNames(tbPop3ServerHost.Text, int.Parse(tbPop3ServerPort.Text), securityType, tbUserName.Text, Password);
                 cblIMAPSubscriptions.DataSource = folders;
                 cblIMAPSubscriptions.DataBind();
 
@@ -251,13 +261,13 @@ namespace IncomingEmail.ControlTemplates.IncomingEmail
                 if (connectionType != ConnectionType.Imap)
                 {
                     session = EmailImporter.SavePop3SettingsAndReceive(Id, tbPop3ServerHost.Text, int.Parse(tbPop3ServerPort.Text), securityType, tbUserName.Text,
-                                                   tbPassword.Text, (EmailProcessorType)(rbList.Checked ? 1 : 2), sections[1],
+                                                   Password, (EmailProcessorType)(rbList.Checked ? 1 : 2), sections[1],
                                                    sections[0], tbLocalDiskPath.Text, GetSaveAttachmentMode());
                 }
                 else
                 {
                     session = EmailImporter.SaveImapSettingsAndReceive(Id, tbPop3ServerHost.Text, int.Parse(tbPop3ServerPort.Text), securityType,
-                                                   tbUserName.Text, tbPassword.Text, (EmailProcessorType)(rbList.Checked ? 1 : 2),
+                                                   tbUserName.Text, Password, (EmailProcessorType)(rbList.Checked ? 1 : 2),
                                                    sections[1], sections[0], tbLocalDiskPath.Text, GetSaveAttachmentMode());
                 }
 
@@ -316,12 +326,12 @@ namespace IncomingEmail.ControlTemplates.IncomingEmail
                 if (connectionType != ConnectionType.Imap)
                 {
                     EmailImporter.TestPop3Connection(tbPop3ServerHost.Text, int.Parse(tbPop3ServerPort.Text), securityType,
-                                              tbUserName.Text, tbPassword.Text);
+                                              tbUserName.Text, Password);
                 }
                 else
                 {
                     EmailImporter.GetImapFolderNames(tbPop3ServerHost.Text, int.Parse(tbPop3ServerPort.Text), securityType,
-                                              tbUserName.Text, tbPassword.Text);
+                                              tbUserName.Text, Password);
                 }
                 lbResultMessage.Visible = true;
                 lbResultMessage.ForeColor = System.Drawing.Color.Green;
@@ -411,7 +421,7 @@ namespace IncomingEmail.ControlTemplates.IncomingEmail
                                            int.Parse(tbPop3ServerPort.Text.Trim()),
                                            int.Parse(ddlSecureConnectionType.SelectedValue),
                                            tbUserName.Text.Trim(),
-                                           tbPassword.Text,
+                                           Password,
                                            (rbList.Checked) ? 1 : 2,
                                            sections[1],
                                            sections[0],
@@ -488,7 +498,6 @@ namespace IncomingEmail.ControlTemplates.IncomingEmail
                     ddlSecureConnectionType.SelectedValue = resultItem["SecureConnectionType"].ToString();
                 tbUserName.Text = resultItem["UserName"].ToString();
                 tbPassword.Text = resultItem["Password"].ToString();
-                tbPassword.Attributes.Add("value", resultItem["Password"].ToString());
 
                 tbCheckPeriod.Text = resultItem["CheckPeriod"].ToString();
                 if (resultItem["LocalDiskPath"] != null)

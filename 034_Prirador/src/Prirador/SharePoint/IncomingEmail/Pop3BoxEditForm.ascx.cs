@@ -82,6 +82,15 @@ namespace Prirador.SharePoint.IncomingEmail
             set { ViewState["EF_IsBound"] = value; }
         }
 
+        /// <summary>
+        /// Returns the password typed in the box; for a saved box an empty box means its stored password,
+        /// which is not written into the page.
+        /// </summary>
+        string Password
+        {
+            get { return tbPassword.Text.Length == 0 && Id > 0 ? (string)PopBoxesManager.GetPopBox(Id)["Password"] : tbPassword.Text; }
+        }
+
         #region Events
 
         /// <summary>
@@ -92,6 +101,7 @@ namespace Prirador.SharePoint.IncomingEmail
         {
             base.OnLoad(e);
             rvCheckPeriod.MaximumValue = int.MaxValue.ToString();
+            rfvPassword.Enabled = Id < 0;
             lbResultMessage.Visible = false;
             lbGetAllImapFoldersResult.Visible = false;
             #region Prirador License
@@ -138,7 +148,7 @@ namespace Prirador.SharePoint.IncomingEmail
 
             try
             {
-                var folders = EmailProcessor.GetImapFolders(tbPop3ServerHost.Text, Int32.Parse(tbPop3ServerPort.Text), secureConnectionType, tbUserName.Text, tbPassword.Text);
+                var folders = EmailProcessor.GetImapFolders(tbPop3ServerHost.Text, Int32.Parse(tbPop3ServerPort.Text), secureConnectionType, tbUserName.Text, Password);
                 cblIMAPSubscriptions.DataSource = folders;
                 cblIMAPSubscriptions.DataBind();
 
@@ -258,7 +268,7 @@ namespace Prirador.SharePoint.IncomingEmail
                         int.Parse(tbPop3ServerPort.Text),
                         secureConnectionType,
                         tbUserName.Text,
-                        tbPassword.Text,
+                        Password,
                         (EmailProcessorType)(rbList.Checked ? 1 : 2),
                         pair[1],
                         pair[0],
@@ -273,7 +283,7 @@ namespace Prirador.SharePoint.IncomingEmail
                         int.Parse(tbPop3ServerPort.Text),
                         secureConnectionType,
                         tbUserName.Text,
-                        tbPassword.Text,
+                        Password,
                         (EmailProcessorType)(rbList.Checked ? 1 : 2),
                         pair[1],
                         pair[0],
@@ -331,7 +341,7 @@ namespace Prirador.SharePoint.IncomingEmail
                         int.Parse(tbPop3ServerPort.Text),
                         secureConnectionType,
                         tbUserName.Text,
-                        tbPassword.Text);
+                        Password);
                 }
                 else
                 {
@@ -340,7 +350,7 @@ namespace Prirador.SharePoint.IncomingEmail
                         int.Parse(tbPop3ServerPort.Text),
                         secureConnectionType,
                         tbUserName.Text,
-                        tbPassword.Text);
+                        Password);
                 }
 
                 lbResultMessage.Visible = true;
@@ -428,7 +438,7 @@ namespace Prirador.SharePoint.IncomingEmail
                     int.Parse(tbPop3ServerPort.Text.Trim()),
                     int.Parse(ddlSecureConnectionType.SelectedValue),
                     tbUserName.Text.Trim(),
-                    tbPassword.Text,
+                    Password,
                     rbList.Checked ? 1 : 2,
                     pair[1],
                     pair[0],
@@ -495,7 +505,6 @@ namespace Prirador.SharePoint.IncomingEmail
                     }
                     tbUserName.Text = item["UserName"].ToString();
                     tbPassword.Text = item["Password"].ToString();
-                    tbPassword.Attributes.Add("value", item["Password"].ToString());
                     tbCheckPeriod.Text = item["CheckPeriod"].ToString();
 
                     if (item["LocalDiskPath"] != null)
