@@ -183,6 +183,55 @@ namespace Prirador.SharePoint.PasswordExpiration.Tests
             }
         }
 
+        /// <summary>The settings control with its own controls (the choices its stored settings name) and its view state tracked, as in a page.</summary>
+        private static PESControl SettingsForm(string smtpType)
+        {
+            var control = new PESControl();
+            foreach (var field in typeof(PESControl).GetFields(BindingFlags.NonPublic | BindingFlags.Instance).Where(f => typeof(Control).IsAssignableFrom(f.FieldType)))
+                field.SetValue(control, Activator.CreateInstance(field.FieldType));
+            Func<string, ListControl> list = name => (ListControl)typeof(PESControl).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(control);
+            foreach (var choice in new[] { "rblSMTPType:0", "rblSMTPType:1", "rblSCType:0", "ddlPNH:8", "ddlPNM:30", "rblEmailCopyOptions:0" })
+                list(choice.Split(':')[0]).Items.Add(choice.Split(':')[1]);
+            list("rblSMTPType").SelectedValue = smtpType;
+            list("rblSCType").SelectedValue = "0";
+            typeof(Control).GetMethod("TrackViewState", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(control, null);
+            return control;
+        }
+
+        /// <summary>
+        /// The settings page's view state holds neither the stored passwords nor a directory password typed and tested; a save
+        /// with the boxes empty takes the tested one and the stored SMTP one (the stored ones when the server's cache has lost them).
+        /// </summary>
+        [Fact]
+        public void SettingsControlKeepsThePasswordsOutOfTheViewState()
+        {
+            using (var directory = Directory())
+            {
+                Start(directory.Port, 25);
+                var form = SettingsForm("0");
+                Func<string, object[], object> call = (name, args) => typeof(PESControl).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, args);
+                call("LoadSettings", null);
+                ((TextBox)typeof(PESControl).GetField("tbDomainPass", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form)).Text = "Typed42";
+                call("btnTestDConnection_Click", new object[] { null, EventArgs.Empty });
+                var saved = call("SaveViewState", null);
+                var page = new StringWriter();
+                new LosFormatter().Serialize(page, saved);
+                var sent = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(page.ToString()));
+                Assert.DoesNotContain("secret", sent);
+                Assert.DoesNotContain("Typed42", sent);
+                foreach (var cacheLost in new[] { false, true })
+                {
+                    if (cacheLost) foreach (var key in HttpRuntime.Cache.Cast<System.Collections.DictionaryEntry>().Select(e => (string)e.Key).ToList()) HttpRuntime.Cache.Remove(key);
+                    form = SettingsForm("1");
+                    call("LoadViewState", new[] { saved });
+                    call("SaveSettings", null);
+                    var settings = (Dictionary<string, object>)Part.GetType("Prirador.SharePoint.PasswordExpiration.PassExpirationHelper").GetMethod("LoadSettings", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { HostRuntime.Site.ID });
+                    Assert.Equal("Typed42", settings["VDPass"]);
+                    Assert.Equal("secret", settings["VSMTPPass"]);
+                }
+            }
+        }
+
         [Fact]
         public void SavedPasswordsAreNotReadableByTheSitesReaders()
         {

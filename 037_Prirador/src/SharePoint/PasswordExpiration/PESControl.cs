@@ -100,19 +100,24 @@ namespace Prirador.SharePoint.PasswordExpiration
 
         #region Properties
 
+        /// <summary>
+        /// The SMTP and directory passwords are not written into the page's view state: it keeps a key, and the
+        /// password is held in the server's cache (30 minutes from its last use). If the cache has lost it, the
+        /// stored password is read again.
+        /// </summary>
         private string tempPass
         {
             get
             {
                 if (ViewState["TempPass"] != null)
                 {
-                    return ViewState["TempPass"].ToString();
+                    return HttpRuntime.Cache[ViewState["TempPass"].ToString()] as string ?? StoredPass(PassExpirationHelper.SmtpPass);
                 }
                 return null;
             }
             set
             {
-                ViewState["TempPass"] = value;
+                ViewState["TempPass"] = KeepPass(value);
             }
         }
 
@@ -122,14 +127,31 @@ namespace Prirador.SharePoint.PasswordExpiration
             {
                 if (ViewState["TempDPass"] != null)
                 {
-                    return ViewState["TempDPass"].ToString();
+                    return HttpRuntime.Cache[ViewState["TempDPass"].ToString()] as string ?? StoredPass(PassExpirationHelper.DirectoryPass);
                 }
                 return null;
             }
             set
             {
-                ViewState["TempDPass"] = value;
+                ViewState["TempDPass"] = KeepPass(value);
             }
+        }
+
+        private static string KeepPass(string pass)
+        {
+            if (pass == null)
+            {
+                return null;
+            }
+            string key = Guid.NewGuid().ToString("N");
+            HttpRuntime.Cache.Insert(key, pass, null, System.Web.Caching.Cache.NoAbsoluteExpiration, TimeSpan.FromMinutes(30));
+            return key;
+        }
+
+        private static string StoredPass(string name)
+        {
+            var settings = PassExpirationHelper.LoadSettings(Guid.Empty);
+            return settings != null && settings.ContainsKey(name) ? (string)settings[name] : null;
         }
 
         private int tempFirstNoticationDays
