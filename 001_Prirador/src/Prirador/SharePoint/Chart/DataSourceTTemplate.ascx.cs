@@ -1219,9 +1219,10 @@ namespace Prirador.SharePoint.Chart
             {
                 SPSecurity.RunWithElevatedPrivileges(delegate()
                 {
-                    using (SPSite sitecollection = new SPSite(SPContext.Current.Site.ID))
+                    // site and web stay open: the returned lists belong to them
+                    SPSite sitecollection = new SPSite(SPContext.Current.Site.ID);
                     {
-                        using (SPWeb web = sitecollection.OpenWeb(new Guid(webId)))
+                        SPWeb web = sitecollection.OpenWeb(new Guid(webId));
                         {
                             try
                             {
