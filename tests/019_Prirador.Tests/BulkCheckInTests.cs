@@ -242,12 +242,15 @@ namespace Prirador.SharePoint.BulkCheckIn.Tests
             Call(page, "OnInit", EventArgs.Empty);
             Get<CheckBox>(page, "cbFastSearchEnable").Checked = false;
             Get<TextBox>(page, "txbLimitView").Text = "25";
+            // The field picker's selection, as its Add button leaves it.
+            Get<ListBox>(Get<FieldsPicker>(page, "fieldsPicker"), "lbSelected").Items.Add(new ListItem("Title", "Title"));
 
             Click(page, "btnSave");
 
             var stored = (string)web.AllProperties["Prirador.SharePoint.BulkCheckIn.Config." + tasks.ID];
             Assert.Contains("<IsEnableFastSearch>false</IsEnableFastSearch>", stored);
             Assert.Contains("<LimitView>25</LimitView>", stored);
+            Assert.Contains("<FastSearchSelectedFields>Title</FastSearchSelectedFields>", stored);
             Assert.Equal("http://127.0.0.1:8080/_layouts/15/listedit.aspx?List=" + tasks.ID, HttpContext.Current.Response.RedirectLocation);
         }
 

@@ -154,6 +154,7 @@ namespace Prirador.SharePoint.BulkCheckIn
             int fscount = 0;
             int.TryParse(txbFastSearchResultLenght.Text, out fscount);
             config.FastSearchResultLenght = fscount >= 0 ? fscount : 0;
+            config.FastSearchSelectedFields = fieldsPicker.GetSelectedFields();
             int limitview = 0;
             int.TryParse(txbLimitView.Text, out limitview);
             config.LimitView = limitview >= 0 ? limitview : 0;
