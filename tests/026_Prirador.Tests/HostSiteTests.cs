@@ -62,9 +62,14 @@ namespace Prirador.SharePoint.FileCopyMove.Tests
         public void SettingsPageShowsTheListsSettings()
         {
             var list = Start();
-            var page = Get("/_layouts/Prirador.SharePoint.FileCopyMove/FileCopyMoveSettings.aspx?List=" + list);
+            var path = "/_layouts/Prirador.SharePoint.FileCopyMove/FileCopyMoveSettings.aspx?List=" + list;
+            var page = Get(path);
             Assert.Contains("Your License of Prirador Bulk File Copy and Move is expired.", page);
             Assert.Contains("txbLimitView", page);
+            // The field picker's Add moves Title to the fields fast search looks in; OK keeps it.
+            page = HostSite.Post(path, page, null, "$ddlSource", "Title", "$btnAdd", "Add");
+            HostSite.Post(path, page, null, "btnOk", "OK");
+            Assert.Contains(">Title</option>", Regex.Match(Get(path), "<select[^>]*lbSelected[^>]*>.*?</select>", RegexOptions.Singleline).Value);
         }
     }
 }

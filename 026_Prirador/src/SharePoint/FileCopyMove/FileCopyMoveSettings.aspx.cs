@@ -251,8 +251,8 @@ namespace Prirador.SharePoint.FileCopyMove
 
         private void SaveSettings()
         {
-            // The existing item is loaded first so that fields not on this form, such as
-            // FastSearchSelectedFields, keep their stored values.
+            // The existing item is loaded first, and each of its fields is then set from this
+            // form's controls.
             SettingsListItem item = SettingsListManager.GetSettings(SelectedList);
             
             item.IsEnableCamlFilter = cbCamlFilterEnable.Checked;
@@ -262,6 +262,7 @@ namespace Prirador.SharePoint.FileCopyMove
             // "abc" gives 0 and "-5" gives 0.
             int.TryParse(txbFastSearchResultLenght.Text, out fastSearchResultLenght);
             item.FastSearchResultLenght = fastSearchResultLenght >= 0 ? fastSearchResultLenght : 0;
+            item.FastSearchSelectedFields = fieldsPicker.GetSelectedValues();
             int limitView = 0;
             int.TryParse(txbLimitView.Text, out limitView);
             item.LimitView = limitView >= 0 ? limitView : 0;
