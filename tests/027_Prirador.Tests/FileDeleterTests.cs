@@ -196,11 +196,14 @@ namespace Prirador.SharePoint.FileDeleter.Tests
             var page = HostSite.Get(Layouts + "FileDeleterSettings.aspx?listId=" + listId);
             Assert.Contains("Enable the filter", page);
             Assert.Contains("txbLimitView", page);
+            // The field picker's Add moves Title to the fields fast search looks in; Save keeps it.
+            page = HostSite.Post(Layouts + "FileDeleterSettings.aspx?listId=" + listId, page, null, "ddlSource", "Title", "btnAdd", "Add");
             // Save returns to SharePoint's list settings page of the list.
             var saved = HostSite.Post(Layouts + "FileDeleterSettings.aspx?listId=" + listId, page, null, "txbLimitView", "7", "btnSave", "Save");
             var location = new Uri(Regex.Match(saved, "Object moved to <a href=\"([^\"]+)\"").Groups[1].Value);
             Assert.Equal("/_layouts/15/listedit.aspx", location.AbsolutePath);
             Assert.Contains("<h1>List settings: Sales</h1>", HostSite.Get(location.PathAndQuery));
+            Assert.Contains(">Title</option>", Regex.Match(HostSite.Get(Layouts + "FileDeleterSettings.aspx?listId=" + listId), "<select[^>]*lbSelected[^>]*>.*?</select>", RegexOptions.Singleline).Value);
         }
 
         [Fact]
@@ -213,12 +216,15 @@ namespace Prirador.SharePoint.FileDeleter.Tests
                 typeof(Page).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(page, name == "_context" ? (object)HttpContext.Current : name == "_request" ? (object)HttpContext.Current.Request : HttpContext.Current.Response);
             foreach (var field in typeof(FileDeleterSettings).GetFields(BindingFlags.NonPublic | BindingFlags.Instance).Where(f => typeof(Control).IsAssignableFrom(f.FieldType)))
                 field.SetValue(page, Activator.CreateInstance(field.FieldType));
+            var picker = Field<Prirador.SharePoint.FileDeleter.AdvancedFilter.Settings.FieldsPicker>(page, "fieldsPicker");
+            picker.GetType().GetField("lbSelected", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(picker, new ListBox { Items = { new ListItem("Title") } });
             Field<TextBox>(page, "txbLimitView").Text = "25";
             Field<CheckBox>(page, "cbCamlFilterEnable").Checked = true;
             Call(page, "SettingsToListItem");
             var settings = (SettingsListItem)typeof(FileDeleterSettings).Assembly.GetType("Prirador.SharePoint.FileDeleter.Helpers.SettingsListHelper")
                 .GetMethod("GetSettings", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { list });
             Assert.Equal(25, settings.LimitView);
+            Assert.Equal("Title", settings.FastSearchSelectedFields);
             Assert.True(settings.IsEnableCamlFilter);
             Assert.False(settings.IsEnableFastSearch);
         }

@@ -213,6 +213,7 @@ namespace Prirador.SharePoint.FileDeleter
             // 0, so "abc" and "-5" are both stored as 0.
             int.TryParse(this.txbFastSearchResultLenght.Text, out fastSearchResultLenght);
             configObject.FastSearchResultLenght = fastSearchResultLenght >= 0 ? fastSearchResultLenght : 0;
+            configObject.FastSearchSelectedFields = this.fieldsPicker.GetSelectedValues();
             int limitViewSettings = 0;
             // Same rule as the result length: "abc" or "-3" gives 0, and "20" gives 20.
             int.TryParse(this.txbLimitView.Text, out limitViewSettings);
