@@ -137,9 +137,10 @@ namespace Prirador.SharePoint.FileCopyMove.AdvancedFilter
                 return null;
             }
 
-            using (SPSite site = new SPSite(_webUrl))
+            // site and web stay open: the returned items belong to them
+            SPSite site = new SPSite(_webUrl);
             {
-                using (SPWeb web = site.OpenWeb())
+                SPWeb web = site.OpenWeb();
                 {
                     if (_taxonomyWebTaggingControl == null)
                     {

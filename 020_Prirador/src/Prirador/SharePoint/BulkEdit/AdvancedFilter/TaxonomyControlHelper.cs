@@ -115,11 +115,12 @@ namespace Prirador.SharePoint.BulkEdit.AdvancedFilter
             if (string.IsNullOrEmpty(fieldNames))
                 return null;
             var values = GetCurrentControlForPage().Text.Split(';');
-            using (var site = new SPSite(siteUrl))
-            using (var web = site.OpenWeb())
-                return web.Lists[listId].GetItems(new SPQuery { ViewAttributes = "Scope=\"Recursive\"" }).Cast<SPListItem>()
-                    .Where(item => values.All(v => fieldNames.Split(',').Select(n => item[n] as TaxonomyFieldValue).Any(t => t != null && t.ToString() == v)))
-                    .ToList();
+            // site and web stay open: the returned items belong to them
+            var site = new SPSite(siteUrl);
+            var web = site.OpenWeb();
+            return web.Lists[listId].GetItems(new SPQuery { ViewAttributes = "Scope=\"Recursive\"" }).Cast<SPListItem>()
+                .Where(item => values.All(v => fieldNames.Split(',').Select(n => item[n] as TaxonomyFieldValue).Any(t => t != null && t.ToString() == v)))
+                .ToList();
         }
 
         protected override void OnPreRender(EventArgs e)

@@ -123,9 +123,10 @@ namespace Prirador.SharePoint.FileDeleter.AdvancedFilter
         /// <returns>Return null if control reference is null</returns>
         internal List<SPListItem> QueryTaggedItems()
         {
-            using (var site = new SPSite(siteUrl))
+            // site and web stay open: the returned items belong to them
+            var site = new SPSite(siteUrl);
             {
-                using (var web = site.OpenWeb())
+                var web = site.OpenWeb();
                 {
                     var taxonomyControl = GetCurrentControlForPage();
                     if (taxonomyControl == null)
