@@ -165,6 +165,18 @@ namespace Prirador.SharePoint.BulkEdit.Tests
         }
 
         [Fact]
+        public void AFolderQueryLooksTheListUpOnTheSourceSite()
+        {
+            Start("vbeFolder=A");
+            var other = HostRuntime.Site.WebApplication.Sites.Add("http://127.0.0.1:8080/sites/other", "", "").RootWeb;
+            var docs = other.Lists[other.Lists.Add("Docs", "", SPListTemplateType.DocumentLibrary)];
+            var part = new BulkEditWebPart { ID = "wp", SourceSiteUrl = other.Url, SourceListId = docs.ID.ToString(), SourceFolderUrl = docs.RootFolder.Url };
+            OnPage(new Page()).Controls.Add(part);
+            // No folder A in the source list: no folder, and no failure for the list missing on the current site.
+            Assert.Null(part.VSourceFolder);
+        }
+
+        [Fact]
         public void EditorPartApplyKeepsListViewAndFields()
         {
             var web = Start();

@@ -304,21 +304,23 @@ namespace Prirador.SharePoint.BulkEdit
 			string vbeFolder = Page.Request.QueryString[PRIRADOR_BULK_EDIT_FOLDER_PARAMETER];
 			if (!string.IsNullOrEmpty(vbeFolder) && !string.IsNullOrEmpty(SourceFolderUrl))
 			{
-				SPWeb web = SPContext.Current.Web;
-				// Uses the current web, not SourceSiteUrl, so the list must belong to the current
-				// site or the lookup fails.
-				string folderUrl = web.Lists[new Guid(SourceListId)].RootFolder.Url.TrimEnd('/') + "/" + vbeFolder.TrimStart('/');
-				var folders = folderUrl.Split('/');
-				string rootFolderUrl = folders[0]+"/";
-				// Checks each step of the path, for example "Docs/A/B" checks "Docs/A/" then
-				// "Docs/A/B/"; the first missing folder makes the result null.
-				for (int i = 1; i < folders.Length; i++)
+				// The list belongs to the source site, which need not be the current one.
+				using (SPSite site = new SPSite(SourceSiteUrl))
+				using (SPWeb web = site.OpenWeb())
 				{
-					rootFolderUrl += folders[i] + "/";
-					if (!web.GetFolder(rootFolderUrl).Exists)
-						return null;
+					string folderUrl = web.Lists[new Guid(SourceListId)].RootFolder.Url.TrimEnd('/') + "/" + vbeFolder.TrimStart('/');
+					var folders = folderUrl.Split('/');
+					string rootFolderUrl = folders[0]+"/";
+					// Checks each step of the path, for example "Docs/A/B" checks "Docs/A/" then
+					// "Docs/A/B/"; the first missing folder makes the result null.
+					for (int i = 1; i < folders.Length; i++)
+					{
+						rootFolderUrl += folders[i] + "/";
+						if (!web.GetFolder(rootFolderUrl).Exists)
+							return null;
+					}
+					return folderUrl;
 				}
-				return folderUrl;
 			}
 			return null;
 		}
