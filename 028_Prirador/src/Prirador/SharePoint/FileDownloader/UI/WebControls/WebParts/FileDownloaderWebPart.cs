@@ -128,7 +128,7 @@ namespace Prirador.SharePoint.FileDownloader.UI.WebControls.WebParts
             // checks below use them.
             setIDsFromUrl();
 
-            // The folder ID is passed to IsListExists and the list ID to IsListItemExists;
+            // The list ID is passed to IsListExists and the folder ID to IsListItemExists;
             // rendering stops unless both checks pass.
             var listExists = Prirador.Helpers.FileDownloaderHelper.IsListExists(ActualSourceSiteUrl, SourceListId);
             var listItemExists = Prirador.Helpers.FileDownloaderHelper.IsListItemExists(ActualSourceSiteUrl, SourceFolderId);
