@@ -124,6 +124,16 @@ namespace Prirador.SharePoint.FileDownloader.Tests
         }
 
         [Fact]
+        public void DownloaderWebPartOnAListsRootFolderGoesPastItsChecks()
+        {
+            var path = "/WebPartPage.aspx?type=Prirador.SharePoint.FileDownloader.UI.WebControls.WebParts.FileDownloaderWebPart,+Prirador.SharePoint.FileDownloader";
+            HostSite.Post(path + "&edit=1", HostSite.Get(path + "&edit=1"), "Apply", "ddlList", HostSite.ListId("Docs"));
+            var page = HostSite.Get(path);
+            Assert.DoesNotContain("open the tool pane", page);
+            Assert.Contains("Your License of Prirador Bulk File Download Web Part is expired.", page);
+        }
+
+        [Fact]
         public void WebPartsEditorPartKeepsNoLimitsWhenAppliedAgain()
         {
             var path = "/WebPartPage.aspx?type=Prirador.SharePoint.FileDownloader.FileDownloadWebPart,+Prirador.SharePoint.FileDownloader&edit=1";
