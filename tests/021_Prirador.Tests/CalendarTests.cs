@@ -249,6 +249,10 @@ namespace Prirador.SharePoint.Calendar.Tests
             var part = PartOnPage(Start());
             var events = new DataService().LoadEvents(EventDay.AddDays(-1).ToString("yyyy.M.d"), EventDay.AddDays(1).ToString("yyyy.M.d"), Extension(part));
             Assert.Equal("Board meeting", Assert.Single(events).Title);
+            // A source with no end date field (the tool part's "no end date field" choice) loads its events too.
+            part.DataSourceConfig.DataSources[0].DataSourceParams["ListEndDateField"] = "";
+            events = new DataService().LoadEvents(EventDay.AddDays(-1).ToString("yyyy.M.d"), EventDay.AddDays(1).ToString("yyyy.M.d"), Extension(part));
+            Assert.Equal("Board meeting", Assert.Single(events).Title);
         }
             [Fact]
         public void MonthToolPartAppliesTheTemplatesSettings()

@@ -131,6 +131,10 @@ namespace Prirador.SharePoint.MiniCalendar.Tests
             var item = Assert.Single(items);
             Assert.Equal("Board meeting", item.Title);
             Assert.Equal(EventDay.AddHours(10).ToString("yyyy.M.d.H.m.s"), item.StartDate);
+            // A source with no end date field (the tool part's "no end date field" choice) gives its events too.
+            part.DataSourceConfig.DataSources.Single().DataSourceParams["ListEndDateField"] = "";
+            items = new PriradorMiniCalendarWS().LoadItems(EventDay.AddDays(-1).ToString("yyyy.M.d"), EventDay.AddDays(1).ToString("yyyy.M.d"), control.CalendarExtension);
+            Assert.Equal("Board meeting", Assert.Single(items).Title);
         }
 
         [Fact]

@@ -341,7 +341,7 @@ namespace Prirador.SharePoint.MiniCalendar
                                 "</Or>" +
                                 "</Where>";
             query.Query = String.Format(queryPattern, startDateTime.ToUniversalTime().ToString("s"), endDateTime.ToUniversalTime().ToString("s"),
-                setting.DataSourceParams["ListStartDateField"], setting.DataSourceParams["ListEndDateField"], orderBy); // fill in the where clause
+                setting.DataSourceParams["ListStartDateField"], setting.DataSourceParams.ContainsKey("ListEndDateField") && !String.IsNullOrEmpty(setting.DataSourceParams["ListEndDateField"]) ? setting.DataSourceParams["ListEndDateField"] : setting.DataSourceParams["ListStartDateField"], orderBy); // fill in the where clause; with no end field the start field stands in for it
             query.ViewAttributes = "Scope=\"Recursive\"";
             query.ExpandRecurrence = false;
             

@@ -901,12 +901,13 @@ namespace Prirador.SharePoint.Calendar
 					</Where>";
 
             // Bounds are sent as UTC in the sortable "s" format, for example
-            // "yyyy-MM-ddTHH:mm:ss".
+            // "yyyy-MM-ddTHH:mm:ss". With no end field the start field stands in for it, as the
+            // event's end equals its start then, so an item is found when it starts in the range.
             string queryStr = string.Format(queryTemplate,
             (start.ToUniversalTime()).ToString("s"),
             (end.ToUniversalTime()).ToString("s"),
             setting.DataSourceParams["ListStartDateField"],
-            setting.DataSourceParams["ListEndDateField"],
+            setting.DataSourceParams.ContainsKey("ListEndDateField") && !string.IsNullOrEmpty(setting.DataSourceParams["ListEndDateField"]) ? setting.DataSourceParams["ListEndDateField"] : setting.DataSourceParams["ListStartDateField"],
             orderByQuery);
 
             query.Query = queryStr;
