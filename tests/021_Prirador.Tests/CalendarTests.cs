@@ -254,6 +254,24 @@ namespace Prirador.SharePoint.Calendar.Tests
             events = new DataService().LoadEvents(EventDay.AddDays(-1).ToString("yyyy.M.d"), EventDay.AddDays(1).ToString("yyyy.M.d"), Extension(part));
             Assert.Equal("Board meeting", Assert.Single(events).Title);
         }
+
+        /// <summary>Deleting an event deletes it from its own source only: the item of the same ID in another source stays.</summary>
+        [Fact]
+        public void DataServiceDeletesTheEventFromItsOwnSourceOnly()
+        {
+            var list = Start();
+            var part = PartOnPage(list);
+            var holidays = list.ParentWeb.Lists[list.ParentWeb.Lists.Add("Holidays", "", SPListTemplateType.Events)];
+            holidays.AddItem().Update();
+            var other = new DataSourceSetting { Name = "Holidays", DataSourceType = DataSourceListType.SharePointList.ToString() };
+            foreach (var p in part.DataSourceConfig.DataSources[0].DataSourceParams)
+                other.DataSourceParams[p.Key] = p.Value;
+            other.DataSourceParams["SPListId"] = holidays.ID.ToString();
+            part.DataSourceConfig.DataSources.Add(other);
+            new DataService().DeleteEvent("1", new Dictionary<string, object> { { "ID", other.ID.ToString() } }, Extension(part));
+            Assert.Equal(0, holidays.ItemCount);
+            Assert.Equal("Board meeting", list.GetItemById(1).Title);
+        }
             [Fact]
         public void MonthToolPartAppliesTheTemplatesSettings()
         {
@@ -373,7 +391,7 @@ namespace Prirador.SharePoint.Calendar.Tests
             var moved = HostEvents("DataServiceMds", calendarExtension, EventDay.AddDays(1)).Single(e => (string)e["Uid"] == uid);
             Assert.Equal("Review moved", moved["Title"]);
             Assert.Contains("Review moved", (string)Call("DataService.asmx/LoadTooltip", new { extension = new { ID = id }, uid, calendarExtension }));
-            Call("DataService.asmx/DeleteEvent", new { uid, calendarExtension });
+            Call("DataService.asmx/DeleteEvent", new { uid, extensions = new { ID = id }, calendarExtension });
             Assert.DoesNotContain(HostEvents("DataService", calendarExtension, EventDay.AddDays(1)), e => (string)e["Uid"] == uid);
         }
 

@@ -137,6 +137,26 @@ namespace Prirador.SharePoint.MiniCalendar.Tests
             Assert.Equal("Board meeting", Assert.Single(items).Title);
         }
 
+        /// <summary>Deleting an item deletes it from its own source only: the item of the same ID in another source stays.</summary>
+        [Fact]
+        public void WebServiceDeletesTheItemFromItsOwnSourceOnly()
+        {
+            var list = Start();
+            var holidays = list.ParentWeb.Lists[list.ParentWeb.Lists.Add("Holidays", "", SPListTemplateType.Events)];
+            holidays.AddItem().Update();
+            var part = new MiniCalendarWebPart { ID = "WebPart1" };
+            var control = ShowWebPart(part);
+            var other = new DataSourceSetting { Name = "Holidays", DataSourceType = Prirador.SharePoint.Calendar.DataSourceListType.SharePointList.ToString() };
+            foreach (var p in part.DataSourceConfig.DataSources.Single().DataSourceParams)
+                other.DataSourceParams[p.Key] = p.Value;
+            other.DataSourceParams["SPListId"] = holidays.ID.ToString();
+            part.DataSourceConfig.DataSources.Add(other);
+            Call(part, "SetUserControlProperties");
+            new PriradorMiniCalendarWS().DeleteItemInternal("1", new Dictionary<string, object> { { "ID", other.ID.ToString() } }, control.CalendarExtension);
+            Assert.Equal(0, holidays.ItemCount);
+            Assert.Equal("Board meeting", list.GetItemById(1).Title);
+        }
+
         [Fact]
         public void WebServiceHidesASourceTheUserHid()
         {

@@ -345,14 +345,17 @@ namespace Prirador.SharePoint.MiniCalendar
 
 
         /// <summary>
-        /// Delete JSCalendarItem from data sources
+        /// Delete JSCalendarItem from the data source whose ID extentions carries
         /// </summary>
         /// <param name="uid">SP ListItem ID</param>
-        public void DeleteItemInternal(string uid, object calendarExtension)
+        public void DeleteItemInternal(string uid, object extentions, object calendarExtension)
         {
+            Guid extId = new Guid(((Dictionary<string, object>)extentions)["ID"].ToString());
             DataSourceConfig calendarSettings = CalendarUtils.DeserializeDataSourceConfig(calendarExtension);
             foreach (var dataSource in calendarSettings.DataSources)
             {
+                if (dataSource.ID != extId)
+                    continue;
                 if (dataSource.DataSourceType == DataSourceListType.SharePointList.ToString())
                 {
                     ListDataSourceHelper.DeleteListItem(dataSource, int.Parse(uid));

@@ -7,7 +7,7 @@ namespace Prirador.SharePoint.Calendar
         /// to the service untyped.
         /// </summary>
         CalendarEvent[] LoadEvents(string startDate, string endDate, object calendarExtension);
-        void DeleteEvent(string uid, object calendarExtension);
+        void DeleteEvent(string uid, object extentions, object calendarExtension);
         /// <summary>
         /// Unlike the multi-source CreateItem, there is no source id, because a single source is
         /// implied.

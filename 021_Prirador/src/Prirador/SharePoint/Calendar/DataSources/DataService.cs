@@ -53,9 +53,9 @@ namespace Prirador.SharePoint.Calendar.DataSources
 			UpdateItemInternal(uid, title, startDate, endDate, description, isAllDay, extensions, calendarExtension);
 		}
 		[WebMethod]
-		public void DeleteEvent(string uid, object calendarExtension)
+		public void DeleteEvent(string uid, object extensions, object calendarExtension)
 		{
-			DeleteItemInternal(uid, calendarExtension);
+			DeleteItemInternal(uid, extensions, calendarExtension);
 		}
 		#endregion
 	}

@@ -613,10 +613,10 @@ namespace Prirador.SharePoint.Calendar.DataSources
 		}
 
 		/// <summary>
-		/// Has no data source ID, so it calls delete with the uid on every configured source of a
-		/// known type, in config order; the first exception stops the rest.
+		/// Calls delete with the uid on the configured source whose ID extentions carries ("ID",
+		/// as for update), so an item with the same uid in another source is left alone.
 		/// </summary>
-		public void DeleteItemInternal(string uid, object calendarExtension)
+		public void DeleteItemInternal(string uid, object extentions, object calendarExtension)
 		{
 		    var spContext = SPContext.Current;
 			ClientDataSourceConfig clientConfig = null;
@@ -631,10 +631,13 @@ namespace Prirador.SharePoint.Calendar.DataSources
 			{
 				clientConfig = jsSerializer.Deserialize<ClientDataSourceConfig>(calendarExtension.ToString());
 			}
+			Guid guid = new Guid(((Dictionary<string, object>) extentions)["ID"].ToString());
 
             var cache = Converter.ParseDataSourceConfig(calendarExtension, spContext);
             foreach (DataSourceSetting dataSource in cache.DataSources)
 			{
+				if (dataSource.ID != guid)
+					continue;
                 if (dataSource.DataSourceType == DataSourceListType.SharePointList.ToString())
 				{
 					ListDataSourceHelper.DeleteListItem(

@@ -76,9 +76,9 @@ namespace Prirador.SharePoint.Calendar.DataSources
         }
 
         [WebMethod]
-        public void DeleteEvent(string uid, object calendarExtension)
+        public void DeleteEvent(string uid, object extensions, object calendarExtension)
         {
-            DeleteItemInternal(uid, calendarExtension);
+            DeleteItemInternal(uid, extensions, calendarExtension);
         }
     }
 }
