@@ -142,9 +142,14 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls
 
         void lookupComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            // This cast assumes a ResourceInfo is always selected. A cleared selection gives null,
-            // and reading ID then throws.
+            // A cleared selection gives null, e.g. while the item source is replaced; the value is
+            // kept, and CreateView's callback selects it again.
             ResourceInfo resourceInfo = (ResourceInfo)lookupComboBox.SelectedValue;
+
+            if (resourceInfo == null)
+            {
+                return;
+            }
 
             if (resourceInfo.ID == -1)
             {

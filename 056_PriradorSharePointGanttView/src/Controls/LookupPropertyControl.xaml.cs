@@ -109,6 +109,12 @@ namespace Prirador.SharePoint.GanttView.Controls
         private void LookupComboBoxSelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             var resouce = (ResourceInfo)lookupComboBox.SelectedValue;
+            // A cleared selection gives null, e.g. while ItemsSource is replaced; the value is
+            // kept, and GetResourcesInfoCompleted selects it again.
+            if (resouce == null)
+            {
+                return;
+            }
             // ID -1 is the "not set" entry added when the field is optional, and it clears the
             // value to an empty string.
             if (resouce.ID == -1)

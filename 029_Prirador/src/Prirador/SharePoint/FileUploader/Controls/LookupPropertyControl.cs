@@ -179,8 +179,13 @@ namespace Prirador.SharePoint.FileUploader.Controls
 		}
 		void lookupComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
 		{
-			// A cleared selection gives null here, and reading its ID then throws.
+			// A cleared selection gives null here, e.g. while ItemsSource is replaced; the value
+			// is kept, and ListCompleted selects it again.
 			ResourceInfo selectedItem = (ResourceInfo)this.lookupComboBox.SelectedValue;
+			if (selectedItem == null)
+			{
+				return;
+			}
 			if (selectedItem.ID == -1)
 			{
 				this.FieldValue = string.Empty;
