@@ -232,13 +232,13 @@ namespace Prirador.ResourceUtilization.View.Controls
 					settings.AdvancedFilters = value;
 				}
 
-				// An empty result changes the mode only in storage; the panel keeps its current
-				// mode and raises no change.
+				// An empty result leaves the panel in its current mode; the conditions are
+				// redrawn and the change raised either way.
 				if (CustomFilters.Count > 0)
 				{
 					IsAdvancedFilter = true;
-					OnFilterChanged();
 				}
+				OnFilterChanged();
 			}
 		}
 

@@ -251,13 +251,13 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls
                         }
                         ClientViewSettings.Current.SetCustomFilter(v);
                     }
-                    // With zero filters the mode and displayed labels are left unchanged and no
-                    // FilterModified is raised.
+                    // With zero filters the mode is left unchanged; the labels are redrawn and
+                    // FilterModified is raised either way.
                     if (this.CustomFilters.Count > 0)
                     {
                         this.IsAdvancedFilter = true;
-                        this.ModifyFilter();
                     }
+                    this.ModifyFilter();
                 }
             }
         }

@@ -179,13 +179,13 @@ namespace Prirador.SharePoint.GanttView.Controls
                     UserSettings.Current.FiltersString = filtersString;
                 }
 
-                // Accepting an empty list leaves the mode and the displayed conditions as they
-                // were.
+                // Accepting an empty list leaves the mode as it was; the displayed conditions
+                // are redrawn and the change raised either way.
                 if (CustomFilters.Count > 0)
                 {
                     IsAdvancedFilter = true;
-                    UpdateFilters();
                 }
+                UpdateFilters();
             }
         }
 
