@@ -39,7 +39,7 @@ namespace Prirador.SharePoint.SocialAggregator.Configuration.Templates
 
 		private void BindProperties()
 		{
-			string xslt = GetPropertyText("");
+			string xslt = GetPropertyText("_globalxslt");
 			if (string.IsNullOrEmpty(xslt))
 			{
 				xslt = WebHelper.GetLayoutFileAsString("config.xslt");

@@ -43,7 +43,7 @@ namespace Prirador.SocialAggregator.Configuration.Templates
         private void ApplyLocalizeToControls()
         {
             // Local control texts
-            string xsl = GetTextProperty("");
+            string xsl = GetTextProperty("_globalxslt");
             if (string.IsNullOrEmpty(xsl))
             {
                 this.DataSourceXslEditor.Text = WebHelper.GetLayoutFileAsString("config.xslt");
