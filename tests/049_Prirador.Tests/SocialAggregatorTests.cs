@@ -116,6 +116,22 @@ namespace Prirador.SocialAggregator.Tests
             Assert.DoesNotContain(new FeedWebService().LoadFeeds("2000.1.1.0.0.0", sources, false).Items, i => i.Html.Contains("Hello from the host"));
         }
 
+        /// <summary>A feed cached while another request adds a key's lock: the cache waits for the lock registry, not reading it mid-write.</summary>
+        [Fact]
+        public void CacheInsertWaitsWhileTheLockRegistryIsWritten()
+        {
+            var registry = (System.Threading.ReaderWriterLockSlim)typeof(Caching.CacheHelper).Assembly.GetType("Prirador.SocialAggregator.Caching.LockedCache")
+                .GetField("RWLock", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).GetValue(null);
+            var written = new System.Threading.ManualResetEventSlim();
+            var done = new System.Threading.ManualResetEventSlim();
+            new System.Threading.Thread(() => { registry.EnterWriteLock(); written.Set(); done.Wait(); registry.ExitWriteLock(); }).Start();
+            written.Wait();
+            var insert = Task.Run(() => Caching.CacheHelper.Insert("feed-news", "items", TimeSpan.FromMinutes(1)));
+            Assert.False(insert.Wait(300));
+            done.Set();
+            Assert.True(insert.Wait(5000));
+        }
+
         [Fact]
         public void FeatureAddsTheScriptResourceHandlerAndRegistersTheProduct()
         {

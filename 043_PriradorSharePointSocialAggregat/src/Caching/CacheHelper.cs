@@ -74,7 +74,7 @@ namespace Prirador.SharePoint.SocialAggregator.Caching
         public static void Insert(string key, object obj, CacheDependency dep, TimeSpan timeframe, CacheItemPriority priority)
         {
             CacheItemRemovedCallback callback = null;
-            if (KeyLockRegistry.Contains(key))
+            if (KeyLockRegistry.Find(key) != null)
             {
                 callback = new CacheItemRemovedCallback(OnItemRemoved);
             }

@@ -217,7 +217,7 @@ namespace Prirador.SocialAggregator.Caching
             CacheItemRemovedCallback callback = null;
             // A removal callback is attached only when a lock already exists for the key, so the
             // lock can be dropped when the item expires.
-            if (LockedCache.ContainsKey(key))
+            if (LockedCache.FindEntry(key) != null)
             {
                 callback = new CacheItemRemovedCallback(OnCacheItemRemoved);
             }
