@@ -210,6 +210,21 @@ namespace Prirador.SharePoint.WorkflowMonitor.Tests
             Assert.All(tasks.Items.Cast<SPListItem>(), i => Assert.Contains(i.Workflows, w => w.ParentAssociation == association));
         }
 
+        /// <summary>Two requests, each with a monitor on its own list: the first request's grid keeps its own list's cache key.</summary>
+        [Fact]
+        public void EachRequestKeepsItsOwnMonitorList()
+        {
+            Start();
+            var first = HttpContext.Current;
+            var mine = new WorkflowList { Config = new WPConfig { ListId = Guid.NewGuid() } };
+            new GridViewHelper.DataWorker(mine);
+            HttpContext.Current = new HttpContext(new HttpRequest("", "http://127.0.0.1:8080/Monitor.aspx", ""), new HttpResponse(new StringWriter()));
+            new GridViewHelper.DataWorker(new WorkflowList { Config = new WPConfig { ListId = Guid.NewGuid() } });
+            HttpContext.Current = first;
+            var key = typeof(GridViewHelper.DataWorker).GetMethod("GenerateCacheKey", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
+            Assert.Equal("WorkflowMonitor" + mine.Config.ListId + HostRuntime.Site.RootWeb.ID, key);
+        }
+
         private class SettingsPage : Prirador.SharePoint.WorkflowMonitor.Settings
         {
             public void Load() { OnLoad(EventArgs.Empty); }

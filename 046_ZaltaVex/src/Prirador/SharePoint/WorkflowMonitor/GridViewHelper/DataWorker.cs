@@ -11,19 +11,31 @@ using System.Linq;
 namespace Prirador.SharePoint.WorkflowMonitor.GridViewHelper
 {
     /// <summary>
-    /// Static state is shared by every instance and every request in the process, so the last
-    /// constructed DataWorker decides which list and cache key the static methods use.
+    /// Static state is kept in the current request's items, so the request's last constructed
+    /// DataWorker decides which list and cache key the static methods use.
     /// </summary>
     public class DataWorker
     {
-        private static string CacheKey = "";
+        private static string CacheKey
+        {
+            get { return (string)System.Web.HttpContext.Current.Items["WorkflowMonitor.CacheKey"] ?? ""; }
+            set { System.Web.HttpContext.Current.Items["WorkflowMonitor.CacheKey"] = value; }
+        }
         /// <summary>
-        /// -1 means no filter has run yet; FilterDataTable overwrites it with the filtered row
-        /// count, and GetWorkflowsCount prefers that value over the cached total.
+        /// -1 means no filter has run yet in this request; FilterDataTable overwrites it with the
+        /// filtered row count, and GetWorkflowsCount prefers that value over the cached total.
         /// </summary>
-        private static int TotalCount = -1;
+        private static int TotalCount
+        {
+            get { return (int?)System.Web.HttpContext.Current.Items["WorkflowMonitor.TotalCount"] ?? -1; }
+            set { System.Web.HttpContext.Current.Items["WorkflowMonitor.TotalCount"] = value; }
+        }
 
-        static WorkflowList wfList;
+        static WorkflowList wfList
+        {
+            get { return (WorkflowList)System.Web.HttpContext.Current.Items["WorkflowMonitor.List"]; }
+            set { System.Web.HttpContext.Current.Items["WorkflowMonitor.List"] = value; }
+        }
 
         public DataWorker()
         {
@@ -78,8 +90,8 @@ namespace Prirador.SharePoint.WorkflowMonitor.GridViewHelper
 
         public static int GetWorkflowsCount()
         {
-            // Once a filter has run, the filtered count is returned even for later unfiltered
-            // calls, because nothing here sets it back to -1.
+            // Once a filter has run in this request, the filtered count is returned even for later
+            // unfiltered calls, because nothing here sets it back to -1.
             if (TotalCount != -1)
             {
                 return TotalCount;
