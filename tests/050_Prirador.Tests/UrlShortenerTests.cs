@@ -231,6 +231,14 @@ namespace Prirador.UrlShortener.Tests
             Assert.Null(content.Features[ModuleFeature]);
             Assert.NotNull(SPAdministrationWebApplication.Local.Features[ModuleFeature]);
             Assert.Null(content.WebConfig.SelectSingleNode("configuration/system.web/httpModules/add[@name='PriradorUrlShortenerModule']"));
+
+            // "Not selected" for both: the module leaves Central Administration and the stored choices go with it.
+            Control<DropDownList>(page, "ddlWebApp").SelectedValue = "";
+            Control<DropDownList>(page, "ddlDefaultWebApp").SelectedValue = "";
+            Call(page, "btnOk_Click", null, EventArgs.Empty);
+            Assert.Null(SPAdministrationWebApplication.Local.Features[ModuleFeature]);
+            Assert.False(content.Properties.ContainsKey("PriradorShortUrl"));
+            Assert.False(SPAdministrationWebApplication.Local.Properties.ContainsKey("PriradorDefaultShortUrl"));
         }
 
         [Fact]

@@ -31,11 +31,10 @@ namespace Prirador.UrlShortener.Configuration
 
         internal void SetShortUrl(string shortUrl)
         {
-            // Null or empty input is ignored, so this method cannot clear an existing value.
-            if (string.IsNullOrEmpty(shortUrl))
-                return;
-
-            if (ContainsShortUrl()) {
+            // Null or empty input ("Not selected") removes the stored value.
+            if (string.IsNullOrEmpty(shortUrl)) {
+                App.Properties.Remove(Constants.ShortUrlPropertyName);
+            } else if (ContainsShortUrl()) {
                 App.Properties[Constants.ShortUrlPropertyName] = shortUrl;
             } else {
                 App.Properties.Add(Constants.ShortUrlPropertyName, shortUrl);
@@ -66,12 +65,12 @@ namespace Prirador.UrlShortener.Configuration
 
         internal static void SetDefaultShortUrl(string shortUrl)
         {
-            if (string.IsNullOrEmpty(shortUrl))
-                return;
-            
+            // Null or empty input ("Not selected") removes the stored value.
             // An existing key with an empty value reports false above, so Add would be called for
             // a key that already exists.
-            if (ContainsDefaultShortUrl()) {
+            if (string.IsNullOrEmpty(shortUrl)) {
+                AdminApp.Properties.Remove(Constants.DefaultShortUrlPropertyName);
+            } else if (ContainsDefaultShortUrl()) {
                 AdminApp.Properties[Constants.DefaultShortUrlPropertyName] = shortUrl;
             } else {
                 AdminApp.Properties.Add(Constants.DefaultShortUrlPropertyName, shortUrl);
