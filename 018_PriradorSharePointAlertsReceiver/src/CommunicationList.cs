@@ -350,9 +350,10 @@ namespace Prirador.SharePoint.AlertsReceivers
 
             SPSecurity.RunWithElevatedPrivileges(delegate()
             {
-                using (SPSite site = new SPSite(SPContext.Current.Site.RootWeb.Url))
+                // site and web stay open: the returned list belongs to them
+                SPSite site = new SPSite(SPContext.Current.Site.RootWeb.Url);
                 {
-                    using (SPWeb web = site.OpenWeb())
+                    SPWeb web = site.OpenWeb();
                     {
                         list = web.Lists[CommunicationListName];
                     }
