@@ -173,6 +173,7 @@ namespace Microsoft.SharePoint
                     case SPEventReceiverType.ItemUpdated: receiver.ItemUpdated(properties); break;
                     case SPEventReceiverType.ItemDeleting: receiver.ItemDeleting(properties); break;
                     case SPEventReceiverType.ItemDeleted: receiver.ItemDeleted(properties); break;
+                    case SPEventReceiverType.ItemAttachmentDeleted: receiver.ItemAttachmentDeleted(properties); break;
                 }
                 if (properties.Cancel || properties.Status == SPEventReceiverStatus.CancelWithError)
                     throw new SPException(properties.ErrorMessage ?? "The change was cancelled by an event receiver.");

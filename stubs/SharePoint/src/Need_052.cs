@@ -594,7 +594,8 @@ namespace Microsoft.SharePoint
 
     public partial class SPAttachmentCollection
     {
-        public void Delete(string name) { names.Remove(name); Files.Remove(name); }
+        /// <summary>Removes the attachment at once and runs the list's ItemAttachmentDeleted receivers.</summary>
+        public void Delete(string name) { names.Remove(name); Files.Remove(name); item.ParentList.Fire(SPEventReceiverType.ItemAttachmentDeleted, item, null); }
     }
 
     public partial class SPTimeZone
