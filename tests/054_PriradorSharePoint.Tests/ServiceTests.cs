@@ -59,6 +59,48 @@ namespace Prirador.SharePoint.Alert.Tests
             Assert.Equal("Task alert", service.GetAlertListData("alert", 0, 10).Single().Title);
         }
 
+        /// <summary>A subscription to the Tasks list, 054's item receiver on the list's attachment events, then a task's attachment deleted.</summary>
+        [Fact]
+        public void DeletedAttachmentIsQueuedAsDeleted()
+        {
+            var web = Start();
+            var service = new AlertWebPartDataService();
+            service.CreateConfigList();
+            var none = new Select2Item[0];
+            var result = service.SaveAlert(new AlertItemDataContract
+            {
+                Common = new ItemDataCommon { AlertTitle = "Task alert", CommunicationType = "SMTP", CommunicationId = 1, AlertStatus = "1" },
+                General = new ItemDataGeneral { AlertListWebId = web.ID.ToString(), AlertListId = web.Lists["Tasks"].ID.ToString(), AlertEvent = "2" },
+                Recipients = new ItemDataRecipients { Recipients = none, CCRecipients = none, BCCRecipients = none },
+                MessageView = new ItemDataMessageView { MessageSubject = "Task changed", MsgBody = "A task changed." },
+                Options = new ItemDataOptions { QueryType = "0", CustomQueryLines = new CustomQueryLine[0], Weekdays = new string[0], SendingAlertItemsTimeZoneId = "UTC" }
+            });
+            Assert.True(result.Successful, result.Message);
+            var saved = web.Lists["Prirador Alert Subscription v2"].Items.Cast<SPListItem>().Single();
+            var product = typeof(AlertWebPartDataService).Assembly;
+            if (web.Lists.TryGetList("Prirador Alert Pending List") == null)
+                product.GetType("Prirador.SharePoint.AlertsReceivers.PendingList").GetMethod("CreatePendingList").Invoke(null, new object[] { web });
+            var tasks = web.Lists["Tasks"];
+            var receiver = tasks.EventReceivers.Add();
+            receiver.Type = SPEventReceiverType.ItemAttachmentDeleted;
+            receiver.Assembly = product.FullName;
+            receiver.Class = "Prirador.SharePoint.AlertsReceivers.ListItemEventReceiver";
+            receiver.Data = "<Receiver><AlertID Value='" + saved.ID + "' /><Site Value='" + web.Url + "' /></Receiver>";
+            receiver.Update();
+            var task = tasks.AddItem();
+            task["Title"] = "Write the plan";
+            task.Attachments.Add("plan.txt", new byte[] { 1 });
+            task.Update();
+            var pending = web.Lists["Prirador Alert Pending List"];
+            var before = pending.Items.Count;
+
+            task.Attachments.Delete("plan.txt");
+
+            var row = pending.Items.Cast<SPListItem>().Skip(before).Single();
+            Assert.Equal("AttachDeleted", row["Alert Type"]);
+            Assert.Equal(task.ID, Convert.ToInt32(row["ItemID"]));
+        }
+
         [Fact]
         public void TestLetterWithoutALoginReachesTheSmtpServer()
         {

@@ -263,9 +263,7 @@ namespace Prirador.SharePoint.AlertsReceivers
                     {
                         if (CheckAlertConditions(siteurl, int.Parse(_userId), properties.ListItem))
                         {
-                            // Attachment deletion is stored with the AttachAdded type, the same
-                            // value used in ItemAttachmentAdded.
-                            _pendingList.AddPendingItem(itemXml, itemXml, "", _userId, _listId, _itemId, PriradorAlertType.AttachAdded.ToString(), siteurl, true);
+                            _pendingList.AddPendingItem(itemXml, itemXml, "", _userId, _listId, _itemId, PriradorAlertType.AttachDeleted.ToString(), siteurl, true);
                         }
                     }
                     catch (Exception ex)
