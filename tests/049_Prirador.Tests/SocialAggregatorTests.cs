@@ -142,11 +142,12 @@ namespace Prirador.SocialAggregator.Tests
         }
 
         [Fact]
-        public void SettingsToolPartApplyStoresTheMaxDisplayCount()
+        public void SettingsToolPartApplyStoresTheMaxDisplayCountAndTheXsl()
         {
             const string edit = "/WebPartPage.aspx?type=Prirador.SocialAggregator.SocialAggregatorWebPart%2c+Prirador.SocialAggregator&edit=1";
-            HostSite.Post(edit, HostSite.Get(edit), null, "MaxDisplayCount", "7", "Apply", "Apply");
+            HostSite.Post(edit, HostSite.Get(edit), null, "MaxDisplayCount", "7", "DataSourceXslEditor$_EDITOR", "<xsl:stylesheet version=\"1.0\"/>", "Apply", "Apply");
             Assert.Contains("value=\"7\"", System.Text.RegularExpressions.Regex.Match(HostSite.Get(edit), "<input[^>]*MaxDisplayCount[^>]*>").Value);
+            Assert.Contains("value=\"&lt;xsl:stylesheet version=&quot;1.0&quot;/>\"", HostSite.Get(edit));
         }
 
         [Fact]
