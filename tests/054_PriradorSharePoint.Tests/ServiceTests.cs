@@ -28,11 +28,9 @@ namespace Prirador.SharePoint.Alert.Tests
             return HostRuntime.Site.RootWeb;
         }
 
-        [Fact]
-        public void SavedAlertComesBackFromGetAlert()
+        /// <summary>Saves a subscription to the Tasks list through the service, as the web part does, and gives its item.</summary>
+        private static SPListItem SaveTasksAlert(SPWeb web, AlertWebPartDataService service)
         {
-            var web = Start();
-            var service = new AlertWebPartDataService();
             service.CreateConfigList();
             var none = new Select2Item[0];
             var result = service.SaveAlert(new AlertItemDataContract
@@ -41,10 +39,18 @@ namespace Prirador.SharePoint.Alert.Tests
                 General = new ItemDataGeneral { AlertListWebId = web.ID.ToString(), AlertListId = web.Lists["Tasks"].ID.ToString(), AlertEvent = "2" },
                 Recipients = new ItemDataRecipients { Recipients = none, CCRecipients = none, BCCRecipients = none },
                 MessageView = new ItemDataMessageView { MessageSubject = "Task changed", MsgBody = "A task changed." },
-                Options = new ItemDataOptions { CustomQueryLines = new CustomQueryLine[0], Weekdays = new string[0], SendingAlertItemsTimeZoneId = "UTC" }
+                Options = new ItemDataOptions { QueryType = "0", CustomQueryLines = new CustomQueryLine[0], Weekdays = new string[0], SendingAlertItemsTimeZoneId = "UTC" }
             });
             Assert.True(result.Successful, result.Message);
-            var saved = web.Lists["Prirador Alert Subscription v2"].Items.Cast<SPListItem>().Single();
+            return web.Lists["Prirador Alert Subscription v2"].Items.Cast<SPListItem>().Single();
+        }
+
+        [Fact]
+        public void SavedAlertComesBackFromGetAlert()
+        {
+            var web = Start();
+            var service = new AlertWebPartDataService();
+            var saved = SaveTasksAlert(web, service);
 
             var alert = service.GetAlert(saved.UniqueId);
 
@@ -65,18 +71,7 @@ namespace Prirador.SharePoint.Alert.Tests
         {
             var web = Start();
             var service = new AlertWebPartDataService();
-            service.CreateConfigList();
-            var none = new Select2Item[0];
-            var result = service.SaveAlert(new AlertItemDataContract
-            {
-                Common = new ItemDataCommon { AlertTitle = "Task alert", CommunicationType = "SMTP", CommunicationId = 1, AlertStatus = "1" },
-                General = new ItemDataGeneral { AlertListWebId = web.ID.ToString(), AlertListId = web.Lists["Tasks"].ID.ToString(), AlertEvent = "2" },
-                Recipients = new ItemDataRecipients { Recipients = none, CCRecipients = none, BCCRecipients = none },
-                MessageView = new ItemDataMessageView { MessageSubject = "Task changed", MsgBody = "A task changed." },
-                Options = new ItemDataOptions { QueryType = "0", CustomQueryLines = new CustomQueryLine[0], Weekdays = new string[0], SendingAlertItemsTimeZoneId = "UTC" }
-            });
-            Assert.True(result.Successful, result.Message);
-            var saved = web.Lists["Prirador Alert Subscription v2"].Items.Cast<SPListItem>().Single();
+            var saved = SaveTasksAlert(web, service);
             var product = typeof(AlertWebPartDataService).Assembly;
             if (web.Lists.TryGetList("Prirador Alert Pending List") == null)
                 product.GetType("Prirador.SharePoint.AlertsReceivers.PendingList").GetMethod("CreatePendingList").Invoke(null, new object[] { web });
