@@ -170,10 +170,11 @@ namespace Prirador.SharePoint.BulkEdit.Tests
             Start("vbeFolder=A");
             var other = HostRuntime.Site.WebApplication.Sites.Add("http://127.0.0.1:8080/sites/other", "", "").RootWeb;
             var docs = other.Lists[other.Lists.Add("Docs", "", SPListTemplateType.DocumentLibrary)];
+            docs.Items.Add(docs.RootFolder.Url, SPFileSystemObjectType.Folder, "A").Update();
             var part = new BulkEditWebPart { ID = "wp", SourceSiteUrl = other.Url, SourceListId = docs.ID.ToString(), SourceFolderUrl = docs.RootFolder.Url };
             OnPage(new Page()).Controls.Add(part);
-            // No folder A in the source list: no folder, and no failure for the list missing on the current site.
-            Assert.Null(part.VSourceFolder);
+            // Folder A is found in the source list, not looked for on the current site, which has no such list.
+            Assert.Equal(docs.RootFolder.Url + "/A", part.VSourceFolder);
         }
 
         [Fact]

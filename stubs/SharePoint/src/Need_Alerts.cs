@@ -196,7 +196,9 @@ namespace Microsoft.SharePoint
             var list = Lists.FirstOrDefault(l => url.StartsWith(l.RootFolder.Url + "/", StringComparison.OrdinalIgnoreCase) || url == l.RootFolder.Url);
             if (list == null) return new SPFolder(null, url.Substring(url.LastIndexOf('/') + 1)) { PageWeb = this }; // no such folder: Exists is false
             if (url == list.RootFolder.Url) return GetFolder(list.RootFolder.UniqueId);
-            return new SPFolder(list, url.Substring(url.LastIndexOf('/') + 1)) { ParentFolder = list.RootFolder };
+            // A folder item of the list ("Docs/A" or "Docs/A/") is that folder.
+            var folder = list.Items.Where(i => i.Folder != null).Select(i => i.Folder).FirstOrDefault(f => f.Url == url.TrimEnd('/'));
+            return folder ?? new SPFolder(list, url.Substring(url.LastIndexOf('/') + 1)) { ParentFolder = list.RootFolder };
         }
 
         public SPList SiteUserInfoList
