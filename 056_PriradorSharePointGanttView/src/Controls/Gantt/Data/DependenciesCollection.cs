@@ -210,9 +210,10 @@ namespace Prirador.SharePoint.GanttView.Controls.Gantt.Data
         protected override void OnCollectionChanged(
             System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
         {
-            // Old items are handled before new ones so a Replace unindexes the outgoing dependency
-            // first. Disposing here also shifts the former successor back to its preferred start.
-            if (e.OldItems != null)
+            // Old items are handled before new ones; a Replace is unindexed and disposed by SetItem,
+            // so it is not handled here. Disposing also shifts the former successor back to its
+            // preferred start.
+            if (e.OldItems != null && e.Action != System.Collections.Specialized.NotifyCollectionChangedAction.Replace)
             {
                 foreach (Dependency dependency in e.OldItems)
                 {
@@ -221,7 +222,7 @@ namespace Prirador.SharePoint.GanttView.Controls.Gantt.Data
                     dependency.Dispose();
                 }
             }
-            if (e.NewItems != null)
+            if (e.NewItems != null && e.Action != System.Collections.Specialized.NotifyCollectionChangedAction.Replace)
             {
                 foreach (Dependency dependency in e.NewItems)
                 {
@@ -249,8 +250,8 @@ namespace Prirador.SharePoint.GanttView.Controls.Gantt.Data
         /// <param name="item">The item.</param>
         protected override void SetItem(int index, Dependency item)
         {
-            // The old item is unindexed and disposed before the base replace, which raises a
-            // Replace event whose OldItems go through OnCollectionChanged as well.
+            // The old item is unindexed and disposed before the base replace; the Replace event
+            // it raises is not handled again in OnCollectionChanged.
             RemoveFromDependenciesInformation(base[index]);
             base[index].Dispose();
             base.SetItem(index, item);
