@@ -137,11 +137,12 @@ namespace Prirador.SharePoint.GanttView.Controls {
                 if (tagBrowser.Tag == null) {
                     TermNode selected = (TermNode)tagBrowser.SelectedItem;
                     if (selected != null) {
-                        // Setting the text raises TextChanged. This flag keeps that event from
-                        // clearing the selection set on the next line.
+                        // The selection is stored first, so the FieldValue change raised from
+                        // TextChanged gives the new term. This flag keeps that event from
+                        // clearing the selection.
+                        this.p_SelectedValue = selected;
                         p_selectionFromValue = true;
                         this.fieldValue.Text = selected.DefaultLabel;
-                        this.p_SelectedValue = selected;
                     }
                     IsDropDownOpen = false;
                 }

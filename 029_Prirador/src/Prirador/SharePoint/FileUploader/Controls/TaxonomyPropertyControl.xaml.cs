@@ -61,9 +61,11 @@ namespace Prirador.SharePoint.FileUploader.Controls
                     var selectedItem = tagBrowser.SelectedItem as TermNode;
                     if (selectedItem != null && selectedItem.AllowForSelection)
                     {
+                        // Stored before the text, so the FieldValue change raised from TextChanged
+                        // gives the new term.
+                        LastSelectedNode = selectedItem;
                         IsFieldValueChange = true;
                         fieldValue.Text = selectedItem.DefaultLabel;
-                        LastSelectedNode = selectedItem;
                     }
                     // Clicking a term that cannot be selected keeps the drop-down open for further
                     // browsing, and so does clearing the selection.
