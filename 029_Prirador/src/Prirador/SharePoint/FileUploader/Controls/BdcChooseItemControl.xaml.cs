@@ -209,6 +209,11 @@ namespace Prirador.SharePoint.FileUploader.Controls
         }
 
         /// <summary>
+        /// Client of the search started last; replies from earlier searches are dropped.
+        /// </summary>
+        private UploadUtilityClient LastSearchClient { get; set; }
+
+        /// <summary>
         /// Immediate searches with changed page size
         /// </summary>
         private void Search()
@@ -217,6 +222,7 @@ namespace Prirador.SharePoint.FileUploader.Controls
             ShowBusyIndicator();
 
             UploadUtilityClient client = new UploadUtilityClient();
+            LastSearchClient = client;
 
             client.BaseUrl = SiteUrl;
             if (!string.IsNullOrEmpty(((MainPage)Application.Current.RootVisual).RequestDigest))
@@ -273,6 +279,10 @@ namespace Prirador.SharePoint.FileUploader.Controls
 
             Dispatcher.BeginInvoke(delegate
             {
+                // A newer search is still outstanding: its reply fills the grid.
+                if (asyncResult.AsyncState != LastSearchClient)
+                    return;
+
                 HideBusyIndicator();
 
                 this.dataGridEntities.ItemsSource = null;
