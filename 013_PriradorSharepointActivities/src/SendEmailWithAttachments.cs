@@ -321,7 +321,7 @@ namespace Prirador.Sharepoint.Activities
                                 {
                                     webRequest.Credentials = CredentialCache.DefaultNetworkCredentials;
                                 }
-                                var webResponse = webRequest.GetResponse();
+                                using var webResponse = webRequest.GetResponse();
                                 var fileName = GetFileNameFromWebResponse(webResponse);
                                 msg.Attachments.Add(new MailAttachment(ContentTypeResolver.GetContentType(fileName),
                                                                         fileName,

@@ -251,7 +251,7 @@ namespace Prirador.Sharepoint.Activities
             {
                 request.Credentials = CredentialCache.DefaultNetworkCredentials;
             }
-            WebResponse response = request.GetResponse();
+            using WebResponse response = request.GetResponse();
 
             msg.Attachments.Add(new MailAttachment(ContentTypeResolver.GetContentType(ProcessStringField(AttachmentFileName)), ProcessStringField(AttachmentFileName), response.GetResponseStream()));
         }

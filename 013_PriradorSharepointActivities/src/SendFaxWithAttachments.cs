@@ -267,7 +267,7 @@ namespace Prirador.Sharepoint.Activities
                                 webRequest.Credentials = CredentialCache.DefaultNetworkCredentials;
                             }
 
-                            WebResponse webResponse = webRequest.GetResponse();
+                            using WebResponse webResponse = webRequest.GetResponse();
 
                             String fileName = GetFileNameFromResponse(webResponse);
                             result.Add(new FaxAttachment(fileName, webResponse.GetResponseStream()));

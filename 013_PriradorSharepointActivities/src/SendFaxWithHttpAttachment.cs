@@ -272,7 +272,7 @@ namespace Prirador.Sharepoint.Activities
                 webRequest.Credentials = CredentialCache.DefaultNetworkCredentials;
             }
 
-            WebResponse webResponse = webRequest.GetResponse();
+            using WebResponse webResponse = webRequest.GetResponse();
 
             string attachmentFileName = AttachmentFileName;
 

@@ -353,6 +353,49 @@ namespace Prirador.Sharepoint.Activities.Tests
             Assert.Throws<ArgumentException>(() => Run(new Behind(Step(new SendFaxWithHttpAttachment { FaxServerName = server, RecipientFaxNumber = "+1555", RecipientName = "Ann", FaxSubject = "Order", AttachmentWebUrl = new Uri(files[1]).AbsoluteUri }), "ExecuteInternal")));
         }
 
+        /// <summary>The fax steps' attachment by http address: the answer is closed once its file is read, in the step with one attachment and in the step with a list.</summary>
+        [Fact]
+        public void FaxStepsCloseTheDownloadedAttachment()
+        {
+            Start();
+            FilesFolder();
+            var server = "fax" + Guid.NewGuid().ToString("N");
+            var url = "http://" + server + ".example.test/order.txt";
+            WebRequest.RegisterPrefix("http://" + server + ".example.test/", new Download());
+            Download.Closed = 0;
+
+            Run(new Behind(Step(new SendFaxWithHttpAttachment { FaxServerName = server, RecipientFaxNumber = "+1555", RecipientName = "Ann", FaxSubject = "Order", AttachmentWebUrl = url }), "ExecuteInternal"));
+            Run(new Behind(Step(new SendFaxWithAttachments { FaxServerName = server, RecipientFaxNumber = "+1555", RecipientName = "Ann", FaxSubject = "Order", Attachments = url }), "ExecuteInternal"));
+
+            Assert.Equal(2, File.ReadAllLines(Path.Combine(Path.GetTempPath(), "Fax", server, "jobs.txt")).Length);
+            Assert.Equal(2, Download.Closed);
+        }
+
+        /// <summary>An http address whose answer is a small file and counts its closes.</summary>
+        private sealed class Download : IWebRequestCreate
+        {
+            public static int Closed;
+            public WebRequest Create(Uri uri) { return new Request(uri); }
+
+            private sealed class Request : WebRequest
+            {
+                private readonly Uri uri;
+                public Request(Uri uri) { this.uri = uri; }
+                public override ICredentials Credentials { get; set; }
+                public override WebResponse GetResponse() { return new Response(uri); }
+            }
+
+            private sealed class Response : WebResponse
+            {
+                private readonly Uri uri;
+                public Response(Uri uri) { this.uri = uri; }
+                public override WebHeaderCollection Headers { get { return new WebHeaderCollection(); } }
+                public override Uri ResponseUri { get { return uri; } }
+                public override Stream GetResponseStream() { return new MemoryStream(Encoding.ASCII.GetBytes("order")); }
+                public override void Close() { Closed++; }
+            }
+        }
+
         /// <summary>A one-session line server on a loopback port (POP3, FTP): greets, answers each line it gets, and returns the session.</summary>
         private static Task<string> LineServer(string greeting, Func<string, string> reply, out int port)
         {
