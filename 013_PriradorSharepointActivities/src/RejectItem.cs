@@ -117,10 +117,10 @@ namespace Prirador.Sharepoint.Activities
                             // directly. Here the comment is stored as given, even if it is null.
                             listItem.ModerationInformation.Status = SPModerationStatusType.Denied;
                             listItem.ModerationInformation.Comment = this.Comment;
+                            // This save is needed here, or the moderation change is not kept; the
+                            // file's deny call saves its own change.
+                            listItem.Update();
                         }
-                        // This save is needed in both branches, or the moderation change is not
-                        // kept.
-                        listItem.Update();
                         this.LogComment("Item '" + listItem.Url + "' has been denied with comment '" + this.Comment + "'");
                     }
                 }
