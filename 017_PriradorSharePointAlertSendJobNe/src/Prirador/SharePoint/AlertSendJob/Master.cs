@@ -1622,7 +1622,7 @@ namespace Prirador.SharePoint.AlertSendJob
                         case SPPrincipalType.DistributionList: // Std Grp
                         case SPPrincipalType.SharePointGroup: // SharePoint Group
                             var user = GetUserLogins(parentWeb, info.LoginName);
-                            if (emails.Count > 0)
+                            if (user.Count > 0)
                             {
                                 emails.AddRange(user);
                             }
