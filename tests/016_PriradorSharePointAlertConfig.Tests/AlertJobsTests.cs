@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Microsoft.SharePoint;
@@ -81,6 +82,29 @@ namespace Prirador.SharePoint.Alert.Config.Tests
             var rows = web.Lists[PendingList.AlertPendingListName].Items.ToList();
             Assert.Single(rows);
             Assert.Equal("Modified", rows[0]["Alert Type"]);
+        }
+
+        /// <summary>A subscription that sends only in a daytime window (start before end, in UTC as the web part writes it) that now lies outside: the send job leaves it alone.</summary>
+        [Fact]
+        public void SendJobHoldsAlertsOutsideADaytimeSchedule()
+        {
+            var web = Start();
+            var subscription = Subscribe(web, "2", 0);
+            var morning = DateTime.UtcNow.Hour < 12;
+            subscription["Admin Use Custom Schedule"] = true;
+            subscription["Admin Daily Start Time"] = new DateTime(1, 1, 2, morning ? 13 : 1, 0, 0).ToString(CultureInfo.InvariantCulture);
+            subscription["Admin Daily End Time"] = new DateTime(1, 1, 2, morning ? 23 : 11, 0, 0).ToString(CultureInfo.InvariantCulture);
+            subscription.Update();
+            var task = web.Lists["Alerted Tasks"].AddItem();
+            task["Title"] = "Write report";
+            task.Update();
+            task["Title"] = "Write the report";
+            task.Update();
+
+            new SendEmailJob(HostRuntime.Site.WebApplication).Execute(Guid.Empty);
+
+            Assert.Single(web.Lists[PendingList.AlertPendingListName].Items.ToList());
+            Assert.Null(ConfigList.GetList(web).GetItemById(subscription.ID)["Last Run Date"]);
         }
 
         [Fact]

@@ -94,11 +94,10 @@ namespace Prirador.SharePoint.AlertSendJob {
                                         var end = DateTime.Parse(subscriptionListItem["Admin Daily End Time"].ToString(), CultureInfo.InvariantCulture);
                                         // Only the dates' time of day is compared, in UTC. Equal
                                         // start and end disables the check. Entries are skipped
-                                        // only when now lies after end and before start, e.g.
-                                        // start 22:00, end 06:00 blocks 06:00–22:00. For start
-                                        // 08:00, end 17:00 no time meets both tests, so nothing is
-                                        // skipped.
-                                        if (start.TimeOfDay != end.TimeOfDay && now.TimeOfDay > end.TimeOfDay && now.TimeOfDay < start.TimeOfDay)
+                                        // when now lies outside the window, e.g. start 22:00, end
+                                        // 06:00 blocks 06:00–22:00, and start 08:00, end 17:00
+                                        // blocks the hours before 08:00 and after 17:00.
+                                        if (start.TimeOfDay != end.TimeOfDay && (start.TimeOfDay < end.TimeOfDay ? now.TimeOfDay > end.TimeOfDay || now.TimeOfDay < start.TimeOfDay : now.TimeOfDay > end.TimeOfDay && now.TimeOfDay < start.TimeOfDay))
                                             continue;
                                     }
                                     // "1" sends on every run; "2", "3", "4" wait one hour, one day
