@@ -129,6 +129,7 @@ namespace Prirador.SharePoint.IncomingEmail
 
             foreach (SPSite site in webApplication.Sites)
             {
+                using (site)
                 using (SPWeb web = site.OpenWeb())
                 {
                     SPList list = EmailBoxList.EnsureBoxList(web);
