@@ -87,6 +87,7 @@ namespace Prirador.RelatedItems
                         }
                         item.Update();
                     }
+                    relatedList.ParentWeb.Dispose();
                     RelatedGrid.Clear(SPContext.Current.ListId, RField.Id);
                 }
             }

@@ -406,6 +406,7 @@ namespace Prirador.RelatedItems.Model
 				if (string.IsNullOrEmpty(DataSource.SelectCommand))
 					DataSource.SelectCommand = _query;
 			}
+			list.ParentWeb.Dispose();
 
 			GridView.DataBind();
 		}
@@ -918,6 +919,7 @@ namespace Prirador.RelatedItems.Model
 						var relatedItem = relatedList.GetItemById(id);
 						if (IsChildOf(relatedItem, lookupField, SPContext.Current.ListItem.ID))
 							relatedItem.Delete();
+						relatedList.ParentWeb.Dispose();
 					}
 					break;
 			}
