@@ -52,9 +52,16 @@ namespace Prirador.SharePoint.SocialAggregator
                     if (man != null) webpart = man.WebParts[source.StorageId] as SocialAggregatorWebPart;
                     if(man == null || webpart == null)
                     {
+                        if (man != null)
+                        {
+                            man.Web.Dispose();
+                            man.Dispose();
+                        }
                         man = web.GetLimitedWebPartManager(source.PageUrl, PersonalizationScope.Shared);
                         webpart = man.WebParts[source.StorageId] as SocialAggregatorWebPart;
                     }
+                    man.Web.Dispose();
+                    man.Dispose();
                 }
             }
             return webpart;

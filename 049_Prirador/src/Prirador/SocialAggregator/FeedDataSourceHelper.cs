@@ -25,9 +25,16 @@ namespace Prirador.SocialAggregator
 
 					if ((m == null) || (webPart == null))
 					{
+						if (m != null)
+						{
+							m.Web.Dispose();
+							m.Dispose();
+						}
 						m = web.GetLimitedWebPartManager(feedSources.PageUrl, PersonalizationScope.Shared);
 						webPart = m.WebParts[feedSources.StorageId] as SocialAggregatorWebPart;
 					}
+					m.Web.Dispose();
+					m.Dispose();
 				}
 			}
 			return webPart;
