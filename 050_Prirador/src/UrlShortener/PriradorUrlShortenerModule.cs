@@ -42,6 +42,7 @@ namespace Prirador.UrlShortener
                                 var store = new UrlStore(string.Empty);
                                 var shortName = context.Request.Url.LocalPath.Trim('/');
                                 var longUrlString = store[shortName];
+                                store.Dispose();
                                 if (!string.IsNullOrEmpty(longUrlString))
                                 {
                                     var longUrl = LongUrl.ToObject(longUrlString);

@@ -12,7 +12,7 @@ namespace Prirador.UrlShortener
     /// plus the Default zone URL of its web application, so the full address can be rebuilt for any
     /// zone.
     /// </summary>
-    internal class UrlShortener
+    internal class UrlShortener : IDisposable
     {
         private const string alphabet = "abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ";
         internal string RelativeLongUrl { get { return _relativeLongUrl; } }
@@ -33,6 +33,11 @@ namespace Prirador.UrlShortener
             _webAppUrlForLong = SPWebApplication.Lookup(uri).GetResponseUri(SPUrlZone.Default).AbsoluteUri;
             _urlStore = new UrlStore(recordId);
             _zone = zone;
+        }
+
+        public void Dispose()
+        {
+            _urlStore.Dispose();
         }
 
         internal string GetShortUrl()

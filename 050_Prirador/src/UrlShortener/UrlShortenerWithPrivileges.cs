@@ -1,3 +1,4 @@
+using System;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 
@@ -7,7 +8,7 @@ namespace Prirador.UrlShortener
     /// Construction and Save run with elevated privileges; GetShortUrl calls run as the current
     /// user.
     /// </summary>
-    internal class UrlShortenerWithPrivileges
+    internal class UrlShortenerWithPrivileges : IDisposable
     {
         private UrlShortener _urlShortener;
         internal string RelativeLongUrl { get { return _urlShortener.RelativeLongUrl; } }
@@ -19,6 +20,11 @@ namespace Prirador.UrlShortener
             {
                 _urlShortener = new UrlShortener(url, recordId, zone);
             });
+        }
+
+        public void Dispose()
+        {
+            _urlShortener.Dispose();
         }
 
         internal string GetShortUrl()

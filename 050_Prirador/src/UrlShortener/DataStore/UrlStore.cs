@@ -1,3 +1,4 @@
+using System;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Prirador.UrlShortener.Helpers;
@@ -9,10 +10,11 @@ namespace Prirador.UrlShortener.DataStore
     /// Store for one record id, always backed by the first site collection of the Central
     /// Administration web application.
     /// </summary>
-    internal class UrlStore
+    internal class UrlStore : IDisposable
     {
         private readonly ShortenerList _shoretenerList;
         private readonly string _recordId;
+        private readonly SPSite _site;
 
         internal UrlStore(string id)
         {
@@ -21,6 +23,12 @@ namespace Prirador.UrlShortener.DataStore
             SPSite site = service.Sites[0];
             _shoretenerList = new ShortenerList(site);
             _recordId = id;
+            _site = site;
+        }
+
+        public void Dispose()
+        {
+            _site.Dispose();
         }
 
         internal bool ContainsName(string shortUrlName)

@@ -177,6 +177,7 @@ namespace Prirador.UrlShortener.Pages
                             shortener = new UrlShortenerWithPrivileges(SourceUrl, RecordId, CurrentZone);
                         }
                         MakeControls(shortener);
+                        shortener.Dispose();
                     }
                     else
                     {
@@ -294,6 +295,7 @@ namespace Prirador.UrlShortener.Pages
                 }
             }
             MakeControls(shortener);
+            shortener.Dispose();
         }
 
         void AddSubscriptions()
