@@ -163,7 +163,9 @@ namespace Prirador.KanbanTaskManager.EventReceiver
                         TraceProvider.WriteLogInfo("PageURL=" + webPartInfo.PageURL, append: true);
                         // Each board can live on a different web of the same site collection, so
                         // its config is read from the web named in the board's registration.
-                        string webPartConfig = KanbanConfigAccessor.GetConfigString(webSite.Site.OpenWeb(webPartInfo.WebURL), webPartInfo.PageURL, webPartInfo.ID);
+                        string webPartConfig;
+                        using (var boardWeb = webSite.Site.OpenWeb(webPartInfo.WebURL))
+                            webPartConfig = KanbanConfigAccessor.GetConfigString(boardWeb, webPartInfo.PageURL, webPartInfo.ID);
                         if (!string.IsNullOrEmpty(webPartConfig))
                         {
                             TraceProvider.WriteLogInfo("parse config", append: true);
