@@ -150,11 +150,19 @@ namespace Microsoft.SharePoint.Administration
 
         public SPWebApplicationCollection WebApplications { get; } = new SPWebApplicationCollection();
 
-        /// <summary>Writes every web application's registered modifications into its web.config.</summary>
+        /// <summary>Writes every web application's saved modifications into its web.config.</summary>
         public void ApplyWebConfigModifications()
         {
             foreach (var app in WebApplications)
                 app.ApplyWebConfigModifications();
+        }
+
+        /// <summary>Saves the service, and with it the modifications it gave its web applications (their saved copies).</summary>
+        public override void Update()
+        {
+            base.Update();
+            foreach (var app in WebApplications)
+                app.SaveWebConfigModifications();
         }
     }
 
@@ -191,6 +199,17 @@ namespace Microsoft.SharePoint.Administration
         /// <summary>Modifications applied last time, so that one removed since is taken out of web.config.</summary>
         private readonly List<SPWebConfigModification> applied = new List<SPWebConfigModification>();
 
+        /// <summary>The modifications as last saved (Update): what ApplyWebConfigModifications writes, as SharePoint applies what the configuration database holds.</summary>
+        private List<SPWebConfigModification> saved = new List<SPWebConfigModification>();
+
+        public override void Update()
+        {
+            base.Update();
+            SaveWebConfigModifications();
+        }
+
+        internal void SaveWebConfigModifications() { saved = WebConfigModifications.ToList(); }
+
         public static SPWebApplication Lookup(Uri requestUri)
         {
             return SPWebService.ContentService.WebApplications.FirstOrDefault(a => a.Url.Host == requestUri.Host && a.Url.Port == requestUri.Port)
@@ -199,7 +218,7 @@ namespace Microsoft.SharePoint.Administration
 
         internal void ApplyWebConfigModifications()
         {
-            foreach (var gone in applied.Where(m => !WebConfigModifications.Contains(m)).ToList())
+            foreach (var gone in applied.Where(m => !saved.Contains(m)).ToList())
             {
                 var parent = WebConfig.SelectSingleNode(gone.Path);
                 var node = parent == null ? null : parent.SelectSingleNode(gone.Name);
@@ -209,7 +228,7 @@ namespace Microsoft.SharePoint.Administration
                     ((XmlElement)parent).RemoveAttribute(gone.Name);
             }
             applied.Clear();
-            foreach (var mod in WebConfigModifications.OrderBy(m => m.Sequence))
+            foreach (var mod in saved.OrderBy(m => m.Sequence))
             {
                 var parent = WebConfig.SelectSingleNode(mod.Path) ?? EnsurePath(mod.Path);
                 switch (mod.Type)
