@@ -144,7 +144,7 @@ namespace Microsoft.SharePoint.WebControls
         public bool IsResolved { get; set; }
     }
 
-    /// <summary>The people picker: logins typed in, separated by ';', resolved against the site's users.</summary>
+    /// <summary>The people picker: logins typed in, separated by ';', resolved against the site's users (and, where SelectionSet names SPGroup, its groups by name).</summary>
     public partial class PeopleEditor : TextBox
     {
         public bool AllowEmpty { get; set; }
@@ -160,7 +160,10 @@ namespace Microsoft.SharePoint.WebControls
         public PickerEntity ValidateEntity(PickerEntity entity)
         {
             var user = SPContext.Current.Web.SiteUsers[entity.Key];
-            return new PickerEntity { Key = entity.Key, DisplayText = user == null ? entity.Key : user.Name, IsResolved = user != null };
+            var group = user == null && (SelectionSet ?? "").Split(',').Contains("SPGroup") ? SPContext.Current.Web.SiteGroups.FirstOrDefault(g => string.Equals(g.Name, entity.Key, StringComparison.OrdinalIgnoreCase)) : null;
+            var resolved = new PickerEntity { Key = entity.Key, DisplayText = user == null ? entity.Key : user.Name, IsResolved = user != null || group != null };
+            if (group != null) resolved.EntityData["PrincipalType"] = "SharePointGroup";
+            return resolved;
         }
 
         public void UpdateEntities(ArrayList entities) { Text = string.Join(";", entities.Cast<PickerEntity>().Select(e => e.Key)); }

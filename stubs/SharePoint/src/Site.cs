@@ -138,7 +138,8 @@ namespace Microsoft.SharePoint
         public SPUserCollection SiteUsers { get; }
         public SPUserCollection AllUsers { get { return SiteUsers; } }
         public SPGroupCollection SiteGroups { get; }
-        public SPGroupCollection Groups { get { return SiteGroups; } }
+        /// <summary>The site collection's groups that have a role on this web (on its parent's, while it inherits them), as SharePoint's; SiteGroups holds them all.</summary>
+        public SPGroupCollection Groups { get { return IsRootWeb || HasUniqueRoleAssignments ? new SPGroupCollection(this, SiteGroups.Where(g => RoleAssignments.GetAssignmentByPrincipal(g) != null)) : ParentWeb.Groups; } }
         public SPUser CurrentUser { get; set; }
         public bool AllowUnsafeUpdates { get; set; }
         public bool IsRootWeb { get { return ParentWeb == null; } }
