@@ -272,6 +272,40 @@ namespace Prirador.SharePoint.Calendar.Tests
             Assert.Equal(0, holidays.ItemCount);
             Assert.Equal("Board meeting", list.GetItemById(1).Title);
         }
+
+        /// <summary>A read-only group of the site collection with no role on the web: the events still load, not movable for its members.</summary>
+        [Fact]
+        public void ReadOnlyGroupWithNoRoleOnTheWebKeepsTheEventsNotMovable()
+        {
+            var list = Start();
+            var part = PartOnPage(list);
+            var web = list.ParentWeb;
+            web.SiteGroups.Add("Readers", web.CurrentUser, null, "");
+            web.SiteGroups["Readers"].AddUser(web.CurrentUser);
+            part.DataSourceConfig.DataSources[0].DataSourceParams["UsersGroupsReadOnly"] = "Readers";
+            var events = new DataService().LoadEvents(EventDay.AddDays(-1).ToString("yyyy.M.d"), EventDay.AddDays(1).ToString("yyyy.M.d"), Extension(part));
+            Assert.Equal("1", ((DataSourceSetting)Assert.Single(events).Extensions).DataSourceParams["Notmove"]);
+        }
+
+        /// <summary>The current-user column filter shows an event assigned to the user's group, though the group has no role on the web.</summary>
+        [Fact]
+        public void UserColumnFilterShowsAnEventOfTheUsersGroupWithNoRoleOnTheWeb()
+        {
+            var list = Start();
+            var part = PartOnPage(list);
+            var web = list.ParentWeb;
+            web.SiteGroups.Add("Board", web.CurrentUser, null, "");
+            var board = web.SiteGroups["Board"];
+            board.AddUser(web.CurrentUser);
+            var field = (SPFieldUser)list.Fields[list.Fields.Add("AssignedTo", SPFieldType.User, false)];
+            field.SelectionMode = SPFieldUserSelectionMode.PeopleAndGroups;
+            var item = list.GetItemById(1);
+            item["AssignedTo"] = board.ID + ";#" + board.Name;
+            item.Update();
+            part.DataSourceConfig.DataSources[0].DataSourceParams["SPListColumnUserFilter"] = field.Id.ToString();
+            var events = new DataService().LoadEvents(EventDay.AddDays(-1).ToString("yyyy.M.d"), EventDay.AddDays(1).ToString("yyyy.M.d"), Extension(part));
+            Assert.Equal("Board meeting", Assert.Single(events).Title);
+        }
             [Fact]
         public void MonthToolPartAppliesTheTemplatesSettings()
         {

@@ -1197,7 +1197,7 @@ namespace Prirador.SharePoint.Calendar
                                                     found = true;
                                                     break;
                                                 }
-                                                else if (uval != null && uval.User == null && item.Web.IsCurrentUserMemberOfGroup(item.Web.Groups[uval.LookupValue].ID))
+                                                else if (uval != null && uval.User == null && item.Web.IsCurrentUserMemberOfGroup(item.Web.SiteGroups[uval.LookupValue].ID))
                                                 {
                                                     found = true;
                                                     break;
@@ -1212,7 +1212,7 @@ namespace Prirador.SharePoint.Calendar
                                     else
                                     {
                                         var user = new SPFieldUserValue(item.Web, val);
-                                        if (user != null && currentUser != null && ((user.User != null && user.User.LoginName != currentUser.LoginName) || (user != null && user.User == null && !item.Web.IsCurrentUserMemberOfGroup(item.Web.Groups[user.LookupValue].ID))))
+                                        if (user != null && currentUser != null && ((user.User != null && user.User.LoginName != currentUser.LoginName) || (user != null && user.User == null && !item.Web.IsCurrentUserMemberOfGroup(item.Web.SiteGroups[user.LookupValue].ID))))
                                         {
                                             continue;
                                         }
@@ -1702,9 +1702,9 @@ namespace Prirador.SharePoint.Calendar
                         switch (type)
                         {
                             case "SharePointGroup":
-                                // GetByName throws if the resolved group is not a group of the
-                                // current web.
-                                if (SPContext.Current.Web.Groups.GetByName(entity.Key).ContainsCurrentUser)
+                                // The picker resolves the site collection's groups, so the group is
+                                // looked up there, with or without a role on the current web.
+                                if (SPContext.Current.Web.SiteGroups.GetByName(entity.Key).ContainsCurrentUser)
                                 {
                                     return true;
                                 }
