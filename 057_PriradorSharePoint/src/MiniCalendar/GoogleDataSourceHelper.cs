@@ -59,7 +59,9 @@ namespace Prirador.SharePoint.MiniCalendar
                 //Recurring event handling
                 var checkexceptions = new Dictionary<string, List<DateTime>>();
 
-                foreach (EventEntry entry in calendarFeed.Entries)
+                // Entries whose ID has an "_" (moved instances) are read first, so their exceptions
+                // are recorded before the base recurring entry is expanded, wherever the feed lists it.
+                foreach (EventEntry entry in calendarFeed.Entries.Cast<EventEntry>().OrderBy(e => string.IsNullOrEmpty(e.EventId) || !e.EventId.Contains("_")))
                 {
                     // Cancelled instances still come back in the feed, so they are skipped before
                     // they can register an exception or become an item.
