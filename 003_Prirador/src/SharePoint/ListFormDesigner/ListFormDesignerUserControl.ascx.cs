@@ -92,11 +92,11 @@ namespace Prirador.SharePoint.ListFormDesigner
 			bool catchState = SPSecurity.CatchAccessDeniedException;
 			SPSecurity.CatchAccessDeniedException = false;
 
-			using (var site = new SPSite(SPContext.Current.Site.ID))
+			SPSecurity.RunWithElevatedPrivileges(() =>
 			{
-				using (SPWeb spWeb = site.OpenWeb(fRenderer.WebUrl))
+				using (var site = new SPSite(SPContext.Current.Site.ID))
 				{
-					SPSecurity.RunWithElevatedPrivileges(() =>
+					using (SPWeb spWeb = site.OpenWeb(fRenderer.WebUrl))
 					{
 						try
 						{
@@ -119,9 +119,9 @@ namespace Prirador.SharePoint.ListFormDesigner
 							lbMessage.Visible = true;
 							SPSecurity.CatchAccessDeniedException = catchState;
 						}
-					});
+					}
 				}
-			}
+			});
 			SPSecurity.CatchAccessDeniedException = catchState;
 		}
 
