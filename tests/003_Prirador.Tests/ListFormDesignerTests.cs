@@ -8,6 +8,7 @@ using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using Microsoft.SharePoint;
+using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.WebControls;
 using Prirador.BusinessFoundation.MetaForm;
 using Prirador.SharePoint.ListFormDesigner;
@@ -201,6 +202,21 @@ namespace Prirador.SharePoint.ListFormDesigner.Tests
             Assert.Contains(app.WebConfigModifications, m => m.Owner == "Prirador.SharePoint.FormDesigner");
             HostRuntime.Site.Features.Remove(HostRuntime.Features.Single(f => f.ReceiverType == typeof(FeatureActivator)).Id);
             Assert.DoesNotContain(app.WebConfigModifications, m => m.Owner == "Prirador.SharePoint.FormDesigner");
+        }
+
+        [Fact]
+        public void FeatureWritesTheScriptResourceHandlerIntoWebConfigAndTakesItOut()
+        {
+            Start();
+            // A web application of its own, as the host's other parts write the same handler into the host's.
+            var app = new SPWebApplication("SharePoint - 8130", new Uri("http://127.0.0.1:8130"));
+            var site = app.Sites.Add("http://127.0.0.1:8130", "SHAREPOINT\\system", "");
+            var definition = HostRuntime.Features.Single(f => f.ReceiverType == typeof(FeatureActivator));
+            const string handler = "configuration/system.web/httpHandlers/add[@path='ScriptResource.axd']";
+            site.Features.Add(definition);
+            Assert.NotNull(app.WebConfig.SelectSingleNode(handler));
+            site.Features.Remove(definition.Id);
+            Assert.Null(app.WebConfig.SelectSingleNode(handler));
         }
 
         /// <summary>ListFormDesignerUserControl with the controls its .ascx declares.</summary>
