@@ -218,6 +218,21 @@ namespace Prirador.SharePoint.UserRedirect.Tests
         }
 
         [Fact]
+        public void EditSettingsSaveOfARulesReverseFailsAndStoresNothing()
+        {
+            Start();
+            SaveRule("/SitePages/A.aspx", "/SitePages/B.aspx");
+            var page = PageAt<EditSettings>(ContentUrl + "_layouts/15/PriradorUserRedirect/EditSettings.aspx");
+            Control<TextBox>(page, "tbSourceUrl").Text = "/SitePages/B.aspx";
+            Control<TextBox>(page, "tbDestinationUrl").Text = "/SitePages/A.aspx";
+            Control<CheckBox>(page, "cbAnonymousUser").Checked = true;
+            var error = Assert.Throws<TargetInvocationException>(() => Call(page, "btnSave_Click", null, EventArgs.Empty));
+            Assert.IsType<InvalidOperationException>(error.InnerException);
+            Assert.Null(HttpContext.Current.Response.RedirectLocation);
+            Assert.Single(Rules().Items.Cast<SPListItem>());
+        }
+
+        [Fact]
         public void URSettingsListsDeletesRulesAndSavesAllowedUsers()
         {
             Start();

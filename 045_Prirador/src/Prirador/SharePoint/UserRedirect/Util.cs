@@ -143,6 +143,7 @@ namespace Prirador.SharePoint.UserRedirect
                         catch (Exception exc)
                         {
                             TraceHelper.TraceMessage(exc.ToString());
+                            throw;
                         }
                         finally
                         {
