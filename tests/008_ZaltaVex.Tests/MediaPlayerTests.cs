@@ -151,5 +151,28 @@ namespace Prirador.MediaPlayer.Tests
             Assert.Equal(list.ID.ToString(), part.Config.SourceListId);
             Assert.Equal("Large", part.Config.Size);
         }
+
+        [Fact]
+        public void EditorOpenedOnASavedPartShowsItsSettings()
+        {
+            var page = Start();
+            var list = Media();
+            var part = new MediaPlayer.MediaPlayer { ID = "WebPart1", Config = new Settings { SourceListId = list.ID.ToString(), Size = "Small", Free = true } };
+            page.Controls.Add(part);
+            var editorPart = part.CreateEditorParts().Cast<EditorPart>().Single();
+            HostEditing.Bind(editorPart, part);
+            var editor = Declare(new Editor());
+            page.Controls.Add(editor);
+            editorPart.GetType().GetField("tm", Members).SetValue(editorPart, editor);
+            typeof(Control).GetProperty("ChildControlsCreated", Members).SetValue(editorPart, true);
+            var sizes = (RadioButtonList)editor.FindControl("rdbListSize");
+            foreach (var value in new[] { "Large", "Medium", "Small" }) sizes.Items.Add(new ListItem(value) { Selected = value == "Medium" });
+            // As a page runs them: the loaded control's OnLoad, then the editor zone's SyncChanges at PreRender.
+            editor.Load();
+            editorPart.SyncChanges();
+            Assert.Equal(list.ID.ToString(), ((DropDownList)editor.FindControl("ddlListSource")).SelectedValue);
+            Assert.Equal("Small", sizes.SelectedValue);
+            Assert.True(((CheckBox)editor.FindControl("chbFree")).Checked);
+        }
     }
 }

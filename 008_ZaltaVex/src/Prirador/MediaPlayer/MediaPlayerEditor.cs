@@ -57,6 +57,8 @@ namespace Prirador.MediaPlayer
             if (mypart != null)
             {
                 tm.Config = mypart.Config;
+                // The control's OnLoad has run already, with no config, so it shows the saved one here.
+                if (tm.Config != null) tm.SetData();
 
             }
         }

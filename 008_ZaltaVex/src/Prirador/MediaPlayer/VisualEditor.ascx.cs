@@ -55,7 +55,7 @@ namespace Prirador.MediaPlayer
             }
         }
 
-        private void SetData()
+        internal void SetData()
         {
             // A saved list ID that no longer matches a visible list is ignored, leaving the
             // drop-down on its default item.
