@@ -116,6 +116,19 @@ namespace Prirador.SharePoint.ResourceUtilization.Tests
         }
 
         [Fact]
+        public void EditOnTheDurationColumnSelectsItInTheFieldList()
+        {
+            const string Edit = WebPartPage + "&edit=1";
+            var page = HostSite.Get(Edit);
+            page = HostSite.Post(Edit, page, "$ddlLibrary", "$ddlLibrary", HostSite.Option(page, "$ddlLibrary", "Sales"));
+            page = HostSite.Post(Edit, page, "$lbCreateNewColumn");
+            page = HostSite.Post(Edit, page, "$lbSave", "$ddlAvailabelFields", PriradorTaskFields.DurationFieldId.ToString(), "$txtWidth", "80");
+            var duration = Regex.Matches(page, "[^;]*\\$lbEdit(?=&#39;)").Cast<Match>().Last().Value;
+            page = HostSite.Post(Edit, page, duration);
+            Assert.Contains("<option selected=\"selected\" value=\"" + PriradorTaskFields.DurationFieldId + "\">[Task.Duration]</option>", page);
+        }
+
+        [Fact]
         public void NewSubtaskGetsItsOutlineFields()
         {
             var list = Start();
