@@ -148,6 +148,10 @@ namespace SharePointHost
             foreach (var group in root.Elements("group"))
             {
                 site.RootWeb.SiteGroups.Add((string)group.Attribute("name"), site.RootWeb.CurrentUser, null, "");
+                // As a site's groups hold a permission level on its root web: Contribute, as its Members group's.
+                var assignment = new SPRoleAssignment(site.RootWeb.SiteGroups[(string)group.Attribute("name")]);
+                assignment.RoleDefinitionBindings.Add(site.RootWeb.RoleDefinitions["Contribute"]);
+                site.RootWeb.RoleAssignments.Add(assignment);
                 foreach (var member in group.Elements("member"))
                     site.RootWeb.SiteGroups[(string)group.Attribute("name")].AddUser(site.RootWeb.EnsureUser((string)member.Attribute("login")));
             }
