@@ -112,6 +112,10 @@ namespace Prirador.SharePoint.Activities.v4.Tests
         {
             var web = Start();
             web.SiteGroups.Add("Approvers", web.SiteUsers.First(), null, "");
+            // The web's groups are those with a permission level on it.
+            var assignment = new SPRoleAssignment(web.SiteGroups["Approvers"]);
+            assignment.RoleDefinitionBindings.Add(web.RoleDefinitions["Contribute"]);
+            web.RoleAssignments.Add(assignment);
             var login = web.EnsureUser("CONTOSO\\ann").LoginName;
             var service = Behind<PermissionsProcessing>();
             var request = new AddRemoveUserRequestModel { SiteUrl = SiteUrl, Group = "Approvers", User = login };
