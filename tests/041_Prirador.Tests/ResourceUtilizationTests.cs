@@ -112,17 +112,9 @@ namespace Prirador.SharePoint.ResourceUtilization.Tests
             page = HostSite.Post(Edit, page, "$lbCreateNewColumn");
             page = HostSite.Post(Edit, page, "$lbSave", "$ddlAvailabelFields", PriradorTaskFields.DurationFieldId.ToString(), "$txtWidth", "80");
             HostSite.Post(Edit, page, null, "Apply", "Apply");
-            Assert.Matches("<td>Duration</td>\\s*<td>80</td>", HostSite.Get(Edit));
-        }
-
-        [Fact]
-        public void EditOnTheDurationColumnSelectsItInTheFieldList()
-        {
-            const string Edit = WebPartPage + "&edit=1";
-            var page = HostSite.Get(Edit);
-            page = HostSite.Post(Edit, page, "$ddlLibrary", "$ddlLibrary", HostSite.Option(page, "$ddlLibrary", "Sales"));
-            page = HostSite.Post(Edit, page, "$lbCreateNewColumn");
-            page = HostSite.Post(Edit, page, "$lbSave", "$ddlAvailabelFields", PriradorTaskFields.DurationFieldId.ToString(), "$txtWidth", "80");
+            page = HostSite.Get(Edit);
+            Assert.Matches("<td>Duration</td>\\s*<td>80</td>", page);
+            // Edit on the duration row selects it in the field list.
             var duration = Regex.Matches(page, "[^;]*\\$lbEdit(?=&#39;)").Cast<Match>().Last().Value;
             page = HostSite.Post(Edit, page, duration);
             Assert.Contains("<option selected=\"selected\" value=\"" + PriradorTaskFields.DurationFieldId + "\">[Task.Duration]</option>", page);
