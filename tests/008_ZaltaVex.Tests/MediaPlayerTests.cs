@@ -130,20 +130,26 @@ namespace Prirador.MediaPlayer.Tests
             }
         }
 
+        /// <summary>The part's editor part, with VisualEditor.ascx handed in as loaded (the editor part loads it with Page.LoadControl).</summary>
+        private static EditorPart OpenEditor(Page page, MediaPlayer.MediaPlayer part, Editor editor)
+        {
+            page.Controls.Add(part);
+            var editorPart = part.CreateEditorParts().Cast<EditorPart>().Single();
+            HostEditing.Bind(editorPart, part);
+            page.Controls.Add(editor);
+            editorPart.GetType().GetField("tm", Members).SetValue(editorPart, editor);
+            typeof(Control).GetProperty("ChildControlsCreated", Members).SetValue(editorPart, true);
+            return editorPart;
+        }
+
         [Fact]
         public void EditorApplyStoresTheLibraryAndSizeInConfig()
         {
             var page = Start();
             var list = Media();
             var part = new MediaPlayer.MediaPlayer { ID = "WebPart1" };
-            page.Controls.Add(part);
-            var editorPart = part.CreateEditorParts().Cast<EditorPart>().Single();
-            HostEditing.Bind(editorPart, part);
-            // The editor part loads VisualEditor.ascx with Page.LoadControl; here it is handed in as loaded.
             var editor = Declare(new Editor());
-            page.Controls.Add(editor);
-            editorPart.GetType().GetField("tm", Members).SetValue(editorPart, editor);
-            typeof(Control).GetProperty("ChildControlsCreated", Members).SetValue(editorPart, true);
+            var editorPart = OpenEditor(page, part, editor);
             editorPart.SyncChanges();
             editor.Load();
             editor.Choose(list.ID.ToString(), "Large");
@@ -158,13 +164,8 @@ namespace Prirador.MediaPlayer.Tests
             var page = Start();
             var list = Media();
             var part = new MediaPlayer.MediaPlayer { ID = "WebPart1", Config = new Settings { SourceListId = list.ID.ToString(), Size = "Small", Free = true } };
-            page.Controls.Add(part);
-            var editorPart = part.CreateEditorParts().Cast<EditorPart>().Single();
-            HostEditing.Bind(editorPart, part);
             var editor = Declare(new Editor());
-            page.Controls.Add(editor);
-            editorPart.GetType().GetField("tm", Members).SetValue(editorPart, editor);
-            typeof(Control).GetProperty("ChildControlsCreated", Members).SetValue(editorPart, true);
+            var editorPart = OpenEditor(page, part, editor);
             var sizes = (RadioButtonList)editor.FindControl("rdbListSize");
             foreach (var value in new[] { "Large", "Medium", "Small" }) sizes.Items.Add(new ListItem(value) { Selected = value == "Medium" });
             // As a page runs them: the loaded control's OnLoad, then the editor zone's SyncChanges at PreRender.
