@@ -121,6 +121,8 @@ namespace Prirador.KanbanTaskManager.Helpers
                 {
                     // if isDynamic create swimlanes dynamically according to swimlane field type
                     string name = !string.IsNullOrEmpty(Swimlanes.Field.InternalName) ? Swimlanes.Field.InternalName : null;
+                    // A field of none of these types (a text field) has no lanes of its own.
+                    Swimlanes.Lanes = new List<SwimlaneDefinition>();
 
                     // These checks are separate ifs rather than else-ifs. If a field matches more
                     // than one type flag, the last match wins, so the order of the checks decides
@@ -221,13 +223,13 @@ namespace Prirador.KanbanTaskManager.Helpers
                 foreach (SPListItem item in items)
                 {
                     // The lane key starts as the raw "ID;#Name" text. When the value resolves to a
-                    // user, the login name becomes the key, so the same user gets one lane even
+                    // single user, the login name becomes the key, so the same user gets one lane even
                     // across several source lists.
                     string login = item[userField] as string;
                     string altValue = string.Empty;
                     // The field is resolved by the lane field's name on each item's own field
                     // collection, because the same column can differ between source lists.
-                    SPFieldUserValue fuv = (SPFieldUserValue)FieldHelper.GetFieldByInternalNameOrTitle(item.Fields, Swimlanes.GetFieldInternalName()).GetFieldValue(login);
+                    SPFieldUserValue fuv = FieldHelper.GetFieldByInternalNameOrTitle(item.Fields, Swimlanes.GetFieldInternalName()).GetFieldValue(login) as SPFieldUserValue;
                     if (fuv != null && fuv.User != null)
                     {
                         login = fuv.User.LoginName;
