@@ -183,8 +183,10 @@ namespace Prirador.KanbanTaskManager.Helpers {
                                 // Only the first entry that resolves to a user decides the lane;
                                 // the rest are ignored.
                                 var suvUser = muvUsers.FirstOrDefault(l => l.User != null);
-                                value = suvUser.User.LoginName;
-                                altUser = string.Format("{0};#{1}", suvUser.User.ID, suvUser.User.Name);
+                                if (suvUser != null) {
+                                    value = suvUser.User.LoginName;
+                                    altUser = string.Format("{0};#{1}", suvUser.User.ID, suvUser.User.Name);
+                                }
                             }
                         }
                     }
