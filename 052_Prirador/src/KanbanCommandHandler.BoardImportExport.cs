@@ -312,7 +312,7 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
             var viewFieldNames = CAML.ViewFields(BoardTemplateSource.Data.Fields.Select(x => x.internalName).ToArray());
             // Items are queried recursively and ordered by ID, so the index follows ID order. The
             // import relies on this when it matches indexes to new IDs.
-            var viewXml = CAML.ViewQuery(SPViewScope.RecursiveAll, string.Empty, "ID", viewFieldNames, 50);
+            var viewXml = CAML.ViewQuery(SPViewScope.RecursiveAll, string.Empty, "ID", viewFieldNames, int.MaxValue);
 
             var items = listContext.List.GetItems(new SPQuery { ViewXml = viewXml });
 
