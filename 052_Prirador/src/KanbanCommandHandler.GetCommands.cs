@@ -529,7 +529,7 @@ internal partial class KanbanCommandHandler : ApiHandlerBase
                             }
                             Dictionary<string, string> fieldsModify = Owner.GetChangedValues(valuesLastVersion, valuesVersions, activityFieldNames, listFields);
                             var modifiedTimeZone = DateTime.Parse(valuesVersions["Modified"]);
-                            string modifiedHours = ListItemExtensions.GetDateText(item, "Modified", true);
+                            string modifiedHours = ListItemExtensions.GetVersionDateText(v, v.VersionLabel == "1.0" ? "Created" : "Modified", true);
                             if (fieldsModify.Keys.Any())
                             {
                               // The editor field holds "id;#name"; splitting on ';' and '#' with
