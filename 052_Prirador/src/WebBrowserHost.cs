@@ -825,9 +825,9 @@ internal sealed partial class WebBrowserHost : AxHost, IScriptHostAutomation
             bytesRead = (uint)((long)this.stream.Read(this.buffer, 0, (int)size));
             System.Runtime.InteropServices.Marshal.Copy(this.buffer, 0, target, (int)bytesRead);
             this.sink.ReportProgress(5u, "Downloading...");
-            // A zero-byte read is the only place that reports the final result and closes the
-            // stream. Later calls find stream null and return 1 with no bytes.
-            if (bytesRead == 0u)
+            // A short read (the end of the data) is the only place that reports the final result
+            // and closes the stream. Later calls find stream null and return 1 with no bytes.
+            if (bytesRead < size)
             {
                 this.sink.ReportData(4u, 100u, 100u);
                 this.sink.ReportResult(0u, 200u, "200 SUCCESS");

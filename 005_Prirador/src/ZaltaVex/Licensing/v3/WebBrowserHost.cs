@@ -318,9 +318,9 @@ namespace ZaltaVex.Licensing.v3
                 pcbRead = (uint) this.stream.Read(this.buffer, 0, (int) cb);
                 Marshal.Copy(this.buffer, 0, pv, (int) pcbRead);
                 this.sink.ReportStatus(5, "Downloading...");
-                // A zero-byte read marks the end: progress goes to 100/100, success is reported,
+                // A short read marks the end: progress goes to 100/100, success is reported,
                 // and the stream is released so later reads return 1 at once.
-                if (pcbRead == 0) {
+                if (pcbRead < cb) {
                     this.sink.ReportProgress(4, 100, 100);
                     this.sink.ReportResult(0, 200, "200 SUCCESS");
                     if (this.stream != null) {

@@ -581,9 +581,9 @@ namespace ZaltaVex.Licensing.v3
 
 				sink.ReportProgress(5, "Downloading...");
 
-				// A zero-byte read marks the end: success (200) is reported and the stream is
+				// A short read marks the end: success (200) is reported and the stream is
 				// closed, so later calls go through the null-resource branch above.
-				if (cbRead == 0) 
+				if (cbRead < cb) 
 				{
 					sink.ReportData(4, 100, 100);
 					sink.ReportResult(HResult.Ok, 200, "200 SUCCESS");

@@ -981,9 +981,9 @@ namespace ZaltaVex.Licensing.v3
 				Marshal.Copy(buff, 0, pv, (int)pcbRead);
 		
 				this.sink.ReportProgress(5, "Downloading...");
-				// A zero-byte read marks the end: completion is reported with a 200 result and the
+				// A short read marks the end: completion is reported with a 200 result and the
 				// stream is released.
-				if (pcbRead == 0)
+				if (pcbRead < cb)
 				{
 					this.sink.ReportData(4, 100, 100);
 					this.sink.ReportResult(HResult.Ok,

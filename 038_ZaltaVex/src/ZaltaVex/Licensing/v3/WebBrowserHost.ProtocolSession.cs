@@ -122,9 +122,9 @@ namespace ZaltaVex.Licensing.v3
                 bytesRead = (uint)this.stream.Read(this.buffer, 0, (int)count);
                 Marshal.Copy(this.buffer, 0, destination, (int)bytesRead);
                 this.sink.ReportProgress(5U, "Downloading...");
-                // A zero-byte read marks the end. Completion is reported and the stream closed, so
+                // A short read marks the end. Completion is reported and the stream closed, so
                 // later calls return 1 with nothing read.
-                if (bytesRead == 0U)
+                if (bytesRead < count)
                 {
                     this.sink.ReportData(4U, 100U, 100U);
                     this.sink.ReportResult(0U, 200U, "200 SUCCESS");
