@@ -296,9 +296,32 @@ namespace Prirador.KanbanTaskManager.Tests
             Board(web);
             var rows = Api("kanbandata.ashx", "c=GetRows&" + BoardQuery, "{\"filter\":{\"filters\":[],\"swimlane\":{\"InternalName\":\"\"}},\"connection\":{\"connectionClause\":\"\"},\"searchKey\":\"\"}");
             Assert.Contains("\"displayName\":[\"1\",\"Plan\",null]", rows);
+            // Lanes chosen on the board: a text column (no lanes of its own), and a multi-user column whose user is gone.
+            Assert.Contains("\"displayName\":[\"1\",\"Plan\",null]", Api("kanbandata.ashx", "c=GetRows&" + BoardQuery, LaneRows("Title", "Text")));
+            Tasks(web).Fields.Add(new SPFieldUser(Tasks(web).Fields, "Team") { AllowMultipleValues = true });
+            var card = Tasks(web).GetItemById(1);
+            card["Team"] = "999;#Gone";
+            card.Update();
+            Assert.Contains("\"displayName\":[\"1\",\"Plan\",null]", Api("kanbandata.ashx", "c=GetRows&" + BoardQuery, LaneRows("Team", "UserMulti")));
             var list = Tasks(web).ID;
             Api("kanbandata.ashx", "c=ItemMove&" + BoardQuery, "{\"info\":{\"siteURL\":\"/\",\"listID\":\"" + list + "\",\"itemID\":1},\"columnValue\":\"In Progress\",\"rowValue\":\"\",\"order\":5}");
             Assert.Equal("In Progress", Tasks(web).GetItemById(1)["Status"]);
+            for (var i = 3; i <= 60; i++) { var task = Tasks(web).AddItem(); task["Title"] = "Task " + i; task.Update(); }
+            // The board's export (ShowBoardTemplates), short of its JSON: Mono's serializer writes no int-keyed dictionary in the simple format.
+            Request("/_layouts/15/Prirador.KanbanTaskManager/api/kanbandata.ashx", BoardQuery);
+            var state = Activator.CreateInstance(Product.GetType("KanbanCommandHandler+BoardState"), true);
+            state.GetType().GetField("Owner").SetValue(state, Activator.CreateInstance(Product.GetType("KanbanCommandHandler"), Any, null, new object[] { HttpContext.Current }, null));
+            var export = Activator.CreateInstance(Product.GetType("KanbanCommandHandler+CommandContext"), true);
+            export.GetType().GetField("Owner").SetValue(export, state);
+            var template = new Model.Dto.BoardTemplateData();
+            export.GetType().GetField("BoardTemplateSource").SetValue(export, template);
+            Call(export, "ExportBoard", web, Tasks(web));
+            Assert.Equal(60, template.Content.Count); // every card of the list
+        }
+
+        private static string LaneRows(string field, string type)
+        {
+            return "{\"filter\":{\"filters\":[],\"swimlane\":{\"InternalName\":\"" + field + "\",\"Type\":\"" + type + "\"}},\"connection\":{\"connectionClause\":\"\"},\"searchKey\":\"\"}";
         }
 
         [Fact]
