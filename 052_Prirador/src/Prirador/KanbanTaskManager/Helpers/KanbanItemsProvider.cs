@@ -458,8 +458,8 @@ namespace Prirador.KanbanTaskManager.Helpers {
                 }
                 else if (fieldView.IsUserField()) {
                     // Only single-value user fields are handled here; the lane key becomes the
-                    // login name, in line with GetRow.
-                    SPFieldUserValue suvUser = (SPFieldUserValue)fieldView.GetFieldValue(row);
+                    // login name, in line with GetRow. A multi-user value keeps its raw text.
+                    SPFieldUserValue suvUser = fieldView.GetFieldValue(row) as SPFieldUserValue;
                     if (suvUser != null && suvUser.User != null) {
                         row = suvUser.User.LoginName;
                     }
