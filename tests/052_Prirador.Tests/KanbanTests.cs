@@ -304,6 +304,7 @@ namespace Prirador.KanbanTaskManager.Tests
             card.Update();
             Assert.Contains("\"displayName\":[\"1\",\"Plan\",null]", Api("kanbandata.ashx", "c=GetRows&" + BoardQuery, LaneRows("Team", "UserMulti")));
             var list = Tasks(web).ID;
+            Assert.Contains("\"rowValue\":\"999;#Gone\"", Api("kanbandata.ashx", "c=GetCard&siteURL=/&listID=" + list + "&itemID=1&swimlane=Team&" + BoardQuery));
             Api("kanbandata.ashx", "c=ItemMove&" + BoardQuery, "{\"info\":{\"siteURL\":\"/\",\"listID\":\"" + list + "\",\"itemID\":1},\"columnValue\":\"In Progress\",\"rowValue\":\"\",\"order\":5}");
             Assert.Equal("In Progress", Tasks(web).GetItemById(1)["Status"]);
             for (var i = 3; i <= 60; i++) { var task = Tasks(web).AddItem(); task["Title"] = "Task " + i; task.Update(); }
