@@ -17,7 +17,7 @@ namespace Prirador.SharePoint.MiniCalendar
     {
         /// <summary>
         /// Returns one item per occurrence in the range, after dropping cancelled entries and base
-        /// occurrences that have a moved instance. An empty feed gives an empty array.
+        /// occurrences that have a moved or cancelled instance. An empty feed gives an empty array.
         /// </summary>
         internal static CalendarItem[] GetCalendarItems(DataSourceSetting dss, DateTime startDate, DateTime endDate, string LocalizedMessage)
         {
@@ -59,17 +59,11 @@ namespace Prirador.SharePoint.MiniCalendar
                 //Recurring event handling
                 var checkexceptions = new Dictionary<string, List<DateTime>>();
 
-                // Entries whose ID has an "_" (moved instances) are read first, so their exceptions
-                // are recorded before the base recurring entry is expanded, wherever the feed lists it.
+                // Entries whose ID has an "_" (moved or cancelled instances) are read first, so their
+                // exceptions are recorded before the base recurring entry is expanded, wherever the feed
+                // lists it.
                 foreach (EventEntry entry in calendarFeed.Entries.Cast<EventEntry>().OrderBy(e => string.IsNullOrEmpty(e.EventId) || !e.EventId.Contains("_")))
                 {
-                    // Cancelled instances still come back in the feed, so they are skipped before
-                    // they can register an exception or become an item.
-                    if (entry.Status.Value == "http://schemas.google.com/g/2005#event.canceled") 
-                    {
-                        continue;
-                    }       
-
                     //Recurring event handling
                     if (!string.IsNullOrEmpty(entry.EventId) && entry.EventId.Contains("_"))
                     {
@@ -104,6 +98,14 @@ namespace Prirador.SharePoint.MiniCalendar
                             }
                         }
                     }
+
+                    // Cancelled instances still come back in the feed. A cancelled instance has
+                    // registered its exception above, so the base occurrence that day is hidden too;
+                    // then it is skipped before it can become an item.
+                    if (entry.Status.Value == "http://schemas.google.com/g/2005#event.canceled") 
+                    {
+                        continue;
+                    }       
 
                     if (entry.Times != null && entry.Times.Count > 0)
                     {
