@@ -740,8 +740,8 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Gantt.Data
                 else
                 {
                     TimeIntervalCollection coll = new TimeIntervalCollection(workCal.FromToBackGetAllWorkingTime(value, -addition));
-                    System.DateTime endTime = coll.Finish;
-                    return workCal.GetNextStartOfWorking(endTime);
+                    System.DateTime startTime = coll.Start;
+                    return workCal.GetNextStartOfWorking(startTime);
                 }
             }
         }

@@ -511,16 +511,16 @@ namespace Prirador.SharePoint.GanttView.Controls.Gantt.Data
 			if (schedule == null)
 				return start + offset;
 
-			// A negative lag is counted backward through working intervals. Both results are then
-			// snapped onto working time.
+			// A negative lag is counted backward through working intervals, so the earliest of them
+			// starts the result. Both results are then snapped onto working time.
 			if (offset >= TimeSpan.Zero)
 			{
 				DateTime finish = new TimeIntervalCollection(schedule.GetWorkingIntervalsAfter(start, offset)).Finish;
 				return schedule.AdjustForWorkingTime(finish);
 			}
 
-			DateTime earlierFinish = new TimeIntervalCollection(schedule.GetWorkingIntervalsBefore(start, -offset)).Finish;
-			return schedule.AdjustForWorkingTime(earlierFinish);
+			DateTime earlierStart = new TimeIntervalCollection(schedule.GetWorkingIntervalsBefore(start, -offset)).Start;
+			return schedule.AdjustForWorkingTime(earlierStart);
 		}
 
 		public virtual void OnAddedPredecessorDependency(Dependency dependency)
