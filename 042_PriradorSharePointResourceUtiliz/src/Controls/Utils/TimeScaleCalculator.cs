@@ -215,9 +215,8 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Utils
 
         /// <summary>
         /// Year and month sources use fixed factors: 365 days, 52 weeks and 12 months per year. A
-        /// month is 30 days when converting to hours but 31 when converting to days. A
-        /// month-to-year conversion returns 1.0. All other sources fall through to
-        /// ConvertScaleUnits.
+        /// month is 30 days when converting to hours but 31 when converting to days. All other
+        /// sources fall through to ConvertScaleUnits.
         /// </summary>
         internal static double ConvertYearMonthScaleUnits(TimeScaleType targetScale, TimeScaleType sourceScale, double value)
         {
@@ -258,7 +257,7 @@ namespace Prirador.SharePoint.ResourceUtilizationView.Controls.Utils
                         return value;
 
                     case TimeScaleType.Years:
-                        return 1.0;
+                        return (value / 12.0);
                 }
             }
             return ConvertScaleUnits(targetScale, sourceScale, value);

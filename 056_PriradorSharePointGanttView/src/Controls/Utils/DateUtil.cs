@@ -258,9 +258,7 @@ namespace Prirador.SharePoint.GanttView.Controls.Utils
                         case TimeScaleType.Months:
                             return value;
                         case TimeScaleType.Years:
-                            // Months to Years returns 1 for any value, in line with the base
-                            // conversion.
-                            return 1;
+                            return value / 12;
                     }
                     break;
             }
