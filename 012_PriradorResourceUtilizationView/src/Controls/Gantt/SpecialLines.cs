@@ -35,8 +35,8 @@ namespace Prirador.ResourceUtilization.View.Controls.Gantt
     public class SpecialLines : BaseScaleRenderer
     {
         /// <summary>
-        /// Swapping the collection moves the change handler to the new collection but does not
-        /// redraw; only changes inside the collection trigger UpdateTimeBands.
+        /// Swapping the collection moves the change handler to the new collection and redraws;
+        /// after that, changes inside the collection trigger UpdateTimeBands.
         /// </summary>
         public static readonly DependencyProperty SpecialLineInfosProperty = DependencyProperty.Register("SpecialLineInfos", typeof(ObservableCollection<SpecialLineInfo>), typeof(SpecialLines), new PropertyMetadata(null, (obj, args) =>
         {
@@ -96,6 +96,8 @@ namespace Prirador.ResourceUtilization.View.Controls.Gantt
                 ObservableCollection<SpecialLineInfo> info = e.NewValue as ObservableCollection<SpecialLineInfo>;
                 info.CollectionChanged += this.ModelSpecialLines_CollectionChanged;
             }
+
+            this.UpdateTimeBands();
         }
 
         protected override void OnKeyDown(KeyEventArgs e)
@@ -166,9 +168,9 @@ namespace Prirador.ResourceUtilization.View.Controls.Gantt
                                 var month = p.LineDateTime.Month - start.Month;
                                 diffmonths += month;
 
-                                // The month count is passed with Days as its unit, unlike the
-                                // other cases, which pass their own unit.
-                                band.Width = TimeScaleCalculator.ConvertScaleValue(this.TimeScaleType, TimeScaleType.Days, diffmonths) * TimeBandWidth;
+                                // The month count is passed with Months as its unit, as the
+                                // other cases pass their own unit.
+                                band.Width = TimeScaleCalculator.ConvertMonthYearScale(this.TimeScaleType, TimeScaleType.Months, diffmonths) * TimeBandWidth;
                                 break;
                             case TimeScaleType.Years:
                                 band.Type = TimeScaleType.Years;
