@@ -129,6 +129,17 @@ namespace Prirador.Sharepoint.Activities.Tests
             Assert.True(item.HasUniqueRoleAssignments);
             Assert.True(ListConditons.DoesUserHavePermissions(step.__Context, item.ParentList.ID.ToString(), item.ID, "CONTOSO\\ann", "Contribute"));
             Assert.False(ListConditons.DoesUserHavePermissions(step.__Context, item.ParentList.ID.ToString(), item.ID, "CONTOSO\\ann", "Full Control"));
+
+            // The list's own receiver refuses every save of the item: the batch's failure reaches the workflow.
+            item.ParentList.EventReceivers.Add(SPEventReceiverType.ItemUpdating, typeof(RefuseUpdate).Assembly.FullName, typeof(RefuseUpdate).FullName);
+            step = Step(new AddPermissionAssignment { ListId = item.ParentList.ID.ToString(), ListItem = item.ID, UserName = "CONTOSO\\ann", PermissionLevel = "Read" });
+            Assert.Throws<SPException>(() => Run(step));
+        }
+
+        /// <summary>A list's receiver that refuses every change of an item.</summary>
+        public class RefuseUpdate : SPItemEventReceiver
+        {
+            public override void ItemUpdating(SPItemEventProperties properties) { properties.Cancel = true; }
         }
 
         [Fact]

@@ -72,7 +72,7 @@ namespace Prirador.Sharepoint.Activities.Permissions
                             // A failed save sends control back to the top of the loop, so the
                             // whole sequence of steps runs again on the same item object. The
                             // counter allows up to five SystemUpdate attempts in total (i = 0 to
-                            // 4). After that the loop exits and the last failure is not reported.
+                            // 4). The fifth failure is thrown, so the commit reports it.
                             try
                             {
                                 item.SystemUpdate();
@@ -85,7 +85,7 @@ namespace Prirador.Sharepoint.Activities.Permissions
                                     i++;
                                     continue;
                                 }
-                                break;
+                                throw;
                             }
                         }
                     }
@@ -138,7 +138,7 @@ namespace Prirador.Sharepoint.Activities.Permissions
                                 }
                             }
                             // Same retry rule as the item variant: up to five save attempts, then
-                            // the loop exits without reporting the failure.
+                            // the failure is thrown.
                             try
                             {
                                 item.SystemUpdate();
@@ -151,7 +151,7 @@ namespace Prirador.Sharepoint.Activities.Permissions
                                     i++;
                                     continue;
                                 }
-                                break;
+                                throw;
                             }
                         }
                     }
@@ -228,7 +228,7 @@ namespace Prirador.Sharepoint.Activities.Permissions
                                 }
                             }
                             // Same retry rule: up to five save attempts, after which the failure
-                            // is dropped.
+                            // is thrown.
                             try
                             {
                                 item.SystemUpdate();
@@ -241,7 +241,7 @@ namespace Prirador.Sharepoint.Activities.Permissions
                                     i++;
                                     continue;
                                 }
-                                break;
+                                throw;
                             }
                         }
                     }
@@ -284,7 +284,7 @@ namespace Prirador.Sharepoint.Activities.Permissions
                                         i++;
                                         continue;
                                     }
-                                    break;
+                                    throw;
                                 }
                             }
                             else
@@ -327,7 +327,7 @@ namespace Prirador.Sharepoint.Activities.Permissions
                                     i++;
                                     continue;
                                 }
-                                break;
+                                throw;
                             }
                         }
                     }
