@@ -75,6 +75,11 @@ namespace Prirador.ClockAndWeather.Tests
             var after = DateTime.UtcNow.AddHours(3);
             Assert.Contains("Plus three", shown);
             Assert.True(shown.Contains(">" + before.ToString("HH:mm") + "<") || shown.Contains(">" + after.ToString("HH:mm") + "<"), shown);
+
+            // Working hours all day long, at a location whose date is not the server's: its hours are working hours.
+            var across = new ClockAndWeatherWebPart { ID = "WebPart2", DigitalMode = true, EnableNonWorking = true, WorkDayStart = TimeSpan.Zero, WorkDayEnd = new TimeSpan(23, 59, 0) };
+            across.LocationList.Add(new ClockAndWeatherItem("Across the date line", "", DateTime.UtcNow.Hour >= 11 ? 13 : -12));
+            Assert.DoesNotContain("background-color:" + across.ColorNonWorkingBG, Show(across));
         }
 
         [Fact]
