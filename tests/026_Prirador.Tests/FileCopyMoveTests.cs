@@ -98,9 +98,16 @@ namespace Prirador.SharePoint.FileCopyMove.Tests
         {
             SPListItem source;
             SPList archive;
-            Manager(Start(), OperationType.Move, out source, out archive).Run(new List<Guid> { source.UniqueId });
+            var manager = Manager(Start(), OperationType.Move, out source, out archive);
+            manager.Run(new List<Guid> { source.UniqueId });
             Assert.Equal("contract.txt", archive.Items.Single().File.Name);
             Assert.Empty(source.ParentList.Items);
+
+            // Moving it again fails, as the item is gone; the form digest check and the web's flag are back as they were.
+            var unsafeUpdates = manager.Source.Web.AllowUnsafeUpdates;
+            Assert.ThrowsAny<ArgumentException>(() => manager.Run(new List<Guid> { source.UniqueId }));
+            Assert.True(manager.Source.Web.Site.WebApplication.FormDigestSettings.Enabled);
+            Assert.Equal(unsafeUpdates, manager.Source.Web.AllowUnsafeUpdates);
         }
 
         [Fact]

@@ -62,27 +62,31 @@ namespace Prirador.SharePoint.FileCopyMove
                                 bool dwNeedSafeUpdates = Destination.Web.AllowUnsafeUpdates;
 
                                 SetFormDigestEnabled(true);
-
-                                Source.Web.AllowUnsafeUpdates = true;
-                                Destination.Web.AllowUnsafeUpdates = true;
-
-                                Source.List = Source.Web.Lists[Source.SourceId];
-                                var destFolder = Destination.Web.GetFolder(Destination.SourceId);
-
-                                Destination.List = Destination.Web.Lists[destFolder.ParentListId];
-
-                                Log.sourceList = Source.List.Title;
-                                Log.targetList = Destination.List.Title;
-
-                                foreach (var item in items)
+                                try
                                 {
-                                    CopyItem(item, destFolder);
+                                    Source.Web.AllowUnsafeUpdates = true;
+                                    Destination.Web.AllowUnsafeUpdates = true;
+
+                                    Source.List = Source.Web.Lists[Source.SourceId];
+                                    var destFolder = Destination.Web.GetFolder(Destination.SourceId);
+
+                                    Destination.List = Destination.Web.Lists[destFolder.ParentListId];
+
+                                    Log.sourceList = Source.List.Title;
+                                    Log.targetList = Destination.List.Title;
+
+                                    foreach (var item in items)
+                                    {
+                                        CopyItem(item, destFolder);
+                                    }
                                 }
+                                finally
+                                {
+                                    SetFormDigestEnabled(false);
 
-                                SetFormDigestEnabled(false);
-
-                                Source.Web.AllowUnsafeUpdates = swNeedSafeUpdates;
-                                Destination.Web.AllowUnsafeUpdates = dwNeedSafeUpdates;
+                                    Source.Web.AllowUnsafeUpdates = swNeedSafeUpdates;
+                                    Destination.Web.AllowUnsafeUpdates = dwNeedSafeUpdates;
+                                }
                             }
                         }
                     }
