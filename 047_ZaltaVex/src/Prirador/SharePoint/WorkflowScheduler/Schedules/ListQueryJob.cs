@@ -37,20 +37,27 @@ namespace Prirador.SharePoint.WorkflowScheduler.Schedules
             }
             ArgumentChecks.ThrowIfEmptyGuid(siteID, "SiteID");
             base.Execute(siteID);
-            SPQuery query = new SPQuery();
-            query.Query = this.CamlQuery;
-            // uint.MaxValue removes the row limit, so every matching item comes back in one
-            // collection.
-            query.RowLimit = uint.MaxValue;
-            SPListItemCollection items = base.List.GetItems(query);
-            bool hasError = false;
-            // hasError stays set once any item fails, so every item's result reaches the
-            // schedule. An empty result counts as success.
-            foreach (SPListItem item in items)
+            // The site and web that base.Execute opened are disposed by now: they are opened again for the
+            // query and the result, and List is taken from them.
+            using (SPSite site = base.Run(siteID))
+            using (SPWeb web = site.OpenWeb(base.WebId))
             {
-                hasError |= !base.TryProcessItem(item);
+                base.List = web.Lists[base.ListId];
+                SPQuery query = new SPQuery();
+                query.Query = this.CamlQuery;
+                // uint.MaxValue removes the row limit, so every matching item comes back in one
+                // collection.
+                query.RowLimit = uint.MaxValue;
+                SPListItemCollection items = base.List.GetItems(query);
+                bool hasError = false;
+                // hasError stays set once any item fails, so every item's result reaches the
+                // schedule. An empty result counts as success.
+                foreach (SPListItem item in items)
+                {
+                    hasError |= !base.TryProcessItem(item);
+                }
+                base.RunElevated(base.List.ParentWeb.Site, hasError);
             }
-            base.RunElevated(base.List.ParentWeb.Site, hasError);
         }
     }
 }

@@ -25,26 +25,33 @@ namespace Prirador.SharePoint.WorkflowScheduler.Schedules
         {
             ArgumentChecks.ThrowIfEmptyGuid(siteID, "SiteID");
             base.Execute(siteID);
-            SPQuery query = new SPQuery();
-            if (this.IsRecursive)
+            // The site and web that base.Execute opened are disposed by now: they are opened again for the
+            // query and the result, and List is taken from them.
+            using (SPSite site = base.Run(siteID))
+            using (SPWeb web = site.OpenWeb(base.WebId))
             {
-                // RecursiveAll returns folders as well as items in all subfolders; Recursive
-                // returns items of all subfolders without the folders.
-                query.ViewAttributes = "Scope=\"RecursiveAll\"";
+                base.List = web.Lists[base.ListId];
+                SPQuery query = new SPQuery();
+                if (this.IsRecursive)
+                {
+                    // RecursiveAll returns folders as well as items in all subfolders; Recursive
+                    // returns items of all subfolders without the folders.
+                    query.ViewAttributes = "Scope=\"RecursiveAll\"";
+                }
+                else
+                {
+                    query.ViewAttributes = "Scope=\"Recursive\"";
+                }
+                SPListItemCollection items = base.List.GetItems(query);
+                bool flag = false;
+                // flag stays set once any item fails, so every item's outcome is recorded on the
+                // schedule.
+                foreach (SPListItem item in items)
+                {
+                    flag |= !this.TryProcessItem(item);
+                }
+                base.RunElevated(base.List.ParentWeb.Site, flag);
             }
-            else
-            {
-                query.ViewAttributes = "Scope=\"Recursive\"";
-            }
-            SPListItemCollection items = base.List.GetItems(query);
-            bool flag = false;
-            // flag stays set once any item fails, so every item's outcome is recorded on the
-            // schedule.
-            foreach (SPListItem item in items)
-            {
-                flag |= !this.TryProcessItem(item);
-            }
-            base.RunElevated(base.List.ParentWeb.Site, flag);
         }
     }
 }

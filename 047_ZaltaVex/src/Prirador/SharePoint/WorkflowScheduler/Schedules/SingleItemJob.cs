@@ -28,11 +28,18 @@ namespace Prirador.SharePoint.WorkflowScheduler.Schedules
         {
             ArgumentChecks.ThrowIfEmptyGuid(siteID, "SiteID");
             base.Execute(siteID);
-            SPListItem oItem = base.List.GetItemByUniqueId(this.ItemUniqueId);
-            // The result is ignored and success is always recorded, so a failed item never
-            // disables the schedule.
-            this.TryProcessItem(oItem);
-            base.RunElevated(base.List.ParentWeb.Site, false);
+            // The site and web that base.Execute opened are disposed by now: they are opened again for the
+            // query and the result, and List is taken from them.
+            using (SPSite site = base.Run(siteID))
+            using (SPWeb web = site.OpenWeb(base.WebId))
+            {
+                base.List = web.Lists[base.ListId];
+                SPListItem oItem = base.List.GetItemByUniqueId(this.ItemUniqueId);
+                // The result is ignored and success is always recorded, so a failed item never
+                // disables the schedule.
+                this.TryProcessItem(oItem);
+                base.RunElevated(base.List.ParentWeb.Site, false);
+            }
         }
     }
 }

@@ -37,20 +37,27 @@ namespace Prirador.SharePoint.WorkflowScheduler.Schedules
 
 			base.Execute(siteID);
 
-            SPView view = List.Views[ViewId];
-			// When the view's row limit is not applied, -1 cast to uint gives uint.MaxValue, so
-			// every matching item is returned.
-			var query = new SPQuery(view) {RowLimit = (uint) ((ApplyViewRowLimit) ? (int) view.RowLimit : -1)};
-			SPListItemCollection items = List.GetItems(query);
-			bool allCancelled = false;
-
-			foreach (SPListItem item in items)
+			// The site and web that base.Execute opened are disposed by now: they are opened again for the
+			// query and the result, and List is taken from them.
+			using (SPSite site = Run(siteID))
+			using (SPWeb web = site.OpenWeb(WebId))
 			{
-				// The flag stays set once any item fails, so every item's result reaches it.
-				allCancelled |= !TryProcessItem(item);
-			}
+				List = web.Lists[ListId];
+				SPView view = List.Views[ViewId];
+				// When the view's row limit is not applied, -1 cast to uint gives uint.MaxValue, so
+				// every matching item is returned.
+				var query = new SPQuery(view) {RowLimit = (uint) ((ApplyViewRowLimit) ? (int) view.RowLimit : -1)};
+				SPListItemCollection items = List.GetItems(query);
+				bool allCancelled = false;
 
-			RunElevated(List.ParentWeb.Site, allCancelled);
+				foreach (SPListItem item in items)
+				{
+					// The flag stays set once any item fails, so every item's result reaches it.
+					allCancelled |= !TryProcessItem(item);
+				}
+
+				RunElevated(List.ParentWeb.Site, allCancelled);
+			}
 		}
 	}
 }

@@ -93,7 +93,8 @@ namespace Prirador.SharePoint.WorkflowScheduler.Schedules.Base
             {
                 using (SPWeb web = site.OpenWeb(base.WebId))
                 {
-                    // List is set here and read by subclasses after base.Execute returns.
+                    // List is set here; subclasses set it again from a site and web of their own
+                    // after base.Execute returns.
                     this.List = web.Lists[this.ListId];
                     base.Processor.AssociationName = this.WorkflowName;
                     base.Processor.ProcessList(this.List);
@@ -101,8 +102,8 @@ namespace Prirador.SharePoint.WorkflowScheduler.Schedules.Base
             }
             finally
             {
-                // The site returned by Run is disposed here, so List and its ParentWeb are used
-                // later after their site was disposed.
+                // The site returned by Run is disposed here, so subclasses open their own to use
+                // List and its ParentWeb after this returns.
                 if (site != null)
                 {
                     site.Dispose();
