@@ -278,7 +278,7 @@ namespace Prirador.SharePoint.WorkflowScheduler
                     if (ddlWorkflows.Items.Count > 0)
                     {
                         // A '#' marks a content-type association, stored as "association
-                        // name#content type name"; any other value is a BaseId GUID.
+                        // name#content type name"; any other value is an association Id GUID.
                         if (ddlWorkflows.SelectedValue.Contains("#"))
                         {
                             string sContentType = ddlWorkflows.SelectedValue.Split('#')[0];
@@ -291,7 +291,7 @@ namespace Prirador.SharePoint.WorkflowScheduler
                         }
                         else
                         {
-                            SPWorkflowAssociation association = list.WorkflowAssociations.GetAssociationByBaseID(new Guid(ddlWorkflows.SelectedValue));
+                            SPWorkflowAssociation association = list.WorkflowAssociations[new Guid(ddlWorkflows.SelectedValue)];
                             if (association != null)
                                 tbxEventData.Text = association.AssociationData;
                         }
@@ -301,7 +301,7 @@ namespace Prirador.SharePoint.WorkflowScheduler
                 {
                     if (ddlWorkflows.Items.Count > 0)
                     {
-                        SPWorkflowAssociation association = web.WorkflowAssociations.GetAssociationByBaseID(new Guid(ddlWorkflows.SelectedValue));
+                        SPWorkflowAssociation association = web.WorkflowAssociations[new Guid(ddlWorkflows.SelectedValue)];
                         if (association != null)
                             tbxEventData.Text = association.AssociationData;
                     }
@@ -804,7 +804,7 @@ namespace Prirador.SharePoint.WorkflowScheduler
                     foreach (SPWorkflowAssociation association in list.WorkflowAssociations)
                     {
                         if (association.Enabled)
-                            ddlWorkflows.Items.Add(new System.Web.UI.WebControls.ListItem(association.Name, association.BaseId.ToString()));
+                            ddlWorkflows.Items.Add(new System.Web.UI.WebControls.ListItem(association.Name, association.Id.ToString()));
                     }
 
                     // The list's content-type associations are listed after the list-level ones.
@@ -826,7 +826,7 @@ namespace Prirador.SharePoint.WorkflowScheduler
                     foreach (SPWorkflowAssociation association in web.WorkflowAssociations)
                     {
                         if (association.Enabled)
-                            ddlWorkflows.Items.Add(new System.Web.UI.WebControls.ListItem(association.Name, association.BaseId.ToString()));
+                            ddlWorkflows.Items.Add(new System.Web.UI.WebControls.ListItem(association.Name, association.Id.ToString()));
                     }
                 }
 
@@ -839,7 +839,7 @@ namespace Prirador.SharePoint.WorkflowScheduler
                     if (list != null)
                     {
                         // A '#' in the value marks a content-type association; list-level and
-                        // site-level values are plain BaseId GUIDs and contain no '#'.
+                        // site-level values are plain association Id GUIDs and contain no '#'.
                         if (ddlWorkflows.SelectedValue.Contains('#'))
                         {
                             string sContentType = ddlWorkflows.SelectedValue.Split('#')[0];
@@ -854,14 +854,14 @@ namespace Prirador.SharePoint.WorkflowScheduler
                         }
                         else
                         {
-                            SPWorkflowAssociation association = list.WorkflowAssociations.GetAssociationByBaseID(new Guid(ddlWorkflows.SelectedItem.Value));
+                            SPWorkflowAssociation association = list.WorkflowAssociations[new Guid(ddlWorkflows.SelectedItem.Value)];
                             if (association != null)
                                 tbxEventData.Text = association.AssociationData;
                         }
                     }
                     else
                     {
-                        SPWorkflowAssociation association = web.WorkflowAssociations.GetAssociationByBaseID(new Guid(ddlWorkflows.SelectedItem.Value));
+                        SPWorkflowAssociation association = web.WorkflowAssociations[new Guid(ddlWorkflows.SelectedItem.Value)];
                         if (association != null)
                             tbxEventData.Text = association.AssociationData;
                     }
