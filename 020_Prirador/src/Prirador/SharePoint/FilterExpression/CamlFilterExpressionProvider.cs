@@ -1262,6 +1262,8 @@ namespace Prirador.SharePoint.FilterExpression
 							string value = valueObj == null ? string.Empty : valueObj.ToString();
 							lookupItems.Add(new ConditionSelectItem(item.ID.ToString(), value, string.Empty));
 						}
+						// The web opened through AllWebs is done with.
+						lookupList.ParentWeb.Dispose();
 					}
 
 					result.Add(new ConditionElement(ConditionElementType.SingleSelect, EqCondition, "Equals", string.Empty));

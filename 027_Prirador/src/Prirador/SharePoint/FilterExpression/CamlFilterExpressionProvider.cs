@@ -1085,6 +1085,8 @@ namespace Prirador.SharePoint.FilterExpression
                             Object valueObject = lookuplisstItem[lookupField.LookupField];
                             lookupSelectItems.Add(new ConditionSelectItem(lookuplisstItem.ID.ToString(), valueObject == null ? String.Empty : valueObject.ToString(), ""));
                         }
+                        // The web that GetWebLists opened is done with.
+                        lookupList.ParentWeb.Dispose();
                     }
 
                     conditionElements.Add(new ConditionElement(ConditionElementType.SingleSelect, Condition_Equals, "Equals", String.Empty));

@@ -14,6 +14,8 @@ namespace Prirador.SharePoint.FileDeleter.Helpers
             if (webId.Equals(Guid.Empty))
                 throw new NullReferenceException("WebHelper.WebLists(Guid webId)");
             SPSite currentSite = SPContext.Current.Site;
+            // The web opened here stays open so the returned collection remains usable; callers
+            // dispose it (a list's ParentWeb) when done.
             return currentSite.AllWebs[webId].Lists;
         }
         internal static SPListCollection GetWebListsByUrl(string siteCollectionUrl, string webUrl) {
