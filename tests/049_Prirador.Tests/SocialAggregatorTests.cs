@@ -148,6 +148,10 @@ namespace Prirador.SocialAggregator.Tests
             HostSite.Post(edit, HostSite.Get(edit), null, "MaxDisplayCount", "7", "DataSourceXslEditor$_EDITOR", "<xsl:stylesheet version=\"1.0\"/>", "Apply", "Apply");
             Assert.Contains("value=\"7\"", System.Text.RegularExpressions.Regex.Match(HostSite.Get(edit), "<input[^>]*MaxDisplayCount[^>]*>").Value);
             Assert.Contains("value=\"&lt;xsl:stylesheet version=&quot;1.0&quot;/>\"", HostSite.Get(edit));
+            // A count left blank keeps the saved one; the rest is still applied.
+            HostSite.Post(edit, HostSite.Get(edit), null, "MaxDisplayCount", "", "DataSourceXslEditor$_EDITOR", "<xsl:stylesheet version=\"2.0\"/>", "Apply", "Apply");
+            Assert.Contains("value=\"7\"", System.Text.RegularExpressions.Regex.Match(HostSite.Get(edit), "<input[^>]*MaxDisplayCount[^>]*>").Value);
+            Assert.Contains("value=\"&lt;xsl:stylesheet version=&quot;2.0&quot;/>\"", HostSite.Get(edit));
         }
 
         [Fact]

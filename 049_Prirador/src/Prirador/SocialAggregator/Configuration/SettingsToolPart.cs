@@ -31,7 +31,9 @@ namespace Prirador.SocialAggregator.Configuration
         {
             var wp = (SocialAggregatorWebPart)this.ParentToolPane.SelectedWebPart;
             var templateControl = this.FindControl("PropertiesTemplate") as ToolPartTemplateBase;
-            wp.MaxDisplayCount = int.Parse(templateControl.Properties[Constants.MaxDisplayCountProperty].ToString());
+            int maxDisplayCount;
+            if (int.TryParse(templateControl.Properties[Constants.MaxDisplayCountProperty].ToString(), out maxDisplayCount))
+                wp.MaxDisplayCount = maxDisplayCount;
             if (templateControl.Properties.ContainsKey(Constants.GlobalXsltProperty))
                 wp.ConfigXsl = templateControl.Properties[Constants.GlobalXsltProperty].ToString();
             else
