@@ -118,6 +118,10 @@ namespace Prirador.SharePoint.ResourceUtilization.Tests
             var duration = Regex.Matches(page, "[^;]*\\$lbEdit(?=&#39;)").Cast<Match>().Last().Value;
             page = HostSite.Post(Edit, page, duration);
             Assert.Contains("<option selected=\"selected\" value=\"" + PriradorTaskFields.DurationFieldId + "\">[Task.Duration]</option>", page);
+            // A width that is not a number keeps the row's width.
+            page = HostSite.Post(Edit, page, "$lbSave", "$txtWidth", "wide");
+            HostSite.Post(Edit, page, null, "Apply", "Apply");
+            Assert.Matches("<td>Duration</td>\\s*<td>80</td>", HostSite.Get(Edit));
         }
 
         [Fact]

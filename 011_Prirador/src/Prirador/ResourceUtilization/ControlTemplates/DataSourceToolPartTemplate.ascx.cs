@@ -637,10 +637,11 @@ namespace Prirador.ResourceUtilization.ControlTemplates
                     }
 
                     TextBox txtWidth = (TextBox)selectItem.FindControl("txtWidth");
-                    if (txtWidth != null && !string.IsNullOrEmpty(txtWidth.Text.Trim()))
+                    int width;
+                    // Text that is not a number keeps the row's width, as the frozen column count does.
+                    if (txtWidth != null && int.TryParse(txtWidth.Text.Trim(), out width))
                     {
-                        // int.Parse throws on non-numeric input, and this is not caught here.
-                        dataRows[0]["Width"] = int.Parse(txtWidth.Text);
+                        dataRows[0]["Width"] = width;
                     }
                 }
             }

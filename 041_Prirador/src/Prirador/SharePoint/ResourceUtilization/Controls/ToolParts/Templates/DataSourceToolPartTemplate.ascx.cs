@@ -631,11 +631,11 @@ namespace Prirador.SharePoint.ResourceUtilization.Controls.ToolParts.Templates
 					}
 
 					TextBox txtWidth = (TextBox)dgItem.FindControl("txtWidth");
-					if (txtWidth != null && !string.IsNullOrEmpty(txtWidth.Text.Trim()))
+					int width_;
+					// Text that is not a number keeps the row's width, as the frozen column count does.
+					if (txtWidth != null && int.TryParse(txtWidth.Text.Trim(), out width_))
 					{
-						// The width text is parsed without checking. Text that is not a number
-						// throws here.
-						foundRows[0]["Width"] = int.Parse(txtWidth.Text);
+						foundRows[0]["Width"] = width_;
 					}
 				}
 			}
