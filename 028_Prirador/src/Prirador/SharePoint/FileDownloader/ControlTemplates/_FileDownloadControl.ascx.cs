@@ -3,6 +3,7 @@ using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.WebControls;
 using System;
 using System.Text;
+using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using Prirador.Helpers;
@@ -154,8 +155,8 @@ namespace Prirador.SharePoint.FileDownloader.ControlTemplates
 
 
         /// <summary>
-        /// Values are placed inside single quotes without escaping, so a resource text containing
-        /// an apostrophe would break the script.
+        /// Values are placed inside single quotes, encoded for a script string, so a resource text
+        /// may hold an apostrophe.
         /// </summary>
         private string RenderLocaleStrings()
         {
@@ -164,47 +165,47 @@ namespace Prirador.SharePoint.FileDownloader.ControlTemplates
             all.Append("<script>\n");
             all.Append("var DownloaderStrings = {");
 
-            all.AppendFormat("{0}: '{1}',", "working_on_it", ResourceHelper.GetLocalizedString("Client_Working_On_It"));
-            all.AppendFormat("{0}: '{1}',", "please_wait", ResourceHelper.GetLocalizedString("Client_Please_Wait"));
-            all.AppendFormat("{0}: '{1}',", "creating_archive", ResourceHelper.GetLocalizedString("Client_Creating_Archive"));
-            all.AppendFormat("{0}: '{1}',", "please_dontClose", ResourceHelper.GetLocalizedString("Client_Dont_Close"));
-            all.AppendFormat("{0}: '{1}',", "something_wrong", ResourceHelper.GetLocalizedString("Client_Something_Wrong"));
+            all.AppendFormat("{0}: \'{1}\',", "working_on_it", HttpUtility.JavaScriptStringEncode(ResourceHelper.GetLocalizedString("Client_Working_On_It")));
+            all.AppendFormat("{0}: \'{1}\',", "please_wait", HttpUtility.JavaScriptStringEncode(ResourceHelper.GetLocalizedString("Client_Please_Wait")));
+            all.AppendFormat("{0}: \'{1}\',", "creating_archive", HttpUtility.JavaScriptStringEncode(ResourceHelper.GetLocalizedString("Client_Creating_Archive")));
+            all.AppendFormat("{0}: \'{1}\',", "please_dontClose", HttpUtility.JavaScriptStringEncode(ResourceHelper.GetLocalizedString("Client_Dont_Close")));
+            all.AppendFormat("{0}: \'{1}\',", "something_wrong", HttpUtility.JavaScriptStringEncode(ResourceHelper.GetLocalizedString("Client_Something_Wrong")));
 
-            all.AppendFormat("{0}: '{1}',", "or", ResourceHelper.GetLocalizedString("Client_Or"));
-            all.AppendFormat("{0}: '{1}',", "and", ResourceHelper.GetLocalizedString("Client_And"));
-            all.AppendFormat("{0}: '{1}',", "is_equal_to", ResourceHelper.GetLocalizedString("Client_Is_Equal_To"));
-            all.AppendFormat("{0}: '{1}',", "is_not_equal_to", ResourceHelper.GetLocalizedString("Client_Is_Not_Equal_To"));
-            all.AppendFormat("{0}: '{1}',", "is_greater_than", ResourceHelper.GetLocalizedString("Client_Is_Greater_Than"));
-            all.AppendFormat("{0}: '{1}',", "is_less_than", ResourceHelper.GetLocalizedString("Client_Is_Less_Than"));
-            all.AppendFormat("{0}: '{1}',", "is_greater_than_or_equal_to", ResourceHelper.GetLocalizedString("Client_Is_Greater_Than_Or_Equal_To"));
-            all.AppendFormat("{0}: '{1}',", "is_less_than_or_equal_to", ResourceHelper.GetLocalizedString("Client_Is_Less_Than_Or_Equal_To"));
-            all.AppendFormat("{0}: '{1}',", "begins_with", ResourceHelper.GetLocalizedString("Client_Begins_With"));
-            all.AppendFormat("{0}: '{1}',", "contains", ResourceHelper.GetLocalizedString("Client_Contains"));
-            all.AppendFormat("{0}: '{1}',", "none", ResourceHelper.GetLocalizedString("Client_None"));
+            all.AppendFormat("{0}: \'{1}\',", "or", HttpUtility.JavaScriptStringEncode(ResourceHelper.GetLocalizedString("Client_Or")));
+            all.AppendFormat("{0}: \'{1}\',", "and", HttpUtility.JavaScriptStringEncode(ResourceHelper.GetLocalizedString("Client_And")));
+            all.AppendFormat("{0}: \'{1}\',", "is_equal_to", HttpUtility.JavaScriptStringEncode(ResourceHelper.GetLocalizedString("Client_Is_Equal_To")));
+            all.AppendFormat("{0}: \'{1}\',", "is_not_equal_to", HttpUtility.JavaScriptStringEncode(ResourceHelper.GetLocalizedString("Client_Is_Not_Equal_To")));
+            all.AppendFormat("{0}: \'{1}\',", "is_greater_than", HttpUtility.JavaScriptStringEncode(ResourceHelper.GetLocalizedString("Client_Is_Greater_Than")));
+            all.AppendFormat("{0}: \'{1}\',", "is_less_than", HttpUtility.JavaScriptStringEncode(ResourceHelper.GetLocalizedString("Client_Is_Less_Than")));
+            all.AppendFormat("{0}: \'{1}\',", "is_greater_than_or_equal_to", HttpUtility.JavaScriptStringEncode(ResourceHelper.GetLocalizedString("Client_Is_Greater_Than_Or_Equal_To")));
+            all.AppendFormat("{0}: \'{1}\',", "is_less_than_or_equal_to", HttpUtility.JavaScriptStringEncode(ResourceHelper.GetLocalizedString("Client_Is_Less_Than_Or_Equal_To")));
+            all.AppendFormat("{0}: \'{1}\',", "begins_with", HttpUtility.JavaScriptStringEncode(ResourceHelper.GetLocalizedString("Client_Begins_With")));
+            all.AppendFormat("{0}: \'{1}\',", "contains", HttpUtility.JavaScriptStringEncode(ResourceHelper.GetLocalizedString("Client_Contains")));
+            all.AppendFormat("{0}: \'{1}\',", "none", HttpUtility.JavaScriptStringEncode(ResourceHelper.GetLocalizedString("Client_None")));
 
-            all.AppendFormat("{0}: '{1}',", "tree_View", ResourceHelper.GetLocalizedString("Client_TreeView"));
-            all.AppendFormat("{0}: '{1}',", "filter_View", ResourceHelper.GetLocalizedString("Client_FilterView"));
-            all.AppendFormat("{0}: '{1}',", "fast_Search", ResourceHelper.GetLocalizedString("Client_FastSearch"));
-            all.AppendFormat("{0}: '{1}',", "taxonomy_Picker", ResourceHelper.GetLocalizedString("Client_TaxonomyPicker"));
+            all.AppendFormat("{0}: \'{1}\',", "tree_View", HttpUtility.JavaScriptStringEncode(ResourceHelper.GetLocalizedString("Client_TreeView")));
+            all.AppendFormat("{0}: \'{1}\',", "filter_View", HttpUtility.JavaScriptStringEncode(ResourceHelper.GetLocalizedString("Client_FilterView")));
+            all.AppendFormat("{0}: \'{1}\',", "fast_Search", HttpUtility.JavaScriptStringEncode(ResourceHelper.GetLocalizedString("Client_FastSearch")));
+            all.AppendFormat("{0}: \'{1}\',", "taxonomy_Picker", HttpUtility.JavaScriptStringEncode(ResourceHelper.GetLocalizedString("Client_TaxonomyPicker")));
 
-            all.AppendFormat("{0}: '{1}',", "close", ResourceHelper.GetLocalizedString("Client_Close"));
+            all.AppendFormat("{0}: \'{1}\',", "close", HttpUtility.JavaScriptStringEncode(ResourceHelper.GetLocalizedString("Client_Close")));
 
-            all.AppendFormat("{0}: '{1}',", "search_isnot_configured", ResourceHelper.GetLocalizedString("Client_Search_Isnot_Configured"));
-            all.AppendFormat("{0}: '{1}',", "search_placeholder", ResourceHelper.GetLocalizedString("Client_Search_placeholder"));
-            all.AppendFormat("{0}: '{1}',", "search_noresults", ResourceHelper.GetLocalizedString("Client_Search_Noresults"));
+            all.AppendFormat("{0}: \'{1}\',", "search_isnot_configured", HttpUtility.JavaScriptStringEncode(ResourceHelper.GetLocalizedString("Client_Search_Isnot_Configured")));
+            all.AppendFormat("{0}: \'{1}\',", "search_placeholder", HttpUtility.JavaScriptStringEncode(ResourceHelper.GetLocalizedString("Client_Search_placeholder")));
+            all.AppendFormat("{0}: \'{1}\',", "search_noresults", HttpUtility.JavaScriptStringEncode(ResourceHelper.GetLocalizedString("Client_Search_Noresults")));
 
-            all.AppendFormat("{0}: '{1}',", "show_items", ResourceHelper.GetLocalizedString("Client_Show_Items"));
-            all.AppendFormat("{0}: '{1}',", "when_Column", ResourceHelper.GetLocalizedString("Client_When_Column"));
-            all.AppendFormat("{0}: '{1}',", "show_more_columns", ResourceHelper.GetLocalizedString("Client_Show_More_Columns"));
-            all.AppendFormat("{0}: '{1}',", "no_taxonomy_fields", ResourceHelper.GetLocalizedString("Client_No_Taxonomy_Fields"));
-            all.AppendFormat("{0}: '{1}',", "more", ResourceHelper.GetLocalizedString("Client_More"));
-            all.AppendFormat("{0}: '{1}',", "view", ResourceHelper.GetLocalizedString("Client_View"));
+            all.AppendFormat("{0}: \'{1}\',", "show_items", HttpUtility.JavaScriptStringEncode(ResourceHelper.GetLocalizedString("Client_Show_Items")));
+            all.AppendFormat("{0}: \'{1}\',", "when_Column", HttpUtility.JavaScriptStringEncode(ResourceHelper.GetLocalizedString("Client_When_Column")));
+            all.AppendFormat("{0}: \'{1}\',", "show_more_columns", HttpUtility.JavaScriptStringEncode(ResourceHelper.GetLocalizedString("Client_Show_More_Columns")));
+            all.AppendFormat("{0}: \'{1}\',", "no_taxonomy_fields", HttpUtility.JavaScriptStringEncode(ResourceHelper.GetLocalizedString("Client_No_Taxonomy_Fields")));
+            all.AppendFormat("{0}: \'{1}\',", "more", HttpUtility.JavaScriptStringEncode(ResourceHelper.GetLocalizedString("Client_More")));
+            all.AppendFormat("{0}: \'{1}\',", "view", HttpUtility.JavaScriptStringEncode(ResourceHelper.GetLocalizedString("Client_View")));
 
-            all.AppendFormat("{0}: '{1}',", "optionsText", ResourceHelper.GetLocalizedString("Client_Options_Text"));
-            all.AppendFormat("{0}: '{1}',", "cancelButtonText", ResourceHelper.GetLocalizedString("Client_Cancel_Button_Text"));
-            all.AppendFormat("{0}: '{1}',", "downloadButtonText", ResourceHelper.GetLocalizedString("Client_Download_Button_Text"));
-            all.AppendFormat("{0}: '{1}',", "configureWebPartText", ResourceHelper.GetLocalizedString("Client_Configure_WebPart_Text"));
-            all.AppendFormat("{0}: '{1}',", "maxFilesSize", ResourceHelper.GetLocalizedString("Settings_Max_Files"));
+            all.AppendFormat("{0}: \'{1}\',", "optionsText", HttpUtility.JavaScriptStringEncode(ResourceHelper.GetLocalizedString("Client_Options_Text")));
+            all.AppendFormat("{0}: \'{1}\',", "cancelButtonText", HttpUtility.JavaScriptStringEncode(ResourceHelper.GetLocalizedString("Client_Cancel_Button_Text")));
+            all.AppendFormat("{0}: \'{1}\',", "downloadButtonText", HttpUtility.JavaScriptStringEncode(ResourceHelper.GetLocalizedString("Client_Download_Button_Text")));
+            all.AppendFormat("{0}: \'{1}\',", "configureWebPartText", HttpUtility.JavaScriptStringEncode(ResourceHelper.GetLocalizedString("Client_Configure_WebPart_Text")));
+            all.AppendFormat("{0}: \'{1}\',", "maxFilesSize", HttpUtility.JavaScriptStringEncode(ResourceHelper.GetLocalizedString("Settings_Max_Files")));
 
             all.Append("};\n");
 
