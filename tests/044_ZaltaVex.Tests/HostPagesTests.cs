@@ -14,14 +14,21 @@ namespace Prirador.SharePoint.TaggingFeature.Tests
         public void CloudOverADeletedTagListShowsItsWarning()
         {
             const string edit = "/WebPartPage.aspx?type=Prirador.SharePoint.TagCloudWebPart,+Prirador.SharePoint.TaggingFeature&edit=1";
-            try { HostSite.Post(Settings, HostSite.Get(Settings), "btnAddTagsList", "tbTagsListName", "Gone"); } catch (WebException) { }
+            foreach (var name in new[] { "First", "Gone", "After" })
+                try { HostSite.Post(Settings, HostSite.Get(Settings), "btnAddTagsList", "tbTagsListName", name); } catch (WebException) { }
             HostSite.Post(edit, HostSite.Get(edit), null, "ddListName", "Gone", "Apply", "Apply");
-            var page = HostSite.Get(Settings);
-            var row = Regex.Matches(page, "Lists/(\\w+)/TagsList.aspx").Cast<Match>().ToList().FindIndex(m => m.Groups[1].Value == "Gone");
-            // The row's delete icon, clicked: its __doPostBack call posts the grid and "Delete$row".
-            var click = Regex.Matches(WebUtility.HtmlDecode(page), "__doPostBack\\('([^']+)','(Delete\\$\\d+)'\\)").Cast<Match>().First(m => m.Groups[2].Value == "Delete$" + row);
-            try { HostSite.Post(Settings, page, null, "__EVENTTARGET", click.Groups[1].Value, "__EVENTARGUMENT", click.Groups[2].Value); } catch (WebException) { }
+            // The row's delete icon, clicked: its __doPostBack call posts the grid and "DeleteItem$id".
+            System.Action<string, string> delete = (page, name) =>
+            {
+                var click = Regex.Match(WebUtility.HtmlDecode(page), "Lists/" + name + "/TagsList.aspx.*?__doPostBack\\('([^']+)','(DeleteItem\\$\\d+)'\\)", RegexOptions.Singleline);
+                try { HostSite.Post(Settings, page, null, "__EVENTTARGET", click.Groups[1].Value, "__EVENTARGUMENT", click.Groups[2].Value); } catch (WebException) { }
+            };
+            var drawn = HostSite.Get(Settings);
+            // Another user deletes a list above it before the icon is clicked.
+            delete(HostSite.Get(Settings), "First");
+            delete(drawn, "Gone");
             Assert.Contains("tags list has been deleted", HostSite.Get(edit));
+            Assert.Contains("Lists/After/TagsList.aspx", HostSite.Get(Settings));
         }
 
         [Fact]

@@ -222,6 +222,7 @@ namespace Prirador.SharePoint
             tagsLists.EnableViewState = false;
 
             tagsLists.RowDeleting += new GridViewDeleteEventHandler(tagsLists_RowDeleting);
+            tagsLists.RowCommand += new GridViewCommandEventHandler(tagsLists_RowCommand);
 
             tagsLists.AutoGenerateColumns = false;
             tagsLists.Columns.Clear();
@@ -236,7 +237,7 @@ namespace Prirador.SharePoint
             //Add the delete functionality
             TemplateField tf = new TemplateField();
             // The template posts back with the grid's UniqueID as the event target, so ASP.NET
-            // routes "Delete$n" to this grid's RowDeleting.
+            // routes "DeleteItem$id" to this grid's RowCommand.
             tf.ItemTemplate = new TemplatedButtonTemplate(tagsLists.UniqueID, table, tagsListInUse.InternalName);
             tf.ItemStyle.HorizontalAlign = HorizontalAlign.Right;
 
@@ -263,8 +264,22 @@ namespace Prirador.SharePoint
         }
 
         /// <summary>
-        /// e.RowIndex indexes table, which was just rebuilt from the same unfiltered query. If the
-        /// list changed between page render and postback, the index can point at a different item.
+        /// The delete icon posts the item ID it was rendered for. Its row in table, which was just
+        /// rebuilt, is deleted, so a list changed since render does not shift it onto another item;
+        /// an item deleted meanwhile has no row.
+        /// </summary>
+        void tagsLists_RowCommand(object sender, GridViewCommandEventArgs e)
+        {
+            if (e.CommandName != "DeleteItem" || table == null)
+                return;
+            DataRow[] rows = table.Select("ID='" + System.Convert.ToInt32(e.CommandArgument) + "'");
+            if (rows.Length > 0)
+                tagsLists.DeleteRow(table.Rows.IndexOf(rows[0]));
+        }
+
+        /// <summary>
+        /// e.RowIndex indexes table, which was just rebuilt from the same unfiltered query; the
+        /// row command above gives the index of the item the user clicked.
         /// </summary>
         void tagsLists_RowDeleting(object sender, GridViewDeleteEventArgs e)
         {

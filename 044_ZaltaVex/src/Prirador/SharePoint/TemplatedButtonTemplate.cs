@@ -29,7 +29,7 @@ namespace Prirador.SharePoint
         {
             text = "Delete";
             this.containingGridClientId = containingGridClientId;
-            commandName = "Delete";
+            commandName = "DeleteItem";
             table = allItems;
             fieldInUse = fieldName;
         }
@@ -51,8 +51,9 @@ namespace Prirador.SharePoint
             // order.
             int k = row.RowIndex;
             string tableInUse = table.Rows[k][fieldInUse].ToString();
-            // "Delete$k" is the argument GridView maps to RowDeleting with RowIndex k.
-            string script = String.Format("{0}${1}", commandName, k);
+            // "DeleteItem$id" carries the row's item ID, which the page maps to that item's row when
+            // the postback comes.
+            string script = String.Format("{0}${1}", commandName, table.Rows[k]["ID"]);
             // The comparison ignores case. A null or empty flag counts as in use and blocks
             // deletion.
             if (tableInUse.ToLower() == "false")
