@@ -90,9 +90,9 @@ namespace Prirador.SharePoint.ZipUtility.Tests
             }
         }
 
-        private static string Unzip(SPList list, int itemId, string password, bool remove = false)
+        private static string Unzip(SPList list, int itemId, string password, bool remove = false, Guid? listId = null)
         {
-            var page = PageAt(new UnzipPage(), "/_layouts/PriradorZipUtility/PriradorUnzipPage.aspx", "listId=" + list.ID + "&itemId=" + itemId + "&Source=%2FDocuments");
+            var page = PageAt(new UnzipPage(), "/_layouts/PriradorZipUtility/PriradorUnzipPage.aspx", "listId=" + (listId ?? list.ID) + "&itemId=" + itemId + "&Source=%2FDocuments");
             page.Init();
             // As OnLoad does before its licence check: the page's texts in English.
             HttpContext.Current.Items["__CurrentZipUtilityLocalization"] = "1033.English";
@@ -119,6 +119,8 @@ namespace Prirador.SharePoint.ZipUtility.Tests
             Assert.Contains(list.Items, i => i.Folder != null && i.DisplayName == "dir");
             Assert.Contains("/_layouts/PriradorZipUtility/PriradorUnzipPage.aspx?ResId=", redirect);
             Assert.Contains("\"Success\":true", Result(list.ParentWeb, redirect));
+            // A list that is not there: the stored result tells its error.
+            Assert.Contains("Errors: List does not exist.", Result(list.ParentWeb, Unzip(list, 1, "", false, Guid.NewGuid())));
         }
 
         [Fact]

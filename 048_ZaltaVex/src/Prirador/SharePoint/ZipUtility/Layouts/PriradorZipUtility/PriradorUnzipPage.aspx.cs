@@ -621,10 +621,10 @@ namespace Prirador.SharePoint.ZipUtility.Layouts.PriradorZipUtility
                         {
                             lbMessage.Visible = true;
                             lbMessage.ForeColor = System.Drawing.Color.Red;
-                            // This uses the "GoBack" resource as a format string with the message
-                            // and the full exception text as arguments.
-                            lbMessage.Text = string.Format(ZipUtilityHelper.GetCurrentResource("GoBack"), HttpUtility.HtmlEncode(ex.Message), HttpUtility.HtmlEncode(ex.ToString()));
-                            result.Message = string.Format(ZipUtilityHelper.GetCurrentResource("GoBack"), HttpUtility.HtmlEncode(ex.Message), HttpUtility.HtmlEncode(ex.ToString()));
+                            // The error's message follows the errors caption, as entry errors do;
+                            // the full exception text is logged below.
+                            lbMessage.Text = ZipUtilityHelper.GetCurrentResource("HandledExceptions") + HttpUtility.HtmlEncode(ex.Message);
+                            result.Message = ZipUtilityHelper.GetCurrentResource("HandledExceptions") + HttpUtility.HtmlEncode(ex.Message);
                             result.Success = false;
                             result.RetUrl = Source;
                             btnExtract.Visible = false;
